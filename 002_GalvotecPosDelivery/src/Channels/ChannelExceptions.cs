@@ -1,0 +1,20 @@
+using Galvotec.Pos.Delivery.Model;
+
+namespace Galvotec.Pos.Delivery.Channels;
+
+/// <summary>Kanal bağlantısı yanlış kurulmuş (eksik kimlik bilgisi, hatalı URL).</summary>
+public sealed class ChannelConfigurationException : Exception
+{
+    public ChannelConfigurationException(string message) : base(message)
+    {
+    }
+}
+
+/// <summary>
+/// Derives from NotSupportedException, so handlers catching that base type also catch this.
+/// </summary>
+public sealed class ChannelContractPendingException : NotSupportedException
+{
+    public DeliveryChannelKind Channel { get; }
+    public string Operation { get; }
+}

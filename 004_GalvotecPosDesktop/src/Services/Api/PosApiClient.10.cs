@@ -1,0 +1,205 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Auth;
+using Galvotec.Pos.Contracts.Common;
+using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Payments;
+using Galvotec.Pos.Contracts.Reports;
+using Microsoft.Extensions.Logging;
+
+namespace Galvotec.Pos.Desktop.Services.Api;
+
+/// <summary>
+/// <see cref="IPosApi"/>'ın REST implementasyonu.
+/// </summary>
+public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
+{
+    private async Task<byte[]?> GetBytesOrNullAsync(string path, CancellationToken ct)
+    {
+        try
+        {
+            using HttpResponseMessage res = await SendCoreAsync(HttpMethod.Get, path, null, null, true, e, delegate(HttpRequestMessage r)
+            {
+                // This media type is added next to the default Accept value, not in place of it.
+                r.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(baa.gaz.BqT()));
+            }, ct, null, notFoundIsEmpty: true).ConfigureAwait(continueOnCapturedContext: false);
+            return await res.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+        }
+        catch (ApiException ex) when (ex.IsNotFound)
+        {
+            return null;
+        }
+    }
+
+    public async Task<ReservationPreOrderDto?> GetReservationPreOrderAsync(Guid reservationId, CancellationToken ct = default(CancellationToken))
+    {
+        using HttpResponseMessage res = await SendCoreAsync(HttpMethod.Get, Galvotec.Pos.Contracts.PosApi.Routes.ReservationPreOrder(reservationId), null, null, auth: true, null, null, ct, null).ConfigureAwait(continueOnCapturedContext: false);
+        // 204 means the reservation has no pre-order. Every other failure status has already been
+        // thrown by SendCoreAsync.
+        if (res.StatusCode == HttpStatusCode.NoContent)
+        {
+            return null;
+        }
+
+        return await res.Content.ReadFromJsonAsync<ReservationPreOrderDto>(Galvotec.Pos.Contracts.PosJson.Options, ct).ConfigureAwait(continueOnCapturedContext: false);
+    }
+
+    public async Task<PagedResult<CustomerSummaryDto>> SearchCustomersAsync(string term, bool withBalance, CancellationToken ct = default(CancellationToken))
+    {
+        string trimmed = (term ?? string.Empty).Trim();
+        string digits = new string(trimmed.Where(char.IsDigit).ToArray());
+        // A term is searched under the phone-style parameter when it has at least 7 digits and at
+        // most 3 non-digit, non-whitespace characters. "0532 123 45 67" has 11 digits and 11
+        // characters, so it qualifies. "Ali 5551234" has 7 digits and 10 characters, so it also
+        // qualifies, since 10 - 3 = 7. Any other term goes under the name-style parameter.
+        PagedResult<CustomerSummaryDto> pagedResult = await a<PagedResult<CustomerSummaryDto>>(baa.gaz.Vq() + PosApiClient.A(new (string, string)[4]
+        {
+            (digits.Length >= 7 && digits.Length >= trimmed.Count((char c) => !char.IsWhiteSpace(c)) - 3) ? new ValueTuple<string, string>(baa.gaz.axx(), trimmed) : new ValueTuple<string, string>(baa.gaz.aZU(), trimmed),
+            new ValueTuple<string, string>(baa.gaz.Brb(), baa.gaz.axV()),
+            new ValueTuple<string, string>(baa.gaz.BrC(), withBalance ? baa.gaz.axV() : null!),
+            new ValueTuple<string, string>(baa.gaz.aZr(), 200.ToString(CultureInfo.InvariantCulture))
+        }), ct);
+        // Blacklisted customers are never returned from search. The record is copied only when
+        // something was removed, and all its other fields are kept as they are.
+        List<CustomerSummaryDto> list = pagedResult.Items.Where((CustomerSummaryDto i) => !i.IsBlacklisted).ToList();
+        if (list.Count != pagedResult.Items.Count)
+        {
+            return pagedResult with { Items = list };
+        }
+
+        return pagedResult;
+    }
+
+    /// <summary>
+    /// Yanıt gövdesini <typeparamref name="T"/> olarak okur; gövde boşsa <see cref="ApiException"/> fırlatır.
+    /// </summary>
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, Action<HttpRequestMessage>? configure = null, CancellationToken ct = default, IdempotencyToken? idem = null)
+    {
+        using HttpResponseMessage res = await SendCoreAsync(method, path, body, approvalPin, auth, timeout, configure, ct, idem).ConfigureAwait(continueOnCapturedContext: false);
+        // A body that deserializes to null is turned into an ApiException carrying the response
+        // status.
+        return (await res.Content.ReadFromJsonAsync<T>(PosJson.Options, ct).ConfigureAwait(continueOnCapturedContext: false)) ?? throw new ApiException(res.StatusCode, baa.gaz.BRx(), baa.gaz.BRY(), null, null);
+    }
+
+    private async Task SendAsync(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, CancellationToken ct = default)
+    {
+        using HttpResponseMessage res = await SendCoreAsync(method, path, body, approvalPin, auth, timeout, null, ct, null).ConfigureAwait(continueOnCapturedContext: false);
+    }
+
+    /// <summary>
+    /// Tek HTTP yolu: başlıklar, zaman aşımı, bağlantı durumu bildirimi ve <see cref="ApiException"/> dönüşümü.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendCoreAsync(HttpMethod method, string path, object? body, string? approvalPin, bool auth, TimeSpan? timeout, Action<HttpRequestMessage>? configure, CancellationToken ct, IdempotencyToken? idem, bool notFoundIsEmpty = false)
+    {
+        using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // When no per-call timeout is given, G applies.
+        linked.CancelAfter(timeout ?? G);
+        using HttpRequestMessage request = new HttpRequestMessage(method, A(path));
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(baa.gaz.BRZ()));
+        request.Headers.TryAddWithoutValidation(baa.gaz.Brc(), ClientHeaderValue);
+        if (auth)
+        {
+            string accessToken = aech.AccessToken;
+            // With no access token, the request goes out without an Authorization header and the
+            // server decides the outcome.
+            if (accessToken != null)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue(baa.gaz.BrD(), accessToken);
+            }
+        }
+
+        if (!string.IsNullOrEmpty(approvalPin))
+        {
+            request.Headers.TryAddWithoutValidation(baa.gaz.Brd(), approvalPin);
+        }
+
+        if (idem != null)
+        {
+            request.Headers.TryAddWithoutValidation(baa.gaz.BrE(), idem.Key);
+        }
+
+        if (body != null)
+        {
+            request.Content = JsonContent.Create(body, body.GetType(), null, options: PosJson.Options);
+        }
+
+        // configure runs after all default headers are set, so it can add to or change them.
+        configure?.Invoke(request);
+        HttpResponseMessage resp;
+        try
+        {
+            // ResponseHeadersRead leaves the body unbuffered, so every caller must dispose the
+            // returned response, and the callers here do so with using.
+            resp = await aecf.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(continueOnCapturedContext: false);
+        }
+        catch (HttpRequestException ex)
+        {
+            aecm.Invalidate();
+            aeci.ReportApiFailure(ex);
+            aecj.LogWarning(baa.gaz.Bre(), method, path, ex.HttpRequestError);
+            throw;
+        }
+        catch (OperationCanceledException cancelled) when (!ct.IsCancellationRequested)
+        {
+            aecm.Invalidate();
+            aeci.ReportApiFailure(cancelled);
+            aecj.LogWarning(baa.gaz.BrF(), method, path);
+            throw new TimeoutException(baa.gaz.BRz(), cancelled);
+        }
+
+        // Any HTTP response, including an error status, counts as the server being reachable. Only
+        // transport failures and timeouts report a failure.
+        aeci.ReportApiSuccess();
+        if (aeck != null && resp.Headers.TryGetValues(baa.gaz.Brf(), out IEnumerable<string>? values))
+        {
+            aeck.Report(values.FirstOrDefault());
+        }
+
+        if (resp.Headers.TryGetValues(baa.gaz.BrG(), out IEnumerable<string>? sversionColl))
+        {
+            aecm.Observe(sversionColl.FirstOrDefault());
+        }
+
+        // The idempotency token is marked only on a success status that carries the header with
+        // the matching value, compared case-insensitively.
+        if (idem != null && resp.IsSuccessStatusCode && resp.Headers.TryGetValues(baa.gaz.Brg(), out IEnumerable<string>? iv) && iv.Any((string v) => string.Equals(v, baa.gaz.axV(), StringComparison.OrdinalIgnoreCase)))
+        {
+            idem.a();
+            aecj.LogInformation(baa.gaz.BrH(), method, path);
+        }
+
+        // 304 Not Modified is returned to the caller like a success rather than thrown.
+        if (!resp.IsSuccessStatusCode && resp.StatusCode != HttpStatusCode.NotModified)
+        {
+            using HttpResponseMessage failedResponse = resp;
+            ApiException apiException = await ApiException.FromResponseAsync(resp, ct).ConfigureAwait(continueOnCapturedContext: false);
+            // notFoundIsEmpty only lowers the log level for a 404. The exception is still thrown,
+            // and the caller maps it to an empty result.
+            if (notFoundIsEmpty && apiException.IsNotFound)
+            {
+                aecj.LogDebug(baa.gaz.Brh(), method, path);
+            }
+            else
+            {
+                aecj.LogInformation(baa.gaz.BrI(), (int)apiException.Status, apiException.Code, method, path, apiException.TraceId);
+            }
+
+            // A maintenance response invalidates the observed server state before the version is
+            // reported, and the exception is still thrown afterwards.
+            if (apiException.IsUpdateMaintenance)
+            {
+                aecm.Invalidate();
+                aecl?.ReportMaintenance(apiException.UpdateVersion);
+            }
+
+            throw apiException;
+        }
+
+        return resp;
+    }
+}

@@ -1,0 +1,342 @@
+using System.Text.RegularExpressions;
+
+using CommunityToolkit.Mvvm.Messaging;
+
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.Delivery;
+using Galvotec.Pos.Contracts.Escpos;
+using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Hardware;
+using Galvotec.Pos.Contracts.Kitchen;
+using Galvotec.Pos.Contracts.Licensing;
+using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.MultiBranch;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Printing;
+using Galvotec.Pos.Contracts.Purchasing;
+using Galvotec.Pos.Contracts.Realtime;
+using Galvotec.Pos.Contracts.Reports.Executive;
+using Galvotec.Pos.Contracts.Reports.Reconciliation;
+using Galvotec.Pos.Contracts.Settings;
+using Galvotec.Pos.Contracts.Shift;
+using Galvotec.Pos.Contracts.System;
+using Galvotec.Pos.Contracts.Users;
+using Galvotec.Pos.Desktop.Domain;
+using Galvotec.Pos.Desktop.Messages;
+using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Desktop.Services.Hardware;
+using Galvotec.Pos.Desktop.Services.Printing;
+
+using System.Net;
+using System.Text.Json;
+
+using RePos.Services.Demo;
+using TurkishRestaurantPOS.Resources;
+
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
+{
+    public Task<ExecReportSettingsDto> SaveExecReportSettingsAsync(ExecReportSettingsRequest r, CancellationToken ct = default)
+        => Run(() =>
+        {
+            RequirePermission(Permission.SettingsManage);
+            // These bounds match the server's accepted ranges. Anything outside them is rejected
+            // with 400, and the stored settings are left unchanged.
+            if (r.MaxTablesPerWaiter is < 1 or > 50 || r.MaxOrdersPerCashierHour is < 1 or > 500
+                || r.MinWaiters is < 0 or > 20 || r.MinCashiers is < 0 or > 10
+                || r.CashDifferenceThreshold is < 0m or > 100_000m)
+                throw Error(ErrorCodes.ValidationFailed, Strings.ExecReportSettingsInvalid, HttpStatusCode.BadRequest);
+
+            // The stored settings are replaced as a whole. The threshold is rounded to 2 decimals
+            // so it compares as a currency amount.
+            return yln = new ExecReportSettingsDto(
+                new StaffingRulesDto(r.MaxTablesPerWaiter, r.MaxOrdersPerCashierHour, r.MinWaiters, r.MinCashiers),
+                Math.Round(r.CashDifferenceThreshold, 2));
+        });
+
+    private ExecReportEngine ExecEngine()
+    {
+        // The engine is built once and cached. Product, user or table changes made after the first
+        // report do not appear until the cache is reset.
+        if (ylo != null) return ylo;
+
+        var products = yrg.Values
+            .Where(p => p.IsActive)
+            .OrderBy(p => p.SortOrder)
+            .ThenBy(p => p.Name)
+            .Select((p, i) =>
+            {
+                // Fiyatlar KDV ile: en ucuz menü fiyatını (variant dahil) KDV'sinden ayıklayıp
+                // maliyet olarak simüle et — bazıları her zaman kârlı, bazıları değil.
+                // Her 4. ürünün gerçek maliyeti girilmemiş (kapsam uyarısı gösterilsin).
+                var price = p.Portions.Count > 0 ? p.Portions.Min(x => x.Price) : p.Price;
+                // This strips VAT from the gross menu price. For example, 120 at 20% gives 120 /
+                // 1.20 = 100 net.
+                var net = price / (1m + p.TaxRatePercent / 100m);
+                // Cost is net price times a fraction between 0.24 and 0.43. With i=1 it is 0.24 +
+                // 7%20/100 = 0.31, and with i=2 it is 0.24 + 14/100 = 0.38. Every fourth product
+                // (i % 4 == 3) gets no cost, so the report can show its coverage warning.
+                decimal? cost = i % 4 != 3 ? Math.Round(net * (0.24m + i * 7 % 20 / 100m), 2) : null;
+                return new ExecReportEngine.Prod(p.Id, p.Name, p.CategoryId, price, p.TaxRatePercent, cost);
+            })
+            .ToList();
+        var users = yrk.Values.Where(u => u.IsActive)
+            .Select(u =>
+            {
+                // This throws if a user's role is missing from the role map.
+                var perms = yrl[u.RoleId].Permissions;
+                // Cashier means take-away without dine-in. Waiter means dine-in.
+                return (u.Id, u.DisplayName, perms.Contains(Permission.OrderTakeAway) && !perms.Contains(Permission.OrderDineIn), perms.Contains(Permission.OrderDineIn));
+            })
+            .ToList();
+        var areaIndex = yri.Values.Where(a => a.IsActive).OrderBy(a => a.SortOrder)
+            .Select((a, i) => (a.Id, i)).ToDictionary(x => x.Id, x => x.i);
+        // Tables in inactive or unknown areas are excluded, because areaIndex has no key for them.
+        var tables = yrj.Values
+            .Where(t => t.IsActive && areaIndex.ContainsKey(t.AreaId))
+            .OrderBy(t => areaIndex[t.AreaId]).ThenBy(t => t.SortOrder)
+            .Select(t =>
+            {
+                // The sort order is one-based. Tables are laid out in rows of 6, each 120 apart
+                // horizontally and 90 apart vertically, and each area starts 280 lower than the
+                // previous one.
+                var idx = Math.Max(0, t.SortOrder - 1);
+                return new ExecReportEngine.Tbl(t.Id, t.Number, t.AreaId, yri[t.AreaId].Name, t.Seats,
+                    20 + (idx % 6) * 120, 20 + areaIndex[t.AreaId] * 280 + (idx / 6) * 90);
+            })
+            .ToList();
+        var categoryNames = yrf.Values.ToDictionary(c => c.Id, c => c.Name);
+        var areaNames = yri.Values.ToDictionary(a => a.Id, a => a.Name);
+
+        // A fixed seed keeps the simulated figures reproducible between runs, while the current
+        // hour shapes the intraday data.
+        return ylo = ExecReportEngine.Create(ykq, DateTime.Now.Hour, yrp.CurrencyCode,
+            yrp.RestaurantName, products, categoryNames, users, areaNames, tables, seed: 1012);
+    }
+
+    /// <summary>Şov moduyla seçenek yüklemeyi boş/yavaş simüle etmek için (test ve ekran ayrı elle açar).</summary>
+    public bool EmptyExecFilterOptions { get => ylp; set => ylp = value; }
+
+    /// <summary>Simüle edilen <c>filters-options</c> gecikmesi. <see cref="TimeSpan.Zero"/> = gecikme yok.</summary>
+    public TimeSpan ExecFilterOptionsDelay { get => ylq; set => ylq = value; }
+
+    public async Task<ExecFilterOptionsDto> GetExecFilterOptionsAsync(CancellationToken ct = default)
+    {
+        // The delay is awaited before Run, so cancellation can end the wait before any work is
+        // done.
+        if (ExecFilterOptionsDelay > TimeSpan.Zero) await Task.Delay(ExecFilterOptionsDelay, ct);
+        return await Run(BuildExecFilterOptions);
+    }
+
+    private bool StockCoverVisible()
+        => InventoryActive && yrl[CurrentUser().RoleId].Permissions.Contains(Permission.InventoryView);
+
+    private static void CheckExecFilter(ExecReportFilter f)
+    {
+        // The range is checked only when both ends are set. An open-ended filter skips validation.
+        // Ranges longer than 400 days are rejected.
+        if (f.From != default && f.To != default
+            && (f.From > f.To || ReportPeriods.DayCount(f.From, f.To) > 400))
+            throw Error(ErrorCodes.ValidationFailed, Strings.ExecFilterInvalid, HttpStatusCode.BadRequest);
+    }
+
+    public bool ExecTopProductsAvailable { get => ylr; set => ylr = value; }
+
+    /// <summary>Gerçekten gitmiş sayfa dilimi ürünü isteklerinin sayacı (pageSize kanıtı).</summary>
+    public int ExecProductsRequests { get => yls; private set => yls = value; }
+
+    public async Task<ExecSummaryDto> GetExecSummaryAsync(ExecReportFilter filter, CancellationToken ct = default)
+    {
+        IReadOnlyList<StockCoverRowDto> stock = Array.Empty<StockCoverRowDto>();
+        if (InventoryActive)
+        {
+            // A stock-cover failure must not block the summary. Stock is fetched outside Run, and
+            // on error an empty list is passed, which the engine shows as a neutral signal.
+            try { stock = (await BuildStockCoverAsync(ct)).Rows; }
+            catch (ApiException) { /* önizlemede tükenme ufku yerine nötr sinyal döner */ }
+        }
+        return await Run(() =>
+        {
+            RequirePermission(Permission.ReportsExecutive);
+            CheckExecFilter(filter);
+            var result = ExecEngine().Summary(filter, StockCoverVisible(), stock,
+                yln.CashDifferenceThreshold);
+            // When top products are switched off, the summary mimics a server that omits them by
+            // returning null instead of an empty list.
+            return ExecTopProductsAvailable ? result : result with { TopProducts = null };
+        });
+    }
+
+    public Task<ProductPerformanceDto> GetExecProductsAsync(ExecReportFilter filter,
+        ProductSort sort = ProductSort.Revenue, int page = 1, int pageSize = 25, CancellationToken ct = default)
+        => Run(() =>
+        {
+            // The counter is bumped before the permission and filter checks, so rejected requests
+            // are counted too.
+            ExecProductsRequests++;
+            RequirePermission(Permission.ReportsExecutive);
+            CheckExecFilter(filter);
+            return ExecEngine().Products(filter, sort, page, pageSize, StockCoverVisible());
+        });
+
+    public Task<StaffReportDto> GetExecStaffAsync(ExecReportFilter filter, CancellationToken ct = default)
+        => Run(() =>
+        {
+            RequirePermission(Permission.ReportsExecutive);
+            CheckExecFilter(filter);
+            return ExecEngine().Staff(filter);
+        });
+
+    public async Task<StockCoverReportDto> GetExecStockCoverAsync(ExecReportFilter filter,
+        CancellationToken ct = default)
+    {
+        await Run(RequireExecReportsAccess);
+        return await BuildStockCoverAsync(ct);
+    }
+
+    internal static StockCoverRowDto StockCoverRow(PurchaseSuggestionLineDto line, DateOnly day)
+    {
+        var unitLabel = StockUnits.Label(line.Unit);
+        var s = line.Suggestion;
+        // A missing depletion date means no forecast, so days stays null. When nothing is on hand
+        // the item is already depleted, so days is 0. Otherwise the value is clamped at 0, so a
+        // past date never yields negative days.
+        int? days = line.EstimatedDepletionDate is not { } d ? null
+            : line.OnHand <= 0 ? 0 : Math.Max(0, d.DayNumber - day.DayNumber);
+        var state = StockCoverRules.Classify(days);
+        // A warning is shown only when no depletion day is known. Missing purchase history gets
+        // its own message; anything else is treated as a demand problem.
+        var warning = days is null
+            ? s.Notes.Contains(ForecastNote.NoPurchaseHistory) ? Strings.StockCoverWarningNoHistory : Strings.StockCoverWarningDemand
+            : null;
+        var packLabel = s.PackLabel is null ? null : ylu.Replace(s.PackLabel, string.Empty);
+        // A pack factor that is null or not positive yields no pack count, which avoids a divide
+        // by zero.
+        decimal? onHandPacks = s.PackFactor is > 0 ? Math.Round(line.OnHand / s.PackFactor.Value, 2) : null;
+        var onHand = $"{AtDisplay(line.OnHand)} {unitLabel}";
+        if (s.PackFactor is > 0 && packLabel is not null && line.OnHand >= 0)
+        {
+            var full = Math.Floor(line.OnHand / s.PackFactor.Value);
+            // This shows whole packs plus the remainder in base units. For example, 27 units with
+            // a pack factor of 12 shows "27 (2 packs, 3)". Negative stock skips the breakdown.
+            onHand += $" ({AtDisplay(full)} {packLabel}, {AtDisplay(line.OnHand - full * s.PackFactor.Value)})";
+        }
+        var suggested = s.SuggestedQuantity <= 0 ? Strings.StockCoverSuggestedNone
+            : s.SuggestedPacks is { } p && packLabel is not null
+                ? $"{AtDisplay(p)} {packLabel.ToLower(ylt)} ({AtDisplay(s.SuggestedQuantity)} {unitLabel})"
+                : $"{AtDisplay(s.SuggestedQuantity)} {unitLabel}";
+        return new StockCoverRowDto(
+            line.StockItemId, line.Name, line.Group, line.Unit, line.OnHand, onHand, onHandPacks, packLabel,
+            line.DailyDemand, days, days is null ? null : line.EstimatedDepletionDate, state, warning,
+            s.SuggestedQuantity, s.SuggestedPacks, suggested,
+            line.DraftQuantity, line.DraftUnitLabel, line.DraftConversionId,
+            line.SupplierId, line.SupplierName, s.EstimatedNetTotal);
+    }
+
+    private void SeedAccountData()
+    {
+        // Sample entries are attached to the first customer whose name starts with the demo name.
+        // If there is no such customer, nothing is seeded.
+        var target = yrn.Values.FirstOrDefault(c => c.Name.StartsWith(Strings.DemoAccountCustomerName, StringComparison.Ordinal));
+        if (target is null) return;
+        var today = DateTimeOffset.Now.Date;
+        var sale = (decimal amount, int days, double hours, int orderId, string who, string note) => new AccountEntryRecord(
+            target.Id, today.AddDays(-days).AddHours(hours), CustomerAccountEntryKind.OpenAccountSale,
+            note, amount, 0, OrderId: orderId, PaymentType.OpenAccount, UserDisplayName: who);
+        ylv.AddRange([
+            new AccountEntryRecord(target.Id, today.AddDays(-40), CustomerAccountEntryKind.OpeningBalance,
+                Strings.DemoAccountOpeningNote, 1250m, 0),
+            sale(1180m, 12, 13.2, 981, "Ayşe", Strings.DemoAccountMealNote),
+            new AccountEntryRecord(target.Id, today.AddDays(-9).AddHours(17.5), CustomerAccountEntryKind.Collection,
+                Strings.DemoAccountCollectionNote, 0, 900m, PaymentMethod: PaymentType.Cash, UserDisplayName: Strings.DemoUserCashier),
+            sale(1420m, 6, 12.8, 1004, "Ayşe", Strings.DemoAccountMealNote),
+            sale(500m, 2, 13.1, 1031, Strings.DemoUserSales, Strings.DemoAccountEventNote)
+        ]);
+    }
+
+    private void RecordAccountPayment(Guid customerId, AccountPaymentRequest request)
+        => ylv.Add(new AccountEntryRecord(customerId, DateTimeOffset.Now,
+            CustomerAccountEntryKind.Collection, string.IsNullOrWhiteSpace(request.Note) ? Strings.DemoAccountCollectionNote : request.Note.Trim(),
+            0, request.Amount, PaymentMethod: request.Method, UserDisplayName: CurrentUser().DisplayName));
+
+    public Task<CustomerAccountStatementDto> GetAccountStatementAsync(Guid customerId, DateOnly? from, DateOnly? to,
+        CancellationToken ct = default) => Run(() =>
+    {
+        if (!yrn.ContainsKey(customerId)) throw new ApiException(404, ErrorCodes.NotFound, Strings.OrderDetailNotFound);
+
+        // This is called only for its validation of the from/to range. Its result is unused, and
+        // filtering is done below on local dates.
+        ToDateTimeRange(from, to);
+        IEnumerable<AccountEntryRecord> rows = ylv.Where(e => e.CustomerId == customerId);
+        if (from != null) rows = rows.Where(e => DateOnly.FromDateTime(e.At.LocalDateTime) >= from);
+        if (to != null) rows = rows.Where(e => DateOnly.FromDateTime(e.At.LocalDateTime) <= to);
+        decimal balance = 0m;
+        DateTimeOffset? lastSale = null, lastCollection = null;
+        var items = rows.OrderBy(e => e.At).Select(e =>
+        {
+            // The running balance is accumulated in ascending time order. The list is only
+            // reversed after the balances are fixed, so each row shows the balance as of that
+            // entry. Collecting must happen before OrderByDescending, since Select runs lazily
+            // during ToList.
+            balance += e.Debit - e.Credit;
+            if (e.Kind == CustomerAccountEntryKind.OpenAccountSale) lastSale = e.At;
+            if (e.Kind == CustomerAccountEntryKind.Collection) lastCollection = e.At;
+            return new CustomerAccountEntryDto(e.At, e.Kind, e.Note, e.Debit, e.Credit, balance,
+                e.OrderId, e.PaymentMethod, e.UserDisplayName);
+        }).OrderByDescending(e => e.At).ToList();
+        // The balance, last sale and last collection cover only the filtered window. With a from
+        // date, the opening balance and earlier entries are left out of the total.
+        return new CustomerAccountStatementDto(balance, lastSale, lastCollection, true, items);
+    });
+
+    public Task<IReadOnlyList<DeliveryCourierDto>> GetDeliveryCouriersAsync(CancellationToken ct = default)
+        => Run(ListDeliveryCouriers);
+
+    public int BranchSyncs { get => ymc; private set => ymc = value; }
+
+    public void SimulatePendingMenuPackage(long version, int productCount = 4)
+    {
+        MenuPackageInfo package;
+        // The package JSON and its timestamps are replaced together under the lock. The event is
+        // published outside the lock.
+        lock (yki)
+        {
+            ylx = CreateDemoMenuPackageJson(version, null, null, false, productCount, null);
+            yly = DateTimeOffset.Now;
+            ylz = yly;
+            package = MenuPackageReader.TryRead(ylx, out _)!;
+        }
+        ykk?.Publish(new BranchMenuPackageAvailableEvent(package.PackageId, package.Version, package.IssuedAt, DateTimeOffset.Now));
+    }
+
+    public void SimulateCloudCertificateRejected(string service = "Loyalty", string reason = "pin_mismatch")
+        => ykk?.Publish(new CloudCertificateRejectedEvent(service, Strings.DemoCloudCertificateRejectedDetail, reason, DateTimeOffset.Now));
+
+    private BranchSyncStatusDto BuildBranchSyncStatus()
+    {
+        var json = ylx;
+        // An unreadable stored package reports a null version rather than failing.
+        var version = json is null ? null : MenuPackageReader.TryRead(json, out _)?.Version;
+        return new BranchSyncStatusDto(true, null, Strings.DemoBranchHubName, ylz, null, version, yoa.LastReportDate,
+            ymb.ToList(), yma, null, yoa.BranchCode, false, Strings.DemoBranchSyncNote);
+    }
+
+    public Task<BranchSyncStatusDto> GetBranchSyncAsync(CancellationToken ct = default)
+        => Run(ReadBranchSync);
+
+    public Task<BranchSyncStatusDto> SyncBranchNowAsync(CancellationToken ct = default)
+        => Run(SyncBranchNow);
+
+    public Task<PendingMenuPackageDto> GetPendingMenuPackageAsync(CancellationToken ct = default)
+        => Run(ReadPendingMenuPackage);
+
+    public Task<MenuPackageImportResultDto> ApplyPendingMenuPackageAsync(CancellationToken ct = default)
+        => Run(ApplyPendingMenuPackage);
+
+    public Task DismissPendingMenuPackageAsync(CancellationToken ct = default)
+        => Run(DismissPendingMenuPackage);
+
+    public int DropResponsesAfterCommit { get => yme; set => yme = value; }
+}

@@ -1,0 +1,253 @@
+using System.Net;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Catering;
+using Galvotec.Pos.Contracts.CashRegister;
+using Galvotec.Pos.Contracts.Delivery;
+using Galvotec.Pos.Contracts.Kitchen;
+using Galvotec.Pos.Contracts.Licensing;
+using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Products;
+using Galvotec.Pos.Contracts.Realtime;
+using Galvotec.Pos.Contracts.Reservations;
+using Galvotec.Pos.Contracts.Settings;
+using Galvotec.Pos.Contracts.Sync;
+using Galvotec.Pos.Contracts.Users;
+using Galvotec.Pos.Contracts.Venue;
+using Galvotec.Pos.Desktop.Domain;
+using Galvotec.Pos.Desktop.Services.Api;
+
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
+{
+    private void RequireModule(LicensedModule module)
+    {
+        if (ymv.Modules.All(m => m.Module != module))
+        {
+            throw A(API["upgrade_required"][7..^2], a(module) + "ü lisansınızda yok.", HttpStatusCode.Forbidden);
+        }
+    }
+
+    public Task<LicenseStatusDto> GetLicenseStatusAsync(CancellationToken ct = default) => A(Bg);
+
+    public Task<LicenseStatusDto> ActivateLicenseAsync(ActivateLicenseRequest r, CancellationToken ct = default) => A(() =>
+    {
+        A(Permission.SystemSettings);
+        var key = LicenseDisplay.NormalizeKey(r.LicenseKey) ?? throw A(API["upgrade_required"][7..^2], Nls("localized_4672"), HttpStatusCode.UnprocessableEntity);
+        // Keys with this prefix are rejected so the demo can show the expired-key path; every
+        // other normalized key activates for 30 days.
+        if (key.StartsWith("GALVOTEC-EXPIRED-", StringComparison.Ordinal))
+        {
+            throw A(API["upgrade_required"][7..^2], Nls("localized_4673"), HttpStatusCode.UnprocessableEntity);
+        }
+        ymv = A(A(LicenseStateCode.Active, false, true, 30));
+        // The change is raised only on activation; applying an offline response updates the state
+        // without raising this event.
+        ykk?.A(new LicenseStatusChangedEvent(LicenseStateCode.Active, ymv.Message, true, false, DateTimeOffset.Now));
+        return ymv;
+    });
+
+    public Task<LicenseStatusDto> RefreshLicenseAsync(CancellationToken ct = default) => A(BH);
+
+    public Task<OfflineChallengeDto> CreateOfflineChallengeAsync(OfflineChallengeRequest r, CancellationToken ct = default) => A(() =>
+    {
+        A(Permission.SystemSettings);
+        // The challenge id is three random GUIDs (48 bytes) in Base64, which gives 64 characters
+        // with no padding, prefixed with the fixed tag that ApplyOfflineResponseAsync compares
+        // against.
+        var rawId = Convert.ToBase64String([.. Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).Concat(Guid.NewGuid().ToByteArray())]);
+        // Builds a code of three groups of four symbols drawn from Alphabet, joined by dashes, for
+        // example "ABCD-EFGH-JKLM" (14 characters).
+        var code = string.Join("-", Enumerable.Range(0, 3).Select(_ => new string([.. Enumerable.Range(0, 4).Select(_ => Alphabet[Random.Shared.Next(Alphabet.Length)])])));
+        // A requested length of zero falls back to 30 days; any other value, negative included, is
+        // kept as given and later becomes the activation length in ApplyOfflineResponseAsync.
+        ymx = new OfflineChallengeDto($"KOD16R1:{rawId}", code, r.RequestedDays == 0 ? 30 : r.RequestedDays, DateTime.UtcNow);
+        return ymx;
+    });
+
+    public Task<LicenseStatusDto> ApplyOfflineResponseAsync(ApplyOfflineResponseRequest r, CancellationToken ct = default) => A(() =>
+    {
+        A(Permission.SystemSettings);
+        // Only the most recent challenge is accepted, and it must match exactly; a second
+        // CreateOfflineChallengeAsync call replaces it, so the earlier QR text no longer applies.
+        if (ymx is null || r.Challenge != ymx.QrText)
+        {
+            throw A(API["upgrade_required"][7..^2], Nls("localized_4674"), HttpStatusCode.UnprocessableEntity);
+        }
+        // Any response with at least six non-blank characters is accepted; its content is not
+        // otherwise checked.
+        if (r.Response.Trim().Length < 6)
+        {
+            throw A(API["upgrade_required"][7..^2], Nls("localized_4675"), HttpStatusCode.UnprocessableEntity);
+        }
+        ymv = A(A(LicenseStateCode.Active, false, true, ymx.RequestedDays));
+        // Clearing the challenge makes each one single-use, so applying the same response again
+        // fails the null check above.
+        ymx = null;
+        return ymv;
+    });
+
+    private DeliveryOrderDto RefreshDelivery(ekp entry)
+    {
+        var order = this.a(entry.A.OrderId);
+        var totals = b(order);
+        // Totals, balance and order status are copied from the underlying order on every read, so
+        // the delivery record never keeps stale amounts.
+        entry.A = entry.A with { OrderTotal = totals.Total, OrderBalance = totals.Balance, OrderStatus = order.yzk, UpdatedAt = DateTimeOffset.Now };
+        // NextStatuses is computed from the record that was just updated, so the allowed
+        // transitions follow the current status and totals.
+        entry.A = entry.A with { NextStatuses = A(entry.A) };
+        return entry.A;
+    }
+
+    private void SeedDeliveryOrders()
+    {
+        var now = DateTimeOffset.Now;
+        CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, "60211", "Ali Yılmaz", "Gültepe Mah. Atatürk Cad. No:12 D:4", DeliveryFulfillment.Delivery, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.Queued, now.AddMinutes(-1), "Zil çalmayın, arayın.", [(DemoMenuIndex.Whopper, 2, "Domates"), (DemoMenuIndex.CokeA, 2, null), (DemoMenuIndex.CaramelSauce, 1, null)]);
+        CreateDeliveryOrder(DeliveryChannel.Getir, "41083", "Seda Çelik", "Akşemsettin Mah. Tramvay Cad. No:9", DeliveryFulfillment.Delivery, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.InKitchen, now.AddMinutes(-9), null, [(DemoMenuIndex.ZingerBurger, 1, null), (DemoMenuIndex.KaraCayA, 1, null)]);
+        CreateDeliveryOrder(DeliveryChannel.Gelal, "7", "Bora Aydın", null, DeliveryFulfillment.Pickup, DeliveryPaymentKind.PayOnline, DeliveryOrderStatus.Ready, now.AddMinutes(-21), "Teslim alındı.", [(DemoMenuIndex.PeynirBatonPatates, 1, null), (DemoMenuIndex.PeynirBatonPatates, 1, DemoMenuIndex.ExtraBacon)]);
+        CreateDeliveryOrder(DeliveryChannel.Trendyol, "A-3910", "Deniz Kaya", "Fatih Mah. İstiklal Sok. No:5 K:2", DeliveryFulfillment.Pickup, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.OutForDelivery, now.AddMinutes(-34), null, [(DemoMenuIndex.FirinTavukMenu, 3, null), (DemoMenuIndex.CokeA, 1, null)], "Mert Kurye");
+    }
+
+    private DeliveryOrderDto CreateDeliveryOrder(DeliveryChannel channel, string externalNo, string customerName, string? address, DeliveryFulfillment fulfillment, DeliveryPaymentKind paymentKind, DeliveryOrderStatus status, DateTimeOffset receivedAt, string? note, (string Line, decimal Qty, string? Remove)[] items, string? courier = null, bool unmapped = false)
+    {
+        var user = yrk.Values.First(u => u.a == API["submitPayments"][5..^10]);
+        var order = new ell { A = Guid.NewGuid(), yzh = ++ykn, yzi = ykq, yzj = OrderType.FastFood, yzk = OrderStatus.Open, yzo = customerName, B = address, b = DeliveryTexts.Channel(channel), C = note, yzp = user.A, c = user.yyb, yzq = receivedAt, yzr = receivedAt };
+        foreach (var (name, qty, remove) in items)
+        {
+            var product = yrg.Values.First(x => x.Name == name);
+            // Uses the portion with the lowest SortOrder; when the product has no portions this is
+            // null, and pricing runs without a portion.
+            var portion = product.Portions.OrderBy(x => x.SortOrder).FirstOrDefault();
+            var mods = new List<OrderLineModifierDto>();
+            if (remove is not null)
+            {
+                // A removal is applied only when a Remove-kind modifier with exactly that name
+                // exists in one of the product's groups; otherwise the request is ignored
+                // silently.
+                var removed = product.ModifierGroupIds.Select(m).SelectMany(g => g.Modifiers).FirstOrDefault(x => x.Kind == ModifierKind.Remove && x.Name == remove);
+                if (removed is not null)
+                {
+                    mods.Add(new OrderLineModifierDto(removed.Id, removed.Name, removed.Kind, 0m));
+                }
+            }
+            // Every group with MinSelect above zero gets its first modifier, so mandatory choices
+            // are filled; First() throws if such a group has no modifiers.
+            var forced = product.ModifierGroupIds.Select(N).Where(g => g.MinSelect > 0).Select(g => g.Modifiers.First()).ToList();
+            mods.AddRange(forced.Select(m => new OrderLineModifierDto(m.Id, m.Name, m.Kind, m.PriceDelta)));
+            order.yzv.Add(new elk
+            {
+                yyq = Guid.NewGuid(),
+                yyr = product,
+                yys = portion,
+                a = qty,
+                yyt = MenuIndex.UnitPrice(product, portion, [], null),
+                yyu = mods,
+                yyx = status == DeliveryOrderStatus.Queued ? LineStatus.InKitchen : LineStatus.Served,
+                B = DeliveryTexts.Channel(channel),
+                yzd = receivedAt,
+                yze = status == DeliveryOrderStatus.Queued ? null : receivedAt.AddMinutes(1)
+            });
+        }
+        if (paymentKind == DeliveryPaymentKind.PayOffline)
+        {
+            order.yzw.Add(new PaymentDto(Guid.NewGuid(), PaymentType.OnlineTransfer, null, b(order).Total, b(order).Total, 0m, null, DeliveryTexts.Channel(channel), user.yyb, receivedAt, false, null, null, null, null, null, null, null, null, false, false, null, null));
+        }
+        if (order.yzw.Count > 0)
+        {
+            // Once any payment is recorded the seeded order is marked Closed on either branch of
+            // the balance check, so offline-paid demo orders always show as closed.
+            order.yzk = b(order).Balance <= 0 ? OrderStatus.Closed : OrderStatus.Closed;
+        }
+        yrm[order.A] = order;
+        var total = b(order).Total;
+        // The display code is the last three characters of the external number, or the whole
+        // number when it has three characters or fewer, for example "A-3910" gives "910".
+        var delivery = new DeliveryOrderDto(Guid.NewGuid(), order.A, order.yzh, Guid.NewGuid(), channel, externalNo, externalNo.Length <= 3 ? externalNo : externalNo[^3..], status, fulfillment, paymentKind, total, paymentKind == DeliveryPaymentKind.PayOffline ? 0m : total, total, b(order).Balance, order.yzk, customerName, fulfillment == DeliveryFulfillment.Pickup ? API["scanQrCode"][7..^3] : null, address, note, courier, 20, false, false, false, null, unmapped ? API["id"][8..^2] : null, receivedAt, receivedAt.AddSeconds(5), status == DeliveryOrderStatus.Queued ? receivedAt.AddMinutes(5) : null, receivedAt.AddMinutes(45), receivedAt, [], null, null, false, null, null, null);
+        var entry = new ekp { A = delivery };
+        ymy[delivery.Id] = entry;
+        return RefreshDelivery(entry);
+    }
+
+    private ekp FindDelivery(Guid id)
+    {
+        if (!ymy.TryGetValue(id, out var entry))
+        {
+            throw A(Nls("localized_4676"), API["upgrade_required"][7..^2], HttpStatusCode.NotFound);
+        }
+        return entry;
+    }
+
+    private void PublishDeliveryEvent(DeliveryOrderDto delivery, bool broadcast = false)
+    {
+        var @event = new DeliveryOrderEvent(delivery.Id, delivery.OrderId, delivery.OrderNo, delivery.Channel, delivery.DisplayCode, delivery.Status, delivery.ChannelTotal, delivery.AutoAccepted, delivery.AcceptBy, API["id"][5..^8], DateTimeOffset.Now);
+        if (broadcast)
+        {
+            ykk?.A(@event);
+        }
+        else
+        {
+            ykk?.a(@event);
+        }
+    }
+
+    public DeliveryOrderDto SimulateIncomingDeliveryOrder(bool unmapped = false)
+    {
+        DeliveryOrderDto delivery;
+        lock (yki)
+        {
+            // Creation runs under the shared lock because it increments the order counter and
+            // writes to shared dictionaries; the event is published after the lock is released.
+            delivery = CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, Random.Shared.Next(50000, 59999).ToString(System.Globalization.CultureInfo.InvariantCulture), "Ayşe Demir", "Konya Mah. Meram Yolu No:84", DeliveryFulfillment.Delivery, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.Queued, DateTimeOffset.Now, null, [(DemoMenuIndex.KingChickenSet, 1, "Domates"), (DemoMenuIndex.FanaCayA, 1, null), (DemoMenuIndex.CokeA, 1, null)], unmapped: unmapped);
+        }
+        PublishDeliveryEvent(delivery, broadcast: true);
+        return delivery;
+    }
+
+    public Task<DeliveryStatusDto> GetDeliveryStatusAsync(CancellationToken ct = default) => A(Bh);
+
+    public Task<IReadOnlyList<DeliveryOrderDto>> GetDeliveryOrdersAsync(bool activeOnly = true, CancellationToken ct = default) => A<IReadOnlyList<DeliveryOrderDto>>(() =>
+    {
+        A(Permission.DeliveryView);
+        RequireModule(LicensedModule.DeliveryOrders);
+        // Active means not Completed, Delivered or Cancelled; results are sorted by status enum
+        // order, then oldest first.
+        return ymy.Values.Select(RefreshDelivery).Where(d => !activeOnly || d.Status is not (DeliveryOrderStatus.Completed or DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Cancelled)).OrderBy(d => d.Status).ThenBy(d => d.ReceivedAt).ToList();
+    });
+
+    public Task<DeliveryOrderDto> GetDeliveryOrderAsync(Guid id, CancellationToken ct = default) => A(() =>
+    {
+        A(Permission.DeliveryView);
+        return RefreshDelivery(FindDelivery(id));
+    });
+
+    private DeliveryOrderDto TransitionDelivery(Guid id, DeliveryOrderStatus target, Action<ekp, ell>? effect = null)
+    {
+        A(Permission.DeliveryView);
+        RequireModule(LicensedModule.DeliveryOrders);
+        ekp entry = FindDelivery(id);
+        // Refreshing first means NextStatuses reflects the current order state before the target
+        // status is checked.
+        RefreshDelivery(entry);
+        if (!entry.A.NextStatuses.Contains(target))
+        {
+            throw A(Nls("localized_4677"), $"{DeliveryTexts.Status(entry.A.Status)} siparişi {DeliveryTexts.Status(target)} durumuna alınamaz.", HttpStatusCode.Conflict);
+        }
+        var order = this.a(entry.A.OrderId);
+        // The effect runs before the status change, so it sees the entry in its old status.
+        effect?.Invoke(entry, order);
+        entry.A = entry.A with { Status = target, StatusNote = null };
+        // The contact phone is cleared once an order reaches a terminal status.
+        if (target is DeliveryOrderStatus.Completed or DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Cancelled)
+        {
+            entry.A = entry.A with { ContactPhone = null };
+        }
+        var delivery = RefreshDelivery(entry);
+        A(order, Nls("localized_4678"));
+        PublishDeliveryEvent(delivery);
+        return delivery;
+    }
+
+    public Task<DeliveryOrderDto> AcceptDeliveryOrderAsync(Guid id, AcceptDeliveryOrderRequest r, CancellationToken ct = default) => A(() => TransitionDelivery(id, DeliveryOrderStatus.Preparing, (entry, _) => entry.A = entry.A with { AutoAccepted = false, AcceptBy = new DateTimeOffset(2024, 3, 27, 15, 10, 0, DateTimeOffset.Now.Offset) }));
+}

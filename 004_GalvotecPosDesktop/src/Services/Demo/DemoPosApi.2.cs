@@ -1,0 +1,140 @@
+using Galvotec.Pos.Contracts.Cash;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Loyalty;
+using Galvotec.Pos.Contracts.Reports;
+using Galvotec.Pos.Contracts.Settings;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Desktop.Domain;
+using Galvotec.Pos.Desktop.Services.Api;
+using System;
+using System.Linq;
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
+{
+private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
+    {
+        // Orders are selected by their business date field, so a day that runs past midnight stays
+        // in one report.
+        var dayOrders = yrm.Values.Where(order => order.yzi == businessDate).ToList();
+        var completed = dayOrders.Where(order => order.yzk == OrderStatus.Completed).ToList();
+        // Returned orders are counted together with cancelled ones.
+        var cancelled = dayOrders.Where(order => order.yzk is OrderStatus.Cancelled or OrderStatus.Returned).ToList();
+        // Each line's totals are computed once here and reused by every aggregate below.
+        var lines = completed.SelectMany(order => order.yzv).ToList()
+            .Select(line => (Line: line, Totals: A(line))).ToList();
+
+        decimal grossSales = lines.Sum(x => x.Totals.Item1);
+        decimal menuGrossSales = lines.Where(x => x.Line.yyy).Sum(x => x.Totals.Item1);
+        decimal extraGrossSales = lines.Where(x => !x.Line.yyy).Sum(x => x.Totals.Item2);
+        decimal discountTotal = completed.Sum(order => b(order).Discount);
+        decimal totalAmount = completed.Sum(order => b(order).Total);
+
+        // Tax rows are grouped by exact rate, so one rate seen on many orders gives one row whose
+        // amounts are summed.
+        var taxBreakdown = completed
+            .SelectMany(order => c(order).TaxBreakdown)
+            .GroupBy(t => t.RatePercent)
+            .Select(g => new TaxRateTotalDto(g.Key, g.Sum(x => x.GrossAmount), g.Sum(x => x.NetAmount), g.Sum(x => x.TaxAmount)))
+            .ToList();
+
+        // Voided payments are excluded, and each type and meal card type pair gets its own row.
+        var paymentBreakdown = (from p in completed.SelectMany(order => order.yzw) where !p.IsVoided group p by new { p.Type, p.MealCardType } into g select new PaymentTypeTotalDto(g.Key.Type, g.Key.MealCardType, g.Count(), g.Sum(x => x.Amount))).ToList();
+
+        var orderTypeBreakdown = completed.GroupBy(order => order.yzj)
+            .Select(g => new OrderTypeTotalDto(g.Key, g.Count(), g.Sum(order => b(order).Total)))
+            .ToList();
+
+        // Void lines are left out of product sales but are still in the gross sales lines above.
+        // Products group by id and take the name from the first line, so a renamed product stays
+        // in one row.
+        var productSales = lines.Where(x => x.Line.yyx != LineStatus.Void)
+            .GroupBy(x => x.Line.yyr.Id)
+            .Select(g => new ProductSalesLineDto(g.Key, g.First().Line.yyr.Name, g.Sum(x => x.Line.a), g.Sum(x => x.Totals.Item3), g.Where(x => x.Line.yyy).Sum(x => x.Line.a), 0m, null, null, null))
+            .OrderByDescending(p => p.Amount)
+            .ToList();
+
+        var userSales = completed.GroupBy(order => new { order.yzp, order.c })
+            .Select(g => new UserSalesLineDto(g.Key.yzp, g.Key.c, g.Count(), g.Sum(order => b(order).Total), g.Sum(order => order.a)))
+            .OrderByDescending(u => u.Amount)
+            .ToList();
+
+        // Void lines come from every order of the day, not only completed ones, so voids on
+        // cancelled or returned orders are counted too. Each amount is unit price times quantity,
+        // rounded per line.
+        var voidLines = dayOrders
+            .SelectMany(order => order.yzv.Where(line => line.yyx == LineStatus.Void).Select(line => new VoidLineDto(order.yzh, line.yyr.Name, line.a, Money.Round(line.yyt * line.a), line.b, line.C, null, line.yzf, line.yzg)))
+            .ToList();
+
+        // The open session is appended to the closed ones and may be null. The filter drops it in
+        // that case and keeps only sessions for this business date.
+        var cashSessions = yhx.Append(yhw)
+            .Where(session => session is not null && session.zaf == businessDate)
+            .Select(session =>
+            {
+                var reconciled = A(session, true);
+                return new CashSessionSummaryDto(
+                    session.A,
+                    session.zae,
+                    session.zag,
+                    session.zah,
+                    reconciled.CashSales ?? 0m,
+                    session.zal.Where(m => m.Type == CashMovementType.TopUp).Sum(m => m.Amount),
+                    session.zal.Where(m => m.Type == CashMovementType.Withdrawal).Sum(m => m.Amount),
+                    reconciled.ExpectedCash,
+                    reconciled.CountedCash,
+                    reconciled.Difference);
+            })
+            .ToList();
+
+        var taxTotal = taxBreakdown.Sum(t => t.TaxAmount);
+        // The average order value returns zero when there are no completed orders, which avoids
+        // dividing by zero. Net sales are the total minus the tax summed from the rate breakdown.
+        return new EndOfDayReportDto(
+            businessDate,
+            DateTimeOffset.Now,
+            yrp.CurrencyCode,
+            yhz.Any(d => d.Date == businessDate),
+            completed.Count,
+            cancelled.Count,
+            cancelled.Sum(order => b(order).Total),
+            dayOrders.Count(order => order.yzk == OrderStatus.Credit && order.zab is null),
+            completed.Sum(order => order.a),
+            grossSales,
+            extraGrossSales,
+            menuGrossSales,
+            lines.Count(x => x.Line.yyy),
+            discountTotal,
+            0m,
+            totalAmount,
+            taxTotal,
+            totalAmount - taxTotal,
+            completed.Count == 0 ? 0m : Money.Round(totalAmount / completed.Count),
+            voidLines.Count,
+            voidLines.Sum(v => v.Amount),
+            completed.Count(order => order.D != null),
+            paymentBreakdown,
+            taxBreakdown,
+            orderTypeBreakdown,
+            productSales,
+            userSales,
+            voidLines,
+            cashSessions,
+            false,
+            0,
+            0m,
+            C(businessDate),
+            0,
+            yhz.Any(d => d.Date == businessDate) ? null : a(businessDate),
+            D(businessDate),
+            c(businessDate),
+            null,
+            null,
+            0,
+            0,
+            0,
+            0m,
+            null,
+            null);
+    }
+}

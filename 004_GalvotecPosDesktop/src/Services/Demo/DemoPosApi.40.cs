@@ -1,0 +1,330 @@
+using System.Net;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Inventory;
+using Galvotec.Pos.Contracts.Kitchen;
+using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.Mobile;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Promotions;
+using Galvotec.Pos.Contracts.Payments;
+using Galvotec.Pos.Contracts.QrMenu;
+using Galvotec.Pos.Contracts.Printing;
+using Galvotec.Pos.Contracts.Receipts;
+using Galvotec.Pos.Contracts.Reports;
+using Galvotec.Pos.Contracts.Rooms;
+using Galvotec.Pos.Contracts.Settings;
+using Galvotec.Pos.Contracts.Reservations;
+using Galvotec.Pos.Contracts.Tips;
+using Galvotec.Pos.Contracts.Waiter;
+using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Desktop.Services.Printing;
+
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+/// <summary>
+/// Tüm API sözleşmelerini in-process olarak karşılar.
+/// </summary>
+public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
+{
+    #region QR menü
+    public Task<QrMenuSettingsDto> UploadQrMenuLogoAsync(QrMenuImageUploadRequest r, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderPayment);
+            yqd = DecodeImage(r);
+            return yqa = yqa with { HasLogo = true };
+        });
+
+    /// <summary>
+    /// The logo flag in the settings is not reset here, so HasLogo can stay true after the bytes
+    /// are removed.
+    /// </summary>
+    public Task DeleteQrMenuLogoAsync(CancellationToken ct = default) => A(() => yqd = null);
+
+    public Task<byte[]?> GetQrMenuLogoAsync(CancellationToken ct = default) => A(() => yqd);
+
+    public Task<IReadOnlyList<QrMenuProductDto>> GetQrMenuProductsAsync(CancellationToken ct = default) =>
+        A<IReadOnlyList<QrMenuProductDto>>(() => yrg.Keys.Select(id => I(id)).ToList());
+
+    public Task<QrMenuProductDto> SaveQrMenuProductAsync(Guid productId, QrMenuProductRequest r, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderPayment);
+            // Every allergen and diet tag must be a key of the catalog; a single unknown key
+            // rejects the whole request.
+            if (r.Allergens.Any(a => !QrMenuCatalog.Allergens.ContainsKey(a))
+                || r.DietTags.Any(d => !QrMenuCatalog.DietTags.ContainsKey(d)))
+            {
+                throw A(Msg.Validation, Strings.QrMenuInvalidCatalogKey, HttpStatusCode.BadRequest);
+            }
+            // Called for its side effect of validating that the product exists before anything is
+            // stored.
+            I(productId);
+            // Tags are de-duplicated and sorted ordinally, so the same set of tags is always
+            // stored the same way; nutrition values are passed through the same helpers used for
+            // every save.
+            yqb[productId] = r with
+            {
+                Allergens = r.Allergens.Distinct().Order(StringComparer.Ordinal).ToList(),
+                DietTags = r.DietTags.Distinct().Order(StringComparer.Ordinal).ToList(),
+                Protein = QrMenuNutrition.Macro(r.Protein),
+                Carbs = QrMenuNutrition.Macro(r.Carbs),
+                Fat = QrMenuNutrition.Macro(r.Fat),
+                ServingGrams = QrMenuNutrition.Serving(r.ServingGrams)
+            };
+            return I(productId);
+        });
+
+    public Task<QrMenuProductDto> SetQrMenuSoldOutAsync(Guid productId, bool soldOut, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderPayment);
+            I(productId);
+            A(yrg[productId], soldOut, i().yyb, Strings.QrMenuSoldOutNote);
+            return I(productId);
+        });
+
+    public Task<QrMenuProductDto> UploadQrMenuImageAsync(Guid productId, QrMenuImageUploadRequest r, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderPayment);
+            I(productId);
+            yqc[productId] = DecodeImage(r);
+            return I(productId);
+        });
+
+    public Task DeleteQrMenuImageAsync(Guid productId, CancellationToken ct = default) =>
+        A(() => { A(Permission.OrderPayment); yqc.Remove(productId); });
+
+    public Task<byte[]?> GetQrMenuImageAsync(Guid productId, CancellationToken ct = default) =>
+        A(() => yqc.GetValueOrDefault(productId));
+
+    public Task<IReadOnlyList<QrMenuTableQrDto>> GetQrMenuTablesAsync(CancellationToken ct = default) =>
+        A<IReadOnlyList<QrMenuTableQrDto>>(() =>
+            (from t in yrj.Values orderby t.a, t.yyl
+             select new QrMenuTableQrDto(
+                 t.A, t.yyl, yri.GetValueOrDefault(t.a)?.Name, t.yyp?.A,
+                 null))
+            .ToList());
+
+    private static byte[] DecodeImage(QrMenuImageUploadRequest r)
+    {
+        byte[] raw;
+        // Malformed base64 is reported as an empty image instead of surfacing a FormatException.
+        try { raw = Convert.FromBase64String(r.Base64); }
+        catch (FormatException) { throw A(Msg.Validation, Strings.QrMenuImageEmpty, HttpStatusCode.BadRequest); }
+        // The image is limited to 307200 bytes (300 KiB) and a 1600 pixel bound; the checked bytes
+        // are stored, not the raw upload.
+        var check = QrImageSanitizer.Check(raw, r.ContentType, 307200, 1600);
+        if (!check.Ok) throw A(Msg.Validation, Strings.QrMenuImageInvalid + check.Error, HttpStatusCode.BadRequest);
+        return check.Bytes!;
+    }
+    #endregion
+
+    #region QR masa istekleri
+
+    /// <summary>
+    /// QR talebini simüle et.
+    /// </summary>
+    public QrTableRequestDto SimulateQrRequest(
+        Guid tableId, QrTableRequestKind kind,
+        IReadOnlyList<(Guid ProductId, int Quantity)>? lines = null, string? note = null)
+    {
+        // Everything runs under the shared lock, because this is called directly rather than
+        // through the wrapper used by the API methods.
+        lock (yki)
+        {
+            var masa = yrj[tableId];
+            var alanAdı = yri.GetValueOrDefault(masa.a)?.Name;
+            var r = new ele
+            {
+                A = Guid.NewGuid(),
+                ywy = tableId,
+                ywz = alanAdı is null ? masa.yyl : $"{alanAdı} · {masa.yyl}",
+                yxa = kind,
+                yxc = DateTimeOffset.Now,
+                a = note
+            };
+            foreach (var (productId, quantity) in lines ?? Array.Empty<(Guid, int)>())
+            {
+                // An unknown product id throws from the dictionary indexer, and the whole request
+                // is abandoned before it is added to the list.
+                var urun = yrg[productId];
+                // The first portion's price is used when the product has portions; otherwise the
+                // product price applies.
+                var portion = urun.Portions.FirstOrDefault();
+                r.yxd.Add(new QrTableRequestLineDto(
+                    urun.Id, urun.Name, portion?.Name, Array.Empty<string>(), quantity, null,
+                    (portion?.Price ?? urun.Price)));
+            }
+            // Only order requests carry a total; it is the sum of unit price times quantity, e.g.
+            // 2 × 45 + 1 × 30 = 120. Other kinds get null.
+            r.yxe = kind == QrTableRequestKind.RequestMenu
+                ? r.yxd.Sum(l => l.UnitPrice * l.Quantity)
+                : null;
+
+            yqh.Add(r);
+            // Garson çağırma bildirim DEĞİL, masanın üstünde bekleyen bir istektir.
+            if (kind == QrTableRequestKind.RequestWaiter)
+            {
+                var masaSatırı = j(tableId);
+                // A waiter call flags the open check on the table and adds a note; with no open
+                // check, only the request itself is recorded.
+                if (masaSatırı is not null) { masaSatırı.zac = true; A(masaSatırı, Strings.QrWaiterNote); }
+            }
+            // The notification is raised while still inside the lock, after the request is already
+            // in the list.
+            ykk?.A(a(r), true);
+            return B(r);
+        }
+    }
+
+    public Task<IReadOnlyList<QrTableRequestDto>> GetQrRequestsAsync(CancellationToken ct = default) =>
+        A<IReadOnlyList<QrTableRequestDto>>(() => yqh.Where(r => r.yxb == QrTableRequestStatus.Pending)
+            .OrderBy(r => r.yxc).Select(r => B(r)).ToList());
+
+    public Task<QrTableRequestDto> AcceptQrRequestAsync(Guid id, QrRequestAcceptRequest request, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderCreate);
+            var user = i();
+            var r = J(id);
+            if (r.yxa != QrTableRequestKind.RequestMenu) throw A(Msg.Validation, Strings.QrRequestNotMenu, HttpStatusCode.BadRequest);
+            // The request must carry a table id that still exists in the table map; a request with
+            // no table, or one whose table has since been removed, cannot become an order.
+            if (r.ywy is not { } tableId || !yrj.ContainsKey(tableId))
+                throw A(Msg.Validation, Strings.QrRequestNoTable, HttpStatusCode.BadRequest);
+
+            // Açık adisyonu bul, yoksa aç.
+            var acik = j(tableId);
+            // With no open check on the table, a new dine-in check is opened; the order number
+            // comes from incrementing the shared counter, so every accepted request that opens a
+            // check consumes one number.
+            if (acik is null)
+            {
+                var satir = yrj[tableId];
+                // The table row's link to its previous check is cleared before the new check is
+                // registered.
+                satir.yyp = null;
+                acik = new ell
+                {
+                    A = Guid.NewGuid(),
+                    yzh = ++ykn,
+                    yzi = ykq,
+                    yzj = OrderType.DineIn,
+                    yzk = OrderStatus.Open,
+                    yzl = tableId,
+                    yzm = satir.yyl,
+                    C = r.a is null ? Strings.QrMenuSource : Strings.QrMenuTag + r.a,
+                    yzp = user.A,
+                    c = user.yyb,
+                    yzq = DateTimeOffset.Now,
+                    yzr = DateTimeOffset.Now
+                };
+                yrm[acik.A] = acik;
+            }
+
+            var satirlar = r.yxd.Select(l => A(new AddLineRequest
+            {
+                ProductId = l.ProductId,
+                PortionId = yrg[l.ProductId].Portions.FirstOrDefault(x => x.Name == l.PortionName)?.Id,
+                Quantity = l.Quantity,
+                Note = l.Note
+            }, user)).ToList();
+            acik.yzv.AddRange(satirlar);
+
+            // Only the lines added by this request are sent to the kitchen, not lines already on
+            // the check.
+            if (request.SendToKitchen) A(acik, satirlar, KitchenTicketKind.FirstCourse);
+            // A pending waiter call on the table is cleared here, because accepting an order
+            // supersedes it.
+            acik.zac = false; // garson çağrısı bekliyordu; artık bir sipariş var.
+            // If the check already held lines before this request, the added lines are fewer than
+            // the total, so the note records a partial addition rather than a fresh QR order.
+            A(acik, satirlar.Count == acik.yzv.Count ? Strings.QrMenuNote : Strings.QrPartialNote);
+
+            A(r, QrTableRequestStatus.Accepted, user.yyb);
+            r.yxg = acik.A;
+            return B(r);
+        });
+
+    public Task<QrTableRequestDto> RejectQrRequestAsync(Guid id, QrRequestRejectRequest request, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderCreate);
+            var r = J(id);
+            // Türüne göre doğru "bitti" durumu: sipariş REDDEDİLMİŞ, çağrı KAPANMIŞ sayılır.
+            A(r, r.yxa == QrTableRequestKind.RequestMenu ? QrTableRequestStatus.Rejected : QrTableRequestStatus.Handled, i().yyb);
+            // A blank or whitespace-only reason is stored as null; any other reason is trimmed.
+            r.b = string.IsNullOrWhiteSpace(request.Reason) ? null : request.Reason.Trim();
+            return B(r);
+        });
+
+    public Task<QrTableRequestDto> MarkQrRequestSeenAsync(Guid id, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderCreate);
+            var r = J(id);
+            // Menu orders must be accepted or rejected explicitly; only non-order requests can be
+            // closed by marking them seen.
+            if (r.yxa == QrTableRequestKind.RequestMenu)
+                throw A(Msg.Validation, Strings.QrRequestNotSilentOnly, HttpStatusCode.BadRequest);
+            A(r, QrTableRequestStatus.Handled, i().yyb);
+            return B(r);
+        });
+    #endregion
+
+    #region QR talep ayarları
+
+    public Task<QrRequestSettingsDto> GetQrRequestSettingsAsync(CancellationToken ct = default) =>
+        A<QrRequestSettingsDto>(() => yqi);
+
+    public Task<QrRequestSettingsDto> SaveQrRequestSettingsAsync(QrRequestSettingsRequest r, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderPayment);
+            // Sunucudaki kurala uyuyoruz: açılış ile kapanış ikisi birlikte dolu ya da ikisi birlikte boş.
+            if ((r.OpenFrom is null) != (r.OpenTo is null))
+                throw new ApiException(HttpStatusCode.BadRequest, Msg.Validation, Strings.QrRequestOpenHoursIncomplete);
+            yqi = new QrRequestSettingsDto
+            {
+                WaiterCall = r.WaiterCall,
+                Bill = r.Bill,
+                Ordering = r.Ordering,
+                OrderApprovalRequired = r.OrderApprovalRequired,
+                OpenFrom = r.OpenFrom,
+                OpenTo = r.OpenTo
+            };
+            // The relay flag is computed on each save and is not kept in the stored settings.
+            return yqi with { RelayActive = yqa.Enabled && QrCloudOnline };
+        });
+    #endregion
+
+    #region QR görsel bölümleri
+
+    public Task<IReadOnlyList<QrMenuCategoryDto>> GetQrMenuCategoriesAsync(CancellationToken ct = default) =>
+        A<IReadOnlyList<QrMenuCategoryDto>>(() => yrf.Keys.Select(i).ToList());
+
+    public Task<QrMenuCategoryDto> UploadQrMenuCategoryImageAsync(Guid categoryId, QrMenuCategoryImageRequest request, CancellationToken ct = default) =>
+        A(() =>
+        {
+            A(Permission.OrderPayment);
+            // The category must exist before an image can be stored for it.
+            if (!yrf.ContainsKey(categoryId)) throw A(Msg.NotFound, Strings.QrMenuCategoryNotFound, HttpStatusCode.NotFound);
+            // Unlike DecodeImage, malformed base64 here is not caught, so it throws
+            // FormatException instead of a validation error.
+            var kontrol = QrImageSanitizer.Check(Convert.FromBase64String(request.Base64), request.ContentType, 307200, 1600);
+            if (!kontrol.Ok) throw new ApiException(HttpStatusCode.BadRequest, Msg.Validation, Strings.QrMenuImageInvalid + kontrol.Error + ".");
+            yqj[categoryId] = kontrol.Bytes!;
+            return i(categoryId);
+        });
+
+    public Task DeleteQrMenuCategoryImageAsync(Guid categoryId, CancellationToken ct = default) =>
+        A(() => { A(Permission.OrderPayment); yqj.Remove(categoryId); });
+
+    public Task<byte[]?> GetQrMenuCategoryImageAsync(Guid categoryId, CancellationToken ct = default) =>
+        A<byte[]?>(() => yqj.TryGetValue(categoryId, out var b) ? b : null);
+    #endregion
+}

@@ -1,0 +1,398 @@
+using System.Net.Http;
+using System.Net;
+using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Auth;
+using Galvotec.Pos.Contracts.Connections;
+using Galvotec.Pos.Contracts.Fiscal;
+using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.Cash;
+using Galvotec.Pos.Contracts.Licensing;
+using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.MenuBoard;
+using Galvotec.Pos.Contracts.Newsletter;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Payments;
+using Galvotec.Pos.Contracts.Permissions;
+using Galvotec.Pos.Contracts.Printing;
+using Galvotec.Pos.Contracts.Reports;
+using Galvotec.Pos.Contracts.Settings;
+using Galvotec.Pos.Contracts.Store;
+using Galvotec.Pos.Contracts.Staff;
+using Galvotec.Pos.Contracts.Support;
+using Galvotec.Pos.Contracts.Updates;
+
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
+{
+    private const string FiscalSettingsErrorTitle = "ÖKC ayarları kaydedilemedi";
+
+    public Task<CashSessionDto> AddOwnerDrawAsync(Guid sessionId, OwnerDrawRequest r, string? approvalPin,
+        CancellationToken ct = default)
+        => A(() =>
+        {
+            // This check runs first so that a missing permission or a bad PIN fails before any
+            // session or account lookup.
+            RequireOwnerDrawApproval(approvalPin, out string p);
+            elm s = A((Guid?)sessionId);
+            // An empty account id means the shop owner account, which is created or reactivated as
+            // needed. Any other id must belong to an active account.
+            OwnerAccountDto hesap = (r.OwnerAccountId == Guid.Empty
+                ? ShopOwnerAccount()
+                : yiv.FirstOrDefault(a => a.Id == r.OwnerAccountId && a.IsActive))
+                ?? throw A("Bu kasadan çekim yapılamaz.",
+                    "Geçersiz ya da pasif ortak hesabı.", HttpStatusCode.UnprocessableEntity);
+            Guid id = Guid.NewGuid();
+            DateTimeOffset now = DateTimeOffset.Now;
+            string user = i().yyb;
+            s.zal.Add(new CashMovementDto(id, CashMovementType.OutFlow, r.Amount, "OWNER_DRAW_METHOD",
+                user, now, CashMovementPurpose.OwnerDraw,
+                null, p, null, hesap.Name, r.Note));
+            // The business date comes from local time, so a draw near midnight is filed under the
+            // local day.
+            yis.Add(new ekm(new OwnerDrawRowDto(id, DateOnly.FromDateTime(now.LocalDateTime), now,
+                s.zae, user, p, hesap.Id, hesap.Name, r.Amount, false, null, null, r.Note)));
+            return A(s, a());
+        });
+
+    private OwnerAccountDto ShopOwnerAccount()
+    {
+        // The shop account is looked up by name, not by id. The first match wins, and a missing
+        // one is added as an active Shop account.
+        int idx = yiv.FindIndex(a => a.Name == DemoCashConstants.ShopOwnerAccountName);
+        if (idx < 0)
+        {
+            yiv.Add(new OwnerAccountDto(Guid.NewGuid(), DemoCashConstants.ShopOwnerAccountName,
+                OwnerAccountKind.Shop, true));
+            return yiv[^1];
+        }
+        // A deactivated shop account is turned back on, so a default draw never fails for being
+        // inactive.
+        if (!yiv[idx].IsActive) yiv[idx] = yiv[idx] with { IsActive = true };
+        return yiv[idx];
+    }
+
+    public Task ReverseOwnerDrawAsync(Guid movementId, string? approvalPin,
+        CancellationToken ct = default)
+        => A(() =>
+        {
+            RequireOwnerDrawApproval(approvalPin, out string p);
+            // Only a row that is not yet reversed matches, so a second reversal of the same draw
+            // fails here. An unknown id gets the same error.
+            int idx = yis.FindIndex(d => d.Row.Id == movementId && !d.Row.IsReversed);
+            if (idx < 0) throw A("Bu çekme kaydı iptal edilemez.", "Çekme zaten iptal edilmiş.", HttpStatusCode.UnprocessableEntity);
+            OwnerDrawRowDto d = yis[idx].Row;
+            DateTimeOffset now = DateTimeOffset.Now;
+            string user = i().yyb;
+            // The reversal inflow goes to the session resolved from null, not to the session that
+            // took the draw. It points back to the draw through d.Id.
+            A((Guid?)null).zal.Add(new CashMovementDto(Guid.NewGuid(), CashMovementType.InFlow, d.Amount,
+                "OWNER_DRAW_REVERSAL_METHOD",
+                user, now, CashMovementPurpose.OwnerDrawReversal, null, p,
+                d.Id, d.AccountName, null));
+            // Rows are replaced rather than edited in place because OwnerDrawRowDto is an
+            // immutable record.
+            yis[idx] = new ekm(d with { IsReversed = true, ReversedAt = now, ReversedByName = user });
+        });
+
+    public Task<OwnerDrawReportDto> GetOwnerDrawReportAsync(DateOnly from, DateOnly to,
+        Guid? registerId, Guid? accountId, CancellationToken ct = default)
+        => A(() =>
+        {
+            // registerId is accepted but never used as a filter. Both dates are inclusive and are
+            // compared against BusinessDate.
+            List<OwnerDrawRowDto> rows = yis.Select(d => d.Row)
+                .Where(x => x.BusinessDate >= from && x.BusinessDate <= to
+                    && (accountId is null || x.AccountId == accountId))
+                .ToList();
+            decimal brut = rows.Sum(x => x.Amount);
+            // Reversed rows are still counted in the gross total and are only subtracted here. Net
+            // is brut - iptal, so a 100 draw and a reversed 40 draw give gross 140, reversed 40,
+            // net 100.
+            decimal iptal = rows.Where(x => x.IsReversed).Sum(x => x.Amount);
+            // Per-account totals use only rows that are not reversed, so they add up to the net
+            // figure.
+            var byAccount = rows.Where(x => !x.IsReversed)
+                .GroupBy(x => x.AccountId)
+                .Select(g => new OwnerDrawAccountTotalDto(g.Key, g.First().AccountName,
+                    g.Sum(x => x.Amount)))
+                .ToList();
+            return new OwnerDrawReportDto(yrp.CurrencyCode, from, to, brut, iptal, brut - iptal,
+                byAccount, rows);
+        });
+
+    public Task<IReadOnlyList<CashRegisterDto>> GetCashRegistersAsync(CancellationToken ct = default)
+        => A(() => (IReadOnlyList<CashRegisterDto>)yiu);
+
+    public Task<IReadOnlyList<CashRegisterDto>> SaveCashRegisterAsync(Guid? id,
+        CashRegisterRequest r, CancellationToken ct = default)
+        => A(() =>
+        {
+            A(Permission.Cash, null, false);
+            // Names are compared with ordinal case. On an update, the record being edited is
+            // excluded, so saving it unchanged is allowed.
+            if (yiu.Any(x => x.Name == r.Name && (id is null || x.Id != id)))
+            {
+                throw A("Bu isimde bir kasa zaten var.", "Aynı kasa adı iki kez kullanılamaz.",
+                    HttpStatusCode.UnprocessableEntity);
+            }
+            // DeviceName IGNORED.
+            var saved = new CashRegisterDto(id ?? Guid.NewGuid(), r.Name, r.DeviceId,
+                DeviceName: null, r.IsActive, r.SortOrder);
+            // An id that is not found, including null, adds a new register under the new id rather
+            // than failing.
+            int idx = yiu.FindIndex(x => x.Id == id);
+            if (idx >= 0) yiu[idx] = saved; else yiu.Add(saved);
+            // A copy is returned so callers cannot change the stored list.
+            return (IReadOnlyList<CashRegisterDto>)yiu.ToList();
+        });
+
+    public Task<IReadOnlyList<OwnerAccountDto>> GetOwnerAccountsAsync(
+        CancellationToken ct = default)
+        => A(() => (IReadOnlyList<OwnerAccountDto>)yiv);
+
+    public Task<IReadOnlyList<OwnerAccountDto>> SaveOwnerAccountAsync(Guid? id,
+        OwnerAccountRequest r, CancellationToken ct = default)
+        => A(() =>
+        {
+            if (!yrl[i().yyc].yyi.Contains(Permission.OwnerDraw))
+            {
+                throw A("Bu işlem için yetkiniz yok.", "Ortak çekimi yetkisi gerekli.",
+                    HttpStatusCode.Forbidden);
+            }
+            // Account names must be unique using the same rules as register names.
+            if (yiv.Any(x => x.Name == r.Name && (id is null || x.Id != id)))
+            {
+                throw A("Bu isimde bir hesap zaten var.", "Aynı hesap adı iki kez kullanılamaz.",
+                    HttpStatusCode.UnprocessableEntity);
+            }
+            var saved = new OwnerAccountDto(id ?? Guid.NewGuid(), r.Name, r.Kind, r.IsActive);
+            int idx = yiv.FindIndex(x => x.Id == id);
+            if (idx >= 0) yiv[idx] = saved; else yiv.Add(saved);
+            return (IReadOnlyList<OwnerAccountDto>)yiv.ToList();
+        });
+
+    private void RequireOwnerDrawApproval(string? pin, out string approverName)
+    {
+        // The permission check applies to the current user. The PIN then names the approver, whose
+        // name is recorded on the movement.
+        if (!yrl[i().yyc].yyi.Contains(Permission.OwnerDraw))
+        {
+            throw A("Bu işlem için yetkiniz yok.", "Ortak çekimi yetkisi gerekli.",
+                HttpStatusCode.Forbidden);
+        }
+        approverName = A(Permission.OwnerDraw, pin, true).yyb;
+    }
+
+    private bool _cloudUpload
+    {
+        get => HasModule(LicensedModule.CloudUpload);
+    }
+
+    public int RecoveryKitsSent
+    {
+        get => yjr;
+        private set => yjr = value;
+    }
+
+    private bool HasModule(LicensedModule module)
+        => ymv.Modules.Any(m => m.Module == module);
+
+    public Task<ConnectionsOverviewDto> GetConnectionsAsync(CancellationToken ct = default)
+        => A(al);
+
+    private FiscalSettingsDto Fiscal()
+    {
+        // An explicit saved mode always wins. Otherwise a trial licence defaults to Simulated and
+        // a full licence to Device.
+        FiscalMode mode = yiw ?? (ymv.IsTrial
+            ? FiscalMode.Simulated
+            : FiscalMode.Device);
+        return new FiscalSettingsDto(mode, yix,
+            yiy, yjb, 115200, yiz, yja,
+            yjd, false, new Dictionary<string, string>(yjc, StringComparer.Ordinal),
+            yiw is null ? PersonalSetup.CutoffPhaseDeferred : PersonalSetup.CutoffPhaseMature,
+            yje,
+            yiw is null ? null : PersonalSetup.CutoffPhaseNote(true),
+            yjs, F(), HasModule(LicensedModule.FiscalDevice), ymv.IsTrial, yov);
+    }
+
+    public TimeSpan FiscalStatusDelay
+    {
+        get => yjt;
+        set => yjt = value;
+    }
+
+    public bool FiscalUnreachableStatus
+    {
+        get => yju;
+        set => yju = value;
+    }
+
+    private FiscalStatusDto Wrap(FiscalStatusDto s)
+    {
+        // The unreachable override only applies when Device mode was saved explicitly, not when it
+        // is only the default.
+        if (FiscalUnreachableStatus && yiw == FiscalMode.Device)
+        {
+            return s with
+            {
+                Health = FiscalHealthStatus.ConfiguredUnreachable,
+                Description = "Yapılandırılmış ÖKC'ye ulaşılamıyor (demo: KFDemo0000001)",
+                ConnectionState = ConnectionStates.PersistentFailure,
+            };
+        }
+        return s;
+    }
+
+    public async Task<FiscalSettingsDto> GetFiscalSettingsAsync(CancellationToken ct = default)
+    {
+        // The optional delay simulates a slow status call. GetFiscalSettingsQuickAsync skips it.
+        if (FiscalStatusDelay > TimeSpan.Zero)
+        {
+            await Task.Delay(FiscalStatusDelay, ct);
+        }
+
+        return await A(() => Fiscal());
+    }
+
+    public Task<FiscalSettingsDto> GetFiscalSettingsQuickAsync(CancellationToken ct = default)
+        => A(() => Fiscal());
+
+    public Task<FiscalSettingsDto> SaveFiscalSettingsAsync(UpdateFiscalSettingsRequest r,
+        string? approvalPin, CancellationToken ct = default)
+        => A(() =>
+        {
+            A(Permission.Cash, approvalPin, true);
+            // NoDevice mode needs an explicit acknowledgement, because the message warns that this
+            // mode produces no closing document.
+            if (r.Mode == FiscalMode.NoDevice && !r.AcknowledgeNoDeviceWarning)
+            {
+                throw A(FiscalSettingsErrorTitle,
+                    "Cihazsız modda kapanış belgesi yoktur; GİB açığı doğar — bilinçli onay zorunlu",
+                    HttpStatusCode.BadRequest);
+            }
+
+            // Vendor, link and port are validated only in Device mode. Other modes store whatever
+            // values were sent.
+            if (r.Mode == FiscalMode.Device)
+            {
+                FiscalVendorOptionDto seçili = yjs
+                    .FirstOrDefault(x => x.Vendor == r.Vendor)
+                    ?? throw A(FiscalSettingsErrorTitle, "Bilinmeyen değer",
+                        HttpStatusCode.BadRequest);
+                if (!seçili.Supported)
+                {
+                    throw A(FiscalSettingsErrorTitle, seçili.SupportText,
+                        HttpStatusCode.BadRequest);
+                }
+
+                // A network link needs a host, and serial or USB CDC links need a port name. Other
+                // combinations are not checked.
+                if (r.Link == FiscalLink.Network && string.IsNullOrWhiteSpace(r.Host))
+                {
+                    throw A(FiscalSettingsErrorTitle, "Host boş bırakılamaz",
+                        HttpStatusCode.BadRequest);
+                }
+
+                if (r.Link is FiscalLink.Serial or FiscalLink.UsbCdc
+                    && string.IsNullOrWhiteSpace(r.PortName))
+                {
+                    throw A(FiscalSettingsErrorTitle, "Seri/USB hattı için port gerekli",
+                        HttpStatusCode.BadRequest);
+                }
+            }
+
+            yiw = r.Mode;
+            yix = r.Vendor;
+            yiy = r.Link;
+            yiz = r.Host;
+            yja = r.Port;
+            yjb = r.PortName;
+            // An empty Departments list keeps the current departments instead of clearing them. A
+            // non-empty list replaces them whole.
+            if (r.Departments.Count > 0)
+            {
+                yjd = r.Departments
+                    .ToList(); // bugünlük tam istemci değiştirmesi; asla kısmi birleşim
+            }
+            // A null CancelPolicy keeps the stored policy.
+            if (r.CancelPolicy is not null)
+            {
+                yov = r.CancelPolicy;
+            }
+            // Keep a copy of the old extras so keys not sent back this time can be carried over
+            // below.
+            Dictionary<string, string> archived = new(yjc, StringComparer.Ordinal);
+            // Entries whose key or value is blank or whitespace are dropped, and both parts are
+            // trimmed. Two keys that trim to the same text make ToDictionary throw.
+            yjc = r.Extra
+                .Where(kv => !string.IsNullOrWhiteSpace(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))
+                .ToDictionary(kv => kv.Key.Trim(), kv => kv.Value.Trim(), StringComparer.Ordinal);
+            // An old key returns only if the request neither sent it nor lists it in
+            // ManagedExtraKeys. A managed key left out of Extra is therefore dropped, while an
+            // unmanaged one survives. A null ManagedExtraKeys counts as empty.
+            foreach (var kv in archived) // arşiv — panele dönen anahtarlara karışmaz
+            {
+                string key = kv.Key;
+                string value = kv.Value;
+                if (!yjc.ContainsKey(key) && !(r.ManagedExtraKeys ?? [])
+                        .Contains(key))
+                {
+                    yjc[key] = value;
+                }
+            }
+
+            yje = DateTimeOffset.Now;
+            // Saving resets the test scenario, so TestFiscalAsync falls back to its default
+            // failure branch until the scenario is set again.
+            FiscalScenario = DemoFiscalScenario.None;
+            return Fiscal();
+        });
+
+    public List<FiscalDiscoveredDeviceDto> DiscoverableFiscalDevices => yjv;
+
+    public Task<IReadOnlyList<FiscalDiscoveredDeviceDto>>
+        DiscoverFiscalAsync(CancellationToken ct = default) =>
+        Task.FromResult<IReadOnlyList<FiscalDiscoveredDeviceDto>>(DiscoverableFiscalDevices
+            .ToList());
+
+    public Task<FiscalTestResultDto> TestFiscalAsync(CancellationToken ct = default)
+        => A(() => FiscalScenario switch
+        {
+            DemoFiscalScenario.Success => new FiscalTestResultDto(true,
+                Wrap(new FiscalStatusDto(FiscalHealthStatus.Ready, FiscalMode.Device,
+                    FiscalDeviceModel, "Bağlantı sağlandı (demo)"))),
+            DemoFiscalScenario.Failure => new FiscalTestResultDto(false,
+                Wrap(new FiscalStatusDto(FiscalHealthStatus.ConfiguredUnreachable,
+                    FiscalMode.Device, FiscalDeviceModel,
+                    "Cihaz yanıt vermiyor (demo: bağlantı reddedildi)"))),
+            _ => new FiscalTestResultDto(false,
+                new FiscalStatusDto(FiscalHealthStatus.ConfiguredUnreachable,
+                    FiscalMode.Device, "—", "Cihaz yanıt vermiyor (demo)")),
+        });
+
+    public List<FiscalPendingSaleDto> DemoPendingSales => yjw;
+    public Task<FiscalPendingSalesDto> GetFiscalPendingSalesAsync(CancellationToken ct = default)
+    => A(() =>
+    {
+        // Pending sales are listed oldest first. The total is the sum of the remaining amounts,
+        // and it is 0 when the list is empty.
+        List<FiscalPendingSaleDto> list = DemoPendingSales.OrderBy(d => d.CreatedAt)
+            .ToList();
+        return new FiscalPendingSalesDto(list.Sum(d => d.RemainingAmount), list);
+    });
+
+    public Task<FiscalPortsDto> GetFiscalPortsAsync(CancellationToken ct = default)
+        => A(() => new FiscalPortsDto(new List<FiscalPortOptionDto>
+        {
+            new FiscalPortOptionDto("COM3", "COM3 (KFDEMO000001)",
+                "Olası ÖKC portu (USB/VID doğrulandı)", KnownDevice: true,
+                VendorLabel: "Beko", IsPrimaryCandidate: true),
+            new FiscalPortOptionDto("COM5", "COM5 (KFDEMO000002)",
+                "Olası ÖKC portu (USB/VID listede)", KnownDevice: false,
+                VendorLabel: "Profilo", IsPrimaryCandidate: false),
+            new FiscalPortOptionDto("COM1", "COM1", null, KnownDevice: false),
+        }, "Demo: cihaz tarafından onaylanmış iki aday port ve seçim için bir yedek port döndürülüyor."));
+}

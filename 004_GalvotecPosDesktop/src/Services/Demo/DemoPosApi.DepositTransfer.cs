@@ -1,0 +1,353 @@
+using System.Net;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Desktop.Resources;
+using Galvotec.Pos.Desktop.Services.Api;
+
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+/// <summary>
+/// Zaliczki rezerwacji, transfer przedzamówienia, masowa edycja produktów
+/// i przenoszenie stacji kuchennych w trybie demo.
+/// </summary>
+public sealed partial class DemoPosApi
+{
+    public Task<ReservationPreOrderDto> TakeDepositAsync(
+        Guid reservationId, DepositRequest req, CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.ReservationRead);
+            var r = yqz.GetValueOrDefault(reservationId)
+                ?? throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiRezerwacjaNieIstnieje, HttpStatusCode.NotFound);
+            // A missing pre-order gets a default with 30 minutes and a start 30 minutes before the
+            // reservation time. It is stored only once the deposit is accepted.
+            var pre = ypl.GetValueOrDefault(reservationId)
+                ?? new ReservationPreOrderDto(reservationId, null, null, null, 30,
+                    r.yxv.AddMinutes(-30), null, null, null, null, null,
+                    Array.Empty<PreOrderLineDto>(), 0m, null, false, null, null);
+            // A new deposit is allowed only when there is none or the previous one was refunded,
+            // and a refunded deposit is replaced.
+            if (pre.Deposit is { Refunded: false })
+                throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiKonflictZaliczkaJuzPrzyjeta, HttpStatusCode.Conflict);
+            if (req.Amount <= 0)
+                throw Fail(AppStrings.DemoApiBladWalidacji, AppStrings.DemoApiZaliczkaDodatnia, HttpStatusCode.UnprocessableEntity);
+            var deposit = new PreOrderDepositDto(
+                Amount: req.Amount,
+                Method: AppStrings.DemoApiTrybGotowka,
+                TakenAt: DateTimeOffset.Now, TakenByName: Session().yyb,
+                Applied: false, Refunded: false,
+                RefundedAmount: 0m, Remaining: req.Amount, CanRefund: true, AppliedAmount: 0m);
+            var updated = pre with { Deposit = deposit };
+            ypl[reservationId] = updated;
+            return updated;
+        });
+
+    public Task<ReservationPreOrderDto> RefundDepositAsync(Guid reservationId, CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.ReservationRead);
+            var pre = ypl.GetValueOrDefault(reservationId);
+            var d = pre?.Deposit;
+            // Refund needs a positive Remaining. A deposit fully applied to a bill has Remaining 0
+            // and cannot be refunded.
+            if (d is null || d.Remaining <= 0)
+                throw Fail(AppStrings.DemoApiZwrotNiemozliwy, AppStrings.DemoApiBrakZaliczki, HttpStatusCode.UnprocessableEntity);
+            // Refund is refused while the linked order is New or InProgress. A missing order or
+            // any other status lets it through.
+            if (pre is { OrderId: { } refundOrderId }
+                && yrm.GetValueOrDefault(refundOrderId) is { yzk: OrderStatus.New or OrderStatus.InProgress })
+                throw Fail(AppStrings.DemoApiZwrotNiemozliwy, AppStrings.DemoApiZwrotPrzepaczai, HttpStatusCode.UnprocessableEntity);
+            var updated = pre with
+            {
+                Deposit = d with
+                {
+                    Refunded = true,
+                    RefundedAmount = d.RefundedAmount + d.Remaining,
+                    Remaining = 0m,
+                    CanRefund = false,
+                }
+            };
+            ypl[reservationId] = updated;
+            return updated;
+        });
+
+    public Task<ReservationDto> TransferPreOrderAsync(
+        Guid reservationId, Guid? orderId, bool confirmOtherTable = false, CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.TableRead);
+            var r = yqz.GetValueOrDefault(reservationId)
+                ?? throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiRezerwacjaNieIstnieje, HttpStatusCode.NotFound);
+            // Only a fulfilled reservation can have its pre-order transferred.
+            if (r.yxx != ReservationStatus.Fulfilled)
+                throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiRezerwacjaNieAktywna, HttpStatusCode.Conflict);
+            var pre = ypl.GetValueOrDefault(reservationId)
+                      ?? throw Fail(AppStrings.DemoApiBladWalidacji, AppStrings.DemoApiBrakPrzedZamowienia, HttpStatusCode.UnprocessableEntity);
+            if (pre.TransferredAt is not null)
+                throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiPrzedZamowienieJuzPrzenies, HttpStatusCode.Conflict);
+            if (orderId is not { } oid)
+                throw Fail(AppStrings.DemoApiBladWalidacji, AppStrings.DemoApiBrakZamowienia, HttpStatusCode.UnprocessableEntity);
+            if (yrm.GetValueOrDefault(oid) is not { } order)
+                throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiZamowienieNieIstnieje, HttpStatusCode.NotFound);
+            // An order on a different table needs confirmOtherTable. The message shows the order
+            // number and its table.
+            if (order.yzl != r.yxs && !confirmOtherTable)
+            {
+                throw Fail(AppStrings.DemoApiBladWalidacji,
+                    $"{AppStrings.DemoApiZamowienieInnyStolik} (#{order.yzh} → {order.yzm}).",
+                    HttpStatusCode.UnprocessableEntity);
+            }
+            // Setting TransferredAt makes a second transfer fail the check above.
+            ypl[reservationId] = pre with
+            {
+                TransferredAt = DateTimeOffset.Now,
+                OrderId = oid,
+                CanTransfer = false,
+            };
+            // The stored reservation is not changed; only the returned copy carries OrderId.
+            return RDto(r) with { OrderId = oid };
+        });
+
+    public Task<OrderDepositDto?> ApplyOrderDepositAsync(Guid orderId, CancellationToken ct = default)
+        => Get(() =>
+        {
+            Session();
+            var o = Order(orderId);
+
+            var applied = FirstDepositReservation(o);
+            if (applied is null)
+                return null;
+            var (preId, d, pending) = applied.Value;
+            return new OrderDepositDto(OrderId: OrderRef(o), PreOrderId: preId,
+                Amount: d.Amount, Applied: d.AppliedAmount, Pending: pending,
+                Remaining: d.Remaining);
+        });
+
+    public Task<ReservationSummaryDto> GetReservationSummaryAsync(
+        DateOnly from, DateOnly to, CancellationToken ct = default)
+        => Get(() =>
+        {
+            Session();
+            var rows = yqz.Values
+                .Where(r =>
+                {
+                    // The day comes from local time, and both ends of the range are inclusive.
+                    var day = DateOnly.FromDateTime(r.yxv.LocalDateTime);
+                    return day >= from && day <= to;
+                })
+                .ToList();
+            int fulfilled = rows.Count(r => r.yxx == ReservationStatus.Fulfilled);
+            int expired = rows.Count(r => r.yxx == ReservationStatus.Expired);
+            // Reservations without a pre-order are left out of the pre-order figures.
+            var pres = rows.Select(r => ypl.GetValueOrDefault(r.A))
+                .Where(p => p is not null).Select(p => p!).ToList();
+            return new ReservationSummaryDto(
+                From: from, To: to,
+                Total: rows.Count, Fulfilled: fulfilled, Expired: expired,
+                Cancelled: rows.Count(r => r.yxx == ReservationStatus.Cancelled),
+                Active: rows.Count(r => r.yxx == ReservationStatus.Active),
+                ConversionRate: fulfilled + expired == 0
+                    ? 0m : Math.Round((decimal)expired / (fulfilled + expired), 4),
+                WithPreOrder: pres.Count(p => p.Lines.Count > 0),
+                PreOrderValue: pres.Where(p =>
+                        rows.First(r => r.A == p.ReservationId).yxx ==
+                        ReservationStatus.Fulfilled)
+                    .Sum(p => p.EstimatedTotal),
+                DepositsHeld: pres.Where(p => p.Deposit is { Refunded: false })
+                    .Sum(p => p.Deposit!.Amount));
+        });
+
+    /// <summary>Zaliczka rezerwacji powiązanej z zamówieniem; pozostała kwota
+    /// trafia na rachunek jako płatność.</summary>
+    private (Guid PreOrderId, PreOrderDepositDto Deposit, decimal Pending)? FirstDepositReservation(DemoOrder o)
+    {
+        // When no pre-order is linked to this order, FirstOrDefault yields a default tuple with a
+        // null Pre, so the check below returns null.
+        var match = ypl.Select(x => (Id: x.Key, Pre: x.Value))
+            .FirstOrDefault(x => x.Pre.OrderId == o.A && x.Pre.Deposit is not null);
+        var (preId, pre) = match;
+        if (pre?.Deposit is not { } d)
+            return null;
+
+        decimal pending = 0m;
+        bool orderKonto = o.yzk is OrderStatus.New or OrderStatus.InProgress;
+        // The deposit goes onto the bill only while something remains, the order is New or
+        // InProgress and its balance is positive. Otherwise the deposit comes back unchanged with
+        // Pending 0.
+        if (d.Remaining > 0 && orderKonto && Totals(o).Balance > 0)
+        {
+            // The cash session is checked before the payment is added, so a closed session throws
+            // with the bill and deposit untouched.
+            if (yhw?.zag != CashSessionStatus.Open)
+                throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiZaliczkaBezKasy, HttpStatusCode.Conflict);
+            pending = Galvotec.Pos.Contracts.Floor.DepositMath.PendingOnBill(d.Remaining, Totals(o).Balance);
+            o.yzw.Add(new PaymentDto(Guid.NewGuid(), PaymentType.Cash, null,
+                pending, pending, 0m,
+                null, AppStrings.DemoApiZaliczkaUzytaJakoPlatnosc, Session().yyb,
+                DateTimeOffset.Now, false, null,
+                null, null,
+                null, null, null, null, null,
+                true, false,
+                null, null));
+            // Example: Remaining 50 and pending 30 give AppliedAmount +30 and Remaining 20.
+            d = d with
+            {
+                Applied = true,
+                AppliedAmount = d.AppliedAmount + pending,
+                Remaining = d.Remaining - pending,
+            };
+            // Only the stored copy has CanRefund cleared. The tuple returned below keeps the flag
+            // it had before.
+            ypl[preId] = pre with { Deposit = d with { CanRefund = false } };
+        }
+
+        return (preId, d, pending);
+    }
+
+    public Task<ProductBulkResultDto> PreviewProductBulkAsync(ProductBulkRequest r, CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.MenuManage);
+            // The preview stores nothing, and the list of updated products is discarded.
+            var (items, mismatched, _) = ApplyBulkPatch(r);
+            return new ProductBulkResultDto(items.Count, mismatched, items, []);
+        });
+
+    public Task<ProductBulkResultDto> ApplyProductBulkAsync(
+        ProductBulkRequest r, IdempotencyToken? idem = null,
+        CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.MenuManage);
+            Write();
+            return Idem(idem, () =>
+            {
+                var (items, mismatched, updated) = ApplyBulkPatch(r);
+                var snap = new List<ProductBulkSnapshot>();
+                foreach (var p in updated)
+                {
+                    // Snap reads the stored product before the next line overwrites it, which
+                    // makes it the Before half of the snapshot. Swapping these two lines would
+                    // make Before equal After.
+                    snap.Add(Snap(yrg[p.Id]) with { After = Snap(p) });
+                    yrg[p.Id] = p;
+                }
+
+                // Aggregators are invalidated only when at least one product changed.
+                if (updated.Count > 0) InvalidateAggregators();
+                return new ProductBulkResultDto(items.Count, mismatched, items, snap);
+            });
+        });
+
+    public Task<ProductBulkResultDto> UndoProductBulkAsync(
+        ProductBulkUndoRequest r, IdempotencyToken? idem = null,
+        CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.MenuManage);
+            return Idem(idem, () =>
+            {
+                var now = DateTimeOffset.UtcNow;
+                // A confirmation counts only if its own AppliedAt parses and is still inside the
+                // undo window. Null or empty Confirm leaves no confirmed ids.
+                var confirmedIds = r.Confirm is { Count: > 0 }
+                    ? r.Confirm.Where(c => DateTimeOffset.TryParse(c.AppliedAt, out var a)
+                                           && now <= a + MenuBulk.UndoWindow)
+                        .Select(c => c.Id).ToHashSet()
+                    : null;
+                bool ExpiredOk(ProductBulkSnapshot s) =>
+                    confirmedIds is not null && confirmedIds.Contains(s.Id);
+
+                // A snapshot is undone only if the product still exists and its UpdatedAt still
+                // matches the snapshot, so a later edit blocks the undo. It must also fall within
+                // the undo window, be confirmed, or have an AppliedAt that does not parse.
+                var undos = r.Items
+                    .Select(s => yrg.TryGetValue(s.Id, out var p)
+                                 && p.UpdatedAt == s.UpdatedAt
+                                 && (ExpiredOk(s)
+                                     || !DateTimeOffset.TryParse(s.AppliedAt, out var a)
+                                     || now <= a + MenuBulk.UndoWindow)
+                        ? p with
+                        {
+                            BasePrice = s.Before.BasePrice,
+                            TaxRate = s.Before.TaxRate,
+                            TaxIncluded = s.Before.TaxIncluded,
+                            Direction = s.Before.Direction,
+                            LocationId = s.Before.LocationId,
+                            KitchenStation = s.Before.KitchenStation,
+                            ExtraStations = s.Before.ExtraStations,
+                            IsActive = s.Before.IsActive,
+                        }
+                        : null)
+                    .Where(p => p is not null).Select(p => p!).ToList();
+                foreach (var u in undos) yrg[u.Id] = u;
+                if (undos.Count > 0) InvalidateAggregators();
+                // The mismatched count is always 0 and the items list is empty. The snapshots show
+                // the restored state.
+                return new ProductBulkResultDto(undos.Count, 0, [],
+                    undos.Select(u => Snap(yrg[u.Id])).ToList());
+            });
+        });
+
+    public Task<StationMoveResultDto> MoveStationsAsync(
+        StationMoveRequest r, IdempotencyToken? idem = null,
+        CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.KdsManage);
+            Write();
+            return Idem(idem, () =>
+            {
+                // Station names match case-insensitively. A blank target becomes null, which
+                // removes the moved stations.
+                var from = r.From.ToHashSet(StringComparer.OrdinalIgnoreCase);
+                string? to = string.IsNullOrWhiteSpace(r.To) ? null : r.To.Trim();
+                List<string>? Migrate(string? primary, IReadOnlyList<string>? extra)
+                {
+                    var all = new List<string>();
+                    if (!string.IsNullOrWhiteSpace(primary)) all.Add(primary);
+                    if (extra is { Count: > 0 }) all.AddRange(extra);
+                    // Returns null when no station matches, so the loops below neither rewrite nor
+                    // count that entry.
+                    if (!all.Any(s => from.Contains(s))) return null;
+                    // Matching stations are replaced by the target, or dropped when the target is
+                    // null. Duplicates collapse case-insensitively. Example: "Grill" +
+                    // ["Bar","grill"] moved from {grill} to "Pizza" gives ["Pizza","Bar"].
+                    return all.Select(s => from.Contains(s) ? to : s.Trim())
+                              .Where(s => s is not null).Select(s => s!)
+                              .Distinct(StringComparer.OrdinalIgnoreCase)
+                              .ToList();
+                }
+
+                int products = 0, category = 0;
+                // Iterates over a copy because the dictionary is written inside the loop.
+                foreach (var p in yrg.Values.ToList())
+                {
+                    var all = Migrate(p.KitchenStation, p.ExtraStations);
+                    if (all is null) continue;
+                    yrg[p.Id] = p with
+                    {
+                        KitchenStation = all.FirstOrDefault(),
+                        ExtraStations = all.Count > 1 ? all.Skip(1).ToList() : null,
+                    };
+                    products++;
+                }
+                foreach (var c in yrf.Values.ToList())
+                {
+                    var all = Migrate(c.KitchenStation, c.ExtraStations);
+                    if (all is null) continue;
+                    yrf[c.Id] = c with
+                    {
+                        KitchenStation = all.FirstOrDefault(),
+                        ExtraStations = all.Count > 1 ? all.Skip(1).ToList() : null,
+                    };
+                    category++;
+                }
+                // Runs even when nothing moved.
+                InvalidateAggregators();
+                return new StationMoveResultDto(products, category);
+            });
+        });
+}

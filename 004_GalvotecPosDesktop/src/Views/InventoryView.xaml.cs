@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Galvotec.Pos.Desktop.Views;
+
+public partial class InventoryView : UserControl
+{
+    public InventoryView()
+    {
+        // Loads the XAML markup; the screen has no code-behind beyond this.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,31 @@
+namespace Galvotec.Pos.Server.Options;
+
+/// <summary>
+/// Opcje sekcji <c>Database</c> — zachowanie startu bazy plus tekst nagłówka paragonu
+/// (<see cref="RestaurantName"/>).
+/// </summary>
+public sealed class DatabaseOptions
+{
+    /// <summary>
+    /// Binds to the "Database" configuration section, which also holds the receipt header setting.
+    /// </summary>
+    public const string Section = "Database";
+
+    /// <summary>
+    /// Czy przy starcie automatycznie stosować migracje bazy. Domyślnie wyłączone.
+    /// </summary>
+    public bool AutoMigrate { get; set; }
+
+    /// <summary>Po migracjach wgrać dane demo.</summary>
+    public bool SeedDemoData { get; set; }
+
+    /// <summary>
+    /// Zezwala na połączenie z bazą niebędącą na localhost.
+    /// </summary>
+    public bool AllowRemoteSql { get; set; }
+
+    /// <summary>
+    /// Nazwa lokalu drukowana w nagłówku paragonu — ustawiana wdrożeniowo przez config.
+    /// </summary>
+    public string RestaurantName { get; set; } = "GALVOTEC";
+}

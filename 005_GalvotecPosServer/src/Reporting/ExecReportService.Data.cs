@@ -1,0 +1,79 @@
+using System.Security.Claims;
+using Galvotec.Pos.Contracts.Reports.Executive;
+using Galvotec.Pos.Core.Enums;
+using Galvotec.Pos.Server.Infrastructure.Authorization;
+using Microsoft.EntityFrameworkCore;
+using TaxRateType = Galvotec.Pos.Core.Catalog.TaxRateType;
+namespace Galvotec.Pos.Server.Reporting;
+public sealed partial class ExecReportService
+{
+    /// <summary>
+    /// SPE-3: maliyet artışı olan stok kalemleri. Son 180 gündeki onaylı, iptal edilmemiş stok giriş
+    /// belgelerinde her kalemin son iki UnitCost kaydı karşılaştırılır; en yenisi son 60 gün içinde olmalı.
+    /// Artış = en-yeni / önceki - 1; ≥%10 olanlar, artışa göre azalan sırada.
+    /// </summary>
+    public async Task<IReadOnlyList<(string Name, decimal Pct)>> GetCostIncreasesAsync(DateOnly today, CancellationToken ct)
+    {
+        var since = today.AddDays(-180);
+        // Reversed receipts are excluded only through ReversalOfId; all rows are pulled into
+        // memory and grouped on the client.
+        var rows = await opt.StockDocumentLines.AsNoTracking()
+            .Join(opt.StockDocuments.AsNoTracking(), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
+            .Where(x => x.d.Type == StockDocumentType.Receipt && x.d.Status == StockDocumentStatus.Posted
+                && x.d.ReversalOfId == null
+                && x.d.BusinessDate >= since)
+            .Select(x => new { x.l.StockItemId, x.d.BusinessDate, x.d.CreatedAt, x.l.UnitCost })
+            .ToListAsync(ct);
+
+        var unit = new List<(Guid Id, decimal Pct)>();
+        foreach (var grp in rows.GroupBy(r => r.StockItemId))
+        {
+            // The newest receipt comes first. Ties on the same business date are broken by
+            // CreatedAt, so two receipts on one day still compare in posting order.
+            var last2 = grp.OrderByDescending(r => r.BusinessDate).ThenByDescending(r => r.CreatedAt).Take(2).ToList();
+            // An item needs two receipts in the 180-day window, and the newest must fall within
+            // the last 60 days. A single receipt or stale cost data is skipped.
+            if (last2.Count < 2 || last2[0].BusinessDate < today.AddDays(-60) || last2[1].UnitCost <= 0m)
+                continue;
+            // Rise as a percentage of the older cost: 50 → 56 gives (56 - 50) / 50 * 100 = 12. The
+            // UnitCost <= 0 guard above prevents dividing by zero.
+            var pct = (last2[0].UnitCost - last2[1].UnitCost) / last2[1].UnitCost * 100m;
+            // The 10 percent test runs on the unrounded value, so 9.96 is dropped even though it
+            // would round to 10.0.
+            if (pct >= 10m) unit.Add((grp.Key, Math.Round(pct, 1)));
+        }
+        if (unit.Count == 0) return Array.Empty<(string, decimal)>();
+
+        var ids = unit.Select(x => x.Id).ToList();
+        var names = await opt.StockItems.AsNoTracking()
+            .Where(i => ids.Contains(i.Id))
+            .ToDictionaryAsync(i => i.Id, i => i.Name, ct);
+
+        // Items whose name is missing from StockItems are still listed, under "?".
+        return unit.OrderByDescending(x => x.Pct)
+            .Select(x => (names.TryGetValue(x.Id, out var n) ? n : "?", x.Pct))
+            .ToList();
+    }
+
+    /// <summary>Id↔ad-eslesmesi: filtre seçenekleri + isim eksikliği toplu doldurma.</summary>
+    public async Task<ExecFilterOptionsDto> GetFilterOptionsAsync(ClaimsPrincipal user, CancellationToken ct)
+    {
+        var today = ResolveToday(user);
+        var settings = await settingsAccessor.GetCurrentAsync();
+        var cats = await CatalogNamesLookup.BuildAsync(opt, today, ct);
+
+        var stationList = new List<FilterOptionDto>();
+        foreach (var sc in cats.ActiveStationControls)
+            stationList.Add(new FilterOptionDto(sc.id.ToString(), sc.name));
+
+        var waiterList = (await opt.StaffMembers.AsNoTracking()
+                .Where(w => w.IsActive)
+                .OrderBy(w => w.DisplayName)
+                .Select(w => new { w.Id, w.DisplayName })
+                .ToListAsync(ct))
+            .Select(w => new FilterOptionDto(w.Id.ToString(), w.DisplayName))
+            .ToList();
+
+        return new ExecFilterOptionsDto(stationList, waiterList);
+    }
+}

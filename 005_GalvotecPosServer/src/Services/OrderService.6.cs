@@ -1,0 +1,180 @@
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Fiscal;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Realtime;
+using Galvotec.Pos.Core.Common;
+using Galvotec.Pos.Core.Menu;
+using Galvotec.Pos.Core.Orders;
+using Galvotec.Pos.Core.Loyalty;
+using Galvotec.Pos.Core.Security;
+using Galvotec.Pos.Fiscal.Models;
+using Galvotec.Pos.Server.Menu;
+
+namespace Galvotec.Pos.Server.Services;
+
+public sealed partial class OrderService
+{
+    private static KitchenTicketEvent BuildKitchenTicket(Order order, KitchenTicketKind kind, IGrouping<string, OrderLine> group)
+    {
+        return new KitchenTicketEvent(
+            Ids.New(),
+            kind,
+            order.Id,
+            order.OrderNo,
+            order.TableName,
+            order.Type,
+            order.WaiterName,
+            group.Key,
+            group.Select(l => BuildKitchenTicketLine(l, kind)).ToList(),
+            DateTimeOffset.Now,
+            order.Note,
+            order.WaiterUserId == Guid.Empty ? null : order.WaiterUserId,
+            order.GuestCount > 0 ? order.GuestCount : null,
+            order.CustomerName,
+            order.ChannelName,
+            false);
+    }
+
+    /// <summary>
+    /// The void reason is carried only on void tickets.
+    /// </summary>
+    private static KitchenTicketLine BuildKitchenTicketLine(OrderLine line, KitchenTicketKind kind)
+    {
+        return new KitchenTicketLine(
+            line.Id,
+            line.ProductName,
+            line.PortionName,
+            line.Quantity,
+            line.Modifiers.Select(m => m.Name).ToList(),
+            line.Note,
+            line.GuestNo,
+            kind == KitchenTicketKind.Void ? line.VoidReason : null,
+            A(line),
+            line.IsComplimentary,
+            StationList.Parse(line.ExtraStations, line.KitchenStation));
+    }
+
+    /// <summary>
+    /// A payment with no register session counts as outside the open sessions.
+    /// </summary>
+    private static bool IsOutsideOpenSessions(Payment payment, List<Guid> openSessionIds)
+    {
+        if (payment.CashRegisterSessionId is Guid sessionId)
+        {
+            return !openSessionIds.Contains(sessionId);
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Ors into hasRefund rather than assigning, so once any reversal reports a refund the flag
+    /// stays set across calls.
+    /// </summary>
+    private static string DescribeReversal(Payment payment, IReadOnlyList<FiscalSalePayment> reversals, string reason, ref bool hasRefund)
+    {
+        (string suffix, bool refunded) = A(payment, reversals);
+        hasRefund |= refunded;
+        return aua.ezu.aCN() + reason + suffix;
+    }
+
+    private static bool IsForPayment(LoyaltyTransaction transaction, Guid paymentId) => transaction.PaymentId == paymentId;
+
+    /// <summary>
+    /// A reversal tied to a payment id matches only that payment. A reversal with no id falls back
+    /// to equal type and amount, so one such reversal can mark several identical payments as
+    /// reversed.
+    /// </summary>
+    private static bool IsReversed(FiscalSalePayment payment, List<FiscalSalePayment> reversals)
+    {
+        return reversals.Any(r =>
+            (r.RelatedPaymentId.HasValue && r.RelatedPaymentId == payment.PaymentId)
+            || (!r.RelatedPaymentId.HasValue && r.Type == payment.Type && r.Amount == payment.Amount));
+    }
+
+    /// <summary>
+    /// Matches on card type and equal amount only, so two card payments of the same amount cannot
+    /// be told apart here.
+    /// </summary>
+    private static bool IsMatchingFiscalPayment(FiscalSalePayment fiscalPayment, Payment payment)
+    {
+        return fiscalPayment.Type == FiscalPaymentType.Card && fiscalPayment.Amount == payment.Amount;
+    }
+
+    /// <summary>
+    /// Lines with nothing returned get zero quantity and amount. The effective amount wins over the
+    /// line total when one is present.
+    /// </summary>
+    private static ReturnableLineDto BuildReturnableLine(OrderLine line, Dictionary<Guid, (decimal, decimal)> returned, IReadOnlyDictionary<Guid, decimal> effective)
+    {
+        (decimal returnedQuantity, decimal returnedAmount) = returned.GetValueOrDefault(line.Id);
+        return new ReturnableLineDto(
+            line.Id,
+            a(line),
+            line.Quantity,
+            effective.TryGetValue(line.Id, out decimal amount) ? amount : line.TotalAmount,
+            returnedQuantity,
+            returnedAmount);
+    }
+
+    private static decimal SumPaymentsOfType(IEnumerable<Payment> payments, PaymentType type)
+    {
+        return payments.Where(p => p.Type == type).Sum(p => p.Amount);
+    }
+
+    /// <summary>
+    /// Caps the take at what is still owed and never goes below zero, so a negative available
+    /// amount takes nothing. Example: available 30, remaining 20 takes 20 and leaves 0.
+    /// </summary>
+    private static decimal TakeFromRemaining(decimal available, ref decimal remaining)
+    {
+        decimal taken = Math.Max(decimal.Zero, Math.Min(available, remaining));
+        remaining -= taken;
+        return taken;
+    }
+
+    private static bool IsSelectedLine(ReturnableLineDto line, LineSelectionDto selection) => line.LineId == selection.LineId;
+
+    private static bool IsRecordForLine(FiscalReturnLineRecord record, ReturnableLineDto line) => record.LineId == line.LineId;
+
+    private static bool IsOrderLineFor(OrderLine orderLine, ReturnableLineDto line) => orderLine.Id == line.LineId;
+
+    private async Task<IReadOnlyList<KitchenTicketEvent>?> ApplyReservationLinesAsync(Order order, OpContext ctx, Guid reservationId, CancellationToken ct)
+    {
+        ctx.Require(Permission.TakeOrders);
+        // Checked after the permission so an order that is no longer editable is refused before
+        // any reservation lines are added.
+        if (!order.IsEditable)
+        {
+            throw new DomainException(aua.ezu.aCU());
+        }
+        (IReadOnlyList<OrderLine> lines, bool applied) = await A(order, reservationId, ctx, ct);
+        // Returns null when nothing was applied or no lines came back, so no empty kitchen tickets
+        // are built.
+        return applied && lines.Count > 0 ? A(order, lines) : null;
+    }
+
+    private static bool IsLinkedToProduct(ModifierGroup group, Product product)
+    {
+        return product.ModifierGroups.Any(x => x.ModifierGroupId == group.Id);
+    }
+
+    /// <summary>
+    /// Only the first line, index 0, gets the table note, so it is printed once per order rather
+    /// than on every line.
+    /// </summary>
+    private static AddLineRequest WithTableNote(AddLineRequest line, int index, string note)
+    {
+        if (index != 0)
+        {
+            return line;
+        }
+        return line with { Note = A(line.Note, aua.ezu.aCn() + note) };
+    }
+
+    private Task PrintBill(OrderDto dto, decimal deposit, CancellationToken ct) => khc.PrintBillAsync(dto, deposit, ct);
+
+    private static bool IsSoldOut(Product product, bool autoReopen, Func<DateTimeOffset, DateOnly> dateAt, DateOnly today)
+    {
+        return ProductAvailabilityRules.IsEffectivelySoldOut(product.SoldOutAt, autoReopen, dateAt, today);
+    }
+}

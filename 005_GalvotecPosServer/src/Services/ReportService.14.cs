@@ -1,0 +1,5 @@
+namespace Galvotec.Pos.Server.Services;
+
+public sealed partial class ReportService
+{
+}

@@ -1,0 +1,23 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Galvotec.Pos.Data.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20261004130718_OrderSlip")]
+    public partial class OrderSlip : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Galvotec.Pos.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+#nullable disable
+namespace Galvotec.Pos.Data.Migrations
+{
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20261004231716_PaymentDepositLink")]
+    public partial class PaymentDepositLink : Migration
+    {
+    }
+}

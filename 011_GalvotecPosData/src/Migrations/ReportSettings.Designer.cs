@@ -1,0 +1,15 @@
+using Galvotec.Pos.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Galvotec.Pos.Data.Migrations
+{
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20261004121547_ReportSettings")]
+    public partial class ReportSettings : Migration
+    {
+    }
+}
