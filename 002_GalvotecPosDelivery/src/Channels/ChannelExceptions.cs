@@ -15,6 +15,13 @@ public sealed class ChannelConfigurationException : Exception
 /// </summary>
 public sealed class ChannelContractPendingException : NotSupportedException
 {
+    public ChannelContractPendingException(DeliveryChannelKind channel, string operation)
+        : base($"{channel}: '{operation}' için kanal sözleşmesi henüz yok.")
+    {
+        Channel = channel;
+        Operation = operation;
+    }
+
     public DeliveryChannelKind Channel { get; }
     public string Operation { get; }
 }

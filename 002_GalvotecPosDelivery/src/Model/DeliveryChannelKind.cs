@@ -9,5 +9,7 @@ public enum DeliveryChannelKind
     Yemeksepeti = 1,
     GetirYemek = 2,
     TrendyolYemek = 3,
-    MigrosYemek = 4
+    MigrosYemek = 4,
+    /// <summary>Bulut relay'in simülasyon kanalı; gerçek bir platform değildir.</summary>
+    VirtualSimulation = 99
 }

@@ -28,10 +28,10 @@ public sealed class DeliveryOrder
     public bool DoNotKnock { get; set; }
     public bool LeaveAtDoor { get; set; }
     public bool NoCutlery { get; set; }
-    public FulfillmentType Fulfillment { get; set; } = FulfillmentType.Delivery;
+    public FulfillmentType Fulfillment { get; set; } = FulfillmentType.RestaurantCourier;
     public int? EstimatedMinutes { get; set; }
     public DateTimeOffset? EstimatedDeliveryAt { get; set; }
-    public DeliveryOrderStatus Status { get; set; } = DeliveryOrderStatus.New;
+    public DeliveryOrderStatus Status { get; set; } = DeliveryOrderStatus.Received;
     public List<StatusHistoryEntry> History { get; set; } = new();
     public Dictionary<string, string> ChannelData { get; set; } = new(StringComparer.Ordinal);
     public DateTimeOffset PlacedAt { get; set; }

@@ -3,10 +3,18 @@ using Galvotec.Pos.Delivery.Model;
 namespace Galvotec.Pos.Delivery.Pos;
 
 /// <summary>
-/// Sipariş atama kaydı — hangi kurye, hangi sipariş, ne zaman
+/// Sipariş atama kaydı — hangi kurye, hangi sipariş, ne zaman. Toplanan para (COD) restoranla
+/// kuryenin KENDİ aralarında el değiştirir — sistem paraya dokunmaz, sadece defterine yazar.
 /// </summary>
+/// <remarks>
+/// Mutable sınıf: yaşam döngüsü boyunca nesneyi tutan board zaten eşzamanlı ve kilitli;
+/// her iterasyonda allocation yaratmak yersiz.
+/// </remarks>
 public sealed class CourierAssignment {
     public Guid OrderId { get; set; }
+    /// <summary>
+    /// Matched against Courier.Id when the board filters a courier's packages.
+    /// </summary>
     public string CourierId { get; set; } = string.Empty;
     public string? DisplayCode { get; set; } // UI için sipariş kodu (M-0042)
     public string? AddressSummary { get; set; }
@@ -15,7 +23,9 @@ public sealed class CourierAssignment {
     public DateTimeOffset? DeliveredAt { get; set; } // teslim
 
     // Kuryenin kapıda tahsil edeceği tutar: nakit ve kart ayrı
+    /// <summary>Nakit toplanacaksa miktarı; değilse 0.</summary>
     public decimal CashToCollect { get; set; }
+    /// <summary>POS ile karttan tahsilat yapılacaksa miktarı; değilse 0.</summary>
     public decimal CardToCollect { get; set; }
     public PaymentKind PaymentKind { get; set; }
 

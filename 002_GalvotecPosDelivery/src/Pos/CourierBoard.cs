@@ -65,9 +65,9 @@ namespace Galvotec.Pos.Delivery.Pos
             {
                 throw new InvalidOperationException("Yalnız restoran kuryesi siparişleri atanabilir.");
             }
-            if (order.Status is not (DeliveryOrderStatus.Prepared
-                or DeliveryOrderStatus.Sent
-                or DeliveryOrderStatus.Acknowledged))
+            if (order.Status is not (DeliveryOrderStatus.Accepted
+                or DeliveryOrderStatus.Preparing
+                or DeliveryOrderStatus.Ready))
             {
                 throw new InvalidOperationException($"Bu durumdaki sipariş atanamaz: {order.Status}.");
             }
@@ -169,7 +169,7 @@ namespace Galvotec.Pos.Delivery.Pos
                 {
                     throw new InvalidOperationException("Sipariş henüz yola çıkmadı.");
                 }
-                // This line only stamps the delivery time; IsOpen is left as it was.
+                // Stamping the delivery time closes the assignment (IsOpen turns false).
                 a.DeliveredAt = _time.GetUtcNow();
                 // The courier becomes Returning only once nothing open remains in hand, which also
                 // covers packages assigned but not yet departed.

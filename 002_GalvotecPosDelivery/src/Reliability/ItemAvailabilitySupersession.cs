@@ -105,7 +105,7 @@ public static class ItemAvailabilitySupersession
                 }
 
                 // A queued command of any age covers the item, because it will still be sent.
-                if (n.State == OutboundCommandState.Queued)
+                if (n.State == OutboundCommandState.Pending)
                 {
                     queuedKeys.Add(Key(intent));
                 }
@@ -209,7 +209,7 @@ public static class ItemAvailabilitySupersession
             // Bekleyen ya da ölü harften sonra başarıyla gönderilmiş bir komut aynı ürünü karşılıyorsa geçilir.
             if (changes.Any(x =>
                     x.Keys.Contains(Key(change)) &&
-                    (x.n.State == OutboundCommandState.Queued ||
+                    (x.n.State == OutboundCommandState.Pending ||
                      (x.n.State == OutboundCommandState.Succeeded &&
                       (x.n.Sequence > guard.Sequence || x.n.CompletedAt > guard.GuaranteeAt)))))
             {

@@ -50,7 +50,7 @@ public sealed class AutoAcceptPolicy
         if (!Enabled) reasons.Add("Otomatik kabul kapalı.");
         if (Channels.Count > 0 && !Channels.Contains(order.Channel)) reasons.Add(order.Channel + " otomatik kabul listesinde değil.");
         if (!ctx.StoreOpen) reasons.Add("Restoran kapalı.");
-        if (order.Status != DeliveryOrderStatus.Pending) reasons.Add("Sipariş durumu " + order.Status + ".");
+        if (order.Status != DeliveryOrderStatus.Received) reasons.Add("Sipariş durumu " + order.Status + ".");
         if (NeverAcceptTestOrders && order.IsTest) reasons.Add("Test siparişi.");
         // A total exactly equal to the maximum still passes.
         if (MaxOrderTotal is { } max && order.Totals.Total > max) reasons.Add($"Tutar {order.Totals.Total:0.00} > {max:0.00}.");

@@ -182,17 +182,17 @@ public sealed class OrderGenerator
         var phoneRaw = $"05{_rng.Next(30, 56)}{_rng.Next(1000000, 9999999)}";
 
         // The first draw gives 55% restaurant courier; the remaining 45% splits 90/10, so about
-        // 40.5% pick-up and 4.5% in-store.
+        // 40.5% channel courier and 4.5% customer pickup.
         var fulfil = fulfillment
             ?? (_rng.NextDouble() < 0.55
                 ? FulfillmentType.RestaurantCourier
-                : _rng.NextDouble() < 0.9 ? FulfillmentType.PickUp : FulfillmentType.Instore);
-        // 70% online; the remaining 30% splits as 15% cash, 10.5% card and 4.5% already delivered,
+                : _rng.NextDouble() < 0.9 ? FulfillmentType.ChannelCourier : FulfillmentType.CustomerPickup);
+        // 70% online; the remaining 30% splits as 15% cash, 10.5% card and 4.5% meal voucher,
         // each nested draw using a fresh random number.
         var pay = payment
             ?? (_rng.NextDouble() < 0.7
                 ? PaymentKind.OnlinePaid
-                : _rng.NextDouble() < 0.5 ? PaymentKind.CashOnDelivery : _rng.NextDouble() < 0.7 ? PaymentKind.CardOnDelivery : PaymentKind.AlreadyDelivered);
+                : _rng.NextDouble() < 0.5 ? PaymentKind.CashOnDelivery : _rng.NextDouble() < 0.7 ? PaymentKind.CardOnDelivery : PaymentKind.MealVoucherOnDelivery);
 
         var order = new DeliveryOrder
         {

@@ -32,9 +32,9 @@ public sealed class SimulatedDeliveryChannel : IDeliveryChannel
         Generator = generator ?? new OrderGenerator(time: _time);
         Capabilities = new ChannelCapabilities
         {
-            IntakeMode = kind is DeliveryChannelKind.Trendyol or DeliveryChannelKind.Yemeksepeti
-                ? OrderIntakeMode.Push
-                : OrderIntakeMode.Pull,
+            IntakeMode = kind is DeliveryChannelKind.TrendyolYemek or DeliveryChannelKind.Yemeksepeti
+                ? OrderIntakeMode.Webhook
+                : OrderIntakeMode.Polling,
             ContractAvailable = true,
             SupportsMenuPush = true,
             SupportsItemAvailability = true,
@@ -115,12 +115,12 @@ public sealed class SimulatedDeliveryChannel : IDeliveryChannel
             // Cancellation is tested ahead of the state machine, so any move after a channel-side
             // cancel gets the dedicated "cancelled" 409, even one the rules would otherwise allow.
             if (co.Status == DeliveryOrderStatus.Cancelled)
-                return ChannelResult.Fail("Simülatör: sipariş kanalda iptal edilmiş (409).", httpStatus: (int)HttpStatusCode.Conflict);
+                return ChannelResult.Fail("Simülatör: sipariş kanalda iptal edilmiş (409).", retryable: false, httpStatus: (int)HttpStatusCode.Conflict);
             // The POS is passed as the source, so only transitions the POS may start are allowed
             // here. The fulfillment type decides which of them apply.
             var check = DeliveryOrderStateMachine.Check(co.Status, to, co.Fulfillment, StatusSource.Pos);
             if (!check.Succeeded)
-                return ChannelResult.Fail($"Simülatör: {check.Error}", httpStatus: (int)HttpStatusCode.Conflict);
+                return ChannelResult.Fail($"Simülatör: {check.Error}", retryable: false, httpStatus: (int)HttpStatusCode.Conflict);
             co.Status = to;
         }
         return ChannelResult.Ok();

@@ -75,7 +75,7 @@ public static class GetirMapper
             LeaveAtDoor = JsonX.Bool(o, "dropOffAtDoor"),
             Fulfillment = deliveryType == DeliveryTypeRestaurant
                 ? FulfillmentType.RestaurantCourier
-                : FulfillmentType.CarrierPickup,
+                : FulfillmentType.ChannelCourier,
             Status = DeliveryOrderStatus.Received,
         };
         // ham değerler çağıranın log/teşhisi için

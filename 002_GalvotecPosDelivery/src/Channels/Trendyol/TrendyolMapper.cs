@@ -63,12 +63,12 @@ public static class TrendyolMapper
         string deliveryType = JsonX.Str(p, "deliveryType") ?? "GO";
         bool storePickup = JsonX.Bool(p, "storePickupSelected");
         // Store pickup takes precedence over deliveryType; only "STORE" (in any letter case)
-        // selects the store courier, and any other value or a missing one means the restaurant's
-        // own courier.
-        FulfillmentType fulfillment = storePickup ? FulfillmentType.StorePickup
+        // selects the store's (restaurant's) own courier, and any other value or a missing one
+        // ("GO") means Trendyol's courier.
+        FulfillmentType fulfillment = storePickup ? FulfillmentType.CustomerPickup
             : deliveryType.Equals("STORE", StringComparison.OrdinalIgnoreCase)
-                ? FulfillmentType.StoreCourier
-                : FulfillmentType.RestaurantCourier;
+                ? FulfillmentType.RestaurantCourier
+                : FulfillmentType.ChannelCourier;
 
         var order = new DeliveryOrder
         {

@@ -6,7 +6,7 @@ namespace Galvotec.Pos.Delivery.Channels.Webhooks;
 /// Bir kanaldan gelen webhook'un normalize edilmiş hâli. Kanal kendi imza/format işini yapar
 /// (<see cref="IDeliveryChannelAdapter.ParseWebhookAsync"/>); ortak katman yalnız yürütme tarafına odaklanır.
 /// </summary>
-public abstract record WebhookEvent(DeliveryChannelKind Channel, string ChannelStoreId)
+public abstract partial record WebhookEvent
 {
     /// <summary>Uygulama tarafında "şu webhook kind'ı host'a aktarılmalı mı?" filtresi. Örn. <c>"orderNoteChanged"</c>.</summary>
     public virtual string? Kind => null;

@@ -5,7 +5,7 @@ namespace Galvotec.Pos.Delivery.Channels.Webhooks;
 /// <summary>
 /// Kanal gelen bildirimlerinin normalize edilmiş hâli.
 /// </summary>
-public abstract record WebhookEvent(DeliveryChannelKind Channel, string ChannelStoreId);
+public abstract partial record WebhookEvent(DeliveryChannelKind Channel, string ChannelStoreId);
 
 /// <summary>Yeni sipariş.</summary>
 public sealed record NewOrderEvent(DeliveryOrder Order) : WebhookEvent(Order.Channel, Order.ChannelStoreId);

@@ -74,7 +74,7 @@ public sealed class YemeksepetiWebhookHandler : IChannelWebhookHandler
                 // Statuses the mapper does not know become an IgnoredEvent that keeps the raw
                 // status and message, instead of an error.
                 return mapped is { } ms
-                    ? new ChannelStatusEvent(Kind, remoteId, remoteOrderId, ms, JsonX.Str(doc.RootElement, "message"), IsAck: true)
+                    ? new ChannelStatusEvent(Kind, remoteId, remoteOrderId, ms, JsonX.Str(doc.RootElement, "message"))
                     : new IgnoredEvent(Kind, remoteId, $"DH bildirimi: {raw} {JsonX.Str(doc.RootElement, "message")}");
             }
             case "availability":
