@@ -1,5 +1,16 @@
 namespace Galvotec.Pos.Licensing;
 
+/// <summary>Hardware key source.</summary>
+public interface IHardwareKeyProvider
+{
+    /// <summary>
+    /// Probe takes the license so a provider can check its own hardware against what the license
+    /// expects.
+    /// </summary>
+    string Name { get; }
+    HardwareKeyProbe Probe(LicensePayload license);
+}
+
 /// <summary>Takılı USB sürücüsünün kimliği — platform taraması üretir.</summary>
 public sealed record UsbDriveInfo(
     string RootPath,     // ör. /Volumes/SANDISK (mac), H:\ (win)

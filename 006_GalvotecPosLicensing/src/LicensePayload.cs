@@ -9,6 +9,12 @@ public sealed record LicensePayload
     /// </summary>
     public const int MaxSupportedSchema = 2;
 
+    /// <summary>
+    /// Signed-document format of a licence: the value the manager installs and probes with, so the
+    /// evaluator verifies against the same one.
+    /// </summary>
+    public static string DocumentKind => ht.jo.GH();
+
     public const string ProductLokmo = "lokmo";
     public const string ProductDirhex = "dirhex";
 
@@ -76,10 +82,10 @@ public sealed record LicensePayload
     public DateTime? GraceEndsAt { get; init; }
 
     /// <summary>
-    /// A payload without a plan field reads as paid, because the default is Paid.
+    /// A payload without a plan field reads as paid, because the default is Full.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
-    public LicensePlan Plan { get; init; } = LicensePlan.Paid;
+    public LicensePlan Plan { get; init; } = LicensePlan.Full;
     public PlanLimits? Limits { get; init; }
 
     public FiscalServices FiscalServices { get; init; } = FiscalServices.None;

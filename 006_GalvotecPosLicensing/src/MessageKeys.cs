@@ -40,6 +40,11 @@ public static class MessageKeys
 
     public const string CloseOutAvailable = "closeout_available";
 
+    public const string StoreMismatch = "store_mismatch";
+    public const string VirtualMachine = "virtual_machine";
+    public const string GraceEnded = "grace_ended";
+    public const string ClaimUnavailable = "claim_unavailable";
+
     public const string ErrNetwork = "err_network";
     public const string ErrRateLimited = "err_rate_limited";
     /// <summary>

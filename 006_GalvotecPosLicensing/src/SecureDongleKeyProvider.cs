@@ -22,7 +22,7 @@ public abstract class SecureDongleKeyProvider : IHardwareKeyProvider
     public HardwareKeyProbe Probe(LicensePayload license)
     {
         var hw = license.Usb;
-        if (hw is null || hw.Policy == HardwareKeyPolicy.None)
+        if (hw is null || hw.Policy == UsbKeyPolicy.None)
             return new HardwareKeyProbe(Present: true, Matches: true, "hardware_key_not_required");
         // If the policy demands a key but no public key is configured, the probe is rejected
         // before the token is touched.

@@ -5,6 +5,9 @@ namespace Galvotec.Pos.Licensing;
 /// </summary>
 public sealed record FiscalServices
 {
+    /// <summary>No fiscal services carried: no link end date and no devices.</summary>
+    public static FiscalServices None { get; } = new();
+
     /// <summary>
     /// Null means no fiscal link end date is carried.
     /// </summary>

@@ -85,7 +85,7 @@ public static class SubscriptionTerms
                     $"Aboneliğin bitmesine {daysLeft} gün kaldı.");
             }
 
-            return new SubscriptionPhaseInfo(SubscriptionPhase.Trial, expiresAt, graceEndsAt, daysLeft, true,
+            return new SubscriptionPhaseInfo(SubscriptionPhase.TrialActive, expiresAt, graceEndsAt, daysLeft, true,
                 $"Deneme süresinin bitmesine {daysLeft} gün kaldı.");
         }
 

@@ -26,7 +26,7 @@ public sealed class UsbFileKeyProvider : IHardwareKeyProvider
     {
         var usb = license.Usb;
         // A licence with no USB policy passes without scanning any drive.
-        if (usb is null || usb.Policy == HardwareKeyPolicy.None)
+        if (usb is null || usb.Policy == UsbKeyPolicy.None)
             return new HardwareKeyProbe(Present: true, Matches: true, "hardware_key_not_required");
 
         IReadOnlyList<UsbDriveInfo> drives;
@@ -61,7 +61,7 @@ public sealed class UsbFileKeyProvider : IHardwareKeyProvider
             // This is set before signature checking, so an invalid or foreign document still
             // yields a binding mismatch rather than a missing key.
             found = true;
-            var vr = Crypto.SignedDocument.Verify(json, Crypto.LicenseDocumentAnchor.UsbKey, _keys);
+            var vr = Crypto.SignedDocument.Verify(json, Crypto.SignedDocument.UsbKeyFormat, _keys);
             if (!vr.IsValid) { _logger.LogWarning("USB anahtarı belgesi geçersiz: {Detail}", vr.Error); continue; }
             UsbKeyPayload up;
             try

@@ -1,3 +1,5 @@
+using Galvotec.Pos.Licensing.Protocol;
+
 namespace Galvotec.Pos.Licensing.Client;
 
 /// <summary>
@@ -10,7 +12,7 @@ public sealed record CloudResult<T>(bool Success, T? Value, string? ErrorCode, s
     /// Only the NetworkError code counts, so server refusals and rate limits are never mistaken for
     /// lost connectivity.
     /// </summary>
-    public bool IsNetworkError => ErrorCode == LicenseClientErrorCodes.NetworkError;
+    public bool IsNetworkError => ErrorCode == ErrorCodes.Network;
     public static CloudResult<T> Ok(T value) => new(true, value, null, null, null);
     /// <summary>
     /// ServerTime is only set on failures, taken from the server's error body.

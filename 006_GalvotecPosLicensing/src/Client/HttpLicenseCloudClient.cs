@@ -46,7 +46,7 @@ public sealed class HttpLicenseCloudClient : ILicenseCloudClient
         catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
         {
             // Network unreachable — not a rule failure. Policy decides whether to block or continue.
-            return CloudResult<TRes>.Fail(LicenseClientErrorCodes.NetworkError, Messages.Get(LocalMessages.NetworkMessage));
+            return CloudResult<TRes>.Fail(ErrorCodes.Network, Messages.Get(MessageKeys.ErrNetwork));
         }
 
         // Disposal is deferred until the send has succeeded, since a failed send leaves no
@@ -59,13 +59,13 @@ public sealed class HttpLicenseCloudClient : ILicenseCloudClient
                 TRes? data = await response.Content.ReadFromJsonAsync<TRes>(CanonicalJson.Options, ct).ConfigureAwait(false);
                 // A literal JSON null body counts as a malformed reply, not success.
                 return data is null
-                    ? CloudResult<TRes>.Fail(LicenseClientErrorCodes.ServerError, Messages.Get(LocalMessages.ValidateMessage))
+                    ? CloudResult<TRes>.Fail(ErrorCodes.ServerError, Messages.Get(MessageKeys.ErrServerResponseInvalid))
                     : CloudResult<TRes>.Ok(data);
             }
 
             // 429 is mapped before reading the body, so any code in a rate-limit body is ignored.
             if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
-                return CloudResult<TRes>.Fail(LicenseClientErrorCodes.RateLimited, Messages.Get(LocalMessages.RateLimitedMessage));
+                return CloudResult<TRes>.Fail(ErrorCodes.RateLimited, Messages.Get(MessageKeys.ErrRateLimited));
 
             // A non-2xx body still gets a shot at classification before falling back to a generic server error.
             ErrorResponse? apiError = null;
@@ -80,11 +80,11 @@ public sealed class HttpLicenseCloudClient : ILicenseCloudClient
             // status number.
             return apiError is { Code.Length: > 0 }
                 ? CloudResult<TRes>.Fail(apiError.Code, apiError.Message, apiError.ServerTime)
-                : CloudResult<TRes>.Fail(LicenseClientErrorCodes.ServerError, Messages.Format(LocalMessages.HttpErrorFormat, (int)response.StatusCode));
+                : CloudResult<TRes>.Fail(ErrorCodes.ServerError, Messages.Format(MessageKeys.ErrServerStatus, (int)response.StatusCode));
         }
         catch (JsonException)
         {
-            return CloudResult<TRes>.Fail(LicenseClientErrorCodes.ServerError, Messages.Get(LocalMessages.ValidateMessage));
+            return CloudResult<TRes>.Fail(ErrorCodes.ServerError, Messages.Get(MessageKeys.ErrServerResponseInvalid));
         }
     }
 }

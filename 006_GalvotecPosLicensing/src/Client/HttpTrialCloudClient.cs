@@ -22,7 +22,7 @@ public interface ITrialCloudClient
     Task<CloudResult<TrialOtpEmailResponse>> SendOtpEmailAsync(
         TrialOtpEmailRequest request, CancellationToken ct = default)
         => Task.FromResult(CloudResult<TrialOtpEmailResponse>.Fail(
-            ErrorCodes.NotConfigured, Messages.Get(MessageKeys.Network_Generic)));
+            ErrorCodes.NotConfigured, Messages.Get(MessageKeys.ErrNetwork)));
 }
 
 /// <summary>HttpClient üzerinden deneme uç noktası istemcisi.
@@ -58,12 +58,12 @@ public sealed class HttpTrialCloudClient : ITrialCloudClient
 
     public Task<CloudResult<TrialOtpResponse>> SendOtpAsync(
         TrialOtpRequest request, CancellationToken ct = default)
-        => SendAsync<TrialOtpRequest, TrialOtpResponse>(Endpoints.Otp, request, null, ct);
+        => SendAsync<TrialOtpRequest, TrialOtpResponse>(TrialRoutes.SendOtp, request, null, ct);
 
     public Task<CloudResult<TrialOtpEmailResponse>> SendOtpEmailAsync(
         TrialOtpEmailRequest request, CancellationToken ct = default)
         => SendAsync<TrialOtpEmailRequest, TrialOtpEmailResponse>(
-            Endpoints.OtpEmail, request, null, ct);
+            TrialRoutes.SendOtpEmail, request, null, ct);
 
     public async Task<CloudResult<TrialStartResponse>> StartAsync(
         TrialStartRequest request, CancellationToken ct = default)
@@ -73,12 +73,12 @@ public sealed class HttpTrialCloudClient : ITrialCloudClient
         if (string.IsNullOrWhiteSpace(request.IdempotencyKey))
             request = request with
             {
-                IdempotencyKey = Endpoints.IdempotencyHeader
+                IdempotencyKey = TrialRoutes.IdempotencyHeader
                     + request.ChallengeId.ToString("N")
             };
 
         var result = await SendAsync<TrialStartRequest, TrialStartResponse>(
-            Endpoints.Start, request, request.IdempotencyKey, ct).ConfigureAwait(false);
+            TrialRoutes.Start, request, request.IdempotencyKey, ct).ConfigureAwait(false);
 
         // yalnız geçici hatalarda (ağ / sunucu) aynı anahtarla yeniden denenir
         foreach (var delay in StartRetryDelays)
@@ -94,7 +94,7 @@ public sealed class HttpTrialCloudClient : ITrialCloudClient
             // exceed 45 s in total.
             await Task.Delay(delay, ct).ConfigureAwait(false);
             result = await SendAsync<TrialStartRequest, TrialStartResponse>(
-                Endpoints.Start, request, request.IdempotencyKey, ct).ConfigureAwait(false);
+                TrialRoutes.Start, request, request.IdempotencyKey, ct).ConfigureAwait(false);
         }
         return result;
     }
@@ -117,14 +117,14 @@ public sealed class HttpTrialCloudClient : ITrialCloudClient
             // A null or empty key adds no header, which is why only the start call sends it.
             if (!string.IsNullOrEmpty(idempotencyKey))
                 message.Headers.TryAddWithoutValidation(
-                    Endpoints.IdempotencyHeader, idempotencyKey);
+                    TrialRoutes.IdempotencyHeader, idempotencyKey);
             response = await _http.SendAsync(message, cts.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException)
                                    && !ct.IsCancellationRequested)
         {
             return CloudResult<TRes>.Fail(ErrorCodes.Network,
-                Messages.Get(MessageKeys.Network_Generic));
+                Messages.Get(MessageKeys.ErrNetwork));
         }
 
         // yanıt, gövde okunduktan sonra dispose edilir
@@ -139,7 +139,7 @@ public sealed class HttpTrialCloudClient : ITrialCloudClient
                 // A 2xx response whose JSON is "null" counts as a server error, never as success.
                 return body is null
                     ? CloudResult<TRes>.Fail(ErrorCodes.ServerError,
-                        Messages.Get(MessageKeys.Server_Error))
+                        Messages.Get(MessageKeys.ErrServerResponseInvalid))
                     : CloudResult<TRes>.Ok(body);
             }
 
@@ -162,17 +162,17 @@ public sealed class HttpTrialCloudClient : ITrialCloudClient
             // 429 maps to the rate-limit code; every other non-success status becomes a server
             // error carrying the numeric status in its message.
             return response.StatusCode == System.Net.HttpStatusCode.TooManyRequests
-                ? CloudResult<TRes>.Fail(ErrorCodes.RateLimit,
-                    Messages.Get(MessageKeys.RateLimited))
+                ? CloudResult<TRes>.Fail(ErrorCodes.RateLimited,
+                    Messages.Get(MessageKeys.ErrRateLimited))
                 : CloudResult<TRes>.Fail(ErrorCodes.ServerError,
-                    Messages.Format(MessageKeys.Server_ErrorHttpTemplate, (int)response.StatusCode));
+                    Messages.Format(MessageKeys.ErrServerStatus, (int)response.StatusCode));
         }
         catch (System.Text.Json.JsonException)
         {
             // This catches malformed JSON in a success body; a malformed error body is already
             // absorbed above.
             return CloudResult<TRes>.Fail(ErrorCodes.ServerError,
-                Messages.Get(MessageKeys.Server_Error));
+                Messages.Get(MessageKeys.ErrServerResponseInvalid));
         }
     }
 }

@@ -16,9 +16,9 @@ public interface ILicenseCloudClient
 
     /// <summary>POS precheck: the cloud checks whether a license already exists for the login and returns a verification ticket. The default implementation reports the call as unavailable.</summary>
     Task<CloudResult<LicenseClaimStartResponse>> StartClaimAsync(LicenseClaimStartRequest request, CancellationToken ct = default)
-        => Task.FromResult(CloudResult<LicenseClaimStartResponse>.Fail(LicenseClientErrorCodes.ServerError, LocalMessages.ClaimUnavailableMessage));
+        => Task.FromResult(CloudResult<LicenseClaimStartResponse>.Fail(ErrorCodes.ServerError, MessageKeys.ClaimUnavailable));
 
     /// <summary>After confirming setup access (proving they are the business), exchange the ticket for a license response.</summary>
     Task<CloudResult<LicenseResponse>> VerifyClaimAsync(LicenseClaimVerifyRequest request, CancellationToken ct = default)
-        => Task.FromResult(CloudResult<LicenseResponse>.Fail(LicenseClientErrorCodes.ServerError, LocalMessages.ClaimUnavailableMessage));
+        => Task.FromResult(CloudResult<LicenseResponse>.Fail(ErrorCodes.ServerError, MessageKeys.ClaimUnavailable));
 }

@@ -39,21 +39,21 @@ public sealed class LicenseManager
         ILicenseStore licenseStore,
         ISecureStateStore stateStore,
         IDeviceKeyStore deviceKeyStore,
-        IHardwareInfoSource hardware,
-        IHardwareKeyProvider? usb = null,
-        ILicenseCloudClient? cloud = null,
+        IHardwareInfoSource hardwareInfoSource,
+        IHardwareKeyProvider? hardwareKeyProvider = null,
+        ILicenseCloudClient? cloudClient = null,
         ISystemClock? clock = null,
         ILogger<LicenseManager>? logger = null,
-        ITrialCloudClient? trial = null)
+        ITrialCloudClient? trialClient = null)
     {
         _options = options;
         _licenseStore = licenseStore;
         _stateStore = stateStore;
         _deviceKeyStore = deviceKeyStore;
-        _hardware = hardware;
-        _usb = usb;
-        _cloud = cloud;
-        _trial = trial;
+        _hardware = hardwareInfoSource;
+        _usb = hardwareKeyProvider;
+        _cloud = cloudClient;
+        _trial = trialClient;
         _clock = clock ?? SystemClock.Instance;
         _evaluator = new LicenseEvaluator(options.KeyRing, _clock);
         _logger = logger ?? NullLogger<LicenseManager>.Instance;
@@ -657,6 +657,7 @@ public sealed class LicenseManager
             DeviceId = license.DeviceId,
             Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
             Nonce = DeviceRequestSigning.NewNonce(),
+            Signature = null,
             Fingerprint = new Dictionary<string, string>(Fingerprint.Components),
             AppVersion = _options.AppVersion,
             Flags = includeFlags

@@ -6,9 +6,9 @@ namespace Galvotec.Pos.Licensing.Client;
 public sealed class LicenseManagerOptions
 {
     // The value of `$product` in the canonical token payload.
-    public string Product { get; init; } = LicensingProducts.Pos;
+    public string Product { get; init; } = LicensePayload.ProductLokmo;
     // Used for business-side reporting and for activation requests.
-    public string Role { get; init; } = LicensingRoles.Pos;
+    public string Role { get; init; } = Protocol.HardwareRole.Kasa;
     public string? AppVersion { get; init; }
     /// <summary>
     /// Stable unless set otherwise.

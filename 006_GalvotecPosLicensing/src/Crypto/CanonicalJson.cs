@@ -11,7 +11,7 @@ namespace Galvotec.Pos.Licensing.Crypto;
 /// name ordinally at every depth, no whitespace, null members omitted, dates as UTC truncated to whole
 /// seconds (<c>"yyyy-MM-dd'T'HH:mm:ss'Z'"</c>). Verify by canonicalize-and-compare against the received bytes.
 /// </summary>
-public static class CanonicalJson
+public static partial class CanonicalJson
 {
     private static readonly JsonSerializerOptions s_options = Build();
 

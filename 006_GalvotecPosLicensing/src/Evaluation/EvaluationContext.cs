@@ -28,5 +28,5 @@ public sealed record EvaluationContext
     public bool IsVirtualMachine { get; init; }
 
     /// <summary>Product this installation runs as; a license with a different <c>product</c> is invalid.</summary>
-    public string ExpectedProduct { get; init; } = LicenseAppInfo.DefaultProduct;
+    public string ExpectedProduct { get; init; } = LicensePayload.ProductLokmo;
 }

@@ -29,13 +29,13 @@ public sealed class LicenseEvaluator
     {
         if (string.IsNullOrWhiteSpace(ctx.SignedLicense))
         {
-            return Locked(LicenseState.NotActivated, LicenseMessageKeys.NotActivated);
+            return Locked(LicenseState.NotActivated, MessageKeys.NotActivated);
         }
 
         var verify = SignedDocument.Verify(ctx.SignedLicense, LicensePayload.DocumentKind, _keyRing);
         if (!verify.IsValid)
         {
-            return Locked(LicenseState.Invalid, LicenseMessageKeys.InvalidLicense);
+            return Locked(LicenseState.Invalid, MessageKeys.Invalid);
         }
 
         LicensePayload payload;
@@ -45,43 +45,43 @@ public sealed class LicenseEvaluator
         }
         catch (Exception)
         {
-            return Locked(LicenseState.Invalid, LicenseMessageKeys.InvalidLicense);
+            return Locked(LicenseState.Invalid, MessageKeys.Invalid);
         }
 
         if (payload.Schema > 2)
         {
             // A newer server wrote this; this build cannot judge it safely.
-            return Locked(LicenseState.Invalid, LicenseMessageKeys.InvalidLicense);
+            return Locked(LicenseState.Invalid, MessageKeys.Invalid);
         }
 
         if (!string.Equals(payload.EffectiveProduct, ctx.ExpectedProduct, StringComparison.Ordinal))
         {
-            return Locked(LicenseState.Invalid, LicenseMessageKeys.InvalidLicense);
+            return Locked(LicenseState.Invalid, MessageKeys.Invalid);
         }
 
         // Schema 2 and this product only occur together; any other pairing is invalid.
         if ((payload.Schema == 2)
-            != (payload.EffectiveProduct == TariffCatalog.SuperadminProduct))
+            != (payload.EffectiveProduct == LicensePayload.ProductDirhex))
         {
-            return Locked(LicenseState.Invalid, LicenseMessageKeys.InvalidLicense);
+            return Locked(LicenseState.Invalid, MessageKeys.Invalid);
         }
 
         // Out of band: takes priority over every grace lease.
         if (payload.Status == LicenseRecordStatus.Revoked)
         {
-            return Locked(LicenseState.Revoked, LicenseMessageKeys.Revoked, payload, null);
+            return Locked(LicenseState.Revoked, MessageKeys.Revoked, payload, null);
         }
 
         if (payload.Status == LicenseRecordStatus.Suspended)
         {
-            return Locked(LicenseState.Suspended, LicenseMessageKeys.Suspended, payload, null);
+            return Locked(LicenseState.Suspended, MessageKeys.Suspended, payload, null);
         }
 
         // Hardware binding is mandatory: a machine that no longer matches is locked.
         var match = FingerprintMatcher.Match(payload.Hardware.Components, ctx.CurrentFingerprint, payload.Hardware.MinMatch);
         if (!match.IsMatch)
         {
-            return Locked(LicenseState.HardwareMismatch, LicenseMessageKeys.HardwareMismatch, payload);
+            return Locked(LicenseState.HardwareMismatch, MessageKeys.HardwareMismatch, payload);
         }
 
         var observedNow = _clock.UtcNow;
@@ -118,7 +118,7 @@ public sealed class LicenseEvaluator
                 return Stamp(new LicenseStatus
                 {
                     State = LicenseState.TrialExpired,
-                    Message = Messages.Get(LicenseMessageKeys.TrialExpired),
+                    Message = Messages.Get(MessageKeys.TrialExpired),
                     Capabilities = OperationCapabilities.TrialExpired,
                     License = payload,
                     Modules = understood,
@@ -127,7 +127,7 @@ public sealed class LicenseEvaluator
                 });
 
             case LicenseTermOutcome.SubscriptionExpired:
-                return Stamp(Locked(LicenseState.Expired, LicenseMessageKeys.SubscriptionExpired, payload, understood));
+                return Stamp(Locked(LicenseState.Expired, MessageKeys.Expired, payload, understood));
         }
 
         if (term.Warning is { } termWarning)
@@ -176,19 +176,19 @@ public sealed class LicenseEvaluator
 
         if (payload.Usb?.Policy == UsbKeyPolicy.Warn && ctx.UsbProbe is { Present: false })
         {
-            warnings.Add(Messages.Get(LicenseMessageKeys.UsbKeyMissing));
+            warnings.Add(Messages.Get(MessageKeys.UsbKeyMissing));
         }
 
         // Rollback, tampering, lease end and a missing key all yield restricted mode and keep the
         // warnings gathered so far; the first that applies wins.
         if (rollback)
         {
-            return Stamp(Stamped(LicenseState.Rollback, LicenseMessageKeys.ClockRollbackDetected, payload, warnings, understood));
+            return Stamp(Stamped(LicenseState.Rollback, MessageKeys.Rollback, payload, warnings, understood));
         }
 
         if (heartbeatGap)
         {
-            return Stamp(Stamped(LicenseState.ClockTampered, LicenseMessageKeys.ClockTampered, payload, warnings, understood));
+            return Stamp(Stamped(LicenseState.ClockTampered, MessageKeys.ClockTampered, payload, warnings, understood));
         }
 
         if (leaseExpired)
@@ -197,23 +197,23 @@ public sealed class LicenseEvaluator
             // instead of restricted mode.
             return Stamp(
                 payload.HardLockOnLeaseEnd
-                    ? StampedLocked(LicenseState.LeaseExpired, LicenseMessageKeys.LeaseExpired, payload)
-                    : Stamped(LicenseState.LeaseExpired, LicenseMessageKeys.LeaseExpired, payload, warnings, understood));
+                    ? StampedLocked(LicenseState.LeaseExpired, MessageKeys.LeaseExpired, payload)
+                    : Stamped(LicenseState.LeaseExpired, MessageKeys.LeaseExpired, payload, warnings, understood));
         }
 
         if (usbKeyMissing)
         {
-            return Stamp(Stamped(LicenseState.UsbKeyMissing, LicenseMessageKeys.UsbKeyMissing, payload, warnings, understood));
+            return Stamp(Stamped(LicenseState.UsbKeyMissing, MessageKeys.UsbKeyMissing, payload, warnings, understood));
         }
 
         if (ctx.StateMismatch)
         {
-            warnings.Add(LicenseMessageKeys.StoreMismatch);
+            warnings.Add(MessageKeys.StoreMismatch);
         }
 
         if (ctx.IsVirtualMachine)
         {
-            warnings.Add(LicenseMessageKeys.VirtualMachine);
+            warnings.Add(MessageKeys.VirtualMachine);
         }
 
         var daysLeft = (effectiveUntil - trustedNow).TotalDays;
@@ -222,7 +222,7 @@ public sealed class LicenseEvaluator
         {
             // A lapsed lease never reaches here, so daysLeft is at least zero. Ceiling rounds 2.1
             // days up to 3.
-            warnings.Add(Messages.Format(LicenseMessageKeys.LeaseExpiresIn, Math.Max(0, (int)Math.Ceiling(daysLeft))));
+            warnings.Add(Messages.Format(MessageKeys.ValidOfflineWarn, Math.Max(0, (int)Math.Ceiling(daysLeft))));
             refresh = true;
         }
 
@@ -232,13 +232,13 @@ public sealed class LicenseEvaluator
         // The grace window outranks plain warnings: its state and message come from the term
         // result.
         var state = drifting
-            ? LicenseState.GracePeriod
-            : (warnings.Count > 0 ? LicenseState.Warning : LicenseState.Active);
+            ? LicenseState.SubscriptionGrace
+            : (warnings.Count > 0 ? LicenseState.ValidWithWarnings : LicenseState.Valid);
 
         return Stamp(new LicenseStatus
         {
             State = state,
-            Message = drifting ? term.Warning : Messages.Get(LicenseMessageKeys.Active),
+            Message = drifting ? term.Warning : Messages.Get(MessageKeys.Valid),
             Capabilities = term.Outcome == LicenseTermOutcome.TrialActive ? OperationCapabilities.TrialActive : OperationCapabilities.Full,
             License = payload,
             Modules = understood,
@@ -294,7 +294,7 @@ public sealed class LicenseEvaluator
             Modules = state == LicenseState.Expired && OperationCapabilities.ForExpired(lic).CanViewData
                 ? modules?.ToList() ?? []
                 : [],
-            Warnings = [Messages.Get(LicenseMessageKeys.GraceEnded)],
+            Warnings = [Messages.Get(MessageKeys.GraceEnded)],
             RefreshRecommended = true,
         };
 
@@ -307,7 +307,7 @@ public sealed class LicenseEvaluator
     private static LicenseStatus Stamped(LicenseState state, string messageKey, LicensePayload lic, List<string> warnings, IReadOnlyCollection<LicenseModule>? modules = null) => new()
     {
         State = state,
-        Message = Messages.Get(messageKey) + " — " + Messages.Get(LicenseMessageKeys.RestrictedMode),
+        Message = Messages.Get(messageKey) + " — " + Messages.Get(MessageKeys.RestrictedMode),
         Capabilities = OperationCapabilities.Restricted,
         License = lic,
         Modules = modules ?? lic.Modules.Distinct().ToArray(),

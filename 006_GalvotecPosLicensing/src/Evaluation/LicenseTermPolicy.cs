@@ -44,7 +44,7 @@ public static class LicenseTermPolicy
             // A trial with no end date cannot be timed, so it locks straight away instead of
             // running open-ended.
             if (lic.ExpiresAt is null)                       // no trial window defined
-                return new(LicenseTermOutcome.TrialLocked, modules, DaysLeft: 0);
+                return new(LicenseTermOutcome.TrialExpired, modules, DaysLeft: 0);
         }
         // Subscription phases return early; any other phase falls through to the perpetual rules
         // below.
@@ -53,15 +53,15 @@ public static class LicenseTermPolicy
         {
             case SubscriptionPhase.TrialActive:
                 return new(LicenseTermOutcome.TrialActive, modules,
-                    Message: Messages.Format(ht.jo.Ce(), phase.DaysLeft), DaysLeft: phase.DaysLeft);
+                    Warning: Messages.Format(ht.jo.Ce(), phase.DaysLeft), DaysLeft: phase.DaysLeft);
             case SubscriptionPhase.TrialEnded:
-                return new(LicenseTermOutcome.TrialLocked, modules, DaysLeft: 0);
+                return new(LicenseTermOutcome.TrialExpired, modules, DaysLeft: 0);
             case SubscriptionPhase.Grace:
                 // Clamped so the last partial day still reads as 1 day left, never 0, while grace
                 // is in force.
                 var grace = Math.Max(1, phase.DaysLeft);
                 return new(LicenseTermOutcome.SubscriptionGrace, modules, GraceEndsAt: phase.GraceEndsAt,
-                    Message: Messages.Format(ht.jo.Cg(), grace), DaysLeft: grace);
+                    Warning: Messages.Format(ht.jo.Cg(), grace), DaysLeft: grace);
             case SubscriptionPhase.Locked:
                 return new(LicenseTermOutcome.SubscriptionExpired, modules, GraceEndsAt: phase.GraceEndsAt, DaysLeft: 0);
         }
@@ -74,16 +74,16 @@ public static class LicenseTermPolicy
                 // Past services-until the licence stays Valid; only the renewal-lapsed modules are
                 // dropped.
                 modules.RemoveAll(m => ModuleCatalog.RenewalLapsedExcluded.Contains(m));
-                return new(LicenseTermOutcome.Valid, modules,
-                    Message: Messages.Get(ht.jo.Ch()), DaysLeft: 0);
+                return new(LicenseTermOutcome.Active, modules,
+                    Warning: Messages.Get(ht.jo.Ch()), DaysLeft: 0);
             }
 
             // Ceiling counts a partial day as a full one: 29.2 days left gives 30, which is still
             // inside the 30-day warning.
             var days = (int)Math.Ceiling((servicesUntil - trustedNow).TotalDays);
             return days <= RenewalWarningDays
-                ? new(LicenseTermOutcome.Valid, modules, Message: Messages.Format(ht.jo.Ci(), Math.Max(1, days)), DaysLeft: days)
-                : new(LicenseTermOutcome.Valid, modules, DaysLeft: days);
+                ? new(LicenseTermOutcome.Active, modules, Warning: Messages.Format(ht.jo.Ci(), Math.Max(1, days)), DaysLeft: days)
+                : new(LicenseTermOutcome.Active, modules, DaysLeft: days);
         }
 
         // Updates-until grace for purchased licences (REQ-005.28: 3 days after updates-until, explicit legacy
@@ -99,13 +99,13 @@ public static class LicenseTermPolicy
                 // Ceiling and the floor of 1 keep the last hours of grace showing as 1 day.
                 var days = Math.Max(1, (int)Math.Ceiling((until - trustedNow).TotalDays));
                 return new(LicenseTermOutcome.SubscriptionGrace, modules, GraceEndsAt: until,
-                    Message: Messages.Format(ht.jo.Cg(), days), DaysLeft: days);
+                    Warning: Messages.Format(ht.jo.Cg(), days), DaysLeft: days);
             }
 
             return new(LicenseTermOutcome.SubscriptionExpired, modules, GraceEndsAt: until, DaysLeft: 0);
         }
 
-        return new(LicenseTermOutcome.Valid, modules);
+        return new(LicenseTermOutcome.Active, modules);
     }
 
     /// <summary>FREE RULE (licensing.md §3.9.1): while full access is active, only the trial-stage exclusions

@@ -4,6 +4,6 @@ namespace Galvotec.Pos.Licensing.Evaluation;
 public sealed record LicenseTermResult(
     LicenseTermOutcome Outcome,
     IReadOnlyList<LicenseModule> Modules,
-    DateTime? GraceEndsAt,
-    string? Warning,
+    DateTime? GraceEndsAt = null,
+    string? Warning = null,
     int? DaysLeft = null);

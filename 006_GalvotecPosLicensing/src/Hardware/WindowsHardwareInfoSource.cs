@@ -40,7 +40,7 @@ public sealed class WindowsHardwareInfoSource : IHardwareInfoSource
             CpuId = Read("SELECT ProcessorId FROM Win32_Processor", "ProcessorId"),
             SystemDiskSerial = ReadSystemDiskSerial(),
             BiosSerial = Read("SELECT SerialNumber FROM Win32_BIOS", "SerialNumber"),
-            TpmEkPublic = TpmEk.ReadEkPublic(_logger),
+            TpmEkPublic = WindowsBinding.TryReadEkPublicBlob(_logger),
             MachineName = Environment.MachineName,
             OsVersion = Environment.OSVersion.VersionString,
             Vm = ReadVirtualMachineInfo()

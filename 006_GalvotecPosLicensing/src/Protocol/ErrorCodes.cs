@@ -37,4 +37,6 @@ public static class ErrorCodes
     /// </summary>
     public const string Network = "network";
     public const string ServerError = "server_error";
+    /// <summary>No client is configured for the call.</summary>
+    public const string NotConfigured = "not_configured";
 }

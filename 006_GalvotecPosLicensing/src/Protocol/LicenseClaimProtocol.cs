@@ -28,5 +28,5 @@ public sealed record LicenseClaimVerifyRequest
     /// Activation data is sent only at verification, together with the claim id from the start
     /// response.
     /// </summary>
-    public ActivationRequest Activation { get; init; } = new();
+    public ActivationRequest Activation { get; init; }
 }

@@ -1,5 +1,3 @@
-using Galvotec.Pos.Licensing.Models;
-
 namespace Galvotec.Pos.Licensing.Protocol;
 
 /// <summary>Response shapes of the license API.</summary>

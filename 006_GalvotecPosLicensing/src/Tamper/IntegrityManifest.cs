@@ -102,7 +102,7 @@ public static class IntegrityManifest
     /// <para/>
     /// Also detects unexpected binaries: every <c>.dll</c>/<c>.exe</c> file under
     /// <paramref name="baseDirectory"/> that is <em>not</em> listed in the manifest under its
-    /// base-relative forward-slash path triggers <see cref="ManifestStatus.Tampered"/>.
+    /// base-relative forward-slash path triggers <see cref="ManifestStatus.Mismatch"/>.
     /// </summary>
     public static ManifestCheck Check(
         string? signedManifest,
@@ -222,7 +222,7 @@ public static class IntegrityManifest
         }
 
         // details can hold read-failure entries even when the status is Verified.
-        return new ManifestCheck(state.failed ? ManifestStatus.Tampered : ManifestStatus.Verified, kid, manifest.Version, state.details);
+        return new ManifestCheck(state.failed ? ManifestStatus.Mismatch : ManifestStatus.Valid, kid, manifest.Version, state.details);
     }
 
     /// <summary>

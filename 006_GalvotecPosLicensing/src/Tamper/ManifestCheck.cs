@@ -1,5 +1,3 @@
-using Galvotec.Pos.Licensing.Surfaces;
-
 namespace Galvotec.Pos.Licensing.Tamper;
 
 /// <summary>

@@ -17,7 +17,7 @@ public sealed record StartupIntegrityResult
     public IntegrityVerdict Verdict { get; init; } = IntegrityVerdict.Verified;
 
     /// <summary>Manifest denetiminin nasıl sonuçlandığı.</summary>
-    public ManifestStatus ManifestStatus { get; init; } = ManifestStatus.Verified;
+    public ManifestStatus ManifestStatus { get; init; } = ManifestStatus.Valid;
 
     /// <summary>Ham ve değiştirilmemiş bütünlük gözlemi.</summary>
     public TamperSignals Observed { get; init; } = new();
@@ -134,28 +134,27 @@ public static class StartupIntegrity
         ManifestCheck manifest;
         try
         {
-            byte[]? raw = IntegrityManifest.ReadManifestFile(options.BaseDirectory, options.ManifestFileName);
-            IntegrityKeyRing ring = options.KeyRing ?? IntegrityKeyRing.Default;
-            // Missing dependency files are tolerated here; only managed files in the manifest
-            // decide the status.
-            manifest = IntegrityManifest.Check(raw, options.BaseDirectory, ring, options.Component, dependenciesMayBeAbsent: true);
+            string? raw = IntegrityManifest.ReadManifestFile(options.BaseDirectory, options.ManifestFileName);
+            LicenseKeyRing ring = options.KeyRing ?? IntegrityKeyRing.Default;
+            manifest = IntegrityManifest.Check(raw, options.BaseDirectory, ring, options.Component);
         }
         catch (Exception ex)
         {
-            // Any unexpected exception counts as Invalid. Invalid is neither unsigned nor tampered
-            // below, so on its own it gives a Verified verdict.
+            // Any unexpected exception counts as Invalid, which fails integrity below like a bad
+            // signature.
             manifest = new ManifestCheck(ManifestStatus.Invalid, null, null,
                 new[] { "Manifest doğrulanırken beklenmeyen kritik özel durum: " + ex.GetType().Name });
         }
 
         observedDetails.AddRange(manifest.Details);
         ManifestStatus st = manifest.Status;
-        // Missing and Unsigned are treated alike: on a development channel they give
-        // UnsignedDevelopmentBuild, and on the production channel they give a failure.
-        bool unsigned = st is ManifestStatus.Missing or ManifestStatus.Unsigned;
-        // Example: Unsigned on the production channel sets integrityFailed; the same status off
+        // Missing and UnknownKey (no signature this build trusts) are treated alike: on a
+        // development channel they give UnsignedDevelopmentBuild, and on the production channel
+        // they give a failure.
+        bool unsigned = st is ManifestStatus.Missing or ManifestStatus.UnknownKey;
+        // Example: UnknownKey on the production channel sets integrityFailed; the same status off
         // production only marks the build as unsigned.
-        bool integrityFailed = (st is ManifestStatus.TamperDetected or ManifestStatus.SignatureInvalid) || (unsigned && productionChannel);
+        bool integrityFailed = (st is ManifestStatus.Mismatch or ManifestStatus.Invalid) || (unsigned && productionChannel);
         if (unsigned && productionChannel)
         {
             observedDetails.Add("İmzalı kanalda yönetilen dosya değişikliği: bütünlük tehlikelidir");

@@ -26,5 +26,7 @@ public enum FiscalErrorCode
     InvalidState = 17,
     RecoveryRequired = 18,
     NotConfigured = 19,
+    PaymentFailed = 20,
+    Unknown = 21,
     DeviceError = 99
 }

@@ -19,6 +19,12 @@ public sealed record FiscalReturnLine
 
     /// <summary>Original position of the sale line on the receipt. <c>null</c> when unknown.</summary>
     public int? ItemIndex { get; init; }
+
+    /// <summary>Unit of the line, matched against the sale line's unit.</summary>
+    public string? Unit { get; init; }
+
+    /// <summary>Stock (product) id, matched first against the sale lines. <c>null</c> when unknown.</summary>
+    public long? StockId { get; init; }
 }
 
 /// <summary>

@@ -35,4 +35,10 @@ public sealed record FiscalSaleLine
 
     /// <summary>POS reports the line was removed from the bill.</summary>
     public bool Removed { get; init; }
+
+    /// <summary>Unit of the line, when the device reports one.</summary>
+    public string? Unit { get; init; }
+
+    /// <summary>Stock (product) id of the line, when known.</summary>
+    public long? StockId { get; init; }
 }

@@ -175,7 +175,7 @@ public sealed class SimulatorFiscalDevice : FiscalDeviceBase
                 throw new FiscalException(FiscalErrorCode.InvalidState, "Ödeme başladıktan sonra indirim uygulanamaz.");
             // A percent discount must be between 0 and 100. A fixed-amount discount only has to be
             // non-negative. A new discount replaces the previous one rather than stacking with it.
-            if (discount.Value < 0 || (discount.Kind == AdjustmentKind.Percent && discount.Value > 100))
+            if (discount.Value < 0 || (discount.Kind == FiscalAdjustmentKind.Percent && discount.Value > 100))
                 throw new FiscalException(FiscalErrorCode.ValidationError, "Geçersiz indirim.");
 
             r.Discount = discount;

@@ -216,7 +216,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
         };
         // SaleNumber is preferred, and OrderNo is sent only when the device gave no sale number.
         if (target.SaleNumber != null) sale["SaleNumber"] = target.SaleNumber; else sale["OrderNo"] = target.OrderNo;
-        try { await SendAsync("/AbandonSuspendedSale", new JsonObject { ["Sale"] = sale }, cts.Token, contentWrapper: true).ConfigureAwait(false); }
+        try { await SendAsync("/AbandonSuspendedSale", new JsonObject { ["Sale"] = sale }, cts.Token, delivered: true).ConfigureAwait(false); }
         catch (PavoApiException e) { throw e.ToFiscal(); }
         await WriteJournalAsync("AbandonPendingSale", new { target.SaleNumber, target.OrderNo, target.Total, reason }, FiscalResult.Ok(Now)).ConfigureAwait(false);
         var b = _basket;

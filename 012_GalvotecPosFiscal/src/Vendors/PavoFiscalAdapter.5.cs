@@ -80,7 +80,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
     }
 
     private async Task<JsonNode?> PostRawAsync(string path, JsonObject body,
-        CancellationToken ct, bool delivered)
+        CancellationToken ct, bool delivered = false)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path);
         req.Content = new StringContent(body.ToJsonString(JsonWrite), Encoding.UTF8,
@@ -263,7 +263,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
         if (state.deadline > state.hardDeadline) state.deadline = state.hardDeadline;
     }
 
-    private readonly record struct MealRoute(int Mediator, bool External);
+    private readonly record struct MealRoute(int Mediator, bool External = false);
 
     private sealed record ZList(
         PavoFiscalAdapter.ZListKind Kind,

@@ -12,7 +12,7 @@ namespace Galvotec.Pos.Fiscal.Vendors;
 
 public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSaleRegistry, IFiscalPendingSales, IFiscalBankEndOfDay, IFiscalSplitReceiptPolicy, IFiscalPaymentAbort, IFiscalDeviceEDocumentIssuer, IFiscalPartialReturn, IFiscalZBaseline
 {
-	protected override async Task<FiscalResult> ExecuteAsync(GmpOperation operation, CancellationToken ct)
+	protected override async Task<FiscalResult> ExecuteOperationAsync(GmpOperation operation, CancellationToken ct)
 	{
 		switch (operation)
 		{
@@ -124,7 +124,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
 				}
 
 				var zResult = await ZReportAsync(ct).ConfigureAwait(false);
-				return await WithZSummaryAsync(zResult).ConfigureAwait(false);
+				return await AttachZReportAsync(zResult).ConfigureAwait(false);
 			}
 
 			case GmpOperation.PrintInfoReceipt:
@@ -135,7 +135,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
 		}
 	}
 
-	public override async Task<FiscalStatus> QueryStatusAsync(CancellationToken ct)
+	protected override async Task<FiscalStatus> QueryStatusAsync(CancellationToken ct)
 	{
 		await SendAsync("/Ping", null, ct, false).ConfigureAwait(false);
 		var basket = _basket;

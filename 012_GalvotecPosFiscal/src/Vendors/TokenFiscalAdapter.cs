@@ -117,7 +117,7 @@ public sealed class TokenFiscalAdapter : TokenAdapterBase
         }
         return Task.FromResult(new FiscalStatus
         {
-            ConnectionState = _isConnected ? FiscalConnectionState.Ready : FiscalConnectionState.Disconnected,
+            ConnectionState = _isConnected ? FiscalConnectionState.Connected : FiscalConnectionState.Disconnected,
             LastError = _isConnected ? FiscalErrorCode.None : FiscalErrorCode.NotConnected,
             CashierLoggedIn = true,
             Timestamp = Now

@@ -154,7 +154,7 @@ public abstract class TokenAdapterBase : GmpVendorAdapterBase {
                 // Ödeme tamamlanmadıysa belirsiz gönderimin sonucu sorgulanır.
                 if (_completed is null) return await RetryCloseAsync(ct).ConfigureAwait(false);
                 // The stored result keeps its data, but the timestamp is refreshed to close time.
-                var closed = _completed.Value with { Timestamp = Now };
+                var closed = _completed with { Timestamp = Now };
                 _basket = null;
                 _completed = null;
                 return closed;
