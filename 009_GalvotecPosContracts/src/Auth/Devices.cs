@@ -19,6 +19,12 @@ public enum DeviceIntegrityVerdict
     Unverified = 2,
 
     TamperingDetected = 3,
+
+    /// <summary>Developer signature; not checked against the release certificate.</summary>
+    UnsignedDevelopmentBuild = Unverified,
+
+    /// <summary>The signature did not match; the release package may have been changed.</summary>
+    Tampered = TamperingDetected,
 }
 
 /// <summary>

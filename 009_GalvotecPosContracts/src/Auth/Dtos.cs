@@ -15,8 +15,8 @@ public sealed record RegisterDeviceRequest
     /// <summary>
     /// EnumDataType rejects numeric values that bind to DeviceKind but match no defined member.
     /// </summary>
-    [EnumDataType(typeof(DeviceKind))]
-    public DeviceKind Kind { get; init; } = DeviceKind.Desktop;
+    [EnumDataType(typeof(Contracts.DeviceKind))]
+    public Contracts.DeviceKind Kind { get; init; } = Contracts.DeviceKind.Desktop;
 
     /// <summary>Manager PIN — the authorisation for creating device credentials.</summary>
     [Required, Pin]

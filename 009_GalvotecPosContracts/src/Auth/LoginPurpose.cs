@@ -7,5 +7,7 @@ public enum LoginPurpose
     /// default(LoginPurpose) is Normal, so an unset value means a normal login.
     /// </summary>
     Normal = 0,
+    /// <summary>The normal working login under the name the login request uses.</summary>
+    Work = Normal,
     CloseOut = 1
 }

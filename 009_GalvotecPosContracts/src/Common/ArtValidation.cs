@@ -31,10 +31,10 @@ public sealed class PinAttribute : RegularExpressionAttribute
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter)]
 public sealed class CountRangeAttribute : ValidationAttribute
 {
-    public CountRangeAttribute(int min, int max) : base("{0} en az {1}, en fazla {2} öğe içermelidir.")
+    public CountRangeAttribute(int minimum, int maximum) : base("{0} en az {1}, en fazla {2} öğe içermelidir.")
     {
-        Min = min;
-        Max = max;
+        Min = minimum;
+        Max = maximum;
     }
     public int Min { get; }
     public int Max { get; }

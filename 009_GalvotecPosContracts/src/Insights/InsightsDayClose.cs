@@ -79,7 +79,7 @@ public sealed record InsightsDayClose
 
     // -- Satış (3A/A6: masa payı dahil ham total) ------------------------
 
-    public InsightsSales Sales { get; init; } = new();
+    public InsightsSales Sales { get; init; } = InsightsSales.Empty;
 
     // -- Ödemeler — Z ile aynı DateTimeExtensions.Round (A11) ------------
 

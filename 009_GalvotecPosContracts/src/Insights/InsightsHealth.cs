@@ -61,7 +61,7 @@ public sealed record InsightsLiveSnapshot
 
     public bool IsTrialPeriod { get; init; }
 
-    public InsightsSales Sales { get; init; } = new();
+    public InsightsSales Sales { get; init; } = InsightsSales.Empty;
 
     /// <summary>Gün başlangıcından bugüne ödeme dağılımı.</summary>
     public List<Galvotec.Pos.Contracts.MultiBranch.BranchPaymentTotal> Payments { get; init; } = [];
@@ -71,7 +71,7 @@ public sealed record InsightsLiveSnapshot
     /// </summary>
     public List<InsightsHourBucket> Hourly { get; init; } = [];
 
-    public InsightsOpenOrders Open { get; init; } = new();
+    public InsightsOpenOrders Open { get; init; } = InsightsOpenOrders.Empty;
 
     public List<Galvotec.Pos.Contracts.MultiBranch.BranchProductSales> TopProducts { get; init; } = [];
 

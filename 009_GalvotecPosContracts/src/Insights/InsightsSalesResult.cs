@@ -29,6 +29,15 @@ public sealed record InsightsSales
     public decimal? DismissedPreOrderTotal { get; init; }
     public int? UntransferredPreOrderCount { get; init; }
     public decimal? UntransferredPreOrderTotal { get; init; }
+
+    /// <summary>A day with no sales: every required figure is zero.</summary>
+    public static InsightsSales Empty => new()
+    {
+        ClosedOrderCount = 0, CancelledOrderCount = 0, GuestCount = 0, GrossSales = 0m,
+        DiscountTotal = 0m, CompTotal = 0m, ServiceChargeTotal = 0m, NetSales = 0m, TaxTotal = 0m,
+        NetSalesExcludingTax = 0m, VoidedTotal = 0m, CompCount = 0, VoidedLineCount = 0,
+        AverageTicket = 0m,
+    };
 }
 
 public sealed record InsightsHourBucket
@@ -46,6 +55,9 @@ public sealed record InsightsOpenOrders
     public required int OpenOrderCount { get; init; }
     public required int OpenTableCount { get; init; }
     public required decimal OpenAmount { get; init; }
+
+    /// <summary>No open orders or tables.</summary>
+    public static InsightsOpenOrders Empty => new() { OpenOrderCount = 0, OpenTableCount = 0, OpenAmount = 0m };
 }
 
 public sealed record InsightsChannelTotal

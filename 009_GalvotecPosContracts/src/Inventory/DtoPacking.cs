@@ -58,14 +58,14 @@ public sealed record SetupResaleEntry
     public int? PackSize { get; init; }
 }
 
-public sealed record SetupResaleRequest
+public sealed partial record SetupResaleRequest
 {
     [Required]
     [CountRange(1, 500)]
     public required List<SetupResaleEntry> Items { get; init; } = [];
 }
 
-public sealed record SetupResaleResultItem(
+public sealed partial record SetupResaleResultItem(
     Guid ProductId,
     string ProductName,
     SetupOutcome Outcome,

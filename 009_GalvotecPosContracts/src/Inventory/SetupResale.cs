@@ -15,13 +15,12 @@ namespace Galvotec.Pos.Contracts.Inventory;
 /// never sees them — the feature flips off and the admin tab shows them
 /// again side-by-side.</para>
 /// </summary>
-public sealed record SetupResaleRequest
+public sealed partial record SetupResaleRequest
 {
     /// <summary>
-    /// At least one id is required; an empty list fails validation before any work. Duplicate ids
-    /// are not rejected here, so a repeated product can appear twice in the result rows.
+    /// Product ids without pack sizes; Items carries the rows, so an empty list is allowed here.
+    /// Duplicate ids are not rejected, so a repeated product can appear twice in the result rows.
     /// </summary>
-    [MinLength(1)]
     public List<Guid> ProductIds { get; init; } = [];
 }
 
@@ -43,8 +42,7 @@ public sealed record SetupResaleResultDto(
 /// UI can surface a tooltip ("Already linked to stock item XYZ" / "Product not
 /// in this tenant").
 /// </summary>
-public sealed record SetupResaleResultItem(
-    Guid ProductId,
-    string ProductName,
-    ProductStockLinkKind Result,
-    string? Reason = null);
+public sealed partial record SetupResaleResultItem
+{
+    public ProductStockLinkKind Result { get; init; }
+}

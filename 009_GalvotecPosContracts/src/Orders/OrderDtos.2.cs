@@ -1,9 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Galvotec.Pos.Contracts.Common;
-using Galvotec.Pos.Contracts.Employees;
 using Galvotec.Pos.Contracts.Fiscal;
-using Galvotec.Pos.Contracts.FloorPlan;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Menu;
 
 namespace Galvotec.Pos.Contracts.Orders;
@@ -175,7 +172,7 @@ public static class OrderFiscalState
     /// already covered. Overpayment counts as settled.</summary>
     public static bool AwaitingReceipt(
         OrderStatus status, decimal total, decimal paid, bool fiscalRecoveryRequired) =>
-        status is OrderStatus.New or OrderStatus.OnHold
+        status is OrderStatus.Open or OrderStatus.PartiallyPaid
         && (fiscalRecoveryRequired || (total > 0m && paid >= total));
 
     /// <summary>Per-row overload: uses the server recovery flag when set; otherwise

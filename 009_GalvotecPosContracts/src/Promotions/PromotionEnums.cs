@@ -9,24 +9,31 @@ namespace Galvotec.Pos.Contracts.Promotions;
 [JsonConverter(typeof(JsonStringEnumConverter<PromotionKind>))]
 public enum PromotionKind
 {
-    ItemDiscount,
-    BasketDiscount,
-    FreeQuantity,
-    CashReward
+    ItemDiscount = 1,
+    Bundle = 2,
+    BuyXPayY = 3,
+    BuyXGetY = 4,
+    NthItemDiscount = 5,
+    BasketDiscount = 6,
+    FreeQuantity = 7,
+    CashReward = 8
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<PromotionLevel>))]
 public enum PromotionLevel
 {
-    Item,
-    Basket
+    Line = 1,
+    Basket = 2,
+    /// <summary>The item (line) level under its other name.</summary>
+    Item = Line
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<PromotionSelectionMode>))]
 public enum PromotionSelectionMode
 {
-    BestForCustomer,
-    BestForMerchant
+    BestForCustomer = 1,
+    PriorityOrder = 2,
+    BestForMerchant = 3
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<PromotionCondition>))]

@@ -92,26 +92,10 @@ public enum PromotionTemplate
     CustomerDiscount = 12
 }
 
-public enum PromotionKind
-{
-    ItemDiscount = 1,
-    Bundle = 2,
-    BuyXPayY = 3,
-    BuyXGetY = 4,
-    NthItemDiscount = 5,
-    BasketDiscount = 6
-}
-
 public enum PromotionSource
 {
     Local = 1,
     Central = 2
-}
-
-public enum PromotionLevel
-{
-    Line = 1,
-    Basket = 2
 }
 
 public enum PromotionRewardKind
@@ -125,12 +109,6 @@ public enum PromotionStacking
 {
     Stackable = 1,
     Exclusive = 2
-}
-
-public enum PromotionSelectionMode
-{
-    BestForCustomer = 1,
-    PriorityOrder = 2
 }
 
 /// <summary>

@@ -7,7 +7,7 @@ namespace Galvotec.Pos.Contracts.Purchasing;
 /// <paramref name="Total"/> je zbir tri poslovne vrste potrošnje. <paramref name="DailyAverage"/> je
 /// Total/<paramref name="ObservedDays"/>.
 /// </summary>
-public sealed record ConsumptionWindowDto(
+public sealed partial record ConsumptionWindowDto(
     int Days,
     int ObservedDays,
     decimal Sales,
@@ -21,7 +21,7 @@ public sealed record ConsumptionWindowDto(
 /// njihov zbir i prethodnu godinu na isti datum (null kad prethodna godina nije poznata, da UI
 /// zna razliku između nule i nepoznatog).
 /// </summary>
-public sealed record ConsumptionPointDto(
+public sealed partial record ConsumptionPointDto(
     DateOnly Date,
     decimal Sales,
     decimal Comp,

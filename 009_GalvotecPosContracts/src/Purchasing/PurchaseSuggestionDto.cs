@@ -1,4 +1,3 @@
-using Galvotec.Pos.Contracts.Catalog;
 
 namespace Galvotec.Pos.Contracts.Purchasing;
 
@@ -35,7 +34,7 @@ namespace Galvotec.Pos.Contracts.Purchasing;
 /// не локализует.</param>
 /// <param name="EstimatedUnitCost">Цена за базовую единицу для предпросмотра стоимости.</param>
 /// <param name="EstimatedNetTotal">Стоимость строки до НДС по оценочной цене.</param>
-public sealed record PurchaseSuggestionDto(
+public sealed partial record PurchaseSuggestionDto(
     int CoverageDays,
     int LeadTimeDays,
     int ReviewDays,

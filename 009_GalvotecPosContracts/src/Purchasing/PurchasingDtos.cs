@@ -3,39 +3,46 @@ using Galvotec.Pos.Contracts.Inventory;
 namespace Galvotec.Pos.Contracts.Purchasing;
 
 /// <summary>Egy elemző-kártya egy utolsó beszerzési bizonylatának adatai.</summary>
-public sealed record PurchaseHistoryDto(
-    int DocumentId,
-    DateOnly ArrivalDate,
-    string SupplierName,
-    decimal Quantity,
-    StockUnit Unit);
+public sealed partial record PurchaseHistoryDto
+{
+    public int DocumentId { get; init; }
+    public DateOnly ArrivalDate { get; init; }
+    public decimal Quantity { get; init; }
+    public StockUnit Unit { get; init; }
+}
 
 /// <summary>Egy visszanézési ablak (15 / 30 nap).</summary>
-public sealed record ConsumptionWindowDto(
-    int Days,
-    DateOnly From,
-    DateOnly To,
-    decimal Consumed,
-    decimal Purchased);
+public sealed partial record ConsumptionWindowDto
+{
+    public DateOnly From { get; init; }
+    public DateOnly To { get; init; }
+    public decimal Consumed { get; init; }
+    public decimal Purchased { get; init; }
+}
 
 /// <summary>Egy nap fogyása és beszerzése.</summary>
-public sealed record ConsumptionPointDto(
-    DateOnly Date,
-    decimal Consumed,
-    decimal Purchased);
+public sealed partial record ConsumptionPointDto
+{
+    public decimal Consumed { get; init; }
+    public decimal Purchased { get; init; }
+}
 
 /// <summary>A beszerzési keresletbecslés kimenete.</summary>
-public sealed record DemandForecastDto(
-    decimal? DailyMovingAverage,
-    decimal? AverageMin,
-    decimal? AverageMax,
-    decimal QuantityMin,
-    decimal QuantityMax);
+public sealed partial record DemandForecastDto
+{
+    public decimal? DailyMovingAverage { get; init; }
+    public decimal? AverageMin { get; init; }
+    public decimal? AverageMax { get; init; }
+    public decimal QuantityMin { get; init; }
+    public decimal QuantityMax { get; init; }
+}
 
 /// <summary>A javasolt rendelés: utánrendelési mennyiség és hiány.</summary>
-public sealed record PurchaseSuggestionDto(
-    decimal SuggestedOrderQty,
-    decimal Shortfall);
+public sealed partial record PurchaseSuggestionDto
+{
+    public decimal SuggestedOrderQty { get; init; }
+    public decimal Shortfall { get; init; }
+}
 
 /// <summary>
 /// A Beszerzés ablak számára egy készletcikk beszerzési elemző-kártyája:

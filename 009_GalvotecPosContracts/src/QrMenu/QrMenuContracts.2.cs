@@ -98,7 +98,7 @@ public sealed record QrMenuProductDto
     public bool Hidden { get; init; }
     public bool Featured { get; init; }
 
-    public QrMenuImageState ImageState { get; init; } = QrMenuImageState.NoImage;
+    public QrMenuImageState ImageState { get; init; } = QrMenuImageState.None;
     public string? ImageUrl { get; init; }
 
     public decimal? CampaignPrice { get; init; }

@@ -33,12 +33,12 @@ public sealed record QrTableRequestDto(
     Guid? OrderId)
 {
     /// <summary>
-    /// Only New and Seen count as open; any other status is treated as finished. JsonIgnore keeps
+    /// Only Pending and Delivered count as open; any other status is treated as finished. JsonIgnore keeps
     /// this derived flag out of the payload, so receivers compute it from Status rather than
     /// trusting a serialized copy.
     /// </summary>
-    [JsonIgnore] public bool IsOpen { get { return Status == QrTableRequestStatus.New
-        || Status == QrTableRequestStatus.Seen; } }
+    [JsonIgnore] public bool IsOpen { get { return Status == QrTableRequestStatus.Pending
+        || Status == QrTableRequestStatus.Delivered; } }
 }
 
 /// <summary>

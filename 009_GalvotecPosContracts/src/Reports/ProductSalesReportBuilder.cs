@@ -71,13 +71,13 @@ public static class ProductSalesReportBuilder
 
     /// <summary>
     /// [from, to] aralığının dönemleri: takvim sırasıyla, sınırları aralıkla kırpılmış.
-    /// Günlük gruplamada ya da ters aralıkta boş döner.
+    /// Gruplamasızken, günlük gruplamada ya da ters aralıkta boş döner.
     /// </summary>
     public static IReadOnlyList<ProductSalesPeriodDto> Periods(DateOnly from, DateOnly to, ProductSalesGrouping grouping)
     {
-        // Day grouping yields no periods, so lines carry no per-period cells and the report's
-        // Periods is null.
-        if (grouping == ProductSalesGrouping.Day || to < from) return Array.Empty<ProductSalesPeriodDto>();
+        // No time grouping and Day grouping yield no periods, so lines carry no per-period cells
+        // and the report's Periods is null.
+        if (grouping is ProductSalesGrouping.None or ProductSalesGrouping.Day || to < from) return Array.Empty<ProductSalesPeriodDto>();
 
         var periods = new List<ProductSalesPeriodDto>();
         // Each next start is the day after the previous period's end, so months of 28–31 days and

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Galvotec.Pos.Contracts.Security;
 
 namespace Galvotec.Pos.Contracts.Settings;
 

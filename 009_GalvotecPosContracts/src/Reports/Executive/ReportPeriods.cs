@@ -2,15 +2,6 @@ using System.Globalization;
 
 namespace Galvotec.Pos.Contracts.Reports.Executive;
 
-public enum ReportPreset
-{
-    Custom, Today, Yesterday, ThisWeek, LastWeek, ThisMonth, LastMonth, Last3Months, Last6Months, ThisYear, LastYear
-}
-
-public enum ComparisonMode { None, PreviousPeriod, SameLastYear }
-
-public enum ChartGranularity { Auto, Hour, Day, Week, Month }
-
 /// <summary>
 /// Rapor dönemi ve grafik taneciği yardımcıları.
 /// Hafta Pazartesi → Pazar (tr-TR), ay ayın 1'inden başlar.
