@@ -65,13 +65,13 @@ public static class DatabaseRequestFiles
     public const string ClaimedFileName = "db-request.claimed.json";
     public const string CancelledFileName = "db-request.cancelled.json";
     public const string ResultFileName = "db-result.json";
-    public const string RunLockFileName = "db-request.lock";
+    public const string RunLockFile = "db-request.lock";
 
     public static string Request(UpdatePaths paths) => Path.Combine(paths.StateRoot, RequestFileName);
     public static string Claimed(UpdatePaths paths) => Path.Combine(paths.StateRoot, ClaimedFileName);
     public static string Cancelled(UpdatePaths paths) => Path.Combine(paths.StateRoot, CancelledFileName);
     public static string Result(UpdatePaths paths) => Path.Combine(paths.StateRoot, ResultFileName);
-    public static string RunLock(UpdatePaths paths) => Path.Combine(paths.StateRoot, RunLockFileName);
+    public static string RunLock(UpdatePaths paths) => Path.Combine(paths.StateRoot, RunLockFile);
 
     /// <summary>
     /// İstek çalışırken tutulan kilit dosyasını açar; açılamazsa null döner.

@@ -196,6 +196,45 @@ public sealed class WindowsInstallFolderGuard : IInstallFolderGuard
         }
     }
 
+    /// <summary>
+    /// Same order as Repair: the root check, links, a volume without permissions, then every checked
+    /// directory's owner and grants. Outside an elevated run the guard does not act.
+    /// </summary>
+    public InstallFolderReport Inspect(string installRoot)
+    {
+        if (_onlyWhenElevated && !IsElevated())
+            return InstallFolderReport.Safe;
+        if (InstallRootCheck.Check(installRoot) is { } invalid)
+            return new InstallFolderReport(InstallFolderState.Unsafe, [invalid.Problem], invalid.Code);
+        var links = FindLinks(installRoot);
+        if (links.Count > 0)
+            return new InstallFolderReport(InstallFolderState.Unsafe, links);
+        if (_persistentAcls(installRoot) == false)
+            return new InstallFolderReport(InstallFolderState.NoPermissions,
+                [installRoot + ": sürücü izinleri desteklemiyor (FAT/exFAT)"]);
+
+        var findings = new List<string>();
+        foreach (var directory in CheckedDirectories(installRoot))
+        {
+            if (!Directory.Exists(directory))
+                continue;
+            try
+            {
+                var acl = new DirectoryInfo(directory).GetAccessControl(AccessControlSections.Access | AccessControlSections.Owner);
+                var sd = new RawSecurityDescriptor(acl.GetSecurityDescriptorBinaryForm(), 0);
+                if (WritableReason(sd, _trusted) is { } reason)
+                    findings.Add(directory + ": " + reason);
+            }
+            catch (Exception e) when (e is UnauthorizedAccessException or IOException or InvalidOperationException)
+            {
+                return new InstallFolderReport(InstallFolderState.Unsafe, [directory + ": izinler okunamadı (" + e.Message + ")"]);
+            }
+        }
+        return findings.Count > 0
+            ? new InstallFolderReport(InstallFolderState.Writable, findings)
+            : InstallFolderReport.Safe;
+    }
+
     public void Repair(string installRoot, Action<string> log)
     {
         // This check runs before the volume and link checks, so an invalid root is never touched.

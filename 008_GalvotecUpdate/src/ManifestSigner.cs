@@ -21,7 +21,7 @@ public static class ManifestSigner
         // verifier checks the same bytes.
         var manifest = new UpdateManifest(
             Format: "galvotec-update/1",
-            Key: keyId,
+            KeyId: keyId,
             Payload: B64Url.Encode(payloadJson),
             Signature: B64Url.Encode(UpdateEd25519.Sign(privateSeed, payloadJson)));
         return JsonSerializer.Serialize(manifest, UpdateFormat.JsonIndented);

@@ -2,6 +2,10 @@ using System.Text.Json.Serialization;
 
 namespace Galvotec.Update;
 
+// UpdateFormat, UpdateFileEntry and UpdateManifest stand twice; the copies built are in UpdateFormat.cs
+// (its Json options also take AllowOutOfOrderMetadataProperties from here). This UpdateManifest is a
+// manifest form that no code reads; the built one is the signed envelope.
+#if false
 /// <summary>
 /// Shared JSON settings for manifests, journals and installed-state files; Web defaults give
 /// camelCase names and case-insensitive reading.
@@ -43,6 +47,7 @@ public sealed record UpdateManifest(
     UpdatePackage? Delta,
     int ChangedFiles,
     string? MinimumFromVersion = null);
+#endif
 
 public sealed record UpdatePackage(string FileName, string Url, long Size, string Sha256);
 
@@ -78,7 +83,23 @@ public enum ApplyPhase
     SchemaCompensated = 6,
     CodeRolledBack = 7,
     RolledBack = 8,
-    RollbackQuarantined = 9
+    RollbackQuarantined = 9,
+    /// <summary>
+    /// Server rollback under way; not terminal, so an interrupted rollback is taken up again.
+    /// </summary>
+    RollingBack = 10,
+    /// <summary>
+    /// Rollback stopped because the schema changed in a way the previous version cannot run on.
+    /// </summary>
+    RollbackHalted = 11,
+    /// <summary>
+    /// The manifest is verified and the package staged; nothing changed yet (same value as Prepared).
+    /// </summary>
+    Verified = Prepared,
+    /// <summary>
+    /// A committed update whose journal was closed by recovery (same value as Committed).
+    /// </summary>
+    Completed = Committed
 }
 
 public sealed record ApplyJournal

@@ -6,4 +6,4 @@ public sealed record StagedCandidate(
     string Version,
     string ManifestFile,
     string PackageFile,
-    string? DeltaBaseVersion);
+    string? DeltaBaseVersion = null);

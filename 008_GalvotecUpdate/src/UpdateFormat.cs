@@ -66,6 +66,7 @@ public static class UpdateFormat
     {
         WriteIndented = false,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        AllowOutOfOrderMetadataProperties = true,
     };
 
     /// <summary>
@@ -75,6 +76,7 @@ public static class UpdateFormat
     {
         WriteIndented = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        AllowOutOfOrderMetadataProperties = true,
     };
 }
 
@@ -91,44 +93,48 @@ public sealed record UpdateManifest(
     [property: JsonPropertyName("payload")] string Payload,
     [property: JsonPropertyName("signature")] string Signature);
 
-/// <summary>İmzalanan asıl içerik.</summary>
+/// <summary>İmzalanan asıl içerik. Every field has a default so a payload can also be written with an
+/// object initializer; product defaults to this product.</summary>
 public sealed record UpdatePayload(
-    [property: JsonPropertyName("_bundle")] string? Bundle,
-    [property: JsonPropertyName("_aciklama")] string? Aciklama,
-    [property: JsonPropertyName("product")] string Product,
-    [property: JsonPropertyName("component")] string Component,
-    [property: JsonPropertyName("version")] string Version,
-    [property: JsonPropertyName("releasedAt")] DateTimeOffset ReleasedAt,
-    [property: JsonPropertyName("expiresAt")] DateTimeOffset ExpiresAt,
-    [property: JsonPropertyName("channel")] string Channel,
-    [property: JsonPropertyName("minimumVersion")] string? MinimumVersion,
-    [property: JsonPropertyName("minClientVersion")] string? MinClientVersion,
-    [property: JsonPropertyName("minServerVersion")] string? MinServerVersion,
-    [property: JsonPropertyName("package")] UpdatePackageInfo Package,
-    [property: JsonPropertyName("deltas")] IReadOnlyList<UpdateDeltaInfo>? Deltas,
-    [property: JsonPropertyName("files")] IReadOnlyList<UpdateFileEntry>? Files);
+    [property: JsonPropertyName("_bundle")] string? Bundle = null,
+    [property: JsonPropertyName("_aciklama")] string? Aciklama = null,
+    [property: JsonPropertyName("product")] string Product = UpdateFormat.Product,
+    [property: JsonPropertyName("component")] string Component = null!,
+    [property: JsonPropertyName("version")] string Version = null!,
+    [property: JsonPropertyName("releasedAt")] DateTimeOffset ReleasedAt = default,
+    [property: JsonPropertyName("expiresAt")] DateTimeOffset ExpiresAt = default,
+    [property: JsonPropertyName("channel")] string Channel = null!,
+    [property: JsonPropertyName("minimumVersion")] string? MinimumVersion = null,
+    [property: JsonPropertyName("minClientVersion")] string? MinClientVersion = null,
+    [property: JsonPropertyName("minServerVersion")] string? MinServerVersion = null,
+    [property: JsonPropertyName("package")] UpdatePackageInfo Package = null!,
+    [property: JsonPropertyName("deltas")] IReadOnlyList<UpdateDeltaInfo>? Deltas = null,
+    [property: JsonPropertyName("files")] IReadOnlyList<UpdateFileEntry>? Files = null,
+    [property: JsonPropertyName("label")] string? Label = null,
+    [property: JsonPropertyName("rollbackSafe")] bool RollbackSafe = false);
 
 /// <summary>
 /// Size and Sha256 describe the downloaded file; verification here only checks their form, not the
 /// file itself.
 /// </summary>
 public sealed record UpdatePackageInfo(
-    [property: JsonPropertyName("kind")] string Kind,
-    [property: JsonPropertyName("fileName")] string FileName,
-    [property: JsonPropertyName("size")] long Size,
-    [property: JsonPropertyName("sha256")] string Sha256,
-    [property: JsonPropertyName("url")] string? Url,
-    [property: JsonPropertyName("args")] string? Args);
+    [property: JsonPropertyName("kind")] string Kind = UpdateFormat.KindFiles,
+    [property: JsonPropertyName("fileName")] string FileName = null!,
+    [property: JsonPropertyName("size")] long Size = 0,
+    [property: JsonPropertyName("sha256")] string Sha256 = null!,
+    [property: JsonPropertyName("url")] string? Url = null,
+    [property: JsonPropertyName("args")] string? Args = null);
 
 /// <summary>
 /// Base version must be strictly lower than the payload version; file name, size and hash follow
 /// the package rules.
 /// </summary>
 public sealed record UpdateDeltaInfo(
-    [property: JsonPropertyName("baseVersion")] string BaseVersion,
-    [property: JsonPropertyName("fileName")] string FileName,
-    [property: JsonPropertyName("size")] long Size,
-    [property: JsonPropertyName("sha256")] string Sha256);
+    [property: JsonPropertyName("baseVersion")] string BaseVersion = null!,
+    [property: JsonPropertyName("fileName")] string FileName = null!,
+    [property: JsonPropertyName("size")] long Size = 0,
+    [property: JsonPropertyName("sha256")] string Sha256 = null!,
+    [property: JsonPropertyName("fileCount")] int FileCount = 0);
 
 /// <summary>files türündeki paketin tek dosya kaydı.</summary>
 public sealed record UpdateFileEntry(

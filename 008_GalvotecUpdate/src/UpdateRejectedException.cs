@@ -9,5 +9,5 @@ public sealed class UpdateRejectedException(string reason, string message) : Exc
     /// <summary>
     /// Short machine code such as "bad_signature" or "rollback_attack"; the message is for humans.
     /// </summary>
-    public string Reason { get; } = reason;
+    public string Code { get; } = reason;
 }

@@ -42,6 +42,54 @@ public sealed class UpdateRunner
     public bool SecurityHold { get; private set; }
 
     /// <summary>
+    /// One trigger: half-done updates are recovered first; then the install folder policy runs, and a
+    /// hold left by the previous run or found now stops everything else. Otherwise the authorised
+    /// database request is handled and every installed client component gets the newest staged
+    /// package, after asking the local server for its offer. All results are reported.
+    /// </summary>
+    public async Task<IReadOnlyList<ApplyResult>> RunAsync(CancellationToken ct = default)
+    {
+        var results = new List<ApplyResult>(await _applier.RecoverAsync(ct));
+        if (_guard is not null)
+        {
+            SecurityHold = InstallFolderSecurity.ConsumeHold(_paths, Now);
+            var (report, note) = InstallFolderSecurity.Enforce(_paths, _guard, _log.Warn, Now);
+            if (note is not null) results.Add(note);
+            SecurityHold |= !report.Holds && report.State != InstallFolderState.NoPermissions;
+        }
+        if (!SecurityHold)
+        {
+            if (_databaseRequests is not null) await _databaseRequests.HandleAsync(ct);
+            // The server is updated by its own pipeline; the runner applies the client components.
+            foreach (var component in UpdateFormat.Components.Where(c => c != UpdateFormat.ComponentServer))
+            {
+                var installed = _paths.InstalledVersion(component);
+                if (installed is null) continue;
+                if (_lanSource is not null)
+                {
+                    try
+                    {
+                        await _lanSource.FetchAsync(component, installed, ct);
+                    }
+                    catch (Exception ex) when (ex is HttpRequestException or IOException or UpdateRejectedException
+                                                   or JsonException || ex is TaskCanceledException && !ct.IsCancellationRequested)
+                    {
+                        _log.Warn($"[{component}] yerel sunucudan güncelleme alınamadı: {ex.Message}");
+                    }
+                }
+                // Fetched files are staged unverified; FindStaged checks their signature.
+                var candidate = FindStaged(component, installed);
+                if (candidate is null) continue;
+                var result = await _applier.ApplyClientAsync(component, candidate.ManifestFile, candidate.PackageFile,
+                    candidate.DeltaBaseVersion, ct);
+                results.Add(result);
+                if (result.Outcome == UpdateOutcome.Installed) CleanupStaged(component, result.ToVersion);
+            }
+        }
+        return await ReportAsync(results, ct);
+    }
+
+    /// <summary>
     /// Each result is logged and written locally before the server report, so a failed report never
     /// loses the local record. Network, IO and timeout failures only warn; a cancellation requested
     /// through ct still propagates.

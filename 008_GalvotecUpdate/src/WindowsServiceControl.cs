@@ -1,4 +1,5 @@
 using System.ServiceProcess;
+using TimeoutException = System.TimeoutException;
 
 namespace Galvotec.Update;
 

@@ -160,10 +160,10 @@ internal static class SelfTest
             };
             Expect("İzinsiz sunucu reddedilir (bundle)", Rejected(() => ManifestSigner.Sign(bundle, "selftest", seed)));
             Expect("Düz HTTP reddedilir (bundle)", Rejected(() =>
-                ManifestSigner.Sign(bundle with { Package = bundle.Package with { Url = "http://updates.vendor.example/x.exe" } }, "selftest", seed)));
+                ManifestSigner.Sign(bundle with { Package = bundle.Package with { Url = "http://guncelleme.galvotec.example/x.exe" } }, "selftest", seed)));
             var okBundle = bundle with
             {
-                Package = bundle.Package with { Url = "https://updates.vendor.example/api/updates/packages/1/Pelrito-Kurulum.exe" }
+                Package = bundle.Package with { Url = "https://guncelleme.galvotec.example/api/updates/packages/1/Pelrito-Kurulum.exe" }
             };
             Expect("Bundle adı Pelrito-Kurulum.exe ve eski GALVOTEC-Adisyon-Kurulum.exe kabul edilir",
                 !Rejected(() => ManifestSigner.Sign(okBundle, "selftest", seed)) &&
