@@ -60,7 +60,9 @@ partial class Program
 
             // The log is opened first so that even this platform refusal leaves a record in the
             // log directory.
-            if (!OperatingSystem.IsWindows())
+            // GALVOTEC_SETUP_ANY_OS=1 lets a development machine run the commands; those that need SQL
+            // Server, DPAPI or the service manager then fail in their own step.
+            if (!OperatingSystem.IsWindows() && Environment.GetEnvironmentVariable("GALVOTEC_SETUP_ANY_OS") != "1")
             {
                 log.Err("Bu araç yalnız Windows'ta çalışır (SQL Server + DPAPI + Windows Service).");
                 return 3;

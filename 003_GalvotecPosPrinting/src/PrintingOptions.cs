@@ -18,6 +18,10 @@ public sealed class PrintingOptions
   public List<PrinterDefinition> Printers { get; set; } = new();
   public PrinterRoutingOptions Routing { get; set; } = new();
   public PrintQueueOptions Queue { get; set; } = new();
+  /// <summary>Yazıcıya hiçbir şey gönderilmez; her iş önizleme olarak yakalanır.</summary>
+  public bool PreviewOnly { get; set; }
+  /// <summary>Hesap fişinde KDV dökümü basılır.</summary>
+  public bool BillShowsVat { get; set; } = true;
   /// <summary>Bir yazıcının tanımını ada göre bulur; yoksa <c>null</c>.</summary>
   public PrinterDefinition? Find(string name) =>
     Printers.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));

@@ -115,8 +115,8 @@ public static class EscPosRenderer
                     break;
 
                 case BeepElement h:
-                    // Only EscB and Custom produce a beep; any other style emits nothing.
-                    if (profile.BeepStyle == BeepStyle.EscB)
+                    // Only Standard (ESC B) and Custom produce a beep; any other style emits nothing.
+                    if (profile.BeepStyle == BeepStyle.Standard)
                         b.BeepEscB(h.Times, h.Duration);
                     else if (profile.BeepStyle == BeepStyle.Custom)
                         b.Raw(profile.ParseCustomBeep());

@@ -11,7 +11,7 @@ public sealed class PrinterProfile
     public bool SupportsRaster { get; set; } = true;
 
     public int? CharsPerLine { get; set; }
-    public Galvotec.Pos.Printing.Text.PrinterCodePage CodePage { get; set; }
+    public PrinterCodePage CodePage { get; set; }
     public byte? CodePageCommandNumber { get; set; }
 
     /// <summary>

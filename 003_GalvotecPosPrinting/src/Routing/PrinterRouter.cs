@@ -1,5 +1,3 @@
-using Galvotec.Pos.Printing.Models;
-
 namespace Galvotec.Pos.Printing.Routing;
 
 /// <summary>

@@ -56,7 +56,7 @@ public sealed record class BillReceiptModel
     public IReadOnlyList<string> FooterLines { get; init; } = Array.Empty<string>();
 
     /// <summary>Fatura karekodu verisi.</summary>
-    public string QrData { get; init; } = "";
+    public string? QrData { get; init; }
 
     /// <summary>Karekod altındaki yazı.</summary>
     public string QrCaption { get; init; } = "";
@@ -83,10 +83,10 @@ public sealed record class BillReceiptModel
     public string WifiPassword { get; init; } = "";
 
     /// <summary>Sadakat programı karekodu verisi.</summary>
-    public string LoyaltyQrData { get; init; } = "";
+    public string? LoyaltyQrData { get; init; }
 
     /// <summary>Yorum linki karekodu verisi.</summary>
-    public string ReviewQrData { get; init; } = "";
+    public string? ReviewQrData { get; init; }
 }
 
 /// <summary>Mutfak fişi satırı.</summary>

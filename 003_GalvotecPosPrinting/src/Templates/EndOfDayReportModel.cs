@@ -1,5 +1,3 @@
-using Galvotec.Pos.Core.Rendering;
-
 namespace Galvotec.Pos.Printing.Templates;
 
 /// <summary>

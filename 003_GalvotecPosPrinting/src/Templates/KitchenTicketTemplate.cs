@@ -76,7 +76,7 @@ public static class KitchenTicketTemplate
         {
             // Items without a course keep the current heading; a heading prints only when the
             // course changes, so items of one course should be listed together.
-            if (it.Course is not null && it.Course != currentCourse)
+            if (it.Course is { Length: > 0 } && it.Course != currentCourse)
             {
                 currentCourse = it.Course;
                 d.Text("-- " + currentCourse.ToUpper(Fmt.Tr) + " --",
@@ -91,14 +91,14 @@ public static class KitchenTicketTemplate
                 d.Text(t.Void + ": " + qtyName, TextAlign.Left, true,
                        TextSize.DoubleHeight, true);
                 // iptal nedeni alt satırda
-                if (it.VoidReason is not null)
+                if (it.VoidReason is { Length: > 0 })
                     d.Text("   (" + it.VoidReason + ")", TextAlign.Left);
             }
             else
                 d.Text(qtyName, bold: true, size: TextSize.DoubleHeight);
             foreach (string mod in it.Modifiers)
                 d.Text("   + " + mod, size: TextSize.DoubleHeight);
-            if (it.Note is not null)
+            if (it.Note is { Length: > 0 })
                 d.Text("   " + t.Note + ": " + it.Note, bold: true,
                        size: TextSize.DoubleHeight);
         }

@@ -60,16 +60,16 @@ public sealed record DeliveryTicketModel
     /// Defaults to an empty list, so a receipt built without discounts still has a non-null list to
     /// enumerate.
     /// </summary>
-    public IReadOnlyList<AmountLine> Discounts { get; init; } = Array.Empty<AmountLine>();
+    public IReadOnlyList<AmountLine> Discounts { get; set; } = Array.Empty<AmountLine>();
     /// <summary>
     /// Nullable, so a missing total stays distinct from a zero total.
     /// </summary>
-    public decimal? Total { get; init; }
+    public decimal? Total { get; set; }
 
-    public DeliveryPaymentStatus PaymentStatus { get; init; }
+    public DeliveryPaymentStatus PaymentStatus { get; set; }
     public string? PaymentDetail { get; init; }
-    public string? Note { get; init; }
-    public string? CourierName { get; init; }
+    public string? Note { get; set; }
+    public string? CourierName { get; set; }
 
     /// <summary>Printer atama anahtarı.</summary>
     public string? ChannelKey { get; init; }

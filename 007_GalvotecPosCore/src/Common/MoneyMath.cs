@@ -31,7 +31,7 @@ public static class MoneyMath
     /// <c>net + tax == gross</c> at kuruş precision. CLAUDE.md §5.3: gross prices carry the tax
     /// breakdown underneath.
     /// </summary>
-    public static (decimal net, decimal tax) SplitGross(decimal gross, decimal ratePercent)
+    public static (decimal Net, decimal Tax) SplitGross(decimal gross, decimal ratePercent)
     {
         if (ratePercent < 0)
             throw new ArgumentOutOfRangeException(nameof(ratePercent));

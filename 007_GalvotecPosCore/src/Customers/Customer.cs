@@ -160,7 +160,7 @@ public sealed class CustomerAccountPayment : Entity
         ctx.Require(Permission.TakePayment);
         if (amount <= 0m) throw new DomainException("amount_invalid");
         // Cari hesaba tahsilatta sadece nakit veya banka kabul edilir.
-        if (method is not (PaymentType.Cash or PaymentType.BankCard))
+        if (method is not (PaymentType.Cash or PaymentType.CreditCard))
             throw new DomainException("validation_failed");
 
         CustomerId = customerId;

@@ -1,4 +1,3 @@
-using Galvotec.Pos.Core.Catalog;
 using Galvotec.Pos.Core.Common;
 
 namespace Galvotec.Pos.Core.Floor;
@@ -168,6 +167,10 @@ public sealed partial class ReservationPreOrder : Entity
     public DateTimeOffset? TransferDismissedAt { get; private set; }
     public string? TransferDismissedBy { get; private set; }
     public string? TransferDismissReason { get; private set; }
+
+    public bool IsTransferred => TransferredAt is not null;
+
+    public bool IsTransferDismissed => TransferDismissedAt is not null;
 
     public IReadOnlyList<ReservationPreOrderLine> Lines => _lines;
 

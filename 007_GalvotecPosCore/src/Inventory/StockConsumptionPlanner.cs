@@ -52,7 +52,7 @@ public static class StockConsumptionPlanner
                     userId,
                     userName)
                 .ForOrderLine(line.OrderId, line.OrderLineId, line.ProductId)
-                .WithReason(CorrectionReason, overrideAllowed: true);
+                .WithReason(CorrectionReason, isReversal: true);
             // Writing -Value directly makes the correction cancel the posted value exactly, e.g.
             // quantity -3 valued -10.00 gives +3 at 3.3333 per unit but total +10.00, not 9.9999.
             correction.OverrideTotalCost(-net.Value);
@@ -95,7 +95,7 @@ public static class StockConsumptionPlanner
                     userId,
                     userName)
                 .ForOrderLine(line.OrderId, line.OrderLineId, line.ProductId)
-                .WithReason(reason, overrideAllowed: false));
+                .WithReason(reason, isReversal: false));
         }
 
         return result;

@@ -32,7 +32,7 @@ public sealed class StockDocument : Entity
 
         // Count documents need the count permission; every other type needs the general
         // stock-document permission.
-        ctx.Require(type == StockDocumentType.Count ? Permission.StockCount : Permission.StockDocument);
+        ctx.Require(type == StockDocumentType.Count ? Permission.StockCount : Permission.StockManage);
 
         Type = type;
         No = no;

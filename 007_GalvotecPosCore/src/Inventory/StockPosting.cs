@@ -41,10 +41,10 @@ public static class StockPosting
                 case StockDocumentType.Purchase:
                 case StockDocumentType.Opening:
                 case StockDocumentType.BranchTransferIn:
-                    // Opening stock updates quantity without averaging the cost. Purchases and
-                    // branch receipts go into the weighted average.
+                    // Every receipt goes into the weighted average; only purchases and branch
+                    // receipts set the last purchase cost, opening stock does not.
                     item.ApplyReceipt(onHandNow, line.Quantity, line.UnitCost,
-                        costAffecting: doc.Type != StockDocumentType.Opening);
+                        isPurchase: doc.Type != StockDocumentType.Opening);
                     // The average is calculated on the balance before the receipt, so onHand is
                     // updated only after ApplyReceipt.
                     onHand[item.Id] = onHandNow + line.Quantity;

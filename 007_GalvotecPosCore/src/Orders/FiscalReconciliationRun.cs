@@ -135,6 +135,8 @@ public sealed partial class FiscalReconciliationItem : Entity
     public string? ResolutionNote { get; private set; }
     public Guid? CancellationId { get; private set; }
 
+    public bool IsResolved => ResolvedAt is not null;
+
     /// <summary>
     /// An item can be resolved only once; a second call throws and leaves the first resolution as
     /// it was.

@@ -126,7 +126,7 @@ public sealed class OrderLine : Entity
 
     public bool IsVoided => Status == LineStatus.Voided;
 
-    public bool IsSent => Status is LineStatus.Logged or LineStatus.Cooking or LineStatus.Ready or LineStatus.Served;
+    public bool IsSent => Status is LineStatus.SentToKitchen or LineStatus.Preparing or LineStatus.Ready or LineStatus.Served;
 
     public bool IsSettled => SettledByPaymentId is not null;
 
@@ -155,11 +155,11 @@ public sealed class OrderLine : Entity
             // discounted.
             DiscountAmount = GrossAmount;
         }
-        else if (DiscountKind == Orders.DiscountKind.Percent)
+        else if (DiscountKind == Contracts.DiscountKind.Percent)
         {
             DiscountAmount = MoneyMath.Percent(GrossAmount, DiscountValue);
         }
-        else if (DiscountKind == Orders.DiscountKind.Amount)
+        else if (DiscountKind == Contracts.DiscountKind.Amount)
         {
             // A fixed-amount discount never exceeds gross, so the total cannot go negative; e.g.
             // 50 off a 30 line gives 30.
@@ -201,7 +201,7 @@ public sealed class OrderLine : Entity
 
         // A fixed discount is shared by quantity weight so the two lines add back to the original;
         // e.g. 10 off over 3 split as 2+1 gives about 6.67 and 3.33.
-        if (DiscountKind == Orders.DiscountKind.Amount) 
+        if (DiscountKind == Contracts.DiscountKind.Amount) 
         {
             var shares = MoneyMath.AllocateByWeights(DiscountValue, new[] { Quantity - quantity, quantity });
             DiscountValue = shares[0];

@@ -71,6 +71,9 @@ public sealed class Payment : Entity
 
     public Guid? DepositPreOrderId { get; private set; }
 
+    /// <summary>Ön sipariş kaporasından gelen ödeme.</summary>
+    public bool IsDeposit => DepositPreOrderId is not null;
+
     public string? FiscalReceiptNo { get; private set; }
 
     public int? FiscalZNo { get; private set; }

@@ -91,9 +91,9 @@ public sealed class BusinessDay
 }
 
 public sealed record PaymentTypeTotal(
-    Orders.PaymentType Type, Orders.MealCardType? MealCardType, int Count, decimal Amount);
+    PaymentType Type, MealCardType? MealCardType, int Count, decimal Amount);
 
 public sealed record TaxRateTotal(
     decimal RatePercent, decimal GrossAmount, decimal NetAmount, decimal TaxAmount);
 
-public sealed record OrderTypeTotal(Orders.OrderType Type, int OrderCount, decimal Amount);
+public sealed record OrderTypeTotal(OrderType Type, int OrderCount, decimal Amount);

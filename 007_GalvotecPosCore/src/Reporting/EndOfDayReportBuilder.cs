@@ -259,7 +259,7 @@ public static class EndOfDayReportBuilder
             .Select(l => (l.ProductId, l.ProductName, l.Quantity, l.TotalAmount,
                          IkramQty: l.IsComplimentary ? l.Quantity : 0m))
             .Concat((returns ?? Array.Empty<ReportReturn>()).SelectMany(r => r.Lines)
-                .Select(l => (l.ProductId, l.ProductName, -l.Quantity, -l.Amount, 0m)));
+                .Select(l => (l.ProductId, l.ProductName, Quantity: -l.Quantity, TotalAmount: -l.Amount, IkramQty: 0m)));
         // The name shown is the first one met for each product id, so a product renamed during the
         // day shows one name. Quantity and amount are already net of returns.
         return items

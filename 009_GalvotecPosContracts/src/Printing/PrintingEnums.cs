@@ -52,12 +52,15 @@ public enum PrinterKind
 public enum CupLabelLanguage
 {
     English = 1,
-    EscPos = 2
+    EscPos = 2,
+    Tspl = 3,
+    Zpl = 4
 }
 
 public enum CupLabelTemplate
 {
-    Classic = 1
+    Classic = 1,
+    Modern = 2
 }
 
 /// <summary>When the cashier is asked for the name printed on the cup label.</summary>
