@@ -22,6 +22,7 @@ using Galvotec.Pos.Data.Idempotency;
 using Galvotec.Pos.Data.Inventory;
 using Galvotec.Pos.Data.Security;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 
 namespace Galvotec.Pos.Data;
 
@@ -147,6 +148,11 @@ public sealed class PosDbContext : DbContext
         configurationBuilder.Properties<decimal>().HavePrecision(18, 2);
         // A 200-character limit applies to every string unless its configuration overrides it.
         configurationBuilder.Properties<string>().HaveMaxLength(200);
+        // SQL Server's columns come from the migrations; other providers (the SQLite stand-in)
+        // build them from the model, where a non-nullable string would turn into NOT NULL although
+        // the entities leave such strings null (receipt texts, audit changes).
+        if (!Database.IsSqlServer())
+            configurationBuilder.Conventions.Remove(typeof(NonNullableReferencePropertyConvention));
     }
 
     // Bütün Guid anahtarlar istemci tarafından atanır (offline-safe UUID);
@@ -157,6 +163,12 @@ public sealed class PosDbContext : DbContext
 
         foreach (var entity in modelBuilder.Model.GetEntityTypes())
         {
+            // nvarchar(max) is SQL Server's; other providers (the SQLite stand-in) map the type
+            // themselves.
+            if (!Database.IsSqlServer())
+                foreach (var property in entity.GetProperties().Where(p => p.GetColumnType() == "nvarchar(max)"))
+                    property.SetColumnType(null);
+
             var key = entity.FindPrimaryKey();
             // Keyless entities have no primary key and are skipped.
             foreach (var property in key?.Properties ?? [])
@@ -299,7 +311,7 @@ public sealed class PosDbContext : DbContext
                         var originalStatus = (StockDocumentStatus)entry.Property(nameof(StockDocument.Status)).OriginalValue!;
                         // Draft → anything, and Posted → Cancelled, are the only allowed
                         // transitions. For example, Posted → Draft is refused.
-                        if (!(originalStatus == StockDocumentStatus.Draft ||
+                        if (!(originalStatus == StockDocumentStatus.Pending ||
                               originalStatus == StockDocumentStatus.Posted && document.Status == StockDocumentStatus.Cancelled))
                             throw new DomainException("record_immutable");
                     }
@@ -316,7 +328,7 @@ public sealed class PosDbContext : DbContext
                             ? (StockDocumentStatus)header.Property(nameof(StockDocument.Status)).OriginalValue!
                             : await StockDocuments.AsNoTracking().Where(d => d.Id == line.DocumentId)
                                 .Select(d => d.Status).FirstOrDefaultAsync(ct);
-                        if (status != StockDocumentStatus.Draft)
+                        if (status != StockDocumentStatus.Pending)
                             throw new DomainException("record_immutable");
                     }
                     break;
@@ -495,16 +507,16 @@ public sealed class PosDbContext : DbContext
 
             var action = entry.State switch
             {
-                EntityState.Added => AuditAction.Create,
-                EntityState.Deleted => AuditAction.Delete,
-                _ => AuditAction.Update
+                EntityState.Added => AuditAction.Added,
+                EntityState.Deleted => AuditAction.Deleted,
+                _ => AuditAction.Modified
             };
 
             var changes = Describe(entry, action);
 
             // An update whose properties all kept their values yields no row, so saving an
             // unchanged entity adds nothing to the chain.
-            if (action == AuditAction.Update && changes is null)
+            if (action == AuditAction.Modified && changes is null)
                 continue;
 
             entries.Add(new AuditLog(now, _audit.UserId, _audit.UserName, _audit.DeviceId,
@@ -559,13 +571,13 @@ public sealed class PosDbContext : DbContext
 
             switch (action)
             {
-                case AuditAction.Create:
+                case AuditAction.Added:
                     // Null properties are left out of create records to keep them short; delete
                     // records keep nulls.
                     if (property.CurrentValue is null) continue;
                     changes[name] = sensitive ? "***" : property.CurrentValue;
                     break;
-                case AuditAction.Delete:
+                case AuditAction.Deleted:
                     changes[name] = sensitive ? "***" : property.OriginalValue;
                     break;
                 default:

@@ -24,6 +24,14 @@ public sealed class RestoreSpaceException : IOException
 /// </summary>
 public sealed class UnsafeBackupException : Exception
 {
+    /// <param name="partial">The target database was already replaced (and rolled back).</param>
+    public UnsafeBackupException(IReadOnlyList<string> findings, bool partial)
+        : base("Yedek geri yükleme güvenlik kapısından geçmedi: " + string.Join("; ", findings))
+    {
+        Findings = findings;
+        DatabaseReplaced = partial;
+    }
+
     public IReadOnlyList<string> Findings { get; }
 
     /// <summary>

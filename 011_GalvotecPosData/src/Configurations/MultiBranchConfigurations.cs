@@ -16,7 +16,7 @@ internal sealed class BranchProfileConfiguration : IEntityTypeConfiguration<Bran
         b.Property(x => x.BranchName).HasMaxLength(100).IsRequired();
         b.Property(x => x.HeadOfficeName).HasMaxLength(100);
 
-        b.Property<byte[]>(nameof(BranchProfile.RowVersion)).IsRowVersion();
+        b.Property<byte[]>("RowVersion").IsRowVersion();
     }
 }
 

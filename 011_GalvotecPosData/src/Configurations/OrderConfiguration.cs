@@ -65,6 +65,8 @@ internal sealed class OrderConfiguration : IEntityTypeConfiguration<Order>
         b.Ignore(x => x.ActiveLines);
         b.Ignore(x => x.ActivePayments);
         b.Ignore(x => x.IsEditable);
+        b.Ignore(x => x.AppliedPromotions);
+        b.Ignore(x => x.SuppressedPromotions);
         // Restrict means deleting an order never cascades; it fails while lines still reference
         // it.
         b.HasMany(x => x.Lines).WithOne().HasForeignKey(x => x.OrderId)

@@ -16,7 +16,7 @@ internal sealed class RecipeConfiguration : IEntityTypeConfiguration<Recipe>
         b.Property(x => x.ScaleOfBase).HasPrecision(9, 4);
         b.Property(x => x.Note).HasMaxLength(300);
 
-        b.Property<byte[]>(nameof(Recipe.RowVersion)).IsRowVersion();
+        b.Property<byte[]>("RowVersion").IsRowVersion();
 
         // Restrict keeps a product that still has a recipe from being deleted.
         b.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);

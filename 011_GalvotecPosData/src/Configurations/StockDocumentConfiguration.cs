@@ -25,7 +25,7 @@ internal sealed class StockDocumentConfiguration : IEntityTypeConfiguration<Stoc
         // Precision 18,4 matches the movement TotalCost.
         b.Property(x => x.CostTotal).HasPrecision(18, 4);
 
-        b.Property<byte[]>(nameof(StockDocument.RowVersion)).IsRowVersion();
+        b.Property<byte[]>("RowVersion").IsRowVersion();
 
         // IsPending and Code are computed in code and have no column.
         b.Ignore(x => x.IsPending);

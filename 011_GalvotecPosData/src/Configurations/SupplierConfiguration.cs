@@ -20,7 +20,7 @@ internal sealed class SupplierConfiguration : IEntityTypeConfiguration<Supplier>
 
         // Concurrency token: a save made from a stale copy of the row fails instead of overwriting
         // another edit.
-        b.Property<byte[]>(nameof(Supplier.RowVersion)).IsRowVersion();
+        b.Property<byte[]>("RowVersion").IsRowVersion();
 
         b.HasIndex(x => x.Name);
     }

@@ -47,7 +47,7 @@ public sealed class FiscalJob
         RequestedByDeviceId = requestedByDeviceId;
         // A new job always starts Running in the preparing phase with the heartbeat equal to the
         // start time.
-        Status = FiscalJobStatus.Running;
+        Status = (int)FiscalJobStatus.Running;
         Phase = PhasePreparing;
         StartedAt = now;
         HeartbeatAt = now;
@@ -83,7 +83,7 @@ public sealed class FiscalJob
     public int? ResultStatusCode { get; private set; }
     public string? ResultJson { get; private set; }
 
-    public bool IsRunning => Status == FiscalJobStatus.Running;
+    public bool IsRunning => Status == (int)FiscalJobStatus.Running;
 
     /// <summary>
     /// Marks the job finished with any status code, including failures, and always sets the phase

@@ -97,7 +97,7 @@ internal static class StockConsumptionEngine
                     Value = g.Sum(x => x.TotalCost)
                 })
                 .ToListAsync(ct))
-                .Select(x => (x.OrderLineId!.Value, new PostedNet(x.StockItemId, x.WarehouseId, x.Type, x.Quantity, x.Value)))
+                .Select(x => (OrderLineId: x.OrderLineId!.Value, Net: new PostedNet(x.StockItemId, x.WarehouseId, x.Type, x.Quantity, x.Value)))
                 .ToList();
 
         var productIds = candidates.Where(c => c.Kind != ConsumptionKind.None).Select(c => c.Line.ProductId).Distinct().ToList();

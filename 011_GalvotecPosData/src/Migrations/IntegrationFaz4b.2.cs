@@ -54,22 +54,5 @@ namespace Galvotec.Pos.Data.Migrations
                 table: "IntegrationLog",
                 column: "RelatedSetId");
         }
-
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-            // Indexes are dropped before their columns because SQL Server refuses to drop a column
-            // that an index still covers.
-            migrationBuilder.DropIndex(
-                name: "IdxIntegrationLog_RelatedWire",
-                table: "IntegrationLog");
-
-            migrationBuilder.DropIndex(
-                name: "IdxIntegrationLog_RelatedSetId",
-                table: "IntegrationLog");
-
-            migrationBuilder.DropColumn(name: "RelatedFromNo", table: "IntegrationLog");
-            migrationBuilder.DropColumn(name: "RelatedToNo", table: "IntegrationLog");
-            migrationBuilder.DropColumn(name: "RelatedSetId", table: "IntegrationLog");
-        }
     }
 }

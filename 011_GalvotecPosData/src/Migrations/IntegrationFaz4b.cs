@@ -14,6 +14,20 @@ namespace Galvotec.Pos.Data.Migrations
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            // Indexes are dropped before their columns because SQL Server refuses to drop a column
+            // that an index still covers.
+            migrationBuilder.DropIndex(
+                name: "IdxIntegrationLog_RelatedWire",
+                table: "IntegrationLog");
+
+            migrationBuilder.DropIndex(
+                name: "IdxIntegrationLog_RelatedSetId",
+                table: "IntegrationLog");
+
+            migrationBuilder.DropColumn(name: "RelatedFromNo", table: "IntegrationLog");
+            migrationBuilder.DropColumn(name: "RelatedToNo", table: "IntegrationLog");
+            migrationBuilder.DropColumn(name: "RelatedSetId", table: "IntegrationLog");
+
             // FiscalReports üzerindeki immütabilite tetiği
             migrationBuilder.Sql(
                 "DROP TRIGGER IF EXISTS [dbo].[trg_FiscalReports_Immutable];",

@@ -6,8 +6,6 @@ using Galvotec.Pos.Data;
 
 namespace Galvotec.Pos.Data.Migrations
 {
-    [DbContext(typeof(PosDbContext))]
-    [Migration("20261001235920_InventoryFaz7b")]
     public partial class InventoryFaz7b : Migration
     {
         /// <summary>
@@ -30,14 +28,6 @@ namespace Galvotec.Pos.Data.Migrations
                     // not unique, so several central entries can map to one local entry.
                     table.PrimaryKey("PK_CentralMenuLinks", x => new { x.Kind, x.CentralId });
                 });
-        }
-
-        /// <summary>
-        /// Rolling back drops the table and every stored link with it.
-        /// </summary>
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-            migrationBuilder.DropTable(name: "CentralMenuLinks");
         }
     }
 }

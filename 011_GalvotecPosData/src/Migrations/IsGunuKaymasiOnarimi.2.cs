@@ -8,8 +8,6 @@ namespace Galvotec.Pos.Data.Migrations;
 /// <summary>
 /// İş günü kayması fonksiyonu onarım migration'ı.
 /// </summary>
-[DbContext(typeof(PosDbContext))]
-[Migration("20261113200000_IsGunuKaymasiOnarimi")]
 public partial class IsGunuKaymasiOnarimi : Migration
 {
     /// <summary>

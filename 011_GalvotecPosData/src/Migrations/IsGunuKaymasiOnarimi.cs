@@ -13,7 +13,7 @@ namespace Galvotec.Pos.Data.Migrations
     /// </summary>
     [DbContext(typeof(PosDbContext))]
     [Migration("20261113200000_IsGunuKaymasiOnarimi")]
-    public class IsGunuKaymasiOnarimi : Migration
+    public partial class IsGunuKaymasiOnarimi : Migration
     {
         /// <summary>
         /// Target day D is the opening time shifted to the server's current offset, minus the

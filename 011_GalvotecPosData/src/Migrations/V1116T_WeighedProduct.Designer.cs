@@ -1,5 +1,3 @@
-using Galvotec.Pos.Data.Enums;
-using Galvotec.Pos.Data.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

@@ -1,6 +1,5 @@
 using System.Data.Common;
 using System.Globalization;
-using Galvotec.Pos.Core.Domain;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;

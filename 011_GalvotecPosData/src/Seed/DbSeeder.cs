@@ -1,6 +1,7 @@
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Menu;
-using Galvotec.Pos.Core.Restaurants;
+using Galvotec.Pos.Core.Security;
+using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data.Security;
 using Microsoft.EntityFrameworkCore;
 
@@ -21,12 +22,12 @@ public static class DbSeeder
         if (!await db.Roles.AnyAsync(ct))
         {
             db.Roles.AddRange(
-                new Core.Security.Role(AdminRoleName, isAdmin: true),
-                new Core.Security.Role(CashierRoleName, isAdmin: false),
-                new Core.Security.Role(WaiterRoleName, isAdmin: false));
+                new Core.Entities.Role(AdminRoleName, PermissionNames.All, isSystem: true),
+                new Core.Entities.Role(CashierRoleName, [], isSystem: false),
+                new Core.Entities.Role(WaiterRoleName, [], isSystem: false));
         }
-        if (!await db.Restaurants.AnyAsync(ct))
-            db.Restaurants.Add(new Restaurant(restaurantName));
+        if (!await db.Settings.AnyAsync(ct))
+            db.Settings.Add(new RestaurantSettings(restaurantName));
         // This save runs even when nothing was added.
         await db.SaveChangesAsync(ct);
     }
@@ -50,9 +51,9 @@ public static class DbSeeder
 
         // Users with fixed demo PINs
         db.Users.AddRange(
-            new Core.Security.User(AdminRoleName, "1111", roles[AdminRoleName].Id, now),
-            new Core.Security.User("Kasiyer Ayşe", "2222", roles[CashierRoleName].Id, now),
-            new Core.Security.User("Garson Mehmet", "3333", roles[WaiterRoleName].Id, now));
+            new Core.Entities.User(AdminRoleName, "1111", roles[AdminRoleName].Id, now),
+            new Core.Entities.User("Kasiyer Ayşe", "2222", roles[CashierRoleName].Id, now),
+            new Core.Entities.User("Garson Mehmet", "3333", roles[WaiterRoleName].Id, now));
 
         // Areas / tables
         var salon = new Core.Floor.Area("Salon", 1);
@@ -73,9 +74,9 @@ public static class DbSeeder
         Guid kdv10 = taxes[10m].Id, kdv20 = taxes[20m].Id;
 
         var grpDone = new ModifierGroup("Pişirme", 1, 1, 1);
-        grpDone.AddModifier("Az pişmiş", ModifierKind.Info, 0, 1);
-        grpDone.AddModifier("Orta", ModifierKind.Info, 0, 2);
-        grpDone.AddModifier("İyi pişmiş", ModifierKind.Info, 0, 3);
+        grpDone.AddModifier("Az pişmiş", ModifierKind.Option, 0, 1);
+        grpDone.AddModifier("Orta", ModifierKind.Option, 0, 2);
+        grpDone.AddModifier("İyi pişmiş", ModifierKind.Option, 0, 3);
         var grpRemove = new ModifierGroup("Çıkarılacaklar", 0, 0, 2);
         grpRemove.AddModifier("Soğansız", ModifierKind.Remove, 0, 1);
         grpRemove.AddModifier("Acısız", ModifierKind.Remove, 0, 2);
@@ -180,7 +181,7 @@ public static class DbSeeder
         if (FieldEncryption.IsConfigured)
         {
             var ahmet = new Core.Customers.Customer("Ahmet Yılmaz", "0532 111 22 33", now);
-            ahmet.Update("Ahmet Yılmaz", "0532 111 22 33", null, "Demo müşteri", true, 5000m);
+            ahmet.Update("Ahmet Yılmaz", "0532 111 22 33", null, "Demo müşteri", true, 5000m, true);
             ahmet.AddAddress("Ev", "Atatürk Cad. No: 16 D: 3", "Osmangazi", "Bursa", "Eczanenin üstü");
             db.Customers.Add(ahmet);
         }

@@ -38,8 +38,8 @@ public static class DemoInventorySeed
             main = new Warehouse("Ana Depo", WarehouseKind.Main, null, isDefault: true, sortOrder: 1);
             db.Warehouses.Add(main);
         }
-        var kitchen = new Warehouse("Mutfak", WarehouseKind.Kitchen, storageLocation: "Mutfak", isDefault: false, sortOrder: 2);
-        var bar = new Warehouse("Bar", WarehouseKind.Bar, storageLocation: "Bar", isDefault: false, sortOrder: 3);
+        var kitchen = new Warehouse("Mutfak", WarehouseKind.Kitchen, kitchenStation: "Mutfak", isDefault: false, sortOrder: 2);
+        var bar = new Warehouse("Bar", WarehouseKind.Bar, kitchenStation: "Bar", isDefault: false, sortOrder: 3);
         db.Warehouses.AddRange(kitchen, bar);
 
         db.Suppliers.AddRange(
@@ -50,7 +50,7 @@ public static class DemoInventorySeed
         // Stok kalemleri.
         var items = new Dictionary<string, StockItem>();
         StockItem Each(string name, StockUnit unit, Warehouse home, string group,
-            decimal? min = null, StockItemKind kind = StockItemKind.Gida, bool expiry = false)
+            decimal? min = null, StockItemKind kind = StockItemKind.RawMaterial, bool expiry = false)
         {
             var i = new StockItem(name, unit, kind, null, group);
             // Update is called straight after construction, because the min level, expiry flag and
@@ -69,7 +69,7 @@ public static class DemoInventorySeed
         Each("Domates", StockUnit.Kilogram, kitchen, "Sebze", 5, expiry: true);
         Each("Sivri biber", StockUnit.Kilogram, kitchen, "Sebze", 2);
         Each("Salatalık", StockUnit.Kilogram, kitchen, "Sebze", 2);
-        Each("Yeşillik", StockUnit.Adet, kitchen, "Sebze", 5);
+        Each("Yeşillik", StockUnit.Piece, kitchen, "Sebze", 5);
 
         // Kitchen — et
         Each("Kuzu kıyma", StockUnit.Kilogram, kitchen, "Et", 3, expiry: true);
@@ -77,17 +77,17 @@ public static class DemoInventorySeed
         Each("Tavuk göğüs", StockUnit.Kilogram, kitchen, "Et", 3, expiry: true);
 
         // Kitchen — unlu mamul
-        Each("Lavaş", StockUnit.Adet, kitchen, "Unlu mamul", 40);
-        Each("Pide hamuru", StockUnit.Adet, kitchen, "Unlu mamul", 20, StockItemKind.Hazirlik);
-        Each("Lahmacun hamuru", StockUnit.Adet, kitchen, "Unlu mamul", 30, StockItemKind.Hazirlik);
+        Each("Lavaş", StockUnit.Piece, kitchen, "Unlu mamul", 40);
+        Each("Pide hamuru", StockUnit.Piece, kitchen, "Unlu mamul", 20, StockItemKind.RawMaterial);
+        Each("Lahmacun hamuru", StockUnit.Piece, kitchen, "Unlu mamul", 30, StockItemKind.RawMaterial);
 
         // Kitchen — süt ürünü
         Each("Kaşar peyniri", StockUnit.Kilogram, kitchen, "Süt ürünü", 2, expiry: true)
             .AddConversion("Dilim", 0.02m);
-        Each("Yumurta", StockUnit.Adet, kitchen, "Süt ürünü", 30)
+        Each("Yumurta", StockUnit.Piece, kitchen, "Süt ürünü", 30)
             .AddConversion("Koli (30)", 30m);
         Each("Tereyağı", StockUnit.Kilogram, kitchen, "Süt ürünü", 1, expiry: true);
-        Each("Süt", StockUnit.Litre, kitchen, "Süt ürünü", 5, expiry: true);
+        Each("Süt", StockUnit.Liter, kitchen, "Süt ürünü", 5, expiry: true);
 
         // Kitchen — kuru gıda
         Each("Pirinç", StockUnit.Kilogram, kitchen, "Bakliyat", 3);
@@ -95,16 +95,16 @@ public static class DemoInventorySeed
 
         // Bar — içecek
         Each("Çay (dökme)", StockUnit.Kilogram, bar, "İçecek", 1);
-        Each("Ayran 170 ml", StockUnit.Adet, bar, "İçecek", 24, StockItemKind.Icecek, expiry: true)
+        Each("Ayran 170 ml", StockUnit.Piece, bar, "İçecek", 24, StockItemKind.Resale, expiry: true)
             .AddConversion("Koli (24)", 24m);
-        Each("Ayran 300 ml", StockUnit.Adet, bar, "İçecek", 12, StockItemKind.Icecek, expiry: true)
+        Each("Ayran 300 ml", StockUnit.Piece, bar, "İçecek", 12, StockItemKind.Resale, expiry: true)
             .AddConversion("Koli (12)", 12m);
-        Each("Kola 33 cl", StockUnit.Adet, bar, "İçecek", 24, StockItemKind.Icecek)
+        Each("Kola 33 cl", StockUnit.Piece, bar, "İçecek", 24, StockItemKind.Resale)
             .AddConversion("Koli (24)", 24m);
-        Each("Su 50 cl", StockUnit.Adet, bar, "İçecek", 24, StockItemKind.Icecek)
+        Each("Su 50 cl", StockUnit.Piece, bar, "İçecek", 24, StockItemKind.Resale)
             .AddConversion("Koli (12)", 12m);
-        Each("Şalgam 300 ml", StockUnit.Adet, bar, "İçecek", 12, StockItemKind.Icecek);
-        Each("Bira 50 cl", StockUnit.Adet, bar, "İçecek", 12, StockItemKind.Icecek);
+        Each("Şalgam 300 ml", StockUnit.Piece, bar, "İçecek", 12, StockItemKind.Resale);
+        Each("Bira 50 cl", StockUnit.Piece, bar, "İçecek", 12, StockItemKind.Resale);
 
         // Saved before any document is built so the items and the new warehouses have persisted
         // ids; the document lines, warehouse ids and the lookup keyed by item id all depend on
@@ -122,11 +122,11 @@ public static class DemoInventorySeed
         {
             // Document numbers run 1, 2, 3 in call order (kitchen, bar, main) because ++no is
             // incremented before use; changing the call order renumbers the documents.
-            var doc = new StockDocument(StockDocumentType.In, ++no,
+            var doc = new StockDocument(StockDocumentType.Opening, ++no,
                 DateOnly.FromDateTime(now.DateTime), warehouse.Id, ctx);
             doc.SetNote("Demo açılış stoğu");
             foreach (var (name, qty, cost) in lines)
-                doc.AddLine(items[name], qty, unitCost: cost, vatRate: 0);
+                doc.AddLine(items[name], qty, unitPrice: cost, vatRate: 0);
             db.StockDocuments.Add(doc);
             // The item lookup is rebuilt from every seeded item on each call, so a line may name
             // any item, whatever its home warehouse.
@@ -201,7 +201,7 @@ public static class DemoInventorySeed
 
         Recipe("Adana Kebap", null, null,
             ("Kuzu kıyma", 180m, StockUnit.Gram, 5m),
-            ("Lavaş", 1, StockUnit.Adet, 0m), ("Domates", 50m, StockUnit.Gram, 5m),
+            ("Lavaş", 1, StockUnit.Piece, 0m), ("Domates", 50m, StockUnit.Gram, 5m),
             ("Sivri biber", 30m, StockUnit.Gram, 10m), ("Soğan", 30m, StockUnit.Gram, 10m));
         // No lines are passed, so this portion has a scale factor only. A 1.5 portion of Adana
         // works out to 270 g of lamb mince at 5% waste, assuming the product recipe is applied
@@ -210,13 +210,13 @@ public static class DemoInventorySeed
 
         Recipe("Urfa Kebap", null, null,
             ("Kuzu kıyma", 180m, StockUnit.Gram, 5m),
-            ("Lavaş", 1, StockUnit.Adet, 0m), ("Domates", 50m, StockUnit.Gram, 5m),
+            ("Lavaş", 1, StockUnit.Piece, 0m), ("Domates", 50m, StockUnit.Gram, 5m),
             ("Soğan", 30m, StockUnit.Gram, 10m));
         Recipe("Urfa Kebap", "1,5 Porsiyon", 1.5m);
 
         Recipe("Tavuk Şiş", null, null,
             ("Tavuk göğüs", 200m, StockUnit.Gram, 8m),
-            ("Lavaş", 1, StockUnit.Adet, 0m), ("Domates", 40m, StockUnit.Gram, 5m),
+            ("Lavaş", 1, StockUnit.Piece, 0m), ("Domates", 40m, StockUnit.Gram, 5m),
             ("Sivri biber", 20m, StockUnit.Gram, 10m));
 
         Recipe("Izgara Köfte", null, null,
@@ -224,35 +224,35 @@ public static class DemoInventorySeed
             ("Domates", 40m, StockUnit.Gram, 5m), ("Sivri biber", 20m, StockUnit.Gram, 10m));
 
         Recipe("Lahmacun", null, null,
-            ("Lahmacun hamuru", 1, StockUnit.Adet, 0m), ("Dana kıyma", 50m, StockUnit.Gram, 0m),
+            ("Lahmacun hamuru", 1, StockUnit.Piece, 0m), ("Dana kıyma", 50m, StockUnit.Gram, 0m),
             ("Soğan", 15m, StockUnit.Gram, 10m), ("Domates", 20m, StockUnit.Gram, 5m),
-            ("Sivri biber", 10m, StockUnit.Gram, 10m), ("Yeşillik", 0.1m, StockUnit.Adet, 0m));
+            ("Sivri biber", 10m, StockUnit.Gram, 10m), ("Yeşillik", 0.1m, StockUnit.Piece, 0m));
 
         Recipe("Kaşarlı Pide", null, null,
-            ("Pide hamuru", 1, StockUnit.Adet, 0m), ("Kaşar peyniri", 120m, StockUnit.Gram, 0m),
+            ("Pide hamuru", 1, StockUnit.Piece, 0m), ("Kaşar peyniri", 120m, StockUnit.Gram, 0m),
             ("Tereyağı", 10m, StockUnit.Gram, 0m));
 
         Recipe("Kıymalı Pide", null, null,
-            ("Pide hamuru", 1, StockUnit.Adet, 0m), ("Dana kıyma", 120m, StockUnit.Gram, 0m),
+            ("Pide hamuru", 1, StockUnit.Piece, 0m), ("Dana kıyma", 120m, StockUnit.Gram, 0m),
             ("Soğan", 20m, StockUnit.Gram, 10m), ("Domates", 30m, StockUnit.Gram, 5m),
             ("Sivri biber", 15m, StockUnit.Gram, 10m));
 
         Recipe("Çoban Salata", null, null,
             ("Domates", 150m, StockUnit.Gram, 5m), ("Salatalık", 100m, StockUnit.Gram, 10m),
             ("Soğan", 30m, StockUnit.Gram, 10m), ("Sivri biber", 30m, StockUnit.Gram, 10m),
-            ("Yeşillik", 0.2m, StockUnit.Adet, 0m));
+            ("Yeşillik", 0.2m, StockUnit.Piece, 0m));
 
         Recipe("Sütlaç", null, null,
-            ("Süt", 250m, StockUnit.Mililitre, 0m), ("Pirinç", 30m, StockUnit.Gram, 0m),
+            ("Süt", 250m, StockUnit.Milliliter, 0m), ("Pirinç", 30m, StockUnit.Gram, 0m),
             ("Toz şeker", 40m, StockUnit.Gram, 0m));
 
-        Recipe("Ayran", "Küçük", null, ("Ayran 170 ml", 1, StockUnit.Adet, 0m));
-        Recipe("Ayran", "Büyük", null, ("Ayran 300 ml", 1, StockUnit.Adet, 0m));
-        Recipe("Kola (33 cl)", null, null, ("Kola 33 cl", 1, StockUnit.Adet, 0m));
-        Recipe("Su (50 cl)", null, null, ("Su 50 cl", 1, StockUnit.Adet, 0m));
+        Recipe("Ayran", "Küçük", null, ("Ayran 170 ml", 1, StockUnit.Piece, 0m));
+        Recipe("Ayran", "Büyük", null, ("Ayran 300 ml", 1, StockUnit.Piece, 0m));
+        Recipe("Kola (33 cl)", null, null, ("Kola 33 cl", 1, StockUnit.Piece, 0m));
+        Recipe("Su (50 cl)", null, null, ("Su 50 cl", 1, StockUnit.Piece, 0m));
         Recipe("Çay", null, null, ("Çay (dökme)", 3m, StockUnit.Gram, 0m), ("Toz şeker", 10m, StockUnit.Gram, 0m));
-        Recipe("Şalgam", null, null, ("Şalgam 300 ml", 1, StockUnit.Adet, 0m));
-        Recipe("Bira (50 cl)", null, null, ("Bira 50 cl", 1, StockUnit.Adet, 0m));
+        Recipe("Şalgam", null, null, ("Şalgam 300 ml", 1, StockUnit.Piece, 0m));
+        Recipe("Bira (50 cl)", null, null, ("Bira 50 cl", 1, StockUnit.Piece, 0m));
 
         // Modifier stok etkileri (demo modifier'ların beklenen adlarıyla).
         var modifiers = await db.Modifiers.ToListAsync(ct);
@@ -268,8 +268,8 @@ public static class DemoInventorySeed
         }
 
         ModEffect("Ekstra kaşar", "Kaşar peyniri", 30m, StockUnit.Gram);
-        ModEffect("Yumurta", "Yumurta", 1m, StockUnit.Adet);
-        ModEffect("Ekstra lavaş", "Lavaş", 1m, StockUnit.Adet);
+        ModEffect("Yumurta", "Yumurta", 1m, StockUnit.Piece);
+        ModEffect("Ekstra lavaş", "Lavaş", 1m, StockUnit.Piece);
         ModEffect("Közlenmiş biber", "Sivri biber", 40m, StockUnit.Gram);
         // A negative quantity gives stock back, so "Soğansız" returns the 20 g of onion that some
         // recipes use; recipes using 30 g of onion still draw down 10 g.

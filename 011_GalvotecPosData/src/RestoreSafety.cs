@@ -1,0 +1,19 @@
+using System.Reflection;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Galvotec.Pos.Data;
+
+/// <summary>
+/// Yedek geri yükleme güvenlik kapısının şema bilgisi.
+/// </summary>
+public static class RestoreSafety
+{
+    /// <summary>
+    /// Bu sürümün bildiği migration'lar, uygulanma sırasıyla: EF'in sıraladığı gibi kimliğe göre.
+    /// </summary>
+    public static IReadOnlyList<string> KnownMigrations { get; } = typeof(PosDbContext).Assembly.GetTypes()
+        .Select(t => t.GetCustomAttribute<MigrationAttribute>()?.Id)
+        .OfType<string>()
+        .Order(StringComparer.OrdinalIgnoreCase)
+        .ToList();
+}
