@@ -6,16 +6,19 @@ namespace Galvotec.Update;
 /// </summary>
 public static class HttpDownloader
 {
+    /// <param name="configure">Optional hook on the request before it is sent, for example to sign it.</param>
     public static async Task DownloadAsync(HttpClient http, string? url, string target, long size, string sha256,
-        IUpdateLog log, CancellationToken ct)
+        IUpdateLog? log, CancellationToken ct, Action<HttpRequestMessage>? configure = null)
     {
         if (string.IsNullOrWhiteSpace(url))
             throw new UpdateRejectedException("bad_package", "İndirme adresi yok: " + Path.GetFileName(target));
         var part = target + ".part";
-        log.Info($"İndiriliyor: {url} ({size} bayt)");
+        log?.Info($"İndiriliyor: {url} ({size} bayt)");
         try
         {
-            using (var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            configure?.Invoke(request);
+            using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 response.EnsureSuccessStatusCode();
                 await using var input = await response.Content.ReadAsStreamAsync(ct);

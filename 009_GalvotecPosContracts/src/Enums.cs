@@ -29,6 +29,11 @@ public enum DeviceKind
     Desktop = 1,
     WaiterHandheld = 2,
     KitchenDisplay = 3,
+    /// <summary>Customer-facing display.</summary>
+    Display = 4,
+    Kiosk = 5,
+    /// <summary>Phone bridge that reports incoming calls.</summary>
+    CallerId = 6,
     Other = 9
 }
 
@@ -65,6 +70,8 @@ public enum MealCardType
     Setcard = 3,
     Ticket = 4,
     Metropol = 5,
+    SodexoQr = 6,
+    MultinetQr = 7,
     Other = 9
 }
 
@@ -88,7 +95,9 @@ public enum OrderType
     DineIn = 1,
     TakeAway = 2,
     Delivery = 3,
-    Channel = 4
+    Channel = 4,
+    QrMenu = 5,
+    QuickSale = 6
 }
 
 public enum PaymentType
@@ -98,7 +107,8 @@ public enum PaymentType
     MealCard = 3,
     OnAccount = 4,
     AppBalance = 5,
-    ChannelPayment = 6
+    ChannelPayment = 6,
+    Qr = 7
 }
 
 public enum Permission
@@ -128,7 +138,9 @@ public enum Permission
     ManageCampaigns = 23,
     ChangeProductAvailability = 24,
     FiscalCancelWithoutReceipt = 25,
-    OwnerCash = 26
+    OwnerCash = 26,
+    /// <summary>Introduced with client 1.1.1; kept off older clients (server LegacyPermissions).</summary>
+    OpenCloseShift = 27
 }
 
 public enum SplitMode

@@ -23,7 +23,8 @@ public enum FiscalCancelSource
 {
     Pos = 1,
     Reconciliation = 2,
-    Recovery = 3
+    Recovery = 3,
+    RefundRule = 4
 }
 
 /// <summary>ÖKC uzlaşmasında bulunan uyuşmazlığın sınıfı.</summary>

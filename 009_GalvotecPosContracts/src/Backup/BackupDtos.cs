@@ -18,7 +18,11 @@ public enum BackupKind
     Manual = 1,
     Scheduled = 2,
     EndOfDay = 3,
-    PreRestore = 4
+    PreRestore = 4,
+    /// <summary>Taken before an update is applied.</summary>
+    PreUpdate = 5,
+    /// <summary>Taken by the server on its own when the database is at risk (disk, recovery).</summary>
+    Emergency = 6
 }
 
 /// <summary>Kullanıcının kendi girdiği yedekleme şifresi için uzunluk kuralları.</summary>

@@ -35,7 +35,8 @@ public enum FiscalReconciliationClass
     MissingOnDevice = 1,
     AmountMismatch = 2,
     StateMismatch = 3,
-    CancelledOnDevice = 4
+    CancelledOnDevice = 4,
+    MissingInLokmo = 5
 }
 
 /// <summary>What started a reconciliation run.</summary>

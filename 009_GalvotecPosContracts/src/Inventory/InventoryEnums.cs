@@ -35,7 +35,10 @@ public enum StockDocumentType
     Waste = 5,
     SupplierReturn = 6,
     BranchTransferOut = 7,
-    BranchTransferIn = 8
+    BranchTransferIn = 8,
+    Recipe = 9,
+    Variance = 10,
+    Void = 11
 }
 
 /// <summary>

@@ -21,7 +21,17 @@ public enum LicenseStateCode
     UsbKeyMissing = 20,
     Rollback = 21,
     TrialExpired = 22,
-    SubscriptionGrace = 23
+    SubscriptionGrace = 23,
+
+    // States the till holds on its own: before any status (None, Initializing, Unknown), after a
+    // refusal of the server (Blocked, SalesBlocked) and around a dealer renewal (Paid, AwaitingRenewal).
+    None = 30,
+    Initializing = 31,
+    Unknown = 32,
+    Blocked = 33,
+    SalesBlocked = 34,
+    Paid = 35,
+    AwaitingRenewal = 36
 }
 
 /// <summary>

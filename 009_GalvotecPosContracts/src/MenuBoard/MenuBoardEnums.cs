@@ -45,7 +45,9 @@ public enum SceneKind
 public enum MediaFit
 {
     Fill = 0,
-    Fit = 1
+    Fit = 1,
+    /// <summary>Ekranın yönüne uymayan görsel o ekranda atlanır.</summary>
+    Skip = 2
 }
 
 public enum MediaKind

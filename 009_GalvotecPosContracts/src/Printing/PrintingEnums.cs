@@ -60,7 +60,9 @@ public enum CupLabelLanguage
 public enum CupLabelTemplate
 {
     Classic = 1,
-    Modern = 2
+    Modern = 2,
+    /// <summary>Çerçevesiz etiket.</summary>
+    Simple = 3
 }
 
 /// <summary>When the cashier is asked for the name printed on the cup label.</summary>

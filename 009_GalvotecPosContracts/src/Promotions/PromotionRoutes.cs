@@ -89,7 +89,17 @@ public enum PromotionTemplate
     MemberDiscount = 11,
 
     /// <summary>Belirli müşteri indirimi — applied by picking a specific customer.</summary>
-    CustomerDiscount = 12
+    CustomerDiscount = 12,
+
+    // Templates the till's promotion screen names beside the ones above.
+    PurchaseReward = 13,
+    TimedProductPrice = 14,
+    LadderDiscount = 15,
+    ModifierDiscount = 16,
+    CheckRefund = 17,
+    KioskOnly = 18,
+    TouriXicMobilePayment = 19,
+    ReOrClosedCheckDelete = 20
 }
 
 public enum PromotionSource

@@ -25,5 +25,12 @@ public enum ProductSalesGrouping
     Day = 1,
     Week = 2,
     Month = 3,
-    Year = 4
+    Year = 4,
+
+    // Groupings by what was sold rather than by time.
+    ByProduct = 5,
+    ByCategory = 6,
+    ByUser = 7,
+    ByChannel = 8,
+    ByHour = 9
 }

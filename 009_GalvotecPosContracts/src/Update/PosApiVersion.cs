@@ -120,4 +120,7 @@ public enum UpdateState
     Installing = 6,
     Error = 7,
     Disabled = 8,
+
+    /// <summary>A newer version is offered and not yet being installed.</summary>
+    UpdateAvailable = 9,
 }

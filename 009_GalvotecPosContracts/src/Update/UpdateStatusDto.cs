@@ -46,4 +46,8 @@ public sealed record UpdateStatusDto(
     /// The version the machine will end on after the running update; null when
     /// unknown. Optional in the positional constructor (default null).
     /// </summary>
-    string? TerminalTargetVersion = null);
+    string? TerminalTargetVersion = null)
+{
+    /// <summary>The component name of the till (desktop) in a pending update.</summary>
+    public const string PosClientComponent = UpdateComponents.Desktop;
+}

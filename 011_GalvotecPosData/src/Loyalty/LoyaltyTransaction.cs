@@ -69,6 +69,13 @@ public sealed class LoyaltyTransaction : Entity
         UpdatedAt = now;
     }
 
+    /// <summary>The cloud could not void a paid transaction: its refund is pending again.</summary>
+    public void MarkRefundPending(DateTimeOffset now)
+    {
+        Status = LoyaltyTransactionStatus.Pending;
+        UpdatedAt = now;
+    }
+
     public void LinkPayment(Guid paymentId, DateTimeOffset now)
     {
         PaymentId = paymentId;
