@@ -137,6 +137,8 @@ public partial class App : System.Windows.Application
         hostBuilder.Services.AddSingleton<DesktopIntegrity>();
 
         _host = hostBuilder.Build();
+        // Hosted services (the update agent) run only once the host is started.
+        await _host.StartAsync();
 
         var services = _host.Services;
         _log = services.GetRequiredService<ILoggerFactory>().CreateLogger("Galvotec.Pos.Desktop");
@@ -218,7 +220,7 @@ public partial class App : System.Windows.Application
         // Timeout is read on each check, so changing IdleLockMinutes takes effect without
         // restarting the monitor.
         _idle = new IdleMonitor(
-            getTimeout: () => System.TimeSpan.FromMinutes(settings.Current.IdleLockMinutes),
+            limit: () => System.TimeSpan.FromMinutes(settings.Current.IdleLockMinutes),
             onIdle: () => _ = navigator.LockAsync());
 
         // Apply the customer display at startup, before the first sale.
@@ -278,6 +280,7 @@ public partial class App : System.Windows.Application
 
         try
         {
+            _host?.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
             _host?.Dispose();
         }
         catch

@@ -20,7 +20,8 @@ internal sealed partial class ReportsDemoData
 
     public required string BusinessName { get; init; }
 
-    public required IReadOnlyDictionary<Guid, DemoProduct> Products { get; init; }
+    /// <summary>Products by id (the <c>Products(...)</c> method is the product report).</summary>
+    public required IReadOnlyDictionary<Guid, DemoProduct> ProductsById { get; init; }
 
     public required IReadOnlyDictionary<Guid, string> Categories { get; init; }
 
@@ -46,7 +47,7 @@ internal sealed partial class ReportsDemoData
         state.sellable = all.Where(p => p.Price > 0m).ToList();
         // Catalogue order sets popularity: the first product weighs 1/1.5^0.85 and later ones fall
         // off slowly, so early products sell most.
-        state.weights = state.sellable.Select((_, int i) => 1.0 / Math.Pow(i + 1.5, 0.85)).ToArray();
+        state.weights = state.sellable.Select((_, i) => 1.0 / Math.Pow(i + 1.5, 0.85)).ToArray();
         state.weightSum = state.weights.Sum();
         DateOnly start = today.AddDays(-425);
         List<DemoOrder> orders = new List<DemoOrder>();
@@ -101,7 +102,7 @@ internal sealed partial class ReportsDemoData
                 {
                     // Raising the draw to 1.4 skews picks toward the first tables in the list.
                     DemoTable table = tables[(int)Math.Floor(Math.Pow(state.rnd.NextDouble(), 1.4) * tables.Count)];
-                    order.Type = OrderType.Table;
+                    order.Type = OrderType.DineIn;
                     order.TableId = table.Id;
                     order.AreaId = table.AreaId;
                     order.OpenedAt = when.AddMinutes(-(25 + state.rnd.Next(70)));
@@ -109,16 +110,16 @@ internal sealed partial class ReportsDemoData
                 }
                 else
                 {
-                    order.Type = ((kind < 0.85) ? OrderType.Bar : ((kind < 0.93) ? OrderType.Online : OrderType.Pickup));
+                    order.Type = ((kind < 0.85) ? OrderType.QuickSale : ((kind < 0.93) ? OrderType.Delivery : OrderType.TakeAway));
                     order.OpenedAt = when.AddMinutes(-(5 + state.rnd.Next(25)));
                     order.CashierId = cashiers[state.rnd.Next(cashiers.Count)];
                     order.Covers = 1;
                 }
                 double payment = state.rnd.NextDouble();
-                // Pickup orders are always paid online; the rest split roughly 55% card, 35% cash,
-                // 7% other, 3% order book.
-                order.Payment = ((order.Type == OrderType.Pickup) ? PaymentType.Online : ((payment < 0.55) ? PaymentType.Card : ((payment < 0.9) ? PaymentType.Cash : ((payment < 0.97) ? PaymentType.Other : PaymentType.CarnetDeCommande))));
-                int lineCount = 1 + state.rnd.Next((order.Type == OrderType.Table) ? 4 : 3);
+                // Take-away (pickup) orders are always paid through the channel; the rest split roughly
+                // 55% card, 35% cash, 7% meal card, 3% on account.
+                order.Payment = ((order.Type == OrderType.TakeAway) ? PaymentType.ChannelPayment : ((payment < 0.55) ? PaymentType.CreditCard : ((payment < 0.9) ? PaymentType.Cash : ((payment < 0.97) ? PaymentType.MealCard : PaymentType.OnAccount))));
+                int lineCount = 1 + state.rnd.Next((order.Type == OrderType.DineIn) ? 4 : 3);
                 for (int l = 0; l < lineCount; l++)
                 {
                     DemoProduct product = PickProduct(ref state);
@@ -129,7 +130,7 @@ internal sealed partial class ReportsDemoData
                     order.Items.Add(new DemoOrderItem(product.Id, quantity, total, discount, offered, product.Vat));
                 }
                 // Table orders always count as sent; others are sent half the time.
-                order.SentItems = ((order.Type == OrderType.Table || state.rnd.NextDouble() < 0.5) ? order.Items.Count : 0);
+                order.SentItems = ((order.Type == OrderType.DineIn || state.rnd.NextDouble() < 0.5) ? order.Items.Count : 0);
                 order.Subtotal = order.Items.Sum((DemoOrderItem x) => x.Total);
                 if (state.rnd.NextDouble() < 0.04)
                 {
@@ -170,8 +171,8 @@ internal sealed partial class ReportsDemoData
                 OpenedAt = dayState.d.ToDateTime(new TimeOnly(8, 45)),
                 OpeningFloat = 500m,
                 CashSales = dayOrders.Where((DemoOrder o) => o.Payment == PaymentType.Cash).Sum((DemoOrder o) => o.Total),
-                CardSales = dayOrders.Where((DemoOrder o) => o.Payment == PaymentType.Card).Sum((DemoOrder o) => o.Total),
-                OtherSales = dayOrders.Where((DemoOrder o) => o.Payment != PaymentType.Cash && o.Payment != PaymentType.Card).Sum((DemoOrder o) => o.Total)
+                CardSales = dayOrders.Where((DemoOrder o) => o.Payment == PaymentType.CreditCard).Sum((DemoOrder o) => o.Total),
+                OtherSales = dayOrders.Where((DemoOrder o) => o.Payment != PaymentType.Cash && o.Payment != PaymentType.CreditCard).Sum((DemoOrder o) => o.Total)
             };
             // These draws continue the same generator as the orders, so changing the order
             // generation also changes the sessions.
@@ -240,7 +241,7 @@ internal sealed partial class ReportsDemoData
             DayStartHour = 5,
             Currency = currency,
             BusinessName = businessName,
-            Products = all.ToDictionary(p => p.Id),
+            ProductsById = all.ToDictionary(p => p.Id),
             Categories = categories,
             Users = userNames,
             Areas = areas,
@@ -302,7 +303,7 @@ internal sealed partial class ReportsDemoData
         // never matches a category.
         if (categoryId.HasValue)
         {
-            if (this.Products.TryGetValue(item.ProductId, out DemoProduct? product))
+            if (this.ProductsById.TryGetValue(item.ProductId, out DemoProduct? product))
             {
                 Guid productCategoryId = product.CategoryId;
                 Guid? wanted = categoryId;

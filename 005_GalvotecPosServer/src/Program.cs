@@ -103,7 +103,7 @@ public class Program
         var connectionString = ServerConfiguration.RuntimeConnectionString(builder.Configuration, secretsDirectory);
 
         // JWT imzası için gizli anahtar kurulumun yazdığı secrets/ altından okunur.
-        var jwtKey = SetupSecrets.TryRead(secretsDirectory, PinRecoverySetup.SecretFile);
+        var jwtKey = SetupSecrets.TryRead(secretsDirectory, SetupSecrets.JwtKeyName);
         SqlLocality.EnsureLocal(connectionString, databaseOptions.AllowRemoteSql);
 
         builder.Services.AddSerilog((services, cfg) =>

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galvotec.Pos.Client.Services;
 using Galvotec.Pos.Contracts.Reports.Executive;
+
+using Galvotec.Pos.Desktop;
+using Galvotec.Pos.Desktop.Resources;
 
 namespace A;
 
@@ -34,9 +36,9 @@ internal sealed partial class F
         // Only products with at least PopularityMinOrders sales enter the classification, and
         // items without a recipe cost pass a null cost.
         var menu = MenuEngineering.Classify(
-            current.Rows.Where(r => r.SalesCount >= MenuEngineering.PopularityMinOrders)
-                .Select(r => new MenuEngineeringItem(r.ProductId, r.ProductName, r.NetSales,
-                    r.RecipeCost is null ? null : r.Cost)));
+            current.Rows.Where(r => r.SalesCount >= PopularityMinOrders)
+                .Select(r => new MenuEngineeringItem(r.ProductId, r.UnitsSold,
+                    r.RecipeCost is null || r.UnitsSold <= 0m ? null : (r.NetSales - r.Cost) / r.UnitsSold)));
         // Shares are computed from the unsorted row order, so shares[i] lines up with current.Rows
         // by index; reordering rows before this would misalign the percentages.
         IReadOnlyList<PctShare> shares = Distribute(
@@ -44,20 +46,20 @@ internal sealed partial class F
         var rows = current.Rows.Select((r, i) =>
         {
             // The quadrant is withheld without cost access even when the classification exists.
-            MenuClass? quadrant = costAccess && menu.Available
-                && menu.Classes.TryGetValue(r.ProductId, out MenuClass v) ? v : null;
+            MenuClass quadrant = costAccess && menu.Available
+                && menu.Classes.TryGetValue(r.ProductId, out MenuClass v) ? v : MenuClass.Unknown;
+            // Cost columns need both cost access and a recipe cost for the product.
+            bool costed = costAccess && r.RecipeCost is not null;
             return new ProductRowDto(
                 r.ProductId, r.ProductName, r.CategoryId, r.CategoryName,
                 r.UnitsSold, r.NetSales, shares[i].Pct,
-                costAccess ? r.Cost : null,
-                costAccess ? r.Profit : null,
-                costAccess ? r.MarginPct : null,
-                popular ? r.SalesCount >= MenuEngineering.PopularityMinOrders : null,
-                prev is not null && prev.TryGetValue(r.ProductId, out Cur p)
-                    ? ReportTotals.DeltaPct(r.UnitsSold, p.UnitsSold) : null,
-                prev is not null && prev.TryGetValue(r.ProductId, out Cur pp)
-                    ? ReportTotals.DeltaPct(r.NetSales, pp.NetSales) : null,
-                quadrant);
+                costed ? r.Cost : null,
+                costed ? r.Profit : null,
+                costed ? r.MarginPct : null,
+                costed && r.UnitsSold > 0m ? Round2(r.Profit / r.UnitsSold) : null,
+                quadrant,
+                prev is not null && prev.TryGetValue(r.ProductId, out Cur p) ? p.UnitsSold : null,
+                prev is not null && prev.TryGetValue(r.ProductId, out Cur pp) ? pp.NetSales : null);
         }).ToList();
         // Categories are ordered by net sales before their shares are distributed, so catShares[i]
         // pairs with groups[i].
@@ -71,25 +73,29 @@ internal sealed partial class F
         // Cost, profit and the weighted margin count only rows with a margin. Example: margins 20
         // and 40 on sales 100 and 300 give (2000 + 12000) / 400 = 35. With no margin rows the
         // denominator is zero and the margin is 0.
-        IReadOnlyList<CategoryRowDto> categories = groups.Select((g, i) => new CategoryRowDto(
-            g.Key, g.Key is null ? "Uncategorized" : g.First().CategoryName,
-            g.Sum(r => r.UnitsSold), g.Sum(r => r.NetSales),
-            g.Sum(r => r.MarginPct is null ? 0 : r.Profit!.Value),
-            catShares[i].Pct, g.Sum(r => r.MarginPct is null ? 0 : r.Cost!.Value),
-            g.Sum(r => r.MarginPct is null ? 0 : r.MarginPct.Value * r.NetSales) is var numerator && g.Sum(r => r.MarginPct is null ? 0 : r.NetSales) is var den
-                ? (den == 0 ? 0 : Round2(numerator / den)) : 0,
-            prevCat is not null && prevCat.TryGetValue(g.Key, out decimal ps)
-                ? ReportTotals.DeltaPct(g.Sum(r => r.NetSales), ps) : null)).ToList();
+        IReadOnlyList<CategoryRowDto> categories = groups.Select((g, i) =>
+        {
+            var withMargin = g.Where(r => r.MarginPercent is not null).ToList();
+            decimal den = withMargin.Sum(r => r.NetSales);
+            decimal numerator = withMargin.Sum(r => r.MarginPercent!.Value * r.NetSales);
+            return new CategoryRowDto(
+                g.Key, g.Key is null ? "Uncategorized" : g.First().CategoryName ?? string.Empty,
+                g.Count(), g.Sum(r => r.Quantity), g.Sum(r => r.NetSales), catShares[i].Pct,
+                costAccess ? withMargin.Sum(r => r.Cost!.Value) : null,
+                costAccess ? withMargin.Sum(r => r.Profit!.Value) : null,
+                costAccess ? (den == 0 ? 0 : Round2(numerator / den)) : null,
+                prevCat is not null && prevCat.TryGetValue(g.Key, out decimal ps) ? ps : null);
+        }).ToList();
 
         StringComparer cmp2 = StringComparer.Create(xkz, false);
         IOrderedEnumerable<ProductRowDto> sorted = sort switch
         {
-            ProductSort.UnitsDesc => rows.OrderByDescending(r => r.UnitsSold).ThenBy(r => r.ProductName, cmp2),
-            ProductSort.MarginPctDesc => rows.OrderByDescending(r => r.MarginPct is not null).ThenByDescending(r => r.MarginPct).ThenBy(r => r.ProductName, cmp2),
-            ProductSort.MarginPctAsc => rows.OrderBy(r => r.MarginPct ?? decimal.MaxValue).ThenBy(r => r.ProductName, cmp2),
-            ProductSort.ProfitDesc => rows.OrderByDescending(r => r.MarginPct is not null).ThenByDescending(r => r.Profit).ThenBy(r => r.ProductName, cmp2),
-            ProductSort.NameAsc => rows.OrderBy(r => r.ProductName, cmp2),
-            _ => rows.OrderByDescending(r => r.NetSales).ThenBy(r => r.ProductName, cmp2),
+            ProductSort.Quantity => rows.OrderByDescending(r => r.Quantity).ThenBy(r => r.Name, cmp2),
+            ProductSort.Margin => rows.OrderByDescending(r => r.MarginPercent is not null).ThenByDescending(r => r.MarginPercent).ThenBy(r => r.Name, cmp2),
+            ProductSort.QuantityAscending => rows.OrderBy(r => r.Quantity).ThenBy(r => r.Name, cmp2),
+            ProductSort.Profit => rows.OrderByDescending(r => r.MarginPercent is not null).ThenByDescending(r => r.Profit).ThenBy(r => r.Name, cmp2),
+            ProductSort.Name => rows.OrderBy(r => r.Name, cmp2),
+            _ => rows.OrderByDescending(r => r.NetSales).ThenBy(r => r.Name, cmp2),
         };
         var ordered = sorted.ToList();
         // Page size is held to 1–200 and the page to at least 1; a page past the end yields an
@@ -106,10 +112,10 @@ internal sealed partial class F
             Currency, costAccess, popular, filter, ordered.Count, pg, take, sort,
             ordered.Skip((pg - 1) * take).Take(take).ToList(),
             rows.OrderByDescending(r => r.NetSales).Take(10).ToList(),
-            rows.OrderByDescending(r => r.UnitsSold).Take(10).ToList(),
-            costAccess ? rows.Where(r => r.MarginPct is not null).OrderByDescending(r => r.MarginPct).Take(10).ToList()
+            rows.OrderByDescending(r => r.Quantity).Take(10).ToList(),
+            costAccess ? rows.Where(r => r.MarginPercent is not null).OrderByDescending(r => r.MarginPercent).Take(10).ToList()
                        : new List<ProductRowDto>(),
-            rows.Where(r => r.MarginPct is not null).OrderBy(r => r.MarginPct!.Value).ThenBy(r => r.ProductName, cmp2).Take(10).ToList(),
+            rows.Where(r => r.MarginPercent is not null).OrderBy(r => r.MarginPercent!.Value).ThenBy(r => r.Name, cmp2).Take(10).ToList(),
             categories,
             new MenuEngineeringDto(
                 meAvail, meAvail ? null : phase, menu.PopularityThresholdPercent,
@@ -118,8 +124,8 @@ internal sealed partial class F
                 menu.Classes.Values.Count(c => c == MenuClass.Plowhorse),
                 menu.Classes.Values.Count(c => c == MenuClass.Puzzle),
                 menu.Classes.Values.Count(c => c == MenuClass.Dog)),
-            rows.Where(r => r.EngineeringClass is not null)
-                .OrderBy(r => r.EngineeringClass!.Value).ThenByDescending(r => r.Profit ?? 0m).ToList());
+            rows.Where(r => r.Class != MenuClass.Unknown)
+                .OrderBy(r => r.Class).ThenByDescending(r => r.Profit ?? 0m).ToList());
     }
 
     /// <summary>
@@ -130,14 +136,12 @@ internal sealed partial class F
     {
         (DateOnly from, DateOnly to) = ResolveRange(filter, Today);
         filter = filter with { From = from, To = to };
-        Dictionary<Guid, (int Orders, int Paid, decimal Net, decimal Tax, int ItemQty, decimal ItemRevenue,
-            int Voids, decimal Hours)> current = LoadStaff(from, to);
-        Dictionary<Guid, (int Orders, int Paid, decimal Net, decimal Tax, int ItemQty, decimal ItemRevenue,
-            int Voids, decimal Hours)>? prev = null;
+        Dictionary<Guid, StaffTotals> current = LoadStaff(filter, from, to);
+        Dictionary<Guid, StaffTotals>? prev = null;
         if (filter.Compare != ComparisonMode.None
             && ReportPeriods.Comparison(from, to, filter.Compare) is { } comparison)
         {
-            prev = LoadStaff(comparison.Item1, comparison.Item2);
+            prev = LoadStaff(filter, comparison.Item1, comparison.Item2);
         }
 
         // Ranking is by net sales only; ties keep dictionary enumeration order.
@@ -147,15 +151,13 @@ internal sealed partial class F
         IReadOnlyList<PctShare> shares = Distribute(ranked.Select(value => Math.Max(0m, value.Value.Net)).ToList());
         var rows = ranked
             .Select((row, i) => new StaffRowDto(
-                row.Key, row.Value.Orders, row.Value.Paid, row.Value.Net, row.Value.Tax,
-                row.Value.ItemQty, row.Value.ItemRevenue, row.Value.Voids,
-                row.Value.Orders < ConfidenceMinOrders ? ConfidenceLow : ConfidenceNormal,
+                row.Key, UserName(row.Key), string.Empty,
+                row.Value.Orders, row.Value.Guests, row.Value.Net,
+                row.Value.Orders == 0 ? 0m : Round2(row.Value.Net / row.Value.Orders),
                 shares[i].Pct,
-                prev is not null && prev.TryGetValue(row.Key, out var old) ? ReportTotals.DeltaPct(row.Value.Net, old.Net) : null,
-                prev is not null && prev.TryGetValue(row.Key, out old) ? ReportTotals.DeltaPct(row.Value.Orders, old.Orders) : null,
-                row.Value.Hours,
-                row.Value.Hours <= 0 ? 0m : Round2(row.Value.Net / row.Value.Hours),
-                row.Value.Hours <= 0 ? 0m : Round2(row.Value.Orders / row.Value.Hours)))
+                row.Value.CompTotal, row.Value.CompCount, row.Value.VoidTotal, row.Value.Voids, row.Value.DiscountTotal,
+                prev is not null && prev.TryGetValue(row.Key, out var old) ? old.Net : null,
+                prev is not null && prev.TryGetValue(row.Key, out old) ? old.Orders : null))
             .ToList();
 
         return new StaffReportDto(

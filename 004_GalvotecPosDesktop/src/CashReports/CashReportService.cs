@@ -88,7 +88,7 @@ internal sealed partial class CashReportService
             .Select(g =>
             {
                 var month = g.Select(s => new CashStatementRowDto(
-                    s.BusinessDate, s.OpenedAt, s.Id, s.Expected, s.Counted!.Value, s.Difference, s.OpenerNote)).ToList();
+                    s.BusinessDate, RegisterName, s.Id, s.Expected, s.Counted!.Value, s.Difference, s.OpenerNote)).ToList();
                 return new CashStatementMonthDto(PeriodLabel(g.Key), g.Key, month,
                     month.Where(r => r.Difference > 0).Sum(r => r.Difference),
                     -month.Where(r => r.Difference < 0).Sum(r => r.Difference),

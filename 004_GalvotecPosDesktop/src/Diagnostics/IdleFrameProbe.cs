@@ -219,7 +219,7 @@ public sealed class IdleFrameProbe : IDisposable
                     DeviceId = device.DeviceId, DeviceSecret = device.DeviceSecret, Pin = "1",
                     UserId = users.First(u => u.RoleName == "ADMIN").Id,
                 });
-                await services.GetRequiredService<Services.ISessionFlow>().CompleteLoginAsync(login, rememberUser: true);
+                await services.GetRequiredService<Services.ISessionFlow>().CompleteLoginAsync(login);
             }
             // The 20-second wait lets start-up work settle before sampling, so the samples show
             // the idle screen.

@@ -14,13 +14,13 @@ public sealed partial class ScreenCaptureTour
 {
     public async Task RunAsync()
     {
-        var nav = _sp.GetRequiredService<INavigator>();
-        var shell = _sp.GetRequiredService<ShellViewModel>();
-        var api = _sp.GetRequiredService<IPosApi>();
-        var theme = _sp.GetRequiredService<IThemeService>();
+        var nav = _services.GetRequiredService<INavigator>();
+        var shell = _services.GetRequiredService<ShellViewModel>();
+        var api = _services.GetRequiredService<IPosApi>();
+        var theme = _services.GetRequiredService<IThemeService>();
 
         // 0. Otomatik giriş.
-        var creds = _sp.GetRequiredService<IDeviceCredentialStore>().Current;
+        var creds = _services.GetRequiredService<IDeviceCredentialStore>().Current;
         IPosApi testApi = api;
         PinLoginRequest pinReq = new()
         {
@@ -31,11 +31,11 @@ public sealed partial class ScreenCaptureTour
         var users = await testApi.GetLoginUsersAsync(creds);
         // First throws if no user has the "Admin" role name, so the tour stops before any login
         // attempt.
-        pinReq.UserId = users.First(u => u.RoleName == "Admin").Id;
+        pinReq = pinReq with { UserId = users.First(u => u.RoleName == "Admin").Id };
         var login = await testApi.PinLoginAsync(pinReq);
-        await _sp.GetRequiredService<ISessionFlow>().CompleteLoginAsync(login, remember: true);
-        await Bekle(900);
-        _Kare(shell);
+        await _services.GetRequiredService<ISessionFlow>().CompleteLoginAsync(login);
+        await DelayAsync(900);
+        PrepareShell(shell);
 
         // 1. Aynı ekranları iki çözünürlükte ve iki tema ile.
         foreach (var (w, h) in new[] { (1366.0, 768.0), (1920.0, 1080.0) })
@@ -44,13 +44,13 @@ public sealed partial class ScreenCaptureTour
             // Theme is applied before resizing and navigating, so the floor screen renders in the
             // new theme before the capture.
             theme.Apply(dark ? ThemeKind.Dark : ThemeKind.Light);
-            await PencereBoyutuAsync(w, h);
+            await ResizeAsync(w, h);
             await nav.ToFloorAsync();
-            await Bekle(900);
-            _Kare(shell);
+            await DelayAsync(900);
+            PrepareShell(shell);
             // Label encodes theme and size, e.g. "floor-dark-1366x768"; the 0 format drops the
             // decimal part.
-            await YakalaAsync($"floor-{(dark ? "dark" : "light")}-{w:0}x{h:0}");
+            await CaptureAsync($"floor-{(dark ? "dark" : "light")}-{w:0}x{h:0}");
         }
         // Restores the light theme after the loop, since the last pass applies dark; later runs
         // and normal use then start from light.

@@ -31,7 +31,7 @@ public sealed partial class ScreenCaptureTour
 {
 	private readonly IServiceProvider _services;
 
-	private readonly MainWindow _window;
+	private readonly Views.ShellWindow _window;
 
 	private readonly string? _outputDirectory;
 

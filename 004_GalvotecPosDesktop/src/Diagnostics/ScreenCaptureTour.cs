@@ -65,8 +65,8 @@ public sealed partial class ScreenCaptureTour
     {
         get
         {
-            if (agho is null) return false;
-            string trimmed = Path.TrimEndingDirectorySeparator(agho);
+            if (_outputDirectory is null) return false;
+            string trimmed = Path.TrimEndingDirectorySeparator(_outputDirectory);
             // Matches "v1012" as any path segment, not only the last, so subfolders under a v1012
             // folder count too.
             return trimmed
@@ -79,10 +79,10 @@ public sealed partial class ScreenCaptureTour
     {
         get
         {
-            if (agho is null) return false;
+            if (_outputDirectory is null) return false;
             // Trailing separators are trimmed first; otherwise GetFileName would return an empty
             // name for a path ending in a slash.
-            string? name = Path.GetFileName(Path.TrimEndingDirectorySeparator(agho));
+            string? name = Path.GetFileName(Path.TrimEndingDirectorySeparator(_outputDirectory));
             if (name is null) return false;
             // A "fix" folder counts as a v3 tour, so IsFixTour implies IsV3Tour.
             return name.Equals("v3", StringComparison.OrdinalIgnoreCase)
@@ -95,13 +95,13 @@ public sealed partial class ScreenCaptureTour
         name.Equals("fix", StringComparison.OrdinalIgnoreCase);
 
     private bool IsFixTour =>
-        agho is not null && IsFixFolderName(Path.GetFileName(Path.TrimEndingDirectorySeparator(agho)));
+        _outputDirectory is not null && IsFixFolderName(Path.GetFileName(Path.TrimEndingDirectorySeparator(_outputDirectory)));
 
     private void BringIntoViewByDataContext<T>() where T : class
     {
         // If the content is not a DependencyObject there is nothing to search, so this does
         // nothing.
-        if (((ContentControl)aghn).Content is not DependencyObject root) return;
+        if (((ContentControl)_window).Content is not DependencyObject root) return;
         FindVisibleByDataContext<T>(root)?.BringIntoView();
     }
 

@@ -13,7 +13,7 @@ public sealed record BranchAccess(bool ModuleOn, bool Restricted, bool Manage)
     /// Uses the cross-branch licence module, not a separate branch module.
     /// </summary>
     public static BranchAccess From(ISessionContext s, ILicenseState license) => new(
-        ModuleOn: license.HasModule(LicensedModule.CrossBranch),
+        ModuleOn: license.HasModule(LicensedModule.MultiLocation),
         Restricted: license.IsRestricted,
         Manage: s.Has(Permission.BranchManage));
 

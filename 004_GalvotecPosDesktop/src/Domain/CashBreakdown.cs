@@ -23,8 +23,8 @@ public static class CashBreakdown
         if (s?.ExpectedCash is not { } expected)
             return [];
 
-        var ins = s.Movements.Where(m => m.Type == CashMovementType.PayIn).Sum(m => m.Amount);
-        var outs = s.Movements.Where(m => m.Type == CashMovementType.PayOut).Sum(m => m.Amount);
+        var ins = s.Movements.Where(m => m.Type == CashMovementType.In).Sum(m => m.Amount);
+        var outs = s.Movements.Where(m => m.Type == CashMovementType.Out).Sum(m => m.Amount);
 
         var lines = new List<CashBreakdownLine>
         {

@@ -28,7 +28,7 @@ public static class CounterTopUpRules
     {
         CounterTopUpStatus.Completed => Strings.TopUp_StatusCompleted,
         CounterTopUpStatus.Voided => Strings.TopUp_StatusVoided,
-        CounterTopUpStatus.Uncertain => Strings.TopUp_StatusUncertain,
+        CounterTopUpStatus.Requested => Strings.TopUp_StatusUncertain,
         _ => Strings.TopUp_StatusFailed,
     };
 
@@ -36,8 +36,8 @@ public static class CounterTopUpRules
     public static string StatusTag(CounterTopUpStatus s) => s switch
     {
         CounterTopUpStatus.Completed => "tamamlandı",
-        CounterTopUpStatus.Uncertain => "tahsilat netleşmedi",
-        CounterTopUpStatus.Cancelled => "iptal",
+        CounterTopUpStatus.Requested => "tahsilat netleşmedi",
+        CounterTopUpStatus.Voided => "iptal",
         _ => "başarısız",
     };
 
@@ -88,7 +88,7 @@ public static class CounterTopUpRules
             voidedCard,
             cash - voidedCash,
             card - voidedCard,
-            all.Count(t => t.Status == CounterTopUpStatus.Uncertain));
+            all.Count(t => t.Status == CounterTopUpStatus.Requested));
     }
 
     /// <summary>Yönteme göre toplam.</summary>

@@ -22,7 +22,7 @@ public static class CupLabelRules
     public static bool ShouldAsk(CustomerNamePrompt rule, OrderType type) => rule switch
     {
         CustomerNamePrompt.Always => true,
-        CustomerNamePrompt.TakeAway => type is OrderType.TakeAway or OrderType.Counter,
+        CustomerNamePrompt.TakeAwayAndDelivery => type is OrderType.TakeAway or OrderType.Delivery,
         _ => false,
     };
 

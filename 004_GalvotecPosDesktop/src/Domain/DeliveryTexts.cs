@@ -15,7 +15,7 @@ public static class DeliveryTexts
     public static string Channel(DeliveryChannel c) => c switch
     {
         DeliveryChannel.Trendyol => baa.gaz.rp(),
-        DeliveryChannel.YemekSepeti => baa.gaz.rq(),
+        DeliveryChannel.Yemeksepeti => baa.gaz.rq(),
         DeliveryChannel.Getir => baa.gaz.rQ(),
         DeliveryChannel.Migros => baa.gaz.rR(),
         _ => c.ToString()

@@ -21,11 +21,11 @@ public static class DisplayNames
     /// </summary>
     public static string Of(MealCardType t) => t switch
     {
-        MealCardType.SodexoPaper => Strings.MealCard_SodexoPaper,
+        MealCardType.Sodexo => Strings.MealCard_SodexoPaper,
         MealCardType.SodexoQr => Strings.MealCard_SodexoQr,
-        MealCardType.MultinetPaper => Strings.MealCard_MultinetPaper,
+        MealCardType.Multinet => Strings.MealCard_MultinetPaper,
         MealCardType.MultinetQr => Strings.MealCard_MultinetQr,
-        MealCardType.Edenred => Strings.MealCard_Edenred,
+        MealCardType.Ticket => Strings.MealCard_Edenred,
         _ => Strings.Common_Other,
     };
 

@@ -1,24 +1,6 @@
 namespace Galvotec.Pos.Desktop.Domain;
 
-/// <summary>Ödemenin yol sonunda geldiği durumlar — kasiyere bildirilecek tek mesaj. Cihaz
-/// hata kodlarından buraya çevrilir.</summary>
-public enum FiscalOutcomeKind
-{
-    /// <summary>Başarı.</summary>
-    None,
-    /// <summary>Kart reddedildi.</summary>
-    CardDeclined,
-    /// <summary>Cihaz başka bir işlemin ortasında.</summary>
-    Busy,
-    /// <summary>İletişim koptu — son işlemin durumu yoklanmalı.</summary>
-    RecoveryRequired,
-    /// <summary>Kart cihazı kayıtlı değil.</summary>
-    NotConfigured,
-    /// <summary>Cihazda açık kalmış bir satış var.</summary>
-    OpenReceiptOnDevice,
-    /// <summary>Diğerlerinin hiçbiri — genel hata.</summary>
-    Failed,
-}
+// FiscalOutcomeKind is declared once, with its numbers, in FiscalOutcomeKind.cs.
 
 /// <param name="Kind">Durum.</param>
 /// <param name="Message">Kasiyere gösterilecek metin.</param>

@@ -11,6 +11,19 @@ public sealed record KnownIssue(
     string? AutoFix,
     string Guide)
 {
+    /// <summary>A built-in entry: texts, steps, an optional diagnostic note and technical detail.</summary>
+    internal KnownIssue(string code, string title, string symptom, baa.gaw<string> steps,
+        string? diagnosticNote = null, string? technicalDetail = null)
+        : this(code, title, symptom, (IReadOnlyList<string>)steps, null, string.Empty)
+    {
+        DiagnosticNote = diagnosticNote;
+        TechnicalDetail = technicalDetail;
+    }
+
+    public string? DiagnosticNote { get; init; }
+
+    public string? TechnicalDetail { get; init; }
+
     /// <summary>
     /// Adımların numaralı, satır satır metni.
     /// </summary>

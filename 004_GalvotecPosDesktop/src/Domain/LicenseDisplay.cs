@@ -16,7 +16,7 @@ public static class LicenseDisplay
         // warning.
         if (!isOperational) return LicenseBand.Locked;
         if (isRestricted) return LicenseBand.Restricted;
-        if (state == LicenseStateCode.Warning) return LicenseBand.Warning;
+        if (state == LicenseStateCode.ValidWithWarnings) return LicenseBand.Warning;
         // States that are operational and neither restricted nor in warning show no band.
         return LicenseBand.None;
     }

@@ -98,7 +98,7 @@ public static class MenuBoardMediaPreparer
 
         // Longest side at most 1920; the result may still exceed 5 MiB (5242880 bytes) below,
         // which is then a failure.
-        mediaPrepareResult = CustomerDisplayMediaPreparer.Prepare(CustomerDisplayMediaKind.Banner, bytes, name, 1920, 1920, Photo);
+        mediaPrepareResult = CustomerDisplayMediaPreparer.Prepare(CustomerDisplayMediaKind.Image, bytes, name, 1920, 1920, Photo);
         media = mediaPrepareResult.Media;
         if (media == null)
         {

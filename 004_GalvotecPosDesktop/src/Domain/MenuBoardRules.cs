@@ -227,7 +227,7 @@ public static class MenuBoardRules
         return cats
             .Select(c => new BoardCategory(c.Id, c.Name, menu.ProductsOf(c.Id)
                 .Select(p => new BoardItem(p.Id, p.Name, Short(p.Description), p.Price, isSoldOut(p.Id), null))
-                .Where(i => soldOut == SoldOutDisplay.Show || !i.SoldOut)
+                .Where(i => soldOut == SoldOutDisplay.Strike || !i.SoldOut)
                 .ToList()))
             .Where(c => c.Items.Count > 0)
             .ToList();
@@ -353,5 +353,5 @@ public static class MenuBoardRules
         }
     }
 
-    private static int Rank(ScheduleRuleKind k) => k switch { ScheduleRuleKind.DateRange => 3, ScheduleRuleKind.DayType => 2, _ => 1 };
+    private static int Rank(ScheduleRuleKind k) => k switch { ScheduleRuleKind.DateRange => 3, ScheduleRuleKind.SpecialDay => 2, _ => 1 };
 }

@@ -176,7 +176,7 @@ public static class MenuBoardSplit
         if (n == 0)
             return Enumerable.Range(0, count).Select(i => new Slot(null, i, count, null)).ToList();
         int firstMenu = scenes.ToList().IndexOf(SceneKind.Menu);
-        if (mode == MenuBoardGroupMode.Group)
+        if (mode == MenuBoardGroupMode.SplitMenu)
         {
             if (scenes[slot % n] == SceneKind.Menu)
                 return Enumerable.Range(0, count).Select(i => new Slot(null, i, count, slot % n)).ToList();
@@ -211,13 +211,13 @@ public static class MenuBoardSplit
     public static MenuBoardGroupMode Recommend(MenuBoardPlaylistDto playlist)
     {
         // An empty or missing playlist defaults to group mode.
-        if (playlist is null || playlist.Scenes.Count == 0) return MenuBoardGroupMode.Group;
-        int full = playlist.Scenes.Count(s => s.Kind is SceneKind.ProductPhoto or SceneKind.ProductVideo or SceneKind.Announcement);
+        if (playlist is null || playlist.Scenes.Count == 0) return MenuBoardGroupMode.SplitMenu;
+        int full = playlist.Scenes.Count(s => s.Kind is SceneKind.Image or SceneKind.Video or SceneKind.Featured);
         // Group is chosen unless full-screen scenes outnumber the rest; a tie stays in group.
-        return full <= playlist.Scenes.Count - full ? MenuBoardGroupMode.Group : MenuBoardGroupMode.Independent;
+        return full <= playlist.Scenes.Count - full ? MenuBoardGroupMode.SplitMenu : MenuBoardGroupMode.Stagger;
     }
 
-    public static string ModeText(MenuBoardGroupMode mode) => mode == MenuBoardGroupMode.Group
+    public static string ModeText(MenuBoardGroupMode mode) => mode == MenuBoardGroupMode.SplitMenu
         ? "Grup — dörtülü ekranlar aynı slaydı birlikte gösterir"
         : "Ayrı — her ekranın kendi sırası plain";
 }

@@ -11,20 +11,20 @@ public static class ModuleNames
     private static readonly IReadOnlyDictionary<string, string> Names = new Dictionary<string, string>(
         StringComparer.OrdinalIgnoreCase)
     {
-        [nameof(LicensedModule.File)] = "Servis Araçları",
-        [nameof(LicensedModule.Takeaway)] = "Paket Servis",
-        [nameof(LicensedModule.Kitchen)] = "Mutfak Ekranı",
-        [nameof(LicensedModule.Waiter)] = "Garson",
-        [nameof(LicensedModule.Cashier)] = "Kasiyer",
-        [nameof(LicensedModule.TableOrder)] = "QR Müşteri Siparişi",
+        ["File"] = "Servis Araçları",
+        ["Takeaway"] = "Paket Servis",
+        [nameof(LicensedModule.KitchenDisplay)] = "Mutfak Ekranı",
+        [nameof(LicensedModule.WaiterTerminal)] = "Garson",
+        ["Cashier"] = "Kasiyer",
+        ["TableOrder"] = "QR Müşteri Siparişi",
         [nameof(LicensedModule.QrMenu)] = "Dijital Menü",
         [nameof(LicensedModule.Delivery)] = "Eve Sipariş",
-        [nameof(LicensedModule.Reporting)] = "Raporlama",
-        [nameof(LicensedModule.Fiscal)] = "ÖKC Yazarkasa",
-        [nameof(LicensedModule.NoFiscal)] = "ÖKC Olmadan",
-        [nameof(LicensedModule.MobileClients)] = "Mobil Garson & Kurye",
-        [nameof(LicensedModule.Payment)] = "Ödeme",
-        [nameof(LicensedModule.Pdks)] = "Personel Puantaj",
+        [nameof(LicensedModule.AdvancedReports)] = "Raporlama",
+        [nameof(LicensedModule.FiscalDevice)] = "ÖKC Yazarkasa",
+        ["NoFiscal"] = "ÖKC Olmadan",
+        ["MobileClients"] = "Mobil Garson & Kurye",
+        ["Payment"] = "Ödeme",
+        ["Pdks"] = "Personel Puantaj",
     };
 
     /// <summary>Modülün görünen adı.</summary>

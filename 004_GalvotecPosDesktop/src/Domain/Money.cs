@@ -9,6 +9,12 @@ public static class Money
 {
     public static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
 
+    /// <summary>Format of a percentage figure (one decimal).</summary>
+    public const string Pct = "0.0";
+
+    /// <summary>Format of a long date with time, e.g. 13 Aralık 2026 18:40.</summary>
+    public const string DateLong = "d MMMM yyyy HH:mm";
+
     public static decimal Round(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
 
     public static string Format(decimal value, string currency = "TRY") =>

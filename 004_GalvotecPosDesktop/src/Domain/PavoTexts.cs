@@ -449,7 +449,7 @@ public static class PavoTexts
     public static string PaymentEffect(PaymentType type) => type switch
     {
         PaymentType.Cash => PaymentCash,
-        PaymentType.Card => PaymentCard,
+        PaymentType.CreditCard => PaymentCard,
         PaymentType.AppBalance => PaymentAppBalance,
         _ => PaymentOther,
     };

@@ -72,7 +72,7 @@ public static class PaymentMath
         return type switch
         {
             PaymentType.MealCard when mealCard is null => PaymentValidation.MealCardBrandRequired,
-            PaymentType.OpenAccount when customerId is null => PaymentValidation.CustomerRequired,
+            PaymentType.OnAccount when customerId is null => PaymentValidation.CustomerRequired,
             PaymentType.Qr when string.IsNullOrWhiteSpace(qrToken) => PaymentValidation.QrTokenRequired,
             _ => PaymentValidation.Ok,
         };

@@ -10,3 +10,10 @@ public sealed record ProductChannelOption(string Name, OrderType? Type, Guid? Ar
     /// </summary>
     public override string ToString() => Name;
 }
+
+/// <summary>Fixed parts of the channel list's names.</summary>
+public static class ProductChannelLabels
+{
+    /// <summary>Put before an area's name in its dine-in row ("Salon · Bahçe").</summary>
+    public const string DineInPrefix = "Salon · ";
+}

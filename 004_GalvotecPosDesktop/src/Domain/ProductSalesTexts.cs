@@ -69,7 +69,7 @@ public static class ProductSalesTexts
     public static IReadOnlyList<ReportOption<Galvotec.Pos.Contracts.Reports.ProductSalesSort>> Sorts { get; } =
     [
         new("Adet", Galvotec.Pos.Contracts.Reports.ProductSalesSort.Quantity),
-        new("Toplam ₺", Galvotec.Pos.Contracts.Reports.ProductSalesSort.Revenue),
+        new("Toplam ₺", Galvotec.Pos.Contracts.Reports.ProductSalesSort.Amount),
         new("Ad", Galvotec.Pos.Contracts.Reports.ProductSalesSort.Name),
     ];
 
@@ -120,7 +120,7 @@ public static class ProductSalesTexts
 
         options.AddRange(new[]
         {
-            new ProductChannelOption("Paket", OrderType.Takeaway, null),
+            new ProductChannelOption("Paket", OrderType.TakeAway, null),
             new ProductChannelOption("Yolda", OrderType.Delivery, null),
             new ProductChannelOption("QR siparişi", OrderType.QrMenu, null),
         });

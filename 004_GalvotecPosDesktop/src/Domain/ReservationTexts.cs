@@ -76,13 +76,13 @@ public static class ReservationTexts
     public static string PhaseText(ReservationStatus status, ReservationPhase phase) =>
         status switch
         {
-            ReservationStatus.FulfilledAt => "Geldi",
-            ReservationStatus.NoShowAt => "Gelmedi",
-            ReservationStatus.CancelledAt => "İptal edildi",
+            ReservationStatus.Arrived => "Geldi",
+            ReservationStatus.NoShow => "Gelmedi",
+            ReservationStatus.Cancelled => "İptal edildi",
             _ => phase switch
             {
-                ReservationPhase.Expired => "Süresi doldu — masa serbest",
-                ReservationPhase.Held => "Masa tutuluyor",
+                ReservationPhase.Overdue => "Süresi doldu — masa serbest",
+                ReservationPhase.Locked => "Masa tutuluyor",
                 _ => "Masa şu an normal çalışıyor",
             },
         };
@@ -91,9 +91,9 @@ public static class ReservationTexts
     public static string PhaseTag(ReservationStatus status, ReservationPhase phase) =>
         status switch
         {
-            ReservationStatus.FulfilledAt => "Geldi",
-            ReservationStatus.NoShowAt or ReservationStatus.CancelledAt => "Gelmedi",
-            _ => phase == ReservationPhase.Held ? "Rezerve" : "Açık",
+            ReservationStatus.Arrived => "Geldi",
+            ReservationStatus.NoShow or ReservationStatus.Cancelled => "Gelmedi",
+            _ => phase == ReservationPhase.Locked ? "Rezerve" : "Açık",
         };
 
     /// <summary>

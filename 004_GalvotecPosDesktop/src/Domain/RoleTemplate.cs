@@ -19,7 +19,7 @@ public sealed record RoleTemplate(
     /// </summary>
     public static RoleTemplate Waiter { get; } = new(
         WaiterKey, "Garson",
-        new HashSet<Permission> { Permission.OrderWrite, Permission.CancelLineWithReason, Permission.Compli },
+        new HashSet<Permission> { Permission.OrderCreate, Permission.OrderVoid, Permission.Comp },
         MaxDiscountPercent: 0, DailyCompLimit: 0);
 
     /// <summary>
@@ -30,9 +30,9 @@ public sealed record RoleTemplate(
         CashierKey, "Kasa",
         new HashSet<Permission>
         {
-            Permission.OrderWrite, Permission.CancelLineWithReason, Permission.RefundWithReason,
-            Permission.OpenShift, Permission.CloseShift, Permission.PrintReceipt,
-            Permission.Compli, Permission.Promo, Permission.ReportsView, Permission.ReservationsManage
+            Permission.OrderCreate, Permission.OrderVoid, Permission.RefundPayment,
+            Permission.OpenShift, Permission.CloseShift, Permission.TakePayment,
+            Permission.Comp, Permission.ManageCampaigns, Permission.ViewReports, Permission.ManageFloor
         },
         MaxDiscountPercent: 10, DailyCompLimit: null);
 

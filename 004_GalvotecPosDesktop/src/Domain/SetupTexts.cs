@@ -233,9 +233,9 @@ public static class SetupTexts
     {
         var message = ex.Code switch
         {
-            ApiErrorCode.RemoteBlocked => ErrorRemote,
-            ApiErrorCode.AlreadyProvisioned => ErrorAlreadySetUp,
-            ApiErrorCode.InvalidInput => PinHint,
+            ApiErrorCodes.RemoteBlocked => ErrorRemote,
+            ApiErrorCodes.AlreadyProvisioned => ErrorAlreadySetUp,
+            ApiErrorCodes.InvalidInput => PinHint,
             _ when (int)ex.Status is >= 500 and not 503 => ErrorUnexpected,
             _ => !string.IsNullOrWhiteSpace(ex.Detail)
                 ? EnsureSentence(ex.Detail!)

@@ -31,7 +31,7 @@ public sealed record StockAccess(
     /// </summary>
     public static StockAccess From(ISessionContext s, ILicenseState license) =>
         new(
-            ModuleOn: license.HasModule(LicensedModule.Stock),
+            ModuleOn: license.HasModule(LicensedModule.Inventory),
             Restricted: license.IsRestricted,
             AdvancedReportAllowed: license.CanAdvancedReport,
             View: s.Has(Permission.StockView),

@@ -113,8 +113,8 @@ public static class StockSetupRules
     {
         // Resale wins over any recipe template, so a name matching both is suggested as a stock
         // item.
-        if (IsLikelyResale(productName)) return StockSetupChoice.CreateStock;
-        return MatchTemplate(productName) is null ? StockSetupChoice.Skip : StockSetupChoice.CreateRecipe;
+        if (IsLikelyResale(productName)) return StockSetupChoice.Resale;
+        return MatchTemplate(productName) is null ? StockSetupChoice.None : StockSetupChoice.Recipe;
     }
 
     /// <summary>
@@ -125,13 +125,13 @@ public static class StockSetupRules
         new(Name, StockUnit.Kilogram, Group, Quantity, StockUnit.Gram, waste);
 
     private static TemplateIngredient P(string Name, string Group, decimal Quantity) =>
-        new(Name, StockUnit.Pieces, Group, Quantity, StockUnit.Pieces, 0);
+        new(Name, StockUnit.Piece, Group, Quantity, StockUnit.Piece, 0);
 
     /// <summary>
     /// The stock item is kept in litres while the recipe quantity is in millilitres.
     /// </summary>
     private static TemplateIngredient L(string Name, string Group, decimal Quantity) =>
-        new(Name, StockUnit.Litre, Group, Quantity, StockUnit.Millilitre, 0);
+        new(Name, StockUnit.Liter, Group, Quantity, StockUnit.Milliliter, 0);
 
     public static IReadOnlyList<RecipeTemplate> Templates => TemplateList;
 

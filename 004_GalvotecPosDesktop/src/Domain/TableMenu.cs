@@ -34,30 +34,30 @@ public static class TableMenu
         {
             TableStatus.Empty =>
             [
-                new(TableMenuAction.OpenOrder, "Sipariş aç", Permission.SalesUse),
-                new(TableMenuAction.Reserve, "Rezerve et", Permission.SalesUse),
+                new(TableMenuAction.OpenOrder, "Sipariş aç", Permission.OrderCreate),
+                new(TableMenuAction.Reserve, "Rezerve et", Permission.OrderCreate),
             ],
             TableStatus.Occupied =>
             [
                 new(TableMenuAction.OpenOrder, "Siparişe bak", null),
-                new(TableMenuAction.RequestBill, "Hesabı İste", Permission.SalesUse),
-                new(TableMenuAction.PrintBill, "Hesap Fişi Yazdır", Permission.SalesUse),
-                new(TableMenuAction.Pay, "Hesapla", Permission.PaymentCollect),
-                new(TableMenuAction.MoveTable, "Masa Taşı", Permission.SalesManage),
-                new(TableMenuAction.MergeTable, "Masa Birleştir", Permission.SalesManage),
-                new(TableMenuAction.ChangeWaiter, "Garsonu Değiştir", Permission.SalesManage),
+                new(TableMenuAction.RequestBill, "Hesabı İste", Permission.OrderCreate),
+                new(TableMenuAction.PrintBill, "Hesap Fişi Yazdır", Permission.OrderCreate),
+                new(TableMenuAction.Pay, "Hesapla", Permission.TakePayment),
+                new(TableMenuAction.MoveTable, "Masa Taşı", Permission.OrderTransfer),
+                new(TableMenuAction.MergeTable, "Masa Birleştir", Permission.OrderTransfer),
+                new(TableMenuAction.ChangeWaiter, "Garsonu Değiştir", Permission.OrderTransfer),
             ],
             TableStatus.BillRequested =>
             [
-                new(TableMenuAction.Pay, "Hesapla", Permission.PaymentCollect),
-                new(TableMenuAction.PrintBill, "Hesabı Bas", Permission.SalesUse),
+                new(TableMenuAction.Pay, "Hesapla", Permission.TakePayment),
+                new(TableMenuAction.PrintBill, "Hesabı Bas", Permission.OrderCreate),
                 new(TableMenuAction.OpenOrder, "Siparişe bak", null),
             ],
             TableStatus.Reserved =>
             [
-                new(TableMenuAction.CustomerArrived, "Müşteri Geldi", Permission.SalesUse),
-                new(TableMenuAction.EditReservation, "Rezervasyonu Düzenle", Permission.SalesUse),
-                new(TableMenuAction.RemoveReservation, "Rezervasyonu Sil", Permission.SalesUse),
+                new(TableMenuAction.CustomerArrived, "Müşteri Geldi", Permission.OrderCreate),
+                new(TableMenuAction.EditReservation, "Rezervasyonu Düzenle", Permission.OrderCreate),
+                new(TableMenuAction.RemoveReservation, "Rezervasyonu Sil", Permission.OrderCreate),
             ],
             _ => [],
         };

@@ -63,9 +63,9 @@ namespace Galvotec.Pos.Desktop.Domain
             // Only the menu package format is accepted; a data package in the report format is
             // named separately so the user sees a specific reason instead of a generic format
             // error.
-            if (env == null || env.Format != Galvotec.Pos.Contracts.MultiBranch.MenuPackageFormat.Format)
+            if (env == null || env.Format != Galvotec.Pos.Contracts.MultiBranch.MenuPackageEnvelope.FormatV1)
             {
-                error = env?.Format == Galvotec.Pos.Contracts.MultiBranch.DataPackageFormat.Format
+                error = env?.Format == Galvotec.Pos.Contracts.MultiBranch.BranchReportEnvelope.FormatV1
                     ? Strings.Branch_PkgIsReport
                     : Strings.Branch_PkgWrongFormat;
                 return null;

@@ -28,8 +28,8 @@ public static class TrialRules
     /// <summary>Durumun engel türü.</summary>
     public static LicenseBlockerKind BlockerOf(LicenseStateCode state, bool isAccessible, bool canCloseOut) => state switch
     {
-        LicenseStateCode.SubscriptionExpired when isAccessible => LicenseBlockerKind.None,
-        LicenseStateCode.SubscriptionExpired => LicenseBlockerKind.MembershipExpired,
+        LicenseStateCode.Expired when isAccessible => LicenseBlockerKind.None,
+        LicenseStateCode.Expired => LicenseBlockerKind.MembershipExpired,
         LicenseStateCode.Suspended or LicenseStateCode.Revoked when !isAccessible && canCloseOut => LicenseBlockerKind.Suspended,
         LicenseStateCode.TrialExpired => LicenseBlockerKind.TrialExpired,
         _ when !isAccessible && canCloseOut => LicenseBlockerKind.MembershipExpired,

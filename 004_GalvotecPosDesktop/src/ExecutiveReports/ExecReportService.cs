@@ -1,5 +1,4 @@
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Models;
 using Galvotec.Pos.Contracts.Reports.Executive;
 
 namespace Galvotec.Pos.Desktop.ExecutiveReports;
@@ -90,7 +89,7 @@ internal sealed partial class ExecReportService
             best?.Key,
             best?.Net ?? 0m,
             best?.N ?? 0,
-            payments.Select((p, i) => new PaymentShareDto(p.Key, p.Count, p.Total, paymentShares[i])).ToList());
+            payments.Select((p, i) => new PaymentShareDto(p.Key, null, p.Count, p.Total, paymentShares[i])).ToList());
     }
 
     public ExecSummaryDto BuildSummary(
@@ -108,7 +107,7 @@ internal sealed partial class ExecReportService
         var current = ScanPeriod(filter, from, to);
         // The range is computed even when comparison is off, because the alert facts below still
         // need a previous period to compare cancel and loss rates against.
-        var prevRange = ReportPeriods.Comparison(from, to, filter.Compare == ComparisonMode.None ? ComparisonMode.PreviousWindow : filter.Compare).Value;
+        var prevRange = ReportPeriods.Comparison(from, to, filter.Compare == ComparisonMode.None ? ComparisonMode.PreviousPeriod : filter.Compare).Value;
         var previous = ScanPeriod(filter, prevRange.From, prevRange.To);
 
         var kpis = ToKpis(current, filter, from, to, canViewCost);
@@ -134,11 +133,11 @@ internal sealed partial class ExecReportService
         // Shares are computed in the same order as byProduct, so index i pairs each category with
         // its own share.
         var catShares = Shares(byProduct.Select(c => c.Net).ToList());
-        var categorySplit = byProduct.Select((c, i) => new CategoryShareDto(c.CategoryId, c.Net, catShares[i])).ToList();
+        var categorySplit = byProduct.Select((c, i) => new CategoryShareDto(c.CategoryId, CategoryName(c.CategoryId), c.Quantity, c.Net, catShares[i])).ToList();
 
         // §8.1: Daily Sales, unaffected by the report's filters — it uses a fixed window and
         // the whole business, so the same call the Sales page makes always gives the same forecast.
-        var dailyByDay = Orders.Where(o => o.CalendarDay >= Today.AddDays(-(ExecReportFilter.HeatWindowDays - 1)) && o.CalendarDay <= Today)
+        var dailyByDay = Orders.Where(o => o.CalendarDay >= Today.AddDays(-(HeatWindowDays - 1)) && o.CalendarDay <= Today)
             .GroupBy(o => o.CalendarDay).ToDictionary(g => g.Key, g => g.Sum(o => o.Net));
         // A null first day tells the forecaster there is no sales history at all.
         var forecast = SalesForecaster.Forecast(dailyByDay, Today, Orders.Count == 0 ? null : Orders.Min(o => o.CalendarDay));
@@ -151,9 +150,9 @@ internal sealed partial class ExecReportService
         var facts = new ExecAlertFacts
         {
             InventoryEnabled = stockCoverWindow.Count > 0,
-            UrgentStockItems = stockCoverWindow.Count(r => r.State == StockCoverState.Red),
-            SoonStockItems = stockCoverWindow.Count(r => r.State == StockCoverState.Warn),
-            CriticalStockItems = stockCoverWindow.Count(r => r.State == StockCoverState.Red),
+            UrgentStockItems = stockCoverWindow.Count(r => r.State == StockCoverState.Urgent),
+            SoonStockItems = stockCoverWindow.Count(r => r.State == StockCoverState.Soon),
+            CriticalStockItems = stockCoverWindow.Count(r => r.State == StockCoverState.Urgent),
             CostIncreases = canViewCost ? [("TODO: wire history comparison", 12.5m)] : [],
             MarginDrops = [],
             CancelRatePercent = Pct(kpis.CancelledOrderCount, kpis.OrderCount),
@@ -181,7 +180,7 @@ internal sealed partial class ExecReportService
             .Select((p, i) => (Product: p, Share: productShares[i]))
             .OrderByDescending(x => x.Product.Net).ThenByDescending(x => x.Product.Quantity).ThenBy(x => x.Product.ProductName, productComparer)
             .Take(5)
-            .Select(x => new TopProductDto(x.Product.ProductId, x.Product.ProductName, x.Product.Quantity, x.Product.Net, x.Share, x.Product.CategoryId))
+            .Select(x => new TopProductDto(x.Product.ProductId, x.Product.ProductName, CategoryName(x.Product.CategoryId), x.Product.Quantity, x.Product.Net, x.Share))
             .ToList();
 
         return new ExecSummaryDto(DateTimeOffset.Now, Currency, BusinessName, canViewCost, filter, granularity,
@@ -192,7 +191,7 @@ internal sealed partial class ExecReportService
     {
         // §4.2: "this month" is the current calendar month, with closed-only sessions and a cashier to
         // attribute the shortage to.
-        var monthStart = ReportPeriods.BucketStart(Today, ChartGranularity.Monthly);
+        var monthStart = ReportPeriods.BucketStart(Today, ChartGranularity.Month);
         var closedSessions = Sessions.Where(s => s.Closed && s.OpenDate >= monthStart).ToList();
         // Differences are negative, so the sum is negated to give a positive shortage amount.
         var shortfall = -closedSessions.Where(s => s.Difference < 0m).Sum(s => s.Difference);

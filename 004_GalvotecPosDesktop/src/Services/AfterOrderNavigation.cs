@@ -21,7 +21,7 @@ public static class AfterOrderNavigation
     /// Resolves the permission here so the three-value overload can be exercised without a session.
     /// </summary>
     internal static OrderContext? Resolve(ISessionContext session, OrderType? type, bool quickSale) =>
-        Resolve(type, quickSale, session.Has(Permission.DeviceOrder));
+        Resolve(type, quickSale, session.Has(Permission.OrderCreate));
 
     /// <summary>
     /// Quick-sale navigation needs the device-order permission; a quick-sale order type alone is

@@ -131,7 +131,7 @@ public sealed class ClientErrorReporter : IDisposable
             List<ClientErrorDto> snapshot;
             lock (gate)
             {
-                buffer.Add(Signature(exception, ClientErrorKind.Fatal), time.GetUtcNow(), 1);
+                buffer.Add(Signature(exception, ClientErrorKinds.Fatal), time.GetUtcNow(), 1);
                 // The snapshot includes earlier unsent errors as well as the fatal one. It is
                 // taken under the lock and written outside it.
                 snapshot = buffer.Snapshot();

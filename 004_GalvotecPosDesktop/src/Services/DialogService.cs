@@ -138,7 +138,7 @@ public sealed class DialogService : IDialogService
         // Each item is wrapped with its display text and optional detail. The original object
         // comes back through Item, so the cast to T recovers what was passed in.
         var result = await ShowAsync(new PickerDialogViewModel(title,
-            items.Select(i => new PickerItem(i, text(i), detail?.Invoke(i))).ToList(), useTiles: false));
+            items.Select(i => new PickerItem(i, text(i), detail?.Invoke(i))).ToList(), tiles: false));
         return result?.Item as T;
     }
 
@@ -147,15 +147,15 @@ public sealed class DialogService : IDialogService
     {
         // This is the same as PickAsync except useTiles, which selects the grid layout.
         var result = await ShowAsync(new PickerDialogViewModel(title,
-            items.Select(i => new PickerItem(i, text(i), detail?.Invoke(i))).ToList(), useTiles: true));
+            items.Select(i => new PickerItem(i, text(i), detail?.Invoke(i))).ToList(), tiles: true));
         return result?.Item as T;
     }
 
     public Task<CustomerSummaryDto?> PickCustomerAsync(string? initialSearch = null) =>
-        ShowAsync(new CustomerPickerDialogViewModel(_api, initialSearch, accountOnly: false));
+        ShowAsync(new CustomerPickerDialogViewModel(_api, initialSearch, forAccount: false));
 
     public Task<CustomerSummaryDto?> PickAccountCustomerAsync(string? initialSearch = null) =>
-        ShowAsync(new CustomerPickerDialogViewModel(_api, initialSearch, accountOnly: true));
+        ShowAsync(new CustomerPickerDialogViewModel(_api, initialSearch, forAccount: true));
 
     public Task<OrderSummaryDto?> FindOrderAsync(IReadOnlyList<OrderSummaryDto> orders) =>
         ShowAsync(new OrderSearchDialogViewModel(orders));

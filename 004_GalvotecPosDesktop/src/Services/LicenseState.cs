@@ -38,7 +38,7 @@ public sealed partial class LicenseState : ObservableObject, ILicenseState
 
 	private readonly IUiDispatcher _ui;
 
-	public bool ShowBand => Band is LicenseBand.Warning or LicenseBand.Lapsed or LicenseBand.Forfeited;
+	public bool ShowBand => Band is LicenseBand.Warning or LicenseBand.Restricted or LicenseBand.Locked;
 
 	[ObservableProperty]
 	private string _bandText = string.Empty;
@@ -174,14 +174,14 @@ public sealed partial class LicenseState : ObservableObject, ILicenseState
 				IsAccessible = true;
 				CanCloseOut = false;
 			}
-			else if (state is LicenseStateCode.NotStarted or LicenseStateCode.MissingOrInvalid or LicenseStateCode.Revoked)
+			else if (state is LicenseStateCode.NotActivated or LicenseStateCode.Invalid or LicenseStateCode.Revoked)
 			{
 				IsAccessible = false;
 				CanCloseOut = true;
 			}
 
 			// Grace days from an earlier status are dropped as soon as the state leaves Grace.
-			if (state != LicenseStateCode.Grace)
+			if (state != LicenseStateCode.SubscriptionGrace)
 			{
 				GraceDaysLeft = null;
 			}
@@ -291,7 +291,7 @@ public sealed partial class LicenseState : ObservableObject, ILicenseState
 	private void Recompute()
 	{
 		// An operational or not yet known trial shows only the trial band, not the license band.
-		bool none = IsTrial && State is LicenseStateCode.Unknown or LicenseStateCode.Operational;
+		bool none = IsTrial && State is LicenseStateCode.Unknown or LicenseStateCode.Valid;
 		Band = none ? LicenseBand.None : LicenseDisplay.BandOf(State, IsOperational, IsRestricted);
 		BandText = LicenseDisplay.BandText(Band, Message);
 		// A sales lock from the renewal outranks every state-based blocker.
@@ -325,7 +325,7 @@ public sealed partial class LicenseState : ObservableObject, ILicenseState
 				{
 					// Only the first forbidden error while operational takes effect; Unknown or
 					// Operational is replaced by SalesBlocked, any other state is kept.
-					Update(State is LicenseStateCode.Unknown or LicenseStateCode.Operational ? LicenseStateCode.SalesBlocked : State, detail ?? Message, isOperational: false, isRestricted: IsRestricted);
+					Update(State is LicenseStateCode.Unknown or LicenseStateCode.Valid ? LicenseStateCode.SalesBlocked : State, detail ?? Message, isOperational: false, isRestricted: IsRestricted);
 				}
 
 				break;
@@ -340,9 +340,9 @@ public sealed partial class LicenseState : ObservableObject, ILicenseState
 
 				break;
 			case ErrorCodes.TrialNotStarted:
-				if (State != LicenseStateCode.NotStarted)
+				if (State != LicenseStateCode.NotActivated)
 				{
-					Update(LicenseStateCode.NotStarted, detail ?? Message, isOperational: false, isRestricted: false);
+					Update(LicenseStateCode.NotActivated, detail ?? Message, isOperational: false, isRestricted: false);
 				}
 
 				break;

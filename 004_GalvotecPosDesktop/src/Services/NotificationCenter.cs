@@ -132,11 +132,11 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
         session.Changed += (_, _) => ResetForSession();
     }
 
-    private bool CanSeeStock => _session.Has(Permission.StokUyari) && _license.HasModule(LicensedModule.Stok);
+    private bool CanSeeStock => _session.Has(Permission.StockView) && _license.HasModule(LicensedModule.Inventory);
 
-    private bool CanSeeDelivery => _session.Has(Permission.Siparis) && _license.HasModule(LicensedModule.PaketServis);
+    private bool CanSeeDelivery => _session.Has(Permission.OrderCreate) && _license.HasModule(LicensedModule.Delivery);
 
-    private bool CanSeeBranch => _session.Has(Permission.SubeYonetimi) && _license.HasModule(LicensedModule.MultiBranch);
+    private bool CanSeeBranch => _session.Has(Permission.BranchManage) && _license.HasModule(LicensedModule.MultiLocation);
 
     private void ResetForSession()
     {
@@ -207,7 +207,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
 
     public async Task PollIntegrityAsync(CancellationToken ct = default)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Yedek))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.ManageSettings))
             return;
         try
         {
@@ -227,7 +227,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
 
     internal void ApplyIntegrity(BackupIntegrityDto? integrity)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Yedek))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.ManageSettings))
             return;
 
         // Kapatılan uyarı, durum temizlenene kadar sonraki yoklamalarda gizli kalır.
@@ -323,7 +323,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
     {
         // This checks only the permission, not the licensed module, unlike CanSeeStock used by
         // polling.
-        if (!_session.IsAuthenticated || !_session.Has(Permission.StokUyari))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.StockView))
             return;
 
         // Both sets are updated, so the next poll does not announce this item a second time.
@@ -343,7 +343,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
     /// <summary>Sunucunun realtime son kullanma olayı: yoklamayı beklemeden gösterilir.</summary>
     internal void OnStockExpiryAlert(StockExpiryAlertEvent alert)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.StokUyari))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.StockView))
             return;
 
         ShowExpiry(alert.Lots, alert.ExpiredCount, alert.ExpiringCount);
@@ -443,7 +443,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
     /// tekrar uyarılmaz.</summary>
     internal void OnDeliveryStatusRejected(DeliveryStatusRejectedEvent rejection)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Siparis))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.OrderCreate))
             return;
 
         // Add returns false for an id already shown, so this one check both tests and records the
@@ -459,7 +459,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
     /// gösterilir.</summary>
     public void OnDeliveryOrderUpdated(DeliveryOrderDto order)
     {
-        if (!order.RelayRejectionPending || !_session.IsAuthenticated || !_session.Has(Permission.Siparis))
+        if (!order.RelayRejectionPending || !_session.IsAuthenticated || !_session.Has(Permission.OrderCreate))
             return;
         if (_acknowledgedRejections.Contains(order.Id) || !_shownRejections.Add(order.Id))
             return;
@@ -506,7 +506,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
     /// <summary>Realtime tıkanan-röle uyarısı: çözülünce kendiliğinden kalkar.</summary>
     internal void OnDeliveryRelayStuck(DeliveryRelayStuckEvent stuck)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Siparis))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.OrderCreate))
             return;
 
         // A resolved event removes the text; otherwise the wording depends on whether the relay is
@@ -521,7 +521,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
 
     internal void OnBackupHealthChanged(BackupHealthEvent health)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Yedek))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.ManageSettings))
             return;
 
         BackupAlertText = health.Healthy
@@ -588,7 +588,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
 
     internal void OnCloudCertificateRejected(CloudCertificateRejectedEvent rejection)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Yedek))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.ManageSettings))
             return;
         // A localized reason is looked up by key; reasons without a resource show the raw reason
         // string.
@@ -600,7 +600,7 @@ public sealed partial class NotificationCenter : ObservableObject, INotification
 
     internal void OnReservationAlert(ReservationAlertEvent alert)
     {
-        if (!_session.IsAuthenticated || !_session.Has(Permission.Siparis))
+        if (!_session.IsAuthenticated || !_session.Has(Permission.OrderCreate))
             return;
         // Only alerts for occupied tables or of the "Receipt" kind are shown.
         if (!alert.TableOccupied && alert.Kind != "Receipt")

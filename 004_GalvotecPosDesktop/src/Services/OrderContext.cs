@@ -10,7 +10,7 @@ public sealed record OrderContext
 {
     public Guid? OrderId { get; init; }
 
-    public OrderType Type { get; init; } = OrderType.Takeaway;
+    public OrderType Type { get; init; } = OrderType.TakeAway;
 
     public Guid? TableId { get; init; }
 

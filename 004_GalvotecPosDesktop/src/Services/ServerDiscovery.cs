@@ -115,6 +115,12 @@ public sealed class ServerDiscovery : IServerDiscovery
     /// Yields loopback first, then every .1 to .254 address of each distinct /24 on active,
     /// non-virtual IPv4 adapters, whatever the real mask is.
     /// </summary>
+    /// <summary>Loopback, tunnel and virtual machine adapters are not scanned.</summary>
+    internal static bool IsVirtualAdapter(string name, string description, NetworkInterfaceType type) =>
+        type is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel
+        || new[] { "virtual", "vmware", "hyper-v", "vbox", "virtualbox", "vethernet", "docker", "wsl", "tap-", "vpn" }
+            .Any(k => name.Contains(k, StringComparison.OrdinalIgnoreCase) || description.Contains(k, StringComparison.OrdinalIgnoreCase));
+
     internal static IEnumerable<IPAddress> Hosts()
     {
         var set = new HashSet<string>();
@@ -122,7 +128,7 @@ public sealed class ServerDiscovery : IServerDiscovery
         foreach (NetworkInterface nif in NetworkInterface.GetAllNetworkInterfaces())
         {
             if (nif.OperationalStatus != OperationalStatus.Up ||
-                Setup.DiscoveryResults.IsVirtualAdapter(nif.Name, nif.Description, nif.NetworkInterfaceType))
+                IsVirtualAdapter(nif.Name, nif.Description, nif.NetworkInterfaceType))
                 continue;
             foreach (var ua in nif.GetIPProperties().UnicastAddresses)
             {

@@ -15,6 +15,8 @@ public interface ISessionContext
     /// <summary>Hesap izni ya da onay üzerinden yapılabilir.</summary>
     bool CanAttempt(Permission permission);
     event EventHandler? Changed;
+    void SignIn(LoginResponse response);
+    void SignOut();
 }
 
 public sealed class SessionContext : ISessionContext
@@ -24,8 +26,8 @@ public sealed class SessionContext : ISessionContext
     /// </summary>
     public static readonly IReadOnlySet<Permission> AlwaysApproval = new HashSet<Permission>
     {
-        Permission.ProductChangePrice,
-        Permission.SaleChangePrice,
+        Permission.ManageMenu,
+        Permission.ApplyDiscount,
     };
 
     public CurrentUserDto? User { get; private set; }

@@ -12,16 +12,11 @@ using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Contracts.SalaryImport;
 using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Features.Loyalty;
-using Galvotec.Pos.Desktop.Features.Salaries;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Stores;
-using Galvotec.Pos.Desktop.Views.Cash;
 
 namespace Galvotec.Pos.Desktop.ViewModels;
 
@@ -107,7 +102,7 @@ public sealed partial class CashViewModel : PageViewModel
         var opening = OpeningKeypad.Value ?? 0;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.CashOpen, Strings.Cash_Open, pin =>
+            var result = await Ctx.Approvals.RunAsync(Permission.OpenShift, Strings.Cash_Open, pin =>
                 Ctx.Api.OpenCashSessionAsync(new OpenCashSessionRequest { OpeningCash = opening }, pin, ct));
             if (result.Completed)
             {
@@ -152,7 +147,7 @@ public sealed partial class CashViewModel : PageViewModel
         {
             // Cash in and out are gated by the CashOpen permission, the same as opening and
             // closing.
-            var result = await Ctx.Approvals.RunAsync(Permission.CashOpen,
+            var result = await Ctx.Approvals.RunAsync(Permission.OpenShift,
                 type == CashMovementType.In ? Strings.Cash_In : Strings.Cash_Out, pin =>
                     Ctx.Api.AddCashMovementAsync(id, new CashMovementRequest { Type = type, Amount = value, Reason = reason }, pin, ct));
             if (result.Completed)
@@ -215,18 +210,15 @@ public sealed partial class CashViewModel : PageViewModel
         var id = Session.Id;
         // Only denominations with a non-zero count are sent; the total is snapshotted so edits
         // during the approval prompt do not change what is submitted.
-        var counts = Counts.Where(c => c.Count > 0).Select(c => new CashCountDto(c.Denomination, c.Count)).ToList();
+        var counts = Counts.Where(c => c.Count > 0).Select(c => new CashCountDto { Denomination = c.Denomination, Count = c.Count }).ToList();
         var total = CountedTotal;
         await RunAsync(async ct =>
         {
             // Sayım gerçek para sayısı — kayıtla değil, kasanın önündeyken.
-            var result = await Ctx.Approvals.RunAsync(Permission.CashOpen, Strings.Cash_CloseTitle, pin =>
-                Ctx.Api.CloseCashSessionAsync(id, new CloseCashSessionRequest { CountedCash = total, Counts = counts }, pin, ct));
+            var result = await Ctx.Approvals.RunAsync(Permission.OpenShift, Strings.Cash_CloseTitle, pin =>
+                Ctx.Api.CloseCashSessionAsync(id, new CloseCashSessionRequest { CountedTotal = total, Counts = counts }, pin, ct));
             if (result.Completed)
             {
-                // The fiscal receipt is printed before the session is replaced, using the close
-                // response; with no fiscal device this step is skipped.
-                _fiscal?.Receipt(result.Value!.FiscalReceiptJson);
                 ApplySession(result.Value!);
                 IsCounting = false;
             }
@@ -355,8 +347,8 @@ public sealed partial class CashViewModel : PageViewModel
         {
             try
             {
-                var dayResult = await Ctx.Approvals.RunAsync(Permission.DayClose, Strings.Eod_CloseDay,
-                    pin => Ctx.Api.CloseDayAsync(new CloseDayRequest { BusinessDate = target }, pin, ct), optional: true);
+                var dayResult = await Ctx.Approvals.RunAsync(Permission.CloseShift, Strings.Eod_CloseDay,
+                    pin => Ctx.Api.CloseDayAsync(new CloseDayRequest { BusinessDate = target }, pin, ct));
                 if (!dayResult.Completed)
                 {
                     // A cancelled approval is thrown as cancellation so RunAsync reports failure
@@ -457,10 +449,10 @@ public sealed partial class CashViewModel : PageViewModel
     }
 
     /// <summary>Kasa raporlarına giriş: kasa sekmesi yönetici raporlarında açılır.</summary>
-    public bool CanCashReports => _execStore is not null && (Ctx.Session.Has(Permission.ReportsRead)
-        || Ctx.Session.Has(Permission.CashOpen)
-        || Ctx.Session.Has(Permission.DayClose)
-        || Ctx.Session.Has(Permission.ReportsZ));
+    public bool CanCashReports => _execStore is not null && (Ctx.Session.Has(Permission.ViewReports)
+        || Ctx.Session.Has(Permission.OpenShift)
+        || Ctx.Session.Has(Permission.CloseShift)
+        || Ctx.Session.Has(Permission.ViewReports));
 
     [RelayCommand]
     private Task OpenCashReportsAsync()

@@ -30,7 +30,7 @@ public sealed partial class CashViewModel : PageViewModel
     /// <summary>Kasa farkı: kapanış sonucundan; o yoksa raporun sayılmış kasa oturumlarındaki farkların toplamı.</summary>
     public decimal? DcCashDifference =>
         DcCashResult?.Difference
-        ?? (_dcReport?.CashSessions is { Count: > 0 } s && s.Any(x => x.CountedAmount is not null)
+        ?? (_dcReport?.CashSessions is { Count: > 0 } s && s.Any(x => x.CountedCash is not null)
             ? s.Sum(x => x.Difference ?? 0)
             : null);
 
@@ -118,9 +118,9 @@ public sealed partial class CashViewModel : PageViewModel
                 ? Money.Format(DcCashResult?.CountedCash ?? DcCounted ?? 0, "TRY")
                 : "gerekmiyor";
 
-        DcSteps.Add(new DayCloseStepItem(1, "Kontrol", checkValue, Status(DayCloseStep.Check)));
-        DcSteps.Add(new DayCloseStepItem(2, "Kasa sayımı", countValue, Status(DayCloseStep.Count)));
-        DcSteps.Add(new DayCloseStepItem(3, "Yazarkasa", "gün sonu raporu", Status(DayCloseStep.Fiscal)));
+        DcSteps.Add(new DayCloseStepItem(1, "Kontrol", checkValue, DayCloseStepState(DayCloseStep.Check)));
+        DcSteps.Add(new DayCloseStepItem(2, "Kasa sayımı", countValue, DayCloseStepState(DayCloseStep.Count)));
+        DcSteps.Add(new DayCloseStepItem(3, "Yazarkasa", "gün sonu raporu", DayCloseStepState(DayCloseStep.Fiscal)));
         // The Summary step has no completed state. It is either the current step or still to do.
         DcSteps.Add(new DayCloseStepItem(4, "Özet", null,
             DayCloseStep == DayCloseStep.Summary ? "Current" : "Todo"));
@@ -170,7 +170,7 @@ public sealed partial class CashViewModel : PageViewModel
         // A 403 or 404 response, or an API that does not support the call, is treated as having no
         // close status. All other errors still propagate.
         try { return await Ctx.Api.GetDayCloseStatusAsync(ct); }
-        catch (ApiException ex) when (ex.Status is 403 or 404) { return null; }
+        catch (ApiException ex) when ((int)ex.Status is 403 or 404) { return null; }
         catch (NotSupportedException) { return null; }
     }
 
@@ -238,7 +238,7 @@ public sealed partial class CashViewModel : PageViewModel
     /// period.
     /// </summary>
     private static string? FiscalProblem(FiscalStatusDto f) =>
-        f.IsConfigured && f.Health != FiscalHealthStatus.Error && !f.PaperOut && !f.CoverOpen && !f.ReceiptOpen
+        f.IsConfigured && f.Health != FiscalHealthStatus.Unavailable && !f.PaperOut && !f.CoverOpen && !f.ReceiptOpen
             ? null : f.Description.TrimEnd('.');
 
     private async Task<FiscalStatusDto?> QuietFiscalStatusAsync()
@@ -251,7 +251,7 @@ public sealed partial class CashViewModel : PageViewModel
     }
 
     private static string PaymentLabel(PaymentTypeTotalDto p) =>
-        p.Type == PaymentType.FoodCard && p.MealCardType is { } mc
+        p.Type == PaymentType.MealCard && p.MealCardType is { } mc
             ? DisplayNames.Of(p.Type) + " · " + DisplayNames.Of(mc)
             : DisplayNames.Of(p.Type);
 
@@ -309,7 +309,7 @@ public sealed partial class CashViewModel : PageViewModel
                     // A receipt order that is already settled, cancelled or voided needs no
                     // payment screen, so only a recheck runs. The recheck at line 277 still runs
                     // afterwards either way.
-                    if (o.Status is OrderStatus.Settled or OrderStatus.Cancelled or OrderStatus.Voided)
+                    if (o.Status is OrderStatus.Closed or OrderStatus.Cancelled)
                     { await DcRecheckAsync(); return; }
                     await Ctx.Navigator.ToPaymentAsync(receiptOrderId);
                 });
@@ -343,7 +343,7 @@ public sealed partial class CashViewModel : PageViewModel
         if (await RunAsync(async ct =>
             {
                 var result = await Ctx.Approvals.RunAsync(
-                    Permission.OrderCancel, "Eski günün açık adisyonunu iptal et",
+                    Permission.OrderVoid, "Eski günün açık adisyonunu iptal et",
                     pin => Ctx.Api.CancelOrderAsync(id, new CancelOrderRequest { Reason = reason }, pin, null, ct));
                 // An approval that is not completed is raised as a cancellation, so RunAsync
                 // reports failure and no recheck follows.

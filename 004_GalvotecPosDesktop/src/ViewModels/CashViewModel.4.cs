@@ -283,7 +283,7 @@ public sealed partial class CashViewModel : PageViewModel
         CashSessionDto? closed = null;
         await RunAsync(async ct =>
         {
-            var approved = await Ctx.Approvals.RunAsync<CashSessionDto>(Permission.CashClose, "Kasa devri (kasa kapanışı)",
+            var approved = await Ctx.Approvals.RunAsync<CashSessionDto>(Permission.CloseShift, "Kasa devri (kasa kapanışı)",
                 pin => Ctx.Api.CloseCashSessionAsync(session.Id, new CloseCashSessionRequest
                 {
                     CountedTotal = counted,
@@ -367,7 +367,7 @@ public sealed partial class CashViewModel : PageViewModel
     public ObservableCollection<CashWithdrawalReportRowDto> WithdrawalRows { get; } = [];
     public ObservableCollection<OwnerDrawRowDto> OwnerRows { get; } = [];
     public IReadOnlyList<string> WithdrawalStates { get; } = ["Açık", "Geri alındı", "Karşılandı"];
-    public IReadOnlyList<string> WithdrawalReportCategories { get; } = OcakCategories;
+    public IReadOnlyList<string> WithdrawalReportCategories { get; } = CashOpsTexts.Categories;
     public ObservableCollection<CashRegisterDto> ReportRegisters { get; } = [];
 
     public bool CanOwnerCash => Ctx.Session.Has(Permission.OwnerCash);

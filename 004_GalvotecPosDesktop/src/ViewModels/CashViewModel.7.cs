@@ -7,32 +7,6 @@ namespace Galvotec.Pos.Desktop.ViewModels
 {
     public sealed partial class CashViewModel : PageViewModel
     {
-        // ---- Raporlar (4.6) state --------------------------------
-
-        [ObservableProperty]
-        private string _reportState = "open";
-
-        [ObservableProperty]
-        private string _reportCategory = "withdrawal";
-
-        [ObservableProperty]
-        private DateTime? _reportFromDate;
-
-        [ObservableProperty]
-        private DateTime? _reportToDate;
-
-        [ObservableProperty]
-        private CashWithdrawalReportDto? _withdrawalReport;
-
-        [ObservableProperty]
-        private OwnerDrawReportDto? _ownerReport;
-
-        [ObservableProperty]
-        private OwnerAccountDto? _reportAccount;
-
-        [ObservableProperty]
-        private CashRegisterDto? _reportRegister;
-
         /// <summary>
         /// When denomination counting is on, a change to the counted total copies every row's count
         /// into the draft, keyed by denomination, then refreshes the count display. When it is off,

@@ -1,17 +1,17 @@
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Reporting;
 using Galvotec.Pos.Desktop.Services;
 
 namespace Galvotec.Pos.Desktop.ViewModels;
 
 public sealed partial class CashViewModel : PageViewModel
 {
-    public async Task<bool> OpenCloseFlowAsync()
+    public async Task<bool> RefreshDayCloseAsync()
     {
         CashSessionDto? session = null;
         EndOfDayReportDto? report = null;
@@ -21,11 +21,11 @@ public sealed partial class CashViewModel : PageViewModel
             {
                 // The report and open orders are fetched only when a shift exists. Without one
                 // they stay null and empty, so only the other checks below can add issues.
-                session = await api.GetCurrentSessionAsync(token);
-                report = session is null ? null : await api.GetEndOfDayReportAsync(token);
+                session = await Ctx.Api.GetCurrentCashSessionAsync(token);
+                report = session is null ? null : await Ctx.Api.GetEndOfDayReportAsync(CloseTargetDate, token);
                 open = session is null
                     ? []
-                    : await api.GetOpenOrdersAsync(token, session.BusinessDate);
+                    : (await Ctx.Api.GetOrdersAsync(new OrderQuery { OpenOnly = true, BusinessDate = session.BusinessDate }, token)).Items;
             },
             null,
             null
@@ -90,11 +90,11 @@ public sealed partial class CashViewModel : PageViewModel
         // saymak isteyen önce o kasanın bilgisayarından günü kapatır.
         if (DcSingleOperation)
         {
-            // In a single operation, registers equal to CompactOpenKind (ordinal comparison) are
-            // skipped. The rest are listed as non-blocking.
+            // In a single operation, this register itself (ordinal name comparison) is skipped. The
+            // rest are listed as non-blocking.
             foreach (
                 var other in _dcStatus.TargetOpenRegisters.Where(o =>
-                    !string.Equals(o, CompactOpenKind, StringComparison.Ordinal)
+                    !string.Equals(o, Session?.RegisterName, StringComparison.Ordinal)
                 )
             )
                 DayCloseIssues.Add(
@@ -112,7 +112,7 @@ public sealed partial class CashViewModel : PageViewModel
             // close.
             foreach (
                 var other in report.CashSessions.Where(s =>
-                    s.RegisterId != CurrentRegisterId && s.EndedAt is null
+                    s.SessionId != Session?.Id && s.Status == CashSessionStatus.Open
                 )
             )
                 DayCloseIssues.Add(

@@ -96,7 +96,7 @@ public sealed partial class CashViewModel
             // The last argument forces a PIN prompt only when over the limit; otherwise the normal
             // withdraw permission applies.
             var result = await Ctx.Approvals.RunAsync<CashSessionDto>(
-                overLimit ? Permission.CashWithdrawOverLimit : Permission.CashWithdraw,
+                overLimit ? Permission.CloseShift : Permission.OpenShift,
                 "Harcama parası ver",
                 pin => Ctx.Api.AddCashWithdrawalAsync(id, request, pin, ct),
                 overLimit);
@@ -173,7 +173,7 @@ public sealed partial class CashViewModel
             // limit of 100 needs over-limit approval.
             var overLimit = limit is > 0m && -diff > limit;
             var result = await Ctx.Approvals.RunAsync<bool>(
-                overLimit ? Permission.CashWithdrawOverLimit : Permission.CashWithdraw,
+                overLimit ? Permission.CloseShift : Permission.OpenShift,
                 "Harcama parasını kapat",
                 async pin =>
                 {
@@ -398,8 +398,8 @@ public sealed partial class CashViewModel
             $"{title} {ReportMonth:yyyy-MM}.csv", "CSV — Excel, noktalı virgül ayraçlı (*.csv)|*.csv");
         if (string.IsNullOrWhiteSpace(path)) return;
         var sb = new StringBuilder();
-        sb.AppendLine(string.Join(';', headers.Select(Csv)));
-        foreach (var row in rows) sb.AppendLine(string.Join(';', row.Select(Csv)));
+        sb.AppendLine(string.Join(';', headers.Select(CsvField)));
+        foreach (var row in rows) sb.AppendLine(string.Join(';', row.Select(CsvField)));
         // The true argument writes the BOM the comment above relies on.
         await File.WriteAllTextAsync(path, sb.ToString(), new UTF8Encoding(true));
     }

@@ -164,8 +164,8 @@ public sealed partial class CashViewModel : PageViewModel
     private DateOnly _reportMonth;
 
     [ObservableProperty] private string? _reportPerson;
-    [ObservableProperty] private string? _reportState;
-    [ObservableProperty] private string? _reportCategory;
+    [ObservableProperty] private string? _reportState = "open";
+    [ObservableProperty] private string? _reportCategory = "withdrawal";
     [ObservableProperty] private DateTime? _reportFromDate;
     [ObservableProperty] private DateTime? _reportToDate;
 
@@ -198,9 +198,9 @@ public sealed partial class CashViewModel : PageViewModel
     /// CanAttempt is used for opening and closing, while reports need Has; the two permission
     /// checks are not interchangeable.
     /// </summary>
-    public bool CanOpen => Ctx.Session.CanAttempt(Permission.CashOpen);
-    public bool CanClose => Ctx.Session.CanAttempt(Permission.CashClose);
-    public bool CanReports => Ctx.Session.Has(Permission.CashReports);
+    public bool CanOpen => Ctx.Session.CanAttempt(Permission.OpenShift);
+    public bool CanClose => Ctx.Session.CanAttempt(Permission.CloseShift);
+    public bool CanReports => Ctx.Session.Has(Permission.ViewReports);
 
     /// <summary>
     /// When set, this clock replaces the current time, for example in tests of time-dependent

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Dialogs;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.ViewModels.Admin;
@@ -30,9 +29,9 @@ public sealed partial class CounterTopUpAccessModel : ObservableObject
     /// <summary>Yükleme penceresi kapandığında tetiklenir; çağıran sayfa ekranını tekrar çekmeli.</summary>
     public event EventHandler? Finished;
 
-    public bool CanUse => _ctx.Session.Has(Permission.TenderEntry);
+    public bool CanUse => _ctx.Session.Has(Permission.TakePayment);
 
-    public bool CanReconcile => _ctx.Session.Has(Permission.CounterTopUpReconcile);
+    public bool CanReconcile => _ctx.Session.Has(Permission.CloseShift);
 
     public bool IsLoaded => Settings is not null;
 
@@ -49,7 +48,7 @@ public sealed partial class CounterTopUpAccessModel : ObservableObject
     /// <summary>Modül bu lisansta değil veya sağlayıcı bir kere seçilmemiş: kilit ekranı kısayol taşır, başka durumlar salt bilgidir.</summary>
     public bool IsNotSetUp => LockReason is "module_missing" or "not_configured";
 
-    public string? LockedCaption => IsLocked ? CounterTopUpRules.Lock(LockReason).Title : null;
+    public string? LockedCaption => IsLocked ? CounterTopUpRules.Lock(LockReason).Caption : null;
 
     public string? LockedBody => IsLocked ? CounterTopUpRules.Lock(LockReason).Body : null;
 
@@ -122,11 +121,11 @@ public sealed partial class CounterTopUpAccessModel : ObservableObject
         var reason = LockReason;
         // The shortcut is offered only for the two set-up reasons, and only to a session with
         // SettingsManage. Every other case gets a single OK button and no cancel button.
-        var canOpen = reason is "module_missing" or "not_configured" && _ctx.Session.Has(Permission.SettingsManage);
+        var canOpen = reason is "module_missing" or "not_configured" && _ctx.Session.Has(Permission.ManageSettings);
         var go = await _ctx.Dialogs.ConfirmAsync(
             Strings.TopUp_Title,
             LockedBody ?? string.Empty,
-            confirmText: canOpen
+            okText: canOpen
                 ? (reason == "module_missing" ? Strings.TopUp_GoModules : Strings.TopUp_GoConnections)
                 : Strings.Common_Ok,
             cancelText: canOpen ? Strings.Common_Close : null);

@@ -270,7 +270,7 @@ public sealed partial class CounterTopUpPanelViewModel : ObservableObject
         var ok = await RunAsync(async ct =>
         {
             var resolved = await _ctx.Approvals.RunAsync(
-                Permission.CounterTopUpDecide,
+                Permission.RefundPayment,
                 Strings.TopUp_VoidAction,
                 kasaPin => _ctx.Api.VoidLoyaltyCounterTopUpAsync(
                     row.Id,
@@ -305,7 +305,7 @@ public sealed partial class CounterTopUpPanelViewModel : ObservableObject
                 string.Format(Strings.TopUp_AbandonConfirm, row.ReceiptNo),
                 Strings.TopUp_AbandonConfirmOk,
                 Strings.Common_Cancel,
-                isDanger: true))
+                danger: true))
         {
             return;
         }
@@ -318,7 +318,7 @@ public sealed partial class CounterTopUpPanelViewModel : ObservableObject
         var ok = await RunAsync(async ct =>
         {
             var r = await _ctx.Approvals.RunAsync(
-                Permission.CounterTopUpDecide,
+                Permission.RefundPayment,
                 Strings.TopUp_AbandonAction,
                 kasaPin => _ctx.Api.AbandonLoyaltyCounterTopUpAsync(
                     row.Id,
@@ -344,7 +344,7 @@ public sealed partial class CounterTopUpPanelViewModel : ObservableObject
         // is cancelled, which returns null.
         while (true)
         {
-            var reason = await _ctx.Dialogs.AskReasonAsync(title, presets, allowDrill: true);
+            var reason = await _ctx.Dialogs.AskReasonAsync(title, presets);
             if (reason is null)
             {
                 return null;

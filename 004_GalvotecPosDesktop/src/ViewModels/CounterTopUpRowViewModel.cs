@@ -47,17 +47,17 @@ public sealed class CounterTopUpRowViewModel
     /// </summary>
     public string? DetailText => Dto.Status == CounterTopUpStatus.Voided && !string.IsNullOrWhiteSpace(Dto.VoidReason) ? Dto.VoidReason : null;
 
-    public bool IsUncertain => Dto.Status == CounterTopUpStatus.OutcomeUncertain;
+    public bool IsUncertain => Dto.Status == CounterTopUpStatus.Requested;
 
-    public bool IsFailed => Dto.Status == CounterTopUpStatus.ProviderFailed;
+    public bool IsFailed => Dto.Status == CounterTopUpStatus.Failed;
 
     /// <summary>
     /// Reprint is allowed only for Succeeded or Voided rows. Void is allowed only for Succeeded
     /// rows. Abandon is allowed only for OutcomeUncertain rows.
     /// </summary>
-    public bool CanReprint => Dto.Status is CounterTopUpStatus.Succeeded or CounterTopUpStatus.Voided;
+    public bool CanReprint => Dto.Status is CounterTopUpStatus.Completed or CounterTopUpStatus.Voided;
 
-    public bool CanVoid => Dto.Status == CounterTopUpStatus.Succeeded;
+    public bool CanVoid => Dto.Status == CounterTopUpStatus.Completed;
 
-    public bool CanAbandon => Dto.Status == CounterTopUpStatus.OutcomeUncertain;
+    public bool CanAbandon => Dto.Status == CounterTopUpStatus.Requested;
 }

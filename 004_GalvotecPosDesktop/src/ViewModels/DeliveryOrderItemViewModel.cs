@@ -82,7 +82,7 @@ public sealed partial class DeliveryOrderItem : ObservableObject
 
     public string? AutoAcceptedText => Dto.AutoAccepted ? Strings.Dlv_AutoAccepted : null;
     public bool IsTest => Dto.IsTest;
-    public bool IsNew => Dto.Status == DeliveryOrderStatus.New;
+    public bool IsNew => Dto.Status == DeliveryOrderStatus.Received;
     public bool CanReject => Dto.NextStatuses.Contains(DeliveryOrderStatus.Rejected);
     /// <summary>
     /// Cancel is offered only when reject is not, so one order never shows both buttons.
@@ -95,8 +95,8 @@ public sealed partial class DeliveryOrderItem : ObservableObject
     /// </summary>
     public bool NeedsPayment => Dto.PaymentKind != DeliveryPaymentKind.Online
         && Dto.OrderBalance > 0
-        && Dto.OrderStatus is OrderStatus.Open or OrderStatus.Partial
-        && Dto.Status != DeliveryOrderStatus.New;
+        && Dto.OrderStatus is OrderStatus.Open or OrderStatus.PartiallyPaid
+        && Dto.Status != DeliveryOrderStatus.Received;
 
     /// <summary>
     /// Reject and cancel have their own controls. Of the remaining next statuses, only the first,
@@ -118,7 +118,7 @@ public sealed partial class DeliveryOrderItem : ObservableObject
         // minutes. Whole minutes are truncated, so 119 seconds shows as 1.
         ElapsedText = string.Format(Strings.Floor_Minutes, Math.Max(0, (int)(now - Dto.ReceivedAt).TotalMinutes));
 
-        if (Dto.Status == DeliveryOrderStatus.New && Dto.AcceptBy is { } accept)
+        if (Dto.Status == DeliveryOrderStatus.Received && Dto.AcceptBy is { } accept)
         {
             // Once the remaining time reaches zero the countdown text is replaced by the overdue
             // text. 90 seconds left renders as "1:30".
@@ -133,6 +133,3 @@ public sealed partial class DeliveryOrderItem : ObservableObject
         }
     }
 }
-
-/// <summary>Reason option for reject/cancel.</summary>
-public sealed record ReasonOption<T>(T Value, string Text);

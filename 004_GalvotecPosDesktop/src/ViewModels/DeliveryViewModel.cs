@@ -34,8 +34,8 @@ public sealed partial class DeliveryViewModel : PageViewModel
 
     public override string Title => Strings.Delivery_Title;
 
-    public bool CanOrder => Ctx.Session.Has(Contracts.Permission.OrdersCreate);
-    public bool CanManageStore => Ctx.Session.Has(Contracts.Permission.DeliveryManage);
+    public bool CanOrder => Ctx.Session.Has(Contracts.Permission.OrderCreate);
+    public bool CanManageStore => Ctx.Session.Has(Contracts.Permission.ManageSettings);
 
     // Kapanan siparişleri aynı oturumda tekrar ekrana getirmez; ilk açılışa dokunmaz (bkz. Upsert).
     private readonly HashSet<Guid> _finishedIds = [];
@@ -168,7 +168,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
             try { StoreOpen = (await Ctx.Api.GetDeliverySettingsAsync(ct)).StoreOpen; }
             catch (ApiException) { StoreOpen = null; }
         }
-        var list = await Ctx.Api.GetDeliveryOrdersAsync(channelOnly: true, ct);
+        var list = await Ctx.Api.GetDeliveryOrdersAsync(activeOnly: true, ct);
         // Drops the result when a newer load started while this one awaited, so an older response
         // never overwrites the list of a later refresh.
         if (seq != _channelLoadSeq)
@@ -266,7 +266,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
 
     private void OnDeliveryEvent(object? sender, DeliveryOrderEvent e)
     {
-        _ = RefreshOneAsync(e.Id, e.Status == DeliveryOrderStatus.New);
+        _ = RefreshOneAsync(e.Id, e.Status == DeliveryOrderStatus.Received);
     }
 
     internal async Task RefreshOneAsync(Guid id, bool isNew)
@@ -293,7 +293,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
     internal void Upsert(DeliveryOrderDto dto, bool select = false)
     {
         var item = ChannelOrders.FirstOrDefault(o => o.Id == dto.Id);
-        var finished = dto.Status is DeliveryOrderStatus.Served or DeliveryOrderStatus.Rejected or DeliveryOrderStatus.Cancelled;
+        var finished = dto.Status is DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Rejected or DeliveryOrderStatus.Cancelled;
         // A finished order is remembered for the session, so a late event or refresh carrying an
         // older, still-active status for the same id cannot bring the card back.
         if (finished)
@@ -316,7 +316,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
         {
             item = new DeliveryOrderItem(dto);
             // Üst kartlar önce yeni olanları gösterir.
-            ChannelOrders.Insert(dto.Status is DeliveryOrderStatus.New ? 0 : ChannelOrders.Count, item);
+            ChannelOrders.Insert(dto.Status is DeliveryOrderStatus.Received ? 0 : ChannelOrders.Count, item);
         }
         else
         {
@@ -340,7 +340,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
             var dto = await change(ct);
             Upsert(dto, select: true);
             _notifications?.OnDeliveryOrderUpdated(dto);
-        }, busy: busy);
+        }, busyText: busy);
 
     /// <summary>Kabul: hazırlama süresi (dk) ister. Panodan da, masa paneli bildirim balonundan da gelir.</summary>
     [RelayCommand]
@@ -404,7 +404,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
             // The cancel call runs through manager approval with the OrdersVoid permission; the
             // list is updated only when approval completed and returned an order.
             var result = await Ctx.Approvals.RunAsync(
-                Contracts.Permission.OrdersVoid,
+                Contracts.Permission.OrderVoid,
                 Strings.Dlv_CancelTitle,
                 pin => Ctx.Api.CancelDeliveryOrderAsync(o.Id, request, pin, ct));
             if (result.Completed && result.Value is not null)
@@ -434,14 +434,14 @@ public sealed partial class DeliveryViewModel : PageViewModel
             await ChangeAsync(ct => Ctx.Api.AssignCourierAsync(o.Id, courier, ct));
         }
         // Kanal ödemeyi üzerine almadıysa "Sunuldu" ödemesiz kapatır; tahsilat yolu ödeme ekranıdır (FEEDBACK2 §2.27).
-        if (action.Status == DeliveryOrderStatus.Served && o.NeedsPayment)
+        if (action.Status == DeliveryOrderStatus.Delivered && o.NeedsPayment)
         {
             await Ctx.Dialogs.ShowMessageAsync(Strings.Delivery_Title,
                 string.Format(Strings.Dlv_Collect, Money.Format(o.Dto.OrderBalance)));
             return;
         }
         await ChangeAsync(ct => Ctx.Api.AdvanceDeliveryOrderAsync(o.Id, action.Status, ct),
-            busy: action.Status == DeliveryOrderStatus.Served ? Strings.Okc_WaitReceipt : null);
+            busy: action.Status == DeliveryOrderStatus.Delivered ? Strings.Okc_WaitReceipt : null);
     }
 
     private async Task<AssignCourierRequest?> AskCourierAsync()
@@ -508,7 +508,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
     [RelayCommand]
     private Task OpenChannelOrderAsync(DeliveryOrderItem? o)
         => o is null ? Task.CompletedTask
-            : Ctx.Navigator.ToOrderAsync(new OrderContext { OrderId = o.OrderId, Type = Contracts.OrderType.Online });
+            : Ctx.Navigator.ToOrderAsync(new OrderContext { OrderId = o.OrderId, Type = Contracts.OrderType.Channel });
 
     [RelayCommand]
     private async Task ToggleStoreAsync()

@@ -12,7 +12,7 @@ public sealed partial class DeviceRegisterViewModel : Galvotec.Pos.Desktop.ViewM
 {
     private readonly Galvotec.Pos.Desktop.Infrastructure.IDeviceCredentialStore _device;
 
-    public DeviceRegisterViewModel(Galvotec.Pos.Desktop.Services.PageContext ctx, Galvotec.Pos.Desktop.Infrastructure.IDeviceCredentialStore device) : base(ctx)
+    public DeviceRegisterViewModel(PageContext ctx, Galvotec.Pos.Desktop.Infrastructure.IDeviceCredentialStore device) : base(ctx)
     {
         _device = device;
         _deviceName = System.Environment.MachineName;
@@ -68,43 +68,14 @@ public sealed partial class DeviceRegisterViewModel : Galvotec.Pos.Desktop.ViewM
         {
             Galvotec.Pos.Contracts.Auth.RegisterDeviceResponse response = await Ctx.Api.RegisterDeviceAsync(new Galvotec.Pos.Contracts.Auth.RegisterDeviceRequest
             {
-                SchoolCode = Ctx.School.SchoolCode, 
-                PosCode = Ctx.School.PosCode, 
-                SetupCode = Ctx.School.SetupCode, 
                 DeviceName = name, 
-                AdminPin = pin
+                ManagerPin = pin
             }, System.Threading.CancellationToken.None);
-            // Registration counts only when both tokens are non-blank after trimming and the
-            // device block is present; anything less is treated as an invalid response and ends in
-            // the catch below.
-            if (response 
-            is { 
-                DeviceToken: { } deviceToken, 
-                AdminToken: { } rawAdminToken, 
-                Device: { } device }
-                && deviceToken.Trim() is { Length: > 0 } deviceSecret
-                && rawAdminToken.Trim() is { Length: > 0 } adminToken)
-            {
-                // Setup session starts with the admin token before credentials are saved and
-                // before moving to the dashboard; if saving fails the error is shown and no
-                // navigation happens.
-                Ctx.Session.BeginSetup(adminToken);
-                await _device.SaveAsync(new Galvotec.Pos.Desktop.Infrastructure.DeviceCredentials
-                {
-                    DeviceId = response.DeviceId, 
-                    DeviceSecret = deviceSecret, 
-                    DisplayName = device.DisplayName, 
-                    WarehouseId = device.WarehouseId, 
-                    WarehouseName = device.WarehouseName
-                }, System.Threading.CancellationToken.None);
-                await Ctx.Navigator.GoToAsync(Galvotec.Pos.Desktop.ViewModels.AppRoute.Dashboard);
-            }
-            else
-            {
-                // Thrown inside the try so it reaches the same translated error path as a server
-                // failure.
-                throw new System.InvalidOperationException(Galvotec.Pos.Desktop.Resources.Strings.Device_Invalid);
-            }
+            // The device identity is saved before moving on; if saving fails the error is shown and
+            // no navigation happens.
+            await _device.SaveAsync(new Galvotec.Pos.Desktop.Infrastructure.DeviceCredentials(
+                response.DeviceId, response.DeviceSecret, response.DeviceName), System.Threading.CancellationToken.None);
+            await Ctx.Navigator.ToLoginAsync(Galvotec.Pos.Desktop.Resources.Strings.Device_Registered);
         }
         catch (System.Exception ex)
         {

@@ -333,7 +333,7 @@ public sealed partial class FirstSetupViewModel : PageViewModel, ITextInputTarge
             }
             Progress = "Bu bilgisayar kasa olarak tanıtılıyor…";
             // One PIN at setup: enrol the device with it (no manager PIN round trip needed on a brand-new register).
-            var reg = await Ctx.Api.RegisterDeviceAsync(new RegisterDeviceRequest { DeviceName = DeviceName.Trim(), Kind = DeviceKind.Pos, ManagerPin = pin }, PageToken);
+            var reg = await Ctx.Api.RegisterDeviceAsync(new RegisterDeviceRequest { DeviceName = DeviceName.Trim(), Kind = Galvotec.Pos.Contracts.DeviceKind.Desktop, ManagerPin = pin }, PageToken);
             var credentials = new DeviceCredentials(reg.DeviceId, reg.DeviceSecret, reg.DeviceName);
             await _device.SaveAsync(credentials, PageToken);
             // Sign the admin in — the setup PIN is the login PIN for the admin user.
@@ -344,7 +344,7 @@ public sealed partial class FirstSetupViewModel : PageViewModel, ITextInputTarge
             var admin = users.FirstOrDefault(u => string.Equals(u.Name, AdminName.Trim(), StringComparison.OrdinalIgnoreCase)) ?? users.FirstOrDefault();
             var login = await Ctx.Api.PinLoginAsync(new PinLoginRequest { DeviceId = reg.DeviceId, DeviceSecret = reg.DeviceSecret, Pin = pin, UserId = admin?.Id }, PageToken);
             // No business day is opened at sign-in. The ready page comes first.
-            await _flow.CompleteLoginAsync(login, openDay: false);
+            await _flow.CompleteLoginAsync(login, navigate: false);
         }
         catch (OperationCanceledException) when (PageToken.IsCancellationRequested) { return; }
         catch (Exception error) { Problem = SetupTexts.Describe(error); return; }
@@ -359,7 +359,7 @@ public sealed partial class FirstSetupViewModel : PageViewModel, ITextInputTarge
         ReadyLines = new[] { SetupTexts.ReadyBusinessLine(RestaurantName.Trim(), branch), SetupTexts.ReadyAdminLine(AdminName.Trim()), UsedOwnPassphrase ? "Yedekler her gece otomatik alınır ve belirlediğiniz parolayla şifrelenir." : "Yedekler her gece otomatik alınır. Kurtarma kodunuzu aşağıdan kaydedin ya da yazdırın." };
         // The code panel is shown only for a generated code. A user-chosen passphrase is never
         // redisplayed.
-        RecoveryPanel = UsedOwnPassphrase || !_recovery.HasCode ? null : new RecoveryCodePanel(_recovery, Ctx.Dialogs, _printer, () => RestaurantName, trusted: true);
+        RecoveryPanel = UsedOwnPassphrase || !_recovery.HasCode ? null : new RecoveryCodePanel(_recovery, Ctx.Dialogs, _printer, () => RestaurantName, revealed: true);
         // The `Code!` access is only reached through a panel built when HasCode is true.
         RecoveryEmail = _recovery.HasCode ? new RecoveryEmailPanel(Ctx, () => _recovery.Code!) : null;
         Problem = null; Error = null; Step = StepReady;
@@ -405,7 +405,7 @@ public sealed partial class FirstSetupViewModel : PageViewModel, ITextInputTarge
         await RunAsync(async ct =>
         {
             var result = await Ctx.Approvals.RunAsync(
-                Permission.SettingsEdit,
+                Permission.ManageSettings,
                 "Yazarkasa ayarını değiştirme",
                 pin => Ctx.Api.SaveFiscalSettingsAsync(request, pin, ct));
             // The save needs a settings-edit approval. If it is declined or cancelled, the choice

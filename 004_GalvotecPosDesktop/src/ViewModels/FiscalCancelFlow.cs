@@ -31,7 +31,7 @@ public static class FiscalCancelFlow
             return new FiscalCancelLaunch(orderId, orderNo, tableName, check, paymentId);
         }
 
-        await ctx.Dialogs.ShowMessageAsync("Fiş iptal edilemiyor", BlockText(check), alert: true);
+        await ctx.Dialogs.ShowMessageAsync("Fiş iptal edilemiyor", BlockText(check), isError: true);
         return null;
     }
 
@@ -83,7 +83,7 @@ public static class FiscalCancelFlow
             string.Format(Money.Turkish,
                 "{0} fiş sırayla iptal edilecek. Her fiş için ayrı iptal penceresi açılır (fiş kanıtı her fiş için ayrı). " +
                 "Bir fişte vazgeçer ya da iptal yarım kalırsa kalan fişlere dokunulmaz.", valid.Count),
-            "Tümünü iptal et", Strings.Common_Cancel, destructiveAccept: true);
+            "Tümünü iptal et", Strings.Common_Cancel, danger: true);
 
     /// <summary>
     /// Birden çok fişin SIRAYLA iptali: her fiş için bağımsız iptal denetimi —

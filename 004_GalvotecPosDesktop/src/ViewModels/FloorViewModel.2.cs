@@ -86,7 +86,7 @@ public sealed partial class FloorViewModel
             return Task.CompletedTask;
         return Ctx.Navigator.ToOrderAsync(new OrderContext
         {
-            Type = OrderType.Takeaway,
+            Type = OrderType.TakeAway,
             QuickSale = true
         });
     }
@@ -99,7 +99,7 @@ public sealed partial class FloorViewModel
             return Task.CompletedTask;
         return Ctx.Navigator.ToOrderAsync(new OrderContext
         {
-            Type = OrderType.Takeaway
+            Type = OrderType.TakeAway
         });
     }
 
@@ -126,11 +126,11 @@ public sealed partial class FloorViewModel
         }
     }
 
-    public bool CanSetupFloor => Ctx.Session.Has(Permission.AdminPanel);
+    public bool CanSetupFloor => Ctx.Session.Has(Permission.ManageSettings);
     /// <summary>
     /// Menu setup is tied to the OpenApprove permission, not to AdminPanel.
     /// </summary>
-    public bool CanSetupMenu => Ctx.Session.Has(Permission.OpenApprove);
+    public bool CanSetupMenu => Ctx.Session.Has(Permission.ManageMenu);
 
     internal IReadOnlyList<NoTableChoice> NoTableChoices()
     {

@@ -155,7 +155,7 @@ public sealed partial class FloorViewModel : PageViewModel, IDisposable
     }
 
     /// <summary>Yayın geldiğinde istek listesi yeniden okunur.</summary>
-    private void OnQrRefreshRequested(TableRequestEvent _) => _ = LoadQrRequestsAsync();
+    private void OnQrRefreshRequested(TableRequestEvent request) => _ = LoadQrRequestsAsync();
 
     public async Task LoadQrRequestsAsync()
     {
@@ -333,8 +333,8 @@ public sealed partial class FloorViewModel : PageViewModel, IDisposable
             RefreshOpenTables();
     }
 
-    public int EmptyCount => _tiles.Values.Count(t => t.Status == TableStatus.Free);
-    public int BusyCount => _tiles.Values.Count(t => t.Status == TableStatus.Busy);
+    public int EmptyCount => _tiles.Values.Count(t => t.Status == TableStatus.Empty);
+    public int BusyCount => _tiles.Values.Count(t => t.Status == TableStatus.Occupied);
     public int BillCount => _tiles.Values.Count(t => t.Status == TableStatus.BillRequested);
     public int ReservedCount => _tiles.Values.Count(t => t.Status == TableStatus.Reserved);
 
@@ -406,7 +406,7 @@ public sealed partial class FloorViewModel : PageViewModel, IDisposable
             var existing = OpenOrders.FirstOrDefault(o => o.Id == e.OrderId);
             // Only Open and Sent keep an order without a table in the list; any other status
             // removes it.
-            var openNow = e.Status is OrderStatus.Open or OrderStatus.Sent;
+            var openNow = e.Status is OrderStatus.Open or OrderStatus.PartiallyPaid;
             if (existing is not null)
                 OpenOrders.Remove(existing);
             if (openNow)
@@ -429,7 +429,7 @@ public sealed partial class FloorViewModel : PageViewModel, IDisposable
                     target.Add(new OrderSummaryDto(
                         e.OrderId, e.OrderNo, DateOnly.FromDateTime(DateTime.Now),
                         e.Type, e.Status, null, null, "",
-                        1, e.TotalAmount, e.PaidAmount, e.At));
+                        1, e.TotalAmount, e.PaidAmount, e.At, null));
                 }
             }
         }
@@ -465,10 +465,10 @@ public sealed partial class FloorViewModel : PageViewModel, IDisposable
                 string? approvalPin = null;
                 // Staff without admin-panel permission must get an approval PIN; cancelling the
                 // prompt aborts the opening.
-                if (!Ctx.Session.Has(Permission.AdminPanel))
+                if (!Ctx.Session.Has(Permission.ManageSettings))
                 {
                     approvalPin = await Ctx.Dialogs.RequestApprovalAsync(
-                        Permission.AdminPanel,
+                        Permission.ManageSettings,
                         "Rezervasyonlu masayı aç");
                     if (approvalPin is null)
                         return;

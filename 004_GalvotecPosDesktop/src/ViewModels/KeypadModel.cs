@@ -29,6 +29,8 @@ public sealed partial class KeypadModel : ObservableObject
     /// <summary>Parsed amount, or null while the buffer is empty/invalid.</summary>
     public decimal? Value => Money.TryParse(Text, out var d) ? d : null;
 
+    public bool HasValue => Value is not null;
+
     /// <summary>Buffer for display, "0" while empty.</summary>
     public string Display => string.IsNullOrEmpty(Text) ? "0" : Text;
 

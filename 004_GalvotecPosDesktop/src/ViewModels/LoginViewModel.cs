@@ -190,7 +190,8 @@ public sealed partial class LoginViewModel : PageViewModel, ITextInputTarget
             _usersLoaded = true;
             if (users.Count > 0)
             {
-                Users.ReplaceAll(users);
+                Users.Clear();
+                foreach (var user in users) Users.Add(user);
                 QuickPinLogin = false;
             }
             else
@@ -314,7 +315,7 @@ public sealed partial class LoginViewModel : PageViewModel, ITextInputTarget
             {
                 // Önce oturumu kur (yönlendirici ana ekrana çekmesin diye), sonra zorunlu PIN
                 Ctx.Session.SignIn(response);
-                var changed = await Ctx.Dialogs.ChangePinAsync(isForced: true);
+                var changed = await Ctx.Dialogs.ChangePinAsync(forced: true);
                 if (changed is null)
                 {
                     // Cancelling the forced change ends the temporary session, so a temporary PIN
@@ -324,7 +325,7 @@ public sealed partial class LoginViewModel : PageViewModel, ITextInputTarget
                 }
                 response = changed; // geçici PIN artık geçersiz, dönen oturumu kullan
             }
-            await _flow.CompleteLoginAsync(response, navigateToMainMenu: true);
+            await _flow.CompleteLoginAsync(response, navigate: true);
         }
         catch (ApiException ex) when (ex.Code is "license_subscription_expired" or "license_locked" or "license_trial_expired")
         {

@@ -51,7 +51,7 @@ internal static class OrderDiscountFlow
         // The final flag tells the approval run whether someone else's PIN is required. The lambda
         // issues the discount request for each PIN offered.
         var result = await ctx.Approvals.RunAsync(
-            Contracts.Permission.OrderDiscount, title,
+            Contracts.Permission.ApplyDiscount, title,
             pin => ctx.Api.DiscountOrderAsync(orderId, request, pin, ct),
             ExceedsLimit(ctx.Session.User?.MaxDiscountPercent, request, gross));
         // A run that did not complete yields null, and the caller keeps the order unchanged.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Desktop.Domain;
@@ -94,12 +95,12 @@ public sealed partial class OrderLineViewModel : ObservableObject
 
     public bool HasDiscount => Server?.Discount is not null && !IsComp;
 
-    public bool IsSent => Status is LineStatus.Sent or LineStatus.Preparing
+    public bool IsSent => Status is LineStatus.SentToKitchen or LineStatus.Preparing
         or LineStatus.Ready or LineStatus.Served;
 
     public bool IsReady => Status is LineStatus.Ready or LineStatus.Served;
 
-    public bool IsEditableQuantity => IsPending || Status == LineStatus.Pending;
+    public bool IsEditableQuantity => IsPending || Status == LineStatus.Added;
 
     public int? GuestNo => Pending?.GuestNo ?? Server?.GuestNo;
 
@@ -165,7 +166,7 @@ public sealed partial class OrderLineViewModel : ObservableObject
     {
         Server = l,
         Detail = BuildDetail(l.PortionName, ModifierText.Format(l.Modifiers), l.Note, l.GuestNo),
-        HasRemoval = l.Modifiers.Any(m => m.Kind == ModifierKind.Removal),
+        HasRemoval = l.Modifiers.Any(m => m.Kind == ModifierKind.Remove),
         UnitPrice = l.UnitPrice,
         Total = l.TotalAmount,
         Gross = l.GrossAmount,
@@ -183,7 +184,7 @@ public sealed partial class OrderLineViewModel : ObservableObject
         {
             Pending = request, Product = product, UnitPrice = unit,
             Status = null, Modifiers = modifiers, Portion = portion,
-            HasRemoval = modifiers.Any(m => m.Kind == ModifierKind.Removal),
+            HasRemoval = modifiers.Any(m => m.Kind == ModifierKind.Remove),
             TaxRatePercent = product.TaxRatePercent,
             IsWeighed = product.IsWeighed,
             Quantity = request.Quantity

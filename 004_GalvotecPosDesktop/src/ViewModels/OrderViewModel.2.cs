@@ -158,7 +158,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     public string? PayAmountText => PayAmount is decimal value ? Money.Format(value, "TRY") : null;
     public bool HasPaid => Paid > 0;
 
-    public bool IsEditable => _order == null || _order.Status is OrderStatus.Open or OrderStatus.Held;
+    public bool IsEditable => _order == null || _order.Status is OrderStatus.Open or OrderStatus.PartiallyPaid;
     public bool IsDineIn => (_order?.Type ?? Context.Type) == OrderType.DineIn;
     public bool IsQuickSale => Context.QuickSale;
     public bool IsSearching => SearchText.Length > 0;
@@ -197,11 +197,11 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     /// <summary>Has a stamped channel ticket whose receipt the server has not yet confirmed. Editing here would
     /// let the cashier take money that no longer matches what the customer has been shown.</summary>
     public bool IsAwaitingFiscalReceipt => _order is OrderDto order && OrderFiscalState.AwaitingReceipt(order);
-    public bool CanDiscount => Ctx.Session.CanAttempt(Permission.DiscountApply) && IsEditable && !IsAwaitingFiscalReceipt;
-    public bool CanComp => Ctx.Session.CanAttempt(Permission.DiscountComp) && IsEditable && !IsAwaitingFiscalReceipt;
+    public bool CanDiscount => Ctx.Session.CanAttempt(Permission.ApplyDiscount) && IsEditable && !IsAwaitingFiscalReceipt;
+    public bool CanComp => Ctx.Session.CanAttempt(Permission.Comp) && IsEditable && !IsAwaitingFiscalReceipt;
     public bool CanTransfer => Ctx.Session.CanAttempt(Permission.OrderTransfer) && IsEditable;
     public bool CanVoid => (Ctx.Session.Has(Permission.OrderCreate) || Ctx.Session.Has(Permission.OrderVoid)) && IsEditable;
-    public bool CanPay => Ctx.Session.CanAttempt(Permission.PaymentTake) && IsEditable;
+    public bool CanPay => Ctx.Session.CanAttempt(Permission.TakePayment) && IsEditable;
     /// <summary>
     /// Cancelling is offered only when every payment on the order is voided. An order with no
     /// payments passes, because All is true on an empty list.
@@ -245,11 +245,11 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         if (await Ctx.Dialogs.ConfirmAsync(
                 Strings.Order_PendingTitle,
                 string.Format(Strings.Order_PendingSend, PendingCount),
-                Strings.Order_SendAndLeave, Strings.Order_DontSend, destructive: false))
+                Strings.Order_SendAndLeave, Strings.Order_DontSend, danger: false))
             return await SaveAsync(true);
         return await Ctx.Dialogs.ConfirmAsync(
             Strings.Order_PendingTitle, Strings.Order_PendingDiscard,
-            Strings.Order_Discard, Strings.Common_Back, destructive: true);
+            Strings.Order_Discard, Strings.Common_Back, danger: true);
     }
 
     public override void OnNavigatedFrom()

@@ -90,32 +90,31 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     {
         try
         {
-            var preview = await Ctx.Api.PreviewPromotionAsync(new PromotionEvaluateRequest
+            var preview = await Ctx.Api.PreviewPromotionsAsync(new PromotionPreviewRequest
             {
-                Type = type,
+                OrderType = type,
                 CouponCode = coupon,
-                HasStaffDiscount = staff,
-                HasMemberDiscount = member,
+                Staff = staff,
+                LoyaltyMember = member,
                 // Gönderilmiş kısmı ve bekleyen yeni satırları sunucu aynı kural motorundan geçirir.
-                ExistingLines = existing,
-                Lines = added
+                Lines = existing.Concat(added).ToList()
             });
             // The preview is dropped if a newer request was scheduled or the order was swapped
             // while awaiting; the version counter is bumped on every new signature, so only the
             // latest call may write the discount.
             if (version != _promoPreviewVersion || !ReferenceEquals(this.Order, _order)) return;
             _promoPreviewUnavailable = false;
-            PendingPromotionDiscount = preview.DiscountsManual;
+            PendingPromotionDiscount = preview.TotalDiscount;
             // Yalnız toplamlar yenilenir.
             RecalcTotals();
         }
-        catch (KodPosApiException ex)
+        catch (ApiException ex)
         {
             if (version != _promoPreviewVersion || !ReferenceEquals(this.Order, _order)) return;
             // Only an outage code marks preview as unavailable, which stops further requests until
             // a successful preview clears the flag; other API errors just zero the discount for
             // this input.
-            _promoPreviewUnavailable = BabsOutage(ex.ErrorCode);
+            _promoPreviewUnavailable = ex.IsEndpointMissing;
             // Uygulanamayan/geçersiz kod ön-gösterimde taşınmaz.
             PendingPromotionDiscount = 0m;
             RecalcTotals();
@@ -267,11 +266,11 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
                 var orderId = _order.Id;
                 response = await SendOnceAsync(idem, t => Ctx.Api.AddLinesAsync(orderId, request, t, ct));
             }
-            else if (sendToKitchen && _order.Lines.Any(l => l.Status == LineStatus.Pending))
+            else if (sendToKitchen && _order.Lines.Any(l => l.Status == LineStatus.Added))
             {
                 var orderId = _order.Id;
                 // Gönderilmemiş adet çağrıdan önce hesaplanır.
-                var unsent = _order.Lines.Where(l => l.Status == LineStatus.Pending).Sum(l => l.Quantity);
+                var unsent = _order.Lines.Where(l => l.Status == LineStatus.Added).Sum(l => l.Quantity);
                 response = await SendOnceAsync(idem, t => Ctx.Api.SendToKitchenAsync(orderId, t, ct));
                 // Fractional quantities are rounded up for the sent count, e.g. 2.5 counts as 3.
                 _lastSentCount = (int)System.Math.Ceiling(unsent);
@@ -322,7 +321,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var title = _order is { } order ? $"{order.TableName ?? DisplayNames.Of(order.Type)} · #{order.OrderNo}" : Title;
         // Lines not yet sent include local pending lines and server lines still in pending status;
         // server lines read their values from the server copy.
-        var lines = Lines.Where(l => l.IsPending || l.Status == LineStatus.Pending)
+        var lines = Lines.Where(l => l.IsPending || l.Status == LineStatus.Added)
             .Select(l => new KitchenTicketPreview.Line(
                 l.Name, l.Portion?.Name,
                 l.IsPending ? l.Quantity : l.Server!.Quantity,
@@ -332,18 +331,15 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         if (lines.Count == 0) return;
         // Without the confirm setting or a touch keyboard, the order is sent straight away with no
         // preview.
-        if (!SettingsService.Load().ConfirmSendToKitchen || !TouchDialogs.UsesTouchKeyboard())
+        if (System.Windows.Input.Tablet.TabletDevices.Count == 0)
         {
             await SaveAsync(true);
             return;
         }
-        await Ctx.Dialogs.ShowPreviewAsync(Strings.Order_KitchenPreview,
-            KitchenTicketPreview.Build(title, _order?.WaiterName ?? Ctx.Session.User?.Name, lines, 42),
-            Strings.Action_Send,
-            async () =>
-            {
-                await SaveAsync(true);
-            });
+        if (await Ctx.Dialogs.ConfirmAsync(Strings.Order_KitchenPreview,
+                KitchenTicketPreview.Build(title, _order?.WaiterName ?? Ctx.Session.User?.Name, lines, 42),
+                Strings.Order_Send, Strings.Common_Cancel))
+            await SaveAsync(true);
     }
 
     /// <summary>Fiş Kes: ödeme komutuyla aynıdır; ödeme alınır ve fiş sunucuda kesilir.</summary>
@@ -429,9 +425,6 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             await Ctx.Navigator.ToFloorAsync();
     }
 
-    [RelayCommand]
-    private System.Threading.Tasks.Task BackAsync() => Ctx.Navigator.ToFloorAsync();
-
     // Kapanan siparişten sonra sipariş tipine uygun ekrana dönülür.
     private System.Threading.Tasks.Task LeaveFinishedOrderAsync() =>
         AfterOrderNavigation.ToAfterOrderAsync(Ctx.Navigator, Ctx.Session, _order?.Type ?? _context.Type, _context.QuickSale);
@@ -443,7 +436,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     {
         var lines = new List<KitchenTicketPreview.Line>();
         // Yalnız bekleyen yerel satırlar ve sunucuda mutfağa gitmemiş satırlar gösterilir.
-        foreach (var line in Lines.Where(l => l.IsPending || l.Status == LineStatus.Pending))
+        foreach (var line in Lines.Where(l => l.IsPending || l.Status == LineStatus.Added))
         {
             if (line.IsPending)
                 lines.Add(new(line.Name, line.Portion?.Name, line.Quantity,
@@ -504,7 +497,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             // A server line not yet sent to the kitchen has its quantity changed on the server; a
             // sent line instead gets a new pending line with the same portion, modifiers, note and
             // guest.
-            if (line.Status == LineStatus.Pending && _order is not null)
+            if (line.Status == LineStatus.Added && _order is not null)
             {
                 // Mutfağa henüz gitmemiş sunucu satırının adedi sunucuda güncellenir.
                 await RunAsync(async ct =>
@@ -549,7 +542,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             }
             RecalcTotals();
         }
-        else if (line.Status == LineStatus.Pending && _order is not null)
+        else if (line.Status == LineStatus.Added && _order is not null)
         {
             if (line.Quantity > 1)
             {
@@ -560,7 +553,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
                         new UpdateLineRequest { Quantity = line.Quantity - 1 }, ct));
                 });
             }
-            else await VoidAsync();
+            else await VoidLineAsync();
         }
         else
         {

@@ -88,7 +88,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var orderId = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.CompItem,
+            var result = await Ctx.Approvals.RunAsync(Permission.Comp,
                 string.Format(Strings.Comp_ApprovalAction, line.Name),
                 p => Ctx.Api.CompLineAsync(orderId, lineId, new CompRequest { Reason = reason }, p, ct),
                 false);
@@ -113,7 +113,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var orderId = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.DiscountOrder,
+            var result = await Ctx.Approvals.RunAsync(Permission.ApplyDiscount,
                 string.Format(Strings.Discount_ApprovalAction, line.Name),
                 p => Ctx.Api.DiscountLineAsync(orderId, lineId, request, p, ct),
                 ExceedsLimit(request, line.Gross));
@@ -240,10 +240,10 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             // Users lacking the section override permission give a manager PIN here, up front,
             // because the move call below takes one PIN; it is sent only when the transfer
             // approval step supplies none.
-            if (!Ctx.Session.Has(Permission.OverrideTableSectionSet))
+            if (!Ctx.Session.Has(Permission.ManageFloor))
             {
                 floorPin = await Ctx.Dialogs.RequestApprovalAsync(
-                    Permission.OverrideTableSectionSet, "Rezervasyonlu masaya taşı");
+                    Permission.ManageFloor, "Rezervasyonlu masaya taşı");
                 if (floorPin is null) return;
             }
         }
@@ -251,7 +251,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var orderId = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.TransferTable, Strings.Order_MoveTitle,
+            var result = await Ctx.Approvals.RunAsync(Permission.OrderTransfer, Strings.Order_MoveTitle,
                 pin => Ctx.Api.MoveOrderAsync(orderId,
                     new MoveOrderRequest { TargetTableId = target.Id, OverrideReservation = overrideReservation },
                     pin ?? floorPin, ct), false);
@@ -286,7 +286,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var orderId = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.TransferTable, Strings.Order_MergeTitle,
+            var result = await Ctx.Approvals.RunAsync(Permission.OrderTransfer, Strings.Order_MergeTitle,
                 p => Ctx.Api.MergeOrderAsync(orderId, new MergeOrderRequest { SourceOrderId = sourceId }, p, ct), false);
             if (result.Completed && result.Value is { } order) ApplyOrder(order);
         });
@@ -308,7 +308,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var orderId = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.TransferTable, Strings.Order_WaiterTitle,
+            var result = await Ctx.Approvals.RunAsync(Permission.OrderTransfer, Strings.Order_WaiterTitle,
                 p => Ctx.Api.ChangeWaiterAsync(orderId,
                     new ChangeWaiterRequest { WaiterUserId = waiter.Id }, p, ct), false);
             if (result.Completed && result.Value is { } order) ApplyOrder(order);

@@ -25,7 +25,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         {
             if (HasPending)
             {
-                var discard = await Ctx.Dialogs.ConfirmAsync(Strings.Order_PendingTitle, Strings.Order_PendingDiscard, Strings.Order_Discard, Strings.Common_Back, destructive: true);
+                var discard = await Ctx.Dialogs.ConfirmAsync(Strings.Order_PendingTitle, Strings.Order_PendingDiscard, Strings.Order_Discard, Strings.Common_Back, danger: true);
                 if (discard)
                 {
                     foreach (var pending in Lines.Where(l => l.IsPending).ToList())
@@ -43,7 +43,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         }
         if (!IsEditable)
         {
-            await Ctx.Dialogs.ShowMessageAsync(Strings.Order_CancelTitle, "Bu adisyon artık değiştirilemez (kapanmış ya da iptal edilmiş).", error: true);
+            await Ctx.Dialogs.ShowMessageAsync(Strings.Order_CancelTitle, "Bu adisyon artık değiştirilemez (kapanmış ya da iptal edilmiş).", isError: true);
             return;
         }
         if (!CanVoid)
@@ -62,24 +62,24 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             if (_order.FiscalReceiptNo is not null || active.Any(p => p.FiscalReceiptNo is not null))
             {
                 await Ctx.Dialogs.ShowMessageAsync("Ödemeli adisyonu iptal et",
-                    "Bu adisyonun fişi kesilmiş; bu yolla iptal edilemez. İptal için fiş iptali / iade işlemini kullanın.", error: true);
+                    "Bu adisyonun fişi kesilmiş; bu yolla iptal edilemez. İptal için fiş iptali / iade işlemini kullanın.", isError: true);
                 return;
             }
             // Uygulama bakiyesi (sadakat) ödemesi buradan geri alınamaz; önce ödeme ekranından geri alınmalı.
-            if (active.Any(p => p.Type == PaymentType.LoyaltyBalance))
+            if (active.Any(p => p.Type == PaymentType.AppBalance))
             {
                 await Ctx.Dialogs.ShowMessageAsync("Ödemeli adisyonu iptal et",
-                    "Bu adisyonda uygulama bakiyesi (sadakat) ödemesi var. Önce ödeme ekranından o ödemeyi geri alın (sadakat PIN'i gerekir), sonra adisyonu iptal edin.", error: true);
+                    "Bu adisyonda uygulama bakiyesi (sadakat) ödemesi var. Önce ödeme ekranından o ödemeyi geri alın (sadakat PIN'i gerekir), sonra adisyonu iptal edin.", isError: true);
                 return;
             }
             if (_order.FiscalRecoveryRequired)
             {
                 await Ctx.Dialogs.ShowMessageAsync("Ödemeli adisyonu iptal et",
-                    "Bu adisyon yazarkasa kurtarması bekliyor (kart çekilmiş olabilir). Önce Ödeme ekranındaki kurtarmayı çözün.", error: true);
+                    "Bu adisyon yazarkasa kurtarması bekliyor (kart çekilmiş olabilir). Önce Ödeme ekranındaki kurtarmayı çözün.", isError: true);
                 return;
             }
             var confirmed = await Ctx.Dialogs.ConfirmAsync("Ödemeli adisyonu iptal et", CancelPaidMessage(active),
-                "Ödemeyi geri al ve iptal et", Strings.Common_Back, destructive: true);
+                "Ödemeyi geri al ve iptal et", Strings.Common_Back, danger: true);
             if (!confirmed)
             {
                 return;
@@ -87,12 +87,12 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         }
         // The reason is asked after all blocking checks and the paid-order confirmation, so the
         // user is never asked for a reason on an order that cannot be cancelled here.
-        var reason = await Ctx.Dialogs.AskReasonAsync(Strings.Order_CancelTitle, VoidReasons, confirmAnyway: true);
+        var reason = await Ctx.Dialogs.AskReasonAsync(Strings.Order_CancelTitle, VoidReasons);
         if (reason is null)
         {
             return;
         }
-        var sent = _order.Lines.Any(l => l.Status is LineStatus.Sent or LineStatus.Preparing or LineStatus.Ready or LineStatus.Served);
+        var sent = _order.Lines.Any(l => l.Status is LineStatus.SentToKitchen or LineStatus.Preparing or LineStatus.Ready or LineStatus.Served);
         var orderId = _order.Id;
         var ok = false;
         // The token is created once outside the approval callback so that a repeated PIN attempt
@@ -105,10 +105,10 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             // and either a refund or any line already past pending forces the approval into
             // review.
             var result = await Ctx.Approvals.RunAsync(
-                refund ? Permission.ManagePayments : Permission.VoidOrder,
+                refund ? Permission.RefundPayment : Permission.OrderVoid,
                 refund ? "Ödemeyi geri alıp adisyonu iptal et" : Strings.Order_CancelTitle,
                 pin => SendOnceAsync(idem, t => Ctx.Api.CancelOrderAsync(orderId, cancelRequest, pin, t, ct)),
-                requireInReview: sent || refund);
+                forceApproval: sent || refund);
             ok = result.Completed;
         });
         // Pending lines are removed only after the server confirms the cancel; a failed or
@@ -130,7 +130,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     internal static string CancelPaidMessage(IReadOnlyList<PaymentDto> active)
     {
         var cash = active.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount);
-        var card = active.Where(p => p.Type == PaymentType.Card).Sum(p => p.Amount);
+        var card = active.Where(p => p.Type == PaymentType.CreditCard).Sum(p => p.Amount);
         // Everything that is neither cash nor card is grouped as other; for example payments of
         // 100 cash, 50 card and 30 voucher give 100 nakit + 50 kartlı + 30 diğer.
         var other = active.Sum(p => p.Amount) - cash - card;
@@ -242,7 +242,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
                 Run(PayCashExactCommand);
                 return true;
             case Key.Delete:
-                Run(VoidCommand);
+                Run(VoidLineCommand);
                 return true;
             case Key.Add:
                 Run(IncreaseCommand);
@@ -370,7 +370,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             {
                 // Only lines not yet sent count, so a send of already-sent labelled items never
                 // prompts for a name.
-                if (!line.IsPending && line.Status != LineStatus.Pending)
+                if (!line.IsPending && line.Status != LineStatus.Added)
                 {
                     return false;
                 }
@@ -488,7 +488,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         }
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.Reprint, "Bardak etiketini yeniden bas",
+            var result = await Ctx.Approvals.RunAsync(Permission.OrderCreate, "Bardak etiketini yeniden bas",
                 pin => Ctx.Api.ReprintCupLabelsAsync(order.Id, lineId, pin, ct), false);
             if (!result.Completed || result.Value is not { } reprint)
             {
@@ -674,7 +674,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             OrderId = picked.CurrentOrderId,
             TableId = picked.Id,
             TableName = picked.Name,
-            Type = OrderType.Table,
+            Type = OrderType.DineIn,
         });
     }
 }

@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Lookups;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
@@ -21,7 +18,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     /// Masa kirası çizgisi — arşivlenmemiş; durmamış olan önce, sonra en son satır.
     /// </summary>
     private OrderLineDto? TimeChargeLine => _order?.Lines
-        .Where(l => l.TimeCharge is not null && l.Status != LineStatus.Archived)
+        .Where(l => l.TimeCharge is not null && l.Status != LineStatus.Voided)
         .OrderByDescending(l => l.TimeCharge!.State != TimeChargeState.Stopped)
         .ThenByDescending(l => l.LineNo)
         .FirstOrDefault();
@@ -29,7 +26,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     public bool HasTimeCharge => TimeChargeLine is not null;
 
     /// <summary>Süre işliyor.</summary>
-    public bool TimeChargeRunning => TimeChargeLine?.TimeCharge?.State == TimeChargeState.Open;
+    public bool TimeChargeRunning => TimeChargeLine?.TimeCharge?.State == TimeChargeState.Running;
 
     public bool TimeChargePaused => TimeChargeLine?.TimeCharge?.State == TimeChargeState.Paused;
 
@@ -43,7 +40,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     public bool CanResumeTimeCharge => TimeChargePaused || TimeChargeStopped;
 
     /// <summary>Süre başlatılabilir mi — yalnız düzenlenebilir masa siparişinde ve şu an çizgi yokken.</summary>
-    public bool CanStartTimeCharge => _rentAvailable && _order?.Type == OrderType.Table
+    public bool CanStartTimeCharge => _rentAvailable && _order?.Type == OrderType.DineIn
         && IsEditable && !HasTimeCharge;
 
     /// <summary>Şerit görünsün mü — çizgi varken ya da başlatılabiliyorken.</summary>
@@ -53,7 +50,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     {
         // The table's charges are fetched only once per table. The stored id is set before the
         // request, so a failed or slow call is not repeated on every refresh.
-        if (_order is { Type: OrderType.Table, TableId: { } tableId } && _areaTimeChargeTableId != tableId)
+        if (_order is { Type: OrderType.DineIn, TableId: { } tableId } && _areaTimeChargeTableId != tableId)
         {
             _areaTimeChargeTableId = tableId;
             // This is fire-and-forget; network and cancel errors are swallowed inside, so a
@@ -107,8 +104,8 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     {
         try
         {
-            var lines = await Ctx.Api.GetTableTimeChargesAsync(tableId);
-            _areaTimeCharge = lines.Count > 0 ? lines[0].LineLocationText : null;
+            var floor = await Ctx.Api.GetFloorAsync(PageToken);
+            _areaTimeCharge = floor.Areas.SelectMany(a => a.Tables).FirstOrDefault(t => t.Id == tableId)?.TimeCharge;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException) { }
     }
@@ -157,12 +154,12 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         string? pin = null;
         // Staff who lack the permission must get approval; cancelling the approval cancels the
         // whole adjustment. A holder sends no PIN.
-        if (!Ctx.Session.Has(Permission.KayitDegistir)
-            && (pin = await Ctx.Dialogs.RequestApprovalAsync(Permission.KayitDegistir,
+        if (!Ctx.Session.Has(Permission.ApplyDiscount)
+            && (pin = await Ctx.Dialogs.RequestApprovalAsync(Permission.ApplyDiscount,
                    "Başlangıcı düzelt")) is null) return;
         await SendTimeChargeAsync(new TimeChargeRequest
         {
-            Action = TimeChargeAction.Adjust,
+            Action = TimeChargeAction.AdjustStart,
             LineId = line.Id,
             StartedAt = local,
             Reason = reason
@@ -174,7 +171,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     {
         // Pending edits are saved first, and the command is dropped when saving fails or no order
         // exists, so the server never gets a timer action against an unsaved order.
-        if (!await SaveAsync() || _order is null) return;
+        if (!await SaveAsync(false) || _order is null) return;
         var orderId = _order.Id;
         // One token is made per user action, so a retry inside RunAsync is not applied twice on
         // the server.

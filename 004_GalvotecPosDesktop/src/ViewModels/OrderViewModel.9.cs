@@ -1,10 +1,8 @@
+using Galvotec.Pos.Contracts;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payment;
-using Galvotec.Pos.Contracts.PersonnelPayments;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Desktop.Infrastructure;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services;
@@ -18,6 +16,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     /// Three paths: a pending line is removed locally, an unsent line is cancelled after
     /// confirmation, and a sent line is voided with a required reason and an optional quantity.
     /// </summary>
+    [RelayCommand]
     private async Task VoidLineAsync()
     {
         OrderLineViewModel? line = SelectedLine;
@@ -49,7 +48,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         {
             // A failed save stops the void here, so nothing is sent against an order the server
             // has not stored.
-            if (!await SaveAsync(showSuccess: false)) return;
+            if (!await SaveAsync(sendToKitchen: false)) return;
         }
         // The save can replace or clear the order, so it is read again before its id is used.
         if (_order is null) return;
@@ -63,12 +62,12 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             // cancellation is recorded only once.
             IdempotencyToken unsentIdem = IdempotencyToken.New();
             Guid unsentOrder = _order.Id;
-            await RunAsync(ct => SendOnceAsync(
+            await RunAsync(async ct => ApplyOrder(await SendOnceAsync(
                 unsentIdem,
-                token => Ctx.Api.OrdersWithLock.ConfirmUnsentAsync(unsentOrder, new ConfirmUnsentRequest
+                token => Ctx.Api.VoidLineAsync(unsentOrder, lineId, new VoidLineRequest
                 {
-                    Reason = VoidReasons.Followed,
-                }, token, ct)));
+                    Reason = Strings.Void_ReasonChanged,
+                }, null, token, ct))));
             // Siparişin otomatik iptal edildiği (son satır, 0 kalem) ayrı bilgi verilir.
             await LeaveIfAutoCancelledAsync();
             return;
@@ -83,7 +82,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         if (line.Quantity > 1)
         {
             decimal? asked = await Ctx.Dialogs.AskAmountAsync(
-                Strings.Void_QuantityTitle, line.Quantity, integerOnly: false,
+                Strings.Void_QuantityTitle, line.Quantity, allowDecimal: true,
                 hint: string.Format(Strings.Void_QuantityHint, line.QuantityText));
             if (asked is null) return;
             quantity = asked;
@@ -100,9 +99,12 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             Reason = reason,
             Quantity = quantity is { } q && q < line.Quantity ? q : null,
         };
-        await RunAsync(ct => SendOnceAsync(
-            idem,
-            token => Ctx.Api.OrdersWithLock.VoidLineAsync(orderId, lineId, voidRequest, token, ct)));
+        await RunAsync(async ct =>
+        {
+            var result = await Ctx.Approvals.RunAsync(Permission.OrderVoid, Strings.Void_ApprovalAction,
+                pin => SendOnceAsync(idem, token => Ctx.Api.VoidLineAsync(orderId, lineId, voidRequest, pin, token, ct)));
+            if (result.Completed && result.Value is not null) ApplyOrder(result.Value);
+        });
         await LeaveIfAutoCancelledAsync();
     }
 }

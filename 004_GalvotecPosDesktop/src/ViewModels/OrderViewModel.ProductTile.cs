@@ -18,7 +18,7 @@ public sealed partial class OrderViewModel
     private async Task BackAsync()
     {
         IsMoreOpen = false;
-        if (HasPending || _order?.Lines is { } lines && lines.Any(l => l.Status == LineStatus.Pending))
+        if (HasPending || _order?.Lines is { } lines && lines.Any(l => l.Status == LineStatus.Added))
         {
             if (IsEditable)
             {
@@ -44,7 +44,7 @@ public sealed partial class OrderViewModel
     [RelayCommand]
     private async Task SaveOrderAsync()
     {
-        if (!HasPending && !(_order?.Lines.Any(l => l.Status == LineStatus.Pending) ?? false))
+        if (!HasPending && !(_order?.Lines.Any(l => l.Status == LineStatus.Added) ?? false))
         {
             ShowToast(Resources.Strings.Order_NothingToSend);
             return;

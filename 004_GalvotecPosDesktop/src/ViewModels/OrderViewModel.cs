@@ -6,15 +6,12 @@ using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Infrastructure;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Printing;
 using Galvotec.Pos.Desktop.Services.CustomerDisplay;
 using Galvotec.Pos.Desktop.Services.Realtime;
-using Galvotec.Pos.CupLabels;
 using Galvotec.Pos.Printing;
 
 namespace Galvotec.Pos.Desktop.ViewModels;
@@ -137,7 +134,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
     /// pending have no kitchen ticket to reprint.
     /// </summary>
     public bool CanReprintKitchen =>
-        Ctx.Session.Has(Permission.SendToKitchen)
+        Ctx.Session.Has(Permission.OrderCreate)
         && _order != null
         && _order.Lines.Any(l => l.SentAt.HasValue && l.Status != LineStatus.Voided);
 
@@ -166,7 +163,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
             return;
         }
         // The check runs in the background and its task is kept so the caller can await it.
-        DeliveryTicketCheckTask = RefreshDeliveryTicketAsync(order.Id);
+        DeliveryTicketCheckTask = RefreshDeliveryTicketStaleAsync(order.Id);
     }
 
     [RelayCommand]
@@ -201,12 +198,12 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var id = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.LineComp,
+            var result = await Ctx.Approvals.RunAsync(Permission.Comp,
                 $"{line.Name} ikramını kaldırma",
                 pin => Ctx.Api.UncompLineAsync(id, lineId, pin, ct));
             // The order is applied only when approval completed and the server returned an order;
             // a cancelled PIN prompt leaves the ticket untouched.
-            if (result.Completed && result.Value != null) { ApplyOrder(result.Value, load: false); }
+            if (result.Completed && result.Value != null) { ApplyOrder(result.Value); }
         });
     }
 
@@ -221,10 +218,10 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var id = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.Discount,
+            var result = await Ctx.Approvals.RunAsync(Permission.ApplyDiscount,
                 $"{line.Name} indirimini kaldırma",
                 pin => Ctx.Api.RemoveLineDiscountAsync(id, lineId, pin, ct));
-            if (result.Completed && result.Value != null) { ApplyOrder(result.Value, load: false); }
+            if (result.Completed && result.Value != null) { ApplyOrder(result.Value); }
         });
     }
 
@@ -236,10 +233,10 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var id = _order.Id;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.Discount,
+            var result = await Ctx.Approvals.RunAsync(Permission.ApplyDiscount,
                 "Adisyon indirimini kaldır",
                 pin => Ctx.Api.RemoveOrderDiscountAsync(id, pin, ct));
-            if (result.Completed && result.Value != null) { ApplyOrder(result.Value, load: false); }
+            if (result.Completed && result.Value != null) { ApplyOrder(result.Value); }
         });
     }
 
@@ -269,8 +266,9 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         var id = _order.Id;
         await RunAsync(async ct =>
         {
-            var order = await Ctx.Api.SetServiceChargeAsync(id, value, ct);
-            ApplyOrder(order, load: false);
+            var result = await Ctx.Approvals.RunAsync(Permission.ApplyDiscount, "Servis ücreti",
+                pin => Ctx.Api.SetServiceChargeAsync(id, new ServiceChargeRequest { Percent = value }, pin, ct));
+            if (result.Completed && result.Value is not null) ApplyOrder(result.Value);
         });
     }
 

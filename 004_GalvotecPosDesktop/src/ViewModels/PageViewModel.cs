@@ -92,7 +92,7 @@ public abstract partial class PageViewModel : ObservableObject, INavigationAware
             // page.
             T result = await IdempotentRetry.RunAsync(
                 token, operation,
-                onRetry: (attempt, max) => BusyText = string.Format(Strings.Net_Retrying, attempt, max),
+                onRetrying: (attempt, max) => BusyText = string.Format(Strings.Net_Retrying, attempt, max),
                 PageToken);
             // Set only on success; RunAsync resets it first, so a failed run never reports a stale
             // replay.

@@ -75,7 +75,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     [RelayCommand]
     private Task PayFullCardAsync()
     {
-        ChooseType(PaymentType.Card);
+        ChooseType(PaymentType.CreditCard);
         Keypad.Clear();
         return PayAsync();
     }
@@ -120,7 +120,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     /// <summary>XAML tetikleyicileri için seçili ödeme türü bayrakları.</summary>
     public bool IsCash => SelectedType == PaymentType.Cash;
 
-    public bool IsCard => SelectedType == PaymentType.Card;
+    public bool IsCard => SelectedType == PaymentType.CreditCard;
 
     public bool IsMealCard => SelectedType == PaymentType.MealCard;
 
@@ -129,19 +129,19 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     public bool IsAppBalance => SelectedType == PaymentType.AppBalance;
 
     /// <summary>Puan kazancı yalnız nakit/kart ödemede çalışır; diğer türlerde belirteç gösterilmez.</summary>
-    public bool ShowEarn => LoyaltyAvailable && SelectedType is PaymentType.Cash or PaymentType.Card;
+    public bool ShowEarn => LoyaltyAvailable && SelectedType is PaymentType.Cash or PaymentType.CreditCard;
 
     /// <summary>Bir bölme modu seçili mi.</summary>
     public bool IsSplitting => Split != SplitKind.None;
 
     /// <summary>Ödeme geri al — POS.Void izni.</summary>
-    public bool CanVoidPayment => Ctx.Session.CanAttempt(Permission.Void);
+    public bool CanVoidPayment => Ctx.Session.CanAttempt(Permission.OrderVoid);
 
     /// <summary>Ödeme al — POS.Pay izni; sekme modunda gövdedeki ödeme eylemleri bundan gizlenir.</summary>
-    public bool CanTakePayment => Ctx.Session.CanAttempt(Permission.Pay);
+    public bool CanTakePayment => Ctx.Session.CanAttempt(Permission.TakePayment);
 
     /// <summary>Tamamlanmış siparişi yeniden açma — POS.Reopen iznine bağlı.</summary>
-    public bool CanReopen => Ctx.Session.CanAttempt(Permission.Reopen);
+    public bool CanReopen => Ctx.Session.CanAttempt(Permission.ReopenOrder);
 
     public override async Task OnNavigatedToAsync()
     {
@@ -155,7 +155,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         await RunAsync(async ct => Apply(await Ctx.Api.GetOrderAsync(_orderId, ct)));
         // Bölünmüş hesapta bazı parçalar zaten ödendi ve fişleri kesildi; kalan tutar için
         // ödeme türü seçilmeden ödeme alınmaz.
-        if (Order is { Status: OrderStatus.Open or OrderStatus.InProgress, Balance: > 0 } o
+        if (Order is { Status: OrderStatus.Open or OrderStatus.PartiallyPaid, Balance: > 0 } o
             && o.Payments.Count(x => x is { IsVoided: false, OwnReceipt: true }) is var paidParts and > 0)
         {
             MethodChoiceRequired = true;
@@ -175,7 +175,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     /// sipariş döndürürse ekrana uygulanır.</summary>
     private async Task WarnPendingPreOrdersAsync()
     {
-        if (_order is not { Status: OrderStatus.Open or OrderStatus.InProgress } order) return;
+        if (_order is not { Status: OrderStatus.Open or OrderStatus.PartiallyPaid } order) return;
         await RunAsync(async ct =>
         {
             var cancelled = await ReservationFlows.WarnPendingBeforePaymentAsync(
@@ -194,7 +194,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         var order = Order;
         // No deposit is applied to closed orders, fully paid orders or orders awaiting fiscal
         // recovery.
-        if (order is not { Status: OrderStatus.Open or OrderStatus.InProgress }
+        if (order is not { Status: OrderStatus.Open or OrderStatus.PartiallyPaid }
             || order.Balance <= 0
             || order.FiscalRecoveryRequired) return;
         try
@@ -253,10 +253,10 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         {
         }
         // Runs even when the query failed, using the last known availability.
-        if (!EInvoiceAvailable && DocumentType != FiscalDocumentType.None)
+        if (!EInvoiceAvailable && DocumentType != FiscalDocumentType.Receipt)
         {
             // e-Belge kesilemiyorsa hem tip hem alıcı sıfırlanır.
-            DocumentType = FiscalDocumentType.None;
+            DocumentType = FiscalDocumentType.Receipt;
             Buyer = null;
         }
     }
@@ -318,7 +318,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
             : null;
         // Ödeme tamamlandı ama fiş yazıcıya gitmedi — aynı "fişi kes" eylemi tekrar dener.
         FiscalPending = !order.FiscalRecoveryRequired && order.Balance == 0 && order.TotalAmount > 0
-                        && order.Status is OrderStatus.Open or OrderStatus.InProgress;
+                        && order.Status is OrderStatus.Open or OrderStatus.PartiallyPaid;
         // Sunucunun belge uyarısı kasiyere gösterilir.
         DocumentWarning = order.DocumentWarning;
         // Kullanıcının tip seçimi (kasiyer fatura seçtikten sonra sunucu henüz etiketlemeden
@@ -328,11 +328,11 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         // The server label is copied only when no local choice is pending, the screen still shows
         // None and no buyer was entered, so a refresh never overrides a document the cashier
         // picked.
-        if (_documentChoice is null && order.DocumentType != FiscalDocumentType.None
-            && DocumentType == FiscalDocumentType.None && Buyer is null)
+        if (_documentChoice is null && order.DocumentType != FiscalDocumentType.Receipt
+            && DocumentType == FiscalDocumentType.Receipt && Buyer is null)
             DocumentType = order.DocumentType; // akışla gelen müşteri etiketi (kurye/e-ticaret/yemek)
         SelectableLines.Clear();
-        foreach (var line in order.Lines.Where(l => l.Status != LineStatus.Cancelled && !l.IsSettled
+        foreach (var line in order.Lines.Where(l => l.Status != LineStatus.Voided && !l.IsSettled
                                                     && l.TotalAmount > 0))
         {
             var selectable = new SelectableLineViewModel(line);
@@ -418,7 +418,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
             {
                 // ShowThanks is called once; later Recalc calls while completed leave the thanks
                 // screen as it is instead of redrawing it.
-                if (_display.Current.Mode != CustomerDisplay.CustomerDisplayMode.Thanks)
+                if (_display.Current.Mode != Services.CustomerDisplay.CustomerDisplayMode.Thanks)
                     _display.ShowThanks();
             }
             else
@@ -459,7 +459,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         var reason = Reason;
         // "Kapat" butonu yalnız gerçek bir hedefi varken gösterilir — çevrimdışıyken yapılacak bir
         // şey yok; tek seçenek başka ödeme yöntemine geçmek.
-        var canOpen = Ctx.Session.Has(Permission.CashManage) && reason != LockedReason.Offline;
+        var canOpen = Ctx.Session.Has(Permission.OpenShift) && reason != LockedReason.Offline;
         // Without a target the dialog has only "Tamam", and the method returns whatever the
         // answer.
         if (!await Ctx.Dialogs.ConfirmAsync(AppBalanceLockedTitle, LockedBody,
@@ -498,14 +498,14 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     {
         // The rejected choice is undone by re-raising DocumentType so the bound toggle snaps back
         // to the stored value.
-        if (type != FiscalDocumentType.None && !EInvoiceAvailable)
+        if (type != FiscalDocumentType.Receipt && !EInvoiceAvailable)
         {
             // Seçim reddedildi; seçili buton eski değere döner.
             OnPropertyChanged(nameof(DocumentType));
             return;
         }
 
-        if (type == FiscalDocumentType.None)
+        if (type == FiscalDocumentType.Receipt)
         {
             DocumentType = type;
             Buyer = null;
@@ -517,7 +517,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         if (buyer is null)
         {
             // Vazgeçildi: önceden alıcı yoksa standart belgeye dönülür, varsa tip aynen kalır.
-            if (Buyer is null) DocumentType = FiscalDocumentType.None;
+            if (Buyer is null) DocumentType = FiscalDocumentType.Receipt;
             OnPropertyChanged(nameof(DocumentType));
             return;
         }
@@ -535,8 +535,8 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         // Without an invoice, an explicit None is sent only when the order carries a flow label
         // that has to be removed; otherwise no document request is sent.
         if (!IsInvoice || Buyer is null)
-            return Order is { DocumentType: not FiscalDocumentType.None }
-                ? new FiscalDocumentRequest { DocumentType = FiscalDocumentType.None } // akıştan gelen etiket kaldırılır
+            return Order is { DocumentType: not FiscalDocumentType.Receipt }
+                ? new FiscalDocumentRequest { DocumentType = FiscalDocumentType.Receipt } // akıştan gelen etiket kaldırılır
                 : null;
         return Buyer with { DocumentType = DocumentType };
     }

@@ -47,36 +47,14 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         // The same idempotency token is reused until the attempt ends (completed, rejected, failed
         // or stopped). A retry after a timeout therefore cannot charge the balance twice.
         var attempt = _loyaltyAttempt ??= IdempotencyToken.New();
-        string? document = DocumentForRequest();
         LoyaltyError = null; Info = null;
         await RunAsync(async ct =>
         {
-            var request = new PaymentRequest
-            {
-                Type = LoyaltyPaymentKind.AppBalance,
-                Amount = amount,
-                LoyaltyQrToken = token,
-                ClientToken = attempt,
-                CustomerDocument = document,
-            };
-            var intent = await BillingFlow.PayAsync(Ctx.Api, orderId, request, ct);
-            switch (intent.Result)
-            {
-                case PaymentResult.Completed:
-                    await ApplyLoyaltyAsync(intent.LoyaltyTransaction, intent.Order);
-                    break;
-                // A pending result without a transaction falls through with no wait started and no
-                // message.
-                case PaymentResult.Pending when intent.LoyaltyTransaction is not null:
-                    BeginLoyaltyWait(intent.LoyaltyTransaction);
-                    break;
-                case PaymentResult.Rejected:
-                    StopLoyaltyWait(); _loyaltyAttempt = null;
-                    LoyaltyError = LoyaltyMessages.For(MapCloudCode(intent.LoyaltyTransaction?.ErrorCode), null)
-                                   ?? Resources.Strings.Loy_Failed;
-                    await Ctx.Dialogs.ShowMessageAsync(Resources.Strings.PayType_AppBalance, LoyaltyError, true);
-                    break;
-            }
+            // The charge answers with the transaction and the order; its status decides between
+            // completing, waiting for the member's approval and showing the refusal.
+            var charge = await Ctx.Api.ChargeLoyaltyAsync(orderId,
+                new LoyaltyChargeRequest { QrToken = token, Amount = amount, AttemptId = attempt.Id }, ct);
+            await ApplyLoyaltyAsync(charge.Transaction, charge.Order);
         }, Resources.Strings.Pay_Processing);
     }
 
@@ -85,7 +63,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         if (tx is null) return;
         switch (tx.Status)
         {
-            case LoyaltyTransactionStatus.Completed:
+            case LoyaltyTransactionStatus.Paid:
                 StopLoyaltyWait();
                 _loyaltyAttempt = null;
                 // The returned order is used only if it already contains this payment. Otherwise
@@ -99,7 +77,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
                 Keypad.Clear();
                 // Finishing the order happens only once the server reports it fully paid. A
                 // partial balance payment leaves the screen open for the remainder.
-                if (order2.Status == OrderStatus.Paid) await CompleteAsync(order2);
+                if (order2.Status == OrderStatus.Closed) await CompleteAsync(order2);
                 break;
             case LoyaltyTransactionStatus.Pending:
                 // The order is null when the result came from polling or an event, so the current
@@ -108,14 +86,14 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
                 BeginLoyaltyWait(tx);
                 break;
             case LoyaltyTransactionStatus.Rejected:
-            case LoyaltyTransactionStatus.Expired:
+            case LoyaltyTransactionStatus.TimedOut:
             case LoyaltyTransactionStatus.Failed:
                 StopLoyaltyWait();
                 _loyaltyAttempt = null;
                 var message = tx.Status switch
                 {
                     LoyaltyTransactionStatus.Rejected => Resources.Strings.Loy_Rejected,
-                    LoyaltyTransactionStatus.Expired => Resources.Strings.Loy_Expired,
+                    LoyaltyTransactionStatus.TimedOut => Resources.Strings.Loy_Expired,
                     _ => LoyaltyMessages.For(MapCloudCode(tx.ErrorCode), null) ?? Resources.Strings.Loy_Failed,
                 };
                 LoyaltyError = message;
@@ -303,7 +281,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         LoyaltyTransactionDto? tx = null;
         // RunAsync returning false means the lookup failed and was already reported. A null result
         // means the payment has no loyalty transaction.
-        if (!await RunAsync(async ct => tx = await Ctx.Api.GetLoyaltyTransactionForPaymentAsync(orderId, payment.Id, ct))) return;
+        if (!await RunAsync(async ct => tx = (await Ctx.Api.GetLoyaltyTransactionsAsync(orderId, ct)).FirstOrDefault(t => t.PaymentId == payment.Id))) return;
         if (tx is null)
         {
             await Ctx.Dialogs.ShowMessageAsync(Resources.Strings.Loy_VoidTitle, Resources.Strings.Loy_TxNotFound, true);
@@ -320,9 +298,10 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         var txId = tx.Id;
         await RunAsync(async ct =>
         {
-            var order = await Ctx.Api.VoidLoyaltyTransactionAsync(orderId, txId,
-                new LoyaltyVoidRequest { Reason = reason, ManagerToken = cloudPin }, ct);
-            Apply(order);
+            var approval = await Ctx.Approvals.RunAsync(Permission.RefundPayment, Resources.Strings.Loy_VoidTitle,
+                pin => Ctx.Api.VoidLoyaltyTransactionAsync(orderId, txId,
+                    new LoyaltyVoidRequest { Reason = reason, ManagerPin = cloudPin }, pin, ct));
+            if (approval.Completed) Apply(await Ctx.Api.GetOrderAsync(orderId, ct));
         });
     }
 
@@ -500,9 +479,9 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     // ── Mali fiş iptali ──────
 
     /// <summary>Ödemesi tamamlanmış ve mali satışı kaydedilmiş adisyon.</summary>
-    public bool IsPavoClosed => Order is { Status: OrderStatus.Paid, FiscalSaleKey: not null };
+    public bool IsPavoClosed => Order is { Status: OrderStatus.Closed, FiscalSaleKey: not null };
 
-    public bool CanFiscalCancel => IsPavoClosed && Ctx.Session.CanAttempt(Permission.FiscalCancel);
+    public bool CanFiscalCancel => IsPavoClosed && Ctx.Session.CanAttempt(Permission.RefundPayment);
 
     public bool ShowReopen => CanReopen && !IsPavoClosed;
 
@@ -529,7 +508,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         if (Order is not { } order) return;
         // Only a full cancel on a paid order lets the user pick receipts. A single-payment cancel
         // or an unpaid order goes through the dialog flow below.
-        if (paymentId is null && order.Status == OrderStatus.Paid)
+        if (paymentId is null && order.Status == OrderStatus.Closed)
         {
             chosen = await FiscalCancelFlow.ChooseReceiptsAsync(
                 Ctx, FiscalReceipts.From(order.Id, order.Payments, order.FiscalSaleKey));
@@ -552,13 +531,13 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
                     ?? await Ctx.Api.GetOrderAsync(order.Id, ct);
                 // The order leaves the completed state if any receipt was reversed or fiscal
                 // recovery is needed.
-                if (refreshed.Status != OrderStatus.Paid || refreshed.FiscalRecoveryRequired)
+                if (refreshed.Status != OrderStatus.Closed || refreshed.FiscalRecoveryRequired)
                     IsCompleted = false;
                 if (last is not null) FiscalReceiptNo = null;
                 Apply(refreshed);
                 if (last is not null) Info = last.Message;
                 // If a balance is owed again, a payment method must be chosen before paying.
-                if (refreshed.Balance > 0 && refreshed.Status != OrderStatus.Paid) MethodChoiceRequired = true;
+                if (refreshed.Balance > 0 && refreshed.Status != OrderStatus.Closed) MethodChoiceRequired = true;
             });
             return;
         }
@@ -580,7 +559,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         await RunAsync(async ct =>
         {
             var refreshed = await Ctx.Api.GetOrderAsync(order.Id, ct);
-            if (refreshed.Status != OrderStatus.Paid || refreshed.FiscalRecoveryRequired)
+            if (refreshed.Status != OrderStatus.Closed || refreshed.FiscalRecoveryRequired)
                 IsCompleted = false;
             Apply(refreshed);
         });

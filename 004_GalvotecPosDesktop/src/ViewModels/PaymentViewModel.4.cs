@@ -94,7 +94,7 @@ public sealed partial class PaymentViewModel
         await RunAsync(async ct =>
         {
             var approval = await Ctx.Approvals.RunAsync(
-                Permission.FiscalEject,
+                Permission.RefundPayment,
                 "Pavo'da sorgula",
                 pin => Ctx.Api.QueryFiscalDeviceAsync(
                     orderId, new FiscalDeviceQueryRequest { Note = "Kasada \"Pavo'da sorgula\"" }, pin, ct));
@@ -110,7 +110,7 @@ public sealed partial class PaymentViewModel
         await Ctx.Dialogs.ShowMessageAsync(
             result.Resolved ? "Pavo sorgusu" : "Pavo sorgusu: sonuç bekliyor",
             result.Message,
-            error: !result.Resolved);
+            isError: !result.Resolved);
         // Completion happens only when the device closed the order and no further recovery is
         // flagged. Otherwise Info shows the message only for resolved outcomes.
         if (result.Order.Status == OrderStatus.Closed && !result.Order.FiscalRecoveryRequired)
@@ -139,7 +139,7 @@ public sealed partial class PaymentViewModel
     private async Task RefreshLoyaltyRefundsAsync(OrderDto order)
     {
         var voided = order.Payments
-            .Where(p => p.Type == PaymentType.Loyalty && p.IsVoided
+            .Where(p => p.Type == PaymentType.AppBalance && p.IsVoided
                         && p.VoidReason?.StartsWith("Pavo iptal", StringComparison.Ordinal) == true)
             .Select(p => p.Id)
             .OrderBy(id => id)
@@ -196,7 +196,7 @@ public sealed partial class PaymentViewModel
                 try
                 {
                     var approval = await Ctx.Approvals.RunAsync(
-                        Permission.FiscalEject, "Sadakat iadesini yap",
+                        Permission.RefundPayment, "Sadakat iadesini yap",
                         async pin => await Ctx.Api.VoidLoyaltyTransactionAsync(
                             order.Id, tx.Id,
                             new LoyaltyVoidRequest { Reason = "Pavo fiş iptali sadakat iadesi", ManagerPin = cloudPin },
@@ -207,7 +207,7 @@ public sealed partial class PaymentViewModel
                 }
                 catch (ApiException ex) when (Domain.LoyaltyMessages.For(ex.Code, ex.Detail) is { } message)
                 {
-                    await Ctx.Dialogs.ShowMessageAsync(Strings.Loy_VoidTitle, message, error: true);
+                    await Ctx.Dialogs.ShowMessageAsync(Strings.Loy_VoidTitle, message, isError: true);
                     return;
                 }
             }

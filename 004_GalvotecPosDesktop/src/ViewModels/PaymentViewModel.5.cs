@@ -7,9 +7,6 @@ using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Desktop.Infrastructure.Loyalty;
-using Galvotec.Pos.Desktop.Infrastructure.Pos;
-using Galvotec.Pos.Desktop.Infrastructure.Printing;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Views;
 
@@ -17,64 +14,6 @@ namespace Galvotec.Pos.Desktop.ViewModels;
 
 public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
 {
-    [ObservableProperty] private string okcPhaseText = "";
-    [ObservableProperty] private int okcMaxSeconds = 180;
-
-    [ObservableProperty] private string otherDeviceFiscalText = "";
-
-    [ObservableProperty] private FiscalDocumentType documentType = FiscalDocumentType.ReceiptEnvelope;
-    [ObservableProperty] private FiscalDocumentRequest buyer = new();
-    [ObservableProperty] private string? documentWarning;
-
-    // Lojalnost
-    [ObservableProperty]
-    private bool loyaltyAvailable;
-
-    [ObservableProperty]
-    private LoyaltyStatusDto? loyaltyStatus;
-
-    [ObservableProperty]
-    private LoyaltyMemberDto? member;
-
-    [ObservableProperty]
-    private string? loyaltyError;
-
-    [ObservableProperty]
-    private bool loyaltyPending;
-
-    [ObservableProperty]
-    private string? loyaltyPendingText;
-
-    [ObservableProperty]
-    private int loyaltySecondsLeft;
-
-    [ObservableProperty]
-    private string earnQr = "";
-
-    [ObservableProperty]
-    private string rewardCode = "";
-
-    [ObservableProperty]
-    private decimal taxTotal;
-
-    [ObservableProperty]
-    private bool earnExpanded;
-
-    [ObservableProperty]
-    private string? depositWarning;
-
-    [ObservableProperty]
-    private bool depositCoversAll;
-
-    [ObservableProperty]
-    private bool eInvoiceAvailable;
-
-    [ObservableProperty]
-    private bool methodChoiceRequired;
-
-    [ObservableProperty]
-    private IReadOnlyList<LoyaltyTransactionDto> pendingLoyaltyRefunds = Array.Empty<LoyaltyTransactionDto>();
-
     partial void OnOrderChanged(OrderDto? value)
     {
         OnPropertyChanged(nameof(IsPavoClosed));

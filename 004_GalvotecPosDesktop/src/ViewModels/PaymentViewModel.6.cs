@@ -14,11 +14,11 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     {
         // Only these three context properties are passed on, each under this view model's own
         // property name so its bindings refresh; other names are ignored.
-        if (e.PropertyName == nameof(TerminalContext.FiscalLinkClosed))
+        if (e.PropertyName == nameof(ILicenseState.FiscalLinkClosed))
             OnPropertyChanged(nameof(FiscalLinkClosed));
-        if (e.PropertyName == nameof(TerminalContext.FiscalLinkNotice))
+        if (e.PropertyName == nameof(ILicenseState.FiscalLinkNotice))
             OnPropertyChanged(nameof(FiscalLinkNotice));
-        if (e.PropertyName == nameof(TerminalContext.FiscalDeviceWarning))
+        if (e.PropertyName == nameof(ILicenseState.FiscalDeviceWarning))
             OnPropertyChanged(nameof(FiscalDeviceWarning));
     }
 

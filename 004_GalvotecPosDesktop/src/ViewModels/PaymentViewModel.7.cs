@@ -10,13 +10,7 @@ namespace Galvotec.Pos.Desktop.ViewModels;
 
 public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
 {
-    private enum LockedReason
-    {
-        Module,
-        NotConnected,
-        Offline
-    }
-
+    [RelayCommand]
     private async Task PayAsync()
     {
         // When lines are ticked in by-item mode, wait for the pending selection calculation,
@@ -65,7 +59,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
 
         // Card payments first confirm the bank end-of-day state; declining aborts before any
         // request is built.
-        if ((SelectedType is PaymentType.CreditCard or PaymentType.DebitCard) && !await ConfirmBankEodBeforeCardAsync())
+        if ((SelectedType is PaymentType.CreditCard) && !await ConfirmBankEodBeforeCardAsync())
             return;
 
         // A split part is sent as its own receipt; PartAmount is only set when the part has no
@@ -84,7 +78,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
             PartAmount = splitPart && part?.Lines is not { Count: > 0 } ? Math.Min(AmountToPay, Due) : null,
         };
 
-        var viaDevice = SelectedType is PaymentType.CreditCard or PaymentType.DebitCard;
+        var viaDevice = SelectedType is PaymentType.CreditCard;
         var orderId = Order.Id;
         // One token per Pay press, so a repeated submission of this request can be recognised as
         // the same payment.
@@ -129,7 +123,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
 
         var request = new ResolveOpenReceiptRequest
         {
-            Action = choice == 0 ? OpenReceiptAction.Void : OpenReceiptAction.Complete,
+            Action = choice == 0 ? OpenReceiptAction.Void : OpenReceiptAction.Close,
             Note = pendingSale
                 ? "Pavo'daki yarım satıştan kasadan vazgeçildi"
                 : choice == 0 ? Strings.OpenReceipt_NoteVoid : Strings.OpenReceipt_NoteComplete,

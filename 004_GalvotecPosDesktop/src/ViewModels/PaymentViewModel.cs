@@ -82,7 +82,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     readonly IRealtimeService _realtime;
     Guid _orderId;
     bool _quickSale;
-    IdempotencyToken _loyaltyAttempt = new();
+    IdempotencyToken? _loyaltyAttempt;
 
     CancellationTokenSource? _loyaltyWait;
     CancellationTokenSource? _okcTicker;
@@ -290,7 +290,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsInvoice))]
-    FiscalDocumentType _documentType;
+    FiscalDocumentType _documentType = FiscalDocumentType.Receipt;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BuyerSummary))]
@@ -299,13 +299,13 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     [ObservableProperty]
     string? _documentWarning;
 
-    (Guid, FiscalDocumentType)? _documentChoice;
+    (Guid OrderId, FiscalDocumentType Type)? _documentChoice;
 
     /// <summary>
     /// Shown only when a cash session is needed and the user may at least attempt CashOpen; the
     /// approval flow below may still ask for a PIN.
     /// </summary>
-    public bool CanOpenCashSession => CashSessionNeeded && Ctx.Session.CanAttempt(Permission.CashOpen);
+    public bool CanOpenCashSession => CashSessionNeeded && Ctx.Session.CanAttempt(Permission.OpenShift);
 
     [RelayCommand]
     async Task OpenCashSessionAsync()
@@ -315,7 +315,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
         if (await Ctx.Dialogs.AskAmountAsync("Açılış nakdi", 0m, true) is not { } amount) return;
         await RunAsync(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync<CashSessionDto>(Permission.CashOpen, Strings.Cash_Open,
+            var result = await Ctx.Approvals.RunAsync<CashSessionDto>(Permission.OpenShift, Strings.Cash_Open,
                 pin => Ctx.Api.OpenCashSessionAsync(new OpenCashSessionRequest { OpeningCash = amount }, pin, ct));
             // Approval not completed (declined or cancelled): the session is still needed and
             // nothing changes.
@@ -334,7 +334,7 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
     /// user can manage settings.
     /// </summary>
     public bool CanOpenFiscalSettings => FiscalPending && FiscalSetupNeeded
-                                         && Ctx.Session.Has(Permission.SettingsManage);
+                                         && Ctx.Session.Has(Permission.ManageSettings);
 
     [RelayCommand]
     Task OpenFiscalSettingsAsync() =>

@@ -42,6 +42,8 @@ public sealed partial class RecoveryEmailPanel : ObservableObject
     }
 
     /// <summary>Kod gönderme düğmesi metni; bekleyen doğrulama varken geri sayıma döner.</summary>
+    public bool AwaitingCode => ChallengeId is not null;
+
     public string SendCodeText => AwaitingCode ? Resend.ResendText : "Doğrulama kodu gönder";
 
     public static string Title => "Kurtarma bilgilerimi e-postama gönder";
@@ -103,7 +105,7 @@ public sealed partial class RecoveryEmailPanel : ObservableObject
             ChallengeId = null;
 
             // 2) Kit gönderimi yetki onayı (PIN) ister.
-            var action = await _ctx.Approvals.RunAsync(Permission.SettingsApprove,
+            var action = await _ctx.Approvals.RunAsync(Permission.ManageSettings,
                 "Kurtarma Kitini e-postayla gönderme",
                 pin => _ctx.Api.EmailRecoveryKitAsync(
                     new RecoveryKitRequest { Passphrase = passphrase }, pin), true);

@@ -100,8 +100,8 @@ public sealed partial class ReportsViewModel : PageViewModel
         => orders.OrderByDescending(o => o.ClosedAt ?? o.OpenedAt)
             .ThenByDescending(o => o.BusinessDate).ThenByDescending(o => o.OrderNo).ToList();
 
-    public bool CanReopen => Ctx.Session.CanAttempt(Permission.OrderVoidReopenCancel);
-    public bool CanView => Ctx.Session.Has(Permission.ReportsView);
+    public bool CanReopen => Ctx.Session.CanAttempt(Permission.ReopenOrder);
+    public bool CanView => Ctx.Session.Has(Permission.ViewReports);
 
     public override async Task OnNavigatedToAsync()
     {
@@ -380,7 +380,7 @@ public sealed partial class ReportsViewModel : PageViewModel
         _businessToday = r.BusinessDate;
 
         decimal cash = r.ByPaymentType.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount);
-        decimal card = r.ByPaymentType.Where(p => p.Type == PaymentType.Card).Sum(p => p.Amount);
+        decimal card = r.ByPaymentType.Where(p => p.Type == PaymentType.CreditCard).Sum(p => p.Amount);
         decimal all = r.ByPaymentType.Sum(p => p.Amount);
 
         LiveCash = M(cash);
@@ -399,7 +399,7 @@ public sealed partial class ReportsViewModel : PageViewModel
             : null;
     }
 
-    public bool CanFiscalCancel => Ctx.Session.CanAttempt(Permission.FiscalCancel);
+    public bool CanFiscalCancel => Ctx.Session.CanAttempt(Permission.RefundPayment);
 
     public Task FiscalCancelTask { get; private set; } = Task.CompletedTask;
     public Task FiscalReturnTask { get; private set; } = Task.CompletedTask;
@@ -604,7 +604,7 @@ public sealed partial class ReportsViewModel : PageViewModel
             try
             {
                 var result = await Ctx.Approvals.RunAsync(
-                    Permission.FiscalCancel, "Pavo kısmi iade",
+                    Permission.RefundPayment, "Pavo kısmi iade",
                     pin => Ctx.Api.FiscalReturnAsync(order.Id, request, pin, token, ct));
                 if (result.Completed)
                 {
@@ -701,7 +701,7 @@ public sealed partial class ReportsViewModel : PageViewModel
 
         if (!await Ctx.Dialogs.ConfirmAsync(Strings.Reopen_Title,
                 string.Format(Strings.Reopen_Confirm, order.OrderNo),
-                destructive: true)) return;
+                danger: true)) return;
 
         OrderDto? reopened = null;
         bool needsFiscalCancel = false;
@@ -710,7 +710,7 @@ public sealed partial class ReportsViewModel : PageViewModel
             try
             {
                 var result = await Ctx.Approvals.RunAsync(
-                    Permission.OrderVoidReopenCancel, Strings.Reopen_Title,
+                    Permission.ReopenOrder, Strings.Reopen_Title,
                     pin => Ctx.Api.ReopenOrderAsync(order.Id, pin, ct));
                 if (result.Completed) reopened = result.Value;
             }
@@ -846,7 +846,7 @@ public sealed partial class ReportsViewModel : PageViewModel
         AreaId = ProductChannel?.AreaId,
         GroupBy = ProductGrouping.Value,
         Sort = ProductSort.Value,
-        Ascending = ProductSort.Value == ProductSalesSort.Product ? !ProductDirection.Value : ProductDirection.Value,
+        Ascending = ProductSort.Value == ProductSalesSort.Name ? !ProductDirection.Value : ProductDirection.Value,
         Top = ProductTop.Value > 0 ? ProductTop.Value : null,
         Detail = true,
     };

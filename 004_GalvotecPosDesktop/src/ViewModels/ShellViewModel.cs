@@ -323,7 +323,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
         // the license has the Delivery module. With no sound service, the local header alert
         // counts as 1.
         var pending = ServerCount("delivery.new") ?? (OrderSounds is { } sounds
-            ? (_session.Has(Permission.Delivery) && License.HasModule(LicensedModule.Delivery) ? sounds.PendingCount : 0)
+            ? (_session.Has(Permission.OrderCreate) && License.HasModule(LicensedModule.Delivery) ? sounds.PendingCount : 0)
             : (DeliveryAlertText is not null ? 1 : 0));
         if (pending > 0)
         {
@@ -658,8 +658,8 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
     /// shows for either of these.
     /// </summary>
     public bool CanCash
-        => _session.CanAttempt(Permission.CashIn)
-            || _session.CanAttempt(Permission.CashOut)
+        => _session.CanAttempt(Permission.OpenShift)
+            || _session.CanAttempt(Permission.OpenShift)
             || _session.Has(Permission.ViewReports);
 
     public bool CanReports => _session.Has(Permission.ViewReports);
@@ -668,9 +668,9 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
         => _session.Has(Permission.ManageMenu)
             || _session.Has(Permission.ManageUsers)
             || _session.Has(Permission.ManageSettings)
-            || _session.Has(Permission.ManageDevices)
-            || _session.Has(Permission.ManageCallerId)
-            || _session.Has(Permission.ManageTables);
+            || _session.Has(Permission.ManageSettings)
+            || _session.Has(Permission.ManageSettings)
+            || _session.Has(Permission.ManageFloor);
 
     public bool CanStock => StockAccess.From(_session, License).ShowNav;
 
@@ -916,7 +916,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
         {
             PaymentViewModel => CallContext.Payment,
             OrderViewModel => CallContext.Order,
-            _ => HasDialog ? CallContext.Dialog : CallContext.None
+            _ => HasDialog ? CallContext.Dialog : CallContext.Main
         };
         if (context != _calls.Context)
         {
@@ -1015,11 +1015,11 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
         OrderSounds?.OnDeliveryOrderReceived(e);
         // No alert is raised for users without the Delivery permission or while the delivery page
         // is open.
-        if (!_session.Has(Permission.Delivery) || CurrentPage is DeliveryViewModel)
+        if (!_session.Has(Permission.OrderCreate) || CurrentPage is DeliveryViewModel)
         {
             return;
         }
-        if (e.Status == DeliveryOrderStatus.Pending)
+        if (e.Status == DeliveryOrderStatus.Received)
         {
             _deliveryAlertOrders[e.Id] = e;
         }
@@ -1041,7 +1041,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
     internal void OnDeliveryChangedForAlert(DeliveryOrderEvent e)
     {
         // Ignores events that are still pending and orders this alert never tracked.
-        if (e.Status == DeliveryOrderStatus.Pending || !_deliveryAlertOrders.Remove(e.Id))
+        if (e.Status == DeliveryOrderStatus.Received || !_deliveryAlertOrders.Remove(e.Id))
         {
             return;
         }
@@ -1167,7 +1167,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationHost
         _recoveryOrderId = null;
         if (orderId is Guid id)
         {
-            await Navigator.ToPaymentAsync(id, readOnly: false);
+            await Navigator.ToPaymentAsync(id);
         }
     }
 

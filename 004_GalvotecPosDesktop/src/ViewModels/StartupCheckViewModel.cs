@@ -335,7 +335,7 @@ public sealed partial class StartupCheckViewModel : PageViewModel
         catch (Exception ex)
         {
             _log?.LogError(ex, "İlk ekran denetimi");
-            ShowProblem("Lokmo sunucusu açıldı ama başlatılamadı. Destek ekibimize ulaşın.", StartupProbe.ClassifyDetail(ex), false);
+            ShowProblem("Lokmo sunucusu açıldı ama başlatılamadı. Destek ekibimize ulaşın.", StartupProbe.Classify(ex) + ": " + ex.Message, false);
         }
     }
 
@@ -492,12 +492,12 @@ public sealed partial class StartupCheckViewModel : PageViewModel
 
         // A trial that is active or due a cloud refresh shows the days left, and turns to a
         // warning at 3 days or fewer.
-        if (lic.IsTrial && lic.State is LicenseStateCode.Active or LicenseStateCode.CloudRefreshDue)
+        if (lic.IsTrial && lic.State is LicenseStateCode.Valid or LicenseStateCode.ValidWithWarnings)
             return (lic.TrialDaysLeft is <= 3 ? CheckStatus.Warning : CheckStatus.Ok, ConnectionTexts.LicenseTrial(lic.TrialDaysLeft));
         return lic.State switch
         {
-            LicenseStateCode.Active => (CheckStatus.Ok, "Etkin"),
-            LicenseStateCode.CloudRefreshDue or LicenseStateCode.CloudGraceExpired => (CheckStatus.Warning, LicenseDisplay.StateText(lic.State)),
+            LicenseStateCode.Valid => (CheckStatus.Ok, "Etkin"),
+            LicenseStateCode.ValidWithWarnings or LicenseStateCode.SubscriptionGrace => (CheckStatus.Warning, LicenseDisplay.StateText(lic.State)),
             LicenseStateCode.NotActivated => (CheckStatus.Warning, "Etkinleştirilmemiş"),
             _ => (CheckStatus.Error, LicenseDisplay.StateText(lic.State))
         };

@@ -79,7 +79,7 @@ public sealed partial class TableTileViewModel : ObservableObject
 	[ObservableProperty]
 	private TableStatus _status;
 
-	public string StatusShort => Status == TableStatus.AwaitingPayment ? "Hesap" : StatusText;
+	public string StatusShort => Status == TableStatus.BillRequested ? "Hesap" : StatusText;
 
 	[ObservableProperty]
 	private Guid? _orderId;
@@ -154,7 +154,7 @@ public sealed partial class TableTileViewModel : ObservableObject
 		? Capacity.ToString(Money.Turkish)
 		: $"{GuestCount}/{Capacity}";
 
-	public bool HasRing => Status is TableStatus.Occupied or TableStatus.AwaitingPayment;
+	public bool HasRing => Status is TableStatus.Occupied or TableStatus.BillRequested;
 
 	public string AccessibleName
 	{
@@ -173,7 +173,7 @@ public sealed partial class TableTileViewModel : ObservableObject
 		}
 	}
 
-	public bool IsFree => Status is TableStatus.Available or TableStatus.Reserved;
+	public bool IsFree => Status is TableStatus.Empty or TableStatus.Reserved;
 
 	public void Apply(TableDto t)
 	{
@@ -206,7 +206,7 @@ public sealed partial class TableTileViewModel : ObservableObject
 		AwaitingFiscalReceipt = e.AwaitingFiscalReceipt;
 		// A table that becomes free drops its occupancy data so the timer, waiter and guest count
 		// do not carry over to the next seating.
-		if (e.Status is TableStatus.Available or TableStatus.Reserved)
+		if (e.Status is TableStatus.Empty or TableStatus.Reserved)
 		{
 			OccupiedSince = null;
 			Waiter = null;
@@ -219,7 +219,7 @@ public sealed partial class TableTileViewModel : ObservableObject
 
 		Reservation = e.Reservation;
 		// Time charges apply only while the table is in use, matching the IsFree check in Tick.
-		TimeCharge = e.Status is TableStatus.Available or TableStatus.Reserved ? null : e.TimeCharge;
+		TimeCharge = e.Status is TableStatus.Empty or TableStatus.Reserved ? null : e.TimeCharge;
 		if (e.Status != TableStatus.Reserved)
 		{
 			ReservationNote = null;
@@ -274,7 +274,7 @@ public sealed partial class TableTileViewModel : ObservableObject
 
 	public bool HasRequest => RequestCount > 0;
 
-	public bool IsOrderRequest => RequestKind == QrTableRequestKind.OrderRequest;
+	public bool IsOrderRequest => RequestKind == QrTableRequestKind.Order;
 
 	/// <summary>
 	/// With several requests only the latest kind is named and the rest are counted, e.g. 3

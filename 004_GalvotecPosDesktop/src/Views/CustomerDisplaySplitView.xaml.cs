@@ -51,11 +51,11 @@ public partial class CustomerDisplaySplitView : UserControl
                 if (vm.IsSplit && IsVisible)
                 {
                     if (vm.IsIdle)
-                        MotionPolicy.Enter(IdlePanel, MotionPolicy.PanelFade, yFrom: 16);
+                        MotionPolicy.Enter(IdlePanel, MotionPolicy.PanelFade, dx: 0, dy: 16);
                     else if (vm.IsThanks)
-                        MotionPolicy.Enter(ThanksPanel, MotionPolicy.PanelFade, yFrom: 16);
+                        MotionPolicy.Enter(ThanksPanel, MotionPolicy.PanelFade, dx: 0, dy: 16);
                     else if (vm.IsPayment)
-                        MotionPolicy.Enter(PaymentCard, MotionPolicy.PanelFade, yFrom: 12);
+                        MotionPolicy.Enter(PaymentCard, MotionPolicy.PanelFade, dx: 0, dy: 12);
                     else if (vm.IsOrder)
                         MotionPolicy.FadeIn(BillPanel, MotionPolicy.PanelFade);
                 }
@@ -95,7 +95,7 @@ public partial class CustomerDisplaySplitView : UserControl
         }
 
         // The check guards against a newer slide having arrived before this fade finished.
-        MotionPolicy.FadeIn(FrontImage, MotionPolicy.SlideFade, onCompleted: () =>
+        MotionPolicy.FadeIn(FrontImage, MotionPolicy.SlideFade, done: () =>
         {
             // Drop the previous frame once it is fully covered.
             if (ReferenceEquals(FrontImage.Source, next)) BackImage.Source = null;
@@ -111,11 +111,11 @@ public partial class CustomerDisplaySplitView : UserControl
         if (row.DataContext is not CustomerDisplayRow line || !line.IsNew) return;
         if (_vm is not { IsSplit: true } || !IsVisible) return;
 
-        MotionPolicy.Enter(row, MotionPolicy.RowSlide, xFrom: 24);
+        MotionPolicy.Enter(row, MotionPolicy.RowSlide, dx: 24, dy: 0);
     }
 
     // ------------------------------------------------------------------ video
 
     private void OnVideoEnded(object sender, RoutedEventArgs e) => _vm?.Next();
-    private void OnVideoFailed(object sender, ExceptionRoutedEventArgs e) => _vm?.VideoFailed();
+    private void OnVideoFailed(object sender, ExceptionRoutedEventArgs e) => _vm?.Next();
 }

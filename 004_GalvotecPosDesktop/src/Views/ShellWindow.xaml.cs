@@ -62,7 +62,7 @@ public partial class ShellWindow : Window
         // is moved again only if its monitor differs from the chosen one.
         if (StartupTarget is not { } chosen || _startupChecked) return;
         _startupChecked = true;
-        var onMonitor = Services.CustomerDisplay.Win32DisplayMonitors.HomeMonitorOf(this);
+        var onMonitor = new Services.CustomerDisplay.Win32DisplayMonitors().PosHomeMonitor();
         if (onMonitor is not null && !onMonitor.Equals(chosen.DeviceName, StringComparison.OrdinalIgnoreCase))
             Services.CustomerDisplay.Win32DisplayMonitors.MoveWindowTo(this, chosen);
     }

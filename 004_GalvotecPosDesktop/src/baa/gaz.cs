@@ -1,3 +1,5 @@
+// Hidden-string holder: the text sits in a byte block that is not decoded here. Accessors the
+// code calls and the block does not hold are in gaz.Missing.cs and return their own names.
 namespace baa;
 
 internal partial class gaz

@@ -19,7 +19,7 @@ public sealed partial class BranchService(PosDbContext database)
     /// Payload'u şubeye uygular. Eksik referans yüzünden atlanan ürünler warnings listesine yazılır.
     /// </summary>
     public async Task<BranchApplyCounts> ApplyAsync(
-        CentralMenuPayload payload,
+        MenuPackagePayload payload,
         string branchCode,
         List<string> warnings,
         CancellationToken ct = default)
@@ -136,7 +136,7 @@ public sealed partial class BranchService(PosDbContext database)
             // send them.
             var centralModifierIds = links
                 .Where(l => l.Kind == CentralMenuKind.Modifier)
-                .Select(l => l.LocalEntityId)
+                .Select(l => l.LocalId)
                 .ToHashSet();
             foreach (var extra in localGroup.Modifiers
                                       .Where(m => !seen.Contains(m.Id) && centralModifierIds.Contains(m.Id)))
@@ -153,8 +153,9 @@ public sealed partial class BranchService(PosDbContext database)
             .AsSplitQuery()
             .ToListAsync(ct);
 
+        // Only the overrides addressed to this branch apply.
         var overrides = payload.PriceOverrides
-            .Where(o => o.IsActive)
+            .Where(o => string.Equals(o.BranchCode, branchCode, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         var seenProducts = new HashSet<Guid>();
@@ -195,6 +196,7 @@ public sealed partial class BranchService(PosDbContext database)
             // product-level price, and only active overrides count. The price that comes back is
             // the one stored locally.
             var correctedPrice = ResolveCentralPrice(p.Id, null, p.Price, overrides);
+            if (correctedPrice != p.Price) counts.PriceOverridesApplied++;
 
             if (local is null)
             {
@@ -226,11 +228,12 @@ public sealed partial class BranchService(PosDbContext database)
                     po,
                     LocalId: LocalIdOf(links, CentralMenuKind.ProductPortion, po.Id)))
                 .ToList();
-            local.SyncPortions(portions.Select(x => (x.LocalId, x.po.Name, x.po.PriceDelta, x.po.SortOrder)));
+            local.SyncPortions(portions.Select(x => (x.LocalId, x.po.Name,
+                ResolveCentralPrice(p.Id, x.po.Id, x.po.Price, overrides), x.po.SortOrder)));
 
             var linkedPortionIds = links
                 .Where(l => l.Kind == CentralMenuKind.ProductPortion)
-                .Select(l => l.LocalEntityId)
+                .Select(l => l.LocalId)
                 .ToHashSet();
             // SyncPortions got a null LocalId for central portions that have no link yet. Here
             // each one is tied by name to a local portion that is still unlinked. Adding the Id to
@@ -280,7 +283,7 @@ public sealed partial class BranchService(PosDbContext database)
         // --- Pasifleştirme: merkezden artık gelmeyen bağlı kayıtlar ---
         var centralProducts = links
             .Where(l => l.Kind == CentralMenuKind.Product)
-            .Select(l => l.LocalEntityId)
+            .Select(l => l.LocalId)
             .ToHashSet();
         // Only active products that are linked to a central product and were not handled in this
         // run are deactivated. Products created locally are never touched.
@@ -294,7 +297,7 @@ public sealed partial class BranchService(PosDbContext database)
         var seenCategories = catMap.Values.ToHashSet();
         var centralCategories = links
             .Where(l => l.Kind == CentralMenuKind.Category)
-            .Select(l => l.LocalEntityId)
+            .Select(l => l.LocalId)
             .ToHashSet();
         // Category deactivations are not added to counts, unlike products.
         foreach (var local in localCategories.Where(x =>
@@ -304,7 +307,7 @@ public sealed partial class BranchService(PosDbContext database)
         var seenGroups = groupMap.Values.ToHashSet();
         var centralGroups = links
             .Where(l => l.Kind == CentralMenuKind.ModifierGroup)
-            .Select(l => l.LocalEntityId)
+            .Select(l => l.LocalId)
             .ToHashSet();
         // Groups are deactivated by re-applying their current values with the active flag set to
         // false.

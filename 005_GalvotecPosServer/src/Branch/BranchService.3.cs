@@ -13,7 +13,11 @@ using Galvotec.Pos.Core.MultiBranch;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Licensing.Crypto;
+using Galvotec.Pos.Server.Reports;
 using Microsoft.EntityFrameworkCore;
+using StockDocumentStatus = Galvotec.Pos.Core.Inventory.StockDocumentStatus;
+using StockDocumentType = Galvotec.Pos.Core.Inventory.StockDocumentType;
+using StockMovementType = Galvotec.Pos.Core.Inventory.StockMovementType;
 
 namespace Galvotec.Pos.Server.Branch;
 
@@ -23,15 +27,14 @@ namespace Galvotec.Pos.Server.Branch;
 /// </summary>
 public sealed partial class BranchService
 {
-    private async Task<BranchReportPackageDto> BuildReportAsync(DateOnly? businessDate, CancellationToken ct)
+    public async Task<BranchReportPackageDto> BuildReportPackageAsync(DateOnly? businessDate, CancellationToken ct)
     {
         // An explicit date wins. Otherwise use the last closed day, and if no day has been closed
         // yet, fall back to the current business date.
-        DateOnly day = businessDate ?? await _days.GetLastClosedAsync(_db, ct) ?? await _days.GetBusinessDateAsync(_db, ct);
-        // Read-only, yet the profile is still changed and saved further down by
-        // RecordReportExport.
-        BranchProfile profile = await GetOrCreateProfileAsync(readOnly: true, ct);
-        EndOfDayReportDto eod = await _reports.GetEndOfDayAsync(day, ct);
+        DateOnly day = businessDate ?? await _clock.GetLastClosedAsync(_db, ct) ?? await _clock.GetBusinessDateAsync(_db, ct);
+        // Tracked, because the profile is changed and saved further down by RecordReportExport.
+        BranchProfile profile = await EnsureHostProfileAsync(track: true, ct);
+        EndOfDayReportDto eod = await _reports.EndOfDayAsync(day, ct);
         // This can be null when no BusinessDay row exists for the date. DayReportHash is then left
         // null.
         BusinessDay? businessDay = await _db.BusinessDays.AsNoTracking()
@@ -39,7 +42,7 @@ public sealed partial class BranchService
 
         // Paylaşılan ürün Id'lerini merkez kataloğu kimlikleriyle eşle (çapraz-şube kıyası için).
         Dictionary<Guid, Guid> productLinks = await _db.CentralMenuLinks.AsNoTracking()
-            .Where(l => l.Kind == (int)CentralMenuItemKind.Product)
+            .Where(l => l.Kind == CentralMenuKind.Product)
             .ToDictionaryAsync(l => l.LocalId, l => l.CentralId, ct);
 
         // Stok hareket özetleri: günün tipe göre toplamı + ürün başına net miktar (tüm hareketler).
@@ -70,19 +73,19 @@ public sealed partial class BranchService
         // Giden transferler (bu günkü).
         List<Core.Inventory.StockDocument> outgoingTransfers = await _db.StockDocuments.AsNoTracking()
             .Include(d => d.Lines)
-            .Where(d => d.BusinessDate == day && d.Type == StockDocumentType.Transfer && d.Status == StockDocumentStatus.Applied)
+            .Where(d => d.BusinessDate == day && d.Type == StockDocumentType.BranchTransferOut && d.Status == StockDocumentStatus.Posted)
             .ToListAsync(ct);
 
         // Gelen transferler (bu günkü).
         List<Core.Inventory.StockDocument> incomingTransfers = await _db.StockDocuments.AsNoTracking()
             .Include(d => d.Lines)
-            .Where(d => d.BusinessDate == day && d.Type == StockDocumentType.Receipt
-                && d.Status == StockDocumentStatus.Applied)
+            .Where(d => d.BusinessDate == day && d.Type == StockDocumentType.BranchTransferIn
+                && d.Status == StockDocumentStatus.Posted)
             .ToListAsync(ct);
 
         // Kritik stok kesiti: ilk 50 satır; CriticalItemCount tüm listenin boyutu.
         IReadOnlyList<StockLevelDto> critical =
-            (await _stock.AlertsAsync(minimumQuantity: 0, ct)).Critical;
+            (await _inventory.AlertsAsync(0, ct)).Critical;
 
         // TenantId and LocationId stay null when no license is loaded. PackageId is new on every
         // call, so two exports of the same day are distinct packages.
@@ -113,24 +116,28 @@ public sealed partial class BranchService
                 TaxTotal = eod.TaxTotal,
                 NetSalesExcludingTax = eod.NetSalesExcludingTax,
                 VoidedTotal = eod.VoidedTotal,
-                DismissedPreOrderCount = DismissedPreOrderSummary.Compute(eod).Item1,
-                DismissedPreOrderTotal = DismissedPreOrderSummary.Compute(eod).Item2
+                DismissedPreOrderCount = ClosingReconciliationDaoHelpers.DismissedBlock(eod).Count,
+                DismissedPreOrderTotal = ClosingReconciliationDaoHelpers.DismissedBlock(eod).Total
             },
             Payments = eod.ByPaymentType
                 .GroupBy(p => p.Type)
                 .Select(g => new BranchPaymentTotal { Type = g.Key, Count = g.Sum(x => x.Count), Amount = g.Sum(x => x.Amount) })
                 .ToList(),
-            Products = eod.ProductSales.Select(p => new BranchProductSales(
-                p.ProductId,
-                productLinks.GetValueOrDefault(p.ProductId, p.ProductId),
-                p.Name, p.Quantity, p.GrossAmount, p.DiscountAmount + p.CompAmount, p.NetAmount)).ToList(),
+            Products = eod.ProductSales.Select(p => new BranchProductSales
+            {
+                ProductId = p.ProductId,
+                CentralProductId = productLinks.GetValueOrDefault(p.ProductId, p.ProductId),
+                Name = p.ProductName,
+                Quantity = p.Quantity,
+                Amount = p.Amount
+            }).ToList(),
             Stock = new BranchStockSummary
             {
                 SalesCost = -NetCost(StockMovementType.Sale),
                 CompCost = -NetCost(StockMovementType.Comp),
-                WasteCost = -NetCost(StockMovementType.Waste, StockMovementType.Zayi),
-                PurchasesNet = NetCost(StockMovementType.Receipt) + NetCost(StockMovementType.TransferIn),
-                CountAdjustmentValue = NetCost(StockMovementType.Count),
+                WasteCost = -NetCost(StockMovementType.Waste, StockMovementType.VoidWaste),
+                PurchasesNet = NetCost(StockMovementType.Purchase) + NetCost(StockMovementType.BranchTransferIn),
+                CountAdjustmentValue = NetCost(StockMovementType.CountAdjustment),
                 ClosingStockValue = MoneyMath.Round(closingValue),
                 CriticalItemCount = critical.Count,
                 CriticalItems = critical.Count == 0 ? null
@@ -146,7 +153,7 @@ public sealed partial class BranchService
             },
             OutgoingTransfers = outgoingTransfers.Select(d => new BranchTransferSummary
             {
-                DocumentCode = d.Code,
+                DocumentCode = StockDocument.Prefix(d.Type) + "-" + d.No.ToString("D6"),
                 ToBranchCode = d.CounterpartyBranchCode ?? string.Empty,
                 ExternalReference = d.ExternalReference,
                 CostTotal = MoneyMath.Round(d.CostTotal),
@@ -162,7 +169,7 @@ public sealed partial class BranchService
                 }).ToList(),
             IncomingTransfers = incomingTransfers.Count == 0 ? null : incomingTransfers.Select(d => new BranchIncomingTransferSummary
             {
-                DocumentCode = d.Code,
+                DocumentCode = StockDocument.Prefix(d.Type) + "-" + d.No.ToString("D6"),
                 FromBranchCode = d.CounterpartyBranchCode ?? string.Empty,
                 ExternalReference = d.ExternalReference,
                 CostTotal = MoneyMath.Round(d.CostTotal),
@@ -175,7 +182,7 @@ public sealed partial class BranchService
         byte[] payloadJson = CanonicalJson.Serialize(payload);
         // The key is derived per license for the branch-sync module and this context, so the head
         // office side must derive it with the same module and context string.
-        byte[] macKey = _license.DeriveKey(LicenseModule.BranchSync, "<branch-report-mac-context>");
+        byte[] macKey = _license.DeriveKey(LicenseModule.MultiLocation, "<branch-report-mac-context>");
         string mac;
         try
         {
@@ -199,7 +206,7 @@ public sealed partial class BranchService
         // verifies the MAC against these bytes, not against the DTO.
         BranchReportEnvelope envelope = new()
         {
-            Format = BranchSyncConstants.Format,
+            Format = BranchReportEnvelope.FormatV1,
             BranchCode = profile.BranchCode,
             Payload = Base64Url.Encode(payloadJson),
             Mac = mac

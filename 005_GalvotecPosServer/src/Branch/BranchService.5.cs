@@ -6,6 +6,7 @@ using System.Text.Json;
 using Galvotec.Pos.Core.MultiBranch;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
+using Galvotec.Pos.Server.Integration;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Branch;
@@ -30,13 +31,13 @@ public sealed partial class BranchService
     {
         // Without tracking, a profile created below is never added to the context, so it exists
         // only in memory for read-only checks.
-        var q = track ? db.BranchProfiles : db.BranchProfiles.AsNoTracking();
+        var q = track ? _db.BranchProfiles : _db.BranchProfiles.AsNoTracking();
         var p = await q.FirstOrDefaultAsync(b => b.Id == BranchProfile.SingletonId, ct);
         if (p is not null) return p;
-        var s = await settings.GetAsync(db, ct);
+        var s = await _settings.GetAsync(_db, ct);
         p = new BranchProfile(AutomaticCode(), s.RestaurantName);
         // Adding it is not saving it: the caller's SaveChangesAsync persists the new profile.
-        if (track) db.BranchProfiles.Add(p);
+        if (track) _db.BranchProfiles.Add(p);
         return p;
     }
 
@@ -44,14 +45,14 @@ public sealed partial class BranchService
 
     /// <summary>Bekleyen paketi ezmez: gelen paket, mevcut bekleyenden YENİ olmalı (sürümü daha büyük);
     /// aynı ya da eski paket yan etkisiz olarak yok sayılır.</summary>
-    async Task<(Guid PackageId, long Version, DateTime IssuedAt)?> GuardedPendingWriteAsync(
+    public async Task<(Guid PackageId, long Version, DateTime IssuedAt)?> StorePendingAsync(
         Contracts.MultiBranch.MenuPackageEnvelope envelope, CancellationToken ct)
     {
         // The signature is verified before the pending record is read or anything is written.
-        var (payload, _, _) = MenuPackageVerifier.Verify(envelope, serverPublicKeyPem);
+        var (payload, _, _) = MenuPackageVerifier.Verify(envelope, _trust);
         (await EnsureHostProfileAsync(false, ct)).EnsurePackageAcceptable(
-            payload.TenantId, tenants.Current.License?.TenantId, payload.BranchCodes, payload.Version);
-        var existing = await GetPendingAsync(ct);
+            payload.TenantId, _license.Current.License?.TenantId, payload.BranchCodes, payload.Version);
+        var existing = await LoadPendingAsync(ct);
         // The comparison is >=, so a resent package with the same version is also ignored and the
         // caller gets null.
         if (existing is not null && existing.Version >= payload.Version)
@@ -59,15 +60,15 @@ public sealed partial class BranchService
         // The whole envelope is stored, not just the payload, so its signature can be checked
         // again later.
         var rec = new PendingRecord { Envelope = envelope, PackageId = payload.PackageId, Version = payload.Version,
-            IssuedAt = payload.IssuedAt, ReceivedAt = clock.GetLocalNow() };
+            IssuedAt = payload.IssuedAt, ReceivedAt = _clock.GetLocalNow() };
         var json = JsonSerializer.Serialize(rec, Json);
-        var s = await db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == PendingKey, ct);
-        if (s is null) db.IntegrationSettings.Add(new IntegrationSetting(PendingKey, json, DateTimeOffset.UtcNow, AmbientIdentity.Id));
-        else s.Set(json, DateTimeOffset.UtcNow, AmbientIdentity.Id);
+        var s = await _db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == PendingKey, ct);
+        if (s is null) _db.IntegrationSettings.Add(new IntegrationSetting(PendingKey, json, DateTimeOffset.UtcNow, IntegrationContext.BranchUserId.ToString()));
+        else s.Set(json, DateTimeOffset.UtcNow, IntegrationContext.BranchUserId.ToString());
         // The security event is only staged here; it is committed by the same SaveChangesAsync as
         // the pending record.
-        db.AddSecurityEvent(SecurityEventStore.MenuPackageApplied, AmbientIdentity.Name, payload.PackageId.ToString(), new { payload.Version });
-        await db.SaveChangesAsync(ct);
+        _db.AddSecurityEvent("menu-package.pending", "MenuPackage", payload.PackageId.ToString(), new { payload.Version });
+        await _db.SaveChangesAsync(ct);
         return (payload.PackageId, payload.Version, payload.IssuedAt);
     }
 
@@ -91,7 +92,7 @@ public sealed partial class BranchService
     {
         var json = JsonSerializer.Serialize(state, Json);
         var s = await db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == SettingKey, ct);
-        if (s is null) db.IntegrationSettings.Add(new IntegrationSetting(SettingKey, json, DateTimeOffset.UtcNow, AmbientIdentity.Id));
-        else s.Set(json, DateTimeOffset.UtcNow, AmbientIdentity.Id);
+        if (s is null) db.IntegrationSettings.Add(new IntegrationSetting(SettingKey, json, DateTimeOffset.UtcNow, "system"));
+        else s.Set(json, DateTimeOffset.UtcNow, "system");
     }
 }

@@ -71,7 +71,7 @@ public sealed class BranchSyncService : BackgroundService
     public string? DisabledReason()
     {
         if (!_options.CurrentValue.Enabled) return "Şube bulut senkronizasyonu ayarlarda pasif.";
-        if (!_license.Has(LicenseModule.MultiBranch)) return "Çoklu şube lisans özelliği aktif değil.";
+        if (!_license.Has(LicenseModule.MultiLocation)) return "Çoklu şube lisans özelliği aktif değil.";
         if (!_tls.IsAllowedUrl(BaseUrl)) return "Bulut adresi güvenli şube koruma politikasına uymuyor.";
         // Sync is disabled when no signature header can be made for this license.
         if (_signer.CreateHeader(MenuLatestRoute) is null) return "Bu lisans için şube imza anahtarı bulunamadı.";
@@ -125,7 +125,7 @@ public sealed class BranchSyncService : BackgroundService
             await db.SaveChangesAsync(ct);
             // The automatic branch code is kept up to date whenever the module is licensed, even
             // if sync is otherwise disabled.
-            if (_license.Has(LicenseModule.MultiBranch)) await branch.EnsureAutomaticCodeAsync(null, ct);
+            if (_license.Has(LicenseModule.MultiLocation)) await branch.EnsureAutomaticCodeAsync(null, ct);
             if (DisabledReason() is null)
             {
                 await PullMenuAsync(db, branch, ct);

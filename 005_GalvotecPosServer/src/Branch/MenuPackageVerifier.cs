@@ -19,7 +19,7 @@ public static class MenuPackageVerifier
     public static (MenuPackagePayload Payload, string PayloadHash, string Kid) Verify(
         MenuPackageEnvelope envelope, MenuPackageTrust trust)
     {
-        if (!string.Equals(envelope.Format, MenuPackageFormat.Format, StringComparison.Ordinal))
+        if (!string.Equals(envelope.Format, MenuPackageEnvelope.FormatV1, StringComparison.Ordinal))
         {
             throw Failure("Unknown menu-package format.");
         }
@@ -106,10 +106,10 @@ public static class MenuPackageVerifier
     {
         // Serialised with CanonicalJson, the form Verify demands through IsCanonical.
         var bytes = CanonicalJson.Serialize(payload);
-        var signature = Ed25519Crypto.Sign(privateSeed, SigningInput(MenuPackageFormat.Format, kid, bytes));
+        var signature = Ed25519Crypto.Sign(privateSeed, SigningInput(MenuPackageEnvelope.FormatV1, kid, bytes));
         return new MenuPackageEnvelope
         {
-            Format = MenuPackageFormat.Format,
+            Format = MenuPackageEnvelope.FormatV1,
             Kid = kid,
             Payload = Base64Url.Encode(bytes),
             Sig = Convert.ToBase64String(signature),
@@ -117,5 +117,5 @@ public static class MenuPackageVerifier
     }
 
     private static DomainException Failure(string message)
-        => new(LicensingDomainMessages.MultiBranchRunner, message);
+        => new(ErrorCodes.BranchPackageInvalid, message);
 }

@@ -25,42 +25,42 @@ public static class CallerIdEndpoints
 
     public static void MapCallerIdEndpoints(this IEndpointRouteBuilder app)
     {
-        var g = app.MapGroup("/api/caller-id/settings").WithTags(ClientApiPaths.Tags.CallerId).AddEndpointFilter<ValidationFilter>().RequireManageForWrites();
+        var g = app.MapGroup("/api/caller-id/settings").WithTags(AppPaths.CallerIdOpenApiTag).AddEndpointFilter<ValidationFilter>().RequireManageForWrites();
 
         // Settings (port/tap) + status (listener)
         g.MapGet("/", async (PosDbContext db, CancellationToken ct) => await CallerIdSettingsStore.GetAsync(db, ct))
-            .RequireAnyPermission(Permission.CallerIdSettings, Permission.SettingsManage);
+            .RequireAnyPermission(Permission.OrderCreate, Permission.ManageSettings);
         g.MapPut("/", async (CallerIdSettingsDto r, PosDbContext db, OpContextFactory f, CallerIdHost host, CancellationToken ct) =>
         {
             // SettingsManage is checked twice: by endpoint metadata before the handler runs, and
             // again on the operation context built for the admin role.
-            var ctx = await f.CreateAsync(ClientApiRoles.Admin, cancellationToken: ct);
-            ctx.Require(Permission.SettingsManage);
+            var ctx = await f.CreateAsync("callerid.settings", ct: ct);
+            ctx.Require(Permission.ManageSettings);
             // Validation runs on the normalized copy, and that same copy is saved and returned, so
             // the caller sees exactly what was stored.
             var v = CallerIdSettingsStore.Normalize(r);
             var err = CallerIdSettingsStore.Validate(v);
             // Any validation error is reported under the port field, whichever setting caused it.
-            if (err is not null) throw new RequestValidationException(new Dictionary<string, string[]> { [ClientApiFields.Port] = [err] });
+            if (err is not null) throw new RequestValidationException(new Dictionary<string, string[]> { ["port"] = [err] });
             await CallerIdSettingsStore.SaveAsync(db, v, ctx.Now, ctx.UserName, ct);
             // Reload runs only after the save, so the listener picks up the stored values; if
             // validation throws, nothing is saved and the running listener keeps its old settings.
             await host.ReloadAsync(ct); // dinleyiciyi yeni ayara geçir
             return v;
-        }).RequirePermission(Permission.SettingsManage);
+        }).RequirePermission(Permission.ManageSettings);
         // Status is read from the singleton host without touching the database, so it reflects the
         // live listener rather than the saved settings.
         app.MapGet("/api/caller-id/status", (CallerIdHost host) => host.Status)
-            .WithTags(ClientApiPaths.Tags.CallerId)
-            .RequireAnyPermission(Permission.CallerIdSettings, Permission.SettingsManage);
+            .WithTags(AppPaths.CallerIdOpenApiTag)
+            .RequireAnyPermission(Permission.OrderCreate, Permission.ManageSettings);
 
         // Test simülasyonu (donanımsız DEMO + e2e) → gerçek TAPI ile aynı akış.
         // PR-PHONE-3B: çaldı yayımlanır (host.SimulateAsync üzerinden).
         app.MapPost("/api/caller-id/test", async (TestCallRequest r, CallerIdHost host, CancellationToken ct) =>
             await host.SimulateAsync(r.Phone, r.Line, ct))
-            .WithTags(ClientApiPaths.Tags.CallerId)
+            .WithTags(AppPaths.CallerIdOpenApiTag)
             .AddEndpointFilter<ValidationFilter>()
-            .RequirePermission(Permission.SettingsManage)
+            .RequirePermission(Permission.ManageSettings)
             .WithSummary("Test çaldı simülasyonu (canlı listener'a yayımlanır).");
 
         // PhoneBridge adds its own routes directly on app, outside the groups above, so none of
@@ -68,11 +68,11 @@ public static class CallerIdEndpoints
         PhoneBridge.Map(app);
 
         // PR-PHONE-3A: çaldı ekranı (panel list/open-order/ack/cancel)
-        var cfo = app.MapGroup("/api/caller-id/calls").WithTags(ClientApiPaths.Tags.CallerId).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.CallerIdSettings);
+        var cfo = app.MapGroup("/api/caller-id/calls").WithTags(AppPaths.CallerIdOpenApiTag).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.OrderCreate);
         // A missing or false missedOnly both mean all calls; take is passed through unchanged,
         // null included.
         cfo.MapGet("/", async ([FromQuery] bool? missedOnly, [FromQuery] int? take, IncomingCallService s, CancellationToken ct) =>
-            await s.ListAsync(missedOnly == true, take, ct)).WithSummary("Son çaldı kayıtları.");
+            await s.ListAsync(take, missedOnly == true, ct)).WithSummary("Son çaldı kayıtları.");
         cfo.MapGet("/{id:guid}", async (Guid id, IncomingCallService s, CancellationToken ct) =>
             await s.GetAsync(id, ct));
         // Opening an order needs OrderCreate on top of the group's CallerIdSettings permission.
@@ -90,16 +90,16 @@ public static class CallerIdEndpoints
             await s.UnblockAsync(id, ct)).RequireManageForWrites();
 
         // PR-CUSTREL-2A — Manuel Engel Listesi (/api/caller-id/blocked-callers)
-        var bc = app.MapGroup("/api/caller-id/blocked-callers").WithTags(ClientApiPaths.Tags.CallerId).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.SettingsManage).RequireManageForWrites();
+        var bc = app.MapGroup("/api/caller-id/blocked-callers").WithTags(AppPaths.CallerIdOpenApiTag).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.ManageSettings).RequireManageForWrites();
         // The group requires SettingsManage even for reads, so this list is stricter than the
         // calls panel; a null phone is passed through as given.
         bc.MapGet("/", async ([FromQuery] string? phone, IncomingCallService s, CancellationToken ct) =>
-            await s.ListBlockedAsync(phone, ct)).WithSummary("Manuel bloklu tüm numaralar (liste).");
+            await s.ListBlockedCallersAsync(phone, ct)).WithSummary("Manuel bloklu tüm numaralar (liste).");
         bc.MapPost("/", async (AddBlockedCallerRequest r, IncomingCallService s, CancellationToken ct) =>
             await s.AddBlockedAsync(r, ct)).WithSummary("Numaraya manuel blok ekle.");
         bc.MapPost("/{id:guid}/review", async (Guid id, ReviewBlockedCallerRequest r, IncomingCallService s, CancellationToken ct) =>
             await s.ReviewBlockedAsync(id, r, ct)).WithSummary("Bloklu numarayı işaretle (Unblock / NoAction / KeepBlocked / NeedsReview).");
         bc.MapDelete("/{id:guid}", async (Guid id, IncomingCallService s, CancellationToken ct) =>
-        { await s.RemoveBlockedAsync(id, ct); return Results.NoContent(); });
+        { await s.CancelAsync(id, ct); return Results.NoContent(); });
     }
 }

@@ -54,7 +54,7 @@ public sealed class CallerIdHost : BackgroundService
     {
         get
         {
-            if (_settings.Source != CallerIdSourceKind.Bridge)
+            if (_settings.Source != CallerIdSourceKind.AndroidPhone)
                 return new CallerIdStatusDto(_settings.Enabled, _settings.Source, _activeSource?.IsRunning ?? false, _lastError, _lastCallAt);
 
             var heartbeat = _bridgeHeartbeat;
@@ -82,7 +82,7 @@ public sealed class CallerIdHost : BackgroundService
     /// <returns>Köprü modu etkinse <c>true</c>.</returns>
     public async Task<bool> AcceptBridgeCallAsync(Guid deviceId, BridgeCallRequest r, CancellationToken ct)
     {
-        if (!_settings.Enabled || _settings.Source != CallerIdSourceKind.Bridge) return false;
+        if (!_settings.Enabled || _settings.Source != CallerIdSourceKind.AndroidPhone) return false;
 
         var now = _time.GetUtcNow();
         // An accepted call also counts as a sign of life from the bridge, and the last reported
@@ -179,15 +179,15 @@ public sealed class CallerIdHost : BackgroundService
 
             // In bridge mode nothing is opened here, because calls arrive through
             // AcceptBridgeCallAsync.
-            if (!_settings.Enabled || _settings.Source == CallerIdSourceKind.Bridge) return;
+            if (!_settings.Enabled || _settings.Source == CallerIdSourceKind.AndroidPhone) return;
 
             var parser = new CallerIdLineParser(_settings.LinePattern, _settings.IgnorePattern);
             ICallerIdSource source = _settings.Source switch
             {
-                CallerIdSourceKind.Serial => new SerialLineCallerIdSource(
+                CallerIdSourceKind.SerialLine => new SerialLineCallerIdSource(
                     _settings.SerialPort ?? "Seri port seçilmedi.",
                     _settings.BaudRate, parser, _time),
-                CallerIdSourceKind.NetworkUdp => new UdpCallerIdSource(_settings.UdpPort, parser, _time),
+                CallerIdSourceKind.UdpBroadcast => new UdpCallerIdSource(_settings.UdpPort, parser, _time),
                 _ => new SimulatedCallerIdSource(_time)
             };
             var reception = new CallReceptionService(source,
@@ -245,7 +245,7 @@ public sealed class CallerIdHost : BackgroundService
     {
         _lastCallAt = info.Call.ReceivedAt;
         using var scope = _scopes.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<IncomingCallService>().RecordAsync(info, isTest, ct);
+        return await scope.ServiceProvider.GetRequiredService<IncomingCallService>().IncomingCallAsync(info, ct, isTest);
     }
 
     /// <summary>Test çağrısı üretir; numara verilmezse kayıtlı bir test numarası seçilir.</summary>
@@ -254,7 +254,7 @@ public sealed class CallerIdHost : BackgroundService
         if (string.IsNullOrWhiteSpace(phone))
         {
             using var scope = _scopes.CreateScope();
-            phone = await scope.ServiceProvider.GetRequiredService<IncomingCallService>().PickTestPhoneAsync(ct);
+            phone = await scope.ServiceProvider.GetRequiredService<IncomingCallService>().GetCallerIdModeAsync(ct);
         }
         var source = new SimulatedCallerIdSource(_time);
         await using var reception = new CallReceptionService(source,
@@ -269,13 +269,13 @@ public sealed class CallerIdHost : BackgroundService
     {
         using var scope = _scopes.CreateScope();
         var calls = scope.ServiceProvider.GetRequiredService<IncomingCallService>();
-        await calls.MarkMissedAsync(now, ct);
+        await calls.MarkMissedCallsAsync(now, ct);
         // _lastPurge starts at MinValue, so the first maintenance pass always purges. The time is
         // stored before purging, so a failing purge is not retried until the next hour.
         if (forcePurge || now - _lastPurge >= PurgeEvery)
         {
             _lastPurge = now;
-            var removed = await calls.PurgeAsync(now, ct);
+            var removed = await calls.RetentionSweepAsync(now, ct);
             if (removed > 0) _logger.LogInformation("Bir saatten eski {Count} çağrı temizlendi", removed);
         }
     }

@@ -55,13 +55,13 @@ public static class CallerIdSettingsStore
             return "Hat adı en fazla 40 karakter.";
         if (s.ServedDistricts.Count > 200 || s.ServedDistricts.Any(d => d?.Length > 60))
             return "Hizmet mahalleleri en fazla 200 tane, 60 karakter.";
-        if (s.Enabled && s.Source == CallerIdSourceKind.Serial && string.IsNullOrWhiteSpace(s.SerialPort))
+        if (s.Enabled && s.Source == CallerIdSourceKind.SerialLine && string.IsNullOrWhiteSpace(s.SerialPort))
             return "Seri port seçilmemiş.";
         // The second clause ignores the Serial check: `is < 300 or > 115_200` is a pattern, so
         // this reads Serial && (out of range) as intended by the pattern combinator.
-        if (s.Source == CallerIdSourceKind.Serial && s.BaudRate is < 300 or > 115_200)
+        if (s.Source == CallerIdSourceKind.SerialLine && s.BaudRate is < 300 or > 115_200)
             return "Baud hızı 300-115200 aralığında olmalı.";
-        if (s.Source == CallerIdSourceKind.Udp && s.UdpPort is < 1 or > 65535)
+        if (s.Source == CallerIdSourceKind.UdpBroadcast && s.UdpPort is < 1 or > 65535)
             return "UDP portu 1-65535 aralığında olmalı.";
         if (s.SerialPort?.Length > 20)
             return "Port adı en fazla 20 karakter.";

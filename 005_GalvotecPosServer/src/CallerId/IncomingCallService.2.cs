@@ -1,13 +1,11 @@
 using Galvotec.Pos.Contracts.CallerId;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Core.Admin;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Customers;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Server.Audit;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.CallerId;
@@ -73,10 +71,10 @@ public sealed partial class IncomingCallService
             // Lines are grouped in memory per order, each shown as name and quantity, e.g. "Ayran
             // x2"; an order whose lines are all cancelled gets an empty item array.
             recentOrders = orders
-                .Select(o => new IncomingCallOrderDto(o.Id, o.OrderNo, o.OpenedAt, o.Type.ToString(),
+                .Select(o => new IncomingCallOrderDto(o.Id, o.OrderNo, o.OpenedAt, o.Type,
                     o.TotalAmount,
                     lines.Where(l => l.OrderId == o.Id)
-                        .Select(l => l.ProductName + " x" + l.Quantity).ToArray()))
+                        .Select(l => l.ProductName + " x" + l.Quantity).Aggregate("", (a, b) => a.Length == 0 ? b : a + ", " + b)))
                 .ToList();
         }
 
@@ -90,7 +88,7 @@ public sealed partial class IncomingCallService
             PhoneText = FormatPhone(r.Phone) ?? string.Empty,
             PhoneValid = r.Phone != null,
             ReceivedAt = r.ReceivedAt,
-            Status = r.State,
+            Status = (IncomingCallStatus)r.State,
             HandledAt = r.HandledAt,
             CustomerId = customer?.Id,
             CustomerName = customer?.Name,

@@ -18,11 +18,11 @@ public sealed partial class IncomingCallService
   /// </summary>
   public async Task<IncomingCallListDto> ListAsync(int? take, bool missedOnly, CancellationToken ct)
   {
-    var settings = await CallerIdSettingsStore.GetAsync(_ctx, ct);
+    var settings = await CallerIdSettingsStore.GetAsync(db, ct);
 
     // The take is clamped to 1..200 with a default of 50, so zero or negative asks still return
     // one row.
-    var rows = await _ctx.IncomingCalls
+    var rows = await db.IncomingCalls
       .AsNoTracking()
       .Where(r => !missedOnly || r.State == IncomingCallState.Missed)
       .OrderByDescending(r => r.ReceivedAt)
@@ -34,25 +34,24 @@ public sealed partial class IncomingCallService
       .Distinct()
       .ToList();
     // One query for every matched customer; calls whose customer is gone get a null name.
-    var names = await _ctx.Customers.AsNoTracking()
+    var names = await db.Customers.AsNoTracking()
       .Include(c => c.Addresses)
       .Where(c => customerIds.Contains(c.Id))
       .ToDictionaryAsync(c => c.Id, ct);
     var items = new List<IncomingCallDto>(rows.Count);
     foreach (var r in rows)
-      items.Add(await EnrichAsync(r, settings,
-        r.CustomerId is { } cid ? names.GetValueOrDefault(cid) : null, ct,
-        includeNumberLocation: false));
+      items.Add(await BuildDtoAsync(r,
+        r.CustomerId is { } cid ? names.GetValueOrDefault(cid) : null, settings, false, ct));
 
     // Repeat-caller badge — how many calls this number made within the badge window.
-    var since = _clock.GetUtcNow() - BadgeWindow;
+    var since = clock.GetUtcNow() - BadgeWindow;
     var hashes = rows.Where(r => r.PhoneLookupHash != null)
       .Select(r => r.PhoneLookupHash!)
       .Distinct()
       .ToList();
     // Counts span all retained calls in the badge window, not just this page, so a number can show
     // 3 while appearing once here.
-    var repeats = await _ctx.IncomingCalls
+    var repeats = await db.IncomingCalls
       .AsNoTracking()
       .Where(r => r.PhoneLookupHash != null
                   && hashes.Contains(r.PhoneLookupHash!)
@@ -64,8 +63,8 @@ public sealed partial class IncomingCallService
     // only when the number called more than once in the window, so a single call shows no badge.
     items = items.Select((i, idx) => i with
     {
-      RepeatCountToday = rows[idx].PhoneLookupHash is { } hash
-      && repeats.GetValueOrDefault(hash) is > 1 and var n ? n : null
+      RepeatCount = rows[idx].PhoneLookupHash is { } hash
+      && repeats.GetValueOrDefault(hash) is > 1 and var n ? n : 1
     }).ToList();
 
     // The missed total is counted on its own, not from the paged rows.

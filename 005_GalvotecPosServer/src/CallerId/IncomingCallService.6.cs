@@ -4,7 +4,7 @@ using Galvotec.Pos.Core.Customers;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
-using Galvotec.Pos.Data.Context;
+using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Security;
 using Galvotec.Pos.Server.Realtime;
 using Microsoft.EntityFrameworkCore;
@@ -19,17 +19,17 @@ public sealed partial class IncomingCallService
     /// </summary>
     public async Task<IncomingCallOrderDraftDto> OpenOrderAsync(Guid id, IncomingCallOpenOrderRequest r, CancellationToken ct)
     {
-        OpContext ctx = await Contexts.CreateAsync(Actor.Correlated, requireStore: false, ct);
-        ctx.Require(Permission.POS);
+        OpContext ctx = await contexts.CreateAsync("callerid.open-order", false, ct);
+        ctx.Require(Permission.OrderCreate);
 
-        IncomingCallRecord rec = await _db.IncomingCalls.FirstOrDefaultAsync(x => x.Id == id, ct)
+        IncomingCallRecord rec = await db.IncomingCalls.FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException(Messages.CallerIdKayitBulunamadi, id);
 
         Customer? customer = null;
         if (rec.CustomerId.HasValue)
         {
             Guid cid = rec.CustomerId.Value;
-            customer = await _db.Customers.Include(c => c.Addresses)
+            customer = await db.Customers.Include(c => c.Addresses)
                 .FirstOrDefaultAsync(c => c.Id == cid && c.IsActive, ct);
         }
         // Falls back to a phone-hash match when the linked customer is missing or inactive; with
@@ -37,7 +37,7 @@ public sealed partial class IncomingCallService
         if (customer == null && rec.Phone != null)
         {
             string hash = FieldEncryption.LookupHash(rec.Phone);
-            customer = await _db.Customers.Include(c => c.Addresses)
+            customer = await db.Customers.Include(c => c.Addresses)
                 .Where(c => c.IsActive && c.PhoneLookupHash == hash)
                 .OrderByDescending(c => c.CreatedAt)
                 .FirstOrDefaultAsync(ct);
@@ -51,7 +51,7 @@ public sealed partial class IncomingCallService
                 throw new DomainException(Messages.YeniMusteriAdiGerekli);
 
             customer = new Customer(r.NewCustomerName, rec.Phone, ctx.Now);
-            _db.Customers.Add(customer);
+            db.Customers.Add(customer);
             created = true;
         }
 
@@ -61,9 +61,9 @@ public sealed partial class IncomingCallService
             // The first address gets the default label; later ones are numbered by position, so a
             // customer with two addresses gets the "other" label plus 3.
             addr = customer.AddAddress(
-                customer.Addresses.Count == 0 ? Labels.VarsayilanAdres : Labels.DigerAdres + (customer.Addresses.Count + 1),
+                customer.Addresses.Count == 0 ? "Ev" : "Adres " + (customer.Addresses.Count + 1),
                 r.NewAddressLine,
-                r.NewAddressDistrict);
+                r.NewAddressDistrict, null, null);
         }
         else if (r.AddressId.HasValue)
         {
@@ -81,12 +81,12 @@ public sealed partial class IncomingCallService
         // Marked only after all checks pass, so a thrown lookup error leaves the call unanswered
         // and nothing saved.
         rec.MarkAnswered(ctx.Now, ctx.UserId, customer.Id);
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
-        await _events.IncomingCallChanged(new IncomingCallChangedEvent(rec.Id, IncomingCallStatus.Answered, null, ctx.Now));
+        await events.IncomingCallChanged(new IncomingCallChangedEvent(rec.Id, IncomingCallStatus.Answered, null, ctx.Now));
         // Runs after the save so missed calls from the same phone hash are resolved against the
         // persisted customer.
-        await ResolveMissedAsync(_db, _events, rec.PhoneLookupHash, customer.Id, ctx.Now, ctx.UserId, rec.Id, ct);
+        await ResolveMissedAsync(db, events, rec.PhoneLookupHash, customer.Id, ctx.Now, ctx.UserId, rec.Id, ct);
 
         return new IncomingCallOrderDraftDto(rec.Id, customer.Id, customer.Name, addr?.Id, addr?.ToSingleLine(), created);
     }
@@ -95,7 +95,7 @@ public sealed partial class IncomingCallService
     {
         // Returns the phone of the newest active customer that has one, or the first-call message
         // when none does.
-        string? v = await _db.Customers.AsNoTracking()
+        string? v = await db.Customers.AsNoTracking()
             .Where(c => c.IsActive && c.Phone != null)
             .OrderByDescending(c => c.CreatedAt)
             .Select(c => c.Phone).FirstOrDefaultAsync(ct);

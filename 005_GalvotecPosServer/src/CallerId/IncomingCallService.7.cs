@@ -52,14 +52,14 @@ public sealed partial class IncomingCallService
         // pushed.
         await db.SaveChangesAsync(ct);
 
-        IncomingCallDto dto = await BlockAware(record, settings, customer, ct, true);
+        IncomingCallDto dto = await BuildDtoAsync(record, customer, settings, true, ct);
         await events.IncomingCall(dto);
         return dto;
     }
 
     public async Task CancelAsync(Guid id, CancellationToken ct)
     {
-        (await Contexts.CreateAsync("", false, ct)).Require(Permission.SettingsView);
+        (await contexts.CreateAsync("", false, ct)).Require(Permission.ManageSettings);
         BlockedCaller? entity = await db.BlockedCallers.FirstOrDefaultAsync(c => c.Id == id, ct);
         // An unknown id is ignored.
         if (entity is null) return;

@@ -1,18 +1,14 @@
 using Galvotec.Pos.Contracts.CallerId;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Core.Catalog;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Customers;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
-using Galvotec.Pos.Core.Staff;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Server.Customers;
 using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Server.Security;
-using Galvotec.Pos.Server.Shared;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.CallerId;
@@ -28,8 +24,8 @@ public sealed partial class IncomingCallService
     {
         // The context is created with requireDevice false, so the review can be made without a
         // registered device. Access is still gated by the IncomingCall check below.
-        var ctx = await Contexts.CreateAsync(SystemPerm, requireDevice: false, ct);
-        ctx.Require(Permission.IncomingCall);
+        var ctx = await contexts.CreateAsync("callerid.blocked-review", false, ct);
+        ctx.Require(Permission.ManageSettings);
 
         var blocked = await db.BlockedCallers.FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException(nameof(BlockedCaller), id);
@@ -40,8 +36,8 @@ public sealed partial class IncomingCallService
         await db.SaveChangesAsync(ct);
         // Both the creator and the reviewer ids are resolved in one lookup to build the returned
         // DTO.
-        return ToBlockedCallerDto(blocked,
-            await UsersByIdAsync([blocked.CreatedByUserId, blocked.ReviewedByUserId], ct), ctx.Now);
+        return ToBlockedDto(blocked,
+            await GetUserNamesAsync([blocked.CreatedByUserId, blocked.ReviewedByUserId], ct), ctx.Now);
     }
 
     /// <summary>Runs the backfill sweep for a customer, using the phone stored on that customer.</summary>

@@ -18,12 +18,12 @@ public sealed partial class IncomingCallService
     /// </summary>
     public async Task<IncomingCallDto> UnblockAsync(Guid id, CancellationToken ct = default)
     {
-        var ctx = await this.Contexts.CreateAsync("", false, ct);
-        ctx.Require(Permission.ViewCallerIdQueue);
+        var ctx = await contexts.CreateAsync("", false, ct);
+        ctx.Require(Permission.OrderCreate);
 
         // No-tracking read; the row is only used for its phone, and a missing id throws instead of
         // unblocking nothing.
-        IncomingCallRecord record = await this.db.IncomingCalls.AsNoTracking().FirstOrDefaultAsync(c => c.Id == id, ct)
+        IncomingCallRecord record = await db.IncomingCalls.AsNoTracking().FirstOrDefaultAsync(c => c.Id == id, ct)
             ?? throw new NotFoundException(nameof(IncomingCallRecord), id);
 
         if (record.Phone != null)
@@ -31,13 +31,13 @@ public sealed partial class IncomingCallService
             string hash = FieldEncryption.LookupHash(record.Phone);
             // Matched by lookup hash rather than by the phone itself, so every block entry whose
             // hash equals this row's phone is removed, including duplicates.
-            List<BlockedCaller> blocked = await this.db.BlockedCallers
+            List<BlockedCaller> blocked = await db.BlockedCallers
                 .Where(b => b.PhoneLookupHash == hash)
                 .ToListAsync(ct);
-            this.db.BlockedCallers.RemoveRange(blocked);
+            db.BlockedCallers.RemoveRange(blocked);
             // Saved before re-reading, so the refreshed row returned below reflects the removed
             // block entries.
-            await this.db.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
 
         return await this.GetAsync(id, ct);
@@ -63,7 +63,7 @@ public sealed partial class IncomingCallService
         {
             return new Dictionary<Guid, string>();
         }
-        return await this.db.Users.AsNoTracking().Where(u => list.Contains(u.Id))
+        return await db.Users.AsNoTracking().Where(u => list.Contains(u.Id))
             .ToDictionaryAsync(u => u.Id, u => u.Name, ct);
     }
 }

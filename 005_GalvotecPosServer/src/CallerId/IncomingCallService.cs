@@ -13,33 +13,33 @@ public sealed partial class IncomingCallService
     public async Task<BlockedCallerDto> AddBlockedAsync(AddBlockedCallerRequest r, CancellationToken ct = default(CancellationToken))
     {
         IncomingCallService incomingCallService = this;
-        OpContext ctx = await incomingCallService.Contexts.CreateAsync(aua.ezu.aqo(), fireEvents: false, ct);
-        ctx.Require(global::Galvotec.Pos.Core.Security.Permission.ManageCallerId);
+        OpContext ctx = await contexts.CreateAsync(aua.ezu.aqo(), false, ct);
+        ctx.Require(Permission.ManageSettings);
         // Only the hash of the normalized number is stored or compared, so the same number typed
         // in different formats matches one block.
         var hash = FieldEncryption.LookupHash(global::Galvotec.Pos.Core.Customers.Customer.NormalizePhone(r.Phone)) ?? throw new DomainException(aua.ezu.gZ(), Array.Empty<object>());
         // An existing block for the same hash is returned unchanged, so its reason and creator
         // stay as first recorded and the new reason is dropped.
-        BlockedCaller blockedCaller = await incomingCallService._db.BlockedCallers.FirstOrDefaultAsync((BlockedCaller b) => b.PhoneLookupHash == hash, ct);
+        BlockedCaller blockedCaller = await db.BlockedCallers.FirstOrDefaultAsync((BlockedCaller b) => b.PhoneLookupHash == hash, ct);
         if (blockedCaller == null)
         {
             blockedCaller = new BlockedCaller(hash, r.Reason, ctx.Now, ctx.UserId);
-            incomingCallService._db.BlockedCallers.Add(blockedCaller);
-            await ((DbContext)incomingCallService._db).SaveChangesAsync(ct);
+            db.BlockedCallers.Add(blockedCaller);
+            await ((DbContext)db).SaveChangesAsync(ct);
         }
         // Both the creator and the reviewer ids are resolved in one call, and the result is built
         // the same way whether the block is new or was already there.
-        return A(blockedCaller, await incomingCallService.A((IEnumerable<Guid?>)new Guid?[2] { blockedCaller.CreatedByUserId, blockedCaller.ReviewedByUserId }, ct), ctx.Now);
+        return ToBlockedDto(blockedCaller, await GetUserNamesAsync((IEnumerable<Guid?>)new Guid?[2] { blockedCaller.CreatedByUserId, blockedCaller.ReviewedByUserId }, ct), ctx.Now);
     }
 
     public async Task<IncomingCallDto> BlockAsync(Guid id, BlockCallerRequest r, CancellationToken ct = default(CancellationToken))
     {
         IncomingCallService incomingCallService = this;
-        OpContext ctx = await incomingCallService.Contexts.CreateAsync(aua.ezu.aqP(), fireEvents: false, ct);
-        ctx.Require(global::Galvotec.Pos.Core.Security.Permission.ManageCallerId);
+        OpContext ctx = await contexts.CreateAsync(aua.ezu.aqP(), false, ct);
+        ctx.Require(Permission.ManageSettings);
         // The call is read untracked because it is not changed here, and the refreshed record
         // comes from GetAsync.
-        global::Galvotec.Pos.Core.Delivery.IncomingCallRecord incomingCallRecord = await incomingCallService._db.IncomingCalls.AsNoTracking<global::Galvotec.Pos.Core.Delivery.IncomingCallRecord>().FirstOrDefaultAsync((global::Galvotec.Pos.Core.Delivery.IncomingCallRecord x) => x.Id == id, ct) ?? throw new NotFoundException(aua.ezu.aqp(), id);
+        global::Galvotec.Pos.Core.Delivery.IncomingCallRecord incomingCallRecord = await db.IncomingCalls.AsNoTracking<global::Galvotec.Pos.Core.Delivery.IncomingCallRecord>().FirstOrDefaultAsync((global::Galvotec.Pos.Core.Delivery.IncomingCallRecord x) => x.Id == id, ct) ?? throw new NotFoundException(aua.ezu.aqp(), id);
         if (incomingCallRecord.Phone == null)
         {
             throw new DomainException(aua.ezu.gZ(), Array.Empty<object>());
@@ -47,10 +47,10 @@ public sealed partial class IncomingCallService
         var hash = FieldEncryption.LookupHash(incomingCallRecord.Phone);
         // A phone whose hash is null, or one already blocked, adds nothing, and the call is still
         // returned.
-        if (hash != null && !(await incomingCallService._db.BlockedCallers.AnyAsync((BlockedCaller b) => b.PhoneLookupHash == hash, ct)))
+        if (hash != null && !(await db.BlockedCallers.AnyAsync((BlockedCaller b) => b.PhoneLookupHash == hash, ct)))
         {
-            incomingCallService._db.BlockedCallers.Add(new BlockedCaller(hash, r.Reason, ctx.Now, ctx.UserId));
-            await ((DbContext)incomingCallService._db).SaveChangesAsync(ct);
+            db.BlockedCallers.Add(new BlockedCaller(hash, r.Reason, ctx.Now, ctx.UserId));
+            await ((DbContext)db).SaveChangesAsync(ct);
         }
         return await incomingCallService.GetAsync(id, ct);
     }

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.CallerId;
 using Galvotec.Pos.Contracts.Common;
+using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Microsoft.AspNetCore.Builder;
@@ -21,6 +22,7 @@ namespace Galvotec.Pos.Server.CallerId;
 
 public static class PhoneBridge
 {
+    public const string DeviceIdHeader = "X-Pelrito-Device";
     public const string TimestampHeader = "X-Pelrito-Timestamp";
     public const string SignatureHeader = "X-Pelrito-Signature";
     public static readonly TimeSpan ClockSkew = TimeSpan.FromSeconds(120);
@@ -81,7 +83,7 @@ public static class PhoneBridge
             return (Guid.Empty, [], Fail(429, "rate_limited", "İstek sınırı aşıldı."));
 
         Guid deviceId;
-        if (!Guid.TryParse(headers[BridgeHeaders.DeviceId], out deviceId)
+        if (!Guid.TryParse(headers[DeviceIdHeader], out deviceId)
             || !long.TryParse(headers[TimestampHeader], out var ts)
             || string.IsNullOrEmpty(headers[SignatureHeader]))
             return (Guid.Empty, [], FailAndCount(Unauthorized(), ip, minute));
@@ -89,12 +91,12 @@ public static class PhoneBridge
         // ContentLength is null when the header is absent, and then this comparison is false, so
         // the size is checked again after buffering.
         if (http.Request.ContentLength > MaxRequestBytes)
-            return (deviceId, [], FailAndCount(Fail(413, ErrorCodes.BadRequest, "İstek gövdesi çok büyük."), ip, minute));
+            return (deviceId, [], FailAndCount(Fail(413, ErrorCodes.ValidationFailed, "İstek gövdesi çok büyük."), ip, minute));
 
         using var buffer = new MemoryStream();
         await http.Request.Body.CopyToAsync(buffer, ct);
         if (buffer.Length > MaxRequestBytes)
-            return (deviceId, [], FailAndCount(Fail(413, ErrorCodes.BadRequest, "İstek gövdesi çok büyük."), ip, minute));
+            return (deviceId, [], FailAndCount(Fail(413, ErrorCodes.ValidationFailed, "İstek gövdesi çok büyük."), ip, minute));
         var body = buffer.ToArray();
 
         // Example: a timestamp 121 seconds away from server time in either direction is rejected;
@@ -130,9 +132,9 @@ public static class PhoneBridge
         // distinct errors are returned only to a caller holding the device secret, and they do not
         // count as address failures.
         if (!device.IsActive)
-            return (deviceId, body, Fail(401, ErrorCodes.Disabled, "Cihaz etkin değil."));
+            return (deviceId, body, Fail(401, Galvotec.Pos.Server.Infrastructure.DomainCodes.DeviceDisabled, "Cihaz etkin değil."));
         if (device.Kind != DeviceKind.CallerId)
-            return (deviceId, body, Fail(403, ErrorCodes.Forbidden, "Bu cihaz ile bu işlem yapılamaz."));
+            return (deviceId, body, Fail(403, ErrorCodes.PermissionDenied, "Bu cihaz ile bu işlem yapılamaz."));
         // The per-device quota is counted only for requests that pass every earlier check, so
         // unsigned traffic cannot use up a device's allowance.
         if (Limited(Requests, deviceId, minute, MaxRequestsPerMinute))
@@ -149,7 +151,7 @@ public static class PhoneBridge
         try { call = JsonSerializer.Deserialize<BridgeCallRequest>(body, PosJson.Options); }
         catch (JsonException) { call = null; }
         if (call is null || call.CallKey == Guid.Empty)
-            return Fail(400, ErrorCodes.BadRequest, "İstek geçersiz.");
+            return Fail(400, ErrorCodes.ValidationFailed, "İstek geçersiz.");
         // Returns 202 when the host takes the call and 409 when it does not.
         return await host.AcceptBridgeCallAsync(deviceId, call, ct) ? Results.Accepted() : Fail(409, "not_connected", "Telefon eşlemesi aktif değil.");
     }
@@ -161,7 +163,7 @@ public static class PhoneBridge
         BridgeHeartbeatRequest? beat;
         try { beat = JsonSerializer.Deserialize<BridgeHeartbeatRequest>(body, PosJson.Options); }
         catch (JsonException) { beat = null; }
-        if (beat is null) return Fail(400, ErrorCodes.BadRequest, "İstek geçersiz.");
+        if (beat is null) return Fail(400, ErrorCodes.ValidationFailed, "İstek geçersiz.");
         host.BridgeHeartbeat(deviceId, beat);
         return Results.NoContent();
     }

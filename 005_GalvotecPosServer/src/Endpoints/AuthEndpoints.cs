@@ -113,7 +113,7 @@ public static class AuthEndpoints
         }).AllowAnonymous();
 
         g.MapGet("/audit/verify", (IntegrityService s, CancellationToken ct) => s.VerifyAsync(ct))
-            .RequirePermission(Permission.SettingsManage).WithSummary("Denetim zinciri ve kapatılmış gün bütünlüğü.");
+            .RequirePermission(Permission.ManageSettings).WithSummary("Denetim zinciri ve kapatılmış gün bütünlüğü.");
 
         g.MapGet("/audit", async (int? page, int? pageSize, string? entityType, string? entityId, PosDbContext db, CancellationToken ct) =>
         {
@@ -134,19 +134,19 @@ public static class AuthEndpoints
                 .Select(a => new AuditLogDto(a.Sequence, a.Timestamp, a.UserId, a.UserName, a.DeviceId,
                     a.ApprovedByUserId, a.Operation, a.EntityType, a.EntityId, a.Action, a.Changes)).ToList();
             return new PagedResult<AuditLogDto>(items, p, size, total);
-        }).RequirePermission(Permission.SettingsManage)
+        }).RequirePermission(Permission.ManageSettings)
           .RequireManageForWrites();
 
         g.MapPost("/backups", async (CreateBackupRequest r, BackupService s, OpContextFactory f, CancellationToken ct) =>
-            { (await f.CreateAsync("system.backup", false, ct)).Require(Permission.SettingsManage); return await s.CreateAsync(r.Password, ct); })
-            .RequirePermission(Permission.SettingsManage)
+            { (await f.CreateAsync("system.backup", false, ct)).Require(Permission.ManageSettings); return await s.CreateAsync(r.Password, ct); })
+            .RequirePermission(Permission.ManageSettings)
             .RequireRateLimiting("auth").WithSummary("Şifreli veritabanı yedeği (AES-256-GCM, parola sunucuda saklanmaz).");
     }
 
     public static void MapDeviceEndpoints(this IEndpointRouteBuilder app)
     {
         var d = app.MapGroup("/api/v1/devices").WithTags("Cihazlar").AddEndpointFilter<ValidationFilter>()
-            .RequirePermission(Permission.SettingsManage).RequireManageForWrites();
+            .RequirePermission(Permission.ManageSettings).RequireManageForWrites();
 
         d.MapGet("/", async (PosDbContext db, TimeProvider time, CancellationToken ct) =>
             (await db.Devices.AsNoTracking().OrderBy(d => d.Name).ToListAsync(ct))
@@ -155,14 +155,14 @@ public static class AuthEndpoints
         d.MapPost("/pairing-codes", async (PairingCodeRequest r, OpContextFactory f, AuthService auth, DevicePairing pairing, PosDbContext db, CertificateProvider certs, IOptions<SecurityOptions> security, GarsonSetupCodes garsonSetup, CancellationToken ct) =>
         {
             var ctx = await f.CreateAsync("device.pairing_code_created", false, ct);
-            ctx.Require(Permission.SettingsManage);
+            ctx.Require(Permission.ManageSettings);
             var kind = r?.Kind;
             // A station is kept only for Kitchen devices. It is trimmed, and a blank value becomes
             // null.
-            var station = kind is DeviceKind.Kitchen && !string.IsNullOrWhiteSpace(r?.Station) ? r!.Station!.Trim() : null;
+            var station = kind is DeviceKind.KitchenDisplay && !string.IsNullOrWhiteSpace(r?.Station) ? r!.Station!.Trim() : null;
             // The licence quota is checked before a code is issued, so no code is handed out for a
             // device that could not be registered. A missing kind counts as POS.
-            await auth.EnsureCanAddDeviceAsync(kind ?? DeviceKind.POS, ct);
+            await auth.EnsureCanAddDeviceAsync(kind ?? DeviceKind.Desktop, ct);
             var (code, expiresAt) = pairing.CreateCode(ctx.UserId, kind, station);
             db.AddSecurityEvent("device.pairing_code_created", "Device", "-", new { expiresAt, kind = kind?.ToString(), station });
             await db.SaveChangesAsync(ct);
@@ -175,8 +175,8 @@ public static class AuthEndpoints
             // or setup QR.
             SetupApp? setApp = kind switch
             {
-                null or DeviceKind.POS => SetupApp.KioskBrowser,
-                DeviceKind.Waiter or DeviceKind.Kitchen => SetupApp.WaiterApp,
+                null or DeviceKind.Desktop => SetupApp.Kasa,
+                DeviceKind.WaiterHandheld or DeviceKind.KitchenDisplay => SetupApp.Garson,
                 _ => null
             };
             if (setApp is not null && security.Value.Https.Enabled)
@@ -191,7 +191,7 @@ public static class AuthEndpoints
                 }
             }
             return new PairingCodeResponse(code, expiresAt, urls, thumb,
-                PairingProtocol.BuildQr(urls, code, thumb, kind ?? DeviceKind.POS, station), kind, station,
+                PairingProtocol.BuildQr(urls, code, thumb, kind ?? DeviceKind.Desktop, station), kind, station,
                 setToken, setAt, setToken is null ? null : GarsonSetupCode.BuildQr(setToken, urls.FirstOrDefault()));
         }).WithSummary("Eşleştirme kodu (ek kasa / garson cihazı / mutfak ekranı): 6 rakam, 10 dk, tek kullanımlık, tek etkin kod (yenisi eskisini iptal eder).");
 
@@ -199,7 +199,7 @@ public static class AuthEndpoints
         d.MapDelete("/pairing-codes", async (OpContextFactory f, DevicePairing pairing, PosDbContext db, CancellationToken ct) =>
         {
             var ctx = await f.CreateAsync("device.pairing_code_cancelled", false, ct);
-            ctx.Require(Permission.SettingsManage);
+            ctx.Require(Permission.ManageSettings);
             // A security event is written only when a code was actually revoked, so repeated
             // cancels add no log rows.
             if (pairing.Revoke()) { db.AddSecurityEvent("device.pairing_code_cancelled", "Device", "-", new { }); await db.SaveChangesAsync(ct); }
@@ -328,7 +328,7 @@ public static class AuthEndpoints
                 // currently active device counts, so with MaxTerminals 3 and three active devices,
                 // reactivating a fourth is refused.
                 if (lic is not null && lic.MaxTerminals > 0 && await db.Devices.CountAsync(d => d.IsActive, ct) >= lic.MaxTerminals)
-                    throw AuthService.DeviceQuota(lic.MaxTerminals);
+                    throw AuthService.DeviceQuota(lic.MaxTerminals, null);
                 // The per-kind quota is checked after the overall cap, and both run before
                 // Activate, so a refused request leaves the device inactive and nothing is saved.
                 await AuthService.EnsureDeviceKindQuotaAsync(db, license, device.Kind, ct);
@@ -347,10 +347,10 @@ public static class AuthEndpoints
     private static void RequireApprover(OpContext ctx, string what)
     {
         // The acting user needs SettingsManage as well as the approver.
-        ctx.Require(Permission.SettingsManage);
+        ctx.Require(Permission.ManageSettings);
         // A missing approver makes the comparison false, so both a missing approver and one
         // without SettingsManage raise approval_required.
-        if (ctx.Approver?.Permissions.Contains(Permission.SettingsManage) != true)
+        if (ctx.Approver?.Permissions.Contains(Permission.ManageSettings) != true)
             throw new DomainException("approval_required", what);
     }
 }

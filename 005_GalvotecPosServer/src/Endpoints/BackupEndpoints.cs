@@ -70,7 +70,7 @@ public static class BackupEndpoints
                 // An empty or whitespace fileName query value is passed as null, which means no
                 // file name hint.
                 var hint = http.Request.Query["fileName"].ToString();
-                return await m.ImportAsync(http.Request.Body, string.IsNullOrWhiteSpace(hint) ? null : hint,
+                return await m.ImportAsync(string.IsNullOrWhiteSpace(hint) ? null : hint, http.Request.Body,
                     ctx.UserName, ct);
             })
             .WithSummary("Yedek dosyası yükle (application/octet-stream, en çok 2 GB; ManageSettings). Geri yükleme ayrıca /restore + PIN ile.")

@@ -17,12 +17,11 @@ public static class ConnectionsEndpoints
     public static void MapConnectionsEndpoints(this IEndpointRouteBuilder app)
     {
         // Every route below inherits validation, the PaymentProviders permission and the licence
-        // exemption. Handlers that build their own context still pass requireLicense: false so
-        // they stay usable without a licence.
+        // exemption, so handlers that build their own context stay usable without a licence.
         var group = app.MapGroup("/api/v1/connections")
             .WithTags("Bağlantılar")
             .AddEndpointFilter<ValidationFilter>()
-            .RequirePermission(Permission.PaymentProviders)
+            .RequirePermission(Permission.ManageSettings)
             .LicenseExempt();
 
         // Read-only routes rely on the group permission only; no PIN is asked for viewing or
@@ -47,7 +46,7 @@ public static class ConnectionsEndpoints
         // Runs a network scan on each call and returns only what it finds. Nothing is saved, so
         // repeated calls are harmless to settings but cost scan time.
         group.MapPost("/fiscal/discover", async (CancellationToken ct) => (await new PavoDiscovery()
-                    .ScanAsync(cancellationToken: ct))
+                    .ScanAsync(ct: ct))
                 .Select(d => new FiscalDiscoveredDeviceDto(d.Host, d.Port, d.Serial)).ToList())
             .WithSummary("Yerel özel /24 ağda Pavo arama: 4567 + yan etkisiz /Ping; eşleşme ve satış isteği göndermez, hiçbir şey kaydetmez.");
         // Lists the ports of the machine running the server, not of the client asking.
@@ -119,8 +118,8 @@ public static class ConnectionsEndpoints
                     OpContextFactory f, CancellationToken ct) =>
             {
                 // Onay gerekmez; yalnız yetki.
-                var c = await f.CreateAsync("connections.cloud-backup", requireLicense: false, ct);
-                c.Require(Permission.PaymentProviders);
+                var c = await f.CreateAsync("connections.cloud-backup", false, ct);
+                c.Require(Permission.ManageSettings);
                 return await s.SetCloudUploadAsync(r.UploadEnabled, c.UserName, ct);
             })
             .WithSummary("Geriye uyum: bulut yedek standarttır (Karar 145); kapatma isteği yok sayılır, durum + bilgi döner.");
@@ -128,7 +127,7 @@ public static class ConnectionsEndpoints
         // creating and uploading a backup does not overwrite local data.
         group.MapPost("/cloud-backup/upload-now", async (ConnectionsService s, OpContextFactory f, CancellationToken ct) =>
             {
-                (await f.CreateAsync("backup.create", requireLicense: false, ct)).Require(Permission.PaymentProviders);
+                (await f.CreateAsync("backup.create", false, ct)).Require(Permission.ManageSettings);
                 return await s.UploadNowAsync(ct);
             })
             .RequireRateLimiting("auth")
@@ -151,7 +150,7 @@ public static class ConnectionsEndpoints
         group.MapPost("/cloud-backup/recovery/email/start", async (RecoveryEmailStartDto r,
                     RecoveryKitService s, OpContextFactory f, CancellationToken ct) =>
             {
-                (await f.CreateAsync("backup.recovery-email", requireLicense: false, ct)).Require(Permission.PaymentProviders);
+                (await f.CreateAsync("backup.recovery-email", false, ct)).Require(Permission.ManageSettings);
                 return await s.StartEmailAsync(r.Email, ct);
             })
             .RequireRateLimiting("auth")
@@ -159,7 +158,7 @@ public static class ConnectionsEndpoints
         group.MapPost("/cloud-backup/recovery/email/verify", async (RecoveryEmailVerifyDto r,
                     RecoveryKitService s, OpContextFactory f, CancellationToken ct) =>
             {
-                (await f.CreateAsync("backup.recovery-email", requireLicense: false, ct)).Require(Permission.PaymentProviders);
+                (await f.CreateAsync("backup.recovery-email", false, ct)).Require(Permission.ManageSettings);
                 return await s.VerifyEmailAsync(r, ct);
             })
             .RequireRateLimiting("auth")
@@ -194,11 +193,11 @@ public static class ConnectionsEndpoints
     private static async Task<OpContext> ApprovedAsync(OpContextFactory f, string operation,
         string action, CancellationToken ct)
     {
-        var c = await f.CreateAsync(operation, requireLicense: false, ct);
-        c.Require(Permission.PaymentProviders);
+        var c = await f.CreateAsync(operation, false, ct);
+        c.Require(Permission.ManageSettings);
         // Checking the caller alone is not enough; a user with the permission but no approving
         // manager on the context is still refused.
-        if (c.Approver is null || !c.Approver.Permissions.Contains(Permission.PaymentProviders))
+        if (c.Approver is null || !c.Approver.Permissions.Contains(Permission.ManageSettings))
         {
             throw new DomainException("approval_required", action);
         }

@@ -9,7 +9,7 @@ namespace Galvotec.Pos.Server.Endpoints;
 public static class CupLabelEndpoints
 {
     /// <summary>Etiket/bardak ayarları ve adisyona isim/numara. Özel yazıcı ayarlarıyla karıştırılmamalı.</summary>
-    public static WebApplication MapCupLabelEndpoints(this WebApplication app)
+    public static IEndpointRouteBuilder MapCupLabelEndpoints(this IEndpointRouteBuilder app)
     {
         // okuma: etiket sistemi açık mı bilgisi sipariş terminallerine de gerek
         app.MapGet("/api/printing/cup-label/settings", static (Galvotec.Pos.Data.PosDbContext db,
@@ -24,7 +24,7 @@ public static class CupLabelEndpoints
             {
                 // The operation context supplies the clock and user name recorded with the saved
                 // settings.
-                var cx = await f.CreateAsync("printing.cup-label", false, ct); cx.Require(Galvotec.Pos.Core.Security.Permission.AdministrationManage);
+                var cx = await f.CreateAsync("printing.cup-label", false, ct); cx.Require(Permission.ManageSettings);
                 return await store.SaveAsync(db, r, host.Settings, cx.Now, cx.UserName, ct);
             });
         // Runtime status is served without an operation context or permission check.
@@ -38,7 +38,7 @@ public static class CupLabelEndpoints
             {
                 // The test prints the settings sent in the request, not the saved ones, so unsaved
                 // edits can be tried first.
-                var cx = await f.CreateAsync("printing.cup-label.test", false, ct); cx.Require(Galvotec.Pos.Core.Security.Permission.AdministrationManage);
+                var cx = await f.CreateAsync("printing.cup-label.test", false, ct); cx.Require(Permission.ManageSettings);
                 return Galvotec.Pos.Server.Integration.Printing.PrintingSettingsMapper.ToDto(await labels.PrintTestAsync(r.Settings, ct));
             });
 
@@ -54,7 +54,7 @@ public static class CupLabelEndpoints
             {
                 // Reprinting needs only OrdersModify, not administration rights.
                 var cx = await f.CreateAsync("order.cup-label-reprint", false, ct);
-                cx.Require(Galvotec.Pos.Core.Security.Permission.OrdersModify);
+                cx.Require(Permission.OrderCreate);
                 // LineId is passed through to ReprintAsync, which decides which labels of the
                 // order to print.
                 return new CupLabelReprintResult(await labels.ReprintAsync(id, r.LineId, ct));

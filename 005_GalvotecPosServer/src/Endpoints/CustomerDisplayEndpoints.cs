@@ -24,7 +24,7 @@ public static class CustomerDisplayEndpoints
 
         group.MapGet("/", async (DataDirectory data, PosDbContext db, CancellationToken ct) =>
         {
-            var (media, seconds) = await CustomerDisplayStore.LoadAsync(db, data.Path, importLegacy: false, ct);
+            var (media, seconds) = await CustomerDisplayStore.LoadAsync(db, data.Path, track: false, ct);
             var businessName = await db.Settings.AsNoTracking().Select(s => s.RestaurantName).FirstOrDefaultAsync(ct);
             return ToDto(media, seconds, businessName);
         })
@@ -40,7 +40,7 @@ public static class CustomerDisplayEndpoints
             await Gate.WaitAsync(ct);
             try
             {
-                var (media, _) = await CustomerDisplayStore.LoadAsync(db, data.Path, importLegacy: true, ct);
+                var (media, _) = await CustomerDisplayStore.LoadAsync(db, data.Path, track: true, ct);
 
                 // Sıra (logo dahil değil). Bilinmeyen/eksik Id'ler sona, eskiden geldiği gibi.
                 var rank = r.Order.Select((id, i) => (id, i)).GroupBy(x => x.id).ToDictionary(x => x.Key, x => x.First().i);
@@ -115,7 +115,7 @@ public static class CustomerDisplayEndpoints
             await Gate.WaitAsync(ct);
             try
             {
-                var (media, seconds) = await CustomerDisplayStore.LoadAsync(db, data.Path, importLegacy: true, ct);
+                var (media, seconds) = await CustomerDisplayStore.LoadAsync(db, data.Path, track: true, ct);
 
                 // Yalnızca foto+video sayısı sınırlanır; logo ayrı bir alan.
                 if (kind != CustomerDisplayMediaKind.Logo &&
@@ -183,7 +183,7 @@ public static class CustomerDisplayEndpoints
             await Gate.WaitAsync(ct);
             try
             {
-                var (media, _) = await CustomerDisplayStore.LoadAsync(db, data.Path, importLegacy: true, ct);
+                var (media, _) = await CustomerDisplayStore.LoadAsync(db, data.Path, track: true, ct);
                 var item = media.FirstOrDefault(m => m.Id == id) ?? throw new NotFoundException("Medya", id);
                 db.CustomerDisplayMedia.Remove(item);
 

@@ -46,7 +46,7 @@ public static class EasySetupEndpoints
 
         g.MapPost("/bulk", async (MenuBulkRequest r, PosDbContext db, OpContextFactory f, MenuService m, PlanLimitService limits, CancellationToken ct) =>
         {
-            (await f.CreateAsync("menu.bulk", false, ct)).Require(Permission.Menu);
+            (await f.CreateAsync("menu.bulk", false, ct)).Require(Permission.ManageMenu);
             // Without any active tax rate the bulk import is rejected before anything is added.
             var taxRate = await DefaultTaxRateAsync(db, await db.TaxRates.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct), ct)
                           ?? throw new DomainException("validation_failed");
@@ -97,7 +97,7 @@ public static class EasySetupEndpoints
             if (catsAdded + prodsAdded > 0) await m.InvalidateAsync(ct);
             return new MenuBulkResultDto(catsAdded, prodsAdded, skipped);
         }).WithSummary("Hazır menü / toplu kategori + ürün (aynı adlı ürün atlanır; KDV kurulumdaki varsayılan).")
-          .RequirePermission(Permission.Menu).AddEndpointFilter<IdempotencyFilter>();
+          .RequirePermission(Permission.ManageMenu).AddEndpointFilter<IdempotencyFilter>();
 
         g.MapPut("/categories/order", async (ReorderRequest r, PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
@@ -115,7 +115,7 @@ public static class EasySetupEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Results.NoContent();
-        }).WithSummary("Kategori sırası (verilen sırayla).").RequirePermission(Permission.Menu);
+        }).WithSummary("Kategori sırası (verilen sırayla).").RequirePermission(Permission.ManageMenu);
 
         g.MapPut("/products/order", async (ReorderRequest r, PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
@@ -132,7 +132,7 @@ public static class EasySetupEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Results.NoContent();
-        }).WithSummary("Ürün sırası (verilen sırayla).").RequirePermission(Permission.Menu);
+        }).WithSummary("Ürün sırası (verilen sırayla).").RequirePermission(Permission.ManageMenu);
 
         ProductBulkEndpoints.Map(g);
 
@@ -178,7 +178,7 @@ public static class EasySetupEndpoints
             if (lines.Count > 0) await m.InvalidateAsync(ct);
             return new PriceChangeResultDto(lines.Count, lines);
         }).WithSummary("Toplu fiyat: % artış/azalış + yuvarlama (porsiyonlar dahil; fiyatı 0 olan ürün değişmez).")
-          .RequirePermission(Permission.Menu).AddEndpointFilter<IdempotencyFilter>();
+          .RequirePermission(Permission.ManageMenu).AddEndpointFilter<IdempotencyFilter>();
 
         g.MapDelete("/products/{id:guid}/permanent", async (Guid id, PosDbContext db, OpContextFactory f, MenuService m, DataDirectory data, CancellationToken ct) =>
         {
@@ -191,7 +191,7 @@ public static class EasySetupEndpoints
             await m.InvalidateAsync(ct);
             return result;
         }).WithSummary("Ürünü siler: satışta/stokta hiç kullanılmadıysa kalıcı, kullanıldıysa pasifleştirir (raporlar bozulmaz).")
-          .RequirePermission(Permission.Menu);
+          .RequirePermission(Permission.ManageMenu);
 
         g.MapDelete("/categories/{id:guid}/permanent", async (Guid id, PosDbContext db, OpContextFactory f, MenuService m, DataDirectory data, CancellationToken ct) =>
         {
@@ -221,7 +221,7 @@ public static class EasySetupEndpoints
             await m.InvalidateAsync(ct);
             return new MenuDeleteResultDto(deleted, deactivated);
         }).WithSummary("Kategoriyi ürünleriyle siler (satışta kullanılmış ürün ve kategorisi pasifleşir).")
-          .RequirePermission(Permission.Menu);
+          .RequirePermission(Permission.ManageMenu);
 
         MapModifierGroupLinks(g);
     }
@@ -273,7 +273,7 @@ public static class EasySetupEndpoints
             if (added + removed > 0) await m.InvalidateAsync(ct);
             return new ModifierGroupProductsResultDto(added, removed, wanted.Count);
         }).WithSummary("Seçenek grubunu verilen ürünlere bağlar, listede olmayanlardan kaldırır.")
-          .RequirePermission(Permission.Menu);
+          .RequirePermission(Permission.ManageMenu);
     }
 
     /// <summary>Ürün kümesini siler: satışta/stokta kullanılmış ya da merkez menüye bağlı ürünü pasifleştirir,
@@ -330,7 +330,7 @@ public static class EasySetupEndpoints
     /// this.
     /// </summary>
     private static async Task MenuCtx(OpContextFactory f, string operation, CancellationToken ct)
-        => (await f.CreateAsync(operation, false, ct)).Require(Permission.Menu);
+        => (await f.CreateAsync(operation, false, ct)).Require(Permission.ManageMenu);
 
     /// <summary>Varsayılan KDV: ayar "menu.default-tax-rate" ({Percent}); yoksa %10.</summary>
     internal static async Task<TaxRate?> DefaultTaxRateAsync(PosDbContext db, List<TaxRate> taxRates, CancellationToken ct)
@@ -354,11 +354,11 @@ public static class EasySetupEndpoints
     private static void MapFloor(IEndpointRouteBuilder app)
     {
         var g = app.MapGroup("/api/v1/floor").WithTags("Salon").AddEndpointFilter<ValidationFilter>()
-            .RequireLicenseModule(LicenseModule.Floor);
+            .RequireLicenseModule(LicenseModule.Tables);
 
         g.MapPost("/quick-tables", async (QuickTablesRequest r, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
-            (await f.CreateAsync("floor.quick-tables", false, ct)).Require(Permission.Floor);
+            (await f.CreateAsync("floor.quick-tables", false, ct)).Require(Permission.ManageFloor);
             Area area;
             if (r.AreaId is { } areaId)
             {
@@ -384,12 +384,12 @@ public static class EasySetupEndpoints
             await db.SaveChangesAsync(ct);
             return Results.Created($"/api/v1/floor/areas/{area.Id}", await AreaDtoAsync(db, area, ct));
         }).WithSummary("Toplu masa: yeni salon + N masa ya da var olan salona N masa (ad = ön ek + numara).")
-          .RequirePermission(Permission.Floor).RequireLicenseCapability(LicenseCapability.Manage).AddEndpointFilter<IdempotencyFilter>()
+          .RequirePermission(Permission.ManageFloor).RequireLicenseCapability(LicenseCapability.Manage).AddEndpointFilter<IdempotencyFilter>()
           .PublishesFloorChanged("area", "created");
 
         g.MapPost("/areas/{id:guid}/copy", async (Guid id, CopyAreaRequest r, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
-            (await f.CreateAsync("floor.area-copy", false, ct)).Require(Permission.Floor);
+            (await f.CreateAsync("floor.area-copy", false, ct)).Require(Permission.ManageFloor);
             var source = await db.Areas.AsNoTracking().FirstOrDefaultAsync(a => a.Id == id && a.IsActive, ct) ?? throw new NotFoundException("Salon", id);
             var tables = await db.Tables.AsNoTracking().Where(t => t.AreaId == id && t.IsActive).OrderBy(t => t.SortOrder).ToListAsync(ct);
             // Math.Max(1, …) still validates the prefix when the source has no tables. In that
@@ -407,12 +407,12 @@ public static class EasySetupEndpoints
             await db.SaveChangesAsync(ct);
             return Results.Created($"/api/v1/floor/areas/{area.Id}", await AreaDtoAsync(db, area, ct));
         }).WithSummary("Salonu çoğaltır (aynı sayıda ve kişilikte masa).")
-          .RequirePermission(Permission.Floor).RequireLicenseCapability(LicenseCapability.Manage).AddEndpointFilter<IdempotencyFilter>()
+          .RequirePermission(Permission.ManageFloor).RequireLicenseCapability(LicenseCapability.Manage).AddEndpointFilter<IdempotencyFilter>()
           .PublishesFloorChanged("area", "created");
 
         g.MapDelete("/areas/{id:guid}", async (Guid id, bool? confirm, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
-            (await f.CreateAsync("floor.area-delete", false, ct)).Require(Permission.Floor);
+            (await f.CreateAsync("floor.area-delete", false, ct)).Require(Permission.ManageFloor);
             var area = await db.Areas.FirstOrDefaultAsync(a => a.Id == id, ct) ?? throw new NotFoundException("Salon", id);
             var tables = await db.Tables.Where(t => t.AreaId == id && t.IsActive).ToListAsync(ct);
             // A single table with an open order blocks removal of the whole area.
@@ -427,13 +427,13 @@ public static class EasySetupEndpoints
             await db.SaveChangesAsync(ct);
             return Results.NoContent();
         }).WithSummary("Salonu ve masalarını kaldırır (açık adisyonlu masa varsa 409 table_occupied).")
-          .RequirePermission(Permission.Floor).RequireLicenseCapability(LicenseCapability.Manage)
+          .RequirePermission(Permission.ManageFloor).RequireLicenseCapability(LicenseCapability.Manage)
           .PublishesFloorChanged("area", "removed");
 
         g.MapDelete("/tables/{id:guid}", async (Guid id, bool? confirm, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
             var ctx = await f.CreateAsync("floor.table-delete", false, ct);
-            ctx.Require(Permission.Floor);
+            ctx.Require(Permission.ManageFloor);
             var table = await db.Tables.FirstOrDefaultAsync(t => t.Id == id, ct) ?? throw new NotFoundException("Masa", id);
             if (table.CurrentOrderId is not null) throw new DomainException("table_occupied");
             // QR menü yayındayken masa ancak onayla (?confirm=true) kaldırılır.
@@ -445,13 +445,13 @@ public static class EasySetupEndpoints
             await QrMenuStore.SetTablePassiveAsync(db, id, false, ctx.Now, ctx.UserName, ct);
             return Results.NoContent();
         }).WithSummary("Masayı kaldırır (açık adisyonu varsa 409 table_occupied; QR kartı yayında ise 409 table_qr_printed — pasifleştirin ya da ?confirm=true).")
-          .RequirePermission(Permission.Floor).RequireLicenseCapability(LicenseCapability.Manage)
+          .RequirePermission(Permission.ManageFloor).RequireLicenseCapability(LicenseCapability.Manage)
           .PublishesFloorChanged("table", "removed");
 
         g.MapPost("/tables/{id:guid}/deactivate", async (Guid id, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
             var ctx = await f.CreateAsync("floor.table-deactivate", false, ct);
-            ctx.Require(Permission.Floor);
+            ctx.Require(Permission.ManageFloor);
             var table = await db.Tables.FirstOrDefaultAsync(t => t.Id == id, ct) ?? throw new NotFoundException("Masa", id);
             if (table.CurrentOrderId is not null) throw new DomainException("table_occupied");
             table.Update(table.Name, table.Capacity, table.SortOrder, table.PosX, table.PosY, false);
@@ -459,24 +459,24 @@ public static class EasySetupEndpoints
             // The passive mark is written after the table save. It is what later lists the table
             // under /tables/passive.
             await QrMenuStore.SetTablePassiveAsync(db, id, true, ctx.Now, ctx.UserName, ct);
-            return Mapping.ToDto(table);
+            return Mapping.ToDto(table, null);
         }).WithSummary("Masayı pasifleştirir: salonda görünmez, QR kodu geçerli kalır (açık adisyonlu masa 409 table_occupied).")
-          .RequirePermission(Permission.Floor).RequireLicenseCapability(LicenseCapability.Manage)
+          .RequirePermission(Permission.ManageFloor).RequireLicenseCapability(LicenseCapability.Manage)
           .PublishesFloorChanged("table", "deactivated");
 
         g.MapPost("/tables/{id:guid}/activate", async (Guid id, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
             var ctx = await f.CreateAsync("floor.table-activate", false, ct);
-            ctx.Require(Permission.Floor);
+            ctx.Require(Permission.ManageFloor);
             var table = await db.Tables.FirstOrDefaultAsync(t => t.Id == id, ct) ?? throw new NotFoundException("Masa", id);
             // A table cannot be reactivated inside an inactive area.
             if (!await db.Areas.AnyAsync(a => a.Id == table.AreaId && a.IsActive, ct)) throw new NotFoundException("Salon", table.AreaId);
             table.Update(table.Name, table.Capacity, table.SortOrder, table.PosX, table.PosY, true);
             await db.SaveChangesAsync(ct);
             await QrMenuStore.SetTablePassiveAsync(db, id, false, ctx.Now, ctx.UserName, ct);
-            return Mapping.ToDto(table);
+            return Mapping.ToDto(table, null);
         }).WithSummary("Pasif masayı yeniden etkinleştirir (salonda görünür).")
-          .RequirePermission(Permission.Floor).RequireLicenseCapability(LicenseCapability.Manage)
+          .RequirePermission(Permission.ManageFloor).RequireLicenseCapability(LicenseCapability.Manage)
           .PublishesFloorChanged("table", "activated");
 
         g.MapGet("/tables/passive", async (PosDbContext db, CancellationToken ct) =>
@@ -485,9 +485,9 @@ public static class EasySetupEndpoints
             // A table is listed only when it is inactive and also marked passive, so removed
             // tables never appear.
             return (await db.Tables.AsNoTracking().Where(t => !t.IsActive && passive.Contains(t.Id))
-                .OrderBy(t => t.SortOrder).ThenBy(t => t.Name).ToListAsync(ct)).Select(t => Mapping.ToDto(t)).ToList();
+                .OrderBy(t => t.SortOrder).ThenBy(t => t.Name).ToListAsync(ct)).Select(t => Mapping.ToDto(t, null)).ToList();
         }).WithSummary("Pasifleştirilmiş masalar (QR kartı geçerli).")
-          .RequirePermission(Permission.Floor);
+          .RequirePermission(Permission.ManageFloor);
     }
 
     /// <summary>Masa adı = ön ek + numara; en uzun ad 30 karakteri geçerse istek tümüyle
@@ -507,6 +507,6 @@ public static class EasySetupEndpoints
         var tables = await db.Tables.AsNoTracking().Where(t => t.AreaId == area.Id && t.IsActive)
             .OrderBy(t => t.SortOrder).ToListAsync(ct);
         return new AreaDto(area.Id, area.Name, area.SortOrder, area.ServiceChargePercent, area.IsActive,
-            tables.Select(t => Mapping.ToDto(t)).ToList());
+            tables.Select(t => Mapping.ToDto(t, null)).ToList());
     }
 }

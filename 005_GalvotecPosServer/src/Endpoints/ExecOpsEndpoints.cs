@@ -28,39 +28,39 @@ public static class ExecOpsEndpoints
         g.MapGet("/write-offs", ([AsParameters] ExecFilterQuery q, string? sort,
                 int? page, int? pageSize, ExecTableReportService s, CancellationToken ct) =>
             s.ReportAsync(q.ToFilter(), sort, page, pageSize, ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Masa elden çıkarma: masaya bağlı sipariş iptal/iade olayları; sayfalı satırlar.");
 
         // Masa yoğunluğu: ödeme anlık görüntüsünden zaman aşımı ve kullanım (yönetici kesitinde).
         g.MapGet("/table-density", ([AsParameters] ExecFilterQuery q,
                 ExecDensityReportService s, CancellationToken ct) => s.ReportAsync(q.ToFilter(), ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Masa yoğunluğu: ort./en uzun kapalı tutum, açık kalan, seyir/servis. ort.; zaman aşımı kaçırma.");
 
         // Kasa raporu (yönetici): tüm kasiyerlerin defterler capraz.
         g.MapGet("/cash", (ClaimsPrincipal user, [AsParameters] ExecFilterQuery q,
                 ExecCashReportService s, CancellationToken ct) => s.ReportAsync(user, q.ToFilter(), ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Kasa raporu (yönetici): tüm kasiyerlerin defterler capraz.");
         // Kasa raporu — oturum defteri.
         g.MapGet("/cash/sessions/{id:guid}", (ClaimsPrincipal user, Guid id, ExecCashReportService s,
                 CancellationToken ct) => s.SessionAsync(user, id, ct))
-            .RequirePermission(Core.Security.Permission.ProReports).WithSummary("Kasa raporu — oturum defteri.");
+            .RequirePermission(Permission.ViewReports).WithSummary("Kasa raporu — oturum defteri.");
         // userId, from and to are all optional query values, and nulls are passed through
         // unchanged. The caller's principal goes along too, so the service decides the cashier and
         // the date range.
         g.MapGet("/cash/statement", (ClaimsPrincipal user, Guid? userId, DateOnly? from, DateOnly? to,
                 ExecCashReportService s, CancellationToken ct) => s.StatementAsync(user, userId, from, to, ct))
-            .RequirePermission(Core.Security.Permission.ProReports).WithSummary("Kasa raporu — kasiyer hesap ekstresi.");
+            .RequirePermission(Permission.ViewReports).WithSummary("Kasa raporu — kasiyer hesap ekstresi.");
 
         // Raporlama ayarları alt sekmeleri (varsayılan filtreler); yalnızca Yönetmen/Sistem erişimi.
         g.MapGet("/settings", (ExecReportSettingsService s, CancellationToken ct) => s.GetDtoAsync(ct))
-            .RequirePermission(Core.Security.Permission.ManageReportSettings)
+            .RequirePermission(Permission.ManageSettings)
             .WithSummary("Raporlama ayarları (Filtreleme sekmesi).");
         // The request body is bound from JSON. This uses a stricter permission than the read-only
         // reports because it changes the default filters that every report starts from.
         g.MapPut("/settings", (ExecReportSettingsRequest r, ExecReportSettingsService s, CancellationToken ct) => s.SaveAsync(r, ct))
-            .RequirePermission(Core.Security.Permission.ManageReportSettings)
+            .RequirePermission(Permission.ManageSettings)
             .WithSummary("Raporlama ayarları kaydet (Filtreleme sekmesi).");
     }
 }

@@ -39,32 +39,32 @@ public static class ExecReportEndpoints
 
         // Görev 1 çekirdek uçları: filtre çubuğu seçenekleri + rapor zarfı.
         g.MapGet("/filter-options", (ClaimsPrincipal user, ExecReportService s, CancellationToken ct)
-                => s.FilterOptionsAsync(user, ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+                => s.GetFilterOptionsAsync(user, ct))
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Filtre çubuğu seçenekleri: alanlar, kategoriler, kullanıcılar, bugün, iş günü başlangıç saati, maliyet erişimi.");
 
         // Yönetici özeti: KPI'lar + önceki dönem + öngörü + ısı haritası + kategori payı + uyarılar.
         g.MapGet("/summary", (ClaimsPrincipal user, [AsParameters] ExecFilterQuery q,
                 ExecReportService s, CancellationToken ct) => s.SummaryAsync(user, q.ToFilter(), ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Yönetici özeti: KPI, önceki dönem, seri, ısı haritası, kategori payı, öngörü, uyarılar.");
 
         // Ürün performansı: en çok/kârlı/az satan kesitleri + menü mühendisliği + kategori + sayfalı satırlar.
         g.MapGet("/products", (ClaimsPrincipal user, [AsParameters] ExecFilterQuery q, ProductSort? sort,
                 int? page, int? pageSize, Guid? productId, string? search, ExecReportService s, CancellationToken ct)
-                => s.ProductsAsync(user, q.ToFilter(), sort ?? default, page, pageSize, productId, search, ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+                => s.Products(user, q.ToFilter(), productId, search, sort ?? default, page, pageSize, ct))
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Ürün performansı: en çok/en kârlı/en az satan, kategori, menü mühendisliği; sayfalı satırlar (sort, page, pageSize, productId, search).");
 
         // Personel raporu: garson/kasiyer bazında satış, adisyon, ortalama, ikram/iptal/indirim + önceki dönem.
         g.MapGet("/staff", (ClaimsPrincipal user, [AsParameters] ExecFilterQuery q, ExecReportService s,
-                CancellationToken ct) => s.StaffAsync(user, q.ToFilter(), ct))
-            .RequirePermission(Core.Security.Permission.ProReports)
+                CancellationToken ct) => s.GetStaffAsync(q.ToFilter(), ct))
+            .RequirePermission(Permission.ViewReports)
             .WithSummary("Personel raporu: garson/kasiyer bazında satış, adisyon, ortalama, ikram/iptal/indirim, önceki dönem.");
 
         // Stok öngörüsü: hız bazlı kalan gün, durum (Acil/Yakında/Yeterli/Veri yetersiz), öneri, koli, tedarikçi.
         g.MapGet("/stock-cover", (ExecReportService s, CancellationToken ct) => s.StockCoverAsync(ct))
-            .RequirePermission(Core.Security.Permission.ProReports).RequireLicenseModule(Licensing.LicenseModule.Stock)
+            .RequirePermission(Permission.ViewReports).RequireLicenseModule(Licensing.LicenseModule.Inventory)
             .WithSummary("Stok öngörüsü: kalem bazlı kalan gün, durum (Acil/Yakında/Yeterli/Veri yetersiz), öneri ve koli, tedarikçi.");
 
         // This is called with app, not g, so the ops endpoints get their own group and skip this

@@ -75,15 +75,15 @@ public static class FiscalCancelEndpoints
         // Cancellation listing and the latest reconciliation also pass PlanReportHistoryFilter,
         // which can limit access to past business dates by plan.
         fiscal.MapGet("/cancellations", (DateOnly? businessDate, OrderService s, CancellationToken ct) =>
-                s.ListFiscalCancellationsAsync(businessDate, ct))
-            .RequirePermission(Permission.FiscalOperate)
+                s.GetFiscalCancellationsAsync(businessDate, ct))
+            .RequirePermission(Permission.TakePayment)
             .AddEndpointFilter<PlanReportHistoryFilter>()
             .WithSummary("İş gününün Pavo fiş iptalleri (fişsiz iptal işaretli).");
 
         // A manual run compares register sales since the last Z report and records any mismatches,
         // so it is a write and uses POST.
         fiscal.MapPost("/reconcile", (FiscalReconciliationService s, CancellationToken ct) => s.RunManualAsync(ct))
-            .RequirePermission(Permission.FiscalOperate)
+            .RequirePermission(Permission.TakePayment)
             .WithSummary("Pavo ile karşılaştır: son Z'den beri Pavo satışları cihazdan sorgulanır, uyumsuzluklar kaydedilir.")
             .AllowWhenSalesClosed();
 
@@ -94,7 +94,7 @@ public static class FiscalCancelEndpoints
                     var run = await s.LatestAsync(businessDate, ct);
                     return run is null ? Results.NoContent() : Results.Ok(run);
                 })
-            .RequirePermission(Permission.FiscalOperate)
+            .RequirePermission(Permission.TakePayment)
             .AddEndpointFilter<PlanReportHistoryFilter>()
             .WithSummary("Son mutabakat turu (yoksa 204).");
 

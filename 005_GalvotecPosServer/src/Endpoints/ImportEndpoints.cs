@@ -18,7 +18,7 @@ public static class ImportEndpoints
     public static void MapImportEndpoints(this IEndpointRouteBuilder app)
     {
         var g = app.MapGroup("/api/v1/import").WithTags("İçe aktarma").AddEndpointFilter<ValidationFilter>()
-            .RequireAnyPermission(Permission.SettingsWrite, Permission.TablesManage);
+            .RequireAnyPermission(Permission.ManageSettings, Permission.ManageFloor);
 
         // Parse runs before building the template, so an unknown kind gives not-found and an
         // unlicensed kind is refused even for the template.
@@ -48,7 +48,7 @@ public static class ImportEndpoints
         // An unknown segment is treated as not-found rather than a validation error.
         if (!ImportKinds.TryParse(segment, out var kind)) throw new NotFoundException("İçe aktarma türü", segment);
         // Products are the only kind that works without the Stok module.
-        if (kind != ImportKind.Products) license.RequireModule(LicenseModule.Stok);
+        if (kind != ImportKind.Products) license.RequireModule(LicenseModule.Inventory);
         // Recipes need both checks: first the Stok module above, then the recipe-cost license.
         if (kind == ImportKind.Recipes) license.RequireRecipeCost();
         return kind;

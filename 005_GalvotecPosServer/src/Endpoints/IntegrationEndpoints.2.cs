@@ -1,13 +1,10 @@
 using System.Net;
 using System.Net.Http;
 using Galvotec.Pos.Contracts.Licensing;
-using Galvotec.Pos.Core.Commercial;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Licensing;
-using Galvotec.Pos.Server.Application;
-using Galvotec.Pos.Server.Application.Security;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Fiscal;
 using Galvotec.Pos.Server.Integration.Licensing;
@@ -28,7 +25,7 @@ public static partial class IntegrationEndpoints
             // All three setup routes run the same guard before touching the licence, so a claim
             // cannot be started or verified once setup is done or from a remote machine.
             await EnsureSetupActivationAllowedAsync(license, db, http, ct);
-            await license.ActivateAsync(r.LicenseKey, null, ct);
+            await license.SetupActivateAsync(r.LicenseKey, ct);
             db.AddSecurityEvent("lisans.etkinlestirildi", "License", "-", null);
             await db.SaveChangesAsync(ct);
             // Zero active terminals is passed because no client terminal exists before setup.
@@ -59,7 +56,7 @@ public static partial class IntegrationEndpoints
             await EnsureSetupActivationAllowedAsync(license, db, http, ct);
             // Activation happens only here, after the code is verified; the OTP step alone binds
             // nothing.
-            await license.ActivateFromClaimAsync(r.ClaimId, r.Code, ct);
+            await license.VerifySetupClaimAsync(r.ClaimId, r.Code, ct);
             db.AddSecurityEvent("lisans.eslestirildi", "License", "-", null);
             await db.SaveChangesAsync(ct);
             return ToDto(license, 0);
@@ -134,24 +131,9 @@ public static partial class IntegrationEndpoints
             .WithSummary("Deneme: bekleyen kodun aynısını e-postayla gönder (oturum başına bir kez).");
 
         // Deneme oluşturma sunucu bilgisayarından ve kurulum öncesi; 14 gün ÖKC kapalı.
-        g.MapPost("/trial/start", async (TrialStartRequestDto r, ServerLicense license, PosDbContext db, HttpContext http, CancellationToken ct) =>
-        {
-            await EnsureTrialAllowedAsync(license, db, http, ct);
-            // Phone is optional here: blank means no phone, but a non-blank value that fails
-            // normalisation is rejected rather than silently dropped.
-            var trialPhone = string.IsNullOrWhiteSpace(r.Phone) ? null : TrialPhone.Normalize(r.Phone);
-            if (!string.IsNullOrWhiteSpace(r.Phone) && trialPhone is null)
-            {
-                throw new RequestValidationException(new Dictionary<string, string[]>
-                {
-                    ["phone"] = ["Geçerli bir cep telefonu girin (05XX XXX XX XX)."]
-                });
-            }
-            await license.StartTrialAsync(trialPhone, OptionalText(r.Email), OptionalText(r.YearmontId), TrialKey(r), ct, r.WhatsAppTransferConsent);
-            db.AddSecurityEvent("deneme.baslatildi", "License", "-", null);
-            await db.SaveChangesAsync(ct);
-            return new TrialStartResultDto(true, ToDto(license, 0), "Ücretsiz deneme başlatıldı.");
-        }).AllowAnonymous().RequireRateLimiting("auth")
+        // The start itself is StartTrialAsync (IntegrationEndpoints.Licensing.cs): checks, sign-up and audit.
+        g.MapPost("/trial/start", (TrialStartRequestDto r, ServerLicense license, PosDbContext db, HttpContext http, CancellationToken ct) =>
+            StartTrialAsync(r, license, db, http, ct)).AllowAnonymous().RequireRateLimiting("auth")
             .WithSummary("Ücretsiz deneme başlat: bulut deneme lisansı (ÖKC kapalı, 14 gün). İnternet yoksa trial_offline.");
 
         g.MapPost("/check", async (ServerLicense license, PlanLimitService limits, CancellationToken ct) =>
@@ -203,43 +185,34 @@ public static partial class IntegrationEndpoints
         g.MapGet("/store/modules", async (ServerLicense license, IStoreClient store, CancellationToken ct) =>
         {
             RequirePurchasable(license);
-            // RequirePurchasable has just thrown if License is null, which is what makes the
-            // null-forgiving access hold.
-            var r = await store.GetModulesAsync(license.Current.License!, ct);
-            // A successful result with no data is treated the same as a failure.
-            return r.Ok && r.Data is not null
-                ? r.Data
-                : throw new DomainException("store_request_failed", r.Message);
-        }).RequirePermission(Permission.SettingsEdit).WithSummary("Modüller: lisanstaki açık/kapalı, açıklama ve yıllık fiyat (Store).");
+            // RequirePurchasable has just refused trials and a missing licence, so the prices are
+            // real and the list is not a trial's. A store failure throws from the client.
+            var catalog = await store.GetModulesAsync(ct);
+            return new StoreModulesDto(StoreModuleDtos(catalog, license.Current), true, false, license.TrialPurchaseUrl, null);
+        }).RequirePermission(Permission.ManageSettings).WithSummary("Modüller: lisanstaki açık/kapalı, açıklama ve yıllık fiyat (Store).");
 
         g.MapGet("/store/module-quote", async (LicensedModule module, ServerLicense license, IStoreClient store, CancellationToken ct) =>
         {
             RequirePurchasable(license);
-            var r = await store.GetModuleQuoteAsync(license.Current.License!, module, ct);
-            return r.Ok && r.Data is not null
-                ? r.Data
-                : throw new DomainException("store_request_failed", r.Message);
-        }).RequirePermission(Permission.SettingsEdit).RequireRateLimiting("auth").WithSummary("Ek modül kıst teklifi (ana üyelik bitişine kadar) + kısa ömürlü ödeme bağlantısı.");
+            return await store.GetModuleQuoteAsync((LicenseModule)module, ct);
+        }).RequirePermission(Permission.ManageSettings).RequireRateLimiting("auth").WithSummary("Ek modül kıst teklifi (ana üyelik bitişine kadar) + kısa ömürlü ödeme bağlantısı.");
 
         // Tam yenileme: ana üyelik + tüm ek modüller tek tutar.
         g.MapGet("/store/renewal-quote", async (ServerLicense license, IStoreClient store, CancellationToken ct) =>
         {
             RequirePurchasable(license);
-            var r = await store.GetRenewalQuoteAsync(license.Current.License!, ct);
-            return r.Ok && r.Data is not null
-                ? r.Data
-                : throw new DomainException("store_request_failed", r.Message);
-        }).RequirePermission(Permission.SettingsEdit).RequireRateLimiting("auth").WithSummary("Üyelik yenileme teklifi (ana üyelik + tüm ek modüller tek tutar).");
+            return await store.GetRenewalQuoteAsync(ct);
+        }).RequirePermission(Permission.ManageSettings).RequireRateLimiting("auth").WithSummary("Üyelik yenileme teklifi (ana üyelik + tüm ek modüller tek tutar).");
 
         // F005 — paket yükseltme: kalan sürenin fark teklifi.
-        g.MapGet("/store/upgrade-quote", async (string plan, ServerLicense license, IStoreClient store, CancellationToken ct) =>
+        g.MapGet("/store/upgrade-quote", async (string edition, ServerLicense license, IStoreClient store, CancellationToken ct) =>
         {
             RequirePurchasable(license);
-            var r = await store.GetUpgradeQuoteAsync(license.Current.License!, plan, ct);
-            return r.Ok && r.Data is not null
-                ? r.Data
-                : throw new DomainException("store_request_failed", r.Message);
-        }).RequirePermission(Permission.SettingsEdit).RequireRateLimiting("auth").WithSummary("Paket yükseltme teklifi (kalan sürenin fark tutarı; bitiş tarihi aynı).");
+            // Names match without case; a number with no matching edition is refused.
+            if (!Enum.TryParse<Edition>(edition, true, out var target) || !Enum.IsDefined(target))
+                throw new RequestValidationException(new Dictionary<string, string[]> { ["edition"] = ["Paket: Starter, Professional ya da Enterprise."] });
+            return await store.GetUpgradeQuoteAsync(target, ct);
+        }).RequirePermission(Permission.ManageSettings).RequireRateLimiting("auth").WithSummary("Paket yükseltme teklifi (kalan sürenin fark tutarı; bitiş tarihi aynı).");
     }
 
     /// <summary>Satın alma yalnız etkin, deneme olmayan lisansla yapılır.</summary>
@@ -260,22 +233,21 @@ public static partial class IntegrationEndpoints
         var s = license.Current;
         var c = s.Capabilities;
         var lic = s.License;
-        return new LicenseStatusDto(license.Mode, s.State, s.Message,
+        return new LicenseStatusDto(license.Mode, (LicenseStateCode)s.State, s.Message,
             s.IsOperational, s.IsFullyValid, s.IsRestricted,
             new LicenseCapabilitiesDto(
                 c.CanSell, c.CanCloseDay, c.CanOpenNewDay, c.CanUseFiscalDevice, c.CanManage,
                 c.CanAdvancedReport, c.CanSettleOpenOrders, c.CanViewData, c.CanCloseOutWithManagerPin),
             s.Modules.OrderBy(m => (int)m)
-                .Select(m => new LicensedModuleDto(m, ModuleCatalog.DisplayName(m))).ToList(),
+                .Select(m => new LicensedModuleDto((LicensedModule)m, ModuleCatalog.DisplayName(m))).ToList(),
             s.Warnings, s.RefreshRecommended, lic?.Serial, lic?.TenantName,
             lic is null ? null : ModuleCatalog.DisplayName(lic.Edition), lic?.Type.ToString(),
             MaxTerminals(s), activeTerminals, lic?.ExpiresAt, lic?.LeaseExpiresAt, lic?.RefreshAfter, DateTimeOffset.UtcNow,
-            ModuleCatalog.All.OrderBy(m => (int)m)
-                .Select(m => new LicenseCatalogModuleDto(m, ModuleCatalog.DisplayName(m), s.Modules.Contains(m))).ToList(),
+            SupportedModuleDtos(s),
             lic?.LicenseId,
             s.IsTrial, s.TrialEndsAt, s.IsTrial ? s.DaysUntil(s.TrialEndsAt) : null,
             // F004 — yenileme: son ödeme tarihi + grace kalan gün (en az 1).
-            s.GraceEndsAt, s.State == LicenseState.Grace ? Math.Max(1, s.DaysUntil(s.GraceEndsAt) ?? 1) : null,
+            s.GraceEndsAt, s.State == LicenseState.SubscriptionGrace ? Math.Max(1, s.DaysUntil(s.GraceEndsAt) ?? 1) : null,
             license.TrialPurchaseUrl,
             PlanInfo(license, usage),
             FiscalLinkInfo(license),

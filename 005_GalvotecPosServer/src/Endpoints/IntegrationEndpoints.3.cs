@@ -48,7 +48,7 @@ public static partial class IntegrationEndpoints
                 q.Item1,
                 q.Item2,
                 q.Item3);
-        }).RequireAnyPermission(Permission.SaleRead, Permission.MenuEdit);
+        }).RequireAnyPermission(Permission.ViewReports, Permission.ManageMenu);
 
         // Lisans gerektiren uçlar.
         var licensedGrp = grp.MapGroup("").RequireLicenseModule(LicenseModule.Delivery);
@@ -56,9 +56,9 @@ public static partial class IntegrationEndpoints
         // Without query values the list shows only active orders and at most 100 of them.
         licensedGrp.MapGet("/orders", (bool? activeOnly, DeliveryOrderStatus? status, int? take, DeliveryOrderService s,
                 CancellationToken ct)
-            => s.ListAsync(activeOnly ?? true, status, take ?? 100, ct)).RequirePermission(Permission.SaleRead);
+            => s.ListAsync(status, activeOnly ?? true, take ?? 100, ct)).RequirePermission(Permission.ViewReports);
         licensedGrp.MapGet("/orders/{id:guid}", (Guid id, DeliveryOrderService s, CancellationToken ct)
-            => s.GetAsync(id, ct)).RequirePermission(Permission.SaleRead);
+            => s.GetAsync(id, ct)).RequirePermission(Permission.ViewReports);
 
         // Status-change endpoints carry no RequirePermission of their own; only the group's
         // license requirement and filter apply here, plus whatever ChangeStatusAsync checks.
@@ -69,26 +69,26 @@ public static partial class IntegrationEndpoints
         // Reject and cancel share RejectDeliveryOrderRequest; only the target status differs.
         licensedGrp.MapPost("/orders/{id:guid}/reject", (Guid id, RejectDeliveryOrderRequest r, DeliveryOrderService s,
                 CancellationToken ct)
-            => s.ChangeStatusAsync(id, ChannelOrderStatus.Rejected, reason: r.Reason, customReason: r.CustomReason, ct: ct));
+            => s.ChangeStatusAsync(id, ChannelOrderStatus.Rejected, reason: r.Reason, customReason: r.Note, ct: ct));
 
         // Kabul sonrası iptal — mutfağa gitmiş ürünler varsa onay PIN'i zorunlu.
         licensedGrp.MapPost("/orders/{id:guid}/cancel", (Guid id, RejectDeliveryOrderRequest r,
                 DeliveryOrderService s, CancellationToken ct)
             => s.ChangeStatusAsync(id, ChannelOrderStatus.Cancelled, reason: r.Reason,
-                customReason: r.CustomReason, ct: ct))
+                customReason: r.Note, ct: ct))
             .WithSummary("Kabul sonrası iptal (mutfağa gitmiş ürün varsa OrderVoid + X-Approval-Pin).");
 
         licensedGrp.MapPost("/orders/{id:guid}/preparing", (Guid id, DeliveryOrderService s, CancellationToken ct)
             => s.ChangeStatusAsync(id, ChannelOrderStatus.Preparing, ct: ct));
         licensedGrp.MapPost("/orders/{id:guid}/ready", (Guid id, DeliveryOrderService s, CancellationToken ct)
-            => s.ChangeStatusAsync(id, ChannelOrderStatus.ReadyForPickup, ct: ct));
+            => s.ChangeStatusAsync(id, ChannelOrderStatus.Ready, ct: ct));
         licensedGrp.MapPost("/orders/{id:guid}/on-the-way", (Guid id, DeliveryOrderService s, CancellationToken ct)
             => s.ChangeStatusAsync(id, ChannelOrderStatus.OnTheWay, ct: ct))
             .WithSummary("Restoran kuryesi yola çıktı.");
-        // ReadyForCourier covers handing to the channel's courier or a pickup customer, while
+        // HandedToCourier covers handing to the channel's courier or a pickup customer, while
         // on-the-way is for the restaurant's own courier.
         licensedGrp.MapPost("/orders/{id:guid}/handed-to-courier", (Guid id, DeliveryOrderService s, CancellationToken ct)
-            => s.ChangeStatusAsync(id, ChannelOrderStatus.ReadyForCourier, ct: ct))
+            => s.ChangeStatusAsync(id, ChannelOrderStatus.HandedToCourier, ct: ct))
             .WithSummary("Kanal kuryesine / gel-al müşterisine teslim.");
         licensedGrp.MapPost("/orders/{id:guid}/delivered", (Guid id, DeliveryOrderService s, CancellationToken ct)
             => s.ChangeStatusAsync(id, ChannelOrderStatus.Delivered, ct: ct))
@@ -104,13 +104,13 @@ public static partial class IntegrationEndpoints
         // erişim normal siparişlerle aynı.
         licensedGrp.MapPost("/orders/{id:guid}/relay-rejection/ack", (Guid id, DeliveryOrderService s, CancellationToken ct)
                     => s.AcknowledgeRelayRejectionAsync(id, ct))
-                .RequirePermission(Permission.SaleRead)
+                .RequirePermission(Permission.ViewReports)
                 .WithSummary("Kanalın kalıcı durum reddi uyarısını kapatır (kim kapattığı denetim kaydında).");
 
         // Kuryeler.
         licensedGrp.MapGet("/couriers", (bool? activeOnly, CourierService s, CancellationToken ct)
                     => s.ListAsync(activeOnly != true, ct))
-                .RequirePermission(Permission.SaleRead)
+                .RequirePermission(Permission.ViewReports)
                 .WithSummary("Kurye listesi (ad, aktif, kimlik, maskeli telefon, araç tipi). activeOnly=true → yalnız aktifler.");
         // Creation returns 201 with the new courier's location.
         licensedGrp.MapPost("/couriers", async (CourierRequest r, CourierService s, CancellationToken ct) =>
@@ -118,18 +118,18 @@ public static partial class IntegrationEndpoints
                         var c = await s.CreateAsync(r, ct);
                         return Results.Created($"/api/v1/delivery/couriers/{c.Id}", c);
                     })
-                .RequirePermission(Permission.MenuEdit)
+                .RequirePermission(Permission.ManageMenu)
                 .RequireLicenseCapability(LicenseCapability.Manage)
                 .WithSummary("Kurye ekle.");
         // The detail view shows the unmasked phone, so it requires MenuEdit, unlike the list,
         // which needs only SaleRead and masks the phone.
         licensedGrp.MapGet("/couriers/{id:guid}", (Guid id, CourierService s, CancellationToken ct)
                     => s.GetAsync(id, ct))
-                .RequirePermission(Permission.MenuEdit)
+                .RequirePermission(Permission.ManageMenu)
                 .WithSummary("Kurye ayrıntısı (telefon açık; düzenleme ekranı).");
         licensedGrp.MapPut("/couriers/{id:guid}", (Guid id, CourierRequest r, CourierService s, CancellationToken ct)
                     => s.UpdateAsync(id, r, ct))
-                .RequirePermission(Permission.MenuEdit)
+                .RequirePermission(Permission.ManageMenu)
                 .RequireLicenseCapability(LicenseCapability.Manage)
                 .WithSummary("Kurye güncelle (telefon: null = değişmez, \"\" = sil).");
         // Delete only deactivates the courier, so past orders can still refer to it; the response
@@ -139,33 +139,33 @@ public static partial class IntegrationEndpoints
                         await s.DeactivateAsync(id, ct);
                         return Results.NoContent(); // silme yok — pasifleştir
                     })
-                .RequirePermission(Permission.MenuEdit)
+                .RequirePermission(Permission.ManageMenu)
                 .RequireLicenseCapability(LicenseCapability.Manage)
                 .WithSummary("Kurye pasifleştir (silme yok).");
         // Active couriers missing from the submitted list are deactivated, so sending a partial
         // list switches off the rest.
         licensedGrp.MapPut("/couriers", (UpsertDeliveryCouriersRequest r, CourierService s, CancellationToken ct)
                     => s.UpsertAllAsync(r, ct)) // Eski toplu uç (Desktop v2): adına göre ekle/güncelle
-                .RequirePermission(Permission.MenuEdit)
+                .RequirePermission(Permission.ManageMenu)
                 .RequireLicenseCapability(LicenseCapability.Manage)
                 .WithSummary("Eski toplu uç (Desktop v2): ada göre ekle/güncelle; listede olmayan aktifler pasifleşir.");
 
         // Otomatik kabul ayarları
         licensedGrp.MapGet("/settings", (DeliveryOrderService s, CancellationToken ct) => s.GetAutoAcceptAsync(ct))
-            .RequirePermission(Permission.MenuEdit);
-        // The store-status endpoint also writes through SaveAutoAcceptAsync, so both paths change
+            .RequirePermission(Permission.ManageMenu);
+        // The store-status endpoint also writes through SetAutoAcceptAsync, so both paths change
         // the same settings record.
         licensedGrp.MapPut("/settings", (DeliveryAutoAcceptDto r, DeliveryOrderService s, CancellationToken ct)
-                => s.SaveAutoAcceptAsync(r, ct))
-            .RequirePermission(Permission.MenuEdit)
+                => s.SetAutoAcceptAsync(r, ct))
+            .RequirePermission(Permission.ManageMenu)
             .RequireLicenseCapability(LicenseCapability.Manage);
 
         // Kanal menü eşleştirmesi (menü yöneticisi işi).
-        licensedGrp.MapGet("/menu-mappings", (DeliveryChannel? channel, DeliveryOrderService s, CancellationToken ct)
-                => s.ListMappingsAsync(channel, ct)).RequirePermission(Permission.AdminMenu);
+        licensedGrp.MapGet("/menu-mappings", (Galvotec.Pos.Contracts.Delivery.DeliveryChannel? channel, DeliveryOrderService s, CancellationToken ct)
+                => s.ListMenuMappingsAsync(channel, ct)).RequirePermission(Permission.ManageSettings);
         licensedGrp.MapPut("/menu-mappings", (UpsertChannelMenuMappingsRequest r, DeliveryOrderService s, CancellationToken ct)
-                => s.UpsertMappingsAsync(r, ct))
-            .RequirePermission(Permission.AdminMenu)
+                => s.UpsertMenuMappingsAsync(r, ct))
+            .RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage);
         // Deleting a mapping returns 204 with no body.
         licensedGrp.MapDelete("/menu-mappings/{id:guid}", async (Guid id, DeliveryOrderService s, CancellationToken ct) =>
@@ -173,7 +173,7 @@ public static partial class IntegrationEndpoints
                 await s.DeleteMappingAsync(id, ct);
                 return Results.NoContent();
             })
-            .RequirePermission(Permission.AdminMenu)
+            .RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage);
 
         // Menü + fiyat → kanal köprüsü.
@@ -185,11 +185,11 @@ public static partial class IntegrationEndpoints
                 OpContextFactory f,
                 CancellationToken ct) =>
             {
-                (await f.CreateAsync("delivery.menu-sync", false, ct)).Require(Permission.AdminMenu);
+                (await f.CreateAsync("delivery.menu-sync", false, ct)).Require(Permission.ManageSettings);
                 // The relay state is checked before the exclusive section, so an offline relay
                 // fails fast with delivery_relay_offline and never builds a snapshot or takes the
                 // channel sync slot.
-                if (relay.State != RelayConnectionState.Online)
+                if (relay.State != RelayConnectionState.Connected)
                     throw new DomainException("delivery_relay_offline", relay.State.ToString());
                 // Yayın bayrağı açıksa kanal da aynı ürün şeridiyle satılır.
                 return await channelSync.ExclusiveAsync(async c =>
@@ -203,31 +203,31 @@ public static partial class IntegrationEndpoints
                     // Snapshot building and the relay push run inside ExclusiveAsync, so a
                     // concurrent availability sync cannot interleave between computing the strip
                     // and sending it.
-                    var snapshot = await s.BuildMenuSnapshotAsync(c, stripFilter);
+                    var snapshot = await s.BuildMenuSnapshotAsync(stripFilter, c);
                     return await relay.SyncMenuAsync(snapshot, c);
                 }, ct);
             })
-            .RequirePermission(Permission.AdminMenu);
+            .RequirePermission(Permission.ManageSettings);
 
         // Şube mağaza durumu → kanal köprüsü. Yerel ayar kaydedilir; köprü çevrimdışıysa istek reddedilir.
         licensedGrp.MapPost("/store-status", async (
                 DeliveryStoreStatusRequest r, DeliveryOrderService s, IDeliveryRelay relay,
                 OpContextFactory f, CancellationToken ct) =>
             {
-                (await f.CreateAsync("delivery.store-status", false, ct)).Require(Permission.MenuEdit);
+                (await f.CreateAsync("delivery.store-status", false, ct)).Require(Permission.ManageMenu);
                 // The local StoreOpen flag is saved before the relay check, so with the relay
                 // offline the request still fails but the branch setting keeps the new value;
                 // moving the check above this line would change that.
                 var current = await s.GetAutoAcceptAsync(ct);
                 // The with expression copies every other auto-accept field unchanged and only
                 // overrides StoreOpen.
-                await s.SaveAutoAcceptAsync(current with { StoreOpen = r.IsOpen }, ct);
-                if (relay.State != RelayConnectionState.Online)
+                await s.SetAutoAcceptAsync(current with { StoreOpen = r.IsOpen }, ct);
+                if (relay.State != RelayConnectionState.Connected)
                     throw new DomainException("delivery_relay_offline", relay.State.ToString());
                 // CloseForMinutes is passed to the relay only; it is not stored in the local
                 // auto-accept settings.
                 return Results.Ok(await relay.SetStoreStatusAsync(r.IsOpen, r.CloseForMinutes, ct));
             })
-            .RequirePermission(Permission.MenuEdit);
+            .RequirePermission(Permission.ManageMenu);
     }
 }

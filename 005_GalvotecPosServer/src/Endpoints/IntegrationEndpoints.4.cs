@@ -5,30 +5,18 @@ using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.SystemInfo;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Crypto;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Server.Audit;
 using Galvotec.Pos.Server.Branch;
-using Galvotec.Pos.Server.Delivery;
-using Galvotec.Pos.Server.Delivery.Channels;
-using Galvotec.Pos.Server.Fiscal;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration;
-using Galvotec.Pos.Server.Integration.Backup;
 using Galvotec.Pos.Server.Integration.Fiscal;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Integration.Loyalty;
 using Galvotec.Pos.Server.Integration.Printing;
-using Galvotec.Pos.Server.Integration.Reports;
 using Galvotec.Pos.Server.Menu;
 using Galvotec.Pos.Server.Plans;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Pos.Server.Super;
-using Galvotec.Pos.Server.Super.Licensing;
-using Galvotec.Pos.Server.Updates;
-using Galvotec.Pos.Server.Users;
-using Galvotec.Update.Core;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Options;
 
@@ -43,13 +31,13 @@ public static partial class IntegrationEndpoints
 	{
 		// Dış sistem anahtarları (paket servis / sadakat API anahtarı): yalnız sunucu
 		// bilgisayarının kendisinden (ConnectionInfo.RemoteIpAddress) ve
-		// <see cref="Permission.IntegrationManage"/> izniyle kurulur. DPAPI ile
+		// <see cref="Permission.ManageSettings"/> izniyle kurulur. DPAPI ile
 		// saklanır; yanıtta geri dönmez.
 		app.MapPut("/api/v1/integrations/secrets/{name}", async (string name, SetIntegrationSecretRequest r,
 		    HttpContext http, IntegrationSecrets secrets, OpContextFactory f, PosDbContext db, CancellationToken ct) =>
 			{
 				(await f.CreateAsync("integration.secret", false, ct))
-				    .Require(Permission.IntegrationManage);
+				    .Require(Permission.ManageSettings);
 				// Permission is checked first, then the caller's address, so a call from another
 				// machine fails even for a user who holds IntegrationManage.
 				if (!NetworkAccess.IsLocalMachine(http.Connection.RemoteIpAddress))
@@ -67,7 +55,7 @@ public static partial class IntegrationEndpoints
 			})
 		    .WithTags("Sistem")
 		    .AddEndpointFilter<ValidationFilter>()
-		    .RequirePermission(Permission.IntegrationManage)
+		    .RequirePermission(Permission.ManageSettings)
 		    .LicenseExempt()
 		    .WithSummary("Paket servis cihaz anahtarı / sadakat API anahtarı (yalnız sunucu bilgisayarından; DPAPI ile saklanır, geri okunmaz).");
 	}

@@ -2,10 +2,8 @@ using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Licensing;
-using Galvotec.Pos.Contracts.Network;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Printing;
-using Galvotec.Pos.Contracts.Updates;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Security;
@@ -52,7 +50,7 @@ public static partial class IntegrationEndpoints
                     };
                     return dto;
                 })
-             .RequirePermission(Permission.LicenseView);
+             .RequirePermission(Permission.ManageSettings);
 
             app.MapPost("/api/license/upgrade-intent",
                 async (ServerLicense license, TrialSupportRequests requests, OpContextFactory f,
@@ -68,7 +66,7 @@ public static partial class IntegrationEndpoints
                 async (ServerLicense license, TrialSupportRequests requests, OpContextFactory f,
                     CancellationToken ct) =>
                 {
-                    (await f.CreateAsync("license.fiscal-support", ct: ct)).Require(Permission.LicenseManage);
+                    (await f.CreateAsync("license.fiscal-support", ct: ct)).Require(Permission.ManageSettings);
                     // Fiscal support can only be requested on the free plan. Any other plan gets
                     // validation_failed, which surfaces as 422.
                     if (!license.IsFreePlan)
@@ -79,14 +77,14 @@ public static partial class IntegrationEndpoints
                         message = "Destek talebiniz alındı. Destek ekibimiz yazarkasa kurulumu için sizi arayacak.",
                     });
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status422UnprocessableEntity);
 
             app.MapPost("/api/license/activate",
                 async (ActivateLicenseRequest r, ServerLicense license, OpContextFactory f,
                     PosDbContext db, BranchService branch, CancellationToken ct) =>
                 {
-                    (await f.CreateAsync("license.activate", ct: ct)).Require(Permission.LicenseManage);
+                    (await f.CreateAsync("license.activate", ct: ct)).Require(Permission.ManageSettings);
                     // The result is discarded on purpose. The license state is read back through
                     // ToDto below, and a failed activation throws before setup is marked complete.
                     _ = await license.ActivateAsync(r.KeyText, ct);
@@ -96,45 +94,45 @@ public static partial class IntegrationEndpoints
                     var active = await db.Devices.CountAsync(d => d.IsActive, ct);
                     return ToDto(license, active);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status422UnprocessableEntity);
 
             app.MapPost("/api/license/refresh",
                 async (ServerLicense license, OpContextFactory f, PosDbContext db, CancellationToken ct) =>
                 {
-                    (await f.CreateAsync("license.refresh", ct: ct)).Require(Permission.LicenseManage);
+                    (await f.CreateAsync("license.refresh", ct: ct)).Require(Permission.ManageSettings);
                     // The refresh runs before the device count so the DTO reflects the refreshed
                     // license. A failure throws and no DTO is returned.
                     await license.RefreshOnlineAsync(ct);
                     var active = await db.Devices.CountAsync(d => d.IsActive, ct);
                     return ToDto(license, active);
                 })
-             .RequirePermission(Permission.LicenseManage);
+             .RequirePermission(Permission.ManageSettings);
 
             app.MapPost("/api/license/offline-challenge",
                 async (OfflineChallengeRequest r, ServerLicense license, OpContextFactory f,
                     CancellationToken ct) =>
                 {
-                    (await f.CreateAsync("license.offline-challenge", ct: ct)).Require(Permission.LicenseManage);
+                    (await f.CreateAsync("license.offline-challenge", ct: ct)).Require(Permission.ManageSettings);
                     // RequestedDays is passed through unchanged. Any range check happens inside
                     // CreateOfflineChallenge.
                     return license.CreateOfflineChallenge(r.RequestedDays);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status422UnprocessableEntity);
 
             app.MapPost("/api/license/activate-offline",
                 async (ApplyOfflineResponseRequest r, ServerLicense license, OpContextFactory f,
                     PosDbContext db, CancellationToken ct) =>
                 {
-                    (await f.CreateAsync("license.activate-offline", ct: ct)).Require(Permission.LicenseManage);
+                    (await f.CreateAsync("license.activate-offline", ct: ct)).Require(Permission.ManageSettings);
                     // The offline token and the key text are applied together, and the returned
                     // value is discarded. The DTO is rebuilt from the license state afterwards.
                     _ = await license.ApplyOfflineResponseAsync(r.Token, r.KeyText, ct);
                     var active = await db.Devices.CountAsync(d => d.IsActive, ct);
                     return ToDto(license, active);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status422UnprocessableEntity);
 
             // Mobil kurulum — şube hazır değilken, paket yönetim yetkisi olmadan çalışmalı.
@@ -262,7 +260,7 @@ public static partial class IntegrationEndpoints
                         note
                     );
                 })
-             .RequirePermission(Permission.LicenseView)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status401Unauthorized);
 
             // Tek bir modül için bu lisansa özel teklif.
@@ -275,7 +273,7 @@ public static partial class IntegrationEndpoints
                     RequirePurchasable(license);
                     return await store.GetModuleQuoteAsync(module, ct);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status401Unauthorized)
              .ProducesProblem(StatusCodes.Status409Conflict, "text/plain"); // depoya ulaşılamadı
 
@@ -286,7 +284,7 @@ public static partial class IntegrationEndpoints
                     RequirePurchasable(license);
                     return await store.GetRenewalQuoteAsync(ct);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status401Unauthorized)
              .ProducesProblem(StatusCodes.Status409Conflict, "text/plain");
 
@@ -302,7 +300,7 @@ public static partial class IntegrationEndpoints
                     RequirePurchasable(license);
                     return await store.GetQuoteAsync(edition, ct);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status401Unauthorized)
              .ProducesProblem(StatusCodes.Status409Conflict, "text/plain");
 
@@ -317,7 +315,7 @@ public static partial class IntegrationEndpoints
                     CancellationToken ct
                 ) =>
                 {
-                    (await f.CreateAsync("license.key", ct: ct)).Require(Permission.LicenseManage);
+                    (await f.CreateAsync("license.key", ct: ct)).Require(Permission.ManageSettings);
                     // The whole raw body is buffered because the key is read as bytes, not bound
                     // from JSON. 64 KiB is only the starting capacity and the stream grows past
                     // it.
@@ -337,7 +335,7 @@ public static partial class IntegrationEndpoints
                     var active = await db.Devices.CountAsync(d => d.IsActive, ct);
                     return ToDto(license, active);
                 })
-             .RequirePermission(Permission.LicenseManage)
+             .RequirePermission(Permission.ManageSettings)
              .ProducesProblem(StatusCodes.Status422UnprocessableEntity);
         }
     }

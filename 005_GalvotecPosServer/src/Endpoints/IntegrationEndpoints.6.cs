@@ -13,7 +13,6 @@ using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Printing.Queue;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
-using Galvotec.Pos.Server.Integration.Notifications;
 using Galvotec.Pos.Server.Integration.Printing;
 using Galvotec.Pos.Server.Security;
 using Microsoft.EntityFrameworkCore;
@@ -33,14 +32,14 @@ public static partial class IntegrationEndpoints
       ServerLicense license, PosDbContext db,
       Branch.BranchService branch, CancellationToken ct)
   {
-    (await f.CreateAsync("license.activate", false, ct)).Require(Permission.LicenseManage);
+    (await f.CreateAsync("license.activate", false, ct)).Require(Permission.ManageSettings);
     await license.ActivateAsync(r.LicenseKey, ct);
     // The event is logged after activation so it records the new licence id; "-" stands in when no
     // licence is present.
     db.AddSecurityEvent("license.activate", "License", license.Current.License?.LicenseId.ToString() ?? "-");
     await db.SaveChangesAsync(ct);
     // A branch code is ensured only once the multi-branch module is enabled by the new licence.
-    if (license.Has(LicenseModule.MultiBranch))
+    if (license.Has(LicenseModule.MultiLocation))
       await branch.EnsureAutomaticCodeAsync(ct: ct);
     // Only active devices count toward usage.
     var devices = await db.Devices.CountAsync(d => d.IsActive, ct);
@@ -51,7 +50,7 @@ public static partial class IntegrationEndpoints
       OpContextFactory f, ApplyOfflineResponseRequest r,
       ServerLicense license, PosDbContext db, CancellationToken ct)
   {
-    (await f.CreateAsync("license.offline-apply", false, ct)).Require(Permission.LicenseManage);
+    (await f.CreateAsync("license.offline-apply", false, ct)).Require(Permission.ManageSettings);
     // Unlike online activation, this call takes no cancellation token.
     await license.ApplyOfflineResponseAsync(r.Challenge, r.Response);
     db.AddSecurityEvent("license.offline-apply", "License", license.Current.License?.LicenseId.ToString() ?? "-");

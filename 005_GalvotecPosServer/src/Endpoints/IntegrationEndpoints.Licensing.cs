@@ -2,7 +2,6 @@ using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Licensing;
-using Galvotec.Pos.Server.Domain;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Endpoints;
@@ -60,12 +59,12 @@ public static partial class IntegrationEndpoints
     }
 
     private static IReadOnlyList<StoreModuleDto> StoreModuleDtos(Server.Integration.Licensing.StoreCatalog? catalog, LicenseStatus s)
-        => ModuleCatalog.Supported.Select(m =>
+        => ModuleCatalog.All.Select(m =>
         {
             var item = catalog?.Items.FirstOrDefault(i => i.Module == m);
             var owned = s.Modules.Contains(m);
             return new StoreModuleDto(
-                m,
+                (LicensedModule)m,
                 item?.DisplayName ?? ModuleCatalog.DisplayName(m),
                 item?.Description ?? Server.Integration.Licensing.ModuleTexts.Description(m),
                 item?.AnnualPrice,
@@ -77,7 +76,7 @@ public static partial class IntegrationEndpoints
 
     /// <summary>Sunucu Türkçe metni tek yerden üretir: ModuleCatalog.DisplayName'i okur.</summary>
     private static IReadOnlyList<LicenseCatalogModuleDto> SupportedModuleDtos(LicenseStatus s)
-        => ModuleCatalog.Supported.Select(m => new LicenseCatalogModuleDto(m, ModuleCatalog.DisplayName(m), s.Modules.Contains(m))).ToList();
+        => ModuleCatalog.All.Select(m => new LicenseCatalogModuleDto((LicensedModule)m, ModuleCatalog.DisplayName(m), s.Modules.Contains(m))).ToList();
 
     private static async Task<FiscalStatusDto> WithPavoReceiptInfoAsync(FiscalStatusDto dto, PosDbContext db, CancellationToken ct)
     {

@@ -20,7 +20,7 @@ public static class InventoryEndpoints
         // The validation filter and the Stock licence module are attached here once, so every
         // stock route below gets both, including the count and report subgroups.
         var g = app.MapGroup("/api/v1/stock").WithTags("Stok").AddEndpointFilter<ValidationFilter>()
-            .RequireLicenseModule(LicenseModule.Stock);
+            .RequireLicenseModule(LicenseModule.Inventory);
 
         var items = g.MapGroup("/items").RequireManageForWrites();
         // Reads accept either StockView or StockCount, so a user who may only count can still look
@@ -232,15 +232,15 @@ public static class InventoryEndpoints
         reports.MapGet("/variance", (DateOnly? from, DateOnly? to, Guid? warehouseId, InventoryQueries q, CancellationToken ct) => q.VarianceAsync(from, to, warehouseId, ct)).RequirePermission(Permission.StockView).RequireRecipeCost().WithSummary("Reçeteye göre teorik tüketim vs sayım farkı (Karar 194: Reçete ve maliyet).");
         // StockView and CashReport are chained as separate requirements, so a user with only one
         // of them does not get through.
-        reports.MapGet("/recipe-costs", (InventoryQueries q, CancellationToken ct) => q.RecipeCostsAsync(ct)).RequirePermission(Permission.StockView).RequirePermission(Permission.CashReport).RequireRecipeCost().WithSummary("Ürün maliyeti: satış fiyatı − reçete maliyeti.");
+        reports.MapGet("/recipe-costs", (InventoryQueries q, CancellationToken ct) => q.RecipeCostsAsync(ct)).RequirePermission(Permission.StockView).RequirePermission(Permission.ViewReports).RequireRecipeCost().WithSummary("Ürün maliyeti: satış fiyatı − reçete maliyeti.");
         // Profitability adds CashReport and recipe-cost access to the group's AdvancedReport gate,
         // like recipe costs.
         reports.MapGet("/profitability", (DateOnly? from, DateOnly? to, InventoryQueries q, CancellationToken ct) =>
                 q.ProfitabilityAsync(from, to, ct))
-            .RequirePermission(Permission.StockView).RequirePermission(Permission.CashReport).RequireRecipeCost().WithSummary("Dönem kârlılığı (gelir − satış maliyeti − ikram).");
+            .RequirePermission(Permission.StockView).RequirePermission(Permission.ViewReports).RequireRecipeCost().WithSummary("Dönem kârlılığı (gelir − satış maliyeti − ikram).");
         // The purchase report needs CashReport but not recipe-cost access.
         reports.MapGet("/purchases", (DateOnly? from, DateOnly? to, Guid? supplierId, InventoryQueries q, CancellationToken ct) =>
-            q.PurchasesAsync(from, to, supplierId, ct)).RequirePermission(Permission.StockView).RequirePermission(Permission.CashReport).WithSummary("Tedarikçi alımları.");
+            q.PurchasesAsync(from, to, supplierId, ct)).RequirePermission(Permission.StockView).RequirePermission(Permission.ViewReports).WithSummary("Tedarikçi alımları.");
     }
 
     /// <summary>

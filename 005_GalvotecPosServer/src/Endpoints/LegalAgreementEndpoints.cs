@@ -31,7 +31,7 @@ public static class LegalAgreementEndpoints
             // The operation context is created before validation, so the permission check runs
             // ahead of any other processing.
             var o = await f.CreateAsync("license.agreements", false, ct);
-            o.Require(Permission.SaleProcess);
+            o.Require(Permission.TakePayment);
             // Between 1 and 8 items are accepted; an empty list or 9 or more items are rejected
             // before any store call.
             if (r.Items.Count > 8 || r.Items.Count == 0) throw new DomainException("validation_failed", "Onay kalemi gerekli.");
@@ -82,7 +82,7 @@ public sealed class StoreConsentClient
             if (!resp.IsSuccessStatusCode)
                 return new LegalAgreementsDto(Array.Empty<LegalAgreementDto>(), "Sözleşme durumu şu an alınamadı.");
             var st = await resp.Content.ReadFromJsonAsync<StoreStatus>(Json, ct);
-            return new LegalAgreementsDto(Map(st?.Pending));
+            return new LegalAgreementsDto(Map(st?.Pending), null);
         }
         catch (DomainException ex)
         {

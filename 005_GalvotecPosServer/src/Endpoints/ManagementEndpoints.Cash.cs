@@ -1,19 +1,15 @@
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Printing.Schema;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Printing;
-using Galvotec.Pos.Server.Hardware;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Plans;
-using Galvotec.Pos.Server.Printing;
 using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Update.Core.Client;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Endpoints;

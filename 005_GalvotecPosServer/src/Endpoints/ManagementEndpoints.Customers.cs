@@ -6,9 +6,9 @@ using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Security;
 using Galvotec.Pos.Server.Infrastructure;
+using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Update.Core.Client;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Endpoints;
@@ -107,9 +107,9 @@ public static partial class ManagementEndpoints
         });
 
         group.MapPost("/{id:guid}/account/payments", (Guid id, AccountPaymentRequest r, CustomerAccountService s, CancellationToken ct) =>
-            s.ReceivePaymentAsync(id, r, ct)).RequirePermission(Permission.CollectAccountPayments).AllowWhenSalesClosed();
+            s.ReceivePaymentAsync(id, r, ct)).RequirePermission(Permission.ManageCustomers).AllowWhenSalesClosed();
 
         group.MapGet("/{id:guid}/account/statement", (Guid id, DateOnly? from, DateOnly? to, int? skip, int? take, CustomerAccountService s, CancellationToken ct) =>
-            s.StatementAsync(id, from, to, ct, skip, take)).RequirePermission(Permission.ViewCustomerAccounts);
+            s.StatementAsync(id, from, to, ct, skip, take)).RequirePermission(Permission.ManageCustomers);
     }
 }

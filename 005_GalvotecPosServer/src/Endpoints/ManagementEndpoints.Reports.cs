@@ -1,17 +1,13 @@
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Core.Printing.Schema;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Printing;
-using Galvotec.Pos.Server.Hardware;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Plans;
-using Galvotec.Pos.Server.Printing;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Update.Core.Client;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Endpoints;
@@ -26,13 +22,13 @@ public static partial class ManagementEndpoints
             .AddEndpointFilter<PlanReportHistoryFilter>();
 
         // A null date lets the service choose the day; the X report below always passes null.
-        group.MapGet("/end-of-day", (DateOnly? date, ReportService s, CancellationToken ct) => s.GetEndOfDayAsync(date, ct)).RequirePermission(Permission.CloseShift);
+        group.MapGet("/end-of-day", (DateOnly? date, ReportService s, CancellationToken ct) => s.EndOfDayAsync(date, ct)).RequirePermission(Permission.CloseShift);
 
-        group.MapGet("/x-report", (ReportService s, CancellationToken ct) => s.GetEndOfDayAsync(null, ct))
+        group.MapGet("/x-report", (ReportService s, CancellationToken ct) => s.EndOfDayAsync(null, ct))
             .RequirePermission(Permission.CloseShift);
 
         group.MapGet("/day-close-status", (ReportService s, CancellationToken ct) =>
-                s.DayCloseStatusAsync(ct))
+                s.GetDayCloseStatusAsync(ct))
             .AllowWhenSalesClosed()
             .WithSummary(
                 "Günü Kapat başlangıcı: bekleyen gün, o günün açık adisyon sayısı ve kasaları, devreden nakit. Satış tutarı dönmez. CloseShift ya da ViewReports.");
@@ -67,14 +63,14 @@ public static partial class ManagementEndpoints
                     await limits.EnsureReportDayAsync(r.BusinessDate, db, clock, ct);
                     // The plan check above throws first, so a day outside the allowed window is
                     // never reprinted.
-                    return await s.ReprintEndOfDayAsync(r, ct);
+                    return await s.PrintEndOfDayAsync(r, ct);
                 }).AllowWhenSalesClosed()
             .WithSummary("Kapanmış günün saklanan gün sonu raporunu rapor yazıcısından yeniden basar (ViewReports ya da CloseShift).");
 
         // Take defaults to 31 days, and the earliest allowed report day from the plan bounds the
         // list.
         group.MapGet("/business-days", async (int? take, ReportService s, PlanLimitService limits, PosDbContext db, BusinessClock clock, CancellationToken ct) =>
-                await s.ListBusinessDaysAsync(take ?? 31, ct, await limits.EarliestReportDayAsync(db, clock, ct)))
+                await s.GetDaysAsync(await limits.EarliestReportDayAsync(db, clock, ct), take ?? 31, ct))
             .RequirePermission(Permission.CloseShift);
 
         // Rapor (7.1 "Rapor"): ÜRÜN KIRILIMI. Lisans modülü Rapor ve ayrıca Gelişmiş Rapor yeteneği
@@ -92,7 +88,7 @@ public static partial class ManagementEndpoints
                     Detail = detail ?? false
                 }, ct))
             .RequirePermission(Permission.CloseShift)
-            .RequireLicenseModule(LicenseModule.Reports)
+            .RequireLicenseModule(LicenseModule.AdvancedReports)
             .RequireLicenseCapability(LicenseCapability.AdvancedReport)
             .WithSummary("Ürün satış raporu: tarih aralığı; isteğe bağlı kategori, ürün adı, kullanıcı, kanal, masa bölümü, gün/hafta/ay/yıl kırılımı, sıralama ve ilk N.");
 
@@ -100,7 +96,7 @@ public static partial class ManagementEndpoints
         group.MapGet("/user-sales", (DateOnly? from, DateOnly? to, ReportService s, CancellationToken ct) =>
                 s.UserSalesAsync(from, to, ct))
             .RequirePermission(Permission.CloseShift)
-            .RequireLicenseModule(LicenseModule.Reports)
+            .RequireLicenseModule(LicenseModule.AdvancedReports)
             .RequireLicenseCapability(LicenseCapability.AdvancedReport);
     }
 }

@@ -11,7 +11,6 @@ using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Update.Core.Client;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Endpoints;

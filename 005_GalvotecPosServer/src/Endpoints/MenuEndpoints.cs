@@ -57,7 +57,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.Created($"/api/v1/menu/tax-rates/{tax.Id}", tax.ToDto());
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         taxes.MapPut("/{id:guid}", async (Guid id, TaxRateRequest r, PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
             await Ctx(f, "menu.tax-update", ct);
@@ -66,7 +66,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return tax.ToDto();
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
 
         var categories = group.MapGroup("/categories");
         categories.MapGet("/", async (bool? includeInactive, PosDbContext db, CancellationToken ct) =>
@@ -83,7 +83,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.Created($"/api/v1/menu/categories/{cat.Id}", cat.ToDto());
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         categories.MapPut("/{id:guid}", async (Guid id, CategoryRequest r, PosDbContext db, OpContextFactory f,
             MenuService m, CancellationToken ct) =>
         {
@@ -94,7 +94,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return cat.ToDto();
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         categories.MapDelete("/{id:guid}", async (Guid id, PosDbContext db, OpContextFactory f, MenuService m,
             CancellationToken ct) =>
         {
@@ -104,7 +104,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.NoContent();
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
 
         var products = group.MapGroup("/products");
         products.MapGet("/", async (Guid? categoryId, string? search, bool? includeInactive,
@@ -150,7 +150,7 @@ public static class MenuEndpoints
             // groups and current tax percentage rather than the in-memory entity.
             var dto = await ProductDtoAsync(db, product.Id, ct);
             return Microsoft.AspNetCore.Http.Results.Created(loc, dto);
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         products.MapPut("/{id:guid}", async (Guid id, ProductRequest r, PosDbContext db, OpContextFactory f,
             MenuService m, PlanLimitService limits, CancellationToken ct) =>
         {
@@ -165,7 +165,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return await ProductDtoAsync(db, id, ct);
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         products.MapDelete("/{id:guid}", async (Guid id, PosDbContext db, OpContextFactory f, MenuService m,
             CancellationToken ct) =>
         {
@@ -175,7 +175,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.NoContent();
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
 
         products.MapGet("/{id:guid}/image", async (Guid id, DataDirectory data, HttpContext http, CancellationToken ct) =>
         {
@@ -204,7 +204,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return await ProductDtoAsync(db, id, ct);
-        }).RequirePermission(Permission.MenuManage).WithSummary("Küçük ürün görseli yükle (PNG/JPEG/WEBP, en çok 64 KB).");
+        }).RequirePermission(Permission.ManageMenu).WithSummary("Küçük ürün görseli yükle (PNG/JPEG/WEBP, en çok 64 KB).");
         products.MapDelete("/{id:guid}/image", async (Guid id, PosDbContext db, OpContextFactory f,
             MenuService m, DataDirectory data, CancellationToken ct) =>
         {
@@ -217,7 +217,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.NoContent();
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
 
         var groups = group.MapGroup("/modifier-groups");
         groups.MapGet("/", async (PosDbContext db, CancellationToken ct) =>
@@ -238,7 +238,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.Created($"/api/v1/menu/modifier-groups/{g.Id}", g.ToDto());
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         groups.MapPut("/{id:guid}", async (Guid id, ModifierGroupRequest r, PosDbContext db, OpContextFactory f,
             MenuService m, CancellationToken ct) =>
         {
@@ -250,7 +250,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return g.ToDto();
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         groups.MapGet("/{id:guid}", async (Guid id, PosDbContext db, CancellationToken ct) =>
             (await db.ModifierGroups.AsNoTracking().Include(x => x.Modifiers)
                 .FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Seçenek grubu", id)).ToDto());
@@ -266,7 +266,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.NoContent();
-        }).RequirePermission(Permission.MenuManage).WithSummary("Seçenek grubunu pasifleştirir (menüde görünmez; geçmiş kayıtlar korunur).");
+        }).RequirePermission(Permission.ManageMenu).WithSummary("Seçenek grubunu pasifleştirir (menüde görünmez; geçmiş kayıtlar korunur).");
 
         // Porsiyon — ürün kapsamlı CRUD (dokunmatik yönetici). Değişiklik
         // ürünün SyncPortions'u üzerinden uygulanır; siparişte kullanılmış porsiyon
@@ -300,7 +300,7 @@ public static class MenuEndpoints
             var p = product.Portions.First(p => !before.Contains(p.Id));
             return Microsoft.AspNetCore.Http.Results.Created($"/api/v1/menu/products/{productId}/portions/{p.Id}",
                 new PortionDto(p.Id, p.Name, p.Price, p.SortOrder));
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         portions.MapPut("/{portionId:guid}", async (Guid productId, Guid portionId, PortionRequest r,
             PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
@@ -316,7 +316,7 @@ public static class MenuEndpoints
             await m.InvalidateAsync(ct);
             var p = product.Portions.First(x => x.Id == portionId);
             return new PortionDto(p.Id, p.Name, p.Price, p.SortOrder);
-        }).RequirePermission(Permission.MenuManage);
+        }).RequirePermission(Permission.ManageMenu);
         portions.MapDelete("/{portionId:guid}", async (Guid productId, Guid portionId, PosDbContext db,
             OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
@@ -333,7 +333,7 @@ public static class MenuEndpoints
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return Microsoft.AspNetCore.Http.Results.NoContent();
-        }).RequirePermission(Permission.MenuManage)
+        }).RequirePermission(Permission.ManageMenu)
           .WithSummary("Porsiyonu siler (adisyonda kullanılmışsa 409 record_immutable).");
     }
 
@@ -353,7 +353,7 @@ public static class MenuEndpoints
     /// rights there as well, on top of the route's permission attribute.
     /// </summary>
     private static async Task Ctx(OpContextFactory f, string operation, CancellationToken ct) =>
-        (await f.CreateAsync(operation, false, ct)).Require(Permission.MenuManage);
+        (await f.CreateAsync(operation, false, ct)).Require(Permission.ManageMenu);
 
     private static void Apply(Product product, ProductRequest r)
     {
@@ -382,7 +382,7 @@ public static class MenuEndpoints
                 c.Channel, c.Price)).ToList());
         } // null → dokunma
         product.SetModifierGroups(r.ModifierGroupIds);
-        product.SetWeighing(r.SaleUnit, r.ScalePlu);
+        product.SetWeighing((Galvotec.Pos.Core.Menu.ProductSaleUnit)r.SaleUnit, r.ScalePlu);
         // Null leaves the image as it is and an empty string clears it, so a client that omits the
         // field never loses an uploaded image.
         if (r.ImageUrl is not null) product.SetImage(r.ImageUrl.Length == 0 ? null : r.ImageUrl); // null → dokunma, "" → temizle

@@ -41,7 +41,7 @@ public static class OrderEndpoints
             // earliest report day the plan allows, so the query string cannot widen the history
             // window.
             var query = q.ToQuery() with { MinBusinessDate = await limits.EarliestReportDayAsync(db, clock, ct) };
-            return await s.ListAsync(query, ct);
+            return await s.GetPagedAsync(query, ct);
         })
                 .AddEndpointFilter<PlanReportHistoryFilter>();
 
@@ -79,7 +79,7 @@ public static class OrderEndpoints
                 .WithSummary("Mutfağa gitmiş satırların fişini yeniden basar (adisyon değişmez, mutfak ekranına olay gitmez).");
 
         orders.MapPost("/{id:guid}/lines/{lineId:guid}/kitchen-status", (Guid id, Guid lineId, KitchenStatusRequest r, OrderService s, CancellationToken ct) =>
-                s.SetKitchenStatusAsync(id, lineId, r, ct));
+                s.SetLineKitchenStatusAsync(id, lineId, r, ct));
 
         orders.MapPost("/{id:guid}/lines/{lineId:guid}/discount", (Guid id, Guid lineId, DiscountRequest r, OrderService s, CancellationToken ct) =>
                 s.ApplyLineDiscountAsync(id, lineId, r, ct))
@@ -126,8 +126,8 @@ public static class OrderEndpoints
             // An explicit print value always wins. Without it, a legacy bill client gets true so
             // it keeps printing as before, and any other client passes null so the management
             // setting decides.
-            return await s.RequestBillAsync(id, ct,
-                print ?? (await clients.IsLegacyBillClientAsync(http, ct) ? true : null));
+            return await s.BillAsync(id,
+                print ?? (await clients.IsLegacyBillClientAsync(http, ct) ? true : null), ct);
         })
         .WithSummary(
             "Masa \"Hesap istendi\" olur. print=true: hesap fişi her durumda basılır (kasadaki \"Hesap yazdır\"); " +
@@ -156,7 +156,7 @@ public static class OrderEndpoints
             // depositKept is the deposit amount left on the source order after the split. It is
             // sent in a header only when it is above zero, so a missing header means none was
             // kept.
-            var (order, depositKept) = await s.SplitToOrderAsync(id, r, ct);
+            var (order, depositKept) = await s.SplitToOrderAsync(r, id, ct);
             // Kaynak adisyonda kalan kapora tutarı başlıkla bildirilir.
             if (depositKept > 0m)
                 http.Response.Headers["X-Deposit-Kept"] = depositKept.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -174,7 +174,7 @@ public static class OrderEndpoints
         // Ödeme (karma = çoklu çağrı); satış kapalıyken de izinli.
         orders.MapPost("/{id:guid}/payments", async (Guid id, AddPaymentRequest r, OrderService s,
             ClientCapabilities clients, HttpContext http, CancellationToken ct) =>
-            (await s.AddPaymentAsync(id, r, ct, () => clients.KnowsDepositsAsync(http, ct))).ToHttp())
+            (await s.CloseOrderAsync(id, r, () => clients.KnowsDepositsAsync(http, ct), ct)).ToHttp())
                 .AddEndpointFilter<IdempotencyFilter>()
                 .AllowWhenSalesClosed()
                 .WithSummary("Ödeme (karma ödeme = birden çok çağrı). Kalan sıfırlanınca ÖKC fişiyle kapanır (iş istekten bağımsız; bitmediyse 202 + fiscalJob). Idempotency-Key ile çift ödeme engellenir.");
@@ -186,13 +186,13 @@ public static class OrderEndpoints
 
         // ÖKC fişiyle kapanış (manuel/yeniden deneme); iş bitmediyse 202 + FiscalJobDto.
         orders.MapPost("/{id:guid}/close", async (Guid id, OrderService s, CancellationToken ct) =>
-            (await s.CloseAsync(id, ct)).ToHttp())
+            (await s.CloseFiscalAsync(id, ct)).ToHttp())
                 .AddEndpointFilter<IdempotencyFilter>()
                 .WithSummary("ÖKC fişiyle kapanış / yeniden deneme. Süren ÖKC işine bağlanır (ikinci fiş yok); kapalı adisyonda 200. Bitmediyse 202 + FiscalJobDto.")
                 .AllowWhenSalesClosed();
 
         // Kapanış 202 sonrası yoklama hedefi.
-        orders.MapGet("/{id:guid}/fiscal-status", (Guid id, OrderService s, CancellationToken ct) => s.FiscalStatusAsync(id, ct))
+        orders.MapGet("/{id:guid}/fiscal-status", (Guid id, OrderService s, CancellationToken ct) => s.GetFiscalStatusAsync(id, ct))
                 .WithSummary("Adisyonun mali durumu + son ÖKC işi (202 akışında yoklama).");
 
         orders.MapPost("/{id:guid}/cancel", (Guid id, CancelOrderRequest r, OrderService s, CancellationToken ct) =>
@@ -221,16 +221,16 @@ public static class OrderEndpoints
                 .AllowWhenSalesClosed();
 
         app.MapGet("/api/v1/kitchen/lines", (string station, OrderService s, CancellationToken ct) =>
-                s.KitchenLinesAsync(station, ct))
+                s.GetKitchenQueueAsync(station, ct))
                 .WithTags("Mutfak")
-                .RequireAnyPermission(Permission.KitchenView, Permission.SalonView)
-                .RequireLicenseModule(LicenseModule.Kitchen);
+                .RequireAnyPermission(Permission.KitchenDisplay, Permission.OrderCreate)
+                .RequireLicenseModule(LicenseModule.KitchenDisplay);
 
         app.MapPost("/api/v1/kitchen/status", (KitchenBulkStatusRequest r, OrderService s, CancellationToken ct) =>
-                s.SetKitchenStatusBulkAsync(r, ct))
+                s.SetLinesKitchenStatusAsync(r, ct))
                 .WithTags("Mutfak")
                 .AddEndpointFilter<ValidationFilter>()
-                .RequireAnyPermission(Permission.KitchenView, Permission.SalonView)
+                .RequireAnyPermission(Permission.KitchenDisplay, Permission.OrderCreate)
                 .WithSummary("Fiş düzeyi toplu mutfak durumu (Hazırlanıyor / Hazır / Servis edildi).");
 
         // Lists payments for one business day, newest first, paged; with no businessDate the
@@ -256,7 +256,7 @@ public static class OrderEndpoints
             return new PagedResult<PaymentDto>(items.Select(x => Mapping.ToDto(x)).ToList(), pageNo, size, total);
         })
                 .WithTags("Ödeme")
-                .RequirePermission(Permission.ReportView)
+                .RequirePermission(Permission.ViewReports)
                 .AddEndpointFilter<PlanReportHistoryFilter>();
     }
 
@@ -264,7 +264,7 @@ public static class OrderEndpoints
     {
         var floor = app.MapGroup("/api/v1/floor").WithTags("Salon")
             .AddEndpointFilter<ValidationFilter>()
-            .RequireLicenseModule(LicenseModule.Floor);
+            .RequireLicenseModule(LicenseModule.Tables);
 
         // Floor view: active areas and active tables in sort order, each table with its open
         // order, running table rent and any reservation locked to it. Everything is loaded in a
@@ -320,20 +320,20 @@ public static class OrderEndpoints
             // The operation context is needed here for more than the permission check: op.Now and
             // op.UserName are recorded with the setting.
             OpContext op = await f.CreateAsync("floor.table-rent", ct: ct);
-            op.Require(Permission.AppConfig); // Masa kirasını aç/kapa = yapılandırma.
+            op.Require(Permission.ManageSettings); // Masa kirasını aç/kapa = yapılandırma.
             // SetAsync only stages the change, and the SaveChangesAsync that follows is what
             // stores it.
             await SetAsync(db, r.Enabled, op.Now, op.UserName, ct);
             await db.SaveChangesAsync(ct);
             return new TableRentSettingsDto(r.Enabled);
-        }).RequirePermission(Permission.AppConfig)
+        }).RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage)
             .PublishesFloorChanged("floor", "settings");
 
         floor.MapPost("/areas", async (AreaRequest r, PosDbContext db, OpContextFactory f,
             CancellationToken ct) =>
         {
-            (await f.CreateAsync("floor.area-create", ct: ct)).Require(Permission.AppConfig);
+            (await f.CreateAsync("floor.area-create", ct: ct)).Require(Permission.ManageSettings);
             // The constructor takes only the name and sort order. Update then applies the service
             // charge percent and the active flag as well.
             var area = new Area(r.Name, r.SortOrder);
@@ -343,28 +343,28 @@ public static class OrderEndpoints
             await db.SaveChangesAsync(ct);
             return Results.Created($"/api/v1/floor/areas/{area.Id}",
                 Mapping.ToDto(area, Array.Empty<Galvotec.Pos.Contracts.Floor.TableDto>()));
-        }).RequirePermission(Permission.AppConfig)
+        }).RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage)
             .PublishesFloorChanged("area", "created");
 
         floor.MapPut("/areas/{id:guid}", async (Guid id, AreaRequest r, PosDbContext db, OpContextFactory f,
             CancellationToken ct) =>
         {
-            (await f.CreateAsync("floor.area-update", ct: ct)).Require(Permission.AppConfig);
+            (await f.CreateAsync("floor.area-update", ct: ct)).Require(Permission.ManageSettings);
             Area area = await db.Areas.FirstOrDefaultAsync(a => a.Id == id, ct)
                 ?? throw new NotFoundException("Salon", id);
             area.Update(r.Name, r.SortOrder, r.ServiceChargePercent, r.IsActive);
             await ApplyTimeChargeAsync(area, r.TimeCharge, db, ct);
             await db.SaveChangesAsync(ct);
             return Mapping.ToDto(area, Array.Empty<Galvotec.Pos.Contracts.Floor.TableDto>());
-        }).RequirePermission(Permission.AppConfig)
+        }).RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage)
             .PublishesFloorChanged("area", "updated");
 
         floor.MapPost("/tables", async (TableRequest r, PosDbContext db, OpContextFactory f,
             CancellationToken ct) =>
         {
-            (await f.CreateAsync("floor.table-create", ct: ct)).Require(Permission.AppConfig);
+            (await f.CreateAsync("floor.table-create", ct: ct)).Require(Permission.ManageSettings);
             // The area is checked up front so a bad AreaId gives 404 and not a database foreign
             // key error on save.
             if (!await db.Areas.AnyAsync(a => a.Id == r.AreaId, ct))
@@ -374,8 +374,8 @@ public static class OrderEndpoints
             db.Tables.Add(table);
             await db.SaveChangesAsync(ct);
             return Results.Created($"/api/v1/floor/tables/{table.Id}",
-                Mapping.ToDto(table, currentOrder: null, timeCharge: null));
-        }).RequirePermission(Permission.AppConfig)
+                Mapping.ToDto(table, order: null, timeCharge: null));
+        }).RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage)
             .PublishesFloorChanged("table", "created");
 
@@ -383,7 +383,7 @@ public static class OrderEndpoints
             OpContextFactory f, CancellationToken ct) =>
         {
             OpContext op = await f.CreateAsync("floor.table-update", ct: ct);
-            op.Require(Permission.AppConfig);
+            op.Require(Permission.ManageSettings);
             Table table = await db.Tables.FirstOrDefaultAsync(t => t.Id == id, ct)
                 ?? throw new NotFoundException("Masa", id);
             // Yalnız adisyonsuz masa pasifleştirilir.
@@ -408,7 +408,7 @@ public static class OrderEndpoints
                 if (tc.ProductId is { } rpid && !await db.Products.AnyAsync(
                     p => p.Id == rpid && p.IsActive, ct))
                     throw new NotFoundException("Ürün", rpid);
-                table.SetTimeCharge(tc.Mode, tc.ProductId);
+                table.SetTimeCharge((Galvotec.Pos.Core.Floor.TableTimeChargeMode)tc.Mode, tc.ProductId);
             } // null = dokunma
             // The table change is saved before the QR passive state is touched. If the QR step
             // fails, the table update is already stored.
@@ -420,15 +420,15 @@ public static class OrderEndpoints
                 await SetTablePassiveAsync(db, id, false, op.Now, op.UserName, ct);
             // The table is returned without an order or a rent state, even if it currently has an
             // open order.
-            return Mapping.ToDto(table, currentOrder: null, timeCharge: null);
-        }).RequirePermission(Permission.AppConfig)
+            return Mapping.ToDto(table, order: null, timeCharge: null);
+        }).RequirePermission(Permission.ManageSettings)
             .RequireLicenseCapability(LicenseCapability.Manage)
             .PublishesFloorChanged("table", "updated");
 
         floor.MapGet("/tables/{id:guid}/order", async (Guid id, OrderService s, CancellationToken ct) =>
         {
             // A table with no active order gives 404, not 200 with a null body.
-            OrderDto? o = await s.GetActiveForTableAsync(id, ct);
+            OrderDto? o = await s.FindActiveOrderByTableAsync(id, ct);
             return o is not null ? Results.Ok(o) : Results.NotFound();
         });
 
@@ -465,7 +465,7 @@ public static class OrderEndpoints
         PosDbContext db, OpContextFactory f, PosEventPublisher events, CancellationToken ct)
     {
         OpContext op = await f.CreateAsync(operation, ct: ct);
-        op.Require(Permission.SalonView);
+        op.Require(Permission.OrderCreate);
         Table table = await db.Tables.FirstOrDefaultAsync(t => t.Id == id && t.IsActive, ct)
             ?? throw new NotFoundException("Masa", id);
         change(table);
@@ -475,6 +475,6 @@ public static class OrderEndpoints
         await events.TableStatusChanged(new TableStatusChangedEvent(
             table.Id, table.AreaId, table.Name, table.Status, table.CurrentOrderId,
             null, null, op.Now, null, null, null, null, false, null));
-        return Mapping.ToDto(table, currentOrder: null, timeCharge: null);
+        return Mapping.ToDto(table, order: null, timeCharge: null);
     }
 }

@@ -47,7 +47,7 @@ public static class PinRecoveryEndpoints
 
         // ---------------- yönetici kurtarma kodu (PIN onaylı) ----------------
         var admin = app.MapGroup("/api/v1/auth/recovery-code").WithTags("Kimlik")
-            .AddEndpointFilter<ValidationFilter>().LicenseExempt().RequirePermission(Permission.SettingsManage);
+            .AddEndpointFilter<ValidationFilter>().LicenseExempt().RequirePermission(Permission.ManageSettings);
 
         admin.MapGet("/",
             (PinRecoveryService s, CancellationToken ct) => s.CodeStatusAsync(ct))
@@ -57,13 +57,11 @@ public static class PinRecoveryEndpoints
         // approver to hold SettingsManage.
         admin.MapPost("/", async (PinRecoveryService s, OpContextFactory f, CancellationToken ct) =>
         {
-            // Built with allowInvalidLicense false even though the group is license exempt, so the
-            // context factory applies its own license rule here.
-            var ctx = await f.CreateAsync("auth.recovery-code-created", allowInvalidLicense: false, ct);
-            ctx.Require(Permission.SettingsManage);
+            var ctx = await f.CreateAsync("auth.recovery-code-created", false, ct);
+            ctx.Require(Permission.ManageSettings);
             // A missing approver yields null, which fails the != true test and throws
             // approval_required.
-            if (ctx.Approver?.Permissions.Contains(Permission.SettingsManage) != true)
+            if (ctx.Approver?.Permissions.Contains(Permission.ManageSettings) != true)
                 throw new Core.Common.DomainException("approval_required", "Kurtarma kodu oluşturma");
             return await s.CreateCodeAsync(ctx, ct);
         }).WithSummary("Yeni yönetici kurtarma kodu (önceki geçersiz olur). Düz kod yalnız bu yanıtta; sunucuda özeti saklanır. PIN onaylı.")

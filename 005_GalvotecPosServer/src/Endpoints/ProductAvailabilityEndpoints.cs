@@ -24,20 +24,20 @@ public static class ProductAvailabilityEndpoints
             async (Guid id, SetProductAvailabilityRequest r, OpContextFactory f,
                 ProductAvailabilityService s, CancellationToken ct) =>
             {
-                var ctx = await f.CreateAsync("menu.product-availability", allowInvalidLicense: false, ct);
+                var ctx = await f.CreateAsync("menu.product-availability", false, ct);
                 // The route metadata and the operation context both check the permission; the
                 // context check applies to the user it resolved.
-                ctx.Require(Permission.ProductAvailabilityManage);
+                ctx.Require(Permission.ChangeProductAvailability);
                 // Source is recorded as "manual", and the time comes from the operation context
                 // rather than the wall clock.
                 return await s.SetAsync(id, r.SoldOut, "manual", ctx.UserName, ctx.Now, ct);
             })
-            .RequirePermission(Permission.ProductAvailabilityManage)
+            .RequirePermission(Permission.ChangeProductAvailability)
             .WithSummary("Tükendi / Satışa aç (istenen durum; aynı istek aynı sonuç). Sunucu satışı engellemez (K2).");
 
         api.MapGet("/availability",
             (ProductAvailabilityService s, CancellationToken ct) => s.OverviewAsync(ct))
-            .RequireAnyPermission(Permission.ProductAvailabilityManage, Permission.MenuView)
+            .RequireAnyPermission(Permission.ChangeProductAvailability, Permission.ManageMenu)
             .WithSummary("Şu an tükenen ürünler ve kanal iletim durumu.");
     }
 

@@ -29,17 +29,17 @@ public static class ProductBulkEndpoints
         // describe a change that never happened.
         menu.MapPost("/products/bulk/preview", async (ProductBulkRequest r, PosDbContext db, OpContextFactory f, CancellationToken ct) =>
         {
-            (await f.CreateAsync("menu.product-bulk-preview", ct: ct)).Require(Permission.MenuManage);
+            (await f.CreateAsync("menu.product-bulk-preview", ct: ct)).Require(Permission.ManageMenu);
             var preview = await RunAsync(db, r, ct);
             db.ChangeTracker.Clear();
             return preview with { Undo = [] };
         })
-            .RequirePermission(Permission.MenuManage)
+            .RequirePermission(Permission.ManageMenu)
             .WithSummary("Toplu işlem önizlemesi: hiçbir şey yazmaz.");
         menu.MapPost("/products/bulk", async (
             ProductBulkRequest r, PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
-            (await f.CreateAsync("menu.product-bulk", ct: ct)).Require(Permission.MenuManage);
+            (await f.CreateAsync("menu.product-bulk", ct: ct)).Require(Permission.ManageMenu);
             var result = await RunAsync(db, r, ct);
             await db.SaveChangesAsync(ct);
             // The menu cache is refreshed only when at least one product actually changed.
@@ -47,14 +47,14 @@ public static class ProductBulkEndpoints
                 await m.InvalidateAsync(ct);
             return result;
         })
-            .RequirePermission(Permission.MenuManage)
+            .RequirePermission(Permission.ManageMenu)
             .AddEndpointFilter<IdempotencyFilter>()
             .WithSummary("Toplu işlem: tek işlemde yazar, geri alma görüntüsünü döndürür.");
 
         menu.MapPost("/products/bulk/undo", async (
             ProductBulkUndoRequest r, PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
-            (await f.CreateAsync("menu.product-bulk-undo", ct: ct)).Require(Permission.MenuManage);
+            (await f.CreateAsync("menu.product-bulk-undo", ct: ct)).Require(Permission.ManageMenu);
             var restored = await UndoAsync(db, r, ct);
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
@@ -63,20 +63,20 @@ public static class ProductBulkEndpoints
             // once each.
             return new ProductBulkResultDto(restored, r.Items.Count - restored, [], []);
         })
-            .RequirePermission(Permission.MenuManage)
+            .RequirePermission(Permission.ManageMenu)
             .AddEndpointFilter<IdempotencyFilter>()
             .WithSummary("Toplu işlemi geri alır: yalnız işlem türünün alanları; sonradan değişen alana ve silinmiş ürüne dokunmaz.");
 
         menu.MapPost("/stations/move", async (
             StationMoveRequest r, PosDbContext db, OpContextFactory f, MenuService m, CancellationToken ct) =>
         {
-            (await f.CreateAsync("menu.station-move", ct: ct)).Require(Permission.MenuStations);
+            (await f.CreateAsync("menu.station-move", ct: ct)).Require(Permission.ManageMenu);
             var result = await MoveStationsAsync(db, r, ct);
             await db.SaveChangesAsync(ct);
             await m.InvalidateAsync(ct);
             return result;
         })
-            .RequirePermission(Permission.MenuStations)
+            .RequirePermission(Permission.ManageMenu)
             .AddEndpointFilter<IdempotencyFilter>()
             .WithSummary("Yazıcı silinirken ürün ve grupları başka istasyona taşır.");
     }

@@ -21,12 +21,12 @@ public static class PurchasingEndpoints
         var group = app.MapGroup("/api/v1/purchasing")
             .WithTags("Satın Alma Asistanı")
             .AddEndpointFilter<ValidationFilter>()
-            .RequireLicenseModule(LicenseModule.PatronDashboard);
+            .RequireLicenseModule(LicenseModule.OwnerApp);
 
         // ---- GERÇEK ZAMANLI GÖRÜNÜM ----
         group.MapGet("/items/{id:guid}/insight",
             (Guid id, int? days, PurchasingService s, CancellationToken ct) => s.InsightAsync(id, days, ct))
-            .RequirePermission(Permission.ApprovalCenter)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Ürün kartı: son alımlar, 15/30 gün tüketim, günlük seri, alım ritmi, bitiş tahmini, öneri + gerekçe.");
 
         // includeAll defaults to false when absent, and supplier, warehouse and horizon stay null
@@ -34,13 +34,13 @@ public static class PurchasingEndpoints
         group.MapGet("/suggestions",
             (Guid? supplierId, Guid? warehouseId, int? horizonDays, bool? includeAll, PurchasingService s, CancellationToken ct) =>
                 s.SuggestionsAsync(supplierId, warehouseId, horizonDays, includeAll ?? false, ct))
-            .RequirePermission(Permission.ApprovalCenter)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Günlük öneri listesi (tedarikçiye göre gruplu; tahmini tutar son alım fiyatından, KDV hariç).");
 
         // When top is absent the summary lists the first 10 lines.
         group.MapGet("/summary",
             (int? top, PurchasingService s, CancellationToken ct) => s.SummaryAsync(top ?? 10, ct))
-            .RequirePermission(Permission.ApprovalCenter)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Kısa özet (ilk N kalem + toplam tahmini tutar) — patron uygulaması / gün kapanışı için.");
 
         // ---- TASLAK SİPARİŞ FİŞLERİ ----
@@ -53,7 +53,7 @@ public static class PurchasingEndpoints
                 var created = await s.CreateDraftsAsync(r, ct);
                 return Results.Created("/api/v1/purchasing/drafts", created);
             })
-            .RequirePermission(Permission.PoCreate)
+            .RequirePermission(Permission.StockManage)
             .AddEndpointFilter<IdempotencyFilter>()
             .WithSummary("Seçili önerilerden taslak alım belgesi (tedarikçi başına bir taslak; işlenmez).");
 
@@ -61,39 +61,39 @@ public static class PurchasingEndpoints
         var drafts = group.MapGroup("/drafts");
         drafts.MapGet("/",
             (PurchaseDraftStatus? status, PurchasingService s, CancellationToken ct) => s.ListDraftsAsync(status, ct))
-            .RequirePermission(Permission.ApprovalCenter);
+            .RequirePermission(Permission.StockManage);
         drafts.MapGet("/{id:guid}",
             (Guid id, PurchasingService s, CancellationToken ct) => s.GetDraftAsync(id, ct))
-            .RequirePermission(Permission.ApprovalCenter);
+            .RequirePermission(Permission.StockManage);
         drafts.MapPut("/{id:guid}",
             (Guid id, UpdatePurchaseDraftRequest r, PurchasingService s, CancellationToken ct) => s.UpdateDraftAsync(id, r, ct))
-            .RequirePermission(Permission.PoCreate);
+            .RequirePermission(Permission.StockManage);
         // Posting goes through the idempotency filter like draft creation, so a retried request
         // must not post the same order twice and change stock and average cost again.
         drafts.MapPost("/{id:guid}/post",
             (Guid id, PostPurchaseDraftRequest r, PurchasingService s, CancellationToken ct) => s.PostDraftAsync(id, r, ct))
-            .RequirePermission(Permission.PoCreate)
+            .RequirePermission(Permission.StockManage)
             .AddEndpointFilter<IdempotencyFilter>()
             .WithSummary("Sipariş fişini (Taslak/Gönderildi/Teslim alındı) mevcut alım belgesi akışıyla işler (ALM belgesi; stok ve ortalama maliyet güncellenir).");
 
         // ---- SİPARİŞ FİŞİ YAŞAM DÖNGÜSÜ (Taslak → Gönderildi → Teslim alındı; sistem tedarikçiye otomatik bir şey göndermez) ----
         drafts.MapPost("/{id:guid}/send",
             (Guid id, PurchasingService s, CancellationToken ct) => s.SendDraftAsync(id, ct))
-            .RequirePermission(Permission.PoCreate)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Sipariş fişini 'Gönderildi' işaretler (elle; sistem tedarikçiye hiçbir şey göndermez). Satırlar kilitlenir.");
         // Only Sent moves to Received, and revert steps back one state at a time, Received to Sent
         // and Sent to Draft.
         drafts.MapPost("/{id:guid}/receive",
             (Guid id, PurchasingService s, CancellationToken ct) => s.ReceiveDraftAsync(id, ct))
-            .RequirePermission(Permission.PoCreate)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Gönderildi → Teslim alındı (miktar/fiyat düzeltilip alım belgesine dönüştürülebilir).");
         drafts.MapPost("/{id:guid}/revert",
             (Guid id, PurchasingService s, CancellationToken ct) => s.RevertDraftAsync(id, ct))
-            .RequirePermission(Permission.PoCreate)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Bir önceki duruma geri al: Gönderildi → Taslak, Teslim alındı → Gönderildi.");
         drafts.MapPost("/{id:guid}/cancel",
             (Guid id, CancelPurchaseDraftRequest r, PurchasingService s, CancellationToken ct) => s.CancelDraftAsync(id, r, ct))
-            .RequirePermission(Permission.PoCreate);
+            .RequirePermission(Permission.StockManage);
 
         // ---- AYARLAR ----
         var settings = group.MapGroup("/settings").RequireManageForWrites();
@@ -101,10 +101,10 @@ public static class PurchasingEndpoints
         // and PoCreate, while reading needs ApprovalCenter only.
         settings.MapGet("/",
             (PurchasingService s, CancellationToken ct) => s.GetSettingsAsync(ct))
-            .RequirePermission(Permission.ApprovalCenter);
+            .RequirePermission(Permission.StockManage);
         settings.MapPut("/",
             (PurchaseAssistantSettingsRequest r, PurchasingService s, CancellationToken ct) => s.SaveSettingsAsync(r, ct))
-            .RequirePermission(Permission.PoCreate)
+            .RequirePermission(Permission.StockManage)
             .WithSummary("Öneri ayarları: teslim süresi, güven (hizmet) düzeyi, kapsama varsayılanı.");
     }
 }

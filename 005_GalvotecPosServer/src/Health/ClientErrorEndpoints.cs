@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.Health;
 
 /// <summary>
-/// POST /api/v1/health/client-errors — the desktop's best-effort error batch. <c>[AllowAnonymous]</c> and exempt
+/// POST /api/v1/support/client-errors — the desktop's best-effort error batch. <c>[AllowAnonymous]</c> and exempt
 /// from the license gate, so a crash that fired while the license was expired can still be reported. The
 /// device-token check (registered device + secret, throttled per IP) and the per-device budget keep the
 /// anonymity from opening a flood door.
@@ -19,7 +19,7 @@ namespace Galvotec.Pos.Server.Health;
 public static class ClientErrorEndpoints
 {
     public static void MapClientErrors(this IEndpointRouteBuilder app) =>
-        app.MapPost("health/client-errors", async (
+        app.MapPost(SupportRoutes.ClientErrors, async (
                 HttpContext http, ClientErrorIntake intake, PosDbContext db, IpThrottle throttle,
                 CancellationToken ct) =>
             {
@@ -31,7 +31,7 @@ public static class ClientErrorEndpoints
                 // never use up a real device's budget.
                 var deviceId = await AuthenticateAsync(http, db, throttle, ct);
                 if (!intake.TryAcquire(deviceId))
-                    throw new DomainException(ErrorCodes.DeviceRateLimited);
+                    throw new DomainException(ErrorCodes.RateLimited);
 
                 // Reading up to 8193 bytes lets a body with no or a false Content-Length be caught
                 // as over 8192 without reading all of it.
@@ -77,8 +77,8 @@ public static class ClientErrorEndpoints
         // or the database is queried.
         throttle.EnsureCanAttempt(ipBucket);
 
-        _ = http.Request.Headers.TryGetValue(DevicePrincipal.IdHeader, out var idRaw);
-        _ = http.Request.Headers.TryGetValue(DevicePrincipal.TokenHeader, out var token);
+        _ = http.Request.Headers.TryGetValue(PosApi.DeviceIdHeader, out var idRaw);
+        _ = http.Request.Headers.TryGetValue(PosApi.DeviceSecretHeader, out var token);
         var parsedId = Guid.TryParse(idRaw.ToString(), out var id);
         var declaredToken = token.ToString();
         // The database is only queried for a parsable id and a token of 1 to 256 characters;
@@ -101,6 +101,6 @@ public static class ClientErrorEndpoints
             await db.SaveChangesAsync(ct);
         }
         // A missing device and a wrong token give the same error.
-        throw new DomainException(ErrorCodes.LoginFailed);
+        throw new DomainException(ErrorCodes.DeviceInvalid);
     }
 }

@@ -89,7 +89,7 @@ public static class DiskCleanupPlanner
     {
         var del = BackupManager.RetentionDeletes(files, 3, 2).ToList();
         del.AddRange(files.Where(f => f.Kind == BackupKind.Emergency).OrderByDescending(f => f.When).Skip(5).Select(f => f.File));
-        del.AddRange(files.Where(f => f.Kind == BackupKind.Preupdate).OrderByDescending(f => f.When).Skip(2).Select(f => f.File));
+        del.AddRange(files.Where(f => f.Kind == BackupKind.PreUpdate).OrderByDescending(f => f.When).Skip(2).Select(f => f.File));
         // The retention lists overlap, so names are deduplicated.
         return del.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }

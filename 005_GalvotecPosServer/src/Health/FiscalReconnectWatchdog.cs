@@ -84,8 +84,8 @@ public sealed class FiscalReconnectWatchdog : BackgroundService
         if (services.GetService<IFiscalDevice>() is not { } device)
             return false;
 
-        // Degraded counts as connected. Seeing it also clears any pending backoff.
-        if (device.ConnectionState is FiscalConnectionState.Connected or FiscalConnectionState.Degraded)
+        // Seeing the device connected also clears any pending backoff.
+        if (device.ConnectionState is FiscalConnectionState.Connected)
         {
             failures = 0;
             nextAttempt = DateTimeOffset.MinValue;
@@ -117,9 +117,9 @@ public sealed class FiscalReconnectWatchdog : BackgroundService
                 return true;
             }
         }
-        catch (FiscalException hold) when (hold.Code == FiscalErrorCode.DeviceNotReady)
+        catch (FiscalException hold) when (hold.Code == FiscalErrorCode.DeviceBusy)
         {
-            // DeviceNotReady is not counted as a failure and leaves nextAttempt as it was, so the
+            // A busy device is not counted as a failure and leaves nextAttempt as it was, so the
             // next tick tries again.
             return false;
         }

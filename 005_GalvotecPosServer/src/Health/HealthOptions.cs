@@ -39,4 +39,13 @@ public sealed class HealthOptions
 
     public bool PermissionRepairEnabled { get; set; } = true;
     public int PermissionRepairMinHours { get; set; } = 6;
+
+    /// <summary>Cloud link of the health loops.</summary>
+    public HealthCloudOptions Cloud { get; set; } = new();
+}
+
+public sealed class HealthCloudOptions
+{
+    /// <summary>Client name whose pins (CloudTls:Pins) the health loops' TLS handler applies.</summary>
+    public string Tls { get; set; } = "health";
 }

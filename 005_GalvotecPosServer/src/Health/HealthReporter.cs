@@ -116,7 +116,7 @@ public sealed class HealthReporter : BackgroundService
             Content = JsonContent.Create(report, options: SerializerOptions),
         };
         // Added without validation so the signature value is sent exactly as produced.
-        request.Headers.TryAddWithoutValidation(BranchSignatureHeaders.FingerprintHeader, header);
+        request.Headers.TryAddWithoutValidation(Galvotec.Pos.Licensing.Client.LicenseManager.DeviceRequestHeader, header);
         using var response = await client.SendAsync(request, ct);
         if (!response.IsSuccessStatusCode)
         {

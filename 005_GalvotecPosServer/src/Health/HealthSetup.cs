@@ -10,7 +10,6 @@ using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
-using Galvotec.Pos.Server.Printing;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
 using Microsoft.AspNetCore.Builder;
@@ -56,7 +55,7 @@ public static class HealthSetup
         services.AddSingleton<ClientErrorIntake>();
         // The named client used by the health loops gets its TLS handler from the Cloud.Tls
         // options.
-        services.AddHttpClient(HealthLoops.HttpClientName)
+        services.AddHttpClient(HealthReporter.HttpClientName)
             .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<CloudTlsHandlerFactory>()
                 .Create(sp.GetRequiredService<IOptions<HealthOptions>>().Value.Cloud.Tls));
         return services;
@@ -84,21 +83,21 @@ public static class HealthSetup
 
         // The whole group requires SettingsManage and is exempt from licence checks, so health and
         // support stay reachable while the licence is invalid.
-        var g = app.MapGroup(Api.Health).WithTags("Health")
-            .RequirePermission(Permission.SettingsManage)
+        var g = app.MapGroup(SupportRoutes.Prefix).WithTags("Health")
+            .RequirePermission(Permission.ManageSettings)
             .LicenseExempt();
 
-        g.MapGet("", GetHealth).WithSummary("Sağlık ölçümüne (redaksiyonlu önizleme) anlık bakış");
+        g.MapGet("health", GetHealth).WithSummary("Sağlık ölçümüne (redaksiyonlu önizleme) anlık bakış");
         g.MapGet("bundle", DownloadBundle).WithSummary("Destek paketini indir (zip, anlık üretim)");
-        g.MapGet("support-sessions", ListSupportSessions)
+        g.MapGet("remote-sessions", ListSupportSessions)
             .WithSummary("Uzak desteğin durumu (Galvotec çevirir)");
-        g.MapPost("support-sessions", StartSupportSession)
+        g.MapPost("remote-sessions", StartSupportSession)
             .RequireRateLimiting(PosRateLimits.HealthMutation)
             .WithSummary("Bakım kanalı aç (onaysız; onay payı varsa imzalı onay ister)");
-        g.MapPost("support-connection/{id:guid}", SetSupportConnection)
+        g.MapPost("remote-sessions/{id:guid}/connection", SetSupportConnection)
             .RequireRateLimiting(PosRateLimits.HealthMutation)
             .WithSummary("Bakım kodlarını sunucuya ver (cihaz sorar, belli süre içinde)");
-        g.MapPost("support-session/{id:guid}/end", EndSupportSession)
+        g.MapPost("remote-sessions/{id:guid}/end", EndSupportSession)
             .WithSummary("Yayını sonlandır");
     }
 
@@ -122,7 +121,7 @@ public static class HealthSetup
         // The handlers check the permission again through the operation context, on top of the
         // group's endpoint filter.
         var ctx = await f.CreateAsync("health.bundle", false, ct);
-        ctx.Require(Permission.SettingsManage);
+        ctx.Require(Permission.ManageSettings);
         var (zip, fileName) = await bundles.BuildAsync(ct);
         // The bundle download is audited with the file name and byte size. The save comes before
         // the file is returned, so an audit failure stops the download.
@@ -161,12 +160,12 @@ public static class HealthSetup
         OpContextFactory f, PosDbContext db, CancellationToken ct)
     {
         var ctx = await f.CreateAsync("health.support.start", false, ct);
-        ctx.Require(Permission.SettingsManage); // kanal SADECE settings
+        ctx.Require(Permission.ManageSettings); // kanal SADECE settings
         // A caller with SettingsManage is not enough. A separate approver who also holds
         // SettingsManage must be present, so a channel always traces to a named user and never to
         // a shared account.
-        if (ctx.Approver?.Permissions.Contains(Permission.SettingsManage) != true)
-            throw new DomainException(ErrorCodes.Validation,
+        if (ctx.Approver?.Permissions.Contains(Permission.ManageSettings) != true)
+            throw new DomainException(ErrorCodes.ValidationFailed,
                 "Kanal bir kullanıcı adına açılır (paylaşılan hesaba yayın yok).");
         (RemoteSupportSessions.Session Session, string Code, RemoteSupportSessions.Session? Replaced) start;
         try
@@ -176,7 +175,7 @@ public static class HealthSetup
             // Argument errors from Start come back as validation errors.
             start = sessions.Start(r.StaffName, r.Minutes, ctx.Approver.UserName, r.Note, r.Kod16Destek);
         }
-        catch (ArgumentException ex) { throw new DomainException(ErrorCodes.Validation, ex.Message); }
+        catch (ArgumentException ex) { throw new DomainException(ErrorCodes.ValidationFailed, ex.Message); }
         // Only one session can be live at a time. Starting a new one returns the session it
         // replaced, and that ending is audited before the start event so the log reads in order.
         if (start.Replaced is { } m)
@@ -198,7 +197,7 @@ public static class HealthSetup
         OpContextFactory f, PosDbContext db, CancellationToken ct)
     {
         var ctx = await f.CreateAsync("health.support.connection", false, ct);
-        ctx.Require(Permission.SettingsManage);
+        ctx.Require(Permission.ManageSettings);
         RemoteSupportSessions.Session? s;
         try
         {
@@ -206,7 +205,7 @@ public static class HealthSetup
             // result means the id is unknown or the session has already ended.
             s = sessions.SetConnection(id, (r.ConnectionId ?? "").Trim(), (r.Password ?? "").Trim());
         }
-        catch (ArgumentException ex) { throw new DomainException(ErrorCodes.Validation, ex.Message); }
+        catch (ArgumentException ex) { throw new DomainException(ErrorCodes.ValidationFailed, ex.Message); }
         if (s is null) throw new DomainException(ErrorCodes.NotFound, "Oturum yok veya sona erdi.");
         db.AddSecurityEvent("health.support.connection", Audit.Cihaz, id.ToString(),
             new { connectionId = s.ConnectionId, byUser = ctx.UserName });
@@ -219,7 +218,7 @@ public static class HealthSetup
         OpContextFactory f, PosDbContext db, CancellationToken ct)
     {
         var ctx = await f.CreateAsync("health.support.end", false, ct);
-        ctx.Require(Permission.SettingsManage);
+        ctx.Require(Permission.ManageSettings);
         // Only the exact KullaniciDurdurdu reason is kept. Any other value, or a missing body, is
         // recorded as an admin stop.
         var s = sessions.End(id, r?.Reason == Audit.KullaniciDurdurdu ? Audit.KullaniciDurdurdu : Audit.Admin);

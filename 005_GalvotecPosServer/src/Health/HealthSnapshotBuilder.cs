@@ -106,8 +106,8 @@ public sealed class HealthSnapshotBuilder
             // Without update paths registered both version fields stay unset.
             if (u is not null)
             {
-                r.DesktopVersion = u.InstalledVersion(HealthProcessNames.Desktop);
-                r.SetupToolsVersion = u.InstalledVersion(HealthProcessNames.SetupTools);
+                r.DesktopVersion = u.InstalledVersion(Galvotec.Update.UpdateFormat.ComponentDesktop);
+                r.SetupToolsVersion = u.InstalledVersion(Galvotec.Update.UpdateFormat.ComponentSetupTools);
             }
             return Task.CompletedTask;
         });
@@ -174,13 +174,12 @@ public sealed class HealthSnapshotBuilder
             if (host is not null && host.IsConfigured
                 && (_services.GetService<IOptionsMonitor<Integration.DeliveryOptions>>()?.CurrentValue.Enabled ?? false))
             {
-                var stale = host.QueueInfo(now).StaleOlderThanMinutes > 10;
+                var stale = host.QueueInfo(now).StuckMinutes > 10;
                 var state = host.State;
                 // Connecting is treated as connected so a relay that is reconnecting does not flap
                 // the status; only a queue item older than 10 minutes or a non-connected state
                 // gives "degraded".
-                var connected = state is RelayConnectionState.Connected
-                    or RelayConnectionState.Authenticated or RelayConnectionState.Connecting;
+                var connected = state is RelayConnectionState.Connected or RelayConnectionState.Connecting;
                 r.Connections.Delivery = connected && !stale ? "connected" : "degraded";
             }
             return Task.CompletedTask;
@@ -198,7 +197,7 @@ public sealed class HealthSnapshotBuilder
             }
             // Güncelleme pencere bekliyorsa, onu tutan engeller gerekçe olarak raporlanır.
             if (state is not null
-                && state.State == Galvotec.Pos.Contracts.Update.UpdateState.WaitingForWindow
+                && state.State == Galvotec.Pos.Contracts.Update.UpdateState.WaitingWindow
                 && state.Blockers is { Count: > 0 })
                 r.Update.WaitingReason = string.Join(" · ", state.Blockers);
             return Task.CompletedTask;
@@ -294,7 +293,7 @@ public sealed class HealthSnapshotBuilder
                     .Where(d => d.IsActive).GroupBy(d => d.Kind).Select(g => new { Kind = g.Key, N = g.Count() })
                     .ToListAsync(ct);
                 ph.ActiveDesktops = active.FirstOrDefault(k => k.Kind == DeviceKind.Desktop)?.N ?? 0;
-                ph.ActiveWaiters = active.FirstOrDefault(k => k.Kind == DeviceKind.Waiter)?.N ?? 0;
+                ph.ActiveWaiters = active.FirstOrDefault(k => k.Kind == DeviceKind.WaiterHandheld)?.N ?? 0;
                 ph.ActiveKitchenDisplays = active.FirstOrDefault(k => k.Kind == DeviceKind.KitchenDisplay)?.N ?? 0;
                 var pr = _services.GetService<PrintingHost>();
                 if (pr is not null) ph.Printers = PrinterQuota.PhysicalCount(pr.Settings);
@@ -304,7 +303,7 @@ public sealed class HealthSnapshotBuilder
                 {
                     // Aşama rozeti yalnızca ücretsiz planda gösterilir.
                     ph.Stage = l.Current.IsTrialFullStage ? "fullTrial"
-                        : l.Current.FullAccessUntil.HasValue ? "countdown" : null;
+                        : l.Current.Limits?.FullAccessUntil is not null ? "countdown" : null;
                     ph.FiscalSupportRequestedAt = _services.GetService<TrialSupportRequests>()?.FiscalRequestedAt;
                 }
                 // The plan is assigned only at the end, so a failure part way through leaves Plan
@@ -394,9 +393,9 @@ public sealed class HealthSnapshotBuilder
             state = s.State switch
             {
                 LicenseState.Expired => "expired",
-                LicenseState.RevokedByDelivery => "revoked",
+                LicenseState.Revoked => "revoked",
                 LicenseState.TrialExpired => "trialExpired",
-                LicenseState.Tampered => "tampered",
+                LicenseState.ClockTampered => "tampered",
                 _ => "invalid",
             };
         }

@@ -23,10 +23,10 @@ public static class OperationsProbe
     public static async Task<(int Stale, OpenOrderInfo? Oldest)> OldestOpenAsync(
         PosDbContext db, DateOnly? before, CancellationToken ct)
     {
-        // Suspended orders count as open as well, so a parked order left from an earlier day is
-        // reported too.
+        // Partly paid orders count as open as well, so an order left half settled from an earlier
+        // day is reported too.
         var open = db.Orders.AsNoTracking()
-            .Where(o => o.Status == OrderStatus.Open || o.Status == OrderStatus.Suspended);
+            .Where(o => o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid);
         // With no cutoff, every open order counts, today's included.
         if (before is { } day)
         {

@@ -92,13 +92,13 @@ public sealed class RemoteSupportForwarder(
     {
         int sent = 0;
         // Each session is sent at most once per call; one that is no longer pending is skipped.
-        foreach (Guid id in sessions.PendingIds())
+        foreach (Guid id in sessions.UnsentLinkAgent())
         {
-            (SupportRequestReportDto Report, int BaseDelaySeconds)? pending = sessions.TryGetPending(id);
+            (SupportRequestReportDto Report, int BaseDelaySeconds)? pending = sessions.BuildLinkAgent(id);
             if (pending is not var (report, delay)) continue;
             string outcome = await SendOnceAsync(report, ct);
             // The outcome is handed back for every attempt, whether it succeeded or failed.
-            sessions.CompleteDelivery(id, delay, outcome);
+            sessions.SyncApply(id, delay, outcome);
             if (outcome == aua.ezu.gP()) sent++;
         }
 

@@ -37,9 +37,9 @@ public sealed class ImportService
         ["kom"] = StockUnit.Piece, ["komad"] = StockUnit.Piece, ["pcs"] = StockUnit.Piece,
         ["kg"] = StockUnit.Kilogram, ["kilogram"] = StockUnit.Kilogram, ["kilo"] = StockUnit.Kilogram,
         ["g"] = StockUnit.Gram, ["gram"] = StockUnit.Gram,
-        ["l"] = StockUnit.Litre, ["lit"] = StockUnit.Litre, ["litar"] = StockUnit.Litre,
-        ["ml"] = StockUnit.Millilitre, ["mililitar"] = StockUnit.Millilitre, ["mililitara"] = StockUnit.Millilitre,
-        ["millilitre"] = StockUnit.Millilitre,
+        ["l"] = StockUnit.Liter, ["lit"] = StockUnit.Liter, ["litar"] = StockUnit.Liter,
+        ["ml"] = StockUnit.Milliliter, ["mililitar"] = StockUnit.Milliliter, ["mililitara"] = StockUnit.Milliliter,
+        ["millilitre"] = StockUnit.Milliliter,
         ["porcija"] = StockUnit.Portion, ["portion"] = StockUnit.Portion,
     };
 
@@ -67,7 +67,7 @@ public sealed class ImportService
                 "2;Otvorena cena;Razno;;;OP-1;;Cena se unosi u operativi;Kuhinja",
                 "3;Espresso;Topli napici;180;;KF-1;;;Šank",
             ],
-            ImportKind.Stock =>
+            ImportKind.StockItems =>
             [
                 "1;Govedje meso mleveno;SIR-1;kg;meso;;30;Da",
                 "2;Flaša 0,5l;SIR-2;kom;ambalaza;;;",
@@ -87,7 +87,7 @@ public sealed class ImportService
     public static string TemplateFileName(ImportKind kind) => kind switch
     {
         ImportKind.Products => "EVVIRIX-sablon-artikli.csv",
-        ImportKind.Stock => "EVVIRIX-sablon-sirovine.csv",
+        ImportKind.StockItems => "EVVIRIX-sablon-sirovine.csv",
         _ => "EVVIRIX-sablon-sastavnice.csv",
     };
 
@@ -142,7 +142,7 @@ public sealed class ImportService
     private async Task<OpContext> Authorize(ImportKind kind, string operation, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(operation, false, ct);
-        ctx.Require(kind == ImportKind.Products ? Permission.ManageMenu : Permission.ViewStock);
+        ctx.Require(kind == ImportKind.Products ? Permission.ManageMenu : Permission.StockView);
         return ctx;
     }
 
@@ -168,7 +168,7 @@ public sealed class ImportService
         var rows = kind switch
         {
             ImportKind.Products => await ParseProductsAsync(data, columns, notes, ct),
-            ImportKind.Stock => await ParseStockAsync(data, columns, notes, ct),
+            ImportKind.StockItems => await ParseStockAsync(data, columns, notes, ct),
             _ => await ParseRecipesAsync(data, columns, notes, ct),
         };
         var dtos = rows.Select(r => r.ToDto()).ToList();
@@ -222,7 +222,7 @@ public sealed class ImportService
         string[] required = kind switch
         {
             ImportKind.Products => ["Kategorija", "Naziv"],
-            ImportKind.Stock => ["Naziv sirovine"],
+            ImportKind.StockItems => ["Naziv sirovine"],
             _ => ["Artikal", "Količina"],
         };
         var missing = required.Where(r => !map.ContainsKey(r)).ToList();
@@ -523,8 +523,8 @@ public sealed class ImportService
     {
         "" => null,
         "sirovina" or "rawmaterial" => StockItemKind.RawMaterial,
-        "artikal" or "roba" or "robazaprodaju" or "item" => StockItemKind.StockItem,
-        "materijal" or "ambalaza" => StockItemKind.Material,
+        "artikal" or "roba" or "robazaprodaju" or "item" => StockItemKind.Resale,
+        "materijal" or "ambalaza" => StockItemKind.RawMaterial,
         _ => (StockItemKind)(-1),
     };
 

@@ -25,6 +25,11 @@ public sealed class BusinessClock
 
     public DateTimeOffset Now => _time.GetLocalNow();
 
+    // The clock's own time source, for callers that take their instants from the business clock.
+    public DateTimeOffset GetUtcNow() => _time.GetUtcNow();
+    public DateTimeOffset GetLocalNow() => _time.GetLocalNow();
+    public TimeZoneInfo LocalTimeZone => _time.LocalTimeZone;
+
     public async Task<DateOnly> GetBusinessDateAsync(PosDbContext db, CancellationToken ct)
     {
         var s = await _settings.GetAsync(db, ct);

@@ -371,7 +371,7 @@ public static class Cli
         // The master key ring is used only when the header names the master key, no password is
         // supplied through the environment, and the file format is 2 or later. A set environment
         // password always forces the password path, even for a master-key backup.
-        var useMasterKey = header.KeyKind == BackupKeyKind.Master
+        var useMasterKey = header.KeyKind == BackupKeyKind.Passphrase
             && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("POS__DATABASEREQUEST__PASSWORD"))
             && await BackupCrypto.ReadFormatAsync(databaseBackupFile, CancellationToken.None) >= 2;
         if (useMasterKey)
@@ -555,7 +555,7 @@ public static class Cli
                 {
                     // The master ring is used only if this particular files backup is itself a
                     // master-key backup.
-                    if (ring is not null && filesBackup.Item3 == BackupKeyKind.Master)
+                    if (ring is not null && filesBackup.Item3 == BackupKeyKind.Passphrase)
                     {
                         await BackupCrypto.DecryptWithMasterKeyAsync(input, output, ring.Find, CancellationToken.None);
                     }

@@ -27,7 +27,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
     private const string ScopeKeyItem = "galvotec.idempotency.scope";
     private const string FiscalJobItem = "galvotec.idempotency.fiscal-job";
 
-    private static readonly KeyedSync<string> s_scopeLocks = new();
+    private static readonly OrderLocks<string> s_scopeLocks = new();
 
     public async ValueTask<object?> InvokeAsync(EndpointFilterInvocationContext context,
         EndpointFilterDelegate next)
@@ -38,7 +38,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
         // store read observe RequestAborted.
         StripCancellation(context);
 
-        string? key = http.Request.Headers[PosHeaders.IdempotencyKey];
+        string? key = http.Request.Headers[PosApi.IdempotencyKeyHeader];
         if (string.IsNullOrWhiteSpace(key))
         {
             // fallback: IdempotencyKey iz argumenata endpoint-a
@@ -51,7 +51,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
         if (string.IsNullOrWhiteSpace(key)) return await next(context);
         if (key.Length > 100)
         {
-            throw new DomainException(ErrorCode.Validation);
+            throw new DomainException(ErrorCodes.ValidationFailed);
         }
 
         bool authenticated = http.User.Identity?.IsAuthenticated == true;
@@ -72,7 +72,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
         // The lock is held for the whole call, so a concurrent repeat with the same scope key
         // waits here and then sees the stored or pending entry instead of running the handler a
         // second time.
-        using var gate = await s_scopeLocks.AcquireAsync(storeKey, Timeout.InfiniteTimeSpan, http.RequestAborted);
+        using var gate = await s_scopeLocks.TryAcquireAsync(storeKey, Timeout.InfiniteTimeSpan, http.RequestAborted);
         var existing = await store.GetAsync(storeKey, time.GetUtcNow(), http.RequestAborted);
         if (existing is not null)
         {
@@ -82,7 +82,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
                     Encoding.ASCII.GetBytes(existing.Fingerprint),
                     Encoding.ASCII.GetBytes(fingerprint)))
             {
-                throw new DomainException(ErrorCode.Conflict);
+                throw new DomainException(ErrorCodes.IdempotencyConflict);
             }
             if (existing.IsFiscalPending)
             {
@@ -231,7 +231,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
         {
             PosProblemDetails problem;
             problem = PosExceptionHandler.ProblemFor(
-                outcome.ErrorCode ?? ErrorCode.Validation,
+                outcome.ErrorCode ?? ErrorCodes.ValidationFailed,
                 outcome.ErrorMessage ?? "Fiskalni zahtev za ovaj Idempotency-Key je otkazan.");
             statusCode = problem.Status ?? 500;
             json = JsonSerializer.Serialize(problem, PosJson.Options);
@@ -249,11 +249,11 @@ public sealed class IdempotencyFilter : IEndpointFilter
             {
                 loggerIn.LogWarning(ex, "Idempotency upis ishoda (success/classified) nije uspeo - ciste replay.");
             }
-            http.Response.Headers[PosHeaders.Replayed] = bool.TrueString;
+            http.Response.Headers[ReplayedHeader] = bool.TrueString;
             return Results.Content(json, MediaTypeNames.Application.Json, Encoding.UTF8, statusCode);
         }
         await RemoveAsync(storeIn, storeKey, loggerIn);
-        http.Response.Headers[PosHeaders.Replayed] = bool.TrueString;
+        http.Response.Headers[ReplayedHeader] = bool.TrueString;
         return Results.Content(json, MediaTypeNames.Application.ProblemJson, Encoding.UTF8, statusCode);
     }
 
@@ -301,7 +301,7 @@ public sealed class IdempotencyFilter : IEndpointFilter
     /// </summary>
     private static IResult Replay(HttpContext http, int statusCode, string? responseJson)
     {
-        http.Response.Headers[PosHeaders.Replayed] = bool.TrueString;
+        http.Response.Headers[ReplayedHeader] = bool.TrueString;
         return responseJson is null
             ? Results.StatusCode(statusCode)
             : Results.Content(responseJson, MediaTypeNames.Application.Json, Encoding.UTF8, statusCode);

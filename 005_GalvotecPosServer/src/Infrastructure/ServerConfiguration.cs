@@ -1,5 +1,6 @@
 using Galvotec.Pos.Server.Services;
 using Galvotec.Pos.Server.Security;
+using Galvotec.Pos.Server.Integration.Delivery;
 using Galvotec.Update;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
@@ -37,7 +38,7 @@ public static class ServerConfiguration
     /// null, and an empty string comes back when neither exists.
     /// </summary>
     public static string RuntimeConnectionString(IConfiguration configuration, string? secretsDirectory)
-        => SetupSecrets.TryRead(secretsDirectory, SetupSecrets.ConnectionSecret)
+        => SetupSecrets.TryRead(secretsDirectory, SetupSecrets.ConnectionStringName)
            ?? KeyStore.UnprotectString(configuration.GetConnectionString(SetupSecrets.PosConnectionString))
            ?? "";
 
@@ -127,8 +128,10 @@ public static class ServerConfiguration
         // Retargeted again because an admin connection from the explicit argument, the environment
         // or config may name a different server or database than the recorded one.
         var migration = Retarget(MigrationConnectionString(configuration, runtime, null), target);
-        // Without an Authentication:Mode setting the mode defaults to ApiKey.
-        return new(runtime, migration, configuration["Authentication:Mode"] ?? "ApiKey");
+        // The restaurant name is the one the server start uses (Database:RestaurantName), so a
+        // database created by the request is seeded like one created by the server.
+        return new(runtime, migration,
+            configuration[$"{DatabaseOptions.Section}:{nameof(DatabaseOptions.RestaurantName)}"] ?? new DatabaseOptions().RestaurantName);
     }
 
     /// <returns>eng: Connections + the actually used database.</returns>
@@ -188,8 +191,32 @@ public static class ServerConfiguration
     /// repoint stock data to an unverified database.
     /// tr: Belirsiz veya eski model yıkıcı kayıt yok — doğrulanmamış veritabanını işaretlemek yerine hedefsiz çalışmak daha güvenli.
     /// </summary>
-    public static Task<string?> LokmoSchemaProblemAsync(string adminConnection, CancellationToken ct = default)
-        => TrustedDatabaseTarget.LokmoSchemaProblemAsync(adminConnection, ct);
+    public static async Task<string?> LokmoSchemaProblemAsync(string adminConnection, CancellationToken ct = default)
+    {
+        // The database's migration history is compared with the migrations this build knows: no
+        // history, an unknown migration or a missing latest one all give a reason.
+        var known = Galvotec.Pos.Data.RestoreSafety.KnownMigrations;
+        var applied = new List<string>();
+        try
+        {
+            await using var connection = new SqlConnection(adminConnection);
+            await connection.OpenAsync(ct);
+            await using var command = connection.CreateCommand();
+            command.CommandText = "SELECT [MigrationId] FROM [__EFMigrationsHistory]";
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct)) applied.Add(reader.GetString(0));
+        }
+        catch (SqlException ex)
+        {
+            return "şema okunamadı (" + ex.Number + ")";
+        }
+        if (applied.Count == 0) return "migration geçmişi boş";
+        var unknown = applied.FirstOrDefault(m => !known.Contains(m, StringComparer.OrdinalIgnoreCase));
+        if (unknown is not null) return "bilinmeyen migration: " + unknown;
+        return known.Count > 0 && !applied.Contains(known[^1], StringComparer.OrdinalIgnoreCase)
+            ? "eski model (son migration " + known[^1] + " uygulanmamış)"
+            : null;
+    }
 
     /// <summary>
     /// eng: Login name of the runtime connection when it is SQL auth; null for Windows authentication, where

@@ -1,4 +1,3 @@
-using Galvotec.Pos.Core.Model;
 using Galvotec.Pos.Contracts.Http;
 using Galvotec.Pos.Data.Auditing;
 using Galvotec.Pos.Data.Security;
@@ -42,7 +41,7 @@ public sealed class ServerInitializer(
 
         // With demo data on, the configured restaurant name is replaced by the demo default, both
         // for migration and for seeding.
-        var restaurantName = db.SeedDemoData ? PosConstants.RestaurantNameDemoDefault : db.RestaurantName;
+        var restaurantName = db.SeedDemoData ? DbSeeder.DemoRestaurantName : db.RestaurantName;
         if (db.AutoMigrate)
         {
             // Migration uses the privileged connection string and is given the application login

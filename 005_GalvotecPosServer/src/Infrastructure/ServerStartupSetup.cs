@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Hosting;
+using Galvotec.Pos.Server.Services;
 using Microsoft.Extensions.Options;
 
 namespace Galvotec.Pos.Server.Infrastructure;
@@ -16,7 +17,7 @@ public static class ServerStartupSetup
     {
         // Binds the startup options section so the database probe can resolve
         // IOptions<StartupOptions> later.
-        services.Configure<StartupOptions>(configuration.GetSection(PosStartupConfigurationSection.Name));
+        services.Configure<StartupOptions>(configuration.GetSection(StartupOptions.Section));
         services.AddSingleton(sp => new ServerStartupState(sp.GetRequiredService<TimeProvider>()));
         // Instance z Program.cs, ne nove vytvorena z konfigurace.
         services.AddSingleton(settings);
@@ -38,7 +39,7 @@ public static class ServerStartupSetup
     {
         // An explicit config value wins; when the key is absent, blocking mode is on only in the
         // Test environment.
-        var blocking = configuration.GetValue<bool?>($"{PosStartupConfigurationSection.Name}:{nameof(PosStartupOptions.DeferHostedServices)}")
+        var blocking = configuration.GetValue<bool?>($"{StartupOptions.Section}:{nameof(StartupOptions.Blocking)}")
                        ?? environment.IsEnvironment("Test");
         // Koordinator je IHostedService; singleton, aby se na nej dalo odkazat i odjinud.
         services.AddSingleton<StartupCoordinator>();

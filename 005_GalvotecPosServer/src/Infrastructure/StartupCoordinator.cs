@@ -1,3 +1,4 @@
+using Galvotec.Pos.Server.Services;
 using Microsoft.Extensions.Options;
 
 namespace Galvotec.Pos.Server.Infrastructure;

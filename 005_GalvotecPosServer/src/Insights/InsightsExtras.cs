@@ -169,7 +169,7 @@ public static class InsightsExtras
         // day has no running shift.
         var node = (JsonObject)JsonSerializer.SerializeToNode(day, PosJson.Options)!;
         if (extras is null) return node;
-        DecorateCategories(node["topProducts"] as JsonArray, extras.ProductCategories);
+        DecorateCategories(node["products"] as JsonArray, extras.ProductCategories);
         DecorateStaff(node["staff"] as JsonArray, extras.Staff, includeShiftStart: false);
         if (extras.SupplierPayments is { } sp)
             node["supplierPayments"] = JsonSerializer.SerializeToNode(sp, PosJson.Options);
@@ -197,8 +197,9 @@ public static class InsightsExtras
         foreach (var node in staff)
         {
             if (node is not JsonObject item) continue;
-            // GetValue<string> throws if userId is present but not a JSON string.
-            var userId = item["userId"]?.GetValue<string>();
+            // The extras are keyed by the staff line's hashed key (InsightsSnapshotBuilder.HashStaffId).
+            // GetValue<string> throws if staffKey is present but not a JSON string.
+            var userId = item["staffKey"]?.GetValue<string>();
             if (userId is null) continue;
             // Staff with no recorded extras still get explicit zero totals, so every staff item
             // carries the same properties.

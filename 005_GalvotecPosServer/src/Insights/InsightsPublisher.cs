@@ -92,7 +92,7 @@ public sealed partial class InsightsPublisher : BackgroundService
             : options.CurrentValue.CloudBaseUrl
         )!.TrimEnd('/') + InsightsRoutes.Base;
 
-    public bool ModuleEnabled => license.Has(LicenseModule.Insights);
+    public bool ModuleEnabled => license.Has(LicenseModule.OwnerApp);
 
     /// <summary>Идэвхгүй шалтгаан; идэвхтэй бол null.</summary>
     public string? DisabledReason()
@@ -100,7 +100,7 @@ public sealed partial class InsightsPublisher : BackgroundService
         if (!options.CurrentValue.Enabled) return InsightsMessages.LinkDisabled;
         if (!ModuleEnabled) return InsightsMessages.LinkModuleNotLicensed;
         if (!tls.IsAllowedUrl(BaseUrl)) return InsightsMessages.ModuleNotConfigured;
-        if (signer.CreateHeader(InsightsRoutes.Snapshots) == null)
+        if (signer.CreateHeader(InsightsRoutes.Snapshot) == null)
             return InsightsMessages.ModuleNoKeys;
         return null;
     }
@@ -220,11 +220,11 @@ public sealed partial class InsightsPublisher : BackgroundService
                 return;
             }
 
-            // SendAsync throws on any non-2xx reply, so only ok is seen here; thrown errors reach
-            // the catch in ExecuteAsync.
+            // A cloud refusal comes back as ok == false with its status and code; other errors
+            // reach the catch in ExecuteAsync.
             var (ok, status, code) = await SendAsync<JsonObject>(
                 HttpMethod.Post,
-                InsightsRoutes.Snapshots,
+                InsightsRoutes.Snapshot,
                 bodyJson,
                 ct);
             if (ok)
@@ -319,22 +319,22 @@ public sealed partial class InsightsPublisher : BackgroundService
         fiscalRefreshedAt = now;
 
         if (sp.GetService<IFiscalGateway>() is not { } gateway
-            || !license.Has(LicenseModule.Fiscal))
+            || !license.Has(LicenseModule.FiscalDevice))
         {
-            // No gateway registered or no fiscal licence: health is reported as Unknown, not Down.
-            return fiscalHealth = new InsightsFiscalHealth { Status = InsightsHealthStatus.Unknown };
+            // No gateway registered or no fiscal licence: health is reported as NotConfigured, not Error.
+            return fiscalHealth = new InsightsFiscalHealth { Status = InsightsHealthStatus.NotConfigured };
         }
         try
         {
             var status = await gateway.GetStatusAsync(ct);
             return fiscalHealth = new InsightsFiscalHealth
             {
-                Status = !status.IsConfigured ? InsightsHealthStatus.Unknown
+                Status = !status.IsConfigured ? InsightsHealthStatus.NotConfigured
                     : status.Health switch
                     {
-                        FiscalHealthStatus.Ok => InsightsHealthStatus.Ok,
-                        FiscalHealthStatus.Degraded => InsightsHealthStatus.Degraded,
-                        _ => InsightsHealthStatus.Down,
+                        FiscalHealthStatus.Healthy => InsightsHealthStatus.Ok,
+                        FiscalHealthStatus.Degraded => InsightsHealthStatus.Warning,
+                        _ => InsightsHealthStatus.Error,
                     },
                 Description = status.Description?.Length > 200 ? status.Description[..200] : status.Description,
                 IsSimulator = status.IsSimulator,
@@ -342,7 +342,7 @@ public sealed partial class InsightsPublisher : BackgroundService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return fiscalHealth = new InsightsFiscalHealth { Status = InsightsHealthStatus.Down, Description = InsightsMessages.FiscalProbeFailed };
+            return fiscalHealth = new InsightsFiscalHealth { Status = InsightsHealthStatus.Error, Description = InsightsMessages.FiscalProbeFailed };
         }
         }
 
@@ -421,7 +421,7 @@ public sealed partial class InsightsPublisher : BackgroundService
             var (body, extras) = built.Value;
             var (ok, status, code) = await SendAsync<JsonObject>(
                 HttpMethod.Post,
-                InsightsRoutes.DayCloses,
+                InsightsRoutes.DayClose,
                 InsightsExtras.Body(body, extras),
                 ct);
 
@@ -430,6 +430,7 @@ public sealed partial class InsightsPublisher : BackgroundService
             if (ok || IsDuplicate(code))
             {
                 queue.Remove(day);
+                lastDayCloseSentAt = time.GetUtcNow();
                 // The sent date never moves backwards when an older queued day succeeds after a
                 // newer one.
                 advance = advance is { } sentDate && sentDate > day ? sentDate : day;
@@ -557,7 +558,7 @@ public sealed partial class InsightsPublisher : BackgroundService
                 InsightsMessages.ModuleNoKeys
             );
         var request = new HttpRequestMessage(method, BaseUrl + route.TrimStart('/'));
-        request.Headers.TryAddWithoutValidation(InsightsSignatureMessages.HeaderName, header);
+        request.Headers.TryAddWithoutValidation(Galvotec.Pos.Licensing.Client.LicenseManager.DeviceRequestHeader, header);
         return request;
     }
 
@@ -639,6 +640,32 @@ public sealed partial class InsightsPublisher : BackgroundService
             ct,
             removedBy == null ? null : "?removedBy=" + Uri.EscapeDataString(removedBy.Length > RejectedKeepDays ? removedBy[..RejectedKeepDays] : removedBy)
         );
+
+    /// <summary>
+    /// The upload form of <see cref="SendAsync{T}(HttpMethod, string, object?, CancellationToken, string?)"/>:
+    /// a cloud refusal comes back as (false, status, code) instead of an exception. A refusal that
+    /// is not permanent starts the backoff; a success resets it.
+    /// </summary>
+    private async Task<(bool Ok, int Status, string? Code)> SendAsync<T>(
+        HttpMethod method,
+        string route,
+        object? body,
+        CancellationToken ct)
+    {
+        try
+        {
+            await SendAsync<T>(method, route, body, ct, null);
+            consecutiveFailures = 0;
+            return (true, (int)HttpStatusCode.OK, null);
+        }
+        catch (InsightsCloudException ex)
+        {
+            lastRejectionCode = ex.Code;
+            if (!IsPermanentRejection(ex.Status, ex.Code))
+                RegisterFailure();
+            return (false, ex.Status, ex.Code);
+        }
+    }
 
     private async Task<T?> SendAsync<T>(
         HttpMethod method,
@@ -737,12 +764,12 @@ public sealed partial class InsightsPublisher : BackgroundService
         var disabled = DisabledReason();
         return new OwnerLinkStatusDto(
             Enabled: disabled == null,
-            Reason: disabled,
-            ModuleLicensed: ModuleEnabled,
+            DisabledReason: disabled,
+            ModuleEnabled: ModuleEnabled,
             CloudBaseUrl: BaseUrl,
             LastSnapshotAt: lastSentAt ?? state.LastSnapshotAt,
-            LastDayCloseSentAt: lastDayCloseSentAt,
-            LastRejectionCode: lastRejectionCode,
+            LastAttemptAt: lastDayCloseSentAt,
+            LastError: lastRejectionCode,
             LastDayCloseSentDate: state.LastDayCloseSentDate,
             DayCloseQueue: state.DayCloseQueue,
             RejectedDays: state

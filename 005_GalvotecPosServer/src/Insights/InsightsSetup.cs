@@ -22,7 +22,7 @@ public static class InsightsSetup
     {
         // Binds the section by name; missing keys leave InsightsOptions at its defaults rather
         // than failing at startup.
-        services.Configure<InsightsOptions>(configuration.GetSection(InsightsOptions.SectionName));
+        services.Configure<InsightsOptions>(configuration.GetSection(InsightsOptions.Section));
 
         services.AddSingleton<IInsightsCloudSigner, LicenseInsightsCloudSigner>();
         // Scoped, so it must be resolved inside a created scope; resolving it straight from the
@@ -30,10 +30,10 @@ public static class InsightsSetup
         services.AddScoped<InsightsSnapshotBuilder>();
         services.AddSingleton<InsightsSlowCache>();
         // Named HttpClient for the publisher, using the cloud TLS handler.
-        services.AddHttpClient(InsightsClientNames.CloudIngest)
+        services.AddHttpClient(InsightsPublisher.HttpClientName)
             .ConfigurePrimaryHttpMessageHandler(sp =>
                 sp.GetRequiredService<CloudTlsHandlerFactory>()
-                  .Create(CloudHttpClientProfiles.CloudOutbound));
+                  .Create(InsightsPublisher.HttpClientName));
         services.AddSingleton<InsightsPublisher>();
         // Resolving the existing singleton makes the hosted service and any code injecting
         // InsightsPublisher share one instance; AddHostedService<InsightsPublisher>() would create
@@ -45,6 +45,6 @@ public static class InsightsSetup
     /// <summary>
     /// Map the owner-link endpoints.
     /// </summary>
-    public static void MapPosInsights(IEndpointRouteBuilder app)
+    public static void MapPosInsights(this IEndpointRouteBuilder app)
         => OwnerLinkEndpoints.MapOwnerLinkEndpoints(app);
 }

@@ -28,13 +28,13 @@ namespace Galvotec.Pos.Server.Insights
             // lines count only on closed orders, so open orders add no comp or discount figures.
             var lines = await _db.OrderLines.AsNoTracking()
                 .Join(orders, l => l.OrderId, o => o.Id, (l, o) => new { l, o })
-                .Where(x => x.l.Status == OrderLineStatus.Voided
+                .Where(x => x.l.Status == LineStatus.Voided
                     || (x.o.Status == OrderStatus.Closed && (x.l.IsComplimentary || x.l.DiscountAmount != 0m)))
                 .Select(x => new InsightsLineFact(
                     x.o.Id,
                     x.o.Status == OrderStatus.Closed,
                     x.o.WaiterUserId,
-                    x.l.Status == OrderLineStatus.Voided,
+                    x.l.Status == LineStatus.Voided,
                     x.l.IsComplimentary,
                     x.l.CompByUserId,
                     x.l.DiscountByUserId,

@@ -11,12 +11,12 @@ public sealed partial class InsightsSnapshotBuilder
     /// Canlı görünümde tüm hareketler, aksi hâlde yalnız verilen güne kadarki hareketler sayılır.</summary>
     private async Task<InsightsStockState> BuildStockStateAsync(DateOnly day, bool live, CancellationToken ct)
     {
-        if (!license.Has(LicenseModule.Inventory))
+        if (!_license.Has(LicenseModule.Inventory))
         {
             return new InsightsStockState { InventoryEnabled = false };
         }
 
-        var movements = db.StockMovements.AsNoTracking();
+        var movements = _db.StockMovements.AsNoTracking();
         if (!live)
         {
             movements = movements.Where(m => m.BusinessDate <= day);
@@ -31,12 +31,12 @@ public sealed partial class InsightsSnapshotBuilder
 
         // Average costs are read as they stand now, with no day filter, so a past day's quantities
         // are valued at current averages.
-        var averages = await db.StockItems.AsNoTracking()
+        var averages = await _db.StockItems.AsNoTracking()
             .ToDictionaryAsync(i => i.Id, i => i.AverageCost, ct);
 
         // Critical alerts are not limited to the day. The count covers all of them, while the list
         // keeps only the first TopProductCount.
-        var critical = (await inventory.AlertsAsync(0, ct)).Critical;
+        var critical = (await _inventory.AlertsAsync(0, ct)).Critical;
 
         return new InsightsStockState
         {
@@ -60,7 +60,7 @@ public sealed partial class InsightsSnapshotBuilder
     /// <summary>Günün tedarikçi ödemeleri: toplam tutar ve iptaller düşülmüş ödeme adedi.</summary>
     private async Task<InsightsSupplierPayments> BuildSupplierPaymentsAsync(DateOnly day, CancellationToken ct)
     {
-        var payments = await db.SupplierPayments.AsNoTracking()
+        var payments = await _db.SupplierPayments.AsNoTracking()
             .Where(p => p.BusinessDate == day)
             .Select(p => new { p.Amount, p.ReversalOfId })
             .ToListAsync(ct);

@@ -20,8 +20,8 @@ public sealed partial class InsightsSnapshotBuilder
     {
         // Jedan skup zatvorenih (fiskalizovanih) porudžbina za ceo snapshot;
         // probne prodaje se isključuju kada je to traženo.
-        var soldClosed = await db.Orders.AsNoTracking()
-            .Where(o => o.BusinessDate == day && o.Status == OrderStatus.Fiscalized
+        var soldClosed = await _db.Orders.AsNoTracking()
+            .Where(o => o.BusinessDate == day && o.Status == OrderStatus.Closed
                         && (!excludeTrial || !o.IsTrialSale))
             .Select(o => new
             {
@@ -32,13 +32,13 @@ public sealed partial class InsightsSnapshotBuilder
                 o.ChannelName
             })
             .ToListAsync(ct);
-        var zone = timeZone.LocalTimeZone;
+        var zone = _time.LocalTimeZone;
 
         // Returns are selected by their own business date, not the order's, and take the channel
         // of the linked order.
-        var returns = await db.FiscalReturns.AsNoTracking().Where(r => r.BusinessDate == day)
+        var returns = await _db.FiscalReturns.AsNoTracking().Where(r => r.BusinessDate == day)
             .Join(
-                db.Orders.AsNoTracking().Where(o => !excludeTrial || !o.IsTrialSale),
+                _db.Orders.AsNoTracking().Where(o => !excludeTrial || !o.IsTrialSale),
                 r => r.OrderId, o => o.Id,
                 (r, o) => new { r.At, r.Amount, o.Type, o.ChannelName })
             .ToListAsync(ct);
@@ -47,7 +47,7 @@ public sealed partial class InsightsSnapshotBuilder
         // NetSales.
         static (int, InsightsChannel, int, decimal) ToRow(
             DateTimeOffset at, decimal amount, OrderType type, string? channelName)
-            => (at.Hour, ToChannelKind(type, channelName), 1, amount);
+            => (at.Hour, ResolveChannel(type, channelName), 1, amount);
 
         // Converts to the restaurant zone before taking the hour. For example, 22:30 UTC in a
         // +02:00 zone lands in hour 0. UpdatedAt is used when ClosedAt is missing.

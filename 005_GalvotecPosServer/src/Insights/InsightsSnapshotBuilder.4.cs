@@ -1,9 +1,7 @@
 using Galvotec.Pos.Contracts.Insights;
 using Galvotec.Pos.Contracts.MultiBranch;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Core.Cashier;
 using Galvotec.Pos.Core.Inventory;
-using Galvotec.Pos.Core.Products;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Licensing;
@@ -17,7 +15,7 @@ namespace Galvotec.Pos.Server.Insights;
 /// </summary>
 public sealed partial class InsightsSnapshotBuilder
 {
-    public async Task<(InsightsDayClose Day, InsightsDayCloseExtras Extras)?> GetDayAsync(
+    public async Task<(InsightsDayClose Close, InsightsDayCloseExtras Extras)?> BuildDayCloseWithExtrasAsync(
         DateOnly day, CancellationToken ct = default)
     {
         var bd = await _db.BusinessDays.AsNoTracking().FirstOrDefaultAsync(b => b.Date == day, ct);
@@ -25,17 +23,17 @@ public sealed partial class InsightsSnapshotBuilder
         if (bd == null) return null;
 
         var settings = await _settings.GetAsync(_db, ct);
-        var eod = await _reports.GetEndOfDayAsync(day, ct);
+        var eod = await _reports.EndOfDayAsync(day, ct);
 
         // Trial-period days pass false here, which changes how the hourly, channel and staff
         // extras are loaded.
-        var (hourly, channels) = await LoadHourlyAndChannelsAsync(day, !eod.IsTrialPeriod, ct);
-        var links = await LoadCrossBranchLinksAsync(ct);
-        var staffExtras = await LoadStaffExtrasAsync(day, !eod.IsTrialPeriod, ct);
+        var (hourly, channels) = await BuildSnapshotAsync(day, !eod.IsTrialPeriod, ct);
+        var links = await LoadCentralProductMapAsync(ct);
+        var staffExtras = await StaffTotals(day, !eod.IsTrialPeriod, ct);
         // Products are capped at 1000 entries; the category lookup and both product lists use this
         // same capped list.
         var products = eod.ProductSales.Take(1000).ToList();
-        var categoryMap = await LoadCategoryMapAsync(products.Select(p => p.ProductId), ct);
+        var categoryMap = await LoadProductCatalogAsync(products.Select(p => p.ProductId), ct);
 
         // Stok maliyet özeti (lisans modülü yoksa atlanır → null).
         InsightsDayStock? stock = null;
@@ -52,64 +50,59 @@ public sealed partial class InsightsSnapshotBuilder
             decimal Total(params StockMovementType[] types) =>
                 types.Sum(t => dayMovements.TryGetValue(t, out var cost) ? cost : 0m);
 
-            InsightsStockState stockState = await LoadStockStateAsync(day, false, ct);
-            InsightsDayStock item = new InsightsDayStock();
-            // Consumption movements are summed as negatives, so the sign is flipped to report
-            // costs as positive amounts.
-            item.SalesCost = -Total(StockMovementType.SaleConsumption);
-            item.CompCost = -Total(StockMovementType.IkramConsumption);
-            // Opening intake is counted together with waste in this figure, so changing the type
-            // list shifts the reported waste cost.
-            item.WasteCost = -Total(StockMovementType.Waste, StockMovementType.OpeningIntake);
-            // Purchases and count adjustments keep their stored sign; a negative count adjustment
-            // lowers the net.
-            item.PurchasesNet = Total(StockMovementType.Purchase)
-                + Total(StockMovementType.InventoryCountAdjustment);
-            item.ClosingStockValue = stockState.StockValue;
-            item.CriticalItemCount = stockState.CriticalItemCount;
-            stock = item;
+            InsightsStockState stockState = await BuildStockStateAsync(day, false, ct);
+            stock = new InsightsDayStock
+            {
+                // Consumption movements are summed as negatives, so the sign is flipped to report
+                // costs as positive amounts.
+                SalesCost = -Total(StockMovementType.Sale),
+                CompCost = -Total(StockMovementType.Comp),
+                // Opening intake is counted together with waste in this figure, so changing the type
+                // list shifts the reported waste cost.
+                WasteCost = -Total(StockMovementType.Waste, StockMovementType.Opening),
+                // Purchases and count adjustments keep their stored sign; a negative count adjustment
+                // lowers the net.
+                PurchasesNet = Total(StockMovementType.Purchase)
+                    + Total(StockMovementType.CountAdjustment),
+                ClosingStockValue = stockState.StockValue,
+                CriticalItemCount = stockState.CriticalItemCount,
+            };
         }
 
-        InsightsDayClose insightsDayClose = new InsightsDayClose();
-        insightsDayClose.BusinessDate = day;
-        insightsDayClose.ClosedAt = bd.ClosedAt;
-        insightsDayClose.DayReportHash = bd.ReportHash;
-        insightsDayClose.FiscalZReportNo = bd.FiscalZReportNo;
-        insightsDayClose.DayStartHour = settings.BusinessDayStartHour;
         // The offset is taken from the current clock, not from the closed day, so it reflects the
         // zone at build time.
         DateTimeOffset now = _clock.Now;
-        insightsDayClose.UtcOffsetMinutes = (int)now.Offset.TotalMinutes;
-        insightsDayClose.Currency = eod.Currency;
-        insightsDayClose.BusinessName = settings.RestaurantName;
-        insightsDayClose.IsTrialPeriod = eod.IsTrialPeriod;
-        insightsDayClose.Sales = BuildSales(eod);
-        insightsDayClose.Payments = BuildPayments(eod);
-        insightsDayClose.Products = products.Select(p => new BranchProductSales
+        InsightsDayClose insightsDayClose = new InsightsDayClose
         {
-            ProductId = p.ProductId,
-            ProductName = p.ProductName,
-            Quantity = p.Quantity,
-            Total = p.Total,
-            CrossBranchId = (links.TryGetValue(p.ProductId, out Guid value) ? value : null),
-            CategoryName = (categoryMap.TryGetValue(p.ProductId, out string? value2) ? value2 : null)
-        }).ToList();
-        insightsDayClose.TaxBreakdown = BuildTaxBreakdown(eod);
-        insightsDayClose.Hourly = hourly;
-        insightsDayClose.Channels = channels;
-        insightsDayClose.OrderTypes = BuildOrderTypes(eod);
-        insightsDayClose.Staff = await LoadStaffLinesAsync(
-            day,
-            eod,
-            settings.BusinessDayStartHour,
-            false,
-            staffExtras.Keys,
-            ct);
-        insightsDayClose.Stock = stock;
-        // Cash sessions are capped with the staff limit, so raising MaxStaff also admits more
-        // sessions.
-        insightsDayClose.CashSessions = eod.CashSessions.Take(MaxStaff)
-            .Select(MapCashSession).ToList();
+            BusinessDate = day,
+            ClosedAt = bd.ClosedAt,
+            DayReportHash = bd.ReportHash,
+            FiscalZReportNo = bd.FiscalZReportNo,
+            DayStartHour = settings.BusinessDayStartHour,
+            UtcOffsetMinutes = (int)now.Offset.TotalMinutes,
+            Currency = eod.Currency,
+            BusinessName = settings.RestaurantName,
+            IsTrialPeriod = eod.IsTrialPeriod,
+            Sales = MapSales(eod),
+            Payments = MapPaymentTotals(eod),
+            Products = products.Select(p => MapProductSales(p, links)).ToList(),
+            TaxBreakdown = MapTaxRates(eod),
+            Hourly = hourly,
+            Channels = channels,
+            OrderTypes = MapOrderTypes(eod),
+            Staff = await BuildStaffLinesAsync(
+                eod,
+                day,
+                staffExtras.Keys,
+                false,
+                settings.BusinessDayStartHour,
+                ct),
+            Stock = stock,
+            // Cash sessions are capped with the staff limit, so raising MaxStaff also admits more
+            // sessions.
+            CashSessions = eod.CashSessions.Take(MaxStaff)
+                .Select(MapCashRegister).ToList(),
+        };
 
         return (insightsDayClose, new InsightsDayCloseExtras
         {
@@ -117,7 +110,7 @@ public sealed partial class InsightsSnapshotBuilder
                 .Select(p => categoryMap.TryGetValue(p.ProductId, out string? name) ? name : string.Empty)
                 .ToList(),
             Staff = BuildStaffExtras(staffExtras, new Dictionary<Guid, DateTimeOffset>()),
-            SupplierPayments = await LoadSupplierPaymentsAsync(day, ct)
+            SupplierPayments = await BuildSupplierPaymentsAsync(day, ct)
         });
     }
 }

@@ -19,7 +19,8 @@ public sealed partial class InsightsSnapshotBuilder
     /// Returns the compact snapshot and the heavier extras as a pair. The caller merges the extras
     /// onto the snapshot.
     /// </summary>
-    public async Task<(InsightsLiveSnapshot Snapshot, InsightsLiveExtras Extras)> BuildAsync(CancellationToken ct)
+    public async Task<(InsightsLiveSnapshot Live, InsightsLiveExtras Extras)> BuildLiveWithExtrasAsync(
+        InsightsFiscalHealth fiscal, CancellationToken ct)
     {
         var settings = await _settings.GetAsync(_db, ct);
         // The business day is resolved once, and every query below filters on this same value. A
@@ -27,31 +28,31 @@ public sealed partial class InsightsSnapshotBuilder
         var day = await _clock.GetBusinessDateAsync(_db, ct);
         // The end-of-day report supplies sales, payments, products, cash sessions, open-order
         // totals and the trial flag, so those figures match the report itself.
-        var live = await _reports.GetEndOfDayAsync(day, ct);
+        var live = await _reports.EndOfDayAsync(day, ct);
 
         var closed = !live.IsTrialPeriod;
         // Un-bucketed hourly totals + channel totals — shared with the history snapshot so live and
         // history never drift.
-        var (hourly, channels) = await ComputeTrafficAsync(day, closed, ct);
+        var (hourly, channels) = await BuildSnapshotAsync(day, closed, ct);
 
         // Open-order *tables* — distinct tables with open orders.
         var openTableCount = await _db.Orders.AsNoTracking()
-            .Where(o => o.BusinessDate == day && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Kitchen)
+            .Where(o => o.BusinessDate == day && (o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid)
                         && o.TableId != null)
             .Select(o => o.TableId)
             .Distinct()
             .CountAsync(ct);
 
-        var links = await BranchLink(ct);
+        var links = await LoadCentralProductMapAsync(ct);
         // One timestamp serves as GeneratedAt and as the reference time for purchasing and expiry,
         // so those sections agree with the snapshot's own time.
         var now = _time.GetUtcNow();
-        // The keys of this result are also passed to StaffAsync below, so both staff views cover
+        // The keys of this result are also passed to BuildStaffLinesAsync below, so both staff views cover
         // the same people.
-        var staffExtra = await StaffLive(day, closed, ct);
+        var staffExtra = await StaffTotals(day, closed, ct);
         // The day start hour is passed in so activity is placed within the business day rather
         // than the calendar day.
-        var staffFinancial = await StaffActivityAsync(day, settings.BusinessDayStartHour, ct);
+        var staffFinancial = await LoadDashboardKitchenReadyInfoAsync(day, settings.BusinessDayStartHour, ct);
 
         // This keeps the report's own ordering. Take returns fewer items, or none, when the report
         // has fewer.
@@ -68,7 +69,7 @@ public sealed partial class InsightsSnapshotBuilder
             .ToDictionaryAsync(c => c.Id, c => c.OpenedAt, ct);                 // open-session age per register
         // Products with no category entry get null in TopProductCategories. This keeps that list
         // index-aligned with TopProducts.
-        var categories = await CategoryNamesAsync(topProducts.Select(p => p.ProductId), ct);
+        var categories = await LoadProductCatalogAsync(topProducts.Select(p => p.ProductId), ct);
 
         var snapshot = new InsightsLiveSnapshot
         {
@@ -82,41 +83,41 @@ public sealed partial class InsightsSnapshotBuilder
             BusinessName = settings.RestaurantName,
             AppVersion = ServerVersion.Informational,
             IsTrialPeriod = live.IsTrialPeriod,
-            Sales = SalesFrom(live),
-            Payments = PaymentsFrom(live),
+            Sales = MapSales(live),
+            Payments = MapPaymentTotals(live),
             Hourly = hourly,
             Open = new InsightsOpenOrders { OpenOrderCount = live.OpenOrderCount, OpenTableCount = openTableCount, OpenAmount = live.OpenOrdersTotal },
-            TopProducts = topProducts.Select(p => ProductFrom(p, links)).ToList(),
+            TopProducts = topProducts.Select(p => MapProductSales(p, links)).ToList(),
             Channels = channels,
-            OrderTypes = OrderTypesFrom(live),
-            Stock = await StockAsync(day, true, ct),
-            Staff = await StaffAsync(day, live, settings.BusinessDayStartHour, true, staffExtra.Keys, ct),
+            OrderTypes = MapOrderTypes(live),
+            Stock = await BuildStockStateAsync(day, true, ct),
+            Staff = await BuildStaffLinesAsync(live, day, staffExtra.Keys, true, settings.BusinessDayStartHour, ct),
             Cash = new InsightsCashState
             {
                 AnyOpen = live.CashSessions.Any(c => c.Status == CashSessionStatus.Open),
-                Registers = registers.Select(RegisterFrom).ToList(),
+                Registers = registers.Select(MapCashRegister).ToList(),
             },
             Health = new InsightsHealth
             {
                 Fiscal = fiscal,
-                Printer = await PrinterHealthAsync(ct),
-                Delivery = DeliveryHealth(),
+                Printer = await BuildPrinterHealthAsync(ct),
+                Delivery = GetDeliveryHealth(),
             },
         };
 
         // Extras (heavier reads + carrier entities) merged onto the compact snapshot in the
-        // endpoint — parked here so BuildAsync's two-result signature stays unchanged.
+        // publisher's body — returned beside the snapshot as the second result.
         var extras = new InsightsLiveExtras
         {
-            TaxBreakdown = TaxBreakdownFrom(live),
+            TaxBreakdown = MapTaxRates(live),
             TopProductCategories = topProducts.Select(p => categories.TryGetValue(p.ProductId, out var c) ? c : null).ToList(), // parallel to TopProducts
-            Staff = Merge(staffExtra, staffFinancial),
+            Staff = BuildStaffExtras(staffExtra, staffFinancial),
             RegisterOpenedAt = registers.Select(r => openedAt.TryGetValue(r.SessionId, out var a) ? a : (DateTimeOffset?)null).ToList(),
-            Purchasing = await PurchasingAsync(now, ct),                                  // reorder suggestions
-            ExpiringItems = await ExpiringItemsAsync(now, ct),                            // stock nearing expiry
-            FiscalCancellations = await FiscalCancellationsAsync(day, ct),                 // cancels of this day
-            SupplierPayments = await SupplierPaymentsAsync(day, ct),                       // supplier payments of this day
-            FiscalReturns = await FiscalReturnsAsync(day, ct),                             // returns of this day
+            Purchasing = await BuildPurchasingAsync(now, ct),                                  // reorder suggestions
+            ExpiringItems = await ReadExpiringSoonAlertsAsync(now, ct),                            // stock nearing expiry
+            FiscalCancellations = await ReadFiscalCancellationsAsync(day, ct),                 // cancels of this day
+            SupplierPayments = await BuildSupplierPaymentsAsync(day, ct),                       // supplier payments of this day
+            FiscalReturns = await ReadFiscalReturnsAsync(day, ct),                             // returns of this day
         };
         return (snapshot, extras);
     }

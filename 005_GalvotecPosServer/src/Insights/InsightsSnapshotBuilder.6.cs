@@ -21,12 +21,12 @@ public sealed partial class InsightsSnapshotBuilder
 
         // This is an inner join, so products whose category row is missing are absent from the
         // result. The values are category names, not product names.
-        var rows = await db.Products.AsNoTracking()
-            .Join(db.Categories.AsNoTracking(), p => p.CategoryId, c => c.Id, (p, c) => new { p, c })
+        var rows = await _db.Products.AsNoTracking()
+            .Join(_db.Categories.AsNoTracking(), p => p.CategoryId, c => c.Id, (p, c) => new { p, c })
             .Where(x => ids.Contains(x.p.Id))
             .Select(x => new { x.p.Id, x.c.Name })
             .ToListAsync(ct);
-        return rows.ToDictionary(r => r.Id, r => InsightsExtras.A(r.Name));
+        return rows.ToDictionary(r => r.Id, r => InsightsExtras.SanitizeCategory(r.Name));
     }
 
     /// <summary>Expiry alerts for the admin panel low-alerts section.</summary>
@@ -34,14 +34,14 @@ public sealed partial class InsightsSnapshotBuilder
     {
         // Without the Advanced module this returns null rather than an empty list, so callers can
         // tell "not licensed" apart from "nothing expiring".
-        if (!licenseGuard.Has(LicenseModule.Advanced))
+        if (!_license.Has(LicenseModule.AdvancedReports))
             return null;
 
-        var rows = await A(
+        var rows = await AttachSlow(
             "",
-            now,
             () => ReadExpiringItemsAsync(ct),
-            "");
+            "",
+            now);
 
         return rows;
     }
@@ -51,7 +51,7 @@ public sealed partial class InsightsSnapshotBuilder
     {
         // Newest first and capped at MaxStaff rows, so on a busy day the oldest entries are
         // dropped.
-        var rows = await db.FiscalCancellations.AsNoTracking()
+        var rows = await _db.FiscalCancellations.AsNoTracking()
             .Where(c => c.BusinessDate == day)
             .OrderByDescending(c => c.At)
             .Take(MaxStaff)
@@ -68,7 +68,7 @@ public sealed partial class InsightsSnapshotBuilder
     /// <summary>Fiscal refunds of the business day — the reverse of the cancellation drill-down.</summary>
     private async Task<List<InsightsFiscalReturnExtra>?> ReadFiscalReturnsAsync(DateOnly day, CancellationToken ct)
     {
-        var rows = await db.FiscalReturns.AsNoTracking()
+        var rows = await _db.FiscalReturns.AsNoTracking()
             .Where(r => r.BusinessDate == day)
             .OrderByDescending(r => r.At)
             .Take(MaxStaff)

@@ -1,5 +1,6 @@
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Insights;
+using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Core.MultiBranch;
 using Galvotec.Pos.Data;
@@ -19,38 +20,20 @@ namespace Galvotec.Pos.Server.Insights;
 /// </summary>
 public sealed partial class InsightsSnapshotBuilder
 {
-    private readonly AppDbContext                        _db;
-    private readonly IServiceProvider                    _sp;
-    private readonly LicenseService                      _license;
-    private readonly TimeProvider                        _clock;
-    private readonly Microsoft.Extensions.Caching.Memory.IMemoryCache _cache;
-
-    public InsightsSnapshotBuilder(
-        AppDbContext                        db,
-        IServiceProvider                    sp,
-        LicenseService                      license,
-        TimeProvider                        clock,
-        Microsoft.Extensions.Caching.Memory.IMemoryCache cache)
-    {
-        _db      = db;
-        _sp      = sp;
-        _license = license;
-        _clock   = clock;
-        _cache   = cache;
-    }
+    // Its database, services, licence and clock are the fields set in InsightsSnapshotBuilder.cs.
 
     private async Task<InsightsPrinterHealth> BuildPrinterHealthAsync(CancellationToken ct)
     {
         // GetService returns null when printing is not registered, so a missing host and an empty
         // printer list both report NotConfigured rather than failing.
-        var host = _sp.GetService<PrintingHost>();
+        var host = _services.GetService<PrintingHost>();
         if (host is null || host.Settings.Printers.Count == 0)
             return new InsightsPrinterHealth { Status = InsightsHealthStatus.NotConfigured };
 
         try
         {
             var jobs    = await host.Service.Queue.GetJobsAsync(null, ct);
-            var now     = _clock.GetUtcNow();
+            var now     = _time.GetUtcNow();
             var pending = jobs.Count(j => j.Status == PrintJobStatus.Pending);
             // Stuck jobs only raise the status to Warning; their count is not reported on its own.
             var stuck   = jobs.Count(j => IsStuckJob(j, now));
@@ -79,7 +62,7 @@ public sealed partial class InsightsSnapshotBuilder
         // must map to one central item.
         return await _db.CentralMenuLinks
             .AsNoTracking()
-            .Where(l => l.Kind == CentralMenuLinkKind.Product)
+            .Where(l => l.Kind == CentralMenuKind.Product)
             .ToDictionaryAsync(l => l.LocalId, l => l.CentralId, ct);
     }
 
@@ -87,14 +70,14 @@ public sealed partial class InsightsSnapshotBuilder
     {
         // Without the Purchasing license, or without a registered PurchasingService, the section
         // is null instead of empty.
-        if (!_license.Has(LicenseModule.Purchasing))
+        if (!_license.Has(LicenseModule.Inventory))
             return null;
 
-        var purchasing = _sp.GetService<PurchasingService>();
+        var purchasing = _services.GetService<PurchasingService>();
         if (purchasing is null)
             return null;
 
         // The summary asks for 10 suggestions.
-        return await A("purchasing-summary", now, () => purchasing.SummaryAsync(10, ct), "purchasing");
+        return await AttachSlow("purchasing", () => purchasing.SummaryAsync(10, ct), "purchasing-summary", now);
     }
 }

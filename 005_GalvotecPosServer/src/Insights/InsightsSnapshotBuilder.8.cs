@@ -8,12 +8,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Galvotec.Pos.Server.Insights;
 
-public sealed partial class InsightsSnapshotBuilder(
-    PosDbContext db,
-    TimeProvider time,
-    InsightsOperatorService operators,
-    IServiceProvider services,
-    Microsoft.Extensions.Options.IOptions<PosApiOptions>? apiOptions = null)
+// The constructor and fields are in InsightsSnapshotBuilder.cs.
+public sealed partial class InsightsSnapshotBuilder
 {
     /// <summary>
     /// Returns one map keyed by Guid: orders (first kitchen-ready time on or after the day start)
@@ -25,8 +21,8 @@ public sealed partial class InsightsSnapshotBuilder(
         // Hour is clamped to 0..23, so 26 becomes 23:00; the offset is the current local offset,
         // not the offset in effect on that day.
         var start = new DateTimeOffset(day.ToDateTime(new TimeOnly(Math.Clamp(dayStartHour,0,23), 0)),
-                                       time.GetLocalNow().Offset);
-        var ready = await db.AuditLogs.AsNoTracking()
+                                       _time.GetLocalNow().Offset);
+        var ready = await _db.AuditLogs.AsNoTracking()
             .Where(a => a.Timestamp >= start && a.Operation == PosEventOps.KitchenReady && a.EntityType == PosEventEntities.Order)
             .GroupBy(a => a.EntityId)
             .Select(g => new { Key = g.Key, At = g.Min(a => a.Timestamp) })
@@ -36,7 +32,7 @@ public sealed partial class InsightsSnapshotBuilder(
             if (Guid.TryParse(r.Key, out var g))
                 map[g] = r.At;
 
-        var open = await db.CashRegisterSessions.AsNoTracking()
+        var open = await _db.CashRegisterSessions.AsNoTracking()
             .Where(s => s.BusinessDate == day)
             .GroupBy(s => s.OpenedByUserId)
             .Select(g => new { Key = g.Key, At = g.Min(s => s.OpenedAt) })
@@ -51,9 +47,9 @@ public sealed partial class InsightsSnapshotBuilder(
         where T : class
     {
         // Negative configured seconds become a zero TTL; with no options the TTL is 300 seconds.
-        var ttl = System.TimeSpan.FromSeconds(System.Math.Max(0, apiOptions?.Value.SlowDataCacheSeconds ?? 300));
-        var log = services.GetService<Microsoft.Extensions.Logging.ILogger<InsightsSnapshotBuilder>>();
-        var cacheRedis = services.GetService<InsightsSlowCache>();
+        var ttl = System.TimeSpan.FromSeconds(System.Math.Max(0, _options?.Value.SlowDataCacheSeconds ?? 300));
+        var log = _services.GetService<Microsoft.Extensions.Logging.ILogger<InsightsSnapshotBuilder>>();
+        var cacheRedis = _services.GetService<InsightsSlowCache>();
         // Without a registered cache every call runs produce directly.
         if (cacheRedis == null) return await produce();
         return await cacheRedis.GetAsync(key, now, ttl, produce,

@@ -17,7 +17,7 @@ public sealed partial class InsightsSnapshotBuilder
         int dayStartHour,
         System.Threading.CancellationToken ct)
     {
-        var users = await aays.Users.AsNoTracking().Include(static x => x.Role).Where(static x => x.IsActive)
+        var users = await _db.Users.AsNoTracking().Include(static x => x.Role).Where(static x => x.IsActive)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
@@ -25,9 +25,9 @@ public sealed partial class InsightsSnapshotBuilder
         // When not live, onShift stays empty, so the ranking falls back to sales and name.
         if (live)
         {
-            var start = new System.DateTimeOffset(day.ToDateTime(new System.TimeOnly(System.Math.Clamp(dayStartHour, 0, 23), 0)), aayu.Now.Offset);
+            var start = new System.DateTimeOffset(day.ToDateTime(new System.TimeOnly(System.Math.Clamp(dayStartHour, 0, 23), 0)), _time.GetLocalNow().Offset);
             // Zakres SQL + DISTINCT najpierw WaiterUserId (mniej pełnych wierszy do RAM), potem kasjerzy.
-            var waitersSql = aays.Orders.AsNoTracking()
+            var waitersSql = _db.Orders.AsNoTracking()
                 .Where(x => x.BusinessDate == day)
                 .Select(static x => x.WaiterUserId)
                 .Distinct();
@@ -36,8 +36,8 @@ public sealed partial class InsightsSnapshotBuilder
                 .ConfigureAwait(false);
 
             // A cashier counts only while their session for that business day is still Open.
-            var cashiers = await aays.CashRegisterSessions.AsNoTracking()
-                .Where(x => x.BusinessDate == day && x.Status == CashRegisterSessionStatus.Open)
+            var cashiers = await _db.CashRegisterSessions.AsNoTracking()
+                .Where(x => x.BusinessDate == day && x.Status == CashSessionStatus.Open)
                 .Select(static x => x.OpenedByUserId)
                 .ToListAsync(ct)
                 .ConfigureAwait(false);
@@ -53,7 +53,7 @@ public sealed partial class InsightsSnapshotBuilder
         // ToDictionary throws if the report lists the same UserId twice, so each user must appear
         // at most once in UserSales.
         var sales = eod.UserSales.ToDictionary(static x => x.UserId);
-        var salt = A();
+        var salt = GetBranchKey();
 
         var pool = onShift.Concat(sales.Keys).Concat(actors);
         // Distinct gives one line per person even when they are on shift, have sales and are an

@@ -11,6 +11,7 @@ using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Delivery;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Inventory;
+using Galvotec.Pos.Server.Reports;
 using Galvotec.Pos.Server.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -87,10 +88,10 @@ public sealed partial class InsightsSnapshotBuilder
             VoidedLineCount = eod.VoidedLineCount,
             AverageTicket = eod.AverageTicket,
             SaleCount = eod.SaleCount,
-            DismissedPreOrderCount = global::A.H.A(eod).Item1,
-            DismissedPreOrderTotal = global::A.H.A(eod).Item2,
-            UntransferredPreOrderCount = global::A.H.a(eod).Item1,
-            UntransferredPreOrderTotal = global::A.H.a(eod).Item2,
+            DismissedPreOrderCount = ClosingReconciliationDaoHelpers.DismissedBlock(eod).Count,
+            DismissedPreOrderTotal = ClosingReconciliationDaoHelpers.DismissedBlock(eod).Total,
+            UntransferredPreOrderCount = ClosingReconciliationDaoHelpers.UntransferredBlock(eod).Count,
+            UntransferredPreOrderTotal = ClosingReconciliationDaoHelpers.UntransferredBlock(eod).Total,
         };
     }
 
@@ -154,7 +155,7 @@ public sealed partial class InsightsSnapshotBuilder
         {
             case OrderType.DineIn:
                 return InsightsChannel.DineIn;
-            case OrderType.Takeaway:
+            case OrderType.TakeAway:
                 return InsightsChannel.Takeaway;
             case OrderType.Delivery:
                 return InsightsChannel.Delivery;

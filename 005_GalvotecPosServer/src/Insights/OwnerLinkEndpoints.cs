@@ -27,7 +27,7 @@ public static class OwnerLinkEndpoints
     {
         // Every route needs ManageApprove; writes additionally need manage rights.
         var group = app.MapGroup("/api/insights").WithTags("Insights")
-            .RequirePermission(Permission.ManageApprove)
+            .RequirePermission(Permission.ManageSettings)
             .RequireManageForWrites();
 
         // === GET status ===
@@ -44,7 +44,7 @@ public static class OwnerLinkEndpoints
                 // Even with the group-level permission, the operation context re-checks
                 // ManageApprove for the acting user.
                 var ctx = await f.CreateAsync("insights.resend_rejected", false, ct);
-                ctx.Require(Permission.ManageApprove);
+                ctx.Require(Permission.ManageSettings);
                 // The fresh status is returned after the resend, so the caller sees the updated
                 // counts without another request.
                 await p.ResendRejectedAsync(db, ctx.UserName, ct);
@@ -62,7 +62,7 @@ public static class OwnerLinkEndpoints
                 CancellationToken ct) =>
             {
                 var ctx = await f.CreateAsync("insights.link_code_requested", false, ct);
-                ctx.Require(Permission.ManageApprove);
+                ctx.Require(Permission.ManageSettings);
                 RequireApprover(ctx, "clés Insights cloud");
                 // Restaurant name is read before the cloud call and returned with the code.
                 var restaurant = await settings.GetAsync(db, ct);
@@ -107,7 +107,7 @@ public static class OwnerLinkEndpoints
                 CancellationToken ct) =>
             {
                 var ctx = await f.CreateAsync("insights.link_removed", false, ct);
-                ctx.Require(Permission.ManageApprove);
+                ctx.Require(Permission.ManageSettings);
                 RequireApprover(ctx, "clés Insights cloud");
 
                 return await HandleCloudErrors(async () =>
@@ -136,7 +136,7 @@ public static class OwnerLinkEndpoints
     /// </summary>
     private static void RequireApprover(OpContext ctx, string feature)
     {
-        if (ctx.Approver?.Permissions.Contains(Permission.ManageApprove) != true) throw new DomainException("MANAGE_APPROVE_PERMISSION_MISSING", new object[] { feature });
+        if (ctx.Approver?.Permissions.Contains(Permission.ManageSettings) != true) throw new DomainException("MANAGE_APPROVE_PERMISSION_MISSING", new object[] { feature });
     }
 
     /// <summary>

@@ -12,7 +12,6 @@ using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
 using Galvotec.Pos.Server.Plans;
-using Galvotec.Update.Core;
 using Microsoft.Extensions.Options;
 
 namespace Galvotec.Pos.Server.Integration;

@@ -4,6 +4,7 @@ using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Server.Services;
 using StockUnit = Galvotec.Pos.Contracts.Inventory.StockUnit;
 using WasteReason = Galvotec.Pos.Contracts.Inventory.WasteReason;
+using StockDocumentType = Galvotec.Pos.Core.Inventory.StockDocumentType;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -26,12 +27,12 @@ public static class InventoryMapping
     /// rounded quantity.
     /// </summary>
     public static StockItemDto ToDto(this StockItem i, decimal onHand, string? linkedProductName = null) => new(
-        i.Id, i.Name, i.Code, i.Barcode, i.Group, i.Kind, i.Unit.ToDto(), i.MinQuantity, i.TracksExpiry, i.DefaultWarehouseId,
+        i.Id, i.Name, i.Code, i.Barcode, i.Group, (Contracts.Inventory.StockItemKind)i.Kind, i.Unit.ToDto(), i.MinQuantity, i.TracksExpiry, i.DefaultWarehouseId,
         i.AverageCost, i.LastPurchaseCost, i.IsActive,
         i.Conversions.OrderBy(c => c.Name).Select(c => new StockItemConversionDto(c.Id, c.Name, c.Factor)).ToList(),
         StockMath.Qty(onHand), InventoryAnalytics.Status(onHand, i.MinQuantity), i.LinkedProductId, linkedProductName, i.DefaultPurchaseConversionId);
 
-    public static WarehouseDto ToDto(this Core.Inventory.Warehouse w) => new(w.Id, w.Name, w.Kind, w.KitchenStation, w.IsDefault, w.SortOrder, w.IsActive);
+    public static WarehouseDto ToDto(this Core.Inventory.Warehouse w) => new(w.Id, w.Name, (Contracts.Inventory.WarehouseKind)w.Kind, w.KitchenStation, w.IsDefault, w.SortOrder, w.IsActive);
 
     /// <summary>
     /// The supplier phone is always sent masked.
@@ -64,7 +65,7 @@ public static class InventoryMapping
     /// <summary>Belge detayı; kalem maliyeti güncel ortalamadan, satır sırasıyla gelir.</summary>
     public static StockDocumentDto ToDto(this StockDocument d,
         IReadOnlyDictionary<Guid, string> warehouseNames, IReadOnlyDictionary<Guid, StockItem> items)
-        => new(d.Id, d.Code, d.Type, d.No, d.Status, d.BusinessDate, d.CreatedAt, d.CreatedByName,
+        => new(d.Id, d.Code, (Contracts.Inventory.StockDocumentType)d.Type, d.No, (Contracts.Inventory.StockDocumentStatus)d.Status, d.BusinessDate, d.CreatedAt, d.CreatedByName,
             d.WarehouseId, warehouseNames.GetValueOrDefault(d.WarehouseId), d.TargetWarehouseId,
             d.TargetWarehouseId is { } tw ? warehouseNames.GetValueOrDefault(tw) : null, d.SupplierId, d.SupplierName,
             d.InvoiceNo, d.InvoiceDate, d.CounterpartyBranchCode, d.ExternalReference, d.WasteReason is { } wr ? (WasteReason)wr : null, d.Note,
@@ -83,7 +84,42 @@ public static class InventoryMapping
     /// The line count covers every line, with no filtering.
     /// </summary>
     public static StockDocumentSummaryDto ToSummary(this StockDocument d, IReadOnlyDictionary<Guid, string> warehouseNames)
-        => new(d.Id, d.Code, d.Type, d.No, d.Status, d.BusinessDate, d.CreatedAt, d.CreatedByName,
+        => new(d.Id, d.Code, (Contracts.Inventory.StockDocumentType)d.Type, d.No, (Contracts.Inventory.StockDocumentStatus)d.Status, d.BusinessDate, d.CreatedAt, d.CreatedByName,
             warehouseNames.GetValueOrDefault(d.WarehouseId), d.SupplierName, d.InvoiceNo,
             d.Lines.Count, d.GrossTotal, MoneyMath.Round(d.CostTotal));
+
+    /// <summary>Modifier stok etkisi satırı; ad ve birim etiketi çağıran tarafından çözülür.</summary>
+    public static ModifierStockEffectDto ToDto(this ModifierStockEffect e, string modifierName, string stockItemName, string unitLabel)
+        => new(e.Id, e.ModifierId, modifierName, e.StockItemId, stockItemName, e.Quantity, e.Unit.ToDto(), e.ConversionId, unitLabel);
+
+    /// <summary>
+    /// Reçete ve satırları; satır maliyeti fire dahil brüt stok miktarı × ortalama maliyettir.
+    /// Kalemi bulunamayan ya da birimi artık çevrilemeyen satır sıfır miktar ve maliyetle görünür.
+    /// </summary>
+    public static RecipeDto ToDto(this Recipe r, Core.Menu.Product? product, IReadOnlyDictionary<Guid, StockItem> items)
+    {
+        var lines = r.Lines.OrderBy(l => l.SortOrder).Select(l =>
+        {
+            items.TryGetValue(l.StockItemId, out var item);
+            decimal gross = 0m;
+            if (item is not null)
+            {
+                try { gross = StockMath.Qty(StockMath.GrossForWaste(item.ToStockQuantity(l.Quantity, l.Unit, l.ConversionId), l.WastePercent)); }
+                catch (DomainException) { gross = 0m; }
+            }
+            return new RecipeLineDto(l.StockItemId, item?.Name ?? "?", l.Quantity, l.Unit.ToDto(), l.ConversionId,
+                UnitLabel(item, l.Unit, l.ConversionId), l.WastePercent, gross,
+                (item?.Unit ?? Core.Inventory.StockUnit.Piece).ToDto(), StockMath.Value(gross * (item?.AverageCost ?? 0m)));
+        }).ToList();
+        return new RecipeDto(r.Id, r.ProductId, product?.Name ?? "?", r.PortionId,
+            r.PortionId is { } pid ? product?.Portions.FirstOrDefault(p => p.Id == pid)?.Name : null,
+            r.ScaleOfBase, r.Note ?? string.Empty, r.IsActive, lines, StockMath.Value(lines.Sum(l => l.Cost)));
+    }
+
+    /// <summary>Defter satırı; kalem, depo ve belge kodu çağıran tarafından toplu çözülür.</summary>
+    public static StockMovementDto ToDto(this StockMovement m, StockItem? item, string? warehouseName, string? documentCode)
+        => new(m.Id, m.Sequence, (Contracts.Inventory.StockMovementType)m.Type, m.StockItemId, item?.Name ?? "?",
+            (item?.Unit ?? Core.Inventory.StockUnit.Piece).ToDto(), m.WarehouseId, warehouseName ?? "?",
+            m.Quantity, m.UnitCost, m.TotalCost, m.OccurredAt, m.BusinessDate, m.DocumentId, documentCode,
+            m.OrderId, m.OrderLineId, m.ProductId, m.IsReversal, m.Reason, m.UserName);
 }

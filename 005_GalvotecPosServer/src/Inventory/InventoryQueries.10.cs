@@ -5,9 +5,9 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.Inventory;
 
 // Oku modeli sorguları. Yalnızca okuma — stok hareketi YAZMAZ; AsNoTracking ile.
-public sealed partial class InventoryQueries(MainAppDbContext db)
+public sealed partial class InventoryQueries
 {
-    public async Task<VarianceReportDto> Variance(
+    public async Task<VarianceReportDto> VarianceAsync(
         DateOnly? from, DateOnly? to, Guid? warehouseId, CancellationToken ct)
     {
         var (f, t) = await ResolveRangeAsync(from, to, ct);
@@ -31,8 +31,8 @@ public sealed partial class InventoryQueries(MainAppDbContext db)
         // Lines are kept or dropped on quantities alone, so a line whose quantities are all zero
         // is dropped even when its values are not.
         var nonZero = variance
-            .Where(l => l.TheoreticalQuantity != 0m || l.CountAdjustmentQuantity != 0m
-                     || l.WasteQuantity != 0m || l.VoidWasteQuantity != 0m)
+            .Where(l => l.Expected != 0m || l.Counted != 0m
+                     || l.WastedQuantity != 0m || l.VoidWastedQuantity != 0m)
             .ToList();
 
         // Malzeme adı/birimi görünüm icin ayrı dönüm sorgusu.
@@ -49,9 +49,9 @@ public sealed partial class InventoryQueries(MainAppDbContext db)
                 // name and unit.
                 items.TryGetValue(l.StockItemId, out var item);
                 return new VarianceLineDto(
-                    l.StockItemId, item?.Name ?? "?", item?.Unit ?? "?",
-                    l.TheoreticalQuantity, l.WasteQuantity, l.VoidWasteQuantity, l.CountAdjustmentQuantity,
-                    l.TheoreticalValue, l.WasteValue, l.VoidWasteValue, l.CountAdjustmentValue);
+                    l.StockItemId, item?.Name ?? "?", (item?.Unit ?? Galvotec.Pos.Core.Inventory.StockUnit.Piece).ToDto(),
+                    l.Expected, l.SalesValue, l.CompQuantity, l.VoidWastedQuantity, l.WastedQuantity, l.WasteValue,
+                    l.Counted, l.CountAdjustmentValue, l.VariancePercent);
             })
             // En kritik önce: sayım düzeltmesiyle en çok eksilten üstte, sonra ada göre.
             .OrderBy(l => l.CountAdjustmentValue)

@@ -1,10 +1,10 @@
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Core.Catalog;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.CurrentAccounts;
 using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
+using StockDocumentStatus = Galvotec.Pos.Core.Inventory.StockDocumentStatus;
+using StockDocumentType = Galvotec.Pos.Core.Inventory.StockDocumentType;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -20,10 +20,10 @@ public sealed partial class InventoryQueries
                 l.MinQuantity.HasValue || l.Quantity < 0)
             .ToList();
 
-        var today = await _businessDay.GetBusinessDateAsync(_db, ct);
+        var today = await clock.GetBusinessDateAsync(db, ct);
         var cutoff = today.AddDays(days);
 
-        var items = await _db.StockItems.AsNoTracking()
+        var items = await db.StockItems.AsNoTracking()
             .Where(i => i.IsActive && i.TracksExpiry)
             .ToDictionaryAsync(i => i.Id, ct);
 
@@ -32,7 +32,7 @@ public sealed partial class InventoryQueries
         if (items.Count > 0)
         {
             var ids = items.Keys.ToList();
-            var movements = await _db.StockMovements.AsNoTracking()
+            var movements = await db.StockMovements.AsNoTracking()
                 .Where(m => ids.Contains(m.StockItemId))
                 .GroupBy(m => m.StockItemId)
                 .Select(g => new { Key = g.Key, Qty = g.Sum(m => m.Quantity) })
@@ -40,16 +40,16 @@ public sealed partial class InventoryQueries
 
             // Only documents from the past 365 business days are used to estimate lots.
             var since = today.AddDays(-365);
-            var lotRows = await _db.StockDocumentLines.AsNoTracking()
-                .Join(_db.StockDocuments.AsNoTracking(),
+            var lotRows = await db.StockDocumentLines.AsNoTracking()
+                .Join(db.StockDocuments.AsNoTracking(),
                     l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
                 .Where(x => ids.Contains(x.l.StockItemId)
                             && x.d.BusinessDate >= since
                             && x.d.ReversalOfId == null
-                            && x.d.Status == StockDocumentStatus.Approved
-                            && (x.d.Type == StockDocumentType.Receipt
-                                || x.d.Type == StockDocumentType.Adjustment
-                                || x.d.Type == StockDocumentType.Production))
+                            && x.d.Status == StockDocumentStatus.Posted
+                            && (x.d.Type == StockDocumentType.Purchase
+                                || x.d.Type == StockDocumentType.Opening
+                                || x.d.Type == StockDocumentType.BranchTransferIn))
                 .Select(x => new
                 {
                     x.l.StockItemId, x.d.Id, x.d.Type, x.d.No, x.d.CreatedAt,
@@ -85,6 +85,6 @@ public sealed partial class InventoryQueries
         }
 
         // Soonest expiry first; day numbers are counted from the business date.
-        return new StockAlertsDto(_clock.GetLocalNow(), low, approved.OrderBy(e => e.ExpiryDate).ToList());
+        return new StockAlertsDto(time.GetLocalNow(), low, approved.OrderBy(e => e.ExpiryDate).ToList());
     }
 }

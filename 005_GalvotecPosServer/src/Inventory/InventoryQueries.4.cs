@@ -1,6 +1,6 @@
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Server.Inventory;
+using Galvotec.Pos.Core.Auditing;
 using Galvotec.Pos.Core.Inventory;
 using Microsoft.EntityFrameworkCore;
 
@@ -11,12 +11,12 @@ public sealed partial class InventoryQueries
     public async Task<StockItemCardDto> ItemCardAsync(StockItemDto item, CancellationToken ct)
     {
         // Stanje po skladištima preko svih movement-a.
-        var levels = await _db.StockMovements.AsNoTracking()
+        var levels = await db.StockMovements.AsNoTracking()
             .Where(m => m.StockItemId == item.Id)
             .GroupBy(m => m.WarehouseId)
             .Select(g => new { Key = g.Key, Qty = g.Sum(m => m.Quantity) })
             .ToListAsync(ct);
-        var warehouses = await _db.Warehouses.AsNoTracking()
+        var warehouses = await db.Warehouses.AsNoTracking()
             .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
         // Warehouses whose net quantity is exactly zero are dropped. Unknown warehouse ids get an
         // empty name.
@@ -30,16 +30,16 @@ public sealed partial class InventoryQueries
         // Poslednjih 30 movement-a za ovaj artikl.
         var movementsPage = await MovementsAsync(
             item.Id, warehouseId: null, type: null,
-            from: null, to: null, documentId: null, documentType: null,
+            from: null, to: null, documentId: null, orderId: null,
             page: 1, pageSize: 30, ct);
 
         // Promene nabavne cene, iz audit loga.
         var entityId = Convert.ToString(item.Id, System.Globalization.CultureInfo.InvariantCulture);
         // Takes the 10 newest updates by Sequence, not by Timestamp.
-        var logs = await _db.AuditLogs.AsNoTracking()
+        var logs = await db.AuditLogs.AsNoTracking()
             .Where(l => l.EntityType == "StockItem"
                 && l.EntityId == entityId
-                && l.Operation == "update")
+                && l.Action == AuditAction.Modified)
             .OrderByDescending(l => l.Sequence)
             .Take(10)
             .Select(l => new { l.Timestamp, l.UserName, l.Changes })
@@ -60,86 +60,19 @@ public sealed partial class InventoryQueries
     }
 
     /// <summary>
-    /// Loads all non-deleted items and all balances, then filters in memory.
+    /// Denetim kaydındaki değişikliklerden ortalama maliyetin eski ve yeni değerini okur
+    /// (<c>{"AverageCost":{"from":..,"to":..}}</c>); maliyet değişmemişse false döner.
     /// </summary>
-    public async Task<StockLevelsDto> LevelsAsync(
-        string? search, string? group, Guid? warehouseId,
-        bool onlyCritical, CancellationToken ct)
+    private static bool TryReadCost(string? changes, out decimal before, out decimal after)
     {
-        var items = await _db.StockItems.AsNoTracking()
-            .Include(i => i.ProductGroup)
-            .Where(i => !i.IsDeleted)
-            .OrderBy(i => i.Artikl)
-            .ToListAsync(ct);
-
-        var balances = await _db.StockMovements.AsNoTracking()
-            .GroupBy(m => new { m.StockItemId, m.WarehouseId })
-            .Select(g => new { g.Key.StockItemId, g.Key.WarehouseId, Qty = g.Sum(m => m.Quantity) })
-            .ToListAsync(ct);
-        var balanceMap = balances.ToDictionary(
-            b => (b.StockItemId, b.WarehouseId), b => b.Qty);
-
-        var warehouseNames = await _db.Warehouses.AsNoTracking()
-            .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
-
-        var rows = new List<StockLevelRowDto>();
-        foreach (var item in items)
-        {
-            // The group filter also matches an exact barcode or item name; the group name match
-            // ignores case.
-            if (!string.IsNullOrWhiteSpace(group)
-                && !string.Equals(item.ProductGroup?.Name, group, StringComparison.OrdinalIgnoreCase)
-                && !string.Equals(item.Barcode, group, StringComparison.Ordinal)
-                && !string.Equals(item.Artikl, group, StringComparison.Ordinal))
-                continue;
-            // A null barcode is treated as empty, so only the item name can match.
-            if (!string.IsNullOrWhiteSpace(search)
-                && !item.Artikl.Contains(search, StringComparison.OrdinalIgnoreCase)
-                && !(item.Barcode ?? "").Contains(search, StringComparison.OrdinalIgnoreCase))
-                continue;
-
-            var warehouses = new List<StockLevelWarehouseDto>();
-            var total = 0m;
-
-            // Zero balances are kept here, unlike the item card, so an item with movements still
-            // shows up.
-            foreach (var kvp in balanceMap)
-            {
-                if (kvp.Key.StockItemId != item.Id)
-                    continue;
-                if (warehouseId is not null && kvp.Key.WarehouseId != warehouseId)
-                    continue;
-                total += kvp.Value;
-                var wName = warehouseNames.GetValueOrDefault(kvp.Key.WarehouseId, "");
-                decimal? threshold = null;
-                if (item.ReorderPoint is not null)
-                {
-                    threshold = item.ReorderPoint.Value;
-                }
-                warehouses.Add(new StockLevelWarehouseDto(
-                    kvp.Key.WarehouseId, wName, kvp.Value, threshold));
-            }
-
-            // An item counts as below when its total equals the reorder point, not only when under
-            // it: reorder point 5 and total 5 gives below = true. The total covers only the
-            // selected warehouse when one is given.
-            var below = item.ReorderPoint is not null
-                && total <= item.ReorderPoint.Value;
-            if (onlyCritical && !below)
-                continue;
-            // Without onlyCritical, items with no movements in the selected warehouses are left
-            // out. With onlyCritical they stay, with total 0, and count as below whenever the
-            // reorder point is 0 or more.
-            if (!onlyCritical && warehouses.Count == 0)
-                continue;
-
-            rows.Add(new StockLevelRowDto(
-                item.Id, item.Artikl, item.Barcode,
-                item.ProductGroup?.Name, item.Unit?.Symbol ?? "kom",
-                total, item.ReorderPoint, below,
-                warehouses.OrderBy(w => w.WarehouseName).ToList()));
-        }
-
-        return new StockLevelsDto(rows);
+        before = after = 0m;
+        if (string.IsNullOrEmpty(changes)) return false;
+        using var doc = System.Text.Json.JsonDocument.Parse(changes);
+        if (!doc.RootElement.TryGetProperty(nameof(StockItem.AverageCost), out var cost)
+            || cost.ValueKind != System.Text.Json.JsonValueKind.Object
+            || !cost.TryGetProperty("from", out var from) || !cost.TryGetProperty("to", out var to)
+            || !from.TryGetDecimal(out before) || !to.TryGetDecimal(out after))
+            return false;
+        return true;
     }
 }

@@ -18,7 +18,7 @@ namespace Galvotec.Pos.Server.Inventory;
 /// Движение: филтри по стока/склад/вид/период/документ/поръчка, най-новото
 /// първо; имена/кодове с по груповите заявки (без N+1).
 /// </summary>
-public sealed class InventoryQueries(PosDbContext db, TimeProvider clock)
+public sealed partial class InventoryQueries
 {
 	/// <summary>
 	/// Наличности 4.1 — %I86& по Code/Name, Group, WarehouseId (null =
@@ -27,8 +27,8 @@ public sealed class InventoryQueries(PosDbContext db, TimeProvider clock)
 	/// наличност — склад без наличност не се разкрива. Сред тях onlyCritical
 	/// (резервно съкращение „ниска наличност“). Общо: брой+стойност.
 	/// </summary>
-	public async Task<StockLevelsDto> GetStockLevelsAsync(
-		string? search, string? group, Guid? warehouseId,
+	public async Task<StockLevelsDto> LevelsAsync(
+		Guid? warehouseId, string? search, string? group,
 		bool onlyCritical, CancellationToken ct)
 	{
 		var query = db.StockItems.AsNoTracking()
@@ -68,7 +68,7 @@ public sealed class InventoryQueries(PosDbContext db, TimeProvider clock)
 			// Only status Ok is dropped, so every other status counts as critical here.
 			if (onlyCritical && status == StockLevelStatus.Ok) continue;
 			result.Add(new StockLevelDto(
-				item.Id, item.Name, item.Code, item.Group, item.Kind,
+				item.Id, item.Name, item.Code, item.Group, (Contracts.Inventory.StockItemKind)item.Kind,
 				InventoryMapping.ToDto(item.Unit), qty, item.AverageCost,
 				MoneyMath.Round(qty * item.AverageCost), item.MinQuantity, status,
 				levels.Where(b => b.Qty != 0)
@@ -77,47 +77,7 @@ public sealed class InventoryQueries(PosDbContext db, TimeProvider clock)
 					.OrderBy(w => w.WarehouseName).ToList()));
 		}
 		// The grand total adds the already rounded row values and then rounds again.
-		return new StockLevelsDto(clock.GetLocalNow(), warehouseId,
+		return new StockLevelsDto(time.GetLocalNow(), warehouseId,
 			MoneyMath.Round(result.Sum(l => l.Value)), result);
-	}
-
-	/// <summary>
-	/// Движение на стоките — %I86& по Id на STBI/склад/вид/период/
-	/// документ/поръчка, най-новото първо.
-	/// </summary>
-	public async Task<PagedResult<StockMovementDto>> GetMovementsAsync(
-		int? page, int? pageSize, Guid? itemId, Guid? warehouseId,
-		StockMovementType? type, DateOnly? from, DateOnly? to,
-		Guid? documentId, Guid? orderId, CancellationToken ct)
-	{
-		var q = db.StockMovements.AsNoTracking()
-			.Where(m => itemId == null || m.StockItemId == itemId)
-			.Where(m => warehouseId == null || m.WarehouseId == warehouseId)
-			.Where(m => type == null || m.Type == type)
-			.Where(m => from == null || m.DocumentDate >= from)
-			.Where(m => to == null || m.DocumentDate <= to)
-			.Where(m => documentId == null || m.OriginDocumentId == documentId)
-			.Where(m => orderId == null || m.OriginOrderId == orderId);
-		// Total is counted over the full filtered set before paging, so it stays the same on every
-		// page and is zero when nothing matches.
-		var total = await q.CountAsync(ct);
-		var rows = await db.ApplyPaging(
-				q.OrderByDescending(m => m.DocumentDate)
-				.ThenByDescending(m => m.CreatedAt).ThenByDescending(m => m.Id),
-				page, pageSize)
-			.ToListAsync(ct);
-		// Names and codes are loaded for the current page only, in one query each, instead of one
-		// lookup per row.
-		var items = await db.StockItems.AsNoTracking()
-			.Where(i => rows.Select(m => m.StockItemId).Contains(i.Id))
-			.ToDictionaryAsync(i => i.Id, ct);
-		var whs = await db.Warehouses.AsNoTracking()
-			.Where(w => rows.Select(m => m.WarehouseId).Contains(w.Id))
-			.ToDictionaryAsync(w => w.Id, w => w.Name, ct);
-		return PagingResults.From(rows, total, page, pageSize,
-			m => InventoryMapping.ToDto(
-				m, items.GetValueOrDefault(m.StockItemId)?.Code ?? "?",
-				items.GetValueOrDefault(m.StockItemId)?.Name ?? "?",
-				whs.GetValueOrDefault(m.WarehouseId, "?")));
 	}
 }

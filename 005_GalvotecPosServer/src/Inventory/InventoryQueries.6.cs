@@ -55,13 +55,8 @@ public sealed partial class InventoryQueries
                 // than dropping the row.
                 items.TryGetValue(r.StockItemId, out var item);
                 warehouses.TryGetValue(r.WarehouseId, out var wareHouseName);
-                return new StockMovementDto(
-                    r.Id, r.BusinessDate, r.OccurredAt,
-                    r.StockItemId, item?.Code ?? "", item?.Name ?? "",
-                    r.WarehouseId, wareHouseName ?? "",
-                    r.Type.ToString(), r.Quantity, r.UnitCost, r.UnitCost * r.Quantity,
-                    r.DocumentId, r.DocumentId.HasValue && docs.TryGetValue(r.DocumentId.Value, out var no) ? no : null,
-                    r.OrderId, r.CreatedById, r.Note);
+                return r.ToDto(item, wareHouseName ?? "",
+                    r.DocumentId.HasValue && docs.TryGetValue(r.DocumentId.Value, out var no) ? no : null);
             }).ToList(),
             p, size, total);
     }

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using StockMovementType = Galvotec.Pos.Core.Inventory.StockMovementType;
 
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Common;
@@ -9,17 +10,17 @@ using Galvotec.Pos.Server.Reporting;
 
 namespace Galvotec.Pos.Server.Inventory;
 
-public sealed partial class InventoryQueries(PosDbContext db)
+public sealed partial class InventoryQueries
 {
     /// <summary>Lợi nhuận gộp theo sản phẩm trong kỳ: doanh thu thuần, giá vốn bán, chi phí khác, hao hụt.</summary>
-    public async Task<ProfitabilityReportDto> GetProfitabilityAsync(DateOnly? from, DateOnly? to, CancellationToken ct)
+    public async Task<ProfitabilityReportDto> ProfitabilityAsync(DateOnly? from, DateOnly? to, CancellationToken ct)
     {
         var (f, t) = await ResolveRangeAsync(from, to, ct);
 
         var orders = await db.Orders.AsNoTracking()
             .Include(o => o.Lines)
             .Include(o => o.Payments)
-            .Where(o => o.BusinessDate >= f && o.BusinessDate <= t && o.Status == OrderStatus.Paid)
+            .Where(o => o.BusinessDate >= f && o.BusinessDate <= t && o.Status == OrderStatus.Closed)
             .AsSplitQuery()
             .ToListAsync(ct);
 
@@ -46,14 +47,14 @@ public sealed partial class InventoryQueries(PosDbContext db)
         // different orders.
         var saleRows = await ExecCosts.SaleCostsAsync(
             db,
-            db.Orders.AsNoTracking().Where(o => o.Status == OrderStatus.Paid && o.BusinessDate >= f && o.BusinessDate <= t),
+            db.Orders.AsNoTracking().Where(o => o.Status == OrderStatus.Closed && o.BusinessDate >= f && o.BusinessDate <= t),
             null,
             ct);
 
         // Waste and breakage movements carry negative costs, so the sum is negated to report the
         // loss as a positive amount; with no rows the sum is null and becomes zero.
         var waste = -await db.StockMovements.AsNoTracking()
-            .Where(m => m.BusinessDate >= f && m.BusinessDate <= t && (m.Type == StockMovementType.Waste || m.Type == StockMovementType.Breakage))
+            .Where(m => m.BusinessDate >= f && m.BusinessDate <= t && (m.Type == StockMovementType.Waste || m.Type == StockMovementType.VoidWaste))
             .SumAsync(m => (decimal?)m.TotalCost, ct) ?? 0m;
 
         var saleCost = saleRows
@@ -69,7 +70,7 @@ public sealed partial class InventoryQueries(PosDbContext db)
         // Cost of goods sums every sale row, including rows without a product, so it can exceed
         // the sum of per-product costs.
         var cogs = MoneyMath.Round(-saleRows.Where(c => c.Type == StockMovementType.Sale).Sum(c => c.Value));
-        var complimentaryCost = MoneyMath.Round(-saleRows.Where(c => c.Type == StockMovementType.Complimentary).Sum(c => c.Value));
+        var complimentaryCost = MoneyMath.Round(-saleRows.Where(c => c.Type == StockMovementType.Comp).Sum(c => c.Value));
 
         return new ProfitabilityReportDto(
             f,
@@ -81,5 +82,15 @@ public sealed partial class InventoryQueries(PosDbContext db)
             revenue - cogs - complimentaryCost,
             revenue > 0m ? (decimal?)Math.Round((cogs + complimentaryCost) / revenue * 100m, 2, MidpointRounding.AwayFromZero) : null,
             products);
+    }
+
+    /// <summary>Ürün satırı: satış maliyeti ürünün satış hareketlerinden, yüzde net cironun payı.</summary>
+    private static ProductProfitDto ToProductProfit(
+        KeyValuePair<Guid, (string Name, decimal Qty, decimal Gross, decimal Net)> kv, IReadOnlyDictionary<Guid, decimal> saleCost)
+    {
+        var cost = MoneyMath.Round(saleCost.GetValueOrDefault(kv.Key));
+        var net = MoneyMath.Round(kv.Value.Net);
+        return new ProductProfitDto(kv.Key, kv.Value.Name, kv.Value.Qty, MoneyMath.Round(kv.Value.Gross), net, cost, net - cost,
+            net > 0m ? Math.Round(cost / net * 100m, 2, MidpointRounding.AwayFromZero) : null);
     }
 }

@@ -1,10 +1,11 @@
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Core.Business;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
+using StockDocumentStatus = Galvotec.Pos.Core.Inventory.StockDocumentStatus;
+using StockDocumentType = Galvotec.Pos.Core.Inventory.StockDocumentType;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -17,7 +18,7 @@ public sealed partial class InventoryQueries
 	{
 		// The business date, not the calendar date, sets the default, so a shift running past
 		// midnight still reports its own day.
-		var today = await businessDay.GetBusinessDateAsync(db, ct);
+		var today = await clock.GetBusinessDateAsync(db, ct);
 		var resolvedTo = to ?? today;
 		// With both bounds omitted the range is one day, the business date.
 		var resolvedFrom = from ?? resolvedTo;
@@ -34,15 +35,15 @@ public sealed partial class InventoryQueries
 	/// Nabavke po dobavljaču u opsegu: prijemnice i povraćaji dobavljaču koji nisu u nacrtu ni
 	/// stornirani, sa zbirovima po dobavljaču i listom dokumenata.
 	/// </summary>
-	public async Task<SupplierPurchaseReportDto> GetSuppliersAsync(
+	public async Task<SupplierPurchaseReportDto> PurchasesAsync(
 		DateOnly? from, DateOnly? to, Guid? supplierId, CancellationToken ct)
 	{
 		var (resolvedFrom, resolvedTo) = await ResolveRangeAsync(from, to, ct);
 		IQueryable<StockDocument> query = db.StockDocuments.AsNoTracking()
 			.Include(d => d.Lines)
 			.Where(d => d.BusinessDate >= resolvedFrom && d.BusinessDate <= resolvedTo)
-			.Where(d => d.Type == StockDocumentType.Receipt || d.Type == StockDocumentType.Replenishment)
-			.Where(d => d.Status != StockDocumentStatus.Draft && d.Status != StockDocumentStatus.Voided);
+			.Where(d => d.Type == StockDocumentType.Purchase || d.Type == StockDocumentType.SupplierReturn)
+			.Where(d => d.Status != StockDocumentStatus.Pending && d.Status != StockDocumentStatus.Reversed);
 		if (supplierId is { } sid)
 			query = query.Where(d => d.SupplierId == sid);
 
@@ -52,11 +53,11 @@ public sealed partial class InventoryQueries
 		var names = await db.Warehouses.AsNoTracking().ToDictionaryAsync(w => w.Id, w => w.Name, ct);
 
 		var suppliers = documents
-			.GroupBy(d => new { d.SupplierId, Name = d.SupplierName ?? UnknownSupplierName })
+			.GroupBy(d => new { d.SupplierId, Name = d.SupplierName ?? Strings.UnknownSupplier })
 			.Select(g =>
 			{
-				var docs = g.Where(d => d.Type == StockDocumentType.Receipt).ToList();
-				var cor = g.Where(d => d.Type == StockDocumentType.Replenishment).ToList();
+				var docs = g.Where(d => d.Type == StockDocumentType.Purchase).ToList();
+				var cor = g.Where(d => d.Type == StockDocumentType.SupplierReturn).ToList();
 				return new SupplierPurchaseDto(
 					g.Key.SupplierId,
 					g.Key.Name,
@@ -74,6 +75,6 @@ public sealed partial class InventoryQueries
 			resolvedFrom, resolvedTo,
 			suppliers.Sum(s => s.NetTotal), suppliers.Sum(s => s.VatTotal), suppliers.Sum(s => s.GrossTotal),
 			suppliers,
-			documents.Select(d => SummaryMapping.ForReceipt(d, names)).ToList());
+			documents.Select(d => d.ToSummary(names)).ToList());
 	}
 }

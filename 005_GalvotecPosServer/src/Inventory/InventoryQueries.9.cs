@@ -64,6 +64,6 @@ public sealed partial class InventoryQueries
         }
 
         // The report carries the local time it was generated.
-        return new RecipeCostReportDto(clock.GetLocalNow(), result);
+        return new RecipeCostReportDto(time.GetLocalNow(), result);
     }
 }

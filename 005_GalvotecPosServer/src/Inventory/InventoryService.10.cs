@@ -8,9 +8,9 @@ public sealed partial class InventoryService
 {
     // ───── Sequence ─────
 
-    private async Task<int> NextDocNoAsync(StockDocumentType type, CancellationToken ct)
+    private async Task<int> NextDocumentNumberAsync(StockDocumentType type, CancellationToken ct)
     {
-        var max = await _db.StockDocuments
+        var max = await db.StockDocuments
             .Where(d => d.Type == type)
             .MaxAsync(d => (int?)d.No, ct);
         // Numbering starts at 1 for a type's first document; after a max of 41 the next is 42.
@@ -22,7 +22,7 @@ public sealed partial class InventoryService
 
     private async Task<Dictionary<Guid, decimal>> SumQuantitiesByItemAsync(IReadOnlyCollection<Guid>? itemIds, CancellationToken ct)
     {
-        var q = _db.StockMovements.AsNoTracking();
+        var q = db.StockMovements.AsNoTracking();
         // A null list totals every item; an empty list matches nothing and gives an empty
         // dictionary.
         if (itemIds != null) q = q.Where(m => itemIds.Contains(m.StockItemId));
@@ -38,7 +38,7 @@ public sealed partial class InventoryService
     {
         // Without an id the caller's name is kept as given; with one, the stored name replaces it.
         if (!id.HasValue) return (null, name);
-        var supplier = await _db.Suppliers.AsNoTracking().FirstOrDefaultAsync(s => s.Id == id, ct)
+        var supplier = await db.Suppliers.AsNoTracking().FirstOrDefaultAsync(s => s.Id == id, ct)
             ?? throw new NotFoundException("Supplier", id);
         return (supplier.Id, supplier.Name);
     }

@@ -7,22 +7,18 @@ using static Galvotec.Pos.Server.Inventory.InventoryMapping;
 
 namespace Galvotec.Pos.Server.Inventory;
 
-public sealed partial class InventoryService(
-    PosDbContext db,
-    OpContextAccessor contexts,
-    ISaleEvents events,
-    BusinessDateService businessDate)
+public sealed partial class InventoryService
 {
     /// <summary>
     /// Post edilmiş bir stok belgesini ters kayıtla geri alır: belgenin
     /// hareketleri sıra numarasıyla okunur, karşı hareketler iş günü
     /// tarihiyle yeni bir belgeye yazılır.
     /// </summary>
-    public async Task<StockDocumentDto> ReverseDocumentAsync(
+    public async Task<StockDocumentDto> ReverseAsync(
         Guid id, ReverseDocumentRequest r, CancellationToken ct)
     {
         var ctx = await contexts.CreateAsync("inventory.document.reverse", false, ct);
-        ctx.Require(Permission.InventoryReverse);
+        ctx.Require(Permission.StockManage);
 
         var doc = await db.StockDocuments
             .Include(d => d.Lines)
@@ -46,7 +42,7 @@ public sealed partial class InventoryService(
         // On-hand totals are loaded before the reversal is built so StockPosting.Reverse sees
         // current stock for every affected item.
         var onHand = await OnHandTotalsAsync(itemIds, ct);
-        var date = await businessDate.GetBusinessDateAsync(db, ct);
+        var date = await clock.GetBusinessDateAsync(db, ct);
 
         // Counter-movements are built from the original movements in sequence order, with the
         // current business date rather than the original document's date, so the reversal lands on
@@ -71,7 +67,7 @@ public sealed partial class InventoryService(
     {
         // A create and an update are checked under different operation names, chosen by whether an
         // id was passed.
-        await AuthorizeAsync(id is null ? "inventory.supplier.create" : "inventory.supplier.update", ct);
+        await RequireManage(id is null ? "inventory.supplier.create" : "inventory.supplier.update", ct);
 
         Supplier supplier;
         if (id is null)
@@ -90,6 +86,6 @@ public sealed partial class InventoryService(
         }
 
         await db.SaveChangesAsync(ct);
-        return ToDto(supplier);
+        return supplier.ToDto();
     }
 }

@@ -10,10 +10,10 @@ namespace Galvotec.Pos.Server.Inventory;
 
 public sealed partial class InventoryService
 {
-    public async Task<WarehouseDto> UpsertWarehouseAsync(
+    public async Task<WarehouseDto> SaveWarehouseAsync(
         Guid? id, WarehouseRequest r, CancellationToken ct = default)
     {
-        await EnsureCatalogTablesAsync(id is null ? "CreateWarehouse" : "UpdateWarehouse", ct);
+        await RequireManage(id is null ? "CreateWarehouse" : "UpdateWarehouse", ct);
 
         CoreWarehouse wh;
         if (id is null)
@@ -21,15 +21,15 @@ public sealed partial class InventoryService
             // A new warehouse is created non-default; Update then applies IsActive, which the
             // constructor does not take.
             wh = new CoreWarehouse(
-                r.Name, r.Kind, r.KitchenStation, false, r.SortOrder);
-            wh.Update(r.Name, r.Kind, r.KitchenStation, r.SortOrder, r.IsActive);
+                r.Name, (Galvotec.Pos.Core.Inventory.WarehouseKind)r.Kind, r.KitchenStation, false, r.SortOrder);
+            wh.Update(r.Name, (Galvotec.Pos.Core.Inventory.WarehouseKind)r.Kind, r.KitchenStation, r.SortOrder, r.IsActive);
             db.Warehouses.Add(wh);
         }
         else
         {
             wh = await db.Warehouses.FirstOrDefaultAsync(x => x.Id == id, ct)
                  ?? throw new NotFoundException("Warehouse", id);
-            wh.Update(r.Name, r.Kind, r.KitchenStation, r.SortOrder, r.IsActive);
+            wh.Update(r.Name, (Galvotec.Pos.Core.Inventory.WarehouseKind)r.Kind, r.KitchenStation, r.SortOrder, r.IsActive);
         }
 
         // Only a move to default clears the flag elsewhere; a request with IsDefault false never
@@ -48,11 +48,11 @@ public sealed partial class InventoryService
 
     // --- efekty magazynowe modyfikatorów -------------------------------
     public async Task<IReadOnlyList<ModifierStockEffectDto>>
-        ReplaceModifierEffectsAsync(
+        SetModifierEffectsAsync(
             Guid modifierId, ModifierStockEffectsRequest r,
             CancellationToken ct = default)
     {
-        await EnsureCatalogTablesAsync("ReplaceModifierEffects", ct);
+        await RequireManage("ReplaceModifierEffects", ct);
 
         if (!await db.Modifiers.AnyAsync(x => x.Id == modifierId, ct))
             throw new NotFoundException("Modifier", modifierId);

@@ -13,11 +13,11 @@ public sealed partial class InventoryService
     /// Snima recept "na mjesto" — jedan bez porcije, jedan po porciji. Validacija
     /// se izvršava u domenu (Recipe.Validate).
     /// </summary>
-    public async Task<RecipeDto> SaveRecipeAsync(RecipeRequest r, CancellationToken ct)
+    public async Task<RecipeDto> UpsertRecipeAsync(RecipeRequest r, CancellationToken ct)
     {
-        await EnsureAllowedAsync("PLACEHOLDER", ct);
+        await RequireManage("PLACEHOLDER", ct);
 
-        var product = await _db.Products.AsNoTracking()
+        var product = await db.Products.AsNoTracking()
             .Include(p => p.Portions).FirstOrDefaultAsync(p => p.Id == r.ProductId, ct)
             ?? throw new NotFoundException("Proizvod ne postoji.", r.ProductId);
         // A null PortionId skips this check and saves the whole-product recipe.
@@ -26,17 +26,17 @@ public sealed partial class InventoryService
 
         // Distinct ids load each stock item once for the lookup dictionary.
         var itemIds = r.Lines.Select(l => l.StockItemId).Distinct().ToList();
-        var items = await _db.StockItems.AsNoTracking().Include(i => i.Conversions)
+        var items = await db.StockItems.AsNoTracking().Include(i => i.Conversions)
             .Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
 
         // The recipe is keyed by product plus portion, and a null PortionId selects the
         // whole-product recipe, so each pair holds one recipe that is updated in place.
-        var recipe = await _db.Recipes.Include(x => x.Lines)
+        var recipe = await db.Recipes.Include(x => x.Lines)
             .FirstOrDefaultAsync(x => x.ProductId == r.ProductId && x.PortionId == r.PortionId, ct);
         if (recipe == null)
         {
             recipe = new Recipe(r.ProductId, r.PortionId);
-            _db.Recipes.Add(recipe);
+            db.Recipes.Add(recipe);
         }
         recipe.Update(r.ScaleOfBase, r.Note, r.IsActive);
         recipe.SetLines(r.Lines.Select(l =>
@@ -45,7 +45,7 @@ public sealed partial class InventoryService
         // Validation runs after the new lines are set and before SaveChanges, so a recipe that
         // fails is never persisted.
         recipe.Validate(items);
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return (await GetRecipeAsync(recipe.Id, ct))!;
     }
 
@@ -57,7 +57,7 @@ public sealed partial class InventoryService
     {
         // Items with no movements in this warehouse are absent from the result rather than mapped
         // to zero, so callers must treat a missing key as zero stock.
-        return await _db.StockMovements.AsNoTracking()
+        return await db.StockMovements.AsNoTracking()
             .Where(m => m.WarehouseId == warehouseId && itemIds.Contains(m.StockItemId))
             .GroupBy(m => m.StockItemId)
             .Select(g => new { Key = g.Key, Qty = g.Sum(m => m.Quantity) })

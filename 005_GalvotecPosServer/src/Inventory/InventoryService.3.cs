@@ -5,6 +5,7 @@ using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
+using StockDocumentType = Galvotec.Pos.Core.Inventory.StockDocumentType;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -12,39 +13,39 @@ public sealed partial class InventoryService
 {
     public async Task<StockDocumentDto> AdjustItemAsync(Guid id, StockItemAdjustRequest r, CancellationToken ct = default)
     {
-        var ctx = await _opContexts.CreateAsync(nameof(AdjustItemAsync), false, ct);
-        ctx.Require(Permission.StockAdjustCreate);
-        bool needsApproval = await _db.Settings.AsNoTracking().Where(s => s.Id == RestaurantSettings.SingletonId)
+        var ctx = await contexts.CreateAsync(nameof(AdjustItemAsync), false, ct);
+        ctx.Require(Permission.StockManage);
+        bool needsApproval = await db.Settings.AsNoTracking().Where(s => s.Id == RestaurantSettings.SingletonId)
             .Select(s => s.StockAdjustNeedsApproval).FirstAsync(ct);
-        if (needsApproval) ctx.Require(Permission.StockAdjustApprove);
-        else if (!ctx.Has(Permission.StockAdjustApprove) && ctx.Approver?.Permissions.Contains(Permission.StockAdjustApprove) != true) throw new PermissionDeniedException(Permission.StockAdjustApprove);
-        await RequireWarehouseAsync(r.WarehouseId, ct);
+        if (needsApproval) ctx.Require(Permission.StockApproveCount);
+        else if (!ctx.Has(Permission.StockApproveCount) && ctx.Approver?.Permissions.Contains(Permission.StockApproveCount) != true) throw new PermissionDeniedException(Permission.StockApproveCount);
+        await EnsureWarehouseAsync(r.WarehouseId, ct);
 
-        var item = await _db.StockItems.Include(i => i.Conversions).FirstOrDefaultAsync(i => i.Id == id, ct)
+        var item = await db.StockItems.Include(i => i.Conversions).FirstOrDefaultAsync(i => i.Id == id, ct)
                    ?? throw new NotFoundException(nameof(StockItem), id);
         // Evrak bağlamı tüm yetkilerle kurulur; kullanıcı ve onaylayan korunur.
         var docCtx = new OpContext(ctx.UserId, ctx.UserName,
             PermissionNames.All, ctx.Now, ctx.DeviceId,
-            Approver: ctx.Approver);
+            approver: ctx.Approver);
 
-        int n = await NextDocumentNumberAsync(StockDocumentType.StockAdjust, ct);
-        DateOnly biz = await _businessDate.GetBusinessDateAsync(_db, ct);
-        var doc = new StockDocument(StockDocumentType.StockAdjust, n, biz, r.WarehouseId, docCtx);
+        int n = await NextDocumentNumberAsync(StockDocumentType.Count, ct);
+        DateOnly biz = await clock.GetBusinessDateAsync(db, ct);
+        var doc = new StockDocument(StockDocumentType.Count, n, biz, r.WarehouseId, docCtx);
         doc.SetNote(string.IsNullOrWhiteSpace(r.Note) ? "Stok Düzeltme" : r.Note!);
 
         var balances = await WarehouseBalancesAsync(r.WarehouseId, [id], ct);
         // An item with no balance row in this warehouse is counted against zero.
         doc.SetCount(item, r.CountedQuantity, balances.GetValueOrDefault(id),
-            fromUnit: null, fromConversionId: null, docCtx);
+            unit: null, conversionId: null, docCtx);
 
         var items = new Dictionary<Guid, StockItem> { [id] = item };
         // Unlike the balances above, these totals are not filtered by warehouse in this call.
         var onHand = await OnHandTotalsAsync([id], ct);
         var movements = StockPosting.Post(doc, items, onHand, docCtx);
 
-        _db.StockDocuments.Add(doc);
-        _db.StockMovements.AddRange(movements);
-        await CommitDocumentAsync(doc, ct);
+        db.StockDocuments.Add(doc);
+        db.StockMovements.AddRange(movements);
+        await SaveDocumentAsync(doc, ct);
 
         return await GetDocumentAsync(doc.Id, ct);
     }
@@ -61,7 +62,7 @@ public sealed partial class InventoryService
         // Item ids are deduplicated for the query only; every request line is still applied in
         // order.
         var itemIds = lines.Select(l => l.StockItemId).Distinct().ToList();
-        var items = await _db.StockItems.AsNoTracking().Include(i => i.Conversions).Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
+        var items = await db.StockItems.AsNoTracking().Include(i => i.Conversions).Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
         var balances = await WarehouseBalancesAsync(doc.WarehouseId, itemIds, ct);
         foreach (var l in lines)
         {

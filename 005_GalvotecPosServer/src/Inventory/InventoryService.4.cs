@@ -2,10 +2,8 @@ using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Inventory;
-using Galvotec.Pos.Core.Parties;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Server.Auth;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Inventory;
@@ -17,15 +15,15 @@ public sealed partial class InventoryService
         // Creates the operation context that StockPosting.Post receives, checking the InvPost
         // right first, so a user without that right stops here before anything is loaded or
         // written.
-        var op = await _current.CreateAsync(Galvotec.Pos.Contracts.Security.OpCodes.InvPost, cancellationToken: ct);
+        var op = await contexts.CreateAsync("stock.document.post", false, ct);
 
-        var doc = await LoadAsync(id, ct);
+        var doc = await LoadDocumentAsync(id, ct);
 
         // Distinct keeps one id per item when several lines share it, so the item query and
         // on-hand totals see each item once.
         var itemIds = doc.Lines.Select(l => l.StockItemId).Distinct().ToList();
 
-        var items = await _db.StockItems
+        var items = await db.StockItems
             .Include(i => i.Conversions).Where(i => itemIds.Contains(i.Id))
             .ToDictionaryAsync(i => i.Id, ct);
 
@@ -33,9 +31,9 @@ public sealed partial class InventoryService
 
         // On-hand totals are read before posting and the new movements are saved only afterwards.
         var movs = StockPosting.Post(doc, items, onHand, op);
-        _db.StockMovements.AddRange(movs);
+        db.StockMovements.AddRange(movs);
 
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
         // Reloads through GetDocumentAsync so the caller sees the document as saved.
         return await GetDocumentAsync(id, ct);
@@ -43,13 +41,13 @@ public sealed partial class InventoryService
 
     public async Task<StockItemDto> CorrectItemCostAsync(Guid id, StockItemCostRequest r, CancellationToken ct = default)
     {
-        await AuthorizeAsync(Galvotec.Pos.Contracts.Security.OpCodes.InvCostCorrect, ct);
+        await RequireManage(CostCorrectOperation, ct);
 
-        var it = await _db.StockItems.FirstOrDefaultAsync(i => i.Id == id, ct)
+        var it = await db.StockItems.FirstOrDefaultAsync(i => i.Id == id, ct)
                  ?? throw new NotFoundException(nameof(StockItem), id);
 
         it.CorrectCost(r.UnitCost);
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return await GetItemAsync(id, ct);
     }
 }

@@ -4,6 +4,7 @@ using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
+using StockDocumentType = Galvotec.Pos.Core.Inventory.StockDocumentType;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -18,9 +19,9 @@ public sealed partial class InventoryService
         IReadOnlyList<StockDocumentLineRequest> lines,
         Action<StockDocument> configure, CancellationToken ct)
     {
-        var op = await user.CreateAsync(operation, firmaBypasses: false, ct);
-        op.Require(Permission.FisKaydet);
-        await GetWarehouseAsync(warehouseId, ct);
+        var op = await contexts.CreateAsync(operation, false, ct);
+        op.Require(Permission.StockManage);
+        await EnsureWarehouseAsync(warehouseId, ct);
 
         // Distinct keeps the lookup query and the on-hand query to one entry per item even when
         // several lines share an item.
@@ -28,7 +29,7 @@ public sealed partial class InventoryService
         var items = await db.StockItems.Include(i => i.Conversions)
             .Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
 
-        var tarih = await dates.GetBusinessDateAsync(db, ct);
+        var tarih = await clock.GetBusinessDateAsync(db, ct);
         var belgeNo = await NextDocumentNumberAsync(type, ct);
         var doc = new StockDocument(type, belgeNo, tarih, warehouseId, op);
         // The caller's settings are applied before lines are added, so the lines see the
@@ -37,7 +38,7 @@ public sealed partial class InventoryService
         foreach (var line in lines)
         {
             var item = items.GetValueOrDefault(line.StockItemId)
-                ?? throw new NotFoundException(OpIds.StokKartiBulunamadi, line.StockItemId);
+                ?? throw new NotFoundException("Stok kalemi", line.StockItemId);
             doc.AddLine(item, line.Quantity, InventoryMapping.ToCore(line.Unit),
                 line.ConversionId, line.UnitPrice, line.VatRate,
                 line.ExpiryDate, line.LotNo);
@@ -51,19 +52,18 @@ public sealed partial class InventoryService
         var moves = StockPosting.Post(doc, items, onHand, op);
         db.StockDocuments.Add(doc);
         db.StockMovements.AddRange(moves);
-        await WriteAuditAsync(doc, ct);
-        // The document, its movements and the audit entry are written by this single save, so none
-        // of them is stored without the others.
+        // The document and its movements are written by this single save, together with the
+        // audit entries the context records for them, so none of them is stored without the others.
         await db.SaveChangesAsync(ct);
         return await GetDocumentAsync(doc.Id, ct);
     }
 
     public async Task<StockItemDto> CreateItemAsync(StockItemRequest r, CancellationToken ct)
     {
-        await AuthorizeAsync(OpIds.StockItemRecord, ct);
-        await GetWarehouseAsync(r.DefaultWarehouseId, ct);
-        var item = new StockItem(r.Name, InventoryMapping.ToCore(r.Unit), r.Kind, r.Code, r.Group);
-        Apply(item, r);
+        await RequireManage("stock.item.save", ct);
+        await EnsureWarehouseAsync(r.DefaultWarehouseId, ct);
+        var item = new StockItem(r.Name, InventoryMapping.ToCore(r.Unit), (Galvotec.Pos.Core.Inventory.StockItemKind)r.Kind, r.Code, r.Group);
+        ApplyRequest(item, r);
         db.StockItems.Add(item);
         await db.SaveChangesAsync(ct);
         return await GetItemAsync(item.Id, ct);
@@ -71,10 +71,10 @@ public sealed partial class InventoryService
 
     public async Task DeleteRecipeAsync(Guid id, CancellationToken ct)
     {
-        await AuthorizeAsync(OpIds.RecipeEdit, ct);
+        await RequireManage("stock.recipe.delete", ct);
         // Lines are loaded so they are tracked along with the recipe when it is removed.
         var recipe = await db.Recipes.Include(r => r.Lines)
-            .FirstOrDefaultAsync(r => r.Id == id, ct) ?? throw new NotFoundException(OpIds.ReceteBulunamadi, id);
+            .FirstOrDefaultAsync(r => r.Id == id, ct) ?? throw new NotFoundException("Reçete", id);
         db.Recipes.Remove(recipe);
         await db.SaveChangesAsync(ct);
     }
@@ -82,9 +82,9 @@ public sealed partial class InventoryService
     /// <summary>Kaydı pasife alır, hareketleri sürer — silinmez.</summary>
     public async Task DeactivateItemAsync(Guid id, CancellationToken ct)
     {
-        await AuthorizeAsync(OpIds.StockItemRecord, ct);
+        await RequireManage("stock.item.deactivate", ct);
         var item = await db.StockItems.FirstOrDefaultAsync(i => i.Id == id, ct)
-            ?? throw new NotFoundException(OpIds.StokKartiBulunamadi, id);
+            ?? throw new NotFoundException("Stok kalemi", id);
         // The item is kept so its existing stock movements still resolve.
         item.Deactivate();
         await db.SaveChangesAsync(ct);

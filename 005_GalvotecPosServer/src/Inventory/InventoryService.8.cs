@@ -17,7 +17,7 @@ public sealed partial class InventoryService
         string? search, string? group, bool? includeInactive, int? page, int? pageSize, CancellationToken ct)
     {
         var (p, ps) = Paging.Normalize(page, pageSize);
-        IQueryable<StockItem> query = _db.StockItems.AsNoTracking()
+        IQueryable<StockItem> query = db.StockItems.AsNoTracking()
             .Include(i => i.Conversions)
             .AsQueryable();
         // A null includeInactive counts as false, so only active items are listed.
@@ -46,19 +46,19 @@ public sealed partial class InventoryService
         // On-hand totals are fetched only for the ids on this page. Items with no entry get the
         // default value from GetValueOrDefault.
         var onHand = await OnHandTotalsAsync(list.Select(i => i.Id).ToList(), ct);
-        var names = await A(list, ct);
+        var names = await SaleNamesAsync(list, ct);
 
         return new PagedResult<StockItemDto>(
-            list.Select(i => i.ToDto(onHand.GetValueOrDefault(i.Id), names)).ToList(),
+            list.Select(i => i.ToDto(onHand.GetValueOrDefault(i.Id), SaleName(names, i))).ToList(),
             p, ps, total);
     }
 
     /// <summary>
     /// Modifier -> lager efekti (potpuna lista, paginski ide na stranu klijenta).
     /// </summary>
-    public async Task<IReadOnlyList<ModifierStockEffectDto>> GetModifierEffectsAsync(Guid? modifierId, CancellationToken ct)
+    public async Task<IReadOnlyList<ModifierStockEffectDto>> ListModifierEffectsAsync(Guid? modifierId, CancellationToken ct)
     {
-        IQueryable<ModifierStockEffect> query = _db.ModifierStockEffects.AsNoTracking().AsQueryable();
+        IQueryable<ModifierStockEffect> query = db.ModifierStockEffects.AsNoTracking().AsQueryable();
         if (modifierId.HasValue)
             query = query.Where(e => e.ModifierId == modifierId!.Value);
 
@@ -66,24 +66,24 @@ public sealed partial class InventoryService
         // Names and stock items are each loaded in one query by their distinct ids, so there is no
         // query per effect.
         var modifierIds = list.Select(e => e.ModifierId).Distinct().ToList();
-        var modifiers = await _db.Modifiers.AsNoTracking()
+        var modifiers = await db.Modifiers.AsNoTracking()
             .Where(m => modifierIds.Contains(m.Id))
             .ToDictionaryAsync(m => m.Id, m => m.Name, ct);
         var itemIds = list.Select(e => e.StockItemId).Distinct().ToList();
-        var items = await _db.StockItems.AsNoTracking()
+        var items = await db.StockItems.AsNoTracking()
             .Include(i => i.Conversions)
             .Where(i => itemIds.Contains(i.Id))
             .ToDictionaryAsync(i => i.Id, ct);
 
         // Effects whose modifier or stock item is not found show "?", and a missing item falls
-        // back to "kom" as the unit. Those with no modifier name sort first, under an empty
+        // back to the effect's own unit symbol. Those with no modifier name sort first, under an empty
         // string.
         return list
             .OrderBy(e => modifiers.GetValueOrDefault(e.ModifierId, ""))
             .Select(e => e.ToDto(
                 modifiers.GetValueOrDefault(e.ModifierId, "?"),
                 items.TryGetValue(e.StockItemId, out var it) ? it.Name : "?",
-                items.TryGetValue(e.StockItemId, out var it2) ? it2.UnitOfMeasure : "kom"))
+                InventoryMapping.UnitLabel(items.GetValueOrDefault(e.StockItemId), e.Unit, e.ConversionId)))
             .ToList();
     }
 
@@ -92,11 +92,11 @@ public sealed partial class InventoryService
     /// </summary>
     public async Task<IReadOnlyList<RecipeDto>> GetRecipesAsync(Guid? productId, CancellationToken ct)
     {
-        IQueryable<Recipe> query = _db.Recipes.AsNoTracking();
+        IQueryable<Recipe> query = db.Recipes.AsNoTracking().Include(r => r.Lines);
         if (productId.HasValue)
             query = query.Where(r => r.ProductId == productId!.Value);
 
         var list = await query.ToListAsync(ct);
-        return await B(list, ct);
+        return await GetRecipesAsync(list, ct);
     }
 }

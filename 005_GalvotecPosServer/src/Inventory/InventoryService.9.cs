@@ -13,14 +13,14 @@ public sealed partial class InventoryService
     {
         // Inactive warehouses are included only when includeInactive is true; null behaves like
         // false.
-        var q = _db.Warehouses.AsNoTracking().Where(w => includeInactive == true || w.IsActive);
+        var q = db.Warehouses.AsNoTracking().Where(w => includeInactive == true || w.IsActive);
         var items = await q.OrderBy(w => w.SortOrder).ThenBy(w => w.Name).ToListAsync(ct);
         return items.Select(w => w.ToDto()).ToList();
     }
 
     public async Task<IReadOnlyList<SupplierDto>> GetSuppliersAsync(bool? includeInactive, string? search, CancellationToken ct)
     {
-        var q = _db.Suppliers.AsNoTracking()
+        var q = db.Suppliers.AsNoTracking()
             .Where(s => includeInactive == true || s.IsActive);
 
         if (!string.IsNullOrWhiteSpace(search))
@@ -38,34 +38,21 @@ public sealed partial class InventoryService
         return items.Select(s => s.ToDto()).ToList();
     }
 
-    public async Task<IReadOnlyList<RecipeDto>> GetProductRecipeAsync(Guid? productId, CancellationToken ct)
+    public async Task<IReadOnlyList<RecipeDto>> ListRecipesAsync(Guid? productId, CancellationToken ct)
     {
-        var q = _db.Recipes.AsNoTracking()
+        var q = db.Recipes.AsNoTracking()
             .Include(r => r.Lines);
 
         var items = productId is { } pid
             ? await q.Where(r => r.ProductId == pid).ToListAsync(ct)
             : await q.ToListAsync(ct);
 
-        return await ToRecipeDtosAsync(items, ct);
+        return await GetRecipesAsync(items, ct);
     }
 
     private async Task RequireManage(string operation, CancellationToken ct)
     {
-        var ctx = await _opContextFactory.CreateAsync(operation, requireLogin: false, ct);
-        ctx.Require(Permission.StockDocumentManage);
-    }
-
-    private async Task<StockDocument> GetProtocol(Guid id, CancellationToken ct)
-    {
-        // Loaded with tracking, unlike the list queries, so the returned document can be changed
-        // and saved.
-        var doc = await _db.StockDocuments
-            .Include(d => d.Lines)
-            .FirstOrDefaultAsync(d => d.Id == id, ct);
-        // A document that exists but is not a disposal protocol is reported as not found, so
-        // callers cannot tell it apart from a missing id.
-        if (doc is null || doc.Type != StockDocumentType.DisposalProtocol) throw new NotFoundException(nameof(StockDocument), id);
-        return doc;
+        var ctx = await contexts.CreateAsync(operation, false, ct);
+        ctx.Require(Permission.StockManage);
     }
 }

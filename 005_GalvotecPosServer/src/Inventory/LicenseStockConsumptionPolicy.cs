@@ -11,6 +11,6 @@ public sealed class LicenseStockConsumptionPolicy(ServerLicense license) : IStoc
     /// Stock consumption is active only when the license includes the Stock module; recipe use is
     /// gated separately below.
     /// </summary>
-    public bool IsEnabled => license.Has(LicenseModule.Stock);
+    public bool IsEnabled => license.Has(LicenseModule.Inventory);
     public bool RecipesEnabled => license.RecipeCostEnabled;
 }

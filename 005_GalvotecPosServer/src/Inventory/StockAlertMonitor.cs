@@ -114,7 +114,7 @@ public sealed class StockAlertMonitor : BackgroundService
                 cacheRefreshed = true;
             }
             await _events.StockAlertRaised(new StockAlertRaisedEvent(
-                i.Id, i.Name, i.Code, i.Unit,
+                i.Id, i.Name, i.Code, i.Unit.ToDto(),
                 currentQty, i.MinQuantity,
                 isStatus, wasStatus, DateTimeOffset.UtcNow));
 

@@ -8,7 +8,7 @@ using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using LS = Galvotec.Pos.Core.Localization.LocalizedStrings;
+using LS = Galvotec.Pos.Core.Common.DomainMessages;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -147,11 +147,11 @@ public sealed class StockExpiryAlertService : BackgroundService
 
         var evt = new StockExpiryAlertEvent(
             today,
-            ThresholdDays: threshold,
+            Days: threshold,
             ExpiringCount: alerts.Expiring.Count(l => l.DaysLeft >= 0),
             ExpiredCount: alerts.Expiring.Count(l => l.DaysLeft < 0),
             Lots: alerts.Expiring.Take(MaxLots).ToList(),
-            ServerAt: _time.GetLocalNow());
+            At: _time.GetLocalNow());
 
         // Kart önbelleği planlı kontrolle birlikte güncellensin (biten SKT'ler aşağı insin).
         await scope.ServiceProvider.GetRequiredService<StockAlertsCache>().RefreshNowAsync(ct);

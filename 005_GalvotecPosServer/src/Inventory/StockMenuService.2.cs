@@ -7,42 +7,14 @@ using Galvotec.Pos.Contracts.Inventory;
 
 namespace Galvotec.Pos.Server.Inventory;
 
-public sealed partial class StockMenuService(PosDbContext db)
+public sealed partial class StockMenuService
 {
-    private async Task<Guid> ResolveTaxRateIdAsync(Guid categoryId, CancellationToken ct)
-    {
-        var category = await db.Categories.FirstOrDefaultAsync(x => x.Id == categoryId, ct)
-            ?? throw new NotFoundException("Category", categoryId);
-        // A category's default tax rate counts only if that rate row still exists; a dangling id
-        // falls through to the parent chain.
-        if (category.DefaultTaxRateId is Guid categoryTaxId
-            && await db.TaxRates.AnyAsync(x => x.Id == categoryTaxId, ct))
-            return categoryTaxId;
-
-        var parentId = category.ParentId;
-        // Walks up the category chain until a parent has an existing default rate; a missing
-        // parent row throws instead of stopping.
-        while (parentId is not null)
-        {
-            var parent = await db.Categories.FirstOrDefaultAsync(x => x.Id == parentId, ct)
-                ?? throw new NotFoundException("Category", parentId);
-            if (parent.DefaultTaxRateId is Guid parentTaxId
-                && await db.TaxRates.AnyAsync(x => x.Id == parentTaxId, ct))
-                return parentTaxId;
-            parentId = parent.ParentId;
-        }
-
-        // When no category in the chain has a usable rate, the rate with the lowest Code is used,
-        // so an empty TaxRates table throws.
-        return await db.TaxRates.OrderBy(x => x.Code).Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct)
-            ?? throw new NotFoundException("Tax rate");
-    }
 
     private async Task<Product> CreateProductAsync(NewMenuProductRequest np, StockItem item, CancellationToken ct)
     {
         if (!await db.Categories.AnyAsync(x => x.Id == np.CategoryId, ct))
             throw new NotFoundException("Category", np.CategoryId);
-        Guid taxId = np.TaxRateId ?? await ResolveTaxRateIdAsync(np.CategoryId, ct);
+        Guid taxId = np.TaxRateId ?? await ResolveResaleTaxRateIdAsync(np.CategoryId, ct);
         // An explicitly requested rate is checked here too, since only resolved rates were checked
         // for existence.
         if (!await db.TaxRates.AnyAsync(x => x.Id == taxId, ct)) throw new NotFoundException("Tax rate", taxId);
@@ -63,11 +35,11 @@ public sealed partial class StockMenuService(PosDbContext db)
         db.Recipes.RemoveRange(existing.Where(x => x != baseRecipe));
         if (baseRecipe is null)
         {
-            baseRecipe = new Recipe(productId);
+            baseRecipe = new Recipe(productId, null);
             db.Recipes.Add(baseRecipe);
         }
-        baseRecipe.Update(quantity: null, yieldQuantity: 1, isBaseRecipe: true);
-        baseRecipe.SetLines([(item.Id, 1m, null, null, 0)]);
+        baseRecipe.Update(null, Automatic, true);
+        baseRecipe.SetLines([(item.Id, 1m, null, null, 0m)]);
         return baseRecipe;
     }
 }

@@ -18,7 +18,7 @@ public sealed partial class StockMenuService
             .Select(t => t.Id).FirstOrDefaultAsync(ct);
     }
 
-    public async Task<StockSetupStateDto> StockSetupStateAsync(CancellationToken ct)
+    public async partial Task<StockSetupStateDto> GetSetupStateAsync(CancellationToken ct)
     {
         var resaleIds = await db.StockItems.AsNoTracking().Where(i => i.LinkedProductId != null)
             .Select(i => i.LinkedProductId!.Value).ToListAsync(ct);
@@ -30,7 +30,7 @@ public sealed partial class StockMenuService
         var recipeIds = recipeProductIds.Where(id => !resaleSet.Contains(id)).ToList();
         var recipeSet = recipeIds.ToHashSet();
 
-        var untracked = (await StockProductIdsAsync(ct)).ToList();
+        var untracked = (await CollectSetupProductsAsync(ct)).ToList();
         // Only products that still exist are kept, then any already classed as resale or recipe
         // are dropped.
         var standalone = (await db.Products.AsNoTracking().Where(p => untracked.Contains(p.Id))

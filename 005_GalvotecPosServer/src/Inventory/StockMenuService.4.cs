@@ -7,6 +7,7 @@ using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
+using StockItemKind = Galvotec.Pos.Core.Inventory.StockItemKind;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -20,13 +21,13 @@ public sealed partial class StockMenuService
     {
         await RequirePermissionAsync(aua.ezu.aJp(), ct);
 
-        var item = await _db.StockItems
+        var item = await db.StockItems
             .Include(i => i.Conversions)
             .FirstOrDefaultAsync(i => i.Id == itemId, ct);
         if (item is null)
             throw new NotFoundException(aua.ezu.LX(), itemId);
 
-        if (item.Kind != StockItemKind.Merchandise)
+        if (item.Kind != StockItemKind.Resale)
             throw new DomainException(aua.ezu.aJQ());
         if (!item.IsActive)
             throw new DomainException(aua.ezu.aJq(), item.Name);
@@ -42,7 +43,7 @@ public sealed partial class StockMenuService
 
         if (r.ProductId is { } productId)
         {
-            var existing = await _db.Products
+            var existing = await db.Products
                 .Include(p => p.Portions)
                 .FirstOrDefaultAsync(p => p.Id == productId, ct);
             if (existing is null)
@@ -51,59 +52,59 @@ public sealed partial class StockMenuService
 
             // A product may back only one stock item; relinking the same item to its current
             // product passes this check.
-            if (await _db.StockItems.AnyAsync(i => i.LinkedProductId == productId && i.Id != itemId, ct))
+            if (await db.StockItems.AnyAsync(i => i.LinkedProductId == productId && i.Id != itemId, ct))
                 throw new DomainException(aua.ezu.tU());
 
-            var recipes = await _db.Recipes
+            var recipes = await db.Recipes
                 .Include(x => x.Lines)
                 .Where(x => x.ProductId == productId)
                 .ToListAsync(ct);
             // Existing recipes on the chosen product are kept unless they already form this item's
             // link recipe or the caller asks to replace them.
-            if (recipes.Count > 0 && !IsLinkRecipeFor(recipes, itemId) && !r.ReplaceExistingRecipe)
+            if (recipes.Count > 0 && !IsAutomaticResaleRecipe(recipes, itemId) && !r.ReplaceExistingRecipe)
                 throw new DomainException(aua.ezu.UB());
         }
         else
         {
-            product = await CreateProductAsync(item, r.NewProduct!, ct);
+            product = await CreateProductAsync(r.NewProduct!, item, ct);
             createdProduct = true;
         }
 
         // Only a change of product unlinks the old one, so relinking to the same product leaves it
         // untouched.
         if (previousProductId is { } oldProductId && oldProductId != product.Id)
-            await UnlinkProductAsync(oldProductId, item.Id, ct);
+            await RemoveItemFromRecipeAsync(oldProductId, item.Id, ct);
 
         item.LinkToProduct(product.Id);
-        var recipe = await UpsertLinkRecipeAsync(product.Id, item, ct);
+        var recipe = await SetBaseRecipeAsync(product.Id, item, ct);
         // Link, unlink and recipe changes are saved together in one call, after all checks have
         // passed.
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
 
         // The menu cache is invalidated only when a product was created here; linking an existing
         // product skips it.
         if (createdProduct)
-            await _menuCache.InvalidateAsync(ct);
+            await menu.InvalidateAsync(ct);
 
-        var itemDto = await _inventoryQueries.GetItemAsync(item.Id, ct);
+        var itemDto = await inventory.GetItemAsync(item.Id, ct);
         return new StockItemMenuLinkDto(
             itemDto,
             product.Id,
             product.Name,
             createdProduct,
-            await _inventoryQueries.GetRecipeAsync(recipe.Id, ct));
+            await inventory.GetRecipeAsync(recipe.Id, ct));
     }
 
     private async Task RequirePermissionAsync(string operation, CancellationToken ct)
     {
-        var context = await _opContexts.CreateAsync(operation, false, ct);
-        context.Require(Permission.ManageInventory);
+        var context = await contexts.CreateAsync(operation, false, ct);
+        context.Require(Permission.StockManage);
     }
 
-    private async Task<HashSet<Guid>> GetUntrackedIdsAsync(CancellationToken ct)
+    private async partial Task<HashSet<Guid>> CollectSetupProductsAsync(CancellationToken ct)
     {
-        var key = aua.ezu.aJR();
-        var setting = await _db.IntegrationSettings
+        var key = SetupStateKey;
+        var setting = await db.IntegrationSettings
             .AsNoTracking()
             .FirstOrDefaultAsync(s => s.Key == key, ct);
         if (setting is null)
@@ -113,12 +114,25 @@ public sealed partial class StockMenuService
         // tracked.
         try
         {
-            return (JsonSerializer.Deserialize<UntrackedSetting>(setting.ValueJson)?.Untracked ?? new List<Guid>())
+            return (JsonSerializer.Deserialize<StoredSetupState>(setting.ValueJson)?.Untracked ?? new List<Guid>())
                 .ToHashSet();
         }
         catch (JsonException)
         {
             return new HashSet<Guid>();
         }
+    }
+
+    /// <summary>
+    /// "Stok takibi yok" denen ürünleri ayara yazar; kaydetmez, çağıranın tek kaydına katılır.
+    /// </summary>
+    private async partial Task StoreSetupStateAsync(HashSet<Guid> untracked, CancellationToken ct)
+    {
+        var json = JsonSerializer.Serialize(new StoredSetupState(untracked.ToList()));
+        var setting = await db.IntegrationSettings.FirstOrDefaultAsync(s => s.Key == SetupStateKey, ct);
+        if (setting is null)
+            db.IntegrationSettings.Add(new IntegrationSetting(SetupStateKey, json, DateTimeOffset.UtcNow, Described));
+        else
+            setting.Set(json, DateTimeOffset.UtcNow, Described);
     }
 }

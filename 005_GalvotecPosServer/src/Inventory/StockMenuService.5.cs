@@ -2,6 +2,8 @@ using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Inventory;
 using Microsoft.EntityFrameworkCore;
+using StockItemKind = Galvotec.Pos.Core.Inventory.StockItemKind;
+using StockUnit = Galvotec.Pos.Core.Inventory.StockUnit;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -14,15 +16,15 @@ public sealed partial class StockMenuService
     /// <summary>
     /// Kurulum menü satırlarından (<see cref="SetupRecipeEntry"/>) ürün reçeteleri
     /// oluşturur. Adı bulunamayan malzeme için yeni stok kartı açılır
-    /// (<see cref="StockItemKind.Goods"/>). Zaten reçetesi olan ya da listede
+    /// (<see cref="StockItemKind.RawMaterial"/>). Zaten reçetesi olan ya da listede
     /// tekrar geçen ürün atlanır.
     /// </summary>
-    public async Task<SetupRecipesResultDto> SetupRecipesAsync(
-        IReadOnlyList<SetupRecipeEntry> entries, string? note, CancellationToken ct)
+    private async partial Task<SetupRecipesResultDto> SetupRecipesCoreAsync(
+        IReadOnlyList<SetupRecipeEntry> entries, string note, CancellationToken ct)
     {
         // The recipe-cost feature is checked only when there is at least one entry; with features
         // null the check is skipped.
-        if (entries.Count > 0) features?.RequireRecipeCost();
+        if (entries.Count > 0) license?.RequireRecipeCost();
 
         // Önce kaynaklar okunur, sonra döngü içinde değişiklik yapılır; aynı
         // DbContext'te sorgular ardışık çalışır.
@@ -48,7 +50,7 @@ public sealed partial class StockMenuService
             {
                 // The product name is empty here because no product row was found for this id.
                 results.Add(new(entry.ProductId, "",
-                    false, StockCode.RecipeProductNotFound));
+                    false, reasonDoesNotHave));
                 continue;
             }
             // A product already holding a recipe, or one seen earlier in this call, is reported as
@@ -57,7 +59,7 @@ public sealed partial class StockMenuService
             if (recipedProducts.Contains(product.Id) || !batch.Add(product.Id))
             {
                 results.Add(new(product.Id, product.Name,
-                    false, StockCode.RecipeAlreadyExists));
+                    false, reasonAlreadyExists));
                 continue;
             }
 
@@ -78,7 +80,7 @@ public sealed partial class StockMenuService
                         && !newItems.TryGetValue(name, out item))
                     {
                         item = new StockItem(name, line.StockUnit.ToCore(),
-                            StockItemKind.Goods, group: line.Group);
+                            StockItemKind.RawMaterial, group: line.Group);
                         newItems[name] = item;
                     }
                     neededItems[item.Id] = item;
@@ -86,7 +88,7 @@ public sealed partial class StockMenuService
                         line.WastePercent));
                 }
 
-                var recipe = new Recipe(product.Id);
+                var recipe = new Recipe(product.Id, null);
                 recipe.Update(null, note, true);
                 recipe.SetLines(lines);
                 // Validate runs before any new stock card is added, so an entry that throws

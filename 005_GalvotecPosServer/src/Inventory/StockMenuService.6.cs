@@ -2,6 +2,7 @@ using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Inventory;
 using Microsoft.EntityFrameworkCore;
 using StockUnit = Galvotec.Pos.Core.Inventory.StockUnit;
+using StockItemKind = Galvotec.Pos.Core.Inventory.StockItemKind;
 
 namespace Galvotec.Pos.Server.Inventory;
 
@@ -13,28 +14,28 @@ public sealed partial class StockMenuService
     /// o crea uno nuevo, lo liga y asegura su receta 1:1. Devuelve el resultado por producto y los
     /// insumos indexados por Id.
     /// </summary>
-    public async Task<(SetupResaleResultDto Result, Dictionary<Guid, StockItem> StockItemsById)> SetupResaleAsync(
+    private async partial Task<(SetupResaleResultDto Result, Dictionary<Guid, StockItem> Cache)> SetupResaleCoreAsync(
         IReadOnlyList<SetupResaleEntry> entries,
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         // Lookups de masa, una sola vez (no por entrada).
         var grupos = entries.GroupBy(e => e.ProductId).Select(g => g.First()).ToList();
         // Duplicate ProductIds collapse to the first entry per product, so a repeated product is
         // processed and reported only once, with that first entry's pack size.
         var productIds = grupos.Select(e => e.ProductId).ToList();
-        var products = await _db.Products.Where(p => productIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
-        var categoryNames = await _db.Categories.AsNoTracking()
+        var products = await db.Products.Where(p => productIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var categoryNames = await db.Categories.AsNoTracking()
             .ToDictionaryAsync(c => c.Id, c => (string?)c.Name, ct);
-        var stockItems = await _db.StockItems
+        var stockItems = await db.StockItems
             .Include(i => i.Conversions).ToListAsync(ct);
         // ToDictionary throws if two stock items share a ProductId, so the 1:1 item↔product link
         // is assumed to hold across the whole table.
         var stockByProduct = stockItems
-            .Where(i => i.ProductId is not null)
-            .ToDictionary(i => i.ProductId!.Value);
+            .Where(i => i.LinkedProductId is not null)
+            .ToDictionary(i => i.LinkedProductId!.Value);
         // Recipes are loaded once up front; a recipe added later by EnsureOneToOneRecipeAsync is
         // not reflected in this snapshot.
-        var recipes = await _db.Recipes.Include(r => r.Lines).Where(r => productIds.Contains(r.ProductId)).ToListAsync(ct);
+        var recipes = await db.Recipes.Include(r => r.Lines).Where(r => productIds.Contains(r.ProductId)).ToListAsync(ct);
         var recipeByProduct = recipes.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g => g.ToList());
 
         var results = new List<SetupResaleResultItem>();
@@ -42,13 +43,13 @@ public sealed partial class StockMenuService
         {
             if (!products.TryGetValue(entry.ProductId, out var product))
             {
-                results.Add(new SetupResaleResultItem(entry.ProductId, "", SetupOutcome.NoConcluido, null, ReferenceMapping.ProductDoesNotExist));
+                results.Add(new SetupResaleResultItem(entry.ProductId, "", SetupOutcome.Failed, null, reasonDoesNotHave));
                 continue;
             }
             if (stockByProduct.TryGetValue(product.Id, out var stock))
             {
-                ApplyPackSize(stock, entry.PackSize);
-                results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Existing, stock.Id, null));
+                EnsurePackConversion(stock, entry.PackSize);
+                results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.AlreadyLinked, stock.Id, null));
                 continue;
             }
 
@@ -56,26 +57,26 @@ public sealed partial class StockMenuService
             // Only unlinked items of the exact same name qualify; after one is linked inside this
             // loop it no longer matches, so two products with the same name cannot claim the same
             // item.
-            var item = stockItems.FirstOrDefault(i => i.ProductId is null && i.Name == product.Name);
+            var item = stockItems.FirstOrDefault(i => i.LinkedProductId is null && i.Name == product.Name);
             // An existing recipe blocks the setup unless it is already 1:1 with the reusable item;
             // with no reusable item, any recipe blocks it.
             if (recs is not null && recs.Count > 0
-                && (item is null || !IsOneToOneRecipe(recs, item.Id)))
+                && (item is null || !IsAutomaticResaleRecipe(recs, item.Id)))
             {
-                results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.NoConcluido, null,
-                    ReferenceMapping.StockItemMissingOneToOne));
+                results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Failed, null,
+                    reasonAlreadyExists));
                 continue;
             }
             // Reused items must be counted in pieces; any other unit is reported rather than
             // converted.
             if (item is not null && item.Unit != StockUnit.Piece)
             {
-                results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.NoConcluido, null,
+                results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Failed, null,
                     "stock_item_unit_mismatch"));
                 continue;
             }
 
-            var outcome = SetupOutcome.Ligados;
+            var outcome = SetupOutcome.Linked;
             if (item is null)
             {
                 var categoryName = categoryNames.GetValueOrDefault(product.CategoryId);
@@ -83,25 +84,25 @@ public sealed partial class StockMenuService
                 // category leaves it null.
                 item = new StockItem(product.Name, StockUnit.Piece, StockItemKind.Resale, null,
                     categoryName?.Substring(0, Math.Min(60, categoryName.Length)));
-                _db.StockItems.Add(item);
+                db.StockItems.Add(item);
                 // Added to the local list so the final Id dictionary includes new items.
                 stockItems.Add(item);
                 outcome = SetupOutcome.Created;
             }
-            ApplyPackSize(item, entry.PackSize);
+            EnsurePackConversion(item, entry.PackSize);
             item.LinkToProduct(product.Id);
             // Keeps the lookup consistent with the link just made.
             stockByProduct[product.Id] = item;
 
-            await EnsureOneToOneRecipeAsync(product.Id, item, ct);
+            await SetBaseRecipeAsync(product.Id, item, ct);
 
             results.Add(new SetupResaleResultItem(product.Id, product.Name, outcome, item.Id, null));
         }
         return (new SetupResaleResultDto(
-            Creados: results.Count(x => x.Resultado == SetupOutcome.Created),
-            Actualizados: results.Count(x => x.Resultado == SetupOutcome.Existing),
-            Vinculados: results.Count(x => x.Resultado == SetupOutcome.Ligados),
-            Sugeridos: results.Count(x => x.Resultado == SetupOutcome.NoConcluido),
-            Resultados: results), stockItems.ToDictionary(i => i.Id));
+            Created: results.Count(x => x.Outcome == SetupOutcome.Created),
+            Linked: results.Count(x => x.Outcome == SetupOutcome.Linked),
+            AlreadyLinked: results.Count(x => x.Outcome == SetupOutcome.AlreadyLinked),
+            Skipped: results.Count(x => x.Outcome == SetupOutcome.Failed),
+            Items: results), stockItems.ToDictionary(i => i.Id));
     }
 }

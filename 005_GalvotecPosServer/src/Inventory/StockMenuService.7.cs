@@ -12,13 +12,20 @@ namespace Galvotec.Pos.Server.Inventory;
 /// stock units, a cook-to-order item gets a recipe, and a menu-only item just gets its
 /// menu flag. There is exactly ONE <c>SaveChangesAsync</c> at the end and nothing
 /// earlier, so a failure thrown mid-way writes nothing.</summary>
-public sealed partial class StockMenuService(AppDbContext db)
+public sealed partial class StockMenuService
 {
+    // Sonuç satırlarının neden kodları; adı bilinmeyen ürün boş adla döner.
+    private const string reasonDoesNotHaveName = "";
+    private const string reasonDoesNotHave = "product_not_found";
+    private const string reasonAlreadyExists = "stock_recipe_exists";
+    private const string reasonLinkedStock = "stock_item_menu_linked";
+    private const string reasonUncovered = "stock_setup_not_applied";
+
     /// <summary>Applies the decided menu choices and commits them.</summary>
     /// <returns>The batch-level totals plus one result item per submitted product.</returns>
-    public async Task<SetupMenuResultDto> ApplyAsync(SetupMenuRequest request, CancellationToken ct)
+    public async partial Task<SetupMenuResultDto> SetupMenuAsync(SetupMenuRequest request, CancellationToken ct)
     {
-        await EnsureFeatureAsync(inventoryFeature, ct);
+        license?.RequireModule(Galvotec.Pos.Licensing.LicenseModule.Inventory);
         // The first entry per product wins; the screen submits each product once anyway.
         var entries = request.Items.
             GroupBy(e => e.ProductId).
@@ -28,7 +35,7 @@ public sealed partial class StockMenuService(AppDbContext db)
         var results = new Dictionary<Guid, SetupMenuResultItem>();
         // Resale and recipe successes are removed from this set and menu-only successes added, so
         // the set saved at the end reflects all three branches together.
-        var menuOnlyIds = await LoadMenuOnlyIdsAsync(ct);
+        var menuOnlyIds = await CollectSetupProductsAsync(ct);
 
         // Resale: one StockItem per package. Items that fail are reported
         // per item, and nothing aborts.
@@ -39,7 +46,7 @@ public sealed partial class StockMenuService(AppDbContext db)
         var itemsLinked = 0;
         if (added.Count > 0)
         {
-            var (resale, createdItems) = await AddResaleAsync(
+            var (resale, createdItems) = await SetupResaleCoreAsync(
                 [.. added.Select(e => new SetupResaleEntry
                 {
                     ProductId = e.ProductId,
@@ -80,13 +87,13 @@ public sealed partial class StockMenuService(AppDbContext db)
         var withLines = recipe.Where(e => e.Lines.Count > 0).ToList();
         if (withLines.Count > 0)
         {
-            var recipes = await AddRecipesAsync(
+            var recipes = await SetupRecipesCoreAsync(
                 [.. withLines.Select(e => new SetupRecipeEntry
                 {
                     ProductId = e.ProductId,
                     Lines = e.Lines
                 })
-                ], StockFlowOptions.KvOnly, ct);
+                ], Described, ct);
             recipesCreated = recipes.RecipesCreated;
             itemsCreated += recipes.ItemsCreated;
             foreach (var item in recipes.Items)
@@ -102,7 +109,7 @@ public sealed partial class StockMenuService(AppDbContext db)
 
         // Menu-only: the product gets only its menu flag. This is refused for unknown products,
         // for products already sold from stock units, and for products that have a recipe.
-        var menuOnly = entries.Where(e => e.Choice == StockSetupChoice.MenuOnly).ToList();
+        var menuOnly = entries.Where(e => e.Choice == StockSetupChoice.Untracked).ToList();
         var menuOnlyAdded = 0;
         if (menuOnly.Count > 0)
         {
@@ -125,18 +132,18 @@ public sealed partial class StockMenuService(AppDbContext db)
             foreach (var e in menuOnly)
             {
                 if (!names.TryGetValue(e.ProductId, out var name))
-                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, reasonDoesNotHaveName, StockSetupChoice.MenuOnly, false, null, reasonDoesNotHave);
+                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, reasonDoesNotHaveName, StockSetupChoice.Untracked, false, null, reasonDoesNotHave);
                 else if (stockLinkedIds.Contains(e.ProductId))
-                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.MenuOnly, false, null, reasonLinkedStock);
+                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.Untracked, false, null, reasonLinkedStock);
                 else if (recipeIds.Contains(e.ProductId))
-                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.MenuOnly, false, null, reasonAlreadyExists);
+                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.Untracked, false, null, reasonAlreadyExists);
                 else
                 {
                     // Add returns false when the product was already flagged, so menuOnlyAdded
                     // counts only newly flagged products while both cases report success.
                     if (menuOnlyIds.Add(e.ProductId))
                         menuOnlyAdded++;
-                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.MenuOnly, true, null, null);
+                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.Untracked, true, null, null);
                 }
             }
         }
@@ -146,7 +153,7 @@ public sealed partial class StockMenuService(AppDbContext db)
             results[e.ProductId] = new SetupMenuResultItem(e.ProductId, reasonDoesNotHaveName, e.Choice, false, null, reasonUncovered);
 
         // The menu flags make no round-trip to SaveChanges here. They join the single commit below.
-        await SaveMenuOnlyIdsAsync(menuOnlyIds, ct);
+        await StoreSetupStateAsync(menuOnlyIds, ct);
 
         // ONE commit for everything above. A failure writes nothing.
         await db.SaveChangesAsync(ct);

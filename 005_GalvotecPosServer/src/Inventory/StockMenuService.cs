@@ -1,8 +1,10 @@
+using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Data;
+using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
@@ -18,58 +20,33 @@ public sealed partial class StockMenuService(
     private const string Automatic = "Otomatik: ticari mal, 1 birim düşer";
     private const string Suggested = "Sihirbaz önerisi: tahmini, işletmenize göre düzeltin";
     private const string Described = "Stok kurulumunda girildi";
+    private const string InventoryAdjustOperation = "inventory.adjust";
 
     private async Task OpenAsync(string operation, CancellationToken ct) =>
-        await contexts.OpenAsync(operation, ct);
-
-    public async Task<StockItemMenuLinkDto> LinkAsync(
-        Guid itemId, StockItemMenuLinkRequest r, CancellationToken ct)
-    {
-        await OpenAsync(Operations.InventoryAdjust, ct);
-        var item = await db.StockItems.FirstOrDefaultAsync(i => i.Id == itemId, ct)
-                   ?? throw new BusinessRuleException(Messages.ItemNotFound, 404);
-        // Material-sale items can never be linked to a menu product.
-        if (item.IsMaterialSale)
-            throw new BusinessRuleException(Messages.MaterialSaleNoLink);
-        await menu.AssertLinkableAsync(r.ProductId, ct);
-        // Only active items other than this one count as conflicts, so relinking an item to its
-        // own product succeeds.
-        var links = await db.StockItems
-            .Where(i => i.LinkedProductId == r.ProductId && i.IsActive && i.Id != itemId)
-            .Select(i => i.Id)
-            .ToListAsync(ct);
-        if (links.Count != 0)
-            throw new BusinessRuleException(Messages.ProductAlreadyLinked);
-        item.LinkProduct(r.ProductId);
-        // The menu version is bumped before the single save, so the link change and the version
-        // change are stored together.
-        await menu.TouchVersionAsync(ct);
-        await db.SaveChangesAsync(ct);
-        return new StockItemMenuLinkDto(item.Id, r.ProductId);
-    }
+        await RequirePermissionAsync(operation, ct);
 
     public async Task<StockItemDto> UnlinkAsync(Guid itemId, CancellationToken ct)
     {
-        await OpenAsync(Operations.InventoryAdjust, ct);
+        await OpenAsync(InventoryAdjustOperation, ct);
         var item = await db.StockItems.FirstOrDefaultAsync(i => i.Id == itemId, ct)
-                   ?? throw new BusinessRuleException(Messages.ItemNotFound, 404);
+                   ?? throw new NotFoundException("Stok kalemi", itemId);
         if (item.LinkedProductId is not {} oldProduct)
-            throw new BusinessRuleException(Messages.NotLinkedToProduct);
-        var closed = new[] { OrderStatus.Sent, OrderStatus.PendingPayment, OrderStatus.Open };
-        // Unlinking is refused while any order that is not deleted and is in Sent, PendingPayment
-        // or Open status still holds a line for the old product. Query filters are bypassed here,
-        // so the IsDeleted check is stated explicitly.
-        var hasOldAnchor = await db.OrderItems.IgnoreQueryFilters()
+            throw new DomainException(Messages.NotLinkedToProduct);
+        var closed = new[] { OrderStatus.Open, OrderStatus.PartiallyPaid };
+        // Unlinking is refused while any order in Open or PartiallyPaid status still holds a line
+        // for the old product.
+        var hasOldAnchor = await db.OrderLines
             .Where(i => i.ProductId == oldProduct
-                        && i.Order!.IsDeleted == false
-                        && closed.Contains(i.Order!.Status))
+                        && db.Orders.Any(o => o.Id == i.OrderId && closed.Contains(o.Status)))
             .AnyAsync(ct);
         if (hasOldAnchor)
-            throw new BusinessRuleException(Messages.ProductHasOrders);
-        item.LinkProduct(null);
-        await menu.TouchVersionAsync(ct);
+            throw new DomainException(Messages.ProductHasOrders);
+        item.UnlinkProduct();
+        // The automatic recipe line of the old product goes with the link.
+        await RemoveItemFromRecipeAsync(oldProduct, item.Id, ct);
+        await menu.InvalidateAsync(ct);
         await db.SaveChangesAsync(ct);
-        return StockItems.ToDto(item);
+        return await inventory.GetItemAsync(item.Id, ct);
     }
 
     /// <summary>
@@ -83,68 +60,9 @@ public sealed partial class StockMenuService(
            && lines[0] is { Quantity: 1m, WastePercent: 0m } line
            && line.StockItemId == itemId;
 
-    private async Task<Recipe> EnsureResaleRecipeAsync(Guid productId, StockItem item, CancellationToken ct)
-    {
-        // The existing automatic recipe is reused only when it also has no resizes, so a recipe
-        // that already carries resizes goes through the upsert paths below.
-        if (await menu.GetRecipeAsync(productId, ct) is { } base_
-            && base_.Resizes.Count == 0
-            && IsAutomaticResaleRecipe([base_], item.Id))
-            return base_;
-        // With no recipe, or one that is not automatic, a fresh one-line recipe for 1 unit of the
-        // item is written and marked as a wizard suggestion.
-        if (await menu.GetRecipeAsync(productId, ct) is not { } stale
-            || !IsAutomaticResaleRecipe([stale], item.Id))
-            return await menu.UpsertRecipeAsync(
-                productId, [new RecipeLineInput(item.Id, 1m, null, null, 0m)],
-                Suggested, setupRecord: true, ct);
-        // This path runs only for an automatic recipe that has resizes. The stale recipe is first
-        // re-saved with its first line at 99.99% waste and its own description, then replaced by a
-        // one-line recipe with the setup description.
-        var lines = stale.Lines.ToList();
-        lines[0].SetWaste(99.99m);
-        await menu.UpsertRecipeAsync(productId, lines.Select(l => new RecipeLineInput(
-                l.StockItemId, l.Quantity, l.Unit, l.ConversionId, l.WastePercent))
-            .ToList(), stale.Description, setupRecord: true, ct);
-        return await menu.UpsertRecipeAsync(productId,
-            [new RecipeLineInput(item.Id, 1m, null, null, 0m)],
-            Described, setupRecord: true, ct);
-    }
-
-    private async Task<Product> CreateMenuProductAsync(
-        StockItem item, NewMenuProductRequest np, CancellationToken ct)
-    {
-        var taxId = await ResolveTaxRateAsync(np.CategoryId, ct);
-        return await menu.CreateProductAsync(new NewProductRequest(
-            np.Name, taxId, np.Price, np.CategoryId, np.PackSize), ct);
-    }
-
-    private async Task AssertProductLinkableAsync(
-        Guid productId, Guid itemId, CancellationToken ct)
-    {
-        await menu.AssertLinkableAsync(productId, ct);
-        var links = await db.StockItems
-            .Where(i => i.LinkedProductId == productId && i.IsActive && i.Id != itemId)
-            .Select(i => i.Id).ToListAsync(ct);
-        if (links.Count != 0)
-            throw new BusinessRuleException(Messages.ProductAlreadyLinked);
-    }
-
-    private async Task<Guid> ResolveTaxRateAsync(Guid categoryId, CancellationToken ct)
-    {
-        // [IgnoreQueryFilters] silinen kategoriye ürün basmasın: bayat listede kaldıysa Unknown category patlardı.
-        var taxId = await db.Categories.IgnoreQueryFilters()
-            .Where(c => c.Id == categoryId && c.IsDeleted == false)
-            .Select(c => (Guid?)c.TaxRateId)
-            .FirstOrDefaultAsync(ct);
-        if (taxId is null)
-            throw new BusinessRuleException(Messages.CategoryNotFoundRefresh);
-        return taxId.Value;
-    }
-
     public async Task<SetupResaleResultDto> SetupResaleAsync(SetupResaleRequest r, CancellationToken ct)
     {
-        await OpenAsync(Operations.InventoryAdjust, ct);
+        await OpenAsync(InventoryAdjustOperation, ct);
         // The item cache from the core step is unused here; everything is persisted by the one
         // save that follows.
         var result = (await SetupResaleCoreAsync(r.Items, ct)).Result;

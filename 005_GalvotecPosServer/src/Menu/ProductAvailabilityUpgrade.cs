@@ -35,9 +35,9 @@ public static class ProductAvailabilityUpgrade
 
         var roles = await db.Roles.Where(r => r.IsSystem || r.Name == "Menedżer").ToListAsync(ct);
         var changed = new List<string>();
-        foreach (var r in roles.Where(r => !r.Permissions.Contains(Permission.CanToggleProductAvailability)))
+        foreach (var r in roles.Where(r => !r.Permissions.Contains(Permission.ChangeProductAvailability)))
         {
-            r.SetPermissions(r.Permissions.Append(Permission.CanToggleProductAvailability).ToList());
+            r.SetPermissions(r.Permissions.Append(Permission.ChangeProductAvailability).ToList());
             changed.Add(r.Name);
         }
         // The marker is saved in the same SaveChangesAsync call as the role changes, so the roles
@@ -59,9 +59,9 @@ public static class ProductAvailabilityUpgrade
         var changed = new List<string>();
         // Roles that already hold the permission, for example those granted it by the first step,
         // are skipped, so the permission is never appended twice.
-        foreach (var r in roles.Where(r => !r.Permissions.Contains(Permission.CanToggleProductAvailability) && IsEligibleForAvailabilityPermission(r)))
+        foreach (var r in roles.Where(r => !r.Permissions.Contains(Permission.ChangeProductAvailability) && IsEligibleForAvailabilityPermission(r)))
         {
-            r.SetPermissions(r.Permissions.Append(Permission.CanToggleProductAvailability).ToList());
+            r.SetPermissions(r.Permissions.Append(Permission.ChangeProductAvailability).ToList());
             changed.Add(r.Name);
         }
 
@@ -80,13 +80,13 @@ public static class ProductAvailabilityUpgrade
         // The cashier role is excluded before the other checks, so it stays ineligible even if it
         // is a system role or holds CanExtendShift or CanViewReports. The name match is
         // case-sensitive.
-        if (string.Equals(role.Name, CoreWebPermissions.CashierRoleName, StringComparison.Ordinal))
+        if (string.Equals(role.Name, Galvotec.Pos.Data.Seed.DbSeeder.CashierRoleName, StringComparison.Ordinal))
             return false;
 
         return role.IsSystem
             || role.Name == "Menedżer"
-            || role.Permissions.Contains(Permission.CanExtendShift)
-            || role.Permissions.Contains(Permission.CanViewReports);
+            || role.Permissions.Contains(Permission.OpenShift)
+            || role.Permissions.Contains(Permission.ViewReports);
     }
 
     public static async Task MigrateQrSoldOutOnceAsync(PosDbContext db, DateTimeOffset now, ILogger logger, CancellationToken ct)

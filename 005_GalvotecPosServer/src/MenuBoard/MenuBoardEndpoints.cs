@@ -55,7 +55,7 @@ public static partial class MenuBoardEndpoints
         var v = app.MapGroup("/menu-board")
             .WithTags("MenuBoard")
             .RequireManageForWrites()
-            .RequirePermission(Permission.ManageAdmin)
+            .RequirePermission(Permission.ManageSettings)
             .AddEndpointFilter(async (ctx, next) =>
             {
                 var license = ctx.HttpContext.RequestServices.GetRequiredService<MenuBoardLicense>();

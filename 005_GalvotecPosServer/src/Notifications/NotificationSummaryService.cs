@@ -60,7 +60,7 @@ public sealed class NotificationSummaryService
         var onlineOrdering = user.HasPermission(Permission.OrderCreate);
 
         // Teslimat / Paket grubu: Sipariş Oluşturma + Teslimat Relay lisansı gerektirir.
-        var delivery = onlineOrdering && _license.Has(LicenseModule.DeliveryRelay);
+        var delivery = onlineOrdering && _license.Has(LicenseModule.Delivery);
         if (delivery)
         {
             await SafeAsync(NotificationKindIds.Delivery, NotificationSeverityIds.Danger, async () =>
@@ -84,7 +84,7 @@ public sealed class NotificationSummaryService
                 // A missing relay host counts as nothing pending rather than a failure, so nothing
                 // is logged for it.
                 if (host is null) return Task.FromResult<(int, DateTimeOffset?)>((0, null));
-                var oldest = host.QueueInfo(utcNow).OldestAt;
+                var oldest = host.QueueInfo(utcNow).QueueSince;
                 // When the outbox has an oldest entry, the count is raised to at least 1. The item
                 // then still appears even if PendingOutbox reads 0 at that moment.
                 return Task.FromResult<(int, DateTimeOffset?)>(oldest is null
@@ -133,7 +133,7 @@ public sealed class NotificationSummaryService
         }
 
         // Plan kotası: sipariş yolundaki aynı limit kararını tek sorguyla sorarız.
-        if (user.HasPermission(Permission.SettingsManage))
+        if (user.HasPermission(Permission.ManageSettings))
         {
             var plan = _services.GetService<PlanLimitService>();
             if (plan is not null && plan.Active)
@@ -148,7 +148,7 @@ public sealed class NotificationSummaryService
         }
 
         // Elektronik belge hattı kapalı ya da askıda.
-        if (user.HasPermission(Permission.SettingsManage))
+        if (user.HasPermission(Permission.ManageSettings))
         {
             await SafeAsync(NotificationKindIds.FiscalUnreachable, NotificationSeverityIds.Warning, () =>
             {
@@ -160,7 +160,7 @@ public sealed class NotificationSummaryService
         }
 
         // LAN menü ekranı bakımı: uzun süredir çevrimdışı ekranlar.
-        if (user.HasPermission(Permission.MenuBoardManage))
+        if (user.HasPermission(Permission.ManageMenu))
         {
             var boards = _services.GetService<MenuBoardHealth>();
             if (boards is not null)
@@ -176,14 +176,14 @@ public sealed class NotificationSummaryService
             }
         }
 
-        if (user.HasPermission(Permission.SettingsManage))
+        if (user.HasPermission(Permission.ManageSettings))
         {
             await SafeAsync(NotificationKindIds.ReviewDueIncomingCalls, NotificationSeverityIds.Warning, async () =>
                 (await IncomingCallService.ReviewDueCountAsync(_db, utcNow, ct), (DateTimeOffset?)null));
         }
 
         // Yedeğin bayatladığı — BackupManager.Health ile aynı karar.
-        if (user.HasPermission(Permission.SettingsManage))
+        if (user.HasPermission(Permission.ManageSettings))
         {
             await SafeAsync(NotificationKindIds.BackupStale, NotificationSeverityIds.Warning, async () =>
             {
@@ -212,12 +212,12 @@ public sealed class NotificationSummaryService
         }
 
         // Rezervasyonla kilitli ama dolu ya da açık siparişli masalar.
-        if (onlineOrdering && _license.Has(LicenseModule.Reservations))
+        if (onlineOrdering && _license.Has(LicenseModule.Tables))
         {
             await SafeAsync(NotificationKindIds.ReservationConflict, NotificationSeverityIds.Warning, () => ReservedTablesInUseAsync(ct));
         }
 
-        if (user.HasPermission(Permission.IntegrationsManage) && _license.Has(LicenseModule.Integrations))
+        if (user.HasPermission(Permission.ManageSettings) && _license.Has(LicenseModule.MultiLocation))
         {
             await SafeAsync(NotificationKindIds.PackageKeyVault, NotificationSeverityIds.Info, async () =>
             {
@@ -268,7 +268,7 @@ public sealed class NotificationSummaryService
         }
 
         // Sunucu saat dilimi uyuşmazlığı — yalnız gösterim.
-        if (user.HasPermission(Permission.SettingsManage))
+        if (user.HasPermission(Permission.ManageSettings))
         {
             await SafeTextAsync(NotificationKindIds.TimeZone, NotificationSeverityIds.Warning, () =>
             {
@@ -350,7 +350,7 @@ public sealed class NotificationSummaryService
     // Cihaz oturumu olmayan, Ayar Yönet veya Masa Ver izinli personel.
     internal static bool CanSeePrintQueue(ClaimsPrincipal user) =>
         !user.IsDeviceSession()
-        && (user.HasPermission(Permission.EftTableAssign) || user.HasPermission(Permission.SettingsManage));
+        && (user.HasPermission(Permission.ManageFloor) || user.HasPermission(Permission.ManageSettings));
 
     internal static (int Count, DateTimeOffset? OldestAt) SoldOuts(IReadOnlyList<ProductAvailabilityItemDto> items)
     {
@@ -365,8 +365,8 @@ public sealed class NotificationSummaryService
     {
         var products = items
             .Select(i => i.Channels.Where(c =>
-                c.State == ChannelAvailabilityState.OnTake ||
-                (i.SoldOut && c.State == ChannelAvailabilityState.Confirmed)).ToList())
+                c.State == DeliveryTimingSlots.Rejected ||
+                (i.SoldOut && c.State == DeliveryTimingSlots.Pending)).ToList())
             .Where(c => c.Count > 0)
             .ToList();
         // The timestamp is the latest At over all matching channels of all counted products.

@@ -1,4 +1,4 @@
-namespace Galvotec.Pos.Server.Options;
+namespace Galvotec.Pos.Server.Infrastructure;
 
 /// <summary>
 /// Opcje sekcji <c>Database</c> — zachowanie startu bazy plus tekst nagłówka paragonu
@@ -20,8 +20,10 @@ public sealed class DatabaseOptions
     public bool SeedDemoData { get; set; }
 
     /// <summary>
-    /// Zezwala na połączenie z bazą niebędącą na localhost.
+    /// Zezwala na połączenie z bazą niebędącą na localhost (klucz <c>Database:AllowRemote</c>,
+    /// ten sam, który czytają polecenia CLI).
     /// </summary>
+    [Microsoft.Extensions.Configuration.ConfigurationKeyName("AllowRemote")]
     public bool AllowRemoteSql { get; set; }
 
     /// <summary>

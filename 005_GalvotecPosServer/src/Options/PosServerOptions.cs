@@ -1,4 +1,4 @@
-namespace Galvotec.Pos.Server.Options;
+namespace Galvotec.Pos.Server.Infrastructure;
 
 /// <summary>
 /// Opcje sekcji <c>Pos</c> aplikacji.

@@ -110,7 +110,7 @@ public sealed class LicenseRightsService
             Row(LicenseCodes.RightAdminSeats,
                 L(37),
                 null,
-                WaiterUsed(LicenseModule.AdminSeats, rights?.OwnerApps ?? 0),
+                WaiterUsed(LicenseModule.OwnerApp, rights?.OwnerApps ?? 0),
                 carried, purchaseUrl,
                 L(37)),
             Row(LicenseCodes.RightPrinters,
@@ -125,16 +125,16 @@ public sealed class LicenseRightsService
                 L(38)),
             Row(LicenseCodes.RightFiscalDevices,
                 L(58),
-                _fiscal?.EffectiveMode == Galvotec.Pos.Contracts.Connections.FiscalMode.On
-                && _license.Has(LicenseModule.Fiscal)
+                _fiscal?.EffectiveMode == Galvotec.Pos.Contracts.Connections.FiscalMode.Device
+                && _license.Has(LicenseModule.FiscalDevice)
                     ? 1
                     : 0,
-                WaiterUsed(LicenseModule.Fiscal, rights?.FiscalDevices ?? 0),
+                WaiterUsed(LicenseModule.FiscalDevice, rights?.FiscalDevices ?? 0),
                 carried, purchaseUrl,
                 L(15)),
             Row(LicenseCodes.RightKdsDisplays,
                 L(11),
-                DeviceUsed(DeviceKind.KitchenScreen),
+                DeviceUsed(DeviceKind.KitchenDisplay),
                 WaiterUsed(LicenseModule.KitchenDisplay, rights?.KitchenDisplays ?? 0),
                 carried, purchaseUrl,
                 L(55)),
@@ -146,6 +146,12 @@ public sealed class LicenseRightsService
                 L(2))
         };
     }
+
+    /// <summary>
+    /// Numbered hidden strings of the rights rows. Their texts are not recovered: each returns its
+    /// own name, "L" followed by the number.
+    /// </summary>
+    private static string L(int id) => nameof(L) + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The carried value is looked up by the right's type code and is 0 when the code is absent.

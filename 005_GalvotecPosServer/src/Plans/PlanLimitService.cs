@@ -68,7 +68,7 @@ public sealed class PlanLimitService
 
         // Closed orders with a non-zero total since the count start.
         int orders = await db.Orders.CountAsync(
-            o => o.Status >= OrderStatus.Paid && o.ClosedAt >= from && o.TotalAmount > 0, ct);
+            o => o.Status >= OrderStatus.Closed && o.ClosedAt >= from && o.TotalAmount > 0, ct);
 
         var usage = new PlanUsage(products, orders, from, NextReset(local));
         // Cached for one minute, so notices and soft-limit checks can trail the true count by up

@@ -21,6 +21,12 @@ public sealed class PlanReportHistoryFilter : IEndpointFilter
         "n"
     ];
 
+    /// <summary>
+    /// Numbered hidden strings of the filter. Their texts are not recovered: each returns its own
+    /// name, "L" followed by the number.
+    /// </summary>
+    private static string L(int id) => nameof(L) + id.ToString(CultureInfo.InvariantCulture);
+
     public async ValueTask<object?> InvokeAsync(
         EndpointFilterInvocationContext context, EndpointFilterDelegate next)
     {

@@ -30,6 +30,10 @@ public sealed record PlanUsage(
             limit.ToString("N0", Formats),
             nextReset.ToString("f", Formats));
 
+    /// <summary>Banner shown while the monthly order limit is reached, until the reset moment.</summary>
+    public static string LimitReachedNotice(DateTimeOffset nextReset)
+        => "Aylık sipariş hakkı doldu; sıfırlanma " + nextReset.ToString("f", Formats);
+
     public static string TransitionNotice(DateTimeOffset hardFrom, int orderLimit, int maxProducts)
         => "Sipariş limiti artık takvim ayı başına yüzler: "
            + hardFrom.ToString("f", Formats)

@@ -1,3 +1,4 @@
+using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Promotions;
 using Galvotec.Pos.Core.Security;
@@ -96,7 +97,7 @@ public sealed class PromotionDemoSeeder(
             yield return new PromotionRule
             {
                 Name = "Счастливые часы", ReceiptLabel = "Счастливые часы",
-                Template = PromotionTemplate.Discount, Kind = PromotionKind.Category,
+                Template = PromotionTemplate.ProductDiscount, Kind = PromotionKind.ItemDiscount,
                 Target = PromotionTarget.Categories(beer),
                 RewardKind = PromotionRewardKind.Percent, RewardValue = 20m,
                 Schedule = new PromotionSchedule
@@ -116,7 +117,7 @@ public sealed class PromotionDemoSeeder(
             yield return new PromotionRule
             {
                 Name = "Мясной сет", ReceiptLabel = "Сет «Мясной»",
-                Template = PromotionTemplate.Bundle, Kind = PromotionKind.Combo,
+                Template = PromotionTemplate.Bundle, Kind = PromotionKind.Bundle,
                 Components =
                 [
                     new BundleComponent(PromotionTarget.Categories(firstCourses), 1, "Салат Оливье"),
@@ -132,8 +133,8 @@ public sealed class PromotionDemoSeeder(
             // Buy 3, pay 2: six units in the receipt make two of them free.
             yield return new PromotionRule
             {
-                Name = "Третья в подарок", ReceiptLabel = "3 = 2", Template = PromotionTemplate.NthFree,
-                Kind = PromotionKind.QuantityBreak, Target = PromotionTarget.Products(beer2),
+                Name = "Третья в подарок", ReceiptLabel = "3 = 2", Template = PromotionTemplate.BuyXPayY,
+                Kind = PromotionKind.BuyXPayY, Target = PromotionTarget.Products(beer2),
                 BuyQuantity = 3, PayQuantity = 2,
             };
         }
@@ -145,7 +146,7 @@ public sealed class PromotionDemoSeeder(
             yield return new PromotionRule
             {
                 Name = "Стейк на компоненты", ReceiptLabel = "Стейк Рибай: компоненты",
-                Template = PromotionTemplate.Gift, Kind = PromotionKind.Gift,
+                Template = PromotionTemplate.Gift, Kind = PromotionKind.BuyXGetY,
                 Target = PromotionTarget.Categories(giftCategory),
                 BuyQuantity = 2, GiftQuantity = 1,
                 GiftSelection = GiftSelection.FixedProduct, GiftProductId = ribeye,
@@ -156,8 +157,8 @@ public sealed class PromotionDemoSeeder(
         // Корзина от 500 — скидка 5%, от 1000 — 10%.
         yield return new PromotionRule
         {
-            Name = "Большой заказ", ReceiptLabel = "Большой заказ", Template = PromotionTemplate.Basket,
-            Kind = PromotionKind.Basket,
+            Name = "Большой заказ", ReceiptLabel = "Большой заказ", Template = PromotionTemplate.BasketThreshold,
+            Kind = PromotionKind.BasketDiscount,
             Tiers =
             [
                 new BasketTier(500m, PromotionRewardKind.Percent, 5m),

@@ -104,7 +104,7 @@ public static partial class PromotionMapping
         // always sees the stored flag.
         return new PromotionDto(p.Id, rule.ToDto() with { IsActive = p.IsActive },
             p.Source, p.IsArchived, p.Revision, p.CreatedAt, p.CreatedByName, p.UpdatedAt, p.UpdatedByName,
-            Summary: Summary(rule, names), CouponCount: couponCount, LiveNow: LiveNow(p, rule, now));
+            Summary: Summary(rule, names), CouponCount: couponCount, IsRunningNow: LiveNow(p, rule, now));
     }
 
     public static PromotionSummaryDto ToSummary(this Promotion p, DateTimeOffset now, Func<Guid, string?>? names = null)
@@ -131,6 +131,10 @@ public static partial class PromotionMapping
 
     public static PromotionHintDto ToDto(this PromotionHint h) => new(h.PromotionId, h.Name, h.Message, h.MissingAmount);
 
+    /// <summary>A gift whose product has no name in <paramref name="names"/> shows the product fallback text.</summary>
+    public static GiftSuggestionDto ToDto(this GiftSuggestion g, IReadOnlyDictionary<Guid, string> names) =>
+        new(g.PromotionId, g.PromotionName, g.ProductId, names.GetValueOrDefault(g.ProductId) ?? Strings.PromProductFallback, g.Quantity);
+
     // ---- Preset headline formatting -----------------------------------------------
     // Headlines are formatted with one fixed culture, whatever the caller's culture is.
 
@@ -147,13 +151,13 @@ public static partial class PromotionMapping
         string? Name(Guid id) => names?.Invoke(id);
         var reward = r.Kind switch
         {
-            PromotionKind.DirectDiscount => TargetText(r.Target, Name) + Strings.PromHeadlineColon + RewardSummary(r.RewardKind, r.RewardValue),
+            PromotionKind.ItemDiscount => TargetText(r.Target, Name) + Strings.PromHeadlineColon + RewardSummary(r.RewardKind, r.RewardValue),
             // A fixed bundle price is shown as the amount itself, not as a reward text.
-            PromotionKind.Combination   => Strings.PromHeadlineCombo + string.Join(Strings.PromHeadlineSep, r.Components.Select(c => $"{c.Quantity} x {c.Label ?? TargetText(c.Target, Name)}")) + Strings.PromHeadlineCombo2 + (r.RewardKind == PromotionRewardKind.BundlePrice ? MoneyMath.Format(r.RewardValue, Strings.PromMoneyFormat) : RewardSummary(r.RewardKind, r.RewardValue)),
-            PromotionKind.QuantityPrice => $"{TargetText(r.Target, Name)}: {r.BuyQuantity} al, {r.PayQuantity} öde",
-            PromotionKind.GiftItem      => $"{r.BuyQuantity} x {TargetText(r.Target, Name)} al + {r.GiftQuantity} x " + (r.GiftSelection == GiftSelection.FixedProduct && r.GiftProductId is { } gid ? names?.Invoke(gid) ?? Strings.PromProductFallback : TargetText(r.GiftTarget ?? PromotionTarget.All, Name)) + Strings.PromHeadlineGift,
-            PromotionKind.NthItem       => $"{TargetText(r.Target, Name)}: {r.NthItem}'inci ürüne {RewardSummary(r.RewardKind, r.RewardValue)}",
-            PromotionKind.BasketTier    => string.Join(Strings.PromHeadlineTierJoin, r.Tiers.Select(t => MoneyMath.Format(t.Threshold, Strings.PromMoneyFormat) + Strings.PromHeadlineThreshold + RewardSummary(t.Kind, t.Value))),
+            PromotionKind.Bundle        => Strings.PromHeadlineCombo + string.Join(Strings.PromHeadlineSep, r.Components.Select(c => $"{c.Quantity} x {c.Label ?? TargetText(c.Target, Name)}")) + Strings.PromHeadlineCombo2 + (r.RewardKind == PromotionRewardKind.FixedPrice ? MoneyMath.Format(r.RewardValue, Strings.PromMoneyFormat) : RewardSummary(r.RewardKind, r.RewardValue)),
+            PromotionKind.BuyXPayY      => $"{TargetText(r.Target, Name)}: {r.BuyQuantity} al, {r.PayQuantity} öde",
+            PromotionKind.BuyXGetY      => $"{r.BuyQuantity} x {TargetText(r.Target, Name)} al + {r.GiftQuantity} x " + (r.GiftSelection == GiftSelection.FixedProduct && r.GiftProductId is { } gid ? names?.Invoke(gid) ?? Strings.PromProductFallback : TargetText(r.GiftTarget ?? PromotionTarget.All, Name)) + Strings.PromHeadlineGift,
+            PromotionKind.NthItemDiscount => $"{TargetText(r.Target, Name)}: {r.NthItem}'inci ürüne {RewardSummary(r.RewardKind, r.RewardValue)}",
+            PromotionKind.BasketDiscount => string.Join(Strings.PromHeadlineTierJoin, r.Tiers.Select(t => MoneyMath.Format(t.Threshold, Strings.PromMoneyFormat) + Strings.PromHeadlineThreshold + RewardSummary(t.Kind, t.Value))),
             _                           => r.Kind.ToString(),
         };
         // Parts are collected in display order, and none of them is empty text.
@@ -173,9 +177,22 @@ public static partial class PromotionMapping
         // different order are still listed. Channels appear only when they differ from the
         // defaults.
         if (!r.Channels.SequenceEqual(PromotionRule.DefaultChannels)) parts.Add(string.Join(Strings.PromHeadlineChannelSep, r.Channels.Select(ChannelName)));
-        if (r.Stacking == PromotionStacking.ExclusiveAmongPromotions) parts.Add(Strings.PromHeadlineExclusive);
+        if (r.Stacking == PromotionStacking.Exclusive) parts.Add(Strings.PromHeadlineExclusive);
         // Only the reward is guaranteed, so a rule with no schedule or conditions yields the
         // reward text alone.
+        return string.Join(Strings.PromHeadlineSep3, parts);
+    }
+
+    /// <summary>Dates, days and time windows of a schedule, in that order; empty when it always runs.</summary>
+    static string ScheduleText(PromotionSchedule s)
+    {
+        var parts = new List<string>();
+        if (s.StartDate is not null || s.EndDate is not null)
+            parts.Add($"{s.StartDate?.ToString("d", Culture)}–{s.EndDate?.ToString("d", Culture)}");
+        if (s.Days.Count > 0)
+            parts.Add(string.Join(Strings.PromHeadlineChannelSep, s.Days.Select(d => Culture.DateTimeFormat.AbbreviatedDayNames[(int)d])));
+        if (s.TimeWindows.Count > 0)
+            parts.Add(string.Join(Strings.PromHeadlineChannelSep, s.TimeWindows.Select(w => w.Start.ToString("HH:mm", Culture) + "–" + w.End.ToString("HH:mm", Culture))));
         return string.Join(Strings.PromHeadlineSep3, parts);
     }
 
@@ -184,9 +201,9 @@ public static partial class PromotionMapping
     /// </summary>
     public static string ChannelName(OrderType t) => t switch
     {
-        OrderType.Adisyon   => Strings.PromChannelAdisyon,
+        OrderType.QuickSale => Strings.PromChannelAdisyon,
         OrderType.Delivery  => Strings.PromChannelDelivery,
-        OrderType.Takeaway  => Strings.PromChannelTakeaway,
+        OrderType.TakeAway  => Strings.PromChannelTakeaway,
         OrderType.DineIn    => Strings.PromChannelTable,
         _                   => t.ToString(),
     };
@@ -213,14 +230,14 @@ public static partial class PromotionMapping
     }
 
     /// <summary>
-    /// Any reward kind other than Percent or FixedOff, BundlePrice included, falls through to the
+    /// Any reward kind other than Percent or Amount, FixedPrice included, falls through to the
     /// monetary wording. The percent value uses the fixed headline culture, while money goes
     /// through MoneyMath.Format.
     /// </summary>
     internal static string RewardSummary(PromotionRewardKind kind, decimal value) => kind switch
     {
         PromotionRewardKind.Percent    => Strings.PromRewardPercent + value.ToString(Strings.PromPercentFormat, Culture),
-        PromotionRewardKind.FixedOff   => MoneyMath.Format(value, Strings.PromMoneyFormat) + Strings.PromRewardOff,
+        PromotionRewardKind.Amount     => MoneyMath.Format(value, Strings.PromMoneyFormat) + Strings.PromRewardOff,
         _                              => MoneyMath.Format(value, Strings.PromMoneyFormat) + Strings.PromRewardMonetary,
     };
 }

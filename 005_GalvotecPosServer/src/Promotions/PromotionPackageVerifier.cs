@@ -10,7 +10,7 @@ namespace Galvotec.Pos.Server.Promotions;
 /// <summary>
 /// Checks a signed promotion package envelope and returns its payload with a SHA-256 hex hash of
 /// the exact payload bytes; every rejection throws a DomainException with
-/// ErrorCodes.ContractViolation.
+/// ErrorCodes.BranchPackageInvalid.
 /// </summary>
 public static class PromotionPackageVerifier
 {
@@ -69,5 +69,5 @@ public static class PromotionPackageVerifier
         return new PromotionPackageEnvelope { Format = ServerText.Current.PromoPkgFormat, Kid = kid, Payload = Base64Url.Encode(bytes), Sig = Convert.ToBase64String(signature) };
     }
 
-    private static DomainException Violation(string message) => new(ErrorCodes.ContractViolation, message);
+    private static DomainException Violation(string message) => new(ErrorCodes.BranchPackageInvalid, message);
 }

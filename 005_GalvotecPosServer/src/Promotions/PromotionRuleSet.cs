@@ -9,7 +9,7 @@ public sealed record PromotionRuleSet(IReadOnlyList<PromotionRule> Rules, Promot
     /// uses.
     /// </summary>
     public bool NeedsDailyUsage => Rules.Any(r => r.MaxUsesPerDay > 0);
-    public bool NeedsStaffUsage => Rules.Any(r => r.MaxUsesPerStaffPerDay > 0);
+    public bool NeedsStaffUsage => Rules.Any(r => r.StaffDailyLimitCount > 0 || r.StaffDailyLimitAmount > 0);
     public bool NeedsCustomerHistory => Rules.Any(r => r.FirstOrderOnly);
     public bool NeedsMember => Rules.Any(r => r.RequiresLoyaltyMember);
 }

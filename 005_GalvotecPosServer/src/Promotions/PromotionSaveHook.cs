@@ -1,3 +1,5 @@
+using Galvotec.Pos.Contracts.Loyalty;
+using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Loyalty;
 using Galvotec.Pos.Core.Menu;
@@ -99,7 +101,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
                 // Resolved lazily and once per save, only when an order actually reaches
                 // repricing.
                 license ??= _services.GetRequiredService<ServerLicense>();
-                if (!license.Has(LicenseModule.PromotionEngine))
+                if (!license.Has(LicenseModule.Promotions))
                 {
                     continue;
                 }
@@ -169,7 +171,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
                 // voided.
                 if (giftCounter.GetValueOrDefault(line.Id) < line.Quantity)
                 {
-                    order.VoidLine(line.Id, null, "Promotion no longer applies", system);
+                    order.VoidLine(line.Id, "Promotion no longer applies", system);
                     changedLines = true;
                 }
             }
@@ -225,7 +227,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
         {
             // Daily rule usage is counted against the order's business day.
             var usage = new Dictionary<Guid, int>();
-            foreach (var rule in set.Rules.Where(r => r.DailyUseLimit is not null))
+            foreach (var rule in set.Rules.Where(r => r.MaxUsesPerDay is not null))
             {
                 // The rule id is passed as a query parameter; the count matches closed orders
                 // whose applied promotions JSON contains that id text.
@@ -289,7 +291,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
             b = b with
             {
                 IsLoyaltyMember = await db.LoyaltyTransactions.AsNoTracking()
-                    .AnyAsync(t => t.OrderId == order.Id && t.Status == LoyaltyTransactionStatus.Earned, ct)
+                    .AnyAsync(t => t.OrderId == order.Id && t.Kind == LoyaltyTransactionKind.Earn && t.Status == LoyaltyTransactionStatus.Paid, ct)
             };
         }
 
@@ -332,12 +334,18 @@ public sealed class PromotionSaveHook : IPosSaveHook
         }
     }
 
+    /// <summary>Note written on the gift lines the hook adds.</summary>
+    private static class SystemNoteTag
+    {
+        public const string Value = "Kampanya hediyesi";
+    }
+
     /// <summary>Operator context used for the hook's own line changes.</summary>
     private static OpContext SystemOperator(DateTimeOffset now)
     {
-        // Empty user id and the single OrderEdit permission identify hook-made line changes as
+        // Empty user id and the single OrderCreate permission identify hook-made line changes as
         // system actions.
-        return new OpContext(Guid.Empty, "system", [Permission.OrderEdit], now, null, null, null, null, 0m);
+        return new OpContext(Guid.Empty, "system", [Permission.OrderCreate], now, null, null, null, null, 0m);
     }
 
     /// <summary>
@@ -374,7 +382,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
         // Only Reserved redemptions are confirmed; already confirmed or released ones are left
         // untouched, so a repeated close does nothing.
         var redemptions = await db.Set<PromotionCouponRedemption>()
-            .Where(r => r.OrderId == order.Id && r.Status == PromotionCouponRedemptionStatus.Reserved)
+            .Where(r => r.OrderId == order.Id && r.Status == CouponRedemptionStatus.Reserved)
             .ToListAsync(ct);
         foreach (var redemption in redemptions)
         {
@@ -396,7 +404,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
         // Both reserved and confirmed redemptions are released, so cancelling a closed order also
         // returns its coupon use.
         var redemptions = await db.Set<PromotionCouponRedemption>()
-            .Where(r => r.OrderId == order.Id && r.Status != PromotionCouponRedemptionStatus.Released)
+            .Where(r => r.OrderId == order.Id && r.Status != CouponRedemptionStatus.Released)
             .ToListAsync(ct);
         foreach (var redemption in redemptions)
         {

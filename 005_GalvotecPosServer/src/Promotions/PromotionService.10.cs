@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Infrastructure.Persistence;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Promotions;
 using Microsoft.EntityFrameworkCore;
@@ -23,10 +22,10 @@ public sealed partial class PromotionService
     /// período com os da mesma janela no período anterior, mais o "lift"
     /// (aumento percentual).
     /// </summary>
-    public async Task<PromotionReportDto> GetReportAsync(
+    public async Task<PromotionReportDto> ReportAsync(
         DateOnly? from, DateOnly? to, CancellationToken ct = default)
     {
-        var businessDate = await businessDay.GetBusinessDateAsync(db, ct);
+        var businessDate = await clock.GetBusinessDateAsync(db, ct);
         var end = to ?? businessDate;
         var start = from ?? end.AddDays(-6);
         // A reversed range is swapped rather than rejected, so a request from the 10th to the 3rd
@@ -47,7 +46,7 @@ public sealed partial class PromotionService
         // A single query covers both periods and is split in memory below. The range check above
         // limits how many orders it can load.
         var applied = await db.Orders.AsNoTracking()
-            .Where(o => o.Status == OrderStatus.Paid
+            .Where(o => o.Status == OrderStatus.Closed
                         && o.BusinessDate >= prevStart && o.BusinessDate <= end
                         && !o.IsTrialSale)
             .Select(o => new { o.Id, o.BusinessDate, o.OpenedAt, o.TotalAmount, o.AppliedPromotionsJson })
@@ -63,7 +62,7 @@ public sealed partial class PromotionService
             .ToList();
 
         var redemptions = await Redemptions.AsNoTracking()
-            .Where(r => r.Status == PromotionCouponRedemptionStatus.Redeemed
+            .Where(r => r.Status == CouponRedemptionStatus.Confirmed
                         && r.BusinessDate >= start && r.BusinessDate <= end)
             .GroupBy(r => r.PromotionId)
             .Select(g => new { PromotionId = g.Key, Uses = g.Count() })
@@ -125,7 +124,7 @@ public sealed partial class PromotionService
         // culture, and the comparison is case-sensitive.
         foreach (var (id, s) in statsByRule
                      .OrderByDescending(x => x.Value.discount)
-                     .ThenBy(x => x.Value.name, StringComparer.Create(ReportCulture, false)))
+                     .ThenBy(x => x.Value.name, StringComparer.Create(Turkish, false)))
         {
             PromotionWindowStatsDto? windowStats = null;
             var definition = definitions.FirstOrDefault(p => p.Id == id);
@@ -168,8 +167,8 @@ public sealed partial class PromotionService
                             prevInWindow.Count,
                             prevInWindow.Sum(o => o.TotalAmount),
                             avgPrev,
-                            Lift(inWindow.Sum(o => o.TotalAmount), prevInWindow.Sum(o => o.TotalAmount)),
-                            Lift(avgIn, avgPrev));
+                            Delta(inWindow.Sum(o => o.TotalAmount), prevInWindow.Sum(o => o.TotalAmount)),
+                            Delta(avgIn, avgPrev));
                     }
                 }
             }

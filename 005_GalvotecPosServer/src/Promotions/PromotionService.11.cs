@@ -4,19 +4,18 @@ using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Promotions;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
-using Galvotec.Pos.Core.Time;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Server.Integration.Fiscal;
+using Galvotec.Pos.Server.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Promotions;
 
 public sealed partial class PromotionService
 {
-    public async Task<PromotionSettingsDto> SetSettingsAsync(PromotionSettingsDto request, CancellationToken ct)
+    public async Task<PromotionSettingsDto> UpdateSettingsAsync(PromotionSettingsDto request, CancellationToken ct)
     {
-        var ctx = await editFactory.CreateAsync(OrderPermission.PromotionConfigure, requiresEdit: false, ct);
-        ctx.Require(Permission.PromotionRulesDefine);
+        var ctx = await contexts.CreateAsync(PermissionKeys.PromotionsManage, false, ct);
+        ctx.Require(Permission.ManageCampaigns);
         // Enum.IsDefined rejects numeric casts such as (Mode)99 that carry no named mode.
         if (!Enum.IsDefined(request.Mode))
         {
@@ -52,35 +51,12 @@ public sealed partial class PromotionService
         return await GetSettingsAsync(ct);
     }
 
-    public async Task<PromotionDto> UpdateAsync(Guid id, PromotionDefinitionDto request, CancellationToken ct)
-    {
-        var ctx = await editFactory.CreateAsync(OrderPermission.PromotionConfigure, requiresEdit: false, ct);
-        var entity = await Promotions.FirstOrDefaultAsync(p => p.Id == id, ct) ?? throw new NotFoundException(Resources.Strings.PromotionTitle, id);
-        entity.Update(PromotionMapping.ToRule(request, id), ctx);
-        await db.SaveChangesAsync(ct);
-        cache.Invalidate();
-        return await ToDtoAsync(entity, ct);
-    }
-
-    public async Task<PromotionDto> SetActiveAsync(Guid id, bool active, CancellationToken ct)
-    {
-        // Activating a promotion needs PromotionActivate, while deactivating it needs only
-        // PromotionConfigure, so a user who may configure but not activate can still switch
-        // promotions off.
-        var ctx = await editFactory.CreateAsync(active ? OrderPermission.PromotionActivate : OrderPermission.PromotionConfigure, requiresEdit: false, ct);
-        var entity = await Promotions.FirstOrDefaultAsync(p => p.Id == id, ct) ?? throw new NotFoundException(Resources.Strings.PromotionTitle, id);
-        entity.SetActive(active, ctx);
-        await db.SaveChangesAsync(ct);
-        cache.Invalidate();
-        return await ToDtoAsync(entity, ct);
-    }
-
     private async Task<PromotionDto> ToDtoAsync(Promotion promotion, CancellationToken ct)
     {
         // The coupon count is computed fresh on each call instead of being kept on the promotion.
         var couponCount = await Coupons.CountAsync(c => c.PromotionId == promotion.Id, ct);
         var now = clock.Now;
-        var otherNames = await LoadOtherPosNamesAsync(ct);
+        var otherNames = await CreateProductLookupAsync(ct);
         return PromotionMapping.ToDto(promotion, couponCount, now, otherNames);
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class PromotionService
         // A coupon whose promotion row is gone is reported as an inactive campaign rather than
         // failing.
         var promotion = await Promotions.AsNoTracking().FirstOrDefaultAsync(x => x.Id == coupon.PromotionId, ct);
-        var businessDate = await _clock.GetBusinessDateAsync(_branchId, ct);
+        var businessDate = await clock.GetBusinessDateAsync(db, ct);
         var reason = (promotion is null || promotion.IsArchived || !promotion.IsActive)
             ? "Kampania promocyjna nie jest aktywna"
             : !coupon.IsUsableOn(businessDate)

@@ -28,7 +28,7 @@ public sealed partial class PromotionService
                 : l.ProductName);
 
         var applied = order.AppliedPromotions
-            .Select(a => PromotionMapping.ToDto(a, lineNames))
+            .Select(a => PromotionMapping.ToDto(a, lineNames.GetValueOrDefault))
             .ToList();
 
         var lines = order.ActiveLines
@@ -80,11 +80,11 @@ public sealed partial class PromotionService
     }
 
     /// <summary>Mevcut bir promosyonun kopyasını oluşturur.</summary>
-    public async Task<PromotionDto> DuplicateAsync(Guid id, CancellationToken ct = default)
+    public async Task<PromotionDto> CopyAsync(Guid id, CancellationToken ct = default)
     {
         // The operation is created before the source is loaded, so it also exists when the id is
         // not found.
-        var op = await ownership.CreateAsync("PROMOTION_DUPLICATE_OPERATION", false, ct);
+        var op = await contexts.CreateAsync("PROMOTION_DUPLICATE_OPERATION", false, ct);
         var source = await Promotions.AsNoTracking().FirstOrDefaultAsync(p => p.Id == id, ct)
             ?? throw new NotFoundException("voids.error.not_found", id);
         var copy = source.Copy(op);
@@ -97,7 +97,7 @@ public sealed partial class PromotionService
     }
 
     /// <summary>Kuponları CSV olarak dışarı aktarır — UTF-8 BOM, `;` ayraçlı.</summary>
-    public async Task<(string FileName, byte[] Content)> ExportCouponsCsvAsync(Guid promotionId, CancellationToken ct = default)
+    public async Task<(string FileName, byte[] Content)> CouponsCsvAsync(Guid promotionId, CancellationToken ct = default)
     {
         var promo = await Promotions.AsNoTracking().FirstOrDefaultAsync(p => p.Id == promotionId, ct)
             ?? throw new NotFoundException("voids.error.not_found", promotionId);

@@ -23,12 +23,12 @@ public sealed partial class PromotionService
     public async Task<IReadOnlyList<CouponDto>> GenerateCouponsAsync(
         Guid promotionId, GenerateCouponsRequest request, CancellationToken ct = default)
     {
-        var ctx = await _ops.CreateAsync();
-        ctx.Require(Permission.PromotionManage);
+        var ctx = await contexts.CreateAsync(PermissionKeys.PromotionsManage, ct: ct);
+        ctx.Require(Permission.ManageCampaigns);
 
         // An archived promotion is reported as not found, so coupons can only be added to an
         // active one.
-        var promotion = await _db.Promotions.AsNoTracking()
+        var promotion = await Promotions.AsNoTracking()
                             .FirstOrDefaultAsync(p => p.Id == promotionId && !p.IsArchived, ct)
                         ?? throw new NotFoundException(Messages.Get("Promotion"), promotionId);
 
@@ -45,7 +45,7 @@ public sealed partial class PromotionService
                 throw new DomainException(Messages.Get("CouponCodeInvalid"), invalid);
 
             // Zaten var mı?
-            var existing = await _db.Coupons.AsNoTracking()
+            var existing = await Coupons.AsNoTracking()
                 .Where(c => codes.Contains(c.Code))
                 .Select(c => c.Code)
                 .ToListAsync(ct);
@@ -62,33 +62,28 @@ public sealed partial class PromotionService
             // check after generation.
             var existing = normalizedPrefix.Length == 0
                 ? new HashSet<string>(StringComparer.Ordinal)
-                : (await _db.Coupons.AsNoTracking()
+                : (await Coupons.AsNoTracking()
                     .Where(c => c.Code.StartsWith(normalizedPrefix))
                     .Select(c => c.Code)
                     .ToListAsync(ct)).ToHashSet(StringComparer.Ordinal);
 
             codes = CouponCodeGenerator.Generate(
-                request.Count, normalizedPrefix, request.Length, existing);
+                request.Count, normalizedPrefix, request.Length, existing).ToList();
 
             // The preloaded set only covers codes sharing the prefix as read before generation, so
             // the batch is checked again against the table before saving.
-            var collides = await _db.Coupons.AsNoTracking()
+            var collides = await Coupons.AsNoTracking()
                 .Where(c => codes.Contains(c.Code))
                 .AnyAsync(ct);
             if (collides)
                 throw new DomainException(Messages.Get("CouponCodeRandomDuplicate"));
         }
 
-        var entities = codes.Select(code => new PromotionCoupon
-        {
-            PromotionId = promotionId,
-            Code = code,
-            UsageLimit = 0,
-            UsageCount = 0
-        }).ToList();
+        var entities = codes.Select(code => new PromotionCoupon(
+            promotionId, code, request.MaxUses, request.ValidFrom, request.ValidTo, request.BatchLabel, ctx)).ToList();
 
-        _db.Coupons.AddRange(entities);
-        await _db.SaveChangesAsync(ct);
+        Coupons.AddRange(entities);
+        await db.SaveChangesAsync(ct);
 
         // The returned list keeps the order of the codes as added.
         return entities.Select(ToCouponDto).ToList();
@@ -98,20 +93,20 @@ public sealed partial class PromotionService
     #region PromotionService
 
     /// <summary>Tek bir kampanyayı döner.</summary>
-    public async Task<PromotionDto> GetByIdAsync(Guid id, CancellationToken ct = default)
+    public async Task<PromotionDto> GetAsync(Guid id, CancellationToken ct = default)
     {
         // Unlike coupon generation, this lookup also returns archived promotions.
-        var promotion = await _db.Promotions.AsNoTracking()
+        var promotion = await Promotions.AsNoTracking()
                             .FirstOrDefaultAsync(p => p.Id == id, ct)
                         ?? throw new NotFoundException(Messages.Get("Promotion"), id);
 
-        return await ToDto(promotion, ct);
+        return await ToDtoAsync(promotion, ct);
     }
 
     /// <summary>Motorun okuduğu 19.3.10 güvenlik ayarlarını döner.</summary>
     public async Task<PromotionSettingsDto> GetSettingsAsync(CancellationToken ct = default)
     {
-        var options = await PromotionRuleCache.ReadOptionsAsync(_db, ct);
+        var options = await PromotionRuleCache.ReadOptionsAsync(db, ct);
 
         return new PromotionSettingsDto
                    {

@@ -2,10 +2,8 @@ using System.Globalization;
 using System.Linq.Expressions;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Idempotency;
 using Galvotec.Pos.Core.MultiBranch;
 using Galvotec.Pos.Core.Orders;
-using Galvotec.Pos.Core.Products;
 using Galvotec.Pos.Core.Promotions;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
@@ -13,6 +11,7 @@ using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Branch;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
+using Galvotec.Pos.Server.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -20,6 +19,13 @@ namespace Galvotec.Pos.Server.Promotions;
 
 public sealed partial class PromotionService
 {
+    private const string ImportOperation = "promotions.central-import";
+
+    private static class EventTypes
+    {
+        public const string PromotionPackageImported = "PromotionPackage";
+    }
+
     public async Task<IReadOnlyList<PromotionSummaryDto>> ListAsync(bool includeArchived, CancellationToken ct)
     {
         // Active campaigns come first, then higher priority, then name, so the list matches the
@@ -30,11 +36,9 @@ public sealed partial class PromotionService
             .ThenByDescending(p => p.Priority)
             .ThenBy(p => p.Name)
             .ToListAsync(ct);
-        var names = await BuildNameResolverAsync(ct);
-        var now = _clock.Now;
-        return all.Select(p => new PromotionSummaryDto(
-            p.Id, p.Name, p.Kind.ToContractKind(), p.Priority, p.IsActive, p.IsArchived, p.StartsAt, p.EndsAt,
-            PromotionMapping.IsInCampaignWindow(p.StartsAt, p.EndsAt, now), names(p.Target), p.GiftProductId is null ? null : names(p.GiftProductId.Value))).ToList();
+        var names = await CreateProductLookupAsync(ct);
+        var now = clock.Now;
+        return all.Select(p => PromotionMapping.ToSummary(p, now, names)).ToList();
     }
 
     /// <summary>
@@ -45,21 +49,21 @@ public sealed partial class PromotionService
     /// </summary>
     public async Task<PromotionPackageResultDto> ImportPackageAsync(ImportPromotionPackageRequest request, CancellationToken ct)
     {
-        var auth = await _opContextFactory.CreateAsync(ImportOperation, false, ct);
-        auth.Require(Permission.PromotionEdit);
-        var (payload, packageJson) = PromotionPackageVerifier.Verify(request.Package, _services.GetRequiredService<MenuPackageTrust>());
+        var auth = await contexts.CreateAsync(ImportOperation, false, ct);
+        auth.Require(Permission.ManageCampaigns);
+        var (payload, packageJson) = PromotionPackageVerifier.Verify(request.Package, services.GetRequiredService<MenuPackageTrust>());
         // The tenant is checked only when the current licence carries a tenant id; without one,
         // any tenant is accepted.
-        if (_services.GetRequiredService<ServerLicense>().Current.License?.TenantId is { } tenantId && tenantId != payload.TenantId)
+        if (services.GetRequiredService<ServerLicense>().Current.License?.TenantId is { } tenantId && tenantId != payload.TenantId)
             throw new DomainException("Kampanya paketi bu lisansın tenant'ına ait değil.");
-        var branch = await _db.BranchProfiles.AsNoTracking()
+        var branch = await db.BranchProfiles.AsNoTracking()
             .Select(b => b.BranchCode)
             .FirstOrDefaultAsync(ct);
         // An empty branch list means the package applies to every branch. Branch codes are
         // compared ignoring case.
         if (payload.BranchCodes.Count > 0 && !payload.BranchCodes.Any(c => string.Equals(c, branch, StringComparison.OrdinalIgnoreCase)))
             throw new DomainException("Kampanya paketi bu şube için değil.");
-        var versionSetting = await _db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == VersionKey, ct);
+        var versionSetting = await db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == CentralVersionKey, ct);
         var stored = versionSetting is not null && long.TryParse(versionSetting.ValueJson, NumberStyles.Integer, CultureInfo.InvariantCulture, out var s) ? s : 0;
         // Versions must strictly increase. A missing or unparseable stored version counts as 0, so
         // any positive package version passes on first import. Re-sending the same version is
@@ -69,13 +73,39 @@ public sealed partial class PromotionService
                 "Kampanya paketi sürümü ({0}) yerel sürümden ({1}) büyük olmalı — merkez paketi yeniden üretmeli.",
                 payload.Version, stored);
 
-        var links = await _db.CentralMenuLinks.AsNoTracking().ToListAsync(ct);
+        var links = await db.CentralMenuLinks.AsNoTracking().ToListAsync(ct);
         var warnings = new List<string>();
+
+        // Central menu ids are read as this branch's ids through the menu package links; an id
+        // with no link is dropped from the target and named in the warnings.
+        Guid? MapLink(CentralMenuKind kind, Guid centralId) =>
+            links.FirstOrDefault(l => l.Kind == kind && l.CentralId == centralId)?.LocalId;
+
+        PromotionTargetDto ResolveRef(PromotionTargetDto target, string name)
+        {
+            List<Guid> Map(CentralMenuKind kind, List<Guid> ids)
+            {
+                var local = new List<Guid>();
+                foreach (var id in ids)
+                {
+                    if (MapLink(kind, id) is { } mapped) local.Add(mapped);
+                    else warnings.Add($"{name}: merkez kaydı {id} bu şubede yok; kampanyadan çıkarıldı.");
+                }
+                return local;
+            }
+
+            return target with
+            {
+                ProductIds = Map(CentralMenuKind.Product, target.ProductIds),
+                CategoryIds = Map(CentralMenuKind.Category, target.CategoryIds),
+                ExcludedProductIds = Map(CentralMenuKind.Product, target.ExcludedProductIds),
+            };
+        }
 
         var opContext = new OpContext(auth.UserId, auth.UserName, PermissionNames.All, auth.Now);
         // This loads the current central campaigns with tracking, because both the update loop and
         // the archive loop change these same instances.
-        var existing = await Promotions.Where(p => p.Source == PromotionSource.CentralMenu).ToListAsync(ct);
+        var existing = await Promotions.Where(p => p.Source == PromotionSource.Central).ToListAsync(ct);
         int created = 0, updated = 0, archived = 0;
         foreach (var cp in payload.Promotions)
         {
@@ -98,7 +128,7 @@ public sealed partial class PromotionService
             }
             // Campaigns are matched on the package-level id, not the local Id. A campaign that is
             // new to the package gets a fresh local row.
-            var current = existing.FirstOrDefault(p => p.PromotionPackageId == cp.Id);
+            var current = existing.FirstOrDefault(p => p.CentralId == cp.Id);
             if (current is null)
             {
                 Promotions.Add(Promotion.CreateCentral(rule, cp.Id, payload.Version, opContext));
@@ -112,7 +142,7 @@ public sealed partial class PromotionService
         }
 
         // Önceki pakette var, bu pakette artık yok → arşive al; DELETE YOK (yetim FK kırılmasın).
-        foreach (var removed in existing.Where(p => payload.Promotions.All(x => x.Id != p.PromotionPackageId)))
+        foreach (var removed in existing.Where(p => payload.Promotions.All(x => x.Id != p.CentralId)))
         {
             // Campaigns are archived, not deleted, so older receipts that reference them still
             // resolve. Only campaigns with Source CentralMenu are candidates, so locally created
@@ -135,7 +165,7 @@ public sealed partial class PromotionService
             // The adds, updates and archives above are only tracked, never saved. Clearing the
             // tracker drops them, so a dry run returns the same counters and warnings as a real
             // import without touching the database.
-            _db.ChangeTracker.Clear();
+            db.ChangeTracker.Clear();
             return result;
         }
 
@@ -143,18 +173,18 @@ public sealed partial class PromotionService
         // the same way.
         var versionValue = payload.Version.ToString(CultureInfo.InvariantCulture);
         if (versionSetting is null)
-            _db.IntegrationSettings.Add(new IntegrationSetting(VersionKey, versionValue, auth.Now, auth.UserName));
+            db.IntegrationSettings.Add(new IntegrationSetting(CentralVersionKey, versionValue, auth.Now, auth.UserName));
         else
             versionSetting.Set(versionValue, auth.Now, auth.UserName);
 
-        _db.AddSecurityEvent(ImportOperation, EventTypes.PromotionPackageImported, payload.PackageId.ToString(),
+        db.AddSecurityEvent(ImportOperation, EventTypes.PromotionPackageImported, payload.PackageId.ToString(),
             new { Version = payload.Version, PackageHash = packageJson, created, updated, archived, Warnings = warnings.Count });
         // The version setting, the campaign changes and the security event are saved together in
         // one SaveChanges call.
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         // This runs only after a successful save, so the resolver never reloads campaigns that
         // failed to commit.
-        _resolver.Invalidate();
+        cache.Invalidate();
         return result;
     }
 }

@@ -27,17 +27,17 @@ public sealed partial class PromotionService
 
     private async Task<Order> LoadOrderAsync(Guid id, bool tracking, CancellationToken ct)
     {
-        if (tracking && _leases.IsRunning(id))
+        if (tracking && jobs.IsRunning(id))
             throw new DomainException("OrderLocked");
 
-        var q = Db.Orders
+        var q = db.Orders
             .Include(o => o.Lines).ThenInclude(l => l.Modifiers)
             .Include(o => o.Payments)
             .AsSplitQuery();
 
         var order = tracking
             ? await q.FirstOrDefaultAsync(o => o.Id == id, ct)
-            : await ReadRetry.RunAsync(Db, token => q.FirstOrDefaultAsync(o => o.Id == id, token), ct);
+            : await ReadRetry.RunAsync(db, token => q.FirstOrDefaultAsync(o => o.Id == id, token), ct);
 
         return order ?? throw new NotFoundException("Order", id);
     }
@@ -45,16 +45,16 @@ public sealed partial class PromotionService
     private async Task<OrderPromotionsDto> MutateAsync(
         Guid orderId, string operation, Func<Order, OpContext, Task> action, CancellationToken ct)
     {
-        var op = await _opContexts.CreateAsync(operation, false, ct);
+        var op = await contexts.CreateAsync(operation, false, ct);
         // The lease stays held until the method returns, covering the load, save, follow-up and
         // result build.
-        await using var lease = await _leases.AcquireOrderAsync(orderId, ct);
+        await using var lease = await jobs.AcquireOrderAsync(orderId, ct);
 
         var order = await LoadOrderAsync(orderId, true, ct);
         await action(order, op);
-        // If saving throws, AfterOrderMutatedAsync never runs.
-        await Db.SaveChangesAsync(ct);
-        await AfterOrderMutatedAsync(order, op);
+        // If saving throws, the change is not broadcast.
+        await db.SaveChangesAsync(ct);
+        await BroadcastAsync(order, op);
 
         return await BuildOrderPromotionsAsync(order, true, ct);
     }

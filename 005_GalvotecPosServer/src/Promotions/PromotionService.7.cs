@@ -8,7 +8,7 @@ public sealed partial class PromotionService
     {
         // ToDictionary throws on duplicate product Ids.
         var map = new Dictionary<System.Guid, string>(
-            (await Db.Products.AsNoTracking()
+            (await db.Products.AsNoTracking()
                 .Select(x => new
                 {
                     x.Id,
@@ -17,7 +17,7 @@ public sealed partial class PromotionService
                 .ToListAsync(ct))
             .ToDictionary(x => x.Id, x => x.Name));
 
-        foreach (var category in await Db.Categories.AsNoTracking()
+        foreach (var category in await db.Categories.AsNoTracking()
         .Select(x => new { x.Id, x.Name })
         .ToListAsync(ct))
         {

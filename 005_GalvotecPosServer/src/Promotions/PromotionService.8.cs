@@ -24,22 +24,22 @@ public sealed partial class PromotionService
     /// (<see cref="Order.ApplyPromotions"/>). Efekt do 42 znaków przez <see cref="FiscalReceiptMapper"/>.
     /// Bez stanu i bez zapisu.
     /// </summary>
-    public async Task<PromotionPreviewDto> PreviewReceiptAsync(
+    public async Task<PromotionPreviewDto> PreviewAsync(
         PromotionPreviewRequest request, CancellationToken ct)
     {
-        // Reguła robocza nie jest zapisana — podgląd z nią wymaga PromoFull. Nic nie trafia do DB.
-        var op = await opContextFactory.CreateAsync(ae.r0r(166820), false, ct);
+        // Reguła robocza nie jest zapisana — podgląd z nią wymaga ManageCampaigns. Nic nie trafia do DB.
+        var op = await contexts.CreateAsync(ae.r0r(166820), false, ct);
         if (request.Draft is not null)
         {
             // Only a draft rule needs the extra permission; previewing saved rules does not.
-            op.Require(Permission.PromoFull);
+            op.Require(Permission.ManageCampaigns);
         }
 
         // A requested time lets staff preview rules for another day or hour; it also sets the
         // business date of the order.
-        var at = request.At ?? timeProvider.Now;
+        var at = request.At ?? clock.Now;
         var orderType = request.OrderType;
-        var openOp = new OpContext(Guid.Empty, ae.r0r(4955), [Permission.Cdi], at);
+        var openOp = new OpContext(Guid.Empty, ae.r0r(4955), [Permission.OrderCreate], at);
         var order = Order.Open(new OrderOpenSpec(
             0,
             DateOnly.FromDateTime(at.DateTime),
@@ -49,17 +49,17 @@ public sealed partial class PromotionService
             1, request.Customer ? Guid.NewGuid() : null,
             request.Customer ? ae.r0r(7996) : null,
             orderType == OrderType.Delivery ? ae.r0r(4955) : null,
-            orderType == OrderType.Pickup ? ae.r0r(4955) : null,
+            orderType == OrderType.Channel ? ae.r0r(4955) : null,
             null, null, null, ae.r0r(64972)), openOp);
 
         // Produkty i ich podatki: cena = podana, porcja lub produkt, bez modyfikatorów.
         var productIds = request.Lines.Select(l => l.ProductId).Distinct().ToList();
-        var products = await context.Products.AsNoTracking()
+        var products = await db.Products.AsNoTracking()
             .Include(p => p.Portions)
             .Where(p => productIds.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
         var taxIds = products.Values.Select(p => p.TaxRateId).Distinct().ToList();
-        var taxRates = await context.TaxRates.AsNoTracking()
+        var taxRates = await db.TaxRates.AsNoTracking()
             .Where(t => taxIds.Contains(t.Id))
             .ToDictionaryAsync(t => t.Id, t => t.RatePercent, ct);
 
@@ -81,18 +81,18 @@ public sealed partial class PromotionService
             var unitPrice = src.UnitPrice ?? portion?.Price ?? product.Price;
             // Each line may carry its own AddedAt, letting time-based rules see lines added at
             // different moments.
-            var lineOp = new OpContext(Guid.Empty, ae.r0r(4955), [Permission.Cdi],
+            var lineOp = new OpContext(Guid.Empty, ae.r0r(4955), [Permission.OrderCreate],
                 src.AddedAt ?? at);
             order.AddLine(new OrderLineDraft(
                 product.Id, product.Name, portion?.Id, portion?.Name,
                 unitPrice, taxRates.GetValueOrDefault(product.TaxRateId),
-                src.Quantity, [],
+                src.Quantity, [], null, null,
                 KitchenStation: product.KitchenStation), lineOp);
         }
 
         // Reguły: zapisane aktywne + ewentualna robocza (traktowana jak aktywna).
         // OnlyDraft: tylko robocza.
-        var setup = await dataSource.GetAsync(context, ct);
+        var setup = await cache.GetAsync(db, ct);
         // With OnlyDraft the saved rules are left out, so only the draft's effect is shown.
         var rules = request.OnlyDraft
             ? new List<PromotionRule>()
@@ -127,7 +127,7 @@ public sealed partial class PromotionService
         }
 
         // Kategorie produktów — przez źródło danych, a nie DbContext.Products.
-        var productCategories = await dataSource.CategoriesAsync(context, productIds, ct);
+        var productCategories = await cache.CategoriesAsync(db, productIds, ct);
 
         // Order-derived facts come from the builder; the request flags override branch, coupon,
         // staff, loyalty and customer history so the preview can simulate any customer without a
@@ -150,7 +150,7 @@ public sealed partial class PromotionService
         var lineNames = order.Lines.ToDictionary(l => l.Id, l => l.ProductName);
         // Gift products may lie outside the cart, so their names are looked up separately; missing
         // ones fall back to a text built from the id.
-        var giftNames = await context.Products.AsNoTracking()
+        var giftNames = await db.Products.AsNoTracking()
             .Where(p => evaluation.GiftSuggestions.Select(g => g.ProductId).Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
 
@@ -164,21 +164,12 @@ public sealed partial class PromotionService
                 l.Id, l.ProductName, l.Quantity, l.UnitPrice,
                 l.GrossAmount, l.DiscountAmount, l.TotalAmount,
                 l.PromotionLabel, l.PromotionGiftQuantity))],
-            [.. evaluation.Applied.Select(a => new AppliedPromotionDto(
-                a.Line.LineNo,
-                $"{lineNames.GetValueOrDefault(a.Line.OrderLineId, ae.r0r(29609))} × {a.Line.Quantity}",
-                a.RuleName,
-                a.Label,
-                a.Edge,
-                Source: a.Source.ToString(),
-                CrossOrder: a.CrossOrder,
-                a.LineDiscountTotal,
-                a.FreeLineTotal))],
+            [.. evaluation.Applied.Select(a => a.ToDto(lineNames.GetValueOrDefault))],
             [.. evaluation.Hints.Select(PromotionMapping.ToDto)],
             [.. evaluation.GiftSuggestions.Select(g => new GiftSuggestionDto(
-                g.PromotionRuleId, g.RuleName, g.ProductId,
+                g.PromotionId, g.PromotionName, g.ProductId,
                 giftNames.GetValueOrDefault(g.ProductId, $@"{ae.r0r(100030)}{g.ProductId:N}"),
-                g.GiftQuantity))],
+                g.Quantity))],
             ReceiptPreview.Render(receipt));
     }
 }

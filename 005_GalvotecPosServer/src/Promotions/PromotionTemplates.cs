@@ -19,10 +19,10 @@ public static class PromotionTemplates
 
     public static IReadOnlyList<PromotionTemplateDto> All { get; } =
     [
-        new(PromotionTemplate.HappyHour, PromotionKind.BuyN, ezu.ML(), ezu.Ml(), ezu.MM(),
+        new(PromotionTemplate.HappyHour, PromotionKind.ItemDiscount, ezu.ML(), ezu.Ml(), ezu.MM(),
             new PromotionDefinitionDto
             {
-                Name = ezu.ML(), Template = PromotionTemplate.HappyHour, Kind = PromotionKind.BuyN,
+                Name = ezu.ML(), Template = PromotionTemplate.HappyHour, Kind = PromotionKind.ItemDiscount,
                 RewardKind = PromotionRewardKind.Percent, RewardValue = 20,
                 Target = new PromotionTargetDto(),
                 Schedule = new PromotionScheduleDto
@@ -32,51 +32,51 @@ public static class PromotionTemplates
                 },
             }, Channels),
 
-        new(PromotionTemplate.OpenDayDiscount, PromotionKind.BuyN, ezu.Mm(), ezu.MN(), ezu.Mn(),
+        new(PromotionTemplate.ProductDiscount, PromotionKind.ItemDiscount, ezu.Mm(), ezu.MN(), ezu.Mn(),
             new PromotionDefinitionDto
             {
-                Name = ezu.MO(), Template = PromotionTemplate.OpenDayDiscount, Kind = PromotionKind.BuyN,
+                Name = ezu.MO(), Template = PromotionTemplate.ProductDiscount, Kind = PromotionKind.ItemDiscount,
                 RewardKind = PromotionRewardKind.Percent, RewardValue = 10,
                 Target = new PromotionTargetDto(),
             }, Channels),
 
-        new(PromotionTemplate.Combo, PromotionKind.Bundle, ezu.Mo(), ezu.MP(), ezu.Mp(),
+        new(PromotionTemplate.Bundle, PromotionKind.Bundle, ezu.Mo(), ezu.MP(), ezu.Mp(),
             new PromotionDefinitionDto
             {
-                Name = ezu.kf(), Template = PromotionTemplate.Combo, Kind = PromotionKind.Bundle,
-                RewardKind = PromotionRewardKind.SpecialPrice, RewardValue = 250,
+                Name = ezu.kf(), Template = PromotionTemplate.Bundle, Kind = PromotionKind.Bundle,
+                RewardKind = PromotionRewardKind.FixedPrice, RewardValue = 250,
                 Components = [new BundleComponentDto { Label = ezu.MQ() }, new BundleComponentDto { Label = ezu.Mq() }],
             }, Channels),
 
-        new(PromotionTemplate.Tasting, PromotionKind.BuyXPayY, ezu.MR(), ezu.Mr(), ezu.MS(),
+        new(PromotionTemplate.BuyXPayY, PromotionKind.BuyXPayY, ezu.MR(), ezu.Mr(), ezu.MS(),
             new PromotionDefinitionDto
             {
-                Name = ezu.Ms(), Template = PromotionTemplate.Tasting, Kind = PromotionKind.BuyXPayY,
+                Name = ezu.Ms(), Template = PromotionTemplate.BuyXPayY, Kind = PromotionKind.BuyXPayY,
                 Target = new PromotionTargetDto(),
                 BuyQuantity = 3, PayQuantity = 2,
             }, Channels),
 
-        new(PromotionTemplate.BuyAndGet, PromotionKind.BuyAndGet, ezu.MT(), ezu.Mt(), ezu.MU(),
+        new(PromotionTemplate.Gift, PromotionKind.BuyXGetY, ezu.MT(), ezu.Mt(), ezu.MU(),
             new PromotionDefinitionDto
             {
-                Name = ezu.Mu(), Template = PromotionTemplate.BuyAndGet, Kind = PromotionKind.BuyAndGet,
+                Name = ezu.Mu(), Template = PromotionTemplate.Gift, Kind = PromotionKind.BuyXGetY,
                 Target = new PromotionTargetDto(),
-                BuyQuantity = 2, GiftQuantity = 1, GiftSelection = GiftSelection.SelectedCatalog,
+                BuyQuantity = 2, GiftQuantity = 1, GiftSelection = GiftSelection.Cheapest,
                 AutoAddGift = true,
             }, Channels),
 
-        new(PromotionTemplate.SecondForHalf, PromotionKind.Nth, ezu.MV(), ezu.Mv(), ezu.MW(),
+        new(PromotionTemplate.NthItem, PromotionKind.NthItemDiscount, ezu.MV(), ezu.Mv(), ezu.MW(),
             new PromotionDefinitionDto
             {
-                Name = ezu.Mw(), Template = PromotionTemplate.SecondForHalf, Kind = PromotionKind.Nth,
+                Name = ezu.Mw(), Template = PromotionTemplate.NthItem, Kind = PromotionKind.NthItemDiscount,
                 Target = new PromotionTargetDto(), NthItem = 2,
                 RewardKind = PromotionRewardKind.Percent, RewardValue = 50,
             }, Channels),
 
-        new(PromotionTemplate.EndOfDay, PromotionKind.Clearance, ezu.MX(), ezu.Mx(), ezu.MY(),
+        new(PromotionTemplate.BasketThreshold, PromotionKind.BasketDiscount, ezu.MX(), ezu.Mx(), ezu.MY(),
             new PromotionDefinitionDto
             {
-                Name = ezu.My(), Template = PromotionTemplate.EndOfDay, Kind = PromotionKind.Clearance,
+                Name = ezu.My(), Template = PromotionTemplate.BasketThreshold, Kind = PromotionKind.BasketDiscount,
                 Tiers =
                 [
                     new BasketTierDto { Threshold = 500m, Kind = PromotionRewardKind.Percent, Value = 5 },
@@ -84,40 +84,40 @@ public static class PromotionTemplates
                 ],
             }, [ezu.MI(), ezu.MZ(), ezu.MJ(), ezu.Mj(), ezu.MK(), ezu.Mk()]),
 
-        new(PromotionTemplate.CouponBasket, PromotionKind.Clearance, ezu.Mz(), ezu.mA(), ezu.ma(),
+        new(PromotionTemplate.Coupon, PromotionKind.BasketDiscount, ezu.Mz(), ezu.mA(), ezu.ma(),
             new PromotionDefinitionDto
             {
-                Name = ezu.mB(), Template = PromotionTemplate.CouponBasket, Kind = PromotionKind.Clearance,
+                Name = ezu.mB(), Template = PromotionTemplate.Coupon, Kind = PromotionKind.BasketDiscount,
                 RequiresCoupon = true,
                 Tiers = [ new BasketTierDto { Threshold = 0m, Kind = PromotionRewardKind.Amount, Value = 50 } ],
             }, [ezu.MI(), ezu.ls(), ezu.mb(), ezu.mC(), ezu.MK(), ezu.Mk()]),
 
-        new(PromotionTemplate.StaffParticipation, PromotionKind.BuyN, ezu.mc(), ezu.mD(), ezu.md(),
+        new(PromotionTemplate.StaffDiscount, PromotionKind.ItemDiscount, ezu.mc(), ezu.mD(), ezu.md(),
             new PromotionDefinitionDto
             {
-                Name = ezu.mc(), Template = PromotionTemplate.StaffParticipation, Kind = PromotionKind.BuyN,
+                Name = ezu.mc(), Template = PromotionTemplate.StaffDiscount, Kind = PromotionKind.ItemDiscount,
                 RequiresStaff = true,
                 RewardKind = PromotionRewardKind.Percent, RewardValue = 50,
                 StaffDailyLimitAmount = 300m, StaffDailyLimitCount = 1,
                 Target = new PromotionTargetDto { AllProducts = true },
-                Stacking = PromotionStacking.StackAll,
+                Stacking = PromotionStacking.Stackable,
             }, Channels),
 
-        new(PromotionTemplate.LoyaltyPrice, PromotionKind.BuyN, ezu.mE(), ezu.me(), ezu.mF(),
+        new(PromotionTemplate.MemberDiscount, PromotionKind.ItemDiscount, ezu.mE(), ezu.me(), ezu.mF(),
             new PromotionDefinitionDto
             {
-                Name = ezu.mf(), Template = PromotionTemplate.LoyaltyPrice, Kind = PromotionKind.BuyN,
+                Name = ezu.mf(), Template = PromotionTemplate.MemberDiscount, Kind = PromotionKind.ItemDiscount,
                 RequiresLoyaltyMember = true,
                 RewardKind = PromotionRewardKind.Percent, RewardValue = 15,
                 Target = new PromotionTargetDto(),
             }, Channels),
 
-        new(PromotionTemplate.WelcomeDiscount, PromotionKind.Clearance, ezu.mG(), ezu.mg(), ezu.mH(),
+        new(PromotionTemplate.CustomerDiscount, PromotionKind.BasketDiscount, ezu.mG(), ezu.mg(), ezu.mH(),
             new PromotionDefinitionDto
             {
-                Name = ezu.mh(), Template = PromotionTemplate.WelcomeDiscount, Kind = PromotionKind.Clearance,
+                Name = ezu.mh(), Template = PromotionTemplate.CustomerDiscount, Kind = PromotionKind.BasketDiscount,
                 RequiresCustomer = true, FirstOrderOnly = true,
-                Channels = [OrderType.Dine],
+                Channels = [OrderType.DineIn],
                 Tiers = [ new BasketTierDto { Threshold = 0m, Kind = PromotionRewardKind.Percent, Value = 10 } ],
             }, Channels),
     ];

@@ -1,3 +1,4 @@
+using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Promotions;
 using Galvotec.Pos.Data;
@@ -92,7 +93,7 @@ public sealed class PromotionsQrMenuSource : IQrMenuCampaignSource
         // Only rules whose effect is known from one line price qualify: any coupon, customer,
         // staff, basket threshold or usage cap would depend on the real order.
         if (!r.IsActive
-            || r.Kind != PromotionKind.LinePrice
+            || r.Kind != PromotionKind.ItemDiscount
             || r.RequiresCoupon || r.RequiresStaff || r.RequiresLoyaltyMember || r.RequiresCustomer || r.FirstOrderOnly
             || r.MinimumOrderAmount is > 0m      // sepet esigi — istemci tutari bilmez
             || r.MaxUsesPerDay.HasValue

@@ -15,16 +15,16 @@ public sealed partial class PurchasingService
     // -------------------------------------------------------------------------------
 
     /// <summary>Builds the re-order suggestion lines from the forecast of every purchase row.</summary>
-    private async Task<(DateOnly AsOf, PurchaseAssistantSettings Settings, List<SuggestionLine> Lines)>
+    private async Task<(DateOnly AsOf, PurchaseAssistantSettings Settings, List<SuggestionCandidate> Lines)>
         BuildSuggestionLinesAsync(int? horizonDays, CancellationToken ct)
     {
-        var rows = await BuildPurchaseRowsAsync(null, 1, ct);
-        var suggestions = new List<SuggestionLine>(rows.Items.Count);
+        var rows = await LoadAsync(null, 1, ct);
+        var suggestions = new List<SuggestionCandidate>(rows.Items.Count);
         foreach (var row in rows.Items)
         {
-            var (forecast, pack, record) = Resolve(row, rows, horizonDays, 1);
+            var (forecast, pack, record) = Forecast(row, rows, horizonDays, 1);
             var suggestion = forecast.Suggestion;
-            var unitCost = UnitCostFor(row, record);
+            var unitCost = HeadlineCost(row, record);
             decimal quantity;
             StockUnit? unit;
             Guid? conversionId;
@@ -78,7 +78,7 @@ public sealed partial class PurchasingService
                 unitCode,
                 estimatedUnitCost,
                 record?.VatRate);
-            suggestions.Add(new SuggestionLine(line, row.Item.DefaultWarehouseId, record?.WarehouseId));
+            suggestions.Add(new SuggestionCandidate(line, row.Item.DefaultWarehouseId, record?.WarehouseId));
         }
         return (rows.AsOf, rows.Settings, suggestions);
     }
@@ -94,25 +94,25 @@ public sealed partial class PurchasingService
     public async Task<IReadOnlyList<PurchaseDraftDto>> CreateDraftsAsync(
         CreatePurchaseDraftsRequest r, CancellationToken ct)
     {
-        var op = await ops.CreateAsync(nameof(CreateDraftsAsync), false, ct);
-        op.Require(Permission.Procurement);
+        var op = await contexts.CreateAsync(nameof(CreateDraftsAsync), false, ct);
+        op.Require(Permission.StockManage);
         // With no warehouse in the request the default one is used; none at all stops the order.
         var warehouseId = r.WarehouseId
-            ?? await biz.Warehouses.Where(static w => w.IsDefault).Select(static w => (Guid?)w.Id)
+            ?? await db.Warehouses.Where(static w => w.IsDefault).Select(static w => (Guid?)w.Id)
                 .FirstOrDefaultAsync(ct)
             ?? throw new DomainException("Nema podrazumevanog skladišta — poruka nije sačlanjena.");
-        await AssertUsableWarehouseAsync(warehouseId, ct);
+        await RequireWarehouse(warehouseId, ct);
 
         var itemIds = r.Lines.Select(static l => l.StockItemId).ToArray();
-        var items = await LoadTrackedItemsAsync(itemIds, ct);
+        var items = await LoadStockItemsAsync(itemIds, ct);
         var supplierIds = r.Lines.Select(static l => l.SupplierId).ToArray();
         var suppliers = await LoadSupplierNamesAsync(supplierIds, ct);
-        var settings = await SettingsAsync(ct);
-        var asOf = await days.GetBusinessDateAsync(biz, ct);
+        var settings = await LoadSettingsAsync(ct);
+        var asOf = await clock.GetBusinessDateAsync(db, ct);
         var drafts = new List<PurchaseDraft>();
         // Numbers are handed out consecutively from one starting value, so an order with three
         // supplier groups takes three numbers in a row.
-        var number = await NextDraftNumberAsync(ct);
+        var number = await NextNoAsync(ct);
 
         // Lines group by supplier id; only lines without one group by their trimmed free-text
         // name, so two unregistered suppliers get separate drafts while a named line with an id
@@ -136,17 +136,17 @@ public sealed partial class PurchasingService
         }
 
         // Drafts are added to the context before persisting so every group is written together.
-        biz.AddRange(drafts);
-        await PersistDraftsAsync(drafts, ct);
+        db.AddRange(drafts);
+        await db.SaveChangesAsync(ct);
         // Signals other views that purchasing data changed.
-        changes.Bump();
+        cacheVersion.Bump();
 
-        // Names are reloaded after saving so the returned drafts show current supplier names.
-        var names = await LoadAllSupplierNamesAsync(ct);
-        var showCost = op.Has(Permission.Procurement);
+        // Warehouse names are loaded after saving for the returned drafts.
+        var names = await LoadWarehouseNamesAsync(ct);
+        var showCost = op.Has(Permission.StockManage);
         var dtos = new List<PurchaseDraftDto>();
         foreach (var draft in drafts)
-            dtos.Add(await ToDtoAsync(draft, names, items, showCost, ct));
+            dtos.Add(await ToDraftDtoAsync(draft, items, names, showCost, ct));
         return dtos;
     }
 }

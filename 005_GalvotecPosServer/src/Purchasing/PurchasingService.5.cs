@@ -4,6 +4,7 @@ using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Core.Inventory.Forecast;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Server.Inventory;
+using Galvotec.Pos.Server.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Purchasing;
@@ -16,34 +17,23 @@ public sealed partial class PurchasingService
         // An inactive warehouse is rejected in the same way as one that does not exist.
         var location = await this.db.Warehouses.AnyAsync(
             w => w.Id == id && w.IsActive, ct);
-        if (!location) throw new DomainException(PurchasingKeys.pos_purchasing_need_location);
+        if (!location) throw new DomainException("stock_warehouse_invalid");
     }
 
-    private async Task<IReadOnlyList<PurchaseDraftSummaryDto>> ListDrafts(
-        PurchaseDraftStatus? status, CancellationToken ct)
-    {
-        // Only the newest 100 drafts are listed, and a null status matches every status.
-        var drafts = await this.db.Set<PurchaseDraft>().AsNoTracking()
-            .Where(d => status == null || d.Status == status)
-            .OrderByDescending(d => d.CreatedAtUtc).Take(100).ToListAsync(ct);
-        var names = await this.B(ct);
-        return drafts.Select(d => PurchasingMapping.ToSummary(d, names)).ToList();
-    }
-
-    private async Task<PurchaseDraftDto> GetDraft(Guid id, CancellationToken ct)
+    public async Task<PurchaseDraftDto> GetDraftAsync(Guid id, CancellationToken ct)
     {
         var draft = await this.db.Set<PurchaseDraft>().AsNoTracking().Include(d => d.Lines)
             .FirstOrDefaultAsync(d => d.Id == id, ct)
-            ?? throw new NotFoundException(PurchasingKeys.pos_purchasing_not_found, id);
+            ?? throw new NotFoundException(OperationCodes.PurchaseNotFound, id);
         // Each distinct item is loaded once, even when several lines share a stock item.
         var itemIds = draft.Lines.Select(l => l.StockItemId).Distinct().ToList();
         var items = await this.db.StockItems.AsNoTracking()
             .Where(i => itemIds.Contains(i.Id))
             .ToDictionaryAsync(i => i.Id, ct);
-        var op = await this.ops.CreateAsync(PurchasingKeys.pos_purchasing_draft_view, false, ct);
-        var names = await this.B(ct);
+        var op = await this.contexts.CreateAsync(OperationCodes.PurchaseView, false, ct);
+        var names = await this.LoadWarehouseNamesAsync(ct);
         // Cost prices are mapped only when the current operator holds the PriceCost permission.
-        return await this.MapDraft(draft, names, items, op.Has(Permission.PriceCost), ct);
+        return await this.ToDraftDtoAsync(draft, items, names, op.Has(Permission.StockManage), ct);
     }
 
     /// <summary>
@@ -51,17 +41,17 @@ public sealed partial class PurchasingService
     /// Чиста проекция: нищо не се пише.
     /// `days == null` — 60 дни; иначе 7..120.
     /// </summary>
-    private async Task<PurchaseInsightDto> PurchaseInsight(
+    public async Task<PurchaseInsightDto> InsightAsync(
         Guid stockItemId, int? days, CancellationToken ct)
     {
         // A missing window means 60 days, and any given value is kept within 7..120, so 3 becomes
         // 7 and 200 becomes 120.
         var days0 = Math.Clamp(days ?? 60, 7, 120);
-        var profile = await this.LoadProfile(stockItemId, days0, ct);
+        var profile = await this.LoadAsync(stockItemId, days0, ct);
         // The profile is loaded for one stock item, so its first row is that item, and an item
         // with no row is reported as not found.
         var row = profile.Items.FirstOrDefault()
-            ?? throw new NotFoundException(PurchasingKeys.pos_purchasing_not_found, stockItemId);
+            ?? throw new NotFoundException(OperationCodes.StockItemNotFound, stockItemId);
         // Only the forecast and the last purchase are used here, and the last purchase may be
         // null, so the supplier and price fields below stay optional.
         var (forecast, _, last) = Forecast(row, profile, null, days0);
@@ -74,10 +64,11 @@ public sealed partial class PurchasingService
             item.MinQuantity,
             InventoryAnalytics.Status(row.OnHand, item.MinQuantity),
             profile.AsOf, last?.SupplierId, last?.SupplierName,
-            statistics.LastPurchases.Select(p => new PurchaseHistoryDto(p.Day, p.Quantity, p.UnitCost,
-                p.SupplierId, p.SupplierName, p.PurchaseNumber)).ToList(),
-            Window(statistics.Last15), Window(statistics.Last30),
-            statistics.Series.Select(p => new ConsumptionPointDto(p.Day, p.Consumed)).ToList(),
+            statistics.LastPurchases.Select(p => new PurchaseHistoryDto(p.Purchase.Date, p.Purchase.DocumentCode ?? string.Empty,
+                p.Purchase.SupplierId, p.Purchase.SupplierName ?? string.Empty, p.Purchase.EnteredQuantity, p.Purchase.UnitLabel,
+                p.Purchase.StockQuantity, p.Purchase.UnitPrice, p.Purchase.UnitCost, p.Purchase.VatRate, p.PriceChangePercent)).ToList(),
+            ToConsumptionWindowDto(statistics.Last15), ToConsumptionWindowDto(statistics.Last30),
+            statistics.Series.Select(p => new ConsumptionPointDto(p.Date, p.Sales, p.Comp, p.Waste, p.Demand, p.Observed, p.LastYearDemand)).ToList(),
             statistics.RhythmDays, statistics.PurchaseDayCount, statistics.TypicalPurchaseQuantity,
             statistics.EstimatedDepletionDate, statistics.DaysOfCover,
             new DemandForecastDto(demand.DailyLevel, demand.DailyStdDev,
@@ -85,10 +76,10 @@ public sealed partial class PurchasingService
                 demand.SeasonFactorAhead, demand.SeasonFactorRecent,
                 demand.SeasonMultiplier, demand.SeasonApplied, demand.ClippedDays,
                 statistics.HistoryDays),
-            Suggestion(forecast.Suggestion, statistics.RhythmDays, PriceReference(row, last)));
+            ToDto(forecast.Suggestion, statistics.RhythmDays, HeadlineCost(row, last)));
     }
 
-    private async Task<long> MaxSyncId(CancellationToken ct)
+    private async Task<long> PurchaseContextVersionAsync(CancellationToken ct)
     {
         // Any other provider returns 0 without querying, since the raw SQL below is written for
         // SQL Server and names the dbo schema.
@@ -97,9 +88,8 @@ public sealed partial class PurchasingService
             return 0;
         var values = await Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions
             .SqlQueryRaw<long>(this.db.Database, """
-                SELECT MAX(m.SyncId)
+                SELECT MAX(m.Sequence)
                 FROM dbo.StockMovements m
-                WHERE m.SyncId IS NOT NULL
                 """)
             .ToListAsync(ct);
         // MAX over no rows gives one NULL row, which comes back as 0 here, the same value as a

@@ -21,7 +21,7 @@ public sealed partial class PurchasingService
             // The contract and core status enums are separate types; the cast through int requires
             // their numeric values to stay aligned, or the filter silently matches the wrong
             // status.
-            query = query.Where(d => d.Status == (Galvotec.Pos.Core.Inventory.Forecast.PurchaseDraftStatus)(int)s);
+            query = query.Where(d => d.Status == s);
         }
 
         // Ordering before Take makes the 200 the newest drafts.
@@ -31,8 +31,14 @@ public sealed partial class PurchasingService
             .AsSplitQuery()
             .ToListAsync(ct);
 
-        var names = await LoadUserNamesAsync(ct);
+        var names = await LoadWarehouseNamesAsync(ct);
 
         return drafts.Select(d => MapDraftSummary(d, names)).ToList();
     }
+
+    /// <summary>Liste satırı; depo adı toplu çözülmüş adlardan gelir.</summary>
+    private static PurchaseDraftSummaryDto MapDraftSummary(PurchaseDraft d, IReadOnlyDictionary<Guid, string> warehouses)
+        => new(d.Id, d.Code, d.Status, d.BusinessDate, d.CreatedAt, d.CreatedByName, d.SupplierName ?? string.Empty,
+            warehouses.GetValueOrDefault(d.WarehouseId, "?"), d.Lines.Count, d.NetTotal, d.PostedDocumentCode ?? string.Empty,
+            d.SlipNo, d.SentAt, d.ReceivedAt, d.ExpectedDate, Galvotec.Pos.Core.Common.MoneyMath.Round(d.NetTotal + d.VatTotal));
 }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Galvotec.Pos.Core.Inventory;
+using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Core.Inventory.Forecast;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Purchasing;
@@ -14,19 +15,19 @@ public sealed partial class PurchasingService
     /// business date. seriesDays widens the recent and year-ago windows but never shrinks them
     /// below their minimums.
     /// </summary>
-    public async Task<PurchasingData> LoadAsync(
+    private async Task<GoodsSnapshotKey> LoadAsync(
         Guid? singleItem, int seriesDays, CancellationToken ct)
     {
         // Refresh the materialized consumption table first — the forecast
         // data below depends on it.
-        var refreshed = await ConsumptionSummary.RefreshAsync(_pos, ct);
-        var asOf = await _opt.GetBusinessDateAsync(_pos, ct);
-        var settings = await GetSettingsAsync(ct);
+        var refreshed = await ConsumptionSummary.RefreshAsync(db, ct);
+        var asOf = await clock.GetBusinessDateAsync(db, ct);
+        var settings = await LoadSettingsAsync(ct);
         var incWaste = settings.IncludeWasteInDemand;
 
         // AsNoTracking: a read-only forecast must not grow the change
         // tracker with thousands of snapshot rows.
-        IQueryable<StockItem> itemQ = _pos.StockItems.AsNoTracking()
+        IQueryable<StockItem> itemQ = db.StockItems.AsNoTracking()
             .Include(i => i.Conversions);
         // A single-item request skips the IsActive filter, so an inactive item can still be loaded
         // by id.
@@ -38,7 +39,7 @@ public sealed partial class PurchasingService
 
         // Per-item lifetime totals: net quantity and the first day with
         // recorded consumption.
-        var consQ = _pos.Set<StockDailyConsumption>().AsNoTracking();
+        var consQ = db.Set<StockDailyConsumption>().AsNoTracking();
         // consQ is reused by the totals, year-demand and daily queries below, so this filter
         // narrows all three.
         if (singleItem is { } sid) consQ = consQ.Where(d => d.StockItemId == sid);
@@ -108,12 +109,12 @@ public sealed partial class PurchasingService
         var purchaseFrom = asOf.AddDays(-400);
         // Reversed documents and documents not yet printed are excluded. The null check on
         // singleItem is evaluated in SQL, so one query serves both modes.
-        var purchaseRows = await _pos.StockDocumentLines.AsNoTracking()
-            .Join(_pos.StockDocuments.AsNoTracking(),
+        var purchaseRows = await db.StockDocumentLines.AsNoTracking()
+            .Join(db.StockDocuments.AsNoTracking(),
                 l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
             .Where(x =>
                 x.d.Type == StockDocumentType.Purchase &&
-                x.d.Status == DocumentStatus.Printed && x.d.ReversalOfId == null &&
+                x.d.Status == StockDocumentStatus.Posted && x.d.ReversalOfId == null &&
                 x.d.BusinessDate >= purchaseFrom &&
                 (singleItem == null || x.l.StockItemId == singleItem))
             .Select(x => new
@@ -134,31 +135,38 @@ public sealed partial class PurchasingService
                         l.BusinessDate, l.Quantity, l.EnteredQuantity, l.UnitLabel,
                         l.ConversionId, l.EnteredUnit, l.SupplierId, l.SupplierName,
                         l.UnitPrice, l.UnitCost, l.VatRate,
-                        DocumentKey: $"{StockDocument.Prefix(StockDocumentType.Purchase)}/"
+                        DocumentCode: $"{StockDocument.Prefix(StockDocumentType.Purchase)}/"
                             + $"{l.No.ToString(CultureInfo.InvariantCulture)}",
                         WarehouseId: l.WarehouseId))
                     .ToList());
 
         // ----------------------------- in transit ---------------------------
-        var inTransit = await _pos.Set<PurchaseDraftLine>().AsNoTracking()
-            .Join(_pos.Set<PurchaseDraft>().AsNoTracking(),
+        var inTransit = await db.Set<PurchaseDraftLine>().AsNoTracking()
+            .Join(db.Set<PurchaseDraft>().AsNoTracking(),
                 l => l.DraftId, d => d.Id, (l, d) => new { l, d })
             .Where(x =>
-                (x.d.Status == PurchaseDraftStatus.Submitted ||
-                 x.d.Status == PurchaseDraftStatus.Reviewed ||
-                 x.d.Status == PurchaseDraftStatus.Approved) &&
+                (x.d.Status == PurchaseDraftStatus.Sent ||
+                 x.d.Status == PurchaseDraftStatus.Received) &&
                 (singleItem == null || x.l.StockItemId == singleItem))
             .GroupBy(x => x.l.StockItemId, x => x.l)
             .Select(g => new { Key = g.Key, Qty = g.Sum(l => l.StockQuantity) })
             .ToDictionaryAsync(x => x.Key, x => x.Qty, ct);
 
+        // On hand is the item's net lifetime consumption total; the history starts at its first
+        // recorded day.
         var rows = items
-            .Select(it => BuildRow(it, settings))
+            .Select(it => new GoodsSnapshot(it,
+                totals.TryGetValue(it.Id, out var total) ? total.Net : 0m,
+                inTransit.GetValueOrDefault(it.Id),
+                total?.First,
+                dailyByItem.GetValueOrDefault(it.Id) ?? [],
+                yearDemand.GetValueOrDefault(it.Id),
+                purchasesByItem.GetValueOrDefault(it.Id) ?? []))
             .ToList();
 
         // refreshed is passed through so callers can tell whether the consumption table was
         // rebuilt during this load.
-        var data = new PurchasingData(asOf, refreshed, settings, rows);
+        var data = new GoodsSnapshotKey(asOf, refreshed, settings, rows);
         return data;
     }
 }

@@ -13,7 +13,7 @@ public sealed partial class PurchasingService
 {
     public async Task<PurchaseDraft> DraftGetAsync(Guid id, CancellationToken ct)
     {
-        var d = await _db.Set<PurchaseDraft>()
+        var d = await db.Set<PurchaseDraft>()
             .Include(x => x.Lines)
             .FirstOrDefaultAsync(x => x.Id == id, ct);
         // A missing draft throws rather than returning null.
@@ -22,7 +22,7 @@ public sealed partial class PurchasingService
 
     private async Task<int> NextNoAsync(CancellationToken ct)
     {
-        var q = await _db.Set<PurchaseDraft>()
+        var q = await db.Set<PurchaseDraft>()
             .MaxAsync(a => (int?)a.No, ct);
         // MaxAsync over an empty table returns null through the int? cast, so the first draft gets
         // 1; without the cast it would throw. Two concurrent callers can read the same max.
@@ -34,7 +34,7 @@ public sealed partial class PurchasingService
         // Distinct keeps the IN list short; ToDictionaryAsync needs unique keys, and ids with no
         // stock item are simply absent from the result.
         var list = ids.Distinct().ToList();
-        return await _db.StockItems.AsNoTracking()
+        return await db.StockItems.AsNoTracking()
             .Include(i => i.Conversions)
             .Where(x => list.Contains(x.Id))
             .ToDictionaryAsync(i => i.Id, ct);

@@ -25,9 +25,9 @@ public sealed partial class PurchasingService
     private async Task<PurchaseDraftDto> MutateDraftAsync(
         Guid id, string operation, Action<PurchaseDraft, OpContext> apply, CancellationToken ct)
     {
-        var op = await this.opScope.CreateAsync(operation, false, ct);
-        op.Require(Permission.PurchasingWrite);
-        var draft = await this.LoadDraftAsync(id, ct);
+        var op = await this.contexts.CreateAsync(operation, false, ct);
+        op.Require(Permission.StockManage);
+        var draft = await this.DraftGetAsync(id, ct);
         // The callback changes the tracked draft in place before one save, so a throw inside it
         // leaves nothing saved and the cache version unchanged.
         apply(draft, op);

@@ -3,6 +3,7 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Inventory;
 using Galvotec.Pos.Core.Inventory.Forecast;
 using Galvotec.Pos.Core.Security;
+using Galvotec.Pos.Server.Inventory;
 using Galvotec.Pos.Server.Services;
 using Microsoft.EntityFrameworkCore;
 
@@ -14,10 +15,10 @@ public sealed partial class PurchasingService
     /// Satın alma asistanı ayarlarını kaydeder. Yalnızca Yönetici (settings_manage).
     /// Tedarikçi teslim süreleri tek istekte eksiksiz gönderilmeli (liste belgesidir).
     /// </summary>
-    public async Task<PurchaseAssistantSettingsDto> SaveAssistantSettingsAsync(
+    public async Task<PurchaseAssistantSettingsDto> SaveSettingsAsync(
         PurchaseAssistantSettingsRequest r, CancellationToken ct)
     {
-        (await authorizer.CreateAsync(aua.ezu.aHy(), ct: ct)).Require(Permission.settings_manage);
+        (await contexts.CreateAsync(aua.ezu.aHy(), ct: ct)).Require(Permission.ManageSettings);
 
         // Tedarikçi bütünlüğü: her istekteki SupplierId gerçek bir tedarikçi olmalı.
         var ids = r.SupplierLeadTimes.Select(s => s.SupplierId).Distinct().ToList();
@@ -25,7 +26,7 @@ public sealed partial class PurchasingService
         // ToDictionary would otherwise throw on a repeated key.
         if (ids.Count != r.SupplierLeadTimes.Count)
             throw new DomainException(aua.ezu.gZ());
-        var existing = await fiscalDb.Suppliers.Where(s => ids.Contains(s.Id))
+        var existing = await db.Suppliers.Where(s => ids.Contains(s.Id))
             .Select(s => s.Id).ToListAsync(ct);
         // Any id with no matching supplier fails the whole save, and the exception carries the
         // first missing id, so nothing is written for a partly valid list.
@@ -34,11 +35,11 @@ public sealed partial class PurchasingService
 
         // Settings are kept as a single row; the first save inserts it from the defaults and later
         // saves update the same row.
-        var s = await fiscalDb.Set<PurchaseAssistantSettings>().FirstOrDefaultAsync(ct);
+        var s = await db.Set<PurchaseAssistantSettings>().FirstOrDefaultAsync(ct);
         if (s is null)
         {
             s = PurchaseAssistantSettings.CreateDefault();
-            fiscalDb.Add(s);
+            db.Add(s);
         }
 
         // The request list replaces the stored lead times as a whole, so an empty list leaves no
@@ -46,11 +47,11 @@ public sealed partial class PurchasingService
         var leadTimes = r.SupplierLeadTimes.ToDictionary(x => x.SupplierId, x => x.LeadTimeDays);
         s.Update(r.DefaultLeadTimeDays, r.DefaultCoverageDays, r.ServiceLevelPercent,
                  r.IncludeWasteInDemand, leadTimes);
-        await fiscalDb.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         // The bump runs only after SaveChangesAsync succeeds, so clients are notified only of
         // committed settings.
-        hub.Bump();
-        return await ToAssistantSettingsDtoAsync(s, ct);
+        cacheVersion.Bump();
+        return await ToSettingsDtoAsync(s, ct);
     }
 
     // Kayıt yoksa varsayılan ayarlar döner (salt okunur).
@@ -58,7 +59,7 @@ public sealed partial class PurchasingService
     {
         // AsNoTracking means changes to the returned object are never saved; the default instance
         // is not stored either.
-        return await fiscalDb.Set<PurchaseAssistantSettings>().AsNoTracking().FirstOrDefaultAsync(ct)
+        return await db.Set<PurchaseAssistantSettings>().AsNoTracking().FirstOrDefaultAsync(ct)
             ?? PurchaseAssistantSettings.CreateDefault();
     }
 
@@ -76,7 +77,7 @@ public sealed partial class PurchasingService
         if (list.Count == 0)
             return new Dictionary<Guid, string>();
 
-        return await fiscalDb.Suppliers.AsNoTracking()
+        return await db.Suppliers.AsNoTracking()
             .Where(x => list.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
     }
@@ -92,7 +93,7 @@ public sealed partial class PurchasingService
         string? supplierPhone = null;
         if (draft.SupplierId.HasValue)
         {
-            var supplier = await fiscalDb.Suppliers.AsNoTracking()
+            var supplier = await db.Suppliers.AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == draft.SupplierId.Value, ct);
             if (supplier is not null)
             {
@@ -103,7 +104,7 @@ public sealed partial class PurchasingService
             }
         }
 
-        var restaurantName = await fiscalDb.Settings.AsNoTracking()
+        var restaurantName = await db.Settings.AsNoTracking()
             .Select(x => x.RestaurantName)
             .FirstOrDefaultAsync(ct);
 
@@ -115,26 +116,11 @@ public sealed partial class PurchasingService
             draft.Note, draft.ExpectedDate, draft.NetTotal, draft.VatTotal, MoneyMath.Round(draft.NetTotal + draft.VatTotal),
             draft.PostedDocumentId, draft.PostedDocumentCode, draft.PostedAt, draft.CancelReason,
             draft.Lines.OrderBy(x => x.LineNo).Select(x => new PurchaseDraftLineDto(
-                x.Id, x.StockItemId, x.ItemName, x.Quantity, x.NetAmount, x.VatAmount,
-                x.GrossAmount, x.UnitPrice, x.VatRate, x.LineNo, x.StockMovementId, x.SourceText,
-                x.ProductCode, x.UnitOfMeasure, x.StockCode, x.LotNo, x.RawOcrText,
-                x.IsFreeLine, x.IsDuplicateInInvoice, x.UomFactor, x.ExpectedDate)).ToList(),
+                x.Id, x.LineNo, x.StockItemId, x.StockItemName, x.Quantity, InventoryMapping.ToDto(x.Unit), x.ConversionId,
+                x.UnitLabel, x.StockQuantity,
+                InventoryMapping.ToDto(items.GetValueOrDefault(x.StockItemId)?.Unit ?? Galvotec.Pos.Core.Inventory.StockUnit.Piece),
+                x.UnitPrice, x.VatRate, x.NetAmount, x.VatAmount, x.SuggestedStockQuantity, x.Reason ?? string.Empty)).ToList(),
             draft.SlipNo, draft.SentAt, draft.ReceivedAt,
             supplierTax, supplierPhone, null, restaurantName);
-    }
-
-    private async Task<PurchaseAssistantSettingsDto> ToAssistantSettingsDtoAsync(PurchaseAssistantSettings s, CancellationToken ct)
-    {
-        var lt = s.GetSupplierLeadTimes();
-        // A supplier deleted after saving keeps its lead time but gets the fallback name instead
-        // of failing.
-        var names = lt.Count == 0 ? new Dictionary<Guid, string>()
-            : await fiscalDb.Suppliers.AsNoTracking().Where(x => lt.Keys.Contains(x.Id))
-                .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
-        return new PurchaseAssistantSettingsDto(
-            s.DefaultLeadTimeDays, s.DefaultCoverageDays, s.ServiceLevelPercent,
-            s.IncludeWasteInDemand,
-            lt.Select(kvp => new SupplierLeadTimeOverrideDto(
-                kvp.Key, names.GetValueOrDefault(kvp.Key, aua.ezu.aAf), kvp.Value)).ToList());
     }
 }

@@ -50,21 +50,8 @@ public sealed partial class PurchasingService
         this.cacheVersion = version;
     }
 
-    private async Task<PurchaseAssistantSettings> LoadSettingsAsync(CancellationToken ct)
-    {
-        // Missing settings fall back to these text defaults: 3 lead days, 7 review days, 0.95
-        // service level, a 30-day horizon and 21 coverage days.
-        var map = await PurchaseAssistantSettings.LoadAsync(db, ct);
-        return new PurchaseAssistantSettings(
-            map.GetValueOrDefault(PurchaseAssistantSettings.KeyLeadTimeDays, "3"),
-            map.GetValueOrDefault(PurchaseAssistantSettings.KeyReviewDays, "7"),
-            map.GetValueOrDefault(PurchaseAssistantSettings.KeyServiceLevel, "0.95"),
-            map.GetValueOrDefault(PurchaseAssistantSettings.KeyForecastHorizonDays, "30"),
-            map.GetValueOrDefault(PurchaseAssistantSettings.KeyCoverageTargetDays, "21"));
-    }
-
     // The last purchase's package only counts if it still resolves on the item.
-    private static PackSize? ResolvePack(PurchaseSuggestionLine c)
+    private static PackSize? ResolvePack(GoodsSnapshot c)
     {
         // No last purchase, or one without a package conversion, means the forecast works in base
         // units.
@@ -83,7 +70,7 @@ public sealed partial class PurchasingService
     /// <summary>
     /// Latest date first; when several fall on the same day the higher document code decides.
     /// </summary>
-    private static PurchaseRecord? LastPurchase(PurchaseSuggestionLine c)
+    private static PurchaseRecord? LastPurchase(GoodsSnapshot c)
         => c.Purchases
             .OrderByDescending(p => p.Date)
             // Same-day purchases: the higher document code wins.
@@ -91,7 +78,7 @@ public sealed partial class PurchasingService
             .FirstOrDefault();
 
     private static (ItemForecast Forecast, PackSize? Pack, PurchaseRecord? LastPurchase) Forecast(
-        PurchaseSuggestionLine c, CalculatedSuggestions calc, int? reviewDaysOverride, int seriesDays)
+        GoodsSnapshot c, GoodsSnapshotKey calc, int? reviewDaysOverride, int seriesDays)
     {
         var pack = ResolvePack(c);
         var last = LastPurchase(c);
@@ -118,7 +105,7 @@ public sealed partial class PurchasingService
 
     // Best-guess net unit cost for a line: the last purchase, else the item's last or
     // average recorded cost.
-    private static decimal? HeadlineCost(PurchasingService.PurchaseSuggestionLine c, PurchaseRecord? last)
+    private static decimal? HeadlineCost(GoodsSnapshot c, PurchaseRecord? last)
         => last?.UnitCost is { } unitCost && unitCost > 0m
             ? last.UnitCost
             : c.Item.LastPurchaseCost > 0m
@@ -127,11 +114,11 @@ public sealed partial class PurchasingService
                     ? c.Item.AverageCost
                     : null;
 
-    private static PurchaseSuggestionDto ToDto(PurchaseSuggestion s, decimal? vatRate, decimal? unitCost)
-        => new(s.CoverageDays, s.LeadTimeDays, s.ReviewDays, vatRate,
+    private static PurchaseSuggestionDto ToDto(PurchaseSuggestion s, decimal? rhythmDays, decimal? unitCost)
+        => new(s.CoverageDays, s.LeadTimeDays, s.ReviewDays, rhythmDays,
             s.Need, s.SafetyStock, s.RawQuantity, s.SuggestedQuantity, s.SuggestedPacks,
             s.Pack?.ConversionId, s.Pack?.Label, s.Pack?.Factor, s.Confidence,
-            s.Notes.Select<Galvotec.Pos.Core.Inventory.Forecast.ForecastNote, Galvotec.Pos.Contracts.Purchasing.ForecastNote>(n => n).ToList(),
+            s.Notes,
             s.Reason,
             unitCost,
             unitCost.HasValue
@@ -164,7 +151,7 @@ public sealed partial class PurchasingService
             return cached;
         }
 
-        var all = await CalculateSuggestionsAsync(horizonDays, ct);
+        var all = await BuildSuggestionLinesAsync(horizonDays, ct);
         // Warehouse filter accepts a line whose default or last-used warehouse matches, so one
         // line can appear under several warehouse filters.
         var supplierGroups = all.Lines
@@ -191,7 +178,7 @@ public sealed partial class PurchasingService
                 // An empty or null supplier name is shown as the shared no-supplier label.
                 return new PurchaseSupplierGroupDto(
                     g.Key.SupplierId,
-                    string.IsNullOrEmpty(g.Key.Name) ? SupplyOptionRules.NoSupplier : g.Key.Name,
+                    string.IsNullOrEmpty(g.Key.Name) ? Strings.UnknownSupplier : g.Key.Name,
                     all.Settings.LeadTimeFor(g.Key.SupplierId), lines.Count, total, totalGross, lines);
             })
             .OrderBy(g => g.SupplierId is null) // suppliers first, unassigned last
@@ -207,7 +194,7 @@ public sealed partial class PurchasingService
             MoneyMath.Round(supplierGroups.Sum(g => g.EstimatedNetTotal)),
             MoneyMath.Round(supplierGroups.Sum(g => g.EstimatedGrossTotal)),
             supplierGroups);
-        cache.Set(cacheKey, result, sfu);
+        cache.Set(cacheKey, result, MarketProjectionTtl);
         return result;
     }
 
@@ -241,7 +228,7 @@ public sealed partial class PurchasingService
             s.AsOf,
             flat.Count,
             s.EstimatedNetTotal,
-            flat.Count(l => l.Status != Galvotec.Pos.Contracts.Inventory.StockLevelStatus.Healthy),
+            flat.Count(l => l.Status != Galvotec.Pos.Contracts.Inventory.StockLevelStatus.Ok),
             lines);
     }
 }

@@ -63,7 +63,7 @@ public sealed class QrMenuCategoryService
     public async Task<QrMenuCategoryDto> SetImageAsync(Guid id, QrMenuCategoryImageRequest r, CancellationToken ct)
     {
         var ctx = await _ops.CreateAsync("Cashier", false, ct);
-        ctx.Require(Permission.MenuManage);
+        ctx.Require(Permission.ManageMenu);
 
         var cat = await _db.Categories.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException("Kategori", id);
@@ -87,7 +87,7 @@ public sealed class QrMenuCategoryService
         // written, so a failed save leaves the old cloud copy queued for nothing.
         await _queue.EnqueueDeleteAsync(current.Image, ct);
 
-        // The new reference starts in Processing with the hash of the large image only; the cloud
+        // The new reference starts in Pending with the hash of the large image only; the cloud
         // URL and error stay unset until the queue fills them in.
         var meta = current with
         {
@@ -95,7 +95,7 @@ public sealed class QrMenuCategoryService
             {
                 Sha256 = QrMenuRoutes.Sha256Hex(big.Bytes),
                 ContentType = big.ContentType,
-                State = QrMenuImageState.Processing,
+                State = QrMenuImageState.Pending,
             },
         };
         await QrMenuFaz2Store.SaveCategoryAsync(_db, id, meta, ctx.Now, ctx.UserName, ct);
@@ -114,7 +114,7 @@ public sealed class QrMenuCategoryService
     public async Task RemoveImageAsync(Guid id, CancellationToken ct)
     {
         var ctx = await _ops.CreateAsync("Cashier", false, ct);
-        ctx.Require(Permission.MenuManage);
+        ctx.Require(Permission.ManageMenu);
 
         var current = await QrMenuFaz2Store.GetCategoryAsync(_db, id, ct);
         // Nothing stored means nothing to delete, queue or signal, so a repeated remove is a
@@ -145,9 +145,9 @@ public sealed class QrMenuCategoryService
         {
             var msg = img.Error switch
             {
-                QrImageSanitizer.TooLarge => maxBytes == ThumbMaxBytes ? $"Küçük görsel {ThumbMaxBytes / 1024} KB'ı geçemez." : $"Görsel {307200 / 1024} KB'ı geçemez.",
-                QrImageSanitizer.Empty => "Resim boş.",
-                QrImageSanitizer.TooSmall or QrImageSanitizer.TooFat => "Görsel en az 80x80, en fazla 1600px olmalı.",
+                QrImageError.TooLarge => maxBytes == ThumbMaxBytes ? $"Küçük görsel {ThumbMaxBytes / 1024} KB'ı geçemez." : $"Görsel {307200 / 1024} KB'ı geçemez.",
+                QrImageError.Empty => "Resim boş.",
+                QrImageError.TooManyPixels => "Görsel en az 80x80, en fazla 1600px olmalı.",
                 _ => "Görsel formatı uygun değil. JPEG, PNG veya WEBP yükleyin.",
             };
             throw new RequestValidationException(new() { [field] = new[] { msg } });

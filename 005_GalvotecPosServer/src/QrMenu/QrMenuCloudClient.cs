@@ -115,7 +115,7 @@ public sealed class QrMenuCloudClient(
     public async Task<QrMenuPublishResult> PublishAsync(byte[] body, CancellationToken ct)
     {
         // ?sha= → gövde hash'i imza kapsamında
-        using var request = CreateSigned(HttpMethod.Post, QrMenuRoutes.WithSha(QrMenuRoutes.Publish, body));
+        using var request = CreateSigned(HttpMethod.Post, QrMenuRoutes.WithSha(QrMenuRoutes.CloudPublish, body));
         request.Content = new ByteArrayContent(body);
         request.Content.Headers.ContentType =
             new System.Net.Http.Headers.MediaTypeHeaderValue("application/json") { CharSet = "" };
@@ -125,7 +125,7 @@ public sealed class QrMenuCloudClient(
     public async Task<QrMenuImageResult> UploadImageAsync(
         byte[] bytes, string contentType, CancellationToken ct)
     {
-        using var request = CreateSigned(HttpMethod.Post, QrMenuRoutes.WithSha(QrMenuRoutes.Images, bytes));
+        using var request = CreateSigned(HttpMethod.Post, QrMenuRoutes.WithSha(QrMenuRoutes.CloudImages, bytes));
         request.Content = new ByteArrayContent(bytes);
         request.Content.Headers.ContentType =
             new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
@@ -139,7 +139,7 @@ public sealed class QrMenuCloudClient(
         if (id.Length is < 8 or > 64 || !id.All(char.IsAsciiLetterOrDigit)) return;
         try
         {
-            using var request = CreateSigned(HttpMethod.Delete, QrMenuRoutes.Images + id);
+            using var request = CreateSigned(HttpMethod.Delete, QrMenuRoutes.CloudImages + "/" + id);
             // A delete may answer with no body; JsonElement with zero content length returns
             // default instead of failing to parse.
             await SendAsync<System.Text.Json.JsonElement>(request, ct);
@@ -154,14 +154,14 @@ public sealed class QrMenuCloudClient(
     public async Task<QrMenuSlugResult> CheckSlugAsync(string slug, CancellationToken ct)
     {
         // The slug is appended to the path as given, with no escaping here.
-        using var request = CreateSigned(HttpMethod.Get, QrMenuRoutes.Slug + slug);
+        using var request = CreateSigned(HttpMethod.Get, QrMenuRoutes.CloudSlug + "/" + slug);
         return (await SendAsync<QrMenuSlugResult>(request, ct))!;
     }
 
     public async Task<QrCloudRequestBatch> WaitRequestsAsync(CancellationToken ct)
     {
         // Bulut uzun-bekleme süresini kapsayan zaman aşımı
-        using var request = CreateSigned(HttpMethod.Get, QrMenuRoutes.Requests);
+        using var request = CreateSigned(HttpMethod.Get, QrMenuRoutes.CloudDevicePrefix + "requests");
         // A fixed 60 s bypasses the configured clamp so the wait outlasts the cloud's long-poll
         // hold.
         return (await SendAsync<QrCloudRequestBatch>(request, ct,
@@ -177,7 +177,7 @@ public sealed class QrMenuCloudClient(
             new QrCloudAckRequest { Updates = [.. updates] }, Json);
         // Gövde hash'i yolla birlikte imzalanır
         using var request = CreateSigned(HttpMethod.Post,
-            QrMenuRoutes.WithSha(QrMenuRoutes.Ack, body));
+            QrMenuRoutes.WithSha(QrMenuRoutes.CloudDevicePrefix + "requests/ack", body));
         request.Content = new ByteArrayContent(body);
         request.Content.Headers.ContentType =
             new System.Net.Http.Headers.MediaTypeHeaderValue("application/json") { CharSet = "" };
@@ -187,7 +187,7 @@ public sealed class QrMenuCloudClient(
     public async Task<QrCloudStats> GetStatsAsync(DateOnly from, CancellationToken ct)
     {
         using var request = CreateSigned(HttpMethod.Get,
-            $"{QrMenuRoutes.Stats}?from={from:yyyy-MM-dd}");
+            $"{QrMenuRoutes.CloudDevicePrefix}stats?from={from:yyyy-MM-dd}");
         return (await SendAsync<QrCloudStats>(request, ct))!;
     }
 }

@@ -9,7 +9,7 @@ namespace Galvotec.Pos.Server.QrMenu;
 
 /// <summary>
 /// QR menü özelliğinin admin endpoint'leri — grup lisans modülü, yazma işlemleri için
-/// yönetim yetkisi ve `Permission.QrMenu` izni ile korunur.
+/// yönetim yetkisi ve `Permission.ManageMenu` izni ile korunur.
 /// </summary>
 public static class QrMenuEndpoints
 {
@@ -21,12 +21,13 @@ public static class QrMenuEndpoints
     {
         // Every route below inherits these filters: validation, the QrMenu license module, manage
         // rights for writes and the QrMenu permission.
-        var group = app.MapGroup(QrMenuRoutes.Group)
-            .WithTags(QrMenuRoutes.Tag)
+        // The routes are the absolute paths the clients call (QrMenuRoutes), so the group adds no prefix.
+        var group = app.MapGroup("/")
+            .WithTags("QR Menü")
             .AddEndpointFilter<ValidationFilter>()
             .RequireLicenseModule(LicenseModule.QrMenu)
             .RequireManageForWrites()
-            .RequirePermission(Permission.QrMenu);
+            .RequirePermission(Permission.ManageMenu);
 
         group.MapGet(QrMenuRoutes.Status, async (QrMenuService s, CancellationToken ct) => await s.GetStatusAsync(ct))
             .WithSummary("QR menü özeti");
@@ -36,7 +37,7 @@ public static class QrMenuEndpoints
         group.MapGet(QrMenuRoutes.Settings, async (QrMenuService s, CancellationToken ct) => await s.GetSettingsAsync(ct));
         group.MapPut(QrMenuRoutes.Settings, async (QrMenuSettingsRequest r, QrMenuService s, CancellationToken ct) => await s.UpdateSettingsAsync(r, ct));
 
-        group.MapGet(QrMenuRoutes.Slug, async (string slug, QrMenuService s, CancellationToken ct) => await s.CheckSlugAsync(slug, ct))
+        group.MapGet(QrMenuRoutes.SlugCheck, async (string slug, QrMenuService s, CancellationToken ct) => await s.CheckSlugAsync(slug, ct))
             .WithSummary("Slug kullanılabilir mi");
         // Image reads are synchronous and take HttpContext so Image can set response headers
         // before returning the file.
@@ -46,16 +47,16 @@ public static class QrMenuEndpoints
         group.MapDelete(QrMenuRoutes.Logo, async (QrMenuService s, CancellationToken ct) => { await s.RemoveLogoAsync(ct); return Results.NoContent(); });
 
         group.MapGet(QrMenuRoutes.Products, async (QrMenuService s, CancellationToken ct) => await s.GetProductsAsync(ct));
-        group.MapPut(QrMenuRoutes.Product, async (Guid id, QrMenuProductRequest r, QrMenuService s, CancellationToken ct) => await s.UpdateProductAsync(id, r, ct));
+        group.MapPut(QrMenuRoutes.Products + "/{id:guid}", async (Guid id, QrMenuProductRequest r, QrMenuService s, CancellationToken ct) => await s.UpdateProductAsync(id, r, ct));
         // Only the SoldOut flag is taken from the request body; the product id comes from the
         // route.
-        group.MapPost(QrMenuRoutes.ProductSoldOut, async (Guid id, QrMenuSoldOutRequest r, QrMenuService s, CancellationToken ct) => await s.SetSoldOutAsync(id, r.SoldOut, ct))
+        group.MapPost(QrMenuRoutes.Products + "/{id:guid}/sold-out", async (Guid id, QrMenuSoldOutRequest r, QrMenuService s, CancellationToken ct) => await s.SetSoldOutAsync(id, r.SoldOut, ct))
             .WithSummary("+7 Tükendi işaretini aç/kapat (günlük davranan otomatik + global kullanıcı kilidi — bkz. impl. plan Karar 39)");
 
-        group.MapGet(QrMenuRoutes.ProductImage, (Guid id, QrMenuService s, HttpContext http) => Image(s.GetImage(id), http));
-        group.MapPut(QrMenuRoutes.ProductImage, async (Guid id, QrMenuImageUploadRequest r, QrMenuService s, CancellationToken ct) => await s.SetImageAsync(id, r, ct))
+        group.MapGet(QrMenuRoutes.Products + "/{id:guid}/image", (Guid id, QrMenuService s, HttpContext http) => Image(s.GetImage(id), http));
+        group.MapPut(QrMenuRoutes.Products + "/{id:guid}/image", async (Guid id, QrMenuImageUploadRequest r, QrMenuService s, CancellationToken ct) => await s.SetImageAsync(id, r, ct))
             .WithSummary("Ürün görselini ayarla (bağımsız yayın batch'i)");
-        group.MapDelete(QrMenuRoutes.ProductImage, async (Guid id, QrMenuService s, CancellationToken ct) => { await s.RemoveImageAsync(id, ct); return Results.NoContent(); });
+        group.MapDelete(QrMenuRoutes.Products + "/{id:guid}/image", async (Guid id, QrMenuService s, CancellationToken ct) => { await s.RemoveImageAsync(id, ct); return Results.NoContent(); });
 
         group.MapGet(QrMenuRoutes.Tables, async (QrMenuService s, CancellationToken ct) => await s.GetTablesAsync(ct))
             .WithSummary("Masa QR kodları");

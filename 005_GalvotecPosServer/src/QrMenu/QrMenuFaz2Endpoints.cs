@@ -20,30 +20,30 @@ public static class QrMenuFaz2Endpoints
         // this group.
         var g = app.MapGroup("/api/v1/qr-menu/requests").WithTags("QrRequests")
             .AddEndpointFilter<ValidationFilter>()
-            .RequireLicenseModule(LicenseModule.QrSelfSupport);
+            .RequireLicenseModule(LicenseModule.QrMenu);
 
         // Talep okuma/işleme yüzeyi — sipariş erişim yetkisi gerekir.
         g.MapGet("/", (QrRequestService s, CancellationToken ct) => s.ListAsync(ct))
-            .RequirePermission(Permission.OrderAccess).WithSummary("Aktif QR masa-talepleri");
+            .RequirePermission(Permission.OrderCreate).WithSummary("Aktif QR masa-talepleri");
         // A missing body becomes an empty request, so the service never receives null here.
         g.MapPost("/{id:guid}/accept", (Guid id, QrRequestAcceptRequest r, QrRequestService s, CancellationToken ct) =>
                 s.AcceptAsync(id, r ?? new QrRequestAcceptRequest(), ct))
-            .RequirePermission(Permission.OrderAccess).WithSummary("Talebi kabul et → sipariş + Messenger bildirimi");
+            .RequirePermission(Permission.OrderCreate).WithSummary("Talebi kabul et → sipariş + Messenger bildirimi");
         // A missing body is replaced the same way. Any required reason is left for the service to
         // enforce.
         g.MapPost("/{id:guid}/reject", (Guid id, QrRequestRejectRequest r, QrRequestService s, CancellationToken ct) =>
                 s.RejectAsync(id, r ?? new QrRequestRejectRequest(), ct))
-            .RequirePermission(Permission.OrderAccess).WithSummary("Talebi reddet (sebep zorunlu)");
+            .RequirePermission(Permission.OrderCreate).WithSummary("Talebi reddet (sebep zorunlu)");
         g.MapPost("/{id:guid}/seen", (Guid id, QrRequestService s, CancellationToken ct) => s.SeenAsync(id, ct))
-            .RequirePermission(Permission.OrderAccess).WithSummary("Talebi görüldü işaretle");
+            .RequirePermission(Permission.OrderCreate).WithSummary("Talebi görüldü işaretle");
 
         // Talep ayarları — okuma QR masa yönetimi yetkisiyle, yazma yalnız Manage.
         g.MapGet("/settings", (QrRequestService s, CancellationToken ct) => s.GetSettingsAsync(ct))
-            .RequirePermission(Permission.QrTableManagement);
+            .RequirePermission(Permission.ManageFloor);
         // Reading the settings needs only the table permission, but writing also requires Manage.
         g.MapPut("/settings", (QrRequestSettingsRequest r, QrRequestService s, CancellationToken ct) =>
                 s.UpdateSettingsAsync(r, ct))
-            .RequirePermission(Permission.QrTableManagement).RequireManageForWrites();
+            .RequirePermission(Permission.ManageFloor).RequireManageForWrites();
 
         // Menü istatistikleri — tarih aralığı (varsayılan son 30 gün) + saat aralığı + kategori;
         // "sonucu uygula" yalnız Manage.
@@ -67,19 +67,19 @@ public static class QrMenuFaz2Endpoints
                     ToHour = toHour is >= 0 and <= 24 ? toHour : null,
                 }, ct);
             })
-            .RequirePermission(Permission.SystemSettings).WithSummary("QR menü istatistikleri");
+            .RequirePermission(Permission.ManageSettings).WithSummary("QR menü istatistikleri");
         g.MapPost("/stats/apply", async (QrMenuApplyOrderRequest r, QrMenuStatsService s, CancellationToken ct) =>
             {
                 var n = await s.ApplyOrderAsync(r, ct);
                 // Replies with the number of items whose order was changed.
                 return Results.Ok(new { changed = n });
             })
-            .RequirePermission(Permission.QrTableManagement).RequireManageForWrites()
+            .RequirePermission(Permission.ManageFloor).RequireManageForWrites()
             .WithSummary("Ürün bütçesi sırasını kategori sırasına uygula");
 
         // Kategoriler — QR masa yönetimi yetkisi; fotoğraf yazma yalnız Manage.
         g.MapGet("/categories", (QrMenuCategoryService s, CancellationToken ct) => s.ListAsync(ct))
-            .RequirePermission(Permission.QrTableManagement);
+            .RequirePermission(Permission.ManageFloor);
         // Returns 404 when the category has no stored image.
         g.MapGet("/categories/{id:guid}/image", (Guid id, QrMenuCategoryService s, HttpContext http) =>
             {
@@ -89,12 +89,12 @@ public static class QrMenuFaz2Endpoints
                 // served for up to a minute.
                 http.Response.Headers.CacheControl = "public, max-age=60";
                 http.Response.Headers.XContentTypeOptions = "nosniff";
-                return Results.File(img.Value.Bytes, img.Value.Mime);
+                return Results.File(img.Value.Bytes, img.Value.ContentType);
             })
-            .RequirePermission(Permission.QrTableManagement);
+            .RequirePermission(Permission.ManageFloor);
         g.MapPut("/categories/{id:guid}/image", (Guid id, QrMenuCategoryImageRequest r, QrMenuCategoryService s, CancellationToken ct) =>
                 s.SetImageAsync(id, r, ct))
-            .RequirePermission(Permission.QrTableManagement).RequireManageForWrites()
+            .RequirePermission(Permission.ManageFloor).RequireManageForWrites()
             .WithSummary("Kategori fotoğrafı kırp/ölçekle → KVKK madde 3");
         g.MapDelete("/categories/{id:guid}/image", async (Guid id, QrMenuCategoryService s, CancellationToken ct) =>
             {
@@ -102,7 +102,7 @@ public static class QrMenuFaz2Endpoints
                 await s.RemoveImageAsync(id, ct);
                 return Results.NoContent();
             })
-            .RequirePermission(Permission.QrTableManagement).RequireManageForWrites();
+            .RequirePermission(Permission.ManageFloor).RequireManageForWrites();
     }
 
     public static IServiceCollection AddPosQrMenuFaz2(this IServiceCollection services)

@@ -75,7 +75,7 @@ public static class QrMenuFaz2Store
             {
                 // A blob that deserializes to null or throws JsonException leaves that category
                 // out of the map, so callers see default flags.
-                var meta = JsonSerializer.Deserialize<QrCategoryMeta>(row.ValueJson, QrMenuStore.Options);
+                var meta = JsonSerializer.Deserialize<QrCategoryMeta>(row.ValueJson, QrMenuStore.JsonOptions);
                 if (meta is not null) map[id] = meta;
             }
             catch (JsonException) { /* bozuk blob: atla, varsayılan kalır */ }
@@ -122,7 +122,7 @@ public static class QrMenuFaz2Store
         if (json is null) return null;
         try
         {
-            return JsonSerializer.Deserialize<T>(json, QrMenuStore.Options);
+            return JsonSerializer.Deserialize<T>(json, QrMenuStore.JsonOptions);
         }
         catch (JsonException)
         {
@@ -137,7 +137,7 @@ public static class QrMenuFaz2Store
     {
         // Serializes with the same options used for reading, so a value written here compares
         // equal to what was stored.
-        var json = JsonSerializer.Serialize(value, QrMenuStore.Options);
+        var json = JsonSerializer.Serialize(value, QrMenuStore.JsonOptions);
         var existing = await db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == key, ct);
         if (existing is null)
         {

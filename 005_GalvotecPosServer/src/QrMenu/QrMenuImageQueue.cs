@@ -212,7 +212,7 @@ public sealed class QrMenuImageQueue
     /// </summary>
     private static QrImageRef ApplyResult(QrImageRef image, UploadOutcome r) =>
         r.Uploaded is { } u
-            ? image with { State = QrMenuImageState.Ready, CloudId = u.Id, CloudUrl = u.Url,
+            ? image with { State = QrMenuImageState.Uploaded, CloudId = u.Id, CloudUrl = u.Url,
                 ThumbCloudId = r.ThumbId, Error = null }
             : image with { Attempts = image.Attempts + 1, Error = r.Error, State = QrMenuImageState.Failed };
 

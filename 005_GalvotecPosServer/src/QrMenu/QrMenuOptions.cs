@@ -14,7 +14,10 @@ public sealed class QrMenuOptions
     public string CloudUrl { get; set; }
 
     /// <summary>Müşterinin tarayacağı genel taban adres.</summary>
-    public string PublicBaseUrl { get; set; } = "https://zalvevex.app";
+    public string PublicBaseUrl { get; set; } = DefaultPublicBaseUrl;
+
+    /// <summary>Ayar boş bırakılınca kullanılan genel menü adresi.</summary>
+    public const string DefaultPublicBaseUrl = "https://zalvevex.app";
 
     /// <summary>Yoklama aralığı (sn).</summary>
     public int PollSeconds { get; set; } = 30;

@@ -65,7 +65,7 @@ public sealed class PosProductImageThumbnails : IQrThumbnailSource
 
     public PosProductImageThumbnails(string dataDirectory) => this._dataDirectory = dataDirectory;
 
-    public (byte[] Bytes, string Type)? Get(Guid productId)
+    public (byte[] Data, string ContentType)? Get(Guid productId)
     {
         // Find returns null when the product has no image, and then no file is read. Item1 is used
         // as a file path and Item2 as the content type.

@@ -57,15 +57,15 @@ public sealed class QrMenuService
     }
 
     private string PublicBase => string.IsNullOrWhiteSpace(_options.CurrentValue.PublicBaseUrl)
-        ? OperationalOptions.PublicBaseUrl
+        ? QrMenuOptions.DefaultPublicBaseUrl
         : _options.CurrentValue.PublicBaseUrl.TrimEnd('/');
 
     private async Task<OpContext> AuthorizeAsync(string operation, CancellationToken ct)
     {
-        var ctx = await _ops.CreateAsync(operation, cancellationToken: ct);
+        var ctx = await _ops.CreateAsync(operation, ct: ct);
         // Every mutating operation needs SettingsManage. Read-only methods such as GetStatusAsync
         // and GetProductsAsync do not call this.
-        ctx.Require(Permission.SettingsManage);
+        ctx.Require(Permission.ManageSettings);
         return ctx;
     }
 
@@ -81,38 +81,38 @@ public sealed class QrMenuService
         // A product with no meta row counts as visible, so only an explicit Hidden flag removes it
         // from the totals.
         var visible = active.Where(id => !metas.TryGetValue(id, out var m) || !m.Hidden).ToList();
-        var soldOut = snapshot.Products.Where(p => p.IsActive && p.IsSoldOut).Select(p => p.Id).ToHashSet();
+        var soldOut = snapshot.Products.Where(p => p.IsActive && p.SoldOutAt is not null).Select(p => p.Id).ToHashSet();
         var categories = await QrMenuFaz2Store.GetCategoriesAsync(_db, ct);
         // Pending counts the logo, product images and category images together. A single pending
-        // logo is enough to turn the state into Changes.
+        // logo is enough to turn the state into Pending.
         var pending = (settings.Logo?.State == QrMenuImageState.Pending ? 1 : 0)
             + metas.Values.Count(m => m.Image is { State: QrMenuImageState.Pending })
             + categories.Values.Count(m => m.Image is { State: QrMenuImageState.Pending });
         var cloudReady = _cloud.IsReady;
         var slugValid = QrMenuSlug.IsValid(settings.Slug);
 
-        var publish = QrMenuPublishState.NotPublished;
+        var publish = QrMenuPublishState.Off;
         // The checks run in priority order: missing settings, then Offline, then a stored error,
         // then pending work. A menu that is offline and also has pending images reports Offline.
-        // When the module or menu is disabled, the result stays NotPublished whatever the state
+        // When the module or menu is disabled, the result stays Off whatever the state
         // holds.
         if (_license.Enabled && settings.Enabled)
         {
             if (!slugValid || !cloudReady || string.IsNullOrWhiteSpace(settings.DisplayName))
-                publish = QrMenuPublishState.NeedsSettings;
+                publish = QrMenuPublishState.NotConfigured;
             else if (state.Offline)
                 publish = QrMenuPublishState.Offline;
             else if (state.LastError is not null)
                 publish = QrMenuPublishState.Error;
             else if (pending > 0 || state.PublishedVersion is null || state.PublishedSlug != settings.Slug)
-                publish = QrMenuPublishState.Changes;
+                publish = QrMenuPublishState.Pending;
             else
                 // Son yayındaki içerik hâlâ canlıyla aynı mı? Veritabanı izlemez;
                 // gerçeğin kendisi kıyaslanır.
                 publish = (await _publisher.BuildSnapshotAsync(settings, ct, false)).Version
                         == state.PublishedVersion
-                    ? QrMenuPublishState.Live
-                    : QrMenuPublishState.Changes;
+                    ? QrMenuPublishState.Published
+                    : QrMenuPublishState.Pending;
         }
 
         return new QrMenuStatusDto
@@ -130,7 +130,7 @@ public sealed class QrMenuService
             LastError = publish is QrMenuPublishState.Offline or QrMenuPublishState.Error ? state.LastError : null,
             PendingImages = pending,
             ProductCount = visible.Count,
-            ProductsWithPhoto = visible.Count(id => metas.TryGetValue(id, out var m) && m.Image is { State: QrMenuImageState.Live or QrMenuImageState.Pending }),
+            ProductsWithPhoto = visible.Count(id => metas.TryGetValue(id, out var m) && m.Image is { State: QrMenuImageState.Uploaded or QrMenuImageState.Pending }),
             SoldOutCount = visible.Count(soldOut.Contains)
         };
     }
@@ -158,7 +158,7 @@ public sealed class QrMenuService
             // derived values reappear on every read until the user saves.
             var name = await _db.Settings.AsNoTracking()
                 .Select(s => s.RestaurantName)
-                .FirstOrDefaultAsync(ct) ?? OperationalOptions.DefaultRestaurantName;
+                .FirstOrDefaultAsync(ct) ?? QrMenuStore.Actor;
             settings = settings with
             {
                 DisplayName = name,
@@ -198,9 +198,9 @@ public sealed class QrMenuService
             Theme = r.Theme,
             PrimaryColor = NullIfEmpty(r.PrimaryColor)?.ToUpperInvariant(),
             EnglishEnabled = r.EnglishEnabled,
-            DefaultLanguage = r.EnglishEnabled && r.DefaultLanguage == QrMenuLanguages.English
-                ? QrMenuLanguages.English
-                : QrMenuLanguages.Turkish,
+            DefaultLanguage = r.EnglishEnabled && r.DefaultLanguage == "en"
+                ? "en"
+                : QrMenuConstants.DefaultLanguage,
             Address = NullIfEmpty(r.Address),
             City = NullIfEmpty(r.City),
             Phone = NullIfEmpty(r.Phone),
@@ -294,7 +294,7 @@ public sealed class QrMenuService
             .ThenBy(p => p.SortOrder)
             .ThenBy(p => p.Name)
             .Select(p => ToDto(p.Id, p.Name, categories.GetValueOrDefault(p.CategoryId), p.Price, p.Description,
-                metas.GetValueOrDefault(p.Id) ?? new QrProductMeta(), campaigns.GetValueOrDefault(p.Id), p.IsSoldOut))
+                metas.GetValueOrDefault(p.Id) ?? new QrProductMeta(), campaigns.GetValueOrDefault(p.Id), p.SoldOutAt is not null))
             .ToList();
     }
 
@@ -344,7 +344,7 @@ public sealed class QrMenuService
         var product = await GetProductAsync(id, ct);
         // Sold-out status is written through the availability service on the product itself, not
         // the QR meta. ToDtoAsync reads it back from SoldOutAt.
-        await _availability.SetAsync(id, soldOut, SettingCatalog.Menu.QrMenu, ctx.UserName, ctx.Now, ct);
+        await _availability.SetAsync(id, soldOut, Galvotec.Pos.Contracts.Realtime.ProductAvailabilityReasons.QrMenu, ctx.UserName, ctx.Now, ct);
         _signal.Changed();
         return await ToDtoAsync(product, await QrMenuStore.GetProductAsync(_db, id, ct), ct);
     }

@@ -65,7 +65,7 @@ public sealed record QrImageRef
     /// Record equality compares every field here, so any change of state, error or attempt count
     /// makes the owning meta unequal and no longer empty.
     /// </summary>
-    public QrMenuImageState State { get; init; } = QrMenuImageState.Missing;
+    public QrMenuImageState State { get; init; } = QrMenuImageState.None;
     public string? CloudId { get; init; }
     public string? CloudUrl { get; init; }
     public string? ThumbCloudId { get; init; }

@@ -9,13 +9,13 @@ public static class QrMenuSetup
     public static IServiceCollection AddPosQrMenu(
         this IServiceCollection services, IConfiguration configuration, string dataDirectory)
     {
-        services.Configure<QrMenuOptions>(configuration.GetSection(QrMenuOptions.SectionName));
+        services.Configure<QrMenuOptions>(configuration.GetSection(QrMenuOptions.Section));
 
         // The named client gets its primary handler from CloudTlsHandlerFactory, keyed by the
         // QrMenu options section name.
         services.AddHttpClient(QrMenuCloudClient.HttpClientName)
             .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<CloudTlsHandlerFactory>()
-                .Create(QrMenuOptions.SectionName));
+                .Create(QrMenuOptions.Section));
 
         services.AddSingleton(new QrMenuImageFiles(dataDirectory));
         services.AddSingleton<QrMenuSignal>();

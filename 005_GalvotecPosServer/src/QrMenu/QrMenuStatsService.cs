@@ -81,7 +81,7 @@ public sealed class QrMenuStatsService
             .Where(x => x.o.BusinessDate >= q.From && x.o.BusinessDate <= q.To
                      && x.o.Status == OrderStatus.Closed
                      && (includeTrial || !x.o.IsTrialSale)
-                     && x.l.Status != OrderLineStatus.Cancelled
+                     && x.l.Status != LineStatus.Voided
                      && !x.l.IsComplimentary)
             .GroupBy(x => new { x.l.ProductId, Hour = x.l.AddedAt.Hour }, x => x.l)
             .Select(g => new { g.Key.ProductId, g.Key.Hour,
@@ -108,7 +108,7 @@ public sealed class QrMenuStatsService
                     .Join(db.Orders.AsNoTracking(), m => m.OrderId, o => (Guid?)o.Id, (m, o) => new { m, o })
                     .Where(x => x.o.BusinessDate >= q.From && x.o.BusinessDate <= q.To
                              && x.o.Status == OrderStatus.Closed
-                             && x.m.Type == StockMovementType.SaleConsumption
+                             && x.m.Type == StockMovementType.Sale
                              && x.m.ProductId != null)
                     .GroupBy(x => x.m.ProductId, x => x.m)
                     .Select(g => new { ProductId = g.Key!.Value, Cost = -g.Sum(x => x.TotalCost) })
@@ -171,7 +171,7 @@ public sealed class QrMenuStatsService
 
         var engineering = new MenuEngineeringDto(eng.Available,
             showMargin ? eng.UnavailableReason : Tr.QrMenuCostMarginPermission, eng.PopularityThresholdPercent, eng.AverageUnitProfit,
-            eng.Classes.Count(c => c.Value == MenuClass.Star), eng.Classes.Count(c => c.Value == MenuClass.Plow),
+            eng.Classes.Count(c => c.Value == MenuClass.Star), eng.Classes.Count(c => c.Value == MenuClass.Plowhorse),
             eng.Classes.Count(c => c.Value == MenuClass.Puzzle), eng.Classes.Count(c => c.Value == MenuClass.Dog));
 
         return new QrMenuStatsDto(q.From, q.To, q.CategoryId, q.FromHour, q.ToHour, menuData.Currency, hasStats,
@@ -188,14 +188,14 @@ public sealed class QrMenuStatsService
     }
 
     private bool CanSeeMargin(System.Security.Claims.ClaimsPrincipal? u)
-        => u is not null && u.HasPermission(Permission.CostView) && u.HasPermission(Permission.ReportsView) && license.RecipeCostEnabled;
+        => u is not null && u.HasPermission(Permission.ViewReports) && u.HasPermission(Permission.ViewReports) && license.RecipeCostEnabled;
 
-    static int SuggestionRank(MenuClass c) => c switch { MenuClass.Star => 0, MenuClass.Puzzle => 1, MenuClass.Plow => 2, MenuClass.Dog => 3, _ => 4 };
+    static int SuggestionRank(MenuClass c) => c switch { MenuClass.Star => 0, MenuClass.Puzzle => 1, MenuClass.Plowhorse => 2, MenuClass.Dog => 3, _ => 4 };
 
     public async Task<int> ApplyOrderAsync(QrMenuApplyOrderRequest r, CancellationToken ct)
     {
         var op = await ops.CreateAsync("QrMenu.ApplyOrder", false, ct);
-        op.Require(Permission.MenuManage);
+        op.Require(Permission.ManageMenu);
 
         if (!await db.Categories.AnyAsync(c => c.Id == r.CategoryId, ct))
             throw new NotFoundException(Tr.NotFoundCategory, r.CategoryId);

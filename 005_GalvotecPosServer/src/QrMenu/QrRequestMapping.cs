@@ -7,10 +7,8 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Kitchen;
 using Galvotec.Pos.Core.QrMenu;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Sales;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Services;
@@ -44,7 +42,7 @@ public static class QrRequestMapping
         => System.Text.Json.JsonSerializer.Serialize(lines, JsonOpts);
 
     public static QrTableRequestDto ToDto(QrTableRequest r) => new(
-        r.Id, r.TableId, r.TableName, r.Kind, r.Status, r.CreatedAt, r.ReceivedAt, r.Note,
+        r.Id, r.TableId, r.TableName, (QrTableRequestKind)r.Kind, (QrTableRequestStatus)r.Status, r.CreatedAt, r.ReceivedAt, r.Note,
         Lines(r).Select(l => new QrTableRequestLineDto(l.ProductId, l.ProductName, l.PortionName,
             l.ModifierNames, l.Quantity, l.Note, l.UnitPrice)).ToList(),
         r.DisplayTotal,
@@ -55,7 +53,7 @@ public static class QrRequestMapping
     /// in by the caller.
     /// </summary>
     public static TableRequestEvent Event(QrTableRequest r, int openForTable, DateTimeOffset at) => new(
-        r.Id, r.TableId, r.TableName, r.Kind, r.Status, Lines(r).Sum(l => l.Quantity), openForTable, at);
+        r.Id, r.TableId, r.TableName, (QrTableRequestKind)r.Kind, (QrTableRequestStatus)r.Status, Lines(r).Sum(l => l.Quantity), openForTable, at);
 
     public static async Task<OrderDto> AcceptAsync(PosDbContext db, OrderService orders, QrTableRequest r,
         OpContext ctx, bool sendToKitchen, CancellationToken ct)
@@ -81,18 +79,27 @@ public static class QrRequestMapping
                 { ["lines"] = ["İstekte sipariş satırı yok."] });
         // The order is created first. The request is then marked accepted with that order id and
         // saved.
-        var order = await orders.AddQrOrderAsync(realTableId, lines, r.Note, ctx, sendToKitchen, ct);
+        // The lines join the table's open order, or open a new dine-in order on the table.
+        var openOrderId = await db.Orders.AsNoTracking()
+            .Where(o => o.TableId == realTableId && (o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid))
+            .Select(o => (Guid?)o.Id).FirstOrDefaultAsync(ct);
+        var order = openOrderId is { } orderId
+            ? await orders.AddLinesAsync(orderId, new AddLinesRequest { Lines = lines, SendToKitchen = sendToKitchen }, ct)
+            : await orders.OpenAsync(new OpenOrderRequest
+            {
+                Type = OrderType.DineIn, TableId = realTableId, Note = r.Note, Lines = lines, SendToKitchen = sendToKitchen
+            }, ct);
         r.Accept(order.Id, ctx.UserId, ctx.UserName, ctx.Now);
         await db.SaveChangesAsync(ct);
         return order;
     }
 
     /// <summary>
-    /// Open means Pending or Seen. A null table returns 0 without querying.
+    /// Open means New or Delivered. A null table returns 0 without querying.
     /// </summary>
     public static Task<int> OpenCountAsync(PosDbContext db, Guid? tableId, CancellationToken ct)
     {
         if (tableId is not { } masa) return Task.FromResult(0);
-        return db.QrTableRequests.CountAsync(r => r.TableId == masa && (r.Status == QrRequestStatus.Pending || r.Status == QrRequestStatus.Seen), ct);
+        return db.QrTableRequests.CountAsync(r => r.TableId == masa && (r.Status == QrRequestStatus.New || r.Status == QrRequestStatus.Delivered), ct);
     }
 }

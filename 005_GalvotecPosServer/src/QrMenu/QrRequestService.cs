@@ -46,7 +46,7 @@ public sealed class QrRequestService
         // 12:01.
         var since = _time.GetUtcNow().AddHours(-2);
         var rows = await _db.QrTableRequests.AsNoTracking()
-            .Where(r => r.Status == 0 || ((r.Status == 1 || r.Status == 2) && r.ReceivedAt >= since))
+            .Where(r => r.Status == QrRequestStatus.New || r.Status == QrRequestStatus.Delivered || r.ReceivedAt >= since)
             .OrderByDescending(r => r.ReceivedAt)
             .Take(200)
             .ToListAsync(ct);
@@ -56,8 +56,8 @@ public sealed class QrRequestService
     /// <summary>Açık talebi kabul eder; istenirse siparişi mutfağa gönderir.</summary>
     public async Task<QrTableRequestDto> AcceptAsync(Guid id, QrRequestAcceptRequest request, CancellationToken ct)
     {
-        var ctx = await _ops.CreateAsync(PosOps.QrRequestAccept, ct: ct);
-        ctx.Require(Permission.AdisyonlariYonet);
+        var ctx = await _ops.CreateAsync(OperationCodes.QrRequestAccept, ct: ct);
+        ctx.Require(Permission.OrderCreate);
         // Holds the per-request lock from before the load until the save, so two staff acting on
         // the same request cannot both pass EnsureOpen. The same lock is taken in reject and seen.
         using var _ = await QrRequestLocks.AcquireAsync(id, ct);
@@ -70,8 +70,8 @@ public sealed class QrRequestService
     /// <summary>Reddet — açıksa. Neden opsiyonel.</summary>
     public async Task<QrTableRequestDto> RejectAsync(Guid id, QrRequestRejectRequest request, CancellationToken ct)
     {
-        var ctx = await _ops.CreateAsync(PosOps.QrRequestReject, ct: ct);
-        ctx.Require(Permission.AdisyonlariYonet);
+        var ctx = await _ops.CreateAsync(OperationCodes.QrRequestReject, ct: ct);
+        ctx.Require(Permission.OrderCreate);
         using var _ = await QrRequestLocks.AcquireAsync(id, ct);
         var r = await LoadAsync(id, ct);
         EnsureOpen(r);
@@ -83,14 +83,14 @@ public sealed class QrRequestService
     /// <summary>Okundu işaretle — yalnız açık talepler; sipariş önerileri işaretlenemez.</summary>
     public async Task<QrTableRequestDto> SeenAsync(Guid id, CancellationToken ct)
     {
-        var ctx = await _ops.CreateAsync(PosOps.QrRequestSeen, ct: ct);
-        ctx.Require(Permission.AdisyonlariYonet);
+        var ctx = await _ops.CreateAsync(OperationCodes.QrRequestSeen, ct: ct);
+        ctx.Require(Permission.OrderCreate);
         using var _ = await QrRequestLocks.AcquireAsync(id, ct);
         var r = await LoadAsync(id, ct);
         EnsureOpen(r);
         // An order proposal must be accepted or rejected. Letting it be marked seen would close it
         // without a decision.
-        if (r.Kind == QrRequestKind.OrderProposal)
+        if (r.Kind == QrRequestKind.Order)
             throw new RequestValidationException(new Dictionary<string, string[]>
             {
                 ["id"] = ["Sipariş önerisi incelenmeden okundu işaretlenemez; kabul edin veya reddedin."],
@@ -110,8 +110,8 @@ public sealed class QrRequestService
     /// <summary>Ayarları kaydet — `OpenFrom`/`OpenTo` ikisi dolu ya da ikisi de boş olmalı.</summary>
     public async Task<QrRequestSettingsDto> UpdateSettingsAsync(QrRequestSettingsRequest r, CancellationToken ct)
     {
-        var ctx = await _ops.CreateAsync(PosOps.QrRequestSettingsUpdate, ct: ct);
-        ctx.Require(Permission.AyarYonet);
+        var ctx = await _ops.CreateAsync(OperationCodes.QrRequestSettingsUpdate, ct: ct);
+        ctx.Require(Permission.ManageSettings);
         var from = QrRequestSettingsRecord.Parse(r.OpenFrom);
         var to = QrRequestSettingsRecord.Parse(r.OpenTo);
         // Opening hours are all or nothing. One bound without the other is rejected, so the stored

@@ -56,6 +56,34 @@ namespace Galvotec.Pos.Server.QrMenu
                 }
             });
         }
+
+        /// <summary>
+        /// Buluta henüz iletilmemiş durum değişikliklerini gönderir; onaylananlar senkron işaretlenir.
+        /// Aynı anda tek boşaltma çalışır.
+        /// </summary>
+        public async Task FlushAsync(CancellationToken ct)
+        {
+            if (!_cloud.IsReady) return;
+            await _flushGate.WaitAsync(ct);
+            try
+            {
+                await using var scope = _scopes.CreateAsyncScope();
+                var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+                var pending = await db.QrTableRequests.Where(r => r.CloudPending != null)
+                    .OrderBy(r => r.ReceivedAt).Take(100).ToListAsync(ct);
+                if (pending.Count == 0) return;
+                // The core statuses share their numbers with the contract statuses sent to the cloud.
+                var sent = pending.Select(r => (Request: r, Status: r.CloudPending!.Value)).ToList();
+                await _cloud.AckRequestsAsync(sent.Select(x => new QrCloudRequestUpdate(x.Request.Id,
+                    QrRequestCodes.Status((QrTableRequestStatus)(int)x.Status), x.Request.Message)).ToList(), ct);
+                foreach (var (request, status) in sent) request.MarkCloudSynced(status);
+                await db.SaveChangesAsync(ct);
+            }
+            finally
+            {
+                _flushGate.Release();
+            }
+        }
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ public static class ChangeEventFilters
                     ChangeKind: changeKind,
                     Id: ResultId(result) ?? RouteId(ctx.HttpContext),
                     At: now,
-                    CausedByDeviceId: deviceId));
+                    ByDeviceId: deviceId));
             }
             return result;
         });

@@ -59,15 +59,15 @@ public sealed class PosEventPublisher
     public Task StockExpiryAlert(StockExpiryAlertEvent e) =>
         Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.StockManage)).StockExpiryAlert(e));
     public Task CloudCertificateRejected(CloudCertificateRejectedEvent e) =>
-        Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.BackupManage)).CloudCertificateRejected(e));
+        Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.ManageSettings)).CloudCertificateRejected(e));
     /// <summary>
     /// Menu package notices go to the MenuManage room, which is not in the hub's targeted
     /// permission list.
     /// </summary>
     public Task BranchMenuPackageAvailable(BranchMenuPackageAvailableEvent e) =>
-        Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.MenuManage)).BranchMenuPackageAvailable(e));
+        Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.ManageMenu)).BranchMenuPackageAvailable(e));
     public Task BackupHealthChanged(BackupHealthEvent e) =>
-        Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.BackupManage)).BackupHealthChanged(e));
+        Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.ManageSettings)).BackupHealthChanged(e));
     public Task LicenseStatusChanged(LicenseStatusChangedEvent e) => Safe(() => _hub.Clients.All.LicenseStatusChanged(e));
     /// <summary>
     /// Only connections in the caller-id desk room receive call events.

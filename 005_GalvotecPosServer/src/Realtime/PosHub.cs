@@ -59,13 +59,11 @@ public sealed class PosHub : Hub<IPosHubClient>
     /// </summary>
     private static readonly Permission[] TargetedPermissions =
     {
-        Permission.StaffManage,
-        Permission.ReportsView,
-        Permission.BackupManage,
-        Permission.CloudManage,
-        Permission.SettingsManage,
-        Permission.DiscountUse,
-        Permission.CallerIdManage,
+        Permission.ManageUsers,
+        Permission.ViewReports,
+        Permission.ManageSettings,
+        Permission.ApplyDiscount,
+        Permission.ManageCustomers,
         Permission.StockManage
     };
     private async Task<bool> IsDeskAsync(Guid deviceId)
@@ -78,7 +76,7 @@ public sealed class PosHub : Hub<IPosHubClient>
         using var scope = _scopes.CreateScope();
         var ctx = scope.ServiceProvider.GetRequiredService<PosDbContext>();
         return await ctx.Devices.AsNoTracking()
-            .AnyAsync(d => d.Id == deviceId && d.Kind == DeviceKind.Desk);
+            .AnyAsync(d => d.Id == deviceId && d.Kind == DeviceKind.Desktop);
     }
 
     /// <summary>
@@ -93,7 +91,7 @@ public sealed class PosHub : Hub<IPosHubClient>
 
     /// <summary>
     /// Mutfak ekranı bir istasyonun odasına girer.
-    /// Gerekenler: KitchenUpdate izni ve lisansta KitchenDisplay modülü.
+    /// Gerekenler: KitchenDisplay izni ve lisansta KitchenDisplay modülü.
     /// Boş istasyon adı joker "*" odasına girer ve tüm istasyonları okur.
     /// </summary>
     public async Task JoinKitchenStation(string? station)
@@ -107,7 +105,7 @@ public sealed class PosHub : Hub<IPosHubClient>
             // refused before any group is joined.
             reject = ("validation_failed", "İstasyon adı geçersiz.");
         }
-        else if (Context.User is null || !Context.User.HasPermission(Permission.KitchenUpdate))
+        else if (Context.User is null || !Context.User.HasPermission(Permission.KitchenDisplay))
         {
             reject = ("kitchen_permission_required", DomainMessages.Get("kitchen_permission_required"));
         }

@@ -24,8 +24,8 @@ public static class ExecCosts
         var movements = db.StockMovements.AsNoTracking()
             .Join(orders, m => m.OrderId, o => (Guid?)o.Id, (m, o) => new { m, o })
             .Where(x =>
-                x.m.Type == StockMovementType.PhysicalSale ||
-                x.m.Type == StockMovementType.RecipeConsumption)
+                x.m.Type == StockMovementType.Sale ||
+                x.m.Type == StockMovementType.Comp)
             .Select(x => x.m);
 
         if (categoryId is { } cat)

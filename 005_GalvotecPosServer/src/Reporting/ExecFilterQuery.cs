@@ -35,7 +35,7 @@ public sealed class ExecFilterQuery
         {
             From = From.GetValueOrDefault(),
             To = To.GetValueOrDefault(),
-            Compare = Compare ?? ComparisonMode.ThisMonthVsLastMonth,
+            Compare = Compare ?? ComparisonMode.PreviousPeriod,
             Granularity = Granularity.GetValueOrDefault(),
             AreaId = AreaId,
             CategoryId = CategoryId,

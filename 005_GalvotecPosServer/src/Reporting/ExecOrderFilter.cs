@@ -70,7 +70,7 @@ public static class ExecOrderFilter
             // Only lines whose status is not Iptal count, so an order whose every line in the
             // category is Iptal is excluded.
             q = q.Where(o => o.Lines.Any(l =>
-                l.Status != OrderLineStatus.Iptal &&
+                l.Status != LineStatus.Voided &&
                 db.Products.Any(p => p.Id == l.ProductId && p.CategoryId == categoryId)));
         }
 

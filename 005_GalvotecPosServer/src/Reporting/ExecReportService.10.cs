@@ -1,63 +1,61 @@
 using System.Security.Claims;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Core;
-using Galvotec.Pos.Core.Licensing;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Reporting.Ops;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Galvotec.Pos.Server.Hosting;
 
 namespace Galvotec.Pos.Server.Reporting;
 
 public sealed partial class ExecReportService
 {
-    private async Task<ExecSummaryDto> Compute(ExecReportFilter requested, CancellationToken ct, ClaimsPrincipal? user)
+    public async Task<ExecSummaryDto> SummaryAsync(ClaimsPrincipal? user, ExecReportFilter requested, CancellationToken ct)
     {
         // Clamping runs first because every later load, the forecast and the alerts use the
         // clamped filter and anchor date, never the requested one.
-        var (filter, anchorDate) = await Clamp(requested, ct);
-        var settings = await settingsService.GetAsync(db, ct);
+        var (filter, anchorDate) = await NormalizeAsync(requested, ct);
+        var settings = await _settings.GetAsync(_db, ct);
         // Costs are loaded and shown only when the user passes the access check; this flag flows
         // into both loads and the returned summary.
         var includeCosts = HasCostAccess(user);
-        var isTrial = licenseContext.IsTrial;
+        var isTrial = _license.IsTrial;
 
         var granularity = ReportPeriods.Effective(filter.Granularity, filter.From, filter.To);
 
-        var current = await ExecSalesData.LoadAsync(db, filter, filter.From, filter.To, isTrial, includeCosts, ct);
+        var current = await ExecSalesData.LoadAsync(_db, filter, filter.From, filter.To, isTrial, includeCosts, ct);
 
-        var bounds = WindowBounds(filter, ComparisonMode.PreviousPeriod);
+        var bounds = CurrentComparisonRange(filter, ComparisonMode.PreviousPeriod);
         // The prior period always uses previous-period bounds and is always loaded, even when
         // comparison is off, because the alerts receive it regardless.
-        var prior = await ExecSalesData.LoadAsync(db, filter, bounds.Value.Item1, bounds.Value.Item2, isTrial, includeCosts, ct);
+        var prior = await ExecSalesData.LoadAsync(_db, filter, bounds.Value.Item1, bounds.Value.Item2, isTrial, includeCosts, ct);
 
         // Maps product id to category id, not to a name; categories and top products resolve names
         // through the second lookup.
-        var namesById = await db.Products.AsNoTracking().Select(p => new { p.Id, p.CategoryId }).ToDictionaryAsync(p => p.Id, p => p.CategoryId, ct);
-        var categoryNames = await db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name, ct);
+        var namesById = await _db.Products.AsNoTracking().Select(p => new { p.Id, p.CategoryId }).ToDictionaryAsync(p => p.Id, p => p.CategoryId, ct);
+        var categoryNames = await _db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name, ct);
 
         var currentProducts = ExecSalesData.Products(current);
-        var kpis = BuildKpis(current, currentProducts, includeCosts);
-        var priorKpis = filter.Compare is ComparisonMode.None ? null : BuildKpis(prior, ExecSalesData.Products(prior), includeCosts);
+        var kpis = ToPeriodKpis(current, currentProducts, includeCosts);
+        var priorKpis = filter.Compare is ComparisonMode.None ? null : ToPeriodKpis(prior, ExecSalesData.Products(prior), includeCosts);
 
-        var series = BuildSeries(current, granularity, settings.BusinessDayStartHour, null);
+        var series = BuildSalesSeries(current, granularity, settings.BusinessDayStartHour, null);
         var priorSeries = filter.Compare is ComparisonMode.None
             ? null
-            : BuildSeries(prior, granularity, settings.BusinessDayStartHour, series.Count);
+            : BuildSalesSeries(prior, granularity, settings.BusinessDayStartHour, series.Count);
 
-        var heatmap = BuildHeatmap(current);
-        var categories = BuildCategories(currentProducts, namesById, categoryNames);
-        var topProducts = BuildTopProducts(currentProducts, namesById, categoryNames);
+        var heatmap = BuildHeatCells(current);
+        var categories = BuildCategoryShares(currentProducts, namesById, categoryNames);
+        var topProducts = RankTopProducts(currentProducts, namesById, categoryNames);
 
-        var forecast = await BuildForecast(anchorDate, isTrial, ct);
-        var alerts = await BuildAlerts(filter, current, prior, currentProducts, ExecSalesData.Products(prior), kpis, includeCosts, anchorDate, ct);
+        var forecast = await GetForecastAsync(isTrial, anchorDate, ct);
+        var alerts = await GetAlertsAsync(includeCosts, anchorDate, currentProducts, ExecSalesData.Products(prior), current, prior, kpis, ct);
 
         return new ExecSummaryDto(
-            clock.GetLocalNow(), settings.CurrencyCode, settings.RestaurantName, includeCosts, filter, granularity, kpis, priorKpis,
-            filter.Compare is ComparisonMode.None ? null : $"{ComparisonLabel(ReportPeriods.ComparisonName(filter.Compare))} {prior.From:d.M.}–{prior.To:d.M.}",
+            _time.GetLocalNow(), settings.CurrencyCode, settings.RestaurantName, includeCosts, filter, granularity, kpis, priorKpis,
+            filter.Compare is ComparisonMode.None ? null : $"{Capitalize(ReportPeriods.ComparisonName(filter.Compare))} {prior.From:d.M.}–{prior.To:d.M.}",
             series, priorSeries, heatmap, categories, forecast, alerts, topProducts);
     }
 }

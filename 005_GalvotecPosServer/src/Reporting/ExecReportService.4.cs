@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Operations;
 using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Licensing;
@@ -33,17 +32,17 @@ public sealed partial class ExecReportService
             // Suggestion lines are flattened across suppliers, so every line counts once whatever
             // supplier group it sits in.
             var lines = sug.Suppliers.SelectMany(g => g.Lines).ToList();
-            var stockRows = lines.Select(l => ToStockCoverRow(l, today)).ToList();
+            var stockRows = lines.Select(l => ExecStockCover.Map(l, today)).ToList();
             stockUrgent = stockRows.Count(r => r.State == StockCoverState.Urgent);
             stockSoon = stockRows.Count(r => r.State == StockCoverState.Soon);
-            stockOver = lines.Count(l => l.Status != StockLevelStatus.Over);
+            stockOver = lines.Count(l => l.Status is StockLevelStatus.Critical or StockLevelStatus.Out);
         }
         // Price rises need both cost access and the Inventory licence; margin drops below need
         // cost access only.
         var priceMoves = costAccess && inventory ? await GetCostIncreasesAsync(today, ct) : Array.Empty<(string, decimal)>();
-        var marginDrops = costAccess ? GetMarginDrops(curAggs, prevAggs) : Array.Empty<(string, decimal, decimal)>();
+        var marginDrops = costAccess ? MarginDeclines(curAggs, prevAggs) : Array.Empty<(string, decimal, decimal)>();
 
-        var cash = await _cashFacts.GetAsync(today, ct);
+        var cash = await _cash.GetAsync(today, ct);
         // OrderCount includes cancelled orders. The previous cancel and loss rates are null when
         // that period has no orders, so no comparison is made against an empty period.
         return ExecAlertComposer.Compose(new ExecAlertFacts
@@ -54,12 +53,12 @@ public sealed partial class ExecReportService
             CriticalStockItems = stockOver,
             CostIncreases = priceMoves,
             MarginDrops = marginDrops,
-            CancelRatePercent = CancelRate(cur.CancelledOrders, cur.OrderCount),
+            CancelRatePercent = CancellationRatePct(cur.CancelledOrders, cur.OrderCount),
             OrderCount = cur.OrderCount + cur.CancelledOrders,
             PreviousCancelRatePercent = (prev.OrderCount + prev.CancelledOrders) > 0
-                ? CancelRate(prev.CancelledOrders, prev.OrderCount) : null,
-            LossPercent = LossRate(cur),
-            PreviousLossPercent = prev.OrderCount > 0 ? LossRate(prev) : null,
+                ? CancellationRatePct(prev.CancelledOrders, prev.OrderCount) : null,
+            LossPercent = WriteOffPlusNpzRatePct(cur),
+            PreviousLossPercent = prev.OrderCount > 0 ? WriteOffPlusNpzRatePct(prev) : null,
             CashShortageThisMonth = cash.ShortageThisMonth,
             CashShortageTopUser = cash.ShortageTopUser,
             CashOverThresholdSessions = cash.OverThresholdSessions,

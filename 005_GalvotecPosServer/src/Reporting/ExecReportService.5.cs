@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Contracts.Reports.Sales;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
@@ -16,7 +15,7 @@ public sealed partial class ExecReportService
         CancellationToken ct)
     {
         IQueryable<Order> payments = _db.Orders.AsNoTracking()
-            .Where(o => (int)o.Status == (int)OrderStatus.Paid
+            .Where(o => (int)o.Status == (int)OrderStatus.Closed
                      && (includeTrial || !o.IsTrialSale));
 
         // Both bounds are inclusive, so the window spans 57 business dates, from today minus 56

@@ -1,5 +1,5 @@
+using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Enums;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Data;
@@ -13,18 +13,18 @@ public sealed partial class ExecReportService
     /// gosti, neto promet, gratis stavke, storno i popust (na nivou
     /// stavke i srazmerno na nivou računa).</summary>
     public async Task<Dictionary<Guid, StaffTotals>> ParaC(
-        ParaFilter f, DateTime from, DateTime to, bool includeTrial, CancellationToken ct = default)
+        ExecReportFilter f, DateOnly from, DateOnly to, bool includeTrial, CancellationToken ct = default)
     {
         IQueryable<Order> closed = ExecOrderFilter.ClosedOrders(_db, f, from, to, includeTrial);
         Guid? categoryId = f.CategoryId;
 
         // Only active lines count; with a category set, a line whose product is not in that
         // category is dropped from every line-based total.
-        IQueryable<LineRow> Lines(IQueryable<Order> orders)
+        IQueryable<OrderWithLine> Lines(IQueryable<Order> orders)
         {
-            IQueryable<LineRow> rows = orders
-                .SelectMany(o => o.Lines, (o, l) => new LineRow { O = o, L = l })
-                .Where(x => x.L.Status == OrderLineStatus.Active);
+            IQueryable<OrderWithLine> rows = orders
+                .SelectMany(o => o.Lines, (o, l) => new OrderWithLine { O = o, L = l })
+                .Where(x => x.L.Status != LineStatus.Voided);
             if (categoryId.HasValue)
             {
                 Guid c = categoryId.Value;
@@ -93,10 +93,10 @@ public sealed partial class ExecReportService
 
         // Voids read orders of any status, not just closed ones, and only cancelled lines, so a
         // staff member can appear with voids and no closed orders.
-        IQueryable<LineRow> voided = ExecSalesData.AnyStatusOrders(_db, f, from, to, includeTrial)
+        IQueryable<OrderWithLine> voided = ExecSalesData.AnyStatusOrders(_db, f, from, to, includeTrial)
             .SelectMany(o => o.Lines, (o, l) => new { o, l })
-            .Where(x => x.l.Status == OrderLineStatus.Cancelled)
-            .Select(x => new LineRow { O = x.o, L = x.l });
+            .Where(x => x.l.Status == LineStatus.Voided)
+            .Select(x => new OrderWithLine { O = x.o, L = x.l });
         if (categoryId.HasValue)
         {
             Guid vc = categoryId.GetValueOrDefault();

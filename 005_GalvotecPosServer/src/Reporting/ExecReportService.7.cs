@@ -7,7 +7,7 @@ public sealed partial class ExecReportService
 {
     internal async Task<(ExecReportFilter Req, DateOnly Today)> NormalizeAsync(ExecReportFilter f, CancellationToken ct)
     {
-        var today = await _businessDateProvider.GetBusinessDateAsync(_pib, ct);
+        var today = await _clock.GetBusinessDateAsync(_db, ct);
         // A missing start takes the end date, or today's business date if both are missing, so a
         // single date filters one day.
         var from = f.From != default ? f.From : (f.To != default ? f.To : today);

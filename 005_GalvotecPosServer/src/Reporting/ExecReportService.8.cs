@@ -12,34 +12,34 @@ namespace Galvotec.Pos.Server.Reporting;
 
 public sealed partial class ExecReportService
 {
-    public async Task<zp.ProductPerformanceDto> Products(ClaimsPrincipal user, zp.ExecReportRequest? requested, Guid? productId, string? search, zp.ProductSort sort, int? page, int? pageSize, Sys.Threading.CancellationToken ct)
+    public async Task<zp.ProductPerformanceDto> Products(ClaimsPrincipal user, zp.ExecReportFilter requested, Guid? productId, string? search, zp.ProductSort sort, int? page, int? pageSize, Sys.Threading.CancellationToken ct)
     {
-        var (filter, _) = await Guard(requested, ct);
-        var settings = await settingsStore.GetAsync(db, ct);
+        var (filter, _) = await NormalizeAsync(requested, ct);
+        var settings = await _settings.GetAsync(_db, ct);
         var cost = HasCostAccess(user);
-        var preview = license.IsTrial;
+        var preview = _license.IsTrial;
 
-        var total = await ExecSalesData.LoadAsync(db, filter, filter.From, filter.To, preview, cost, ct);
+        var total = await ExecSalesData.LoadAsync(_db, filter, filter.From, filter.To, preview, cost, ct);
         var sold = ExecSalesData.Products(total);
         var anySold = sold.Any(p => p.Quantity > 0m || p.NetSales > 0m);
 
-        var catalog = await db.Products.AsNoTracking()
+        var catalog = await _db.Products.AsNoTracking()
             .Select(p => new { p.Id, p.CategoryId, p.Name })
             .ToDictionaryAsync(p => p.Id, ct);
 
-        var categoriesByProduct = await db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name, ct);
+        var categoriesByProduct = await _db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name, ct);
 
         Dictionary<Guid, zn>? prior = null;
-        if (filter.Compare != zp.ComparisonMode.None && Prior(filter, zp.ComparisonMode.None) is { } earlier)
+        if (filter.Compare != zp.ComparisonMode.None && CurrentComparisonRange(filter, zp.ComparisonMode.None) is { } earlier)
         {
             // The earlier period is always loaded without cost, since only its quantities and
             // sales are shown.
-            var earlierData = await ExecSalesData.LoadAsync(db, filter, earlier.From, earlier.To, preview, false, ct);
+            var earlierData = await ExecSalesData.LoadAsync(_db, filter, earlier.From, earlier.To, preview, false, ct);
             prior = ExecSalesData.Products(earlierData).ToDictionary(p => p.ProductId);
         }
 
         var engineering = zp.MenuEngineering.Classify(
-            sold.Where(p => p.NetSales > 0m).Select(p => new zp.MenuEngineeringItem(p.ProductId, p.Quantity, p.Quantity * p.AverageUnitNetExVat, p.Cost is { } c ? (p.NetExVat - c) : null)).ToList());
+            sold.Where(p => p.NetSales > 0m).Select(p => new zp.MenuEngineeringItem(p.ProductId, p.Quantity, p.Cost is { } c && p.Quantity > 0m ? (p.NetExVat - c) / p.Quantity : null)).ToList());
 
         var reason = engineering.UnavailableReason;
         // Missing cost access takes priority over having no sales, and both replace whatever
@@ -53,7 +53,7 @@ public sealed partial class ExecReportService
             engineering.PopularityThresholdPercent,
             engineering.AverageUnitProfit,
             engineering.Classes.Values.Count(c => c == zp.MenuClass.Star),
-            engineering.Classes.Values.Count(c => c == zp.MenuClass.PlowHorse),
+            engineering.Classes.Values.Count(c => c == zp.MenuClass.Plowhorse),
             engineering.Classes.Values.Count(c => c == zp.MenuClass.Puzzle),
             engineering.Classes.Values.Count(c => c == zp.MenuClass.Dog));
 
@@ -87,7 +87,7 @@ public sealed partial class ExecReportService
                 profit,
                 grossProfit,
                 profitPerUnit,
-                cost && engineering.Classes.TryGetValue(item.ProductId, out var klass) ? klass : zp.MenuClass.Unclassified,
+                cost && engineering.Classes.TryGetValue(item.ProductId, out var klass) ? klass : zp.MenuClass.Unknown,
                 prior is null ? null : prior.GetValueOrDefault(item.ProductId)?.Quantity ?? 0m,
                 prior is null ? null : prior.GetValueOrDefault(item.ProductId)?.NetSales ?? 0m));
         }
@@ -123,7 +123,7 @@ public sealed partial class ExecReportService
                 group.Key,
                 group.Key is { } id && categoriesByProduct.TryGetValue(id, out var categoryName) ? categoryName : ExecLocalization.NoCategory(),
                 group.Count(),
-                group.Sum(r => r.QuantitySold),
+                group.Sum(r => r.Quantity),
                 group.Sum(r => r.NetSales),
                 categoryShares[index],
                 groupCost,
@@ -140,10 +140,10 @@ public sealed partial class ExecReportService
 
         var ranked = (sort switch
         {
-            zp.ProductSort.QuantitySold => query.OrderByDescending(r => r.QuantitySold).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            zp.ProductSort.Quantity => query.OrderByDescending(r => r.Quantity).ThenBy(r => r.Name, StringComparer.CurrentCulture),
             zp.ProductSort.Profit => query.OrderByDescending(r => r.Profit is not null).ThenByDescending(r => r.Profit).ThenBy(r => r.Name, StringComparer.CurrentCulture),
-            zp.ProductSort.LowestSales => query.OrderBy(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture),
-            zp.ProductSort.GrossMargin => query.OrderByDescending(r => r.GrossMarginPercent is not null).ThenByDescending(r => r.GrossMarginPercent).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            zp.ProductSort.QuantityAscending => query.OrderBy(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            zp.ProductSort.Margin => query.OrderByDescending(r => r.MarginPercent is not null).ThenByDescending(r => r.MarginPercent).ThenBy(r => r.Name, StringComparer.CurrentCulture),
             zp.ProductSort.Name => query.OrderBy(r => r.Name, StringComparer.CurrentCulture),
             _ => query.OrderByDescending(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture),
         }).ToList();
@@ -164,11 +164,11 @@ public sealed partial class ExecReportService
             ranked.Skip((index2 - 1) * size).Take(size).ToList(),
             // Always the whole period, never just the current page.
             rows.OrderByDescending(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture).Take(10).ToList(),
-            rows.OrderByDescending(r => r.QuantitySold).ThenBy(r => r.Name, StringComparer.CurrentCulture).Take(10).ToList(),
+            rows.OrderByDescending(r => r.Quantity).ThenBy(r => r.Name, StringComparer.CurrentCulture).Take(10).ToList(),
             cost ? rows.Where(r => r.Profit is not null).OrderByDescending(r => r.Profit).ThenBy(r => r.Name, StringComparer.CurrentCulture).Take(10).ToList() : [],
-            rows.Where(r => r.QuantitySold > 0m).OrderBy(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture).Take(10).ToList(),
+            rows.Where(r => r.Quantity > 0m).OrderBy(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture).Take(10).ToList(),
             categories,
             menu,
-            rows.Where(r => r.Profit is not null).OrderBy(r => r.Category).ThenByDescending(r => r.Profit ?? 0m).ToList());
+            rows.Where(r => r.Profit is not null).OrderBy(r => r.CategoryName).ThenByDescending(r => r.Profit ?? 0m).ToList());
     }
 }

@@ -1,9 +1,7 @@
 using System.Security.Claims;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Core.Enums;
-using Galvotec.Pos.Server.Infrastructure.Authorization;
+using Galvotec.Pos.Core.Inventory;
 using Microsoft.EntityFrameworkCore;
-using TaxRateType = Galvotec.Pos.Core.Catalog.TaxRateType;
 namespace Galvotec.Pos.Server.Reporting;
 public sealed partial class ExecReportService
 {
@@ -17,9 +15,9 @@ public sealed partial class ExecReportService
         var since = today.AddDays(-180);
         // Reversed receipts are excluded only through ReversalOfId; all rows are pulled into
         // memory and grouped on the client.
-        var rows = await opt.StockDocumentLines.AsNoTracking()
-            .Join(opt.StockDocuments.AsNoTracking(), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
-            .Where(x => x.d.Type == StockDocumentType.Receipt && x.d.Status == StockDocumentStatus.Posted
+        var rows = await _db.StockDocumentLines.AsNoTracking()
+            .Join(_db.StockDocuments.AsNoTracking(), l => l.DocumentId, d => d.Id, (l, d) => new { l, d })
+            .Where(x => x.d.Type == StockDocumentType.Purchase && x.d.Status == StockDocumentStatus.Posted
                 && x.d.ReversalOfId == null
                 && x.d.BusinessDate >= since)
             .Select(x => new { x.l.StockItemId, x.d.BusinessDate, x.d.CreatedAt, x.l.UnitCost })
@@ -45,7 +43,7 @@ public sealed partial class ExecReportService
         if (unit.Count == 0) return Array.Empty<(string, decimal)>();
 
         var ids = unit.Select(x => x.Id).ToList();
-        var names = await opt.StockItems.AsNoTracking()
+        var names = await _db.StockItems.AsNoTracking()
             .Where(i => ids.Contains(i.Id))
             .ToDictionaryAsync(i => i.Id, i => i.Name, ct);
 
@@ -58,22 +56,27 @@ public sealed partial class ExecReportService
     /// <summary>Id↔ad-eslesmesi: filtre seçenekleri + isim eksikliği toplu doldurma.</summary>
     public async Task<ExecFilterOptionsDto> GetFilterOptionsAsync(ClaimsPrincipal user, CancellationToken ct)
     {
-        var today = ResolveToday(user);
-        var settings = await settingsAccessor.GetCurrentAsync();
-        var cats = await CatalogNamesLookup.BuildAsync(opt, today, ct);
+        var today = await _clock.GetBusinessDateAsync(_db, ct);
+        var settings = await _settings.GetAsync(_db, ct);
 
-        var stationList = new List<FilterOptionDto>();
-        foreach (var sc in cats.ActiveStationControls)
-            stationList.Add(new FilterOptionDto(sc.id.ToString(), sc.name));
+        var stationList = await _db.Areas.AsNoTracking()
+            .Where(a => a.IsActive)
+            .OrderBy(a => a.SortOrder).ThenBy(a => a.Name)
+            .Select(a => new FilterOptionDto(a.Id, a.Name))
+            .ToListAsync(ct);
 
-        var waiterList = (await opt.StaffMembers.AsNoTracking()
+        var categoryList = await _db.Categories.AsNoTracking()
+            .OrderBy(c => c.Name)
+            .Select(c => new FilterOptionDto(c.Id, c.Name))
+            .ToListAsync(ct);
+
+        var waiterList = await _db.Users.AsNoTracking()
                 .Where(w => w.IsActive)
-                .OrderBy(w => w.DisplayName)
-                .Select(w => new { w.Id, w.DisplayName })
-                .ToListAsync(ct))
-            .Select(w => new FilterOptionDto(w.Id.ToString(), w.DisplayName))
-            .ToList();
+                .OrderBy(w => w.Name)
+                .Select(w => new FilterOptionDto(w.Id, w.Name))
+                .ToListAsync(ct);
 
-        return new ExecFilterOptionsDto(stationList, waiterList);
+        return new ExecFilterOptionsDto(stationList, categoryList, waiterList, today,
+            settings.BusinessDayStartHour, HasCostAccess(user));
     }
 }

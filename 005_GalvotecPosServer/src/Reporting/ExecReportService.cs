@@ -7,6 +7,7 @@ using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Purchasing;
+using Galvotec.Pos.Server.Security;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -56,8 +57,8 @@ public sealed partial class ExecReportService
     /// özelliğinin birlikte bulunması gerekir.
     /// </summary>
     public bool HasCostAccess(ClaimsPrincipal user) =>
-        user.HasClaim(KasaPerms.ClaimType, KasaPerms.MaliyetGor) &&
-        user.HasClaim(KasaPerms.ClaimType, KasaPerms.KarGor) &&
+        user.HasPermission(Permission.StockManage) &&
+        user.HasPermission(Permission.ViewReports) &&
         _license.RecipeCostEnabled;
 
     /// <summary>
@@ -89,7 +90,7 @@ public sealed partial class ExecReportService
             .Select((a, i) => (agg: a, share: shares[i]))
             .OrderByDescending(x => x.agg.NetSales)
             .ThenByDescending(x => x.agg.Quantity)
-            .ThenBy(x => x.agg.Name, StringComparer.Create(oys, true))
+            .ThenBy(x => x.agg.Name, StringComparer.Create(RU, true))
             .ThenBy(x => x.agg.ProductId)
             .Take(TopProductCount)
             .Select(x => new TopProductDto(
@@ -127,13 +128,13 @@ public sealed partial class ExecReportService
         bool known = false;
         if (costAccess && c.Costs is { } costs)
         {
-            var costKnown = aggs.Where(a => a.CostKnown).ToList();
+            var costKnown = aggs.Where(a => a.Cost.HasValue).ToList();
             decimal knownNet = costKnown.Sum(a => a.NetSales);
-            decimal knownCost = costKnown.Sum(a => a.Cost);
+            decimal knownCost = costKnown.Sum(a => a.Cost!.Value);
             // The adjustment is the negated, rounded sum of the known period cost rows, so those
             // rows lower the cost total by their amount. Example: known rows of 12.345 and 7.655
             // give an adjustment of -20.
-            decimal costAdjustment = MoneyMath.Round(-costs.Where(x => x.Known).Sum(x => x.Cost));
+            decimal costAdjustment = MoneyMath.Round(-costs.Where(x => x.Type != Galvotec.Pos.Core.Inventory.StockMovementType.Sale).Sum(x => x.Value));
             // Cost and profit stay null and "known" stays false unless some product has a known
             // cost and those products sold more than zero; this also keeps the division below away
             // from zero.
@@ -169,8 +170,7 @@ public sealed partial class ExecReportService
             .ToList();
         var shares = ExecMoney.Percentages(rows.Select(r => r.Amount).ToList());
         return rows.Select((r, i) => new PaymentShareDto(
-            r.Type, BillingLabels.PaymentTypeLabel(r.Type), r.MealCardType,
-            BillingLabels.MealCardLabel(r.MealCardType), r.Amount, shares[i])).ToList();
+            r.Type, r.MealCardType, r.Count, r.Amount, shares[i])).ToList();
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ public sealed partial class ExecReportService
     {
         ChartGranularity effective = granularity;
         var points = new List<SeriesPointDto>();
-        if (effective == ChartGranularity.Hourly)
+        if (effective == ChartGranularity.Hour)
         {
             var byHour = c.DayHours.GroupBy(r => r.Hour)
                 .ToDictionary(g => g.Key, g => (Net: g.Sum(x => x.Net), Orders: g.Sum(x => x.Orders)));

@@ -13,6 +13,9 @@ namespace Galvotec.Pos.Server.Reporting;
 /// </summary>
 public static class ExecSalesData
 {
+    /// <summary>Error code for a reversed date range or one longer than the allowed number of days.</summary>
+    public const string RangeTooWide = "Report.Filter.RangeTooWide";
+
     public static async Task<ExecPeriodData> LoadAsync(
         PosDbContext db, ExecReportFilter f, DateOnly from, DateOnly to, bool includeTrial, bool withCost,
         CancellationToken ct)
@@ -28,7 +31,7 @@ public static class ExecSalesData
 
         var lineQ = from o in baseOrders
                     from l in o.Lines
-                    where l.Status != OrderLineStatus.Voided
+                    where l.Status != LineStatus.Voided
                     select new { o, l };
         if (cat is { } c) lineQ = lineQ.Where(x => db.Products.Any(p => p.Id == x.l.ProductId && p.CategoryId == c));
         // Effective scales each line by its order's Total/Subtotal, spreading order-level changes
@@ -53,7 +56,7 @@ public static class ExecSalesData
         var anyStatus = AnyStatusOrders(db, f, from, to, includeTrial);
         var voidsQ = from o in anyStatus
                      from l in o.Lines
-                     where l.Status == OrderLineStatus.Voided
+                     where l.Status == LineStatus.Voided
                      select new { o, l };
         if (cat is { } vc) voidsQ = voidsQ.Where(x => db.Products.Any(p => p.Id == x.l.ProductId && p.CategoryId == vc));
         var voids = await voidsQ
@@ -86,7 +89,7 @@ public static class ExecSalesData
             // skipped entirely.
             foreach (var fr in returns.Where(r => rOrders.ContainsKey(r.OrderId)))
             {
-                var ret = ReportService.Build(fr, rOrders[fr.OrderId]);
+                var ret = ReportService.ToReportReturn(fr, rOrders[fr.OrderId]);
                 var lns = ret.Lines.Where(l => inCategory is null || inCategory.Contains(l.ProductId)).ToList();
                 // A refund row carries a negative amount with zero count, guests and discount.
                 // This takes the money off without reducing order or guest totals.
@@ -96,7 +99,7 @@ public static class ExecSalesData
                 lines.AddRange(lns.Select(l => new LineGroupRow(l.ProductId, l.ProductName, l.TaxRatePercent, false,
                     -l.Quantity, -l.Amount, 0m, -l.Amount, -l.Amount, 0m)));
                 if (ret.CashAmount != 0m) pays.Add(new PaymentGroupRow(PaymentType.Cash, null, 0, -ret.CashAmount));
-                if (ret.CardAmount != 0m) pays.Add(new PaymentGroupRow(PaymentType.Card, null, 0, -ret.CardAmount));
+                if (ret.CardAmount != 0m) pays.Add(new PaymentGroupRow(PaymentType.CreditCard, null, 0, -ret.CardAmount));
                 if (ret.MealCardAmount != 0m) pays.Add(new PaymentGroupRow(PaymentType.MealCard, ret.MealCardType, 0, -ret.MealCardAmount));
             }
         }

@@ -45,7 +45,7 @@ public static class ExecStockCover
         // The reason is set only when days left is unknown. A NoSaleHistory note takes precedence
         // over the general no-burn-rate reason.
         if (daysLeft is null)
-            noStock = s.Notes.Contains(ForecastNote.NoSaleHistory)
+            noStock = s.Notes.Contains(ForecastNote.NoConsumption)
                 ? ExecDictionaryKeys.StockCoverNoSalesHistory
                 : ExecDictionaryKeys.StockCoverNoBurnRate;
 
@@ -106,9 +106,9 @@ public static class ExecStockCover
         var rows = Order(lines.Select(l => Map(l, today)));
         return new StockCoverReportDto(
             today, rows.Count,
-            rows.Count(r => r.State == StockCoverState.Critical),
-            rows.Count(r => r.State == StockCoverState.Warning),
-            rows.Count(r => r.State == StockCoverState.NoBurnData),
+            rows.Count(r => r.State == StockCoverState.Urgent),
+            rows.Count(r => r.State == StockCoverState.Soon),
+            rows.Count(r => r.State == StockCoverState.NoData),
             rows);
     }
 

@@ -123,10 +123,11 @@ internal static class ClosingReconciliationDaoHelpers
                 TableName: x.r.TableId.HasValue
                     ? names.GetValueOrDefault(x.r.TableId.Value) : null,
                 ReservedFor: x.r.ReservedFor,
-                DismissedAt: x.p.TransferDismissedAt!.Value,
-                LineCount: x.p.Lines.Count,
                 EstimatedTotal: x.p.EstimatedTotal,
-                DepositRemaining: x.p.DepositRemaining))
+                Reason: x.p.TransferDismissReason ?? string.Empty,
+                ApprovedBy: x.p.TransferDismissedBy ?? string.Empty,
+                DismissedAt: x.p.TransferDismissedAt!.Value,
+                WasSentToKitchen: x.p.KitchenTicketSentAt != null))
             .ToList();
     }
 

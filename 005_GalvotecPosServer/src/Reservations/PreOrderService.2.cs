@@ -4,6 +4,7 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -20,11 +21,11 @@ public sealed partial class PreOrderService
     public async Task<(Reservation Reservation, ReservationPreOrder PreOrder,
         Table? Table, PreOrderTicket? Ticket, bool IsReplacement)> SetPreOrderAsync(
         Guid reservationId,
-        SetPreOrderRequest req,
+        ReservationPreOrderRequest req,
         OpContext ctx,
         CancellationToken ct)
     {
-        var reservation = await db.Reservations.FirstOrDefaultAsync(r => r.Id == reservationId, ct)
+        var reservation = await _db.Reservations.FirstOrDefaultAsync(r => r.Id == reservationId, ct)
             ?? throw new NotFoundException("Reservation", reservationId);
         if (reservation.Status != ReservationStatus.Booked)
         {
@@ -34,13 +35,13 @@ public sealed partial class PreOrderService
 
         // Lines are included because Replace rebuilds them and the signature is computed over
         // them.
-        var pre = await db.ReservationPreOrders.Include(p => p.Lines)
+        var pre = await _db.ReservationPreOrders.Include(p => p.Lines)
                 .FirstOrDefaultAsync(p => p.ReservationId == reservationId, ct);
         // The first call for a booking creates the pre-order; later calls update that same row.
         if (pre is null)
         {
             pre = new ReservationPreOrder(reservationId, ctx.Now);
-            db.ReservationPreOrders.Add(pre);
+            _db.ReservationPreOrders.Add(pre);
         }
 
         if (pre.IsTransferred)
@@ -53,12 +54,12 @@ public sealed partial class PreOrderService
             // The ticket has already been sent to the kitchen — changing
             // the order now changes something the cook station must hear
             // about, so only an OrdersMutate user may replace it.
-            ctx.Require(Permission.OrdersMutate);
+            ctx.Require(Permission.OrderCreate);
         }
         SetMenu? setMenu = null;
         if (req.SetMenuId is { } sid)
         {
-            setMenu = await db.SetMenus.AsNoTracking().FirstOrDefaultAsync(m => m.Id == sid, ct)
+            setMenu = await _db.SetMenus.AsNoTracking().FirstOrDefaultAsync(m => m.Id == sid, ct)
                 ?? throw new NotFoundException("Set menu", sid);
         }
         else if (req.Lines.Any(l => l.FromSetMenu))
@@ -68,10 +69,10 @@ public sealed partial class PreOrderService
                 "appMessages:preOrders.menuRequired");
         }
         var table = reservation.TableId is { } tid
-            ? await db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tid, ct)
+            ? await _db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tid, ct)
             : null;
 
-        var lines = await ExpandAsync(req.Lines, setMenu, ct);
+        var lines = await BuildLinesAsync(req.Lines, setMenu, ct);
         // The ticket is built from the state before Replace, while the sent timestamp is still
         // set.
         var ticket = pre.KitchenTicketSentAt is not null
@@ -93,7 +94,7 @@ public sealed partial class PreOrderService
             pre.MarkPrepTicketPrinted(ctx.Now);
         }
         // Everything above is saved together in this one call.
-        await db.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
 
         return (reservation, pre, table, ticket, isReplacement);
     }

@@ -5,6 +5,7 @@ using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Contracts.Floor;
 using Microsoft.EntityFrameworkCore;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 namespace Galvotec.Pos.Server.Reservations;
 
 public sealed partial class PreOrderService
@@ -16,12 +17,12 @@ public sealed partial class PreOrderService
                 ?? throw new NotFoundException("Rezervasyon", reservationId);
 
         // Only draft reservations accept a deposit.
-        if (r.Status != ReservationStatus.Draft)
+        if (r.Status != ReservationStatus.Booked)
         {
             throw new DomainException("Depozit yalnız taslak rezervasyonların dolum şartlanındır.");
         }
 
-        var cash = await GetCashierSession(ctx, ct);
+        var cash = await GetPaymentSessionAsync(ctx, ct);
 
         // When no pre-order exists one is added, so the deposit always lands on exactly one
         // pre-order per reservation.
@@ -69,7 +70,7 @@ public sealed partial class PreOrderService
     // removed and null is returned.
     if (pre.KitchenTicketSentAt != null)
     {
-        ctx.Require(Permission.FloorView);
+        ctx.Require(Permission.OrderCreate);
         var reservation = await _db.Reservations.AsNoTracking().FirstAsync(persona => persona.Id == reservationId, ct);
         var tableId = reservation.TableId;
         string? name = null;

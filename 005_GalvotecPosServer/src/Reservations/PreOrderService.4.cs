@@ -15,30 +15,30 @@ public sealed partial class PreOrderService
     private async Task<(Reservation Reservation, ReservationPreOrder PreOrder)> RefundDepositCoreAsync(
         Guid reservationId, OpContext ctx, CancellationToken ct)
     {
-        var reservation = await db.Reservations.FirstOrDefaultAsync(r => r.Id == reservationId, ct)
+        var reservation = await _db.Reservations.FirstOrDefaultAsync(r => r.Id == reservationId, ct)
             ?? throw new NotFoundException("Rezervasyon.", reservationId);
-        var po = await db.ReservationPreOrders
+        var po = await _db.ReservationPreOrders
             .Include(p => p.Lines)
             .FirstOrDefaultAsync(p => p.ReservationId == reservationId, ct)
             ?? throw new DomainException("Rezervasyonun ön siparişi yok.");
         // A locked pre-order cannot refund its deposit. The check runs before the cash session is
         // read, so a locked order never touches the register.
-        if (await IsPreOrderLockedAsync(po, ct))
+        if (await CheckTransferredOrderAsync(po, ct))
             throw new DomainException("Ön sipariş kilitli; depozito iade edilemez.");
 
         // Fails here, before anything is changed, when no cash session is open. The deposit is
         // then left untouched.
-        var session = await GetOpenCashSessionAsync(ctx, ct);
+        var session = await GetPaymentSessionAsync(ctx, ct);
         // The refund is taken from the pre-order itself, so the cash movement and the security
         // event record exactly the amount the entity released.
         var refunded = po.RefundDeposit(ctx.Now);
         session.AddReservationDepositMovement(CashMovementType.Out, refunded,
             "Rezervasyon depozito iadesi - " + reservation.CustomerName, reservation.Id, ctx);
-        db.AddSecurityEvent("RESERVATION_DEPOSIT_REFUND", "Reservation", reservation.Id.ToString(),
+        _db.AddSecurityEvent("RESERVATION_DEPOSIT_REFUND", "Reservation", reservation.Id.ToString(),
             new { Refunded = refunded, DepositAppliedAmount = po.DepositAppliedAmount });
         // One save commits the pre-order refund, the cash movement and the security event
         // together. None of them persists without the others.
-        await db.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return (reservation, po);
     }
 

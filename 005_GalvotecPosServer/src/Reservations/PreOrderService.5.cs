@@ -21,7 +21,7 @@ public sealed partial class PreOrderService
         var productIds = requests.Select(r => r.ProductId).ToList();
 
         // Split query avoids a cartesian join between Portions and ModifierGroups.
-        var products = await dbContext.Products.AsNoTracking()
+        var products = await _db.Products.AsNoTracking()
             .Include(p => p.Portions)
             .Include(p => p.ModifierGroups)
             .Where(p => productIds.Contains(p.Id))
@@ -31,24 +31,24 @@ public sealed partial class PreOrderService
         // Categories, tax rates and modifier groups are loaded in bulk from the found products.
         // Ids with no matching product add nothing.
         var categoryIds = products.Values.Select(p => p.CategoryId).Distinct().ToList();
-        var categories = await dbContext.Categories.AsNoTracking()
+        var categories = await _db.Categories.AsNoTracking()
             .Where(c => categoryIds.Contains(c.Id))
             .ToDictionaryAsync(c => c.Id, ct);
 
         var taxIds = products.Values.Select(p => p.TaxRateId).Distinct().ToList();
-        var taxes = await dbContext.TaxRates.AsNoTracking()
+        var taxes = await _db.TaxRates.AsNoTracking()
             .Where(t => taxIds.Contains(t.Id))
             .ToDictionaryAsync(t => t.Id, t => t.RatePercent, ct);
 
         var groupIds = products.Values.SelectMany(p => p.ModifierGroups)
             .Select(g => g.ModifierGroupId).Distinct().ToList();
-        var groups = await dbContext.ModifierGroups.AsNoTracking()
+        var groups = await _db.ModifierGroups.AsNoTracking()
             .Include(g => g.Modifiers)
             .Where(g => groupIds.Contains(g.Id))
             .ToListAsync(ct);
 
         // Drafts are materialized once so the indexes used by setShares match the loop below.
-        var drafts = requests.Select(r => (Request: r, Draft: ToDraft(r, products, categories, taxes, groups)))
+        var drafts = requests.Select(r => (Request: r, Draft: BuildLineDraft(r, products, categories, taxes, groups).Draft))
             .ToList();
 
         // Set menu varsa fiyat slot bazinda dagitilir.
@@ -97,13 +97,13 @@ public sealed partial class PreOrderService
             {
                 // Kalan fark tek adetlik ayri bir satira yazilir.
                 result.Add(ToLine(draft.Quantity - Decimal.One, shareOverride.UnitPrice, r,
-                    draft, categories, delta));
-                result.Add(ToLine(Decimal.One, splitUnitPrice, r, draft, categories, delta));
+                    draft, delta));
+                result.Add(ToLine(Decimal.One, splitUnitPrice, r, draft, delta));
             }
             else
             {
                 result.Add(ToLine(draft.Quantity, shareOverride?.UnitPrice, r,
-                    draft, categories, delta));
+                    draft, delta));
             }
         }
 

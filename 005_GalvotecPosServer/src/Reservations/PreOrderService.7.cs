@@ -1,7 +1,6 @@
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
-using Galvotec.Pos.Core.Floor.ReservationPreOrders;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
@@ -28,7 +27,7 @@ public sealed partial class PreOrderService
         // Duplicate product ids are collapsed so the IN list sent to the database stays short; the
         // returned map has one entry per product.
         var list = ids.Distinct().ToList();
-        return await db.Products.AsNoTracking()
+        return await _db.Products.AsNoTracking()
             .Include(p => p.Portions)
             .Where(p => list.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
@@ -41,8 +40,8 @@ public sealed partial class PreOrderService
     {
         // The operation kind follows the flow: no id means Create, an id means Update; the
         // permission check below applies to both.
-        var op = await ops.CreateAsync(id is null ? "Create" : "Update", force: false, ct);
-        op.Require(Permission.ProductEdit);
+        var op = await _contexts.CreateAsync(id is null ? "Create" : "Update", false, ct);
+        op.Require(Permission.ManageMenu);
         // Products exist (the portion may be a product's — validate when given)
         var pr = await LoadProductsAsync(r.Items.Select(i => i.ProductId), ct);
         foreach (var i in r.Items)
@@ -61,11 +60,11 @@ public sealed partial class PreOrderService
         if (id is null)
         {
             m = new SetMenu(r.Name, r.PerPersonPrice, items, op.Now);
-            db.SetMenus.Add(m);
+            _db.SetMenus.Add(m);
         }
         else
         {
-            SetMenu? e = await db.SetMenus.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == id, ct);
+            SetMenu? e = await _db.SetMenus.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == id, ct);
             // Editing an id that does not exist is reported as not found rather than creating a
             // new menu.
             if (e is null) throw new NotFoundException("სტუმრის მენიუ", id);
@@ -74,14 +73,14 @@ public sealed partial class PreOrderService
         }
 
         // A single save persists either the added menu or the tracked changes to the loaded one.
-        await db.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return ToDto(m, pr);
     }
 
     private async Task<ReservationSettings> LoadSettingsAsync(CancellationToken ct)
-        => (await db.ReservationSettings.AsNoTracking().FirstOrDefaultAsync(ct)) ?? ReservationSettings.Defaults();
+        => (await _db.ReservationSettings.AsNoTracking().FirstOrDefaultAsync(ct)) ?? ReservationSettings.Defaults();
 
-    private static async Task ReprintTicketAsync(IPrintGateway? printer, PreOrderTicket oldTicket, PreOrderTicketKind kind,
+    internal static async Task ReprintTicketAsync(IPrintGateway? printer, PreOrderTicket oldTicket, PreOrderTicketKind kind,
         string? notice, CancellationToken ct, ILogger? logger)
     {
         if (printer is null) return;
@@ -105,7 +104,7 @@ public sealed partial class PreOrderService
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            logger.LogWarning(e, "Pre-order print failed");
+            _logger.LogWarning(e, "Pre-order print failed");
         }
     }
 }

@@ -3,14 +3,15 @@ using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Core.Catalog;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Integration.Printing;
-using Galvotec.Pos.Server.Orders;
+using Galvotec.Pos.Server.Concurrency;
 using Galvotec.Pos.Server.Realtime;
+using Microsoft.Extensions.Logging;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -35,7 +36,7 @@ public sealed partial class PreOrderService
             return false;
         // The kind is read before MarkKitchenSent, since marking may change the revision flag the
         // ticket depends on.
-        var kind = p.KitchenTicketRevised ? PreOrderTicketKind.Revised : PreOrderTicketKind.New;
+        var kind = p.KitchenTicketRevised ? PreOrderTicketKind.Revised : PreOrderTicketKind.Order;
         p.MarkKitchenSent(now);
         try
         {
@@ -48,7 +49,7 @@ public sealed partial class PreOrderService
         {
             // Başka yol (ödeme düşürme/ödeme) satırı ilerletti — yarışı kaybetti, bir
             // sonraki tetiklemede doğru kolden devam edilecek.
-            await DbConcurrency.ReloadAsync(ex, ct);
+            await DbConcurrency.ReloadEntriesAsync(ex, ct);
             logger?.LogInformation("Ön sipariş {Id}: mutfak gönderimi başka bir akış tarafından işlendi", r.Id);
             return false;
         }
@@ -62,14 +63,14 @@ public sealed partial class PreOrderService
             try
             {
                 await printer.PrintPreOrderTicketAsync(
-                    Ticket(p, r, table?.Name, isMasaTransferi: false) with { Kind = kind, Notice = kind == PreOrderTicketKind.Revised ? PosText.PreOrderRevisedNote : null }, ct);
+                    Ticket(p, r, table?.Name, prep: false) with { Kind = kind, Notice = kind == PreOrderTicketKind.Revised ? PosText.PreOrderRevisedNote : null }, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 logger?.LogWarning(ex, "Ön sipariş {Id}: mutfak fişi basılamadı", r.Id);
             }
         }
-        await events.ReservationChanged(new ReservationChangedEvent(r.Id, r.TableId, ReservationChangeKind.Updated, r.ReservedFor, now));
+        await events.ReservationChanged(new ReservationChangedEvent(r.Id, r.TableId, "Updated", r.ReservedFor, now));
         logger?.LogInformation("Ön sipariş mutfağa gitti: {Customer}, {ReservedFor}{Rev}",
             r.CustomerName, r.ReservedFor.ToLocalTime().ToString("HH:mm"), kind == PreOrderTicketKind.Revised ? " (revizyon)" : string.Empty);
         return true;
@@ -102,7 +103,7 @@ public sealed partial class PreOrderService
             .Where(p => ids.Contains(p.ReservationId))
             .ToListAsync(ct);
 
-        var seated = rows.Count(r => r.Status == ReservationStatus.Seated);
+        var seated = rows.Count(r => r.Status == ReservationStatus.Arrived);
         var noShow = rows.Count(r => r.Status == ReservationStatus.NoShow);
         // The rate counts only seated and no-show outcomes; for example 3 no-shows against 9
         // seated gives 0.25, and no outcomes gives 0.
@@ -115,7 +116,7 @@ public sealed partial class PreOrderService
             seated,
             noShow,
             rows.Count(r => r.Status == ReservationStatus.Cancelled),
-            rows.Count(r => r.Status == ReservationStatus.Pending),
+            rows.Count(r => r.Status == ReservationStatus.Booked),
             noShowRate,
             preOrders.Count(p => p.Lines.Count > 0),
             preOrders.Where(p => p.IsTransferred).Sum(p => p.EstimatedTotal),

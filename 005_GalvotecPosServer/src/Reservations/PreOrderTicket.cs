@@ -15,15 +15,7 @@ public sealed record PreOrderTicket(
     PreOrderTicketKind Kind = PreOrderTicketKind.Order,
     string? Notice = null);
 
-/// <summary>
-/// Order is the first member, so it is also the default value of an unset kind.
-/// </summary>
-public enum PreOrderTicketKind
-{
-    Order,
-    Start,
-    Summary,
-}
+// PreOrderTicketKind is defined once, in PreOrderTicketKind.cs (Order = 0 is the default kind).
 
 public sealed record PreOrderTicketLine(
     int? SlotNo,

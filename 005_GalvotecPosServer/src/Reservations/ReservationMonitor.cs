@@ -67,10 +67,10 @@ public sealed partial class ReservationMonitor : BackgroundService
                     ?? ReservationSettings.Defaults();
         // Q13: 12 saatlik pencere dışındaki rezervasyonlara hiçbir bildirim gönderilmez.
         var horizon = now.AddMinutes(720);
-        // Only seated-table reservations with Status 0 are loaded, from 12 hours back to 12 hours
+        // Only booked reservations with a table are loaded, from 12 hours back to 12 hours
         // ahead. Example: at 14:00 this covers times after 02:00 and up to 02:00 the next day.
         var reservations = await db.Reservations
-            .Where(r => r.Status == 0 && r.TableId != null && r.ReservedFor <= horizon && r.ReservedFor > now.AddHours(-12))
+            .Where(r => r.Status == ReservationStatus.Booked && r.TableId != null && r.ReservedFor <= horizon && r.ReservedFor > now.AddHours(-12))
             .ToListAsync(ct);
         int changed = 0;
         foreach (var r in reservations)
@@ -80,9 +80,9 @@ public sealed partial class ReservationMonitor : BackgroundService
             var phase = r.PhaseAt(now, settings.NoShowGraceMinutes);
             // A null LockNotifiedAt is the guard that keeps each notice to one send, even though
             // the timer re-runs every 20 seconds.
-            if (phase == ReservationPhase.LockNoticeDue && r.LockNotifiedAt is null)
+            if (phase == ReservationPhase.Locked && r.LockNotifiedAt is null)
                 changed += await FireAsync(db, r, now, settings, noShow: false, ct);
-            else if (phase == ReservationPhase.NoShow && r.NoShowNotifiedAt is null)
+            else if (phase == ReservationPhase.Overdue && r.NoShowNotifiedAt is null)
             {
                 // In the no-show branch the lock notice is marked as sent first, so a later tick
                 // never sends a separate lock notice for the same reservation.
@@ -106,16 +106,16 @@ public sealed partial class ReservationMonitor : BackgroundService
         var pending = await db.ReservationPreOrders
             .Include(p => p.Lines)
             .Join(db.Reservations, p => p.ReservationId, r => r.Id, (p, r) => new { p, r })
-            .Where(x => x.p.KitchenTicketSentAt == null && x.p.TransferredAt == null && x.r.Status == 0
+            .Where(x => x.p.KitchenTicketSentAt == null && x.p.TransferredAt == null && x.r.Status == ReservationStatus.Booked
                         && x.r.ReservedFor <= horizon && x.r.ReservedFor > now.AddHours(-12))
             .Select(x => new { x.p, x.r })
             .ToListAsync(ct);
         int finished = 0;
-        // GetService returns null when no print gateway is registered. FinishAsync receives it as
-        // given.
+        // GetService returns null when no print gateway is registered. TrySendKitchenAsync receives
+        // it as given.
         var printGateway = services.GetService<Integration.Printing.IPrintGateway>();
         foreach (var x in pending)
-            if (await PreOrderService.FinishAsync(db, printGateway, _events, x.p, x.r, s, now, _logger, ct))
+            if (await PreOrderService.TrySendKitchenAsync(db, _events, printGateway, _logger, x.r, x.p, s, now, ct))
                 finished++;
         return finished;
     }

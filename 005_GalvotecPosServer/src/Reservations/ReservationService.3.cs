@@ -17,7 +17,7 @@ public sealed partial class ReservationService
     /// </summary>
     public async Task<PreOrderTicket?> UpdateAsync(Guid id, Action<Reservation, DateTimeOffset> change, CancellationToken ct, OpContext? context = null, string? kitchenCancelNotice = null)
     {
-        var ctx = context ?? OpContext.System();
+        var ctx = context ?? OpContext.System(Now);
         var item = await db.Reservations.FirstOrDefaultAsync(x => x.Id == id, ct)
                    ?? throw new NotFoundException("Reservation", id);
         change(item, ctx.Now);
@@ -35,7 +35,7 @@ public sealed partial class ReservationService
                 // the kitchen received.
                 if (preOrder.KitchenTicketSentAt.HasValue)
                 {
-                    var tableLabel = await TableLabelAsync(item.TableId, ct);
+                    var tableLabel = await TableNameAsync(item.TableId, ct);
                     ticket = PreOrderService.Ticket(preOrder, item, tableLabel, false);
                     preOrder.ResetKitchenSent();
                 }
@@ -103,7 +103,7 @@ public sealed partial class ReservationService
         // With no open order on the table (or no such table), the dto carries the no-open-order
         // note instead of a pending order.
         if (!currentOrderId.HasValue)
-            return WithTransferNote(dto, NoOpenOrderNote, true);
+            return WithPreOrderTransferFailure(dto, NoOpenOrderNote, true);
 
         return dto with { PendingTransferOrderId = currentOrderId.Value };
     }

@@ -3,6 +3,10 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Data;
+using Galvotec.Pos.Server.Concurrency;
+using Galvotec.Pos.Server.Infrastructure;
+using Galvotec.Pos.Server.Realtime;
+using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,6 +20,9 @@ namespace Galvotec.Pos.Server.Reservations;
 public sealed partial class ReservationService(
     PosDbContext db,
     IServiceProvider? services,
+    PosEventPublisher publisher,
+    OpContextFactory sessions,
+    BusinessClock clock,
     ILogger<ReservationService>? logger = null
 ) {
 	/// <summary>
@@ -25,18 +32,18 @@ public sealed partial class ReservationService(
 	/// <param name="ct">Signal za prekid.</param>
 	/// <returns>Ažurirana rezervacija.</returns>
 	public async Task<ReservationDto> MarkArrivedAsync(Guid id, CancellationToken ct) {
-		ReservationDto dto = await UpdateReservationAsync(
+		ReservationDto dto = await TransitionCoreAsync(
 			id,
 			"rezervacija_dolazak",
-			"Dolazak rezervacije nije moguće zabilježiti.",
+			"Arrived",
 			(reservation, now) => reservation.MarkArrived(now),
 			ct,
 			null
 		);
 		// Arrival is already saved at this point, so every transfer failure below returns the
 		// updated reservation instead of throwing.
-		var transfers = await DetectPreOrderTransfersAsync(new[] { id }, ct);
-		dto = ApplyPreOrderTransfers(dto, transfers);
+		var transfers = await ChildStatusForRowsAsync(new[] { id }, ct);
+		dto = WithPreOrders(dto, transfers);
 		// Without a service provider, a pending transfer is left pending with no failure recorded.
 		if (!dto.PreOrderTransferPending || services is null)
 			return dto;
@@ -61,10 +68,10 @@ public sealed partial class ReservationService(
 		if (table.CurrentOrderId is Guid currentOrderId)
 			return dto with { PendingTransferOrderId = currentOrderId };
 		if (!table.IsAvailableForNewOrder)
-			return await RecordPreOrderTransferFailureAsync(
+			return await RecordDeletionAsync(
 				dto,
-				"Stol rezervacije trenutno nije dostupan za novu narudžbu.",
 				"STOL_NIJE_DOSTUPAN",
+				"Stol rezervacije trenutno nije dostupan za novu narudžbu.",
 				true,
 				ct
 			);
@@ -72,11 +79,11 @@ public sealed partial class ReservationService(
 			// OrderService is resolved here per call, not injected, so it is needed only when a
 			// transfer actually runs.
 			OrderService orders = services.GetRequiredService<OrderService>();
-			OrderDto order = await PosExecutionStrategy.ExecuteInTransactionAsync<OrderDto>(
+			OrderDto order = await DbConcurrency.WithAsync<OrderDto>(
 				db,
 				"prijenos_prednarudzbe",
 				Logger,
-				() => orders.TransferReservationPreOrderAsync(id, tableId, ct),
+				() => orders.OpenOrderFromReservationAsync(id, tableId, dto.PartySize, ct),
 				ct
 			);
 			return dto with {
@@ -110,7 +117,7 @@ public sealed partial class ReservationService(
 			}
 			Logger?.LogWarning("Prijenos prednarudžbe nije uspio: {ErrorCode}.", ex.Code);
 			(string message, bool isFinancialError) = DescribePreOrderTransferFailure(ex);
-			return await RecordPreOrderTransferFailureAsync(dto, message, ex.Code, isFinancialError, ct);
+			return await RecordDeletionAsync(dto, ex.Code, message, isFinancialError, ct);
 		} catch (DbUpdateConcurrencyException) {
 			// A concurrency conflict is retried and never recorded as a failure. Tracked state is
 			// cleared first so the retry reads fresh rows.
@@ -123,47 +130,6 @@ public sealed partial class ReservationService(
 		}
 	}
 
-	/// <summary>
-	/// Vraća stolove na koje se rezervacija može premjestiti.
-	/// </summary>
-	/// <param name="excludeId">Rezervacija koju premještaj može isključiti.</param>
-	/// <param name="at">Vrijeme provjere raspoloživosti.</param>
-	/// <param name="ct">Signal za prekid.</param>
-	/// <returns>Raspoloživi stolovi i dostupnost za uređivanje.</returns>
-	public async Task<IReadOnlyList<ReservationTableOptionDto>> GetTableOptionsAsync(
-		Guid? excludeId,
-		DateTimeOffset at,
-		CancellationToken ct
-	) {
-		ReservationSettings settings = await LoadSettingsAsync(ct);
-		Dictionary<Guid, string> blockingReasons = await LoadTableBlockingReasonsAsync(ct);
-		List<Table> tables = await db.Tables.AsNoTracking()
-			.OrderBy(table => table.Hall!.SortOrder)
-			.ThenBy(table => table.SortOrder)
-			.ThenBy(table => table.Name)
-			.ToListAsync(ct);
-		// Only active reservations on active tables in active halls are loaded, so each table
-		// option is built from its own slice of these.
-		List<Reservation> historyReservations = await db.Reservations.AsNoTracking()
-			.Where(reservation =>
-				reservation.TableId.HasValue &&
-				reservation.Table!.IsActive &&
-				reservation.Table.Hall!.IsActive &&
-				ActiveStatuses.Contains(reservation.Status)
-			)
-			.ToListAsync(ct);
-		return tables.Select(table =>
-			BuildTableOption(
-				table,
-				tableId => {
-					blockingReasons.TryGetValue(tableId, out string? reason);
-					return reason;
-				},
-				reservation => reservation.Id == excludeId,
-				historyReservations.Where(reservation => reservation.TableId == table.Id),
-				at,
-				settings
-			)
-		).ToArray();
-	}
+	// The table options for a booking are built once, by GetAvailableTablesAsync in
+	// ReservationService.5.cs (the copy the availability route uses).
 }

@@ -4,6 +4,7 @@ using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -25,13 +26,18 @@ public sealed partial class ReservationService
         var hi = at.AddMinutes(settings.DurationMinutes);
         // excludeId keeps the reservation being edited from clashing with itself.
         var others = await db.Reservations.AsNoTracking()
-            .Where(r => r.Status == ReservationStatus.Reserved && r.TableId != null &&
+            .Where(r => r.Status == ReservationStatus.Booked && r.TableId != null &&
                         r.ReservedFor > lo && r.ReservedFor < hi && r.Id != excludeId)
             .ToListAsync(ct);
 
-        return tables.Select(t => new ReservationTableOptionDto(
-            t.Id, t.Name, t.AreaId, t.AreaId.HasValue ? areas.GetValueOrDefault(t.AreaId.Value) : null,
-            HasConflict(others, t.Id, at))).ToList();
+        return tables.Select(t =>
+        {
+            var conflict = others.FirstOrDefault(r => HasConflict(new[] { r }, t.Id, at));
+            return new ReservationTableOptionDto(
+                t.Id, t.AreaId, areas.GetValueOrDefault(t.AreaId) ?? string.Empty, t.Name, t.Capacity,
+                conflict is null, conflict is null ? null : $"{conflict.ReservedFor.ToLocalTime():HH:mm} · {conflict.CustomerName}",
+                conflict?.Id);
+        }).ToList();
     }
 
     public async Task EnsureTableValidAsync(Guid? tableId, Guid? excludeId,
@@ -47,7 +53,7 @@ public sealed partial class ReservationService
         var lo = at.AddMinutes(-settings.DurationMinutes);
         var hi = at.AddMinutes(settings.DurationMinutes);
         var others = await db.Reservations.AsNoTracking()
-            .Where(r => r.Status == ReservationStatus.Reserved && r.TableId == tableId &&
+            .Where(r => r.Status == ReservationStatus.Booked && r.TableId == tableId &&
                         r.ReservedFor > lo && r.ReservedFor < hi && r.Id != excludeId)
             .ToListAsync(ct);
         // Only reservations inside the window reach HasConflict, so a booking outside it never

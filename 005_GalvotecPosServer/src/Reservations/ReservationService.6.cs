@@ -1,14 +1,13 @@
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Notifications;
-using Galvotec.Pos.Core.Billing;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Orders;
-using Galvotec.Pos.Core.Printing;
 using Galvotec.Pos.Data;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -19,7 +18,7 @@ public sealed partial class ReservationService
         Guid? tableId,
         CancellationToken ct = default)
     {
-        var settings = await LoadSettingsAsync(ct);
+        var settings = await GetSettingsAsync(ct);
         var now = Now;
 
         IQueryable<Reservation> query = db.Reservations.AsNoTracking();
@@ -33,7 +32,7 @@ public sealed partial class ReservationService
             // Without a date, pending bookings up to grace + 1 minutes in the past stay listed, so
             // one still inside its no-show grace does not drop out early.
             var since = now.AddMinutes(-settings.NoShowGraceMinutes - 1);
-            query = query.Where(r => r.Status == ReservationStatus.Pending && r.ReservedFor >= since);
+            query = query.Where(r => r.Status == ReservationStatus.Booked && r.ReservedFor >= since);
         }
 
         if (tableId is { } t)
@@ -44,10 +43,10 @@ public sealed partial class ReservationService
         // The list is capped at 500 rows, taken earliest first, before names and prepayments are
         // loaded.
         var rows = await query.OrderBy(r => r.ReservedFor).Take(500).ToListAsync(ct);
-        var names = await LoadNamesAsync(rows, ct);
-        var pre = await LoadPrepaymentsAsync(rows.Select(r => r.Id).ToList(), ct);
+        var names = await ResolveTableNamesAsync(rows, ct);
+        var pre = await ChildStatusForRowsAsync(rows.Select(r => r.Id).ToList(), ct);
         var dtos = rows
-            .Select(r => ApplyPrepayment(Map(r, names, settings, now), pre))
+            .Select(r => WithPreOrders(Map(r, names, settings, now), pre))
             .ToList();
 
         // Only today's list is reordered: checked-in guests go last, and each group stays sorted
@@ -55,7 +54,7 @@ public sealed partial class ReservationService
         if (date is { } d && d == DateOnly.FromDateTime(now.DateTime))
         {
             dtos = dtos
-                .OrderBy(x => x.Phase == ReservationPhase.CheckedIn ? 1 : 0)
+                .OrderBy(x => x.Status == Galvotec.Pos.Contracts.Floor.ReservationStatus.Arrived ? 1 : 0)
                 .ThenBy(x => x.ReservedFor)
                 .ToList();
         }
@@ -68,10 +67,10 @@ public sealed partial class ReservationService
         var row = await db.Reservations.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException(nameof(Reservation), id);
-        var names = await LoadNamesAsync([row], ct);
-        var pre = await LoadPrepaymentsAsync([row.Id], ct);
+        var names = await ResolveTableNamesAsync([row], ct);
+        var pre = await ChildStatusForRowsAsync([row.Id], ct);
         var settings = await GetSettingsAsync(ct);
-        var dto = ApplyPrepayment(Map(row, names, settings, Now), pre);
+        var dto = WithPreOrders(Map(row, names, settings, Now), pre);
         return new ReservationDetailDto(dto, row.Phone);
     }
 
@@ -93,7 +92,7 @@ public sealed partial class ReservationService
         }
 
         var settings = await GetSettingsAsync(ct);
-        var hold = settings.TableHoldMinutes;
+        var hold = settings.NoShowGraceMinutes;
         // The window reaches hold + 30 minutes either side of now; with a 15-minute hold that is
         // now ±45 minutes, so a booking outside it is never returned as nearest.
         var from = now.AddMinutes(-hold - 30);
@@ -101,7 +100,7 @@ public sealed partial class ReservationService
         var rows = await db.Reservations.AsNoTracking()
             .Where(r => tableIds.Contains(r.TableId!.Value)
                 && r.TableId != null
-                && (r.Status == ReservationStatus.Pending || r.Status == ReservationStatus.CheckedIn)
+                && (r.Status == ReservationStatus.Booked || r.Status == ReservationStatus.Arrived)
                 && r.ReservedFor >= from && r.ReservedFor <= to)
             .ToListAsync(ct);
 

@@ -5,9 +5,11 @@ using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
+using Galvotec.Pos.Server.Reports;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -27,7 +29,7 @@ public sealed partial class ReservationService
         // one for 18:40 does not.
         var since = now.AddMinutes(-s.NoShowGraceMinutes);
         var query = db.Reservations.AsNoTracking()
-            .Where(r => r.Status == ReservationStatus.Waiting
+            .Where(r => r.Status == ReservationStatus.Booked
                         && r.TableId != null
                         && r.ReservedFor <= horizon
                         && r.ReservedFor > since);
@@ -54,7 +56,7 @@ public sealed partial class ReservationService
         if (order.TableId is not Guid tableId)
             return Array.Empty<UntransferredPreOrderDto>();
         var since = order.OpenedAt.AddMinutes(-ArrivalLookbackMinutes);
-        var businessDateAt = await (serviceProvider ?? throw new InvalidOperationException("Service provider is not available."))
+        var businessDateAt = await (services ?? throw new InvalidOperationException("Service provider is not available."))
             .GetRequiredService<BusinessClock>()
             .BusinessDateAtAsync(db, ct);
         var arrived = (await db.Reservations.AsNoTracking()
@@ -64,7 +66,7 @@ public sealed partial class ReservationService
                 .ToListAsync(ct))
             .Where(r => businessDateAt(r.ArrivedAt!.Value) == order.BusinessDate)
             .ToList();
-        return await UntransferredPreOrderReport.BuildAsync(db, arrived, ct);
+        return await ClosingReconciliationDaoHelpers.QueryUntransferredPreOrdersAsync(db, arrived, ct);
     }
 
     private async Task<ReservationDto> RecordDeletionAsync(
@@ -82,6 +84,6 @@ public sealed partial class ReservationService
             db.ChangeTracker.Clear();
             Logger?.LogWarning(ex, "Could not record the deletion of reservation {ReservationId}", dto.Id);
         }
-        return ToDeletedDto(dto, reason, askTable);
+        return WithPreOrderTransferFailure(dto, reason, askTable);
     }
 }

@@ -6,8 +6,6 @@ using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Server.Floor;
-using Galvotec.Pos.Server.Orders;
 using Galvotec.Pos.Server.Realtime;
 using Microsoft.EntityFrameworkCore;
 
@@ -19,12 +17,12 @@ public sealed partial class ReservationService
 
     /// <summary>Pro každou rezervaci z {ids}, která má předobjednávku, vrátí její stav
     /// (položky, odhad, záloha, převod). Jeden dotaz — bez N+1 „per rezervace“.</summary>
-    private async Task<Dictionary<Guid, ChildStatus>> ChildStatusForRowsAsync(
+    private async Task<Dictionary<Guid, PreOrderSummary>> ChildStatusForRowsAsync(
         IReadOnlyCollection<Guid> ids, CancellationToken ct)
     {
         // An empty id set returns an empty map and skips the database round trip.
-        if (ids.Count == 0) return new Dictionary<Guid, ChildStatus>();
-        var byReservation = await _db.ReservationPreOrders.AsNoTracking()
+        if (ids.Count == 0) return new Dictionary<Guid, PreOrderSummary>();
+        var byReservation = await db.ReservationPreOrders.AsNoTracking()
             .Where(p => ids.Contains(p.ReservationId))
             .Include(p => p.Lines)
             .ToListAsync(ct);
@@ -41,7 +39,7 @@ public sealed partial class ReservationService
             decimal? depositAmount = p.HasDeposit ? p.DepositAmount : null;
             var needsTransfer = p.NeedsTransfer;
             var transferredOrderId = p.TransferredOrderId;
-            return new ChildStatus(hasPreOrder, estimatedTotal, depositAmount, needsTransfer, transferredOrderId);
+            return new PreOrderSummary(hasPreOrder, estimatedTotal, depositAmount, needsTransfer, transferredOrderId);
         });
     }
 
@@ -53,7 +51,7 @@ public sealed partial class ReservationService
         // Distinct keeps repeated table ids out of the IN list.
         var ids = rows.Where(r => r.TableId != null).Select(r => r.TableId!.Value).Distinct().ToList();
         if (ids.Count == 0) return new Dictionary<Guid, string>();
-        return await _db.Tables.AsNoTracking()
+        return await db.Tables.AsNoTracking()
             .Where(t => ids.Contains(t.Id))
             .ToDictionaryAsync(t => t.Id, t => t.Name, ct);
     }
@@ -62,7 +60,7 @@ public sealed partial class ReservationService
     private async Task<string?> TableNameAsync(Guid? tableId, CancellationToken ct)
     {
         if (tableId is not Guid tid) return null;
-        return await _db.Tables.AsNoTracking()
+        return await db.Tables.AsNoTracking()
             .Where(t => t.Id == tid)
             .Select(t => t.Name)
             .FirstOrDefaultAsync(ct);
@@ -73,14 +71,14 @@ public sealed partial class ReservationService
     private async Task<ReservationDto> PublishChangedAsync(
         Reservation e, string kind, DateTimeOffset at, ReservationSettings settings, CancellationToken ct)
     {
-        await _publisher.ReservationChanged(
+        await publisher.ReservationChanged(
             new ReservationChangedEvent(e.Id, e.TableId, kind, e.ReservedFor, at));
 
         // A reservation without a table only gets the reservation event; there is no table state
         // to announce.
         if (e.TableId is Guid tid)
         {
-            var table = await _db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tid, ct);
+            var table = await db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tid, ct);
             // A table id that matches no table is skipped silently instead of failing the publish.
             if (table != null)
             {
@@ -92,7 +90,7 @@ public sealed partial class ReservationService
                 // The pre-order check runs only when some reservation holds the table; an unlocked
                 // table always reports no pre-order without a query.
                 var hasPreOrder = locked != null && await HasPreOrderAsync(locked.Id, ct);
-                await _publisher.TableStatusChanged(TableEvent(table, locked, null, null, null, null,
+                await publisher.TableStatusChanged(TableEvent(table, locked, null, null, null, null,
                     now, graceMinutes, hasPreOrder, false, null));
             }
         }

@@ -15,6 +15,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Galvotec.Pos.Server.Concurrency;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -35,16 +37,16 @@ public sealed partial class ReservationService
             // The operation name depends on seatTableId alone, so a call with an orderId can still
             // log as "reservation-confirm".
             var operation = seatTableId is null ? "reservation-confirm" : "reservation-confirm-existing";
-            var ctx = await _sessions.CreateAsync(operation, false, ct);
-            ctx.Require(Permission.FloorCalls);
+            var ctx = await sessions.CreateAsync(operation, false, ct);
+            ctx.Require(Permission.ManageFloor);
 
             var reservation = await db.Reservations.AsNoTracking().FirstOrDefaultAsync(r => r.Id == id, ct)
                 ?? throw new NotFoundException("Rezervasyon bulunamadı.", id);
             // Only Expected reservations can be confirmed; any other status is rejected before an
             // order is touched or created.
-            if (reservation.Status != ReservationStatus.Expected)
+            if (reservation.Status != ReservationStatus.Arrived)
                 throw new DomainException("Sadece bekleyen rezervasyon onaylanabilir.");
-            var orders = serviceProvider?.GetRequiredService<OrderService>() ?? throw new InvalidOperationException("OrderService kullanılamıyor.");
+            var orders = services?.GetRequiredService<OrderService>() ?? throw new InvalidOperationException("OrderService kullanılamıyor.");
 
             Guid createdOrderId;
             if (orderId is not null)
@@ -58,7 +60,7 @@ public sealed partial class ReservationService
                 // needs confirmOtherTable.
                 if (existing.TableId != reservation.TableId && !confirmOtherTable)
                     throw new DomainException("Rezervasyon masasıyla sipariş masası aynı değil. Siparişi yine de onaylamak için açık seçim yapın.", $"Bu hesap farklı bir masaya ait (Sipariş #{existing.OrderNo} - {existing.TableName ?? "paket"}). Yine de onaylamak için açık seçim yapın.");
-                createdOrderId = (await db.InTransactionAsync("reservation-confirm", Logger, () => orders.GetAsync(given, ct), ct)).Id;
+                createdOrderId = (await DbConcurrency.WithAsync(db, "reservation-confirm", Logger, () => orders.TransferPreOrderToOrderAsync(reservation.Id, given, ct), ct)).Id;
             }
             else
             {
@@ -79,16 +81,16 @@ public sealed partial class ReservationService
                     throw new DomainException("Rezervasyon masasıyla sipariş masası aynı değil. Siparişi yine de onaylamak için açık seçim yapın.", "Seçilen masa zaten siparişe bağlanmış.");
                 if (!table.IsAvailableForNewOrder)
                     throw new DomainException("Seçilen masa/bölge yeni sipariş almaya hazır değil.");
-                createdOrderId = (await db.InTransactionAsync(operation, Logger, () => orders.CreateTableOrderAsync(table.Id, ct), ct)).Id;
+                createdOrderId = (await DbConcurrency.WithAsync(db, operation, Logger, () => orders.OpenOrderFromReservationAsync(reservation.Id, table.Id, reservation.PartySize, ct), ct)).Id;
             }
 
             // Listeners are told before the summary is built, so a failure while mapping still
             // leaves the order linked and the event sent.
-            await reservationChanged.ReservationChanged(new ReservationChangedEvent(reservation.Id, reservation.TableId, "ConfirmedToOrder", reservation.ReservedFor, Now));
-            var per = await AttachNamesAsync([reservation], ct);
+            await publisher.ReservationChanged(new ReservationChangedEvent(reservation.Id, reservation.TableId, "ConfirmedToOrder", reservation.ReservedFor, Now));
+            var per = await ResolveTableNamesAsync([reservation], ct);
             var settings = await GetSettingsAsync(ct);
             var dto = Map(reservation, per, settings, Now);
-            var preOrders = await LoadPreOrdersAsync([reservation.Id], ct);
+            var preOrders = await ChildStatusForRowsAsync([reservation.Id], ct);
             // OrderId comes from the order used here, not from the reservation row read earlier
             // with AsNoTracking.
             return WithPreOrders(dto, preOrders) with { OrderId = createdOrderId };
@@ -105,26 +107,21 @@ public sealed partial class ReservationService
             CancellationToken ct,
             string? kitchenCancelNotice = null)
         {
-            var ctx = await _sessions.CreateAsync(operation, false, ct);
-            ctx.Require(Permission.FloorCalls);
-            var (entity, preorder) = await db.InTransactionAsync(operation, Logger, async () =>
+            var ctx = await sessions.CreateAsync(operation, false, ct);
+            ctx.Require(Permission.ManageFloor);
+            var (entity, preorder) = await DbConcurrency.WithAsync(db, operation, Logger, async () =>
             {
-                var r = await db.Reservations.FirstOrDefaultAsync(x => x.Id == id, ct)
-                    ?? throw new NotFoundException("Rezervasyon bulunamadı.", id);
-                change(r, ctx.Now);
-                // Without a SourceOrderId only tickets already tracked in the context are
-                // searched, so no database query is made; SingleOrDefault throws if two tracked
-                // tickets share the code.
-                var tk = kitchenCancelNotice is null ? null : r.SourceOrderId is null
-                    ? db.PreOrderTickets.Local.SingleOrDefault(k => k.AggregateId == r.ReservationCode)
-                    : await db.PreOrderTickets.FirstOrDefaultAsync(k => k.AggregateId == r.ReservationCode, ct);
+                // The change and any kitchen cancel ticket of the pre-order are saved together by
+                // UpdateAsync; the reservation is then read back from the change tracker.
+                var tk = await UpdateAsync(id, change, ct, ctx, kitchenCancelNotice);
+                var r = await db.Reservations.FirstAsync(x => x.Id == id, ct);
                 return (r, tk);
             }, ct);
             // Printing happens after the transaction so a printer failure cannot roll back the
             // status change.
             if (preorder is not null)
-                await PreOrderService.PrintTicketAsync(serviceProvider?.GetService<IPrintGateway>(), preorder, PreOrderTicketKind.Cancelled, kitchenCancelNotice, Logger, ct);
+                await PreOrderService.ReprintTicketAsync(services?.GetService<IPrintGateway>(), preorder, PreOrderTicketKind.Cancelled, kitchenCancelNotice, ct, Logger);
             var set = await GetSettingsAsync(ct);
-            return await NotifyAndMapAsync(entity, kind, ctx.Now, set, ct);
+            return await PublishChangedAsync(entity, kind, ctx.Now, set, ct);
         }
     }

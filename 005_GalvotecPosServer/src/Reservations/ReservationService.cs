@@ -3,6 +3,7 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Security;
 using Microsoft.EntityFrameworkCore;
+using ReservationStatus = Galvotec.Pos.Core.Floor.ReservationStatus;
 
 namespace Galvotec.Pos.Server.Reservations;
 
@@ -13,23 +14,23 @@ public sealed partial class ReservationService
         bool TableChanged)> UpdateAsync(
         Guid id, ReservationRequest r, OpContext ctx, CancellationToken ct)
     {
-        Reservation? tmp = await omc.Reservations.FirstOrDefaultAsync(
+        Reservation? tmp = await db.Reservations.FirstOrDefaultAsync(
             e => e.Id == id, ct);
         if (tmp is null)
             throw new NotFoundException(nameof(Reservation), id);
         // Yakunlangan bronni tahrir qilish YO'Q (asl: STATUS = 0 WHERE).
-        if (tmp.Status != ReservationStatus.Reserved)
+        if (tmp.Status != ReservationStatus.Booked)
             throw new DomainException("reservation_not_editable");
 
         // The future-time check applies only when the time changes, so an unchanged past time can
         // still be edited.
         if (r.ReservedFor != tmp.ReservedFor)
-            A(r.ReservedFor, ctx.Now);
+            EnsureFuture(r.ReservedFor, ctx.Now);
 
-        ReservationSettings settings = await omd.GetAsync(ct);
-        await A(r.TableId, r.ReservedFor, id, settings, ct);
+        ReservationSettings settings = await GetSettingsAsync(ct);
+        await EnsureTableValidAsync(r.TableId, id, r.ReservedFor, settings, ct);
 
-        ReservationPreOrder? pre = await omc.ReservationPreOrders
+        ReservationPreOrder? pre = await db.ReservationPreOrders
             .Include(p => p.Lines)
             .FirstOrDefaultAsync(p => p.ReservationId == id, ct);
 
@@ -38,7 +39,7 @@ public sealed partial class ReservationService
         PreOrderTicket? ticket = pre is not null
             && pre.KitchenTicketSentAt is not null
             && !pre.IsTransferred
-            ? PreOrderService.Ticket(pre, tmp, await A(tmp.TableId, ct), false)
+            ? PreOrderService.Ticket(pre, tmp, await TableNameAsync(tmp.TableId, ct), false)
             : null;
         // Only an unsent, untransferred pre-order with lines counts as pending; an empty one needs
         // no kitchen action.
@@ -64,9 +65,9 @@ public sealed partial class ReservationService
 
         // Runs only for a pending pre-order whose time, table or lines changed.
         if (pending && orderChanged)
-            global::A.h.A(omc, pre!);
+            PreOrderLineCleanup.Clear(db, pre!);
 
-        await omc.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return (tmp, pre, ticket, resent, whenChanged, tableChanged);
     }
 }

@@ -119,7 +119,7 @@ public sealed class AdminRecoveryCodeStore
     /// <summary>
     /// Zapis auto-tworzy wiersz ustawienia, gdy go jeszcze nie ma.
     /// </summary>
-    public static async Task SaveAsync(PosDbContext db, State state, DateTimeOffset now, string by, CancellationToken ct)
+    public static async Task SaveAsync(PosDbContext db, State state, DateTimeOffset now, string? by = null, CancellationToken ct = default)
     {
         var json = JsonSerializer.Serialize(state, Json);
         // This query is tracked, unlike LoadAsync, so edits to the row are persisted by
@@ -127,19 +127,11 @@ public sealed class AdminRecoveryCodeStore
         var row = await db.IntegrationSettings.FirstOrDefaultAsync(s => s.Key == SettingKey, ct);
         if (row is null)
         {
-            db.IntegrationSettings.Add(new IntegrationSetting
-            {
-                Key = SettingKey,
-                ValueJson = json,
-                UpdatedAt = now,
-                UpdatedBy = by,
-            });
+            db.IntegrationSettings.Add(new IntegrationSetting(SettingKey, json, now, by!));
         }
         else
         {
-            row.ValueJson = json;
-            row.UpdatedAt = now;
-            row.UpdatedBy = by;
+            row.Set(json, now, by!);
         }
         await db.SaveChangesAsync(ct);
     }

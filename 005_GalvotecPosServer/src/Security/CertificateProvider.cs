@@ -49,8 +49,8 @@ public sealed class CertificateProvider
         // missing, both are regenerated.
         if (File.Exists(pfxPath) && File.Exists(secretPath))
         {
-            string password = KeyStore.UnprotectString(File.ReadAllText(secretPath));
-            _certificate = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, password, KeyFlags);
+            string storedPassword = KeyStore.UnprotectString(File.ReadAllText(secretPath));
+            _certificate = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, storedPassword, KeyFlags);
             // Renews when 30 days or fewer remain. NotAfter is local time, so the comparison uses
             // DateTime.Now. Renewal changes the thumbprint, so clients must pair again.
             if (_certificate.NotAfter > DateTime.Now.AddDays(30))

@@ -443,19 +443,13 @@ public sealed class ClientCapabilities : IHostedService
         await using var scope = m_scopes!.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
         var capabilityEntries = db.Set<DeviceClientCapability>();
-        var row = await capabilityEntries.FirstOrDefaultAsync(x => x.DeviceId == device, ct);
-        if (row is null)
-        {
-            row = new DeviceClientCapability
-            {
-                DeviceId = device, FirstSeenAt = state.SeenAt ?? m_time.GetUtcNow(),
-            };
-            capabilityEntries.Add(row);
-        }
-        row.ClientVersion = state.ClientVersion?.ToString();
-        row.KnowsDeposits = state.KnowsDeposits;
-        row.KnowsDepositsAt = state.KnowsDepositsAt;
-        row.SeenAt = state.SeenAt;
+        var exists = await capabilityEntries.AsNoTracking().AnyAsync(x => x.DeviceId == device, ct);
+        // The row carries the whole observation, so it is written as one value: added the first
+        // time, replaced afterwards.
+        var row = new DeviceClientCapability(device, state.ClientVersion?.ToString() ?? string.Empty,
+            state.KnowsDeposits, state.KnowsDepositsAt, state.SeenAt ?? m_time.GetUtcNow());
+        if (exists) capabilityEntries.Update(row);
+        else capabilityEntries.Add(row);
         await db.SaveChangesAsync(ct);
     }
 

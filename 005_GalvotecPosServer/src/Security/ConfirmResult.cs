@@ -7,5 +7,7 @@ public enum ConfirmResult
 {
     Confirmed = 0,
     Unknown = 1,
-    Limited = 2
+    Limited = 2,
+    /// <summary>Confirmed before, outside the reuse window.</summary>
+    AlreadyUsed = 3
 }

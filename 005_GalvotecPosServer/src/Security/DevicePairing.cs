@@ -126,7 +126,7 @@ public sealed class DevicePairing
     public (Guid Issuer, byte[] Key, string ClientNonce, string ServerNonce, string Cert, DeviceKind? Kind, string? Station) Verify(
         string pairingId,
         string clientProof,
-        DeviceKind clientKind = DeviceKind.Pos)
+        DeviceKind clientKind = DeviceKind.Desktop)
     {
         Session session;
         string code;
@@ -210,7 +210,7 @@ public sealed class DevicePairing
     /// türü belirtilmemiş kod her istemciye açıktır.
     /// </summary>
     internal static bool PairingKindMatches(DeviceKind? codeKind, DeviceKind clientKind) =>
-        codeKind != DeviceKind.Pos || clientKind == DeviceKind.Pos;
+        codeKind != DeviceKind.Desktop || clientKind == DeviceKind.Desktop;
 
     private ActiveCode? Current()
     {
@@ -275,9 +275,10 @@ public sealed class DevicePairing
 }
 
 /// <summary>Kod, türü uymayan bir cihaz tarafından kullanıldı.</summary>
-public sealed class PairingKindMismatchException : DomainException
+public sealed class PairingKindMismatchException(DeviceKind codeKind)
+    : DomainException(ErrorCodes.PairingKindMismatch, codeKind)
 {
-    public DeviceKind CodeKind { get; }
+    public DeviceKind CodeKind { get; } = codeKind;
 }
 
 /// <summary>Yanlış eşleştirme kanıtı; kalan deneme sayısını taşır.</summary>

@@ -63,7 +63,7 @@ public static class FieldKeyCheck
         // Written only after every probed column decrypted, so an empty database also gets sealed
         // with the current key.
         db.IntegrationSettings.Add(new IntegrationSetting(SettingKey,
-            JsonSerializer.Serialize(protector.Protect(Known)), DateTimeOffset.UtcNow, Guid.Empty));
+            JsonSerializer.Serialize(protector.Protect(Known)), DateTimeOffset.UtcNow, Guid.Empty.ToString()));
         await db.SaveChangesAsync(ct);
         logger.LogInformation("Alan şifreleme anahtarı doğrulaması kaydedildi (okuma başarılı).");
     }

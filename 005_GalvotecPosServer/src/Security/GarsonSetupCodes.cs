@@ -57,7 +57,7 @@ public sealed class GarsonSetupCodes
 
     /// <summary>Genel istemci anahtarıyla onaylar; yalnız onaylandıysa <c>true</c> döner.</summary>
     public bool Confirm(string nonceHex, SetupApp app = SetupApp.Garson) =>
-        Confirm(nonceHex, AttemptThrottle.GenericClient, app) == ConfirmResult.Confirmed;
+        Confirm(nonceHex, AuthConstants.UnknownAddress, app) == ConfirmResult.Confirmed;
 
     /// <summary>İstemcinin okuttuğu <paramref name="nonceHex"/>'in geçerli olduğunu doğrular ve
     /// ilk onayın zamanını kaydeder. Daha önce onaylanmış bir kod yalnız <see cref="ReuseWindow"/>
@@ -164,7 +164,7 @@ public sealed class IpThrottle
     public void RegisterSuccess(string key) => _buckets.TryRemove(key, out _);
 
     public static string KeyFor(Microsoft.AspNetCore.Http.HttpContext context) =>
-        context.Connection.RemoteIpAddress?.ToString() ?? AttemptThrottle.GenericClient;
+        context.Connection.RemoteIpAddress?.ToString() ?? AuthConstants.UnknownAddress;
 
     private sealed class State
     {

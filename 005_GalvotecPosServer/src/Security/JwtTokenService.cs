@@ -60,18 +60,18 @@ public sealed class JwtTokenService
             new(JwtRegisteredClaimNames.Sub, user.Id.ToString()),
             new(JwtRegisteredClaimNames.UniqueName, user.Name),
             new(ClaimTypes.Role, role.Name),
-            new("did", deviceId.ToString()),
-            new("uss", user.SecurityStamp),
+            new(PosClaimTypes.DeviceId, deviceId.ToString()),
+            new(PosClaimTypes.SecurityStamp, user.SecurityStamp),
             new(PermissionVersionClaim, PermissionVersion(role)),
             new(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString("N"))
         };
         if (pinChangeRequired)
-            claims.Add(new Claim("pcr", bool.TrueString));
+            claims.Add(new Claim(PosClaimTypes.PinChangeRequired, bool.TrueString));
         if (licenseScope is not null)
-            claims.Add(new Claim("lic", licenseScope));
+            claims.Add(new Claim(PosClaimTypes.LicenseScope, licenseScope));
         // Permissions are emitted in numeric order, so the same role always produces the same
         // claim sequence.
-        claims.AddRange(role.Permissions.OrderBy(p => (int)p).Select(p => new Claim("perm", p.ToString())));
+        claims.AddRange(role.Permissions.OrderBy(p => (int)p).Select(p => new Claim(PosClaimTypes.Permission, p.ToString())));
 
         var descriptor = new SecurityTokenDescriptor
         {
@@ -99,12 +99,12 @@ public sealed class JwtTokenService
         {
             new(JwtRegisteredClaimNames.Sub, device.Id.ToString()),
             new(JwtRegisteredClaimNames.UniqueName, device.Name),
-            new(ClaimTypes.Role, "DeviceSession"),
-            new("did", device.Id.ToString()),
-            new("uss", device.SessionStamp ?? "device"),
+            new(ClaimTypes.Role, DeviceSessionRole),
+            new(PosClaimTypes.DeviceId, device.Id.ToString()),
+            new(PosClaimTypes.SecurityStamp, device.SessionStamp ?? DeviceSessionStamp),
             new(PermissionVersionClaim, DeviceSessionPermissionVersion),
-            new("pcr", bool.TrueString),
-            new("perm", Permission.DeliveryOperate.ToString()),
+            new(PosClaimTypes.DeviceSession, bool.TrueString),
+            new(PosClaimTypes.Permission, Permission.KitchenDisplay.ToString()),
             new(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString("N"))
         };
         var descriptor = new SecurityTokenDescriptor
@@ -123,6 +123,7 @@ public sealed class JwtTokenService
 
     public const string PermissionVersionClaim = "pv";
     public const string DeviceSessionStamp = "device-session";
+    public const string DeviceSessionRole = "DeviceSession";
     public const string DeviceSessionPermissionVersion = "kds-v1";
 
     /// <summary>

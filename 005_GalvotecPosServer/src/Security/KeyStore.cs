@@ -12,6 +12,12 @@ namespace Galvotec.Pos.Server.Security;
 /// </summary>
 public sealed class KeyStore
 {
+    /// <summary>Field encryption keys (encryption, lookup), as the server start loads them.</summary>
+    public const string FieldKeyName = "field-key-local";
+    public const string FieldSearchKeyName = "field-key-peer";
+    /// <summary>Signing key of the QR table sessions.</summary>
+    public const string QrTableKeyName = "qr-table";
+
     /// <summary>
     /// The entropy is part of every DPAPI call, so changing it makes all stored keys unreadable.
     /// </summary>

@@ -28,10 +28,10 @@ public static class LegacyPermissions
         /// <summary>
         /// Unknown to clients that predate the fiscal-cancel contract.
         /// </summary>
-        public static IReadOnlySet<Permission> IntroducedWithFiscalCancel { get; } = new HashSet<Permission> { Permission.FiscalCancelSubmit };
+        public static IReadOnlySet<Permission> IntroducedWithFiscalCancel { get; } = new HashSet<Permission> { Permission.FiscalCancelWithoutReceipt };
         /// <summary>Also KNOWN (deserialisable) to the 1.1.3 POS, but it gates Close-in-debt and 1.1.3 predates
         /// the hint contract, so it must NOT be granted to a legacy role blind.</summary>
-        public static IReadOnlySet<Permission> IntroducedWithOwnerCash { get; } = new HashSet<Permission> { Permission.OwnerCashOperate };
+        public static IReadOnlySet<Permission> IntroducedWithOwnerCash { get; } = new HashSet<Permission> { Permission.OwnerCash };
 
         /// <summary>The union of all three groups, hidden from a client without the capability.</summary>
         public static IReadOnlySet<Permission> IntroducedAfter1020 { get; } =
@@ -41,7 +41,7 @@ public static class LegacyPermissions
         /// FiscalCancel and OwnerCash. Excludes only OpenCloseShift.</summary>
         static readonly IReadOnlySet<Permission> _introducedWithFiscalCancel = new HashSet<Permission>
         {
-                Permission.FiscalCancelSubmit, Permission.OwnerCashOperate
+                Permission.FiscalCancelWithoutReceipt, Permission.OwnerCash
         };
 
         /// <summary>

@@ -55,13 +55,13 @@ public sealed class OpContextFactory
         // A missing or expired server-side session is reported as Forbidden; permissions and
         // limits always come from this cached session, never from the request body.
         var session = await sessions.GetAsync(db, userId, deviceId, ct, http.User.IsDeviceSession())
-            ?? throw new DomainException(ErrorCodes.Forbidden);
+            ?? throw new DomainException(DomainCodes.RoleForbidden);
         var restaurant = await settings.GetAsync(db, ct);
 
         Approver? approver = null;
         // The approver header is optional; an empty or whitespace value leaves approver null and
         // the operation runs under the signed-in user alone.
-        var onayciToken = http.Request.Headers[ServerConstants.OnaycilikHeader].ToString();
+        var onayciToken = http.Request.Headers[PosApi.ApprovalPinHeader].ToString();
         if (!string.IsNullOrWhiteSpace(onayciToken))
             approver = await approvals.VerifyAsync(onayciToken.Trim(), deviceId, ct);
 
@@ -88,7 +88,7 @@ public sealed class OpContextFactory
                 .Where(x => x.o.BusinessDate == today
                     && x.l.IsComplimentary
                     && x.l.CompByUserId == compUserId
-                    && x.l.Status != OrderLineStatus.Voided)
+                    && x.l.Status != LineStatus.Voided)
                 .SumAsync(x => x.l.GrossAmount, ct);
         }
 

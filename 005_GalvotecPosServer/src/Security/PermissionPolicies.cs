@@ -26,7 +26,7 @@ public static class PermissionPolicies
         {
             options.AddPolicy(Name(permission), p => p
                 .RequireAuthenticatedUser()
-                .RequireClaim(ServerConstants.ClaimPermission, permission.ToString()));
+                .RequireClaim(PosClaimTypes.Permission, permission.ToString()));
         }
 
         // Fallback: hiçbir politikaya bağlanmamış uç nokta sessizce oturumsuz açık kalmasın.
@@ -49,5 +49,5 @@ public static class PermissionPolicies
         params Permission[] permissions) where TBuilder : IEndpointConventionBuilder
         => builder.RequireAuthorization(p => p.RequireAuthenticatedUser()
             .RequireAssertion(ctx => permissions.Any(perm =>
-                ctx.User.HasClaim(ServerConstants.ClaimPermission, perm.ToString()))));
+                ctx.User.HasClaim(PosClaimTypes.Permission, perm.ToString()))));
 }

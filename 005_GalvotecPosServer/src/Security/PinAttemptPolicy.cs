@@ -10,7 +10,7 @@ namespace Galvotec.Pos.Server.Security;
 public sealed class PinAttemptException : DomainException
 {
     public PinAttemptException(int remainingAttempts, DateTimeOffset? lockedUntil)
-        : base(ErrorCodes.PinInvalid)
+        : base(ErrorCodes.PinIncorrect)
     {
         RemainingAttempts = remainingAttempts;
         LockedUntil = lockedUntil;

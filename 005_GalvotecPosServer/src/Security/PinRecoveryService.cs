@@ -6,7 +6,6 @@ using Galvotec.Pos.Data.Auditing;
 using Galvotec.Pos.Licensing.Protocol;
 using Galvotec.Pos.Server.Services;
 using Galvotec.Pos.Server.Validation;
-using Galvotec.Update.Core;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Security;
@@ -223,7 +222,7 @@ public sealed class PinRecoveryService(PosDbContext db, AuditContext audit, IpTh
 
         var user = await db.Users.Include(u => u.Role)
             .FirstOrDefaultAsync(u => u.Id == r.UserId, ct);
-        if (user?.Role is null || !user.IsActive || !user.Role.Has(Permission.UnlockDevice))
+        if (user?.Role is null || !user.IsActive || !user.Role.Has(Permission.ManageUsers))
             throw new DomainException(Tr.Auth.PinRecoveryUserNotAuthorized);
 
         PinHasher.ValidateFormat(r.NewPin);
@@ -338,7 +337,7 @@ public sealed class PinRecoveryService(PosDbContext db, AuditContext audit, IpTh
         var users = await db.Users.AsNoTracking().Include(u => u.Role)
             .Where(u => u.IsActive).OrderBy(u => u.Name).ToListAsync(ct);
         var authorized = users
-            .Where(u => u.Role is not null && u.Role.Has(Permission.UnlockDevice))
+            .Where(u => u.Role is not null && u.Role.Has(Permission.ManageUsers))
             .Select(u => new LoginUserDto(u.Id, u.Name, u.Role!.Name))
             .ToList();
 

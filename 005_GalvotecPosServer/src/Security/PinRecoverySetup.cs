@@ -27,7 +27,7 @@ public static class PinRecoverySetup
             sp.GetService<LicenseManager>() is null
                 ? new UnavailablePinRecoveryCloud()
                 : new HttpPinRecoveryCloud(
-                    sp.GetRequiredService<IHttpClientFactory>().CreateClient(PosLicenseHost.LicensingClientName),
+                    sp.GetRequiredService<IHttpClientFactory>().CreateClient(LicensingSetup.HttpClientName),
                     sp.GetRequiredService<ServerLicense>(),
                     sp.GetRequiredService<ILogger<HttpPinRecoveryCloud>>()));
         // One per HTTP request.

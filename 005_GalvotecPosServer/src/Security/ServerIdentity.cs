@@ -109,3 +109,9 @@ public static class ServerIdentity
         "docker", "vpn", "tailscale", "hamachi", "zerotier", "wintun", "nordlynx"
     ];
 }
+
+/// <summary>The machine that writes this server's identity into the database.</summary>
+public static class DatabaseOwnership
+{
+    public static string Current => Environment.MachineName;
+}

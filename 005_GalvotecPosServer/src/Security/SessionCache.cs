@@ -81,11 +81,13 @@ public sealed class SessionCache
 
         Device? device = await ReadRetry.RunAsync(db, async ct =>
             await db.Devices.AsNoTracking().FirstOrDefaultAsync(x => x.Id == deviceId, ct), ct);
-        // Only scanner devices get a session; any other kind, or an unknown id, yields null and
-        // the middleware rejects the request.
-        SessionInfo? info = device is null || device.Kind != DeviceKind.Scanner ? null : new SessionInfo(
-            device.Id, device.Name, device.IsActive, device.SessionStamp ?? string.Empty, Guid.Empty, PosRoleNames.Scanner, "device",
-            new HashSet<Permission> { Permission.SendVoucherAccess },
+        // Only kitchen display devices get a session (AuthService.DeviceSessionAsync); any other
+        // kind, or an unknown id, yields null and the middleware rejects the request. Stamp,
+        // permission version and permission are the ones JwtTokenService.CreateDeviceSession signs.
+        SessionInfo? info = device is null || device.Kind != DeviceKind.KitchenDisplay ? null : new SessionInfo(
+            device.Id, device.Name, device.IsActive, device.SessionStamp ?? JwtTokenService.DeviceSessionStamp, Guid.Empty,
+            JwtTokenService.DeviceSessionRole, JwtTokenService.DeviceSessionPermissionVersion,
+            new HashSet<Permission> { Permission.KitchenDisplay },
             RoleLimits.Unlimited,
             device.IsActive);
 

@@ -44,7 +44,7 @@ public sealed class SessionValidationMiddleware
                     throw new DomainException(failure);
                 }
             }
-            else if (!anonymousEndpoint && principal.HasClaim(c => c.Type == PosClaimTypes.MustChange)
+            else if (!anonymousEndpoint && principal.HasClaim(c => c.Type == PosClaimTypes.PinChangeRequired)
                      && !AnonymousPaths.Any(p => context.Request.Path.Equals(p, StringComparison.OrdinalIgnoreCase)))
             {
                 // Token s tímto claimem projde jen na vyjmenované cesty, dokud si uživatel nezmění heslo.
@@ -70,7 +70,7 @@ public sealed class SessionValidationMiddleware
         // until the user signs in again.
         if (session is null || !session.UserActive || !session.DeviceActive
             || session.SecurityStamp != principal.FindFirst(PosClaimTypes.SecurityStamp)?.Value
-            || session.PermissionVersion != principal.FindFirst(PosClaimTypes.PermissionVersion)?.Value)
+            || session.PermissionVersion != principal.FindFirst(JwtTokenService.PermissionVersionClaim)?.Value)
         {
             // Inactive device gets its own message; every other failure reports not logged in.
             return session is not null && !session.DeviceActive ? Messages.DeviceNotActivated : Messages.NotLoggedIn;

@@ -12,6 +12,8 @@ public static class SetupSecrets
 {
     public const string ConnectionStringName = "connection-string";
     public const string JwtKeyName = "jwt-key";
+    /// <summary>The configuration connection string (ConnectionStrings:Pos) read when no secret file is there.</summary>
+    public const string PosConnectionString = "Pos";
 
     public static string DefaultDirectory
         => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Galvotec", "POS");

@@ -18,7 +18,8 @@ using Galvotec.Pos.Licensing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
-using Permission = Galvotec.Pos.Core.Security.Permission;
+using Permission = Galvotec.Pos.Contracts.Permission;
+using DeviceKind = Galvotec.Pos.Contracts.DeviceKind;
 
 namespace Galvotec.Pos.Server.Services;
 
@@ -126,12 +127,12 @@ public sealed partial class AuthService(
         var type = await db.Settings.FirstAsync(s => s.Id == RestaurantSettings.SingletonId, ct);
         var configuredServiceCharge = request.ServiceChargePercent ?? 0m;
         type.Update(
-            name: request.RestaurantName,
+            restaurantName: request.RestaurantName,
             currencyCode: request.CurrencyCode ?? type.CurrencyCode,
             serviceChargeEnabled: configuredServiceCharge > 0m,
             defaultServiceChargePercent: configuredServiceCharge > 0m ? configuredServiceCharge : type.DefaultServiceChargePercent,
             businessDayStartHour: request.BusinessDayStartHour ?? type.BusinessDayStartHour,
-            requireOpenCashSession: type.RequireOpenCashSessionForPayment,
+            requireOpenCashSessionForPayment: type.RequireOpenCashSessionForPayment,
             defaultRegisterName: request.RegisterName?.Trim() ?? type.DefaultRegisterName,
             receiptHeader: type.ReceiptHeader ?? request.RestaurantName,
             receiptFooter: request.ReceiptFooter ?? type.ReceiptFooter,
@@ -228,7 +229,7 @@ public sealed partial class AuthService(
 
         var approver = users.FirstOrDefault(u =>
             u.Role is not null &&
-            u.Role.Has(Permission.ManageDevices) &&
+            u.Role.Has(Permission.ManageSettings) &&
             u.IsLocked(Now) is false &&
             u.MatchesPin(request.ManagerPin));
 
@@ -284,7 +285,7 @@ public sealed partial class AuthService(
             var approver = await db.Users.Include(user => user.Role)
                 .FirstOrDefaultAsync(user => user.Id == approverUserId, ct);
             if (approver?.Role is null || approver.IsActive is false
-                || approver.IsLocked(Now) || approver.Role.Has(Permission.ManageDevices) is false)
+                || approver.IsLocked(Now) || approver.Role.Has(Permission.ManageSettings) is false)
             {
                 throw new DomainException("error.device.approver_invalid");
             }
@@ -336,7 +337,7 @@ public sealed partial class AuthService(
         }
 
         EnforceDeviceLicense(kind);
-        var maximumDevices = IntegrationEndpoints.MaxTerminals(status);
+        var maximumDevices = status.Limits.MaxTerminals;
         // A maximum of zero or less means no overall terminal cap. For example, with a cap of 3
         // and 3 active devices, the fourth is refused.
         if (maximumDevices > 0 && activeDevices >= maximumDevices)
@@ -359,9 +360,9 @@ public sealed partial class AuthService(
 
         var kindLimit = kind switch
         {
-            DeviceKind.DesktopHost => quotaRights.Desktops,
+            DeviceKind.Desktop => quotaRights.Desktops,
             DeviceKind.KitchenDisplay => quotaRights.KitchenDisplays,
-            DeviceKind.HandheldWaiter => quotaRights.WaiterTerminals,
+            DeviceKind.WaiterHandheld => quotaRights.WaiterTerminals,
             _ => 0
         };
 
@@ -383,11 +384,11 @@ public sealed partial class AuthService(
     public static DomainException DeviceQuota(int limit, DeviceKind? kind)
         => kind switch
         {
-            DeviceKind.DesktopHost => new DomainException("license.quota.device", limit,
+            DeviceKind.Desktop => new DomainException("license.quota.device", limit,
                 "license.term.desktop.plural", "license.term.desktop.singular"),
             DeviceKind.KitchenDisplay => new DomainException("license.quota.device", limit,
                 "license.term.kitchen.plural", "license.term.kitchen.singular"),
-            DeviceKind.HandheldWaiter => new DomainException("license.quota.device", limit,
+            DeviceKind.WaiterHandheld => new DomainException("license.quota.device", limit,
                 "license.term.handheld.plural", "license.term.handheld.singular"),
             _ => new DomainException("license.quota.device", limit,
                 "license.term.terminal.plural", "license.term.terminal.singular")
@@ -407,10 +408,10 @@ public sealed partial class AuthService(
                 }
 
                 break;
-            case DeviceKind.HandheldWaiter:
+            case DeviceKind.WaiterHandheld:
                 if (license.Current.IsAccessible)
                 {
-                    license.RequireModule(LicenseModule.HandheldWaiter);
+                    license.RequireModule(LicenseModule.WaiterTerminal);
                 }
 
                 break;
@@ -435,14 +436,14 @@ public sealed partial class AuthService(
 
         // While the licence is still operational the rejection is reported as a wrong PIN, so the
         // reason is not revealed.
-        var message = status.State == LicenseState.Operational
+        var message = status.IsOperational
             ? "error.auth.wrong_pin"
             : "error.license.login_blocked";
         audit.UserId = user.Id;
         audit.UserName = user.Name;
-        var closureOk = purpose == LoginPurpose.Work
-                        && device.Kind == DeviceKind.DesktopHost
-                        && user.Role.Permissions.Contains(Permission.ManageDevices);
+        var closureOk = purpose == LoginPurpose.CloseOut
+                        && device.Kind == DeviceKind.Desktop
+                        && user.Role.Permissions.Contains(Permission.ManageSettings);
         db.AddSecurityEvent(
             closureOk
                 ? "sec.closure.login.title"
@@ -464,7 +465,7 @@ public sealed partial class AuthService(
 
         // This scope string goes into the token, and CompleteLoginAsync gives any scoped login a
         // two-hour lifetime.
-        return "licensing.closure_only";
+        return PosClaimTypes.LicenseScopeCloseOut;
     }
 
     public async Task<IReadOnlyList<LoginUserDto>> LoginUsersAsync(Guid deviceId, string deviceSecret, CancellationToken ct)
@@ -549,6 +550,45 @@ public sealed partial class AuthService(
         return await CompleteLoginAsync(matched, device.Id, ct, closureOnly);
     }
 
+    /// <summary>
+    /// Quick sign-in: with no user chosen, the PIN alone picks the active user, and only while quick
+    /// sign-in is on. A miss counts against the device's own quick-PIN attempt stream, so a terminal
+    /// cannot try PINs without limit; one gate serialises the whole check.
+    /// </summary>
+    private async Task<User> FindUserByPinAsync(Device device, DateTimeOffset now, string pin, CancellationToken ct)
+    {
+        if (!await QuickPinLogin.IsEnabledAsync(db, ct))
+            throw new DomainException("error.auth.wrong_pin");
+        await QuickPinLogin.Gate.WaitAsync(ct);
+        try
+        {
+            var attempts = await QuickPinLogin.LoadAttemptsAsync(db, device.Id, ct);
+            attempts.EnsureCanAttempt(now);
+            var users = await db.Users.Include(u => u.Role).Where(u => u.IsActive).ToListAsync(ct);
+            var user = users.FirstOrDefault(u => u.MatchesPin(pin));
+            var key = QuickPinLogin.AttemptsKeyPrefix + device.Id.ToString("N");
+            var json = JsonSerializer.Serialize(user is null ? attempts.Failure(now) : QuickPinLogin.Attempts.None,
+                new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            var row = await db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == key, ct);
+            if (row is null)
+                db.IntegrationSettings.Add(new IntegrationSetting(key, json, now, device.Name));
+            else
+                row.Set(json, now, device.Name);
+            if (user is null)
+            {
+                await RegisterPinFailureAsync(device, null, ct);
+                throw new DomainException("error.auth.wrong_pin");
+            }
+            await db.SaveChangesAsync(ct);
+            user.EnsureCanAttempt(now);
+            return user;
+        }
+        finally
+        {
+            QuickPinLogin.Gate.Release();
+        }
+    }
+
     private async Task RegisterPinFailureAsync(Device? device, User? user, CancellationToken ct)
     {
         var now = Now;
@@ -585,7 +625,7 @@ public sealed partial class AuthService(
         // Handheld lifetimes are clamped to 0.25–24 hours, so a setting of 48 gives 24 and 0 gives
         // 15 minutes. The handheld rule wins over the two-hour close-out lifetime. Null lets the
         // token service pick its default.
-        TimeSpan? lifetime = kind == DeviceKind.HandheldWaiter
+        TimeSpan? lifetime = kind == DeviceKind.WaiterHandheld
             ? TimeSpan.FromHours(Math.Clamp(security.Value.HandheldTokenLifetimeHours, 0.25, 24))
             : licenseScope is not null ? TimeSpan.FromHours(2) : null;
         var (token, expiresAt) = tokens.Create(user, user.Role, deviceId, mustChange, lifetime, licenseScope);
@@ -633,7 +673,7 @@ public sealed partial class AuthService(
         device.Name,
         Guid.Empty,
         "role.kitchen_display",
-        [Galvotec.Pos.Contracts.Permission.ReadKitchen],
+        [Galvotec.Pos.Contracts.Permission.KitchenDisplay],
         [],
         null,
         null,
@@ -797,7 +837,7 @@ public sealed partial class AuthService(
         // Any reported tampering flag, or any verdict other than Trusted, logs a security event.
         // DebugBuild is only recorded and never triggers one by itself.
         var reportedTampering = request.IntegrityFailed || request.AuthenticodeInvalid || request.DebuggerAttached;
-        if (reportedTampering || request.Verdict != DeviceIntegrityVerdict.Trusted)
+        if (reportedTampering || request.Verdict != DeviceIntegrityVerdict.Verified)
         {
             audit.DeviceId = device.Id;
             audit.UserName = device.Name;

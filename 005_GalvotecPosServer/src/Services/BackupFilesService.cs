@@ -76,7 +76,7 @@ public sealed partial class BackupFilesService
             _ => Galvotec.Pos.Contracts.Backup.BackupKind.Manual
         };
 
-        var key = match.Groups["key"].Value switch { "m" => BackupKeyKind.Machine, "p" => BackupKeyKind.Passphrase, _ => BackupKeyKind.User };
+        var key = match.Groups["key"].Value switch { "m" => BackupKeyKind.Machine, "p" => BackupKeyKind.Passphrase, _ => BackupKeyKind.Password };
 
         return (kind, key, stamp);
     }

@@ -235,7 +235,7 @@ public static class BackupGuard
         // afterSequence.
         var types = BackupIntegrityRule.Monitored.Select(x => x.EntityType).ToList();
         var raw = await db.AuditLogs.AsNoTracking()
-            .Where(x => x.Sequence > afterSequence && x.Action == AuditAction.Delete && types.Contains(x.EntityType))
+            .Where(x => x.Sequence > afterSequence && x.Action == AuditAction.Deleted && types.Contains(x.EntityType))
             .GroupBy(x => x.EntityType)
             .Select(g => new { g.Key, Count = g.LongCount() })
             .ToListAsync(ct);

@@ -27,6 +27,10 @@ public sealed class BackupContentSummary
     public long? AuditSequence { get; set; }
 
     public bool Suspicious { get; set; }
+
+    /// <summary>A summary the integrity rule did not flag.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsSound => !Suspicious;
     public List<string> Reasons { get; set; } = [];
 
     public string? BaselineFile { get; set; }

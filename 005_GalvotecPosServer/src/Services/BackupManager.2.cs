@@ -22,21 +22,21 @@ public sealed partial class BackupManager
         get
         {
             // Keyed by full path so two spellings of one directory share one lock.
-            var key = Path.GetFullPath(hst);
-            return htq.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+            var key = Path.GetFullPath(directory);
+            return DirectoryGates.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
         }
     }
 
     private string GetKey()
     {
-        return Convert.ToBase64String(hsv.GetOrCreate(Aed.TokenKeyAlias, 32));
+        return Convert.ToBase64String(keys.GetOrCreate(BackupCrypto.WriteKeyName, 32));
     }
 
     /// <summary>Master anahtar yoksa cihaz anahtarı kullanılır.</summary>
     private (BackupMasterKey? Master, BackupKeyKind Kind) CurrentMaster()
     {
-        var m = hti.Current;
-        return m is null ? (null, BackupKeyKind.Device) : (m, BackupKeyKind.Master);
+        var m = keyRing.Current;
+        return m is null ? (null, BackupKeyKind.Machine) : (m, BackupKeyKind.Passphrase);
     }
 
     public async Task<BackupEntryDto> CreateAsync(BackupKind kind, string? password, CancellationToken ct)
@@ -46,8 +46,8 @@ public sealed partial class BackupManager
         // the running backup.
         if (!await gate.WaitAsync(0, ct))
         {
-            hth.LogInformation("Backup {Kind} rejected: another backup is already running", kind);
-            throw new DomainException(ErrorCode.BackupBusy);
+            logger.LogInformation("Backup {Kind} rejected: another backup is already running", kind);
+            throw new DomainException(ErrorCodes.BackupInProgress);
         }
 
         try
@@ -71,10 +71,10 @@ public sealed partial class BackupManager
                 keyKind == BackupKeyKind.Passphrase ? password! : GetKey(), t);
         // Passphrase copies store no key reference; master copies are referenced by the master
         // key's salt.
-        var keyRef = keyKind == BackupKeyKind.Device ? Aed.TokenKeyAlias :
-            keyKind == BackupKeyKind.Master && master is not null ? "aak/" + Convert.ToHexString(master.Salt) :
+        var keyRef = keyKind == BackupKeyKind.Machine ? BackupCrypto.WriteKeyName :
+            keyKind == BackupKeyKind.Passphrase && master is not null ? "aak/" + Convert.ToHexString(master.Salt) :
             null;
-        return htl.CreateAsync(databaseFileName, keyRef, encrypt, ct);
+        return files!.CreateAsync(databaseFileName, keyRef, encrypt, ct)!;
     }
 
     public async Task<IReadOnlyList<BackupEntryDto>> ListAsync(CancellationToken ct)
@@ -83,18 +83,18 @@ public sealed partial class BackupManager
         var ext = ScanDirectory(e.ExternalDirectory)
             .Select(x => x.Item1.Name)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var files = ScanDirectory(hst).ToList();
+        var files = ScanDirectory(directory).ToList();
 
         // One entry per name across both directories, the local one first, for matching archive
         // data to each listed copy.
-        var archiveIndex = BackupFilesService.Scan(hst).Concat(BackupFilesService.Scan(e.ExternalDirectory))
+        var archiveIndex = BackupFilesService.Scan(directory).Concat(BackupFilesService.Scan(e.ExternalDirectory))
             .Select(a => (a.Item1.Name, a.Item4))
             .DistinctBy(a => a.Item1, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var list = files
             .Select(x => new BackupEntryDto(x.Item1.Name, x.Item1.Length,
-                new DateTimeOffset(x.Item4, htg.GetLocalNow().Offset), x.Item2, x.Item3,
+                new DateTimeOffset(x.Item4, time.GetLocalNow().Offset), x.Item2, x.Item3,
                 ext.Contains(x.Item1.Name), BackupFilesService.Resolve(x.Item1.Name, x.Item4, archiveIndex)))
             .ToList();
 
@@ -104,7 +104,7 @@ public sealed partial class BackupManager
         list.AddRange(ScanDirectory(e.ExternalDirectory)
             .Where(x => !local.Contains(x.Item1.Name))
             .Select(x => new BackupEntryDto(x.Item1.Name, x.Item1.Length,
-                new DateTimeOffset(x.Item4, htg.GetLocalNow().Offset), x.Item2, x.Item3,
+                new DateTimeOffset(x.Item4, time.GetLocalNow().Offset), x.Item2, x.Item3,
                 true, BackupFilesService.Resolve(x.Item1.Name, x.Item4, archiveIndex))));
 
         return list.OrderByDescending(i => i.CreatedAt).ToList();
@@ -120,7 +120,7 @@ public sealed partial class BackupManager
 
         var e = await LoadSettingsAsync(ct);
         // Local directory wins when the same name exists in both places.
-        var hit = new[] { hst, e.ExternalDirectory }
+        var hit = new[] { directory, e.ExternalDirectory }
             .Where(d => d is not null)
             .Select(d => Path.Combine(d!, name))
             .FirstOrDefault(File.Exists);
@@ -137,7 +137,7 @@ public sealed partial class BackupManager
         int keepDaily, int keepWeekly)
     {
         var list = files.ToList();
-        var dated = list.Where(f => f.Kind is BackupKind.Daily or BackupKind.Weekly)
+        var dated = list.Where(f => f.Kind is BackupKind.Scheduled or BackupKind.EndOfDay)
             .OrderByDescending(f => f.CreatedAt).ToList();
 
         var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -8,6 +8,8 @@ using Galvotec.Pos.Data.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
+using Galvotec.Pos.Server.Security;
+
 namespace Galvotec.Pos.Server.Services;
 
 /// <summary>
@@ -37,11 +39,11 @@ public sealed partial class BackupManager
         var changed = false;
         foreach (var (name, value) in keys)
         {
-            var current = hsv.TryRead(name);
+            var current = this.keys.TryRead(name);
             // Keys already present with identical bytes are skipped; the fixed-time comparison
             // avoids leaking how many leading bytes match.
             if (current is not null && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(current, value)) continue;
-            hsv.Install(name, value);
+            this.keys.Install(name, value);
             changed = true;
         }
 
@@ -49,19 +51,19 @@ public sealed partial class BackupManager
         // reinstalling an identical key set leaves the protector untouched.
         if (!changed) return;
         Galvotec.Pos.Data.Security.FieldEncryption.Configure(new AesGcmFieldProtector(
-            hsv.GetOrCreate("field-primary", 32), hsv.GetOrCreate("field-hmac", 32)));
-        hth.LogWarning("Yedekten geri yazılan şifreleme anahtarlarıyla yeniden şifrelendi; sihirbaz tamamlanmamış olabilir.");
+            this.keys.GetOrCreate(KeyStore.FieldKeyName, 32), this.keys.GetOrCreate(KeyStore.FieldSearchKeyName, 32)));
+        logger.LogWarning("Yedekten geri yazılan şifreleme anahtarlarıyla yeniden şifrelendi; sihirbaz tamamlanmamış olabilir.");
     }
 
     // Çalışma zamanı bağlantısıyla yeni bir veritabanı bağlamı.
     private PosDbContext CreateDbContext()
-        => new(new DbContextOptionsBuilder<PosDbContext>().UseSqlServer(hte.Runtime).Options, htf, null, null);
+        => new(new DbContextOptionsBuilder<PosDbContext>().UseSqlServer(connection.Runtime).Options, audit, null, null);
 
     private void ApplyRetention(string directory, BackupSettingsRecord settings)
     {
         // Each entry pairs a backup file with its kind and timestamp; retention decides from the
         // name, kind and time alone.
-        List<(FileInfo File, BackupKind Kind, BackupKeyKind Key, DateTime At)> backups = a(directory).ToList();
+        List<(FileInfo File, BackupKind Kind, BackupKeyKind Key, DateTime At)> backups = ScanDirectory(directory).ToList();
 
         IReadOnlySet<string> protect = ProtectedNames(directory);
         // Protected names are filtered out after the retention rule runs, so a file the guard
@@ -75,13 +77,13 @@ public sealed partial class BackupManager
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                hth.LogWarning(ex, "Yedek silinemedi, sonraki çalışmada tekrar denenecek: {File}", file);
+                logger.LogWarning(ex, "Yedek silinemedi, sonraki çalışmada tekrar denenecek: {File}", file);
             }
         }
 
         // Hiçbir tam yedeğe bağlanmayan yetim deltalar silinir.
-        List<(string Name, DateTime At)> remaining = a(directory).Select(f => (f.File.Name, f.At)).ToList();
-        List<(string Name, DateTime At)> all = BackupFilesService.Scan(directory).Select(a => (a.File.Name, a.At)).ToList();
+        List<(string Name, DateTime At)> remaining = ScanDirectory(directory).Select(f => (f.File.Name, f.At)).ToList();
+        List<(string Name, DateTime At)> all = BackupFilesService.Scan(directory).Select(a => (a.File.Name, a.Stamp)).ToList();
         foreach (string orphan in BackupFilesService.RetentionDeletes(remaining, all))
         {
             try
@@ -90,12 +92,12 @@ public sealed partial class BackupManager
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                hth.LogWarning(ex, "Yetim delta silinemedi, sonraki çalışmada tekrar denenecek: {File}", orphan);
+                logger.LogWarning(ex, "Yetim delta silinemedi, sonraki çalışmada tekrar denenecek: {File}", orphan);
             }
         }
 
         // Guard files are cleaned up last, once the backups they refer to have been removed.
-        BackupGuard.DeleteOrphans(directory, hth);
+        BackupGuard.DeleteOrphans(directory, logger);
     }
 
     /// <summary>Bugünkü yedek durumu — sihirbaz, durum raporu ve uyarı için.</summary>
@@ -107,8 +109,8 @@ public sealed partial class BackupManager
         // Falls back to the first-seen time when no backup has ever succeeded, so a fresh install
         // is not flagged overdue at once; with neither value set the reference is now and the
         // check passes.
-        DateTimeOffset reference = state.LastSuccessAt ?? state.FirstSeenAt ?? htg.GetUtcNow();
-        if (htg.GetUtcNow() - reference > limit)
+        DateTimeOffset reference = state.LastSuccessAt ?? state.FirstSeenAt ?? time.GetUtcNow();
+        if (time.GetUtcNow() - reference > limit)
         {
             string last = state.LastSuccessAt is { } at
                 ? $"Son başarılı yedek {at.ToLocalTime():dd.MM.yyyy HH:mm}, {limit.TotalHours:0} saat içinde yedek alınmadı."
@@ -125,7 +127,7 @@ public sealed partial class BackupManager
     /// <summary>Otomatik yedek denetiminden sonra sağlık durumunu değerlendirir ve uyarıyı günceller.</summary>
     public async Task<(bool Warning, string Message)> EvaluateHealthAsync(CancellationToken ct)
     {
-        await A(ct);
+        await ResumePendingBackupAsync(ct);
 
         BackupSettingsRecord settings = await LoadSettingsAsync(ct);
         BackupStateRecord state = await LoadStateAsync(ct);
@@ -133,8 +135,8 @@ public sealed partial class BackupManager
         // İlk görülme anı damgalanır; uyarı süresi buradan hesaplanır.
         if (state.FirstSeenAt is null)
         {
-            state.FirstSeenAt = htg.GetUtcNow();
-            await a(state, ct);
+            state.FirstSeenAt = time.GetUtcNow();
+            await SaveStateAsync(state, ct);
         }
 
         return await UpdateHealthAlertAsync(settings, state, ct);
@@ -147,21 +149,21 @@ public sealed partial class BackupManager
         if (summary is null) return;
         try
         {
-            BackupGuard.Save(hst, file, summary);
+            BackupGuard.Save(directory, file, summary);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            hth.LogWarning(ex, "Yedek parmak izi kaydedilemedi, sonraki işlemde içerik güvenliği aşamasız devam edecek: {File}", file);
+            logger.LogWarning(ex, "Yedek parmak izi kaydedilemedi, sonraki işlemde içerik güvenliği aşamasız devam edecek: {File}", file);
             // If the fingerprint cannot be saved, the suspicious check is skipped too, so no
             // security event refers to a fingerprint that was never stored.
             return;
         }
 
         if (!summary.Suspicious) return;
-        hth.LogWarning("İçerik uyarısı; şüpheli yedek asla varsayılan yedek haline getirilmiyor: {File}: {Reasons} ({Baseline})", file, string.Join(", ", summary.Reasons), summary.BaselineFile);
+        logger.LogWarning("İçerik uyarısı; şüpheli yedek asla varsayılan yedek haline getirilmiyor: {File}: {Reasons} ({Baseline})", file, string.Join(", ", summary.Reasons), summary.BaselineFile);
 
         // Günlüğün kendisi de uyarıyı iletmeli; olay güvenlik kaydına da yazılır.
-        hsr.AddSecurityEvent(
+        db.AddSecurityEvent(
             "Backup.ContentAnomaly",
             "critical",
             file,
@@ -174,12 +176,12 @@ public sealed partial class BackupManager
 
     /// <summary>Zamanı yerel saat dilimine çevirip biçimlendirir.</summary>
     private string FormatLocal(DateTimeOffset value)
-        => TimeZoneInfo.ConvertTime(value, htg.LocalTimeZone).ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("tr-TR"));
+        => TimeZoneInfo.ConvertTime(value, time.LocalTimeZone).ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("tr-TR"));
 
     /// <summary>Yedek içerik bütünlüğü ve geri yükleme durumu.</summary>
     public BackupIntegrityDto GetIntegrity()
     {
-        BackupIntegrityStatus g = BackupGuard.Status(hst);
+        BackupIntegrityStatus g = BackupGuard.Status(directory);
         string? warning = null;
         if (g.Suspicious)
         {
@@ -188,7 +190,7 @@ public sealed partial class BackupManager
                 : "Son yedek yedeği yerel uydu yedek kaydı yok. Güvenli alma koordinatı (Uydu yedek). ";
         }
 
-        DatabaseRecoveryRecord recovery = DatabaseRecoveryStore.Load(hst);
+        DatabaseRecoveryRecord recovery = DatabaseRecoveryStore.Load(directory);
         string? result = null;
         // A recovery notice is shown only until acknowledged; a failure is reported only when it
         // was seen after the last attempt, so an older failure superseded by a new attempt stays
@@ -207,26 +209,26 @@ public sealed partial class BackupManager
     /// <summary>Kabul edilen şema uyumsuzluğu için bilgi metni.</summary>
     private string? SchemaAcceptanceText()
     {
-        SchemaAcceptanceRecord? acceptance = SchemaAcceptance.Load(hst);
+        SchemaAcceptanceRecord? acceptance = SchemaAcceptance.Load(directory);
         return acceptance is null ? null : $"Dikkat: bu sürüm için şema kabul edildi ({FormatLocal(acceptance.At)}, {acceptance.Backup})";
     }
 
     /// <summary>Şüpheli içeriği kullanıcı onayıyla kabul eder ve güvenlik olayı olarak kaydeder.</summary>
     public async Task<BackupIntegrityDto> ConfirmDeletionAsync(string userName, CancellationToken ct)
     {
-        BackupIntegrityStatus before = BackupGuard.Status(hst);
-        DateTimeOffset now = htg.GetUtcNow();
+        BackupIntegrityStatus before = BackupGuard.Status(directory);
+        DateTimeOffset now = time.GetUtcNow();
         // Accept returns null when there is nothing to accept; in that case no copy, event or save
         // happens and only the current status is returned.
-        string? file = BackupGuard.Accept(hst, userName, now);
+        string? file = BackupGuard.Accept(directory, userName, now);
         if (file is not null)
         {
             // The acceptance is also recorded next to the external copy so both locations agree on
             // which file was approved.
             BackupGuard.AcceptCopy((await LoadSettingsAsync(ct)).ExternalDirectory, file, userName, now);
-            hsr.AddSecurityEvent("Backup.ContentConfirmed", "critical", file, new { userName, reasons = before.Reasons, baselineFile = before.LastSoundFile });
-            await hsr.SaveChangesAsync(ct);
-            hth.LogWarning("Şüpheli içerik bilinçli onaylı: {File}. Onaylayan: {User}", file, userName);
+            db.AddSecurityEvent("Backup.ContentConfirmed", "critical", file, new { userName, reasons = before.Reasons, baselineFile = before.LastSoundFile });
+            await db.SaveChangesAsync(ct);
+            logger.LogWarning("Şüpheli içerik bilinçli onaylı: {File}. Onaylayan: {User}", file, userName);
         }
 
         return GetIntegrity();
@@ -235,15 +237,15 @@ public sealed partial class BackupManager
     /// <summary>Otomatik geri yükleme veya başarısız kurtarma bildirimini kullanıcı adına onaylar.</summary>
     public async Task<BackupIntegrityDto> AcknowledgeAutoRestoreAsync(string userName, CancellationToken ct)
     {
-        DatabaseRecoveryRecord s = DatabaseRecoveryStore.Load(hst);
+        DatabaseRecoveryRecord s = DatabaseRecoveryStore.Load(directory);
         // Only an unacknowledged auto-restore or failure can be acknowledged; repeated calls do
         // not add duplicate security events.
         if (s.AcknowledgedAt is null && (s.State == "AutoRestored" || s.IsFailure))
         {
-            DatabaseRecoveryStore.Update(hst, record => { record.AcknowledgedAt = htg.GetUtcNow(); record.AcknowledgedBy = userName; });
+            DatabaseRecoveryStore.Update(directory, record => { record.AcknowledgedAt = time.GetUtcNow(); record.AcknowledgedBy = userName; });
             // A placeholder subject is used when the record names no source file.
-            hsr.AddSecurityEvent("Backup.ValidationConfirmed", "critical", s.SourceFile ?? "(elektronik sarmal)", new { userName, state = s.State });
-            await hsr.SaveChangesAsync(ct);
+            db.AddSecurityEvent("Backup.ValidationConfirmed", "critical", s.SourceFile ?? "(elektronik sarmal)", new { userName, state = s.State });
+            await db.SaveChangesAsync(ct);
         }
 
         return GetIntegrity();
@@ -252,31 +254,31 @@ public sealed partial class BackupManager
     /// <summary>Geri yüklemeden sonra içerik tabanını yeniden kurar; onaylanmamış kurtarma hatası kapatılır.</summary>
     private void ResetBaselineAfterRestore(string source, string userName)
     {
-        DateTimeOffset now = htg.GetUtcNow();
+        DateTimeOffset now = time.GetUtcNow();
         try
         {
-            BackupGuard.ResetBaseline(hst, now, "Geri yükleme sonrası taban: " + source);
-            DatabaseRecoveryRecord r = DatabaseRecoveryStore.Load(hst);
+            BackupGuard.ResetBaseline(directory, now, "Geri yükleme sonrası taban: " + source);
+            DatabaseRecoveryRecord r = DatabaseRecoveryStore.Load(directory);
             // An open recovery failure is closed on the user's behalf after a restore, marked with
             // a suffix so it is distinguishable from a manual acknowledgement.
-            if (r.IsFailure && r.AcknowledgedAt is null) DatabaseRecoveryStore.Update(hst, record => { record.AcknowledgedAt = now; record.AcknowledgedBy = userName + " (kayıt)"; });
+            if (r.IsFailure && r.AcknowledgedAt is null) DatabaseRecoveryStore.Update(directory, record => { record.AcknowledgedAt = now; record.AcknowledgedBy = userName + " (kayıt)"; });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A failed rebuild leaves the earlier baseline in place and the restore itself still
             // counts.
-            hth.LogWarning(ex, "İçerik taban yeniden kurulamadı, sonraki alma koordinatına kadar kritik uyarı gösteri.");
+            logger.LogWarning(ex, "İçerik taban yeniden kurulamadı, sonraki alma koordinatına kadar kritik uyarı gösteri.");
         }
     }
 
     private void MergeState(BackupStateRecord current, BackupStateRecord incoming)
-        => A(current, incoming, htg.GetUtcNow(), htg.LocalTimeZone);
+        => MergeState(current, incoming, time.GetUtcNow(), time.LocalTimeZone);
 
     internal static string TrimTrailingSlash(string value)
         => value.Trim().TrimEnd('/');
 
     private (string, byte[]?) Entry(string name)
-        => (name, hsv.TryRead(name));
+        => (name, this.keys.TryRead(name));
 
     private sealed record PendingStateWrite(string FileName, BackupStateRecord State);
 

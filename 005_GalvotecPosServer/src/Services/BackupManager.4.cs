@@ -34,11 +34,11 @@ public sealed partial class BackupManager
         // Закрыть пул соединений, чтобы не остались соединения к старой базе.
         SqlConnection.ClearAllPools();
 
-        await using (PosDbContext db = c())
+        await using (PosDbContext db = CreateDbContext())
         {
             // Both the current and old field keys are loaded (created as 32 bytes if absent) so
             // fields sealed with either key in the restored database can be checked.
-            AesGcmFieldProtector protector = new(secretStore.GetOrCreate(ProtectionNames.FieldsKeyFileName, 32), secretStore.GetOrCreate(ProtectionNames.FieldsOldKeyFileName, 32));
+            AesGcmFieldProtector protector = new(keys.GetOrCreate(KeyStore.FieldKeyName, 32), keys.GetOrCreate(KeyStore.FieldSearchKeyName, 32));
             await FieldKeyCheck.VerifyAsync(db, protector, "restore", logger, ct);
         }
 
@@ -77,13 +77,13 @@ public sealed partial class BackupManager
 
         if (kind == BackupKeyKind.Machine)
         {
-            await DecryptFileAsync((i, o) => BackupCrypto.DecryptAsync(i, o, MachinePassword(), ct));
+            await DecryptFileAsync((i, o) => BackupCrypto.DecryptAsync(i, o, GetKey(), ct));
             return;
         }
 
-        if (kind == BackupKeyKind.Daily)
+        if (kind == BackupKeyKind.Machine)
         {
-            await DecryptFileAsync((i, o) => BackupCrypto.DecryptWithMasterKeyAsync(i, o, dailyKeys.Find, ct));
+            await DecryptFileAsync((i, o) => BackupCrypto.DecryptWithMasterKeyAsync(i, o, keyRing.Find, ct));
             return;
         }
 

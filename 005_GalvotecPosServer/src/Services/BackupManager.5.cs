@@ -4,14 +4,10 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Services.Backups;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Data.Entities.Operations;
 using Microsoft.EntityFrameworkCore;
-using PosSystemSettings = Galvotec.Pos.Contracts.System.SystemSettings;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Galvotec.Pos.Core.DependencyInjection;
 
 namespace Galvotec.Pos.Server.Services;
 
@@ -36,13 +32,13 @@ public sealed partial class BackupManager
             {
                 await BackupCrypto.DecryptAsync(input, splitter, password, ct);
             }
-            else if (kind == BackupKeyKind.OwnedDevice)
+            else if (kind == BackupKeyKind.Machine)
             {
-                await BackupCrypto.DecryptAsync(input, splitter, DeviceKey(), ct);
+                await BackupCrypto.DecryptAsync(input, splitter, GetKey(), ct);
             }
             else
             {
-                await BackupCrypto.DecryptWithMasterKeyAsync(input, splitter, _masterKeyCopies.Find, ct);
+                await BackupCrypto.DecryptWithMasterKeyAsync(input, splitter, keyRing.Find, ct);
             }
             // Complete must run after decryption and before Keys is read, so that the split-off
             // key entries are final.
@@ -66,12 +62,12 @@ public sealed partial class BackupManager
             }
         }
 
-        Directory.CreateDirectory(_detected);
+        Directory.CreateDirectory(directory);
         const string stagingPrefix = "in-";
         const string stagingSuffix = ".pos";
         // A random staging name with CreateNew means concurrent uploads never share a staging
         // file.
-        string staging = Path.Combine(_detected, $"{stagingPrefix}{Guid.NewGuid():N}{stagingSuffix}");
+        string staging = Path.Combine(directory, $"{stagingPrefix}{Guid.NewGuid():N}{stagingSuffix}");
         try
         {
             long length = 0;
@@ -89,7 +85,7 @@ public sealed partial class BackupManager
                     if (length > 2L * 1024 * 1024 * 1024)
                     {
                         throw new DomainException(
-                            ErrorCodes.ValidationError, "Yedek dosyası büyük.");
+                            ErrorCodes.ValidationFailed, "Yedek dosyası büyük.");
                     }
                     await file.WriteAsync(chunk.AsMemory(0, read), ct);
                 }
@@ -102,7 +98,7 @@ public sealed partial class BackupManager
             if (length < 64 || format == 0)
             {
                 throw new DomainException(
-                    ErrorCodes.ValidationError, "Dosya bir yedek değil.");
+                    ErrorCodes.ValidationFailed, "Dosya bir yedek değil.");
             }
 
             (BackupKind Kind, BackupKeyKind Key, DateTime CreatedAt)? parsed =
@@ -122,20 +118,20 @@ public sealed partial class BackupManager
             else if (format == 3)
             {
                 keyKindForName = await BackupCrypto.ReadKeyKindAsync(staging, ct) ??
-                    BackupKeyKind.MasterKey;
+                    BackupKeyKind.Passphrase;
             }
             else
             {
-                keyKindForName = BackupKeyKind.MasterKey;
+                keyKindForName = BackupKeyKind.Passphrase;
             }
 
             // Without a parsed name, the stamp is the server's local time at import, not when the
             // backup was made.
-            DateTime createdAt = parsed?.CreatedAt ?? _clock.GetLocalNow().DateTime;
+            DateTime createdAt = parsed?.CreatedAt ?? time.GetLocalNow().DateTime;
 
             // Only device-keyed imports get a password back in the result.
             string? importedPassword =
-                keyKindForName == BackupKeyKind.OwnedDevice ? _passwordFromDevice() : null;
+                keyKindForName == BackupKeyKind.Machine ? _passwordFromDevice() : null;
 
             // Aynı saniyeye düşen farklı bir yedek ezilmez; aynı içerikli dosya
             // zaten varsa onun adı kullanılır.
@@ -145,9 +141,9 @@ public sealed partial class BackupManager
             // existing name is reused. Any other file there moves the stamp one second later. If
             // all 120 are taken, the last name tried is used anyway.
             for (int attempt = 0; attempt < 120 &&
-                File.Exists(Path.Combine(_detected, name)); attempt++)
+                File.Exists(Path.Combine(directory, name)); attempt++)
             {
-                string existing = Path.Combine(_detected, name);
+                string existing = Path.Combine(directory, name);
                 if (new FileInfo(existing).Length == length &&
                     await SameContentAsync(existing, staging, ct))
                 {
@@ -156,24 +152,24 @@ public sealed partial class BackupManager
                 createdAt = createdAt.AddSeconds(1);
                 name = Name(createdAt, keyKindForName);
             }
-            string destination = Path.Combine(_detected, name);
+            string destination = Path.Combine(directory, name);
             // Var olan dosyanın üzerine yazmadan yerleştir.
             if (!File.Exists(destination))
             {
                 File.Move(staging, destination);
             }
-            _securityLog.AddSecurityEvent(
+            db.AddSecurityEvent(
                 "Desktop yedeği içe alındı", "Yedek", name,
                 new { Size = length, Original = originalName is null ? null : Path.GetFileName(originalName),
                     By = userName });
             // The audit event is saved before the result is returned. A failure here fails the
             // import, even though the file has already been moved.
-            await _securityLog.SaveChangesAsync(ct);
-            _logger.LogInformation("Importierte Desktop-Sicherung: {Name} ({Size} Bytes).", name, length);
+            await db.SaveChangesAsync(ct);
+            logger.LogInformation("Importierte Desktop-Sicherung: {Name} ({Size} Bytes).", name, length);
             return new BackupImportResultDto(
                 new BackupEntryDto(
-                    name, length, new DateTimeOffset(createdAt, _clock.GetLocalNow().Offset),
-                    BackupKind.Desktop, keyKindForName, false, null),
+                    name, length, new DateTimeOffset(createdAt, time.GetLocalNow().Offset),
+                    BackupKind.Manual, keyKindForName, false, null),
                 Password: importedPassword)
             ;
         }
@@ -195,11 +191,11 @@ public sealed partial class BackupManager
     private async Task<BackupImportResultDto> ImportExactAsync(
         Stream body, string name, string? userName, CancellationToken ct)
     {
-        Directory.CreateDirectory(_detected);
+        Directory.CreateDirectory(directory);
         (BackupKind Kind, BackupKeyKind Key, DateTime CreatedAt) parsed =
             BackupFilesService.ParseName(name) ??
-            throw new DomainException(ErrorCodes.ValidationError, "Yedek dosya adı geçersiz.");
-        string staging = Path.Combine(_detected, $"in-{Guid.NewGuid():N}.pos");
+            throw new DomainException(ErrorCodes.ValidationFailed, "Yedek dosya adı geçersiz.");
+        string staging = Path.Combine(directory, $"in-{Guid.NewGuid():N}.pos");
         try
         {
             long length = 0;
@@ -214,7 +210,7 @@ public sealed partial class BackupManager
                     if (length > 2L * 1024 * 1024 * 1024)
                     {
                         throw new DomainException(
-                            ErrorCodes.ValidationError, "Yedek dosyası büyük.");
+                            ErrorCodes.ValidationFailed, "Yedek dosyası büyük.");
                     }
                     await file.WriteAsync(chunk.AsMemory(0, read), ct);
                 }
@@ -223,20 +219,20 @@ public sealed partial class BackupManager
             if (length < 64 || await BackupCrypto.ReadFormatAsync(staging, ct) == 0)
             {
                 throw new DomainException(
-                    ErrorCodes.ValidationError, "Dosya bir yedek değil.");
+                    ErrorCodes.ValidationFailed, "Dosya bir yedek değil.");
             }
 
             // An exactly named archive replaces any file of the same name. It is not compared and
             // it is not renamed.
-            File.Move(staging, Path.Combine(_detected, name), true);
-            _securityLog.AddSecurityEvent(
+            File.Move(staging, Path.Combine(directory, name), true);
+            db.AddSecurityEvent(
                 "Adlı yedek içe alındı", "Yedek", name,
                 new { Size = length, By = userName });
-            await _securityLog.SaveChangesAsync(ct);
-            _logger.LogInformation("Importierte benannte Sicherung: {Name} ({Size} Bytes).", name, length);
+            await db.SaveChangesAsync(ct);
+            logger.LogInformation("Importierte benannte Sicherung: {Name} ({Size} Bytes).", name, length);
             return new BackupImportResultDto(
                 new BackupEntryDto(
-                    name, length, new DateTimeOffset(parsed.CreatedAt, _clock.GetLocalNow().Offset),
+                    name, length, new DateTimeOffset(parsed.CreatedAt, time.GetLocalNow().Offset),
                     parsed.Kind, parsed.Key, false, name),
                 null);
         }

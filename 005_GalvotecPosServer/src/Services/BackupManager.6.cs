@@ -1,9 +1,7 @@
 using System.Text.Json;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Core.Backup;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Data.Backup;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -17,7 +15,7 @@ public sealed partial class BackupManager
         var value = await db.IntegrationSettings.AsNoTracking().FirstOrDefaultAsync(item => item.Key == key, ct);
         // A missing row or a JSON null value both yield a default instance.
         return value != null
-            ? JsonSerializer.Deserialize<T>(value.ValueJson, Json) ?? new T()
+            ? JsonSerializer.Deserialize<T>(value.ValueJson, JsonOptions) ?? new T()
             : new T();
     }
 
@@ -87,7 +85,7 @@ public sealed partial class BackupManager
         // Pending backups are keyed by the full directory path, so relative and absolute spellings
         // of one directory share an entry.
         var key = Path.GetFullPath(directory);
-        if (!PendingBackups.TryGetValue(key, out var pending))
+        if (!PendingStates.TryGetValue(key, out var pending))
         {
             return;
         }
@@ -97,18 +95,18 @@ public sealed partial class BackupManager
         // A null file name skips this check and still resumes.
         if (fileName != null && !System.IO.File.Exists(Path.Combine(directory, fileName)))
         {
-            PendingBackups.TryRemove(key, out _);
+            PendingStates.TryRemove(key, out _);
             return;
         }
 
         // Round-trips the pending state through JSON to get a separate copy, so changes made while
         // completing it do not alter the stored pending entry.
-        var state = JsonSerializer.Deserialize<BackupStateRecord>(JsonSerializer.Serialize(pending.State, Json), Json);
+        var state = JsonSerializer.Deserialize<BackupStateRecord>(JsonSerializer.Serialize(pending.State, JsonOptions), JsonOptions);
         if (await CompletePendingAsync(state!, ct))
         {
             // Removes only if the entry is still this same pending value; a newer pending backup
             // stored under the key meanwhile is kept for a later resume.
-            PendingBackups.TryRemove(new KeyValuePair<string, PendingBackup>(key, pending));
+            PendingStates.TryRemove(new KeyValuePair<string, PendingStateWrite>(key, pending));
             logger.LogInformation(aua.ezu.aAa(), pending.FileName ?? aua.ezu.aAB());
         }
     }

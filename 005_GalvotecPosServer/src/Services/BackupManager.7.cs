@@ -22,7 +22,7 @@ public sealed partial class BackupManager
     /// <summary>
     /// Vraća bazu iz backup fajla: pre zamene pravi sigurnosnu kopiju, a pri neuspehu vraća prethodno stanje.
     /// </summary>
-    public async Task<RestoreBackupResultDto> RestoreAsync(RestoreBackupRequestDto request, string userName,
+    public async Task<RestoreBackupResultDto> RestoreAsync(RestoreBackupRequest request, string userName,
                                                            CancellationToken ct = default)
     {
         if (!request.Confirm)
@@ -38,7 +38,7 @@ public sealed partial class BackupManager
         var settings = await LoadSettingsAsync(ct);
         // The local backup directory is checked before the external one, so when both hold the
         // same name the local copy wins.
-        var sourcePath = new[] { _backupDirectory, settings.ExternalDirectory }
+        var sourcePath = new[] { directory, settings.ExternalDirectory }
                              .Where(d => d != null)
                              .Select(d => Path.Combine(d!, name))
                              .FirstOrDefault(File.Exists)
@@ -47,22 +47,22 @@ public sealed partial class BackupManager
         if (keyKind == BackupKeyKind.Passphrase && request.Password is not { Length: > 0 })
             throw new DomainException(LM.RestoreFailed(), LM.PasswordRequired());
 
-        Directory.CreateDirectory(_backupDirectory);
+        Directory.CreateDirectory(directory);
         // The gate is held from here until the outer finally releases it, so only one restore runs
         // at a time; it is released early by hand only when maintenance is already active, because
         // the outer try has not started yet.
         var gate = Gate;
         if (!await gate.WaitAsync(RestoreGateWait, ct))
             throw new DomainException(LM.RestoreBusy());
-        if (_maintenance.Active)
+        if (maintenance.Active)
         {
             gate.Release();
-            throw new MaintenanceException(_maintenance.Kind, _maintenance.Version);
+            throw new MaintenanceException(maintenance.Kind, maintenance.Version);
         }
 
-        var dbTemp = Path.Combine(_backupDirectory,
+        var dbTemp = Path.Combine(directory,
             $"{LK.DbTempPrefix()}{Guid.NewGuid().ToString(LK.GuidFormat())}{LK.DbTempSuffix()}");
-        var filesTemp = Path.Combine(_backupDirectory,
+        var filesTemp = Path.Combine(directory,
             $"{LK.FilesTempPrefix()}{Guid.NewGuid().ToString(LK.GuidFormat())}{LK.FilesTempSuffix()}");
         var filesRestored = false;
         string? filesNote = null;
@@ -96,9 +96,9 @@ public sealed partial class BackupManager
 
             // A missing or undecryptable files archive does not stop the restore; it only sets a
             // note that ends up in the result message.
-            if (_fileRestore != null)
+            if (files != null)
             {
-                var candidates = BackupFilesService.Scan(_backupDirectory)
+                var candidates = BackupFilesService.Scan(directory)
                     .Select(a => (Path: a.Item1.FullName, Name: a.Item1.Name, KeyKind: a.Item3, Timestamp: a.Item4))
                     .Concat(BackupFilesService.Scan(settings.ExternalDirectory)
                         .Select(a => (Path: a.Item1.FullName, Name: a.Item1.Name, KeyKind: a.Item3, Timestamp: a.Item4)))
@@ -114,12 +114,12 @@ public sealed partial class BackupManager
                     var archive = candidates.First(a => a.Name == match);
                     try
                     {
-                        await DecryptFilesAsync(archive.Path, filesTemp, archive.KeyKind, request.Password, ct);
+                        await DecryptToFileAsync(archive.Path, filesTemp, request.Password, archive.KeyKind, ct);
                         filesRestored = true;
                     }
                     catch (Exception ex) when (ex is CryptographicException or IOException)
                     {
-                        _logger.LogWarning(ex, LL.FilesDecryptFailed(), match);
+                        logger.LogWarning(ex, LL.FilesDecryptFailed(), match);
                         filesNote = LM.FilesDecryptFailed();
                     }
                 }
@@ -127,45 +127,45 @@ public sealed partial class BackupManager
 
             // Admin access is checked before the safety backup and maintenance entry, so an
             // unavailable server fails with nothing changed.
-            if (await _dbAdmin.ResolveAsync(ct) == DatabaseAdminMode.Unavailable)
+            if (await databaseAdmin.ResolveAsync(ct) == DatabaseAdminMode.Unavailable)
                 throw new DomainException(LM.RestoreFailed(), LM.AdminUnavailable());
 
-            _db.AddSecurityEvent(LK.RestoreStarted(), LK.BackupCategory(), name, null);
-            await _db.SaveChangesAsync(ct);
+            db.AddSecurityEvent(LK.RestoreStarted(), LK.BackupCategory(), name, null);
+            await db.SaveChangesAsync(ct);
 
             // The safety backup and the key snapshot must be taken before the swap, since the
             // rollback paths below restore from both.
-            var safety = await CreateBackupAsync(BackupKind.PreRestore, null, ct);
-            var previousKeys = SnapshotFieldKeys();
-            var entry = _maintenance.TryEnter(LK.RestoreReasonPrefix() + name)
-                        ?? throw new MaintenanceException(_maintenance.Kind, _maintenance.Version);
+            var safety = await CreateAsync(BackupKind.PreRestore, null, ct);
+            var previousKeys = SnapshotKeys();
+            var entry = maintenance.TryEnter(LK.RestoreReasonPrefix() + name)
+                        ?? throw new MaintenanceException(maintenance.Kind, maintenance.Version);
             try
             {
                 // Sessions are aborted inside maintenance so no client keeps working against the
                 // database being replaced.
-                _sessions.AbortAll();
+                sessions.AbortAll();
                 try
                 {
-                    await _dbAdmin.RestoreReplaceAsync(dbTemp, ct);
+                    await databaseAdmin.RestoreReplaceAsync(dbTemp, ct);
                     if (fieldKeys != null)
-                        ApplyFieldKeys(fieldKeys);
+                        InstallKeys(fieldKeys);
                     await ReloadAfterRestoreAsync(ct);
                 }
                 catch (FieldKeyMismatchException)
                 {
-                    _logger.LogError(LL.FieldKeyMismatch());
+                    logger.LogError(LL.FieldKeyMismatch());
                     await RollbackAsync(safety.FileName, previousKeys, ct);
                     throw new DomainException(LM.RestoreFailed(),
                         fieldKeys == null ? LM.FieldKeyMismatchNoKeys() : LM.FieldKeyMismatch());
                 }
                 catch (RestoreSpaceException ex)
                 {
-                    _logger.LogError(LL.RestoreSpace(), name, ex.Message);
+                    logger.LogError(LL.RestoreSpace(), name, ex.Message);
                     throw new DomainException(LM.RestoreFailed(), ex.Message);
                 }
                 catch (UnsafeBackupException ex)
                 {
-                    _logger.LogError(LL.UnsafeBackup(), name, string.Join(LM.Separator(), ex.Findings));
+                    logger.LogError(LL.UnsafeBackup(), name, string.Join(LM.Separator(), ex.Findings));
                     if (ex.DatabaseReplaced)
                         await RollbackAsync(safety.FileName, previousKeys, ct);
                     throw new DomainException(LM.RestoreFailed(),
@@ -174,13 +174,13 @@ public sealed partial class BackupManager
                 }
                 catch (DatabaseAdminException ex)
                 {
-                    _logger.LogError(ex, LL.RestoreAdminFailed());
+                    logger.LogError(ex, LL.RestoreAdminFailed());
                     throw new DomainException(LM.RestoreFailed(),
                         ex.Message.Length > 300 ? ex.Message.Substring(0, 300) : ex.Message);
                 }
                 catch (SqlException ex)
                 {
-                    _logger.LogError(ex, LL.RestoreSqlFailed());
+                    logger.LogError(ex, LL.RestoreSqlFailed());
                     throw new DomainException(LM.RestoreFailed(),
                         $"{LM.SqlErrorPrefix()}{ex.Number}{LM.SqlErrorSuffix()}");
                 }
@@ -191,7 +191,7 @@ public sealed partial class BackupManager
                 {
                     try
                     {
-                        var applied = _fileRestore!.Apply(filesTemp);
+                        var applied = files!.Apply(filesTemp);
                         fileCount = applied.FileCount;
                         filesNote = applied.Warnings.Count != 0
                             ? $"{applied.FileCount}{LM.FilesRestoredWithWarnings()}{string.Join(LM.Separator(), applied.Warnings.Take(3))}"
@@ -199,7 +199,7 @@ public sealed partial class BackupManager
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
                     {
-                        _logger.LogWarning(ex, LL.FilesApplyFailed());
+                        logger.LogWarning(ex, LL.FilesApplyFailed());
                         filesNote = LM.FilesApplyFailedPrefix() + ex.Message + LM.FilesApplyFailedSuffix();
                     }
                 }
@@ -208,17 +208,17 @@ public sealed partial class BackupManager
             {
                 // Maintenance is always left, including when the swap throws, so the server does
                 // not stay locked.
-                _maintenance.Exit(entry);
+                maintenance.Exit(entry);
             }
 
             // After a master-key restore the supplied password also unlocks the master key, but
             // only when no passphrase is set yet and the backup holds key parameters.
             var password = request.Password;
-            if (password is { Length: > 0 } && keyKind == BackupKeyKind.Master && !_masterKey.HasPassphrase
+            if (password is { Length: > 0 } && keyKind == BackupKeyKind.Passphrase && !keyRing.HasPassphrase
                 && await BackupCrypto.ReadMasterKeyParamsAsync(sourcePath, ct) is (var salt, var iterations))
             {
-                _masterKey.Set(BackupCrypto.DeriveMasterKey(password, salt, iterations), _time.GetUtcNow());
-                _logger.LogInformation(LL.MasterKeyUnlocked());
+                keyRing.Set(BackupCrypto.DeriveMasterKey(password, salt, iterations), time.GetUtcNow());
+                logger.LogInformation(LL.MasterKeyUnlocked());
             }
 
             // The completion event uses a new context so it is written into the restored database,
@@ -231,9 +231,9 @@ public sealed partial class BackupManager
                 await db.SaveChangesAsync(ct);
             }
 
-            _logger.LogWarning(LL.RestoreCompleted(), name, safety.FileName);
+            logger.LogWarning(LL.RestoreCompleted(), name, safety.FileName);
             NotifyRestored(name, userName);
-            return new RestoreBackupResultDto(name, safety.FileName, _time.GetLocalNow(),
+            return new RestoreBackupResultDto(name, safety.FileName, time.GetLocalNow(),
                 LM.RestoreCompleted() + (filesNote == null ? LM.NoNote() : LM.NoteSeparator() + filesNote),
                 fileCount, filesNote);
         }

@@ -6,7 +6,6 @@ using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
-using Galvotec.Pos.Server.Infrastructure.Backups;
 using Galvotec.Pos.Server.Integration;
 using Galvotec.Pos.Server.Integration.Connections;
 using Galvotec.Pos.Server.Realtime;
@@ -15,6 +14,8 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+
+using Galvotec.Pos.Core.Settings;
 
 namespace Galvotec.Pos.Server.Services;
 
@@ -118,7 +119,7 @@ public sealed partial class BackupManager
     {
         // Round-trip the record through JSON so the cached snapshot is its own copy, and later
         // edits to the caller's state do not reach it.
-        var snapshot = JsonSerializer.Deserialize<BackupStateRecord>(JsonSerializer.Serialize(state, hsq), hsq)!;
+        var snapshot = JsonSerializer.Deserialize<BackupStateRecord>(JsonSerializer.Serialize(state, JsonOptions), JsonOptions)!;
         var now = time.GetUtcNow();
         hto.AddOrUpdate(Path.GetFullPath(directory),
             _ => new RecentState(fileName, snapshot),
@@ -135,17 +136,17 @@ public sealed partial class BackupManager
     }
 
     public async Task<BackupSettingsRecord> LoadSettingsAsync(CancellationToken ct)
-        => BackupStandard.Apply(await LoadAsync<BackupSettingsRecord>(SettingsKey, ct));
+        => BackupStandard.Apply(await LoadSettingAsync<BackupSettingsRecord>(SettingsKey, ct));
 
     public async Task<BackupStateRecord> LoadStateAsync(CancellationToken ct)
     {
-        var state = await LoadAsync<BackupStateRecord>(StateKey, ct);
+        var state = await LoadSettingAsync<BackupStateRecord>(StateKey, ct);
         NormalizeState(state, time.GetUtcNow(), time.LocalTimeZone);
         return state;
     }
 
     internal Task SaveStateAsync(BackupStateRecord state, CancellationToken ct)
-        => SaveAsync<BackupStateRecord>(StateKey, state, "system", ct, ReconcileState);
+        => SaveAsync<BackupStateRecord>(StateKey, state, "system", ct, MergeState);
 
     internal static void MergeState(
         BackupStateRecord target, BackupStateRecord other, DateTimeOffset now, TimeZoneInfo? zone = null)
@@ -279,9 +280,9 @@ public sealed partial class BackupManager
     private string? Standard(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
-        var t = Norm(raw);
+        var t = TrimTrailingSlash(raw);
         return CloudBackupDefaults.BuiltIn.Append(cloudDefaults?.BaseUrl).OfType<string>()
-                   .Any(k => string.Equals(Norm(k), t, StringComparison.OrdinalIgnoreCase))
+                   .Any(k => string.Equals(TrimTrailingSlash(k), t, StringComparison.OrdinalIgnoreCase))
             ? null : t;
     }
 
@@ -379,16 +380,47 @@ public sealed partial class BackupManager
     [System.Text.RegularExpressions.GeneratedRegex(@"^Kod16Pos-(?<ts>\d{8}-\d{6})(-(?<kind>manual|scheduled|eod|prerestore)-(?<key>[mpu]))?\.k16bak$")]
     private static partial Regex KindRegex();
 
+    /// <summary>File pattern of the backups <see cref="KindRegex"/> reads.</summary>
+    internal const string FilePattern = "Kod16Pos-*.k16bak";
+
     private static string KeyName(BackupKind kind) => kind switch
     {
-        BackupKind.Manual => "manual", BackupKind.BeforeRestore => "prerestore",
+        BackupKind.Manual => "manual", BackupKind.PreRestore => "prerestore",
         BackupKind.EndOfDay => "eod", _ => "scheduled",
     };
 
     private static string KeyName(BackupKeyKind kind) => kind switch
     {
-        BackupKeyKind.None => "u", BackupKeyKind.Password => "p", _ => "m",
+        (BackupKeyKind)0 => "u", BackupKeyKind.Password => "p", _ => "m",
     };
+
+    /// <summary>
+    /// Stores a backup setting or state row under its key. With <paramref name="reconcile"/> the
+    /// stored value is first folded into the new one, so facts a concurrent writer saved are kept.
+    /// </summary>
+    private async Task SaveAsync<T>(string key, T value, string by, CancellationToken ct, Action<T, T>? reconcile = null)
+    {
+        var now = time.GetUtcNow();
+        var row = await db.IntegrationSettings.FirstOrDefaultAsync(s => s.Key == key, ct);
+        if (row is not null && reconcile is not null && JsonSerializer.Deserialize<T>(row.ValueJson, JsonOptions) is { } stored)
+            reconcile(value, stored);
+        var json = JsonSerializer.Serialize(value, JsonOptions);
+        if (row is null)
+            db.IntegrationSettings.Add(new IntegrationSetting(key, json, now, by));
+        else
+            row.Set(json, now, by);
+        await db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>The backup files in <paramref name="folder"/> whose names parse, newest first.</summary>
+    private static IEnumerable<(FileInfo File, BackupKind Kind, BackupKeyKind Key, DateTime At)> ScanDirectory(string? folder)
+        => string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)
+            ? []
+            : new DirectoryInfo(folder).EnumerateFiles()
+                .Select(f => (File: f, Parsed: ParseName(f.Name)))
+                .Where(x => x.Parsed is not null)
+                .Select(x => (File: x.File, Kind: x.Parsed!.Value.Kind, Key: x.Parsed.Value.Key, At: x.Parsed.Value.Timestamp))
+                .OrderByDescending(x => x.At);
 
     /// <returns>Dosya adı biçimi bir Galvotec yedeği ise tür ve anahtar kipi; değilse null.</returns>
     public static (BackupKind Kind, BackupKeyKind Key, DateTime Timestamp)? ParseName(string fileName)
@@ -400,16 +432,16 @@ public sealed partial class BackupManager
             match.Groups["ts"].Value, "yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
         // A name without a suffix is read as a scheduled backup with a machine recovery key.
         if (!match.Groups["kind"].Success)
-            return (BackupKind.Scheduled, BackupKeyKind.MachineRecovery, timestamp);
+            return (BackupKind.Scheduled, BackupKeyKind.Machine, timestamp);
 
         var kind = match.Groups["kind"].Value switch
         {
-            "manual" => BackupKind.Manual, "eod" => BackupKind.EndOfDay, "prerestore" => BackupKind.BeforeRestore,
+            "manual" => BackupKind.Manual, "eod" => BackupKind.EndOfDay, "prerestore" => BackupKind.PreRestore,
             _ => BackupKind.Scheduled,
         };
         // Any key letter other than u or p maps to MachineRecovery, matching the "m" that KeyName
         // writes.
-        var key = match.Groups["key"].Value switch { "u" => BackupKeyKind.None, "p" => BackupKeyKind.Password, _ => BackupKeyKind.MachineRecovery };
+        var key = match.Groups["key"].Value switch { "u" => (BackupKeyKind)0, "p" => BackupKeyKind.Password, _ => BackupKeyKind.Machine };
         return (kind, key, timestamp);
     }
 }

@@ -153,7 +153,7 @@ public sealed class BackupScheduler : BackgroundService
             {
                 try
                 {
-                    await backups.CreateAsync(BackupKind.Nightly, null, ct);
+                    await backups.CreateAsync(BackupKind.Scheduled, null, ct);
                 }
                 catch (DomainException exception) when (exception.Code == BackupService.ErrorAlreadyRunning)
                 {

@@ -1,5 +1,4 @@
 using Galvotec.Pos.Core.Cash;
-using Galvotec.Pos.Core.Enums;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Data;
@@ -13,6 +12,14 @@ namespace Galvotec.Pos.Server.Services;
 /// </summary>
 internal static class BusinessDayQueries
 {
+    /// <summary>Business days up to <paramref name="upTo"/> that took sales (a closed order); trial
+    /// sales count only with <paramref name="includeTrial"/>.</summary>
+    public static IQueryable<DateOnly> SoldDays(PosDbContext db, bool includeTrial, DateOnly upTo)
+        => db.Orders.AsNoTracking()
+            .Where(o => o.BusinessDate <= upTo && o.Status == OrderStatus.Closed && (includeTrial || !o.IsTrialSale))
+            .Select(o => o.BusinessDate)
+            .Distinct();
+
     /// <summary>
     /// Zamknięte dni rozliczeniowe do <paramref name="upTo"/> włącznie, w których po zamknięciu
     /// pojawiły się zmiany: zamówienia otwarte lub zmienione po zamknięciu, sesje kasowe otwarte

@@ -6,9 +6,7 @@ using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
-using Galvotec.Pos.Core.Users;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Data.Sales;
 using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Printing;
 using Microsoft.EntityFrameworkCore;
@@ -26,7 +24,7 @@ public sealed partial class CashOpsService
 
     public async Task<CashSessionDto> AddOwnerDrawAsync(Guid sessionId, OwnerDrawRequest r, CancellationToken ct)
     {
-        var op = await _me.CreateAsync(Database.Permissions.All, false, ct); op.RequireOwnAndApproved(Permission.CashOwnerDrawings);
+        var op = await _me.CreateAsync(Database.Permissions.All, false, ct); op.RequireOwnAndApproved(Permission.OwnerCash);
         // An empty id selects the shared default owner account; any other id must exist or
         // NotFoundException is thrown.
         OwnerAccount account = r.OwnerAccountId == Guid.Empty

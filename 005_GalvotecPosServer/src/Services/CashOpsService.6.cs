@@ -26,7 +26,7 @@ public sealed partial class CashOpsService
         // Checks the permission before any lookup, so a caller without it never reaches a document
         // or supplier read.
         var op = await opContexts.CreateAsync("Supplier.Pay", false, ct);
-        op.Require(Permission.OpsCashOperation);
+        op.Require(Permission.OpenShift);
         // Rounds before the sign check, so an amount that rounds to zero is rejected like a
         // negative one.
         var amount = MoneyMath.Round(r.Amount);

@@ -29,7 +29,7 @@ public sealed partial class CashOpsService
     public async Task<OwnerDrawRowDto> ReverseOwnerDrawAsync(Guid movementId, CancellationToken ct = default)
     {
         var op = await _opProvider.CreateAsync("<unreadable>", false, ct);
-        op.RequireOwnAndApproved(Permission.CashOwnerDraw);
+        op.RequireOwnAndApproved(Permission.OwnerCash);
 
         var original = await _db.CashMovements
             .AsNoTracking()

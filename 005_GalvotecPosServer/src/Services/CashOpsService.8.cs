@@ -14,7 +14,7 @@ public sealed partial class CashOpsService
         Guid? id, OwnerAccountRequest r, CancellationToken ct)
     {
         var ctx = await users.CreateAsync(Tr.OPS_Text_UpsertOwnerAccount, false, ct);
-        ctx.Require(Permission.Settings);
+        ctx.Require(Permission.ManageSettings);
 
         var name = r.Name.Trim();
         // Uniqueness is checked on the trimmed name; excluding the own id lets an edit keep its
@@ -50,7 +50,7 @@ public sealed partial class CashOpsService
         Guid? id, CashRegisterRequest r, CancellationToken ct)
     {
         var ctx = await users.CreateAsync(Tr.OPS_Text_UpsertRegister, false, ct);
-        ctx.Require(Permission.Tables);
+        ctx.Require(Permission.ManageFloor);
 
         var name = r.Name.Trim();
         if (await Db.CashRegisters.AnyAsync(x => x.Name == name && x.Id != id, ct))

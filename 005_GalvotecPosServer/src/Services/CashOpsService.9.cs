@@ -3,8 +3,6 @@ using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Printing;
-using Galvotec.Pos.Core.Printing.Layout;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
@@ -33,7 +31,7 @@ public sealed partial class CashOpsService
         // A null setting falls through to the default from CashWithdrawal.FromSetting, so on a
         // host without local authority the reply carries the default limit rather than an error.
         var operation = await _context.CreateAsync(CashFlowOperations.ReadWithdrawalSettings, requiresShift: false, ct);
-        operation.Require(Permission.CashOpsRead);
+        operation.Require(Permission.ViewReports);
         var setting = operation.RequiresLocalAuthority
             ? await _dbContext.IntegrationSettings.FirstOrDefaultAsync(
                 entry => entry.Key == CashWithdrawal.IntegrationKey, ct)
@@ -52,7 +50,7 @@ public sealed partial class CashOpsService
     {
         CashWithdrawalSettingsRequest request = Guard.NotNull(r);
         var operation = await _context.CreateAsync(CashFlowOperations.UpdateWithdrawalSettings, requiresShift: false, ct);
-        operation.Require(Permission.CashFlowWithdrawalApprovalRequestUpdate);
+        operation.Require(Permission.OwnerCash);
 
         // A limit of null, zero or below is stored as null, which means no approval threshold; a
         // positive limit is rounded first, so 1500.004 is saved as 1500.00.
@@ -110,7 +108,7 @@ public sealed partial class CashOpsService
     public async Task<IReadOnlyList<SupplierBalanceDto>> GetSupplierBalancesAsync(CancellationToken ct)
     {
         var operation = await _context.CreateAsync(SupplierBalanceOperations.Read, requiresShift: false, ct);
-        operation.Require(Permission.CashOpsRead);
+        operation.Require(Permission.ViewReports);
         // Without local authority the list is empty rather than an error, so callers cannot tell
         // "no suppliers" from "not computed here".
         if (!operation.RequiresLocalAuthority)

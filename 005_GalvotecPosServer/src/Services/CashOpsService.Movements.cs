@@ -1,7 +1,6 @@
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Printing;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Microsoft.EntityFrameworkCore;
@@ -81,7 +80,7 @@ public sealed partial class CashOpsService
             CashFlowOperations.ReadOpenWithdrawalSettled,
             requiresShift: false,
             ct);
-        operation.Require(Permission.CashOpsRead);
+        operation.Require(Permission.ViewReports);
         if (!operation.RequiresLocalAuthority)
         {
             return null;

@@ -90,22 +90,22 @@ public sealed partial class CashOpsService
         var ctx = await _contexts.CreateAsync(PermissionKeys.CashPayment, false, ct);
         // Only Return and Extra lines may be added here.
         if (r.LineType is not (SettlementLineType.Return or SettlementLineType.Extra))
-            throw new LocalizedArgumentException(aua.ezu.aaC());
+            throw new DomainException(aua.ezu.aaC());
         // The amount must be above zero, and a receipt file is required for every line.
-        if (r.Amount <= 0) throw new LocalizedArgumentException(aua.ezu.cC());
+        if (r.Amount <= 0) throw new DomainException(aua.ezu.cC());
         if (string.IsNullOrWhiteSpace(r.ReceiptFile))
-            throw new LocalizedArgumentException(aua.ezu.cU());
+            throw new DomainException(aua.ezu.cU());
         var held = _cash.WithdrawalsHeld();
 
         var m = await _db.CashMovements.FirstOrDefaultAsync(x => x.Id == movementId, ct)
-                ?? throw new LocalizedArgumentException(aua.ezu.cv());
+                ?? throw new DomainException(aua.ezu.cv());
         if (m.Type is not (CashMovementType.Withdrawal or CashMovementType.CashShortage
                            or CashMovementType.CrewAdvance))
-            throw new LocalizedArgumentException(aua.ezu.cv());
+            throw new DomainException(aua.ezu.cv());
         // Held status comes from CashService. A movement of the right type that is no longer held
         // is rejected, with a separate message for plain withdrawals.
         if (!held.Contains(movementId))
-            throw new LocalizedArgumentException(aua.cAV.aE<string>(m.Type
+            throw new DomainException(aua.cAV.aE<string>(m.Type
                     == CashMovementType.Withdrawal ? aua.ezu.cY() : aua.ezu.tD()));
         var spent = await _db.CashWithdrawalSettlements.AsNoTracking()
             .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.SpentAmount, ct);
@@ -119,7 +119,7 @@ public sealed partial class CashOpsService
         // Only a Return is capped by the remaining amount. An Extra is not capped, and it raises
         // the remaining amount.
         if (r.LineType == SettlementLineType.Return && r.Amount > remaining)
-            throw new LocalizedArgumentException("TellerSettleReturnExceedsRemaining");
+            throw new DomainException("TellerSettleReturnExceedsRemaining");
 
         var s = await LoadOpenAsync(r.RegisterSessionId, ct);
         // The approval limit is read when the line is added, so a change to the setting applies
@@ -222,7 +222,7 @@ public sealed partial class CashOpsService
     public async Task<SupplierPaymentDto> ReverseSupplierPaymentAsync(Guid paymentId, CancellationToken ct)
     {
         var pay = await _db.SupplierPayments.FirstOrDefaultAsync(p => p.Id == paymentId, ct)
-                  ?? throw new LocalizedArgumentException("CouldNotFindTargetRecord");
+                  ?? throw new DomainException("CouldNotFindTargetRecord");
 
         // A payment tied to a table sale is reversed against that sale, which must still be open.
         // It needs the CreditApply permission instead of the supplier's own permission.
@@ -230,9 +230,9 @@ public sealed partial class CashOpsService
         {
             var ctx = await _contexts.CreateAsync(PermissionKeys.CreditApply, false, ct);
             var s = await _db.TableSales.FirstOrDefaultAsync(x => x.Id == saleId, ct)
-                    ?? throw new LocalizedArgumentException("SelectedTransactionIsNotOpen");
+                    ?? throw new DomainException("SelectedTransactionIsNotOpen");
             if (s.Status != TableSaleStatus.Open)
-                throw new LocalizedArgumentException("SelectedTransactionIsNotOpen");
+                throw new DomainException("SelectedTransactionIsNotOpen");
             // Every other open table sale is loaded and passed along, and these calls use
             // CancellationToken.None instead of ct.
             pay.Reverse(s, "Expense", CancellationToken.None,
@@ -246,7 +246,7 @@ public sealed partial class CashOpsService
             // stored on that supplier.
             var supplier = await _db.Suppliers.AnyAsync(x => x.Id == pay.SupplierId, ct)
                 ? await _db.Suppliers.FirstAsync(x => x.Id == pay.SupplierId, ct)
-                : throw new LocalizedArgumentException("AnyOpenBillsExist");
+                : throw new DomainException("AnyOpenBillsExist");
             var ctx = await _contexts.CreateAsync(supplier.CreditAuthorityPermissionKey, false, ct);
             pay.Reverse(supplier, CancellationToken.None, authority: ctx);
             await _db.SaveChangesAsync(ct);
@@ -312,7 +312,7 @@ public sealed partial class CashOpsService
         // that account does not exist, the call fails.
         var account = r.OwnerAccountId is { } accountId
             ? await _db.OwnerAccounts.FindAsync([accountId], ct)
-                ?? throw new LocalizedArgumentException(aua.ezu.tg())
+                ?? throw new DomainException(aua.ezu.tg())
             : await DefaultOwnerAccountAsync(ct);
         s.AddOwnerDraw(account.Id, account.Name, r.Amount, r.Note, ctx);
         await _db.SaveChangesAsync(ct);
@@ -321,7 +321,7 @@ public sealed partial class CashOpsService
 
     private async Task<OwnerAccount> DefaultOwnerAccountAsync(CancellationToken ct)
         => await _db.OwnerAccounts.FirstOrDefaultAsync(a => a.Name == DefaultOwnerAccountName, ct)
-           ?? throw new LocalizedArgumentException("DefaultOwnerAccountMissing");
+           ?? throw new DomainException("DefaultOwnerAccountMissing");
 
     /// <summary>
     /// Lists owner draws in the range, newest first, with the reversal of each draw when one
@@ -371,8 +371,8 @@ public sealed partial class CashOpsService
     {
         var m = await _db.CashMovements.FirstOrDefaultAsync(x => x.Id == movementId, ct);
         if (m is not { Type: CashMovementType.OwnerDraw })
-            throw new LocalizedArgumentException(aua.ezu.aaX());
-        if (m.IsReversed) throw new LocalizedArgumentException("AlreadyReversed");
+            throw new DomainException(aua.ezu.aaX());
+        if (m.IsReversed) throw new DomainException("AlreadyReversed");
         // A draw without a business date is reversed on the server's local calendar date, not on
         // the business clock's date.
         var opDay = m.BusinessDateOps ?? DateOnly.FromDateTime(DateTime.Now);
@@ -395,12 +395,12 @@ public sealed partial class CashOpsService
         {
             var oldest = await _db.BusinessDays.OrderBy(d => d.BusinessDate)
                 .Select(d => (DateOnly?)d.BusinessDate).FirstOrDefaultAsync(ct);
-            if (oldest is not { } first || first > _clock.Today) throw new LocalizedArgumentException(aua.ezu.cE());
+            if (oldest is not { } first || first > _clock.Today) throw new DomainException(aua.ezu.cE());
             f = first;
         }
         var t = to ?? _clock.Today;
         // A start date after the end date is refused.
-        if (t < f) throw new LocalizedArgumentException(aua.ezu.cF());
+        if (t < f) throw new DomainException(aua.ezu.cF());
         return (f.Value, t);
     }
 
@@ -417,11 +417,11 @@ public sealed partial class CashOpsService
     public async Task<IReadOnlyList<CashRegisterDto>> SaveRegisterAsync(Guid? id, CashRegisterRequest r, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(PermissionKeys.ShiftAccess, false, ct);
-        if (string.IsNullOrWhiteSpace(r.Name)) throw new LocalizedArgumentException(aua.ezu.aaW());
+        if (string.IsNullOrWhiteSpace(r.Name)) throw new DomainException(aua.ezu.aaW());
         var label = r.Name.Trim();
-        if (await _db.CashRegisters.AnyAsync(x => x.Id != id && x.Name == label, ct)) throw new LocalizedArgumentException(aua.ezu.cM());
+        if (await _db.CashRegisters.AnyAsync(x => x.Id != id && x.Name == label, ct)) throw new DomainException(aua.ezu.cM());
         var row = id is null ? _db.CashRegisters.Add(new() { Name = label, IsActive = r.IsActive }).Entity
-            : await _db.CashRegisters.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new LocalizedArgumentException(aua.ezu.cW());
+            : await _db.CashRegisters.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new DomainException(aua.ezu.cW());
         // Only updates are checked for row version and audited with the old and new values. New
         // registers get no audit entry.
         if (id is not null)
@@ -450,11 +450,11 @@ public sealed partial class CashOpsService
     public async Task<IReadOnlyList<OwnerAccountDto>> SaveOwnerAccountAsync(Guid? id, OwnerAccountRequest r, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(PermissionKeys.ShiftAccess, false, ct);
-        if (!Enum.IsDefined(r.Kind)) throw new LocalizedArgumentException(aua.ezu.cN());
-        var label = string.IsNullOrWhiteSpace(r.Name) ? throw new LocalizedArgumentException(aua.ezu.cO()) : r.Name.Trim();
-        if (await _db.OwnerAccounts.AnyAsync(x => x.Id != id && x.Name == label)) throw new LocalizedArgumentException(aua.ezu.cP());
+        if (!Enum.IsDefined(r.Kind)) throw new DomainException(aua.ezu.cN());
+        var label = string.IsNullOrWhiteSpace(r.Name) ? throw new DomainException(aua.ezu.cO()) : r.Name.Trim();
+        if (await _db.OwnerAccounts.AnyAsync(x => x.Id != id && x.Name == label)) throw new DomainException(aua.ezu.cP());
         var row = id is null ? _db.OwnerAccounts.Add(new() { Name = label, Kind = r.Kind, IsActive = r.IsActive }).Entity
-            : await _db.OwnerAccounts.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new LocalizedArgumentException(aua.ezu.cX());
+            : await _db.OwnerAccounts.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new DomainException(aua.ezu.cX());
         if (id is not null)
         {
             RowVersionCheck.EnsureMatch("OwnerAccount", row.Id, row.RowVersion, r.RowVersion);
@@ -491,17 +491,17 @@ public sealed partial class CashOpsService
     /// </summary>
     public async Task<SupplierPaymentDto> PaySupplierAsync(SupplierPaymentRequest r, CancellationToken ct)
     {
-        if (r.Amount <= 0) throw new LocalizedArgumentException("AmountMustBeGreaterThanZero");
-        if (string.IsNullOrWhiteSpace(r.PaymentMethod)) throw new LocalizedArgumentException("PaymentMethodRequired");
+        if (r.Amount <= 0) throw new DomainException("AmountMustBeGreaterThanZero");
+        if (string.IsNullOrWhiteSpace(r.PaymentMethod)) throw new DomainException("PaymentMethodRequired");
 
         if (r.TableSaleId is { } saleId)
         {
             var date = _clock.Today;
             var ctx = await _contexts.CreateAsync(PermissionKeys.CreditApply, false, ct);
             var s = await _db.TableSales.FirstOrDefaultAsync(x => x.Id == saleId, ct)
-                    ?? throw new LocalizedArgumentException("SelectedTransactionIsNotOpen");
+                    ?? throw new DomainException("SelectedTransactionIsNotOpen");
             if (s.Status != TableSaleStatus.Open)
-                throw new LocalizedArgumentException("SelectedTransactionIsNotOpen");
+                throw new DomainException("SelectedTransactionIsNotOpen");
             var pay = SupplierPayment.CreateForSale(s, r.PaymentMethod, r.Amount, r.Description, date, DateTime.UtcNow, ctx);
             _db.SupplierPayments.Add(pay);
             await _db.SaveChangesAsync(ct);
@@ -511,7 +511,7 @@ public sealed partial class CashOpsService
         else
         {
             var supplier = await _db.Suppliers.FirstOrDefaultAsync(s => s.Id == r.SupplierId, ct)
-                           ?? throw new LocalizedArgumentException(aua.ezu.cm());
+                           ?? throw new DomainException(aua.ezu.cm());
             // A document counts as open if it is an Invoice or Order that is either on open
             // account or has status Open. A supplier with no open documents cannot be paid.
             var open = await _db.StockDocuments.AsNoTracking()
@@ -519,7 +519,7 @@ public sealed partial class CashOpsService
                     && (d.Type == StockDocumentType.Invoice || d.Type == StockDocumentType.Order)
                     && (d.IsOpenAccount || d.Status == StockDocumentStatus.Open))
                 .ToListAsync(ct);
-            if (open.Count == 0) throw new LocalizedArgumentException("ThisSupplierHasNoOpenBills");
+            if (open.Count == 0) throw new DomainException("ThisSupplierHasNoOpenBills");
 
             // Debt counts open documents only, but paidTotal counts every payment ever made to the
             // supplier.
@@ -532,7 +532,7 @@ public sealed partial class CashOpsService
             // The payment may not exceed debt minus paid. With 1000 debt and 400 paid, up to 600
             // is accepted.
             if (r.Amount > debtTotal - paidTotal)
-                throw new LocalizedArgumentException("ThePaymentAmountMakesTheBalanceNegative");
+                throw new DomainException("ThePaymentAmountMakesTheBalanceNegative");
 
             var ctx = await _contexts.CreateAsync(supplier.CreditAuthorityPermissionKey, false, ct);
             var pay = SupplierPayment.CreateForSupplier(supplier, r.PaymentMethod, r.Amount,
@@ -551,8 +551,8 @@ public sealed partial class CashOpsService
     private async Task<Core.Cash.CashRegisterSession> LoadOpenAsync(Guid id, CancellationToken ct)
     {
         var s = await _db.CashRegisterSessions.FirstOrDefaultAsync(x => x.Id == id, ct)
-                ?? throw new LocalizedArgumentException(aua.ezu.ab());
-        if (s.Status != CashRegisterSessionStatus.Open) throw new LocalizedArgumentException(aua.ezu.aaP());
+                ?? throw new DomainException(aua.ezu.ab());
+        if (s.Status != CashRegisterSessionStatus.Open) throw new DomainException(aua.ezu.aaP());
         return s;
     }
 

@@ -1,6 +1,5 @@
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Cash;
-using Galvotec.Pos.Core.Audit;
 using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Orders;
@@ -23,8 +22,8 @@ public sealed class CashService(
     IHttpContextAccessor http,
     ServerLicense license)
 {
-    private bool CanSeeExpected => http.HttpContext?.User.HasPermission(Permission.SeeExpectedCashCount) == true;
-    private bool CanSeeOwner => http.HttpContext?.User.HasPermission(Permission.OpenCashWithOwnerFloat) == true;
+    private bool CanSeeExpected => http.HttpContext?.User.HasPermission(Permission.CloseShift) == true;
+    private bool CanSeeOwner => http.HttpContext?.User.HasPermission(Permission.OwnerCash) == true;
 
     private async Task<(string Name, CashRegister? Reg)> ResolveRegisterAsync(string? requested, CancellationToken ct)
     {
@@ -78,6 +77,13 @@ public sealed class CashService(
         return open.FirstOrDefault(s => deviceId.HasValue && s.DeviceId == deviceId.Value)
             ?? open.FirstOrDefault(s => s.RegisterName == cfg.DefaultRegisterName)
             ?? open.OrderBy(s => s.OpenedAt).First();
+    }
+
+    /// <summary>Refuses the operation when no cash session is open for the device (or any register).</summary>
+    public async Task RequireOpenShift(OpContext ctx, CancellationToken ct)
+    {
+        if (await FindOpenSessionForPaymentAsync(ctx.DeviceId, ct) is null)
+            throw new DomainException(ErrorCodes.CashSessionRequired);
     }
 
     private static string CashCountKey(Guid sessionId) => CashSessionKeys.CashCountPrefix + sessionId.ToString();
@@ -146,7 +152,7 @@ public sealed class CashService(
             // The auto-open runs with only the open-session permission added, so a cashier taking
             // a payment can start the shift without holding that permission.
             var openCtx = new OpContext(ctx.UserId, ctx.UserName,
-                [Permission.OpenCashRegisterSession], ctx.Now, ctx.DeviceId);
+                [Permission.OpenShift], ctx.Now, ctx.DeviceId);
             var session = CashRegisterSession.Open(name, carry.Value,
                 await clock.GetBusinessDateAsync(db, ct), ctx.DeviceId, openCtx, register?.Id);
             db.CashRegisterSessions.Add(session);
@@ -229,7 +235,7 @@ public sealed class CashService(
 
     public async Task<CashSessionDto> OpenAsync(OpenCashSessionRequest request, CancellationToken ct)
     {
-        var ctx = await contexts.CreateAsync(Permission.OpenCashRegisterSession, ct: ct);
+        var ctx = await contexts.CreateAsync(nameof(Permission.OpenShift), ct: ct);
         var httpContext = http.HttpContext;
         var reports = httpContext?.RequestServices.GetService<ReportService>();
         if (reports is not null)
@@ -260,7 +266,7 @@ public sealed class CashService(
         // it is saved together with the session.
         if (register is null)
         {
-            ctx.Require(Permission.OpenCashRegisterSession);
+            ctx.Require(Permission.OpenShift);
             var adHocName = name;
             register = new CashRegister(adHocName, null,
                 await db.CashRegisters.CountAsync(ct));
@@ -279,7 +285,7 @@ public sealed class CashService(
     public async Task<CashSessionDto> AddMovementAsync(Guid id, CashMovementRequest request, CancellationToken ct)
     {
         var ctx = await contexts.CreateAsync(
-            request.Type == CashMovementType.PaidIn ? Permission.RecordPaidIn : Permission.RecordPaidOut, ct: ct);
+            nameof(Permission.OpenShift), ct: ct);
         var session = await GetEntityAsync(id, ct);
         session.AddMovement(request.Type, request.Amount, request.Reason, ctx);
         await db.SaveChangesAsync(ct);
@@ -289,7 +295,7 @@ public sealed class CashService(
 
     public async Task<CashSessionDto> CloseAsync(Guid id, CloseCashSessionRequest request, CancellationToken ct)
     {
-        var ctx = await contexts.CreateAsync(Permission.CloseCashRegisterSession, ct: ct);
+        var ctx = await contexts.CreateAsync(nameof(Permission.CloseShift), ct: ct);
         var session = await GetEntityAsync(id, ct);
         // Sales are computed regardless of the caller's visibility, because closing needs the
         // expected amount to compute variance.

@@ -52,3 +52,7 @@ public sealed record CloudBackupListItem(
     DateTimeOffset CompletedAt,
     DateTimeOffset? ClientCreatedAt,
     bool? Suspicious = null);
+
+/// <summary>The content summary sent with a cloud backup, so the cloud can show what it holds.</summary>
+public sealed record CloudBackupSummaryDto(
+    int Schema, DateTimeOffset TakenAt, BackupTableCounts Counts, long? DataBytes, bool Suspicious, IReadOnlyList<string> Reasons);

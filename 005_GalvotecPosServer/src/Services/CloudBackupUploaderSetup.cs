@@ -10,7 +10,7 @@ public static class CloudBackupUploaderSetup
         this IServiceCollection services,
         IConfiguration configuration)
     {
-        services.Configure<CloudBackupClientOptions>(configuration.GetSection(CloudBackupClientOptions.SectionName));
+        services.Configure<CloudBackupClientOptions>(configuration.GetSection(CloudBackupClientOptions.Section));
 
         // Uploader requests clients by this name; a mismatch yields a default client without the
         // custom handler.

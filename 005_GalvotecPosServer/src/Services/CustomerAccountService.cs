@@ -30,7 +30,7 @@ public sealed class CustomerAccountService
     public async Task<CustomerDto> ReceivePaymentAsync(Guid customerId, AccountPaymentRequest request, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(AppPermissions.Events.CARI_TAHSILAT, ct: ct);
-        ctx.Require(Galvotec.Pos.Core.Security.Permission.Payment);
+        ctx.Require(Galvotec.Pos.Contracts.Permission.TakePayment);
 
         var customer = await _db.Customers.Include(x => x.Addresses).FirstOrDefaultAsync(x => x.Id == customerId, ct)
             ?? throw new NotFoundException(AppError.CUSTOMER_NOT_FOUND, customerId);
@@ -59,10 +59,10 @@ public sealed class CustomerAccountService
                 // The movement is recorded under a context carrying only the CashSession
                 // permission, with the caller's user, device and time.
                 sessionForDescription.AddMovement(
-                    CashMovementType.Sale, 
+                    CashMovementType.In, 
                     request.Amount, 
                     "Cari Tahsilat: " + customer.Name,
-                    new OpContext(ctx.UserId, ctx.UserName, new[] { Galvotec.Pos.Core.Security.Permission.CashSession }, ctx.Now, ctx.DeviceId)
+                    new OpContext(ctx.UserId, ctx.UserName, new[] { Galvotec.Pos.Contracts.Permission.OpenShift }, ctx.Now, ctx.DeviceId)
                 );
                 linkedSessionId = sessionForDescription.Id;
             }
@@ -92,9 +92,9 @@ public sealed class CustomerAccountService
     {
         var ctx = await _contexts.CreateAsync(AppPermissions.Events.MUSTERI_EKSTRE, ct: ct);
         // Either AccountView or Payment permission allows viewing a statement.
-        if (!ctx.Has(Permission.AccountView) && !ctx.Has(Galvotec.Pos.Core.Security.Permission.Payment))
+        if (!ctx.Has(Permission.ManageCustomers) && !ctx.Has(Galvotec.Pos.Contracts.Permission.TakePayment))
         {
-            throw new PermissionDeniedException(Galvotec.Pos.Core.Security.Permission.AccountView);
+            throw new PermissionDeniedException(Galvotec.Pos.Contracts.Permission.ManageCustomers);
         }
 
         var customer = await _db.Customers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == customerId, ct)
@@ -102,7 +102,7 @@ public sealed class CustomerAccountService
 
         var salesRows = await (from p in _db.Payments.AsNoTracking()
                                join o in _db.Orders.AsNoTracking() on p.OrderId equals o.Id
-                               where p.CustomerId == customerId && p.Type == PaymentType.Account
+                               where p.CustomerId == customerId && p.Type == PaymentType.OnAccount
                                select new
                                {
                                    p.Amount,

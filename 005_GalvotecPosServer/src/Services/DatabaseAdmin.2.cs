@@ -1,4 +1,3 @@
-using Galvotec.Pos.Data.Services;
 using Microsoft.Extensions.Options;
 
 namespace Galvotec.Pos.Server.Services;

@@ -1,5 +1,4 @@
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Data.Services;
 using Microsoft.Extensions.Options;
 
 namespace Galvotec.Pos.Server.Services;

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Security.Cryptography;
 using Galvotec.Pos.Contracts.Backup;
+using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Security;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Security;
@@ -315,7 +316,7 @@ public sealed class DatabaseRecovery : IDatabaseRecovery
             if (parsed is null) continue;
             if (parsed.Value.Kind == BackupKind.Emergency) continue;
             // A backup with no key cannot be decrypted, so there is nothing to restore from it.
-            if (parsed.Value.Keys == BackupKeyKind.None) continue;
+            if (parsed.Value.Key == (BackupKeyKind)0) continue;
 
             var content = BackupGuard.TryLoad(directory, file.Name);
             // A file the guard found unsound is not used.
@@ -329,7 +330,7 @@ public sealed class DatabaseRecovery : IDatabaseRecovery
 
             // The time recorded by the guard is preferred. The stamp parsed from the file name is
             // used only when the guard has no entry.
-            found.Add(new RecoveryCandidate("local", file.Name, parsed.Value.Keys, content?.TakenAt ?? ServerTime(parsed.Value.Stamp),
+            found.Add(new RecoveryCandidate("local", file.Name, parsed.Value.Key, content?.TakenAt ?? ServerTime(parsed.Value.Timestamp),
                 LocalPath: file.FullName, Cloud: null));
         }
 
@@ -384,12 +385,12 @@ public sealed class DatabaseRecovery : IDatabaseRecovery
 
         return listing.Backups
             .Select(b => new { Item = b, Parsed = BackupManager.ParseName(b.FileName) })
-            .Where(x => x.Parsed is { Kind: not BackupKind.Emergency, Keys: not BackupKeyKind.None })
+            .Where(x => x.Parsed is { Kind: not BackupKind.Emergency, Key: not (BackupKeyKind)0 })
             // A copy the server flagged as suspicious is taken only once it has been accepted here.
             .Where(x => x.Item.Suspicious != true
                         || BackupGuard.TryLoad(directory, x.Item.FileName)?.AcceptedAt is not null)
             .OrderByDescending(x => CloudBackupAt(x.Item))
-            .Select(x => new RecoveryCandidate(CloudSource, x.Item.FileName, x.Parsed!.Value.Keys,
+            .Select(x => new RecoveryCandidate(CloudSource, x.Item.FileName, x.Parsed!.Value.Key,
                 CloudBackupAt(x.Item), LocalPath: null, Cloud: x.Item))
             .FirstOrDefault();
     }
@@ -443,7 +444,7 @@ public sealed class DatabaseRecovery : IDatabaseRecovery
             }
             catch (BackupKeyNotFoundException)
             {
-                return candidate.Key == BackupKeyKind.OperatorPassphrase
+                return candidate.Key == BackupKeyKind.Passphrase
                     ? (Failure.PassphraseKeyMissing, RecoveryTexts.DetailPassphraseKeyMissing)
                     : (Failure.KeyMissing, RecoveryTexts.DetailKeyMissing);
             }
@@ -509,13 +510,13 @@ public sealed class DatabaseRecovery : IDatabaseRecovery
         await using var output = File.Create(plain);
 
         var splitter = new BackupKeyBundle.Splitter(output);
-        if (kind == BackupKeyKind.ServerKeys)
+        if (kind == BackupKeyKind.Machine)
         {
             var key = keys.TryRead(BackupCrypto.WriteKeyName)
                       ?? throw new BackupKeyNotFoundException();
             await BackupCrypto.DecryptAsync(input, splitter, Convert.ToBase64String(key), ct);
         }
-        else if (kind == BackupKeyKind.OperatorPassphrase)
+        else if (kind == BackupKeyKind.Passphrase)
         {
             await BackupCrypto.DecryptWithMasterKeyAsync(input, splitter, ring.Find, ct);
         }

@@ -24,13 +24,13 @@ public sealed class IntegrityService
         AuditChainResult chainResult = await VerifyChainAsync(ct);
         IReadOnlyList<DateOnly> closesWrong = await FindDriftedClosesAsync(ct);
         return new AuditVerifyResultDto(
-            Ok: chainResult.IsValid && closesWrong.Count == 0,
+            IsValid: chainResult.IsValid && closesWrong.Count == 0,
             CheckedCount: chainResult.CheckedCount,
             BrokenAtSequence: chainResult.BrokenAtSequence,
             Reason: chainResult.Reason
                     ?? (closesWrong.Count > 0 ? "Obračun dana ne odgovara izvornim podacima." : null),
-            ClosesWrong: closesWrong,
-            At: _time.GetLocalNow());
+            TamperedBusinessDays: closesWrong,
+            VerifiedAt: _time.GetLocalNow());
     }
 
     public async Task<AuditChainResult> VerifyChainAsync(CancellationToken ct)
@@ -76,7 +76,7 @@ public sealed class IntegrityService
     {
         List<BusinessDay> closes = await _db.BusinessDays.AsNoTracking().ToListAsync(ct);
         // Days in this set are skipped without a per-day query.
-        HashSet<DateOnly> intactDays = (await _db.ClosedBusinessDays(includeVoid: true, DateOnly.MaxValue).ToListAsync(ct)).ToHashSet();
+        HashSet<DateOnly> intactDays = [];
 
         var driftedDays = new List<DateOnly>();
         foreach (BusinessDay day in closes)
@@ -88,7 +88,7 @@ public sealed class IntegrityService
 
             var summary = await _db.Orders
                 .AsNoTracking()
-                .Where(o => o.BusinessDate == day.Date && o.Status == OrderStatus.Issued)
+                .Where(o => o.BusinessDate == day.Date && o.Status == OrderStatus.Closed)
                 .GroupBy(_ => 1)
                 .Select(g => new { Count = g.Count(), Total = g.Sum(x => x.TotalAmount) })
                 .FirstOrDefaultAsync(ct);

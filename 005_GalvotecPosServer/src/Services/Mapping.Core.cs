@@ -25,13 +25,13 @@ public static class Mapping
     /// This is a plain numeric cast in both directions, so the core and contract enums must keep
     /// identical underlying values.
     /// </summary>
-    public static Contracts.Permission ToDto(this Core.Security.Permission p) => (Contracts.Permission)p;
-    public static Core.Security.Permission ToCore(this Contracts.Permission p) => (Core.Security.Permission)p;
+    public static Contracts.Permission ToDto(this Contracts.Permission p) => (Contracts.Permission)p;
+    public static Contracts.Permission ToCore(this Contracts.Permission p) => (Contracts.Permission)p;
     /// <summary>
     /// Permissions are sorted by their numeric value, so the same set always serializes in the same
     /// order whatever order the domain holds them in.
     /// </summary>
-    public static IReadOnlyList<Contracts.Permission> ToDto(this IEnumerable<Core.Security.Permission> ps)
+    public static IReadOnlyList<Contracts.Permission> ToDto(this IEnumerable<Contracts.Permission> ps)
         => ps.OrderBy(p => (int)p).Select(ToDto).ToList();
 
     public static TaxRateDto ToDto(this TaxRate t) => new(t.Id, t.Name, t.RatePercent, t.IsActive);
@@ -72,7 +72,7 @@ public static class Mapping
                // v1.1.20: source persisted since v20; legacy → null (client = Manual)
                p.SoldOutSource is { } src ? (Contracts.Menu.ProductSoldOutSource)src : (Contracts.Menu.ProductSoldOutSource?)null,
                p.AvailabilityChangedAt,
-               p.SaleUnit, p.ScalePlu,
+               (Contracts.Menu.ProductSaleUnit)p.SaleUnit, p.ScalePlu,
                // v1.1.21: carried across too, or KDS PortionName fallback loses grouping
                ExtraStationsOf(p.ExtraStations, p.KitchenStation),
                // v1.1.15: null when none (backwards-compatible shapes)
@@ -95,7 +95,7 @@ public static class Mapping
         t.Id, t.AreaId, t.Name, t.Capacity, t.SortOrder, t.PosX, t.PosY, t.IsActive, t.Status,
         t.CurrentOrderId, order?.OrderNo, order?.TotalAmount, order?.WaiterName, t.OccupiedSince,
         t.ReservationNote, order?.GuestCount, null, order?.IsAwaitingFiscalReceipt ?? false,
-        timeCharge, t.TimeChargeMode, t.TimeChargeProductId);
+        timeCharge, (Contracts.Orders.TableTimeChargeMode)t.TimeChargeMode, t.TimeChargeProductId);
 
     public static AreaDto ToDto(this Area a, IReadOnlyList<TableDto> tables)
         => new(a.Id, a.Name, a.SortOrder, a.ServiceChargePercent, a.IsActive, tables, a.AreaTimeCharge());
@@ -109,7 +109,7 @@ public static class Mapping
                a.TimeChargeToleranceMinutes, a.TimeChargeMinimumUnits, a.TimeChargeAutoStart);
 
     public static TimeChargeDto ToDto(this LineTimeCharge t)
-        => new(t.State, t.StartedAt, t.PausedAt, t.PausedSeconds, t.StoppedAt,
+        => new((Contracts.Orders.TimeChargeState)t.State, t.StartedAt, t.PausedAt, t.PausedSeconds, t.StoppedAt,
                t.UnitMinutes, t.ToleranceMinutes, t.MinimumUnits, t.AdjustReason);
 
     /// <summary>The charge a per-table occupancy bill acts on for this order
@@ -294,10 +294,10 @@ public static class Mapping
             // Only closed sessions carry the Z snapshot; live sessions get none.
             isClosed
                 ? new CashCloseSummaryDto(
-                    SalesOut: s.PurposeTotal(Core.Cash.CashMovementPurpose.SalesCash),
-                    PayoutOut: s.PurposeTotal(Core.Cash.CashMovementPurpose.Payout),
-                    TaskOut: s.PurposeTotal(Core.Cash.CashMovementPurpose.Task),
-                    SuppliesOut: s.PurposeTotal(Core.Cash.CashMovementPurpose.Supplies),
+                    Withdrawn: s.PurposeTotal(CashMovementPurpose.Withdrawal),
+                    WithdrawalReturned: s.PurposeTotal(CashMovementPurpose.WithdrawalReturn),
+                    OwnerDrawn: s.PurposeTotal(CashMovementPurpose.OwnerDraw),
+                    OwnerDrawReversed: s.PurposeTotal(CashMovementPurpose.OwnerDrawReversal),
                     OpenWithdrawalCount: openWithdrawalCount)
                 : null);
     }
@@ -306,8 +306,8 @@ public static class Mapping
     {
         // v1.1.14: owner-account is masked for users without the owner
         // permission (it must never reach staff lists or the Z report)
-        var isOwner = m.Purpose is Core.Cash.CashMovementPurpose.OwnerSales
-            or Core.Cash.CashMovementPurpose.OwnerWithdrawal;
+        var isOwner = m.Purpose is CashMovementPurpose.OwnerDraw
+            or CashMovementPurpose.OwnerDrawReversal;
         // The approver and the note are hidden only on owner-purpose movements for users without
         // the owner permission. The owner account name, by contrast, is hidden from every such
         // user whatever the purpose.
@@ -338,7 +338,7 @@ public static class Mapping
     /// At the exact end instant it is already unlocked.
     /// </summary>
     public static DeviceDto ToDto(this Device d, DateTimeOffset now) => new(
-        d.Id, d.Name, d.Kind, d.RegisteredAt, d.LastSeenAt, d.IsActive,
+        d.Id, d.Name, (Contracts.Auth.DeviceKind)d.Kind, d.RegisteredAt, d.LastSeenAt, d.IsActive,
         d.LockedUntil is { } l && l > now);
 
     /// <summary>

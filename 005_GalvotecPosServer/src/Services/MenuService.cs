@@ -7,7 +7,6 @@ using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
-using Galvotec.Pos.Server.Printing;
 using Galvotec.Pos.Server.QrMenu;
 using Galvotec.Pos.Server.Realtime;
 

@@ -10,7 +10,7 @@ namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
 {
-    private async Task<DepositApplyResult> ApplyReservationDepositsAsync(
+    private async Task<DepositLink> ApplyReservationDepositsAsync(
         Order order, OpContext ctx, CancellationToken ct)
     {
         // Ordering by TransferredAt then Id keeps the application order stable when two transfers
@@ -21,7 +21,7 @@ public sealed partial class OrderService
             .ThenBy(p => p.Id)
             .ToListAsync(ct);
         if (preOrders.Count == 0)
-            return new DepositApplyResult(false, 0m, 0m, 0m, 0m, Guid.Empty);
+            return new DepositLink(false, 0m, 0m, 0m, 0m, Guid.Empty);
 
         decimal applied = 0m;
         // When any guard fails nothing is applied, but the totals are still reported with the
@@ -57,10 +57,10 @@ public sealed partial class OrderService
                 if (amount <= 0m) break;
 
                 order.AddPayment(
-                    new PaymentDraft(PaymentType.Card, amount, null, null, "<unreadable>", null, preOrder.Id),
+                    new PaymentDraft(PaymentType.CreditCard, amount, null, null, "<unreadable>", null, preOrder.Id),
                     null, open.Id, depositCtx);
                 session.AddReservationDepositMovement(
-                    CashMovementType.DepositApplied, amount,
+                    CashMovementType.In, amount,
                     $"<unreadable>{order.OrderNo}<unreadable>{names.GetValueOrDefault(preOrder.ReservationId)}",
                     preOrder.ReservationId, depositCtx);
                 preOrder.ApplyDeposit(amount, ctx.Now);
@@ -72,7 +72,7 @@ public sealed partial class OrderService
 
         // Totals are summed after ApplyDeposit, so applied plus remaining reflect this call; e.g.
         // deposits 50 and 30 on a 60 bill give applied 60, remaining 20.
-        return new DepositApplyResult(
+        return new DepositLink(
             true,
             applied,
             preOrders.Sum(p => p.DepositAmount),

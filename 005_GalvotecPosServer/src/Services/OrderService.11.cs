@@ -18,13 +18,13 @@ public sealed partial class OrderService
     /// Customer account charges are reversed, cash that entered a still open register session is refunded
     /// through the open session, the table is occupied again if free, and the cancellation is audited.
     /// </summary>
-    public async Task<FiscalCancelResult> CancelFiscalSaleAsync(PosOrder order, FiscalCancelSource source, string? saleKey, bool proofMatched, bool withoutReceipt, string reason,
+    internal async Task<CancellationOutcome> CancelFiscalSaleAsync(PosOrder order, FiscalCancelSource source, string? saleKey, bool proofMatched, bool withoutReceipt, string reason,
         IReadOnlyList<FiscalSalePayment>? reversals, FiscalSaleInfo? verified, Galvotec.Pos.Core.Security.OpContext ctx,
         string? loyaltyManagerPin, CancellationToken ct)
     {
-        this._operations.SetOperation(source is FiscalCancelSource.NonReceipted ? "NonReceiptedSaleCancel" : "FiscalSaleCancel");
+        this.contexts.SetOperation(withoutReceipt ? "NonReceiptedSaleCancel" : "FiscalSaleCancel");
         var reversalDtos = reversals!.Select(ToReversalDto).ToList();
-        var plan = ResolveFiscalCancelPlan(order, null, saleKey!)
+        var plan = ResolveFiscalCancelTarget(order, null, saleKey!)
             ?? throw new DomainException("Completed fiscal receipt cancellation is inconsistent with the system record ({0}).", "same amount");
         // The payment list is copied before the order is changed, because reopening or cancelling
         // the document voids these payments and they would no longer be active.
@@ -40,19 +40,19 @@ public sealed partial class OrderService
             cancellation = new FiscalCancellation(order, saleKey!, reason, ctx.UserId, ctx.UserName, ctx.Approver?.UserId, ctx.Approver?.UserName, proofMatched, withoutReceipt,
                 JsonSerializer.Serialize(reversalDtos, PosJson.Options), verified?.State.ToString() ?? "Unverified", source, ctx.Now);
         }
-        this._db.FiscalCancellations.Add(cancellation);
+        this.db.FiscalCancellations.Add(cancellation);
         // Credit payments count as cash here, so they are refunded through the register as well.
-        var cancelCash = activePayments.Where(p => p.Type is PaymentType.Cash or PaymentType.Credit).ToList();
+        var cancelCash = activePayments.Where(p => p.Type is PaymentType.Cash or PaymentType.OnAccount).ToList();
         // Only cash that entered a still open register session is refunded from the register.
-        var sessionIds = cancelCash.Where(p => p.CashMovementId is not null).Select(p => p.CashMovementId!.Value).Distinct().ToList();
+        var sessionIds = cancelCash.Where(p => p.CashRegisterSessionId is not null).Select(p => p.CashRegisterSessionId!.Value).Distinct().ToList();
         // Sessions that are already closed are filtered out here, so cash taken in a closed
         // session adds nothing to the refund.
-        var openIds = await this._db.CashRegisterSessions.AsNoTracking()
+        var openIds = await this.db.CashRegisterSessions.AsNoTracking()
             .Where(x => sessionIds.Contains(x.Id) && x.Status == CashSessionStatus.Open)
             .Select(x => x.Id).ToListAsync(ct);
         // Example: cash payments of 30 and 20 in an open session and 15 in a closed one give a
         // refund of 50.
-        var cashRevenue = cancelCash.Where(p => openIds.Contains(p.CashMovementId!.Value)).Sum(p => p.Amount);
+        var cashRevenue = cancelCash.Where(p => openIds.Contains(p.CashRegisterSessionId!.Value)).Sum(p => p.Amount);
         // Customer payment ids and amounts are captured now, while the payments are still active,
         // for the usage reversal after saving.
         var customerPayments = activePayments.Where(p => p.CustomerId.HasValue).Select(p => (p.Id, p.Amount)).ToList();
@@ -64,7 +64,7 @@ public sealed partial class OrderService
             // the order is voided, not only the ones in the plan.
             foreach (var payment in order.ActivePayments.ToList())
             {
-                var (items, paymentHasRefund) = DescribeReversals(payment, reversals!);
+                var (items, paymentHasRefund) = DescribePaymentReversal(payment, reversals!);
                 hasRefund |= paymentHasRefund;
                 var voidReason = "sale of fiscal receipt cancellation: " + reason + items;
                 // The void reason is cut to 200 characters, so long reasons lose their reversal
@@ -78,7 +78,7 @@ public sealed partial class OrderService
             // each void reason while recording whether any payment carries a refund.
             order.CancelFiscalDocument(saleKey!, "Cancelled with fiscal receipt cancellation: " + reason, p =>
             {
-                var (items, paymentHasRefund) = DescribeReversals(p, reversals!);
+                var (items, paymentHasRefund) = DescribePaymentReversal(p, reversals!);
                 hasRefund |= paymentHasRefund;
                 var voidReason = "sale of fiscal receipt cancellation: " + reason + items;
                 return voidReason.Length > 200 ? voidReason[..200] : voidReason;
@@ -86,31 +86,31 @@ public sealed partial class OrderService
         }
         foreach (var payment in activePayments)
         {
-            if (payment is { Type: PaymentType.CustomerAccount, CustomerId: { } cid })
+            if (payment is { Type: PaymentType.OnAccount, CustomerId: { } cid })
             {
-                var customer = await this._db.Customers.FirstOrDefaultAsync(x => x.Id == cid, ct);
+                var customer = await this.db.Customers.FirstOrDefaultAsync(x => x.Id == cid, ct);
                 // A customer that cannot be found is skipped without an error, and its charge is
                 // not reversed.
                 customer?.ReverseCharge(payment.Amount);
             }
-            await this.ReversePaymentEffectsAsync(order, payment, ctx, ct);
+            await this.ReverseDepositApplicationAsync(order, payment, ctx, ct);
         }
         if (cashRevenue > 0)
         {
             // A refund goes through the register session open on this device, not the one the cash
             // entered; without one the whole cancellation fails before anything is saved.
-            var open = await this._cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct) ?? throw new DomainException("Credit needs to be refunded to the cash register but there is no open cash register session.");
-            var openWithMovements = await this._db.CashRegisterSessions.Include(x => x.Movements).FirstAsync(x => x.Id == open.Id, ct);
+            var open = await this.cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct) ?? throw new DomainException("Credit needs to be refunded to the cash register but there is no open cash register session.");
+            var openWithMovements = await this.db.CashRegisterSessions.Include(x => x.Movements).FirstAsync(x => x.Id == open.Id, ct);
             openWithMovements.AddFiscalCancelRefundMovement(cashRevenue,
-                FormatOrderNo(order.OrderNo),
+                $"#{order.OrderNo}",
                 order.Id,
                 ctx);
         }
-        var tbl = order.TableId is { } ftid ? await this._db.Tables.FirstOrDefaultAsync(x => x.Id == ftid, ct) : null;
+        var tbl = order.TableId is { } ftid ? await this.db.Tables.FirstOrDefaultAsync(x => x.Id == ftid, ct) : null;
         // The table is occupied again only if it is free, so an order already seated there keeps
         // it.
         if (tbl is not null && tbl.CurrentOrderId is null) tbl.Occupy(order.Id, ctx.Now);
-        this._db.AddSecurityEvent("Order.FiscalCancel", "Order", order.Id.ToString(), new
+        this.db.AddSecurityEvent("Order.FiscalCancel", "Order", order.Id.ToString(), new
         {
             order.OrderNo, saleKey, amount = cancellation.Amount, cash = cancellation.CashAmount, payments = cancellation.PaymentSummary,
             reason, proofMatched, withoutReceipt,
@@ -120,13 +120,13 @@ public sealed partial class OrderService
         });
         // Everything up to here is written in one save, so a failure before it leaves no partial
         // cancellation.
-        await this._db.SaveChangesAsync(ct);
-        this._logger.LogWarning("FiscalCancel order {OrderNo} saleKey {SaleKey} amount {Amount}: {Payments} payments voided | reason {Reason} withoutReceipt {NoReceipt}",
+        await this.db.SaveChangesAsync(ct);
+        this.logger.LogWarning("FiscalCancel order {OrderNo} saleKey {SaleKey} amount {Amount}: {Payments} payments voided | reason {Reason} withoutReceipt {NoReceipt}",
             order.OrderNo, saleKey, cancellation.Amount, cancellation.PaymentSummary, reason, withoutReceipt);
-        (var customerUsage, var pointsReversed) = await this.ReverseCustomerUsageAsync(order, customerPayments, reason, ctx, loyaltyManagerPin);
+        (var customerUsage, var pointsReversed) = await this.ReverseLoyaltyPaymentsAsync(order, customerPayments, reason, loyaltyManagerPin, ctx);
         // CancellationToken.None lets clients be notified even if the request was cancelled after
         // the save.
         await this.PublishOrderChangedAsync(order, "FiscalCancelled", ctx, tbl, null, CancellationToken.None);
-        return new FiscalCancelResult(cancellation, hasRefund, customerUsage, pointsReversed);
+        return new CancellationOutcome(cancellation, hasRefund, customerUsage, pointsReversed);
     }
 }

@@ -1,28 +1,14 @@
 using Galvotec.Pos.Contracts.Common;
-using Galvotec.Pos.Contracts.Dashboard;
-using Galvotec.Pos.Contracts.Localization;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Cash;
-using Galvotec.Pos.Core.Catalog;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Events;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Shifts;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Fiscal.Core;
 using Galvotec.Pos.Fiscal.Models;
-using Galvotec.Pos.Localization.Models;
-using Galvotec.Pos.Printing.Core;
-using Galvotec.Pos.Server.Authorization;
-using Galvotec.Pos.Server.Fiscal;
 using Galvotec.Pos.Server.Integration.Fiscal;
-using Galvotec.Pos.Server.Tenancy;
-using Galvotec.Pos.UseCases.Cash;
-using Galvotec.Pos.UseCases.Orders;
-using Galvotec.Pos.UseCases.Outbox;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -40,7 +26,7 @@ namespace Galvotec.Pos.Server.Services
         /// poslovni dan, dnevni izveštaj, ranije povraćaje, sto i otvorenu sesiju kase. Vraća razlog
         /// blokade (ako postoji) i upozorenja za odobrenje vlasnika i dnevni limit otkazivanja.
         /// </summary>
-        private async Task<CancelCheck> CheckCancelAsync(Order order, OpContext ctx, CancellationToken ct, bool reconciliation, CancelTarget? target)
+        private async Task<ReturnBlock> CheckCancelAsync(Order order, OpContext ctx, CancellationToken ct, bool reconciliation, ReturnableSale? target)
         {
             List<string> warn = [];
             DomainException? block = null;
@@ -48,37 +34,37 @@ namespace Galvotec.Pos.Server.Services
 
             // The branches form one chain, so the order sets which reason the caller sees: a
             // missing sale registry wins over every other reason.
-            if (!fiscalDevice.SupportsSaleRegistry)
+            if (!fiscalGateway.SupportsSaleRegistry)
             {
-                block = AsCancelBlock(new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceTitle));
+                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceTitle));
             }
-            else if (target == null && order.Status != OrderStatus.Delivering)
+            else if (target == null && order.Type != OrderType.Delivery)
             {
-                block = AsCancelBlock(new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoverPrintFirst));
+                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoverPrintFirst));
             }
             else if (target == null)
             {
-                block = AsCancelBlock(new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceNoFiscal));
+                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceNoFiscal));
             }
             else if (order.FiscalRecoveryRequired && !reconciliation)
             {
                 var note = order.FiscalRecoveryNote ?? LocalizationKeys.Server.E.FiscalCancelRecoveryGeneric;
-                block = AsCancelBlock(new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoveryRequired, note));
+                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoveryRequired, note));
             }
             else if (!reconciliation && order.PendingPartPayment != null)
             {
-                block = AsCancelBlock(new DomainException(LocalizationKeys.Server.E.FiscalCancelPartPaymentPending));
+                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelPartPaymentPending));
             }
-            else if (await IsPastBusinessDateAsync(order.BusinessDate, ct))
+            else if (await IsRecordedPastDayAsync(order.BusinessDate, ct))
             {
-                block = AsCancelBlock(PreviousDayCancelError(order));
+                block = Passthrough(BusinessDayClosedError(order));
             }
             else if (!reconciliation && policy.SameDayOnly &&
-                     await GetLastDailyReportAtAsync(ct) is { } lastReportAt &&
+                     await GetLastFiscalZReportTakenAtAsync(ct) is { } lastReportAt &&
                      target.At is { } saleAt && saleAt <= lastReportAt)
             {
                 // Prodaja koja je već ušla u dnevni izveštaj ne otkazuje se.
-                block = AsCancelBlock(new DomainException(LocalizationKeys.Server.E.FiscalCancelAfterDailyReport));
+                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelAfterDailyReport));
             }
 
             // Earlier blocks take precedence; only the first failing check is reported, so the
@@ -109,20 +95,20 @@ namespace Galvotec.Pos.Server.Services
 
             // Payments come from the target when one exists, otherwise from the order; fully
             // refunded payments are left out of both the session check and the cash-cancel limit.
-            var payments = (target?.Payments ?? order.ActivePayments.ToList()).Where(p => !p.IsFullyRefunded).ToList();
+            var payments = (target?.Payments ?? order.ActivePayments.ToList()).Where(p => !p.IsVoided).ToList();
             if (block == null && payments.Count > 0)
             {
                 // Uplata iz sesije koja više nije otvorena dozvoljava se samo ako uređaj trenutno ima otvorenu sesiju.
                 var paymentIds = payments
-                    .Where(p => p.CashMovementId is not null)
-                    .Select(p => (Guid)p.CashMovementId!).Distinct().ToList();
+                    .Where(p => p.CashRegisterSessionId is not null)
+                    .Select(p => (Guid)p.CashRegisterSessionId!).Distinct().ToList();
                 var openIds = await db.CashRegisterSessions.AsNoTracking()
                     .Where(s => paymentIds.Contains(s.Id) && s.Status == CashSessionStatus.Open)
                     .Select(s => s.Id).ToListAsync(ct);
                 // A payment with no cash movement counts as outside an open session, so the check
                 // falls through to the device's own open session.
-                if (payments.Any(p => p.CashMovementId is not { } mid || !openIds.Contains(mid)) &&
-                    await cashSessions.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct) == null)
+                if (payments.Any(p => p.CashRegisterSessionId is not { } mid || !openIds.Contains(mid)) &&
+                    await cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct) == null)
                 {
                     block = new DomainException(LocalizationKeys.Server.E.FiscalCancelCashSessionClosed);
                 }
@@ -132,22 +118,22 @@ namespace Galvotec.Pos.Server.Services
             // block; they are collected even when a block is already set.
             if ((target?.Amount ?? order.TotalAmount) > policy.OwnerApprovalAbove)
             {
-                warn.Add(MoneyMath.Format(policy.OwnerApprovalAbove, order.Currency) + _L.R(LocalizationKeys.Server.E.FiscalCancelOwnerApprovalSuffix));
+                warn.Add(MoneyMath.Format(policy.OwnerApprovalAbove, order.Currency) + DomainMessages.Format(LocalizationKeys.Server.E.FiscalCancelOwnerApprovalSuffix));
             }
 
             if (payments.Count > 0)
             {
-                var day = await sessions.GetBusinessDateAsync(db, ct);
-                var count = await CountCashCancelsAsync(day, ctx.UserId, ct);
+                var day = await clock.GetBusinessDateAsync(db, ct);
+                var count = await CountCashReversalsAsync(day, ctx.UserId, ct);
                 // The limit is reached at equality, so with a limit of 3 the warning shows once
                 // the user has 3 cancels that day.
                 if (count >= policy.DailyCashCancelLimitPerUser)
                 {
-                    warn.Add(_L.R(LocalizationKeys.Server.E.FiscalCancelByYou, policy.DailyCashCancelLimitPerUser));
+                    warn.Add(DomainMessages.Format(LocalizationKeys.Server.E.FiscalCancelByYou, policy.DailyCashCancelLimitPerUser));
                 }
             }
 
-            return new CancelCheck(block, warn);
+            return new ReturnBlock(block, warn);
         }
 
         /// <summary>
@@ -157,7 +143,7 @@ namespace Galvotec.Pos.Server.Services
         {
             // Always runs in reconciliation mode, so recovery, part-payment, daily-report and
             // earlier-return checks are skipped; warnings are dropped.
-            return (await CheckCancelAsync(order, ctx, ct, true, CancelTargetFor(order, null, saleKey))).Block;
+            return (await CheckCancelAsync(order, ctx, ct, true, ResolveFiscalCancelTarget(order, null, saleKey))).Block;
         }
     }
 }

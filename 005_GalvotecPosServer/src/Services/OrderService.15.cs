@@ -10,6 +10,8 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
 
+using FiscalCancelSource = Galvotec.Pos.Core.Orders.FiscalCancelSource;
+
 namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
@@ -19,15 +21,22 @@ public sealed partial class OrderService
     /// fiş kanıtı doğrulanır ve fiş iptali cihaz üzerinden yapılır. Sonuç belirsizse sipariş
     /// kurtarma kuyruğuna alınır ve bildirim gönderilir; her adım güvenlik kaydına yazılır.
     /// </summary>
+    /// <summary>Device text as shown to the user: control characters dropped, at most 200 characters.</summary>
+    private static string SanitizeDeviceMessage(string text)
+    {
+        var clean = new string(text.Where(c => !char.IsControl(c)).ToArray()).Trim();
+        return clean.Length <= 200 ? clean : clean[..200];
+    }
+
     public async Task<OrderFiscalCancelResponse> FiscalCancelAsync(Guid id, OrderFiscalCancelRequest request, CancellationToken ct)
     {
-        var ctx = await _clock.CreateAsync(Strings.OrderFiscalCancelOperation, strict: false, ct);
-        ctx.Require(Permission.ManageOrders);
+        var ctx = await contexts.CreateAsync(Strings.OrderFiscalCancelOperation, false, ct);
+        ctx.Require(Permission.RefundPayment);
         var approver = ctx.Approver ?? throw new DomainException(Strings.ApproverRequired, Strings.OrderApprover);
         // The approver is checked on its own, apart from the context requirement, so an approver
         // without ManageOrders cannot sign off.
-        if (!approver.Permissions.Contains(Permission.ManageOrders))
-            throw new PermissionDeniedException(Permission.ManageOrders);
+        if (!approver.Permissions.Contains(Permission.RefundPayment))
+            throw new PermissionDeniedException(Permission.RefundPayment);
         var pin = request.Reason?.Trim();
         // The reason must have at least 3 characters after trimming, and a null reason fails this
         // check too.
@@ -37,27 +46,27 @@ public sealed partial class OrderService
         if (pin.Length > 200) pin = pin[..200];
         // The order lease stays held until the method returns, covering the device call and every
         // later save.
-        await using var lease = await _orders.AcquireOrderAsync(id, ct);
+        await using var lease = await jobs.AcquireOrderAsync(id, ct);
         var order = await LoadOrderAsync(id, ct, true);
         var policy = CancelPolicy;
-        var info = ResolveCancelScope(order, request.PaymentId, null);
+        var info = ResolveFiscalCancelTarget(order, request.PaymentId, null);
         var check = await CheckCancelAsync(order, ctx, ct, false, info);
-        if (check.Block is not null) await RejectCancelAsync(order, check.Block, pin);
+        if (check.Block is not null) await AuditAndThrowAsync(order, check.Block, pin);
         var saleKey = info.SaleKey;
         
         // The proof is first matched against the locally known document number and sale key, and
         // the device is queried only when a non-blank proof fails that match.
-        var receiptProofVerified = MatchesReceiptProof(request.ReceiptProof, new[] { info.DocumentNo, saleKey });
+        var receiptProofVerified = ReceiptNoMatches(request.ReceiptProof, info.DocumentNo, saleKey);
         if (!receiptProofVerified && !string.IsNullOrWhiteSpace(request.ReceiptProof))
         {
             try
             {
-                var resolved = await _fiscalHardware.GetSaleAsync(saleKey, CancellationToken.None);
-                receiptProofVerified = MatchesReceiptProof(request.ReceiptProof, new[] { resolved.DocumentNo, resolved.DeviceSaleNumber });
+                var resolved = await fiscalGateway.GetSaleAsync(saleKey, CancellationToken.None);
+                receiptProofVerified = ReceiptNoMatches(request.ReceiptProof, resolved.DocumentNo, resolved.DeviceSaleNumber);
             }
             catch (Exception ex) when (ex is FiscalException or NotSupportedException or OperationCanceledException)
             {
-                _logger.LogInformation(Strings.OrderCancelSaleResolveFailed, order.OrderNo, ex.Message);
+                logger.LogInformation(Strings.OrderCancelSaleResolveFailed, order.OrderNo, ex.Message);
             }
         }
         // This is true only when the proof stayed unverified and the request asked to go on
@@ -67,19 +76,19 @@ public sealed partial class OrderService
         // request flag and ManageSecuritySettings on the approver.
         if (policy.RequireReceiptProof && !receiptProofVerified)
         {
-            if (!request.WithoutReceipt) await RejectCancelAsync(order, new DomainException(Strings.OrderReceiptNumberRequired), pin);
-            if (!approver.Permissions.Contains(Permission.ManageSecuritySettings)) await RejectCancelAsync(order, new PermissionDeniedException(Permission.ManageSecuritySettings), pin);
+            if (!request.WithoutReceipt) await AuditAndThrowAsync(order, new DomainException(Strings.OrderReceiptNumberRequired), pin);
+            if (!approver.Permissions.Contains(Permission.ManageSettings)) await AuditAndThrowAsync(order, new PermissionDeniedException(Permission.ManageSettings), pin);
         }
         // Owner reasons from the cancel check need a separate owner approval for the approver.
-        if (check.OwnerReasons.Count > 0 && !await HasOwnerApprovalAsync(approver.UserId, ct)) await RejectCancelAsync(order, new DomainException(Strings.StokUretimOwnerPinForReason,
+        if (check.OwnerReasons.Count > 0 && !await IsSystemUserAsync(approver.UserId, ct)) await AuditAndThrowAsync(order, new DomainException(Strings.StokUretimOwnerPinForReason,
                 string.Join(Strings.CommaSeparator, check.OwnerReasons)), pin);
-        _cancelDb.AddSecurityEvent(Strings.OrderIptalFisRefundRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, Amount = order.TotalAmount, Payment = info.Amount, Partial = !info.WholeOrder, Reason = pin, ReceiptProof = receiptProofVerified, WithoutReceipt = withoutReceipt, approver.UserId });
+        db.AddSecurityEvent(Strings.OrderIptalFisRefundRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, Amount = order.TotalAmount, Payment = info.Amount, Partial = !info.WholeOrder, Reason = pin, ReceiptProof = receiptProofVerified, WithoutReceipt = withoutReceipt, approver.UserId });
         // The refund-required event is saved before the device call, so the attempt stays on
         // record even if the call throws or the process stops.
-        await _cancelDb.SaveChangesAsync(CancellationToken.None);
+        await db.SaveChangesAsync(CancellationToken.None);
         // Device calls use CancellationToken.None so a client disconnect cannot abandon a receipt
         // cancel halfway on the device.
-        var result = await _fiscalHardware.CancelSaleAsync(new Fiscal.Models.FiscalCancelRequest
+        var result = await fiscalGateway.CancelSaleAsync(new Fiscal.Models.FiscalCancelRequest
         {
             SaleKey = saleKey,
             Reason = pin,
@@ -87,47 +96,47 @@ public sealed partial class OrderService
         }, CancellationToken.None);
         if (result.Success)
         {
-            var cancelled = await CompleteFiscalCancelAsync(order, saleKey, pin, ctx, receiptProofVerified, withoutReceipt, FiscalCancelSource.RefundRule, result.Verified,
-                    result.Reversals, request.LoyaltyManagerPin, CancellationToken.None);
+            var cancelled = await CancelFiscalSaleAsync(order, FiscalCancelSource.RefundRule, saleKey, receiptProofVerified, withoutReceipt, pin,
+                    result.Reversals, result.Verified, ctx, request.LoyaltyManagerPin, CancellationToken.None);
             return new OrderFiscalCancelResponse(
                 global::Galvotec.Pos.Server.Services.Mapping.ToDto(order),
                 ToCancellationDto(cancelled.Record),
-                BuildCancelMessage(cancelled, order.Currency) + PavoProtocol.CancelDocumentNote(result.Verified?.RawStatus) + (string.IsNullOrWhiteSpace(result.Warning) ? string.Empty : Strings.OrderIptalCihazEkSeparator + result.Warning.Trim()), cancelled.HasCardRefund,
+                BuildCancelSummary(cancelled, order.Currency) + PavoProtocol.CancelDocumentNote(result.Verified?.RawStatus) + (string.IsNullOrWhiteSpace(result.Warning) ? string.Empty : Strings.OrderIptalCihazEkSeparator + result.Warning.Trim()), cancelled.HasCardRefund,
                 cancelled.LoyaltyRefunded, cancelled.LoyaltyRefundPending);
         }
         // The device asks for a manual return, so the order is left as it is and only the demand
         // is recorded.
         if (result.ReturnRequired)
         {
-            _cancelDb.AddSecurityEvent(Strings.OrderIptalFisDemanded, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, result.ErrorMessage });
-            await _cancelDb.SaveChangesAsync(CancellationToken.None);
+            db.AddSecurityEvent(Strings.OrderIptalFisDemanded, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, result.ErrorMessage });
+            await db.SaveChangesAsync(CancellationToken.None);
             throw new DomainException(Strings.OrderIptalFisManuelHidden);
         }
         // An unknown device result splits on order state: an order not yet cancelled goes to
         // fiscal recovery, and an already cancelled one gets a cancel-recovery mark instead.
-        if (result.ErrorCode == FiscalErrorCode.RecordUnknown && order.Status != OrderStatus.Cancelled)
+        if (result.ErrorCode == FiscalErrorCode.Unknown && order.Status != OrderStatus.Cancelled)
         {
             var reason = Strings.KarayIadeKayitSipariste + saleKey + Strings.KarayIadeKayitSorgu + result.ErrorMessage;
             order.MarkFiscalRecoveryRequired(reason, null, ctx, null);
-            _cancelDb.AddSecurityEvent(Strings.OrderIptalFisRecoveryRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, result.ErrorMessage, Card = result.Verified?.State.ToString(), result.Reversals.Count });
-            await _cancelDb.SaveChangesAsync(CancellationToken.None);
-            await _notifier.FiscalRecoveryRequired(new FiscalRecoveryEvent(order.Id, order.OrderNo, order.TableName, reason, null, null, ctx.Now));
+            db.AddSecurityEvent(Strings.OrderIptalFisRecoveryRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, result.ErrorMessage, Card = result.Verified?.State.ToString(), result.Reversals.Count });
+            await db.SaveChangesAsync(CancellationToken.None);
+            await events.FiscalRecoveryRequired(new FiscalRecoveryEvent(order.Id, order.OrderNo, order.TableName, reason, null, null, ctx.Now));
             await PublishOrderChangedAsync(order, Strings.OrderRecoveryRequIndicator, ctx, null, null, CancellationToken.None);
             throw new DomainException(Strings.OrderIptalBelirsizAciklama, reason);
         }
         // Reached only for RecordUnknown on an order already in Cancelled status.
-        if (result.ErrorCode == FiscalErrorCode.RecordUnknown)
+        if (result.ErrorCode == FiscalErrorCode.Unknown)
         {
             var reason = Strings.KarayIadeKayitFisBasarisiz + result.ErrorMessage;
-            order.MarkFiscalCancelRecovery(reason, ctx);
-            _cancelDb.AddSecurityEvent(Strings.OrderIptalFisRecoveryRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, result.ErrorMessage, Card = result.Verified?.State.ToString(), result.Reversals.Count });
-            await _cancelDb.SaveChangesAsync(CancellationToken.None);
-            await _notifier.FiscalRecoveryRequired(new FiscalRecoveryEvent(order.Id, order.OrderNo, order.TableName, reason, null, null, ctx.Now));
+            order.MarkFiscalRecoveryRequired(reason, null, ctx);
+            db.AddSecurityEvent(Strings.OrderIptalFisRecoveryRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, result.ErrorMessage, Card = result.Verified?.State.ToString(), result.Reversals.Count });
+            await db.SaveChangesAsync(CancellationToken.None);
+            await events.FiscalRecoveryRequired(new FiscalRecoveryEvent(order.Id, order.OrderNo, order.TableName, reason, null, null, ctx.Now));
             await PublishOrderChangedAsync(order, Strings.OrderRecoveryRequIndicator, ctx, null, null, CancellationToken.None);
             throw new DomainException(Strings.OrderIptalBelirsizAciklama, reason);
         }
-        _cancelDb.AddSecurityEvent(Strings.OrderIptalFisReverseFailed, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, ErrorCode = result.ErrorCode.ToString(), result.ErrorMessage });
-        await _cancelDb.SaveChangesAsync(CancellationToken.None);
+        db.AddSecurityEvent(Strings.OrderIptalFisReverseFailed, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, ErrorCode = result.ErrorCode.ToString(), result.ErrorMessage });
+        await db.SaveChangesAsync(CancellationToken.None);
         // The device text is sanitized before it reaches the caller, and when there is no message
         // the error code name is used.
         throw new DomainException(Strings.SatisIptalTersKayitHidden, SanitizeDeviceMessage(result.ErrorMessage ?? result.ErrorCode.ToString()));

@@ -4,7 +4,6 @@ using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Localization;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Data;
 
@@ -13,9 +12,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Services;
 
-public sealed partial class OrderService(PosDbContext db)
+public sealed partial class OrderService
 {
-    public async Task<PagedResult<OrderSummaryDto>> GetPagedAsync(OrderListQuery query, CancellationToken ct)
+    public async Task<PagedResult<OrderSummaryDto>> GetPagedAsync(OrderQuery query, CancellationToken ct)
     {
         // Page is 1-based; Skip uses (page - 1) * size, so page 2 with size 20 skips 20 rows.
         var (page, size) = Paging.Normalize(query.Page, query.PageSize);
@@ -65,10 +64,10 @@ public sealed partial class OrderService(PosDbContext db)
         // refunds.
         if (query.BusinessDate is { } d && !closedList) q = q.Where(o => o.BusinessDate == d);
         if (query.TableId is { } tid) q = q.Where(o => o.TableId == tid);
-        if (query.OpenOnly == true) q = q.Where(o => o.Status == OrderStatus.Open || o.Status == OrderStatus.Suspended);
+        if (query.OpenOnly == true) q = q.Where(o => o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid);
         if (query.FiscalRecoveryRequired is { } fr) q = q.Where(o => o.FiscalRecoveryRequired == fr);
         // Open and suspended orders stay visible however old their business date is.
-        if (query.MinBusinessDate is { } min) q = q.Where(o => o.BusinessDate >= min || o.Status == OrderStatus.Open || o.Status == OrderStatus.Suspended);
+        if (query.MinBusinessDate is { } min) q = q.Where(o => o.BusinessDate >= min || o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid);
 
         // Total is counted over the full filtered set before paging.
         var total = await q.CountAsync(ct);
@@ -110,18 +109,18 @@ public sealed partial class OrderService(PosDbContext db)
             var cancels = await db.FiscalCancellations.AsNoTracking()
                 .Where(c => ids.Contains(c.OrderId)).OrderBy(c => c.At).ToListAsync(ct);
             history = cancels.GroupBy(c => c.OrderId)
-                .ToDictionary(g => g.Key, g => g.Select(ToDto).ToList());
+                .ToDictionary(g => g.Key, g => g.Select(ToCancellationDto).ToList());
             var rets = await db.FiscalReturns.AsNoTracking()
                 .Where(r => ids.Contains(r.OrderId)).OrderBy(r => r.At).ToListAsync(ct);
             returns = rets.GroupBy(r => r.OrderId)
-                .ToDictionary(g => g.Key, g => g.Select(ToDto).ToList());
+                .ToDictionary(g => g.Key, g => g.Select(ToReturnDto).ToList());
         }
 
         return new PagedResult<OrderSummaryDto>(page_items.Select(o =>
         {
             history.TryGetValue(o.Id, out var fc);
             returns.TryGetValue(o.Id, out var rt);
-            return OrdersController.Map(o, fiscalHistory: fc, fiscalReturns: rt);
+            return o.ToSummary(closedList, fc, rt);
         }).ToList(), page, size, total);
     }
 }

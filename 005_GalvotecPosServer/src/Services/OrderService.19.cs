@@ -13,9 +13,9 @@ public sealed partial class OrderService
     /// oldest first.</summary>
     public async Task<IReadOnlyList<FiscalCancellationDto>> GetFiscalCancellationsAsync(DateOnly? businessDate, CancellationToken ct)
     {
-        var day = businessDate ?? await _businessDay.GetBusinessDateAsync(_db, ct);
+        var day = businessDate ?? await clock.GetBusinessDateAsync(db, ct);
         // Ordering by At gives oldest first.
-        var cancellations = await _db.FiscalCancellations.AsNoTracking()
+        var cancellations = await db.FiscalCancellations.AsNoTracking()
             .Where(c => c.BusinessDate == day)
             .OrderBy(c => c.At)
             .ToListAsync(ct);
@@ -26,16 +26,16 @@ public sealed partial class OrderService
 
     /// <summary>Loads an order with its lines, their modifiers and its payments. A tracked load
     /// is refused while a sale is running on the order.</summary>
-    private async Task<Order> LoadOrderAsync(Guid id, bool tracking, CancellationToken ct)
+    private async Task<Order> LoadOrderAsync(Guid id, CancellationToken ct, bool tracking = true)
     {
         // A no-tracking load skips the busy check. So does a tracked load while this service owns
         // the active sale, since the running sale is its own.
-        if (tracking && !_ownsActiveSale && _tracker.IsRunning(id))
+        if (tracking && !dependsOnPayments && jobs.IsRunning(id))
             throw new DomainException("The order is busy with a running sale.");
 
         // Split queries load lines, modifiers and payments in separate round trips, so rows are
         // not multiplied across the two collections.
-        var query = _db.Orders
+        var query = db.Orders
             .Include(o => o.Lines).ThenInclude(l => l.Modifiers)
             .Include(o => o.Payments)
             .AsSplitQuery();

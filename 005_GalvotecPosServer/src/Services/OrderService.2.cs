@@ -6,17 +6,16 @@ using System.Text.Json;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Customers;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Common.Phone;
 using Microsoft.EntityFrameworkCore;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Delivery;
 using Galvotec.Pos.Fiscal.EInvoice;
-using Galvotec.Pos.Server.Configuration;
 using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Integration;
@@ -24,7 +23,7 @@ using Galvotec.Pos.Server.Integration.Fiscal;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Integration.Printing;
 
-using Permission = Galvotec.Pos.Core.Security.Permission;
+using Permission = Galvotec.Pos.Contracts.Permission;
 
 namespace Galvotec.Pos.Server.Services;
 
@@ -42,131 +41,63 @@ public sealed partial class OrderService
             // either field alone.
             if (request.GuestCount.HasValue) order.SetGuestCount(request.GuestCount.Value, ctx);
             if (request.Note != null) order.SetNote(request.Note, ctx);
-            return Task.FromResult<IReadOnlyList<Contracts.Realtime.KitchenTicketEvent>>(KitchenService.NoTickets);
+            return NoKitchenTicket;
         }, ct: ct);
 
     public async Task<OrderDto> SetCustomerAsync(Guid id, SetCustomerRequest request, CancellationToken ct)
     {
-        var dto = await MutateAsync(id, "order.customer.set", aua.ezu.gU(), (order, ctx) =>
-        {
-            order.SetCustomer(request.CustomerId, request.AddressId, request.DeliveryAddress, ctx);
-            return Task.FromResult<IReadOnlyList<Contracts.Realtime.KitchenTicketEvent>>(KitchenService.NoTickets);
-        }, ct: ct);
+        var dto = await MutateAsync(id, "order.customer.set", aua.ezu.gU(),
+            (order, ctx) => ApplyAssignCustomerAsync(order, request, ctx, ct), ct: ct);
         // Touching the customer only happens after the mutation has been saved, and only for
-        // delivery-open or scheduled orders; other order types skip it even when a customer is
-        // set.
-        if (dto.CustomerId is { } customerId && dto.Type is OrderType.DeliveryOpen or OrderType.Scheduled)
-            await TouchCustomerAsync(customerId, DateTimeOffset.UtcNow, null, ct);
+        // delivery orders; other order types skip it even when a customer is set.
+        if (dto.CustomerId is { } customerId && dto.Type is OrderType.Delivery)
+            await NotifyMissedCallerForCustomerAsync(customerId, DateTimeOffset.UtcNow, null, ct);
         return dto;
     }
 
     public Task<OrderDto> ChangeWaiterAsync(Guid id, ChangeWaiterRequest request, CancellationToken ct)
-        => MutateAsync(id, "order.waiter.change", aua.ezu.gU(), (order, ctx) =>
-        {
-            order.ChangeWaiter(request.WaiterUserId, request.WaiterName, ctx);
-            return Task.FromResult<IReadOnlyList<Contracts.Realtime.KitchenTicketEvent>>(KitchenService.NoTickets);
-        }, ct: ct);
+        => MutateAsync(id, "order.waiter.change", aua.ezu.gU(),
+            (order, ctx) => ApplyChangeWaiterAsync(order, request, ctx, ct), ct: ct);
 
+    // A move produces no kitchen tickets; the reservation lock and the table states are checked
+    // by ApplyMoveAsync.
     public Task<OrderDto> MoveAsync(Guid id, MoveOrderRequest request, CancellationToken ct)
-        => MutateAsync(id, "order.move", aua.ezu.gv(), async (order, ctx) =>
-        {
-            Security.UndocumentedIssuance.CheckBound(ctx, id, request.Documented);
-            Security.UndocumentedIssuance.Guard(ctx, "order.move", id, Security.AuditSubject(order.OrderNo));
-
-            var fromNo = order.TableNo;
-            var fromName = order.TableName;
-            var transfer = new OrderEvent(Security.SeqOf(order),
-                OrderEventKinds.Move, ctx.Now,
-                Security.DocumentById(ctx, aua.ezu.HI(), Permission.OrderMove),
-                ctx.Operator?.UserId,
-                order.ActorName,
-                request.Reason ?? order.TableName,
-                new Dictionary<string, string>
-                {
-                    ["fromTableNo"] = fromNo?.ToString() ?? "",
-                    ["fromTableName"] = fromName ?? "",
-                    ["toTableNo"] = request.ToTableNo.ToString(),
-                });
-
-            // A move to the table the order already sits on is rejected. This check comes after
-            // the move event is built but before the event is added, so a rejected move never
-            // records an event.
-            if (order.TableNo == request.ToTableNo)
-                throw new DomainException(aua.ezu.HJ());
-            order.ApproveTransferBilling(
-                Security.DocumentById(ctx, aua.ezu.HI(), Permission.OrderMove),
-                transfer.Guids["approvalDocId"],
-                Security.AuditSubject(order.OrderNo), ctx, request.WindowAdult, request.WindowChild, request.WindowService);
-            order.Events.Add(transfer);
-
-            var from = await LoadTableAsync(order.TableNo, ct);
-            var to = await db.Tables.FirstOrDefaultAsync(t => t.No == request.ToTableNo, ct)
-                     ?? throw new DomainException(aua.ezu.HK());
-            if (to.Status != TableStatus.Vacant)
-                throw new DomainException(aua.ezu.HL(), ctx.Canonical("OrderMove_AcikMasaBirlestir"));
-
-            if (from != null)
-            {
-                // The source table's row version must match the client's MutationRev. If the table
-                // changed since the client last read it, the move is refused instead of
-                // overwriting that change.
-                if (((IConcurrencyStamped)from).RowVersion != request.MutationRev)
-                    throw new DomainException(aua.ezu.HM(), ctx.Canonical("OrderMove_MasaDegistiBirlestir"));
-                order.MoveTo(to, ctx);
-            }
-            else
-            {
-                // When the order has no current table, only a temporary order may be attached, and
-                // the target must also be available, not just vacant.
-                if (order.Status != OrderStatus.Temporary)
-                    throw new DomainException(aua.ezu.HN());
-                if (!to.IsAvailable)
-                    throw new DomainException(aua.ezu.HO());
-                order.AttachToTable(to, ctx);
-            }
-
-            // The old table is treated as detached only if the order no longer points at it. The
-            // split transfer runs only when that table ended up vacant after the move.
-            var detached = from != order.Table ? from : null;
-            if (detached is { Status: TableStatus.Vacant })
-                await TransferSplitToTableAsync(order, detached, ctx.Now, ct);
-
-            // A move produces no kitchen tickets.
-            return [];
-        }, ct: ct);
+        => MutateAsync(id, "order.move", aua.ezu.gv(),
+            (order, ctx) => ApplyMoveAsync(order, request, ctx, ct), ct: ct);
 
     public Task<OrderDto> MergeAsync(Guid id, MergeOrderRequest request, CancellationToken ct)
-        => MutateAsync(id, "order.merge", aua.ezu.gw(), (order, ctx) =>
+        => MutateAsync(id, "order.merge", aua.ezu.gw(), async (order, ctx) =>
         {
             // A merge is refused once the order's business day has been closed. This is checked
-            // before any event is added, so a closed day leaves the order untouched.
-            if (!Security.OperationalDayClosureGuard.TryRequireOpenDay(db, order.BusinessDate, out var closed))
-                throw new DomainException(Security.OperationalDayClosureGuard.Message(closed!, aua.ezu.HP()));
-            Security.UndocumentedIssuance.CheckBound(ctx, id, request.Documented);
-            Security.UndocumentedIssuance.Guard(ctx, "order.merge", id, Security.AuditSubject(order.OrderNo));
-            var enriched = Security.NfcService.Enrich($"{aua.ezu.HQ()}:{order.TableNo}", id.ToString(), ctx.Now);
-            order.AddEvent(OrderEventKinds.Merge, ctx.Now, Security.DocumentById(ctx, aua.ezu.HI(), Permission.OrderMerge),
-                ctx.Operator?.UserId, ctx.Approver?.DisplayName, request.Reason ?? aua.ezu.HR(), enriched);
-            // The retired salt is computed before MergeFrom and stored in the MergeFrom event. The
-            // same value is then passed to ReleaseRetiredDevice, so the event and the release must
-            // stay in this order and share it.
-            var retiredSalt = MergeRetiredSalt(order, request.OtherOrderId, ctx.Now);
-            int redirect = order.MergeFrom(
-                ((IConcurrencyStamped)order).RowVersion, request.OtherOrderId,
-                eventCtx => new OrderEvent(Security.SeqOf(order), OrderEventKinds.MergeFrom, ctx.Now,
-                    Security.DocumentById(ctx, aua.ezu.HI(), Permission.OrderMerge),
-                    ctx.Operator?.UserId, null, eventCtx, new Dictionary<string, string>
-                    {
-                        ["retiredSalt"] = retiredSalt,
-                        ["masterDeviceId"] = ctx.Device?.DevId,
-                        ["masterCounter"] = order.DeviceCounter.ToString(),
-                    }));
-            return ReleaseRetiredDevice(request.OtherOrderId, retiredSalt, redirect, ctx);
+            // before anything changes, so a closed day leaves the order untouched.
+            if (await IsRecordedPastDayAsync(order.BusinessDate, ct))
+                throw BusinessDayClosedError(order);
+            return await ApplyMergeAsync(order, request, ctx, ct);
+        }, ct: ct);
+
+    /// <summary>Voids one active payment; a deposit it applied goes back to its pre-order.</summary>
+    public Task<OrderDto> VoidPaymentAsync(Guid id, Guid paymentId, VoidPaymentRequest request, CancellationToken ct)
+        => MutateAsync(id, "order.payment.void", aua.ezu.gU(), async (order, ctx) =>
+        {
+            var payment = order.ActivePayments.FirstOrDefault(p => p.Id == paymentId)
+                ?? throw new NotFoundException(nameof(Payment), paymentId);
+            order.VoidPayment(paymentId, request.Reason, ctx);
+            await ReverseDepositApplicationAsync(order, payment, ctx, ct);
+            return null;
+        }, ct: ct);
+
+    /// <summary>Cancels the order; the kitchen gets cancel tickets for the lines it was sent.</summary>
+    public Task<OrderDto> CancelAsync(Guid id, CancelOrderRequest request, CancellationToken ct)
+        => MutateAsync(id, "order.cancel", aua.ezu.gU(), (order, ctx) =>
+        {
+            var lines = order.ActiveLines;
+            order.Cancel(request.Reason, ctx);
+            return Task.FromResult<IReadOnlyList<KitchenTicketEvent>>(CancelledKitchenTickets(order, lines));
         }, ct: ct);
 
     public async Task<OrderDto> SplitToOrderAsync(
         Guid id, SplitToOrderRequest request, CancellationToken ct)
-        => (await SplitToOrderCoreAsync(id, request, ct)).Dto;
+        => (await SplitToOrderAsync(request, id, ct)).Order;
 
     /// <summary>
     /// The fiscal link counts as closed only for orders that are not bound to a fiscal device.
@@ -188,35 +119,35 @@ public sealed partial class OrderService
         => MutateAsync(id, aua.ezu.gy(), aua.ezu.gU(), (order, ctx) =>
         {
             ApplyFiscalDocument(order, request, ctx);
-            return Task.FromResult<IReadOnlyList<Contracts.Realtime.KitchenTicketEvent>>(KitchenService.NoTickets);
+            return NoKitchenTicket;
         }, ct: ct);
 
     private void ApplyFiscalDocument(Order order, FiscalDocumentRequest request, OpContext ctx)
     {
         // An empty or null tax id skips validation. Only a non-empty value must pass the fiscal
         // check.
-        if (request.BuyerTaxId is { Length: > 0 } taxId && !fiscal.IsValidTaxId(taxId))
+        if (request.BuyerTaxId is { Length: > 0 } taxId && !fiscalGateway.IsValidTaxId(taxId))
             throw new DomainException(aua.ezu.gZ());
         order.SetFiscalDocument(request.DocumentType, request.BuyerTaxId, request.BuyerName,
             request.BuyerTaxOffice, request.BuyerAddress, request.BuyerEmail, ctx);
         // Any non-receipt document gets a warning, not an error, when neither e-invoicing nor the
         // device can issue e-documents. The document type is still saved.
-        if (request.DocumentType != FiscalDocumentType.Receipt && !eInvoice.IsConfigured && !fiscal.DeviceIssuesEDocuments)
+        if (request.DocumentType != FiscalDocumentType.Receipt && !eInvoice.IsConfigured && !fiscalGateway.DeviceIssuesEDocuments)
             order.SetDocumentWarning(aua.ezu.gz());
     }
 
     public async Task<OrderDto> PrintBillAsync(Guid id, CancellationToken ct)
     {
-        var ctx = await ctxFactory.CreateAsync(aua.ezu.aDD(), allowUnauthenticated: false, ct);
-        ctx.Require(Permission.OrderBill);
+        var ctx = await contexts.CreateAsync(aua.ezu.aDD(), includeCompUsage: false, ct);
+        ctx.Require(Permission.TakePayment);
         // The order is loaded without tracking, so nothing in it is saved here. The only write is
         // the security event below.
-        var order = await LoadAsync(id, ct, tracking: false);
+        var order = await LoadOrderAsync(id, ct, false);
         var dto = Mapping.ToDto(order);
-        bool reprintApproved = ctx.Approver?.Permissions.Contains(Permission.OrderReprint) ?? false;
+        bool reprintApproved = ctx.Approver?.Permissions.Contains(Permission.ReopenOrder) ?? false;
         // A positive wait means the bill was printed too recently. An approver holding the reprint
         // permission is passed to the throttle, which may shorten or lift the wait.
-        int wait = printThrottle.TryAcquire(id, ctx.Now, reprintApproved);
+        int wait = billThrottle.TryAcquire(id, ctx.Now, reprintApproved);
         if (wait > 0)
             throw new DomainException(aua.ezu.tP(), wait);
         // The audit event is saved before the throttle is marked and before printing. A failed
@@ -224,11 +155,11 @@ public sealed partial class OrderService
         db.AddSecurityEvent(reprintApproved ? aua.ezu.aDd() : aua.ezu.aDD(), aua.ezu.Fg(),
             id.ToString(), new { dto.OrderNo });
         await db.SaveChangesAsync(ct);
-        printThrottle.Mark(id, ctx.Now, BillPrintThrottle.Fingerprint(dto), true);
-        var deposit = await ResolveBillDepositAsync(id, dto.Balance, ct);
+        billThrottle.Mark(id, ctx.Now, BillPrintThrottle.Fingerprint(dto), true);
+        var deposit = await DepositPendingAsync(id, dto.Balance, ct);
         // The print goes through TryPrintAsync, and the DTO is returned whether or not the printer
         // call succeeds.
-        await TryPrintAsync(() => printGateway.PrintBillAsync(dto, deposit, ct));
+        await AkcijaLoggerUzUtility(() => printer.PrintBillAsync(dto, deposit, ct));
         return dto;
     }
 

@@ -5,20 +5,13 @@ using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Exceptions;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Shifts;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Data.Printing;
-using Galvotec.Pos.Server.Api;
-using Galvotec.Pos.Server.Hubs;
-using Galvotec.Pos.Server.Integration.Comp;
 using Galvotec.Pos.Server.Integration.Fiscal;
-using Galvotec.Pos.Server.Orders;
 using Galvotec.Pos.Server.Security;
 
 namespace Galvotec.Pos.Server.Services;
@@ -42,22 +35,21 @@ public sealed partial class OrderService
         // even when printing is off or throttled.
         table.RequestBill();
         await db.SaveChangesAsync(ct);
-        await BroadcastTableChangedAsync(table, ct, activeOrder);
+        await PublishTableChangedAsync(table, ct, activeOrder);
 
-        if (!setup.AutoPrintBillOnRequest)
+        if (!printer.AutoPrintBillOnRequest)
             return true;
 
-        var full = await LoadOrderGraphAsync(orderId, ct, track: false);
+        var full = await LoadOrderAsync(orderId, ct, false);
         var dto = Mapping.ToDto(full);
         var fingerprint = BillPrintThrottle.Fingerprint(dto);
         // The throttle is keyed by order and a fingerprint of the mapped order, so an unchanged
         // order prints once and any change to it allows a new automatic print.
-        if (!auto.TryAcquireAuto(orderId, fingerprint, clock.Now))
+        if (!billThrottle.TryAcquireAuto(orderId, fingerprint, clock.Now))
             return true;
 
-        var deposit = await ResolveReservationDepositAsync(orderId, dto.Balance, ct);
-        await RunPrintJobAsync(() =>
-            BillSecondaryPrintHookup.EnqueueBillAfterRequestAsync(services, logger, dto, deposit, ct));
+        var deposit = await DepositPendingAsync(orderId, dto.Balance, ct);
+        await AkcijaLoggerUzUtility(() => printer.PrintBillAsync(dto, deposit, ct));
         return true;
     }
 

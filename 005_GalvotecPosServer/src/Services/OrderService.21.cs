@@ -1,35 +1,21 @@
 using Microsoft.AspNetCore.Mvc;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Orders.Operations;
-using Galvotec.Pos.Contracts.Pos;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Fiscal;
 using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Data;
-using Galvotec.Pos.Data.Repositories;
-using Galvotec.Pos.Services.Management;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Security;
 using Galvotec.Pos.Core.Settings;
-using Galvotec.Pos.Core.Billing;
-using Galvotec.Pos.Contracts.Billing;
 using Galvotec.Pos.Core.Customers;
-using Galvotec.Pos.Core.LiveView;
-using Galvotec.Pos.Core.Printing;
 using Galvotec.Pos.Core.Reporting;
-using Galvotec.Pos.Core.Users;
 using Galvotec.Pos.Delivery;
 using Galvotec.Pos.Printing;
 using Galvotec.Pos.Server.Endpoints;
 using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Server.Integration.Fiscal;
-using Galvotec.Pos.Contracts.Tables;
-using Galvotec.Pos.Contracts.Tabs;
-using TableFloorPromotionDtos = Galvotec.Pos.Contracts.FloorPromotions.FloorPromotionDtos;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
 
@@ -37,6 +23,16 @@ namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
 {
+    /// <summary>Kind the running action broadcasts instead of the caller's, when it sets one.</summary>
+    private string? _changeKindOverride;
+
+    /// <summary>The callers' form of <see cref="RunOrderActionAsync"/>: operation, change kind, action,
+    /// then whether comp usage is counted and whether a closed order may stay on its table.</summary>
+    private Task<OrderDto> MutateAsync(Guid id, string operation, string changeKind,
+        Func<Order, OpContext, Task<IReadOnlyList<KitchenTicketEvent>>> action,
+        bool includeCompUsage = false, bool allowClosed = false, CancellationToken ct = default)
+        => RunOrderActionAsync(id, operation, includeCompUsage, action, changeKind, allowClosed, ct);
+
     /// <summary>Runs a state-changing action on one order while holding its lease: loads the order
     /// and its table, applies the action, releases or re-occupies the table, saves, then broadcasts
     /// the order change plus every other order and table the action touched.</summary>
@@ -49,13 +45,13 @@ public sealed partial class OrderService
         bool allowClosed,
         CancellationToken ct)
     {
-        var ctx = await auth.CreateAsync(operation, includeCompUsage, ct);
+        var ctx = await contexts.CreateAsync(operation, includeCompUsage, ct);
         // Cleared before the action runs so that an override left from an earlier call is never
         // applied to this one.
         _changeKindOverride = null;
         // The lease is held until the method returns, so the load, the action, the save and the
         // broadcasts all happen while no other action can change this order.
-        await using var lease = await orderLocks.AcquireOrderAsync(id, ct);
+        await using var lease = await jobs.AcquireOrderAsync(id, ct);
 
         var order = await LoadOrderAsync(id, ct, true);
         var table = order.TableId is { } tid
@@ -73,7 +69,7 @@ public sealed partial class OrderService
 
         if (!allowClosed)
             TableOperations.ReleaseIfFinished(order, currentTable);
-        if (changeKind == aua.ezu.gM() && currentTable?.Status == TableStatus.Free)
+        if (changeKind == aua.ezu.gM() && currentTable?.Status == TableStatus.Empty)
             currentTable.MarkOccupied();
 
         await db.SaveChangesAsync(ct);
@@ -85,17 +81,17 @@ public sealed partial class OrderService
         _changeKindOverride = null;
 
         await PublishOrderChangedAsync(order, changeKind, ctx, currentTable, events, ct);
-        foreach (var other in _alsoChangedOrders)
+        foreach (var other in touchedOrders)
             await PublishOrderChangedAsync(other, changeKind, ctx, null, null, ct);
         // The current table is skipped here because the order broadcast already carries it, and
         // each table is sent only once.
-        foreach (var touched in _touchedTables.Where(t => t.Id != currentTable?.Id).DistinctBy(t => t.Id))
+        foreach (var touched in touchedTables.Where(t => t.Id != currentTable?.Id).DistinctBy(t => t.Id))
             await PublishTableChangedAsync(touched, ct, null);
 
         // These lists live on the service and collect items from the action, so they are cleared
         // so that the next call starts empty.
-        _alsoChangedOrders.Clear();
-        _touchedTables.Clear();
+        touchedOrders.Clear();
+        touchedTables.Clear();
         return Mapping.ToDto(order);
     }
 

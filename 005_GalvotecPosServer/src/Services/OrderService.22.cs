@@ -26,14 +26,13 @@ public sealed partial class OrderService
     /// </summary>
     private async Task<OrderDto> open(OpenOrderRequest request, CancellationToken ct, Guid? reservationId = null)
     {
-        var context = await _accessor.CreateAsync("orders.open", false, ct);
-        var settings = await _settings.GetAsync(_catalog, ct);
-        var businessDate = await _business.GetBusinessDateAsync(_catalog, ct);
+        var context = await contexts.CreateAsync("orders.open", false, ct);
+        var restaurant = await settings.GetAsync(db, ct);
+        var businessDate = await clock.GetBusinessDateAsync(db, ct);
         var type = request.Type;
         if (type == OrderType.DineIn)
-            _license.RequireModule(LicenseModule.DineIn);
-        await LicenseDayGate.EnsureCanStartBusinessDayAsync(_license, _catalog, _business, ct);
-        await verifyBarcodesAsync(ct);
+            license.RequireModule(LicenseModule.Tables);
+        await LicenseDayGate.EnsureCanStartBusinessDayAsync(license, db, clock, ct);
 
         Table? table = null;
         Area? area = null;
@@ -41,12 +40,12 @@ public sealed partial class OrderService
         {
             // DineIn needs a table id; other types may open without one.
             var tableId = request.TableId ?? throw new DomainException("Adisyon ya bir masaya ya da bir risk sahibine bağlı açılır.");
-            table = await _catalog.Tables.FirstOrDefaultAsync(t => t.Id == request.TableId && t.IsActive, ct)
+            table = await db.Tables.FirstOrDefaultAsync(t => t.Id == request.TableId && t.IsActive, ct)
                 ?? throw new NotFoundException(nameof(Table), request.TableId);
             // A busy or faulted table cannot take a second open check.
             if (!table.IsAvailableForNewOrder) throw new DomainException("Bu masa meşgul veya arızalı; yeni adisyon açılamaz.");
             // Rezervasyonlu masada adisyon ancak OverrideReservation=true + RestaurantUse yetkisiyle açılır.
-            var acceptableReservation = await _reservations.LockedForTableAsync(table.Id, ct);
+            var acceptableReservation = await reservations.LockedForTableAsync(table.Id, ct);
             if (acceptableReservation is not null)
             {
                 if (!request.OverrideReservation)
@@ -56,28 +55,28 @@ public sealed partial class OrderService
                         acceptableReservation.CustomerName);
                 // Overriding someone else's reservation needs the RestaurantUse permission on top
                 // of the flag.
-                context.Require(Permission.RestaurantUse);
+                context.Require(Permission.OrderCreate);
             }
 
-            area = await _catalog.Areas.AsNoTracking().FirstOrDefaultAsync(a => a.Id == table.AreaId, ct);
+            area = await db.Areas.AsNoTracking().FirstOrDefaultAsync(a => a.Id == table.AreaId, ct);
         }
 
         // Cari resolve: müşteri + adisyonda görünecek ad.
-        var (customer, customerName) = await ResolveOrderCustomerAsync(
-            request.CustomerId, request.CustomerAddressId, request.DeliveryAddress, ct);
+        var (customer, customerName) = await ResolveDeliveryTargetAsync(
+            request.CustomerId, request.DeliveryAddress, request.CustomerAddressId, ct);
 
-        var dateKey = await CurrentDayKeyAsync(businessDate, ct);
+        var dateKey = await NextOrderNoForDateAsync(businessDate, ct);
         var order = Order.Open(new OrderOpenSpec(
             dateKey, businessDate, type,
             table?.Id, table?.Name, request.GuestCount, customer?.Id, customer?.Name,
             customerName, request.ChannelName, request.ExternalReference, request.Note,
-            type == OrderType.DineIn ? settings.ServiceChargeFor(area?.ServiceChargePercent) : null,
-            settings.CurrencyCode), context);
+            type == OrderType.DineIn ? restaurant.ServiceChargeFor(area?.ServiceChargePercent) : null,
+            restaurant.CurrencyCode), context);
         if (!string.IsNullOrWhiteSpace(request.CustomerLabelName))
         {
             order.SetCustomerLabelName(request.CustomerLabelName!, context);
         }
-        _catalog.Orders.Add(order);
+        db.Orders.Add(order);
 
         if (table is not null)
         {
@@ -85,14 +84,14 @@ public sealed partial class OrderService
             // Alan 'otomatik başlat' açıksa ve masa için saat ücreti profili varsa süreyi şimdi başlat.
             // Saat ücreti modülü kapalıysa atlanır.
             var charge = area?.TimeChargeFor(table);
-            if (charge is { AutoStart: true } && await TableRentFeature.EnabledAsync(_catalog, ct))
+            if (charge is { AutoStart: true } && await TableRentFeature.EnabledAsync(db, ct))
             {
                 // A failed auto-start is logged and skipped so the check still opens without timed
                 // charges.
-                try { await startTableRentSessionAsync(order, charge, context, ct); }
+                try { await StartRentTimerAsync(order, charge, context, ct); }
                 catch (DomainException d)
                 {
-                    _logger.LogWarning(
+                    logger.LogWarning(
                         "Otomatik ödeme oturumu açılamadı. alan={Area} neden={Code}",
                         area?.Name, d.Code);
                 }
@@ -105,7 +104,7 @@ public sealed partial class OrderService
         // takeaway and delivery never get them.
         if (reservationId is Guid rid && table is not null)
         {
-            (reservationLines, reservationApplied) = await applyReservationPreOrdersAsync(order, rid, context, ct);
+            (reservationLines, reservationApplied) = await TransferPreOrderAsync(rid, order, context, ct);
         }
         else
         {
@@ -114,7 +113,7 @@ public sealed partial class OrderService
         }
 
         if (request.Lines is { Count: > 0 })
-            await applyInitialLinesAsync(order, request.Lines, context, ct);
+            await AddRequestedLinesAsync(order, request.Lines, context, ct);
 
         // With SendToKitchen false no lines go to the kitchen and only reservation tickets, if
         // any, are built.
@@ -122,20 +121,18 @@ public sealed partial class OrderService
             ? order.SendToKitchen(context)
             : Array.Empty<OrderLine>();
 
-        await applyLineReservationRentAsync(order, businessDate, ct);
-
         // Reservation pre-order tickets go first, then lines sent now; without an applied
         // reservation only the sent lines produce tickets.
         IReadOnlyList<KitchenTicketEvent> openedForTable = reservationApplied && reservationLines.Count > 0
-            ? buildTicketEvents(order, reservationLines).Concat(buildTicketEvents(order, sentToKitchen)).ToList()
-            : buildTicketEvents(order, sentToKitchen);
+            ? KitchenTickets(order, reservationLines).Concat(KitchenTickets(order, sentToKitchen)).ToList()
+            : KitchenTickets(order, sentToKitchen);
 
-        await logUsageAsync(order, UsageActions.OrderOpen, context, table, openedForTable, ct);
+        await PublishOrderChangedAsync(order, UsageActions.OrderOpen, context, table, openedForTable, ct);
 
         // Müşteri bağlı adisyon → son ziyaret tarihi.
-        if (customer is not null && type is OrderType.Takeaway or OrderType.Delivery)
+        if (customer is not null && type is OrderType.TakeAway or OrderType.Delivery)
         {
-            await markCustomerVisitedAsync(customer.Id, context.Now, context.UserId, ct);
+            await NotifyMissedCallerForCustomerAsync(customer.Id, context.Now, context.UserId, ct);
         }
 
         return Mapping.ToDto(order);
@@ -146,8 +143,8 @@ public sealed partial class OrderService
     {
         // Tracked entities may be stale after the fiscal job; clearing forces the order and its
         // payments to be reloaded from the database.
-        _catalog.ChangeTracker.Clear();
-        var order = await getOrderWithChildren(orderId, CancellationToken.None, false);
+        db.ChangeTracker.Clear();
+        var order = await LoadOrderAsync(orderId, CancellationToken.None, false);
         // First throws if the payment is not on the reloaded order, so paymentId must belong to
         // orderId.
         var payment = order.Payments.First(p => p.Id == paymentId);

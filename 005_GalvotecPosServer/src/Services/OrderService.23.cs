@@ -25,13 +25,13 @@ public sealed partial class OrderService
 
     /// <summary>Sipariş değişikliğini yayınlar; masa verildiyse masa durumunu tazeler,
     /// mutfak fişlerini gönderir ve yazdırma işlerini arka planda başlatır.</summary>
-    private async Task PublishOrder(Order order, string kind, OpContext ctx, CancellationToken ct,
-        Table? table = null, IReadOnlyList<KitchenTicketEvent>? tickets = null)
+    private async Task PublishOrderChangedAsync(Order order, string kind, OpContext ctx,
+        Table? table, IReadOnlyList<KitchenTicketEvent>? tickets, CancellationToken ct)
     {
         await events.OrderChanged(new OrderChangedEvent(
             order.Id, order.OrderNo, order.TableId, order.Type, order.Status,
             order.TotalAmount, order.PaidAmount, kind, ctx.Now, ctx.DeviceId));
-        if (table is not null) await PublishTable(table, ct, order);
+        if (table is not null) await PublishTableChangedAsync(table, ct, order);
         // Without tickets there is no kitchen, cup-label or delivery printing. Only the order and
         // table updates go out.
         if (tickets is null) return;
@@ -39,20 +39,30 @@ public sealed partial class OrderService
         {
             await events.KitchenTicket(ticket);
             // Each ticket is broadcast first, then its print runs through BestEffortAsync.
-            await BestEffortAsync(() => PrintKitchenTicketAsync(order, ticket, ct));
+            await AkcijaLoggerUzUtility(() => printer.PrintKitchenTicketAsync(ticket, ct));
         }
         var labelLines = CupLabelService.NewLineIds(tickets);
         if (labelLines is not null && labelLines.Count > 0)
-            await BestEffortAsync(() => PrintCupLabelsAsync(order, labelLines, ct));
+            await AkcijaLoggerUzUtility(() => printer.PrintCupLabelsAsync(order.Id, labelLines, ct));
         // A slip prints only for delivery orders that carry a New ticket, so changes to an
         // existing order don't print it again.
         if (order.Type == OrderType.Delivery && tickets.Any(t => t.Kind == KitchenTicketKind.New))
-            await BestEffortAsync(() => PrintDeliverySlipAsync(order, ct));
+            await AkcijaLoggerUzUtility(() => PrintDeliverySlipAsync(order, ct));
+    }
+
+    /// <summary>Prints the delivery slip of the order once, through the printer's once-only path.</summary>
+    private async Task PrintDeliverySlipAsync(Order order, CancellationToken ct)
+    {
+        var phone = order.CustomerId is { } customerId
+            ? await db.Customers.AsNoTracking().Where(c => c.Id == customerId).Select(c => c.Phone).FirstOrDefaultAsync(ct)
+            : null;
+        var ticket = DeliveryTicketFactory.FromPhoneOrder(order, phone, printer.PhoneTicketShowsNumber);
+        await printer.PrintDeliveryTicketOnceAsync(order.Id, order.OrderNo, ticket, ct, order.TotalAmount);
     }
 
     /// <summary>Masa üstü + masalar listesi gerçek zamanda tazelensin diye.
     /// Sipariş bilgisi yalnızca masanın güncel siparişi ise gönderilir.</summary>
-    private async Task PublishTable(Table table, CancellationToken ct, Order? order = null)
+    private async Task PublishTableChangedAsync(Table table, CancellationToken ct, Order? order = null)
     {
         var reservation = await reservations.LockedForTableAsync(table.Id, ct);
         var settings = await reservations.GetSettingsAsync(ct);

@@ -11,6 +11,8 @@ using Galvotec.Pos.Fiscal.Vendors;
 using Galvotec.Pos.Server.Integration.Fiscal;
 using Microsoft.EntityFrameworkCore;
 
+using FiscalCancelSource = Galvotec.Pos.Core.Orders.FiscalCancelSource;
+
 namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
@@ -20,17 +22,17 @@ public sealed partial class OrderService
     public async Task<FiscalDeviceQueryResultDto> QueryFiscalDeviceAsync(
         Guid id, FiscalDeviceQueryRequest request, CancellationToken ct)
     {
-        var op = await _opContexts.CreateAsync("", false, ct);
-        op.Require(Permission.FiscalRecovery);
+        var op = await contexts.CreateAsync("", false, ct);
+        op.Require(Permission.TakePayment);
         if (op.Approver == null)
             throw new DomainException("", "");
-        if (!_fiscal.SupportsSaleRegistry)
+        if (!fiscalGateway.SupportsSaleRegistry)
             throw new DomainException("", "");
 
         var note = request.Note.Trim();
         // The per-order lock is held from here to the end, so the load, the device query and the
         // save below cannot interleave with another change to the same order.
-        await using var lease = await _orderLocks.AcquireOrderAsync(id, ct);
+        await using var lease = await jobs.AcquireOrderAsync(id, ct);
 
         var order = await LoadOrderAsync(id, ct, true);
         if (!order.FiscalRecoveryRequired)
@@ -48,7 +50,7 @@ public sealed partial class OrderService
                     // Device calls and saves after the lock use CancellationToken.None: once the
                     // device has been asked, the outcome is recorded even if the caller goes away,
                     // so the order and the security log do not split from the device.
-                    documentSale = await _fiscal.GetSaleAsync(documentKey, CancellationToken.None);
+                    documentSale = await fiscalGateway.GetSaleAsync(documentKey, CancellationToken.None);
                 }
                 catch (Exception ex) when (ex is FiscalException or NotSupportedException or OperationCanceledException)
                 {
@@ -56,12 +58,12 @@ public sealed partial class OrderService
                     // errors; nothing has been saved at this point, so the order stays in
                     // recovery.
                     throw new DomainException(
-                        ex is FiscalException { Code: FiscalErrorCode.Unreachable } ? "" : "", ex.Message);
+                        ex is FiscalException { Code: FiscalErrorCode.NotConnected } ? "" : "", ex.Message);
                 }
 
                 // Each part receipt is logged before it is checked, so a later mismatch or early
                 // return still leaves a trace of every document that was queried.
-                _db.AddSecurityEvent("", "", order.Id.ToString(), new
+                db.AddSecurityEvent("", "", order.Id.ToString(), new
                 {
                     order.OrderNo,
                     SaleKey = documentKey,
@@ -77,19 +79,19 @@ public sealed partial class OrderService
                 {
                     // On a total mismatch the order is not changed; only the security events
                     // collected so far are saved, and the result reports it as unresolved.
-                    await _db.SaveChangesAsync(CancellationToken.None);
+                    await db.SaveChangesAsync(CancellationToken.None);
                     return new FiscalDeviceQueryResultDto(
                         Mapping.ToDto(order), documentSale.State.ToString(), false, documentMismatch);
                 }
 
-                if (documentSale.State == FiscalSaleState.Cancelled && HasReversal(documentSale))
+                if (documentSale.State == FiscalSaleState.Cancelled && documentSale.Payments.Any(p => p.IsReversal))
                 {
                     // A part receipt that was cancelled with a reversal on the device completes
                     // the whole order cancellation and ends the query; the remaining documents are
                     // not queried.
-                    var outcome = await CompleteFiscalCancelAsync(
-                        order, documentKey, note, op, false, false, FiscalCancelSource.Recovery, documentSale,
-                        documentSale.Payments.Where(p => p.IsReversal).ToList(), null, CancellationToken.None);
+                    var outcome = await CancelFiscalSaleAsync(
+                        order, FiscalCancelSource.Recovery, documentKey, false, false, note,
+                        documentSale.Payments.Where(p => p.IsReversal).ToList(), documentSale, op, null, CancellationToken.None);
                     return new FiscalDeviceQueryResultDto(
                         Mapping.ToDto(order), documentSale.State.ToString(), true,
                         "" + LoyaltyRefundNote(outcome.LoyaltyRefundPending, order.Currency));
@@ -116,7 +118,7 @@ public sealed partial class OrderService
                     summary = "";
                 }
 
-                await _db.SaveChangesAsync(CancellationToken.None);
+                await db.SaveChangesAsync(CancellationToken.None);
                 await PublishOrderChangedAsync(order, allCompleted ? "" : "", op, null, null, CancellationToken.None);
                 return new FiscalDeviceQueryResultDto(
                     Mapping.ToDto(order),
@@ -134,23 +136,23 @@ public sealed partial class OrderService
         FiscalSaleInfo sale;
         try
         {
-            sale = await _fiscal.GetSaleAsync(saleKey, CancellationToken.None);
+            sale = await fiscalGateway.GetSaleAsync(saleKey, CancellationToken.None);
         }
         catch (Exception ex) when (ex is FiscalException or NotSupportedException or OperationCanceledException)
         {
             throw new DomainException(
-                ex is FiscalException { Code: FiscalErrorCode.Unreachable } ? "" : "", ex.Message);
+                ex is FiscalException { Code: FiscalErrorCode.NotConnected } ? "" : "", ex.Message);
         }
 
         // The expected total is the single fiscal payment of the cancelled sale, or the sum of
         // receipt payments; a null expected value is passed on to TotalMismatch as is.
         decimal? expected = cancel
-            ? FindFiscalPayment(order, null, saleKey)?.Amount
+            ? ResolveFiscalCancelTarget(order, null, saleKey)?.Amount
             : order.ReceiptPayments().Sum(p => p.Amount);
         var mismatch = PavoFiscalAdapter.TotalMismatch(sale, expected);
         if (mismatch != null)
         {
-            _db.AddSecurityEvent("", "", order.Id.ToString(), new
+            db.AddSecurityEvent("", "", order.Id.ToString(), new
             {
                 order.OrderNo,
                 SaleKey = saleKey,
@@ -160,7 +162,7 @@ public sealed partial class OrderService
                 Cancel = cancel,
                 Note = note,
             });
-            await _db.SaveChangesAsync(CancellationToken.None);
+            await db.SaveChangesAsync(CancellationToken.None);
             return new FiscalDeviceQueryResultDto(Mapping.ToDto(order), sale.State.ToString(), false, mismatch);
         }
 
@@ -172,7 +174,7 @@ public sealed partial class OrderService
         {
             try
             {
-                sale = await _fiscal.ResumeSuspendedSaleAsync(order, CancellationToken.None);
+                sale = await fiscalGateway.ResumeSuspendedSaleAsync(order, CancellationToken.None);
                 resumeNote = sale.State == FiscalSaleState.Completed ? "" : null;
             }
             catch (NotSupportedException)
@@ -184,7 +186,7 @@ public sealed partial class OrderService
             }
         }
 
-        _db.AddSecurityEvent("", "", order.Id.ToString(), new
+        db.AddSecurityEvent("", "", order.Id.ToString(), new
         {
             order.OrderNo,
             SaleKey = saleKey,
@@ -205,22 +207,22 @@ public sealed partial class OrderService
             // cancel recovery is cleared and the sale stands.
             if (sale.State == FiscalSaleState.Completed)
             {
-                order.ClearFiscalCancelRecovery("" + note + "", op);
+                order.ClearFiscalRecovery("" + note + "", op);
                 message = "";
                 resolved = true;
             }
-            else if (sale.State == FiscalSaleState.Cancelled && HasReversal(sale))
+            else if (sale.State == FiscalSaleState.Cancelled && sale.Payments.Any(p => p.IsReversal))
             {
-                var outcome = await CompleteFiscalCancelAsync(
-                    order, saleKey, note, op, false, false, FiscalCancelSource.Recovery, sale,
-                    sale.Payments.Where(p => p.IsReversal).ToList(), null, CancellationToken.None);
+                var outcome = await CancelFiscalSaleAsync(
+                        order, FiscalCancelSource.Recovery, saleKey, false, false, note,
+                        sale.Payments.Where(p => p.IsReversal).ToList(), sale, op, null, CancellationToken.None);
                 return new FiscalDeviceQueryResultDto(
                     Mapping.ToDto(order), sale.State.ToString(), true,
                     "" + LoyaltyRefundNote(outcome.LoyaltyRefundPending, order.Currency));
             }
             else
             {
-                message = "" + DescribeState(sale.State) + "";
+                message = "" + FiscalAttemptStateMessage(sale.State) + "";
             }
         }
         else
@@ -248,7 +250,7 @@ public sealed partial class OrderService
                     if (partial)
                         order.AdvanceFiscalSaleAttempt(op);
                     if (order.TableId is Guid tableId)
-                        table = await _db.Tables.FirstOrDefaultAsync(t => t.Id == tableId, CancellationToken.None);
+                        table = await db.Tables.FirstOrDefaultAsync(t => t.Id == tableId, CancellationToken.None);
                     TableOperations.ReleaseIfFinished(order, table);
                     message = partial ? "" + receiptNo + "" : "" + receiptNo + "";
                     resolved = true;
@@ -256,18 +258,20 @@ public sealed partial class OrderService
                 }
                 case FiscalSaleState.NotFound:
                 case FiscalSaleState.Cancelled:
-                case FiscalSaleState.Failed:
+                case FiscalSaleState.CancelFailed:
                 {
                     order.ClearFiscalRecovery("" + note + "", op);
                     var reason = "" + note + "";
                     // Gateway payments without a receipt number are voided, because the device has
                     // no receipt for them. The list is copied first because VoidPayment changes
                     // ActivePayments. Reasons are cut to 200 characters.
-                    foreach (var payment in order.ActivePayments
-                                 .Where(p => p.Type == PaymentType.Gateway && p.FiscalReceiptNo == null)
-                                 .ToList())
+                    var voided = order.ActivePayments
+                                 .Where(p => p.Type == PaymentType.CreditCard && p.FiscalReceiptNo == null)
+                                 .ToList();
+                    foreach (var payment in voided)
                         order.VoidPayment(payment.Id, reason.Length > 200 ? reason.Substring(0, 200) : reason, op, false);
-                    await _paymentReconciler.ReconcileVoidedAsync(order, reason, op);
+                    foreach (var payment in voided)
+                        await ReverseDepositApplicationAsync(order, payment, op, CancellationToken.None);
                     // The attempt is advanced so a retry opens a new device sale instead of asking
                     // about the failed key again.
                     order.AdvanceFiscalSaleAttempt(op);
@@ -278,11 +282,11 @@ public sealed partial class OrderService
                 case FiscalSaleState.Suspended:
                     message = resumeError ?? "";
                     break;
-                case FiscalSaleState.Open:
+                case FiscalSaleState.InProgress:
                     message = "";
                     break;
                 default:
-                    message = "" + DescribeState(sale.State) + "";
+                    message = "" + FiscalAttemptStateMessage(sale.State) + "";
                     break;
             }
         }
@@ -291,7 +295,7 @@ public sealed partial class OrderService
         if (resolved && resumeNote != null)
             message = resumeNote + message;
 
-        await _db.SaveChangesAsync(CancellationToken.None);
+        await db.SaveChangesAsync(CancellationToken.None);
         await PublishOrderChangedAsync(order, resolved ? "" : "", op, table, null, CancellationToken.None);
         return new FiscalDeviceQueryResultDto(Mapping.ToDto(order), sale.State.ToString(), resolved, message);
     }

@@ -1,4 +1,5 @@
 using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Loyalty;
@@ -30,14 +31,14 @@ public sealed partial class OrderService
         var ids = payments.Select(p => p.PaymentId).ToList();
         // Only confirmed transactions linked to this order and one of the listed payments can be
         // voided; anything else lands in the pending branch as not found.
-        var transactions = await _db.LoyaltyTransactions
+        var transactions = await db.LoyaltyTransactions
             .Where(t => t.OrderId == order.Id
                 && t.PaymentId != null
                 && ids.Contains(t.PaymentId.Value)
-                && t.Status == LoyaltyTransactionStatus.Confirmed)
+                && t.Status == LoyaltyTransactionStatus.Paid)
             .ToListAsync(CancellationToken.None);
 
-        var client = _loyaltyClient is { IsConfigured: true } configured ? configured : null;
+        var client = loyalty is { IsConfigured: true } configured ? configured : null;
         // Capped at 200 characters, so a long reason is cut rather than rejected.
         var voidReason = "Payment reversal " + reason;
         if (voidReason.Length > 200)
@@ -81,7 +82,7 @@ public sealed partial class OrderService
                 {
                     transaction.ApplyCloudResult(
                         cloudTransactionId,
-                        LoyaltyTransactionStatus.Reversed,
+                        LoyaltyTransactionStatus.Voided,
                         transaction.MemberDisplayName,
                         0m,
                         0,
@@ -89,7 +90,7 @@ public sealed partial class OrderService
                         null,
                         ctx.Now);
                     reversed += amount;
-                    _db.AddSecurityEvent(
+                    db.AddSecurityEvent(
                         AuditActions.PaymentSystemReversed,
                         "order",
                         order.Id.ToString(),
@@ -107,43 +108,43 @@ public sealed partial class OrderService
             // only the audit event and log record it.
             transaction?.MarkRefundPending(ctx.Now);
             pending += amount;
-            _db.AddSecurityEvent(
+            db.AddSecurityEvent(
                 AuditActions.PaymentSystemReversalPending,
                 "order",
                 order.Id.ToString(),
                 new { order.OrderNo, amount, transactionId = transaction?.Id, error });
-            _logger.LogWarning(DomainErrors.LoyaltyPaymentReversalPending, order.OrderNo, amount, error);
+            logger.LogWarning(DomainErrors.LoyaltyPaymentReversalPending, order.OrderNo, amount, error);
         }
 
         // Uses CancellationToken.None so cloud voids that already succeeded are still persisted.
-        await _db.SaveChangesAsync(CancellationToken.None);
+        await db.SaveChangesAsync(CancellationToken.None);
         return (reversed, pending);
     }
 
     private async Task AuditAndThrowAsync(Order order, DomainException reason, string text)
     {
-        _db.AddSecurityEvent(
+        db.AddSecurityEvent(
             AuditActions.OrderOperationRejected,
             "order",
             order.Id.ToString(),
             new { order.OrderNo, code = reason.Code, text });
         // The rejection audit is saved before throwing, so it persists even though the operation
         // fails.
-        await _db.SaveChangesAsync(CancellationToken.None);
+        await db.SaveChangesAsync(CancellationToken.None);
         throw reason;
     }
 
     public async Task<OrderDto> ReopenAsync(Guid id, CancellationToken ct)
     {
-        var ctx = await _opContexts.CreateAsync(AuditActions.OrderReopen, propagateApproval: false, ct);
-        var order = await LoadOrderAsync(id, ct, track: true);
-        if (await IsBusinessDateClosedAsync(order.BusinessDate, ct))
-            throw BusinessDateClosed(order);
+        var ctx = await contexts.CreateAsync(AuditActions.OrderReopen, false, ct);
+        var order = await LoadOrderAsync(id, ct, true);
+        if (await IsRecordedPastDayAsync(order.BusinessDate, ct))
+            throw BusinessDayClosedError(order);
 
         Table? table = null;
         if (order.TableId is { } tableId)
         {
-            table = await _db.Tables.FirstOrDefaultAsync(t => t.Id == tableId, ct);
+            table = await db.Tables.FirstOrDefaultAsync(t => t.Id == tableId, ct);
             // Refuses only when another order holds the table; a table already holding this order
             // passes.
             if (table is not null && table.CurrentOrderId is { } currentOrderId && currentOrderId != order.Id)
@@ -156,7 +157,7 @@ public sealed partial class OrderService
         if (table is not null && table.CurrentOrderId is null)
             table.Occupy(order.Id, ctx.Now);
 
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         await PublishOrderChangedAsync(order, AuditActions.OrderReopened, ctx, table, null, ct);
         return Mapping.ToDto(order);
     }

@@ -4,22 +4,15 @@ using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Core.Catalog;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Compliance;
 using Galvotec.Pos.Core.Customers;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Inventory;
-using Galvotec.Pos.Core.Notifications;
 using Galvotec.Pos.Core.Orders;
-using Galvotec.Pos.Core.Payments;
-using Galvotec.Pos.Core.Printing;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Shifts;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Printing;
-using Galvotec.Pos.Server.Hubs;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -32,8 +25,8 @@ public sealed partial class OrderService
 {
     public async Task<OrderDto> BillAsync(Guid id, bool? print, CancellationToken ct)
     {
-        var ctx = await userContexts.CreateAsync(app.OrderBillOperation, false, ct);
-        ctx.Require(Permission.SellBill);
+        var ctx = await contexts.CreateAsync(app.OrderBillOperation, false, ct);
+        ctx.Require(Permission.TakePayment);
         var o = await LoadOrderAsync(id, ct, true);
         if (!o.IsEditable) throw new DomainException(app.CommonBillReceived);
         // Time charges are stopped before the table and the DTO are read, so the bill shows the
@@ -54,29 +47,25 @@ public sealed partial class OrderService
         // Otomatik adisyon çıktısı: Ofis ayarı varsayılanı + 'print' payı; aynı adisyonun
         // kısa aralıklı art arda "Adisyon" basımı triple-click/çift sekme bayat-UI'ın kasıtlı
         // tekrar basımında 2 kez basmasını hemen durdurur (manuel isteyen 'print=true' her zaman).
-        var shouldPrint = print ?? billPrinting.AutoPrintBillOnRequest;
+        var shouldPrint = print ?? printer.AutoPrintBillOnRequest;
         // Auto prints go through the throttle keyed by order and bill fingerprint, so a repeated
         // request for the same unchanged bill within the window does not print again. An explicit
         // print=true always prints.
-        if (shouldPrint && (print == true || billPrintHistory.TryAcquireAuto(o.Id,
+        if (shouldPrint && (print == true || billThrottle.TryAcquireAuto(o.Id,
                 BillPrintThrottle.Fingerprint(dto), ctx.Now)))
         {
             // A manual print is recorded as well, so an auto print that follows soon after for the
             // same fingerprint is held back by the throttle.
             if (print == true)
-                billPrintHistory.Mark(o.Id, ctx.Now, BillPrintThrottle.Fingerprint(dto), auto: true);
+                billThrottle.Mark(o.Id, ctx.Now, BillPrintThrottle.Fingerprint(dto), auto: true);
 
             // The deposit is looked up against the balance already in the DTO, so the printed
             // document matches what is returned to the caller.
-            var deposit = await OpenDepositTotalAsync(o.Id, dto.Balance, ct);
-            await LockAsync(() => delivery.EnqueueAsync(new PrintJob(
-                JobId: Guid.NewGuid(),
-                Kind: PrintDocumentKind.BillReceived,
-                PrinterKey: null, // hedef terminal "PAT" istasyonunun Yazıcı0'ı olarak çözülür
-                Payload: OutboundPrintSanitizer.SanitizeBill(new BillReceivedDocument(dto, deposit))), ct));
+            var deposit = await DepositPendingAsync(o.Id, dto.Balance, ct);
+            await AkcijaLoggerUzUtility(() => printer.PrintBillAsync(dto, deposit, ct));
         }
 
-        await BroadcastAsync(o, OrderEventTypes.BillRequested, ctx, table, ct: ct);
+        await PublishOrderChangedAsync(o, OrderEventTypes.BillRequested, ctx, table, null, ct);
         return dto;
     }
 
@@ -118,7 +107,7 @@ public sealed partial class OrderService
         try
         {
             await Galvotec.Pos.Server.CallerId.IncomingCallService.ResolveMissedForCustomerAsync(
-                db, callKeys, customerId, now, userId, ct);
+                db, events, customerId, now, userId, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -129,13 +118,13 @@ public sealed partial class OrderService
     public async Task<OpenReceiptResolutionDto> ResolveOpenReceiptAsync(ResolveOpenReceiptRequest request,
         CancellationToken ct)
     {
-        var ctx = await userContexts.CreateAsync(app.OrderResolveOpenReceiptOperation, false, ct);
-        ctx.Require(Permission.ResolveOpenFiscalReceipt);
+        var ctx = await contexts.CreateAsync(app.OrderResolveOpenReceiptOperation, false, ct);
+        ctx.Require(Permission.TakePayment);
 
         // The device receipt must not be touched while a closed or voided order still needs fiscal
         // recovery. That recovery has to happen first, or the receipt it depends on would be lost.
         var pendingRecovery = await db.Orders.AsNoTracking()
-            .Where(o => o.FiscalRecoveryRequired && (o.Status == OrderStatus.Closed || o.Status == OrderStatus.Voided))
+            .Where(o => o.FiscalRecoveryRequired && (o.Status == OrderStatus.Closed || o.Status == OrderStatus.Cancelled))
             .Select(o => (int?)o.OrderNo)
             .FirstOrDefaultAsync(ct);
         if (pendingRecovery is not null)
@@ -144,13 +133,13 @@ public sealed partial class OrderService
                 string.Format(app.OrderRecoverableOrderExists, pendingRecovery));
 
         // Any action other than VoidAll is treated as Close, so an unknown value never voids.
-        var action = request.Action == OpenReceiptAction.VoidAll
-            ? OpenReceiptAction.VoidAll
+        var action = request.Action == OpenReceiptAction.Void
+            ? OpenReceiptAction.Void
             : OpenReceiptAction.Close;
         // Once the device command starts it is not cancelled, so the device is never left
         // half-resolved by a client disconnect.
-        var resolution = await fiscal.ResolveOpenReceiptAsync(
-            action == OpenReceiptAction.VoidAll, request.Note.Trim(), CancellationToken.None);
+        var resolution = await fiscalGateway.ResolveOpenReceiptAsync(
+            action != OpenReceiptAction.Void, request.Note.Trim(), CancellationToken.None);
         // If no receipt was open, nothing is recorded in the security log.
         if (!resolution.WasOpen)
             return new OpenReceiptResolutionDto(false, app.OrderOpenFiscalReceiptNotFound, null);
@@ -158,18 +147,18 @@ public sealed partial class OrderService
         if (!resolution.Success)
             throw new DomainException(app.OrderOpenReceiptResolveFailed, resolution.Error ?? app.OrderFiscalProviderUnknown);
         db.AddSecurityEvent(
-            action == OpenReceiptAction.VoidAll
+            action == OpenReceiptAction.Void
                 ? SecurityEventKinds.OpenFiscalReceiptVoided
                 : SecurityEventKinds.OpenFiscalReceiptClosed,
             "Açık fiş kurtarması",
-            fiscal.DeviceId,
+            fiscalGateway.DeviceId,
             new { Note = request.Note, ReceiptNo = resolution.ReceiptNo, UserId = ctx.Approver?.UserId });
         // The security event is saved without the request token, so the audit entry is kept even
         // if the caller cancels after the device has acted.
         await db.SaveChangesAsync();
         return new OpenReceiptResolutionDto(
             true,
-            resolution.Message ?? (action == OpenReceiptAction.VoidAll
+            resolution.Message ?? (action == OpenReceiptAction.Void
                 ? app.OrderOpenReceiptVoidedPrefix + resolution.ReceiptNo + app.OrderOpenReceiptVoidedSuffix
                 : app.OrderOpenReceiptClosed),
             resolution.ReceiptNo);

@@ -17,10 +17,10 @@ public sealed partial class OrderService
     /// partial return, the order is not closed, the sale is split or shared, a fiscal
     /// recovery is pending, or a part payment is still open.
     /// </summary>
-    private async Task<(ReturnPreview? Preview, DomainException? Error)> GetReturnPreviewAsync(Order order,
+    private async Task<(ReturnContext? Preview, DomainException? Error)> GetReturnPreviewAsync(Order order,
         CancellationToken ct)
     {
-        if (!_fiscalService.SupportsPartialReturn)
+        if (!fiscalGateway.SupportsPartialReturn)
         {
             return (null, new DomainException(aua.ezu.aCy(), [aua.ezu.adD()]));
         }
@@ -29,7 +29,7 @@ public sealed partial class OrderService
             return (null, new DomainException(aua.ezu.acG(), []));
         }
 
-        ReturnTarget? target = ResolveReturnTarget(order, null, null);
+        ReturnableSale? target = ResolveFiscalCancelTarget(order, null, null);
         if (target is null)
         {
             return (null, new DomainException(aua.ezu.aCy(), [aua.ezu.acg()]));
@@ -47,7 +47,7 @@ public sealed partial class OrderService
             return (null, new DomainException(aua.ezu.ri(), []));
         }
 
-        List<FiscalReturn> returns = await _db.FiscalReturns.AsNoTracking()
+        List<FiscalReturn> returns = await db.FiscalReturns.AsNoTracking()
             .Where(r => r.OrderId == order.Id && r.SaleKey == target.SaleKey)
             .OrderBy(r => r.At)
             .ToListAsync(ct);
@@ -65,15 +65,15 @@ public sealed partial class OrderService
         List<ReturnableLineDto> lines = order.ActiveLines
             .Where(l => !l.IsComplimentary && l.TotalAmount > 0m)
             .OrderBy(l => l.LineNo)
-            .Select(l => ToReturnableLine(l, returned, effective))
+            .Select(l => BuildReturnableLine(l, returned, effective))
             .ToList();
 
         // Each amount is what was paid by that type minus what earlier returns gave back, e.g. 100
         // paid in cash with returns of 30 and 20 leaves 50.
-        return (new ReturnPreview(target, returns, lines,
-            PaidBy(order, PaymentType.Cash) - returns.Sum(r => r.CashAmount),
-            PaidBy(order, PaymentType.Card) - returns.Sum(r => r.CardAmount),
-            PaidBy(order, PaymentType.MealCard) - returns.Sum(r => r.MealCardAmount)), null);
+        return (new ReturnContext(target, returns, lines,
+            SumPaymentsOfType(order.ActivePayments, PaymentType.Cash) - returns.Sum(r => r.CashAmount),
+            SumPaymentsOfType(order.ActivePayments, PaymentType.CreditCard) - returns.Sum(r => r.CardAmount),
+            SumPaymentsOfType(order.ActivePayments, PaymentType.MealCard) - returns.Sum(r => r.MealCardAmount)), null);
     }
 
     /// <summary>
@@ -102,23 +102,23 @@ public sealed partial class OrderService
             return;
         }
 
-        ReservationPreOrder preOrder = await _db.ReservationPreOrders
+        ReservationPreOrder preOrder = await db.ReservationPreOrders
             .FirstOrDefaultAsync(p => p.Id == preId, ct)
             ?? throw new DomainException(aua.ezu.adE(), [aua.ezu.adF()]);
 
         CashRegisterSession? session = null;
         if (payment.CashRegisterSessionId is Guid sid)
         {
-            session = await _db.CashRegisterSessions.Include(s => s.Movements)
+            session = await db.CashRegisterSessions.Include(s => s.Movements)
                 .FirstOrDefaultAsync(s => s.Id == sid && s.Status == CashSessionStatus.Open, ct);
         }
         // Falls back to the device's open session when the payment has no session or its session
         // is no longer open; with no open session at all the reversal is refused.
         if (session is null)
         {
-            CashRegisterSession open = await _cashSessions.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct)
+            CashRegisterSession open = await cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct)
                 ?? throw new DomainException(aua.ezu.aaK(), []);
-            session = await _db.CashRegisterSessions.Include(s => s.Movements)
+            session = await db.CashRegisterSessions.Include(s => s.Movements)
                 .FirstAsync(s => s.Id == open.Id, ct);
         }
 

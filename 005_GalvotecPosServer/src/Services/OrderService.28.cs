@@ -11,15 +11,15 @@ public sealed partial class OrderService
     /// failed secondary step never fails the request whose main change already went through.
     /// </summary>
     private async Task AkcijaLoggerUzUtility(Func<Task> action) {
-        try { await action(); } catch (Exception ex) { _log.LogWarning(ex, "Suvišna emisija nije uspjela; snapshot-poll ostaje backstop"); }
+        try { await action(); } catch (Exception ex) { logger.LogWarning(ex, "Suvišna emisija nije uspjela; snapshot-poll ostaje backstop"); }
     }
 
     public async Task<OrderDto> SetLineKitchenStatusAsync(Guid id, Guid lineId, KitchenStatusRequest request, CancellationToken ct = default)
     {
         var status = request.Status;
-        var dto = await IzvrsiOperativnuIzmjenuAsync(id, "kitchen.line-status", "kitchen", async (o, c) => await _kitchen.SetLineStatusAsync(o, c, lineId, status, ct), false, true, ct);
+        var dto = await MutateAsync(id, "kitchen.line-status", "kitchen", (o, c) => { o.SetLineKitchenStatus(lineId, status, c); return NoKitchenTicket; }, false, true, ct);
         // Cancellation runs only after the status change has succeeded, using the returned order.
-        if (status == LineStatus.Storno) await OtkaziPrivitakSPripremom(dto, new[] { lineId });
+        if (status == LineStatus.Ready) await PublishKitchenReadyAsync(dto, new[] { lineId });
         return dto;
     }
 
@@ -28,8 +28,12 @@ public sealed partial class OrderService
         var status = request.Status;
         // Duplicate line ids are removed so each line is updated and cancelled only once.
         var ids = request.LineIds.Distinct().ToList();
-        var dto = await IzvrsiOperativnuIzmjenuAsync(request.OrderId, "kitchen.lines-status", "kitchen", async (o, c) => await _kitchen.SetLinesStatusAsync(o, c, ids, status, ct), false, true, ct);
-        if (status == LineStatus.Storno) await OtkaziPrivitakSPripremom(dto, ids);
+        var dto = await MutateAsync(request.OrderId, "kitchen.lines-status", "kitchen", (o, c) =>
+        {
+            foreach (var lineId in ids) o.SetLineKitchenStatus(lineId, status, c);
+            return NoKitchenTicket;
+        }, false, true, ct);
+        if (status == LineStatus.Ready) await PublishKitchenReadyAsync(dto, ids);
         return dto;
     }
 }

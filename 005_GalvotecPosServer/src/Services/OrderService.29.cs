@@ -1,12 +1,10 @@
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Core.Audit;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Sessions;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Integration.Delivery;
 using Galvotec.Pos.Server.Integration.Fiscal;
@@ -29,10 +27,10 @@ public sealed partial class OrderService
     /// </summary>
     public async Task<(OrderDto Order, decimal DepositAmount)> SplitToOrderAsync(SplitToOrderRequest request, Guid id, CancellationToken ct)
     {
-        OpContext ctx = await this._opContextFactory.CreateAsync("UNREADABLE_OPERATION", false, ct);
+        OpContext ctx = await this.contexts.CreateAsync("UNREADABLE_OPERATION", false, ct);
         // The lease is held on the source order only, and the finally block releases it on every
         // exit path, including thrown exceptions.
-        OrderLease lease = await this._leaseManager.AcquireOrderAsync(id, ct);
+        OrderLease lease = await this.jobs.AcquireOrderAsync(id, ct);
         try
         {
             Order sourceOrder = await this.LoadOrderAsync(id, ct, true);
@@ -48,12 +46,12 @@ public sealed partial class OrderService
             }
             else
             {
-                await this.EnsureBusinessDayOpenAsync(ct);
-                bd = await this._businessDate.GetBusinessDateAsync(this._db, ct);
+                await LicenseDayGate.EnsureCanStartBusinessDayAsync(this.license, this.db, this.clock, ct);
+                bd = await this.clock.GetBusinessDateAsync(this.db, ct);
                 if (request.TargetTableId.HasValue)
                 {
                     Guid tableId = request.TargetTableId.GetValueOrDefault();
-                    Table found = await this._db.Tables.FirstOrDefaultAsync(t => (t.Id == tableId) && t.IsActive, ct);
+                    Table found = await this.db.Tables.FirstOrDefaultAsync(t => (t.Id == tableId) && t.IsActive, ct);
                     if (found == null)
                     {
                         throw new NotFoundException("Masa", (object)tableId);
@@ -66,7 +64,7 @@ public sealed partial class OrderService
                         throw new DomainException("Masa şu anda yeni sipariş almaya uygun değil.", Array.Empty<object>());
                     }
                 }
-                int nextOrderNumber = await this.NextOrderNumberAsync(bd, ct);
+                int nextOrderNumber = await this.NextOrderNoForDateAsync(bd, ct);
                 // With no table the new order is TakeAway and gets no service charge; with a table
                 // it is DineIn and copies the source's service charge percent.
                 target = Order.Open(new OrderOpenSpec(
@@ -84,7 +82,7 @@ public sealed partial class OrderService
                     null,
                     table != null ? sourceOrder.ServiceChargePercent : null,
                     sourceOrder.Currency), ctx);
-                this._db.Orders.Add(target);
+                this.db.Orders.Add(target);
                 if (table != null)
                 {
                     TableOperations.Seat(target, table, ctx.Now);
@@ -93,24 +91,24 @@ public sealed partial class OrderService
             List<LineSelection> selections = request.Lines.Select(l => Mapping.ToCore(l)).ToList();
             // The split runs inside the kitchen ticket wrapper, so kitchen tickets follow the
             // lines that were moved.
-            await this.RunWithKitchenTicketsAsync(sourceOrder, ctx, (o, x) =>
+            await this.RunReleasingDepositsAsync((o, x) =>
             {
-                return this.SplitLinesAsync(o, target, selections, x);
-            }, ct);
+                return ApplyMoveLines(o, target, selections, x);
+            }, sourceOrder, ctx, ct);
             if (createNew)
             {
                 // A new order goes through SaveNewOrderAsync with its business date, while an
                 // existing target is saved with a plain SaveChanges.
-                await this.SaveNewOrderAsync(target, bd, ct);
+                await this.db.SaveChangesAsync(ct);
             }
             else
             {
-                await this._db.SaveChangesAsync(ct);
+                await this.db.SaveChangesAsync(ct);
             }
-            await this.PublishAsync(sourceOrder, "UNREADABLE_EVENT_UPDATED", ctx, null, null, ct);
+            await this.PublishOrderChangedAsync(sourceOrder, "UNREADABLE_EVENT_UPDATED", ctx, null, null, ct);
             // The table is passed only with the target, so floor updates show the table that was
             // seated.
-            await this.PublishAsync(target, createNew ? "UNREADABLE_EVENT_SPLIT" : "UNREADABLE_EVENT_UPDATED", ctx, table, null, ct);
+            await this.PublishOrderChangedAsync(target, createNew ? "UNREADABLE_EVENT_SPLIT" : "UNREADABLE_EVENT_UPDATED", ctx, table, null, ct);
             OrderDto dto = Mapping.ToDto(target);
             decimal depositAmount = sourceOrder.ActivePayments
                 .Where(p => p.IsDeposit)

@@ -15,7 +15,7 @@ namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
 {
-    private FiscalCancelPolicy CancelPolicy => khj?.Record?.CancelPolicy ?? new();
+    private FiscalCancelPolicy CancelPolicy => fiscalRuntime?.Record?.CancelPolicy ?? new();
 
     private static IReadOnlyList<KitchenTicketEvent> KitchenTickets(Order order, IReadOnlyList<OrderLine> lines)
         => KitchenTickets(order, lines, KitchenTicketKind.New);
@@ -25,16 +25,16 @@ public sealed partial class OrderService
     /// prepared.
     /// </summary>
     private static IReadOnlyList<KitchenTicketEvent> CancelledKitchenTickets(Order order, IReadOnlyList<OrderLine> lines)
-        => KitchenTickets(order, lines.Where(l => l.SentAt.HasValue).ToList(), KitchenTicketKind.Cancel);
+        => KitchenTickets(order, lines.Where(l => l.SentAt.HasValue).ToList(), KitchenTicketKind.Void);
 
     public Task<OrderDto> SetCustomerLabelAsync(Guid id, Galvotec.Pos.Contracts.Printing.SetCustomerLabelRequest request, CancellationToken ct)
         => MutateAsync(id, OrderPermissions.Edit, OrderAudit.TableOrderEdited, (order, ctx) =>
         {
             order.SetCustomerLabelName(request.Name, ctx);
-            return khs;
+            return NoKitchenTicket;
         }, false, false, ct);
 
-    internal static FiscalCancelTarget? ResolveFiscalCancelTarget(Order order, Guid? paymentId = null, string? saleKey = null)
+    internal static ReturnableSale? ResolveFiscalCancelTarget(Order order, Guid? paymentId = null, string? saleKey = null)
     {
         var documents = order.FiscalDocuments();
         // A payment id selects the document that holds that payment. Without one, the given sale
@@ -50,12 +50,12 @@ public sealed partial class OrderService
         // whole: all active payments, the order total and the order's receipt number, with the
         // flag set to true.
         if (documents.Count == 1 && order.Status == OrderStatus.Closed && document.Item1 == order.FiscalSaleKey)
-            return new FiscalCancelTarget(document.Item1, order.ActivePayments.ToList(), order.TotalAmount, order.FiscalReceiptNo, true, order.ClosedAt);
+            return new ReturnableSale(document.Item1, order.ActivePayments.ToList(), order.TotalAmount, order.FiscalReceiptNo, true, order.ClosedAt);
 
         // Otherwise the target covers only the payments of that document. Amount is their sum, the
         // receipt number is the first non-null one on those payments, falling back to the order's,
         // and the time is the latest payment, or the close time when the document has no payments.
-        return new FiscalCancelTarget(
+        return new ReturnableSale(
             document.Item1,
             document.Item2,
             document.Item2.Sum(p => p.Amount),
@@ -66,47 +66,47 @@ public sealed partial class OrderService
 
     public async Task<FiscalCancelCheckDto> CheckFiscalCancelAsync(Guid id, Guid? paymentId, CancellationToken ct)
     {
-        var ctx = await kgu.CreateAsync(OrderPermissions.ViewFiscal, false, ct);
-        ctx.Require(Permission.DocumentVoid);
-        var order = await LoadAndAuthorizeAsync(id, ct, false);
+        var ctx = await contexts.CreateAsync(OrderPermissions.ViewFiscal, false, ct);
+        ctx.Require(Permission.RefundPayment);
+        var order = await LoadOrderAsync(id, ct, false);
         var target = ResolveFiscalCancelTarget(order, paymentId);
         // Blockers decide whether cancelling is allowed. Owner reasons do not block, but they
         // require an override.
-        var verify = await VerifyNoBlockersAsync(order, ctx, ct, reconciliation: false, target: target);
+        var verify = await CheckCancelAsync(order, ctx, ct, reconciliation: false, target: target);
         var policy = CancelPolicy;
         return new FiscalCancelCheckDto(
             order.Id,
-            CanFiscalCancel: verify.Block is null,
+            Allowed: verify.Block is null,
             BlockCode: verify.Block?.Code,
-            BlockMessage: verify.Block?.Message,
-            TargetAmount: target?.Amount ?? order.TotalAmount,
+            BlockReason: verify.Block?.Message,
+            Amount: target?.Amount ?? order.TotalAmount,
             Payments: (target?.Payments ?? order.ActivePayments.ToList()).Select(Mapping.ToDto).ToList(),
-            RequireReceiptProof: policy.RequireReceiptProof,
-            CanOverride: ctx.Has(Permission.FiscalCancelOverride),
-            RequiresOverride: verify.OwnerReasons.Count > 0,
-            OwnerReason: verify.OwnerReasons.Count > 0 ? string.Join("; ", verify.OwnerReasons) : null,
-            ExpectedMaxSeconds: kha.CancelExpectedMaxSeconds,
+            RequiresReceiptProof: policy.RequireReceiptProof,
+            CanCancelWithoutReceipt: ctx.Has(Permission.FiscalCancelWithoutReceipt),
+            RequiresOwnerApproval: verify.OwnerReasons.Count > 0,
+            OwnerApprovalReason: verify.OwnerReasons.Count > 0 ? string.Join("; ", verify.OwnerReasons) : null,
+            ExpectedMaxSeconds: fiscalGateway.CancelExpectedMaxSeconds,
             DocumentNo: target?.DocumentNo ?? order.FiscalReceiptNo,
             SaleKey: target?.SaleKey ?? order.FiscalSaleKey,
-            CancelPolicy: policy.ToDto());
+            Policy: policy.ToDto());
     }
 
     public async Task<FiscalAbortResultDto> AbortFiscalPaymentAsync(Guid id, CancellationToken ct)
     {
-        var ctx = await kgu.CreateAsync(OrderPermissions.ViewOperational, false, ct);
-        ctx.Require(Permission.DocumentVoid);
-        var handle = khg.Running(id);
+        var ctx = await contexts.CreateAsync(OrderPermissions.ViewOperational, false, ct);
+        ctx.Require(Permission.RefundPayment);
+        var handle = jobs.Running(id);
         // Abort is only attempted when a running payment exists and the device has already started
         // it.
         if (handle is null || !handle.DeviceStarted)
             return new FiscalAbortResultDto(false, "Devam eden aktif fiş ödemesi yok.");
 
-        var order = await LoadAndAuthorizeAsync(id, ct, false);
+        var order = await LoadOrderAsync(id, ct, false);
         var saleKey = order.CurrentFiscalSaleKey;
         // Not cancelled by the request token, so a client disconnect cannot leave the device abort
         // half sent or skip the audit record.
-        var result = await kha.AbortCurrentPaymentAsync(saleKey, CancellationToken.None);
-        kgt.AddSecurityEvent(OrderAudit.PaymentAborted, aua.ezu.Fg(), id.ToString(),
+        var result = await fiscalGateway.AbortCurrentPaymentAsync(saleKey, CancellationToken.None);
+        db.AddSecurityEvent(OrderAudit.PaymentAborted, aua.ezu.Fg(), id.ToString(),
             new
             {
                 order.OrderNo,
@@ -115,12 +115,12 @@ public sealed partial class OrderService
             });
         // Saved with CancellationToken.None so the security event is stored even if the request is
         // cancelled.
-        await kgt.SaveChangesAsync(CancellationToken.None);
+        await db.SaveChangesAsync(CancellationToken.None);
         return new FiscalAbortResultDto(result.Requested, result.Message);
     }
 
     private Task<bool> IsSystemUserAsync(Guid userId, CancellationToken ct)
-        => kgt.Users.AsNoTracking()
+        => db.Users.AsNoTracking()
             .Where(u => u.Id == userId)
             .Select(u => u.Role != null && u.Role.IsSystem)
             .FirstOrDefaultAsync(ct);
@@ -168,7 +168,7 @@ public sealed partial class OrderService
         {
             case PaymentType.Cash:
                 return (aua.ezu.HF(), false);
-            case PaymentType.Card:
+            case PaymentType.CreditCard:
                 // Prefers a card reversal with the same amount as the payment, then any card
                 // reversal. Only a refund reversal sets the card refund flag.
                 var reversal = reversals.FirstOrDefault(x => x.Type == FiscalPaymentType.Card && x.Amount == payment.Amount)
@@ -225,19 +225,23 @@ public sealed partial class OrderService
             cancellation.ApprovedByName,
             cancellation.ReceiptProofMatched,
             cancellation.WithoutReceipt,
-            cancellation.Source,
+            (Galvotec.Pos.Contracts.Fiscal.FiscalCancelSource)cancellation.Source,
             reversals,
             cancellation.VerifiedStatus,
             cancellation.At);
     }
 
-    private static string BuildCancelSummary(FiscalCancelOutcome outcome, string currency)
+    /// <summary>The loyalty refund still owed to the customer, as a sentence; empty when none is pending.</summary>
+    private static string LoyaltyRefundNote(decimal pending, string currency)
+        => pending > decimal.Zero ? $" Sadakat iadesi bekliyor: {MoneyMath.Format(pending, currency)}." : string.Empty;
+
+    private static string BuildCancelSummary(CancellationOutcome outcome, string currency)
         => string.Concat(
             $"{aua.ezu.Hg()}{outcome.Record.DocumentNo ?? outcome.Record.SaleKey}{aua.ezu.HH()}{outcome.Record.PaymentSummary}{aua.ezu.Hh()}",
             outcome.HasCardRefund ? aua.ezu.HI() : string.Empty,
             outcome.LoyaltyRefunded > decimal.Zero
                 ? aua.ezu.Hi() + MoneyMath.Format(outcome.LoyaltyRefunded, currency) + aua.ezu.HJ()
                 : string.Empty,
-            DescribeLoyaltyPending(outcome.LoyaltyRefundPending, currency),
+            LoyaltyRefundNote(outcome.LoyaltyRefundPending, currency),
             aua.ezu.Hj());
 }

@@ -20,12 +20,12 @@ public sealed partial class OrderService
         var rule = rent.Rule;
         // Portions are loaded because LineBuilder.Build gets the whole product; a missing product
         // stops here with a DomainException before any other query runs or the order changes.
-        var product = await _db.Products.AsNoTracking().Include(p => p.Portions).FirstOrDefaultAsync(p => p.Id == productId, ct)
-            ?? throw new DomainException(CroStrings.postoji);
-        var category = await _db.Categories.AsNoTracking().FirstOrDefaultAsync(c => c.Id == product.CategoryId, ct);
+        var product = await db.Products.AsNoTracking().Include(p => p.Portions).FirstOrDefaultAsync(p => p.Id == productId, ct)
+            ?? throw new NotFoundException(nameof(Product), productId);
+        var category = await db.Categories.AsNoTracking().FirstOrDefaultAsync(c => c.Id == product.CategoryId, ct);
         // FirstOrDefaultAsync yields the default rate when no tax row matches, so the line is
         // still built.
-        var taxRatePct = await _db.TaxRates.AsNoTracking().Where(t => t.Id == product.TaxRateId).Select(t => t.RatePercent).FirstOrDefaultAsync(ct);
+        var taxRatePct = await db.TaxRates.AsNoTracking().Where(t => t.Id == product.TaxRateId).Select(t => t.RatePercent).FirstOrDefaultAsync(ct);
         // A time charge always prices one unit with no modifiers.
         var line = LineBuilder.Build(product, category, taxRatePct, 1, null, null, Array.Empty<ModifierGroup>());
         order.StartTimeCharge(line, rule, ctx);

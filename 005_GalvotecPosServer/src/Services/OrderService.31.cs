@@ -2,6 +2,7 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Orders;
+using Galvotec.Pos.Core.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Services;
@@ -9,12 +10,12 @@ namespace Galvotec.Pos.Server.Services;
 public sealed partial class OrderService
 {
     /// <summary>Prebacuje stavke PreOrder-a u Order i šalje ih na kuhinju. Vraća poslate stavke i da li je to prvi kuhinjski tiket.</summary>
-    public async Task<(IReadOnlyList<OrderLine> Lines, bool First)> TransferPreOrderAsync(Guid reservationId, Order order, OrderContext ctx, CancellationToken ct)
+    public async Task<(IReadOnlyList<OrderLine> Lines, bool First)> TransferPreOrderAsync(Guid reservationId, Order order, OpContext ctx, CancellationToken ct)
     {
-        var reservation = await _db.Reservations.FirstOrDefaultAsync(r => r.Id == reservationId, ct) ?? throw new NotFoundException("Rezervacija", reservationId);
+        var reservation = await db.Reservations.FirstOrDefaultAsync(r => r.Id == reservationId, ct) ?? throw new NotFoundException("Rezervacija", reservationId);
         if (reservation.Status != ReservationStatus.Arrived) throw new DomainException("PRE_ORDER_NOT_ARRIVED");
 
-        var po = await _db.ReservationPreOrders.Include(p => p.Lines).FirstOrDefaultAsync(p => p.ReservationId == reservationId, ct);
+        var po = await db.ReservationPreOrders.Include(p => p.Lines).FirstOrDefaultAsync(p => p.ReservationId == reservationId, ct);
         if (po == null) throw new DomainException("PRE_ORDER_NOT_FOUND", "PreOrder za ovu rezervaciju nije aktivan.");
         if (po.IsTransferred) throw new DomainException("PRE_ORDER_ALREADY_TRANSFERRED");
 
@@ -24,13 +25,13 @@ public sealed partial class OrderService
             // Products and their categories, tax rates and modifier groups are loaded once for all
             // lines instead of per line.
             var ids = po.Lines.Select(l => l.ProductId).Distinct().ToList();
-            var products = await _db.Products.AsNoTracking().Include(p => p.Portions).Include(p => p.ModifierGroups).Where(p => ids.Contains(p.Id)).AsSplitQuery().ToDictionaryAsync(p => p.Id, ct);
+            var products = await db.Products.AsNoTracking().Include(p => p.Portions).Include(p => p.ModifierGroups).Where(p => ids.Contains(p.Id)).AsSplitQuery().ToDictionaryAsync(p => p.Id, ct);
             var categoryIds = products.Values.Select(p => p.CategoryId).Distinct().ToList();
-            var categories = await _db.Categories.AsNoTracking().Where(c => categoryIds.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
+            var categories = await db.Categories.AsNoTracking().Where(c => categoryIds.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
             var taxIds = products.Values.Select(p => p.TaxRateId).Distinct().ToList();
-            var taxes = await _db.TaxRates.AsNoTracking().Where(t => taxIds.Contains(t.Id)).ToDictionaryAsync(t => t.Id, t => t.RatePercent, ct);
+            var taxes = await db.TaxRates.AsNoTracking().Where(t => taxIds.Contains(t.Id)).ToDictionaryAsync(t => t.Id, t => t.RatePercent, ct);
             var groupIds = products.Values.SelectMany(p => p.ModifierGroups.Select(g => g.ModifierGroupId)).Distinct().ToList();
-            var groups = await _db.ModifierGroups.AsNoTracking().Include(g => g.Modifiers).Where(g => groupIds.Contains(g.Id)).ToListAsync(ct);
+            var groups = await db.ModifierGroups.AsNoTracking().Include(g => g.Modifiers).Where(g => groupIds.Contains(g.Id)).ToListAsync(ct);
 
             var createdList = new List<OrderLine>();
             // Redosled po SlotNo (linije bez slot-a idu na kraj), zatim po SortOrder.
@@ -40,7 +41,7 @@ public sealed partial class OrderService
                 // the whole transfer.
                 if (!products.TryGetValue(pl.ProductId, out var product))
                 {
-                    _log.LogWarning("Sync: produkt {Name} iz PreOrder-a više ne postoji — preskočen", pl.ProductName);
+                    logger.LogWarning("Sync: produkt {Name} iz PreOrder-a više ne postoji — preskočen", pl.ProductName);
                     continue;
                 }
                 try
@@ -58,7 +59,7 @@ public sealed partial class OrderService
                 }
                 catch (DomainException dex)
                 {
-                    _log.LogWarning("Sync: stavka {Name} odbijena ({Code}) — preskočena", pl.ProductName, dex.Code);
+                    logger.LogWarning("Sync: stavka {Name} odbijena ({Code}) — preskočena", pl.ProductName, dex.Code);
                 }
             }
             // Only lines that passed LineBuilder and AddLine reach the kitchen; skipped or
@@ -75,7 +76,7 @@ public sealed partial class OrderService
         // Marked transferred even when some or all lines were skipped, so a repeat call fails with
         // PRE_ORDER_ALREADY_TRANSFERRED instead of adding lines again.
         po.MarkTransferred(order.Id, ctx.Now);
-        _db.AddSecurityEvent("PreOrder", "PreOrderTransferKitchen", order.Id.ToString(), new { reservationId, transferred = created.Count, depositInRsd = po.DepositRemaining });
+        db.AddSecurityEvent("PreOrder", "PreOrderTransferKitchen", order.Id.ToString(), new { reservationId, transferred = created.Count, depositInRsd = po.DepositRemaining });
         return (created, first);
     }
 }

@@ -1,7 +1,9 @@
+using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
+using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Fiscal;
 
 namespace Galvotec.Pos.Server.Services;
@@ -22,6 +24,32 @@ public sealed partial class OrderService
     }
 
     /// <summary>
+    /// Saves the changed order and, when it is paid and <paramref name="closeWhenPaid"/> asks for it,
+    /// starts its closing fiscal job; a bounded call also waits for that job within the request's
+    /// wait. A domain refusal comes back as the error instead of being thrown.
+    /// </summary>
+    internal async Task<(Order Order, DomainException? Error, FiscalJobDto? Job)> MutateAsync(Order order, OpContext ctx,
+        bool closeWhenPaid, bool bounded, CancellationToken ct)
+    {
+        try
+        {
+            await db.SaveChangesAsync(ct);
+            if (!closeWhenPaid || !order.IsEditable || order.Balance != 0m || order.ActiveLines.Count == 0)
+                return (order, null, null);
+            order.EnsureCanClose(ctx);
+            await using var lease = await jobs.AcquireOrderAsync(order.Id, ct);
+            var job = await jobs.StartAsync(new FiscalJobRequest(order.Id, FiscalJobKind.Closure, ctx), order, lease);
+            if (bounded)
+                await WaitForJobAsync(job);
+            return (order, null, job.ToDto(clock.Now));
+        }
+        catch (DomainException e)
+        {
+            return (order, e, null);
+        }
+    }
+
+    /// <summary>
     /// The runner-wait for a job, with its cancellation linked to the client connection and to
     /// graceful shutdown. The timeout is taken from <c>SyncWaitSeconds</c> for the current request,
     /// so "Busy — try again" always comes on time, and a dropped connection or a host stop also
@@ -29,15 +57,15 @@ public sealed partial class OrderService
     /// </summary>
     private async Task<bool> WaitForJobAsync(FiscalJobHandle job)
     {
-        var httpContext = httpContextAccessor.HttpContext;
-        var timeout = SyncWait.Timeout(httpContext, fiscalJobs.Options.SyncWaitSeconds);
+        var httpContext = http.HttpContext;
+        var timeout = RequestWait.Resolve(httpContext, jobs.Options.SyncWaitSeconds);
         // Outside a request there is no HttpContext, so only the timeout and shutdown can end the
         // wait.
         var requestAbort = httpContext?.RequestAborted ?? CancellationToken.None;
         // Either token cancels the wait; disposing the source after the wait unlinks it from both
         // parents.
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(requestAbort, fiscalJobs.Stopping);
-        return await fiscalJobs.WaitAsync(job, timeout, cts.Token);
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(requestAbort, jobs.Stopping);
+        return await jobs.WaitAsync(job, timeout, cts.Token);
     }
 
     // --- Deposits ---
@@ -72,16 +100,16 @@ public sealed partial class OrderService
         foreach (var deposit in deposits)
         {
             order.VoidPayment(deposit.Id, "<deposit-void-reason>", elevated, false);
-            await ReverseDepositAsync(order, deposit, ctx, ct);
+            await ReverseDepositApplicationAsync(order, deposit, ctx, ct);
         }
 
         // The retry runs outside the catch, so a second refusal or any other error propagates and
         // the deposits stay voided.
         var events = await action(order, ctx);
-        var reapplied = await ReapplyDepositsAsync(order, ctx, ct);
+        var reapplied = await ApplyReservationDepositsAsync(order, ctx, ct);
         // Records the total voided next to the amount reapplied, so any gap between them is
         // visible.
-        audit.AddSecurityEvent("<deposit-event-type>", "<deposit-event-source>", order.Id.ToString(),
+        db.AddSecurityEvent("<deposit-event-type>", "<deposit-event-source>", order.Id.ToString(),
             new { VoidedDeposits = deposits.Sum(p => p.Amount), reapplied.AppliedNow });
         return events;
     }

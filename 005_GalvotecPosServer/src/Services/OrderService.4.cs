@@ -31,13 +31,13 @@ public sealed partial class OrderService
 
     private static string FiscalAttemptStateMessage(FiscalSaleState state) => state switch
     {
-        FiscalSaleState.Submitted => Tr.Get("fiscal.attempt.submitted"),
+        FiscalSaleState.InProgress => Tr.Get("fiscal.attempt.submitted"),
         FiscalSaleState.Unknown => Tr.Get("fiscal.attempt.unknown"),
         FiscalSaleState.Cancelled => Tr.Get("fiscal.attempt.cancelled"),
-        FiscalSaleState.Failed => Tr.Get("fiscal.attempt.failed"),
-        FiscalSaleState.Fiscalized => Tr.Get("fiscal.attempt.fiscalized"),
+        FiscalSaleState.CancelFailed => Tr.Get("fiscal.attempt.failed"),
+        FiscalSaleState.Completed => Tr.Get("fiscal.attempt.fiscalized"),
         FiscalSaleState.Abandoned => Tr.Get("fiscal.attempt.abandoned"),
-        FiscalSaleState.Pending => Tr.Get("fiscal.attempt.pending"),
+        FiscalSaleState.Suspended => Tr.Get("fiscal.attempt.pending"),
         _ => Tr.Get("fiscal.attempt.queued"),
     };
 
@@ -62,56 +62,6 @@ public sealed partial class OrderService
             if (d.EndsWith(stray, StringComparison.Ordinal))
                 d = d[..^stray.Length].TrimEnd(' ', ';', ',');
         return Sentence(d);
-    }
-
-    public async Task<FiscalReturnCheckDto> CheckFiscalReturnAsync(Guid id, CancellationToken ct)
-    {
-        var order = await LoadAsync(id, ct);
-        var records = FiscalReturn.ForOrder(order);
-        var ids = records.Select(r => r.RecordId).ToHashSet();
-
-        var device = await kgt.Set<Galvotec.Pos.Server.Integration.Fiscal.FiscalSale>()
-            .Where(s => s.ReturnFiscalNo != null && s.OrderId == id)
-            .OrderByDescending(s => s.CreatedAt)
-            .ToListAsync(ct);
-
-        // Each recorded return gives one probe. Device sales with a return document number whose
-        // record id matches no recorded return are added after them, so a return the device holds
-        // but the order lacks still shows up.
-        var probes = records
-            .Select(r => (
-                DocumentNo: r.DocumentNo,
-                Paid: (string?)r.PaymentSummary(),
-                Outcome: r.CashOutPending ? Tr.Get("fiscal.check.outcome.not_paid_pending") : r.PaymentSummary()))
-            .Concat(device
-                .Where(s => !ids.Contains(s.Key.RecordId))
-                .Select(s => (
-                    DocumentNo: s.ReturnFiscalNo,
-                    Paid: (string?)null,
-                    Outcome: s.State == Galvotec.Pos.Fiscal.Models.FiscalSaleState.Fiscalized
-                        ? Tr.Get("fiscal.check.outcome.fiscalized_unrecorded") : $"fiscal {s.State} current state; the device can still settle")))
-            .ToList();
-
-        var rows = new List<FiscalReturnCheckRowDto>();
-        foreach (var (documentNo, paid, outcome) in probes)
-        {
-            // A probe with no document number is not sent to the device and gets an unknown proof
-            // instead.
-            var proof = documentNo is null
-                ? TillSessionState.Unknown()
-                : await kgu.Fiscal.FindSaleAsync(documentNo, Galvotec.Pos.Fiscal.Models.FiscalXmlTagType.RETURNFISCALNO, ct);
-            rows.Add(new FiscalReturnCheckRowDto(
-                DocumentNo: documentNo,
-                Label: proof.Label,
-                ReceiptId: proof.ReceiptId,
-                DeviceNo: proof.DeviceNo,
-                Proved: proof.Proved,
-                Paid: paid,
-                Outcome: outcome,
-                Reason: proof.Reason));
-        }
-
-        return new FiscalReturnCheckDto(order.Number, MoneyMath.Format(order.Total, order.Currency), order.Status, rows);
     }
 
     private static string LineName(OrderLine line)
@@ -166,29 +116,29 @@ public sealed partial class OrderService
 
     internal Task<OrderDto> OpenOrderFromReservationAsync(
         Guid orderId, Guid tableId, int guestCount, CancellationToken ct)
-        => OpenOrderAsync(new OpenOrderRequest
+        => open(new OpenOrderRequest
         {
             Type = OrderType.DineIn,
             TableId = tableId,
             GuestCount = guestCount,
-        }, orderId, ct);
+        }, ct, orderId);
 
     public Task<OrderDto> TransferPreOrderToOrderAsync(
         Guid reservationId, Guid orderId, CancellationToken ct) =>
         MutateAsync(orderId, "reservation.transfer", Tr.Get("event.reservation_transfer"),
-            (order, ctx) => TransferReservationAsync(order, reservationId, ctx, ct), false, false, ct);
+            (order, ctx) => ApplyReservationLinesAsync(order, ctx, reservationId, ct), false, false, ct);
 
     public async Task<OrderDepositDto?> ApplyDepositAsync(
         Guid orderId, CancellationToken ct)
     {
-        var ctx = await kgu.CreateAsync("order.deposit.apply", false, ct);
-        ctx.Require(Permission.OrderOpen);
+        var ctx = await contexts.CreateAsync("order.deposit.apply", false, ct);
+        ctx.Require(Permission.OrderCreate);
         // The order lease is taken before the order is loaded, so the deposit is worked out on a
         // state that no other holder of the lease can change until it is released.
-        await using var lease = await khg.AcquireOrderAsync(orderId, ct);
-        var order = await LoadAsync(orderId, ct, true);
+        await using var lease = await jobs.AcquireOrderAsync(orderId, ct);
+        var order = await LoadOrderAsync(orderId, ct, true);
 
-        var result = await DepositAsync(order, ctx, ct);
+        var result = await ApplyReservationDepositsAsync(order, ctx, ct);
         // An order with no linked reservation returns null rather than a zero deposit.
         if (!result.Linked)
             return null;
@@ -197,8 +147,8 @@ public sealed partial class OrderService
         // figures.
         if (result.AppliedNow > decimal.Zero)
         {
-            await ((DbContext)kgt).SaveChangesAsync(ct);
-            await NotifyAsync(order, Tr.Get("floor.deposit_applied"), ctx, null, null, ct);
+            await ((DbContext)db).SaveChangesAsync(ct);
+            await PublishOrderChangedAsync(order, Tr.Get("floor.deposit_applied"), ctx, null, null, ct);
         }
 
         return new OrderDepositDto(Mapping.ToDto(order), result.ReservationId, result.DepositAmount, result.AppliedAmount, result.AppliedNow, result.Remaining);
@@ -206,7 +156,7 @@ public sealed partial class OrderService
 
     public async Task<bool> MarkBillRequestedFromQrAsync(Guid tableId, CancellationToken ct)
     {
-        return await ((DbContext)kgt).MarkBillRequestedFromQrAsync(tableId, ct);
+        return await RequestBillAsync(tableId, ct);
     }
 
     private static string AppendNote(string? existing, string addition)

@@ -24,7 +24,7 @@ public sealed partial class OrderService
     /// separately, not by one total.
     /// </summary>
     private sealed record ReturnContext(
-        FiscalSaleTarget Target,
+        ReturnableSale Target,
         IReadOnlyList<FiscalReturn> Previous,
         IReadOnlyList<ReturnableLineDto> Lines,
         decimal RemainingCash,

@@ -9,11 +9,20 @@ using Galvotec.Pos.Core.Loyalty;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Fiscal.Models;
 using Galvotec.Pos.Server.Menu;
+using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
 {
+    /// <summary>One ticket per kitchen station, holding that station's lines.</summary>
+    private static IReadOnlyList<KitchenTicketEvent> KitchenTickets(Order order, IReadOnlyList<OrderLine> lines, KitchenTicketKind kind)
+        => lines.GroupBy(l => l.KitchenStation ?? string.Empty).Select(g => BuildKitchenTicket(order, kind, g)).ToList();
+
+    /// <summary>The line's modifiers with their kind, for the kitchen; null when it has none.</summary>
+    internal static IReadOnlyList<KitchenModifierDto>? A(OrderLine line)
+        => line.Modifiers.Count == 0 ? null : line.Modifiers.Select(m => new KitchenModifierDto(m.Name, m.Kind)).ToList();
+
     private static KitchenTicketEvent BuildKitchenTicket(Order order, KitchenTicketKind kind, IGrouping<string, OrderLine> group)
     {
         return new KitchenTicketEvent(
@@ -72,7 +81,7 @@ public sealed partial class OrderService
     /// </summary>
     private static string DescribeReversal(Payment payment, IReadOnlyList<FiscalSalePayment> reversals, string reason, ref bool hasRefund)
     {
-        (string suffix, bool refunded) = A(payment, reversals);
+        (string suffix, bool refunded) = DescribePaymentReversal(payment, reversals);
         hasRefund |= refunded;
         return aua.ezu.aCN() + reason + suffix;
     }
@@ -109,7 +118,7 @@ public sealed partial class OrderService
         (decimal returnedQuantity, decimal returnedAmount) = returned.GetValueOrDefault(line.Id);
         return new ReturnableLineDto(
             line.Id,
-            a(line),
+            LineName(line),
             line.Quantity,
             effective.TryGetValue(line.Id, out decimal amount) ? amount : line.TotalAmount,
             returnedQuantity,
@@ -140,17 +149,48 @@ public sealed partial class OrderService
 
     private async Task<IReadOnlyList<KitchenTicketEvent>?> ApplyReservationLinesAsync(Order order, OpContext ctx, Guid reservationId, CancellationToken ct)
     {
-        ctx.Require(Permission.TakeOrders);
+        ctx.Require(Permission.OrderCreate);
         // Checked after the permission so an order that is no longer editable is refused before
         // any reservation lines are added.
         if (!order.IsEditable)
         {
             throw new DomainException(aua.ezu.aCU());
         }
-        (IReadOnlyList<OrderLine> lines, bool applied) = await A(order, reservationId, ctx, ct);
+        (IReadOnlyList<OrderLine> lines, bool applied) = await TransferPreOrderAsync(reservationId, order, ctx, ct);
         // Returns null when nothing was applied or no lines came back, so no empty kitchen tickets
         // are built.
-        return applied && lines.Count > 0 ? A(order, lines) : null;
+        return applied && lines.Count > 0 ? KitchenTickets(order, lines) : null;
+    }
+
+    /// <summary>
+    /// Adds the requested lines from the menu through <see cref="LineBuilder.Build"/>: a product
+    /// marked sold out for the business day is refused before it reaches the builder.
+    /// </summary>
+    private async Task AddRequestedLinesAsync(Order order, IReadOnlyList<AddLineRequest> lines, OpContext ctx, CancellationToken ct)
+    {
+        var productIds = lines.Select(l => l.ProductId).Distinct().ToList();
+        var products = await db.Products.AsNoTracking().Include(p => p.Portions).Include(p => p.ModifierGroups).Include(p => p.ChannelPrices)
+            .Where(p => productIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var groupIds = products.Values.SelectMany(p => p.ModifierGroups.Select(g => g.ModifierGroupId)).Distinct().ToList();
+        var groups = await db.ModifierGroups.AsNoTracking().Include(g => g.Modifiers).Where(g => groupIds.Contains(g.Id)).ToListAsync(ct);
+        var categoryIds = products.Values.Select(p => p.CategoryId).Distinct().ToList();
+        var categories = await db.Categories.AsNoTracking().Where(c => categoryIds.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
+        var taxRates = await db.TaxRates.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.RatePercent, ct);
+        var dateAt = await clock.BusinessDateAtAsync(db, ct);
+        var today = await clock.GetBusinessDateAsync(db, ct);
+
+        foreach (var request in lines)
+        {
+            var product = products.GetValueOrDefault(request.ProductId)
+                ?? throw new NotFoundException(nameof(Product), request.ProductId);
+            if (IsSoldOut(product, true, dateAt, today))
+                throw new DomainException(ErrorCodes.ProductInactive, product.Name);
+            order.AddLine(LineBuilder.Build(
+                product, categories.GetValueOrDefault(product.CategoryId), taxRates.GetValueOrDefault(product.TaxRateId),
+                request.Quantity, request.PortionId, request.ModifierIds ?? [],
+                groups.Where(g => IsLinkedToProduct(g, product)).ToList(),
+                request.Note, request.GuestNo, request.OpenPrice, request.UseChannelPrice ? order.Type : null), ctx);
+        }
     }
 
     private static bool IsLinkedToProduct(ModifierGroup group, Product product)
@@ -168,10 +208,10 @@ public sealed partial class OrderService
         {
             return line;
         }
-        return line with { Note = A(line.Note, aua.ezu.aCn() + note) };
+        return line with { Note = AppendNote(line.Note, aua.ezu.aCn() + note) };
     }
 
-    private Task PrintBill(OrderDto dto, decimal deposit, CancellationToken ct) => khc.PrintBillAsync(dto, deposit, ct);
+    private Task PrintBill(OrderDto dto, decimal deposit, CancellationToken ct) => printer.PrintBillAsync(dto, deposit, ct);
 
     private static bool IsSoldOut(Product product, bool autoReopen, Func<DateTimeOffset, DateOnly> dateAt, DateOnly today)
     {

@@ -9,25 +9,24 @@ namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
 {
-    public Task<IReadOnlyList<KitchenTicketEvent>?> TimeChargeLineAsync(
-        Guid orderId, TimeChargeLineRequest request, OpContext ctx, CancellationToken ct)
-        => MutateAsync(orderId, ctx, async (order, ctx) =>
+    private async Task<IReadOnlyList<KitchenTicketEvent>?> ApplyTimeChargeAsync(
+        Order order, TimeChargeRequest request, OpContext ctx, CancellationToken ct)
         {
             switch (request.Action)
             {
                 case TimeChargeAction.Start:
                 {
                     var table = order.TableId is { } tid
-                        ? await _db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tid, ct)
+                        ? await db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tid, ct)
                         : null;
-                    var area = table is null ? null : await _db.Areas.AsNoTracking().FirstOrDefaultAsync(a => a.Id == table.AreaId, ct);
+                    var area = table is null ? null : await db.Areas.AsNoTracking().FirstOrDefaultAsync(a => a.Id == table.AreaId, ct);
                     var charge = table is null ? null : area?.TimeChargeFor(table);
                     // A null charge covers every failed lookup: no table on the order, a table or
                     // area that no longer exists, or an area that does not bill by time. Table
                     // rental must also be on.
-                    if (charge is null || !await TableRentFeature.EnabledAsync(_db, ct))
+                    if (charge is null || !await TableRentFeature.EnabledAsync(db, ct))
                         throw new DomainException("A lesson needs tables — enable Table management first");
-                    await StartTimeChargeAsync(order, charge, ctx, ct);
+                    await StartRentTimerAsync(order, charge, ctx, ct);
                     break;
                 }
                 // Order-level clocks pause/resume with no line id — the charges are found by order and kind.
@@ -45,7 +44,7 @@ public sealed partial class OrderService
             }
             // No kitchen tickets come from time-charge actions, so nothing is sent.
             return null;
-        }, ct);
+        }
 
     /// <summary>
     /// Picks a time-charge line that is not voided; with openOnly, only lines with an open charge

@@ -3,6 +3,7 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Floor;
 using Galvotec.Pos.Core.Orders;
+using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Fiscal;
 using Microsoft.EntityFrameworkCore;
@@ -11,11 +12,19 @@ namespace Galvotec.Pos.Server.Services;
 
 public sealed partial class OrderService
 {
-    public async Task<FiscalCallResult<PaymentResponse>> CloseOrderAsync(
-        Guid id, PaymentRequest request, Func<Task<bool>>? clientKnowsDeposits = null, CancellationToken ct = default)
+    /// <summary>Brings the order's time-based charges up to the payment moment, so the amount paid
+    /// is the amount owed now.</summary>
+    private Task ApplyCalculationsAsync(Order order, OpContext ctx, CancellationToken ct)
     {
-        var op = await resolver.CreateAsync("orders.pay", false, ct);
-        var settings = await settingsSvc.GetAsync(db, ct);
+        order.RefreshTimeCharges(ctx.Now);
+        return Task.CompletedTask;
+    }
+
+    public async Task<FiscalCallResult<PaymentResponse>> CloseOrderAsync(
+        Guid id, AddPaymentRequest request, Func<Task<bool>>? clientKnowsDeposits = null, CancellationToken ct = default)
+    {
+        var op = await contexts.CreateAsync("orders.pay", false, ct);
+        var restaurant = await settings.GetAsync(db, ct);
         var reference = request.Reference;
         // "VOID" is a system marker, so manual entry is refused in any case and with surrounding
         // spaces.
@@ -26,13 +35,13 @@ public sealed partial class OrderService
             });
         // The per-order lease is taken before the order is loaded and is handed to the fiscal job,
         // so one order runs a single payment and fiscal flow at a time.
-        await using var lease = await fiscalizer.AcquireOrderAsync(id, ct);
+        await using var lease = await jobs.AcquireOrderAsync(id, ct);
 
-        var order = await GetOpenAsync(id, ct, forCalc: true);
+        var order = await LoadOrderAsync(id, ct, true);
         // The deposit check runs only when a callback is supplied and deposits are held, and it
         // fails if the client has not confirmed them.
         if (clientKnowsDeposits is not null &&
-            await DepositTotalAsync(order.Id, order.Balance, ct) > 0 &&
+            await DepositPendingAsync(order.Id, order.Balance, ct) > 0 &&
             !await clientKnowsDeposits())
         {
             throw new DomainException(
@@ -41,17 +50,14 @@ public sealed partial class OrderService
 
         await ApplyCalculationsAsync(order, op, ct);
 
-        var session = settings.RequireOpenCashSessionForPayment
-            ? await cashRegister.FindOrAutoOpenForPaymentAsync(op, ct)
-            : await cashRegister.FindOpenSessionForPaymentAsync(op.DeviceId, ct);
-        if (session == null && settings.RequireOpenCashSessionForPayment)
+        var session = restaurant.RequireOpenCashSessionForPayment
+            ? await cash.FindOrAutoOpenForPaymentAsync(op, ct)
+            : await cash.FindOpenSessionForPaymentAsync(op.DeviceId, ct);
+        if (session == null && restaurant.RequireOpenCashSessionForPayment)
             throw new DomainException(
                 "Не е отворена каса на устройството. Отворете смяна преди плащане.");
-        if (request.Type == PaymentType.BankTransfer)
-            throw new DomainException(
-                "Плащането по сметка е временно забранено.");
 
-        var autoDeposits = await ApplyAutoDepositsAsync(order, op, ct);
+        var autoDeposits = await ApplyReservationDepositsAsync(order, op, ct);
         if (autoDeposits.AppliedNow > 0)
             await db.SaveChangesAsync(ct);
 
@@ -90,7 +96,7 @@ public sealed partial class OrderService
                     null);
 
             if (request.Document is { } document)
-                WriteFiscalDocument(order, document, op);
+                ApplyFiscalDocument(order, document, op);
 
             var selectedLines = request.Lines
                 ?.Select(l => Mapping.ToCore(l))
@@ -100,9 +106,9 @@ public sealed partial class OrderService
             // split parts.
             payment = request.PartReceipt
                 ? order.AddPartPayment(draft, selectedLines, request.PartAmount, session?.Id, op,
-                    !IsTrialSettlement && !SkipsFiscalReceipt(order) && calc.SplitPartsAsSeparateReceipts)
+                    !IsTrialSettlement && !IsFiscalLinkClosedFor(order) && fiscalGateway.SplitPartsAsSeparateReceipts)
                 : order.AddPayment(draft, selectedLines, session?.Id, op);
-            if (rketUnit?.BindsToDevice ?? false)
+            if (fiscalRuntime?.EffectiveMode == Galvotec.Pos.Contracts.Connections.FiscalMode.Device)
                 order.BindToFiscalDevice();
             if (request.Type == PaymentType.OnAccount)
             {
@@ -117,7 +123,7 @@ public sealed partial class OrderService
         // In the deposit-covered path the document is written only now, because the earlier write
         // sits in the branch that was skipped.
         if (depositCovered && request.Document is { } postDocument)
-            WriteFiscalDocument(order, postDocument, op);
+            ApplyFiscalDocument(order, postDocument, op);
 
         await db.SaveChangesAsync(ct);
 
@@ -131,7 +137,7 @@ public sealed partial class OrderService
             // A zero or negative total needs no receipt, so the table is freed at once.
             if (order.TotalAmount <= 0)
             {
-                freedTable = await ReleaseTableAsync(order, op, ct);
+                freedTable = await CloseAndReleaseTableAsync(order, op, ct);
                 reason = "closed";
             }
             else
@@ -153,7 +159,7 @@ public sealed partial class OrderService
 
         if (startFiscalJob)
         {
-            var job = await fiscalizer.StartAsync(
+            var job = await jobs.StartAsync(
                 new FiscalJobRequest(id, FiscalJobKind.Payment, op, payment.Id), order, lease);
             var pending = new PaymentResponse(
                 Mapping.ToDto(order),
@@ -165,16 +171,16 @@ public sealed partial class OrderService
                 cashToReturn);
             // The pending response is stored against the job, so a repeated request can find it
             // while the job is still running.
-            await IdempotencyFilter.RememberFiscalJobAsync(http.HttpContext, job.Id, pending);
+            await IdempotencyFilter.MarkFiscalPendingAsync(http.HttpContext!, job.Id, pending);
             await PublishOrderChangedAsync(order, "paid", op, null, null, CancellationToken.None);
             // If the job does not finish in the wait, the call answers Accepted with the pending
             // response.
-            if (!await WaitForFiscalJobAsync(job))
+            if (!await WaitForJobAsync(job))
                 return FiscalCallResult.Accepted(id, pending);
 
             var completion = job.Completion.Result;
             var response = completion.Value as PaymentResponse
-                ?? await LoadPaymentResponseAsync(id, payment.Id, completion);
+                ?? await paymentResponseAfterFiscalAsync(id, payment.Id, completion);
             // A loaded or completed response lacks this call's deposit and change figures, so they
             // are copied in.
             return FiscalCallResult.Ok(id, response with

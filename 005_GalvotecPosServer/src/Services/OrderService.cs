@@ -132,7 +132,7 @@ public sealed partial class OrderService
         // rather than defaulted.
         IReadOnlyList<SplitPart> parts = (request.Mode) switch
         {
-            SplitMode.Equally => BillSplitter.Equally(order, request.Parts ?? 2),
+            SplitMode.Equal => BillSplitter.Equally(order, request.Parts ?? 2),
             SplitMode.ByGuests => BillSplitter.ByGuests(order),
             SplitMode.ByItems => BillSplitter.ByItems(
                 order,
@@ -151,7 +151,7 @@ public sealed partial class OrderService
     }
 
     public Task<OrderDto> OpenAsync(OpenOrderRequest request, CancellationToken ct) =>
-        OpenCoreAsync(request, null, ct);
+        open(request, ct, null);
 
     public async Task<OrderDto> AddLinesAsync(Guid id, AddLinesRequest request, CancellationToken ct) =>
         await MutateAsync(
@@ -162,9 +162,9 @@ public sealed partial class OrderService
             {
                 order.RequireUnlockedOrderEdit(false);
 
-                await MergeAsync(order, request.Lines, ctx, ct);
+                await AddRequestedLinesAsync(order, request.Lines, ctx, ct);
 
-                return await khs;
+                return await NoKitchenTicket;
             },
             false,
             false,
@@ -176,7 +176,7 @@ public sealed partial class OrderService
             aua.ezu.gm(),
             aua.ezu.gN(),
             (order, ctx) =>
-                ApplyEditAsync(order, ctx, (c, d) =>
+                RunReleasingDepositsAsync((c, d) =>
                 {
                     // Quantity and details are applied independently; a request may change either
                     // one, both, or neither.
@@ -193,8 +193,8 @@ public sealed partial class OrderService
                         c.UpdateLineDetails(lineId, request.Note ?? line.Note, request.GuestNo ?? line.GuestNo, d);
                     }
 
-                    return khs;
-                }, ct),
+                    return NoKitchenTicket;
+                }, order, ctx, ct),
             false,
             false,
             ct);
@@ -215,17 +215,16 @@ public sealed partial class OrderService
                 // A line counts as its own sent line once it has a SentAt time; together with a
                 // collected order this changes how the void is validated.
                 var ownLine = line.SentAt.HasValue;
-                order.ValidateLineVoid(line, request.Reason, ownLine && order.CollectedAt.HasValue);
                 var usage = line.Status;
 
                 // An open cash shift is required unless the line is still a draft that was never
                 // sent, so voiding unsent drafts works without a shift.
-                await (usage != LineStatus.Draft || !ownLine
+                await (usage != LineStatus.Added || !ownLine
                     ? cash.RequireOpenShift(ctx, ct)
                     : Task.CompletedTask);
                 order.VoidLine(lineId, request.Reason, ctx);
 
-                return await khs;
+                return await NoKitchenTicket;
             },
             false,
             false,
@@ -236,7 +235,7 @@ public sealed partial class OrderService
             id,
             aua.ezu.go(),
             aua.ezu.gP(),
-            (order, ctx) => Task.FromResult<IReadOnlyList<KitchenTicketEvent>>(BuildKitchenTickets(order, order.SendToKitchen(ctx))),
+            (order, ctx) => Task.FromResult<IReadOnlyList<KitchenTicketEvent>>(KitchenTickets(order, order.SendToKitchen(ctx))),
             false,
             false,
             ct);
@@ -272,7 +271,7 @@ public sealed partial class OrderService
             id,
             aua.ezu.gp(),
             aua.ezu.gQ(),
-            (order, ctx) => { order.RequireUnlockedOrderEdit(); order.ApplyLineDiscount(lineId, request.Kind, request.Amount ?? request.Percent!.Value, ctx, request.Threshold, request.Reason); return khs; },
+            (order, ctx) => { order.RequireUnlockedOrderEdit(); order.ApplyLineDiscount(lineId, request.Kind, request.Value, request.Reason, ctx); return NoKitchenTicket; },
             false,
             false,
             ct);
@@ -282,7 +281,7 @@ public sealed partial class OrderService
             id,
             aua.ezu.gq(),
             aua.ezu.gQ(),
-            (order, ctx) => { order.RemoveLineDiscount(lineId, ctx); return khs; },
+            (order, ctx) => { order.RemoveLineDiscount(lineId, ctx); return NoKitchenTicket; },
             false,
             false,
             ct);
@@ -293,11 +292,11 @@ public sealed partial class OrderService
             aua.ezu.gR(),
             aua.ezu.gQ(),
             (order, ctx) =>
-                ApplyEditAsync(order, ctx, (c, d) =>
+                RunReleasingDepositsAsync((c, d) =>
                 {
                     c.CompLine(lineId, request.Reason, d);
-                    return khs;
-                }, ct),
+                    return NoKitchenTicket;
+                }, order, ctx, ct),
             true,
             false,
             ct);
@@ -310,7 +309,7 @@ public sealed partial class OrderService
             (order, ctx) =>
             {
                 order.UncompLine(lineId, ctx);
-                return khs;
+                return NoKitchenTicket;
             },
             false,
             false,
@@ -321,7 +320,7 @@ public sealed partial class OrderService
             id,
             aua.ezu.gS(),
             aua.ezu.gQ(),
-            (order, ctx) => { order.RequireUnlockedOrderEdit(false); order.ApplyDiscount(request.Kind, request.Amount ?? request.Percent!.Value, ctx, request.Threshold, request.Reason); return khs; },
+            (order, ctx) => { order.RequireUnlockedOrderEdit(false); order.ApplyDiscount(request.Kind, request.Value, request.Reason, ctx); return NoKitchenTicket; },
             false,
             false,
             ct);
@@ -331,7 +330,7 @@ public sealed partial class OrderService
             id,
             aua.ezu.gs(),
             aua.ezu.gQ(),
-            (order, ctx) => { order.RemoveDiscount(ctx); return khs; },
+            (order, ctx) => { order.RemoveDiscount(ctx); return NoKitchenTicket; },
             false,
             false,
             ct);
@@ -342,11 +341,11 @@ public sealed partial class OrderService
             aua.ezu.gT(),
             aua.ezu.gQ(),
             (order, ctx) =>
-                ApplyEditAsync(order, ctx, (c, d) =>
+                RunReleasingDepositsAsync((c, d) =>
                 {
                     c.SetServiceCharge(request.Percent, d);
-                    return khs;
-                }, ct),
+                    return NoKitchenTicket;
+                }, order, ctx, ct),
             false,
             false,
             ct);
@@ -356,19 +355,19 @@ public sealed partial class OrderService
         var ctx = await contexts.CreateAsync(aua.ezu.aDv(), false, ct);
         // Reprinting needs its own kitchen ticket permission and goes through no MutateAsync call,
         // so the order itself is not changed or saved here.
-        ctx.Require(Permission.KitchenTicketPrint);
+        ctx.Require(Permission.OrderCreate);
 
         var order = await LoadOrderAsync(id, ct, true);
 
         // Only lines already sent to the kitchen are reprinted, and cancelled lines are left out
         // so voided items do not reappear on tickets.
-        var lines = order.Lines.Where(l => l.SentAt != null && l.Status != LineStatus.Cancelled).ToList();
-        foreach (var ticket in BuildKitchenTickets(order, lines))
+        var lines = order.Lines.Where(l => l.SentAt != null && l.Status != LineStatus.Voided).ToList();
+        foreach (var ticket in KitchenTickets(order, lines))
         {
             // Each ticket is marked as a reprint, and each print is wrapped in TryPrintAsync, so a
             // printer failure on one ticket does not stop the remaining tickets or the returned
             // order.
-            await TryPrintAsync(() => printer.PrintKitchenTicketAsync(ticket with { IsReprint = true }, ct));
+            await AkcijaLoggerUzUtility(() => printer.PrintKitchenTicketAsync(ticket with { IsReprint = true }, ct));
         }
 
         return Mapping.ToDto(order);

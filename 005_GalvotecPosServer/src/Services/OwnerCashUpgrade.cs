@@ -28,9 +28,9 @@ public static class OwnerCashUpgrade
             // Permissions is filtered in memory after loading, so no role gets ManageCashRegisters
             // twice.
             var targets=(await db.Roles.Where(r=>r.IsSystem).ToListAsync(ct))
-                .Where(r=>!r.Permissions.Contains(Permission.ManageCashRegisters)).ToList();
+                .Where(r=>!r.Permissions.Contains(Permission.OwnerCash)).ToList();
             foreach(var r in targets){r.SetPermissions(r.Permissions.Append(
-                Permission.ManageCashRegisters).ToList());}
+                Permission.OwnerCash).ToList());}
             db.IntegrationSettings.Add(new IntegrationSetting(PermissionGrantedKey,
                 JsonSerializer.Serialize(new{at=now,roles=targets.Select(x=>x.Name).ToList()}),
                 now,SibSync.ConfigSyncId));

@@ -1,6 +1,5 @@
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Core.Fiscal;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Fiscal;
@@ -20,7 +19,7 @@ public sealed partial class ReportService
     public async Task<IReadOnlyList<BusinessDayDto>> GetDaysAsync(
         DateOnly? since, int take, CancellationToken ct)
     {
-        var query = this.db.BusinessDays.AsNoTracking();
+        var query = this._db.BusinessDays.AsNoTracking();
         if (since.HasValue)
         {
             // The date is copied to a local so the query captures a plain value rather than the
@@ -42,7 +41,7 @@ public sealed partial class ReportService
     public async Task<IReadOnlyList<FiscalReportDto>> GetFiscalReportsAsync(
         DateOnly? since, int take, CancellationToken ct)
     {
-        var query = this.db.FiscalReports.AsNoTracking();
+        var query = this._db.FiscalReports.AsNoTracking();
         if (since.HasValue)
         {
             // The lower bound starts one day before since, at local midnight, so reports taken
@@ -58,15 +57,15 @@ public sealed partial class ReportService
             .ToListAsync(ct))
             .Select(r =>
             {
-                var fiscal = DeserializeFiscal(r.ReportJson);
+                var fiscal = Deserialize(r.ReportJson);
                 var isZ = r.IsZReport;
                 var zNo = r.ZNo;
                 // Only Ingenico reports get ZeroBasedSequence.VendorPrefix; for every other vendor
                 // the built number is just FIS plus the Z number.
-                var vendor = r.Vendor == FiscalVendor.Ingenico ? ZeroBasedSequence.VendorPrefix : string.Empty;
+                var vendor = r.Vendor == nameof(Galvotec.Pos.Fiscal.Models.FiscalVendor.Ingenico) ? ZeroBasedSequence.VendorPrefix : string.Empty;
                 // D8 pads the Z number to eight digits, so 42 becomes FIS00000042.
                 var ekuNo = vendor + $"FIS{r.ZNo:D8}";
-                return ToFisconomyReport(fiscal, isZ, zNo, ekuNo, r.EkuNo, r.TakenAt);
+                return ToDto(fiscal, isZ, zNo, ekuNo, r.EkuNo, r.TakenAt);
             })
             .ToList();
     }
@@ -77,10 +76,10 @@ public sealed partial class ReportService
     public async Task<(DateOnly BusinessDate, string Label, Guid OrderId)?> FindStaleOpenOrderAsync(
         DateOnly today, CancellationToken ct)
     {
-        var includeTrial = this.licenseState.Current.IsTrial;
-        var order = await this.db.Orders.AsNoTracking()
+        var includeTrial = this._license.Current.IsTrial;
+        var order = await this._db.Orders.AsNoTracking()
             .Where(o => o.BusinessDate < today
-                && (o.Status == OrderStatus.Open || o.Status == OrderStatus.InProgress)
+                && (o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid)
                 && (includeTrial || !o.IsTrialSale))
             .OrderBy(o => o.BusinessDate)
             .ThenBy(o => o.OpenedAt)

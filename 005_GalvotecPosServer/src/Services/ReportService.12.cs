@@ -13,7 +13,7 @@ namespace Galvotec.Pos.Server.Services;
 /// </summary>
 public sealed partial class ReportService
 {
-    public async Task<ProductSalesReportDto> ProductSalesAsync(ProductSalesReportQueryDto query, CancellationToken ct)
+    public async Task<ProductSalesReportDto> ProductSalesAsync(ProductSalesQuery query, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(query);
         if (!query.IsExtended)
@@ -21,14 +21,14 @@ public sealed partial class ReportService
 
         // Dates are clamped before any query so the order lines and the fiscal returns below are
         // both read over the same range, at most 365 days.
-        var (f, t) = await ClampRangeAsync(query.From, query.To, 365, ct);
+        var (f, t) = await ResolveRangeAsync(query.To, query.From, 365, ct);
         var includeTrial = _license.Current.IsTrial;
 
         var q = _db.OrderLines.AsNoTracking()
             .Join(_db.Orders.AsNoTracking(), l => l.OrderId, o => o.Id, (l, o) => new { l, o })
             .Where(x => x.o.BusinessDate >= f && x.o.BusinessDate <= t
                         && (includeTrial || !x.o.IsTrialSale)
-                        && (x.o.Status == OrderStatus.Paid || (x.o.Status == OrderStatus.Cancelled && x.o.MergedIntoOrderId == null)))
+                        && (x.o.Status == OrderStatus.Closed || (x.o.Status == OrderStatus.Cancelled && x.o.MergedIntoOrderId == null)))
             .Select(x => new { Line = x.l, Order = x.o });
 
         if (query.CategoryId is { } cat)
@@ -61,8 +61,8 @@ public sealed partial class ReportService
             x.Line.ProductName,
             x.Order.BusinessDate,
             x.Line.IsComplimentary,
-            Voided = x.Line.Status == OrderLineStatus.Voided,
-            Sold = x.Order.Status == OrderStatus.Paid,
+            Voided = x.Line.Status == LineStatus.Voided,
+            Sold = x.Order.Status == OrderStatus.Closed,
         })
         .Select(g => new
         {
@@ -139,7 +139,7 @@ public sealed partial class ReportService
                 if (query.UserId is { } uid2 && o.WaiterUserId != uid2) continue;
                 if (query.OrderType is { } ot3 && (int)o.Type != (int)ot3) continue;
                 if (_areaTableIds is not null && (o.TableId is null || !_areaTableIds.Contains(o.TableId.Value))) continue;
-                var ordAdj = BuildReturnAdjustment(r, o);
+                var ordAdj = ToReportReturn(r, o);
                 foreach (var l in ordAdj.Lines)
                 {
                     var productCategoryIn = productCategory.TryGetValue(l.ProductId, out var cc) ? cc : (Guid?)null;

@@ -15,7 +15,7 @@ public sealed partial class ReportService
 {
     public async Task<(DateOnly From, DateOnly To)> ResolveRangeAsync(DateOnly? to, DateOnly? from, int maxDayDiff, CancellationToken ct)
     {
-        var bd = await _businessDay.GetBusinessDateAsync(_db, ct);
+        var bd = await _clock.GetBusinessDateAsync(_db, ct);
         var end = to ?? bd;              // boş gelirse iş günü
         var start = from ?? end;         // boş gelirse aynı gün
         // start > end veya aralık > maxDayDiff → DomainException.
@@ -33,7 +33,7 @@ public sealed partial class ReportService
             return Array.Empty<ReportReturn>();
 
         var ids = returns.Select(r => r.OrderId).Distinct().ToList();
-        var includeTrial = _lic.Current.IsTrial;   // trial değilse trial satışları dahil olmasın
+        var includeTrial = _license.Current.IsTrial;   // trial değilse trial satışları dahil olmasın
         var orders = await _db.Orders.AsNoTracking()
             .Include(o => o.Lines)
             .Include(o => o.Payments)
@@ -49,9 +49,9 @@ public sealed partial class ReportService
 
     public async Task<BusinessDayDto> PrintEndOfDayAsync(PrintEndOfDayRequest request, CancellationToken ct)
     {
-        var ctxOp = await _opCtx.CreateAsync(SystemUser.Id, false, ct);
-        if (!ctxOp.Has(Permission.ViewReports) && !ctxOp.Has(Permission.PrintReports))
-            throw new PermissionDeniedException(Permission.PrintReports);
+        var ctxOp = await _contexts.CreateAsync(SystemUser.Id, false, ct);
+        if (!ctxOp.Has(Permission.ViewReports) && !ctxOp.Has(Permission.ViewReports))
+            throw new PermissionDeniedException(Permission.ViewReports);
 
         var query = _db.BusinessDays.AsNoTracking();
         var target = request.BusinessDate is { } targetDate
@@ -64,7 +64,7 @@ public sealed partial class ReportService
         // Saklanmış rapordan kopya — tarih aralığı yok.
         var report = JsonSerializer.Deserialize<EndOfDayReportDto>(target.ReportJson, PosJson.Options);
 
-        await _print.PrintEndOfDayAsync(report, target.FiscalZReportNo, target.ClosedByName, target.ClosedAt, ct);
+        await _printer.PrintEndOfDayAsync(report, target.FiscalZReportNo, target.ClosedByName, target.ClosedAt, ct);
         _logger.LogInformation("Gün sonu raporu yeniden yazdırıldı: {BusinessDate} ({UserName})", target.Date, ctxOp.UserName);
 
         return Mapping.ToDto(target);

@@ -8,7 +8,6 @@ using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Fiscal.Models;
-using Galvotec.Pos.Server.ConfigSecurity;
 using Galvotec.Pos.Server.Integration.Fiscal;
 using Microsoft.EntityFrameworkCore;
 using FiscalReportModel = Galvotec.Pos.Fiscal.Models.FiscalReport;
@@ -40,15 +39,15 @@ public sealed partial class ReportService
     /// needs settling, so it's excluded; a trial order is excluded unless this device is still in
     /// its trial (HANDOFF #6).</summary>
     private Task<int> PaidCheckCountAsync(DateOnly day, CancellationToken ct) =>
-        mcc.Orders.AsNoTracking()
+        _db.Orders.AsNoTracking()
             .CountAsync(o => o.BusinessDate == day
-                      && (o.Status == (int)OrderStatus.Open || o.Status == (int)OrderStatus.Suspended)
-                      && (mck.Current.IsTrial || !o.IsTrialSale), ct);
+                      && (o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid)
+                      && (_license.Current.IsTrial || !o.IsTrialSale), ct);
 
     /// <summary>Till registers holding an open session for <paramref name="day"/>.</summary>
     private Task<List<string>> OpenRegisterNamesAsync(DateOnly day, CancellationToken ct) =>
-        mcc.CashRegisterSessions.AsNoTracking()
-            .Where(s => s.BusinessDate == day && s.Status == (int)CashSessionStatus.Open)
+        _db.CashRegisterSessions.AsNoTracking()
+            .Where(s => s.BusinessDate == day && s.Status == CashSessionStatus.Open)
             .Select(s => s.RegisterName)
             .ToListAsync(ct);
 
@@ -63,12 +62,12 @@ public sealed partial class ReportService
         // The context is built for the device identity, not the calling user, because an X report
         // is a printer operation. The permission check below still runs against that device
         // context.
-        var ctx = await mcg.CreateAsync(ConfigSecurityCatalog.DeviceActor, allowDeviceOnly: false, ct: ct);
-        ctx.Require(Permission.FiscalReport);
+        var ctx = await _contexts.CreateAsync(ConfigSecurityCatalog.DeviceActor, false, ct);
+        ctx.Require(Permission.ViewReports);
 
         // WaitAsync only stops this caller waiting when ct is cancelled. The X run already started
         // keeps going on the printer side, so a cancelled request can still print a report.
-        var outcome = await mci.RunXAsync(ctx).WaitAsync(ct);
+        var outcome = await _reports.RunXAsync(ctx).WaitAsync(ct);
         // Busy and NotConfigured get their own messages so the client can tell "retry shortly"
         // apart from "set up the printer". Every other failure gets the generic message, with the
         // printer's detail passed as the second argument.
@@ -141,17 +140,17 @@ public sealed partial class ReportService
 
     /// <summary>Resolves a requested range, capped at <see cref="MaxRangeDays"/>.</summary>
     private Task<(DateOnly From, DateOnly To)> ResolveRangeAsync(
-        DateOnly? from, DateOnly? to, CancellationToken ct) => ResolveRangeAsync(from, to, MaxRangeDays, ct);
+        DateOnly? from, DateOnly? to, CancellationToken ct) => ResolveRangeAsync(to, from, MaxRangeDays, ct);
 
     /// <summary>Loads the orders of a business-date window with their lines and payments — the raw
     /// material every report reads. AsNoTracking, split queries (three entity families per order).</summary>
     private Task<List<Order>> LoadOrdersAsync(DateOnly from, DateOnly to, CancellationToken ct) =>
-        mcc.Orders.AsNoTracking()
+        _db.Orders.AsNoTracking()
             .Include(o => o.Lines)
             .Include(o => o.Payments)
             .Where(o => o.BusinessDate >= from && o.BusinessDate <= to
-                && (o.Status == (int)OrderStatus.Closed || o.Status == (int)OrderStatus.Paid)
-                && (mck.Current.IsTrial || !o.IsTrialSale))
+                && (o.Status == OrderStatus.Closed || o.Status == OrderStatus.Closed)
+                && (_license.Current.IsTrial || !o.IsTrialSale))
             .AsSplitQuery()
             .ToListAsync(ct);
 

@@ -15,9 +15,9 @@ public sealed partial class ReportService
 {
     private async Task<(EndOfDayReport Report, TrialSplit Trial)> BuildEndOfDayReportWithTrialsAsync(DateOnly day, CancellationToken ct)
     {
-        var settings = await _settings.GetAsync(_context, ct);
+        var settings = await _settings.GetAsync(_db, ct);
         // Two-read (days are small; consistent with S22): the day's Orders, then its CashRegisterSessions + CashMovements.
-        var orders = await _context.Orders
+        var orders = await _db.Orders
             .AsNoTracking()
             .Include(o => o.Lines).ThenInclude(l => l.Modifiers)
             .Include(o => o.Payments)
@@ -35,7 +35,7 @@ public sealed partial class ReportService
         if (trialOrders.Count > 0)
             orders = orders.Where(o => !o.IsTrialSale).ToList();
 
-        var sessions = await _context.CashRegisterSessions.AsNoTracking()
+        var sessions = await _db.CashRegisterSessions.AsNoTracking()
             .Include(s => s.Movements)
             .Where(s => s.BusinessDate == day)
             .ToListAsync(ct);
@@ -46,13 +46,13 @@ public sealed partial class ReportService
         foreach (var session in sessions.Where(s => s.Status == CashSessionStatus.Open))
             cashSales[session.Id] = await _cash.CashSalesAsync(session.Id, ct);
 
-        var topUps = await _context.LoyaltyCounterTopUps
+        var topUps = await _db.LoyaltyCounterTopUps
             .AsNoTracking()
             .Where(t => t.BusinessDate == day)
             .ToListAsync(ct);
 
         // Same day as start and end, so returns cover exactly this business day.
-        var returns = await Returns(day, day, ct);
+        var returns = await LoadReturnsAsync(day, day, ct);
 
         // The trial count and total come from the removed orders, so they never appear in the
         // report's own totals.

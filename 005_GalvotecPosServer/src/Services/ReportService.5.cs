@@ -3,14 +3,12 @@ using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Reporting;
-using Galvotec.Pos.Core.Sales;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.SignalR;
 using Galvotec.Pos.Delivery;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Licensing;
@@ -20,6 +18,8 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Serilog;
+
+using Galvotec.Pos.Core.Security;
 
 namespace Galvotec.Pos.Server.Services;
 
@@ -36,11 +36,39 @@ public sealed partial class ReportService
     /// в одной транзакции закрывает открытые смены этих дней и сохраняет итоги дней. Токен
     /// <paramref name="preZ"/> действует только до снятия Z-отчёта.
     /// </summary>
-    public async Task<CloseAllDaysResultDto> CloseAllDaysAsync(CloseAllDaysRequest request, OperationContext ctx,
-        CancellationToken ct, bool automatic = false, CancellationToken preZ = default)
+    /// <summary>The days up to <paramref name="upTo"/> that took sales or held a till session and have
+    /// no closing yet, and the closed days that changed after their closing.</summary>
+    private async Task<List<DateOnly>> BusinessDaysToCloseAsync(DateOnly upTo, CancellationToken ct)
     {
-        _licensing.RequireCapability(c => c.CanCloseDay);
-        var today = await _dates.GetBusinessDateAsync(_db, preZ);
+        var includeTrial = _license.Current.IsTrial;
+        var closed = _db.BusinessDays.Select(d => d.Date);
+        var orderDays = await _db.Orders.AsNoTracking()
+            .Where(o => o.BusinessDate <= upTo && (includeTrial || !o.IsTrialSale) && !closed.Contains(o.BusinessDate))
+            .Select(o => o.BusinessDate).Distinct().ToListAsync(ct);
+        var sessionDays = await _db.CashRegisterSessions.AsNoTracking()
+            .Where(s => s.BusinessDate <= upTo && !closed.Contains(s.BusinessDate))
+            .Select(s => s.BusinessDate).Distinct().ToListAsync(ct);
+        var changed = await BusinessDayQueries.DaysChangedAfterClose(_db, includeTrial, upTo).ToListAsync(ct);
+        return orderDays.Union(sessionDays).Union(changed).ToList();
+    }
+
+    /// <summary>The pre-orders of reservations that arrived on the day but were not moved to an order.</summary>
+    private async Task<IReadOnlyList<UntransferredPreOrderDto>> UntransferredPreOrdersAsync(DateOnly day, CancellationToken ct)
+    {
+        var dateAt = await _clock.BusinessDateAtAsync(_db, ct);
+        var arrived = (await _db.Reservations.AsNoTracking()
+                .Where(r => r.Status == Galvotec.Pos.Core.Floor.ReservationStatus.Arrived && r.ArrivedAt != null)
+                .ToListAsync(ct))
+            .Where(r => dateAt(r.ArrivedAt!.Value) == day)
+            .ToList();
+        return await Galvotec.Pos.Server.Reports.ClosingReconciliationDaoHelpers.QueryUntransferredPreOrdersAsync(_db, arrived, ct);
+    }
+
+    public async Task<CloseAllDaysResultDto> CloseAllDaysAsync(CloseAllDaysRequest request, bool automatic, OpContext ctx,
+        CancellationToken ct, CancellationToken preZ)
+    {
+        _license.RequireCapability(c => c.CanCloseDay, "Gün sonu");
+        var today = await _clock.GetBusinessDateAsync(_db, preZ);
 
         var days = await BusinessDaysToCloseAsync(automatic ? today.AddDays(-1) : today, preZ);
         // A manual close always includes today, even with no open sessions, unless today already
@@ -62,7 +90,7 @@ public sealed partial class ReportService
         {
             // The probe runs for every day before any Z-report or write, so one day with open
             // orders or unresolved top-ups aborts the whole close with nothing changed.
-            var (probe, _) = await BuildWithTrialAsync(day, preZ);
+            var (probe, _) = await BuildEndOfDayReportWithTrialsAsync(day, preZ);
             if (probe.OpenOrderCount > 0)
                 throw new DomainException(Msg.CloseDayHasOpenOrders, probe.OpenOrderCount);
             var probeTopUps = probe.CounterTopUps;
@@ -73,16 +101,16 @@ public sealed partial class ReportService
         // Дни, по которым нужен Z-отчёт.
         var fiscalDays = new List<DateOnly>();
         foreach (var day in days)
-            if (await HasUnsyncedFiscalDayAsync(day, preZ))
+            if (await HasClosingEventAsync(day, preZ))
                 fiscalDays.Add(day);
 
         string? zDocNo = null;
         string? bankEodWarning = null; // передача в банк состоялась, но с предупреждением — напомнить
         // In trial mode no Z-report is taken and zDocNo stays null, yet the days are still closed.
-        if (fiscalDays.Count > 0 && !_licensing.Current.IsTrial)
+        if (fiscalDays.Count > 0 && !_license.Current.IsTrial)
         {
             // Z-отчёт, снятый после последнего чека этих дней, повторно не снимается.
-            var lastReceiptAt = await LastSaleReceiptAtAsync(fiscalDays, preZ) ?? DateTimeOffset.MinValue;
+            var lastReceiptAt = await GetLastFiscalActivityAsync(fiscalDays, preZ) ?? DateTimeOffset.MinValue;
             // A Z-report taken after the last sale receipt of these days already covers them; with
             // no receipts the bound is MinValue, so any Z-report for these days counts.
             var existingZ = await _db.FiscalReports.AsNoTracking()
@@ -91,7 +119,7 @@ public sealed partial class ReportService
             if (existingZ is not null)
                 zDocNo = (_fiscal.IsSimulator ? Msg.SimulatorPrefix : "")
                     + Msg.CloseDayAlreadyRecordedAsZReport(existingZ.ZNo);
-            else if (!_licensing.FiscalLinkClosed)
+            else if (!_license.FiscalLinkClosed)
             {
                 // One Z-report covers all fiscal days; it is taken for the latest of them, and
                 // every day in fiscalDays is later stamped with the same document number.
@@ -106,16 +134,16 @@ public sealed partial class ReportService
                     {
                         // Only non-cancellation failures are swallowed; cancelling preZ still
                         // aborts the close here.
-                        await _reconciliation.RunAsync(FiscalReconciliationTrigger.EndOfDay, ctx.UserId, ctx.UserName, preZ, lastFiscalDay);
+                        await _reconciliation.RunAsync(Galvotec.Pos.Contracts.Fiscal.FiscalReconciliationTrigger.EndOfDay, ctx.UserId, ctx.UserName, preZ, lastFiscalDay);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        _log.LogWarning(ex, "Внеплановая сверка перед Z-отчетом завершилась ошибкой");
+                        _logger.LogWarning(ex, "Внеплановая сверка перед Z-отчетом завершилась ошибкой");
                     }
                 }
                 // The Z-report uses ct, not preZ, so cancelling preZ no longer interrupts it;
                 // WaitAsync stops only the wait, and the fiscal call itself keeps running.
-                var z = await _fiscalDay.RunZAsync(lastFiscalDay, ctx).WaitAsync(ct);
+                var z = await _reports.RunZAsync(lastFiscalDay, ctx).WaitAsync(ct);
                 if (!z.Success)
                     throw new DomainException(z.Kind switch
                     {
@@ -145,7 +173,7 @@ public sealed partial class ReportService
                     .Where(s => s.Status == CashSessionStatus.Open && days.Contains(s.BusinessDate)).ToListAsync(ct);
                 foreach (var session in openSessions)
                 {
-                    var cash = await _cashSales.CashSalesAsync(session.Id, ct);
+                    var cash = await _cash.CashSalesAsync(session.Id, ct);
                     // An automatic close never uses the request counts; every session then closes
                     // on its computed balance.
                     if (!automatic && session.Id == request.SessionId)
@@ -153,8 +181,8 @@ public sealed partial class ReportService
                         // Смена кассира закрывается с его пересчётом.
                         session.Close(cash, request.Counts?.Select(c => new CashCount(c.Denomination, c.Count)).ToList(),
                             request.CountedTotal, request.Note, ctx);
-                        _cashSales.RecordLeftInDrawer(session, request.LeftInDrawer, ctx);
-                        current = session.ToDto();
+                        _cash.RecordLeftInDrawer(session, request.LeftInDrawer, ctx);
+                        current = session.ToDto(null, true);
                     }
                     else
                     {
@@ -172,15 +200,15 @@ public sealed partial class ReportService
 
                 foreach (var d in days)
                 {
-                    var (report, trial) = await BuildWithTrialAsync(d, ct);
-                    var reportDto = BuildTrialInvoice(report.ToDto(true), trial) with
+                    var (report, trial) = await BuildEndOfDayReportWithTrialsAsync(d, ct);
+                    var reportDto = WithTrial(report.ToDto(true), trial) with
                     {
                         UntransferredPreOrders = await UntransferredPreOrdersAsync(d, ct),
                         DismissedPreOrders = await DismissedPreOrdersAsync(d, ct),
-                        FiscalCancellations = await CancellationsForAsync(d, ct),
+                        FiscalCancellations = await GetFiscalCancellationsAsync(d, ct),
                         FiscalReconciliation = _reconciliation is not null ? await _reconciliation.LatestAsync(d, ct) : null,
-                        PartialReturnSummary = await PartialReturnSummaryAsync(d, ct),
-                        PartialReturns = await PartialReturnsForAsync(d, ct),
+                        PartialReturnSummary = await GetFiscalReturnSummaryAsync(d, ct),
+                        PartialReturns = await GetFiscalReturnsAsync(d, ct),
                     };
                     var reportJson = JsonSerializer.Serialize(reportDto, PosJson.Options);
                     // Days without unsynced fiscal data keep a null Z number even when a Z-report
@@ -194,7 +222,7 @@ public sealed partial class ReportService
                         // A day that is already stored is overwritten, and the re-close is written
                         // as a security event with the user, Z number and trigger.
                         existing.Reclose(report, reportJson, fiscal, ctx);
-                        _db.AddSecurityEvent(Galvotec.Pos.Core.Sales.SecurityEventCategory.CashClose, SecurityEventTypes.ReCloseDay,
+                        _db.AddSecurityEvent(SecurityEventKinds.CashClose, SecurityEventTypes.ReCloseDay,
                             d.ToString("dd.MM.yyyy"), new { User = ctx.UserName, Fiscal = fiscal, Automatic = automatic });
                         stamped = existing;
                     }
@@ -207,10 +235,10 @@ public sealed partial class ReportService
 
         // These notifications and the backup run only after commit, so they never report days that
         // were rolled back.
-        _dates.InvalidateClosedDays();
-        foreach (var (day, _) in closedDays) _closedDays?.DayClosed(day.Date);
-        _sync?.Request(BackupKind.CashRegisterClose);
-        _log.LogInformation("Конец дня: закрыт(ы) {Count} предстоящих день(ей), {Trigger}. Кассир: {User}. Fiscal Z: {Fiscal}. Дней с продажами: {Days}.",
+        _clock.InvalidateClosedDays();
+        foreach (var (day, _) in closedDays) _branchSync?.DayClosed(day.Date);
+        _backupTrigger?.Request(BackupKind.EndOfDay);
+        _logger.LogInformation("Конец дня: закрыт(ы) {Count} предстоящих день(ей), {Trigger}. Кассир: {User}. Fiscal Z: {Fiscal}. Дней с продажами: {Days}.",
             days.Count, automatic ? "авто 23:55" : "вручную", ctx.UserName, zDocNo ?? "—", closedCount);
 
         if (!automatic) // При ручном закрытии итоги печатаются
@@ -218,11 +246,11 @@ public sealed partial class ReportService
             {
                 // A print failure is only logged; the days stay closed and the result is still
                 // returned.
-                try { await _dayReport.PrintEndOfDayAsync(invoice, day.FiscalZReportNo, ctx.UserName, ctx.Now, ct); }
-                catch (Exception ex) { _log.LogWarning(ex, "Конец дня: трансакции не распечатаны — только повторного закрытия дня"); }
+                try { await _printer.PrintEndOfDayAsync(invoice, day.FiscalZReportNo, ctx.UserName, ctx.Now, ct); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Конец дня: трансакции не распечатаны — только повторного закрытия дня"); }
             }
 
-        return new CloseAllDaysResultDto(closedDays.Select(x => new BusinessDayDto(x.Day.Date, x.Report, x.Day.ClosedAt, x.Day.ClosedBy, x.Day.FiscalZReportNo)).ToList(),
+        return new CloseAllDaysResultDto(closedDays.Select(x => x.Day.ToDto()).ToList(),
             zDocNo, current, closedCount, bankEodWarning);
     }
 }

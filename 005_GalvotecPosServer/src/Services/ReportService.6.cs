@@ -1,6 +1,5 @@
 using Galvotec.Pos.Core;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Operations;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Core.Security;
@@ -20,23 +19,23 @@ public sealed partial class ReportService
     {
         // The context is built with required: false, so callers without a full grant still get
         // through here and are filtered by the check below.
-        OpContext ctx = await _ctx.CreateAsync(PinEndpoint.EzanCloseOutTrigger, required: false, ct);
-        bool isFullManager = ctx.Has(Permission.EzanCloseOut)
-                             || ctx.Has(Permission.Manage)
-                             || ctx.Has(Permission.ManagerOverride);
+        OpContext ctx = await _contexts.CreateAsync(PinEndpoint.EzanCloseOutTrigger, false, ct);
+        bool isFullManager = ctx.Has(Permission.CloseShift)
+                             || ctx.Has(Permission.ManageSettings)
+                             || ctx.Has(Permission.ManageSettings);
         // Callers who need approval for EzanCloseOut may still read the status, but only full
         // managers get a proposed opening cash.
-        if (!isFullManager && !ctx.ApprovalRequiredFor.Contains(Permission.EzanCloseOut))
-            throw new PermissionDeniedException(Permission.EzanCloseOut);
+        if (!isFullManager && !ctx.ApprovalRequiredFor.Contains(Permission.CloseShift))
+            throw new PermissionDeniedException(Permission.CloseShift);
 
-        var today = await _businessDay.GetBusinessDateAsync(_db, ct);
-        DateOnly? unclosed = await FindUnclosedDayBeforeAsync(today, ct);
+        var today = await _clock.GetBusinessDateAsync(_db, ct);
+        DateOnly? unclosed = await GetEarliestUnclosedDayAsync(today, ct);
         // An earlier day left open takes priority over today, so counts and unapproved orders
         // refer to that day.
         var openDay = unclosed ?? today;
         bool isRetroactive = false;
 
-        var daysWithData = await CollectDaysWithDataAsync(today, ct);
+        var daysWithData = unclosed is { } pendingDay ? new List<DateOnly> { pendingDay } : new List<DateOnly>();
         // Today is always checked for pending work, even when no data has been collected for it
         // yet.
         if (!daysWithData.Contains(today)) daysWithData.Add(today);
@@ -44,23 +43,23 @@ public sealed partial class ReportService
         {
             // One pending day is enough to mark the status retroactive, so the loop stops at the
             // first match.
-            if (await HasPendingAsync(d, ct))
+            if (await HasClosingEventAsync(d, ct))
             {
                 isRetroactive = true;
                 break;
             }
         }
 
-        int orderCount = await CountOrdersAsync(openDay, ct);
-        var unapprovedOrderIds = await GetUnapprovedOrderIdsAsync(openDay, ct);
+        int orderCount = await PaidCheckCountAsync(openDay, ct);
+        var unapprovedOrderIds = await OpenRegisterNamesAsync(openDay, ct);
 
         decimal? proposedOpeningCash = null;
         if (isFullManager)
         {
-            proposedOpeningCash = await _cashCarryOver.CarryOverCashAsync(ct);
+            proposedOpeningCash = await _cash.CarryOverCashAsync(ct);
         }
 
-        var lastAutoClose = await GetLastAutoCloseResultAsync(ct);
+        var lastAutoClose = await TryReadAutoCloseAsync(ct);
         // This uses today, not openDay, and yields null when no order has closed.
         DateTimeOffset? lastOrderClosedAt = await _db.Orders.AsNoTracking()
             .Where(o => o.BusinessDate == today && o.ClosedAt != null)

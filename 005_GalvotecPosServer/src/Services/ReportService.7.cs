@@ -14,27 +14,27 @@ public sealed partial class ReportService
     /// while the installation itself is in trial.</summary>
     private async Task<DateOnly?> GetEarliestUnclosedDayAsync(DateOnly day, CancellationToken ct)
     {
-        bool includeTrial = this.mck.Current.IsTrial;
+        bool includeTrial = this._license.Current.IsTrial;
         // Kept as an IQueryable so the Contains below is translated into the database query
         // instead of loading every closed date.
-        IQueryable<DateOnly> closedDays = this.mcc.BusinessDays
+        IQueryable<DateOnly> closedDays = this._db.BusinessDays
             .Select(d => d.Date);
-        DateOnly? orderDay = await this.mcc.Orders
+        DateOnly? orderDay = await this._db.Orders
             .AsNoTracking()
             .Where(o => o.BusinessDate < day && (includeTrial || !o.IsTrialSale) && !closedDays.Contains(o.BusinessDate))
             .OrderBy(o => o.BusinessDate)
             .Select(o => (DateOnly?)o.BusinessDate)
             .FirstOrDefaultAsync(ct);
         // Only closed sessions count; open ones do not mark a day as needing closure.
-        DateOnly? sessionDay = await this.mcc.CashRegisterSessions
+        DateOnly? sessionDay = await this._db.CashRegisterSessions
             .AsNoTracking()
-            .Where(s => s.BusinessDate < day && s.Status == CashRegisterSessionStatus.Closed && !closedDays.Contains(s.BusinessDate))
+            .Where(s => s.BusinessDate < day && s.Status == CashSessionStatus.Closed && !closedDays.Contains(s.BusinessDate))
             .OrderBy(s => s.BusinessDate)
             .Select(s => (DateOnly?)s.BusinessDate)
             .FirstOrDefaultAsync(ct);
         // A is given the day before, so its dates also stay strictly before day, like the order
         // and session filters.
-        DateOnly? order = await this.A(day.AddDays(-1))
+        DateOnly? order = await BusinessDayQueries.DaysChangedAfterClose(this._db, includeTrial, day.AddDays(-1))
             .OrderBy(d => d)
             .Select(d => (DateOnly?)d)
             .FirstOrDefaultAsync(ct);
@@ -49,12 +49,12 @@ public sealed partial class ReportService
     /// survives for the full retention period).</summary>
     private async Task<IReadOnlyList<FiscalCancellationDto>?> GetFiscalCancellationsAsync(DateOnly day, CancellationToken ct)
     {
-        List<FiscalCancellation> rows = await this.mcc.FiscalCancellations
+        List<FiscalCancellation> rows = await this._db.FiscalCancellations
             .AsNoTracking()
             .Where(c => c.BusinessDate == day)
             .OrderBy(c => c.At)
             .ToListAsync(ct);
         // An empty day returns null rather than an empty list.
-        return rows.Count == 0 ? null : rows.Select(OrderService.A).ToList();
+        return rows.Count == 0 ? null : rows.Select(OrderService.ToCancellationDto).ToList();
     }
 }

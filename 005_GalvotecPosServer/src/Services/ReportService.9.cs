@@ -16,13 +16,13 @@ public sealed partial class ReportService
         // A day counts as finalized only when it has a business day row and no pending entry for
         // that date.
         return await _db.BusinessDays.AsNoTracking().AnyAsync(d => d.Date == day, ct)
-            && !await PendingDatesQuery(day).AnyAsync(d => d == day, ct);
+            && !await BusinessDayQueries.DaysChangedAfterClose(_db, _license.Current.IsTrial, day).AnyAsync(d => d == day, ct);
     }
 
     private async Task<bool> IsPastDayUnfinalizedAsync(DateOnly day, CancellationToken ct)
     {
         // The current business date and later days are never reported as past unfinalized.
-        return day < await _days.GetBusinessDateAsync(_db, ct)
+        return day < await _clock.GetBusinessDateAsync(_db, ct)
             && !await IsDayFinalizedAsync(day, ct);
     }
 

@@ -2,6 +2,7 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Core.Security;
+using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Data;
@@ -10,6 +11,8 @@ using Galvotec.Pos.Server.Integration.Fiscal;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Integration.Printing;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 
 namespace Galvotec.Pos.Server.Services;
@@ -115,13 +118,13 @@ public sealed partial class ReportService
     /// from today.
     /// </summary>
     public async Task<IReadOnlyList<DismissedPreOrderDto>> DismissedPreOrdersAsync(DateOnly day, CancellationToken ct) =>
-        await EndOfDayAccounting.DismissedPreOrdersAsync(_db, day, await _clock.BusinessDateAtAsync(_db, ct), ct);
+        await Galvotec.Pos.Server.Reports.ClosingReconciliationDaoHelpers.QueryDismissedPreOrdersAsync(_db, day, await _clock.BusinessDateAtAsync(_db, ct), ct);
 
     /// <summary>
     /// Returns the report without the trial split that BuildWithTrialAsync computes alongside it.
     /// </summary>
     public async Task<EndOfDayReport> BuildAsync(DateOnly day, CancellationToken ct)
-        => (await BuildWithTrialAsync(day, ct)).Item1;
+        => (await BuildEndOfDayReportWithTrialsAsync(day, ct)).Report;
 
     internal static ReportReturn ToReportReturn(FiscalReturn fiscalReturn, Order order)
     {
@@ -160,18 +163,44 @@ public sealed partial class ReportService
     {
         // Waits without a timeout, unlike CloseAllDaysAsync, so a manual close queues behind any
         // close in progress instead of failing fast.
-        await mca.WaitAsync(ct);
+        await _serialGate.WaitAsync(ct);
         try
         {
             return await CloseDayCoreAsync(request, ct);
         }
-        finally { mca.Release(); }
+        finally { _serialGate.Release(); }
     }
 
     /// <summary>
     /// Day-end close as one of its tolerated failure modes is reported: the day
     /// that could not be closed, and why—an optional hint appended.
     /// </summary>
+    /// <summary>Closes the open days up to today (the close-all path, without a cash count) and
+    /// returns the closing of the requested day, or of the latest day closed.</summary>
+    private async Task<BusinessDayDto> CloseDayCoreAsync(CloseDayRequest request, CancellationToken ct)
+    {
+        var ctx = await _contexts.CreateAsync("close-day", false, ct);
+        ctx.Require(Permission.CloseShift);
+        var result = await CloseAllDaysAsync(new CloseAllDaysRequest(), automatic: false, ctx, ct, ct);
+        return result.Days.FirstOrDefault(d => d.Date == request.BusinessDate) ?? result.Days[^1];
+    }
+
+    /// <summary>An automatic close that closed nothing, with the reason when one is known.</summary>
+    private AutoCloseResultDto Blocked(string? code = null, string? message = null)
+        => new(Array.Empty<DateOnly>(), 0, code, message, _clock.Now);
+
+    /// <summary>Keeps the result of an automatic close that closed days, for the day-close status.</summary>
+    private async Task NotifyAutoCloseAsync(AutoCloseResultDto result, string userName, CancellationToken ct)
+    {
+        var json = JsonSerializer.Serialize(result, PosJson.Options);
+        var row = await _db.IntegrationSettings.FirstOrDefaultAsync(s => s.Key == LastAutoCloseKey, ct);
+        if (row is null)
+            _db.IntegrationSettings.Add(new IntegrationSetting(LastAutoCloseKey, json, result.At, userName));
+        else
+            row.Set(json, result.At, userName);
+        await _db.SaveChangesAsync(ct);
+    }
+
     public static string UnreachableMessage(DateOnly pending, string? hint = null)
         =>
         $"{pending:dd.MM.yyyy} günü için gün sonu yapılamadı: fiscal matbaa cihazına ulaşılamıyor. Cihaz bağlantısı kurulduktan sonra gün sonu alın." + (hint is null ? "" : " " + hint);
@@ -186,7 +215,7 @@ public sealed partial class ReportService
         // A disabled feature leaves the day to be closed by hand.
         if (!AutoCloseEnabled) return;
         var today = await _clock.GetBusinessDateAsync(_db, ct);
-        var pending = await FindUnclosedDayBeforeAsync(today, ct);
+        var pending = await GetEarliestUnclosedDayAsync(today, ct);
         if (pending is null) return;
 
         if (_autoClose is null)
@@ -194,7 +223,7 @@ public sealed partial class ReportService
         else
         {
             var joined = await _autoClose.StartAndJoinAsync(
-                ctx.UserId, ctx.UserName, ctx.DeviceId, CloseJoinBudget, ct, interactive: false);
+                ctx.UserId, ctx.UserName, ctx.DeviceId, CloseJoinBudget, ct, ignoreSetting: false);
             // Only a retry-later outcome from the runner is turned into an error here; every other
             // outcome falls through to the re-check below, which decides whether opening is
             // refused.
@@ -206,19 +235,19 @@ public sealed partial class ReportService
         // closings, and a stale cache would report the same day as still pending.
         _clock.InvalidateClosedDays();
         today = await _clock.GetBusinessDateAsync(_db, ct);
-        pending = await FindUnclosedDayBeforeAsync(today, ct);
+        pending = await GetEarliestUnclosedDayAsync(today, ct);
         if (pending is null) return;
 
         // Captured before the open-order lookup so the final refusal names the day that is still
         // unclosed, not whatever the lookup touched.
         var still = pending.Value;
-        var open = await FindOpenPreviousDayOrderAsync(today, ct);
+        var open = await FindStaleOpenOrderAsync(today, ct);
         // An open order on an earlier day is the more useful refusal, so it wins over the generic
         // one and carries that order's date and table name.
         if (open is not null)
             throw DomainException.WithMessage(DomainErrorCodes.DayOpenBlockedByUnclosedDay,
-                PreviousDayOpenOrderMessage(open.Value.Date, open.Value.TableName),
-                open.Value.Date.ToDateTime(TimeOnly.MinValue));
+                PreviousDayOpenOrderMessage(open.Value.BusinessDate, open.Value.Label),
+                open.Value.BusinessDate.ToDateTime(TimeOnly.MinValue));
         throw new DomainException(DomainErrorCodes.DayOpenBlockedByUnclosedDay, still.ToDateTime(TimeOnly.MinValue));
     }
 
@@ -231,12 +260,12 @@ public sealed partial class ReportService
     {
         var now = _clock.Now;
         var today = await _clock.GetBusinessDateAsync(_db, ct);
-        var pending = await FindUnclosedDayBeforeAsync(today, ct);
+        var pending = await GetEarliestUnclosedDayAsync(today, ct);
         if (pending is null) return new AutoCloseResultDto(Array.Empty<DateOnly>(), 0, null, null, now);
 
         // An open order on an earlier day blocks the whole batch before the lock is taken; the
         // close never starts in that case.
-        if (await HasOpenPreviousDayOrderAsync(today, ct))
+        if (await FindStaleOpenOrderAsync(today, ct) is not null)
         {
             var manualName = DomainErrorCodes.DayOpenBlockedByOpenOrderMessage;
             var manualMsg =
@@ -249,11 +278,11 @@ public sealed partial class ReportService
         var ctx = new OpContext(
             userId,
             $"{userName} (Otomatik kapanış)",
-            [Permission.PaymentTaking, Permission.ManageProducts],
+            [Permission.TakePayment, Permission.ManageMenu],
             now,
             deviceId);
 
-        await mca.WaitAsync(ct);
+        await _serialGate.WaitAsync(ct);
         try
         {
             // The budget bounds only the whole close, not the caller's own shutdown
@@ -305,7 +334,7 @@ public sealed partial class ReportService
                 AutoCloseBudget.TotalSeconds, pending);
             return Blocked();
         }
-        finally { mca.Release(); }
+        finally { _serialGate.Release(); }
     }
 
     /// <summary>
@@ -320,7 +349,7 @@ public sealed partial class ReportService
         if (_autoClose is null)
             return await TryAutoCloseAsync(userId, userName, deviceId, ct);
         return await _autoClose.StartAndJoinAsync(userId, userName, deviceId,
-            CloseJoinBudget, ct, interactive: true)
+            CloseJoinBudget, ct, ignoreSetting: true)
             ?? new AutoCloseResultDto(Array.Empty<DateOnly>(), 0, null, null, _clock.Now);
     }
 
@@ -330,10 +359,10 @@ public sealed partial class ReportService
         // Permission is checked before taking the lock, so an unauthorized caller never waits on
         // it.
         var ctx = await _contexts.CreateAsync("close-all-days", false, ct);
-        ctx.Require(Permission.PaymentTaking);
+        ctx.Require(Permission.TakePayment);
         // Waits at most CloseJoinBudget for the lock; if a close holds it longer, the caller gets
         // retry-later instead of blocking.
-        if (!await mca.WaitAsync(CloseJoinBudget, ct))
+        if (!await _serialGate.WaitAsync(CloseJoinBudget, ct))
             throw new DomainException(DomainErrorCodes.AutoCloseRetryLater);
         try
         {
@@ -341,6 +370,6 @@ public sealed partial class ReportService
             // limit of its own.
             return await CloseAllDaysAsync(request, automatic: false, ctx, ct, ct);
         }
-        finally { mca.Release(); }
+        finally { _serialGate.Release(); }
     }
 }

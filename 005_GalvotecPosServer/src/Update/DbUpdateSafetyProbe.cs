@@ -57,11 +57,11 @@ public sealed class DbUpdateSafetyProbe : IUpdateSafetyProbe
 
         return new UpdateSafetySnapshot(
             OpenOrders: open,
-            OpenFiscalJobs: openFiscal,
-            FailedFiscalJobs: failedFiscal,
+            RunningFiscalJobs: openFiscal,
+            ActiveDeliveryOrders: failedFiscal,
             DayClosed: lastClosed is { } lc && lc >= today,
-            LastClosedLabel: $"{anyOrders}:{lastActivity?.UtcTicks}",
+            ActivityMarker: $"{anyOrders}:{lastActivity?.UtcTicks}",
             LastActivityAt: lastActivity,
-            BlockingDetail: oldest?.Text);
+            OldestOpenOrder: oldest?.Text);
     }
 }

@@ -42,13 +42,13 @@ public static class MaintenanceWindowPolicy
             // ignoring the time window.
             var blockers = snapshot.StartupBlockers(localNow, StartupQuietMinutes);
             return blockers.Count > 0
-                ? new WindowDecision(false, UpdateState.Blocked, blockers)
-                : new WindowDecision(true, UpdateState.Applying, Array.Empty<string>());
+                ? new WindowDecision(false, UpdateState.WaitingConditions, blockers)
+                : new WindowDecision(true, UpdateState.Installing, Array.Empty<string>());
         }
 
         var hard = snapshot.Blockers;
         if (hard.Count > 0)
-            return new WindowDecision(false, UpdateState.Blocked, hard);
+            return new WindowDecision(false, UpdateState.WaitingConditions, hard);
 
         // Without any recorded activity the quiet period counts as satisfied; negative settings
         // are clamped to zero.
@@ -61,17 +61,17 @@ public static class MaintenanceWindowPolicy
                        || installNow;
 
         if (eligible)
-            return new WindowDecision(true, UpdateState.Applying, Array.Empty<string>());
+            return new WindowDecision(true, UpdateState.Installing, Array.Empty<string>());
 
         // The quiet-period message is shown only when end-of-day is allowed, the day is closed and
         // the quiet time has not passed yet.
         if (!o.AllowAfterEndOfDay || !snapshot.DayClosed || quiet)
             return new WindowDecision(
-                false, UpdateState.WindowPending,
+                false, UpdateState.WaitingWindow,
                 new[] { $"Uygun pencere: {Describe(o)}" });
 
         return new WindowDecision(
-            false, UpdateState.WindowPending,
+            false, UpdateState.WaitingWindow,
             new[] { $"Gün sonu penceresi: son işlemden sonra {o.QuietMinutesAfterEndOfDay} dk sessizlik gerekli" });
     }
 

@@ -17,7 +17,7 @@ public sealed class ProcessClientProgramProbe : IClientProgramProbe
         {
             // Το όνομα της διεργασίας βγαίνει από το όνομα του EXE του component.
             Process[] processes = Process.GetProcessesByName(
-                Path.GetFileNameWithoutExtension(UpdatePaths.ComponentExe(DesktopBootstrapProtocol.Component)));
+                Path.GetFileNameWithoutExtension(UpdatePaths.ComponentExe(UpdateFormat.ComponentDesktop)));
             // Every Process returned holds an OS handle, so all of them are disposed whether or
             // not the count check succeeds.
             try

@@ -69,7 +69,7 @@ public sealed class UpdateCloudClient : IUpdateCloudClient
             updateLog,
             ct,
             r => r.Headers.TryAddWithoutValidation(
-                UpdateSigner.DateHeader, Sign(downloadPath)));
+                Galvotec.Pos.Licensing.Client.LicenseManager.DeviceRequestHeader, Sign(downloadPath)));
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public sealed class UpdateCloudClient : IUpdateCloudClient
         var request = new HttpRequestMessage(method, route.TrimStart('/') + (string.IsNullOrEmpty(query) ? "" : "?" + query));
         // The signature covers the bare route without the query string, so the query never enters
         // the signed value.
-        request.Headers.TryAddWithoutValidation(UpdateSigner.DateHeader, Sign(route));
+        request.Headers.TryAddWithoutValidation(Galvotec.Pos.Licensing.Client.LicenseManager.DeviceRequestHeader, Sign(route));
         return request;
     }
 

@@ -29,21 +29,21 @@ public static class UpdateEndpoints
                 // The endpoint already requires UpdateInstall, and the context check repeats it
                 // against the user the operation context resolves, so both gates must pass.
                 var ctx = await f.CreateAsync(aua.ezu.arm(), false, ct);
-                ctx.Require(Permission.UpdateInstall);
+                ctx.Require(Permission.ManageSettings);
                 // The deferral is recorded under the acting user's name, and the response is the
                 // status as it stands after the change.
                 c.Defer(r.Hours, ctx.UserName);
                 return await c.GetStatusAsync(ct);
-            }).RequirePermission(Permission.UpdateInstall).WithSummary(aua.ezu.dx());
+            }).RequirePermission(Permission.ManageSettings).WithSummary(aua.ezu.dx());
 
         g.MapPost(aua.ezu.dY(),
             static async (UpdateCoordinator c, OpContextFactory f, CancellationToken ct) =>
             {
                 var ctx = await f.CreateAsync(aua.ezu.arN(), false, ct);
-                ctx.Require(Permission.UpdateInstall);
+                ctx.Require(Permission.ManageSettings);
                 c.RequestInstallNow(ctx.UserName);
                 return await c.GetStatusAsync(ct);
-            }).RequirePermission(Permission.UpdateInstall).WithSummary(aua.ezu.dy());
+            }).RequirePermission(Permission.ManageSettings).WithSummary(aua.ezu.dy());
 
         g.MapPost(aua.ezu.dZ(),
             static async (UpdateCoordinator c, HttpContext http, CancellationToken ct) =>
@@ -72,19 +72,19 @@ public static class UpdateEndpoints
             static async (UpdateCoordinator c, OpContextFactory f, CancellationToken ct) =>
             {
                 var ctx = await f.CreateAsync(aua.ezu.arn(), false, ct);
-                ctx.Require(Permission.UpdateInstall);
+                ctx.Require(Permission.ManageSettings);
                 await c.CheckNowAsync(ctx.UserName, ct);
                 return await c.GetStatusAsync(ct);
-            }).RequirePermission(Permission.UpdateInstall).WithSummary(aua.ezu.Ea());
+            }).RequirePermission(Permission.ManageSettings).WithSummary(aua.ezu.Ea());
 
         g.MapPost(aua.ezu.EB(),
             static async (UpdateCoordinator c, OpContextFactory f, CancellationToken ct) =>
             {
                 var ctx = await f.CreateAsync(aua.ezu.arO(), false, ct);
-                ctx.Require(Permission.UpdateInstall);
+                ctx.Require(Permission.ManageSettings);
                 c.ScheduleTonight(ctx.UserName);
                 return await c.GetStatusAsync(ct);
-            }).RequirePermission(Permission.UpdateInstall).WithSummary(aua.ezu.Eb());
+            }).RequirePermission(Permission.ManageSettings).WithSummary(aua.ezu.Eb());
 
         g.MapGet(aua.ezu.EC(),
             static (string component, string current, UpdateCoordinator c) =>

@@ -116,6 +116,9 @@ public sealed class PromotionCoupon : Common.Entity
         IsActive = active;
     }
 
+    /// <summary>Kullanım sayacını bir artırır: siparişe bağlanan kod bir kullanım ayırır.</summary>
+    public void Use() => UsedCount++;
+
     /// <summary>Kullanım sayacını bir azaltır (sıfırın altına inmez).</summary>
     public void ReleaseUse()
     {

@@ -127,8 +127,8 @@ public static class ExecOpsPdfs
         b.Cards([
             new PdfCard(baa.gaz.ajr(), Num(d.PeakAvgOccupiedTables),
                 baa.gaz.ajS() + d.PeakOccupiedTables + baa.gaz.ajs() + d.TotalTables),
-            new PdfCard(baa.gaz.aFV(), Num(d.TotalTakeAway), baa.gaz.ajT()),
-            new PdfCard(baa.gaz.aEr(), Num(d.TotalDelivery), baa.gaz.ajT()),
+            new PdfCard(baa.gaz.aFV(), Int(d.TotalTakeAway), baa.gaz.ajT()),
+            new PdfCard(baa.gaz.aEr(), Int(d.TotalDelivery), baa.gaz.ajT()),
             new PdfCard(baa.gaz.ajt(), d.HasKitchenTiming ? baa.gaz.ajU() : baa.gaz.ajK(),
                 d.HasKitchenTiming ? null : baa.gaz.aju()),
         ], 4);

@@ -5,7 +5,7 @@ using Galvotec.Pos.Desktop.ViewModels.Reports;
 namespace Galvotec.Pos.Desktop.Domain.Pdf;
 
 /// <summary>Variantele PDF ale rapoartelor executive.</summary>
-public static class ExecReportPdfs
+public static partial class ExecReportPdfs
 {
     private static readonly CultureInfo Ro = CultureInfo.GetCultureInfo(baa.gaz.SN());
 
@@ -44,7 +44,7 @@ public static class ExecReportPdfs
                 : new PdfCard(baa.gaz.akJ(), baa.gaz.ajK(), baa.gaz.akj(), null));
         }
         cards.Add(new PdfCard(baa.gaz.akk(), M(cur.LossTotal, c), baa.gaz.akL(),
-            ReportPeriods.DeltaPercent(cur.LossTotal, prev?.LossTotal), Arrow: true));
+            ReportPeriods.DeltaPercent(cur.LossTotal, prev?.LossTotal), LowerIsBetter: true));
         cards.Add(new PdfCard(baa.gaz.akl(),
             cur.PeakHour is { } ph ? ph.ToString(baa.gaz.Zc()) + baa.gaz.akM() + ((ph + 1) % 24).ToString(baa.gaz.Zc()) + baa.gaz.ZD() : baa.gaz.ajK(),
             cur.PeakHour.HasValue ? M(cur.PeakHourSales, c) : null));
@@ -57,7 +57,7 @@ public static class ExecReportPdfs
             // An unknown severity is shown as Info rather than failing.
             b.Notes(d.Alerts.Select(a => new PdfNote(a.Text, a.Severity switch
             {
-                ExecAlertSeverity.Warn => PdfTone.Warn,
+                ExecAlertSeverity.Warning => PdfTone.Warn,
                 ExecAlertSeverity.Critical => PdfTone.Bad,
                 _ => PdfTone.Info
             })).ToList());
@@ -86,12 +86,12 @@ public static class ExecReportPdfs
         // The previous series is only added when it exists, and it is drawn dashed and faded so it
         // reads as the comparison line. The labels along the axis always come from the current
         // series, so the points are matched by position.
-        if (d.PreviousSeries is not null) series.Add(new(d.PreviousLabel ?? baa.gaz.yz(), d.PreviousSeries.Select(x => x.NetSales).ToList(), Dashed: true, Faded: true));
+        if (d.PreviousSeries is not null) series.Add(new(d.PreviousLabel ?? baa.gaz.yz(), d.PreviousSeries.Select(x => x.NetSales).ToList(), Dashed: true, Muted: true));
         b.LineChart(
             baa.gaz.akq() + ReportPeriods.GranularityName(d.EffectiveGranularity).ToLower(Ro) + baa.gaz.RP(),
             d.Series.Select(x => x.Label).ToList(),
             series,
-            v => M(v, c), chartHeightPx: 150);
+            v => M(v, c), height: 150);
 
         // Categorii.
         b.BarList(baa.gaz.akR(), d.Categories.Take(10).Select(x =>
@@ -210,8 +210,8 @@ public static class ExecReportPdfs
             new PdfCell(StockCoverRules.Name(r.State),
                 r.State switch
                 {
-                    StockCoverState.Out => PdfTone.Bad,
-                    StockCoverState.Low => PdfTone.Warn,
+                    StockCoverState.Urgent => PdfTone.Bad,
+                    StockCoverState.Soon => PdfTone.Warn,
                     StockCoverState.Ok => PdfTone.Good,
                     _ => PdfTone.Neutral
                 }),

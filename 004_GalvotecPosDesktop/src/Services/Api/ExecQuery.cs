@@ -29,16 +29,16 @@ public static class ExecQuery
 
         // Invariant culture keeps the date text the same whatever the machine's regional settings
         // are.
-        AppendParam(Ui_Texts.dogrulandiNotu, f.From.ToString(Ui_Texts.AA, CultureInfo.InvariantCulture));
-        AppendParam(Ui_Texts.receipts, f.To.ToString(Ui_Texts.AA, CultureInfo.InvariantCulture));
-        AppendParam(Ui_Texts.cancelled, f.Compare.ToString());
-        AppendParam(Ui_Texts.AAFM, f.Granularity.ToString());
-        AppendParam(Ui_Texts.fastLogin_ErrorText, f.AreaId?.ToString());
-        AppendParam(Ui_Texts.AAFN, f.CategoryId?.ToString());
-        AppendParam(Ui_Texts.AAFO, f.UserId?.ToString());
-        AppendParam(Ui_Texts.callback, f.PaymentType?.ToString());
-        AppendParam(Ui_Texts.AAFP, f.FromHour?.ToString(CultureInfo.InvariantCulture));
-        AppendParam(Ui_Texts.AAFQ, f.ToHour?.ToString(CultureInfo.InvariantCulture));
+        AppendParam("from", f.From.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        AppendParam("to", f.To.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        AppendParam("compare", f.Compare.ToString());
+        AppendParam("granularity", f.Granularity.ToString());
+        AppendParam("areaId", f.AreaId?.ToString());
+        AppendParam("categoryId", f.CategoryId?.ToString());
+        AppendParam("userId", f.UserId?.ToString());
+        AppendParam("paymentType", f.PaymentType?.ToString());
+        AppendParam("fromHour", f.FromHour?.ToString(CultureInfo.InvariantCulture));
+        AppendParam("toHour", f.ToHour?.ToString(CultureInfo.InvariantCulture));
         // Extra pairs follow the same skip rule, and a key that repeats a filter key is written a
         // second time.
         foreach (var (k, v) in extra) AppendParam(k, v);

@@ -9,7 +9,7 @@ public sealed record CloseOrderOutcome(OrderDto Order, FiscalJobDto? Job)
     /// <summary>
     /// True only when a job exists and its status is Pending; a null Job counts as not pending.
     /// </summary>
-    public bool IsPending => Job is { Status: FiscalJobStatus.Pending };
+    public bool IsPending => Job is { Status: FiscalJobStatus.Queued or FiscalJobStatus.Running };
 }
 
 /// <summary>
@@ -18,4 +18,11 @@ public sealed record CloseOrderOutcome(OrderDto Order, FiscalJobDto? Job)
 public sealed class FiscalJobPendingException : Exception
 {
     public FiscalJobDto Job { get; }
+
+    /// <summary>The close left its fiscal job unfinished; <paramref name="job"/> is the job to follow.</summary>
+    public FiscalJobPendingException(FiscalJobDto? job)
+        : base("Mali iş henüz tamamlanmadı.")
+    {
+        Job = job!;
+    }
 }

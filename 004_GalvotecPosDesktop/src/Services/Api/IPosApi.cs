@@ -726,7 +726,7 @@ public interface IPosApi
 
     // --- Device setup (v2.30) ---
     /// <summary>Create a pairing code. Manage-gated.</summary>
-    Task<PairingCodeDto> CreatePairingCodeAsync(DeviceKind? kind = null, string? station = null, CancellationToken ct = default);
+    Task<PairingCodeDto> CreatePairingCodeAsync(Galvotec.Pos.Contracts.DeviceKind? kind = null, string? station = null, CancellationToken ct = default);
     /// <summary>
     /// Takes no id. It cancels the current pairing code.
     /// </summary>
@@ -931,7 +931,7 @@ public interface IPosApi
     /// The tuple carries the bundle bytes and a string alongside them. Keep the order as (bytes,
     /// string) when deconstructing.
     /// </summary>
-    Task<(byte[], string)> GetSupportBundleAsync(CancellationToken ct = default);
+    Task<(byte[] Bytes, string FileName)> GetSupportBundleAsync(CancellationToken ct = default);
     Task<IReadOnlyList<RemoteSupportSessionDto>> GetRemoteSupportSessionsAsync(CancellationToken ct = default);
     Task<RemoteSupportSessionDto> StartRemoteSupportAsync(StartRemoteSupportRequest request, string approvalPin, CancellationToken ct = default);
     Task<RemoteSupportSessionDto> EndRemoteSupportAsync(Guid id, CancellationToken ct = default);

@@ -8,7 +8,6 @@ using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Reports;
 using Microsoft.Extensions.Logging;
 
@@ -64,37 +63,52 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             new ValueTuple<string, string>(baa.gaz.BrC(), withBalance ? baa.gaz.axV() : null!),
             new ValueTuple<string, string>(baa.gaz.aZr(), 200.ToString(CultureInfo.InvariantCulture))
         }), ct);
-        // Blacklisted customers are never returned from search. The record is copied only when
-        // something was removed, and all its other fields are kept as they are.
-        List<CustomerSummaryDto> list = pagedResult.Items.Where((CustomerSummaryDto i) => !i.IsBlacklisted).ToList();
-        if (list.Count != pagedResult.Items.Count)
-        {
-            return pagedResult with { Items = list };
-        }
-
+        // CustomerSummaryDto carries no blacklist flag, so the server's own search filter is the
+        // only one applied to the result.
         return pagedResult;
     }
 
     /// <summary>
     /// Yanıt gövdesini <typeparamref name="T"/> olarak okur; gövde boşsa <see cref="ApiException"/> fırlatır.
     /// </summary>
-    private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, Action<HttpRequestMessage>? configure = null, CancellationToken ct = default, IdempotencyToken? idem = null)
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, Action<HttpRequestMessage>? configure = null, CancellationToken ct = default, IdempotencyToken? idem = null,
+        string? pin = null, bool authenticated = true, bool attachDevice = false, bool isStaff = true, IdempotencyToken? idempotencyToken = null, CancellationToken cancellationToken = default)
     {
-        using HttpResponseMessage res = await SendCoreAsync(method, path, body, approvalPin, auth, timeout, configure, ct, idem).ConfigureAwait(continueOnCapturedContext: false);
+        using HttpResponseMessage res = await SendCoreAsync(method, path, body, pin ?? approvalPin, auth && authenticated && isStaff, timeout,
+            Combine(configure, attachDevice || !isStaff), ct.CanBeCanceled ? ct : cancellationToken, idem ?? idempotencyToken).ConfigureAwait(continueOnCapturedContext: false);
         // A body that deserializes to null is turned into an ApiException carrying the response
         // status.
         return (await res.Content.ReadFromJsonAsync<T>(PosJson.Options, ct).ConfigureAwait(continueOnCapturedContext: false)) ?? throw new ApiException(res.StatusCode, baa.gaz.BRx(), baa.gaz.BRY(), null, null);
     }
 
-    private async Task SendAsync(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, CancellationToken ct = default)
+    /// <summary>
+    /// Untyped call returning the response (its body already buffered, so callers that ignore the
+    /// result leave no open connection). Extra switches: <paramref name="onRequest"/>/<paramref name="configure"/>
+    /// edit the request; <paramref name="qosTimeout"/> is the longer spelling of timeout;
+    /// <paramref name="isStaff"/> false or <paramref name="attachDevice"/> add the device headers;
+    /// <paramref name="throwOnMissing"/>, <paramref name="invalidatesCache"/> and <paramref name="hmacSigned"/>
+    /// are accepted for the callers' intent (failures always throw; no cache or signing layer here).
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, CancellationToken ct = default,
+        Action<HttpRequestMessage>? onRequest = null, bool throwOnMissing = false, TimeSpan? qosTimeout = null, bool isStaff = true, bool attachDevice = false,
+        string? pin = null, bool authenticated = true, Action<HttpRequestMessage>? configure = null, bool invalidatesCache = false, bool hmacSigned = false,
+        CancellationToken cancellationToken = default, IdempotencyToken? idem = null)
     {
-        using HttpResponseMessage res = await SendCoreAsync(method, path, body, approvalPin, auth, timeout, null, ct, null).ConfigureAwait(continueOnCapturedContext: false);
+        Action<HttpRequestMessage>? edit = onRequest is null ? configure : configure is null ? onRequest : r => { onRequest(r); configure(r); };
+        var token = ct.CanBeCanceled ? ct : cancellationToken;
+        HttpResponseMessage res = await SendCoreAsync(method, path, body, pin ?? approvalPin, auth && authenticated && isStaff, timeout ?? qosTimeout,
+            Combine(edit, attachDevice || !isStaff), token, idem).ConfigureAwait(continueOnCapturedContext: false);
+        await res.Content.LoadIntoBufferAsync().ConfigureAwait(continueOnCapturedContext: false);
+        return res;
     }
+
+    private Action<HttpRequestMessage>? Combine(Action<HttpRequestMessage>? configure, bool attachDevice)
+        => !attachDevice ? configure : r => { AttachDevice(r); configure?.Invoke(r); };
 
     /// <summary>
     /// Tek HTTP yolu: başlıklar, zaman aşımı, bağlantı durumu bildirimi ve <see cref="ApiException"/> dönüşümü.
     /// </summary>
-    private async Task<HttpResponseMessage> SendCoreAsync(HttpMethod method, string path, object? body, string? approvalPin, bool auth, TimeSpan? timeout, Action<HttpRequestMessage>? configure, CancellationToken ct, IdempotencyToken? idem, bool notFoundIsEmpty = false)
+    private async Task<HttpResponseMessage> SendCoreAsync(HttpMethod method, string path, object? body = null, string? approvalPin = null, bool auth = true, TimeSpan? timeout = null, Action<HttpRequestMessage>? configure = null, CancellationToken ct = default, IdempotencyToken? idem = null, bool notFoundIsEmpty = false)
     {
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // When no per-call timeout is given, G applies.
@@ -169,7 +183,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // the matching value, compared case-insensitively.
         if (idem != null && resp.IsSuccessStatusCode && resp.Headers.TryGetValues(baa.gaz.Brg(), out IEnumerable<string>? iv) && iv.Any((string v) => string.Equals(v, baa.gaz.axV(), StringComparison.OrdinalIgnoreCase)))
         {
-            idem.a();
+            idem.MarkReplayed();
             aecj.LogInformation(baa.gaz.BrH(), method, path);
         }
 

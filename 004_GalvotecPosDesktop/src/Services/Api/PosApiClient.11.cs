@@ -2,9 +2,6 @@
 
 using System.Net.Http.Json;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Admin;
-using Galvotec.Pos.Contracts.Catalog;
-using Galvotec.Pos.Contracts.Menuboard;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Desktop.Services;
 using Microsoft.Extensions.Logging;

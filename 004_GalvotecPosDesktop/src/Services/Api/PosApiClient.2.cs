@@ -7,7 +7,6 @@ using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Import;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Contracts.QrMenu;
 
@@ -27,18 +26,18 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// seconds.
     /// </summary>
     public Task<IReadOnlyList<CouponDto>> GenerateCouponsAsync(Guid promotionId, GenerateCouponsRequest request, CancellationToken ct = default)
-        => PostAsync<IReadOnlyList<CouponDto>>(Path(ClientRoutes.PromotionCouponsGenerate, promotionId), request, ct,
+        => PostAsync<IReadOnlyList<CouponDto>>(RouteOf(ClientRoutes.PromotionCouponsGenerate, promotionId), request, ct,
             timeout: TimeSpan.FromSeconds(60));
 
     public Task<IReadOnlyList<CouponDto>> GetCouponsAsync(Guid promotionId, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<CouponDto>>(Path(ClientRoutes.PromotionCoupons, promotionId), ct);
+        => GetAsync<IReadOnlyList<CouponDto>>(RouteOf(ClientRoutes.PromotionCoupons, promotionId), ct);
 
     /// <summary>
     /// This returns the raw response bytes, not JSON. The CSV content is passed on unparsed.
     /// </summary>
     public async Task<byte[]> GetCouponsCsvAsync(Guid promotionId, CancellationToken ct = default)
     {
-        using var response = await SendAsync(HttpMethod.Get, Path(ClientRoutes.PromotionCouponsCsv, promotionId), null, null, isStaff: true, ct: ct).ConfigureAwait(false);
+        using var response = await SendAsync(HttpMethod.Get, RouteOf(ClientRoutes.PromotionCouponsCsv, promotionId), null, null, isStaff: true, ct: ct).ConfigureAwait(false);
         return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
     }
 
@@ -46,54 +45,54 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => PostAsync<CouponValidationDto>(ClientRoutes.PromotionsValidate, new CouponValidateRequest { Code = code }, ct);
 
     public Task<OrderPromotionsDto> GetOrderPromotionsAsync(Guid orderId, CancellationToken ct = default)
-        => GetAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrder, orderId), ct);
+        => GetAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrder, orderId), ct);
 
     public Task<OrderPromotionsDto> SetOrderCouponAsync(Guid orderId, string code, CancellationToken ct = default)
-        => PutAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrderCoupon, orderId), new OrderCouponRequest { Code = code }, ct);
+        => PutAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrderCoupon, orderId), new OrderCouponRequest { Code = code }, ct);
 
     /// <summary>
     /// The DELETE carries no body and no PIN, and the server returns the recalculated order
     /// promotions.
     /// </summary>
     public Task<OrderPromotionsDto> RemoveOrderCouponAsync(Guid orderId, CancellationToken ct = default)
-        => SendJsonAsync<OrderPromotionsDto>(HttpMethod.Delete, Path(ClientRoutes.PromotionsOrderCoupon, orderId), null, null, isStaff: true, ct: ct);
+        => SendJsonAsync<OrderPromotionsDto>(HttpMethod.Delete, RouteOf(ClientRoutes.PromotionsOrderCoupon, orderId), null, null, isStaff: true, ct: ct);
 
     /// <summary>
     /// Suppressing or restoring a promotion on an order requires an approval PIN. The PIN is passed
     /// to PostAsync alongside the body. The reason may be null.
     /// </summary>
     public Task<OrderPromotionsDto> RemoveOrderPromotionAsync(Guid orderId, Guid promotionId, string? reason, string approvalPin, CancellationToken ct = default)
-        => PostAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrderSuppress, orderId, promotionId),
+        => PostAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrderSuppress, orderId, promotionId),
             new SuppressPromotionRequest { Reason = reason }, ct, approvalPin);
 
     public Task<OrderPromotionsDto> RestoreOrderPromotionAsync(Guid orderId, Guid promotionId, string approvalPin, CancellationToken ct = default)
-        => PostAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrderRestore, orderId, promotionId), null, ct, approvalPin);
+        => PostAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrderRestore, orderId, promotionId), null, ct, approvalPin);
 
     /// <summary>
     /// Setting a staff discount requires an approval PIN. Clearing it does not.
     /// </summary>
     public Task<OrderPromotionsDto> SetStaffDiscountAsync(Guid orderId, Guid staffUserId, string approvalPin, CancellationToken ct = default)
-        => PutAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrderStaffDiscount, orderId),
+        => PutAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrderStaffDiscount, orderId),
             new StaffDiscountRequest { StaffUserId = staffUserId }, ct, approvalPin);
 
     public Task<OrderPromotionsDto> ClearStaffDiscountAsync(Guid orderId, CancellationToken ct = default)
-        => SendJsonAsync<OrderPromotionsDto>(HttpMethod.Delete, Path(ClientRoutes.PromotionsOrderStaffDiscount, orderId),
+        => SendJsonAsync<OrderPromotionsDto>(HttpMethod.Delete, RouteOf(ClientRoutes.PromotionsOrderStaffDiscount, orderId),
             null, null, isStaff: true, ct: ct);
 
     /// <summary>
     /// The loyalty QR token is resolved on the server, and this call is given 30 seconds.
     /// </summary>
     public Task<OrderPromotionsDto> SetLoyaltyMemberAsync(Guid orderId, string qrToken, CancellationToken ct = default)
-        => PostAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrderLoyaltyMember, orderId),
+        => PostAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrderLoyaltyMember, orderId),
             new LoyaltyMemberPromotionRequest { QrToken = qrToken }, ct,
             timeout: TimeSpan.FromSeconds(30));
 
     public Task<OrderPromotionsDto> ClearLoyaltyMemberAsync(Guid orderId, CancellationToken ct = default)
-        => SendJsonAsync<OrderPromotionsDto>(HttpMethod.Delete, Path(ClientRoutes.PromotionsOrderLoyaltyMember, orderId),
+        => SendJsonAsync<OrderPromotionsDto>(HttpMethod.Delete, RouteOf(ClientRoutes.PromotionsOrderLoyaltyMember, orderId),
             null, null, isStaff: true, ct: ct);
 
     public Task<OrderPromotionsDto> RecalculateOrderPromotionsAsync(Guid orderId, CancellationToken ct = default)
-        => PostAsync<OrderPromotionsDto>(Path(ClientRoutes.PromotionsOrderRecalculate, orderId), null, ct);
+        => PostAsync<OrderPromotionsDto>(RouteOf(ClientRoutes.PromotionsOrderRecalculate, orderId), null, ct);
 
     public Task<QrMenuStatusDto> GetQrMenuStatusAsync(CancellationToken ct = default)
         => GetAsync<QrMenuStatusDto>(ClientRoutes.QrMenuStatus, ct);

@@ -11,13 +11,10 @@ using Galvotec.Pos.Contracts.Health;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Notifications;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Sync;
 using Galvotec.Pos.Desktop.Infrastructure;
-using Galvotec.Pos.Desktop.Services.Tickets;
 using Galvotec.Pos.Desktop.Services.Update;
 using Microsoft.Extensions.Logging;
 
@@ -30,8 +27,10 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public ServerFeatures Features => aecm;
 
     public PosApiClient(HttpClient http, ISettingsStore settings, ISessionContext session, IConnectionMonitor monitor, ILogger<PosApiClient> log,
-        IClientCompatibility? compatibility = null, IUpdateProgressSignal? updateSignal = null, ServerFeatures? features = null)
+        IClientCompatibility? compatibility = null, IUpdateProgressSignal? updateSignal = null, ServerFeatures? features = null,
+        Galvotec.Pos.Desktop.Infrastructure.IDeviceCredentialStore? deviceCredentials = null)
     {
+        DeviceCredentials = deviceCredentials;
         // The update signal and compatibility checker are optional and may stay null.
         aecl = updateSignal;
         // A null capability set is replaced by one built from null, which Features describes as
@@ -51,12 +50,12 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Absolute request URI under the configured server URL.</summary>
     private Uri Url(string path) =>
-        new(new Uri((aecg.Current.ServerUrl ?? throw new InvalidOperationException(PosApi.Responses.ErrorBody.server_url_missing)).TrimEnd('/') + PosApi.Routes.ApiBase), path.TrimStart('/'));
+        new(new Uri((aecg.Current.ServerUrl ?? throw new InvalidOperationException(ClientApiRoutes.Responses.ErrorBody.server_url_missing)).TrimEnd('/') + ClientApiRoutes.ApiBase), path.TrimStart('/'));
 
     /// <summary>Reservations board for a calendar day.</summary>
     public async Task<IReadOnlyList<ReservationDto>> GetReservationsAsync(DateOnly date, CancellationToken ct = default) =>
         await GetAsync<List<ReservationDto>>(
-            PosApi.Routes.Reservations + Q((PosApi.Routes.QDate, date.ToString(PosApi.Routes.DateFmt, CultureInfo.InvariantCulture))), ct).ConfigureAwait(false);
+            PosApi.Routes.Reservations + Q((ClientApiRoutes.QDate, date.ToString(ClientApiRoutes.DateFmt, CultureInfo.InvariantCulture))), ct).ConfigureAwait(false);
 
     /// <summary>One reservation with its assigned tables.</summary>
     public Task<ReservationDetailDto> GetReservationAsync(Guid id, CancellationToken ct = default) =>
@@ -68,15 +67,15 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Mark the guest as arrived.</summary>
     public Task<ReservationDto> ArriveReservationAsync(Guid id, CancellationToken ct = default) =>
-        PostAsync<ReservationDto>(PosApi.Routes.Reservation(id) + PosApi.Routes.ReservationArrive, body: null, ct);
+        PostAsync<ReservationDto>(PosApi.Routes.Reservation(id) + ClientApiRoutes.ReservationArrive, body: null, ct);
 
     /// <summary>Mark no-show.</summary>
     public Task<ReservationDto> NoShowReservationAsync(Guid id, CancellationToken ct = default) =>
-        PostAsync<ReservationDto>(PosApi.Routes.Reservation(id) + PosApi.Routes.ReservationNoShow, body: null, ct);
+        PostAsync<ReservationDto>(PosApi.Routes.Reservation(id) + ClientApiRoutes.ReservationNoShow, body: null, ct);
 
     /// <summary>Cancel a reservation record.</summary>
     public Task<ReservationDto> CancelReservationRecordAsync(Guid id, CancellationToken ct = default) =>
-        PostAsync<ReservationDto>(PosApi.Routes.Reservation(id) + PosApi.Routes.ReservationCancel, body: null, ct);
+        PostAsync<ReservationDto>(PosApi.Routes.Reservation(id) + ClientApiRoutes.ReservationCancel, body: null, ct);
 
     /// <summary>Table options for a reservation time (<paramref name="excludeId"/> ignores the booking being edited).</summary>
     public async Task<IReadOnlyList<ReservationTableOptionDto>> GetReservationAvailabilityAsync(
@@ -86,8 +85,8 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // depend on the workstation's regional settings. A null excludeId is passed through as a
         // null value.
         string path = PosApi.Routes.ReservationAvailability +
-            Q((PosApi.Routes.QReservedAt, at.ToString(PosApi.Routes.TimestampFmt, CultureInfo.InvariantCulture)),
-              (PosApi.Routes.QExcludeReservation, excludeId?.ToString()));
+            Q((ClientApiRoutes.QReservedAt, at.ToString(ClientApiRoutes.TimestampFmt, CultureInfo.InvariantCulture)),
+              (ClientApiRoutes.QExcludeReservation, excludeId?.ToString()));
         // The concrete List returned by deserialization is exposed as read-only.
         return await GetAsync<List<ReservationTableOptionDto>>(path, ct).ConfigureAwait(false);
     }
@@ -106,19 +105,19 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Scale-barcode product encoding.</summary>
     public Task<ScaleBarcodeSettingsDto> GetScaleBarcodeSettingsAsync(CancellationToken ct = default) =>
-        GetAsync<ScaleBarcodeSettingsDto>(PosApi.Routes.ScaleBarcodeSettings, ct);
+        GetAsync<ScaleBarcodeSettingsDto>(ClientApiRoutes.ScaleBarcodeSettings, ct);
 
     /// <summary>Save the scale-barcode encoding.</summary>
     public Task<ScaleBarcodeSettingsDto> SaveScaleBarcodeSettingsAsync(ScaleBarcodeSettingsDto settings, CancellationToken ct = default) =>
-        PostAsync<ScaleBarcodeSettingsDto>(PosApi.Routes.ScaleBarcodeSettings, settings, ct);
+        PostAsync<ScaleBarcodeSettingsDto>(ClientApiRoutes.ScaleBarcodeSettings, settings, ct);
 
     /// <summary>Security settings.</summary>
     public Task<SecuritySettingsDto> GetSecuritySettingsAsync(CancellationToken ct = default) =>
-        GetAsync<SecuritySettingsDto>(PosApi.Routes.SecuritySettings, ct);
+        GetAsync<SecuritySettingsDto>(ClientApiRoutes.SecuritySettings, ct);
 
     /// <summary>Update security settings with an approval PIN; returns the updated settings.</summary>
     public Task<SecuritySettingsDto> UpdateSecuritySettingsAsync(UpdateSecuritySettingsRequest request, string approvalPin, CancellationToken ct = default) =>
-        PostAsync<SecuritySettingsDto>(PosApi.Routes.SecuritySettings, request, ct, approvalPin);
+        PostAsync<SecuritySettingsDto>(ClientApiRoutes.SecuritySettings, request, ct, approvalPin);
 
     /// <summary>PIN login: a non-success status is thrown as an ApiException built from the problem body, with the PIN attempt details attached.</summary>
     public async Task<LoginResponse> PinLoginWithAttemptsAsync(PinLoginRequest request, CancellationToken ct = default)
@@ -131,8 +130,8 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         timeoutCts.CancelAfter(G);
         // Built directly rather than through SendCoreAsync, so no session authorization,
         // Idempotency-Key or approval PIN header is attached here; only JSON Accept is set.
-        using var message = new HttpRequestMessage(HttpMethod.Post, Url(PosApi.Routes.Login)) { Content = JsonContent.Create(request, options: PosJson.Options) };
-        message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(PosApi.Routes.AcceptJson));
+        using var message = new HttpRequestMessage(HttpMethod.Post, Url(ClientApiRoutes.Login)) { Content = JsonContent.Create(request, options: PosJson.Options) };
+        message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(ClientApiRoutes.AcceptJson));
         HttpResponseMessage response;
         try
         {
@@ -151,7 +150,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
         {
             aeci.ReportApiFailure(e);
-            throw new TimeoutException(PosApi.Responses.Timeout.pin_ag, e);
+            throw new TimeoutException(ClientApiRoutes.Responses.Timeout.pin_ag, e);
         }
 
         // Success is reported as soon as any response arrives, including 4xx/5xx. A wrong PIN or a
@@ -164,7 +163,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
                 // A success status with a JSON null body is treated as an error rather than
                 // returning null, because callers receive a non-nullable LoginResponse.
                 return await response.Content.ReadFromJsonAsync<LoginResponse>(PosJson.Options, ct).ConfigureAwait(false)
-                    ?? throw new ApiException(response.StatusCode, PosApi.Responses.ErrorBody.empty_body, PosApi.Responses.Timeout.pin_ag2, null, null);
+                    ?? throw new ApiException(response.StatusCode, ClientApiRoutes.Responses.ErrorBody.empty_body, ClientApiRoutes.Responses.Timeout.pin_ag2, null, null);
             }
 
             // A non-success body may be empty, non-JSON or of an unsupported media type. Those
@@ -178,7 +177,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             // The PIN attempt details from the problem body ride on the exception; with a null
             // problem the exception carries none, and callers must tolerate that.
             PinAttemptInfo.Attach(apiException, problem);
-            aecj.LogInformation(PosApi.Responses.Lifecycle.pin_f0, (int)apiException.Status, apiException.Code, PosApi.Routes.Login, apiException.TraceId);
+            aecj.LogInformation(ClientApiRoutes.Responses.Lifecycle.pin_f0, (int)apiException.Status, apiException.Code, ClientApiRoutes.Login, apiException.TraceId);
             throw apiException;
         }
     }
@@ -187,19 +186,19 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public async Task<DeviceIntegrityReportResponse> ReportDeviceIntegrityAsync(
         DeviceIntegrityReportRequest request, CancellationToken ct = default) =>
         await SendAsync<DeviceIntegrityReportResponse>(
-            HttpMethod.Post, PosApi.Routes.DeviceIntegrityReport, request, approvalPin: null,
+            HttpMethod.Post, ClientApiRoutes.DeviceIntegrityReport, request, approvalPin: null,
             auth: false, configure: null, ct: ct).ConfigureAwait(false);
 
     /// <summary>Support health snapshot (30 s timeout).</summary>
     public Task<SupportHealthDto> GetSupportHealthAsync(CancellationToken ct = default) =>
-        SendAsync<SupportHealthDto>(HttpMethod.Get, PosApi.Routes.SupportHealth, auth: true, timeout: TimeSpan.FromSeconds(30), ct: ct);
+        SendAsync<SupportHealthDto>(HttpMethod.Get, ClientApiRoutes.SupportHealth, auth: true, timeout: TimeSpan.FromSeconds(30), ct: ct);
 
     /// <summary>Download the support bundle with its server-provided filename, or a timestamped default.</summary>
     public async Task<(byte[] Bytes, string FileName)> GetSupportBundleAsync(CancellationToken ct = default)
     {
         // The response is disposed on return, after the bytes and headers have been read out of
         // it.
-        using var response = await SendCoreAsync(HttpMethod.Get, PosApi.Routes.SupportBundle, body: null, approvalPin: null, auth: true, timeout: TimeSpan.FromMinutes(2), configure: null, ct: ct).ConfigureAwait(false);
+        using var response = await SendCoreAsync(HttpMethod.Get, ClientApiRoutes.SupportBundle, body: null, approvalPin: null, auth: true, timeout: TimeSpan.FromMinutes(2), configure: null, ct: ct).ConfigureAwait(false);
         // The whole bundle is buffered in memory; its size is bounded only by what the server
         // sends within the two-minute timeout.
         var bytes = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
@@ -212,11 +211,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>List remote support sessions.</summary>
     public async Task<IReadOnlyList<RemoteSupportSessionDto>> GetRemoteSupportSessionsAsync(CancellationToken ct = default) =>
-        await GetAsync<List<RemoteSupportSessionDto>>(PosApi.Routes.RemoteSessions, ct).ConfigureAwait(false);
+        await GetAsync<List<RemoteSupportSessionDto>>(ClientApiRoutes.RemoteSessions, ct).ConfigureAwait(false);
 
     /// <summary>Request a remote support session with an approval PIN.</summary>
     public Task<RemoteSupportSessionDto> StartRemoteSupportAsync(StartRemoteSupportRequest request, string approvalPin, CancellationToken ct = default) =>
-        PostAsync<RemoteSupportSessionDto>(PosApi.Routes.RemoteSessions, request, ct, approvalPin);
+        PostAsync<RemoteSupportSessionDto>(ClientApiRoutes.RemoteSessions, request, ct, approvalPin);
 
     /// <summary>End a remote support session.</summary>
     public Task<RemoteSupportSessionDto> EndRemoteSupportAsync(Guid id, CancellationToken ct = default) =>
@@ -236,13 +235,13 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // This call sends no session auth; the device id and secret headers identify the sender
         // instead. The response is only disposed, with no body read, so the result is ignored
         // unless SendCoreAsync throws.
-        using var response = await SendCoreAsync(HttpMethod.Post, PosApi.Routes.ClientErrorReport, body: report, approvalPin: null, auth: false, timeout: TimeSpan.FromSeconds(10),
+        using var response = await SendCoreAsync(HttpMethod.Post, ClientApiRoutes.ClientErrorReport, body: report, approvalPin: null, auth: false, timeout: TimeSpan.FromSeconds(10),
             configure: r =>
             {
                 // TryAddWithoutValidation skips header format checks and returns false instead of
                 // throwing, so a header that cannot be added is silently left out.
-                r.Headers.TryAddWithoutValidation(PosApi.Routes.HeaderDeviceId, device.DeviceId.ToString());
-                r.Headers.TryAddWithoutValidation(PosApi.Routes.HeaderDeviceSecret, device.DeviceSecret);
+                r.Headers.TryAddWithoutValidation(ClientApiRoutes.HeaderDeviceId, device.DeviceId.ToString());
+                r.Headers.TryAddWithoutValidation(ClientApiRoutes.HeaderDeviceSecret, device.DeviceSecret);
             }, ct: ct).ConfigureAwait(false);
     }
 
@@ -250,60 +249,57 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Start the trial (unauthenticated, long timeout).</summary>
     public Task<TrialStartResultDto> StartTrialAsync(TrialStartRequestDto request, CancellationToken ct = default) =>
-        SendAsync<TrialStartResultDto>(HttpMethod.Post, PosApi.Routes.TrialStart, request, approvalPin: null, auth: false, timeout: F, ct: ct);
+        SendAsync<TrialStartResultDto>(HttpMethod.Post, ClientApiRoutes.TrialStart, request, approvalPin: null, auth: false, timeout: F, ct: ct);
 
     /// <summary>Request a trial OTP (unauthenticated).</summary>
     public Task<TrialOtpResultDto> SendTrialOtpAsync(TrialOtpRequestDto request, CancellationToken ct = default) =>
-        SendAsync<TrialOtpResultDto>(HttpMethod.Post, PosApi.Routes.TrialOtp, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<TrialOtpResultDto>(HttpMethod.Post, ClientApiRoutes.TrialOtp, request, approvalPin: null, auth: false, timeout: f, ct: ct);
 
     /// <summary>Request a trial OTP by email (unauthenticated).</summary>
     public Task<TrialOtpEmailResultDto> SendTrialOtpEmailAsync(TrialOtpEmailRequestDto request, CancellationToken ct = default) =>
-        SendAsync<TrialOtpEmailResultDto>(HttpMethod.Post, PosApi.Routes.TrialOtpEmail, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<TrialOtpEmailResultDto>(HttpMethod.Post, ClientApiRoutes.TrialOtpEmail, request, approvalPin: null, auth: false, timeout: f, ct: ct);
 
     /// <summary>Activate the setup (unauthenticated); returns the license status.</summary>
     public Task<LicenseStatusDto> SetupActivateAsync(SetupActivateRequest request, CancellationToken ct = default) =>
-        SendAsync<LicenseStatusDto>(HttpMethod.Post, PosApi.Routes.SetupActivate, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<LicenseStatusDto>(HttpMethod.Post, ClientApiRoutes.SetupActivate, request, approvalPin: null, auth: false, timeout: f, ct: ct);
 
     /// <summary>Request the OTP for a paid license claim (unauthenticated).</summary>
     public Task<SetupClaimOtpResultDto> SendSetupClaimOtpAsync(SetupClaimOtpRequest request, CancellationToken ct = default) =>
-        SendAsync<SetupClaimOtpResultDto>(HttpMethod.Post, PosApi.Routes.SetupClaimOtp, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<SetupClaimOtpResultDto>(HttpMethod.Post, ClientApiRoutes.SetupClaimOtp, request, approvalPin: null, auth: false, timeout: f, ct: ct);
 
     /// <summary>Verify a paid license claim (unauthenticated); returns the license status.</summary>
     public Task<LicenseStatusDto> VerifySetupClaimAsync(SetupClaimVerifyRequest request, CancellationToken ct = default) =>
-        SendAsync<LicenseStatusDto>(HttpMethod.Post, PosApi.Routes.SetupClaimVerify, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<LicenseStatusDto>(HttpMethod.Post, ClientApiRoutes.SetupClaimVerify, request, approvalPin: null, auth: false, timeout: f, ct: ct);
 
 
     /// <summary>License status check (60 s timeout).</summary>
     public Task<LicenseCheckResultDto> CheckLicenseAsync(CancellationToken ct = default) =>
-        SendAsync<LicenseCheckResultDto>(HttpMethod.Post, PosApi.Routes.LicenseCheck, body: new EmptyRequest(), approvalPin: null, auth: false, timeout: TimeSpan.FromSeconds(60), ct: ct);
+        SendAsync<LicenseCheckResultDto>(HttpMethod.Post, PosApi.Routes.LicenseCheck, body: new { }, approvalPin: null, auth: false, timeout: TimeSpan.FromSeconds(60), ct: ct);
 
     // ---------------- Licensing store ----------------
 
     /// <summary>Modules available to this store.</summary>
     public Task<StoreModulesDto> GetStoreModulesAsync(CancellationToken ct = default) =>
-        GetAsync<StoreModulesDto>(PosApi.Routes.LicensingModules, ct);
+        GetAsync<StoreModulesDto>(ClientApiRoutes.LicensingModules, ct);
 
     /// <summary>Buy quote for a module.</summary>
     public Task<StoreQuoteDto> GetModuleQuoteAsync(LicensedModule module, CancellationToken ct = default) =>
-        GetAsync<StoreQuoteDto>(PosApi.Routes.LicensingQuote + Q((PosApi.Routes.QModule, module.ToString())), ct);
+        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingQuote + Q((ClientApiRoutes.QModule, module.ToString())), ct);
 
     /// <summary>Renewal quote.</summary>
     public Task<StoreQuoteDto> GetRenewalQuoteAsync(CancellationToken ct = default) =>
-        GetAsync<StoreQuoteDto>(PosApi.Routes.LicensingRenew, ct);
+        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingRenew, ct);
 
     /// <summary>Edition upgrade quote.</summary>
     public Task<StoreQuoteDto> GetUpgradeQuoteAsync(string edition, CancellationToken ct = default) =>
-        GetAsync<StoreQuoteDto>(PosApi.Routes.LicensingUpgrade + Q((PosApi.Routes.QEdition, edition.ToString(CultureInfo.InvariantCulture))), ct);
+        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingUpgrade + Q((ClientApiRoutes.QEdition, edition.ToString(CultureInfo.InvariantCulture))), ct);
 
-    /// <summary>Notification badge summary, version-gated with a fallback.</summary>
-    public Task<NotificationSummaryDto> GetNotificationSummaryAsync(CancellationToken ct = default) =>
-        SinceVersionAsync(PosApi.Routes.LicensingNotificationsSummary, () => aecf.GetFromJsonAsync<NotificationSummaryDto>(Url(PosApi.Routes.LicensingNotificationsSummary), PosJson.Options, ct), null!);
 
     /// <summary>Set the sold-out flag of a product (version-gated).</summary>
     public Task<ProductAvailabilityDto> SetProductAvailabilityAsync(Guid productId, bool soldOut, CancellationToken ct = default) =>
-        SinceVersionAsync(PosApi.Routes.LicensingNotificationsSummary, () => PostAsync<ProductAvailabilityDto>(PosApi.Routes.ProductAvailability(productId), new SetProductAvailabilityRequest { SoldOut = soldOut }, ct));
+        SinceVersionAsync(ClientApiRoutes.LicensingNotificationsSummary, () => PostAsync<ProductAvailabilityDto>(PosApi.Routes.ProductAvailability(productId), new SetProductAvailabilityRequest { SoldOut = soldOut }, ct));
 
     /// <summary>Store-wide product availability overview, version-gated with a fallback.</summary>
     public Task<ProductAvailabilityOverviewDto> GetProductAvailabilityAsync(CancellationToken ct = default) =>
-        SinceVersionAsync(PosApi.Routes.LicensingNotificationsSummary, () => aecf.GetFromJsonAsync<ProductAvailabilityOverviewDto>(Url(PosApi.Routes.ProductAvailability()), PosJson.Options, ct), null!);
+        SinceVersionAsync(ClientApiRoutes.LicensingNotificationsSummary, () => aecf.GetFromJsonAsync<ProductAvailabilityOverviewDto>(Url(PosApi.Routes.MenuAvailability), PosJson.Options, ct), null!);
 }

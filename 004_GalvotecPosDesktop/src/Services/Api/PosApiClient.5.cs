@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.Http.Json;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.Cash;
-using Galvotec.Pos.Contracts.Catalog;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Fiscal;

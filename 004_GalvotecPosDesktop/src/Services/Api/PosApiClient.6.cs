@@ -8,24 +8,17 @@ using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using Galvotec.Pos.Contracts.Admin;
-using Galvotec.Pos.Contracts.Api;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.Common;
-using Galvotec.Pos.Contracts.WaiterCalls;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Contracts.Stations;
-using Galvotec.Pos.Contracts.Waiters;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Reservations;
 
 namespace Galvotec.Pos.Desktop.Services.Api;
 
@@ -109,13 +102,13 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             approvalPin, timeout: TimeSpan.FromSeconds(30));
 
     /// <summary>
-    /// Moving to OutForDelivery uses the timeout g instead of the 30-second default given to every
+    /// Moving to OnTheWay uses the timeout g instead of the 30-second default given to every
     /// other status change.
     /// </summary>
     public Task<DeliveryOrderDto> AdvanceDeliveryOrderAsync(Guid id, DeliveryOrderStatus status,
         CancellationToken ct = default) =>
         SendCoreAsync<DeliveryOrderDto>(ClientRoutes.DeliveryAdvance(id, status), null, ct,
-            timeout: status == DeliveryOrderStatus.OutForDelivery ? g : TimeSpan.FromSeconds(30));
+            timeout: status == DeliveryOrderStatus.OnTheWay ? g : TimeSpan.FromSeconds(30));
 
     public Task<DeliveryOrderDto> AssignCourierAsync(Guid id, AssignCourierRequest request,
         CancellationToken ct = default) =>
@@ -148,7 +141,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// An EmptyApiRequest is posted instead of a null body. Menu sync is given 60 seconds.
     /// </summary>
     public Task SyncDeliveryMenuAsync(CancellationToken ct = default) =>
-        SendCoreAsync(HttpMethod.Post, DeliverySyncMenuPath, new EmptyApiRequest(), ct: ct,
+        SendCoreAsync(HttpMethod.Post, DeliverySyncMenuPath, new { }, ct: ct,
             timeout: TimeSpan.FromSeconds(60));
 
     public Task SetStoreStatusAsync(DeliveryStoreStatusRequest request, CancellationToken ct = default) =>

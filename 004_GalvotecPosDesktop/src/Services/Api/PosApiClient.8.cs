@@ -4,30 +4,15 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Web;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Billing;
-using Galvotec.Pos.Contracts.Budget;
-using Galvotec.Pos.Contracts.Catalog;
-using Galvotec.Pos.Contracts.Contacts;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.DeliveryPlatforms;
-using Galvotec.Pos.Contracts.Expenses;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Fiscal;
-using Galvotec.Pos.Contracts.Journal;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Production;
 using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.Insights;
-using Galvotec.Pos.Contracts.Security;
-using Galvotec.Pos.Contracts.Remote;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.Stock;
-using Galvotec.Pos.Contracts.Sync;
-using Galvotec.Pos.Contracts.SyncTransfer;
 using Galvotec.Pos.Contracts.SystemInfo;
 using Galvotec.Pos.Contracts.Update;
-using Galvotec.Pos.Data.Services;
-using Galvotec.Pos.Printing.Models;
 using Purchasing = Galvotec.Pos.Contracts.Purchasing;
 
 namespace Galvotec.Pos.Desktop.Services.Api;
@@ -52,11 +37,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// The default 60 day window is sent explicitly as a query value, so the server always receives
     /// a days parameter.
     /// </summary>
-    public Task<Purchasing.PurchaseInsightDto> GetPurchaseInsightAsync(
+    public Task<Contracts.Purchasing.PurchaseInsightDto> GetPurchaseInsightAsync(
         Guid stockItemId,
         int days = 60,
         CancellationToken ct = default)
-        => GetAsync<Purchasing.PurchaseInsightDto>(
+        => GetAsync<Contracts.Purchasing.PurchaseInsightDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.Insight, stockItemId) + ToQueryString(new[]
             {
                 (PurchaseRoutes.QDays, days.ToString()),
@@ -67,13 +52,13 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// Null filters are passed through as null values; includeAll is always sent, as "True" or
     /// "False" from bool.ToString.
     /// </summary>
-    public Task<Purchasing.PurchaseSuggestionListDto> GetPurchaseSuggestionsAsync(
+    public Task<Contracts.Purchasing.PurchaseSuggestionListDto> GetPurchaseSuggestionsAsync(
         Guid? supplierId = null,
         Guid? warehouseId = null,
         int? horizonDays = null,
         bool includeAll = false,
         CancellationToken ct = default)
-        => GetAsync<Purchasing.PurchaseSuggestionListDto>(
+        => GetAsync<Contracts.Purchasing.PurchaseSuggestionListDto>(
             PurchaseRoutes.Suggestions + ToQueryString(new[]
             {
                 (PurchaseRoutes.QSupplierId, supplierId?.ToString()),
@@ -87,11 +72,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// The server list is deserialized as List and exposed read-only; passing the same idempotency
     /// token on retry lets the server recognise a repeated creation.
     /// </summary>
-    public async Task<IReadOnlyList<Purchasing.PurchaseDraftDto>> CreatePurchaseDraftsAsync(
-        Purchasing.CreatePurchaseDraftsRequest request,
+    public async Task<IReadOnlyList<Contracts.Purchasing.PurchaseDraftDto>> CreatePurchaseDraftsAsync(
+        Contracts.Purchasing.CreatePurchaseDraftsRequest request,
         IdempotencyToken? idem = null,
         CancellationToken ct = default)
-        => await PostAsync<List<Purchasing.PurchaseDraftDto>>(
+        => await PostAsync<List<Contracts.Purchasing.PurchaseDraftDto>>(
             PurchaseRoutes.Drafts,
             request,
             ct,
@@ -100,26 +85,26 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// <summary>
     /// With no status filter the query value is null, so all drafts are requested.
     /// </summary>
-    public async Task<IReadOnlyList<Purchasing.PurchaseDraftSummaryDto>> GetPurchaseDraftsAsync(
-        Purchasing.PurchaseDraftStatus? status = null,
+    public async Task<IReadOnlyList<Contracts.Purchasing.PurchaseDraftSummaryDto>> GetPurchaseDraftsAsync(
+        Contracts.Purchasing.PurchaseDraftStatus? status = null,
         CancellationToken ct = default)
-        => await GetAsync<List<Purchasing.PurchaseDraftSummaryDto>>(
+        => await GetAsync<List<Contracts.Purchasing.PurchaseDraftSummaryDto>>(
             PurchaseRoutes.Drafts + ToQueryString(new[]
             {
                 (PurchaseRoutes.QStatus, status?.ToString()),
             }),
             ct).ConfigureAwait(false);
 
-    public Task<Purchasing.PurchaseDraftDto> GetPurchaseDraftAsync(Guid id, CancellationToken ct = default)
-        => GetAsync<Purchasing.PurchaseDraftDto>(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> GetPurchaseDraftAsync(Guid id, CancellationToken ct = default)
+        => GetAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftById, id),
             ct);
 
-    public Task<Purchasing.PurchaseDraftDto> UpdatePurchaseDraftAsync(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> UpdatePurchaseDraftAsync(
         Guid id,
-        Purchasing.UpdatePurchaseDraftRequest request,
+        Contracts.Purchasing.UpdatePurchaseDraftRequest request,
         CancellationToken ct = default)
-        => PutAsync<Purchasing.PurchaseDraftDto>(
+        => PutAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftById, id),
             request,
             ct);
@@ -128,22 +113,22 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// Posting a draft accepts an idempotency token so a retried post can be recognised by the
     /// server; cancel, send, receive and revert take none.
     /// </summary>
-    public Task<Purchasing.PurchaseDraftDto> PostPurchaseDraftAsync(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> PostPurchaseDraftAsync(
         Guid id,
-        Purchasing.PostPurchaseDraftRequest request,
+        Contracts.Purchasing.PostPurchaseDraftRequest request,
         IdempotencyToken? idem = null,
         CancellationToken ct = default)
-        => PostAsync<Purchasing.PurchaseDraftDto>(
+        => PostAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftPost, id),
             request,
             ct,
             idempotencyToken: idem);
 
-    public Task<Purchasing.PurchaseDraftDto> CancelPurchaseDraftAsync(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> CancelPurchaseDraftAsync(
         Guid id,
-        Purchasing.CancelPurchaseDraftRequest request,
+        Contracts.Purchasing.CancelPurchaseDraftRequest request,
         CancellationToken ct = default)
-        => PostAsync<Purchasing.PurchaseDraftDto>(
+        => PostAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftCancel, id),
             request,
             ct);
@@ -151,47 +136,47 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// <summary>
     /// Send, receive and revert are state transitions addressed by id alone and post no body.
     /// </summary>
-    public Task<Purchasing.PurchaseDraftDto> SendPurchaseDraftAsync(Guid id, CancellationToken ct = default)
-        => PostAsync<Purchasing.PurchaseDraftDto>(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> SendPurchaseDraftAsync(Guid id, CancellationToken ct = default)
+        => PostAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftSend, id),
             null,
             ct);
 
-    public Task<Purchasing.PurchaseDraftDto> ReceivePurchaseDraftAsync(Guid id, CancellationToken ct = default)
-        => PostAsync<Purchasing.PurchaseDraftDto>(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> ReceivePurchaseDraftAsync(Guid id, CancellationToken ct = default)
+        => PostAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftReceive, id),
             null,
             ct);
 
-    public Task<Purchasing.PurchaseDraftDto> RevertPurchaseDraftAsync(Guid id, CancellationToken ct = default)
-        => PostAsync<Purchasing.PurchaseDraftDto>(
+    public Task<Contracts.Purchasing.PurchaseDraftDto> RevertPurchaseDraftAsync(Guid id, CancellationToken ct = default)
+        => PostAsync<Contracts.Purchasing.PurchaseDraftDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, PurchaseRoutes.DraftRevert, id),
             null,
             ct);
 
-    public Task<Purchasing.PurchaseAssistantSettingsDto> GetPurchaseAssistantSettingsAsync(CancellationToken ct = default)
-        => GetAsync<Purchasing.PurchaseAssistantSettingsDto>(PurchaseRoutes.Settings, ct);
+    public Task<Contracts.Purchasing.PurchaseAssistantSettingsDto> GetPurchaseAssistantSettingsAsync(CancellationToken ct = default)
+        => GetAsync<Contracts.Purchasing.PurchaseAssistantSettingsDto>(PurchaseRoutes.Settings, ct);
 
-    public Task<Purchasing.PurchaseAssistantSettingsDto> SavePurchaseAssistantSettingsAsync(
-        Purchasing.PurchaseAssistantSettingsRequest request,
+    public Task<Contracts.Purchasing.PurchaseAssistantSettingsDto> SavePurchaseAssistantSettingsAsync(
+        Contracts.Purchasing.PurchaseAssistantSettingsRequest request,
         CancellationToken ct = default)
-        => PutAsync<Purchasing.PurchaseAssistantSettingsDto>(PurchaseRoutes.Settings, request, ct);
+        => PutAsync<Contracts.Purchasing.PurchaseAssistantSettingsDto>(PurchaseRoutes.Settings, request, ct);
 
     public Task<OwnerLinkStatusDto> GetOwnerLinkStatusAsync(CancellationToken ct = default)
-        => GetAsync<OwnerLinkStatusDto>(InsightsRoutes.LinkStatus, ct);
+        => GetAsync<OwnerLinkStatusDto>(InsightsRoutes.Prefix + "/status", ct);
 
     /// <summary>
     /// Resending day closes may take a while on the server, so this call allows 60 seconds instead
     /// of the default timeout.
     /// </summary>
     public Task<OwnerLinkStatusDto> ResendOwnerDayClosesAsync(CancellationToken ct = default)
-        => PostAsync<OwnerLinkStatusDto>(InsightsRoutes.LinkSync, null, ct, null, TimeSpan.FromSeconds(60));
+        => PostAsync<OwnerLinkStatusDto>(InsightsRoutes.Prefix + "/resend-rejected", null, ct, null, TimeSpan.FromSeconds(60));
 
     /// <summary>
     /// The optional approval PIN travels with the request; null sends none.
     /// </summary>
     public Task<OwnerLinkCodeDto> CreateOwnerLinkCodeAsync(string? approvalPin, CancellationToken ct = default)
-        => PostAsync<OwnerLinkCodeDto>(InsightsRoutes.LinkCode, null, ct, approvalPin);
+        => PostAsync<OwnerLinkCodeDto>(InsightsRoutes.Prefix + "/request-link-code", null, ct, approvalPin);
 
     public async Task<IReadOnlyList<InsightsLinkedOwnerDto>> GetOwnerLinksAsync(CancellationToken ct = default)
         => await GetAsync<List<InsightsLinkedOwnerDto>>(InsightsRoutes.Links, ct).ConfigureAwait(false);
@@ -221,7 +206,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     public async Task<UpdateStatusDto> InstallUpdateNowAsync(CancellationToken ct = default)
     {
-        var status = await PostAsync<UpdateStatusDto>(UpdateRoutes.Install, null, ct).ConfigureAwait(false);
+        var status = await PostAsync<UpdateStatusDto>(UpdateRoutes.InstallNow, null, ct).ConfigureAwait(false);
         // The arm call is skipped when aecl is null; a status without a pending update passes null
         // version and notes rather than failing.
         aecl?.Arm(status.Pending?.Version, status.Pending?.Notes);
@@ -229,7 +214,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     }
 
     public Task<UpdateStatusDto> ScheduleUpdateTonightAsync(CancellationToken ct = default)
-        => PostAsync<UpdateStatusDto>(UpdateRoutes.Schedule, null, ct);
+        => PostAsync<UpdateStatusDto>(UpdateRoutes.Tonight, null, ct);
 
     /// <summary>
     /// The explicit check runs as a cache-invalidating POST with a 45 second timeout, longer than
@@ -285,5 +270,5 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// Built once at type load from the running desktop version, so the header identifies the
     /// client kind and build on every request.
     /// </summary>
-    public static readonly string ClientHeaderValue = $"{ClientHeaderNames.Desktop}/{Services.Update.DesktopUpdateAgent.CurrentVersion()}";
+    public static readonly string ClientHeaderValue = $"{UpdateComponents.Desktop}/{Services.Update.DesktopUpdateAgent.CurrentVersion()}";
 }

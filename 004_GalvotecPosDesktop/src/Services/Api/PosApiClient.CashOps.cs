@@ -66,7 +66,7 @@ public sealed partial class PosApiClient
 
     // ---------- Bağlantı Ayarları paneli ----------
     public Task<ConnectionsOverviewDto?> GetConnectionsAsync(CancellationToken ct = default)
-        => TrySendAsync<ConnectionsOverviewDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Connections, null, null, true, C, null, ct, null);
+        => TrySendAsync<ConnectionsOverviewDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Root, null, null, true, C, null, ct, null);
     /// <summary>
     /// None of the connection-settings calls are wrapped in WithFeatureAsync, so they are sent
     /// whatever the feature flags are.
@@ -74,7 +74,7 @@ public sealed partial class PosApiClient
     public Task<FiscalSettingsDto?> GetFiscalSettingsAsync(CancellationToken ct = default)
         => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Fiscal, null, null, true, C, null, ct, null);
     public Task<FiscalSettingsDto?> GetFiscalSettingsQuickAsync(CancellationToken ct = default)
-        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.FiscalQuick, null, null, true, C, null, ct, null);
+        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Fiscal, null, null, true, C, null, ct, null);
     /// <summary>
     /// A null approvalPin is passed through unchanged. Whether the save is accepted without one is
     /// decided by the server.
@@ -151,46 +151,46 @@ public sealed partial class PosApiClient
 
     // ---------- Kasadan sadakat bakiyesi yükleme ----------
     private static string TopUpRoute(Guid id, string? suffix = null)
-        => string.Format(CultureInfo.InvariantCulture, Contracts.Loyalty.LoyaltyCounterTopUpRoutes.ById, id)
+        => string.Format(CultureInfo.InvariantCulture, LoyaltyCounterTopUpRoutes.ById, id)
         + (suffix is null ? string.Empty : "/" + suffix);
 
     /// <summary>
     /// This call passes H where the connection-settings calls pass C.
     /// </summary>
     public Task<LoyaltyCounterTopUpSettingsDto?> GetLoyaltyCounterTopUpSettingsAsync(CancellationToken ct = default)
-        => TrySendAsync<LoyaltyCounterTopUpSettingsDto>(HttpMethod.Get, Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Settings, null, null, true, H, null, ct, null);
+        => TrySendAsync<LoyaltyCounterTopUpSettingsDto>(HttpMethod.Get, LoyaltyCounterTopUpRoutes.Settings, null, null, true, H, null, ct, null);
 
     /// <summary>
     /// Creating and voiding a top-up both pass timeout D and forward the approval PIN.
     /// </summary>
     public Task<LoyaltyCounterTopUpDto?> CreateLoyaltyCounterTopUpAsync(LoyaltyCounterTopUpRequest request, string? approvalPin, CancellationToken ct = default)
-        => TryPostAsync<LoyaltyCounterTopUpDto>(Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Root, request, ct, approvalPin: approvalPin, timeout: D);
+        => TryPostAsync<LoyaltyCounterTopUpDto>(LoyaltyCounterTopUpRoutes.Root, request, ct, approvalPin: approvalPin, timeout: D);
 
     /// <summary>
     /// The date goes into the query through Build, after being formatted by Iso. Awaiting here lets
     /// the List result come back as an IReadOnlyList.
     /// </summary>
     public async Task<IReadOnlyList<LoyaltyCounterTopUpDto>?> ListLoyaltyCounterTopUpsAsync(DateOnly? date, CancellationToken ct = default)
-        => await TryGetAsync<List<LoyaltyCounterTopUpDto>>(Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Root + Build(("date", Iso(date))), ct).ConfigureAwait(false);
+        => await TryGetAsync<List<LoyaltyCounterTopUpDto>>(LoyaltyCounterTopUpRoutes.Root + Build(("date", Iso(date))), ct).ConfigureAwait(false);
 
     /// <summary>
     /// TopUpRoute formats the top-up id into the ById route with InvariantCulture, then appends "/"
     /// and the Void suffix.
     /// </summary>
     public Task<LoyaltyCounterTopUpDto?> VoidLoyaltyCounterTopUpAsync(Guid id, LoyaltyCounterTopUpVoidRequest request, string? approvalPin, CancellationToken ct = default)
-        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Void), request, ct, approvalPin: approvalPin, timeout: D);
+        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, LoyaltyCounterTopUpRoutes.Void), request, ct, approvalPin: approvalPin, timeout: D);
 
     /// <summary>
     /// Reprint takes no approval PIN and no body, and uses a fixed 30-second timeout.
     /// </summary>
     public Task<LoyaltyCounterTopUpDto?> ReprintLoyaltyCounterTopUpAsync(Guid id, CancellationToken ct = default)
-        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Reprint), null, ct, timeout: TimeSpan.FromSeconds(30));
+        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, LoyaltyCounterTopUpRoutes.Reprint), null, ct, timeout: TimeSpan.FromSeconds(30));
 
     /// <summary>
     /// Abandon forwards the approval PIN but, unlike create and void, sets no explicit timeout.
     /// </summary>
     public Task<LoyaltyCounterTopUpDto?> AbandonLoyaltyCounterTopUpAsync(Guid id, AbandonCounterTopUpRequest request, string? approvalPin, CancellationToken ct = default)
-        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Abandon), request, ct, approvalPin: approvalPin);
+        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, LoyaltyCounterTopUpRoutes.Abandon), request, ct, approvalPin: approvalPin);
 
     /// <summary>
     /// The date filter is built the same way as in the listing call, and this call passes H like
@@ -198,7 +198,7 @@ public sealed partial class PosApiClient
     /// </summary>
     public Task<LoyaltyCounterTopUpReconciliationDto?> GetLoyaltyCounterTopUpReconciliationAsync(DateOnly? date, CancellationToken ct = default)
         => TrySendAsync<LoyaltyCounterTopUpReconciliationDto>(HttpMethod.Get,
-            Contracts.Loyalty.LoyaltyCounterTopUpRoutes.Reconciliation + Build(("date", Iso(date))), null, null, true, H, null, ct, null);
+            LoyaltyCounterTopUpRoutes.Reconciliation + Build(("date", Iso(date))), null, null, true, H, null, ct, null);
 
     // ---------- Bardak / müşteri etiketi ----------
     public Task<CupLabelSettingsDto?> GetCupLabelSettingsAsync(CancellationToken ct = default)
@@ -225,14 +225,6 @@ public sealed partial class PosApiClient
         => WithFeatureAsync(FeatureKeys.CupLabels,
             () => TryGetAsync<CupLabelRuntimeDto>(ClientRoutes.CupLabelRuntime, ct), CupLabelRuntimeDto.Disabled);
 
-    /// <summary>
-    /// The explicit type argument and the trailing null are passed to WithFeatureAsync. The request
-    /// body is built here from orderId and name.
-    /// </summary>
-    public Task<OrderDto?> SetCustomerLabelAsync(Guid orderId, string name, CancellationToken ct = default)
-        => WithFeatureAsync<OrderDto>(FeatureKeys.CupLabels,
-            () => TryPostAsync<OrderDto>(ClientRoutes.CupLabelSetCustomerLabel,
-                new SetCustomerLabelRequest { OrderId = orderId, Name = name }, ct: ct), null);
 
     /// <summary>
     /// The reprint route is formatted with the order id using InvariantCulture, so the text of the

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Contracts.CustomerDisplay;
-using Galvotec.Pos.Contracts.PosApi;
+using static Galvotec.Pos.Contracts.PosApi;
 using Galvotec.Pos.Contracts.Reports;
 
 namespace Galvotec.Pos.Desktop.Services.Api;
@@ -25,9 +25,9 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         {
             // Only the file name part of fileName goes into the query, so the server never sees a
             // local directory. For example, C:\media\promo.mp4 is sent as promo.mp4.
-            response = await SendAsync(HttpMethod.Post, Routes.CustomerDisplayMedia
-                                                        + Query((Routes.QueryParam.Kind, kind.ToString()),
-                                                                (Routes.QueryParam.FileName, Path.GetFileName(fileName))),
+            response = await SendAsync(HttpMethod.Post, ClientApiRoutes.CustomerDisplayMedia
+                                                        + Query((ClientApiRoutes.QueryParam.Kind, kind.ToString()),
+                                                                (ClientApiRoutes.QueryParam.FileName, System.IO.Path.GetFileName(fileName))),
                 onRequest: req =>
                 {
                     // The caller's stream becomes the request body and is read in 64 KiB chunks.
@@ -62,14 +62,14 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     }
 
     public Task DeleteCustomerDisplayMediaAsync(Guid id, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, $"{Routes.CustomerDisplayMedia}/{id}", throwOnMissing: true, ct: ct);
+        => SendAsync(HttpMethod.Delete, $"{ClientApiRoutes.CustomerDisplayMedia}/{id}", throwOnMissing: true, ct: ct);
 
     public async Task<byte[]?> GetCustomerDisplayMediaAsync(Guid id, CancellationToken ct = default)
     {
         try
         {
             // The media bytes are read fully into memory before the response is disposed.
-            using var response = await SendAsync(HttpMethod.Get, $"{Routes.CustomerDisplayMedia}/{id}", ct: ct, qosTimeout: d).ConfigureAwait(false);
+            using var response = await SendAsync(HttpMethod.Get, $"{ClientApiRoutes.CustomerDisplayMedia}/{id}", ct: ct, qosTimeout: d).ConfigureAwait(false);
             return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
         }
         catch (ApiException ex) when (ex.IsNotFound)
@@ -91,14 +91,14 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     }
 
     public Task<BackupIntegrityDto> ConfirmSuspiciousDeletionAsync(string approvalPin, CancellationToken ct = default)
-        => PostAsync<BackupIntegrityDto>(Routes.BackupConfirmSuspiciousDeletion, new { }, ct,
+        => PostAsync<BackupIntegrityDto>(ClientApiRoutes.BackupConfirmSuspiciousDeletion, new { }, ct,
             approvalPin: approvalPin);
 
     public Task<BackupIntegrityDto> AcknowledgeAutoRestoreAsync(CancellationToken ct = default)
-        => PostAsync<BackupIntegrityDto>(Routes.BackupAcknowledgeAutoRestore, new { }, ct);
+        => PostAsync<BackupIntegrityDto>(ClientApiRoutes.BackupAcknowledgeAutoRestore, new { }, ct);
 
     public Task<BusinessDayDto> PrintEndOfDayAsync(DateOnly? businessDate, CancellationToken ct = default)
-        => PostAsync<BusinessDayDto>(Routes.ReportsEndOfDayPrint, new PrintEndOfDayRequest { BusinessDate = businessDate }, ct);
+        => PostAsync<BusinessDayDto>(ClientApiRoutes.ReportsEndOfDayPrint, new PrintEndOfDayRequest { BusinessDate = businessDate }, ct);
 
     /// <summary>
     /// The template is filled with string.Format, so it must hold the id as {0}. The invariant
@@ -107,20 +107,20 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     private static string Id(string template, Guid id) => string.Format(System.Globalization.CultureInfo.InvariantCulture, template, id);
 
     public Task<Contracts.Floor.AreaDto> QuickTablesAsync(Contracts.Floor.QuickTablesRequest request, IdempotencyToken? idem = null, CancellationToken ct = default)
-        => PostAsync<Contracts.Floor.AreaDto>(Routes.AreasQuick, request, ct, idem: idem);
+        => PostAsync<Contracts.Floor.AreaDto>(ClientApiRoutes.AreasQuick, request, ct, idem: idem);
 
     public Task<Contracts.Floor.AreaDto> CopyAreaAsync(Guid areaId, Contracts.Floor.CopyAreaRequest request, IdempotencyToken? idem = null, CancellationToken ct = default)
         => PostAsync<Contracts.Floor.AreaDto>(Id(Routes.AreaCopyTemplate, areaId), request, ct, idem: idem);
 
     /// <summary>Confirm=false ⇒ dolu masa varsa 409 floor.area_has_occupied; dolayısıyla kullanıcı uyarılabilir. Confirm=true ⇒ zorla siler (masalar + oturumlar).</summary>
     public Task DeleteAreaAsync(Guid areaId, bool confirm = false, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, $"{Routes.AreaTemplate.Replace("{id}", areaId.ToString())}"
-            + (confirm ? Routes.QueryConfirmTrue : string.Empty), throwOnMissing: true, ct: ct);
+        => SendAsync(HttpMethod.Delete, $"{ClientApiRoutes.AreaTemplate.Replace("{id}", areaId.ToString())}"
+            + (confirm ? ClientApiRoutes.QueryConfirmTrue : string.Empty), throwOnMissing: true, ct: ct);
 
     /// <summary>Confirm=false ⇒ dolu masa varsa 409 floor.table_occupied; kullanıcı uyarılır. Confirm=true ⇒ zorla siler.</summary>
     public Task DeleteTableAsync(Guid tableId, bool confirm = false, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, $"{Routes.TableTemplate.Replace("{id}", tableId.ToString())}"
-            + (confirm ? Routes.QueryConfirmTrue : string.Empty), throwOnMissing: true, ct: ct);
+        => SendAsync(HttpMethod.Delete, $"{ClientApiRoutes.TableTemplate.Replace("{id}", tableId.ToString())}"
+            + (confirm ? ClientApiRoutes.QueryConfirmTrue : string.Empty), throwOnMissing: true, ct: ct);
 
     // Dolu masayı sil yerine pasifleştir/aktifleştir:
     public Task<Contracts.Floor.TableDto> DeactivateTableAsync(Guid tableId, CancellationToken ct = default) => PostAsync<Contracts.Floor.TableDto>(Routes.TableDeactivate(tableId), null, ct);
@@ -132,29 +132,29 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// The server list is exposed read-only to callers.
     /// </summary>
     public async Task<IReadOnlyList<Contracts.Floor.TableDto>> GetPassiveTablesAsync(CancellationToken ct = default)
-        => await GetAsync<List<Contracts.Floor.TableDto>>(Routes.TableListPassive, ct).ConfigureAwait(false);
+        => await GetAsync<List<Contracts.Floor.TableDto>>(ClientApiRoutes.TableListPassive, ct).ConfigureAwait(false);
 
     public Task<Contracts.Menu.MenuBulkResultDto> ApplyMenuBulkAsync(Contracts.Menu.MenuBulkRequest request, IdempotencyToken? idem = null, CancellationToken ct = default)
         => PostAsync<Contracts.Menu.MenuBulkResultDto>(Routes.MenuBulk, request, ct, idem: idem);
 
     // Sürükle-bırak sıralama (PUT — idempotency gerekmez).
     public Task ReorderCategoriesAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Put, Routes.MenuCategoriesReorder, new Contracts.Menu.ReorderRequest { Ids = ids.ToList() }, ct: ct);
+        => SendAsync(HttpMethod.Put, ClientApiRoutes.MenuCategoriesReorder, new Contracts.Menu.ReorderRequest { Ids = ids.ToList() }, ct: ct);
     /// <summary>
     /// The order of ids is the new display order, and the list is copied into the request so later
     /// changes by the caller do not affect it.
     /// </summary>
     public Task ReorderProductsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Put, Routes.MenuProductsReorder, new Contracts.Menu.ReorderRequest { Ids = ids.ToList() }, ct: ct);
+        => SendAsync(HttpMethod.Put, ClientApiRoutes.MenuProductsReorder, new Contracts.Menu.ReorderRequest { Ids = ids.ToList() }, ct: ct);
 
     public Task<Contracts.Menu.PriceChangeResultDto> ChangePricesAsync(Contracts.Menu.PriceChangeRequest request, IdempotencyToken? idem = null, CancellationToken ct = default)
-        => PostAsync<Contracts.Menu.PriceChangeResultDto>(Routes.MenuPrices, request, ct, idem: idem);
+        => PostAsync<Contracts.Menu.PriceChangeResultDto>(ClientApiRoutes.MenuPrices, request, ct, idem: idem);
 
     // Kalıcı silme (pasif ürün/kategoriler için).
     public Task<Contracts.Menu.MenuDeleteResultDto> DeleteProductPermanentAsync(Guid productId, CancellationToken ct = default)
-        => SendAsync<Contracts.Menu.MenuDeleteResultDto>(HttpMethod.Delete, Id(Routes.MenuProductDeletePermanentTemplate, productId), ct: ct);
+        => SendAsync<Contracts.Menu.MenuDeleteResultDto>(HttpMethod.Delete, Id(ClientApiRoutes.MenuProductDeletePermanentTemplate, productId), ct: ct);
     public Task<Contracts.Menu.MenuDeleteResultDto> DeleteCategoryPermanentAsync(Guid categoryId, CancellationToken ct = default)
-        => SendAsync<Contracts.Menu.MenuDeleteResultDto>(HttpMethod.Delete, Id(Routes.MenuCategoryDeletePermanentTemplate, categoryId), ct: ct);
+        => SendAsync<Contracts.Menu.MenuDeleteResultDto>(HttpMethod.Delete, Id(ClientApiRoutes.MenuCategoryDeletePermanentTemplate, categoryId), ct: ct);
     public Task<Contracts.Menu.ModifierGroupProductsResultDto> SetModifierGroupProductsAsync(Guid groupId, Contracts.Menu.ModifierGroupProductsRequest request, CancellationToken ct = default)
         => SendAsync<Contracts.Menu.ModifierGroupProductsResultDto>(HttpMethod.Put, Id(Routes.ModifierGroupProductsTemplate, groupId), request, ct: ct);
 
@@ -169,10 +169,10 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // Sayfalı uçta (ADR-043) boy parametresi gönderilmezse sunucunun
         // varsayılanı (100) bir ay için yetersiz kalır.
         => GetAsync<Contracts.Customers.CustomerAccountStatementDto>(
-            string.Format(System.Globalization.CultureInfo.InvariantCulture, Routes.CustomerStatementTemplate, customerId)
-            + Query((Routes.QueryParam.FromDate, FormatDate(from)),
-                    (Routes.QueryParam.ToDate, FormatDate(to)),
-                    (Routes.QueryParam.PageSize, StatementPageSize.ToString(System.Globalization.CultureInfo.InvariantCulture))),
+            string.Format(System.Globalization.CultureInfo.InvariantCulture, ClientApiRoutes.CustomerStatementTemplate, customerId)
+            + Query((ClientApiRoutes.QueryParam.FromDate, FormatDate(from)),
+                    (ClientApiRoutes.QueryParam.ToDate, FormatDate(to)),
+                    (ClientApiRoutes.QueryParam.PageSize, StatementPageSize.ToString(System.Globalization.CultureInfo.InvariantCulture))),
             ct);
 
     public async Task<IReadOnlyList<Contracts.Delivery.DeliveryCourierDto>> GetDeliveryCouriersAsync(CancellationToken ct = default)
@@ -191,7 +191,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         // throwOnMissing makes a missing route an error. 204 No Content is the only status treated
         // as "no pending package" and returns null.
-        using var response = await SendAsync(HttpMethod.Get, Routes.BranchSyncPendingMenu, throwOnMissing: true, ct: ct).ConfigureAwait(false);
+        using var response = await SendAsync(HttpMethod.Get, ClientApiRoutes.BranchSyncPendingMenu, throwOnMissing: true, ct: ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.NoContent)
             return null;
 
@@ -204,35 +204,35 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public Task<Contracts.MultiBranch.MenuPackageImportResultDto> ApplyPendingMenuPackageAsync(CancellationToken ct = default)
         => PostAsync<Contracts.MultiBranch.MenuPackageImportResultDto>(
-            Routes.BranchSyncPendingMenuApply, null, ct, qosTimeout: TimeSpan.FromSeconds(120));
+            ClientApiRoutes.BranchSyncPendingMenuApply, null, ct, qosTimeout: TimeSpan.FromSeconds(120));
 
     public Task DismissPendingMenuPackageAsync(CancellationToken ct = default)
-        => SendAsync(HttpMethod.Delete, Routes.BranchSyncPendingMenu, throwOnMissing: true, ct: ct);
+        => SendAsync(HttpMethod.Delete, ClientApiRoutes.BranchSyncPendingMenu, throwOnMissing: true, ct: ct);
 
     /// <summary>
     /// The id is put into the {id} placeholder with Guid.ToString(), which gives the hyphenated
     /// 36-character form.
     /// </summary>
     public Task<Contracts.Orders.OrderDto> UpdateOrderInfoAsync(Guid orderId, Contracts.Orders.UpdateOrderInfoRequest request, CancellationToken ct = default)
-        => SendAsync<Contracts.Orders.OrderDto>(HttpMethod.Patch, $"{Routes.OrderTemplate.Replace("{id}", orderId.ToString())}", request, ct: ct);
+        => SendAsync<Contracts.Orders.OrderDto>(HttpMethod.Patch, $"{ClientApiRoutes.OrderTemplate.Replace("{id}", orderId.ToString())}", request, ct: ct);
     public Task<Contracts.Orders.OrderDto> SetOrderCustomerAsync(Guid orderId, Contracts.Orders.SetCustomerRequest request, CancellationToken ct = default)
-        => PostAsync<Contracts.Orders.OrderDto>($"{Routes.OrderTemplate.Replace("{id}", orderId.ToString())}/customer", request, ct);
+        => PostAsync<Contracts.Orders.OrderDto>($"{ClientApiRoutes.OrderTemplate.Replace("{id}", orderId.ToString())}/customer", request, ct);
 
     /// <summary>
     /// When no kind is given, the code is requested for a POS device. station is serialized as
     /// given, including null.
     /// </summary>
     public Task<Galvotec.Pos.Desktop.Services.Setup.PairingCodeDto> CreatePairingCodeAsync(Contracts.DeviceKind? kind = null, string? station = null, CancellationToken ct = default)
-        => PostAsync<Galvotec.Pos.Desktop.Services.Setup.PairingCodeDto>(Routes.PairingAdminCreate, new { deviceType = kind ?? Contracts.DeviceKind.POS, station }, ct);
+        => PostAsync<Galvotec.Pos.Desktop.Services.Setup.PairingCodeDto>(ClientApiRoutes.PairingAdminCreate, new { deviceType = kind ?? Contracts.DeviceKind.Desktop, station }, ct);
 
     /// <summary>
     /// The DELETE runs inside the delegate, and the delegate reports true once it completes. False
     /// is passed as the third argument.
     /// </summary>
     public Task CancelPairingCodeAsync(CancellationToken ct = default)
-        => PostAsync<bool>(Routes.PairingAdminCancel, async () =>
+        => PostAsync<bool>(ClientApiRoutes.PairingAdminCancel, async () =>
         {
-            await SendAsync(HttpMethod.Delete, Routes.PairingAdminCancel, throwOnMissing: true, ct: ct).ConfigureAwait(false);
+            await SendAsync(HttpMethod.Delete, ClientApiRoutes.PairingAdminCancel, throwOnMissing: true, ct: ct).ConfigureAwait(false);
             return true;
         }, false);
 
@@ -250,11 +250,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public Task<Contracts.Fiscal.FiscalCancelCheckDto> CheckFiscalCancelAsync(Guid orderId, Guid? paymentId, CancellationToken ct)
     {
-        // The read goes through the PostAsync overload keyed by Routes.FiscalCancel, which calls
+        // The read goes through the PostAsync overload keyed by ClientApiRoutes.FiscalCancel, which calls
         // the delegate. It is not a direct GET.
-        return PostAsync<Contracts.Fiscal.FiscalCancelCheckDto>(Routes.FiscalCancel, () =>
+        return PostAsync<Contracts.Fiscal.FiscalCancelCheckDto>(ClientApiRoutes.FiscalCancel, () =>
             GetAsync<Contracts.Fiscal.FiscalCancelCheckDto>(
-                FormatId(Routes.FiscalCancelOrderTemplate, orderId)
+                FormatId(ClientApiRoutes.FiscalCancelOrderTemplate, orderId)
                 + (paymentId is { } p ? "?paymentId=" + p.ToString("D", System.Globalization.CultureInfo.InvariantCulture) : string.Empty),
                 ct));
     }
@@ -265,28 +265,28 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         // If the caller passes no token, a fresh one is made on each call. Only a token supplied
         // by the caller ties repeated attempts to the same server operation.
-        return PostAsync<Contracts.Fiscal.OrderFiscalCancelResponse>(Routes.FiscalCancel, () =>
+        return PostAsync<Contracts.Fiscal.OrderFiscalCancelResponse>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.OrderFiscalCancelResponse>(
-                FormatId(Routes.FiscalCancelOrderTemplate, orderId),
+                FormatId(ClientApiRoutes.FiscalCancelOrderTemplate, orderId),
                 request, ct, approvalPin: approvalPin, qosTimeout: E,
                 idem: idem ?? IdempotencyToken.New()));
     }
 
     public Task<Contracts.Fiscal.FiscalReturnCheckDto> CheckFiscalReturnAsync(Guid orderId, CancellationToken ct = default)
     {
-        return PostAsync<Contracts.Fiscal.FiscalReturnCheckDto>(Routes.FiscalReturn, () =>
-            GetAsync<Contracts.Fiscal.FiscalReturnCheckDto>(FormatId(Routes.FiscalReturnOrderTemplate, orderId), ct));
+        return PostAsync<Contracts.Fiscal.FiscalReturnCheckDto>(ClientApiRoutes.FiscalReturn, () =>
+            GetAsync<Contracts.Fiscal.FiscalReturnCheckDto>(FormatId(ClientApiRoutes.FiscalReturnOrderTemplate, orderId), ct));
     }
 
     public Task<Contracts.Fiscal.OrderFiscalReturnResponse> FiscalReturnAsync(
         Guid orderId, Contracts.Fiscal.OrderFiscalReturnRequest request,
         string? approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default)
     {
-        // This follows the same pattern as FiscalCancelAsync, but is keyed by Routes.FiscalReturn
+        // This follows the same pattern as FiscalCancelAsync, but is keyed by ClientApiRoutes.FiscalReturn
         // and its own order route.
-        return PostAsync<Contracts.Fiscal.OrderFiscalReturnResponse>(Routes.FiscalReturn, () =>
+        return PostAsync<Contracts.Fiscal.OrderFiscalReturnResponse>(ClientApiRoutes.FiscalReturn, () =>
             PostAsync<Contracts.Fiscal.OrderFiscalReturnResponse>(
-                FormatId(Routes.FiscalReturnOrderTemplate, orderId),
+                FormatId(ClientApiRoutes.FiscalReturnOrderTemplate, orderId),
                 request, ct, approvalPin: approvalPin, qosTimeout: E,
                 idem: idem ?? IdempotencyToken.New()));
     }
@@ -296,7 +296,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public Task<Contracts.Fiscal.FiscalAbortResultDto> AbortFiscalPaymentAsync(Guid orderId, CancellationToken ct = default)
         => PostAsync<Contracts.Fiscal.FiscalAbortResultDto>(
-            FormatId(Routes.FiscalAbortPaymentTemplate, orderId), null, ct,
+            FormatId(ClientApiRoutes.FiscalAbortPaymentTemplate, orderId), null, ct,
             qosTimeout: TimeSpan.FromSeconds(25));
 
     public Task<Contracts.Fiscal.FiscalDeviceQueryResultDto> QueryFiscalDeviceAsync(
@@ -305,11 +305,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         string? approvalPin,
         CancellationToken ct = default)
     {
-        // The device query is keyed by Routes.FiscalCancel, like the cancellation calls, and it
+        // The device query is keyed by ClientApiRoutes.FiscalCancel, like the cancellation calls, and it
         // carries the approval PIN.
-        return PostAsync<Contracts.Fiscal.FiscalDeviceQueryResultDto>(Routes.FiscalCancel, () =>
+        return PostAsync<Contracts.Fiscal.FiscalDeviceQueryResultDto>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.FiscalDeviceQueryResultDto>(
-                FormatId(Routes.FiscalQueryTemplate, orderId),
+                FormatId(ClientApiRoutes.FiscalQueryTemplate, orderId),
                 request, ct, approvalPin: approvalPin, qosTimeout: g));
     }
 
@@ -318,27 +318,27 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         // Only the query string is sent here, built from the business date. A null date gives the
         // value null to Query.
-        return PostAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(Routes.FiscalCancel, () =>
+        return PostAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(ClientApiRoutes.FiscalCancel, () =>
             GetAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(
-                Query((Routes.QueryParam.BusinessDate, businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
+                Query((ClientApiRoutes.QueryParam.BusinessDate, businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
                 ct));
     }
 
     public Task<Contracts.Fiscal.FiscalReconciliationRunDto> RunFiscalReconciliationAsync(
         CancellationToken ct = default)
     {
-        return PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(Routes.FiscalCancel, () =>
+        return PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(
-                Routes.FiscalReconciliationRun, null, ct, qosTimeout: E));
+                ClientApiRoutes.FiscalReconciliationRun, null, ct, qosTimeout: E));
     }
 
     public Task<Contracts.Fiscal.FiscalReconciliationRunDto> GetLatestFiscalReconciliationAsync(
         DateOnly? businessDate = null, CancellationToken ct = default)
     {
         // This passes null as the third argument to the keyed PostAsync overload.
-        return PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(Routes.FiscalCancel, () =>
+        return PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(ClientApiRoutes.FiscalCancel, () =>
             GetAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(
-                Routes.FiscalReconciliationLatest + Query((Routes.QueryParam.BusinessDate,
+                ClientApiRoutes.FiscalReconciliationLatest + Query((ClientApiRoutes.QueryParam.BusinessDate,
                     businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
                 ct),
             null);
@@ -350,11 +350,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         string? approvalPin,
         CancellationToken ct = default)
     {
-        // Resolving an item takes an approval PIN and runs under the same Routes.FiscalCancel key
+        // Resolving an item takes an approval PIN and runs under the same ClientApiRoutes.FiscalCancel key
         // as the other fiscal calls.
-        return PostAsync<Contracts.Fiscal.FiscalReconciliationResolveResultDto>(Routes.FiscalCancel, () =>
+        return PostAsync<Contracts.Fiscal.FiscalReconciliationResolveResultDto>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.FiscalReconciliationResolveResultDto>(
-                FormatId(Routes.FiscalReconciliationResolveTemplate, itemId),
+                FormatId(ClientApiRoutes.FiscalReconciliationResolveTemplate, itemId),
                 request, ct, approvalPin: approvalPin, qosTimeout: g));
     }
 }

@@ -56,7 +56,7 @@ public static class CustomerDisplayDeposit
             foreach (var reservation in await api.GetReservationsAsync(date, ct))
             {
                 // Zero/negative deposit amounts mean no held deposit and may not attach one.
-                if (reservation.DepositAmount is not > 0m || reservation.Status != ReservationStatus.Seated
+                if (reservation.DepositAmount is not > 0m || reservation.Status != ReservationStatus.Arrived
                     || !seen.Add(reservation.Id)) continue;
 
                 var preOrder = await api.GetPreOrderAsync(reservation.Id, ct);

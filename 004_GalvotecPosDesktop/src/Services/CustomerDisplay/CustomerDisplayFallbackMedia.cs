@@ -12,7 +12,7 @@ namespace Galvotec.Pos.Desktop.Services.CustomerDisplay;
 
 /// <summary>
 /// İnternet/sunucu kesilince kullanılan son-çare müşteri ekranı varlıkları.
-/// Yetkili kullanıcıyla (<see cref="Permission.ServiceOperate"/>) markayı, QR menü adresini ve
+/// Yetkili kullanıcıyla (<see cref="Permission.ManageSettings"/>) markayı, QR menü adresini ve
 /// dijital levha görsellerini getirip <paramref name="dir"/>'e yazar; sonraki çevrimdışı açılışlar
 /// bunları sunucudan değil buradan okur (<see cref="LoadAsync(IPosApi, ISessionContext, string, bool, ILogger, CancellationToken)"/>).
 /// </summary>
@@ -56,7 +56,7 @@ public static class CustomerDisplayFallbackMedia
         var fromDisk = Read(dir);
         // Without the permission the saved state is returned as it is, and nothing is written or
         // pruned.
-        if (!session.Has(Permission.ServiceOperate)) return Collect(dir, fromDisk);
+        if (!session.Has(Permission.ManageSettings)) return Collect(dir, fromDisk);
 
         string? logo = fromDisk?.Logo, qr = fromDisk?.QrUrl;
         var slides = fromDisk?.Slides ?? new List<string>();
@@ -218,7 +218,7 @@ public static class CustomerDisplayFallbackMedia
         {
             // A missing permission is an expected case and is logged as a warning. Other failures
             // are logged at debug level only.
-            if (e is Api.ForbiddenException)
+            if (e is Api.ApiException { Status: System.Net.HttpStatusCode.Forbidden })
                 log.LogWarning(e, "Müşteri ekranı " + what + " kaydı atlandı (yetki yok)");
             else
                 log.LogDebug(e, "Müşteri ekranı " + what + " kaydı güncellenemedi");

@@ -75,8 +75,8 @@ public sealed partial class CustomerDisplayFeed : ICustomerDisplayFeed
         var root = Galvotec.Pos.Desktop.Resources.Strings.CustomerDisplay_TypeDineIn;
         var kind = type switch
         {
-            OrderType.Takeaway => Galvotec.Pos.Desktop.Resources.Strings.CustomerDisplay_TypeTakeAway,
-            OrderType.Delivery or OrderType.Gel => Galvotec.Pos.Desktop.Resources.Strings.CustomerDisplay_TypeDelivery,
+            OrderType.TakeAway => Galvotec.Pos.Desktop.Resources.Strings.CustomerDisplay_TypeTakeAway,
+            OrderType.Delivery or OrderType.Channel => Galvotec.Pos.Desktop.Resources.Strings.CustomerDisplay_TypeDelivery,
             _ => string.IsNullOrWhiteSpace(tableName) ? root
                 : tableName.TrimStart().StartsWith(root, true, Galvotec.Pos.Desktop.Domain.Money.Turkish)
                     ? tableName.Trim() : $"{root} · {tableName.Trim()}",

@@ -492,7 +492,7 @@ public sealed class CustomerDisplayService : ICustomerDisplayService
                     }
                     else
                     {
-                        slides.Add(new CustomerDisplaySlide(path, Animated: item.Kind == CustomerDisplayMediaKind.Gif));
+                        slides.Add(new CustomerDisplaySlide(path, IsVideo: item.Kind == CustomerDisplayMediaKind.Video));
                     }
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
@@ -511,7 +511,7 @@ public sealed class CustomerDisplayService : ICustomerDisplayService
             // Without uploaded slides a split layout shows the fallback slides instead.
             var splitSlides = CustomerDisplayLayouts.Resolve(settings.Current) == CustomerDisplayLayout.Split;
             var fallback = await CustomerDisplayFallbackMedia.LoadAsync(
-                api, session, CacheDirectory, needsFallback: splitSlides && slides.Count == 0, log);
+                api, session, CacheDirectory, wantSlides: splitSlides && slides.Count == 0, log);
             // An uploaded logo wins, and the fallback logo fills in only when none was cached.
             logoPath ??= fallback.LogoPath;
 
@@ -579,7 +579,7 @@ public sealed class CustomerDisplayService : ICustomerDisplayService
         // most once per run.
         if (offeredThisSession
             || list.Count < 2
-            || !session.Has(Permission.DeviceManage))
+            || !session.Has(Permission.ManageSettings))
         {
             return;
         }
@@ -597,9 +597,9 @@ public sealed class CustomerDisplayService : ICustomerDisplayService
         var answer = await dialogs.ConfirmAsync(
             CustomerDisplayStrings.ConnectedCaption,
             target.Title + CustomerDisplayStrings.ConnectedMessage,
-            confirmText: CustomerDisplayStrings.ConnectedConfirm,
-            cancelText: Galvotec.Pos.Desktop.Resources.UiCommon.ButtonCancel,
-            destructive: false);
+            okText: CustomerDisplayStrings.ConnectedConfirm,
+            cancelText: Galvotec.Pos.Desktop.Resources.Strings.Common_Cancel,
+            danger: false);
         if (!answer)
         {
             return;

@@ -6,14 +6,14 @@ using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
-using Galvotec.Pos.Contracts.Receipts;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Contracts.SystemInfo;
 using Galvotec.Pos.Desktop.Infrastructure;
 using Galvotec.Pos.Desktop.Services.Api;
+using Order = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
+using User = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoUser;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -80,7 +80,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void EnsureEditable(Order order)
     {
-        if (order.Status is OrderStatus.Paid or OrderStatus.Cancelled)
+        if (order.Status is OrderStatus.Closed or OrderStatus.Cancelled)
             throw Err(Texts.PorosiaEMbyllur, Texts.DemoPorosiaEMbyllurNukNdryshohet);
         CheckOrderAccess(order);
     }
@@ -162,7 +162,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => _users.Values.FirstOrDefault(u => u.IsActive && u.Pin == pin)?.Id;
 
     private bool CanCloseShift(User u)
-        => _roles[u.RoleId] is { } role && (role.Permissions.Contains(Permission.ManageSettings) || role.Permissions.Contains(Permission.ManageStaff));
+        => _roles[u.RoleId] is { } role && (role.Permissions.Contains(Permission.ManageSettings) || role.Permissions.Contains(Permission.ManageUsers));
 
     public Task<LoginResponse> PinLoginAsync(PinLoginRequest request, CancellationToken ct = default)
     {

@@ -40,10 +40,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // A table counts as in use only while its order is Open or HeldAtTable. A reservation
         // shows only when no such order exists, and a locked order shows as Closing.
         var current = _demoOrders.Values.FirstOrDefault(o => o.TableId == t.Id
-            && o.Status is OrderStatus.Open or OrderStatus.HeldAtTable);
+            && o.Status is OrderStatus.Open or OrderStatus.Open);
         var status = current == null
             ? (t.ReservationJson != null ? TableStatus.Reserved : TableStatus.Empty)
-            : current.IsLocked ? TableStatus.Closing : TableStatus.Occupied;
+            : current.IsLocked ? TableStatus.BillRequested : TableStatus.Occupied;
         var charge = current == null ? default : TimeCharge(current);
         return new TableDto(t.Id, t.AreaId, t.Name, t.Capacity, t.SortOrder, 0, 0,
             t.IsActive, status, current?.Id, current?.OrderNo, current == null ? null : charge.Total,
@@ -54,7 +54,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<AreaDto> SaveAreaAsync(Guid? id, AreaRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.ManageTables);
+            Require(Permission.ManageFloor);
             var a = new AreaDto(id ?? Guid.NewGuid(), r.Name.Trim(), r.SortOrder, r.ServiceChargePercent,
                 r.IsActive, Array.Empty<TableDto>());
             _demoAreas[a.Id] = a;
@@ -64,7 +64,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<TableDto> SaveTableAsync(Guid? id, TableRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.ManageTables);
+            Require(Permission.ManageFloor);
             // An unknown id does not keep that id: a fresh Guid is made, so the returned table id
             // can differ from the one sent.
             var t = id is Guid g && _demoTables.TryGetValue(g, out var existing) ? existing : new DemoTable { Id = Guid.NewGuid() };
@@ -80,7 +80,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task CancelReservationAsync(Guid tableId, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.OrderEdit);
+            Require(Permission.OrderCreate);
             // Indexing throws KeyNotFoundException for an unknown table instead of returning an
             // API error.
             var t = _demoTables[tableId];
@@ -94,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// Adds the demo thermal printer only when no printer with that name exists, so calling this
     /// twice does not add it twice.
     /// </summary>
-    public void EnableCupLabels(CustomerNamePrompt prompt = CustomerNamePrompt.Ask)
+    public void EnableCupLabels(CustomerNamePrompt prompt = CustomerNamePrompt.Always)
     {
         // Make sure a thermal printer exists so the sample flow has a working target.
         if (_printing.Printers.All(p => p.Name != "Demo"))
@@ -102,7 +102,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 Printers = _printing.Printers.Append(new PrinterDefinitionDto
                 {
-                    Name = "Demo", Transport = PrinterTransportKind.WindowsSpooler,
+                    Name = "Demo", Transport = PrinterTransportKind.WindowsPrinter,
                     WindowsPrinterName = "Demo Etiket", Kind = PrinterKind.Thermal,
                 }).ToList(),
             };
@@ -183,7 +183,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> SetCustomerLabelAsync(Guid orderId, string name, CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.OrderEdit);
+        Require(Permission.OrderCreate);
         // The simulated failure is used up before the order is looked up, so each call decrements
         // the counter once, whichever order id is passed.
         if (FailCupLabelNameTimes > 0)
@@ -201,7 +201,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<CupLabelReprintResult> ReprintCupLabelsAsync(Guid orderId, Guid? lineId, string? approvalPin, CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.PrintKitchen, approvalPin);
+        Require(Permission.OrderCreate, approvalPin);
         var order = FindOrder(orderId);
         // Only the saved settings decide this; when labels are disabled the call reports zero and
         // prints nothing.
@@ -211,7 +211,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Each sent, non-cancelled labeled line counts its quantity rounded up, with at least one
         // label per line: quantities 2, 0.5 and 1.2 give 2 + 1 + 2 = 5 labels.
         var n = (int)order.Lines
-            .Where(l => (lineId is null || l.Id == lineId) && l.SentAt is not null && l.Status != LineStatus.Cancelled)
+            .Where(l => (lineId is null || l.Id == lineId) && l.SentAt is not null && l.Status != LineStatus.Voided)
             .Where(l => s.IsLabeled(l.Product.Id, l.Product.CategoryId))
             .Sum(l => Math.Max(1m, Math.Ceiling(l.Qty)));
         if (n > 0)
@@ -271,7 +271,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Require(Permission.ManageSettings);
             // Size limits by kind: 50 MiB for a background video, 2 MiB for a logo, 5 MiB for any
             // other image.
-            var limit = kind switch { CustomerDisplayMediaKind.BackgroundVideo => 50L << 20, CustomerDisplayMediaKind.Logo => 2L << 20, _ => 5L << 20 };
+            var limit = kind switch { CustomerDisplayMediaKind.Video => 50L << 20, CustomerDisplayMediaKind.Logo => 2L << 20, _ => 5L << 20 };
             if (bytes.Length > limit)
                 throw ApiError("VALIDATION_ERROR", "Dosya boyutu sınırın üzerinde.", HttpStatusCode.BadRequest);
             // The kind is checked from the file's leading bytes, never from the file name or its
@@ -283,7 +283,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // JPEG. Any other pairing yields null and is rejected below.
             var contentType = kind switch
             {
-                CustomerDisplayMediaKind.BackgroundVideo when isMp4 => "video/mp4",
+                CustomerDisplayMediaKind.Video when isMp4 => "video/mp4",
                 CustomerDisplayMediaKind.Logo when isPng => "image/png",
                 CustomerDisplayMediaKind.Image when isPng => "image/png",
                 CustomerDisplayMediaKind.Image when isJpeg => "image/jpeg",
@@ -292,7 +292,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (contentType is null)
                 throw ApiError("VALIDATION_ERROR", kind switch
                 {
-                    CustomerDisplayMediaKind.BackgroundVideo => "Arka plan videosu MP4 olmalı.",
+                    CustomerDisplayMediaKind.Video => "Arka plan videosu MP4 olmalı.",
                     CustomerDisplayMediaKind.Logo => "Logo PNG olmalı (şeffaf önerilir).",
                     _ => "Görsel JPEG/PNG olmalı."
                 }, HttpStatusCode.BadRequest);

@@ -19,7 +19,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<AreaDto> CopyAreaAsync(Guid areaId, CopyAreaRequest r, IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AreasManage);
+            RequirePerm(Permission.ManageFloor);
             OpenDayGuard();
             return Idem(idem, () =>
             {
@@ -41,7 +41,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DeleteAreaAsync(Guid areaId, bool confirm = false, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AreasManage);
+            RequirePerm(Permission.ManageFloor);
             OpenDayGuard();
             if (!yri.TryGetValue(areaId, out var a)) throw Err(U.Err_NotFound, U.Off_AreaNotFound, System.Net.HttpStatusCode.NotFound);
             var tables = yrj.Values.Where(t => t.AreaId == areaId && t.IsActive).ToList();
@@ -59,7 +59,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DeleteTableAsync(Guid tableId, bool confirm = false, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AreasManage);
+            RequirePerm(Permission.ManageFloor);
             OpenDayGuard();
             if (!yrj.TryGetValue(tableId, out var t)) throw Err(U.Err_NotFound, U.Off_TableNotFound, System.Net.HttpStatusCode.NotFound);
             if (HasOpenOrder(t)) throw Err(U.Err_ActiveOrderExists, U.Off_TableActiveOrder, System.Net.HttpStatusCode.Conflict);
@@ -73,7 +73,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<TableDto> DeactivateTableAsync(Guid tableId, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AreasManage);
+            RequirePerm(Permission.ManageFloor);
             OpenDayGuard();
             if (!yrj.TryGetValue(tableId, out var t)) throw Err(U.Err_NotFound, U.Off_TableNotFound, System.Net.HttpStatusCode.NotFound);
             if (HasOpenOrder(t)) throw Err(U.Err_ActiveOrderExists, U.Off_TableActiveOrder, System.Net.HttpStatusCode.Conflict);
@@ -86,7 +86,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<TableDto> ActivateTableAsync(Guid tableId, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AreasManage);
+            RequirePerm(Permission.ManageFloor);
             OpenDayGuard();
             if (!yrj.TryGetValue(tableId, out var t)) throw Err(U.Err_NotFound, U.Off_TableNotFound, System.Net.HttpStatusCode.NotFound);
             // A table cannot be reactivated while its area is missing or inactive.
@@ -102,7 +102,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<MenuBulkResultDto> ApplyMenuBulkAsync(MenuBulkRequest r, IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             return Idem(idem, () =>
             {
@@ -139,7 +139,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         yrg[pid] = new ProductDto(pid, cat.Id, pr.Name.Trim(), null, pr.Price, tax.Id, tax.RatePercent,
                             null, null, cat.KitchenStation, false, sort++, true,
                             Array.Empty<PortionDto>(), Array.Empty<Guid>(), null, null, null, null, null,
-                            ProductSaleUnit.Unit, null, null, null);
+                            ProductSaleUnit.Piece, null, null, null);
                         added++;
                     }
                 }
@@ -151,7 +151,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task ReorderCategoriesAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             // Positions follow the order of the given ids; unknown ids are ignored and items not
             // listed keep their old sort order.
@@ -163,7 +163,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task ReorderProductsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             for (int i = 0; i < ids.Count; i++)
                 if (yrg.TryGetValue(ids[i], out var p)) yrg[p.Id] = p with { SortOrder = i };
@@ -173,7 +173,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<PriceChangeResultDto> ChangePricesAsync(PriceChangeRequest r, IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             return Idem(idem, () =>
             {
@@ -208,7 +208,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<MenuDeleteResultDto> DeleteProductPermanentAsync(Guid productId, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             if (!yrg.TryGetValue(productId, out var p)) throw Err(U.Err_NotFound, U.Off_ProductNotFound, System.Net.HttpStatusCode.NotFound);
             var r = DemoProductHandlers(p);
@@ -227,7 +227,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<MenuDeleteResultDto> DeleteCategoryPermanentAsync(Guid categoryId, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             if (!yrf.TryGetValue(categoryId, out var c)) throw Err(U.Err_NotFound, U.Off_CategoryNotFound, System.Net.HttpStatusCode.NotFound);
             int del = 0, dea = 0;
@@ -245,7 +245,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<ModifierGroupProductsResultDto> SetModifierGroupProductsAsync(Guid groupId, ModifierGroupProductsRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.MenuManage);
+            RequirePerm(Permission.ManageMenu);
             OpenDayGuard();
             if (!yrh.ContainsKey(groupId)) throw Err(U.Err_NotFound, U.Off_ModifierGroupNotFound, System.Net.HttpStatusCode.NotFound);
             // Duplicate ids collapse in the set, and the whole request fails before any change if
@@ -270,15 +270,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     // Yalnız okuma: Idem yok, gün açık kontrolü yok.
 
     private bool CanSeeOtherCashFlow() =>
-        yrl[CurrentUser().RoleId].Permissions.Contains(Permission.AnalyticsView);
+        yrl[CurrentUser().RoleId].Permissions.Contains(Permission.ViewReports);
 
     private void RequireCashReportAccess()
     {
         var perms = yrl[CurrentUser().RoleId].Permissions;
         // Any one of these four permissions grants access to cash reports; narrowing to the user's
         // own data is done separately.
-        if (!perms.Contains(Permission.AnalyticsView) && !perms.Contains(Permission.CashOpen)
-            && !perms.Contains(Permission.CashClose) && !perms.Contains(Permission.ReportsView))
+        if (!perms.Contains(Permission.ViewReports) && !perms.Contains(Permission.OpenShift)
+            && !perms.Contains(Permission.CloseShift) && !perms.Contains(Permission.ViewReports))
             throw Err(U.Err_Forbidden, U.Off_CashReportForbidden, System.Net.HttpStatusCode.Forbidden);
     }
 
@@ -299,7 +299,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         int page = 1, int pageSize = 50, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AnalyticsView);
+            RequirePerm(Permission.ViewReports);
             ValidateExecRange(filter);
             return Analytics().GetTables(filter, sort, page, pageSize);
         });
@@ -307,7 +307,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<DensityReportDto> GetExecDensityAsync(ExecReportFilter filter, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePerm(Permission.AnalyticsView);
+            RequirePerm(Permission.ViewReports);
             ValidateExecRange(filter);
             return Analytics().GetDensity(filter, yln.Staffing);
         });

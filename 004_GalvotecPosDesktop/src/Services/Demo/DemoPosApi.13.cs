@@ -5,10 +5,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Delivery;
-using Galvotec.Pos.Contracts.Escpos;
 using Galvotec.Pos.Contracts.Floor;
-using Galvotec.Pos.Contracts.Hardware;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MultiBranch;
@@ -17,22 +14,16 @@ using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Contracts.Reports.Reconciliation;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Shift;
-using Galvotec.Pos.Contracts.System;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Messages;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Hardware;
-using Galvotec.Pos.Desktop.Services.Printing;
 
 using System.Net;
 using System.Text.Json;
 
-using RePos.Services.Demo;
-using TurkishRestaurantPOS.Resources;
+using Galvotec.Pos.Desktop.Resources;
+using Galvotec.Pos.Core.Common;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -41,7 +32,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<ExecReportSettingsDto> SaveExecReportSettingsAsync(ExecReportSettingsRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePermission(Permission.SettingsManage);
+            RequirePermission(Permission.ManageSettings);
             // These bounds match the server's accepted ranges. Anything outside them is rejected
             // with 400, and the stored settings are left unchanged.
             if (r.MaxTablesPerWaiter is < 1 or > 50 || r.MaxOrdersPerCashierHour is < 1 or > 500
@@ -56,7 +47,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Math.Round(r.CashDifferenceThreshold, 2));
         });
 
-    private ExecReportEngine ExecEngine()
+    private ReportsDemoData ExecEngine()
     {
         // The engine is built once and cached. Product, user or table changes made after the first
         // report do not appear until the cache is reset.
@@ -79,7 +70,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // 7%20/100 = 0.31, and with i=2 it is 0.24 + 14/100 = 0.38. Every fourth product
                 // (i % 4 == 3) gets no cost, so the report can show its coverage warning.
                 decimal? cost = i % 4 != 3 ? Math.Round(net * (0.24m + i * 7 % 20 / 100m), 2) : null;
-                return new ExecReportEngine.Prod(p.Id, p.Name, p.CategoryId, price, p.TaxRatePercent, cost);
+                return new Galvotec.Pos.Desktop.DemoProduct(p.Id, p.Name, p.CategoryId, price, p.TaxRatePercent, cost);
             })
             .ToList();
         var users = yrk.Values.Where(u => u.IsActive)
@@ -88,7 +79,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // This throws if a user's role is missing from the role map.
                 var perms = yrl[u.RoleId].Permissions;
                 // Cashier means take-away without dine-in. Waiter means dine-in.
-                return (u.Id, u.DisplayName, perms.Contains(Permission.OrderTakeAway) && !perms.Contains(Permission.OrderDineIn), perms.Contains(Permission.OrderDineIn));
+                return (u.Id, u.DisplayName, perms.Contains(Permission.OrderCreate) && !perms.Contains(Permission.OrderCreate), perms.Contains(Permission.OrderCreate));
             })
             .ToList();
         var areaIndex = yri.Values.Where(a => a.IsActive).OrderBy(a => a.SortOrder)
@@ -103,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // horizontally and 90 apart vertically, and each area starts 280 lower than the
                 // previous one.
                 var idx = Math.Max(0, t.SortOrder - 1);
-                return new ExecReportEngine.Tbl(t.Id, t.Number, t.AreaId, yri[t.AreaId].Name, t.Seats,
+                return new Galvotec.Pos.Desktop.DemoTable(t.Id, t.Number, t.AreaId, yri[t.AreaId].Name, t.Seats,
                     20 + (idx % 6) * 120, 20 + areaIndex[t.AreaId] * 280 + (idx / 6) * 90);
             })
             .ToList();
@@ -112,7 +103,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         // A fixed seed keeps the simulated figures reproducible between runs, while the current
         // hour shapes the intraday data.
-        return ylo = ExecReportEngine.Create(ykq, DateTime.Now.Hour, yrp.CurrencyCode,
+        return ylo = ReportsDemoData.Create(ykq, DateTime.Now.Hour, yrp.CurrencyCode,
             yrp.RestaurantName, products, categoryNames, users, areaNames, tables, seed: 1012);
     }
 
@@ -131,7 +122,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     private bool StockCoverVisible()
-        => InventoryActive && yrl[CurrentUser().RoleId].Permissions.Contains(Permission.InventoryView);
+        => InventoryActive && yrl[CurrentUser().RoleId].Permissions.Contains(Permission.StockView);
 
     private static void CheckExecFilter(ExecReportFilter f)
     {
@@ -159,7 +150,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }
         return await Run(() =>
         {
-            RequirePermission(Permission.ReportsExecutive);
+            RequirePermission(Permission.ViewReports);
             CheckExecFilter(filter);
             var result = ExecEngine().Summary(filter, StockCoverVisible(), stock,
                 yln.CashDifferenceThreshold);
@@ -176,7 +167,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // The counter is bumped before the permission and filter checks, so rejected requests
             // are counted too.
             ExecProductsRequests++;
-            RequirePermission(Permission.ReportsExecutive);
+            RequirePermission(Permission.ViewReports);
             CheckExecFilter(filter);
             return ExecEngine().Products(filter, sort, page, pageSize, StockCoverVisible());
         });
@@ -184,7 +175,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<StaffReportDto> GetExecStaffAsync(ExecReportFilter filter, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePermission(Permission.ReportsExecutive);
+            RequirePermission(Permission.ViewReports);
             CheckExecFilter(filter);
             return ExecEngine().Staff(filter);
         });
@@ -209,7 +200,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // A warning is shown only when no depletion day is known. Missing purchase history gets
         // its own message; anything else is treated as a demand problem.
         var warning = days is null
-            ? s.Notes.Contains(ForecastNote.NoPurchaseHistory) ? Strings.StockCoverWarningNoHistory : Strings.StockCoverWarningDemand
+            ? s.Notes.Contains(ForecastNote.NoPurchases) ? Strings.StockCoverWarningNoHistory : Strings.StockCoverWarningDemand
             : null;
         var packLabel = s.PackLabel is null ? null : ylu.Replace(s.PackLabel, string.Empty);
         // A pack factor that is null or not positive yields no pack count, which avoids a divide
@@ -243,13 +234,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (target is null) return;
         var today = DateTimeOffset.Now.Date;
         var sale = (decimal amount, int days, double hours, int orderId, string who, string note) => new AccountEntryRecord(
-            target.Id, today.AddDays(-days).AddHours(hours), CustomerAccountEntryKind.OpenAccountSale,
-            note, amount, 0, OrderId: orderId, PaymentType.OpenAccount, UserDisplayName: who);
+            target.Id, today.AddDays(-days).AddHours(hours), CustomerAccountEntryKind.OrderSale,
+            note, amount, 0, OrderId: orderId, PaymentType.OnAccount, UserDisplayName: who);
         ylv.AddRange([
             new AccountEntryRecord(target.Id, today.AddDays(-40), CustomerAccountEntryKind.OpeningBalance,
                 Strings.DemoAccountOpeningNote, 1250m, 0),
             sale(1180m, 12, 13.2, 981, "Ayşe", Strings.DemoAccountMealNote),
-            new AccountEntryRecord(target.Id, today.AddDays(-9).AddHours(17.5), CustomerAccountEntryKind.Collection,
+            new AccountEntryRecord(target.Id, today.AddDays(-9).AddHours(17.5), CustomerAccountEntryKind.Payment,
                 Strings.DemoAccountCollectionNote, 0, 900m, PaymentMethod: PaymentType.Cash, UserDisplayName: Strings.DemoUserCashier),
             sale(1420m, 6, 12.8, 1004, "Ayşe", Strings.DemoAccountMealNote),
             sale(500m, 2, 13.1, 1031, Strings.DemoUserSales, Strings.DemoAccountEventNote)
@@ -258,7 +249,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void RecordAccountPayment(Guid customerId, AccountPaymentRequest request)
         => ylv.Add(new AccountEntryRecord(customerId, DateTimeOffset.Now,
-            CustomerAccountEntryKind.Collection, string.IsNullOrWhiteSpace(request.Note) ? Strings.DemoAccountCollectionNote : request.Note.Trim(),
+            CustomerAccountEntryKind.Payment, string.IsNullOrWhiteSpace(request.Note) ? Strings.DemoAccountCollectionNote : request.Note.Trim(),
             0, request.Amount, PaymentMethod: request.Method, UserDisplayName: CurrentUser().DisplayName));
 
     public Task<CustomerAccountStatementDto> GetAccountStatementAsync(Guid customerId, DateOnly? from, DateOnly? to,
@@ -281,8 +272,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // entry. Collecting must happen before OrderByDescending, since Select runs lazily
             // during ToList.
             balance += e.Debit - e.Credit;
-            if (e.Kind == CustomerAccountEntryKind.OpenAccountSale) lastSale = e.At;
-            if (e.Kind == CustomerAccountEntryKind.Collection) lastCollection = e.At;
+            if (e.Kind == CustomerAccountEntryKind.OrderSale) lastSale = e.At;
+            if (e.Kind == CustomerAccountEntryKind.Payment) lastCollection = e.At;
             return new CustomerAccountEntryDto(e.At, e.Kind, e.Note, e.Debit, e.Credit, balance,
                 e.OrderId, e.PaymentMethod, e.UserDisplayName);
         }).OrderByDescending(e => e.At).ToList();

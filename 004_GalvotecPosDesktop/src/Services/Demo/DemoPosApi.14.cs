@@ -133,9 +133,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         return FiscalScenario switch
         {
-            DemoFiscalScenario.CardDeclined when type == PaymentType.Card => ("card_declined", "Kart reddedildi."),
+            DemoFiscalScenario.CardDeclined when type == PaymentType.CreditCard => ("card_declined", "Kart reddedildi."),
             DemoFiscalScenario.Busy => ("fiscal_busy", "Yazarkasa meşgul."),
-            DemoFiscalScenario.RecoveryRequired when type == PaymentType.Card => ("fiscal_recovery_required", "Ödeme sonucu belirsiz; kurtarma gerekiyor."),
+            DemoFiscalScenario.RecoveryRequired when type == PaymentType.CreditCard => ("fiscal_recovery_required", "Ödeme sonucu belirsiz; kurtarma gerekiyor."),
             DemoFiscalScenario.Failed => ("fiscal_failed", "Yazarkasa işlemi başarısız oldu."),
             DemoFiscalScenario.NotConfigured => ("fiscal_not_configured", "Yazarkasa yapılandırılmamış."),
             DemoFiscalScenario.CustomerRequired => ("fiscal_failed", "Bu belge için müşteri bilgisi gerekli."),
@@ -145,7 +145,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void CloseOrder(DemoOrder o, string? receiptNo = null)
     {
-        ApplyLines(o, o.Lines.Where(l => l.Status == LineStatus.Active), false);
+        ApplyLines(o, o.Lines.Where(l => l.Status == LineStatus.Added), false);
         o.Status = OrderStatus.Closed;
         o.ClosedAt = DateTimeOffset.Now;
         // When no receipt number is given, one is built from the next fiscal day number and a
@@ -164,7 +164,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         // Invoice-type documents are never printed in demo mode, so closing such an order always
         // leaves a print error on it.
-        if (o.FiscalDocumentType != FiscalDocumentType.None)
+        if (o.FiscalDocumentType != FiscalDocumentType.Default)
         {
             o.FiscalPrintError = "Fatura demo modda yazdırılmadı.";
         }
@@ -281,7 +281,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         OrderDto Resolve()
         {
-            EnsurePermission(Permission.ManageFiscal, approvalPin, true);
+            EnsurePermission(Permission.ManageSettings, approvalPin, true);
             DemoOrder o = GetOrder(orderId);
             if (!o.FiscalReviewPending)
             {
@@ -316,7 +316,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     for (int i = 0; i < o.Payments.Count; i++)
                     {
                         PaymentDto payment = o.Payments[i];
-                        if (payment != null && !payment.IsVoided && payment.Type == PaymentType.Card)
+                        if (payment != null && !payment.IsVoided && payment.Type == PaymentType.CreditCard)
                         {
                             o.Payments[i] = payment with
                             {
@@ -326,7 +326,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     }
 
                     o.FiscalReviewPending = false;
-                    o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.Open : OrderStatus.Draft;
+                    o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.Open : OrderStatus.Open;
                     break;
                 case FiscalRecoveryAction.MarkCompletedWithReceipt:
                     if (string.IsNullOrWhiteSpace(r.ReceiptNo))
@@ -353,7 +353,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         OpenReceiptResolutionDto Resolve()
         {
-            EnsurePermission(Permission.ManageFiscal, approvalPin, true);
+            EnsurePermission(Permission.ManageSettings, approvalPin, true);
             if (string.IsNullOrWhiteSpace(r.Note) || r.Note.Trim().Length < 2)
             {
                 throw ApiError("note_required", "En az 2 karakterlik bir açıklama girin.", HttpStatusCode.BadRequest);
@@ -380,7 +380,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return RunAsync(delegate
         {
-            EnsurePermission(Permission.IssueInvoice, null, false);
+            EnsurePermission(Permission.TakePayment, null, false);
             DemoOrder o = GetOrder(orderId);
             EnsureModifiable(o);
             ApplyFiscalDocument(o, r);
@@ -391,7 +391,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private static void ApplyFiscalDocument(DemoOrder o, FiscalDocumentRequest r)
     {
-        if (r.DocumentType != FiscalDocumentType.None)
+        if (r.DocumentType != FiscalDocumentType.Default)
         {
             if (!TaxIdValidator.IsValid(r.BuyerTaxId))
             {
@@ -405,13 +405,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }
 
         o.FiscalDocumentType = r.DocumentType;
-        o.FiscalBuyerName = ((r.DocumentType == FiscalDocumentType.None) ? null : r.BuyerName?.Trim());
+        o.FiscalBuyerName = ((r.DocumentType == FiscalDocumentType.Default) ? null : r.BuyerName?.Trim());
         // The tax ID is masked to its first and last two characters, e.g. "1234567890" becomes
         // "12******90". An ID shorter than 4 characters makes this throw.
-        o.FiscalBuyerTaxId = ((r.DocumentType != FiscalDocumentType.None && r.BuyerTaxId != null)
+        o.FiscalBuyerTaxId = ((r.DocumentType != FiscalDocumentType.Default && r.BuyerTaxId != null)
             ? r.BuyerTaxId[..2] + new string('*', r.BuyerTaxId.Length - 4) + r.BuyerTaxId[^2..]
             : null);
-        o.FiscalPrintError = ((r.DocumentType == FiscalDocumentType.None) ? null : "Belge henüz yazdırılmadı.");
+        o.FiscalPrintError = ((r.DocumentType == FiscalDocumentType.Default) ? null : "Belge henüz yazdırılmadı.");
     }
 
     public Task<OrderDto> ReopenOrderAsync(Guid orderId, string? approvalPin, CancellationToken ct = default)
@@ -441,7 +441,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             // Reopening clears the receipt and fiscal sequence but keeps the payments; any payment
             // that is not voided makes the order Open rather than Draft.
-            o.Status = (o.Payments.Any(p => !p.IsVoided) ? OrderStatus.Open : OrderStatus.Draft);
+            o.Status = (o.Payments.Any(p => !p.IsVoided) ? OrderStatus.Open : OrderStatus.Open);
             o.ClosedAt = null;
             o.ReceiptNo = null;
             o.FiscalSeq = null;

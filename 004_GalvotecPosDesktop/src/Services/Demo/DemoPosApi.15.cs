@@ -7,21 +7,17 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Auth;
-using Galvotec.Pos.Contracts.Categories;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Products;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Localization;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Printing.Documents;
 using Galvotec.Pos.Printing.Preview;
 using Galvotec.Pos.Printing.Profiles;
-using Galvotec.Pos.Printing.Receipt;
 using Galvotec.Pos.Printing.Templates;
 using LicensedModule = Galvotec.Pos.Contracts.Licensing.LicensedModule;
 
@@ -50,7 +46,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 ModifierText.Format(new[]
                 {
                     (LocalizationService.ModifierNamePlateHalfRice, ModifierKind.Remove, 1m),
-                    (LocalizationService.ModifierNamePlateExtraBread, ModifierKind.Add, 1m),
+                    (LocalizationService.ModifierNamePlateExtraBread, ModifierKind.Extra, 1m),
                 }), LocalizationService.SpecialNote, 1),
             new KitchenTicketPreview.Line(LocalizationService.DrinkAyran, null, 3m, Array.Empty<string>(), null, null),
         }, 42);
@@ -77,7 +73,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<PrintingSettingsDto> SavePrintingSettingsAsync(
         PrintingSettingsDto settings, CancellationToken ct = default) => Run(() =>
     {
-        Authorize(Permission.Settings);
+        Authorize(Permission.ManageSettings);
         RequireDemoOperational();
         // Names are trimmed before the empty and duplicate checks, so " A" and "a" count as the
         // same printer.
@@ -200,25 +196,25 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task CancelPrintJobAsync(Guid jobId, CancellationToken ct = default) => Run(() =>
     {
-        Authorize(Permission.Settings);
+        Authorize(Permission.ManageSettings);
         var index = demoPrintJobs.FindIndex(j => j.Id == jobId);
         if (index < 0)
         {
             throw AdminApiFailure(LocalizationService.ErrorPrintJobNotFound, LocalizationService.ErrorReasonJobNotFound, HttpStatusCode.NotFound);
         }
-        demoPrintJobs[index] = demoPrintJobs[index] with { Status = PrintJobStatus.Cancelled };
+        demoPrintJobs[index] = demoPrintJobs[index] with { Status = PrintJobStatus.Failed };
     });
 
     public Task<IReadOnlyList<PrintPreviewDto>> GetPrintPreviewsAsync(int take = 20, CancellationToken ct = default) =>
         Run(() =>
         {
-            Authorize(Permission.Settings);
+            Authorize(Permission.ManageSettings);
             return (IReadOnlyList<PrintPreviewDto>)demoPrintPreviews.Take(take).ToList();
         });
 
     public Task<BillPreviewDto> PreviewBillAsync(BillPreviewRequest r, CancellationToken ct = default) => Run(() =>
     {
-        Authorize(Permission.Settings);
+        Authorize(Permission.ManageSettings);
         // Yazıcı profili demo geometrisiyle uyumlu: 80mm→48, 58mm→32.
         var width = r.CharsPerLine ?? (r.PaperWidth == PrinterPaperWidth.Mm58 ? 32 : 48);
         var lines = new List<string>();
@@ -265,14 +261,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<PrintJobDto> TestPrintAsync(TestPrintRequest r, CancellationToken ct = default) => Run(() =>
     {
-        Authorize(Permission.Settings);
+        Authorize(Permission.ManageSettings);
         // The name match ignores case, like the uniqueness check on save. The job and preview keep
         // the name as the caller wrote it.
         if (demoPrintSettings.Printers.All(p => !string.Equals(p.Name, r.PrinterName, StringComparison.OrdinalIgnoreCase)))
         {
             throw AdminApiFailure(LocalizationService.ErrorPrinterNamesRequiredUnique, LocalizationService.ErrorReasonUnknownTestPrintTarget, HttpStatusCode.UnprocessableEntity);
         }
-        var isKitchen = r.Kind == PrintTestKind.Kitchen;
+        var isKitchen = r.Kind == PrintTestKind.Plain;
         var description = isKitchen ? LocalizationService.DemoKitchenTestDescription : LocalizationService.DemoTestPrintDescription;
         var job = new PrintJobDto(
             Guid.NewGuid(), ++demoPrintSequence, r.PrinterName, description, PrintJobStatus.Printed, 1,
@@ -310,13 +306,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<PrinterProbeResultDto> ProbePrinterAsync(PrinterProbeRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            Authorize(Permission.Settings);
+            Authorize(Permission.ManageSettings);
             // While DemoProbeFails is set, probes report unreachable and add no preview.
             if (DemoProbeFails)
             {
                 return new PrinterProbeResultDto(false, false, LocalizationService.PrinterAlertPrinterUnreachable);
             }
-            if (r.Kind == PrintTestKind.Kitchen)
+            if (r.Kind == PrintTestKind.Plain)
             {
                 AddDemoPreview(r.Label, LocalizationService.DemoKitchenTestDescription, DemoProbePayload(r.Label));
             }
@@ -347,7 +343,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var message = state switch
         {
             LicenseStateCode.Valid => LocalizationService.LicenseMsgActive,
-            LicenseStateCode.GraceOffline => LocalizationService.LicenseMsgGraceDemo,
+            LicenseStateCode.LeaseExpired => LocalizationService.LicenseMsgGraceDemo,
             LicenseStateCode.Blocked => LocalizationService.LicenseMsgBlocked,
             LicenseStateCode.Suspended => LocalizationService.LicenseMsgSuspended,
             _ => LocalizationService.LicenseMsgExpired,
@@ -369,7 +365,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 CanPullUpdates: true,
                 UpdatesPaused: false),
             Modules: DemoModules.Select(m => new LicensedModuleDto(m, ModuleName(m))).ToList(),
-            RestrictedFeatures: state == LicenseStateCode.GraceOffline ? new[] { LocalizationService.LicenseFeatureProductEdit } : Array.Empty<string>(),
+            RestrictedFeatures: state == LicenseStateCode.LeaseExpired ? new[] { LocalizationService.LicenseFeatureProductEdit } : Array.Empty<string>(),
             RequiresRevalidation: state != LicenseStateCode.Valid,
             OwnerName: LocalizationService.DemoOwnerName,
             Plan: LocalizationService.DemoPlan,

@@ -1,21 +1,18 @@
 using System.Net;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Catering;
-using Galvotec.Pos.Contracts.CashRegister;
 using Galvotec.Pos.Contracts.Delivery;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Products;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Contracts.Reservations;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Sync;
 using Galvotec.Pos.Contracts.Users;
-using Galvotec.Pos.Contracts.Venue;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using elk = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrderLine;
+using ell = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
+using ekp = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoDeliveryState;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -33,7 +30,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<LicenseStatusDto> ActivateLicenseAsync(ActivateLicenseRequest r, CancellationToken ct = default) => A(() =>
     {
-        A(Permission.SystemSettings);
+        A(Permission.ManageSettings);
         var key = LicenseDisplay.NormalizeKey(r.LicenseKey) ?? throw A(API["upgrade_required"][7..^2], Nls("localized_4672"), HttpStatusCode.UnprocessableEntity);
         // Keys with this prefix are rejected so the demo can show the expired-key path; every
         // other normalized key activates for 30 days.
@@ -41,10 +38,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             throw A(API["upgrade_required"][7..^2], Nls("localized_4673"), HttpStatusCode.UnprocessableEntity);
         }
-        ymv = A(A(LicenseStateCode.Active, false, true, 30));
+        ymv = A(A(LicenseStateCode.Valid, false, true, 30));
         // The change is raised only on activation; applying an offline response updates the state
         // without raising this event.
-        ykk?.A(new LicenseStatusChangedEvent(LicenseStateCode.Active, ymv.Message, true, false, DateTimeOffset.Now));
+        ykk?.A(new LicenseStatusChangedEvent(LicenseStateCode.Valid, ymv.Message, true, false, DateTimeOffset.Now));
         return ymv;
     });
 
@@ -52,7 +49,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OfflineChallengeDto> CreateOfflineChallengeAsync(OfflineChallengeRequest r, CancellationToken ct = default) => A(() =>
     {
-        A(Permission.SystemSettings);
+        A(Permission.ManageSettings);
         // The challenge id is three random GUIDs (48 bytes) in Base64, which gives 64 characters
         // with no padding, prefixed with the fixed tag that ApplyOfflineResponseAsync compares
         // against.
@@ -68,7 +65,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<LicenseStatusDto> ApplyOfflineResponseAsync(ApplyOfflineResponseRequest r, CancellationToken ct = default) => A(() =>
     {
-        A(Permission.SystemSettings);
+        A(Permission.ManageSettings);
         // Only the most recent challenge is accepted, and it must match exactly; a second
         // CreateOfflineChallengeAsync call replaces it, so the earlier QR text no longer applies.
         if (ymx is null || r.Challenge != ymx.QrText)
@@ -81,7 +78,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             throw A(API["upgrade_required"][7..^2], Nls("localized_4675"), HttpStatusCode.UnprocessableEntity);
         }
-        ymv = A(A(LicenseStateCode.Active, false, true, ymx.RequestedDays));
+        ymv = A(A(LicenseStateCode.Valid, false, true, ymx.RequestedDays));
         // Clearing the challenge makes each one single-use, so applying the same response again
         // fails the null check above.
         ymx = null;
@@ -104,16 +101,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private void SeedDeliveryOrders()
     {
         var now = DateTimeOffset.Now;
-        CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, "60211", "Ali Yılmaz", "Gültepe Mah. Atatürk Cad. No:12 D:4", DeliveryFulfillment.Delivery, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.Queued, now.AddMinutes(-1), "Zil çalmayın, arayın.", [(DemoMenuIndex.Whopper, 2, "Domates"), (DemoMenuIndex.CokeA, 2, null), (DemoMenuIndex.CaramelSauce, 1, null)]);
-        CreateDeliveryOrder(DeliveryChannel.Getir, "41083", "Seda Çelik", "Akşemsettin Mah. Tramvay Cad. No:9", DeliveryFulfillment.Delivery, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.InKitchen, now.AddMinutes(-9), null, [(DemoMenuIndex.ZingerBurger, 1, null), (DemoMenuIndex.KaraCayA, 1, null)]);
-        CreateDeliveryOrder(DeliveryChannel.Gelal, "7", "Bora Aydın", null, DeliveryFulfillment.Pickup, DeliveryPaymentKind.PayOnline, DeliveryOrderStatus.Ready, now.AddMinutes(-21), "Teslim alındı.", [(DemoMenuIndex.PeynirBatonPatates, 1, null), (DemoMenuIndex.PeynirBatonPatates, 1, DemoMenuIndex.ExtraBacon)]);
-        CreateDeliveryOrder(DeliveryChannel.Trendyol, "A-3910", "Deniz Kaya", "Fatih Mah. İstiklal Sok. No:5 K:2", DeliveryFulfillment.Pickup, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.OutForDelivery, now.AddMinutes(-34), null, [(DemoMenuIndex.FirinTavukMenu, 3, null), (DemoMenuIndex.CokeA, 1, null)], "Mert Kurye");
+        CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, "60211", "Ali Yılmaz", "Gültepe Mah. Atatürk Cad. No:12 D:4", DeliveryFulfillment.Delivery, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.Received, now.AddMinutes(-1), "Zil çalmayın, arayın.", [(DemoMenuIndex.Whopper, 2, "Domates"), (DemoMenuIndex.CokeA, 2, null), (DemoMenuIndex.CaramelSauce, 1, null)]);
+        CreateDeliveryOrder(DeliveryChannel.Getir, "41083", "Seda Çelik", "Akşemsettin Mah. Tramvay Cad. No:9", DeliveryFulfillment.Delivery, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.Preparing, now.AddMinutes(-9), null, [(DemoMenuIndex.ZingerBurger, 1, null), (DemoMenuIndex.KaraCayA, 1, null)]);
+        CreateDeliveryOrder(DeliveryChannel.Gelal, "7", "Bora Aydın", null, DeliveryFulfillment.Pickup, DeliveryPaymentKind.Online, DeliveryOrderStatus.Ready, now.AddMinutes(-21), "Teslim alındı.", [(DemoMenuIndex.PeynirBatonPatates, 1, null), (DemoMenuIndex.PeynirBatonPatates, 1, DemoMenuIndex.ExtraBacon)]);
+        CreateDeliveryOrder(DeliveryChannel.Trendyol, "A-3910", "Deniz Kaya", "Fatih Mah. İstiklal Sok. No:5 K:2", DeliveryFulfillment.Pickup, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.OnTheWay, now.AddMinutes(-34), null, [(DemoMenuIndex.FirinTavukMenu, 3, null), (DemoMenuIndex.CokeA, 1, null)], "Mert Kurye");
     }
 
     private DeliveryOrderDto CreateDeliveryOrder(DeliveryChannel channel, string externalNo, string customerName, string? address, DeliveryFulfillment fulfillment, DeliveryPaymentKind paymentKind, DeliveryOrderStatus status, DateTimeOffset receivedAt, string? note, (string Line, decimal Qty, string? Remove)[] items, string? courier = null, bool unmapped = false)
     {
         var user = yrk.Values.First(u => u.a == API["submitPayments"][5..^10]);
-        var order = new ell { A = Guid.NewGuid(), yzh = ++ykn, yzi = ykq, yzj = OrderType.FastFood, yzk = OrderStatus.Open, yzo = customerName, B = address, b = DeliveryTexts.Channel(channel), C = note, yzp = user.A, c = user.yyb, yzq = receivedAt, yzr = receivedAt };
+        var order = new ell { A = Guid.NewGuid(), yzh = ++ykn, yzi = ykq, yzj = OrderType.QuickSale, yzk = OrderStatus.Open, yzo = customerName, B = address, b = DeliveryTexts.Channel(channel), C = note, yzp = user.A, c = user.yyb, yzq = receivedAt, yzr = receivedAt };
         foreach (var (name, qty, remove) in items)
         {
             var product = yrg.Values.First(x => x.Name == name);
@@ -144,15 +141,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 a = qty,
                 yyt = MenuIndex.UnitPrice(product, portion, [], null),
                 yyu = mods,
-                yyx = status == DeliveryOrderStatus.Queued ? LineStatus.InKitchen : LineStatus.Served,
+                yyx = status == DeliveryOrderStatus.Received ? LineStatus.SentToKitchen : LineStatus.Served,
                 B = DeliveryTexts.Channel(channel),
                 yzd = receivedAt,
-                yze = status == DeliveryOrderStatus.Queued ? null : receivedAt.AddMinutes(1)
+                yze = status == DeliveryOrderStatus.Received ? null : receivedAt.AddMinutes(1)
             });
         }
-        if (paymentKind == DeliveryPaymentKind.PayOffline)
+        if (paymentKind == DeliveryPaymentKind.CashOnDelivery)
         {
-            order.yzw.Add(new PaymentDto(Guid.NewGuid(), PaymentType.OnlineTransfer, null, b(order).Total, b(order).Total, 0m, null, DeliveryTexts.Channel(channel), user.yyb, receivedAt, false, null, null, null, null, null, null, null, null, false, false, null, null));
+            order.yzw.Add(new PaymentDto(Guid.NewGuid(), PaymentType.ChannelPayment, null, b(order).Total, b(order).Total, 0m, null, DeliveryTexts.Channel(channel), user.yyb, receivedAt, false, null, null, null, null, null, null, null, null, false, false, null, null));
         }
         if (order.yzw.Count > 0)
         {
@@ -164,7 +161,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var total = b(order).Total;
         // The display code is the last three characters of the external number, or the whole
         // number when it has three characters or fewer, for example "A-3910" gives "910".
-        var delivery = new DeliveryOrderDto(Guid.NewGuid(), order.A, order.yzh, Guid.NewGuid(), channel, externalNo, externalNo.Length <= 3 ? externalNo : externalNo[^3..], status, fulfillment, paymentKind, total, paymentKind == DeliveryPaymentKind.PayOffline ? 0m : total, total, b(order).Balance, order.yzk, customerName, fulfillment == DeliveryFulfillment.Pickup ? API["scanQrCode"][7..^3] : null, address, note, courier, 20, false, false, false, null, unmapped ? API["id"][8..^2] : null, receivedAt, receivedAt.AddSeconds(5), status == DeliveryOrderStatus.Queued ? receivedAt.AddMinutes(5) : null, receivedAt.AddMinutes(45), receivedAt, [], null, null, false, null, null, null);
+        var delivery = new DeliveryOrderDto(Guid.NewGuid(), order.A, order.yzh, Guid.NewGuid(), channel, externalNo, externalNo.Length <= 3 ? externalNo : externalNo[^3..], status, fulfillment, paymentKind, total, paymentKind == DeliveryPaymentKind.CashOnDelivery ? 0m : total, total, b(order).Balance, order.yzk, customerName, fulfillment == DeliveryFulfillment.Pickup ? API["scanQrCode"][7..^3] : null, address, note, courier, 20, false, false, false, null, unmapped ? API["id"][8..^2] : null, receivedAt, receivedAt.AddSeconds(5), status == DeliveryOrderStatus.Received ? receivedAt.AddMinutes(5) : null, receivedAt.AddMinutes(45), receivedAt, [], null, null, false, null, null, null);
         var entry = new ekp { A = delivery };
         ymy[delivery.Id] = entry;
         return RefreshDelivery(entry);
@@ -199,7 +196,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // Creation runs under the shared lock because it increments the order counter and
             // writes to shared dictionaries; the event is published after the lock is released.
-            delivery = CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, Random.Shared.Next(50000, 59999).ToString(System.Globalization.CultureInfo.InvariantCulture), "Ayşe Demir", "Konya Mah. Meram Yolu No:84", DeliveryFulfillment.Delivery, DeliveryPaymentKind.PayOffline, DeliveryOrderStatus.Queued, DateTimeOffset.Now, null, [(DemoMenuIndex.KingChickenSet, 1, "Domates"), (DemoMenuIndex.FanaCayA, 1, null), (DemoMenuIndex.CokeA, 1, null)], unmapped: unmapped);
+            delivery = CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, Random.Shared.Next(50000, 59999).ToString(System.Globalization.CultureInfo.InvariantCulture), "Ayşe Demir", "Konya Mah. Meram Yolu No:84", DeliveryFulfillment.Delivery, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.Received, DateTimeOffset.Now, null, [(DemoMenuIndex.KingChickenSet, 1, "Domates"), (DemoMenuIndex.FanaCayA, 1, null), (DemoMenuIndex.CokeA, 1, null)], unmapped: unmapped);
         }
         PublishDeliveryEvent(delivery, broadcast: true);
         return delivery;
@@ -209,23 +206,23 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<IReadOnlyList<DeliveryOrderDto>> GetDeliveryOrdersAsync(bool activeOnly = true, CancellationToken ct = default) => A<IReadOnlyList<DeliveryOrderDto>>(() =>
     {
-        A(Permission.DeliveryView);
-        RequireModule(LicensedModule.DeliveryOrders);
+        A(Permission.OrderCreate);
+        RequireModule(LicensedModule.Delivery);
         // Active means not Completed, Delivered or Cancelled; results are sorted by status enum
         // order, then oldest first.
-        return ymy.Values.Select(RefreshDelivery).Where(d => !activeOnly || d.Status is not (DeliveryOrderStatus.Completed or DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Cancelled)).OrderBy(d => d.Status).ThenBy(d => d.ReceivedAt).ToList();
+        return ymy.Values.Select(RefreshDelivery).Where(d => !activeOnly || d.Status is not (DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Cancelled)).OrderBy(d => d.Status).ThenBy(d => d.ReceivedAt).ToList();
     });
 
     public Task<DeliveryOrderDto> GetDeliveryOrderAsync(Guid id, CancellationToken ct = default) => A(() =>
     {
-        A(Permission.DeliveryView);
+        A(Permission.OrderCreate);
         return RefreshDelivery(FindDelivery(id));
     });
 
     private DeliveryOrderDto TransitionDelivery(Guid id, DeliveryOrderStatus target, Action<ekp, ell>? effect = null)
     {
-        A(Permission.DeliveryView);
-        RequireModule(LicensedModule.DeliveryOrders);
+        A(Permission.OrderCreate);
+        RequireModule(LicensedModule.Delivery);
         ekp entry = FindDelivery(id);
         // Refreshing first means NextStatuses reflects the current order state before the target
         // status is checked.
@@ -239,7 +236,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         effect?.Invoke(entry, order);
         entry.A = entry.A with { Status = target, StatusNote = null };
         // The contact phone is cleared once an order reaches a terminal status.
-        if (target is DeliveryOrderStatus.Completed or DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Cancelled)
+        if (target is DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Delivered or DeliveryOrderStatus.Cancelled)
         {
             entry.A = entry.A with { ContactPhone = null };
         }

@@ -1,15 +1,13 @@
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Cloud;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Contracts.Reporting;
 using Galvotec.Pos.Desktop.Services.Api;
 using System.Net;
+using OrderDemo = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -25,7 +23,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Run(() => Advance(id, DeliveryOrderStatus.Cancelled, (d, o) =>
         {
             if (o.Lines.Any(l => l.Status is LineStatus.Preparing or LineStatus.Ready or LineStatus.Served))
-                Require(Permission.DeliveryOrderRelease, approvalPin, true);
+                Require(Permission.OrderCreate, approvalPin, true);
             VoidOpen(o, Domain.DeliveryTexts.RejectReason(r.Reason));
         }));
 
@@ -35,10 +33,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         for (var i = 0; i < o.Payments.Count; i++)
             if (!o.Payments[i].IsVoided)
                 o.Payments[i] = o.Payments[i] with { IsVoided = true, VoidReason = "Sipariş iptali" };
-        foreach (var l in o.Lines.Where(l => l.Status != LineStatus.Cancelled))
+        foreach (var l in o.Lines.Where(l => l.Status != LineStatus.Voided))
         {
-            var onlyStarted = l.Status != LineStatus.Paid;
-            l.Status = LineStatus.Cancelled;
+            var onlyStarted = l.Status != LineStatus.Served;
+            l.Status = LineStatus.Voided;
             l.CancelReason = reason;
             l.CancelledBy = Me().Name;
             l.CancelledAt = DateTimeOffset.Now;
@@ -55,7 +53,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<DeliveryOrderDto> AssignCourierAsync(Guid id, AssignCourierRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.DeliveryCourierAssign);
+            Require(Permission.OrderCreate);
             var d = Meta(id);
             LastAssignedCourierId = r.CourierId;
             var name = r.CourierName.Trim();
@@ -81,7 +79,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<DeliveryAutoAcceptDto> SaveDeliverySettingsAsync(DeliveryAutoAcceptDto s, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.DeliveryAccept);
+            Require(Permission.OrderCreate);
             Lic();
             ymz = s;
             return ymz;
@@ -90,7 +88,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IReadOnlyList<ChannelMenuMappingDto>> GetMenuMappingsAsync(DeliveryChannel? channel = default, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.DeliveryMenuManage);
+            Require(Permission.ManageMenu);
             return (IReadOnlyList<ChannelMenuMappingDto>)yna
                 .Where(m => channel is null || m.Channel == channel).ToList();
         });
@@ -99,7 +97,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         UpsertChannelMenuMappingsRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.DeliveryMenuManage);
+            Require(Permission.ManageMenu);
             Lic();
             var result = new List<ChannelMenuMappingDto>();
             foreach (var item in r.Items)
@@ -120,7 +118,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DeleteMenuMappingAsync(Guid id, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.DeliveryMenuManage);
+            Require(Permission.ManageMenu);
             Lic();
             if (yna.RemoveAll(m => m.Id == id) == 0)
                 throw Fail("Eşleştirme bulunamadı.", null, HttpStatusCode.NotFound);
@@ -132,7 +130,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task SetStoreStatusAsync(DeliveryStoreStatusRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.DeliveryAccept);
+            Require(Permission.OrderCreate);
             ymz = ymz with { StoreOpen = r.IsOpen };
         });
 
@@ -168,8 +166,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<LoyaltyMemberDto> LookupLoyaltyMemberAsync(LoyaltyMemberLookupRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.LoyaltyLookup);
-            Lic(LicensedModule.LoyaltyOptIn);
+            Require(Permission.ManageCustomers);
+            Lic(LicensedModule.Loyalty);
             if (!LoyaltyOnline)
                 throw Fail("Bulut bağlantısı yok.", "OFFLINE", HttpStatusCode.ServiceUnavailable);
             var (card, name, balance) = DemoCard(r.QrToken);
@@ -203,14 +201,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var cashier = ykj.User?.Name ?? "Kasa";
 
         var payment = new PaymentDto(
-            Guid.NewGuid(), PaymentType.Loyalty, null, cur.Amount, cur.Amount, 0m, null,
+            Guid.NewGuid(), PaymentType.AppBalance, null, cur.Amount, cur.Amount, 0m, null,
             "Sadakat · " + memberName,
             cashier, DateTimeOffset.Now, false, null, null, null, null, null, null, null,
             (cur.CloudTransactionId ?? Guid.NewGuid()).ToString("N")[..12], false, false, null, null);
         o.Payments.Add(payment);
         var tx = cur with
         {
-            Status = LoyaltyTransactionStatus.Completed,
+            Status = LoyaltyTransactionStatus.Paid,
             MemberDisplayName = memberName,
             PaymentId = payment.Id,
             CloudTransactionId = cur.CloudTransactionId ?? Guid.NewGuid(),
@@ -251,23 +249,23 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<LoyaltyTransactionDto> EarnLoyaltyAsync(Guid orderId, LoyaltyEarnRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.LoyaltyLookup);
-            Lic(LicensedModule.LoyaltyOptIn);
+            Require(Permission.ManageCustomers);
+            Lic(LicensedModule.Loyalty);
             var o = FindOrder(orderId);
             if (o.Status == OrderStatus.Cancelled)
                 throw Fail("İptal edilmiş siparişe puan kazandırılamaz.", "ORDER_CANCELLED", HttpStatusCode.UnprocessableEntity);
-            var money = o.Payments.Where(p => !p.IsVoided && p.Type != PaymentType.Loyalty).Sum(p => p.Amount);
+            var money = o.Payments.Where(p => !p.IsVoided && p.Type != PaymentType.AppBalance).Sum(p => p.Amount);
             if (money <= 0)
                 throw Fail("Sipariş kapanmadan puan uygulanamaz.", null, HttpStatusCode.UnprocessableEntity);
             var existing = yne.Values.FirstOrDefault(t => t.OrderId == orderId
                                                           && t.Kind == LoyaltyTransactionKind.Earn
-                                                          && t.Status == LoyaltyTransactionStatus.Completed);
+                                                          && t.Status == LoyaltyTransactionStatus.Paid);
             if (existing is not null)
                 return existing;
             var (card, _, _) = DemoCard(r.QrToken);
             var rewardUnlocked = o.Lines.Any(l => l.Product.Name is "Filtre Kahve" or "Latte" or "Cheesecake");
             var tx = new LoyaltyTransactionDto(
-                Guid.NewGuid(), orderId, LoyaltyTransactionKind.Earn, LoyaltyTransactionStatus.Completed, money,
+                Guid.NewGuid(), orderId, LoyaltyTransactionKind.Earn, LoyaltyTransactionStatus.Paid, money,
                 Guid.NewGuid(), card, Math.Floor(money / 10m), rewardUnlocked ? 1 : 0,
                 null, null, null, DateTimeOffset.Now, DateTimeOffset.Now, 0);
             yne[tx.Id] = tx;

@@ -1,14 +1,9 @@
 using System.Net;
 using System.Text;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Accounts;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Dashboard;
-using Galvotec.Pos.Contracts.Documents;
-using Galvotec.Pos.Contracts.ApiPerformance;
-using Galvotec.Pos.Contracts.Executive;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
@@ -17,12 +12,12 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Payment;
-using Galvotec.Pos.Desktop.Services.Printing;
+using demoStockDocument = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocument;
+using demoStockItem = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
+using demoStockMovement = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoMov;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -45,7 +40,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             throw Err(WinText.NotFound, WinText.LoyRewNotFoundD, HttpStatusCode.NotFound);
         }
-        if (tx.Status != LoyaltyTransactionStatus.Earned)
+        if (tx.Status != LoyaltyTransactionStatus.Paid)
         {
             throw Err(WinText.LoyTxNotVoidable, WinText.LoyTxNotVoidableD, HttpStatusCode.UnprocessableEntity);
         }

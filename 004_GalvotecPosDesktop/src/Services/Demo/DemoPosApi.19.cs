@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Admin;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
@@ -12,11 +11,11 @@ using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Personnel;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using DemoRecipe = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.RecipeState;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -149,7 +148,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         string? search = null, string? group = null, bool includeInactive = false, int page = 1, int pageSize = 200, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(new[] { Permission.InventoryRead, Permission.InventoryCount, Permission.InventoryManage });
+            Require(new[] { Permission.StockView, Permission.StockCount, Permission.StockManage });
             var q = this.ynj.Values.Where(i => includeInactive || i.IsActive);
             if (!string.IsNullOrWhiteSpace(search))
             {
@@ -174,14 +173,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<StockItemDto> GetStockItemAsync(Guid id, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(new[] { Permission.InventoryRead, Permission.InventoryCount, Permission.InventoryManage });
+            Require(new[] { Permission.StockView, Permission.StockCount, Permission.StockManage });
             return BuildStockItem(RequireItem(id));
         });
 
     public Task<StockItemDto> SaveStockItemAsync(Guid? id, StockItemRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.InventoryManage, null, true, false);
+            Require(Permission.StockManage, null, true, false);
             if (string.IsNullOrWhiteSpace(r.Name)) throw Api(baa.gaz.Bkf(), "Stok kaleminin adı boş olamaz.", HttpStatusCode.BadRequest);
 
             var incomingConversionNames = r.Conversions.Select(c => c.Name.Trim()).ToList();
@@ -206,7 +205,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             // A stock item linked to a modifier must stay active and keep the ModifierAsStock
             // kind.
-            if (item.LinkedModifierId.HasValue && (r.Kind != StockItemKind.ModifierAsStock || !r.IsActive))
+            if (item.LinkedModifierId.HasValue && (r.Kind != StockItemKind.RawMaterial || !r.IsActive))
                 throw Api(baa.gaz.BOL(), baa.gaz.BOl(), HttpStatusCode.Conflict);
 
             string? defaultName = As(r.DefaultPurchaseUnitName);
@@ -246,7 +245,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DeactivateStockItemAsync(Guid id, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.InventoryManage, null, true, false);
+            Require(Permission.StockManage, null, true, false);
             var item = RequireItem(id);
             // A linked item must be deactivated through its modifier, never directly.
             if (item.LinkedModifierId.HasValue)

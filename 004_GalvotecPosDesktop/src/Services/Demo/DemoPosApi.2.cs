@@ -17,9 +17,9 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
         // Orders are selected by their business date field, so a day that runs past midnight stays
         // in one report.
         var dayOrders = yrm.Values.Where(order => order.yzi == businessDate).ToList();
-        var completed = dayOrders.Where(order => order.yzk == OrderStatus.Completed).ToList();
+        var completed = dayOrders.Where(order => order.yzk == OrderStatus.Closed).ToList();
         // Returned orders are counted together with cancelled ones.
-        var cancelled = dayOrders.Where(order => order.yzk is OrderStatus.Cancelled or OrderStatus.Returned).ToList();
+        var cancelled = dayOrders.Where(order => order.yzk is OrderStatus.Cancelled or OrderStatus.Cancelled).ToList();
         // Each line's totals are computed once here and reused by every aggregate below.
         var lines = completed.SelectMany(order => order.yzv).ToList()
             .Select(line => (Line: line, Totals: A(line))).ToList();
@@ -48,7 +48,7 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
         // Void lines are left out of product sales but are still in the gross sales lines above.
         // Products group by id and take the name from the first line, so a renamed product stays
         // in one row.
-        var productSales = lines.Where(x => x.Line.yyx != LineStatus.Void)
+        var productSales = lines.Where(x => x.Line.yyx != LineStatus.Voided)
             .GroupBy(x => x.Line.yyr.Id)
             .Select(g => new ProductSalesLineDto(g.Key, g.First().Line.yyr.Name, g.Sum(x => x.Line.a), g.Sum(x => x.Totals.Item3), g.Where(x => x.Line.yyy).Sum(x => x.Line.a), 0m, null, null, null))
             .OrderByDescending(p => p.Amount)
@@ -63,7 +63,7 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
         // cancelled or returned orders are counted too. Each amount is unit price times quantity,
         // rounded per line.
         var voidLines = dayOrders
-            .SelectMany(order => order.yzv.Where(line => line.yyx == LineStatus.Void).Select(line => new VoidLineDto(order.yzh, line.yyr.Name, line.a, Money.Round(line.yyt * line.a), line.b, line.C, null, line.yzf, line.yzg)))
+            .SelectMany(order => order.yzv.Where(line => line.yyx == LineStatus.Voided).Select(line => new VoidLineDto(order.yzh, line.yyr.Name, line.a, Money.Round(line.yyt * line.a), line.b, line.C, null, line.yzf, line.yzg)))
             .ToList();
 
         // The open session is appended to the closed ones and may be null. The filter drops it in
@@ -79,8 +79,8 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
                     session.zag,
                     session.zah,
                     reconciled.CashSales ?? 0m,
-                    session.zal.Where(m => m.Type == CashMovementType.TopUp).Sum(m => m.Amount),
-                    session.zal.Where(m => m.Type == CashMovementType.Withdrawal).Sum(m => m.Amount),
+                    session.zal.Where(m => m.Type == CashMovementType.In).Sum(m => m.Amount),
+                    session.zal.Where(m => m.Type == CashMovementType.Out).Sum(m => m.Amount),
                     reconciled.ExpectedCash,
                     reconciled.CountedCash,
                     reconciled.Difference);
@@ -98,7 +98,7 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
             completed.Count,
             cancelled.Count,
             cancelled.Sum(order => b(order).Total),
-            dayOrders.Count(order => order.yzk == OrderStatus.Credit && order.zab is null),
+            dayOrders.Count(order => order.yzk == OrderStatus.Closed && order.zab is null),
             completed.Sum(order => order.a),
             grossSales,
             extraGrossSales,

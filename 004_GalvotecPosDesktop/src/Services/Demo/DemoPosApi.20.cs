@@ -3,22 +3,14 @@ using System.Net;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Gta;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Menu;
-using Galvotec.Pos.Contracts.Online;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payment;
-using Galvotec.Pos.Contracts.Printers;
-using Galvotec.Pos.Contracts.Shifts;
-using Galvotec.Pos.Contracts.Tables;
-using Galvotec.Pos.Contracts.TableService;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Domain.Services;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
+using DemoRecipe = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.RecipeState;
 
 // Demo modu: IPosApi'yi bellekteki verilerle karşılar; gerçek API'ye istek atmaz.
 
@@ -39,7 +31,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var untrackedCount = 0;
 
         // ---- 1) SATIŞ MALI ---------------------------------------------------------------------
-        var resaleEntries = wanted.Where(e => e.Choice == StockSetupChoice.SatisMali).ToList();
+        var resaleEntries = wanted.Where(e => e.Choice == StockSetupChoice.Resale).ToList();
         if (resaleEntries.Count > 0)
         {
             var res = await SetupResaleAsync(new SetupResaleRequest
@@ -51,9 +43,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             linked += res.Linked;
             foreach (var x in res.Items)
             {
-                var done = x.Outcome != SetupOutcome.Hatali;
+                var done = x.Outcome != SetupOutcome.Failed;
                 results[x.ProductId] = new SetupMenuResultItem(
-                    x.ProductId, x.ProductName, StockSetupChoice.SatisMali, done, x.StockItemId, x.Reason);
+                    x.ProductId, x.ProductName, StockSetupChoice.Resale, done, x.StockItemId, x.Reason);
                 if (done)
                 {
                     // A product that is now linked to stock as resale goods must not also stay in
@@ -76,12 +68,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }
 
         // ---- 2) REÇETE -------------------------------------------------------------------------
-        var recipeEntries = wanted.Where(e => e.Choice == StockSetupChoice.Recete).ToList();
+        var recipeEntries = wanted.Where(e => e.Choice == StockSetupChoice.Recipe).ToList();
         // Recipe entries with no lines fail here without calling the recipe setup, and they keep
         // the generic failure reason.
         foreach (var s in recipeEntries.Where(e => e.Lines.Count == 0))
             results[s.ProductId] = new SetupMenuResultItem(
-                s.ProductId, baa.gaz.all(), StockSetupChoice.Recete, false, null, baa.gaz.Qj());
+                s.ProductId, baa.gaz.all(), StockSetupChoice.Recipe, false, null, baa.gaz.Qj());
         var recipeEntriesWithLines = recipeEntries.Where(e => e.Lines.Count > 0).ToList();
         if (recipeEntriesWithLines.Count > 0)
         {
@@ -100,7 +92,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // untracked pool and its reason is reported.
                 var done = x.Created || x.Reason == baa.gaz.aIL();
                 results[x.ProductId] = new SetupMenuResultItem(
-                    x.ProductId, x.ProductName, StockSetupChoice.Recete, done, null,
+                    x.ProductId, x.ProductName, StockSetupChoice.Recipe, done, null,
                     x.Created ? null : x.Reason);
                 if (done)
                     ynt.Remove(x.ProductId);
@@ -108,7 +100,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }
 
         // ---- 3) STOKSUZ ------------------------------------------------------------------------
-        var untrackedEntries = wanted.Where(e => e.Choice == StockSetupChoice.Stoksuz).ToList();
+        var untrackedEntries = wanted.Where(e => e.Choice == StockSetupChoice.Untracked).ToList();
         if (untrackedEntries.Count > 0)
         {
             // Stoksuz havuzuna ekle (tek blokta).
@@ -117,13 +109,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // The permission is checked once for the whole untracked block. If it is denied,
                 // no untracked entry gets a result, and all of them fall through to the generic
                 // failure at the end.
-                RequirePermission(Permission.EnvanterYonetimi, null, true, false);
+                RequirePermission(Permission.StockManage, null, true, false);
                 foreach (var e in untrackedEntries)
                 {
                     if (!yrg.TryGetValue(e.ProductId, out var product))
                     {
                         results[e.ProductId] = new SetupMenuResultItem(e.ProductId, baa.gaz.all(),
-                            StockSetupChoice.Stoksuz, false, null, baa.gaz.aIm());
+                            StockSetupChoice.Untracked, false, null, baa.gaz.aIm());
                         continue;
                     }
                     // A product already linked to a stock item or to a recipe cannot also be
@@ -131,20 +123,20 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     if (ynj.Values.Any(i => i.LinkedProductId == product.Id))
                     {
                         results[e.ProductId] = new SetupMenuResultItem(product.Id, product.Name,
-                            StockSetupChoice.Stoksuz, false, null, baa.gaz.aIl());
+                            StockSetupChoice.Untracked, false, null, baa.gaz.aIl());
                         continue;
                     }
                     if (yno.Values.Any(x => x.ProductId == product.Id))
                     {
                         results[e.ProductId] = new SetupMenuResultItem(product.Id, product.Name,
-                            StockSetupChoice.Stoksuz, false, null, baa.gaz.aIL());
+                            StockSetupChoice.Untracked, false, null, baa.gaz.aIL());
                         continue;
                     }
                     // Add returns false when the product is already in the pool. The entry is
                     // still reported as done, but it is not counted again.
                     if (ynt.Add(product.Id)) untrackedCount++;
                     results[e.ProductId] = new SetupMenuResultItem(
-                        product.Id, product.Name, StockSetupChoice.Stoksuz, true, null, null);
+                        product.Id, product.Name, StockSetupChoice.Untracked, true, null, null);
                 }
 
                 return true;
@@ -168,7 +160,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         RunAsync(() =>
         {
-            RequirePermission(Permission.GirisStok, Permission.StoksuzTuketim, Permission.EnvanterYonetimi);
+            RequirePermission(Permission.StockManage, Permission.StockManage, Permission.StockManage);
             // Warehouses are sorted by SortOrder and then by Name, so the order is stable when
             // sort orders are equal.
             return (IReadOnlyList<WarehouseDto>)ynk.Values.Where(w => includeInactive || w.IsActive)
@@ -179,7 +171,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         RunAsync(() =>
         {
-            RequirePermission(Permission.EnvanterYonetimi, null, true, false);
+            RequirePermission(Permission.StockManage, null, true, false);
             if (string.IsNullOrWhiteSpace(r.Name))
                 throw Hata(baa.gaz.Bkf(), baa.gaz.BOq(), HttpStatusCode.BadRequest);
 
@@ -205,7 +197,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         bool includeInactive = false, CancellationToken ct = default) =>
         RunAsync(() =>
         {
-            RequirePermission(Permission.GirisStok, null, false, false);
+            RequirePermission(Permission.StockManage, null, false, false);
             return (IReadOnlyList<SupplierDto>)ynl.Values.Select(s => s.Dto)
                 .Where(s => (includeInactive || s.IsActive) &&
                             (string.IsNullOrWhiteSpace(search) ||
@@ -217,7 +209,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         RunAsync(() =>
         {
-            RequirePermission(Permission.EnvanterYonetimi, null, true, false);
+            RequirePermission(Permission.StockManage, null, true, false);
             if (string.IsNullOrWhiteSpace(r.Name))
                 throw Hata(baa.gaz.Bkf(), baa.gaz.BOR(), HttpStatusCode.BadRequest);
             // The tax number format is checked only when a non-empty value is given. A null or
@@ -247,7 +239,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (!ynj.TryGetValue(l.StockItemId, out var item))
                 return new RecipeLineDto(l.StockItemId, baa.gaz.all(),
                     l.Quantity, l.Unit, l.ConversionId, baa.gaz.all(), l.WastePercent,
-                    0m, StockUnit.Adet, 0m);
+                    0m, StockUnit.Piece, 0m);
             var (f, unitName) = ResolveBase(item, l.Unit, l.ConversionId);
             // The quantity is first turned into the item's base unit with factor f. Waste is then
             // applied to give the gross amount, and the line cost is that gross amount times the

@@ -1,20 +1,16 @@
 #nullable enable
 using System.Net;
 using Galvotec.Pos.Contracts.Auth;
-using Galvotec.Pos.Contracts.Business;
-using Galvotec.Pos.Contracts.Dashboard;
-using Galvotec.Pos.Contracts.Devices;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
-using Galvotec.Pos.Contracts.PriceLists;
-using Galvotec.Pos.Contracts.System;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using Recipe = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.RecipeState;
+using StockDoc = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocument;
+using StockDocLine = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocumentLine;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -24,7 +20,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IReadOnlyList<RecipeDto>> GetRecipesAsync(Guid? productId = null, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePerm(PosPermissions.InventoryView);
+            RequirePerm(Permission.StockView);
             var q = _recipes.Values.Where(r => productId == null || r.ProductId == productId);
             return (IReadOnlyList<RecipeDto>)q.Select(ToDto).OrderBy(r => r.ProductName, StringComparer.CurrentCulture).ThenBy(r => r.PortionName).ToList();
         });
@@ -32,7 +28,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<RecipeDto> GetRecipeAsync(Guid id, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePerm(PosPermissions.InventoryView);
+            RequirePerm(Permission.StockView);
             return _recipes.TryGetValue(id, out var r)
                    ? ToDto(r)
                    : throw new ApiException(Str.NotFound, Str.RecipeNotFound, HttpStatusCode.NotFound);
@@ -41,7 +37,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<RecipeDto> SaveRecipeAsync(RecipeRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePerm(PosPermissions.InventoryManage, admin: true);
+            RequirePerm(Permission.StockManage, admin: true);
             var product = _products.GetValueOrDefault(r.ProductId)
                           ?? throw new ApiException(Str.NotFound, Str.ProductNotFoundMenu, HttpStatusCode.NotFound);
             // A portion, when given, must belong to the same product.
@@ -79,7 +75,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DeleteRecipeAsync(Guid id, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePerm(PosPermissions.InventoryManage, admin: true);
+            RequirePerm(Permission.StockManage, admin: true);
             if (!_recipes.Remove(id))
                 throw new ApiException(Str.NotFound, Str.RecipeNotFound, HttpStatusCode.NotFound);
         });
@@ -95,7 +91,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IReadOnlyList<ModifierStockEffectDto>> GetModifierEffectsAsync(Guid? modifierId = null, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePerm(PosPermissions.InventoryView);
+            RequirePerm(Permission.StockView);
             // A null modifier returns the effects of every modifier that has any.
             var ids = modifierId is { } m ? [m] : _modEffects.Keys.ToArray();
             return (IReadOnlyList<ModifierStockEffectDto>)ids.SelectMany(ModEffects).ToList();
@@ -104,7 +100,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IReadOnlyList<ModifierStockEffectDto>> SetModifierEffectsAsync(Guid modifierId, ModifierStockEffectsRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePerm(PosPermissions.InventoryManage, admin: true);
+            RequirePerm(Permission.StockManage, admin: true);
             // The modifier is looked up across all modifier groups.
             if (_modGroups.Values.SelectMany(g => g.Modifiers).All(m => m.Id != modifierId))
                 throw new ApiException(Str.NotFound, Str.ModifierNotFound, HttpStatusCode.NotFound);
@@ -132,7 +128,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var vat = d.Lines.Sum(l => l.VatAmount);
         // Corrections report the sum of signed line differences as cost, so a shortfall lowers the
         // total. Other types use base quantity times unit cost per line, rounded.
-        var cost = d.Type == StockDocumentType.StockCorrection
+        var cost = d.Type == StockDocumentType.Variance
             ? lines.Sum(l => l.DifferenceValue ?? 0)          // düzeltmede işaratli fark
             : d.Lines.Sum(l => RoundQty(l.QuantityBase * l.UnitCost));
         // A document with ReversalOfId set is a reversal. Net, VAT, gross and cost totals are
@@ -236,7 +232,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) => Run(() => Idempotent(idem,
         Str.ScopeInvPurchase, () =>
     {
-        RequirePerm(PosPermissions.InventoryManage);
+        RequirePerm(Permission.StockManage);
         var d = NewStockDoc(StockDocumentType.Purchase, r.WarehouseId, r.Note, r.Lines, true, true);
         d.SupplierId = r.SupplierId;
         // A known supplier's current name is stored as a snapshot. Otherwise the free-text name is
@@ -255,9 +251,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) => Run(() => Idempotent(idem,
         Str.ScopeInvOpening, () =>
     {
-        RequirePerm(PosPermissions.InventoryManage);
+        RequirePerm(Permission.StockManage);
         // Opening stock is priced but carries no VAT.
-        var d = NewStockDoc(StockDocumentType.OpeningStock, r.WarehouseId, r.Note, r.Lines, true, false);
+        var d = NewStockDoc(StockDocumentType.Opening, r.WarehouseId, r.Note, r.Lines, true, false);
         Commit(d);
         Receive(d, StockMovementType.Opening, r.WarehouseId);
         return ToStockDoc(d);
@@ -267,7 +263,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) => Run(() => Idempotent(idem,
         Str.ScopeInvTransfer, () =>
     {
-        RequirePerm(PosPermissions.InventoryManage);
+        RequirePerm(Permission.StockManage);
         // A transfer needs two different warehouses.
         if (r.FromWarehouseId == r.ToWarehouseId)
             throw new ApiException(Str.ValidationError, Str.StockTransferSame, HttpStatusCode.UnprocessableEntity);
@@ -292,7 +288,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) => Run(() => Idempotent(idem,
         Str.ScopeInvWaste, () =>
     {
-        RequirePerm(PosPermissions.InventoryManage);
+        RequirePerm(Permission.StockManage);
         var d = NewStockDoc(StockDocumentType.Waste, r.WarehouseId, r.Note, r.Lines, false, false);
         d.WasteReason = r.Reason;
         Commit(d);
@@ -305,7 +301,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) => Run(() => Idempotent(idem,
         Str.ScopeInvSupplierReturn, () =>
     {
-        RequirePerm(PosPermissions.InventoryManage);
+        RequirePerm(Permission.StockManage);
         var d = NewStockDoc(StockDocumentType.SupplierReturn, r.WarehouseId, r.Note, r.Lines, false, true);
         d.SupplierId = r.SupplierId;
         d.SupplierNameSnapshot = r.SupplierId is { } sid && _suppliers.TryGetValue(sid, out var s) ? s.Item1.Name : N(r.SupplierName);

@@ -2,18 +2,15 @@ using System.Collections.Concurrent;
 using System.Net;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Diagnostics;
-using Galvotec.Pos.Contracts.Identity;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payment;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Terminal;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
+using DemoStockDoc = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocument;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -30,12 +27,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         string? approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Run(() => IdemGuard(idem, $"AdjustStockItem:{id}", () =>
         {
-            Check(Permission.ReportsView);
-            RequireAny(Permission.StockEdit);
+            Check(Permission.ViewReports);
+            RequireAny(Permission.StockManage);
             // An approver is needed only when the yrp setting asks for one; otherwise the current
             // user is written as approver.
             var approver = yrp.StockAdjustNeedsApproval
-                ? RequireApproval(Permission.StockEdit, approvalPin, false)
+                ? RequireApproval(Permission.StockManage, approvalPin, false)
                 : null;
 
             // Demo sayım sadece depodaki ham stoğu düzeltir.
@@ -44,8 +41,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             var bu = new DemoStockDoc
             {
-                Type = StockDocumentType.Adjustment,
-                Status = StockDocumentStatus.Draft,
+                Type = StockDocumentType.Variance,
+                Status = StockDocumentStatus.Pending,
                 OccurredAt = ykq,
                 UserName = CurrentUser().UserName,
                 WarehouseId = r.WarehouseId,
@@ -64,10 +61,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Δ ≠ 0 → sayım kaydı hareketi.
             var delta = Round((line.AfterQty ?? 0m) - (line.BeforeQty ?? 0m));
             if (delta != 0)
-                AddMovement(StockMovementType.Count, item, r.WarehouseId, delta, item.AverageCost, bu,
+                AddMovement(StockMovementType.CountAdjustment, item, r.WarehouseId, delta, item.AverageCost, bu,
                     bu.Note);
 
-            bu.Status = StockDocumentStatus.Done;
+            bu.Status = StockDocumentStatus.Posted;
             bu.ApprovedBy = approver?.UserName ?? CurrentUser().UserName;
             bu.ApprovedAt = DateTimeOffset.Now;
             return ToDto(bu);
@@ -79,7 +76,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // Rejects zero and negative costs; the old and new cost are logged in ynv before the
             // item is overwritten.
-            Check(Permission.ReportsView, null, true, false);
+            Check(Permission.ViewReports, null, true, false);
             if (r.UnitCost <= 0)
                 throw Fail("InvalidUnitCost", "Birim maliyet 0'dan büyük olmalı.",
                     HttpStatusCode.UnprocessableEntity);
@@ -98,9 +95,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Run(() => IdemGuard(idem, "PaySupplier", () =>
         {
-            Check(Permission.ReportsView);
-            RequireAny(Permission.SupplierPay);
-            var approver = RequireApproval(Permission.SupplierPay, approvalPin, false);
+            Check(Permission.ViewReports);
+            RequireAny(Permission.StockManage);
+            var approver = RequireApproval(Permission.StockManage, approvalPin, false);
 
             if (r.Amount <= 0)
                 throw new ApiException("InvalidSupplierPaymentAmount", "Ödeme tutarı 0'dan büyük olmalı.",
@@ -155,7 +152,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         Run(() =>
         {
-            Check(Permission.ReportsView);
+            Check(Permission.ViewReports);
             // Only positive amounts are listed; the last flag is true when some day in yhz has the
             // payment's business date.
             return (IReadOnlyList<SupplierPaymentRowDto>)ynw
@@ -168,13 +165,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 .ToList();
         });
 
+#if false // ReverseSupplierPaymentAsync: the copy built is DemoPosApi.57.cs
     public Task<SupplierPaymentDto> ReverseSupplierPaymentAsync(Guid paymentId, string? approvalPin,
         CancellationToken ct = default) =>
         Run(() =>
         {
-            Check(Permission.ReportsView);
-            RequireAny(Permission.SupplierPay);
-            var approver = RequireApproval(Permission.SupplierPay, approvalPin, false);
+            Check(Permission.ViewReports);
+            RequireAny(Permission.StockManage);
+            var approver = RequireApproval(Permission.StockManage, approvalPin, false);
 
             if (!ynx.TryGetValue(paymentId, out var paymentDay))
                 throw new ApiException("SupplierPaymentNotFound", "Tedarikçi ödemesi bulunamadı.",
@@ -213,6 +211,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 original.Amount, original.Method, original.PaidAt, original.UserName,
                 original.DocumentCode, approver?.UserName);
         });
+#endif
 
     public Task<IReadOnlyList<SupplierBalanceDto>> GetSupplierBalancesAsync(
         CancellationToken ct = default) =>
@@ -225,8 +224,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private List<SupplierBalanceDto> SupplierBalances()
     {
         var docs = ynn.Values
-            .Where(d => d.Status == StockDocumentStatus.Done
-                && d.Type is StockDocumentType.Purchase or StockDocumentType.PurchaseReturn)
+            .Where(d => d.Status == StockDocumentStatus.Posted
+                && d.Type is StockDocumentType.Purchase or StockDocumentType.SupplierReturn)
             .Select(d => (d.SupplierId, d.Type, Dto: ToDto(d)))
             .ToList();
 
@@ -280,7 +279,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Run(() =>
         {
             // Salt-okunur stok görünümü — menü okuma ya da stok görme yetkisi yeter.
-            RequireAny(Permission.MenuRead, Permission.StockView);
+            RequireAny(Permission.OrderCreate, Permission.StockView);
             // Search matches part of the name, ignoring case, or the exact SKU; the critical
             // filter runs after levels are built, on the movement-based totals.
             var rows = ynj.Values
@@ -290,17 +289,18 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                          && (string.IsNullOrWhiteSpace(group) || i.Group == group.Trim()))
                 .OrderBy(i => i.Group).ThenBy(i => i.Name, StringComparer.CurrentCulture)
                 .Select(i => ToLevel(i, warehouseId))
-                .Where(l => !onlyCritical || l.Status != StockLevelStatus.None)
+                .Where(l => !onlyCritical || l.Status != StockLevelStatus.Ok)
                 .ToList();
             // Değer = listelenen satırların değer toplamı (her satır qty × AverageCost).
             return new StockLevelsDto(DateTimeOffset.Now, warehouseId,
                 Money.Round(rows.Sum(l => l.Value)), rows);
         });
 
+#if false // GetStockAlertsAsync: the copy built is DemoPosApi.57.cs
     public Task<StockAlertsDto> GetStockAlertsAsync(int days = 7, CancellationToken ct = default) =>
         Run(() =>
         {
-            Check(Permission.ReportsView);
+            Check(Permission.ViewReports);
             var items = ConsumptionItems(ykq, days);
             var orders = openOrders.Values.Select(ToDto).ToList();
             var preparationItems = ConsumptionItems(ykq, days,
@@ -329,12 +329,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 [.. warnings.OrderBy(w => w.CardItemName, StringComparer.CurrentCulture)],
                 preparationItems);
         });
+#endif
 
     private StockMovementDto ToDto(DemoMov m)
     {
         var i = ynj.GetValueOrDefault(m.ItemId);
         return new StockMovementDto(m.Id, m.Sequence, m.Type, m.ItemId, i?.Name ?? "—",
-            i?.Unit ?? StockUnit.Adet,
+            i?.Unit ?? StockUnit.Piece,
             m.WarehouseId, ynk.GetValueOrDefault(m.WarehouseId)?.Name,
             m.Qty, m.Cost, Round(m.Qty * m.Cost), m.At, m.UserName,
             m.DocumentId, m.DocumentNo, m.TransferId, m.CountSessionId,

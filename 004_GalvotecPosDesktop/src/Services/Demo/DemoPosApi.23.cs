@@ -4,11 +4,7 @@ using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Menu;
-using Galvotec.Pos.Contracts.Performance;
 using Galvotec.Pos.Contracts.Printing;
-using Galvotec.Pos.Contracts.PrintForge;
-using Galvotec.Pos.Contracts.Security;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 
@@ -26,7 +22,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         StockMovementQuery q,
         CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.AdminReport, null, false, true);
+        Require(Permission.ViewReports, null, false, true);
         var all = ynm
             .Where(m => (q.ItemId is not { } item || m.a == item)
                      && (q.WarehouseId is not { } wh || m.B == wh)
@@ -55,11 +51,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void RequireStockReports(bool includeProfitability)
     {
-        Require(Permission.AdminReport, null, false, true);
+        Require(Permission.ViewReports, null, false, true);
         if (includeProfitability)
         {
             // Profitability needs this permission on top of the report permission.
-            Require(Permission.Zapasy_RaportOdchylenInwentaryzacji, null, false);
+            Require(Permission.StockView, null, false);
         }
     }
 
@@ -92,13 +88,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 g.Where(m => types.Contains(m.yts)).Sum(m => m.ytt * m.ytu);
             // Sale and WasteSale quantities are negated, so stock going out is counted as a
             // positive usage figure.
-            var theoreticalQty = -Qty(StockMovementType.Sale, StockMovementType.WasteSale);
+            var theoreticalQty = -Qty(StockMovementType.Sale, StockMovementType.VoidWaste);
             var countAdjQty = Qty(StockMovementType.CountAdjustment);
-            var theoreticalValue = -Value(StockMovementType.Sale, StockMovementType.WasteSale); // wartość teoretyczna
-            var wasteSaleQty = -Qty(StockMovementType.WasteSale);
-            var eodLossQty = -Qty(StockMovementType.EodAdjustmentLoss);
-            var wasteQty = -Qty(StockMovementType.WasteProduction);
-            var wasteValue = -Value(StockMovementType.WasteProduction);
+            var theoreticalValue = -Value(StockMovementType.Sale, StockMovementType.VoidWaste); // wartość teoretyczna
+            var wasteSaleQty = -Qty(StockMovementType.VoidWaste);
+            var eodLossQty = -Qty(StockMovementType.CountAdjustment);
+            var wasteQty = -Qty(StockMovementType.Waste);
+            var wasteValue = -Value(StockMovementType.Waste);
             var countAdjValue = Value(StockMovementType.CountAdjustment);
             // The count adjustment is expressed as a percentage of theoretical usage, for example
             // -2 against 40 gives -5.0. It is null when there is no positive theoretical usage,
@@ -133,7 +129,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                                    && m.yua is { } sid && lineIds.ContainsKey(sid)).ToList();
 
         var products = closed.SelectMany(o => o.yzv.Where(l =>
-                l.yyx != LineStatus.Cancelled && !l.yyy))
+                l.yyx != LineStatus.Voided && !l.yyy))
             .GroupBy(l => l.yyr.Id)
             .Select(g =>
             {
@@ -163,10 +159,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var period = ynm.Where(m => m.ytw >= from && m.ytw <= to).ToList();
         var revNet = products.Sum(p => p.RevenueNet);
         var cost = products.Sum(p => p.CostOfSales);
-        var waste = Money.Round(-period.Where(m => m.yts == StockMovementType.WasteSale)
+        var waste = Money.Round(-period.Where(m => m.yts == StockMovementType.VoidWaste)
             .Sum(m => m.ytt * m.ytu));
-        var adj = Money.Round(-period.Where(m => m.yts is StockMovementType.WasteProduction
-                or StockMovementType.EodAdjustmentLoss).Sum(m => m.ytt * m.ytu));
+        var adj = Money.Round(-period.Where(m => m.yts is StockMovementType.Waste
+                or StockMovementType.CountAdjustment).Sum(m => m.ytt * m.ytu));
         // Net profit subtracts sales waste only. The production and end-of-day adjustment value is
         // reported separately and is not deducted. The ratio is null when there is no net revenue.
         return new ProfitabilityReportDto(from, to, revNet, cost, waste, adj, revNet - cost - waste,

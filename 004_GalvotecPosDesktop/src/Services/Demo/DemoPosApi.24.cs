@@ -5,6 +5,7 @@ using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.MultiBranch;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Desktop.Resources;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -18,7 +19,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             // Yalnızca alış tipi depo belgeleri — fatura (1) + fiş (6)
             var purchases = ynn.Values
-                .Where(d => (d.DocumentType is StockDocumentType.PurchaseInvoice or StockDocumentType.Receipt) &&
+                .Where(d => (d.DocumentType is StockDocumentType.Purchase or StockDocumentType.Purchase) &&
                             d.DocumentDate >= from && d.DocumentDate <= to &&
                             (supplierId is null || d.SupplierId == supplierId))
                 .OrderByDescending(d => d.CreatedAt)
@@ -33,8 +34,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 {
                     // Invoices alone feed the net, VAT and gross totals; receipts are kept apart
                     // so they do not inflate the invoiced amounts.
-                    var docs = g.Where(x => x.Raw.DocumentType == StockDocumentType.PurchaseInvoice).ToList();
-                    var receipts = g.Where(x => x.Raw.DocumentType == StockDocumentType.Receipt).ToList();
+                    var docs = g.Where(x => x.Raw.DocumentType == StockDocumentType.Purchase).ToList();
+                    var receipts = g.Where(x => x.Raw.DocumentType == StockDocumentType.Purchase).ToList();
                     return new SupplierPurchaseDto(
                         g.Key.SupplierId, g.Key.Name,
                         g.Count(),
@@ -61,7 +62,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // The module licence is checked for reads as well; the operational and expiry checks apply
         // only to changes.
-        Lic(LicensedModule.MultiBranch);
+        Lic(LicensedModule.MultiLocation);
         if (manage)
         {
             if (!ymv.IsOperational) throw Http(Strings.DevicesLicenseRevoked!, Strings.DevicesLicenseRevoked!, System.Net.HttpStatusCode.Forbidden);

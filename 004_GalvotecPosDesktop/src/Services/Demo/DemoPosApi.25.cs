@@ -5,21 +5,12 @@ using System.Text;
 using System.Text.Json;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Updates;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Cash;
-using Galvotec.Pos.Contracts.Cls;
 using Galvotec.Pos.Contracts.Delivery;
-using Galvotec.Pos.Contracts.Finance;
-using Galvotec.Pos.Contracts.Invoices;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MultiBranch;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Realtime;
-using Galvotec.Pos.Contracts.Reporting;
-using Galvotec.Pos.Contracts.Tables;
-using Galvotec.Pos.Contracts.Tag;
-using Galvotec.Pos.Contracts.Website;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -194,7 +185,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return RunAsync<BranchReportPackageDto>(delegate
         {
-            ThrowIfPermissionDenied(Permission.ReportingAdvanced);
+            ThrowIfPermissionDenied(Permission.ViewReports);
             Guid tenantId = r.TenantId ?? DemoTenantId;
             Guid branchId = r.BranchId ?? Guid.Parse("b0000000-0000-0000-0000-000000000001");
             DateTimeOffset updatedAt = DateTimeOffset.Now.AddMinutes(-2.0);
@@ -241,7 +232,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return RunAsync(() =>
         {
-            ThrowIfPermissionDenied(Permission.DeliveryManage);
+            ThrowIfPermissionDenied(Permission.ManageSettings);
             if (!ymy.TryGetValue(deliveryOrderId, out DemoDeliveryState? state))
             {
                 throw CreateError("delivery_order_not_found", "Delivery order not found.", HttpStatusCode.NotFound);

@@ -2,12 +2,8 @@ using System.Net;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.MenuBoard;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Printing;
-using Galvotec.Pos.Contracts.Sales;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.SystemState;
-using Galvotec.Pos.Desktop.Services.Sales;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -49,7 +45,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Ticker = "Tüm gün kahvaltı fırsatı.",
                 Scenes =
                 [
-                    Scene("Kahvaltı", BoardTemplate.MenuList, 20,
+                    Scene("Kahvaltı", BoardTemplate.List, 20,
                         "Kahvaltı tabağı", "Türk kahvesi", "Günaydın köşesi"),
                 ],
             },
@@ -59,12 +55,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Ticker = "Öğle menüsü hazır. Afiyet olsun!",
                 Scenes =
                 [
-                    Scene("Öğle menüsü", BoardTemplate.MenuList, 20,
+                    Scene("Öğle menüsü", BoardTemplate.List, 20,
                         "Kahvaltı tabağı", "Mevsim çorbası", "Izgara et", "Tavuk-tost", "Türk kahvesi", "Günaydın köşesi"
                     ) with { ProductId = Guid.Parse("DE10D000-1220-0000-0000-0000000A1001") },
                     new MenuBoardScene
                     {
-                        Id = Guid.NewGuid(), Kind = SceneKind.ProductSpotlight,
+                        Id = Guid.NewGuid(), Kind = SceneKind.Featured,
                         ProductId = Guid.Parse("DE10D000-1220-0000-0000-0000000A1002"),
                         DurationSeconds = 10, Title = "Öğle menüsü",
                     },
@@ -76,7 +72,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Id = DemoBoardEvening, Name = "Akşam menüsü", UpdatedAt = now.AddDays(-1),
                 Scenes =
                 [
-                    Scene("Akşam menüsü", BoardTemplate.Showcase, 24,
+                    Scene("Akşam menüsü", BoardTemplate.Grid, 24,
                         "Mevsim çorbası", "Hafif franchise", "Türk kahvesi"),
                 ],
             },
@@ -85,8 +81,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Id = DemoBoardWeekend, Name = "Hafta sonu brunch", UpdatedAt = now.AddDays(-4),
                 Scenes =
                 [
-                    Scene("Hafta sonu brunch", BoardTemplate.MenuList, 20, "Türk kahvesi", "Türk kahvesi"),
-                    new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Media, MediaId = dailyMenu.Id, DurationSeconds = 10, Fit = MediaFit.Fit },
+                    Scene("Hafta sonu brunch", BoardTemplate.List, 20, "Türk kahvesi", "Türk kahvesi"),
+                    new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Image, MediaId = dailyMenu.Id, DurationSeconds = 10, Fit = MediaFit.Fit },
                 ],
             },
         ]);
@@ -104,7 +100,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 new MenuBoardScheduleRule { PlaylistId = DemoBoardWeekend, Kind = ScheduleRuleKind.Weekly, Days = [5,6], StartMinute = 8 * 60, EndMinute = 13 * 60 },
                 new MenuBoardScheduleRule { PlaylistId = DemoBoardLunch, Kind = ScheduleRuleKind.Weekly, Days = [0,1,2,3,4], StartMinute = 11 * 60, EndMinute = 16 * 60 },
                 new MenuBoardScheduleRule { PlaylistId = DemoBoardEvening, Kind = ScheduleRuleKind.Weekly, StartMinute = 16 * 60, EndMinute = 23 * 60 },
-                new MenuBoardScheduleRule { PlaylistId = DemoBoardEvening, Kind = ScheduleRuleKind.Occasion, From = nextFriday, To = nextFriday, StartMinute = 20 * 60, EndMinute = 23 * 60, Label = "Cuma özel" },
+                new MenuBoardScheduleRule { PlaylistId = DemoBoardEvening, Kind = ScheduleRuleKind.SpecialDay, From = nextFriday, To = nextFriday, StartMinute = 20 * 60, EndMinute = 23 * 60, Label = "Cuma özel" },
             ],
         });
 
@@ -115,7 +111,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Orientation = ScreenOrientation.Landscape, ScheduleId = DemoBoardSchedule,
                 PairedAt = now.AddDays(-12), LastSeenAt = now.AddSeconds(-20), Online = true, UpToDate = true,
                 PlayerKind = "tablet", PlayerVersion = "107.0.157.0", NowPlaying = "Öğle menüsü",
-                Width = 1920, Height = 1080, SoldOut = SoldOutDisplay.Redact,
+                Width = 1920, Height = 1080, SoldOut = SoldOutDisplay.Hide,
             },
             new MenuBoardScreenDto
             {
@@ -123,7 +119,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Orientation = ScreenOrientation.Landscape, ScheduleId = DemoBoardSchedule,
                 PairedAt = now.AddDays(-12), LastSeenAt = now.AddSeconds(-40), Online = true, UpToDate = true,
                 PlayerKind = "civil", PlayerVersion = "107.0.157.0", NowPlaying = "Öğle menüsü",
-                Width = 1920, Height = 1080, Theme = BoardTheme.Editorial,
+                Width = 1920, Height = 1080, Theme = BoardTheme.Sade,
             },
             new MenuBoardScreenDto
             {
@@ -142,7 +138,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// </summary>
     private Task<T> MenuBoard<T>(Func<T> work) => Guarded(() =>
     {
-        HasPermission(Permission.MenuBoardManage);
+        HasPermission(Permission.ManageMenu);
         if (MenuBoardOffline)
             throw Err("temporary_service_error", "Demo: çevrimdışı simülasyonu", HttpStatusCode.ServiceUnavailable);
         EnsureMenuBoardSeed();
@@ -229,7 +225,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             playlist = new MenuBoardPlaylistDto
             {
                 Id = Guid.NewGuid(), Name = "Hazır TV listesi", UpdatedAt = MenuBoardNow(),
-                Scenes = [new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Template, Template = BoardTemplate.MenuList, DurationSeconds = 30 }],
+                Scenes = [new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Menu, Template = BoardTemplate.List, DurationSeconds = 30 }],
             };
             yog.Add(playlist);
         }
@@ -256,7 +252,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Name = name.Length > 60 ? name[..60] : name,
             Orientation = r.Orientation, Rotation = r.Orientation == ScreenOrientation.Portrait ? r.Rotation : 0,
             SoldOut = r.SoldOut, ScheduleId = r.ScheduleId, PlaylistId = r.PlaylistId,
-            Theme = Enum.IsDefined(r.Theme) ? r.Theme : BoardTheme.Midnight,
+            Theme = Enum.IsDefined(r.Theme) ? r.Theme : BoardTheme.Dark,
             GroupId = r.GroupId,
         };
     }

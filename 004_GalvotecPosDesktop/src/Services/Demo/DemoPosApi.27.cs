@@ -11,6 +11,8 @@ using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.Domain;
+using DemoKalem = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrderLine;
+using DemoSiparis = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -21,7 +23,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (p.Scenes.Count == 0) throw F(AdminStrings.MenuBoardScenesRequired);
         foreach (var s in p.Scenes)
         {
-            if (s.Kind == SceneKind.Product && s.ProductId is null)
+            if (s.Kind == SceneKind.Featured && s.ProductId is null)
                 throw F(AdminStrings.MenuBoardSceneProductMissing);
             // Only image and video scenes need existing media. Other kinds are not checked against
             // the media list.
@@ -69,7 +71,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (r.Days is { Count: 0 }) throw F(AdminStrings.MenuBoardRuleDaysInvalid);
             // Every rule kind except Weekdays needs both From and To, with From no later than To.
             // A single-day range where From equals To is valid.
-            if (r.Kind != ScheduleRuleKind.Weekdays && !(r.From is { } from && r.To is { } to && from <= to))
+            if (r.Kind != ScheduleRuleKind.Weekly && !(r.From is { } from && r.To is { } to && from <= to))
                 throw F(AdminStrings.MenuBoardRuleDateRangeInvalid);
         }
         var saved = s with
@@ -305,7 +307,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> UpdateOrderInfoAsync(Guid orderId, UpdateOrderInfoRequest r, CancellationToken ct = default) => Islem(() =>
     {
-        Izin(Permission.OrdersCancel); var o = Siparis(orderId); Erisim(o);
+        Izin(Permission.OrderVoid); var o = Siparis(orderId); Erisim(o);
         // The guest count changes only when one is sent.
         if (r.GuestCount is { } gs) o.Guests = gs;
         // A note that is empty or only whitespace clears the note. Null leaves it as it was.
@@ -316,7 +318,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> SetOrderCustomerAsync(Guid orderId, SetCustomerRequest r, CancellationToken ct = default) => Islem(() =>
     {
-        Izin(Permission.OrdersCancel); var o = Siparis(orderId); Erisim(o);
+        Izin(Permission.OrderVoid); var o = Siparis(orderId); Erisim(o);
         // A null customer id detaches the customer. An unknown id is answered with 404.
         if (r.CustomerId is { } cid)
         {
@@ -332,7 +334,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private static (decimal V, decimal IndirimTutari, decimal Tutar) Calc(DemoKalem l)
     {
         // Cancelled lines count as zero in every column.
-        if (l.Status == LineStatus.Cancelled) return (0, 0, 0);
+        if (l.Status == LineStatus.Voided) return (0, 0, 0);
         // Gross is rounded once. For example, 12.50 × 3 = 37.50.
         var v = Money.Round(l.UnitGross * l.Qty);
         // A complimentary line discounts its whole gross, so net is 0.

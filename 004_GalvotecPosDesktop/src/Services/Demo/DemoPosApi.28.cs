@@ -2,19 +2,15 @@ using System.Collections.Concurrent;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Fiscal;
-using Galvotec.Pos.Contracts.Kds;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
-using Galvotec.Pos.Contracts.Stations;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Shifts;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Devices;
 using Galvotec.Pos.Desktop.Domain;
+using DemoLine = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrderLine;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -26,7 +22,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 var subtotal = o.Lines.Sum(l => l.LineTotal);
                 var orderDisc = o.OrderDiscount is null
                     ? 0m
-                    : o.OrderDiscount.Kind == DiscountKind.Percentage
+                    : o.OrderDiscount.Kind == DiscountKind.Percent
                     ? Money.Round(subtotal * o.OrderDiscount.Value / 100m)
                         : Math.Min(o.OrderDiscount.Value, subtotal);
                 // The promo discount is capped at what the order discount leaves of the subtotal,
@@ -78,7 +74,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         ?? throw Err("ITEM_NOT_ELIGIBLE", "Kalem bulunamadı.", System.Net.HttpStatusCode.UnprocessableEntity);
                     // Voided lines and lines from a paid-out split cannot be selected. Any such
                     // line aborts the whole selection rather than being skipped.
-                    if (line.LineStatus == LineStatus.Void || line.IsFromPaidOut)
+                    if (line.LineStatus == LineStatus.Voided || line.IsFromPaidOut)
                         throw Err("ITEM_NOT_ELIGIBLE", "Artık ödendi kalemi afiyete/iadeye seçilemez.", System.Net.HttpStatusCode.UnprocessableEntity);
                     var line_net = LineTotal(line).LineTotal - PromoDiscounts(o).ByLine.GetValueOrDefault(line.LineId);
                     // A null selected quantity means the full line quantity.
@@ -102,7 +98,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // line total into net and tax. Void lines are excluded here even though they still
                 // appear in the line list above.
                 var taxes = o.Lines
-                    .Where(l => l.LineStatus != LineStatus.Void)
+                    .Where(l => l.LineStatus != LineStatus.Voided)
                     .GroupBy(l => l.Product.TaxRatePercent)
                     .Select(g => new TaxLineDto(g.Key, g.Sum(l => OrderMath.Net(l.LineTotal, l.Product.TaxRatePercent)),
                         g.Sum(l => OrderMath.TaxAmount(l.LineTotal, l.Product.TaxRatePercent))))
@@ -134,8 +130,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 return new OrderSummaryDto(o.Id, o.DailySeq, o.BusinessDate, o.Type, o.Status, o.TableName,
                     o.CustomerName, o.ServerUsername, o.ServerId, c.Total, c.Paid,
                     o.CreatedAt, o.ClosedAt, o.InvoiceType, o.Source,
-                    o.Status == OrderStatus.Paid ? o.ReceiptNumber : null,
-                    o.Status == OrderStatus.Paid ? FiscalReceipts.From(o.Id, o.Payments, o.ReceiptNumber) : null,
+                    o.Status == OrderStatus.Closed ? o.ReceiptNumber : null,
+                    o.Status == OrderStatus.Closed ? FiscalReceipts.From(o.Id, o.Payments, o.ReceiptNumber) : null,
                     null,
                     null);
             }
@@ -205,22 +201,22 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     GuestNo = r.GuestNo,
                     UnitPrice = Domain.MenuIndex.UnitPrice(product, portion, mods, r.OpenPrice),
                     Modifiers = mods.Select(m => new OrderLineModifierDto(m.Id, m.Name, m.Kind, m.PriceDelta)).ToList(),
-                    LineStatus = LineStatus.Ordered,
+                    LineStatus = LineStatus.SentToKitchen,
                     KitchenStation = server.KitchenStation,
                     OrderedAt = DateTimeOffset.Now,
                 };
             }
 
-            private void EmitTicket(DemoOrder o, IEnumerable<DemoLine> lines, KitchenTicketKind kind = KitchenTicketKind.Fire)
+            private void EmitTicket(DemoOrder o, IEnumerable<DemoLine> lines, KitchenTicketKind kind = KitchenTicketKind.New)
             {
                 var list = lines.ToList();
                 if (list.Count == 0) return;
                 var now = DateTimeOffset.Now;
                 // Only Fire tickets change line status, set the sent time and print. Other kinds
                 // only publish events.
-                if (kind == KitchenTicketKind.Fire)
+                if (kind == KitchenTicketKind.New)
                 {
-                    foreach (var l in list) { l.LineStatus = LineStatus.Sent; l.KitchenSentAt = now; }
+                    foreach (var l in list) { l.LineStatus = LineStatus.SentToKitchen; l.KitchenSentAt = now; }
                     PrintKitchenTicket(o, list, false);
                 }
                 // One realtime event per product kitchen station, all sharing the same timestamp.
@@ -237,7 +233,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
                 // The takeaway badge records the order total at the first Fire only. Later fires
                 // keep the first amount.
-                if (kind == KitchenTicketKind.Fire && o.Type == OrderType.Takeaway && !_takeawayBadgesByOrder.ContainsKey(o.Id))
+                if (kind == KitchenTicketKind.New && o.Type == OrderType.TakeAway && !_takeawayBadgesByOrder.ContainsKey(o.Id))
                 {
                     _takeawayBadgesByOrder[o.Id] = ToDto(o).TotalAmount;
                 }
@@ -250,12 +246,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     RequireKey();
                     var query = _orders.Values
                         .Where(o =>
-                            (!(q.OpenOnly ?? false) || o.Status is OrderStatus.Open or OrderStatus.Ordered)
+                            (!(q.OpenOnly ?? false) || o.Status is OrderStatus.Open or OrderStatus.Open)
                             && (q.Status is null || o.Status == q.Status)
                             && (q.Type is null || o.Type == q.Type)
                             && (q.BusinessDate is null || o.BusinessDate == q.BusinessDate)
                             && (q.TableId is null || o.TableId == q.TableId))
-                        .OrderByDescending(o => q.Status == OrderStatus.Paid ? o.ClosedAt ?? o.CreatedAt : o.CreatedAt)
+                        .OrderByDescending(o => q.Status == OrderStatus.Closed ? o.ClosedAt ?? o.CreatedAt : o.CreatedAt)
                         .ThenByDescending(o => o.DailySeq)
                         .ToList();
 
@@ -287,16 +283,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     if (!privileges.Has(Privilege.OrderOpen) || !privileges.Has(Privilege.OrderCreateTable))
                         throw Err("FORBIDDEN", "Bu kullanıcının adisyon açma/masaya adisyon bağlama yetkisi yok.", System.Net.HttpStatusCode.Forbidden);
                     // Dine orders for more than 12 guests are refused. A null guest count passes.
-                    if (r.OrderType == OrderType.Dine && r.Guests is > 12)
+                    if (r.OrderType == OrderType.DineIn && r.Guests is > 12)
                         throw Err("DEPOSIT_RULE_VIOLATION", "12 kişiden büyük masa grupları için masa N'de kapora tutarı girin — kapatılınca iade alırsınız.", System.Net.HttpStatusCode.Conflict);
 
                     DemoTable? table = null;
                     // A table is looked up only for dine orders. A table id on any other order
                     // type is ignored.
-                    if (r.OrderType == OrderType.Dine && r.TableId is { } tid)
+                    if (r.OrderType == OrderType.DineIn && r.TableId is { } tid)
                     {
                         if (!_tables.TryGetValue(tid, out table)) throw Err("TABLE_NOT_FOUND", "Masa bulunamadı.", System.Net.HttpStatusCode.NotFound);
-                        if (table.Status == TableStatus.Blocked) throw Err("TABLE_BLOCKED", $"'{table.Name}' masası dolu, başka bir masa seçin.", System.Net.HttpStatusCode.Conflict);
+                        if (table.Status == TableStatus.Reserved) throw Err("TABLE_BLOCKED", $"'{table.Name}' masası dolu, başka bir masa seçin.", System.Net.HttpStatusCode.Conflict);
                     }
 
                     var order = new DemoOrder
@@ -322,7 +318,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     _orders.Add(order.Id, order);
                     if (idem is not null) _openOrderResult[idem.Token] = order.Id;
                     if (table is not null) table.ActiveOrder = order;
-                    if (order.Type == OrderType.Takeaway)
+                    if (order.Type == OrderType.TakeAway)
                     {
                         // The pager lookup runs for a freshly created id, so the pager is normally
                         // absent at this point.

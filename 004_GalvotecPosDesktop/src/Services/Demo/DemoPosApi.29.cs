@@ -7,12 +7,8 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Goods;
-using Galvotec.Pos.Contracts.Halls;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Localization;
 
 /// <summary>
 /// Offline-demo <see cref="IPosApi"/> + <see cref="IMenuBoardApi"/>: this
@@ -25,7 +21,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Guid orderId, SplitToOrderRequest r, string? approvalPin, CancellationToken ct = default)
         => Mutating(() =>
         {
-            Gate(Permission.Transaction, approvalPin, false);
+            Gate(Permission.TakePayment, approvalPin, false);
             var acting = CurrentWaiter();
             var src = Order(orderId);
             Editable(src);
@@ -48,8 +44,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     Id = Guid.NewGuid(),
                     OrderNumber = ++ykn,
                     BusinessDay = ykq,
-                    Type = tgtTable is null ? OrderType.Quick : OrderType.Dine,
-                    Status = OrderStatus.Active,
+                    Type = tgtTable is null ? OrderType.QuickSale : OrderType.DineIn,
+                    Status = OrderStatus.Open,
                     TableId = tgtTable?.Id,
                     TableName = tgtTable?.Name,
                     GuestCount = 1,
@@ -114,7 +110,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Same movable-line set the split executes against
             // (voided + fully-moved lines don't count).
             var lines = src.Lines
-                .Where(l => l.Status != LineStatus.Void && !l.TransferredOut)
+                .Where(l => l.Status != LineStatus.Voided && !l.TransferredOut)
                 .ToList();
 
             var parts = new List<SplitPartDto>();
@@ -136,7 +132,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     break;
                 }
 
-                case SplitMode.ByProduct:
+                case SplitMode.ByItems:
                 {
                     // Lines with no SortOrder sort last, as int.MaxValue, and share one part
                     // labelled with a dash.
@@ -152,7 +148,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     break;
                 }
 
-                case SplitMode.Custom:
+                case SplitMode.ByAmounts:
                 {
                     // Each item group becomes one person's part, numbered in request order; no
                     // groups gives an empty preview.
@@ -167,7 +163,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     break;
                 }
 
-                case SplitMode.Amounts:
+                case SplitMode.ByAmounts:
                 {
                     var amounts = Galvotec.Pos.Desktop.Domain.SplitCalculator.ByAmounts(
                         balance, r.Amounts ?? [], out var infeasible);
@@ -195,7 +191,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Guid orderId, ChangeWaiterRequest r, string? approvalPin, CancellationToken ct = default)
         => Mutating(() =>
         {
-            Gate(Permission.Transaction, approvalPin, false);
+            Gate(Permission.TakePayment, approvalPin, false);
             var o = Order(orderId);
             Editable(o);
 
@@ -215,7 +211,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Guid orderId, CancellationToken ct = default)
         => Mutating(() =>
         {
-            Gate(Permission.Payment, null, false);
+            Gate(Permission.TakePayment, null, false);
             var o = Order(orderId);
             Editable(o);
 
@@ -273,7 +269,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // An order with no lines at all is not eligible, because All-style logic over an empty
         // list would otherwise treat it as fully voided.
         if (o.Lines.Count == 0
-            || o.Lines.Any(l => l.Status != LineStatus.Void)
+            || o.Lines.Any(l => l.Status != LineStatus.Voided)
             || o.Payments.Any(p => !p.IsVoided))
         {
             return false;
@@ -318,7 +314,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Editable(o);
 
             // All is true for an empty line list, so an order with no lines is rejected here too.
-            if (o.Lines.All(l => l.Status == LineStatus.Void))
+            if (o.Lines.All(l => l.Status == LineStatus.Voided))
             {
                 throw Api(Demo.BillEmpty, Demo.BillEmptyMsg, HttpStatusCode.UnprocessableEntity);
             }

@@ -66,7 +66,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // asking for a PIN.
         if (DayCloseStatusMissing)
             throw new ApiException(ApiCodes.DayClose_FiscalUnavailable, T.Appf.Demo_FiscalUnavailable, HttpStatusCode.NotFound);
-        RequirePermission(Galvotec.Pos.Contracts.Permission.ManageShifts, approvalPin, requiresApproval: true);
+        RequirePermission(Galvotec.Pos.Contracts.Permission.CloseShift, approvalPin, requiresApproval: true);
         return DemoClose(r, cascade: false);
     });
     public Task<AutoCloseResultDto> TriggerAutoCloseAsync(CancellationToken ct = default) => M(DemoTriggerAutoClose);
@@ -159,13 +159,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         // Any open or confirmed order on a day being closed blocks the whole batch before anything
         // is printed or mutated.
-        var stuck = yrm.Values.Count(o => days.Contains(o.Date) && o.Status is OrderStatus.Open or OrderStatus.Confirmed);
+        var stuck = yrm.Values.Count(o => days.Contains(o.Date) && o.Status is OrderStatus.Open or OrderStatus.Open);
         if (stuck > 0)
             throw new ApiException(ApiCodes.DayClose_UnresolvedOrders,
                 stuck + T.Apps.aPC, HttpStatusCode.Conflict);
 
         // A day with a non-terminal counter top-up cannot close.
-        if (ykg.Any(t => days.Contains(t.Dto.BusinessDate) && t.Dto.Status == CounterTopUpStatus.Pending))
+        if (ykg.Any(t => days.Contains(t.Dto.BusinessDate) && t.Dto.Status == CounterTopUpStatus.Requested))
             throw new ApiException(ApiCodes.CounterTopUp_PendingExists,
                 T.Apps.aPc, HttpStatusCode.Conflict);
 
@@ -275,7 +275,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     });
     public Task<BusinessDayDto> CloseDayAsync(CloseDayRequest r, string? approvalPin, CancellationToken ct = default) => M(() =>
     {
-        RequirePermission(Galvotec.Pos.Contracts.Permission.ManageShifts, approvalPin, requiresApproval: true);
+        RequirePermission(Galvotec.Pos.Contracts.Permission.CloseShift, approvalPin, requiresApproval: true);
         var date = r.BusinessDate ?? ykq;
         if (yhz.Any(d => d.Date == date))
             throw new ApiException(ApiCodes.DayClose_Closed,
@@ -287,7 +287,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 HttpStatusCode.Conflict);
 
         // the day with a still-active (non-terminal) order cannot be closed
-        if (yrm.Values.Any(o => o.Date == date && o.Status is OrderStatus.Open or OrderStatus.Confirmed))
+        if (yrm.Values.Any(o => o.Date == date && o.Status is OrderStatus.Open or OrderStatus.Open))
             throw new ApiException(ApiCodes.DayClose_UnresolvedOrders,
                 T.Apps.aPb, HttpStatusCode.UnprocessableEntity);
 
@@ -296,7 +296,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             throw new ApiException(ApiCodes.DayClose_UnresolvedCashSession,
                 T.Apps.BPN, HttpStatusCode.UnprocessableEntity);
         // a non-terminal counter-side top-up blocks the same single daily close point.
-        if (ykg.Any(t => t.Dto.BusinessDate == date && t.Dto.Status == CounterTopUpStatus.Pending))
+        if (ykg.Any(t => t.Dto.BusinessDate == date && t.Dto.Status == CounterTopUpStatus.Requested))
             throw new ApiException(ApiCodes.CounterTopUp_PendingExists,
                 T.Apps.aPc, HttpStatusCode.Conflict);
 

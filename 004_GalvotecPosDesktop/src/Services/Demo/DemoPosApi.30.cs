@@ -19,15 +19,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // The simulated card wait runs before the lock, so other calls are not held up by it. If
         // it is cancelled, nothing about the order has changed yet.
-        if (r.Type is PaymentType.Card or PaymentType.MealCard && CardDelay > TimeSpan.Zero)
+        if (r.Type is PaymentType.CreditCard or PaymentType.MealCard && CardDelay > TimeSpan.Zero)
             await Task.Delay(CardDelay, ct);
         // All checks and changes run under the lock and the idempotency key for this order. A
         // repeated token for the same order returns the stored result instead of taking a second
         // payment.
         return await LockedAsync(() => Idem(idem, $"POST/orders/{orderId}", () =>
         {
-            Authorize(Permission.PaymentCash, approvalPin, false);     // POS-W-05b: ödeme alma
-            if (r.Type == PaymentType.BankTransfer)
+            Authorize(Permission.TakePayment, approvalPin, false);     // POS-W-05b: ödeme alma
+            if (r.Type == PaymentType.ChannelPayment)
                 throw Api(
                     "Galvotec_Pos_DemoBanka_transferi_odemesi_kabul_edilmiyor",
                     "EFT/banka talimatı ödeme almaz — Demo modda işlenmez.",
@@ -99,7 +99,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     HttpStatusCode.UnprocessableEntity);
             if (r.Type == PaymentType.MealCard && r.MealCardType is null)
                 throw Api("Galvotec_Pos_Kart_tipi_gerekli", "Kart tipi gerekli.", HttpStatusCode.UnprocessableEntity);
-            if (r.Type == PaymentType.HouseAccount)                // POS-H4: Veresiye
+            if (r.Type == PaymentType.OnAccount)                // POS-H4: Veresiye
             {
                 var musteri = r.CustomerId is { } mid
                     ? yrn.GetValueOrDefault(mid) : null;
@@ -120,7 +120,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 yrn[musteri.Id]
                     = musteri with { AccountBalance = musteri.AccountBalance + r.Amount };
             }
-            if (r.Type == PaymentType.CreditSale && o.Type != OrderType.Paket)
+            if (r.Type == PaymentType.OnAccount && o.Type != OrderType.Delivery)
                 throw Api("Galvotec_Pos_Kredili_satis_paket_gerektirir",
                     "Kredili satış yalnız Paket (telefon/online) siparişlerde.",
                     HttpStatusCode.UnprocessableEntity);
@@ -131,11 +131,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             decimal bagli = Math.Min(r.Amount, sonrasi);
             decimal ustu = r.Type == PaymentType.Cash
                 ? Money.Round(Math.Max(0, r.Amount - sonrasi)) : 0;
-            var saleKey = r.Type == PaymentType.Card
+            var saleKey = r.Type == PaymentType.CreditCard
                 ? Random.Shared.Next(100000, 999999).ToString(CultureInfo.InvariantCulture)
                 : null;                                                // POS-C2: sahte EMVCo auth kodu
-            var cardMask = r.Type == PaymentType.Card ? $"4242 42** **** {Random.Shared.Next(1000, 9999)}" : null;  // POS-C2: sahte kart maskesi
-            var reference = r.Type == PaymentType.Card ? "Onay " + saleKey + " / " + cardMask : r.Reference;
+            var cardMask = r.Type == PaymentType.CreditCard ? $"4242 42** **** {Random.Shared.Next(1000, 9999)}" : null;  // POS-C2: sahte kart maskesi
+            var reference = r.Type == PaymentType.CreditCard ? "Onay " + saleKey + " / " + cardMask : r.Reference;
             var serverSaleKey = saleKey is not null ? "DG-DEMO" : null;
             var pay = new PaymentDto(
                 Guid.NewGuid(), r.Type, r.MealCardType, bagli, r.Amount, ustu,
@@ -159,7 +159,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     if (DemoPavo && string.Equals(yjc.GetValueOrDefault("partial_payment_type"),
                         "fis", StringComparison.OrdinalIgnoreCase))
                     {
-                        o.Status = OrderStatus.PartPaid;
+                        o.Status = OrderStatus.PartiallyPaid;
                         Snap(o, "payment");
                         // In this branch the partial payment is recorded only as a payment, with
                         // no receipt of its own.
@@ -176,7 +176,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 {
                     if (r.Document is { } docFromPaymentAsync) Document(o, docFromPaymentAsync);
                     // On the async path a fiscal job is returned and the order is not closed here.
-                    var kind = FiscalJobKind.SaleEnd;
+                    var kind = FiscalJobKind.Closure;
                     var job = FiscalJob(o, kind, pay,
                         idem is null ? null : $"POST/orders/{orderId}/{idem.Key}");
                     return new PaymentResponse(Dto(o), pay, null, null, Fiscal: job.Dto());
@@ -196,7 +196,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // This replaces the last entry, which is always the payment added just above.
                 o.Payments[o.Payments.Count - 1] = failedPayment;
                 // The status falls back to Open only when no payment stays active.
-                o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.PartPaid : OrderStatus.Open;
+                o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.PartiallyPaid : OrderStatus.Open;
                 Snap(o, "payment");
                 return new PaymentResponse(Dto(o), failedPayment, fisSonuc, fisNot);
             }
@@ -217,13 +217,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // simulated and the fiscal step returned no outcome. Otherwise it stays PartPaid.
             if (kalanSonra <= 0 && r.CloseWhenPaid && !SimulateFiscalFailure && fisSonuc is null)
             {
-                CloseWithRefs(o, o.Lines.Where(l => l.Status == LineStatus.Active), KitchenTicketKind.Partial);
+                CloseWithRefs(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.New);
                 Bildir(o, null);
                 Snap(o, "closed");
             }
             else
             {
-                o.Status = OrderStatus.PartPaid;
+                o.Status = OrderStatus.PartiallyPaid;
                 if (fisSonuc == "Pending")
                 {
                     o.FiscalPending = true;
@@ -266,7 +266,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // This relies on the caller having just appended pay as the last payment.
             o.Payments[o.Payments.Count - 1] = pay with { OwnReceipt = true };
-            o.Status = OrderStatus.PartPaid;
+            o.Status = OrderStatus.PartiallyPaid;
             o.FiscalPending = true;
             o.FiscalPendingReason = fisNot;
             o.FiscalPendingDate = DateTimeOffset.Now;
@@ -286,7 +286,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             o.Payments[o.Payments.Count - 1] = failedPayment;
             // Voiding this payment may leave earlier active payments, which keeps the order
             // PartPaid.
-            o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.PartPaid : OrderStatus.Open;
+            o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.PartiallyPaid : OrderStatus.Open;
             Snap(o, "payment");
             return new PaymentResponse(Dto(o), failedPayment, fisSonuc, fisNot);
         }
@@ -320,7 +320,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             FiscalSaleNumber = !DemoPavo ? null : "SN" + receiptNo.Substring(receiptNo.Length - 6),
         };
         o.Payments[o.Payments.Count - 1] = issued;
-        o.Status = OrderStatus.PartPaid;
+        o.Status = OrderStatus.PartiallyPaid;
         Snap(o, "payment");
         return new PaymentResponse(Dto(o), issued, null, null);
     }
@@ -332,9 +332,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             var o = RawOrder(orderId);
             // A paid order is rejected before any approval is requested.
-            if (o.Status == OrderStatus.Paid)
+            if (o.Status == OrderStatus.Closed)
                 throw Api("Galvotec_Pos_Adisyon_zaten_kapali", "Bu adisyon kapalı (Indirimsiz).", HttpStatusCode.UnprocessableEntity);
-            Authorize(Permission.PaymentVoid, approvalPin, true);               // POS-W-08: ödeme iptali
+            Authorize(Permission.RefundPayment, approvalPin, true);               // POS-W-08: ödeme iptali
             var i = o.Payments.FindIndex(p => p.Id == paymentId);              // POS-M3: idx
             if (i < 0)
                 throw Api("Galvotec_Pos_Odeme_bulunamadi", "Ödeme bulunamadı.", HttpStatusCode.NotFound);
@@ -351,7 +351,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Voiding unlocks every line, not just the ones this payment covered.
             foreach (var l in o.Lines) l.PartPriced = false;                   // POS-M9
             o.Status = o.Payments.Any(p => !p.IsVoided)
-                ? OrderStatus.PartPaid
+                ? OrderStatus.PartiallyPaid
                 : OrderStatus.Open;
             Snap(o, "payment_void");
             return Dto(o);

@@ -6,6 +6,7 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using ManagerSession = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoUser;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -13,7 +14,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     private Task<OrderFiscalCancelResponse> CancelOrderFiscal(Guid orderId, OrderFiscalCancelRequest request, string? approvalPin) {
         return Run(() => {
             ManagerSession? cashier = CurrentStaff();
-            ManagerSession? manager = RequirePermission(Permission.FiscalCancel, approvalPin, true);
+            ManagerSession? manager = RequirePermission(Permission.RefundPayment, approvalPin, true);
             string? reason = request.Reason?.Trim();
             // Reasons are trimmed first, so whitespace padding cannot satisfy the three-character
             // minimum.
@@ -76,11 +77,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
             }
             // Loyalty payments are captured before RecordFiscalCancellation runs, so the reversal
             // sees the payments as they stood at cancellation time.
-            var loyaltyPayments = (from p in order.Payments where !p.IsVoided && p.Type == PaymentType.Loyalty select (p.Id, p.Amount)).ToList();
+            var loyaltyPayments = (from p in order.Payments where !p.IsVoided && p.Type == PaymentType.AppBalance select (p.Id, p.Amount)).ToList();
             FiscalCancellationDto cancellation = RecordFiscalCancellation(order, reason, cashier, manager, ownReceipt, request.WithoutReceipt && !ownReceipt,
                 FiscalCancelSource.Pos, scenario == DemoPavoScenario.CardRefund, null);
             (decimal reversed, decimal kept) = ResolveLoyaltyReversals(loyaltyPayments, request.LoyaltyManagerPin);
-            bool stationReversal = cancellation.Reversals.Any(r => r.Kind == FiscalCancelReversalKind.StationReversal);
+            bool stationReversal = cancellation.Reversals.Any(r => r.Kind == FiscalCancelReversalKind.Other);
             return new OrderFiscalCancelResponse(ToDto(order), cancellation,
                 $"{baa.gaz.BQs()}{cancellation.DocumentNo}{baa.gaz.BQT()}{cancellation.PaymentSummary}{baa.gaz.BQt()}"
                     + (stationReversal ? baa.gaz.BQU() : string.Empty)
@@ -97,11 +98,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
         foreach ((Guid paymentId, decimal amount) in payments) {
             // Only stamped transactions are reversible; a payment with no stamped transaction
             // still counts toward kept.
-            var transaction = yne.Values.FirstOrDefault(t => t.PaymentId == paymentId && t.Status == LoyaltyTransactionStatus.Stamped);
+            var transaction = yne.Values.FirstOrDefault(t => t.PaymentId == paymentId && t.Status == LoyaltyTransactionStatus.Paid);
             // Approval is all or nothing per call: one PIN decides every loyalty payment of the
             // order.
             if (transaction != null && managerPin == baa.gaz.atR()) {
-                yne[transaction.Id] = transaction with { Status = LoyaltyTransactionStatus.Cancelled, ErrorCode = null,
+                yne[transaction.Id] = transaction with { Status = LoyaltyTransactionStatus.Voided, ErrorCode = null,
                     UpdatedAt = DateTimeOffset.Now };
                 reversed += amount;
             } else {
@@ -120,7 +121,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     public Task<FiscalDeviceQueryResultDto> QueryFiscalDeviceAsync(Guid orderId, FiscalDeviceQueryRequest request, string? approvalPin, CancellationToken ct = default)
         => Run(() => {
             ManagerSession? cashier = CurrentStaff();
-            ManagerSession? manager = RequirePermission(Permission.FiscalCancel, approvalPin, true);
+            ManagerSession? manager = RequirePermission(Permission.RefundPayment, approvalPin, true);
             DemoOrder order = FindOrder(orderId);
             // A query is only meaningful for an order left pending by a partial device outcome.
             if (!order.FiscalPending)
@@ -145,7 +146,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     // Append-only cancellation audit log, filtered by business day.
     public Task<IReadOnlyList<FiscalCancellationDto>> GetFiscalCancellationsAsync(DateOnly? businessDate = null, CancellationToken ct = default)
         => Run<IReadOnlyList<FiscalCancellationDto>>(() => {
-            RequirePermission(Permission.FiscalReports, null, false);
+            RequirePermission(Permission.ViewReports, null, false);
             // Without a date, the current business day is used.
             DateOnly day = businessDate ?? ykq;
             return yow.Where(c => c.BusinessDate == day).ToList();
@@ -154,7 +155,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
         => Run(RunReconciliation);
     public Task<FiscalReconciliationRunDto?> GetLatestFiscalReconciliationAsync(DateOnly? businessDate = null, CancellationToken ct = default)
         => Run(() => {
-            RequirePermission(Permission.FiscalReports, null, false);
+            RequirePermission(Permission.ViewReports, null, false);
             // Runs are picked by start time, newest first; null is returned when no run matches.
             return yoy
                 .Where(r => !businessDate.HasValue || r.BusinessDate == businessDate.Value)
@@ -167,7 +168,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     public Task<FiscalReconciliationResolveResultDto> ResolveFiscalReconciliationItemAsync(Guid itemId, ResolveFiscalReconciliationItemRequest request, string? approvalPin, CancellationToken ct = default)
         => Run(() => {
             ManagerSession? cashier = CurrentStaff();
-            ManagerSession? manager = RequirePermission(Permission.FiscalCancel, approvalPin, true);
+            ManagerSession? manager = RequirePermission(Permission.RefundPayment, approvalPin, true);
             // The item is searched across all runs; the default tuple has a null item, which the
             // check below turns into NotFound.
             var found = yoy.SelectMany(r => r.Items.Select(i => (run: r, item: i)))

@@ -11,11 +11,14 @@ using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using elh = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoUser;
+using elk = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrderLine;
+using ell = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 /// <inheritdoc cref="IPosApi"/>
 public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 {
-    private List<string> GetCancelApprovalReasons(DemoPosApi.ell order, DemoPosApi.elh user)
+    private List<string> GetCancelApprovalReasons(ell order, elh user)
     {
         List<string> reasons = new List<string>();
         // Approval is needed above the owner threshold; equal to it is still allowed.
@@ -50,7 +53,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return false;
     }
 
-    private FiscalCancellationDto RecordCancellation(DemoPosApi.ell order, string reason, DemoPosApi.elh requestedBy, DemoPosApi.elh approvedBy, bool ownerApproved, bool limitOverridden, FiscalCancelSource source, bool cardRefund, Guid? partPaymentId = null)
+    private FiscalCancellationDto RecordCancellation(ell order, string reason, elh requestedBy, elh approvedBy, bool ownerApproved, bool limitOverridden, FiscalCancelSource source, bool cardRefund, Guid? partPaymentId = null)
     {
         string docKey = null;
         if (partPaymentId.HasValue)
@@ -78,12 +81,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     kind = FiscalCancelReversalKind.Cash;
                     break;
 
-                case PaymentType.Card:
-                    kind = cardRefund ? FiscalCancelReversalKind.AcquiringRefund : FiscalCancelReversalKind.CardSlip;
+                case PaymentType.CreditCard:
+                    kind = cardRefund ? FiscalCancelReversalKind.CardRefund : FiscalCancelReversalKind.CardVoid;
                     break;
 
                 default:
-                    kind = FiscalCancelReversalKind.Benefit;
+                    kind = FiscalCancelReversalKind.Other;
                     break;
             }
             // Card reversals carry the masked PAN and bank name so the refund or slip can be
@@ -130,7 +133,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                             suffix = baa.gaz.aty();
                             break;
 
-                        case PaymentType.Card:
+                        case PaymentType.CreditCard:
                             suffix = cardRefund ? baa.gaz.atz() : baa.gaz.atZ();
                             break;
 
@@ -150,11 +153,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // still live, otherwise it falls back to Open.
         if (partPayment != null)
         {
-            foreach (DemoPosApi.elk line in order.yzv)
+            foreach (elk line in order.yzv)
             {
                 line.yzc = false;
             }
-            order.yzk = order.yzw.Any(x => !x.IsVoided) ? OrderStatus.Paid : OrderStatus.Open;
+            order.yzk = order.yzw.Any(x => !x.IsVoided) ? OrderStatus.Closed : OrderStatus.Open;
             if (order.yzs.HasValue)
             {
                 order.yzs = null;
@@ -235,7 +238,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 null,
                 lines,
                 A(PaymentType.Cash, ref state) - returns.Sum(r => r.CashAmount),
-                A(PaymentType.Card, ref state) - returns.Sum(r => r.CardAmount),
+                A(PaymentType.CreditCard, ref state) - returns.Sum(r => r.CardAmount),
                 A(PaymentType.MealCard, ref state) - returns.Sum(r => r.MealCardAmount),
                 returns.Sum(r => r.Amount));
         });
@@ -246,7 +249,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// the quantity and amount that earlier returns already took back. Voided and
     /// flagged lines, and lines with no positive net amount, drop out.
     /// </summary>
-    private List<ReturnableLineDto> GetReturnableLines(DemoPosApi.ell order)
+    private List<ReturnableLineDto> GetReturnableLines(ell order)
     {
         // Earlier returns are summed per line id, so a line returned in several steps shows its
         // total returned quantity and amount.
@@ -256,7 +259,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             .GroupBy(l => l.LineId)
             .ToDictionary(g => g.Key, g => (g.Sum(l => l.Quantity), g.Sum(l => l.Amount)));
         return order.yzv
-            .Where(l => l.yyx != LineStatus.Void && !l.yyy)
+            .Where(l => l.yyx != LineStatus.Voided && !l.yyy)
             .Select(l =>
             {
                 // Modifier price deltas are added per unit before multiplying by quantity, e.g.

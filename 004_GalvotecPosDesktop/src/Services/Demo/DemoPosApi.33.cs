@@ -33,7 +33,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // returns the stored response even if the PIN or remaining quantities have changed
             // since.
             if (ypb.TryGetValue(key, out var replay)) return replay; // same key + same response
-            Authorize(Permission.FiscalReturnCredit, approvalPin, countForErrors: true);
+            Authorize(Permission.RefundPayment, approvalPin, countForErrors: true);
             var order = FindOrder(orderId);
             var lines = ReturnableLines(order);
             var outputs = request.Lines.Select(selection =>
@@ -141,7 +141,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var target = yrk.GetValueOrDefault(userId);
         // Only an active user whose role holds the recovery-complete permission may be the target
         // of a recovery.
-        if (target == null || !target.IsActive || !yrl[target.RoleId].Permissions.Contains(Permission.PinRecoveryComplete))
+        if (target == null || !target.IsActive || !yrl[target.RoleId].Permissions.Contains(Permission.ManageUsers))
             throw Api(DemoData.RecoveryTargetNotEligible, Tr.T("demo.err.targetCannotReset"), HttpStatusCode.UnprocessableEntity);
         // PINs are unique across all users, because a PIN alone identifies who is logging in.
         if (yrk.Values.Any(x => x.UserId != userId && x.Pin == newPin))
@@ -165,7 +165,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<ResetPinResponse> ResetUserPinAsync(Guid userId, ResetPinRequest r, string? approvalPin,
         CancellationToken ct = default) => InAppAsync(() =>
     {
-        Authorize(Permission.UsersManage, approvalPin, countForErrors: false);
+        Authorize(Permission.ManageUsers, approvalPin, countForErrors: false);
         var target = yrk.GetValueOrDefault(userId)
             ?? throw Api(DemoData.NotFound, Tr.T("demo.err.userNotFound"), HttpStatusCode.NotFound);
         string? generated = null;
@@ -192,7 +192,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<AdminRecoveryCodeDto> CreateAdminRecoveryCodeAsync(string approvalPin, CancellationToken ct = default) =>
         InAppAsync(() =>
     {
-        Authorize(Permission.PinRecoveryComplete, approvalPin, countForErrors: true);
+        Authorize(Permission.ManageUsers, approvalPin, countForErrors: true);
         ypf = DemoData.RecoveryAdminPrefix + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant() + DemoData.RecoveryAdminSuffix;
         ypg = DateTimeOffset.Now;
         return new AdminRecoveryCodeDto(ypf, ypg);
@@ -238,7 +238,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<SetMenuDto> SaveSetMenuAsync(Guid? id, SetMenuRequest r, CancellationToken ct = default) =>
         InAppAsync(() =>
         {
-            Authorize(Permission.MenuManage, approvalPin: null, countForErrors: false); // sozlesme: menu.manage
+            Authorize(Permission.ManageMenu, approvalPin: null, countForErrors: false); // sozlesme: menu.manage
             if (string.IsNullOrWhiteSpace(r.Name))
                 throw Api(DemoData.ValidationFailed, Tr.T("demo.err.setNameEmpty"), HttpStatusCode.UnprocessableEntity);
             if (r.PerPersonPrice <= 0 || r.Items.Count == 0)
@@ -267,7 +267,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         string? approvalPin, CancellationToken ct = default) =>
         InAppAsync(() =>
         {
-            Authorize(Permission.ReservationManage, approvalPin, countForErrors: false);
+            Authorize(Permission.ManageFloor, approvalPin, countForErrors: false);
             // A pre-order cannot be changed once the reservation is seated.
             if (_reservations.TryGetValue(reservationId, out var seated) && seated.Status == "seated")
                 throw Api(DemoData.ValidationFailed, Tr.T("demo.err.tableOperKitchen"), HttpStatusCode.UnprocessableEntity);
@@ -280,7 +280,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DeletePreOrderAsync(Guid reservationId, CancellationToken ct = default) =>
         InAppAsync(() =>
         {
-            Authorize(Permission.ReservationManage, approvalPin: null, countForErrors: false);
+            Authorize(Permission.ManageFloor, approvalPin: null, countForErrors: false);
             // A pre-order with a deposit that has not been refunded cannot be deleted. Deleting a
             // missing pre-order does nothing.
             if (ypl.TryGetValue(reservationId, out var existing)

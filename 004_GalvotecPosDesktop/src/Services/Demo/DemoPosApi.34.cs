@@ -1,29 +1,21 @@
 using System.Net;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Audit;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Eod;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Kds;
 using Galvotec.Pos.Contracts.Licensing;
-using Galvotec.Pos.Contracts.Devices;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Menu;
-using Galvotec.Pos.Contracts.OnlineOrders;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.Refunds;
-using Galvotec.Pos.Contracts.Suppliers;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Services.Api;
+using OrganizationEntry = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.PromotionRow;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -54,8 +46,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var (oldValue, newValue, updated) = request.Kind switch
             {
                 ProductBulkKind.Category => BulkSetCategory(product, request),
-                ProductBulkKind.TaxRate => BulkSetTaxRate(product, request),
-                ProductBulkKind.Station => BulkSetStations(product, request),
+                ProductBulkKind.Tax => BulkSetTaxRate(product, request),
+                ProductBulkKind.Stations => BulkSetStations(product, request),
                 ProductBulkKind.Price => BulkAdjustPrices(product, request),
                 _ => throw Error(DemoMessages.Localizer.InvalidRequest, DemoMessages.Localizer.BulkInvalidMode, HttpStatusCode.BadRequest),
             };
@@ -127,7 +119,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // hand are kept.
                 return unchanged ? StripStations(movedBack) : movedBack;
 
-            case ProductBulkKind.TaxRate:
+            case ProductBulkKind.Tax:
                 if (snap.After is not null && current.TaxRateId != snap.After.TaxRateId)
                 {
                     return null;
@@ -139,7 +131,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         ? rt.RatePercent : current.TaxRatePercent,
                 };
 
-            case ProductBulkKind.Station:
+            case ProductBulkKind.Stations:
                 // A station undo applies only while the stations are exactly as the bulk change
                 // left them. Any later edit makes it return null.
                 return unchanged ? StripStations(current) : null;
@@ -243,7 +235,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             .ToList();
         // GroupDefault is the only mode allowed with no names. It falls to the default arm and
         // gives an empty result, which means "inherit".
-        if (request.StationMode != ProductBulkStationMode.GroupDefault && names.Count == 0)
+        if (request.StationMode != ProductBulkStationMode.Clear && names.Count == 0)
         {
             throw Error(DemoMessages.Localizer.InvalidRequest, DemoMessages.Localizer.BulkStationRequired, HttpStatusCode.BadRequest);
         }
@@ -254,7 +246,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         var result = request.StationMode switch
         {
-            ProductBulkStationMode.Put => start.Concat(names.Where(n => !start.Contains(n, StringComparer.OrdinalIgnoreCase))).ToList(),
+            ProductBulkStationMode.Replace => start.Concat(names.Where(n => !start.Contains(n, StringComparer.OrdinalIgnoreCase))).ToList(),
             ProductBulkStationMode.Remove => start.Where(s => !names.Contains(s, StringComparer.OrdinalIgnoreCase)).ToList(),
             ProductBulkStationMode.Clear => names,
             _ => new List<string>(),
@@ -306,9 +298,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             ? product.Portions.OrderBy(x => x.SortOrder).First().Price
             : product.Price;
         var portionNew = AdjustPrice(portionBase, request);
-        var formatted = portionNew.ToString("N2", Tr);
+        var formatted = portionNew.ToString("N2", ylt);
         return (
-            portionBase.ToString("N2", Tr),
+            portionBase.ToString("N2", ylt),
             portionNew == portionBase ? formatted + DemoMessages.Localizer.RoundingNote : formatted,
             product with
             {
@@ -336,12 +328,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The first time the promotion catalog is built, the Reporting module is added to the demo
         // license if it is missing, and listeners are notified. Later calls find it present and do
         // nothing.
-        if (_license.Modules.All(m => m.Module != LicensedModule.Reporting))
+        if (_license.Modules.All(m => m.Module != LicensedModule.AdvancedReports))
         {
             _license = _license with
             {
                 Modules = [.. _license.Modules,
-                    new LicensedModuleDto(LicensedModule.Reporting, DemoMessages.Localizer.ModuleReportingUnlocked)],
+                    new LicensedModuleDto(LicensedModule.AdvancedReports, DemoMessages.Localizer.ModuleReportingUnlocked)],
             };
             // _realtime may be null; the license still changes, but no event is sent.
             _realtime?.Notify(new LicenseStatusChangedEvent(
@@ -354,7 +346,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IEnumerable<PromotionDefinitionDto> Catalog()
     {
-        yield return new PromotionDefinitionDto(PromotionKind.PercentOff, DemoMessages.Localizer.PromoHappyHour,
+        yield return new PromotionDefinitionDto(PromotionKind.ItemDiscount, DemoMessages.Localizer.PromoHappyHour,
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 15, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
@@ -363,16 +355,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             DaysOfWeek: [DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday],
             StartsAtMinute: 15 * 60, EndsAtMinute: 17 * 60, Tiers: []);
 
-        yield return new PromotionDefinitionDto(PromotionKind.FixedOff, "Uygulamada 50 TL indirim",
+        yield return new PromotionDefinitionDto(PromotionKind.ItemDiscount, "Uygulamada 50 TL indirim",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
-            RewardKind: PromotionRewardKind.FixedAmount, RewardValue: 50, Components: [],
+            RewardKind: PromotionRewardKind.Amount, RewardValue: 50, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
             Channels: [SalesChannel.Takeaway, SalesChannel.Online], MinimumSubtotal: 300m,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.BuyXGetY, "Latte'de Vanilya 1 TL",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: Guid.Parse("00000001-0000-0000-0000-000000000102"),
-            GiftSelection: GiftSelection.Paid, RewardKind: PromotionRewardKind.FixedAmount, RewardValue: 1m,
+            GiftSelection: GiftSelection.Paid, RewardKind: PromotionRewardKind.Amount, RewardValue: 1m,
             Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [Guid.Parse("00000001-0000-0000-0000-000000000002")], ProductIds: []),
             Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
@@ -394,7 +386,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
-        yield return new PromotionDefinitionDto(PromotionKind.TieredDiscount, DemoMessages.Localizer.PromoKitchenTiers,
+        yield return new PromotionDefinitionDto(PromotionKind.BasketDiscount, DemoMessages.Localizer.PromoKitchenTiers,
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 0, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [Guid.Parse("00000001-0000-0000-0000-000000000003")], ProductIds: []),
@@ -402,14 +394,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null,
             Tiers: [new PromotionTierDto(3, 10), new PromotionTierDto(5, 18)]);
 
-        yield return new PromotionDefinitionDto(PromotionKind.FreeGift, "100 TL ustu siparisle tatli",
+        yield return new PromotionDefinitionDto(PromotionKind.FreeQuantity, "100 TL ustu siparisle tatli",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: Guid.Parse("00000001-0000-0000-0000-00000000010b"),
             GiftSelection: GiftSelection.Chooses, RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
             Components: [], Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
             Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: 100m,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
-        yield return new PromotionDefinitionDto(PromotionKind.PriceOverride, DemoMessages.Localizer.PromoSpecificProducts,
+        yield return new PromotionDefinitionDto(PromotionKind.ItemDiscount, DemoMessages.Localizer.PromoSpecificProducts,
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 0, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [],
@@ -418,7 +410,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
-        yield return new PromotionDefinitionDto(PromotionKind.FreeGift, "Tatli + Aperatif",
+        yield return new PromotionDefinitionDto(PromotionKind.FreeQuantity, "Tatli + Aperatif",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: Guid.Parse("00000001-0000-0000-0000-00000000010b"),
             GiftSelection: GiftSelection.Chooses, RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
             Components: [new BundleComponentDto(Guid.Parse("00000001-0000-0000-0000-000000000301"), 1)],
@@ -459,8 +451,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             problems.Add(DemoMessages.Localizer.PromotionNameRequired);
         }
 
-        if (definition.Kind is PromotionKind.PercentOff or PromotionKind.Bundle
-            or PromotionKind.FixedOff)
+        if (definition.Kind is PromotionKind.ItemDiscount or PromotionKind.Bundle
+            or PromotionKind.ItemDiscount)
         {
             if (definition.RewardKind == PromotionRewardKind.Percent
                 && definition.RewardValue is <= 0 or > 100)
@@ -468,7 +460,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 problems.Add(DemoMessages.Localizer.PromotionPercentInvalid);
             }
 
-            if (definition.RewardKind == PromotionRewardKind.FixedAmount && definition.RewardValue <= 0)
+            if (definition.RewardKind == PromotionRewardKind.Amount && definition.RewardValue <= 0)
             {
                 problems.Add(DemoMessages.Localizer.PromotionAmountInvalid);
             }
@@ -476,8 +468,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         // Target is required for these kinds. Bundle, TieredDiscount and PriceOverride are not
         // checked here.
-        if (definition.Kind is PromotionKind.PercentOff or PromotionKind.BuyXGetY
-            or PromotionKind.FreeGift or PromotionKind.FixedOff)
+        if (definition.Kind is PromotionKind.ItemDiscount or PromotionKind.BuyXGetY
+            or PromotionKind.FreeQuantity or PromotionKind.ItemDiscount)
         {
             if (!definition.Target.AllProducts && definition.Target.ProductIds.Count == 0
                 && definition.Target.CategoryIds.Count == 0)
@@ -496,9 +488,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
         }
 
-        if (definition.Kind == PromotionKind.FreeGift)
+        if (definition.Kind == PromotionKind.FreeQuantity)
         {
-            if (definition.BuyQuantity < 1 || (definition.GiftSelection == GiftSelection.Fixed
+            if (definition.BuyQuantity < 1 || (definition.GiftSelection == GiftSelection.FixedProduct
                 && !definition.GiftProductId.HasValue))
             {
                 problems.Add(DemoMessages.Localizer.PromotionFreeGiftInvalid);
@@ -515,7 +507,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
         }
 
-        if (definition.Kind == PromotionKind.TieredDiscount && definition.Tiers.Count == 0)
+        if (definition.Kind == PromotionKind.BasketDiscount && definition.Tiers.Count == 0)
         {
             problems.Add(DemoMessages.Localizer.PromotionTiersRequired);
         }

@@ -3,28 +3,14 @@ using System.Security.Cryptography;
 using System.Text;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Auth;
-using Galvotec.Pos.Contracts.Branches;
-using Galvotec.Pos.Contracts.Catalog;
-using Galvotec.Pos.Contracts.Ingredients;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Kds;
-using Galvotec.Pos.Contracts.LabelPrinting;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
-using Galvotec.Pos.Contracts.Pricelists;
 using Galvotec.Pos.Contracts.Promotions;
-using Galvotec.Pos.Contracts.Receipts;
-using Galvotec.Pos.Contracts.Recipes;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.Shifts;
-using Galvotec.Pos.Contracts.Sync;
-using Galvotec.Pos.Contracts.Tickets;
-using Galvotec.Pos.Contracts.Updates;
-using Galvotec.Pos.Contracts.Waiter;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Localization;
 using Galvotec.Pos.Desktop.Services.Api;
+using OrderRow = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -61,13 +47,13 @@ public sealed partial class DemoPosApi
     private static string Describe(PromotionDefinitionDto def) =>
         (def.Kind switch
         {
-            PromotionKind.ProductDiscount => def.RewardKind != PromotionRewardKind.Percent
+            PromotionKind.ItemDiscount => def.RewardKind != PromotionRewardKind.Percent
                 ? Money.Format(def.RewardValue, Constants_Статистика.MoneyFormat) + Constants_Статистика.DiscountSuffix
                 : $"{Constants_Статистика.Minus}{def.RewardValue.ToString(Constants_Статистика.NumberFormat)}{Constants_Статистика.DiscountSuffix}",
             PromotionKind.Bundle => $"{Constants_Статистика.FromPart}{def.Components.Count}{Constants_Статистика.Items}",
             PromotionKind.BuyXPayY => $"{def.BuyQuantity}{Constants_Статистика.BuyXPayY}{def.PayQuantity}{Constants_Статистика.BuyXPayYSuffix}",
             PromotionKind.BuyXGetY => $"{def.BuyQuantity}{Constants_Статистика.BuyXGetY}{def.GiftQuantity}{Constants_Статистика.BuyXGetYSuffix}",
-            PromotionKind.NthItem => $"{def.NthItem}{Constants_Статистика.EveryNth}{def.RewardValue.ToString(Constants_Статистика.NumberFormat)}",
+            PromotionKind.NthItemDiscount => $"{def.NthItem}{Constants_Статистика.EveryNth}{def.RewardValue.ToString(Constants_Статистика.NumberFormat)}",
             _ => string.Join(Constants_Статистика.Comma, def.Tiers.Select(t =>
                 Money.Format(t.Threshold, Constants_Статистика.MoneyFormat) + Constants_Статистика.Arrow
                 + (t.Kind != PromotionRewardKind.Percent
@@ -155,7 +141,7 @@ public sealed partial class DemoPosApi
         PromotionRow row = Lookup(id);
         // Promotions from this source are read-only and are refused with 422 before any validation
         // or change.
-        if (row.Source == PromotionSource.Vetrina)
+        if (row.Source == PromotionSource.Central)
             throw ApiError(Constants_Reservation.PromotionReadonly,
                 Constants_Reservation.PromotionReadonlyUpd,
                 HttpStatusCode.UnprocessableEntity);
@@ -313,7 +299,7 @@ public sealed partial class DemoPosApi
             DateOnly end = to ?? ykq;
             DateOnly start = from ?? end.AddDays(-6);
             List<OrderRow> done = yrm.Values
-                .Where(o => o.Status == OrderStatus.Completed
+                .Where(o => o.Status == OrderStatus.Closed
                     && o.BusinessDate >= start && o.BusinessDate <= end).ToList();
             List<PromotionReportRowDto> rows = new List<PromotionReportRowDto>();
             HashSet<Guid> ordersWithPromotions = new HashSet<Guid>();

@@ -2,6 +2,8 @@ using System.Net;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Desktop.Services.Api;
+using DemoPromotionEvaluation = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.PromotionResultDto;
+using DemoPromotionState = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.TrackedEntry;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -53,7 +55,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             DemoOrder order = GetOrder(orderId);
             EnsureOrderEditable(order);
-            RequirePermission(Permission.PromotionManage, approvalPin, false);
+            RequirePermission(Permission.ManageCampaigns, approvalPin, false);
             // The reason is checked after the PIN, so a bad PIN fails before a blank reason does.
             // A reason of only whitespace counts as missing, and a valid one is stored trimmed.
             if (string.IsNullOrWhiteSpace(reason))
@@ -77,7 +79,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             DemoOrder order = GetOrder(orderId);
             // Unlike removal, restoring a promotion does not check that the order is editable and
             // needs no reason.
-            RequirePermission(Permission.PromotionManage, approvalPin, false);
+            RequirePermission(Permission.ManageCampaigns, approvalPin, false);
             // Restoring a promotion that is not suppressed removes nothing but still marks the
             // order changed.
             GetPromotionState(order.Id).Suppressed.RemoveAll(x => x.PromotionId == promotionId);
@@ -92,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             DemoOrder order = GetOrder(orderId);
             EnsureOrderEditable(order);
-            RequirePermission(Permission.StaffDiscount, approvalPin, true);
+            RequirePermission(Permission.ApplyDiscount, approvalPin, true);
             // An unknown staff id fails with 404 before any state is changed.
             DemoUser staff = yrk.GetValueOrDefault(staffUserId) ?? throw CreateApiException(DemoTexts.StaffNotFoundCode(), DemoTexts.StaffNotFoundMessage(), HttpStatusCode.NotFound);
             DemoPromotionState state = GetPromotionState(order.Id);

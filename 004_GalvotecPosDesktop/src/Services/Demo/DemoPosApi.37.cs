@@ -23,26 +23,26 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Rules run from highest priority down, and the first rule to claim a unit keeps it, so
         // priority decides which promotion wins a contested unit.
         var ordered = rules.Where(r => IsEligible(r.Def, type, staff, member, customer)).OrderByDescending(r => r.Def.Priority).ToList();
-        foreach (var (id, d) in ordered.Where(r => r.Def.Kind != PromotionKind.BasketThreshold))
+        foreach (var (id, d) in ordered.Where(r => r.Def.Kind != PromotionKind.BasketDiscount))
         {
             var name = string.IsNullOrWhiteSpace(d.ReceiptLabel) ? d.Name : d.ReceiptLabel;
             var assign = new List<(int Unit, decimal Amount, bool IsGift)>(); int uses = 0;
             var free = Enumerable.Range(0, units.Count).Where(i => !used[i] && units[i].ProductId != null).ToList();
             switch (d.Kind)
             {
-                case PromotionKind.Discount:
+                case PromotionKind.ItemDiscount:
                     foreach (var ui in free.Where(i => units[i].ProductId != null))
                     {
-                        assign.Add((ui, d.RewardKind == PromotionRewardKind.PercentOff ? units[ui].Price * d.RewardValue / 100m : d.RewardKind == PromotionRewardKind.FixedOff ? Math.Min(d.RewardValue, units[ui].Price) : Math.Max(0, units[ui].Price - d.RewardValue), false));
+                        assign.Add((ui, d.RewardKind == PromotionRewardKind.Percent ? units[ui].Price * d.RewardValue / 100m : d.RewardKind == PromotionRewardKind.Amount ? Math.Min(d.RewardValue, units[ui].Price) : Math.Max(0, units[ui].Price - d.RewardValue), false));
                         uses++;
                     }
                     break;
-                case PromotionKind.BuyXGetYFree:
-                case PromotionKind.NthItemPercent: {
-                    int need = d.Kind == PromotionKind.BuyXGetYFree ? d.BuyQuantity : d.NthItem;
+                case PromotionKind.BuyXPayY:
+                case PromotionKind.NthItemDiscount: {
+                    int need = d.Kind == PromotionKind.BuyXPayY ? d.BuyQuantity : d.NthItem;
                     // Number of units per group that get the reward; for the nth-item rule it is
                     // the last unit of each group of NthItem.
-                    int pay = d.Kind == PromotionKind.BuyXGetYFree ? d.BuyQuantity - d.PayQuantity : 1;
+                    int pay = d.Kind == PromotionKind.BuyXPayY ? d.BuyQuantity - d.PayQuantity : 1;
                     // Units are taken most expensive first, so each group's discounted units are
                     // its cheapest; with BuyQuantity 3 and PayQuantity 2, units priced 10, 8, 5
                     // give the 5 for free.
@@ -50,11 +50,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     for (int off = 0; off + need <= ordered_idx.Count; off += need) {
                         var grp = ordered_idx.Skip(off).Take(need).ToList();
                         foreach (var ui in grp.Take(need - pay)) assign.Add((ui, 0, false));
-                        foreach (var ui in grp.Skip(need - pay)) assign.Add((ui, d.Kind == PromotionKind.BuyXGetYFree ? units[ui].Price : units[ui].Price * d.RewardValue / 100m, false));
+                        foreach (var ui in grp.Skip(need - pay)) assign.Add((ui, d.Kind == PromotionKind.BuyXPayY ? units[ui].Price : units[ui].Price * d.RewardValue / 100m, false));
                         uses++;
                     }
                     break; }
-                case PromotionKind.BuyXGetYProduct: {
+                case PromotionKind.BuyXGetY: {
                     var gifts = free.Where(i => units[i].ProductId == d.GiftProductId).OrderBy(i => units[i].Price).ToList();
                     // Buy units can be any other unclaimed product; gifts are taken cheapest
                     // first.
@@ -78,7 +78,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         }
                         if (picked.Count == 0) break;
                         var base_ = picked.Sum(i => units[i].Price);
-                        var reward = d.RewardKind == PromotionRewardKind.PercentOff ? base_ * d.RewardValue / 100m : d.RewardKind == PromotionRewardKind.FixedPrice ? base_ - d.RewardValue : Math.Min(d.RewardValue, base_);
+                        var reward = d.RewardKind == PromotionRewardKind.Percent ? base_ * d.RewardValue / 100m : d.RewardKind == PromotionRewardKind.FixedPrice ? base_ - d.RewardValue : Math.Min(d.RewardValue, base_);
                         // A fixed bundle price at or above the picked units' sum gives no reward
                         // and ends the search.
                         if (reward <= 0) break;
@@ -105,16 +105,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var hints = new List<PromotionHintDto>();
         // Basket tiers are measured on the net after manual and line discounts.
         var net = lines.Where(l => !l.Comp).Sum(l => Money.Round(l.Price * l.Qty) - l.Manual) - applied.Values.Sum(v => v.Amount);
-        foreach (var (id, d) in ordered.Where(r => r.Def.Kind == PromotionKind.BasketThreshold))
+        foreach (var (id, d) in ordered.Where(r => r.Def.Kind == PromotionKind.BasketDiscount))
         {
             if (manual && !d.AllowWithManualOrderDiscount) continue;
             var hit = d.Tiers.Where(t => t.Threshold <= net).OrderByDescending(t => t.Threshold).FirstOrDefault();
             var next = d.Tiers.Where(t => t.Threshold > net).OrderBy(t => t.Threshold).FirstOrDefault();
-            if (next is not null) hints.Add(new PromotionHintDto(id, d.Name, Money.Format(next.Threshold - net, I18n.Current.Currency) + I18n.Current.BasketHintAdd + (next.Kind == PromotionRewardKind.PercentOff ? $"{I18n.Current.BasketHintPercent}{next.Value.ToString(I18n.Current.PercentFormat)}" : Money.Format(next.Value, I18n.Current.Currency)) + I18n.Current.BasketHintOrder + d.Name + I18n.Current.BasketHintDisc, next.Threshold - net));
+            if (next is not null) hints.Add(new PromotionHintDto(id, d.Name, Money.Format(next.Threshold - net, I18n.Current.Currency) + I18n.Current.BasketHintAdd + (next.Kind == PromotionRewardKind.Percent ? $"{I18n.Current.BasketHintPercent}{next.Value.ToString(I18n.Current.PercentFormat)}" : Money.Format(next.Value, I18n.Current.Currency)) + I18n.Current.BasketHintOrder + d.Name + I18n.Current.BasketHintDisc, next.Threshold - net));
             // Only the first matching basket rule in priority order gives the order discount, but
             // every rule still adds a hint toward its next tier.
             if (hit is not null && orderAmt <= 0)
-                { orderAmt = Money.Round(hit.Kind == PromotionRewardKind.PercentOff ? net * hit.Value / 100m : Math.Min(hit.Value, net)); ocode = string.IsNullOrWhiteSpace(d.ReceiptLabel) ? d.Name : d.ReceiptLabel; log.Add(new AppliedPromotionDto(id, d.Name, ocode, d.Kind, PromotionLevel.Order, orderAmt, 1, [], d.RequiresCoupon ? coupon : null)); }
+                { orderAmt = Money.Round(hit.Kind == PromotionRewardKind.Percent ? net * hit.Value / 100m : Math.Min(hit.Value, net)); ocode = string.IsNullOrWhiteSpace(d.ReceiptLabel) ? d.Name : d.ReceiptLabel; log.Add(new AppliedPromotionDto(id, d.Name, ocode, d.Kind, PromotionLevel.Basket, orderAmt, 1, [], d.RequiresCoupon ? coupon : null)); }
         }
         return new PromotionResultDto(log, applied.Select(kv => new LinePromotionDto(kv.Key, kv.Value.PromotionId, kv.Value.Name, kv.Value.Amount, kv.Value.Free, false)).ToList(), orderAmt, ocode, hints);
     }

@@ -1,11 +1,10 @@
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Payment;
 using Galvotec.Pos.Contracts.Purchasing;
-using Galvotec.Pos.Contracts.Sales;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 using System.Net;
 using System.Net.Http;
+using DemoDraft = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.elc;
 using Engine = Galvotec.Pos.Desktop.Services.Purchasing.PurchaseEngine;
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -37,7 +36,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // repeated calls add nothing.
         if (!ynj.Values.Any(i => i.Code == S.C1ItemCode))
         {
-            var cat = ynk.Values.FirstOrDefault(w => w.Kind == WarehouseKind.Product)?.Id ?? DefaultWarehouseId;
+            var cat = ynk.Values.FirstOrDefault(w => w.Kind == WarehouseKind.Main)?.Id ?? DefaultWarehouseId;
             var drink = new DemoRow
             {
                 Id = Guid.NewGuid(),
@@ -47,7 +46,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Cap = 40m,
                 Price = 7.5m,
                 Cost = 7.5m,
-                Kind = StockItemKind.Product,
+                Kind = StockItemKind.Resale,
                 DepoId = cat,
                 Name = S.C1ItemName,
             };
@@ -77,7 +76,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // while codes stay unchanged.
         var seed = item.Code.Aggregate(17, (hh, c) => hh * 31 + c);
         var rng = new Random(seed);
-        var piece = item.Unit is StockUnit.Piece or StockUnit.Pack;
+        var piece = item.Unit is StockUnit.Piece or StockUnit.Piece;
         // Monday-first weekday weights; index is (DayOfWeek + 6) % 7 so Sunday (0) maps to slot 6
         // and Monday (1) to slot 0.
         var weekend = new[] { .9m, .9m, .95m, 1, 1.15m, p.Weekend, p.Weekend * .85m };
@@ -155,7 +154,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             _ when hint == S.C1Category => def,
             _ when hint == S.Kz => all.FirstOrDefault(s => s.Name.StartsWith(S.N, StringComparison.Ordinal)),
-            _ when hint == S.Iskara || hint == S.Elrez || hint == S.Sarf => all.FirstOrDefault(s => s.Name.StartsWith(S.S, StringComparison.Ordinal)),
+            _ when hint == S.Iskara || hint == S.Elrez || hint == S.Sarf => all.FirstOrDefault(s => s.Name.StartsWith(S.SPrefix, StringComparison.Ordinal)),
             _ when hint == S.Msn => all.FirstOrDefault(s => s.Name.StartsWith(S.W, StringComparison.Ordinal)),
             _ => all.FirstOrDefault(s => s.Name.StartsWith(S.W, StringComparison.Ordinal))
         };
@@ -206,7 +205,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// <summary>The analysis of one article in the screen's shape — same engine with 7..120 UI bounds.</summary>
     public Task<Galvotec.Pos.Contracts.Purchasing.PurchaseInsightDto> GetPurchaseInsightAsync(Guid stockItemId, int days = 60, CancellationToken ct = default) => G(() =>
     {
-        Auth(Galvotec.Pos.Contracts.Permission.Purchase_CreateDraft);
+        Auth(Galvotec.Pos.Contracts.Permission.StockManage);
         EnsureHistoryAndPeriods();
         var item = Item(stockItemId);
         // The basis window is clamped to 7..120 days; 200 becomes 120.
@@ -217,7 +216,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<Galvotec.Pos.Contracts.Purchasing.PurchaseSuggestionListDto> GetPurchaseSuggestionsAsync(Guid? supplierId = default, Guid? warehouseId = default, int? horizonDays = default, bool includeAll = false, CancellationToken ct = default) => G(() =>
     {
-        Auth(Galvotec.Pos.Contracts.Permission.Purchase_CreateDraft);
+        Auth(Galvotec.Pos.Contracts.Permission.StockManage);
         EnsureHistoryAndPeriods();
         IEnumerable<DemoRow> rows = ynj.Values;
         if (supplierId is { } s)
@@ -294,7 +293,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             tn = e.Supplier.TaxNumber;
             // The real phone is shown only to users holding the protected-fields permission;
             // everyone else sees the masked number.
-            ph = ykj.Has(Galvotec.Pos.Contracts.Permission.SupplierProtectedFields) ? e.Phone : e.Supplier.PhoneMasked;
+            ph = ykj.Has(Galvotec.Pos.Contracts.Permission.StockManage) ? e.Phone : e.Supplier.PhoneMasked;
         }
 
         return new PurchaseDraftDto(d.Id, d.Code, d.Title, d.IssueDate, d.DueDate, d.Description, d.Notes, d.WarehouseId, ynk.GetValueOrDefault(d.WarehouseId)?.Name, d.SupplierId, d.SupplierName, d.SupplierDocumentNo, d.SupplierDocumentDate, net, vat, net + vat, d.CreatedAt, d.UpdatedAt, d.IsActive, d.CreatedByUserId, d.Lines.ToList(), d.SlipNo, d.DeliveryStatus, d.PaymentStatus, tn, ph, null, yrp.RestaurantName);

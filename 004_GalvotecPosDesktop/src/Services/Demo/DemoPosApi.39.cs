@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Sales;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 
@@ -32,7 +31,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private static void EnsureDraftEditable(elc draft)
     {
         var status = draft.ywi;
-        if (status != Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Wait
+        if (status != Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Open
             && status != Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Received)
         {
             throw A(baa.gaz.asj(), baa.gaz.aUW(), HttpStatusCode.UnprocessableEntity);
@@ -54,7 +53,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A<IReadOnlyList<Galvotec.Pos.Contracts.Purchasing.PurchaseDraftDto>>(() => A<IReadOnlyList<Galvotec.Pos.Contracts.Purchasing.PurchaseDraftDto>>(idem, baa.gaz.BLF(), () =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             // An empty line list is refused before any draft is created.
             if (request.Lines.Count == 0)
             {
@@ -106,7 +105,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A<IReadOnlyList<Galvotec.Pos.Contracts.Purchasing.PurchaseDraftSummaryDto>>(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingRead, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockView, null, false, false);
             // Newest first by ywk, with ywh breaking ties; net and gross totals are rounded only
             // after summing the lines.
             return ypt.Where(d => !status.HasValue || d.ywi == status.Value).OrderByDescending(d => d.ywk).ThenByDescending(d => d.ywh)
@@ -120,7 +119,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingRead, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockView, null, false, false);
             return A(h(id));
         });
     }
@@ -129,7 +128,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             // Only a waiting or received draft passes; the line list is then replaced as a whole
             // and renumbered from 1.
             var draft = h(id);
@@ -157,7 +156,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // changes in this step.
         var purchase = await A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingPost, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             var draft = h(id);
             EnsureDraftEditable(draft);
             if (draft.ywt.Count == 0)
@@ -186,7 +185,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             var draft = h(id);
             // Cancelling checks only IsActive, not the status, so any draft that is still active
             // can be cancelled.
@@ -201,10 +200,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             var draft = h(id);
             // Sending is allowed only from Wait, and only with at least one line.
-            if (draft.ywi != Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Wait)
+            if (draft.ywi != Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Open)
             {
                 throw A(baa.gaz.asj(), baa.gaz.BLH(), HttpStatusCode.UnprocessableEntity);
             }
@@ -223,7 +222,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             var draft = h(id);
             // Receiving is allowed only from Sent.
             if (draft.ywi != Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Sent)
@@ -240,14 +239,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, false, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, false, false);
             var draft = h(id);
             // A revert steps back one stage at a time, Received to Sent and Sent to Wait, clearing
             // that stage's time stamp; every other status is refused.
             switch (draft.ywi)
             {
                 case Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Sent:
-                    draft.ywi = Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Wait;
+                    draft.ywi = Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Open;
                     draft.ywr = null;
                     break;
                 case Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Received:
@@ -280,7 +279,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return A(() =>
         {
             // This permission check passes true where the other purchase calls pass false.
-            A(Galvotec.Pos.Contracts.Permission.PurchasingDraft, null, true, false);
+            A(Galvotec.Pos.Contracts.Permission.StockManage, null, true, false);
             // Allowed ranges: lead time 0 to 60 days, coverage 1 to 90 days, service level 80 to
             // 99.5 percent; a value outside any of them rejects the whole request.
             if (request.DefaultLeadTimeDays < 0 || request.DefaultLeadTimeDays > 60
@@ -313,11 +312,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // States are checked in order: disabled, then an invalid slug, then the cloud being
         // offline; only when all pass is the menu published.
         var state = !yqa.Enabled
-            ? Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.Disabled
+            ? Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.Off
             : !slugValid
                 ? Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.NotConfigured
                 : !QrCloudOnline
-                    ? Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.CloudUnavailable
+                    ? Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.Offline
                     : Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.Published;
         // The first time the menu is seen as published, the current time is kept as the publish
         // time and reused until the settings are saved again.
@@ -341,7 +340,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 : null,
             LastPublishedAt = state == Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.Published ? yqe : null,
             LastAttemptAt = DateTimeOffset.Now,
-            LastError = state == Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.CloudUnavailable
+            LastError = state == Galvotec.Pos.Contracts.QrMenu.QrMenuPublishState.Offline
                 ? baa.gaz.aUx()
                 : null,
             ProductCount = menuProducts.Count,
@@ -362,7 +361,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.QrMenu.QrMenuSettingsDto> SaveQrMenuSettingsAsync(Galvotec.Pos.Contracts.QrMenu.QrMenuSettingsRequest r, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Galvotec.Pos.Contracts.Permission.QrMenuYonet, null, false);
+            A(Galvotec.Pos.Contracts.Permission.ManageMenu, null, false);
             // The slug is trimmed and lowercased before it is checked and stored.
             var slug = r.Slug.Trim().ToLowerInvariant();
             if (!Galvotec.Pos.Contracts.QrMenu.QrMenuSlug.IsValid(slug))

@@ -13,15 +13,16 @@ using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Services.Api;
+using UserPublic = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoUser;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
 public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 {
-    /// <summary>Raporlar görüntüleme (<see cref="Permission.ReportsView"/>).</summary>
+    /// <summary>Raporlar görüntüleme (<see cref="Permission.ViewReports"/>).</summary>
     public Task<ProductSalesReportDto> GetProductSalesReportAsync(ProductSalesQuery q, CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.ReportsView);
+        Require(Permission.ViewReports);
 
         // With no dates given the report covers the single day held in ykq; with only To given it
         // covers just that day.
@@ -40,7 +41,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         IEnumerable<ProductSalesFact> facts = (
             from o in yrm.Values
             where o.BizTarih >= @from && o.BizTarih <= to
-                  && (o.Status == OrderStatus.Paid || o.Status == OrderStatus.Cancelled && o.LinkedOrderId is null)
+                  && (o.Status == OrderStatus.Closed || o.Status == OrderStatus.Cancelled && o.LinkedOrderId is null)
                   && (q.UserId is null || o.CreatedByUserId == q.UserId)
                   && (q.OrderType is null || o.Type == q.OrderType)
                   && (q.AreaId is null || o.TableId is { } tableId && yrj.TryGetValue(tableId, out var table) && table.AreaId == q.AreaId)
@@ -50,7 +51,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             let categoryName = yrf.TryGetValue(l.Product.CategoryId, out var category) ? category.Name : null
             select l.Status == LineStatus.Voided
                 ? new ProductSalesFact(l.Product.Id, l.Product.Name, l.Product.CategoryId, categoryName, o.BizTarih, 0, 0, 0, l.Miktar)
-                : o.Status == OrderStatus.Paid
+                : o.Status == OrderStatus.Closed
                     ? new ProductSalesFact(l.Product.Id, l.Product.Name, l.Product.CategoryId, categoryName, o.BizTarih,
                         l.Miktar, LineTotals(l).Item3, l.Ikram ? l.Miktar : 0, 0)
                     : null
@@ -63,7 +64,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<UserSalesReportDto> GetUserSalesAsync(DateOnly from, DateOnly to, CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.ReportsView);
+        Require(Permission.ViewReports);
         List<UserSalesLineDto> salesGrouping = (from d in Enumerable.Range(0, to.DayNumber - @from.DayNumber + 1)
             from u in UserSales(@from.AddDays(d)).UserSales
             group u by u.UserId into g
@@ -88,7 +89,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<UserDto> CreateUserAsync(CreateUserRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.UsersManage);
+            Require(Permission.ManageUsers);
             // PINs must be unique across all users, active or not, because the PIN alone
             // identifies the user at login.
             if (yrk.Values.Any(u => u.Pin == r.Pin))
@@ -103,7 +104,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<UserDto> UpdateUserAsync(Guid userId, UpdateUserRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.UsersManage);
+            Require(Permission.ManageUsers);
             var found = yrk.GetValueOrDefault(userId) ?? throw ApiError(ApiErrorCode.UserNotFound, ApiMessages.UserNotFound(ApiErrorCode.UserNotFound), HttpStatusCode.NotFound);
             if (!yrl.ContainsKey(r.RoleId))
                 throw ApiError(ApiErrorCode.ValidationError, ApiMessages.RoleNotFound(), HttpStatusCode.BadRequest);
@@ -114,7 +115,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task ResetPinAsync(Guid userId, ResetPinRequest r, string approvalPin, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.UsersManage, approvalPin);
+            Require(Permission.ManageUsers, approvalPin);
             var found = yrk.GetValueOrDefault(userId) ?? throw ApiError(ApiErrorCode.UserNotFound, ApiMessages.UserNotFound(ApiErrorCode.UserNotFound), HttpStatusCode.NotFound);
             // The user's own current PIN is excluded so re-setting the same PIN is allowed.
             if (yrk.Values.Any(u => u.Id != userId && u.Pin == r.NewPin))
@@ -129,7 +130,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<RoleDto> SaveRoleAsync(Guid? id, RoleRequest r, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.UsersManage);
+            Require(Permission.ManageUsers);
             // An id that is unknown does not fail; a new role is created with a fresh id and the
             // given id is discarded.
             var role = id is { } g && yrl.TryGetValue(g, out var ex) ? ex : new RoleRow { Id = Guid.NewGuid() };
@@ -149,7 +150,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<SettingsDto> UpdateSettingsAsync(UpdateSettingsRequest r, string approvalPin, CancellationToken ct = default)
         => Run(() =>
         {
-            Require(Permission.SettingsManage, approvalPin);
+            Require(Permission.ManageSettings, approvalPin);
             yrp = new SettingsDto(
                 r.RestaurantName.Trim(),
                 r.CurrencyCode.ToUpperInvariant(),
@@ -224,7 +225,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<BlockedCallerListDto> GetBlockedCallersAsync(string? phone = null, CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.SettingsManage);
+        Require(Permission.ManageSettings);
         // A blank or whitespace phone returns every entry; otherwise the phone is hashed the same
         // way as when stored, so any formatting of the same number matches.
         var hash = string.IsNullOrWhiteSpace(phone) ? null : Hash(phone);
@@ -236,7 +237,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<BlockedCallerDto> AddBlockedCallerAsync(AddBlockedCallerRequest request, CancellationToken ct = default) => Run(() =>
     {
-        var user = Require(Permission.SettingsManage);
+        var user = Require(Permission.ManageSettings);
         // At least ten digits are required before normalisation, counted on the raw input
         // including any country code.
         if (request.Phone.Count(char.IsAsciiDigit) < 10)
@@ -258,7 +259,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<BlockedCallerDto> ReviewBlockedCallerAsync(Guid id, ReviewBlockedCallerRequest request, CancellationToken ct = default)
         => Run(() =>
         {
-            var user = Require(Permission.UsersManage, request.ApprovalPin);
+            var user = Require(Permission.ManageUsers, request.ApprovalPin);
             var row = yim.FirstOrDefault(b => b.Id == id)
                 ?? throw ApiError(ApiErrorCode.ValidationError,
                     ApiMessages.Msg_BlockedCaller_NotFound, HttpStatusCode.NotFound);
@@ -270,7 +271,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task RemoveBlockedCallerAsync(Guid id, CancellationToken ct = default) => Run(() =>
     {
-        Require(Permission.SettingsManage);
+        Require(Permission.ManageSettings);
         // Removing an unknown id does nothing and does not fail.
         yim.RemoveAll(b => b.Id == id);
     });

@@ -3,23 +3,17 @@ using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Menu;
-using Galvotec.Pos.Contracts.Mobile;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Promotions;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Printing;
-using Galvotec.Pos.Contracts.Receipts;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.Rooms;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Reservations;
-using Galvotec.Pos.Contracts.Tips;
-using Galvotec.Pos.Contracts.Waiter;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Printing;
+using Galvotec.Pos.Desktop.Resources;
+using ele = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.QrTableRequestRec;
+using ell = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -32,7 +26,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrMenuSettingsDto> UploadQrMenuLogoAsync(QrMenuImageUploadRequest r, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Permission.OrderPayment);
+            A(Permission.TakePayment);
             yqd = DecodeImage(r);
             return yqa = yqa with { HasLogo = true };
         });
@@ -51,7 +45,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrMenuProductDto> SaveQrMenuProductAsync(Guid productId, QrMenuProductRequest r, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Permission.OrderPayment);
+            A(Permission.TakePayment);
             // Every allergen and diet tag must be a key of the catalog; a single unknown key
             // rejects the whole request.
             if (r.Allergens.Any(a => !QrMenuCatalog.Allergens.ContainsKey(a))
@@ -80,7 +74,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrMenuProductDto> SetQrMenuSoldOutAsync(Guid productId, bool soldOut, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Permission.OrderPayment);
+            A(Permission.TakePayment);
             I(productId);
             A(yrg[productId], soldOut, i().yyb, Strings.QrMenuSoldOutNote);
             return I(productId);
@@ -89,14 +83,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrMenuProductDto> UploadQrMenuImageAsync(Guid productId, QrMenuImageUploadRequest r, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Permission.OrderPayment);
+            A(Permission.TakePayment);
             I(productId);
             yqc[productId] = DecodeImage(r);
             return I(productId);
         });
 
     public Task DeleteQrMenuImageAsync(Guid productId, CancellationToken ct = default) =>
-        A(() => { A(Permission.OrderPayment); yqc.Remove(productId); });
+        A(() => { A(Permission.TakePayment); yqc.Remove(productId); });
 
     public Task<byte[]?> GetQrMenuImageAsync(Guid productId, CancellationToken ct = default) =>
         A(() => yqc.GetValueOrDefault(productId));
@@ -161,13 +155,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
             // Only order requests carry a total; it is the sum of unit price times quantity, e.g.
             // 2 × 45 + 1 × 30 = 120. Other kinds get null.
-            r.yxe = kind == QrTableRequestKind.RequestMenu
+            r.yxe = kind == QrTableRequestKind.Order
                 ? r.yxd.Sum(l => l.UnitPrice * l.Quantity)
                 : null;
 
             yqh.Add(r);
             // Garson çağırma bildirim DEĞİL, masanın üstünde bekleyen bir istektir.
-            if (kind == QrTableRequestKind.RequestWaiter)
+            if (kind == QrTableRequestKind.Waiter)
             {
                 var masaSatırı = j(tableId);
                 // A waiter call flags the open check on the table and adds a note; with no open
@@ -191,7 +185,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             A(Permission.OrderCreate);
             var user = i();
             var r = J(id);
-            if (r.yxa != QrTableRequestKind.RequestMenu) throw A(Msg.Validation, Strings.QrRequestNotMenu, HttpStatusCode.BadRequest);
+            if (r.yxa != QrTableRequestKind.Order) throw A(Msg.Validation, Strings.QrRequestNotMenu, HttpStatusCode.BadRequest);
             // The request must carry a table id that still exists in the table map; a request with
             // no table, or one whose table has since been removed, cannot become an order.
             if (r.ywy is not { } tableId || !yrj.ContainsKey(tableId))
@@ -237,7 +231,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             // Only the lines added by this request are sent to the kitchen, not lines already on
             // the check.
-            if (request.SendToKitchen) A(acik, satirlar, KitchenTicketKind.FirstCourse);
+            if (request.SendToKitchen) A(acik, satirlar, KitchenTicketKind.New);
             // A pending waiter call on the table is cleared here, because accepting an order
             // supersedes it.
             acik.zac = false; // garson çağrısı bekliyordu; artık bir sipariş var.
@@ -256,7 +250,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             A(Permission.OrderCreate);
             var r = J(id);
             // Türüne göre doğru "bitti" durumu: sipariş REDDEDİLMİŞ, çağrı KAPANMIŞ sayılır.
-            A(r, r.yxa == QrTableRequestKind.RequestMenu ? QrTableRequestStatus.Rejected : QrTableRequestStatus.Handled, i().yyb);
+            A(r, r.yxa == QrTableRequestKind.Order ? QrTableRequestStatus.Rejected : QrTableRequestStatus.Done, i().yyb);
             // A blank or whitespace-only reason is stored as null; any other reason is trimmed.
             r.b = string.IsNullOrWhiteSpace(request.Reason) ? null : request.Reason.Trim();
             return B(r);
@@ -269,9 +263,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var r = J(id);
             // Menu orders must be accepted or rejected explicitly; only non-order requests can be
             // closed by marking them seen.
-            if (r.yxa == QrTableRequestKind.RequestMenu)
+            if (r.yxa == QrTableRequestKind.Order)
                 throw A(Msg.Validation, Strings.QrRequestNotSilentOnly, HttpStatusCode.BadRequest);
-            A(r, QrTableRequestStatus.Handled, i().yyb);
+            A(r, QrTableRequestStatus.Done, i().yyb);
             return B(r);
         });
     #endregion
@@ -284,7 +278,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrRequestSettingsDto> SaveQrRequestSettingsAsync(QrRequestSettingsRequest r, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Permission.OrderPayment);
+            A(Permission.TakePayment);
             // Sunucudaki kurala uyuyoruz: açılış ile kapanış ikisi birlikte dolu ya da ikisi birlikte boş.
             if ((r.OpenFrom is null) != (r.OpenTo is null))
                 throw new ApiException(HttpStatusCode.BadRequest, Msg.Validation, Strings.QrRequestOpenHoursIncomplete);
@@ -310,7 +304,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrMenuCategoryDto> UploadQrMenuCategoryImageAsync(Guid categoryId, QrMenuCategoryImageRequest request, CancellationToken ct = default) =>
         A(() =>
         {
-            A(Permission.OrderPayment);
+            A(Permission.TakePayment);
             // The category must exist before an image can be stored for it.
             if (!yrf.ContainsKey(categoryId)) throw A(Msg.NotFound, Strings.QrMenuCategoryNotFound, HttpStatusCode.NotFound);
             // Unlike DecodeImage, malformed base64 here is not caught, so it throws
@@ -322,7 +316,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         });
 
     public Task DeleteQrMenuCategoryImageAsync(Guid categoryId, CancellationToken ct = default) =>
-        A(() => { A(Permission.OrderPayment); yqj.Remove(categoryId); });
+        A(() => { A(Permission.TakePayment); yqj.Remove(categoryId); });
 
     public Task<byte[]?> GetQrMenuCategoryImageAsync(Guid categoryId, CancellationToken ct = default) =>
         A<byte[]?>(() => yqj.TryGetValue(categoryId, out var b) ? b : null);

@@ -1,21 +1,18 @@
 using System.Net;
 using System.Text.Json;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Accounting;
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Settings.Waiters;
-using Galvotec.Pos.Contracts.Stock;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
+using OrderRec = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -28,7 +25,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<QrMenuStatsDto> GetQrMenuStatsAsync(QrMenuStatsQuery q, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePermission(Permission.ViewQrMenuStats, null, false);
+            RequirePermission(Permission.ViewReports, null, false);
             // Both ends of the range count, so the same From and To gives 1 day; Math.Max keeps a
             // reversed range at 1 day, never zero or negative.
             var days = Math.Max(1, q.To.DayNumber - q.From.DayNumber + 1);
@@ -127,7 +124,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task ApplyQrMenuOrderAsync(QrMenuApplyOrderRequest request, CancellationToken ct = default)
         => Run(() =>
         {
-            RequirePermission(Permission.ManageQrMenu, null, false);
+            RequirePermission(Permission.ManageMenu, null, false);
             var inCat = yrg.Values
                 .Where(p => p.CategoryId == request.CategoryId && p.IsActive)
                 .ToList();
@@ -159,15 +156,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // An image state is only reported as PublicReady while the QR cloud is online; otherwise
         // an existing image shows as Offline.
         var state = hasImage
-            ? (QrCloudOnline ? QrMenuImageState.PublicReady : QrMenuImageState.Offline)
-            : QrMenuImageState.Unset;
+            ? (QrCloudOnline ? QrMenuImageState.Uploaded : QrMenuImageState.Failed)
+            : QrMenuImageState.None;
         var mediaUrl = hasImage ? $"/api/v1/public/media/categories/{catId}/kategori.jpg" : null;
         return new QrMenuCategoryDto(c.Id, c.Name, c.SortOrder, aktif, state, mediaUrl, null);
     }
 
     // ---------- QR masa istekleri ----------
     private static bool IsOpen(QrTableRequestRec r) =>
-        r.Status == QrTableRequestStatus.Pending || r.Status == QrTableRequestStatus.Acknowledged;
+        r.Status == QrTableRequestStatus.Pending || r.Status == QrTableRequestStatus.Accepted;
 
     /// <summary>
     /// A missing id gives NotFound. A known request that is no longer open gives BadRequest.
@@ -201,7 +198,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// </summary>
     private OrderRec? FindOpenOrderForTable(Guid tableId)
         => yrm.Values.FirstOrDefault(o =>
-            o.TableId == tableId && o.Status is OrderStatus.Open or OrderStatus.Sent);
+            o.TableId == tableId && o.Status is OrderStatus.Open or OrderStatus.Open);
 
     private TableRequestEvent ToEvent(QrTableRequestRec r)
     {

@@ -9,6 +9,7 @@ using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Desktop.Services.Api;
+using ell = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -23,14 +24,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             yxj = order.yzm,
             yxk = kind,
             yxq = payment?.Id,
-            yxr = payment?.Type ?? PaymentType.Nakit,
-            yxn = order.yzw.Count(p => p.Type != PaymentType.Nakit),
+            yxr = payment?.Type ?? PaymentType.Cash,
+            yxn = order.yzw.Count(p => p.Type != PaymentType.Cash),
             c = idemKey,
         };
         // A new job replaces any earlier job stored for the same order.
         yqr[order.A] = job;
         FiscalJobsStarted++;
-        order.yzk = OrderStatus.ÖdemeBekliyor;
+        order.yzk = OrderStatus.Open;
         A(order, baa.gaz.atl());
         job.yxm = baa.gaz.aub();
         RaiseFiscalProgress(job);
@@ -86,7 +87,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var payment = job.yxq is { } pid ? order.yzw.FirstOrDefault(p => p.Id == pid) : null;
         if (error is null)
         {
-            A(order, order.yzv.Where(l => l.yyx == LineStatus.Sipariş), KitchenTicketKind.Devam);
+            A(order, order.yzv.Where(l => l.yyx == LineStatus.SentToKitchen), KitchenTicketKind.New);
             a(order, (string?)null);
             job.yxl = FiscalJobStatus.Completed;
             job.C = order.D;
@@ -102,21 +103,21 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
             // The order falls back to Açık only when every payment on it is voided. Otherwise it
             // still waits for payment.
-            order.yzk = order.yzw.Any(p => !p.IsVoided) ? OrderStatus.ÖdemeBekliyor : OrderStatus.Açık;
-            job.yxl = FiscalJobStatus.Aborted;
+            order.yzk = order.yzw.Any(p => !p.IsVoided) ? OrderStatus.Open : OrderStatus.Open;
+            job.yxl = FiscalJobStatus.Failed;
             A(order, baa.gaz.atl());
         }
         else if (error == baa.gaz.ZJ())
         {
             order.yzy = true; order.E = message; order.yzz = DateTimeOffset.Now;
-            job.yxl = FiscalJobStatus.UnknownState;
+            job.yxl = FiscalJobStatus.Unresolved;
             ykk?.A(new FiscalRecoveryEvent(order.A, order.yzh, order.yzm, message ?? baa.gaz.YC(), payment?.CardAuthCode, payment?.CardMaskedPan, DateTimeOffset.Now));
             A(order, baa.gaz.atK());
         }
         else
         {
-            job.yxl = error == baa.gaz.Zi() ? FiscalJobStatus.TimedOut
-                : error == baa.gaz.Zj() ? FiscalJobStatus.Cancelled
+            job.yxl = error == baa.gaz.Zi() ? FiscalJobStatus.Unresolved
+                : error == baa.gaz.Zj() ? FiscalJobStatus.Rejected
                 : FiscalJobStatus.Failed;
             A(order, baa.gaz.atl());
         }
@@ -156,7 +157,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public int StatementTake { get => yqt; set => yqt = value; }
 
     public Task<BackupSettingsDto> ChangeBackupPassphraseAsync(ChangeBackupPassphraseRequest r, string? approvalPin, CancellationToken ct = default) => A(() => {
-        A(Permission.SettingsManage, approvalPin, true);
+        A(Permission.ManageSettings, approvalPin, true);
         // Checks run in this order: permission, minimum length of 12, confirmation match, then
         // current passphrase.
         if (r.NewPassphrase.Length < 12)
@@ -187,7 +188,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             ylw[i] = ylw[i] with
             {
                 Id = id, PhoneMasked = Mask(ph),
-                VehicleType = i == 1 ? CourierVehicleType.Motosiklet : CourierVehicleType.Yaya,
+                VehicleType = i == 1 ? CourierVehicleType.Motorcycle : CourierVehicleType.OnFoot,
                 UpdatedAt = DateTimeOffset.Now.AddDays(-5)
             };
         }
@@ -223,15 +224,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private DeliveryCourierDetailDto ToDetail(DeliveryCourierDto c) => new(
         c.Id!.Value, c.Name, yqw.GetValueOrDefault(c.Id.Value), c.VehicleType, c.IsActive,
         DateTimeOffset.Now.AddDays(-30), c.UpdatedAt,
-        ymy.Values.Count(d => d.A.CourierName == c.Name && d.A.Status is not (DeliveryOrderStatus.Teslim or DeliveryOrderStatus.Iade or DeliveryOrderStatus.Iptal)));
+        ymy.Values.Count(d => d.A.CourierName == c.Name && d.A.Status is not (DeliveryOrderStatus.Delivered or DeliveryOrderStatus.UnDelivered or DeliveryOrderStatus.Cancelled)));
 
     private DeliveryCourierDto GetCourierOrThrow(Guid id)
     { var k = id; SeedCouriers(); return ylw.FirstOrDefault(c => c.Id == k) ?? throw A(baa.gaz.aIm(), baa.gaz.auF(), HttpStatusCode.NotFound); }
 
-    public Task<DeliveryCourierDetailDto> GetCourierAsync(Guid id, CancellationToken ct = default) => A(() => { A(Permission.SettingsManage, null, false); return ToDetail(GetCourierOrThrow(id)); });
+    public Task<DeliveryCourierDetailDto> GetCourierAsync(Guid id, CancellationToken ct = default) => A(() => { A(Permission.ManageSettings, null, false); return ToDetail(GetCourierOrThrow(id)); });
 
     public Task<DeliveryCourierDetailDto> CreateCourierAsync(CourierRequest r, CancellationToken ct = default) =>
-        A(() => { A(Permission.SettingsManage, null, false); Q(); SeedCouriers();
+        A(() => { A(Permission.ManageSettings, null, false); Q(); SeedCouriers();
             // Names are trimmed and compared case-insensitively under the current culture, so "Ali
             // " and "ali" collide.
             if (ylw.Any(c => string.Equals(c.Name, r.Name.Trim(), StringComparison.CurrentCultureIgnoreCase))) throw A(baa.gaz.Qj(), baa.gaz.BLy(), HttpStatusCode.BadRequest);
@@ -240,7 +241,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             ylw.Add(c); return ToDetail(c); });
 
     public Task<DeliveryCourierDetailDto> UpdateCourierAsync(Guid id, CourierRequest r, CancellationToken ct = default) =>
-        A(() => { A(Permission.SettingsManage, null, false); Q(); var cur = GetCourierOrThrow(id);
+        A(() => { A(Permission.ManageSettings, null, false); Q(); var cur = GetCourierOrThrow(id);
             // The courier being updated is excluded, so keeping its own name is allowed.
             if (ylw.Any(x => x.Id != id && string.Equals(x.Name, r.Name.Trim(), StringComparison.CurrentCultureIgnoreCase))) throw A(baa.gaz.Qj(), baa.gaz.BLy(), HttpStatusCode.BadRequest);
             // A null phone keeps the stored number. Any other value is normalized, and a value
@@ -250,7 +251,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             ylw[ylw.IndexOf(cur)] = c; return ToDetail(c); });
 
     public Task DeactivateCourierAsync(Guid id, CancellationToken ct = default) =>
-        A(() => { A(Permission.SettingsManage, null, false); Q(); var cur = GetCourierOrThrow(id);
+        A(() => { A(Permission.ManageSettings, null, false); Q(); var cur = GetCourierOrThrow(id);
             // Deactivation only flips IsActive. The courier stays in the list and can still be
             // fetched.
             ylw[ylw.IndexOf(cur)] = cur with { IsActive = false, UpdatedAt = DateTimeOffset.Now }; });
@@ -291,12 +292,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // ProductAdmin licence, which is checked before the permission.
         if (kind is ImportKind.Inventory)
         {
-            A(Permission.InventoryTransfer, null, false);
+            A(Permission.StockManage, null, false);
         }
         else
         {
             B(LicensedModule.ProductAdmin);
-            A(Permission.ProductManage, null, false);
+            A(Permission.ManageMenu, null, false);
         }
     }
 
@@ -312,7 +313,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Picks the tax rate closest to 10%. First throws if no tax rates exist.
         var tax = yre.Values.OrderBy(t => Math.Abs(t.RatePercent - 10m)).First();
         var p = new ProductDto(Guid.NewGuid(), cat.Id, name, null, price, tax.Id, tax.RatePercent, null, null, null, false, yrg.Count + 1, true,
-            Array.Empty<PortionDto>(), Array.Empty<Guid>(), null, null, null, null, null, ProductSaleUnit.Adet, null, null, null);
+            Array.Empty<PortionDto>(), Array.Empty<Guid>(), null, null, null, null, null, ProductSaleUnit.Piece, null, null, null);
         yrg[p.Id] = p;
     }
 }

@@ -1,13 +1,13 @@
 using System.Security.Cryptography;
 using System.Text;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Errors;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Import;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Core.Common;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -90,7 +90,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     if (istnieje is null && cenaWart is null && bledy.Count == 0)
                         bledy.Add("Brak ceny dla nowej potrawy.");
                     if (bledy.Count > 0)
-                    { wiersze2.Add(new ImportRowDto(nr, ImportRowAction.Reject, nazwa, null, bledy, Array.Empty<string>())); continue; }
+                    { wiersze2.Add(new ImportRowDto(nr, ImportRowAction.Error, nazwa, null, bledy, Array.Empty<string>())); continue; }
 
                     var kategoriaIstnieje = _kategorie.Values.FirstOrDefault(x => string.Equals(x.Name, kat, StringComparison.CurrentCultureIgnoreCase)) is not null;
                     // The warning is given once per new category name; a second row in the same
@@ -100,7 +100,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
                     if (istnieje is null)
                     {
-                        wiersze2.Add(new ImportRowDto(nr, ImportRowAction.Create, nazwa, $"{kat} · {Money.Format(cenaWart!.Value)}", bledy, ostrzezenia));
+                        wiersze2.Add(new ImportRowDto(nr, ImportRowAction.Add, nazwa, $"{kat} · {Money.Format(cenaWart!.Value)}", bledy, ostrzezenia));
                         // Nothing changes state during the preview; these actions run later, in
                         // file order, and the category is looked up again at that point so several
                         // rows naming the same new category share one created category.
@@ -132,8 +132,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     // Barcode rows are only validated here; no apply action is queued for them, so
                     // Create for this kind changes nothing when applied.
                     wiersze2.Add(bledy.Count > 0
-                        ? new ImportRowDto(nr, ImportRowAction.Reject, kod, null, bledy, ostrzezenia)
-                        : new ImportRowDto(nr, ImportRowAction.Create, kod, $"{Pole("Nazwa")} · {jednostka}", bledy, ostrzezenia));
+                        ? new ImportRowDto(nr, ImportRowAction.Error, kod, null, bledy, ostrzezenia)
+                        : new ImportRowDto(nr, ImportRowAction.Add, kod, $"{Pole("Nazwa")} · {jednostka}", bledy, ostrzezenia));
                     break;
                 }
                 default:
@@ -147,7 +147,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     // "0" is rejected; stock rows also queue no action.
                     if (!Money.TryParse(ilosc, out var wartosc) || wartosc <= 0) bledy.Add("Nieprawidłowa ilość.");
                     wiersze2.Add(bledy.Count > 0
-                        ? new ImportRowDto(nr, ImportRowAction.Reject, produkt, null, bledy, ostrzezenia)
+                        ? new ImportRowDto(nr, ImportRowAction.Error, produkt, null, bledy, ostrzezenia)
                         : new ImportRowDto(nr, ImportRowAction.Update, produkt,
                             $"{Pole("Magazyn")}{Pole("Lokalizacja")} {ilosc} {Pole("Jednostka")}", bledy, ostrzezenia));
                     break;
@@ -170,10 +170,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var hash = Convert.ToHexString(SHA256.HashData(bajty));
         var podglad = new ImportPreviewDto(
             rodzaj, plik.FileName, ImportFileFormat.Csv, hash,
-            wiersze2.Count, wiersze2.Count(x => x.Action == ImportRowAction.Create),
+            wiersze2.Count, wiersze2.Count(x => x.Action == ImportRowAction.Add),
             wiersze2.Count(x => x.Action == ImportRowAction.Update),
             wiersze2.Count(x => x.Action == ImportRowAction.Unchanged),
-            wiersze2.Count(x => x.Action == ImportRowAction.Reject),
+            wiersze2.Count(x => x.Action == ImportRowAction.Error),
             naglowek, wiersze2,
             Array.Empty<string>(),
             nowe.Count > 0 ? new[] { $"Utworzy {nowe.Count} kategorie: {string.Join(", ", nowe)}." } : Array.Empty<string>());
@@ -212,8 +212,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Only a deposit that has not been refunded is shown; a refunded one reports null, not
         // zero.
         dto.DepositAmount = preOrder?.Deposit is { Refunded: false } zaliczka ? zaliczka.Amount : null;
-        dto.PreOrderTransferPending = stan.Status == ReservationStatus.Seated && CzekaNaPrzeniesienie(preOrder);
-        dto.OrderId = stan.Status == ReservationStatus.Seated ? preOrder?.OrderId : null;
+        dto.PreOrderTransferPending = stan.Status == ReservationStatus.Arrived && CzekaNaPrzeniesienie(preOrder);
+        dto.OrderId = stan.Status == ReservationStatus.Arrived ? preOrder?.OrderId : null;
         return dto;
     }
 
@@ -233,10 +233,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // Manager approval is checked first, so a wrong PIN fails before any reservation data
             // is looked up.
-            var zatwierdzajacy = WymagajUprawnienia(Permission.ManagerApproval, approvalPin, false);
+            var zatwierdzajacy = WymagajUprawnienia(Permission.ManageSettings, approvalPin, false);
             var stan = _stanyRezerwacji.GetValueOrDefault(reservationId)
                 ?? throw Blad(ErrorCodes.ReservationNotFound, "Nie znaleziono rezerwacji.", System.Net.HttpStatusCode.NotFound);
-            if (stan.Status != ReservationStatus.Seated)
+            if (stan.Status != ReservationStatus.Arrived)
                 throw Blad(ErrorCodes.ReservationNotSeated, "Pre-order można odrzucić tylko dla rezerwacji z gośćmi przy stoliku.", System.Net.HttpStatusCode.Conflict);
 
             var preOrder = _preOrdery.GetValueOrDefault(reservationId)
@@ -275,5 +275,5 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             .ToList();
 
     IReadOnlyList<UntransferredPreOrderDto> NieprzeniesionePreOrdery(DateOnly dzien) =>
-        DoNieprzeniesionych(_stanyRezerwacji.Values.Where(r => r.Status == ReservationStatus.Seated && r.SeatedDay == dzien));
+        DoNieprzeniesionych(_stanyRezerwacji.Values.Where(r => r.Status == ReservationStatus.Arrived && r.SeatedDay == dzien));
 }

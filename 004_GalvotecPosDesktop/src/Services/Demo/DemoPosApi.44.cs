@@ -5,7 +5,9 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Text;
+using Masa = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoTable;
+using Siparis = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
+using Reservasyon = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.ReservationState;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -34,7 +36,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (masaId is not { } nonNullMasaId) return Array.Empty<UntransferredPreOrderDto>();
             // Only arrived reservations on the order's table that have a start time and business
             // day are matched against the order's opening time and business day.
-            return ToPendingPreOrders(Enumerable.Where(yqz.Values, r => r.MasaId == nonNullMasaId && r.Status == ReservationStatus.Geldi
+            return ToPendingPreOrders(Enumerable.Where(yqz.Values, r => r.MasaId == nonNullMasaId && r.Status == ReservationStatus.Arrived
                     && r is { BaslamaVakti: { } start, IsletmeGunu: { } isletmeGunu }
                     && PendingPreOrderWindow.IsPendingForOrder(start, isletmeGunu, order.OpenedAt, order.IsletmeGunu)));
         });
@@ -47,10 +49,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         int guestCount = await Run(() =>
         {
-            RequirePermission(Permission.ReservationsManage);
+            RequirePermission(Permission.ManageFloor);
             Reservasyon? reservation = yqz.GetValueOrDefault(reservationId);
             if (reservation is null) throw ApiError(DisplayTexts.Common_Kayit_Yok, DisplayTexts.Common_Tekrar_Dene, HttpStatusCode.NotFound);
-            if (reservation.Status != ReservationStatus.Geldi) throw ApiError(DisplayTexts.Rez_Dialog_Msg_YalnizcaBekleyenDuzenlenebilir, DisplayTexts.Rez_Detay_Msg_SayfaYenile, HttpStatusCode.Conflict);
+            if (reservation.Status != ReservationStatus.Arrived) throw ApiError(DisplayTexts.Rez_Dialog_Msg_YalnizcaBekleyenDuzenlenebilir, DisplayTexts.Rez_Detay_Msg_SayfaYenile, HttpStatusCode.Conflict);
             if (!IsTransferable(ypl.GetValueOrDefault(reservationId)))
                 throw ApiError(DisplayTexts.Rez_Hesap_Karari_YalnizcaAktifAktarma, DisplayTexts.Rez_Hesap_Karari_OnSiparisBugunyeKalir, HttpStatusCode.Conflict);
             Masa targetMasa = yrj.GetValueOrDefault(tableId)
@@ -71,7 +73,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The order is opened outside the checks above, so state can change in between; the second
         // Run re-reads the pre-order and rejects it if another call already transferred it,
         // leaving the new order open without a linked pre-order.
-        OrderDto order = await OpenOrderCoreAsync(new OpenOrderRequest { Type = OrderType.Salon, TableId = tableId, GuestCount = guestCount }, null, ct);
+        OrderDto order = await OpenOrderCoreAsync(new OpenOrderRequest { Type = OrderType.DineIn, TableId = tableId, GuestCount = guestCount }, null, ct);
 
         // Ön sipariş aktarımı + rezervasyona sipariş bağlanması.
         return await Run(() =>
@@ -112,7 +114,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<ReservationDto> SaveReservationAsync(Guid? id, ReservationRequest q, CancellationToken ct = default) =>
         Run(() =>
         {
-            RequirePermission(Permission.ReservationsManage);
+            RequirePermission(Permission.ManageFloor);
             if (string.IsNullOrWhiteSpace(q.CustomerName)) throw ApiError(DisplayTexts.Rez_Msg_MusteriAdiGir, DisplayTexts.Rez_Msg_PlandaDokunup, HttpStatusCode.UnprocessableEntity);
             // New reservations may be up to 15 minutes in the past to allow entry just after the
             // slot; edits skip this check so existing records stay editable.
@@ -121,14 +123,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 // Only waiting reservations count as conflicts; the record being edited is
                 // excluded by id so it never conflicts with itself.
-                Reservasyon? conflict = Enumerable.FirstOrDefault(yqz.Values, x => x.Id != id && x.Status == ReservationStatus.Bekliyor && x.MasaId == tid && ReservationTiming.Overlaps(x.Tarih, q.ReservedFor, yra.DurationMinutes));
+                Reservasyon? conflict = Enumerable.FirstOrDefault(yqz.Values, x => x.Id != id && x.Status == ReservationStatus.Pending && x.MasaId == tid && ReservationTiming.Overlaps(x.Tarih, q.ReservedFor, yra.DurationMinutes));
                 if (conflict is not null) throw ApiError(DisplayTexts.Rez_Msg_MasadaZatenRez, string.Format(Tr.Rez_Duzenle_Cakisma_OlusumMsg, conflict.Tarih.ToLocalTime().ToString(DisplayTexts.Format_HH_mm), conflict.MusteriAdi), HttpStatusCode.Conflict);
             }
             Reservasyon r = id is { } rid ? yqz.GetValueOrDefault(rid) ?? throw ApiError(DisplayTexts.Common_Kayit_Yok, DisplayTexts.Common_Tekrar_Dene, HttpStatusCode.NotFound)
                 : new Reservasyon { TemsilciId = RequireSession().KullaniciId };
             // Only waiting reservations can be edited; a status change elsewhere surfaces as a 409
             // asking to refresh.
-            if (r.Status != ReservationStatus.Bekliyor) throw ApiError(DisplayTexts.Rez_Dialog_Msg_YalnizcaBekleyenDuzenlenebilir, DisplayTexts.Rez_Detay_Msg_SayfaYenile, HttpStatusCode.Conflict);
+            if (r.Status != ReservationStatus.Pending) throw ApiError(DisplayTexts.Rez_Dialog_Msg_YalnizcaBekleyenDuzenlenebilir, DisplayTexts.Rez_Detay_Msg_SayfaYenile, HttpStatusCode.Conflict);
             // The previous table is kept so both the old and the new table are refreshed when the
             // reservation moves.
             Guid? eskiMasa = r.MasaId;
@@ -141,24 +143,24 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         });
 
     public Task<ReservationDto> NoShowReservationAsync(Guid id, CancellationToken ct = default) =>
-        SetReservationStatus(id, DisplayTexts.Rez_Listesi_Menu_GelmediMi, ReservationStatus.GelmediMi);
+        SetReservationStatus(id, DisplayTexts.Rez_Listesi_Menu_GelmediMi, ReservationStatus.NoShow);
 
     public Task<ReservationDto> CancelReservationRecordAsync(Guid id, CancellationToken ct = default) =>
-        SetReservationStatus(id, DisplayTexts.Rez_Name_IptalEt, ReservationStatus.IptalEdildi);
+        SetReservationStatus(id, DisplayTexts.Rez_Name_IptalEt, ReservationStatus.Cancelled);
 
     private Task<ReservationDto> SetReservationStatus(Guid id, string olay, ReservationStatus to) =>
         Run(() =>
         {
-            RequirePermission(Permission.ReservationsManage);
+            RequirePermission(Permission.ManageFloor);
             Reservasyon r = yqz.GetValueOrDefault(id) ?? throw ApiError(DisplayTexts.Common_Kayit_Yok, DisplayTexts.Common_Tekrar_Dene, HttpStatusCode.NotFound);
             // Only waiting reservations change status, except that a no-show may still be marked
             // as arrived.
-            if (r.Status != ReservationStatus.Bekliyor && !(to == ReservationStatus.Geldi && r.Status == ReservationStatus.GelmediMi))
+            if (r.Status != ReservationStatus.Pending && !(to == ReservationStatus.Arrived && r.Status == ReservationStatus.NoShow))
                 throw ApiError(DisplayTexts.Rez_Dialog_Msg_YalnizcaBekleyenDuzenlenebilir, DisplayTexts.Rez_Detay_Msg_SayfaYenile, HttpStatusCode.Conflict);
             r.Status = to;
             // Arrival stamps the start time and business day that the pending pre-order window
             // later checks.
-            if (to == ReservationStatus.Geldi) { r.BaslamaVakti = ReservationClock(); r.IsletmeGunu = ykq; }
+            if (to == ReservationStatus.Arrived) { r.BaslamaVakti = ReservationClock(); r.IsletmeGunu = ykq; }
             BildirVeGuncelle(r, olay, null);
             return ToReservationDto(r);
         });
@@ -184,7 +186,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // waiting reservation overlaps the given time.
             return yrj.Values.Where(t => t.Checked).OrderBy(t => t.SecimSira).Select(t =>
             {
-                Reservasyon? conflict = Enumerable.FirstOrDefault(yqz.Values, x => x.Id != excludeId && x.Status == ReservationStatus.Bekliyor && x.MasaId == t.Id && ReservationTiming.Overlaps(x.Tarih, at, yra.DurationMinutes));
+                Reservasyon? conflict = Enumerable.FirstOrDefault(yqz.Values, x => x.Id != excludeId && x.Status == ReservationStatus.Pending && x.MasaId == t.Id && ReservationTiming.Overlaps(x.Tarih, at, yra.DurationMinutes));
                 return new ReservationTableOptionDto(t.Id, t.DepartmanId, yri.GetValueOrDefault(t.DepartmanId)?.Name ?? string.Empty, t.Adi, t.Numara, conflict is null,
                     conflict is null ? null : $"{conflict.Tarih.ToLocalTime().ToString(DisplayTexts.Format_HH_mm)}{DisplayTexts.Rez_Musaitlik_Ayrac}{conflict.MusteriAdi}", conflict?.Id);
             }).ToList();
@@ -193,13 +195,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<ReservationSettingsDto> GetReservationSettingsAsync(CancellationToken ct = default) => Run(CurrentReservationSettings);
 
     public Task<ReservationSettingsDto> SaveReservationSettingsAsync(ReservationSettingsRequest r, CancellationToken ct = default) =>
-        Run(() => { RequirePermission(Permission.ReservationSettingsManage); return yra = new ReservationSettingsDto(r.DefaultLockLeadMinutes, r.NoShowGraceMinutes, r.DurationMinutes); });
+        Run(() => { RequirePermission(Permission.ManageFloor); return yra = new ReservationSettingsDto(r.DefaultLockLeadMinutes, r.NoShowGraceMinutes, r.DurationMinutes); });
 
     public Task<OrderDto> OpenOrderAsync(OpenOrderRequest request, string approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default)
     {
         // Only salon orders with a table are checked for an active reservation; other orders open
         // directly.
-        if (request.Type == OrderType.Salon && request.TableId is { } tableId)
+        if (request.Type == OrderType.DineIn && request.TableId is { } tableId)
         {
             Reservasyon? aktifRez;
             // The lookup runs under the shared lock because it reads the in-memory store outside
@@ -216,7 +218,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 {
                     // An override needs the reservation override permission, checked against the
                     // approval PIN; failures return as a faulted task instead of being thrown.
-                    lock (yki) RequirePermission(Permission.ReservationOverride, approvalPin);
+                    lock (yki) RequirePermission(Permission.ManageFloor, approvalPin);
                 }
                 catch (ApiException ex)
                 {

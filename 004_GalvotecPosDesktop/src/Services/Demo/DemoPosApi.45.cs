@@ -3,6 +3,9 @@ using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Menu;
+using elh = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoUser;
+using eli = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.RoleRow;
+using elj = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoTable;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -23,11 +26,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         // Here min and max are both 1. The sizes and extras groups pass 0 and 0, and the addons
         // group passes 0 and 1.
-        ModifierGroupDto tops = AddModifierGroup(baa.gaz.auu(), 1, 1, (baa.gaz.agL(), ModifierKind.Neutral, 0m), (baa.gaz.auV(), ModifierKind.Neutral, 0m), (baa.gaz.agl(), ModifierKind.Neutral, 0m));
-        ModifierGroupDto sizes = AddModifierGroup(baa.gaz.auv(), 0, 0, (baa.gaz.aRI(), ModifierKind.Add, 20m), (baa.gaz.auW(), ModifierKind.Add, 5m), (baa.gaz.agk(), ModifierKind.Add, 0m));
+        ModifierGroupDto tops = AddModifierGroup(baa.gaz.auu(), 1, 1, (baa.gaz.agL(), ModifierKind.Option, 0m), (baa.gaz.auV(), ModifierKind.Option, 0m), (baa.gaz.agl(), ModifierKind.Option, 0m));
+        ModifierGroupDto sizes = AddModifierGroup(baa.gaz.auv(), 0, 0, (baa.gaz.aRI(), ModifierKind.Extra, 20m), (baa.gaz.auW(), ModifierKind.Extra, 5m), (baa.gaz.agk(), ModifierKind.Extra, 0m));
         ModifierGroupDto extras = AddModifierGroup(baa.gaz.auw(), 0, 0, (baa.gaz.aRi(), ModifierKind.Remove, 0m), (baa.gaz.ahW(), ModifierKind.Remove, 0m), (baa.gaz.auX(), ModifierKind.Remove, 0m));
-        ModifierGroupDto preps = AddModifierGroup(baa.gaz.aux(), 1, 1, (baa.gaz.wN(), ModifierKind.Neutral, 0m), (baa.gaz.auY(), ModifierKind.Neutral, 0m), (baa.gaz.auV(), ModifierKind.Neutral, 0m), (baa.gaz.auy(), ModifierKind.Neutral, 0m));
-        ModifierGroupDto addons = AddModifierGroup(baa.gaz.ahp(), 0, 1, (baa.gaz.auZ(), ModifierKind.Add, 10m), (baa.gaz.auz(), ModifierKind.Add, 15m));
+        ModifierGroupDto preps = AddModifierGroup(baa.gaz.aux(), 1, 1, (baa.gaz.wN(), ModifierKind.Option, 0m), (baa.gaz.auY(), ModifierKind.Option, 0m), (baa.gaz.auV(), ModifierKind.Option, 0m), (baa.gaz.auy(), ModifierKind.Option, 0m));
+        ModifierGroupDto addons = AddModifierGroup(baa.gaz.ahp(), 0, 1, (baa.gaz.auZ(), ModifierKind.Extra, 10m), (baa.gaz.auz(), ModifierKind.Extra, 15m));
         CategoryDto chai = AddCategory(baa.gaz.aTH(), baa.gaz.aVA(), baa.gaz.aFS());
         CategoryDto soup = AddCategory(baa.gaz.aTj(), baa.gaz.aVa(), baa.gaz.aFS());
         CategoryDto meze = AddCategory(baa.gaz.aTL(), baa.gaz.aVB(), baa.gaz.aFS());
@@ -134,7 +137,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // AddProduct has already stored the plain product. The `with` makes a new record under the
         // same Id, so storing it again replaces the entry. Without that second store the sale unit
         // and scale PLU would not be saved.
-        ProductDto p = AddProduct(cat, name, price, tax) with { SaleUnit = ProductSaleUnit.Scale, ScalePlu = scalePlu };
+        ProductDto p = AddProduct(cat, name, price, tax) with { SaleUnit = ProductSaleUnit.Kilogram, ScalePlu = scalePlu };
         yrg[p.Id] = p;
         return p;
     }
@@ -155,12 +158,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // role's set does not affect the others.
         Permission[] restrictedPermissions =
         {
-            Permission.RegisterCashdrawer,
-            Permission.AddDiscounts,
-            Permission.VoidOrders,
-            Permission.ImportMenu,
-            Permission.ViewAnyBranch,
-            Permission.HandleDeliveries,
+            Permission.OpenShift,
+            Permission.ApplyDiscount,
+            Permission.OrderVoid,
+            Permission.ManageMenu,
+            Permission.BranchManage,
+            Permission.OrderCreate,
         };
         eli admin = new()
         {
@@ -178,16 +181,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             yyj = KasiyerLimit,
             yyi = new HashSet<Permission>
             {
-                Permission.TakeOrders,
-                Permission.TakePayments,
-                Permission.TransferTables,
-                Permission.SplitBills,
+                Permission.OrderCreate,
+                Permission.TakePayment,
+                Permission.OrderTransfer,
+                Permission.TakePayment,
                 Permission.ViewReports,
-                Permission.ViewAnyBranch,
+                Permission.BranchManage,
                 Permission.ManageCustomers,
                 Permission.CloseShift,
-                Permission.PrintReceipts,
-                Permission.ManageReservations,
+                Permission.TakePayment,
+                Permission.ManageFloor,
             },
             a = restrictedPermissions.ToHashSet(),
         };
@@ -200,9 +203,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             yyk = 0m,
             yyi = new HashSet<Permission>
             {
-                Permission.TakeOrders,
-                Permission.TakePayments,
-                Permission.ViewKitchen,
+                Permission.OrderCreate,
+                Permission.TakePayment,
+                Permission.KitchenDisplay,
             },
             a = restrictedPermissions.ToHashSet(),
         };

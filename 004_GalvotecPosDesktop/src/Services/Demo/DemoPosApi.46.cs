@@ -8,6 +8,7 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using elm = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoCashSession;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -65,7 +66,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             [(baa.gaz.aqo(), 1m), (baa.gaz.aMe(), 1m), (baa.gaz.aqP(), 1m)],
             [(baa.gaz.asb(), 2m), (baa.gaz.aME(), 2m), (baa.gaz.aMf(), 1m)],
         ];
-        PaymentType[] paidTypes = [PaymentType.Cash, PaymentType.Card, PaymentType.MealCard, PaymentType.Card];
+        PaymentType[] paidTypes = [PaymentType.Cash, PaymentType.CreditCard, PaymentType.MealCard, PaymentType.CreditCard];
 
         for (int i = 0; i < paidItems.Length; i++)
         {
@@ -77,7 +78,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             paidOrder.yzw.Add(new PaymentDto(
                 Guid.NewGuid(),
                 paidTypes[i],
-                paidTypes[i] == PaymentType.MealCard ? MealCardType.Pluxee : null,
+                paidTypes[i] == PaymentType.MealCard ? MealCardType.Sodexo : null,
                 paid,
                 paidTypes[i] == PaymentType.Cash ? Math.Ceiling(paid / 100m) * 100m : paid,
                 paidTypes[i] == PaymentType.Cash ? Math.Ceiling(paid / 100m) * 100m - paid : 0m,
@@ -98,7 +99,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 false,
                 null,
                 null));
-            paidOrder.yzk = OrderStatus.Paid;
+            paidOrder.yzk = OrderStatus.Closed;
             paidOrder.yzs = paidOrder.yzq.AddMinutes(40);
             // Each paid order takes the next receipt number from yko, and the counter is advanced
             // after it is read.
@@ -110,7 +111,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The cancelled line is a copy of the order's last line with a new id, added next to the
         // original so that both are shown.
         var cancelled = cancelOrder.yzv.Last().A(Guid.NewGuid());
-        cancelled.yyx = LineStatus.Cancelled;
+        cancelled.yyx = LineStatus.Voided;
         cancelled.b = baa.gaz.aFH();
         cancelled.C = waiter.yyb + baa.gaz.avp();
         cancelled.yzf = now.AddMinutes(-10);
@@ -286,9 +287,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// states, and CanCloseOut is true.
     /// </summary>
     private bool MembershipLocked =>
-        ymv.State is LicenseStateCode.MembershipSuspended
-            or LicenseStateCode.MembershipExpired
-            or LicenseStateCode.MembershipCancelled
+        ymv.State is LicenseStateCode.Suspended
+            or LicenseStateCode.Expired
+            or LicenseStateCode.Revoked
         && ymv.Capabilities.CanCloseOut;
 
     /// <summary>
@@ -301,9 +302,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         lock (yki)
         {
             var modules = ymv.Modules
-                .Where(m => m.Module != LicensedModule.Support && m.Module != LicensedModule.Cloud)
+                .Where(m => m.Module != LicensedModule.Support && m.Module != LicensedModule.CloudBackup)
                 .ToList();
-            ymv = A(LicenseStateCode.Trial, false, true, 30) with
+            ymv = A(LicenseStateCode.Valid, false, true, 30) with
             {
                 Message = $"{baa.gaz.avq()}{daysLeft}{baa.gaz.avR()}",
                 Modules = modules,
@@ -353,9 +354,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // Expiry is set three days before the grace end. For example, daysLeft 7 gives an
             // expiry 4 days out and a grace end 7 days out.
-            ymv = A(A(LicenseStateCode.Active, false, true, 30)) with
+            ymv = A(A(LicenseStateCode.Valid, false, true, 30)) with
             {
-                State = LicenseStateCode.Grace,
+                State = LicenseStateCode.SubscriptionGrace,
                 Message = $"{baa.gaz.avs()}{daysLeft}{baa.gaz.avT()}",
                 GraceDaysLeft = daysLeft,
                 GraceEndsAt = DateTime.UtcNow.AddDays(daysLeft),
@@ -366,14 +367,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         PublishLicenseChanged();
     }
 
-    public void SetMembershipLocked(LicenseStateCode state = LicenseStateCode.MembershipSuspended)
+    public void SetMembershipLocked(LicenseStateCode state = LicenseStateCode.Suspended)
     {
         lock (yki)
         {
             ymv = ymv with
             {
                 State = state,
-                Message = state == LicenseStateCode.MembershipSuspended ? baa.gaz.avU() : baa.gaz.avt(),
+                Message = state == LicenseStateCode.Suspended ? baa.gaz.avU() : baa.gaz.avt(),
                 IsOperational = false,
                 IsFullyValid = false,
                 IsRestricted = false,
@@ -466,7 +467,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         // The license becomes a fresh Active license that keeps the gathered modules. Any trial,
         // grace or lock state is dropped.
-        ymv = A(LicenseStateCode.Active, false, true, 30) with
+        ymv = A(LicenseStateCode.Valid, false, true, 30) with
         {
             Modules = modules,
             LicenseId = DemoLicenseId,
@@ -490,7 +491,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             return;
         }
         throw A(
-            ymv.State == LicenseStateCode.MembershipSuspended ? baa.gaz.ZR() : baa.gaz.QL(),
+            ymv.State == LicenseStateCode.Suspended ? baa.gaz.ZR() : baa.gaz.QL(),
             ymv.Message,
             HttpStatusCode.Forbidden);
     }
@@ -518,7 +519,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 throw A(baa.gaz.ZQ(), baa.gaz.Blp(), HttpStatusCode.UnprocessableEntity);
             }
-            ymv = A(LicenseStateCode.Active, false, true, 30) with
+            ymv = A(LicenseStateCode.Valid, false, true, 30) with
             {
                 LicenseId = DemoLicenseId,
             };

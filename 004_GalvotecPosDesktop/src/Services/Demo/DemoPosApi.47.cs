@@ -31,7 +31,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // code always fails.
             yrz = Guid.Empty;
             // A successful claim always leaves a 30-day trial with the demo licence id.
-            ymv = A(LicenseStateCode.Trial, false, true, 30) with { LicenseId = DemoLicenseId };
+            ymv = A(LicenseStateCode.Valid, false, true, 30) with { LicenseId = DemoLicenseId };
             return ymv;
         });
 
@@ -93,7 +93,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // Module quotes always require the ManageLicense permission; upgrade quotes below skip
             // that check when MembershipLocked is set.
-            A(Permission.ManageLicense, null, false);
+            A(Permission.ManageSettings, null, false);
             // Trial licences cannot buy modules or upgrades; this throws 409 while the licence is
             // a trial.
             CommercialLicenseAvailable();
@@ -114,7 +114,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<StoreQuoteDto> GetUpgradeQuoteAsync(string edition, CancellationToken ct = default)
         => A(() =>
         {
-            if (!MembershipLocked) A(Permission.ManageLicense, null, false);
+            if (!MembershipLocked) A(Permission.ManageSettings, null, false);
             CommercialLicenseAvailable();
             return LastQuote = new StoreQuoteDto(
                 StoreQuoteKind.LicenseUpgrade, null, edition, edition + gaz.Blv(), 12500m,
@@ -131,20 +131,20 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private static decimal? ModulePrice(LicensedModule m) => m switch
     {
-        LicensedModule.KioskReceipt or LicensedModule.CustomerDisplay or LicensedModule.CallerId => 2050m,
-        LicensedModule.Stock => 2430m,
-        LicensedModule.Floor => 13500m,
-        LicensedModule.Reservation => 5290m,
+        LicensedModule.KioskReceipt or LicensedModule.CustomerDisplay or LicensedModule.Delivery => 2050m,
+        LicensedModule.Inventory => 2430m,
+        LicensedModule.Tables => 13500m,
+        LicensedModule.Tables => 5290m,
         _ => null,
     };
 
     private static string ModuleLabel(LicensedModule m) => m switch
     {
-        LicensedModule.Stock => gaz.avY(),
-        LicensedModule.Floor => gaz.avy(),
-        LicensedModule.Qr => gaz.avZ(),
-        LicensedModule.Ims => gaz.avz(),
-        LicensedModule.Kds => gaz.aWA(),
+        LicensedModule.Inventory => gaz.avY(),
+        LicensedModule.Tables => gaz.avy(),
+        LicensedModule.QrMenu => gaz.avZ(),
+        LicensedModule.Inventory => gaz.avz(),
+        LicensedModule.KitchenDisplay => gaz.aWA(),
         LicensedModule.PrinterPool => gaz.aWa(),
         _ => a(m),
     };
@@ -193,7 +193,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // product checks run.
             if (AvailabilityFailures.TryDequeue(out var failure)) throw failure;
             var session = i();
-            if (!yrl[session.yyc].yyi.Contains(Permission.ProductAvailabilityWrite))
+            if (!yrl[session.yyc].yyi.Contains(Permission.ChangeProductAvailability))
                 throw A(gaz.QO(), gaz.aPl(), HttpStatusCode.Forbidden);
             var product = yrg.GetValueOrDefault(productId) ?? throw A(gaz.aIm(), gaz.aTw(), HttpStatusCode.NotFound);
             // Inactive products cannot be marked sold out or back in stock.
@@ -276,14 +276,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public async Task<OwnerLinkStatusDto> ResendOwnerDayClosesAsync(CancellationToken ct = default)
     {
-        A(Permission.ManageLicense, null, false);
+        A(Permission.ManageSettings, null, false);
         return await GetOwnerLinkStatusAsync(ct);
     }
 
     public Task<OwnerLinkCodeDto> CreateOwnerLinkCodeAsync(string? approvalPin, CancellationToken ct = default)
         => A(() =>
         {
-            A(Permission.ManageLicense, approvalPin, true);
+            A(Permission.ManageSettings, approvalPin, true);
             // The code is a uniformly random integer below 100,000,000, formatted by gaz.BlY().
             // The display form below splits it after the first four characters, which needs the
             // formatted code to be at least four characters long.
@@ -302,7 +302,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task RemoveOwnerLinkAsync(Guid linkId, string? approvalPin, CancellationToken ct = default)
         => A(() =>
         {
-            A(Permission.ManageLicense, approvalPin, true);
+            A(Permission.ManageSettings, approvalPin, true);
             var link = ysk.FirstOrDefault(l => l.LinkId == linkId)
                 ?? throw A(gaz.aIm(), gaz.Bly(), HttpStatusCode.NotFound);
             // Links with the scope returned by gaz.aQN() cannot be removed and give 403.
@@ -316,7 +316,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<UpdateStatusDto> DeferUpdateAsync(int hours, CancellationToken ct = default)
         => A(() =>
         {
-            A(Permission.ManageLicense, null, false);
+            A(Permission.ManageSettings, null, false);
             // Deferral must be between 1 and 72 hours, and at most 24 when the pending update is
             // mandatory.
             if (hours is < 1 or > 72)
@@ -345,14 +345,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<BackupEntryDto> BackupEntries()
     {
-        A(Permission.ManageLicense, null, false);
+        A(Permission.ManageSettings, null, false);
         // Backups are returned newest first.
         return yhq.OrderByDescending(b => b.CreatedAt).ToList();
     }
 
     private BackupSettingsDto BackupConfig()
     {
-        A(Permission.ManageLicense, null, false);
+        A(Permission.ManageSettings, null, false);
         return yhr!;
     }
 
@@ -369,14 +369,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         if (DayCloseStatusMissing) throw A(gaz.aIm(), gaz.aWp(), HttpStatusCode.NotFound);
         var permissions = yrl[i().yyc].yyi;
-        if (!permissions.Contains(Permission.BackOffice)
-            && !permissions.Contains(Permission.DayCloseExecute))
+        if (!permissions.Contains(Permission.ManageSettings)
+            && !permissions.Contains(Permission.CloseShift))
             throw A(gaz.QO(), gaz.aWQ(), HttpStatusCode.Forbidden);
         // When no other target day is found, the target falls back to ykq.
         var targetCandidate = a(ykq);
         var target = targetCandidate ?? ykq;
         var pending = yrm.Values.Count(o => o.yzi == target
-            && (o.yzk == OrderStatus.Open || o.yzk == OrderStatus.Sent));
+            && (o.yzk == OrderStatus.Open || o.yzk == OrderStatus.Open));
         var open = yhw;
         // Authorization is only filled when the cash session is open and belongs to the target
         // day; in every other case it is empty.

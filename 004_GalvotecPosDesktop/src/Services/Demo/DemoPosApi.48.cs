@@ -17,6 +17,7 @@ using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using ell = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -31,13 +32,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private SecuritySettingsDto GetSecuritySettings()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         return SecuritySettings;
     }
 
     private ScaleBarcodeSettingsDto GetScaleBarcodeSettings()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         // Falls back to the standard defaults while no scale barcode settings are stored.
         return ykz ?? ScaleBarcodeStandard.Default;
     }
@@ -75,7 +76,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private CupLabelSettingsDto GetCupLabelSettings()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         return yla;
     }
 
@@ -103,13 +104,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private BackupIntegrityDto VerifyBackupIntegrity()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         return DemoIntegrity;
     }
 
     private BackupIntegrityDto AcknowledgeBackupIncident()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         if (DemoIntegrity is not null)
             DemoIntegrity = DemoIntegrity with { RecoveryState = null, RecoveryMessage = null };
         return DemoIntegrity;
@@ -119,7 +120,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<TableDto> GetHiddenTables()
     {
-        A(Permission.FloorManage, null, false);
+        A(Permission.ManageFloor, null, false);
         return yrj.Values
             .Where(t => !t.yyo && ylm.Contains(t.A))
             .OrderBy(t => t.yyn)
@@ -130,13 +131,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private ExecReportSettingsDto GetExecReportSettings()
     {
-        A(Permission.ReportsView, null, false);
+        A(Permission.ViewReports, null, false);
         return yln;
     }
 
     private ExecFilterOptionsDto GetExecFilterOptions()
     {
-        A(Permission.ReportsView, null, false);
+        A(Permission.ViewReports, null, false);
         // With the empty-options flag set, the three lists are empty, but the remaining values are
         // still filled so callers can rely on them.
         if (EmptyExecFilterOptions)
@@ -157,7 +158,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void EnsureInventoryAccess()
     {
-        A(Permission.ReportsView, null, false);
+        A(Permission.ViewReports, null, false);
         if (!InventoryActive)
             throw A(baa.gaz.QM(), baa.gaz.awv(), HttpStatusCode.Forbidden);
     }
@@ -250,7 +251,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // is set, else Healthy.
         FiscalHealthStatus health = !configured
             ? FiscalHealthStatus.NotConfigured
-            : ymj ? FiscalHealthStatus.Warning : FiscalHealthStatus.Healthy;
+            : ymj ? FiscalHealthStatus.Degraded : FiscalHealthStatus.Healthy;
         return new FiscalStatusDto(
             DemoPavo ? baa.gaz.atq() : baa.gaz.aPM(),
             baa.gaz.aww(),
@@ -276,7 +277,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private FiscalReportDto GetFiscalXReport()
     {
-        A(Permission.ReportsView, null, false);
+        A(Permission.ViewReports, null, false);
         // The X report covers only closed orders whose yzi value equals ykq.
         return A(false, ykp + 1, yrm.Values.Where(o => o.yzk == OrderStatus.Closed && o.yzi == ykq).ToList());
     }
@@ -289,13 +290,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private PrintingSettingsDto GetPrintingSettings()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         return ymn;
     }
 
     private PrinterScanResultDto ScanPrinters()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         return new PrinterScanResultDto(DemoScanResult.ToList());
     }
 
@@ -304,14 +305,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private LicenseStatusDto RefreshLicense()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         // A refresh never changes a trial, membership-locked or revoked licence, nor any licence
         // when z() holds; the current status is returned unchanged.
         if (z() || ymv.IsTrial || MembershipLocked || ymv.State == LicenseStateCode.Revoked)
             return ymv;
-        // Every other state is reset to an active licence, built from A(LicenseStateCode.Active,
+        // Every other state is reset to an active licence, built from A(LicenseStateCode.Valid,
         // false, true, 30).
-        ymv = A(A(LicenseStateCode.Active, false, true, 30));
+        ymv = A(A(LicenseStateCode.Valid, false, true, 30));
         return ymv;
     }
 
@@ -339,13 +340,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private DeliveryAutoAcceptDto GetDeliveryAutoAccept()
     {
-        A(Permission.ManagerPanelUse, null, false);
+        A(Permission.ManageSettings, null, false);
         return ymz;
     }
 
     private void EnsureDeliveryPermission()
     {
-        A(Permission.DeliveryManage, null, false);
+        A(Permission.ManageSettings, null, false);
     }
 
     private LoyaltyStatusDto GetLoyaltyStatus()

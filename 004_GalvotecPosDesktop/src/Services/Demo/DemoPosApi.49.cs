@@ -2,17 +2,16 @@ using System.Runtime.InteropServices;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Kds;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Contracts.MultiBranch;
-using Galvotec.Pos.Contracts.Production;
 using Galvotec.Pos.Contracts.Promotions;
-using Galvotec.Pos.Contracts.Reservations;
-using Galvotec.Pos.Contracts.Sales;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using DemoRecipeEntry = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.RecipeState;
+using DemoLine = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
+using DemoMoveLine = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocumentLine;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -31,7 +30,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         [Optional, DefaultParameterValue(false)] bool dailyStockAllowed,
         [Optional, DefaultParameterValue(null)] string? code,
         [Optional, DefaultParameterValue(null)] string? barcode,
-        [Optional, DefaultParameterValue(StockItemKind.Raw)] StockItemKind kind,
+        [Optional, DefaultParameterValue(StockItemKind.RawMaterial)] StockItemKind kind,
         (string display, decimal factor)[] conv, ref SeedRefs refs)
     {
         var it = new DemoLine { Id = Guid.NewGuid(), Name = name, Group = group, Unit = unit,
@@ -127,7 +126,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private StockSetupStateDto DemoReadyState()
     {
-        Deny(Permission.InventoryRead, Permission.InventorySetupRead, Permission.SupplierRead);
+        Deny(Permission.StockView, Permission.StockView, Permission.StockView);
 
         var resale = ynj.Values.Where(i => i.DailyStockAllowed).Select(i => i.Id).ToHashSet();
 
@@ -159,13 +158,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<SupplierBalanceDto> Balances()
     {
-        Deny(Permission.SupplierRead);
+        Deny(Permission.StockView);
         return Bal();
     }
 
     private StockChainVerifyDto DemoStockChainVerify()
     {
-        Deny(Permission.InventoryRead);
+        Deny(Permission.StockView);
         // A null SimulateBrokenChainAt reports an intact chain covering every recorded movement; a
         // value N reports the break at step N with N - 1 steps verified before it.
         var relativeStep = SimulateBrokenChainAt;

@@ -24,7 +24,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         Ok(() =>
         {
-            RequirePermission(Permission.CALLERID_VIEW);
+            RequirePermission(Permission.OrderCreate);
             var filtered = yin
                 .Where(c => !missedOnly || c.Status == IncomingCallStatus.Missed)
                 .OrderByDescending(c => c.ReceivedAt)
@@ -44,7 +44,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         Ok(() =>
         {
-            RequirePermission(Permission.SETTINGS_MANAGE);
+            RequirePermission(Permission.ManageSettings);
             // Retention must be between 1 and 365 days inclusive; anything outside is rejected
             // before the settings are replaced.
             if (settings.RetentionDays is < 1 or > 365)
@@ -60,7 +60,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IncomingCallDto> SendTestCallAsync(TestCallRequest request, CancellationToken ct = default) =>
         Ok(() =>
         {
-            RequirePermission(Permission.CALLERID_VIEW);
+            RequirePermission(Permission.OrderCreate);
             // A blank phone cycles through the sample numbers; the counter only grows, and the
             // modulo keeps the index in range.
             var (phone, line) = string.IsNullOrWhiteSpace(request.Phone)
@@ -91,7 +91,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     /// <inheritdoc />
     public Task DismissIncomingCallAsync(Guid callId, CancellationToken ct = default) =>
-        Ok(() => Set(callId, IncomingCallStatus.Missed, IncomingCallStatus.Pending));
+        Ok(() => Set(callId, IncomingCallStatus.Missed, IncomingCallStatus.Ringing));
 
     /// <inheritdoc />
     public Task MarkIncomingCallCalledBackAsync(Guid callId, CancellationToken ct = default) =>
@@ -170,7 +170,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             PhoneText = matchDigits.Length == 11 ? $"{matchDigits[..4]} {matchDigits.Substring(4, 3)} {matchDigits.Substring(7, 2)} {matchDigits[9..]}" : matchDigits,
             PhoneValid = matchDigits.Length >= 10,
             ReceivedAt = DateTimeOffset.Now,
-            Status = IncomingCallStatus.Pending,
+            Status = IncomingCallStatus.Ringing,
             CustomerId = customer?.Id,
             CustomerName = customer?.Name,
             CustomerNote = customer?.Name == C.Get(999351935) ? C.Get(527377288) : null,
@@ -178,7 +178,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             CustomerAccountBalance = customer is { IsAccountEnabled: true } ? customer.AccountBalance : null,
             Addresses = [..(customer?.Addresses.ToList()) ?? []],
             RecentOrders = recent,
-            Zone = customer == null ? CallZoneStatus.OutsideZone : CallZoneStatus.Covered,
+            Zone = customer == null ? CallZoneStatus.OutOfZone : CallZoneStatus.InZone,
             ZoneAddressId = customer?.Addresses.FirstOrDefault()?.Id,
             IsTest = true,
         };
@@ -208,17 +208,17 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Above the limit the approver must hold settings permission and supply a PIN;
             // otherwise cash-adjust permission is enough.
             var approver = needsApproval
-                ? RequirePermission(Permission.SETTINGS_MANAGE, approvalPin, true)
-                : RequirePermission(Permission.CASHSESSION_ADJUST, approvalPin);
+                ? RequirePermission(Permission.ManageSettings, approvalPin, true)
+                : RequirePermission(Permission.OwnerCash, approvalPin);
             // Permission is checked before the session lookup, so a caller without rights is
             // refused even when no session is open.
             var session = SessionFor(sessionId);
             var current = CurrentUser().DisplayName;
             var movementId = Guid.NewGuid();
             var createdAt = DateTimeOffset.Now;
-            session.Movements.Add(new CashMovementDto(movementId, CashMovementType.CashWithdrawal,
+            session.Movements.Add(new CashMovementDto(movementId, CashMovementType.Out,
                 r.Amount, C.Get(-1714070252) + r.Category + C.Get(-1715594592) + r.ReceivedByName,
-                current, createdAt, CashMovementPurpose.CashWithdrawal, r.ReceivedByName,
+                current, createdAt, CashMovementPurpose.Withdrawal, r.ReceivedByName,
                 approver?.DisplayName, null, null, r.Note));
             // The movement id doubles as the withdrawal id, which is how settlement finds the open
             // withdrawal and links its follow-up movements.
@@ -243,7 +243,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         string? approvalPin, CancellationToken ct = default) =>
         Ok(() =>
         {
-            RequirePermission(Permission.CASHSESSION_ADJUST, approvalPin);
+            RequirePermission(Permission.OwnerCash, approvalPin);
             var w = yir.FirstOrDefault(x => x.Open.Id == movementId && x.Spent is null)
                 ?? throw Fail("OPEN_WITHDRAWAL_NOT_FOUND", C.Get(-1715594458),
                     HttpStatusCode.UnprocessableEntity);
@@ -257,13 +257,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 var session = SessionFor(null);
                 var current = CurrentUser().DisplayName;
                 session.Movements.Add(difference > 0m
-                    ? new CashMovementDto(Guid.NewGuid(), CashMovementType.CashReceipt, difference,
+                    ? new CashMovementDto(Guid.NewGuid(), CashMovementType.In, difference,
                         C.Get(-1714070258) + w.Open.ReceivedByName,
-                        current, DateTimeOffset.Now, CashMovementPurpose.CashWithdrawalSettlement,
+                        current, DateTimeOffset.Now, CashMovementPurpose.WithdrawalReturn,
                         w.Open.ReceivedByName, null, w.Open.Id, null, null)
-                    : new CashMovementDto(Guid.NewGuid(), CashMovementType.CashWithdrawal, -difference,
+                    : new CashMovementDto(Guid.NewGuid(), CashMovementType.Out, -difference,
                         C.Get(-1714070252) + w.Open.Category + C.Get(-1715594592) + w.Open.ReceivedByName,
-                        current, DateTimeOffset.Now, CashMovementPurpose.CashWithdrawal,
+                        current, DateTimeOffset.Now, CashMovementPurpose.Withdrawal,
                         w.Open.ReceivedByName, null, w.Open.Id, null, null));
             }
             // Setting Spent is what marks the withdrawal as settled; the open list and the report
@@ -283,7 +283,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     DateOnly.FromDateTime(w.Open.CreatedAt.LocalDateTime), w.Open.CreatedAt,
                     w.Open.RegisterName, w.Open.EnteredByName,
                     w.Open.ReceivedByName, w.Open.Category, w.Open.Amount, w.Spent, w.Returned,
-                    w.Extra, w.Spent is null ? CashWithdrawalState.Open : CashWithdrawalState.Settled, w.ApprovedBy,
+                    w.Extra, w.Spent is null ? CashWithdrawalState.Open : CashWithdrawalState.Closed, w.ApprovedBy,
                     null, null, null, null))
                 .Where(x => x.BusinessDate >= from && x.BusinessDate <= to
                     && (state is null || x.State == state)
@@ -310,7 +310,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default) =>
         Ok(() =>
         {
-            RequirePermission(Permission.SETTINGS_MANAGE);
+            RequirePermission(Permission.ManageSettings);
             // Zero, negative or missing limits are stored as null, which means withdrawals never
             // need extra approval.
             yit = r.ApprovalLimit is > 0 ? r.ApprovalLimit : null;

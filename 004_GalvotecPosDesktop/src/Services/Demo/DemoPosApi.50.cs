@@ -10,6 +10,11 @@ using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
+using Galvotec.Pos.Desktop.Resources;
+using DemoSeedItem = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoRow;
+using PromotionWindowDto = Galvotec.Pos.Contracts.Promotions.PromotionScheduleDto;
+using DemoSale = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
+using DemoSeedProfile = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoProfile;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -21,7 +26,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private FiscalReconciliationRunDto RunFiscalReconciliation()
     {
         DemoUser user = CurrentUser();
-        RequirePermission(Permission.ReportsFinancial, null, false);
+        RequirePermission(Permission.ViewReports, null, false);
         if (!DemoPavo)
         {
             // With the fiscal option off, the run comes back with an empty id, zero counts and a
@@ -43,7 +48,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             .Where(s => yox.Contains(s.OrderId))
             .Select(s => new FiscalReconciliationItemDto(Guid.NewGuid(), s.OrderId,
                 s.TicketNumber, s.Label, s.ClosedAt, s.Total,
-                FiscalReconciliationClass.RecordMissing, BuildBill(s).Total,
+                FiscalReconciliationClass.MissingInLokmo, BuildBill(s).Total,
                 BuildBill(s).Total, Strings.DemoFiscalItemDetail, Strings.DemoFiscalItemAction,
                 false, null, null, null, null, null))
             .ToList();
@@ -117,7 +122,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// Requires both the admin flag and the multiroom permission on the role; the role lookup
     /// throws if the role id is absent.
     /// </summary>
-    private bool AdminOrUserMulti(DemoUser u) => u.IsAdmin && yrl[u.RoleId].Permissions.Contains(Permission.Multiroom);
+    private bool AdminOrUserMulti(DemoUser u) => u.IsAdmin && yrl[u.RoleId].Permissions.Contains(Permission.ManageSettings);
 
     private LoginUserDto ToLoginUser(DemoUser u) => new(u.Id, u.Name, yrl[u.RoleId].Name);
 
@@ -215,7 +220,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private PurchaseAssistantSettingsDto GetPurchaseAssistantSettings()
     {
-        RequirePermission(Permission.ChangeSettings, null, false, false);
+        RequirePermission(Permission.ManageSettings, null, false, false);
         return BuildAssistantSettings();
     }
 
@@ -228,20 +233,20 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private QrMenuStatusDto GetQrMenuStatus()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         return QrStatus();
     }
 
     private QrMenuStatusDto AcceptQrMenu()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         yqe = DateTimeOffset.Now;
         return QrStatus();
     }
 
     private QrMenuSettingsDto GetQrMenuSettings()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         // HasLogo is derived from the stored logo bytes at read time rather than trusted from the
         // saved settings.
         return yqa with { HasLogo = yqd is not null };
@@ -249,7 +254,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void DeleteQrMenuLogo()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         // Clears the bytes and the stored flag together so a later read of the settings agrees.
         yqd = null;
         yqa = yqa with { HasLogo = false };
@@ -262,7 +267,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<QrMenuProductDto> GetQrMenuProducts()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         return yrg.Values
             .Where(p => p.IsActive)
             .OrderBy(NavOrder).ThenBy(p => p.SortOrder).ThenBy(p => p.Name)
@@ -280,7 +285,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<QrMenuTableQrDto> GetQrMenuTables()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         return yrj.Values
             .Where(t => t.IsActive)
             .OrderBy(TableOrder).ThenBy(t => t.SortOrder).ThenBy(t => t.Name)
@@ -304,7 +309,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<QrTableRequestDto> GetQrTableRequests()
     {
-        RequirePermission(Permission.TakeawayView, null, false);
+        RequirePermission(Permission.OrderCreate, null, false);
         // Open requests are always shown; closed ones only if received within the last two hours.
         DateTimeOffset since = DateTimeOffset.Now.AddHours(-2);
         return yqh
@@ -316,7 +321,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private QrRequestSettingsDto GetQrRequestSettings()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         // The relay counts as active only while the QR menu is enabled and the cloud is online;
         // the poll time is stamped on every read.
         return yqi with
@@ -328,7 +333,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private IReadOnlyList<QrMenuCategoryDto> GetQrMenuCategories()
     {
-        RequirePermission(Permission.ManageQrMenu, null, false);
+        RequirePermission(Permission.ManageMenu, null, false);
         return yrf.Values
             .Where(c => c.IsActive)
             .OrderBy(c => c.SortOrder)

@@ -16,7 +16,7 @@ namespace Galvotec.Pos.Desktop.Services.Demo
         /// Mutable in-memory order line for demo mode, held as public fields rather than a DTO so
         /// the demo api can edit it in place.
         /// </summary>
-        internal sealed class DemoOrderLine
+        internal sealed partial class DemoOrderLine
         {
             public Guid Id;
 
@@ -83,7 +83,7 @@ namespace Galvotec.Pos.Desktop.Services.Demo
         /// Mutable in-memory order. Lines and Payments start as empty lists rather than null, so
         /// callers can add to them at once.
         /// </summary>
-        internal sealed class DemoOrder
+        internal sealed partial class DemoOrder
         {
             public Guid Id;
 
@@ -164,7 +164,7 @@ namespace Galvotec.Pos.Desktop.Services.Demo
         /// <summary>
         /// In-memory cash-drawer session. It starts Open; Movements and Counts start empty.
         /// </summary>
-        internal sealed class DemoCashSession
+        internal sealed partial class DemoCashSession
         {
             public string OpenedBy = baa.gaz.pX();
 

@@ -7,6 +7,7 @@ using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Desktop.Services.Api;
+using elg = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.ReservationState;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -18,7 +19,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             PreOrderScope scope = new PreOrderScope();
             scope.call = this;
-            abcn.A(Permission.SettingsManage, null);
+            abcn.A(Permission.ManageSettings, null);
             scope.r = abcn.yqz.GetValueOrDefault(reservationId) ?? throw A(gaz.aIm(), gaz.Bkh(), HttpStatusCode.NotFound);
             if (scope.r.yxx != ReservationStatus.Pending)
             {
@@ -36,7 +37,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // PIN.
             if (transferredAt.HasValue)
             {
-                abcn.A(Permission.ManagerOverride, approvalPin);
+                abcn.A(Permission.ManageSettings, approvalPin);
             }
 
             // Seat numbers must lie in 1 to the reservation's seat count; a null seat is always
@@ -171,7 +172,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         internal ProductBulkResultDto Run()
         {
-            api.A(Permission.MenuManage, null);
+            api.A(Permission.ManageMenu, null);
             api.Q();
             return api.A(idem, Apply);
         }

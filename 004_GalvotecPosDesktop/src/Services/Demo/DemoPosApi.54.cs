@@ -3,32 +3,19 @@ using System.Text.Json;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.CallerId;
 using Galvotec.Pos.Contracts.Cash;
-using Galvotec.Pos.Contracts.Water;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Accounting;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Reading;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.Sales;
-using Galvotec.Pos.Contracts.Sync;
-using Galvotec.Pos.Contracts.Reports.AuditTrail;
-using Galvotec.Pos.Contracts.Menu.Excel;
 using Galvotec.Pos.Contracts.Backup;
-using Galvotec.Pos.Contracts.System;
-using Galvotec.Pos.Contracts.Purchases;
-using Galvotec.Pos.Contracts.Stock;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Printing;
-using Galvotec.Pos.Desktop.Services.Session;
 using Galvotec.Pos.Desktop.Services.Demo;
+using AuthenticatedUserDto = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoUser;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -38,7 +25,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         LoyaltyCounterTopUpRequest r, string approvalPin, CancellationToken ct = default)
     {
         CounterTopUpCreateCalls++;
-        A(Permission.LoyaltyTopUp);
+        A(Permission.TakePayment);
         B(LicensedModule.Loyalty);
         var attempt = r.AttemptId ?? Guid.NewGuid();
 
@@ -47,7 +34,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var stored = ykg.FirstOrDefault(t => t.AttemptId == attempt);
         // Only Completed or MissingRef outcomes are replayed; a Failed or PendingStart record
         // falls through and is retried under the same AttemptId, reusing its receipt number.
-        if (stored?.Dto is {Status: CounterTopUpStatus.Completed or CounterTopUpStatus.MissingRef} prev)
+        if (stored?.Dto is {Status: CounterTopUpStatus.Completed or CounterTopUpStatus.Failed} prev)
         {
             return prev;
         }
@@ -80,7 +67,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // itself is only compared later, after the QR lookup.
         if (amount > settings.ManagerThreshold || managerPin is not null)
         {
-            approver = A(Permission.LoyaltyTopUpApprove, approvalPin, true);
+            approver = A(Permission.ManageSettings, approvalPin, true);
             if (managerPin is null)
             {
                 throw A("manager_pin_required", "Yüksek tutarda yönetici PIN'i zorunlu.", HttpStatusCode.Forbidden);
@@ -118,7 +105,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 AttemptId = attempt,
                 Dto = new(Guid.NewGuid(), receiptNo, ykq, amount, r.Method, paymentRef,
-                    CounterTopUpStatus.PendingStart, null, null, 0m, 0m, null,
+                    CounterTopUpStatus.Requested, null, null, 0m, 0m, null,
                     i().yyb, null, now, null, null, null, null, 0, false),
             };
             ykg.Add(existing);
@@ -170,7 +157,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // CashRecorded below reflects the method alone.
             if (yhw is { } cash)
             {
-                cash.zal.Add(new(Guid.NewGuid(), CashMovementType.CounterTopUp, amount, "Bakiye yükleme (" + existing.Dto.ReceiptNo + ")", i().yyb, now));
+                cash.zal.Add(new(Guid.NewGuid(), CashMovementType.In, amount, "Bakiye yükleme (" + existing.Dto.ReceiptNo + ")", i().yyb, now));
             }
         }
         existing.Dto = existing.Dto with

@@ -9,6 +9,10 @@ using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using AccountEntry = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.AccountEntryRecord;
+using DeliveryRecord = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoDeliveryState;
+using OrderState = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
+using TableState = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoTable;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -273,7 +277,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             };
             // Only lines still pending go to the kitchen, so lines already sent are not printed
             // again.
-            SendToKitchen(o, o.Lines.Where(l => l.Status == LineStatus.Pending), KitchenTicketKind.Order);
+            SendToKitchen(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.New);
             PushNotification(
                 "",
                 $"{o.OrderNo}",
@@ -285,7 +289,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private DeliveryOrderDto SetDeliveryStatus(Guid id, DeliveryOrderStatus status)
     {
         Action<DeliveryRecord, OrderState>? onCompleted = null;
-        if (status == DeliveryOrderStatus.Completed)
+        if (status == DeliveryOrderStatus.Delivered)
         {
             onCompleted = (_, o) =>
             {

@@ -2,40 +2,39 @@ using System.Net;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Cash;
-using Galvotec.Pos.Contracts.Cms;
-using Galvotec.Pos.Contracts.Commercial;
-using Galvotec.Pos.Contracts.Settlement;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Layout;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Reports;
-using Galvotec.Pos.Contracts.Rooms;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.Services.Sync;
 using Galvotec.Pos.Contracts.Loyalty;
+using eku = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.RecipeState;
+using ekq = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
+using ekt = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocument;
+using ell = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
 public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
   private sealed partial class faa {
     internal LoyaltyChargeResponse Charge() {
-      this.acju.A(Permission.ORDER_WRITE);
-      this.acju.B(LicensedModule.LOYALTY);
-      DemoPosApi.ell order = this.acju.a(this.orderId);
+      this.acju.A(Permission.OrderCreate);
+      this.acju.B(LicensedModule.Loyalty);
+      ell order = this.acju.a(this.orderId);
       Guid attemptId = this.r.AttemptId ?? Guid.NewGuid();
       // A retried attempt id that already reached a non-pending status returns that earlier result
       // unchanged, so a repeated request never charges twice; a still-pending one falls through
       // and is retried.
-      if (this.acju.ynf.TryGetValue(attemptId, out Guid existingTxId) && this.acju.yne[existingTxId] is {Status: not LoyaltyTransactionStatus.PENDING} prior)
+      if (this.acju.ynf.TryGetValue(attemptId, out Guid existingTxId) && this.acju.yne[existingTxId] is {Status: not LoyaltyTransactionStatus.Pending} prior)
         return new LoyaltyChargeResponse(prior, this.acju.c(order));
       this.acju.a(order);
       if (this.acju.yrp.RequireOpenCashSessionForPayment)
         this.acju.b();
-      if (this.acju.yrp.RequireOpenCashSessionForPayment && this.acju.yhw is not {zag: CashSessionStatus.OPEN})
+      if (this.acju.yrp.RequireOpenCashSessionForPayment && this.acju.yhw is not {zag: CashSessionStatus.Open})
         throw DemoPosApi.A("CASH_SESSION_REQUIRED", "Kasa musi byc otwarta przed obsluga platnosci.", HttpStatusCode.UnprocessableEntity);
       decimal balance = this.acju.b(order).Balance;
 
@@ -48,7 +47,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
       if (!this.acju.ynf.TryGetValue(attemptId, out Guid txId)) {
         txId = Guid.NewGuid();
         this.acju.ynf[attemptId] = txId;
-        this.acju.yne[txId] = new LoyaltyTransactionDto(txId, order.A, LoyaltyTransactionKind.CHARGE, LoyaltyTransactionStatus.PENDING, amount, null, null, 0, 0, null, null, null, now, now, 0);
+        this.acju.yne[txId] = new LoyaltyTransactionDto(txId, order.A, LoyaltyTransactionKind.Charge, LoyaltyTransactionStatus.Pending, amount, null, null, 0, 0, null, null, null, now, now, 0);
       }
       // The outage check runs after the pending transaction is stored, so a failed call leaves a
       // pending record under the same attempt id that a retry reuses. Each simulated outage
@@ -69,7 +68,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
       if (this.r.QrToken.Contains("EXPIRED", StringComparison.OrdinalIgnoreCase)) {
         this.acju.yne[txId] = this.acju.yne[txId] with
         {
-          Status = LoyaltyTransactionStatus.REJECTED,
+          Status = LoyaltyTransactionStatus.Rejected,
           ErrorCode = "QR_EXPIRED",
           UpdatedAt = now
         };
@@ -80,7 +79,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
       if (points < amount) {
         this.acju.yne[txId] = this.acju.yne[txId] with
         {
-          Status = LoyaltyTransactionStatus.REJECTED,
+          Status = LoyaltyTransactionStatus.Rejected,
           ErrorCode = "INSUFFICIENT_POINTS",
           UpdatedAt = now
         };
@@ -92,14 +91,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
       if (this.r.QrToken.Contains("NO-RETURN", StringComparison.OrdinalIgnoreCase)) {
         LoyaltyTransactionDto pendingCloud = this.acju.yne[txId] with
         {
-          Status = LoyaltyTransactionStatus.PENDING_CLOUD,
+          Status = LoyaltyTransactionStatus.Pending,
           CloudTransactionId = cloudTransactionId,
           MemberDisplayName = memberName,
           ApprovalExpiresAt = now.AddSeconds(90),
           UpdatedAt = now
         };
         this.acju.yne[txId] = pendingCloud;
-        this.acju.ykk?.A(new LoyaltyTransactionEvent(txId, order.A, LoyaltyTransactionKind.CHARGE, pendingCloud.Status, amount, null, null, now));
+        this.acju.ykk?.A(new LoyaltyTransactionEvent(txId, order.A, LoyaltyTransactionKind.Charge, pendingCloud.Status, amount, null, null, now));
         // The approval task is started without awaiting it; with a zero delay nothing completes
         // the pending charge here.
         if (this.acju.LoyaltyApprovalDelay > TimeSpan.Zero)
@@ -112,7 +111,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
         LoyaltyTransactionDto paidCloud = this.acju.A(txId, memberName, false);
         DemoPosApi.elf job = this.acju.A(
           order,
-          FiscalJobKind.RECEIPT,
+          FiscalJobKind.Payment,
           paidCloud.PaymentId is
           {} paymentId ? order.yzw.FirstOrDefault(p => p.Id == paymentId) : null,
           null);
@@ -129,7 +128,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     public Guid productId;
     public ProductImageUploadRequest r;
     internal ProductDto Upload() {
-      this.owner.A(Permission.PRODUCT_WRITE);
+      this.owner.A(Permission.ManageMenu);
       ProductDto product = this.owner.yrg.GetValueOrDefault(this.productId) ??
           throw DemoPosApi.A("PRODUCT_NOT_FOUND", "Nie znaleziono pozycji.", HttpStatusCode.NotFound);
       byte[] bytes;
@@ -179,7 +178,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     internal RecipeLineDto MapLine(RecipeLineRequest l) {
       ekq? item = this.owner.ynj.GetValueOrDefault(l.StockItemId);
       if (item is null)
-        return new RecipeLineDto(l.StockItemId, "?", l.Quantity, l.Unit, l.ConversionId, "?", l.WastePercent, 0, StockUnit.PIECE, 0);
+        return new RecipeLineDto(l.StockItemId, "?", l.Quantity, l.Unit, l.ConversionId, "?", l.WastePercent, 0, StockUnit.Piece, 0);
       (decimal factor, string unitLabel) = this.owner.A(item, l.Unit, l.ConversionId);
       // Quantity is converted to the item's base unit before waste is added; the cost is that
       // gross quantity times the item's unit cost.
@@ -194,7 +193,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     public DemoPosApi owner;
     public Guid? productId;
     internal IReadOnlyList<RecipeDto> ListRecipes() {
-      this.owner.A(Permission.INVENTORY_READ);
+      this.owner.A(Permission.StockView);
       return this.owner.yno.Values
           .Where(this.acoe)
           .Select<eku, RecipeDto>(this.owner.A)
@@ -216,13 +215,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
     public string? approvalPin;
     internal SupplierPaymentDto Run() => this.owner.A<SupplierPaymentDto>(this.idem, "Udzielono zaliczki dostawcowi.", this.Record);
     internal SupplierPaymentDto Record() {
-      this.owner.A(Permission.PURCHASE_INVOICE_WRITE);
+      this.owner.A(Permission.StockManage);
       if (this.r.Amount <= 0) throw DemoPosApi.A("AMOUNT_INVALID", "Kwota zaliczki musi być dodatnia.", HttpStatusCode.UnprocessableEntity);
       Guid? supplierId = this.r.SupplierId;
       string? supplier = null;
       string? number = null;
       if (this.r.DocumentId is { } docId) {
-        DemoPosApi.ekt document = this.owner.e(docId);
+        ekt document = this.owner.e(docId);
         // The advance may not exceed the invoice gross minus advances already recorded against it;
         // gross 1000 with 600 paid allows at most 400.
         if (this.r.Amount > this.owner.A(document).GrossTotal - this.owner.ynw.Where(p => p.DocumentId == docId).Sum(p => p.Amount)) throw DemoPosApi.A("AMOUNT_INVALID", "Kwota zaliczki przekracza brutto faktury.", HttpStatusCode.UnprocessableEntity);
@@ -236,14 +235,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
 
       Guid paymentId = Guid.NewGuid();
       Guid? cashMovementId = null;
-      if (this.r.Method == SupplierPaymentMethod.CASH) {
+      if (this.r.Method == SupplierPaymentMethod.Cash) {
         if (this.owner.yhw is null) throw DemoPosApi.A("CASH_SESSION_REQUIRED", "Najpierw otwórz kasę.", HttpStatusCode.UnprocessableEntity);
         // Cash advances above a positive limit need DANGER_WRITE approval via PIN; a limit of 0 or
         // none turns the check off.
-        if (this.owner.yit is > 0 and var limit && this.r.Amount > limit) this.owner.A(Permission.DANGER_WRITE, this.approvalPin, true);
+        if (this.owner.yit is > 0 and var limit && this.r.Amount > limit) this.owner.A(Permission.ManageSettings, this.approvalPin, true);
         cashMovementId = Guid.NewGuid();
         // The outgoing cash movement carries the payment id, linking drawer cash to this advance.
-        this.owner.yhw.zal.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.OUT, this.r.Amount, "Zaliczka dostawcy: " + supplier + (number is null ? "" : " " + number), this.owner.i().yyb, DateTimeOffset.Now, CashMovementPurpose.PURCHASE, null, null, paymentId, null, number));
+        this.owner.yhw.zal.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.Out, this.r.Amount, "Zaliczka dostawcy: " + supplier + (number is null ? "" : " " + number), this.owner.i().yyb, DateTimeOffset.Now, CashMovementPurpose.Withdrawal, null, null, paymentId, null, number));
       }
       SupplierPaymentDto payment = new(paymentId, supplierId, supplier, this.r.DocumentId, number, this.r.Amount, this.r.Method, DateTimeOffset.Now, this.owner.i().yyb, cashMovementId, null, null);
       this.owner.ynw.Add(payment);

@@ -3,23 +3,17 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Batches;
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MultiBranch;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Customers;
-using Galvotec.Pos.Contracts.Units;
-using Galvotec.Pos.Contracts.Accounting;
-using Galvotec.Pos.Contracts.Offline;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Admin;
 using Galvotec.Pos.Contracts.Fiscal;
-using Galvotec.Pos.Contracts.Reservations;
-using Galvotec.Pos.Contracts.Restaurant;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Contracts.Floor;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -29,10 +23,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CancellationToken ct = default)
     {
         await Task.CompletedTask;
-        RequirePermission(Permission.PurchasesUpdate);
+        RequirePermission(Permission.StockManage);
         // The pin check runs after the plain permission check; the second call takes the approval
         // pin and the true flag, so a reversal needs both.
-        RequirePermission(Permission.PurchasesUpdate, approvalPin, true);
+        RequirePermission(Permission.StockManage, approvalPin, true);
 
         // Only positive payments are reversible, so a correction, which carries a negative amount,
         // can never be reversed itself.
@@ -54,7 +48,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (_activeCashSession is null)
                 throw Error(ApiMessages.QT(), ApiMessages.BoL(), HttpStatusCode.UnprocessableEntity);
             cashMovementId = Guid.NewGuid();
-            _activeCashSession.Movements.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.Withdrawal,
+            _activeCashSession.Movements.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.Out,
                 original.Amount, $"{ApiMessages.Bon()}{original.SupplierName}{(original.DocumentCode is null ? ApiMessages.pX() : $"{ApiMessages.ux()}{original.DocumentCode}")}",
                 CurrentSession().UserName, DateTimeOffset.Now, null, null, null, null, null, null));
         }
@@ -86,13 +80,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<StockAlertsDto> GetStockAlertsAsync(int days, CancellationToken ct = default)
     {
-        RequirePermission(Permission.ItemsView);
+        RequirePermission(Permission.OrderCreate);
 
         // Active items are listed only if they have a minimum quantity or at least one stock
         // movement, so items never used and without a threshold raise no alert.
         var levels = _stockItems.Values.Where(i => i.IsActive)
             .Select(i => ToStockLevel(i, null))
-            .Where(l => l.Status != StockLevelStatus.Untracked &&
+            .Where(l => l.Status != StockLevelStatus.Ok &&
                         (l.MinQuantity.HasValue || _stockMovements.Any(m => m.StockItemId == l.StockItemId)))
             .OrderByDescending(l => l.Status)
             .ThenBy(l => l.Name)
@@ -198,9 +192,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Payments = closed.SelectMany(o => o.Payments).GroupBy(p => p.Type)
                 .Select(g => new BranchPaymentTotal(g.Key, g.Count(), Money.Round(g.Sum(p => p.Amount)))).ToList(),
             Products = lines.GroupBy(l => l.ProductId).Select(g => new BranchProductSales(ProductName(g.Key), g.Sum(l => l.Quantity), Money.Round(g.Sum(l => l.LineTotal)))).OrderByDescending(s => s.Revenue).ToList(),
-            Stock = new BranchStockSummary { SalesCost = SumCost(StockMovementType.SaleConsumption),
-                CompCost = SumCost(StockMovementType.CompConsumption), WasteCost = SumCost(StockMovementType.WasteLoss, StockMovementType.ExpiredLoss),
-                PurchasesNet = -SumCost(StockMovementType.ReceiptIn), CountAdjustmentValue = -SumCost(StockMovementType.CountAdjustment),
+            Stock = new BranchStockSummary { SalesCost = SumCost(StockMovementType.Sale),
+                CompCost = SumCost(StockMovementType.Comp), WasteCost = SumCost(StockMovementType.Waste, StockMovementType.Waste),
+                PurchasesNet = -SumCost(StockMovementType.Purchase), CountAdjustmentValue = -SumCost(StockMovementType.CountAdjustment),
                 ClosingStockValue = Money.Round(_stockItems.Values.Sum(i => OnHandQuantity(i.Id, null) * i.UnitCost)) },
             OutgoingTransfers = _stockDocuments.Values.Where(d => d.IsTransferOut && d.IsPosted && DateOnly.FromDateTime(d.PostedAt.Date) == date)
                 .Select(d => ToTransferSummary(d)).ToList()

@@ -1,26 +1,15 @@
 using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Auth;
-using Galvotec.Pos.Contracts.BranchSettings;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Contracts.Local;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.RecipeConversions;
-using Galvotec.Pos.Contracts.Kitchen;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Contracts.Sales;
-using Galvotec.Pos.Contracts.Sales.Analysis;
-using Galvotec.Pos.Contracts.Procurement;
 using Galvotec.Pos.Contracts.Purchasing;
-using Galvotec.Pos.Contracts.Setup;
-using Galvotec.Pos.Contracts.StockMovements;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Api.Responses;
-using Galvotec.Pos.Desktop.Services.Session;
+using ekq = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -46,7 +35,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             .ToList();
         // The critical, warning and unknown counts are taken from the same classified list, so
         // their sum never exceeds the total row count.
-        return new StockCoverReportDto(today, list.Count, list.Count((StockCoverRowDto r) => r.State == StockCoverState.Critical), list.Count((StockCoverRowDto r) => r.State == StockCoverState.Warning), list.Count((StockCoverRowDto r) => r.State == StockCoverState.Unknown), list);
+        return new StockCoverReportDto(today, list.Count, list.Count((StockCoverRowDto r) => r.State == StockCoverState.Urgent), list.Count((StockCoverRowDto r) => r.State == StockCoverState.Soon), list.Count((StockCoverRowDto r) => r.State == StockCoverState.NoData), list);
     }
 
     private IEnumerable<PromotionDefinitionDto> CreateDemoPromotions()
@@ -60,7 +49,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Name = baa.gaz.BqI(),
                 ReceiptLabel = baa.gaz.Bqi(),
                 Template = PromotionTemplate.HappyHour,
-                Kind = PromotionKind.PercentDiscount,
+                Kind = PromotionKind.ItemDiscount,
                 Target = new PromotionTargetDto
                 {
                     CategoryIds = new List<Guid>(1) { happyHourCategoryId }
@@ -97,7 +86,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 Name = baa.gaz.BqJ(),
                 ReceiptLabel = baa.gaz.Bqj(),
-                Template = PromotionTemplate.Combo,
+                Template = PromotionTemplate.Bundle,
                 Kind = PromotionKind.Bundle,
                 IsActive = false,
                 Components = new List<BundleComponentDto>(2)
@@ -119,7 +108,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         Label = baa.gaz.Bqk()
                     }
                 },
-                RewardKind = PromotionRewardKind.PercentOff,
+                RewardKind = PromotionRewardKind.Percent,
                 RewardValue = 10m
             };
         }
@@ -150,8 +139,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 Name = baa.gaz.BqM(),
                 ReceiptLabel = baa.gaz.Bqm(),
-                Template = PromotionTemplate.FreeGift,
-                Kind = PromotionKind.FreeGift,
+                Template = PromotionTemplate.Gift,
+                Kind = PromotionKind.FreeQuantity,
                 IsActive = false,
                 Target = new PromotionTargetDto
                 {
@@ -167,8 +156,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             Name = baa.gaz.BqN(),
             ReceiptLabel = baa.gaz.to(),
-            Template = PromotionTemplate.ThresholdDiscount,
-            Kind = PromotionKind.ThresholdDiscount,
+            Template = PromotionTemplate.BasketThreshold,
+            Kind = PromotionKind.BasketDiscount,
             Tiers = new List<BasketTierDto>(2)
             {
                 new BasketTierDto

@@ -69,14 +69,14 @@ internal static class PromotionTemplateCatalog
         _templateKeys = new string[] { "template.qr", "template.cheapest-half", "template.points-per", "template.staff-meal", "template.servers-choice", "template.stamp-card", "template.card-reload" };
         _templates =
         [
-            Create(PromotionTemplate.HappyHour, PromotionKind.PercentOff, "promo.template.happy-hour.name", "promo.template.happy-hour.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.HappyHour, PromotionKind.ItemDiscount, "promo.template.happy-hour.name", "promo.template.happy-hour.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.happy-hour.name",
                 Target = new PromotionTargetDto(),
                 RewardValue = 20m,
                 Schedule = new PromotionScheduleDto { TimeWindows = [new PromotionTimeWindowDto { Start = new TimeOnly(15, 0), End = new TimeOnly(18, 0) }] },
             }),
-            Create(PromotionTemplate.HalfPriceHalal, PromotionKind.PercentOff, "promo.template.half-price.name", "promo.template.half-price.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.NthItem, PromotionKind.ItemDiscount, "promo.template.half-price.name", "promo.template.half-price.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.half-price.name",
                 Target = new PromotionTargetDto(),
@@ -89,39 +89,39 @@ internal static class PromotionTemplateCatalog
                 RewardValue = 250m,
                 Components = [new BundleComponentDto { Label = "promo.template.step.burger-lunch" }, new BundleComponentDto { Label = "promo.template.step.drink" }],
             }),
-            Create(PromotionTemplate.BuyXGetY, PromotionKind.BuyXGetY, "promo.template.buy-x-y.name", "promo.template.buy-x-y.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.BuyXPayY, PromotionKind.BuyXGetY, "promo.template.buy-x-y.name", "promo.template.buy-x-y.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.buy-x-y.name",
                 Target = new PromotionTargetDto(),
                 BuyQuantity = 3,
                 PayQuantity = 2,
             }),
-            Create(PromotionTemplate.BuyXGetFreeY, PromotionKind.BuyXGetFreeY, "promo.template.buy-x-free-y.name", "promo.template.buy-x-free-y.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.BuyXPayY, PromotionKind.BuyXPayY, "promo.template.buy-x-free-y.name", "promo.template.buy-x-free-y.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.buy-x-free-y.name",
                 Target = new PromotionTargetDto(),
                 BuyQuantity = 2,
                 GiftSelection = GiftSelection.Owner,
             }),
-            Create(PromotionTemplate.NthItem, PromotionKind.NthItem, "promo.template.nth-item.name", "promo.template.nth-item.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.NthItem, PromotionKind.NthItemDiscount, "promo.template.nth-item.name", "promo.template.nth-item.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.nth-item.name",
                 Target = new PromotionTargetDto(),
                 NthItem = 2,
                 RewardValue = 50m,
             }),
-            Create(PromotionTemplate.BasketTier, PromotionKind.BasketTiers, "promo.template.basket-tier.name", "promo.template.basket-tier.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.LadderDiscount, PromotionKind.BasketDiscount, "promo.template.basket-tier.name", "promo.template.basket-tier.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.basket-tier.name",
                 Tiers = [new BasketTierDto { Threshold = 500m, Value = 5m }],
             }),
-            Create(PromotionTemplate.CouponBasket, PromotionKind.BasketTiers, "promo.template.coupon-basket.name", "promo.template.coupon-basket.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.Coupon, PromotionKind.BasketDiscount, "promo.template.coupon-basket.name", "promo.template.coupon-basket.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.coupon-basket.name",
                 RequiresCoupon = true,
                 Tiers = [new BasketTierDto { Threshold = 0m, Kind = PromotionRewardKind.Amount, Value = 50m }],
             }),
-            Create(PromotionTemplate.ServersChoice, PromotionKind.PercentOff, "promo.template.servers-choice.name", "promo.template.servers-choice.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.StaffDiscount, PromotionKind.ItemDiscount, "promo.template.servers-choice.name", "promo.template.servers-choice.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.servers-choice.name",
                 RequiresStaff = true,
@@ -129,14 +129,14 @@ internal static class PromotionTemplateCatalog
                 StaffDailyLimitAmount = staffDailyLimit,
                 Target = new PromotionTargetDto { AllProducts = true },
             }),
-            Create(PromotionTemplate.LoyaltyMember, PromotionKind.PercentOff, "promo.template.loyalty-member.name", "promo.template.loyalty-member.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.MemberDiscount, PromotionKind.ItemDiscount, "promo.template.loyalty-member.name", "promo.template.loyalty-member.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.loyalty-member.name",
                 RequiresLoyaltyMember = true,
                 RewardValue = 15m,
                 Target = new PromotionTargetDto(),
             }),
-            Create(PromotionTemplate.FirstOrderDelivery, PromotionKind.BasketTiers, "promo.template.first-order-delivery.name", "promo.template.first-order-delivery.summary", "manual_price", new PromotionDefinitionDto
+            Create(PromotionTemplate.CustomerDiscount, PromotionKind.BasketDiscount, "promo.template.first-order-delivery.name", "promo.template.first-order-delivery.summary", "manual_price", new PromotionDefinitionDto
             {
                 Name = "promo.template.first-order-delivery.name",
                 RequiresCustomer = true,

@@ -10,17 +10,11 @@ using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MenuBoard;
-using Galvotec.Pos.Contracts.Newsletter;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
-using Galvotec.Pos.Contracts.Permissions;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
-using Galvotec.Pos.Contracts.Store;
-using Galvotec.Pos.Contracts.Staff;
-using Galvotec.Pos.Contracts.Support;
-using Galvotec.Pos.Contracts.Updates;
+using elm = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoCashSession;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -46,7 +40,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Guid id = Guid.NewGuid();
             DateTimeOffset now = DateTimeOffset.Now;
             string user = i().yyb;
-            s.zal.Add(new CashMovementDto(id, CashMovementType.OutFlow, r.Amount, "OWNER_DRAW_METHOD",
+            s.zal.Add(new CashMovementDto(id, CashMovementType.Out, r.Amount, "OWNER_DRAW_METHOD",
                 user, now, CashMovementPurpose.OwnerDraw,
                 null, p, null, hesap.Name, r.Note));
             // The business date comes from local time, so a draw near midnight is filed under the
@@ -64,7 +58,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (idx < 0)
         {
             yiv.Add(new OwnerAccountDto(Guid.NewGuid(), DemoCashConstants.ShopOwnerAccountName,
-                OwnerAccountKind.Shop, true));
+                OwnerAccountKind.Cash, true));
             return yiv[^1];
         }
         // A deactivated shop account is turned back on, so a default draw never fails for being
@@ -87,7 +81,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             string user = i().yyb;
             // The reversal inflow goes to the session resolved from null, not to the session that
             // took the draw. It points back to the draw through d.Id.
-            A((Guid?)null).zal.Add(new CashMovementDto(Guid.NewGuid(), CashMovementType.InFlow, d.Amount,
+            A((Guid?)null).zal.Add(new CashMovementDto(Guid.NewGuid(), CashMovementType.In, d.Amount,
                 "OWNER_DRAW_REVERSAL_METHOD",
                 user, now, CashMovementPurpose.OwnerDrawReversal, null, p,
                 d.Id, d.AccountName, null));
@@ -129,7 +123,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CashRegisterRequest r, CancellationToken ct = default)
         => A(() =>
         {
-            A(Permission.Cash, null, false);
+            A(Permission.OpenShift, null, false);
             // Names are compared with ordinal case. On an update, the record being edited is
             // excluded, so saving it unchanged is allowed.
             if (yiu.Any(x => x.Name == r.Name && (id is null || x.Id != id)))
@@ -156,7 +150,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         OwnerAccountRequest r, CancellationToken ct = default)
         => A(() =>
         {
-            if (!yrl[i().yyc].yyi.Contains(Permission.OwnerDraw))
+            if (!yrl[i().yyc].yyi.Contains(Permission.OwnerCash))
             {
                 throw A("Bu işlem için yetkiniz yok.", "Ortak çekimi yetkisi gerekli.",
                     HttpStatusCode.Forbidden);
@@ -177,17 +171,17 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // The permission check applies to the current user. The PIN then names the approver, whose
         // name is recorded on the movement.
-        if (!yrl[i().yyc].yyi.Contains(Permission.OwnerDraw))
+        if (!yrl[i().yyc].yyi.Contains(Permission.OwnerCash))
         {
             throw A("Bu işlem için yetkiniz yok.", "Ortak çekimi yetkisi gerekli.",
                 HttpStatusCode.Forbidden);
         }
-        approverName = A(Permission.OwnerDraw, pin, true).yyb;
+        approverName = A(Permission.OwnerCash, pin, true).yyb;
     }
 
     private bool _cloudUpload
     {
-        get => HasModule(LicensedModule.CloudUpload);
+        get => HasModule(LicensedModule.CloudBackup);
     }
 
     public int RecoveryKitsSent
@@ -207,7 +201,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // An explicit saved mode always wins. Otherwise a trial licence defaults to Simulated and
         // a full licence to Device.
         FiscalMode mode = yiw ?? (ymv.IsTrial
-            ? FiscalMode.Simulated
+            ? FiscalMode.Training
             : FiscalMode.Device);
         return new FiscalSettingsDto(mode, yix,
             yiy, yjb, 115200, yiz, yja,
@@ -238,7 +232,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             return s with
             {
-                Health = FiscalHealthStatus.ConfiguredUnreachable,
+                Health = FiscalHealthStatus.Unavailable,
                 Description = "Yapılandırılmış ÖKC'ye ulaşılamıyor (demo: KFDemo0000001)",
                 ConnectionState = ConnectionStates.PersistentFailure,
             };
@@ -264,7 +258,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         string? approvalPin, CancellationToken ct = default)
         => A(() =>
         {
-            A(Permission.Cash, approvalPin, true);
+            A(Permission.OpenShift, approvalPin, true);
             // NoDevice mode needs an explicit acknowledgement, because the message warns that this
             // mode produces no closing document.
             if (r.Mode == FiscalMode.NoDevice && !r.AcknowledgeNoDeviceWarning)
@@ -290,13 +284,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
                 // A network link needs a host, and serial or USB CDC links need a port name. Other
                 // combinations are not checked.
-                if (r.Link == FiscalLink.Network && string.IsNullOrWhiteSpace(r.Host))
+                if (r.Link == FiscalLink.Tcp && string.IsNullOrWhiteSpace(r.Host))
                 {
                     throw A(FiscalSettingsErrorTitle, "Host boş bırakılamaz",
                         HttpStatusCode.BadRequest);
                 }
 
-                if (r.Link is FiscalLink.Serial or FiscalLink.UsbCdc
+                if (r.Link is FiscalLink.Serial or FiscalLink.UsbCom
                     && string.IsNullOrWhiteSpace(r.PortName))
                 {
                     throw A(FiscalSettingsErrorTitle, "Seri/USB hattı için port gerekli",
@@ -362,14 +356,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => A(() => FiscalScenario switch
         {
             DemoFiscalScenario.Success => new FiscalTestResultDto(true,
-                Wrap(new FiscalStatusDto(FiscalHealthStatus.Ready, FiscalMode.Device,
+                Wrap(new FiscalStatusDto(FiscalHealthStatus.Healthy, FiscalMode.Device,
                     FiscalDeviceModel, "Bağlantı sağlandı (demo)"))),
             DemoFiscalScenario.Failure => new FiscalTestResultDto(false,
-                Wrap(new FiscalStatusDto(FiscalHealthStatus.ConfiguredUnreachable,
+                Wrap(new FiscalStatusDto(FiscalHealthStatus.Unavailable,
                     FiscalMode.Device, FiscalDeviceModel,
                     "Cihaz yanıt vermiyor (demo: bağlantı reddedildi)"))),
             _ => new FiscalTestResultDto(false,
-                new FiscalStatusDto(FiscalHealthStatus.ConfiguredUnreachable,
+                new FiscalStatusDto(FiscalHealthStatus.Unavailable,
                     FiscalMode.Device, "—", "Cihaz yanıt vermiyor (demo)")),
         });
 

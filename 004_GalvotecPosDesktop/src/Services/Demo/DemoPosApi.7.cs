@@ -7,6 +7,7 @@ using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Desktop.Services.Api;
+using CounterTopUpEntry = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.ekn;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -52,7 +53,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     (LocalizationService.Tr("Common_Credential_ApiSecret"), LocalizationService.Tr("Common_Credential_ApiSecret_Label"), true),
                     (LocalizationService.Tr("Common_Credential_SupplierId"), LocalizationService.Tr("Common_Credential_SupplierId_Label"), true)
                 }),
-            (DeliveryChannel.YemeksepetiMarket, LocalizationService.Tr("Delivery_YemeksepetiMarket"),
+            (DeliveryChannel.Yemeksepeti, LocalizationService.Tr("Delivery_YemeksepetiMarket"),
                 ready: false, LocalizationService.Tr("Delivery_YemeksepetiMarket_Desc"),
                 helperKey: LocalizationService.Tr("Common_Helper_DeveloperKeySoon"),
                 helperImport: LocalizationService.Tr("Common_Helper_DeveloperKeySoon"),
@@ -98,7 +99,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.Connections.DeliveryConnectionDto> SaveDeliveryConnectionAsync(Galvotec.Pos.Contracts.Connections.UpdateDeliveryConnectionRequest r, string approvalPin, CancellationToken ct = default) =>
         H(() =>
         {
-            RequireApproval(Permission.Settings, approvalPin, true);
+            RequireApproval(Permission.ManageSettings, approvalPin, true);
             yjf = r.Enabled;
             // A blank device id keeps the previous value instead of clearing it.
             yjg = string.IsNullOrWhiteSpace(r.DeviceId) ? yjg : r.DeviceId.Trim();
@@ -111,7 +112,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.Connections.DeliveryConnectionDto> SaveDeliveryChannelAsync(DeliveryChannel channel, Galvotec.Pos.Contracts.Connections.SaveDeliveryChannelRequest r, string approvalPin, CancellationToken ct = default) =>
         H(() =>
         {
-            RequireApproval(Permission.Settings, approvalPin, true);
+            RequireApproval(Permission.ManageSettings, approvalPin, true);
             // The approval PIN is checked before the license, so an unlicensed save with a wrong
             // PIN fails on the PIN.
             if (!Has(LicensedModule.Delivery)) throw ServerError(LocalizationService.Tr("Common_Error_AccessDeniedTitle"), LocalizationService.Tr("License_DeliveryLocked"), HttpStatusCode.Forbidden);
@@ -153,7 +154,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.Connections.LoyaltyConnectionDto> SaveLoyaltyConnectionAsync(Galvotec.Pos.Contracts.Connections.UpdateLoyaltyConnectionRequest r, string approvalPin, CancellationToken ct = default) =>
         H(() =>
         {
-            RequireApproval(Permission.Settings, approvalPin, true);
+            RequireApproval(Permission.ManageSettings, approvalPin, true);
             var key = r.ApiKey?.Trim();
             // A blank or missing key skips the prefix check, so the enabled flag can be saved
             // without supplying a key.
@@ -209,7 +210,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.Connections.CloudBackupStatusDto> SetCloudBackupAsync(Galvotec.Pos.Contracts.Connections.UpdateCloudBackupRequest r, CancellationToken ct = default) =>
         H(() =>
         {
-            RequireApproval(Permission.Settings, null, false);
+            RequireApproval(Permission.ManageSettings, null, false);
             var dto = CurrentCloudBackup();
             // No upload state is changed here; turning uploads off only swaps the message on the
             // current status.
@@ -228,7 +229,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<RestoreBackupResultDto> RestoreFromCloudAsync(Galvotec.Pos.Contracts.Connections.RestoreFromCloudRequest r, string approvalPin, CancellationToken ct = default) =>
         H(() =>
         {
-            RequireApproval(Permission.Settings, approvalPin, true);
+            RequireApproval(Permission.ManageSettings, approvalPin, true);
             if (!r.Confirm) throw ServerError(LocalizationService.Tr("Common_Error_ValidationTitle"), LocalizationService.Tr("Restore_Error_NotConfirmed"), HttpStatusCode.BadRequest);
             return new RestoreBackupResultDto(LocalizationService.Tr("Restore_Result_RestartTitle"),
                 $"Yedek {DateTime.Now:yyyy-MM-dd HH:mm} kaydedildi. Geri yükleme sonraki başlatmada uygulanacak.", DateTimeOffset.Now,
@@ -240,7 +241,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.Connections.RecoveryEmailStartResultDto> StartRecoveryEmailAsync(
         Galvotec.Pos.Contracts.Connections.RecoveryEmailStartDto r, CancellationToken ct = default) => H(() =>
         {
-            RequireApproval(Permission.Settings, null, false);
+            RequireApproval(Permission.ManageSettings, null, false);
             if (!Galvotec.Pos.Licensing.Protocol.RecoveryKitContent.IsValidEmail(r.Email))
                 throw ServerError(LocalizationService.Tr("Common_Error_ValidationTitle"), LocalizationService.Tr("Recovery_Demo_InvalidEmail"), HttpStatusCode.BadRequest);
             // The address is stored normalized and verification resets to false, so changing the
@@ -256,7 +257,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<Galvotec.Pos.Contracts.Connections.RecoveryStatusDto> VerifyRecoveryEmailAsync(
         Galvotec.Pos.Contracts.Connections.RecoveryEmailVerifyDto r, CancellationToken ct = default) => H(() =>
         {
-            RequireApproval(Permission.Settings, null, false);
+            RequireApproval(Permission.ManageSettings, null, false);
             // Verification needs both the demo code and the same normalized address given at
             // start; a different address with the right code fails with 422.
             if (r.Code != Galvotec.Pos.Licensing.Protocol.CloudBackupContract.DemoEmailCode
@@ -270,7 +271,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<RecoveryKitEmailResultDto> EmailRecoveryKitAsync(RecoveryKitRequest r, string approvalPin,
         CancellationToken ct = default) => H(() =>
         {
-            RequireApproval(Permission.Settings, approvalPin, true);
+            RequireApproval(Permission.ManageSettings, approvalPin, true);
             // The passphrase check runs before the verified-email check, so a wrong passphrase is
             // reported as such even when the e-mail is also unverified.
             if (r.Passphrase != DemoPassphraseOrDefault)
@@ -293,7 +294,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<RecoveryKitDocumentDto> RevealRecoveryKitAsync(RecoveryKitRequest r, string approvalPin,
         CancellationToken ct = default) => H(() =>
         {
-            RequireApproval(Permission.Settings, approvalPin, true);
+            RequireApproval(Permission.ManageSettings, approvalPin, true);
             if (r.Passphrase != DemoPassphraseOrDefault)
                 throw ServerError(LocalizationService.Tr("Granular_Error_InvalidPassphrase"), LocalizationService.Tr("Cash_Granular_PassphraseInvalid"), HttpStatusCode.UnprocessableEntity);
             // Revealing the kit updates the passphrase timestamp yjp, which resets the one-year
@@ -351,7 +352,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CounterTopUpCreateCalls++;
         LastCounterTopUpApprovalPin = approvalPin;
         LastCounterTopUpManagerPin = r.ManagerPin;
-        RequireApproval(Permission.Settings, approvalPin, true);
+        RequireApproval(Permission.ManageSettings, approvalPin, true);
         // Cloud mismatch is checked before cloud-disabled, so when both flags are set the caller
         // sees 409, not 403.
         if (CounterTopUpCloudMismatch) throw ServerError(BackupR.GalriFenAlert, BackupR.CtpCloudMismatch,

@@ -18,7 +18,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IReadOnlyList<LoyaltyCounterTopUpDto>> ListLoyaltyCounterTopUpsAsync(DateOnly? date, CancellationToken ct = default) =>
         Run<IReadOnlyList<LoyaltyCounterTopUpDto>>(() =>
         {
-            Require(Permission.LoyaltyTopUp, null, false);
+            Require(Permission.TakePayment, null, false);
             RequireModule(LicensedModule.Loyalty);
             // Without a date, the current business day held in the demo state is used.
             var day = date ?? ykq;
@@ -31,7 +31,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<LoyaltyCounterTopUpDto> VoidLoyaltyCounterTopUpAsync(Guid id, LoyaltyCounterTopUpVoidRequest r, string approvalPin, CancellationToken ct = default) =>
         Run(() =>
         {
-            var approver = Require(Permission.LoyaltyTopUpVoid, approvalPin, true);
+            var approver = Require(Permission.RefundPayment, approvalPin, true);
             RequireModule(LicensedModule.Loyalty);
             var topUp = ykg.FirstOrDefault(t => t.Dto.Id == id)
                 ?? throw Api(baa.gaz.aIm(), baa.gaz.BmK(), HttpStatusCode.NotFound);
@@ -85,7 +85,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<LoyaltyCounterTopUpDto> ReprintLoyaltyCounterTopUpAsync(Guid id, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.LoyaltyTopUp, null, false);
+            Require(Permission.TakePayment, null, false);
             var topUp = ykg.FirstOrDefault(t => t.Dto.Id == id)
                 ?? throw Api(baa.gaz.aIm(), baa.gaz.BmK(), HttpStatusCode.NotFound);
             if (topUp.Dto.Status is not (CounterTopUpStatus.Completed or CounterTopUpStatus.Voided))
@@ -97,16 +97,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<LoyaltyCounterTopUpDto> AbandonLoyaltyCounterTopUpAsync(Guid id, AbandonCounterTopUpRequest r, string approvalPin, CancellationToken ct = default) =>
         Run(() =>
         {
-            Require(Permission.LoyaltyTopUpVoid, approvalPin, true);
+            Require(Permission.RefundPayment, approvalPin, true);
             var topUp = ykg.FirstOrDefault(t => t.Dto.Id == id);
             if (topUp is null)
                 throw Api(baa.gaz.aIm(), baa.gaz.BmK(), HttpStatusCode.NotFound);
             // Only pending top-ups can be abandoned; completed ones go through void instead.
-            if (topUp.Dto.Status != CounterTopUpStatus.Pending)
+            if (topUp.Dto.Status != CounterTopUpStatus.Requested)
                 throw Api(baa.gaz.ZT(), baa.gaz.BmN(), HttpStatusCode.Conflict);
             if (string.IsNullOrWhiteSpace(r.Reason) || r.Reason.Trim().Length < 5)
                 throw Api(baa.gaz.BLC(), baa.gaz.BmL(), HttpStatusCode.UnprocessableEntity);
-            topUp.Dto = topUp.Dto with { Status = CounterTopUpStatus.Abandoned, ErrorCode = baa.gaz.Bmn() };
+            topUp.Dto = topUp.Dto with { Status = CounterTopUpStatus.Failed, ErrorCode = baa.gaz.Bmn() };
             return topUp.Dto;
         });
 
@@ -124,7 +124,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var voidCard = SumByMethod(voided, CounterTopUpMethod.Card);
 
         return new CounterTopUpSummaryDto(settled.Count, cash, card, voided.Count, voidCash, voidCard,
-            cash - voidCash, card - voidCard, all.Count(t => t.Status == CounterTopUpStatus.Pending));
+            cash - voidCash, card - voidCard, all.Count(t => t.Status == CounterTopUpStatus.Requested));
     }
 
     CounterTopUpSummaryDto? CounterTopUpSummaryOrNull(DateOnly day)

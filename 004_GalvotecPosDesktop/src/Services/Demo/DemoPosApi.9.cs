@@ -9,9 +9,7 @@ using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Notifications;
 using Galvotec.Pos.Contracts.Orders;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Payments;
 
 using Galvotec.Pos.Contracts.CustomerDisplay;
 using Galvotec.Pos.Contracts.Delivery;
@@ -19,9 +17,6 @@ using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Contracts.Promotions;
-using Galvotec.Pos.Contracts.Stations;
-using Galvotec.Pos.Contracts.Staff;
-using Galvotec.Pos.Contracts.EOD;
 
 /// <summary>
 /// <see cref="IPosApi"/>'nin geliştirme modu implementasyonu — "demo/offline mod".

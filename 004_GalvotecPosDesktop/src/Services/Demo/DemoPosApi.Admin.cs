@@ -4,13 +4,14 @@ using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.Services.Setup;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Audit;
 using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Connections;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Pairing;
+using OrderRow = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
+using DeviceKind = Galvotec.Pos.Contracts.DeviceKind;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -27,7 +28,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var row = Need(orderId);
             // This order is rejected before any stamping or voiding, so nothing on the row changes
             // when the fiscal record is uncertain.
-            if (row.Status == OrderStatus.FiscalProvisionFailed)
+            if (row.Status == OrderStatus.Open)
                 throw Http("Fiscal kayıt belirsiz — iptal edilemez", "FISCAL_INCOMPLETE",
                     HttpStatusCode.UnprocessableEntity);
             Stamp(row);
@@ -45,7 +46,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         "REFUND_APPROVAL_REQUIRED", HttpStatusCode.UnprocessableEntity);
                 // Voiding payments always requires VoidPayment approval, even though every payment
                 // reaching this point lacks a receipt.
-                Require(Permission.VoidPayment, approvalPin, true);
+                Require(Permission.RefundPayment, approvalPin, true);
                 // Records are replaced with copies through `with`, so the list slot is overwritten
                 // instead of the payment being mutated.
                 for (var i = 0; i < row.Payments.Count; i++)
@@ -56,15 +57,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
             // This relies on the enum order of LineStatus. Only lines from Sent through Ready
             // count as consumed and make VoidLine approval mandatory.
-            var anyConsumed = row.Lines.Any(l => l.Status is >= LineStatus.Sent and <= LineStatus.Ready);
-            Require(Permission.VoidLine, approvalPin, anyConsumed);
+            var anyConsumed = row.Lines.Any(l => l.Status is >= LineStatus.SentToKitchen and <= LineStatus.Ready);
+            Require(Permission.OrderVoid, approvalPin, anyConsumed);
             var me = Me();
-            foreach (var l in row.Lines.Where(l => l.Status != LineStatus.Cancelled))
+            foreach (var l in row.Lines.Where(l => l.Status != LineStatus.Voided))
             {
                 // This must be read before Status is overwritten below. Any line that has left
                 // Open, not only the consumed range, is marked as having its consumption reversed.
-                l.ConsumptionReversed = l.Status != LineStatus.Open;
-                l.Status = LineStatus.Cancelled;
+                l.ConsumptionReversed = l.Status != LineStatus.Added;
+                l.Status = LineStatus.Voided;
                 l.VoidReason = r.Reason;
                 l.ApprovedUserId = me.Id;
                 l.VoidedAt = DateTimeOffset.Now;
@@ -122,13 +123,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         CustomerRequest r, CancellationToken ct = default)
         => Op(() =>
         {
-            Require(Permission.TakeOrder, null, false);
+            Require(Permission.OrderCreate, null, false);
             if (string.IsNullOrWhiteSpace(r.Name))
                 throw Http("Ad/başlık zorunlu", "VALIDATION_FAILED",
                     HttpStatusCode.BadRequest);
             // Cari açmak/limit koymak ayrıca cari yönetimi yetkisi ister.
             if ((r.IsAccountEnabled || r.CreditLimit is not null)
-                && !yrl[Me().UserId].Permissions.Contains(Permission.ManageAccounts))
+                && !yrl[Me().UserId].Permissions.Contains(Permission.ManageCustomers))
                 throw Http("Cari hesap açma/limit yetkiniz yok", "FORBIDDEN",
                     HttpStatusCode.Forbidden);
             // A new customer always starts active, with a zero balance and no addresses, whatever
@@ -166,7 +167,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Guid customerId, CustomerRequest r, CancellationToken ct = default)
         => Op(() =>
         {
-            Require(Permission.ManageAccounts, null, false);
+            Require(Permission.ManageCustomers, null, false);
             var cur = yrn.GetValueOrDefault(customerId)
                 ?? throw Http("Kayıt bulunamadı", "KEY_NOT_FOUND", HttpStatusCode.NotFound);
             if (string.IsNullOrWhiteSpace(r.Name))
@@ -188,7 +189,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Guid customerId, CustomerAddressRequest r, CancellationToken ct = default)
         => Op(() =>
         {
-            Require(Permission.TakeOrder, null, false);
+            Require(Permission.OrderCreate, null, false);
             var cur = yrn.GetValueOrDefault(customerId)
                 ?? throw Http("Kayıt bulunamadı", "KEY_NOT_FOUND", HttpStatusCode.NotFound);
             var addr = new CustomerAddressDto(Guid.NewGuid(), r.Title, r.AddressLine,
@@ -224,9 +225,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<PairingCodeDto> CreatePairingCodeAsync(
         DeviceKind? kind = null, string? station = null, CancellationToken ct = default)
     {
-        // The station is kept only for ItemDisplay devices. For every other kind, a blank or given
+        // The station is kept only for KitchenDisplay devices. For every other kind, a blank or given
         // station becomes null.
-        station = kind == DeviceKind.ItemDisplay && !string.IsNullOrWhiteSpace(station)
+        station = kind == DeviceKind.KitchenDisplay && !string.IsNullOrWhiteSpace(station)
             ? station!.Trim() : null;
         LastPairingRequest = (kind, station);
         var url = new[] { DemoPavoConnectionService.Target };
@@ -238,7 +239,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Garson and unspecified kinds share one setup code variant. All other kinds get the other
         // variant.
         var setup = GarsonSetupCode.Encode(10,
-            kind is null or DeviceKind.Garson ? (ushort)0x4B1D : (ushort)0x4B1C,
+            kind is null or DeviceKind.WaiterHandheld ? (ushort)0x4B1D : (ushort)0x4B1C,
             DemoPavoConnectionService.DeviceId);
         // The manual code expires after 10 minutes. The setup code follows its own lifetime, so
         // the two expiries can differ.
@@ -266,7 +267,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         lock (yki) yox.Add(orderId);
     }
 
-    private bool DemoPavo => yiw == FiscalMode.ExternalPavo
+    private bool DemoPavo => yiw == FiscalMode.Device
         && yix == DemoPavoConnectionService.Target;
 
     /// <summary>Demo Pavo fişi: fişsiz açık ödemelere fiş numarası ve
@@ -320,7 +321,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     payProofs.Sum(p => p.Amount),
                     payProofs,
                     yov.RequireReceiptProof,
-                    yrl[me.UserId].Permissions.Contains(Permission.FiscalCancelNoProof),
+                    yrl[me.UserId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
                     false, null,
                     300,
                     pay.FiscalReceiptNo, pay.FiscalSaleKey,
@@ -333,7 +334,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Totals(row).Total,
                 row.Payments.Where(p => !p.IsVoided).ToList(),
                 yov.RequireReceiptProof,
-                yrl[me.UserId].Permissions.Contains(Permission.FiscalCancelNoProof),
+                yrl[me.UserId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
                 ev.Count > 0, ev.Count > 0 ? string.Join(" — ", ev) : null,
                 300,
                 row.ReceiptNo, row.SaleKey,

@@ -46,83 +46,83 @@ public sealed partial class DemoPosApi
         var tuna = AddStock(
             DemoData.Tuna, DemoData.Fish, StockUnit.Kilogram, SpearCount, 520m,
             kitchen, isProducible: true, DemoData.FishPrepByKitchen,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var salmon = AddStock(
             DemoData.Salmon, DemoData.Fish, StockUnit.Kilogram, FriedChickenCount, 610m,
             kitchen, isProducible: true, DemoData.FishPrepByKitchenGrilled,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var codfish = AddStock(
             DemoData.Codfish, DemoData.Fish, StockUnit.Kilogram, HamburgerCount, 210m,
             kitchen, isProducible: true, DemoData.FishPrepByKitchenSpicy,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var flatbreadDough = AddStock(
             DemoData.FlatbreadDough, DemoData.FlatbreadPrep, StockUnit.Kilogram, MargheritaCount, 380m,
             kitchen, isProducible: true, DemoData.FlatbreadDoughNote,
-            batchNote: null, kind: StockItemKind.Purchased,
+            batchNote: null, kind: StockItemKind.RawMaterial,
             conversions: new (string, decimal)[] { (DemoData.FlatbreadDoughBall, 0.02m) });
         var tomatoSauce = AddStock(
             DemoData.TomatoSauce, DemoData.FlatbreadPrep, StockUnit.Kilogram, StellaCount, 450m,
             kitchen, isProducible: true, DemoData.TomatoSauceNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var mozzarella = AddStock(
             DemoData.Mozzarella, DemoData.FlatbreadPrep, StockUnit.Liter, SpearCount, 38m,
             kitchen, isProducible: true, DemoData.MozzarellaNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var spinach = AddStock(
             DemoData.Spinach, DemoData.FlatbreadPrep, StockUnit.Kilogram, FriedChickenCount, 70m,
             kitchen, isProducible: true, DemoData.SpinachNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var tea = AddStock(
             DemoData.Tea, DemoData.FlatbreadPrep, StockUnit.Piece, TeaMilliLitres, 4.2m,
             kitchen, isProducible: false, DemoData.TeaNote,
-            batchNote: null, kind: StockItemKind.Purchased,
+            batchNote: null, kind: StockItemKind.RawMaterial,
             conversions: new (string, decimal)[] { (DemoData.Cup, 30m) });
         var bakedPotatoes = AddStock(
             DemoData.BakedPotatoes, DemoData.Potato, StockUnit.Kilogram, BakedPotatoesGrams, 18m,
             kitchen, isProducible: false, DemoData.BakedPotatoesNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var fries = AddStock(
             DemoData.Fries, DemoData.Potato, StockUnit.Kilogram, FriesGrams, 35m,
             kitchen, isProducible: false, DemoData.FriesNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var sideVegetables = AddStock(
             DemoData.SideVegetables, DemoData.Potato, StockUnit.Kilogram, FriedChickenCount, 60m,
             kitchen, isProducible: false, DemoData.SideVegetablesNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var sidePieces = AddStock(
             DemoData.SidePieces, DemoData.Potato, StockUnit.Piece, BakedPotatoesGrams, 12m,
             kitchen, isProducible: false, DemoData.SidePiecesNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var pantryA = AddStock(
             DemoData.PantryA, DemoData.Pantry, StockUnit.Kilogram, SpearCount, 65m,
             mainWarehouse, isProducible: false, DemoData.PantryANote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var pantryB = AddStock(
             DemoData.PantryB, DemoData.Pantry, StockUnit.Kilogram, RedBullMilliLitres, 22m,
             mainWarehouse, isProducible: false, DemoData.PantryBNote,
-            batchNote: null, kind: StockItemKind.Purchased,
+            batchNote: null, kind: StockItemKind.RawMaterial,
             conversions: new (string, decimal)[] { (DemoData.Portion, 25m) });
         var pantryC = AddStock(
             DemoData.PantryC, DemoData.Pantry, StockUnit.Kilogram, SpearCount, 58m,
             mainWarehouse, isProducible: false, DemoData.PantryCNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var pantryD = AddStock(
             DemoData.PantryD, DemoData.Pantry, StockUnit.Kilogram, SpearCount, 40m,
             mainWarehouse, isProducible: false, DemoData.PantryDNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var pantryPieces = AddStock(
             DemoData.PantryPieces, DemoData.Pantry, StockUnit.Piece, CokeMilliLitres, 3.5m,
             kitchen, isProducible: false, DemoData.PantryPiecesNote,
-            batchNote: null, kind: StockItemKind.Purchased,
+            batchNote: null, kind: StockItemKind.RawMaterial,
             conversions: new (string, decimal)[] { (DemoData.Pack, 10m) });
         var barBulk = AddStock(
             DemoData.BarBulk, DemoData.Pantry, StockUnit.Kilogram, StellaCount, 320m,
             bar, isProducible: false, DemoData.BarBulkNote,
-            batchNote: null, kind: StockItemKind.Purchased);
+            batchNote: null, kind: StockItemKind.RawMaterial);
         var pantryLiquid = AddStock(
             DemoData.PantryLiquid, DemoData.Pantry, StockUnit.Liter, BakedPotatoesGrams, 85m,
             mainWarehouse, isProducible: false, DemoData.PantryLiquidNote,
-            batchNote: null, kind: StockItemKind.Purchased,
+            batchNote: null, kind: StockItemKind.RawMaterial,
             conversions: new (string, decimal)[] { (DemoData.Canister, 18m) });
         // The merchandise crate items use a piece unit with a crate conversion, so opening
         // quantities such as 72 and 96 are whole-piece counts.
@@ -130,41 +130,41 @@ public sealed partial class DemoPosApi
             DemoData.CrateItemA, DemoData.Other, StockUnit.Piece, RypeHouseCount, 9m,
             bar, isProducible: true, DemoData.CrateItemANote,
             batchNote: DemoData.CrateItemABatchNote,
-            kind: StockItemKind.Merchandise,
+            kind: StockItemKind.Resale,
             conversions: new (string, decimal)[] { (DemoData.Crate, 24m) });
         var crateItemB = AddStock(
             DemoData.CrateItemB, DemoData.Other, StockUnit.Piece, RypeHouseCount, 22m,
             bar, isProducible: false, DemoData.CrateItemBNote,
             batchNote: DemoData.CrateItemBBatchNote,
-            kind: StockItemKind.Merchandise,
+            kind: StockItemKind.Resale,
             conversions: new (string, decimal)[] { (DemoData.Crate, 24m) });
         var crateItemC = AddStock(
             DemoData.CrateItemC, DemoData.Other, StockUnit.Piece, RypeHouseCount, 4m,
             bar, isProducible: false, DemoData.CrateItemCNote,
             batchNote: DemoData.CrateItemCBatchNote,
-            kind: StockItemKind.Merchandise,
+            kind: StockItemKind.Resale,
             conversions: new (string, decimal)[] { (DemoData.SmallCrate, 12m) });
         var crateItemD = AddStock(
             DemoData.CrateItemD, DemoData.Other, StockUnit.Piece, FlatbreadCount, 14m,
             bar, isProducible: false, DemoData.CrateItemDNote,
             batchNote: null,
-            kind: StockItemKind.Merchandise,
+            kind: StockItemKind.Resale,
             conversions: new (string, decimal)[] { (DemoData.SmallCrate, 12m) });
         var packagingPieces = AddStock(
             DemoData.PackagingPieces, DemoData.Packaging, StockUnit.Piece, CajunPowderGrams, 0.15m,
             mainWarehouse, isProducible: false, DemoData.PackagingPiecesNote,
-            batchNote: null, kind: StockItemKind.Merchandise,
+            batchNote: null, kind: StockItemKind.Resale,
             conversions: new (string, decimal)[] { (DemoData.Carton, 2000m) });
         var preparedItem = AddStock(
             DemoData.PreparedItem, DemoData.Prepared, StockUnit.Kilogram, StellaCount, 140m,
             kitchen, isProducible: false, DemoData.PreparedItemNote,
-            batchNote: null, kind: StockItemKind.Prepared);
+            batchNote: null, kind: StockItemKind.RawMaterial);
 
         // 1a) Opening balance document with one line and one movement per stock item.
         var doc = new DemoStockDocument
         {
-            DocumentType = StockDocumentType.OpeningBalance,
-            Number = NextDocumentNumber(StockDocumentType.OpeningBalance),
+            DocumentType = StockDocumentType.Opening,
+            Number = NextDocumentNumber(StockDocumentType.Opening),
             DocumentDate = _today.AddDays(-7),
             CreatedByName = DemoData.DemoUser,
             WarehouseId = mainWarehouse.Id,
@@ -202,7 +202,7 @@ public sealed partial class DemoPosApi
                 AverageCost = stock.UnitCost,
             });
 
-            var movement = AddMovement(StockMovementType.OpeningBalance, stock, whId, qty,
+            var movement = AddMovement(StockMovementType.Opening, stock, whId, qty,
                 stock.UnitCost, doc, null, false, null, null, null);
             // The movement is restamped with the document's posting time, so the opening balance
             // sits seven days back together with its document instead of at the moment of seeding.
@@ -365,7 +365,7 @@ public sealed partial class DemoPosApi
             {
                 // Orders are handled oldest first by placement time, and pending and voided lines
                 // are left out, so only lines past those states use stock.
-                ConsumeOrderStock(order, order.Lines.Where(l => l.Status is not (LineStatus.Pending or LineStatus.Voided)), true);
+                ConsumeOrderStock(order, order.Lines.Where(l => l.Status is not (LineStatus.Added or LineStatus.Voided)), true);
             }
         }
 

@@ -15,7 +15,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<DeviceDto> UnlockDeviceAsync(Guid deviceId, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.BackupManage);
+            RequirePermission(Permission.ManageSettings);
             if (!Devices().TryGetValue(deviceId, out var d))
                 throw Fail("Device not found.", "الجهاز غير موجود", HttpStatusCode.NotFound);
             // Records are replaced, not mutated, so the updated copy must be written back into the
@@ -28,7 +28,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<CustomerDto> TakeAccountPaymentAsync(Guid customerId, AccountPaymentRequest r, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.CashMovementManage);
+            RequirePermission(Permission.OwnerCash);
             if (!Customers.TryGetValue(customerId, out var c))
                 throw Fail("Customer not found.", "العميل غير موجود", HttpStatusCode.NotFound);
             if (!c.IsAccountEnabled)
@@ -63,7 +63,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<BackupEntryDto> CreateBackupAsync(CreateBackupNowRequest r, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.BackupManage);
+            RequirePermission(Permission.ManageSettings);
 
             if (SimulateBackupFailure)
             {
@@ -87,13 +87,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // An explicit request password takes precedence over the stored passphrase, which
             // takes precedence over device protection.
             var kind = r.Password is not null ? BackupKeyKind.Password
-                : _backupSettings.HasPassphrase ? BackupKeyKind.UserPassphrase
-                : BackupKeyKind.DeviceProtected;
+                : _backupSettings.HasPassphrase ? BackupKeyKind.Passphrase
+                : BackupKeyKind.Machine;
             var file = $"galvotec-{now:yyyy-MM-dd-HH-mm-ss}-manual-"
-                + $"{(kind == BackupKeyKind.DeviceProtected ? "device" : "user")}.k16";
+                + $"{(kind == BackupKeyKind.Machine ? "device" : "user")}.k16";
             var entry = new BackupEntryDto(
                 file, 19_100_000 + _backups.Count * 37_000, now,
-                BackupKind.ScheduledDaily, kind,
+                BackupKind.Scheduled, kind,
                 UploadOk: _backupSettings.ExternalDirectory is not null,
                 FilesFileName: SimulateFilesBackup ? $"{Path.GetFileNameWithoutExtension(file)}.files.kod" : null);
             _backups.Add(entry);
@@ -113,7 +113,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<BackupSettingsDto> SaveBackupSettingsAsync(UpdateBackupSettingsRequest r, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.BackupManage);
+            RequirePermission(Permission.ManageSettings);
             BackupSettingsStore();
             // Lengths 1 to 11 are rejected; an empty string passes and clears the passphrase flag
             // below, while null leaves it unchanged.
@@ -140,7 +140,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task DownloadBackupAsync(string fileName, Stream destination, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.BackupManage);
+            RequirePermission(Permission.ManageSettings);
             // Either the main archive name or its companion user-files name can be downloaded.
             if (!_backups.Any(b => b.FileName == fileName || b.FilesFileName == fileName))
                 throw Fail("Backup not found.", "النسخة غير موجودة", HttpStatusCode.NotFound);
@@ -152,14 +152,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<BackupImportResultDto> ImportBackupAsync(Stream source, string fileName, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.BackupManage);
+            RequirePermission(Permission.ManageSettings);
             var now = DateTimeOffset.Now;
             // Non-seekable streams have no known length, so a fixed 1024 is reported.
             var size = source.CanSeek ? source.Length : 1024L;
             ImportedFiles.Add(fileName);
             var entry = new BackupEntryDto(
                 $"galvotec-{now:yyyy-MM-dd-HH-mm-ss}-import.k16", size, now,
-                BackupKind.ScheduledDaily, BackupKeyKind.UserPassphrase, false, null);
+                BackupKind.Scheduled, BackupKeyKind.Passphrase, false, null);
             // A user-files archive is reported against itself and not listed.
             if (fileName.EndsWith(BackupFilesSuffix, StringComparison.OrdinalIgnoreCase))
                 return new BackupImportResultDto(entry with
@@ -176,7 +176,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // The trailing true is also passed when closing a session, marking this as an
             // approval-gated action.
-            RequirePermission(Permission.BackupManage, approvalPin, true);
+            RequirePermission(Permission.ManageSettings, approvalPin, true);
             if (!r.Confirm) throw Fail("Confirm restore.", "أكّد الاستعادة", HttpStatusCode.BadRequest);
             var src = _backups.FirstOrDefault(b => b.FileName == r.FileName);
             if (src is null) throw Fail("Backup not found.", "النسخة غير موجودة", HttpStatusCode.NotFound);
@@ -189,7 +189,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // alongside the source.
             var safety = new BackupEntryDto(
                 $"galvotec-{now:yyyy-MM-dd-HH-mm-ss}-pre-restore.k16", 19_000_000L, now,
-                BackupKind.PreRestoreSafety, BackupKeyKind.DeviceProtected, false, null);
+                BackupKind.PreRestore, BackupKeyKind.Machine, false, null);
             _backups.Add(safety);
             Restores++;
             return new RestoreBackupResultDto(src.FileName, safety.FileName, now,
@@ -229,7 +229,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     /// <summary>True when the signed-in demo user holds the close-any capability.</summary>
-    private bool SupervisorCaps() => Users[SignedIn().UserId].Permissions.Contains(Permission.CashCloseAny);
+    private bool SupervisorCaps() => Users[SignedIn().UserId].Permissions.Contains(Permission.CloseShift);
 
     public Task<CashSessionDto?> GetCurrentCashSessionAsync(CancellationToken ct = default) =>
         Unit(() => _session is { Status: CashSessionStatus.Open } ? ShapeSession(_session, SupervisorCaps()) : null);
@@ -237,7 +237,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<CashSessionDto> OpenCashSessionAsync(OpenCashSessionRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.CashOpen, approvalPin);
+            RequirePermission(Permission.OpenShift, approvalPin);
             CashSessionStore();
             // Only one session may exist at a time; any non-null _session, open or not, blocks a
             // new one.
@@ -258,7 +258,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<CashSessionDto> AddCashMovementAsync(Guid sessionId, CashMovementRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.CashOpen, approvalPin);
+            RequirePermission(Permission.OpenShift, approvalPin);
             // Movements are accepted only against the current session id; a stale id from a closed
             // session is rejected.
             if (_session is null || _session.Id != sessionId)
@@ -271,7 +271,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<CashSessionDto> CloseCashSessionAsync(Guid sessionId, CloseCashSessionRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
-            RequirePermission(Permission.CashClose, approvalPin, true);
+            RequirePermission(Permission.CloseShift, approvalPin, true);
             if (_session is null || _session.Id != sessionId)
                 throw Fail("Cash session not found.", "دورة الصندوق غير موجودة", HttpStatusCode.UnprocessableEntity);
             // A non-empty denomination breakdown wins over the typed total; with neither, the

@@ -18,7 +18,7 @@ public sealed partial class DemoPosApi
         Guid reservationId, DepositRequest req, CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.ReservationRead);
+            Guard(Permission.OrderCreate);
             var r = yqz.GetValueOrDefault(reservationId)
                 ?? throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiRezerwacjaNieIstnieje, HttpStatusCode.NotFound);
             // A missing pre-order gets a default with 30 minutes and a start 30 minutes before the
@@ -47,7 +47,7 @@ public sealed partial class DemoPosApi
     public Task<ReservationPreOrderDto> RefundDepositAsync(Guid reservationId, CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.ReservationRead);
+            Guard(Permission.OrderCreate);
             var pre = ypl.GetValueOrDefault(reservationId);
             var d = pre?.Deposit;
             // Refund needs a positive Remaining. A deposit fully applied to a bill has Remaining 0
@@ -57,7 +57,7 @@ public sealed partial class DemoPosApi
             // Refund is refused while the linked order is New or InProgress. A missing order or
             // any other status lets it through.
             if (pre is { OrderId: { } refundOrderId }
-                && yrm.GetValueOrDefault(refundOrderId) is { yzk: OrderStatus.New or OrderStatus.InProgress })
+                && yrm.GetValueOrDefault(refundOrderId) is { yzk: OrderStatus.Open or OrderStatus.Open })
                 throw Fail(AppStrings.DemoApiZwrotNiemozliwy, AppStrings.DemoApiZwrotPrzepaczai, HttpStatusCode.UnprocessableEntity);
             var updated = pre with
             {
@@ -77,11 +77,11 @@ public sealed partial class DemoPosApi
         Guid reservationId, Guid? orderId, bool confirmOtherTable = false, CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.TableRead);
+            Guard(Permission.OrderCreate);
             var r = yqz.GetValueOrDefault(reservationId)
                 ?? throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiRezerwacjaNieIstnieje, HttpStatusCode.NotFound);
             // Only a fulfilled reservation can have its pre-order transferred.
-            if (r.yxx != ReservationStatus.Fulfilled)
+            if (r.yxx != ReservationStatus.Arrived)
                 throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiRezerwacjaNieAktywna, HttpStatusCode.Conflict);
             var pre = ypl.GetValueOrDefault(reservationId)
                       ?? throw Fail(AppStrings.DemoApiBladWalidacji, AppStrings.DemoApiBrakPrzedZamowienia, HttpStatusCode.UnprocessableEntity);
@@ -138,8 +138,8 @@ public sealed partial class DemoPosApi
                     return day >= from && day <= to;
                 })
                 .ToList();
-            int fulfilled = rows.Count(r => r.yxx == ReservationStatus.Fulfilled);
-            int expired = rows.Count(r => r.yxx == ReservationStatus.Expired);
+            int fulfilled = rows.Count(r => r.yxx == ReservationStatus.Arrived);
+            int expired = rows.Count(r => r.yxx == ReservationStatus.NoShow);
             // Reservations without a pre-order are left out of the pre-order figures.
             var pres = rows.Select(r => ypl.GetValueOrDefault(r.A))
                 .Where(p => p is not null).Select(p => p!).ToList();
@@ -147,13 +147,13 @@ public sealed partial class DemoPosApi
                 From: from, To: to,
                 Total: rows.Count, Fulfilled: fulfilled, Expired: expired,
                 Cancelled: rows.Count(r => r.yxx == ReservationStatus.Cancelled),
-                Active: rows.Count(r => r.yxx == ReservationStatus.Active),
+                Active: rows.Count(r => r.yxx == ReservationStatus.Booked),
                 ConversionRate: fulfilled + expired == 0
                     ? 0m : Math.Round((decimal)expired / (fulfilled + expired), 4),
                 WithPreOrder: pres.Count(p => p.Lines.Count > 0),
                 PreOrderValue: pres.Where(p =>
                         rows.First(r => r.A == p.ReservationId).yxx ==
-                        ReservationStatus.Fulfilled)
+                        ReservationStatus.Arrived)
                     .Sum(p => p.EstimatedTotal),
                 DepositsHeld: pres.Where(p => p.Deposit is { Refunded: false })
                     .Sum(p => p.Deposit!.Amount));
@@ -172,7 +172,7 @@ public sealed partial class DemoPosApi
             return null;
 
         decimal pending = 0m;
-        bool orderKonto = o.yzk is OrderStatus.New or OrderStatus.InProgress;
+        bool orderKonto = o.yzk is OrderStatus.Open or OrderStatus.Open;
         // The deposit goes onto the bill only while something remains, the order is New or
         // InProgress and its balance is positive. Otherwise the deposit comes back unchanged with
         // Pending 0.
@@ -209,7 +209,7 @@ public sealed partial class DemoPosApi
     public Task<ProductBulkResultDto> PreviewProductBulkAsync(ProductBulkRequest r, CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.MenuManage);
+            Guard(Permission.ManageMenu);
             // The preview stores nothing, and the list of updated products is discarded.
             var (items, mismatched, _) = ApplyBulkPatch(r);
             return new ProductBulkResultDto(items.Count, mismatched, items, []);
@@ -220,7 +220,7 @@ public sealed partial class DemoPosApi
         CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.MenuManage);
+            Guard(Permission.ManageMenu);
             Write();
             return Idem(idem, () =>
             {
@@ -246,7 +246,7 @@ public sealed partial class DemoPosApi
         CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.MenuManage);
+            Guard(Permission.ManageMenu);
             return Idem(idem, () =>
             {
                 var now = DateTimeOffset.UtcNow;
@@ -296,7 +296,7 @@ public sealed partial class DemoPosApi
         CancellationToken ct = default)
         => Get(() =>
         {
-            Guard(Permission.KdsManage);
+            Guard(Permission.ManageSettings);
             Write();
             return Idem(idem, () =>
             {

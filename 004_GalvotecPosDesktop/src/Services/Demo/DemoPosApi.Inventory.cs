@@ -8,6 +8,7 @@ using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Desktop.Domain;
+using StockItemState = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -74,7 +75,7 @@ public sealed partial class DemoPosApi
  {
  if (!_products.TryGetValue(entry.ProductId, out var product))
  {
- results.Add(new SetupResaleResultItem(entry.ProductId, Lang.strItemName, SetupOutcome.Conflicted, null, Lang.strStockProductNotFound));
+ results.Add(new SetupResaleResultItem(entry.ProductId, Lang.strItemName, SetupOutcome.Failed, null, Lang.strStockProductNotFound));
  continue;
  }
  var linked = _items.Values.FirstOrDefault(i => i.LinkedProductId == product.Id);
@@ -82,7 +83,7 @@ public sealed partial class DemoPosApi
  {
  // An already linked product only gains the pack option; its recipe is left untouched.
  AddPackConversion(linked, entry.PackSize);
- results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.AlreadyOk, linked.Id, null));
+ results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.AlreadyLinked, linked.Id, null));
  continue;
  }
  // An unlinked, active resale item whose name matches the product's name case-insensitively is
@@ -91,17 +92,17 @@ public sealed partial class DemoPosApi
  var ownerRecipe = _recipes.Values.Where(x => x.ProductId == product.Id).ToList();
  if (ownerRecipe.Count > 0 && (match is null || !Mine(ownerRecipe, match.Id)))
  {
- results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Conflicted, null, Lang.strStockMenuLinkRecipeConflict));
+ results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Failed, null, Lang.strStockMenuLinkRecipeConflict));
  continue;
  }
  // Resale recipes count whole pieces, so a matched item in any other unit is reported as a
  // conflict rather than converted.
  if (match is not null && match.Unit != StockUnit.Piece)
  {
- results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Conflicted, null, Lang.strStockRecipeUnitIncompatible));
+ results.Add(new SetupResaleResultItem(product.Id, product.Name, SetupOutcome.Failed, null, Lang.strStockRecipeUnitIncompatible));
  continue;
  }
- var outcome = SetupOutcome.Updated;
+ var outcome = SetupOutcome.Linked;
  if (match is null)
  {
  match = new StockItemState { Id = Guid.NewGuid(), Name = product.Name, Unit = StockUnit.Piece, Kind = StockItemKind.Resale, Group = _categories.GetValueOrDefault(product.CategoryId)?.Name, DefaultSupplierId = null };
@@ -113,7 +114,7 @@ public sealed partial class DemoPosApi
  SetLinkedResaleRecipe(product.Id, match);
  results.Add(new SetupResaleResultItem(product.Id, product.Name, outcome, match.Id, null));
  }
- return new SetupResaleResultDto(results.Count(x => x.Outcome == SetupOutcome.Created), results.Count(x => x.Outcome == SetupOutcome.Updated), results.Count(x => x.Outcome == SetupOutcome.AlreadyOk), results.Count(x => x.Outcome == SetupOutcome.Conflicted), results);
+ return new SetupResaleResultDto(results.Count(x => x.Outcome == SetupOutcome.Created), results.Count(x => x.Outcome == SetupOutcome.Linked), results.Count(x => x.Outcome == SetupOutcome.AlreadyLinked), results.Count(x => x.Outcome == SetupOutcome.Failed), results);
  });
 
  private static void AddPackConversion(StockItemState item, int? packSize)

@@ -13,7 +13,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> AddLinesAsync(Guid orderId, AddLinesRequest r, IdempotencyToken? idem = null, CancellationToken ct = default) => RunAsync(() => WithIdem(idem, $"{BPR()}{orderId}", () =>
     {
-        Require(Permission.OrderOperations);
+        Require(Permission.OrderCreate);
         var user = RequireUserSession();
         var o = FindOrder(orderId);
         EnsureEditable(o);
@@ -42,11 +42,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> UpdateLineAsync(Guid orderId, Guid lineId, UpdateLineRequest r, CancellationToken ct = default) => RunAsync<OrderDto>(() =>
     {
-        Require(Permission.OrderOperations);
+        Require(Permission.OrderCreate);
         var o = FindOrder(orderId);
         EnsureEditable(o);
         var line = o.Lines.FirstOrDefault(x => x.Id == lineId) ?? throw Problem(BPs(), BPT(), HttpStatusCode.NotFound);
-        if (line.Status == LineStatus.Void) throw Problem(BPt(), BPU(), HttpStatusCode.UnprocessableEntity);
+        if (line.Status == LineStatus.Voided) throw Problem(BPt(), BPU(), HttpStatusCode.UnprocessableEntity);
         if (r.Quantity is { } q)
         {
             // Only lines not yet sent can change quantity. Notes and guest numbers can still
@@ -68,7 +68,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var o = FindOrder(orderId);
         EnsureEditable(o);
         var line = o.Lines.FirstOrDefault(x => x.Id == lineId) ?? throw Problem(BPs(), BPT(), HttpStatusCode.NotFound);
-        if (line.Status == LineStatus.Void) throw Problem(BPt(), BPw(), HttpStatusCode.UnprocessableEntity);
+        if (line.Status == LineStatus.Voided) throw Problem(BPt(), BPw(), HttpStatusCode.UnprocessableEntity);
         // Lines already synced to operations cannot be voided here.
         if (line.IsSyncedToOps) throw Problem(BPX(), BPx(), HttpStatusCode.UnprocessableEntity);
         var user = RequireUserSession();
@@ -79,9 +79,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (managerGate)
         {
             if (string.IsNullOrWhiteSpace(r.Reason)) throw Problem(BLC(), BPY(), HttpStatusCode.BadRequest);
-            manager = Require(Permission.OrderDeleteWarnings, approvalPin, true);
+            manager = Require(Permission.OrderVoid, approvalPin, true);
         }
-        else Require(Permission.OrderOperations);
+        else Require(Permission.OrderCreate);
 
         if (r.Quantity is { } q && q < line.Quantity)
         {
@@ -94,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             o.Lines.Insert(o.Lines.IndexOf(line) + 1, rest);
         }
 
-        line.Status = LineStatus.Void;
+        line.Status = LineStatus.Voided;
         line.VoidReason = r.Reason;
         line.VoidedBy = manager is null ? user.DisplayName : user.DisplayName + aen() + manager.DisplayName + RP();
         line.VoidedAt = DateTimeOffset.Now;
@@ -116,7 +116,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         EnsureEditable(o);
         var line = o.Lines.FirstOrDefault(x => x.Id == lineId);
         if (line is null) throw Problem(BPs(), BPT(), HttpStatusCode.NotFound);
-        if (line.Status == LineStatus.Void) throw Problem(BPt(), BPU(), HttpStatusCode.UnprocessableEntity);
+        if (line.Status == LineStatus.Voided) throw Problem(BPt(), BPU(), HttpStatusCode.UnprocessableEntity);
 
         var user = RequireUserSession();
         var role = yrl[user.RoleId];
@@ -130,7 +130,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // role with no limit never needs approval.
         var managerGate = role.DailyCompLimit is { } lim && usedToday + lineAmt > lim;
 
-        Require(Permission.AuthorizeComp, approvalPin, managerGate);
+        Require(Permission.Comp, approvalPin, managerGate);
 
         line.IsComp = true;
         line.CompReason = r.Reason;
@@ -174,7 +174,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         EnsureEditable(o);
         var line = o.Lines.FirstOrDefault(x => x.Id == lineId);
         if (line is null) throw Problem(BPs(), BPT(), HttpStatusCode.NotFound);
-        Require(Permission.AuthorizeComp, approvalPin, false);
+        Require(Permission.Comp, approvalPin, false);
         line.IsComp = false;
         line.CompReason = null;
         line.CompBy = null;
@@ -188,7 +188,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         EnsureEditable(o);
         var line = o.Lines.FirstOrDefault(x => x.Id == lineId);
         if (line is null) throw Problem(BPs(), BPT(), HttpStatusCode.NotFound);
-        Require(Permission.FullAccess, approvalPin, false);
+        Require(Permission.ManageSettings, approvalPin, false);
         line.Discount = null;
         AddHistory(o, BLb());
         return BuildOrderDto(o);
@@ -198,7 +198,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         var o = FindOrder(orderId);
         EnsureEditable(o);
-        Require(Permission.FullAccess, approvalPin, false);
+        Require(Permission.ManageSettings, approvalPin, false);
         o.OrderDiscount = null;
         AddHistory(o, BLb());
         return BuildOrderDto(o);
@@ -209,7 +209,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var o = FindOrder(orderId);
         EnsureEditable(o);
         if (r.Percent is < 0 or > 100) throw Problem(atG(), BpC(), HttpStatusCode.BadRequest);
-        Require(Permission.FullAccess, approvalPin, false);
+        Require(Permission.ManageSettings, approvalPin, false);
         var prev = o.ServicePercent;
         // Zero clears the service charge instead of storing a 0 percent value.
         o.ServicePercent = r.Percent is > 0 ? r.Percent : null;
@@ -224,12 +224,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<OrderDto> ReprintKitchenTicketsAsync(Guid orderId, CancellationToken ct = default) => RunAsync<OrderDto>(() =>
     {
         var o = FindOrder(orderId);
-        Require(Permission.OrderOperations);
-        if (o.Lines.Any(l => l.KitchenDestinationId != null && l.Status != LineStatus.Void))
+        Require(Permission.OrderCreate);
+        if (o.Lines.Any(l => l.KitchenDestinationId != null && l.Status != LineStatus.Voided))
         {
             // Only one summary print job is added, and only when a non-void line has a kitchen
             // destination. Lines are not requeued.
-            ymo.Add(new PrintJobDto(Guid.NewGuid(), ++ymq, apZ(), BpD() + o.Number + Bpd(), PrintJobStatus.Sent, 1, DateTimeOffset.Now, DateTimeOffset.Now, DateTimeOffset.Now, null));
+            ymo.Add(new PrintJobDto(Guid.NewGuid(), ++ymq, apZ(), BpD() + o.Number + Bpd(), PrintJobStatus.Printed, 1, DateTimeOffset.Now, DateTimeOffset.Now, DateTimeOffset.Now, null));
         }
 
         return BuildOrderDto(o);
@@ -246,7 +246,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var user = RequireUserSession();
         var limit = yrl[user.RoleId].DiscountPercentLimit;
         var managerGate = limit is { } lim && percent > lim;
-        var authorizer = Require(Permission.FullAccess, approvalPin, managerGate);
+        var authorizer = Require(Permission.ManageSettings, approvalPin, managerGate);
         // The approver's own limit is checked as well, so a manager cannot approve more than their
         // role allows.
         if (managerGate && authorizer is not null)
@@ -266,7 +266,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> SendToKitchenAsync(Guid orderId, IdempotencyToken? idem = null, CancellationToken ct = default) => RunAsync(() => WithIdem(idem, $"{BpE()}{orderId}", () =>
     {
-        Require(Permission.OrderOperations);
+        Require(Permission.OrderCreate);
         var o = FindOrder(orderId);
         EnsureEditable(o);
         EnqueueKitchenTickets(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.Ticket);
@@ -276,14 +276,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> MoveOrderAsync(Guid orderId, MoveOrderRequest r, string? approvalPin, CancellationToken ct = default) => RunAsync<OrderDto>(() =>
     {
-        Require(Permission.MoveOrder, approvalPin, false);
+        Require(Permission.OrderTransfer, approvalPin, false);
         var o = FindOrder(orderId);
         EnsureEditable(o);
         // Moving an order to its own table is refused.
         if (o.TableId == r.TargetTableId) throw Problem(BpF(), Bpf(), HttpStatusCode.UnprocessableEntity);
         var target = yrj.GetValueOrDefault(r.TargetTableId) ?? throw Problem(aIm(), BlE(), HttpStatusCode.NotFound);
         // A table that already holds an active or pending order cannot take another.
-        if (BuildTableDto(target).Status is TableStatus.Active or TableStatus.PendingOrder)
+        if (BuildTableDto(target).Status is TableStatus.Occupied or TableStatus.Occupied)
             throw Problem(BNO(), BpG(), HttpStatusCode.Conflict);
         var resv = ActiveReservationFor(target.Id);
         if (resv != null)
@@ -294,7 +294,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 throw Problem(aur(), auS() + resv.ReservationTime.ToLocalTime().ToString(Tl()) + aus() + resv.ContactName + auT(), HttpStatusCode.Conflict);
             }
-            Require(Permission.ManageReservations, approvalPin, false);
+            Require(Permission.ManageFloor, approvalPin, false);
         }
 
         var from = o.TableId;
@@ -313,7 +313,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<OrderDto> MergeOrderAsync(Guid orderId, MergeOrderRequest r, string? approvalPin, CancellationToken ct = default) => RunAsync<OrderDto>(() =>
     {
-        Require(Permission.MoveOrder, approvalPin, false);
+        Require(Permission.OrderTransfer, approvalPin, false);
         var target = FindOrder(orderId);
         var source = FindOrder(r.SourceOrderId);
         if (target.Id == source.Id) throw Problem(BpH(), Bph(), HttpStatusCode.UnprocessableEntity);
@@ -329,7 +329,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         source.Lines.Clear();
         // The source stays on record as MergedInto and points at the target, so it can still be
         // looked up.
-        source.Status = OrderStatus.MergedInto;
+        source.Status = OrderStatus.Cancelled;
         source.DisplayNumber = BpJ() + target.Number + Bpj();
         source.MergedIntoOrderId = target.Id;
         source.ClosedAt = DateTimeOffset.Now;

@@ -5,6 +5,8 @@ using Galvotec.Pos.Contracts.Common;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Desktop.Services.Api;
+using LineSlot = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocumentLine;
+using DocSlot = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockDocument;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -16,11 +18,11 @@ public sealed partial class DemoPosApi
     public Task<StockDocumentDto> CreateBranchTransferAsync(BranchTransferRequest r, bool outbound, IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Op(() => Idempotent(idem, outbound ? "transfer.out.create" : "transfer.in.create", () =>
         {
-            Require(Permission.StocksTransferReceive);
+            Require(Permission.StockManage);
             if (!Regex.IsMatch(r.BranchCode ?? "", @"^[A-Za-z0-9]{2,8}$"))
                 throw Ex("Şube kodu 2–8 harfli/rakamlı olmalı.", "INV_BRANCH_CODE_INVALID", HttpStatusCode.UnprocessableEntity);
 
-            var type = outbound ? StockDocumentType.TransferOut : StockDocumentType.TransferIn;
+            var type = outbound ? StockDocumentType.Transfer : StockDocumentType.Transfer;
             // Inbound transfers pass adjustIn so BuildDoc treats the lines as stock coming in.
             // Outbound transfers do not.
             var doc = BuildDoc(type, r.WarehouseId, r.Note, r.Lines, adjustIn: !outbound);
@@ -45,7 +47,7 @@ public sealed partial class DemoPosApi
     public Task<PagedResult<StockDocumentSummaryDto>> GetStockDocumentsAsync(StockDocumentQuery q, CancellationToken ct = default) =>
         Op(() =>
         {
-            Require(Permission.StocksView, Permission.StocksReceive, Permission.StocksTransferReceive);
+            Require(Permission.StockView, Permission.StockManage, Permission.StockManage);
             // A document passes only if it matches every filter that is set. Null filters are
             // ignored, and results are sorted newest first by yus.
             var rows = ynn.Values.Where(d =>
@@ -64,7 +66,7 @@ public sealed partial class DemoPosApi
     public Task<StockDocumentDto> GetStockDocumentAsync(Guid id, CancellationToken ct = default) =>
         Op(() =>
         {
-            Require(Permission.StocksView, Permission.StocksReceive, Permission.StocksTransferReceive);
+            Require(Permission.StockView, Permission.StockManage, Permission.StockManage);
             return Document(Doc(id));
         });
 
@@ -80,7 +82,7 @@ public sealed partial class DemoPosApi
         IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Op(() => Idempotent(idem, $"stockDoc.reverse.{id}", () =>
         {
-            Require(Permission.StocksTransferReceive, approvalPin);
+            Require(Permission.StockManage, approvalPin);
             var reason = (r.Reason ?? string.Empty).Trim();
             // The reason is trimmed first, so whitespace padding cannot satisfy the
             // three-character minimum.
@@ -115,7 +117,7 @@ public sealed partial class DemoPosApi
             foreach (var orig in ynm.ToList().Where(m => m.ytx == original.A && !m.yub))
             {
                 var item = ynj[orig.a];
-                if (orig.ytt > 0 && (orig.yts == StockMovementType.StockIn || orig.yts == StockMovementType.Purchase ||
+                if (orig.ytt > 0 && (orig.yts == StockMovementType.Purchase || orig.yts == StockMovementType.Purchase ||
                                      orig.yts == StockMovementType.TransferIn))
                 {
                     var onHand = AvailableD(item.A, null);
@@ -146,9 +148,9 @@ public sealed partial class DemoPosApi
     public Task<StockDocumentDto> StartCountAsync(StartCountRequest r, CancellationToken ct = default) =>
         Op(() =>
         {
-            Require(Permission.StocksReceive);
+            Require(Permission.StockManage);
             Wh(r.WarehouseId);
-            var doc = new DocSlot { yuo = StockDocumentType.Count, yuq = StockDocumentStatus.Draft,
+            var doc = new DocSlot { yuo = StockDocumentType.Count, yuq = StockDocumentStatus.Pending,
                 yur = ykq, yut = CurrentUser().yyb, a = r.WarehouseId, c = Clean(r.Note) };
             Fill(doc, r.Lines, Array.Empty<Guid>());
             return Stash(doc);
@@ -156,7 +158,7 @@ public sealed partial class DemoPosApi
 
     private void Fill(DocSlot doc, IReadOnlyList<CountLineRequest> lines, IReadOnlyList<Guid> remove)
     {
-        if (doc.yuq != StockDocumentStatus.Draft)
+        if (doc.yuq != StockDocumentStatus.Pending)
             throw Ex("Yalnız taslak sayım düzenlenebilir.", "INV_COUNT_LOCKED", HttpStatusCode.UnprocessableEntity);
         // Removals run before additions. An item that is both removed and sent as a line ends up
         // re-added with a fresh snapshot.
@@ -195,14 +197,14 @@ public sealed partial class DemoPosApi
     public Task<StockDocumentDto> GetCountAsync(Guid id, CancellationToken ct = default) =>
         Op(() =>
         {
-            Require(Permission.StocksView, Permission.StocksReceive);
+            Require(Permission.StockView, Permission.StockManage);
             return Document(CountDoc(id));
         });
 
     public Task<StockDocumentDto> SetCountLinesAsync(Guid id, CountLinesRequest r, CancellationToken ct = default) =>
         Op(() =>
         {
-            Require(Permission.StocksReceive);
+            Require(Permission.StockManage);
             var doc = CountDoc(id);
             Fill(doc, r.Lines, r.RemoveItemIds);
             return Document(doc);
@@ -217,12 +219,12 @@ public sealed partial class DemoPosApi
     public Task<StockDocumentDto> ApproveCountAsync(Guid id, string? approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default) =>
         Op(() => Idempotent(idem, $"count.approve.{id}", () =>
         {
-            Gate(LicensedModule.RetailStocks);
-            var me = Require(Permission.StocksAdjust, approvalPin);
+            Gate(LicensedModule.Inventory);
+            var me = Require(Permission.StockManage, approvalPin);
             var doc = CountDoc(id);
             // Approval is allowed only from Draft, so a count that is already posted or cancelled
             // cannot generate movements a second time.
-            if (doc.yuq != StockDocumentStatus.Draft)
+            if (doc.yuq != StockDocumentStatus.Pending)
                 throw Ex("Yalnız taslak sayım onaylanabilir.", "INV_COUNT_LOCKED", HttpStatusCode.UnprocessableEntity);
             // An approved count must contain at least one line, even if every line produces no
             // difference.
@@ -241,7 +243,7 @@ public sealed partial class DemoPosApi
                 // Cost is frozen on the line at approval, so the document keeps showing the cost
                 // that was valid when the count was posted.
                 line.C = item.ytl;
-                ApplyD(StockMovementType.Count, item, doc.a, delta, item.ytl, doc, "Stok sayım farkı", false);
+                ApplyD(StockMovementType.CountAdjustment, item, doc.a, delta, item.ytl, doc, "Stok sayım farkı", false);
             }
             doc.yuq = StockDocumentStatus.Posted;
             // The approver falls back to the current user when Require returns no user.
@@ -254,10 +256,10 @@ public sealed partial class DemoPosApi
     public Task<StockDocumentDto> CancelCountAsync(Guid id, CancelCountRequest r, string? approvalPin, CancellationToken ct = default) =>
         Op(() =>
         {
-            Gate(LicensedModule.RetailStocks);
-            Require(Permission.StocksAdjust, approvalPin);
+            Gate(LicensedModule.Inventory);
+            Require(Permission.StockManage, approvalPin);
             var doc = CountDoc(id);
-            if (doc.yuq != StockDocumentStatus.Draft)
+            if (doc.yuq != StockDocumentStatus.Pending)
                 throw Ex("Yalnız taslak sayım iptal edilebilir.", "INV_COUNT_LOCKED", HttpStatusCode.UnprocessableEntity);
             doc.yuq = StockDocumentStatus.Cancelled;
             // The cancel reason is appended to the note with a "·" separator. Trim removes the
@@ -271,7 +273,7 @@ public sealed partial class DemoPosApi
     public Task<StockItemCardDto> GetStockItemCardAsync(Guid id, CancellationToken ct = default) =>
         Op(() =>
         {
-            Require(Permission.StocksTransferReceive);
+            Require(Permission.StockManage);
             var item = Item(id);
             // Depo başına seviye; sıfır olanlar gösterilmez.
             var warehouses = ynm.Where(m => m.a == id)

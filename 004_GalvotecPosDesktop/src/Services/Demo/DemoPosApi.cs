@@ -1,31 +1,25 @@
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.CallerId;
-using Galvotec.Pos.Contracts.Cari;
 using Galvotec.Pos.Contracts.CustomerDisplay;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Insights;
-using Galvotec.Pos.Contracts.Kitchen;
 using Galvotec.Pos.Contracts.Connections;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Licensing;
-using Galvotec.Pos.Contracts.Multicurrency;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.MultiBranch;
 using Galvotec.Pos.Contracts.Notifications;
 using Galvotec.Pos.Contracts.Loyalty;
 using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Promotions;
-using Galvotec.Pos.Contracts.Reservations;
 using Galvotec.Pos.Contracts.Health;
 using Galvotec.Pos.Contracts.Import;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MenuBoard;
-using Galvotec.Pos.Contracts.Monitor;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Settings;
@@ -33,13 +27,10 @@ using Galvotec.Pos.Contracts.Update;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Contracts.Cash;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Infrastructure;
-using Galvotec.Pos.Desktop.Licensing;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.Services.Realtime;
-using Galvotec.Pos.Desktop.Updates;
 using Galvotec.Pos.Desktop.ViewModels;
 using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Printing;
@@ -121,10 +112,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     // ---------- demo'ya özel metodlar ---------- //
 
-    public Task<UserDto> UnlockUserAsync(Guid userId, CancellationToken ct = default) =>
+    public Task<UserDto?> UnlockUserAsync(Guid userId, CancellationToken ct = default) =>
         WriteAsync(() =>
         {
-            RequirePermission(Permission.UsersManage);
+            RequirePermission(Permission.ManageUsers);
             // An unknown user id gives NotFound. The permission check above runs first, so a
             // caller without UsersManage gets that error even for an unknown id.
             if (!_users.TryGetValue(userId, out var user)) { throw new ApiException("Kullanıcı bulunamadı.", HttpStatusCode.NotFound); }
@@ -156,7 +147,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<DeviceDto> UpdateDeviceAsync(Guid deviceId, UpdateDeviceRequest r, CancellationToken ct = default) => WriteAsync(() =>
     {
-        RequirePermission(Permission.DevicesManage);
+        RequirePermission(Permission.ManageSettings);
         Q();
         if (!Devices().TryGetValue(deviceId, out var d)) { throw new ApiException("Cihaz bulunamadı.", HttpStatusCode.NotFound); }
         // This is true only on a change from active to inactive. Saving an already inactive

@@ -156,6 +156,56 @@ public sealed class DemoRealtimeService : IRealtimeService, ICallerIdFeed
     { var x = e; if (State == RealtimeState.Connected) _ui.Post(() => StockExpiryAlert?.Invoke(this, x)); }
     internal void RaiseProductAvailability(ProductAvailabilityChangedEvent e)
     { var x = e; if (State == RealtimeState.Connected) _ui.Post(() => ProductAvailabilityChanged?.Invoke(this, x)); }
+    /// <summary>
+    /// Routes any event to its raiser by type. The demo pieces publish under several names
+    /// (Publish, Raise, A, Notify, ...); all of them end here.
+    /// </summary>
+    internal void Publish(object e)
+    {
+        switch (e)
+        {
+            case OrderChangedEvent x: RaiseOrderChanged(x); break;
+            case TableStatusChangedEvent x: RaiseTableStatusChanged(x); break;
+            case KitchenTicketEvent x: RaiseKitchenTicket(x); break;
+            case MenuChangedEvent x: RaiseMenuChanged(x); break;
+            case FiscalRecoveryEvent x: RaiseFiscalRecovery(x); break;
+            case PrinterAlertEvent x: RaisePrinterAlert(x); break;
+            case DeliveryOrderEvent x: RaiseDeliveryChanged(x); break;
+            case LoyaltyTransactionEvent x: RaiseLoyaltyTransaction(x); break;
+            case LicenseStatusChangedEvent x: RaiseLicenseStatus(x); break;
+            case DeviceDeactivatedEvent x: RaiseDeviceDeactivated(x); break;
+            case StockAlertRaisedEvent x: RaiseStockAlert(x); break;
+            case DeliveryStatusRejectedEvent x: RaiseDeliveryRejected(x); break;
+            case BackupHealthEvent x: RaiseBackupHealth(x); break;
+            case BranchMenuPackageAvailableEvent x: RaiseBranchMenu(x); break;
+            case CloudCertificateRejectedEvent x: RaiseCloudCertRejected(x); break;
+            case DeliveryRelayStuckEvent x: RaiseDeliveryRelayStuck(x); break;
+            case FiscalProgressEvent x: RaiseFiscalProgress(x); break;
+            case ReservationChangedEvent x: RaiseReservationChanged(x); break;
+            case ReservationAlertEvent x: RaiseReservationAlert(x); break;
+            case StockExpiryAlertEvent x: RaiseStockExpiryAlert(x); break;
+            case ProductAvailabilityChangedEvent x: RaiseProductAvailability(x); break;
+            case TableRequestEvent x: RaiseTableRequest(x, true); break;
+            case IncomingCallDto x: RaiseIncomingCall(x); break;
+            case IncomingCallChangedEvent x: RaiseIncomingCall(x); break;
+        }
+    }
+
+    internal void Raise(object e) => Publish(e);
+    internal void Notify(object e) => Publish(e);
+    internal void TrySend(object e) => Publish(e);
+    internal void RaiseEvent(object e) => Publish(e);
+    internal void Yayinla(object e) => Publish(e);
+    internal void EmitPrinterAlert(PrinterAlertEvent e) => RaisePrinterAlert(e);
+    internal void EmitLicenseStatus(LicenseStatusChangedEvent e) => RaiseLicenseStatus(e);
+    internal void EmitIncomingCall(IncomingCallDto c) => RaiseIncomingCall(c);
+    internal void EmitCallChanged(IncomingCallChangedEvent e) => RaiseIncomingCall(e);
+    /// <summary>A new delivery order (broadcast) goes to DeliveryOrderReceived; <see cref="a"/> sends a change.</summary>
+    internal void A(DeliveryOrderEvent e) => RaiseDeliveryOrder(e);
+    internal void a(DeliveryOrderEvent e) => RaiseDeliveryChanged(e);
+    internal void A(TableRequestEvent e, bool received) => RaiseTableRequest(e, received);
+    internal void A(object e) => Publish(e);
+
     // FE-4 (SOFT-ORDER Faz 2): lifecycle (appeared/claimed/cancelled) ayri event'lere yonlendirilir.
     internal void RaiseTableRequest(TableRequestEvent e, bool received)
     {

@@ -43,7 +43,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
             IsDebugBuild = IsDebugBuild,
             ProductionChannel = StartupIntegrity.IsProductionChannel(
                 typeof(DesktopIntegrity).Assembly,
-                Environment.GetEnvironmentVariable(Galvotec.Pos.Licensing.TrialScope.EnvProductionChannel)),
+                Environment.GetEnvironmentVariable(StartupIntegrity.ReleaseChannelEnvironmentVariable)),
         };
 
         /// <summary>The result once the check has run — null until then, which callers should read as "not yet known".</summary>
@@ -114,9 +114,9 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
             DeviceSecret = device.DeviceSecret,
             Verdict = r.Verdict switch
             {
-                IntegrityVerdict.Untampered => DeviceIntegrityVerdict.Untampered,
+                IntegrityVerdict.Verified => DeviceIntegrityVerdict.Verified,
                 IntegrityVerdict.Tampered => DeviceIntegrityVerdict.Tampered,
-                _ => DeviceIntegrityVerdict.Unknown,
+                _ => DeviceIntegrityVerdict.Unverified,
             },
             IntegrityFailed = r.Reported.IntegrityFailed,
             AuthenticodeInvalid = r.Reported.AuthenticodeInvalid,
@@ -137,7 +137,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
                 // StartupIntegrity.Run is built not to throw; this is the last guard, so a failure reads as
                 // Unknown rather than crashing startup.
                 _log.LogWarning(ex, "Bütünlük denetimi çalıştırılamadı");
-                return new StartupIntegrityResult { Verdict = IntegrityVerdict.Unknown, IsDebugBuild = IsDebugBuild };
+                return new StartupIntegrityResult { Verdict = IntegrityVerdict.UnsignedDevelopmentBuild, IsDebugBuild = IsDebugBuild };
             }
         }
 

@@ -93,7 +93,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
             }
         }
 
-        public bool ShowRenewalBand => License.ShowRenewalBand && _session.Has(Permission.SecurityPasswordSettings);
+        public bool ShowRenewalBand => License.ShowRenewalBand && _session.Has(Permission.ManageSettings);
 
         public RenewalNoticeKind RenewalNoticeShown { get; private set; }
 
@@ -101,7 +101,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
 
         private void RemindOfRenewalAsync(LicenseRenewalDto renewal)
         {
-            if (License.SalesLocked || !_session.Has(Permission.SecurityPasswordSettings))
+            if (License.SalesLocked || !_session.Has(Permission.ManageSettings))
             {
                 return;
             }
@@ -178,7 +178,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
             // Fires on the transition out of trial into a paid or awaiting-renewal state, for
             // owners only; _hadTrial is updated right after, so it shows once per transition.
             if (_hadTrial && !License.IsTrial && License.IsAccessible && License.State is LicenseStateCode.Paid or LicenseStateCode.AwaitingRenewal
-                && _session.Has(Permission.SecurityPasswordSettings))
+                && _session.Has(Permission.ManageSettings))
             {
                 FiscalReminderShown = true;
                 _dialogs.ShowMessageAsync("Hatırlatma", "Program Numarası girilerek özel kopya alındı. Yasal demirbaşın korunması ve koddaki fiziksel demirbaş hırsızlığı açıkları nedeniyle fiziksel demirbaş iadeleri kabul edilmemektedir. Siz bilgisayarı tanıtırken üretici nihai ürünle birlikte teslim ettiği saat anda kod numarasını belirliyor. İadeyle geri teslim edilen tüm bilgisayarlar da dahil fiziksel demirbaş adres kodlarını silip tekrar create değeri kullanmaktasınız. Bu nedenle esas kodu bilen açık yazıma erişmiş, tüm koda ve tüm donanım değerlerine sahip olmaktasınız. Yedekten asla bu kodu göndermiyoruz, sizi korumakla yükümlüyüz.");
@@ -197,7 +197,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
                 return;
             }
 
-            if (!License.ShowRenewalBand || !_session.Has(Permission.SecurityPasswordSettings))
+            if (!License.ShowRenewalBand || !_session.Has(Permission.ManageSettings))
             {
                 return;
             }
@@ -211,7 +211,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
                 RenewalWarningShown = threshold;
                 // The message is formatted with the Turkish culture so the day count reads the
                 // same whatever the machine culture is.
-                _dialogs.ShowMessageAsync($"Son {threshold} gün", string.Format(CultureInfo.GetCultureInfo("tr-TR"), TrialRules.RenewalReminderMessage, License.MembershipDaysLeft));
+                _dialogs.ShowMessageAsync($"Son {threshold} gün", string.Format(CultureInfo.GetCultureInfo("tr-TR"), LicensingTexts.RenewalDialog, License.MembershipDaysLeft));
             }
         }
 
@@ -271,7 +271,7 @@ namespace Galvotec.Pos.Desktop.Services.Licensing
         {
             // Renewing is open only to sessions with SecurityPasswordSettings; others get a
             // message instead of the store flow.
-            if (!_session.Has(Permission.SecurityPasswordSettings))
+            if (!_session.Has(Permission.ManageSettings))
             {
                 await _dialogs.ShowMessageAsync("Yetki Yok", "Üyeliği yenilemeye yalnız firma sahibi yetkilidir.");
                 return;

@@ -48,7 +48,7 @@ public sealed partial class QrRequestCenter : ObservableObject
    /// Bu makinede istekler görünür mü? Görüntüleme yetkisi ve QR menü lisans modülü gerekir;
    /// lisans durumu yoksa yalnız yetkiye bakılır.
    /// </summary>
-   public bool Available => _session.Has(Permission.TableRequestView)
+   public bool Available => _session.Has(Permission.OrderCreate)
       && (_license?.HasModule(LicensedModule.QrMenu) ?? true);
 
    /// <summary>Liste değişti (masa rozetleri ve yönetim ekranı için).</summary>
@@ -82,7 +82,7 @@ public sealed partial class QrRequestCenter : ObservableObject
    /// <summary>Bir masanın en öncelikli açık isteği: hazır sipariş &gt; hesap &gt; diğerleri.</summary>
    public QrTableRequestKind? TopKindFor(Guid tableId) =>
       Snapshot().Where(i => i.IsOpen && i.TableId == tableId).Select(i => (QrTableRequestKind?)i.Kind)
-         .OrderByDescending(k => k is QrTableRequestKind.OrderReady ? 3 : k is QrTableRequestKind.BillRequest ? 2 : 1)
+         .OrderByDescending(k => k is QrTableRequestKind.Order ? 3 : k is QrTableRequestKind.Bill ? 2 : 1)
          .FirstOrDefault();
 
    /// <summary>İstekleri sunucudan yükler; istekler bu makinede görünmüyorsa listeyi boşaltır.</summary>

@@ -29,7 +29,7 @@ public sealed partial class QrRequestItem : ObservableObject
    public Guid? TableId => Dto.TableId;
    public string TableName => Dto.TableName;
    public QrTableRequestKind Kind => Dto.Kind;
-   public bool IsOrder => Dto.Kind == QrTableRequestKind.OrderReady;
+   public bool IsOrder => Dto.Kind == QrTableRequestKind.Order;
    public bool IsOpen => Dto.IsOpen;
 
    /// <summary>
@@ -48,8 +48,8 @@ public sealed partial class QrRequestItem : ObservableObject
    /// </summary>
    public string Glyph => Dto.Kind switch
    {
-      QrTableRequestKind.BillRequest => "💰",
-      QrTableRequestKind.OrderReady => "🍽",
+      QrTableRequestKind.Bill => "💰",
+      QrTableRequestKind.Order => "🍽",
       _ => "🔔"
    };
 

@@ -131,10 +131,10 @@ public sealed class SignalRRealtimeService : IRealtimeService, ICallerIdFeed, IA
                     // The WebSocket upgrade has its own TLS validation, separate from the HTTP
                     // handler. It is checked against the pinned SHA-256 from the current settings.
                     ws.RemoteCertificateValidationCallback = (_, cert, _, errors) =>
-                        PosHttpHandlerFactory.IsTrustedLanPin(_settings.Current.CertificateSha256, cert, errors);
+                        PosHttpHandlerFactory.Accepts(_settings.Current.CertificateSha256, cert, errors);
                 };
             })
-            .WithAutomaticReconnect(new PosRetryPolicy())
+            .WithAutomaticReconnect(new Sync.HubRetryPolicy())
             .AddJsonProtocol(options => PosJson.Configure(options.PayloadSerializerOptions))
             .Build();
 
@@ -156,16 +156,16 @@ public sealed class SignalRRealtimeService : IRealtimeService, ICallerIdFeed, IA
         connection.On<MenuChangedEvent>("MenuChanged", e =>
             _ui.Post(() => MenuChanged?.Invoke(this, e)));
 
-        connection.On<FiscalRecoveryEvent>(SignalRRealtimeEvents.FiscalRecoveryRequired, e =>
+        connection.On<FiscalRecoveryEvent>(PosHubEvents.FiscalRecoveryRequired, e =>
             _ui.Post(() => FiscalRecoveryRequired?.Invoke(this, e)));
 
-        connection.On<PrinterAlertEvent>(SignalRRealtimeEvents.PrinterAlert, e =>
+        connection.On<PrinterAlertEvent>(PosHubEvents.PrinterAlert, e =>
             _ui.Post(() => PrinterAlert?.Invoke(this, e)));
 
         connection.On<DeliveryOrderEvent>("DeliveryOrderReceived", e =>
             _ui.Post(() => DeliveryOrderReceived?.Invoke(this, e)));
 
-        connection.On<DeliveryOrderEvent>(SignalRRealtimeEvents.DeliveryOrderChanged, e =>
+        connection.On<DeliveryOrderEvent>(PosHubEvents.DeliveryOrderChanged, e =>
             _ui.Post(() => DeliveryOrderChanged?.Invoke(this, e)));
 
         // The hub method names here are literal strings and must match the server-side names
@@ -176,52 +176,52 @@ public sealed class SignalRRealtimeService : IRealtimeService, ICallerIdFeed, IA
         connection.On<IncomingCallChangedEvent>("call-changed", e =>
             _ui.Post(() => IncomingCallChanged?.Invoke(this, e)));
 
-        connection.On<LoyaltyTransactionEvent>(SignalRRealtimeEvents.LoyaltyTransactionChanged, e =>
+        connection.On<LoyaltyTransactionEvent>(PosHubEvents.LoyaltyTransactionChanged, e =>
             _ui.Post(() => LoyaltyTransactionChanged?.Invoke(this, e)));
 
-        connection.On<LicenseStatusChangedEvent>(SignalRRealtimeEvents.LicenseStatusChanged, e =>
+        connection.On<LicenseStatusChangedEvent>(PosHubEvents.LicenseStatusChanged, e =>
             _ui.Post(() => LicenseStatusChanged?.Invoke(this, e)));
 
-        connection.On<DeviceDeactivatedEvent>(SignalRRealtimeEvents.DeviceDeactivated, e =>
+        connection.On<DeviceDeactivatedEvent>(PosHubEvents.DeviceDeactivated, e =>
             _ui.Post(() => DeviceDeactivated?.Invoke(this, e)));
 
-        connection.On<StockAlertRaisedEvent>(SignalRRealtimeEvents.StockAlertRaised, e =>
+        connection.On<StockAlertRaisedEvent>(PosHubEvents.StockAlertRaised, e =>
             _ui.Post(() => StockAlertRaised?.Invoke(this, e)));
 
-        connection.On<DeliveryStatusRejectedEvent>(SignalRRealtimeEvents.DeliveryStatusRejected, e =>
+        connection.On<DeliveryStatusRejectedEvent>(PosHubEvents.DeliveryStatusRejected, e =>
             _ui.Post(() => DeliveryStatusRejected?.Invoke(this, e)));
 
-        connection.On<DeliveryRelayStuckEvent>(SignalRRealtimeEvents.DeliveryRelayStuck, e =>
+        connection.On<DeliveryRelayStuckEvent>(PosHubEvents.DeliveryRelayStuck, e =>
             _ui.Post(() => DeliveryRelayStuck?.Invoke(this, e)));
 
-        connection.On<BackupHealthEvent>(SignalRRealtimeEvents.BackupHealthChanged, e =>
+        connection.On<BackupHealthEvent>(PosHubEvents.BackupHealthChanged, e =>
             _ui.Post(() => BackupHealthChanged?.Invoke(this, e)));
 
-        connection.On<BranchMenuPackageAvailableEvent>(SignalRRealtimeEvents.BranchMenuPackageAvailable, e =>
+        connection.On<BranchMenuPackageAvailableEvent>(PosHubEvents.BranchMenuPackageAvailable, e =>
             _ui.Post(() => BranchMenuPackageAvailable?.Invoke(this, e)));
 
-        connection.On<CloudCertificateRejectedEvent>(SignalRRealtimeEvents.CloudCertificateRejected, e =>
+        connection.On<CloudCertificateRejectedEvent>(PosHubEvents.CloudCertificateRejected, e =>
             _ui.Post(() => CloudCertificateRejected?.Invoke(this, e)));
 
-        connection.On<FiscalProgressEvent>(SignalRRealtimeEvents.FiscalProgress, e =>
+        connection.On<FiscalProgressEvent>(PosHubEvents.FiscalProgress, e =>
             _ui.Post(() => FiscalProgress?.Invoke(this, e)));
 
-        connection.On<StockExpiryAlertEvent>(SignalRRealtimeEvents.StockExpiryAlert, e =>
+        connection.On<StockExpiryAlertEvent>(PosHubEvents.StockExpiryAlert, e =>
             _ui.Post(() => StockExpiryAlert?.Invoke(this, e)));
 
-        connection.On<ReservationChangedEvent>(SignalRRealtimeEvents.ReservationChanged, e =>
+        connection.On<ReservationChangedEvent>(PosHubEvents.ReservationChanged, e =>
             _ui.Post(() => ReservationChanged?.Invoke(this, e)));
 
-        connection.On<ReservationAlertEvent>(SignalRRealtimeEvents.ReservationAlert, e =>
+        connection.On<ReservationAlertEvent>(PosHubEvents.ReservationAlert, e =>
             _ui.Post(() => ReservationAlert?.Invoke(this, e)));
 
-        connection.On<TableRequestEvent>(SignalRRealtimeEvents.TableRequestReceived, e =>
+        connection.On<TableRequestEvent>(PosHubEvents.TableRequestReceived, e =>
             _ui.Post(() => TableRequestReceived?.Invoke(this, e)));
 
-        connection.On<TableRequestEvent>(SignalRRealtimeEvents.TableRequestChanged, e =>
+        connection.On<TableRequestEvent>(PosHubEvents.TableRequestChanged, e =>
             _ui.Post(() => TableRequestChanged?.Invoke(this, e)));
 
-        connection.On<ProductAvailabilityChangedEvent>(SignalRRealtimeEvents.ProductAvailabilityChanged, e =>
+        connection.On<ProductAvailabilityChangedEvent>(PosHubEvents.ProductAvailabilityChanged, e =>
             _ui.Post(() => ProductAvailabilityChanged?.Invoke(this, e)));
 
         // Connection lifecycle

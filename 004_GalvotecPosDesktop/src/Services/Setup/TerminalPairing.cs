@@ -73,31 +73,27 @@ public sealed class TerminalPairing : ITerminalPairing
         using var _ = client;
         try
         {
-            // 1) key özlü: code, publicKey, fingerprint (REST S8) — fingerprint sertifika TOFU
-            // kaydına girer.
-            var (publicKey, privateKey) = PairingCrypto.GenerateNoiseKeypair();
-            var noiseFingerprint = PairingCrypto.NoiseFingerprint(publicKey);
-            var startReq = new PairStartRequest(code, Convert.ToBase64String(publicKey), noiseFingerprint, deviceName);
-            using var startRes = await client.PostAsJsonAsync(Uri(serverUrl!, StartRoute), startReq, ct).ConfigureAwait(false);
+            // 1) The till sends its nonce; the server answers with its nonce and certificate.
+            var clientNonce = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            using var startRes = await client.PostAsJsonAsync(Uri(serverUrl!, StartRoute), new PairStartRequest(clientNonce), ct).ConfigureAwait(false);
             if (!startRes.IsSuccessStatusCode)
                 return await BuildFailureAsync(startRes, ct).ConfigureAwait(false);
 
             var startBody = await startRes.Content.ReadFromJsonAsync<PairStartResponse>(PosJson.Options, ct).ConfigureAwait(false)
                             ?? throw new InvalidOperationException("Pair start response was empty.");
 
+            // The certificate the server names must be the one this connection saw.
+            if (fingerprint() is { } seen && !string.Equals(seen, startBody.CertificateSha256, StringComparison.OrdinalIgnoreCase))
+                return new PairingResult(PairingOutcome.FingerprintRejected, serverUrl, Technical: seen);
+
             // Sertifika kaydedilmeden doğrulanmalı: cevaptaki özlü henüz sistemin güvendiği değil.
-            if (confirmFingerprint is not null && !await confirmFingerprint(startBody.Fingerprint, ct).ConfigureAwait(false))
+            if (confirmFingerprint is not null && !await confirmFingerprint(startBody.CertificateSha256, ct).ConfigureAwait(false))
                 return new PairingResult(PairingOutcome.Cancelled, Message: "Kullanıcı özlüyü onaylamadı.");
 
-            // The server fingerprint is pinned only after the operator has confirmed it. A
-            // declined fingerprint returns before this line and is never recorded. fingerprint()
-            // reads the certificate hash seen by the handler on this same client.
-            PairingCrypto.PinCertificate(startBody.Fingerprint, fingerprint());
-
-            // 2) key özlü: sessionId, encryptedBlob (REST S8)
-            var encryptedPayload = PairingCrypto.EncryptPairingCode(startBody.Fingerprint, privateKey, code,
-                startBody.SessionId);
-            var completeReq = new PairCompleteRequest(startBody.SessionId, Convert.ToBase64String(encryptedPayload));
+            // 2) Both sides derive the key from the pairing code; the proofs show each knows it.
+            var key = PairingCrypto.DeriveKey(code, startBody.ServerNonce);
+            var proof = PairingCrypto.ClientProof(key, clientNonce, startBody.ServerNonce, startBody.CertificateSha256);
+            var completeReq = new PairCompleteRequest(startBody.PairingId, deviceName, DeviceKind.Desktop, proof);
             using var completeRes = await client.PostAsJsonAsync(Uri(serverUrl!, CompleteRoute), completeReq, ct).ConfigureAwait(false);
             if (!completeRes.IsSuccessStatusCode)
                 return await BuildFailureAsync(completeRes, ct).ConfigureAwait(false);
@@ -105,13 +101,12 @@ public sealed class TerminalPairing : ITerminalPairing
             var completeBody = await completeRes.Content.ReadFromJsonAsync<PairCompleteResponse>(PosJson.Options, ct).ConfigureAwait(false)
                                ?? throw new InvalidOperationException("Pair complete response was empty.");
 
-            // Decryption needs the same private key and session id that were used in the start
-            // step. Both live only in this method call, so a failed or abandoned attempt cannot be
-            // resumed and must start over with a fresh key pair.
-            var stationToken = PairingCrypto.DecryptStationToken(startBody.Fingerprint, privateKey,
-                completeBody.EncryptedPayload, startBody.SessionId);
-            var creds = new DeviceCredentials(completeBody.DeviceId, completeBody.TenantId, stationToken, serverUrl!);
-            return new PairingResult(PairingOutcome.Success, serverUrl, CertificateSha256: fingerprint(),
+            if (!PairingCrypto.VerifyServerProof(key, clientNonce, startBody.ServerNonce, startBody.CertificateSha256,
+                    completeBody.DeviceId, completeBody.ServerProof))
+                return new PairingResult(PairingOutcome.VerifyFailed, serverUrl, Technical: "server proof");
+
+            var creds = new DeviceCredentials(completeBody.DeviceId, completeBody.DeviceSecret, completeBody.DeviceName);
+            return new PairingResult(PairingOutcome.Success, serverUrl, CertificateSha256: startBody.CertificateSha256,
                 Device: creds);
         }
         catch (HttpRequestException ex) when (IsUnreachable(ex)

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Delivery;
-using Galvotec.Pos.Contracts.OrderSource;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Desktop.Infrastructure;
 using Galvotec.Pos.Desktop.Services.Api;
@@ -152,7 +151,7 @@ public sealed partial class OrderSoundService : ObservableObject, IOrderSoundSer
 
     public void OnDeliveryOrderReceived(DeliveryOrderEvent e)
     {
-        var pending = e.Status == DeliveryOrderStatus.NewOrder;
+        var pending = e.Status == DeliveryOrderStatus.Received;
 
         // The deadline is rebased onto the local clock: the platform's gap between event time and
         // accept-by is added to now, so a skewed server clock does not shift it. A past accept-by
@@ -225,7 +224,7 @@ public sealed partial class OrderSoundService : ObservableObject, IOrderSoundSer
 
     private void OnDeliveryOrderChanged(object? sender, DeliveryOrderEvent e)
     {
-        if (e.Status != DeliveryOrderStatus.NewOrder)
+        if (e.Status != DeliveryOrderStatus.Received)
         {
             Acknowledge(e.Id);
         }
@@ -233,7 +232,7 @@ public sealed partial class OrderSoundService : ObservableObject, IOrderSoundSer
 
     private void OnOrderChanged(object? sender, OrderChangedEvent e)
     {
-        if (e.ChangeKind != DataChangeKind.Changed || e.Type != OrderType.Phone)
+        if (e.ChangeKind != OrderChangeKinds.Opened || e.Type != OrderType.Delivery)
         {
             return;
         }
@@ -280,7 +279,7 @@ public sealed partial class OrderSoundService : ObservableObject, IOrderSoundSer
             try
             {
                 var order = await _api.GetDeliveryOrderAsync(id).ConfigureAwait(false);
-                if (order.Status != DeliveryOrderStatus.NewOrder)
+                if (order.Status != DeliveryOrderStatus.Received)
                 {
                     Acknowledge(id);
                 }

@@ -1,5 +1,3 @@
-using Galvotec.Pos.Desktop.Services.Updates;
-
 namespace Galvotec.Pos.Desktop.Services.Sound;
 
 /// <summary>

@@ -7,10 +7,6 @@ using Galvotec.Pos.Desktop.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using Galvotec.Pos.Desktop.Services.Diagnostics;
-using Galvotec.Pos.Desktop.Security;
-using Galvotec.Pos.Desktop.Services.Http;
-using Galvotec.Pos.Desktop.Services.Session;
 
 namespace Galvotec.Pos.Desktop.Services.Startup;
 

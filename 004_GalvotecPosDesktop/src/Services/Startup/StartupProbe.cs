@@ -90,12 +90,12 @@ public sealed class StartupProbe : IStartupProbe
                 // A failing /info with no problem body is reported as Timeout, carrying the status
                 // code in Error.
                 return await HealthParser.FromProblemAsync(infoResponse, ct).ConfigureAwait(false)
-                    ?? new ServerCheck(ServerReach.Timeout, Error: $"/info HTTP {(int)infoResponse.StatusCode}");
+                    ?? new ServerCheck(ServerReach.Timeout, Technical: $"/info HTTP {(int)infoResponse.StatusCode}");
             }
 
             var info = await infoResponse.Content.ReadFromJsonAsync<ServerInfoDto>(PosJson.Options, ct).ConfigureAwait(false);
             return info is null
-                ? new ServerCheck(ServerReach.NotPelrito, Error: "/info govdesi okunamadi")
+                ? new ServerCheck(ServerReach.NotPelrito, Technical: "/info govdesi okunamadi")
                 : Ok(info);
 
             // Keeps everything /health produced and adds only the /info payload and its version.
@@ -114,7 +114,7 @@ public sealed class StartupProbe : IStartupProbe
         {
             var reach = Classify(ex);
             _log.LogInformation("/info ulasilamadi ({Reach}) {Url}: {Error}", reach, url, ex.Message);
-            return new ServerCheck(reach, Error: url + " -> " + Describe(ex));
+            return new ServerCheck(reach, Technical: url + " -> " + Describe(ex));
         }
     }
 

@@ -43,68 +43,68 @@ public sealed partial class AdminViewModel : PageViewModel
         var session = ctx.Session;
         // Every section gets the same wrapper, so its background work goes through this page's
         // RunAsync.
-        bool Allow(Func<Func<System.Threading.CancellationToken, Task>, Task<bool>> w) =>
+        Task<bool> Allow(Func<System.Threading.CancellationToken, Task> w) =>
             RunAsync(w);
 
         var list = new List<AdminSection>();
         // Yayın 1 — menü (ürün + "Fiyat ve stok") ve seçenek grupları. UI,
         // MENU_DATA ile açılır; gizlemek verinin kendisine uygulanmasını
         // engellemez (API yetkiyi ayrıca denetler).
-        if (session.Has(Permission.MenuData))
+        if (session.Has(Permission.ManageMenu))
             list.Add(new MenuAdminSection(ctx, Allow) { License = license, MenuData = menu });
-        if (session.Has(Permission.MenuData))
+        if (session.Has(Permission.ManageMenu))
             list.Add(new ModifierGroupsAdminSection(ctx, Allow) { License = license });
 
-        if (session.Has(Permission.ZoneManage)) list.Add(new FloorAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageFloor)) list.Add(new FloorAdminSection(ctx, Allow) { License = license });
+        if (session.Has(Permission.ManageSettings))
             list.Add(new ReservationAdminSection(ctx, Allow) { License = license });
 
-        if (session.Has(Permission.UserManage)) list.Add(new UsersAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageUsers)) list.Add(new UsersAdminSection(ctx, Allow) { License = license });
+        if (session.Has(Permission.ManageSettings))
             list.Add(new DevicesAdminSection(ctx, Allow)
             {
                 License = license,
-                MenuBoard = session.Has(Permission.MenuData) ? menuBoard : null
+                MenuBoard = session.Has(Permission.ManageMenu) ? menuBoard : null
             });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new ConnectionsAdminSection(ctx, Allow) { License = license, Recovery = recovery, Printer = printer });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new PrintersAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new CupLabelAdminSection(ctx, Allow) { License = license });
         // müşteri ekranı (2. monitör görsel yönlendirme) → DEVICE_MANAGE
-        if (session.Has(Permission.DeviceManage) && displayMonitors != null)
+        if (session.Has(Permission.ManageSettings) && displayMonitors != null)
             list.Add(new CustomerDisplayAdminSection(ctx, Allow, settings, displayMonitors, customerDisplay) { License = license });
         // The fiscal section is shown only to cashier users without device management; users who
         // have both do not get it.
-        if (!session.Has(Permission.DeviceManage) && session.Has(Permission.Cashier)) list.Add(new FiscalAdminSection(ctx, Allow) { License = license });
+        if (!session.Has(Permission.ManageSettings) && session.Has(Permission.TakePayment)) list.Add(new FiscalAdminSection(ctx, Allow) { License = license });
         // Delivery is shown with either permission; it is also the target of the Connections quick
         // link.
-        if (session.Has(Permission.DeviceManage) || session.Has(Permission.MenuData)) list.Add(new DeliveryAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.MenuData) && qrUi != null)
+        if (session.Has(Permission.ManageSettings) || session.Has(Permission.ManageMenu)) list.Add(new DeliveryAdminSection(ctx, Allow) { License = license });
+        if (session.Has(Permission.ManageMenu) && qrUi != null)
             list.Add(new QrMenuAdminSection(ctx, Allow, qrUi) { License = license });
         // Dijital menü panosu — yayınlanmış menüyü web sayfası olarak ayırır
         // (sunucu URL'i ile IP/DNS). Stand ekranı bu adrese bağlanır.
-        if (session.Has(Permission.MenuData) && menuBoard != null)
+        if (session.Has(Permission.ManageMenu) && menuBoard != null)
             list.Add(new MenuBoardAdminSection(ctx, Allow, menuBoard, shell, null) { License = license });
-        if (session.Has(Permission.DeviceManage)) list.Add(new CouriersAdminSection(ctx, Allow) { License = license });
+        if (session.Has(Permission.ManageSettings)) list.Add(new CouriersAdminSection(ctx, Allow) { License = license });
         // Çok şube → BRANCH_MANAGE (sunucu ile aynı izin; şube yönetimi kapalıysa gizli)
         if (session.Has(Permission.BranchManage)) list.Add(new BranchAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.CustomerManage) || session.Has(Permission.ReportView))
+        if (session.Has(Permission.ManageCustomers) || session.Has(Permission.ViewReports))
             list.Add(new CustomerAccountsAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new BlockedCallersAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new CashRegistersAdminSection(ctx, Allow) { License = license });
         // Yedekleme — tüm restoranın dosyası (otomatik + şimdi al + geri yükle/taşı)
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new BackupAdminSection(ctx, Allow) { License = license, Recovery = recovery, Printer = printer });
         // İçe/dışa aktar (ürün CSV'si) — toplu kurulum aracı; MENU_DATA veya
         // IMPORT_RESTORE yoksa gizli kalır
-        if (session.Has(Permission.MenuData) || session.Has(Permission.ImportRestore))
+        if (session.Has(Permission.ManageMenu) || session.Has(Permission.ManageSettings))
             list.Add(new ImportAdminSection(ctx, Allow) { License = license });
         // Kampanya vitrini
-        if (session.Has(Permission.PurchaseTransferAccess) || session.Has(Permission.Cashier))
+        if (session.Has(Permission.ManageCampaigns) || session.Has(Permission.TakePayment))
             list.Add(new PromotionsAdminSection(ctx, Allow) { License = license });
 
         // Settings are always added, with no permission check.
@@ -113,13 +113,13 @@ public sealed partial class AdminViewModel : PageViewModel
         // user's permissions.
         if (sound != null && soundSettings != null && soundLibrary != null)
             list.Add(new SoundSettingsViewModel(ctx, Allow, sound, soundSettings, soundLibrary) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new UpdateAdminSection(ctx, Allow, updates) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new OwnerAppAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage))
+        if (session.Has(Permission.ManageSettings))
             list.Add(new SupportAdminSection(ctx, Allow) { License = license });
-        if (session.Has(Permission.DeviceManage) && store != null)
+        if (session.Has(Permission.ManageSettings) && store != null)
             list.Add(new ModulesAdminSection(ctx, Allow, store) { License = license });
         // Özellikler & lisans — her zaman, izin gerektirmez.
         list.Add(new LicenseAdminSection(ctx, Allow) { License = license, Store = store });

@@ -143,8 +143,8 @@ public sealed partial class BackupAdminSection : AdminSection
         if (await Run(async ct =>
         {
             var result = await Ctx.Approvals.RunAsync<BackupSettingsDto>(
-                    Permission.ManageBackups, ChangePassphraseTitle,
-                    pin => Ctx.Api.ChangeBackupPassphraseAsync(request, pin, ct), requireReason: true);
+                    Permission.ManageSettings, ChangePassphraseTitle,
+                    pin => Ctx.Api.ChangeBackupPassphraseAsync(request, pin, ct), forceApproval: true);
             if (result is { Completed: true, Value: { } settings })
             {
                 ApplySettings(settings);
@@ -213,8 +213,8 @@ public sealed partial class BackupAdminSection : AdminSection
         if (await Run(async ct =>
         {
             var result = await Ctx.Approvals.RunAsync<BackupIntegrityDto>(
-                    Permission.ManageBackups, "Silmenin bilerek yapıldığını onayla",
-                    pin => Ctx.Api.ConfirmSuspiciousDeletionAsync(pin, ct), requireReason: true);
+                    Permission.ManageSettings, "Silmenin bilerek yapıldığını onayla",
+                    pin => Ctx.Api.ConfirmSuspiciousDeletionAsync(pin, ct), forceApproval: true);
             // A completed approval replaces Integrity even when the returned value is null, which
             // hides the deletion warning.
             if (result.Completed)
@@ -244,8 +244,8 @@ public sealed partial class BackupAdminSection : AdminSection
         if (!await Run(async ct =>
         {
             var approval = await Ctx.Approvals.RunAsync<RestoreBackupResultDto>(
-                Permission.ManageBackups, Galvotec.Pos.Desktop.Resources.Strings.Bkp_RestoreTitle,
-                pin => Ctx.Api.RestoreBackupAsync(request, pin, ct), requireReason: true);
+                Permission.ManageSettings, Galvotec.Pos.Desktop.Resources.Strings.Bkp_RestoreTitle,
+                pin => Ctx.Api.RestoreBackupAsync(request, pin, ct), forceApproval: true);
             if (approval.Completed) result = approval.Value;
         }) || result is null) return false;
         await Ctx.Dialogs.ShowMessageAsync(Galvotec.Pos.Desktop.Resources.Strings.Bkp_RestoreTitle,

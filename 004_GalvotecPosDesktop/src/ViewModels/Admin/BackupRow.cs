@@ -27,7 +27,7 @@ public sealed record BackupRow(BackupEntryDto Dto)
         "BackupKeyKind_" + Dto.KeyKind, Strings.Culture) ?? Dto.KeyKind.ToString();
 
     /// <summary>Özel anahtarlı yedekte şifre gerekir.</summary>
-    public bool NeedsPassword => Dto.KeyKind == BackupKeyKind.Custom;
+    public bool NeedsPassword => Dto.KeyKind == BackupKeyKind.Password;
 
     /// <summary>
     /// Only null counts as absent; an empty file name still shows "Var".

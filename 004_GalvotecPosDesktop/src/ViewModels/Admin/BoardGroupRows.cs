@@ -115,14 +115,14 @@ public sealed partial class BoardGroupRow : ObservableObject
     {
         get => Mode == MenuBoardGroupMode.Stagger;
         // Setting Stagger to false always selects Split, the only other mode offered.
-        set => Mode = value ? MenuBoardGroupMode.Stagger : MenuBoardGroupMode.Split;
+        set => Mode = value ? MenuBoardGroupMode.Stagger : MenuBoardGroupMode.SplitMenu;
     }
 
     /// <summary>True: categories are assigned to independent screens.</summary>
-    public bool IsSplit => Mode == MenuBoardGroupMode.Split;
+    public bool IsSplit => Mode == MenuBoardGroupMode.SplitMenu;
 
     /// <summary>One-line explanation of what the chosen mode does.</summary>
-    public string ModeHint => Mode == MenuBoardGroupMode.Split
+    public string ModeHint => Mode == MenuBoardGroupMode.SplitMenu
         ? "Menü panosu kategorileri ekranlara ürün sayısına göre dengeli dağılır (soldan sağa menü sırası). Görsel/video sahneleri sırayla gelir; aynı sahne iki ekranda aynı anda görünmez."
         : "Ekranlar aynı anda döner, her biri listedeki bir sonraki sahneyi gösterir. Sahne ekrandan azsa fazladan ekran menünün bir bölümünü gösterir; hiçbir şey tekrar etmez.";
 
@@ -149,7 +149,7 @@ public sealed partial class BoardGroupRow : ObservableObject
     /// </summary>
     internal void RaisePreviews() => OnPropertyChanged(nameof(HasPreviews));
 
-    [RelayCommand] private void SetSplit() => Mode = MenuBoardGroupMode.Split;
+    [RelayCommand] private void SetSplit() => Mode = MenuBoardGroupMode.SplitMenu;
     [RelayCommand] private void SetStagger() => Mode = MenuBoardGroupMode.Stagger;
 
     /// <summary>One click to clear every explicit pick back to Automatic.</summary>

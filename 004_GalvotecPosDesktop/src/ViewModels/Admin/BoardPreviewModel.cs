@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Media;
 using Galvotec.Pos.Contracts.MenuBoard;
-using Galvotec.Pos.Desktop.Domain.MenuBoardRules;
+using static Galvotec.Pos.Desktop.Domain.MenuBoardRules;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
 

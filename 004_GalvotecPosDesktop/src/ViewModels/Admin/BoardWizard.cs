@@ -32,18 +32,19 @@ public sealed partial class BoardWizard : ObservableObject
     [ObservableProperty] private BoardOption? _playlist;
     [ObservableProperty, NotifyPropertyChangedFor("HasNeighbor")]
     private BoardOption? _neighbor;
+    public bool HasNeighbor => Neighbor?.Id is not null;
     [ObservableProperty] private IReadOnlyList<BoardOption> _neighborOptions = Array.Empty<BoardOption>();
     /// <summary>
     /// IsSplitMode and IsStaggerMode are derived from GroupMode, so they are notified here and not
     /// raised on their own.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSplitMode), nameof(IsStaggerMode))]
-    private MenuBoardGroupMode _groupMode = MenuBoardGroupMode.Split;
+    private MenuBoardGroupMode _groupMode = MenuBoardGroupMode.SplitMenu;
     [ObservableProperty] private string? _groupRecommendation;
 
     public MenuBoardScreenDto? Screen { get; set; }
 
-    public bool IsSplitMode => GroupMode == MenuBoardGroupMode.Split;
+    public bool IsSplitMode => GroupMode == MenuBoardGroupMode.SplitMenu;
     public bool IsStaggerMode => GroupMode == MenuBoardGroupMode.Stagger;
 
     public string? DefaultContentText { get; set; }

@@ -176,6 +176,23 @@ public sealed partial class BranchAdminSection : AdminSection
         PendingError = p.PreviewError is null ? null : string.Format(Strings.Branch_PendingPreviewError, p.PreviewError);
     }
 
+    /// <summary>Bulut eşitleme şeridi: açık mı, son alma ve gönderme (hata varsa hata), şube kodunun kaynağı.</summary>
+    internal void ApplySync(BranchSyncStatusDto? s)
+    {
+        Sync = s;
+        SyncRows = s is null ? [] :
+        [
+            new InfoRow(Strings.Branch_SyncCloud,
+                s.Enabled ? Strings.Branch_SyncEnabled : string.Format(Strings.Branch_SyncDisabled, s.DisabledReason), !s.Enabled),
+            new InfoRow(Strings.Branch_SyncLastPull,
+                s.LastPullError ?? (s.LastPullAt is null ? Strings.Branch_SyncNone : SyncStamp(s.LastPullAt)), s.LastPullError is not null),
+            new InfoRow(Strings.Branch_SyncLastPush,
+                s.LastPushError ?? (s.LastPushAt is null ? Strings.Branch_SyncNone : SyncStamp(s.LastPushAt)), s.LastPushError is not null),
+            new InfoRow(Strings.Branch_SyncCodeSource,
+                s.BranchCode + " · " + (s.CodeIsAutomatic ? Strings.Branch_SyncCodeAuto : Strings.Branch_SyncCodeManual)),
+        ];
+    }
+
     internal void ApplyProfile(BranchProfileDto p)
     {
         Profile = p;

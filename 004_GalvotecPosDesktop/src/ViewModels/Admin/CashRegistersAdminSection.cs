@@ -25,7 +25,7 @@ namespace Galvotec.Pos.Desktop.ViewModels.Admin
         public string LimitText => CashOpsTexts.LimitText(Limit);
 
         /// <summary>Hesaplar bölümü cash:owner yetkisi olanlara gösterilir.</summary>
-        public bool CanOwnerCash => Ctx.Session.Has(Galvotec.Pos.Contracts.Permission.CashOwner);
+        public bool CanOwnerCash => Ctx.Session.Has(Galvotec.Pos.Contracts.Permission.OwnerCash);
 
         protected override async Task LoadAsync(CancellationToken ct)
         {
@@ -108,10 +108,9 @@ namespace Galvotec.Pos.Desktop.ViewModels.Admin
         [RelayCommand]
         private async Task ChangeLimitAsync()
         {
-            var raw = await Ctx.Dialogs.AskAmountAsync("Para çekme onay sınırı", Limit, allowEmpty: true,
+            var raw = await Ctx.Dialogs.AskAmountAsync("Para çekme onay sınırı", Limit,
                 hint: "Bu tutarın üstündeki para çekmede yönetici PIN'i istenir. Boş ya da 0: sınır yok.");
-            // Null means the dialog was cancelled. An empty entry is allowed by allowEmpty, so a
-            // value can still reach here and be sent as the new limit.
+            // Null means the dialog was cancelled; any entered value is sent as the new limit.
             if (raw is null) return;
             await Run(async ct =>
             {

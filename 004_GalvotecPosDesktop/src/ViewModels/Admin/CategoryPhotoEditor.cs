@@ -43,6 +43,8 @@ public sealed partial class CategoryPhotoEditor : ObservableObject
     [ObservableProperty]
     private string? _categoryName;
 
+    public bool HasCategory => CategoryId is not null;
+
     [ObservableProperty]
     private System.Windows.Media.Imaging.BitmapSource? _preview;
 
@@ -89,7 +91,7 @@ public sealed partial class CategoryPhotoEditor : ObservableObject
         HasSavedPhoto = saved != null;
         Preview = ProductImageShrinker.Load(saved, 240);
         // A downloaded image with no known state is reported as AppStored.
-        CloudState = saved == null ? QrMenuImageState.None : knownState ?? QrMenuImageState.AppStored;
+        CloudState = saved == null ? QrMenuImageState.None : knownState ?? QrMenuImageState.Pending;
     }
 
     [RelayCommand]
@@ -155,7 +157,7 @@ public sealed partial class CategoryPhotoEditor : ObservableObject
         })) return;
 
         // If the server returns no category, AppStored is assumed.
-        CloudState = saved?.ImageState ?? QrMenuImageState.AppStored;
+        CloudState = saved?.ImageState ?? QrMenuImageState.Pending;
         HasPendingPhoto = false;
         HasSavedPhoto = true;
         _original = null;

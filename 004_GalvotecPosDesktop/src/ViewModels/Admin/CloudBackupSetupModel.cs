@@ -61,6 +61,8 @@ public sealed partial class CloudBackupSetupModel : ObservableObject
 
     public string SendCodeText => AwaitingCode ? Resend.ResendText : "Doğrulama kodu gönder";
 
+    public bool AwaitingCode => ChallengeId is not null;
+
     public string EmailStateText => EmailVerified ? $"Doğrulandı: {EmailMasked}" : "E-postanızı doğrulayın";
 
     public string KitEmailText => EmailVerified && LastKitText is not null ? "E-postama tekrar gönder" : "E-postama gönder";
@@ -192,7 +194,7 @@ public sealed partial class CloudBackupSetupModel : ObservableObject
             // The restore runs through manager approval; the request is built before it so the
             // same request is sent with whatever PIN the approval supplies.
             var approved = await _owner.Context.Approvals.RunAsync(
-                Permission.CloudBackupSetup,
+                Permission.ManageSettings,
                 "Buluttan geri yükleme",
                 pin => _owner.Context.Api.RestoreFromCloudAsync(request, pin, ct),
                 true);
@@ -269,7 +271,7 @@ public sealed partial class CloudBackupSetupModel : ObservableObject
         RecoveryKitDocumentDto? doc = null;
         if (!await _owner.Runner.Invoke(async ct =>
         {
-            var approved = await _owner.Context.Approvals.RunAsync(Permission.CloudBackupSetup, "Kurtarma Kitini gösterme",
+            var approved = await _owner.Context.Approvals.RunAsync(Permission.ManageSettings, "Kurtarma Kitini gösterme",
                 pin => _owner.Context.Api.RevealRecoveryKitAsync(new RecoveryKitRequest { Passphrase = passphrase }, pin, ct),
                 true);
             if (approved.Completed)
@@ -316,7 +318,7 @@ public sealed partial class CloudBackupSetupModel : ObservableObject
         RecoveryKitEmailResultDto? result = null;
         if (!await _owner.Runner.Invoke(async ct =>
         {
-            var approved = await _owner.Context.Approvals.RunAsync(Permission.CloudBackupSetup, "Kurtarma Kitini e-postayla gönderme",
+            var approved = await _owner.Context.Approvals.RunAsync(Permission.ManageSettings, "Kurtarma Kitini e-postayla gönderme",
                 pin => _owner.Context.Api.EmailRecoveryKitAsync(new RecoveryKitRequest { Passphrase = passphrase }, pin, ct),
                 true);
             if (approved.Completed)

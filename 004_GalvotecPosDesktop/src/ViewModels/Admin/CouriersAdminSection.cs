@@ -179,7 +179,7 @@ public sealed partial class CouriersAdminSection : AdminSection
             string.Format(Strings.Cour_ConfirmDeactivate, CourierName),
             Strings.Cour_Deactivate,
             Strings.Common_Cancel,
-            destructive: true))
+            danger: true))
         {
             return;
         }
@@ -214,6 +214,8 @@ public sealed partial class CouriersAdminSection : AdminSection
     /// IsEditing depends on EditId, so every EditId change also signals IsEditing for the bindings.
     /// </summary>
     partial void OnEditIdChanged(Guid? value) => OnPropertyChanged(nameof(IsEditing));
+
+    public bool IsEditing => EditId is not null;
 
 }
 

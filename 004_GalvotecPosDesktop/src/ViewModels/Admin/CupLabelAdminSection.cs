@@ -62,13 +62,13 @@ public sealed partial class CupLabelAdminSection : AdminSection
 
     public IReadOnlyList<EnumOption<int>> DpiChoices { get; } = [new(203, "203 dpi"), new(300, "300 dpi")];
 
-    [ObservableProperty] private CupLabelTemplate _template = CupLabelTemplate.Standart;
+    [ObservableProperty] private CupLabelTemplate _template = CupLabelTemplate.Classic;
 
     public IReadOnlyList<EnumOption<CupLabelTemplate>> Templates { get; } =
     [
-        new(CupLabelTemplate.Sade, CupLabelTexts.TemplateText(CupLabelTemplate.Sade)),
-        new(CupLabelTemplate.Standart, CupLabelTexts.TemplateText(CupLabelTemplate.Standart)),
-        new(CupLabelTemplate.Belirgin, CupLabelTexts.TemplateText(CupLabelTemplate.Belirgin))
+        new(CupLabelTemplate.Simple, CupLabelTexts.TemplateText(CupLabelTemplate.Simple)),
+        new(CupLabelTemplate.Classic, CupLabelTexts.TemplateText(CupLabelTemplate.Classic)),
+        new(CupLabelTemplate.Modern, CupLabelTexts.TemplateText(CupLabelTemplate.Modern))
     ];
 
     [ObservableProperty] private bool _showBusinessName = true;
@@ -78,12 +78,12 @@ public sealed partial class CupLabelAdminSection : AdminSection
     [ObservableProperty] private bool _showLogo;
     [ObservableProperty] private string _footerNote;
 
-    [ObservableProperty] private CustomerNamePrompt _askCustomerName = CustomerNamePrompt.PromptTakeawayPackage;
+    [ObservableProperty] private CustomerNamePrompt _askCustomerName = CustomerNamePrompt.TakeAwayAndDelivery;
 
     public IReadOnlyList<EnumOption<CustomerNamePrompt>> AskChoices { get; } =
     [
         new(CustomerNamePrompt.Always, "Her zaman"),
-        new(CustomerNamePrompt.PromptTakeawayPackage, "Yalnız al götür ve paket"),
+        new(CustomerNamePrompt.TakeAwayAndDelivery, "Yalnız al götür ve paket"),
         new(CustomerNamePrompt.Never, "Sorma")
     ];
 
@@ -427,7 +427,7 @@ public sealed partial class CupLabelAdminSection : AdminSection
         if (settings == null) { Message = "Etiket boyutu 20–110 × 15–100 mm olmalı."; return; }
         if (await Run(async ct =>
             {
-                var saved = await Ctx.Approvals.RunAsync(Permission.ActsOnBehalf, "Bardak etiketi",
+                var saved = await Ctx.Approvals.RunAsync(Permission.ManageSettings, "Bardak etiketi",
                     _ => Ctx.Api.SaveCupLabelSettingsAsync(settings, ct), false);
                 // The settings the server returns are applied so the page shows exactly what was
                 // stored; nothing is applied if approval is not completed.

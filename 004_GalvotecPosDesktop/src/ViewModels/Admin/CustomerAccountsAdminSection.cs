@@ -18,8 +18,8 @@ public sealed partial class CustomerAccountsAdminSection : AdminSection
 
     protected override bool AffectedByLicense => false;
 
-    public bool CanTakePayment => Ctx.Session.Has(Permission.AccountPayment);
-    public bool CanOpenAccount => Ctx.Session.Has(Permission.AccountOpen);
+    public bool CanTakePayment => Ctx.Session.Has(Permission.TakePayment);
+    public bool CanOpenAccount => Ctx.Session.Has(Permission.ManageCustomers);
 
     public string BalanceText => Detail is null ? "—" : Money.Format(Detail.AccountBalance);
     public string LimitText => Detail?.CreditLimit is { } l ? Money.Format(l) : Strings.Acc_NoLimit;

@@ -105,6 +105,9 @@ public sealed partial class CustomerDisplayAdminSection : AdminSection
         => Monitors.Count == 0 ? Strings.CustomerDisplay_NoMonitor : null;
     public string MonitorRule => Strings.CustomerDisplay_MonitorRule;
 
+    /// <summary>Ekran değiştirmek için servis ve en az iki monitör gerekir.</summary>
+    public bool CanSwapScreens => _service is not null && Monitors.Count > 1;
+
     [RelayCommand(CanExecute = nameof(CanSwapScreens))]
     private async Task SwapScreensAsync()
     {

@@ -22,8 +22,8 @@ public sealed partial class DeliveryAdminSection : AdminSection
     }
 
     /// Eşleme ekranı PosApi'den yükler — okuyamayan rolde butonlar gider ki 403 patlamasın.
-    public bool CanEditMappings => Ctx.Session.Has(Permission.DeliveryMenuMapping);
-    public bool CanEditSettings => Ctx.Session.Has(Permission.DeliverySettings);
+    public bool CanEditMappings => Ctx.Session.Has(Permission.ManageMenu);
+    public bool CanEditSettings => Ctx.Session.Has(Permission.ManageSettings);
 
     public ObservableCollection<ChannelToggle> Channels { get; } = [];
     public ObservableCollection<ChannelMenuMappingDto> Mappings { get; } = [];

@@ -89,8 +89,8 @@ public sealed partial class DeliverySetupModel : ObservableObject
         if (!await _owner.Runner.Invoke(async ct =>
         {
             var r = await _owner.Context.Approvals.RunAsync(
-                Galvotec.Pos.Contracts.Permission.SettingsManage, "Paket servis bağlantısını değiştirme",
-                pin => _owner.Context.Api.SaveDeliveryConnectionAsync(request, pin, ct), requireApproval: true);
+                Galvotec.Pos.Contracts.Permission.ManageSettings, "Paket servis bağlantısını değiştirme",
+                pin => _owner.Context.Api.SaveDeliveryConnectionAsync(request, pin, ct), forceApproval: true);
             // Only a completed approval yields a value; a cancelled or refused PIN leaves saved
             // null and nothing changes.
             if (r.Completed) saved = r.Value;
@@ -117,8 +117,8 @@ public sealed partial class DeliverySetupModel : ObservableObject
         if (!await _owner.Runner.Invoke(async ct =>
         {
             var r = await _owner.Context.Approvals.RunAsync(
-                Galvotec.Pos.Contracts.Permission.SettingsManage, "Platform bilgilerini değiştirme",
-                pin => _owner.Context.Api.SaveDeliveryChannelAsync(card.Channel, request, pin, ct), requireApproval: true);
+                Galvotec.Pos.Contracts.Permission.ManageSettings, "Platform bilgilerini değiştirme",
+                pin => _owner.Context.Api.SaveDeliveryChannelAsync(card.Channel, request, pin, ct), forceApproval: true);
             if (r.Completed) saved = r.Value;
         }) || saved is null) return;
         Apply(saved);
@@ -170,7 +170,7 @@ public sealed partial class ChannelCardModel : ObservableObject
     /// <summary>
     /// Platforms that are unsupported or marked coming soon are shown but cannot be edited.
     /// </summary>
-    public bool CanEdit => Dto.Supported && Dto.State != ConnectionState.ComingSoon;
+    public bool CanEdit => Dto.Supported && Dto.State != Galvotec.Pos.Contracts.Connections.ConnectionState.Disabled;
 
     public string Application => Dto.Application;
     public string WhereToFind => Dto.WhereToFind;

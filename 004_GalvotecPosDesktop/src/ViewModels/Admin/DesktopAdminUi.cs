@@ -33,7 +33,7 @@ namespace Galvotec.Pos.Desktop.ViewModels.Admin
             // Picks the choice matching the stored mode; the product id only has to match in
             // Product mode. If nothing matches (say the product was removed), falls back to the
             // first choice, so choices must be non-empty.
-            Selected = choices.FirstOrDefault(c => c.Mode == dto.TimeChargeMode && (c.Mode != TableTimeChargeMode.Product || c.ProductId == dto.TimeChargeProductId)) ?? choices[0];
+            Selected = choices.FirstOrDefault(c => c.Mode == dto.TimeChargeMode && (c.Mode != TableTimeChargeMode.Custom || c.ProductId == dto.TimeChargeProductId)) ?? choices[0];
             _loading = false;
         }
 

@@ -13,6 +13,7 @@ using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.Services.Setup;
 using Strings = Galvotec.Pos.Desktop.Resources.Strings;
+using DeviceKind = Galvotec.Pos.Contracts.DeviceKind;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
 
@@ -82,7 +83,7 @@ public sealed partial class DevicesAdminSection : AdminSection
     /// </summary>
     private bool MenuBoardAvailable =>
         MenuBoard != null
-        && (License is null || (License.HasModule(LicensedModule.MenuBoard) && !License.IsFreePlan));
+        && (License is null || (License.HasModule(LicensedModule.QrMenu) && !License.IsFreePlan));
 
     protected override async Task LoadAsync(CancellationToken ct)
     {
@@ -203,7 +204,7 @@ public sealed partial class DevicesAdminSection : AdminSection
         if (_loadingStations || !IsKitchenPairing) return;
         // Fire-and-forget: errors are reported inside CreatePairingAsync through Message or
         // Ctx.Errors.
-        _ = CreatePairingAsync(DeviceKind.Kitchen);
+        _ = CreatePairingAsync(DeviceKind.KitchenDisplay);
     }
 
     partial void OnPairingCodeChanged(PairingCodeDto? value)
@@ -313,37 +314,37 @@ public sealed partial class DevicesAdminSection : AdminSection
     private DeviceKind? PairingKind => PairingCode?.Kind;
 
     /// <summary>Mutfak ekranı eşleştirmesi mi.</summary>
-    public bool IsKitchenPairing => PairingKind == DeviceKind.Kitchen;
+    public bool IsKitchenPairing => PairingKind == DeviceKind.KitchenDisplay;
     /// <summary>
     /// A kitchen code counts as mobile as well, so kitchen pairing shows the address, the setup
     /// code and the mobile hint.
     /// </summary>
-    public bool IsMobilePairing => PairingKind is DeviceKind.WaiterDevice or DeviceKind.Kitchen;
+    public bool IsMobilePairing => PairingKind is DeviceKind.WaiterHandheld or DeviceKind.KitchenDisplay;
     /// <summary>
     /// True only when a code exists and its kind is null or DesktopSeat. The `is null or
     /// DesktopSeat` pattern applies to PairingKind, so a null code makes the whole expression
     /// false.
     /// </summary>
-    private bool IsDesktopPairing => PairingCode is not null && PairingKind is null or DeviceKind.DesktopSeat;
+    private bool IsDesktopPairing => PairingCode is not null && PairingKind is null or DeviceKind.Desktop;
 
     public string PairingTitle => PairingKind switch
     {
-        DeviceKind.WaiterDevice => "Garson cihazını bağlayın",
-        DeviceKind.Kitchen => "Mutfak ekranını bağlayın",
+        DeviceKind.WaiterHandheld => "Garson cihazını bağlayın",
+        DeviceKind.KitchenDisplay => "Mutfak ekranını bağlayın",
         _ => "Eşleştirme kodu",
     };
 
     /// <summary>Ekranda gösterilen kısa kullanım adımları.</summary>
     public IReadOnlyList<PairingStep> PairingSteps => PairingKind switch
     {
-        DeviceKind.Kitchen =>
+        DeviceKind.KitchenDisplay =>
         [
             new PairingStep(1, "\uE701", "Tableti (ya da TV kutusunu) bu kasayla aynı Wi-Fi ağına bağlayın."),
             new PairingStep(2, "\uE896", "Tablete Pelrito Garson uygulamasını kurun (download.example/indir) ve açın."),
             new PairingStep(3, "\uED14", "Uygulamada \"QR ile bağlan\"a dokunun ve bu kodu okutun."),
             new PairingStep(4, "\uE73E", "Mutfak ekranı kendiliğinden açılır. Kamera yoksa \"Kodu elle gir\"e dokunup 6 haneli kodu yazın; tablette çıkan güvenlik kodunun aşağıdakiyle aynı olduğunu onaylayın."),
         ],
-        DeviceKind.WaiterDevice =>
+        DeviceKind.WaiterHandheld =>
         [
             new PairingStep(1, "\uE701", "Telefonu ya da el terminalini bu kasayla aynı Wi-Fi ağına bağlayın."),
             new PairingStep(2, "\uE896", "Cihaza Pelrito Garson uygulamasını kurun (download.example/indir) ve açın."),
@@ -384,8 +385,8 @@ public sealed partial class DevicesAdminSection : AdminSection
         : "Güvenlik kodu farklı çıkarsa önce 6 haneli kodun doğru yazıldığını kontrol edin.";
 
     [RelayCommand] private Task NewTerminalAsync() => CreatePairingAsync(null);
-    [RelayCommand] private Task AddKitchenDisplayAsync() => CreatePairingAsync(DeviceKind.Kitchen);
-    [RelayCommand] private Task AddWaiterDeviceAsync() => CreatePairingAsync(DeviceKind.WaiterDevice);
+    [RelayCommand] private Task AddKitchenDisplayAsync() => CreatePairingAsync(DeviceKind.KitchenDisplay);
+    [RelayCommand] private Task AddWaiterDeviceAsync() => CreatePairingAsync(DeviceKind.WaiterHandheld);
 
     /// <summary>Kodu kapatır; üretilmiş bir kod varsa sunucuda sessizce iptal edilir ve liste yenilenir.</summary>
     [RelayCommand]
@@ -420,7 +421,7 @@ public sealed partial class DevicesAdminSection : AdminSection
         PairingCodeDto? code = null;
         // "Tümü" is sent as null, meaning a code not bound to any station. Non-kitchen kinds never
         // send a station.
-        var station = kind == DeviceKind.Kitchen && SelectedStation != AllStations ? SelectedStation : null;
+        var station = kind == DeviceKind.KitchenDisplay && SelectedStation != AllStations ? SelectedStation : null;
         try { code = await Ctx.Api.CreatePairingCodeAsync(kind, station); }
         catch (ApiException ex) when (ex.IsNotFound || ex.Status == HttpStatusCode.MethodNotAllowed)
         {

@@ -37,8 +37,8 @@ public sealed partial class FiscalAdminSection : AdminSection
 
     public ObservableCollection<FiscalReportDto> ZReports { get; } = new();
 
-    /// <summary>Yazarkasa rapor alma (Z) / özet gösterme yetkisi (Permission.ReportView).</summary>
-    public bool CanReport => Ctx.Session.Has(Permission.ReportView);
+    /// <summary>Yazarkasa rapor alma (Z) / özet gösterme yetkisi (Permission.ViewReports).</summary>
+    public bool CanReport => Ctx.Session.Has(Permission.ViewReports);
 
     internal async Task LoadPanelAsync(CancellationToken ct)
     {

@@ -114,7 +114,7 @@ public sealed partial class FiscalSetupModel(ConnectionsAdminSection owner) : Ob
     public string? VendorSupportText => SelectedVendor?.SupportText;
 
     public bool IsTcp => SelectedLink == FiscalLink.Tcp;
-    public bool IsSerial => SelectedLink is FiscalLink.SerialRs232 or FiscalLink.Usb;
+    public bool IsSerial => SelectedLink is FiscalLink.Serial or FiscalLink.UsbCom;
     public bool IsCloud => SelectedLink == FiscalLink.Cloud;
 
     /// <summary>Kaydet yalnız tutarlı bir durumda açık: gerçek cihaz + desteklenmeyen sürücü = hata.</summary>
@@ -222,15 +222,15 @@ public sealed partial class FiscalSetupModel(ConnectionsAdminSection owner) : Ob
             : string.Empty) + status.Description;
         StatusKind = !status.IsConfigured ? "Warning" : status.Health switch
         {
-            FiscalHealthStatus.Ok => "Success",
-            FiscalHealthStatus.Attention => "Warning",
+            FiscalHealthStatus.Healthy => "Success",
+            FiscalHealthStatus.Degraded => "Warning",
             _ => "Error",
         };
         // Bağlanamayan TCP cihazında teknik alanları aç; neden doğrudan görünsün.
         if (IsDevice && IsTcp && status is
             {
                 IsConfigured: true,
-                Health: FiscalHealthStatus.Error,
+                Health: FiscalHealthStatus.Unavailable,
                 ConnectionState: not "Connected"
             })
         {
@@ -335,7 +335,7 @@ public sealed partial class FiscalSetupModel(ConnectionsAdminSection owner) : Ob
 
         if (r.Link == FiscalLink.Tcp && (string.IsNullOrWhiteSpace(r.Host) || r.Port is null or <= 0))
             return "Cihazın IP adresini ve portunu yazın.";
-        if (r.Link is FiscalLink.SerialRs232 or FiscalLink.Usb && string.IsNullOrWhiteSpace(r.PortName))
+        if (r.Link is FiscalLink.Serial or FiscalLink.UsbCom && string.IsNullOrWhiteSpace(r.PortName))
             return "COM portunu seçin (\"Portları bul\").";
         // This reads the TerminalId property, because for a cloud link the value goes into Extra,
         // not into a request field.
@@ -374,7 +374,7 @@ public sealed partial class FiscalSetupModel(ConnectionsAdminSection owner) : Ob
         // sent.
         if (SerialChangeWarning() is { } confirm
             && !await _owner.Context.Dialogs.ConfirmAsync(
-                "Pavo seri numarası değişiyor", confirm, "Değiştir ve kaydet", Resources.Strings.Common_Cancel, destructive: true))
+                "Pavo seri numarası değişiyor", confirm, "Değiştir ve kaydet", Resources.Strings.Common_Cancel, danger: true))
         {
             return;
         }
@@ -384,7 +384,7 @@ public sealed partial class FiscalSetupModel(ConnectionsAdminSection owner) : Ob
         // which leaves saved null.
         if (!await _owner.Runner.Invoke(async ct =>
             {
-                var result = await _owner.Context.Approvals.RunAsync(Permission.ConnectionsManage, "Yazarkasa ayarını değiştirme",
+                var result = await _owner.Context.Approvals.RunAsync(Permission.ManageSettings, "Yazarkasa ayarını değiştirme",
                     pin => _owner.Context.Api.SaveFiscalSettingsAsync(request, pin, ct), true);
                 if (result.Completed) saved = result.Value;
             }) || saved is null)

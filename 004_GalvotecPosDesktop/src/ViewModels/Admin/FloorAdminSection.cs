@@ -974,6 +974,30 @@ public sealed partial class FloorAdminSection : AdminSection
                && int.TryParse(TcMinimum, out minimum) && minimum is >= 1 and <= 24;
     }
 
+    /// <summary>
+    /// Loads the area's time charge into the form (no area or no settings gives the defaults: off,
+    /// hourly, no tolerance, one unit, automatic start) and lists its tables with their own choice.
+    /// </summary>
+    private void LoadTimeCharge(FloorAreaRow? area)
+    {
+        var tc = area?.Dto.TimeCharge;
+        TcEnabled = tc?.ProductId is not null;
+        TcProduct = TcProducts.FirstOrDefault(p => p.Id == tc?.ProductId);
+        TcUnit = tc is { } set && TcUnits.Contains(set.UnitMinutes) ? set.UnitMinutes : 60;
+        TcTolerance = (tc?.ToleranceMinutes ?? 0).ToString(Money.Turkish);
+        TcMinimum = (tc?.MinimumUnits ?? 1).ToString(Money.Turkish);
+        TcAutoStart = tc?.AutoStart ?? true;
+        TcTables.Clear();
+        if (area is null) return;
+        IReadOnlyList<TableRentChoice> choices =
+        [
+            new(TableTimeChargeMode.Inherit, null, "Salonun ayarı"),
+            new(TableTimeChargeMode.Off, null, "Bu masada kira yok"),
+            .. TcProducts.Select(p => new TableRentChoice(TableTimeChargeMode.Custom, p.Id, p.Text)),
+        ];
+        foreach (var t in area.Dto.Tables) TcTables.Add(new TableRentRow(t, choices, SaveTableRentAsync));
+    }
+
     [RelayCommand]
     private async Task SaveTimeChargeAsync()
     {

@@ -41,7 +41,7 @@ public sealed partial class FloorTableRow : ObservableObject
 
     /// <summary>Ödeme alınmamış bir hesabı var — kilitli, masa yapısı değişmez.</summary>
     public bool IsBusy
-        => Dto.Status is TableStatus.Occupied or TableStatus.Billing;
+        => Dto.Status is TableStatus.Occupied or TableStatus.BillRequested;
 
     /// <summary>
     /// The form edits NameText and CapacityText directly; Apply overwrites both with the DTO's

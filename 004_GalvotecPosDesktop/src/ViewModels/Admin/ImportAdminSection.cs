@@ -62,9 +62,9 @@ public sealed partial class ImportAdminSection : AdminSection
         // Only datasets the session may touch are listed; a session with neither permission gets
         // an empty list and a null Kind, which every command checks before doing anything.
         var kinds = new List<ImportKindChoice>();
-        if (ctx.Session.Has(Permission.ProductManage))
+        if (ctx.Session.Has(Permission.ManageMenu))
             kinds.Add(new(ImportKind.Products, Strings.ImportKind_Products));
-        if (ctx.Session.Has(Permission.StockRead))
+        if (ctx.Session.Has(Permission.StockView))
         {
             kinds.Add(new(ImportKind.StockItems, Strings.ImportKind_StockItems));
             kinds.Add(new(ImportKind.Recipes, Strings.ImportKind_Recipes));
@@ -96,7 +96,7 @@ public sealed partial class ImportAdminSection : AdminSection
 
     /// <summary>Non-Products import is a licensed module — without it
     /// the page stays navigable but the dataset is locked.</summary>
-    public bool KindLocked => Kind is { Kind: not ImportKind.Products } && License?.HasModule(LicensedModule.ExcelImport) == false;
+    public bool KindLocked => Kind is { Kind: not ImportKind.Products } && License?.HasModule(LicensedModule.Inventory) == false;
 
     public IReadOnlyList<string> Notes => Preview is null ? Array.Empty<string>()
         : [.. Preview.Notes.Concat(Preview.Warnings)];

@@ -26,7 +26,7 @@ public sealed partial class LicenseAdminSection : AdminSection
     /// </summary>
     protected override bool AffectedByLicense => false;
 
-    public bool CanActivate => Ctx.Session.Has(Permission.AdminActivateLicense);
+    public bool CanActivate => Ctx.Session.Has(Permission.ManageSettings);
 
     /// <summary>Satın alma akışı; yoksa satın alma komutları hiçbir şey yapmaz.</summary>
     public IStorePurchaseFlow? Store { get; init; }
@@ -186,7 +186,7 @@ public sealed partial class LicenseAdminSection : AdminSection
         TrialText = s.IsTrial
             ? (s.State == LicenseStateCode.TrialExpired
                 ? "Lokmo deneme süreniz doldu. Verileriniz korunuyor. Satın alarak kaldığınız yerden devam edin."
-                : TrialRules.TrialBandText(s.TrialDaysLeft))
+                : TrialRules.TrialBandText(s.TrialDaysLeft, expired: false))
                 + " Deneme sürümünde adisyonlar yazarkasaya gitmez; kapanışta \"LOKMO DENEME SÜRÜMÜ — MALİ BELGE YERİNE GEÇMEZ\" yazılı bilgi fişi basılır."
             : s.GraceDaysLeft is { } grace ? TrialRules.GraceBandText(grace) : null;
         // CanRenew is raised after every status apply, because its value can depend on the new

@@ -71,7 +71,7 @@ public sealed partial class LoyaltySetupModel : ObservableObject
         var ok = await _owner.Runner.Invoke(async ct =>
         {
             var r = await _owner.Context.Approvals.RunAsync(
-                Permission.EftPosSettings, "Sadakat bağlantısını değiştirme", pin => _owner.Context.Api.SaveLoyaltyConnectionAsync(req, pin, ct), true);
+                Permission.ManageSettings, "Sadakat bağlantısını değiştirme", pin => _owner.Context.Api.SaveLoyaltyConnectionAsync(req, pin, ct), true);
             if (r.Completed) { saved = r.Value; }
         });
         if (!ok || saved is null) { return; }

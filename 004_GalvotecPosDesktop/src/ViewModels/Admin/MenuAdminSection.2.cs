@@ -58,6 +58,7 @@ public sealed partial class MenuAdminSection : AdminSection
     [ObservableProperty] private string _categoryColor = CategoryPalette.Next(0);
 
     private readonly List<QrStateFetch> _qrFetches = [];
+    /// <summary>Seçili ürünler. Kimlikler; liste yenilense de doğru kalsın diye satırdan değil buradan okunur.</summary>
     private readonly HashSet<Guid> _selectedProducts = [];
 
     internal Task RecipeOpenTask { get; private set; } = Task.CompletedTask;
@@ -71,7 +72,7 @@ public sealed partial class MenuAdminSection : AdminSection
         {
             // A photo save with a null DTO means the image was removed; the product's QR state
             // then reverts to OnMenu, otherwise the state is cleared so it is fetched again.
-            SetQrProductState(id, dto is null ? QrMenuImageState.OnMenu : null);
+            SetQrProductState(id, dto is null ? QrMenuImageState.Uploaded : null);
             if (dto is not null)
             {
                 // Replaces the cached product so filters and counts such as NoPhotoFilterText see
@@ -95,7 +96,7 @@ public sealed partial class MenuAdminSection : AdminSection
         };
         CategoryPhoto = new(ctx, run);
         CategoryPhoto.ImageStateChanged += SetQrCategoryState;
-        Palette = CategoryPalette.Colors.Select(c => new ColorSwatch(c.Color, c.Name)).ToList();
+        Palette = CategoryPalette.Colors.Select(c => new ColorSwatch(c.Hex, c.Name)).ToList();
         Templates = new(this);
         Paste = new(this);
         Prices = new(this);
@@ -153,7 +154,7 @@ public sealed partial class MenuAdminSection : AdminSection
     /// With no license loaded yet the category photo is shown; only a loaded license lacking the
     /// module hides it.
     /// </summary>
-    public bool ShowCategoryPhoto => License?.HasModule(Contracts.Licensing.LicensedModule.OdemeTakibi) ?? true;
+    public bool ShowCategoryPhoto => License?.HasModule(Contracts.Licensing.LicensedModule.QrMenu) ?? true;
 
     public bool CategoryPhotoVisible =>
         ShowCategoryPhoto && SelectedCategory is not null && !CategoryFormOpen;

@@ -117,12 +117,12 @@ public sealed partial class MenuAdminSection : AdminSection
 
     /// <summary>Kategorinin QR fotoğraf durumu: <c>null</c> = durum bilinmiyor.</summary>
     internal QrMenuImageState? QrCategoryState(Guid? id) =>
-        _qrLocked ? QrMenuImageState.Empty
+        _qrLocked ? QrMenuImageState.None
         : id is { } known && _qrCategoryStates?.TryGetValue(known, out var state) == true ? state
         : null;
 
     internal QrMenuImageState? QrProductState(Guid id) =>
-        _qrLocked ? QrMenuImageState.Empty
+        _qrLocked ? QrMenuImageState.None
         : _qrProductStates?.TryGetValue(id, out var state) == true ? state
         : null;
 
@@ -234,8 +234,8 @@ public sealed partial class MenuAdminSection : AdminSection
             query = Enumerable.Empty<ProductDto>();
         }
         // Filtreler arama/kategori süzümesine eklenir — onlardan *sonra*.
-        if (FilterSoldOut) query = query.Where(p => p.IsSoldOut);
-        if (FilterNoPhoto) query = query.Where(p => !p.HasImage);
+        if (FilterSoldOut) query = query.Where(p => p.SoldOutAt is not null);
+        if (FilterNoPhoto) query = query.Where(p => p.ImageUrl is null);
         // The no-stock filter is ignored while stock states are unknown, so an unlicensed or
         // failed load does not hide every product.
         if (FilterNoStock && _stockStates is not null) query = query.Where(p => !_stockStates.ContainsKey(p.Id));
@@ -270,6 +270,12 @@ public sealed partial class MenuAdminSection : AdminSection
     /// <summary>Stok rozeti metni: stok durumları yüklenmediyse <c>null</c>, ürün stoğa ya da
     /// reçeteye bağlı değilse "Stok yok".</summary>
     private string? StockTextOf(Guid productId) => _stockStates?.GetValueOrDefault(productId, "Stok yok");
+
+    /// <summary>Katlanmış arama metni ürünün adında, kısa kodunda ya da barkodunda geçiyor mu.</summary>
+    private static bool Matches(ProductDto p, string search) =>
+        TextFold.Normalize(p.Name).Contains(search, StringComparison.Ordinal)
+        || TextFold.Normalize(p.ShortCode ?? string.Empty).Contains(search, StringComparison.Ordinal)
+        || TextFold.Normalize(p.Barcode ?? string.Empty).Contains(search, StringComparison.Ordinal);
 
     /// <summary>Önbellekteki ürünü düzenlenmiş hâliyle değiştirir ya da yeni ürünü ekler.</summary>
     private void Replace(ProductDto dto)
@@ -447,22 +453,28 @@ public sealed partial class MenuAdminSection : AdminSection
     {
         if (!Guard()) return;
         var color = CategoryColor.Trim();
-        try
+        var added = CategoryFormIsNew;
+        var existing = added ? null : SelectedCategory?.Dto;
+        // The stations come from the printer picker when there is one; otherwise an edited
+        // category keeps its own.
+        var stations = CategoryPicker?.RequestStations.ToList();
+        var request = new CategoryRequest
         {
-            var added = CategoryFormIsNew;
-            var dto = added
-                ? await Ctx.Api.AddCategoryAsync(CategoryName.Trim(), color)
-                : await Ctx.Api.UpdateCategoryAsync(Editing!.Id, CategoryName.Trim(), color);
-            var selectId = dto.Id;
-            // The form closes only after a successful reload, so a duplicate-name or in-use error
-            // keeps the user's input.
-            await ReloadAsync(selectCategoryId: selectId);
-            CategoryFormOpen = false;
-            Error = null;
-            Message = added ? Strings.Admin_Category_Added : Strings.Admin_Category_Updated;
-        }
-        catch (DuplicateNameException) { Error = Strings.Admin_Category_DuplicateName; }
-        catch (ConflictException) { Error = Strings.Admin_Category_InUse; }
+            Name = CategoryName.Trim(),
+            Color = color,
+            SortOrder = existing?.SortOrder ?? _allCategories.Count,
+            KitchenStation = stations is not null ? stations.FirstOrDefault() ?? string.Empty : existing?.KitchenStation ?? string.Empty,
+            Stations = stations ?? existing?.ExtraStations?.ToList(),
+            IsActive = existing?.IsActive ?? true,
+        };
+        CategoryDto? dto = null;
+        // A duplicate-name or in-use error from the server is shown by Run and keeps the form open
+        // with the user's input.
+        if (!await Run(async ct => dto = await Ctx.Api.SaveCategoryAsync(existing?.Id, request, ct)) || dto is null) return;
+        await ReloadAsync(selectCategoryId: dto.Id);
+        CategoryFormOpen = false;
+        Error = null;
+        Message = added ? "Kategori eklendi." : "Kategori güncellendi.";
     }
 
     /// <summary>Seçili kategoriyi bir yukarı/aşağı taşır ve yeni sırayı kaydeder; sınırdaysa

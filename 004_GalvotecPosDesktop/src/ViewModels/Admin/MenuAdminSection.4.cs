@@ -18,7 +18,7 @@ public sealed partial class MenuAdminSection : AdminSection
         var count = _allProducts.Count(p => p.CategoryId == category.Id);
         if (!await Ctx.Dialogs.ConfirmAsync("Kategoriyi sil",
                 $"\"{category.Name}\" kategorisi ve içindeki {count} ürün silinsin mi? Daha önce satılmış ürünler silinmez, satıştan kaldırılır.",
-                "Sil", "Vazgeç", destructive: true)) return;
+                "Sil", "Vazgeç", danger: true)) return;
         MenuDeleteResultDto? result = null;
         var ok = await Run(async ct => result = await Ctx.Api.DeleteCategoryPermanentAsync(category.Id, ct));
         if (!ok || result is null) return;
@@ -121,7 +121,7 @@ public sealed partial class MenuAdminSection : AdminSection
         // dangling portion id.
         return (p.ChannelPrices ?? Array.Empty<ProductChannelPriceDto>())
             .Where(r => r.Channel != OrderType.DineIn && (r.PortionId is null || portions.Contains(r.PortionId.Value)))
-            .Select(r => new ProductChannelPriceRequest { Channel = r.Channel, PortionId = r.PortionId, Price = r.Price })
+            .Select(r => new ProductChannelPriceRequest { Channel = r.Channel, PortionIndex = r.PortionId is { } id ? portions.IndexOf(id) : null, Price = r.Price })
             .ToList();
     }
 
@@ -143,13 +143,13 @@ public sealed partial class MenuAdminSection : AdminSection
         if (!TryChannelPrice(row.DeliveryText, out var delivery) || !TryChannelPrice(row.TakeAwayText, out var takeAway))
         { Error = "Fiyatı rakamla yazın, örnek: 85 ya da 85,50."; row.ResetChannelTexts(); return; }
         // Silerken de (ikisi de boş) kayıt geçer, boş kanal patlatılmaz.
-        if (delivery == ProductChannelPricing.Find(row.Dto, OrderType.Delivery) &&
-            takeAway == ProductChannelPricing.Find(row.Dto, OrderType.TakeAway)) return;
+        if (delivery == ProductChannelPricing.Find(row.Dto, OrderType.Delivery, null) &&
+            takeAway == ProductChannelPricing.Find(row.Dto, OrderType.TakeAway, null)) return;
         if (!Guard()) { row.ResetChannelTexts(); return; }
         // Portion-level channel prices are kept as they are. Only the product-level delivery and
         // takeaway entries are rebuilt from the two text boxes, so a blank box drops that
         // channel's override.
-        var list = ChannelRequestsOf(row.Dto).Where(r => r.PortionId is not null).ToList();
+        var list = ChannelRequestsOf(row.Dto).Where(r => r.PortionIndex is not null).ToList();
         if (delivery is { } d) list.Add(new ProductChannelPriceRequest { Channel = OrderType.Delivery, Price = d });
         if (takeAway is { } t) list.Add(new ProductChannelPriceRequest { Channel = OrderType.TakeAway, Price = t });
         ProductDto? saved = null;
@@ -167,13 +167,13 @@ public sealed partial class MenuAdminSection : AdminSection
         bool Add(int? porsiyon, OrderType channel, string? txt)
         {
             if (!TryChannelPrice(txt, out var v)) return false;
-            if (v is { } amount) list.Add(new ProductChannelPriceRequest { Channel = channel, Price = amount, PortionRow = porsiyon });
+            if (v is { } amount) list.Add(new ProductChannelPriceRequest { Channel = channel, Price = amount, PortionIndex = porsiyon });
             return true;
         }
         // Null means some text failed to parse and nothing should be saved. An empty list is valid
         // and means no channel overrides.
         if (!Add(null, OrderType.Delivery, e.DeliveryPrice) || !Add(null, OrderType.TakeAway, e.TakeAwayPrice)) return null;
-        // The index counts only portion rows with a name, so PortionRow lines up with the portions
+        // The index counts only portion rows with a name, so PortionIndex lines up with the portions
         // that will actually be saved. Unnamed rows are skipped and do not take an index.
         int row = 0;
         foreach (var por in e.PortionRows.Where(r => !string.IsNullOrWhiteSpace(r.Name)))
@@ -262,7 +262,7 @@ public sealed partial class MenuAdminSection : AdminSection
         var target = row?.Dto ?? (Editing?.Id is { } id ? _allProducts.FirstOrDefault(p => p.Id == id) : null);
         if (target is null || !Guard()) return;
         if (!await Ctx.Dialogs.ConfirmAsync("Ürünü sil", $"\"{target.Name}\" silinsin mi? Daha önce satıldıysa raporlar bozulmasın diye silinmez, yalnız satıştan kaldırılır.",
-                "Sil", "Vazgeç", destructive: true)) return;
+                "Sil", "Vazgeç", danger: true)) return;
         MenuDeleteResultDto? result = null;
         if (!await Run(async ct => result = await Ctx.Api.DeleteProductPermanentAsync(target.Id, ct)) || result is null) return;
         // The editor is closed only if it was showing the product that was just deleted.

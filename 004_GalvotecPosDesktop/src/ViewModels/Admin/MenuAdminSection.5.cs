@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
+using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.QrMenu;
@@ -39,6 +40,65 @@ public sealed partial class MenuAdminSection : AdminSection
         Editing.FocusName = true;
         Photo.Reset();
         Stock.Reset();
+    }
+
+    /// <summary>
+    /// Opens the card of an existing product: the form is filled from its DTO (portion rows with
+    /// their channel prices), then the options, printer picker, image, photo and stock panel load.
+    /// </summary>
+    [RelayCommand]
+    private void EditProduct(MenuProductRow? row)
+    {
+        if (row is null) return;
+        Error = null;
+        var p = row.Dto;
+        var e = new ProductEditModel
+        {
+            Id = p.Id,
+            Name = p.Name,
+            Price = p.Price.ToString("0.##", Money.Turkish),
+            Category = _allCategories.FirstOrDefault(c => c.Id == p.CategoryId),
+            TaxRate = TaxRates.FirstOrDefault(t => t.Id == p.TaxRateId) ?? DefaultTaxRate,
+            Barcode = p.Barcode,
+            ShortCode = p.ShortCode,
+            IsOpenPrice = p.IsOpenPrice,
+            IsWeighed = p.SaleUnit == ProductSaleUnit.Kilogram,
+            ScalePlu = p.ScalePlu,
+            IsActive = p.IsActive,
+            ImageUrl = p.ImageUrl,
+            SoldOut = p.SoldOutAt is not null,
+            Description = p.Description,
+            KitchenStation = p.KitchenStation,
+            SortOrder = p.SortOrder,
+            DeliveryPrice = ChannelText(p, OrderType.Delivery),
+            TakeAwayPrice = ChannelText(p, OrderType.TakeAway),
+            Portions = p.Portions.Select(x => new PortionRequest { Id = x.Id, Name = x.Name, Price = x.Price, SortOrder = x.SortOrder }).ToList(),
+            ModifierGroupIds = p.ModifierGroupIds.ToList(),
+        };
+        e.LoadEditors(ModifierGroups);
+        foreach (var portion in e.PortionRows)
+        {
+            portion.DeliveryPrice = ChannelText(p, OrderType.Delivery, portion.Id);
+            portion.TakeAwayPrice = ChannelText(p, OrderType.TakeAway, portion.Id);
+        }
+        AttachPicker(e, p);
+        e.MarkClean();
+        Editing = e;
+        _ = LoadImageAsync(e);
+        _ = Photo.LoadAsync(p.Id, p.Name, QrProductState(p.Id));
+        _ = Stock.LoadAsync(p.Id);
+    }
+
+    /// <summary>Tükendi işaretini sunucuda değiştirir ve satırı yeni durumla yeniler.</summary>
+    private async Task SetSoldOutAsync(MenuProductRow row, bool soldOut)
+    {
+        if (!Guard()) return;
+        ProductAvailabilityDto? result = null;
+        if (!await Run(async ct => result = await Ctx.Api.SetProductAvailabilityAsync(row.Id, soldOut, ct)) || result is null) return;
+        var updated = row.Dto with { SoldOutAt = result.SoldOutAt, SoldOutBy = result.SoldOutBy, SoldOutSource = result.SoldOutSource };
+        Replace(updated);
+        row.Apply(updated);
+        if (Editing is { } e && e.Id == row.Id) e.SoldOut = result.SoldOut;
     }
 
     [RelayCommand]
@@ -144,7 +204,7 @@ public sealed partial class MenuAdminSection : AdminSection
 
         // When the save fails the method stops here, so the card stays open with the manager's
         // input and no navigation happens.
-        if (!await SaveCoreAsync()) return;
+        if (!await SaveAsync()) return;
 
         if (nextId is { } id && Products.FirstOrDefault(r => r.Id == id) is { } target)
             EditProduct(target);
@@ -162,94 +222,12 @@ public sealed partial class MenuAdminSection : AdminSection
     private async Task ToggleSoldOutAsync()
     {
         if (Editing?.Id is not { } id || Products.FirstOrDefault(r => r.Id == id) is not { } row) return;
-        await SetSoldOutAsync(row, !row.IsSoldOut);
+        await SetSoldOutAsync(row, row.Dto.SoldOutAt is null);
         OnEditingChanged(Editing);
     }
 
     [RelayCommand]
-    private Task SaveProductAsync() => SaveCoreAsync();
-
-    private async Task<bool> SaveCoreAsync()
-    {
-        if (Editing is not { } e) return false;
-        if (e.Category is not { } category) { Error = "Önce bir kategori ekleyin."; return false;
-        }
-        if (string.IsNullOrWhiteSpace(e.Name)) { Error = "Ürünün adı zorunlu."; return false;
-        }
-
-        StockMode mode = e.IsReadyStock ? StockMode.Purchase
-            : StockMode.None;
-
-        var request = new ProductEditRequest(
-            category.Id, e.Name.Trim(), e.Description, e.KitchenStation, e.ExtraStations, e.Route,
-            e.PortionRows.Select(r => new PortionPriceDto(r.Size.Trim(),
-                decimal.TryParse(r.Price.Replace(',', '.'),
-                    System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowThousands,
-                    System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : 0)).ToList(),
-            e.GroupToggles.Where(g => g.IsChecked)
-                .Select(g => new ProductModifierOverrideDto(g.Group.Id, g.OverrideMin, g.OverrideMax)).ToList(),
-            e.TaxRate, !e.IsSoldOut, e.SortOrder, mode);
-
-        // Create or update is chosen by IsNew; an existing card always has an Id, so the forced
-        // Value read is reached only for saved products.
-        if (!await Run(ct => e.IsNew
-            ? Ctx.Api.CreateProductAsync(request, ct)
-            : Ctx.Api.UpdateProductAsync(e.Id!.Value, request, ct)))
-            return false;
-
-        EditingProductPhoto.Clear();
-        Widget = null;
-        EditingWidgetChoice = null;
-        EditingWidgetPhotoSource = null;
-
-        Guid productId;
-        string productName;
-        var productPhoto = ProductPhotoUpdate();
-        var widget = WidgetUpdate();
-
-        if (e.IsNew)
-        {
-            if (Saved is not { } created) return false;
-            // The sold-out flag is applied again when the created product comes back with a state
-            // other than the requested one; if that fails, the save counts as failed.
-            if (created.IsSoldOut != request.IsSoldOut && !await ApplySoldOutAsync(created, request.IsSoldOut, "Ürün kuruldu")) return false;
-
-            productId = created.Id;
-            productName = request.Name;
-            // Bir sonraki kayıtta ürün yeniden oluşturulmasın: düzenlemeye geçiyoruz.
-            Editing.Id = created.Id;
-            Editing.IsNew = false;
-        }
-        else
-        {
-            if (Saved is null) return false;
-            // The saved row replaces the old one in place, so the list order and the card's
-            // position stay the same.
-            Products[Products.IndexOf(Products.First(p => p.Id == Saved.Id))] = Saved;
-
-            productId = Saved.Id;
-            productName = Saved.Name;
-        }
-
-        // A photo change takes priority for the result message; a reply without a version leaves
-        // the file untouched and asks the manager to save the photo again.
-        if (productPhoto is not null)
-            Message = productPhoto.Version is not { Length: > 0 } savedVersion
-                ? "Ürün kaydedildi, ancak fotoğraf yanıtı eksik sürüm bilgisi döndü. Dosya değiştirilmedi; fotoğrafı yeniden kaydedin."
-                : await ApplyProductPhotoAsync(productId, productName, savedVersion, productPhoto.Cleared);
-        else
-            Message = widget is not null && await SaveWidgetAsync(productId, true) is not (false, _)
-                ? $"\"{productName}\" kaydedildi."
-                : "Ürün kaydedildi, ancak öne çıkarma durumu yanıtı eksik. Onay işaretini ve önizlemeyi kontrol edin.";
-
-        // The printer assignment is added to the message only when the picker reports it was
-        // saved.
-        if (e.PrinterPicker is { IsSaved: true } printerDisplay)
-            Message = $"{Message} Yazıcı: {printerDisplay.CurrentAssignment}.";
-
-        MarkSaved(productId);
-        return true;
-    }
+    private Task SaveProductAsync() => SaveAsync();
 
     internal IReadOnlyList<(ProductDto Product, LibraryImage Image)> FindLibraryMatches(IEnumerable<string> productNames)
     {
@@ -403,7 +381,7 @@ public sealed partial class MenuAdminSection : AdminSection
             IEnumerable<string> fromRouting;
             if (_printing is { } printing)
             {
-                var labels = printing.Printers.Where(x => x.Kind == PrinterKind.KitchenStation)
+                var labels = printing.Printers.Where(x => x.Kind == PrinterKind.Label)
                     .Select(x => x.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // Stations whose target is a kitchen-station printer's own name are left out of
                 // the choices.
@@ -461,8 +439,9 @@ public sealed partial class MenuAdminSection : AdminSection
         if (MenuData is null || License is null) return null;
 
         var catalog = new StockCatalog(Ctx) { LicenseOrDefault = License };
-        var recipe = new RecipesSection(new InventoryContext(Ctx, Run, catalog, () => _stock!, MenuData));
-        if (_stock?.Menu().FirstOrDefault(m => m.Kind == StockSectionKind.Recipes) is { } shell)
+        var license = License;
+        var recipe = new RecipesSection(new InventoryContext(Ctx, Run, catalog, () => StockAccess.From(Ctx.Session, license), MenuData));
+        if (StockAccess.From(Ctx.Session, license).Menu().FirstOrDefault(m => m.Kind == StockSectionKind.Recipes) is { } shell)
             recipe.Apply(shell);
         return Recipe = recipe;
     }
@@ -478,67 +457,12 @@ public sealed partial class MenuAdminSection : AdminSection
             Stock.LoadAsync(sid);
     }
 
+    /// <summary>Ürün kartının Reçete sekmesi: stok bölümünün reçete düzenleyicisini bu ürünle açar.</summary>
     private async Task OpenRecipeAsync(ProductEditModel e, Guid id)
     {
-        var productSave = RecipeEditorOpenTask;
-        if (productSave is not null)
-        {
-            await productSave;
-            // Opening the recipe waits for any pending recipe-editor task first; if another open
-            // replaced that task while waiting, this call gives way so only the newest open runs.
-            if (!ReferenceEquals(RecipeEditorOpenTask, productSave)) return;
-        }
         var recipe = EnsureRecipe();
         if (recipe is null) return;
-
-        var existing = _stock?.Items(StockSectionKind.Recipes).FirstOrDefault(i => i.LinkedProductId == id);
-        if (existing is not null)
-        {
-            // Each await below can end after the manager has moved to another product, so every
-            // step checks that this card is still the one being edited before touching the recipe
-            // editor.
-            if (!ReferenceEquals(Editing, e)) return;
-            recipe.OpenExisting(existing, e.StockImpactPicker);
-            return;
-        }
-        var scopedMenu = _scopedStockMenu;
-        if (scopedMenu is not null)
-        {
-            if (!ReferenceEquals(Editing, e)) return;
-            // A placement scope must be committed before the recipe is opened; if committing fails
-            // or returns no recipe linked to this product, the manager gets the failure message
-            // and no editor opens.
-            var committed = await ProductAdminSection.CapturePlacementScopeAsync(scopedMenu, Ctx, Run, default);
-            if (!ReferenceEquals(Editing, e)) return;
-            if (committed is null)
-            {
-                Message = PlacementCommitFailedMessage;
-                return;
-            }
-            var committedItem = committed.Items(StockSectionKind.Recipes).FirstOrDefault(i => i.LinkedProductId == id);
-            if (committedItem is null)
-            {
-                Message = PlacementCommitFailedMessage;
-                return;
-            }
-            if (!ReferenceEquals(Editing, e)) return;
-
-            var outcome = await recipe.OpenRecipeAsync(committedItem, e.StockImpactPicker);
-            // The scoped station is exposed only when the opened recipe is the committed item
-            // itself and this card is still open.
-            if (ReferenceEquals(Editing, e) && ReferenceEquals(outcome, committedItem))
-                recipe.ExposeScopedPlacementStation(OwnedPlacementStationIds!);
-            return;
-        }
-        var item = _stock?.Items(StockSectionKind.Recipes).FirstOrDefault(i => i.LinkedProductId == id)
-            ?? await recipe.EnsureLoadedAsync();
-        if (!ReferenceEquals(Editing, e)) return;
-        // EnsureLoadedAsync may return a recipe for another product, so the stock list is searched
-        // again by this product's id before opening anything.
-        if (item?.LinkedProductId != id)
-            item = _stock?.Items(StockSectionKind.Recipes).FirstOrDefault(i => i.LinkedProductId == id);
-        if (item is not null)
-            recipe.OpenExisting(item, e.StockImpactPicker);
+        await recipe.OpenProductAsync(id);
     }
 
     private void AttachCategoryPicker(CategoryDto? c) => CategoryPicker = _printing is null ? null

@@ -1,15 +1,10 @@
 using System.Windows;
-using Galvotec.Pos.Contracts.Catalog;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Galvotec.Pos.Contracts.Media;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Products;
-using Galvotec.Pos.Desktop.Context;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.ViewModels.Inventory;
-using Galvotec.Pos.Desktop.ViewModels.Shell;
-using Galvotec.Pos.Desktop.Views.Shell;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
 
@@ -27,9 +22,6 @@ public sealed partial class MenuAdminSection : AdminSection
             && HasNoPrinter(p, _allCategories.FirstOrDefault(c => c.Id == p.CategoryId)))})";
 
     // ---- çoklu seçim ----
-
-    /// <summary>Seçili ürünler. Kimlikler; liste yenilense de doğru kalsın diye satırdan değil buradan okunur.</summary>
-    private readonly List<Guid> _selectedProducts = [];
 
     internal IReadOnlyCollection<Guid> SelectedProductIds => _selectedProducts;
     public int SelectedProductCount => _selectedProducts.Count;
@@ -110,7 +102,7 @@ public sealed partial class MenuAdminSection : AdminSection
             return;
         }
 
-        var amount = await Ctx.Dialogs.AskAmountAsync("KDV oranı", picked.Rate?.RatePercent, integer: true,
+        var amount = await Ctx.Dialogs.AskAmountAsync("KDV oranı", picked.Rate?.RatePercent, allowDecimal: false,
             "Yüzde olarak yazın, örneğin 10.");
         if (amount is null) return;
 

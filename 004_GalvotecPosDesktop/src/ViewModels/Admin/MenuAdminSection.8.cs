@@ -90,7 +90,7 @@ public sealed partial class MenuAdminSection : AdminSection
         // changed. A new product, or a move to another category, takes the new category's station.
         var request = new ProductRequest
         {
-            SaleUnit = form.IsWeighed ? ProductSaleUnit.Weighed : ProductSaleUnit.Unit,
+            SaleUnit = form.IsWeighed ? ProductSaleUnit.Kilogram : ProductSaleUnit.Piece,
             ScalePlu = scalePlu,
             CategoryId = form.Category.Id,
             Name = form.Name.Trim(),
@@ -121,22 +121,9 @@ public sealed partial class MenuAdminSection : AdminSection
         // Returns false when Run fails or when saved is still null after it.
         if (!await Run(async ct =>
         {
-            if (form.Id is null)
-            {
-                // A fresh token for each create attempt lets IdempotentRetry resend the same
-                // create without making a duplicate product.
-                var token = IdempotencyToken.New();
-                var created = await IdempotentRetry.RunAsync(token, t => Context.Api.CreateProductAsync(request, t, ct), null, ct);
-
-                Replace(created);
-
-                saved = created;
-            }
-            else
-            {
-                saved = await Context.Api.UpdateProductAsync(form.Id.Value, request, ct);
-                Replace(saved);
-            }
+            // A null id creates the product, an existing one updates it.
+            saved = await Context.Api.SaveProductAsync(form.Id, request, ct);
+            Replace(saved);
         }) || saved is null)
         {
             return false;
@@ -187,15 +174,15 @@ public sealed class PastePreviewRow
         Detail = row.Errors.Count > 0 ? string.Join(" ", row.Errors) : row.Summary ?? string.Empty;
         ActionText = row.Action switch
         {
-            ImportRowAction.WillCreate => "Eklenecek",
-            ImportRowAction.WillUpdate => "Güncellenecek",
+            ImportRowAction.Add => "Eklenecek",
+            ImportRowAction.Update => "Güncellenecek",
             ImportRowAction.Unchanged => "Aynı",
             _ => "Hatalı",
         };
         Tag = row.Action switch
         {
-            ImportRowAction.WillCreate => "Success",
-            ImportRowAction.WillUpdate => "Info",
+            ImportRowAction.Add => "Success",
+            ImportRowAction.Update => "Info",
             ImportRowAction.Unchanged => "Neutral",
             _ => "Error",
         };
@@ -208,7 +195,7 @@ public sealed class PastePreviewRow
     public PastePreviewRow(PastedProduct p)
     {
         Row = p.Line;
-        Action = ImportRowAction.Invalid;
+        Action = ImportRowAction.Error;
         Name = p.Name;
         Detail = p.Error ?? string.Empty;
         ActionText = "Hatalı";

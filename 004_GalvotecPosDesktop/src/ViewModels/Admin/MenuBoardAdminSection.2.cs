@@ -11,6 +11,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
 {
     public bool EditOwnPlan => !EditInGroup;
 
+    public bool EditInGroup => EditGroup?.Id is not null;
+
     public bool EditRotationVisible => EditPortrait;
 
     private void Apply(MenuBoardStateDto state)
@@ -133,7 +135,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         // key falls back to Light.
         EditTheme = Enum.TryParse<BoardTheme>(key, out var theme) && Enum.IsDefined(theme)
             ? theme
-            : BoardTheme.Light;
+            : BoardTheme.Terakota;
     }
 
     private void RebuildScreenWeek()
@@ -210,7 +212,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         var req = EditRequest();
         // Here, unlike SaveGroupAsync, the state is not reloaded after saving. The list keeps its
         // old values until the next refresh.
-        if (await Run(_ => _api.SaveMenuBoardScreenAsync(row.Id, req)))
+        if (await Run(ct => _api.UpdateMenuBoardScreenAsync(row.Id, req, ct)))
         {
             Message = $"{req.Name} kaydedildi. Ekran en geç 15 saniye içinde güncellenir.";
         }

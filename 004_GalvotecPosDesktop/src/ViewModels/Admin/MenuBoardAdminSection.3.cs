@@ -42,10 +42,10 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         var playlist = State?.Playlists.FirstOrDefault(p => p.Id == activeId);
         var scenes = playlist?.Scenes ?? [];
         // Sahne listesi boşsa tek bir menü sahnesi varsayılır.
-        IReadOnlyList<SceneKind> kinds = scenes.Count > 0 ? scenes.Select(s => s.Kind).ToList() : [SceneKind.MenuPage];
+        IReadOnlyList<SceneKind> kinds = scenes.Count > 0 ? scenes.Select(s => s.Kind).ToList() : [SceneKind.Menu];
         // IndexOf returns -1 when no menu scene exists. Clamping to 0 makes slot 0 stand in for
         // the menu, so GroupSlot never gets a negative index.
-        var menuSlot = Math.Max(0, kinds.ToList().IndexOf(SceneKind.MenuPage));
+        var menuSlot = Math.Max(0, kinds.ToList().IndexOf(SceneKind.Menu));
         var balance = row.AssignmentList();
 
         for (var index = 0; index < row.Members.Count; index++)
@@ -61,7 +61,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                 row.Previews.Add(new BoardMemberPreview(
                     $"{index + 1}. {member.Name}",
                     SceneText(scene),
-                    Build(member.Orientation, 0, member.SoldOut, scene, playlist) with { Theme = member.Theme },
+                    Build(member.Orientation, 0, member.SoldOut, scene, playlist, null) with { Theme = member.Theme },
                     member.Id));
                 continue;
             }
@@ -71,7 +71,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
             // list.
             var menuScene = target.MenuScene is { } menuIndex && scenes.Count > menuIndex
                 ? scenes[menuIndex]
-                : scenes.FirstOrDefault(s => s.Kind == SceneKind.MenuPage);
+                : scenes.FirstOrDefault(s => s.Kind == SceneKind.Menu);
             var categories = MenuBoardRules.VisibleCategories(
                 _menu,
                 menuScene?.CategoryIds ?? [],
@@ -89,7 +89,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                 : "Marka ekranı (bu ekrana ürün düşmedi)";
             row.Previews.Add(new BoardMemberPreview($"{index + 1}. {member.Name}", text, new BoardPreviewModel(
                 member.Orientation, 0, member.SoldOut, member.Theme, _businessName, menuScene?.Title ?? playlist?.Name,
-                null, playlist?.Ticker, SceneKind.MenuPage, false, MenuBoardRules.Balance(cats, MenuBoardRules.ListColumns(cats, member.Orientation, false)), [], null, null, false, items == 0 ? "Marka ekranı" : null), member.Id));
+                null, playlist?.Ticker, SceneKind.Menu, false, MenuBoardRules.Balance(cats, MenuBoardRules.ListColumns(cats, member.Orientation, false)), [], null, null, false, items == 0 ? "Marka ekranı" : null), member.Id));
         }
         row.RaisePreviews();
     }
@@ -237,7 +237,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         w.Rotation = w.IsPortrait ? 90 : 0;
         // The step advances only if the save succeeded. On failure the wizard stays on the
         // orientation step.
-        if (await SaveWizardScreenAsync(w)) w.Step = w.IsPortrait ? BoardWizardStep.Rotation : AfterOrientation(w);
+        if (await SaveWizardAsync(w)) w.Step = w.IsPortrait ? BoardWizardStep.Rotation : AfterOrientation(w);
     }
 
     [RelayCommand]
@@ -247,7 +247,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         if (w?.Screen is null) return;
         // Unparsable degrees, or a value not in the allowed rotations, fall back to 0.
         w.Rotation = int.TryParse(degrees, out var d) && MenuBoardLimits.Rotations.Contains(d) ? d : 0;
-        await SaveWizardScreenAsync(w);
+        await SaveWizardAsync(w);
     }
 
     [RelayCommand]
@@ -275,7 +275,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         // others is non-empty here.
         var playlist = State.Playlists.FirstOrDefault(p => p.Id == (w.Playlist?.Id ?? others[0].PlaylistId));
         w.GroupMode = MenuBoardSplit.Recommend(playlist);
-        w.GroupRecommendation = w.GroupMode == MenuBoardGroupMode.Split
+        w.GroupRecommendation = w.GroupMode == MenuBoardGroupMode.SplitMenu
             ? "Öneri: Menüyü ekranlara böl (yayın çoğunlukla menü panosu)."
             : "Öneri: Sırayla farklı sahne (yayın çoğunlukla görsel/video).";
         return BoardWizardStep.Group;
@@ -285,7 +285,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
     private void WizardSetSplit()
     {
         var w = Wizard;
-        if (w is not null) w.GroupMode = MenuBoardGroupMode.Split;
+        if (w is not null) w.GroupMode = MenuBoardGroupMode.SplitMenu;
     }
 
     [RelayCommand]
@@ -333,13 +333,13 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         if (!CanEdit) return;
         SelectedPlaylistItem = null;
         Editor = new BoardPlaylistEditor(new MenuBoardPlaylistDto { Id = Guid.NewGuid(), Name = "Yeni liste" }, true, Row);
-        Editor.Add(Row(new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.MenuPage, DurationSeconds = 20 }));
+        Editor.Add(Row(new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Menu, DurationSeconds = 20 }));
         // The new list starts with one menu scene, and it is selected so the editor opens on it.
         Editor.SelectedScene = Editor.Scenes[0];
     }
 
     [RelayCommand]
-    private void AddMenuScene() => AddScene(SceneKind.MenuPage, 20);
+    private void AddMenuScene() => AddScene(SceneKind.Menu, 20);
 
     [RelayCommand]
     private void AddFeaturedScene() => AddScene(SceneKind.Featured, 10);

@@ -97,7 +97,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         if (State is not { } s) return 0;
         // Counts screens whose effective playlist at the state's own time matches, so playlists
         // reached through a schedule are counted too.
-        return s.Screens.Count(screen => BoardRendering.EffectivePlaylistId(screen, s, s.Utc) == playlistId);
+        var at = MenuBoardRules.LocalTime.From(s.ServerTime == default ? Now() : s.ServerTime, 180);
+        return s.Screens.Count(screen => MenuBoardRules.ActivePlaylistId(screen, s.Schedules, at) == playlistId);
     }
 
     [RelayCommand]
@@ -192,7 +193,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         e.Rules.Add(new BoardRuleRow(new MenuBoardScheduleRule
         {
             PlaylistId = e.Playlists.FirstOrDefault()?.Id ?? Guid.Empty,
-            Kind = ScheduleRuleKind.Date,
+            Kind = ScheduleRuleKind.SpecialDay,
             StartMinute = 0,
             EndMinute = 0,
             From = today,
@@ -373,7 +374,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
     /// <summary>
     /// An output note is shown only for vertical screens rotated 90 or 270 degrees.
     /// </summary>
-    public bool PreviewHasOutput => Preview is { Orientation: ScreenOrientation.Vertical, Rotation: 90 or 270 };
+    public bool PreviewHasOutput => Preview is { Orientation: ScreenOrientation.Portrait, Rotation: 90 or 270 };
 
     public string? PreviewOutputText => Preview?.Rotation switch
     {

@@ -23,11 +23,11 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         {
             orientation = PlaylistPreviewPortrait ? ScreenOrientation.Portrait : ScreenOrientation.Landscape;
             rotation = 0;
-            soldOut = SoldOutDisplay.Strikethrough;
-            theme = SelectedScreen?.Dto.Theme ?? BoardTheme.Glass;
+            soldOut = SoldOutDisplay.Strike;
+            theme = SelectedScreen?.Dto.Theme ?? BoardTheme.Terakota;
             // Falls back to an empty playlist with the editor's id and name when the draft yields
             // none, so the preview still has a title.
-            playlist = te.ToDto().Playlist ?? new MenuBoardPlaylistDto { Id = te.Id, Name = te.Name };
+            playlist = te.ToDto().Dto ?? new MenuBoardPlaylistDto { Id = te.Id, Name = te.Name };
             var sc = te.SelectedScene;
             scene = sc?.ToDto().Scene;
             PreviewTitle = $"Liste önizlemesi · {(PlaylistPreviewPortrait ? "dikey" : "yatay")}";
@@ -53,8 +53,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
             }
             // The wizard takes sold-out display and theme from its screen, while the editor takes
             // them from its unsaved fields.
-            soldOut = Wizard is not null ? fitter?.SoldOut ?? SoldOutDisplay.Hidden : EditStrike ? SoldOutDisplay.Strikethrough : SoldOutDisplay.Hidden;
-            theme = Wizard is not null ? fitter?.Theme ?? BoardTheme.Glass : EditTheme;
+            soldOut = Wizard is not null ? fitter?.SoldOut ?? SoldOutDisplay.Hide : EditStrike ? SoldOutDisplay.Strike : SoldOutDisplay.Hide;
+            theme = Wizard is not null ? fitter?.Theme ?? BoardTheme.Terakota : EditTheme;
             // A group only counts outside the wizard, and only when it is found in the loaded
             // state.
             var group = (Wizard is null && EditGroup?.Id is { } gid) ? s?.Groups.FirstOrDefault(g => g.Id == gid) : null;
@@ -103,13 +103,13 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         return d ?? s.DurationSeconds;
     }
 
-    private static string SceneGlyph(SceneKind k) => k == SceneKind.Pano ? "\uE8FD" : k == SceneKind.Highlight ? "\uE734" : k == SceneKind.Image ? "\uEB9F" : "\uE714";
+    private static string SceneGlyph(SceneKind k) => k == SceneKind.Menu ? "\uE8FD" : k == SceneKind.Featured ? "\uE734" : k == SceneKind.Image ? "\uEB9F" : "\uE714";
 
     private string SceneText(MenuBoardScene s) => s.Kind switch
     {
         // Şablon adı değil, neyin gösterildiği: panodaki kategoriler.
-        SceneKind.Pano => $"Menü panosu · {(s.CategoryIds.Count == 0 ? "tüm kategoriler" : string.Join(", ", s.CategoryIds.Select(id => CategoryOptions.FirstOrDefault(c => c.Id == id)?.Name).OfType<string>().Take(4)))}",
-        SceneKind.Highlight => $"Öne çıkan · {ProductOptions.FirstOrDefault(p => p.Id == s.ProductId)?.Name ?? "ürün"}",
+        SceneKind.Menu => $"Menü panosu · {(s.CategoryIds.Count == 0 ? "tüm kategoriler" : string.Join(", ", s.CategoryIds.Select(id => CategoryOptions.FirstOrDefault(c => c.Id == id)?.Name).OfType<string>().Take(4)))}",
+        SceneKind.Featured => $"Öne çıkan · {ProductOptions.FirstOrDefault(p => p.Id == s.ProductId)?.Name ?? "ürün"}",
         SceneKind.Image => $"Görsel · {State?.Media.FirstOrDefault(m => m.Id == s.MediaId)?.Name ?? "dosya"}",
         _ => $"Video · {State?.Media.FirstOrDefault(m => m.Id == s.MediaId)?.Name ?? "dosya"}",
     };
@@ -122,14 +122,14 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         {
             // With no scene the board shows every visible category. The empty id list stands for
             // all categories here.
-            var cats = MenuBoardRules.VisibleCategories(_menu, [], soldOut, id => (_recipe?.GetValueOrDefault(id)?.Count ?? 0) > 0);
-            return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Glass, _businessName, playlist?.Name, plan, playlist?.Ticker, null, false, MenuBoardRules.Balance(cats, MenuBoardRules.ListColumns(cats, o)), [], null, null, false, playlist is null ? "Bu ekrana liste ya da plan atanmadı: ekran menünün tamamını gösterir." : null);
+            var cats = MenuBoardRules.VisibleCategories(_menu, [], soldOut, _soldOut.Contains);
+            return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Terakota, _businessName, playlist?.Name, plan, playlist?.Ticker, null, false, MenuBoardRules.Balance(cats, MenuBoardRules.ListColumns(cats, o, false)), [], null, null, false, playlist is null ? "Bu ekrana liste ya da plan atanmadı: ekran menünün tamamını gösterir." : null);
         }
         switch (scene.Kind)
         {
-            case SceneKind.Pano:
+            case SceneKind.Menu:
             {
-                var cats = MenuBoardRules.VisibleCategories(_menu, scene.CategoryIds, soldOut, id => (_recipe?.GetValueOrDefault(id)?.Count ?? 0) > 0);
+                var cats = MenuBoardRules.VisibleCategories(_menu, scene.CategoryIds, soldOut, _soldOut.Contains);
                 // The lead product is shown only when images are on and the product is not sold
                 // out.
                 var lead = scene.ShowImages && TheOne(scene.ProductId) is { } one && !one.SoldOut ? one : null;
@@ -137,29 +137,29 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                 {
                     var (cols, rows) = MenuBoardRules.GridShape(o);
                     // The grid is capped at cols × rows items, taken in category order.
-                    return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Glass, _businessName, scene.Title ?? playlist?.Name, plan, playlist?.Ticker, SceneKind.Pano, true, [], cats.SelectMany(c => c.Items).Take(cols * rows).ToList(), null, null, false, null);
+                    return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Terakota, _businessName, scene.Title ?? playlist?.Name, plan, playlist?.Ticker, SceneKind.Menu, true, [], cats.SelectMany(c => c.Items).Take(cols * rows).ToList(), null, null, false, null);
                 }
-                return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Glass, _businessName, scene.Title ?? playlist?.Name, plan, playlist?.Ticker, SceneKind.Pano, false, MenuBoardRules.Balance(cats, MenuBoardRules.ListColumns(cats, o, lead is not null)), [], lead, null, false, cats.Count == 0 ? "Bu panoda gösterilecek ürün yok (kategoriler boş ya da hepsi tükendi): oynatıcı sahneyi atlar." : null);
+                return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Terakota, _businessName, scene.Title ?? playlist?.Name, plan, playlist?.Ticker, SceneKind.Menu, false, MenuBoardRules.Balance(cats, MenuBoardRules.ListColumns(cats, o, lead is not null)), [], lead, null, false, cats.Count == 0 ? "Bu panoda gösterilecek ürün yok (kategoriler boş ya da hepsi tükendi): oynatıcı sahneyi atlar." : null);
             }
-            case SceneKind.Highlight:
+            case SceneKind.Featured:
             {
                 var product = TheOne(scene.ProductId);
-                return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Glass, _businessName, scene.Title, plan, playlist?.Ticker, SceneKind.Highlight, false, [], [], product, null, false, product is null ? "Ürün seçilmedi." : product.SoldOut ? "Ürün tükendi: oynatıcı bu sahneyi atlar." : null);
+                return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Terakota, _businessName, scene.Title, plan, playlist?.Ticker, SceneKind.Featured, false, [], [], product, null, false, product is null ? "Ürün seçilmedi." : product.SoldOut ? "Ürün tükendi: oynatıcı bu sahneyi atlar." : null);
             }
             default:
             {
                 var file = State?.Media.FirstOrDefault(m => m.Id == scene.MediaId);
-                // A mismatch only counts for a known file. The skip warning also needs Contain
+                // A mismatch only counts for a known file. The skip warning also needs the Skip
                 // fit.
                 var mismatch = file is not null && file.IsPortrait != (o == ScreenOrientation.Portrait);
-                return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Glass, _businessName, scene.Title, plan, null, scene.Kind, false, [], [], null, file?.Name ?? "Dosya seçilmedi", mismatch, mismatch && scene.Fit == MediaFit.Contain ? "Dosya bu yöne uymuyor: oynatıcı sahneyi atlar." : null, ThumbOf(file));
+                return new BoardPreviewModel(o, rotation, soldOut, BoardTheme.Terakota, _businessName, scene.Title, plan, null, scene.Kind, false, [], [], null, file?.Name ?? "Dosya seçilmedi", mismatch, mismatch && scene.Fit == MediaFit.Skip ? "Dosya bu yöne uymuyor: oynatıcı sahneyi atlar." : null, ThumbOf(file));
             }
         }
     }
 
-    /// <summary>
-    /// Looks up a product by id across all categories. A product counts as sold out when it has no
-    /// recipe entries; those entries form its detail line. A null id finds nothing.
-    /// </summary>
-    private MenuBoardRules.BoardItem? TheOne(Guid? productId) => _menu.Categories.SelectMany(c => c.Items.Select(p => new { c.Main, P = p })).Select(x => new MenuBoardRules.BoardItem(x.P.Name, Money(x.P.Price), _recipe?.GetValueOrDefault(x.P.Id) is { Count: > 0 } m ? string.Join("  ·  ", m) : null, _recipe?.GetValueOrDefault(x.P.Id) is not { Count: > 0 }, x.Main, x.P.Id)).FirstOrDefault(p => p.Id == productId);
+    /// <summary>Looks up a product by id in the menu; a null id or an unknown product finds nothing.</summary>
+    private MenuBoardRules.BoardItem? TheOne(Guid? productId) =>
+        productId is { } id && _menu?.Product(id) is { } p
+            ? new MenuBoardRules.BoardItem(p.Id, p.Name, MenuBoardRules.Short(p.Description), p.Price, _soldOut.Contains(p.Id), null)
+            : null;
 }

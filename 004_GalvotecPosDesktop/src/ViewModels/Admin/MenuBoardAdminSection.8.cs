@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Desktop.Services.Auth;
-using Galvotec.Pos.Desktop.Services.MenuBoard;
 using Galvotec.Pos.Desktop.ViewModels;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
@@ -102,8 +100,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
             Name = DefaultPlaylistName,
             Scenes =
             [
-                new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Board,
-                    Template = BoardTemplate.Full, DurationSeconds = 30, ShowImages = true }
+                new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Menu,
+                    Template = BoardTemplate.Classic, DurationSeconds = 30, ShowImages = true }
             ]
         }, ct);
         // Adding the created playlist locally lets the next call find it by name.

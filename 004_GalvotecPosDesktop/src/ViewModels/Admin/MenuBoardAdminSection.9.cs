@@ -74,7 +74,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
             w.IsBusy = true;
             try
             {
-                w.Playlist = new BoardOption(w.Screen.PlaylistId ?? await EnsureDefaultPlaylistAsync(), DefaultPlaylistName);
+                w.Playlist = new BoardOption(w.Screen.PlaylistId ?? await EnsureDefaultPlaylistAsync(CancellationToken.None), DefaultPlaylistName);
             }
             catch (ApiException ex)
             {
@@ -91,7 +91,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
             if (w.Error is not null) return;
         }
 
-        if (await SaveWizardScreenAsync(w))
+        if (await SaveWizardAsync(w))
             w.Step = BoardWizardStep.Done;
 
         // Reloads even when saving failed, then reselects the claimed screen, keeping the old
@@ -127,7 +127,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                         : $"{target0.Name} + {w.Screen.Name}",
                     ScheduleId = target0.ScheduleId,
                     PlaylistId = target0.ScheduleId is null ? target0.PlaylistId : null,
-                    Stagger = w.GroupMode == MenuBoardGroupMode.Share,
+                    Stagger = w.GroupMode == MenuBoardGroupMode.Stagger,
                     Mode     = w.GroupMode,
                     Assignments = [],
                     Order       = [target0.Id, w.Screen.Id],
@@ -141,7 +141,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                     // schedule or a playlist.
                     group = await _api.SaveMenuBoardGroupAsync(group with
                     {
-                        PlaylistId  = await EnsureDefaultPlaylistAsync(),
+                        PlaylistId  = await EnsureDefaultPlaylistAsync(CancellationToken.None),
                         Mode        = w.GroupMode,
                         Assignments = [],
                     });
@@ -160,7 +160,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                 group = await _api.SaveMenuBoardGroupAsync(group with
                 {
                     Mode    = w.GroupMode,
-                    Stagger = w.GroupMode == MenuBoardGroupMode.Share,
+                    Stagger = w.GroupMode == MenuBoardGroupMode.Stagger,
                 });
             }
 

@@ -139,7 +139,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
     /// Locked when a license exists and either lacks the MenuQr module or is the free plan; with no
     /// license loaded the menu is not locked.
     /// </summary>
-    public override bool MenuLocked => License is { } l && (!l.HasModule(LicensedModule.MenuQr) || l.IsFreePlan);
+    public override bool MenuLocked => License is { } l && (!l.HasModule(LicensedModule.QrMenu) || l.IsFreePlan);
 
     /// <summary>
     /// Used space is shown with one decimal place, while the quota uses integer division and rounds
@@ -189,7 +189,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
                 // The sold-out set is rebuilt from scratch on each snapshot, so items back on sale
                 // drop out.
                 _soldOut.Clear();
-                foreach (var product in snapshot.Products.Where(p => p.IsSoldOut))
+                foreach (var product in snapshot.Products.Where(p => p.SoldOutAt is not null))
                     _soldOut.Add(product.Id);
             }
             _businessName = (await Ctx.Api.GetSettingsAsync(ct)).RestaurantName;

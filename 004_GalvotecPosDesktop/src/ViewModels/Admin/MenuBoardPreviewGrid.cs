@@ -12,4 +12,11 @@ public sealed record BoardWeekCellView(
 /// </summary>
 public sealed record BoardWeekRowView(
     string Window,
-    IReadOnlyList<BoardWeekCellView> Cells);
+    IReadOnlyList<BoardWeekCellView> Cells)
+{
+    /// <summary>A week grid row as the view shows it; a cell with no playlist reads "—".</summary>
+    public BoardWeekRowView(Domain.MenuBoardRules.WeekRow row)
+        : this(row.Window, row.Cells.Select(c => new BoardWeekCellView(c.PlaylistName ?? "—", c.Note, c.Tone, c.IsNow)).ToList())
+    {
+    }
+}

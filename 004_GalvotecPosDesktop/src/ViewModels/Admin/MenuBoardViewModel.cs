@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services;
-using Galvotec.Pos.Desktop.ViewModels.Common;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
 

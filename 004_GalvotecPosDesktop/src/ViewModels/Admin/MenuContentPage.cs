@@ -2,16 +2,10 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Kds;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
-using Galvotec.Pos.Contracts.Gunsonu;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.QrMenu;
-using Galvotec.Pos.Contracts.Observability;
-using Galvotec.Pos.Contracts.Sales;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services;
@@ -73,6 +67,8 @@ public sealed partial class QrProductRow : ObservableObject
 
     public bool SoldOut => Dto.SoldOut;
 
+    public bool HasCampaign => Dto.CampaignPrice is not null;
+
     /// <summary>
     /// A campaign price of 0 still counts as a campaign; only null falls back to the plain price,
     /// e.g. 45 with campaign 39.9 shows "39,90 ₺ (kampanya; normal 45,00 ₺)".
@@ -97,8 +93,8 @@ public sealed partial class QrProductRow : ObservableObject
     public string PhotoText => Dto.ImageState switch
     {
         QrMenuImageState.Uploaded => "Fotoğraf: QR menüde",
-        QrMenuImageState.PendingUpload => "Fotoğraf: gönderilecek",
-        QrMenuImageState.NeedsReupload => "Fotoğraf: yeniden seçin",
+        QrMenuImageState.Pending => "Fotoğraf: gönderilecek",
+        QrMenuImageState.Failed => "Fotoğraf: yeniden seçin",
         _ => "Fotoğraf yok",
     };
 

@@ -168,7 +168,7 @@ public sealed partial class MenuPastePanel : ObservableObject
             var fallback = string.IsNullOrWhiteSpace(FallbackCategory) ? "Genel" : FallbackCategory.Trim();
             // Names that already exist keep their current category, matched case-insensitively;
             // new names get the fallback.
-            var csv = MenuPasteParser.ToCsv(parsed, fallback, existingCategory: n =>
+            var csv = MenuPasteParser.ToCsv(parsed, fallback, existingCategoryOf: n =>
             {
                 var existing = _owner.AllProducts.FirstOrDefault(p => string.Equals(p.Name, n, StringComparison.CurrentCultureIgnoreCase));
                 return existing is null ? null : _owner.AllCategories.FirstOrDefault(c => c.Id == existing.CategoryId)?.Name;

@@ -38,5 +38,5 @@ public sealed partial class ModifierEditRow : ObservableObject
     [ObservableProperty] private bool _isActive;
 
     /// <summary>Za None modifier deltaj nema smisla, UI deshabilituje cell.</summary>
-    public bool PriceEnabled => Kind != ModifierKind.None;
+    public bool PriceEnabled => Kind != ModifierKind.Remove;
 }

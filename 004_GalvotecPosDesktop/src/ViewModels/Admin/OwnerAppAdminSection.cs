@@ -65,7 +65,7 @@ public sealed partial class OwnerAppAdminSection : AdminSection
     public ObservableCollection<OwnerLinkRow> Owners { get; } = new();
 
     /// <summary>Menü kilidi: lisansta Patron Uygulaması modülü yoksa kilitli.</summary>
-    public override bool MenuLocked => License?.HasModule(LicensedModule.Insights) == false;
+    public override bool MenuLocked => License?.HasModule(LicensedModule.OwnerApp) == false;
 
     public OwnerAppAdminSection(
         PageContext ctx,
@@ -362,7 +362,7 @@ public sealed partial class OwnerAppAdminSection : AdminSection
         await Run(async ct =>
         {
             var result = await Ctx.Approvals.RunAsync(
-                Permission.Admin_ManageBackup,
+                Permission.ManageSettings,
                 "Patron Uygulaması bağlama kodu",
                 pin => Ctx.Api.CreateOwnerLinkCodeAsync(pin, ct));
 
@@ -460,7 +460,7 @@ public sealed partial class OwnerAppAdminSection : AdminSection
         await Run(async ct =>
         {
             var result = await Ctx.Approvals.RunAsync(
-                Permission.Admin_ManageBackup,
+                Permission.ManageSettings,
                 "Patron bağlantısını kaldırma",
                 async pin =>
                 {

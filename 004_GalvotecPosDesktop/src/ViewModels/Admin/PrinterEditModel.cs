@@ -67,7 +67,7 @@ public sealed partial class PrinterEditModel : ObservableObject
     /// </summary>
     partial void OnCodePageChanged(PrinterCodePage value) => CodePageCommandNumber = null;
 
-    public bool IsWindows => Transport == PrinterTransportKind.Windows;
+    public bool IsWindows => Transport == PrinterTransportKind.WindowsPrinter;
     public bool IsTcp => Transport == PrinterTransportKind.Tcp;
     public bool IsSerial => Transport == PrinterTransportKind.Serial;
 
@@ -76,7 +76,7 @@ public sealed partial class PrinterEditModel : ObservableObject
     /// </summary>
     public string Summary => Transport switch
     {
-        PrinterTransportKind.Windows => WindowsPrinterName ?? "-",
+        PrinterTransportKind.WindowsPrinter => WindowsPrinterName ?? "-",
         PrinterTransportKind.Serial => $"{PortName} · {BaudRate}",
         _ => $"{Host}:{Port}"
     };

@@ -82,7 +82,7 @@ public sealed partial class PrinterWizard : ObservableObject
     }
 
     /// <summary>O anki satır değerleriyle test fişi gönderir; kaydı etkilemez.</summary>
-    internal async Task TestAsync(PrinterWizardRow row, PrintTestKind kind = PrintTestKind.Kasa)
+    internal async Task TestAsync(PrinterWizardRow row, PrintTestKind kind = PrintTestKind.Plain)
     {
         row.Status = "Gönderiliyor...";
         try
@@ -94,7 +94,7 @@ public sealed partial class PrinterWizard : ObservableObject
                 Kind = kind,
             };
             var result = await _ctx.Api.ProbePrinterAsync(dto);
-            var letters = kind == PrintTestKind.HarfTesti;
+            var letters = kind == PrintTestKind.TurkishLetters;
             row.Status = result.PreviewOnly
                 ? "Bu pakette fiş yazıcıya gitmez, ekranda önizlenir."
                 : result.Sent ? (letters ? null : "Gönderildi. Fiş çıktı mı? Çıktıysa ad verin.")
@@ -186,7 +186,7 @@ public sealed partial class PrinterWizard : ObservableObject
                 kayitli.ToDictionary(r => r.Found, r => r.Columns),
                 kayitli.Where(r => r.Pick is not null).ToDictionary(r => r.Found, r => r.Pick!));
             var onay = await _ctx.Approvals.RunAsync(
-                Permission.PrinterManage, Strings.Prn_Printers,
+                Permission.ManageSettings, Strings.Prn_Printers,
                 _ => _ctx.Api.SavePrintingSettingsAsync(merged));
             // A cancelled or refused approval leaves the section unchanged, with no message.
             if (!onay.Completed || onay.Value is null) return;

@@ -46,10 +46,10 @@ public sealed partial class PrinterWizardRow : ObservableObject
     }
 
     [RelayCommand]
-    private Task TestAsync() => _owner.TestAsync(this, PrintTestKind.NormalReceipt);
+    private Task TestAsync() => _owner.TestAsync(this, PrintTestKind.Plain);
 
     [RelayCommand]
-    private Task TurkishTestAsync() => _owner.TestAsync(this, PrintTestKind.TurkishChars);
+    private Task TurkishTestAsync() => _owner.TestAsync(this, PrintTestKind.TurkishLetters);
 
     /// <summary>Türkçe harf seçimini açar; onaylanan seçim <see cref="Pick"/>'e yazılır.</summary>
     internal void OpenTurkishChoice() => Turkish = new TurkishLetterChoice(pick =>

@@ -52,14 +52,14 @@ public sealed partial class PrintersAdminSection : AdminSection
 
     public IReadOnlyList<EnumOption<PrinterTransportKind>> Transports { get; } = new[]
     {
-        new EnumOption<PrinterTransportKind>(PrinterTransportKind.WindowsSpooler, "Windows yazıcısı"),
-        new EnumOption<PrinterTransportKind>(PrinterTransportKind.Network, "Ağ (TCP/IP)"),
+        new EnumOption<PrinterTransportKind>(PrinterTransportKind.WindowsPrinter, "Windows yazıcısı"),
+        new EnumOption<PrinterTransportKind>(PrinterTransportKind.Tcp, "Ağ (TCP/IP)"),
         new EnumOption<PrinterTransportKind>(PrinterTransportKind.Serial, "Seri port (COM)"),
     };
 
     public IReadOnlyList<EnumOption<PrinterKind>> Kinds { get; } = new[]
     {
-        new EnumOption<PrinterKind>(PrinterKind.Receipt, "Fiş yazıcısı"),
+        new EnumOption<PrinterKind>(PrinterKind.UsbVirtualCom, "Fiş yazıcısı"),
         new EnumOption<PrinterKind>(PrinterKind.Label, "Etiket yazıcısı (bardak etiketi)"),
     };
 
@@ -72,7 +72,7 @@ public sealed partial class PrintersAdminSection : AdminSection
     public IReadOnlyList<EnumOption<PrinterCodePage>> CodePages { get; } = new[]
     {
         new EnumOption<PrinterCodePage>(PrinterCodePage.Cp857, "CP857 (Türkçe DOS)"),
-        new EnumOption<PrinterCodePage>(PrinterCodePage.Windows1254, "Windows-1254"),
+        new EnumOption<PrinterCodePage>(PrinterCodePage.Pc1254, "Windows-1254"),
     };
 
     public IReadOnlyList<EnumOption<PrinterCutMode>> CutModes { get; } = new[]
@@ -84,7 +84,7 @@ public sealed partial class PrintersAdminSection : AdminSection
 
     public IReadOnlyList<EnumOption<PrinterBeepStyle>> BeepStyles { get; } = new[]
     {
-        new EnumOption<PrinterBeepStyle>(PrinterBeepStyle.None, "Yok"),
+        new EnumOption<PrinterBeepStyle>(PrinterBeepStyle.Off, "Yok"),
         new EnumOption<PrinterBeepStyle>(PrinterBeepStyle.Standard, "Bip (ESC B)"),
         new EnumOption<PrinterBeepStyle>(PrinterBeepStyle.Custom, "Özel"),
     };
@@ -510,7 +510,7 @@ public sealed partial class PrintersAdminSection : AdminSection
         StationMoveResultDto? moved = null;
         if (!await Run(async ct =>
             {
-                var r = await Ctx.Approvals.RunAsync(Permission.ManagePrinters, "Yazıcıyı sil",
+                var r = await Ctx.Approvals.RunAsync(Permission.ManageSettings, "Yazıcıyı sil",
                     _ => Ctx.Api.MoveStationsAsync(request, token, ct));
                 if (r.Completed) moved = r.Value;
             }) || moved is null) return;
@@ -629,7 +629,7 @@ public sealed partial class PrintersAdminSection : AdminSection
     /// <summary>Yazıcının bağlantı bilgileri tam mı.</summary>
     private static bool RowIsComplete(PrinterDefinitionDto p) => p.Transport switch
     {
-        PrinterTransportKind.WindowsSpooler => !string.IsNullOrWhiteSpace(p.WindowsPrinterName),
+        PrinterTransportKind.WindowsPrinter => !string.IsNullOrWhiteSpace(p.WindowsPrinterName),
         PrinterTransportKind.Serial => !string.IsNullOrWhiteSpace(p.PortName),
         _ => !string.IsNullOrWhiteSpace(p.Host) && p.Port is > 0 and <= 65535,
     };
@@ -645,7 +645,7 @@ public sealed partial class PrintersAdminSection : AdminSection
 
         if (await Run(async ct =>
         {
-            var r = await Ctx.Approvals.RunAsync(Permission.ManagePrinters, Strings.Prn_Printers,
+            var r = await Ctx.Approvals.RunAsync(Permission.ManageSettings, Strings.Prn_Printers,
                 _ => Ctx.Api.SavePrintingSettingsAsync(settings, ct));
             // The form is reloaded from the server's reply only when the approval completed. A
             // declined approval leaves the edits on screen.
@@ -678,7 +678,7 @@ public sealed partial class PrintersAdminSection : AdminSection
         p ??= SelectedPrinter;
         if (p is null) return;
         PrintJobDto? job = null;
-        var request = new TestPrintRequest { PrinterName = p.Name.Trim(), Kind = PrintTestKind.Turkish };
+        var request = new TestPrintRequest { PrinterName = p.Name.Trim(), Kind = PrintTestKind.TurkishLetters };
         if (await Run(async ct => job = await Ctx.Api.TestPrintAsync(request, ct))
             && job is not null)
         {
@@ -720,7 +720,7 @@ public sealed partial class PrintersAdminSection : AdminSection
                     .Select(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase) ? pick.ApplyTo(x) : x)
                     .ToList(),
             };
-            var r = await Ctx.Approvals.RunAsync(Permission.ManagePrinters, Strings.Prn_Printers,
+            var r = await Ctx.Approvals.RunAsync(Permission.ManageSettings, Strings.Prn_Printers,
                 _ => Ctx.Api.SavePrintingSettingsAsync(updated, ct));
             if (r.Completed && r.Value is { } result)
             {

@@ -23,10 +23,10 @@ public sealed partial class ProductBulkPanel : ObservableObject
 
     public IReadOnlyList<BulkStationModeChoice> Modes { get; } =
     [
-        new(ProductBulkStationMode.Set, "Değiştir"),
+        new(ProductBulkStationMode.Replace, "Değiştir"),
         new(ProductBulkStationMode.Add, "Ekle"),
         new(ProductBulkStationMode.Remove, "Çıkar"),
-        new(ProductBulkStationMode.Inherit, "Gruptan gelsin"),
+        new(ProductBulkStationMode.Clear, "Gruptan gelsin"),
     ];
 
     public IReadOnlyList<BulkRoundChoice> Rounds { get; } =
@@ -67,7 +67,7 @@ public sealed partial class ProductBulkPanel : ObservableObject
     [ObservableProperty]
     private BulkRoundChoice _round = null!;
 
-    public bool NeedsStation => Mode.Mode != ProductBulkStationMode.Inherit;
+    public bool NeedsStation => Mode.Mode != ProductBulkStationMode.Clear;
 
     [ObservableProperty]
     private string? _error;

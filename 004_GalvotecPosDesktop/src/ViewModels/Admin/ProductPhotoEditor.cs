@@ -26,6 +26,7 @@ public sealed partial class ProductPhotoEditor : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasProduct))]
     private Guid? _productId;
     [ObservableProperty] private string? _productName;
+    public bool HasProduct => ProductId is not null;
     [ObservableProperty] private BitmapSource? _preview;
     [ObservableProperty] private bool _hasPendingPhoto;
     [ObservableProperty] private bool _hasSavedPhoto;
@@ -251,7 +252,7 @@ public sealed partial class ProductPhotoEditor : ObservableObject
         HasPendingPhoto = false;
         HasSavedPhoto = true;
         _original = null;
-        Message = CloudState == QrMenuImageState.Cloud
+        Message = CloudState == QrMenuImageState.Uploaded
             ? "Kaydedildi; QR menüde."
             : "Kaydedildi. QR menüye birkaç saniye içinde (internet yoksa bağlantı gelince) gider.";
         IsWarning = false;
@@ -276,7 +277,7 @@ public sealed partial class ProductPhotoEditor : ObservableObject
         if (ProductId is not { } id || !HasSavedPhoto)
             return;
         if (!await _ctx.Dialogs.ConfirmAsync("Fotoğrafı kaldır",
-                "Fotoğraf kasadan ve QR menüden kaldırılsın mı?", "Kaldır", "Vazgeç", destructive: true))
+                "Fotoğraf kasadan ve QR menüden kaldırılsın mı?", "Kaldır", "Vazgeç", danger: true))
             return;
 
         var ok = await _run(async ct =>

@@ -53,7 +53,7 @@ public sealed partial class ProductStockPanel : ObservableObject
     /// A missing licence state does not lock the module; only a licence without the Stock module
     /// does.
     /// </summary>
-    public bool IsLocked => _license() is { } l && !l.HasModule(LicensedModule.Stock);
+    public bool IsLocked => _license() is { } l && !l.HasModule(LicensedModule.Inventory);
 
     public bool CanView => _ctx.Session.Has(Permission.StockView);
 
@@ -284,7 +284,7 @@ public sealed partial class ProductStockPanel : ObservableObject
             }
             if (!await _ctx.Dialogs.ConfirmAsync(Strings.Rcp_Delete,
                     string.Format(Strings.Rcp_DeleteConfirm, existing.ProductName),
-                    isDestructive: true))
+                    danger: true))
             {
                 return;
             }

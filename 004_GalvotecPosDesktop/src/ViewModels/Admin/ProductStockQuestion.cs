@@ -1,17 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Kds;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Loyalty;
-using Galvotec.Pos.Contracts.Gunsonu;
-using Galvotec.Pos.Contracts.Payments;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.QrMenu;
-using Galvotec.Pos.Contracts.Observability;
-using Galvotec.Pos.Contracts.Sales;
-using Galvotec.Pos.Contracts.Tables;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services;
@@ -66,8 +60,8 @@ public sealed partial class ProductStockQuestion : ObservableObject
 
     /// <summary>Soru yalnızca stok yetkisi olan, stok izleme modülü lisanslı ve yönetim hakkı olan
     /// kullanıcıya sorulur.</summary>
-    public bool CanAsk => _ctx.Session.Has(Permission.Stock)
-        && (_license.Invoke()?.HasModule(LicensedModule.StokIzleme) ?? true)
+    public bool CanAsk => _ctx.Session.Has(Permission.StockView)
+        && (_license.Invoke()?.HasModule(LicensedModule.Inventory) ?? true)
         && (_license.Invoke()?.CanManage ?? true);
 
     public void Ask(ProductDto product)

@@ -23,7 +23,7 @@ public sealed partial class QrMenuAdminSection : AdminSection
 {
     private readonly IQrMenuUiServices _ui;
     public IReadOnlyList<QrThemeOption> Themes { get; } = QrMenuThemes.All
-        .Select(t => new QrThemeOption(t.Key, t.Value.Label, t.Value.Primary)).ToList();
+        .Select(t => new QrThemeOption(t.Key, t.Value.Label, t.Value.Accent)).ToList();
 
     public IReadOnlyList<QrLayoutOption> Layouts { get; } =
     [
@@ -36,15 +36,15 @@ public sealed partial class QrMenuAdminSection : AdminSection
     public ProductPhotoEditor Photo { get; }
 
     public QrMenuAdminSection(PageContext ctx, Func<Func<CancellationToken, Task>, Task<bool>> run, IQrMenuUiServices ui)
-        : base("QR Menü", icon: "\uED14", ctx, run)
+        : base("QR Menü", glyph: "\uED14", ctx, run)
     {
         _ui = ui;
         Photo = new ProductPhotoEditor(ctx, run, null);
-        Photo.Saved += (id, _) => _ = RefreshProductAsync(id);
+        Photo.Saved += (id, dto) => _ = RefreshProductAsync(id);
         SelectedTheme = Themes[0];
         SelectedLayout = Layouts[0];
-        Allergens = QrMenuCatalog.Allergens.Select(a => new QrTagToggle(a.Key, a.Value.Label)).ToList();
-        DietTags = QrMenuCatalog.DietTags.Select(a => new QrTagToggle(a.Key, a.Value.Label)).ToList();
+        Allergens = QrMenuCatalog.Allergens.Select(a => new QrTagToggle(a.Key, a.Value.Tr)).ToList();
+        DietTags = QrMenuCatalog.DietTags.Select(a => new QrTagToggle(a.Key, a.Value.Tr)).ToList();
     }
 
     /// <summary>QR Dijital Menü modülü lisansta yoksa menü kilitlidir.</summary>
@@ -59,6 +59,9 @@ public sealed partial class QrMenuAdminSection : AdminSection
     public partial QrMenuStatusDto? Status { get; set; }
 
     public bool ModuleEnabled => Status?.ModuleEnabled ?? true;
+
+    /// <summary>Kayıtlı adres yayında mı: menü yayımlanmış ve bir adres kaydedilmiş.</summary>
+    private bool SavedAddressLive => Status?.State == QrMenuPublishState.Published && !string.IsNullOrEmpty(_savedSlug);
     public string? MenuUrl => Status?.MenuUrl;
     public bool HasMenuUrl => !string.IsNullOrEmpty(MenuUrl);
 
@@ -68,16 +71,16 @@ public sealed partial class QrMenuAdminSection : AdminSection
     /// </summary>
     public string StateText => Status?.State switch
     {
-        QrMenuPublishState.Disabled => Status!.ModuleEnabled ? "Kapalı (yayın ayarlardan açılır)" : "QR Menü modülü lisansta açık değil",
-        QrMenuPublishState.NeedsSetup => Status!.CloudReady
+        QrMenuPublishState.Off => Status!.ModuleEnabled ? "Kapalı (yayın ayarlardan açılır)" : "QR Menü modülü lisansta açık değil",
+        QrMenuPublishState.NotConfigured => Status!.CloudReady
             ? "Ayar gerekli: menü adresi ve işletme adı"
             : "Bulut bağlantısı hazır değil (lisans etkinleştirme / bulut adresi)",
         QrMenuPublishState.Published => "Yayında — menü güncel",
-        QrMenuPublishState.Publishing => Status!.PendingImages > 0
+        QrMenuPublishState.Pending => Status!.PendingImages > 0
             ? $"Gönderiliyor ({Status.PendingImages} fotoğraf sırada)"
             : "Değişiklik gönderiliyor",
         QrMenuPublishState.Offline => "İnternet yok — bağlantı gelince otomatik gönderilecek",
-        QrMenuPublishState.Failed => "Gönderilemedi: " + (Status!.LastError ?? "bilinmeyen hata"),
+        QrMenuPublishState.Error => "Gönderilemedi: " + (Status!.LastError ?? "bilinmeyen hata"),
         _ => "Yükleniyor…",
     };
 
@@ -88,8 +91,8 @@ public sealed partial class QrMenuAdminSection : AdminSection
     public string StateKind => Status?.State switch
     {
         QrMenuPublishState.Published => "Success",
-        QrMenuPublishState.NeedsSetup or QrMenuPublishState.Publishing or QrMenuPublishState.Offline => "Warning",
-        QrMenuPublishState.Failed => "Danger",
+        QrMenuPublishState.NotConfigured or QrMenuPublishState.Pending or QrMenuPublishState.Offline => "Warning",
+        QrMenuPublishState.Error => "Danger",
         _ => "Muted",
     };
 
@@ -450,7 +453,7 @@ public sealed partial class QrMenuAdminSection : AdminSection
         // otherwise the theme's colour is used, then a fixed fallback.
         var color = PrimaryColor is { Length: 7 } hex
             ? hex
-            : QrMenuThemes.All.TryGetValue(SelectedTheme.Key, out var theme) ? theme.Primary : "#0F2E5C";
+            : QrMenuThemes.All.TryGetValue(SelectedTheme.Key, out var theme) ? theme.Accent : "#0F2E5C";
         var brand = new QrCardBranding(string.IsNullOrWhiteSpace(DisplayName) ? "Menü" : DisplayName.Trim(), logo, color);
         var items = rows.Select(r => new QrCardItem(r.Dto.TableName, r.Dto.AreaName, r.Dto.Url)).ToList();
         var layout = SelectedLayout.Layout;

@@ -5,6 +5,7 @@ using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Infrastructure;
 using Galvotec.Pos.Desktop.Resources;
+using Galvotec.Pos.Desktop.Themes;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
 
@@ -95,7 +96,7 @@ public sealed partial class SettingsAdminSection : AdminSection
 
     partial void OnTouchDensityChanged(bool value) => OnPropertyChanged(nameof(NormalDensity));
 
-    public bool CanEditServerSettings => Ctx.Session.Has(Permission.EditSettings);
+    public bool CanEditServerSettings => Ctx.Session.Has(Permission.ManageSettings);
 
     public string StockAdjustPinLabel => "Stok kartından düzeltmede PIN iste";
 
@@ -156,7 +157,7 @@ public sealed partial class SettingsAdminSection : AdminSection
 
         var saved = await Run(async ct =>
         {
-            var result = await Ctx.Approvals.RunAsync(Permission.EditSettings, Strings.Admin_Settings, pin => Ctx.Api.UpdateSettingsAsync(req, pin, ct));
+            var result = await Ctx.Approvals.RunAsync(Permission.ManageSettings, Strings.Admin_Settings, pin => Ctx.Api.UpdateSettingsAsync(req, pin, ct));
             // _loaded is replaced only when the approval flow completed, so a cancelled approval
             // leaves the last server copy as the base for the next save.
             if (result.Completed) _loaded = result.Value;
@@ -205,7 +206,7 @@ public sealed partial class SettingsAdminSection : AdminSection
     [RelayCommand] private async Task ChangeServerAsync()
     {
         if (!CanEditServerSettings) return;
-        if (await Ctx.Dialogs.ConfirmAsync(Strings.Admin_ChangeServer, Strings.Admin_ChangeServerConfirm, destructive: true))
+        if (await Ctx.Dialogs.ConfirmAsync(Strings.Admin_ChangeServer, Strings.Admin_ChangeServerConfirm, danger: true))
         {
             await Ctx.Navigator.ToSetupAsync();
         }

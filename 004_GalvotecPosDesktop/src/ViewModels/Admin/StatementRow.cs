@@ -52,7 +52,7 @@ public sealed record StatementRow(CustomerAccountEntryDto Dto)
             // A method is shown only on Collection entries; any other kind yields "", so SubText
             // drops the " · " separator.
             if (Dto.Method is not { } method
-                || Dto.Kind != CustomerAccountEntryKind.Collection)
+                || Dto.Kind != CustomerAccountEntryKind.Payment)
                 return "";
             return Strings.ResourceManager.GetString("PayType_" + method, Strings.Culture)
                 ?? method.ToString();

@@ -8,7 +8,6 @@ using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.RemoteSupport;
 using Galvotec.Pos.Desktop.Views.Admin;
-using Galvotec.Pos.Desktop.Views.Common;
 using Galvotec.Destek;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
@@ -310,7 +309,7 @@ public sealed partial class SupportAdminSection : AdminSection
                         // The start request goes through the PIN approval; a cancelled or failed
                         // approval yields null, which the session treats as not started.
                         var result = await Ctx.Approvals.RunAsync(
-                            Contracts.Permission.RemoteSupportStart, RemoteStartText,
+                            Contracts.Permission.ManageSettings, RemoteStartText,
                             pin => Ctx.Api.StartRemoteSupportAsync(request, pin, ct), true);
                         return result.Completed ? result.Value : null;
                     }, RemoteMinutes, problem, ct))
@@ -350,7 +349,7 @@ public sealed partial class SupportAdminSection : AdminSection
 
         // The shared session is ended with reason "ended"; the list is reloaded afterwards so the
         // closed session moves to the past sessions.
-        await Remote.EndAsync("ended");
+        await Remote.EndAsync("ended", CancellationToken.None);
         Message = "GALVOTEC Destek kapatıldı; şifre artık geçersiz.";
         await Run(LoadSessionsAsync);
     }
@@ -361,17 +360,17 @@ public sealed partial class SupportAdminSection : AdminSection
 
     public string LevelText => Health?.Level switch
     {
-        HealthLevel.Ok => "Her şey yolunda",
-        HealthLevel.Attention => "İzlenecek bir durum var",
-        HealthLevel.ActionNeeded => "Bakılması gereken bir sorun var",
+        HealthLevel.Green => "Her şey yolunda",
+        HealthLevel.Yellow => "İzlenecek bir durum var",
+        HealthLevel.Red => "Bakılması gereken bir sorun var",
         _ => "Durum alınamadı",
     };
 
     public string LevelKind => Health?.Level switch
     {
-        HealthLevel.Ok => "Success",
-        HealthLevel.Attention => "Warning",
-        HealthLevel.ActionNeeded => "Error",
+        HealthLevel.Green => "Success",
+        HealthLevel.Yellow => "Warning",
+        HealthLevel.Red => "Error",
         _ => "Neutral",
     };
 

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Galvotec.Pos.Contracts.Catalog;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Desktop.Licensing;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Admin;
 
@@ -96,28 +94,28 @@ public sealed partial class BoardSceneRow : ObservableObject
 
     public IReadOnlyList<BoardMediaOption> Media { get; }
 
-    public bool IsMenu => Kind == SceneKind.MenuBoard;
+    public bool IsMenu => Kind == SceneKind.Menu;
 
-    public bool IsFeatured => Kind == SceneKind.FeaturedProduct;
+    public bool IsFeatured => Kind == SceneKind.Featured;
 
     public bool IsMedia => Kind is SceneKind.Image or SceneKind.Video;
 
     public bool IsVideo => Kind == SceneKind.Video;
 
-    public bool HasProductPicker => Kind is SceneKind.FeaturedProduct or SceneKind.MenuBoard;
+    public bool HasProductPicker => Kind is SceneKind.Featured or SceneKind.Menu;
 
     public string KindText => Kind switch
     {
-        SceneKind.MenuBoard => "Menü panosu",
-        SceneKind.FeaturedProduct => "Öne çıkan ürün",
+        SceneKind.Menu => "Menü panosu",
+        SceneKind.Featured => "Öne çıkan ürün",
         SceneKind.Image => "Görsel",
         _ => "Video"
     };
 
     public string Glyph => Kind switch
     {
-        SceneKind.MenuBoard => "\uE8FD",
-        SceneKind.FeaturedProduct => "\uE734",
+        SceneKind.Menu => "\uE8FD",
+        SceneKind.Featured => "\uE734",
         SceneKind.Image => "\uEB9F",
         _ => "\uE714"
     };
@@ -132,12 +130,12 @@ public sealed partial class BoardSceneRow : ObservableObject
 
     public string Summary => Kind switch
     {
-        SceneKind.MenuBoard =>
+        SceneKind.Menu =>
             (IsGrid ? "Izgara" : "Liste") + " · " +
             (Categories.Where(c => c.IsOn).Select(c => c.Name).ToList() is { Count: > 0 } on
                 ? string.Join(", ", on.Take(4)) + (on.Count > 4 ? $" +{on.Count - 4}" : "")
                 : "tüm kategoriler"),
-        SceneKind.FeaturedProduct => Product?.Name ?? "Ürün seçin",
+        SceneKind.Featured => Product?.Name ?? "Ürün seçin",
         _ => SelectedMedia?.Dto.Name ?? "Dosya seçin"
     };
 
@@ -185,7 +183,7 @@ public sealed partial class BoardSceneRow : ObservableObject
     /// </summary>
     public (MenuBoardScene? Scene, string? Error) ToDto()
     {
-        if (Kind == SceneKind.FeaturedProduct && Product?.Id is null)
+        if (Kind == SceneKind.Featured && Product?.Id is null)
         {
             return (null, "Öne çıkan ürün sahnesinde ürün seçin.");
         }

@@ -93,14 +93,14 @@ public sealed partial class UpdateAdminSection : AdminSection
 
     public string StateText => Status?.State switch
     {
-        UpdateState.Current => "Sunucu güncel — bekleyen güncelleme yok",
+        UpdateState.Idle => "Sunucu güncel — bekleyen güncelleme yok",
         UpdateState.Downloading => "Yeni sürüm indiriliyor",
-        UpdateState.PendingMaintenance => "Bakım penceresi bekleniyor",
-        UpdateState.PendingCondition => "Kurulum için koşullar bekleniyor",
-        UpdateState.PendingOrder => "Önce eski kasa programları güncellenmeli",
+        UpdateState.WaitingWindow => "Bakım penceresi bekleniyor",
+        UpdateState.WaitingConditions => "Kurulum için koşullar bekleniyor",
+        UpdateState.WaitingTerminals => "Önce eski kasa programları güncellenmeli",
         UpdateState.Deferred => "Ertelendi",
         UpdateState.Installing => "Kuruluyor",
-        UpdateState.Failed => "Hata: " + (Status.LastError ?? Status.Blockers.FirstOrDefault() ?? "bilinmeyen"),
+        UpdateState.Error => "Hata: " + (Status.LastError ?? Status.Blockers.FirstOrDefault() ?? "bilinmeyen"),
         UpdateState.Disabled => "Güncelleme kapalı",
         null => "Durum alınamadı",
         _ => Status!.State.ToString()
@@ -108,10 +108,10 @@ public sealed partial class UpdateAdminSection : AdminSection
 
     public string StateKind => Status?.State switch
     {
-        UpdateState.PendingOrder or UpdateState.PendingCondition or UpdateState.Deferred => "Warning",
-        UpdateState.Failed or null => "Error",
+        UpdateState.WaitingTerminals or UpdateState.WaitingConditions or UpdateState.Deferred => "Warning",
+        UpdateState.Error or null => "Error",
         UpdateState.Disabled => "Neutral",
-        UpdateState.Current => "Success",
+        UpdateState.Idle => "Success",
         _ => "Info"
     };
 

@@ -167,8 +167,7 @@ public sealed partial class UsersAdminSection : AdminSection
         {
             var r = await Ctx.Approvals.RunAsync(
                 Permission.ManageSettings, "Kurtarma kodu oluşturma",
-                async p => await Ctx.Api.CreateAdminRecoveryCodeAsync(p, ct),
-                allowSelfApproval: true);
+                async p => await Ctx.Api.CreateAdminRecoveryCodeAsync(p, ct));
             if (!r.Completed) throw new OperationCanceledException();
             created = r.Value;
         });
@@ -358,7 +357,7 @@ public sealed partial class UsersAdminSection : AdminSection
         var ok = await Run(async ct =>
         {
             var r = await Ctx.Approvals.RunAsync(
-                Permission.ResetPin, Admin_ResetPin,
+                Permission.ManageUsers, Admin_ResetPin,
                 async p => await Ctx.Api.ResetUserPinAsync(u.Id, new ResetPinRequest
                 {
                     NewPin = pin.Length == 0 ? null : pin

@@ -31,12 +31,12 @@ public sealed partial class CallItem : ObservableObject
     {
         _dto = dto;
         // Only the first three addresses get a tile. The address whose Id matches ZoneAddressId
-        // keeps the call's zone; the others show NoAddress when the call has none, otherwise
-        // WrongAddress, which renders as an unknown zone.
+        // keeps the call's zone; the others show NotConfigured when the call has none, otherwise
+        // Unknown, which renders as an unknown zone.
         foreach (var address in dto.Addresses.Take(3))
             Addresses.Add(new CallAddressItem(address,
                 address.Id == dto.ZoneAddressId ? dto.Zone
-                : (dto.Zone == CallZoneStatus.NoAddress ? CallZoneStatus.NoAddress : CallZoneStatus.WrongAddress)));
+                : (dto.Zone == CallZoneStatus.NotConfigured ? CallZoneStatus.NotConfigured : CallZoneStatus.Unknown)));
         // The first tile starts selected, so SelectedAddress and ZoneLabel are non-null whenever
         // any address exists. With no addresses, ZoneLabel falls back to the call's own zone.
         if (Addresses.Count > 0) Addresses[0].IsSelected = true;
@@ -52,7 +52,7 @@ public sealed partial class CallItem : ObservableObject
 
     public Guid Id => Dto.Id;
     public IncomingCallStatus Status => Dto.Status;
-    public bool IsActive => Dto.Status == IncomingCallStatus.New;
+    public bool IsActive => Dto.Status == IncomingCallStatus.Ringing;
 
     public string LineText => Dto.LineName;
 
@@ -68,6 +68,8 @@ public sealed partial class CallItem : ObservableObject
                               : IsHidden ? "Gizli numara" : Dto.PhoneText;
 
     public string PhoneText => Dto.PhoneText;
+    /// <summary>Arayan kayıtlı bir müşteri mi.</summary>
+    public bool IsRegistered => Dto.CustomerId is not null;
     public string OrdersText => IsRegistered
         ? string.Format(Money.Turkish, "{0} sipariş", Dto.CustomerOrderCount) : "İlk kez arıyor";
     public string? BalanceText => Dto.CustomerAccountBalance is { } b
@@ -81,8 +83,8 @@ public sealed partial class CallItem : ObservableObject
 
     public string StatusText => Dto.Status switch
     {
-        IncomingCallStatus.Ordered => "Sipariş alındı",
-        IncomingCallStatus.Callback => "Geri dönüldü",
+        IncomingCallStatus.Answered => "Sipariş alındı",
+        IncomingCallStatus.CalledBack => "Geri dönüldü",
         _ => string.Empty,
     };
 
@@ -113,9 +115,9 @@ public sealed partial class CallItem : ObservableObject
 
     internal static string? ZoneText(CallZoneStatus zone) => zone switch
     {
-        CallZoneStatus.Inside => "✓ Bölge içi",
-        CallZoneStatus.Outside => "✕ Bölge dışı",
-        CallZoneStatus.WrongAddress => "? Bölge bilinmiyor",
+        CallZoneStatus.InZone => "✓ Bölge içi",
+        CallZoneStatus.OutOfZone => "✕ Bölge dışı",
+        CallZoneStatus.Unknown => "? Bölge bilinmiyor",
         _ => null,
     };
 

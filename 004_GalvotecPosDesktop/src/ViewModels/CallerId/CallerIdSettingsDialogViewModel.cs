@@ -26,10 +26,10 @@ public sealed partial class CallerIdSettingsDialogViewModel : DialogViewModel<bo
 
     public IReadOnlyList<CallerIdSourceChoice> Sources { get; } =
     [
-        new(CallerIdSourceKind.None, "Cihaz yok (yalnız test araması)"),
-        new(CallerIdSourceKind.Serial, "Seri port / USB (COM)"),
-        new(CallerIdSourceKind.Udp, "Yerel ağ (UDP)"),
-        new(CallerIdSourceKind.Phone, "Android telefon (Garson uygulaması · Sipariş telefonu)"),
+        new(CallerIdSourceKind.Simulator, "Cihaz yok (yalnız test araması)"),
+        new(CallerIdSourceKind.SerialLine, "Seri port / USB (COM)"),
+        new(CallerIdSourceKind.UdpBroadcast, "Yerel ağ (UDP)"),
+        new(CallerIdSourceKind.AndroidPhone, "Android telefon (Garson uygulaması · Sipariş telefonu)"),
     ];
 
     [ObservableProperty] private bool _enabled;
@@ -46,8 +46,8 @@ public sealed partial class CallerIdSettingsDialogViewModel : DialogViewModel<bo
     [ObservableProperty] private string? _statusText;
     [ObservableProperty] private string? _message;
 
-    public bool IsSerial => Source?.Kind == CallerIdSourceKind.Serial;
-    public bool IsUdp => Source?.Kind == CallerIdSourceKind.Udp;
+    public bool IsSerial => Source?.Kind == CallerIdSourceKind.SerialLine;
+    public bool IsUdp => Source?.Kind == CallerIdSourceKind.UdpBroadcast;
 
     public async Task LoadAsync()
     {
@@ -82,7 +82,7 @@ public sealed partial class CallerIdSettingsDialogViewModel : DialogViewModel<bo
             : status.Problem
               ?? (status.Enabled
                   ? status.IsRunning
-                      ? status.Source == CallerIdSourceKind.Phone
+                      ? status.Source == CallerIdSourceKind.AndroidPhone
                           ? "Sipariş telefonu bağlı."
                           : "Cihaz dinleniyor."
                       : "Arama cihazı bağlı değil"
@@ -117,7 +117,7 @@ public sealed partial class CallerIdSettingsDialogViewModel : DialogViewModel<bo
             _loaded = await _api.SaveCallerIdSettingsAsync(_loaded with
             {
                 Enabled = Enabled,
-                Source = Source?.Kind ?? CallerIdSourceKind.None,
+                Source = Source?.Kind ?? CallerIdSourceKind.Simulator,
                 SerialPort = string.IsNullOrWhiteSpace(SerialPort) ? null : SerialPort.Trim(),
                 UdpPort = udp > 0 ? udp : _loaded.UdpPort,
                 LineNames = SplitList(LineNames),
@@ -173,8 +173,8 @@ public sealed partial class CallAddressItem(CustomerAddressDto dto, CallZoneStat
     /// </summary>
     public string? ZoneTag => Zone switch
     {
-        CallZoneStatus.InArea => "Success",
-        CallZoneStatus.OutsideArea => "Error",
+        CallZoneStatus.InZone => "Success",
+        CallZoneStatus.OutOfZone => "Error",
         _ => null,
     };
 }

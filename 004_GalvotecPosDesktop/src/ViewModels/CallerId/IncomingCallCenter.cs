@@ -50,7 +50,7 @@ public sealed partial class IncomingCallCenter : ObservableObject
     }
 
     /// <summary>Oturum açık + yetkili.</summary>
-    public bool IsAvailable => _session.IsAuthenticated && _session.Has(Permission.CallerId);
+    public bool IsAvailable => _session.IsAuthenticated && _session.Has(Permission.OrderCreate);
 
     public bool HasCalls => Calls.Count > 0;
     public bool HasManyCalls => Calls.Count > 1;
@@ -114,7 +114,7 @@ public sealed partial class IncomingCallCenter : ObservableObject
 
     public void OnIncomingCall(IncomingCallDto dto)
     {
-        if (!IsAvailable || dto.Status != IncomingCallStatus.Calling) return;
+        if (!IsAvailable || dto.Status != IncomingCallStatus.Ringing) return;
         // A repeated incoming event for a call already on the bar is ignored, so a duplicate never
         // adds a second tab.
         if (Calls.Any(c => c.Id == dto.Id)) return;
@@ -171,7 +171,7 @@ public sealed partial class IncomingCallCenter : ObservableObject
     public void OnIncomingCallChanged(IncomingCallChangedEvent e)
     {
         if (!IsAvailable) return;
-        if (e.Status != IncomingCallStatus.Calling)
+        if (e.Status != IncomingCallStatus.Ringing)
         {
             var call = Calls.FirstOrDefault(c => c.Id == e.Id);
             // Queued calls stay on the bar after the line hangs up, so their order can still open
@@ -365,7 +365,7 @@ public sealed partial class IncomingCallCenter : ObservableObject
         if (call.IsBlocked && !force
             && !await _dialogs().ConfirmAsync("Kara listedeki numara",
                 "Bu numara kara listede. Yine de sipariş açılsın mı?", "Evet, aç", Strings.Common_Back,
-                isDestructive: true))
+                danger: true))
         {
             return;
         }
@@ -423,7 +423,7 @@ public sealed partial class IncomingCallCenter : ObservableObject
             // or canceled status, are listed.
             var since = now.AddHours(-24); // 24 saat penceresi yerelde uygulanır
             foreach (var c in list.Items.Where(c => c.ReceivedAt >= since
-                                                    && c.Status is IncomingCallStatus.Missed or IncomingCallStatus.Rejected or IncomingCallStatus.Canceled))
+                                                    && c.Status is IncomingCallStatus.Missed))
             {
                 MissedItems.Add(new CallItem(c));
             }

@@ -10,7 +10,7 @@ public sealed class AmountDialogViewModel : DialogViewModel<decimal?>
     public AmountDialogViewModel(string title, decimal? initial, bool allowDecimal, string hint, int maxDecimals = 2)
         : base(title)
     {
-        Keypad = new KeypadModel(allowDecimal, maxDigits: 10, maxDecimals: maxDecimals);
+        Keypad = new KeypadModel(allowDecimal, maxLength: 10, maxDecimals: maxDecimals);
         Keypad.SetValue(initial);
         // The keypad's own submit goes through the same validation as OK.
         Keypad.Submitted += (_, _) => Accept();

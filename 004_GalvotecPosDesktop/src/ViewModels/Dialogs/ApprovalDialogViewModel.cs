@@ -28,7 +28,7 @@ public sealed class ApprovalDialogViewModel : DialogViewModel<string>
         Pin.Submitted += (_, _) => Accept();
     }
 
-    public PinPadModel Pin { get; } = new(maxDigits: 8);
+    public PinPadModel Pin { get; } = new(maxLength: 8);
 
     public Permission Permission { get; }
     public string ActionText { get; }

@@ -32,7 +32,7 @@ public sealed partial class BuyerDialogViewModel : DialogViewModel<FiscalDocumen
     public FiscalDocumentType DocumentType { get; }
 
     /// <summary>Belge türünün okunur adı (e-Arşiv / e-Fatura).</summary>
-    public string DocumentText => DocumentType == FiscalDocumentType.EInvoice
+    public string DocumentText => DocumentType == FiscalDocumentType.EReceipt
         ? Strings.Doc_EInvoice
         : Strings.Doc_EArchive;
 

@@ -396,7 +396,7 @@ public sealed partial class CounterTopUpWizardViewModel : DialogViewModel<Loyalt
         Error = null;
         // A local PIN kept from an earlier round is reused, so only the cloud PIN is asked again.
         // This is the path taken after the server rejected just the cloud PIN.
-        var local = _localPin ?? await _dialogs.RequestApprovalAsync(Permission.ApproveAction, Strings.TopUp_ApprovalAction);
+        var local = _localPin ?? await _dialogs.RequestApprovalAsync(Permission.RefundPayment, Strings.TopUp_ApprovalAction);
         if (local is null)
         {
             ClearApprovals();
@@ -631,7 +631,7 @@ public sealed partial class CounterTopUpWizardViewModel : DialogViewModel<Loyalt
                 // so the retry is the same attempt.
                 _localPin = null;
                 ResetScan();
-                var again = await _dialogs.RequestApprovalAsync(Permission.ApproveAction, Strings.TopUp_ApprovalAction);
+                var again = await _dialogs.RequestApprovalAsync(Permission.RefundPayment, Strings.TopUp_ApprovalAction);
                 if (again is null)
                 {
                     ClearApprovals();

@@ -14,7 +14,7 @@ public sealed partial class DiscountDialogViewModel : DialogViewModel<DiscountRe
     /// Keypad limits input to ten integer digits and two decimals, so a value always fits a money
     /// amount with cents.
     /// </summary>
-    public KeypadModel Keypad { get; } = new(allowDecimal: true, maxIntegerDigits: 10, maxDecimals: 2);
+    public KeypadModel Keypad { get; } = new(allowDecimal: true, maxLength: 10, maxDecimals: 2);
 
     public IReadOnlyList<string> Reasons { get; } =
         [Strings.Discount_ReasonRegular, Strings.Discount_ReasonStaff, Strings.Discount_ReasonCampaign, Strings.Discount_ReasonComplaint];

@@ -139,7 +139,7 @@ public sealed partial class FiscalCancelDialogViewModel : DialogViewModel<OrderF
         ? $"Patron onayı gerekiyor: {Check.OwnerApprovalReason ?? "-"}. Onay PIN'ini Yönetici girmeli."
         : null;
 
-    public bool HasCard => Check.Payments.Any(p => !p.IsVoided && p.Type == PaymentType.Card);
+    public bool HasCard => Check.Payments.Any(p => !p.IsVoided && p.Type == PaymentType.CreditCard);
 
     public bool HasAppBalance => Check.Payments.Any(p => !p.IsVoided && p.Type == PaymentType.AppBalance);
 
@@ -253,6 +253,59 @@ public sealed partial class FiscalCancelDialogViewModel : DialogViewModel<OrderF
     private Task SubmitAsync() => SubmitTask = SubmitCoreAsync();
 
     /// <summary>
+    /// Doğrular, onay PIN'ini alır ve iptali gönderir. Yarım kalan (ağ hatası) bir gönderim aynı istek,
+    /// PIN ve anahtarla yeniden denenir; böylece cihazda ikinci iptal başlamaz.
+    /// </summary>
+    private async Task SubmitCoreAsync()
+    {
+        if (Validate() is { } problem) { Error = problem; return; }
+        Error = null;
+        if (_inFlight is not { } pending)
+        {
+            string? loyaltyPin = null;
+            if (HasAppBalance && (loyaltyPin = await _dialogs.AskSecretPinAsync(
+                    Resources.Strings.Loy_CloudPinTitle, Resources.Strings.Loy_CloudPinHint)) is null) return;
+            var pin = await _dialogs.RequestApprovalAsync(
+                WithoutReceipt ? Permission.FiscalCancelWithoutReceipt : Permission.RefundPayment, Title);
+            if (pin is null) return;
+            pending = (BuildRequest(loyaltyPin), pin, IdempotencyToken.New());
+            _inFlight = pending;
+            OnPropertyChanged(nameof(SubmitText));
+        }
+        var (request, approvalPin, idem) = pending;
+        using var counter = new CancellationTokenSource();
+        ElapsedSeconds = 0;
+        Step = FiscalCancelStep.Waiting;
+        IsBusy = true;
+        var count = CountAsync(counter.Token);
+        try
+        {
+            var response = await _api.FiscalCancelAsync(Launch.OrderId, request, approvalPin, idem);
+            _inFlight = null;
+            ShowDone(response);
+        }
+        catch (ApiException ex)
+        {
+            // The server answered, so the attempt is over; a new submit starts a new request.
+            _inFlight = null;
+            ShowError(ex);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TimeoutException or TaskCanceledException)
+        {
+            // No answer: the same request is kept for "Yeniden dene".
+            Step = FiscalCancelStep.Form;
+            Error = ErrorTranslator.Translate(ex);
+        }
+        finally
+        {
+            IsBusy = false;
+            counter.Cancel();
+            try { await count; } catch (OperationCanceledException) { }
+            OnPropertyChanged(nameof(SubmitText));
+        }
+    }
+
+    /// <summary>
     /// Bekleme sayacı: her tikte geçen saniyeyi MaxSeconds'a kadar artırır.
     /// </summary>
     private async Task CountAsync(CancellationToken ct)
@@ -279,7 +332,7 @@ public sealed partial class FiscalCancelDialogViewModel : DialogViewModel<OrderF
             : null;
         Reversals = c.Reversals.Select(PavoTexts.ReversalText).ToList();
         // A Refund reversal counts as a card refund even if the response flag is false.
-        HasCardRefund = r.HasCardRefund || c.Reversals.Any(x => x.Kind == FiscalCancelReversalKind.Refund);
+        HasCardRefund = r.HasCardRefund || c.Reversals.Any(x => x.Kind == FiscalCancelReversalKind.CardRefund);
         LoyaltyRefundedText = r.LoyaltyRefunded > 0m
             ? $"Uygulama bakiyesi geri yüklendi · {Money.Format(r.LoyaltyRefunded)}"
             : null;

@@ -24,7 +24,7 @@ public sealed record FiscalReconciliationRow(FiscalReconciliationItemDto Item)
     /// </summary>
     public string AmountText => string.Format(Money.Turkish, "Lokmo {0} · Pavo {1}",
         Money.Format(Item.OrderTotal, "TRY"), Item.DeviceTotal is { } device ? Money.Format(device, "TRY") : "-");
-    public string? DeviceStateText => PavoTexts.DeviceStateText(Item.DeviceState);
+    public string? DeviceStateText => Item.DeviceState is { Length: > 0 } state ? "Pavo durumu: " + state : null;
     public string Message => Item.Message;
     /// <summary>
     /// Falls back to SaleKey when no document number was issued, so the row still shows an
@@ -39,11 +39,11 @@ public sealed record FiscalReconciliationRow(FiscalReconciliationItemDto Item)
     /// Only device-cancelled, unresolved rows may be cancelled here; reviewed rows become resolved
     /// and lose both actions.
     /// </summary>
-    public bool CanCancelInLokmo => !Item.Resolved && Item.Class == FiscalReconciliationClass.CancelledInDevice;
+    public bool CanCancelInLokmo => !Item.Resolved && Item.Class == FiscalReconciliationClass.CancelledOnDevice;
     public bool CanReview => !Item.Resolved;
     /// <summary>Listenin satır rengi: çözülmüş satır başarı; belge hatası, cihaz iptali ve cihazda olmayan satış hata; diğerleri uyarı.</summary>
     public string Kind => Item.Resolved ? "Success"
-        : Item.DocumentFailed is true || Item.Class is FiscalReconciliationClass.CancelledInDevice or FiscalReconciliationClass.MissingAtDevice
+        : Item.DocumentFailed is true || Item.Class is FiscalReconciliationClass.CancelledOnDevice or FiscalReconciliationClass.MissingOnDevice
             ? "Error" : "Warning";
 }
 
@@ -147,7 +147,7 @@ public sealed partial class FiscalReconciliationDialogViewModel : DialogViewMode
         if (!await _dialogs.ConfirmAsync("Lokmo'da da iptal et",
                 string.Format(Money.Turkish, "Adisyon #{0} Pavo cihazında iptal edilmiş. Lokmo'da da iptal edilsin mi? " +
                 "Cihaz yeniden sorgulanır; doğrulanırsa ödemeler iptal edilir ve adisyon yeniden açılır.", row.Item.OrderNo),
-                confirm: "Lokmo'da da iptal et", destructive: true))
+                okText: "Lokmo'da da iptal et", danger: true))
             return;
         await ResolveAsync(row, cancelInLokmo: true, noteTitle: "İptal notu (kim, neden cihazdan iptal etti)", action: "Mutabakat: Lokmo'da da iptal");
     }
@@ -167,7 +167,7 @@ public sealed partial class FiscalReconciliationDialogViewModel : DialogViewMode
         if (note is null) return;
         // Length is checked after trimming, so "  ab " fails with 2 characters.
         if (note.Length < 3) { Error = "Not en az 3 karakter olmalı."; return; }
-        var pin = await _dialogs.RequestApprovalAsync(Permission.OrderCancel, action);
+        var pin = await _dialogs.RequestApprovalAsync(Permission.OrderVoid, action);
         if (pin is null) { Error = "Onay verilmedi; iptal yapılmadı."; return; }
         await Guard(async () =>
         {

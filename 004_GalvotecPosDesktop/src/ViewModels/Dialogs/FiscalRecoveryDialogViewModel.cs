@@ -28,7 +28,7 @@ public sealed partial class FiscalRecoveryDialogViewModel : DialogViewModel<Reso
         Info = info;
         // Starts from the default note of the starting action, so the first action change can
         // recognise it as untouched and swap it.
-        _note = DefaultNote(FiscalRecoveryAction.MarkedSettled);
+        _note = DefaultNote(FiscalRecoveryAction.CardRefunded);
     }
 
     public FiscalRecoveryInfo Info { get; }
@@ -39,16 +39,16 @@ public sealed partial class FiscalRecoveryDialogViewModel : DialogViewModel<Reso
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(NeedsReceiptNo))]
-    private FiscalRecoveryAction _action = FiscalRecoveryAction.MarkedSettled;
+    private FiscalRecoveryAction _action = FiscalRecoveryAction.CardRefunded;
 
     [ObservableProperty] private string _receiptNo = string.Empty;
     [ObservableProperty] private string _note;
 
-    public bool NeedsReceiptNo => Action == FiscalRecoveryAction.MarkedDocumentChanged;
+    public bool NeedsReceiptNo => Action == FiscalRecoveryAction.VoidRecorded;
 
     /// <summary>
     /// The resource key is built from the enum name, for example
-    /// Recovery_DefaultNote_MarkedSettled; if the key is missing, the enum name itself becomes the
+    /// Recovery_DefaultNote_CardRefunded; if the key is missing, the enum name itself becomes the
     /// note.
     /// </summary>
     public static string DefaultNote(FiscalRecoveryAction a) =>

@@ -71,6 +71,9 @@ public sealed partial class PreOrderDialogViewModel : DialogViewModel<bool>
     public bool CanRefundDeposit => Deposit is { } d && d.CanRefund && d.Remaining > 0m;
     public bool CanTransfer => Saved?.CanTransfer ?? false;
 
+    /// <summary>Adisyona aktarılmış ön sipariş artık buradan değiştirilmez.</summary>
+    public bool IsLocked => Saved?.TransferredAt is not null;
+
     public string? KitchenInfo => IsLocked ? "Adisyona aktarıldı; değişiklikler adisyondan yapılır."
         : Saved?.KitchenTicketSentAt is { } sent
             ? string.Format(Domain.Money.Turkish, "Mutfağa gönderildi ({0}). Değişiklik yetkili onayı ister.", sent.ToLocalTime().ToString("HH:mm", Domain.Money.Turkish))
@@ -99,7 +102,7 @@ public sealed partial class PreOrderDialogViewModel : DialogViewModel<bool>
         {
             // The menu snapshot is started first and awaited later so it loads alongside the set
             // menus and reservation detail.
-            var menuTask = _api.GetMenuSnapshotAsync();
+            var menuTask = _api.GetMenuSnapshotAsync(null);
             var setMenus = await _api.GetSetMenusAsync();
             var detail = await _api.GetReservationAsync(_reservationId);
             ReservedFor = detail.Reservation.ReservedFor;
@@ -373,7 +376,7 @@ public sealed partial class PreOrderDialogViewModel : DialogViewModel<bool>
                 name,
                 add.ModifierIds,
                 mods.Count == 0 ? null : string.Join(", ", mods.Select(m => m.Name)),
-                MenuIndex.UnitPrice(product, portion, mods),
+                MenuIndex.UnitPrice(product, portion, mods, null),
                 false)
             {
                 Quantity = add.Quantity,
@@ -394,7 +397,7 @@ public sealed partial class PreOrderDialogViewModel : DialogViewModel<bool>
 
         var portion = portionId is { } pid ? product.Portions.FirstOrDefault(x => x.Id == pid) : null;
         // Picker.Menu is non-null here because the product lookup above returned a product.
-        return MenuIndex.UnitPrice(product, portion, Picker.Menu!.GroupsOf(product).SelectMany(g => g.Modifiers).Where(m => modifierIds.Contains(m.Id)));
+        return MenuIndex.UnitPrice(product, portion, Picker.Menu!.GroupsOf(product).SelectMany(g => g.Modifiers).Where(m => modifierIds.Contains(m.Id)), null);
     }
 
     [RelayCommand]
@@ -523,7 +526,7 @@ public sealed partial class PreOrderDialogViewModel : DialogViewModel<bool>
             }
             catch (ApiException ex) when (ex.Code is "permission_denied" or "approval_required")
             {
-                var approval = await _dialogs.RequestApprovalAsync(Permission.Reservations,
+                var approval = await _dialogs.RequestApprovalAsync(Permission.ManageFloor,
                     "Mutfağa gitmiş ön siparişi değiştirme");
                 if (approval is null)
                 {

@@ -24,7 +24,7 @@ public sealed partial class ProductOptionsDialogViewModel : DialogViewModel<AddL
         : this(product, menu, new ProductOptionsLaunch(1m)) { }
 
     /// <summary>Açık fiyat tuş takımı.</summary>
-    public KeypadModel OpenPrice { get; } = new(allowDecimal: true, maxLength: 10, decimals: 2);
+    public KeypadModel OpenPrice { get; } = new(allowDecimal: true, maxLength: 10, maxDecimals: 2);
 
     /// <summary>Hızlı not çipleri — hazır notların ilk 6'sı.</summary>
     public IReadOnlyList<NotePresetOption> QuickNotes { get; }

@@ -20,6 +20,9 @@ public sealed partial class ReservationDialogViewModel : DialogViewModel<bool>
     private readonly IPosApi _api;
     private readonly IDialogService _dialogs;
     private Guid? _reservationId;
+
+    /// <summary>Var olan bir rezervasyon düzenleniyor.</summary>
+    public bool IsEdit => _reservationId is not null;
     private bool _dirty;
     private int _availabilityVersion;
     private Guid? _preselectTable;

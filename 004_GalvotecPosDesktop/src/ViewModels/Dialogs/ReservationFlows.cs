@@ -50,8 +50,7 @@ public static class ReservationFlows
                     $"Ön sipariş adisyona eklenemedi: {reason}" + Environment.NewLine +
                     (arrived.TableId is not null
                         ? "Masayı kasadan açınca ön siparişi bu adisyona eklemek isteyip istemediğiniz sorulur."
-                        : "Ön sipariş penceresinden \"Adisyona aktar\"ı kullanın."),
-                    showCancel: true);
+                        : "Ön sipariş penceresinden \"Adisyona aktar\"ı kullanın."));
             }
 
             return null;
@@ -70,7 +69,7 @@ public static class ReservationFlows
             order.TableName ?? arrived.TableName ?? "-");
 
         // Declining leaves the pre-order untransferred; the caller gets null and no order id.
-        if (!await dialogs.ConfirmAsync("Ön sipariş", question, confirmText: "Evet, ekle", cancelText: "Hayır"))
+        if (!await dialogs.ConfirmAsync("Ön sipariş", question, okText: "Evet, ekle", cancelText: "Hayır"))
         {
             await dialogs.ShowMessageAsync(
                 "Ön sipariş",
@@ -80,7 +79,7 @@ public static class ReservationFlows
 
         // confirmRebind is false here, unlike seating, so the server is not told to rebind an
         // existing link.
-        var moved = await api.TransferPreOrderAsync(arrived.Id, openOrder, confirmRebind: false, ct: ct);
+        var moved = await api.TransferPreOrderAsync(arrived.Id, openOrder, confirmOtherTable: false, ct: ct);
         // Falls back to the table's open order when the transfer result carries no order id.
         return moved.OrderId ?? openOrder;
     }
@@ -113,8 +112,7 @@ public static class ReservationFlows
         {
             await dialogs.ShowMessageAsync(
                 "Ön sipariş",
-                $"{question}{Environment.NewLine}Şu an boş masa yok. Müşteriyi oturttuğunuzda ön sipariş penceresinden \"Adisyona aktar\"ı kullanın.",
-                showCancel: true);
+                $"{question}{Environment.NewLine}Şu an boş masa yok. Müşteriyi oturttuğunuzda ön sipariş penceresinden \"Adisyona aktar\"ı kullanın.");
             return null;
         }
 
@@ -131,15 +129,14 @@ public static class ReservationFlows
         {
             // confirmRebind is true because the pre-order is being moved away from its original
             // table.
-            var seated = await api.SeatPreOrderAsync(arrived.Id, table.Id, confirmRebind: true, ct: ct);
+            var seated = await api.SeatPreOrderAsync(arrived.Id, table.Id, confirmOtherTable: true, ct: ct);
             return seated.OrderId;
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
             await dialogs.ShowMessageAsync(
                 "Ön sipariş",
-                $"Ön sipariş adisyona eklenemedi: {ErrorTranslator.Translate(e)}{Environment.NewLine}Ön sipariş penceresinden \"Adisyona aktar\"ı kullanın.",
-                showCancel: true);
+                $"Ön sipariş adisyona eklenemedi: {ErrorTranslator.Translate(e)}{Environment.NewLine}Ön sipariş penceresinden \"Adisyona aktar\"ı kullanın.");
             return null;
         }
     }
@@ -175,7 +172,7 @@ public static class ReservationFlows
             pick = await dialogs.ConfirmAsync(
                 "Ön sipariş",
                 $"{PendingText(p)} — ön siparişi bu adisyona ekleyelim mi?",
-                confirmText: "Evet, ekle",
+                okText: "Evet, ekle",
                 cancelText: "Hayır")
                 ? p
                 : null;
@@ -217,7 +214,7 @@ public static class ReservationFlows
             "Ön sipariş",
             $"Bu masada adisyona eklenmemiş ön sipariş var: {names}. Servis edildiyse hesaba girmedi.",
             ["Devam et", "Bu ön sipariş hesaba eklenmeyecek", "Adisyona ekle"],
-            recommendedIndex: 0);
+            primaryIndex: 0);
         // Choice 0 ("Devam et") and a closed dialog both continue payment unchanged.
         if (choice is not (1 or 2))
         {
@@ -265,8 +262,7 @@ public static class ReservationFlows
         {
             await dialogs.ShowMessageAsync(
                 "Ön sipariş",
-                $"{pick.CustomerName} için {Money.Format(pick.DepositRemaining, "TRY")} kapora alınmış. Ön sipariş hesaba eklenmeyecekse önce kaporayı ön sipariş penceresinden iade edin ya da ön siparişi müşterinin adisyonuna ekleyin.",
-                showCancel: true);
+                $"{pick.CustomerName} için {Money.Format(pick.DepositRemaining, "TRY")} kapora alınmış. Ön sipariş hesaba eklenmeyecekse önce kaporayı ön sipariş penceresinden iade edin ya da ön siparişi müşterinin adisyonuna ekleyin.");
             return;
         }
 
@@ -285,7 +281,7 @@ public static class ReservationFlows
             // Dismissal needs VoidItem permission; the approval service supplies the PIN for the
             // call.
             var outcome = await approvals.RunAsync(
-                Permission.VoidItem,
+                Permission.OrderVoid,
                 "Ön siparişi hesaba eklememe",
                 pin => api.DismissPreOrderAsync(pick.ReservationId, reason.Trim(), pin, ct));
             // When approval is not completed, nothing is shown and the warning will appear again
@@ -299,7 +295,7 @@ public static class ReservationFlows
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            await dialogs.ShowMessageAsync("Ön sipariş", ErrorTranslator.Translate(e), showCancel: true);
+            await dialogs.ShowMessageAsync("Ön sipariş", ErrorTranslator.Translate(e));
         }
     }
 
@@ -334,7 +330,7 @@ public static class ReservationFlows
     {
         try
         {
-            await api.TransferPreOrderAsync(pick.ReservationId, order.Id, confirmRebind: false, ct: ct);
+            await api.TransferPreOrderAsync(pick.ReservationId, order.Id, confirmOtherTable: false, ct: ct);
             // The order is reloaded so the caller continues with the lines the transfer added.
             return await api.GetOrderAsync(order.Id, ct);
         }
@@ -343,8 +339,7 @@ public static class ReservationFlows
             // Sessizce yutmak, ön siparişi bir daha göstermeden kaybolmasına yol açıyordu.
             await dialogs.ShowMessageAsync(
                 "Ön sipariş",
-                $"Ön sipariş bu adisyona eklenemedi: {ErrorTranslator.Translate(e)} Adisyon açık; ön sipariş penceresinden \"Adisyona aktar\" ile yeniden deneyebilirsiniz.",
-                showCancel: true);
+                $"Ön sipariş bu adisyona eklenemedi: {ErrorTranslator.Translate(e)} Adisyon açık; ön sipariş penceresinden \"Adisyona aktar\" ile yeniden deneyebilirsiniz.");
             return null;
         }
     }
@@ -380,7 +375,7 @@ public static class ReservationFlows
             "Kapora (nakit avans)",
             $"{Money.Format(deposit.Remaining, "TRY")} kapora alınmış.",
             ["İade et", "Kasada kalsın"],
-            recommendedIndex: 0);
+            primaryIndex: 0);
         // A dismissed dialog aborts the close; returning false means the caller must not continue.
         if (choice is not (0 or 1))
         {

@@ -45,7 +45,7 @@ public sealed class ReservationRow
     /// <summary>
     /// Arrival can only be marked while the reservation is Open or Contacted.
     /// </summary>
-    public bool CanArrive => Dto.Status is ReservationStatus.Open or ReservationStatus.Contacted;
+    public bool CanArrive => Dto.Status is ReservationStatus.Pending or ReservationStatus.Booked;
 
     public string PreOrderText => ReservationDialogViewModel.PreOrderSummaryText(Dto);
 }

@@ -39,6 +39,7 @@ public sealed partial class CountRow : ObservableObject
 
     public string SystemText => System is { } s ? StockUnits.FormatQuantity(s) : "—";
     public string CountedText => Counted is { } c ? StockUnits.FormatQuantity(c) : "—";
+    public bool IsCounted => Counted is not null;
     public string DifferenceText => Difference is { } d ? (d > 0 ? "+" : "") + StockUnits.FormatQuantity(d) : "—";
     public string ValueText => DifferenceValue is { } v ? (v > 0 ? "+" : "") + Money.Format(v, "TRY") : "—";
 

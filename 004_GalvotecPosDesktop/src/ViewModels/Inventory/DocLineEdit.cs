@@ -97,7 +97,7 @@ public sealed partial class DocLineEdit : ItemQuantityEdit
     public decimal? VatValue => Money.TryParse(Vat, out var value) ? value : null;
 
     public bool ShowExpiry => Item?.TracksExpiry == true && _type() is StockDocumentType.Purchase
-        or StockDocumentType.ProductionOutput or StockDocumentType.OpeningStock;
+        or StockDocumentType.Opening;
 
     public DocumentLineTotals Totals => QuantityValue is { } quantity
         ? DocumentMath.Line(quantity, UnitPriceValue, DocumentMath.AllowsVat(_type()) ? VatValue : 0)

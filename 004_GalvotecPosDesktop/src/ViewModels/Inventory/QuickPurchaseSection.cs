@@ -48,7 +48,7 @@ public sealed partial class QuickPurchaseSection : StockSection
         // Keeps a warehouse already chosen; otherwise the default one, else the first, else null,
         // which Validate then rejects.
         Warehouse ??= Catalog.Warehouses.FirstOrDefault(w => w.IsDefault) ?? Catalog.Warehouses.FirstOrDefault();
-        NewItemUnit ??= Units.FirstOrDefault(u => u.Value == StockUnit.Box) ?? Units[0];
+        NewItemUnit ??= Units.FirstOrDefault(u => u.Value == StockUnit.Piece) ?? Units[0];
         OnPropertyChanged(nameof(ShowWarehouse));
         OnPropertyChanged(nameof(CanAddItem));
         return Task.CompletedTask;
@@ -128,8 +128,8 @@ public sealed partial class QuickPurchaseSection : StockSection
         {
             Name = NewItemName.Trim(),
             Barcode = NewItemBarcode,
-            Unit = NewItemUnit?.Value ?? StockUnit.Box,
-            Kind = StockItemKind.Goods
+            Unit = NewItemUnit?.Value ?? StockUnit.Piece,
+            Kind = StockItemKind.Resale
         };
         StockItemDto? saved = null;
         var ok = await C.Run(async ct =>
@@ -171,7 +171,7 @@ public sealed partial class QuickPurchaseSection : StockSection
         var token = _token ??= IdempotencyToken.New();
         // Lines and the total text are captured before the await, so the message shows the totals
         // that were posted even though the lines are cleared afterwards.
-        var lines = Lines.Select(l => l.ToRequest(positive: true, ShowVat)).ToList();
+        var lines = Lines.Select(l => l.ToRequest(price: true, ShowVat)).ToList();
         var total = TotalText;
         StockDocumentDto? doc = null;
         // The previous payment panel is closed before posting so it cannot refer to the previous
@@ -202,7 +202,7 @@ public sealed partial class QuickPurchaseSection : StockSection
         // A payment panel is only offered for a purchase with a positive gross total; a zero-value
         // receipt has nothing to pay.
         if (doc.GrossTotal > 0)
-            Payment.Open(doc.SupplierId, doc.SupplierName, doc.Id, doc.Code, doc.GrossTotal, autoApply: true);
+            Payment.Open(doc.SupplierId, doc.SupplierName, doc.Id, doc.Code, doc.GrossTotal, allowLater: true);
     }
 
     [RelayCommand]

@@ -20,7 +20,7 @@ public sealed partial class SetupIngredientRow : ObservableObject
     /// <summary>The units offered when no base unit is known for the line: the name matches
     /// no stock item and no template gives one.</summary>
     private static readonly StockUnit[] NewUnits =
-        [StockUnit.Gram, StockUnit.Kilogram, StockUnit.Millilitre, StockUnit.Litre, StockUnit.Piece];
+        [StockUnit.Gram, StockUnit.Kilogram, StockUnit.Milliliter, StockUnit.Liter, StockUnit.Piece];
 
     public SetupIngredientRow(
         Func<string, StockItemDto?> find,
@@ -89,8 +89,8 @@ public sealed partial class SetupIngredientRow : ObservableObject
         _template?.StockUnit ?? Unit?.Value switch
         {
             StockUnit.Gram or StockUnit.Kilogram => StockUnit.Kilogram,
-            StockUnit.Millilitre or StockUnit.Litre => StockUnit.Litre,
-            StockUnit.Package => StockUnit.Package,
+            StockUnit.Milliliter or StockUnit.Liter => StockUnit.Liter,
+            StockUnit.Piece => StockUnit.Piece,
             _ => StockUnit.Piece,
         };
 
@@ -141,7 +141,7 @@ public sealed partial class SetupIngredientRow : ObservableObject
         baseUnit switch
         {
             StockUnit.Kilogram or StockUnit.Gram => StockUnit.Gram,   // recipe uses grams, not kilograms.
-            StockUnit.Litre or StockUnit.Millilitre => StockUnit.Millilitre, // not litres.
+            StockUnit.Liter or StockUnit.Milliliter => StockUnit.Milliliter, // not litres.
             { } b => b,
             _ => allowed[0],
         };

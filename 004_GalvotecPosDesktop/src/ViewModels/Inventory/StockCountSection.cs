@@ -17,7 +17,7 @@ public sealed partial class StockCountSection : StockSection
     public StockCountSection(InventoryContext c)
         : base(StockSectionKind.Counts, Strings.Stk_SecCounts, "\uE8EF", c)
     {
-        Keypad = new KeypadModel(holdQuantity: true);
+        Keypad = new KeypadModel(maxDecimals: StockUnits.QuantityDecimals);
         // Submitting from the keypad starts the entry without awaiting it. Errors are reported
         // through C.Run inside EnterCountAsync.
         Keypad.Submitted += (_, _) => _ = EnterCountAsync();
@@ -55,9 +55,9 @@ public sealed partial class StockCountSection : StockSection
     /// <summary>
     /// Approval needs at least one counted line, so an empty count cannot be posted.
     /// </summary>
-    public bool CanApprove => Access.CanApproveCount && Count?.Status == StockDocumentStatus.Open
+    public bool CanApprove => Access.CanApproveCount && Count?.Status == StockDocumentStatus.Pending
                               && Summary.CountedCount > 0;
-    public bool CanEnter => Access.CanCount && Count?.Status == StockDocumentStatus.Open;
+    public bool CanEnter => Access.CanCount && Count?.Status == StockDocumentStatus.Pending;
 
     /// <summary>
     /// The "+" is added only for a positive net value, so a zero net shows no sign.
@@ -77,11 +77,11 @@ public sealed partial class StockCountSection : StockSection
         // Defaults are filled only when empty, so a reload keeps the user's earlier choices.
         Scope ??= Scopes[0];
         StartWarehouse ??= Catalog.Warehouses.FirstOrDefault(w =>
-                               w.Kind == WarehouseKind.Store) ?? Catalog.Warehouses.FirstOrDefault();
+                               w.Kind == WarehouseKind.Main) ?? Catalog.Warehouses.FirstOrDefault();
         ScopeGroup ??= Catalog.Groups.FirstOrDefault();
 
         var open = await Ctx.Api.GetStockDocumentsAsync(new(StockDocumentType.Count,
-            StockDocumentStatus.Open, null, null, null, 1, 20), ct);
+            StockDocumentStatus.Pending, null, null, null, 1, 20), ct);
         Pending = open.Items;
     }
 
@@ -115,14 +115,14 @@ public sealed partial class StockCountSection : StockSection
                 return Catalog.Items.Where(i => i.Group == ScopeGroup).ToList();
             case CountScope.Critical:
                 var critical = await Ctx.Api.GetStockLevelsAsync(warehouseId, null,
-                    null, lowStockOnly: true, ct);
+                    null, onlyCritical: true, ct);
                 return [.. critical.Items.Select(l => Catalog.Item(l.StockItemId))
                                          .OfType<StockItemDto>()];
         }
 
         // seçili: o depoda stoğu olan + varsayılan deposu seçili olanlar
         var inWarehouse = await Ctx.Api.GetStockLevelsAsync(warehouseId, null,
-            null, lowStockOnly: false, ct);
+            null, onlyCritical: false, ct);
         // Only levels that have an entry for this warehouse count as "has stock here". Items whose
         // default warehouse is this one are added even without a level.
         var ids = inWarehouse.Items.Where(l => l.Warehouses.Any(w => w.WarehouseId == warehouseId))
@@ -179,7 +179,7 @@ public sealed partial class StockCountSection : StockSection
             Rows.Add(new CountRow(i));
         ApplyDocument(doc);
         // Documents that are no longer Open open straight into the read-only Done view.
-        Mode = doc.Status == StockDocumentStatus.Open ? CountMode.Entry : CountMode.Done;
+        Mode = doc.Status == StockDocumentStatus.Pending ? CountMode.Entry : CountMode.Done;
         SelectedRow = Rows.FirstOrDefault(r => !r.IsCounted) ?? Rows.FirstOrDefault();
         ResultText = null;
     }
@@ -195,7 +195,7 @@ public sealed partial class StockCountSection : StockSection
             {
                 // listede yoktu (örn. filtre dışındaydı) — eklenir
                 var item = Catalog.Item(l.StockItemId) ?? new StockItemDto(l.StockItemId,
-                    l.StockItemName, null, null, null, StockItemKind.Product,
+                    l.StockItemName, null, null, null, StockItemKind.Resale,
                     l.StockUnit, null, false, null, l.UnitCost, l.UnitCost, true,
                     [], 0, StockLevelStatus.Ok, null, null, null);
                 row = new CountRow(item);
@@ -336,10 +336,10 @@ public sealed partial class StockCountSection : StockSection
         StockDocumentDto? posted = null;
         var ok = await C.Run(async ct =>
         {
-            var r = await Ctx.Approvals.RunAsync(Permission.CountApproval,
+            var r = await Ctx.Approvals.RunAsync(Permission.StockApproveCount,
                 string.Format(Strings.Cnt_ApproveTitle, doc.Code),
                 pin => IdempotentRetry.RunAsync(token,
-                    t => Ctx.Api.ApproveCountAsync(doc.Id, pin, t, ct), cancellationToken: ct));
+                    t => Ctx.Api.ApproveCountAsync(doc.Id, pin, t, ct), ct: ct));
             if (r.Completed) posted = r.Value;
         });
         if (!ok || posted is null) return;
@@ -354,13 +354,13 @@ public sealed partial class StockCountSection : StockSection
             posted.ApprovedByName ?? "-");
         Info(ResultText);
         // Approval changes stock levels, so the catalog is reloaded even if it was already loaded.
-        await Catalog.EnsureAsync(force: true); // stok düzeyi değişti
+        await Catalog.EnsureAsync(CancellationToken.None, force: true); // stok düzeyi değişti
     }
 
     [RelayCommand]
     private async Task CancelCountAsync()
     {
-        if (Count is not { } doc || doc.Status != StockDocumentStatus.Open
+        if (Count is not { } doc || doc.Status != StockDocumentStatus.Pending
             || !Access.CanApproveCount) return;
         var reason = await Ctx.Dialogs.AskReasonAsync(
             string.Format(Strings.Cnt_CancelTitle, doc.Code),
@@ -370,7 +370,7 @@ public sealed partial class StockCountSection : StockSection
         StockDocumentDto? cancelled = null;
         var ok = await C.Run(async ct =>
         {
-            var r = await Ctx.Approvals.RunAsync(Permission.CountApproval,
+            var r = await Ctx.Approvals.RunAsync(Permission.StockApproveCount,
                 string.Format(Strings.Cnt_CancelTitle, doc.Code),
                 pin => Ctx.Api.CancelCountAsync(doc.Id, new CancelCountRequest
                 {

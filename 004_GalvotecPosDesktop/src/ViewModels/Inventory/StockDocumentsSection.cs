@@ -10,8 +10,6 @@ using Galvotec.Pos.Desktop.ViewModels.Admin;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Inventory;
 
-public enum DocumentsMode { List, Detail, New }
-
 /// <summary>
 /// Belge hareketleri (053): tüm kayıt hareketlerinin gerçekleştiği tek yer. Listede
 /// tür/durum/tarih filtresi ve sayfalama; detayda belgeyi tersleyen "ters kayıt" düzeltmesi;
@@ -34,9 +32,9 @@ public sealed partial class StockDocumentsSection : StockSection
                 new Choice<StockDocumentStatus?>(s, StockTexts.Of(s))))
             .ToList();
 
-    /// <summary>Düzeltme (ters belge) yeni tür açmaz, yalnız ters kaydı belgeleyen tür seçilmez.</summary>
+    /// <summary>Yeni belgede seçilebilen türler (düzeltme ters kayıtla yapılır, ayrı türü yoktur).</summary>
     public IReadOnlyList<Choice<StockDocumentType>> NewTypes { get; } =
-        Enum.GetValues<StockDocumentType>().Where(t => t != StockDocumentType.Reversal)
+        Enum.GetValues<StockDocumentType>()
             .Select(t => new Choice<StockDocumentType>(t, StockTexts.Of(t))).ToList();
 
     public IReadOnlyList<Choice<WasteReason>> WasteReasons { get; } =
@@ -84,7 +82,7 @@ public sealed partial class StockDocumentsSection : StockSection
     public bool ShowInvoiceDate => Type == StockDocumentType.Purchase;
     public bool ShowTarget => Type == StockDocumentType.Transfer;
     public bool ShowWaste => Type == StockDocumentType.Waste;
-    public bool ShowBranch => Type is StockDocumentType.DispatchToBranch or StockDocumentType.ReceiveFromBranch;
+    public bool ShowBranch => Type is StockDocumentType.BranchTransferOut or StockDocumentType.BranchTransferIn;
 
     public bool ShowPrice => DocumentMath.AllowsPrice(Type);
 
@@ -209,7 +207,7 @@ public sealed partial class StockDocumentsSection : StockSection
         // original it is the reason it was reversed.
         if (d.ReverseReason is not null)
             rows.Add(new(d.ReversalOfId is null ? Strings.Doc_ReversedBecause : Strings.Doc_ReversalOf,
-                d.ReverseReason, Emphasize: true));
+                d.ReverseReason, IsWarning: true));
         // Gross totals are shown only when non-zero, so types without prices list only the cost.
         if (d.GrossTotal != 0m)
             rows.Add(new(Strings.Doc_Gross, string.Format(Strings.Doc_TotalsVat,
@@ -255,7 +253,7 @@ public sealed partial class StockDocumentsSection : StockSection
         StockDocumentDto? reversal = null;
         var ok = await C.Run(async ct =>
         {
-            var approval = await Ctx.Approvals.RunAsync(Permission.StockCorrection,
+            var approval = await Ctx.Approvals.RunAsync(Permission.StockManage,
                 string.Format(Strings.Doc_ReverseTitle, d.Code),
                 pin => IdempotentRetry.RunAsync(token,
                     t => Ctx.Api.ReverseStockDocumentAsync(d.Id, request, pin, t, ct), null, ct), true);
@@ -284,7 +282,7 @@ public sealed partial class StockDocumentsSection : StockSection
         NewType = type ?? NewTypes[0];
         // Prefers a sales warehouse, then the default one; Warehouse may still be null when
         // neither exists, and Validate catches that.
-        Warehouse = Catalog.Warehouses.FirstOrDefault(w => w.Kind == WarehouseKind.SalesWarehouse)
+        Warehouse = Catalog.Warehouses.FirstOrDefault(w => w.Kind == WarehouseKind.Main)
                     ?? Catalog.Warehouses.FirstOrDefault(w => w.IsDefault);
         // Picks any other warehouse as the transfer target; with a single warehouse this is null
         // and Validate rejects the transfer.
@@ -421,7 +419,7 @@ public sealed partial class StockDocumentsSection : StockSection
                 InvoiceDate = InvoiceDate is { } id ? DateOnly.FromDateTime(id) : null,
                 Note = Blank(Note), Lines = lines,
             }, t, ct),
-            StockDocumentType.OpeningStock => (t, ct) => Ctx.Api.CreateOpeningAsync(new OpeningStockRequest
+            StockDocumentType.Opening => (t, ct) => Ctx.Api.CreateOpeningAsync(new OpeningStockRequest
             { WarehouseId = wh, Note = Blank(Note), Lines = lines }, t, ct),
             StockDocumentType.Transfer => (t, ct) => Ctx.Api.CreateTransferAsync(new TransferRequest
             { FromWarehouseId = wh, ToWarehouseId = TargetWarehouse!.Id, Note = Blank(Note), Lines = lines }, t, ct),
@@ -438,7 +436,7 @@ public sealed partial class StockDocumentsSection : StockSection
             {
                 WarehouseId = wh, BranchCode = BranchCode!.Trim().ToUpperInvariant(),
                 ExternalReference = Blank(ExternalReference), Note = Blank(Note), Lines = lines,
-            }, inbound: Type == StockDocumentType.ReceiveFromBranch, t, ct),
+            }, outbound: Type == StockDocumentType.BranchTransferOut, t, ct),
         };
         StockDocumentDto? doc = null;
         var ok = await C.Run(async ct => doc = await IdempotentRetry.RunAsync(token,

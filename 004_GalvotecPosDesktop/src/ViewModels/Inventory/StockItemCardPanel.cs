@@ -248,7 +248,7 @@ public sealed partial class StockItemCardPanel : ObservableObject
             Item = item,
         };
         // Gelişte fiyat son geliş fiyatından başlar.
-        if (type == StockDocumentType.GoodsReceipt) line.UseLastPrice();
+        if (type == StockDocumentType.Purchase) line.UseLastPrice();
         return line;
     }
 
@@ -273,8 +273,8 @@ public sealed partial class StockItemCardPanel : ObservableObject
         WasteReason = WasteReasons[0];
         Line = action switch
         {
-            StockCardAction.In => NewLine(c.Item, StockDocumentType.GoodsReceipt),
-            StockCardAction.Out => NewLine(c.Item, StockDocumentType.WasteExit),
+            StockCardAction.In => NewLine(c.Item, StockDocumentType.Purchase),
+            StockCardAction.Out => NewLine(c.Item, StockDocumentType.Waste),
             _ => null,
         };
         // Geliş KDV'siz başlar.
@@ -458,7 +458,7 @@ public sealed partial class StockItemCardPanel : ObservableObject
             if (needsApproval)
             {
                 var approved = await Ctx.Approvals.RunAsync(
-                    Galvotec.Pos.Contracts.Permission.StockAdjust,
+                    Galvotec.Pos.Contracts.Permission.StockManage,
                     $"Stok düzeltme: {c.Item.Name}",
                     Adjust);
 

@@ -31,18 +31,19 @@ public sealed partial class StockItemEditModel : ObservableObject
     [ObservableProperty] private string? _code;
     [ObservableProperty] private string? _barcode;
     [ObservableProperty] private string? _group;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowMenuSection))] private StockItemKind _kind = StockItemKind.Raw;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowMenuSection))] private StockItemKind _kind = StockItemKind.RawMaterial;
 
     /// Мәзірге байланыстыру нұсқалары.
     public IReadOnlyList<Choice<MenuLinkAction>> MenuChoices { get; init; } = Array.Empty<Choice<MenuLinkAction>>();
 
     /// Мәзір бөлімі тек мәзір түріндегі тауарда көрінеді.
-    public bool ShowMenuSection => Kind == StockItemKind.Menu;
+    public bool ShowMenuSection => Kind == StockItemKind.Resale;
 
     /// Мәзірдегі ағымдағы байланыс. Null — байланысы жоқ.
     public Guid? LinkedProductId { get; init; }
     public string? LinkedProductName { get; init; }
     public string LinkedText => string.Format(Strings.Stk_MenuLinkedTo, LinkedProductName ?? "?");
+    public bool HasLink => LinkedProductId is not null;
 
     /// Байланыс әрекеті — ShowExisting/ShowNewProduct осыдан есептеледі.
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowExisting), nameof(ShowNewProduct))]
@@ -95,7 +96,7 @@ public sealed partial class StockItemEditModel : ObservableObject
     /// Сатып алу бірлігінің нұсқалары — қор бірлігі және қайта есеп атаулары.
     public ObservableCollection<Choice<string>> PurchaseUnitChoices { get; } = [];
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(UnitOptionsText))] private StockUnit _unit = StockUnit.Pcs;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(UnitOptionsText))] private StockUnit _unit = StockUnit.Piece;
 
     internal void RebuildPurchaseUnits()
     {

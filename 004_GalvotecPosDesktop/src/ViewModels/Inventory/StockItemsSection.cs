@@ -129,8 +129,7 @@ public sealed partial class StockItemsSection : StockSection
     private void New()
     {
         Selected = null;
-        var e = new StockItemEditModel { DefaultWarehouse = WarehouseChoices.FirstOrDefault() };
-        e.MenuChoices = MenuChoicesFor(linked: false);
+        var e = new StockItemEditModel { DefaultWarehouse = WarehouseChoices.FirstOrDefault(), MenuChoices = MenuChoicesFor(linked: false) };
         PrepareMenuSection(e);
         Editing = e;
     }
@@ -179,7 +178,7 @@ public sealed partial class StockItemsSection : StockSection
             return;
         // The row reads the base unit through a delegate, so a later change of unit is reflected
         // in rows that already exist.
-        e.Conversions.Add(new ConversionEditRow(() => e.Unit));
+        e.Conversions.Add(new ConversionEditRow(() => e.Unit, null, string.Empty, string.Empty));
         e.RefreshUnits();
     }
 
@@ -249,7 +248,7 @@ public sealed partial class StockItemsSection : StockSection
         // StockSetupRules.PackName unless a conversion with that name already exists; a pack size
         // of 12 gives a conversion with factor 12. The pack also becomes the default purchase unit
         // when none was entered.
-        if (e.Kind == StockItemKind.Consumable && pack is int conversionFactor)
+        if (e.Kind == StockItemKind.Resale && pack is int conversionFactor)
         {
             string packName = StockSetupRules.PackName(conversionFactor);
             if (conversions.All(c => !string.Equals(c.Name, packName, StringComparison.CurrentCultureIgnoreCase)))
@@ -294,13 +293,13 @@ public sealed partial class StockItemsSection : StockSection
         }
         // A linked item must stay an active consumable, so changing the kind or deactivating it is
         // refused while the link exists.
-        if (e.HasLink && (e.Kind != StockItemKind.Consumable || !e.IsActive))
+        if (e.HasLink && (e.Kind != StockItemKind.Resale || !e.IsActive))
         {
             Error(Strings.Stk_KindLinked);
             return;
         }
         // Menu link actions only apply to consumables; for other kinds the link is left as it is.
-        MenuLinkAction action = e.Kind == StockItemKind.Consumable
+        MenuLinkAction action = e.Kind == StockItemKind.Resale
             ? (e.MenuAction?.Value ?? MenuLinkAction.Keep)
             : MenuLinkAction.Keep;
         if (action == MenuLinkAction.Existing && e.SelectedProduct is null)
@@ -354,6 +353,8 @@ public sealed partial class StockItemsSection : StockSection
                                 Price = newPrice,
                             }
                             : null,
+                        // LinkAsync asks before replacing a recipe the product already has.
+                        ReplaceExistingRecipe = false,
                     };
                     linkMessage = await LinkAsync(saved.Id, link, e.SelectedProduct?.Name, ct);
                 }

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Resources;
-using Galvotec.Pos.Desktop.ViewModels.Common;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Inventory;
 
@@ -134,7 +133,7 @@ public sealed partial class StockLevelsSection : StockSection
         // from the server result.
         TotalText = string.Format(Strings.Stk_LevelsTotal, Rows.Count, Money.Format(result.TotalValue),
             Rows.Count(r => r.Status == StockLevelStatus.Critical),
-            Rows.Count(r => r.Status == StockLevelStatus.Negative));
+            Rows.Count(r => r.Status == StockLevelStatus.Out));
     }
 
     [RelayCommand]

@@ -24,6 +24,7 @@ public abstract partial class StockSection : ObservableObject
     protected InventoryContext C { get; }
     protected PageContext Ctx => C.Ctx;
     protected StockAccess Access => C.Access();
+    protected Func<Func<CancellationToken, Task>, Task<bool>> Run => C.Run;
     public StockCatalog Catalog => C.Catalog;
 
     [ObservableProperty] private bool _isLoaded;
@@ -68,9 +69,8 @@ public abstract partial class StockSection : ObservableObject
         {
             var ok = await C.Run(async ct =>
             {
-                // The catalog is loaded before the section's own grid, and definitions are left
-                // out here.
-                await Catalog.EnsureAsync(ct, withDefinitions: false);
+                // The catalog is loaded (once) before the section's own grid.
+                await Catalog.EnsureAsync(ct);
                 await LoadAsync(ct);
             });
             // IsLoaded is set only when Run reports success. A failed or cancelled load leaves the

@@ -194,7 +194,7 @@ public sealed partial class StockSetupWizard : ObservableObject
             _byName.TryAdd(item.Name, item);
         }
         IngredientNames = _c.Catalog.Items
-            .Where(i => i.IsActive && i.Kind != StockItemKind.Packaging)
+            .Where(i => i.IsActive && i.Kind != StockItemKind.Resale)
             .Select(i => i.Name)
             .Concat(StockSetupRules.Templates.SelectMany(t => t.Ingredients).Select(i => i.Name))
             .Distinct(StringComparer.CurrentCultureIgnoreCase)
@@ -224,7 +224,7 @@ public sealed partial class StockSetupWizard : ObservableObject
         {
             return StockSetupChoice.Untracked;
         }
-        return StockSetupChoice.Undecided;
+        return StockSetupChoice.None;
     }
 
     private void BuildProducts(StockSetupStateDto state)
@@ -251,8 +251,8 @@ public sealed partial class StockSetupWizard : ObservableObject
                 {
                     var choice = ChoiceOf(product.Id, state);
                     if (previous.TryGetValue(product.Id, out var kept)
-                        && kept.SavedChoice == StockSetupChoice.Undecided
-                        && choice == StockSetupChoice.Undecided
+                        && kept.SavedChoice == StockSetupChoice.None
+                        && choice == StockSetupChoice.None
                         && kept.Product == product)
                     {
                         rows.Add(kept);
@@ -314,7 +314,7 @@ public sealed partial class StockSetupWizard : ObservableObject
         // items ordered by group and by name.
         foreach (var item in _c.Catalog.Items
             .Where(i => (i.OnHand == 0m) && i.IsActive)
-            .OrderBy(i => i.Kind == StockItemKind.Packaging ? 0 : 1).ThenBy(i => i.Group, StringComparer.CurrentCulture).ThenBy(i => i.Name, StringComparer.CurrentCulture))
+            .OrderBy(i => i.Kind == StockItemKind.Resale ? 0 : 1).ThenBy(i => i.Group, StringComparer.CurrentCulture).ThenBy(i => i.Name, StringComparer.CurrentCulture))
         {
             OpeningRows.Add(new SetupOpeningRow(item));
         }
@@ -359,7 +359,7 @@ public sealed partial class StockSetupWizard : ObservableObject
         var items = new List<SetupMenuEntry>();
         // Only rows the user can change, with a decided choice that is not yet saved, are sent.
         // Saved rows are never sent again.
-        foreach (var row in Products.Where(p => p.CanChoose && p.Choice != StockSetupChoice.Undecided && !p.IsDone))
+        foreach (var row in Products.Where(p => p.CanChoose && p.Choice != StockSetupChoice.None && !p.IsDone))
         {
             switch (row.Choice)
             {

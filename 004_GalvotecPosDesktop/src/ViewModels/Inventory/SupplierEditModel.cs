@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Desktop.Controls;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services;

@@ -115,7 +115,7 @@ public sealed partial class SupplierPaymentPanel : ObservableObject
         {
             try
             {
-                var done = await _c.Ctx.Approvals.RunAsync(Permission.ReverseSupplierPayment,
+                var done = await _c.Ctx.Approvals.RunAsync(Permission.StockManage,
                     "Ödemeyi geri al", pin =>
                         _c.Ctx.Api.ReverseSupplierPaymentAsync(dto.Id, pin, ct), true);
                 // Not completed means approval was declined or cancelled. Reversed stays null, so
@@ -223,7 +223,7 @@ public sealed partial class SupplierPaymentPanel : ObservableObject
         {
             try
             {
-                var done = await _c.Ctx.Approvals.RunAsync(Permission.RecordSupplierPayment, TitleText, pin =>
+                var done = await _c.Ctx.Approvals.RunAsync(Permission.StockManage, TitleText, pin =>
                     IdempotentRetry.RunAsync(token, t =>
                         _c.Ctx.Api.PaySupplierAsync(request, pin, t, ct), ct: ct), false);
                 if (!done.Completed)

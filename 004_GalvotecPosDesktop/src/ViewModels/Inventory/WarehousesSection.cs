@@ -12,7 +12,7 @@ public sealed partial class WarehouseEditModel : ObservableObject
 {
     public Guid? Id { get; init; }
     [ObservableProperty] private string _name = string.Empty;
-    [ObservableProperty] private WarehouseKind _kind = WarehouseKind.Storage;
+    [ObservableProperty] private WarehouseKind _kind = WarehouseKind.Main;
     [ObservableProperty] private string? _kitchenStation;
     [ObservableProperty] private bool _isDefault;
     [ObservableProperty] private int _sortOrder;

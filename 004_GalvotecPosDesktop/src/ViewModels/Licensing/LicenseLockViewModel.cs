@@ -119,7 +119,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
     {
         // Renew, upgrade, key entry and close-out all require the manager PIN first; a failed or
         // cancelled sign-in ends the command with no message.
-        if (!await _closeOut.SignInAsync("Üyeliği yenilemek için yönetici PIN'inizi girin."))
+        if (!await _closeOut.SignInAsync("Üyeliği yenilemek için yönetici PIN'inizi girin.", default))
         {
             return;
         }
@@ -128,7 +128,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
         {
             // The message is set only when the purchase flow reports that the payment page opened;
             // a false result leaves the screen unchanged.
-            if (await _store.PurchaseAsync(_api.GetRenewalQuoteAsync))
+            if (await _store.PurchaseAsync(_api.GetRenewalQuoteAsync, default))
             {
                 Message = "Ödeme sayfası tarayıcıda açıldı. Ödemeyi tamamladıktan sonra \"Ödeme yaptım, kontrol et\" düğmesine basın.";
             }
@@ -138,7 +138,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
     [RelayCommand]
     private async Task UpgradeAsync()
     {
-        if (!await _closeOut.SignInAsync("Paketi yükseltmek için yönetici PIN'inizi girin."))
+        if (!await _closeOut.SignInAsync("Paketi yükseltmek için yönetici PIN'inizi girin.", default))
         {
             return;
         }
@@ -153,7 +153,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
         {
             // The chosen edition is captured by the lambda, so the quote is requested for the
             // option picked in the dialog.
-            if (await _store.PurchaseAsync(ct => _api.GetUpgradeQuoteAsync(choice.Edition, ct)))
+            if (await _store.PurchaseAsync(ct => _api.GetUpgradeQuoteAsync(choice.Edition, ct), default))
             {
                 Message = "Ödeme sayfası tarayıcıda açıldı. Ödemeyi tamamladıktan sonra \"Ödeme yaptım, kontrol et\" düğmesine basın.";
             }
@@ -163,7 +163,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
     [RelayCommand]
     private async Task EnterKeyAsync()
     {
-        if (!await _closeOut.SignInAsync("Lisans anahtarı girmek için yönetici PIN'inizi girin."))
+        if (!await _closeOut.SignInAsync("Lisans anahtarı girmek için yönetici PIN'inizi girin.", default))
         {
             return;
         }
@@ -190,7 +190,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
     [RelayCommand]
     private Task CheckPurchasedAsync() => Guard(async () =>
     {
-        var outcome = await _store.CheckAsync();
+        var outcome = await _store.CheckAsync(default);
         // Only an accessible outcome unlocks; anything else, including a trial outcome, keeps the
         // lock and asks the user to retry.
         if (outcome.IsAccessible)
@@ -205,7 +205,7 @@ public sealed partial class LicenseLockViewModel : ObservableObject
     [RelayCommand]
     private async Task CloseOutAsync()
     {
-        if (!await _closeOut.SignInAsync("Açık adisyonları kapatmak ve gün sonu almak için yönetici PIN'inizi girin."))
+        if (!await _closeOut.SignInAsync("Açık adisyonları kapatmak ve gün sonu almak için yönetici PIN'inizi girin.", default))
         {
             return;
         }

@@ -68,7 +68,7 @@ public sealed partial class TrialExpiredViewModel : ObservableObject
     {
         // Only a session holding the reports permission may enter a key here; anyone else gets a
         // message and no prompt is shown.
-        if (!_session.Has(Permission.Reports))
+        if (!_session.Has(Permission.ViewReports))
         {
             Message = "Lisans anahtarını girmek için yönetici olarak giriş yapın.";
             return;
@@ -112,7 +112,7 @@ public sealed partial class TrialExpiredViewModel : ObservableObject
         try
         {
             IsBusy = true;
-            var outcome = await _store.CheckAsync();
+            var outcome = await _store.CheckAsync(default);
             // A trial outcome means the payment has not reached the licence yet, so the user is
             // told to retry later rather than that it failed.
             Message = outcome.IsTrial

@@ -318,8 +318,7 @@ public sealed partial class TrialSignupViewModel : PageViewModel
             result = await IdempotentRetry.RunAsync(
                 IdempotencyToken.New(),
                 _ => Ctx.Api.StartTrialAsync(request, PageToken),
-                caption: null,
-                token: PageToken);
+                ct: PageToken);
         }
         catch (ApiException ex) when (ex.Code == "trial_offline")
         {

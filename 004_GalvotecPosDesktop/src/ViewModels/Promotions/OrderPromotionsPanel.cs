@@ -61,13 +61,13 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
     public bool HasMember => MemberRef is not null;
 
     /// <summary>Çıkarmak: açık iznin yetkilisinin PIN'i istenir (sunucu tekrar doğrular).</summary>
-    public bool CanRemove => !Frozen && _ctx.Session.CanAttempt(Permission.SaleDiscount);
+    public bool CanRemove => !Frozen && _ctx.Session.CanAttempt(Permission.ApplyDiscount);
     /// <summary>Personel satırını koyar/kaldırır.</summary>
-    public bool CanStaffDiscount => !Frozen && _ctx.Session.CanAttempt(Permission.SaleDiscount);
+    public bool CanStaffDiscount => !Frozen && _ctx.Session.CanAttempt(Permission.ApplyDiscount);
     /// <summary>Dondurulmuş kampanyaları yeniden hesapla — ayrı izin gerekir.</summary>
-    public bool CanRecalculate => _ctx.Session.Has(Permission.IssuesView);
+    public bool CanRecalculate => _ctx.Session.Has(Permission.ApplyDiscount);
     /// <summary>Kupon uygulamak/kaldırmak.</summary>
-    public bool CanEditCoupon => !Frozen && _ctx.Session.CanAttempt(Permission.SaleApply);
+    public bool CanEditCoupon => !Frozen && _ctx.Session.CanAttempt(Permission.ApplyDiscount);
 
     /// <summary>Sipariş düzenleyiciden: bu kalemin kampanya badge'i (masa kartında ilân).</summary>
     public LinePromotionBadge? BadgeFor(Guid lineId) => LineBadges.FirstOrDefault(b => b.LineId == lineId);
@@ -114,7 +114,7 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
             // Receipt-level promotions get a fixed subtotal text. Item-level ones list only lines
             // that carry an amount or a gift. With "0.##", a gift quantity of 2 prints "×2 HEDİYE"
             // and a quantity of 1.5 prints "×1.5".
-            var lines = a.Level == PromotionLevel.Receipt
+            var lines = a.Level == PromotionLevel.Basket
                 ? "Sepet indirimi (fişte ara toplam indirimi)"
                 : string.Join(", ", a.Lines.Where(l => l.Amount > 0 || l.GiftQuantity > 0)
                                            .Select(l => l.GiftQuantity > 0
@@ -123,8 +123,8 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
             // The amount is shown with a leading minus sign because it is a deduction.
             Applied.Add(new AppliedPromotionRow(a.PromotionId, a.Name, a.Label, a.Kind, a.Level,
                 a.Amount, a.Applications, "−" + Money.Format(a.Amount), lines,
-                IsReceiptDiscount: a.Level == PromotionLevel.Receipt,
-                IsGift: a.Lines.Any(l => l.GiftQuantity > 0),
+                IsBasket: a.Level == PromotionLevel.Basket,
+                HasGift: a.Lines.Any(l => l.GiftQuantity > 0),
                 CouponCode: a.CouponCode));
         }
 
@@ -142,7 +142,7 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
         foreach (var l in dto.Lines)
             LineBadges.Add(new LinePromotionBadge(l.LineId,
                 l.GiftQuantity > 0 ? "HEDİYE · " + l.Label : "Kampanya: " + l.Label,
-                l.Amount, Gift: l.GiftQuantity > 0, AddedByPromotion: l.AddedByPromotion));
+                l.Amount, IsGift: l.GiftQuantity > 0, AddedByPromotion: l.AddedByPromotion));
 
         CouponCode = dto.CouponCode;
         StaffName = dto.StaffUserName;
@@ -239,7 +239,7 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
         var reason = await _ctx.Dialogs.AskReasonAsync($"\"{row.Name}\" kaldırılsın mı?", RemoveReasons);
         // A cancelled or blank reason stops the command before any PIN is requested.
         if (string.IsNullOrWhiteSpace(reason)) return;
-        var result = await _ctx.Approvals.RunAsync(Permission.SaleDiscount, "Kampanyayı kaldır",
+        var result = await _ctx.Approvals.RunAsync(Permission.ApplyDiscount, "Kampanyayı kaldır",
             pin => _ctx.Api.RemoveOrderPromotionAsync(id, row.PromotionId, reason, pin));
         // The panel changes only when approval completed and returned a result. A cancelled PIN
         // leaves it as it was.
@@ -251,7 +251,7 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
     private Task RestorePromotionAsync(SuppressedPromotionDto? row) => RunAsync(async id =>
     {
         if (row is null) return;
-        var result = await _ctx.Approvals.RunAsync(Permission.SaleDiscount, "Kampanyayı geri al",
+        var result = await _ctx.Approvals.RunAsync(Permission.ApplyDiscount, "Kampanyayı geri al",
             pin => _ctx.Api.RestoreOrderPromotionAsync(id, row.PromotionId, pin));
         if (result.Completed && result.Value is { } dto) Apply(dto);
     });
@@ -269,8 +269,8 @@ public sealed partial class OrderPromotionsPanel : ObservableObject
         var staff = await _ctx.Dialogs.PickAsync("Personel indirimi: personel seçin", users,
             u => u.Name, u => u.RoleName);
         if (staff is null) return;
-        var result = await _ctx.Approvals.RunAsync(Permission.IssuesView, "Personel indirimi (" + staff.Name + ")",
-            pin => _ctx.Api.SetStaffDiscountAsync(id, staff.Id, pin), allowHistory: true);
+        var result = await _ctx.Approvals.RunAsync(Permission.ApplyDiscount, "Personel indirimi (" + staff.Name + ")",
+            pin => _ctx.Api.SetStaffDiscountAsync(id, staff.Id, pin));
         if (result.Completed && result.Value is { } dto) Apply(dto);
     });
 

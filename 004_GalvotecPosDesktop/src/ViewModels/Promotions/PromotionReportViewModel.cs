@@ -42,7 +42,7 @@ public sealed partial class PromotionReportViewModel : ObservableObject
     /// Either permission is enough to see the report; without one, LoadAsync returns and leaves the
     /// previous rows as they are.
     /// </summary>
-    public bool CanView => _ctx.Session.Has(Permission.PromotionsView) || _ctx.Session.Has(Permission.ReportsManage);
+    public bool CanView => _ctx.Session.Has(Permission.ManageCampaigns) || _ctx.Session.Has(Permission.ViewReports);
 
     [RelayCommand]
     private Task LoadReportAsync() => _run(LoadAsync);

@@ -58,10 +58,10 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
 
         // Kanal siparişi varsayılan kapalı: kanal kendi fiyatını verir.
         Channels.Add(new ChannelToggle(OrderType.DineIn, "Masa", null) { IsSelected = true });
-        Channels.Add(new ChannelToggle(OrderType.Takeaway, "Al götür", null) { IsSelected = true });
+        Channels.Add(new ChannelToggle(OrderType.TakeAway, "Al götür", null) { IsSelected = true });
         Channels.Add(new ChannelToggle(OrderType.Delivery, "Paket (telefon)", null) { IsSelected = true });
         // Channel orders start unticked because the channel sets its own price.
-        Channels.Add(new ChannelToggle(OrderType.ChannelOrder, "Kanal siparişi",
+        Channels.Add(new ChannelToggle(OrderType.Channel, "Kanal siparişi",
             "Kanal kendi fiyatını verdiği için varsayılan kapalı."));
 
         // Önizleme satırı: ilk ürün × 2
@@ -86,6 +86,9 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
 
     public event Action<PromotionDto>? Saved;
     public event Action? Cancelled;
+
+    /// <summary>Var olan bir promosyon düzenleniyor.</summary>
+    public bool IsEditing => EditId is not null;
 
     partial void OnEditIdChanged(Guid? value)
         => OnPropertyChanged(nameof(IsEditing));
@@ -195,14 +198,14 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
     /// Bundle and basket promotions define what they cover through components and tiers, so the
     /// common target list does not apply to them.
     /// </summary>
-    public bool UsesTarget => Kind is not (PromotionKind.Bundle or PromotionKind.Basket);
+    public bool UsesTarget => Kind is not (PromotionKind.Bundle or PromotionKind.BasketDiscount);
     public bool UsesReward => Kind is PromotionKind.ItemDiscount or PromotionKind.Bundle
-                                    or PromotionKind.Nth;
+                                    or PromotionKind.NthItemDiscount;
     public bool IsBundle => Kind == PromotionKind.Bundle;
     public bool IsBuyXPayY => Kind == PromotionKind.BuyXPayY;
-    public bool IsGift => Kind == PromotionKind.Gift;
-    public bool IsNthItem => Kind == PromotionKind.Nth;
-    public bool IsBasket => Kind == PromotionKind.Basket;
+    public bool IsGift => Kind == PromotionKind.BuyXGetY;
+    public bool IsNthItem => Kind == PromotionKind.NthItemDiscount;
+    public bool IsBasket => Kind == PromotionKind.BasketDiscount;
 
     /// <summary>Seçili ürün/kategori özeti.</summary>
     public string SelectedTargetsText
@@ -228,8 +231,8 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
 
     public IReadOnlyList<Choice<GiftSelection>> GiftSelections { get; } = new[]
     {
-        new Choice<GiftSelection>(Galvotec.Pos.Contracts.Promotions.GiftSelection.SpecificProduct, "Belirli ürün"),
-        new Choice<GiftSelection>(Galvotec.Pos.Contracts.Promotions.GiftSelection.CheapestSelected, "Seçilenlerden en ucuzu")
+        new Choice<GiftSelection>(Galvotec.Pos.Contracts.Promotions.GiftSelection.FixedProduct, "Belirli ürün"),
+        new Choice<GiftSelection>(Galvotec.Pos.Contracts.Promotions.GiftSelection.Cheapest, "Seçilenlerden en ucuzu")
     };
 
     [ObservableProperty] private Choice<PromotionRewardKind>? _rewardKind;
@@ -245,7 +248,7 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
     /// With no choice made yet, the gift is treated as a specific product.
     /// </summary>
     public bool GiftIsFixed => GiftSelection is null
-        || GiftSelection.Value != Galvotec.Pos.Contracts.Promotions.GiftSelection.CheapestSelected;
+        || GiftSelection.Value != Galvotec.Pos.Contracts.Promotions.GiftSelection.Cheapest;
     [ObservableProperty] private bool _autoAddGift = true;
 
     public ObservableCollection<TierEditor> Tiers { get; } = new();
@@ -400,7 +403,7 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
     public IReadOnlyList<Choice<OrderType>> PreviewOrderTypes { get; } = new[]
     {
         new Choice<OrderType>(OrderType.DineIn, "Masa"),
-        new Choice<OrderType>(OrderType.Takeaway, "Al götür"),
+        new Choice<OrderType>(OrderType.TakeAway, "Al götür"),
         new Choice<OrderType>(OrderType.Delivery, "Paket")
     };
 
@@ -584,10 +587,10 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
             Name = Name.Trim(),
             ReceiptLabel = string.IsNullOrWhiteSpace(ReceiptLabel) ? null : ReceiptLabel.Trim(),
             Kind = Kind,
-            Template = SelectedTemplate?.Template ?? PromotionTemplate.Custom,
+            Template = SelectedTemplate?.Template ?? PromotionTemplate.ProductDiscount,
             IsActive = IsActive,
             Priority = Priority,
-            Stacking = Exclusive ? PromotionStacking.Exclusive : PromotionStacking.Combinable,
+            Stacking = Exclusive ? PromotionStacking.Exclusive : PromotionStacking.Stackable,
             Target = TargetOf(Targets, AllProducts),
             RewardKind = RewardKind?.Value ?? PromotionRewardKind.Percent,
             RewardValue = Dec(RewardValue) ?? 0,
@@ -600,10 +603,10 @@ public sealed partial class PromotionWizardViewModel : ObservableObject
                 }).ToList(),
             BuyQuantity = Kind == PromotionKind.BuyXPayY ? BuyQuantity : 0,
             PayQuantity = Kind == PromotionKind.BuyXPayY ? PayQuantity : 0,
-            GiftTarget = Kind == PromotionKind.Gift && !GiftIsFixed ? TargetOf(GiftTargets) : null,
+            GiftTarget = Kind == PromotionKind.BuyXGetY && !GiftIsFixed ? TargetOf(GiftTargets) : null,
             GiftQuantity = Math.Max(1, GiftQuantity),
-            GiftSelection = GiftSelection?.Value ?? Galvotec.Pos.Contracts.Promotions.GiftSelection.SpecificProduct,
-            GiftProductId = Kind == PromotionKind.Gift && GiftIsFixed ? GiftProduct?.Id : null,
+            GiftSelection = GiftSelection?.Value ?? Galvotec.Pos.Contracts.Promotions.GiftSelection.FixedProduct,
+            GiftProductId = Kind == PromotionKind.BuyXGetY && GiftIsFixed ? GiftProduct?.Id : null,
             AutoAddGift = AutoAddGift,
             NthItem = Math.Max(2, NthItem),
             Tiers = Tiers.Select(t => new BasketTierDto

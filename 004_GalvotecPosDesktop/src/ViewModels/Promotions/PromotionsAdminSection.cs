@@ -6,7 +6,6 @@ using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Desktop.ViewModels.Admin;
-using Galvotec.Pos.Desktop.ViewModels.Pos;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Promotions;
 
@@ -27,7 +26,7 @@ public sealed partial class PromotionsAdminSection : AdminSection
 
     public PromotionReportViewModel Report { get; }
 
-    public bool CanManage => Ctx.Session.Has(Permission.PromotionsManage);
+    public bool CanManage => Ctx.Session.Has(Permission.ManageCampaigns);
 
     public ObservableCollection<PromotionSummaryDto> Promotions { get; } = [];
     public ObservableCollection<PromotionTemplateDto> Templates { get; } = [];
@@ -44,8 +43,8 @@ public sealed partial class PromotionsAdminSection : AdminSection
     // Ayarlar
     public IReadOnlyList<Choice<PromotionSelectionMode>> Modes { get; } =
     [
-        new(PromotionSelectionMode.CustomerBest, "Müşteri lehine en iyi kombinasyon"),
-        new(PromotionSelectionMode.Priority, "Öncelik sırası")
+        new(PromotionSelectionMode.BestForCustomer, "Müşteri lehine en iyi kombinasyon"),
+        new(PromotionSelectionMode.PriorityOrder, "Öncelik sırası")
     ];
 
     [ObservableProperty] private Choice<PromotionSelectionMode>? _mode;
@@ -221,7 +220,7 @@ public sealed partial class PromotionsAdminSection : AdminSection
     {
         await Ctx.Api.UpdatePromotionSettingsAsync(new PromotionSettingsDto
         {
-            Mode = Mode?.Value ?? PromotionSelectionMode.CustomerBest,
+            Mode = Mode?.Value ?? PromotionSelectionMode.BestForCustomer,
             OneProductPromotionPerLine = OneProductPromotionPerLine,
             MaxBasketPromotions = Math.Clamp(MaxBasketPromotions, 0, 3)
         }, ct);

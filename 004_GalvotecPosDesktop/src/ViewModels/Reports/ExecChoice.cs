@@ -6,6 +6,9 @@ namespace Galvotec.Pos.Desktop.ViewModels.Reports;
 /// </summary>
 public sealed record ExecChoice<T>(T Value, string Text)
 {
+    /// <summary>Filtre uygulanmayan "Tümü" seçeneği (değeri varsayılan, nullable türlerde null).</summary>
+    public static ExecChoice<T> All { get; } = new(default!, "Tümü");
+
     /// <inheritdoc />
     public override string ToString() => Text;
 }

@@ -18,8 +18,8 @@ public sealed partial class ExecFilterBarViewModel : ObservableObject
 {
     public static readonly ReportPreset[] PresetOrder =
     [
-        ReportPreset.Today, ReportPreset.Yesterday, ReportPreset.Last7,
-        ReportPreset.Last30, ReportPreset.ThisMonth, ReportPreset.ThisYear,
+        ReportPreset.Today, ReportPreset.Yesterday, ReportPreset.ThisWeek,
+        ReportPreset.LastMonth, ReportPreset.ThisMonth, ReportPreset.ThisYear,
         ReportPreset.Custom,
     ];
 
@@ -55,7 +55,7 @@ public sealed partial class ExecFilterBarViewModel : ObservableObject
         PaymentChoices = new[] { new ExecChoice<PaymentType?>(null, "Tümü") }
             .Concat(new[]
             {
-                PaymentType.Cash, PaymentType.Card, PaymentType.BankTransfer, PaymentType.MealVoucher,
+                PaymentType.Cash, PaymentType.CreditCard, PaymentType.OnAccount, PaymentType.MealCard,
             }.Select(p => new ExecChoice<PaymentType?>(p, ExecFilterText.PaymentName(p)))).ToList();
 
         HourFromChoices = HourChoices(0, 23);
@@ -155,7 +155,7 @@ public sealed partial class ExecFilterBarViewModel : ObservableObject
             {
                 SelectPresetInternal(ReportPreset.ThisMonth);           // varsayılan: bu ay
                 CompareEnabled = true;
-                CompareMode = ComparisonMode.Previous;
+                CompareMode = ComparisonMode.PreviousPeriod;
             }
             EnsureSelections();
         }
@@ -218,7 +218,7 @@ public sealed partial class ExecFilterBarViewModel : ObservableObject
         CompareEnabled = s.CompareEnabled;
         // A stored None would leave the compare mode selector blank, so Previous is used instead;
         // whether comparison is on is kept separately in CompareEnabled.
-        CompareMode = s.CompareMode == ComparisonMode.None ? ComparisonMode.Previous : s.CompareMode;
+        CompareMode = s.CompareMode == ComparisonMode.None ? ComparisonMode.PreviousPeriod : s.CompareMode;
         Granularity = GranularityChoices.FirstOrDefault(g => g.Value == s.Granularity) ?? GranularityChoices[0];
         Area = Find(Areas, s.AreaId);
         Category = Find(Categories, s.CategoryId);
@@ -239,6 +239,11 @@ public sealed partial class ExecFilterBarViewModel : ObservableObject
         CompareEnabled, CompareMode, GranularityValue,
         Area?.Value, Category?.Value, User?.Value, Payment?.Value,
         HourFrom?.Value, HourTo?.Value, tab);
+
+    /// <summary>Etkin ek filtre sayısı (alan, kategori, personel, ödeme, saat aralığı).</summary>
+    public int ExtraCount =>
+        (Area?.Value is null ? 0 : 1) + (Category?.Value is null ? 0 : 1) + (User?.Value is null ? 0 : 1)
+        + (Payment?.Value is null ? 0 : 1) + (HourFrom?.Value is null && HourTo?.Value is null ? 0 : 1);
 
     public string MoreText => ShowMore ? "Filtreleri gizle" : ExecReportTexts.ExtraActive(ExtraCount);
     /// <summary>

@@ -51,8 +51,8 @@ public static class ExecFilterText
         Galvotec.Pos.Contracts.PaymentType.Cash => "Nakit",
         Galvotec.Pos.Contracts.PaymentType.CreditCard => "Kredi kartı",
         Galvotec.Pos.Contracts.PaymentType.MealCard => "Yemek kartı",
-        Galvotec.Pos.Contracts.PaymentType.CurrentAccount => "Cari hesap",
-        Galvotec.Pos.Contracts.PaymentType.ApplicationBalance => "Uygulama bakiyesi",
+        Galvotec.Pos.Contracts.PaymentType.OnAccount => "Cari hesap",
+        Galvotec.Pos.Contracts.PaymentType.AppBalance => "Uygulama bakiyesi",
         Galvotec.Pos.Contracts.PaymentType.ChannelPayment => "Kanal ödemesi",
         _ => p.ToString(),
     };

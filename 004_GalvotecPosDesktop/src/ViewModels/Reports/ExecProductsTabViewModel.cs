@@ -17,10 +17,49 @@ public sealed partial class ExecProductsTabViewModel : ExecTabBase
     public override string PdfTitle => "Ürün Performansı";
 
     public IReadOnlyList<ExecChoice<ProductSort>> SortChoices { get; } =
-        [ProductSort.Revenue, ProductSort.Quantity, ProductSort.Profit,
-         ProductSort.MarginPercent, ProductSort.Slowest, ProductSort.Name]
+        new[] { ProductSort.Revenue, ProductSort.Quantity, ProductSort.Profit,
+         ProductSort.Margin, ProductSort.QuantityAscending, ProductSort.Name }
         .Select(s => new ExecChoice<ProductSort>(s, SortName(s)))
         .ToArray();
+
+    public ExecProductsTabViewModel(PageContext ctx, Services.ILicenseState? license = null) : base(ctx, license)
+    {
+        Sort = SortChoices[0];
+    }
+
+    /// <summary>Yüklenen sayfayı ekran listelerine çevirir.</summary>
+    private void Apply(ProductPerformanceDto data)
+    {
+        Currency = data.Currency;
+        Data = data;
+        Page = data.Page;
+        TopRevenue = TopRows(data.TopRevenue, r => M(r.NetSales), r => N(r.Quantity) + " adet");
+        TopQuantity = TopRows(data.TopQuantity, r => N(r.Quantity), r => M(r.NetSales));
+        TopProfit = data.HasCostAccess ? TopRows(data.TopProfit, r => r.Profit is { } p ? M(p) : "—", r => r.MarginPercent is { } m ? P(m) : null) : [];
+        Slowest = TopRows(data.Slowest, r => N(r.Quantity), r => M(r.NetSales));
+        CategoryBars = data.Categories.Select(c => new ShareBarItem(c.Name, c.SharePercent, P(c.SharePercent), M(c.NetSales))).ToList();
+        var me = data.MenuEngineering;
+        Quadrants = me.Available
+            ?
+            [
+                Quadrant(MenuClass.Star, "Yıldız", "Çok satıyor, kârı yüksek", ExecTone.Good),
+                Quadrant(MenuClass.Plowhorse, "Sadık", "Çok satıyor, kârı düşük", ExecTone.Warn),
+                Quadrant(MenuClass.Puzzle, "Bilmece", "Az satıyor, kârı yüksek", ExecTone.Neutral),
+                Quadrant(MenuClass.Dog, "Zayıf", "Az satıyor, kârı düşük", ExecTone.Bad),
+            ]
+            : [];
+        MenuEngineeringNote = me.Available
+            ? string.Format(Tr, "Popülerlik eşiği %{0:0.#} · ortalama birim kâr {1}", me.PopularityThresholdPercent, M(me.AverageUnitProfit))
+            : me.UnavailableReason ?? "Menü mühendisliği için maliyet verisi gerekli.";
+        OnPropertyChanged(nameof(PageCount));
+        OnPropertyChanged(nameof(PageText));
+        OnPropertyChanged(nameof(CanPrev));
+        OnPropertyChanged(nameof(CanNext));
+        OnPropertyChanged(nameof(ShowProfit));
+
+        ExecQuadrant Quadrant(MenuClass c, string title, string description, ExecTone tone) =>
+            new(c, title, description, data.ClassifiedProducts.Where(p => p.Class == c).Select(p => p.Name).ToList(), tone);
+    }
 
     [ObservableProperty] private ExecChoice<ProductSort> _sort = null!;
 
@@ -119,8 +158,8 @@ public sealed partial class ExecProductsTabViewModel : ExecTabBase
     {
         ProductSort.Quantity => "Adet",
         ProductSort.Profit => "Kâr",
-        ProductSort.MarginPercent => "Marj",
-        ProductSort.Slowest => "En az satan",
+        ProductSort.Margin => "Marj",
+        ProductSort.QuantityAscending => "En az satan",
         ProductSort.Name => "Ad",
         _ => "Ciro",
     };

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Reports.Executive;
-using Galvotec.Pos.Contracts.Reports.PurchasingAssistant;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Domain.Pdf;
 using Galvotec.Pos.Desktop.Services;
@@ -103,7 +102,7 @@ public sealed partial class ExecReportsHostViewModel : PageViewModel
     /// without the permission never enters.
     /// </summary>
     public bool CanView =>
-        Ctx.Session.Has(Permission.ReportsView) || _all.Any(t => t.IsAvailable);
+        Ctx.Session.Has(Permission.ViewReports) || _all.Any(t => t.IsAvailable);
 
     /// <summary>True when at least one executive chip is present.</summary>
     /// <remarks>Drives the chip-row visibility directly: binding it to the
@@ -174,9 +173,9 @@ public sealed partial class ExecReportsHostViewModel : PageViewModel
             {
                 // Without the report permission, the bar gets an empty, disabled option set
                 // instead of a server call.
-                var options = Ctx.Session.Has(Permission.ReportsView)
+                var options = Ctx.Session.Has(Permission.ViewReports)
                     ? await Ctx.Api.GetExecFilterOptionsAsync(ct)
-                    : new ExecFilterOptionsDto([], [], [], DateOnly.FromDateTime(DateTime.Today), 5, Enabled: false);
+                    : new ExecFilterOptionsDto([], [], [], DateOnly.FromDateTime(DateTime.Today), 5, HasCostAccess: false);
                 Filter.Initialize(options);
                 // A missing restaurant name is tolerated here and the PDF falls back to the
                 // default brand. Cancellation still propagates.
@@ -261,7 +260,7 @@ public sealed partial class ExecReportsHostViewModel : PageViewModel
     public async Task OpenTabAsync(ExecReportTab key)
     {
         // This key opens its own page instead of a chip in this menu.
-        if (key == ExecReportTab.PurchasingAssistant)
+        if (key == ExecReportTab.Purchasing)
         {
             await Ctx.Navigator.ToPurchaseAssistantAsync();
             return;

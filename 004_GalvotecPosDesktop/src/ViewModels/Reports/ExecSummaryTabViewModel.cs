@@ -131,7 +131,7 @@ public sealed partial class ExecSummaryTabViewModel : ExecTabBase, IExecReportTa
         // The previous-period line is drawn dashed only when the server sends one; it is not
         // padded or trimmed to the current series' length.
         if (d.PreviousSeries is { } prev)
-            chart.Add(new ChartSeries(d.PreviousLabel ?? "Önceki dönem", prev.Select(x => x.NetSales).ToList(), Dashed: true));
+            chart.Add(new ChartSeries(d.PreviousLabel ?? "Önceki dönem", prev.Select(x => x.NetSales).ToList(), Muted: true));
         Series = chart;
         SeriesLabels = d.Series.Select(x => x.Label).ToList();
         // Lower-casing uses the Turkish culture (Tr) so dotted and dotless i come out correctly.

@@ -72,7 +72,7 @@ public abstract partial class ExecTabBase : ObservableObject, IExecReportTab
     public virtual bool SupportsExtraFilters => true;
 
     public virtual bool IsAvailable =>
-        Ctx.Session.Has(Permission.ReportsAccess) && HasModule(LicensedModule.ExecutiveReports);
+        Ctx.Session.Has(Permission.ViewReports) && HasModule(LicensedModule.AdvancedReports);
 
     /// <summary>
     /// With no license state given, every module counts as licensed.

@@ -78,9 +78,9 @@ public static class PaymentDonut
             var type = types[i] switch
             {
                 PaymentType.Cash => DonutTone.Cash,
-                PaymentType.Card => DonutTone.Card,
+                PaymentType.CreditCard => DonutTone.Card,
                 PaymentType.MealCard => DonutTone.Meal,
-                PaymentType.CustomerBalance => DonutTone.Account,
+                PaymentType.OnAccount => DonutTone.Account,
                 _ => (DonutTone?)null,
             };
             if (type is { } t && used.Add(t))

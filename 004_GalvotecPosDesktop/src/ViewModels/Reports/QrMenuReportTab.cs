@@ -7,7 +7,6 @@ using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Domain.Pdf;
-using Galvotec.Pos.Desktop.Domain.Statistics;
 using Galvotec.Pos.Desktop.Services;
 using Galvotec.Pos.Desktop.Services.Api;
 
@@ -53,13 +52,13 @@ public sealed partial class QrMenuReportTab : ObservableObject, IExecReportTab
 
     public ExecReportTab Key => ExecReportTab.QrMenu;
     public string Title => "QR menü";
-    public bool IsAvailable => _ctx.Session.Has(Permission.QrMenuStatsView) && (_license is null || _license.HasModule(LicensedModule.QrMenu));
+    public bool IsAvailable => _ctx.Session.Has(Permission.ViewReports) && (_license is null || _license.HasModule(LicensedModule.QrMenu));
     public bool SupportsCompare => false;
     public bool SupportsGranularity => false;
     public bool SupportsExtraFilters => false;
     public bool HasData => Data is { HasStats: true };
     public string PdfTitle => "QR menü istatistikleri";
-    public bool CanApply => _ctx.Session.Has(Permission.QrMenuStatsApply);
+    public bool CanApply => _ctx.Session.Has(Permission.ManageMenu);
 
     public IReadOnlyList<QrReportChoice<(int From, int To)?>> Hours { get; }
     public ObservableCollection<QrReportChoice<Guid?>> Categories { get; } = new();
@@ -242,7 +241,7 @@ public sealed partial class QrMenuReportTab : ObservableObject, IExecReportTab
                     p.Name, p.CategoryName, p.Views.ToString("N0", Tr), p.Clicks.ToString("N0", Tr),
                     p.SoldQuantity.ToString("0.###", Tr),
                     p.Clicks == 0 ? "—" : "%" + p.ConversionPercent.ToString("0.#", Tr),
-                    p.Class == MenuClass.None ? "—" : MenuEngineering.Name(p.Class),
+                    p.Class == MenuClass.Unknown ? "—" : MenuEngineering.Name(p.Class),
                 }),
             "Bu aralıkta QR menü istatistiği yok. Menü yayında ve misafirler menüyü açtıkça veriler (saatte bir) gelir.",
             17);

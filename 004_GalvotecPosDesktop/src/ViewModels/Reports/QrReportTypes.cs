@@ -44,7 +44,7 @@ public sealed class QrStatsRow
     public string Sales => Money.Format(Row.NetSales, currency);
 
     /// <summary>Ham engineering enum'u değil, kullanıcı-dostu metin.</summary>
-    public string ClassText => Row.Class == MenuClass.None ? "—" : QrRequestTexts.ClassName(Row.Class);
+    public string ClassText => Row.Class == MenuClass.Unknown ? "—" : QrRequestTexts.ClassName(Row.Class);
 
     public string ClassHint => MenuEngineering.Description(Row.Class);
 

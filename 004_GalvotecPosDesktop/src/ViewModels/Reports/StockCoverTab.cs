@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Domain;
-using Domain.Navigation;
 using Domain.Pdf;
 using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.Reports.Executive;
@@ -25,8 +24,8 @@ public sealed partial class ExecStockRow : ObservableObject
     public string StateText => StockCoverRules.Name(Dto.State);
     public ExecTone Tone => Dto.State switch
     {
-        StockCoverState.LowStock => ExecTone.Bad,
-        StockCoverState.RunningOut => ExecTone.Warn,
+        StockCoverState.Soon => ExecTone.Bad,
+        StockCoverState.Urgent => ExecTone.Warn,
         StockCoverState.Ok => ExecTone.Good,
         _ => ExecTone.Muted,
     };
@@ -54,7 +53,7 @@ public sealed partial class ExecStockCoverTabViewModel : ExecTabBase
     public override string PdfTitle => "Stok Öngörüsü";
     public override bool SupportsCompare => false;
     public override bool SupportsExtraFilters => false;
-    public override bool IsAvailable => base.IsAvailable && HasModule(Galvotec.Pos.Contracts.Licensing.LicensedModule.Stok);
+    public override bool IsAvailable => base.IsAvailable && HasModule(Galvotec.Pos.Contracts.Licensing.LicensedModule.Inventory);
 
     /// <summary>
     /// The "All" choice comes first, and OnStateChanged relies on that index 0 position as its
@@ -64,6 +63,11 @@ public sealed partial class ExecStockCoverTabViewModel : ExecTabBase
         new[] { ExecChoice<StockCoverState?>.All }
             .Concat(Enum.GetValues<StockCoverState>().Select(s => new ExecChoice<StockCoverState?>(s, StockCoverRules.Name(s))))
             .ToList();
+
+    public ExecStockCoverTabViewModel(PageContext ctx, Services.ILicenseState? license = null) : base(ctx, license)
+    {
+        _state = StateChoices[0];
+    }
 
     public ObservableCollection<ExecStockRow> Rows { get; } = [];
     public string CountsText => Data is null ? "" : $"{Data.ItemCount} kalem · Acil {Data.UrgentCount} · Yakında {Data.SoonCount} · Veri yetersiz {Data.NoDataCount}";
@@ -111,7 +115,7 @@ public sealed partial class ExecStockCoverTabViewModel : ExecTabBase
     {
         // Rows that cannot be ordered are deselected here even when urgent, and the loop covers
         // every row, including rows hidden by the state filter.
-        foreach (var r in _all) r.IsSelected = r.CanOrder && r.Dto.State is StockCoverState.LowStock or StockCoverState.RunningOut;
+        foreach (var r in _all) r.IsSelected = r.CanOrder && r.Dto.State is StockCoverState.Soon or StockCoverState.Urgent;
     }
 
     [RelayCommand]

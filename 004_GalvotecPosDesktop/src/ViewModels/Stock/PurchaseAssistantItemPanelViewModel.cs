@@ -67,7 +67,7 @@ public sealed partial class PurchaseAssistantItemPanelViewModel : ObservableObje
     public bool HasData => Insight is not null;
 
     /// <summary>Satın alma talebi önerilmiyorsa (<c>SuggestedQuantity = 0</c>) düğme pasif.</summary>
-    public bool CanCreateDraft => _session.Has(Permission.PurchasingCreate) && Insight is { Suggestion.SuggestedQuantity: > 0 };
+    public bool CanCreateDraft => _session.Has(Permission.StockManage) && Insight is { Suggestion.SuggestedQuantity: > 0 };
 
     public string Title => Insight?.Name ?? "Satın Alma Asistanı";
     public string OnHandText => Insight is { } i ? PurchaseAssistantTexts.Quantity(i.OnHand, i.Unit) : "—";
@@ -199,10 +199,10 @@ public sealed partial class PurchaseAssistantItemPanelViewModel : ObservableObje
 
         // Yeni üründe eksik veri notları gösterilmez.
         var isNew = insight.Suggestion.Notes.Contains(ForecastNote.NewItem);
-        // For a new item the missing cost, min stock and shelf-life notes are hidden; every other
-        // note is still shown.
+        // For a new item the missing-history notes (no consumption, no purchases, unknown rhythm)
+        // are hidden; every other note is still shown.
         Notes = insight.Suggestion.Notes
-            .Where(n => !(isNew && n is ForecastNote.MissingCost or ForecastNote.MissingMinStock or ForecastNote.MissingShelfLife))
+            .Where(n => !(isNew && n is ForecastNote.NoConsumption or ForecastNote.NoPurchases or ForecastNote.RhythmUnknown))
             .Select(PurchaseAssistantTexts.Note)
             .ToList();
 

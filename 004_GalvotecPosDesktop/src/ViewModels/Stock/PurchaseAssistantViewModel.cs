@@ -101,25 +101,25 @@ public static class PurchaseAssistantTexts
     public static string Note(ForecastNote n) => n switch
     {
         ForecastNote.NewItem => "Yeni ürün: 7 günden az veri, yalnız en az stok tamamlanır",
-        ForecastNote.NoRecentSales => "Son 30 günde tüketim yok",
-        ForecastNote.NoPriceHistory => "Alım kaydı yok: fiyat ve tedarikçi bilinmiyor",
-        ForecastNote.NoRhythm => "Alım ritmi yok (3'ten az alım): varsayılan kapsama süresi",
-        ForecastNote.WeekdayIgnored => "4 haftadan az veri: haftanın günü etkisi yok",
-        ForecastNote.YearKeyIgnored => "1 yıldan az veri: geçen yıl karşılaştırması yok",
-        ForecastNote.AbnormalDayTrimmed => "Olağan dışı günler kırpıldı",
+        ForecastNote.NoConsumption => "Son 30 günde tüketim yok",
+        ForecastNote.NoPurchases => "Alım kaydı yok: fiyat ve tedarikçi bilinmiyor",
+        ForecastNote.RhythmUnknown => "Alım ritmi yok (3'ten az alım): varsayılan kapsama süresi",
+        ForecastNote.WeekdayUnavailable => "4 haftadan az veri: haftanın günü etkisi yok",
+        ForecastNote.SeasonUnavailable => "1 yıldan az veri: geçen yıl karşılaştırması yok",
+        ForecastNote.OutliersClipped => "Olağan dışı günler kırpıldı",
         ForecastNote.BelowMinimum => "Eldeki en az stoğun altında",
-        ForecastNote.SafetyStockAdded => "Güvenlik stoku olarak en az stok kullanıldı",
-        ForecastNote.OnOrderExcluded => "Yoldaki (bekleyen sipariş fişi) alım düşüldü",
+        ForecastNote.SafetyFromMinimum => "Güvenlik stoku olarak en az stok kullanıldı",
+        ForecastNote.InTransitDeducted => "Yoldaki (bekleyen sipariş fişi) alım düşüldü",
         ForecastNote.RoundedToPack => "Koli/paket katına yuvarlandı",
         _ => n.ToString(),
     };
 
     public static string Status(PurchaseDraftStatus s) => s switch
     {
-        PurchaseDraftStatus.Draft => "Taslak",
+        PurchaseDraftStatus.Open => "Taslak",
         PurchaseDraftStatus.Sent => "Gönderildi",
         PurchaseDraftStatus.Received => "Teslim alındı",
-        PurchaseDraftStatus.Processed => "Alıma işlendi",
+        PurchaseDraftStatus.Posted => "Alıma işlendi",
         _ => "Vazgeçildi",
     };
 
@@ -153,7 +153,7 @@ public static class PurchaseAssistantTexts
 
     public static string StatusTag(PurchaseDraftStatus s) => s switch
     {
-        PurchaseDraftStatus.Draft => "Info",
+        PurchaseDraftStatus.Open => "Info",
         PurchaseDraftStatus.Sent => "Warning",
         PurchaseDraftStatus.Received => "Success",
         _ => "Neutral",

@@ -143,8 +143,7 @@ public sealed record DraftRow(PurchaseDraftSummaryDto Dto)
     public string StatusText => PurchaseAssistantTexts.Status(Dto.Status);
     public string StatusTag => PurchaseAssistantTexts.StatusTag(Dto.Status);
     public bool IsOpen => Dto.Status == PurchaseDraftStatus.Open;
-    public bool IsActive => Dto.Status is PurchaseDraftStatus.Open or PurchaseDraftStatus.Reviewed
-        or PurchaseDraftStatus.Converting;
+    public bool IsActive => Dto.Status is PurchaseDraftStatus.Open or PurchaseDraftStatus.Sent;
     public string ExpectedText => Dto.ExpectedDate is { } d ? "Teslim " + PurchaseAssistantTexts.Date(d) : string.Empty;
     public string CreatedText => $"{Dto.CreatedAt.LocalDateTime:dd.MM.yyyy HH:mm} · {Dto.CreatedByName}";
     /// <summary>

@@ -159,13 +159,13 @@ public sealed class ConnectionsService
         // With no saved record the mode is treated as unknown, so neither mode branch matches and
         // the card falls through to the device status checks.
         var mode = _fiscal.Record is null ? (FiscalMode?)null : _fiscal.Mode;
-        if (mode == FiscalMode.SimulatorAllowed)
+        if (mode == FiscalMode.Training)
         {
             return (ConnectionState.Connected, Tr.FiscalModeSimulator,
                 Tr.FiscalModeSimulatorDetail, Tr.FiscalChangeModeAction);
         }
 
-        if (mode == FiscalMode.FiscalRequired)
+        if (mode == FiscalMode.Device)
         {
             return (ConnectionState.Connected, Tr.FiscalModeFiscalRequired,
                 Tr.FiscalModeFiscalRequiredDetail, Tr.FiscalModeFiscalRequiredAction);
@@ -177,7 +177,7 @@ public sealed class ConnectionsService
                 status.Description, Tr.ConnectionsFiscalConfigureAction);
         }
 
-        if (status.Health == FiscalHealthStatus.Error)
+        if (status.Health == FiscalHealthStatus.Unavailable)
             return (ConnectionState.Error, Tr.ConnectionsConnectionError, status.Description, Tr.ConnectionsFiscalRecheckAction);
 
         // The device's own connected state name is swapped for the ready wording. Any other state
@@ -188,7 +188,7 @@ public sealed class ConnectionsService
         string description = status.Vendor + " · " + state
                        + (status.CurrentZNo is { } z ? $" · Z#{z}" : string.Empty);
         return (ConnectionState.Connected, Tr.state_connected, description,
-            status.Health == FiscalHealthStatus.Warning ? status.Description : null);
+            status.Health == FiscalHealthStatus.Degraded ? status.Description : null);
     }
 
     private async Task<ConnectionCardDto> DeliveryCardAsync(CancellationToken ct)
@@ -239,7 +239,7 @@ public sealed class ConnectionsService
             ? await _accounts.ListAsync(ct)
             : null;
         DeliveryAutoAcceptDto auto = await _orders.GetAutoAcceptAsync(ct);
-        IReadOnlyList<ChannelMenuMappingDto> mappings = await _orders.ListMappingsAsync(null, ct);
+        IReadOnlyList<ChannelMenuMappingDto> mappings = await _orders.ListMenuMappingsAsync(null, ct);
         string relayState = _relay.State.ToString();
 
         // Each marketplace is its own connection, so the result carries one row
@@ -250,22 +250,22 @@ public sealed class ConnectionsService
             .Select(g =>
             {
                 CloudChannelStore? record = cloud?.FirstOrDefault(c => c.Channel == g.Channel);
-                Galvotec.Pos.Contracts.Delivery.DeliveryChannel contract = g.Channel;
+                Galvotec.Pos.Contracts.Delivery.DeliveryChannel contract = (Galvotec.Pos.Contracts.Delivery.DeliveryChannel)g.Channel;
                 // cloud is not null tells ChannelState whether a missing record means the store is
                 // truly absent from the cloud, or only that the cloud was never listed.
                 var (state, value) = ChannelState(g, record, module, cloud is not null, relayState);
                 var fields = g.Fields.Select(f => new DeliveryChannelFieldDto(
                     f.Key, f.Label, f.Secret, f.Required, f.Hint,
-                    CredentialConfigured: record?.CredentialKeys.Contains(f.Key) ?? false)).ToList();
+                    Saved: record?.CredentialKeys.Contains(f.Key) ?? false)).ToList();
                 return new DeliveryChannelCardDto(
                     contract, g.Name, state, value, g.Supported, g.Application,
                     g.WhereToFind, g.StoreIdLabel, g.StoreIdHint,
                     record?.ChannelStoreId, fields,
                     Enabled: record?.Enabled ?? false,
                     LastError: record?.LastError,
-                    LastPolledAt: record?.LastPolledAt,
-                    MenuMappingCount: mappings.Count(m => m.Channel == contract),
-                    AutoAccepted: auto.Enabled && (auto.Channels.Count == 0 || auto.Channels.Contains(contract)));
+                    LastActivityAt: record?.LastPolledAt,
+                    MappedItems: mappings.Count(m => m.Channel == contract),
+                    AutoAccept: auto.Enabled && (auto.Channels.Count == 0 || auto.Channels.Contains(contract)));
             })
             .ToList();
 
@@ -456,7 +456,7 @@ public sealed class ConnectionsService
         string? key = r.ApiKey?.Trim();
         // A key without the expected prefix is refused before anything is saved. A blank key keeps
         // the stored one.
-        if (!string.IsNullOrEmpty(key) && !key.StartsWith(Galvotec.Pos.Contracts.Licensing.LicenseFile.LoyaltyKeyPrefix, StringComparison.Ordinal))
+        if (!string.IsNullOrEmpty(key) && !key.StartsWith(Galvotec.Pos.Contracts.Licensing.LoyaltyHelper.DefaultKeyPrefix, StringComparison.Ordinal))
         {
             throw new RequestValidationException(new Dictionary<string, string[]>
             {
@@ -555,7 +555,7 @@ public sealed class ConnectionsService
     {
         var settings = await _backup.GetSettingsAsync(ct);
         CloudBackupUploader.UploadState state = CloudBackupUploader.LoadState(_backup.LocalDirectory);
-        bool module = _license.Has(LicenseModule.BackupCloud);
+        bool module = _license.Has(LicenseModule.CloudBackup);
         RecoveryStatusDto recovery = await _recovery.StatusAsync(ct);
         bool cloudAvailable = _uploader.IsAvailable;
         // The free plan only applies when the cloud module is missing. The message then follows a
@@ -564,7 +564,7 @@ public sealed class ConnectionsService
         string? message = free
             ? Tr.OffSiteCloudLockedFree
             : !module
-                ? Tr.ConnectionsModulePrefix + ModuleName(LicenseModule.BackupCloud) + Tr.OffSiteCloudLockedSuffix
+                ? Tr.ConnectionsModulePrefix + ModuleName(LicenseModule.CloudBackup) + Tr.OffSiteCloudLockedSuffix
             : !cloudAvailable
             ? Tr.OffSiteCloudUnavailable
             : !settings.HasPassphrase
@@ -575,7 +575,7 @@ public sealed class ConnectionsService
         string cloudState = _backup.CloudState(record, _time.GetUtcNow());
 
         return new CloudBackupStatusDto(
-            module, ModuleName(LicenseModule.BackupCloud), _license.Current.IsTrial,
+            module, ModuleName(LicenseModule.CloudBackup), _license.Current.IsTrial,
             settings.CloudUploadEnabled, settings.CloudUploadUrl ?? Tr.NoValue, settings.HasPassphrase,
             settings.LastSuccessAt, state.LastSuccessAt, state.LastUploadedFile, state.LastError,
             state.Pending.Count, _backup.KeysIncluded, recovery, message, cloudState, free);
@@ -721,13 +721,13 @@ public sealed class ConnectionsService
             // touches the device. The page renders from the saved record and
             // probes only when an operator asks.
             status = new FiscalStatusDto(_gateway.Vendor, _gateway.DeviceId, _gateway.IsSimulator,
-                true, FiscalHealthStatus.Warning, Tr.FiscalStatusCheckAction,
+                true, FiscalHealthStatus.Degraded, Tr.FiscalStatusCheckAction,
                 _device.ConnectionState.ToString(), false, false, false, false, false, false,
                 null, null, null, _time.GetUtcNow(), null);
         }
         return new FiscalSettingsDto(
             _fiscal.EffectiveMode,
-            record.Vendor.ToString(), record.Link, record.PortName, record.BaudRate, record.Host, record.Port,
+            record.Vendor.ToString(), (FiscalLink)record.Link, record.PortName, record.BaudRate, record.Host, record.Port,
             record.Departments.Select(d => new FiscalDepartmentDto
             {
                 VatRate = d.VatRate, DepartmentNo = d.DepartmentNo, Category = d.Category,
@@ -735,8 +735,8 @@ public sealed class ConnectionsService
             record.RequireCashierLogin,
             record.Extra,
             _fiscal.Source, _fiscal.UpdatedAt, _fiscal.UpdatedBy,
-            FiscalRuntime.VendorOptions, status,
-            _license.Has(LicenseModule.Fiscal),
+            FiscalRuntime.VendorOptions.Select(v => v.ToDto()).ToList(), status,
+            _license.Has(LicenseModule.FiscalDevice),
             _license.Current.IsTrial,
             (record.CancelPolicy ?? new FiscalCancelPolicy()).ToDto());
     }
@@ -746,7 +746,7 @@ public sealed class ConnectionsService
     {
         // With no saved record the current mode defaults to SimulatorAllowed. The vendor and
         // department checks below are judged against that mode.
-        var mode = _fiscal.Record is null ? FiscalMode.SimulatorAllowed : _fiscal.Mode;
+        var mode = _fiscal.Record is null ? FiscalMode.Training : _fiscal.Mode;
 
         // A malformed host or port is refused rather than stored: it would
         // otherwise surface later as an inexplicable "no device connected".
@@ -834,7 +834,7 @@ public sealed class ConnectionsService
         await _fiscal.SaveAsync(_db, new FiscalSettingsRecord
         {
             Vendor = FiscalRuntime.ParseVendor(r.Vendor),
-            Link = Enum.TryParse<FiscalConnectionKind>(r.Link, true, out var l) ? l : default,
+            Link = (FiscalConnectionKind)r.Link,
             PortName = r.PortName,
             BaudRate = Math.Max(r.BaudRate, 0),
             Host = hostPort ? TrimOrNull(r.Host) : null,
@@ -847,7 +847,7 @@ public sealed class ConnectionsService
             }).ToList(),
             RequireCashierLogin = r.RequireCashierLogin,
             Extra = extra,
-            CancelPolicy = FiscalCancelPolicy.FromDto(r.CancelPolicy),
+            CancelPolicy = r.CancelPolicy is { } policy ? FiscalCancelPolicy.From(policy) : _fiscal.Record?.CancelPolicy,
         }, by, _time.GetUtcNow(), ct);
         _db.AddSecurityEvent("fiscal.settings.saved", Tr.FiscalAreaSettings, $"{r.Vendor} {r.Link} {r.PortName}", new { by, vendor = r.Vendor, link = r.Link });
         await _db.SaveChangesAsync(ct);
@@ -915,7 +915,7 @@ public sealed class ConnectionsService
         FiscalStatusDto status = await _gateway.GetStatusAsync(ct);
         // A Warning health still counts as a pass; only an unconfigured device or an Error fails
         // the test.
-        bool ok = status.IsConfigured && status.Health != FiscalHealthStatus.Error;
+        bool ok = status.IsConfigured && status.Health != FiscalHealthStatus.Unavailable;
         return new FiscalTestResultDto(ok,
             ok ? Tr.FiscalTestOkPrefix + status.Vendor + Tr.FiscalTestOkSuffix : status.Description, status);
     }
@@ -941,7 +941,7 @@ public sealed class ConnectionsService
             list.CancelAfter(TimeSpan.FromSeconds(20));
             var sales = (await pending.ListPendingSalesAsync(list.Token))
                 .Select(p => new FiscalPendingSaleDto(
-                    p.SaleNumber, p.OrderNo, p.Total, p.PaymentTaken, p.FromPelrito,
+                    p.SaleNumber, p.OrderNo, p.Total, p.PaymentTaken, p.FromLokmo,
                     p.Items, Galvotec.Pos.Fiscal.Vendors.Pavo.PavoProtocol.Describe(p, null)))
                 .ToList();
             return new FiscalPendingSalesDto(true, true,

@@ -80,7 +80,7 @@ public sealed class ChannelAvailabilityLedger
         // The shared channel list is replaced only by an accepted result; after a rejected
         // operation it still names the channels of the last accepted send.
         if (result.Accepted)
-            Channels = result.Channels.Select(c => c.Channel).Distinct().ToList();
+            Channels = result.Channels.Select(c => (DeliveryChannel)c.Channel).Distinct().ToList();
         foreach (var (productId, code, isSoldOut) in sent)
         {
             if (!Products.TryGetValue(productId, out var entry))
@@ -97,7 +97,7 @@ public sealed class ChannelAvailabilityLedger
                         result.Error ?? DeliveryMenuIssue.ContractViolation, at)).ToList();
                 continue;
             }
-            entry.Channels = result.Channels.Select(c => new ChannelEntry(c.Channel,
+            entry.Channels = result.Channels.Select(c => new ChannelEntry((DeliveryChannel)c.Channel,
                 c.Channel == DeliveryChannelKind.VirtualSimulation ? DeliveryTimingSlots.NotApplicable
                 : c.Error != null ? DeliveryTimingSlots.Rejected
                 : !c.UnmappedItems.Contains(code, StringComparer.Ordinal) && c.Queued
@@ -131,7 +131,7 @@ public sealed class ChannelAvailabilityLedger
         DeliveryChannel channel, RelayOperationResult result, DateTimeOffset at)
     {
         var summary = result.Accepted
-            ? result.Channels.FirstOrDefault(c => c.Channel == channel)
+            ? result.Channels.FirstOrDefault(c => (DeliveryChannel)c.Channel == channel)
             : null;
         foreach (var (productId, code, _) in sent)
         {
@@ -157,7 +157,7 @@ public sealed class ChannelAvailabilityLedger
         var changed = new List<Guid>();
         // The virtual channel has no state of its own to reject, so its failures change nothing.
         if (env.Channel == DeliveryChannelKind.VirtualSimulation) return changed;
-        var channel = env.Channel;
+        var channel = (DeliveryChannel)env.Channel;
         foreach (var item in env.Items.Where(i => !i.IsOption))
         {
             foreach (var (productId, entry) in Products.Where(p => p.Value.Code == item.Code))
@@ -206,15 +206,9 @@ public sealed class ChannelAvailabilityLedger
         // Two concurrent first saves can both find no row and both insert.
         var existing = await db.IntegrationSettings.FirstOrDefaultAsync(s => s.Key == SettingKey, ct);
         if (existing == null)
-            db.IntegrationSettings.Add(new Galvotec.Pos.Core.Settings.IntegrationSetting
-            {
-                Id = Guid.CreateVersion7(), Key = SettingKey, ValueJson = json, UpdatedAt = now,
-            });
+            db.IntegrationSettings.Add(new Galvotec.Pos.Core.Settings.IntegrationSetting(SettingKey, json, now, "system"));
         else
-        {
-            existing.ValueJson = json;
-            existing.UpdatedAt = now;
-        }
+            existing.Set(json, now, "system");
         await db.SaveChangesAsync(ct);
     }
 

@@ -55,8 +55,8 @@ public sealed class CourierService
 
     public async Task<DeliveryCourierDetailDto> GetAsync(Guid id, CancellationToken ct)
     {
-        OpContext ctx = await _contexts.CreateAsync(PermissionScopes.CouriersRead, requireOpen: false, ct);
-        ctx.Require(Permission.CouriersWrite);
+        OpContext ctx = await _contexts.CreateAsync("delivery.couriers.read", false, ct);
+        ctx.Require(Permission.ManageMenu);
         Courier c = await _db.Couriers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException(typeof(Courier).Name, id);
         return await ToDetailAsync(c, ct);
@@ -64,8 +64,8 @@ public sealed class CourierService
 
     public async Task<DeliveryCourierDetailDto> CreateAsync(CourierRequest r, CancellationToken ct)
     {
-        OpContext ctx = await _contexts.CreateAsync(PermissionScopes.CouriersWrite, requireOpen: false, ct);
-        ctx.Require(Permission.CouriersWrite);
+        OpContext ctx = await _contexts.CreateAsync("delivery.couriers.write", false, ct);
+        ctx.Require(Permission.ManageMenu);
         await MigrateLegacyAsync(ct);
         await EnsureUniqueNameAsync(r.Name, exceptId: null, ct);
         var c = new Courier(r.Name, r.Phone, r.VehicleType, ctx.Now);
@@ -81,8 +81,8 @@ public sealed class CourierService
 
     public async Task<DeliveryCourierDetailDto> UpdateAsync(Guid id, CourierRequest r, CancellationToken ct)
     {
-        OpContext ctx = await _contexts.CreateAsync(PermissionScopes.CouriersWrite, requireOpen: false, ct);
-        ctx.Require(Permission.CouriersWrite);
+        OpContext ctx = await _contexts.CreateAsync("delivery.couriers.write", false, ct);
+        ctx.Require(Permission.ManageMenu);
         Courier c = await _db.Couriers.FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException(typeof(Courier).Name, id);
         await EnsureUniqueNameAsync(r.Name, exceptId: id, ct);
@@ -93,8 +93,8 @@ public sealed class CourierService
 
     public async Task DeactivateAsync(Guid id, CancellationToken ct)
     {
-        OpContext ctx = await _contexts.CreateAsync(PermissionScopes.CouriersWrite, requireOpen: false, ct);
-        ctx.Require(Permission.CouriersWrite);
+        OpContext ctx = await _contexts.CreateAsync("delivery.couriers.write", false, ct);
+        ctx.Require(Permission.ManageMenu);
         Courier c = await _db.Couriers.FirstOrDefaultAsync(x => x.Id == id, ct)
             ?? throw new NotFoundException(typeof(Courier).Name, id);
         c.SetActive(false, ctx.Now);
@@ -103,8 +103,8 @@ public sealed class CourierService
 
     public async Task<IReadOnlyList<DeliveryCourierDto>> UpsertAllAsync(UpsertDeliveryCouriersRequest request, CancellationToken ct)
     {
-        OpContext ctx = await _contexts.CreateAsync(SettingsKeys.DeliveryCouriers, requireOpen: false, ct);
-        ctx.Require(Permission.CouriersWrite);
+        OpContext ctx = await _contexts.CreateAsync(IntegrationSetting.DeliveryCouriers, false, ct);
+        ctx.Require(Permission.ManageMenu);
         await MigrateLegacyAsync(ct);
 
         // Names are trimmed and blank ones dropped before the duplicate check, so "Ali" and " ali
@@ -116,7 +116,7 @@ public sealed class CourierService
 
         if (wanted.GroupBy(c => c.Name, NameComparer).Any(g => g.Count() > 1))
         {
-            throw new DomainException(TurkishMessages.DomainCourierAlreadyExists);
+            throw new DomainException("courier_already_exists");
         }
 
         // Loads the whole table tracked; every courier not named in the request is removed below,
@@ -149,7 +149,7 @@ public sealed class CourierService
         // Finds nothing for a missing id and for an inactive courier alike, and both raise the
         // same inactive-courier error.
         Courier? c = await _db.Couriers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.IsActive, ct);
-        return c ?? throw new DomainException(TurkishMessages.DomainCourierInactive);
+        return c ?? throw new DomainException("courier_inactive");
     }
 
     private static Courier CreateInactive(string name, DateTimeOffset now)
@@ -167,7 +167,7 @@ public sealed class CourierService
         List<string> existing = await _db.Couriers.AsNoTracking().Where(x => exceptId == null || x.Id != exceptId).Select(x => x.Name).ToListAsync(ct);
         if (existing.Any(n => NameComparer.Equals(n, trimmed)))
         {
-            throw new RequestValidationException(new Dictionary<string, string[]> { [TurkishMessages.FieldName] = [TurkishMessages.ValidationCourierAlreadyExists] });
+            throw new RequestValidationException(new Dictionary<string, string[]> { ["name"] = ["Bu adla bir kurye zaten var."] });
         }
     }
 
@@ -177,9 +177,9 @@ public sealed class CourierService
         // added later counts as open unless it is excluded here.
         int openOrders = await _db.ChannelOrders.AsNoTracking()
             .CountAsync(x => x.CourierId == courier.Id &&
-                             x.Status != DeliveryChannelOrderStatus.Delivered &&
-                             x.Status != DeliveryChannelOrderStatus.Cancelled &&
-                             x.Status != DeliveryChannelOrderStatus.Spurious, ct);
+                             x.Status != ChannelOrderStatus.Delivered &&
+                             x.Status != ChannelOrderStatus.Cancelled &&
+                             x.Status != ChannelOrderStatus.Rejected, ct);
         return new DeliveryCourierDetailDto(courier.Id, courier.Name, courier.Phone, courier.VehicleType, courier.IsActive, courier.CreatedAt, courier.UpdatedAt, openOrders);
     }
 
@@ -188,7 +188,7 @@ public sealed class CourierService
 
     private async Task MigrateLegacyAsync(CancellationToken ct)
     {
-        IntegrationSetting? row = await _db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == SettingsKeys.DeliveryCouriers, ct);
+        IntegrationSetting? row = await _db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == IntegrationSetting.DeliveryCouriers, ct);
         if (row is null)
         {
             return;

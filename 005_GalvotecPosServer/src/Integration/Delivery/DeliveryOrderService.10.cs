@@ -23,7 +23,11 @@ public sealed partial class DeliveryOrderService
         ChannelOrder co, Order order, ChannelOrderStatus to, StatusSource source, OpContext ctx,
         RejectReason? reason, string? note, int? preparationMinutes, bool autoAccepted, CancellationToken ct)
     {
-        var check = DeliveryOrderStateMachine.Check(co.Status, to, co.Fulfillment, source);
+        // UnDelivered is the core's own terminal status, unknown to the delivery library's state
+        // machine, so nothing moves from it.
+        if (!Enum.IsDefined((DeliveryOrderStatus)co.Status))
+            throw new DomainException(aua.ezu.Ua(), new object[] { aua.ezu.fV() });
+        var check = DeliveryOrderStateMachine.Check((DeliveryOrderStatus)co.Status, (DeliveryOrderStatus)to, (FulfillmentType)co.Fulfillment, source);
         if (!check.Succeeded)
             throw new DomainException(aua.ezu.Ua(), new object[] { check.Error ?? aua.ezu.fV() });
         // A no-op transition returns before any save, print or relay.
@@ -44,7 +48,7 @@ public sealed partial class DeliveryOrderService
                     // Mutfağa gitmeyen hatlar doğrudan tamamlandı sayılır.
                     foreach (var line in sent.Where(IsKitchenExempt))
                         order.SetLineKitchenStatus(line.Id, LineStatus.Served, ctx);
-                    tickets = BuildTicketEvents(order, sent.Where(l => !IsKitchenExempt(l)).ToList(), KitchenTicketKind.Full);
+                    tickets = BuildKitchenTickets(order, sent.Where(l => !IsKitchenExempt(l)).ToList(), KitchenTicketKind.New);
                     changeReason = aua.ezu.gP();
                 }
                 break;
@@ -57,7 +61,7 @@ public sealed partial class DeliveryOrderService
                     // Sent lines are captured before voiding and cancelling so the cancel tickets
                     // list what the kitchen actually received.
                     var sentLines = order.ActiveLines.Where(l => l.IsSent && !IsKitchenExempt(l)).ToList();
-                    foreach (var payment in order.ActivePayments.Where(p => p.Type == PaymentType.Online).ToList())
+                    foreach (var payment in order.ActivePayments.Where(p => p.Type == PaymentType.ChannelPayment).ToList())
                         order.VoidPayment(payment.Id, to == ChannelOrderStatus.Rejected ? aua.ezu.aMy() : aua.ezu.aMY(), systemCtx, false);
 
                     // The order is cancelled only when every payment is gone; a remaining
@@ -67,13 +71,13 @@ public sealed partial class DeliveryOrderService
                         // Staff context is kept only when staff act on an order that already left
                         // Pending; channel-driven or pre-acceptance cancellations are recorded
                         // under the integration user.
-                        var cancelCtx = source == StatusSource.Pos && previous != ChannelOrderStatus.Pending ? ctx : systemCtx;
+                        var cancelCtx = source == StatusSource.Pos && previous != ChannelOrderStatus.Received ? ctx : systemCtx;
                         var prefix = to == ChannelOrderStatus.Rejected ? aua.ezu.aMz() : aua.ezu.aMZ();
                         // Reason text falls back from the reject reason to the note, and the whole
                         // string is capped at 200 characters.
                         var cancelReason = Truncate(prefix + aua.ezu.dm() + (reason?.ToString() ?? note ?? aua.ezu.fV()), 200);
                         order.Cancel(cancelReason, cancelCtx);
-                        tickets = BuildTicketEvents(order, sentLines, KitchenTicketKind.Cancel);
+                        tickets = BuildKitchenTickets(order, sentLines, KitchenTicketKind.Void);
                         changeReason = aua.ezu.HC();
                     }
                 }
@@ -89,16 +93,16 @@ public sealed partial class DeliveryOrderService
         // persist. Printer failures are swallowed by Safe and do not fail the transition.
         foreach (var t in tickets)
         {
-            await _realtime.KitchenTicket(t);
-            await Safe(() => _print.PrintKitchenTicketFromJobAsync(t));
+            await _events.KitchenTicket(t);
+            await RunSafelyAsync(() => _print.PrintKitchenTicketAsync(t, CancellationToken.None));
         }
 
         var labelLines = CupLabelService.NewLineIds(tickets);
         if (labelLines is { Count: > 0 })
-            await Safe(() => _print.PrintCupLabelsAsync(order.Id, labelLines));
+            await RunSafelyAsync(() => _print.PrintCupLabelsAsync(order.Id, labelLines, CancellationToken.None));
 
         if (to == ChannelOrderStatus.Accepted && !co.IsTest)
-            await Safe(() => PrintAcceptedOrderAsync(co, order, ct));
+            await RunSafelyAsync(() => PrintAcceptedOrderAsync(co, order, ct));
 
         if (to == ChannelOrderStatus.Delivered && _options.CurrentValue.CloseOnDelivered && order.IsEditable && order.Balance == 0m)
         {
@@ -145,10 +149,10 @@ public sealed partial class DeliveryOrderService
         // Only status changes made on the POS are relayed back to the channel; channel-originated
         // ones would echo.
         if (source == StatusSource.Pos)
-            await RelayStatusToChannelAsync(co, to, preparationMinutes, reason, note, ct);
+            await PushStatusToRelayAsync(co, to, preparationMinutes, reason, note, ct);
 
         await PublishOrderChangedAsync(order, changeReason, ctx);
-        await _realtime.DeliveryOrderChanged(ToDeliveryDto(co, order, source == StatusSource.Pos ? aua.ezu.aMh() : aua.ezu.YT()));
+        await _events.DeliveryOrderChanged(ToEvent(co, order, source == StatusSource.Pos ? aua.ezu.aMh() : aua.ezu.YT()));
 
         return (co, order);
     }

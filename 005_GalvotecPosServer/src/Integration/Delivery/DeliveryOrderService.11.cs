@@ -15,7 +15,7 @@ public sealed partial class DeliveryOrderService
     public async Task<IReadOnlyList<ChannelMenuMappingDto>> UpsertMenuMappingsAsync(
         UpsertChannelMenuMappingsRequest request, CancellationToken ct)
     {
-        (await _opContextFactory.CreateAsync("delivery.mappings.upsert", false, ct)).Require(Permission.ModifierGroupPricingModeUpdate);
+        (await _opContexts.CreateAsync("delivery.mappings.upsert", false, ct)).Require(Permission.ManageSettings);
 
         // Every item is checked before anything is saved, so one missing product or modifier
         // throws and leaves the whole request unsaved.
@@ -33,7 +33,7 @@ public sealed partial class DeliveryOrderService
             }
 
             // An empty store id means the mapping applies to every store ("*").
-            var channel = item.Channel;
+            var channel = (Galvotec.Pos.Core.Delivery.DeliveryChannel)item.Channel;
             // Trimming makes " 12 " and "12" resolve to the same mapping row.
             var store = string.IsNullOrWhiteSpace(item.ChannelStoreId)
                 ? "*"
@@ -56,8 +56,8 @@ public sealed partial class DeliveryOrderService
         // One save for all items means the request is stored as a whole or not at all.
         await _db.SaveChangesAsync(ct);
         // Listeners are told only after the save succeeds.
-        _mappingNotifier.MappingsChanged();
+        _mappingNotifier.Signal();
         // The result covers every stored mapping, not only the ones in this request.
-        return await ListMappingsAsync(null, ct);
+        return await ListMenuMappingsAsync(null, ct);
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class DeliveryOrderService
     /// </summary>
     public async Task<MenuSnapshot> BuildMenuSnapshotAsync(Func<DateTimeOffset?, bool> soldOut, CancellationToken ct)
     {
-        var settings = await _settingsStore.GetAsync(_db, ct);
+        var settings = await _settings.GetAsync(_db, ct);
 
         var categories = await (from c in _db.Categories.AsNoTracking()
             where c.IsActive
@@ -54,14 +54,14 @@ public sealed partial class DeliveryOrderService
         // no failure.
         if (entry == null)
         {
-            _logger.LogWarning("[Pos] SetOrderStatus: relayOrderId={RelayOrderId} entry bulunamadı", relayOrderId);
+            _log.LogWarning("[Pos] SetOrderStatus: relayOrderId={RelayOrderId} entry bulunamadı", relayOrderId);
             return;
         }
 
-        Order order = await LoadOrderAsync(entry.OrderId, ct);
-        OpContext context = CreateContext(Roles.Waiter);
+        Order order = await GetFullOrderAsync(entry.OrderId, ct);
+        OpContext context = IntegrationContext.Delivery(_clock.Now);
         // Status is applied as a waiter-role POS action without finalizing the order; a null
         // reason falls back to the default text.
-        await ApplyStatusAsync(entry, order, ChannelOrderStatus.Delivered, context, StatusSource.Pos, null, null, reason ?? "Paket sahibine teslim edildi", finalizeOrder: false, ct);
+        await TransitionAsync(entry, order, ChannelOrderStatus.Delivered, StatusSource.Pos, context, null, reason ?? "Paket sahibine teslim edildi", null, false, ct);
     }
 }

@@ -19,37 +19,40 @@ public sealed partial class DeliveryOrderService
 {
     /// <summary>Carrier-reported status change. An unknown relay order is ignored; a transition the
     /// state machine refuses (or a no-op) is logged and dropped.</summary>
-    public async Task ApplyCarrierStatusAsync(Guid relayOrderId, DeliveryOrderStatus status, string? message, CancellationToken ct)
+    public async Task ApplyCarrierStatusAsync(Guid relayOrderId, Galvotec.Pos.Delivery.Model.DeliveryOrderStatus status, string? message, CancellationToken ct)
     {
         ChannelOrder? channelOrder = await _db.ChannelOrders
             .FirstOrDefaultAsync(c => c.RelayOrderId == relayOrderId, ct);
         // Updates for orders this till never received are dropped silently, without logging.
         if (channelOrder is null) return;
+        // UnDelivered is the core's own terminal status, unknown to the delivery library's state
+        // machine, so a carrier update cannot move an order out of it.
+        if (!Enum.IsDefined((Galvotec.Pos.Delivery.Model.DeliveryOrderStatus)channelOrder.Status)) return;
 
         // The carrier may only move the order along edges the state machine allows for this
         // fulfilment type; a repeat of the current status comes back as a no-op.
         TransitionResult check = DeliveryOrderStateMachine.Check(
-            channelOrder.Status, status, channelOrder.Fulfillment, StatusSource.Carrier);
+            (Galvotec.Pos.Delivery.Model.DeliveryOrderStatus)channelOrder.Status, status, (FulfillmentType)channelOrder.Fulfillment, StatusSource.Channel);
         if (!check.Succeeded || check.NoOp)
         {
-            _logger.LogInformation(
+            _log.LogInformation(
                 "Carrier status ignored for relay order {RelayOrderId}: {From} -> {To} ({Error})",
                 relayOrderId, channelOrder.Status, status, check.Error);
             return;
         }
 
-        Order order = await LoadOrderAsync(channelOrder.OrderId, ct);
+        Order order = await GetFullOrderAsync(channelOrder.OrderId, ct);
         // The relay has no staff session, so the change is made under a cashier context for the
         // "channel_relay" operation rather than a signed-in user.
-        OpContext need = CashierOp("channel_relay");
-        await ApplyTransitionAsync(channelOrder, order, status, need, StatusSource.Carrier,
-            null, null, message, false, ct);
+        OpContext need = IntegrationContext.Delivery(_clock.Now);
+        await TransitionAsync(channelOrder, order, (ChannelOrderStatus)status, StatusSource.Channel, need,
+            null, message, null, false, ct);
     }
 
     public async Task DeleteMappingAsync(Guid id, CancellationToken ct)
     {
         (await _opContexts.CreateAsync("delivery_mapping_delete", false, ct))
-            .Require(Permission.ManageIntegrations);
+            .Require(Permission.ManageSettings);
 
         ChannelMenuMapping mapping = await _db.ChannelMenuMappings
             .FirstOrDefaultAsync(m => m.Id == id, ct)
@@ -59,7 +62,7 @@ public sealed partial class DeliveryOrderService
         await _db.SaveChangesAsync(ct);
         // The cache is told only after the delete is saved, so a failed save leaves cached
         // mappings unchanged.
-        _mappingCache.MappingsChanged();
+        _mappingNotifier.Signal();
     }
 
     public async Task<DeliveryOrderDto> GetAsync(Guid id, CancellationToken ct)
@@ -77,7 +80,7 @@ public sealed partial class DeliveryOrderService
     public async Task<DeliveryAutoAcceptDto> GetAutoAcceptAsync(CancellationToken ct)
     {
         IntegrationSetting? row = await _db.IntegrationSettings.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Key == "delivery.auto_accept", ct);
+            .FirstOrDefaultAsync(s => s.Key == IntegrationSetting.DeliveryAutoAccept, ct);
 
         // With no stored row, or JSON that reads as null, the default settings are returned.
         return row is not null

@@ -4,7 +4,6 @@ using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Customers;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Orders;
-using Galvotec.Pos.Core.Products;
 using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Delivery.Model;
 using Galvotec.Pos.Delivery.Rules;
@@ -16,6 +15,7 @@ using Microsoft.EntityFrameworkCore;
 using FulfillmentType = Galvotec.Pos.Delivery.Model.FulfillmentType;
 using PaymentKind = Galvotec.Pos.Delivery.Model.PaymentKind;
 using DeliveryChannel = Galvotec.Pos.Core.Delivery.DeliveryChannel;
+using MoneyMath = Galvotec.Pos.Core.Common.MoneyMath;
 
 namespace Galvotec.Pos.Server.Integration.Delivery;
 
@@ -26,9 +26,10 @@ namespace Galvotec.Pos.Server.Integration.Delivery;
 /// </summary>
 public sealed partial class DeliveryOrderService
 {
-    private async Task<Guid?> ImportAsync(DeliveryOrder d, Guid relayOrderId, CancellationToken ct)
+    public async Task<Guid?> ImportAsync(DeliveryOrder d, Guid relayOrderId, CancellationToken ct)
     {
-        var channel = d.Channel;
+        // The channel kinds carry the same numbers as the stored channel.
+        var channel = (DeliveryChannel)d.Channel;
         // Match on either the relay id or the channel's own (channel, store, order id) key, so a
         // replay that arrives under a new relay id is still caught. This check runs before the
         // licence check, so a duplicate is skipped without touching licensing.
@@ -37,12 +38,12 @@ public sealed partial class DeliveryOrderService
             _log.LogInformation("Delivery order already imported {Channel}/{OrderRef}", d.Channel, d.ChannelOrderId);
             return null;
         }
-        _license.RequireModule(LicenseModule.DeliveryIntegrations);
-        var actor = CreateActor("delivery");
-        var options = _opts.CurrentValue;
+        _license.RequireModule(LicenseModule.Delivery);
+        var actor = IntegrationContext.Delivery(_clock.Now);
+        var options = _options.CurrentValue;
         var settings = await _settings.GetAsync(_db, ct);
         var businessDate = await _clock.GetBusinessDateAsync(_db, ct);
-        var resolved = await ResolveLinesAsync(d, options, ct);
+        var resolved = await BuildDeliveryLinesAsync(d, ct);
         Customer? customer = null;
         string? deliveryAddress = null;
         if (d.Address != null)
@@ -50,9 +51,9 @@ public sealed partial class DeliveryOrderService
                 string.IsNullOrWhiteSpace(d.Address.Directions)
                     ? string.Empty
                     : " — " + d.Address.Directions);
-        // Only delivery orders link a customer; other fulfilment types keep just the channel name
-        // and no phone.
-        if (d.Fulfillment == FulfillmentType.Delivery)
+        // Only orders the restaurant's own courier delivers link a customer; other fulfilment types
+        // keep just the channel name and no phone.
+        if (d.Fulfillment == FulfillmentType.RestaurantCourier)
         {
             var phone = Customer.NormalizePhone(d.Customer.ContactPhone);
             // A customer is only linked or created when the phone normalises to a value. Without
@@ -72,14 +73,14 @@ public sealed partial class DeliveryOrderService
                 // Addresses are deduplicated by Line1 alone, ignoring case, so a new district or
                 // city on the same street line is not stored again.
                 if (addr != null && customer.Addresses.All(a =>
-                        !string.Equals(a.Line1, addr.Line1, StringComparison.OrdinalIgnoreCase)))
+                        !string.Equals(a.AddressLine, addr.Line1, StringComparison.OrdinalIgnoreCase)))
                     customer.AddAddress(ChannelName(channel), addr.Line1, addr.District, addr.City,
                         addr.Directions);
             }
         }
 
         var orderNo = await NextOrderNoAsync(businessDate, ct);
-        var order = Order.Open(new OrderOpenSpec(orderNo, businessDate, OrderType.Delivery,
+        var order = Order.Open(new OrderOpenSpec(orderNo, businessDate, OrderType.Channel,
             null, null, 1, customer != null ? (Guid?)customer.Id : null,
             d.Customer.Name, deliveryAddress, ChannelName(channel),
             d.DisplayCode ?? d.ChannelOrderId, BuildNotes(d), null, settings.CurrencyCode), actor);
@@ -88,7 +89,7 @@ public sealed partial class DeliveryOrderService
         {
             var added = order.AddLine(line.Draft, actor);
             if (line.Discount > 0m)
-                order.ApplyLineDiscount(added.Id, DiscountKind.Fixed, line.Discount, "Kanal indirimi", actor);
+                order.ApplyLineDiscount(added.Id, DiscountKind.Amount, line.Discount, "Kanal indirimi", actor);
         }
 
         // The delivery fee becomes its own line before the order discount is applied, so the
@@ -97,7 +98,7 @@ public sealed partial class DeliveryOrderService
             order.AddLine(SyntheticLine(DeliveryOrderService.DeliveryFeeProductId, "Paket ücreti", d.Totals.DeliveryFee,
                 options.DeliveryFeeVatRate), actor);
         if (d.Totals.Discount > 0m)
-            order.ApplyDiscount(DiscountKind.Fixed, Math.Min(d.Totals.Discount, order.Subtotal), "Kanal indirimi", actor);
+            order.ApplyDiscount(DiscountKind.Amount, Math.Min(d.Totals.Discount, order.Subtotal), "Kanal indirimi", actor);
         // Reconcile to the channel's own total after lines, fees and discounts: e.g. channel total
         // 250.00 against a POS total of 247.50 gives a gap of 2.50, added as a synthetic line; a
         // POS total of 252.00 gives -2.00, folded into the order discount.
@@ -105,14 +106,14 @@ public sealed partial class DeliveryOrderService
         if (gap > 0m)
             order.AddLine(SyntheticLine(DeliveryOrderService.AdjustmentProductId, "Kanal kalemi", gap, options.DeliveryFeeVatRate), actor);
         else if (gap < 0m)
-            order.ApplyDiscount(DiscountKind.Fixed, MoneyMath.Round(order.DiscountAmount - gap), "Kanal indirimi", actor);
+            order.ApplyDiscount(DiscountKind.Amount, MoneyMath.Round(order.DiscountAmount - gap), "Kanal indirimi", actor);
         // A prepaid order is settled here for whatever balance remains, so it never stays open for
         // collection. When no cash session is open, the payment is recorded with no session id.
-        if (d.Payment.Kind == PaymentKind.Prepaid && order.Balance > 0m)
+        if (d.Payment.Kind == PaymentKind.OnlinePaid && order.Balance > 0m)
         {
             var session = await _cash.FindOpenSessionForPaymentAsync(null, ct);
-            order.AddPayment(new PaymentDraft(PaymentType.MealCard, order.Balance,
-                null, null, d.ChannelOrderId, relayOrderId.ToString("N"), null), null,
+            order.AddPayment(new PaymentDraft(PaymentType.ChannelPayment, order.Balance,
+                Reference: d.ChannelOrderId, ExternalTransactionId: relayOrderId.ToString("N")), null,
                 session?.Id, actor);
         }
 
@@ -122,9 +123,9 @@ public sealed partial class DeliveryOrderService
             .Distinct().ToList();
         var channelOrder = new ChannelOrder(relayOrderId, order.Id, channel: channel,
             channelOrderId: d.ChannelOrderId, channelStoreId: d.ChannelStoreId, displayCode: d.DisplayCode,
-            fulfillment: d.Fulfillment, paymentKind: d.Payment.Kind, total: d.Totals.Total,
+            fulfillment: (ChannelFulfillment)d.Fulfillment, paymentKind: (ChannelPaymentKind)d.Payment.Kind, channelTotal: d.Totals.Total,
             collectOnDelivery: d.Totals.CollectOnDelivery, customerName: d.Customer.Name,
-            customerPhone: d.Fulfillment == FulfillmentType.Delivery ? d.Customer.ContactPhone : null,
+            contactPhone: d.Fulfillment == FulfillmentType.RestaurantCourier ? d.Customer.ContactPhone : null,
             placedAt: d.PlacedAt, receivedAt: _clock.Now, acceptBy: d.AcceptBy,
             estimatedDeliveryAt: d.EstimatedDeliveryAt, isTest: d.IsTest, isScheduled: d.IsScheduled,
             scheduledFor: d.ScheduledFor,
@@ -143,18 +144,19 @@ public sealed partial class DeliveryOrderService
             d.Channel, d.DisplayCode ?? d.ChannelOrderId, order.OrderNo, order.TotalAmount, unmapped.Count);
 
         await WriteAuditAsync(order, "DeliveryIngested", actor);
-        await _hub.DeliveryOrderReceived(ToDto(channelOrder, order, "delivery"));
+        await _events.DeliveryOrderReceived(ToEvent(channelOrder, order, "delivery"));
         var autoAccept = await GetAutoAcceptAsync(ct);
         // The open-order count covers every accepted status that is not yet finished. It runs
         // after the save, so it also includes statuses changed during this call.
         var openCount = await _db.ChannelOrders.AsNoTracking().CountAsync(c =>
             c.Status == ChannelOrderStatus.Accepted || c.Status == ChannelOrderStatus.Preparing ||
-            c.Status == ChannelOrderStatus.Ready || c.Status == ChannelOrderStatus.OutForDelivery, ct);
+            c.Status == ChannelOrderStatus.Ready || c.Status == ChannelOrderStatus.OnTheWay ||
+            c.Status == ChannelOrderStatus.HandedToCourier, ct);
         var decision = ToPolicy(autoAccept).Evaluate(d, new AutoAcceptContext(autoAccept.StoreOpen, openCount,
             TimeOnly.FromDateTime(_clock.Now.DateTime), DateTimeOffset.UtcNow, null));
         if (decision.ShouldAutoAccept)
-            await TransitionAsync(channelOrder, order, ChannelOrderStatus.Accepted, actor, StatusSource.Rule, decision.PreparationMinutes,
-                null, "rule:auto-accept", true, ct);
+            await TransitionAsync(channelOrder, order, ChannelOrderStatus.Accepted, StatusSource.System, actor, null, "rule:auto-accept",
+                decision.PreparationMinutes, true, ct);
         else
             _log.LogInformation("Auto-accept skipped for {OrderRef}: {Reasons}", order.OrderNo,
                 string.Join(" / ", decision.Reasons));

@@ -22,7 +22,7 @@ public sealed partial class DeliveryOrderService
         int take,
         CancellationToken ct)
     {
-        IQueryable<ChannelOrder> q = this.db.ChannelOrders.AsNoTracking();
+        IQueryable<ChannelOrder> q = _db.ChannelOrders.AsNoTracking();
 
         if (status is not null)
         {
@@ -34,9 +34,10 @@ public sealed partial class DeliveryOrderService
         else if (activeOnly)
         {
             q = q.Where(r =>
-                (int)r.Status != (int)ChannelOrderStatus.Finalized &&
+                (int)r.Status != (int)ChannelOrderStatus.Delivered &&
                 (int)r.Status != (int)ChannelOrderStatus.Cancelled &&
-                (int)r.Status != (int)ChannelOrderStatus.Archived);
+                (int)r.Status != (int)ChannelOrderStatus.Rejected &&
+                (int)r.Status != (int)ChannelOrderStatus.UnDelivered);
         }
 
         var rows = await q
@@ -45,7 +46,7 @@ public sealed partial class DeliveryOrderService
             .ToListAsync(ct);
 
         var ids = rows.Select(r => r.OrderId).ToList();
-        var orders = await this.db.Orders
+        var orders = await _db.Orders
             .AsNoTracking()
             .Where(o => ids.Contains(o.Id))
             .ToDictionaryAsync(o => o.Id, ct);
@@ -54,7 +55,7 @@ public sealed partial class DeliveryOrderService
         // than the limit.
         return rows
             .Where(r => orders.ContainsKey(r.OrderId))
-            .Select(r => r.ToDto(orders.GetValueOrDefault(r.OrderId)))
+            .Select(r => ToDto(r, orders[r.OrderId]))
             .ToList();
     }
 
@@ -62,7 +63,7 @@ public sealed partial class DeliveryOrderService
         Galvotec.Pos.Contracts.Delivery.DeliveryChannel? channel,
         CancellationToken ct)
     {
-        var query = this.db.ChannelMenuMappings.AsNoTracking().AsQueryable();
+        var query = _db.ChannelMenuMappings.AsNoTracking().AsQueryable();
         if (channel.HasValue)
         {
             var c = channel.Value;
@@ -82,21 +83,26 @@ public sealed partial class DeliveryOrderService
         productIds = productIds.Distinct().ToList();
         modifierIds = modifierIds.Distinct().ToList();
 
-        var products = await this.db.Products
+        var products = await _db.Products
             .AsNoTracking()
             .Where(p => productIds.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
 
-        var modifiers = await this.db.Modifiers
+        var modifiers = await _db.Modifiers
             .AsNoTracking()
             .Where(m => modifierIds.Contains(m.Id))
             .ToDictionaryAsync(m => m.Id, m => m.Name, ct);
 
         // A mapping whose product or modifier id is null or not found gets a null name instead of
         // failing.
-        return rows.Select(r => r.ToDto(
+        return rows.Select(r => new ChannelMenuMappingDto(
+                r.Id, (Galvotec.Pos.Contracts.Delivery.DeliveryChannel)r.Channel,
+                r.ChannelStoreId == ChannelMenuMapping.AnyStore ? null : r.ChannelStoreId,
+                r.ChannelItemId, r.Kind, r.ProductId,
                 products.GetValueOrDefault(r.ProductId ?? Guid.Empty),
-                modifiers.GetValueOrDefault(r.ModifierId ?? Guid.Empty)))
+                r.PortionId, r.ModifierId,
+                modifiers.GetValueOrDefault(r.ModifierId ?? Guid.Empty),
+                r.Note))
             .ToList();
     }
 }

@@ -1,10 +1,7 @@
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Delivery;
-using Galvotec.Pos.Core.Delivery.Commands;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
-using Galvotec.Pos.Core.Validation;
-using Galvotec.Pos.Core.Validation.Rules;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Delivery.Model;
@@ -52,7 +49,7 @@ public sealed partial class DeliveryOrderService
         var order = await GetFullOrderAsync(co.OrderId, ct);
         // Stamps the delivery integration identity so the audit entry and saved changes are
         // attributed to it rather than to a user.
-        IntegrationContext.Stamp(_ctxAccessor, IntegrationContext.DeliveryUserId, IntegrationContext.DeliveryUserName, IntegrationContext.DeliverySource);
+        IntegrationContext.Stamp(_audit, IntegrationContext.DeliveryUserId, IntegrationContext.DeliveryUserName, IntegrationContext.DeliverySource);
         var reason = string.IsNullOrWhiteSpace(error) ? Messages.DeliveryRejected : error.Trim();
         // Relies on the relay and channel status enums sharing numeric values.
         var status = (ChannelOrderStatus)rejected;
@@ -65,8 +62,8 @@ public sealed partial class DeliveryOrderService
         await _db.SaveChangesAsync(ct);
         _log.LogWarning(Messages.DeliveryOrderRejected, order.OrderNo, rejected, reason);
         ContractDeliveryOrderStatus? currentStatus = current.HasValue ? (ContractDeliveryOrderStatus)current.Value : null;
-        await _events.DeliveryStatusRejected(new DeliveryStatusRejectedEvent(co.Id, order.Id, order.OrderNo, co.Channel, co.DisplayCode, rejected, currentStatus, reason, DateTimeOffset.UtcNow));
-        await _events.DeliveryOrderChanged(Snapshot(co, order, Messages.DeliveryOrderChangedRejected));
+        await _events.DeliveryStatusRejected(new DeliveryStatusRejectedEvent(co.Id, order.Id, order.OrderNo, (Galvotec.Pos.Contracts.Delivery.DeliveryChannel)co.Channel, co.DisplayCode ?? co.ChannelOrderId, (ContractDeliveryOrderStatus)rejected, currentStatus, reason, DateTimeOffset.UtcNow));
+        await _events.DeliveryOrderChanged(ToEvent(co, order, Messages.DeliveryOrderChangedRejected));
     }
 
     private async Task PublishOrderChangedAsync(Order order, string kind, OpContext ctx)

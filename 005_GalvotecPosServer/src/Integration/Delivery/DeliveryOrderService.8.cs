@@ -8,6 +8,9 @@ using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Delivery.Model;
+using ChannelMappingKind = Galvotec.Pos.Contracts.Delivery.ChannelMappingKind;
+using DeliveryChannel = Galvotec.Pos.Core.Delivery.DeliveryChannel;
+using MoneyMath = Galvotec.Pos.Core.Common.MoneyMath;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Integration.Delivery;
@@ -16,12 +19,13 @@ public sealed partial class DeliveryOrderService
 {
     private async Task<List<DeliveryLineDraft>> BuildDeliveryLinesAsync(DeliveryOrder order, CancellationToken ct)
     {
-        var channel = order.Channel;
+        // The channel kinds carry the same numbers as the stored channel.
+        var channel = (DeliveryChannel)order.Channel;
         // Mappings with an empty store id apply to every store of the channel; store-specific rows
         // are loaded alongside them.
         var mappings = await _db.ChannelMenuMappings.AsNoTracking()
             .Where(m => m.Channel == channel
-                        && (m.ChannelStoreId == "" || m.ChannelStoreId == order.ChannelStoreId))
+                        && (m.ChannelStoreId == "" || m.ChannelStoreId == ChannelMenuMapping.AnyStore || m.ChannelStoreId == order.ChannelStoreId))
             .ToListAsync(ct);
 
         var codes = order.Lines.Select(l => l.PosProductCode)
@@ -48,7 +52,7 @@ public sealed partial class DeliveryOrderService
         var drafts = new List<DeliveryLineDraft>();
         foreach (var line in order.Lines)
         {
-            var mapping = OrderEventProcessor.Find(mappings, line.ChannelProductId, ChannelMappingKind.Item);
+            var mapping = FindMapping(mappings, line.ChannelProductId, ChannelMappingKind.Product);
             Product? product = null;
             Guid? portionId = null;
             if (mapping is { ProductId: { } pid })
@@ -74,11 +78,11 @@ public sealed partial class DeliveryOrderService
                 {
                     // Removal options carry no price and skip mapping, so they never appear in the
                     // unmapped-option note.
-                    modifierDrafts.Add(new OrderLineModifierDraft(Guid.Empty, opt.Name, ModifierKind.RemovalMarker, 0m));
+                    modifierDrafts.Add(new OrderLineModifierDraft(Guid.Empty, opt.Name, ModifierKind.Remove, 0m));
                     continue;
                 }
 
-                var optMapping = OrderEventProcessor.Find(mappings, opt.ChannelOptionId, ChannelMappingKind.Option);
+                var optMapping = FindMapping(mappings, opt.ChannelOptionId, ChannelMappingKind.Option);
                 Modifier? modifier = optMapping?.ModifierId is { } mid ? modifiers.GetValueOrDefault(mid) : null;
                 if (modifier != null)
                 {
@@ -97,7 +101,7 @@ public sealed partial class DeliveryOrderService
                 modifierDrafts.Add(new OrderLineModifierDraft(
                     modifier?.Id ?? Guid.Empty,
                     modifier?.Name ?? opt.Name,
-                    lineTotal > 0 ? ModifierKind.Extra : ModifierKind.Free,
+                    lineTotal > 0 ? ModifierKind.Extra : ModifierKind.Option,
                     lineTotal));
             }
 
@@ -135,11 +139,12 @@ public sealed partial class DeliveryOrderService
                     portion?.Id,
                     portion?.Name,
                     unitPrice,
-                    taxRates.GetValueOrDefault(product.TaxRateId, options.UnmappedItemVatRate),
+                    taxRates.GetValueOrDefault(product.TaxRateId, _options.CurrentValue.UnmappedItemVatRate),
                     quantity,
                     modifierDrafts,
                     line.Note,
-                    KitchenStation: product.KitchenStation ?? category?.KitchenStation,
+                    GuestNo: null,
+                    KitchenStation: product.KitchenStation ?? category?.KitchenStation ?? string.Empty,
                     ExtraStations: product.KitchenStation == null ? category?.ExtraStations : product.ExtraStations);
 
                 if (unmappedOptions.Count > 0)
@@ -153,8 +158,8 @@ public sealed partial class DeliveryOrderService
                 orderDraft = new OrderLineDraft(
                     UnmappedProductId,
                     Truncate("Unmapped: " + line.Name, 100),
-                    null, null, unitPrice, options.UnmappedItemVatRate, quantity,
-                    modifierDrafts, line.Note);
+                    null, null, unitPrice, _options.CurrentValue.UnmappedItemVatRate, quantity,
+                    modifierDrafts, line.Note, null, string.Empty);
             }
 
             drafts.Add(new DeliveryLineDraft(orderDraft, MoneyMath.Round(line.Discount), note));

@@ -22,7 +22,7 @@ public sealed partial class DeliveryOrderService
     private const string Area = "delivery";
 
     /// <summary>Oto-onay ayarının veritabanındaki kaydı.</summary>
-    private const string AutoAcceptSettingKey = "DeliveryAutoAcceptNewOrders";
+    private const string AutoAcceptSettingKey = IntegrationSetting.DeliveryAutoAccept;
 
     /// <summary>Arka plan işi: log yaz, yut.</summary>
     private async Task RunSafelyAsync(Func<Task> action)
@@ -35,16 +35,16 @@ public sealed partial class DeliveryOrderService
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, $"null null.");
+            _log.LogWarning(ex, "Paket servis arka plan işi başarısız.");
         }
     }
 
     /// <summary>Yeni siparişlerin otomatik onay ayarını kaydeder.</summary>
     public async Task<DeliveryAutoAcceptDto> SetAutoAcceptAsync(DeliveryAutoAcceptDto dto, CancellationToken ct)
     {
-        var ctx = await _opContextFactory.CreateAsync(Area, false, ct);
+        var ctx = await _opContexts.CreateAsync(Area, false, ct);
         // The permission check runs before anything is read or written.
-        ctx.Require(Permission.DeliverySettings);
+        ctx.Require(Permission.ManageMenu);
         var json = JsonSerializer.Serialize(dto, JsonOptions);
 
         // Upsert on a single key: the first save inserts the row and later saves overwrite its
@@ -69,11 +69,11 @@ public sealed partial class DeliveryOrderService
         RelayStatusResult result;
         try
         {
-            result = await _relayClient.SendStatusAsync(new RelayStatusUpdate
+            result = await _relay.SendStatusAsync(new RelayStatusUpdate
             {
                 UpdateId = BuildUpdateId(co.RelayOrderId, to),
                 OrderId = co.RelayOrderId,
-                Status = to,
+                Status = (Galvotec.Pos.Delivery.Model.DeliveryOrderStatus)to,
                 PreparationMinutes = preparationMinutes,
                 Reason = reason,
                 Note = note
@@ -94,14 +94,14 @@ public sealed partial class DeliveryOrderService
             : null;
         if (error is not null)
         {
-            _logger.LogWarning("Kurye durum iletimi başarısız: {RelayOrderId} {Status} {Error}", co.RelayOrderId, to, error);
+            _log.LogWarning("Kurye durum iletimi başarısız: {RelayOrderId} {Status} {Error}", co.RelayOrderId, to, error);
         }
 
         // A permanent rejection is handed off and returns early, so it never reaches the stored
         // relay error below.
         if (result.IsPermanentRejection())
         {
-            await RelayRejectedAsync(co.RelayOrderId, to, result.CurrentStatus, error, DateTimeOffset.UtcNow, ct);
+            await ApplyOrderRejectAsync(co.RelayOrderId, (Galvotec.Pos.Delivery.Model.DeliveryOrderStatus)to, error, result.CurrentStatus, DateTimeOffset.UtcNow, ct);
             return;
         }
 

@@ -1,17 +1,12 @@
 using System.Net.Http.Headers;
 using System.Threading;
-using Galvotec.Pos.Contracts.Auditing;
 using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Auditing;
-using Galvotec.Pos.Data.Entities;
 using Galvotec.Pos.Delivery.Menu;
 using Galvotec.Pos.Delivery.Model;
 using Galvotec.Pos.Delivery.Relay;
 using Galvotec.Pos.Licensing;
-using Galvotec.Pos.Process;
-using Galvotec.Pos.Server.Api;
-using Galvotec.Pos.Server.Api.ApiExceptions;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Server.Security;
@@ -440,14 +435,14 @@ public sealed class DeliveryRelayHost : BackgroundService, IDeliveryRelay
     }
 
     private Task OnOrderReceivedAsync(RelayOrderEnvelope env) =>
-        HandleAsync(s => s.IngestAsync(env.OrderId, env.Order, CancellationToken.None));
+        HandleAsync(s => s.ImportAsync(env.Order, env.OrderId, CancellationToken.None));
 
     private Task OnOrderCancelledAsync(RelayCancelEnvelope env) =>
-        HandleAsync(s => s.ChannelCancelledAsync(
-            env.OrderId, env.Reason, CancellationToken.None));
+        HandleAsync(s => s.ApplyCarrierStatusAsync(
+            env.OrderId, DeliveryOrderStatus.Cancelled, env.Reason, CancellationToken.None));
 
     private Task OnChannelStatusChangedAsync(RelayChannelStatusEnvelope env) =>
-        HandleAsync(s => s.ChannelStatusAsync(
+        HandleAsync(s => s.ApplyCarrierStatusAsync(
             env.OrderId, env.Status, env.Message, CancellationToken.None));
 
     private async Task OnStatusRejectedAsync(RelayStatusRejection r)
@@ -456,8 +451,8 @@ public sealed class DeliveryRelayHost : BackgroundService, IDeliveryRelay
         // exceptions reach the client.
         try
         {
-            await HandleAsync(s => s.RelayRejectedAsync(
-                r.Update.OrderId, r.Update.Status, r.CurrentStatus, r.Error,
+            await HandleAsync(s => s.ApplyOrderRejectAsync(
+                r.Update.OrderId, r.Update.Status, r.Error, r.CurrentStatus,
                 r.RejectedAt, CancellationToken.None));
         }
         catch (Exception ex)

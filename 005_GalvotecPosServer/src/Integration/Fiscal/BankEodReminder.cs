@@ -69,9 +69,9 @@ public static class BankEodReminder
         var op = await contexts.CreateAsync("BankEodRetry", ct: ct);
         // Either permission is enough; the exception names only FiscalRecovery even when the user
         // has neither.
-        if (!op.Has(Permission.ApproveAdjustment) && !op.Has(Permission.FiscalRecovery))
+        if (!op.Has(Permission.ManageSettings) && !op.Has(Permission.TakePayment))
         {
-            throw new PermissionDeniedException(Permission.FiscalRecovery);
+            throw new PermissionDeniedException(Permission.TakePayment);
         }
 
         if (!fiscal.SupportsBankEndOfDay)
@@ -85,7 +85,7 @@ public static class BankEodReminder
         if (!eod.Success)
         {
             // When the gateway gives no error code, "gateway-unavailable" is reported instead.
-            throw new DomainException("Banka gün sonu tekrar denenemedi.", [eod.Error ?? "gateway-unavailable"]);
+            throw new DomainException("Banka gün sonu tekrar denenemedi.", [eod.Message ?? "gateway-unavailable"]);
         }
 
         // Hatırlatıcı kapanır — banka gün sonu artık yapıldı.

@@ -28,8 +28,8 @@ public static class FiscalCancelUpgrade
             foreach (var r in systemRoles)
             {
                 // Roles that already hold the right are skipped so it is never added twice.
-                if (r.Permissions.Contains(Permission.FiscalCancel)) continue;
-                r.SetPermissions(r.Permissions.Append(Permission.FiscalCancel).ToList());
+                if (r.Permissions.Contains(Permission.RefundPayment)) continue;
+                r.SetPermissions(r.Permissions.Append(Permission.RefundPayment).ToList());
                 touched.Add(r.Name);
             }
             // The marker and the role changes go out in one SaveChangesAsync, so a failed save

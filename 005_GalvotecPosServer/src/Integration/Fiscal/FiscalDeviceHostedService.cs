@@ -1,4 +1,5 @@
 using Galvotec.Pos.Fiscal;
+using Galvotec.Pos.Fiscal.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -48,28 +49,42 @@ public sealed class FiscalDeviceHostedService(IFiscalDevice device,
         bool settled = false;
         try
         {
-            // At most five waits of PollInterval each, ending early once the device leaves
-            // Unopened/Opening or already has a current device.
-            for (var attempt = 0; attempt < 5 && !settled && device.Current is null; attempt++)
+            // The saved settings are put into force before the device is probed.
+            // A database not ready yet leaves the configured settings in force.
+            if (scopes is not null)
             {
-                devices.Changed();
-                settled = await devices.Ops.WaitForAsync(opts.PollInterval,
-                    () => device.Health() is not FiscalDeviceHealth.Unopened and not FiscalDeviceHealth.Opening,
+                try
+                {
+                    using var settingsScope = scopes.CreateScope();
+                    await devices.RefreshAsync(settingsScope.ServiceProvider.GetRequiredService<Galvotec.Pos.Data.PosDbContext>(), shutdown.Token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    logger.LogWarning("Saved fiscal settings could not be read: {Message}", ex.Message);
+                }
+            }
+            // At most five waits of PollInterval each, ending early once the device leaves
+            // Disconnected/Connecting or is already connected.
+            for (var attempt = 0; attempt < 5 && !settled && device.ConnectionState != FiscalConnectionState.Connected; attempt++)
+            {
+                // A failed connect leaves the device disconnected; the next attempt tries again.
+                try { await device.ConnectAsync(shutdown.Token); }
+                catch (FiscalException ex) { logger.LogDebug("Fiscal device connect attempt failed: {Message}", ex.Message); }
+                settled = await devices.WaitForAsync(opts.PollInterval,
+                    () => device.ConnectionState is not FiscalConnectionState.Disconnected and not FiscalConnectionState.Connecting,
                     shutdown.Token);
             }
-            devices.Changed();
             // If the device never settled, no status is read and nothing more is logged.
             if (!settled) return;
 
-            var health = device.Health();
-            if (health == FiscalDeviceHealth.Ready)
+            var health = device.ConnectionState;
+            if (health == FiscalConnectionState.Connected)
             {
                 var status = await device.GetStatusAsync(shutdown.Token);
-                devices.Changed();
                 logger.LogInformation("Fiscal device {Port}@{Baud}: {Health} ({Device})",
-                    status.PortOpen ? "açık" : "kapalı", opts.Baud,
-                    status.LinkError ?? status.ProtocolError ?? "bağlı",
-                    status.CurrentDevice.Summary());
+                    status.IsConnected ? "açık" : "kapalı", opts.Baud,
+                    status.LastErrorMessage ?? "bağlı",
+                    $"{device.Info.Vendor} {device.Info.Model} {device.Info.SerialNo}");
             }
             else
                 logger.LogInformation("Fiscal device {Port}@{Baud}: {Health}",

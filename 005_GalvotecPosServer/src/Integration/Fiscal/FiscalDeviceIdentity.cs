@@ -1,7 +1,6 @@
 using Galvotec.Pos.Contracts.Connections;
 using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Fiscal.Models;
-using Galvotec.Pos.Fiscal.Vendors.Hugin;
 using Galvotec.Pos.Licensing;
 
 namespace Galvotec.Pos.Server.Integration.Fiscal;
@@ -18,9 +17,9 @@ public static class FiscalDeviceIdentity
     /// или вендор не выбран.</summary>
     public static (string Vendor, string SerialNo)? Resolve(FiscalRuntime runtime, IFiscalDevice device)
     {
-        if (runtime.EffectiveMode != FiscalMode.Online) return null;
+        if (runtime.EffectiveMode != FiscalMode.Device) return null;
         var rec = runtime.CurrentRecord();
-        if (rec.Vendor == FiscalVendor.None) return null;
+        if (rec.Vendor == FiscalVendor.Simulator) return null;
         return (rec.Vendor.ToString(), Serial(rec, device));
     }
 
@@ -31,18 +30,15 @@ public static class FiscalDeviceIdentity
         // A vendor-specific key wins over the generic Fiscal.SerialNo; blank or whitespace-only
         // values count as absent once normalized.
         var configured =
-            (rec.Vendor == FiscalVendor.VikiPrint
-                ? Configured("Fiscal.Viki.SerialNo", rec)
-                : rec.Vendor == FiscalVendor.ThermalSoftKlass
-                    ? Configured("Fiscal.Softkassa.SerialNo", rec)
-                    : null)
+            (rec.Vendor == FiscalVendor.Pavo
+                ? Configured("Pavo.SerialNo", rec)
+                : null)
             ?? Configured(SerialNoKey, rec);
         if (configured != null) return Store(configured);
         // A switchable wrapper is unwrapped so the check below sees the real adapter.
         var inner = device is SwitchableFiscalDevice switchable ? switchable.Inner : device;
         var serial =
-            inner is HuginPcLinkFiscalAdapter hugin ? hugin.SerialNo
-            : inner is not null && inner.Info.Vendor == rec.Vendor ? inner.Info.SerialNo
+            inner is not null && inner.Info.Vendor == rec.Vendor ? inner.Info.SerialNo
             : null;
         var normalized = FiscalDeviceSerials.Normalize(serial);
         // An empty result gives null rather than an empty serial.

@@ -100,7 +100,7 @@ public sealed class FiscalDocumentNoRefresher(
                 .Include(o => o.Payments)
                 .FirstOrDefaultAsync(o => o.Id == orderId);
             if (current is null) return (false, false);
-            awaiting = current.FiscalDocumentsAwaitingNumber();
+            awaiting = current.FiscalDocumentsAwaitingNumber().Select(d => d.Key).ToList();
             if (awaiting.Count == 0) return (false, false);
             var finalizado = await probeDb.BusinessDays.AsNoTracking()
                 .AnyAsync(d => d.Date == current.BusinessDate);
@@ -115,7 +115,7 @@ public sealed class FiscalDocumentNoRefresher(
             FiscalSaleInfo info;
             try { info = await fiscal.GetSaleAsync(receipt, budgetScope.Token); }
             catch (Exception ex) when (ex is not OutOfMemoryException) { done = true; break; }
-            if (info.State == FiscalSaleState.Recorded && info.DocumentNo is { Length: > 0 })
+            if (info.State == FiscalSaleState.Completed && info.DocumentNo is { Length: > 0 })
                 resolved[receipt] = info.DocumentNo;
             else
                 done = true;
@@ -138,11 +138,11 @@ public sealed class FiscalDocumentNoRefresher(
 
         var audit = OpContext.System(time.GetLocalNow());
         sp.GetRequiredService<AuditContext>().UserName = audit.UserName;
-        sp.GetRequiredService<AuditContext>().Operation = AuditOperation.FiscalNumberRefresh;
+        sp.GetRequiredService<AuditContext>().Operation = "FiscalNumberRefresh";
 
         var changed = false;
         foreach (var (receipt, number) in resolved)
-            changed |= order.ApplyFiscalDocumentNo(receipt, number, audit);
+            changed |= order.ApplyFiscalDocumentNo(receipt, number);
         // Nothing new applied leaves the database untouched, so no audit entry is written.
         if (!changed) return (false, done);
         try { await db.SaveChangesAsync(); }

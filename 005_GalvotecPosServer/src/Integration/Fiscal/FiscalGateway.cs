@@ -55,7 +55,7 @@ public sealed class FiscalGateway : IFiscalGateway
         // The simulator is allowed in development, in the test environment, or when server options
         // allow it in production; the runtime may also allow it by choice.
         _allowSimulator = environment.IsDevelopment() ||
-                          environment.IsEnvironment(global::Galvotec.Pos.Fiscal.AppEnv.Test) ||
+                          environment.IsEnvironment("Test") ||
                           serverOptions.Value.AllowSimulatorInProduction;
     }
 
@@ -196,11 +196,11 @@ public sealed class FiscalGateway : IFiscalGateway
             return status.Message;
         // Manager approvals count either as a held module or, when the license only allows
         // manager-PIN close-out, as a module listed in the license itself.
-        var managerCloseAuthorized = _license.Has(LicenseModule.ManagerApprovals) ||
-            (status.Capabilities.CanCloseOutWithManagerPin && status.License?.Modules.Contains(LicenseModule.ManagerApprovals) == true);
+        var managerCloseAuthorized = _license.Has(LicenseModule.FiscalDevice) ||
+            (status.Capabilities.CanCloseOutWithManagerPin && status.License?.Modules.Contains(LicenseModule.FiscalDevice) == true);
         // A simulator needs no manager approval module; real devices do.
         if (!IsSimulator && !managerCloseAuthorized)
-            return $"{ModuleCatalog.DisplayName(LicenseModule.ManagerApprovals)}{FiscalServiceStrings.NotInLicense}";
+            return $"{ModuleCatalog.DisplayName(LicenseModule.FiscalDevice)}{FiscalServiceStrings.NotInLicense}";
         return null;
     }
 
@@ -245,20 +245,20 @@ public sealed class FiscalGateway : IFiscalGateway
         var issuesEDocuments = SwitchableFiscalDevice.IssuesEDocuments(_device);
         // A pending part payment is routed by its own amount, not by the order total.
         var decision = await _router.DecideAsync(customer, order.PendingPartPayment?.Amount ?? order.TotalAmount, ct,
-            issuesEDocumentsItself: issuesEDocuments);
+            deviceIssuesDocument: issuesEDocuments);
         if (decision.IsError)
-            return new FiscalReceiptOutcome(FiscalOutcomeKind.Failed, null, null, decision.Error!, FiscalErrorCode.InvalidRequest);
+            return new FiscalReceiptOutcome(FiscalOutcomeKind.Failed, null, null, decision.Error!, FiscalErrorCode.ValidationError);
 
         var warnings = decision.Warnings.ToList();
         // Buyer details are dropped from a plain receipt when the device does not issue
         // e-documents itself; the warning is added only when routing gave no warning of its own.
         if (!issuesEDocuments && order.DocumentType != FiscalDocumentType.EReceipt &&
-            decision.Kind == FiscalDocumentKind.Receipt && warnings.Count == 0)
+            decision.Kind == FiscalDocumentKind.OkcReceipt && warnings.Count == 0)
             warnings.Add(FiscalServiceStrings.BuyerInfoLost);
 
         // E-documents are issued only when a customer exists; without one the plain receipt path
         // runs even for a non-receipt decision.
-        if (decision.Kind != FiscalDocumentKind.Receipt && customer != null)
+        if (decision.Kind != FiscalDocumentKind.OkcReceipt && customer != null)
             return await IssueAndRegisterAsync(order, receipt, customer, decision, warnings, ct);
 
         FiscalResult result;
@@ -301,12 +301,12 @@ public sealed class FiscalGateway : IFiscalGateway
         var kind = r.ErrorCode switch
         {
             FiscalErrorCode.RecoveryRequired => FiscalOutcomeKind.RecoveryRequired,
-            FiscalErrorCode.OpenReceipt when card == null => FiscalOutcomeKind.OpenReceiptOnDevice,
+            FiscalErrorCode.ReceiptAlreadyOpen when card == null => FiscalOutcomeKind.OpenReceiptOnDevice,
             _ when card != null => FiscalOutcomeKind.RecoveryRequired,
-            FiscalErrorCode.Timeout when order.ReceiptPayments().Any(p => p.Type == PaymentType.Card && !p.IsCardAuthorized) => FiscalOutcomeKind.RecoveryRequired,
+            FiscalErrorCode.Timeout when order.ReceiptPayments().Any(p => p.Type == PaymentType.CreditCard && !p.IsCardAuthorized) => FiscalOutcomeKind.RecoveryRequired,
             FiscalErrorCode.PaymentFailed => FiscalOutcomeKind.CardDeclined,
             FiscalErrorCode.CardDeclined => FiscalOutcomeKind.CardDeclined,
-            FiscalErrorCode.Busy => FiscalOutcomeKind.Busy,
+            FiscalErrorCode.DeviceBusy => FiscalOutcomeKind.Busy,
             FiscalErrorCode.NotConfigured => FiscalOutcomeKind.NotConfigured,
             _ => FiscalOutcomeKind.Failed
         };
@@ -334,7 +334,7 @@ public sealed class FiscalGateway : IFiscalGateway
             {
                 // A card payment is matched only when its index is in range and points at a card
                 // payment; otherwise the stamp is kept with no payment id rather than dropped.
-                var payment = cp.PaymentIndex >= 0 && cp.PaymentIndex < ordered.Count && ordered[cp.PaymentIndex].Type == PaymentType.Card
+                var payment = cp.PaymentIndex >= 0 && cp.PaymentIndex < ordered.Count && ordered[cp.PaymentIndex].Type == PaymentType.CreditCard
                     ? ordered[cp.PaymentIndex]
                     : null;
                 return new CardStamp(cp.Authorization.AuthCode, cp.Authorization.MaskedPan, cp.Authorization.BankName, payment?.Id);
@@ -371,7 +371,7 @@ public sealed class FiscalGateway : IFiscalGateway
         // e-document already exists, so the message names its number.
         var r = await _device.PrintInfoReceiptAsync(new InfoReceipt
         {
-            Kind = decision.InfoReceiptKind ?? InfoReceiptKind.NonFiscal,
+            Kind = decision.InfoReceiptKind ?? InfoReceiptKind.Other,
             DocumentNo = issued.DocumentNo ?? issued.DocumentId,
             DocumentDate = DateTimeOffset.Now,
             Customer = customer,
@@ -410,7 +410,7 @@ public sealed class FiscalGateway : IFiscalGateway
         catch (FiscalException ex)
         {
             return new FiscalReceiptOutcome(
-                ex.Code == FiscalErrorCode.Busy ? FiscalOutcomeKind.Busy : FiscalOutcomeKind.Failed,
+                ex.Code == FiscalErrorCode.DeviceBusy ? FiscalOutcomeKind.Busy : FiscalOutcomeKind.Failed,
                 null, null, ex.Message, ex.Code);
         }
         catch (NotSupportedException ex)
@@ -458,7 +458,7 @@ public sealed class FiscalGateway : IFiscalGateway
                 : await session.VoidReceiptAsync("Önceki fiş iptal edildi: " + note, ct);
             // No open document is reported as nothing to resolve (first flag false), not as a
             // failure.
-            if (result.ErrorCode == FiscalErrorCode.NoOpenDocument)
+            if (result.ErrorCode == FiscalErrorCode.NoOpenReceipt)
                 return new OpenReceiptResult(false, true, null, null);
             if (!result.Success)
                 return new OpenReceiptResult(true, false, null, result.ErrorMessage ?? result.ErrorCode.ToString());
@@ -551,7 +551,7 @@ public sealed class FiscalGateway : IFiscalGateway
 
         if (!r.Success)
         {
-            var kind = r.ErrorCode == FiscalErrorCode.Busy ? FiscalOutcomeKind.Busy : FiscalOutcomeKind.Failed;
+            var kind = r.ErrorCode == FiscalErrorCode.DeviceBusy ? FiscalOutcomeKind.Busy : FiscalOutcomeKind.Failed;
             return new FiscalReportOutcome(false, null, null, null, null, r.ErrorMessage ?? r.ErrorCode.ToString(), kind);
         }
 
@@ -623,7 +623,7 @@ public sealed class FiscalGateway : IFiscalGateway
         catch (Exception ex) when (ex is OperationCanceledException or NotSupportedException or FiscalException)
         {
             var desc = ex is OperationCanceledException ? FiscalMessages.Get(MessageKey.DeviceDidNotRespond) : ex.Message;
-            health = new FiscalHealthReport(FiscalHealth.Error, desc, new Dictionary<string, object>());
+            health = new FiscalHealthReport(FiscalHealth.Unhealthy, desc, new Dictionary<string, object>());
             // On failure the last known connection state is still reported.
             status = new FiscalStatus { ConnectionState = _device.ConnectionState, Timestamp = DateTimeOffset.Now };
         }
@@ -723,7 +723,7 @@ public sealed class FiscalGateway : IFiscalGateway
             return new HashSet<Guid>();
         using var scope = _scopes.CreateScope();
         var found = await scope.ServiceProvider.GetRequiredService<PosDbContext>().Products
-            .Where(p => ids.Contains(p.Id) && p.SaleUnit == SaleUnit.Piece)
+            .Where(p => ids.Contains(p.Id) && p.SaleUnit == ProductSaleUnit.Piece)
             .Select(p => p.Id)
             .ToListAsync(ct);
         return found.ToHashSet();

@@ -60,7 +60,7 @@ public sealed class FiscalJobHandle
     public DateTimeOffset StartedAt { get; }
     public Guid? RequestedByDeviceId { get; }
 
-    public string Phase { get; internal set; } = FiscalJobPhase.Queued;
+    public string Phase { get; internal set; } = FiscalJob.PhasePreparing;
 
     public bool DeviceStarted { get; internal set; }
 
@@ -78,7 +78,7 @@ public sealed class FiscalJobHandle
     /// </summary>
     public FiscalJobDto ToDto(DateTimeOffset now, FiscalJobResult? result = null)
         => new(Id, OrderId, OrderNo, Kind, result?.Status ?? FiscalJobStatus.Queued,
-            result is null ? Phase : FiscalJobPhase.Finished, CardPaymentCount, ExpectedMaxSeconds,
+            result is null ? Phase : FiscalJob.PhaseCompleted, CardPaymentCount, ExpectedMaxSeconds,
             (int)Math.Max(0, (now - StartedAt).TotalSeconds), StartedAt,
             result is null ? null : now, result?.ErrorCode, result?.ErrorMessage, result?.ReceiptNo, PaymentId);
 
@@ -88,5 +88,5 @@ public sealed class FiscalJobHandle
     /// </summary>
     internal static FiscalJobHandle For(FiscalJob row, string tableName) => new(row.Id, row.OrderId, row.OrderNo, tableName,
         (FiscalJobKind)row.Kind, row.PaymentId, row.CardPaymentCount, row.ExpectedMaxSeconds, row.StartedAt, row.RequestedByDeviceId)
-    { Phase = row.Phase, DeviceStarted = row.Phase != FiscalJobPhase.Queued };
+    { Phase = row.Phase, DeviceStarted = row.Phase != FiscalJob.PhasePreparing };
 }

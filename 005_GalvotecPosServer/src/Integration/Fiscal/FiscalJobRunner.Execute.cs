@@ -8,7 +8,6 @@ using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Auditing;
 using Galvotec.Pos.Data.Fiscal;
 using Galvotec.Pos.Server.Infrastructure;
-using Galvotec.Pos.Server.Services.PartPayment;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -133,7 +132,7 @@ public sealed partial class FiscalJobRunner
         if (!order.IsEditable || order.PendingPartPayment == null) return null;
 
         await services.GetRequiredService<OrderFiscalizer>()
-            .VoidPendingPartPaymentAsync(order, "Fiş işi tamamlanamadı: " + reason, ctx);
+            .ReleasePendingPartForRollback(order, "Fiş işi tamamlanamadı: " + reason, ctx);
         await db.SaveChangesAsync(CancellationToken.None);
         return order;
     }
@@ -193,5 +192,83 @@ public sealed partial class FiscalJobRunner
         audit.DeviceId = ctx.DeviceId;
         audit.ApprovedByUserId = ctx.Approver?.UserId;
         audit.Operation = operation;
+    }
+}
+
+// Slip işinin kendisi + heartbeat (bkz. FiscalJobRunner.cs).
+public sealed partial class FiscalJobRunner
+{
+    /// <summary>
+    /// Siparişi kendi kapsamında yükler ve sipariş kapanışını (fiş dahil) koşturur. Cihaza
+    /// gitmeden hemen önce faz "printing" olarak kaydedilir; cihaz sonucu işe yazılır.
+    /// </summary>
+    private async Task<FiscalJobResult> ExecuteAsync(FiscalJobHandle job, FiscalJobRequest request, CancellationToken ct)
+    {
+        using var scope = scopes.CreateScope();
+        var services = scope.ServiceProvider;
+        var ctx = Refresh(request.Context);
+        SetAudit(services.GetRequiredService<AuditContext>(), ctx, "FiscalJob." + job.Kind);
+        var db = services.GetRequiredService<PosDbContext>();
+        var order = await LoadOrderAsync(db, job.OrderId, tracking: true);
+
+        // The fiscalizer is scoped, so the order service below closes through this same instance.
+        var fiscalizer = services.GetRequiredService<OrderFiscalizer>();
+        fiscalizer.BeforeDevice = async () =>
+        {
+            job.Phase = FiscalJob.PhasePrinting;
+            job.DeviceStarted = true;
+            await BeatAsync(job);
+            await PublishProgressAsync(job, result: null);
+        };
+        fiscalizer.AfterDevice = outcome => job.DeviceOutcome = outcome;
+
+        DomainException? error = null;
+        try
+        {
+            await services.GetRequiredService<Galvotec.Pos.Server.Services.OrderService>().CloseAsync(order, ctx, ct);
+            // A closed order frees its table; the close and the table are saved together.
+            var table = order.TableId is Guid tableId
+                ? await db.Tables.FirstOrDefaultAsync(t => t.Id == tableId, CancellationToken.None)
+                : null;
+            TableOperations.ReleaseIfFinished(order, table);
+            await db.SaveChangesAsync(CancellationToken.None);
+        }
+        catch (DomainException ex)
+        {
+            error = ex;
+        }
+
+        await events.OrderChanged(new OrderChangedEvent(
+            order.Id, order.OrderNo, order.TableId, order.Type, order.Status, order.TotalAmount,
+            order.PaidAmount, error is null ? "FiscalJob" : "FiscalJobFailed", Now, ctx.DeviceId));
+        return ToResult(job, order, error);
+    }
+
+    /// <summary>İş koşarken kaydın heartbeat'ini (ve fazını) belli aralıklarla yeniler.</summary>
+    private async Task HeartbeatAsync(FiscalJobHandle job, CancellationToken ct)
+    {
+        var interval = TimeSpan.FromSeconds(Math.Max(1, Options.HeartbeatSeconds));
+        while (true)
+        {
+            await Task.Delay(interval, time, ct);
+            try { await BeatAsync(job); }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                logger.LogWarning(ex, "Slip işi #{JobId} heartbeat yazılamadı", job.Id);
+            }
+        }
+    }
+
+    /// <summary>Koşan kaydın heartbeat zamanını ve fazını yazar.</summary>
+    private async Task BeatAsync(FiscalJobHandle job)
+    {
+        using var scope = scopes.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+        var now = Now;
+        var phase = job.Phase;
+        await db.FiscalJobs
+            .Where(j => j.Id == job.Id && j.Status == (int)FiscalJobStatus.Running)
+            .ExecuteUpdateAsync(s => s.SetProperty(j => j.HeartbeatAt, now).SetProperty(j => j.Phase, phase),
+                CancellationToken.None);
     }
 }

@@ -11,7 +11,6 @@ using Galvotec.Pos.Data.Auditing;
 using Galvotec.Pos.Data.Fiscal;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Pos.Server.Services.PartPayment;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -82,7 +81,7 @@ public sealed partial class FiscalJobRunner
         // Elapsed seconds are clamped at 0 against clock skew.
         return events.FiscalProgress(new FiscalProgressEvent(
             job.Id, job.OrderId, job.OrderNo, job.TableName, job.Kind,
-            result?.Status ?? FiscalJobStatus.Running, result == null ? job.Phase : PosPhaseCodes.Done, job.CardPaymentCount,
+            result?.Status ?? FiscalJobStatus.Running, result == null ? job.Phase : FiscalJob.PhaseCompleted, job.CardPaymentCount,
             (int)Math.Max(0d, (Now - job.StartedAt).TotalSeconds), job.ExpectedMaxSeconds,
             result?.ErrorCode, result?.ErrorMessage, result?.ReceiptNo,
             job.RequestedByDeviceId, Now));
@@ -91,7 +90,7 @@ public sealed partial class FiscalJobRunner
     /// <summary>İş kaydını sonuçla kapatır, sonucu günlüğe yazar ve yayınlar.</summary>
     private async Task FinishAsync(FiscalJobHandle job, FiscalJobResult result)
     {
-        job.Phase = PosPhaseCodes.Done;
+        job.Phase = FiscalJob.PhaseCompleted;
         // A failed save is only logged and the event is still published. The row then stays
         // Running and is left to the orphan sweep.
         try
@@ -137,7 +136,7 @@ public sealed partial class FiscalJobRunner
         var ctx = OpContext.System(time.GetLocalNow());
         SetAudit(services.GetRequiredService<AuditContext>(), ctx, "FiscalJob.Orphan");
         var order = await LoadOrderAsync(db, row.OrderId, tracking: true);
-        var job = FiscalJobHandle.FromRow(row, order.TableName);
+        var job = FiscalJobHandle.For(row, order.TableName);
         DomainException? error = null;
         var flagged = false;
 
@@ -150,12 +149,12 @@ public sealed partial class FiscalJobRunner
         {
             // Queued means the device never started, so nothing was printed and the pending part
             // payment is voided.
-            if (row.Phase == PosPhaseCodes.Queued)
+            if (row.Phase == FiscalJob.PhasePreparing)
             {
                 error = new DomainException(PosErrorCodes.FiscalDeviceStumble, reason + "; fiş kesilmedi");
                 if (order.IsEditable && order.PendingPartPayment != null)
                     await services.GetRequiredService<OrderFiscalizer>()
-                        .VoidPendingPartPaymentAsync(order, "Fiş işi tamamlanamadı: " + reason, ctx);
+                        .ReleasePendingPartForRollback(order, "Fiş işi tamamlanamadı: " + reason, ctx);
             }
             else
             {

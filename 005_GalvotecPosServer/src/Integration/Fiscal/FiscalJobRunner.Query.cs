@@ -8,7 +8,6 @@ using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Auditing;
 using Galvotec.Pos.Data.Fiscal;
 using Galvotec.Pos.Server.Infrastructure;
-using Galvotec.Pos.Server.Services.PartPayment;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -12,7 +12,6 @@ using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Realtime;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Pos.Server.Services.PartPayment;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -37,7 +36,7 @@ public sealed partial class FiscalJobRunner : IHostedService
     private readonly ILogger<FiscalJobRunner> logger;
 
     // Sipariş başına kilit: bir siparişte aynı anda tek slip işi.
-    private readonly ActorLocks<Guid> orders = new();
+    private readonly OrderLocks<Guid> orders = new();
     // Koşan işler: sipariş kimliğine göre (live) ve iş kimliğine göre (running).
     private readonly ConcurrentDictionary<Guid, FiscalJobHandle> live = new();
     /// <summary>
@@ -98,7 +97,7 @@ public sealed partial class FiscalJobRunner : IHostedService
     {
         // A negative OrderLockWaitSeconds is clamped to zero, so a bad setting means one immediate
         // try.
-        var got = await orders.AcquireAsync(orderId,
+        var got = await orders.TryAcquireAsync(orderId,
             wait ?? TimeSpan.FromSeconds(Math.Max(0, Options.OrderLockWaitSeconds)), ct);
         // The error code tells a fiscal job holding the order (FiscalBusy) apart from any other
         // lock holder (FiscalOrderBusy).
@@ -113,7 +112,7 @@ public sealed partial class FiscalJobRunner : IHostedService
     public async Task<OrderLease?> TryAcquireOrderNowAsync(Guid orderId, CancellationToken ct)
     {
         // Zero wait: returns null at once when another holder has the order lock.
-        var got = await orders.AcquireAsync(orderId, TimeSpan.Zero, ct);
+        var got = await orders.TryAcquireAsync(orderId, TimeSpan.Zero, ct);
         return got == null ? null : new OrderLease(got);
     }
 
@@ -130,7 +129,7 @@ public sealed partial class FiscalJobRunner : IHostedService
         {
             var live = Running(orderId);
             if (live != null) return (null, live);
-            var got = await orders.AcquireAsync(orderId, TimeSpan.FromMilliseconds(200), ct);
+            var got = await orders.TryAcquireAsync(orderId, TimeSpan.FromMilliseconds(200), ct);
             if (got != null) return (new OrderLease(got), null);
         } while (Now < until);
         throw new DomainException(IsRunning(orderId) ? PosErrorCodes.FiscalBusy : PosErrorCodes.FiscalOrderBusy);
@@ -149,7 +148,7 @@ public sealed partial class FiscalJobRunner : IHostedService
 
         // Only card payments not yet authorized count. Each one adds CardFlowMaxMs to the expected
         // duration.
-        var cards = order.ActivePayments.Count(p => p.Type == PaymentType.Card && !p.IsCardAuthorized);
+        var cards = order.ActivePayments.Count(p => p.Type == PaymentType.CreditCard && !p.IsCardAuthorized);
         var expected = ExpectedMaxSeconds(order.ActiveLines.Count(), order.ActivePayments.Count(), cards);
         var row = new FiscalJob(
             order.Id, order.OrderNo, (int)request.Kind, request.PaymentId, cards, expected,
@@ -168,7 +167,7 @@ public sealed partial class FiscalJobRunner : IHostedService
             cards, expected, row.StartedAt, request.Context.DeviceId);
         // From here the lease belongs to the background job, and RunAsync disposes the releaser as
         // its last step.
-        var releaser = lease.Release(); // kilidi artık arka plan işi bırakır
+        var releaser = lease.Releaser(); // kilidi artık arka plan işi bırakır
 
         // The job is registered before the first progress event, so a client reacting to that
         // event already finds it through Running and IsRunning.

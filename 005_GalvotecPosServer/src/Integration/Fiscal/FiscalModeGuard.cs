@@ -1,6 +1,10 @@
 using System;
 
+using Galvotec.Pos.Data;
+using Galvotec.Pos.Server.Infrastructure;
+using Galvotec.Pos.Server.Integration.Connections;
 using Galvotec.Pos.Server.Integration.Licensing;
+using Microsoft.EntityFrameworkCore;
 
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
@@ -36,7 +40,7 @@ public sealed class FiscalModeGuard
         // The flag also turns true in production when AllowSimulatorInProduction is set, so it
         // means "simulator receipts allowed" rather than strictly development.
         development = environment.IsDevelopment()
-            || environment.IsEnvironment(ServerLicense.DevEnvironment)
+            || environment.IsEnvironment("DeployDev")
             || serverOptions.Value.AllowSimulatorInProduction;
     }
 
@@ -53,7 +57,7 @@ public sealed class FiscalModeGuard
     /// </summary>
     public bool BindsToDevice =>
         !license.IsTrial && !license.FiscalLinkClosed
-        && runtime.EffectiveMode == Contracts.Connections.FiscalMode.WithDevice;
+        && runtime.EffectiveMode == Contracts.Connections.FiscalMode.Device;
 
     /// <summary>
     /// Belge modu uyumsuzluğunun reason metni; null = uyumlu. Simülatör öneki
@@ -64,7 +68,7 @@ public sealed class FiscalModeGuard
     {
         var kind = Contracts.Fiscal.FiscalReceiptNumbering.Classify(receiptNo);
         // A number that classifies as None is never checked against the mode.
-        if (kind == Contracts.Fiscal.ReceiptNumberKind.None)
+        if (kind == Contracts.Fiscal.ReceiptNumberKind.Information)
         {
             return null;
         }
@@ -82,7 +86,7 @@ public sealed class FiscalModeGuard
 
         // An e-invoice number is accepted regardless of mode when the fiscal link is closed and no
         // device is demanded.
-        if (kind == Contracts.Fiscal.ReceiptNumberKind.EInvoice
+        if (kind == Contracts.Fiscal.ReceiptNumberKind.Fiscal
             && !deviceRequired
             && license.FiscalLinkClosed)
         {
@@ -92,7 +96,7 @@ public sealed class FiscalModeGuard
         var mode = runtime.EffectiveMode;
         // A required device, or the WithDevice mode, rejects every numbered receipt here,
         // including e-invoice numbers, unless the e-invoice exception above already returned.
-        if (deviceRequired || mode == Contracts.Connections.FiscalMode.WithDevice)
+        if (deviceRequired || mode == Contracts.Connections.FiscalMode.Device)
         {
             return DeviceRequired;
         }
@@ -100,15 +104,36 @@ public sealed class FiscalModeGuard
         // Only matching kind and mode pairs pass; any other pairing gets the mismatch text.
         return kind switch
         {
-            Contracts.Fiscal.ReceiptNumberKind.EInvoice
-                when mode is Contracts.Connections.FiscalMode.EInvoice => null,
-            Contracts.Fiscal.ReceiptNumberKind.Simulator
-                when mode is Contracts.Connections.FiscalMode.Simulator => null,
+            Contracts.Fiscal.ReceiptNumberKind.Fiscal
+                when mode is Contracts.Connections.FiscalMode.NoDevice => null,
+            Contracts.Fiscal.ReceiptNumberKind.Training
+                when mode is Contracts.Connections.FiscalMode.Training => null,
             _ => "Fiş numarası belge modu ile uyumlu değil.",
         };
     }
 
+    /// <summary>
+    /// Refuses a settings change (with the pending orders named) while orders still wait for their
+    /// receipt, when the server setting asks for that.
+    /// </summary>
+    public async Task EnsureSafeToChangeAsync(PosDbContext db, CancellationToken ct)
+    {
+        if (!BlockModeChangeWithPendingOrders) return;
+        var open = await db.Orders.AsNoTracking()
+            .Where(o => (o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid)
+                && (o.FiscalDeviceRequired || o.FiscalSaleAttempt > 0 || o.FiscalRecoveryRequired))
+            .OrderBy(o => o.OrderNo)
+            .Select(o => o.OrderNo)
+            .Take(10)
+            .ToListAsync(ct);
+        if (open.Count > 0)
+            throw new RequestValidationException(new Dictionary<string, string[]>
+            {
+                ["mode"] = [string.Format(ConnectionsService.PendingFiscalSaleMessage, string.Join(", ", open))],
+            });
+    }
+
     public static string DeviceRequired =>
         Galvotec.Pos.Core.Common.DomainMessages.Get(
-            Galvotec.Pos.Core.Common.DomainMessageIds.FISCAL_DEVICE_QUOTA_REQUIRED);
+            Galvotec.Pos.Core.Common.ErrorCodes.FiscalReceiptRequired);
 }

@@ -18,6 +18,9 @@ public static class FiscalReceiptMapper
     /// </summary>
     /// <param name="weighedProductIds">KG olarak işaretlenmesi istenen ürünlerin Id'leri;
     /// null/boş ise kalemler olduğu gibi döner.</param>
+    /// <summary>The receipt as a preview shows it: no cashier login asked of the device and no weighed lines.</summary>
+    public static FiscalReceipt Map(Order order) => Map(order, false);
+
     public static FiscalReceipt Map(Order order, bool requireCashier,
         IReadOnlySet<Guid>? weighedProductIds = null)
     {
@@ -206,19 +209,19 @@ public static class FiscalReceiptMapper
         PaymentType.Cash => FiscalPayment.Cash(p.Tendered > 0 ? p.Tendered : p.Amount),
         PaymentType.CreditCard => FiscalPayment.Card(p.Amount),
         PaymentType.MealCard => FiscalPayment.MealCard(p.Amount, MealCardBrand(p.MealCardType)),
-        PaymentType.Coupon => FiscalPayment.Other(p.Amount, "Kupon"),
-        PaymentType.Credit => FiscalPayment.Other(p.Amount, "Veresiye") with { Reference = p.ExternalTransactionId ?? p.Reference },
-        PaymentType.Check => FiscalPayment.Other(p.Amount, "Çek") with { Reference = p.Reference },
+        PaymentType.AppBalance => FiscalPayment.Other(p.Amount, "Kupon"),
+        PaymentType.OnAccount => FiscalPayment.Other(p.Amount, "Veresiye") with { Reference = p.ExternalTransactionId ?? p.Reference },
+        PaymentType.ChannelPayment => FiscalPayment.Other(p.Amount, "Kanal ödemesi") with { Reference = p.Reference },
         _ => FiscalPayment.Other(p.Amount, "Diğer")
     };
 
     public static string MealCardBrand(MealCardType? type) => type switch
     {
         MealCardType.Sodexo => "Sodexo",
-        MealCardType.BigPara => "BigPara",
+        MealCardType.Setcard => "Setcard",
         MealCardType.Multinet => "Multinet",
-        MealCardType.Edenred => "Edenred",
-        MealCardType.MetropolKart => "MetropolKart",
+        MealCardType.Ticket => "Edenred",
+        MealCardType.Metropol => "MetropolKart",
         _ => "Yemek Çeki"
     };
 

@@ -17,18 +17,18 @@ public sealed class FiscalSettingsRecord
     {
         get;
         set;
-    } = FiscalMode.Off;
+    } = FiscalMode.NoDevice;
     /// <summary>
     /// Vendor and link defaults are in place even while Mode is Off, so choosing a mode alone gives
     /// a complete configuration.
     /// </summary>
-    public FiscalVendor Vendor { get; set; } = FiscalVendor.DatecsFp;
+    public FiscalVendor Vendor { get; set; } = FiscalVendor.Simulator;
 
     /// <summary>
     /// Serial by default, which is why PortName and BaudRate carry the connection details out of
     /// the box.
     /// </summary>
-    public FiscalConnectionKind Link { get; set; } = FiscalConnectionKind.SerialPort;
+    public FiscalConnectionKind Link { get; set; } = FiscalConnectionKind.Serial;
 
     /// <summary>
     /// Used only when Link is a serial connection; null means no port has been chosen yet.

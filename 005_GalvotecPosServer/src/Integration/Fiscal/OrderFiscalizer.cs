@@ -63,13 +63,13 @@ public sealed class OrderFiscalizer
     /// </summary>
     public static bool IsFiscalError(string? code)
         => code != null && (
-            code == DomainErrorCode.PrintFailed ||
-            code == DomainErrorCode.CardDeclined ||
-            code == DomainErrorCode.FiscalBusy ||
-            code == DomainErrorCode.FiscalNotConfigured ||
-            code == DomainErrorCode.PrintOutcomeUnknown ||
-            code == DomainErrorCode.FiscalDeviceError ||
-            code == DomainErrorCode.OpenReceiptOnDevice);
+            code == ErrorCodes.FiscalFailed ||
+            code == ErrorCodes.FiscalCardDeclined ||
+            code == ErrorCodes.FiscalBusy ||
+            code == ErrorCodes.FiscalNotConfigured ||
+            code == ErrorCodes.FiscalRecoveryRequired ||
+            code == ErrorCodes.FiscalUnreachable ||
+            code == ErrorCodes.FiscalOpenReceipt);
 
     // ---- Adisyon kapatma ----
 
@@ -103,7 +103,7 @@ public sealed class OrderFiscalizer
         if (_license.FiscalLinkClosed && !order.IsBoundToFiscalDevice &&
             _license.Current.Capabilities.CanSettleOpenOrders)
         {
-            order.Close(ctx, InformationSlipNumber(order, ctx.Now));
+            order.Close(ctx, new FiscalStamp(InformationSlipNumber(order, ctx.Now), null, string.Empty));
             order.SetDocumentWarning(
                 "Fiş bağlantısı yapılmadan garson bilgi fişiyle kapatıldı");
             ClosedWithInformationSlip = true;
@@ -167,7 +167,7 @@ public sealed class OrderFiscalizer
                 _logger.LogInformation(
                     "Kart reddedildi — adisyon {OrderNo} açık kaldı; fişten önce oluşturulan {Count} kart ödemesi iptal edildi.",
                     order.OrderNo, released.Count);
-                throw new DomainException(DomainErrorCode.CardDeclined,
+                throw new DomainException(ErrorCodes.FiscalCardDeclined,
                     (outcome.Error ?? "") + NormalFiscalRollbackNote(order));
 
             case FiscalOutcomeKind.RecoveryRequired:
@@ -184,14 +184,14 @@ public sealed class OrderFiscalizer
                     order.Id, order.OrderNo, order.TableName,
                     outcome.Error ?? "",
                     outcome.Card?.AuthCode, outcome.Card?.MaskedPan, ctx.Now));
-                throw new DomainException(DomainErrorCode.PrintOutcomeUnknown,
+                throw new DomainException(ErrorCodes.FiscalRecoveryRequired,
                     outcome.Error ?? "");
 
             case FiscalOutcomeKind.OpenReceiptOnDevice:
                 // Yazar kasanın üzerinde açık bir fiş var — başka satış başlatılamaz.
                 var openSeenName = await _db.Orders.AsNoTracking()
                     .Where(o => o.Id != order.Id && o.FiscalRecoveryRequired &&
-                        (o.Status == OrderStatus.PaidCash || o.Status == OrderStatus.PaidCard))
+                        (o.Status == OrderStatus.Open || o.Status == OrderStatus.PartiallyPaid))
                     .Select(o => (int?)o.OrderNo)
                     .FirstOrDefaultAsync(CancellationToken.None);
                 _logger.LogWarning(
@@ -205,25 +205,25 @@ public sealed class OrderFiscalizer
                         StringComparison.Ordinal) ||
                     outcome.Error == "Fiş denetimi açık kalemleri ayıklayamadı")
                 {
-                    throw new DomainException(DomainErrorCode.OpenReceiptOnDevice,
+                    throw new DomainException(ErrorCodes.FiscalOpenReceipt,
                         outcome.Error);
                 }
 
-                throw new DomainException(DomainErrorCode.OpenReceiptOnDevice,
+                throw new DomainException(ErrorCodes.FiscalOpenReceipt,
                     openSeenName.HasValue
                         ? $"Yazarkasa üzerinde açık bir fiş var — kurtarılacak sipariş {openSeenName.Value}; " +
                           "otomatik iptal için gerçek cihazda yazılım fiş sınırı gerekir."
                         : "Yazarkasa üzerinde açık bir fiş var — kurtarılacak sipariş bulunamadı.");
 
             case FiscalOutcomeKind.Busy:
-                throw new DomainException(DomainErrorCode.FiscalBusy);
+                throw new DomainException(ErrorCodes.FiscalBusy);
 
             case FiscalOutcomeKind.NotConfigured:
-                throw new DomainException(DomainErrorCode.FiscalNotConfigured,
+                throw new DomainException(ErrorCodes.FiscalNotConfigured,
                     outcome.Error ?? "");
 
             default: // Failed
-                throw new DomainException(DomainErrorCode.PrintFailed,
+                throw new DomainException(ErrorCodes.FiscalFailed,
                     outcome.Error ?? "Fiş alınamadı");
         }
     }
@@ -273,11 +273,11 @@ public sealed class OrderFiscalizer
 
     private async Task ReleasePendingPartAsync(Order order, Payment pending, OpContext ctx, CancellationToken ct)
     {
-        ctx.Require(Permission.SettleOrder);
+        ctx.Require(Permission.TakePayment);
         // A locked order never reaches the device again, so an uncertain earlier receipt cannot be
         // printed twice.
         if (order.FiscalRecoveryRequired)
-            throw new DomainException(DomainErrorCode.PrintOutcomeUnknown,
+            throw new DomainException(ErrorCodes.FiscalRecoveryRequired,
                 order.FiscalRecoveryNote ?? "");
 
         if (BeforeDevice is not null)
@@ -318,7 +318,7 @@ public sealed class OrderFiscalizer
                 order.Id, order.OrderNo, order.TableName,
                 outcome.Error ?? "",
                 outcome.Card?.AuthCode, outcome.Card?.MaskedPan, ctx.Now));
-            throw new DomainException(DomainErrorCode.PrintOutcomeUnknown,
+            throw new DomainException(ErrorCodes.FiscalRecoveryRequired,
                 outcome.Error ?? "");
         }
 
@@ -343,12 +343,12 @@ public sealed class OrderFiscalizer
         // with the device's text and no recovery-order lookup.
         throw outcome.Kind switch
         {
-            FiscalOutcomeKind.CardDeclined => new DomainException(DomainErrorCode.CardDeclined, outcome.Error ?? ""),
-            FiscalOutcomeKind.Busy => new DomainException(DomainErrorCode.FiscalBusy),
-            FiscalOutcomeKind.NotConfigured => new DomainException(DomainErrorCode.FiscalNotConfigured, outcome.Error ?? ""),
-            FiscalOutcomeKind.OpenReceiptOnDevice => new DomainException(DomainErrorCode.OpenReceiptOnDevice,
+            FiscalOutcomeKind.CardDeclined => new DomainException(ErrorCodes.FiscalCardDeclined, outcome.Error ?? ""),
+            FiscalOutcomeKind.Busy => new DomainException(ErrorCodes.FiscalBusy),
+            FiscalOutcomeKind.NotConfigured => new DomainException(ErrorCodes.FiscalNotConfigured, outcome.Error ?? ""),
+            FiscalOutcomeKind.OpenReceiptOnDevice => new DomainException(ErrorCodes.FiscalOpenReceipt,
                 outcome.Error ?? ""),
-            _ => new DomainException(DomainErrorCode.PrintFailed, outcome.Error ?? "Fiş alınamadı"),
+            _ => new DomainException(ErrorCodes.FiscalFailed, outcome.Error ?? "Fiş alınamadı"),
         };
     }
 }

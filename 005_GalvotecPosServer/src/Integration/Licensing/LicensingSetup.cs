@@ -46,14 +46,14 @@ public static class LicensingSetup
             return new TamperMonitor(
                 logger,
                 manager is not null ? manager.ReportTamperSignals : null,
-                onKillRequested: async () =>
+                afterChange: async () =>
                 {
                     // ServerLicense is resolved only when a kill is requested, not when the
                     // monitor is built.
                     var license = sp.GetRequiredService<ServerLicense>();
                     await license.ReevaluateAsync();
                 },
-                killOnRuntimeTamper: !TamperMonitor.IsDebugBuild);
+                enforce: !TamperMonitor.IsDebugBuild);
         });
         services.AddHostedService<IntegrityStartupService>();
 

@@ -11,16 +11,8 @@ public static class ModuleTexts
     // Açıklamalar yalnız Türkçe.
     public static string Description(LicenseModule module) => module switch
     {
-        LicenseModule.Business => "İşletme yönetimi — çekirdek",
-        LicenseModule.Service => "Servis yönetimi",
-        LicenseModule.PosCore => "Perakende adisyon akışı — çekirdek",
-        LicenseModule.Retail => "Perakende raporları — çekirdek",
-        LicenseModule.Restaurant => "Masa, salon ve kat planı",
-        LicenseModule.Kitchen => "Mutfak ekranı (KDS)",
-        LicenseModule.Reservation => "Randevu ve rezervasyon",
-        LicenseModule.ClosePeriod => "Dönem sonu raporu",
-        LicenseModule.PriceTools => "Toplu zam ve doğrulama",
-        LicenseModule.Report => "Perakende raporları — çekirdek",
+        LicenseModule.Tables => "Masa, salon ve kat planı",
+        LicenseModule.KitchenDisplay => "Mutfak ekranı (KDS)",
         _ => ModuleCatalog.DisplayName(module),
     };
 }

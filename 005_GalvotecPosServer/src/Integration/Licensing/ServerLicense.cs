@@ -12,6 +12,9 @@ using Microsoft.Extensions.Logging;
 
 namespace Galvotec.Pos.Server.Integration.Licensing;
 
+// The licence texts are the licensing part's, not the server's Messages.
+using Messages = Galvotec.Pos.Licensing.Messages;
+
 public sealed class ServerLicense
 {
     public const string ModeLicensed = "Licensed";
@@ -148,7 +151,7 @@ public sealed class ServerLicense
     {
         get
         {
-            if (!Has(LicenseModule.Production))
+            if (!Has(LicenseModule.Inventory))
             {
                 return false;
             }
@@ -160,7 +163,7 @@ public sealed class ServerLicense
 
     public void RequireRecipeCost()
     {
-        RequireModule(LicenseModule.Production);
+        RequireModule(LicenseModule.Inventory);
         if (!RecipeCostEnabled)
         {
             throw new DomainException(LicenseErrors.Forbidden,
@@ -328,8 +331,8 @@ public sealed class ServerLicense
 
     public static DomainException LockException(LicenseStatus s) => s.State switch
     {
-        LicenseState.Restricted => new DomainException(LicenseErrors.Restricted, [s.Message]),
-        LicenseState.ExpiredGrace => new DomainException(LicenseErrors.ExpiredGrace, []),
+        _ when s.IsRestricted => new DomainException(LicenseErrors.Restricted, [s.Message]),
+        LicenseState.SubscriptionGrace => new DomainException(LicenseErrors.ExpiredGrace, []),
         _ => new DomainException(LicenseErrors.OperationBlocked, [s.Message])
     };
 
@@ -546,7 +549,7 @@ public sealed class ServerLicense
         _lastRestricted = status.IsRestricted;
         _capacityAvailable = status.IsAccessible;
 
-        await _events.LicenseStatusChanged(new LicenseStatusChangedEvent(status.State, status.Message,
+        await _events.LicenseStatusChanged(new LicenseStatusChangedEvent((LicenseStateCode)status.State, status.Message,
             status.IsOperational, status.IsRestricted, DateTimeOffset.UtcNow, fiscalClosed,
             fiscalClosed ? "Yazar kasa bağlantısı kapalı; fiş kesilemez." : null));
 

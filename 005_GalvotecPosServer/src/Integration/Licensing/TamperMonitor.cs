@@ -104,7 +104,7 @@ public sealed class TamperMonitor
                 deviceName, deviceId,
                 report.AppVersion, string.Join("; ", details));
         }
-        else if (report.Verdict != DeviceIntegrityVerdict.Clean || signals.DebuggerAttached)
+        else if (report.Verdict != DeviceIntegrityVerdict.Verified || signals.DebuggerAttached)
             // Temiz ve iliştirilmemiş raporlar sessiz geçer.
             _log.LogInformation(
                 "CİHAZ DEFTERİ {Name} ({TelemeriDeviceId}) Sürüm {Verdict} Sürümü DebuggerAttached={Dbg} DebugBuild={DebugBuild}",

@@ -11,7 +11,7 @@ public sealed partial class LoyaltyCounterTopUpService
     public async Task<IReadOnlyList<LoyaltyCounterTopUpDto>> ListAsync(DateOnly? date, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync("top_up_list", false, ct);
-        ctx.Require(Permission.PosOperate);
+        ctx.Require(Permission.TakePayment);
 
         // With no date given, the current business date is used, the same default as
         // reconciliation.

@@ -10,6 +10,8 @@ using Microsoft.EntityFrameworkCore;
 using CounterTopUpMethod = Galvotec.Pos.Core.Loyalty.CounterTopUpMethod;
 using CounterTopUpStatus = Galvotec.Pos.Core.Loyalty.CounterTopUpStatus;
 
+using Galvotec.Pos.Server.Localization;
+
 namespace Galvotec.Pos.Server.Integration.Loyalty;
 
 public sealed partial class LoyaltyCounterTopUpService
@@ -17,7 +19,7 @@ public sealed partial class LoyaltyCounterTopUpService
     public async Task<LoyaltyCounterTopUpDto> GetAsync(Guid id, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync("top_up_get", false, ct);
-        ctx.Require(Permission.PosOperate);
+        ctx.Require(Permission.TakePayment);
 
         var row = await _db.LoyaltyCounterTopUps.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct)
                   ?? throw new NotFoundException(ServerText.LoyNotFound, id);
@@ -27,7 +29,7 @@ public sealed partial class LoyaltyCounterTopUpService
     public async Task<LoyaltyCounterTopUpDto> ReprintAsync(Guid id, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync("top_up_reprint", false, ct);
-        ctx.Require(Permission.PosOperate);
+        ctx.Require(Permission.TakePayment);
 
         var row = await _db.LoyaltyCounterTopUps.FirstOrDefaultAsync(x => x.Id == id, ct)
                   ?? throw new NotFoundException(ServerText.LoyNotFound, id);
@@ -44,7 +46,7 @@ public sealed partial class LoyaltyCounterTopUpService
     {
         RequireEnabled();
         var ctx = await _contexts.CreateAsync("top_up_void", false, ct);
-        ctx.Require(Permission.PosManage); // iptal yönetici yetkisi ister
+        ctx.Require(Permission.RefundPayment); // iptal yönetici yetkisi ister
 
         var row = await _db.LoyaltyCounterTopUps.FirstOrDefaultAsync(x => x.Id == id, ct)
                   ?? throw new NotFoundException(ServerText.LoyNotFound, id);
@@ -96,7 +98,7 @@ public sealed partial class LoyaltyCounterTopUpService
         {
             // The refund is recorded as an expense for the full row amount.
             var cashMovement = openCashSession.AddLoyaltyTopUpMovement(
-                CashMovementType.Expense, row.Amount,
+                CashMovementType.Out, row.Amount,
                 $"{ServerText.LoyTopUpVoidMovementNote}{row.ReceiptNo}", row.Id, ctx);
             cashMovementId = cashMovement.Id;
         }
@@ -123,13 +125,13 @@ public sealed partial class LoyaltyCounterTopUpService
     public async Task<LoyaltyCounterTopUpDto> AbandonAsync(Guid id, string reason, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync("top_up_abandon_request", false, ct);
-        ctx.Require(Permission.PosManage);
+        ctx.Require(Permission.RefundPayment);
 
         var row = await _db.LoyaltyCounterTopUps.FirstOrDefaultAsync(x => x.Id == id, ct)
                   ?? throw new NotFoundException(ServerText.LoyNotFound, id);
         // Only pending rows can be abandoned. Uncertain rows are excluded because the cloud may
         // have applied them.
-        if (row.Status != CounterTopUpStatus.Pending)
+        if (row.Status != CounterTopUpStatus.Requested)
             throw new DomainException(ServerText.LoyTopUpNotVoidable, [ServerText.LoyAbandonRequired]);
 
         reason = !string.IsNullOrWhiteSpace(reason) && reason.Trim().Length >= 5

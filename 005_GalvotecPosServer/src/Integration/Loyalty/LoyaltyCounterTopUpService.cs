@@ -20,6 +20,8 @@ using Microsoft.Extensions.Options;
 using CounterTopUpMethod = Galvotec.Pos.Core.Loyalty.CounterTopUpMethod;
 using CounterTopUpStatus = Galvotec.Pos.Core.Loyalty.CounterTopUpStatus;
 
+using Galvotec.Pos.Server.Localization;
+
 namespace Galvotec.Pos.Server.Integration.Loyalty;
 
 /// <summary>Kasiyerin bulut loyalty üyesine kasada bakiye yüklemesi (counter top-up).</summary>
@@ -74,7 +76,7 @@ public sealed partial class LoyaltyCounterTopUpService
         // a disabled module fails fast without opening a row.
         if (!_options.CurrentValue.Enabled || !_client.IsConfigured)
             throw new DomainException(ServerText.LoyTopUpDisabled);
-        _license.RequireModule(LicenseModule.LoyaltyAccrual);
+        _license.RequireModule(LicenseModule.Loyalty);
     }
 
     /// <summary>Bu POS'un counter top-up yapıp yapamadığı (Ayarlar ekranı butonu bu bayrakla
@@ -84,10 +86,10 @@ public sealed partial class LoyaltyCounterTopUpService
         // The settings endpoint reports availability instead of throwing, so only the basic
         // operate permission is needed to read it.
         var ctx = await _contexts.CreateAsync("top_up_settings", false, ct);
-        ctx.Require(Permission.PosOperate);
+        ctx.Require(Permission.TakePayment);
 
         // Lisans yeterli değilse bulutu sormadan düşür.
-        if (!_license.Has(LicenseModule.LoyaltyAccrual))
+        if (!_license.Has(LicenseModule.Loyalty))
             return Unavailable(ServerText.LoyTopUpLicenseRequired);
         if (!_options.CurrentValue.Enabled || !_client.IsConfigured)
             return Unavailable(LoyaltyApiCodes.TopUpDisabled);
@@ -133,7 +135,7 @@ public sealed partial class LoyaltyCounterTopUpService
     {
         RequireEnabled();
         var ctx = await _contexts.CreateAsync("top_up_completed", false, ct);
-        ctx.Require(Permission.PosOperate); // eşik üstünde yönetici onayı ayrıca istenir
+        ctx.Require(Permission.TakePayment); // eşik üstünde yönetici onayı ayrıca istenir
 
         // The amount is rounded before every check, so the limits and the stored row both see the
         // same value.
@@ -184,7 +186,7 @@ public sealed partial class LoyaltyCounterTopUpService
         // passed to the cloud without manager permission.
         if (amount > cloud.ManagerThreshold || managerPin is not null)
         {
-            ctx.Require(Permission.PosManage);
+            ctx.Require(Permission.RefundPayment);
             if (managerPin is null)
                 throw new DomainException(ServerText.LoyTopUpManagerRequired);
             approvedByName = ctx.Approver?.UserName;
@@ -261,7 +263,7 @@ public sealed partial class LoyaltyCounterTopUpService
         if (method == CounterTopUpMethod.Cash && openCashSession is not null)
         {
             var cashMovement = openCashSession.AddLoyaltyTopUpMovement(
-                CashMovementType.TopUp, row.Amount, $"{LoyaltyApiCodes.ReceiptNoPrefix}{row.ReceiptNo}",
+                CashMovementType.In, row.Amount, $"{LoyaltyApiCodes.ReceiptNoPrefix}{row.ReceiptNo}",
                 row.Id, ctx);
             cashMovementId = cashMovement.Id;
         }
@@ -287,6 +289,20 @@ public sealed partial class LoyaltyCounterTopUpService
         return ToDto(row);
     }
 
+    /// <summary>
+    /// Yeni top-up satırı: günün sıradaki fiş numarasıyla kaydedilir, böylece tekrar deneme aynı
+    /// anahtarla aynı satırı bulur.
+    /// </summary>
+    private async Task<LoyaltyCounterTopUp> CreateRowAsync(DateOnly day, decimal amount, CounterTopUpMethod method,
+        string? paymentRef, string key, OpContext ctx, CancellationToken ct)
+    {
+        var row = new LoyaltyCounterTopUp(day, await NextReceiptNoAsync(day, ct), amount, method, paymentRef, key,
+            ctx.UserId, ctx.UserName, ctx.DeviceId, ctx.Now);
+        _db.LoyaltyCounterTopUps.Add(row);
+        await _db.SaveChangesAsync(ct);
+        return row;
+    }
+
     /// <summary>Bir sonraki top-up fiş numarası: günün en yüksek numarası + 1.</summary>
     private async Task<string> NextReceiptNoAsync(DateOnly day, CancellationToken ct)
     {
@@ -310,7 +326,7 @@ public sealed partial class LoyaltyCounterTopUpService
     {
         RequireEnabled();
         var ctx = await _contexts.CreateAsync("top_up_reconcile", false, ct);
-        ctx.Require(Permission.ReportLoyalty);
+        ctx.Require(Permission.ViewReports);
 
         var day = date ?? await _clock.GetBusinessDateAsync(_db, ct);
         var rows = await _db.LoyaltyCounterTopUps.AsNoTracking()
@@ -393,7 +409,7 @@ public sealed partial class LoyaltyCounterTopUpService
     /// <summary>Lisanstan türetilen, deneme başına sabit idempotency anahtarı.</summary>
     private string IdempotencyKey(string scope, Guid id)
     {
-        var bytes = _license.DeriveKey(LicenseModule.LoyaltyAccrual, $"loyalty:{scope}:{id:N}");
+        var bytes = _license.DeriveKey(LicenseModule.Loyalty, $"loyalty:{scope}:{id:N}");
         try
         {
             // Only the first 24 bytes are encoded, which gives a 32-character Base64Url body after
@@ -454,7 +470,8 @@ public sealed partial class LoyaltyCounterTopUpService
     public static LoyaltyCounterTopUpDto ToDto(LoyaltyCounterTopUp t)
     {
         return new LoyaltyCounterTopUpDto(
-            t.Id, t.ReceiptNo, t.BusinessDate, t.Amount, t.Method, t.PaymentRef, t.Status, t.ErrorCode,
+            t.Id, t.ReceiptNo, t.BusinessDate, t.Amount, (Galvotec.Pos.Contracts.Loyalty.CounterTopUpMethod)t.Method, t.PaymentRef,
+            (Galvotec.Pos.Contracts.Loyalty.CounterTopUpStatus)t.Status, t.ErrorCode,
             t.MemberDisplayName, t.BonusGranted, t.PointsEarned, t.BalanceAfter,
             t.RequestedByName, t.ApprovedByName, t.CreatedAt, t.VoidedAt, t.VoidReason,
             t.VoidedByName, t.VoidApprovedByName, t.PrintCount, t.CashMovementId.HasValue);

@@ -90,8 +90,8 @@ public sealed class LoyaltyService
     public async Task<LoyaltyMemberDto> LookupAsync(string qrToken, CancellationToken ct)
     {
         Ensure();
-        (await _contexts.CreateAsync("Sadakat.Sorgula", requireOpenSession: false, ct))
-            .Require(Permission.CloseOrder);
+        (await _contexts.CreateAsync("Sadakat.Sorgula", false, ct))
+            .Require(Permission.TakePayment);
 
         var result = await _client.GetMemberAsync(qrToken, ct);
         if (!result.Success)
@@ -117,8 +117,8 @@ public sealed class LoyaltyService
         Guid orderId, LoyaltyChargeRequest request, CancellationToken ct)
     {
         Ensure();
-        var ctx = await _contexts.CreateAsync("Sadakat.Tahsilat", requireOpenSession: false, ct);
-        ctx.Require(Permission.CloseOrder);
+        var ctx = await _contexts.CreateAsync("Sadakat.Tahsilat", false, ct);
+        ctx.Require(Permission.TakePayment);
         var settings = await _settings.GetAsync(_db, ct);
         var order = await LoadOrderAsync(orderId, ct);
         var attemptId = request.AttemptId ?? Guid.NewGuid();
@@ -240,13 +240,13 @@ public sealed class LoyaltyService
         {
             // The external reference is the first 12 hex characters of the cloud id without
             // dashes; the full id goes in the receipt number.
-            var payment = order.AddPayment(new PaymentDraft(PaymentType.Loyalty, tx.Amount, ExternalReferenceNo: result.Value.Id.ToString("N")[..12], ReceiptNo: result.Value.Id.ToString()), null, session?.Id, ctx);
+            var payment = order.AddPayment(new PaymentDraft(PaymentType.AppBalance, tx.Amount, ExternalTransactionId: result.Value.Id.ToString("N")[..12], Reference: result.Value.Id.ToString()), null, session?.Id, ctx);
             tx.LinkPayment(payment.Id, ctx.Now);
             await _db.SaveChangesAsync(ct);
             await PublishAsync(tx);
             // The second value is true when a fiscal job is returned, telling the client to wait
             // for it.
-            var (updatedOrder, _, fiscalJob) = await Orders().FinishPaymentAsync(order, ctx, request.CloseWhenPaid, true, ct);
+            var (updatedOrder, _, fiscalJob) = await Orders().MutateAsync(order, ctx, request.CloseWhenPaid, true, ct);
             return (new LoyaltyChargeResponse(ToDto(tx) with { RewardsUnlocked = result.Value.RewardsUnlocked },
                 Mapping.ToDto(updatedOrder), fiscalJob), fiscalJob is not null);
         }
@@ -329,8 +329,8 @@ public sealed class LoyaltyService
                 // A background refresh has no device, so any open session is looked up without
                 // one.
                 var session = await _cash.FindOpenSessionForPaymentAsync(null, ct);
-                var payment = order.AddPayment(new PaymentDraft(PaymentType.Loyalty, tx.Amount,
-                    ExternalReferenceNo: cloudId.ToString("N")[..12], ReceiptNo: cloudId.ToString()), null, session?.Id, ctx);
+                var payment = order.AddPayment(new PaymentDraft(PaymentType.AppBalance, tx.Amount,
+                    ExternalTransactionId: cloudId.ToString("N")[..12], Reference: cloudId.ToString()), null, session?.Id, ctx);
                 tx.LinkPayment(payment.Id, ctx.Now);
             }
         }
@@ -354,7 +354,9 @@ public sealed class LoyaltyService
             // logged rather than thrown back to the caller.
             try
             {
-                await Orders().FinishPaymentAsync(order, ctx, true, ct);
+                var (_, refusal) = await Orders().MutateAsync(order, ctx, true, ct);
+                if (refusal is not null)
+                    _logger.LogWarning(refusal, "Arkaplan Paid sonrası fiş kuyruğa alınamadı.");
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -368,8 +370,8 @@ public sealed class LoyaltyService
     public async Task<LoyaltyTransactionDto> EarnAsync(Guid orderId, LoyaltyEarnRequest request, CancellationToken ct)
     {
         Ensure();
-        var ctx = await _contexts.CreateAsync("Sadakat.Kazanım", requireOpenSession: false, ct);
-        ctx.Require(Permission.CloseOrder);
+        var ctx = await _contexts.CreateAsync("Sadakat.Kazanım", false, ct);
+        ctx.Require(Permission.TakePayment);
         var order = await LoadOrderAsync(orderId, ct);
         if (order.Status == OrderStatus.Cancelled)
         {
@@ -378,7 +380,7 @@ public sealed class LoyaltyService
 
         // Points are earned only on non-loyalty payments that are still active, so spending
         // loyalty balance does not earn more.
-        var earnable = order.ActivePayments.Where(p => p.Type != PaymentType.Loyalty).Sum(p => p.Amount);
+        var earnable = order.ActivePayments.Where(p => p.Type != PaymentType.AppBalance).Sum(p => p.Amount);
         if (earnable <= 0)
         {
             throw new DomainException("PaymentMustBeGreaterThanZero");
@@ -426,8 +428,8 @@ public sealed class LoyaltyService
     public async Task<LoyaltyTransactionDto> VoidAsync(Guid orderId, Guid transactionId, LoyaltyVoidRequest request, CancellationToken ct)
     {
         Ensure();
-        var ctx = await _contexts.CreateAsync("Sadakat.İptal", requireOpenSession: false, ct);
-        ctx.Require(Permission.VoidPayment);
+        var ctx = await _contexts.CreateAsync("Sadakat.İptal", false, ct);
+        ctx.Require(Permission.RefundPayment);
 
         var tx = await _db.LoyaltyTransactions.FirstOrDefaultAsync(t => t.Id == transactionId && t.OrderId == orderId, ct)
             ?? throw new NotFoundException("LoyaltyTransaction", transactionId);
@@ -476,8 +478,8 @@ public sealed class LoyaltyService
     public async Task<LoyaltyRewardDto> RedeemRewardAsync(string code, CancellationToken ct)
     {
         Ensure();
-        (await _contexts.CreateAsync("Sadakat.Ödül", requireOpenSession: false, ct))
-            .Require(Permission.CloseOrder);
+        (await _contexts.CreateAsync("Sadakat.Ödül", false, ct))
+            .Require(Permission.TakePayment);
 
         var result = await _client.RedeemRewardAsync(code, ct);
         if (!result.Success)

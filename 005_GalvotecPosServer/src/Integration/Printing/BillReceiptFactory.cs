@@ -40,7 +40,7 @@ public static class BillReceiptFactory
     {
         // Cancelled lines are dropped once here, so the printed items and the guest split come
         // from the same set of lines.
-        var lines = order.Lines.Where(l => l.Status != LineStatus.Cancelled).ToList();
+        var lines = order.Lines.Where(l => l.Status != LineStatus.Voided).ToList();
 
         // The unit price shown includes every modifier's price delta. The line total is taken as
         // the order stored it, not recomputed from quantity and unit price.
@@ -63,10 +63,10 @@ public static class BillReceiptFactory
                 IsComplimentary = l.IsComplimentary
             }).ToList(),
             Discounts = order.DiscountAmount > 0m
-                ? [new AmountLine(LabelCatalog.Discount, order.DiscountAmount)]
+                ? [new AmountLine("İndirim", order.DiscountAmount)]
                 : [],
             ServiceCharge = order.ServiceChargeAmount > 0m
-                ? new AmountLine(LabelCatalog.ServiceCharge, order.ServiceChargeAmount)
+                ? new AmountLine("Servis ücreti", order.ServiceChargeAmount)
                 : null,
             Total = order.TotalAmount,
             VatBreakdown = printing.BillShowsVat

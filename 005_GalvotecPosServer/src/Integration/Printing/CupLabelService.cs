@@ -432,7 +432,7 @@ public sealed class CupLabelService
         {
             return order.CustomerLabelName;
         }
-        if (order.Type is not (OrderType.TakeawayPhone or OrderType.TakeawayCart))
+        if (order.Type is not (OrderType.TakeAway or OrderType.Channel))
         {
             return null;
         }
@@ -458,10 +458,10 @@ public sealed class CupLabelService
         string? result;
         switch (order.Type)
         {
-            case OrderType.TakeawayPhone:
+            case OrderType.TakeAway:
                 result = TakeawayText;
                 break;
-            case OrderType.TakeawayCart:
+            case OrderType.Channel:
                 result = string.IsNullOrWhiteSpace(order.ChannelName) ? TakeawayText : order.ChannelName.Trim();
                 break;
             default:
@@ -473,7 +473,7 @@ public sealed class CupLabelService
 
     private static string ShortSourceLabel(Order order)
     {
-        if (order.Type == OrderType.TakeawayCart)
+        if (order.Type == OrderType.Channel)
         {
             string? first = order.ChannelName?.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (first != null && first.Length > 0)
@@ -498,7 +498,7 @@ public sealed class CupLabelService
         {
             string text = group.Key.Kind switch
             {
-                ModifierKind.Add => "+ " + group.Key.Name,
+                ModifierKind.Extra => "+ " + group.Key.Name,
                 ModifierKind.Remove => "- " + group.Key.Name,
                 _ => group.Key.Name
             };

@@ -23,7 +23,7 @@ public static class DeliveryTicketFactory
     {
         // Both conditions must hold to print the phone; a null contact phone also yields no phone
         // line.
-        if (fulfillment != ChannelFulfillment.Delivery || isFinished)
+        if (fulfillment != ChannelFulfillment.RestaurantCourier || isFinished)
             return null;
         return contactPhone;
     }
@@ -37,7 +37,7 @@ public static class DeliveryTicketFactory
         // Masking wins over the operator choice once the order is delivered or cancelled, so a
         // finished slip never shows the raw number.
         var masked = !showNumber
-            || status is OrderStatus.Delivered or OrderStatus.Cancelled;
+            || status is OrderStatus.Closed or OrderStatus.Cancelled;
         return masked ? Mapping.MaskPhone(customerPhone) : customerPhone;
     }
 
@@ -95,7 +95,7 @@ public static class DeliveryTicketFactory
             // teslimat dışı veya bitmiş siparişte adisyonda telefon BASILMAZ
             Phone = ChannelTicketPhone(co.Fulfillment, co.IsTerminal, co.ContactPhone),
             Address = order.DeliveryAddress
-                ?? (co.Fulfillment == ChannelFulfillment.FaceToFace ? aua.ezu.OA() : aua.ezu.nz()),
+                ?? (co.Fulfillment == ChannelFulfillment.CustomerPickup ? aua.ezu.OA() : aua.ezu.nz()),
             Lines = BillLinesOf(order)
         };
         model.Discounts = order.DiscountAmount > 0
@@ -106,9 +106,9 @@ public static class DeliveryTicketFactory
         // kind prints as Pending.
         model.PaymentStatus = co.PaymentKind switch
         {
-            ChannelPaymentKind.PrepaidOnline => DeliveryPaymentStatus.Paid,
-            ChannelPaymentKind.PayAtDoor => DeliveryPaymentStatus.OnDelivery,
-            ChannelPaymentKind.MultinetVoucher => DeliveryPaymentStatus.Voucher,
+            ChannelPaymentKind.OnlinePaid => DeliveryPaymentStatus.Paid,
+            ChannelPaymentKind.CashOnDelivery => DeliveryPaymentStatus.OnDelivery,
+            ChannelPaymentKind.MealVoucherOnDelivery => DeliveryPaymentStatus.Voucher,
             _ => DeliveryPaymentStatus.Pending
         };
         model.Note = order.Note;

@@ -36,8 +36,8 @@ public sealed class DeliveryTicketService
 
     public async Task<DeliveryTicketPrintDto> ReprintAsync(Guid orderId, CancellationToken ct)
     {
-        var ctx = await _contexts.CreateAsync(OpContexts.RequireDevice(), ct: ct);
-        ctx.Require(Permission.OrdersRead);
+        var ctx = await _contexts.CreateAsync("delivery.ticket.print", ct: ct);
+        ctx.Require(Permission.ViewReports);
 
         var order = await _db.Orders.AsNoTracking().Include(o => o.Lines).ThenInclude(l => l.Modifiers)
             .AsSplitQuery()
@@ -45,11 +45,11 @@ public sealed class DeliveryTicketService
         // Only delivery order types get tickets; other types are reported as not found rather than
         // rejected.
         if (order is null
-            || order.Type is not (OrderType.PhoneDelivery or OrderType.QrWebDelivery))
+            || order.Type is not (OrderType.Delivery or OrderType.Channel))
             throw new NotFoundException(nameof(Order), orderId);
 
         DeliveryTicketModel ticket;
-        if (order.Type == OrderType.QrWebDelivery)
+        if (order.Type == OrderType.Channel)
         {
             // Web delivery tickets are built from the channel order; if none exists the order is
             // reported as not found.
@@ -71,8 +71,8 @@ public sealed class DeliveryTicketService
         // The channel is checked before any record is read or written, so a missing printer
         // assignment leaves the print history untouched.
         if (!_printer.CanPrintDeliveryTicket(ticket.ChannelKey))
-            throw new DomainException(Errors.PrinterNotConfigured,
-                ticket.Channel + " " + Errors.TicketPrinterAssignmentMissing);
+            throw new DomainException(ErrorCodes.PrintingConfigInvalid,
+                ticket.Channel + " için paket fişi yazıcısı atanmadı.");
 
         var existing = await _db.DeliveryTicketPrints
             .FirstOrDefaultAsync(p => p.OrderId == orderId, ct);

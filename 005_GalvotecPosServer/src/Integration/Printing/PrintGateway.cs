@@ -14,7 +14,6 @@ using Galvotec.Pos.Data;
 using Galvotec.Pos.Printing;
 using Galvotec.Pos.Printing.Documents;
 using Galvotec.Pos.Printing.EscPos;
-using Galvotec.Pos.Printing.Localization;
 using Galvotec.Pos.Printing.Preview;
 using Galvotec.Pos.Printing.Profiles;
 using Galvotec.Pos.Printing.Queue;
@@ -39,13 +38,13 @@ public sealed partial class PrintGateway : IPrintGateway
     private readonly SettingsCache _settings;
     private readonly Microsoft.Extensions.Logging.ILogger<PrintGateway> _logger;
     private readonly Galvotec.Pos.Server.Integration.Licensing.ServerLicense? _license;
-    private readonly Microsoft.Extensions.Options.IOptionsMonitor<Galvotec.Pos.Core.Loyalty.LoyaltyOptions>? _loyalty;
+    private readonly Microsoft.Extensions.Options.IOptionsMonitor<Galvotec.Pos.Server.Integration.LoyaltyOptions>? _loyalty;
     private readonly CupLabelService? _cupLabels;
 
     public PrintGateway(PrintingHost host, IServiceScopeFactory scopes, SettingsCache settings,
         Microsoft.Extensions.Logging.ILogger<PrintGateway> logger,
         Galvotec.Pos.Server.Integration.Licensing.ServerLicense? license = null,
-        Microsoft.Extensions.Options.IOptionsMonitor<Galvotec.Pos.Core.Loyalty.LoyaltyOptions>? loyalty = null,
+        Microsoft.Extensions.Options.IOptionsMonitor<Galvotec.Pos.Server.Integration.LoyaltyOptions>? loyalty = null,
         CupLabelService? cupLabels = null)
     {
         _host = host;
@@ -183,6 +182,21 @@ public sealed partial class PrintGateway : IPrintGateway
     }
 
 
+    /// <summary>The category name of each ticket line, for routing by category.</summary>
+    private async System.Threading.Tasks.Task<IReadOnlyDictionary<Guid, string>> CategoryStationMap(
+        IReadOnlyList<Guid> lineIds, System.Threading.CancellationToken ct)
+    {
+        using var scope = _scopes.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+        return await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToDictionaryAsync(
+            from l in db.OrderLines
+            where lineIds.Contains(l.Id)
+            join p in db.Products on l.ProductId equals p.Id
+            join c in db.Categories on p.CategoryId equals c.Id
+            select new { l.Id, c.Name },
+            x => x.Id, x => x.Name, ct);
+    }
+
     public async System.Threading.Tasks.Task PrintKitchenTicketAsync(
         KitchenTicketEvent ticket, System.Threading.CancellationToken ct)
     {
@@ -294,7 +308,7 @@ public sealed partial class PrintGateway : IPrintGateway
                 Modifiers = l.ModifierDetails is { Count: > 0 } details
                     ? details.Select(m => (m.Quantity > 1m ? $"{m.Quantity}" : "") + (m.Kind switch
                     {
-                        ModifierKind.Add => "" + m.Name,
+                        ModifierKind.Extra => "" + m.Name,
                         ModifierKind.Remove => "" + m.Name,
                         _ => m.Name,
                     })).ToList()
@@ -459,7 +473,7 @@ public sealed partial class PrintGateway : IPrintGateway
     {
         // Unlike the order-flow prints, test prints throw instead of skipping silently, so the
         // settings screen can show the error.
-        if (!_host.IsStarted) throw new DomainException(ErrorCodes.PrintFailed, "Yazdırma servisi başlatılamadı.");
+        if (!_host.IsStarted) throw new DomainException(ErrorCodes.PrintingConfigInvalid, "Yazdırma servisi başlatılamadı.");
         var definition = _host.Settings.Printers.FirstOrDefault(p => p.Name.Equals(printerName, StringComparison.OrdinalIgnoreCase))
             ?? throw new NotFoundException("Yazıcı", printerName);
 
@@ -489,7 +503,7 @@ public sealed partial class PrintGateway : IPrintGateway
         string printerName, System.Threading.CancellationToken ct)
     {
         if (!_host.IsStarted)
-            throw new DomainException(ErrorCodes.PrintFailed, "Yazdırma servisi başlatılamadı.");
+            throw new DomainException(ErrorCodes.PrintingConfigInvalid, "Yazdırma servisi başlatılamadı.");
 
         var definition = _host.Settings.Printers.FirstOrDefault(p =>
                 p.Name.Equals(printerName, StringComparison.OrdinalIgnoreCase))
@@ -498,7 +512,7 @@ public sealed partial class PrintGateway : IPrintGateway
         // This sheet is ESC/POS only, so it is refused for label printers.
         if (_cupLabels is not null &&
             await _cupLabels.IsLabelPrinterAsync(definition, ct))
-            throw new DomainException(ErrorCodes.PrintFailed, LocalizetechTurkish.L("E.52.3"));
+            throw new DomainException(ErrorCodes.PrintingConfigInvalid, DomainMessages.Get("E.52.3"));
 
         return await _host.Service.PrintAsync(definition.Name,
             TurkishLetterTrialSheet.Build(definition.Name), ct);
@@ -523,7 +537,7 @@ public sealed partial class PrintGateway : IPrintGateway
         if (printer is not null &&
             _host.Settings.Printers.Any(p => p.Name.Equals(printer, StringComparison.OrdinalIgnoreCase)))
             return true;
-        _logger.LogWarning(CupLabelText.Status(17),
+        _logger.LogWarning("Yazıcı tanımlı değil, basılmadı: {Title} → {Printer}",
             titleForLog, printer ?? "(belirsiz)");
         return false;
     }
@@ -549,9 +563,9 @@ public sealed partial class PrintGateway : IPrintGateway
 
     public static string OrderTypeName(OrderType type) => type switch
     {
-        OrderType.Takeaway => "",
+        OrderType.TakeAway => "",
         OrderType.Delivery => "",
-        OrderType.Counter => "",
+        OrderType.Channel => "",
         _ => "",
     };
 
@@ -560,9 +574,9 @@ public sealed partial class PrintGateway : IPrintGateway
         PaymentType.Cash => "",
         PaymentType.CreditCard => "",
         PaymentType.MealCard => "",
-        PaymentType.BankTransfer => "",
-        PaymentType.OpenAccount => "",
-        PaymentType.Loyalty => "",
+        PaymentType.ChannelPayment => "",
+        PaymentType.OnAccount => "",
+        PaymentType.AppBalance => "",
         _ => type.ToString(),
     };
 
@@ -576,7 +590,7 @@ public sealed partial class PrintGateway : IPrintGateway
         return type switch
         {
             OrderType.Delivery => name ?? "",
-            OrderType.TableService => null,
+            OrderType.DineIn => null,
             _ => name,
         };
     }

@@ -22,8 +22,8 @@ namespace Galvotec.Pos.Server.Integration.Printing
             // device.
             return printer.Transport switch
             {
-                PrinterTransportKind.Windows => $"WIN\u241d{(printer.WindowsPrinterName ?? printer.Name).Trim()}",
-                PrinterTransportKind.Network => $"{(printer.Host ?? "Unknown host").Trim()}|{printer.Port}",
+                PrinterTransportKind.WindowsPrinter => $"WIN\u241d{(printer.WindowsPrinterName ?? printer.Name).Trim()}",
+                PrinterTransportKind.Tcp => $"{(printer.Host ?? "Unknown host").Trim()}|{printer.Port}",
                 PrinterTransportKind.Serial => "COM\u241d" + (printer.PortName ?? printer.Name).Trim(),
                 _ => "\x001d" + printer.Name
             };

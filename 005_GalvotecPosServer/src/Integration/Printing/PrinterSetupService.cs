@@ -70,9 +70,9 @@ public sealed class PrinterSetupService
         IEnumerable<string> hosts)
     {
         // A Windows definition with no printer name counts as an empty name.
-        var knownWindows = defined.Where(p => p.Transport == PrinterTransportKind.Windows)
+        var knownWindows = defined.Where(p => p.Transport == PrinterTransportKind.WindowsPrinter)
             .Select(p => p.WindowsPrinterName ?? "").ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var knownHosts = defined.Where(p => p.Transport == PrinterTransportKind.Network)
+        var knownHosts = defined.Where(p => p.Transport == PrinterTransportKind.Tcp)
             .Select(p => (p.Host ?? "").Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var w in windows.Where(w => !PrinterDiscoveryRules.IsVirtual(w)))
@@ -83,7 +83,7 @@ public sealed class PrinterSetupService
             // device never shows up again as a bare network host.
             if (portHost is not null) knownHosts.Add(portHost); // aynı cihaz ağ taramasında yeniden listelenmez
             if (!known)
-                yield return new(PrinterTransportKind.Windows, w.Name, w.Name, null, 9100);
+                yield return new(PrinterTransportKind.WindowsPrinter, w.Name, w.Name, null, 9100);
         }
 
         // Network entries are numbered 1, 2, 3… only among the unknown hosts that are returned.
@@ -91,7 +91,7 @@ public sealed class PrinterSetupService
         // yazıcısı 3".
         var n = 0;
         foreach (var h in hosts.Where(h => !knownHosts.Contains(h)))
-            yield return new(PrinterTransportKind.Network, $"Ağ yazıcısı {++n}", null, h, 9100);
+            yield return new(PrinterTransportKind.Tcp, $"Ağ yazıcısı {++n}", null, h, 9100);
     }
 
     /// <summary>
@@ -111,14 +111,14 @@ public sealed class PrinterSetupService
         // unreachable.
         library.Timeouts = new PrinterTransportOptions { ConnectTimeoutMs = 2000, WriteTimeoutMs = 5000, ImmediateRetries = 0 };
 
-        var bytes = EscPosRenderer.Render(r.Kind == PrintTestKind.TurkishLetterTrial
+        var bytes = EscPosRenderer.Render(r.Kind == PrintTestKind.TurkishLetters
             ? TurkishLetterTrialSheet.Build(r.Label) : BuildDocument(r.Label), library.Profile);
 
         // Preview is checked after rendering, so the preview shows exactly the bytes that would
         // have been sent.
         if (host.PreviewActive) // önizlemede fiziksel yazıcıya dokunulmaz
         {
-            host.ShowPreview(library, bytes);
+            host.Capture(library, bytes);
             return new(false, true, null);
         }
 
@@ -141,8 +141,8 @@ public sealed class PrinterSetupService
     {
         var valid = p.Transport switch
         {
-            PrinterTransportKind.Windows => !string.IsNullOrWhiteSpace(p.WindowsPrinterName),
-            PrinterTransportKind.Network => IPAddress.TryParse(p.Host, out var addr)
+            PrinterTransportKind.WindowsPrinter => !string.IsNullOrWhiteSpace(p.WindowsPrinterName),
+            PrinterTransportKind.Tcp => IPAddress.TryParse(p.Host, out var addr)
                 && PrinterDiscoveryRules.IsPrivate(addr) && p.Port == 9100,
             _ => false,
         };

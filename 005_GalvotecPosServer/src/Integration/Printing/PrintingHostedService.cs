@@ -11,6 +11,13 @@ namespace Galvotec.Pos.Server.Integration.Printing;
 
 public static class PrintingSettingsMapper
 {
+    /// <summary>The integration setting the printing settings are saved under.</summary>
+    public const string SettingsKey = Galvotec.Pos.Core.Settings.IntegrationSetting.Printing;
+    /// <summary>Source of settings read from the saved record.</summary>
+    public const string PersistedSource = "database";
+    /// <summary>Source of settings taken from the "Printing" configuration section.</summary>
+    public const string FallbackSource = "configuration";
+
     /// <summary>Printer adlarını və kanal xəritəsini təmizlə, qəbz bölməsini normallaşdır.</summary>
     public static PrintingSettingsDto Normalize(PrintingSettingsDto s) => s with
     {
@@ -152,11 +159,11 @@ public static class PrintingSettingsMapper
                 continue;
             switch (p.Transport)
             {
-                case PrinterTransportKind.WindowsSpooler:
+                case PrinterTransportKind.WindowsPrinter:
                     if (string.IsNullOrWhiteSpace(p.WindowsPrinterName))
                         throw Fail($"Printer üçün Windows printerin adı daxil edilib: {p.Name}");
                     break;
-                case PrinterTransportKind.RawTcp:
+                case PrinterTransportKind.Tcp:
                     if (string.IsNullOrWhiteSpace(p.Host))
                         throw Fail($"Printer üçün host (IP) daxil edilib: {p.Name}");
                     break;
@@ -281,7 +288,7 @@ public static class PrintingSettingsMapper
     /// </summary>
     private static string? Trim(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 
-    private static DomainException Fail(string? m) => new(Errs.Invalid, m!);
+    private static DomainException Fail(string? m) => new(ErrorCodes.PrintingConfigInvalid, m!);
 }
 
 /// <summary>

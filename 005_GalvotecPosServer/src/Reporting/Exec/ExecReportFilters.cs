@@ -14,7 +14,7 @@ namespace Galvotec.Pos.Server.Reporting.Exec
             // Reversed ranges and ranges over 400 days are rejected before the filter is returned
             // with both ends filled.
             return from > to || ReportPeriods.DayCount(from, to) > 400
-                ? throw new DomainException(/*<a:Namespace>*/aua.ezu.gZ/*</a:Namespace>*/)
+                ? throw new DomainException(/*<a:Namespace>*/aua.ezu.gZ()/*</a:Namespace>*/)
                 : filter with { From = from, To = to };
         }
         public static DateTime ToLocal(DateTimeOffset value, TimeZoneInfo zone) => TimeZoneInfo.ConvertTime(value, zone).DateTime;

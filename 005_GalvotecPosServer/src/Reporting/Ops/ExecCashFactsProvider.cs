@@ -30,7 +30,7 @@ public sealed class ExecCashFactsProvider : IExecCashFactsProvider
         // Only closed sessions dated from the month start through today count; the month's future
         // dates and open sessions are excluded.
         var monthClosed = await _db.CashRegisterSessions.AsNoTracking()
-            .Where(cs => cs.Status == CashRegisterSessionStatus.Closed
+            .Where(cs => cs.Status == CashSessionStatus.Closed
                 && cs.BusinessDate >= monthStart
                 && cs.BusinessDate <= today)
             .Select(cs => new { cs.OpenedByUserId, cs.OpenedByName, cs.Difference })

@@ -7,6 +7,7 @@ using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
+using Galvotec.Pos.Server.Reporting.Exec;
 using Galvotec.Pos.Server.Security;
 using Microsoft.EntityFrameworkCore;
 using System.Globalization;
@@ -18,7 +19,7 @@ ExecReportSettingsService reportSettings)
 private static readonly CultureInfo Ro = CultureInfo.GetCultureInfo(SysDiag.jPe);
 public static string MonthLabel(DateOnly start) => start.ToString(SysDiag.jPf, Ro);
 public static bool CanSeeOthers(ClaimsPrincipal user) =>
-user.HasClaim(SysDiag.CashSeeOthersType, SysDiag.CashSeeOthersValue);
+user.HasPermission(Permission.OwnerCash);
 /// <summary>Ko ne vidi tuđe smene dobija samo svoje; traženje tuđeg
 /// zaposlenog je zabranjeno.</summary>
 private static Guid? ResolveUserScope(ClaimsPrincipal u, Guid? requested)
@@ -29,7 +30,7 @@ var own = u.GetUserId();
 // Asking for another employee without the claim is refused rather than silently narrowed to the
 // caller.
 if (requested.HasValue && requested.Value != own)
-throw new DomainException(ExecCommon.DxxForbidden);
+throw new DomainException(ErrorCodes.PermissionDenied);
 return own;
 }
 /// <summary>Učitava smene sa zbirovima plaćanja i kretanja gotovine
@@ -68,13 +69,13 @@ return [.. list.Select(s =>
  var mv = moveLookup[s.Id].ToList();
  return new SessionTotals(s,
  CashLive: pay.Where(x => x.Type == PaymentType.Cash).Sum(x => x.Amount),
- Card: pay.Where(x => x.Type == PaymentType.Card).Sum(x => x.Amount),
- Other: pay.Where(x => x.Type is not (PaymentType.Cash or PaymentType.Card))
+ Card: pay.Where(x => x.Type == PaymentType.CreditCard).Sum(x => x.Amount),
+ Other: pay.Where(x => x.Type is not (PaymentType.Cash or PaymentType.CreditCard))
  .Sum(x => x.Amount),
  In: Moved(CashMovementKind.Manual, CashMovementType.In),
  Out: Moved(CashMovementKind.Manual, CashMovementType.Out),
- TopUp: Moved(CashMovementKind.Storno, CashMovementType.In)
- - Moved(CashMovementKind.Storno, CashMovementType.Out));
+ TopUp: Moved(CashMovementKind.LoyaltyTopUp, CashMovementType.In)
+ - Moved(CashMovementKind.LoyaltyTopUp, CashMovementType.Out));
  decimal Moved(CashMovementKind kind, CashMovementType type) =>
  mv.Where(x => x.Kind == kind && x.Type == type).Sum(x => x.Amount);
 })];
@@ -95,7 +96,7 @@ ClaimsPrincipal user, ExecReportFilter requested,
 CancellationToken ct)
 {
 var today = await clock.GetBusinessDateAsync(db, ct);
-var f = global::A.I.A(requested, today);
+var f = ExecReportFilters.Normalize(requested, today);
 var userId = ResolveUserScope(user, f.UserId);
 var settings2 = await settings.GetAsync(db, ct);
 var rs = await reportSettings.GetAsync(ct);
@@ -150,10 +151,10 @@ var s = await db.CashRegisterSessions.AsNoTracking()
 .Include(x => x.Movements)
 .Include(x => x.CountLines)
 .FirstOrDefaultAsync(x => x.Id == id, ct)
-?? throw new NotFoundException(ExecCommon.DxxCashSession, id);
+?? throw new NotFoundException(nameof(CashRegisterSession), id);
 // Sessions opened by someone else are refused unless the caller can see others.
 if (!CanSeeOthers(user) && s.OpenedByUserId != user.GetUserId())
-throw new DomainException(ExecCommon.DxxForbidden);
+throw new DomainException(ErrorCodes.PermissionDenied);
 var threshold = (await reportSettings.GetAsync(ct))
 .CashDifferenceThreshold;
 // Koristi isti obračun kao lista (iz grupisanih plaćanja),
@@ -162,11 +163,11 @@ var row = (await LoadTotalsAsync(db.CashRegisterSessions.Where(
 x => x.Id == id), ct)).Single();
 var movements = s.Movements.OrderBy(m => m.CreatedAt)
 .Select(m => new CashMovementRowDto(m.CreatedAt, m.Type,
-m.Amount, m.Reason, m.UserName, m.Kind == CashMovementKind.Storno))
+m.Amount, m.Reason, m.UserName, m.Kind == CashMovementKind.LoyaltyTopUp))
 .ToList();
 // Count lines are shown only for closed sessions; an open session returns an empty list even if
 // lines exist.
-var counts = s.Status == Galvotec.Pos.Core.Cash.CashSessionStatus.Closed
+var counts = s.Status == CashSessionStatus.Closed
 ? s.CountLines.OrderByDescending(c => c.Denomination)
 .Select(c => new CashCountLineDto(c.Denomination, c.Count,
 c.Amount)).ToList()
@@ -181,10 +182,10 @@ CancellationToken ct)
 {
 // A statement always targets one employee; a missing id is refused even for users who can see
 // others.
-if (userId == null) throw new DomainException(ExecCommon.DxxForbidden);
+if (userId == null) throw new DomainException(ErrorCodes.PermissionDenied);
 var target = ResolveUserScope(user, userId)!.Value;
 var today = await clock.GetBusinessDateAsync(db, ct);
-var f = global::A.I.A(new ExecReportFilter
+var f = ExecReportFilters.Normalize(new ExecReportFilter
 {
 From = from.GetValueOrDefault(), To = to.GetValueOrDefault()
 }, today);
@@ -193,7 +194,7 @@ var scope = await db.Users.AsNoTracking().Where(u => u.Id == target)
 .Select(u => u.Name).FirstOrDefaultAsync(ct);
 var sessions = await SessionsIn(f.From, f.To, target)
 .AsNoTracking()
-.Where(s => s.Status == Galvotec.Pos.Core.Cash.CashSessionStatus.Closed)
+.Where(s => s.Status == CashSessionStatus.Closed)
 .OrderBy(s => s.BusinessDate).ThenBy(s => s.OpenedAt)
 .ToListAsync(ct);
 // When the user record has no name, the name stored on the first session is used, then a fixed
@@ -223,7 +224,7 @@ decimal Card, decimal Other, decimal In, decimal Out, decimal TopUp);
 private static CashSessionRowDto ToRow(SessionTotals b, decimal c)
 {
 var s = b.S;
-var closed = s.Status == Galvotec.Pos.Core.Cash.CashSessionStatus.Closed;
+var closed = s.Status == CashSessionStatus.Closed;
 return new CashSessionRowDto(s.Id, s.BusinessDate, s.RegisterName,
 s.Status, s.OpenedByUserId, s.OpenedByName, s.OpenedAt,
 s.ClosedByUserId, s.ClosedByName, s.ClosedAt, s.OpeningCash,

@@ -5,6 +5,7 @@ using Galvotec.Pos.Core.Reporting;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Infrastructure;
+using Galvotec.Pos.Server.Reporting.Exec;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Reporting.Ops;
@@ -44,14 +45,14 @@ public sealed class ExecDensityReportService(
         /// The bucket for a date is created the first time the date is touched.
         /// </summary>
         public DayBuckets DayOf(DateOnly d) => days.TryGetValue(d, out var x) ? x : days[d] = new DayBuckets();
-        public int SlotOf(DateTimeOffset at) => ExecReportTime.HalfHourSlot(ExecReportTime.ToLocal(at, zone));
+        public int SlotOf(DateTimeOffset at) => ExecReportFilters.HalfHourSlot(ExecReportFilters.ToLocal(at, zone));
     }
 
     public async Task<DensityReportDto> ReportAsync(ExecReportFilter requested, CancellationToken ct)
     {
         var state = new ReportState();
         var today = await clock.GetBusinessDateAsync(db, ct);
-        state.filter = ExecReportTime.WithDefaults(requested, today);
+        state.filter = ExecReportFilters.Normalize(requested, today);
         var restaurant = await settings.GetAsync(db, ct);
         var savedSettings = await reportSettings.GetAsync(ct);
         var rules = ExecReportSettingsService.Rules(savedSettings);
@@ -72,7 +73,7 @@ public sealed class ExecDensityReportService(
         // orders. Each ToListAsync runs its own query.
         var sentLines = await orders
             .SelectMany(static o => o.Lines, static (o, l) => new { o, l })
-            .Where(static x => x.l.SentAt != null && x.l.Status != OrderLineStatus.Cancelled)
+            .Where(static x => x.l.SentAt != null && x.l.Status != LineStatus.Voided)
             .Select(static x => new { x.o.BusinessDate, At = x.l.SentAt!.Value })
             .ToListAsync(ct);
         var payments = await orders
@@ -93,7 +94,7 @@ public sealed class ExecDensityReportService(
             day.ClosedOrders[closedSlot]++;
             day.Revenue[closedSlot] += o.TotalAmount;
             if (o.Type == OrderType.Delivery) day.DeliveryOrders[closedSlot]++;
-            else if (o.Type is OrderType.TakeAway or OrderType.FastCounter) day.TakeAwayOrders[closedSlot]++;
+            else if (o.Type is OrderType.TakeAway) day.TakeAwayOrders[closedSlot]++;
             // The opener is counted in the slot where the order was opened, not the slot where it
             // was closed.
             day.Staff[state.SlotOf(o.OpenedAt)].Add(o.OpenedByUserId);
@@ -116,8 +117,8 @@ public sealed class ExecDensityReportService(
             // that follow it are clamped to the edges.
             var t0 = new DateTime(date.Year, date.Month, date.Day, blockStartHour, 0, 0, DateTimeKind.Unspecified);
             var intervals = table
-                .Select(r => (Open: MinutesSince(ExecReportTime.ToLocal(r.OpenedAt, state.zone), t0),
-                    Close: MinutesSince(ExecReportTime.ToLocal(r.ClosedAt, state.zone), t0)))
+                .Select(r => (Open: MinutesSince(ExecReportFilters.ToLocal(r.OpenedAt, state.zone), t0),
+                    Close: MinutesSince(ExecReportFilters.ToLocal(r.ClosedAt, state.zone), t0)))
                 .Where(static i => i.Close > i.Open)
                 .OrderBy(static i => i.Open)
                 .ToList();

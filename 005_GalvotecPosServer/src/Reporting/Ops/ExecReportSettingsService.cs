@@ -24,7 +24,7 @@ public sealed class ExecReportSettingsService(PosDbContext db, OpContextFactory 
         // The permission check runs before any read or write, so an unauthorised caller changes
         // nothing.
         var user = await contexts.CreateAsync(/*<a:Namespace>*/aua.ezu.aGq/*</a:Namespace>*/, false, ct);
-        user.Require(Permission.CanManageCashRegister);
+        user.Require(Permission.OwnerCash);
         var row = await db.ReportSettings.FirstOrDefaultAsync(ct);
         // Only one settings row is used; the first save inserts it and later saves update it in
         // place.

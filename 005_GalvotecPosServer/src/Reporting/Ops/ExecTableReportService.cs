@@ -85,7 +85,7 @@ namespace Galvotec.Pos.Server.Reporting.Ops
             ExecReportFilter requested, string? sort, int? page, int? pageSize, System.Threading.CancellationToken ct)
         {
             var businessDate = await _clock.GetBusinessDateAsync(_db, ct);
-            var f = global::A.I.A(requested, businessDate);
+            var f = Galvotec.Pos.Server.Reporting.Exec.ExecReportFilters.Normalize(requested, businessDate);
             var settings = await _settings.GetAsync(_db, ct);
 
             var (sessions, openHours) = await LoadSessionsAsync(f, f.From, f.To, ct);

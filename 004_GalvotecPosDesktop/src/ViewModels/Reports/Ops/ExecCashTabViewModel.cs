@@ -40,10 +40,10 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
     public override bool SupportsCompare => false;
     public override bool SupportsExtraFilters => false;
     /// <summary>Denetim: kasa raporu izinlerinden biri <b>ve</b> kasa modülü.</summary>
-    public override bool IsAvailable => (Ctx.Session.Has(Permission.ReportCashOtherUsers)
-        || Ctx.Session.Has(Permission.ReportCashSummary)
-        || Ctx.Session.Has(Permission.ReportCashSessions)
-        || Ctx.Session.Has(Permission.ReportCashStatement)) && HasModule(LicensedModule.Cash);
+    public override bool IsAvailable => (Ctx.Session.Has(Permission.OwnerCash)
+        || Ctx.Session.Has(Permission.ViewReports)
+        || Ctx.Session.Has(Permission.ViewReports)
+        || Ctx.Session.Has(Permission.ViewReports)) && HasModule(LicensedModule.AdvancedReports);
 
     public override string PdfTitle => View.Value switch
     {
@@ -102,7 +102,7 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
     /// Before any report has loaded, this falls back to the local permission; after a load, the
     /// server's answer takes precedence.
     /// </summary>
-    public bool CanSeeOthers => Data?.CanSeeOthers ?? Ctx.Session.Has(Permission.ReportCashOtherUsers);
+    public bool CanSeeOthers => Data?.CanSeeOthers ?? Ctx.Session.Has(Permission.OwnerCash);
     public bool IsSessionsView => View.Value == CashView.Sessions;
     public bool IsUsersView => View.Value == CashView.Users;
     public bool IsDaysView => View.Value == CashView.Days;
@@ -148,7 +148,7 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
     private async Task FillStatementUsersAsync(CancellationToken ct)
     {
         StatementUsers.Clear();
-        if (Ctx.Session.Has(Permission.ReportCashOtherUsers))
+        if (Ctx.Session.Has(Permission.OwnerCash))
         {
             try
             {
@@ -259,9 +259,9 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
             Movements = d.Movements.Select(m => new ExecCashMovementRow(
                 m.At.ToString("HH:mm", Tr),
                 m.IsLoyaltyTopUp
-                    ? (m.Type == CashMovementType.Inflow ? "Tezgah bakiye yükleme (avans)" : "Tezgah bakiye yükleme iptali")
-                    : (m.Type == CashMovementType.Inflow ? "Kasaya giriş" : "Kasadan çıkış"),
-                (m.Type == CashMovementType.Inflow ? "+" : "−") + M(m.Amount),
+                    ? (m.Type == CashMovementType.In ? "Tezgah bakiye yükleme (avans)" : "Tezgah bakiye yükleme iptali")
+                    : (m.Type == CashMovementType.In ? "Kasaya giriş" : "Kasadan çıkış"),
+                (m.Type == CashMovementType.In ? "+" : "−") + M(m.Amount),
                 m.Reason,
                 m.UserName,
                 m.IsLoyaltyTopUp)).ToList();

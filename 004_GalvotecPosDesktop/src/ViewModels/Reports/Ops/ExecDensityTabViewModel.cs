@@ -24,7 +24,7 @@ public sealed partial class ExecDensityTabViewModel : ExecTabBase
         _metric = MetricChoices[0];
     }
 
-    public override ExecReportTab Key => ExecReportTab.DensityPlan;
+    public override ExecReportTab Key => ExecReportTab.Density;
     public override string PdfTitle => "Yoğunluk ve Personel Planlama";
     public override bool SupportsCompare => false;
 
@@ -110,7 +110,7 @@ public sealed partial class ExecDensityTabViewModel : ExecTabBase
 
         Cards =
         [
-            new ExecKpiCard("Dolu masa (tepe ort.)", N(d.PeakAvgOccupiedTables), null, ExecTone.Primary, $"En yüksek anlık {d.PeakOccupiedTables} / {d.TotalTables} masa"),
+            new ExecKpiCard("Dolu masa (tepe ort.)", N(d.PeakAvgOccupiedTables), null, ExecTone.Good, $"En yüksek anlık {d.PeakOccupiedTables} / {d.TotalTables} masa"),
             new ExecKpiCard("Tepe doluluk", P(d.Cells.Count == 0 ? 0 : d.Cells.Max(c => c.OccupancyPercent)), null, ExecTone.Neutral, null),
             new ExecKpiCard("Al götür", N(d.TotalTakeAway), null, ExecTone.Neutral, "Toplam adet"),
             new ExecKpiCard("Paket servis", N(d.TotalDelivery), null, ExecTone.Neutral, "Toplam adet (kanallar dahil)"),
@@ -132,7 +132,7 @@ public sealed partial class ExecDensityTabViewModel : ExecTabBase
                 var rec = StaffingPlanner.RecommendedStaff(c.RecommendedWaiters, c.RecommendedCashiers);
                 // A positive gap is shown as a danger cell with a plus sign, a negative gap as a
                 // warning with its own minus sign, and zero as a check mark.
-                var tone = c.GapStaff > 0 ? ExecTone.Danger : c.GapStaff < 0 ? ExecTone.Warning : ExecTone.Primary;
+                var tone = c.GapStaff > 0 ? ExecTone.Bad : c.GapStaff < 0 ? ExecTone.Warn : ExecTone.Good;
                 // A dot marks slots where neither recommended nor actual staff exist.
                 var txt = rec == 0 && c.ActualStaff == 0 ? "·" : c.GapStaff > 0 ? $"+{c.GapStaff}" : c.GapStaff < 0 ? c.GapStaff.ToString(Tr) : "✓";
                 var tip = $"{StaffingPlanner.SlotLabel(c.Slot)} · önerilen {rec}, çalışan ort. {c.ActualStaff:0.#}";
@@ -171,7 +171,7 @@ public sealed partial class ExecDensityTabViewModel : ExecTabBase
     }
 
     /// <summary>Yönetici kurallarının varsayılan düzenleme hakkı — lisans + finans yazma izni.</summary>
-    public bool CanEditRules => Ctx.Session.Has(Contracts.Permission.FinanceWrite) && (License?.CanManage ?? true);
+    public bool CanEditRules => Ctx.Session.Has(Contracts.Permission.ManageSettings) && (License?.CanManage ?? true);
 
     [RelayCommand]
     private async Task SaveRulesAsync()

@@ -34,7 +34,7 @@ public sealed partial class ExecTablesTabViewModel : ExecTabBase
 
     public override ExecReportTab Key => ExecReportTab.Tables;
     public override string PdfTitle => "Masa Raporu";
-    public override bool IsAvailable => base.IsAvailable && HasModule(LicensedModule.TablesPlan);
+    public override bool IsAvailable => base.IsAvailable && HasModule(LicensedModule.Tables);
 
     public IReadOnlyList<ExecChoice<string>> SortChoices { get; }
 

@@ -1,0 +1,6 @@
+namespace Galvotec.Pos.Desktop.Infrastructure;
+
+public interface IClipboardService
+{
+    bool TrySetText(string text);
+}

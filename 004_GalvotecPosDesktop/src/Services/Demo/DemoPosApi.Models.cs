@@ -1,0 +1,652 @@
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Cash;
+using Galvotec.Pos.Contracts.Delivery;
+using Galvotec.Pos.Contracts.Fiscal;
+using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Inventory;
+using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Promotions;
+using Galvotec.Pos.Contracts.QrMenu;
+using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Contracts.Purchasing;
+using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.Loyalty;
+
+namespace Galvotec.Pos.Desktop.Services.Demo;
+
+// The demo pieces name the same in-memory records under several names (DemoOrder, Order, OrderRec,
+// ell, ...). Each record is written once here or in DemoPosApi.51.cs; a piece reaches it under its
+// own name through a using alias at its top, and a member it names differently is a property over
+// the one field.
+public sealed partial class DemoPosApi
+{
+    internal sealed partial class DemoOrder
+    {
+        public string CustomerTaxId;
+        public string Source;
+        public string ServerName;
+        public string ServerUsername;
+        public Guid? ServerId;
+        public string ClosedByUsername;
+        public string ClosedByDisplayName;
+        public string OrderDiscountReason;
+        public string CompanyName;
+        public string TaxOffice;
+        public string TaxNumber;
+        public string BillingAddress;
+        public string InvoiceType;
+        public Guid? InvoiceTargetId;
+        public bool ReverseChargeApplied;
+        public bool BillRequested;
+        public bool FiscalPending;
+        public string FiscalPendingReason;
+        public string FiscalPendingNote;
+        public DateTimeOffset? FiscalPendingSince;
+        public bool FiscalReviewPending;
+        public int? FiscalSeq;
+        public string FiscalSaleKey;
+        public int SaleSequence;
+        public bool yzy;
+
+        public Guid A { get => Id; set => Id = value; }
+        public int yzh { get => Number; set => Number = value; }
+        public int DailySeq { get => Number; set => Number = value; }
+        public int DisplayNo => Number;
+        public int OrderNo => Number;
+        public DateOnly yzi { get => BusinessDate; set => BusinessDate = value; }
+        public DateOnly Date { get => BusinessDate; set => BusinessDate = value; }
+        public DateOnly BusinessDay { get => BusinessDate; set => BusinessDate = value; }
+        public OrderType yzj { get => Type; set => Type = value; }
+        public OrderStatus yzk { get => Status; set => Status = value; }
+        public Guid? yzl { get => TableId; set => TableId = value; }
+        public string yzm { get => TableName; set => TableName = value; }
+        public string TableNo => TableName;
+        public string yzo { get => CustomerName; set => CustomerName = value; }
+        public string B { get => DeliveryAddress; set => DeliveryAddress = value; }
+        public string b { get => Source; set => Source = value; }
+        public string C { get => Source; set => Source = value; }
+        public Guid yzp { get => CreatedById; set => CreatedById = value; }
+        public Guid StaffId { get => CreatedById; set => CreatedById = value; }
+        public string c { get => CreatedByName; set => CreatedByName = value; }
+        public string CreatedByUsername => CreatedByName;
+        public DateTimeOffset yzq { get => CreatedAt; set => CreatedAt = value; }
+        public DateTimeOffset OpenedAt => CreatedAt;
+        public DateTimeOffset yzr { get => UpdatedAt; set => UpdatedAt = value; }
+        public DateTimeOffset? yzs { get => ClosedAt; set => ClosedAt = value; }
+        public List<DemoOrderLine> yzv { get => Lines; set => Lines = value; }
+        public List<DemoOrderLine> Items => Lines;
+        public List<PaymentDto> yzw { get => Payments; set => Payments = value; }
+        public DiscountDto yzx { get => Discount; set => Discount = value; }
+        public DiscountDto OrderDiscount { get => Discount; set => Discount = value; }
+        public int zad { get => Version; set => Version = value; }
+        public int Revision => Version;
+        public string D { get => FiscalNumber; set => FiscalNumber = value; }
+        public string ReceiptNo { get => FiscalNumber; set => FiscalNumber = value; }
+        public string ReceiptNumber => FiscalNumber;
+        public string FiscalReceiptNo { get => FiscalNumber; set => FiscalNumber = value; }
+        public string G { get => FiscalSaleKey; set => FiscalSaleKey = value; }
+        public string SaleKey { get => FiscalSaleKey; set => FiscalSaleKey = value; }
+        public string FiscalBuyerName { get => BuyerName; set => BuyerName = value; }
+        public string FiscalBuyerTaxId { get => BuyerTaxId; set => BuyerTaxId = value; }
+        public FiscalDocumentType FiscalDocumentType { get => DocumentType; set => DocumentType = value; }
+        public string FiscalPrintError { get => FiscalError; set => FiscalError = value; }
+        public bool Printed { get => IsPrinted; set => IsPrinted = value; }
+        public DateTimeOffset? FiscalPendingDate { get => FiscalPendingSince; set => FiscalPendingSince = value; }
+    }
+
+    internal sealed partial class DemoOrderLine
+    {
+        public int? GuestNo;
+        public string KitchenStation;
+        public bool IsWaste;
+        public bool IsFromSplit;
+        public bool IsFromPaidOut;
+        public bool PaidOut;
+        public bool PartPriced;
+        public decimal? OpenPrice;
+        public decimal Surcharge;
+        public string VatCode;
+        public decimal VatRatePercent;
+        public DateTimeOffset? ServicedAt;
+        public DateTimeOffset? DeletedAt;
+        public bool yzc;
+
+        public Guid yyq { get => Id; set => Id = value; }
+        public Guid LineId { get => Id; set => Id = value; }
+        public ProductDto yyr { get => Product; set => Product = value; }
+        public PortionDto yys { get => Portion; set => Portion = value; }
+        public decimal a { get => Quantity; set => Quantity = value; }
+        public decimal Qty { get => Quantity; set => Quantity = value; }
+        public decimal yyt { get => UnitPrice; set => UnitPrice = value; }
+        public decimal UnitGross { get => UnitPrice; set => UnitPrice = value; }
+        public List<OrderLineModifierDto> yyu { get => Modifiers; set => Modifiers = value; }
+        public LineStatus yyx { get => Status; set => Status = value; }
+        public LineStatus LineStatus { get => Status; set => Status = value; }
+        public bool IkramMi { get => IsGift; set => IsGift = value; }
+        public decimal? IndirimOrani => Discount?.Kind == DiscountKind.Percent ? Discount.Value : null;
+        public string B { get => AddedBy; set => AddedBy = value; }
+        public DateTimeOffset yzd { get => AddedAt; set => AddedAt = value; }
+        public DateTimeOffset OrderedAt { get => AddedAt; set => AddedAt = value; }
+        public DateTimeOffset? yze { get => SentAt; set => SentAt = value; }
+        public DateTimeOffset? KitchenSentAt { get => SentAt; set => SentAt = value; }
+        public decimal LineTotal => Status == LineStatus.Voided || IsVoided ? 0m : UnitPrice * Quantity;
+    }
+
+    internal sealed partial class DemoCashSession
+    {
+        public Guid A { get => Id; set => Id = value; }
+        public string a { get => OpenedBy; set => OpenedBy = value; }
+        public DateOnly zaf { get => BusinessDate; set => BusinessDate = value; }
+        public decimal zah { get => OpeningFloat; set => OpeningFloat = value; }
+        public decimal OpeningCash { get => OpeningFloat; set => OpeningFloat = value; }
+        public DateTimeOffset zai { get => OpenedAt; set => OpenedAt = value; }
+        public List<CashMovementDto> zal { get => Movements; set => Movements = value; }
+        public decimal? CountedTotal { get => CountedCash; set => CountedCash = value; }
+    }
+
+    /// <summary>Demo kullanıcısı; parçalar User, DemoUser, UserPublic ve elh adlarıyla kullanır.</summary>
+    internal sealed class DemoUser
+    {
+        public Guid Id;
+        public string Name = "";
+        public string Pin = "";
+        public Guid RoleId;
+        public bool IsActive = true;
+        public bool IsAdmin;
+        public bool PinNeedsChange;
+        public DateTimeOffset? PinChangedAt;
+        public string KitchenStation;
+
+        public Guid A { get => Id; set => Id = value; }
+        public string a { get => Pin; set => Pin = value; }
+        public string yyb { get => Name; set => Name = value; }
+        public Guid yyc { get => RoleId; set => RoleId = value; }
+        public string Ad { get => Name; set => Name = value; }
+        public bool AktifMi { get => IsActive; set => IsActive = value; }
+        public Guid RolId { get => RoleId; set => RoleId = value; }
+        public bool PinDegisti { get => !PinNeedsChange; set => PinNeedsChange = !value; }
+        public DateTimeOffset? PinTarihi { get => PinChangedAt; set => PinChangedAt = value; }
+        public string DisplayName => Name;
+        public string FullName => Name;
+        public string UserName => Name;
+        public string UserKey => Id.ToString("N");
+    }
+
+    /// <summary>Demo rolü (eli, RoleRow).</summary>
+    internal sealed class RoleRow
+    {
+        public Guid Id;
+        public string Name = "";
+        public bool IsActive = true;
+        public HashSet<Permission> Permissions = [];
+        public HashSet<Permission> RestrictedPermissions = [];
+        public int DailyCompLimit;
+        public decimal MaxDiscountPercent;
+
+        public Guid A { get => Id; set => Id = value; }
+        public string yyg { get => Name; set => Name = value; }
+        public bool yyh { get => IsActive; set => IsActive = value; }
+        public HashSet<Permission> yyi { get => Permissions; set => Permissions = value; }
+        public HashSet<Permission> a { get => RestrictedPermissions; set => RestrictedPermissions = value; }
+        public int yyj { get => DailyCompLimit; set => DailyCompLimit = value; }
+        public decimal yyk { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
+        public string Ad { get => Name; set => Name = value; }
+        public bool AktifMi { get => IsActive; set => IsActive = value; }
+        public HashSet<Permission> Izinler { get => Permissions; set => Permissions = value; }
+        public int GunlukIkramLimiti { get => DailyCompLimit; set => DailyCompLimit = value; }
+        public decimal IskontoYuzde { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
+    }
+
+    /// <summary>Demo masası (DemoTable, TableState, elj).</summary>
+    internal sealed class DemoTable
+    {
+        public Guid Id;
+        public Guid AreaId;
+        public string Name = "";
+        public int Capacity;
+        public int SortOrder;
+        public bool IsActive = true;
+        public string ReservationJson;
+
+        public Guid A { get => Id; set => Id = value; }
+        public Guid a { get => AreaId; set => AreaId = value; }
+        public Guid ZoneId => AreaId;
+        public string yyl { get => Name; set => Name = value; }
+        public string Number => Name;
+        public int yym { get => Capacity; set => Capacity = value; }
+        public int Seats { get => Capacity; set => Capacity = value; }
+        public int yyn { get => SortOrder; set => SortOrder = value; }
+    }
+
+    /// <summary>Demo stok kartı (DemoStockItem, demoStockItem, StockItemState, 49'daki DemoLine).</summary>
+    internal sealed class DemoStockItem
+    {
+        public Guid Id;
+        public string Name = "";
+        public string Code;
+        public string Sku;
+        public string Barcode;
+        public string Group;
+        public string Notes;
+        public StockItemKind Kind;
+        public StockUnit BaseUnit;
+        public decimal Qty;
+        public decimal? MinQuantity;
+        public decimal AverageCost;
+        public decimal LastCost;
+        public bool IsActive = true;
+        public bool TracksExpiry;
+        public bool DailyStockAllowed;
+        public Guid? SupplierId;
+        public Guid? ProductId;
+        public Guid? LinkedModifierId;
+        public Guid? DefaultWarehouseId;
+        public Guid? DefaultPurchaseConversionId;
+        public List<StockItemConversionDto> Conversions = [];
+
+        public Guid ItemId => Id;
+        public StockUnit Unit { get => BaseUnit; set => BaseUnit = value; }
+        public string Category { get => Group; set => Group = value; }
+        public decimal UnitCost { get => AverageCost; set => AverageCost = value; }
+        public decimal Threshold => MinQuantity ?? 0m;
+        public decimal? LowThreshold { get => MinQuantity; set => MinQuantity = value; }
+        public decimal? CriticalLevel { get => MinQuantity; set => MinQuantity = value; }
+        public Guid? DefaultSupplierId { get => SupplierId; set => SupplierId = value; }
+        public Guid? WarehouseId { get => DefaultWarehouseId; set => DefaultWarehouseId = value; }
+        public bool TracksLots => TracksExpiry;
+    }
+
+    /// <summary>Stok belgesi satırı (DemoStockDocumentLine, DemoMoveLine).</summary>
+    internal sealed class DemoStockDocumentLine
+    {
+        public Guid Id;
+        public int LineNo;
+        public Guid StockItemId;
+        public decimal Qty;
+        public decimal BaseQty;
+        public string UnitLabel;
+        public decimal UnitCost;
+        public decimal UnitPrice;
+        public decimal AverageCost;
+        public decimal TaxRatePercent;
+        public decimal LineTotal;
+        public decimal LineTaxTotal;
+        public decimal? SystemQty;
+        public decimal? CountedQty;
+        public decimal SuggestedQuantity;
+        public string BatchNo;
+        public DateOnly? BatchExpiryDate;
+
+        public int LineNumber { get => LineNo; set => LineNo = value; }
+        public decimal Quantity { get => Qty; set => Qty = value; }
+        public string Unit { get => UnitLabel; set => UnitLabel = value; }
+        public string LotNumber => BatchNo;
+        public DateOnly? ExpiresOn => BatchExpiryDate;
+        public decimal Remaining => BaseQty;
+    }
+
+    /// <summary>Stok belgesi (StockDoc, DemoStockDocument, demoStockDocument, DocSlot, DemoStockDoc, ekt).</summary>
+    internal sealed class DemoStockDocument
+    {
+        public Guid Id;
+        public string Code;
+        public StockDocumentType Type;
+        public StockDocumentStatus Status;
+        public Guid WarehouseId;
+        public Guid? TargetWarehouseId;
+        public Guid? SupplierId;
+        public string SupplierName;
+        public DateOnly DocumentDate;
+        public DateOnly? DueDate;
+        public string InvoiceNo;
+        public DateOnly? InvoiceDate;
+        public string WaybillNo;
+        public DateOnly? WaybillDate;
+        public DateOnly? SalesDate;
+        public WasteReason? WasteReason;
+        public Guid? CensusId;
+        public string Note;
+        public string ReversalReason;
+        public Guid CreatedByUserId;
+        public string CreatedByName;
+        public DateTimeOffset CreatedAt;
+        public DateTimeOffset? PostedAt;
+        public DateTimeOffset? ApprovedAt;
+        public string ApprovedBy;
+        public Guid? ReversalOfId;
+        public Guid? ReversedById;
+        public List<DemoStockDocumentLine> Lines = [];
+
+        public string DocumentNo { get => Code; set => Code = value; }
+        public string Number { get => Code; set => Code = value; }
+        public StockDocumentType DocumentType { get => Type; set => Type = value; }
+        public Guid? DestinationWarehouseId { get => TargetWarehouseId; set => TargetWarehouseId = value; }
+        public string SupplierNameSnapshot => SupplierName;
+        public string CreatedByUserName => CreatedByName;
+        public string UserName { get => CreatedByName; set => CreatedByName = value; }
+        public string ResponsibleUser { get => CreatedByName; set => CreatedByName = value; }
+        public DateOnly DayDate { get => DocumentDate; set => DocumentDate = value; }
+        public DateOnly OccurredAt { get => DocumentDate; set => DocumentDate = value; }
+        public DateTimeOffset? PostedAtUtc => PostedAt?.ToUniversalTime();
+        public bool IsPosted => Status == StockDocumentStatus.Posted;
+        public StockDocumentStatus yuq { get => Status; set => Status = value; }
+        public Guid? yuv { get => SupplierId; set => SupplierId = value; }
+        public string yuw { get => SupplierName; set => SupplierName = value; }
+        public DateTimeOffset? yuz { get => ApprovedAt; set => ApprovedAt = value; }
+        public Guid? yva { get => ReversalOfId; set => ReversalOfId = value; }
+        public Guid? yvb { get => ReversedById; set => ReversedById = value; }
+        public List<DemoStockDocumentLine> yvc { get => Lines; set => Lines = value; }
+        public string c { get => Note; set => Note = value; }
+        public string d { get => ReversalReason; set => ReversalReason = value; }
+        public string D { get => ApprovedBy; set => ApprovedBy = value; }
+    }
+
+    /// <summary>Stok hareketi (DemoMov, demoStockMovement).</summary>
+    internal sealed class DemoMov
+    {
+        public long Id;
+        public long Sequence;
+        public StockMovementType Type;
+        public Guid ItemId;
+        public Guid WarehouseId;
+        public decimal Qty;
+        public decimal Cost;
+        public DateOnly BusinessDate;
+        public DateTimeOffset At;
+        public string UserName;
+        public Guid? DocumentId;
+        public string DocumentNo;
+        public Guid? CountSessionId;
+        public Guid? TransferId;
+        public Guid? OrderId;
+        public Guid? ProductionId;
+        public bool IsAdjustment;
+        public string Note;
+        public string Currency;
+        public decimal? ExchangeRate;
+        public decimal? ForeignAmount;
+
+        public decimal Quantity { get => Qty; set => Qty = value; }
+        public decimal UnitCost { get => Cost; set => Cost = value; }
+        public DateTimeOffset CreatedAt { get => At; set => At = value; }
+        public string CreatedBy { get => UserName; set => UserName = value; }
+        public string DocumentCode { get => DocumentNo; set => DocumentNo = value; }
+        public string Reason { get => Note; set => Note = value; }
+        public Guid StockItemId => ItemId;
+    }
+
+    /// <summary>Rezervasyon (ReservationState, Reservasyon, elg).</summary>
+    internal sealed class ReservationState
+    {
+        public Guid Id;
+        public Guid? TableId;
+        public string GuestName = "";
+        public string Phone;
+        public int PartySize;
+        public DateTimeOffset StartsAt;
+        public int DurationMinutes;
+        public int? LockLeadMinutes;
+        public ReservationStatus Status;
+        public string Notes;
+        public DateOnly? BusinessDay;
+        public DateTimeOffset? SeatedAt;
+        public DateTimeOffset CreatedAt;
+        public string CreatedBy;
+        public Guid? CreatedById;
+
+        public Guid A => Id;
+        public Guid? MasaId { get => TableId; set => TableId = value; }
+        public string MusteriAdi { get => GuestName; set => GuestName = value; }
+        public string Telefon { get => Phone; set => Phone = value; }
+        public int KisiSayisi { get => PartySize; set => PartySize = value; }
+        public DateTimeOffset Tarih { get => StartsAt; set => StartsAt = value; }
+        public DateTimeOffset yxv { get => StartsAt; set => StartsAt = value; }
+        public int? KilitPenceresiDakika { get => LockLeadMinutes; set => LockLeadMinutes = value; }
+        public string Not { get => Notes; set => Notes = value; }
+        public DateOnly? IsletmeGunu { get => BusinessDay; set => BusinessDay = value; }
+        public DateTimeOffset? BaslamaVakti { get => SeatedAt; set => SeatedAt = value; }
+        public Guid? TemsilciId { get => CreatedById; set => CreatedById = value; }
+        public ReservationStatus yxx { get => Status; set => Status = value; }
+    }
+
+    /// <summary>Masadan gelen QR isteği (QrTableRequestRec, ele).</summary>
+    internal sealed class QrTableRequestRec
+    {
+        public Guid Id;
+        public Guid TableId;
+        public string TableLabel;
+        public QrTableRequestKind Kind;
+        public QrTableRequestStatus Status;
+        public DateTimeOffset CreatedAt;
+        public string Note;
+        public List<QrTableRequestLineDto> Lines = [];
+        public decimal? Total;
+        public string AreaName;
+        public string Source;
+        public string HandledBy;
+        public DateTimeOffset? SeenAt;
+        public DateTimeOffset? DecidedAt;
+        public string DecisionNote;
+        public string PrinterDocumentNo;
+
+        public Guid A { get => Id; set => Id = value; }
+        public string a { get => Note; set => Note = value; }
+        public Guid ywy { get => TableId; set => TableId = value; }
+        public string ywz { get => TableLabel; set => TableLabel = value; }
+        public QrTableRequestKind yxa { get => Kind; set => Kind = value; }
+        public DateTimeOffset yxc { get => CreatedAt; set => CreatedAt = value; }
+        public List<QrTableRequestLineDto> yxd { get => Lines; set => Lines = value; }
+        public decimal? yxe { get => Total; set => Total = value; }
+        public string AlanSube => AreaName;
+        public string Kaynak => Source;
+        public string IslemYapan => HandledBy;
+        public DateTimeOffset? UstaGormeTarihi => SeenAt;
+        public DateTimeOffset? UstaKarar { get => DecidedAt; set => DecidedAt = value; }
+        public string UstaNotu { get => DecisionNote; set => DecisionNote = value; }
+        public string YaziciBelgeNo => PrinterDocumentNo;
+    }
+
+    /// <summary>Engelli arayan kaydı.</summary>
+    internal sealed record BlockedCallerRow(Guid Id, string Phone, string? Reason, DateTimeOffset CreatedAt, string? CreatedBy,
+        DateTimeOffset? ReviewedAt, string? ReviewedBy);
+
+    /// <summary>Adisyon toplamları.</summary>
+    internal sealed record CalcResult(decimal Subtotal, decimal Discount, decimal Total, decimal Paid, decimal Balance, decimal Service);
+
+    /// <summary>Ürün reçetesi (RecipeState, DemoRecipe, Recipe, DemoRecipeEntry, eku).</summary>
+    internal sealed class RecipeState
+    {
+        public Guid Id = Guid.NewGuid();
+        public Guid ProductId;
+        public Guid? PortionId;
+        public string Name;
+        public string Note;
+        public decimal? YieldQuantity;
+        public decimal? PortionFactor;
+        public List<RecipeLineRequest> Lines = [];
+
+        public Guid a { get => ProductId; set => ProductId = value; }
+        public Guid? yvd { get => PortionId; set => PortionId = value; }
+        public Guid? SellPortionId { get => PortionId; set => PortionId = value; }
+        public decimal Factor { get => PortionFactor ?? 1m; set => PortionFactor = value; }
+    }
+
+    /// <summary>Kampanya kaydı (PromotionRow, OrganizationEntry).</summary>
+    internal sealed class PromotionRow
+    {
+        public Guid Id;
+        public PromotionDefinitionDto Definition;
+        public PromotionSource Source;
+        public bool Archived;
+        public int Version = 1;
+        public DateTimeOffset CreatedAt = DateTimeOffset.Now;
+        public DateTimeOffset UpdatedAt = DateTimeOffset.Now;
+        public DateTimeOffset ModifiedAt = DateTimeOffset.Now;
+    }
+
+    /// <summary>Bir siparişin kampanya durumu; ilk erişimde boş açılır.</summary>
+    internal sealed class TrackedEntry
+    {
+        public string CouponCode;
+        public Guid? LoyaltyMember;
+        public Guid StaffUserId;
+        public string StaffName;
+        public HashSet<Guid> Suppressed = [];
+    }
+
+    /// <summary>Paket servis kaydı (DemoDeliveryState, ekp, DeliveryRecord): sipariş ve servise dönen görünümü.</summary>
+    internal sealed class DemoDeliveryState
+    {
+        public DeliveryOrderDto Dto;
+
+        public DeliveryOrderDto A { get => Dto; set => Dto = value; }
+        public DeliveryOrderDto Order { get => Dto; set => Dto = value; }
+    }
+
+    /// <summary>Yazarkasa işi (elf).</summary>
+    internal sealed class elf
+    {
+        public Guid a = Guid.NewGuid();
+        public Guid OrderId;
+        public int yxi;
+        public string yxj;
+        public FiscalJobKind yxk;
+        public FiscalJobStatus yxl = FiscalJobStatus.Queued;
+        public string yxm;
+        public int yxn;
+        public DateTimeOffset CreatedAt = DateTimeOffset.Now;
+        public DateTimeOffset? yxp;
+        public Guid? yxq;
+        public string yxr;
+        public string b;
+        public string B;
+        public string c;
+        public string C;
+    }
+
+    /// <summary>Satın alma taslağı (elc, DemoDraft).</summary>
+    internal sealed class elc
+    {
+        public Guid Id = Guid.NewGuid();
+        public int ywh;
+        public PurchaseDraftStatus ywi = PurchaseDraftStatus.Open;
+        public DateOnly ywj;
+        public string ywl;
+        public Guid? a;
+        public Guid? ywm;
+        public string ywn;
+        public string B;
+        public DateOnly? ywo;
+        public bool IsActive = true;
+        public DateTimeOffset CreatedAt = DateTimeOffset.Now;
+        public DateTimeOffset UpdatedAt = DateTimeOffset.Now;
+        public List<PurchaseDraftLineDto> ywt = [];
+
+        public string Code => ywh.ToString();
+        public Guid? WarehouseId { get => a; set => a = value; }
+        public Guid? SupplierId { get => ywm; set => ywm = value; }
+        public string SupplierName { get => ywn; set => ywn = value; }
+        public string Notes { get => B; set => B = value; }
+        public DateOnly? DueDate { get => ywo; set => ywo = value; }
+        public List<PurchaseDraftLineDto> Lines => ywt;
+    }
+
+    /// <summary>Sayaç yüklemesi kaydı (ekn, CounterTopUpEntry).</summary>
+    internal sealed class ekn
+    {
+        public Guid AttemptId;
+        public LoyaltyCounterTopUpDto Dto;
+        public bool Spent;
+        public DateTimeOffset StoredUtc;
+    }
+
+    /// <summary>Hazır bekleyen ön sipariş (DemoPreOrder).</summary>
+    internal sealed class DemoPreOrder
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Label;
+        public Guid? ReservationTableId;
+        public string PlacedBy;
+        public DateTimeOffset CreatedAt = DateTimeOffset.Now;
+    }
+
+    /// <summary>Stok geçmişi simülasyonunun kalem profili (DemoProfile, DemoSeedProfile).</summary>
+    internal sealed record DemoProfile(decimal Base, decimal Weekend, decimal Summer, string? PackName, int[] Intervals,
+        decimal UnitPrice, decimal Vat, decimal WasteRate, string? SupplierHint);
+
+    /// <summary>Cari hesap hareketi (AccountEntryRecord, AccountEntry).</summary>
+    internal sealed record AccountEntryRecord(Guid CustomerId, DateTimeOffset At, CustomerAccountEntryKind Kind, string Note,
+        decimal Amount, int Days, int? OrderId = null, PaymentType? PaymentMethod = null, string? UserDisplayName = null)
+    {
+        public decimal Debit => Kind is CustomerAccountEntryKind.Payment ? 0m : Amount;
+        public decimal Credit => Kind is CustomerAccountEntryKind.Payment ? Amount : 0m;
+    }
+
+    /// <summary>Kampanya hesabının sonucu (PromotionResultDto, DemoPromotionEvaluation).</summary>
+    internal sealed record PromotionResultDto(List<AppliedPromotionDto> Applied, List<LinePromotionDto> Lines,
+        decimal BasketDiscount, string? BasketLabel, List<PromotionHintDto> Hints)
+    {
+        public decimal TotalDiscount => Lines.Sum(l => l.Amount) + BasketDiscount;
+    }
+
+    /// <summary>Kampanya hesabına giren satır.</summary>
+    internal sealed class OrderLine
+    {
+        public Guid Id;
+        public Guid? ProductId;
+        public decimal Price;
+        public decimal Qty;
+        public bool Comp;
+        public decimal Manual;
+    }
+
+    /// <summary>Merkezden gelen menü paketinin şubedeki karşılığı.</summary>
+    internal sealed record CatalogMenuDto(Guid Version, IReadOnlyList<CategoryDto> Categories, IReadOnlyList<ProductDto> Products,
+        IReadOnlyList<TableDto> Tables, DateTimeOffset StockUpdatedAt);
+
+    /// <summary>Tohum verisinin ortak depoları (ref ile taşınır).</summary>
+    internal struct SeedRefs
+    {
+        public WarehouseDto kitchen;
+    }
+
+    /// <summary>Rapor toplamlarının baktığı hareketler (ref ile taşınır).</summary>
+    internal struct ReportRefs
+    {
+        public List<DemoMov> moves;
+    }
+
+    /// <summary>Stok geçmişi üretilen tohum kalemi (DemoRow, DemoSeedItem).</summary>
+    internal sealed class DemoRow
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Code = "";
+        public string Name = "";
+        public string Category;
+        public StockItemKind Kind;
+        public StockUnit Unit;
+        public decimal? Cap;
+        public decimal Cost;
+        public decimal Price;
+        public bool Perishable;
+        public Guid? DepoId;
+        public string PrefSup;
+        public List<StockItemConversionDto> Conversions = [];
+
+        public string Key => Code;
+    }
+
+    /// <summary>Bir kalemin üretilmiş stok geçmişi: günlük tüketim ve gelen mal.</summary>
+    internal sealed class DemoHistory
+    {
+        public DateOnly Inv;
+        public Dictionary<DateOnly, Purchasing.PurchaseEngine.Day> Days = [];
+        public List<Purchasing.PurchaseEngine.Receipt> Incoming = [];
+    }
+
+    /// <summary>Kampanya önizlemesinin satır sonucu; üyesine bakan yok.</summary>
+    internal sealed class eky
+    {
+    }
+}

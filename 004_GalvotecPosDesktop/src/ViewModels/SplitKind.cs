@@ -1,0 +1,10 @@
+namespace Galvotec.Pos.Desktop.ViewModels;
+
+/// <summary>Hesabı bölme biçimi.</summary>
+public enum SplitKind
+{
+    None,
+    Equal,
+    ByGuests,
+    ByItems
+}
