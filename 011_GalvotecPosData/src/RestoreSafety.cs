@@ -6,7 +6,7 @@ namespace Galvotec.Pos.Data;
 /// <summary>
 /// Yedek geri yükleme güvenlik kapısının şema bilgisi.
 /// </summary>
-public static class RestoreSafety
+public static partial class RestoreSafety
 {
     /// <summary>
     /// Working folder of a restore run under SYSTEM; the server's maintenance commands set it to

@@ -25,6 +25,77 @@ public static class BackupKeyBundle
     public static IReadOnlyList<string> KeyNames { get; } = [KeyStore.FieldKeyName, KeyStore.FieldSearchKeyName];
 
     /// <summary>
+    /// The plaintext a backup encrypts: the bundle of <paramref name="keys"/> followed by the
+    /// database stream, read once from start to end. The database stream is disposed with it.
+    /// </summary>
+    public static Stream Prepend(IReadOnlyDictionary<string, byte[]> keys, Stream database)
+    {
+        var head = new MemoryStream();
+        head.Write(Magic);
+        head.WriteByte(Version);
+        Span<byte> number = stackalloc byte[4];
+        Span<byte> shortNumber = stackalloc byte[2];
+        BinaryPrimitives.WriteInt32LittleEndian(number, keys.Count);
+        head.Write(number);
+        foreach (var (name, value) in keys)
+        {
+            var nameBytes = Encoding.UTF8.GetBytes(name);
+            BinaryPrimitives.WriteUInt16LittleEndian(shortNumber, (ushort)nameBytes.Length);
+            head.Write(shortNumber);
+            head.Write(nameBytes);
+            BinaryPrimitives.WriteInt32LittleEndian(number, value.Length);
+            head.Write(number);
+            head.Write(value);
+        }
+
+        head.Position = 0;
+        return new Joined(head, database);
+    }
+
+    /// <summary>Reads the bundle, then the database.</summary>
+    private sealed class Joined(MemoryStream head, Stream database) : Stream
+    {
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+        public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+        public override int Read(Span<byte> buffer)
+        {
+            var read = head.Read(buffer);
+            return read > 0 ? read : database.Read(buffer);
+        }
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            var read = head.Read(buffer.Span);
+            return read > 0 ? read : await database.ReadAsync(buffer, cancellationToken);
+        }
+
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                head.Dispose();
+                database.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
     /// Write-only stream that takes a decrypted backup: the leading key bundle is kept in
     /// <see cref="Keys"/>, everything after it goes on to the output. <see cref="Complete"/> must
     /// run after the last write and before <see cref="Keys"/> is read. The output is not disposed.

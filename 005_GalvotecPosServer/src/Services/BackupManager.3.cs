@@ -25,7 +25,7 @@ public sealed partial class BackupManager
 
     internal static TimeSpan RestoreGateWait { get; set; } = TimeSpan.FromMinutes(2);
 
-    public bool KeysIncluded => hss.IncludesKeys;
+    public bool KeysIncluded => BackupKeyBundle.KeyNames.Count > 0;
 
     /// <summary>Mevcut şifreleme anahtarlarının anlık kopyası.</summary>
     private Dictionary<string, byte[]> SnapshotKeys()
@@ -139,7 +139,8 @@ public sealed partial class BackupManager
             await SaveStateAsync(state, ct);
         }
 
-        return await UpdateHealthAlertAsync(settings, state, ct);
+        var (healthy, message) = await RefreshHealthAsync(settings, state, ct);
+        return (!healthy, message);
     }
 
     /// <summary>Yedeğin içerik parmak izini kaydeder; şüpheli içerik güvenlik olayı olarak işlenir.</summary>

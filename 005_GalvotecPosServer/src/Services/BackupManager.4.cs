@@ -43,10 +43,9 @@ public sealed partial class BackupManager
         }
 
         // Caches are cleared only after the key check, so they reload from the restored database.
-        settingsCache.InvalidateAll();
-        productCache.Invalidate();
-        dayShiftCache.InvalidateClosedDays();
-        await menuCategoryCache.InvalidateAsync(ct);
+        settingsCache.Invalidate();
+        clock.InvalidateClosedDays();
+        await menu.InvalidateAsync(ct);
     }
 
     private async Task DecryptToFileAsync(string source, string plainZip, string? password, BackupKeyKind kind, CancellationToken ct)

@@ -32,7 +32,8 @@ public sealed partial class BackupManager
             {
                 await BackupCrypto.DecryptAsync(input, splitter, password, ct);
             }
-            else if (kind == BackupKeyKind.Machine)
+            // Master-key copies are named with the machine letter too; the header tells them apart.
+            else if (kind == BackupKeyKind.Machine && await BackupCrypto.ReadKeyKindAsync(source, ct) != BackupKeyKind.Passphrase)
             {
                 await BackupCrypto.DecryptAsync(input, splitter, GetKey(), ct);
             }
@@ -129,9 +130,9 @@ public sealed partial class BackupManager
             // backup was made.
             DateTime createdAt = parsed?.CreatedAt ?? time.GetLocalNow().DateTime;
 
-            // Only device-keyed imports get a password back in the result.
-            string? importedPassword =
-                keyKindForName == BackupKeyKind.Machine ? _passwordFromDevice() : null;
+            // A device-keyed copy opens only with the device key of the computer that made it.
+            string? importedWarning =
+                keyKindForName == BackupKeyKind.Machine ? Galvotec.Pos.Server.Localization.ServerText.BackupMsg.DeviceKeyImport() : null;
 
             // Aynı saniyeye düşen farklı bir yedek ezilmez; aynı içerikli dosya
             // zaten varsa onun adı kullanılır.
@@ -170,7 +171,7 @@ public sealed partial class BackupManager
                 new BackupEntryDto(
                     name, length, new DateTimeOffset(createdAt, time.GetLocalNow().Offset),
                     BackupKind.Manual, keyKindForName, false, null),
-                Password: importedPassword)
+                Warning: importedWarning)
             ;
         }
         finally

@@ -62,7 +62,7 @@ public sealed partial class BackupManager
                 logger.LogWarning(aua.ezu.zz(), message);
             }
 
-            await notifier.BackupHealthChanged(new BackupHealthEvent(healthy, state.LastSuccessAt, message, clock.GetUtcNow()));
+            await events.BackupHealthChanged(new BackupHealthEvent(healthy, state.LastSuccessAt, message, clock.GetUtcNow()));
         }
 
         return (healthy, message);

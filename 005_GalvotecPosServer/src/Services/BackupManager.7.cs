@@ -74,7 +74,7 @@ public sealed partial class BackupManager
             {
                 // The database is decrypted to a temporary file before anything is replaced, so a
                 // wrong password or damaged file fails here with the live database untouched.
-                fieldKeys = await DecryptDatabaseAsync(sourcePath, dbTemp, keyKind, request.Password, ct, true);
+                fieldKeys = await DecryptingAsync(sourcePath, true, dbTemp, request.Password, keyKind, ct);
             }
             catch (BackupKeyNotFoundException)
             {
@@ -143,7 +143,7 @@ public sealed partial class BackupManager
             {
                 // Sessions are aborted inside maintenance so no client keeps working against the
                 // database being replaced.
-                sessions.AbortAll();
+                hubs.AbortAll();
                 try
                 {
                     await databaseAdmin.RestoreReplaceAsync(dbTemp, ct);
@@ -223,7 +223,7 @@ public sealed partial class BackupManager
 
             // The completion event uses a new context so it is written into the restored database,
             // under the requesting user.
-            using (new ActingUserScope(_currentUser, userName))
+            using (new AuditScope(audit, userName))
             {
                 await using var db = CreateDbContext();
                 db.AddSecurityEvent(LK.RestoreCompleted(), LK.BackupCategory(), name,

@@ -121,7 +121,7 @@ public sealed partial class BackupManager
         // edits to the caller's state do not reach it.
         var snapshot = JsonSerializer.Deserialize<BackupStateRecord>(JsonSerializer.Serialize(state, JsonOptions), JsonOptions)!;
         var now = time.GetUtcNow();
-        hto.AddOrUpdate(Path.GetFullPath(directory),
+        RecentStates.AddOrUpdate(Path.GetFullPath(directory),
             _ => new RecentState(fileName, snapshot),
             (_, old) =>
             {
@@ -171,7 +171,7 @@ public sealed partial class BackupManager
 
     internal static void NormalizeState(BackupStateRecord state, DateTimeOffset now, TimeZoneInfo? zone = null)
     {
-        var limit = now + htp;
+        var limit = now + FutureTolerance;
         // Timestamps past the limit are treated as unreliable and dropped, so a clock that was set
         // ahead cannot make the backup look fresh forever.
         if (state.LastSuccessAt > limit)

@@ -5,6 +5,7 @@ using Galvotec.Pos.Core.Auditing;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Inventory;
+using Galvotec.Pos.Core.Settings;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Infrastructure;
 using Galvotec.Pos.Server.Security;
@@ -37,155 +38,105 @@ public sealed partial class CashOpsService
     }
 
     /// <summary>
-    /// Lists withdrawals, cash shortages and crew advances that CashService still reports as held,
-    /// oldest first. Each row starts with Remaining equal to the amount given and is then lowered
-    /// by its settlements.
+    /// Withdrawals not yet settled, oldest first: the first withdrawal movement of each (extras and
+    /// supplier payments carry a reference and are not withdrawals of their own).
     /// </summary>
     public async Task<IReadOnlyList<OpenCashWithdrawalDto>> OpenWithdrawalsAsync(CancellationToken ct)
     {
-        var held = _cash.WithdrawalsHeld();
-        var ws = await _db.CashMovements.AsNoTracking()
-            .Where(m => (m.Type == CashMovementType.Withdrawal
-                         || m.Type == CashMovementType.CashShortage
-                         || m.Type == CashMovementType.CrewAdvance) && held.Contains(m.Id))
-            .OrderBy(m => m.CreatedAt)
-            .Select(m => new OpenCashWithdrawalDto(m.Id, m.SessionId,
-                m.Type == CashMovementType.Withdrawal
-                    ? (m.BusinessDateOps ?? DateOnly.FromDateTime(m.CreatedAt)) : null,
-                m.CreatedAt, m.Category, m.UserName,
-                m.ReceivedByName ?? aua.ezu.cL(), m.PurposeDetail ?? aua.ezu.cL(), m.Amount,
-                m.Amount, decimal.Zero, 0m, (OpenCashWithdrawalKind)m.Type))
+        await _contexts.CreateAsync(PermissionKeys.CashPayment, false, ct);
+        return await (from m in _db.CashMovements.AsNoTracking()
+                      join x in _db.CashRegisterSessions.AsNoTracking() on m.CashRegisterSessionId equals x.Id
+                      where m.Purpose == CashMovementPurpose.Withdrawal && m.RefId == null
+                            && !_db.CashWithdrawalSettlements.Any(w => w.WithdrawalMovementId == m.Id)
+                      orderby m.CreatedAt
+                      select new OpenCashWithdrawalDto(m.Id, x.Id, x.RegisterName, m.CreatedAt, m.UserName,
+                          m.ReceivedByName ?? string.Empty, m.PurposeDetail ?? string.Empty, m.Amount))
             .ToListAsync(ct);
-        // One grouped query sums the settlements for all rows together; it is skipped when the
-        // list is empty.
-        if (ws.Count > 0)
-        {
-            var ids = ws.Select(c => c.Id).ToList();
-            // Deleted settlement lines are ignored. Rows with no settlement lines keep the full
-            // given amount as Remaining.
-            var spent = await _db.CashWithdrawalSettlements.AsNoTracking()
-                .Where(x => x.WithdrawalMovementId != null && ids.Contains((Guid)x.WithdrawalMovementId)
-                            && !x.IsDeleted)
-                .GroupBy(x => x.WithdrawalMovementId)
-                .Select(g => new { id = g.Key, t = g.Sum(x => x.SpentAmount),
-                                   r = g.Sum(x => x.ReturnedAmount), e = g.Sum(x => x.ExtraAmount) })
-                .ToDictionaryAsync(x => x.id!.Value, ct);
-            // Remaining = given - spent + returned + extra. For example, 500 given, 320 spent, 0
-            // returned and 20 extra leaves 200.
-            foreach (var c in ws)
-                if (spent.TryGetValue(c.Id, out var sp))
-                    c.Remaining = c.Given - sp.t + sp.r + sp.e;
-        }
-        return ws;
     }
 
     /// <summary>
-    /// Adds a Return or Extra line to a held withdrawal, shortage or advance and returns the new
-    /// remaining amount. The line is booked against the register session named in the request,
-    /// which must be open.
+    /// Closes a withdrawal with what was spent: money not spent comes back into the register,
+    /// spending above the amount goes out as an extra (under the approval limit). Both are booked
+    /// in the withdrawal's session when it is still open, else in this device's open session.
     /// </summary>
     public async Task<OpenCashWithdrawalSettledDto> SettleWithdrawalAsync(
         Guid movementId, CashWithdrawalSettleRequest r, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(PermissionKeys.CashPayment, false, ct);
-        // Only Return and Extra lines may be added here.
-        if (r.LineType is not (SettlementLineType.Return or SettlementLineType.Extra))
-            throw new DomainException(aua.ezu.aaC());
-        // The amount must be above zero, and a receipt file is required for every line.
-        if (r.Amount <= 0) throw new DomainException(aua.ezu.cC());
-        if (string.IsNullOrWhiteSpace(r.ReceiptFile))
-            throw new DomainException(aua.ezu.cU());
-        var held = _cash.WithdrawalsHeld();
-
-        var m = await _db.CashMovements.FirstOrDefaultAsync(x => x.Id == movementId, ct)
+        if (r.SpentAmount < 0) throw new DomainException(aua.ezu.cC());
+        var m = await _db.CashMovements.AsNoTracking().FirstOrDefaultAsync(x => x.Id == movementId, ct)
                 ?? throw new DomainException(aua.ezu.cv());
-        if (m.Type is not (CashMovementType.Withdrawal or CashMovementType.CashShortage
-                           or CashMovementType.CrewAdvance))
+        if (m.Purpose != CashMovementPurpose.Withdrawal || m.RefId != null)
             throw new DomainException(aua.ezu.cv());
-        // Held status comes from CashService. A movement of the right type that is no longer held
-        // is rejected, with a separate message for plain withdrawals.
-        if (!held.Contains(movementId))
-            throw new DomainException(aua.cAV.aE<string>(m.Type
-                    == CashMovementType.Withdrawal ? aua.ezu.cY() : aua.ezu.tD()));
-        var spent = await _db.CashWithdrawalSettlements.AsNoTracking()
-            .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.SpentAmount, ct);
-        var ret = await _db.CashWithdrawalSettlements.AsNoTracking()
-            .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.ReturnedAmount, ct);
-        var ext = await _db.CashWithdrawalSettlements.AsNoTracking()
-            .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.ExtraAmount, ct);
-        // Same formula as in OpenWithdrawalsAsync, using non-deleted lines only. With 500 given,
-        // 300 spent and 50 returned, remaining is 250, so a Return of 260 is refused.
-        var remaining = m.Amount - spent + ret + ext;
-        // Only a Return is capped by the remaining amount. An Extra is not capped, and it raises
-        // the remaining amount.
-        if (r.LineType == SettlementLineType.Return && r.Amount > remaining)
-            throw new DomainException("TellerSettleReturnExceedsRemaining");
+        if (await IsSettledAsync(movementId, ct))
+            throw new DomainException(aua.ezu.cY());
 
-        var s = await LoadOpenAsync(r.RegisterSessionId, ct);
-        // The approval limit is read when the line is added, so a change to the setting applies
-        // from the next line.
-        var limit = await ApprovalLimitAsync(ct);
-        s.AddWithdrawalSettlement(movementId, r.LineType, r.Amount, r.ReceiptFile, r.Reference, r.Note, limit, ctx);
+        var spent = MoneyMath.Round(r.SpentAmount);
+        var returned = spent < m.Amount ? m.Amount - spent : 0m;
+        var extra = spent > m.Amount ? spent - m.Amount : 0m;
+        Guid? settlementMovementId = null;
+        if (returned > 0 || extra > 0)
+        {
+            var origin = await _db.CashRegisterSessions.AsNoTracking().FirstAsync(x => x.Id == m.CashRegisterSessionId, ct);
+            var sessionId = origin.Status == CashSessionStatus.Open
+                ? origin.Id
+                : (await _cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct))?.Id
+                  ?? throw new DomainException(aua.ezu.aaK());
+            var s = await LoadOpenAsync(sessionId, ct);
+            settlementMovementId = (returned > 0
+                ? s.AddWithdrawalReturn(returned, m, ctx)
+                : s.AddWithdrawalExtra(extra, m, await ApprovalLimitAsync(ct), ctx)).Id;
+        }
+
+        _db.CashWithdrawalSettlements.Add(new CashWithdrawalSettlement(movementId, spent, returned, extra,
+            settlementMovementId, ctx.UserId, ctx.UserName, ctx.Now, r.Note, null));
         await _db.SaveChangesAsync(ct);
-        // The totals are read again after saving so the reply includes the line just written.
-        var after = await _db.CashWithdrawalSettlements.AsNoTracking()
-            .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.SpentAmount, ct);
-        var afterReturn = await _db.CashWithdrawalSettlements.AsNoTracking()
-            .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.ReturnedAmount, ct);
-        var afterExtra = await _db.CashWithdrawalSettlements.AsNoTracking()
-            .Where(x => x.WithdrawalMovementId == movementId && !x.IsDeleted).SumAsync(x => x.ExtraAmount, ct);
-        return new OpenCashWithdrawalSettledDto(m.Amount - after + afterReturn + afterExtra);
+        return new OpenCashWithdrawalSettledDto(movementId, spent, returned, extra);
     }
 
-    private async Task<bool> IsHeldAsync(Guid id)
-        => _cash.WithdrawalsHeld().Contains(id);
+    private Task<bool> IsSettledAsync(Guid id, CancellationToken ct)
+        => _db.CashWithdrawalSettlements.AnyAsync(x => x.WithdrawalMovementId == id, ct);
 
     /// <summary>
-    /// The date range defaults through RangeAsync. Movements without a business date never appear
-    /// in this report.
+    /// Withdrawals of the range's business days with their settlement, newest first; user matches
+    /// who entered or received it, category the withdrawal's category.
     /// </summary>
     public async Task<CashWithdrawalReportDto> WithdrawalReportAsync(
         DateOnly? from, DateOnly? to, string? user, string? category,
         CashWithdrawalState? state, CancellationToken ct)
     {
+        await _contexts.CreateAsync(PermissionKeys.CashPayment, false, ct);
         var (f, t) = await RangeAsync(from, to, ct);
-        // The left join gives one row for each settlement line, so a withdrawal with several lines
-        // appears several times. A withdrawal with no line gives one row with State Open. Deleted
-        // settlement lines are not filtered here.
-        var rows = (await (from m in _db.CashMovements.AsNoTracking()
-                           where (m.Type == CashMovementType.Withdrawal
-                                  || m.Type == CashMovementType.CashShortage
-                                  || m.Type == CashMovementType.CrewAdvance)
-                                 && m.BusinessDateOps != null && m.BusinessDateOps >= f && m.BusinessDateOps <= t
-                           join x in _db.CashWithdrawalSettlements.AsNoTracking()
-                               on (Guid?)m.Id equals x.WithdrawalMovementId into xs
-                           from x in xs.DefaultIfEmpty()
-                           orderby m.BusinessDateOps descending, m.CreatedAt descending
-                           select new { m, BusinessDate = m.BusinessDateOps!.Value,
-                                        RegisterName = m.CashRegisterNameSnapshot ?? "", x })
-                .ToListAsync(ct))
-            .Select(a => new CashWithdrawalReportRowDto(a.m.Id, a.BusinessDate, a.m.CreatedAt, a.RegisterName,
-                a.m.UserName, a.m.ReceivedByName ?? aua.ezu.cL(), a.m.PurposeDetail ?? aua.ezu.cL(), a.m.Amount,
-                a.x?.SpentAmount, a.x?.ReturnedAmount ?? decimal.Zero, a.x?.ExtraAmount ?? decimal.Zero,
-                a.x is null ? CashWithdrawalState.Open : CashWithdrawalState.Closed,
-                a.m.ApprovedByName, a.x?.ReceiptFile, a.x?.ClosedAt, a.x?.ClosedByName, a.x?.Note ?? a.m.Note));
-        // The user, category and state filters run in memory after the query, so the
-        // culture-aware, case-insensitive match runs in .NET rather than in SQL.
-        IEnumerable<CashWithdrawalReportRowDto> filtered = rows;
-        // The user text matches either the person who entered the withdrawal or the person who
-        // received the cash.
-        if (!string.IsNullOrWhiteSpace(user))
-            filtered = filtered.Where(x => x.EnteredByName.Contains(user.Trim(), StringComparison.CurrentCultureIgnoreCase)
-                                           || x.ReceivedByName.Contains(user.Trim(), StringComparison.CurrentCultureIgnoreCase));
-        if (!string.IsNullOrWhiteSpace(category))
-            filtered = filtered.Where(x => x.Category == category.Trim());
-        if (state.HasValue) filtered = filtered.Where(x => x.State == state.Value);
-        var final = filtered.ToList();
-        // The open total counts Withdrawn plus Extra for Open rows only. Spent and Returned are
-        // summed over every filtered row, and a missing Spent counts as zero.
-        return new CashWithdrawalReportDto(f, t, final, final.Count,
-            final.Where(x => x.State == CashWithdrawalState.Open).Sum(x => x.Withdrawn + x.Extra),
-            final.Sum(x => x.Spent ?? decimal.Zero), final.Sum(x => x.Returned));
+        var rows = await (from m in _db.CashMovements.AsNoTracking()
+                          join x in _db.CashRegisterSessions.AsNoTracking() on m.CashRegisterSessionId equals x.Id
+                          where m.Purpose == CashMovementPurpose.Withdrawal && m.RefId == null
+                                && x.BusinessDate >= f && x.BusinessDate <= t
+                          orderby x.BusinessDate descending, m.CreatedAt descending
+                          select new
+                          {
+                              m, x.BusinessDate, x.RegisterName,
+                              w = _db.CashWithdrawalSettlements.FirstOrDefault(w => w.WithdrawalMovementId == m.Id),
+                          })
+            .ToListAsync(ct);
+
+        var list = rows
+            .Where(r => string.IsNullOrWhiteSpace(user)
+                        || r.m.UserName.Contains(user.Trim(), StringComparison.OrdinalIgnoreCase)
+                        || (r.m.ReceivedByName ?? string.Empty).Contains(user.Trim(), StringComparison.OrdinalIgnoreCase))
+            .Where(r => string.IsNullOrWhiteSpace(category)
+                        || string.Equals(r.m.PurposeDetail, category.Trim(), StringComparison.OrdinalIgnoreCase))
+            .Select(r => new CashWithdrawalReportRowDto(r.m.Id, r.BusinessDate, r.m.CreatedAt, r.RegisterName,
+                r.m.UserName, r.m.ReceivedByName ?? string.Empty, r.m.PurposeDetail ?? string.Empty, r.m.Amount,
+                r.w?.SpentAmount, r.w?.ReturnedAmount ?? 0m, r.w?.ExtraAmount ?? 0m,
+                r.w is null ? CashWithdrawalState.Open : CashWithdrawalState.Closed,
+                r.m.ApprovedByName ?? aua.ezu.cL(), r.w?.ReceiptFile ?? string.Empty, r.w?.ClosedAt,
+                r.w?.ClosedByName ?? string.Empty, r.w?.Note ?? r.m.Note ?? string.Empty))
+            .Where(r => state is null || r.State == state)
+            .ToList();
+
+        var currency = (await _settings.GetAsync(_db, ct)).CurrencyCode;
+        return new CashWithdrawalReportDto(currency, f, t, list.Count(r => r.State == CashWithdrawalState.Open),
+            list.Sum(r => r.Withdrawn), list.Sum(r => r.Spent ?? 0m), list.Sum(r => r.Returned), list);
     }
 
     // ---------------- Çıkanlar ayarı: onay eşiği ----------------
@@ -194,23 +145,19 @@ public sealed partial class CashOpsService
         => new(await ApprovalLimitAsync(ct));
 
     /// <summary>
-    /// Saves the approval limit as JSON under WithdrawalSettingsKey. The row is created on first
-    /// save, and then the audit entry's old value is null.
+    /// Saves the approval limit as JSON under WithdrawalSettingsKey, with a security event holding
+    /// the old and new value.
     /// </summary>
     public async Task<CashWithdrawalSettingsDto> SaveWithdrawalSettingsAsync(
         CashWithdrawalSettingsRequest r, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(PermissionKeys.SettingsWrite, false, ct);
-        // SystemSettings is keyed by the setting key, so FindAsync can return a row that is
-        // already tracked.
-        var row = await _db.SystemSettings.FindAsync([WithdrawalSettingsKey], ct);
+        var row = await _db.IntegrationSettings.FirstOrDefaultAsync(x => x.Key == WithdrawalSettingsKey, ct);
         var json = JsonSerializer.Serialize(new Policy(r.ApprovalLimit));
         var oldValue = row?.ValueJson;
-        if (row is null) _db.SystemSettings.Add(new() { Key = WithdrawalSettingsKey, ValueJson = json });
-        else row.ValueJson = json;
-        _db.AuditLogs.Add((AuditLog)new AuditEntry(AuditActions.Settings, ctx.UserId,
-            ctx.UserName, new(TenderType: AuditEntityTypes.SystemSetting, TenderId: WithdrawalSettingsKey),
-            oldValue, json));
+        if (row is null) _db.IntegrationSettings.Add(new IntegrationSetting(WithdrawalSettingsKey, json, ctx.Now, ctx.UserName));
+        else row.Set(json, ctx.Now, ctx.UserName);
+        _db.AddSecurityEvent(AuditActions.Settings, "Setting", WithdrawalSettingsKey, new { Old = oldValue, New = json, ctx.UserName });
         // The setting and its audit entry are saved together.
         await _db.SaveChangesAsync(ct);
         // Reads back through ApprovalLimitAsync, so a limit of zero or below is returned as null.
@@ -219,76 +166,54 @@ public sealed partial class CashOpsService
 
     // ---------------- Tedarikçi ödemeleri ----------------
 
+    /// <summary>
+    /// Reverses a supplier payment with a negative payment; a cash payment's money comes back into
+    /// this device's open register. A reversal, or a payment already reversed, is refused.
+    /// </summary>
     public async Task<SupplierPaymentDto> ReverseSupplierPaymentAsync(Guid paymentId, CancellationToken ct)
     {
+        var ctx = await _contexts.CreateAsync(PermissionKeys.TellerOpsReverse, false, ct);
         var pay = await _db.SupplierPayments.FirstOrDefaultAsync(p => p.Id == paymentId, ct)
                   ?? throw new DomainException("CouldNotFindTargetRecord");
-
-        // A payment tied to a table sale is reversed against that sale, which must still be open.
-        // It needs the CreditApply permission instead of the supplier's own permission.
-        if (pay.TableSaleId is { } saleId)
+        if (await _db.SupplierPayments.AnyAsync(p => p.ReversalOfId == paymentId, ct))
+            throw new DomainException("supplier_payment_not_reversible");
+        var reversal = SupplierPayment.ReversalOf(pay, ctx);
+        if (pay.CashMovementId is { } movementId)
         {
-            var ctx = await _contexts.CreateAsync(PermissionKeys.CreditApply, false, ct);
-            var s = await _db.TableSales.FirstOrDefaultAsync(x => x.Id == saleId, ct)
-                    ?? throw new DomainException("SelectedTransactionIsNotOpen");
-            if (s.Status != TableSaleStatus.Open)
-                throw new DomainException("SelectedTransactionIsNotOpen");
-            // Every other open table sale is loaded and passed along, and these calls use
-            // CancellationToken.None instead of ct.
-            pay.Reverse(s, "Expense", CancellationToken.None,
-                otherOpenSales: await _db.TableSales.Where(x => x.Id != s.Id && x.Status == TableSaleStatus.Open)
-                                    .ToArrayAsync(CancellationToken.None), authority: ctx);
-            await _db.SaveChangesAsync(ct);
-        }
-        else
-        {
-            // Checks that the supplier exists and then loads it. The permission needed is the one
-            // stored on that supplier.
-            var supplier = await _db.Suppliers.AnyAsync(x => x.Id == pay.SupplierId, ct)
-                ? await _db.Suppliers.FirstAsync(x => x.Id == pay.SupplierId, ct)
-                : throw new DomainException("AnyOpenBillsExist");
-            var ctx = await _contexts.CreateAsync(supplier.CreditAuthorityPermissionKey, false, ct);
-            pay.Reverse(supplier, CancellationToken.None, authority: ctx);
-            await _db.SaveChangesAsync(ct);
+            var session = await OpenSessionHereAsync(ctx, ct);
+            var movement = session.AddSupplierPaymentReversal(pay.Amount, pay.SupplierName, pay.DocumentCode, movementId, reversal.Id, ctx);
+            reversal.LinkReversalCash(movement.Id);
         }
 
-        return new SupplierPaymentDto(pay.Id, pay.SupplierId, pay.BusinessDate, pay.CreatedAt,
-            pay.Amount, pay.PaymentMethod, pay.Description,
-            pay.StockDocumentId, pay.TableSaleId, pay.TransactionId);
+        _db.SupplierPayments.Add(reversal);
+        await _db.SaveChangesAsync(ct);
+        return await PaymentDtoAsync(reversal, ct);
     }
 
-    /// <summary>Bir tedarikçinin (veya tüm tedarikçilerin) ödemeleri, en yeniden
-    /// eskiye. supplierId null ise tüm tedarikçiler.</summary>
+    /// <summary>Payments of one supplier (or all), newest first.</summary>
     public async Task<IReadOnlyList<SupplierPaymentRowDto>> ListSupplierPaymentsAsync(Guid? supplierId, CancellationToken ct)
     {
         var q = _db.SupplierPayments.AsNoTracking();
         if (supplierId is { } sid) q = q.Where(p => p.SupplierId == sid);
-        return await q.OrderByDescending(p => p.BusinessDate).ThenByDescending(p => p.CreatedAt)
-            .Select(p => new SupplierPaymentRowDto(p.Id, p.SupplierId, p.BusinessDate, p.CreatedAt,
-                p.Amount, p.PaymentMethod, p.Description, p.StockDocumentId, p.TableSaleId, p.TransactionId))
+        return await q.OrderByDescending(p => p.BusinessDate).ThenByDescending(p => p.PaidAt)
+            .Select(p => new SupplierPaymentRowDto(p.Id, p.BusinessDate, p.SupplierId, p.SupplierName, p.DocumentCode,
+                p.Amount, p.Method, p.PaidAt, p.UserName,
+                _db.SupplierPayments.Any(x => x.ReversalOfId == p.Id),
+                _db.BusinessDays.Any(d => d.Date == p.BusinessDate)))
             .ToListAsync(ct);
     }
 
     /// <summary>
-    /// Debt is the GrandTotal of sale lines linked to Invoice or Order stock documents, grouped by
-    /// supplier. Paid is every supplier payment. Suppliers with neither debt nor payments are left
-    /// out.
+    /// Debt is the gross total of posted purchase documents less posted supplier returns; paid is
+    /// every payment (reversals count negative). Suppliers with neither are left out.
     /// </summary>
     public async Task<IReadOnlyList<SupplierBalanceDto>> SupplierBalancesAsync(CancellationToken ct)
     {
-        var debts = await _db.SaleLines.AsNoTracking()
-            .Where(l => l.StockDocumentId != null)
-            .Join(_db.StockDocuments.AsNoTracking().Where(d => d.Type == StockDocumentType.Invoice || d.Type == StockDocumentType.Order),
-                l => l.StockDocumentId, d => (Guid?)d.Id, (l, d) => new { d.SupplierId, l.GrandTotal })
-            .GroupBy(x => x.SupplierId)
-            .Select(g => new { SupplierId = g.Key!.Value, Total = g.Sum(x => x.GrandTotal) })
-            .ToDictionaryAsync(x => x.SupplierId, x => x.Total, ct);
-
-        var paid = await _db.SupplierPayments.AsNoTracking()
-            .GroupBy(p => p.SupplierId)
+        var debts = await DebtsAsync(null, ct);
+        var paid = await _db.SupplierPayments.AsNoTracking().Where(p => p.SupplierId != null)
+            .GroupBy(p => p.SupplierId!.Value)
             .Select(g => new { SupplierId = g.Key, Total = g.Sum(x => x.Amount) })
             .ToDictionaryAsync(x => x.SupplierId, x => x.Total, ct);
-
         var suppliers = await _db.Suppliers.AsNoTracking().OrderBy(s => s.Name)
             .Select(s => new { s.Id, s.Name }).ToListAsync(ct);
 
@@ -297,9 +222,52 @@ public sealed partial class CashOpsService
         {
             debts.TryGetValue(s.Id, out var d);
             paid.TryGetValue(s.Id, out var p);
-            return new SupplierBalanceDto(s.Id, s.Name, d, p);
+            return new SupplierBalanceDto(s.Id, s.Name, d, p, d - p);
         }).Where(b => b.Debt != decimal.Zero || b.Paid != decimal.Zero)
-          .OrderBy(b => b.Remaining).ToList();
+          .OrderByDescending(b => b.Remaining).ToList();
+    }
+
+    /// <summary>Debt per supplier from posted purchases less posted returns.</summary>
+    private async Task<Dictionary<Guid, decimal>> DebtsAsync(Guid? supplierId, CancellationToken ct)
+        => await _db.StockDocuments.AsNoTracking()
+            .Where(d => d.SupplierId != null && (supplierId == null || d.SupplierId == supplierId)
+                        && d.Status == Core.Inventory.StockDocumentStatus.Posted
+                        && (d.Type == Core.Inventory.StockDocumentType.Purchase || d.Type == Core.Inventory.StockDocumentType.SupplierReturn))
+            .GroupBy(d => d.SupplierId!.Value)
+            .Select(g => new
+            {
+                SupplierId = g.Key,
+                Total = g.Sum(d => d.Type == Core.Inventory.StockDocumentType.Purchase ? d.GrossTotal : -d.GrossTotal),
+            })
+            .ToDictionaryAsync(x => x.SupplierId, x => x.Total, ct);
+
+    private async Task<SupplierPaymentDto> PaymentDtoAsync(SupplierPayment pay, CancellationToken ct)
+    {
+        decimal? documentRemaining = null;
+        if (pay.DocumentId is { } documentId
+            && await _db.StockDocuments.AsNoTracking().FirstOrDefaultAsync(d => d.Id == documentId, ct) is { } document)
+        {
+            documentRemaining = document.GrossTotal - await _db.SupplierPayments.AsNoTracking()
+                .Where(p => p.DocumentId == documentId).SumAsync(p => p.Amount, ct);
+        }
+
+        decimal? supplierRemaining = null;
+        if (pay.SupplierId is { } supplierId)
+        {
+            var debt = (await DebtsAsync(supplierId, ct)).GetValueOrDefault(supplierId);
+            supplierRemaining = debt - await _db.SupplierPayments.AsNoTracking()
+                .Where(p => p.SupplierId == supplierId).SumAsync(p => p.Amount, ct);
+        }
+
+        return new SupplierPaymentDto(pay.Id, pay.SupplierId, pay.SupplierName, pay.DocumentId, pay.DocumentCode,
+            pay.Amount, pay.Method, pay.PaidAt, pay.UserName, pay.CashMovementId, documentRemaining, supplierRemaining);
+    }
+
+    /// <summary>The register session open on this device; cash cannot move without one.</summary>
+    private async Task<Core.Cash.CashRegisterSession> OpenSessionHereAsync(Galvotec.Pos.Core.Security.OpContext ctx, CancellationToken ct)
+    {
+        var open = await _cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct) ?? throw new DomainException(aua.ezu.aaK());
+        return await LoadOpenAsync(open.Id, ct);
     }
 
     // ---------------- Sahip payı ----------------
@@ -310,11 +278,11 @@ public sealed partial class CashOpsService
         var s = await LoadOpenAsync(sessionId, ct);
         // With no account id given, the draw goes to the account named DefaultOwnerAccountName. If
         // that account does not exist, the call fails.
-        var account = r.OwnerAccountId is { } accountId
-            ? await _db.OwnerAccounts.FindAsync([accountId], ct)
+        var account = r.OwnerAccountId != Guid.Empty
+            ? await _db.OwnerAccounts.FindAsync([r.OwnerAccountId], ct)
                 ?? throw new DomainException(aua.ezu.tg())
             : await DefaultOwnerAccountAsync(ct);
-        s.AddOwnerDraw(account.Id, account.Name, r.Amount, r.Note, ctx);
+        s.AddOwnerDraw(r.Amount, account, r.Note, ctx);
         await _db.SaveChangesAsync(ct);
         return await _cash.GetAsync(sessionId, ct);
     }
@@ -325,28 +293,31 @@ public sealed partial class CashOpsService
 
     /// <summary>
     /// Lists owner draws in the range, newest first, with the reversal of each draw when one
-    /// exists.
+    /// exists. A draw's business day and register are those of its cash session.
     /// </summary>
     public async Task<OwnerDrawReportDto> OwnerReportAsync(
         DateOnly? from, DateOnly? to, Guid? registerId, Guid? accountId, CancellationToken ct)
     {
         var (f, t) = await RangeAsync(from, to, ct);
-        var movements = await _db.CashMovements.AsNoTracking()
-            .Where(m => m.Type == CashMovementType.OwnerDraw
-                        && m.BusinessDateOps != null && m.BusinessDateOps >= f && m.BusinessDateOps <= t)
-            .OrderByDescending(m => m.CreatedAt)
+        var draws = await (from m in _db.CashMovements.AsNoTracking()
+                           join x in _db.CashRegisterSessions.AsNoTracking() on m.CashRegisterSessionId equals x.Id
+                           where m.Purpose == CashMovementPurpose.OwnerDraw
+                                 && x.BusinessDate >= f && x.BusinessDate <= t
+                                 && (registerId == null || x.RegisterId == registerId)
+                                 && (accountId == null || m.OwnerAccountId == accountId)
+                           orderby m.CreatedAt descending
+                           select new { m, x.BusinessDate, x.RegisterName })
             .ToListAsync(ct);
 
-        var reversalIds = movements.Select(m => (Guid?)m.Id).ToList();
-        // Reversals are found through RefId pointing at the draw and are keyed by the draw's id.
-        // ToDictionary throws if one draw has two reversals.
+        var ids = draws.Select(d => (Guid?)d.m.Id).ToList();
+        // Reversals point at their draw; a draw has at most one.
         var reversals = (await _db.CashMovements.AsNoTracking()
-            .Where(m => m.Type == CashMovementType.Reversal && m.RefId != null && reversalIds.Contains(m.RefId))
-            .ToListAsync(ct))
-            .ToDictionary(m => m.RefId!.Value);
-        var rows = movements
-            .Select(m => OwnerDrawRow(m, m.BusinessDateOps!.Value, m.CashRegisterNameSnapshot ?? "",
-                reversals.GetValueOrDefault(m.Id)))
+                .Where(m => m.Purpose == CashMovementPurpose.OwnerDrawReversal && ids.Contains(m.ReversalOfMovementId))
+                .ToListAsync(ct))
+            .GroupBy(m => m.ReversalOfMovementId!.Value)
+            .ToDictionary(g => g.Key, g => g.First());
+        var rows = draws
+            .Select(d => OwnerDrawRow(d.m, d.BusinessDate, d.RegisterName, reversals.GetValueOrDefault(d.m.Id)))
             .ToList();
 
         // Per-account totals leave out reversed draws and are ordered by net amount, highest
@@ -357,30 +328,33 @@ public sealed partial class CashOpsService
             .OrderByDescending(a => a.Net)
             .ToList();
 
-        // The grand total includes reversed draws, and the reversed amount is also given
-        // separately.
-        return new OwnerDrawReportDto(f, t, rows, accounts, rows.Sum(r => r.Amount),
-            rows.Where(r => r.IsReversed).Sum(r => r.Amount));
+        var gross = rows.Sum(r => r.Amount);
+        var reversed = rows.Where(r => r.IsReversed).Sum(r => r.Amount);
+        var currency = (await _settings.GetAsync(_db, ct)).CurrencyCode;
+        return new OwnerDrawReportDto(currency, f, t, gross, reversed, gross - reversed, accounts, rows);
     }
 
     /// <summary>
-    /// Reverses an owner draw by adding a Reversal movement. The original movement is left as it
-    /// is, and a draw already reversed is refused.
+    /// Reverses an owner draw with a reversal movement in the draw's session when it is still
+    /// open, else in this device's open session. The draw stays as it is; a reversed draw is refused.
     /// </summary>
     public async Task<OwnerDrawRowDto> ReverseOwnerDrawAsync(Guid movementId, CancellationToken ct)
     {
-        var m = await _db.CashMovements.FirstOrDefaultAsync(x => x.Id == movementId, ct);
-        if (m is not { Type: CashMovementType.OwnerDraw })
+        var m = await _db.CashMovements.AsNoTracking().FirstOrDefaultAsync(x => x.Id == movementId, ct);
+        if (m is not { Purpose: CashMovementPurpose.OwnerDraw })
             throw new DomainException(aua.ezu.aaX());
-        if (m.IsReversed) throw new DomainException("AlreadyReversed");
-        // A draw without a business date is reversed on the server's local calendar date, not on
-        // the business clock's date.
-        var opDay = m.BusinessDateOps ?? DateOnly.FromDateTime(DateTime.Now);
+        if (await _db.CashMovements.AnyAsync(x => x.ReversalOfMovementId == movementId, ct))
+            throw new DomainException("AlreadyReversed");
         var ctx = await _contexts.CreateAsync(PermissionKeys.TellerOpsReverse, false, ct);
-        var reversal = CashMovement.Reversal(m, ctx, opDay);
-        _db.CashMovements.Add(reversal);
+        var origin = await _db.CashRegisterSessions.AsNoTracking().FirstAsync(x => x.Id == m.CashRegisterSessionId, ct);
+        var sessionId = origin.Status == CashSessionStatus.Open
+            ? origin.Id
+            : (await _cash.FindOpenSessionForPaymentAsync(ctx.DeviceId, ct))?.Id
+              ?? throw new DomainException(aua.ezu.aaK());
+        var session = await LoadOpenAsync(sessionId, ct);
+        var reversal = session.AddOwnerDrawReversal(m, ctx);
         await _db.SaveChangesAsync(ct);
-        return OwnerDrawRow(m, opDay, m.CashRegisterNameSnapshot ?? "", reversal);
+        return OwnerDrawRow(m, origin.BusinessDate, origin.RegisterName, reversal);
     }
 
     /// <summary>
@@ -391,14 +365,15 @@ public sealed partial class CashOpsService
     private async Task<(DateOnly From, DateOnly To)> RangeAsync(DateOnly? from, DateOnly? to, CancellationToken ct)
     {
         var f = from;
+        var today = await _clock.GetBusinessDateAsync(_db, ct);
         if (f is null)
         {
-            var oldest = await _db.BusinessDays.OrderBy(d => d.BusinessDate)
-                .Select(d => (DateOnly?)d.BusinessDate).FirstOrDefaultAsync(ct);
-            if (oldest is not { } first || first > _clock.Today) throw new DomainException(aua.ezu.cE());
+            var oldest = await _db.BusinessDays.OrderBy(d => d.Date)
+                .Select(d => (DateOnly?)d.Date).FirstOrDefaultAsync(ct);
+            if (oldest is not { } first || first > today) throw new DomainException(aua.ezu.cE());
             f = first;
         }
-        var t = to ?? _clock.Today;
+        var t = to ?? today;
         // A start date after the end date is refused.
         if (t < f) throw new DomainException(aua.ezu.cF());
         return (f.Value, t);
@@ -407,7 +382,11 @@ public sealed partial class CashOpsService
     public async Task<IReadOnlyList<CashRegisterDto>> RegistersAsync(CancellationToken ct)
     {
         await _contexts.CreateAsync(PermissionKeys.ShiftAccess, false, ct);
-        return await _db.CashRegisters.AsNoTracking().Select(r => new CashRegisterDto(r.Id, r.Name, r.IsActive)).ToListAsync(ct);
+        var devices = await _db.Devices.AsNoTracking().ToDictionaryAsync(d => d.Id, d => d.Name, ct);
+        return (await _db.CashRegisters.AsNoTracking().OrderBy(r => r.SortOrder).ThenBy(r => r.Name).ToListAsync(ct))
+            .Select(r => new CashRegisterDto(r.Id, r.Name, r.DeviceId,
+                r.DeviceId is { } device && devices.TryGetValue(device, out var name) ? name : string.Empty, r.IsActive, r.SortOrder))
+            .ToList();
     }
 
     /// <summary>
@@ -420,18 +399,15 @@ public sealed partial class CashOpsService
         if (string.IsNullOrWhiteSpace(r.Name)) throw new DomainException(aua.ezu.aaW());
         var label = r.Name.Trim();
         if (await _db.CashRegisters.AnyAsync(x => x.Id != id && x.Name == label, ct)) throw new DomainException(aua.ezu.cM());
-        var row = id is null ? _db.CashRegisters.Add(new() { Name = label, IsActive = r.IsActive }).Entity
+        var row = id is null ? _db.CashRegisters.Add(new CashRegister(label, r.DeviceId, r.SortOrder)).Entity
             : await _db.CashRegisters.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new DomainException(aua.ezu.cW());
-        // Only updates are checked for row version and audited with the old and new values. New
-        // registers get no audit entry.
+        // Only updates are audited, with the old and new values. New registers get no audit entry.
         if (id is not null)
         {
-            // The row version is compared before any field changes, so an outdated edit is refused
-            // unchanged.
-            RowVersionCheck.EnsureMatch("CashRegister", row.Id, row.RowVersion, r.RowVersion);
-            var old = JsonSerializer.Serialize(new { row.Name, row.IsActive });
-            row.Name = label; row.IsActive = r.IsActive;
-            _db.AuditLogs.Add((AuditLog)new AuditEntry(AuditActions.CashRegisterUpdated, ctx.UserId, ctx.UserName, new(TenderType: AuditEntityTypes.CashRegister, TenderId: row.Id.ToString(), Amount: 0), old, new { row.Name, row.IsActive }));
+            var old = new { row.Name, row.DeviceId, row.IsActive, row.SortOrder };
+            row.Update(label, r.DeviceId, r.IsActive, r.SortOrder);
+            _db.AddSecurityEvent(AuditActions.CashRegisterUpdated, nameof(CashRegister), row.Id.ToString(),
+                new { Old = old, New = new { row.Name, row.DeviceId, row.IsActive, row.SortOrder }, ctx.UserName });
         }
         await _db.SaveChangesAsync(ct); return await RegistersAsync(ct);
     }
@@ -452,17 +428,19 @@ public sealed partial class CashOpsService
         var ctx = await _contexts.CreateAsync(PermissionKeys.ShiftAccess, false, ct);
         if (!Enum.IsDefined(r.Kind)) throw new DomainException(aua.ezu.cN());
         var label = string.IsNullOrWhiteSpace(r.Name) ? throw new DomainException(aua.ezu.cO()) : r.Name.Trim();
-        if (await _db.OwnerAccounts.AnyAsync(x => x.Id != id && x.Name == label)) throw new DomainException(aua.ezu.cP());
-        var row = id is null ? _db.OwnerAccounts.Add(new() { Name = label, Kind = r.Kind, IsActive = r.IsActive }).Entity
+        if (await _db.OwnerAccounts.AnyAsync(x => x.Id != id && x.Name == label, ct)) throw new DomainException(aua.ezu.cP());
+        var row = id is null ? _db.OwnerAccounts.Add(new OwnerAccount(label, r.Kind)).Entity
             : await _db.OwnerAccounts.FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new DomainException(aua.ezu.cX());
-        if (id is not null)
+        if (id is null)
         {
-            RowVersionCheck.EnsureMatch("OwnerAccount", row.Id, row.RowVersion, r.RowVersion);
-            var old = JsonSerializer.Serialize(new { row.Name, row.Kind, row.IsActive });
-            row.Name = label; row.Kind = r.Kind; row.IsActive = r.IsActive;
-            _db.AuditLogs.Add((AuditLog)new AuditEntry(AuditActions.OwnerAccountUpdated, ctx.UserId, ctx.UserName,
-                new(TenderType: AuditEntityTypes.OwnerAccount, TenderId: row.Id.ToString(), Amount: 0), old,
-                new { row.Name, row.Kind, row.IsActive }));
+            if (!r.IsActive) row.Update(label, r.Kind, false);
+        }
+        else
+        {
+            var old = new { row.Name, row.Kind, row.IsActive };
+            row.Update(label, r.Kind, r.IsActive);
+            _db.AddSecurityEvent(AuditActions.OwnerAccountUpdated, nameof(OwnerAccount), row.Id.ToString(),
+                new { Old = old, New = new { row.Name, row.Kind, row.IsActive }, ctx.UserName });
         }
         await _db.SaveChangesAsync(ct); return await OwnerAccountsAsync(ct);
     }
@@ -472,76 +450,68 @@ public sealed partial class CashOpsService
     /// the withdrawal rows.
     /// </summary>
     private static OwnerDrawRowDto OwnerDrawRow(CashMovement m, DateOnly businessDate, string? registerName, CashMovement? reversal)
-        => new(m.Id, businessDate, m.CreatedAt, registerName, m.UserName, m.ApprovedByName ?? aua.ezu.cL(),
+        => new(m.Id, businessDate, m.CreatedAt, registerName ?? string.Empty, m.UserName, m.ApprovedByName ?? aua.ezu.cL(),
             m.OwnerAccountId, m.OwnerAccountName ?? aua.ezu.cL(), m.Amount, reversal is not null, reversal?.CreatedAt,
-            reversal?.UserName, m.Note);
+            reversal?.UserName ?? string.Empty, m.Note ?? string.Empty);
 
     /// <summary>
     /// The default policy has a null limit. Anything that is not a number above zero reads as no
     /// limit (null).
     /// </summary>
     private async Task<decimal?> ApprovalLimitAsync(CancellationToken ct)
-        => (await _settings.GetOrDefaultAsync(WithdrawalSettingsKey, JsonSerializer.Serialize(new Policy(null)), ct))
-            .RootElement.TryGetProperty(aua.ezu.tQ(), out var r)
-            && r.ValueKind == JsonValueKind.Number && r.TryGetDecimal(out var d) && d > 0 ? d : null;
+    {
+        var row = await _db.IntegrationSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Key == WithdrawalSettingsKey, ct);
+        var limit = row is null ? null : JsonSerializer.Deserialize<Policy>(row.ValueJson)?.ApprovalLimit;
+        return limit is > 0 ? limit : null;
+    }
 
     /// <summary>
-    /// A payment with a table sale id is booked against that open sale. Any other payment is booked
-    /// against the supplier and checked against its open balance.
+    /// Pays a supplier, for one purchase document or on account. The payment may not exceed what
+    /// the document (or the supplier) still owes. A cash payment leaves this device's open
+    /// register, under the withdrawal approval limit; a bank payment moves no cash.
     /// </summary>
     public async Task<SupplierPaymentDto> PaySupplierAsync(SupplierPaymentRequest r, CancellationToken ct)
     {
         if (r.Amount <= 0) throw new DomainException("AmountMustBeGreaterThanZero");
-        if (string.IsNullOrWhiteSpace(r.PaymentMethod)) throw new DomainException("PaymentMethodRequired");
+        var ctx = await _contexts.CreateAsync(PermissionKeys.CashPayment, false, ct);
+        var supplier = r.SupplierId is { } sid
+            ? await _db.Suppliers.AsNoTracking().FirstOrDefaultAsync(s => s.Id == sid, ct) ?? throw new DomainException(aua.ezu.cm())
+            : null;
+        var document = r.DocumentId is { } did
+            ? await _db.StockDocuments.AsNoTracking().FirstOrDefaultAsync(d => d.Id == did, ct) ?? throw new DomainException("CouldNotFindTargetRecord")
+            : null;
+        if (document is not null && (document.Type != Core.Inventory.StockDocumentType.Purchase
+                                     || document.Status != Core.Inventory.StockDocumentStatus.Posted
+                                     || supplier is not null && document.SupplierId != supplier.Id))
+            throw new DomainException(ErrorCodes.ValidationFailed);
+        var supplierId = supplier?.Id ?? document?.SupplierId;
+        var name = supplier?.Name ?? document?.SupplierName ?? throw new DomainException(aua.ezu.cm());
+        var documentCode = document is null ? null : document.InvoiceNo ?? document.No.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-        if (r.TableSaleId is { } saleId)
-        {
-            var date = _clock.Today;
-            var ctx = await _contexts.CreateAsync(PermissionKeys.CreditApply, false, ct);
-            var s = await _db.TableSales.FirstOrDefaultAsync(x => x.Id == saleId, ct)
-                    ?? throw new DomainException("SelectedTransactionIsNotOpen");
-            if (s.Status != TableSaleStatus.Open)
-                throw new DomainException("SelectedTransactionIsNotOpen");
-            var pay = SupplierPayment.CreateForSale(s, r.PaymentMethod, r.Amount, r.Description, date, DateTime.UtcNow, ctx);
-            _db.SupplierPayments.Add(pay);
-            await _db.SaveChangesAsync(ct);
-            return new SupplierPaymentDto(pay.Id, pay.SupplierId, pay.BusinessDate, pay.CreatedAt,
-                pay.Amount, pay.PaymentMethod, pay.Description, pay.StockDocumentId, pay.TableSaleId, pay.TransactionId);
-        }
+        // With 1000 owed and 400 paid, up to 600 is accepted.
+        decimal owed;
+        if (document is not null)
+            owed = document.GrossTotal - await _db.SupplierPayments.AsNoTracking().Where(p => p.DocumentId == document.Id).SumAsync(p => p.Amount, ct);
+        else if (supplierId is { } id)
+            owed = (await DebtsAsync(id, ct)).GetValueOrDefault(id)
+                   - await _db.SupplierPayments.AsNoTracking().Where(p => p.SupplierId == id).SumAsync(p => p.Amount, ct);
         else
+            throw new DomainException(aua.ezu.cm());
+        if (r.Amount > owed)
+            throw new DomainException("ThePaymentAmountMakesTheBalanceNegative");
+
+        var pay = new SupplierPayment(supplierId, name, document?.Id, documentCode, r.Amount, r.Method,
+            await _clock.GetBusinessDateAsync(_db, ct), r.Note, ctx);
+        if (r.Method == SupplierPaymentMethod.Cash)
         {
-            var supplier = await _db.Suppliers.FirstOrDefaultAsync(s => s.Id == r.SupplierId, ct)
-                           ?? throw new DomainException(aua.ezu.cm());
-            // A document counts as open if it is an Invoice or Order that is either on open
-            // account or has status Open. A supplier with no open documents cannot be paid.
-            var open = await _db.StockDocuments.AsNoTracking()
-                .Where(d => d.SupplierId == r.SupplierId
-                    && (d.Type == StockDocumentType.Invoice || d.Type == StockDocumentType.Order)
-                    && (d.IsOpenAccount || d.Status == StockDocumentStatus.Open))
-                .ToListAsync(ct);
-            if (open.Count == 0) throw new DomainException("ThisSupplierHasNoOpenBills");
-
-            // Debt counts open documents only, but paidTotal counts every payment ever made to the
-            // supplier.
-            var debtTotal = await _db.SaleLines.AsNoTracking()
-                .Where(l => l.StockDocumentId != null && open.Select(d => (Guid?)d.Id).Contains(l.StockDocumentId))
-                .SumAsync(l => l.GrandTotal, ct);
-            var paidTotal = await _db.SupplierPayments.AsNoTracking()
-                .Where(p => p.SupplierId == r.SupplierId)
-                .SumAsync(p => p.Amount, ct);
-            // The payment may not exceed debt minus paid. With 1000 debt and 400 paid, up to 600
-            // is accepted.
-            if (r.Amount > debtTotal - paidTotal)
-                throw new DomainException("ThePaymentAmountMakesTheBalanceNegative");
-
-            var ctx = await _contexts.CreateAsync(supplier.CreditAuthorityPermissionKey, false, ct);
-            var pay = SupplierPayment.CreateForSupplier(supplier, r.PaymentMethod, r.Amount,
-                r.Description, _clock.Today, DateTime.UtcNow, ctx);
-            _db.SupplierPayments.Add(pay);
-            await _db.SaveChangesAsync(ct);
-            return new SupplierPaymentDto(pay.Id, pay.SupplierId, pay.BusinessDate, pay.CreatedAt,
-                pay.Amount, pay.PaymentMethod, pay.Description, pay.StockDocumentId, pay.TableSaleId, pay.TransactionId);
+            var session = await OpenSessionHereAsync(ctx, ct);
+            var movement = session.AddSupplierPayment(pay.Amount, name, documentCode, pay.Id, await ApprovalLimitAsync(ct), ctx);
+            pay.LinkCash(movement.Id, session.BusinessDate);
         }
+
+        _db.SupplierPayments.Add(pay);
+        await _db.SaveChangesAsync(ct);
+        return await PaymentDtoAsync(pay, ct);
     }
 
     /// <summary>
@@ -552,7 +522,7 @@ public sealed partial class CashOpsService
     {
         var s = await _db.CashRegisterSessions.FirstOrDefaultAsync(x => x.Id == id, ct)
                 ?? throw new DomainException(aua.ezu.ab());
-        if (s.Status != CashRegisterSessionStatus.Open) throw new DomainException(aua.ezu.aaP());
+        if (s.Status != CashSessionStatus.Open) throw new DomainException(aua.ezu.aaP());
         return s;
     }
 

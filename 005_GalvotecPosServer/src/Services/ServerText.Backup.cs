@@ -36,6 +36,7 @@ public static partial class ServerText
         public static string ConfirmRequired() => ErrorCodes.ValidationFailed;
         public static string BackupNotFound() => "Yedek";
         public static string PasswordRequired() => "Bu yedek parolayla şifreli; parolayı girin.";
+        public static string DeviceKeyImport() => "Bu yedek başka bir bilgisayarın cihaz anahtarıyla şifreli; burada yalnız o anahtar ya da yedek parolası ile açılır.";
         public static string RestoreBusy() => ErrorCodes.BackupInProgress;
         public static string RestoreFailed() => ErrorCodes.BackupRestoreFailed;
         public static string KeyNotFound() => "Yedeğin anahtarı bu bilgisayarda yok.";

@@ -191,7 +191,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
             // The purpose check runs before the failure counter is cleared. A purpose refusal
             // therefore keeps earlier failures on record, but it does not add a new one.
-            CheckLoginPurpose(user.RoleId, request.Purpose);
+            EnsureLoginAllowed(user.Id, request.Purpose);
             _pinFailures.Remove(user.Id);
             user.LastLoginAt = DateTimeOffset.Now;
             return MakeLoginResponse(user, request.DeviceId);

@@ -23,13 +23,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             Gate(Permission.TakePayment, approvalPin, false);
             var acting = CurrentWaiter();
-            var src = Order(orderId);
+            var src = GetOrder(orderId);
             Editable(src);
 
             DemoOrder target;
             if (r.TargetOrderId is { } targetOrderId)
             {
-                target = Order(targetOrderId);
+                target = GetOrder(targetOrderId);
             }
             else
             {
@@ -102,7 +102,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Called only for its side effect of requiring a signed-in waiter; the preview needs
             // no permission gate and changes nothing.
             CurrentWaiter();
-            var src = Order(orderId);
+            var src = GetOrder(orderId);
             // Equal and Amounts parts are shares of the outstanding balance, not of the line
             // total, so earlier payments are already taken off.
             var balance = Totals(src).Balance;
@@ -192,7 +192,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => Mutating(() =>
         {
             Gate(Permission.TakePayment, approvalPin, false);
-            var o = Order(orderId);
+            var o = GetOrder(orderId);
             Editable(o);
 
             // The new waiter must exist among the known users; an unknown id gives a 404 and
@@ -212,7 +212,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => Mutating(() =>
         {
             Gate(Permission.TakePayment, null, false);
-            var o = Order(orderId);
+            var o = GetOrder(orderId);
             Editable(o);
 
             if (Totals(o).Balance != 0)
@@ -310,7 +310,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => Mutating(() =>
         {
             CurrentWaiter();
-            var o = Order(orderId);
+            var o = GetOrder(orderId);
             Editable(o);
 
             // All is true for an empty line list, so an order with no lines is rejected here too.

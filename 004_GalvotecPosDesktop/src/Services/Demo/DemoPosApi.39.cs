@@ -308,7 +308,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private Galvotec.Pos.Contracts.QrMenu.QrMenuStatusDto CreateQrMenuStatus()
     {
         var slugValid = Galvotec.Pos.Contracts.QrMenu.QrMenuSlug.IsValid(yqa.Slug);
-        var menuProducts = yrg.Values.Where(b).ToList();
+        var menuProducts = yrg.Values.Where(Listed).ToList();
         // States are checked in order: disabled, then an invalid slug, then the cloud being
         // offline; only when all pass is the menu published.
         var state = !yqa.Enabled
@@ -344,7 +344,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 ? baa.gaz.aUx()
                 : null,
             ProductCount = menuProducts.Count,
-            ProductsWithPhoto = menuProducts.Count(C),
+            ProductsWithPhoto = menuProducts.Count(HasPhoto),
             SoldOutCount = menuProducts.Count(d => d.IsSoldOut)
         };
     }

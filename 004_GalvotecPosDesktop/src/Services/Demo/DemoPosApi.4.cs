@@ -259,7 +259,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<BlockedCallerDto> ReviewBlockedCallerAsync(Guid id, ReviewBlockedCallerRequest request, CancellationToken ct = default)
         => Run(() =>
         {
-            var user = Require(Permission.ManageUsers, request.ApprovalPin);
+            var user = Require(Permission.ManageUsers);
             var row = yim.FirstOrDefault(b => b.Id == id)
                 ?? throw ApiError(ApiErrorCode.ValidationError,
                     ApiMessages.Msg_BlockedCaller_NotFound, HttpStatusCode.NotFound);

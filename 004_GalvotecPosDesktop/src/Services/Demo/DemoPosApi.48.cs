@@ -362,7 +362,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             DateTimeOffset.Now);
     }
 
-    private WarehouseDto AddWarehouse(string name, WarehouseKind kind, string station, bool isDefault, int sortOrder)
+    private WarehouseDto AddWarehouse(string name, WarehouseKind kind, string station, bool isDefault, int sortOrder = 0)
     {
         var warehouse = new WarehouseDto(Guid.NewGuid(), name, kind, station, isDefault, sortOrder, true);
         // An existing warehouse with the same id is overwritten rather than rejected, though a new

@@ -114,7 +114,7 @@ public sealed partial class DemoPosApi
         => Get(() =>
         {
             Session();
-            var o = Order(orderId);
+            var o = GetOrder(orderId);
 
             var applied = FirstDepositReservation(o);
             if (applied is null)

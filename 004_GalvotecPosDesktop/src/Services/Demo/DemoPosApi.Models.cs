@@ -50,6 +50,9 @@ public sealed partial class DemoPosApi
         public bool yzy;
 
         public Guid A { get => Id; set => Id = value; }
+        public DateOnly BizTarih { get => BusinessDate; set => BusinessDate = value; }
+        public Guid? LinkedOrderId { get => MergedIntoOrderId; set => MergedIntoOrderId = value; }
+        public Guid CreatedByUserId { get => CreatedById; set => CreatedById = value; }
         public int yzh { get => Number; set => Number = value; }
         public int DailySeq { get => Number; set => Number = value; }
         public int DisplayNo => Number;
@@ -72,6 +75,7 @@ public sealed partial class DemoPosApi
         public string CreatedByUsername => CreatedByName;
         public DateTimeOffset yzq { get => CreatedAt; set => CreatedAt = value; }
         public DateTimeOffset OpenedAt => CreatedAt;
+        public DateTimeOffset PlacedAtUtc => CreatedAt.ToUniversalTime();
         public DateTimeOffset yzr { get => UpdatedAt; set => UpdatedAt = value; }
         public DateTimeOffset? yzs { get => ClosedAt; set => ClosedAt = value; }
         public List<DemoOrderLine> yzv { get => Lines; set => Lines = value; }
@@ -118,6 +122,8 @@ public sealed partial class DemoPosApi
         public PortionDto yys { get => Portion; set => Portion = value; }
         public decimal a { get => Quantity; set => Quantity = value; }
         public decimal Qty { get => Quantity; set => Quantity = value; }
+        public decimal Miktar { get => Quantity; set => Quantity = value; }
+        public bool Ikram { get => IsGift; set => IsGift = value; }
         public decimal yyt { get => UnitPrice; set => UnitPrice = value; }
         public decimal UnitGross { get => UnitPrice; set => UnitPrice = value; }
         public List<OrderLineModifierDto> yyu { get => Modifiers; set => Modifiers = value; }
@@ -181,21 +187,21 @@ public sealed partial class DemoPosApi
         public bool IsActive = true;
         public HashSet<Permission> Permissions = [];
         public HashSet<Permission> RestrictedPermissions = [];
-        public int DailyCompLimit;
-        public decimal MaxDiscountPercent;
+        public decimal? DailyCompLimit;
+        public decimal? MaxDiscountPercent;
 
         public Guid A { get => Id; set => Id = value; }
         public string yyg { get => Name; set => Name = value; }
         public bool yyh { get => IsActive; set => IsActive = value; }
         public HashSet<Permission> yyi { get => Permissions; set => Permissions = value; }
         public HashSet<Permission> a { get => RestrictedPermissions; set => RestrictedPermissions = value; }
-        public int yyj { get => DailyCompLimit; set => DailyCompLimit = value; }
-        public decimal yyk { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
+        public decimal? yyj { get => DailyCompLimit; set => DailyCompLimit = value; }
+        public decimal? yyk { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
         public string Ad { get => Name; set => Name = value; }
         public bool AktifMi { get => IsActive; set => IsActive = value; }
         public HashSet<Permission> Izinler { get => Permissions; set => Permissions = value; }
-        public int GunlukIkramLimiti { get => DailyCompLimit; set => DailyCompLimit = value; }
-        public decimal IskontoYuzde { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
+        public decimal? GunlukIkramLimiti { get => DailyCompLimit; set => DailyCompLimit = value; }
+        public decimal? IskontoYuzde { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
     }
 
     /// <summary>Demo masası (DemoTable, TableState, elj).</summary>
@@ -246,6 +252,7 @@ public sealed partial class DemoPosApi
         public List<StockItemConversionDto> Conversions = [];
 
         public Guid ItemId => Id;
+        public List<StockItemConversionDto> Variants => Conversions;
         public StockUnit Unit { get => BaseUnit; set => BaseUnit = value; }
         public string Category { get => Group; set => Group = value; }
         public decimal UnitCost { get => AverageCost; set => AverageCost = value; }
@@ -328,7 +335,7 @@ public sealed partial class DemoPosApi
         public string ResponsibleUser { get => CreatedByName; set => CreatedByName = value; }
         public DateOnly DayDate { get => DocumentDate; set => DocumentDate = value; }
         public DateOnly OccurredAt { get => DocumentDate; set => DocumentDate = value; }
-        public DateTimeOffset? PostedAtUtc => PostedAt?.ToUniversalTime();
+        public DateTimeOffset? PostedAtUtc { get => PostedAt?.ToUniversalTime(); set => PostedAt = value; }
         public bool IsPosted => Status == StockDocumentStatus.Posted;
         public StockDocumentStatus yuq { get => Status; set => Status = value; }
         public Guid? yuv { get => SupplierId; set => SupplierId = value; }
@@ -370,6 +377,10 @@ public sealed partial class DemoPosApi
         public decimal Quantity { get => Qty; set => Qty = value; }
         public decimal UnitCost { get => Cost; set => Cost = value; }
         public DateTimeOffset CreatedAt { get => At; set => At = value; }
+        public DateTimeOffset? OccurredAtUtc { get => At; set => At = value ?? At; }
+        public DateTimeOffset? MovedAt { get => At; set => At = value ?? At; }
+        public DateOnly DocumentDate { get => BusinessDate; set => BusinessDate = value; }
+        public DateOnly DayDate { get => BusinessDate; set => BusinessDate = value; }
         public string CreatedBy { get => UserName; set => UserName = value; }
         public string DocumentCode { get => DocumentNo; set => DocumentNo = value; }
         public string Reason { get => Note; set => Note = value; }
@@ -447,9 +458,18 @@ public sealed partial class DemoPosApi
         public string YaziciBelgeNo => PrinterDocumentNo;
     }
 
-    /// <summary>Engelli arayan kaydı.</summary>
-    internal sealed record BlockedCallerRow(Guid Id, string Phone, string? Reason, DateTimeOffset CreatedAt, string? CreatedBy,
-        DateTimeOffset? ReviewedAt, string? ReviewedBy);
+    /// <summary>Engelli arayan kaydı; numara yalnız özetiyle (Hash) tutulur.</summary>
+    internal sealed class BlockedCallerRow(Guid id, string hash, string? reason, DateTimeOffset createdAt, string? createdBy,
+        DateTimeOffset? reviewedAt, string? reviewedBy)
+    {
+        public Guid Id { get; } = id;
+        public string Hash { get; } = hash;
+        public string? Reason { get; } = reason;
+        public DateTimeOffset CreatedAt { get; } = createdAt;
+        public string? CreatedBy { get; } = createdBy;
+        public DateTimeOffset? ReviewedAt { get; set; } = reviewedAt;
+        public string? ReviewedBy { get; set; } = reviewedBy;
+    }
 
     /// <summary>Adisyon toplamları.</summary>
     internal sealed record CalcResult(decimal Subtotal, decimal Discount, decimal Total, decimal Paid, decimal Balance, decimal Service);

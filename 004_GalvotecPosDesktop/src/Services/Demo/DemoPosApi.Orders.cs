@@ -3,6 +3,7 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Desktop.Resources;
 using Galvotec.Pos.Desktop.Services.Api;
+using static baa.gaz;
 using System.Net;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;

@@ -51,6 +51,15 @@ public sealed partial class DemoPosApi
     private DateOnly ykq = DateOnly.FromDateTime(DateTime.Now);
     private DateOnly _today { get => ykq; set => ykq = value; }
 
+    // ---------- fixed demo ids ----------
+    internal static readonly Guid DemoTenantId = Guid.Parse("70000000-0000-0000-0000-000000000003");
+    internal static readonly Guid DemoLicenseId = Guid.Parse("70000000-0000-0000-0000-000000000004");
+    private static readonly Guid DemoBoardBreakfast = Guid.Parse("70000000-0000-0000-0000-000000000101");
+    private static readonly Guid DemoBoardLunch = Guid.Parse("70000000-0000-0000-0000-000000000102");
+    private static readonly Guid DemoBoardEvening = Guid.Parse("70000000-0000-0000-0000-000000000103");
+    private static readonly Guid DemoBoardWeekend = Guid.Parse("70000000-0000-0000-0000-000000000104");
+    private static readonly Guid DemoBoardSchedule = Guid.Parse("70000000-0000-0000-0000-000000000105");
+
     // ---------- reference data ----------
     private SettingsDto yrp;
     private SettingsDto _settings { get => yrp; set => yrp = value; }
@@ -235,7 +244,9 @@ public sealed partial class DemoPosApi
     private static readonly CultureInfo ylt = CultureInfo.GetCultureInfo("tr-TR");
     private static readonly Regex ylu = new(@"\s*\(.*\)\s*$");
     private BranchProfileDto yoa;
+    private BranchProfileDto _branchProfile { get => yoa; set => yoa = value; }
     private readonly List<MenuPackageImportDto> yob = new();
+    private List<MenuPackageImportDto> _menuPackageImports => yob;
     /// <summary>Central ids of menu records imported from a package, mapped to the local ids.</summary>
     private readonly Dictionary<Guid, Guid> yoc = new();
     private Dictionary<Guid, Guid> _centralIds => yoc;

@@ -651,4 +651,35 @@ public sealed partial class DemoPosApi
 
         public override string ToString() => key;
     }
+
+    // Accessors of the gaz block that DemoPosApi.Orders.cs calls without the class name and that the
+    // block does not hold.
+    private static string BLb() => nameof(BLb);
+    private static string BPR() => nameof(BPR);
+    private static string BPT() => nameof(BPT);
+    private static string BPU() => nameof(BPU);
+    private static string BPV() => nameof(BPV);
+    private static string BPW() => nameof(BPW);
+    private static string BPs() => nameof(BPs);
+    private static string BPt() => nameof(BPt);
+    private static string BPu() => nameof(BPu);
+    private static string BPv() => nameof(BPv);
+    private static string BlE() => nameof(BlE);
+    private static string aCO() => nameof(aCO);
+    private static string aTY() => nameof(aTY);
+    private static string aTy() => nameof(aTy);
+    private static string apZ() => nameof(apZ);
+    private static string atF() => nameof(atF);
+    private static string atG() => nameof(atG);
+    private static string atH() => nameof(atH);
+    private static string atI() => nameof(atI);
+    private static string atJ() => nameof(atJ);
+    private static string atf() => nameof(atf);
+    private static string atg() => nameof(atg);
+    private static string ath() => nameof(ath);
+    private static string ati() => nameof(ati);
+    private static string auS() => nameof(auS);
+    private static string auT() => nameof(auT);
+    private static string aur() => nameof(aur);
+    private static string aus() => nameof(aus);
 }
