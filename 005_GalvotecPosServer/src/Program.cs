@@ -104,7 +104,9 @@ public class Program
 
         // JWT imzası için gizli anahtar kurulumun yazdığı secrets/ altından okunur.
         var jwtKey = SetupSecrets.TryRead(secretsDirectory, SetupSecrets.JwtKeyName);
-        SqlLocality.EnsureLocal(connectionString, databaseOptions.AllowRemoteSql);
+        // A SQLite stand-in database is a file on this machine.
+        if (!databaseOptions.IsSqlite)
+            SqlLocality.EnsureLocal(connectionString, databaseOptions.AllowRemoteSql);
 
         builder.Services.AddSerilog((services, cfg) =>
         {
@@ -222,7 +224,9 @@ public class Program
         // The interceptor is resolved from the service provider for each context. The context and
         // its options are scoped, so each request gets its own context.
         builder.Services.AddDbContext<PosDbContext>((sp, o) =>
-            o.UseSqlServer(connectionString, sql => sql.CommandTimeout(30))
+            (databaseOptions.IsSqlite
+                ? o.UseSqlite(connectionString)
+                : o.UseSqlServer(connectionString, sql => sql.CommandTimeout(30)))
              .AddInterceptors(sp.GetRequiredService<StockMovementInterceptor>()),
             ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 

@@ -2,11 +2,13 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging.Abstractions;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Data;
+using Galvotec.Pos.Data.Seed;
 using Galvotec.Pos.Server.Endpoints;
 using Galvotec.Pos.Server.Integration.Delivery;
 using Galvotec.Pos.Server.Security;
@@ -242,6 +244,20 @@ public static class Cli
             .Build();
         var secretsDirectory = ServerConfiguration.SecretsDirectory(
             configuration, environment == "Virtual", WindowsServiceHelpers.IsWindowsService());
+
+        // The migrations are SQL Server's: on the SQLite stand-in the schema comes from the model and
+        // the base data from DbSeeder, as the server start makes them.
+        var database = configuration.GetSection(DatabaseOptions.Section).Get<DatabaseOptions>() ?? new DatabaseOptions();
+        if (database.IsSqlite)
+        {
+            Console.WriteLine("Migrating database...");
+            await using var db = new PosDbContext(new DbContextOptionsBuilder<PosDbContext>()
+                .UseSqlite(ServerConfiguration.RuntimeConnectionString(configuration, secretsDirectory)).Options);
+            await db.Database.EnsureCreatedAsync();
+            await DbSeeder.EnsureBaseDataAsync(db, database.SeedDemoData ? DbSeeder.DemoRestaurantName : database.RestaurantName);
+            Console.WriteLine("TAMAM");
+            return 0;
+        }
 
         var (runtimeLogin, admin, _) = await ServerConfiguration.MaintenanceConnectionsAsync(
             configuration, ServerConfiguration.RuntimeConnectionString(configuration, secretsDirectory),

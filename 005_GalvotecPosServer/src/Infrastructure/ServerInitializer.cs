@@ -7,6 +7,7 @@ using Galvotec.Pos.Server.Services;
 using Galvotec.Pos.Server.Integration.Fiscal;
 using Galvotec.Pos.Server.Menu;
 using Galvotec.Pos.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
 namespace Galvotec.Pos.Server.Infrastructure;
@@ -37,12 +38,13 @@ public sealed class ServerInitializer(
 
         var db = settings.Database;
         // Eski denetim veritabanları migration'dan önce temizlenir.
-        await PrivilegedDatabaseOps.DropStaleAuditDatabasesAsync(settings.MigrationConnectionString, logger, ct);
+        if (!db.IsSqlite)
+            await PrivilegedDatabaseOps.DropStaleAuditDatabasesAsync(settings.MigrationConnectionString, logger, ct);
 
         // With demo data on, the configured restaurant name is replaced by the demo default, both
         // for migration and for seeding.
         var restaurantName = db.SeedDemoData ? DbSeeder.DemoRestaurantName : db.RestaurantName;
-        if (db.AutoMigrate)
+        if (db.AutoMigrate && !db.IsSqlite)
         {
             // Migration uses the privileged connection string and is given the application login
             // so it can set up access for the ordinary connection.
@@ -58,6 +60,9 @@ public sealed class ServerInitializer(
         // Changes made during startup are attributed to this system user in the audit trail.
         auditContext.UserName = "system:init";
         auditContext.Operation = "sunucu başlangıcı";
+        // The migrations are SQL Server's: on the SQLite stand-in the schema comes from the model.
+        if (db.AutoMigrate && !context.Database.IsSqlServer())
+            await context.Database.EnsureCreatedAsync(ct);
         var now = services.GetRequiredService<TimeProvider>();
         // The key check runs after migration, because it needs the schema, and before seeding, so
         // data is not written under a key that does not match the stored data.
@@ -66,6 +71,9 @@ public sealed class ServerInitializer(
 
         if (db.SeedDemoData)
         {
+            // The demo menu takes the 10 and 20 percent rates, which the setup creates otherwise.
+            if (!await context.TaxRates.AnyAsync(ct))
+                context.TaxRates.AddRange(new Galvotec.Pos.Core.Menu.TaxRate("KDV %10", 10m), new Galvotec.Pos.Core.Menu.TaxRate("KDV %20", 20m));
             // Passes default instead of ct, so demo seeding cannot be cancelled partway.
             await DbSeeder.SeedDemoAsync(context, now.GetLocalNow(), default);
         }

@@ -23,8 +23,9 @@ public static class ServerStartupSetup
         services.AddSingleton(settings);
         // The probe uses the connection string from the passed settings instance, not from
         // configuration, so both always agree.
-        services.AddSingleton<IDatabaseProbe>(sp =>
-            new SqlDatabaseProbe(settings.ConnectionString, sp.GetRequiredService<IOptions<StartupOptions>>()));
+        services.AddSingleton<IDatabaseProbe>(sp => settings.Database.IsSqlite
+            ? new SqliteDatabaseProbe(settings.ConnectionString)
+            : new SqlDatabaseProbe(settings.ConnectionString, sp.GetRequiredService<IOptions<StartupOptions>>()));
         services.AddSingleton<IServerInitializer, ServerInitializer>();
     }
 

@@ -30,4 +30,13 @@ public sealed class DatabaseOptions
     /// Nazwa lokalu drukowana w nagłówku paragonu — ustawiana wdrożeniowo przez config.
     /// </summary>
     public string RestaurantName { get; set; } = "GALVOTEC";
+
+    /// <summary>
+    /// The database engine: <c>SqlServer</c> (default) or <c>Sqlite</c>, the stand-in where SQL Server
+    /// can't be had. On SQLite the connection string names the database file and the schema comes
+    /// from the model, as the migrations are SQL Server's.
+    /// </summary>
+    public string Provider { get; set; } = "SqlServer";
+
+    public bool IsSqlite => string.Equals(Provider, "Sqlite", StringComparison.OrdinalIgnoreCase);
 }

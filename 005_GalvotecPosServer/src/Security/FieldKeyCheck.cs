@@ -52,7 +52,7 @@ public static class FieldKeyCheck
                 continue; // yalnız derleme sabiti model metadatası; ek olarak savunmacı
 
             string? probe = await db.Database.SqlQueryRaw<string>(
-                    $"SELECT TOP (1) [{column}] AS Value FROM [{table}] WHERE [{column}] IS NOT NULL")
+                    $"SELECT {(db.Database.IsSqlServer() ? "TOP (1) " : "")}[{column}] AS Value FROM [{table}] WHERE [{column}] IS NOT NULL")
                 .FirstOrDefaultAsync(ct);
             // A column with no non-null value gives nothing to test and passes; one value that
             // fails to decrypt stops startup.
@@ -85,7 +85,7 @@ public static class FieldKeyCheck
         plain = null;
         // Values without the prefix are rejected before decryption, so plain text stored in an
         // encrypted column counts as unreadable.
-        if (string.IsNullOrEmpty(value) || !value.StartsWith(Prefix, StringComparison.Ordinal))
+        if (string.IsNullOrEmpty(value) || !value.StartsWith(AesGcmFieldProtector.Prefix, StringComparison.Ordinal))
             return false;
         try
         {

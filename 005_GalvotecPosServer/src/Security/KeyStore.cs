@@ -41,7 +41,7 @@ public sealed class KeyStore
         {
             if (File.Exists(path))
             {
-                var raw = Unprotect(File.ReadAllBytes(path));
+                var raw = Open(File.ReadAllBytes(path));
                 // A decrypted key whose length differs from the requested size throws instead of
                 // being used or regenerated.
                 if (raw.Length != sizeBytes) throw new CryptographicException("Защищённый ключ повреждён: " + name);
@@ -51,7 +51,7 @@ public sealed class KeyStore
             // The key is written to a ".new" file first and then moved, so a crash never leaves a
             // half-written key under the real name.
             var temp = path + ".new";
-            File.WriteAllBytes(temp, Protect(generated));
+            File.WriteAllBytes(temp, Seal(generated));
             // No overwrite here, so if another process created the key first the move throws
             // instead of replacing a key that tokens may already depend on.
             File.Move(temp, path, overwrite: false);
@@ -65,7 +65,7 @@ public sealed class KeyStore
     {
         var path = Path.Combine(_directory, $"{name}.key");
         // Only reads; an existing key is decrypted but its length is not checked.
-        lock (_lock) return File.Exists(path) ? Unprotect(File.ReadAllBytes(path)) : null;
+        lock (_lock) return File.Exists(path) ? Open(File.ReadAllBytes(path)) : null;
     }
 
     /// <summary>Atomically (re)places the protected key from restored backup material.</summary>
@@ -77,7 +77,7 @@ public sealed class KeyStore
         lock (_lock)
         {
             var temp = path + ".new";
-            File.WriteAllBytes(temp, Protect(key));
+            File.WriteAllBytes(temp, Seal(key));
             // Unlike creation, install replaces an existing key.
             File.Move(temp, path, overwrite: true);
         }
@@ -90,6 +90,15 @@ public sealed class KeyStore
 
     public static byte[] Unprotect(byte[] data) => OperatingSystem.IsWindows() ? UnprotectWindows(data)
         : throw new PlatformNotSupportedException("Серверные ключи поддерживаются только на Windows.");
+
+    /// <summary>
+    /// A key file's content. Off Windows there is no DPAPI: the file holds the key itself in the
+    /// owner-only keys folder (see <see cref="HardenAcl"/>), as the integration secrets are kept there.
+    /// </summary>
+    private static byte[] Seal(byte[] key) => OperatingSystem.IsWindows() ? Protect(key) : key;
+
+    private static byte[] Open(byte[] stored) => OperatingSystem.IsWindows() ? Unprotect(stored) : stored;
+
     public static string ProtectString(string value) => "DP1:" + Convert.ToBase64String(Protect(Encoding.UTF8.GetBytes(value)));
     /// <summary>
     /// Values without the "DP1:" prefix, including null and empty, are returned unchanged, so
@@ -107,9 +116,12 @@ public sealed class KeyStore
 
     private void HardenAcl(string directory)
     {
-        // Off Windows the folder keeps default permissions; Protect and Unprotect throw there
-        // anyway.
-        if (!OperatingSystem.IsWindows()) return;
+        // Off Windows only the owner may list, read or write the keys folder.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return;
+        }
         // ACL failures are only logged so startup continues, with keys still encrypted by DPAPI.
         try { HardenWindowsAcl(directory); }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)

@@ -15,6 +15,8 @@ public sealed class SessionValidationMiddleware
     [
         "/api/auth/login",
         "/api/auth/refresh-token",
+        // The PIN change itself, which clears the claim.
+        PosApi.Routes.AuthChangePin,
     ];
 
     private readonly RequestDelegate next;

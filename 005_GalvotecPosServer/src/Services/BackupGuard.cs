@@ -203,6 +203,8 @@ public static class BackupGuard
         // The nullable cast makes an empty audit log give null rather than throw.
         var auditSequence = await db.AuditLogs.AsNoTracking().MaxAsync(x => (long?)x.Sequence, ct);
         long? dataBytes = null;
+        // The data file size is SQL Server's; the SQLite stand-in leaves it unknown.
+        if (db.Database.IsSqlServer())
         try
         {
             // sys.database_files.size is in 8 KB pages and type 0 selects data files only. For

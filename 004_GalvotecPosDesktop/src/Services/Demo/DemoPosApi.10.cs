@@ -138,7 +138,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return await Run(() => _users.Values
             .Where(u => u.IsActive)
             .OrderBy(u => u.FullName)
-            .Select(u => new LoginUserDto(u.Id, u.Code, u.FullName, RoleLabels.Get(_roles[u.RoleId].Name)))
+            .Select(ToLoginUser)
             .ToList());
     }
 
@@ -206,7 +206,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         _tokenUsers[token] = user.Id;
         var role = _roles[user.RoleId];
         var current = new CurrentUserDto(user.Id, user.FullName, role.Id, role.Name,
-            role.Permissions.ToList(), ApprovalPermissionsFor(user).ToList(), role.AllowNegativeOpenShiftPetty, role.AllowWithdrawAnyPettyBox, deviceId);
+            role.Permissions.ToList(), ApprovalPermissionsFor(user).ToList(), role.MaxDiscountPercent, role.DailyCompLimit, deviceId);
         return new LoginResponse(token, DateTimeOffset.UtcNow.AddHours(12), current, user.PinNeedsChange);
     }
 
@@ -296,7 +296,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     // ----- Categories -----
 
     public Task<IReadOnlyList<CategoryDto>> GetCategoriesAsync(CancellationToken ct = default)
-        => Run(() => _categories.Values.OrderBy(c => c.SortOrder).ThenBy(c => c.Name).ToList());
+        => Run<IReadOnlyList<CategoryDto>>(() => _categories.Values.OrderBy(c => c.SortOrder).ThenBy(c => c.Name).ToList());
 
     public Task<CategoryDto> SaveCategoryAsync(Guid? id, CategoryRequest r, CancellationToken ct = default)
         => Run(() =>
@@ -319,9 +319,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     // ----- Products -----
 
     public Task<IReadOnlyList<ProductDto>> GetProductsAsync(CancellationToken ct = default)
-        => Run(() => _products.Values.OrderBy(p => p.Name).ToList());
+        => Run<IReadOnlyList<ProductDto>>(() => _products.Values.OrderBy(p => p.Name).ToList());
 
     public Task<ProductDto> SaveProductAsync(Guid? id, ProductRequest r, CancellationToken ct = default)
+        => Run(() => SaveProduct(id, r));
+#if false // written against another ProductRequest/ProductDto (TaxRates); SaveProduct in DemoPosApi.55.cs saves the real record
         => Run(() =>
         {
             GetUser(Permission.ManageMenu);
@@ -340,11 +342,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             BumpMenuVersion();
             return product;
         });
+#endif
 
     // ----- Tax rates (Od-B) -----
 
     public Task<IReadOnlyList<TaxRateDto>> GetTaxRatesAsync(CancellationToken ct = default)
-        => Run(() => _taxRates.Values.OrderBy(t => t.RatePercent).ToList());
+        => Run<IReadOnlyList<TaxRateDto>>(() => _taxRates.Values.OrderBy(t => t.RatePercent).ToList());
 
     public Task<TaxRateDto> SaveTaxRateAsync(Guid? id, TaxRateRequest r, CancellationToken ct = default)
         => Run(() =>
@@ -363,5 +366,5 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     // ----- Modifier groups -----
 
     public Task<IReadOnlyList<ModifierGroupDto>> GetModifierGroupsAsync(CancellationToken ct = default)
-        => Run(() => _modifierGroups.Values.OrderBy(g => g.Name).ToList());
+        => Run<IReadOnlyList<ModifierGroupDto>>(() => _modifierGroups.Values.OrderBy(g => g.Name).ToList());
 }

@@ -48,7 +48,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return new TableDto(t.Id, t.AreaId, t.Name, t.Capacity, t.SortOrder, 0, 0,
             t.IsActive, status, current?.Id, current?.OrderNo, current == null ? null : charge.Total,
             current?.WaiterName, current?.OpenedAt, t.ReservationJson,
-            current?.PosOrderNo);
+            current?.GuestCount);
     }
 
     public Task<AreaDto> SaveAreaAsync(Guid? id, AreaRequest r, CancellationToken ct = default)
@@ -103,7 +103,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Printers = _printing.Printers.Append(new PrinterDefinitionDto
                 {
                     Name = "Demo", Transport = PrinterTransportKind.WindowsPrinter,
-                    WindowsPrinterName = "Demo Etiket", Kind = PrinterKind.Thermal,
+                    WindowsPrinterName = "Demo Etiket", Kind = PrinterKind.Label,
                 }).ToList(),
             };
         // Label categories are taken from products whose names contain either keyword,
@@ -172,11 +172,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// printer exists. The last value counts kitchen failures whose print job is still marked
     /// Failed.
     /// </summary>
+    public Task<CupLabelRuntimeDto> GetCupLabelRuntimeAsync(CancellationToken ct = default) => Run(GetCupLabelRuntime);
+#if false // written against another CupLabelRuntimeDto; GetCupLabelRuntime in DemoPosApi.48.cs builds the real record
     public Task<CupLabelRuntimeDto> GetCupLabelRuntimeAsync(CancellationToken ct = default) => Run(() => new CupLabelRuntimeDto(
         !_printing.Printers.Any(p => p.Kind == PrinterKind.Thermal),
         IsCupPrinter(_cupLabel.PrinterName),
         _cupLabel.Enabled && _printing.Printers.Any(p => p.Kind == PrinterKind.Thermal),
         _kitchenFailures.Count(id => _printJobs.Any(j => j.Id == id && j.Status == PrintJobStatus.Failed))));
+#endif
 
     /// <summary>Number of upcoming customer-label calls that fail with a simulated printer error.</summary>
     public int FailCupLabelNameTimes { get; set; }
@@ -236,7 +239,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     /// <summary>Builds the customer display configuration from the uploaded demo media.</summary>
     private CustomerDisplayConfigDto DemoDisplayConfig() => new(
-        _demoDisplayMedia.Select(m => m.Dto).ToList(), _demoSlideIntervalSeconds, _settings.RestaurantName);
+        NumberMedia(_demoDisplayMedia), _demoSlideIntervalSeconds, _settings.RestaurantName);
 
     public Task<CustomerDisplayConfigDto> GetCustomerDisplayAsync(CancellationToken ct = default)
         => Run(DemoDisplayConfig);

@@ -171,6 +171,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         });
 
     public Task<PriceChangeResultDto> ChangePricesAsync(PriceChangeRequest r, IdempotencyToken? idem = null, CancellationToken ct = default) =>
+        Run(() => ChangePrices(r, idem));
+#if false // written against another PriceChangeRequest (Mode, Value); ChangePrices in DemoPosApi.55.cs changes the real record
         Run(() =>
         {
             RequirePerm(Permission.ManageMenu);
@@ -200,6 +202,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 return new PriceChangeResultDto(changed.Count, changed);
             });
         });
+#endif
 
     /// <summary>Ürün herhangi bir siparişte geçiyor mu? (Geçiyorsa silinmez, pasife alınır.)</summary>
     private bool IsReferencedByOrder(Guid id) =>

@@ -255,15 +255,19 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<CustomerAccountStatementDto> GetAccountStatementAsync(Guid customerId, DateOnly? from, DateOnly? to,
         CancellationToken ct = default) => Run(() =>
     {
-        if (!yrn.ContainsKey(customerId)) throw new ApiException(404, ErrorCodes.NotFound, Strings.OrderDetailNotFound);
+        if (!yrn.TryGetValue(customerId, out var customer)) throw new ApiException(404, ErrorCodes.NotFound, Strings.OrderDetailNotFound);
 
         // This is called only for its validation of the from/to range. Its result is unused, and
         // filtering is done below on local dates.
         ToDateTimeRange(from, to);
-        IEnumerable<AccountEntryRecord> rows = ylv.Where(e => e.CustomerId == customerId);
+        var all = ylv.Where(e => e.CustomerId == customerId).ToList();
+        IEnumerable<AccountEntryRecord> rows = all;
         if (from != null) rows = rows.Where(e => DateOnly.FromDateTime(e.At.LocalDateTime) >= from);
         if (to != null) rows = rows.Where(e => DateOnly.FromDateTime(e.At.LocalDateTime) <= to);
-        decimal balance = 0m;
+        // The window's rows run on from the balance its earlier entries left.
+        var opening = from is null ? 0m
+            : all.Where(e => DateOnly.FromDateTime(e.At.LocalDateTime) < from).Sum(e => e.Debit - e.Credit);
+        decimal balance = opening;
         DateTimeOffset? lastSale = null, lastCollection = null;
         var items = rows.OrderBy(e => e.At).Select(e =>
         {
@@ -275,11 +279,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (e.Kind == CustomerAccountEntryKind.OrderSale) lastSale = e.At;
             if (e.Kind == CustomerAccountEntryKind.Payment) lastCollection = e.At;
             return new CustomerAccountEntryDto(e.At, e.Kind, e.Note, e.Debit, e.Credit, balance,
-                e.OrderId, e.PaymentMethod, e.UserDisplayName);
+                null, e.OrderId, e.PaymentMethod, e.UserDisplayName);
         }).OrderByDescending(e => e.At).ToList();
-        // The balance, last sale and last collection cover only the filtered window. With a from
-        // date, the opening balance and earlier entries are left out of the total.
-        return new CustomerAccountStatementDto(balance, lastSale, lastCollection, true, items);
+        // The current balance counts every entry; the opening balance is the one at the window's start.
+        return new CustomerAccountStatementDto(customerId, customer.Name, customer.IsAccountEnabled, customer.CreditLimit,
+            all.Sum(e => e.Debit - e.Credit), from, to, opening, items, items.Count);
     });
 
     public Task<IReadOnlyList<DeliveryCourierDto>> GetDeliveryCouriersAsync(CancellationToken ct = default)

@@ -54,7 +54,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // IdempotentCommits counts only real writes.
             if (ymd.TryGetValue(cacheKey, out var prior))
             {
-                idem.MarkFromCache();
+                idem.MarkReplayed();
                 return (T)prior;
             }
             var res = commit();
@@ -242,9 +242,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private FiscalReportDto BuildFiscalReport(bool isZ, int no, IReadOnlyList<DemoOrder> orders)
     {
-        decimal gross = orders.Sum(o => OrderGross(o));
+        decimal gross = orders.Sum(o => Calc(o).Total);
         List<FiscalVatTotalDto> vatTotals = orders
-            .SelectMany(o => OrderTaxes(o))
+            .SelectMany(o => ToDto(o).TaxBreakdown)
             .GroupBy(t => t.RatePercent)
             .Select(g => new FiscalVatTotalDto(
                 g.Key,
@@ -269,7 +269,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             0m,
             gross,
             vatTotals.Sum(v => v.VatAmount),
-            orders.Sum(o => OrderTotal(o)),
+            orders.Sum(o => Calc(o).Discount),
             vatTotals,
             paymentTotals,
             DateTimeOffset.Now);
@@ -295,7 +295,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
             switch (r.Action)
             {
-                case FiscalRecoveryAction.MarkCompleted:
+                case FiscalRecoveryAction.Dismissed:
                     {
                         DemoFiscalScenario scenario = FiscalScenario;
                         // While the simulated scenario is still failing, an order cannot be marked
@@ -308,8 +308,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         CloseOrder(o, null);
                         break;
                     }
-                case FiscalRecoveryAction.MarkFailed:
+                case FiscalRecoveryAction.CardRefunded:
+#if false // CardRefunded stands for both branches of the earlier enum
                 case FiscalRecoveryAction.CreateNewCapture:
+#endif
                     // Only card payments that are not yet voided are voided. Cash and other
                     // payments stay, and they decide whether the order goes back to Open or to
                     // Draft.
@@ -328,7 +330,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     o.FiscalReviewPending = false;
                     o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.Open : OrderStatus.Open;
                     break;
-                case FiscalRecoveryAction.MarkCompletedWithReceipt:
+                case FiscalRecoveryAction.VoidRecorded:
                     if (string.IsNullOrWhiteSpace(r.ReceiptNo))
                     {
                         throw ApiError("validation_failed", "Fiş numarası gerekli.", HttpStatusCode.BadRequest);
@@ -367,7 +369,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // The orphan flag is cleared for every action. Only WaitForExistingCallback returns a
             // reference, and it takes a number from the same counter used for receipt numbers.
             OrphanReceiptOpen = false;
-            if (r.Action != OpenReceiptAction.WaitForExistingCallback)
+            if (r.Action != OpenReceiptAction.Close)
             {
                 return new OpenReceiptResolutionDto(true, "Açık fiş kapatıldı.", null);
             }

@@ -301,7 +301,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     public Task<PrinterScanResultDto> ScanPrintersAsync(CancellationToken ct = default) =>
-        Run(() => new PrinterScanResultDto(DemoScanResult, false));
+        Run(() => new PrinterScanResultDto(DemoScanResult));
 
     public Task<PrinterProbeResultDto> ProbePrinterAsync(PrinterProbeRequest r, CancellationToken ct = default) =>
         Run(() =>
@@ -351,31 +351,28 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return new LicenseStatusDto(
             LocalizationService.DemoMachineCode,
             state, message,
-            Provisioned: isOperational,
             IsOperational: isGrace,
+            IsFullyValid: isOperational && state == LicenseStateCode.Valid,
             IsRestricted: isRestricted,
             Capabilities: new LicenseCapabilitiesDto(
                 CanSell: isOperational,
-                CanAdmin: isOperational,
-                WriteBlocked: isGrace,
-                CanUpdate: isOperational,
-                ReadOnly: isGrace,
-                ProductsReadOnly: isGrace,
-                PrintJobsAllowed: true,
-                CanPullUpdates: true,
-                UpdatesPaused: false),
+                CanCloseDay: isOperational,
+                CanOpenNewDay: isOperational,
+                CanUseFiscalDevice: isOperational,
+                CanManage: isOperational,
+                CanAdvancedReport: isOperational),
             Modules: DemoModules.Select(m => new LicensedModuleDto(m, ModuleName(m))).ToList(),
-            RestrictedFeatures: state == LicenseStateCode.LeaseExpired ? new[] { LocalizationService.LicenseFeatureProductEdit } : Array.Empty<string>(),
-            RequiresRevalidation: state != LicenseStateCode.Valid,
-            OwnerName: LocalizationService.DemoOwnerName,
-            Plan: LocalizationService.DemoPlan,
-            CompanyName: LocalizationService.DemoCompanyName,
-            ProvisioningRevision: LocalizationService.DemoProvisioningRevision,
-            MaxDevices: 4,
-            MaxClosedDays: 2,
-            SubscriptionEndsAt: DateTime.UtcNow.Date.AddDays(180),
-            WriteBlockedAt: DateTime.UtcNow.Date.AddDays(graceDays),
-            NextCheckAt: DateTime.UtcNow.Date.AddDays(7),
+            Warnings: state == LicenseStateCode.LeaseExpired ? new[] { LocalizationService.LicenseFeatureProductEdit } : Array.Empty<string>(),
+            RefreshRecommended: state != LicenseStateCode.Valid,
+            Serial: LocalizationService.DemoProvisioningRevision,
+            TenantName: LocalizationService.DemoCompanyName,
+            Edition: LocalizationService.DemoPlan,
+            LicenseType: LocalizationService.DemoOwnerName,
+            MaxTerminals: 4,
+            ActiveTerminals: 1,
+            ExpiresAt: DateTime.UtcNow.Date.AddDays(180),
+            LeaseExpiresAt: DateTime.UtcNow.Date.AddDays(graceDays),
+            RefreshAfter: DateTime.UtcNow.Date.AddDays(7),
             CheckedAt: DateTimeOffset.UtcNow);
     }
 
@@ -424,7 +421,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             link = new FiscalLinkDto(
                 expired,
                 false,
-                CloudErrorCode.DeviceUnpaid,
+                "DeviceUnpaid",
                 null,
                 1,
                 LocalizationService.LicenseFiscalLockBanner,
@@ -434,10 +431,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     Vendor: vendor,
                     Serial: serial,
                     Status: serial is null ? LocalizationService.LicenseFiscalDeviceNotFound : LocalizationService.LicenseFiscalDeviceLinked,
-                    Assigned: expired,
+                    Closed: expired,
                     DaysLeft: expired ? null : d,
-                    PaidUntil: DateTime.UtcNow.AddDays(Math.Max(0, d)),
-                    Message: message));
+                    GraceUntil: DateTime.UtcNow.AddDays(Math.Max(0, d)),
+                    Warning: message));
         }
         lock (demoGate)
         {

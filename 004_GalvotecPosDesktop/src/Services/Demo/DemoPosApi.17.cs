@@ -161,7 +161,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     public Task<LoyaltyStatusDto> GetLoyaltyStatusAsync(CancellationToken ct = default) =>
-        Run(() => new LoyaltyStatusDto(LoyaltyOnline, LoyaltyOfflineCount, 3));
+        Run(() => new LoyaltyStatusDto(true, HasModule(LicensedModule.Loyalty), true, LoyaltyOnline && LoyaltyOfflineCount == 0,
+            LoyaltyOnline ? DateTimeOffset.Now : null, DateTimeOffset.Now));
 
     public Task<LoyaltyMemberDto> LookupLoyaltyMemberAsync(LoyaltyMemberLookupRequest r, CancellationToken ct = default) =>
         Run(() =>
@@ -180,6 +181,39 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<LoyaltyChargeResponse> ChargeLoyaltyAsync(Guid orderId, LoyaltyChargeRequest r, CancellationToken ct = default) =>
         Run(() =>
         {
+            Require(Permission.TakePayment);
+            Lic(LicensedModule.Loyalty);
+            var o = FindOrder(orderId);
+            EnsureOpen(o);
+            // A retried attempt returns the transaction it already settled instead of charging twice.
+            var attemptId = r.AttemptId ?? Guid.NewGuid();
+            if (ynf.TryGetValue(attemptId, out var priorId) && yne[priorId].Status != LoyaltyTransactionStatus.Pending)
+                return new LoyaltyChargeResponse(yne[priorId], ToDto(o));
+            // No amount charges the whole balance; an amount must be positive and within it.
+            var balance = Balance(o).Balance;
+            var amount = r.Amount ?? balance;
+            if (amount <= 0 || amount > balance)
+                throw Fail("Puan tutarı geçersiz.", "INVALID_AMOUNT", HttpStatusCode.UnprocessableEntity);
+            if (LoyaltyOfflineCount > 0 || !LoyaltyOnline)
+            {
+                if (LoyaltyOfflineCount > 0) LoyaltyOfflineCount--;
+                throw Fail("Bulut bağlantısı yok.", "OFFLINE", HttpStatusCode.ServiceUnavailable);
+            }
+            LoyaltyCloudCalls++;
+            var (_, name, points) = DemoCard(r.QrToken);
+            // Points pay one to one: 30 points cannot cover 40.
+            if (points < amount)
+                throw Fail("Puan yetersiz.", "INSUFFICIENT_POINTS", HttpStatusCode.UnprocessableEntity);
+            var now = DateTimeOffset.Now;
+            var txId = Guid.NewGuid();
+            ynf[attemptId] = txId;
+            yne[txId] = new LoyaltyTransactionDto(txId, o.Id, LoyaltyTransactionKind.Charge, LoyaltyTransactionStatus.Pending,
+                amount, null, name, 0, 0, null, null, null, now, now);
+            return new LoyaltyChargeResponse(ApproveLoyalty(txId, name, r.CloseWhenPaid), ToDto(o));
+        });
+#if false // written against another LoyaltyChargeRequest (TransactionId, ConsumeReward); the charge above takes the real one
+        Run(() =>
+        {
             var tx = yne[r.TransactionId];
             if (tx.Status != LoyaltyTransactionStatus.Pending)
                 throw Fail("Bu işlem zaten sonuçlanmış.", "ALREADY_COMPLETED", HttpStatusCode.Conflict);
@@ -192,6 +226,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             ReloadOrder(d); d.Meta = d.Meta with { Status = s }; d.Touch();
             return new LoyaltyChargeResponse(result, Detail(d));
         });
+#endif
     #endregion
 
     private LoyaltyTransactionDto ApproveLoyalty(Guid txId, string memberName, bool closeWhenPaid)

@@ -94,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var p = yrg.GetValueOrDefault(productId) ?? throw Err(WinText.NotFound, WinText.ProductNotFoundD, HttpStatusCode.NotFound);
             // The image bytes are stored under the product id, and the URL is built from that same
             // id, so uploading again replaces the previous image.
-            yni[productId] = r.Bytes;
+            yni[productId] = Convert.FromBase64String(r.Base64);
             string url = WinText.ProductImageUrlPrefix + productId;
             yrg[productId] = p with { ImageUrl = url };
             BumpProducts();
@@ -133,7 +133,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 throw Err(WinText.LicenseRestricted, WinText.LicenseRestrictedD, HttpStatusCode.Forbidden);
             }
         }
-        RequirePermission(permission, approvalPin, allowDeviceWithoutUser: false);
+        RequirePermission(permission, approvalPin, false, false);
     }
 
     private void Authorize(params Permission[] permissions)
@@ -241,8 +241,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         var oh = OnHand(item.Id);
         return new StockItemDto(item.Id, item.Name, item.Sku, item.Barcode, item.Category, item.Kind, item.BaseUnit, item.LowThreshold, item.TracksExpiry,
-            item.SupplierId, item.AverageCost, item.LastCost, item.IsActive, [.. item.Conversions], oh, StatusOf(oh, item.LowThreshold),
-            item.ProductId, item.ProductId is { } productId ? yrg.GetValueOrDefault(productId)?.Name : null, item.Notes);
+            item.DefaultWarehouseId, item.AverageCost, item.LastCost, item.IsActive, [.. item.Conversions], oh, StatusOf(oh, item.LowThreshold),
+            item.ProductId, item.ProductId is { } productId ? yrg.GetValueOrDefault(productId)?.Name : null, item.DefaultPurchaseConversionId);
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
         var cancelled = dayOrders.Where(order => order.yzk is OrderStatus.Cancelled or OrderStatus.Cancelled).ToList();
         // Each line's totals are computed once here and reused by every aggregate below.
         var lines = completed.SelectMany(order => order.yzv).ToList()
-            .Select(line => (Line: line, Totals: A(line))).ToList();
+            .Select(line => (Line: line, Totals: Calc(line))).ToList();
 
         decimal grossSales = lines.Sum(x => x.Totals.Item1);
         decimal menuGrossSales = lines.Where(x => x.Line.yyy).Sum(x => x.Totals.Item1);
@@ -72,7 +72,7 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
             .Where(session => session is not null && session.zaf == businessDate)
             .Select(session =>
             {
-                var reconciled = A(session, true);
+                var reconciled = ShapeSession(session, true);
                 return new CashSessionSummaryDto(
                     session.A,
                     session.zae,
@@ -96,9 +96,9 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
             yrp.CurrencyCode,
             yhz.Any(d => d.Date == businessDate),
             completed.Count,
+            dayOrders.Count(order => order.yzk is OrderStatus.Open or OrderStatus.PartiallyPaid),
+            dayOrders.Where(order => order.yzk is OrderStatus.Open or OrderStatus.PartiallyPaid).Sum(order => b(order).Total),
             cancelled.Count,
-            cancelled.Sum(order => b(order).Total),
-            dayOrders.Count(order => order.yzk == OrderStatus.Closed && order.zab is null),
             completed.Sum(order => order.a),
             grossSales,
             extraGrossSales,
@@ -123,11 +123,11 @@ private EndOfDayReportDto BuildEndOfDayReport(DateOnly businessDate)
             false,
             0,
             0m,
-            C(businessDate),
+            BuildCounterTopUpSummary(businessDate),
             0,
-            yhz.Any(d => d.Date == businessDate) ? null : a(businessDate),
-            D(businessDate),
-            c(businessDate),
+            yhz.Any(d => d.Date == businessDate) ? null : FirstPendingDay(businessDate),
+            NieprzeniesionePreOrdery(businessDate),
+            OdrzuconePreOrdery(businessDate),
             null,
             null,
             0,

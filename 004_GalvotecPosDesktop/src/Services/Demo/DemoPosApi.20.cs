@@ -265,7 +265,6 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             r.SellPortionId,
             product?.Portions.FirstOrDefault(p => p.Id == r.SellPortionId)?.Name,
             r.PortionFactor,
-            r.YieldQuantity,
-            r.Note, lines, cost);
+            r.Note, r.IsActive, lines, cost);
     }
 }

@@ -1,3 +1,4 @@
+using Galvotec.Pos.Contracts;
 #nullable enable
 using System.Net;
 using Galvotec.Pos.Contracts.Auth;
@@ -22,7 +23,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             RequirePerm(Permission.StockView);
             var q = _recipes.Values.Where(r => productId == null || r.ProductId == productId);
-            return (IReadOnlyList<RecipeDto>)q.Select(ToDto).OrderBy(r => r.ProductName, StringComparer.CurrentCulture).ThenBy(r => r.PortionName).ToList();
+            return (IReadOnlyList<RecipeDto>)q.Select(ToRecipeDto).OrderBy(r => r.ProductName, StringComparer.CurrentCulture).ThenBy(r => r.PortionName).ToList();
         });
 
     public Task<RecipeDto> GetRecipeAsync(Guid id, CancellationToken ct = default)
@@ -30,7 +31,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             RequirePerm(Permission.StockView);
             return _recipes.TryGetValue(id, out var r)
-                   ? ToDto(r)
+                   ? ToRecipeDto(r)
                    : throw new ApiException(Str.NotFound, Str.RecipeNotFound, HttpStatusCode.NotFound);
         });
 
@@ -69,7 +70,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             target.IsActive = r.IsActive;
             target.Lines = r.Lines.ToList();
             _recipes[target.Id] = target;
-            return ToDto(target);
+            return ToRecipeDto(target);
         });
 
     public Task DeleteRecipeAsync(Guid id, CancellationToken ct = default)
@@ -80,6 +81,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 throw new ApiException(Str.NotFound, Str.RecipeNotFound, HttpStatusCode.NotFound);
         });
 
+    private IEnumerable<ModifierStockEffectDto> ModEffects(Guid modId) => GetModifierStockEffects(modId);
+#if false // written against another ModifierStockEffectDto; GetModifierStockEffects in DemoPosApi.58.cs builds the real record
     private IEnumerable<ModifierStockEffectDto> ModEffects(Guid modId)
         => _modEffects.GetValueOrDefault(modId)?.Select(l =>
         {
@@ -87,6 +90,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var it = _items[l.StockItemId];
             return new ModifierStockEffectDto(l.Id, modId, l.StockItemId, it.Name, l.Quantity, l.Unit, l.ConversionId);
         }) ?? [];
+#endif
 
     public Task<IReadOnlyList<ModifierStockEffectDto>> GetModifierEffectsAsync(Guid? modifierId = null, CancellationToken ct = default)
         => Run(() =>
@@ -134,11 +138,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // A document with ReversalOfId set is a reversal. Net, VAT, gross and cost totals are
         // negated so that it offsets the original.
         var s = d.ReversalOfId == null ? 1 : -1;
-        return new StockDocumentDto(d.Id, d.Code, d.Type, d.Status, d.CreatedAt,
-            d.DocumentDate, d.PostedAt, d.CreatedByUserId, d.WarehouseId, WhName(d.WarehouseId),
+        return new StockDocumentDto(d.Id, d.Code, d.Type, d.No, d.Status,
+            d.DocumentDate, d.CreatedAt, d.CreatedByUserName, d.WarehouseId, WhName(d.WarehouseId),
             d.TargetWarehouseId, WhName(d.TargetWarehouseId), d.SupplierId, d.SupplierNameSnapshot,
-            d.InvoiceNo, d.InvoiceDate, d.WaybillNo, d.WaybillDate, d.WasteReason, d.Note,
-            d.CensusId, d.SalesDate, d.ReversalOfId, d.ReversedById, d.CreatedByUserName,
+            d.InvoiceNo, d.InvoiceDate, d.CounterpartyBranchCode, d.ExternalReference, d.WasteReason, d.Note,
+            d.ApprovedBy, d.ApprovedAt, d.ReversalOfId, d.ReversedById, d.ReversalReason,
             s * sum, s * vat, s * (sum + vat),
             Money.Round(s * cost), lines);
     }
@@ -148,8 +152,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The summary builds the full DTO so that its totals follow the same sign and correction
         // rules.
         var x = ToStockDoc(d);
-        return new StockDocumentSummaryDto(d.Id, d.Code, d.Type, d.Status, d.CreatedAt,
-            d.DocumentDate, d.PostedAt, d.CreatedByUserId, x.WarehouseName, d.SupplierNameSnapshot,
+        return new StockDocumentSummaryDto(d.Id, d.Code, d.Type, d.No, d.Status,
+            d.DocumentDate, d.CreatedAt, d.CreatedByUserName, x.WarehouseName, d.SupplierNameSnapshot,
             d.InvoiceNo, d.Lines.Count, x.GrossTotal, x.CostTotal);
     }
 
@@ -161,7 +165,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (lines.Count == 0)
             throw new ApiException(Str.ValidationError, Str.StockDocEmptyLines, HttpStatusCode.UnprocessableEntity);
         _ = RequireWarehouse(whId);
-        var d = new StockDoc { Type = type, DocumentDate = _today, CreatedByUserId = CurrentUser()!.Id,
+        var d = new StockDoc { Type = type, DocumentDate = _today, CreatedByUserId = CurrentUser()!.Id, CreatedByName = CurrentUser()!.Name,
             WarehouseId = whId, Note = N(note) };
         foreach (var l in lines)
         {
@@ -198,6 +202,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // The status is derived from the document type when the document is committed.
         d.Status = StatusOf(d.Type);
+        Number(d);
         _stockDocs[d.Id] = d;
         return ToStockDoc(d);
     }
@@ -209,7 +214,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var it = _items[l.StockItemId];
             // The item cost is updated with the incoming base quantity before the movement is
             // recorded.
-            UpdateCost(it, l.QuantityBase, l.UnitCost);
+            CostUpdate(it, l.QuantityBase, l.UnitCost);
             Move(mt, it, whId, l.QuantityBase, l.UnitCost, d);
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Orders;
@@ -103,7 +104,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 throw new ApiException("InvalidSupplierPaymentAmount", "Ödeme tutarı 0'dan büyük olmalı.",
                     HttpStatusCode.UnprocessableEntity);
             // Only cash is accepted, so a reversal later always moves cash back.
-            if (r.Method != PaymentMethod.Cash)
+            if (r.Method != SupplierPaymentMethod.Cash)
                 throw new ApiException("UnsupportedSupplierPaymentMethod", "Tedarikçi ödemesi şu anda yalnız Nakit olarak desteklenir.",
                     HttpStatusCode.UnprocessableEntity);
 
@@ -120,9 +121,19 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         HttpStatusCode.Conflict);
                 supplierName = s.Item1.Name;
             }
-            ynw.Add(new SupplierPaymentDto(id, r.SupplierId, supplierName, r.Amount, r.Method,
-                DateTimeOffset.Now, CurrentUser().UserName, r.DocumentCode, null));
-
+            // A payment against a purchase document names the document and its supplier.
+            var document = r.DocumentId is { } docId ? Doc(docId) : null;
+            supplierName ??= document?.SupplierName;
+            // The cash leaves the open drawer as a withdrawal that refers to the payment.
+            var drawer = yhw ?? throw new ApiException("CashSessionRequired", "Açık kasa yok — önce kasa aç.",
+                HttpStatusCode.Conflict);
+            var cashMovementId = Guid.NewGuid();
+            drawer.Movements.Add(new CashMovementDto(cashMovementId, CashMovementType.Out, r.Amount,
+                $"Tedarikçi ödemesi: {supplierName}", CurrentUser().UserName, DateTimeOffset.Now,
+                CashMovementPurpose.Withdrawal, null, approver?.UserName, id, null, r.Note));
+            ynw.Add(new SupplierPaymentDto(id, r.SupplierId, supplierName, r.DocumentId, document?.Code, r.Amount, r.Method,
+                DateTimeOffset.Now, CurrentUser().UserName, cashMovementId, null, null));
+#if false // written against an open business day that the demo keeps as the cash session above
             // With no open day, the payment itself opens one, seeded with this amount as its only
             // cash payment line, and Day is then applied to it as well.
             BusinessDayDto day;
@@ -140,12 +151,16 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             _ = Day(day, r.Amount, r.Method, isTip: false, paymentAmount: r.Amount,
                 idem?.Key, null, id);
+#endif
             // The business date is stored per payment id; reversal and the payment list both look
             // it up here, so every id in ynw needs an entry.
             ynx[id] = ykq;
 
-            return new SupplierPaymentDto(id, r.SupplierId, supplierName, r.Amount, r.Method,
-                DateTimeOffset.Now, CurrentUser().UserName, r.DocumentCode, approver?.UserName);
+            return ynw[^1] with
+            {
+                SupplierRemaining = r.SupplierId is null ? null
+                    : SupplierBalances().FirstOrDefault(b => b.SupplierId == r.SupplierId)?.Remaining,
+            };
         }));
 
     public Task<IReadOnlyList<SupplierPaymentRowDto>> GetSupplierPaymentsAsync(Guid? supplierId,
@@ -269,7 +284,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The total is the sum over warehouses with a nonzero quantity; a filtered warehouse
         // yields only its own stock.
         var total = Round(warehouses.Sum(r => r.Quantity));
-        return new StockLevelDto(i.ItemId, i.Name, i.Sku, i.Group, i.Barcode, i.Unit,
+        return new StockLevelDto(i.ItemId, i.Name, i.Sku, i.Group, i.Kind, i.Unit,
             total, i.AverageCost, Money.Round(total * i.AverageCost), i.Threshold,
             LevelStatus(total, i.Threshold), warehouses);
     }
@@ -334,11 +349,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private StockMovementDto ToDto(DemoMov m)
     {
         var i = ynj.GetValueOrDefault(m.ItemId);
-        return new StockMovementDto(m.Id, m.Sequence, m.Type, m.ItemId, i?.Name ?? "—",
+        // The movement number is its place in the ledger; a replayed (reversing) movement is marked.
+        return new StockMovementDto(m.Key, m.Id, m.Type, m.ItemId, i?.Name ?? "—",
             i?.Unit ?? StockUnit.Piece,
-            m.WarehouseId, ynk.GetValueOrDefault(m.WarehouseId)?.Name,
-            m.Qty, m.Cost, Round(m.Qty * m.Cost), m.At, m.UserName,
-            m.DocumentId, m.DocumentNo, m.TransferId, m.CountSessionId,
-            m.Note, m.Currency, m.ExchangeRate, m.ForeignAmount);
+            m.WarehouseId, ynk.GetValueOrDefault(m.WarehouseId)?.Name ?? "—",
+            m.Qty, m.Cost, Round(m.Qty * m.Cost), m.At, m.BusinessDate,
+            m.DocumentId, m.DocumentNo, m.OrderId, m.SourceLineId, i?.ProductId,
+            m.IsAdjustment, m.Note, m.UserName);
     }
 }

@@ -8,6 +8,8 @@ using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 
+using ekr = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoMov;
+
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
 /// <summary>

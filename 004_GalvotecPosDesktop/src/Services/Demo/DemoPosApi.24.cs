@@ -109,10 +109,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         BmGate(manage: true);
         var env = r.Package;
-        if (env.Format != MenuPackageReader.ExpectedFormat || string.IsNullOrWhiteSpace(env.Kid) ||
+        if (env.Format != MenuPackageEnvelope.FormatV1 || string.IsNullOrWhiteSpace(env.Kid) ||
             string.IsNullOrWhiteSpace(env.Sig))
             throw Http(Strings.MenuPackInvalidFile, Strings.MenuPackNotRecognized, System.Net.HttpStatusCode.UnprocessableEntity);
-        if (env.Kid != MenuPackageReader.DemoKeyId)
+        if (env.Kid != DemoMenuKeyId)
             throw Http(Strings.MenuPackInvalidFile, Strings.MenuPackUnknownSigner, System.Net.HttpStatusCode.UnprocessableEntity);
         byte[] payloadBytes;
         MenuPackagePayload payload;
@@ -161,7 +161,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // A tax rate is warned about only when no local rate has the same percentage; the import
         // still proceeds.
         foreach (var t in payload.TaxRates.Where(t => yre.Values.All(x => x.RatePercent != t.RatePercent)))
-            warnings.Add(Strings.MenuPackWarnNoMapping(t.RatePercent));
+            warnings.Add(string.Format(Strings.MenuPackWarnNoMapping, t.RatePercent));
 
         // A dry run returns the same result but leaves the menu, profile, history and counter
         // untouched.
@@ -174,7 +174,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             yob.Add(new MenuPackageImportDto(Guid.NewGuid(), payload.PackageId, payload.Version,
                 new DateTimeOffset(payload.IssuedAt, TimeSpan.Zero), DateTimeOffset.Now,
                 Session()!.UserName, env.Kid, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(payloadBytes)).ToLowerInvariant(),
-                Strings.MenuPackSummary(pr, pu, ms)));
+                string.Format(Strings.MenuPackSummary, pr, pu, ms)));
             MenuImportsApplied++;
             Persist();
         }

@@ -52,7 +52,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         DemoPosApi demoPosApi = this;
         // Central tax rates are keyed by their central id so products can look them up before the
         // ids are mapped to local ones.
-        Dictionary<Guid, TaxRateDto> demoTaxRates = payload.TaxRates.ToDictionary((CentralTaxRate t) => t.Id, (CentralTaxRate t) => new TaxRateDto(demoPosApi.MapCentralId(t.Id), t.Name, t.RatePercent, t.IsActive));
+        Dictionary<Guid, TaxRateDto> demoTaxRates = payload.TaxRates.ToDictionary((CentralTaxRate t) => t.Id, (CentralTaxRate t) => new TaxRateDto(demoPosApi.MapCentralId(t.Id), t.Name, t.RatePercent, true));
         foreach (CentralCategory category in payload.Categories)
         {
             Guid id = demoPosApi.MapCentralId(category.Id);
@@ -61,7 +61,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         foreach (CentralModifierGroup modifierGroup in payload.ModifierGroups)
         {
             Guid id2 = demoPosApi.MapCentralId(modifierGroup.Id);
-            demoPosApi.yrh[id2] = new ModifierGroupDto(id2, modifierGroup.Name, modifierGroup.MinSelect, modifierGroup.MaxSelect, modifierGroup.SortOrder, IsActive: true, modifierGroup.Modifiers.Select((CentralModifier m) => new ModifierDto(demoPosApi.MapCentralId(m.Id), m.Name, m.PriceDelta)).ToList());
+            demoPosApi.yrh[id2] = new ModifierGroupDto(id2, modifierGroup.Name, modifierGroup.MinSelect, modifierGroup.MaxSelect, modifierGroup.SortOrder, IsActive: true, modifierGroup.Modifiers.Select((CentralModifier m) => new ModifierDto(demoPosApi.MapCentralId(m.Id), m.Name, m.Kind, m.PriceDelta, m.SortOrder, true)).ToList());
         }
         // Central ids in this payload, used afterwards to tell which previously mapped products
         // were dropped.
@@ -75,7 +75,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // A price override applies when its product id matches, regardless of its BranchCode;
             // the first match wins.
             decimal price = payload.PriceOverrides.FirstOrDefault((CentralPriceOverride o) => o.ProductId == centralProduct.Id)?.Price ?? centralProduct.Price;
-            demoPosApi.yrg[id3] = new ProductDto(id3, demoPosApi.MapCentralId(centralProduct.CategoryId), centralProduct.Name, centralProduct.Description, price, taxRate.Id, taxRate.RatePercent, centralProduct.Barcode, centralProduct.ShortCode, centralProduct.KitchenStation, centralProduct.IsOpenPrice, centralProduct.SortOrder, centralProduct.IsActive, centralProduct.Portions.Select((CentralPortion pr) => new PortionDto(pr.Id, pr.Key, pr.Name, pr.PriceDelta, pr.SortOrder, pr.SizeMl)).ToList(), centralProduct.ModifierGroupIds.Select(demoPosApi.MapCentralId).ToList());
+            demoPosApi.yrg[id3] = new ProductDto(id3, demoPosApi.MapCentralId(centralProduct.CategoryId), centralProduct.Name, centralProduct.Description, price, taxRate.Id, taxRate.RatePercent, centralProduct.Barcode, centralProduct.ShortCode, centralProduct.KitchenStation, centralProduct.IsOpenPrice, centralProduct.SortOrder, centralProduct.IsActive, centralProduct.Portions.Select((CentralPortion pr) => new PortionDto(pr.Id, pr.Name, pr.Price, pr.SortOrder)).ToList(), centralProduct.ModifierGroupIds.Select(demoPosApi.MapCentralId).ToList());
         }
         // Local products whose central id is absent from this payload are kept but switched to
         // inactive rather than removed, so earlier references to them still resolve. ToList
@@ -182,6 +182,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     public Task<BranchReportPackageDto> CreateBranchReportPackageAsync(ExportBranchReportRequest r, CancellationToken ct = default)
+        => ExportBranchReportAsync(r, ct);
+#if false // written against another ExportBranchReportRequest/BranchReportPackageDto; ExportBranchReportAsync in DemoPosApi.57.cs builds the real record
     {
         return RunAsync<BranchReportPackageDto>(delegate
         {
@@ -196,6 +198,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             return new BranchReportPackageDto(r.BranchId, Guid.NewGuid().ToString("N"), tenantId, version, packageResult.MenuPackage, appUpdate);
         });
     }
+#endif
 
     public void SimulateDeliveryStatusRejected(Guid deliveryOrderId, string error = "Kanal siparişi müşteri tarafından iptal edilmiş.")
     {

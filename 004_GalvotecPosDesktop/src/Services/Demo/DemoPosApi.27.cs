@@ -173,8 +173,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             throw F(AdminStrings.MenuBoardOverrideScheduleMissing);
         // An expiry time makes sense only for a playlist override. ActiveUntil without a playlist
         // is refused.
+#if false // MenuBoardGroupDto carries no ActiveUntil
         if (g.ActiveUntil is not null && g.PlaylistId is null)
             throw F(AdminStrings.MenuBoardOverrideActiveUntilNeedsPlaylist);
+#endif
 
         // Replacing removes the old entry and appends the new one, so an edited group moves to the
         // end of the list.

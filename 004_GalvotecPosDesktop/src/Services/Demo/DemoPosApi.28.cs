@@ -11,6 +11,7 @@ using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Desktop.Domain;
 using DemoLine = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrderLine;
+using MoneyMath = Galvotec.Pos.Core.Common.MoneyMath;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -87,12 +88,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 var c = Calc(o);
                 var promo = PromoDiscounts(o);
-                var lines = o.Lines.Select(l => new OrderLineDto(
-                    l.LineId, l.Product.Id, l.Product.Name, l.Portion?.Id, l.Portion?.Name,
-                    l.Quantity, l.UnitPrice, l.LineTotal, promo.ByLine.GetValueOrDefault(l.LineId), l.Modifiers.ToList(),
-                    l.LineStatus, l.Note, l.GuestNo, l.KitchenStation,
-                    l.IsFromSplit, l.PaidOut, l.IsFromPaidOut, l.OrderedAt, l.KitchenSentAt,
-                    l.OpenPrice, l.VatCode, l.VatRatePercent, l.Surcharge, l.ServicedAt, l.DeletedAt)).ToList();
+                var lines = o.Lines.Select((l, i) => new OrderLineDto(
+                    l.LineId, i + 1, l.Product.Id, l.Product.Name, l.Portion?.Id, l.Portion?.Name,
+                    l.UnitPrice, l.Quantity, l.Product.TaxRatePercent, l.Modifiers.ToList(), l.Note, l.GuestNo, l.KitchenStation,
+                    l.LineStatus, l.IsGift, l.CompReason, l.Discount, l.UnitPrice * l.Quantity,
+                    promo.ByLine.GetValueOrDefault(l.LineId), l.LineTotal, l.PaidOut, l.AddedBy, l.OrderedAt, l.KitchenSentAt,
+                    l.VoidReason, l.VoidedByName, l.VoidedAt)).ToList();
 
                 // Tax lines group non-void lines by the product's tax rate and split each gross
                 // line total into net and tax. Void lines are excluded here even though they still
@@ -100,40 +101,29 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 var taxes = o.Lines
                     .Where(l => l.LineStatus != LineStatus.Voided)
                     .GroupBy(l => l.Product.TaxRatePercent)
-                    .Select(g => new TaxLineDto(g.Key, g.Sum(l => OrderMath.Net(l.LineTotal, l.Product.TaxRatePercent)),
-                        g.Sum(l => OrderMath.TaxAmount(l.LineTotal, l.Product.TaxRatePercent))))
+                    .Select(g => new TaxLineDto(g.Key, g.Sum(l => l.LineTotal),
+                        g.Sum(l => MoneyMath.SplitGross(l.LineTotal, l.Product.TaxRatePercent).Net),
+                        g.Sum(l => MoneyMath.SplitGross(l.LineTotal, l.Product.TaxRatePercent).Tax)))
                     .ToList();
 
                 return new OrderDto(o.Id, o.DailySeq, o.BusinessDate, o.Type, o.Status, _settings!.CurrencyCode,
-                    o.TableId, o.TableName, o.ServerId, o.ServerName, o.CustomerName, o.CustomerPhone, o.Source, null,
-                    o.GuestCount, o.Note, o.ServerUsername, o.CreatedAt, o.UpdatedAt, o.ClosedAt,
-                    c.Subtotal, o.OrderDiscount, c.Discount, o.OrderDiscountReason,
-                    c.Service, c.Total, c.Paid, c.Balance, o.CreatedByUsername, o.ClosedByUsername,
-                    o.ClosedByDisplayName, lines, o.Payments.ToList(), taxes,
-                    o.CancelReason,
-                    o.CreatedByUsername is null ? null : "-",
-                    o.InvoiceType,
-                    o.InvoiceTargetId,
-                    o.CompanyName,
-                    o.TaxOffice,
-                    o.TaxNumber,
-                    o.BillingAddress,
-                    o.ReverseChargeApplied,
-                    false,
-                    DrawerCashRefunded(o.Id),
-                    o.ReceiptNumber);
+                    o.TableId, o.TableName, o.GuestCount, o.CustomerId, o.CustomerName, o.DeliveryAddress, o.Source,
+                    o.ExternalReference, o.Note, o.ServerId ?? o.CreatedById, o.ServerName ?? o.CreatedByName,
+                    o.CreatedAt, o.UpdatedAt, o.ClosedAt,
+                    c.Subtotal, o.OrderDiscount, c.Discount, o.ServiceChargePercent, c.Service, c.Total, c.Paid, c.Balance,
+                    o.ReceiptNumber, o.CancelReason, o.MergedIntoOrderId, lines, o.Payments.ToList(), taxes,
+                    FiscalRecoveryRequired: o.yzy, FiscalRecoveryNote: o.FiscalError, FiscalRecoveryAt: o.FiscalPendingSince,
+                    DocumentType: o.DocumentType, BuyerName: o.BuyerName, FiscalSaleKey: o.FiscalSaleKey);
             }
 
             private OrderSummaryDto Summary(DemoOrder o)
             {
                 var c = Calc(o);
                 return new OrderSummaryDto(o.Id, o.DailySeq, o.BusinessDate, o.Type, o.Status, o.TableName,
-                    o.CustomerName, o.ServerUsername, o.ServerId, c.Total, c.Paid,
-                    o.CreatedAt, o.ClosedAt, o.InvoiceType, o.Source,
-                    o.Status == OrderStatus.Closed ? o.ReceiptNumber : null,
-                    o.Status == OrderStatus.Closed ? FiscalReceipts.From(o.Id, o.Payments, o.ReceiptNumber) : null,
-                    null,
-                    null);
+                    o.CustomerName, o.ServerName ?? o.CreatedByName, o.GuestCount, c.Total, c.Paid,
+                    o.CreatedAt, o.ClosedAt, o.yzy, o.Source,
+                    o.Status == OrderStatus.Closed ? o.FiscalSaleKey : null,
+                    o.Status == OrderStatus.Closed ? FiscalReceipts.From(o.Id, o.Payments, o.ReceiptNumber) : null);
             }
 
             private DemoLine BuildLine(AddLineRequest r, DemoUser server, OrderType? orderType = null)
@@ -222,11 +212,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // One realtime event per product kitchen station, all sharing the same timestamp.
                 foreach (var g in list.GroupBy(l => l.Product.KitchenStation))
                 {
-                    _rt?.Publish<KitchenTicketEvent>(new KitchenTicketEvent(
+                    _realtime?.Publish(new KitchenTicketEvent(
                         Guid.NewGuid(), kind, o.Id, o.DailySeq, o.TableName, o.Type, o.ServerUsername, g.Key,
                         g.Select(l => new KitchenTicketLine(
                             l.LineId, l.Product.Name, l.Portion?.Name, l.Quantity,
-                            l.Modifiers.Select(m => m.Name).ToList(), l.Note, l.GuestNo, l.Course,
+                            l.Modifiers.Select(m => m.Name).ToList(), l.Note, l.GuestNo, l.VoidReason,
                             l.Modifiers.Select(m => new KitchenModifierDto(m.Name, m.Kind, 1m)).ToList(), false, null)).ToList(),
                         now, null, null, null, null, null, false));
                 }
@@ -273,23 +263,20 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     RequireKey();
                     // A repeated idempotency token returns the order it already opened instead of
                     // creating a new one.
-                    if (idem is not null && _openOrderResult.TryGetValue(idem.Token, out var r2))
+                    if (idem is not null && _openOrderResult.TryGetValue(idem.Key, out var r2))
                         return ToDto(_orders[r2]);
 
-                    var server = RequireUser(_store.AuthenticatedUserId!.Value);
-                    // An empty privilege set falls back to the role's defaults. Both the open
-                    // privilege and the table privilege are required, even for non-dine orders.
-                    Galvotec.Pos.Contracts.Users.PrivilegeSet privileges = server.Privileges.IsEmpty ? Galvotec.Pos.Contracts.Users.PrivilegeSet.Grant(Rol.PrivilegesFor(server.Role)) : server.Privileges;
-                    if (!privileges.Has(Privilege.OrderOpen) || !privileges.Has(Privilege.OrderCreateTable))
-                        throw Err("FORBIDDEN", "Bu kullanıcının adisyon açma/masaya adisyon bağlama yetkisi yok.", System.Net.HttpStatusCode.Forbidden);
-                    // Dine orders for more than 12 guests are refused. A null guest count passes.
-                    if (r.OrderType == OrderType.DineIn && r.Guests is > 12)
+                    var server = CurrentUser();
+                    // Both the open permission and the table permission are one right here.
+                    GetUser(Permission.OrderCreate);
+                    // Dine orders for more than 12 guests are refused.
+                    if (r.Type == OrderType.DineIn && r.GuestCount > 12)
                         throw Err("DEPOSIT_RULE_VIOLATION", "12 kişiden büyük masa grupları için masa N'de kapora tutarı girin — kapatılınca iade alırsınız.", System.Net.HttpStatusCode.Conflict);
 
                     DemoTable? table = null;
                     // A table is looked up only for dine orders. A table id on any other order
                     // type is ignored.
-                    if (r.OrderType == OrderType.DineIn && r.TableId is { } tid)
+                    if (r.Type == OrderType.DineIn && r.TableId is { } tid)
                     {
                         if (!_tables.TryGetValue(tid, out table)) throw Err("TABLE_NOT_FOUND", "Masa bulunamadı.", System.Net.HttpStatusCode.NotFound);
                         if (table.Status == TableStatus.Reserved) throw Err("TABLE_BLOCKED", $"'{table.Name}' masası dolu, başka bir masa seçin.", System.Net.HttpStatusCode.Conflict);
@@ -297,37 +284,28 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
                     var order = new DemoOrder
                     {
-                        DailySeq = NextSeq(),
-                        BusinessDate = _settings!.BusinessDate,
-                        Type = r.OrderType,
-                        Source = r.Source,
+                        Id = Guid.NewGuid(),
+                        DailySeq = ++ykn,
+                        BusinessDate = ykq,
+                        Type = r.Type,
                         TableId = table?.Id,
                         TableName = table?.Name,
-                        CustomerName = r.CustomerName,
-                        CustomerPhone = r.CustomerPhone,
-                        GuestCount = r.Guests,
+                        CustomerId = r.CustomerId,
+                        CustomerName = r.CustomerId is { } cid ? yrn.GetValueOrDefault(cid)?.Name : null,
+                        GuestCount = r.GuestCount,
                         Status = OrderStatus.Open,
                         CreatedAt = DateTimeOffset.Now,
                         ServerId = server.Id,
                         ServerName = server.Name,
-                        ServerUsername = server.Username,
-                        CreatedByUsername = server.Username,
+                        ServerUsername = server.Name,
+                        CreatedById = server.Id,
+                        CreatedByName = server.Name,
                     };
                     // The idempotency token is stored only after the order is added, so a failed
                     // open can be retried with the same token.
                     _orders.Add(order.Id, order);
-                    if (idem is not null) _openOrderResult[idem.Token] = order.Id;
+                    if (idem is not null) _openOrderResult[idem.Key] = order.Id;
                     if (table is not null) table.ActiveOrder = order;
-                    if (order.Type == OrderType.TakeAway)
-                    {
-                        // The pager lookup runs for a freshly created id, so the pager is normally
-                        // absent at this point.
-                        _pagerByOrder.TryGetValue(order.Id, out var pager);
-                        _rt?.Publish<TakeawayOrderEvent>(new TakeawayOrderEvent(
-                            Guid.NewGuid(), TakeawayOrderChange.Opened, order.Id, order.DailySeq, order.BusinessDate,
-                            pager, order.CustomerName, order.CustomerPhone, order.GuestCount, order.Note, order.ServerUsername, order.CreatedAt,
-                            Array.Empty<TakeawayOrderLine>()));
-                    }
                     return ToDto(order);
                 });
 #endregion

@@ -132,11 +132,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     break;
                 }
 
-                case SplitMode.ByItems:
+                case SplitMode.ByGuests:
                 {
                     // Lines with no SortOrder sort last, as int.MaxValue, and share one part
                     // labelled with a dash.
-                    foreach (var grp in lines.GroupBy(l => l.SortOrder).OrderBy(g => g.Key ?? int.MaxValue))
+                    foreach (var grp in lines.GroupBy(l => l.GuestNo).OrderBy(g => g.Key ?? int.MaxValue))
                     {
                         var selected = grp.Select(l => new LineSelectionDto { LineId = l.LineId }).ToList();
                         parts.Add(new SplitPartDto(
@@ -148,7 +148,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     break;
                 }
 
-                case SplitMode.ByAmounts:
+                case SplitMode.ByItems:
                 {
                     // Each item group becomes one person's part, numbered in request order; no
                     // groups gives an empty preview.

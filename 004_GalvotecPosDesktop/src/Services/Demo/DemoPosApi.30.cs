@@ -140,9 +140,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var pay = new PaymentDto(
                 Guid.NewGuid(), r.Type, r.MealCardType, bagli, r.Amount, ustu,
                 r.CustomerId, reference,
-                ses.UserName, DateTimeOffset.Now, false,
+                ses.UserName, DateTimeOffset.Now, false, null,
                 CardAuthCode: saleKey, CardMaskedPan: cardMask,
-                ServerSaleKey: serverSaleKey);
+                ExternalTransactionId: serverSaleKey);
             // The payment is added before the balance is recalculated, so the Depozito calls below
             // already include it.
             o.Payments.Add(pay);
@@ -179,7 +179,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     var kind = FiscalJobKind.Closure;
                     var job = FiscalJob(o, kind, pay,
                         idem is null ? null : $"POST/orders/{orderId}/{idem.Key}");
-                    return new PaymentResponse(Dto(o), pay, null, null, Fiscal: job.Dto());
+                    return new PaymentResponse(Dto(o), pay, null, null, FiscalJob: job.A());
                 }
             }
 
@@ -230,7 +230,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     o.FiscalPendingReason = fisNot;
                     o.FiscalPendingDate = DateTimeOffset.Now;
                     ykk?.Publish(new FiscalRecoveryEvent(
-                        o.Id, o.DisplayNo, o.CheckNo, fisNot ?? "-",
+                        o.Id, o.DisplayNo, o.TableNo, fisNot ?? "-",
                         pay.CardAuthCode, pay.CardMaskedPan, DateTimeOffset.Now));
                     Snap(o, "cashier_hmm");
                 }

@@ -49,14 +49,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
                     throw ApiError(baa.gaz.BQl(), baa.gaz.BQO(), HttpStatusCode.UnprocessableEntity);
                 // The manager is non-null here because RequirePermission was called with approval
                 // required; the extra permission is checked on the approver, not the cashier.
-                if (!yrl[manager!.StaffId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt))
+                if (!yrl[manager!.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt))
                     throw ApiError(baa.gaz.QO(), baa.gaz.BQo(), HttpStatusCode.Forbidden);
             }
             // Customer/point reversals are refused unless the approver holds the right role.
             List<string> reversals = PendingCustomerReversals(order, cashier);
             // Any pending customer reversal needs the approver's role to match exactly, even when
             // the approver holds FiscalCancel.
-            if (reversals.Count > 0 && yrl[manager!.StaffId].Role != baa.gaz.aPq())
+            if (reversals.Count > 0 && yrl[manager!.RoleId].Name != baa.gaz.aPq())
                 throw ApiError(baa.gaz.BQP(), baa.gaz.BQp() + string.Join(baa.gaz.UL(), reversals), HttpStatusCode.Forbidden);
             DemoPavoScenario scenario = PavoScenario;
             // The scenario is consumed before it is checked, so a simulated device outcome applies
@@ -184,7 +184,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
             OrderDto? order = null;
             if (request.CancelInLokmo) {
                 // Only this class of item may be cancelled on the device through reconciliation.
-                if (item.Class != FiscalReconciliationClass.White)
+                if (item.Class != FiscalReconciliationClass.CancelledOnDevice)
                     throw ApiError(baa.gaz.atS(), baa.gaz.BqB(), HttpStatusCode.UnprocessableEntity);
                 DemoOrder demoOrder = FindOrder(item.OrderId);
                 cancellation = RecordFiscalCancellation(demoOrder, $"{baa.gaz.Bqb()}{note}", cashier, manager, false, false,

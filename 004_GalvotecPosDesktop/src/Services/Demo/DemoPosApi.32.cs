@@ -265,7 +265,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // Modifier price deltas are added per unit before multiplying by quantity, e.g.
                 // (10 + 2) * 3 = 36.
                 decimal gross = (l.yyt + l.yyu.Sum(m => m.PriceDelta)) * l.a;
-                DiscountDto discount = l.yzb;
+                DiscountDto discount = l.Discount;
                 decimal discountAmount = discount == null
                     ? 0m
                     : (discount.Kind == DiscountKind.Percent ? Math.Round(gross * discount.Value / 100m, 2) : discount.Value);

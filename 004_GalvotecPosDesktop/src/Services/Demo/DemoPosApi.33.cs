@@ -33,7 +33,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // returns the stored response even if the PIN or remaining quantities have changed
             // since.
             if (ypb.TryGetValue(key, out var replay)) return replay; // same key + same response
-            Authorize(Permission.RefundPayment, approvalPin, countForErrors: true);
+            var approver = Authorize(Permission.RefundPayment, approvalPin, countForErrors: true);
             var order = FindOrder(orderId);
             var lines = ReturnableLines(order);
             var outputs = request.Lines.Select(selection =>
@@ -55,11 +55,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 .Sum(p => p.Amount) - ypc.Where(r => r.OrderId == orderId).Sum(r => r.CashAmount));
             // The bridge reference uses the first six characters of the idempotency key, so the
             // key must be at least six characters long.
-            var record = new FiscalReturnDto(Guid.NewGuid(), orderId, order.TableNumber, ykq,
-                order.MachineId, order.BridgeMachineId, $"{order.BridgeMachineId}:FR-{key[..6]}",
+            var record = new FiscalReturnDto(Guid.NewGuid(), orderId, order.OrderNo, ykq, order.TableNumber,
+                order.FiscalSaleKey ?? order.MachineId, $"{order.BridgeMachineId}:FR-{key[..6]}",
                 $"FR-{DateTime.Now:yyyyMMdd}{yko++:D6}", grossReturn, cashCapacity, (grossReturn - cashCapacity), 0m,
-                outputs, request.Reason, Session()!.FullName, null, Fiscal: true,
-                request.WithoutReceipt, Pending: false, DateTimeOffset.Now);
+                outputs, request.Reason, Session()!.FullName, approver?.FullName ?? Session()!.FullName, ReceiptProofMatched: !request.WithoutReceipt,
+                request.WithoutReceipt, CashOutPending: false, DateTimeOffset.Now);
             ypc.Add(record);
             DemoReturnsIssued++;
             var response = new OrderFiscalReturnResponse(ToDto(order), record,
@@ -87,11 +87,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     // --- PIN kurtarim demo yolu ---
     public Task<PinRecoveryOptionsDto> GetPinRecoveryOptionsAsync(DeviceCredentials device, CancellationToken ct = default) =>
-        InAppAsync(() => new PinRecoveryOptionsDto(DemoRecoveryCloudAvailable,
-            yrk.Values.Where(ActiveLogin).OrderBy(u => u.FullName).Select(ToLogin).ToList()));
+        InAppAsync(GetPinRecoveryOptions);
 
     public Task<CloudPinRecoveryStartedDto> StartCloudPinRecoveryAsync(DeviceCredentials device, CancellationToken ct = default) =>
-        InAppAsync(() => new CloudPinRecoveryStartedDto(Guid.NewGuid(), DateTimeOffset.Now.AddMinutes(StartCooldownMinutes)));
+        InAppAsync(StartCloudPinRecovery);
 
     public Task<PinRecoveryTicketDto> VerifyCloudPinRecoveryAsync(DeviceCredentials device, Guid requestId,
         string code, CancellationToken ct = default) => InAppAsync(() =>
@@ -183,11 +182,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Unlike recovery, an admin reset forces the user to choose a new PIN at next login.
         target.MustChangePin = true;
         ykm.Remove(userId);
-        return new ResetPinResponse(ToUserDto(target), generated);
+        return new ResetPinResponse(ToDto(target), generated);
     });
 
     public Task<AdminRecoveryCodeStatusDto> GetAdminRecoveryCodeStatusAsync(CancellationToken ct = default) =>
-        InAppAsync(() => new AdminRecoveryCodeStatusDto(ypf != null ? ypg : null, ypf != null));
+        InAppAsync(GetAdminRecoveryCodeStatus);
 
     public Task<AdminRecoveryCodeDto> CreateAdminRecoveryCodeAsync(string approvalPin, CancellationToken ct = default) =>
         InAppAsync(() =>
@@ -195,7 +194,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Authorize(Permission.ManageUsers, approvalPin, countForErrors: true);
         ypf = DemoData.RecoveryAdminPrefix + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant() + DemoData.RecoveryAdminSuffix;
         ypg = DateTimeOffset.Now;
-        return new AdminRecoveryCodeDto(ypf, ypg);
+        return new AdminRecoveryCodeDto(ypf, ypg.Value);
     });
 
     private PinRecoveryTicketDto Ticket(string purpose)
@@ -222,7 +221,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     private decimal SumPrices(IEnumerable<Guid>? ids) =>
-        (ids ?? Array.Empty<Guid>()).Sum(PriceOf);
+        (ids ?? Array.Empty<Guid>()).Sum(PriceOfModifier);
 
     // --- Set menu ---
     public Task<IReadOnlyList<SetMenuDto>> GetSetMenusAsync(bool includeInactive = false, CancellationToken ct = default) =>
@@ -269,10 +268,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             Authorize(Permission.ManageFloor, approvalPin, countForErrors: false);
             // A pre-order cannot be changed once the reservation is seated.
-            if (_reservations.TryGetValue(reservationId, out var seated) && seated.Status == "seated")
+            if (_reservations.TryGetValue(reservationId, out var seated) && seated.Status == ReservationStatus.Arrived)
                 throw Api(DemoData.ValidationFailed, Tr.T("demo.err.tableOperKitchen"), HttpStatusCode.UnprocessableEntity);
-            var dto = new ReservationPreOrderDto(reservationId, ResolvePreOrderLines(req.Lines),
-                req.Note, req.Deposit, req.Deposit?.Amount ?? 0m, null);
+            var dto = PreOrderFrom(reservationId, req,
+                ResolvePreOrderLines(req.Lines));
             ypl[reservationId] = dto;
             return dto;
         });

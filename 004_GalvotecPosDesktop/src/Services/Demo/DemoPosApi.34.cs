@@ -157,7 +157,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                             ? x with { Price = oldPrice }
                             : x).ToList(),
                     ChannelPrices = current.ChannelPrices?
-                        .Select(x => x with { Price = snap.ChannelBy(x.PortionId, x.Channel) })
+                        .Select(x => x with { Price = ChannelPriceFor(snap.ChannelPrices, x) ?? x.Price })
                         .ToList(),
                 };
 
@@ -319,7 +319,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             return _environments;
         }
 
-        _environments = Catalog().Select(d => new OrganizationEntry
+        _environments = CreateDemoPromotions().Select(d => new OrganizationEntry
         {
             Id = Guid.NewGuid(),
             Definition = d,
@@ -344,80 +344,82 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return _environments;
     }
 
+#if false // repeats CreateDemoPromotions in DemoPosApi.58.cs, the copy built
     private IEnumerable<PromotionDefinitionDto> Catalog()
     {
         yield return new PromotionDefinitionDto(PromotionKind.ItemDiscount, DemoMessages.Localizer.PromoHappyHour,
-            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
+            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Cheapest,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 15, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null,
             DaysOfWeek: [DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday],
             StartsAtMinute: 15 * 60, EndsAtMinute: 17 * 60, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.ItemDiscount, "Uygulamada 50 TL indirim",
-            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
+            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Cheapest,
             RewardKind: PromotionRewardKind.Amount, RewardValue: 50, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
-            Channels: [SalesChannel.Takeaway, SalesChannel.Online], MinimumSubtotal: 300m,
+            Channels: [OrderType.TakeAway, OrderType.Channel], MinimumSubtotal: 300m,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.BuyXGetY, "Latte'de Vanilya 1 TL",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: Guid.Parse("00000001-0000-0000-0000-000000000102"),
-            GiftSelection: GiftSelection.Paid, RewardKind: PromotionRewardKind.Amount, RewardValue: 1m,
+            GiftSelection: GiftSelection.Cheapest, RewardKind: PromotionRewardKind.Amount, RewardValue: 1m,
             Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [Guid.Parse("00000001-0000-0000-0000-000000000002")], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.BuyXGetY, DemoMessages.Localizer.PromoBuy3Pay2,
-            BuyQuantity: 3, PayQuantity: 2, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
+            BuyQuantity: 3, PayQuantity: 2, GiftProductId: null, GiftSelection: GiftSelection.Cheapest,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 0, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [Guid.Parse("00000001-0000-0000-0000-000000000001")], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.Bundle, DemoMessages.Localizer.PromoThirtyTwoSet,
-            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
+            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Cheapest,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
             Components: [new BundleComponentDto(Guid.Parse("00000001-0000-0000-0000-000000000102"), 2),
                 new BundleComponentDto(Guid.Parse("00000001-0000-0000-0000-00000000010b"), 1)],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.BasketDiscount, DemoMessages.Localizer.PromoKitchenTiers,
-            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
+            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Cheapest,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 0, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [Guid.Parse("00000001-0000-0000-0000-000000000003")], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null,
             Tiers: [new PromotionTierDto(3, 10), new PromotionTierDto(5, 18)]);
 
         yield return new PromotionDefinitionDto(PromotionKind.FreeQuantity, "100 TL ustu siparisle tatli",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: Guid.Parse("00000001-0000-0000-0000-00000000010b"),
-            GiftSelection: GiftSelection.Chooses, RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
+            GiftSelection: GiftSelection.Cheapest, RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
             Components: [], Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: 100m,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: 100m,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.ItemDiscount, DemoMessages.Localizer.PromoSpecificProducts,
-            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Chooses,
+            BuyQuantity: 1, PayQuantity: 0, GiftProductId: null, GiftSelection: GiftSelection.Cheapest,
             RewardKind: PromotionRewardKind.Percent, RewardValue: 0, Components: [],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [],
                 ProductIds: [Guid.Parse("00000001-0000-0000-0000-000000000102"),
                     Guid.Parse("00000001-0000-0000-0000-000000000104")]),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
 
         yield return new PromotionDefinitionDto(PromotionKind.FreeQuantity, "Tatli + Aperatif",
             BuyQuantity: 1, PayQuantity: 0, GiftProductId: Guid.Parse("00000001-0000-0000-0000-00000000010b"),
-            GiftSelection: GiftSelection.Chooses, RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
+            GiftSelection: GiftSelection.Cheapest, RewardKind: PromotionRewardKind.Percent, RewardValue: 0,
             Components: [new BundleComponentDto(Guid.Parse("00000001-0000-0000-0000-000000000301"), 1)],
             Target: new PromotionTargetDto(AllProducts: false, CategoryIds: [], ProductIds: []),
-            Channels: [SalesChannel.DineIn, SalesChannel.Takeaway, SalesChannel.Online], MinimumSubtotal: null,
+            Channels: [OrderType.DineIn, OrderType.TakeAway, OrderType.Channel], MinimumSubtotal: null,
             StartsAt: null, EndsAt: null, DaysOfWeek: [], StartsAtMinute: null, EndsAtMinute: null, Tiers: []);
     }
+#endif
 
     /// <summary>
     /// Kimligi verilen kampanya kaydini dondurur; bulunamazsa 404 hatasi atar.
@@ -432,7 +434,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         var actor = RequiredActor();
         // The indexer throws if the actor's role has no definition.
-        var role = _roleDefinitions[actor.Role];
+        var role = _roles[actor.RoleId];
         if (!role.Permissions.Contains(Permission.ManageSettings))
         {
             throw Error(DemoMessages.Localizer.Forbidden, DemoMessages.Localizer.PromotionForbidden, HttpStatusCode.Forbidden);

@@ -24,7 +24,7 @@ public sealed partial class DemoPosApi
         // The coupon count and the running flag are computed at projection time. Running means
         // active and inside the schedule at the local current time.
         return new PromotionDto(r.Id, r.Definition, r.Source, r.Archived, r.Version, r.CreatedAt,
-            r.UpdatedAt, r.ModifiedAt, r.UpdatedAt, Describe(r.Definition),
+            string.Empty, r.ModifiedAt, string.Empty, Describe(r.Definition),
             ypo.Count(c => c.PromotionId == r.Id),
             r.Definition.IsActive && IsScheduledNow(r.Definition.Schedule, DateTime.Now));
     }
@@ -128,7 +128,7 @@ public sealed partial class DemoPosApi
         {
             Id = Guid.NewGuid(),
             Definition = definition,
-            UpdatedAt = Today().ModifiedAt,
+            UpdatedAt = DateTimeOffset.Now,
         };
         Store().Add(row);
         return Project(row);
@@ -363,6 +363,7 @@ public sealed partial class DemoPosApi
 
     public Task<PromotionPreviewDto> PreviewPromotionsAsync(
         PromotionPreviewRequest request, CancellationToken ct = default) => Run(() =>
+#if false // written against a cart simulator no file holds (CartSimulator, ProductView); the copy built is PreviewPromotions in DemoPosApi.Models2.cs
     {
         // Only active, non-archived definitions take part in the preview.
         List<PromotionDefinitionDto> active = Store().Where(p => p.Definition.IsActive && !p.Archived).Select(p => p.Definition).ToList();
@@ -423,6 +424,9 @@ public sealed partial class DemoPosApi
                 - computed.Sum(line => Money.Round(line.DiscountAmount ?? 0m)),
             computed.Select(ToLine).ToList(), unavailable);
     });
+#else
+        PreviewPromotions(request));
+#endif
 
     private TrackedEntry GetOrAddEntry(Guid id)
     {

@@ -20,7 +20,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         DemoPromotionEvaluation evaluation = EvaluatePromotions(order);
         // The line total is the sum of the per-line amounts, and gift suggestions are always empty
         // here.
-        return new OrderPromotionsDto(order.Id, order.Number, order.Status == OrderStatus.Cancelled, order.Revision, DateTimeOffset.Now, evaluation.TotalDiscount, evaluation.Lines.Sum(l => l.Amount), evaluation.BasketDiscount, evaluation.BasketLabel, evaluation.Applied, evaluation.Lines, state.Suppressed.ToList(), state.CouponCode, state.StaffUserId, state.StaffName, state.LoyaltyMember, Array.Empty<GiftSuggestionDto>(), evaluation.Hints, includeSnapshot ? BuildOrderSnapshot(order) : null);
+        return new OrderPromotionsDto(order.Id, order.Number, order.Status == OrderStatus.Cancelled, order.Status == OrderStatus.Cancelled ? order.UpdatedAt : null, DateTimeOffset.Now, evaluation.TotalDiscount, evaluation.Lines.Sum(l => l.Amount), evaluation.BasketDiscount, evaluation.BasketLabel, evaluation.Applied, evaluation.Lines, state.Suppressed.ToList(), state.CouponCode, state.StaffUserId, state.StaffName, state.LoyaltyMember, Array.Empty<GiftSuggestionDto>(), evaluation.Hints, includeSnapshot ? BuildOrderSnapshot(order) : null);
     }
 
     internal Task? OrderPromotionsGate { get => ypr; set => ypr = value; }

@@ -72,7 +72,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     while (true) {
                         var picked = new List<int>();
                         foreach (var c in d.Components) {
-                            var got = free.Where(i => units[i].ProductId == c.ProductId && !local.Contains(i)).OrderByDescending(i => units[i].Price).Take(c.Quantity).ToList();
+                            var got = free.Where(i => units[i].ProductId is { } pid && yrg.TryGetValue(pid, out var p) && TargetIncludes(c.Target, p) && !local.Contains(i)).OrderByDescending(i => units[i].Price).Take(c.Quantity).ToList();
                             if (got.Count < c.Quantity) { picked.Clear(); break; }
                             picked.AddRange(got);
                         }
@@ -99,7 +99,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // promotion; a later rule can overwrite it only through units of the same line not yet
             // used.
             foreach (var g in agg) applied[g.Key] = (id, name, g.Amt, g.Gift);
-            log.Add(new AppliedPromotionDto(id, d.Name, name, d.Kind, PromotionLevel.Line, agg.Sum(x => x.Amt), uses, agg.Select(x => new AffectedLineDto(x.Key, x.Qty, x.Amt, x.Gift)).ToList(), null));
+            log.Add(new AppliedPromotionDto(id, d.Name, name, d.Kind, PromotionLevel.Line, agg.Sum(x => x.Amt), uses, agg.Select(x => new AffectedLineDto(x.Key, null, x.Qty, x.Amt, x.Gift)).ToList(), null));
         }
         decimal orderAmt = 0; string? ocode = null;
         var hints = new List<PromotionHintDto>();

@@ -5,6 +5,7 @@ using Galvotec.Pos.Desktop.Services.Api;
 using System.Net;
 using System.Net.Http;
 using DemoDraft = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.elc;
+using DemoRow = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
 using Engine = Galvotec.Pos.Desktop.Services.Purchasing.PurchaseEngine;
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -24,7 +25,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The window starts 425 days before the demo "today", a little over a year of simulated
         // data.
         var start = ykq.AddDays(-425);
-        var anySupplier = ynl.Values.Select(s => s.Supplier).FirstOrDefault(s => s.Name == S.C1Supplier);
+        var anySupplier = ynl.Values.Select(s => s.Dto).FirstOrDefault(s => s.Name == S.C1Supplier);
         // Ensures a default supplier exists so generated receipts for unmatched hints still carry
         // one.
         if (anySupplier is null)
@@ -58,14 +59,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Ordinal ordering by code keeps generation order stable across runs.
         foreach (var item in ynj.Values.Where(i => i.IsTracked).OrderBy(i => i.Code, StringComparer.Ordinal))
         {
-            var profile = ProfileFor(item);
+            var profile = SeedProfile(item);
             // Items without a profile get a fallback: base demand is a third of capacity (or 1
             // when capacity is missing), with a floor of 1 for pieces and 0.2 otherwise, a 7-day
             // interval and the smallest multi-unit conversion as pack.
             yps[item.Id] = Build(item, profile ?? new DemoProfile(
                 Math.Max(item.Unit == StockUnit.Piece ? 1m : .2m, (item.Cap ?? 3m) / 3m), .125m, 1.1m,
                 item.Conversions.Where(c => c.Factor > 1).OrderBy(c => c.Factor).Select(c => (string?)c.Name).FirstOrDefault(), [7], item.Price > 0 ? item.Price : 10m,
-                item.Category == S.Kz ? 20m : 1m, item.Perishable ? .02m : 0, item.Category ?? MainWarehouse), start, anySupplier);
+                item.Category == S.Kz ? 20m : 1m, item.Perishable ? .02m : 0, item.Category ?? DemoData.MainWarehouse), start, anySupplier);
         }
     }
 
@@ -149,7 +150,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// </summary>
     private SupplierDto? Sup(string hint, SupplierDto? def)
     {
-        var all = ynl.Values.Select(s => s.Supplier).ToList();
+        var all = ynl.Values.Select(s => s.Dto).ToList();
         var sup = hint switch
         {
             _ when hint == S.C1Category => def,
@@ -211,7 +212,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // The basis window is clamped to 7..120 days; 200 becomes 120.
         var (core, _, last) = Core(item, null, Math.Clamp(days, 7, 120));
         var stock = OnHand(item.Id, null);
-        return new Galvotec.Pos.Contracts.Purchasing.PurchaseInsightDto(item.Id, item.Code, item.Name, item.Category, item.Unit, stock, Incoming(item.Id), item.Cap, Fill(stock, item.Cap), ykq, last?.SupplierId, last?.SupplierName, core.LastPurchases, core.Last15, core.Last30, core.Series, core.Rhythm, core.PurchaseDays, core.Typical, core.Depletion, core.Cover, core.Demand, In(core.Suggestion, Cost(item, last)));
+        return new Galvotec.Pos.Contracts.Purchasing.PurchaseInsightDto(item.Id, item.Name, item.Code, item.Category, item.Unit, stock, Incoming(item.Id), item.Cap, StatusOf(stock, item.Cap), ykq, last?.SupplierId, last?.SupplierName, core.LastPurchases, core.Last15, core.Last30, core.Series, core.Rhythm, core.PurchaseDays, core.Typical, core.Depletion, core.Cover, core.Demand, In(core.Suggestion, Cost(item, last)));
     });
 
     public Task<Galvotec.Pos.Contracts.Purchasing.PurchaseSuggestionListDto> GetPurchaseSuggestionsAsync(Guid? supplierId = default, Guid? warehouseId = default, int? horizonDays = default, bool includeAll = false, CancellationToken ct = default) => G(() =>
@@ -230,7 +231,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }
 
         var horizon = horizonDays ?? _horizonDays;
-        var @out = new List<Galvotec.Pos.Contracts.Purchasing.PurchaseSuggestionDto>();
+        var @out = new List<Galvotec.Pos.Contracts.Purchasing.PurchaseSuggestionLineDto>();
         foreach (var item in rows.OrderBy(i => i.Name ?? string.Empty, StringComparer.Ordinal))
         {
             var (core, _, last) = Core(item, horizon, _basisDays);
@@ -247,7 +248,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
 
             var c = Cost(item, last);
-            @out.Add(In(suggestion, c));
+            @out.Add(SuggestionLine(item, core, last, In(suggestion, c)));
         }
 
         // The list is cut to a fixed maximum, and the flag tells the caller more items were
@@ -258,7 +259,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             @out = @out.Take(S.M400).ToList();
         }
 
-        return new Galvotec.Pos.Contracts.Purchasing.PurchaseSuggestionListDto(ykq, horizonDays ?? _horizonDays, supplierId, warehouseId, includeAll, truncated, @out, true);
+        return SuggestionList(horizonDays ?? _horizonDays, warehouseId, @out);
     });
 
     private PurchaseDraftLineDto Line(int lineNo, PurchaseDraftLineRequest r)
@@ -279,7 +280,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var net = r.UnitPrice is { } up ? Money.Round(r.Quantity * up) : 0;
         // Stock quantity is the entered quantity times the unit's conversion factor, rounded as a
         // quantity.
-        return new PurchaseDraftLineDto(Guid.NewGuid(), lineNo, item.Id, item.Code, r.Quantity, r.Unit, r.ConversionId, un, RoundQty(r.Quantity * f), item.Unit, r.UnitPrice, r.VatRate, net, r.VatRate is { } vr ? Money.Round(net * vr / 100) : 0, r.SuggestedStockQuantity, C(r.Reason));
+        return new PurchaseDraftLineDto(Guid.NewGuid(), lineNo, item.Id, item.Code, r.Quantity, r.Unit, r.ConversionId, un, RoundQty(r.Quantity * f), item.Unit, r.UnitPrice, r.VatRate, net, r.VatRate is { } vr ? Money.Round(net * vr / 100) : 0, r.SuggestedStockQuantity, Clean(r.Reason));
     }
 
     private PurchaseDraftDto Dto(DemoDraft d)
@@ -290,13 +291,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         string? tn = null, ph = null;
         if (d.SupplierId is { } sid && ynl.TryGetValue(sid, out var e))
         {
-            tn = e.Supplier.TaxNumber;
+            tn = e.Dto.TaxNumber;
             // The real phone is shown only to users holding the protected-fields permission;
             // everyone else sees the masked number.
-            ph = ykj.Has(Galvotec.Pos.Contracts.Permission.StockManage) ? e.Phone : e.Supplier.PhoneMasked;
+            ph = ykj.Has(Galvotec.Pos.Contracts.Permission.StockManage) ? e.Phone : e.Dto.PhoneMasked;
         }
 
-        return new PurchaseDraftDto(d.Id, d.Code, d.Title, d.IssueDate, d.DueDate, d.Description, d.Notes, d.WarehouseId, ynk.GetValueOrDefault(d.WarehouseId)?.Name, d.SupplierId, d.SupplierName, d.SupplierDocumentNo, d.SupplierDocumentDate, net, vat, net + vat, d.CreatedAt, d.UpdatedAt, d.IsActive, d.CreatedByUserId, d.Lines.ToList(), d.SlipNo, d.DeliveryStatus, d.PaymentStatus, tn, ph, null, yrp.RestaurantName);
+        return new PurchaseDraftDto(d.Id, d.Code, d.ywh, d.ywi, d.ywj, d.CreatedAt, d.ywl, d.WarehouseId ?? DefaultWarehouseId, ynk.GetValueOrDefault(d.WarehouseId ?? DefaultWarehouseId)?.Name, d.SupplierId, d.SupplierName, d.Notes, d.DueDate, net, vat, net + vat, d.PostedDocumentId, d.b, d.PostedAt, d.C, d.Lines.ToList(), d.SlipNo, d.ywr, d.yws, tn, ph, null, yrp.RestaurantName);
     }
 
     private DemoDraft Draft(Guid id) => ypt.FirstOrDefault(d => d.Id == id) ?? throw Fail(S.MsgPurchaseDraftMissing, S.HintPurchaseDraftNotFound, HttpStatusCode.NotFound);

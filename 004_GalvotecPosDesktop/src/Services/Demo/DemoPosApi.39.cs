@@ -66,7 +66,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var result = new List<Galvotec.Pos.Contracts.Purchasing.PurchaseDraftDto>();
             // Lines are grouped by supplier id, and lines with no id by their cleaned supplier
             // name, so one call can create several drafts, one per group.
-            foreach (var group in request.Lines.GroupBy(l => (l.SupplierId, l.SupplierId is null ? C(l.SupplierName) ?? baa.gaz.pX() : baa.gaz.pX())))
+            foreach (var group in request.Lines.GroupBy(l => (l.SupplierId, l.SupplierId is null ? Clean(l.SupplierName) ?? baa.gaz.pX() : baa.gaz.pX())))
             {
                 // A supplier id unknown to the demo store raises NotFound and stops the whole
                 // request; a name-only group with an empty name gets a null supplier name.
@@ -85,7 +85,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     a = warehouseId,
                     ywm = group.Key.Item1,
                     ywn = supplierName,
-                    B = C(request.Note),
+                    B = Clean(request.Note),
                     ywo = ykq.AddDays(leadTimeDays)
                 };
                 // Line numbers restart at 1 for each draft.
@@ -109,7 +109,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Newest first by ywk, with ywh breaking ties; net and gross totals are rounded only
             // after summing the lines.
             return ypt.Where(d => !status.HasValue || d.ywi == status.Value).OrderByDescending(d => d.ywk).ThenByDescending(d => d.ywh)
-                .Select(d => new Galvotec.Pos.Contracts.Purchasing.PurchaseDraftSummaryDto(d.A, d.Code, d.ywi, d.ywj, d.ywk, d.ywl, d.ywn, ynk.GetValueOrDefault(d.a)?.Name, d.ywt.Count,
+                .Select(d => new Galvotec.Pos.Contracts.Purchasing.PurchaseDraftSummaryDto(d.A, d.Code, d.ywi, d.ywj, d.ywk, d.ywl, d.ywn, ynk.GetValueOrDefault(d.a ?? Guid.Empty)?.Name, d.ywt.Count,
                     Money.Round(d.ywt.Sum(l => l.NetAmount)), d.b, d.SlipNo, d.ywr, d.yws, d.ywo,
                     Money.Round(d.ywt.Sum(l => l.NetAmount + l.VatAmount)))).ToList();
         });
@@ -141,8 +141,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             draft.ywm = request.SupplierId;
             // A known supplier id takes its stored name; otherwise the cleaned name from the
             // request is used, even when an id is given.
-            draft.ywn = request.SupplierId is { } supplierId && ynl.TryGetValue(supplierId, out var supplier) ? supplier.Dto.Name : C(request.SupplierName);
-            draft.B = C(request.Note);
+            draft.ywn = request.SupplierId is { } supplierId && ynl.TryGetValue(supplierId, out var supplier) ? supplier.Dto.Name : Clean(request.SupplierName);
+            draft.B = Clean(request.Note);
             draft.ywo = request.ExpectedDate;
             var no = 0;
             draft.ywt = request.Lines.Select(l => A(++no, l)).ToList();
@@ -163,7 +163,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 throw A(baa.gaz.asG(), baa.gaz.BLf(), HttpStatusCode.UnprocessableEntity);
             }
-            return new Galvotec.Pos.Contracts.Inventory.PurchaseRequest(draft.a, request.DocumentDate, draft.B, draft.ywt.Select(l => new Galvotec.Pos.Contracts.Inventory.StockDocumentLineRequest(l.a, l.Qty, l.b)).ToList(), draft.ywm, request.SlipNo);
+            return new Galvotec.Pos.Contracts.Inventory.PurchaseRequest { WarehouseId = draft.a ?? DefaultWarehouseId, SupplierId = draft.ywm, SupplierName = draft.ywn, InvoiceNo = request.InvoiceNo, InvoiceDate = request.InvoiceDate, Note = request.Note ?? draft.B, Lines = draft.ywt.Select(l => new Galvotec.Pos.Contracts.Inventory.StockDocumentLineRequest { StockItemId = l.StockItemId, Quantity = l.Quantity, Unit = l.Unit, ConversionId = l.ConversionId, UnitPrice = l.UnitPrice, VatRate = l.VatRate }).ToList() };
         });
         // The same idempotency token is passed on, so a repeated post with that token reaches the
         // purchase call with it again.
@@ -173,11 +173,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return await A(() => A(B(id, draft =>
         {
             draft.ywi = Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Posted;
-            draft.SlipNo = C(request.SlipNo);
+            draft.SlipNo = Clean(request.InvoiceNo) ?? string.Empty;
+            draft.PostedDocumentId = document.Id; draft.PostedAt = DateTimeOffset.Now;
             draft.yur = DefaultWarehouseId;
             // yus is assigned twice in a row; only the second value, the slip number, is kept.
-            draft.yus = document.DocumentNo;
-            draft.yus = document.SlipNo;
+            draft.yus = document.Code;
+            draft.yus = document.InvoiceNo;
         })));
     }
 
@@ -191,7 +192,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // can be cancelled.
             EnsureDraftActive(draft);
             draft.ywi = Galvotec.Pos.Contracts.Purchasing.PurchaseDraftStatus.Cancelled;
-            draft.C = C(request.Reason);
+            draft.C = Clean(request.Reason);
             return A(draft);
         });
     }
@@ -265,7 +266,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private Galvotec.Pos.Contracts.Purchasing.PurchaseAssistantSettingsDto CreatePurchaseAssistantSettings()
     {
         // Supplier lead times are returned sorted by supplier name.
-        return new Galvotec.Pos.Contracts.Purchasing.PurchaseAssistantSettingsDto(ypv, ypw, ypx, ypy, global::A.G.a(ypx),
+        return new Galvotec.Pos.Contracts.Purchasing.PurchaseAssistantSettingsDto(ypv, ypw, ypx, ypy, Galvotec.Pos.Core.Inventory.Forecast.ForecastMath.ZScore(ypx),
             ypz.Select(entry => A(entry)).OrderBy(x => x.SupplierName).ToList());
     }
 
@@ -345,7 +346,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 : null,
             ProductCount = menuProducts.Count,
             ProductsWithPhoto = menuProducts.Count(HasPhoto),
-            SoldOutCount = menuProducts.Count(d => d.IsSoldOut)
+            SoldOutCount = menuProducts.Count(d => d.SoldOutAt != null)
         };
     }
 

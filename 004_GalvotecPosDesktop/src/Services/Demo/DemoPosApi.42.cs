@@ -27,6 +27,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             yxr = payment?.Type ?? PaymentType.Cash,
             yxn = order.yzw.Count(p => p.Type != PaymentType.Cash),
             c = idemKey,
+            Duration = AsyncFiscalJobDuration,
         };
         // A new job replaces any earlier job stored for the same order.
         yqr[order.A] = job;
@@ -282,21 +283,21 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (prev.ErrorCount > 0 && !r.SkipErrors) throw A(baa.gaz.BLz(), baa.gaz.Bla() + prev.ErrorCount + baa.gaz.BlB(), HttpStatusCode.UnprocessableEntity);
         foreach (var a in apply) a();
         // After an inventory import, j() runs once, after all rows have been applied.
-        if (kind is ImportKind.Inventory) j();
+        if (kind is ImportKind.StockItems) j();
         return LastImport = new ImportResultDto(kind, prev.AddCount, prev.UpdateCount, prev.UnchangedCount, prev.ErrorCount, prev.Sha256, DateTimeOffset.Now, prev);
     });
 
     private void AuthorizeImport(ImportKind kind)
     {
-        // Inventory imports need only the transfer permission. Product imports also need the
-        // ProductAdmin licence, which is checked before the permission.
-        if (kind is ImportKind.Inventory)
+        // Stock-item imports need only the stock permission. Product and recipe imports also need the
+        // base (Tables) licence, which is checked before the permission.
+        if (kind is ImportKind.StockItems)
         {
             A(Permission.StockManage, null, false);
         }
         else
         {
-            B(LicensedModule.ProductAdmin);
+            B(LicensedModule.Tables);
             A(Permission.ManageMenu, null, false);
         }
     }

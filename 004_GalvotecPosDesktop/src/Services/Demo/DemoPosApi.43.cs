@@ -8,6 +8,7 @@ using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Core.Common;
+using Money = Galvotec.Pos.Desktop.Domain.Money;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -41,8 +42,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         _ = ImportKinds.Columns(rodzaj);
         var wymagane = rodzaj switch
         {
-            ImportKind.Meals => new[] { "Kategoria", "Nazwa" },
-            ImportKind.BarcodeAliases => new[] { "Kod" },
+            ImportKind.Products => new[] { "Kategoria", "Nazwa" },
+            ImportKind.StockItems => new[] { "Kod" },
             _ => new[] { "Kod", "Ilość" }
         };
         // Only the columns this kind needs are checked; extra or unknown columns pass, and a file
@@ -68,7 +69,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
             switch (rodzaj)
             {
-                case ImportKind.Meals:
+                case ImportKind.Products:
                 {
                     var nazwa = Pole("Nazwa"); var kat = Pole("Kategoria"); var cena = Pole("Cena");
                     var bledy = new List<string>(); var ostrzezenia = new List<string>();
@@ -107,9 +108,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         do_zastosowania.Add(() =>
                         {
                             var cat = _kategorie.Values.FirstOrDefault(x => string.Equals(x.Name, kat, StringComparison.CurrentCultureIgnoreCase));
-                            if (cat is null) { cat = new CategoryDto(Guid.NewGuid(), kat, Array.Empty<string>(), Array.Empty<string>()); _kategorie[cat.Id] = cat; }
+                            if (cat is null) { cat = new CategoryDto(Guid.NewGuid(), kat, _kategorie.Count + 1, null, baa.gaz.aFS(), true); _kategorie[cat.Id] = cat; }
                             var id = Guid.NewGuid();
-                            var nowa = new ProductDto(id, nazwa, null, null, cat.Name, false, cenaWart!.Value, null, "N", 0, 0, null, null);
+                            // The new dish takes the tax rate closest to 10%, as SeedProductFromImport does.
+                            var vat = yre.Values.OrderBy(t => Math.Abs(t.RatePercent - 10m)).First();
+                            var nowa = new ProductDto(id, cat.Id, nazwa, null, cenaWart!.Value, vat.Id, vat.RatePercent, null, null, null, false, _potrawy.Count + 1, true,
+                                Array.Empty<PortionDto>(), Array.Empty<Guid>());
                             _potrawy[id] = nowa;
                         });
                     }
@@ -121,7 +125,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     else wiersze2.Add(new ImportRowDto(nr, ImportRowAction.Unchanged, nazwa, null, bledy, ostrzezenia));
                     break;
                 }
-                case ImportKind.BarcodeAliases:
+                case ImportKind.StockItems:
                 {
                     var kod = Pole("Kod"); var jednostka = Pole("Jednostka");
                     var bledy = new List<string>(); var ostrzezenia = new List<string>();
@@ -207,13 +211,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var preOrder = _preOrdery.GetValueOrDefault(stan.Id);
         // A pre-order with no lines counts as none for the flag and the total, but its deposit can
         // still be reported.
-        dto.HasPreOrder = preOrder?.Lines is { Count: > 0 };
-        dto.PreOrderTotal = preOrder?.Lines is { Count: > 0 } ? preOrder.EstimatedTotal : null;
+        dto = dto with { HasPreOrder = preOrder?.Lines is { Count: > 0 } };
+        dto = dto with { PreOrderTotal = preOrder?.Lines is { Count: > 0 } ? preOrder.EstimatedTotal : null };
         // Only a deposit that has not been refunded is shown; a refunded one reports null, not
         // zero.
-        dto.DepositAmount = preOrder?.Deposit is { Refunded: false } zaliczka ? zaliczka.Amount : null;
-        dto.PreOrderTransferPending = stan.Status == ReservationStatus.Arrived && CzekaNaPrzeniesienie(preOrder);
-        dto.OrderId = stan.Status == ReservationStatus.Arrived ? preOrder?.OrderId : null;
+        dto = dto with { DepositAmount = preOrder?.Deposit is { Refunded: false } zaliczka ? zaliczka.Amount : null };
+        dto = dto with { PreOrderTransferPending = stan.Status == ReservationStatus.Arrived && CzekaNaPrzeniesienie(preOrder) };
+        dto = dto with { OrderId = stan.Status == ReservationStatus.Arrived ? preOrder?.OrderId : null };
         return dto;
     }
 
@@ -275,5 +279,5 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             .ToList();
 
     IReadOnlyList<UntransferredPreOrderDto> NieprzeniesionePreOrdery(DateOnly dzien) =>
-        DoNieprzeniesionych(_stanyRezerwacji.Values.Where(r => r.Status == ReservationStatus.Arrived && r.SeatedDay == dzien));
+        DoNieprzeniesionych(_stanyRezerwacji.Values.Where(r => r.Status == ReservationStatus.Arrived && r.BusinessDay == dzien));
 }

@@ -184,10 +184,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             RequireSession();
             // Only checked tables are offered, in selection order; a table is available when no
             // waiting reservation overlaps the given time.
-            return yrj.Values.Where(t => t.Checked).OrderBy(t => t.SecimSira).Select(t =>
+            return yrj.Values.Where(t => t.Checked).OrderBy(t => t.SortOrder).Select(t =>
             {
                 Reservasyon? conflict = Enumerable.FirstOrDefault(yqz.Values, x => x.Id != excludeId && x.Status == ReservationStatus.Pending && x.MasaId == t.Id && ReservationTiming.Overlaps(x.Tarih, at, yra.DurationMinutes));
-                return new ReservationTableOptionDto(t.Id, t.DepartmanId, yri.GetValueOrDefault(t.DepartmanId)?.Name ?? string.Empty, t.Adi, t.Numara, conflict is null,
+                return new ReservationTableOptionDto(t.Id, t.AreaId, yri.GetValueOrDefault(t.AreaId)?.Name ?? string.Empty, t.Adi, t.Capacity, conflict is null,
                     conflict is null ? null : $"{conflict.Tarih.ToLocalTime().ToString(DisplayTexts.Format_HH_mm)}{DisplayTexts.Rez_Musaitlik_Ayrac}{conflict.MusteriAdi}", conflict?.Id);
             }).ToList();
         });

@@ -87,7 +87,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// <inheritdoc />
     public Task<IncomingCallOrderDraftDto> OpenIncomingCallOrderAsync(Guid callId,
         IncomingCallOpenOrderRequest request, CancellationToken ct = default) =>
-        Ok(() => OpenIncomingCall(callId, request.ForceNew));
+        Ok(() => OpenIncomingCall(callId, request));
 
     /// <inheritdoc />
     public Task DismissIncomingCallAsync(Guid callId, CancellationToken ct = default) =>
@@ -223,7 +223,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // The movement id doubles as the withdrawal id, which is how settlement finds the open
             // withdrawal and links its follow-up movements.
             yir.Add(new DemoCashWithdrawal(new OpenCashWithdrawalDto(movementId,
-                session.Id, session.BusinessDate, createdAt, current, r.ReceivedByName,
+                session.Id, session.RegisterName, createdAt, current, r.ReceivedByName,
                 r.Category, r.Amount), approver?.DisplayName));
             return MapDetail(session, Reconcile());
         });

@@ -11,7 +11,7 @@ using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Desktop.Resources;
-using DemoSeedItem = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoRow;
+using DemoSeedItem = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoStockItem;
 using PromotionWindowDto = Galvotec.Pos.Contracts.Promotions.PromotionScheduleDto;
 using DemoSale = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoOrder;
 using DemoSeedProfile = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.DemoProfile;

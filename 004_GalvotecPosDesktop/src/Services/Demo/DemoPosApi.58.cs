@@ -147,7 +147,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     CategoryIds = new List<Guid>(1) { giftCategoryId }
                 },
                 BuyQuantity = 2,
-                GiftSelection = GiftSelection.Chosen,
+                GiftSelection = GiftSelection.FixedProduct,
                 GiftProductId = giftProductId
             };
         }

@@ -101,7 +101,7 @@ internal static class PromotionTemplateCatalog
                 Name = "promo.template.buy-x-free-y.name",
                 Target = new PromotionTargetDto(),
                 BuyQuantity = 2,
-                GiftSelection = GiftSelection.Owner,
+                GiftSelection = GiftSelection.FixedProduct,
             }),
             Create(PromotionTemplate.NthItem, PromotionKind.NthItemDiscount, "promo.template.nth-item.name", "promo.template.nth-item.summary", "manual_price", new PromotionDefinitionDto
             {

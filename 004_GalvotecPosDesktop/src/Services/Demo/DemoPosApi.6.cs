@@ -29,7 +29,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // This check runs first so that a missing permission or a bad PIN fails before any
             // session or account lookup.
             RequireOwnerDrawApproval(approvalPin, out string p);
-            elm s = A((Guid?)sessionId);
+            elm s = SessionFor(sessionId);
             // An empty account id means the shop owner account, which is created or reactivated as
             // needed. Any other id must belong to an active account.
             OwnerAccountDto hesap = (r.OwnerAccountId == Guid.Empty
@@ -47,7 +47,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // local day.
             yis.Add(new ekm(new OwnerDrawRowDto(id, DateOnly.FromDateTime(now.LocalDateTime), now,
                 s.zae, user, p, hesap.Id, hesap.Name, r.Amount, false, null, null, r.Note)));
-            return A(s, a());
+            return ShapeSession(s, SupervisorCaps());
         });
 
     private OwnerAccountDto ShopOwnerAccount()
@@ -81,7 +81,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             string user = i().yyb;
             // The reversal inflow goes to the session resolved from null, not to the session that
             // took the draw. It points back to the draw through d.Id.
-            A((Guid?)null).zal.Add(new CashMovementDto(Guid.NewGuid(), CashMovementType.In, d.Amount,
+            SessionFor(null).zal.Add(new CashMovementDto(Guid.NewGuid(), CashMovementType.In, d.Amount,
                 "OWNER_DRAW_REVERSAL_METHOD",
                 user, now, CashMovementPurpose.OwnerDrawReversal, null, p,
                 d.Id, d.AccountName, null));
@@ -209,7 +209,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             yiw is null ? PersonalSetup.CutoffPhaseDeferred : PersonalSetup.CutoffPhaseMature,
             yje,
             yiw is null ? null : PersonalSetup.CutoffPhaseNote(true),
-            yjs, F(), HasModule(LicensedModule.FiscalDevice), ymv.IsTrial, yov);
+            yjs, Wrap(BuildFiscalStatus()), HasModule(LicensedModule.FiscalDevice), ymv.IsTrial, yov);
     }
 
     public TimeSpan FiscalStatusDelay
@@ -355,30 +355,30 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<FiscalTestResultDto> TestFiscalAsync(CancellationToken ct = default)
         => A(() => FiscalScenario switch
         {
-            DemoFiscalScenario.Success => new FiscalTestResultDto(true,
-                Wrap(new FiscalStatusDto(FiscalHealthStatus.Healthy, FiscalMode.Device,
-                    FiscalDeviceModel, "Bağlantı sağlandı (demo)"))),
-            DemoFiscalScenario.Failure => new FiscalTestResultDto(false,
-                Wrap(new FiscalStatusDto(FiscalHealthStatus.Unavailable,
-                    FiscalMode.Device, FiscalDeviceModel,
-                    "Cihaz yanıt vermiyor (demo: bağlantı reddedildi)"))),
-            _ => new FiscalTestResultDto(false,
-                new FiscalStatusDto(FiscalHealthStatus.Unavailable,
-                    FiscalMode.Device, "—", "Cihaz yanıt vermiyor (demo)")),
+            DemoFiscalScenario.Success => new FiscalTestResultDto(true, "Bağlantı sağlandı (demo)",
+                Wrap(BuildFiscalStatus() with { Health = FiscalHealthStatus.Healthy,
+                    Description = "Bağlantı sağlandı (demo)" })),
+            DemoFiscalScenario.Failure => new FiscalTestResultDto(false, "Cihaz yanıt vermiyor (demo: bağlantı reddedildi)",
+                Wrap(BuildFiscalStatus() with { Health = FiscalHealthStatus.Unavailable,
+                    Description = "Cihaz yanıt vermiyor (demo: bağlantı reddedildi)" })),
+            _ => new FiscalTestResultDto(false, "Cihaz yanıt vermiyor (demo)",
+                BuildFiscalStatus() with { Health = FiscalHealthStatus.Unavailable,
+                    Description = "Cihaz yanıt vermiyor (demo)" }),
         });
 
     public List<FiscalPendingSaleDto> DemoPendingSales => yjw;
     public Task<FiscalPendingSalesDto> GetFiscalPendingSalesAsync(CancellationToken ct = default)
     => A(() =>
     {
-        // Pending sales are listed oldest first. The total is the sum of the remaining amounts,
-        // and it is 0 when the list is empty.
-        List<FiscalPendingSaleDto> list = DemoPendingSales.OrderBy(d => d.CreatedAt)
+        // Pending sales are listed in the order they were added; the demo device always answers.
+        List<FiscalPendingSaleDto> list = DemoPendingSales
             .ToList();
-        return new FiscalPendingSalesDto(list.Sum(d => d.RemainingAmount), list);
+        return new FiscalPendingSalesDto(true, true, string.Empty, list);
     });
 
     public Task<FiscalPortsDto> GetFiscalPortsAsync(CancellationToken ct = default)
+        => A(() => new FiscalPortsDto(["COM3", "COM5", "COM1"]));
+#if false // written against another FiscalPortsDto (port options with labels); the demo's ports are listed above
         => A(() => new FiscalPortsDto(new List<FiscalPortOptionDto>
         {
             new FiscalPortOptionDto("COM3", "COM3 (KFDEMO000001)",
@@ -389,4 +389,5 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 VendorLabel: "Profilo", IsPrimaryCandidate: false),
             new FiscalPortOptionDto("COM1", "COM1", null, KnownDevice: false),
         }, "Demo: cihaz tarafından onaylanmış iki aday port ve seçim için bir yedek port döndürülüyor."));
+#endif
 }

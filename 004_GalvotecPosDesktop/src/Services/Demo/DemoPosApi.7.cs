@@ -11,6 +11,9 @@ using CounterTopUpEntry = Galvotec.Pos.Desktop.Services.Demo.DemoPosApi.ekn;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
+// The desktop's own ConnectionState (Services) would hide the contract's from this namespace.
+using ConnectionState = Galvotec.Pos.Contracts.Connections.ConnectionState;
+
 public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 {
     // ============================================================
@@ -71,8 +74,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // with saved data still shows Locked or ComingSoon when either of those applies.
             var (state, stateLabel) =
                 !deliveryEnabled ? (ConnectionState.Locked, LocalizationService.Tr("Connection_Status_Locked"))
-                : !g.ready ? (ConnectionState.ComingSoon, LocalizationService.Tr("Common_Status_ComingSoon"))
-                : has ? (cfg.Item3 ? (ConnectionState.Configured, LocalizationService.Tr("Common_Status_Configured")) : (ConnectionState.Draft, LocalizationService.Tr("Common_Status_ConfiguredButDisabled")))
+                : !g.ready ? (ConnectionState.Disabled, LocalizationService.Tr("Common_Status_ComingSoon"))
+                : has ? (cfg.Item3 ? (ConnectionState.Connected, LocalizationService.Tr("Common_Status_Configured")) : (ConnectionState.Warning, LocalizationService.Tr("Common_Status_ConfiguredButDisabled")))
                 : (ConnectionState.NotConfigured, LocalizationService.Tr("Common_Status_NotConfigured"));
             return new Galvotec.Pos.Contracts.Connections.DeliveryChannelCardDto(
                 g.channel, g.title, state, stateLabel, g.ready, g.description,
@@ -144,7 +147,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return new Galvotec.Pos.Contracts.Connections.LoyaltyConnectionDto(
             loyaltyEnabled, LocalizationService.Tr("Loyalty_ExtraModule"),
             yjj, yjk,
-            Galvotec.Pos.Contracts.Licensing.LoyaltyHelper.DefaultKey,
+            DemoCloudUrl,
             (yjj && yjk) && loyaltyEnabled && LoyaltyOnline, DateTimeOffset.Now.AddSeconds(-20),
             loyaltyEnabled ? null : LocalizationService.Tr("License_LoyaltyLocked"));
     }
@@ -168,7 +171,6 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     public Task<Galvotec.Pos.Contracts.Connections.LoyaltyTestResultDto> TestLoyaltyConnectionAsync(CancellationToken ct = default) => H(() =>
         new Galvotec.Pos.Contracts.Connections.LoyaltyTestResultDto(Has(LicensedModule.Loyalty),
-            LocalizationService.Tr("Common_Helper_DemoOnly"),
             Has(LicensedModule.Loyalty) ? LocalizationService.Tr("Loyalty_Test_DemoOffline") : LocalizationService.Tr("License_LoyaltyLocked")));
 
     // ============================================================
@@ -222,9 +224,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Has(LicensedModule.CloudBackup) ? LocalizationService.Tr("Cloud_Status_Error") : LocalizationService.Tr("License_CloudBackupLocked")));
 
     public Task<Galvotec.Pos.Contracts.Connections.CloudBackupListDto> ListCloudBackupsAsync(CancellationToken ct = default) => H(() =>
-        new Galvotec.Pos.Contracts.Connections.CloudBackupListDto(Has(LicensedModule.CloudBackup),
-            Has(LicensedModule.CloudBackup) ? [] : null,
-            Has(LicensedModule.CloudBackup) ? null : LocalizationService.Tr("License_CloudBackupLocked")));
+        new Galvotec.Pos.Contracts.Connections.CloudBackupListDto([], 0, 0,
+            Has(LicensedModule.CloudBackup) ? LocalizationService.Tr("Common_Helper_DemoOnly") : LocalizationService.Tr("License_CloudBackupLocked"),
+            yhr.KeepDaily, yhr.KeepWeekly));
 
     public Task<RestoreBackupResultDto> RestoreFromCloudAsync(Galvotec.Pos.Contracts.Connections.RestoreFromCloudRequest r, string approvalPin, CancellationToken ct = default) =>
         H(() =>
@@ -260,7 +262,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             RequireApproval(Permission.ManageSettings, null, false);
             // Verification needs both the demo code and the same normalized address given at
             // start; a different address with the right code fails with 422.
-            if (r.Code != Galvotec.Pos.Licensing.Protocol.CloudBackupContract.DemoEmailCode
+            if (r.Code != DemoEmailCode
                 || !string.Equals(yjm, Galvotec.Pos.Licensing.Protocol.RecoveryKitContent.NormalizeEmail(r.Email), StringComparison.Ordinal))
                 throw ServerError(LocalizationService.Tr("Recovery_Error_InvalidCode"), LocalizationService.Tr("Recovery_Demo_WrongCode"),
                     HttpStatusCode.UnprocessableEntity);
@@ -345,7 +347,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => H(CurrentCounterTopUp);
 
     public Task<LoyaltyCounterTopUpDto> CreateLoyaltyCounterTopUpAsync(
-        LoyaltyCounterTopUpRequest r, string approvalPin, CancellationToken ct = default) => H(() =>
+        LoyaltyCounterTopUpRequest r, string approvalPin, CancellationToken ct = default)
+        => CreateCounterTopUpAsync(r, approvalPin, ct);
+#if false // written against another LoyaltyCounterTopUpDto; CreateCounterTopUpAsync in DemoPosApi.54.cs creates the real record
+        => H(() =>
     {
         // The call counter and both PINs are recorded before approval, so they capture calls that
         // then fail on the PIN or on any later check.
@@ -387,4 +392,5 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         });
         return dto2;
     });
+#endif
 }

@@ -41,7 +41,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             c = c with { AccountBalance = c.AccountBalance - r.Amount };
             Customers[c.Id] = c;
             AccountPayments.Add((c.Id, r.Amount, r.Note));
-            Record(c.Id, r);
+            RecordAccountPayment(c.Id, r);
             return c;
         });
 
@@ -75,7 +75,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     Healthy = false,
                     LastError = "Backup upload failed (simulated).",
                 };
-                RealtimeService?.PublishBackupHealth(new BackupHealthEvent(
+                _realtime?.Publish(new BackupHealthEvent(
                     false,
                     _backupSettings.LastSuccessAt,
                     "النسخة الاحتياطية المقرّرة فشلت",
@@ -94,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var entry = new BackupEntryDto(
                 file, 19_100_000 + _backups.Count * 37_000, now,
                 BackupKind.Scheduled, kind,
-                UploadOk: _backupSettings.ExternalDirectory is not null,
+                InExternalDirectory: _backupSettings.ExternalDirectory is not null,
                 FilesFileName: SimulateFilesBackup ? $"{Path.GetFileNameWithoutExtension(file)}.files.kod" : null);
             _backups.Add(entry);
             // A success resets health and clears any earlier simulated error.
@@ -213,37 +213,37 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         decimal cashIn = s.Movements.Where(m => m.Type == CashMovementType.In).Sum(m => m.Amount);
         decimal cashOut = s.Movements.Where(m => m.Type == CashMovementType.Out).Sum(m => m.Amount);
         // Expected drawer = opening float + cash sales + cash in - cash out, e.g. 100 + 250 + 20 -
-        // 15 = 355. Note ExpectedCash below carries sales alone, not this total.
+        // 15 = 355.
         var expected = Money.Round(s.OpeningCash + sales + cashIn - cashOut);
         var showExpected = full || s.Status == CashSessionStatus.Closed;
         return new CashSessionDto(
             s.Id, s.RegisterName, s.BusinessDate, s.Status, s.OpeningCash, s.OpenedBy, s.OpenedAt,
             s.ClosedAt, s.ClosedBy,
-            ExpectedCash: showExpected ? sales : null,
-            ExpectedTotal: showExpected ? expected : null,
-            CountedTotal: s.CountedTotal,
-            Variance: s.CountedTotal is { } counted ? Money.Round(counted - expected) : null,
+            CashSales: showExpected ? sales : null,
+            ExpectedCash: showExpected ? expected : null,
+            CountedCash: s.CountedTotal,
+            Difference: s.CountedTotal is { } counted ? Money.Round(counted - expected) : null,
             Movements: [.. s.Movements],
-            Counts: [.. s.Counts],
-            Summary: null);
+            CountLines: [.. s.Counts],
+            CloseSummary: null);
     }
 
     /// <summary>True when the signed-in demo user holds the close-any capability.</summary>
     private bool SupervisorCaps() => Users[SignedIn().UserId].Permissions.Contains(Permission.CloseShift);
 
     public Task<CashSessionDto?> GetCurrentCashSessionAsync(CancellationToken ct = default) =>
-        Unit(() => _session is { Status: CashSessionStatus.Open } ? ShapeSession(_session, SupervisorCaps()) : null);
+        Unit(() => yhw is { Status: CashSessionStatus.Open } ? ShapeSession(yhw, SupervisorCaps()) : null);
 
     public Task<CashSessionDto> OpenCashSessionAsync(OpenCashSessionRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
             RequirePermission(Permission.OpenShift, approvalPin);
             CashSessionStore();
-            // Only one session may exist at a time; any non-null _session, open or not, blocks a
+            // Only one session may exist at a time; any non-null yhw, open or not, blocks a
             // new one.
-            if (_session is not null)
+            if (yhw is not null)
                 throw Fail("A cash session is already open on this device.", "توجد دورة صندوق مفتوحة على هذا الجهاز", HttpStatusCode.Conflict);
-            _session = new DemoCashSession
+            yhw = new DemoCashSession
             {
                 Id = Guid.NewGuid(),
                 RegisterName = string.IsNullOrWhiteSpace(r.RegisterName) ? Settings.DefaultRegisterName : r.RegisterName,
@@ -252,7 +252,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 OpenedBy = SignedIn().UserName,
                 OpenedAt = DateTimeOffset.Now,
             };
-            return ShapeSession(_session, SupervisorCaps());
+            return ShapeSession(yhw, SupervisorCaps());
         });
 
     public Task<CashSessionDto> AddCashMovementAsync(Guid sessionId, CashMovementRequest r, string? approvalPin, CancellationToken ct = default) =>
@@ -261,42 +261,42 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             RequirePermission(Permission.OpenShift, approvalPin);
             // Movements are accepted only against the current session id; a stale id from a closed
             // session is rejected.
-            if (_session is null || _session.Id != sessionId)
+            if (yhw is null || yhw.Id != sessionId)
                 throw Fail("Cash session not found.", "دورة الصندوق غير موجودة", HttpStatusCode.UnprocessableEntity);
-            _session.Movements.Add(new CashMovementDto(
+            yhw.Movements.Add(new CashMovementDto(
                 Guid.NewGuid(), r.Type, r.Amount, r.Reason, SignedIn().UserName, DateTimeOffset.Now));
-            return ShapeSession(_session, SupervisorCaps());
+            return ShapeSession(yhw, SupervisorCaps());
         });
 
     public Task<CashSessionDto> CloseCashSessionAsync(Guid sessionId, CloseCashSessionRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
             RequirePermission(Permission.CloseShift, approvalPin, true);
-            if (_session is null || _session.Id != sessionId)
+            if (yhw is null || yhw.Id != sessionId)
                 throw Fail("Cash session not found.", "دورة الصندوق غير موجودة", HttpStatusCode.UnprocessableEntity);
             // A non-empty denomination breakdown wins over the typed total; with neither, the
             // count is zero. E.g. 3 × 50 + 4 × 10 = 190.
             var counted = r.Counts is { Count: > 0 } ? r.Counts.Sum(c => c.Denomination * c.Count) : r.CountedTotal ?? 0m;
-            _session.CountedTotal = Money.Round(counted);
+            yhw.CountedTotal = Money.Round(counted);
             if (r.LeftInDrawer is { } left)
             {
                 // Checked against the rounded count stored just above, so the limit matches what
                 // the variance uses.
-                if (left > _session.CountedTotal)
+                if (left > yhw.CountedTotal)
                     throw Fail("Left-in-drawer cannot exceed the count.", "المتبقي لا يتجاوز العدّ", HttpStatusCode.UnprocessableEntity);
-                LeftInDrawerBySession[_session.Id] = left;
+                LeftInDrawerBySession[yhw.Id] = left;
             }
-            _session.Counts = r.Counts ?? [];
-            _session.Status = CashSessionStatus.Closed;
-            _session.ClosedAt = DateTimeOffset.Now;
-            _session.ClosedBy = SignedIn().UserName;
-            // Shaped before _session is cleared and while ClosedAt is set, so sales stop at the
+            yhw.Counts = r.Counts ?? [];
+            yhw.Status = CashSessionStatus.Closed;
+            yhw.ClosedAt = DateTimeOffset.Now;
+            yhw.ClosedBy = SignedIn().UserName;
+            // Shaped before yhw is cleared and while ClosedAt is set, so sales stop at the
             // close time and expected figures are always included.
-            var result = ShapeSession(_session, full: true);
-            ClosedSessions.Add(_session);
+            var result = ShapeSession(yhw, full: true);
+            ClosedSessions.Add(yhw);
             // Clearing the current session is what lets OpenCashSessionAsync succeed again on this
             // device.
-            _session = null;
+            yhw = null;
             return result;
         });
 }

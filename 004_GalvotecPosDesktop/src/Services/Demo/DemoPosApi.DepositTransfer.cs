@@ -36,7 +36,7 @@ public sealed partial class DemoPosApi
             var deposit = new PreOrderDepositDto(
                 Amount: req.Amount,
                 Method: AppStrings.DemoApiTrybGotowka,
-                TakenAt: DateTimeOffset.Now, TakenByName: Session().yyb,
+                TakenAt: DateTimeOffset.Now, TakenBy: Session().yyb,
                 Applied: false, Refunded: false,
                 RefundedAmount: 0m, Remaining: req.Amount, CanRefund: true, AppliedAmount: 0m);
             var updated = pre with { Deposit = deposit };
@@ -107,7 +107,7 @@ public sealed partial class DemoPosApi
                 CanTransfer = false,
             };
             // The stored reservation is not changed; only the returned copy carries OrderId.
-            return RDto(r) with { OrderId = oid };
+            return DoDto(r) with { OrderId = oid };
         });
 
     public Task<OrderDepositDto?> ApplyOrderDepositAsync(Guid orderId, CancellationToken ct = default)
@@ -120,8 +120,8 @@ public sealed partial class DemoPosApi
             if (applied is null)
                 return null;
             var (preId, d, pending) = applied.Value;
-            return new OrderDepositDto(OrderId: OrderRef(o), PreOrderId: preId,
-                Amount: d.Amount, Applied: d.AppliedAmount, Pending: pending,
+            return new OrderDepositDto(Order: ToDto(o), ReservationId: preId,
+                DepositAmount: d.Amount, AppliedAmount: d.AppliedAmount, AppliedNow: pending,
                 Remaining: d.Remaining);
         });
 
@@ -145,17 +145,17 @@ public sealed partial class DemoPosApi
                 .Where(p => p is not null).Select(p => p!).ToList();
             return new ReservationSummaryDto(
                 From: from, To: to,
-                Total: rows.Count, Fulfilled: fulfilled, Expired: expired,
+                Total: rows.Count, Arrived: fulfilled, NoShow: expired,
                 Cancelled: rows.Count(r => r.yxx == ReservationStatus.Cancelled),
-                Active: rows.Count(r => r.yxx == ReservationStatus.Booked),
-                ConversionRate: fulfilled + expired == 0
+                Pending: rows.Count(r => r.yxx == ReservationStatus.Booked),
+                NoShowRate: fulfilled + expired == 0
                     ? 0m : Math.Round((decimal)expired / (fulfilled + expired), 4),
-                WithPreOrder: pres.Count(p => p.Lines.Count > 0),
-                PreOrderValue: pres.Where(p =>
+                PreOrderCount: pres.Count(p => p.Lines.Count > 0),
+                PreOrderRevenue: pres.Where(p =>
                         rows.First(r => r.A == p.ReservationId).yxx ==
                         ReservationStatus.Arrived)
                     .Sum(p => p.EstimatedTotal),
-                DepositsHeld: pres.Where(p => p.Deposit is { Refunded: false })
+                DepositTotal: pres.Where(p => p.Deposit is { Refunded: false })
                     .Sum(p => p.Deposit!.Amount));
         });
 
@@ -211,7 +211,7 @@ public sealed partial class DemoPosApi
         {
             Guard(Permission.ManageMenu);
             // The preview stores nothing, and the list of updated products is discarded.
-            var (items, mismatched, _) = ApplyBulkPatch(r);
+            var (items, mismatched, _) = ApplyBulk(r);
             return new ProductBulkResultDto(items.Count, mismatched, items, []);
         });
 
@@ -224,14 +224,14 @@ public sealed partial class DemoPosApi
             Write();
             return Idem(idem, () =>
             {
-                var (items, mismatched, updated) = ApplyBulkPatch(r);
+                var (items, mismatched, updated) = ApplyBulk(r);
                 var snap = new List<ProductBulkSnapshot>();
                 foreach (var p in updated)
                 {
                     // Snap reads the stored product before the next line overwrites it, which
                     // makes it the Before half of the snapshot. Swapping these two lines would
                     // make Before equal After.
-                    snap.Add(Snap(yrg[p.Id]) with { After = Snap(p) });
+                    snap.Add(SnapshotOf(yrg[p.Id]) with { After = SnapshotOf(p) });
                     yrg[p.Id] = p;
                 }
 
@@ -244,6 +244,52 @@ public sealed partial class DemoPosApi
     public Task<ProductBulkResultDto> UndoProductBulkAsync(
         ProductBulkUndoRequest r, IdempotencyToken? idem = null,
         CancellationToken ct = default)
+        => Get(() =>
+        {
+            Guard(Permission.ManageMenu);
+            Write();
+            return Idem(idem, () =>
+            {
+                // A snapshot of a product deleted since is skipped. With a Kind only that kind of
+                // field comes back (ApplyUndo, null when nothing would change); without one the
+                // whole snapshot is restored.
+                int undone = 0;
+                foreach (var s in r.Items)
+                {
+                    if (!yrg.TryGetValue(s.ProductId, out var p)) continue;
+                    var restored = r.Kind is { } kind ? ApplyUndo(p, s, kind) : Restore(p, s);
+                    if (restored is null) continue;
+                    yrg[p.Id] = restored;
+                    undone++;
+                }
+                if (undone > 0) InvalidateAggregators();
+                return new ProductBulkResultDto(undone, r.Items.Count - undone, [], []);
+            });
+        });
+
+    /// <summary>
+    /// The product as the snapshot holds it: category, tax (the current percent when the rate is
+    /// gone), stations (no extras stored as null), price, portion prices and channel prices (none
+    /// stored as null).
+    /// </summary>
+    private ProductDto Restore(ProductDto p, ProductBulkSnapshot s)
+    {
+        var old = s.Portions.ToDictionary(x => x.PortionId, x => x.Price);
+        return p with
+        {
+            CategoryId = s.CategoryId,
+            TaxRateId = s.TaxRateId,
+            TaxRatePercent = yre.TryGetValue(s.TaxRateId, out var rate) ? rate.RatePercent : p.TaxRatePercent,
+            KitchenStation = s.KitchenStation,
+            ExtraStations = s.ExtraStations is { Count: > 0 } ? s.ExtraStations : null,
+            Price = s.Price,
+            Portions = p.Portions.Select(x => x with { Price = old.TryGetValue(x.Id, out var v) ? v : x.Price }).ToList(),
+            ChannelPrices = s.ChannelPrices.Count != 0
+                ? s.ChannelPrices.Select(c => new ProductChannelPriceDto(c.PortionId, c.Channel, c.Price)).ToList()
+                : null,
+        };
+    }
+#if false // written against another ProductBulkSnapshot (Id, Before, UpdatedAt, AppliedAt); the undo above works on the real record
         => Get(() =>
         {
             Guard(Permission.ManageMenu);
@@ -290,6 +336,7 @@ public sealed partial class DemoPosApi
                     undos.Select(u => Snap(yrg[u.Id])).ToList());
             });
         });
+#endif
 
     public Task<StationMoveResultDto> MoveStationsAsync(
         StationMoveRequest r, IdempotencyToken? idem = null,

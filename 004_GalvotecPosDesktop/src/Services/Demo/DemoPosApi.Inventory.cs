@@ -159,7 +159,7 @@ public sealed partial class DemoPosApi
  // Active items are matched by trimmed name ignoring case; a name repeated within one recipe
  // reuses the same staged item.
  var item = _items.Values.Where(i => i.IsActive).FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.CurrentCultureIgnoreCase))
- ?? (pending.TryGetValue(name, out var planned) ? planned : pending[name] = new StockItemState { Id = Guid.NewGuid(), Name = name, Group = C(line.Group), Unit = line.StockUnit, Kind = StockItemKind.RawMaterial });
+ ?? (pending.TryGetValue(name, out var planned) ? planned : pending[name] = new StockItemState { Id = Guid.NewGuid(), Name = name, Group = As(line.Group), Unit = line.StockUnit, Kind = StockItemKind.RawMaterial });
  // A line with no unit uses the item's own unit; a unit that cannot be converted rejects the whole
  // recipe.
  if (line.Unit is StockUnit requested && requested != item.Unit && !StockUnits.AreCompatible(requested, item.Unit))

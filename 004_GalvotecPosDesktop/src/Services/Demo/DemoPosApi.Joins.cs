@@ -1,5 +1,8 @@
 using System.Net;
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Connections;
+using Galvotec.Pos.Contracts.Loyalty;
+using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Orders;
@@ -14,6 +17,7 @@ using Galvotec.Pos.Contracts.QrMenu;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
 using Galvotec.Pos.Contracts.Auth;
+using Galvotec.Pos.Contracts.Printing;
 using Galvotec.Pos.Contracts.Settings;
 using Galvotec.Pos.Contracts.Users;
 using Galvotec.Pos.Desktop.Domain;
@@ -82,6 +86,14 @@ public sealed partial class DemoPosApi
     private void Lic(LicensedModule module = LicensedModule.Delivery) => RequireModule(module);
     private void B(LicensedModule module) => RequireModule(module);
     private void EnsureDemoLicenseOperational() => RequireDemoOperational();
+    private void Q() => RequireDemoOperational();
+    private void OpenDayGuard() => RequireDemoOperational();
+    private void BackupSettingsStore() => RequireDemoOperational();
+    private void CashSessionStore() => RequireDemoOperational();
+    private static string BackupFilesSuffix => R(nameof(BackupFilesSuffix));
+    private DemoUser SignedIn() => CurrentUser();
+    /// <summary>Each user with the role that grants the user's permissions.</summary>
+    private IReadOnlyDictionary<Guid, RoleRow> Users => yrk.Values.ToDictionary(u => u.Id, u => yrl[u.RoleId]);
     private void Mutate() => RequireDemoOperational();
 
     // ---------- permissions: GetUser in DemoPosApi.10.cs ----------
@@ -290,5 +302,206 @@ public sealed partial class DemoPosApi
         public const string DayClose_DayRequiresManagerApproval = Galvotec.Pos.Core.Common.ErrorCodes.ApprovalRequired;
         public const string CounterTopUp_PendingExists = Galvotec.Pos.Core.Common.ErrorCodes.LoyaltyTopUpUnresolved;
         public const string Cash_ChangeExceedsTotal = Galvotec.Pos.Core.Common.ErrorCodes.ValidationFailed;
+    }
+
+    // ---------- promotions in totals: SepetAra in DemoPosApi.27.cs, GetDiscountAmounts in .36 ----------
+    private (IReadOnlyDictionary<Guid, decimal> Amount, decimal) Search(DemoOrder o) => GetDiscountAmounts(o);
+    private (decimal PosAmount, IReadOnlyDictionary<Guid, decimal> ByLine) PromoDiscounts(DemoOrder o)
+    {
+        var (byLine, basket) = SepetAra(o);
+        return (byLine.Values.Sum() + basket, byLine);
+    }
+
+    /// <summary>The service-fee lines of an order; the demo sets up no service-fee product.</summary>
+    private static IEnumerable<DemoOrderLine> OrderLines(DemoOrder o) => [];
+
+    private static (decimal LineTotal, decimal Gross, decimal Discount) LineTotal(DemoOrderLine l)
+    {
+        var (gross, discount, net) = Calc(l);
+        return (net, gross, discount);
+    }
+
+    // ---------- print history: the job list of DemoPosApi.15.cs ----------
+    private void PrintDocument(string printerName, string kind, string description)
+    {
+        var now = DateTimeOffset.Now;
+        demoPrintJobs.Add(new PrintJobDto(Guid.NewGuid(), ++demoPrintSequence, printerName, $"{kind}: {description}",
+            PrintJobStatus.Printed, 1, now, now, now, null));
+    }
+
+    private void PrintKitchenTicket(DemoOrder o, IReadOnlyList<DemoOrderLine> lines, bool reprint)
+        => PrintDocument(ymn.Printers.FirstOrDefault()?.Name ?? string.Empty, nameof(KitchenTicketKind),
+            $"#{o.Number} {o.TableName} ({lines.Count})");
+
+    // ---------- floor, printing and writes named by DemoPosApi.10.cs, .11.cs, DepositTransfer.cs ----------
+    private TableDto ToTableDto(DemoTable t) => TableView(t);                           // DemoPosApi.11.cs
+    private void RelayTableChanged(Guid tableId) => RaiseTableChanged(tableId);         // DemoPosApi.10.cs
+    /// <summary>The running charge of a table's order is the order's totals.</summary>
+    private CalcResult TimeCharge(DemoOrder o) => Calc(o);                              // DemoPosApi.28.cs
+    private void Printed(string printerName, string kind, string description) => PrintDocument(printerName, kind, description);
+    /// <summary>The demo keeps the printing settings in memory (ymn), always current: nothing to reload.</summary>
+    private void Reload() { }
+    private void RequireWritable() => RequireDemoOperational();                         // DemoPosApi.15.cs
+    private void Write() => RequireDemoOperational();
+    private void InvalidateAggregators() => BumpMenuVersion();                          // DemoPosApi.10.cs
+    private DemoUser? Guard(Permission permission) => GetUser(permission);
+    private AreaDto Area(string name, int sort) => AddArea(name, sort);                // DemoPosApi.45.cs
+    /// <summary>An area as the floor shows it: with its active tables.</summary>
+    private AreaDto Clone(AreaDto area) => area with
+    {
+        Tables = yrj.Values.Where(t => t.AreaId == area.Id && t.IsActive).OrderBy(t => t.SortOrder).Select(TableView).ToList()
+    };
+    private TableDto Clone(DemoTable t) => TableView(t);
+    private bool HasOpenOrder(DemoTable t) => FindOpenOrderForTable(t.Id) is not null; // DemoPosApi.41.cs
+    private static void ValidateExecRange(ExecReportFilter f) => CheckExecFilter(f);   // DemoPosApi.13.cs
+
+    // ---------- stock documents: ToStockDoc, ToStockDocSummary, NewStockDoc, Receive and Issue in DemoPosApi.21.cs ----------
+    private StockDocumentDto Document(DemoStockDocument d) => ToStockDoc(d);
+    private StockDocumentDto ToDto(DemoStockDocument d) => ToStockDoc(d);
+    private StockDocumentSummaryDto ToSummary(DemoStockDocument d) => ToStockDocSummary(d);
+    private StockDocumentLineDto ToStockDocLine(DemoStockDocumentLine l) => DemoDocLine(l);   // DemoPosApi.49.cs
+    private StockMovementDto MapMovement(DemoMov m) => ToDto(m);                              // DemoPosApi.22.cs
+    private StockMovementDto ToMovement(DemoMov m) => ToDto(m);
+    private StockItemDto ToDto(DemoStockItem item) => ItemDto(item);                         // DemoPosApi.18.cs
+    private StockItemDto ToCard(DemoStockItem item) => ItemDto(item);
+    private void UpdateCost(DemoStockItem item, decimal inQty, decimal unitCost) => CostUpdate(item, inQty, unitCost);
+    private WarehouseDto Warehouse(Guid id) => Wh(id);
+    private static string? Trim(string? s) => As(s);                                        // DemoPosApi.19.cs
+    private void FillCountLines(DemoStockDocument doc, IReadOnlyList<CountLineRequest> lines, IReadOnlyList<Guid> remove)
+        => Fill(doc, lines, remove);                                                        // DemoPosApi.Stock.cs
+    private DemoMov ApplyD(StockMovementType t, DemoStockItem item, Guid warehouseId, decimal qty, decimal unitCost,
+        DemoStockDocument? doc = null, string? reason = null, bool adj = false) => Move(t, item, warehouseId, qty, unitCost, doc, reason, adj);
+    private DemoStockDocument BuildDoc(StockDocumentType type, Guid warehouseId, string? note,
+        IReadOnlyList<StockDocumentLineRequest> lines, bool adjustIn) => NewStockDoc(type, warehouseId, note, lines, false, false);
+    /// <summary>Incoming movements raise the average cost (Receive); outgoing ones go out at it (Issue).</summary>
+    private void ApplyMoves(DemoStockDocument d, StockMovementType t, Guid warehouseId)
+    {
+        if (t is StockMovementType.TransferIn or StockMovementType.BranchTransferIn) Receive(d, t, warehouseId);
+        else Issue(d, t, warehouseId);
+    }
+    /// <summary>A count is a draft until approved; every other document posts when it is made.</summary>
+    private static StockDocumentStatus StatusOf(StockDocumentType t)
+        => t == StockDocumentType.Count ? StockDocumentStatus.Pending : StockDocumentStatus.Posted;
+    /// <summary>A new document takes the next number of its type, and a code made of the type and that number.</summary>
+    private void Number(DemoStockDocument d)
+    {
+        if (d.No != 0) return;
+        d.No = DocNo(d.Type);
+        d.Code ??= $"{d.Type}-{d.No:D4}";
+    }
+    /// <summary>Stores a document under its number, before its movements refer to it.</summary>
+    private StockDocumentDto Stash(DemoStockDocument d)
+    {
+        Number(d);
+        _stockDocs[d.Id] = d;
+        return ToStockDoc(d);
+    }
+    private StockDocumentDto Post(DemoStockDocument d) => Stash(d);
+    private void Gate(LicensedModule module) => RequireModule(module);                      // DemoPosApi.16.cs
+    private DemoUser? Check(Permission permission, string? approvalPin, bool inventory, bool allowDeviceWithoutUser)
+        => RequirePermission(permission, approvalPin, inventory, allowDeviceWithoutUser);
+
+    // ---------- loyalty, images and resale links: DemoPosApi.18.cs, .31.cs, Inventory.cs ----------
+    /// <summary>The loyalty cloud's manager PIN, as the loyalty reversals of DemoPosApi.31.cs check it.</summary>
+    private static string ManagerPin => baa.gaz.atR();
+    /// <summary>The demo's one device is reached through the signed-in session on it.</summary>
+    private CurrentUserDto EnsureDevice() => _session.User ?? throw Err(Texts.SesioniKaSkaduar, Texts.DemoKyquniPerseri, HttpStatusCode.Unauthorized);
+    private StockItemDto Dto(DemoStockItem item) => ItemDto(item);
+    private RecipeDto Dto(RecipeState recipe) => ToRecipeDto(recipe);                        // DemoPosApi.20.cs
+
+    // ---------- menu board and order info: DemoPosApi.26.cs, .27.cs ----------
+    private void DevKahve() => EnsureMenuBoardSeed();                                       // DemoPosApi.26.cs
+    /// <summary>The file a menu board image is kept under: its id and the extension of its type.</summary>
+    private static string DemoMenuBoardMediaFileName(string id, string mime) => id + DemoMenuBoardExtension(mime);
+    private static string DemoMenuBoardExtension(string mime) => mime switch
+    {
+        "image/jpeg" => ".jpg",
+        "image/webp" => ".webp",
+        _ => ".png",
+    };
+    private Task<T> Islem<T>(Func<T> work) => Run(work);
+    private DemoUser? Izin(Permission permission) => GetUser(permission);
+    private DemoOrder Siparis(Guid id) => GetOrder(id);
+    private void Erisim(DemoOrder o) => CheckOrderAccess(o);
+    private OrderDto Dto(DemoOrder o) => ToDto(o);
+
+    /// <summary>The image types a menu board takes, told from the file's leading bytes.</summary>
+    private static class MenuBoardImageLimits
+    {
+        public static string? DemoMimeFromBytes(byte[] b) =>
+            b.Length >= 8 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47 ? "image/png"
+            : b.Length >= 3 && b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF ? "image/jpeg"
+            : b.Length >= 12 && b[0] == 'R' && b[1] == 'I' && b[2] == 'F' && b[3] == 'F'
+              && b[8] == 'W' && b[9] == 'E' && b[10] == 'B' && b[11] == 'P' ? "image/webp"
+            : null;
+
+        /// <summary>An image passes when its type is known and it has content; the size limits are checked apart.</summary>
+        public static bool Passes(string? mime, long size, int width, int height) => mime is not null && size > 0 && width > 0 && height > 0;
+    }
+
+    // ---------- closing, fiscal status and splits: DemoPosApi.6.cs, .14.cs, .19.cs, .28.cs, .29.cs ----------
+    private void ApplyLines(DemoOrder o, IEnumerable<DemoOrderLine> lines, bool seeding) => ConsumeStock(o, lines, seeding); // DemoPosApi.19.cs
+    /// <summary>The demo device prints a closed order's receipt at once.</summary>
+    private void IssueReceipt(DemoOrder o)
+    {
+        o.IsFiscalized = true;
+        o.FiscalizedAt = DateTimeOffset.Now;
+        o.Printed = true;
+        PrintDocument(ymn.Printers.FirstOrDefault()?.Name ?? string.Empty, "receipt", $"#{o.Number} {o.ReceiptNo}");
+    }
+    private FiscalStatusDto ApplyStatusOverrides(FiscalStatusDto s) => Wrap(s);              // DemoPosApi.6.cs
+    private void CloseOrderDemo(DemoOrder o, string? receiptNo) => CloseOrder(o, receiptNo); // DemoPosApi.14.cs
+    private DemoUser CurrentWaiter() => CurrentUser();
+    private decimal Amount(DemoOrder o, IEnumerable<LineSelectionDto> selected) => ProRataForLines(o, selected); // DemoPosApi.28.cs
+    private DemoUser? Gate(Permission permission, string? approvalPin, bool requireApproval) => GetUser(permission, approvalPin, requireApproval);
+
+    // ---------- delivery board: DemoPosApi.16.cs, .42.cs ----------
+    private DeliveryOrderDto Advance(Guid id, DeliveryOrderStatus target, Action<DemoDeliveryState, DemoOrder> effect)
+        => TransitionDelivery(id, target, effect);                                         // DemoPosApi.16.cs
+    private DemoDeliveryState Meta(Guid id) => FindDelivery(id);
+    private DeliveryOrderDto ToDeliveryDto(DemoDeliveryState d) => RefreshDelivery(d);
+    private void Audit(DeliveryOrderDto delivery, bool broadcast) => PublishDeliveryEvent(delivery, broadcast);
+    private void LoadCouriers() => SeedCouriers();                                          // DemoPosApi.42.cs
+
+    // ---------- branch menu packages and reports: DemoPosApi.13.cs, .21.cs, .24.cs, .25.cs ----------
+    /// <summary>The key id CreateDemoMenuPackageJson (DemoPosApi.25.cs) signs demo packages under.</summary>
+    private const string DemoMenuKeyId = "demo-2026-05";
+    private static string Sign(byte[] payloadBytes) => SignEnvelopeB64(payloadBytes);        // DemoPosApi.25.cs
+    /// <summary>The local id of a central menu record; a record seen first gets a new local id.</summary>
+    private Guid MapCentralId(Guid centralId) => yoc.TryGetValue(centralId, out var local) ? local : yoc[centralId] = Guid.NewGuid();
+    private static string? Nz(string? s) => As(s);                                          // DemoPosApi.19.cs
+    private StockDocumentDto StockDocument(DemoStockDocument d) => ToStockDoc(d);
+    private StockDocumentSummaryDto StockSummary(DemoStockDocument d) => ToStockDocSummary(d);
+    private static void ValidateRange(DateOnly from, DateOnly to) => CheckExecFilter(new ExecReportFilter { From = from, To = to });
+    /// <summary>Purchase reports need the inventory module and the stock view permission.</summary>
+    private void Gate(bool purchase)
+    {
+        RequireModule(LicensedModule.Inventory);
+        RequirePermission(purchase ? Permission.StockView : Permission.ViewReports);
+    }
+
+    // ---------- cash sessions: ShapeSession and SupervisorCaps in DemoPosApi.Backup.cs ----------
+    private CashSessionDto MapDetail(DemoCashSession s, bool full) => ShapeSession(s, full);
+    private bool Reconcile() => SupervisorCaps();
+
+    // ---------- connections page: DemoPosApi.6.cs, .7.cs ----------
+    /// <summary>The cloud address the demo's connection cards show; the demo reaches no cloud.</summary>
+    private const string DemoCloudUrl = "https://demo.local";
+    /// <summary>The e-mail verification code the demo accepts for the recovery kit.</summary>
+    private const string DemoEmailCode = "123456";
+    /// <summary>Counter top-ups are off, with the reason shown to the cashier.</summary>
+    private LoyaltyCounterTopUpSettingsDto Offline(string reason)
+        => new(false, reason, 50m, 1000m, CounterTopUpThreshold, true, 15);
+    private ConnectionsOverviewDto al() => ConnectionsOverview();                            // DemoPosApi.Missing.cs
+
+    // ---------- reports: DemoPosApi.13.cs, .58.cs ----------
+    private async Task<StockCoverReportDto> BuildStockCoverAsync(CancellationToken ct)
+        => (await GetExecutiveStockCoverReportAsync(ct))!;                                   // DemoPosApi.58.cs
+    /// <summary>A report window: both ends optional, the start not after the end.</summary>
+    private static (DateTime? From, DateTime? To) ToDateTimeRange(DateOnly? from, DateOnly? to)
+    {
+        if (from is { } f && to is { } t && f > t)
+            throw Err(Galvotec.Pos.Core.Common.ErrorCodes.ValidationFailed, Texts.ValidimDeshtoi, HttpStatusCode.BadRequest);
+        return (from?.ToDateTime(TimeOnly.MinValue), to?.ToDateTime(TimeOnly.MaxValue));
     }
 }

@@ -1,12 +1,21 @@
 using System.Net;
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.CallerId;
 using Galvotec.Pos.Contracts.Cash;
+using Galvotec.Pos.Contracts.Connections;
+using Galvotec.Pos.Contracts.Fiscal;
+using Galvotec.Pos.Contracts.Licensing;
+using Galvotec.Pos.Contracts.Customers;
 using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Desktop.Services.Api;
 using Galvotec.Pos.Contracts.Reports;
+using Galvotec.Pos.Contracts.SystemInfo;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
+
+using ConnectionState = Galvotec.Pos.Contracts.Connections.ConnectionState;
 
 /// <summary>
 /// <see cref="IPosApi"/> members that no demo piece carried, written in the style of their
@@ -54,4 +63,106 @@ public sealed partial class DemoPosApi
             PrintDocument("Z Raporu", "eod", $"Gün sonu {day.Date:dd.MM.yyyy}");
             return day;
         }, ct);
+
+    /// <summary>Prefix of the demo's access tokens.</summary>
+    private const string TokenPrefix = "demo-";
+
+    /// <summary>The demo answers as a set-up server on this machine, unless SimulateFreshServer was called.</summary>
+    private ServerInfoDto BuildServerInfo() => new(yqk, DateTimeOffset.Now, ykq, yrp.RestaurantName, false, string.Empty, _reset,
+        BuildLicenseSummary(), yqk, BusinessName: yrp.RestaurantName, QuickPinLogin: QuickPinLogin,
+        EInvoiceConfigured: EInvoiceConfigured, FiscalDeviceIssuesEDocument: FiscalDeviceIssuesEDocument);
+
+    /// <summary>A product's recipes belong to a resale item when every line of them uses that item.</summary>
+    private static bool Mine(IEnumerable<RecipeState> recipes, Guid itemId)
+        => recipes.All(r => r.Lines.All(l => l.StockItemId == itemId));
+
+    /// <summary>A resale product sells one base unit of its stock item; this recipe replaces the product's others.</summary>
+    private RecipeState SetLinkedResaleRecipe(Guid productId, DemoStockItem item)
+    {
+        foreach (var old in yno.Values.Where(r => r.ProductId == productId).ToList()) yno.Remove(old.Id);
+        var recipe = new RecipeState
+        {
+            ProductId = productId, Name = item.Name,
+            Lines = [new RecipeLineRequest { StockItemId = item.Id, Quantity = 1m }],
+        };
+        yno[recipe.Id] = recipe;
+        return recipe;
+    }
+
+    /// <summary>Unlinking a resale item drops the product's recipes that use only that item.</summary>
+    private void RemoveLink(Guid productId, Guid itemId)
+    {
+        foreach (var r in yno.Values.Where(r => r.ProductId == productId && Mine([r], itemId)).ToList()) yno.Remove(r.Id);
+    }
+
+    /// <summary>The simulated caller-id source runs while caller id is on; its last call is the newest listed.</summary>
+    private CallerIdStatusDto DemoCallerIdStatus()
+        => new(yio.Enabled, yio.Source, yio.Enabled, null, yin.Count == 0 ? null : yin.Max(c => c.ReceivedAt));
+
+    /// <summary>
+    /// "Open order" from a call, as the server does it: the caller's customer, or a new one under
+    /// the given name; a new address line is added to it (the first is "Ev", later ones "Adres n"),
+    /// else the chosen or the first stored address is used. The call is then answered.
+    /// </summary>
+    private IncomingCallOrderDraftDto OpenIncomingCall(Guid callId, IncomingCallOpenOrderRequest r)
+    {
+        var i = TryIndexOf(callId);
+        var call = yin[i];
+        var created = false;
+        var customer = call.CustomerId is { } cid && yrn.TryGetValue(cid, out var known) && known.IsActive ? known : null;
+        if (customer is null)
+        {
+            if (string.IsNullOrWhiteSpace(r.NewCustomerName))
+                throw Fail("VALIDATION_FAILED", "Yeni müşteri adı gerekli.", HttpStatusCode.UnprocessableEntity);
+            customer = new CustomerDto(Guid.NewGuid(), r.NewCustomerName.Trim(), call.PhoneText, null, null, false, 0m, null, true, []);
+            created = true;
+        }
+        CustomerAddressDto? address;
+        if (!string.IsNullOrWhiteSpace(r.NewAddressLine))
+        {
+            address = new CustomerAddressDto(Guid.NewGuid(),
+                customer.Addresses.Count == 0 ? "Ev" : "Adres " + (customer.Addresses.Count + 1),
+                r.NewAddressLine.Trim(), As(r.NewAddressDistrict), null, null);
+            customer = customer with { Addresses = [.. customer.Addresses, address] };
+        }
+        else if (r.AddressId is { } addressId)
+        {
+            address = customer.Addresses.FirstOrDefault(a => a.Id == addressId)
+                ?? throw Fail("NOT_FOUND", "Müşteri adresi bulunamadı.", HttpStatusCode.NotFound);
+        }
+        else
+        {
+            address = customer.Addresses.FirstOrDefault();
+        }
+        yrn[customer.Id] = customer;
+        yin[i] = call with { CustomerId = customer.Id, CustomerName = customer.Name };
+        Set(callId, IncomingCallStatus.Answered, IncomingCallStatus.Ringing);
+        return new IncomingCallOrderDraftDto(callId, customer.Id, customer.Name, address?.Id, address?.AddressLine ?? string.Empty, created);
+    }
+
+    /// <summary>
+    /// The connections page, one card each for the fiscal device, delivery, loyalty and printers,
+    /// read from the demo's own state the way the server rates them.
+    /// </summary>
+    private ConnectionsOverviewDto ConnectionsOverview()
+    {
+        var fiscal = Wrap(BuildFiscalStatus());
+        var fiscalState = fiscal.Health == FiscalHealthStatus.Unavailable ? ConnectionState.Error
+            : !fiscal.IsConfigured ? ConnectionState.Warning : ConnectionState.Connected;
+        var delivery = CurrentDeliveryConnection();
+        var deliveryState = !Has(LicensedModule.Delivery) ? ConnectionState.Disabled
+            : delivery.Enabled && delivery.HasDeviceSecret ? ConnectionState.Connected : ConnectionState.Warning;
+        var loyalty = CurrentLoyaltyConnection();
+        var loyaltyState = !loyalty.ModuleEnabled ? ConnectionState.Disabled
+            : !loyalty.Enabled ? ConnectionState.Warning : loyalty.Online ? ConnectionState.Connected : ConnectionState.Error;
+        var printers = ymn.Printers.Count;
+        return new ConnectionsOverviewDto(
+        [
+            new ConnectionCardDto("fiscal", "Yazarkasa", fiscalState, fiscal.ConnectionState, fiscal.Description, string.Empty),
+            new ConnectionCardDto("delivery", "Paket servis", deliveryState, delivery.RelayState, delivery.Message ?? string.Empty, string.Empty),
+            new ConnectionCardDto("loyalty", "Sadakat", loyaltyState, loyalty.Online ? "Çevrimiçi" : "Çevrimdışı", loyalty.Message ?? string.Empty, string.Empty),
+            new ConnectionCardDto("printing", "Yazıcılar", printers > 0 ? ConnectionState.Connected : ConnectionState.Warning,
+                printers > 0 ? $"{printers} yazıcı" : "Yazıcı yok", string.Empty, string.Empty),
+        ], DateTimeOffset.Now);
+    }
 }

@@ -48,8 +48,30 @@ public sealed partial class DemoPosApi
         public string FiscalSaleKey;
         public int SaleSequence;
         public bool yzy;
+        public bool WaiterCalled;
+        public string BridgeMachineId;
+        public string MachineId;
+        /// <summary>The waiter an order is served by, shown as its server.</summary>
+        public string WaiterCode { get => ServerName; set => ServerName = value; }
+        public string DisplayNumber;
 
         public Guid A { get => Id; set => Id = value; }
+        public Guid OrderId => Id;
+        public int OrderNumber { get => Number; set => Number = value; }
+        public int CheckNo => Number;
+        public Guid? MasaId { get => TableId; set => TableId = value; }
+        public string TableNumber => TableName;
+        public DateOnly IsletmeGunu { get => BusinessDate; set => BusinessDate = value; }
+        public Guid? WaiterId { get => ServerId; set => ServerId = value; }
+        public decimal? ServicePercent { get => ServiceChargePercent; set => ServiceChargePercent = value; }
+        public string CancellationReason { get => CancelReason; set => CancelReason = value; }
+        public DateTimeOffset? SettledAt { get => ClosedAt; set => ClosedAt = value; }
+        public bool HasReceipt => FiscalNumber != null;
+        public string E { get => FiscalError; set => FiscalError = value; }
+        public int a { get => GuestCount; set => GuestCount = value; }
+        public int Guests { get => GuestCount; set => GuestCount = value; }
+        public bool zac { get => WaiterCalled; set => WaiterCalled = value; }
+        public DateTimeOffset? yzz { get => FiscalPendingSince; set => FiscalPendingSince = value; }
         public DateOnly BizTarih { get => BusinessDate; set => BusinessDate = value; }
         public Guid? LinkedOrderId { get => MergedIntoOrderId; set => MergedIntoOrderId = value; }
         public Guid CreatedByUserId { get => CreatedById; set => CreatedById = value; }
@@ -97,6 +119,9 @@ public sealed partial class DemoPosApi
         public string FiscalPrintError { get => FiscalError; set => FiscalError = value; }
         public bool Printed { get => IsPrinted; set => IsPrinted = value; }
         public DateTimeOffset? FiscalPendingDate { get => FiscalPendingSince; set => FiscalPendingSince = value; }
+        /// <summary>An order is locked for editing once its bill is asked for.</summary>
+        public bool IsLocked { get => BillRequested; set => BillRequested = value; }
+        public string WaiterName => ServerName ?? CreatedByName;
     }
 
     internal sealed partial class DemoOrderLine
@@ -115,6 +140,16 @@ public sealed partial class DemoPosApi
         public DateTimeOffset? ServicedAt;
         public DateTimeOffset? DeletedAt;
         public bool yzc;
+        public bool FromSetMenu;
+        public bool VoidedAfterKitchenTicket;
+        public bool ConsumptionReversed;
+        public bool TransferredOut;
+        public string CompBy;
+        public string CompReason;
+        public DateTimeOffset? CompAt;
+        public DateTimeOffset? VoidedAt;
+        public Guid? ApprovedUserId;
+        public Guid? KitchenDestinationId;
 
         public Guid yyq { get => Id; set => Id = value; }
         public Guid LineId { get => Id; set => Id = value; }
@@ -130,7 +165,21 @@ public sealed partial class DemoPosApi
         public LineStatus yyx { get => Status; set => Status = value; }
         public LineStatus LineStatus { get => Status; set => Status = value; }
         public bool IkramMi { get => IsGift; set => IsGift = value; }
-        public decimal? IndirimOrani => Discount?.Kind == DiscountKind.Percent ? Discount.Value : null;
+        public bool IsComp { get => IsGift; set => IsGift = value; }
+        public ProductDto Item { get => Product; set => Product = value; }
+        public decimal Price { get => UnitPrice; set => UnitPrice = value; }
+        public bool yyy { get => FromSetMenu; set => FromSetMenu = value; }
+        public string b { get => VoidReason; set => VoidReason = value; }
+        public string C { get => VoidedByName; set => VoidedByName = value; }
+        public DateTimeOffset? yzf { get => VoidedAt; set => VoidedAt = value; }
+        public bool yzg { get => VoidedAfterKitchenTicket; set => VoidedAfterKitchenTicket = value; }
+        public string CancelReason { get => VoidReason; set => VoidReason = value; }
+        public string CancelledBy { get => VoidedByName; set => VoidedByName = value; }
+        public DateTimeOffset? CancelledAt { get => VoidedAt; set => VoidedAt = value; }
+        public bool CancelledAfterStart { get => VoidedAfterKitchenTicket; set => VoidedAfterKitchenTicket = value; }
+        public DemoOrderLine A(Guid newId) => CloneWithId(newId);
+        public DemoOrderLine Clone(Guid newId) => CloneWithId(newId);
+        public DiscountDto IndirimOrani { get => Discount; set => Discount = value; }
         public string B { get => AddedBy; set => AddedBy = value; }
         public DateTimeOffset yzd { get => AddedAt; set => AddedAt = value; }
         public DateTimeOffset OrderedAt { get => AddedAt; set => AddedAt = value; }
@@ -141,8 +190,12 @@ public sealed partial class DemoPosApi
 
     internal sealed partial class DemoCashSession
     {
+        public decimal? ExpectedCash;
+
         public Guid A { get => Id; set => Id = value; }
         public string a { get => OpenedBy; set => OpenedBy = value; }
+        public string zae { get => RegisterName; set => RegisterName = value; }
+        public CashSessionStatus zag { get => Status; set => Status = value; }
         public DateOnly zaf { get => BusinessDate; set => BusinessDate = value; }
         public decimal zah { get => OpeningFloat; set => OpeningFloat = value; }
         public decimal OpeningCash { get => OpeningFloat; set => OpeningFloat = value; }
@@ -162,9 +215,15 @@ public sealed partial class DemoPosApi
         public bool IsAdmin;
         public bool PinNeedsChange;
         public DateTimeOffset? PinChangedAt;
+        public DateTimeOffset? LastLoginAt;
         public string KitchenStation;
 
         public Guid A { get => Id; set => Id = value; }
+        public Guid UserId => Id;
+        public Guid StaffId => Id;
+        public Guid KullaniciId => Id;
+        public bool MustChangePin { get => PinNeedsChange; set => PinNeedsChange = value; }
+        public bool yyd { get => IsActive; set => IsActive = value; }
         public string a { get => Pin; set => Pin = value; }
         public string yyb { get => Name; set => Name = value; }
         public Guid yyc { get => RoleId; set => RoleId = value; }
@@ -177,6 +236,8 @@ public sealed partial class DemoPosApi
         public string FullName => Name;
         public string UserName => Name;
         public string UserKey => Id.ToString("N");
+        /// <summary>The name a user is shown under on orders.</summary>
+        public string Code => Name;
     }
 
     /// <summary>Demo rolü (eli, RoleRow).</summary>
@@ -190,6 +251,11 @@ public sealed partial class DemoPosApi
         public decimal? DailyCompLimit;
         public decimal? MaxDiscountPercent;
 
+        public bool AllowNegativeOpenShiftPetty;
+        public bool AllowWithdrawAnyPettyBox;
+
+        public HashSet<Permission> ApprovalRequired { get => RestrictedPermissions; set => RestrictedPermissions = value; }
+        public decimal? DiscountPercentLimit { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
         public Guid A { get => Id; set => Id = value; }
         public string yyg { get => Name; set => Name = value; }
         public bool yyh { get => IsActive; set => IsActive = value; }
@@ -214,6 +280,13 @@ public sealed partial class DemoPosApi
         public int SortOrder;
         public bool IsActive = true;
         public string ReservationJson;
+        public TableStatus Status;
+        public DemoOrder ActiveOrder;
+        public bool Checked;
+
+        public Guid? OrderId => ActiveOrder?.Id;
+        public string Adi { get => Name; set => Name = value; }
+        public bool yyo { get => IsActive; set => IsActive = value; }
 
         public Guid A { get => Id; set => Id = value; }
         public Guid a { get => AreaId; set => AreaId = value; }
@@ -250,7 +323,22 @@ public sealed partial class DemoPosApi
         public Guid? DefaultWarehouseId;
         public Guid? DefaultPurchaseConversionId;
         public List<StockItemConversionDto> Conversions = [];
+        public decimal? Cap;
+        public decimal Price;
+        public bool IsTracked = true;
 
+        public Guid A { get => Id; set => Id = value; }
+        public string ytf { get => Name; set => Name = value; }
+        public StockUnit yth { get => BaseUnit; set => BaseUnit = value; }
+        public decimal ytl { get => AverageCost; set => AverageCost = value; }
+        public decimal Cost { get => AverageCost; set => AverageCost = value; }
+        public decimal PurchasePrice { get => LastCost; set => LastCost = value; }
+        public decimal LastPurchasePrice { get => LastCost; set => LastCost = value; }
+        public Guid? LinkedProductId { get => ProductId; set => ProductId = value; }
+        public Guid? DepoId { get => DefaultWarehouseId; set => DefaultWarehouseId = value; }
+        public Guid? PrefSup { get => SupplierId; set => SupplierId = value; }
+        public bool Perishable { get => TracksExpiry; set => TracksExpiry = value; }
+        public bool IsStockTracked { get => IsTracked; set => IsTracked = value; }
         public Guid ItemId => Id;
         public List<StockItemConversionDto> Variants => Conversions;
         public StockUnit Unit { get => BaseUnit; set => BaseUnit = value; }
@@ -267,14 +355,14 @@ public sealed partial class DemoPosApi
     /// <summary>Stok belgesi satırı (DemoStockDocumentLine, DemoMoveLine).</summary>
     internal sealed class DemoStockDocumentLine
     {
-        public Guid Id;
+        public Guid Id = Guid.NewGuid();
         public int LineNo;
         public Guid StockItemId;
         public decimal Qty;
         public decimal BaseQty;
         public string UnitLabel;
         public decimal UnitCost;
-        public decimal UnitPrice;
+        public decimal? UnitPrice;
         public decimal AverageCost;
         public decimal TaxRatePercent;
         public decimal LineTotal;
@@ -286,6 +374,26 @@ public sealed partial class DemoPosApi
         public DateOnly? BatchExpiryDate;
 
         public int LineNumber { get => LineNo; set => LineNo = value; }
+        public int yue { get => LineNo; set => LineNo = value; }
+        public Guid a { get => StockItemId; set => StockItemId = value; }
+        public decimal yuf { get => Qty; set => Qty = value; }
+        public string yug { get => UnitLabel; set => UnitLabel = value; }
+        public decimal yuh { get => BaseQty; set => BaseQty = value; }
+        public decimal QuantityBase { get => BaseQty; set => BaseQty = value; }
+        public decimal? yui { get => UnitPrice; set => UnitPrice = value; }
+        public decimal yuj { get => LineTotal; set => LineTotal = value; }
+        public decimal Total { get => LineTotal; set => LineTotal = value; }
+        public decimal VatAmount { get => LineTaxTotal; set => LineTaxTotal = value; }
+        public decimal? VatRate { get => TaxRatePercent; set => TaxRatePercent = value ?? 0m; }
+        public string B { get => BatchNo; set => BatchNo = value; }
+        public decimal b { get => AverageCost; set => AverageCost = value; }
+        public decimal C { get => UnitCost; set => UnitCost = value; }
+        public decimal? yum { get => SystemQty; set => SystemQty = value; }
+        public decimal? yun { get => CountedQty; set => CountedQty = value; }
+        public decimal? BeforeQty { get => SystemQty; set => SystemQty = value; }
+        public decimal? AfterQty { get => CountedQty; set => CountedQty = value; }
+        public DateOnly? ExpiryDate { get => BatchExpiryDate; set => BatchExpiryDate = value; }
+        public string LotNo { get => BatchNo; set => BatchNo = value; }
         public decimal Quantity { get => Qty; set => Qty = value; }
         public string Unit { get => UnitLabel; set => UnitLabel = value; }
         public string LotNumber => BatchNo;
@@ -296,7 +404,7 @@ public sealed partial class DemoPosApi
     /// <summary>Stok belgesi (StockDoc, DemoStockDocument, demoStockDocument, DocSlot, DemoStockDoc, ekt).</summary>
     internal sealed class DemoStockDocument
     {
-        public Guid Id;
+        public Guid Id = Guid.NewGuid();
         public string Code;
         public StockDocumentType Type;
         public StockDocumentStatus Status;
@@ -317,19 +425,36 @@ public sealed partial class DemoPosApi
         public string ReversalReason;
         public Guid CreatedByUserId;
         public string CreatedByName;
-        public DateTimeOffset CreatedAt;
+        public DateTimeOffset CreatedAt = DateTimeOffset.Now;
         public DateTimeOffset? PostedAt;
         public DateTimeOffset? ApprovedAt;
         public string ApprovedBy;
         public Guid? ReversalOfId;
         public Guid? ReversedById;
         public List<DemoStockDocumentLine> Lines = [];
+        public string ExternalReference;
 
+        public Guid A { get => Id; set => Id = value; }
+        public Guid a { get => WarehouseId; set => WarehouseId = value; }
+        public StockDocumentType yuo { get => Type; set => Type = value; }
+        public DateOnly yur { get => DocumentDate; set => DocumentDate = value; }
+        public string yut { get => CreatedByName; set => CreatedByName = value; }
+        public Guid? yuu { get => TargetWarehouseId; set => TargetWarehouseId = value; }
+        public string B { get => InvoiceNo; set => InvoiceNo = value; }
+        public string b { get => WaybillNo; set => WaybillNo = value; }
+        public DateOnly? yuy { get => DueDate; set => DueDate = value; }
+        public string C { get => ExternalReference; set => ExternalReference = value; }
+        public bool IsTransferOut => Type == StockDocumentType.Transfer && TargetWarehouseId is not null;
         public string DocumentNo { get => Code; set => Code = value; }
         public string Number { get => Code; set => Code = value; }
         public StockDocumentType DocumentType { get => Type; set => Type = value; }
         public Guid? DestinationWarehouseId { get => TargetWarehouseId; set => TargetWarehouseId = value; }
-        public string SupplierNameSnapshot => SupplierName;
+        public string SupplierNameSnapshot { get => SupplierName; set => SupplierName = value; }
+        /// <summary>The document's number among those of its type.</summary>
+        public int No;
+        public DateTimeOffset yus { get => CreatedAt; set => CreatedAt = value; }
+        /// <summary>A branch transfer keeps the other branch's code in the waybill field.</summary>
+        public string CounterpartyBranchCode => WaybillNo;
         public string CreatedByUserName => CreatedByName;
         public string UserName { get => CreatedByName; set => CreatedByName = value; }
         public string ResponsibleUser { get => CreatedByName; set => CreatedByName = value; }
@@ -374,6 +499,21 @@ public sealed partial class DemoPosApi
         public decimal? ExchangeRate;
         public decimal? ForeignAmount;
 
+        public Guid? SourceLineId;
+        public Guid? StaffId;
+
+        public Guid a { get => ItemId; set => ItemId = value; }
+        public Guid B { get => WarehouseId; set => WarehouseId = value; }
+        public DateOnly ytw { get => BusinessDate; set => BusinessDate = value; }
+        public StockMovementType yts { get => Type; set => Type = value; }
+        public decimal ytt { get => Qty; set => Qty = value; }
+        public decimal ytu { get => Cost; set => Cost = value; }
+        public Guid? ytx { get => DocumentId; set => DocumentId = value; }
+        public Guid? ytz { get => OrderId; set => OrderId = value; }
+        public Guid? yua { get => SourceLineId; set => SourceLineId = value; }
+        public bool yub { get => IsAdjustment; set => IsAdjustment = value; }
+        public decimal BaseQty { get => Qty; set => Qty = value; }
+        public DateTimeOffset OccurredAt { get => At; set => At = value; }
         public decimal Quantity { get => Qty; set => Qty = value; }
         public decimal UnitCost { get => Cost; set => Cost = value; }
         public DateTimeOffset CreatedAt { get => At; set => At = value; }
@@ -385,6 +525,9 @@ public sealed partial class DemoPosApi
         public string DocumentCode { get => DocumentNo; set => DocumentNo = value; }
         public string Reason { get => Note; set => Note = value; }
         public Guid StockItemId => ItemId;
+        public long A { get => Id; set => Id = value; }
+        /// <summary>The movement's id on the wire.</summary>
+        public readonly Guid Key = Guid.NewGuid();
     }
 
     /// <summary>Rezervasyon (ReservationState, Reservasyon, elg).</summary>
@@ -419,6 +562,8 @@ public sealed partial class DemoPosApi
         public DateTimeOffset? BaslamaVakti { get => SeatedAt; set => SeatedAt = value; }
         public Guid? TemsilciId { get => CreatedById; set => CreatedById = value; }
         public ReservationStatus yxx { get => Status; set => Status = value; }
+        public Guid? yxs { get => TableId; set => TableId = value; }
+        public int yxu { get => PartySize; set => PartySize = value; }
     }
 
     /// <summary>Masadan gelen QR isteği (QrTableRequestRec, ele).</summary>
@@ -440,12 +585,16 @@ public sealed partial class DemoPosApi
         public DateTimeOffset? DecidedAt;
         public string DecisionNote;
         public string PrinterDocumentNo;
+        public Guid? OrderId;
 
         public Guid A { get => Id; set => Id = value; }
         public string a { get => Note; set => Note = value; }
         public Guid ywy { get => TableId; set => TableId = value; }
         public string ywz { get => TableLabel; set => TableLabel = value; }
         public QrTableRequestKind yxa { get => Kind; set => Kind = value; }
+        public QrTableRequestStatus yxb { get => Status; set => Status = value; }
+        public Guid? yxg { get => OrderId; set => OrderId = value; }
+        public DateTimeOffset ReceivedAt => CreatedAt;
         public DateTimeOffset yxc { get => CreatedAt; set => CreatedAt = value; }
         public List<QrTableRequestLineDto> yxd { get => Lines; set => Lines = value; }
         public decimal? yxe { get => Total; set => Total = value; }
@@ -486,10 +635,14 @@ public sealed partial class DemoPosApi
         public decimal? PortionFactor;
         public List<RecipeLineRequest> Lines = [];
 
+        public bool IsActive = true;
+
+        public decimal? OutputQuantity { get => YieldQuantity; set => YieldQuantity = value; }
         public Guid a { get => ProductId; set => ProductId = value; }
         public Guid? yvd { get => PortionId; set => PortionId = value; }
         public Guid? SellPortionId { get => PortionId; set => PortionId = value; }
         public decimal Factor { get => PortionFactor ?? 1m; set => PortionFactor = value; }
+        public decimal? ScaleOfBase { get => PortionFactor; set => PortionFactor = value; }
     }
 
     /// <summary>Kampanya kaydı (PromotionRow, OrganizationEntry).</summary>
@@ -509,10 +662,10 @@ public sealed partial class DemoPosApi
     internal sealed class TrackedEntry
     {
         public string CouponCode;
-        public Guid? LoyaltyMember;
-        public Guid StaffUserId;
+        public string LoyaltyMember;
+        public Guid? StaffUserId;
         public string StaffName;
-        public HashSet<Guid> Suppressed = [];
+        public List<SuppressedPromotionDto> Suppressed = [];
     }
 
     /// <summary>Paket servis kaydı (DemoDeliveryState, ekp, DeliveryRecord): sipariş ve servise dönen görünümü.</summary>
@@ -522,10 +675,11 @@ public sealed partial class DemoPosApi
 
         public DeliveryOrderDto A { get => Dto; set => Dto = value; }
         public DeliveryOrderDto Order { get => Dto; set => Dto = value; }
+        public DeliveryOrderDto Meta { get => Dto; set => Dto = value; }
     }
 
     /// <summary>Yazarkasa işi (elf).</summary>
-    internal sealed class elf
+    internal sealed partial class elf
     {
         public Guid a = Guid.NewGuid();
         public Guid OrderId;
@@ -538,7 +692,7 @@ public sealed partial class DemoPosApi
         public DateTimeOffset CreatedAt = DateTimeOffset.Now;
         public DateTimeOffset? yxp;
         public Guid? yxq;
-        public string yxr;
+        public PaymentType yxr;
         public string b;
         public string B;
         public string c;
@@ -546,7 +700,7 @@ public sealed partial class DemoPosApi
     }
 
     /// <summary>Satın alma taslağı (elc, DemoDraft).</summary>
-    internal sealed class elc
+    internal sealed partial class elc
     {
         public Guid Id = Guid.NewGuid();
         public int ywh;
@@ -596,12 +750,9 @@ public sealed partial class DemoPosApi
         decimal UnitPrice, decimal Vat, decimal WasteRate, string? SupplierHint);
 
     /// <summary>Cari hesap hareketi (AccountEntryRecord, AccountEntry).</summary>
+    /// <summary>One customer account entry: a sale raises the balance (debit), a collection lowers it (credit).</summary>
     internal sealed record AccountEntryRecord(Guid CustomerId, DateTimeOffset At, CustomerAccountEntryKind Kind, string Note,
-        decimal Amount, int Days, int? OrderId = null, PaymentType? PaymentMethod = null, string? UserDisplayName = null)
-    {
-        public decimal Debit => Kind is CustomerAccountEntryKind.Payment ? 0m : Amount;
-        public decimal Credit => Kind is CustomerAccountEntryKind.Payment ? Amount : 0m;
-    }
+        decimal Debit, decimal Credit, int? OrderId = null, PaymentType? PaymentMethod = null, string? UserDisplayName = null);
 
     /// <summary>Kampanya hesabının sonucu (PromotionResultDto, DemoPromotionEvaluation).</summary>
     internal sealed record PromotionResultDto(List<AppliedPromotionDto> Applied, List<LinePromotionDto> Lines,
@@ -637,26 +788,6 @@ public sealed partial class DemoPosApi
         public List<DemoMov> moves;
     }
 
-    /// <summary>Stok geçmişi üretilen tohum kalemi (DemoRow, DemoSeedItem).</summary>
-    internal sealed class DemoRow
-    {
-        public Guid Id = Guid.NewGuid();
-        public string Code = "";
-        public string Name = "";
-        public string Category;
-        public StockItemKind Kind;
-        public StockUnit Unit;
-        public decimal? Cap;
-        public decimal Cost;
-        public decimal Price;
-        public bool Perishable;
-        public Guid? DepoId;
-        public string PrefSup;
-        public List<StockItemConversionDto> Conversions = [];
-
-        public string Key => Code;
-    }
-
     /// <summary>Bir kalemin üretilmiş stok geçmişi: günlük tüketim ve gelen mal.</summary>
     internal sealed class DemoHistory
     {
@@ -669,4 +800,18 @@ public sealed partial class DemoPosApi
     internal sealed class eky
     {
     }
+
+    /// <summary>Kasa çekimi (DemoCashWithdrawal): açık çekim ve harcanan tutar.</summary>
+    internal sealed class DemoCashWithdrawal(Galvotec.Pos.Contracts.Cash.OpenCashWithdrawalDto open, string? approvedBy = null)
+    {
+        public Galvotec.Pos.Contracts.Cash.OpenCashWithdrawalDto Open { get; set; } = open;
+        public decimal? Spent { get; set; }
+        /// <summary>At settlement: the cash that came back, and the cash taken beyond the advance.</summary>
+        public decimal Returned { get; set; }
+        public decimal Extra { get; set; }
+        public string? ApprovedBy { get; } = approvedBy;
+    }
+
+    /// <summary>Ortak çekimi satırı (ekm).</summary>
+    internal sealed record ekm(Galvotec.Pos.Contracts.Cash.OwnerDrawRowDto Row);
 }

@@ -67,7 +67,9 @@ public sealed partial class DemoPosApi
     private static ApiException Ex(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException AdminApiFailure(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException Api(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
-    private static ApiException F(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
+    /// <summary>A refusal with one message stands as both title and detail, as a validation failure unless a status is given.</summary>
+    private static ApiException F(string code, string? detail = null, HttpStatusCode httpStatus = HttpStatusCode.UnprocessableEntity)
+        => Err(code, detail ?? code, httpStatus);
     internal static ApiException A(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
 
     // ---------- permissions: GetUser(permission, approvalPin, requireApproval) in DemoPosApi.10.cs ----------
@@ -79,7 +81,7 @@ public sealed partial class DemoPosApi
     /// The four-argument form: an inventory permission also needs the inventory module, and a
     /// call allowed without a signed-in user passes on a paired device alone.
     /// </summary>
-    private DemoUser? RequirePermission(Permission permission, string? approvalPin, bool inventory = false, bool allowDeviceWithoutUser = false)
+    private DemoUser? RequirePermission(Permission permission, string? approvalPin, bool inventory, bool allowDeviceWithoutUser)
     {
         if (inventory) RequireModule(Galvotec.Pos.Contracts.Licensing.LicensedModule.Inventory);
         if (allowDeviceWithoutUser && _session.AccessToken is null) return null;

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Auth;
 using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.CustomerDisplay;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Backup;
 using Galvotec.Pos.Contracts.CallerId;
@@ -50,6 +51,7 @@ public sealed partial class DemoPosApi
     /// <summary>The demo's current business day.</summary>
     private DateOnly ykq = DateOnly.FromDateTime(DateTime.Now);
     private DateOnly _today { get => ykq; set => ykq = value; }
+    private DateOnly _businessDate { get => ykq; set => ykq = value; }
 
     // ---------- fixed demo ids ----------
     internal static readonly Guid DemoTenantId = Guid.Parse("70000000-0000-0000-0000-000000000003");
@@ -63,6 +65,7 @@ public sealed partial class DemoPosApi
     // ---------- reference data ----------
     private SettingsDto yrp;
     private SettingsDto _settings { get => yrp; set => yrp = value; }
+    private SettingsDto Settings { get => yrp; set => yrp = value; }
     private LicenseStatusDto ymv;
     private LicenseStatusDto _license { get => ymv; set => ymv = value; }
     private LicenseStatusDto demoLicense { get => ymv; set => ymv = value; }
@@ -75,16 +78,23 @@ public sealed partial class DemoPosApi
     private Dictionary<Guid, ProductDto> _products => yrg;
     private Dictionary<Guid, ProductDto> _potrawy => yrg;
     private Dictionary<Guid, ProductDto> products => yrg;
+    private Dictionary<Guid, ProductDto> _demoProducts => yrg;
     private readonly Dictionary<Guid, ModifierGroupDto> yrh = new();
     private Dictionary<Guid, ModifierGroupDto> _modifierGroups => yrh;
+    private Dictionary<Guid, ModifierGroupDto> _demoModifierGroups => yrh;
+    private Dictionary<Guid, ModifierGroupDto> _modGroups => yrh;
     private readonly Dictionary<Guid, AreaDto> yri = new();
+    private Dictionary<Guid, AreaDto> _demoAreas => yri;
     private readonly Dictionary<Guid, DemoTable> yrj = new();
     private Dictionary<Guid, DemoTable> _demoTables => yrj;
+    private Dictionary<Guid, DemoTable> _tables => yrj;
     private readonly Dictionary<Guid, DemoUser> yrk = new();
     private Dictionary<Guid, DemoUser> _users => yrk;
     private readonly Dictionary<Guid, RoleRow> yrl = new();
     private Dictionary<Guid, RoleRow> _roles => yrl;
     private readonly Dictionary<Guid, CustomerDto> yrn = new();
+    private Dictionary<Guid, CustomerDto> Customers => yrn;
+    private Dictionary<Guid, CustomerDto> customers => yrn;
     private int _menuVersion = 1;
     private ScaleBarcodeSettingsDto? ykz;
     private ScaleBarcodeSettingsDto? _scaleBarcodeSettings { get => ykz; set => ykz = value; }
@@ -101,10 +111,12 @@ public sealed partial class DemoPosApi
     // ---------- orders ----------
     private readonly Dictionary<Guid, DemoOrder> yrm = new();
     private Dictionary<Guid, DemoOrder> _orders => yrm;
+    private Dictionary<Guid, DemoOrder> demoDeliveryOrders => yrm;
+    private Dictionary<Guid, DemoOrder> _demoOrders => yrm;
     /// <summary>Last daily order number.</summary>
     private int ykn;
     /// <summary>Replayed payment responses by idempotency key.</summary>
-    private readonly Dictionary<string, PaymentResponse> ymd = new();
+    private readonly Dictionary<string, object> ymd = new();
     /// <summary>Fiscal jobs by order.</summary>
     private readonly Dictionary<Guid, elf> yqr = new();
     /// <summary>Orders cancelled on the Pavo device.</summary>
@@ -113,18 +125,27 @@ public sealed partial class DemoPosApi
     private readonly List<FiscalReturnDto> ypc = new();
     private readonly List<FiscalReconciliationRunDto> yoy = new();
     private readonly Dictionary<Guid, decimal> _takeawayBadgesByOrder = new();
+    /// <summary>Orders opened under an idempotency key.</summary>
+    private readonly Dictionary<string, Guid> _openOrderResult = new();
+    private static readonly IReadOnlyDictionary<Guid, decimal> yoq = new Dictionary<Guid, decimal>();
 
     // ---------- cash and day close ----------
     private DemoCashSession? yhw;
     private DemoCashSession? _activeCashSession { get => yhw; set => yhw = value; }
     private readonly List<DemoCashSession> yhx = new();
+    private List<DemoCashSession> ClosedSessions => yhx;
     /// <summary>Cash left in the drawer when a session closed, by session.</summary>
     private readonly Dictionary<Guid, decimal> yhy = new();
+    private Dictionary<Guid, decimal> LeftInDrawerBySession => yhy;
     private readonly List<BusinessDayDto> yhz = new();
     /// <summary>Z report counter and receipt counter.</summary>
     private int ykp;
     private int yko = 1;
     private readonly List<CashRegisterDto> yiu = new();
+    private readonly List<ekm> yis = new();
+    private readonly List<DemoCashWithdrawal> yir = new();
+    /// <summary>Withdrawals above this amount need a manager's approval; null turns the check off.</summary>
+    private decimal? yit;
     private readonly List<OwnerAccountDto> yiv = new();
     /// <summary>Sessions closed with the expected amount only (not counted).</summary>
     private readonly HashSet<Guid> yig = new();
@@ -155,7 +176,10 @@ public sealed partial class DemoPosApi
     private readonly Dictionary<Guid, DemoDeliveryState> ymy = new();
     private DeliveryAutoAcceptDto ymz;
     private readonly List<ChannelMenuMappingDto> yna = new();
+    private DateTimeOffset? yqs;
     private readonly List<DeliveryCourierDto> ylw = new();
+    /// <summary>The status a delivery order stands at after the channel refused a status change; the demo reports none.</summary>
+    private DeliveryOrderStatus? yoe;
     private readonly Dictionary<Guid, string?> yqw = new();
 
     // ---------- customers, loyalty, caller id ----------
@@ -165,17 +189,23 @@ public sealed partial class DemoPosApi
     private bool yjj;
     private bool yjk;
     private readonly Dictionary<Guid, LoyaltyTransactionDto> yne = new();
+    /// <summary>Loyalty transactions by the charge attempt that made them.</summary>
+    private readonly Dictionary<Guid, Guid> ynf = new();
     private readonly HashSet<Guid> yng = new();
     private readonly List<BlockedCallerRow> yim = new();
     private readonly List<IncomingCallDto> yin = new();
     private CallerIdSettingsDto yio;
+    /// <summary>The sample callers a test call without a number cycles through (the seeded missed call's number).</summary>
+    private static readonly (string Phone, int Line)[] yiq = [(C.Get(321846), 1)];
     private int yip;
 
     // ---------- backup and recovery ----------
     private BackupSettingsDto yhr;
+    private BackupSettingsDto _backupSettings { get => yhr; set => yhr = value; }
     private readonly List<BackupEntryDto> yhq = new();
     private List<BackupEntryDto> _backups => yhq;
     private string? yqu;
+    private string? _backupPassphrase { get => yqu; set => yqu = value; }
     private DateTimeOffset? yjl;
     private string? yjm;
     private bool yjn;
@@ -185,6 +215,7 @@ public sealed partial class DemoPosApi
     private DateTimeOffset? ypg;
     private readonly Dictionary<string, (string Purpose, DateTimeOffset Expires)> yph = new();
     private Guid? ypi;
+    private int yjq;
 
     // ---------- printing ----------
     private PrintingSettingsDto ymn;
@@ -197,6 +228,12 @@ public sealed partial class DemoPosApi
     private readonly List<DeliveryTicketPrintDto> demoDeliveryTicketPrints = new();
     private readonly Dictionary<Guid, decimal> demoLastPrintedTotal = new();
     private int demoPrintSequence;
+    private List<PrintJobDto> ymo => demoPrintJobs;
+    private List<PrintJobDto> _printJobs => demoPrintJobs;
+    private int _printSeq { get => demoPrintSequence; set => demoPrintSequence = value; }
+    /// <summary>The customer name printed on an order's cup labels, by order.</summary>
+    private readonly Dictionary<Guid, string?> _cupLabelNames = new();
+    private int ymq { get => demoPrintSequence; set => demoPrintSequence = value; }
 
     // ---------- stock ----------
     private readonly Dictionary<Guid, DemoStockItem> ynj = new();
@@ -204,22 +241,29 @@ public sealed partial class DemoPosApi
     private Dictionary<Guid, DemoStockItem> _items => ynj;
     private readonly Dictionary<Guid, WarehouseDto> ynk = new();
     private readonly Dictionary<Guid, (SupplierDto Dto, string? Phone)> ynl = new();
+    private Dictionary<Guid, (SupplierDto Dto, string? Phone)> _suppliers => ynl;
     private readonly List<DemoMov> ynm = new();
     private List<DemoMov> _stockMovements => ynm;
     private List<DemoMov> _movements => ynm;
     private readonly Dictionary<Guid, DemoStockDocument> ynn = new();
     private Dictionary<Guid, DemoStockDocument> _stockDocuments => ynn;
     private Dictionary<Guid, DemoStockDocument> _stockDocs => ynn;
+    private Dictionary<Guid, DemoStockDocument> _purchases => ynn;
     private readonly Dictionary<Guid, RecipeState> yno = new();
     private Dictionary<Guid, RecipeState> _recipes => yno;
     private readonly Dictionary<Guid, List<ModifierStockEffectLineRequest>> ynp = new();
     private Dictionary<Guid, List<ModifierStockEffectLineRequest>> _modEffects => ynp;
     private Dictionary<Guid, List<ModifierStockEffectLineRequest>> _modifierStockEffects => ynp;
+    private Dictionary<Guid, List<ModifierStockEffectLineRequest>> _modifierStockLinks => ynp;
     private readonly Dictionary<StockDocumentType, int> ynq = new();
     private long ynr;
     /// <summary>Products marked as sold without stock tracking.</summary>
     private readonly HashSet<Guid> ynt = new();
+    private HashSet<Guid> _productOrigins => ynt;
+    /// <summary>Order lines whose stock has been consumed.</summary>
+    private readonly HashSet<Guid> yns = new();
     private readonly List<(Guid ItemId, StockCostChangeDto Change)> ynv = new();
+    private List<(Guid ItemId, StockCostChangeDto Change)> _checkpoints => ynv;
     private readonly List<SupplierPaymentDto> ynw = new();
     private List<SupplierPaymentDto> _supplierPayments => ynw;
     /// <summary>Business day of each supplier payment, and the reversed ones.</summary>
@@ -232,9 +276,10 @@ public sealed partial class DemoPosApi
     // ---------- purchasing ----------
     private Dictionary<Guid, DemoHistory>? yps;
     private readonly List<elc> ypt = new();
+    private int ypu;
     private int ypv = 2;
     private int ypw = 7;
-    private int ypx = 95;
+    private decimal ypx = 95m;
     private bool ypy = true;
     private readonly Dictionary<Guid, int> ypz = new();
 
@@ -263,10 +308,16 @@ public sealed partial class DemoPosApi
     private readonly List<MenuBoardScheduleDto> yoh = new();
     private readonly List<MenuBoardMediaDto> yoi = new();
     private readonly List<MenuBoardGroupDto> yoj = new();
+    private readonly Dictionary<string, byte[]> yok = new();
     private string? yop;
+
+    // ---------- customer display ----------
+    private readonly List<(CustomerDisplayMediaDto Dto, byte[] Bytes)> _demoDisplayMedia = new();
+    private int _demoSlideIntervalSeconds = new CustomerDisplayConfigRequest().ImageSeconds;
 
     // ---------- promotions ----------
     private readonly List<CouponDto> ypo = new();
+    private List<PromotionRow>? _environments;
     private readonly Dictionary<Guid, TrackedEntry> ypp = new();
     private PromotionSettingsDto ypq;
 
@@ -284,12 +335,16 @@ public sealed partial class DemoPosApi
     // ---------- reservations ----------
     private readonly Dictionary<Guid, ReservationState> yqz = new();
     private readonly Dictionary<Guid, ReservationPreOrderDto> ypl = new();
+    private readonly Dictionary<Guid, SetMenuDto> ypk = new();
     private ReservationSettingsDto yra;
     private ReservationSettingsDto _ustawieniaRezerwacji { get => yra; set => yra = value; }
 
     // ---------- licensing and update ----------
     private LicensedModule? yrs;
     private bool yrr;
+    private OfflineChallengeDto? ymx;
+    private Guid yrz;
+    private Guid yrt;
     private bool yhl = true;
     private UpdateStatusDto ysl;
     private DateTimeOffset ysj;
@@ -321,5 +376,7 @@ public sealed partial class DemoPosApi
     private readonly List<NotificationCountDto> yse = new();
     private readonly Queue<Exception> ysi = new();
     private List<DiscoveredPrinterDto> demoScanResult = new();
+    /// <summary>The modules a fresh demo licence carries; the desktop enables all of them on start.</summary>
+    private static readonly LicensedModule[] DemoModules = Enum.GetValues<LicensedModule>();
     private static readonly string yqk = typeof(DemoPosApi).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 }

@@ -211,13 +211,6 @@ public sealed partial class DemoPosApi
         public static string ValidationTitle => R(nameof(ValidationTitle));
     }
 
-    private static class PersonalSetup
-    {
-        public static string CutoffPhaseDeferred => R(nameof(CutoffPhaseDeferred));
-        public static string CutoffPhaseMature => R(nameof(CutoffPhaseMature));
-        public static string CutoffPhaseNote(params object?[] args) => string.Format(R(nameof(CutoffPhaseNote)), args);
-    }
-
     private static class DemoData
     {
         public const string ReplicaBranchId = "70000000-0000-0000-0000-000000000002";
@@ -542,6 +535,138 @@ public sealed partial class DemoPosApi
         public static string Space => R(nameof(Space));
         public static string TimeFormat => R(nameof(TimeFormat));
         public static string TimeSeparator => R(nameof(TimeSeparator));
+    }
+
+    private static class AdminStrings
+    {
+        public static string CustomersNotFound => R(nameof(CustomersNotFound));
+        public static string CustomersNotFoundBody => R(nameof(CustomersNotFoundBody));
+        public static string DemoMediaRelPrefix => R(nameof(DemoMediaRelPrefix));
+        public static string DemoMediaRelSuffix => R(nameof(DemoMediaRelSuffix));
+        public static string DemoVideoLabel => R(nameof(DemoVideoLabel));
+        public static string MenuBoardImageSizeInvalid => R(nameof(MenuBoardImageSizeInvalid));
+        public static string MenuBoardMediaBadType => R(nameof(MenuBoardMediaBadType));
+        public static string MenuBoardMediaDemoName => R(nameof(MenuBoardMediaDemoName));
+        public static string MenuBoardMediaInScene => R(nameof(MenuBoardMediaInScene));
+        public static string MenuBoardMediaMissing => R(nameof(MenuBoardMediaMissing));
+        public static string MenuBoardMediaTooLarge => R(nameof(MenuBoardMediaTooLarge));
+        public static string MenuBoardMediaVideoKind => R(nameof(MenuBoardMediaVideoKind));
+        public static string MenuBoardOverrideActiveUntilNeedsPlaylist => R(nameof(MenuBoardOverrideActiveUntilNeedsPlaylist));
+        public static string MenuBoardOverridePlaylistMissing => R(nameof(MenuBoardOverridePlaylistMissing));
+        public static string MenuBoardOverrideScheduleMissing => R(nameof(MenuBoardOverrideScheduleMissing));
+        public static string MenuBoardPlaylistInUse => R(nameof(MenuBoardPlaylistInUse));
+        public static string MenuBoardPlaylistUsedByGroup => R(nameof(MenuBoardPlaylistUsedByGroup));
+        public static string MenuBoardPlaylistUsedBySchedule => R(nameof(MenuBoardPlaylistUsedBySchedule));
+        public static string MenuBoardPlaylistUsedByScreen => R(nameof(MenuBoardPlaylistUsedByScreen));
+        public static string MenuBoardRuleDateRangeInvalid => R(nameof(MenuBoardRuleDateRangeInvalid));
+        public static string MenuBoardRuleDaysInvalid => R(nameof(MenuBoardRuleDaysInvalid));
+        public static string MenuBoardRulePlaylistMissing => R(nameof(MenuBoardRulePlaylistMissing));
+        public static string MenuBoardSceneMediaMissing => R(nameof(MenuBoardSceneMediaMissing));
+        public static string MenuBoardSceneProductMissing => R(nameof(MenuBoardSceneProductMissing));
+        public static string MenuBoardScenesRequired => R(nameof(MenuBoardScenesRequired));
+        public static string MenuBoardScheduleUsedByGroup => R(nameof(MenuBoardScheduleUsedByGroup));
+        public static string MenuBoardScheduleUsedByScreen => R(nameof(MenuBoardScheduleUsedByScreen));
+        public static string MenuBoardUploadFailed => R(nameof(MenuBoardUploadFailed));
+        public static string PlaylistDefaultName => R(nameof(PlaylistDefaultName));
+        public static string ScheduleDefaultName => R(nameof(ScheduleDefaultName));
+        public static string TelemetryOrderInfoUpdated => R(nameof(TelemetryOrderInfoUpdated));
+        public static string TvConflictBody => R(nameof(TvConflictBody));
+        public static string TvConflictListHeading => R(nameof(TvConflictListHeading));
+        public static string TvDeleteGroupListRow => R(nameof(TvDeleteGroupListRow));
+    }
+
+    private static class DemoTexts
+    {
+        public static string LoyaltyMemberUnresolved() => R(nameof(LoyaltyMemberUnresolved));
+        public static string PromotionsChangedNote() => R(nameof(PromotionsChangedNote));
+        public static string ReasonRequiredCode() => R(nameof(ReasonRequiredCode));
+        public static string ReasonRequiredMessage() => R(nameof(ReasonRequiredMessage));
+        public static string StaffNotFoundCode() => R(nameof(StaffNotFoundCode));
+        public static string StaffNotFoundMessage() => R(nameof(StaffNotFoundMessage));
+    }
+
+    private static class Demo
+    {
+        public static string BillEmpty => R(nameof(BillEmpty));
+        public static string BillEmptyMsg => R(nameof(BillEmptyMsg));
+        public static string BillLog => R(nameof(BillLog));
+        public static string CloseAlreadyClosed => R(nameof(CloseAlreadyClosed));
+        public static string CloseAlreadyClosedMsg => R(nameof(CloseAlreadyClosedMsg));
+        public static string CloseBalance => R(nameof(CloseBalance));
+        public static string CloseBalanceMsg => R(nameof(CloseBalanceMsg));
+        public static string CloseFiscalBusyMsg => R(nameof(CloseFiscalBusyMsg));
+        public static string CloseFiscalFailed => R(nameof(CloseFiscalFailed));
+        public static string CloseLog => R(nameof(CloseLog));
+        public static string CloseRetry => R(nameof(CloseRetry));
+        public static string Retryable => R(nameof(Retryable));
+        public static string SettleLog => R(nameof(SettleLog));
+        public static string SplitAmountsTotal => R(nameof(SplitAmountsTotal));
+        public static string SplitAmountsTotalMsg => R(nameof(SplitAmountsTotalMsg));
+        public static string SplitLineGone => R(nameof(SplitLineGone));
+        public static string SplitLineGoneMsg => R(nameof(SplitLineGoneMsg));
+        public static string SplitLog => R(nameof(SplitLog));
+        public static string SplitPartsInvalid => R(nameof(SplitPartsInvalid));
+        public static string SplitPartsInvalidMsg => R(nameof(SplitPartsInvalidMsg));
+        public static string WaiterLog => R(nameof(WaiterLog));
+        public static string WaiterPickMissing => R(nameof(WaiterPickMissing));
+        public static string WaiterPickMissingMsg => R(nameof(WaiterPickMissingMsg));
+    }
+
+    private static class BranchConfig
+    {
+        public static string DemoSalesAgent => R(nameof(DemoSalesAgent));
+    }
+
+    private static class DemoCashConstants
+    {
+        public static string ShopOwnerAccountName => R(nameof(ShopOwnerAccountName));
+    }
+
+    private static class DemoConstants
+    {
+        public static string ExpiredPairingCode => R(nameof(ExpiredPairingCode));
+    }
+
+    private static class KitchenRoutingConstants
+    {
+        public static string StationMain => R(nameof(StationMain));
+    }
+
+    private static class HostingLifecycle
+    {
+        public static string ManualPairingCode => R(nameof(ManualPairingCode));
+    }
+
+    private static class DemoPavoConnectionService
+    {
+        public static string DeviceId => R(nameof(DeviceId));
+        public static string Target => R(nameof(Target));
+    }
+
+    private static class ConnectionStates
+    {
+        public static string PersistentFailure => R(nameof(PersistentFailure));
+    }
+
+    private static class PersonalSetup
+    {
+        public static string CutoffPhaseDeferred => R(nameof(CutoffPhaseDeferred));
+        public static string CutoffPhaseMature => R(nameof(CutoffPhaseMature));
+        public static string CutoffPhaseNote(params object?[] args) => string.Format(R(nameof(CutoffPhaseNote)), args);
+    }
+
+    private static class DemoMenuIndex
+    {
+        public static string CaramelSauce => R(nameof(CaramelSauce));
+        public static string CokeA => R(nameof(CokeA));
+        public static string ExtraBacon => R(nameof(ExtraBacon));
+        public static string FanaCayA => R(nameof(FanaCayA));
+        public static string FirinTavukMenu => R(nameof(FirinTavukMenu));
+        public static string KaraCayA => R(nameof(KaraCayA));
+        public static string KingChickenSet => R(nameof(KingChickenSet));
+        public static string PeynirBatonPatates => R(nameof(PeynirBatonPatates));
+        public static string Whopper => R(nameof(Whopper));
+        public static string ZingerBurger => R(nameof(ZingerBurger));
     }
 
     private static class DemoMessages

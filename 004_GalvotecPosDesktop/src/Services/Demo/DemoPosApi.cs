@@ -39,6 +39,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
+// DeviceDto carries the contract's device kind; the listed devices are the server's kinds, cast as the server maps them.
+using DeviceKind = Galvotec.Pos.Contracts.DeviceKind;
+using DeviceDtoKind = Galvotec.Pos.Contracts.Auth.DeviceKind;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -63,52 +66,41 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task SetupAsync(SetupRequest r, CancellationToken ct = default) => WriteAsync(() =>
     {
         // Sihirbazdaki adım adım kurulum (§5.11.6 / §5.12.1) — demo da bunu taklit et.
-        PermissionCatalog.Ensure(r.StoreName);
         // Reset runs before any new data is written, so everything below builds on a cleared store
         // rather than merging with what was there before.
         Reset();
-        var now = DateTimeOffset.Now;
-        var tenant = new TenantDto(DemoTenantId, r.StoreName, r.BusinessKind ?? BusinessKind.Hizmet, r.SubscriptionActive, now, null);
-        // The branch keeps the id from the request when one is given, otherwise the current branch
-        // id, so a re-run of setup without a BranchId keeps the same branch id.
-        var branch = new Galvotec.Pos.Contracts.Auth.BranchDto(r.BranchId ?? _branch.Id, r.StoreName, r.BranchCode, r.Address, r.Phone, null, r.AllowNegativeStock, r.ReceiptHeader, r.ReceiptFooter, r.FiscalCancelPolicy, now);
-        _branch = branch;
-        _tenants.Clear();
-        _tenants[tenant.Id] = tenant;
-        _branches.Clear();
-        _branches[branch.Id] = branch;
-        _serverEmail = r.OwnerEmail;
-        _serverPhone = r.OwnerPhone;
-        _cashRegisters.Clear();
-        _ownerAccounts.Clear();
-        _ownerAccounts["ana-kasa"] = new OwnerAccountDto(branch.Id, "ana-kasa", "Ana Kasa", OwnerAccountSource.NakitKasa);
-        _cashCounts.Clear();
-        _cashCountDifferences.Clear();
-        _cashReports.Clear();
-        _cashMovements.Clear();
-        // The realtime channel is told to replace its state only after the tenant and branch maps
-        // hold just the new pair, so listeners see the tenant and branch built above.
-        _realtime.PublishReplace(tenant, branch);
-        UpsertUser(new UserDto(r.OwnerUserId, r.OwnerFullName, r.OwnerUsername, RoleDefaults.RoleNames[ManagerRole], ManagerRole, r.OwnerPin, true, RoleDefaults.DefaultsFor(ManagerRole)));
-        UpsertDemoUsers(r.SetupRoleCodes);
-        UpsertPayment(new PaymentMethodDto(Guid.NewGuid(), "Nakit", (int)PaymentKind.Cash, 1, true, true));
-        UpsertPayment(new PaymentMethodDto(Guid.NewGuid(), "Kredi Kartı", (int)PaymentKind.BankCard, 2, true, true));
-        UpsertPayment(new PaymentMethodDto(Guid.NewGuid(), "Veresiye", (int)PaymentKind.Veresiye, 3, true, true));
-        // Pavo is added as a fourth payment method with the BankCard kind, after Cash, Card and
-        // Veresiye, which take orders 1 to 3.
-        if (r.PavoEnabled) { UpsertPayment(new PaymentMethodDto(Guid.NewGuid(), "Pavo", (int)PaymentKind.BankCard, 4, true, true)); }
-        _setup = new BranchSetupDto(true, r.StoreName, r.BusinessKind);
-        _connections = new ConnectionsSettingsDto { DataDirectory = r.DataDirectory };
-        // When the request carries no Bar settings, the previous Bar value in _business is kept
-        // instead of being cleared.
-        _business = new BusinessSettingsDto { SoundDebugLoggingEnabled = r.SoundDebugLoggingEnabled, ReceiptExtraCopy = r.ReceiptExtraCopy, ReceiptExtraCopyPrinterName = r.ReceiptExtraCopyPrinterName, TableOccupancyMode = r.TableOccupancyMode, KdsSeparation = r.KdsSeparation, KdsSeparationScope = r.KdsSeparationScope, AllowZeroPriceNoStockOrder = r.AllowZeroPriceNoStockOrder, ServiceFeePercent = r.ServiceFeePercent, ServiceFeeTaxRateId = r.ServiceFeeTaxRateId, ServiceFeeAllowInventoryProducts = r.ServiceFeeAllowInventoryProducts, ServiceFeeInventoryProductIds = r.ServiceFeeInventoryProductIds ?? [], Bar = r.Bar is null ? _business.Bar : new BarSettingsDto(r.Bar.Enabled, r.Bar.Name, r.Bar.KitchenId, r.Bar.PrinterName), DesktopCloseBankEnabled = r.DesktopCloseBankEnabled, DesktopReceiptAutoPrint = r.DesktopReceiptAutoPrint, DesktopAutoCloseEnabled = r.DesktopAutoCloseEnabled, DesktopAutoCloseTime = r.DesktopAutoCloseTime };
-        _printing = new PrintingSettingsDto { ReceiptPrinterName = r.ReceiptPrinterName, KitchenPrinterName = r.KitchenPrinterName! };
-        if (r.Licensing is not null) { _licensing = new LicensingSettingsDto { ApiBaseUrl = r.Licensing.BaseUrl, LicenseKey = r.Licensing.LicenseKey, FiscalBrand = r.Licensing.FiscalBrand }; }
+        // Values the request leaves out keep the current settings.
+        yrp = new SettingsDto(r.RestaurantName.Trim(), r.CurrencyCode?.ToUpperInvariant() ?? yrp.CurrencyCode,
+            r.ServiceChargePercent is > 0, r.ServiceChargePercent ?? yrp.DefaultServiceChargePercent,
+            r.BusinessDayStartHour ?? yrp.BusinessDayStartHour, yrp.RequireOpenCashSessionForPayment,
+            r.RegisterName ?? yrp.DefaultRegisterName, yrp.ReceiptHeader, r.ReceiptFooter ?? yrp.ReceiptFooter,
+            yrp.PinMaxAgeDays, yrp.ApprovalRequiredPermissions, yrp.ClosingTime, yrp.StockAdjustNeedsApproval);
+        yoa = yoa with { BranchName = r.BranchName ?? r.RestaurantName.Trim() };
+        // A rate already held is not added twice.
+        foreach (var rate in r.TaxRatePercents ?? [])
+            if (yre.Values.All(t => t.RatePercent != rate)) AddTax($"%{rate:0.##}", rate);
+        // The owner signs in with the role that holds every setting.
+        var ownerRole = yrl.Values.First(role => role.Permissions.Contains(Permission.ManageSettings));
+        AddEmployee(r.AdminName.Trim(), r.AdminPin, ownerRole.Id);
+        if (!string.IsNullOrEmpty(r.BackupPassphrase)) SetDemoBackupPassphrase(r.BackupPassphrase);
         // Clearing the fresh-server flag comes last, so if any step above throws, the demo still
         // acts as if it had never been set up.
         _reset = false;
         _lastSetup = r;
     });
+
+    /// <summary>A fresh setup starts without the sample orders, staff, cash and day history.</summary>
+    private void Reset()
+    {
+        yrm.Clear();
+        yrk.Clear();
+        ykm.Clear();
+        _tokenUsers.Clear();
+        yhw = null;
+        yhx.Clear();
+        yhy.Clear();
+        yhz.Clear();
+    }
 
     // ---------- demo'ya özel metodlar ---------- //
 
@@ -138,10 +130,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         return _devices ??= new[]
         {
-            new DeviceDto(DemoDeviceId, "Demo Kasa", DeviceKind.PosTerminal, DateTimeOffset.Now.AddDays(-30), DateTimeOffset.Now, true, false),
-            new DeviceDto(Guid.NewGuid(), "Mutfak Monitörü", DeviceKind.KitchenDisplay, DateTimeOffset.Now.AddDays(-12), DateTimeOffset.Now.AddMinutes(-3), true, false),
-            new DeviceDto(Guid.NewGuid(), "Garson Telefonu", DeviceKind.WaiterClient, DateTimeOffset.Now.AddDays(-12), DateTimeOffset.Now.AddMinutes(-1), true, false),
-            new DeviceDto(Guid.NewGuid(), "Eski Kasa (Kapalı)", DeviceKind.PosTerminal, DateTimeOffset.Now.AddDays(-200), DateTimeOffset.Now.AddDays(-90), false, true)
+            new DeviceDto(DemoDeviceId, "Demo Kasa", (DeviceDtoKind)DeviceKind.Desktop, DateTimeOffset.Now.AddDays(-30), DateTimeOffset.Now, true, false),
+            new DeviceDto(Guid.NewGuid(), "Mutfak Monitörü", (DeviceDtoKind)DeviceKind.KitchenDisplay, DateTimeOffset.Now.AddDays(-12), DateTimeOffset.Now.AddMinutes(-3), true, false),
+            new DeviceDto(Guid.NewGuid(), "Garson Telefonu", (DeviceDtoKind)DeviceKind.WaiterHandheld, DateTimeOffset.Now.AddDays(-12), DateTimeOffset.Now.AddMinutes(-1), true, false),
+            new DeviceDto(Guid.NewGuid(), "Eski Kasa (Kapalı)", (DeviceDtoKind)DeviceKind.Desktop, DateTimeOffset.Now.AddDays(-200), DateTimeOffset.Now.AddDays(-90), false, true)
         }.ToDictionary(d => d.Id);
     }
 

@@ -191,6 +191,7 @@ public sealed class DemoRealtimeService : IRealtimeService, ICallerIdFeed
         }
     }
 
+    internal void Publish<T>(T e) where T : notnull => Publish((object)e);
     internal void Raise(object e) => Publish(e);
     internal void Notify(object e) => Publish(e);
     internal void TrySend(object e) => Publish(e);
