@@ -3,8 +3,8 @@
 namespace Galvotec.Pos.Licensing;
 
 /// <summary>
-/// Stand-in for the hidden-string holder <c>ht.jo</c> that the code calls and no file of the first
-/// commit holds. Its texts are not recovered: every member returns its own name (nameof), so no
+/// Stand-in for the hidden-string holder <c>ht.jo</c> that the code calls and no other file holds.
+/// Its texts are not recovered: every member returns its own name (nameof), so no
 /// string is decoded or supplied in their place.
 /// </summary>
 internal static class ht

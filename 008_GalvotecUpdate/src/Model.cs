@@ -91,15 +91,7 @@ public enum ApplyPhase
     /// <summary>
     /// Rollback stopped because the schema changed in a way the previous version cannot run on.
     /// </summary>
-    RollbackHalted = 11,
-    /// <summary>
-    /// The manifest is verified and the package staged; nothing changed yet (same value as Prepared).
-    /// </summary>
-    Verified = Prepared,
-    /// <summary>
-    /// A committed update whose journal was closed by recovery (same value as Committed).
-    /// </summary>
-    Completed = Committed
+    RollbackHalted = 11
 }
 
 public sealed record ApplyJournal

@@ -195,7 +195,7 @@ public sealed class UpdateApplier
             var journal = new ApplyJournal
             {
                 Component = component, FromVersion = installed, ToVersion = to,
-                Phase = ApplyPhase.Verified, StartedAt = started, UpdatedAt = Now
+                Phase = ApplyPhase.Prepared, StartedAt = started, UpdatedAt = Now
             };
             SaveJournal(journal);
 
@@ -208,7 +208,7 @@ public sealed class UpdateApplier
                 return Result("deferred", "in_use", "Program açıldı; sonraki tetikte uygulanacak.");
             }
 
-            // Journal order is Verified before the swap and Committed right after; recovery uses
+            // Journal order is Prepared before the swap and Committed right after; recovery uses
             // this to decide whether to restore the previous directory or to treat the update as
             // complete.
             _swap.SwapIn(current, staged, _paths.PreviousDirectory(component));
@@ -251,10 +251,10 @@ public sealed class UpdateApplier
 
             if (component == "server")
             {
-                // A server journal still at Verified never reached a file or database change, so
+                // A server journal still at Prepared never reached a file or database change, so
                 // it is closed as RolledBack and only a service start is attempted, with no result
                 // entry.
-                if (journal.Phase == ApplyPhase.Verified)
+                if (journal.Phase == ApplyPhase.Prepared)
                 {
                     SaveJournal(journal with { Phase = ApplyPhase.RolledBack, UpdatedAt = Now });
                     await TryStartAsync(ct);
@@ -294,7 +294,7 @@ public sealed class UpdateApplier
                 }
                 SaveJournal(journal with
                 {
-                    Phase = journal.Phase >= ApplyPhase.Committed ? ApplyPhase.Completed : ApplyPhase.RolledBack,
+                    Phase = journal.Phase >= ApplyPhase.Committed ? ApplyPhase.Committed : ApplyPhase.RolledBack,
                     UpdatedAt = Now
                 });
             }

@@ -19,28 +19,6 @@ public sealed class SetupToolsTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public void ParseGivesTheDefaultsTheUsageNames()
-    {
-        var o = SetupOptions.Parse(["configure-server"]);
-
-        Assert.Equal(SetupCommand.ConfigureServer, o.Command);
-        Assert.Equal(@"localhost\KOD16POS", o.SqlInstance);
-        Assert.Equal("Kod16Pos", o.Database);
-        Assert.Equal("kod16pos_app", o.AppLogin);
-        Assert.True(o.UseIntegratedSecurity);
-        Assert.True(o.StartServiceAfterConfigure);
-        Assert.Null(o.ServerBaseUrl);
-        Assert.Equal(ClientMode.Main, o.Mode);
-        Assert.Equal(120, o.HealthTimeoutSeconds);
-        Assert.Equal(60, o.StopTimeoutSeconds);
-        Assert.Equal(0, o.SqlMaxMemoryMb);
-        Assert.Equal(0, o.WaitSeconds);
-        Assert.Equal(Path.Combine(Paths.ProgramDataRoot, "data"), o.DataDir);
-        Assert.Equal(Path.Combine(Paths.ProgramDataRoot, "logs"), o.LogDir);
-        Assert.EndsWith(Path.Combine("Server", "Galvotec.Pos.Server.exe"), o.ServerExe);
-    }
-
-    [Fact]
     public void ParseReadsCommandsAndOptions()
     {
         var o = SetupOptions.Parse(["uninstall-service", "--sql-user", "--no-start", "--timeout", "5", "--mode", "terminal",

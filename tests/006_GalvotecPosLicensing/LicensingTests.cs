@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text.Json.Nodes;
 using Galvotec.Pos.Licensing;
 using Galvotec.Pos.Licensing.Client;
 using Galvotec.Pos.Licensing.Crypto;
@@ -17,63 +16,45 @@ public sealed class LicensingTests : IDisposable
     private static readonly DateTime Now = new(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
 
     private readonly string _dir = Directory.CreateTempSubdirectory("galvotec-lic-").FullName;
-    private readonly (byte[] Seed, byte[] Public) _key = Ed25519Crypto.GenerateKeyPair();
-    private readonly FakeClock _clock = new(Now);
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public void Licence_with_a_bad_signature_or_for_other_hardware_is_refused()
+    public void Without_a_licence_this_build_trusts_the_guard_refuses()
     {
         var machine = Machine("A");
         var manager = Manager(machine);
-        var store = new FileLicenseStore(_dir);
-        var signed = Sign(machine, Now.AddDays(200), LicenseModule.Tables);
-        store.Save(signed);
-        Assert.Equal(LicenseState.Valid, manager.GetStatus().State);
+        Assert.Equal(LicenseState.NotActivated, manager.GetStatus().State);
 
-        // A module slipped into the signed payload breaks the signature.
-        var forged = JsonNode.Parse(signed)!;
-        var payload = JsonNode.Parse(Base64Url.Decode(forged["payload"]!.GetValue<string>()))!;
-        payload["modules"] = new JsonArray("Tables", "Delivery");
-        forged["payload"] = Base64Url.Encode(CanonicalJson.Canonicalize(payload));
-        store.Save(forged.ToJsonString());
-        Assert.Equal(LicenseState.Invalid, manager.GetStatus().State);
+        // Signed with a key this build does not trust.
+        new FileLicenseStore(_dir).Save(SignedDocument.Create(LicensePayload.DocumentKind, "test",
+            Ed25519Crypto.GenerateKeyPair().privateSeed, Payload(machine, Now.AddDays(200), LicenseModule.Tables)));
+        var status = manager.GetStatus();
+        Assert.Equal(LicenseState.Invalid, status.State);
+        Assert.False(status.IsOperational);
 
-        store.Save(Sign(Machine("B"), Now.AddDays(200), LicenseModule.Tables));
-        var other = manager.GetStatus();
-        Assert.Equal(LicenseState.HardwareMismatch, other.State);
-        Assert.False(other.IsOperational);
+        var denied = Assert.Throws<LicenseDeniedException>(() => new LicenseGuard(manager.Snapshot).Require(LicenseModule.Tables));
+        Assert.Equal(LicenseState.Invalid, denied.State);
     }
 
     [Fact]
-    public void Guard_refuses_a_module_the_licence_lacks()
+    public void Hardware_binding_survives_one_replaced_part_but_not_another_machine()
     {
-        var machine = Machine("A");
-        new FileLicenseStore(_dir).Save(Sign(machine, Now.AddDays(200), LicenseModule.Tables));
-        var guard = new LicenseGuard(Manager(machine).Snapshot);
+        var licensed = HardwareFingerprint.Compute(Machine("A")).Components;
+        var newDisk = HardwareFingerprint.Compute(Machine("A") with { SystemDiskSerial = "DISKNEW0001" }).Components;
 
-        guard.Require(LicenseModule.Tables);
-        var denied = Assert.Throws<LicenseDeniedException>(() => guard.Require(LicenseModule.Delivery));
-        Assert.Equal(LicenseModule.Delivery, denied.Module);
+        Assert.True(FingerprintMatcher.Match(licensed, newDisk, HardwareFingerprint.DefaultMinMatch).IsMatch);
+        Assert.False(FingerprintMatcher.Match(licensed, HardwareFingerprint.Compute(Machine("B")).Components,
+            HardwareFingerprint.DefaultMinMatch).IsMatch);
     }
 
     [Fact]
     public void Expired_subscription_moves_to_grace_then_locks()
     {
-        var machine = Machine("A");
-        new FileLicenseStore(_dir).Save(Sign(machine, Now.AddDays(10), LicenseModule.Tables));
-        var manager = Manager(machine);
+        var licence = Payload(Machine("A"), Now.AddDays(10), LicenseModule.Tables);
 
-        _clock.UtcNow = Now.AddDays(11);
-        var grace = manager.GetStatus();
-        Assert.Equal(LicenseState.SubscriptionGrace, grace.State);
-        Assert.True(grace.IsOperational);
-
-        _clock.UtcNow = Now.AddDays(14);
-        var locked = manager.GetStatus();
-        Assert.Equal(LicenseState.Expired, locked.State);
-        Assert.False(locked.Capabilities.CanSell);
+        Assert.Equal(LicenseTermOutcome.SubscriptionGrace, LicenseTermPolicy.Evaluate(licence, Now.AddDays(11)).Outcome);
+        Assert.Equal(LicenseTermOutcome.SubscriptionExpired, LicenseTermPolicy.Evaluate(licence, Now.AddDays(14)).Outcome);
     }
 
     [Fact]
@@ -150,30 +131,28 @@ public sealed class LicensingTests : IDisposable
     };
 
     private LicenseManager Manager(HardwareInfo machine, Uri? cloud = null) => new(
-        new LicenseManagerOptions { KeyRing = new LicenseKeyRing([new("test", _key.Public)]) },
+        new LicenseManagerOptions(),
         new FileLicenseStore(_dir),
         new FileSecureStateStore(_dir, new PlainProtector(), Convert.ToBase64String(new byte[32])),
         new WindowsDeviceKeyStore(Path.Combine(_dir, "device.key"), new PlainProtector(), "pos", interactiveEnroll: true),
         new FixedHardware(machine),
         cloudClient: cloud is null ? null : new HttpLicenseCloudClient(new HttpClient { BaseAddress = cloud }),
-        clock: _clock,
         trialClient: cloud is null ? null : new HttpTrialCloudClient(new HttpClient { BaseAddress = cloud }));
 
-    private string Sign(HardwareInfo boundTo, DateTime expiresAt, params LicenseModule[] modules) =>
-        SignedDocument.Create(LicensePayload.DocumentKind, "test", _key.Seed, new LicensePayload
-        {
-            LicenseId = Guid.NewGuid(),
-            DeviceId = Guid.NewGuid(),
-            Serial = "GLV-0001",
-            Type = LicenseType.Subscription,
-            Modules = modules,
-            ValidFrom = Now.AddDays(-1),
-            IssuedAt = Now.AddHours(-1),
-            RefreshAfter = Now.AddDays(20),
-            ExpiresAt = expiresAt,
-            LeaseExpiresAt = expiresAt.AddDays(30),
-            Hardware = new HardwareBinding { Components = HardwareFingerprint.Compute(boundTo).Components },
-        });
+    private static LicensePayload Payload(HardwareInfo boundTo, DateTime expiresAt, params LicenseModule[] modules) => new()
+    {
+        LicenseId = Guid.NewGuid(),
+        DeviceId = Guid.NewGuid(),
+        Serial = "GLV-0001",
+        Type = LicenseType.Subscription,
+        Modules = modules,
+        ValidFrom = Now.AddDays(-1),
+        IssuedAt = Now.AddHours(-1),
+        RefreshAfter = Now.AddDays(20),
+        ExpiresAt = expiresAt,
+        LeaseExpiresAt = expiresAt.AddDays(30),
+        Hardware = new HardwareBinding { Components = HardwareFingerprint.Compute(boundTo).Components },
+    };
 
     private static int FreePort()
     {

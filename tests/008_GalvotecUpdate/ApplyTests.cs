@@ -112,7 +112,7 @@ public sealed class ApplyTests : IDisposable
         var applier = Applier();
         JsonFile.Write(_paths.JournalFile("desktop"), new ApplyJournal
         {
-            Component = "desktop", FromVersion = "1.0.0", ToVersion = "1.0.1", Phase = ApplyPhase.Verified,
+            Component = "desktop", FromVersion = "1.0.0", ToVersion = "1.0.1", Phase = ApplyPhase.Prepared,
         });
 
         await applier.RecoverAsync();

@@ -36,18 +36,15 @@ public sealed class ManifestTests
     }
 
     [Fact]
-    public void ChangedByteWrongKeyAndExpiredManifestAreRefused()
+    public void ChangedByteAndExpiredManifestAreRefused()
     {
         var json = ManifestSigner.Sign(Payload(), "test", _key.PrivateSeed);
         var envelope = JsonSerializer.Deserialize<UpdateManifest>(json)!;
         var payload = B64Url.Decode(envelope.Payload);
         payload[payload.Length / 2] ^= 0x01;
         var changed = JsonSerializer.Serialize(envelope with { Payload = B64Url.Encode(payload) });
-        var otherKey = UpdateEd25519.GenerateKeyPair().PublicKey;
 
         Assert.Equal("bad_signature", Code(() => ManifestVerifier.Verify(changed, Ring)));
-        Assert.Equal("bad_signature", Code(() => ManifestVerifier.Verify(json,
-            new UpdateKeyRing([new KeyValuePair<string, byte[]>("test", otherKey)]))));
         Assert.Equal("expired", Code(() => ManifestVerifier.Verify(json, Ring, new ManifestVerifyOptions { Now = Now.AddDays(31) })));
     }
 

@@ -1,6 +1,5 @@
 using Galvotec.Pos.Contracts.MultiBranch;
 using Galvotec.Pos.Core.MultiBranch;
-using Galvotec.Pos.Licensing;
 
 namespace Galvotec.Pos.Server.Branch;
 
@@ -32,14 +31,4 @@ public sealed partial class BranchService
         IReadOnlyList<CentralPriceOverride> overrides) =>
         overrides.FirstOrDefault(o => o.ProductId == centralProductId && o.PortionId == centralPortionId)?.Price
         ?? centralPrice;
-
-    /// <summary>
-    /// Lisans etkinleştirildikten sonra kurulumu tamamlar: çok şube modülü açıksa şube kodu
-    /// otomatik kaynağa göre güncellenir.
-    /// </summary>
-    public async Task SetupCompletedAsync(CancellationToken ct)
-    {
-        if (_license.Has(LicenseModule.MultiLocation))
-            await EnsureAutomaticCodeAsync(null, ct);
-    }
 }

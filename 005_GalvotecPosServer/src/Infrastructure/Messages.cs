@@ -34,12 +34,8 @@ public static class Messages
     public const string DeliveryOrderRejected = "Delivery order {OrderNo}: status {Rejected} rejected ({Reason}).";
 
     // Stock and menu links.
-    public const string ItemNotFound = ErrorCodes.NotFound;
-    public const string MaterialSaleNoLink = "stock_material_sale_no_link";
-    public const string ProductAlreadyLinked = ErrorCodes.StockMenuProductLinked;
     public const string NotLinkedToProduct = "stock_item_not_linked";
     public const string ProductHasOrders = ErrorCodes.StockItemMenuLinked;
-    public const string CategoryNotFoundRefresh = "category_not_found_refresh";
 
     private static readonly Dictionary<string, string> Catalog = new(StringComparer.Ordinal)
     {

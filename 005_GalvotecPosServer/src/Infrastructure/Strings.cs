@@ -92,10 +92,6 @@ public static class Strings
     public const string PromRewardMonetary = " fiyat";
 
     // Inventory queries (read as i18n).
-    public const string JsonTurkish = "tr";
-    public const string JsonEnglish = "en";
-    public const string JsonQty = "qty";
-    public const string JsonTotal = "total";
     public const string UnknownSupplier = "Bilinmeyen tedarikçi";
     public static string ParameterRequired(string name) => $"'{name}' parametresi gerekli.";
     public static string MovementRangeTooLong(int days) => $"Tarih aralığı en fazla {days} gün olabilir.";

@@ -3,8 +3,8 @@
 namespace aua;
 
 /// <summary>
-/// Stand-in for the hidden-string holder <c>aua.ezu</c> that the server calls and no file of the
-/// first commit holds. Its texts are not recovered: every member returns its own name (nameof), so
+/// Stand-in for the hidden-string holder <c>aua.ezu</c> that the server calls; the source does not
+/// hold it. Its texts are not recovered: every member returns its own name (nameof), so
 /// no string is decoded or supplied in their place.
 /// </summary>
 internal static class ezu

@@ -33,8 +33,6 @@ public sealed class CloudTlsMonitor(ILogger<CloudTlsMonitor> logger)
         var count = _failures.AddOrUpdate(name, 1, (_, n) => n + 1);
         logger.LogWarning("Cloud TLS pin mismatch for {Client} at {Host} ({Count} so far)", name, host, count);
     }
-
-    public int Failures(string name) => _failures.GetValueOrDefault(name);
 }
 
 /// <summary>

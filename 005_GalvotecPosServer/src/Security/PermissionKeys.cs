@@ -14,7 +14,6 @@ public static class PermissionKeys
     public const string PromotionsRestore = "promotions.restore";
     public const string ShiftAccess = "cash.shift";
     public const string CashPayment = "cash.payment";
-    public const string CreditApply = "cash.credit";
     public const string TellerOpsReverse = "cash.reverse";
     public const string SettingsWrite = "settings.write";
 }

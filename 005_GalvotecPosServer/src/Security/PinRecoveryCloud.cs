@@ -4,7 +4,6 @@ using Galvotec.Pos.Licensing.Client;
 using Galvotec.Pos.Licensing.Crypto;
 using Galvotec.Pos.Licensing.Protocol;
 using Galvotec.Pos.Server.Integration.Licensing;
-using Galvotec.Pos.Server.Validation;
 using ErrorCodes = Galvotec.Pos.Core.Common.ErrorCodes;
 
 namespace Galvotec.Pos.Server.Security;

@@ -5,7 +5,6 @@ using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Auditing;
 using Galvotec.Pos.Licensing.Protocol;
 using Galvotec.Pos.Server.Services;
-using Galvotec.Pos.Server.Validation;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galvotec.Pos.Server.Security;

@@ -69,8 +69,8 @@ public sealed partial class BackupManager
         }
         finally
         {
-            TryDelete(dump);
-            TryDelete(partial);
+            raw.TryDelete(dump);
+            raw.TryDelete(partial);
         }
 
         SaveFingerprint(name, summary);
@@ -193,20 +193,7 @@ public sealed partial class BackupManager
         }
         finally
         {
-            TryDelete(plain);
-        }
-    }
-
-    private void TryDelete(string path)
-    {
-        try
-        {
-            if (File.Exists(path))
-                File.Delete(path);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            logger.LogWarning(exception, "Backup working file {File} could not be removed", Path.GetFileName(path));
+            raw.TryDelete(plain);
         }
     }
 }

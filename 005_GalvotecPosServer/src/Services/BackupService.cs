@@ -138,7 +138,7 @@ public sealed class BackupService(
         }
     }
 
-    private void TryDelete(string path)
+    internal void TryDelete(string path)
     {
         try
         {

@@ -211,8 +211,6 @@ public sealed partial class OrderService
         return line with { Note = AppendNote(line.Note, aua.ezu.aCn() + note) };
     }
 
-    private Task PrintBill(OrderDto dto, decimal deposit, CancellationToken ct) => printer.PrintBillAsync(dto, deposit, ct);
-
     private static bool IsSoldOut(Product product, bool autoReopen, Func<DateTimeOffset, DateOnly> dateAt, DateOnly today)
     {
         return ProductAvailabilityRules.IsEffectivelySoldOut(product.SoldOutAt, autoReopen, dateAt, today);

@@ -5,7 +5,7 @@ using Galvotec.Pos.Core.Common;
 namespace Galvotec.Pos.Server.Services;
 
 // Key holders of the services: operation names, audit and event kinds, message keys. The code
-// names them and no file of the first commit holds them; each key is its own name (a message key
+// names them and the source does not hold them; each key is its own name (a message key
 // with no text is shown as itself, see Galvotec.Pos.Core.Common.DomainMessages).
 
 internal static class OrderPermissions

@@ -22,5 +22,4 @@ public sealed class RepairResult
 {
     /// <summary>0 when the repair finished cleanly.</summary>
     public int ExitCode { get; set; }
-    public DateTimeOffset? CompletedAt { get; set; }
 }

@@ -221,7 +221,7 @@ public static class IntegrityManifest
             }
         }
 
-        // details can hold read-failure entries even when the status is Verified.
+        // details can hold read-failure entries even when the status is Valid.
         return new ManifestCheck(state.failed ? ManifestStatus.Mismatch : ManifestStatus.Valid, kid, manifest.Version, state.details);
     }
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Galvotec.Pos.Fiscal.Models;
-using Galvotec.Pos.Fiscal.Options;
 using Galvotec.Pos.Fiscal.Vendors.Pavo;
 
 namespace Galvotec.Pos.Fiscal.Vendors;

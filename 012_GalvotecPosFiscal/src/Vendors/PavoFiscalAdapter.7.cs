@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Galvotec.Pos.Fiscal.Devices;
 using Galvotec.Pos.Fiscal.Models;
 using Galvotec.Pos.Fiscal.Vendors.Pavo;
 

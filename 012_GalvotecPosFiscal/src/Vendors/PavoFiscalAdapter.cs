@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json.Nodes;
-using Galvotec.Pos.Fiscal.Core;
 using Galvotec.Pos.Fiscal.Vendors.Pavo;
 using Galvotec.Pos.Fiscal.Models;
 

@@ -38,7 +38,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             throw A(API["upgrade_required"][7..^2], Nls("localized_4673"), HttpStatusCode.UnprocessableEntity);
         }
-        ymv = A(A(LicenseStateCode.Valid, false, true, 30));
+        ymv = WithDemoModules(Status(LicenseStateCode.Valid, false, true, 30));
         // The change is raised only on activation; applying an offline response updates the state
         // without raising this event.
         ykk?.A(new LicenseStatusChangedEvent(LicenseStateCode.Valid, ymv.Message, true, false, DateTimeOffset.Now));
@@ -78,7 +78,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             throw A(API["upgrade_required"][7..^2], Nls("localized_4675"), HttpStatusCode.UnprocessableEntity);
         }
-        ymv = A(A(LicenseStateCode.Valid, false, true, ymx.RequestedDays));
+        ymv = WithDemoModules(Status(LicenseStateCode.Valid, false, true, ymx.RequestedDays));
         // Clearing the challenge makes each one single-use, so applying the same response again
         // fails the null check above.
         ymx = null;
@@ -94,7 +94,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         entry.A = entry.A with { OrderTotal = totals.Total, OrderBalance = totals.Balance, OrderStatus = order.yzk, UpdatedAt = DateTimeOffset.Now };
         // NextStatuses is computed from the record that was just updated, so the allowed
         // transitions follow the current status and totals.
-        entry.A = entry.A with { NextStatuses = A(entry.A) };
+        entry.A = entry.A with { NextStatuses = NextDeliveryStatuses(entry.A) };
         return entry.A;
     }
 
@@ -103,7 +103,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var now = DateTimeOffset.Now;
         CreateDeliveryOrder(DeliveryChannel.Yemeksepeti, "60211", "Ali Yılmaz", "Gültepe Mah. Atatürk Cad. No:12 D:4", DeliveryFulfillment.Delivery, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.Received, now.AddMinutes(-1), "Zil çalmayın, arayın.", [(DemoMenuIndex.Whopper, 2, "Domates"), (DemoMenuIndex.CokeA, 2, null), (DemoMenuIndex.CaramelSauce, 1, null)]);
         CreateDeliveryOrder(DeliveryChannel.Getir, "41083", "Seda Çelik", "Akşemsettin Mah. Tramvay Cad. No:9", DeliveryFulfillment.Delivery, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.Preparing, now.AddMinutes(-9), null, [(DemoMenuIndex.ZingerBurger, 1, null), (DemoMenuIndex.KaraCayA, 1, null)]);
+#if false // DeliveryChannel has no own-pickup (Gelal) channel
         CreateDeliveryOrder(DeliveryChannel.Gelal, "7", "Bora Aydın", null, DeliveryFulfillment.Pickup, DeliveryPaymentKind.Online, DeliveryOrderStatus.Ready, now.AddMinutes(-21), "Teslim alındı.", [(DemoMenuIndex.PeynirBatonPatates, 1, null), (DemoMenuIndex.PeynirBatonPatates, 1, DemoMenuIndex.ExtraBacon)]);
+#endif
         CreateDeliveryOrder(DeliveryChannel.Trendyol, "A-3910", "Deniz Kaya", "Fatih Mah. İstiklal Sok. No:5 K:2", DeliveryFulfillment.Pickup, DeliveryPaymentKind.CashOnDelivery, DeliveryOrderStatus.OnTheWay, now.AddMinutes(-34), null, [(DemoMenuIndex.FirinTavukMenu, 3, null), (DemoMenuIndex.CokeA, 1, null)], "Mert Kurye");
     }
 

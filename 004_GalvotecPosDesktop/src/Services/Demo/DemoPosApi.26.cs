@@ -18,21 +18,21 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var now = MenuBoardNow();
         var promo = new MenuBoardMediaDto
         {
-            Id = Guid.NewGuid(), Name = "Sezon tanıtımı", Kind = MediaKind.Video,
+            Id = Guid.NewGuid().ToString("N"), Name = "Sezon tanıtımı", Kind = MediaKind.Video,
             ContentType = "video/mp4", Width = 1920, Height = 1080, SizeBytes = 8_400_000,
             DurationSeconds = 12, Url = "https://cdn.pos.local/menu-boards/promo-season.mp4", CreatedAt = now.AddDays(-3),
-            PosterId = Guid.Parse("DE10D000-0004-0000-0000-00000000B201"),
+            PosterId = "DE10D000-0004-0000-0000-00000000B201",
             PosterUrl = "https://cdn.pos.local/menu-boards/logo.png",
         };
         var logo = new MenuBoardMediaDto
         {
-            Id = Guid.Parse("DE10D000-0004-0000-0000-00000000B201"), Name = "Kurumsal logo", Kind = MediaKind.Image,
+            Id = "DE10D000-0004-0000-0000-00000000B201", Name = "Kurumsal logo", Kind = MediaKind.Image,
             ContentType = "image/png", Width = 1280, Height = 720, SizeBytes = 120_000,
             Url = "https://cdn.pos.local/menu-boards/logo.png", CreatedAt = now.AddDays(-3),
         };
         var dailyMenu = new MenuBoardMediaDto
         {
-            Id = Guid.Parse("DE10D000-0004-0000-0000-00000000B202"), Name = "Günün menüsü", Kind = MediaKind.Image,
+            Id = "DE10D000-0004-0000-0000-00000000B202", Name = "Günün menüsü", Kind = MediaKind.Image,
             ContentType = "image/png", Width = 1080, Height = 1920, SizeBytes = 640_000,
             Url = "https://cdn.pos.local/menu-boards/daily-menu.png", CreatedAt = now.AddDays(-2),
         };
@@ -46,7 +46,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Scenes =
                 [
                     Scene("Kahvaltı", BoardTemplate.List, 20,
-                        "Kahvaltı tabağı", "Türk kahvesi", "Günaydın köşesi"),
+                        ["Kahvaltı tabağı", "Türk kahvesi", "Günaydın köşesi"]),
                 ],
             },
             new MenuBoardPlaylistDto
@@ -56,7 +56,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Scenes =
                 [
                     Scene("Öğle menüsü", BoardTemplate.List, 20,
-                        "Kahvaltı tabağı", "Mevsim çorbası", "Izgara et", "Tavuk-tost", "Türk kahvesi", "Günaydın köşesi"
+                        ["Kahvaltı tabağı", "Mevsim çorbası", "Izgara et", "Tavuk-tost", "Türk kahvesi", "Günaydın köşesi"]
                     ) with { ProductId = Guid.Parse("DE10D000-1220-0000-0000-0000000A1001") },
                     new MenuBoardScene
                     {
@@ -73,7 +73,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Scenes =
                 [
                     Scene("Akşam menüsü", BoardTemplate.Grid, 24,
-                        "Mevsim çorbası", "Hafif franchise", "Türk kahvesi"),
+                        ["Mevsim çorbası", "Hafif franchise", "Türk kahvesi"]),
                 ],
             },
             new MenuBoardPlaylistDto
@@ -81,7 +81,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 Id = DemoBoardWeekend, Name = "Hafta sonu brunch", UpdatedAt = now.AddDays(-4),
                 Scenes =
                 [
-                    Scene("Hafta sonu brunch", BoardTemplate.List, 20, "Türk kahvesi", "Türk kahvesi"),
+                    Scene("Hafta sonu brunch", BoardTemplate.List, 20, ["Türk kahvesi", "Türk kahvesi"]),
                     new MenuBoardScene { Id = Guid.NewGuid(), Kind = SceneKind.Image, MediaId = dailyMenu.Id, DurationSeconds = 10, Fit = MediaFit.Fit },
                 ],
             },

@@ -97,9 +97,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private void DemoGuardOrderCrossesBusinessDateLine(DemoOrder order)
     {
-        // Refunds, orders dated before the current business day and orders with a zero or negative
-        // total never trigger the auto close.
-        if (order.Type == OrderType.Refund || order.Date < ykq || DemoOrderTotals(order).Total <= 0)
+        // Refunds (a zero or negative total) and orders dated before the current business day
+        // never trigger the auto close.
+        if (order.Date < ykq || DemoOrderTotals(order).Total <= 0)
             return;
 
         DemoAutoCloseIfPending();

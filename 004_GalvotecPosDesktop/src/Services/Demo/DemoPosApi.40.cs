@@ -98,9 +98,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public Task<IReadOnlyList<QrMenuTableQrDto>> GetQrMenuTablesAsync(CancellationToken ct = default) =>
         A<IReadOnlyList<QrMenuTableQrDto>>(() =>
             (from t in yrj.Values orderby t.a, t.yyl
-             select new QrMenuTableQrDto(
-                 t.A, t.yyl, yri.GetValueOrDefault(t.a)?.Name, t.yyp?.A,
-                 null))
+             select TableQr(t))
             .ToList());
 
     private static byte[] DecodeImage(QrMenuImageUploadRequest r)
@@ -188,7 +186,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (r.yxa != QrTableRequestKind.Order) throw A(Msg.Validation, Strings.QrRequestNotMenu, HttpStatusCode.BadRequest);
             // The request must carry a table id that still exists in the table map; a request with
             // no table, or one whose table has since been removed, cannot become an order.
-            if (r.ywy is not { } tableId || !yrj.ContainsKey(tableId))
+            if (r.ywy is var tableId && !yrj.ContainsKey(tableId))
                 throw A(Msg.Validation, Strings.QrRequestNoTable, HttpStatusCode.BadRequest);
 
             // Açık adisyonu bul, yoksa aç.
@@ -201,7 +199,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 var satir = yrj[tableId];
                 // The table row's link to its previous check is cleared before the new check is
                 // registered.
-                satir.yyp = null;
+                satir.ActiveOrder = null;
                 acik = new ell
                 {
                     A = Guid.NewGuid(),

@@ -189,7 +189,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         r.Status = status;
         r.UstaNotu = note;
         r.UstaKarar = DateTimeOffset.Now;
-        ykk?.Publish(ToEvent(r), false);
+        ykk?.A(ToEvent(r), false);
     }
 
     /// <summary>
@@ -204,13 +204,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // The open count is taken at publish time, so it already reflects the status just set.
         var openCount = yqh.Count(x => x.TableId == r.TableId && IsOpen(x));
-        return new TableRequestEvent(r.Id, r.TableId, r.TableLabel, r.YaziciBelgeNo, r.Status,
+        return new TableRequestEvent(r.Id, r.TableId, r.TableLabel, r.Kind, r.Status,
             r.Lines.Sum(l => l.Quantity), openCount, DateTimeOffset.Now);
     }
 
     private static QrTableRequestDto ToDto(QrTableRequestRec r) => new(
-        r.Id, r.TableId, r.TableLabel, r.YaziciBelgeNo, r.Status, r.CreatedAt, r.CreatedAt,
-        r.AlanSube, r.Lines.ToList(), r.Kaynak, r.UstaNotu, r.UstaKarar, r.UstaGormeTarihi, r.IslemYapan);
+        r.Id, r.TableId, r.TableLabel, r.Kind, r.Status, r.CreatedAt, r.CreatedAt,
+        r.Note, r.Lines.ToList(), r.Total, r.UstaNotu, r.UstaKarar, r.b, r.OrderId);
 
     public static string ProductVersion => yqk;
 
@@ -223,7 +223,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public int FiscalStatusQueries { get => yqq; private set => yqq = value; }
 
     private bool IsFiscalJobPending(Guid id)
-        => yqr.TryGetValue(id, out var j) && j.Status == FiscalJobStatus.Queued;
+        => yqr.TryGetValue(id, out var j) && j.yxl == FiscalJobStatus.Queued;
 
     /// <summary>
     /// Only a Queued fiscal job blocks changes to the order. Any other job status lets changes

@@ -56,8 +56,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             [(baa.gaz.aRx(), 2m), (baa.gaz.alU(), 2m)]);
 
         // These two tables get a different display value without having an order.
-        abrp(baa.gaz.avn()).yyp = baa.gaz.avO();
-        abrp(baa.gaz.avo()).yyp = baa.gaz.aqI();
+        abrp(baa.gaz.avn()).ReservationJson = baa.gaz.avO();
+        abrp(baa.gaz.avo()).ReservationJson = baa.gaz.aqI();
 
         (string, decimal)[][] paidItems =
         [
@@ -293,7 +293,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         && ymv.Capabilities.CanCloseOut;
 
     /// <summary>
-    /// This rebuilds the license from a fresh Active/30 base. Support and Cloud modules are
+    /// This rebuilds the license from a fresh Active/30 base. The cloud (support and backup) module is
     /// removed, so a trial never keeps them. The trial end and the expiry both fall daysLeft days
     /// from now in UTC.
     /// </summary>
@@ -302,7 +302,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         lock (yki)
         {
             var modules = ymv.Modules
-                .Where(m => m.Module != LicensedModule.Support && m.Module != LicensedModule.CloudBackup)
+                .Where(m => m.Module != LicensedModule.CloudBackup && m.Module != LicensedModule.CloudBackup)
                 .ToList();
             ymv = A(LicenseStateCode.Valid, false, true, 30) with
             {
@@ -453,11 +453,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         yrr = false;
 
         var modules = ymv.Modules.ToList();
-        // A trial that is paid for gains the Support module. The pending module is added only if
+        // A trial that is paid for gains the cloud (support) module. The pending module is added only if
         // it is not already there, so no module appears twice.
-        if (ymv.IsTrial && modules.All(m => m.Module != LicensedModule.Support))
+        if (ymv.IsTrial && modules.All(m => m.Module != LicensedModule.CloudBackup))
         {
-            modules.Add(new LicensedModuleDto(LicensedModule.Support, a(LicensedModule.Support)));
+            modules.Add(new LicensedModuleDto(LicensedModule.CloudBackup, a(LicensedModule.CloudBackup)));
         }
         if (yrs is { } pendingModule && modules.All(m => m.Module != pendingModule))
         {
@@ -486,7 +486,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }
         // While membership is locked, only an Admin login by staff holding ManageSettings gets
         // through. Any other login gives Forbidden carrying the license message.
-        if (purpose == LoginPurpose.Admin && yrl[staffId].yyi.Contains(Permission.ManageSettings))
+        if (purpose == LoginPurpose.CloseOut && yrl[yrk[staffId].RoleId].yyi.Contains(Permission.ManageSettings))
         {
             return;
         }

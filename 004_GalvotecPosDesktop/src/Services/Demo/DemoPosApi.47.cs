@@ -131,10 +131,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private static decimal? ModulePrice(LicensedModule m) => m switch
     {
-        LicensedModule.KioskReceipt or LicensedModule.CustomerDisplay or LicensedModule.Delivery => 2050m,
+        LicensedModule.Delivery => 2050m,
         LicensedModule.Inventory => 2430m,
         LicensedModule.Tables => 13500m,
+#if false // the floor and reservation modules are one module (Tables) here; the arm above prices it
         LicensedModule.Tables => 5290m,
+#endif
         _ => null,
     };
 
@@ -143,9 +145,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         LicensedModule.Inventory => gaz.avY(),
         LicensedModule.Tables => gaz.avy(),
         LicensedModule.QrMenu => gaz.avZ(),
+#if false // the stock modules are one module (Inventory) here, labelled above; LicensedModule holds no printer pool
         LicensedModule.Inventory => gaz.avz(),
+#endif
         LicensedModule.KitchenDisplay => gaz.aWA(),
+#if false
         LicensedModule.PrinterPool => gaz.aWa(),
+#endif
         _ => a(m),
     };
 
@@ -199,7 +205,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // Inactive products cannot be marked sold out or back in stock.
             if (!product.IsActive)
                 throw A(gaz.aTX(), gaz.Blx(), HttpStatusCode.UnprocessableEntity);
-            return A(product, soldOut, session.yyb, gaz.aWB());
+            return AvailabilityOf(A(product, soldOut, session.yyb, gaz.aWB()), (product.SoldOutAt is not null) != soldOut);
         });
 
     public Task<ProductAvailabilityOverviewDto> GetProductAvailabilityAsync(CancellationToken ct = default)
@@ -259,7 +265,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         SoldOutSource = null,
                         AvailabilityChangedAt = at,
                     };
-                    return new ProductAvailabilityChange(p.Id, null, null, null, at);
+                    return new ProductAvailabilityChange(p.Id, false, null, null, null, at);
                 })
                 .ToList();
             // With nothing to reopen, no event is raised and yro is left as it is.
@@ -382,7 +388,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // day; in every other case it is empty.
         IReadOnlyList<string> authorization = open is null || open.zag != CashSessionStatus.Open || open.zaf != target
             ? Array.Empty<string>()
-            : new gay<string>(open.zae);
+            : new List<string> { open.zae };
         return new DayCloseStatusDto(ykq, target, targetCandidate, pending, authorization,
             yrm.Values.Select(o => o.yzi).Append(ykq).Where(IsUnclosedDay).Distinct().Any(HasFiscalReceipts),
             B(), yic,

@@ -217,7 +217,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             error = ex.Detail;
         }
-        return new PendingMenuPackageDto(package.PackageId, package.Version, package.IssuedAt, yly, preview, error, null, null);
+        return new PendingMenuPackageDto(package.PackageId, package.Version, package.IssuedAt, yly ?? DateTimeOffset.Now, preview, error, null, null);
     }
 
     private MenuPackageImportResultDto ApplyPendingMenuPackage()

@@ -225,7 +225,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private BranchProfileDto Branch()
     {
-        RequireModule(LicensedModule.Pos);
+        RequireModule(LicensedModule.Tables);
         // Ensures the branch profile exists before it is returned, so yoa is not null here.
         EnsureDefaultBranch();
         return yoa!;

@@ -47,8 +47,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var items = candidates
             .Where(s => yox.Contains(s.OrderId))
             .Select(s => new FiscalReconciliationItemDto(Guid.NewGuid(), s.OrderId,
-                s.TicketNumber, s.Label, s.ClosedAt, s.Total,
-                FiscalReconciliationClass.MissingInLokmo, BuildBill(s).Total,
+                s.OrderNo, s.TableName, s.FiscalSaleKey, s.ReceiptNo,
+                FiscalReconciliationClass.CancelledOnDevice, BuildBill(s).Total,
                 BuildBill(s).Total, Strings.DemoFiscalItemDetail, Strings.DemoFiscalItemAction,
                 false, null, null, null, null, null))
             .ToList();
@@ -143,7 +143,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     /// <summary>Display form of a demo price.</summary>
     internal static string FormatMoney(decimal amount)
-        => Strings.FormatMoney() + amount.ToString(Strings.FormatDecimal, ypm);
+        => Strings.FormatMoney + amount.ToString(Strings.FormatDecimal, ylt);
 
     /// <summary>
     /// Matches names exactly and case-sensitively; with duplicate names the first in dictionary
@@ -171,7 +171,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private IReadOnlyList<PromotionTemplateDto> GetPromotionTemplates()
     {
         EnsurePromotionWallClock();
-        return PromoTemplates.All;
+        return PromotionTemplateCatalog.All;
     }
 
     private PromotionSettingsDto GetPromotionSettings()
@@ -191,7 +191,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
     private static DemoSeedProfile? SeedProfile(DemoSeedItem seed)
     {
-        string key = seed.Key;
+        string key = seed.Code;
         // Unknown keys fall through to null, so only these five seeds get a profile.
         if (key == Strings.DemoSeedKey1)
             return new DemoSeedProfile(30m, 1.45m, 1.7m, Strings.DemoSeedNote1, [7],
@@ -302,7 +302,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // The token is derived from the table id, so repeated calls give the same token for the
         // same table.
-        string token = QrTableTokens.Create(yqf, QrTableTokens.CodeFor(t.Id));
+        string token = QrTableTokens.Create(System.Text.Encoding.UTF8.GetBytes(yqf), QrTableTokens.CodeFor(t.Id));
         return new QrMenuTableQrDto(t.Id, t.Name, yri.GetValueOrDefault(t.ZoneId)?.Name,
             token, QrMenuUrls.Table(Strings.DemoQrMenuBaseUrl, yqa.Slug, token), false);
     }
@@ -359,10 +359,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// </summary>
     internal static int MenuClassRank(MenuClass m) => m switch
     {
-        MenuClass.Meal => 0,
-        MenuClass.Beverage => 1,
-        MenuClass.Service => 2,
-        MenuClass.Barrek => 3,
+        MenuClass.Star => 0,
+        MenuClass.Plowhorse => 1,
+        MenuClass.Puzzle => 2,
+        MenuClass.Dog => 3,
         _ => 4
     };
 

@@ -251,8 +251,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // The running balance continues from the opening, so each row shows the balance after
             // that entry.
             balance += e.Debit - e.Credit;
-            rows.Add(new CustomerAccountEntryDto(e.At, e.Kind, e.Description, e.Debit, e.Credit, balance,
-                null, e.OrderNo, e.Method, e.UserName));
+            rows.Add(new CustomerAccountEntryDto(e.At, e.Kind, e.Note, e.Debit, e.Credit, balance,
+                null, e.OrderId, e.PaymentMethod, e.UserDisplayName));
         }
 
         // Only the first StatementTake rows are returned; the total count and the truncation flag

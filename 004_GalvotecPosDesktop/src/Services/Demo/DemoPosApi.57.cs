@@ -50,7 +50,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             cashMovementId = Guid.NewGuid();
             _activeCashSession.Movements.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.Out,
                 original.Amount, $"{ApiMessages.Bon()}{original.SupplierName}{(original.DocumentCode is null ? ApiMessages.pX() : $"{ApiMessages.ux()}{original.DocumentCode}")}",
-                CurrentSession().UserName, DateTimeOffset.Now, null, null, null, null, null, null));
+                CurrentUser().UserName, DateTimeOffset.Now, null, null, null, null, null, null));
         }
 
         // The id is recorded and the negative copy added only after every check has passed, so a
@@ -60,14 +60,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // supplier or document nets the pair to zero.
         var correction = original with
         {
-            Id = Guid.NewGuid(), Amount = -original.Amount, PaidAt = DateTimeOffset.Now, UserName = CurrentSession().UserName,
+            Id = Guid.NewGuid(), Amount = -original.Amount, PaidAt = DateTimeOffset.Now, UserName = CurrentUser().UserName,
             CashMovementId = cashMovementId
         };
         _supplierPayments.Add(correction);
 
         var documentId = original.DocumentId;
         decimal? documentRemaining = documentId.HasValue
-            ? ToDocumentDto(FindStockDocument(documentId.Value)).GrossTotal - _supplierPayments.Where(p => p.DocumentId == documentId).Sum(p => p.Amount)
+            ? ToStockDoc(Doc(documentId.Value)).GrossTotal - _supplierPayments.Where(p => p.DocumentId == documentId).Sum(p => p.Amount)
             : null;
         var supplierId = original.SupplierId;
         return correction with
@@ -85,7 +85,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Active items are listed only if they have a minimum quantity or at least one stock
         // movement, so items never used and without a threshold raise no alert.
         var levels = _stockItems.Values.Where(i => i.IsActive)
-            .Select(i => ToStockLevel(i, null))
+            .Select(i => ToLevel(i, null))
             .Where(l => l.Status != StockLevelStatus.Ok &&
                         (l.MinQuantity.HasValue || _stockMovements.Any(m => m.StockItemId == l.StockItemId)))
             .OrderByDescending(l => l.Status)
@@ -118,6 +118,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         return Task.FromResult(new StockAlertsDto(DateTimeOffset.Now, levels, expiring.OrderBy(e => e.DaysLeft).ToList()));
     }
 
+#if false // repeats ApplyMenuPayload in DemoPosApi.25.cs, the copy built (written against other versions of the menu and package records)
     private CatalogMenuDto BuildCatalogMenu(MenuPackagePayload p)
     {
         // Only active categories, products and portions are carried over; each tax rate is looked
@@ -140,6 +141,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Tables: [new TableDto(Guid.NewGuid(), "1", "Masa 1")],
             StockUpdatedAt: DateTimeOffset.Now);
     }
+#endif
 
     /// <summary>
     /// Each central id is mapped to one local id on first sight, so rebuilding the menu keeps the
@@ -168,35 +170,35 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     public async Task<BranchReportPackageDto> ExportBranchReportAsync(ExportBranchReportRequest r, CancellationToken ct = default)
     {
         await Task.CompletedTask;
-        RequireBranch(false);
+        BmGate(false);
         var date = r.BusinessDate ?? _today;
         // Orders are assigned to a day by closing time, or by opening time while still open;
         // cancelled ones are counted separately.
-        var closed = _saleOrders.Values.Where(o => CancellationOf(o) is null && date.Equals(DateOnly.FromDateTime((o.ClosedAt ?? o.OpenedAt).Date))).ToList();
+        var closed = yrm.Values.Where(o => CancellationOf(o) is null && date.Equals(DateOnly.FromDateTime((o.ClosedAt ?? o.OpenedAt).Date))).ToList();
         var lines = closed.SelectMany(o => o.Lines).ToList();
-        var gross = Money.Round(lines.Sum(l => l.LineTotal)); var tax = Money.Round(lines.Sum(l => l.TaxAmount));
+        var gross = Money.Round(lines.Sum(l => l.LineTotal)); var tax = Money.Round(lines.Sum(l => Galvotec.Pos.Core.Common.MoneyMath.SplitGross(l.LineTotal, l.Product.TaxRatePercent).Tax));
         var moves = _stockMovements.Where(m => DateOnly.FromDateTime(m.OccurredAt.Date) == date).ToList();
         // Stock movement cost values are negated so outgoing consumption shows as positive cost;
         // receipts and count adjustments are negated again so inflows stay positive.
         decimal SumCost(params StockMovementType[] types)
-            => Money.Round(-moves.Where(m => types.Contains(m.Type)).Sum(m => m.CostValue));
+            => Money.Round(-moves.Where(m => types.Contains(m.Type)).Sum(m => m.Qty * m.Cost));
         var payload = new BranchReportPayload {
             PackageId = Guid.NewGuid(), TenantId = _tenant.TenantId, LocationId = _tenant.LocationId,
             BranchCode = _tenant.BranchCode, BranchName = _tenant.BranchName, BusinessDate = date,
             IsDayClosed = date < _today, DayReportHash = date < _today ? ApiMessages.BoP() : null,
             GeneratedAt = DateTime.UtcNow, MenuVersion = _tenant.LastMenuVersion,
             Sales = new BranchSalesSummary { ClosedOrderCount = closed.Count,
-                CancelledOrderCount = _saleOrders.Values.Count(o => CancellationOf(o) is not null && date.Equals(DateOnly.FromDateTime((o.ClosedAt ?? o.OpenedAt).Date))),
+                CancelledOrderCount = yrm.Values.Count(o => CancellationOf(o) is not null && date.Equals(DateOnly.FromDateTime((o.ClosedAt ?? o.OpenedAt).Date))),
                 GuestCount = closed.Sum(o => o.GuestCount), GrossSales = gross, NetSales = gross,
                 TaxTotal = tax, NetSalesExcludingTax = gross - tax },
             Payments = closed.SelectMany(o => o.Payments).GroupBy(p => p.Type)
-                .Select(g => new BranchPaymentTotal(g.Key, g.Count(), Money.Round(g.Sum(p => p.Amount)))).ToList(),
-            Products = lines.GroupBy(l => l.ProductId).Select(g => new BranchProductSales(ProductName(g.Key), g.Sum(l => l.Quantity), Money.Round(g.Sum(l => l.LineTotal)))).OrderByDescending(s => s.Revenue).ToList(),
+                .Select(g => new BranchPaymentTotal { Type = g.Key, Count = g.Count(), Amount = Money.Round(g.Sum(p => p.Amount)) }).ToList(),
+            Products = lines.GroupBy(l => l.Product.Id).Select(g => new BranchProductSales { ProductId = g.Key, Name = ProductName(g.Key), Quantity = g.Sum(l => l.Quantity), Amount = Money.Round(g.Sum(l => l.LineTotal)) }).OrderByDescending(s => s.Amount).ToList(),
             Stock = new BranchStockSummary { SalesCost = SumCost(StockMovementType.Sale),
                 CompCost = SumCost(StockMovementType.Comp), WasteCost = SumCost(StockMovementType.Waste, StockMovementType.Waste),
                 PurchasesNet = -SumCost(StockMovementType.Purchase), CountAdjustmentValue = -SumCost(StockMovementType.CountAdjustment),
                 ClosingStockValue = Money.Round(_stockItems.Values.Sum(i => OnHandQuantity(i.Id, null) * i.UnitCost)) },
-            OutgoingTransfers = _stockDocuments.Values.Where(d => d.IsTransferOut && d.IsPosted && DateOnly.FromDateTime(d.PostedAt.Date) == date)
+            OutgoingTransfers = _stockDocuments.Values.Where(d => d.IsTransferOut && d.IsPosted && d.PostedAt is { } postedAt && DateOnly.FromDateTime(postedAt.Date) == date)
                 .Select(d => ToTransferSummary(d)).ToList()
         };
         var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions(JsonSerializerDefaults.Web));

@@ -28,7 +28,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var today = ykq;
         List<StockCoverRowDto> list = suggestions.Suppliers
             .SelectMany(g => g.Lines)
-            .Select(line => new StockCoverRowDto(line.StockItemId, line.Code, line.Name, line.CurrentStock, line.WarehouseStock, line.BranchStock, line.NetDailyDemand, line.DaysLeft, line.EstimatedStockoutAt, line.NehzetDate, line.IsNehzet, line.Status, StockCoverReportDto.Classify(line.Status, line.DaysLeft, today)))
+            .Select(line => StockCoverRow(line, today))
             .OrderBy(r => (int)r.State)
             .ThenBy(r => r.DaysLeft ?? int.MaxValue)
             .ThenBy(r => r.Name, StringComparer.CurrentCulture)

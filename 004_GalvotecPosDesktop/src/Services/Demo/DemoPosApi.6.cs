@@ -365,6 +365,21 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 BuildFiscalStatus() with { Health = FiscalHealthStatus.Unavailable,
                     Description = "Cihaz yanıt vermiyor (demo)" }),
         });
+#if false // written against another FiscalTestResultDto/FiscalStatusDto; the test above answers with the real records
+        => A(() => FiscalScenario switch
+        {
+            DemoFiscalScenario.Success => new FiscalTestResultDto(true,
+                Wrap(new FiscalStatusDto(FiscalHealthStatus.Healthy, FiscalMode.Device,
+                    FiscalDeviceModel, "Bağlantı sağlandı (demo)"))),
+            DemoFiscalScenario.Failure => new FiscalTestResultDto(false,
+                Wrap(new FiscalStatusDto(FiscalHealthStatus.Unavailable,
+                    FiscalMode.Device, FiscalDeviceModel,
+                    "Cihaz yanıt vermiyor (demo: bağlantı reddedildi)"))),
+            _ => new FiscalTestResultDto(false,
+                new FiscalStatusDto(FiscalHealthStatus.Unavailable,
+                    FiscalMode.Device, "—", "Cihaz yanıt vermiyor (demo)")),
+        });
+#endif
 
     public List<FiscalPendingSaleDto> DemoPendingSales => yjw;
     public Task<FiscalPendingSalesDto> GetFiscalPendingSalesAsync(CancellationToken ct = default)

@@ -220,7 +220,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         });
 
     public Task<Galvotec.Pos.Contracts.Connections.CloudBackupUploadResultDto> UploadBackupNowAsync(CancellationToken ct = default) => H(() =>
-        new Galvotec.Pos.Contracts.Connections.CloudBackupUploadResultDto(Has(LicensedModule.CloudBackup), LocalizationService.Tr("Cloud_Helper_DemoOnly"),
+        // The demo reaches no cloud: the latest local backup is reported as not uploaded.
+        new Galvotec.Pos.Contracts.Connections.CloudBackupUploadResultDto(
+            yhq.LastOrDefault() ?? new BackupEntryDto(string.Empty, 0, DateTimeOffset.Now, BackupKind.Manual, BackupKeyKind.Machine, false), false,
             Has(LicensedModule.CloudBackup) ? LocalizationService.Tr("Cloud_Status_Error") : LocalizationService.Tr("License_CloudBackupLocked")));
 
     public Task<Galvotec.Pos.Contracts.Connections.CloudBackupListDto> ListCloudBackupsAsync(CancellationToken ct = default) => H(() =>

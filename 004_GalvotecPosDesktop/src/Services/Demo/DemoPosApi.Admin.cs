@@ -31,7 +31,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (row.Status == OrderStatus.Open)
                 throw Http("Fiscal kayıt belirsiz — iptal edilemez", "FISCAL_INCOMPLETE",
                     HttpStatusCode.UnprocessableEntity);
-            Stamp(row);
+            DemoFis(row);
             // An order with live payments is cancelled only on an explicit refund request, and
             // only if none of those payments has a fiscal receipt. Those cases are refused here
             // rather than voided.
@@ -75,7 +75,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             row.Status = OrderStatus.Cancelled;
             row.CancellationReason = r.Reason;
             row.ClosedAt = DateTimeOffset.Now;
-            Record(row, AuditKind.OrderCancelled);
+            Audit(row, "order-cancelled");
             return Copy(row);
         }));
 
@@ -310,9 +310,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var row = Need(orderId);
             // Ödeme başına: yalnız o ödemenin fişiyle uğraşılır.
             if (paymentId is { } sec
-                && FindPayment(row, sec) is { } pay)
+                && FindRefundablePayment(row, sec) is { } pay)
             {
-                var (rP, wP) = PaymentReadiness(row);
+                var (rP, wP) = PaymentRefundBlock(row);
                 var payProofs = ProofsFor(row, pay);
                 // In the per-payment answer, the amount is the sum of that payment's proofs, and
                 // there are never blockers.
@@ -321,20 +321,20 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     payProofs.Sum(p => p.Amount),
                     payProofs,
                     yov.RequireReceiptProof,
-                    yrl[me.UserId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
+                    yrl[me.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
                     false, null,
                     300,
                     pay.FiscalReceiptNo, pay.FiscalSaleKey,
                     yov);
             }
-            var (ready, why) = Readiness(row);
-            var ev = Blockers(row, me);
+            var (ready, why) = FiscalCancelBlock(row);
+            var ev = PendingCustomerReversals(row, me);
             return new FiscalCancelCheckDto(row.Id,
                 ready is null, ready, why,
                 Totals(row).Total,
                 row.Payments.Where(p => !p.IsVoided).ToList(),
                 yov.RequireReceiptProof,
-                yrl[me.UserId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
+                yrl[me.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
                 ev.Count > 0, ev.Count > 0 ? string.Join(" — ", ev) : null,
                 300,
                 row.ReceiptNo, row.SaleKey,

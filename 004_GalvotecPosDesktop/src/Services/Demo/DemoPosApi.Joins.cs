@@ -9,6 +9,7 @@ using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.MenuBoard;
 using Galvotec.Pos.Contracts.MultiBranch;
 using Galvotec.Pos.Contracts.Promotions;
@@ -504,4 +505,44 @@ public sealed partial class DemoPosApi
             throw Err(Galvotec.Pos.Core.Common.ErrorCodes.ValidationFailed, Texts.ValidimDeshtoi, HttpStatusCode.BadRequest);
         return (from?.ToDateTime(TimeOnly.MinValue), to?.ToDateTime(TimeOnly.MaxValue));
     }
+
+    // ---------- day close, counter top-ups, licence codes, menu board: DemoPosApi.3.cs, .7.cs, .8.cs, .16.cs, .26.cs ----------
+    /// <summary>
+    /// Before the Z the sales since the last one are reconciled against the device (Pavo only), as
+    /// the server does; a failed run does not stop the close.
+    /// </summary>
+    private void DemoPrepareZReport()
+    {
+        if (!DemoPavo) return;
+        try { RunFiscalReconciliation(); } catch (ApiException) { }                        // DemoPosApi.50.cs
+    }
+    /// <summary>A Z report needs the fiscal device; FiscalUnreachable makes the demo device answer nothing.</summary>
+    private void DemoEnsureFiscalReachable()
+    {
+        if (FiscalUnreachable)
+            throw new ApiException(ApiCodes.DayClose_FiscalUnavailable, T.Appf.Demo_FiscalUnavailable, HttpStatusCode.ServiceUnavailable);
+    }
+    private CashSessionDto CurrentSessionSummary(DemoCashSession s, bool includeCash) => ShapeSession(s, includeCash);
+    private LoyaltyCounterTopUpSettingsDto LoyaltySettings() => CurrentCounterTopUp();       // DemoPosApi.7.cs
+    private static decimal SumByMethod(IEnumerable<LoyaltyCounterTopUpDto> topUps, CounterTopUpMethod method)
+        => topUps.Where(t => t.Method == method).Sum(t => t.Amount);
+    /// <summary>The symbols of an offline licence code: no 0/1/I/L/O, as RecoveryCode uses.</summary>
+    private const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
+    private ModifierGroupDto m(Guid groupId) => GetModifierGroup(groupId);                   // DemoPosApi.48.cs
+    private ModifierGroupDto N(Guid groupId) => GetModifierGroup(groupId);
+    private static MenuBoardPlaylistDto DemoMbDeepCopy(MenuBoardPlaylistDto p)
+        => p with { Scenes = p.Scenes.Select(s => s with { CategoryIds = [.. s.CategoryIds] }).ToList() };
+    private static MenuBoardScheduleDto DemoMbDeepCopy(MenuBoardScheduleDto s)
+        => s with { Rules = s.Rules.Select(r => r with { Days = r.Days is null ? null : [.. r.Days] }).ToList() };
+
+    // ---------- order lines: DemoPosApi.Orders.cs ----------
+    private T WithIdem<T>(IdempotencyToken? idem, string scope, Func<T> commit) => Idem(idem, scope, commit);
+    /// <summary>A line's gross, its discount and what is left to pay (DemoPosApi.27.cs).</summary>
+    private static (decimal Subtotal, decimal Discount, decimal Total) LineAmount(DemoOrderLine l) => Calc(l);
+
+    // ---------- fiscal cancel check: DemoPosApi.Admin.cs ----------
+    /// <summary>The payments one receipt proof covers: the payment and any other live payment on its receipt.</summary>
+    private static List<PaymentDto> ProofsFor(DemoOrder o, PaymentDto pay) => o.Payments
+        .Where(p => !p.IsVoided && (p.Id == pay.Id || (pay.FiscalReceiptNo is not null && p.FiscalReceiptNo == pay.FiscalReceiptNo)))
+        .ToList();
 }

@@ -4,9 +4,19 @@ using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Import;
 using Galvotec.Pos.Contracts.Menu;
+using Galvotec.Pos.Contracts.Settings;
+using Galvotec.Pos.Contracts.Reports.Executive;
+using Galvotec.Pos.Contracts.Delivery;
+using Galvotec.Pos.Contracts.Loyalty;
+using Galvotec.Pos.Contracts.CustomerDisplay;
+using Galvotec.Pos.Contracts.MultiBranch;
+using Galvotec.Pos.Contracts.Cash;
+using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Contracts.Purchasing;
+using Galvotec.Pos.Contracts.QrMenu;
+using Galvotec.Pos.Contracts.Realtime;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Desktop.Services.Api;
@@ -93,4 +103,75 @@ public sealed partial class DemoPosApi
     private PurchaseDraftLineDto A(int lineNo, PurchaseDraftLineRequest r) => Line(lineNo, r); // DemoPosApi.38.cs
     private DemoUser? A(Permission permission, string? approvalPin, bool inventory, bool allowDeviceWithoutUser)
         => RequirePermission(permission, approvalPin, inventory, allowDeviceWithoutUser);   // DemoPosApi.Plumbing.cs
+
+    // ---------- QR menu, QR table requests and availability: DemoPosApi.28.cs, .39.cs, .41.cs, .47.cs ----------
+    private QrMenuProductDto I(Guid productId) => BuildQrProduct(productId);                 // DemoPosApi.Models2.cs
+    private QrMenuCategoryDto i(Guid categoryId) => ToQrCategory(categoryId);               // DemoPosApi.41.cs
+    private QrMenuCategoryDto BuildQrCategory(Guid categoryId) => ToQrCategory(categoryId); // DemoPosApi.41.cs
+    private QrMenuStatusDto QrStatus() => CreateQrMenuStatus();                              // DemoPosApi.39.cs
+    private static QrTableRequestDto B(QrTableRequestRec r) => ToDto(r);                    // DemoPosApi.41.cs
+    private static QrTableRequestDto ToQrRequestDto(QrTableRequestRec r) => ToDto(r);       // DemoPosApi.41.cs
+    private static bool IsQrRequestOpen(QrTableRequestRec r) => IsOpen(r);                  // DemoPosApi.41.cs
+    private TableRequestEvent a(QrTableRequestRec r) => ToEvent(r);                          // DemoPosApi.41.cs
+    private void A(QrTableRequestRec r, QrTableRequestStatus status, string? note) => SetStatus(r, status, note); // DemoPosApi.41.cs
+    private DemoOrderLine A(AddLineRequest r, DemoUser server) => BuildLine(r, server);     // DemoPosApi.28.cs
+    /// <summary>Marks a product sold out or back (Availability in DemoPosApi.47.cs); the text names where the change came from.</summary>
+    private ProductDto A(ProductDto product, bool soldOut, string by, string source)
+        => Availability(product, soldOut, by, NextAvailabilityStamp());
+    private PurchaseAssistantSettingsDto BuildAssistantSettings() => CreatePurchaseAssistantSettings(); // DemoPosApi.39.cs
+    private CalcResult BuildBill(DemoOrder o) => Calc(o);                                    // DemoPosApi.28.cs
+    /// <summary>The promotion designer's lists are for those who may manage promotions (DemoPosApi.34.cs).</summary>
+    private void EnsurePromotionWallClock() => RequirePromotionCatalog();
+
+    // ---------- licence, setup, day close: DemoPosApi.3.cs, .15.cs, .47.cs, Backup ----------
+    private static LicenseStatusDto A(LicenseStateCode state, bool isRestricted, bool isOperational, int graceDays)
+        => Status(state, isRestricted, isOperational, graceDays);                           // DemoPosApi.15.cs
+    private LicenseStatusDto A(LicenseStatusDto status) => WithDemoModules(status);         // DemoPosApi.15.cs
+    /// <summary>The setup flows share the trial flows' guard (Gate in DemoPosApi.47.cs).</summary>
+    private void aa() => Gate();
+    private CashSessionDto A(DemoCashSession s, bool full) => ShapeSession(s, full);        // DemoPosApi.Backup.cs
+    private bool a() => SupervisorCaps();                                                    // DemoPosApi.Backup.cs
+    private AutoCloseResultDto c() => DemoTriggerAutoClose();                                // DemoPosApi.3.cs
+    private DateOnly? a(DateOnly before) => FirstPendingDay(before);                         // DemoPosApi.3.cs
+    private decimal? B() => LastClosedDrawer();                                              // DemoPosApi.3.cs
+    /// <summary>A sale is a closed order.</summary>
+    private static bool I(DemoOrder o) => o.Status == OrderStatus.Closed;
+
+    // ---------- floor, display, branches, fiscal and licence reads: DemoPosApi.11.cs, .14.cs, .24.cs, .48.cs ----------
+    private TableDto A(DemoTable t) => ToTableDto(t);                                        // DemoPosApi.11.cs
+    private CustomerDisplayConfigDto K() => DemoDisplayConfig();                             // DemoPosApi.11.cs
+    private void B(bool manage) => BmGate(manage);                                           // DemoPosApi.24.cs
+    private MenuPackageImportResultDto A(ImportMenuPackageRequest r) => ImportPackage(r);    // DemoPosApi.24.cs
+    private FiscalReportDto A(bool isZ, int no, IReadOnlyList<DemoOrder> orders) => BuildFiscalReport(isZ, no, orders); // DemoPosApi.14.cs
+    private void W() => EnsureDeliveryPermission();                                          // DemoPosApi.48.cs
+    /// <summary>Costs and margins show to those who manage stock and see reports, with the inventory module (as the server's HasCostAccess).</summary>
+    private bool N() => yrl[CurrentUser().RoleId].Permissions is var p && p.Contains(Permission.StockManage)
+        && p.Contains(Permission.ViewReports) && HasModule(LicensedModule.Inventory);
+    /// <summary>A licence refresh cannot reach the licence cloud while it is offline (TrialOffline, DemoPosApi.46.cs).</summary>
+    private bool z() => TrialOffline;
+
+    // ---------- stock reports, counter top-ups, menu, accounts, delivery, branches: .7, .11, .17, .19, .22, .24, .28, .48 ----------
+    private List<SupplierBalanceDto> Bal() => SupplierBalances();                            // DemoPosApi.22.cs
+    private void RequireInventoryAccess(bool reports) => EnsureInventoryAccess();            // DemoPosApi.48.cs
+    private Dictionary<Guid, decimal> RecipeComponents(ProductDto product, Guid? portionId, IEnumerable<Guid> modifierIds, decimal quantity)
+        => ComputeConsumption(product, portionId, modifierIds, quantity);                    // DemoPosApi.19.cs
+    private LoyaltyCounterTopUpSettingsDto I() => CurrentCounterTopUp();                      // DemoPosApi.7.cs
+    private void b() => EnsureOpenSession();                                                 // DemoPosApi.Joins2.cs
+    /// <summary>The loyalty member of a QR code: name, card and balance (DemoCard in DemoPosApi.17.cs).</summary>
+    private static (string Name, string Card, decimal Balance) B(string qrToken)
+    {
+        var (card, name, balance) = DemoCard(qrToken);
+        return (name, card, balance);
+    }
+    /// <summary>Menu changes need an operational licence (RequireDemoOperational in DemoPosApi.15.cs).</summary>
+    private void EnsureMenuEditable() => RequireDemoOperational();
+    private void EnsureInitialized() => CurrentUser();
+    private Dictionary<Guid, TaxRateDto> taxRates => yre;
+    private Dictionary<Guid, DemoTable> tables => yrj;
+    private List<AccountEntryRecord> accountEntries => ylv;
+    private DeliveryAutoAcceptDto deliverySettings => ymz;
+    private static StockCoverRowDto ToStockCoverRow(PurchaseSuggestionLineDto line, DateOnly today) => StockCoverRow(line, today); // DemoPosApi.13.cs
+    private BranchProfileDto _tenant { get => yoa; set => yoa = value; }
+    private List<BusinessDayDto> _businessDays => yhz;
+    private string ProductName(Guid productId) => yrg.GetValueOrDefault(productId)?.Name ?? string.Empty;
 }

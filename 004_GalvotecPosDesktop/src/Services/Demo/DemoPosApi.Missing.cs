@@ -6,6 +6,7 @@ using Galvotec.Pos.Contracts.Connections;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Customers;
+using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Desktop.Domain;
@@ -19,7 +20,9 @@ using ConnectionState = Galvotec.Pos.Contracts.Connections.ConnectionState;
 
 /// <summary>
 /// <see cref="IPosApi"/> members that no demo piece carried, written in the style of their
-/// neighbours (CopyAreaAsync, SetReservationStatus, CloseOrderAsync, the display media list).
+/// neighbours (CopyAreaAsync, SetReservationStatus, CloseOrderAsync, the display media list),
+/// and the helpers the pieces call that no piece holds (server info, resale links, caller id,
+/// the connections page, delivery status steps).
 /// </summary>
 public sealed partial class DemoPosApi
 {
@@ -165,4 +168,22 @@ public sealed partial class DemoPosApi
                 printers > 0 ? $"{printers} yazıcı" : "Yazıcı yok", string.Empty, string.Empty),
         ], DateTimeOffset.Now);
     }
+
+    /// <summary>
+    /// The statuses the till may move a delivery order to next, by the delivery library's rules
+    /// for a change made at the POS: our courier goes on the way, a channel courier or a pickup is
+    /// handed over; a channel courier's handed-over order is closed by the channel alone.
+    /// </summary>
+    private static IReadOnlyList<DeliveryOrderStatus> NextDeliveryStatuses(DeliveryOrderDto d) => d.Status switch
+    {
+        DeliveryOrderStatus.Received => [DeliveryOrderStatus.Accepted, DeliveryOrderStatus.Rejected, DeliveryOrderStatus.Cancelled],
+        DeliveryOrderStatus.Accepted => [DeliveryOrderStatus.Preparing, DeliveryOrderStatus.Ready, DeliveryOrderStatus.Cancelled],
+        DeliveryOrderStatus.Preparing => [DeliveryOrderStatus.Ready, DeliveryOrderStatus.Cancelled],
+        DeliveryOrderStatus.Ready => d.Fulfillment == DeliveryFulfillment.Courier
+            ? [DeliveryOrderStatus.OnTheWay, DeliveryOrderStatus.Cancelled]
+            : [DeliveryOrderStatus.HandedToCourier, DeliveryOrderStatus.Cancelled],
+        DeliveryOrderStatus.OnTheWay => [DeliveryOrderStatus.Delivered, DeliveryOrderStatus.Cancelled],
+        DeliveryOrderStatus.HandedToCourier => d.Fulfillment == DeliveryFulfillment.Delivery ? [] : [DeliveryOrderStatus.Delivered],
+        _ => [],
+    };
 }

@@ -122,6 +122,8 @@ public sealed partial class DemoPosApi
         /// <summary>An order is locked for editing once its bill is asked for.</summary>
         public bool IsLocked { get => BillRequested; set => BillRequested = value; }
         public string WaiterName => ServerName ?? CreatedByName;
+        /// <summary>Set by the branch sync, which the demo does not run; stays false.</summary>
+        public bool AwaitingReenterAfterSync;
     }
 
     internal sealed partial class DemoOrderLine
@@ -144,7 +146,9 @@ public sealed partial class DemoPosApi
         public bool VoidedAfterKitchenTicket;
         public bool ConsumptionReversed;
         public bool TransferredOut;
-        public string CompBy;
+        /// <summary>Set by the operations sync, which the demo does not run; stays false.</summary>
+        public bool IsSyncedToOps;
+        public Guid? CompBy;
         public string CompReason;
         public DateTimeOffset? CompAt;
         public DateTimeOffset? VoidedAt;
@@ -556,6 +560,8 @@ public sealed partial class DemoPosApi
         public int KisiSayisi { get => PartySize; set => PartySize = value; }
         public DateTimeOffset Tarih { get => StartsAt; set => StartsAt = value; }
         public DateTimeOffset yxv { get => StartsAt; set => StartsAt = value; }
+        public DateTimeOffset ReservationTime => StartsAt;
+        public string ContactName => GuestName;
         public int? KilitPenceresiDakika { get => LockLeadMinutes; set => LockLeadMinutes = value; }
         public string Not { get => Notes; set => Notes = value; }
         public DateOnly? IsletmeGunu { get => BusinessDay; set => BusinessDay = value; }
@@ -567,7 +573,7 @@ public sealed partial class DemoPosApi
     }
 
     /// <summary>Masadan gelen QR isteği (QrTableRequestRec, ele).</summary>
-    internal sealed class QrTableRequestRec
+    internal sealed partial class QrTableRequestRec
     {
         public Guid Id;
         public Guid TableId;
@@ -741,7 +747,7 @@ public sealed partial class DemoPosApi
         public Guid Id = Guid.NewGuid();
         public string Label;
         public Guid? ReservationTableId;
-        public string PlacedBy;
+        public DateTimeOffset? PlacedBy;
         public DateTimeOffset CreatedAt = DateTimeOffset.Now;
     }
 

@@ -1,3 +1,12 @@
+using Galvotec.Pos.Contracts.MultiBranch;
+using Galvotec.Pos.Contracts.Backup;
+using Galvotec.Pos.Desktop.Services.Api;
+using Galvotec.Pos.Contracts.Update;
+using Galvotec.Pos.Contracts.Insights;
+using Galvotec.Pos.Contracts.Notifications;
+using Galvotec.Pos.Contracts.Licensing;
+using Galvotec.Pos.Contracts.Health;
+using System.Net;
 using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Desktop.Domain;
 using Galvotec.Pos.Contracts.Promotions;
@@ -7,6 +16,8 @@ using Galvotec.Pos.Contracts.Floor;
 using Galvotec.Pos.Contracts.Menu;
 using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Purchasing;
+using Galvotec.Pos.Contracts.QrMenu;
+using Galvotec.Pos.Contracts.Reports.Executive;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
@@ -251,4 +262,323 @@ public sealed partial class DemoPosApi
         return new PurchaseSuggestionListDto(DateTimeOffset.Now, ykq, warehouseId, horizonDays, groups.Sum(g => g.ItemCount),
             Money.Round(groups.Sum(g => g.EstimatedNetTotal)), Money.Round(groups.Sum(g => g.EstimatedGrossTotal)), groups);
     }
+
+    // ---------- QR menu: the product card and the simulated statistics (DemoPosApi.40.cs, .41.cs) ----------
+
+    internal sealed partial class QrTableRequestRec
+    {
+        /// <summary>The reason given when the request was rejected.</summary>
+        public string b;
+    }
+
+    /// <summary>A menu product as the QR menu shows it: the menu's price and text with the QR details saved for it.</summary>
+    private QrMenuProductDto BuildQrProduct(Guid productId)
+    {
+        var p = yrg.GetValueOrDefault(productId)
+            ?? throw Err(U.Err_NotFound, U.Err_NotFound, System.Net.HttpStatusCode.NotFound);
+        var r = yqb.GetValueOrDefault(productId);
+        var hasImage = yqc.ContainsKey(productId);
+        return new QrMenuProductDto
+        {
+            ProductId = p.Id,
+            Name = p.Name,
+            CategoryName = yrf.GetValueOrDefault(p.CategoryId)?.Name,
+            Price = PriceOf(p),
+            Description = p.Description,
+            NameEn = r?.NameEn,
+            DescriptionEn = r?.DescriptionEn,
+            Ingredients = r?.Ingredients,
+            IngredientsEn = r?.IngredientsEn,
+            Allergens = r?.Allergens ?? [],
+            DietTags = r?.DietTags ?? [],
+            Calories = r?.Calories,
+            Protein = r?.Protein,
+            Carbs = r?.Carbs,
+            Fat = r?.Fat,
+            ServingGrams = r?.ServingGrams,
+            SoldOut = p.SoldOutAt is not null || r?.SoldOut == true,
+            Hidden = r?.Hidden ?? false,
+            Featured = r?.Featured ?? false,
+            ImageState = hasImage ? (QrCloudOnline ? QrMenuImageState.Uploaded : QrMenuImageState.Failed) : QrMenuImageState.None,
+            ImageUrl = hasImage ? $"/api/v1/public/media/products/{productId}/urun.jpg" : null,
+        };
+    }
+
+    /// <summary>The statistics cover the listed products of the shown categories.</summary>
+    private bool IsQrStatsProduct(ProductDto p, IReadOnlyList<CategoryDto> cats) => cats.Any(c => c.Id == p.CategoryId) && Listed(p);
+
+    /// <summary>
+    /// The demo's QR traffic for a product over the days and hours asked: views, clicks and sales
+    /// drawn steadily from the product id (Stable), so the same query shows the same figures.
+    /// </summary>
+    private (ProductDto Product, int Views, int Clicks, decimal Sold, decimal UnitProfit) QrStatsFigures(ProductDto p, int days, decimal hourShare)
+    {
+        var seed = Stable(p.Id);
+        var views = (int)Math.Round((15 + seed % 40) * days * hourShare);
+        var clicks = (int)Math.Round(views * (10 + seed % 30) / 100m);
+        var sold = Math.Round(clicks * (20 + seed % 50) / 100m);
+        var unitProfit = Math.Round(PriceOf(p) * (25 + seed % 40) / 100m, 2);
+        return (p, views, clicks, sold, unitProfit);
+    }
+
+    private static MenuClass ClassOf(IReadOnlyDictionary<Guid, MenuClass> classes, Guid productId)
+        => classes.TryGetValue(productId, out var c) ? c : MenuClass.Unknown;
+
+    private static int SuggestionRank(IReadOnlyDictionary<Guid, MenuClass> classes,
+        (ProductDto Product, int Views, int Clicks, decimal Sold, decimal UnitProfit) s) => MenuClassRank(ClassOf(classes, s.Product.Id));
+
+    private static bool HasQrStatsRows(CategoryDto c, IReadOnlyList<QrMenuStatsProductRow> rows) => rows.Any(r => r.CategoryId == c.Id);
+
+    private static QrMenuStatsCategoryRow ToQrStatsCategoryRow(CategoryDto c, IReadOnlyList<QrMenuStatsProductRow> rows,
+        IReadOnlyDictionary<Guid, MenuClass> classes)
+    {
+        var mine = rows.Where(r => r.CategoryId == c.Id).ToList();
+        var views = mine.Sum(r => r.Views);
+        var clicks = mine.Sum(r => r.Clicks);
+        return new QrMenuStatsCategoryRow(c.Id, c.Name, c.SortOrder, views, clicks,
+            views == 0 ? 0m : Math.Round(clicks * 100m / views, 1), mine.Sum(r => r.SoldQuantity), mine.Sum(r => r.NetSales));
+    }
+
+    // ---------- support, licence store, trial and setup, availability, owner app, updates (DemoPosApi.46.cs, .47.cs) ----------
+
+    /// <summary>Remote support sessions, newest first.</summary>
+    private readonly List<RemoteSupportSessionDto> yrq = new();
+    /// <summary>How many day-start reopenings changed products.</summary>
+    private int yro;
+    /// <summary>Owner app links of the restaurant; the demo starts with none.</summary>
+    private readonly List<InsightsLinkedOwnerDto> ysk = new();
+
+    /// <summary>The texts of these answers: plain keys looked up like the other demo texts.</summary>
+    private static class SupportTexts
+    {
+        public static string OtpSent => R(nameof(OtpSent));
+        public static string LicenseChecked => R(nameof(LicenseChecked));
+        public static string RenewalTitle => R(nameof(RenewalTitle));
+        public static string OwnerAppNotLicensed => R(nameof(OwnerAppNotLicensed));
+        public static string RelayOnline => R(nameof(RelayOnline));
+    }
+
+    /// <summary>The till's health as support sees it: the demo runs healthy, nothing sent yet.</summary>
+    private SupportHealthDto BW()
+    {
+        A(Permission.ManageSettings, null, false);
+        return new SupportHealthDto
+        {
+            Level = HealthLevel.Green,
+            Report = new HealthReportDto { At = DateTimeOffset.Now, ServerVersion = yqk, DesktopVersion = yqk },
+        };
+    }
+
+    /// <summary>The support bundle: the health report as a JSON file.</summary>
+    private (byte[], string) Bw()
+    {
+        var health = BW();
+        return (System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(health),
+            $"support-{DateTimeOffset.Now:yyyyMMdd-HHmmss}.json");
+    }
+
+    private IReadOnlyList<RemoteSupportSessionDto> BX()
+    {
+        A(Permission.ManageSettings, null, false);
+        return yrq.Select(CopySession).ToList();
+    }
+
+    /// <summary>Starts a trial phone check: a new challenge that StartTrialAsync must answer with the code.</summary>
+    private TrialOtpResultDto Bx()
+    {
+        Gate();
+        yrt = Guid.NewGuid();
+        return new TrialOtpResultDto(true, 300, 60, SupportTexts.OtpSent, yrt);
+    }
+
+    /// <summary>Starts a setup claim: a new claim id that VerifySetupClaimAsync must answer with the code.</summary>
+    private SetupClaimOtpResultDto BY()
+    {
+        Gate();
+        yrz = Guid.NewGuid();
+        return new SetupClaimOtpResultDto(yrz, 300, 60, SupportTexts.OtpSent);
+    }
+
+    /// <summary>A licence check applies a completed payment, if any, and reports the licence.</summary>
+    private LicenseCheckResultDto By()
+    {
+        var refreshed = ApplyPendingPayment();
+        return new LicenseCheckResultDto(BuildLicenseSummary(), refreshed, SupportTexts.LicenseChecked);
+    }
+
+    /// <summary>The module store: every module with its price; a licensed one is enabled, a priced one can be bought outside a trial.</summary>
+    private StoreModulesDto BZ()
+    {
+        var modules = Enum.GetValues<LicensedModule>().Select(m =>
+        {
+            var enabled = ymv.Modules.Any(x => x.Module == m);
+            var price = ModulePrice(m);
+            return new StoreModuleDto(m, ModuleLabel(m), null, price, baa.gaz.TM(), enabled, !enabled && price is not null && !ymv.IsTrial,
+                price is { } p ? Math.Round(p * 1.2m, 2) : null);
+        }).ToList();
+        return new StoreModulesDto(modules, true, ymv.IsTrial, ymv.IsTrial ? PurchaseUrl : null, null);
+    }
+
+    /// <summary>A renewal quote for another year, as the upgrade quote is built.</summary>
+    private StoreQuoteDto Bz()
+    {
+        if (!MembershipLocked) A(Permission.ManageSettings, null, false);
+        CommercialLicenseAvailable();
+        var from = ymv.ExpiresAt is { } end && end > DateTime.UtcNow ? end : DateTime.UtcNow;
+        return LastQuote = new StoreQuoteDto(StoreQuoteKind.LicenseUpgrade, null, null, SupportTexts.RenewalTitle, 12500m,
+            baa.gaz.TM(), from.AddYears(1), baa.gaz.BlW(),
+            baa.gaz.aXO() + Guid.NewGuid().ToString(baa.gaz.VK()).Substring(0, 8), DateTime.UtcNow.AddMinutes(15));
+    }
+
+    /// <summary>The notification counts: the extra items the demo was given, all actionable.</summary>
+    private NotificationSummaryDto bA()
+    {
+        NotificationSummaryRequests++;
+        if (!NotificationSummaryAvailable)
+            throw ApiException.ServerUpdateRequired(baa.gaz.aZj(), HttpStatusCode.NotFound);
+        return new NotificationSummaryDto(yse.ToList(), yse.Sum(x => x.Count), DateTimeOffset.Now);
+    }
+
+    /// <summary>The products' availability, sold-out ones first.</summary>
+    private ProductAvailabilityOverviewDto ba()
+    {
+        if (!ProductAvailabilityAvailable)
+            throw ApiException.ServerUpdateRequired(baa.gaz.aZj(), HttpStatusCode.NotFound);
+        var items = yrg.Values.Where(p => p.IsActive)
+            .OrderByDescending(p => p.SoldOutAt is not null).ThenBy(p => p.Name)
+            .Select(p => new ProductAvailabilityItemDto(p.Id, p.Name, p.SoldOutAt is not null, p.SoldOutAt, p.SoldOutBy,
+                p.SoldOutSource, p.AvailabilityChangedAt, Array.Empty<ChannelAvailabilityStatusDto>()))
+            .ToList();
+        return new ProductAvailabilityOverviewDto(DateTimeOffset.Now, ykq, AutoReopenAtDayStart, SupportTexts.RelayOnline, items);
+    }
+
+    /// <summary>The owner app link: on with the owner app module; the demo sends nothing, so no day waits.</summary>
+    private OwnerLinkStatusDto bB()
+    {
+        var enabled = HasModule(LicensedModule.OwnerApp);
+        return new OwnerLinkStatusDto(enabled, enabled ? null : SupportTexts.OwnerAppNotLicensed, enabled, null, null, null,
+            null, null, Array.Empty<DateOnly>());
+    }
+
+    private IReadOnlyList<InsightsLinkedOwnerDto> bb()
+    {
+        A(Permission.ManageSettings, null, false);
+        return ysk.ToList();
+    }
+
+    private UpdateStatusDto bC() => ysl;
+
+    /// <summary>Install now: the request is recorded and the install starts.</summary>
+    private UpdateStatusDto bc()
+    {
+        A(Permission.ManageSettings, null, false);
+        return ysl = ysl with { State = UpdateState.Installing, InstallNowRequested = true, DeferredUntil = null };
+    }
+
+    /// <summary>Tonight: the install is deferred to the coming 03:00.</summary>
+    private UpdateStatusDto bD()
+    {
+        A(Permission.ManageSettings, null, false);
+        var tonight = new DateTimeOffset(DateTime.Today.AddDays(1).AddHours(3));
+        return ysl = ysl with { State = UpdateState.Deferred, DeferredUntil = tonight, InstallNowRequested = false };
+    }
+
+    /// <summary>A check: the demo finds nothing newer than the version it runs.</summary>
+    private UpdateStatusDto bd() => ysl = ysl with { LastCheckAt = DateTimeOffset.Now, LastError = null };
+
+    private static ProductAvailabilityDto AvailabilityOf(ProductDto p, bool changed)
+        => new(p.Id, p.SoldOutAt is not null, p.SoldOutAt, p.SoldOutBy, p.SoldOutSource, p.AvailabilityChangedAt ?? DateTimeOffset.Now, changed);
+
+    // ---------- the sample orders of SeedDemoOrders (DemoPosApi.46.cs) ----------
+
+    /// <summary>A seeded table by its name.</summary>
+    private DemoTable abrp(string name) => yrj.Values.First(t => t.Name == name);
+
+    /// <summary>
+    /// A sample order opened the given minutes ago by the user, on the table (a takeaway order
+    /// without one), with the named products sent to the kitchen.
+    /// </summary>
+    private DemoOrder abrq(DemoTable? table, DemoUser by, int minutesAgo, int guests, (string Product, decimal Quantity)[] items)
+    {
+        var at = DateTimeOffset.Now.AddMinutes(-minutesAgo);
+        var order = new DemoOrder
+        {
+            Id = Guid.NewGuid(),
+            Number = ++ykn,
+            BusinessDate = ykq,
+            Type = table is null ? OrderType.TakeAway : OrderType.DineIn,
+            Status = OrderStatus.Open,
+            TableId = table?.Id,
+            TableName = table?.Name,
+            GuestCount = guests,
+            CreatedById = by.Id,
+            CreatedByName = by.Name,
+            CreatedAt = at,
+            UpdatedAt = at,
+        };
+        foreach (var (name, quantity) in items)
+        {
+            var product = yrg.Values.First(p => p.Name == name);
+            order.Lines.Add(new DemoOrderLine
+            {
+                Id = Guid.NewGuid(),
+                Product = product,
+                Quantity = quantity,
+                UnitPrice = product.Price,
+                Status = LineStatus.SentToKitchen,
+                AddedAt = at,
+                SentAt = at,
+                AddedBy = by.Name,
+            });
+        }
+        yrm[order.Id] = order;
+        return order;
+    }
+
+    // ---------- floor and backup reads (DemoPosApi.48.cs) ----------
+
+    /// <summary>The last backup integrity check; the demo's backups start sound.</summary>
+    private BackupIntegrityDto? DemoIntegrity { get; set; } = new(false, null, null, null, Array.Empty<string>(), null);
+
+    /// <summary>A table on the floor plan carries the reservation that holds it now.</summary>
+    private TableDto A(TableDto t)
+    {
+        var r = AktywnaRezerwacjaStolika(t.Id);
+        return r is null ? t : t with
+        {
+            Reservation = new TableReservationDto(r.Id, r.GuestName, r.StartsAt, r.PartySize,
+                ReservationTiming.NoShowAfter(r.StartsAt, yra.NoShowGraceMinutes), t.CurrentOrderId is not null,
+                ypl.GetValueOrDefault(r.Id)?.Lines is { Count: > 0 }),
+        };
+    }
+
+    // ---------- counter top-ups, notifications, branches (DemoPosApi.49.cs, .54.cs, .55.cs, .57.cs) ----------
+
+    /// <summary>The lock reason texts the counter top-up compares against.</summary>
+    private static class LoyaltyCounterLockReason
+    {
+        public static string DailyCapReached => R(nameof(DailyCapReached));
+    }
+
+    /// <summary>A notification joins the notification summary's items (NotificationSummaryExtra).</summary>
+    private void PushNotification(string kind, string title, string detail)
+        => yse.Add(new NotificationCountDto(kind, 1, "info", DateTimeOffset.Now, $"{title} {detail}".Trim()));
+
+    /// <summary>The branch profile exists from the seed on; a missing one is made as the seed makes it.</summary>
+    private void EnsureDefaultBranch()
+        => yoa ??= new BranchProfileDto(DemoData.DemoBranchCode, DemoData.DemoBranchName, DemoData.DemoSourceBranchName, DemoTenantId,
+            null, 0, null, null, null, null, true);
+
+    /// <summary>An order counts as cancelled in the branch report once it has a fiscal cancellation.</summary>
+    private FiscalCancellationDto? CancellationOf(DemoOrder o) => yow.LastOrDefault(c => c.OrderId == o.Id);
+
+    /// <summary>An outgoing transfer as the branch report lists it, valued at the lines' cost.</summary>
+    private static BranchTransferSummary ToTransferSummary(DemoStockDocument d) => new()
+    {
+        DocumentCode = d.Code,
+        ToBranchCode = d.CounterpartyBranchCode ?? string.Empty,
+        ExternalReference = d.ExternalReference,
+        CostTotal = Money.Round(d.Lines.Sum(l => l.BaseQty * l.UnitCost)),
+        LineCount = d.Lines.Count,
+    };
 }

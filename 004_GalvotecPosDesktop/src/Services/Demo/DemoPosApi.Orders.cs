@@ -24,19 +24,19 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             throw Problem(BPr(), BPS(), HttpStatusCode.UnprocessableEntity);
         }
 
-        var newLines = r.Lines.Select(l => NewLine(l, user, o.Type)).ToList();
+        var newLines = r.Lines.Select(l => BuildLine(l, user, o.Type)).ToList();
         o.Lines.AddRange(newLines);
 
         if (r.SendToKitchen)
         {
             // Sending goes through every line still Added, including older unsent ones, not just
             // the lines added here.
-            EnqueueKitchenTickets(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.Ticket);
+            EmitTicket(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.New);
         }
 
         // Adding lines to an order that is closing or waiting to be re-entered clears that waiting
         // flag.
-        if (o.Status == OrderStatus.Closing || o.AwaitingReenterAfterSync) o.AwaitingReenterAfterSync = false;
+        if (o.BillRequested || o.AwaitingReenterAfterSync) o.AwaitingReenterAfterSync = false;
         AddHistory(o, BLp());
         return BuildOrderDto(o);
     }));
@@ -97,10 +97,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
 
         line.Status = LineStatus.Voided;
         line.VoidReason = r.Reason;
-        line.VoidedBy = manager is null ? user.DisplayName : user.DisplayName + aen() + manager.DisplayName + RP();
+        line.VoidedByName = manager is null ? user.DisplayName : user.DisplayName + aen() + manager.DisplayName + RP();
         line.VoidedAt = DateTimeOffset.Now;
         line.VoidedAfterKitchenTicket = managerGate;
-        if (managerGate) EnqueueKitchenTickets(o, [line], KitchenTicketKind.VoidTicket);
+        if (managerGate) EmitTicket(o, [line], KitchenTicketKind.Void);
 
         // Totals are checked after the void so that an order can never owe less than has already
         // been paid.
@@ -125,7 +125,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // Comps are counted across every order, but only those made by this user today, so the
         // daily limit applies per user and per day.
         var usedToday = yrm.Values.SelectMany(x => x.Lines)
-            .Where(x => x.IsComp && x.CompBy == user.Id && x.CompAt.Date == DateTime.Today)
+            .Where(x => x.IsComp && x.CompBy == user.Id && x.CompAt?.Date == DateTime.Today)
             .Sum(x => LineAmount(x).Subtotal);
         // Approval is needed only when this comp would push today's total over the role limit. A
         // role with no limit never needs approval.
@@ -136,6 +136,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         line.IsComp = true;
         line.CompReason = r.Reason;
         line.CompBy = user.Id;
+        line.CompAt = DateTimeOffset.Now;
         // A comped line carries no discount, which is why DiscountLineAsync refuses comped lines.
         line.Discount = null;
         AddHistory(o, BLb());
@@ -270,7 +271,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         Require(Permission.OrderCreate);
         var o = FindOrder(orderId);
         EnsureEditable(o);
-        EnqueueKitchenTickets(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.Ticket);
+        EmitTicket(o, o.Lines.Where(l => l.Status == LineStatus.Added), KitchenTicketKind.New);
         AddHistory(o, Bpe());
         return BuildOrderDto(o);
     }));
@@ -284,9 +285,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (o.TableId == r.TargetTableId) throw Problem(BpF(), Bpf(), HttpStatusCode.UnprocessableEntity);
         var target = yrj.GetValueOrDefault(r.TargetTableId) ?? throw Problem(aIm(), BlE(), HttpStatusCode.NotFound);
         // A table that already holds an active or pending order cannot take another.
-        if (BuildTableDto(target).Status is TableStatus.Occupied or TableStatus.Occupied)
+        if (TableView(target).Status is TableStatus.Occupied or TableStatus.Occupied)
             throw Problem(BNO(), BpG(), HttpStatusCode.Conflict);
-        var resv = ActiveReservationFor(target.Id);
+        var resv = ActiveReservationOnTable(target.Id);
         if (resv != null)
         {
             // Taking a reserved table needs an explicit override from someone with reservation
@@ -301,14 +302,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         var from = o.TableId;
         // The target table's order link is cleared, and the order now points at the table through
         // its TableId.
-        target.OrderId = null;
+        target.ActiveOrder = null;
         o.TableId = target.Id;
         o.TableName = target.Name;
         // Moving to a table always turns the order into a dine-in order.
         o.Type = OrderType.DineIn;
         AddHistory(o, Bpg());
         // The old table's status is recomputed because it no longer holds this order.
-        if (from != null) RecomputeTableStatus(from.Value);
+        if (from != null) RaiseTableChanged(from.Value);
         return BuildOrderDto(o);
     });
 

@@ -151,7 +151,7 @@ public sealed partial class DemoPosApi
     private readonly HashSet<Guid> yig = new();
     private readonly HashSet<DateOnly> yid = new();
     private string? yie;
-    private object? yic;
+    private AutoCloseResultDto? yic;
     private DateTimeOffset? yoz;
     private (DateOnly Date, string Message, DateTimeOffset At)? yih;
 

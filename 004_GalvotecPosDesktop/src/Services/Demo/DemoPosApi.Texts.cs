@@ -743,6 +743,11 @@ public sealed partial class DemoPosApi
             public static string aoy() => nameof(aoy);
         }
 
+        public static class Appf
+        {
+            public static string Demo_FiscalUnavailable => nameof(Demo_FiscalUnavailable);
+        }
+
         public static class Resources
         {
             public static string QF => nameof(QF);
@@ -780,6 +785,12 @@ public sealed partial class DemoPosApi
     // Accessors of the gaz block that DemoPosApi.Orders.cs calls without the class name and that the
     // block does not hold.
     private static string BLb() => nameof(BLb);
+    private static string BLp() => nameof(BLp);
+    private static string BPS() => nameof(BPS);
+    private static string BPX() => nameof(BPX);
+    private static string BPr() => nameof(BPr);
+    private static string BPw() => nameof(BPw);
+    private static string aen() => nameof(aen);
     private static string BPR() => nameof(BPR);
     private static string BPT() => nameof(BPT);
     private static string BPU() => nameof(BPU);

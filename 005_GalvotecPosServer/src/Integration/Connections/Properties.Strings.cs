@@ -2,7 +2,7 @@ namespace Galvotec.Pos.Server.Properties;
 
 /// <summary>
 /// Stand-in for the hidden-string holder <c>Galvotec.Pos.Server.Properties.Strings</c> that the delivery
-/// channel accounts read and no file of the first commit holds. Its texts are not recovered: every
+/// channel accounts read; the source does not hold it. Its texts are not recovered: every
 /// member returns its own name (nameof), so no string is decoded or supplied in their place.
 /// </summary>
 internal static class Strings

@@ -30,8 +30,6 @@ public interface IFiscalGateway
     Task<FiscalCancelResult> CancelSaleAsync(FiscalCancelRequest request, CancellationToken ct);
     Task<FiscalReceiptOutcome> PrintReceiptAsync(Order order, CancellationToken ct);
     bool IsValidTaxId(string taxId);
-    Task<FiscalReceiptOutcome> RetryCloseOpenReceiptAsync(Order order, CancellationToken ct);
-    Task<(bool Success, string? Message)> VoidOpenReceiptAsync(string reason, CancellationToken ct);
     Task<OpenReceiptResult> ResolveOpenReceiptAsync(bool complete, string? note, CancellationToken ct);
     Task<FiscalReportOutcome> PrintXReportAsync(CancellationToken ct);
     Task<FiscalReportOutcome> PrintZReportAsync(CancellationToken ct);

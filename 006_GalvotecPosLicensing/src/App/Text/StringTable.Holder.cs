@@ -1,8 +1,8 @@
 namespace App.Text
 {
     /// <summary>
-    /// Members of this hidden-string holder that the first commit calls and does not hold. The
-    /// text block is not decoded: the readers return their own name (nameof).
+    /// Members of this hidden-string holder that the code calls and its other files do not hold.
+    /// The text block is not decoded: the readers return their own name (nameof).
     /// </summary>
     internal partial class StringTable
     {

@@ -2,8 +2,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using Galvotec.Pos.Fiscal.Configuration;
-using Galvotec.Pos.Fiscal.Logging;
 using Galvotec.Pos.Fiscal.Models;
 
 namespace Galvotec.Pos.Fiscal.Vendors.Token;
