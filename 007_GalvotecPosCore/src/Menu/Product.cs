@@ -119,9 +119,9 @@ public sealed class Product : Entity
     public void SetChannelPrices(IEnumerable<(Guid? PortionId, OrderType Channel, decimal Price)> prices)
     {
         var incoming = prices.ToList();
-        // Only the delivery and channel order types may carry their own price; any other type
+        // Only the delivery and takeaway order types may carry their own price; any other type
         // rejects the whole set before anything changes.
-        if (incoming.Any(p => p.Channel is not (OrderType.Delivery or OrderType.Channel)))
+        if (incoming.Any(p => p.Channel is not (OrderType.Delivery or OrderType.TakeAway)))
             throw new DomainException("validation_failed");
         // Each (portion, channel) pair may appear once, since a duplicate would make the upsert
         // below ambiguous.

@@ -207,18 +207,14 @@ public sealed partial class Order
             ? new List<Payment> { part }
             : ReceiptPayments().Where(p => p.FiscalReceiptNo is null).ToList();
         var key = stamp.SaleKey ?? CurrentFiscalSaleKey;
-        var cards = (stamp.Cards ?? (stamp.Card is null ? [] : [stamp.Card])).ToList();
         foreach (var p in targets)
         {
             p.AttachFiscal(stamp.ReceiptNo, stamp.ZNo, stamp.EkuNo);
             p.SetFiscalSaleKey(key);
             p.SetFiscalSaleNumber(stamp.SaleNumber);
-            if (p.Type != PaymentType.CreditCard || p.IsCardAuthorized) continue;
-            var card = cards.FirstOrDefault(c => c.PaymentId == p.Id) ?? cards.FirstOrDefault(c => c.PaymentId is null);
-            if (card is null) continue;
-            cards.Remove(card);
-            p.AttachCardAuthorization(card.AuthCode, card.MaskedPan, card.BankName);
         }
+
+        AttachCards(targets, stamp.Cards ?? (stamp.Card is null ? [] : [stamp.Card]));
 
         if (part is null)
         {
@@ -242,15 +238,7 @@ public sealed partial class Order
         FiscalRecoveryRequired = true;
         FiscalRecoveryNote = Cut(message, 500);
         FiscalRecoveryAt = ctx.Now;
-        var proofs = (cards ?? (card is null ? [] : [card])).ToList();
-        foreach (var p in ActivePayments.Where(p => p.Type == PaymentType.CreditCard && !p.IsCardAuthorized))
-        {
-            var proof = proofs.FirstOrDefault(c => c.PaymentId == p.Id) ?? proofs.FirstOrDefault(c => c.PaymentId is null);
-            if (proof is null) continue;
-            proofs.Remove(proof);
-            p.AttachCardAuthorization(proof.AuthCode, proof.MaskedPan, proof.BankName);
-        }
-
+        AttachCards(ActivePayments, cards ?? (card is null ? [] : [card]));
         Touch(ctx);
     }
 
@@ -401,6 +389,19 @@ public sealed partial class Order
         PromotionsFrozenAt ??= ctx.Now;
         Touch(ctx);
         return payment;
+    }
+
+    /// <summary>Kart onaylarını onaysız kart ödemelerine yazar: ödeme kimliğiyle, yoksa sırayla.</summary>
+    private static void AttachCards(IEnumerable<Payment> payments, IEnumerable<CardStamp> stamps)
+    {
+        var left = stamps.ToList();
+        foreach (var p in payments.Where(p => p.Type == PaymentType.CreditCard && !p.IsCardAuthorized))
+        {
+            var card = left.FirstOrDefault(c => c.PaymentId == p.Id) ?? left.FirstOrDefault(c => c.PaymentId is null);
+            if (card is null) continue;
+            left.Remove(card);
+            p.AttachCardAuthorization(card.AuthCode, card.MaskedPan, card.BankName);
+        }
     }
 
     /// <summary>Seçimin satır payları (etkin tutar ve miktar).</summary>

@@ -58,14 +58,14 @@ public sealed record SetupResaleEntry
     public int? PackSize { get; init; }
 }
 
-public sealed partial record SetupResaleRequest
+public sealed record SetupResaleRequest
 {
     [Required]
     [CountRange(1, 500)]
     public required List<SetupResaleEntry> Items { get; init; } = [];
 }
 
-public sealed partial record SetupResaleResultItem(
+public sealed record SetupResaleResultItem(
     Guid ProductId,
     string ProductName,
     SetupOutcome Outcome,

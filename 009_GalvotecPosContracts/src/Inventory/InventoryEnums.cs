@@ -112,6 +112,5 @@ public enum SetupOutcome
     Created = 1,
     Linked = 2,
     AlreadyLinked = 3,
-    Skipped = 4,
     Failed = 5
 }

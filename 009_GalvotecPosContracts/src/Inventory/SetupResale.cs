@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Galvotec.Pos.Contracts.Inventory;
 
+#if false // repeats SetupResaleRequest in DtoPacking.cs, the copy built
 /// <summary>
 /// Body of <c>POST /api/edu/inventory/setup-resale</c>. Generates a hidden
 /// 1:1 <see cref="StockItem"/> for every product in the list. Idempotent —
@@ -15,14 +16,16 @@ namespace Galvotec.Pos.Contracts.Inventory;
 /// never sees them — the feature flips off and the admin tab shows them
 /// again side-by-side.</para>
 /// </summary>
-public sealed partial record SetupResaleRequest
+public sealed record SetupResaleRequest
 {
     /// <summary>
-    /// Product ids without pack sizes; Items carries the rows, so an empty list is allowed here.
-    /// Duplicate ids are not rejected, so a repeated product can appear twice in the result rows.
+    /// At least one id is required; an empty list fails validation before any work. Duplicate ids
+    /// are not rejected here, so a repeated product can appear twice in the result rows.
     /// </summary>
+    [MinLength(1)]
     public List<Guid> ProductIds { get; init; } = [];
 }
+#endif
 
 /// <summary>
 /// Per-batch result. <see cref="Created"/> and <see cref="Linked"/> match
@@ -37,12 +40,15 @@ public sealed record SetupResaleResultDto(
     int Skipped,
     IReadOnlyList<SetupResaleResultItem> Items);
 
+#if false // repeats SetupResaleResultItem in DtoPacking.cs, the copy built
 /// <summary>
 /// Per-row outcome. <see cref="Reason"/> is provided for skipped rows so the
 /// UI can surface a tooltip ("Already linked to stock item XYZ" / "Product not
 /// in this tenant").
 /// </summary>
-public sealed partial record SetupResaleResultItem
-{
-    public ProductStockLinkKind Result { get; init; }
-}
+public sealed record SetupResaleResultItem(
+    Guid ProductId,
+    string ProductName,
+    ProductStockLinkKind Result,
+    string? Reason = null);
+#endif

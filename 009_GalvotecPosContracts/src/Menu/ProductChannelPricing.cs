@@ -6,11 +6,11 @@ namespace Galvotec.Pos.Contracts.Menu;
 public static class ProductChannelPricing
 {
     /// <summary>
-    /// Only Delivery and Channel can carry overrides; every other channel always uses the stored
+    /// Only Delivery and TakeAway can carry overrides; every other channel always uses the stored
     /// prices.
     /// </summary>
     public static bool IsPricedChannel(OrderType type) =>
-        type is OrderType.Delivery or OrderType.Channel;
+        type is OrderType.Delivery or OrderType.TakeAway;
 
     // The override for (channel, portion), or null when none is stored — the
     // caller then falls back to Product.Price / the chosen portion's price.

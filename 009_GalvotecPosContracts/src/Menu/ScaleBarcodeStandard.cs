@@ -44,7 +44,7 @@ public static class ScaleBarcodeStandard
         foreach (var rule in settings.Rules)
         {
             if (FormatOf(settings, rule.FormatId) is null) return $"Bilinmeyen terazi biçimi: {rule.FormatId}.";
-            var prefixes = Prefixes(rule.Prefixes);
+            var prefixes = ExpandPrefixes(rule.Prefixes);
             if (prefixes.Count == 0) return "Her kuralın en az bir iki haneli ön eki olmalı.";
             foreach (var p in prefixes)
             {
@@ -65,14 +65,13 @@ public static class ScaleBarcodeStandard
         plu = string.Empty;
         kind = ScaleValueKind.Weight;
         value = 0m;
-        if (code.Length != 13 || !code.All(char.IsAsciiDigit) || !CheckDigitOk(code)) return false;
-        var rule = settings.Rules.FirstOrDefault(r => Prefixes(r.Prefixes).Contains(code[..2]));
-        if (rule is null || FormatOf(settings, rule.FormatId) is not { } format) return false;
-        var valueStart = 2 + format.PluLength + (format.PriceCheckDigit ? 1 : 0);
-        if (valueStart + format.ValueLength > 12) return false;
+        if (code.Length != 13 || !code.All(char.IsAsciiDigit) || Ean13CheckDigit(code) != code[12] - '0') return false;
+        var rule = settings.Rules.FirstOrDefault(r => ExpandPrefixes(r.Prefixes).Contains(code[..2]));
+        if (rule is null || FormatOf(settings, rule.FormatId) is not { } format || ValueOf(format, code) is not { } read)
+            return false;
         plu = code.Substring(2, format.PluLength).TrimStart('0');
         kind = format.Value;
-        value = long.Parse(code.Substring(valueStart, format.ValueLength)) / (decimal)Math.Pow(10, format.ValueDecimals);
+        value = read;
         return true;
     }
 
@@ -82,9 +81,10 @@ public static class ScaleBarcodeStandard
     public sealed record LearnMatch(ScaleBarcodeFormatDto Format, LearnRead Read);
 
     /// <summary>The prefixes of a rule, as written in it (comma, semicolon or space separated).</summary>
-    public static IReadOnlyList<string> ExpandPrefixes(string text) => Prefixes(text);
+    public static IReadOnlyList<string> ExpandPrefixes(string text) =>
+        (text ?? string.Empty).Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries);
 
-    /// <summary>EAN-13 check digit of the first 12 digits.</summary>
+    /// <summary>EAN-13 check digit of the first 12 digits: weights 1 and 3 alternate.</summary>
     public static int Ean13CheckDigit(ReadOnlySpan<char> first12)
     {
         var sum = 0;
@@ -103,9 +103,7 @@ public static class ScaleBarcodeStandard
         foreach (var format in Library)
         {
             var expected = format.Value == ScaleValueKind.Weight ? weight : price;
-            var valueStart = 2 + format.PluLength + (format.PriceCheckDigit ? 1 : 0);
-            if (expected is null || valueStart + format.ValueLength > 12) continue;
-            var value = long.Parse(code.Substring(valueStart, format.ValueLength)) / (decimal)Math.Pow(10, format.ValueDecimals);
+            if (expected is null || ValueOf(format, code) is not { } value) continue;
             var decimals = format.Value == ScaleValueKind.Weight ? 3 : 2;
             if (Math.Round(value, decimals) != Math.Round(expected.Value, decimals)) continue;
             var plu = code.Substring(2, format.PluLength);
@@ -117,14 +115,14 @@ public static class ScaleBarcodeStandard
     private static ScaleBarcodeFormatDto? FormatOf(ScaleBarcodeSettingsDto settings, string id) =>
         id == CustomFormatId ? settings.Custom : Library.FirstOrDefault(f => f.Id == id);
 
-    private static List<string> Prefixes(string text) =>
-        (text ?? string.Empty).Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).ToList();
-
-    // EAN-13: weights 1 and 3 alternate over the first 12 digits.
-    private static bool CheckDigitOk(string code)
+    /// <summary>
+    /// The value field follows the prefix, the PLU and the optional price check digit; null when it
+    /// would run into the EAN check digit.
+    /// </summary>
+    private static decimal? ValueOf(ScaleBarcodeFormatDto format, string code)
     {
-        var sum = 0;
-        for (var i = 0; i < 12; i++) sum += (code[i] - '0') * (i % 2 == 0 ? 1 : 3);
-        return (10 - sum % 10) % 10 == code[12] - '0';
+        var start = 2 + format.PluLength + (format.PriceCheckDigit ? 1 : 0);
+        if (start + format.ValueLength > 12) return null;
+        return long.Parse(code.Substring(start, format.ValueLength)) / (decimal)Math.Pow(10, format.ValueDecimals);
     }
 }

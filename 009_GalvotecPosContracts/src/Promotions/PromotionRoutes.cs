@@ -102,11 +102,31 @@ public enum PromotionTemplate
     ReOrClosedCheckDelete = 20
 }
 
+#if false // repeats PromotionKind in PromotionEnums.cs, the copy built
+public enum PromotionKind
+{
+    ItemDiscount = 1,
+    Bundle = 2,
+    BuyXPayY = 3,
+    BuyXGetY = 4,
+    NthItemDiscount = 5,
+    BasketDiscount = 6
+}
+#endif
+
 public enum PromotionSource
 {
     Local = 1,
     Central = 2
 }
+
+#if false // repeats PromotionLevel in PromotionEnums.cs, the copy built
+public enum PromotionLevel
+{
+    Line = 1,
+    Basket = 2
+}
+#endif
 
 public enum PromotionRewardKind
 {
@@ -120,6 +140,14 @@ public enum PromotionStacking
     Stackable = 1,
     Exclusive = 2
 }
+
+#if false // repeats PromotionSelectionMode in PromotionEnums.cs, the copy built
+public enum PromotionSelectionMode
+{
+    BestForCustomer = 1,
+    PriorityOrder = 2
+}
+#endif
 
 /// <summary>
 /// A redemption is first Reserved and then either Confirmed or Released. Coupon validation does not

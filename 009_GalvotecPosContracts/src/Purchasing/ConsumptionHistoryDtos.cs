@@ -7,7 +7,7 @@ namespace Galvotec.Pos.Contracts.Purchasing;
 /// <paramref name="Total"/> je zbir tri poslovne vrste potrošnje. <paramref name="DailyAverage"/> je
 /// Total/<paramref name="ObservedDays"/>.
 /// </summary>
-public sealed partial record ConsumptionWindowDto(
+public sealed record ConsumptionWindowDto(
     int Days,
     int ObservedDays,
     decimal Sales,
@@ -21,7 +21,7 @@ public sealed partial record ConsumptionWindowDto(
 /// njihov zbir i prethodnu godinu na isti datum (null kad prethodna godina nije poznata, da UI
 /// zna razliku između nule i nepoznatog).
 /// </summary>
-public sealed partial record ConsumptionPointDto(
+public sealed record ConsumptionPointDto(
     DateOnly Date,
     decimal Sales,
     decimal Comp,

@@ -19,7 +19,7 @@ namespace Galvotec.Pos.Contracts.Purchasing;
 /// <param name="SeasonApplied">Сезонный множитель реально применён.</param>
 /// <param name="ClippedDays">Дни, выделенные в пики (всплески); 0, если выделения нет.</param>
 /// <param name="HistoryDays">Длина истории в днях.</param>
-public sealed partial record DemandForecastDto(
+public sealed record DemandForecastDto(
     decimal DailyDemand,
     decimal? DailyStdDev,
     IReadOnlyList<decimal> WeekdayFactors,

@@ -12,7 +12,7 @@ namespace Galvotec.Pos.Contracts.Purchasing;
 /// u odnosu na prethodni red za isti artikl kod istog dobavljača — null kad nema prethodnog
 /// dostupnog primera.
 /// </summary>
-public sealed partial record PurchaseHistoryDto(
+public sealed record PurchaseHistoryDto(
     DateOnly Date,
     string DocumentCode,
     Guid? SupplierId,

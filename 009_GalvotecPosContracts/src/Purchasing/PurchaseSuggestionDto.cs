@@ -1,4 +1,3 @@
-
 namespace Galvotec.Pos.Contracts.Purchasing;
 
 /// <summary>
@@ -34,7 +33,7 @@ namespace Galvotec.Pos.Contracts.Purchasing;
 /// не локализует.</param>
 /// <param name="EstimatedUnitCost">Цена за базовую единицу для предпросмотра стоимости.</param>
 /// <param name="EstimatedNetTotal">Стоимость строки до НДС по оценочной цене.</param>
-public sealed partial record PurchaseSuggestionDto(
+public sealed record PurchaseSuggestionDto(
     int CoverageDays,
     int LeadTimeDays,
     int ReviewDays,

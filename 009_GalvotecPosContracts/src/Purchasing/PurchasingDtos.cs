@@ -2,47 +2,42 @@ using Galvotec.Pos.Contracts.Inventory;
 
 namespace Galvotec.Pos.Contracts.Purchasing;
 
+#if false // repeats the records built in PurchaseHistoryDto.cs, ConsumptionHistoryDtos.cs, DemandForecastDto.cs, PurchaseSuggestionDto.cs
 /// <summary>Egy elemző-kártya egy utolsó beszerzési bizonylatának adatai.</summary>
-public sealed partial record PurchaseHistoryDto
-{
-    public int DocumentId { get; init; }
-    public DateOnly ArrivalDate { get; init; }
-    public decimal Quantity { get; init; }
-    public StockUnit Unit { get; init; }
-}
+public sealed record PurchaseHistoryDto(
+    int DocumentId,
+    DateOnly ArrivalDate,
+    string SupplierName,
+    decimal Quantity,
+    StockUnit Unit);
 
 /// <summary>Egy visszanézési ablak (15 / 30 nap).</summary>
-public sealed partial record ConsumptionWindowDto
-{
-    public DateOnly From { get; init; }
-    public DateOnly To { get; init; }
-    public decimal Consumed { get; init; }
-    public decimal Purchased { get; init; }
-}
+public sealed record ConsumptionWindowDto(
+    int Days,
+    DateOnly From,
+    DateOnly To,
+    decimal Consumed,
+    decimal Purchased);
 
 /// <summary>Egy nap fogyása és beszerzése.</summary>
-public sealed partial record ConsumptionPointDto
-{
-    public decimal Consumed { get; init; }
-    public decimal Purchased { get; init; }
-}
+public sealed record ConsumptionPointDto(
+    DateOnly Date,
+    decimal Consumed,
+    decimal Purchased);
 
 /// <summary>A beszerzési keresletbecslés kimenete.</summary>
-public sealed partial record DemandForecastDto
-{
-    public decimal? DailyMovingAverage { get; init; }
-    public decimal? AverageMin { get; init; }
-    public decimal? AverageMax { get; init; }
-    public decimal QuantityMin { get; init; }
-    public decimal QuantityMax { get; init; }
-}
+public sealed record DemandForecastDto(
+    decimal? DailyMovingAverage,
+    decimal? AverageMin,
+    decimal? AverageMax,
+    decimal QuantityMin,
+    decimal QuantityMax);
 
 /// <summary>A javasolt rendelés: utánrendelési mennyiség és hiány.</summary>
-public sealed partial record PurchaseSuggestionDto
-{
-    public decimal SuggestedOrderQty { get; init; }
-    public decimal Shortfall { get; init; }
-}
+public sealed record PurchaseSuggestionDto(
+    decimal SuggestedOrderQty,
+    decimal Shortfall);
+#endif
 
 /// <summary>
 /// A Beszerzés ablak számára egy készletcikk beszerzési elemző-kártyája:

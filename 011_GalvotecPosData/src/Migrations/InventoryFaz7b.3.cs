@@ -6,6 +6,10 @@ using Galvotec.Pos.Data;
 
 namespace Galvotec.Pos.Data.Migrations
 {
+#if false // repeats the attributes on InventoryFaz7b in InventoryFaz7b.cs, the copy built
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20261001235920_InventoryFaz7b")]
+#endif
     public partial class InventoryFaz7b : Migration
     {
         /// <summary>
@@ -29,5 +33,15 @@ namespace Galvotec.Pos.Data.Migrations
                     table.PrimaryKey("PK_CentralMenuLinks", x => new { x.Kind, x.CentralId });
                 });
         }
+#if false // repeats Down in InventoryFaz7b.cs, the copy built (it drops CentralMenuLinks too)
+
+        /// <summary>
+        /// Rolling back drops the table and every stored link with it.
+        /// </summary>
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "CentralMenuLinks");
+        }
+#endif
     }
 }

@@ -8,6 +8,10 @@ namespace Galvotec.Pos.Data.Migrations;
 /// <summary>
 /// İş günü kayması fonksiyonu onarım migration'ı.
 /// </summary>
+#if false // repeats the attributes on IsGunuKaymasiOnarimi in IsGunuKaymasiOnarimi.cs, the copy built
+[DbContext(typeof(PosDbContext))]
+[Migration("20261113200000_IsGunuKaymasiOnarimi")]
+#endif
 public partial class IsGunuKaymasiOnarimi : Migration
 {
     /// <summary>

@@ -1,27 +1,28 @@
-using Galvotec.Pos.Contracts.MultiBranch;
-using Galvotec.Pos.Contracts.Backup;
-using Galvotec.Pos.Desktop.Services.Api;
-using Galvotec.Pos.Contracts.Update;
-using Galvotec.Pos.Contracts.Insights;
-using Galvotec.Pos.Contracts.Notifications;
-using Galvotec.Pos.Contracts.Licensing;
-using Galvotec.Pos.Contracts.Health;
 using System.Net;
-using Galvotec.Pos.Contracts.Fiscal;
-using Galvotec.Pos.Desktop.Domain;
-using Galvotec.Pos.Contracts.Promotions;
-using Galvotec.Pos.Contracts.Orders;
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Backup;
+using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Contracts.Floor;
+using Galvotec.Pos.Contracts.Health;
+using Galvotec.Pos.Contracts.Insights;
+using Galvotec.Pos.Contracts.Licensing;
 using Galvotec.Pos.Contracts.Menu;
-using Galvotec.Pos.Contracts.Reports;
+using Galvotec.Pos.Contracts.MultiBranch;
+using Galvotec.Pos.Contracts.Notifications;
+using Galvotec.Pos.Contracts.Orders;
+using Galvotec.Pos.Contracts.Promotions;
 using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Contracts.QrMenu;
+using Galvotec.Pos.Contracts.Reports;
 using Galvotec.Pos.Contracts.Reports.Executive;
+using Galvotec.Pos.Contracts.Update;
+using Galvotec.Pos.Desktop.Domain;
+using Galvotec.Pos.Desktop.Services.Api;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
-// More of the demo's in-memory records (see DemoPosApi.Models.cs), for pieces .30 to .58.
+// More of the demo's in-memory records (see DemoPosApi.Models.cs) for pieces .30 to .58, and the
+// members those pieces call that no piece held, written from their callers.
 public sealed partial class DemoPosApi
 {
     internal sealed partial class elf

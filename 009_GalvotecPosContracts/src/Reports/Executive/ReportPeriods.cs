@@ -2,6 +2,17 @@ using System.Globalization;
 
 namespace Galvotec.Pos.Contracts.Reports.Executive;
 
+#if false // repeats ReportPreset, ComparisonMode and ChartGranularity in ExecReportModels.cs, the copies built
+public enum ReportPreset
+{
+    Custom, Today, Yesterday, ThisWeek, LastWeek, ThisMonth, LastMonth, Last3Months, Last6Months, ThisYear, LastYear
+}
+
+public enum ComparisonMode { None, PreviousPeriod, SameLastYear }
+
+public enum ChartGranularity { Auto, Hour, Day, Week, Month }
+#endif
+
 /// <summary>
 /// Rapor dönemi ve grafik taneciği yardımcıları.
 /// Hafta Pazartesi → Pazar (tr-TR), ay ayın 1'inden başlar.
