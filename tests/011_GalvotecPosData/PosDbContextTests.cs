@@ -1,15 +1,18 @@
 using System.Security.Cryptography;
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Purchasing;
 using Galvotec.Pos.Core.Auditing;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Inventory;
+using Galvotec.Pos.Core.Inventory.Forecast;
 using Galvotec.Pos.Core.Menu;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Security;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Idempotency;
 using Galvotec.Pos.Data.Inventory;
+using Galvotec.Pos.Data.Purchasing;
 using Galvotec.Pos.Data.Security;
 using Galvotec.Pos.Data.Seed;
 using Microsoft.Data.Sqlite;
@@ -174,6 +177,41 @@ public sealed class PosDbContextTests : IDisposable
         Assert.True(StockChain.Verify([movement]).IsValid);
         var state = await check.StockLineStates.SingleAsync();
         Assert.Equal((ConsumptionKind.Sale, 2m), (state.Kind, state.Quantity));
+    }
+
+    [Fact]
+    public async Task A_purchase_draft_keeps_its_replaced_lines_and_daily_consumption_is_read_by_key()
+    {
+        var ctx = OpContext.System(DateTimeOffset.Now);
+        var day = DateOnly.FromDateTime(DateTime.Today);
+        var flour = new StockItem("Un", StockUnit.Kilogram);
+        var sack = flour.AddConversion("Çuval", 25m);
+        var draft = new PurchaseDraft(1, day, Guid.NewGuid(), ctx);
+        draft.AddLine(flour, 1m, null, null, 10m, 20m);
+        await using (var db = NewContext())
+        {
+            db.AddRange(flour, draft);
+            db.Add(new StockDailyConsumption { StockItemId = flour.Id, BusinessDate = day, SaleQuantity = 1.2345m, NetQuantity = -1.2345m, MovementCount = 2 });
+            await db.SaveChangesAsync();
+        }
+
+        // The service's edit: the tracked draft with its lines, the lines replaced wholesale.
+        await using (var db = NewContext())
+        {
+            var tracked = await db.Set<PurchaseDraft>().Include(d => d.Lines).SingleAsync(d => d.Id == draft.Id);
+            tracked.ClearLines();
+            tracked.AddLine(flour, 2m, null, sack.Id, 412.5m, 10m, 49.9999m, "Haftalık");
+            tracked.MarkSent(ctx);
+            await db.SaveChangesAsync();
+        }
+
+        await using var check = NewContext();
+        var saved = await check.Set<PurchaseDraft>().AsNoTracking().Include(d => d.Lines).SingleAsync();
+        var line = Assert.Single(saved.Lines);
+        Assert.Equal((PurchaseDraftStatus.Sent, 825m, 82.5m), (saved.Status, saved.NetTotal, saved.VatTotal));
+        Assert.Equal((50m, "Çuval", 49.9999m, "Haftalık"), (line.StockQuantity, line.UnitLabel, line.SuggestedStockQuantity!.Value, line.Reason));
+        var consumption = await check.Set<StockDailyConsumption>().SingleAsync(c => c.StockItemId == flour.Id && c.BusinessDate == day);
+        Assert.Equal((1.2345m, -1.2345m, 2), (consumption.SaleQuantity, consumption.NetQuantity, consumption.MovementCount));
     }
 
     [Fact]
