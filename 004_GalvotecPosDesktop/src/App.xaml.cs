@@ -174,6 +174,9 @@ public partial class App : System.Windows.Application
         var themeService = services.GetRequiredService<IThemeService>();
         // Resources must exist before the window is built, or its styles resolve to missing keys.
         themeService.Apply(ThemeChoice.Effective(settings.Current));
+        // The palette holds slot 0; the look and density dictionaries, fixed until restart, follow it.
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = LookChoice.DictionaryUri });
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = Themes.DensityChoice.DictionaryUri });
         _log.LogInformation("Look/theme: look={Look}, theme={Theme}",
             LookChoice.Current, ThemeChoice.Effective(settings.Current));
 

@@ -152,8 +152,18 @@ public sealed class PosDbContext : DbContext
         // build them from the model, where a non-nullable string would turn into NOT NULL although
         // the entities leave such strings null (receipt texts, audit changes).
         if (!Database.IsSqlServer())
+        {
             configurationBuilder.Conventions.Remove(typeof(NonNullableReferencePropertyConvention));
+            // SQLite can neither compare nor order DateTimeOffset: the stand-in stores the UTC ticks
+            // (fixed width, so text order is time order) followed by the offset, which keeps both.
+            configurationBuilder.Properties<DateTimeOffset>().HaveConversion<SortableDateTimeOffsetConverter>();
+        }
     }
+
+    private sealed class SortableDateTimeOffsetConverter() : Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<DateTimeOffset, string>(
+        v => v.UtcTicks.ToString("D19") + (v.Offset < TimeSpan.Zero ? "-" : "+") + v.Offset.ToString("hhmm"),
+        v => new DateTimeOffset(long.Parse(v.Substring(0, 19)), TimeSpan.Zero)
+            .ToOffset((v[19] == '-' ? -1 : 1) * new TimeSpan(int.Parse(v.Substring(20, 2)), int.Parse(v.Substring(22, 2)), 0)));
 
     // Bütün Guid anahtarlar istemci tarafından atanır (offline-safe UUID);
     // veritabanı değer üretmez.
