@@ -182,7 +182,7 @@ public sealed class PosDbContextTests : IDisposable
     [Fact]
     public async Task A_purchase_draft_keeps_its_replaced_lines_and_daily_consumption_is_read_by_key()
     {
-        var ctx = OpContext.System(DateTimeOffset.Now);
+        var ctx = OpContext.System(new DateTimeOffset(2026, 12, 13, 21, 30, 0, TimeSpan.FromHours(3)));
         var day = DateOnly.FromDateTime(DateTime.Today);
         var flour = new StockItem("Un", StockUnit.Kilogram);
         var sack = flour.AddConversion("Çuval", 25m);
@@ -210,6 +210,9 @@ public sealed class PosDbContextTests : IDisposable
         var line = Assert.Single(saved.Lines);
         Assert.Equal((PurchaseDraftStatus.Sent, 825m, 82.5m), (saved.Status, saved.NetTotal, saved.VatTotal));
         Assert.Equal((50m, "Çuval", 49.9999m, "Haftalık"), (line.StockQuantity, line.UnitLabel, line.SuggestedStockQuantity!.Value, line.Reason));
+        // The draft list sorts and filters by the creation time, which SQLite compares as stored text.
+        var listed = await check.Set<PurchaseDraft>().Where(d => d.CreatedAt < ctx.Now.AddTicks(1)).OrderByDescending(d => d.CreatedAt).SingleAsync();
+        Assert.Equal(ctx.Now.Offset, listed.CreatedAt.Offset);
         var consumption = await check.Set<StockDailyConsumption>().SingleAsync(c => c.StockItemId == flour.Id && c.BusinessDate == day);
         Assert.Equal((1.2345m, -1.2345m, 2), (consumption.SaleQuantity, consumption.NetQuantity, consumption.MovementCount));
     }
