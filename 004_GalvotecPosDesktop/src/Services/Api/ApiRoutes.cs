@@ -1,14 +1,16 @@
+using Galvotec.Pos.Contracts;
+
 namespace Galvotec.Pos.Desktop.Services.Api;
 
 /// <summary>Base routes of the server's API that ClientRoutes and StockRoutes build on ({0} = id).</summary>
 public static class ApiRoutes
 {
-    public const string ClientOrders = "/api/v1/orders";
-    public const string TablesRead = "/api/v1/floor/tables";
-    public const string CustomersRead = "/api/v1/customers";
-    public const string Users = "/api/v1/users";
+    public const string ClientOrders = PosApi.Routes.Orders;
+    public const string TablesRead = PosApi.Routes.Tables;
+    public const string CustomersRead = PosApi.Routes.Customers;
+    public const string Users = PosApi.Routes.Users;
 
-    public const string CashSessions = "/api/v1/cash-sessions";
+    public const string CashSessions = PosApi.Routes.CashSessions;
     public const string CashSessionsCurrent = CashSessions + "/current";
     public const string CashSessionsOpen = CashSessions + "/open";
 
@@ -24,27 +26,27 @@ public static class ApiRoutes
     public const string CashOpsRegisters = CashOps + "/registers";
     public const string CashOpsOwnerAccounts = CashOps + "/owner-accounts";
 
-    public const string FiscalRecoveryResolveFormat = "/api/v1/fiscal/recovery/{0}/resolve";
-    public const string FiscalDocumentFormat = "/api/v1/orders/{0}/fiscal-document";
-    public const string PrintBillFormat = "/api/v1/orders/{0}/print-bill";
-    public const string OrderLoyaltyFormat = "/api/v1/orders/{0}/loyalty";
-    public const string ProductImageFormat = "/api/v1/menu/products/{0}/image";
-    public const string PrintJobs = "/api/v1/printing/jobs";
+    public const string FiscalRecoveryResolveFormat = PosApi.Routes.FiscalRecoveryResolveTemplate;
+    public const string FiscalDocumentFormat = PosApi.Routes.FiscalDocumentTemplate;
+    public const string PrintBillFormat = PosApi.Routes.PrintBillTemplate;
+    public const string OrderLoyaltyFormat = PosApi.Routes.OrderLoyaltyTemplate;
+    public const string ProductImageFormat = PosApi.Routes.ProductImageTemplate;
+    public const string PrintJobs = PosApi.Routes.PrintingJobs;
 
-    public const string DeliveryOrders = "/api/v1/delivery/orders";
-    public const string DeliveryMappings = "/api/v1/delivery/menu-mappings";
-    public const string DeliveryRelayRejectionAckFormat = "/api/v1/delivery/relay/rejections/{0}/ack";
+    public const string DeliveryOrders = PosApi.Routes.DeliveryOrders;
+    public const string DeliveryMappings = PosApi.Routes.DeliveryMenuMappings;
+    public const string DeliveryRelayRejectionAckFormat = PosApi.Routes.DeliveryRelayRejectionAckTemplate;
 
-    public const string StockItems = "/api/v1/stock/items";
-    public const string StockItemMenuLinkFormat = StockItems + "/{0}/menu-link";
-    public const string StockItemCardFormat = StockItems + "/{0}/card";
-    public const string StockItemAdjustFormat = StockItems + "/{0}/adjust";
-    public const string StockItemCostFormat = StockItems + "/{0}/cost";
-    public const string StockWarehouses = "/api/v1/stock/warehouses";
-    public const string StockSuppliers = "/api/v1/stock/suppliers";
-    public const string StockRecipes = "/api/v1/stock/recipes";
-    public const string StockModifierEffects = "/api/v1/stock/modifier-effects";
-    public const string StockDocuments = "/api/v1/stock/documents";
-    public const string StockDocumentReverseFormat = StockDocuments + "/{0}/reverse";
-    public const string StockCountFormat = "/api/v1/stock/counts/{0}";
+    public const string StockItems = PosApi.Routes.StockItems;
+    public const string StockItemMenuLinkFormat = PosApi.Routes.StockItemMenuLinkTemplate;
+    public const string StockItemCardFormat = PosApi.Routes.StockItemCardTemplate;
+    public const string StockItemAdjustFormat = PosApi.Routes.StockItemAdjustTemplate;
+    public const string StockItemCostFormat = PosApi.Routes.StockItemCostTemplate;
+    public const string StockWarehouses = PosApi.Routes.StockWarehouses;
+    public const string StockSuppliers = PosApi.Routes.StockSuppliers;
+    public const string StockRecipes = PosApi.Routes.StockRecipes;
+    public const string StockModifierEffects = PosApi.Routes.StockModifierEffects;
+    public const string StockDocuments = PosApi.Routes.StockDocuments;
+    public const string StockDocumentReverseFormat = PosApi.Routes.StockDocumentReverseTemplate;
+    public const string StockCountFormat = PosApi.Routes.StockCountTemplate;
 }

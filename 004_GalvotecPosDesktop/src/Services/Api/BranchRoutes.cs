@@ -1,10 +1,12 @@
+using Galvotec.Pos.Contracts;
+
 namespace Galvotec.Pos.Desktop.Services.Api;
 
 /// <summary>Routes of the branch (multi-location) features.</summary>
 public static class BranchRoutes
 {
-    public const string Profile = "/api/v1/branch/profile";
-    public const string MenuPackageImports = "/api/v1/branch/menu-packages";
-    public const string MenuPackageImport = "/api/v1/branch/menu-packages/import";
-    public const string ReportExport = "/api/v1/branch/report-package";
+    public const string Profile = PosApi.Routes.BranchProfile;
+    public const string MenuPackageImports = PosApi.Routes.BranchMenuPackages;
+    public const string MenuPackageImport = PosApi.Routes.BranchMenuPackageImport;
+    public const string ReportExport = PosApi.Routes.BranchReportPackage;
 }

@@ -136,7 +136,7 @@ public sealed partial class PosApiClient
 
     // ---------------- PIN recovery (anonymous; the device proves itself with its secret) ----------------
     private const string PinRecoveryBase = "/api/v1/auth/recovery";
-    private const string AdminRecoveryCodePath = "/api/v1/auth/recovery-code";
+    private const string AdminRecoveryCodePath = PinRecoveryApi.AdminRecoveryCode;
 
     public Task<PinRecoveryOptionsDto> GetPinRecoveryOptionsAsync(DeviceCredentials device, CancellationToken ct = default)
         => SendAsync<PinRecoveryOptionsDto>(HttpMethod.Post, PinRecoveryBase + "/options",
@@ -185,7 +185,7 @@ public sealed partial class PosApiClient
         => PostAsync<StationMoveResultDto>(PosApi.Routes.MenuStationsMove, request, ct, idem: idem ?? IdempotencyToken.New());
 
     // ---------------- promotions ----------------
-    private const string PromotionsPath = "/api/v1/promotions";
+    private const string PromotionsPath = PromotionRoutes.Base;
 
     public async Task<IReadOnlyList<PromotionSummaryDto>> GetPromotionsAsync(bool includeArchived = false, CancellationToken ct = default)
         => await GetAsync<List<PromotionSummaryDto>>(PromotionsPath + Query(("includeArchived", includeArchived ? "true" : null)), ct).ConfigureAwait(false);

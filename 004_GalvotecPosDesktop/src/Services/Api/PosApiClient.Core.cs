@@ -158,12 +158,7 @@ public sealed partial class PosApiClient
 
     private static string S(bool value) => value ? "true" : "false";
     private static string S(int value) => value.ToString(CultureInfo.InvariantCulture);
-    private static string S(long value) => value.ToString(CultureInfo.InvariantCulture);
-    private static string S(decimal value) => value.ToString(CultureInfo.InvariantCulture);
-    private static string S(Guid value) => value.ToString("D", CultureInfo.InvariantCulture);
     private static string S(DateOnly value) => value.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
-    private static string S(DateTime value) => value.ToString("O", CultureInfo.InvariantCulture);
-    private static string S(DateTimeOffset value) => value.ToString("O", CultureInfo.InvariantCulture);
 
     private static string Iso(DateOnly value) => value.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
     private static string? Iso(DateOnly? value) => value is { } v ? Iso(v) : null;

@@ -1,19 +1,20 @@
+using Galvotec.Pos.Contracts.Purchasing;
+
 namespace Galvotec.Pos.Desktop.Services.Api;
 
 /// <summary>Routes of the purchasing assistant ({0} = draft or stock item id).</summary>
 public static class PurchaseRoutes
 {
-    public const string Base = "/api/v1/purchasing";
-    public const string Suggestions = Base + "/suggestions";
-    public const string Insight = Base + "/items/{0}/insight";
-    public const string Drafts = Base + "/drafts";
-    public const string DraftById = Drafts + "/{0}";
-    public const string DraftCancel = DraftById + "/cancel";
-    public const string DraftPost = DraftById + "/post";
-    public const string DraftReceive = DraftById + "/receive";
-    public const string DraftRevert = DraftById + "/revert";
-    public const string DraftSend = DraftById + "/send";
-    public const string Settings = Base + "/settings";
+    public const string Suggestions = PurchasingRoutes.Suggestions;
+    public const string Insight = PurchasingRoutes.ItemInsightTemplate;
+    public const string Drafts = PurchasingRoutes.Drafts;
+    public const string DraftById = PurchasingRoutes.DraftTemplate;
+    public const string DraftCancel = PurchasingRoutes.DraftCancelTemplate;
+    public const string DraftPost = PurchasingRoutes.DraftPostTemplate;
+    public const string DraftReceive = PurchasingRoutes.DraftReceiveTemplate;
+    public const string DraftRevert = PurchasingRoutes.DraftRevertTemplate;
+    public const string DraftSend = PurchasingRoutes.DraftSendTemplate;
+    public const string Settings = PurchasingRoutes.Settings;
     public const string QSupplierId = "supplierId";
     public const string QWarehouseId = "warehouseId";
     public const string QHorizonDays = "horizonDays";

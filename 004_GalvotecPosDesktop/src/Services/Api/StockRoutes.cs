@@ -1,4 +1,5 @@
 using System.Globalization;
+using Galvotec.Pos.Contracts;
 
 namespace Galvotec.Pos.Desktop.Services.Api;
 
@@ -29,23 +30,23 @@ public static class StockRoutes
     public const string Recipes = ApiRoutes.StockRecipes;
     public const string ModifierEffectsList = ApiRoutes.StockModifierEffects;
     public const string Documents = ApiRoutes.StockDocuments;
-    public const string DocPurchase = "/api/v1/stock/purchases";
+    public const string DocPurchase = PosApi.Routes.StockPurchases;
     public const string DocOpening = "/api/v1/stock/openings";
-    public const string DocTransfer = "/api/v1/stock/transfers";
-    public const string DocWaste = "/api/v1/stock/waste";
+    public const string DocTransfer = PosApi.Routes.StockTransfers;
+    public const string DocWaste = PosApi.Routes.StockWaste;
     public const string DocSupplierReturn = "/api/v1/stock/supplier-returns";
-    public const string DocBranchTransferOut = "/api/v1/stock/branch-transfers/out";
-    public const string DocBranchTransferIn = "/api/v1/stock/branch-transfers/in";
-    public const string Counts = "/api/v1/stock/counts";
-    public const string Levels = "/api/v1/stock/levels";
-    public const string Movements = "/api/v1/stock/movements";
-    public const string ChainVerify = "/api/v1/stock/movements/verify";
-    public const string Alerts = "/api/v1/stock/alerts";
+    public const string DocBranchTransferOut = PosApi.Routes.StockBranchTransfersOut;
+    public const string DocBranchTransferIn = PosApi.Routes.StockBranchTransfersIn;
+    public const string Counts = PosApi.Routes.StockCounts;
+    public const string Levels = PosApi.Routes.StockLevels;
+    public const string Movements = PosApi.Routes.StockMovements;
+    public const string ChainVerify = PosApi.Routes.StockChainVerify;
+    public const string Alerts = PosApi.Routes.StockAlerts;
     public const string MenuSetup = "/api/v1/stock/menu-setup";
-    public const string SupplierBalances = "/api/v1/stock/supplier-balances";
-    public const string SupplierPayments = "/api/v1/stock/supplier-payments";
-    public const string VarianceReport = "/api/v1/stock/reports/variance";
-    public const string PurchaseReport = "/api/v1/stock/reports/purchases";
-    public const string ProfitabilityReport = "/api/v1/stock/reports/profitability";
-    public const string RecipeCostReport = "/api/v1/stock/reports/recipe-costs";
+    public const string SupplierBalances = PosApi.Routes.StockSupplierBalances;
+    public const string SupplierPayments = PosApi.Routes.StockSupplierPayments;
+    public const string VarianceReport = PosApi.Routes.StockReportVariance;
+    public const string PurchaseReport = PosApi.Routes.StockReportPurchases;
+    public const string ProfitabilityReport = PosApi.Routes.StockReportProfitability;
+    public const string RecipeCostReport = PosApi.Routes.StockReportRecipeCosts;
 }

@@ -365,7 +365,6 @@ public sealed partial class DemoPosApi
     private StockMovementDto ToMovement(DemoMov m) => ToDto(m);
     private StockItemDto ToDto(DemoStockItem item) => ItemDto(item);                         // DemoPosApi.18.cs
     private StockItemDto ToCard(DemoStockItem item) => ItemDto(item);
-    private void UpdateCost(DemoStockItem item, decimal inQty, decimal unitCost) => CostUpdate(item, inQty, unitCost);
     private WarehouseDto Warehouse(Guid id) => Wh(id);
     private static string? Trim(string? s) => As(s);                                        // DemoPosApi.19.cs
     private void FillCountLines(DemoStockDocument doc, IReadOnlyList<CountLineRequest> lines, IReadOnlyList<Guid> remove)

@@ -19,10 +19,9 @@ namespace Galvotec.Pos.Desktop.Services.Demo;
 using ConnectionState = Galvotec.Pos.Contracts.Connections.ConnectionState;
 
 /// <summary>
-/// <see cref="IPosApi"/> members that no demo piece carried, written in the style of their
-/// neighbours (CopyAreaAsync, SetReservationStatus, CloseOrderAsync, the display media list),
-/// and the helpers the pieces call that no piece holds (server info, resale links, caller id,
-/// the connections page, delivery status steps).
+/// The <see cref="IPosApi"/> members the other demo pieces leave out (CopyAreaAsync,
+/// SetReservationStatus, CloseOrderAsync, the display media list), and the shared helpers the
+/// pieces call (server info, resale links, caller id, the connections page, delivery status steps).
 /// </summary>
 public sealed partial class DemoPosApi
 {

@@ -23,21 +23,13 @@ public sealed partial class DemoPosApi
 {
     internal sealed partial class DemoOrder
     {
-        public string CustomerTaxId;
         public string Source;
         public string ServerName;
         public string ServerUsername;
         public Guid? ServerId;
-        public string ClosedByUsername;
-        public string ClosedByDisplayName;
-        public string OrderDiscountReason;
         public string CompanyName;
         public string TaxOffice;
         public string TaxNumber;
-        public string BillingAddress;
-        public string InvoiceType;
-        public Guid? InvoiceTargetId;
-        public bool ReverseChargeApplied;
         public bool BillRequested;
         public bool FiscalPending;
         public string FiscalPendingReason;
@@ -131,16 +123,10 @@ public sealed partial class DemoPosApi
         public int? GuestNo;
         public string KitchenStation;
         public bool IsWaste;
-        public bool IsFromSplit;
         public bool IsFromPaidOut;
         public bool PaidOut;
         public bool PartPriced;
         public decimal? OpenPrice;
-        public decimal Surcharge;
-        public string VatCode;
-        public decimal VatRatePercent;
-        public DateTimeOffset? ServicedAt;
-        public DateTimeOffset? DeletedAt;
         public bool yzc;
         public bool FromSetMenu;
         public bool VoidedAfterKitchenTicket;
@@ -254,9 +240,6 @@ public sealed partial class DemoPosApi
         public HashSet<Permission> RestrictedPermissions = [];
         public decimal? DailyCompLimit;
         public decimal? MaxDiscountPercent;
-
-        public bool AllowNegativeOpenShiftPetty;
-        public bool AllowWithdrawAnyPettyBox;
 
         public HashSet<Permission> ApprovalRequired { get => RestrictedPermissions; set => RestrictedPermissions = value; }
         public decimal? DiscountPercentLimit { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
@@ -421,10 +404,7 @@ public sealed partial class DemoPosApi
         public string InvoiceNo;
         public DateOnly? InvoiceDate;
         public string WaybillNo;
-        public DateOnly? WaybillDate;
-        public DateOnly? SalesDate;
         public WasteReason? WasteReason;
-        public Guid? CensusId;
         public string Note;
         public string ReversalReason;
         public Guid CreatedByUserId;
@@ -493,15 +473,12 @@ public sealed partial class DemoPosApi
         public string UserName;
         public Guid? DocumentId;
         public string DocumentNo;
-        public Guid? CountSessionId;
         public Guid? TransferId;
         public Guid? OrderId;
         public Guid? ProductionId;
         public bool IsAdjustment;
         public string Note;
         public string Currency;
-        public decimal? ExchangeRate;
-        public decimal? ForeignAmount;
 
         public Guid? SourceLineId;
         public Guid? StaffId;
@@ -604,13 +581,9 @@ public sealed partial class DemoPosApi
         public DateTimeOffset yxc { get => CreatedAt; set => CreatedAt = value; }
         public List<QrTableRequestLineDto> yxd { get => Lines; set => Lines = value; }
         public decimal? yxe { get => Total; set => Total = value; }
-        public string AlanSube => AreaName;
         public string Kaynak => Source;
-        public string IslemYapan => HandledBy;
-        public DateTimeOffset? UstaGormeTarihi => SeenAt;
         public DateTimeOffset? UstaKarar { get => DecidedAt; set => DecidedAt = value; }
         public string UstaNotu { get => DecisionNote; set => DecisionNote = value; }
-        public string YaziciBelgeNo => PrinterDocumentNo;
     }
 
     /// <summary>Engelli arayan kaydı; numara yalnız özetiyle (Hash) tutulur.</summary>

@@ -22,7 +22,7 @@ using Galvotec.Pos.Desktop.Services.Api;
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
 // More of the demo's in-memory records (see DemoPosApi.Models.cs) for pieces .30 to .58, and the
-// members those pieces call that no piece held, written from their callers.
+// members those pieces call on them.
 public sealed partial class DemoPosApi
 {
     internal sealed partial class elf

@@ -12,35 +12,25 @@ public sealed partial class DemoPosApi
 {
     // ---------- running a request: Run(work, ct) in DemoPosApi.59.cs ----------
     private Task<T> Run<T>(Func<T> work) => Run(work, default);
-    private Task Run(Action work, CancellationToken ct) => Run(() => { work(); return true; }, ct);
     private Task<T> RunAsync<T>(Func<T> work) => Run(work);
     private Task RunAsync(Action work) => Run(work);
     private Task<T> A<T>(Func<T> work) => Run(work);
     private Task A(Action work) => Run(work);
     private Task<T> Op<T>(Func<T> work) => Run(work);
-    private Task Op(Action work) => Run(work);
     private Task<T> M<T>(Func<T> work) => Run(work);
     private Task<T> H<T>(Func<T> work) => Run(work);
-    private Task H(Action work) => Run(work);
     private Task<T> Ok<T>(Func<T> work) => Run(work);
     private Task Ok(Action work) => Run(work);
     private Task<T> Ao<T>(Func<T> work) => Run(work);
-    private Task Ao(Action work) => Run(work);
     private Task<T> Get<T>(Func<T> work) => Run(work);
-    private Task Get(Action work) => Run(work);
     private Task<T> Unit<T>(Func<T> work) => Run(work);
-    private Task Unit(Action work) => Run(work);
     private Task<T> Prep<T>(Func<T> work) => Run(work);
-    private Task Prep(Action work) => Run(work);
     private Task<T> Mutating<T>(Func<T> work) => Run(work);
-    private Task Mutating(Action work) => Run(work);
     private Task<T> Guard<T>(Func<T> work) => Run(work);
-    private Task Guard(Action work) => Run(work);
     private Task<T> Guarded<T>(Func<T> work) => Run(work);
     private Task<T> InAppAsync<T>(Func<T> work) => Run(work);
     private Task InAppAsync(Action work) => Run(work);
     private Task<T> G<T>(Func<T> work) => Run(work);
-    private Task G(Action work) => Run(work);
     private Task<T> LockedAsync<T>(Func<T> work) => Run(work);
     private Task<T> WriteAsync<T>(Func<T> work) => Run(work);
     private Task WriteAsync(Action work) => Run(work);
@@ -53,8 +43,6 @@ public sealed partial class DemoPosApi
         => ApplyIdempotent(idem, scope, commit);
     private T Idempotent<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
     private T IdemGuard<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
-    private T A<T>(IdempotencyToken? idem, Func<T> commit, [CallerMemberName] string scope = "")
-        => ApplyIdempotent(idem, scope, commit);
     private T A<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
 
     // ---------- refusals: Err(code, detail, status) in DemoPosApi.10.cs ----------

@@ -10,7 +10,7 @@ namespace Galvotec.Pos.Desktop.Services.Setup;
 /// Keeps the backup recovery code as a DPAPI blob of the signed-in Windows user, with the flag
 /// whether the owner has saved it (file, print or e-mail).
 /// </summary>
-public sealed partial class DpapiRecoveryCodeStore : ObservableObject, IRecoveryCodeStore
+public sealed class DpapiRecoveryCodeStore : InMemoryRecoveryCodeStore
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Galvotec.Pos.Desktop/recovery/v1");
     private readonly ILogger<DpapiRecoveryCodeStore> _log;
@@ -19,19 +19,7 @@ public sealed partial class DpapiRecoveryCodeStore : ObservableObject, IRecovery
 
     public static string FilePath => Path.Combine(AppPaths.Root, "recovery.dat");
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasCode), nameof(NeedsReminder))]
-    private string? code;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NeedsReminder))]
-    private bool isSaved;
-
-    public bool HasCode => !string.IsNullOrEmpty(Code);
-
-    public bool NeedsReminder => HasCode && !IsSaved;
-
-    public async Task LoadAsync(CancellationToken ct = default)
+    public override async Task LoadAsync(CancellationToken ct = default)
     {
         if (!File.Exists(FilePath)) return;
         try
@@ -49,14 +37,14 @@ public sealed partial class DpapiRecoveryCodeStore : ObservableObject, IRecovery
         }
     }
 
-    public async Task StoreAsync(string code, bool ownPassphrase, CancellationToken ct = default)
+    public override async Task StoreAsync(string code, bool ownPassphrase, CancellationToken ct = default)
     {
         await WriteAsync(new Stored(code, ownPassphrase), ct).ConfigureAwait(false);
         Code = code;
         IsSaved = ownPassphrase;
     }
 
-    public async Task MarkSavedAsync(CancellationToken ct = default)
+    public override async Task MarkSavedAsync(CancellationToken ct = default)
     {
         if (Code is null || IsSaved) return;
         await WriteAsync(new Stored(Code, true), ct).ConfigureAwait(false);
@@ -74,8 +62,8 @@ public sealed partial class DpapiRecoveryCodeStore : ObservableObject, IRecovery
     private sealed record Stored(string Code, bool Saved);
 }
 
-/// <summary>Recovery code kept only in memory (demo mode).</summary>
-public sealed partial class InMemoryRecoveryCodeStore : ObservableObject, IRecoveryCodeStore
+/// <summary>Recovery code kept only in memory (demo mode); the DPAPI store also keeps it on disk.</summary>
+public partial class InMemoryRecoveryCodeStore : ObservableObject, IRecoveryCodeStore
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasCode), nameof(NeedsReminder))]
@@ -89,16 +77,16 @@ public sealed partial class InMemoryRecoveryCodeStore : ObservableObject, IRecov
 
     public bool NeedsReminder => HasCode && !IsSaved;
 
-    public Task LoadAsync(CancellationToken ct = default) => Task.CompletedTask;
+    public virtual Task LoadAsync(CancellationToken ct = default) => Task.CompletedTask;
 
-    public Task StoreAsync(string code, bool ownPassphrase, CancellationToken ct = default)
+    public virtual Task StoreAsync(string code, bool ownPassphrase, CancellationToken ct = default)
     {
         Code = code;
         IsSaved = ownPassphrase;
         return Task.CompletedTask;
     }
 
-    public Task MarkSavedAsync(CancellationToken ct = default)
+    public virtual Task MarkSavedAsync(CancellationToken ct = default)
     {
         IsSaved = HasCode;
         return Task.CompletedTask;
