@@ -36,10 +36,10 @@ public sealed partial class UpdateReminder(IPosApi api, IDialogService dialogs, 
                     break;
                 case UpdateReminderChoice.Tonight:
                     await api.ScheduleUpdateTonightAsync().ConfigureAwait(true);
-                    BandText = $"Lokmo {pending.Version} bu gece kurulacak.";
+                    BandText = $"Sürüm {pending.Version} bu gece kurulacak.";
                     break;
                 default:
-                    BandText = $"Lokmo {pending.Version} hazır; kurulumu ertelediniz.";
+                    BandText = $"Sürüm {pending.Version} hazır; kurulumu ertelediniz.";
                     break;
             }
         }
