@@ -1,7 +1,7 @@
 namespace Galvotec.Update;
 
 /// <summary>
-/// Sunucunun <c>/health/ready</c> ucunu süre dolana kadar yoklar. Yerel sunucunun sertifikası kendinden
+/// Sunucunun <c>/health</c> ucunu süre dolana kadar yoklar. Yerel sunucunun sertifikası kendinden
 /// imzalıdır; yalnız bu makinedeki adres yoklandığı için sertifika doğrulanmaz.
 /// </summary>
 public sealed class ServerHealthProbe(Uri serverUrl) : IHealthProbe
@@ -24,10 +24,10 @@ public sealed class ServerHealthProbe(Uri serverUrl) : IHealthProbe
         {
             try
             {
-                using var response = await http.GetAsync("/health/ready", ct);
+                using var response = await http.GetAsync("/health", ct);
                 if (response.IsSuccessStatusCode)
-                    return new HealthProbeResult(true, $"{expectedVersion}: /health/ready {(int)response.StatusCode}");
-                last = "/health/ready " + (int)response.StatusCode;
+                    return new HealthProbeResult(true, $"{expectedVersion}: /health {(int)response.StatusCode}");
+                last = "/health " + (int)response.StatusCode;
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
             {

@@ -34,7 +34,7 @@ public sealed class SqliteStartTests(SqliteStartTests.Server server) : IClassFix
         public async Task<HttpResponseMessage> HealthAsync(HttpClient http)
         {
             HttpResponseMessage health;
-            for (var i = 0; (health = await http.GetAsync("/health/ready")).StatusCode == HttpStatusCode.ServiceUnavailable && i < 120; i++)
+            for (var i = 0; (health = await http.GetAsync(PosApi.Routes.Health)).StatusCode == HttpStatusCode.ServiceUnavailable && i < 120; i++)
                 await Task.Delay(500);
             return health;
         }

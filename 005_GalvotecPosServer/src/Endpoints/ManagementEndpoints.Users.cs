@@ -177,7 +177,7 @@ public static partial class ManagementEndpoints
                 await auth.EnsurePinUniqueAsync(pin, userId, ct);
                 return pin;
             }
-            catch (DomainException e) when (e.Code == "pin_in_use")
+            catch (DomainException e) when (e.Code == "error.user.pin_taken")
             {
             }
         }

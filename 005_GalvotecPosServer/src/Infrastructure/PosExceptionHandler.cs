@@ -232,7 +232,7 @@ public sealed class PosExceptionHandler(ILogger<PosExceptionHandler> logger) : I
             => StatusCodes.Status429TooManyRequests,
         DomainCodes.AdminAiUnavailable => StatusCodes.Status502BadGateway,
         DomainCodes.BrakKomunikacji or DomainCodes.DatabaseUnavailable
-            or DomainCodes.Maintenance
+            or DomainCodes.Maintenance or "temporary_503"
         => StatusCodes.Status503ServiceUnavailable,
         _ => StatusCodes.Status422UnprocessableEntity,
     };

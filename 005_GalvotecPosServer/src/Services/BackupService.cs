@@ -64,7 +64,7 @@ public sealed class BackupService(
 
                 File.Move(partial, target, overwrite: true);
             }
-            catch (Exception exception) when (exception is SqlException or IOException or UnauthorizedAccessException or CryptographicException)
+            catch (Exception exception) when (exception is SqlException or InvalidOperationException or IOException or UnauthorizedAccessException or CryptographicException)
             {
                 logger.LogError(exception, "Password backup {File} failed", name);
                 throw new DomainException(ErrorCodes.BackupFailed);

@@ -43,9 +43,11 @@ public sealed class IntegrityService
         // so each slice links to the one before it.
         while (true)
         {
-            List<AuditLog> slice = await _db.AuditLogs
-                .FromSqlInterpolated(
-                    $"SELECT TOP ({_slice}) * FROM [AuditLogs] WHERE [Sequence] > {lastSequence} ORDER BY [Sequence]")
+            // T-SQL on SQL Server; other providers (the SQLite stand-in) read the same slice with LINQ.
+            List<AuditLog> slice = await (_db.Database.IsSqlServer()
+                    ? _db.AuditLogs.FromSqlInterpolated(
+                        $"SELECT TOP ({_slice}) * FROM [AuditLogs] WHERE [Sequence] > {lastSequence} ORDER BY [Sequence]")
+                    : _db.AuditLogs.Where(a => a.Sequence > lastSequence).OrderBy(a => a.Sequence).Take(_slice))
                 .AsNoTracking()
                 .ToListAsync(ct);
 

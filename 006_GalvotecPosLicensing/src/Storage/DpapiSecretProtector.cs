@@ -1,11 +1,13 @@
-using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 
 namespace Galvotec.Pos.Licensing.Storage;
 
-/// <summary>Windows DPAPI protection, with the purpose as entropy so one purpose cannot open another's data.</summary>
-[SupportedOSPlatform("windows")]
+/// <summary>
+/// Windows DPAPI protection, with the purpose as entropy so one purpose cannot open another's data.
+/// Off Windows there is no DPAPI: the data is kept as it is, in an owner-only folder, as the server
+/// keeps its own keys there.
+/// </summary>
 public sealed class DpapiSecretProtector : ISecretProtector
 {
     private readonly DataProtectionScope _scope;
@@ -15,12 +17,12 @@ public sealed class DpapiSecretProtector : ISecretProtector
     {
         _scope = scope;
         _entropy = Encoding.UTF8.GetBytes(purpose);
-        Name = $"dpapi-{scope}";
+        Name = OperatingSystem.IsWindows() ? $"dpapi-{scope}" : "owner-only-file";
     }
 
     public string Name { get; }
 
-    public byte[] Protect(byte[] plaintext) => ProtectedData.Protect(plaintext, _entropy, _scope);
+    public byte[] Protect(byte[] plaintext) => OperatingSystem.IsWindows() ? ProtectedData.Protect(plaintext, _entropy, _scope) : plaintext;
 
-    public byte[] Unprotect(byte[] protectedData) => ProtectedData.Unprotect(protectedData, _entropy, _scope);
+    public byte[] Unprotect(byte[] protectedData) => OperatingSystem.IsWindows() ? ProtectedData.Unprotect(protectedData, _entropy, _scope) : protectedData;
 }

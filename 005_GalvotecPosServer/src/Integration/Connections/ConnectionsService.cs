@@ -833,6 +833,7 @@ public sealed class ConnectionsService
         bool hostPort = descriptor.UsesHostPort;
         await _fiscal.SaveAsync(_db, new FiscalSettingsRecord
         {
+            Mode = r.Mode,
             Vendor = FiscalRuntime.ParseVendor(r.Vendor),
             Link = (FiscalConnectionKind)r.Link,
             PortName = r.PortName,

@@ -81,6 +81,10 @@ public static class LicensingSetup
         {
             // License state lives under the data directory.
             var stateDirectory = Path.Combine(dataDirectory, "licensing");
+            // Off Windows the protector keeps the state and device key as they are, so only the
+            // owner may list, read or write their folder (as KeyStore does for the server keys).
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(Directory.CreateDirectory(stateDirectory).FullName, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             var keyStore = sp.GetRequiredService<KeyStore>();
             // LocalMachine scope lets any account on the same machine unprotect the state, so the
             // license survives a change of service account.

@@ -42,7 +42,7 @@ public static class WireNames
         public const string FiscalCheck = "fiscal";
         public const string Backup = "backup";
 
-        public const string HealthReady = "/health/ready";
+        public const string HealthReady = Galvotec.Pos.Contracts.PosApi.Routes.Health;
         public const string Hubs = Galvotec.Pos.Contracts.Realtime.PosHubRoutes.Hub;
         public const string JsonMedia = "application/json";
         public const string ProblemJsonMedia = "application/problem+json";
