@@ -43,7 +43,7 @@ public static class CupLabelEndpoints
             });
 
         // siparişe isim/numara etiketi: sipariş açılışta, hazır sayfasında sonradan değiştirilebilir
-        app.MapPut("/api/orders/{id:guid}/customer-label", static (Guid id, SetCustomerLabelRequest r,
+        app.MapPatch("/api/v1/orders/{id:guid}/customer-label", static (Guid id, SetCustomerLabelRequest r,
                     Galvotec.Pos.Server.Services.OrderService s, CancellationToken ct)
                 => s.SetCustomerLabelAsync(id, r, ct));
 

@@ -26,7 +26,7 @@ public static class OwnerLinkEndpoints
     public static void MapOwnerLinkEndpoints(IEndpointRouteBuilder app)
     {
         // Every route needs ManageApprove; writes additionally need manage rights.
-        var group = app.MapGroup("/api/insights").WithTags("Insights")
+        var group = app.MapGroup(OwnerLinkRoutes.Prefix).WithTags("Insights")
             .RequirePermission(Permission.ManageSettings)
             .RequireManageForWrites();
 
@@ -34,8 +34,8 @@ public static class OwnerLinkEndpoints
         group.MapGet("/status", (InsightsPublisher p, CancellationToken ct) => p.StatusAsync(ct))
             .WithSummary("Statut du lien Insights (PIN masqué)");
 
-        // === POST resend-rejected ===
-        group.MapPost("/resend-rejected", async Task<IResult> (
+        // === POST day-closes/resend ===
+        group.MapPost("/day-closes/resend", async Task<IResult> (
                 InsightsPublisher p,
                 OpContextFactory f,
                 PosDbContext db,
@@ -52,8 +52,8 @@ public static class OwnerLinkEndpoints
             })
             .WithSummary("Renvoie au cloud Insights les ventes rejetées");
 
-        // === POST request-link-code ===
-        group.MapPost("/request-link-code", async Task<IResult> (
+        // === POST code ===
+        group.MapPost("/code", async Task<IResult> (
                 InsightsPublisher p,
                 OpContextFactory f,
                 ServerLicense license,
@@ -91,15 +91,15 @@ public static class OwnerLinkEndpoints
             .RequireRateLimiting("insights-write")
             .WithSummary("Génère un code de couplage à 6 chiffres + QR (validité 15 min)");
 
-        // === GET owners (liste) ===
-        group.MapGet("/owners", (
+        // === GET links (liste) ===
+        group.MapGet("/links", (
                 InsightsPublisher p,
                 CancellationToken ct)
             => HandleCloudErrors(async () => Results.Ok(await p.ListLinksAsync(ct))))
             .WithSummary("Liste des comptes « Clear Insights » liés");
 
-        // === DELETE /api/insights/owners/{id} ===
-        group.MapDelete("/owners/{linkId:guid}", async Task<IResult> (
+        // === DELETE /api/v1/owner-link/links/{id} ===
+        group.MapDelete("/links/{linkId:guid}", async Task<IResult> (
                 Guid linkId,
                 InsightsPublisher p,
                 OpContextFactory f,

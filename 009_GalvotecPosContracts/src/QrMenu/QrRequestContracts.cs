@@ -5,11 +5,11 @@ namespace Galvotec.Pos.Contracts.QrMenu;
 /// </summary>
 public static class QrRequestRoutes
 {
-    public const string Requests = "/api/v1/qrmenu/requests";
+    public const string Requests = "/api/v1/qr-menu/requests";
     public const string Settings = "/api/v1/qrmenu/request-settings";
     public const string Stats = "/api/v1/qrmenu/stats";
     public const string StatsApplyOrder = "/api/v1/qrmenu/stats/apply-order";
-    public const string Categories = "/api/v1/qrmenu/categories";
+    public const string Categories = "/api/v1/qr-menu/requests/categories";
 
     /// <summary>Bulut tarafındaki uçlar.</summary>
     public const string CloudRequestsWait = "/api/qrmenu/requests/wait";

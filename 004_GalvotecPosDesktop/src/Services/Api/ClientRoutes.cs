@@ -23,7 +23,7 @@ public static class ClientRoutes
     public static string OrderMove(Guid id) => Order(id) + "/move";
     public static string OrderMerge(Guid id) => Order(id) + "/merge";
     public static string OrderSplit(Guid id) => Order(id) + "/split";
-    public static string OrderSplitPreview(Guid id) => Order(id) + "/split-preview";
+    public static string OrderSplitPreview(Guid id) => Order(id) + "/split/preview";
     public static string OrderWaiter(Guid id) => Order(id) + "/waiter";
     public static string OrderRequestBill(Guid id) => Order(id) + "/request-bill";
     public static string OrderClose(Guid id) => Order(id) + "/close";
@@ -36,7 +36,7 @@ public static class ClientRoutes
     public static string CashSessionMovements(Guid id) => $"{ApiRoutes.CashSessions}/{id}/movements";
     public static string CashSessionClose(Guid id) => $"{ApiRoutes.CashSessions}/{id}/close";
     public static string CashOpsWithdrawal(Guid id) => $"{ApiRoutes.CashSessions}/{id}/withdrawal";
-    public static string CashOpsOwnerDraw(Guid id) => $"{ApiRoutes.CashSessions}/{id}/owner-draw";
+    public static string CashOpsOwnerDraw(Guid id) => $"{ApiRoutes.CashOps}/owner-draw/{id}";
     public static string CashOpsOpenWithdrawals => ApiRoutes.CashOpsOpenWithdrawals;
     public static string CashOpsSettle(Guid movementId) => $"{ApiRoutes.CashOpsSettle}{movementId}/settle";
     public static string CashOpsWithdrawalReport => ApiRoutes.CashOpsWithdrawalReport;
@@ -98,7 +98,7 @@ public static class ClientRoutes
     public const string ImportTemplateKind = PosApi.Routes.ImportTemplateTemplate;
     public const string ImportPreviewKind = PosApi.Routes.ImportPreviewTemplate;
     public const string ImportApplyKind = PosApi.Routes.ImportApplyTemplate;
-    public const string BackupGet = PosApi.Routes.Backup;
+    public const string BackupGet = ConnectionsRoutes.CloudBackup;
     public const string BackupsPassphrase = PosApi.Routes.BackupPassphrase;
     public const string BackupList = ConnectionsRoutes.CloudBackupList;
     public const string BackupUploadNow = ConnectionsRoutes.CloudBackupUploadNow;

@@ -9,7 +9,7 @@ public static class ExecRoutes
     public const string Summary = ExecReportRoutes.Summary;
     public const string Products = ExecReportRoutes.Products;
     public const string Staff = ExecReportRoutes.Staff;
-    public const string Tables = Base + "/table-density";
+    public const string Tables = Base + "/write-offs";
     public const string Density = Base + "/table-density";
     public const string StockCover = ExecReportRoutes.StockCover;
     public const string Cash = ExecReportRoutes.Cash;

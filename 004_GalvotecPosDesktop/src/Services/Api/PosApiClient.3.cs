@@ -63,7 +63,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>New booking (<paramref name="id"/> null) or update of an existing one.</summary>
     public Task<ReservationDto> SaveReservationAsync(Guid? id, ReservationRequest request, CancellationToken ct = default) =>
-        id is { } key ? PostAsync<ReservationDto>(PosApi.Routes.Reservation(key), request, ct) : PostAsync<ReservationDto>(PosApi.Routes.Reservations, request, ct);
+        id is { } key ? PutAsync<ReservationDto>(PosApi.Routes.Reservation(key), request, ct) : PostAsync<ReservationDto>(PosApi.Routes.Reservations, request, ct);
 
     /// <summary>Mark the guest as arrived.</summary>
     public Task<ReservationDto> ArriveReservationAsync(Guid id, CancellationToken ct = default) =>
@@ -97,7 +97,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Update the store reservation policy.</summary>
     public Task<ReservationSettingsDto> SaveReservationSettingsAsync(ReservationSettingsRequest request, CancellationToken ct = default) =>
-        PostAsync<ReservationSettingsDto>(PosApi.Routes.ReservationSettings, request, ct);
+        PutAsync<ReservationSettingsDto>(PosApi.Routes.ReservationSettings, request, ct);
 
     /// <summary>Open an order; <paramref name="approvalPin"/> is sent along for approval.</summary>
     public Task<OrderDto> OpenOrderAsync(OpenOrderRequest request, string? approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default) =>
@@ -109,7 +109,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Save the scale-barcode encoding.</summary>
     public Task<ScaleBarcodeSettingsDto> SaveScaleBarcodeSettingsAsync(ScaleBarcodeSettingsDto settings, CancellationToken ct = default) =>
-        PostAsync<ScaleBarcodeSettingsDto>(ClientApiRoutes.ScaleBarcodeSettings, settings, ct);
+        PutAsync<ScaleBarcodeSettingsDto>(ClientApiRoutes.ScaleBarcodeSettings, settings, ct);
 
     /// <summary>Security settings.</summary>
     public Task<SecuritySettingsDto> GetSecuritySettingsAsync(CancellationToken ct = default) =>
@@ -117,7 +117,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Update security settings with an approval PIN; returns the updated settings.</summary>
     public Task<SecuritySettingsDto> UpdateSecuritySettingsAsync(UpdateSecuritySettingsRequest request, string approvalPin, CancellationToken ct = default) =>
-        PostAsync<SecuritySettingsDto>(ClientApiRoutes.SecuritySettings, request, ct, approvalPin);
+        PutAsync<SecuritySettingsDto>(ClientApiRoutes.SecuritySettings, request, ct, approvalPin);
 
     /// <summary>PIN login: a non-success status is thrown as an ApiException built from the problem body, with the PIN attempt details attached.</summary>
     public async Task<LoginResponse> PinLoginWithAttemptsAsync(PinLoginRequest request, CancellationToken ct = default)
@@ -297,7 +297,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Set the sold-out flag of a product (version-gated).</summary>
     public Task<ProductAvailabilityDto> SetProductAvailabilityAsync(Guid productId, bool soldOut, CancellationToken ct = default) =>
-        SinceVersionAsync(ClientApiRoutes.LicensingNotificationsSummary, () => PostAsync<ProductAvailabilityDto>(PosApi.Routes.ProductAvailability(productId), new SetProductAvailabilityRequest { SoldOut = soldOut }, ct));
+        SinceVersionAsync(ClientApiRoutes.LicensingNotificationsSummary, () => PutAsync<ProductAvailabilityDto>(PosApi.Routes.ProductAvailability(productId), new SetProductAvailabilityRequest { SoldOut = soldOut }, ct));
 
     /// <summary>Store-wide product availability overview, version-gated with a fallback.</summary>
     public Task<ProductAvailabilityOverviewDto> GetProductAvailabilityAsync(CancellationToken ct = default) =>

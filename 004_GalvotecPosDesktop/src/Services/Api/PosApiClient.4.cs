@@ -246,7 +246,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             request, ct, approvalPin);
 
     public Task<OrderDto> ReprintKitchenTicketsAsync(Guid orderId, CancellationToken ct = default)
-        => Post<OrderDto>(ClientRoutes.Order(orderId) + "/print/kitchen",
+        => Post<OrderDto>(ClientRoutes.Order(orderId) + "/kitchen-reprint",
             null, ct);
 
     /// <summary>

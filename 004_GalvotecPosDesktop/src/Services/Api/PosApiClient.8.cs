@@ -77,7 +77,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         IdempotencyToken? idem = null,
         CancellationToken ct = default)
         => await PostAsync<List<Contracts.Purchasing.PurchaseDraftDto>>(
-            PurchaseRoutes.Drafts,
+            PurchasingRoutes.SuggestionsToDraft,
             request,
             ct,
             idempotencyToken: idem).ConfigureAwait(false);
@@ -163,23 +163,23 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => PutAsync<Contracts.Purchasing.PurchaseAssistantSettingsDto>(PurchaseRoutes.Settings, request, ct);
 
     public Task<OwnerLinkStatusDto> GetOwnerLinkStatusAsync(CancellationToken ct = default)
-        => GetAsync<OwnerLinkStatusDto>(InsightsRoutes.Prefix + "/status", ct);
+        => GetAsync<OwnerLinkStatusDto>(OwnerLinkRoutes.Status, ct);
 
     /// <summary>
     /// Resending day closes may take a while on the server, so this call allows 60 seconds instead
     /// of the default timeout.
     /// </summary>
     public Task<OwnerLinkStatusDto> ResendOwnerDayClosesAsync(CancellationToken ct = default)
-        => PostAsync<OwnerLinkStatusDto>(InsightsRoutes.Prefix + "/resend-rejected", null, ct, null, TimeSpan.FromSeconds(60));
+        => PostAsync<OwnerLinkStatusDto>(OwnerLinkRoutes.ResendRejected, null, ct, null, TimeSpan.FromSeconds(60));
 
     /// <summary>
     /// The optional approval PIN travels with the request; null sends none.
     /// </summary>
     public Task<OwnerLinkCodeDto> CreateOwnerLinkCodeAsync(string? approvalPin, CancellationToken ct = default)
-        => PostAsync<OwnerLinkCodeDto>(InsightsRoutes.Prefix + "/request-link-code", null, ct, approvalPin);
+        => PostAsync<OwnerLinkCodeDto>(OwnerLinkRoutes.Code, null, ct, approvalPin);
 
     public async Task<IReadOnlyList<InsightsLinkedOwnerDto>> GetOwnerLinksAsync(CancellationToken ct = default)
-        => await GetAsync<List<InsightsLinkedOwnerDto>>(InsightsRoutes.Links, ct).ConfigureAwait(false);
+        => await GetAsync<List<InsightsLinkedOwnerDto>>(OwnerLinkRoutes.Links, ct).ConfigureAwait(false);
 
     /// <summary>
     /// Deleting a link changes data other screens may have cached, so the cache is invalidated

@@ -128,7 +128,7 @@ public sealed partial class PosApiClient
     private const string StockItemsPath = PosApi.Routes.StockItems;
     private const string StockSetupResalePath = PosApi.Routes.StockSetupResale;
     private const string StockSetupRecipesPath = PosApi.Routes.StockSetupRecipes;
-    private const string StockSetupStatePath = "/api/v1/stock/setup/state";
+    private const string StockSetupStatePath = PosApi.Routes.StockSetupMenu;
     private const string QueryChannelParam = "channel";
     private const string StockItemSearchParam = "search";
     private const string StockItemIncludeInactiveParam = "includeInactive";

@@ -216,14 +216,14 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public Task<Contracts.Orders.OrderDto> UpdateOrderInfoAsync(Guid orderId, Contracts.Orders.UpdateOrderInfoRequest request, CancellationToken ct = default)
         => SendAsync<Contracts.Orders.OrderDto>(HttpMethod.Patch, $"{ClientApiRoutes.OrderTemplate.Replace("{id}", orderId.ToString())}", request, ct: ct);
     public Task<Contracts.Orders.OrderDto> SetOrderCustomerAsync(Guid orderId, Contracts.Orders.SetCustomerRequest request, CancellationToken ct = default)
-        => PostAsync<Contracts.Orders.OrderDto>($"{ClientApiRoutes.OrderTemplate.Replace("{id}", orderId.ToString())}/customer", request, ct);
+        => PutAsync<Contracts.Orders.OrderDto>($"{ClientApiRoutes.OrderTemplate.Replace("{id}", orderId.ToString())}/customer", request, ct);
 
     /// <summary>
     /// When no kind is given, the code is requested for a POS device. station is serialized as
     /// given, including null.
     /// </summary>
     public Task<Galvotec.Pos.Desktop.Services.Setup.PairingCodeDto> CreatePairingCodeAsync(Contracts.DeviceKind? kind = null, string? station = null, CancellationToken ct = default)
-        => PostAsync<Galvotec.Pos.Desktop.Services.Setup.PairingCodeDto>(ClientApiRoutes.PairingAdminCreate, new { deviceType = kind ?? Contracts.DeviceKind.Desktop, station }, ct);
+        => PostAsync<Galvotec.Pos.Desktop.Services.Setup.PairingCodeDto>(ClientApiRoutes.PairingAdminCreate, new Contracts.Pairing.PairingCodeRequest { Kind = kind ?? Contracts.DeviceKind.Desktop, Station = station }, ct);
 
     /// <summary>
     /// The DELETE runs inside the delegate, and the delegate reports true once it completes. False
@@ -316,11 +316,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public Task<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>> GetFiscalCancellationsAsync(
         DateOnly? businessDate = null, CancellationToken ct = default)
     {
-        // Only the query string is sent here, built from the business date. A null date gives the
-        // value null to Query.
+        // The query string is built from the business date. A null date gives the value null to
+        // Query.
         return PostAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(ClientApiRoutes.FiscalCancel, () =>
             GetAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(
-                Query((ClientApiRoutes.QueryParam.BusinessDate, businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
+                PosApi.Routes.FiscalCancellations + Query((ClientApiRoutes.QueryParam.BusinessDate, businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
                 ct));
     }
 

@@ -31,10 +31,10 @@ public static class StockRoutes
     public const string ModifierEffectsList = ApiRoutes.StockModifierEffects;
     public const string Documents = ApiRoutes.StockDocuments;
     public const string DocPurchase = PosApi.Routes.StockPurchases;
-    public const string DocOpening = "/api/v1/stock/openings";
+    public const string DocOpening = PosApi.Routes.StockOpening;
     public const string DocTransfer = PosApi.Routes.StockTransfers;
     public const string DocWaste = PosApi.Routes.StockWaste;
-    public const string DocSupplierReturn = "/api/v1/stock/supplier-returns";
+    public const string DocSupplierReturn = PosApi.Routes.StockReturns;
     public const string DocBranchTransferOut = PosApi.Routes.StockBranchTransfersOut;
     public const string DocBranchTransferIn = PosApi.Routes.StockBranchTransfersIn;
     public const string Counts = PosApi.Routes.StockCounts;
@@ -42,7 +42,7 @@ public static class StockRoutes
     public const string Movements = PosApi.Routes.StockMovements;
     public const string ChainVerify = PosApi.Routes.StockChainVerify;
     public const string Alerts = PosApi.Routes.StockAlerts;
-    public const string MenuSetup = "/api/v1/stock/menu-setup";
+    public const string MenuSetup = PosApi.Routes.StockSetupMenu;
     public const string SupplierBalances = PosApi.Routes.StockSupplierBalances;
     public const string SupplierPayments = PosApi.Routes.StockSupplierPayments;
     public const string VarianceReport = PosApi.Routes.StockReportVariance;

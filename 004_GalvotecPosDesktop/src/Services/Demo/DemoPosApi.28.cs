@@ -30,9 +30,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // so the combined discount never exceeds the subtotal. Example: subtotal 100,
                 // order discount 30, promo 90 gives a discount of 30 + 70 = 100.
                 var disc = orderDisc + Math.Min(promo.PosAmount, subtotal - orderDisc);
-                // Service is recomputed at each use instead of being captured once, so the
-                // adjusted total and the returned result both read the current service lines.
-                decimal Service() => OrderLines(o).Sum(l => l.LineTotal);
+                // Service is the order's percent of the discounted subtotal, as the server counts it.
+                // It is recomputed at each use instead of being captured once, so the adjusted
+                // total and the returned result both read the current discount.
+                decimal Service() => o.ServiceChargePercent is { } pct ? MoneyMath.Percent(subtotal - disc, pct) : 0m;
                 var total = subtotal - disc + Service();
 
                 var paid = o.Payments.Where(p => !p.IsVoided).Sum(p => p.Amount);
@@ -191,7 +192,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     GuestNo = r.GuestNo,
                     UnitPrice = Domain.MenuIndex.UnitPrice(product, portion, mods, r.OpenPrice),
                     Modifiers = mods.Select(m => new OrderLineModifierDto(m.Id, m.Name, m.Kind, m.PriceDelta)).ToList(),
-                    LineStatus = LineStatus.SentToKitchen,
+                    LineStatus = LineStatus.Added,
                     KitchenStation = server.KitchenStation,
                     OrderedAt = DateTimeOffset.Now,
                 };
@@ -301,11 +302,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         CreatedById = server.Id,
                         CreatedByName = server.Name,
                     };
+                    // The order screen sends its lines with the open request.
+                    order.Lines.AddRange((r.Lines ?? []).Select(l => BuildLine(l, server, r.Type)));
                     // The idempotency token is stored only after the order is added, so a failed
                     // open can be retried with the same token.
                     _orders.Add(order.Id, order);
                     if (idem is not null) _openOrderResult[idem.Key] = order.Id;
                     if (table is not null) table.ActiveOrder = order;
+                    if (r.SendToKitchen) EmitTicket(order, order.Lines);
                     return ToDto(order);
                 });
 #endregion

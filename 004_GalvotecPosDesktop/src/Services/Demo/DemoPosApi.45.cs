@@ -163,7 +163,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             Permission.OrderVoid,
             Permission.ManageMenu,
             Permission.BranchManage,
-            Permission.OrderCreate,
+            Permission.OrderVoid, // handling deliveries: an accepted delivery is cancelled with OrderVoid approval
         };
         eli admin = new()
         {

@@ -161,8 +161,8 @@ public sealed partial class DemoPosApi
         (string, decimal)[]? conversions = null)
     {
         var refs = StockSeedRefs();
-        var item = DemoItem(name, category, unit, criticalLevel, unitCost, warehouse, dailyStockAllowed: isProducible, kind: kind,
-            conv: conversions ?? [], refs: ref refs);
+        var item = DemoItem(name, category, unit, criticalLevel, unitCost, warehouse, dailyStockAllowed: isProducible,
+            code: $"{kind}-{ynj.Count + 1:D4}", kind: kind, conv: conversions ?? [], refs: ref refs);
         item.Notes = note;
         return item;
     }
@@ -312,9 +312,6 @@ public sealed partial class DemoPosApi
         var (byLine, basket) = SepetAra(o);
         return (byLine.Values.Sum() + basket, byLine);
     }
-
-    /// <summary>The service-fee lines of an order; the demo sets up no service-fee product.</summary>
-    private static IEnumerable<DemoOrderLine> OrderLines(DemoOrder o) => [];
 
     private static (decimal LineTotal, decimal Gross, decimal Discount) LineTotal(DemoOrderLine l)
     {

@@ -9,7 +9,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
     /// Validates the typed code and name, then claims the screen on the server and moves the wizard
     /// to the orientation step only on success.
     /// </summary>
-    private async Task ClaimWizardScreenAsync()
+    [RelayCommand]
+    private async Task WizardClaimAsync()
     {
         var w = Wizard;
         if (w is null) return;
@@ -63,7 +64,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
     /// If neither a schedule nor a playlist is chosen, uses the screen's own playlist, else the
     /// default one, before saving.
     /// </summary>
-    private async Task FinishWizardContentAsync()
+    [RelayCommand]
+    private async Task WizardFinishAsync()
     {
         var w = Wizard;
         if (w?.Screen is null) return;
@@ -100,7 +102,8 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         SelectedScreen = Screens.FirstOrDefault(s => s.Id == w.Screen.Id) ?? SelectedScreen;
     }
 
-    private async Task ApplyWizardScreenAsync()
+    [RelayCommand]
+    private async Task WizardGroupNextAsync()
     {
         var w = Wizard;
         if (w?.Screen is null) return;

@@ -439,4 +439,35 @@ public sealed partial class StockItemsSection : StockSection
     }
 
     partial void OnEditingChanged(StockItemEditModel? value) => OnPropertyChanged(nameof(ShowEditor));
+
+    partial void OnSelectedChanged(StockItemDto? value)
+    {
+        OnPropertyChanged(nameof(ShowCard));
+        OnPropertyChanged(nameof(ShowEditor));
+        OnPropertyChanged(nameof(ShowPurchasing));
+        // Clearing the selection keeps the current edit model, so New can set Selected to null
+        // without discarding its blank form.
+        if (value is null)
+        {
+            Card.Clear();
+            Purchasing.Clear();
+            return;
+        }
+        if (ShowCard) _ = Card.ShowAsync(value.Id);
+        if (ShowPurchasing) _ = Purchasing.ShowAsync(value.Id);
+        var e = new StockItemEditModel
+        {
+            Id = value.Id, LinkedProductId = value.LinkedProductId, LinkedProductName = value.LinkedProductName,
+            MenuChoices = MenuChoicesFor(linked: value.LinkedProductId is not null),
+            Name = value.Name, Code = value.Code, Barcode = value.Barcode, Group = value.Group, Kind = value.Kind,
+            Unit = value.Unit, MinQuantity = value.MinQuantity?.ToString("0.####", Money.Turkish),
+            TracksExpiry = value.TracksExpiry, IsActive = value.IsActive,
+            DefaultWarehouse = WarehouseChoices.FirstOrDefault(w => w.Value == value.DefaultWarehouseId),
+        };
+        foreach (StockItemConversionDto c in value.Conversions)
+            e.Conversions.Add(new ConversionEditRow(() => e.Unit, c.Id, c.Name, c.Factor.ToString("0.####", Money.Turkish)));
+        e.DefaultPurchaseUnit = value.Conversions.FirstOrDefault(c => c.Id == value.DefaultPurchaseConversionId)?.Name ?? string.Empty;
+        PrepareMenuSection(e);
+        Editing = e;
+    }
 }
