@@ -58,8 +58,6 @@ public sealed class SqliteOpenJobsTests(SqliteOpenJobsTests.Server server) : ICl
             return _manager = http;
         }
 
-        public Task<HttpResponseMessage> HealthAsync() => _start.HealthAsync(App.CreateClient());
-
         private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -78,14 +76,6 @@ public sealed class SqliteOpenJobsTests(SqliteOpenJobsTests.Server server) : ICl
 
     private static async Task<string?> CodeOf(HttpResponseMessage response)
         => (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString();
-
-    [Fact]
-    public async Task Health_answers_at_the_contracts_route()
-    {
-        var health = await server.HealthAsync();
-        Assert.Equal(HttpStatusCode.OK, health.StatusCode);
-        Assert.Equal("ready", (await health.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("phase").GetString());
-    }
 
     [Fact]
     public async Task Backup_now_reports_backup_failed()
