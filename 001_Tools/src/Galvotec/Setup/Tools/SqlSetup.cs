@@ -38,7 +38,7 @@ public sealed class SqlSetup
         {
             DataSource = _o.SqlInstance,
             InitialCatalog = _o.Database,
-            TrustServerCertificate = true,
+            TrustServerCertificate = LocalServiceNameFor(_o.SqlInstance) != null,
             Encrypt = true,
             ConnectTimeout = 15
         };
@@ -157,7 +157,8 @@ public sealed class SqlSetup
         var parts = sqlInstance.Split('\\');
         // For example, "HOST\SQLEXPRESS" gives "MSSQL$SQLEXPRESS", while "HOST" or "HOST\" gives
         // "MSSQLSERVER"; whether the host is local is not checked.
-        return parts.Length > 1 && !string.IsNullOrWhiteSpace(parts[1]) ? "MSSQL$" + parts[1].Trim() : "MSSQLSERVER";
+        var name = parts.Length > 1 ? parts[1].Split(',')[0].Trim() : "";
+        return name.Length > 0 ? "MSSQL$" + name : "MSSQLSERVER";
     }
 
     /// <summary>
