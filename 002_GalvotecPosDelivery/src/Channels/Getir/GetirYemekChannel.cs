@@ -23,7 +23,7 @@ public sealed class GetirYemekChannel : ChannelHttpBase
 
     public override ChannelCapabilities Capabilities { get; } = new()
     {
-        IntakeMode = OrderIntakeMode.Webhook,
+        IntakeMode = OrderIntakeMode.Polling,
         ContractAvailable = true,
         AcceptingNewIntegrators = false,
         SupportsMenuPush = true,
