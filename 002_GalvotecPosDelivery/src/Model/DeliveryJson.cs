@@ -30,6 +30,7 @@ namespace Galvotec.Pos.Delivery.Model
             PropertyNameCaseInsensitive = true,
             ReadCommentHandling = JsonCommentHandling.Skip,
             AllowTrailingCommas = true,
+            Converters = { new JsonStringEnumConverter() },
         };
 
         public static string Serialize<T>(T value) => JsonSerializer.Serialize(value, Options);
