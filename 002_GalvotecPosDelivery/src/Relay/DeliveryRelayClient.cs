@@ -41,6 +41,7 @@ public sealed class DeliveryRelayClient : IAsyncDisposable
     private int _started;
     private RelayConnectionState _state;
     private int _headTransientRejections;
+    private bool _outboxLoaded;
 
     private readonly SemaphoreSlim _outboxLock = new(1, 1);
     /// <summary>
@@ -126,6 +127,7 @@ public sealed class DeliveryRelayClient : IAsyncDisposable
             var changed = merged.Count != persisted.Count;
             _outbox.Clear();
             _outbox.AddRange(merged);
+            _outboxLoaded = true;
             // The store is written only if the merge added something, which avoids rewriting an
             // unchanged file.
             if (changed)
@@ -412,7 +414,16 @@ public sealed class DeliveryRelayClient : IAsyncDisposable
         if (_outbox.Count >= _options.OutboxCapacity)
             throw new InvalidOperationException("Relay outbox dolu; bulut bağlantısını kontrol edin.");
         _outbox.Add(update);
-        await SaveOutboxAsync(ct).ConfigureAwait(false);
+        if (_outboxLoaded)
+        {
+            await SaveOutboxAsync(ct).ConfigureAwait(false);
+            return;
+        }
+        // Before StartAsync has loaded the store, the stored updates are kept ahead of the ones
+        // queued in memory; StartAsync merges them back the same way.
+        var persisted = await _outboxStore.LoadAsync(ct).ConfigureAwait(false);
+        await _outboxStore.SaveAsync(
+            persisted.Concat(_outbox.Where(u => persisted.All(p => p.UpdateId != u.UpdateId))).ToArray(), ct).ConfigureAwait(false);
     }
 
     private Task SaveOutboxAsync(CancellationToken ct) => _outboxStore.SaveAsync(_outbox.ToArray(), ct);
