@@ -69,7 +69,7 @@ internal sealed partial class F
         // earlier window gets no delta.
         Dictionary<Guid?, decimal>? prevCat = prev is null ? null
             : prev.Values.GroupBy(p => p.CategoryId)
-                .ToDictionary(g => g.Key, g => g.Sum(p => p.NetSales));
+                .ToDictionary(g => (Guid?)(g.Key ?? Guid.Empty), g => g.Sum(p => p.NetSales));
         // Cost, profit and the weighted margin count only rows with a margin. Example: margins 20
         // and 40 on sales 100 and 300 give (2000 + 12000) / 400 = 35. With no margin rows the
         // denominator is zero and the margin is 0.
@@ -84,7 +84,7 @@ internal sealed partial class F
                 costAccess ? withMargin.Sum(r => r.Cost!.Value) : null,
                 costAccess ? withMargin.Sum(r => r.Profit!.Value) : null,
                 costAccess ? (den == 0 ? 0 : Round2(numerator / den)) : null,
-                prevCat is not null && prevCat.TryGetValue(g.Key, out decimal ps) ? ps : null);
+                prevCat is not null && prevCat.TryGetValue(g.Key ?? Guid.Empty, out decimal ps) ? ps : null);
         }).ToList();
 
         StringComparer cmp2 = StringComparer.Create(xkz, false);
@@ -119,11 +119,11 @@ internal sealed partial class F
             categories,
             new MenuEngineeringDto(
                 meAvail, meAvail ? null : phase, menu.PopularityThresholdPercent,
-                menu.AverageUnitProfit,
-                menu.Classes.Values.Count(c => c == MenuClass.Star),
-                menu.Classes.Values.Count(c => c == MenuClass.Plowhorse),
-                menu.Classes.Values.Count(c => c == MenuClass.Puzzle),
-                menu.Classes.Values.Count(c => c == MenuClass.Dog)),
+                costAccess ? menu.AverageUnitProfit : default,
+                costAccess ? menu.Classes.Values.Count(c => c == MenuClass.Star) : 0,
+                costAccess ? menu.Classes.Values.Count(c => c == MenuClass.Plowhorse) : 0,
+                costAccess ? menu.Classes.Values.Count(c => c == MenuClass.Puzzle) : 0,
+                costAccess ? menu.Classes.Values.Count(c => c == MenuClass.Dog) : 0),
             rows.Where(r => r.Class != MenuClass.Unknown)
                 .OrderBy(r => r.Class).ThenByDescending(r => r.Profit ?? 0m).ToList());
     }
