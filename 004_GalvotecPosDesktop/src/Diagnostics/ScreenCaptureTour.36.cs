@@ -83,15 +83,19 @@ public sealed partial class ScreenCaptureTour
                 await Delay(300);
             }
 
-            // Relies on an already sent line existing on this table's order, otherwise First
-            // throws.
-            order.SelectLineCommand.Execute(order.Lines.First(l => l.IsSent));
-            await Delay(400);
-            await CaptureAsync("order-detail-sent" + suffix);
+            // Shows the details of a sent line when this table's order already has one; otherwise
+            // the step is skipped.
+            if (order.Lines.FirstOrDefault(l => l.IsSent) is { } sentLine)
+            {
+                order.SelectLineCommand.Execute(sentLine);
+                await Delay(400);
+                await CaptureAsync("order-detail-sent" + suffix);
 
-            // Executing the command again with the same line toggles the selection off before the
-            // search screenshot.
-            order.SelectLineCommand.Execute(order.SelectedLine);
+                // Executing the command again with the same line toggles the selection off before the
+                // search screenshot.
+                order.SelectLineCommand.Execute(order.SelectedLine);
+            }
+
             order.SearchText = Strings.DemoSearchText;
             await Delay(500);
             await CaptureAsync("order-search" + suffix);
