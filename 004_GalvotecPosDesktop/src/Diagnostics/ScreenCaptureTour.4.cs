@@ -134,7 +134,10 @@ public sealed partial class ScreenCaptureTour
                     _host.Dialogs.LastOrDefault();
                 }
             });
+            var reservationDialog = _host.Dialogs.LastOrDefault();
+            if (reservationDialog is not null) _host.CancelDialogCommand.Execute(reservationDialog);
             var freeTables = _api.Context.FreeTables.Where(x => x.Status == TableStatus.Free).ToList();
+            if (freeTables.Count > 1)
             await CaptureAsync("05f-reservation-confirm", async () =>
             {
                 _dialogs.ShowReservationDialogAsync(freeTables[1].Id, null);
@@ -182,11 +185,13 @@ public sealed partial class ScreenCaptureTour
             // that the tour does not leave the last preset behind.
             desktopVm.ResetLayoutAndPersist(allItems);
 
-            await CaptureAsync("06-room-resolve-modal", () => _nav.GoToRoomPlans());
+            await CaptureAsync("06-room-plans", () => _nav.GoToRoomPlans());
             await _host.ShowDeleteCategoryDialogAsync(new CategoryItem(Guid.NewGuid(), "Demo Kategori"));
             await Task.Delay(500);
-            await CaptureAsync("06-room-resolve-modal", () =>
+            await CaptureAsync("06-delete-category", () =>
             {});
+            var deleteDialog = _host.Dialogs.LastOrDefault();
+            if (deleteDialog is not null) _host.CancelDialogCommand.Execute(deleteDialog);
 
             await CaptureAsync("06-room-resolve-modal", async () =>
             {
@@ -353,6 +358,7 @@ public sealed partial class ScreenCaptureTour
                 var last = _host.Dialogs.LastOrDefault(x => x.Title.Contains("Bağlantı"));
                 if (last is not null) _host.CancelDialogCommand.Execute(last);
             });
+            _host.IsNetworkOffline = false;
 
             await CaptureAsync("50-loading-overlay-fade", async () =>
             {
@@ -380,7 +386,7 @@ public sealed partial class ScreenCaptureTour
 
             await CaptureAsync("55-table-plan-selected", async () =>
             {
-                var rich = new ProductDto(Guid.NewGuid(), Guid.NewGuid(), "demo-90001", "Latte Demet", 65.50m, "Sıcak İçecek", Description: "Espresso + sütlü");
+                var rich = new ProductDto(Guid.NewGuid(), Guid.NewGuid(), "demo-90001", "Latte Demet", 65.50m, "Sıcak İçecek", Description: "Espresso + sütlü", CategoryId: Guid.NewGuid());
                 _menuRef.Add(rich);
                 var category = _menuRef.Categories.FirstOrDefault(c => c.Id == rich.CategoryId);
                 // A category is added only when the menu does not have one already, and its
@@ -668,7 +674,7 @@ public sealed partial class ScreenCaptureTour
                     FileName = "_window-" + host.Id,
                     AddExtension = true,
                 };
-                await File.WriteAllBytesAsync(save.FileName, PngExporter.RenderAsPng(clippedSnap));
+                await File.WriteAllBytesAsync(save.FileName + save.DefaultExt, PngExporter.RenderAsPng(clippedSnap));
             }
         }
 
@@ -679,6 +685,6 @@ public sealed partial class ScreenCaptureTour
             FileName = name,
             AddExtension = true,
         };
-        await File.WriteAllBytesAsync(dlg.FileName, PngExporter.RenderAsPng(final));
+        await File.WriteAllBytesAsync(dlg.FileName + dlg.DefaultExt, PngExporter.RenderAsPng(final));
     }
 }
