@@ -62,7 +62,7 @@ public static class StockSetupRules
             static n => n.Has("tavukhot") && !n.HasAny("dondurma"),
             A("hotDogEkmek", CoffeeAndTea, 4)),
         new("supSet", "Süpürge 5 li set",
-            static n => n.Has("supurge") && n.HasAny("5li", "5li", "setbes", "setbes"),
+            static n => n.Has("supurge") && n.HasAny("5li", "5 li", "setbes", "setbes"),
             A("supurgeSopa", MeatAndPoultry, 100), P("supurgeCopPoseti", DryGoods, 1),
             A("suRenkli", Vegetables, 30), A("suBeyaz", Vegetables, 15)),
         new("supBesli", "Süpürge 3 lü set",
