@@ -97,13 +97,13 @@ public sealed partial class ConnectionMonitor : ObservableObject, IConnectionMon
                 ? ConnectionState.Reconnecting
                 : ConnectionState.Offline;
 
-        // With no API failure, the hub state decides. A Disconnected hub is Offline even after API
-        // successes, so an app without a hub never shows Online.
+        // With no API failure, the hub state decides. A Disconnected hub defers to the API outcome,
+        // so an app without a hub can still show Online.
         return realtime switch
         {
             RealtimeState.Connecting or RealtimeState.Reconnecting => ConnectionState.Reconnecting,
 
-            RealtimeState.Disconnected => ConnectionState.Offline,
+            RealtimeState.Disconnected => apiOk is true ? ConnectionState.Online : ConnectionState.Unknown,
 
             _ => apiOk is true || realtime == RealtimeState.Connected
                 ? ConnectionState.Online
