@@ -221,6 +221,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 throw Fail("Puan tutarı geçersiz.", "INVALID_AMOUNT", HttpStatusCode.UnprocessableEntity);
             var d = Meta(orderId);
             var s = tx.Kind == LoyaltyTransactionKind.Earn ? OrderStatus.Closed : d.Meta.Status;
+            yne[r.TransactionId] = tx with { Amount = r.Amount };
             var result = ApproveLoyalty(r.TransactionId, tx.MemberDisplayName ?? "Sadakat üyesi", true);
             if (r.ConsumeReward) yng.Remove(r.TransactionId);
             ReloadOrder(d); d.Meta = d.Meta with { Status = s }; d.Touch();
