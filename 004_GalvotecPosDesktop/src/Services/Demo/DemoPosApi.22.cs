@@ -134,8 +134,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             ynw.Add(new SupplierPaymentDto(id, r.SupplierId, supplierName, r.DocumentId, document?.Code, r.Amount, r.Method,
                 DateTimeOffset.Now, CurrentUser().UserName, cashMovementId, null, null));
 #if false // written against an open business day that the demo keeps as the cash session above
-            // With no open day, the payment itself opens one, seeded with this amount as its only
-            // cash payment line, and Day is then applied to it as well.
+            // With no open day, the payment itself opens an empty one, and Day then applies this
+            // amount to it.
             BusinessDayDto day;
             if (openDay is not null)
             {
@@ -144,8 +144,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             else
             {
                 day = new(Guid.NewGuid(), CashRegisterStatus.Open, DateTimeOffset.Now, null,
-                    CurrentUser().UserName, null, null, 0, 0m, r.Amount, 0m, 0m, 0m, 0m,
-                    [new DayPaymentDto(r.Method, r.Amount, false)]);
+                    CurrentUser().UserName, null, null, 0, 0m, 0m, 0m, 0m, 0m, 0m,
+                    []);
                 openDay = day;
             }
 
@@ -213,13 +213,13 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     HttpStatusCode.Conflict);
 
             var original = ynw[index];
+            // The reversal is booked against the day the payment was made, not the current open
+            // day, by adding the negated amount. First throws if no day in yhz carries that date.
+            var day = yhz.First(d => d.Date == paymentDay);
             // The id is marked reversed before the day is updated, so a second call fails with
             // AlreadyReversed; the original ynw entry stays in place and keeps its positive
             // amount.
             yny.Add(paymentId);
-            // The reversal is booked against the day the payment was made, not the current open
-            // day, by adding the negated amount. First throws if no day in yhz carries that date.
-            var day = yhz.First(d => d.Date == paymentDay);
             _ = Day(day, -original.Amount, original.Method, isTip: false, paymentAmount: -original.Amount);
 
             return new SupplierPaymentDto(paymentId, original.SupplierId, original.SupplierName,
