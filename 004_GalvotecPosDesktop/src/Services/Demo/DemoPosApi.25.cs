@@ -106,7 +106,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         CentralCategory cat = new CentralCategory
         {
-            Id = Guid.Parse("cat00000-0000-0000-0000-0000000000BA"),
+            Id = Guid.Parse("ca000000-0000-0000-0000-0000000000BA"),
             Name = "Ana Yemek",
             SortOrder = 20,
             Color = "#2563EB",
@@ -114,7 +114,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         };
         CentralTaxRate tax = new CentralTaxRate
         {
-            Id = Guid.Parse("tax00000-0000-0000-0000-000000000001"),
+            Id = Guid.Parse("7a000000-0000-0000-0000-000000000001"),
             Name = "KDV %10",
             RatePercent = new decimal(10)
         };
@@ -123,7 +123,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // so three products cost 180, 200 and 220.
         List<CentralProduct> productList = Enumerable.Range(0, Math.Clamp(productCount, 0, names.Length)).Select((int i) => new CentralProduct
         {
-            Id = Guid.Parse($"prod0000-0000-0000-0000-0000000000{i:D2}"),
+            Id = Guid.Parse($"d0000000-0000-0000-0000-0000000000{i:D2}"),
             CategoryId = cat.Id,
             TaxRateId = tax.Id,
             Name = names[i],
