@@ -62,7 +62,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             }
 
             /// <summary>
-            /// Sums each selected line's net amount, after its promo share, prorated by the
+            /// Sums each selected line's amount, prorated by the
             /// selected quantity, then scales the sum by the order-level factor and rounds once at
             /// the end.
             /// </summary>
@@ -78,7 +78,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     // line aborts the whole selection rather than being skipped.
                     if (line.LineStatus == LineStatus.Voided || line.IsFromPaidOut)
                         throw Err("ITEM_NOT_ELIGIBLE", "Artık ödendi kalemi afiyete/iadeye seçilemez.", System.Net.HttpStatusCode.UnprocessableEntity);
-                    var line_net = LineTotal(line).LineTotal - PromoDiscounts(o).ByLine.GetValueOrDefault(line.LineId);
+                    var line_net = LineTotal(line).LineTotal;
                     // A null selected quantity means the full line quantity.
                     sum += SplitCalculator.LineShare(line_net, line.Quantity, s.Quantity ?? line.Quantity);
                 }
