@@ -195,6 +195,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 var failedPayment = pay with { IsVoided = true, VoidReason = "Ödeme nakite geri alındı" };
                 // This replaces the last entry, which is always the payment added just above.
                 o.Payments[o.Payments.Count - 1] = failedPayment;
+                UndoOnAccount(r);
                 // The status falls back to Open only when no payment stays active.
                 o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.PartiallyPaid : OrderStatus.Open;
                 Snap(o, "payment");
@@ -284,6 +285,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 VoidReason = fisSonuc == "Failed" ? "Ödeme nakite geri alındı" : "Fiş kesilemedi",
             };
             o.Payments[o.Payments.Count - 1] = failedPayment;
+            UndoOnAccount(r);
             // Voiding this payment may leave earlier active payments, which keeps the order
             // PartPaid.
             o.Status = o.Payments.Any(p => !p.IsVoided) ? OrderStatus.PartiallyPaid : OrderStatus.Open;
@@ -323,6 +325,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         o.Status = OrderStatus.PartiallyPaid;
         Snap(o, "payment");
         return new PaymentResponse(Dto(o), issued, null, null);
+    }
+
+    private void UndoOnAccount(AddPaymentRequest r)
+    {
+        if (r.Type == PaymentType.OnAccount && r.CustomerId is { } mid && yrn.GetValueOrDefault(mid) is { } m)
+            yrn[mid] = m with { AccountBalance = m.AccountBalance - r.Amount };
     }
 
     public Task<OrderDto> VoidPaymentAsync(
