@@ -22,6 +22,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
                 throw ApiError(baa.gaz.BLC(), baa.gaz.BQL(), HttpStatusCode.BadRequest);
             DemoOrder order = FindOrder(orderId);
             PaymentDto? payment = request.PaymentId is { } paymentId ? FindRefundablePayment(order, paymentId) : null;
+            if (request.PaymentId != null && payment == null)
+                throw ApiError(baa.gaz.aIm(), "Ödeme bulunamadı.", HttpStatusCode.NotFound);
             if (payment != null) {
                 // Single payment refund.
                 var (block, text) = PaymentRefundBlock(order);
@@ -31,6 +33,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
                 bool ownProof = MatchesReceiptProof(request.ReceiptProof, new[] { payment.FiscalReceiptNo, payment.FiscalSaleKey });
                 if (yov.RequireReceiptProof && !ownProof && !request.WithoutReceipt)
                     throw ApiError(baa.gaz.BQl(), baa.gaz.BQM(), HttpStatusCode.UnprocessableEntity);
+                if (yov.RequireReceiptProof && !ownProof && !yrl[manager!.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt))
+                    throw ApiError(baa.gaz.QO(), baa.gaz.BQo(), HttpStatusCode.Forbidden);
                 // The without-receipt flag is recorded only when the receipt was actually missing,
                 // so a matching proof never logs as a receiptless refund.
                 var refund = RecordFiscalCancellation(order, reason, cashier, manager, ownProof, request.WithoutReceipt && !ownProof,
