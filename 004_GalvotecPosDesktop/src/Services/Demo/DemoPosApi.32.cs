@@ -95,7 +95,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         }).ToList();
         // Non-null only for a part cancellation; it then decides the receipt key, number and
         // amount recorded below instead of the order's own.
-        PaymentDto partPayment = partPaymentId.HasValue ? payments.FirstOrDefault() : null;
+        PaymentDto partPayment = partPaymentId.HasValue ? order.yzw.First(p => p.Id == partPaymentId.GetValueOrDefault()) : null;
         FiscalCancellationDto cancellation = new FiscalCancellationDto(
             Guid.NewGuid(),
             order.A,
