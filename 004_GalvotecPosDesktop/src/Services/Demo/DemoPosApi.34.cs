@@ -97,7 +97,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // unchanged is true when there is no after-state, or when the product's own station chain
         // still equals the chain recorded after the bulk change (compared case-insensitively).
         // Category undo and station undo both depend on this to decide whether stations may be
-        // cleared.
+        // restored.
         var unchanged = snap.After is null || StationChain(
                 current.KitchenStation, current.ExtraStations)
             .SequenceEqual(
@@ -114,10 +114,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     return null;
                 }
                 var movedBack = current with { CategoryId = snap.CategoryId };
-                // Stations are stripped only when they still match the after-state. This lets the
-                // product go back to inheriting from its restored category. Stations edited by
-                // hand are kept.
-                return unchanged ? StripStations(movedBack) : movedBack;
+                // Stations go back to the snapshot only when they still match the after-state.
+                // Stations edited by hand are kept.
+                return unchanged
+                    ? movedBack with { KitchenStation = snap.KitchenStation, ExtraStations = snap.ExtraStations?.ToList() }
+                    : movedBack;
 
             case ProductBulkKind.Tax:
                 if (snap.After is not null && current.TaxRateId != snap.After.TaxRateId)
@@ -134,7 +135,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             case ProductBulkKind.Stations:
                 // A station undo applies only while the stations are exactly as the bulk change
                 // left them. Any later edit makes it return null.
-                return unchanged ? StripStations(current) : null;
+                return unchanged
+                    ? current with { KitchenStation = snap.KitchenStation, ExtraStations = snap.ExtraStations?.ToList() }
+                    : null;
 
             case ProductBulkKind.Price:
                 var oldBy = snap.Portions.ToDictionary(x => x.PortionId, x => x.Price);
