@@ -63,7 +63,7 @@ public sealed partial class DemoPosApi
             ? Constants_Статистика.Space + string.Join(Constants_Статистика.Slash,
                 def.Schedule.TimeWindows.Select(w =>
                     $"{w.Start.ToString(Constants_Статистика.TimeFormat)}{Constants_Статистика.TimeSeparator}{w.End.ToString(Constants_Статистика.TimeFormat)}"))
-            : Constants_PromotionDesigner.CartPromoLong);
+            : string.Empty);
 
     /// <summary>
     /// Decides whether a schedule is in effect at the given moment. With no time windows only the
