@@ -96,9 +96,9 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // zero amount is still consumed.
             foreach (var a in assign) { used[a.Unit] = true; owner[units[a.Unit].Id] = id; }
             // Several units of one line merge into one entry, so a line carries at most one
-            // promotion; a later rule can overwrite it only through units of the same line not yet
-            // used.
-            foreach (var g in agg) applied[g.Key] = (id, name, g.Amt, g.Gift);
+            // promotion; a later rule that claims other units of the same line adds its amount to
+            // that entry.
+            foreach (var g in agg) applied[g.Key] = applied.TryGetValue(g.Key, out var prev) ? (prev.PromotionId, prev.Name, prev.Amount + g.Amt, prev.Free + g.Gift) : (id, name, g.Amt, g.Gift);
             log.Add(new AppliedPromotionDto(id, d.Name, name, d.Kind, PromotionLevel.Line, agg.Sum(x => x.Amt), uses, agg.Select(x => new AffectedLineDto(x.Key, null, x.Qty, x.Amt, x.Gift)).ToList(), null));
         }
         decimal orderAmt = 0; string? ocode = null;
