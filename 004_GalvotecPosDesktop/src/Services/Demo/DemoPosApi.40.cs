@@ -32,10 +32,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         });
 
     /// <summary>
-    /// The logo flag in the settings is not reset here, so HasLogo can stay true after the bytes
-    /// are removed.
+    /// The logo flag in the settings is reset together with the removal of the bytes.
     /// </summary>
-    public Task DeleteQrMenuLogoAsync(CancellationToken ct = default) => A(() => yqd = null);
+    public Task DeleteQrMenuLogoAsync(CancellationToken ct = default) =>
+        A(() => { A(Permission.TakePayment); yqd = null; yqa = yqa with { HasLogo = false }; });
 
     public Task<byte[]?> GetQrMenuLogoAsync(CancellationToken ct = default) => A(() => yqd);
 
