@@ -136,7 +136,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // still match; the first customer whose number ends that way wins.
         var customer = yrn.Values.FirstOrDefault(c =>
             c.Phone != null && new string(c.Phone.Where(char.IsAsciiDigit).ToArray())
-                .EndsWith(matchDigits.TrimStart('0'), StringComparison.Ordinal));
+                .EndsWith((digits.Length == 10 ? digits : matchDigits).TrimStart('0'), StringComparison.Ordinal));
         // Only the three newest orders are listed, each summarised by its total of quantity times
         // price and its first three lines.
         List<IncomingCallOrderDto> recent = customer == null ? new()
