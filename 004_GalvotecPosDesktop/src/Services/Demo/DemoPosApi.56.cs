@@ -236,7 +236,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi {
       Guid paymentId = Guid.NewGuid();
       Guid? cashMovementId = null;
       if (this.r.Method == SupplierPaymentMethod.Cash) {
-        if (this.owner.yhw is null) throw DemoPosApi.A("CASH_SESSION_REQUIRED", "Najpierw otwórz kasę.", HttpStatusCode.UnprocessableEntity);
+        if (this.owner.yhw is not {zag: CashSessionStatus.Open}) throw DemoPosApi.A("CASH_SESSION_REQUIRED", "Najpierw otwórz kasę.", HttpStatusCode.UnprocessableEntity);
         // Cash advances above a positive limit need DANGER_WRITE approval via PIN; a limit of 0 or
         // none turns the check off.
         if (this.owner.yit is > 0 and var limit && this.r.Amount > limit) this.owner.A(Permission.ManageSettings, this.approvalPin, true);
