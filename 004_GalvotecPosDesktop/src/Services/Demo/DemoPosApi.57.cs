@@ -48,7 +48,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (_activeCashSession is null)
                 throw Error(ApiMessages.QT(), ApiMessages.BoL(), HttpStatusCode.UnprocessableEntity);
             cashMovementId = Guid.NewGuid();
-            _activeCashSession.Movements.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.Out,
+            _activeCashSession.Movements.Add(new CashMovementDto(cashMovementId.Value, CashMovementType.In,
                 original.Amount, $"{ApiMessages.Bon()}{original.SupplierName}{(original.DocumentCode is null ? ApiMessages.pX() : $"{ApiMessages.ux()}{original.DocumentCode}")}",
                 CurrentUser().UserName, DateTimeOffset.Now, null, null, null, null, null, null));
         }
