@@ -80,7 +80,7 @@ internal static class PromotionTemplateCatalog
             {
                 Name = "promo.template.half-price.name",
                 Target = new PromotionTargetDto(),
-                RewardValue = 10m,
+                RewardValue = 50m,
             }),
             Create(PromotionTemplate.Bundle, PromotionKind.Bundle, "promo.template.bundle.name", "promo.template.bundle.summary", "manual_price", new PromotionDefinitionDto
             {
