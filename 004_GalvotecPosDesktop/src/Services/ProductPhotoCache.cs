@@ -94,7 +94,10 @@ public sealed class ProductPhotoCache : IProductPhotoCache
             // Called inside the lock; LoadAsync runs until its first await synchronously, but its
             // own lock is taken later so there is no deadlock.
             Task<System.Windows.Media.ImageSource> result = LoadAsync(product.Id, text, ct);
-            inFlight[text] = result;
+            if (!result.IsCompleted)
+            {
+                inFlight[text] = result;
+            }
             return result;
         }
     }
@@ -102,8 +105,8 @@ public sealed class ProductPhotoCache : IProductPhotoCache
     private async Task<System.Windows.Media.ImageSource> LoadAsync(Guid productId, string key, CancellationToken ct)
     {
         System.Windows.Media.ImageSource img = null;
-        // Cancellation and failures are swallowed and yield null, which is stored too, so a failed
-        // picture is not retried until the cache is cleared.
+        // Failures are swallowed and yield null, which is stored too, so a failed picture is not
+        // retried until the cache is cleared. Cancellation yields null without being stored.
         try
         {
             await limit.WaitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
@@ -122,6 +125,11 @@ public sealed class ProductPhotoCache : IProductPhotoCache
         }
         catch (OperationCanceledException)
         {
+            lock (sync)
+            {
+                inFlight.Remove(key);
+            }
+            return null;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
