@@ -21,7 +21,7 @@ public sealed partial class QrRequestItem : ObservableObject
    private QrTableRequestDto _dto;
 
    private static readonly System.Globalization.CultureInfo KulturBilinmez =
-      System.Globalization.CultureInfo.GetCultureInfo("uk-UA");
+      System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
 
    public QrRequestItem(QrTableRequestDto dto) => Dto = dto;
 
