@@ -244,18 +244,21 @@ public sealed class SignalRRealtimeService : IRealtimeService, ICallerIdFeed, IA
 
         // Closed fires when the connection ends with no automatic reconnect left, or when it is
         // disposed. A disposal from StopAsync is ignored because its token is already cancelled.
+        var stopCts = new CancellationTokenSource();
         connection.Closed += ex =>
         {
             if (ex != null)
                 _log.LogWarning("SignalR closed: {Reason}", ex.Message);
-            SetState(RealtimeState.Disconnected);
 
-            // The token is copied locally because StopAsync can null the field at any time. A
-            // non-null, uncancelled token means no stop was requested, so a close here is
-            // unexpected and the retry loop takes over.
-            var cts = _stopCts;
-            if (cts != null && !cts.IsCancellationRequested)
-                _ = ConnectWithRetryAsync(connection, cts.Token);
+            // Each connection keeps its own token source, so a later StartAsync cannot hand its
+            // token to this connection. An uncancelled token means no stop was requested, so a
+            // close here is unexpected and the retry loop takes over.
+            var cts = stopCts;
+            if (cts.IsCancellationRequested)
+                return Task.CompletedTask;
+
+            SetState(RealtimeState.Disconnected);
+            _ = ConnectWithRetryAsync(connection, cts.Token);
 
             return Task.CompletedTask;
         };
@@ -263,8 +266,8 @@ public sealed class SignalRRealtimeService : IRealtimeService, ICallerIdFeed, IA
         _connection = connection;
         // The token source must exist before the first connect. A Closed event raised during
         // startup reads it to decide whether to retry.
-        _stopCts = new CancellationTokenSource();
-        await ConnectWithRetryAsync(connection, _stopCts.Token).ConfigureAwait(false);
+        _stopCts = stopCts;
+        await ConnectWithRetryAsync(connection, stopCts.Token).ConfigureAwait(false);
     }
 
     /// <summary>
