@@ -175,9 +175,9 @@ public sealed class StartupProbe : IStartupProbe
 
             var migration = await TryLocalAsync($"http://localhost:{LoopbackHttpPort}", ct).ConfigureAwait(false);
             // Prefers the fingerprint advertised by the plain-http loopback server on
-            // LoopbackHttpPort; only when that probe returns no info does it fall back to the
-            // fingerprint the https server reports about itself.
-            var migrationFingerprint = migration.Info?.CertificateSha256 ?? tls.Info.CertificateSha256;
+            // LoopbackHttpPort; only when that probe returns no info does it fall back to this
+            // PC's product fingerprint from the machine defaults.
+            var migrationFingerprint = migration.Info?.CertificateSha256 ?? defaults?.CertificateSha256;
             return migrationFingerprint is not null && PosHttp.Normalize(migrationFingerprint) == tls.Observed
                 ? new LocalPairResult(true, httpsUrl, tls.Observed, ServerReach.Ok,
                     migration.Info is not null
