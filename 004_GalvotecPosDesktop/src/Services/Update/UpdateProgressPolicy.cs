@@ -47,9 +47,9 @@ public static class UpdateProgressPolicy
         var settled = result is not null
             && targetVersion is not null
             && Compare(result.ToVersion, targetVersion) == 0
-            && result.Outcome is UpdateOutcomes.Success or UpdateOutcomes.RolledBack;
+            && result.Outcome is UpdateOutcomes.RolledBack;
 
-        // A recorded result for this target with one of these outcomes ends the update as failed.
+        // A recorded result for this target with this outcome ends the update as failed.
         if (settled)
             return (current, UpdateVerdict.Failed);
 
