@@ -395,8 +395,8 @@ public sealed partial class BackupAdminSection : AdminSection
                 // reports the error.
                 try
                 {
-                    await using Stream output = CreateFile(part);
-                    await Ctx.Api.DownloadBackupAsync(fileName, output, ct);
+                    await using (Stream output = CreateFile(part))
+                        await Ctx.Api.DownloadBackupAsync(fileName, output, ct);
                     MoveFile(part, path);
                 }
                 catch
@@ -419,8 +419,8 @@ public sealed partial class BackupAdminSection : AdminSection
             {
                 try
                 {
-                    await using Stream output = CreateFile(filesPart);
-                    await Ctx.Api.DownloadBackupAsync(filesName, output, ct);
+                    await using (Stream output = CreateFile(filesPart))
+                        await Ctx.Api.DownloadBackupAsync(filesName, output, ct);
                     MoveFile(filesPart, filesPath);
                 }
                 catch
