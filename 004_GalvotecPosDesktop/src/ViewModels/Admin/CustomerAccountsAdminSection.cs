@@ -178,7 +178,9 @@ public sealed partial class CustomerAccountsAdminSection : AdminSection
         if (value is not null)
             _ = Run(async ct =>
             {
-                Detail = await Ctx.Api.GetCustomerAsync(value.Id, ct);
+                var detail = await Ctx.Api.GetCustomerAsync(value.Id, ct);
+                if (Selected?.Id != value.Id) return;
+                Detail = detail;
                 await LoadStatementCoreAsync(value.Id, ct);
             });
     }
