@@ -55,6 +55,7 @@ public sealed partial class ImportAdminSection : AdminSection
 {
     private byte[]? _file;
     private string? _fileName;
+    private int _kindVersion;
 
     public ImportAdminSection(PageContext ctx, Func<Func<CancellationToken, Task>, Task<bool>> run)
         : base(Strings.Imp_Title, "\uE8B5", ctx, run)
@@ -150,18 +151,25 @@ public sealed partial class ImportAdminSection : AdminSection
         if (path is null) return;
 
         var info = new FileInfo(path);
-        // Files over 512 KB (524,288 bytes) are rejected locally before reading or sending them to
-        // the server.
-        if (info.Length > 512 * 1024)
-        {
-            Message = Strings.Imp_FileTooLarge;
-            return;
-        }
         // Capture before the await — a dataset switch during the
         // read must not pair this file with the new kind.
         var kind = k.Kind;
         var name = info.Name;
-        var bytes = await File.ReadAllBytesAsync(path);
+        byte[]? bytes = null;
+        var tooLarge = false;
+        if (!await Run(async ct =>
+        {
+            // Files over 512 KB (524,288 bytes) are rejected locally before reading or sending
+            // them to the server.
+            if (info.Length > 512 * 1024) { tooLarge = true; return; }
+            bytes = await File.ReadAllBytesAsync(path, ct);
+        })) return;
+        if (tooLarge)
+        {
+            Message = Strings.Imp_FileTooLarge;
+            return;
+        }
+        if (bytes is null || Kind?.Kind != kind) return;
         await PreviewBytesAsync(kind, name, bytes);
     }
 
@@ -173,9 +181,12 @@ public sealed partial class ImportAdminSection : AdminSection
         // Nothing is stored until the preview call succeeds, so a failed preview leaves the
         // earlier file and preview in place.
         ImportPreviewDto? preview = null;
+        var version = _kindVersion;
         if (!await Run(async ct =>
             preview = await Ctx.Api.PreviewImportAsync(kind, Request(fileName, bytes), ct)))
             return;
+        // A dataset switch while the call was in flight discards this preview.
+        if (version != _kindVersion) return;
 
         // The exact bytes previewed are kept and sent again on apply, so the server hashes the
         // same content it showed.
@@ -253,6 +264,7 @@ public sealed partial class ImportAdminSection : AdminSection
     partial void OnKindChanged(ImportKindChoice? value)
     {
         // A dataset switch drops the loaded file, so the new kind starts with no preview.
+        _kindVersion++;
         ClearPreview();
         OnPropertyChanged(nameof(KindLocked));
     }
