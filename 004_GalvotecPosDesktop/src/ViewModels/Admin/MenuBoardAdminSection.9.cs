@@ -73,6 +73,7 @@ public sealed partial class MenuBoardAdminSection : AdminSection
         // Ne program ne liste seçildiyse ekranın listesi ya da varsayılan liste kullanılır.
         if (w.Schedule?.Id is null && w.Playlist?.Id is null)
         {
+            w.Error = null;
             w.IsBusy = true;
             try
             {
