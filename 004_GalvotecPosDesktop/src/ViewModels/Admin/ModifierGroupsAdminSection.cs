@@ -339,9 +339,10 @@ public sealed partial class ModifierGroupsAdminSection : AdminSection
         IsActive = false;
         await SaveCommand.ExecuteAsync(null);
 
-        // Save reports failure through Error, so the success message is shown only when no error
-        // was set.
-        if (Error is null) Message = string.Format("\"{0}\" kapatıldı.", group.Name);
+        // Save reports validation failure through Error, and a successful save reloads the groups
+        // so the selection is a fresh inactive instance; the success message needs both.
+        if (Error is null && Selected is { IsActive: false } current && !ReferenceEquals(current, group))
+            Message = string.Format("\"{0}\" kapatıldı.", group.Name);
     }
 
     [RelayCommand]
