@@ -45,6 +45,8 @@ public sealed partial class ScaleBarcodePanel : ObservableObject
 
     // ----- Tanıtma sihirbazı -----
     [ObservableProperty] private string? _learnCode;
+    // Editing the code after a learn drops the learned format, so apply only binds a learned prefix.
+    partial void OnLearnCodeChanged(string? value) => LearnedFormat = null;
     [ObservableProperty] private string? _learnWeight;
     [ObservableProperty] private string? _learnPrice;
     [ObservableProperty] private string? _learnResult;
@@ -255,9 +257,8 @@ public sealed partial class ScaleBarcodePanel : ObservableObject
         {
             return;
         }
-        // The prefix is the first two characters after trimming. LearnCode is only checked for a
-        // length of at least 2 before trimming, so a value that is mostly whitespace can still
-        // fail here.
+        // The prefix is the first two characters after trimming. A learned format exists only while
+        // LearnCode still holds the 13-digit code that Learn accepted.
         var prefix = learnCode.Trim()[..2];
         // Aynı öneki başka kurallardan söküp bu biçime ver.
         foreach (var r in Rules.ToList())
