@@ -380,6 +380,11 @@ public sealed partial class IncomingCallCenter : ObservableObject
             Error = ex.Message;
             return;
         }
+        catch (HttpRequestException)
+        {
+            Error = "Sipariş açılamadı. Bağlantıyı kontrol edip yeniden deneyin.";
+            return;
+        }
 
         // The call leaves the bar only after the draft is created, so an API error keeps it for
         // another try.
