@@ -311,7 +311,7 @@ public sealed partial class CashViewModel : PageViewModel
                     // afterwards either way.
                     if (o.Status is OrderStatus.Closed or OrderStatus.Cancelled)
                     { await DcRecheckAsync(); return; }
-                    await Ctx.Navigator.ToPaymentAsync(receiptOrderId);
+                    await GoToPaymentAsync(receiptOrderId);
                 });
                 await DcRecheckAsync();
                 break;
