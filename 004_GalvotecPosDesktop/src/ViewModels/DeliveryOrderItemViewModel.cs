@@ -54,7 +54,7 @@ public sealed partial class DeliveryOrderItem : ObservableObject
 
     /// <summary>Cash to collect on delivery.</summary>
     public string? CollectText => Dto.CollectOnDelivery > 0 && Dto.PaymentKind != DeliveryPaymentKind.Online
-        ? string.Format(Strings.Dlv_Collect, Money.Format(Dto.OrderBalance, "TRY"))
+        ? string.Format(Strings.Dlv_Collect, Money.Format(Dto.CollectOnDelivery, "TRY"))
         : null;
     public string FulfillmentText => DeliveryTexts.Fulfillment(Dto.Fulfillment);
     public string StatusText => DeliveryTexts.Status(Dto.Status);
