@@ -142,6 +142,7 @@ public sealed partial class CustomerPickerDialogViewModel : DialogViewModel<Cust
             if (ForAccount && !c.IsAccountEnabled)
             {
                 Error = "Müşteri kaydedildi ama veresiye hesabı açılamadı: veresiye açma yetkiniz yok. Yönetici ya da kasiyer girişiyle açın.";
+                IsCreating = false;
                 return;
             }
             Close(new CustomerSummaryDto(c.Id, c.Name, c.Phone, c.AccountBalance, c.IsAccountEnabled));
@@ -153,7 +154,7 @@ public sealed partial class CustomerPickerDialogViewModel : DialogViewModel<Cust
     /// <summary>Enter: oluşturma modundaysa oluştur; değilse tek sonuç varsa onu seç.</summary>
     public override void Accept()
     {
-        if (IsCreating) { _ = CreateAsync(); return; }
+        if (IsCreating) { if (CreateCommand.CanExecute(null)) CreateCommand.Execute(null); return; }
         // With zero or several results Enter does nothing; the cashier must pick a row.
         if (Results.Count == 1) _ = PickAsync(Results[0]);
     }
