@@ -19,6 +19,7 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
 {
     private readonly IPosApi _api;
     private readonly IDialogService _dialogs;
+    private int _loadVersion;
 
     public ReservationListDialogViewModel(IPosApi api, IDialogService dialogs, System.DateOnly? day = null) : base("Rezervasyonlar")
     {
@@ -48,9 +49,14 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
     /// </summary>
     private async Task LoadSummaryAsync()
     {
+        var version = _loadVersion;
         try
         {
             var today = await _api.GetReservationSummaryAsync(Day, Day);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             if (today is not null)
             {
                 // A row counts only when HasPreOrder is true; a missing PreOrderTotal adds 0.
@@ -63,6 +69,10 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
             // before it, so 30 days inclusive.
             var horizon = System.DateOnly.FromDateTime(System.DateTime.Today);
             var month = await _api.GetReservationSummaryAsync(horizon.AddDays(-29), horizon);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             if (month is not null)
             {
                 // NoShowRate is a fraction, shown as a whole percent: 0.125 becomes 13.
@@ -73,7 +83,10 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
         catch (System.Exception ex) when (ex is not System.OperationCanceledException)
         {
             // Özet sayfanın ana değil; rezervasyon listesi yine de gösterilir.
-            DaySummary = null;
+            if (version == _loadVersion)
+            {
+                DaySummary = null;
+            }
         }
     }
 
@@ -87,9 +100,14 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
 
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         try
         {
             var list = await _api.GetReservationsAsync(Day);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             Items.Clear();
             foreach (var r in list)
             {
@@ -102,7 +120,10 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
         }
         catch (System.Exception ex)
         {
-            Error = ErrorTranslator.Translate(ex);
+            if (version == _loadVersion)
+            {
+                Error = ErrorTranslator.Translate(ex);
+            }
         }
     }
 
