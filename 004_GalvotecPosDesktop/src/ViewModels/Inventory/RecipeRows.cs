@@ -60,6 +60,7 @@ public abstract partial class ItemQuantityEdit(Action changed) : ObservableObjec
         // it.
         Units = value is null ? [] : StockUnits.OptionsFor(value);
         Unit = value is null ? null : PreferredUnit(value, Units);
+        Changed();
     }
 
     partial void OnUnitChanged(UnitOption? value) => Changed();
