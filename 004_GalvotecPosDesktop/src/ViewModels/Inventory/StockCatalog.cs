@@ -77,7 +77,7 @@ public sealed class StockCatalog : ObservableObject
         var t = LoadCoreAsync(ct);
         // A forced load is not stored as the shared task, so later non-forced callers do not wait
         // on it; they may still share an earlier one.
-        if (!force)
+        if (!force && !t.IsCompleted)
             _inflight = t;
         return t;
     }
