@@ -326,7 +326,7 @@ public sealed partial class StockSetupWizard : ObservableObject
     [RelayCommand]
     public async Task SaveAsync()
     {
-        if (await SaveCoreAsync() == 0)
+        if (await SaveCoreAsync() == 0 && !MessageIsError)
         {
             Info("Kaydedilecek yeni bir seçim yok.");
         }
