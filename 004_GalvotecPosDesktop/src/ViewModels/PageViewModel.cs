@@ -120,12 +120,13 @@ public abstract partial class PageViewModel : ObservableObject, INavigationAware
         IsBusy = true;
         LastWasReplayed = false;
         if (busyText is not null) BusyText = busyText;
+        CancellationToken pageToken = PageToken;
         try
         {
-            await work(PageToken);
+            await work(pageToken);
             return true;
         }
-        catch (OperationCanceledException) when (PageToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (pageToken.IsCancellationRequested)
         {
             return false;
         }
