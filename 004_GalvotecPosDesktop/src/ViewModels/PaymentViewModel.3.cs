@@ -172,7 +172,12 @@ public sealed partial class PaymentViewModel : PageViewModel, ITextInputTarget
             }
         }
         catch (OperationCanceledException) { }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            // Only the wait this loop belongs to is ended; a newer wait stays untouched.
+            if (_pendingTx == txId) StopLoyaltyWait();
+            await Ctx.Errors.HandleAsync(ex, nameof(PollLoyaltyAsync));
+        }
     }
 
     private bool TryClaimPending(Guid txId)
