@@ -48,6 +48,8 @@ public sealed partial class ProductPickerViewModel(Func<ProductDto, Task> picked
         // When the new selection equals the old one, for example null to null, the change handler
         // does not run, so the product list is reset here.
         if (SelectedCategory is null) Products = [];
+        // An active search is run again against the new menu.
+        if (!string.IsNullOrWhiteSpace(SearchText)) OnSearchTextChanged(SearchText);
     }
 
     private void Show(IEnumerable<ProductDto> products) =>
