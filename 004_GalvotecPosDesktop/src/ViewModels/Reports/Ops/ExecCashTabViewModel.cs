@@ -135,9 +135,10 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
         // The statement user list is filled only once, on the first load; later reloads keep the
         // existing entries and the current pick.
         if (StatementUsers.Count == 0) await FillStatementUsersAsync(ct);
-        // The statement is refetched on reload only while its tab is open; otherwise it loads when
-        // the tab is first shown.
+        // The statement is refetched on reload only while its tab is open; otherwise it is cleared
+        // and loads when the tab is next shown.
         if (IsStatementView) await LoadStatementAsync();
+        else Statement = null;
     }
 
     /// <summary>
@@ -256,6 +257,7 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
         try
         {
             var d = await Ctx.Api.GetExecCashSessionAsync(row.Dto.SessionId);
+            if (!ReferenceEquals(SelectedSession, row)) return;
             Movements = d.Movements.Select(m => new ExecCashMovementRow(
                 m.At.ToString("HH:mm", Tr),
                 m.IsLoyaltyTopUp
