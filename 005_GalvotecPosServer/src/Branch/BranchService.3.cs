@@ -45,21 +45,22 @@ public sealed partial class BranchService
             .Where(l => l.Kind == CentralMenuKind.Product)
             .ToDictionaryAsync(l => l.LocalId, l => l.CentralId, ct);
 
-        // Stok hareket özetleri: günün tipe göre toplamı + ürün başına net miktar (tüm hareketler).
+        // Stok hareket özetleri: günün tipe göre toplamı + ürün başına net miktar (güne kadarki hareketler).
         Dictionary<StockMovementType, decimal> totals = await _db.StockMovements.AsNoTracking()
             .Where(m => m.BusinessDate == day)
             .GroupBy(m => m.Type)
             .Select(x => new { x.Key, Value = x.Sum(m => m.TotalCost) })
             .ToDictionaryAsync(x => x.Key, x => x.Value, ct);
-        // This query has no date filter, so the net quantity per item covers the whole movement
-        // history rather than only this day.
+        // This query covers every movement up to and including this day, so the net quantity per
+        // item is the stock level at the end of the reported day.
         var perItem = await _db.StockMovements.AsNoTracking()
+            .Where(m => m.BusinessDate <= day)
             .GroupBy(m => m.StockItemId)
             .Select(x => new { x.Key, Qty = x.Sum(m => m.Quantity) })
             .ToListAsync(ct);
         Dictionary<Guid, decimal> averages = await _db.StockItems.AsNoTracking()
             .ToDictionaryAsync(i => i.Id, i => i.AverageCost, ct);
-        // Closing value is the net quantity of every stock item across all movements, valued at
+        // Closing value is the net quantity of every stock item across movements up to this day, valued at
         // its current average cost. Items with no StockItems row count at zero cost. For example,
         // 12.5 units at an average of 4.00 add 50.00.
         decimal closingValue = perItem.Sum(r => r.Qty * (averages.GetValueOrDefault(r.Key)));
