@@ -106,6 +106,7 @@ public sealed class CallerIdHost : BackgroundService
         if (_lastBridgeNumber is var (lastNumber, lastAccepted)
             && number == lastNumber
             && now - lastAccepted < LineCallerIdSource.DuplicateWindow) return true; // aynı numara kısa sürede tekrar geldi
+        var previousBridgeNumber = _lastBridgeNumber;
         _lastBridgeNumber = (number, now);
 
         // The sender's timestamp is kept only when it is set and within ten minutes of server time
@@ -116,10 +117,20 @@ public sealed class CallerIdHost : BackgroundService
             : now;
         // A throwaway reception with a simulated source is used only to resolve the number against
         // the address book. Bridge calls never pass through the long-lived reception.
-        await using var reception = new CallReceptionService(new SimulatedCallerIdSource(_time),
-            new AddressBook(new DbAddressBookStore(_scopes), _time), null);
-        var info = await reception.HandleAsync(new IncomingCall(1, number, receivedAt), ct);
-        await RecordCallAsync(info, false, ct);
+        try
+        {
+            await using var reception = new CallReceptionService(new SimulatedCallerIdSource(_time),
+                new AddressBook(new DbAddressBookStore(_scopes), _time), null);
+            var info = await reception.HandleAsync(new IncomingCall(1, number, receivedAt), ct);
+            await RecordCallAsync(info, false, ct);
+        }
+        catch
+        {
+            // The call was not recorded, so a retry of the same call must be accepted again.
+            _seenBridgeCalls.TryRemove(r.CallKey, out _);
+            _lastBridgeNumber = previousBridgeNumber;
+            throw;
+        }
         return true;
     }
 
