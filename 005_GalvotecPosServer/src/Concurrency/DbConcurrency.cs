@@ -35,6 +35,7 @@ internal static class DbConcurrency
                 // harmless. Anything else is rethrown with its original stack.
                 if (!await ResolveAsWinnerAsync(ex, ct))
                     throw;
+                await ReloadEntriesAsync(ex, ct);
                 logger.LogWarning("concurrency.retry op={Operation} attempt={Attempt}", operation, attemptNo);
             }
         }
