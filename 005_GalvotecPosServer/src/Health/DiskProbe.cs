@@ -25,7 +25,7 @@ public static class DiskProbe
         };
     }
 
-    /// <summary>Total size of the matching files directly in one folder. A file deleted in the meantime does not throw.</summary>
+    /// <summary>Total size of the files directly in one folder. A file deleted in the meantime does not throw.</summary>
     public static long FolderBytes(string path)
     {
         // An IO or access error during enumeration makes the whole folder report 0, not a partial
@@ -33,7 +33,7 @@ public static class DiskProbe
         try
         {
             return Directory.Exists(path)
-                ? new DirectoryInfo(path).EnumerateFiles("*.log", SearchOption.TopDirectoryOnly).Sum(f => f.Length)
+                ? new DirectoryInfo(path).EnumerateFiles("*", SearchOption.TopDirectoryOnly).Sum(f => f.Length)
                 : 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
