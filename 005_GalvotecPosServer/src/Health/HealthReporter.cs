@@ -108,7 +108,7 @@ public sealed class HealthReporter : BackgroundService
         using var client = _http.CreateClient(HttpClientName);
         // The trailing slash on the base matters: with "/health-exchange/" the relative path
         // "health/report" is appended instead of replacing the last segment.
-        client.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/health-exchange");
+        client.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/health-exchange/");
         client.Timeout = TimeSpan.FromSeconds(30);
 
         using var request = new HttpRequestMessage(HttpMethod.Post, Key.TrimStart('/'))
