@@ -16,7 +16,7 @@ public static partial class PiiMasker
     private static partial Regex Jwt();
 
     // password= / parola= / X-Approval-Pin: / pin: … değeri
-    [GeneratedRegex(@"(?i)\b(bearer|authorization|x-approval-pin|x-device-secret|pin|parola|password|secret|token|apikey|api_key)\b(\s*[:=]\s*|\s+)(""?)[^\s"",;}]+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?i)\b(bearer|authorization|x-approval-pin|x-device-secret|pin|parola|password|secret|token|apikey|api_key)\b((?:\s*[:=]\s*|\s+)(?:bearer\s+)?)(""?)[^\s"",;}]+", RegexOptions.CultureInvariant)]
     private static partial Regex Keyed();
 
     // 05XX… / +90 5XX… / 5XX XXX XX XX
