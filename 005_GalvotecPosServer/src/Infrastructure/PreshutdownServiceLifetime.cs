@@ -58,8 +58,7 @@ public sealed class PreshutdownServiceLifetime : WindowsServiceLifetime
     /// </summary>
     internal static bool AcceptPreshutdown(ServiceBase service)
     {
-        var field = typeof(ServiceBase).GetField("acceptedCommands",
-            BindingFlags.Instance | BindingFlags.NonPublic);
+        var field = AcceptedCommandsField();
         // A missing field gives null, which also differs from typeof(int), so both cases return
         // false without throwing.
         if (field?.FieldType != typeof(int)) return false;
@@ -71,8 +70,12 @@ public sealed class PreshutdownServiceLifetime : WindowsServiceLifetime
     /// Reads the same private bitmask; yields 0 when the field is missing or is not an int.
     /// </summary>
     internal static int AcceptedCommands(ServiceBase service) =>
-        (typeof(ServiceBase).GetField("acceptedCommands", BindingFlags.Instance | BindingFlags.NonPublic)
-            ?.GetValue(service) as int?).GetValueOrDefault();
+        (AcceptedCommandsField()?.GetValue(service) as int?).GetValueOrDefault();
+
+    /// <summary>The private bitmask field; its name differs between framework builds.</summary>
+    private static FieldInfo? AcceptedCommandsField() =>
+        typeof(ServiceBase).GetField("_acceptedCommands", BindingFlags.Instance | BindingFlags.NonPublic)
+        ?? typeof(ServiceBase).GetField("acceptedCommands", BindingFlags.Instance | BindingFlags.NonPublic);
 
     protected override void OnCustomCommand(int command)
     {
