@@ -213,7 +213,7 @@ public sealed class DeliveryRelayHost : BackgroundService, IDeliveryRelay
                     }
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 _logger.LogWarning(ex, "Delivery relay başlayarkən izah olunan istisna baş verdi (cloudline transport errors frequently surface as HttpRequestException; swallowed so the host stays up, the next start attempt will retry).");
             }
@@ -297,12 +297,20 @@ public sealed class DeliveryRelayHost : BackgroundService, IDeliveryRelay
             client.ConnectionStateChanged += OnConnectionStateChanged;
             client.ItemAvailabilityFailed += OnItemAvailabilityFailedAsync;
 
-            // Fields are assigned before StartAsync so a failed start still leaves the client
-            // attached and reachable for StopClientAsync to dispose.
+            // Fields are assigned before StartAsync; a failed internal start is disposed at once
+            // so the loop sees no client and tries again on its next pass.
             _client = client;
             _tokens = tokens;
             _external = external;
-            await client.StartAsync(ct);
+            try
+            {
+                await client.StartAsync(ct);
+            }
+            catch when (!external)
+            {
+                await DisposeClientAsync();
+                throw;
+            }
         }
         finally
         {
