@@ -223,7 +223,7 @@ namespace Galvotec.Pos.Server.Integration.Printing
 
         /// <summary>
         /// Število odprtih opravil (zadržanih ali že neuspešno poskušanih) in čas nastanka
-        /// najnovejšega med njimi.
+        /// najstarejšega med njimi.
         /// </summary>
         public async Task<(int Pending, DateTimeOffset? Oldest)> OpenJobsAsync(CancellationToken ct = default)
         {
@@ -236,8 +236,8 @@ namespace Galvotec.Pos.Server.Integration.Printing
             IReadOnlyList<PrintJob> pending = await service.Queue.GetJobsAsync(PrintJobStatus.Pending, ct);
             IReadOnlyList<PrintJob> held = await service.Queue.GetJobsAsync(PrintJobStatus.Held, ct);
             List<PrintJob> open = pending.Concat(held).Where(Outstanding).ToList();
-            // With no open jobs the time is null, because Max would throw on an empty sequence.
-            return (open.Count, open.Count == 0 ? null : open.Max(j => j.CreatedAt));
+            // With no open jobs the time is null, because Min would throw on an empty sequence.
+            return (open.Count, open.Count == 0 ? null : open.Min(j => j.CreatedAt));
         }
         internal static bool Outstanding(PrintJob job)
         {
