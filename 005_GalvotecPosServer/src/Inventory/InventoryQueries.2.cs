@@ -328,7 +328,7 @@ public sealed partial class InventoryQueries
         // The item list is fetched only when at least one item is low. Otherwise the empty array
         // is used.
         var lowItems = idsLow.Count == 0 ? Array.Empty<StockItemDto>()
-            : await GetItemsAsync(db, true, null, null, null, 0, ct);
+            : (await GetItemsAsync(db, true, null, null, null, 0, ct)).Where(i => idsLow.Contains(i.Id)).ToArray();
         // Negative stock is judged on Stock, not on OnHand.
         var neg = lv.Where(x => x.Stock < 0).Select(x => x.Id).ToList();
         // Only active items are checked for inactivity.
