@@ -63,9 +63,9 @@ public sealed partial class InventoryService
             // An explicit price wins; otherwise the last purchase cost is used, and average cost
             // only when no last cost exists.
             decimal price = (l.PriceOverride.HasValue ? l.PriceOverride.Value : ((!item.LastCost.HasValue) ? item.AverageCost : item.LastCost.Value));
-            // The line stores a difference, not the count: counted 7 with QtyOnHand 10 gives -3,
-            // so applying the document brings stock to the counted figure.
-            doc.AddLine(item, l.Counted - item.QtyOnHand, price, l.Note);
+            // The line stores a difference, not the count: counted 7 with 10 on hand in this
+            // document's warehouse gives -3, so applying the document brings stock to the counted figure.
+            doc.AddLine(item, l.Counted - item.StockOnHandInWarehouse(doc.WarehouseId), price, l.Note);
         }
         foreach (Guid id in remove)
         {
