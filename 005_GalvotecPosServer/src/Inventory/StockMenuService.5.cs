@@ -139,7 +139,7 @@ public sealed partial class StockMenuService
                 db.Recipes.Remove(r);
                 continue;
             }
-            if (remaining.Count > 0)
+            if (remaining.Count > 0 || r.ScaleOfBase is not null)
                 r.SetLines(remaining
                     .Select(l => (l.StockItemId, l.Quantity, l.Unit, l.ConversionId, l.WastePercent))
                     .ToList());
