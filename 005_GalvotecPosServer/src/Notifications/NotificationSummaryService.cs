@@ -263,7 +263,7 @@ public sealed class NotificationSummaryService
                 var (count, oldest) = await OperationsProbe.OldestOpenAsync(_db, settings.BusinessDateFor(_time.GetLocalNow()), ct);
                 // Text is built only when there is an oldest order. A count with no oldest order
                 // gives an item with no text.
-                return (count, oldest?.OpenedAt, oldest is null ? null : MessageText(count, oldest.Text));
+                return (count, oldest?.OpenedAt, oldest is null ? null : MessageText(count, oldest.Text) + OpenHoursText(oldest.OpenedAt, utcNow));
             });
         }
 
@@ -343,7 +343,10 @@ public sealed class NotificationSummaryService
     }
 
     internal static string MessageText(int count, string text) =>
-        (count == 1 ? "1 " + text : $"{count} {text}") + " (23 saattir)";
+        (count == 1 ? "1 " + text : $"{count} {text}");
+
+    private static string OpenHoursText(DateTimeOffset? openedAt, DateTimeOffset now) =>
+        openedAt is { } at ? $" ({Math.Max(0, (int)(now - at).TotalHours)} saattir)" : "";
 
     internal static string TimeZoneUtcText(int minutes) => "UTC" + new HealthOperationsDto { UtcOffsetMinutes = minutes }.UtcOffsetText;
 
