@@ -134,9 +134,16 @@ public sealed class PromotionSaveHook : IPosSaveHook
         var set = await cache.GetAsync(db, ct);
         var evaluation = PromotionEvaluation.Empty;
 
-        // No rules: clear stale promotion fields only when there are any.
+        // No rules: unsent gift lines are voided, and stale promotion fields cleared only when
+        // there are any.
         if (set.Rules.Count == 0)
         {
+            foreach (var line in order.ActiveLines
+                .Where(l => l is not null && l.AddedByPromotion && !l.IsSent && !l.IsSettled)
+                .ToList())
+            {
+                order.VoidLine(line.Id, "Promotion no longer applies", SystemOperator(now));
+            }
             // Avoids marking an order modified when it already has no promotion data.
             if (order.PromotionTotal > 0m || order.AppliedPromotionsJson != null)
             {
