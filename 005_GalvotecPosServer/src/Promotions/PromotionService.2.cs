@@ -91,7 +91,7 @@ public sealed partial class PromotionService
                     r.DayRule is null
                         ? null
                         : new PromotionDayRuleDefinition(r.DayRule.DaysMask, r.DayRule.Slots.Select(s => new DayTimeSlot(s.StartMinute, s.EndMinute)))))
-                .Select((rule, index) => (rule, identities[index])),
+                .Select((rule, index) => (rule, index < identities.Length ? identities[index] : (Guid.NewGuid(), null))),
             request.StartDate,
             request.EndDate,
             request.IsActive);
