@@ -87,13 +87,13 @@ public sealed partial class PurchasingService
                 this.db.Database))
             return 0;
         var values = await Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions
-            .SqlQueryRaw<long>(this.db.Database, """
+            .SqlQueryRaw<long?>(this.db.Database, """
                 SELECT MAX(m.Sequence)
                 FROM dbo.StockMovements m
                 """)
             .ToListAsync(ct);
         // MAX over no rows gives one NULL row, which comes back as 0 here, the same value as a
         // non-SQL Server database.
-        return values.FirstOrDefault();
+        return values.FirstOrDefault() ?? 0;
     }
 }
