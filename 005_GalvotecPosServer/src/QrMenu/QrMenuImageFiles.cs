@@ -31,7 +31,7 @@ public sealed class QrMenuImageFiles
         if (target.StartsWith("c_", StringComparison.Ordinal)
             && Guid.TryParseExact(target[2..], "N", out _)) return true;
         if (target.StartsWith("t_", StringComparison.Ordinal)
-            && Guid.TryParseExact(target[3..], "N", out _)) return true;
+            && Guid.TryParseExact(target[2..], "N", out _)) return true;
         return false;
     }
     /// <summary>
