@@ -47,6 +47,7 @@ public sealed partial class ExecReportService(PosDbContext db, IExecAggregationC
         // Rückgabe vollständig gesperrt (Storno/Void); 0 = normale Sperre → kein Delta.
         var deltaSnaps = await db.OrderSnapshots.AsNoTracking()
             .Where(s => s.Kind == SnapshotKind.KellnerMode
+                        && s.Order!.BusinessDate >= from && s.Order.BusinessDate <= to
                         && (s.Action == SnapshotAction.TOGGLE_ENTRY || s.Action == SnapshotAction.DISABLE_ENTRY)
                         && (s.Action == SnapshotAction.TOGGLE_ENTRY
                             ? s.ValueBefore == ControlMarkers.CardBillingToggleMinus
