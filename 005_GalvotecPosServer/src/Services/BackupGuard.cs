@@ -211,7 +211,7 @@ public static class BackupGuard
             // example, 1280 pages gives 1280 * 8192 = 10485760 bytes.
             dataBytes = await db.Database.SqlQueryRaw<long>(
                     """
-                    SELECT CAST(SUM(f.size) * 8192 AS bigint)
+                    SELECT CAST(SUM(CAST(f.size AS bigint)) * 8192 AS bigint) AS [Value]
                     FROM sys.database_files AS f
                     WHERE f.type = 0
                     """)
