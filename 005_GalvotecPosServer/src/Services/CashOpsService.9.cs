@@ -304,9 +304,9 @@ SELECT vendor_account_id, event_kind, CAST(SUM(amount) AS decimal(18,2)) AS amou
                 line.Subtotal))
             .ToListAsync(ct);
 
-        // Refunded lines without an invoice are classed as IssueInvoice, and plain sales as
-        // Receipt, so they add to the same sums as invoices and receipts in the caller.
-        var sales = salesRows.Select(x => new
+        // Refunded lines without an invoice are classed as IssueInvoice, so they add to the same
+        // sums as invoices in the caller; plain sales are left out, as in the SQL Server query.
+        var sales = salesRows.Where(x => x.IsReturn || x.HasInvoice || x.HasRefund).Select(x => new
         {
             VendorAccountId = x.VendorAccountId,
             Kind = x.IsReturn
@@ -333,7 +333,7 @@ SELECT vendor_account_id, event_kind, CAST(SUM(amount) AS decimal(18,2)) AS amou
             .Where(doc => doc.State == CommercialDocumentState.Committed.Code
                       && doc.VendorAccountId != null
                       && (doc.PaymentMethodId == null
-                          || string.Equals(doc.PaymentMethodId, PaymentMethods.StockReceipt.Code, StringComparison.Ordinal)))
+                          || doc.PaymentMethodId == PaymentMethods.StockReceipt.Code))
             .Select(doc => new StockDocumentAggregateRow(
                 doc.VendorAccountId!,
                 doc.DocType == StockDocumentType.ReturnCost,
