@@ -114,7 +114,7 @@ public sealed partial class CashOpsService
         int overview = await _dbContext.CashMovements.AsNoTracking()
             .Where(entry => entry.LinkedOpenWithdrawalId == movementId
                 && entry.Authorized
-                && entry.CashFlow == CashMovementTypes.Settlement)
+                && entry.Type == CashMovementTypes.Settlement)
             .GroupBy(entry => entry.Description)
             .CountAsync(ct);
 
