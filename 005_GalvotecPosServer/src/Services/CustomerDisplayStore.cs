@@ -154,6 +154,7 @@ public static class CustomerDisplayStore
                         if (File.Exists(full)) sha = Sha256Hex(await File.ReadAllBytesAsync(full, ct));
                     }
                     catch (IOException) { /* unreadable — leave hash null */ }
+                    catch (UnauthorizedAccessException) { /* unreadable — leave hash null */ }
 
                     db.CustomerDisplayMedia.Add(new CustomerDisplayMedia(
                         m.Id, (int)m.Kind,
