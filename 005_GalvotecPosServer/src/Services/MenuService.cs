@@ -99,11 +99,22 @@ public sealed class MenuService
     /// </summary>
     public async Task InvalidateAsync(CancellationToken ct)
     {
-        // The entry is removed before the rebuild so that GetSnapshotAsync cannot return the old
-        // snapshot. The event then carries the new version.
+        // The entry is removed before the rebuild, and the rebuild always runs under the gate so a
+        // build that started on the old data cannot leave its snapshot cached. The event then
+        // carries the new version.
         _cache.Remove(CacheKey);
         _qrMenu?.Changed();
-        var snapshot = await GetSnapshotAsync(ct);
+        MenuSnapshotEntry snapshot;
+        await Gate.WaitAsync(ct);
+        try
+        {
+            snapshot = await BuildAsync(ct);
+            _cache.Set(CacheKey, snapshot, TimeSpan.FromHours(12));
+        }
+        finally
+        {
+            Gate.Release();
+        }
         // Terminals are notified only after the new snapshot is cached, so a fetch triggered by
         // the event finds it ready.
         await _events.MenuChanged(new MenuChangedEvent(snapshot.Snapshot.Version, _time.GetLocalNow()));
