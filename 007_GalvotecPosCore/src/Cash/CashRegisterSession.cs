@@ -265,6 +265,11 @@ public sealed class CashRegisterSession : Entity
             throw new DomainException("cash_owner_draw_not_reversible");
         }
 
+        if (_movements.Any(m => m.Purpose == CashMovementPurpose.OwnerDrawReversal && m.ReversalOfMovementId == original.Id))
+        {
+            throw new DomainException("cash_owner_draw_not_reversible");
+        }
+
         // Reverses the full original amount; partial reversals are not possible through this
         // method.
         var movement = new CashMovement(Id, CashMovementType.In, original.Amount,
