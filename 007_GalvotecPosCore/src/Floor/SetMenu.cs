@@ -250,9 +250,10 @@ public sealed partial class ReservationPreOrder : Entity
         SetMenuPrice = setMenu?.PerPersonPrice;
         KitchenLeadMinutes = kitchenLeadMinutes;
         Note = OptionalText(note, 300);
+        var incoming = lines.ToList();
         _lines.Clear();
-        for (var i = 0; i < lines.Count; i++)
-            _lines.Add(lines[i].Attach(Id, i));
+        for (var i = 0; i < incoming.Count; i++)
+            _lines.Add(incoming[i].Attach(Id, i));
         UpdatedAt = now;
     }
 
