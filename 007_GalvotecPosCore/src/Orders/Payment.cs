@@ -126,7 +126,7 @@ public sealed class Payment : Entity
     /// True when the receipt number is just the sale number or sale key, so a real fiscal number
     /// can still replace it.
     /// </summary>
-    public bool HasProvisionalFiscalNumber() => FiscalSaleKey is not null
+    public bool HasProvisionalFiscalNumber() => (FiscalSaleKey is not null || FiscalSaleNumber is not null)
         && FiscalReceiptNo is not null
         && (FiscalReceiptNo == FiscalSaleNumber || FiscalReceiptNo == FiscalSaleKey);
 
