@@ -123,9 +123,9 @@ public sealed class Promotion : Entity
     /// </summary>
     public void UpdateCentral(PromotionRule rule, long version, OpContext ctx)
     {
-        var wasActive = IsActive;
+        var wasActive = IsActive || IsArchived;
         // A local deactivation survives central updates: the result is active only if it was
-        // active before and the central rule is active too.
+        // active (or archived) before and the central rule is active too.
         Apply(rule with { IsActive = wasActive && rule.IsActive }, ctx.Now, ctx.UserName);
         CentralVersion = version;
         // IsArchived is cleared only after Apply succeeds. If validation throws, the record stays
