@@ -23,9 +23,9 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
             using var imported = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path);
             using var cert = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(imported.GetRawCertData());
             signer = cert.Subject;
-            // Substring match on the subject, case-insensitive; the publisher test runs before the
+            // Whole-value match on the subject O or CN, case-insensitive; the publisher test runs before the
             // more costly chain and revocation check.
-            if (!cert.Subject.Contains(ExpectedPublisher, StringComparison.OrdinalIgnoreCase))
+            if (!HasPublisherName(cert))
                 return false; // imzalı ama yabancı yayımcı → reddet
         }
         catch (System.Security.Cryptography.CryptographicException)
@@ -36,6 +36,19 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
         // Both conditions are required: the expected publisher name and a valid, trusted,
         // unrevoked Authenticode signature.
         return WinTrust.Verify(path);
+    }
+
+    private static bool HasPublisherName(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    {
+        foreach (var rdn in cert.SubjectName.EnumerateRelativeDistinguishedNames())
+        {
+            if (rdn.HasMultipleElements) continue;
+            var oid = rdn.GetSingleElementType().Value;
+            if ((oid == "2.5.4.10" || oid == "2.5.4.3") &&
+                string.Equals(rdn.GetSingleElementValue(), ExpectedPublisher, StringComparison.OrdinalIgnoreCase))
+                return true;
+        }
+        return false;
     }
 
     /// <summary>WinVerifyTrust (Authenticode ilkesi): zincir ve iptal denetimiyle.</summary>
