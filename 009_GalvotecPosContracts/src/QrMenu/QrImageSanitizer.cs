@@ -123,7 +123,7 @@ public static class QrImageSanitizer
             i = next;
             if (m == 0xDA)
             {
-                // SOS: copy the entropy data through the last EOI.
+                // SOS: copy the entropy data through the first EOI.
                 int eoi = FindEoi(b, i);
                 // Scan data without a prior SOF gives no dimensions, so the image is refused.
                 if (eoi < 0 || !found) return null;
@@ -137,8 +137,8 @@ public static class QrImageSanitizer
 
     private static int FindEoi(byte[] b, int from)
     {
-        // Searches backward so 0xFFD9 pairs inside the scan data do not end the copy early.
-        for (int j = b.Length - 2; j >= from; j--)
+        // Searches forward; scan data stuffs 0xFF with 0x00, so the first 0xFFD9 pair ends the image.
+        for (int j = from; j + 1 < b.Length; j++)
             if (b[j] == 0xFF && b[j + 1] == 0xD9) return j;
         return -1;
     }
