@@ -73,7 +73,7 @@ public sealed class UpdaterRunLock : IDisposable
             }
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or WaitHandleCannotBeOpenedException
-            or IOException or AbandonedMutexException)
+            or IOException or AbandonedMutexException or PlatformNotSupportedException)
         {
             log?.Invoke($"Güvenlik: '{name}' kilidi açılamadı ({ex.Message}); dosya kilidiyle sürülüyor.");
             semaphore?.Dispose();
