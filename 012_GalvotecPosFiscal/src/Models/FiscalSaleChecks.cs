@@ -31,14 +31,24 @@ public static class FiscalSaleChecks
     {
         // Reversal rows are gathered once so each collection is matched against the same list.
         var reversals = sale.Payments.Where(p => p.IsReversal).ToList();
-        // A reversal without a RelatedPaymentId matches any collection of equal type and amount,
-        // so one such marker can clear several identical collections.
-        return Collections(sale).Where(c =>
-            !reversals.Any(r => ReversalCounts(r)
-                                && ((r.RelatedPaymentId is not null && r.RelatedPaymentId == c.PaymentId)
-                                    || (r.RelatedPaymentId is null
-                                        && r.Type == c.Type
-                                        && r.Amount == c.Amount)))).ToList();
+        // A reversal without a RelatedPaymentId matches one collection of equal type and amount,
+        // and is used up once matched.
+        var unmatched = reversals.Where(r => ReversalCounts(r) && r.RelatedPaymentId is null).ToList();
+        var result = new List<FiscalSalePayment>();
+        foreach (var c in Collections(sale))
+        {
+            if (reversals.Any(r => ReversalCounts(r)
+                                   && r.RelatedPaymentId is not null && r.RelatedPaymentId == c.PaymentId))
+                continue;
+            var i = unmatched.FindIndex(r => r.Type == c.Type && r.Amount == c.Amount);
+            if (i >= 0)
+            {
+                unmatched.RemoveAt(i);
+                continue;
+            }
+            result.Add(c);
+        }
+        return result;
     }
 
     /// <summary>
