@@ -190,7 +190,7 @@ public static class PavoProtocol
     public static IReadOnlyList<FiscalPendingSale> ToPendingSales(JsonNode? data, string refererApp)
     {
         // Kökte { "Sales": [...] } ya da düz dizi kabul edilir.
-        if ((data?["Sales"] as JsonArray ?? data as JsonArray) is not { } list) return Array.Empty<FiscalPendingSale>();
+        if ((data as JsonArray ?? (data as JsonObject)?["Sales"] as JsonArray) is not { } list) return Array.Empty<FiscalPendingSale>();
         // An empty Sales array yields an empty list, the same as a missing one.
         var result = new List<FiscalPendingSale>();
         foreach (var node in list)
