@@ -179,7 +179,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
             : new string(referenceId.Where(char.IsLetterOrDigit).ToArray());
         return key.Length > 20
             ? key[..20]
-            : referenceId ?? Guid.NewGuid().ToString("N")[..20];
+            : key.Length > 0 ? key : Guid.NewGuid().ToString("N")[..20];
     }
 
     private static string NewFingerprint() =>
