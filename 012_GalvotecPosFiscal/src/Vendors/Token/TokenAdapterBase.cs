@@ -279,7 +279,7 @@ public abstract class TokenAdapterBase : GmpVendorAdapterBase {
     {
         // Only the most recent uncertain submission is kept, so Close can recover only that one.
         var pending = _lastUncertain;
-        if (pending is null) throw new FiscalException(
+        if (pending is null || (_basket is not null && pending.BasketId != _basket.Id)) throw new FiscalException(
             FiscalErrorCode.PaymentIncomplete, "Token sepeti henüz gönderilmedi (ödeme toplamı karşılanmadı).");
         var sale = await QuerySaleAsync(pending.BasketId, ct).ConfigureAwait(false);
         if (sale is null) throw new FiscalException(FiscalErrorCode.RecoveryRequired, "Token sepetinin (sepet " + pending.BasketId
