@@ -420,7 +420,7 @@ public sealed class TokenCloudFiscalAdapter : TokenAdapterBase
         var (status, json) = await ExchangeAsync(req, ct, idempotent: true).ConfigureAwait(false);
         // Auth accepts status 0 or 201. ReadStatus maps a 2xx without a body status to 0, so 201
         // only comes from the body's own "status" field.
-        if ((status != 0 && status != 201) || !json.TryGetProperty("result", out var result))
+        if ((status != 0 && status != 201) || json.ValueKind != JsonValueKind.Object || !json.TryGetProperty("result", out var result))
             throw new FiscalException(FiscalErrorCode.NotConfigured,
                 $"Token kimlik doğrulaması başarısız (status {status}). client-id/secret'i kontrol edin.");
 
@@ -448,7 +448,7 @@ public sealed class TokenCloudFiscalAdapter : TokenAdapterBase
 
             var (status, json) = await ExchangeAsync(req, ct).ConfigureAwait(false);
             if (status == 0)
-                return json.TryGetProperty("result", out var result) ? result.Clone() : default;
+                return json.ValueKind == JsonValueKind.Object && json.TryGetProperty("result", out var result) ? result.Clone() : default;
 
             // Yalnız ilk denemede yenilenip bir kez daha denenir.
             if (TokenBasketMapper.IsAuthError(status) && attempt == 0)
@@ -457,7 +457,7 @@ public sealed class TokenCloudFiscalAdapter : TokenAdapterBase
                 continue;
             }
 
-            var msg = json.TryGetProperty("description", out var d) ? d.GetString() : null;
+            var msg = json.ValueKind == JsonValueKind.Object && json.TryGetProperty("description", out var d) ? d.GetString() : null;
             throw new TokenApiException(status, msg);
         }
     }
@@ -487,7 +487,8 @@ public sealed class TokenCloudFiscalAdapter : TokenAdapterBase
                 throw new FiscalTransientException(LinkLostMessage, commandDelivered: !safe, ex);
             }
 
-            if (string.IsNullOrWhiteSpace(raw))
+            if (string.IsNullOrWhiteSpace(raw)
+                && resp.StatusCode is not (HttpStatusCode.TooManyRequests or HttpStatusCode.BadGateway or HttpStatusCode.ServiceUnavailable or HttpStatusCode.GatewayTimeout))
                 return ((int)(resp.StatusCode == HttpStatusCode.NoContent ? 0 : resp.StatusCode), default);
 
             JsonElement root;
