@@ -182,6 +182,10 @@ public sealed class TokenFiscalAdapter : TokenAdapterBase
                 }
                 idx++;
             }
+            if (_late.Remove(basket.BasketId, out var earlyResult))
+            {
+                return earlyResult;
+            }
         }
         while (true)
         {
@@ -247,8 +251,8 @@ public sealed class TokenFiscalAdapter : TokenAdapterBase
                 var early = Parse(raw);
                 // A basket result can arrive in the middle of the step sequence. A result for
                 // another basket is kept. A failing result for this basket ends the sale early. A
-                // successful one is skipped, and the final loop in SubmitBasketAsync never sees
-                // it.
+                // successful one is kept under this basket's id and returned by SubmitBasketAsync
+                // after the steps.
                 if (early is { BasketId: not null } && early.BasketId != basketId)
                 {
                     Remember(early);
@@ -258,6 +262,10 @@ public sealed class TokenFiscalAdapter : TokenAdapterBase
                 {
                     throw new FiscalException(FiscalErrorCode.CardCancelled,
                         $"Token ÖKC satışı tamamlamadı ({early.Message}).");
+                }
+                if (early is not null)
+                {
+                    _late[basketId] = early;
                 }
                 continue;
             }
