@@ -207,6 +207,7 @@ public sealed partial class CouriersAdminSection : AdminSection
         _ = value?.Id is { } id ? Run(async ct =>
         {
             var d = await Ctx.Api.GetCourierAsync(id, ct);
+            if (Selected?.Id != id) return;
             Show(d);
         }) : Task.CompletedTask;
 
