@@ -35,6 +35,28 @@ public class RelayClientTests
         }
     }
 
+    [Fact]
+    public async Task A_status_sent_before_start_keeps_the_updates_stored_by_the_last_run()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "galvotec-outbox-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var earlier = new RelayStatusUpdate { UpdateId = Guid.NewGuid(), OrderId = Guid.NewGuid(), Status = DeliveryOrderStatus.Accepted };
+            await new FileRelayOutboxStore(dir).SaveAsync([earlier]);
+            await using var client = new DeliveryRelayClient(new RelayClientOptions(), new NoTokens(), new FileRelayOutboxStore(dir));
+            var update = new RelayStatusUpdate { UpdateId = Guid.NewGuid(), OrderId = earlier.OrderId, Status = DeliveryOrderStatus.Ready };
+
+            await client.SendStatusAsync(update);
+
+            var stored = await new FileRelayOutboxStore(dir).LoadAsync();
+            Assert.Equal([earlier.UpdateId, update.UpdateId], stored.Select(u => u.UpdateId));
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        }
+    }
+
     private sealed class NoTokens : IRelayTokenProvider
     {
         public Task<string> GetTokenAsync(CancellationToken ct = default) => throw new InvalidOperationException("no relay in tests");

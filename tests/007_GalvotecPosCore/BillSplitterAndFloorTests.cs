@@ -73,4 +73,17 @@ public sealed class BillSplitterAndFloorTests
         Assert.Null(t1.CurrentOrderId);
         OrderKit.Throws("order_same", () => order.MergeFrom(order, ctx));
     }
+
+    [Fact]
+    public void Pre_order_saved_again_with_its_own_lines_keeps_them()
+    {
+        var now = OrderKit.Ctx().Now;
+        var pre = new ReservationPreOrder(Guid.NewGuid(), now);
+        pre.Replace(null, 30, null, [new ReservationPreOrderLine(1, Guid.NewGuid(), "Çorba", null, null, 2m, [], null, null, 40m, null, false, "MUTFAK")], 2, now);
+
+        pre.Replace(null, 45, "Erken gelsin", pre.Lines, 2, now);
+
+        Assert.Equal("Çorba", Assert.Single(pre.Lines).ProductName);
+        Assert.Equal(45, pre.KitchenLeadMinutes);
+    }
 }

@@ -1,4 +1,5 @@
 using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Cash;
 using Galvotec.Pos.Core.Cash;
 using Galvotec.Pos.Core.Security;
 
@@ -41,5 +42,20 @@ public sealed class CashTests
         var withdrawal = session.AddWithdrawal(600m, "Avans", null, "Ayşe", null, 500m, approved);
         Assert.Equal(manager.UserId, withdrawal.ApprovedByUserId);
         Assert.Equal(600m, session.MovementsOut);
+    }
+
+    [Fact]
+    public void An_owner_draw_is_reversed_only_once()
+    {
+        var ctx = OrderKit.Ctx();
+        var owner = new Approver(Guid.NewGuid(), "Patron", new HashSet<Permission> { Permission.OwnerCash }, RoleLimits.Unlimited);
+        var approved = new OpContext(ctx.UserId, ctx.UserName, ctx.Permissions, ctx.Now, approver: owner);
+        var session = CashRegisterSession.Open("Kasa 1", 200m, OrderKit.Day, null, ctx);
+        var draw = session.AddOwnerDraw(100m, new OwnerAccount("Patron", OwnerAccountKind.Bank), null, approved);
+
+        session.AddOwnerDrawReversal(draw, approved);
+
+        OrderKit.Throws("cash_owner_draw_not_reversible", () => session.AddOwnerDrawReversal(draw, approved));
+        Assert.Equal(100m, session.MovementsIn);
     }
 }

@@ -63,4 +63,22 @@ public sealed class PromotionTests
         var suppressed = ContextOf(order) with { SuppressedPromotionIds = order.SuppressedPromotions.Select(s => s.PromotionId).ToHashSet() };
         Assert.Empty(PromotionEngine.Evaluate([dineIn], suppressed).Lines);
     }
+
+    [Fact]
+    public void Central_promotion_archived_then_sent_again_comes_back_active()
+    {
+        var ctx = OrderKit.Ctx();
+        var rule = new PromotionRule
+        {
+            Name = "Merkez %10", Kind = PromotionKind.ItemDiscount,
+            RewardKind = PromotionRewardKind.Percent, RewardValue = 10m,
+        };
+        var promotion = Promotion.CreateCentral(rule, Guid.NewGuid(), 1, ctx);
+
+        promotion.ArchiveCentral(ctx);
+        promotion.UpdateCentral(rule, 2, ctx);
+
+        Assert.False(promotion.IsArchived);
+        Assert.True(promotion.IsActive);
+    }
 }

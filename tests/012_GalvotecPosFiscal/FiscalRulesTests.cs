@@ -1,6 +1,8 @@
+using System.Text.Json.Nodes;
 using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Fiscal.Models;
 using Galvotec.Pos.Fiscal.Vendors;
+using Galvotec.Pos.Fiscal.Vendors.Pavo;
 
 namespace Galvotec.Tests.Fiscal;
 
@@ -79,5 +81,33 @@ public sealed class FiscalRulesTests
         Assert.True(FiscalSaleChecks.AllCollectionsReversed(byMarker));
         Assert.False(FiscalSaleChecks.AllCollectionsReversed(cashForCard));
         Assert.Equal(70m, Assert.Single(FiscalSaleChecks.Unreversed(partly)).Amount);
+    }
+
+    [Fact]
+    public void One_reversal_without_a_payment_id_clears_only_one_of_two_equal_collections()
+    {
+        var sale = new FiscalSaleInfo
+        {
+            SaleKey = "S1", State = FiscalSaleState.Cancelled,
+            Payments =
+            [
+                new() { Type = FiscalPaymentType.Card, Amount = 50m, PaymentId = 1, Completed = true },
+                new() { Type = FiscalPaymentType.Card, Amount = 50m, PaymentId = 2, Completed = true },
+                new() { Type = FiscalPaymentType.Card, Amount = 50m, IsReversal = true, Completed = true },
+            ],
+        };
+
+        Assert.Equal(2, Assert.Single(FiscalSaleChecks.Unreversed(sale)).PaymentId);
+        Assert.False(FiscalSaleChecks.AllCollectionsReversed(sale));
+    }
+
+    [Fact]
+    public void Pavo_pending_sales_are_read_from_a_plain_array()
+    {
+        var pending = PavoProtocol.ToPendingSales(
+            new JsonArray(new JsonObject { ["OrderNo"] = "S1", ["TotalPrice"] = 120m, ["RefererApp"] = "Lokmo" }), "Lokmo");
+
+        var sale = Assert.Single(pending);
+        Assert.Equal(("S1", 120m, true), (sale.OrderNo, sale.Total, sale.FromLokmo));
     }
 }

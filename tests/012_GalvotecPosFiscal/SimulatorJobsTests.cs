@@ -1,6 +1,9 @@
+using System.Text.Json.Nodes;
 using Galvotec.Pos.Fiscal;
 using Galvotec.Pos.Fiscal.Models;
 using Galvotec.Pos.Fiscal.Simulator;
+using Galvotec.Pos.Fiscal.Vendors;
+using Galvotec.Pos.Fiscal.Vendors.Token;
 
 namespace Galvotec.Tests.Fiscal;
 
@@ -148,5 +151,87 @@ public sealed class SimulatorJobsTests
             [FiscalErrorCode.PaymentIncomplete, FiscalErrorCode.PaymentExceedsTotal, FiscalErrorCode.VatRateNotMapped, FiscalErrorCode.ValidationError],
             new[] { unpaid, cardOverpaid, unmapped, wrongTaxId }.Select(r => r.ErrorCode));
         Assert.Equal(FiscalConnectionState.Disconnected, device.ConnectionState);
+    }
+
+    /// <summary>A Token device whose basket sends all end uncertain; a query later finds the basket sold.</summary>
+    private sealed class UncertainTokenDevice() : TokenAdapterBase(new FiscalOptions { Retry = { DelayMs = 0 } }, null!, TimeProvider.System)
+    {
+        public override string VendorName => "Token";
+        public override string RequiredSdk => "-";
+        protected override Task OpenTransportAsync(CancellationToken ct) => Task.CompletedTask;
+        protected override Task CloseTransportAsync(CancellationToken ct) => Task.CompletedTask;
+        protected override Task PairAsync(CancellationToken ct) { ApplyFiscalInfo(new TokenFiscalInfo()); return Task.CompletedTask; }
+        protected override Task OpenGmpSessionAsync(CancellationToken ct) => Task.CompletedTask;
+        protected override Task CloseGmpSessionAsync(CancellationToken ct) => Task.CompletedTask;
+        protected override Task<FiscalStatus> QueryStatusAsync(CancellationToken ct) =>
+            Task.FromResult(new FiscalStatus { ConnectionState = FiscalConnectionState.Connected, Timestamp = Now });
+        protected override Task<TokenSaleResult> SubmitBasketAsync(TokenBasket basket, CancellationToken ct) =>
+            throw Uncertain(basket.BasketId, "Bağlantı koptu.");
+        protected override Task<TokenSaleResult?> QuerySaleAsync(string basketId, CancellationToken ct) =>
+            Task.FromResult<TokenSaleResult?>(new TokenSaleResult { BasketId = basketId, ReceiptNo = 7 });
+    }
+
+    [Fact]
+    public async Task Token_close_settles_the_uncertain_sale_but_not_for_a_new_unpaid_receipt()
+    {
+        await using var device = new UncertainTokenDevice();
+
+        var first = await device.ProcessReceiptAsync(Receipt(FiscalPayment.Cash(120m)));
+        Assert.Equal(FiscalErrorCode.RecoveryRequired, first.ErrorCode);
+
+        await using (var session = await device.OpenSessionAsync())
+        {
+            await session.BeginReceiptAsync(new FiscalReceiptHeader { ReferenceId = "A-2" });
+            await session.AddLineAsync(new FiscalLine { Name = "Çay", UnitPrice = 15m, VatRate = 10m });
+            await session.AddPaymentAsync(FiscalPayment.Cash(5m));
+            var closed = await session.CloseReceiptAsync();
+            Assert.Equal((false, FiscalErrorCode.PaymentIncomplete, null), (closed.Success, closed.ErrorCode, closed.ReceiptNo));
+        }
+
+        // With no receipt open, Close recovers the first sale's uncertain basket.
+        await using (var session = await device.OpenSessionAsync())
+        {
+            var recovered = await session.CloseReceiptAsync();
+            Assert.Equal((true, 7), (recovered.Success, recovered.ReceiptNo));
+        }
+    }
+
+    /// <summary>A 300TR on the Token hub that reports the basket sold before the first payment step's status.</summary>
+    private sealed class EarlyResult300Hub : ITokenIntegrationHub
+    {
+        private Func<int, string, int> _serial = (_, _) => 1;
+        private string _basketId = "";
+        private int _payments;
+        public void SetDeviceStateCallback(Action<bool, string> callback) => callback(true, "TK1");
+        public void SetSerialInCallback(Func<int, string, int> callback) => _serial = callback;
+        public string GetFiscalInfo() => "{}";
+        public int GetActiveDeviceIndex() => 1;
+        public int SendBasket(string json)
+        {
+            _basketId = JsonNode.Parse(json)!["basketID"]!.GetValue<string>();
+            _serial(1, "{\"status\":0}");
+            return 1;
+        }
+        public int SendPayment(string json)
+        {
+            if (_payments++ == 0) _serial(3, $"{{\"basketID\":\"{_basketId}\",\"status\":0,\"receiptNo\":9}}");
+            _serial(10, "{\"status\":0}");
+            return 1;
+        }
+        public void DeleteCommunication() { }
+        public void ReConnect() { }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task Token_300tr_split_payment_keeps_a_sale_result_that_comes_before_the_steps()
+    {
+        await using var device = new TokenFiscalAdapter(
+            new FiscalOptions { Timeouts = { CommandTimeoutMs = 2000 } }, hubFactory: () => new EarlyResult300Hub());
+
+        var sale = await device.ProcessReceiptAsync(Receipt(FiscalPayment.Cash(100m), FiscalPayment.Cash(20m)));
+
+        Assert.True(sale.Success, sale.ErrorMessage);
+        Assert.Equal(9, sale.ReceiptNo);
     }
 }
