@@ -281,6 +281,7 @@ public sealed partial class OrderViewModel : PageViewModel, ITextInputTarget
         _productCache.Clear();
         _tiles.Clear();
         BuildCategories();
+        if (!string.IsNullOrEmpty(SearchText)) OnSearchTextChanged(SearchText);
         UpdateTileCounts();
     }
 
