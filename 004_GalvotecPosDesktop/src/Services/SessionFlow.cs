@@ -56,9 +56,9 @@ public sealed class SessionFlow : ISessionFlow
         // Yalnız bağlı değilken başlat.
         var state = _realtime.State;
         // StartAsync is not awaited, so sign-in never waits on the connection; it is started only
-        // from Idle or Disconnected, so a second login while a connection is already starting or
-        // up does not start another.
-        if (state is RealtimeState.Idle or RealtimeState.Disconnected)
+        // from Idle, Stopped (never started, or after a logout) or Disconnected, so a second login
+        // while a connection is already starting or up does not start another.
+        if (state is RealtimeState.Idle or RealtimeState.Stopped or RealtimeState.Disconnected)
             _realtime.StartAsync();
 
         // Ürün menüsünü arka planda çek.
