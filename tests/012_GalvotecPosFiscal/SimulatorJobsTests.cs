@@ -34,7 +34,7 @@ public sealed class SimulatorJobsTests
         Assert.Equal(1, sale.ReceiptNo);
         Assert.Equal(120m, sale.Totals!.Total);
         Assert.Equal(30m, sale.Totals.Change);
-        Assert.Equal([(10m, (int?)2, 30m, 2.73m), (20m, 3, 90m, 15m)],
+        Assert.Equal([(10m, 2, 30m, 2.73m), (20m, 3, 90m, 15m)],
             sale.Totals.VatBreakdown.Select(v => (v.Rate, v.DepartmentNo, v.GrossAmount, v.VatAmount)));
 
         var z = await device.PrintZReportAsync();

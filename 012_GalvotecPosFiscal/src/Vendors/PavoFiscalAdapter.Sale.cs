@@ -32,7 +32,7 @@ public sealed partial class PavoFiscalAdapter
         if (totals.Paid < totals.Total) return FiscalResult.Ok(Now) with { Totals = totals };
 
         JsonObject sale;
-        try { sale = await BuildBasketDates(basket, ct).ConfigureAwait(false); }
+        try { sale = await BuildSaleRequestAsync(basket, ct).ConfigureAwait(false); }
         catch (FiscalException) { basket.Payments.Remove(payment); throw; }
 
         basket.Submitted = true;
@@ -83,7 +83,7 @@ public sealed partial class PavoFiscalAdapter
     private async Task<FiscalSaleInfo> WaitSaleAsync(FiscalSaleInfo sale, Basket? basket, CancellationToken ct)
     {
         var saleKey = sale.SaleKey;
-        var state = new ed { window = ResultWindow, hardDeadline = Now.AddMilliseconds(Options.Timeouts.CardFlowMaxMs) };
+        var state = new PollDeadline { window = ResultWindow, hardDeadline = Now.AddMilliseconds(Options.Timeouts.CardFlowMaxMs) };
         ExtendDeadline(ref state);
         while (IsPending(sale.State) && basket?.AbortRequested != true && Now < state.deadline)
         {

@@ -161,7 +161,7 @@ public sealed record HuginResponse(
     }
 
     public int? IntParam(int index)
-        => int.TryParse(Param(index), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : (int?)null;
+        => int.TryParse(Param(index), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : null;
 
     public decimal? DecimalParam(int index)
     {
@@ -169,7 +169,7 @@ public sealed record HuginResponse(
         if (raw == null) return null;
         // ÖKC bazen "0,8200" gönderir; geçersiz kültürde de anlaşılsın.
         if (raw.Contains(',') && !raw.Contains('.')) raw = raw.Replace(',', '.');
-        return decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : (decimal?)null;
+        return decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 
     /// <summary>Başarılıysa kendisini döndürür, değilse <see cref="FiscalException"/> fırlatır.</summary>

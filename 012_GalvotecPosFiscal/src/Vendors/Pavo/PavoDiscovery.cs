@@ -99,7 +99,7 @@ public sealed class PavoDiscovery
         connect.CancelAfter(_connectTimeout);
         try
         {
-            if (!await _portOpen(ip, 4567, connect.Token).ConfigureAwait(false))
+            if (!await _portOpen(ip, PavoProtocol.SecurePort, connect.Token).ConfigureAwait(false))
                 return null;
         }
         catch (Exception ex) when ((ex is SocketException or OperationCanceledException) && !ct.IsCancellationRequested)
@@ -131,7 +131,7 @@ public sealed class PavoDiscovery
             // Seri normalize edilir; PAV ile başlamayan ya da boyu uymayan yanıt Pavo sayılmaz.
             var sn = PavoFiscalAdapter.NormalizeSerial(serial);
             return sn.StartsWith("PAV", StringComparison.Ordinal) && sn.Length is >= 6 and <= 32
-                ? new PavoDiscoveredDevice(ip, 4567, sn)
+                ? new PavoDiscoveredDevice(ip, PavoProtocol.SecurePort, sn)
                 : null;
         }
         catch (Exception ex) when ((ex is HttpRequestException or JsonException or InvalidOperationException or OperationCanceledException) && !ct.IsCancellationRequested)

@@ -257,7 +257,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase, IFiscalSal
             : throw new FiscalException(FiscalErrorCode.NoOpenReceipt,
                 "Açık Pavo satışı yok.");
 
-    private void ExtendDeadline(ref ed state)
+    private void ExtendDeadline(ref PollDeadline state)
     {
         state.deadline = Now + state.window;
         if (state.deadline > state.hardDeadline) state.deadline = state.hardDeadline;

@@ -4,8 +4,7 @@ namespace Galvotec.Pos.Fiscal.Adapters.Gmp;
 /// Deadline state of a polling wait: PavoFiscalAdapter.ExtendDeadline moves <see cref="deadline"/>
 /// one <see cref="window"/> ahead, never past <see cref="hardDeadline"/>.
 /// </summary>
-#pragma warning disable CS8981 // lower-case type name
-internal struct ed
+internal struct PollDeadline
 {
     public DateTimeOffset deadline;
     public TimeSpan window;

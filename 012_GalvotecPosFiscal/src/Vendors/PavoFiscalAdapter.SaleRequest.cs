@@ -11,7 +11,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase,
     IFiscalPaymentAbort, IFiscalDeviceEDocumentIssuer, IFiscalPartialReturn,
     IFiscalZBaseline
 {
-    private async Task<JsonObject> BuildBasketDates(Basket basket, CancellationToken ct)
+    private async Task<JsonObject> BuildSaleRequestAsync(Basket basket, CancellationToken ct)
     {
         var lines = basket.Lines
             .Select(e => (l: e.Item1, gross: FiscalMath.LineGross(e.Item1), net: FiscalMath.LineNet(e.Item1)))
@@ -38,7 +38,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase,
         }
 
         var items = new JsonArray();
-        var emptyPayments = new List<string>();
+        var freeLines = new List<string>();
         decimal totalGross = 0, totalNet = 0;
         for (int i = 0; i < lines.Count; i++)
         {
@@ -50,7 +50,7 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase,
             // receipt.
             if (addNet <= 0 || gross <= 0)
             {
-                emptyPayments.Add($"{l.Quantity.ToString("0.###", CultureInfo.GetCultureInfo("tr-TR"))} x {l.Name}");
+                freeLines.Add($"{l.Quantity.ToString("0.###", CultureInfo.GetCultureInfo("tr-TR"))} x {l.Name}");
                 continue;
             }
 
@@ -61,20 +61,20 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase,
             // When quantity times unit price equals the gross, the line is sent with its own
             // quantity and unit; otherwise it is sent as one piece priced at the gross, with the
             // quantity written into the name.
-            var alinacakMiktar = l.Quantity * l.UnitPrice == gross;
+            var keepsQuantity = l.Quantity * l.UnitPrice == gross;
 
-            var item = alinacakMiktar ? l.Name
+            var item = keepsQuantity ? l.Name
                 : Trim($"{l.Name} ({l.Quantity.ToString("0.###", CultureInfo.GetCultureInfo("tr-TR"))} {l.Unit})",
-                    DefaultBankEodTimeoutSec);
+                    120);
 
             var json = new JsonObject
             {
                 ["Name"] = item,
                 ["IsGeneric"] = false,
-                ["UnitCode"] = alinacakMiktar ? PavoProtocol.UnitCode(l.Unit) : "C62",
+                ["UnitCode"] = keepsQuantity ? PavoProtocol.UnitCode(l.Unit) : "C62",
                 ["TaxGroupCode"] = tax,
-                ["ItemQuantity"] = alinacakMiktar ? l.Quantity : 1m,
-                ["UnitPriceAmount"] = alinacakMiktar ? l.UnitPrice : gross,
+                ["ItemQuantity"] = keepsQuantity ? l.Quantity : 1m,
+                ["UnitPriceAmount"] = keepsQuantity ? l.UnitPrice : gross,
                 ["GrossPriceAmount"] = gross,
                 ["TotalPriceAmount"] = addNet,
             };
@@ -148,14 +148,14 @@ public sealed partial class PavoFiscalAdapter : GmpVendorAdapterBase,
             p["DocumentNote"] = Trim(string.Join(" / ", basket.Footer), 250);
 
         // Boş tutarlı ürünler fişin alt bölümünde.
-        if (emptyPayments.Count > 0)
+        if (freeLines.Count > 0)
         {
             var bottom = new JsonArray
             {
                 new JsonObject { ["type"] = "dLine", ["dashWidth"] = 4 },
                 new JsonObject { ["type"] = "dText", ["alignment"] = "center", ["text"] = "Ücretsiz ürünler (ikram)", ["fontWeight"] = "bold" },
             };
-            foreach (var b in emptyPayments)
+            foreach (var b in freeLines)
                 bottom.Add(new JsonObject { ["type"] = "dText", ["alignment"] = "left", ["text"] = Trim(b, 48) });
             p["BottomPrintableItems"] = bottom;
         }
