@@ -25,7 +25,7 @@ public sealed record AreaRequest
     public bool IsActive { get; init; } = true;
 
     /// <summary>
-    /// Bu kat için varsayılan zaman ücretlendirme ayarı (Faz 39). Null → ayar yok.
+    /// Bu kat için varsayılan zaman ücretlendirme ayarı. Null → ayar yok.
     /// </summary>
     public AreaTimeChargeRequest? TimeCharge { get; init; }
 }

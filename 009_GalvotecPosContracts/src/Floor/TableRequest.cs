@@ -37,7 +37,7 @@ public sealed record TableRequest
     public bool IsActive { get; init; } = true;
 
     /// <summary>
-    /// Bu masa için zaman ücretlendirme ayarı (Faz 39).
+    /// Bu masa için zaman ücretlendirme ayarı.
     /// Null → kat default'u, o da null ise şubenin default'u kullanılır.
     /// </summary>
     public TableTimeChargeRequest? TimeCharge { get; init; }

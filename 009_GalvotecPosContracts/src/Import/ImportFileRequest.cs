@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace Galvotec.Pos.Contracts.Import;
 
 /// <summary>
-/// Cloud Final Hardening G-05: <c>POST /api/v1/import/file</c> body.
+/// <c>POST /api/v1/import/file</c> body.
 /// File ≤ 500 KB binary → ≤ 700 KB Base64 string after encoding (we leave 700 K so UTF-8
 /// "ProductName" + Tetra-only characters that single-byte encode-expand stay under cap).
 /// </summary>

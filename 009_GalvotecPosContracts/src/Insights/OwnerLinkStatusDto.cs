@@ -14,7 +14,7 @@ public sealed record OwnerLinkStatusDto(
     IReadOnlyList<OwnerLinkRejectedDayDto>? RejectedDays = null);
 
 /// <summary>
-/// G-20: one Cloud-rejected day-close, stored in the local <c>OwnerLink:RejectedDays</c> queue.
+/// One Cloud-rejected day-close, stored in the local <c>OwnerLink:RejectedDays</c> queue.
 /// </summary>
 public sealed record OwnerLinkRejectedDayDto(
     DateOnly Date,

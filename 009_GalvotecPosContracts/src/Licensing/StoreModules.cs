@@ -5,7 +5,7 @@ namespace Galvotec.Pos.Contracts.Licensing;
 /// <summary>
 /// One purchasable module as seen by a store's own backend. Compiled-in security model is preserved: the STORE
 /// backend never sees a private key — the Galvotec license server issues a signed catalog PROJECTION (key-id, nonce,
-/// prices, purchase URL) which the store backend verifies with the publisher public key (Phase 1) and then projects to
+/// prices, purchase URL) which the store backend verifies with the publisher public key and then projects to
 /// this DTO for its UI. Prices show in the displayed gross currency (sales tax policy); absent prices =
 /// <see cref="StoreModulesDto.PricesAvailable"/>=false (local/dev). Defined once here in the shared Contracts library
 /// and consumed by the store backend, the license server and desktop — same "no forked public contracts" boundary as
@@ -45,12 +45,12 @@ public sealed record ActivateLicenseRequest
     /// Anything shorter than 25 fails validation before any lookup runs.
     /// </summary>
     [Required]
-    [StringLength(40, MinimumLength = 25)]    // Q2: offline-repair may send the HARDWARE-BOUND raw key (AAAAA-BBBBB-CCCCC-DDDDD-EEEEE-Z4-HW)
+    [StringLength(40, MinimumLength = 25)]    // Offline-repair may send the HARDWARE-BOUND raw key (AAAAA-BBBBB-CCCCC-DDDDD-EEEEE-Z4-HW)
     public string LicenseKey { get; init; } = string.Empty;
 }
 
 /// <summary>
-/// In-app setup activation (Phase Q2) — the desktop has a key in hand and wants to add/repair/move the license WITHOUT
+/// In-app setup activation — the desktop has a key in hand and wants to add/repair/move the license WITHOUT
 /// logging in. Fingerprint + installationId come from the authenticated install context (DesktopGetLicenseStatusEndpoint),
 /// same as the logged-in import path.
 /// </summary>
@@ -61,12 +61,12 @@ public sealed record SetupActivateRequest
     /// key shapes.
     /// </summary>
     [Required]
-    [StringLength(40, MinimumLength = 25)]    // Z4 raw key, or a Q2 hardware-bound raw key
+    [StringLength(40, MinimumLength = 25)]    // Z4 raw key, or a hardware-bound raw key
     public string LicenseKey { get; init; } = string.Empty;
 }
 
 /// <summary>
-/// First-install activation by phone OTP (Phase R) — NO existing key needed, public endpoints. Step 1: send the phone;
+/// First-install activation by phone OTP — NO existing key needed, public endpoints. Step 1: send the phone;
 /// the server resolves the paid install(s) and dispatches an OTP that names the BIZ(es). Never echoes a key.
 /// </summary>
 public sealed record SetupClaimOtpRequest
@@ -103,11 +103,11 @@ public sealed record SetupClaimVerifyRequest
 }
 
 /// <summary>
-/// Q3 online offline-renewal request: "give me a one-time offline token of N days so this PC can keep working offline
-/// after the trial expires". Tenant + fingerprint come from the ITokenResolver (NEVER from the client body, C-1); the
+/// Online offline-renewal request: "give me a one-time offline token of N days so this PC can keep working offline
+/// after the trial expires". Tenant + fingerprint come from the ITokenResolver (NEVER from the client body); the
 /// server reads the LIVE license status to decide whether a token is admitted (ShowOfflinePath / trial / offline churn)
 /// and refuses SUSPENDED/REVOKED/OFFLINE_GRACE/expired — the downloaded one-time token carries no device binding, so this
-/// gate is what keeps trial→suspend honest. Empty body (server picks the default horizon) or RequestedDays 0..90 (Q4:
+/// gate is what keeps trial→suspend honest. Empty body (server picks the default horizon) or RequestedDays 0..90 (the
 /// client TTL selector; default 14 when 0/omitted). Over-cap is clamped server-side, never a hard reject.
 /// </summary>
 public sealed record OfflineChallengeRequest

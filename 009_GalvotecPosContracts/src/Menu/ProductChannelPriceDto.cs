@@ -2,12 +2,12 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Galvotec.Pos.Contracts.Menu;
 
-// TASK-PAR-1 — union-checkmark parity port: v48 `ChannelPrice` per-channel override.
+// Union-checkmark parity port: v48 `ChannelPrice` per-channel override.
 // A (portion × channel) -> price row. `trng.ChannelPrice` is keyed (PortionId, Channel),
 // so resolution is overlay-over-base: the per-channel row wins, falling back to the
-// product's base price. This TASK lands the data contract (PC/TG via the Products
+// product's base price. This lands the data contract (PC/TG via the Products
 // sync-pull, and the HQ admin upsert that owns the rows); the sale-time resolver in the
-// order/tab-open path is scoped to TASK-PAR-4. PortionId null = the single
+// order/tab-open path is scoped separately. PortionId null = the single
 // placeholder portion (a per-product override); Channel reuses the union-checkmark
 // OrderType wire values (0 InPlace / 1 TakeAway / 2 Delivery).
 public sealed record ProductChannelPriceDto(

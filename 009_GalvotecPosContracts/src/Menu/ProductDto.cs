@@ -39,12 +39,12 @@ public sealed record ProductDto(
     // v35 — the scale PLU, the barcode an in-scale printout embeds. Null for UNIT
     // products and for WEIGHED products not yet on a scale.
     string? ScalePlu = null,
-    // v38 — TASK-P1L. Comma-separated extra kitchen stations, parsed into a list;
+    // v38 — Comma-separated extra kitchen stations, parsed into a list;
     // empty/null for products with no extras, so the merged station queue and
     // non-merged station scoping behave exactly as before.
     IReadOnlyList<string>? ExtraStations = null,
     // v48 — per-channel price overrides keyed by Portion (null/absent = single placeholder
-    // portion). read back on sync/GET; the sale-time resolver lands with TASK-PAR-4.
+    // portion). read back on sync/GET; the sale-time resolver lands separately.
     IReadOnlyList<ProductChannelPriceDto>? ChannelPrices = null)
 {
     // v34 — derived, render-only convenience; the serialized payload carries the

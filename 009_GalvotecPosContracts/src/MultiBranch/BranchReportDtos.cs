@@ -90,7 +90,7 @@ public sealed record BranchSalesSummary
     public int ClosedOrderCount { get; init; }
 
     /// <summary>
-    /// Plan ADR-027: Sale (Closed) sayısı. Bacak-1 öncesi null geçer — kullanan
+    /// Sale (Closed) sayısı. Eski sürümden gelen raporda null geçer — kullanan
     /// taraflar ClosedOrderCount'a düşer.
     /// </summary>
     public int? SaleCount { get; init; }
@@ -115,7 +115,6 @@ public sealed record BranchSalesSummary
 
     public decimal VoidedTotal { get; init; }
 
-    // Plan ADR-027
     public int? DismissedPreOrderCount { get; init; }
 
     /// <summary>

@@ -3,7 +3,7 @@ using Galvotec.Pos.Contracts.Delivery;
 
 namespace Galvotec.Pos.Contracts.Realtime;
 
-// P35.B.7 — kurye ekranı bir durum geçişi kurye zincirini aşar diye reddedilince (ör.
+// Kurye ekranı bir durum geçişi kurye zincirini aşar diye reddedilince (ör.
 // "pending → picked_up") izleme/yükleme ekranları "Alındı" USMS'da görünürken hâlâ
 // izleme ekranında kalan siparişi yansıtamıyordu; sessiz başarısızlık görünür olur.
 public sealed record DeliveryStatusRejectedEvent(
@@ -17,7 +17,7 @@ public sealed record DeliveryStatusRejectedEvent(
     string Error,
     DateTimeOffset At);
 
-// P36 — kurye ekranı (P35.B.8.1'de istek-tazelemeden olaya çekildi) USMS çöküşünü
+// Kurye ekranı (istek-tazelemeden olaya çekildi) USMS çöküşünü
 // fark edebilesin diye yayını kuyruk tamponu + ExceptionPolicy ile kemerine perçinler.
 // Tampon/politika doluyken izleme ekranı her çağrıyı 30 sn'lik tazelemeye, kurye
 // ekranı HİÇBİR şeyi görmeden düşürürdü. Bu olay o belirsizliği çözer:
@@ -27,7 +27,7 @@ public sealed record DeliveryStatusRejectedEvent(
 public sealed record DeliveryRelayStuckEvent(
     int PendingUpdates,
     bool Connected,
-    // P38 — İŞ-M03: USMS baş gözden geçirme. "Bağlı ama bloke" = en eski bekleyen
+    // "Bağlı ama bloke" = en eski bekleyen
     // güncelleme StuckMinutes dakikadır iletilmemiş; ekran "bağlantı yok" yerine
     // "online çözücü durdu + en eski sipariş X dk geride" gösterir (bir sonraki
     // olay bildirimi de yeniden tetiklenir). StuckMinutes yalnız 'Bağlı ve bloke'
@@ -37,7 +37,7 @@ public sealed record DeliveryRelayStuckEvent(
     bool Resolved,
     DateTimeOffset At);
 
-// ADIM 09a — düşük stok uyarısı. Primary hesabın ilgili şubesi içindeki sıcak tüketim olayı,
+// Düşük stok uyarısı. Primary hesabın ilgili şubesi içindeki sıcak tüketim olayı,
 // eşiğe düşen/asgarinin altına inen stoklar için yayınlar. Donuk/PO/void event sonucu biten
 // satırlar da aynı kanaldan geçer. DİKKAT: StockItem.Quantity'yi kalıcı düşen MANUEL düzeltme
 // (ArtırStok/AzaltStok) event üretmez — manuel eksiltme kasıtlı bu tetikte yok; eşik uyarısı

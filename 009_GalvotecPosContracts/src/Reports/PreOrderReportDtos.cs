@@ -16,7 +16,7 @@ public sealed record UntransferredPreOrderDto(
 /// <summary>
 /// Dnevnik — kontrola šanka: pred-narudžbine koje su razrešene bez prenosa na sto.
 /// <see cref="Reason"/> je DB tekst (nije slobodan unos), <see cref="ApprovedBy"/> je ime
-/// operatera koji je potvrdio relevantni nepovratni korak (P6).
+/// operatera koji je potvrdio relevantni nepovratni korak.
 /// </summary>
 public sealed record DismissedPreOrderDto(
     Guid ReservationId,

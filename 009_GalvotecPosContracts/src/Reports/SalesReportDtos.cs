@@ -1,7 +1,7 @@
 namespace Galvotec.Pos.Contracts.Reports;
 
 /// <summary>
-/// P1-B — prodaja po artiklu. <see cref="Lines"/> je uvek plosni pregled perioda (za
+/// Prodaja po artiklu. <see cref="Lines"/> je uvek plosni pregled perioda (za
 /// <see cref="ProductSalesGrouping.None"/> je ceo izveštaj); <see cref="Periods"/> i
 /// <see cref="Totals"/> se popunjavaju samo pri grupisanju po danu/nedelji/mesecu
 /// (<see cref="ProductSalesGrouping.None"/> → oba null).
@@ -15,7 +15,7 @@ public sealed record ProductSalesReportDto(
     ProductSalesTotalsDto? Totals = null);
 
 /// <summary>
-/// P1-C — prodaja po operateru. <see cref="Lines"/> je plosni pregled perioda.
+/// Prodaja po operateru. <see cref="Lines"/> je plosni pregled perioda.
 /// </summary>
 public sealed record UserSalesReportDto(
     DateOnly From,

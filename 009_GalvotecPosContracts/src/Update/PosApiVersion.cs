@@ -15,7 +15,7 @@ public static class PosApiVersion
     /// <summary>Request header (client → server): the client's own build version.</summary>
     public const string MinClientVersionHeader = "X-ZALVEVEX-Min-Client-Version";
 
-    /// <summary>Request header: the client kind — "desktop" | "guest-site" (#411). Absent = desktop.</summary>
+    /// <summary>Request header: the client kind — "desktop" | "guest-site". Absent = desktop.</summary>
     public const string ClientHeader = "X-ZALVEVEX-Client";
 
     /// <summary>Response header (server → client): the server's own build version,
@@ -73,17 +73,17 @@ public static class UpdateRoutes
     /// <summary>Desktop-side package import (multipart upload → backup copy → apply).</summary>
     public const string Packages = Prefix + "/packages";
 
-    /// <summary>Blind-operation fact step (#414): a terminal reports the RESULT of a
+    /// <summary>Blind-operation fact step: a terminal reports the RESULT of a
     /// flag-gated operation/health check after it ran. The server never executes
     /// these; the terminal's local policy did and telemetry closes the loop.</summary>
     public const string TerminalReport = Prefix + "/terminal-report";
 
-    /// <summary>Blind-operation fact step (#414): a terminal reports its store mode,
+    /// <summary>Blind-operation fact step: a terminal reports its store mode,
     /// time provenance, and cash-control state so the owner can see the store as it
     /// actually is — and act on it — from the same place as update decisions.</summary>
     public const string TerminalStatus = Prefix + "/terminal-status";
 
-    /// <summary>Vitrin-SSS mobil uygulama sürüm bülteni (#702): Play Store'daki
+    /// <summary>Vitrin-SSS mobil uygulama sürüm bülteni: Play Store'daki
     /// OBS/yayın sürümü vitrinde otomatik güncellensin diye store bağlama raporu
     /// ortak koda GERİ beslenir; CLOUD periyodik çeker. Yerelde (TERMINAL/STANDALONE)
     /// operasyon zaten günceller, istek kabul edilip görmezden gelinir.</summary>

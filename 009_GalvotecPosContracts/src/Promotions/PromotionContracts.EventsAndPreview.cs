@@ -1,5 +1,5 @@
 /// <summary>
-/// Faz 3.3 Promosyon motoru contract'ları — küçük event endpoint'leri + preview.
+/// Promosyon motoru contract'ları — küçük event endpoint'leri + preview.
 /// </summary>
 using System.ComponentModel.DataAnnotations;
 using Galvotec.Pos.Contracts.Common;
@@ -81,14 +81,14 @@ public sealed record PromotionPreviewRequest
 
     /// <summary>
     /// true: yalnız <see cref="Draft"/> değerlendirilir (kaydedilmemiş koşulların
-    /// gerçek aktif sipariş etkisiyle kural sıralamasına karışmaması için; UX-P0-07).
+    /// gerçek aktif sipariş etkisiyle kural sıralamasına karışmaması için).
     /// false (varsayılan): mevcut davranış — kayıtlı kurallar + varsa draft.
     /// </summary>
     public bool OnlyDraft { get; init; }
 }
 
 /// <summary>
-/// Önizleme sonucundaki bir satırın özeti (UX-P0-07).
+/// Önizleme sonucundaki bir satırın özeti.
 /// </summary>
 public sealed record PreviewLineDto(
     Guid LineId,

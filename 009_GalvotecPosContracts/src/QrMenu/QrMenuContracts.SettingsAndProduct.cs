@@ -18,7 +18,7 @@ public sealed record QrMenuSettingsRequest
     /// </summary>
     [Required]
     [StringLength(48, MinimumLength = 3)]
-    [RegularExpression("^[a-z0-9](?:[a-z0-9-]{1,46})[a-z0-9]$")]
+    [RegularExpression(QrMenuSlug.Pattern)]
     public string Slug { get; init; } = "";
 
     [Required]
