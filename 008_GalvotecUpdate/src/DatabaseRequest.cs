@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Galvotec.Update;
 
-/// <summary>Yetkili veritabanı geri alma için yazılan istek (KOY-25).</summary>
+/// <summary>Yetkili veritabanı geri alma için yazılan istek.</summary>
 public sealed class DatabaseRequest
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Galvotec.Update;
 
 /// <summary>
-/// Güncellemeden sonra kasa programını tekrar açan görev, KOY-9.
+/// Güncellemeden sonra kasa programını tekrar açan görev.
 /// <para>
 /// Kasa programı zorla kapatılmaz; kapanması beklenir, güncellemenin
 /// kurulması bir süre izlenir ve ardından kasa programı açılır.

@@ -114,7 +114,7 @@ public sealed class DirectorySwapper(IUpdateLog log, TimeSpan? lockTimeout = nul
                     // If the source is already gone there is nothing to inspect, so the list of
                     // lockers is empty.
                     var lockers = !Directory.Exists(from)
-                        ? (IReadOnlyList<string>)[]
+                        ? []
                         : FileLockInspector.FindLockers(
                             Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories)
                                 .Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")));

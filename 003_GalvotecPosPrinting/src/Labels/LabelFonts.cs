@@ -59,7 +59,7 @@ public sealed class LabelFonts
         // Falls back to a fixed folder when no Windows folder is reported, for example on Linux.
         var win = Path.Combine(winDir is { Length: > 0 } ? winDir : @"C:\Windows", "Fonts");
         // aile: (dizin, kalın, yarı-kalın, normal) — önce Windows, sonra Linux aileleri.
-        (string Dir, string BostaBold, string BostaSemiBold, string BostaRegular)[] aileler =
+        (string Dir, string BoldFile, string SemiBoldFile, string RegularFile)[] aileler =
         [
             (win, "segoeuib.ttf", "seguisb.ttf", "segoeui.ttf"),
             (win, "arialbd.ttf", "arialbd.ttf", "arial.ttf"),
@@ -67,20 +67,20 @@ public sealed class LabelFonts
             ("/usr/share/fonts/TTF", "DejaVuSans-Bold.ttf", "DejaVuSans-Bold.ttf", "DejaVuSans.ttf"),
             ("/usr/share/fonts/truetype/liberation", "LiberationSans-Bold.ttf", "LiberationSans-Bold.ttf", "LiberationSans-Regular.ttf"),
         ];
-        foreach (var (dir, bost, bsb, bos) in aileler)
+        foreach (var (dir, boldFile, semiBoldFile, regularFile) in aileler)
         {
             string P(string f) => Path.Combine(dir, f);
             // Both bold and regular files must be present; the semibold file is optional.
-            if (!File.Exists(P(bost)) || !File.Exists(P(bos))) continue;
+            if (!File.Exists(P(boldFile)) || !File.Exists(P(regularFile))) continue;
 
-            var bold = TrueTypeFont.TryLoad(P(bost), out _);
+            var bold = TrueTypeFont.TryLoad(P(boldFile), out _);
             if (bold == null) continue;
             // When a family has no separate semibold file, or it fails to load, the bold font is
             // used as semibold too.
-            var semiBold = bsb != bost && File.Exists(P(bsb))
-                ? TrueTypeFont.TryLoad(P(bsb), out _) ?? bold
+            var semiBold = semiBoldFile != boldFile && File.Exists(P(semiBoldFile))
+                ? TrueTypeFont.TryLoad(P(semiBoldFile), out _) ?? bold
                 : bold;
-            var regular = TrueTypeFont.TryLoad(P(bos), out _);
+            var regular = TrueTypeFont.TryLoad(P(regularFile), out _);
             if (regular == null) continue;
 
             try

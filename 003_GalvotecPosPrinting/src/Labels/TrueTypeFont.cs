@@ -295,7 +295,7 @@ public sealed class TrueTypeFont
                     continue; // Üst sınırı aşan grup haritayı yalnız şişirirdi.
                 }
 
-                last = Math.Min(last, (uint)MaxCodePoint);
+                last = Math.Min(last, MaxCodePoint);
                 for (uint cp = first; cp <= last && _cmap.Count < MaxMappings; cp++)
                 {
                     // Groups map consecutively: first 0x41 to glyph 10 gives 0x43 to glyph 12.

@@ -76,7 +76,7 @@ public sealed partial class PrintQueue
         var attempts = job.Attempts + 1;
         // 1 s, 2 s, 4 s … up to RetryMaxDelayMs, never below RetryBaseDelayMs.
         var delayMs = Math.Min(
-            (double)_options.RetryMaxDelayMs,
+            _options.RetryMaxDelayMs,
             _options.RetryBaseDelayMs * Math.Pow(2, Math.Min(attempts - 1, 30)));
         var failed = job with
         {

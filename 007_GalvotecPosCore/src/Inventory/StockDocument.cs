@@ -6,7 +6,7 @@ namespace Galvotec.Pos.Core.Inventory;
 
 /// <summary>
 /// Stok belgesi başlığı (ALM/ACL/TRF/SYM/FIR/IAD). Satırlar <see cref="StockDocumentLine"/>;
-/// bekleyen ALM için toplamlar (Faz 2 P13.4.9): NetTotal KDV matrahı (indirimsiz),
+/// bekleyen ALM için toplamlar: NetTotal KDV matrahı (indirimsiz),
 /// VatTotal, GrossTotal = Net+Vat — indirimsiz brüt = faturanın "Genel"i; iskonto ayrı gider.
 /// </summary>
 public sealed class StockDocument : Entity

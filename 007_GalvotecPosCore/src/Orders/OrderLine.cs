@@ -244,7 +244,7 @@ public sealed class OrderLine : Entity
         // A settled or voided line keeps its billed quantity; the meter no longer changes it.
         if (TimeCharge is null || IsVoided || IsSettled) return false;
         var units = TimeCharge.Units(now);
-        if ((decimal)units == Quantity) return false;
+        if (units == Quantity) return false;
         Quantity = units;
         return true;
     }

@@ -26,11 +26,11 @@ public static class PurchaseForecaster
         int historyDays=Math.Max(0,yesterday.DayNumber-start.DayNumber+1);
 
         decimal Demand(DateOnly day)=>byDate.TryGetValue(day,out DailyConsumption? c)?c.Demand(includeWaste):decimal.Zero;
-        var observedDays=Days(asOf,56).Where(day=>day>=start&&day<=yesterday).ToList();
+        var observedDays=Days(asOf,ForecastParameters.PatternWindowDays).Where(day=>day>=start&&day<=yesterday).ToList();
         var allDemand=observedDays.ToDictionary(d=>d,Demand);
         var notes=new List<ForecastNote>();
 
-        bool enoughForSeasonality=observedDays.Count>=28;
+        bool enoughForSeasonality=observedDays.Count>=ForecastParameters.MinDaysForWeekday;
         // The preliminary factors use medians so that the spikes about to be clipped do not
         // distort them. The final factors are recomputed from the cleaned data using means.
         decimal[] preliminary=enoughForSeasonality?WeekdayFactors(allDemand,useMedian:true):Ones();
@@ -39,7 +39,7 @@ public static class PurchaseForecaster
 
         var cleaned=new Dictionary<DateOnly,decimal>(allDemand);
         int outliers=0;
-        if(observedDays.Count>=7)
+        if(observedDays.Count>=ForecastParameters.MinDaysForOutliers)
         {
             // Медиана и MAD върху десезонализираното търсене: outlier не е „неделя с 0“.
             var deseasoned=allDemand.ToDictionary(kv=>kv.Key,Deseasonalized);
@@ -92,28 +92,28 @@ public static class PurchaseForecaster
             return ForecastMath.Mean(values);
         }
 
-        decimal? mean1=WindowMean(1,15),mean2=WindowMean(16,30);
+        decimal? mean1=WindowMean(1,ForecastParameters.RecentWindowDays),mean2=WindowMean(ForecastParameters.RecentWindowDays+1,ForecastParameters.LevelWindowDays);
         // Recent days weigh more. For example, means of 10 (days 1–15) and 20 (days 16–30) give
         // 0.6×10 + 0.4×20 = 14. If one window has no usable day, the other is used alone, and if
         // both are empty the level is zero.
         decimal level=mean1 is null?mean2??decimal.Zero:mean2 is null?mean1.Value:
-            0.6m*mean1.Value+0.4m*mean2.Value;
+            ForecastParameters.RecentWeight*mean1.Value+ForecastParameters.PreviousWeight*mean2.Value;
 
         // σ на десезонализираното (изчистено) търсене за последните 30 дни.
         var residualList=Days(asOf,30).Where(d=>d>=start&&d<=yesterday).Where(d=>weekday[ForecastMath.WeekdayIndex(d)]>decimal.Zero)
             .Select(d=>Deseasonalize(cleaned.TryGetValue(d,out decimal c)?c:Demand(d),weekday[ForecastMath.WeekdayIndex(d)])).ToList();
         // Fewer than seven residuals give no sigma, and safety stock then falls back to the
         // minimum quantity.
-        decimal? sigma=residualList.Count<7?null:ForecastMath.StdDev(residualList);
+        decimal? sigma=residualList.Count<ForecastParameters.MinDaysForSigma?null:ForecastMath.StdDev(residualList);
 
-        // Сезонност (стъпка 4.1): 30-дневните средни от миналата година спрямо годишното средно,
+        // Сезонност: 30-дневните средни от миналата година спрямо годишното средно,
         // ограничени [0.5;2.0]; отношението им умножава целта и предпазния запас.
         decimal? currentDaily=null,previousDaily=null;
         decimal seasonMultiplier=decimal.One;
         bool seasonUsable=false;
         // The season check needs 395 days: one year for the yearly mean plus the 30-day window
         // just before last year's same date.
-        if(historyDays>=395)
+        if(historyDays>=ForecastParameters.MinDaysForSeason)
         {
             decimal yearlyMean=(input.YearDemandTotal??SumDemand(asOf.AddDays(-365),yesterday,Demand))/365m;
             if(yearlyMean>decimal.Zero)
@@ -123,13 +123,13 @@ public static class PurchaseForecaster
                 // window.
                 decimal currentMean=SumDemand(asOf.AddDays(-365),asOf.AddDays(-336),Demand)/30m;
                 decimal previousMean=SumDemand(asOf.AddDays(-395),asOf.AddDays(-366),Demand)/30m;
-                decimal current=ForecastMath.Clamp(currentMean/yearlyMean,0.5m,2.0m);
-                decimal previous=ForecastMath.Clamp(previousMean/yearlyMean,0.5m,2.0m);
+                decimal current=ForecastMath.Clamp(currentMean/yearlyMean,ForecastParameters.SeasonMin,ForecastParameters.SeasonMax);
+                decimal previous=ForecastMath.Clamp(previousMean/yearlyMean,ForecastParameters.SeasonMin,ForecastParameters.SeasonMax);
                 currentDaily=Math.Round(current,4,MidpointRounding.AwayFromZero);
                 previousDaily=Math.Round(previous,4,MidpointRounding.AwayFromZero);
                 // The multiplier is the ratio of the two clamped indices. For example, 1.5 / 0.75
                 // = 2.0, which is also the upper clamp.
-                seasonMultiplier=Math.Round(ForecastMath.Clamp(current/previous,0.5m,2.0m),4,MidpointRounding.AwayFromZero);
+                seasonMultiplier=Math.Round(ForecastMath.Clamp(current/previous,ForecastParameters.SeasonMin,ForecastParameters.SeasonMax),4,MidpointRounding.AwayFromZero);
                 seasonUsable=true;
             }
         }
@@ -148,12 +148,12 @@ public static class PurchaseForecaster
         int review=input.ReviewDaysOverride is {} rd&&rd>0?rd:(int)Math.Max(1m,Math.Ceiling(rhythm??s.DefaultCoverageDays));
         int coverage=review+leadTime;
         decimal recentDemand=stats.Last30.Demand;
-        bool newItem=historyDays<7;
-        bool noConsumption=historyDays>=7&&recentDemand<=0m;
+        bool newItem=historyDays<ForecastParameters.NewItemDays;
+        bool noConsumption=historyDays>=ForecastParameters.NewItemDays&&recentDemand<=0m;
         if(newItem)notes.Add(ForecastNote.NewItem);
         if(noConsumption)notes.Add(ForecastNote.NoConsumption);
 
-        // S/s политика (стъпки 4.2–4.3): S е сезонната цел за покритието; s е предпазният запас.
+        // S/s политика: S е сезонната цел за покритието; s е предпазният запас.
         bool levelUsable=!newItem&&!noConsumption&&level>decimal.Zero;
         decimal target=0m;
         if(levelUsable)
@@ -189,7 +189,7 @@ public static class PurchaseForecaster
         }
 
         ForecastConfidence confidence=Confidence(historyDays,rhythm,level,sigma,levelUsable);
-        var predicted=new DemandForecast(StockMath.Qty(level),sigma is null?(decimal?)null:StockMath.Qty(sigma.Value),
+        var predicted=new DemandForecast(StockMath.Qty(level),sigma is null?null:StockMath.Qty(sigma.Value),
             weekday.Select(f=>Math.Round(f,4,MidpointRounding.AwayFromZero)).ToList(),enoughForSeasonality,
             currentDaily,previousDaily,seasonMultiplier,seasonUsable,outliers);
         var suggestion=new PurchaseSuggestion(coverage,leadTime,review,target,safety,onHand,inTransit,needUnits,suggested,
@@ -236,8 +236,8 @@ public static class PurchaseForecaster
         var tail=purchases.TakeLast(11).ToList();
         // The rhythm is the median gap between the last 11 distinct purchase dates, which gives up
         // to 10 intervals. At least three dates, meaning two gaps, are required.
-        if(tail.Count>=3)rhythm=ForecastMath.Median(tail.Zip(tail.Skip(1),(a,b)=>(decimal)(b.Date.DayNumber-a.Date.DayNumber)));
-        decimal? typicalQty=ForecastMath.Median(tail.TakeLast(10).Select(x=>x.Qty));
+        if(tail.Count>=ForecastParameters.MinPurchasesForRhythm)rhythm=ForecastMath.Median(tail.Zip(tail.Skip(1),(a,b)=>(decimal)(b.Date.DayNumber-a.Date.DayNumber)));
+        decimal? typicalQty=ForecastMath.Median(tail.TakeLast(ForecastParameters.RhythmLookbackPurchases).Select(x=>x.Qty));
 
         var history=input.Purchases.OrderBy(p=>p.Date).ThenBy(p=>p.DocumentCode,StringComparer.Ordinal).ToList();
         var entries=new List<PurchaseHistoryEntry>(history.Count);
@@ -249,7 +249,7 @@ public static class PurchaseForecaster
                 Math.Round((history[i].UnitCost-history[i-1].UnitCost)/history[i-1].UnitCost*100m,1,MidpointRounding.AwayFromZero):null;
             entries.Add(new PurchaseHistoryEntry(history[i],delta));
         }
-        var lastPurchases=entries.AsEnumerable().Reverse().Take(10).ToList();
+        var lastPurchases=entries.AsEnumerable().Reverse().Take(ForecastParameters.LastPurchasesShown).ToList();
 
         DateOnly? currentStockoutDate=null;int? currentStockoutDays=null;
         if(input.OnHand<=decimal.Zero)
@@ -259,7 +259,7 @@ public static class PurchaseForecaster
             decimal inventory=input.OnHand;
             // The stockout date is simulated up to a year ahead using the seasonal daily forecast.
             // If stock lasts longer, the date stays null.
-            for(int k=0;k<365;k++)
+            for(int k=0;k<ForecastParameters.MaxDepletionDays;k++)
             {
                 inventory-=dailyForecast(k);
                 if(inventory<=decimal.Zero){currentStockoutDate=asOf.AddDays(k);currentStockoutDays=k;break;}
