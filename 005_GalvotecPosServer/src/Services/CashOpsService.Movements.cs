@@ -10,7 +10,7 @@ namespace Galvotec.Pos.Server.Services;
 public sealed partial class CashOpsService
 {
     /// <summary>
-    /// Výběr v závěrkovém okně — hranice přebírá SERVER (plně autoritativní závěrka Fáze 5,
+    /// Výběr v závěrkovém okně — hranice přebírá SERVER (plně autoritativní závěrka,
     /// `docs/CASH-CLOSING-FULL-AUTHORITY.md` §3/§9). Między-uzávěrkový výběr letí beze změny
     /// na <see cref="MoveAsync"/> (withdraw_later, 201 = zůstává aktivní). Závěrkový výběr se
     /// podává PŘÍMO do uzavřené session: server snapshotne settlement (cílová session +
@@ -67,8 +67,8 @@ public sealed partial class CashOpsService
 
     /// <summary>
     /// GET /api/cashops/open-withdrawal/{movementId} — read-only kontrola settledu proti
-    /// open withdrawalu (audit 2026-09 F #2: supplier-disk mirror). 404 = neznámý id;
-    /// Settled = vyúčtování nalezeno; Pending = schvaluje admin (schváleno #852/#858,
+    /// open withdrawalu (supplier-disk mirror). 404 = neznámý id;
+    /// Settled = vyúčtování nalezeno; Pending = schvaluje admin (schváleno,
     /// zamítnuto nebo zrušeno = 410). TC si tímto ověří, že snapshot totalAmount je z
     /// master DB (FditemsPUR: externí PC SnapshotTotalAmount = 0).
     /// </summary>

@@ -91,20 +91,18 @@ public sealed partial class OrderService
 
     private Task EnsureCanOpenOrder(CancellationToken ct)
     {
-        var limits = planLimits;
         // Without a plan limit service the check is skipped and opening is always allowed.
-        return limits is null ? Task.CompletedTask : limits.EnsureCanOpenOrderAsync(db, ct);
+        return planLimits is null ? Task.CompletedTask : planLimits.EnsureCanOpenOrderAsync(db, ct);
     }
 
     public async Task<OrderDto> GetAsync(Guid id, CancellationToken ct)
     {
         var order = await LoadOrderAsync(id, ct, false);
-        var read = order;
         // A refresh is attempted only for open orders that still hold fiscal documents awaiting a
         // number, and only when the refresher was supplied; otherwise the first load is returned
         // as is.
-        var needsRefresh = read.Status == OrderStatus.Open && documentNumbers != null
-            && read.FiscalDocumentsAwaitingNumber().Count > 0;
+        var needsRefresh = order.Status == OrderStatus.Open && documentNumbers != null
+            && order.FiscalDocumentsAwaitingNumber().Count > 0;
         if (needsRefresh)
         {
             needsRefresh = await documentNumbers!.RefreshOnOpenAsync(id);
@@ -114,13 +112,13 @@ public sealed partial class OrderService
         // time, so the returned DTO carries the newly assigned document numbers.
         if (needsRefresh)
         {
-            read = await LoadOrderAsync(id, ct, false);
+            order = await LoadOrderAsync(id, ct, false);
         }
 
         // Time-based charges are recomputed against the current business clock on every read, so
         // two reads of the same order can return different totals without any write.
-        read.RefreshTimeCharges(clock.Now);
-        return Mapping.ToDto(read);
+        order.RefreshTimeCharges(clock.Now);
+        return Mapping.ToDto(order);
     }
 
     /// <summary>Adisyonun şimdiki kalemlerine göre öneri — DB'ye YAZILMAZ.</summary>
@@ -151,7 +149,7 @@ public sealed partial class OrderService
     }
 
     public Task<OrderDto> OpenAsync(OpenOrderRequest request, CancellationToken ct) =>
-        open(request, ct, null);
+        OpenOrderAsync(request, ct, null);
 
     public async Task<OrderDto> AddLinesAsync(Guid id, AddLinesRequest request, CancellationToken ct) =>
         await MutateAsync(
@@ -367,7 +365,7 @@ public sealed partial class OrderService
             // Each ticket is marked as a reprint, and each print is wrapped in TryPrintAsync, so a
             // printer failure on one ticket does not stop the remaining tickets or the returned
             // order.
-            await AkcijaLoggerUzUtility(() => printer.PrintKitchenTicketAsync(ticket with { IsReprint = true }, ct));
+            await TryPrintAsync(() => printer.PrintKitchenTicketAsync(ticket with { IsReprint = true }, ct));
         }
 
         return Mapping.ToDto(order);

@@ -33,7 +33,7 @@ public static class OwnerCashUpgrade
                 Permission.OwnerCash).ToList());}
             db.IntegrationSettings.Add(new IntegrationSetting(PermissionGrantedKey,
                 JsonSerializer.Serialize(new{at=now,roles=targets.Select(x=>x.Name).ToList()}),
-                now,SibSync.ConfigSyncId));
+                now,ServerSettingsAuthor.ConfigSyncId));
             await db.SaveChangesAsync(ct);
             if(targets.Count>0)logger.LogInformation("OwnerCashUpgrade: rola(e) {Roles} otrzymaly uprawnienie kasa/rejestry (posiadaczom pelna sprzedaz).",string.Join(", ",targets.Select(r=>r.Name)));
         }
@@ -46,7 +46,7 @@ public static class OwnerCashUpgrade
             // stay equal.
             var sessions=await db.CashRegisterSessions.AsNoTracking().GroupBy(s=>s.RegisterName)
                 .Select(g=>new{Name=g.Key,Last=g.Max(s=>s.OpenedAt),
-                    AnyOpen=g.Any(s=>(int)s.Status==1)})
+                    AnyOpen=g.Any(s=>s.Status==CashSessionStatus.Open)})
                 .ToListAsync(ct);
             var order=0;var added=0;
             var defaultReg=await db.Settings.AsNoTracking().Where(x=>x.Id==RestaurantSettings.SingletonId)
@@ -57,7 +57,7 @@ public static class OwnerCashUpgrade
             foreach(var s in sessions.OrderByDescending(x=>x.Last))
                 await UpsertAsync(s.Name,s.AnyOpen||s.Last>=now.AddDays(-30));
             db.IntegrationSettings.Add(new IntegrationSetting(RegistersMigratedKey,
-                JsonSerializer.Serialize(new{at=now,rejestry=added}),now,SibSync.ConfigSyncId));
+                JsonSerializer.Serialize(new{at=now,rejestry=added}),now,ServerSettingsAuthor.ConfigSyncId));
             await db.SaveChangesAsync(ct);
             if(added>0)logger.LogInformation("Migracja kas/rejestrow: utworzono {N} rejestr(ow) z istniejacych sesji kasowych.",added);
             async Task UpsertAsync(string name,bool active)
@@ -79,7 +79,7 @@ public static class OwnerCashUpgrade
     }
     public static async Task LinkOpenSessionsAsync(PosDbContext db,ILogger logger,CancellationToken ct)
     {
-        var orphans=await db.CashRegisterSessions.Where(s=>(int)s.Status==1&&s.RegisterId==null).ToListAsync(ct);
+        var orphans=await db.CashRegisterSessions.Where(s=>s.Status==CashSessionStatus.Open&&s.RegisterId==null).ToListAsync(ct);
         if(orphans.Count==0)return;
         foreach(var s in orphans)
         {

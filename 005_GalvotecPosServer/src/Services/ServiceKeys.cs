@@ -1,5 +1,3 @@
-#pragma warning disable CS8981 // the holder keeps the lower-case name the code calls
-
 using Galvotec.Pos.Core.Common;
 
 namespace Galvotec.Pos.Server.Services;
@@ -90,8 +88,8 @@ internal static class SecurityEventKinds
     public const string OpenFiscalReceiptVoided = "fiscal.open-receipt.voided";
 }
 
-/// <summary>Texts and codes of the bill and open-receipt flows (read as <c>app</c>).</summary>
-internal static class app
+/// <summary>Texts and codes of the bill and open-receipt flows.</summary>
+internal static class BillTexts
 {
     public const string OrderBillOperation = "order.bill";
     public const string OrderResolveOpenReceiptOperation = "order.open-receipt.resolve";
@@ -130,7 +128,7 @@ internal static class CashSessionKeys
 }
 
 /// <summary>The author name written on settings that the server changes by itself.</summary>
-internal static class SibSync
+internal static class ServerSettingsAuthor
 {
     public const string ConfigSyncId = "system:config-sync";
 }
@@ -201,9 +199,9 @@ internal static class IntegrationSettingKeys
     public const string AutoCloseResult = "day.auto-close.last";
 }
 
-internal static class PinEndpoint
+internal static class DayCloseOperations
 {
-    public const string EzanCloseOutTrigger = "day.close-status";
+    public const string ReadStatus = "day.close-status";
 }
 
 internal static class ConfigSecurityCatalog

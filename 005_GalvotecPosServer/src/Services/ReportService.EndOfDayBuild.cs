@@ -7,16 +7,16 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.Services;
 
 /// <summary>
-/// DB-backed report service (S23). Builds the <see cref="EndOfDayReport"/> Z read-model
+/// DB-backed report service. Builds the <see cref="EndOfDayReport"/> Z read-model
 /// and a per-operator shift (X) report, then prints them with the Z/X-report print profiles via
-/// the existing receipt transport (M064).
+/// the existing receipt transport.
 /// </summary>
 public sealed partial class ReportService
 {
     private async Task<(EndOfDayReport Report, TrialSplit Trial)> BuildEndOfDayReportWithTrialsAsync(DateOnly day, CancellationToken ct)
     {
         var settings = await _settings.GetAsync(_db, ct);
-        // Two-read (days are small; consistent with S22): the day's Orders, then its CashRegisterSessions + CashMovements.
+        // Two-read (days are small): the day's Orders, then its CashRegisterSessions + CashMovements.
         var orders = await _db.Orders
             .AsNoTracking()
             .Include(o => o.Lines).ThenInclude(l => l.Modifiers)

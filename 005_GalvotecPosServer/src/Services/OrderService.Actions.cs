@@ -159,7 +159,7 @@ public sealed partial class OrderService
         var deposit = await DepositPendingAsync(id, dto.Balance, ct);
         // The print goes through TryPrintAsync, and the DTO is returned whether or not the printer
         // call succeeds.
-        await AkcijaLoggerUzUtility(() => printer.PrintBillAsync(dto, deposit, ct));
+        await TryPrintAsync(() => printer.PrintBillAsync(dto, deposit, ct));
         return dto;
     }
 

@@ -54,7 +54,7 @@ public sealed partial class OrderService
                     Table found = await this.db.Tables.FirstOrDefaultAsync(t => (t.Id == tableId) && t.IsActive, ct);
                     if (found == null)
                     {
-                        throw new NotFoundException("Masa", (object)tableId);
+                        throw new NotFoundException("Masa", tableId);
                     }
                     table = found;
                     // An inactive or missing table gives NotFound, while an active but occupied

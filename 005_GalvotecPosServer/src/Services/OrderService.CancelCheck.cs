@@ -36,35 +36,35 @@ namespace Galvotec.Pos.Server.Services
             // missing sale registry wins over every other reason.
             if (!fiscalGateway.SupportsSaleRegistry)
             {
-                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceTitle));
+                block = new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceTitle);
             }
             else if (target == null && order.Type != OrderType.Delivery)
             {
-                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoverPrintFirst));
+                block = new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoverPrintFirst);
             }
             else if (target == null)
             {
-                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceNoFiscal));
+                block = new DomainException(LocalizationKeys.Server.E.FiscalCancelNoDevice, LocalizationKeys.Server.E.FiscalCancelNoDeviceNoFiscal);
             }
             else if (order.FiscalRecoveryRequired && !reconciliation)
             {
                 var note = order.FiscalRecoveryNote ?? LocalizationKeys.Server.E.FiscalCancelRecoveryGeneric;
-                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoveryRequired, note));
+                block = new DomainException(LocalizationKeys.Server.E.FiscalCancelRecoveryRequired, note);
             }
             else if (!reconciliation && order.PendingPartPayment != null)
             {
-                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelPartPaymentPending));
+                block = new DomainException(LocalizationKeys.Server.E.FiscalCancelPartPaymentPending);
             }
             else if (await IsRecordedPastDayAsync(order.BusinessDate, ct))
             {
-                block = Passthrough(BusinessDayClosedError(order));
+                block = BusinessDayClosedError(order);
             }
             else if (!reconciliation && policy.SameDayOnly &&
                      await GetLastFiscalZReportTakenAtAsync(ct) is { } lastReportAt &&
                      target.At is { } saleAt && saleAt <= lastReportAt)
             {
                 // Prodaja koja je već ušla u dnevni izveštaj ne otkazuje se.
-                block = Passthrough(new DomainException(LocalizationKeys.Server.E.FiscalCancelAfterDailyReport));
+                block = new DomainException(LocalizationKeys.Server.E.FiscalCancelAfterDailyReport);
             }
 
             // Earlier blocks take precedence; only the first failing check is reported, so the

@@ -20,7 +20,7 @@ public sealed partial class OrderService
         => lines.GroupBy(l => l.KitchenStation ?? string.Empty).Select(g => BuildKitchenTicket(order, kind, g)).ToList();
 
     /// <summary>The line's modifiers with their kind, for the kitchen; null when it has none.</summary>
-    internal static IReadOnlyList<KitchenModifierDto>? A(OrderLine line)
+    internal static IReadOnlyList<KitchenModifierDto>? KitchenModifiers(OrderLine line)
         => line.Modifiers.Count == 0 ? null : line.Modifiers.Select(m => new KitchenModifierDto(m.Name, m.Kind)).ToList();
 
     private static KitchenTicketEvent BuildKitchenTicket(Order order, KitchenTicketKind kind, IGrouping<string, OrderLine> group)
@@ -58,7 +58,7 @@ public sealed partial class OrderService
             line.Note,
             line.GuestNo,
             kind == KitchenTicketKind.Void ? line.VoidReason : null,
-            A(line),
+            KitchenModifiers(line),
             line.IsComplimentary,
             StationList.Parse(line.ExtraStations, line.KitchenStation));
     }

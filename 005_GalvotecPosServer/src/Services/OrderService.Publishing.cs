@@ -38,16 +38,16 @@ public sealed partial class OrderService
         foreach (var ticket in tickets)
         {
             await events.KitchenTicket(ticket);
-            // Each ticket is broadcast first, then its print runs through BestEffortAsync.
-            await AkcijaLoggerUzUtility(() => printer.PrintKitchenTicketAsync(ticket, ct));
+            // Each ticket is broadcast first, then its print runs through TryPrintAsync.
+            await TryPrintAsync(() => printer.PrintKitchenTicketAsync(ticket, ct));
         }
         var labelLines = CupLabelService.NewLineIds(tickets);
         if (labelLines is not null && labelLines.Count > 0)
-            await AkcijaLoggerUzUtility(() => printer.PrintCupLabelsAsync(order.Id, labelLines, ct));
+            await TryPrintAsync(() => printer.PrintCupLabelsAsync(order.Id, labelLines, ct));
         // A slip prints only for delivery orders that carry a New ticket, so changes to an
         // existing order don't print it again.
         if (order.Type == OrderType.Delivery && tickets.Any(t => t.Kind == KitchenTicketKind.New))
-            await AkcijaLoggerUzUtility(() => PrintDeliverySlipAsync(order, ct));
+            await TryPrintAsync(() => PrintDeliverySlipAsync(order, ct));
     }
 
     /// <summary>Prints the delivery slip of the order once, through the printer's once-only path.</summary>

@@ -24,7 +24,7 @@ public sealed partial class OrderService
     /// before anything touches the database, and the order is added to the context before seating
     /// so later steps act on the tracked entity.
     /// </summary>
-    private async Task<OrderDto> open(OpenOrderRequest request, CancellationToken ct, Guid? reservationId = null)
+    private async Task<OrderDto> OpenOrderAsync(OpenOrderRequest request, CancellationToken ct, Guid? reservationId = null)
     {
         var context = await contexts.CreateAsync("orders.open", false, ct);
         var restaurant = await settings.GetAsync(db, ct);
@@ -138,7 +138,7 @@ public sealed partial class OrderService
         return Mapping.ToDto(order);
     }
 
-    private async Task<PaymentResponse> paymentResponseAfterFiscalAsync(
+    private async Task<PaymentResponse> PaymentResponseAfterFiscalAsync(
         Guid orderId, Guid paymentId, FiscalJobResult result)
     {
         // Tracked entities may be stale after the fiscal job; clearing forces the order and its

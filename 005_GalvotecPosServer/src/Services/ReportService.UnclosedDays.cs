@@ -32,16 +32,16 @@ public sealed partial class ReportService
             .OrderBy(s => s.BusinessDate)
             .Select(s => (DateOnly?)s.BusinessDate)
             .FirstOrDefaultAsync(ct);
-        // A is given the day before, so its dates also stay strictly before day, like the order
-        // and session filters.
-        DateOnly? order = await BusinessDayQueries.DaysChangedAfterClose(this._db, includeTrial, day.AddDays(-1))
+        // DaysChangedAfterClose is given the day before, so its dates also stay strictly before day,
+        // like the order and session filters.
+        DateOnly? changedDay = await BusinessDayQueries.DaysChangedAfterClose(this._db, includeTrial, day.AddDays(-1))
             .OrderBy(d => d)
             .Select(d => (DateOnly?)d)
             .FirstOrDefaultAsync(ct);
         // Min over the non-null candidates gives the earliest unclosed day across all three
         // sources; when all three are null the sequence is empty and Min of nullable values yields
         // null rather than throwing.
-        return new DateOnly?[] { orderDay, sessionDay, order }.Where(d => d.HasValue).Min();
+        return new DateOnly?[] { orderDay, sessionDay, changedDay }.Where(d => d.HasValue).Min();
     }
 
     /// <summary>Manually cancelled fiscal receipts on the day, oldest first —

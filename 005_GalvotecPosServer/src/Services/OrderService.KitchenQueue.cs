@@ -29,7 +29,7 @@ public sealed partial class OrderService
         string? waiterName, string? orderNote, Guid waiterUserId)
         => new(l.OrderId, orderNo, tableName ?? string.Empty, type, l.Id, l.ProductName, l.PortionName, l.Quantity,
             l.Modifiers.Select(m => m.Name).ToList(), l.Note, l.KitchenStation, l.Status, l.SentAt, waiterName ?? string.Empty,
-            A(l), l.GuestNo, orderNote, waiterUserId == Guid.Empty ? null : waiterUserId);
+            KitchenModifiers(l), l.GuestNo, orderNote, waiterUserId == Guid.Empty ? null : waiterUserId);
 
     /// <summary>
     /// Returns null when no Z report exists; the nullable cast makes MaxAsync yield null on an

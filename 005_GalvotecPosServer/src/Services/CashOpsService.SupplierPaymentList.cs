@@ -47,6 +47,6 @@ public sealed partial class CashOpsService
         // and save it.
         CashRegisterSession? session = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.Include(Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.Include(db.CashRegisterSessions, s => s.Movements), s => s.CountLines), s => s.Id == id, ct);
         // A missing id throws instead of returning null.
-        return session ?? throw new NotFoundException(aua.ezu.aah(), (object)id);
+        return session ?? throw new NotFoundException(aua.ezu.aah(), id);
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class CashOpsService
     /// <summary>
     /// GET /api/cashops/withdrawal-settings — aktuální konfigurace výběrového procesu
     /// (approval limit). Default: neomezený (null) — dis hodnota výslovně pojmenovaná
-    /// (audit 2026-09 F #3). Read-only; CashOps.Read.
+    /// Read-only; CashOps.Read.
     /// </summary>
     public async Task<CashWithdrawalSettingsDto> GetWithdrawalSettingsAsync(CancellationToken ct)
     {
@@ -41,7 +41,7 @@ public sealed partial class CashOpsService
 
     /// <summary>
     /// PUT /api/cashops/withdrawal-settings — upsert singleton approval limitu
-    /// ("výběr nad limit schvaluje účetní"). Manage-only (§9.M staff-UI policy).
+    /// ("výběr nad limit schvaluje účetní"). Manage-only (staff-UI policy).
     /// Limit null nebo ≤ 0 = bez hranice; kladný limit se zaokrouhlí.
     /// </summary>
     public async Task<CashWithdrawalSettingsDto> UpdateWithdrawalSettingsAsync(
@@ -82,7 +82,7 @@ public sealed partial class CashOpsService
     }
 
     /// <summary>
-    /// GET /api/cashops/supplier-balances — zůstatek +/- u dodavatelů (post-ship C4).
+    /// GET /api/cashops/supplier-balances — zůstatek +/- u dodavatelů.
     /// Netting:
     /// 1. Sales vendor settled (NonCash), bez reverzu, not ChargeRefund:
     ///    - IssueInvoice  → +qty × unit_price (dodavatel nám dluží za vendor zboží)
@@ -99,11 +99,10 @@ public sealed partial class CashOpsService
     ///    (referentní checker). Bez viz PAYMENT_METHODS.md C4 spec.
     /// Klasické sales NonCash (retail zákazník) se v endpointu NIKDY nezapočítají —
     /// sales-with-customer = přeublované na customer; sales-without-customer = retail
-    /// brand non-member (banka) užívá drawer (audit 2026-05-22).
+    /// brand non-member (banka) užívá drawer.
     /// Per-doc operations cap 50 (XxlMax) per stock doc/sale set + count součet — bez page-level limitu
-    /// (audit 2026-05-20 fix). Vendor počet × 50 typicky < 20 per warehouse; rebuild
+    /// Vendor počet × 50 typicky < 20 per warehouse; rebuild
     /// refresh při pohybu max ~10ms per produkt.
-    /// Additive C4.
     /// </summary>
     public async Task<IReadOnlyList<SupplierBalanceDto>> GetSupplierBalancesAsync(CancellationToken ct)
     {

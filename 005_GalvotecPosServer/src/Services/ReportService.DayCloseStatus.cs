@@ -19,11 +19,11 @@ public sealed partial class ReportService
     {
         // The context is built with required: false, so callers without a full grant still get
         // through here and are filtered by the check below.
-        OpContext ctx = await _contexts.CreateAsync(PinEndpoint.EzanCloseOutTrigger, false, ct);
+        OpContext ctx = await _contexts.CreateAsync(DayCloseOperations.ReadStatus, false, ct);
         bool isFullManager = ctx.Has(Permission.CloseShift)
                              || ctx.Has(Permission.ManageSettings)
                              || ctx.Has(Permission.ManageSettings);
-        // Callers who need approval for EzanCloseOut may still read the status, but only full
+        // Callers who need approval to close the day may still read the status, but only full
         // managers get a proposed opening cash.
         if (!isFullManager && !ctx.ApprovalRequiredFor.Contains(Permission.CloseShift))
             throw new PermissionDeniedException(Permission.CloseShift);

@@ -58,14 +58,12 @@ public sealed partial class ReportService
             .Select(r =>
             {
                 var fiscal = Deserialize(r.ReportJson);
-                var isZ = r.IsZReport;
-                var zNo = r.ZNo;
                 // Only Ingenico reports get ZeroBasedSequence.VendorPrefix; for every other vendor
                 // the built number is just FIS plus the Z number.
                 var vendor = r.Vendor == nameof(Galvotec.Pos.Fiscal.Models.FiscalVendor.Ingenico) ? ZeroBasedSequence.VendorPrefix : string.Empty;
                 // D8 pads the Z number to eight digits, so 42 becomes FIS00000042.
                 var ekuNo = vendor + $"FIS{r.ZNo:D8}";
-                return ToDto(fiscal, isZ, zNo, ekuNo, r.EkuNo, r.TakenAt);
+                return ToDto(fiscal, r.IsZReport, r.ZNo, ekuNo, r.EkuNo, r.TakenAt);
             })
             .ToList();
     }

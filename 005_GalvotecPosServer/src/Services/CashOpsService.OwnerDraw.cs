@@ -24,7 +24,7 @@ public sealed partial class CashOpsService
 
     public async Task<CashSessionDto> AddOwnerDrawAsync(Guid sessionId, OwnerDrawRequest r, CancellationToken ct)
     {
-        var op = await _me.CreateAsync(Database.Permissions.All, false, ct); op.RequireOwnAndApproved(Permission.OwnerCash);
+        var op = await _contexts.CreateAsync(Database.Permissions.All, false, ct); op.RequireOwnAndApproved(Permission.OwnerCash);
         // An empty id selects the shared default owner account; any other id must exist or
         // NotFoundException is thrown.
         OwnerAccount account = r.OwnerAccountId == Guid.Empty
@@ -34,7 +34,7 @@ public sealed partial class CashOpsService
         var s = await LoadSessionAsync(sessionId, ct);
         s.AddOwnerDraw(r.Amount, account, r.Note, op);
         await _db.SaveChangesAsync(ct);
-        return await _s.GetAsync(sessionId, ct);
+        return await _cash.GetAsync(sessionId, ct);
     }
 
     private async Task<OwnerAccount> ResolveOrCreateOwnerAccountNamedAsync(CancellationToken ct)

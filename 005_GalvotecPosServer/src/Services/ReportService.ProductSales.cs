@@ -109,11 +109,10 @@ public sealed partial class ReportService
             : f).ToList();
 
         // Storno — izvršeni povraćaj (FiscalReturn → original).
-        var t2 = t;
         // Returns are picked by their own business date, not the original order's date, so a
         // return is counted on the day it was made.
         var fret = await _db.FiscalReturns.AsNoTracking()
-            .Where(r => r.BusinessDate >= f && r.BusinessDate <= t2)
+            .Where(r => r.BusinessDate >= f && r.BusinessDate <= t)
             .ToListAsync(ct);
         // The area's table ids are loaded once so returns can be filtered in memory. Orders
         // without a table never match an area filter.

@@ -49,7 +49,7 @@ public sealed partial class OrderService
             return true;
 
         var deposit = await DepositPendingAsync(orderId, dto.Balance, ct);
-        await AkcijaLoggerUzUtility(() => printer.PrintBillAsync(dto, deposit, ct));
+        await TryPrintAsync(() => printer.PrintBillAsync(dto, deposit, ct));
         return true;
     }
 

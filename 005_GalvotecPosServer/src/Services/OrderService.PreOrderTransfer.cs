@@ -46,15 +46,14 @@ public sealed partial class OrderService
                 }
                 try
                 {
-                    var cat = product;
                     var category = categories.GetValueOrDefault(product.CategoryId);
                     // A tax rate absent from the lookup gives the default decimal, zero.
                     var taxRate = taxes.GetValueOrDefault(product.TaxRateId);
-                    var draft = LineBuilder.Build(cat, category, taxRate, pl.Quantity, pl.PortionId, pl.ModifierIdList,
+                    var draft = LineBuilder.Build(product, category, taxRate, pl.Quantity, pl.PortionId, pl.ModifierIdList,
                         groups.Where(g => product.ModifierGroups.Any(x => x.ModifierGroupId == g.Id)).ToList(), pl.Note, pl.SlotNo);
                     // A stored price override replaces the catalogue unit price after the draft is
                     // built.
-                    if (pl.PriceOverride is decimal po2) draft = draft with { UnitPrice = po2 };
+                    if (pl.PriceOverride is decimal priceOverride) draft = draft with { UnitPrice = priceOverride };
                     createdList.Add(order.AddLine(draft, ctx));
                 }
                 catch (DomainException dex)

@@ -17,13 +17,13 @@ namespace Galvotec.Pos.Server.Services;
 /// <summary>
 /// The all-day REPORT endpoints:
 /// <list type="bullet">
-///   <item>day status + day close (Faz 3e);</item>
-///   <item>fiscal reports (X any number of times, Z money-locked to once per day) (Faz 4);</item>
-///   <item>report history: day close list / reprint, fiscal list (Faz 5);</item>
-///   <item>date-range sales reports — product and user breakdowns (Faz 6).</item>
+///   <item>day status + day close;</item>
+///   <item>fiscal reports (X any number of times, Z money-locked to once per day);</item>
+///   <item>report history: day close list / reprint, fiscal list;</item>
+///   <item>date-range sales reports — product and user breakdowns.</item>
 /// </list>
 ///
-/// <b>Every read here is trial-aware</b> (R4-2). A trial order only counts while THIS DEVICE'S
+/// <b>Every read here is trial-aware</b>. A trial order only counts while THIS DEVICE'S
 /// local trial has not expired — once it has, trial orders are excluded at read time, so an
 /// expired install always sees only real sales.
 /// </summary>
@@ -37,7 +37,7 @@ public sealed partial class ReportService
 
     /// <summary>Count of the day's orders — powers the "all orders paid" check. A voided order never
     /// needs settling, so it's excluded; a trial order is excluded unless this device is still in
-    /// its trial (HANDOFF #6).</summary>
+    /// its trial.</summary>
     private Task<int> PaidCheckCountAsync(DateOnly day, CancellationToken ct) =>
         _db.Orders.AsNoTracking()
             .CountAsync(o => o.BusinessDate == day
@@ -51,7 +51,7 @@ public sealed partial class ReportService
             .Select(s => s.RegisterName)
             .ToListAsync(ct);
 
-    // ── Faz 4: fiscal reports (X sürekli, Z yalnız bir kez) ──────────
+    // ── fiscal reports (X sürekli, Z yalnız bir kez) ──────────
 
     /// <summary>
     /// The mid-day X fiscal report. Runs under the device identity (a printer operation); a fiscal
@@ -136,7 +136,7 @@ public sealed partial class ReportService
             timestamp);
     }
 
-    // ── Faz 6: date-range sales reports ─────────────────────────────────
+    // ── date-range sales reports ─────────────────────────────────
 
     /// <summary>Resolves a requested range, capped at <see cref="MaxRangeDays"/>.</summary>
     private Task<(DateOnly From, DateOnly To)> ResolveRangeAsync(
@@ -166,15 +166,12 @@ public sealed partial class ReportService
         // against this device's current trial state, so the same range can give different totals
         // before and after the trial expires.
         var orders = await LoadOrdersAsync(f, t, ct);
-        var period = f;
-        var toD = t;
-        var source = orders;
         // Returns are loaded separately for the same business-date window and passed in alongside
         // the orders. This lets the builder net out refunds that the order rows themselves do not
         // carry.
         var returns = await LoadReturnsAsync(f, t, ct);
-        return new ProductSalesReportDto(period, toD,
-            [.. Core.Reporting.EndOfDayReportBuilder.BuildProductSales(source, returns).Select(Mapping.ToDto)]);
+        return new ProductSalesReportDto(f, t,
+            [.. Core.Reporting.EndOfDayReportBuilder.BuildProductSales(orders, returns).Select(Mapping.ToDto)]);
     }
 
     /// <summary>Who sold what over a range — the "Elemanlar" tab: one line per cashier.</summary>

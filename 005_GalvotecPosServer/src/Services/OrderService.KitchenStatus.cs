@@ -10,7 +10,7 @@ public sealed partial class OrderService
     /// Runs a best-effort side effect: any exception is logged as a warning and swallowed, so a
     /// failed secondary step never fails the request whose main change already went through.
     /// </summary>
-    private async Task AkcijaLoggerUzUtility(Func<Task> action) {
+    private async Task TryPrintAsync(Func<Task> action) {
         try { await action(); } catch (Exception ex) { logger.LogWarning(ex, "Suvišna emisija nije uspjela; snapshot-poll ostaje backstop"); }
     }
 

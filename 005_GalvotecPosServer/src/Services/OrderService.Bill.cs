@@ -25,10 +25,10 @@ public sealed partial class OrderService
 {
     public async Task<OrderDto> BillAsync(Guid id, bool? print, CancellationToken ct)
     {
-        var ctx = await contexts.CreateAsync(app.OrderBillOperation, false, ct);
+        var ctx = await contexts.CreateAsync(BillTexts.OrderBillOperation, false, ct);
         ctx.Require(Permission.TakePayment);
         var o = await LoadOrderAsync(id, ct, true);
-        if (!o.IsEditable) throw new DomainException(app.CommonBillReceived);
+        if (!o.IsEditable) throw new DomainException(BillTexts.CommonBillReceived);
         // Time charges are stopped before the table and the DTO are read, so the bill shows the
         // final charged amounts.
         o.StopAllTimeCharges(ctx);
@@ -62,7 +62,7 @@ public sealed partial class OrderService
             // The deposit is looked up against the balance already in the DTO, so the printed
             // document matches what is returned to the caller.
             var deposit = await DepositPendingAsync(o.Id, dto.Balance, ct);
-            await AkcijaLoggerUzUtility(() => printer.PrintBillAsync(dto, deposit, ct));
+            await TryPrintAsync(() => printer.PrintBillAsync(dto, deposit, ct));
         }
 
         await PublishOrderChangedAsync(o, OrderEventTypes.BillRequested, ctx, table, null, ct);
@@ -80,7 +80,7 @@ public sealed partial class OrderService
         var customer = await db.Customers.AsNoTracking()
                            .Include(c => c.Addresses)
                            .FirstOrDefaultAsync(c => c.Id == customerId, ct)
-                       ?? throw new NotFoundException(app.CommonCustomer, customerId);
+                       ?? throw new NotFoundException(BillTexts.CommonCustomer, customerId);
 
         var address = deliveryAddress;
         // A chosen saved address overrides any free-text address. An id that is not among this
@@ -88,7 +88,7 @@ public sealed partial class OrderService
         if (addressId is not null)
         {
             var picked = customer.Addresses.FirstOrDefault(x => x.Id == addressId)?.ToSingleLine()
-                         ?? throw new NotFoundException(app.OrderDeliveryAddressNotFound, addressId);
+                         ?? throw new NotFoundException(BillTexts.OrderDeliveryAddressNotFound, addressId);
             address = picked;
         }
 
@@ -111,14 +111,14 @@ public sealed partial class OrderService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            logger.LogWarning(ex, app.ReceiptLogServerCallWarning);
+            logger.LogWarning(ex, BillTexts.ReceiptLogServerCallWarning);
         }
     }
 
     public async Task<OpenReceiptResolutionDto> ResolveOpenReceiptAsync(ResolveOpenReceiptRequest request,
         CancellationToken ct)
     {
-        var ctx = await contexts.CreateAsync(app.OrderResolveOpenReceiptOperation, false, ct);
+        var ctx = await contexts.CreateAsync(BillTexts.OrderResolveOpenReceiptOperation, false, ct);
         ctx.Require(Permission.TakePayment);
 
         // The device receipt must not be touched while a closed or voided order still needs fiscal
@@ -129,8 +129,8 @@ public sealed partial class OrderService
             .FirstOrDefaultAsync(ct);
         if (pendingRecovery is not null)
             throw new DomainException(
-                app.OrderOpenFiscalReceiptUnresolved,
-                string.Format(app.OrderRecoverableOrderExists, pendingRecovery));
+                BillTexts.OrderOpenFiscalReceiptUnresolved,
+                string.Format(BillTexts.OrderRecoverableOrderExists, pendingRecovery));
 
         // Any action other than VoidAll is treated as Close, so an unknown value never voids.
         var action = request.Action == OpenReceiptAction.Void
@@ -142,10 +142,10 @@ public sealed partial class OrderService
             action != OpenReceiptAction.Void, request.Note.Trim(), CancellationToken.None);
         // If no receipt was open, nothing is recorded in the security log.
         if (!resolution.WasOpen)
-            return new OpenReceiptResolutionDto(false, app.OrderOpenFiscalReceiptNotFound, null);
+            return new OpenReceiptResolutionDto(false, BillTexts.OrderOpenFiscalReceiptNotFound, null);
 
         if (!resolution.Success)
-            throw new DomainException(app.OrderOpenReceiptResolveFailed, resolution.Error ?? app.OrderFiscalProviderUnknown);
+            throw new DomainException(BillTexts.OrderOpenReceiptResolveFailed, resolution.Error ?? BillTexts.OrderFiscalProviderUnknown);
         db.AddSecurityEvent(
             action == OpenReceiptAction.Void
                 ? SecurityEventKinds.OpenFiscalReceiptVoided
@@ -159,8 +159,8 @@ public sealed partial class OrderService
         return new OpenReceiptResolutionDto(
             true,
             resolution.Message ?? (action == OpenReceiptAction.Void
-                ? app.OrderOpenReceiptVoidedPrefix + resolution.ReceiptNo + app.OrderOpenReceiptVoidedSuffix
-                : app.OrderOpenReceiptClosed),
+                ? BillTexts.OrderOpenReceiptVoidedPrefix + resolution.ReceiptNo + BillTexts.OrderOpenReceiptVoidedSuffix
+                : BillTexts.OrderOpenReceiptClosed),
             resolution.ReceiptNo);
     }
 }

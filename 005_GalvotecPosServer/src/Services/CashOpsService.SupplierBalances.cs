@@ -15,19 +15,19 @@ public sealed partial class CashOpsService
     {
         // Only confirmed documents that are not reversals count. Grouping by supplier and type
         // lets each kind be summed once.
-        var debts = await ilw.StockDocuments.AsNoTracking()
+        var debts = await _db.StockDocuments.AsNoTracking()
             .Where(d => d.Status == StockDocumentStatus.Confirmed && d.ReversalOfId == null
                         && (d.Type == StockDocumentType.Receipt || d.Type == StockDocumentType.SupplierInvoice))
             .GroupBy(d => new { d.SupplierId, d.Type })
             .Select(g => new { g.Key.SupplierId, g.Key.Type, Total = g.Sum(d => d.GrossTotal) })
             .ToListAsync(ct);
 
-        var paid = await ilw.SupplierPayments.AsNoTracking()
+        var paid = await _db.SupplierPayments.AsNoTracking()
             .GroupBy(p => p.SupplierId)
             .Select(g => new { Key = g.Key, Total = g.Sum(p => p.Amount) })
             .ToListAsync(ct);
 
-        var names = await ilw.Suppliers.AsNoTracking().ToDictionaryAsync(s => s.Id, s => s.Name, ct);
+        var names = await _db.Suppliers.AsNoTracking().ToDictionaryAsync(s => s.Id, s => s.Name, ct);
 
         // Ids are merged from documents and payments, so a supplier with payments only still
         // appears. A null SupplierId gets a fixed label, and a supplier without a stored name

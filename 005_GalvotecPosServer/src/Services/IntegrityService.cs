@@ -9,7 +9,7 @@ namespace Galvotec.Pos.Server.Services;
 
 public sealed class IntegrityService
 {
-    private const int _slice = 5_000;
+    private const int SliceSize = 5_000;
     private readonly PosDbContext _db;
     private readonly TimeProvider _time;
 
@@ -39,15 +39,15 @@ public sealed class IntegrityService
         string previous = AuditChain.ZeroHash;
         long total = 0;
 
-        // Reads the log in slices of _slice rows keyed by Sequence, carrying the last hash forward
+        // Reads the log in slices of SliceSize rows keyed by Sequence, carrying the last hash forward
         // so each slice links to the one before it.
         while (true)
         {
             // T-SQL on SQL Server; other providers (the SQLite stand-in) read the same slice with LINQ.
             List<AuditLog> slice = await (_db.Database.IsSqlServer()
                     ? _db.AuditLogs.FromSqlInterpolated(
-                        $"SELECT TOP ({_slice}) * FROM [AuditLogs] WHERE [Sequence] > {lastSequence} ORDER BY [Sequence]")
-                    : _db.AuditLogs.Where(a => a.Sequence > lastSequence).OrderBy(a => a.Sequence).Take(_slice))
+                        $"SELECT TOP ({SliceSize}) * FROM [AuditLogs] WHERE [Sequence] > {lastSequence} ORDER BY [Sequence]")
+                    : _db.AuditLogs.Where(a => a.Sequence > lastSequence).OrderBy(a => a.Sequence).Take(SliceSize))
                 .AsNoTracking()
                 .ToListAsync(ct);
 

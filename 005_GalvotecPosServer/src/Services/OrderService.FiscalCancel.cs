@@ -37,13 +37,13 @@ public sealed partial class OrderService
         // without ManageOrders cannot sign off.
         if (!approver.Permissions.Contains(Permission.RefundPayment))
             throw new PermissionDeniedException(Permission.RefundPayment);
-        var pin = request.Reason?.Trim();
+        var cancelReason = request.Reason?.Trim();
         // The reason must have at least 3 characters after trimming, and a null reason fails this
         // check too.
-        if (pin is not { Length: >= 3 })
+        if (cancelReason is not { Length: >= 3 })
             throw new DomainException(Strings.OrderIptalGerekceGerekli);
         // Longer reasons are cut to 200 characters, so a 250-character reason keeps its first 200.
-        if (pin.Length > 200) pin = pin[..200];
+        if (cancelReason.Length > 200) cancelReason = cancelReason[..200];
         // The order lease stays held until the method returns, covering the device call and every
         // later save.
         await using var lease = await jobs.AcquireOrderAsync(id, ct);
@@ -51,7 +51,7 @@ public sealed partial class OrderService
         var policy = CancelPolicy;
         var info = ResolveFiscalCancelTarget(order, request.PaymentId, null);
         var check = await CheckCancelAsync(order, ctx, ct, false, info);
-        if (check.Block is not null) await AuditAndThrowAsync(order, check.Block, pin);
+        if (check.Block is not null) await AuditAndThrowAsync(order, check.Block, cancelReason);
         var saleKey = info.SaleKey;
         
         // The proof is first matched against the locally known document number and sale key, and
@@ -76,13 +76,13 @@ public sealed partial class OrderService
         // request flag and ManageSecuritySettings on the approver.
         if (policy.RequireReceiptProof && !receiptProofVerified)
         {
-            if (!request.WithoutReceipt) await AuditAndThrowAsync(order, new DomainException(Strings.OrderReceiptNumberRequired), pin);
-            if (!approver.Permissions.Contains(Permission.ManageSettings)) await AuditAndThrowAsync(order, new PermissionDeniedException(Permission.ManageSettings), pin);
+            if (!request.WithoutReceipt) await AuditAndThrowAsync(order, new DomainException(Strings.OrderReceiptNumberRequired), cancelReason);
+            if (!approver.Permissions.Contains(Permission.ManageSettings)) await AuditAndThrowAsync(order, new PermissionDeniedException(Permission.ManageSettings), cancelReason);
         }
         // Owner reasons from the cancel check need a separate owner approval for the approver.
         if (check.OwnerReasons.Count > 0 && !await IsSystemUserAsync(approver.UserId, ct)) await AuditAndThrowAsync(order, new DomainException(Strings.StokUretimOwnerPinForReason,
-                string.Join(Strings.CommaSeparator, check.OwnerReasons)), pin);
-        db.AddSecurityEvent(Strings.OrderIptalFisRefundRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, Amount = order.TotalAmount, Payment = info.Amount, Partial = !info.WholeOrder, Reason = pin, ReceiptProof = receiptProofVerified, WithoutReceipt = withoutReceipt, approver.UserId });
+                string.Join(Strings.CommaSeparator, check.OwnerReasons)), cancelReason);
+        db.AddSecurityEvent(Strings.OrderIptalFisRefundRequired, Strings.SecurityEventWarning, order.Id.ToString(), new { Order = order.OrderNo, Sale = saleKey, Amount = order.TotalAmount, Payment = info.Amount, Partial = !info.WholeOrder, Reason = cancelReason, ReceiptProof = receiptProofVerified, WithoutReceipt = withoutReceipt, approver.UserId });
         // The refund-required event is saved before the device call, so the attempt stays on
         // record even if the call throws or the process stops.
         await db.SaveChangesAsync(CancellationToken.None);
@@ -91,12 +91,12 @@ public sealed partial class OrderService
         var result = await fiscalGateway.CancelSaleAsync(new Fiscal.Models.FiscalCancelRequest
         {
             SaleKey = saleKey,
-            Reason = pin,
+            Reason = cancelReason,
             ExpectedTotal = info.Amount
         }, CancellationToken.None);
         if (result.Success)
         {
-            var cancelled = await CancelFiscalSaleAsync(order, FiscalCancelSource.RefundRule, saleKey, receiptProofVerified, withoutReceipt, pin,
+            var cancelled = await CancelFiscalSaleAsync(order, FiscalCancelSource.RefundRule, saleKey, receiptProofVerified, withoutReceipt, cancelReason,
                     result.Reversals, result.Verified, ctx, request.LoyaltyManagerPin, CancellationToken.None);
             return new OrderFiscalCancelResponse(
                 global::Galvotec.Pos.Server.Services.Mapping.ToDto(order),

@@ -116,7 +116,7 @@ public sealed partial class OrderService
 
     internal Task<OrderDto> OpenOrderFromReservationAsync(
         Guid orderId, Guid tableId, int guestCount, CancellationToken ct)
-        => open(new OpenOrderRequest
+        => OpenOrderAsync(new OpenOrderRequest
         {
             Type = OrderType.DineIn,
             TableId = tableId,
@@ -147,7 +147,7 @@ public sealed partial class OrderService
         // figures.
         if (result.AppliedNow > decimal.Zero)
         {
-            await ((DbContext)db).SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
             await PublishOrderChangedAsync(order, Tr.Get("floor.deposit_applied"), ctx, null, null, ct);
         }
 
@@ -201,8 +201,6 @@ public sealed partial class OrderService
             ?? throw new DomainException("time_charge.not_found");
         return line.Id;
     }
-
-    internal static DomainException Passthrough(DomainException e) => e;
 
     private sealed record ReturnBlock(DomainException Block, IReadOnlyList<string> OwnerReasons);
 

@@ -180,7 +180,7 @@ public sealed partial class OrderService
 
             var completion = job.Completion.Result;
             var response = completion.Value as PaymentResponse
-                ?? await paymentResponseAfterFiscalAsync(id, payment.Id, completion);
+                ?? await PaymentResponseAfterFiscalAsync(id, payment.Id, completion);
             // A loaded or completed response lacks this call's deposit and change figures, so they
             // are copied in.
             return FiscalCallResult.Ok(id, response with

@@ -1,5 +1,0 @@
-namespace Galvotec.Pos.Server.Services;
-
-public sealed partial class ReportService
-{
-}
