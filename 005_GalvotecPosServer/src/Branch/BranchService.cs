@@ -40,7 +40,7 @@ public sealed partial class BranchService
     public const string CodeSourceManual = "manual";
 
     // The settings rows of the sync state and the pending package are SettingKey and PendingKey
-    // (BranchService.5.cs).
+    // (BranchService.State.cs).
 
     // ----- dependencies --------------------------------------------------
 
@@ -143,7 +143,7 @@ public sealed partial class BranchService
         return ToDto(profile, usesAutomaticCode: false);
     }
 
-    // The profile row is loaded or created by EnsureHostProfileAsync (BranchService.5.cs).
+    // The profile row is loaded or created by EnsureHostProfileAsync (BranchService.State.cs).
 
     private BranchProfileDto ToDto(BranchProfile profile, bool usesAutomaticCode)
     {
@@ -301,7 +301,7 @@ public sealed partial class BranchService
     public async Task<long?> PendingVersionAsync(CancellationToken ct) => (await LoadPendingAsync(ct))?.Version;
 
     // StorePendingAsync (verified, only a newer package replaces the pending one) is in
-    // BranchService.5.cs.
+    // BranchService.State.cs.
 
     public async Task<PendingMenuPackageDto?> GetPendingAsync(CancellationToken ct)
     {
@@ -377,7 +377,7 @@ public sealed partial class BranchService
 
     // ----- menu import ---------------------------------------------------
 
-    // ImportMenuAsync (verify, apply through ApplyAsync, record) is in BranchService.4.cs.
+    // ImportMenuAsync (verify, apply through ApplyAsync, record) is in BranchService.MenuImport.cs.
 
     // ----- daily sales report --------------------------------------------
 
@@ -388,7 +388,7 @@ public sealed partial class BranchService
         return await BuildReportPackageAsync(request.BusinessDate, ct);
     }
 
-    // BuildReportPackageAsync (the signed daily report) is in BranchService.3.cs.
+    // BuildReportPackageAsync (the signed daily report) is in BranchService.ReportPackage.cs.
 
     /// <summary>MAC input for a branch report.</summary>
     public static byte[] ReportMacInput(string branchCode, byte[] payload) =>

@@ -211,9 +211,9 @@ public sealed class BranchSyncService : BackgroundService
             ?? (await db.BusinessDays.AsNoTracking().OrderByDescending(business => business.Date).Select(business => (DateOnly?)business.Date).FirstOrDefaultAsync(ct))
                 ?.AddDays(-Math.Max(1, _options.CurrentValue.ReportLookbackDays));
         var queued = state.ReportQueue.ToHashSet();
-        if (since is { } c)
+        if (since is { } sinceDate)
         {
-            var overflow = await db.BusinessDays.AsNoTracking().Where(business => business.Date > c).Select(business => business.Date).ToListAsync(ct);
+            var overflow = await db.BusinessDays.AsNoTracking().Where(business => business.Date > sinceDate).Select(business => business.Date).ToListAsync(ct);
             foreach (var day in overflow) queued.Add(day);
         }
         string? error = null;

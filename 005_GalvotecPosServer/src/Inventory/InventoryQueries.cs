@@ -40,7 +40,7 @@ public sealed partial class InventoryQueries(PosDbContext db, BusinessClock cloc
         }
         // A page number or page size that is missing or not positive falls back to 1 and 50.
         int p = page is > 0 ? page.Value : 1;
-        int size = pageSize is > 0 ? pageSize.Value : 50;
+        int size = pageSize is > 0 ? pageSize.Value : Paging.DefaultPageSize;
 
         IQueryable<StockMovement> q = db.StockMovements.AsNoTracking();
         if (itemId is not null)

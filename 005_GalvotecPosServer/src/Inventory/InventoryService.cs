@@ -63,7 +63,7 @@ public sealed partial class InventoryService(PosDbContext db, OpContextFactory c
                 || (i.Barcode != null && i.Barcode.Contains(term)));
         }
 
-        var take = Math.Clamp(pageSize ?? 50, 1, 200);   // bu ucun üst sınırı
+        var take = Math.Clamp(pageSize ?? Paging.DefaultPageSize, 1, Paging.MaxPageSize);   // bu ucun üst sınırı
         // A missing or below-one page counts as page 1, so skip is never negative. For example,
         // page 3 with pageSize 50 gives skip 100, while page 0 or null gives skip 0. pageSize is
         // clamped to 1..200, so 0 becomes 1 and 500 becomes 200.
@@ -227,16 +227,16 @@ public sealed partial class InventoryService(PosDbContext db, OpContextFactory c
         if (to is not null) query = query.Where(d => d.BusinessDate <= to);
         if (supplierId is not null) query = query.Where(d => d.SupplierId == supplierId);
 
-        var take = Math.Clamp(pageSize ?? 50, 1, 200);
+        var take = Math.Clamp(pageSize ?? Paging.DefaultPageSize, 1, Paging.MaxPageSize);
         var skip = Math.Max(0, ((page ?? 1) < 1 ? 1 : page ?? 1) - 1) * take;
         var total = await query.CountAsync(ct);
         // Count runs on the filtered query before paging, so total covers every match. Newest
         // documents come first.
-        var page_ = await query.OrderByDescending(d => d.CreatedAt).Skip(skip).Take(take).ToListAsync(ct);
+        var documents = await query.OrderByDescending(d => d.CreatedAt).Skip(skip).Take(take).ToListAsync(ct);
         // All warehouses are read once to resolve names.
         var warehouses = await db.Warehouses.AsNoTracking().ToDictionaryAsync(w => w.Id, w => w.Name, ct);
         return new PagedResult<StockDocumentSummaryDto>(
-            page_.Select(d => d.ToSummary(warehouses)).ToList(), skip / take + 1, take, total);
+            documents.Select(d => d.ToSummary(warehouses)).ToList(), skip / take + 1, take, total);
     }
 
     /// <summary>İleri yönlü belge akışının ortak çekirdeği (alış, açılış, transfer, fire, iade, şube devri).</summary>

@@ -17,17 +17,17 @@ public static class InventorySetup
         services.AddSingleton(new MenuPackageTrust(environment.IsDevelopment() || environment.IsEnvironment(Env.Local)));
         services.AddScoped<BranchService>();
 
-        // PR5.7 — min stok altı bildirimi (event-driven, channel queue).
+        // Min stok altı bildirimi (event-driven, channel queue).
         services.AddSingleton<StockAlertMonitor>();
         // The hosted service resolves the same singleton, so Enqueue callers and the background
         // loop share one channel; registering the type twice would split them.
         services.AddHostedService(sp => sp.GetRequiredService<StockAlertMonitor>());
         services.AddSingleton<StockAlertsCache>();
 
-        // PR6 — ortak stok etkileme (satış/iade/iptal).
+        // Ortak stok etkileme (satış/iade/iptal).
         services.AddSingleton<StockMovementInterceptor>();
 
-        // Faz F.2.2 — Son kullanma tarihi yaklaşan stok uyarıları
+        // Son kullanma tarihi yaklaşan stok uyarıları
         services.AddOptions<StockExpiryAlertOptions>().BindConfiguration("StockExpiryAlerts");
         // Same pattern: the hosted service is the registered singleton, not a second instance.
         services.AddSingleton<StockExpiryAlertService>();

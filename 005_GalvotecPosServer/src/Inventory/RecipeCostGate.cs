@@ -3,7 +3,7 @@ using Galvotec.Pos.Server.Integration.Licensing;
 namespace Galvotec.Pos.Server.Inventory;
 
 /// <summary>
-/// Maliyet reçetesi lisans geçidi (gözden geçirme #21). Reçeteler maliyet/kardaki
+/// Maliyet reçetesi lisans geçidi. Reçeteler maliyet/kardaki
 /// teminatın bir parçasıdır; premium (RecipeCost) yoksa tüm reçete uçları 403.
 /// </summary>
 public static class RecipeCostGate

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.Inventory;
 
 /// <summary>
-/// Min stok alarmı (PR5.7) — stok hareketlerinin delta'ları bounded Channel ile
+/// Min stok alarmı — stok hareketlerinin delta'ları bounded Channel ile
 /// burada işlenir. ~200 ms coalesce window: pencere boyunca gelen delta'lar
 /// toplanır, düşen her malzemenin stok durumu kötüleştiyse alarm olayı itilir.
 /// </summary>
@@ -45,7 +45,7 @@ public sealed class StockAlertMonitor : BackgroundService
 
     public void Enqueue(IReadOnlyDictionary<Guid, decimal> deltas)
     {
-        // Faz F.4 — boş delta seti queue'lanmaz.
+        // Boş delta seti queue'lanmaz.
         if (deltas.Count == 0) return;
         // Never blocks or fails the caller: with DropOldest a full channel discards old items
         // instead.

@@ -32,12 +32,12 @@ public sealed partial class StockMenuService(
                    ?? throw new NotFoundException("Stok kalemi", itemId);
         if (item.LinkedProductId is not {} oldProduct)
             throw new DomainException(Messages.NotLinkedToProduct);
-        var closed = new[] { OrderStatus.Open, OrderStatus.PartiallyPaid };
+        var openStatuses = new[] { OrderStatus.Open, OrderStatus.PartiallyPaid };
         // Unlinking is refused while any order in Open or PartiallyPaid status still holds a line
         // for the old product.
         var hasOldAnchor = await db.OrderLines
             .Where(i => i.ProductId == oldProduct
-                        && db.Orders.Any(o => o.Id == i.OrderId && closed.Contains(o.Status)))
+                        && db.Orders.Any(o => o.Id == i.OrderId && openStatuses.Contains(o.Status)))
             .AnyAsync(ct);
         if (hasOldAnchor)
             throw new DomainException(Messages.ProductHasOrders);

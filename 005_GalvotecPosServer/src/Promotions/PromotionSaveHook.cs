@@ -228,7 +228,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
         CancellationToken ct)
     {
         var categories = await cache.CategoriesAsync(db, order.ActiveLines.Select(l => l.ProductId), ct);
-        var b = PromotionContextBuilder.ForOrder(order, categories, now) with { BranchCode = set.BranchCode };
+        var context = PromotionContextBuilder.ForOrder(order, categories, now) with { BranchCode = set.BranchCode };
 
         if (set.NeedsDailyUsage)
         {
@@ -246,7 +246,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
                         && o.AppliedPromotionsJson != null
                         && o.AppliedPromotionsJson.Contains(token), ct);
             }
-            b = b with { UsesToday = usage };
+            context = context with { UsesToday = usage };
         }
 
         if (order.StaffDiscountUserId is { } staff)
@@ -266,7 +266,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
                         .ToListAsync(ct))
                     .Select(PromotionJson.ReadApplied)
                     .ToList();
-                b = b with
+                context = context with
                 {
                     StaffUsesToday = applied.Count(a => a.Any(x => staffRules.Contains(x.PromotionId))),
                     StaffUsedAmountToday = applied
@@ -281,7 +281,7 @@ public sealed class PromotionSaveHook : IPosSaveHook
         {
             if (set.NeedsCustomerHistory)
             {
-                b = b with
+                context = context with
                 {
                     CustomerPreviousOrders = await db.Orders.AsNoTracking()
                         .CountAsync(o => o.CustomerId == customer
@@ -293,16 +293,16 @@ public sealed class PromotionSaveHook : IPosSaveHook
 
         // Member probe: an earned loyalty transaction on this order marks the
         // customer as a loyalty member.
-        if (!b.IsLoyaltyMember && set.NeedsMember)
+        if (!context.IsLoyaltyMember && set.NeedsMember)
         {
-            b = b with
+            context = context with
             {
                 IsLoyaltyMember = await db.LoyaltyTransactions.AsNoTracking()
                     .AnyAsync(t => t.OrderId == order.Id && t.Kind == LoyaltyTransactionKind.Earn && t.Status == LoyaltyTransactionStatus.Paid, ct)
             };
         }
 
-        return b;
+        return context;
     }
 
     private static async Task<Galvotec.Pos.Core.Orders.OrderLineDraft?> BuildGiftDraftAsync(

@@ -78,13 +78,13 @@ public sealed partial class PurchasingService
             .FirstOrDefault();
 
     private static (ItemForecast Forecast, PackSize? Pack, PurchaseRecord? LastPurchase) Forecast(
-        GoodsSnapshot c, GoodsSnapshotKey calc, int? reviewDaysOverride, int seriesDays)
+        GoodsSnapshot c, GoodsSnapshotSet snapshots, int? reviewDaysOverride, int seriesDays)
     {
         var pack = ResolvePack(c);
         var last = LastPurchase(c);
         var forecast = PurchaseForecaster.Forecast(new ForecastInput
         {
-            AsOf = calc.AsOf,
+            AsOf = snapshots.AsOf,
             HistoryStart = c.HistoryStart,
             Daily = c.Daily,
             YearDemandTotal = c.YearDemand,
@@ -94,10 +94,10 @@ public sealed partial class PurchasingService
             MinQuantity = c.Item.MinQuantity,
             Pack = pack,
             Unit = c.Item.Unit,
-            LeadTimeDays = calc.Settings.LeadTimeFor(last?.SupplierId),
+            LeadTimeDays = snapshots.Settings.LeadTimeFor(last?.SupplierId),
             ReviewDaysOverride = reviewDaysOverride,
             SeriesDays = seriesDays,
-            Settings = calc.Settings.ToForecastSettings()
+            Settings = snapshots.Settings.ToForecastSettings()
         });
 
         return (forecast, pack, last);
@@ -194,7 +194,7 @@ public sealed partial class PurchasingService
             MoneyMath.Round(supplierGroups.Sum(g => g.EstimatedNetTotal)),
             MoneyMath.Round(supplierGroups.Sum(g => g.EstimatedGrossTotal)),
             supplierGroups);
-        cache.Set(cacheKey, result, MarketProjectionTtl);
+        cache.Set(cacheKey, result, SuggestionCacheTtl);
         return result;
     }
 

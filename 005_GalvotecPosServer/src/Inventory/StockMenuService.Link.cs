@@ -103,10 +103,9 @@ public sealed partial class StockMenuService
 
     private async partial Task<HashSet<Guid>> CollectSetupProductsAsync(CancellationToken ct)
     {
-        var key = SetupStateKey;
         var setting = await db.IntegrationSettings
             .AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Key == key, ct);
+            .FirstOrDefaultAsync(s => s.Key == SetupStateKey, ct);
         if (setting is null)
             return new HashSet<Guid>();
 

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.Promotions;
 
 /// <summary>
-/// POS kampanya motoru servisi. (18.1 — Kampanya Motoru)
+/// POS kampanya motoru servisi.
 /// </summary>
 public sealed partial class PromotionService
 {
@@ -103,7 +103,7 @@ public sealed partial class PromotionService
         return await ToDtoAsync(promotion, ct);
     }
 
-    /// <summary>Motorun okuduğu 19.3.10 güvenlik ayarlarını döner.</summary>
+    /// <summary>Motorun okuduğu güvenlik ayarlarını döner.</summary>
     public async Task<PromotionSettingsDto> GetSettingsAsync(CancellationToken ct = default)
     {
         var options = await PromotionRuleCache.ReadOptionsAsync(db, ct);

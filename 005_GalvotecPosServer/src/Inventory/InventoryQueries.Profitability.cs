@@ -80,7 +80,7 @@ public sealed partial class InventoryQueries
             complimentaryCost,
             MoneyMath.Round(waste),
             revenue - cogs - complimentaryCost,
-            revenue > 0m ? (decimal?)Math.Round((cogs + complimentaryCost) / revenue * 100m, 2, MidpointRounding.AwayFromZero) : null,
+            revenue > 0m ? Math.Round((cogs + complimentaryCost) / revenue * 100m, 2, MidpointRounding.AwayFromZero) : null,
             products);
     }
 

@@ -46,7 +46,7 @@ public sealed partial class InventoryService
         // fails is never persisted.
         recipe.Validate(items);
         await db.SaveChangesAsync(ct);
-        return (await GetRecipeAsync(recipe.Id, ct))!;
+        return await GetRecipeAsync(recipe.Id, ct);
     }
 
     /// <summary>

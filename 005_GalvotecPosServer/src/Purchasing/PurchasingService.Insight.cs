@@ -15,9 +15,9 @@ public sealed partial class PurchasingService
     private async Task RequireWarehouse(Guid id, CancellationToken ct)
     {
         // An inactive warehouse is rejected in the same way as one that does not exist.
-        var location = await this.db.Warehouses.AnyAsync(
+        var exists = await this.db.Warehouses.AnyAsync(
             w => w.Id == id && w.IsActive, ct);
-        if (!location) throw new DomainException("stock_warehouse_invalid");
+        if (!exists) throw new DomainException("stock_warehouse_invalid");
     }
 
     public async Task<PurchaseDraftDto> GetDraftAsync(Guid id, CancellationToken ct)
@@ -46,15 +46,15 @@ public sealed partial class PurchasingService
     {
         // A missing window means 60 days, and any given value is kept within 7..120, so 3 becomes
         // 7 and 200 becomes 120.
-        var days0 = Math.Clamp(days ?? 60, 7, 120);
-        var profile = await this.LoadAsync(stockItemId, days0, ct);
+        var windowDays = Math.Clamp(days ?? 60, 7, 120);
+        var profile = await this.LoadAsync(stockItemId, windowDays, ct);
         // The profile is loaded for one stock item, so its first row is that item, and an item
         // with no row is reported as not found.
         var row = profile.Items.FirstOrDefault()
             ?? throw new NotFoundException(OperationCodes.StockItemNotFound, stockItemId);
         // Only the forecast and the last purchase are used here, and the last purchase may be
         // null, so the supplier and price fields below stay optional.
-        var (forecast, _, last) = Forecast(row, profile, null, days0);
+        var (forecast, _, last) = Forecast(row, profile, null, windowDays);
         var statistics = forecast.Statistics;
         var demand = forecast.Demand;
         var item = row.Item;

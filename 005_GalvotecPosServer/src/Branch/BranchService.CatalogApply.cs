@@ -115,17 +115,16 @@ public sealed partial class BranchService(PosDbContext database)
             var seen = new HashSet<Guid>();
             foreach (var m in g.Modifiers)
             {
-                var kind = m.Kind;
                 var localModifierId = LocalIdOf(links, CentralMenuKind.Modifier, m.Id);
                 var localModifier = localGroup.Modifiers.FirstOrDefault(x => x.Id == localModifierId);
                 if (localModifier is null)
                 {
-                    localModifier = localGroup.AddModifier(m.Name, kind, m.PriceDelta, m.SortOrder);
+                    localModifier = localGroup.AddModifier(m.Name, m.Kind, m.PriceDelta, m.SortOrder);
                     Link(links, CentralMenuKind.Modifier, m.Id, localModifier.Id);
                 }
                 else
                 {
-                    localModifier.Update(m.Name, kind, m.PriceDelta, m.SortOrder, true);
+                    localModifier.Update(m.Name, m.Kind, m.PriceDelta, m.SortOrder, true);
                 }
 
                 seen.Add(localModifier.Id);

@@ -10,7 +10,7 @@ namespace Galvotec.Pos.Server.Inventory;
 
 /// <summary>
 /// Stok hareketi, tarih, izin, var olan ürün ve doluluk kontrolü ile belge
-/// açar (STOK-01).
+/// açar.
 /// </summary>
 public sealed partial class InventoryService
 {

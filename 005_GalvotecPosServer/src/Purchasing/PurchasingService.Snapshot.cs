@@ -15,7 +15,7 @@ public sealed partial class PurchasingService
     /// business date. seriesDays widens the recent and year-ago windows but never shrinks them
     /// below their minimums.
     /// </summary>
-    private async Task<GoodsSnapshotKey> LoadAsync(
+    private async Task<GoodsSnapshotSet> LoadAsync(
         Guid? singleItem, int seriesDays, CancellationToken ct)
     {
         // Refresh the materialized consumption table first — the forecast
@@ -106,7 +106,7 @@ public sealed partial class PurchasingService
         // ----------------------------- purchases ----------------------------
         // A purchase is a stock document of the purchase type in the printed
         // status that has not been reversed, from the last 400 days.
-        var purchaseFrom = asOf.AddDays(-400);
+        var purchaseFrom = asOf.AddDays(-PurchaseLookbackDays);
         // Reversed documents and documents not yet printed are excluded. The null check on
         // singleItem is evaluated in SQL, so one query serves both modes.
         var purchaseRows = await db.StockDocumentLines.AsNoTracking()
@@ -166,7 +166,6 @@ public sealed partial class PurchasingService
 
         // refreshed is passed through so callers can tell whether the consumption table was
         // rebuilt during this load.
-        var data = new GoodsSnapshotKey(asOf, refreshed, settings, rows);
-        return data;
+        return new GoodsSnapshotSet(asOf, refreshed, settings, rows);
     }
 }

@@ -52,7 +52,7 @@ public sealed partial class BranchService
             counts.PriceOverridesApplied, warnings);
         if (request.DryRun)
         {
-            // Dry run: the catalog changes staged by ApplyCatalogAsync are dropped by clearing the
+            // Dry run: the catalog changes staged by ApplyAsync are dropped by clearing the
             // change tracker before any save, so nothing is written, but the returned counts and
             // warnings still show what the import would do.
             _db.ChangeTracker.Clear();

@@ -197,16 +197,16 @@ public sealed partial class PurchasingService
         DateOnly? HistoryStart, List<DailyConsumption> Daily, decimal YearDemand,
         List<PurchaseRecord> Purchases);
 
-    private sealed record GoodsSnapshotKey(DateOnly AsOf, long Sequence,
+    private sealed record GoodsSnapshotSet(DateOnly AsOf, long Sequence,
         PurchaseAssistantSettings Settings, IReadOnlyList<GoodsSnapshot> Items);
 
     private sealed partial record ctw(PurchaseSuggestionLineDto Line, Guid? DefaultWarehouseId,
         Guid? LastWarehouseId);
 
     /// <summary>
-    /// Market projections are kept for 60 seconds.
+    /// Cached suggestion lists are kept for 60 seconds.
     /// </summary>
-    private static readonly TimeSpan MarketProjectionTtl = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan SuggestionCacheTtl = TimeSpan.FromSeconds(60);
 
     internal static ConsumptionWindowDto ToConsumptionWindowDto(ConsumptionWindow w)
         => new(w.Days, w.ObservedDays, w.Sales, w.Comp, w.Waste, w.Demand, w.DailyAverage);

@@ -29,7 +29,7 @@ public sealed partial class PurchasingService
         return q.GetValueOrDefault() + 1;
     }
 
-    private async Task<Dictionary<Guid, StockItem>> _ItemsByAsync(IEnumerable<Guid> ids, CancellationToken ct)
+    private async Task<Dictionary<Guid, StockItem>> ItemsByIdAsync(IEnumerable<Guid> ids, CancellationToken ct)
     {
         // Distinct keeps the IN list short; ToDictionaryAsync needs unique keys, and ids with no
         // stock item are simply absent from the result.

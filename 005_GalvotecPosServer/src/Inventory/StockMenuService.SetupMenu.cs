@@ -15,8 +15,8 @@ namespace Galvotec.Pos.Server.Inventory;
 public sealed partial class StockMenuService
 {
     // Sonuç satırlarının neden kodları; adı bilinmeyen ürün boş adla döner.
-    private const string reasonDoesNotHaveName = "";
-    private const string reasonDoesNotHave = "product_not_found";
+    private const string unknownProductName = "";
+    private const string reasonProductNotFound = "product_not_found";
     private const string reasonAlreadyExists = "stock_recipe_exists";
     private const string reasonLinkedStock = "stock_item_menu_linked";
     private const string reasonUncovered = "stock_setup_not_applied";
@@ -39,15 +39,15 @@ public sealed partial class StockMenuService
 
         // Resale: one StockItem per package. Items that fail are reported
         // per item, and nothing aborts.
-        var added = entries.Where(e => e.Choice == StockSetupChoice.Resale).ToList();
+        var resaleEntries = entries.Where(e => e.Choice == StockSetupChoice.Resale).ToList();
         // Recipe creation can also create stock units, so this total is added to by both the
         // resale and recipe steps.
         var itemsCreated = 0;
         var itemsLinked = 0;
-        if (added.Count > 0)
+        if (resaleEntries.Count > 0)
         {
             var (resale, createdItems) = await SetupResaleCoreAsync(
-                [.. added.Select(e => new SetupResaleEntry
+                [.. resaleEntries.Select(e => new SetupResaleEntry
                 {
                     ProductId = e.ProductId,
                     PackSize = e.PackSize
@@ -69,7 +69,7 @@ public sealed partial class StockMenuService
                 // The entry's purchase price seeds the newly created StockItem's expected
                 // cost. Nothing happens when the price is 0 or missing, or when no unit
                 // was created for it.
-                var price = added.First(e => e.ProductId == item.ProductId).PurchasePrice;
+                var price = resaleEntries.First(e => e.ProductId == item.ProductId).PurchasePrice;
                 // Only units created in this call are in createdItems, so an existing linked unit
                 // keeps its expected cost; a null or negative price is skipped by the pattern.
                 if (price is > 0 && item.StockItemId is { } stockItemId
@@ -79,12 +79,12 @@ public sealed partial class StockMenuService
         }
 
         // Recipe: cook-to-order. A product that already has a recipe counts as done.
-        var recipe = entries.Where(e => e.Choice == StockSetupChoice.Recipe).ToList();
+        var recipeEntries = entries.Where(e => e.Choice == StockSetupChoice.Recipe).ToList();
         var recipesCreated = 0;
         // A recipe without any lines cannot be created.
-        foreach (var e in recipe.Where(e => e.Lines.Count == 0))
-            results[e.ProductId] = new SetupMenuResultItem(e.ProductId, reasonDoesNotHaveName, StockSetupChoice.Recipe, false, null, reasonUncovered);
-        var withLines = recipe.Where(e => e.Lines.Count > 0).ToList();
+        foreach (var e in recipeEntries.Where(e => e.Lines.Count == 0))
+            results[e.ProductId] = new SetupMenuResultItem(e.ProductId, unknownProductName, StockSetupChoice.Recipe, false, null, reasonUncovered);
+        var withLines = recipeEntries.Where(e => e.Lines.Count > 0).ToList();
         if (withLines.Count > 0)
         {
             var recipes = await SetupRecipesCoreAsync(
@@ -132,7 +132,7 @@ public sealed partial class StockMenuService
             foreach (var e in menuOnly)
             {
                 if (!names.TryGetValue(e.ProductId, out var name))
-                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, reasonDoesNotHaveName, StockSetupChoice.Untracked, false, null, reasonDoesNotHave);
+                    results[e.ProductId] = new SetupMenuResultItem(e.ProductId, unknownProductName, StockSetupChoice.Untracked, false, null, reasonProductNotFound);
                 else if (stockLinkedIds.Contains(e.ProductId))
                     results[e.ProductId] = new SetupMenuResultItem(e.ProductId, name, StockSetupChoice.Untracked, false, null, reasonLinkedStock);
                 else if (recipeIds.Contains(e.ProductId))
@@ -150,7 +150,7 @@ public sealed partial class StockMenuService
 
         // Every entry that none of the steps above handled is still reported.
         foreach (var e in entries.Where(e => !results.ContainsKey(e.ProductId)))
-            results[e.ProductId] = new SetupMenuResultItem(e.ProductId, reasonDoesNotHaveName, e.Choice, false, null, reasonUncovered);
+            results[e.ProductId] = new SetupMenuResultItem(e.ProductId, unknownProductName, e.Choice, false, null, reasonUncovered);
 
         // The menu flags make no round-trip to SaveChanges here. They join the single commit below.
         await StoreSetupStateAsync(menuOnlyIds, ct);

@@ -57,7 +57,7 @@ public sealed partial class InventoryQueries
 			.Select(g =>
 			{
 				var docs = g.Where(d => d.Type == StockDocumentType.Purchase).ToList();
-				var cor = g.Where(d => d.Type == StockDocumentType.SupplierReturn).ToList();
+				var returns = g.Where(d => d.Type == StockDocumentType.SupplierReturn).ToList();
 				return new SupplierPurchaseDto(
 					g.Key.SupplierId,
 					g.Key.Name,
@@ -65,7 +65,7 @@ public sealed partial class InventoryQueries
 					docs.Sum(d => d.NetTotal),
 					docs.Sum(d => d.VatTotal),
 					docs.Sum(d => d.GrossTotal),
-					cor.Sum(d => d.NetTotal));
+					returns.Sum(d => d.NetTotal));
 			})
 			.OrderByDescending(s => s.GrossTotal)
 			.ToList();

@@ -50,7 +50,7 @@ public sealed partial class StockMenuService
             {
                 // The product name is empty here because no product row was found for this id.
                 results.Add(new(entry.ProductId, "",
-                    false, reasonDoesNotHave));
+                    false, reasonProductNotFound));
                 continue;
             }
             // A product already holding a recipe, or one seen earlier in this call, is reported as

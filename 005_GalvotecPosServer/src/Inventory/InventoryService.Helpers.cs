@@ -14,8 +14,7 @@ public sealed partial class InventoryService
             .Where(d => d.Type == type)
             .MaxAsync(d => (int?)d.No, ct);
         // Numbering starts at 1 for a type's first document; after a max of 41 the next is 42.
-        var next = (max ?? 0) + 1;
-        return next;
+        return (max ?? 0) + 1;
     }
 
     // ───── Stock quantities ─────

@@ -43,10 +43,10 @@ public sealed partial class InventoryService
     {
         await RequireManage(CostCorrectOperation, ct);
 
-        var it = await db.StockItems.FirstOrDefaultAsync(i => i.Id == id, ct)
-                 ?? throw new NotFoundException(nameof(StockItem), id);
+        var item = await db.StockItems.FirstOrDefaultAsync(i => i.Id == id, ct)
+                   ?? throw new NotFoundException(nameof(StockItem), id);
 
-        it.CorrectCost(r.UnitCost);
+        item.CorrectCost(r.UnitCost);
         await db.SaveChangesAsync(ct);
         return await GetItemAsync(id, ct);
     }

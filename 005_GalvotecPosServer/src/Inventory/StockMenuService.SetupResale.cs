@@ -19,13 +19,13 @@ public sealed partial class StockMenuService
         CancellationToken ct)
     {
         // Lookups de masa, una sola vez (no por entrada).
-        var grupos = entries.GroupBy(e => e.ProductId).Select(g => g.First()).ToList();
+        var uniqueEntries = entries.GroupBy(e => e.ProductId).Select(g => g.First()).ToList();
         // Duplicate ProductIds collapse to the first entry per product, so a repeated product is
         // processed and reported only once, with that first entry's pack size.
-        var productIds = grupos.Select(e => e.ProductId).ToList();
+        var productIds = uniqueEntries.Select(e => e.ProductId).ToList();
         var products = await db.Products.Where(p => productIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
         var categoryNames = await db.Categories.AsNoTracking()
-            .ToDictionaryAsync(c => c.Id, c => (string?)c.Name, ct);
+            .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
         var stockItems = await db.StockItems
             .Include(i => i.Conversions).ToListAsync(ct);
         // ToDictionary throws if two stock items share a ProductId, so the 1:1 item↔product link
@@ -39,11 +39,11 @@ public sealed partial class StockMenuService
         var recipeByProduct = recipes.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g => g.ToList());
 
         var results = new List<SetupResaleResultItem>();
-        foreach (var entry in grupos)
+        foreach (var entry in uniqueEntries)
         {
             if (!products.TryGetValue(entry.ProductId, out var product))
             {
-                results.Add(new SetupResaleResultItem(entry.ProductId, "", SetupOutcome.Failed, null, reasonDoesNotHave));
+                results.Add(new SetupResaleResultItem(entry.ProductId, "", SetupOutcome.Failed, null, reasonProductNotFound));
                 continue;
             }
             if (stockByProduct.TryGetValue(product.Id, out var stock))

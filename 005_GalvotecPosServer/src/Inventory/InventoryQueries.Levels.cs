@@ -21,7 +21,7 @@ namespace Galvotec.Pos.Server.Inventory;
 public sealed partial class InventoryQueries
 {
 	/// <summary>
-	/// Наличности 4.1 — %I86& по Code/Name, Group, WarehouseId (null =
+	/// Наличности — %I86& по Code/Name, Group, WarehouseId (null =
 	/// всички); само активни. Стойност/критичност по ТЕКУЩОТО СС и
 	/// MinQuantity. В разбивката по склад само складове с ненулева
 	/// наличност — склад без наличност не се разкрива. Сред тях onlyCritical
