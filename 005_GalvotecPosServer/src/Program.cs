@@ -35,7 +35,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.IdentityModel.Tokens;
-using Nn = Galvotec.Pos.Contracts.Naming.WireNames;
+using Galvotec.Pos.Contracts.Naming;
 
 public class Program
 {
@@ -67,7 +67,7 @@ public class Program
         });
 
         // Hizmet altında ömür Windows'un SCM'siyle senkron olsun.
-        builder.Services.AddWindowsService(o => o.ServiceName = Nn.Wk.ServiceName);
+        builder.Services.AddWindowsService(o => o.ServiceName = WireNames.Host.ServiceName);
         if (OperatingSystem.IsWindows() && WindowsServiceHelpers.IsWindowsService())
         {
             // Registered only under a real service on Windows, so the console host keeps the
@@ -76,20 +76,20 @@ public class Program
         }
 
         // Yapılandırma bölümleri seçenek türlerine bağlanır.
-        builder.Services.Configure<PosServerOptions>(builder.Configuration.GetSection(Nn.Wk.ConfigSection));
-        builder.Services.Configure<DatabaseOptions>(builder.Configuration.GetSection(Nn.Wk.DatabaseSection));
-        builder.Services.Configure<SecurityOptions>(builder.Configuration.GetSection(Nn.Wk.SecuritySection));
-        builder.Services.Configure<FiscalServerOptions>(builder.Configuration.GetSection(Nn.Wk.Fiscal));
-        builder.Services.Configure<DeliveryOptions>(builder.Configuration.GetSection(Nn.Wk.Delivery));
-        builder.Services.Configure<LoyaltyOptions>(builder.Configuration.GetSection(Nn.Wk.Loyalty));
+        builder.Services.Configure<PosServerOptions>(builder.Configuration.GetSection(WireNames.Host.ConfigSection));
+        builder.Services.Configure<DatabaseOptions>(builder.Configuration.GetSection(WireNames.Host.DatabaseSection));
+        builder.Services.Configure<SecurityOptions>(builder.Configuration.GetSection(WireNames.Host.SecuritySection));
+        builder.Services.Configure<FiscalServerOptions>(builder.Configuration.GetSection(WireNames.Host.Fiscal));
+        builder.Services.Configure<DeliveryOptions>(builder.Configuration.GetSection(WireNames.Host.Delivery));
+        builder.Services.Configure<LoyaltyOptions>(builder.Configuration.GetSection(WireNames.Host.Loyalty));
 
         // Get returns null when a section is absent, so a missing section falls back to default
         // options instead of failing.
-        var posOptions = builder.Configuration.GetSection(Nn.Wk.ConfigSection).Get<PosServerOptions>()
+        var posOptions = builder.Configuration.GetSection(WireNames.Host.ConfigSection).Get<PosServerOptions>()
             ?? new PosServerOptions();
-        var databaseOptions = builder.Configuration.GetSection(Nn.Wk.DatabaseSection).Get<DatabaseOptions>()
+        var databaseOptions = builder.Configuration.GetSection(WireNames.Host.DatabaseSection).Get<DatabaseOptions>()
             ?? new DatabaseOptions();
-        var securityOptions = builder.Configuration.GetSection(Nn.Wk.SecuritySection).Get<SecurityOptions>()
+        var securityOptions = builder.Configuration.GetSection(WireNames.Host.SecuritySection).Get<SecurityOptions>()
             ?? new SecurityOptions();
         var dataDirectory = ServerPaths.ForServer(
             posOptions.DataDirectory,
@@ -122,17 +122,17 @@ public class Program
                 // rolling and no size rolls, that is about one month. shared allows more than one
                 // process to write to the same file.
                 cfg.WriteTo.File(
-                    Path.Combine(dataDirectory, Nn.Wk.Logs, Nn.Wk.ServerLogFile),
+                    Path.Combine(dataDirectory, WireNames.Host.Logs, WireNames.Host.ServerLogFile),
                     fileSizeLimitBytes: 20_000_000,
                     shared: true,
                     rollingInterval: RollingInterval.Day,
                     rollOnFileSizeLimit: true,
                     retainedFileCountLimit: 31,
-                    outputTemplate: Nn.Wk.LogOutputTemplate);
+                    outputTemplate: WireNames.Host.LogOutputTemplate);
             }
             if (builder.Environment.IsDevelopment())
             {
-                cfg.WriteTo.Console(outputTemplate: Nn.Wk.ConsoleOutputTemplate);
+                cfg.WriteTo.Console(outputTemplate: WireNames.Host.ConsoleOutputTemplate);
             }
         });
 
@@ -191,7 +191,7 @@ public class Program
         builder.Services.AddSingleton(_ => new CertificateProvider(
             dataDirectory,
             _.GetRequiredService<Microsoft.Extensions.Logging.ILogger<CertificateProvider>>()));
-        builder.Services.AddSingleton(new BackupDirectory(Path.Combine(dataDirectory, Nn.BackupsDir)));
+        builder.Services.AddSingleton(new BackupDirectory(Path.Combine(dataDirectory, WireNames.BackupsDir)));
         // The secret is stored as base64. Trim drops a trailing newline from the file. Content
         // that is not valid base64 throws here and aborts startup. A missing or blank secret
         // passes null to JwtKeySource.
@@ -208,7 +208,7 @@ public class Program
         builder.Services.AddSingleton<PosEventPublisher>();
         builder.Services.AddSingleton<HubConnectionRegistry>();
         builder.Services.AddSingleton<BillPrintThrottle>();
-        builder.Services.Configure<PairingOptions>(builder.Configuration.GetSection(Nn.Wk.PairingSection));
+        builder.Services.Configure<PairingOptions>(builder.Configuration.GetSection(WireNames.Host.PairingSection));
         // Eş cihaz güven üçlüsü: kalıcı eşleştirme + garson kurma PIN'i + cihaz yetenekleri
         builder.Services.AddSingleton<DevicePairing>();
         builder.Services.AddSingleton<GarsonSetupCodes>();
@@ -248,7 +248,7 @@ public class Program
         builder.Services.AddSingleton(new Galvotec.Pos.Server.Services.DatabaseConnectionInfo(
             connectionString,
             ServerConfiguration.MigrationConnectionString(builder.Configuration, connectionString, null),
-            databaseOptions.SeedDemoData ? Nn.Wk.DemoRestaurantName : databaseOptions.RestaurantName));
+            databaseOptions.SeedDemoData ? WireNames.Host.DemoRestaurantName : databaseOptions.RestaurantName));
         builder.Services.AddSingleton<MaintenanceMode>();
         builder.Services.AddSingleton<BackupKeyRing>();
         builder.Services.AddSingleton<BackupTrigger>();
@@ -295,7 +295,7 @@ public class Program
                         // so other endpoints never accept a token from the URL.
                         var accessToken = ctx.Request.Query["access_token"];
                         if (!string.IsNullOrEmpty(accessToken) &&
-                            ctx.HttpContext.Request.Path.StartsWithSegments(Nn.Wk.Hubs))
+                            ctx.HttpContext.Request.Path.StartsWithSegments(WireNames.Host.Hubs))
                         {
                             ctx.Token = accessToken;
                         }
@@ -306,9 +306,9 @@ public class Program
                         // HandleResponse stops the handler's default 401 and WWW-Authenticate
                         // reply, so the problem body below is the only response written.
                         ctx.HandleResponse();
-                        await WriteProblemAsync(ctx.HttpContext, Messages.Yd.AuthRequired);
+                        await WriteProblemAsync(ctx.HttpContext, Messages.Rejections.AuthRequired);
                     },
-                    OnForbidden = ctx => WriteProblemAsync(ctx.HttpContext, Messages.Yd.ForbiddenGeneric),
+                    OnForbidden = ctx => WriteProblemAsync(ctx.HttpContext, Messages.Rejections.ForbiddenGeneric),
                 };
             });
         // Validation parameters come from the JwtTokenService singleton, so issued and validated
@@ -341,7 +341,7 @@ public class Program
                 }));
             // Rejections use the same problem format as auth failures. RejectionStatusCode has
             // already set 429, and WriteProblemAsync then sets the status from the mapped problem.
-            o.OnRejected = (ctx, _) => new ValueTask(WriteProblemAsync(ctx.HttpContext, Messages.Yd.TooManyRequests));
+            o.OnRejected = (ctx, _) => new ValueTask(WriteProblemAsync(ctx.HttpContext, Messages.Rejections.TooManyRequests));
         });
 
         builder.Services.AddSignalR(h =>
@@ -363,9 +363,9 @@ public class Program
         // Fiscal and backup failures report Degraded, not Unhealthy. Each check has 10 seconds
         // before it is treated as failed.
         builder.Services.AddHealthChecks()
-            .AddDbContextCheck<PosDbContext>(Nn.Wk.Database)
-            .AddCheck<FiscalHealthCheckAdapter>(Nn.Wk.FiscalCheck, HealthStatus.Degraded, timeout: TimeSpan.FromSeconds(10))
-            .AddCheck<BackupHealthCheck>(Nn.Wk.Backup, HealthStatus.Degraded, timeout: TimeSpan.FromSeconds(10));
+            .AddDbContextCheck<PosDbContext>(WireNames.Host.Database)
+            .AddCheck<FiscalHealthCheckAdapter>(WireNames.Host.FiscalCheck, HealthStatus.Degraded, timeout: TimeSpan.FromSeconds(10))
+            .AddCheck<BackupHealthCheck>(WireNames.Host.Backup, HealthStatus.Degraded, timeout: TimeSpan.FromSeconds(10));
         builder.Services.AddOpenApi();
         ServerStartupSetup.DeferApplicationHostedServices(builder.Services, builder.Configuration, builder.Environment);
 
@@ -398,11 +398,11 @@ public class Program
             app.MapOpenApi("/openapi/{documentName}.json").AllowAnonymous().LicenseExempt();
         }
 
-        app.MapHealthChecks(Nn.Wk.HealthReady, new HealthCheckOptions
+        app.MapHealthChecks(WireNames.Host.HealthReady, new HealthCheckOptions
         {
             ResponseWriter = (http, report) =>
             {
-                http.Response.ContentType = Nn.Wk.JsonMedia;
+                http.Response.ContentType = WireNames.Host.JsonMedia;
                 // The payload also reports the startup phase and elapsed time, so clients can tell
                 // "still starting" from "failed".
                 var state = http.RequestServices.GetRequiredService<ServerStartupState>();
@@ -419,7 +419,7 @@ public class Program
                 return http.Response.WriteAsJsonAsync(payload);
             },
         }).AllowAnonymous().LicenseExempt();
-        app.MapHub<PosHub>(Nn.Wk.Hubs).LicenseExempt();
+        app.MapHub<PosHub>(WireNames.Host.Hubs).LicenseExempt();
 
         app.MapSystemEndpoints();
         app.MapAuthEndpoints();
@@ -451,10 +451,10 @@ public class Program
         app.MapPosUpdates();
         app.MapPosInsights();
         app.MapPosHealth();
-        app.MapGarsonWebEndpoints(app.Configuration[Nn.Wk.GarsonWebRootKey]);
-        app.MapKasaWebEndpoints(app.Configuration[Nn.Wk.KasaWebRootKey]);
+        app.MapGarsonWebEndpoints(app.Configuration[WireNames.Host.GarsonWebRootKey]);
+        app.MapKasaWebEndpoints(app.Configuration[WireNames.Host.KasaWebRootKey]);
 
-        app.Logger.LogInformation(Messages.D.ServerStarting, ServerVersion.Informational);
+        app.Logger.LogInformation(Messages.Startup.ServerStarting, ServerVersion.Informational);
 
         await app.RunAsync();
         // RunAsync returns after shutdown. Any exit code set during the run is passed to the
@@ -475,6 +475,6 @@ public class Program
         problem.TraceId = http.TraceIdentifier;
         // If the mapped problem has no status, the response falls back to 500.
         http.Response.StatusCode = problem.Status ?? 500;
-        return http.Response.WriteAsJsonAsync(problem, Galvotec.Pos.Contracts.PosJson.Options, Nn.Wk.ProblemJsonMedia);
+        return http.Response.WriteAsJsonAsync(problem, Galvotec.Pos.Contracts.PosJson.Options, WireNames.Host.ProblemJsonMedia);
     }
 }

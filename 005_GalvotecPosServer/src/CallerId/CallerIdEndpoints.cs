@@ -8,13 +8,13 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Galvotec.Pos.Server.CallerId;
 
-/// <summary>PR-PHONE-2 — Endpoints Caller-ID settings + status + test-sim + çaldı paneli + engel listesi.</summary>
+/// <summary>Endpoints Caller-ID settings + status + test-sim + çaldı paneli + engel listesi.</summary>
 public static class CallerIdEndpoints
 {
     public static IServiceCollection AddPosCallerId(this IServiceCollection services)
     {
         services.AddScoped<IncomingCallService>();
-        // PR-PHONE-3B: Broadcast TAPI alınan çaldıya
+        // Broadcast TAPI alınan çaldıya
         services.AddSingleton<CallerIdHost>();
         // The hosted service resolves the same singleton, so endpoints injecting CallerIdHost and
         // the background listener share one instance; registering it with
@@ -55,7 +55,7 @@ public static class CallerIdEndpoints
             .RequireAnyPermission(Permission.OrderCreate, Permission.ManageSettings);
 
         // Test simülasyonu (donanımsız DEMO + e2e) → gerçek TAPI ile aynı akış.
-        // PR-PHONE-3B: çaldı yayımlanır (host.SimulateAsync üzerinden).
+        // Çaldı yayımlanır (host.SimulateAsync üzerinden).
         app.MapPost("/api/caller-id/test", async (TestCallRequest r, CallerIdHost host, CancellationToken ct) =>
             await host.SimulateAsync(r.Phone, r.Line, ct))
             .WithTags(AppPaths.CallerIdOpenApiTag)
@@ -67,29 +67,29 @@ public static class CallerIdEndpoints
         // their filters or permissions apply.
         PhoneBridge.Map(app);
 
-        // PR-PHONE-3A: çaldı ekranı (panel list/open-order/ack/cancel)
-        var cfo = app.MapGroup("/api/caller-id/calls").WithTags(AppPaths.CallerIdOpenApiTag).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.OrderCreate);
+        // Çaldı ekranı (panel list/open-order/ack/cancel)
+        var calls = app.MapGroup("/api/caller-id/calls").WithTags(AppPaths.CallerIdOpenApiTag).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.OrderCreate);
         // A missing or false missedOnly both mean all calls; take is passed through unchanged,
         // null included.
-        cfo.MapGet("/", async ([FromQuery] bool? missedOnly, [FromQuery] int? take, IncomingCallService s, CancellationToken ct) =>
+        calls.MapGet("/", async ([FromQuery] bool? missedOnly, [FromQuery] int? take, IncomingCallService s, CancellationToken ct) =>
             await s.ListAsync(take, missedOnly == true, ct)).WithSummary("Son çaldı kayıtları.");
-        cfo.MapGet("/{id:guid}", async (Guid id, IncomingCallService s, CancellationToken ct) =>
+        calls.MapGet("/{id:guid}", async (Guid id, IncomingCallService s, CancellationToken ct) =>
             await s.GetAsync(id, ct));
         // Opening an order needs OrderCreate on top of the group's CallerIdSettings permission.
-        cfo.MapPost("/{id:guid}/open-order", async (Guid id, IncomingCallOpenOrderRequest r, IncomingCallService s, CancellationToken ct) =>
+        calls.MapPost("/{id:guid}/open-order", async (Guid id, IncomingCallOpenOrderRequest r, IncomingCallService s, CancellationToken ct) =>
             await s.OpenOrderAsync(id, r, ct)).RequirePermission(Permission.OrderCreate).WithSummary("Çaldı kaydından sipariş taslağı aç.");
-        cfo.MapPost("/{id:guid}/dismiss", async (Guid id, IncomingCallService s, CancellationToken ct) =>
+        calls.MapPost("/{id:guid}/dismiss", async (Guid id, IncomingCallService s, CancellationToken ct) =>
             { await s.DismissAsync(id, ct); return Results.NoContent(); });
-        cfo.MapPost("/{id:guid}/called-back", async (Guid id, IncomingCallService s, CancellationToken ct) =>
+        calls.MapPost("/{id:guid}/called-back", async (Guid id, IncomingCallService s, CancellationToken ct) =>
             { await s.CalledBackAsync(id, ct); return Results.NoContent(); });
-        // PR-CUSTREL-1 — manuel blok / blok kaldır
-        cfo.MapPost("/{id:guid}/block", async (Guid id, BlockCallerRequest r, IncomingCallService s, CancellationToken ct) =>
+        // Manuel blok / blok kaldır
+        calls.MapPost("/{id:guid}/block", async (Guid id, BlockCallerRequest r, IncomingCallService s, CancellationToken ct) =>
             await s.BlockAsync(id, r, ct)).RequireManageForWrites();
         // Unblocking addresses the call record by id, the same id used when blocking it.
-        cfo.MapDelete("/{id:guid}/block", async (Guid id, IncomingCallService s, CancellationToken ct) =>
+        calls.MapDelete("/{id:guid}/block", async (Guid id, IncomingCallService s, CancellationToken ct) =>
             await s.UnblockAsync(id, ct)).RequireManageForWrites();
 
-        // PR-CUSTREL-2A — Manuel Engel Listesi (/api/caller-id/blocked-callers)
+        // Manuel Engel Listesi (/api/caller-id/blocked-callers)
         var bc = app.MapGroup("/api/caller-id/blocked-callers").WithTags(AppPaths.CallerIdOpenApiTag).AddEndpointFilter<ValidationFilter>().RequirePermission(Permission.ManageSettings).RequireManageForWrites();
         // The group requires SettingsManage even for reads, so this list is stricter than the
         // calls panel; a null phone is passed through as given.

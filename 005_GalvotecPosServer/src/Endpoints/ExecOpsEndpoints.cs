@@ -8,7 +8,7 @@ using Galvotec.Pos.Server.Security;
 namespace Galvotec.Pos.Server.Endpoints;
 
 /// <summary>
-/// Yönetici raporu Görev 4 uçları (masa elden çıkar, masa yoğunluğu, kasa raporu, kasa oturum
+/// Yönetici raporu uçları (masa elden çıkar, masa yoğunluğu, kasa raporu, kasa oturum
 /// defteri, raporlama ayarları). <see cref="ExecReportEndpoints"/> ile aynı formülle (lisans
 /// <c>AdvancedReports</c>, kategori filtre sınırı) korunur; kendi uç kümesi.
 /// </summary>

@@ -37,7 +37,7 @@ public static class ExecReportEndpoints
         // whole group, so they still cover every endpoint below.
         RequireAdvancedReports(g);
 
-        // Görev 1 çekirdek uçları: filtre çubuğu seçenekleri + rapor zarfı.
+        // Çekirdek uçları: filtre çubuğu seçenekleri + rapor zarfı.
         g.MapGet("/filter-options", (ClaimsPrincipal user, ExecReportService s, CancellationToken ct)
                 => s.GetFilterOptionsAsync(user, ct))
             .RequirePermission(Permission.ViewReports)

@@ -10,9 +10,9 @@ namespace Galvotec.Pos.Server.Endpoints;
 public static partial class IntegrationEndpoints
 {
     /// <summary>
-    /// URUN_ALTYAPI_ICMAL_FAZ14: ÖKC belge no/EKU'yu işlem kaydıyla yan yana basar.
+    /// ÖKC belge no/EKU'yu işlem kaydıyla yan yana basar.
     /// x/z raporu ve hatalı fiş kaydını rakamla anlatır; kopyayı asla orijinal yazmaz;
-    /// EOD kuyruğu Faz 13; kapama normal kapanış kaydıdır.
+    /// EOD kuyruğu; kapama normal kapanış kaydıdır.
     /// </summary>
     internal static async Task<FiscalStatusDto> WithDocumentInfo(
         FiscalStatusDto dto, PosDbContext db, CancellationToken ct)
@@ -61,7 +61,7 @@ public static partial class IntegrationEndpoints
         // is still null, because both wait in the same outbox.
         dto.EodPendingOutbox = await db.EodReports.AsNoTracking().CountAsync(
             e => e.TeltonikaSms == null,
-            // URUN_ALTYAPI_ICMAL_FAZ16: sıfırlama da aynı kuyruğu boşaltır.
+            // Sıfırlama da aynı kuyruğu boşaltır.
             ct)
             + await db.FiscalResetReports.AsNoTracking().CountAsync(
                 e => e.TeltonikaSms == null, ct);
@@ -86,7 +86,7 @@ public static partial class IntegrationEndpoints
             : null;
 
     /// <summary>
-    /// URUN_ALTYAPI_ICMAL_FAZ18: yalnız rakam hatalı fiş kaydı (taraf bilgisi
+    /// Yalnız rakam hatalı fiş kaydı (taraf bilgisi
     /// yok). İz kanıt kaydıdır; veriyi ÖKC'de düzeltemeyiz — personele Z
     /// yaptırma, önce destek. Hata yoksa null.
     /// </summary>

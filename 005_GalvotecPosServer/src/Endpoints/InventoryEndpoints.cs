@@ -64,7 +64,7 @@ public static class InventoryEndpoints
             .RequirePermission(Permission.StockManage)
             .WithSummary("Alış fiyatını düzeltir: miktar ve geçmiş hareketler değişmez, eski/yeni denetim kaydında kalır.");
 
-        // Madde 10 — hazır satılan (ticari mal) kurulumu
+        // Hazır satılan (ticari mal) kurulumu
         var setup = g.MapGroup("/setup").RequireManageForWrites();
         setup.MapPost("/resale", (SetupResaleRequest r, StockMenuService m, CancellationToken ct) => m.SetupResaleAsync(r, ct))
             .RequirePermission(Permission.StockManage)

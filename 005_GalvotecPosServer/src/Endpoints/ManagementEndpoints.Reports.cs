@@ -74,7 +74,7 @@ public static partial class ManagementEndpoints
             .RequirePermission(Permission.CloseShift);
 
         // Rapor (7.1 "Rapor"): ÜRÜN KIRILIMI. Lisans modülü Rapor ve ayrıca Gelişmiş Rapor yeteneği
-        // gerekir (PERF-REV-901: yetkili ama lisanssız çağrı da 403 dönsün).
+        // gerekir (yetkili ama lisanssız çağrı da 403 dönsün).
         group.MapGet("/product-sales", (DateOnly? from, DateOnly? to, Guid? categoryId, string? search, Guid? userId,
                 OrderType? orderType, Guid? areaId, ProductSalesGrouping? groupBy, ProductSalesSort? sort, bool? ascending, int? top,
                 bool? detail, ReportService s, CancellationToken ct) =>
@@ -84,7 +84,7 @@ public static partial class ManagementEndpoints
                     OrderType = orderType, AreaId = areaId,
                     GroupBy = groupBy ?? ProductSalesGrouping.None, Sort = sort ?? ProductSalesSort.Quantity, Ascending = ascending ?? false,
                     Top = top is > 0 ? Math.Min(top.Value, 5000) : null,
-                    // Detaylı rapor (PERF-REV-601): kalem bazlı taraflar (tutar ayrışımı, kategori kırılımı, kullanıcı ürün kırılımı)
+                    // Detaylı rapor: kalem bazlı taraflar (tutar ayrışımı, kategori kırılımı, kullanıcı ürün kırılımı)
                     Detail = detail ?? false
                 }, ct))
             .RequirePermission(Permission.CloseShift)

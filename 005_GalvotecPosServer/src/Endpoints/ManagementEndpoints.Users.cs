@@ -191,7 +191,7 @@ public static partial class ManagementEndpoints
             .RequireManageForWrites()
             .AddEndpointFilter<LegacyPermissionFilter>();
 
-        // Salt bilgi (PERF-REV-1002): lisans reddinden muaf.
+        // Salt bilgi: lisans reddinden muaf.
         group.MapGet("/", async (PosDbContext db, SettingsCache settings, CancellationToken ct) =>
             (await settings.GetAsync(db, ct)).ToDto()).LicenseExempt();
 
@@ -200,7 +200,7 @@ public static partial class ManagementEndpoints
             (await f.CreateAsync("settings.update", ct: ct)).Require(Permission.ManageSettings);
             // Settings are a single row with a fixed id, so FirstAsync throws if it is missing.
             var s = await db.Settings.FirstAsync(x => x.Id == RestaurantSettings.SingletonId, ct);
-            // Görünen olmayan izinler korunur (PERF-REV-756): bütünlük sınanmayan istemci
+            // Görünen olmayan izinler korunur: bütünlük sınanmayan istemci
             // bilmediği izni slottan düşürüp bu uçla kapı dışı bırakamaz.
             s.Update(r.RestaurantName, r.CurrencyCode, r.ServiceChargeEnabled, r.DefaultServiceChargePercent,
                 r.BusinessDayStartHour, r.RequireOpenCashSessionForPayment, r.DefaultRegisterName,
@@ -246,7 +246,7 @@ public static partial class ManagementEndpoints
             return Results.Ok(r);
         }).RequirePermission(Permission.ManageSettings);
 
-        // Sistem & güvenlik ayarları: tezgâhta PIN ile hızlı kullanıcı değiştirme (PERF-REV-2008).
+        // Sistem & güvenlik ayarları: tezgâhta PIN ile hızlı kullanıcı değiştirme.
         group.MapGet("/security", async (PosDbContext db, CancellationToken ct) =>
             new SecuritySettingsDto(await QuickPinLogin.IsEnabledAsync(db, ct)))
             .RequirePermission(Permission.ManageSettings);

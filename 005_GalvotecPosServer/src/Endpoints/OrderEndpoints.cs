@@ -27,7 +27,7 @@ using static Galvotec.Pos.Server.Services.TableRentFeature;
 
 namespace Galvotec.Pos.Server.Endpoints;
 
-/// <summary>Adisyon/sipariş uçları (Faz 1.3/2.3).</summary>
+/// <summary>Adisyon/sipariş uçları.</summary>
 public static class OrderEndpoints
 {
     public static void MapOrderEndpoints(this IEndpointRouteBuilder app)

@@ -63,7 +63,7 @@ public sealed class PermissionRepairRequester
             // The time is stamped before writing, so even a failed write starts the waiting
             // period.
             lastRequest = now;
-            string request = JsonSerializer.Serialize(new Galvotec.Update.RepairRequest { RequestedAt = now, Reason = reason }, Jso);
+            string request = JsonSerializer.Serialize(new Galvotec.Update.RepairRequest { RequestedAt = now, Reason = reason }, JsonOptions);
             bool written = false;
             // The first target that can be written wins. The Updater state root, when it is
             // registered, is tried before the health directory.
@@ -115,7 +115,7 @@ public sealed class PermissionRepairRequester
                 return;
             // Invalid JSON throws before the delete, so that file stays and is read again on the
             // next call.
-            Galvotec.Update.RepairResult? result = JsonSerializer.Deserialize<Galvotec.Update.RepairResult>(File.ReadAllText(file), Jso);
+            Galvotec.Update.RepairResult? result = JsonSerializer.Deserialize<Galvotec.Update.RepairResult>(File.ReadAllText(file), JsonOptions);
             // The file is deleted before the null check, so a null result is dropped without a
             // journal entry.
             File.Delete(file);
@@ -139,5 +139,5 @@ public sealed class PermissionRepairRequester
     /// <summary>
     /// Web defaults mean camelCase property names and case-insensitive reading.
     /// </summary>
-    private static readonly JsonSerializerOptions Jso = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 }

@@ -28,8 +28,8 @@ public sealed class ImportService
     private readonly MenuService _menu;
     private readonly ILogger<ImportService> _logger;
     private readonly PlanLimitService? _limits;
-    private static readonly CultureInfo Inv = CultureInfo.GetCultureInfo("sr-Latn-RS");
-    private static readonly StringComparer OrdinalCi = StringComparer.Create(Inv, ignoreCase: true);
+    private static readonly CultureInfo Serbian = CultureInfo.GetCultureInfo("sr-Latn-RS");
+    private static readonly StringComparer SerbianIgnoreCase = StringComparer.Create(Serbian, ignoreCase: true);
 
     // Oznake jedinica u obliku koji daje normalizacija zaglavlja.
     private static readonly Dictionary<string, StockUnit> RawUnitAliases = new()
@@ -260,7 +260,7 @@ public sealed class ImportService
             plan.Errors.Add($"{name}: najviše {max} znakova.");
     }
 
-    private static string F(decimal value) => value.ToString("0.00", Inv);
+    private static string F(decimal value) => value.ToString("0.00", Serbian);
 
     // ---------------- Proizvodi ----------------
 
@@ -271,9 +271,9 @@ public sealed class ImportService
         var products = await _db.Products.Include(p => p.Portions).ToListAsync(ct);
         var taxRates = await _db.TaxRates.AsNoTracking().Where(t => t.IsActive).ToListAsync(ct);
         TaxRate? defaultTax = await DefaultTaxAsync(taxRates, ct);
-        var newCategories = new Dictionary<string, Category>(OrdinalCi);
-        var codeKeys = new HashSet<string>(OrdinalCi);
-        var productKeys = new HashSet<string>(OrdinalCi);
+        var newCategories = new Dictionary<string, Category>(SerbianIgnoreCase);
+        var codeKeys = new HashSet<string>(SerbianIgnoreCase);
+        var productKeys = new HashSet<string>(SerbianIgnoreCase);
         var rows = new List<ImportRowPlan>();
 
         foreach (TabularRow row in data.Rows)
@@ -308,14 +308,14 @@ public sealed class ImportService
                 plan.Errors.Add("Šifra se ponavlja u fajlu.");
 
             Product? existing = null;
-            if (code is not null) existing = products.FirstOrDefault(p => OrdinalCi.Equals(p.ShortCode, code));
+            if (code is not null) existing = products.FirstOrDefault(p => SerbianIgnoreCase.Equals(p.ShortCode, code));
             if (existing is null && name.Length > 0)
             {
-                var byName = products.Where(p => OrdinalCi.Equals(p.Name, name)).ToList();
+                var byName = products.Where(p => SerbianIgnoreCase.Equals(p.Name, name)).ToList();
                 if (byName.Count > 1) plan.Errors.Add("Više artikala ima isti naziv; dodaj šifru.");
                 else existing = byName.FirstOrDefault();
             }
-            if (code is not null && products.Any(p => p != existing && OrdinalCi.Equals(p.ShortCode, code)))
+            if (code is not null && products.Any(p => p != existing && SerbianIgnoreCase.Equals(p.ShortCode, code)))
                 plan.Errors.Add("Šifra " + code + " već pripada drugom artiklu.");
 
             if (existing is null && price is null) plan.Errors.Add("Cena je obavezna za novi artikal.");
@@ -324,7 +324,7 @@ public sealed class ImportService
             {
                 decimal percent = vat.Value;
                 tax = taxRates.FirstOrDefault(t => t.RatePercent == Math.Round(percent, 2));
-                if (tax is null) plan.Errors.Add("PDV " + percent.ToString("0.##", Inv) + "% nije podešena stopa.");
+                if (tax is null) plan.Errors.Add("PDV " + percent.ToString("0.##", Serbian) + "% nije podešena stopa.");
             }
             else if (existing is null)
             {
@@ -333,7 +333,7 @@ public sealed class ImportService
             }
 
             if (plan.Errors.Count > 0) continue;
-            Category? category = categories.FirstOrDefault(c => OrdinalCi.Equals(c.Name, categoryName));
+            Category? category = categories.FirstOrDefault(c => SerbianIgnoreCase.Equals(c.Name, categoryName));
             if (category is null && !newCategories.TryGetValue(categoryName, out category))
             {
                 var created = new Category(categoryName, categories.Count + newCategories.Count + 1, null, station);
@@ -347,7 +347,7 @@ public sealed class ImportService
             {
                 TaxRate rate = tax!;
                 plan.Action = ImportRowAction.Add;
-                plan.Summary = $"{categoryName} · {F(price!.Value)} · PDV % {rate.RatePercent.ToString("0.##", Inv)}";
+                plan.Summary = $"{categoryName} · {F(price!.Value)} · PDV % {rate.RatePercent.ToString("0.##", Serbian)}";
                 var addCategory = plan.Apply;
                 plan.Apply = () =>
                 {
@@ -367,7 +367,7 @@ public sealed class ImportService
             if (existing.CategoryId != category.Id) changes.Add($"Kategorija: {categoryName}");
             if (!string.Equals(existing.Name, name, StringComparison.Ordinal)) changes.Add($"Naziv: {name}");
             if (existing.Price != newPrice) changes.Add($"Cena {F(existing.Price)} → {F(newPrice)} din");
-            if (existing.TaxRateId != newTax) changes.Add("PDV " + tax!.RatePercent.ToString("0.##", Inv));
+            if (existing.TaxRateId != newTax) changes.Add("PDV " + tax!.RatePercent.ToString("0.##", Serbian));
             if (barcode is not null && existing.Barcode != barcode) changes.Add("Barkod");
             if (code is not null && existing.ShortCode != code) changes.Add("Šifra");
             if (description is not null && existing.Description != description) changes.Add("Opis");
@@ -395,7 +395,7 @@ public sealed class ImportService
 
         if (newCategories.Count > 0) notes.Add(
             $"Nova kategorija: {newCategories.Count} ({string.Join(", ", newCategories.Keys)})");
-        if (defaultTax is not null) notes.Add("Podrazumevani PDV " + defaultTax.RatePercent.ToString("0.##", Inv)
+        if (defaultTax is not null) notes.Add("Podrazumevani PDV " + defaultTax.RatePercent.ToString("0.##", Serbian)
             + "% primenjuje se gde stopa nije navedena.");
         return rows;
     }
@@ -430,7 +430,7 @@ public sealed class ImportService
         var items = await _db.StockItems.ToListAsync(ct);
         var inUse = (await _db.StockMovements.AsNoTracking().Select(m => m.StockItemId).Distinct()
             .ToListAsync(ct)).ToHashSet();
-        var codeKeys = new HashSet<string>(OrdinalCi);
+        var codeKeys = new HashSet<string>(SerbianIgnoreCase);
         var rows = new List<ImportRowPlan>();
         foreach (TabularRow row in data.Rows)
         {
@@ -460,10 +460,10 @@ public sealed class ImportService
             bool? active = ParseBoolCell(row, map, "Aktivan", plan);
             if (name.Length > 0 && !codeKeys.Add(code ?? name)) plan.Errors.Add("Sirovina se ponavlja u fajlu.");
 
-            StockItem? existing = code is null ? null : items.FirstOrDefault(i => OrdinalCi.Equals(i.Code, code));
+            StockItem? existing = code is null ? null : items.FirstOrDefault(i => SerbianIgnoreCase.Equals(i.Code, code));
             if (existing is null && name.Length > 0)
             {
-                var byName = items.Where(i => OrdinalCi.Equals(i.Name, name)).ToList();
+                var byName = items.Where(i => SerbianIgnoreCase.Equals(i.Name, name)).ToList();
                 if (byName.Count > 1) plan.Errors.Add("Više sirovina ima isti naziv; dodaj šifru.");
                 else if (code is null || byName.FirstOrDefault()?.Code is null) existing = byName.FirstOrDefault();
             }
@@ -478,7 +478,7 @@ public sealed class ImportService
             {
                 plan.Action = ImportRowAction.Add;
                 plan.Summary = (group ?? "bez grupe") + " · " + StockMath.Symbol(unit!.Value) +
-                               (min is { } m ? " · min. " + m.ToString("0.###", Inv) : string.Empty);
+                               (min is { } m ? " · min. " + m.ToString("0.###", Serbian) : string.Empty);
                 plan.Apply = () =>
                 {
                     var item = new StockItem(name, unit.Value, kind ?? StockItemKind.RawMaterial, code, group);
@@ -494,7 +494,7 @@ public sealed class ImportService
             if (group is not null && existing.Group != group) changes.Add("Grupa: " + group);
             if (unit is { } changedUnit && changedUnit != existing.Unit) changes.Add("Jedinica: " + StockMath.Symbol(changedUnit));
             if (kind is { } k && k != existing.Kind) changes.Add("Vrsta");
-            if (min is not null && existing.MinQuantity != StockMath.Qty(min.Value)) changes.Add("Minimum: " + min.Value.ToString("0.###", Inv));
+            if (min is not null && existing.MinQuantity != StockMath.Qty(min.Value)) changes.Add("Minimum: " + min.Value.ToString("0.###", Serbian));
             if (expiry is not null && expiry.Value != existing.TracksExpiry) changes.Add(expiry.Value ? "prati rok trajanja" : "ne prati rok trajanja");
             if (barcode is not null && existing.Barcode != barcode) changes.Add("Barkod");
             if (active is not null && active.Value != existing.IsActive) changes.Add(active.Value ? "aktiviran" : "deaktiviran");
@@ -550,8 +550,8 @@ public sealed class ImportService
             if (productText.Length == 0) plan.Errors.Add("Artikal je obavezan.");
             else
             {
-                var matches = products.Where(p => OrdinalCi.Equals(p.ShortCode, productText)).ToList();
-                if (matches.Count == 0) matches = products.Where(p => OrdinalCi.Equals(p.Name, productText)).ToList();
+                var matches = products.Where(p => SerbianIgnoreCase.Equals(p.ShortCode, productText)).ToList();
+                if (matches.Count == 0) matches = products.Where(p => SerbianIgnoreCase.Equals(p.Name, productText)).ToList();
                 if (matches.Count == 0) plan.Errors.Add("Artikal nije pronađen: " + productText);
                 else if (matches.Count > 1) plan.Errors.Add("Više artikala odgovara nazivu; koristi šifru.");
                 else product = matches[0];
@@ -559,7 +559,7 @@ public sealed class ImportService
             ProductPortion? portion = null;
             if (product is not null && portionText is not null)
             {
-                portion = product.Portions.FirstOrDefault(p => OrdinalCi.Equals(p.Name, portionText));
+                portion = product.Portions.FirstOrDefault(p => SerbianIgnoreCase.Equals(p.Name, portionText));
                 if (portion is null) plan.Errors.Add($"Porcija \"{portionText}\" ne postoji na artiklu (" +
                                                       (product.Portions.Count == 0 ? "artikal nema porcija"
                                                           : string.Join(", ", product.Portions.Select(x => x.Name))) + ").");
@@ -571,10 +571,10 @@ public sealed class ImportService
             if (itemCode is null && itemName is null) plan.Errors.Add("Nedostaje šifra ili naziv sirovine.");
             else
             {
-                if (itemCode is not null) item = items.FirstOrDefault(i => OrdinalCi.Equals(i.Code, itemCode));
+                if (itemCode is not null) item = items.FirstOrDefault(i => SerbianIgnoreCase.Equals(i.Code, itemCode));
                 if (item is null && itemName is not null)
                 {
-                    var byName = items.Where(i => OrdinalCi.Equals(i.Name, itemName)).ToList();
+                    var byName = items.Where(i => SerbianIgnoreCase.Equals(i.Name, itemName)).ToList();
                     if (byName.Count > 1) plan.Errors.Add("Više sirovina ima isti naziv; koristi šifru.");
                     else item = byName.FirstOrDefault();
                 }
@@ -593,7 +593,7 @@ public sealed class ImportService
             string? unitText = OptionalCell(row, map, "Jedinica");
             if (item is not null && unitText is not null)
             {
-                var conversion = item.Conversions.FirstOrDefault(c => OrdinalCi.Equals(c.Name, unitText));
+                var conversion = item.Conversions.FirstOrDefault(c => SerbianIgnoreCase.Equals(c.Name, unitText));
                 if (conversion is not null) conversionId = conversion.Id;
                 else
                 {
@@ -633,7 +633,7 @@ public sealed class ImportService
             foreach (var r in lines)
             {
                 r.Plan.Action = action;
-                r.Plan.Summary = $"{r.Item!.Name}: {r.Quantity.ToString("0.###", Inv)} {UnitLabel(r)}, otpad {r.Waste.ToString("0.##", Inv)}% · {note}";
+                r.Plan.Summary = $"{r.Item!.Name}: {r.Quantity.ToString("0.###", Serbian)} {UnitLabel(r)}, otpad {r.Waste.ToString("0.##", Serbian)}% · {note}";
             }
             if (action != ImportRowAction.Unchanged)
             {

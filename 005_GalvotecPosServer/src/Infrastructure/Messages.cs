@@ -49,7 +49,7 @@ public static class Messages
     public static string Get(string key) => Catalog.TryGetValue(key, out var text) ? text : key;
 
     /// <summary>Codes the authentication, authorization and rate-limit rejections write.</summary>
-    public static class Yd
+    public static class Rejections
     {
         public const string AuthRequired = DomainCodes.Unauthorized;
         public const string ForbiddenGeneric = DomainCodes.RoleForbidden;
@@ -57,7 +57,7 @@ public static class Messages
     }
 
     /// <summary>Start-up log templates.</summary>
-    public static class D
+    public static class Startup
     {
         public const string ServerStarting = "Galvotec POS server {Version} started.";
     }

@@ -97,7 +97,7 @@ public static class IntegrationSetup
         // (tek limit kaynağı; bkz. docs/aktivasyon-trial-anahtar-rotasyonu.md).
         services.AddSingleton<LicenseRightsService>();
 
-        // Faz 7 § 7.4 · offline fiskal kuyruk koordinatörü
+        // Offline fiskal kuyruk koordinatörü
         services.AddScoped<FiscalReconciliationService>();
         services.AddHostedService<FiscalDeviceHostedService>();
         // FiscalJobOptions bind from the same "Fiscal" section as FiscalOptions.
@@ -118,7 +118,7 @@ public static class IntegrationSetup
             if (options.ShutdownTimeout < requiredTimeout) options.ShutdownTimeout = requiredTimeout;
         });
 
-        // Faz 9 · fiş/mutfak/etiket basımı (§ 7.4 · PRT-1 … PRT-13; ayrı süreç)
+        // Fiş/mutfak/etiket basımı (ayrı süreç)
         services.AddSingleton(sp => new PrintingHost(
             Path.Combine(dataDirectory, AppPaths.PrintingSubdir),
             sp.GetRequiredService<PosEventPublisher>(),
@@ -135,7 +135,7 @@ public static class IntegrationSetup
         services.AddScoped<DeliveryTicketService>();
         services.AddHostedService<PrintingHostedService>();
 
-        // Faz 10: Dış kanal köprüsü & teslimat sihirbazı (§ 7.10 · DLV-1 / DLV-2 / DLV-3 / DLV-5 / DLV-7 / DLV-8)
+        // Dış kanal köprüsü & teslimat sihirbazı
         services.AddSingleton<DeliveryRelayHost>();
         // Both registrations forward to the one DeliveryRelayHost singleton, so the relay the host
         // starts is the same one that IDeliveryRelay callers use.
@@ -146,7 +146,7 @@ public static class IntegrationSetup
         services.AddScoped<DeliveryOrderService>();
         services.AddScoped<CourierService>();
 
-        // Faz 11: CRM sadakat & kupon (§ 7.11 · CRM-1 … CRM-8)
+        // CRM sadakat & kupon
         services.AddHttpClient("loyalty-cloud").ConfigurePrimaryHttpMessageHandler(sp =>
             sp.GetRequiredService<CloudTlsHandlerFactory>().Create("loyalty-cloud"));
         services.AddSingleton<ILoyaltyClient, HttpLoyaltyClient>();
@@ -155,7 +155,7 @@ public static class IntegrationSetup
         services.AddScoped<LoyaltyCounterTopUpService>();
         services.AddHostedService<LoyaltyPollingService>();
 
-        // Şube-Bulut veri eşitlemesi · push kuyruğu + çekme döngüsü (§ 7.12)
+        // Şube-Bulut veri eşitlemesi · push kuyruğu + çekme döngüsü
         services.Configure<BranchSyncOptions>(configuration.GetSection("BranchSync"));
         services.AddSingleton<BranchSyncSignal>();
         services.AddSingleton<IBranchCloudSigner, LicenseBranchCloudSigner>();

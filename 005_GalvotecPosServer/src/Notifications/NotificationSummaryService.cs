@@ -100,11 +100,11 @@ public sealed class NotificationSummaryService
                 // Statuses 0 and 1 are counted as pending. The same filter is repeated for the
                 // timestamp query so that both queries cover the same rows.
                 var pending = await _db.QrTableRequests.AsNoTracking()
-                    .Where(r => (int)r.Status == 0 || (int)r.Status == 1)
+                    .Where(r => r.Status == QrRequestStatus.New || r.Status == QrRequestStatus.Delivered)
                     .CountAsync(ct);
                 return (pending, pending == 0 ? (DateTimeOffset?)null
                     : await _db.QrTableRequests.AsNoTracking()
-                        .Where(r => (int)r.Status == 0 || (int)r.Status == 1)
+                        .Where(r => r.Status == QrRequestStatus.New || r.Status == QrRequestStatus.Delivered)
                         .MaxAsync(r => (DateTimeOffset?)r.ReceivedAt, ct));
             });
         }
@@ -335,7 +335,7 @@ public sealed class NotificationSummaryService
         if (locked.Count == 0) return (0, null);
         var tableIds = locked.Keys.ToList();
         var busy = await _db.Tables.AsNoTracking()
-            .Where(t => tableIds.Contains(t.Id) && ((int)t.Status == 1 || (int)t.Status == 2 || t.CurrentOrderId != null))
+            .Where(t => tableIds.Contains(t.Id) && (t.Status == TableStatus.Occupied || t.Status == TableStatus.BillRequested || t.CurrentOrderId != null))
             .Select(t => t.Id)
             .ToListAsync(ct);
         // Each busy id came from locked.Keys, so the indexer lookup always finds an entry.

@@ -44,7 +44,7 @@ public sealed class QrMenuCategoryService
         // Active product counts come from the same snapshot as the categories, so both describe
         // one menu state.
         var snapshot = (await _menu.GetSnapshotAsync(ct)).Snapshot;
-        var metas = await QrMenuFaz2Store.GetCategoriesAsync(_db, ct);
+        var metas = await QrMenuMetaStore.GetCategoriesAsync(_db, ct);
         var counts = snapshot.Products
             .Where(p => p.IsActive)
             .GroupBy(p => p.CategoryId)
@@ -75,7 +75,7 @@ public sealed class QrMenuCategoryService
             ? null
             : Check(r.ThumbBase64!, r.ThumbContentType ?? r.ContentType, ThumbMaxBytes, nameof(r.ThumbBase64));
 
-        var current = await QrMenuFaz2Store.GetCategoryAsync(_db, id, ct);
+        var current = await QrMenuMetaStore.GetCategoryAsync(_db, id, ct);
 
         await _files.SaveAsync(QrMenuImageFiles.CategoryTarget(id), big.ContentType, big.Bytes, ct);
         // The thumbnail slot is cleared on every upload, so a request without a thumbnail never
@@ -98,7 +98,7 @@ public sealed class QrMenuCategoryService
                 State = QrMenuImageState.Pending,
             },
         };
-        await QrMenuFaz2Store.SaveCategoryAsync(_db, id, meta, ctx.Now, ctx.UserName, ct);
+        await QrMenuMetaStore.SaveCategoryAsync(_db, id, meta, ctx.Now, ctx.UserName, ct);
         // Signalled only after the metadata is stored, so listeners that re-read the menu see the
         // new state.
         _signal.Changed();
@@ -116,7 +116,7 @@ public sealed class QrMenuCategoryService
         var ctx = await _ops.CreateAsync("Cashier", false, ct);
         ctx.Require(Permission.ManageMenu);
 
-        var current = await QrMenuFaz2Store.GetCategoryAsync(_db, id, ct);
+        var current = await QrMenuMetaStore.GetCategoryAsync(_db, id, ct);
         // Nothing stored means nothing to delete, queue or signal, so a repeated remove is a
         // no-op.
         if (current.Image is null) return;
@@ -124,7 +124,7 @@ public sealed class QrMenuCategoryService
         _files.Delete(QrMenuImageFiles.CategoryTarget(id));
         _files.Delete(QrMenuImageFiles.CategoryThumbTarget(id));
         await _queue.EnqueueDeleteAsync(current.Image, ct);
-        await QrMenuFaz2Store.SaveCategoryAsync(_db, id, current with { Image = null }, ctx.Now, ctx.UserName, ct);
+        await QrMenuMetaStore.SaveCategoryAsync(_db, id, current with { Image = null }, ctx.Now, ctx.UserName, ct);
         _signal.Changed();
     }
 

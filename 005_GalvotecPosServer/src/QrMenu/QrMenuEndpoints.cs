@@ -14,7 +14,7 @@ namespace Galvotec.Pos.Server.QrMenu;
 public static class QrMenuEndpoints
 {
     /// <summary>
-    /// Registers the admin QR menu routes, then the Faz2 and menu board endpoints, which are mapped
+    /// Registers the admin QR menu routes, then the request and menu board endpoints, which are mapped
     /// on the app itself and so do not inherit this group's filters.
     /// </summary>
     public static void MapQrMenuEndpoints(this IEndpointRouteBuilder app)
@@ -61,7 +61,7 @@ public static class QrMenuEndpoints
         group.MapGet(QrMenuRoutes.Tables, async (QrMenuService s, CancellationToken ct) => await s.GetTablesAsync(ct))
             .WithSummary("Masa QR kodları");
 
-        QrMenuFaz2Endpoints.MapQrMenuFaz2Endpoints(app);
+        QrMenuRequestEndpoints.MapQrMenuRequestEndpoints(app);
 
         MenuBoard.MenuBoardEndpoints.MapMenuBoardEndpoints(app);
     }

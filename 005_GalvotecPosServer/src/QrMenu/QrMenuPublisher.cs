@@ -56,7 +56,7 @@ public sealed class QrMenuPublisher : BackgroundService
         var metas = await _repo.GetProductsAsync(ct);
         Dictionary<Guid, QrCategoryMeta> categories;
         await using (var scope = _scopes.CreateAsyncScope())
-            categories = await QrMenuFaz2Store.GetCategoriesAsync(scope.ServiceProvider.GetRequiredService<PosDbContext>(), ct);
+            categories = await QrMenuMetaStore.GetCategoriesAsync(scope.ServiceProvider.GetRequiredService<PosDbContext>(), ct);
         var campaigns = await _campaigns.GetActivePricesAsync(_time.GetLocalNow(), ct);
         var tables = await _source.GetTablesAsync(ct);
         var requests = await _repo.GetRequestSettingsAsync(ct);

@@ -157,30 +157,30 @@ public sealed class DbQrMenuRepository : IQrMenuRepository
             return 0;
         });
 
-    // --- FAZ 2: çağırma ayarları, kategoriler ---
+    // --- Çağırma ayarları, kategoriler ---
 
     public Task<QrRequestSettingsRecord> GetRequestSettingsAsync(CancellationToken ct) =>
-        this.RunAsync(db => QrMenuFaz2Store.GetRequestSettingsAsync(db, ct));
+        this.RunAsync(db => QrMenuMetaStore.GetRequestSettingsAsync(db, ct));
 
     /// <summary>
     /// This overrides the interface default, which returns an empty dictionary, with real database
     /// reads. The same applies to the other category and request-settings members below.
     /// </summary>
     public Task<Dictionary<Guid, QrCategoryMeta>> GetCategoriesAsync(CancellationToken ct) =>
-        this.RunAsync(db => QrMenuFaz2Store.GetCategoriesAsync(db, ct));
+        this.RunAsync(db => QrMenuMetaStore.GetCategoriesAsync(db, ct));
 
     public Task<QrCategoryMeta> GetCategoryAsync(Guid categoryId, CancellationToken ct) =>
-        this.RunAsync(db => QrMenuFaz2Store.GetCategoryAsync(db, categoryId, ct));
+        this.RunAsync(db => QrMenuMetaStore.GetCategoryAsync(db, categoryId, ct));
 
     public Task SaveCategoryAsync(Guid categoryId, QrCategoryMeta meta, CancellationToken ct) =>
         this.RunAsync(async db =>
         {
-            await QrMenuFaz2Store.SaveCategoryAsync(
+            await QrMenuMetaStore.SaveCategoryAsync(
                 db, categoryId, meta, this._time.GetLocalNow(), Environment.UserName, ct);
             return 0;
         });
 
-    // --- FAZ 3: menü panosu beslemesi ve işletme adı ---
+    // --- Menü panosu beslemesi ve işletme adı ---
 
     public Task<bool> GetBoardFeedAsync(CancellationToken ct) =>
         this.RunAsync(db => MenuBoardFeed.GetAsync(db, ct));

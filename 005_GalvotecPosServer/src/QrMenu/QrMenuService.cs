@@ -82,7 +82,7 @@ public sealed class QrMenuService
         // from the totals.
         var visible = active.Where(id => !metas.TryGetValue(id, out var m) || !m.Hidden).ToList();
         var soldOut = snapshot.Products.Where(p => p.IsActive && p.SoldOutAt is not null).Select(p => p.Id).ToHashSet();
-        var categories = await QrMenuFaz2Store.GetCategoriesAsync(_db, ct);
+        var categories = await QrMenuMetaStore.GetCategoriesAsync(_db, ct);
         // Pending counts the logo, product images and category images together. A single pending
         // logo is enough to turn the state into Pending.
         var pending = (settings.Logo?.State == QrMenuImageState.Pending ? 1 : 0)

@@ -37,7 +37,7 @@ public static class QrMenuSetup
         services.AddHostedService(sp => sp.GetRequiredService<QrMenuPublisher>());
         // Scoped, so each request gets its own QrMenuService over the shared singletons.
         services.AddScoped<QrMenuService>();
-        QrMenuFaz2Endpoints.AddPosQrMenuFaz2(services);
+        QrMenuRequestEndpoints.AddPosQrMenuRequests(services);
 
         MenuBoard.MenuBoardEndpoints.AddPosMenuBoard(services, configuration);
         return services;

@@ -103,7 +103,7 @@ public sealed class QrRequestService
     /// <summary>QR talep ayarlarını ve aktarım durumunu okur.</summary>
     public async Task<QrRequestSettingsDto> GetSettingsAsync(CancellationToken ct)
     {
-        var s = await QrMenuFaz2Store.GetRequestSettingsAsync(_db, ct);
+        var s = await QrMenuMetaStore.GetRequestSettingsAsync(_db, ct);
         return ToDto(s);
     }
 
@@ -130,7 +130,7 @@ public sealed class QrRequestService
             OpenFromMinutes = from,
             OpenToMinutes = to,
         };
-        await QrMenuFaz2Store.SaveRequestSettingsAsync(_db, next, ctx.Now, ctx.UserName, ct);
+        await QrMenuMetaStore.SaveRequestSettingsAsync(_db, next, ctx.Now, ctx.UserName, ct);
         // Raised only after the save succeeds, so listeners never react to settings that were not
         // stored.
         _signal.Changed();

@@ -29,7 +29,7 @@ public static class ExecOrderFilter
         // IQueryable<Order> üretir, gruplama/toplama çağıran tarafta kalır.
         IQueryable<Order> q = db.Orders.AsNoTracking()
             .Where(o => o.BusinessDate >= from && o.BusinessDate <= to)
-            .Where(o => (int)o.Status == (int)OrderStatus.Closed);
+            .Where(o => o.Status == OrderStatus.Closed);
         // The trial flag is applied before Apply, so every other filter only sees the orders left
         // after this.
         if (!includeTrial) q = q.Where(o => !o.IsTrialSale);
@@ -55,10 +55,9 @@ public static class ExecOrderFilter
         }
 
         // (c) Ödeme tipi: iptal edilmemiş en az bir ödeme bu tipte olsun.
-        if (usePayment && f.PaymentType is { } ptt)
+        if (usePayment && f.PaymentType is { } paymentType)
         {
-            var pt = ptt;
-            q = q.Where(o => o.Payments.Any(p => !p.IsVoided && (int)p.Type == (int)pt));
+            q = q.Where(o => o.Payments.Any(p => !p.IsVoided && p.Type == paymentType));
         }
 
         // (d) Saat aralığı: ClosedAt.Hour üzerinden.

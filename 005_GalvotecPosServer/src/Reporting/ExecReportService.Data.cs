@@ -6,7 +6,7 @@ namespace Galvotec.Pos.Server.Reporting;
 public sealed partial class ExecReportService
 {
     /// <summary>
-    /// SPE-3: maliyet artışı olan stok kalemleri. Son 180 gündeki onaylı, iptal edilmemiş stok giriş
+    /// Maliyet artışı olan stok kalemleri. Son 180 gündeki onaylı, iptal edilmemiş stok giriş
     /// belgelerinde her kalemin son iki UnitCost kaydı karşılaştırılır; en yenisi son 60 gün içinde olmalı.
     /// Artış = en-yeni / önceki - 1; ≥%10 olanlar, artışa göre azalan sırada.
     /// </summary>

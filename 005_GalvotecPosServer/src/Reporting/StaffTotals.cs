@@ -1,7 +1,7 @@
 namespace Galvotec.Pos.Server.Reporting;
 
 /// <summary>
-/// Per-staff totals of closed orders (<see cref="ExecReportService.ParaC"/>): orders, guests, net sales,
+/// Per-staff totals of closed orders (<see cref="ExecReportService.StaffTotalsAsync"/>): orders, guests, net sales,
 /// comps, voids and discounts. <see cref="Name"/> is null for someone who owns no closed order.
 /// </summary>
 public sealed record StaffTotals(

@@ -62,7 +62,7 @@ public sealed partial class PreOrderService
         return set.Select(s => ToDto(s, products)).ToList();
     }
 
-    // SaveSetMenuAsync (new and edited set menus) is built once, in PreOrderService.7.cs.
+    // SaveSetMenuAsync (new and edited set menus) is built once, in PreOrderService.SetMenus.cs.
 
     public async Task<ReservationPreOrderDto> GetAsync(Guid reservationId, CancellationToken ct)
     {
@@ -193,21 +193,10 @@ public sealed partial class PreOrderService
 
     public static ReservationPreOrderDto ToDto(ReservationPreOrder po, Reservation r, bool linkedOrderOpen = false)
     {
-        Guid id = po.ReservationId;
-        Guid? id1 = po.SetMenuId;
-        string? name = po.SetMenuName;
-        decimal? price = po.SetMenuPrice;
-        int leadMinutes = po.KitchenLeadMinutes;
         DateTimeOffset kitchenTicketSendAt = po.KitchenSendAt(r.ReservedFor);
-        DateTimeOffset? kitchenTicketSentAt = po.KitchenTicketSentAt;
-        DateTimeOffset? printedAt = po.PrepTicketPrintedAt;
-        DateTimeOffset? issuedAt = po.TransferredAt;
-        Guid? issuedId = po.TransferredOrderId;
-        string? note = po.Note;
         List<PreOrderLineDto> lines =
             [.. po.Lines.OrderBy(l => l.SlotNo ?? int.MaxValue).ThenBy(l => l.SortOrder)
                 .Select(l => new PreOrderLineDto(l.Id, l.SlotNo, l.ProductId, l.ProductName, l.PortionId, l.PortionName, l.Quantity, l.ModifierIdList, l.ModifierNames, l.Note, l.UnitPrice, l.Total, l.FromSetMenu))];
-        decimal total = po.EstimatedTotal;
         PreOrderDepositDto? dep = po.DepositAmount > decimal.Zero && po.DepositTakenAt is { } depAt
             ? new PreOrderDepositDto(
                 po.DepositAmount,
@@ -222,7 +211,7 @@ public sealed partial class PreOrderService
                 RefundedAmount: po.DepositRefundedAmount ?? 0m)
             : null;
         return new ReservationPreOrderDto(
-            id, id1, name, price, leadMinutes, kitchenTicketSendAt, kitchenTicketSentAt, printedAt, issuedAt, issuedId, note, lines, total, dep,
+            po.ReservationId, po.SetMenuId, po.SetMenuName, po.SetMenuPrice, po.KitchenLeadMinutes, kitchenTicketSendAt, po.KitchenTicketSentAt, po.PrepTicketPrintedAt, po.TransferredAt, po.TransferredOrderId, po.Note, lines, po.EstimatedTotal, dep,
             CanTransfer: r.Status == ReservationStatus.Arrived && !po.IsTransferred && (po.Lines.Count > 0 || po.HasDeposit),
             TransferDismissedAt: po.TransferDismissedAt,
             TransferDismissReason: po.TransferDismissReason);

@@ -129,7 +129,7 @@ public static class ReservationEndpoints
             .RequirePermission(Permission.ManageFloor)
             .WithSummary($"{PosRoutes.ReservationSummary} — ön-sipariş / kaporalı rezervasyon özet");
 
-        // Özel menü bileşenleri (§5, endpoint).
+        // Özel menü bileşenleri (endpoint).
         var gSetMenu = app.MapGroup(PosRoutes.SetMenus)
             .WithTags(PosRoutes.TagReservations)
             .AddEndpointFilter<ValidationFilter>()

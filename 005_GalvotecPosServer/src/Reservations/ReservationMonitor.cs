@@ -11,8 +11,8 @@ namespace Galvotec.Pos.Server.Reservations;
 
 /// <summary>
 /// Rezervasyon zaman monitörü: yirmi sn'de bir
-/// (1) kilit bildirimi vakti gelen rezervasyonlar için bildirim (Q6 — `LockNotifiedAt`),
-/// (2) kaçırma politikası (Q12) — gelmeyen misafir bildirimi,
+/// (1) kilit bildirimi vakti gelen rezervasyonlar için bildirim (`LockNotifiedAt`),
+/// (2) kaçırma politikası — gelmeyen misafir bildirimi,
 /// (3) vadesi gelen rezervasyon ön-siparişlerini tamamlama.
 /// </summary>
 public sealed partial class ReservationMonitor : BackgroundService
@@ -65,7 +65,7 @@ public sealed partial class ReservationMonitor : BackgroundService
         var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
         var settings = await db.ReservationSettings.AsNoTracking().FirstOrDefaultAsync(ct)
                     ?? ReservationSettings.Defaults();
-        // Q13: 12 saatlik pencere dışındaki rezervasyonlara hiçbir bildirim gönderilmez.
+        // 12 saatlik pencere dışındaki rezervasyonlara hiçbir bildirim gönderilmez.
         var horizon = now.AddMinutes(720);
         // Only booked reservations with a table are loaded, from 12 hours back to 12 hours
         // ahead. Example: at 14:00 this covers times after 02:00 and up to 02:00 the next day.
@@ -86,7 +86,7 @@ public sealed partial class ReservationMonitor : BackgroundService
             {
                 // In the no-show branch the lock notice is marked as sent first, so a later tick
                 // never sends a separate lock notice for the same reservation.
-                r.MarkLockNotified(now); // Q6+Q12 aynı turda düşer — invite-expired DUPLIKE EDİLMEZ
+                r.MarkLockNotified(now); // Kilit bildirimi ve gelmeyen misafir bildirimi aynı turda düşer — invite-expired DUPLIKE EDİLMEZ
                 changed += await FireAsync(db, r, now, settings, noShow: true, ct);
             }
         }

@@ -9,9 +9,9 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.Security;
 
 /// <summary>
-/// WM-5 (kontrat §8): her operasyon endpoint'i bu fabrika ile bir <see cref="OpContext"/>
+/// Her operasyon endpoint'i bu fabrika ile bir <see cref="OpContext"/>
 /// türetir. Oturum claim'leri, sunucu izin önbelleği, onay tokeni ve restoran ayarı yalnız
-/// buradan okunur; istek gövdesinden gelen temsilci/onaycı/izin hiçbir zaman güvenilmez (T20).
+/// buradan okunur; istek gövdesinden gelen temsilci/onaycı/izin hiçbir zaman güvenilmez.
 /// </summary>
 public sealed class OpContextFactory
 {

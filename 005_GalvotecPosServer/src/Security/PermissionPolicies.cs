@@ -8,7 +8,7 @@ namespace Galvotec.Pos.Server.Security;
 /// İzin temelli politikalar: her <see cref="Permission"/> bir politikadır (claim'leri
 /// DeviceSession/PinSession zaten <see cref="Permission"/> ToString ile taşır).
 /// Endpoint'ler <c>.RequirePermission(Permission.X)</c> ile korunur; <see cref="OpContextFactory"/>
-/// içeride izinleri sunucu önbelleğinden okur (savunma derinliği, kontrat §8.2).
+/// içeride izinleri sunucu önbelleğinden okur (savunma derinliği).
 /// </summary>
 public static class PermissionPolicies
 {

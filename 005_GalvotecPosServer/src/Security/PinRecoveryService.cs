@@ -240,7 +240,7 @@ public sealed class PinRecoveryService(PosDbContext db, AuditContext audit, IpTh
             try
             {
                 var state = await AdminRecoveryCodeStore.LoadAsync(db, ct);
-                // Ticketla verilen kod değiştiyse eski ticket ölür (boundary.md §3.1).
+                // Ticketla verilen kod değiştiyse eski ticket ölür.
                 if (state.Hash is null || state.CreatedAt != entry.CodeVersion)
                     throw new DomainException(Tr.Auth.PinRecoveryTicketInvalid);
 

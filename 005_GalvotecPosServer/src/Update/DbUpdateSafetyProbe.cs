@@ -38,9 +38,9 @@ public sealed class DbUpdateSafetyProbe : IUpdateSafetyProbe
         // Fiscal
         var openFiscal = await db.FiscalJobs.AsNoTracking().CountAsync(j => j.Status == 0, ct);
         var since = _clock.Now.AddHours(-24);
-        var failedFiscal = await db.ChannelOrders.AsNoTracking().CountAsync(
+        var activeDelivery = await db.ChannelOrders.AsNoTracking().CountAsync(
             o => o.ReceivedAt >= since
-                 && (int)o.Status != 6 && (int)o.Status != 7 && (int)o.Status != 8, ct);
+                 && o.Status != ChannelOrderStatus.Delivered && o.Status != ChannelOrderStatus.Rejected && o.Status != ChannelOrderStatus.Cancelled, ct);
 
         // Gün
         var s = await _settings.GetAsync(db, ct);
@@ -58,7 +58,7 @@ public sealed class DbUpdateSafetyProbe : IUpdateSafetyProbe
         return new UpdateSafetySnapshot(
             OpenOrders: open,
             RunningFiscalJobs: openFiscal,
-            ActiveDeliveryOrders: failedFiscal,
+            ActiveDeliveryOrders: activeDelivery,
             DayClosed: lastClosed is { } lc && lc >= today,
             ActivityMarker: $"{anyOrders}:{lastActivity?.UtcTicks}",
             LastActivityAt: lastActivity,

@@ -750,7 +750,7 @@ public sealed class ConnectionsService
 
         // A malformed host or port is refused rather than stored: it would
         // otherwise surface later as an inexplicable "no device connected".
-        if (!FiscalAddresm.TryParse(r.Host, r.Port, out _))
+        if (!FiscalAddress.TryParse(r.Host, r.Port, out _))
         {
             throw new RequestValidationException(new Dictionary<string, string[]>
             {
@@ -839,7 +839,7 @@ public sealed class ConnectionsService
             PortName = r.PortName,
             BaudRate = Math.Max(r.BaudRate, 0),
             Host = hostPort ? TrimOrNull(r.Host) : null,
-            Port = hostPort ? FiscalAddresm.Normalize(r.Port) : null,
+            Port = hostPort ? FiscalAddress.Normalize(r.Port) : null,
             Departments = r.Departments.Select(d => new DepartmentMapping
             {
                 VatRate = d.VatRate,

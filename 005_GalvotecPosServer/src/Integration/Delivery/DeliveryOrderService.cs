@@ -64,23 +64,16 @@ public sealed partial class DeliveryOrderService
         return lines.OrderBy(l => l.LineNo).GroupBy(l => l.KitchenStation).Select(g =>
         {
             Guid ticketId = Ids.New();
-            KitchenTicketKind ticketKind = kind;
-            Guid orderId = order.Id;
-            int orderNo = order.OrderNo;
-            const OrderType orderType = OrderType.Channel;
             // Channel name and external reference joined by a fixed separator and trimmed, so a
             // missing part doesn't leave stray spaces.
             string reference =  (order.ChannelName + aua.ezu.db() + order.ExternalReference).Trim() ;
-            string station =  g.Key ;
             var ticketLines =  g.Select(l => new KitchenTicketLine(l.Id, l.ProductName, l.PortionName, l.Quantity,
                 l.Modifiers.Select(m => m.Name).ToList(), l.Note, l.GuestNo,
-                kind == KitchenTicketKind.Void ? l.VoidReason : null, OrderService.A(l), l.IsComplimentary,
+                kind == KitchenTicketKind.Void ? l.VoidReason : null, OrderService.KitchenModifiers(l), l.IsComplimentary,
                 Galvotec.Pos.Core.Menu.StationList.Parse(l.ExtraStations, l.KitchenStation))).ToList() ;
             var createdAt =  DateTimeOffset.Now ;
-            string note =  order.Note ;
-            string customerName =  order.CustomerName ;
-            return new KitchenTicketEvent(ticketId, ticketKind, orderId, orderNo, null, orderType, reference, station, ticketLines, createdAt, note,
-                null, null, customerName, order.ChannelName,
+            return new KitchenTicketEvent(ticketId, kind, order.Id, order.OrderNo, null, OrderType.Channel, reference, g.Key, ticketLines, createdAt, order.Note,
+                null, null, order.CustomerName, order.ChannelName,
                 false);
         }).ToList();
     }
@@ -132,7 +125,7 @@ public sealed partial class DeliveryOrderService
         channelOrder.Id, order.Id, order.OrderNo, (ContractChannel)channelOrder.Channel,
         channelOrder.DisplayCode ?? channelOrder.ChannelOrderId, (DeliveryOrderStatus)channelOrder.Status,
         channelOrder.ChannelTotal, channelOrder.AutoAccepted, channelOrder.AcceptBy, change, DateTimeOffset.Now);
-#if false // repeats DeliveryLineDraft in DeliveryOrderService.Host.cs, the copy built (the name DeliveryOrderService.8.cs uses)
+#if false // repeats DeliveryLineDraft in DeliveryOrderService.Host.cs, the copy built (the name DeliveryOrderService.Lines.cs uses)
     /// <summary>
     /// A resolved line carries its draft, its discount, and a label that is set only when the item
     /// couldn't be mapped to a POS product.

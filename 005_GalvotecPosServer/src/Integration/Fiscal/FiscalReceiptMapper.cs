@@ -122,7 +122,7 @@ public static class FiscalReceiptMapper
     {
         // Turkish culture formats the quantity note, e.g. 1.5 becomes "1,5" and 1234 becomes
         // "1.234".
-        var inv = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
+        var turkish = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
         var lines = new List<FiscalLine>();
         foreach (var share in shares.Where(s => s.Amount > 0))
         {
@@ -151,7 +151,7 @@ public static class FiscalReceiptMapper
             {
                 // The name is clipped so name plus note stays within 40 characters, though Clip
                 // always keeps at least 8 name characters.
-                var qtyNote = $" ×{share.Quantity.ToString("#,0.##", inv)} adet";
+                var qtyNote = $" ×{share.Quantity.ToString("#,0.##", turkish)} adet";
                 lines.Add(new FiscalLine
                 {
                     Name = Clip(baseName, 40 - qtyNote.Length) + qtyNote,

@@ -83,7 +83,7 @@ public sealed partial class LoyaltyCounterTopUpService
             IdempotencyKey(LoyaltyApiCodes.EntCounterTopUp + "_void", row.Id), ct);
         if (!cloud.Success)
         {
-            _db.AddSecurityEvent("top_up_void_failed", ServerText.SeEntEntity, row.Id.ToString(), new
+            _db.AddSecurityEvent("top_up_void_failed", ServerText.LoyTopUpEntity, row.Id.ToString(), new
             {
                 row.ReceiptNo,
                 code = cloud.ErrorCode,
@@ -104,7 +104,7 @@ public sealed partial class LoyaltyCounterTopUpService
         }
 
         row.Void(reason, ctx.UserName, approvedByName, cashMovementId, ctx.Now);
-        _db.AddSecurityEvent("top_up_void", ServerText.SeEntEntity, row.Id.ToString(), new
+        _db.AddSecurityEvent("top_up_void", ServerText.LoyTopUpEntity, row.Id.ToString(), new
         {
             row.ReceiptNo,
             row.Amount,
@@ -141,7 +141,7 @@ public sealed partial class LoyaltyCounterTopUpService
         // The row is closed locally only. Any cloud state is not touched, which is why a manager
         // and a written reason are required.
         row.Fail(LoyaltyApiCodes.Abandoned, ctx.Now);
-        _db.AddSecurityEvent("top_up_abandon", ServerText.SeEntEntity, row.Id.ToString(), new
+        _db.AddSecurityEvent("top_up_abandon", ServerText.LoyTopUpEntity, row.Id.ToString(), new
         {
             row.ReceiptNo,
             row.Amount,

@@ -141,7 +141,7 @@ public sealed partial class LoyaltyCounterTopUpService
         // same value.
         var amount = MoneyMath.Round(request.Amount);
         if (amount <= 0)
-            throw new DomainException(ServerText.Gate48Empty);
+            throw new DomainException(ServerText.LoyTopUpAmountNotPositive);
         // Enum.IsDefined runs before the cast, because casting an undefined number would give a
         // method value that no branch handles.
         if (!Enum.IsDefined(request.Method))
@@ -229,7 +229,7 @@ public sealed partial class LoyaltyCounterTopUpService
             {
                 // Sonuç bilinmiyor: satır belirsiz işaretlenir, aynı anahtarla yeniden denenebilir.
                 row.MarkUncertain(LoyaltyApiCodes.NetworkError, ctx.Now);
-                _db.AddSecurityEvent("top_up_uncertain", ServerText.SeEntEntity,
+                _db.AddSecurityEvent("top_up_uncertain", ServerText.LoyTopUpEntity,
                     row.Id.ToString(), new
                     {
                         row.ReceiptNo,
@@ -243,7 +243,7 @@ public sealed partial class LoyaltyCounterTopUpService
             // A definite cloud rejection closes the row as failed. A failed row is not returned
             // early, so the same attempt can still be retried.
             row.Fail(cloudResult.ErrorCode ?? LoyaltyApiCodes.ConnectionError, ctx.Now);
-            _db.AddSecurityEvent("top_up_failed", ServerText.SeEntEntity,
+            _db.AddSecurityEvent("top_up_failed", ServerText.LoyTopUpEntity,
                 row.Id.ToString(), new
                 {
                     row.ReceiptNo,
@@ -271,7 +271,7 @@ public sealed partial class LoyaltyCounterTopUpService
         row.Complete(h.Id, h.MemberDisplayName, h.BonusGranted, h.PointsEarned, h.TotalBalance,
             approvedByName,
             openCashSession?.Id, cashMovementId, ctx.Now);
-        _db.AddSecurityEvent("top_up_completed", ServerText.SeEntEntity, row.Id.ToString(), new
+        _db.AddSecurityEvent("top_up_completed", ServerText.LoyTopUpEntity, row.Id.ToString(), new
         {
             row.ReceiptNo,
             row.Amount,

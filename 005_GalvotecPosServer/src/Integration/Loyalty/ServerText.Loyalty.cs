@@ -18,11 +18,11 @@ public static partial class ServerText
     public const string LoyTopUpNotVoidable = ErrorCodes.LoyaltyTopUpNotVoidable;
     public const string LoyInvalidMethod = ErrorCodes.ValidationFailed;
     public const string LoyAbandonReasonTooShort = "reason_required";
-    public const string Gate48Empty = ErrorCodes.ValidationFailed;
+    public const string LoyTopUpAmountNotPositive = ErrorCodes.ValidationFailed;
     public const string CashNeedsShift = ErrorCodes.CashSessionRequired;
 
     public const string LoyNotFound = "Bakiye yükleme";
-    public const string SeEntEntity = "LoyaltyCounterTopUp";
+    public const string LoyTopUpEntity = "LoyaltyCounterTopUp";
 
     public const string LoyTopUpLicenseRequired = "Kasadan bakiye yükleme lisansınızda yok.";
     public const string LoyTopUpUnreachable = "Sadakat bulutuna ulaşılamıyor.";

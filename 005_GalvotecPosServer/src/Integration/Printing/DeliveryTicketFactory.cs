@@ -7,7 +7,7 @@ using Galvotec.Pos.Server.Services;
 namespace Galvotec.Pos.Server.Integration.Printing;
 
 /// <summary>
-/// P7 — adisyon üretimi için (read-only). Hat 2: <see cref="FromPhoneOrder"/>
+/// Adisyon üretimi için (read-only). Hat 2: <see cref="FromPhoneOrder"/>
 /// — telefon siparişinin yazdırılacak halini kurar. Hat 1: <see cref="FromChannel"/>
 /// — kanal siparişinin yazdırılacak hali; kanalın vermediği alanlar boş kalır.
 /// <para>`showNumber` operatörün "Numara göster" seçimidir. Varsayılan: telefon numarası
@@ -29,7 +29,7 @@ public static class DeliveryTicketFactory
     }
 
     /// <summary>
-    /// P7 — telefon adisyonunun numara satırı: gizli adisyon (<paramref name="showNumber"/>=false)
+    /// Telefon adisyonunun numara satırı: gizli adisyon (<paramref name="showNumber"/>=false)
     /// veya terminal (teslim/iptal) sipariş ise maske; aksi halde ham değer.
     /// </summary>
     public static string? PhoneTicketNumber(bool showNumber, OrderStatus status, string? customerPhone)
@@ -76,7 +76,7 @@ public static class DeliveryTicketFactory
     }
 
     /// <summary>
-    /// Hat 1 (canlı). P7 — GERÇEK <see cref="Order"/> satırlarıyla tek fiş modeli.
+    /// Hat 1 (canlı). GERÇEK <see cref="Order"/> satırlarıyla tek fiş modeli.
     /// Kanalın vermediği alanlar boş bırakılır.
     /// </summary>
     public static DeliveryTicketModel FromChannel(ChannelOrder co, Order order)

@@ -4,14 +4,14 @@ namespace Galvotec.Pos.Contracts.Naming;
 
 /// <summary>
 /// Names the server start reads (configuration sections and keys), writes to disk (folders, log
-/// files) and answers on (routes, media types). Program.cs reads them as <c>Nn</c>.
+/// files) and answers on (routes, media types).
 /// </summary>
 public static class WireNames
 {
     /// <summary>Backup folder under the data directory.</summary>
     public const string BackupsDir = "backups";
 
-    public static class Wk
+    public static class Host
     {
         /// <summary>The Windows service name the setup tools install and the updater stops.</summary>
         public const string ServiceName = Galvotec.Update.UpdaterScheduledTask.ServiceName;

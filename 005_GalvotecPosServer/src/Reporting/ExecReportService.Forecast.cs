@@ -15,7 +15,7 @@ public sealed partial class ExecReportService
         CancellationToken ct)
     {
         IQueryable<Order> payments = _db.Orders.AsNoTracking()
-            .Where(o => (int)o.Status == (int)OrderStatus.Closed
+            .Where(o => o.Status == OrderStatus.Closed
                      && (includeTrial || !o.IsTrialSale));
 
         // Both bounds are inclusive, so the window spans 57 business dates, from today minus 56

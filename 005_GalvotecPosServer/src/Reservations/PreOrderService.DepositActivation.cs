@@ -71,7 +71,7 @@ public sealed partial class PreOrderService
     if (pre.KitchenTicketSentAt != null)
     {
         ctx.Require(Permission.OrderCreate);
-        var reservation = await _db.Reservations.AsNoTracking().FirstAsync(persona => persona.Id == reservationId, ct);
+        var reservation = await _db.Reservations.AsNoTracking().FirstAsync(row => row.Id == reservationId, ct);
         var tableId = reservation.TableId;
         string? name = null;
         if (tableId.HasValue)

@@ -12,7 +12,7 @@ public sealed partial class ExecReportService
     /// <summary>Zbirke po konobaru za zatvorene račune: broj računa,
     /// gosti, neto promet, gratis stavke, storno i popust (na nivou
     /// stavke i srazmerno na nivou računa).</summary>
-    public async Task<Dictionary<Guid, StaffTotals>> ParaC(
+    public async Task<Dictionary<Guid, StaffTotals>> StaffTotalsAsync(
         ExecReportFilter f, DateOnly from, DateOnly to, bool includeTrial, CancellationToken ct = default)
     {
         IQueryable<Order> closed = ExecOrderFilter.ClosedOrders(_db, f, from, to, includeTrial);

@@ -18,14 +18,14 @@ public sealed partial class ExecReportService
 
         var from = filter.From;
         var to = filter.To;
-        var current = await ParaC(filter, from, to, trialing, ct);
+        var current = await StaffTotalsAsync(filter, from, to, trialing, ct);
 
         Dictionary<Guid, StaffTotals>? previous = null;
         // The previous range is computed with ComparisonMode.None passed in, and nothing is
         // compared when it yields no range.
         if (filter.Compare != ComparisonMode.None && CurrentComparisonRange(filter, ComparisonMode.None) is { } range)
         {
-            previous = await ParaC(filter, range.Item1, range.Item2, trialing, ct);
+            previous = await StaffTotalsAsync(filter, range.Item1, range.Item2, trialing, ct);
         }
 
         var staffIds = current.Keys.ToList();

@@ -69,7 +69,7 @@ public sealed partial class ReservationService
         return await ClosingReconciliationDaoHelpers.QueryUntransferredPreOrdersAsync(db, arrived, ct);
     }
 
-    private async Task<ReservationDto> RecordDeletionAsync(
+    private async Task<ReservationDto> RecordPreOrderTransferFailureAsync(
         ReservationDto dto, string code, string reason, bool askTable, CancellationToken ct)
     {
         try

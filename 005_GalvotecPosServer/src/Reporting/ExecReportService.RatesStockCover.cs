@@ -18,7 +18,7 @@ public sealed partial class ExecReportService
         => voids + orders == 0 ? 0m : decimal.Round(voids * 100m / (voids + orders), 1, MidpointRounding.AwayFromZero);
 
     /// <summary>Losses as a percentage of gross sales plus voids, rounded to one decimal; 0 when that base is not positive.</summary>
-    internal static decimal WriteOffPlusNpzRatePct(ExecPeriodData period)
+    internal static decimal LossRatePct(ExecPeriodData period)
     {
         // The base adds voided amounts back to gross sales, so the rate is measured against
         // everything rung up, not only what was kept. Example: gross 900, voids 100, losses 50

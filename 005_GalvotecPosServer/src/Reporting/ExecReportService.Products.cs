@@ -1,18 +1,13 @@
 using System;
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
-using Sys = System;
-using IO = System.IO;
-using Py = Microsoft.AspNetCore.Http;
-using As = System.Threading.Tasks;
-using zp = Galvotec.Pos.Contracts.Reports.Executive;
-using zn = Galvotec.Pos.Server.Reporting.ExecSalesData.ProductAgg;
+using Galvotec.Pos.Contracts.Reports.Executive;
 
 namespace Galvotec.Pos.Server.Reporting;
 
 public sealed partial class ExecReportService
 {
-    public async Task<zp.ProductPerformanceDto> Products(ClaimsPrincipal user, zp.ExecReportFilter requested, Guid? productId, string? search, zp.ProductSort sort, int? page, int? pageSize, Sys.Threading.CancellationToken ct)
+    public async Task<ProductPerformanceDto> Products(ClaimsPrincipal user, ExecReportFilter requested, Guid? productId, string? search, ProductSort sort, int? page, int? pageSize, CancellationToken ct)
     {
         var (filter, _) = await NormalizeAsync(requested, ct);
         var settings = await _settings.GetAsync(_db, ct);
@@ -29,8 +24,8 @@ public sealed partial class ExecReportService
 
         var categoriesByProduct = await _db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Id, c => c.Name, ct);
 
-        Dictionary<Guid, zn>? prior = null;
-        if (filter.Compare != zp.ComparisonMode.None && CurrentComparisonRange(filter, zp.ComparisonMode.None) is { } earlier)
+        Dictionary<Guid, ExecSalesData.ProductAgg>? prior = null;
+        if (filter.Compare != ComparisonMode.None && CurrentComparisonRange(filter, ComparisonMode.None) is { } earlier)
         {
             // The earlier period is always loaded without cost, since only its quantities and
             // sales are shown.
@@ -38,8 +33,8 @@ public sealed partial class ExecReportService
             prior = ExecSalesData.Products(earlierData).ToDictionary(p => p.ProductId);
         }
 
-        var engineering = zp.MenuEngineering.Classify(
-            sold.Where(p => p.NetSales > 0m).Select(p => new zp.MenuEngineeringItem(p.ProductId, p.Quantity, p.Cost is { } c && p.Quantity > 0m ? (p.NetExVat - c) / p.Quantity : null)).ToList());
+        var engineering = MenuEngineering.Classify(
+            sold.Where(p => p.NetSales > 0m).Select(p => new MenuEngineeringItem(p.ProductId, p.Quantity, p.Cost is { } c && p.Quantity > 0m ? (p.NetExVat - c) / p.Quantity : null)).ToList());
 
         var reason = engineering.UnavailableReason;
         // Missing cost access takes priority over having no sales, and both replace whatever
@@ -47,22 +42,22 @@ public sealed partial class ExecReportService
         if (!cost) reason = ExecLocalization.CostAccessRequired();
         else if (!anySold) reason = ExecLocalization.NoSalesYet();
 
-        var menu = new zp.MenuEngineeringDto(
+        var menu = new MenuEngineeringDto(
             cost && engineering.Available,
             cost && engineering.Available ? null : reason,
             engineering.PopularityThresholdPercent,
             engineering.AverageUnitProfit,
-            engineering.Classes.Values.Count(c => c == zp.MenuClass.Star),
-            engineering.Classes.Values.Count(c => c == zp.MenuClass.Plowhorse),
-            engineering.Classes.Values.Count(c => c == zp.MenuClass.Puzzle),
-            engineering.Classes.Values.Count(c => c == zp.MenuClass.Dog));
+            engineering.Classes.Values.Count(c => c == MenuClass.Star),
+            engineering.Classes.Values.Count(c => c == MenuClass.Plowhorse),
+            engineering.Classes.Values.Count(c => c == MenuClass.Puzzle),
+            engineering.Classes.Values.Count(c => c == MenuClass.Dog));
 
         // Revenue share must sum to 100 across the catalogue actually sold.
         var revenueShares = ExecMoney.Percentages(sold.Select(p => p.NetExVat).ToList());
 
         // Rows are built in the same order as sold, because revenueShares[i] is matched by
         // position.
-        var rows = new List<zp.ProductRowDto>(sold.Count);
+        var rows = new List<ProductRowDto>(sold.Count);
         for (var i = 0; i < sold.Count; i++)
         {
             var item = sold[i];
@@ -71,11 +66,11 @@ public sealed partial class ExecReportService
 
             // Margin is profit over ex-VAT revenue, to one decimal, e.g. 30 profit on 120 gives
             // 25.0; with zero revenue it stays null rather than dividing by zero.
-            var grossProfit = profit is { } u && item.NetExVat > 0m ? Sys.Math.Round(u / item.NetExVat * 100m, 1, Sys.MidpointRounding.AwayFromZero) : (decimal?)null;
+            var grossProfit = profit is { } u && item.NetExVat > 0m ? Math.Round(u / item.NetExVat * 100m, 1, MidpointRounding.AwayFromZero) : (decimal?)null;
             // With zero quantity the per-unit profit stays null.
-            var profitPerUnit = profit is { } up && item.Quantity > 0m ? Sys.Math.Round(up / item.Quantity, 2, Sys.MidpointRounding.AwayFromZero) : (decimal?)null;
+            var profitPerUnit = profit is { } up && item.Quantity > 0m ? Math.Round(up / item.Quantity, 2, MidpointRounding.AwayFromZero) : (decimal?)null;
 
-            rows.Add(new zp.ProductRowDto(
+            rows.Add(new ProductRowDto(
                 item.ProductId,
                 meta?.Name ?? item.Name,
                 meta?.CategoryId,
@@ -87,12 +82,12 @@ public sealed partial class ExecReportService
                 profit,
                 grossProfit,
                 profitPerUnit,
-                cost && engineering.Classes.TryGetValue(item.ProductId, out var klass) ? klass : zp.MenuClass.Unknown,
+                cost && engineering.Classes.TryGetValue(item.ProductId, out var klass) ? klass : MenuClass.Unknown,
                 prior is null ? null : prior.GetValueOrDefault(item.ProductId)?.Quantity ?? 0m,
                 prior is null ? null : prior.GetValueOrDefault(item.ProductId)?.NetSales ?? 0m));
         }
 
-        var categories = new List<zp.CategoryRowDto>();
+        var categories = new List<CategoryRowDto>();
         // Category shares are computed from the same grouping and ordering as the groups list
         // below, so categoryShares[index] lines up with groups[index]; change one ordering and the
         // other must follow.
@@ -117,9 +112,9 @@ public sealed partial class ExecReportService
             // only NetSales; products missing from the catalogue fall under the null category key
             // here, the same key their rows group under.
             var netEx = sold.Where(p => (catalog.TryGetValue(p.ProductId, out var entry) ? entry.CategoryId : (Guid?)null) == group.Key).Sum(p => p.NetExVat);
-            decimal? gross = groupProfit is { } sp && netEx > 0m ? Sys.Math.Round(sp / netEx * 100m, 1, Sys.MidpointRounding.AwayFromZero) : null;
+            decimal? gross = groupProfit is { } sp && netEx > 0m ? Math.Round(sp / netEx * 100m, 1, MidpointRounding.AwayFromZero) : null;
 
-            categories.Add(new zp.CategoryRowDto(
+            categories.Add(new CategoryRowDto(
                 group.Key,
                 group.Key is { } id && categoriesByProduct.TryGetValue(id, out var categoryName) ? categoryName : ExecLocalization.NoCategory(),
                 group.Count(),
@@ -136,23 +131,23 @@ public sealed partial class ExecReportService
         if (productId is { } pid) query = query.Where(r => r.ProductId == pid);
         // Search matches the product name or the category name, ignoring case under the current
         // culture.
-        if (!Sys.String.IsNullOrWhiteSpace(search)) query = query.Where(r => r.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase) || (r.CategoryName?.Contains(search, StringComparison.CurrentCultureIgnoreCase) ?? false));
+        if (!String.IsNullOrWhiteSpace(search)) query = query.Where(r => r.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase) || (r.CategoryName?.Contains(search, StringComparison.CurrentCultureIgnoreCase) ?? false));
 
         var ranked = (sort switch
         {
-            zp.ProductSort.Quantity => query.OrderByDescending(r => r.Quantity).ThenBy(r => r.Name, StringComparer.CurrentCulture),
-            zp.ProductSort.Profit => query.OrderByDescending(r => r.Profit is not null).ThenByDescending(r => r.Profit).ThenBy(r => r.Name, StringComparer.CurrentCulture),
-            zp.ProductSort.QuantityAscending => query.OrderBy(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture),
-            zp.ProductSort.Margin => query.OrderByDescending(r => r.MarginPercent is not null).ThenByDescending(r => r.MarginPercent).ThenBy(r => r.Name, StringComparer.CurrentCulture),
-            zp.ProductSort.Name => query.OrderBy(r => r.Name, StringComparer.CurrentCulture),
+            ProductSort.Quantity => query.OrderByDescending(r => r.Quantity).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            ProductSort.Profit => query.OrderByDescending(r => r.Profit is not null).ThenByDescending(r => r.Profit).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            ProductSort.QuantityAscending => query.OrderBy(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            ProductSort.Margin => query.OrderByDescending(r => r.MarginPercent is not null).ThenByDescending(r => r.MarginPercent).ThenBy(r => r.Name, StringComparer.CurrentCulture),
+            ProductSort.Name => query.OrderBy(r => r.Name, StringComparer.CurrentCulture),
             _ => query.OrderByDescending(r => r.NetSales).ThenBy(r => r.Name, StringComparer.CurrentCulture),
         }).ToList();
 
         // Page size defaults to 25 and is held between 1 and 200; pages start at 1, and a page
         // past the end returns an empty list while the total count still reflects every match.
-        var size = Sys.Math.Clamp(pageSize ?? 25, 1, 200);
-        var index2 = Sys.Math.Max(1, page ?? 1);
-        return new zp.ProductPerformanceDto(
+        var size = Math.Clamp(pageSize ?? 25, 1, 200);
+        var index2 = Math.Max(1, page ?? 1);
+        return new ProductPerformanceDto(
             settings.CurrencyCode,
             cost,
             cost && anySold,

@@ -57,8 +57,8 @@ public sealed partial class ExecReportService
             OrderCount = cur.OrderCount + cur.CancelledOrders,
             PreviousCancelRatePercent = (prev.OrderCount + prev.CancelledOrders) > 0
                 ? CancellationRatePct(prev.CancelledOrders, prev.OrderCount) : null,
-            LossPercent = WriteOffPlusNpzRatePct(cur),
-            PreviousLossPercent = prev.OrderCount > 0 ? WriteOffPlusNpzRatePct(prev) : null,
+            LossPercent = LossRatePct(cur),
+            PreviousLossPercent = prev.OrderCount > 0 ? LossRatePct(prev) : null,
             CashShortageThisMonth = cash.ShortageThisMonth,
             CashShortageTopUser = cash.ShortageTopUser,
             CashOverThresholdSessions = cash.OverThresholdSessions,

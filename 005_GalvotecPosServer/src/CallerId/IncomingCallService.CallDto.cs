@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Galvotec.Pos.Server.CallerId;
 
 /// <summary>
-/// Gelen çağrı durumu tablosu (CALLERID-TABLE):
+/// Gelen çağrı durumu tablosu:
 /// bekleyen / cevaplanan / reddedilen çağrılar.
 /// </summary>
 public sealed partial class IncomingCallService
@@ -46,9 +46,9 @@ public sealed partial class IncomingCallService
         var customerOrderCount = 0;
         if (customer != null && withOrders)
         {
-            // Kapatıldı(4) DIŞI siparişlerin sayısı ve son 3 tanesi — müşteri durum bloğu için.
+            // İptal edilmiş (Cancelled) DIŞI siparişlerin sayısı ve son 3 tanesi — müşteri durum bloğu için.
             var baseQuery = db.Orders.AsNoTracking()
-                .Where(o => o.CustomerId == customer.Id && (int)o.Status != 4);
+                .Where(o => o.CustomerId == customer.Id && o.Status != OrderStatus.Cancelled);
             customerOrderCount = await baseQuery.CountAsync(ct);
             // Sorted newest first by OpenedAt, so Take(3) keeps the three most recent non-closed
             // orders; the count above covers all of them, so CustomerOrderCount can exceed the
@@ -64,7 +64,7 @@ public sealed partial class IncomingCallService
             var ids = orders.Select(o => o.Id).ToList();
             // İptal (9) dışı satırların ürün adları toplanır.
             var lines = await db.OrderLines.AsNoTracking()
-                .Where(l => ids.Contains(l.OrderId) && (int)l.Status != 9)
+                .Where(l => ids.Contains(l.OrderId) && l.Status != LineStatus.Voided)
                 .Select(l => new { l.OrderId, l.ProductName, l.Quantity })
                 .ToListAsync(ct);
 

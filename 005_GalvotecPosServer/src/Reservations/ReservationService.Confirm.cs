@@ -87,9 +87,9 @@ public sealed partial class ReservationService
             // Listeners are told before the summary is built, so a failure while mapping still
             // leaves the order linked and the event sent.
             await publisher.ReservationChanged(new ReservationChangedEvent(reservation.Id, reservation.TableId, "ConfirmedToOrder", reservation.ReservedFor, Now));
-            var per = await ResolveTableNamesAsync([reservation], ct);
+            var tableNames = await ResolveTableNamesAsync([reservation], ct);
             var settings = await GetSettingsAsync(ct);
-            var dto = Map(reservation, per, settings, Now);
+            var dto = Map(reservation, tableNames, settings, Now);
             var preOrders = await ChildStatusForRowsAsync([reservation.Id], ct);
             // OrderId comes from the order used here, not from the reservation row read earlier
             // with AsNoTracking.
@@ -113,9 +113,9 @@ public sealed partial class ReservationService
             {
                 // The change and any kitchen cancel ticket of the pre-order are saved together by
                 // UpdateAsync; the reservation is then read back from the change tracker.
-                var tk = await UpdateAsync(id, change, ct, ctx, kitchenCancelNotice);
+                var ticket = await UpdateAsync(id, change, ct, ctx, kitchenCancelNotice);
                 var r = await db.Reservations.FirstAsync(x => x.Id == id, ct);
-                return (r, tk);
+                return (r, ticket);
             }, ct);
             // Printing happens after the transaction so a printer failure cannot roll back the
             // status change.

@@ -34,14 +34,14 @@ public sealed partial class IncomingCallService
       .Distinct()
       .ToList();
     // One query for every matched customer; calls whose customer is gone get a null name.
-    var names = await db.Customers.AsNoTracking()
+    var customers = await db.Customers.AsNoTracking()
       .Include(c => c.Addresses)
       .Where(c => customerIds.Contains(c.Id))
       .ToDictionaryAsync(c => c.Id, ct);
     var items = new List<IncomingCallDto>(rows.Count);
     foreach (var r in rows)
       items.Add(await BuildDtoAsync(r,
-        r.CustomerId is { } cid ? names.GetValueOrDefault(cid) : null, settings, false, ct));
+        r.CustomerId is { } cid ? customers.GetValueOrDefault(cid) : null, settings, false, ct));
 
     // Repeat-caller badge — how many calls this number made within the badge window.
     var since = clock.GetUtcNow() - BadgeWindow;

@@ -8,13 +8,13 @@ using Galvotec.Pos.Server.Security;
 namespace Galvotec.Pos.Server.QrMenu;
 
 /// <summary>
-/// FAZ 2 — QR Menü endpoint'leri: QR masa-talepleri, talep ayarları,
+/// QR Menü endpoint'leri: QR masa-talepleri, talep ayarları,
 /// menü istatistikleri ve kategori fotoğrafları.
 /// Lisans: QrSelfSupport.
 /// </summary>
-public static class QrMenuFaz2Endpoints
+public static class QrMenuRequestEndpoints
 {
-    public static void MapQrMenuFaz2Endpoints(this IEndpointRouteBuilder app)
+    public static void MapQrMenuRequestEndpoints(this IEndpointRouteBuilder app)
     {
         // The validation filter and the QrSelfSupport license check apply to every endpoint in
         // this group.
@@ -105,7 +105,7 @@ public static class QrMenuFaz2Endpoints
             .RequirePermission(Permission.ManageFloor).RequireManageForWrites();
     }
 
-    public static IServiceCollection AddPosQrMenuFaz2(this IServiceCollection services)
+    public static IServiceCollection AddPosQrMenuRequests(this IServiceCollection services)
     {
         // Bulut istemcisi port arkasında.
         services.AddSingleton<IQrRequestCloudClient>(sp => sp.GetRequiredService<QrMenuCloudClient>());

@@ -1,7 +1,7 @@
 namespace Galvotec.Pos.Server.Integration.Connections;
 
 /// <summary>The network address of a fiscal device as the settings page sends it.</summary>
-public static class FiscalAddresm
+public static class FiscalAddress
 {
     /// <summary>
     /// A blank host means no network address; otherwise the host must be a host name or an IP

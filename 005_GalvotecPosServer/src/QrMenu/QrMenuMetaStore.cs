@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 namespace Galvotec.Pos.Server.QrMenu;
 
 /// <summary>
-/// FAZ 2 QR MENÜ — istek ayarları ve kategori bayrakları.
+/// QR MENÜ — istek ayarları ve kategori bayrakları.
 ///
 /// İlkeler:
 /// <list type="bullet">
@@ -21,7 +21,7 @@ namespace Galvotec.Pos.Server.QrMenu;
 ///         <see cref="QrMenuStore"/> ile aynı JSON ayarlarıyla yazılır.</item>
 /// </list>
 /// </summary>
-public static class QrMenuFaz2Store
+public static class QrMenuMetaStore
 {
     /// <summary>İstek türü + zil + gönder-bayrakları (JSON blob, tek anahtar).</summary>
     public const string RequestSettingsKey = "qrmenu.requests";

@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Galvotec.Pos.Server.Insights;
 
 /// <summary>
-/// Arma el snapshot en vivo de Conociendo{"12,1":1}. Cada seccion se calcula
+/// Arma el snapshot en vivo de Insights. Cada seccion se calcula
 /// aislada y unos segundos cacheada para no golpear la BD con cada vista
 /// abierta.
 /// </summary>

@@ -68,7 +68,7 @@ public sealed partial class ReservationService(
 		if (table.CurrentOrderId is Guid currentOrderId)
 			return dto with { PendingTransferOrderId = currentOrderId };
 		if (!table.IsAvailableForNewOrder)
-			return await RecordDeletionAsync(
+			return await RecordPreOrderTransferFailureAsync(
 				dto,
 				"STOL_NIJE_DOSTUPAN",
 				"Stol rezervacije trenutno nije dostupan za novu narudžbu.",
@@ -117,7 +117,7 @@ public sealed partial class ReservationService(
 			}
 			Logger?.LogWarning("Prijenos prednarudžbe nije uspio: {ErrorCode}.", ex.Code);
 			(string message, bool isFinancialError) = DescribePreOrderTransferFailure(ex);
-			return await RecordDeletionAsync(dto, ex.Code, message, isFinancialError, ct);
+			return await RecordPreOrderTransferFailureAsync(dto, ex.Code, message, isFinancialError, ct);
 		} catch (DbUpdateConcurrencyException) {
 			// A concurrency conflict is retried and never recorded as a failure. Tracked state is
 			// cleared first so the retry reads fresh rows.
@@ -131,5 +131,5 @@ public sealed partial class ReservationService(
 	}
 
 	// The table options for a booking are built once, by GetAvailableTablesAsync in
-	// ReservationService.5.cs (the copy the availability route uses).
+	// ReservationService.Tables.cs (the copy the availability route uses).
 }

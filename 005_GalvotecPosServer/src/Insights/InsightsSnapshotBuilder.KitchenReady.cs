@@ -49,10 +49,10 @@ public sealed partial class InsightsSnapshotBuilder
         // Negative configured seconds become a zero TTL; with no options the TTL is 300 seconds.
         var ttl = System.TimeSpan.FromSeconds(System.Math.Max(0, _options?.Value.SlowDataCacheSeconds ?? 300));
         var log = _services.GetService<Microsoft.Extensions.Logging.ILogger<InsightsSnapshotBuilder>>();
-        var cacheRedis = _services.GetService<InsightsSlowCache>();
+        var slowCache = _services.GetService<InsightsSlowCache>();
         // Without a registered cache every call runs produce directly.
-        if (cacheRedis == null) return await produce();
-        return await cacheRedis.GetAsync(key, now, ttl, produce,
+        if (slowCache == null) return await produce();
+        return await slowCache.GetAsync(key, now, ttl, produce,
             e => log?.LogWarning(e, "Pomijam dane analityki: {What}", what));
     }
 }
