@@ -21,7 +21,7 @@ public sealed class IdleFrameProbe : IDisposable
 
     private readonly Dispatcher dispatcher;
     private readonly object renderer;
-    private readonly EventInfo idleParked;
+    private readonly EventInfo renderIdleEvent;
     private readonly EventHandler handler;
 
     private long frames, paints;
@@ -42,16 +42,16 @@ public sealed class IdleFrameProbe : IDisposable
         renderer = renderType?.GetMethod("From", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)?.Invoke(null, [dispatcher])!;
         // RenderMessageHandlingIdle is subscribed through its non-public add method. OnFrame is
         // counted once per raise, so Frames is only as good as this event.
-        idleParked = renderType?.GetEvent("RenderMessageHandlingIdle", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
+        renderIdleEvent = renderType?.GetEvent("RenderMessageHandlingIdle", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
         if (renderer is not null)
-            idleParked?.GetAddMethod(true)?.Invoke(renderer, [handler]);
+            renderIdleEvent?.GetAddMethod(true)?.Invoke(renderer, [handler]);
         dispatcher.Hooks.OperationPosted += OnPosted;
         // ThreadFilterMessage is per thread, so the filter must be attached on the dispatcher's
         // own thread. That is why Invoke is used here and again in Dispose.
         dispatcher.Invoke(AttachFilter);
     }
 
-    public bool Attached => renderer is not null && idleParked is not null;
+    public bool Attached => renderer is not null && renderIdleEvent is not null;
     public long Frames => Interlocked.Read(ref frames);
     public long Paints => Interlocked.Read(ref paints);
 
@@ -110,10 +110,10 @@ public sealed class IdleFrameProbe : IDisposable
     /// </summary>
     public string TakeActivity()
     {
-        string iter;
+        string ops;
         lock (work)
         {
-            iter = string.Join(", ", work.OrderByDescending(kv => kv.Value)
+            ops = string.Join(", ", work.OrderByDescending(kv => kv.Value)
                 .Take(4).Select(kv => $"{kv.Key}={kv.Value}"));
             work.Clear();
         }
@@ -124,7 +124,7 @@ public sealed class IdleFrameProbe : IDisposable
                 .Take(3).Select(kv => $"{WindowClass(kv.Key)}={kv.Value}"));
             invalidations.Clear();
         }
-        return $"ops[{iter}] wm_paint[{inval}]";
+        return $"ops[{ops}] wm_paint[{inval}]";
     }
 
     private static string WindowClass(nint hwnd)
@@ -151,14 +151,12 @@ public sealed class IdleFrameProbe : IDisposable
 
         var f0 = Frames;
         var p0 = Paints;
-        var fLast = f0;
-        var pLast = p0;
         // This call discards activity gathered before the measurement starts, so the first step
         // reports only its own interval.
         TakeActivity();
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var lastT = TimeSpan.Zero;
-        var (lastF, lastP) = (fLast, pLast);
+        var (lastF, lastP) = (f0, p0);
         while (sw.Elapsed < duration)
         {
             await Task.Delay(step);
@@ -234,16 +232,16 @@ public sealed class IdleFrameProbe : IDisposable
 
     public void Dispose()
     {
-        if (Attached) idleParked!.GetRemoveMethod(true)?.Invoke(renderer, [handler]);
+        if (Attached) renderIdleEvent!.GetRemoveMethod(true)?.Invoke(renderer, [handler]);
         dispatcher.Hooks.OperationPosted -= OnPosted;
         // The message filter is removed on the dispatcher thread, matching AttachFilter, and is
         // invoked there when Dispose runs on another thread.
-        if (dispatcher.CheckAccess()) Unevent(); else dispatcher.Invoke(Unevent);
+        if (dispatcher.CheckAccess()) DetachFilter(); else dispatcher.Invoke(DetachFilter);
     }
 
     private void OnFrame(object? sender, EventArgs e) => Interlocked.Increment(ref frames);
     private void AttachFilter() => ComponentDispatcher.ThreadFilterMessage += OnMessage;
-    private void Unevent() => ComponentDispatcher.ThreadFilterMessage -= OnMessage;
+    private void DetachFilter() => ComponentDispatcher.ThreadFilterMessage -= OnMessage;
 }
 
 /// <summary>Bir boş arayüz ölçümünün sonucu.</summary>

@@ -101,7 +101,7 @@ public sealed partial class ScreenCaptureTour
     {
         // If the content is not a DependencyObject there is nothing to search, so this does
         // nothing.
-        if (((ContentControl)_window).Content is not DependencyObject root) return;
+        if (_window.Content is not DependencyObject root) return;
         FindVisibleByDataContext<T>(root)?.BringIntoView();
     }
 

@@ -50,7 +50,7 @@ public sealed partial class ScreenCaptureTour
         request.UserId = users.First(u => u.RoleName == TourSamples.ManagerRoleName()).Id;
         LoginResponse response = await api.PinLoginAsync(request);
         await _services.GetRequiredService<ISessionFlow>().CompleteLoginAsync(response, true);
-        await A(900);
+        await DelayAsync(900);
 
         var licenseState = _services.GetRequiredService<ILicenseState>();
         LicenseStatusDto licenseStatus = await api.GetLicenseStatusAsync();
@@ -58,9 +58,9 @@ public sealed partial class ScreenCaptureTour
         // license status.
         licenseState.Update(licenseStatus);
 
-        B(shell);
+        PrepareShellForCapture(shell);
         await navigator.ToInventoryAsync(StockSectionKind.Recipes);
-        await A(1000);
+        await DelayAsync(1000);
 
         if (shell.CurrentPage is InventoryViewModel inventory)
         {
@@ -71,22 +71,22 @@ public sealed partial class ScreenCaptureTour
             recipes.SelectedProduct =
                 recipes.Products.FirstOrDefault(p => p.HasRecipe && p.Name.Contains(TourSamples.RecipeProductHint()))
                 ?? recipes.Products.FirstOrDefault(p => p.HasRecipe);
-            await A(700);
+            await DelayAsync(700);
             await CaptureAsync(shell, TourSamples.RecipeShot());
 
             var stockItems = inventory.Section<StockItemsSection>();
             inventory.SelectedSection = stockItems;
-            await A(700);
+            await DelayAsync(700);
             stockItems.Selected = stockItems.Items.FirstOrDefault(i => i.Kind == StockItemKind.SemiFinished);
-            await A(600);
+            await DelayAsync(600);
             await CaptureAsync(shell, TourSamples.StockItemsShot());
 
             var documents = inventory.Section<StockDocumentsSection>();
             inventory.SelectedSection = documents;
-            await A(700);
+            await DelayAsync(700);
             // Single throws unless exactly one new-document type is Purchase.
             documents.NewCommand.Execute(documents.NewTypes.Single(t => t.Value == StockDocumentType.Purchase));
-            await A(400);
+            await DelayAsync(400);
             // Only the first line is filled, and only if the new document created one. Items with
             // at least one unit conversion are chosen.
             if (documents.Lines.Count > 0)
@@ -100,7 +100,7 @@ public sealed partial class ScreenCaptureTour
                     documents.Lines[0].Vat = TourSamples.SampleVat();
                 }
             }
-            await A(600);
+            await DelayAsync(600);
             await CaptureAsync(shell, TourSamples.PurchaseDocumentShot());
             documents.CancelNewCommand.Execute(null);
         }
@@ -111,9 +111,9 @@ public sealed partial class ScreenCaptureTour
         // Leaves inventory and re-enters it on the Levels section, so the inventory page is opened
         // again after the reset.
         await navigator.ToFloorAsync();
-        await A(400);
+        await DelayAsync(400);
         await navigator.ToInventoryAsync(StockSectionKind.Levels);
-        await A(1000);
+        await DelayAsync(1000);
 
         // If navigation did not land on the inventory page, the tour ends early and the remaining
         // captures are skipped.
@@ -126,11 +126,11 @@ public sealed partial class ScreenCaptureTour
         await CaptureAsync(shell, TourSamples.LevelsShot());
         var wizard = levels.Wizard;
         await wizard.OpenCommand.ExecuteAsync(null);
-        await A(900);
+        await DelayAsync(900);
         await CaptureAsync(shell, TourSamples.WizardShot());
 
         wizard.Search = TourSamples.ResaleSearch();
-        await A(400);
+        await DelayAsync(400);
         // Each search narrows the wizard rows, and the first matching product row is edited. A
         // missing row just skips the edit, and the screenshot is still taken.
         var resaleRow = wizard.Rows.OfType<SetupProductRow>().FirstOrDefault();
@@ -140,21 +140,21 @@ public sealed partial class ScreenCaptureTour
             resaleRow.PackSize = TourSamples.SamplePackSize();
             resaleRow.PurchasePrice = TourSamples.SamplePurchasePrice();
         }
-        await A(500);
+        await DelayAsync(500);
         await CaptureAsync(shell, TourSamples.ResaleShot());
 
         wizard.Search = TourSamples.ExpandSearch();
-        await A(300);
+        await DelayAsync(300);
         var expandedRow = wizard.Rows.OfType<SetupProductRow>().FirstOrDefault();
         if (expandedRow != null)
         {
             expandedRow.IsExpanded = true;
         }
-        await A(500);
+        await DelayAsync(500);
         await CaptureAsync(shell, TourSamples.ExpandedShot());
 
         wizard.Search = TourSamples.RecipeSearch();
-        await A(400);
+        await DelayAsync(400);
         var recipeRow = wizard.Rows.OfType<SetupProductRow>().FirstOrDefault();
         if (recipeRow != null)
         {
@@ -172,19 +172,19 @@ public sealed partial class ScreenCaptureTour
                 recipeRow.Lines[1].UnitChoices.FirstOrDefault(u => u.Value == StockUnit.Milliliter)
                 ?? recipeRow.Lines[1].Unit;
         }
-        await A(500);
+        await DelayAsync(500);
         await CaptureAsync(shell, TourSamples.RecipeRowShot());
 
         // Clears the search before saving so every row is shown again.
         wizard.Search = string.Empty;
-        await A(400);
+        await DelayAsync(400);
         await wizard.SaveCommand.ExecuteAsync(null);
-        await A(900);
+        await DelayAsync(900);
         await CaptureAsync(shell, TourSamples.SavedShot());
 
         // Saves and moves to the opening-stock step, whose rows are filled below.
         await wizard.SaveAndContinueCommand.ExecuteAsync(null);
-        await A(900);
+        await DelayAsync(900);
         // A packed row gets both a pack count and a quantity. A loose kilogram row gets a quantity
         // and a unit cost.
         var packedRow = wizard.OpeningRows.FirstOrDefault(r => r.HasPack);
@@ -199,15 +199,15 @@ public sealed partial class ScreenCaptureTour
             looseRow.Quantity = TourSamples.OpeningLooseQuantity();
             looseRow.UnitCost = TourSamples.OpeningUnitCost();
         }
-        await A(500);
+        await DelayAsync(500);
         await CaptureAsync(shell, TourSamples.OpeningShot());
 
         await wizard.ApplyOpeningCommand.ExecuteAsync(null);
-        await A(700);
+        await DelayAsync(700);
         await CaptureAsync(shell, TourSamples.OpeningAppliedShot());
 
         wizard.CloseCommand.Execute(null);
-        await A(700);
+        await DelayAsync(700);
         await CaptureAsync(shell, TourSamples.LevelsAfterSetupShot());
 
         var menu = await OpenAdminSectionAsync<MenuAdminSection>(navigator, shell);
@@ -216,11 +216,11 @@ public sealed partial class ScreenCaptureTour
             menu.SelectedCategory =
                 menu.Categories.FirstOrDefault(c => c.Name.Contains(TourSamples.MenuCategoryHint(), StringComparison.CurrentCultureIgnoreCase))
                 ?? menu.Categories.FirstOrDefault();
-            await A(400);
+            await DelayAsync(400);
             menu.NewName = TourSamples.QuickProductName();
             menu.NewPrice = TourSamples.QuickProductPrice();
             await menu.AddQuickProductCommand.ExecuteAsync(null);
-            await A(700);
+            await DelayAsync(700);
             await CaptureAsync(shell, TourSamples.QuickProductShot());
         }
 

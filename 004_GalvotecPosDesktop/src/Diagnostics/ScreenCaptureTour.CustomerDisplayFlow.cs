@@ -31,14 +31,14 @@ public sealed partial class ScreenCaptureTour
         await CaptureRootAsync(root, bg, $"{prefix}-02-order.png", w, h);
 
         var sum = lines.Sum(l => l.Total);
-        var total = Math.Round(sum * 0.10M, 2);
-        var donos = sum - total;
+        var totalVat = Math.Round(sum * 0.10M, 2);
+        var donos = sum - totalVat;
         // Tendered cash is rounded up to the next hundred. For example, 225 gives 300 tendered and
         // 75 change.
-        var approx = Math.Ceiling(donos / 100M) * 100M;
+        var tendered = Math.Ceiling(donos / 100M) * 100M;
 
         (win.DataContext as CustomerDisplayViewModel)?.Next();
-        feed.ShowPayment(donos, PaymentType.Cash, approx, approx - donos, donos);
+        feed.ShowPayment(donos, PaymentType.Cash, tendered, tendered - donos, donos);
         await CaptureRootAsync(root, bg, $"{prefix}-03-payment.png", w, h);
 
         (win.DataContext as CustomerDisplayViewModel)?.Next();

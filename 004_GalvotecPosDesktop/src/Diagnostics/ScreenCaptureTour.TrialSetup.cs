@@ -153,7 +153,7 @@ public sealed partial class ScreenCaptureTour
         await Pause(200);
 
         // Прокрутить к элементу с нужным AutomationId.
-        En<FrameworkElement>(window)
+        FindVisualChildren<FrameworkElement>(window)
             .FirstOrDefault(e => AutomationProperties.GetAutomationId(e) == Tr.Tr.Tr19())
             ?.BringIntoView();
 

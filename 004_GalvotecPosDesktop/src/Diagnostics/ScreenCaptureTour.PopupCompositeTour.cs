@@ -25,7 +25,7 @@ using System.IO;
 namespace Galvotec.Pos.Desktop.Diagnostics;
  
 /// <summary>
-/// Tur PNG'si üretici — Phase 53.
+/// Tur PNG'si üretici.
 ///
 /// Sadece pencereyi değil OS masaüstünü capture eder. Bu sayede
 /// tooltip popup'lar (HoverableIcon Border'ları), modal dialog

@@ -27,11 +27,11 @@ public sealed partial class ScreenCaptureTour
 {
     public async Task CaptureCashPopupsAsync()
     {
-        var soundStore = aghm.GetRequiredService<ISoundSettingsStore>();
+        var soundStore = _services.GetRequiredService<ISoundSettingsStore>();
         // Sound is turned off in the stored settings before login so the tour plays no audio.
         soundStore.Save(soundStore.Current with { Enabled = false });
-        var api = aghm.GetRequiredService<IPosApi>();
-        var credentials = aghm.GetRequiredService<IDeviceCredentialStore>().Current;
+        var api = _services.GetRequiredService<IPosApi>();
+        var credentials = _services.GetRequiredService<IDeviceCredentialStore>().Current;
 
         var request = new PinLoginRequest
         {
@@ -43,15 +43,15 @@ public sealed partial class ScreenCaptureTour
         request.UserId = users.First(u => u.RoleName == baa.gaz.aPq()).Id;
         var login = await api.PinLoginAsync(request);
 
-        await aghm.GetRequiredService<ISessionFlow>().CompleteLoginAsync(login, rememberLogin: true);
-        await A(900);
-        var shell = aghm.GetRequiredService<ShellViewModel>();
+        await _services.GetRequiredService<ISessionFlow>().CompleteLoginAsync(login, rememberLogin: true);
+        await DelayAsync(900);
+        var shell = _services.GetRequiredService<ShellViewModel>();
 
-        B(shell);
-        aghm.GetRequiredService<IThemeService>().Apply(ThemeKind.Light);
-        await A(1366d, 768d);
-        await aghm.GetRequiredService<INavigator>().ToCashAsync();
-        await A(1200);
+        PrepareShellForCapture(shell);
+        _services.GetRequiredService<IThemeService>().Apply(ThemeKind.Light);
+        await ResizeAsync(1366d, 768d);
+        await _services.GetRequiredService<INavigator>().ToCashAsync();
+        await DelayAsync(1200);
 
         // Stops without any capture if navigation did not land on the cash page.
         if (shell.CurrentPage is not CashViewModel cash)
@@ -61,23 +61,23 @@ public sealed partial class ScreenCaptureTour
 
         await CaptureWindowAsync(baa.gaz.BcT());
         cash.IsReportsMenuOpen = true;
-        await A(500);
+        await DelayAsync(500);
         await CaptureWithPopupsAsync(baa.gaz.Bct());
         cash.IsReportsMenuOpen = false;
-        await A(300);
+        await DelayAsync(300);
 
         cash.OwnerAmount = 1000m;
         cash.IsOwnerDrawOpen = true;
-        await A(500);
+        await DelayAsync(500);
         await CaptureWindowAsync(baa.gaz.BcU());
         cash.IsOwnerDrawOpen = false;
-        await A(300);
+        await DelayAsync(300);
     }
 
     private async Task CapturePageAsync(ShellViewModel shell, string name)
     {
-        a(shell);
-        await A(300);
+        RefreshLayout(shell);
+        await DelayAsync(300);
         await CaptureWindowAsync(name);
     }
 
@@ -87,32 +87,32 @@ public sealed partial class ScreenCaptureTour
     /// </summary>
     private async Task CaptureWindowAsync(string name)
     {
-        if (agho == null || ((ContentControl)aghn).Content is not FrameworkElement content)
+        if (_outputDirectory == null || ((ContentControl)_window).Content is not FrameworkElement content)
         {
             return;
         }
 
-        int width = (int)aghp.Width;
-        int height = (int)aghp.Height;
-        if (aghn.WindowState != WindowState.Normal)
+        int width = (int)_captureSize.Width;
+        int height = (int)_captureSize.Height;
+        if (_window.WindowState != WindowState.Normal)
         {
-            aghn.WindowState = WindowState.Normal;
-            await A(300);
+            _window.WindowState = WindowState.Normal;
+            await DelayAsync(300);
         }
-        if (Math.Abs(content.ActualWidth - aghp.Width) > 1d || Math.Abs(content.ActualHeight - aghp.Height) > 1d)
+        if (Math.Abs(content.ActualWidth - _captureSize.Width) > 1d || Math.Abs(content.ActualHeight - _captureSize.Height) > 1d)
         {
-            await A(aghp.Width, aghp.Height);
+            await ResizeAsync(_captureSize.Width, _captureSize.Height);
         }
 
         // Layout is flushed and the dispatcher yields at Render priority so that bindings changed
         // just before, such as open flags, are drawn in the capture.
         content.UpdateLayout();
         await Dispatcher.Yield(DispatcherPriority.Render);
-        content.Measure(aghp);
-        content.Arrange(new Rect(aghp));
-        A(name, content);
+        content.Measure(_captureSize);
+        content.Arrange(new Rect(_captureSize));
+        RecordLayout(name, content);
 
-        // The bitmap size comes from aghp, not from the live window, so every screen shot has the
+        // The bitmap size comes from _captureSize, not from the live window, so every screen shot has the
         // same dimensions whatever the monitor or the prior window state.
         var bitmap = new RenderTargetBitmap(width, height, 96d, 96d, PixelFormats.Pbgra32);
         var background = new DrawingVisual();
@@ -120,22 +120,22 @@ public sealed partial class ScreenCaptureTour
         // alpha holes, so the window background, or white when it has none, is painted first.
         using (DrawingContext context = background.RenderOpen())
         {
-            context.DrawRectangle(aghn.Background ?? Brushes.White, null, new Rect(aghp));
+            context.DrawRectangle(_window.Background ?? Brushes.White, null, new Rect(_captureSize));
         }
         bitmap.Render(background);
         bitmap.Render(content);
 
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
-        string path = Path.Combine(agho, name + baa.gaz.Uw());
+        string path = Path.Combine(_outputDirectory, name + baa.gaz.Uw());
         using (FileStream destination = File.Create(path))
         {
             encoder.Save(destination);
         }
-        // The forced Measure and Arrange against aghp are dropped here so the window lays itself
+        // The forced Measure and Arrange against _captureSize are dropped here so the window lays itself
         // out again at its real size.
         content.InvalidateMeasure();
-        aghq.LogInformation(baa.gaz.Bcr(), path);
+        _logger.LogInformation(baa.gaz.Bcr(), path);
     }
 
     private async Task CaptureWithPopupsAsync(string name)
@@ -143,15 +143,15 @@ public sealed partial class ScreenCaptureTour
         await CaptureWindowAsync(name);
         // The popups are collected after the window shot and materialised with ToList, so only
         // popups open at that moment are captured.
-        var popups = b<Popup>(aghn).Where(p => p.IsOpen && p.Child is FrameworkElement).ToList();
+        var popups = FindVisualChildren<Popup>(_window).Where(p => p.IsOpen && p.Child is FrameworkElement).ToList();
         foreach (Popup popup in popups)
         {
             var content = (FrameworkElement)popup.Child;
             content.UpdateLayout();
-            A(name + baa.gaz.BcS(), content, content);
+            RecordLayout(name + baa.gaz.BcS(), content, content);
             // A popup that has not been laid out yet has zero width and would give an empty
             // bitmap, so it is skipped.
-            if (agho == null || content.ActualWidth < 1.0)
+            if (_outputDirectory == null || content.ActualWidth < 1.0)
             {
                 continue;
             }
@@ -162,7 +162,7 @@ public sealed partial class ScreenCaptureTour
             bitmap.Render(content);
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
-            using FileStream destination = File.Create(Path.Combine(agho, name + baa.gaz.Bcs()));
+            using FileStream destination = File.Create(Path.Combine(_outputDirectory, name + baa.gaz.Bcs()));
             encoder.Save(destination);
         }
     }

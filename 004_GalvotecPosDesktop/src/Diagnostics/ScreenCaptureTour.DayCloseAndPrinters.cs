@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Galvotec.Pos.Desktop.Diagnostics;
 
 /// <summary>
-/// POS-31.13 · tam ekran nav turü. MainWindow kendi UserControl'üyle değiştirilir (pencere açılmaz) →
+/// Tam ekran nav turü. MainWindow kendi UserControl'üyle değiştirilir (pencere açılmaz) →
 /// offscreen renderTargetBitmap temiz. Kısa iki turda Nakit/Raporlar/Admin + Gün Kapanış/Z-Raporu/Yazıcılar
 /// + tema/boyut geçişleri gezilir; her adımda PNG, sonda DailyClose önizleme metni.
 /// </summary>
@@ -40,7 +40,7 @@ public sealed partial class ScreenCaptureTour
 
         var shell = services.GetRequiredService<ShellViewModel>();
         var nav = services.GetRequiredService<INavigator>();
-        // POS-31.12: kilit/yandan-menü kapalı + kartların animasyonlu sayımı bitene kadar bekle.
+        // Kilit/yandan-menü kapalı + kartların animasyonlu sayımı bitene kadar bekle.
         DismissShellOverlays(shell);
         WaitCardAnimations(shell);
 

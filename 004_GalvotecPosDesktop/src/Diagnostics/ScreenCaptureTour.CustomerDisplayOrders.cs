@@ -38,22 +38,22 @@ public sealed partial class ScreenCaptureTour
 
         var feed = new CustomerDisplayFeed();
         var vm = new CustomerDisplayViewModel(feed) { DecodeWidth = 1920 };
-        var serviette = Path.Combine(Path.GetTempPath(), DemoSeed.CustomerDisplayMixtapeFileName);
-        await File.WriteAllBytesAsync(serviette, SolidPng(512, 512, Colors.SeaGreen));
-        vm.SetMedia(CustomerDisplayMediaKind.Video, serviette, Array.Empty<CustomerDisplaySlide>(), 8);
-        var register = new CustomerDisplayWindow(vm);
+        var videoPath = Path.Combine(Path.GetTempPath(), DemoSeed.CustomerDisplayMixtapeFileName);
+        await File.WriteAllBytesAsync(videoPath, SolidPng(512, 512, Colors.SeaGreen));
+        vm.SetMedia(CustomerDisplayMediaKind.Video, videoPath, Array.Empty<CustomerDisplaySlide>(), 8);
+        var displayWindow = new CustomerDisplayWindow(vm);
         // The window is placed far off-screen so it still lays out and renders for capture without
         // covering the operator's desktop.
-        register.Left = -30000; register.Top = -30000;
-        register.Width = 1920; register.Height = 1080;
-        register.WindowState = WindowState.Normal;
+        displayWindow.Left = -30000; displayWindow.Top = -30000;
+        displayWindow.Width = 1920; displayWindow.Height = 1080;
+        displayWindow.WindowState = WindowState.Normal;
         // The window must be shown before capturing, otherwise its content has no layout and the
         // images come out empty.
-        register.Show();
+        displayWindow.Show();
         // The window's root content is what gets captured. Capture uses the window background,
         // falling back to white, so the images are not transparent.
-        var screen = register.Content as FrameworkElement;
-        var white = register.Background ?? Brushes.White;
+        var screen = displayWindow.Content as FrameworkElement;
+        var white = displayWindow.Background ?? Brushes.White;
         try
         {
             await CaptureAsync(screen, white, DemoSeed.GeriBusTourFolder, 1920, 1080);
@@ -70,7 +70,7 @@ public sealed partial class ScreenCaptureTour
             await CaptureAsync(screen, white, DemoSeed.GidiMayskilerFolder, 1920, 1080);
 
             var packaged = PackageLines();
-            var packageReward = CustomerDisplayFeed.Heading(OrderType.Takeaway, DemoPaketIskontoUserName, null);
+            var packageHeading = CustomerDisplayFeed.Heading(OrderType.Takeaway, DemoPaketIskontoUserName, null);
             // The loop starts at 20, so it runs only when there are at least 20 package lines.
             // With fewer, no order is shown and the capture shows whatever state came before.
             for (var i = 20; i <= packaged.Count; i++)
@@ -79,7 +79,7 @@ public sealed partial class ScreenCaptureTour
                 // visible rows.
                 var ara = packaged.Take(i).Sum(l => l.Total);
                 feed.ShowOrder(packaged.Take(i), ara, 0m,
-                    new CustomerDisplayTotals(ara, 0m, 0m, 0m, 0m, 0m), packageReward);
+                    new CustomerDisplayTotals(ara, 0m, 0m, 0m, 0m, 0m), packageHeading);
             }
             await CaptureAsync(screen, white, DemoSeed.TapuArsinlerFolder, 1920, 1080);
 
@@ -128,7 +128,7 @@ public sealed partial class ScreenCaptureTour
             {
                 var ara = packaged.Take(i).Sum(l => l.Total);
                 feed.ShowOrder(packaged.Take(i), ara, 0m,
-                    new CustomerDisplayTotals(ara, 0m, 0m, 0m, 0m, 0m), packageReward);
+                    new CustomerDisplayTotals(ara, 0m, 0m, 0m, 0m, 0m), packageHeading);
             }
             await CaptureAsync(screen, white, DemoSeed.Archer1080x1920Folder, 1080, 1920);
 
@@ -136,6 +136,6 @@ public sealed partial class ScreenCaptureTour
                 CustomerDisplayFeed.Heading(OrderType.Takeaway, DemoSeed.UzunAdaOturakciUserName, null));
             await CaptureAsync(screen, white, DemoSeed.ANG768x1024Folder, 768, 1024);
         }
-        finally { register.Close(); }
+        finally { displayWindow.Close(); }
     }
 }

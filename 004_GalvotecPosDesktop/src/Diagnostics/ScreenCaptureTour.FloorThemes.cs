@@ -21,18 +21,17 @@ public sealed partial class ScreenCaptureTour
 
         // 0. Otomatik giriş.
         var creds = _services.GetRequiredService<IDeviceCredentialStore>().Current;
-        IPosApi testApi = api;
         PinLoginRequest pinReq = new()
         {
             DeviceId = creds.DeviceId,
             DeviceSecret = creds.DeviceSecret,
             Pin = "7355",
         };
-        var users = await testApi.GetLoginUsersAsync(creds);
+        var users = await api.GetLoginUsersAsync(creds);
         // First throws if no user has the "Admin" role name, so the tour stops before any login
         // attempt.
         pinReq = pinReq with { UserId = users.First(u => u.RoleName == "Admin").Id };
-        var login = await testApi.PinLoginAsync(pinReq);
+        var login = await api.PinLoginAsync(pinReq);
         await _services.GetRequiredService<ISessionFlow>().CompleteLoginAsync(login);
         await DelayAsync(900);
         PrepareShell(shell);
