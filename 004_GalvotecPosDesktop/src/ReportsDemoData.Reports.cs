@@ -14,8 +14,8 @@ internal sealed partial class ReportsDemoData
 {
     /// <summary>Product performance page (ranked rows, categories, menu engineering).</summary>
     public ProductPerformanceDto Products(ExecReportFilter filter, ProductSort sort, int page, int pageSize, bool costAccess)
-        => new A.F(this).Products(filter, sort, page, pageSize, costAccess);
+        => new ExecutiveReports.PerformanceReportService(this).Products(filter, sort, page, pageSize, costAccess);
 
     /// <summary>Staff performance page.</summary>
-    public StaffReportDto Staff(ExecReportFilter filter) => new A.F(this).Staff(filter);
+    public StaffReportDto Staff(ExecReportFilter filter) => new ExecutiveReports.PerformanceReportService(this).Staff(filter);
 }

@@ -89,7 +89,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             // the stored phone. Fewer than three digits disables phone matching.
             var digits = new string(t.Where(char.IsDigit).ToArray());
             // Telefon araması yalnız ≥3 haneli rakam dizisiyle eşleşir.
-            var matches = yrn.Values
+            var matches = _customers.Values
                 .Where(c => c.IsActive && (t.Length == 0
                     || Money.Turkish.CompareInfo.IndexOf(c.Name, t, CompareOptions.IgnoreCase) >= 0
                     || (digits.Length >= 3 && c.Phone is not null
@@ -115,7 +115,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => Op(() =>
         {
             Me();
-            return yrn.GetValueOrDefault(customerId)
+            return _customers.GetValueOrDefault(customerId)
                 ?? throw Http("Kayıt bulunamadı", "KEY_NOT_FOUND", HttpStatusCode.NotFound);
         });
 
@@ -129,7 +129,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     HttpStatusCode.BadRequest);
             // Cari açmak/limit koymak ayrıca cari yönetimi yetkisi ister.
             if ((r.IsAccountEnabled || r.CreditLimit is not null)
-                && !yrl[Me().UserId].Permissions.Contains(Permission.ManageCustomers))
+                && !_roles[Me().UserId].Permissions.Contains(Permission.ManageCustomers))
                 throw Http("Cari hesap açma/limit yetkiniz yok", "FORBIDDEN",
                     HttpStatusCode.Forbidden);
             // A new customer always starts active, with a zero balance and no addresses, whatever
@@ -137,7 +137,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var dto = new CustomerDto(Guid.NewGuid(), r.Name.Trim(), r.Phone, r.Email,
                 r.Note, r.IsAccountEnabled, 0m, r.CreditLimit, true,
                 Array.Empty<CustomerAddressDto>());
-            yrn[dto.Id] = dto;
+            _customers[dto.Id] = dto;
             return dto;
         });
 
@@ -149,7 +149,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var t = (term ?? string.Empty).Trim();
             // SearchCustomersAsync ile aynı eşleşme kuralı.
             var digits = new string(t.Where(char.IsDigit).ToArray());
-            var matches = yrn.Values
+            var matches = _customers.Values
                 .Where(c => c.IsActive && c.IsAccountEnabled
                     && (!withBalance || c.AccountBalance != 0)
                     && (t.Length == 0
@@ -168,7 +168,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => Op(() =>
         {
             Require(Permission.ManageCustomers, null, false);
-            var cur = yrn.GetValueOrDefault(customerId)
+            var cur = _customers.GetValueOrDefault(customerId)
                 ?? throw Http("Kayıt bulunamadı", "KEY_NOT_FOUND", HttpStatusCode.NotFound);
             if (string.IsNullOrWhiteSpace(r.Name))
                 throw Http("Ad/başlık zorunlu", "VALIDATION_FAILED",
@@ -181,7 +181,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 IsAccountEnabled = r.IsAccountEnabled, CreditLimit = r.CreditLimit,
                 IsActive = r.IsActive,
             };
-            yrn[cur.Id] = dto;
+            _customers[cur.Id] = dto;
             return dto;
         });
 
@@ -190,7 +190,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         => Op(() =>
         {
             Require(Permission.OrderCreate, null, false);
-            var cur = yrn.GetValueOrDefault(customerId)
+            var cur = _customers.GetValueOrDefault(customerId)
                 ?? throw Http("Kayıt bulunamadı", "KEY_NOT_FOUND", HttpStatusCode.NotFound);
             var addr = new CustomerAddressDto(Guid.NewGuid(), r.Title, r.AddressLine,
                 r.District, r.City, r.Directions);
@@ -198,15 +198,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             {
                 Addresses = cur.Addresses.Append(addr).ToList(),
             };
-            yrn[cur.Id] = dto;
+            _customers[cur.Id] = dto;
             return dto;
         });
 
     // Son eşleme isteğinin cihaz tipi ve istasyonu.
     public (DeviceKind? Kind, string? Station)? LastPairingRequest
     {
-        get => yot;
-        private set => yot = value;
+        get => _lastPairingRequest;
+        private set => _lastPairingRequest = value;
     }
 
     public int CancelledPairingCodes
@@ -254,8 +254,8 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     // ---------------- Pavo simülasyonu ----------------
     public DemoPavoScenario PavoScenario
     {
-        get => ypa;
-        set => ypa = value;
+        get => _pavoScenario;
+        set => _pavoScenario = value;
     }
 
     /// <summary>Cihazda fiskal iptal tuşu simülasyonu: siparişi cihazdan
@@ -264,11 +264,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         // Guarded by the same lock object as other shared demo state, since this can be called
         // from outside the API flow.
-        lock (yki) yox.Add(orderId);
+        lock (_lock) _pavoCancelledOrders.Add(orderId);
     }
 
-    private bool DemoPavo => yiw == FiscalMode.Device
-        && yix == DemoPavoConnectionService.Target;
+    private bool DemoPavo => _fiscalMode == FiscalMode.Device
+        && _fiscalVendor == DemoPavoConnectionService.Target;
 
     /// <summary>Demo Pavo fişi: fişsiz açık ödemelere fiş numarası ve
     /// satış anahtarı yazar.</summary>
@@ -281,7 +281,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             + DateTime.Now.ToString("yyyyMMdd") + row.OrderNo;
         // The counter advances on every receipt. "000" pads to three digits but does not truncate
         // larger values.
-        row.ReceiptNo = "FIS-" + DateTime.Now.ToString("yyMMddHHmm") + (yko++).ToString("000");
+        row.ReceiptNo = "FIS-" + DateTime.Now.ToString("yyMMddHHmm") + (_receiptCounter++).ToString("000");
         var pk = "тнŜяьʜ" + row.ReceiptNo[^6..];
         for (var i = 0; i < row.Payments.Count; i++)
         {
@@ -320,12 +320,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     rP is null, rP, wP,
                     payProofs.Sum(p => p.Amount),
                     payProofs,
-                    yov.RequireReceiptProof,
-                    yrl[me.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
+                    _fiscalCancelPolicy.RequireReceiptProof,
+                    _roles[me.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
                     false, null,
                     300,
                     pay.FiscalReceiptNo, pay.FiscalSaleKey,
-                    yov);
+                    _fiscalCancelPolicy);
             }
             var (ready, why) = FiscalCancelBlock(row);
             var ev = PendingCustomerReversals(row, me);
@@ -333,12 +333,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 ready is null, ready, why,
                 Totals(row).Total,
                 row.Payments.Where(p => !p.IsVoided).ToList(),
-                yov.RequireReceiptProof,
-                yrl[me.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
+                _fiscalCancelPolicy.RequireReceiptProof,
+                _roles[me.RoleId].Permissions.Contains(Permission.FiscalCancelWithoutReceipt),
                 ev.Count > 0, ev.Count > 0 ? string.Join(" — ", ev) : null,
                 300,
                 row.ReceiptNo, row.SaleKey,
-                yov);
+                _fiscalCancelPolicy);
         });
 
     public async Task<OrderFiscalCancelResponse> FiscalCancelAsync(Guid orderId,

@@ -9,7 +9,7 @@ namespace Galvotec.Pos.Desktop.Services.Demo;
 // report history (ReportsDemoData), read the way the server reads its closed orders.
 public sealed partial class DemoPosApi
 {
-    private DemoAnalytics Analytics() => new(ExecEngine());                                  // DemoPosApi.13.cs
+    private DemoAnalytics Analytics() => new(ExecEngine());                                  // DemoPosApi.ExecReports.cs
 
     private sealed class DemoAnalytics(ReportsDemoData data)
     {

@@ -232,18 +232,18 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     private bool SupervisorCaps() => Users[SignedIn().UserId].Permissions.Contains(Permission.CloseShift);
 
     public Task<CashSessionDto?> GetCurrentCashSessionAsync(CancellationToken ct = default) =>
-        Unit(() => yhw is { Status: CashSessionStatus.Open } ? ShapeSession(yhw, SupervisorCaps()) : null);
+        Unit(() => _activeCashSession is { Status: CashSessionStatus.Open } ? ShapeSession(_activeCashSession, SupervisorCaps()) : null);
 
     public Task<CashSessionDto> OpenCashSessionAsync(OpenCashSessionRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
             RequirePermission(Permission.OpenShift, approvalPin);
             CashSessionStore();
-            // Only one session may exist at a time; any non-null yhw, open or not, blocks a
+            // Only one session may exist at a time; any non-null _activeCashSession, open or not, blocks a
             // new one.
-            if (yhw is not null)
+            if (_activeCashSession is not null)
                 throw Fail("A cash session is already open on this device.", "توجد دورة صندوق مفتوحة على هذا الجهاز", HttpStatusCode.Conflict);
-            yhw = new DemoCashSession
+            _activeCashSession = new DemoCashSession
             {
                 Id = Guid.NewGuid(),
                 RegisterName = string.IsNullOrWhiteSpace(r.RegisterName) ? Settings.DefaultRegisterName : r.RegisterName,
@@ -252,7 +252,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 OpenedBy = SignedIn().UserName,
                 OpenedAt = DateTimeOffset.Now,
             };
-            return ShapeSession(yhw, SupervisorCaps());
+            return ShapeSession(_activeCashSession, SupervisorCaps());
         });
 
     public Task<CashSessionDto> AddCashMovementAsync(Guid sessionId, CashMovementRequest r, string? approvalPin, CancellationToken ct = default) =>
@@ -261,42 +261,42 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             RequirePermission(Permission.OpenShift, approvalPin);
             // Movements are accepted only against the current session id; a stale id from a closed
             // session is rejected.
-            if (yhw is null || yhw.Id != sessionId)
+            if (_activeCashSession is null || _activeCashSession.Id != sessionId)
                 throw Fail("Cash session not found.", "دورة الصندوق غير موجودة", HttpStatusCode.UnprocessableEntity);
-            yhw.Movements.Add(new CashMovementDto(
+            _activeCashSession.Movements.Add(new CashMovementDto(
                 Guid.NewGuid(), r.Type, r.Amount, r.Reason, SignedIn().UserName, DateTimeOffset.Now));
-            return ShapeSession(yhw, SupervisorCaps());
+            return ShapeSession(_activeCashSession, SupervisorCaps());
         });
 
     public Task<CashSessionDto> CloseCashSessionAsync(Guid sessionId, CloseCashSessionRequest r, string? approvalPin, CancellationToken ct = default) =>
         Unit(() =>
         {
             RequirePermission(Permission.CloseShift, approvalPin, true);
-            if (yhw is null || yhw.Id != sessionId)
+            if (_activeCashSession is null || _activeCashSession.Id != sessionId)
                 throw Fail("Cash session not found.", "دورة الصندوق غير موجودة", HttpStatusCode.UnprocessableEntity);
             // A non-empty denomination breakdown wins over the typed total; with neither, the
             // count is zero. E.g. 3 × 50 + 4 × 10 = 190.
             var counted = r.Counts is { Count: > 0 } ? r.Counts.Sum(c => c.Denomination * c.Count) : r.CountedTotal ?? 0m;
-            yhw.CountedTotal = Money.Round(counted);
+            _activeCashSession.CountedTotal = Money.Round(counted);
             if (r.LeftInDrawer is { } left)
             {
                 // Checked against the rounded count stored just above, so the limit matches what
                 // the variance uses.
-                if (left > yhw.CountedTotal)
+                if (left > _activeCashSession.CountedTotal)
                     throw Fail("Left-in-drawer cannot exceed the count.", "المتبقي لا يتجاوز العدّ", HttpStatusCode.UnprocessableEntity);
-                LeftInDrawerBySession[yhw.Id] = left;
+                LeftInDrawerBySession[_activeCashSession.Id] = left;
             }
-            yhw.Counts = r.Counts ?? [];
-            yhw.Status = CashSessionStatus.Closed;
-            yhw.ClosedAt = DateTimeOffset.Now;
-            yhw.ClosedBy = SignedIn().UserName;
-            // Shaped before yhw is cleared and while ClosedAt is set, so sales stop at the
+            _activeCashSession.Counts = r.Counts ?? [];
+            _activeCashSession.Status = CashSessionStatus.Closed;
+            _activeCashSession.ClosedAt = DateTimeOffset.Now;
+            _activeCashSession.ClosedBy = SignedIn().UserName;
+            // Shaped before _activeCashSession is cleared and while ClosedAt is set, so sales stop at the
             // close time and expected figures are always included.
-            var result = ShapeSession(yhw, full: true);
-            ClosedSessions.Add(yhw);
+            var result = ShapeSession(_activeCashSession, full: true);
+            ClosedSessions.Add(_activeCashSession);
             // Clearing the current session is what lets OpenCashSessionAsync succeed again on this
             // device.
-            yhw = null;
+            _activeCashSession = null;
             return result;
         });
 }

@@ -19,13 +19,13 @@ public sealed partial class DemoPosApi
         => Get(() =>
         {
             Guard(Permission.OrderCreate);
-            var r = yqz.GetValueOrDefault(reservationId)
+            var r = _reservations.GetValueOrDefault(reservationId)
                 ?? throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiRezerwacjaNieIstnieje, HttpStatusCode.NotFound);
             // A missing pre-order gets a default with 30 minutes and a start 30 minutes before the
             // reservation time. It is stored only once the deposit is accepted.
-            var pre = ypl.GetValueOrDefault(reservationId)
+            var pre = _preOrders.GetValueOrDefault(reservationId)
                 ?? new ReservationPreOrderDto(reservationId, null, null, null, 30,
-                    r.yxv.AddMinutes(-30), null, null, null, null, null,
+                    r.StartsAt.AddMinutes(-30), null, null, null, null, null,
                     Array.Empty<PreOrderLineDto>(), 0m, null, false, null, null);
             // A new deposit is allowed only when there is none or the previous one was refunded,
             // and a refunded deposit is replaced.
@@ -36,11 +36,11 @@ public sealed partial class DemoPosApi
             var deposit = new PreOrderDepositDto(
                 Amount: req.Amount,
                 Method: AppStrings.DemoApiTrybGotowka,
-                TakenAt: DateTimeOffset.Now, TakenBy: Session().yyb,
+                TakenAt: DateTimeOffset.Now, TakenBy: Session().Name,
                 Applied: false, Refunded: false,
                 RefundedAmount: 0m, Remaining: req.Amount, CanRefund: true, AppliedAmount: 0m);
             var updated = pre with { Deposit = deposit };
-            ypl[reservationId] = updated;
+            _preOrders[reservationId] = updated;
             return updated;
         });
 
@@ -48,7 +48,7 @@ public sealed partial class DemoPosApi
         => Get(() =>
         {
             Guard(Permission.OrderCreate);
-            var pre = ypl.GetValueOrDefault(reservationId);
+            var pre = _preOrders.GetValueOrDefault(reservationId);
             var d = pre?.Deposit;
             // Refund needs a positive Remaining. A deposit fully applied to a bill has Remaining 0
             // and cannot be refunded.
@@ -57,7 +57,7 @@ public sealed partial class DemoPosApi
             // Refund is refused while the linked order is New or InProgress. A missing order or
             // any other status lets it through.
             if (pre is { OrderId: { } refundOrderId }
-                && yrm.GetValueOrDefault(refundOrderId) is { yzk: OrderStatus.Open or OrderStatus.Open })
+                && _orders.GetValueOrDefault(refundOrderId) is { Status: OrderStatus.Open or OrderStatus.Open })
                 throw Fail(AppStrings.DemoApiZwrotNiemozliwy, AppStrings.DemoApiZwrotPrzepaczai, HttpStatusCode.UnprocessableEntity);
             var updated = pre with
             {
@@ -69,7 +69,7 @@ public sealed partial class DemoPosApi
                     CanRefund = false,
                 }
             };
-            ypl[reservationId] = updated;
+            _preOrders[reservationId] = updated;
             return updated;
         });
 
@@ -78,29 +78,29 @@ public sealed partial class DemoPosApi
         => Get(() =>
         {
             Guard(Permission.OrderCreate);
-            var r = yqz.GetValueOrDefault(reservationId)
+            var r = _reservations.GetValueOrDefault(reservationId)
                 ?? throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiRezerwacjaNieIstnieje, HttpStatusCode.NotFound);
             // Only a fulfilled reservation can have its pre-order transferred.
-            if (r.yxx != ReservationStatus.Arrived)
+            if (r.Status != ReservationStatus.Arrived)
                 throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiRezerwacjaNieAktywna, HttpStatusCode.Conflict);
-            var pre = ypl.GetValueOrDefault(reservationId)
+            var pre = _preOrders.GetValueOrDefault(reservationId)
                       ?? throw Fail(AppStrings.DemoApiBladWalidacji, AppStrings.DemoApiBrakPrzedZamowienia, HttpStatusCode.UnprocessableEntity);
             if (pre.TransferredAt is not null)
                 throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiPrzedZamowienieJuzPrzenies, HttpStatusCode.Conflict);
             if (orderId is not { } oid)
                 throw Fail(AppStrings.DemoApiBladWalidacji, AppStrings.DemoApiBrakZamowienia, HttpStatusCode.UnprocessableEntity);
-            if (yrm.GetValueOrDefault(oid) is not { } order)
+            if (_orders.GetValueOrDefault(oid) is not { } order)
                 throw Fail(AppStrings.DemoApiNieZnaleziono, AppStrings.DemoApiZamowienieNieIstnieje, HttpStatusCode.NotFound);
             // An order on a different table needs confirmOtherTable. The message shows the order
             // number and its table.
-            if (order.yzl != r.yxs && !confirmOtherTable)
+            if (order.TableId != r.TableId && !confirmOtherTable)
             {
                 throw Fail(AppStrings.DemoApiBladWalidacji,
-                    $"{AppStrings.DemoApiZamowienieInnyStolik} (#{order.yzh} → {order.yzm}).",
+                    $"{AppStrings.DemoApiZamowienieInnyStolik} (#{order.Number} → {order.TableName}).",
                     HttpStatusCode.UnprocessableEntity);
             }
             // Setting TransferredAt makes a second transfer fail the check above.
-            ypl[reservationId] = pre with
+            _preOrders[reservationId] = pre with
             {
                 TransferredAt = DateTimeOffset.Now,
                 OrderId = oid,
@@ -130,29 +130,29 @@ public sealed partial class DemoPosApi
         => Get(() =>
         {
             Session();
-            var rows = yqz.Values
+            var rows = _reservations.Values
                 .Where(r =>
                 {
                     // The day comes from local time, and both ends of the range are inclusive.
-                    var day = DateOnly.FromDateTime(r.yxv.LocalDateTime);
+                    var day = DateOnly.FromDateTime(r.StartsAt.LocalDateTime);
                     return day >= from && day <= to;
                 })
                 .ToList();
-            int fulfilled = rows.Count(r => r.yxx == ReservationStatus.Arrived);
-            int expired = rows.Count(r => r.yxx == ReservationStatus.NoShow);
+            int fulfilled = rows.Count(r => r.Status == ReservationStatus.Arrived);
+            int expired = rows.Count(r => r.Status == ReservationStatus.NoShow);
             // Reservations without a pre-order are left out of the pre-order figures.
-            var pres = rows.Select(r => ypl.GetValueOrDefault(r.A))
+            var pres = rows.Select(r => _preOrders.GetValueOrDefault(r.Id))
                 .Where(p => p is not null).Select(p => p!).ToList();
             return new ReservationSummaryDto(
                 From: from, To: to,
                 Total: rows.Count, Arrived: fulfilled, NoShow: expired,
-                Cancelled: rows.Count(r => r.yxx == ReservationStatus.Cancelled),
-                Pending: rows.Count(r => r.yxx == ReservationStatus.Booked),
+                Cancelled: rows.Count(r => r.Status == ReservationStatus.Cancelled),
+                Pending: rows.Count(r => r.Status == ReservationStatus.Booked),
                 NoShowRate: fulfilled + expired == 0
                     ? 0m : Math.Round((decimal)expired / (fulfilled + expired), 4),
                 PreOrderCount: pres.Count(p => p.Lines.Count > 0),
                 PreOrderRevenue: pres.Where(p =>
-                        rows.First(r => r.A == p.ReservationId).yxx ==
+                        rows.First(r => r.Id == p.ReservationId).Status ==
                         ReservationStatus.Arrived)
                     .Sum(p => p.EstimatedTotal),
                 DepositTotal: pres.Where(p => p.Deposit is { Refunded: false })
@@ -165,14 +165,14 @@ public sealed partial class DemoPosApi
     {
         // When no pre-order is linked to this order, FirstOrDefault yields a default tuple with a
         // null Pre, so the check below returns null.
-        var match = ypl.Select(x => (Id: x.Key, Pre: x.Value))
-            .FirstOrDefault(x => x.Pre.OrderId == o.A && x.Pre.Deposit is not null);
+        var match = _preOrders.Select(x => (Id: x.Key, Pre: x.Value))
+            .FirstOrDefault(x => x.Pre.OrderId == o.Id && x.Pre.Deposit is not null);
         var (preId, pre) = match;
         if (pre?.Deposit is not { } d)
             return null;
 
         decimal pending = 0m;
-        bool orderKonto = o.yzk is OrderStatus.Open or OrderStatus.Open;
+        bool orderKonto = o.Status is OrderStatus.Open or OrderStatus.Open;
         // The deposit goes onto the bill only while something remains, the order is New or
         // InProgress and its balance is positive. Otherwise the deposit comes back unchanged with
         // Pending 0.
@@ -180,12 +180,12 @@ public sealed partial class DemoPosApi
         {
             // The cash session is checked before the payment is added, so a closed session throws
             // with the bill and deposit untouched.
-            if (yhw?.zag != CashSessionStatus.Open)
+            if (_activeCashSession?.Status != CashSessionStatus.Open)
                 throw Fail(AppStrings.DemoApiKonflikt, AppStrings.DemoApiZaliczkaBezKasy, HttpStatusCode.Conflict);
             pending = Galvotec.Pos.Contracts.Floor.DepositMath.PendingOnBill(d.Remaining, Totals(o).Balance);
-            o.yzw.Add(new PaymentDto(Guid.NewGuid(), PaymentType.Cash, null,
+            o.Payments.Add(new PaymentDto(Guid.NewGuid(), PaymentType.Cash, null,
                 pending, pending, 0m,
-                null, AppStrings.DemoApiZaliczkaUzytaJakoPlatnosc, Session().yyb,
+                null, AppStrings.DemoApiZaliczkaUzytaJakoPlatnosc, Session().Name,
                 DateTimeOffset.Now, false, null,
                 null, null,
                 null, null, null, null, null,
@@ -200,7 +200,7 @@ public sealed partial class DemoPosApi
             };
             // Only the stored copy has CanRefund cleared. The tuple returned below keeps the flag
             // it had before.
-            ypl[preId] = pre with { Deposit = d with { CanRefund = false } };
+            _preOrders[preId] = pre with { Deposit = d with { CanRefund = false } };
         }
 
         return (preId, d, pending);
@@ -231,8 +231,8 @@ public sealed partial class DemoPosApi
                     // Snap reads the stored product before the next line overwrites it, which
                     // makes it the Before half of the snapshot. Swapping these two lines would
                     // make Before equal After.
-                    snap.Add(SnapshotOf(yrg[p.Id]) with { After = SnapshotOf(p) });
-                    yrg[p.Id] = p;
+                    snap.Add(SnapshotOf(_products[p.Id]) with { After = SnapshotOf(p) });
+                    _products[p.Id] = p;
                 }
 
                 // Aggregators are invalidated only when at least one product changed.
@@ -256,10 +256,10 @@ public sealed partial class DemoPosApi
                 int undone = 0;
                 foreach (var s in r.Items)
                 {
-                    if (!yrg.TryGetValue(s.ProductId, out var p)) continue;
+                    if (!_products.TryGetValue(s.ProductId, out var p)) continue;
                     var restored = r.Kind is { } kind ? ApplyUndo(p, s, kind) : Restore(p, s);
                     if (restored is null) continue;
-                    yrg[p.Id] = restored;
+                    _products[p.Id] = restored;
                     undone++;
                 }
                 if (undone > 0) InvalidateAggregators();
@@ -279,7 +279,7 @@ public sealed partial class DemoPosApi
         {
             CategoryId = s.CategoryId,
             TaxRateId = s.TaxRateId,
-            TaxRatePercent = yre.TryGetValue(s.TaxRateId, out var rate) ? rate.RatePercent : p.TaxRatePercent,
+            TaxRatePercent = _taxRates.TryGetValue(s.TaxRateId, out var rate) ? rate.RatePercent : p.TaxRatePercent,
             KitchenStation = s.KitchenStation,
             ExtraStations = s.ExtraStations is { Count: > 0 } ? s.ExtraStations : null,
             Price = s.Price,
@@ -310,7 +310,7 @@ public sealed partial class DemoPosApi
                 // matches the snapshot, so a later edit blocks the undo. It must also fall within
                 // the undo window, be confirmed, or have an AppliedAt that does not parse.
                 var undos = r.Items
-                    .Select(s => yrg.TryGetValue(s.Id, out var p)
+                    .Select(s => _products.TryGetValue(s.Id, out var p)
                                  && p.UpdatedAt == s.UpdatedAt
                                  && (ExpiredOk(s)
                                      || !DateTimeOffset.TryParse(s.AppliedAt, out var a)
@@ -328,12 +328,12 @@ public sealed partial class DemoPosApi
                         }
                         : null)
                     .Where(p => p is not null).Select(p => p!).ToList();
-                foreach (var u in undos) yrg[u.Id] = u;
+                foreach (var u in undos) _products[u.Id] = u;
                 if (undos.Count > 0) InvalidateAggregators();
                 // The mismatched count is always 0 and the items list is empty. The snapshots show
                 // the restored state.
                 return new ProductBulkResultDto(undos.Count, 0, [],
-                    undos.Select(u => Snap(yrg[u.Id])).ToList());
+                    undos.Select(u => Snap(_products[u.Id])).ToList());
             });
         });
 #endif
@@ -370,22 +370,22 @@ public sealed partial class DemoPosApi
 
                 int products = 0, category = 0;
                 // Iterates over a copy because the dictionary is written inside the loop.
-                foreach (var p in yrg.Values.ToList())
+                foreach (var p in _products.Values.ToList())
                 {
                     var all = Migrate(p.KitchenStation, p.ExtraStations);
                     if (all is null) continue;
-                    yrg[p.Id] = p with
+                    _products[p.Id] = p with
                     {
                         KitchenStation = all.FirstOrDefault(),
                         ExtraStations = all.Count > 1 ? all.Skip(1).ToList() : null,
                     };
                     products++;
                 }
-                foreach (var c in yrf.Values.ToList())
+                foreach (var c in _categories.Values.ToList())
                 {
                     var all = Migrate(c.KitchenStation, c.ExtraStations);
                     if (all is null) continue;
-                    yrf[c.Id] = c with
+                    _categories[c.Id] = c with
                     {
                         KitchenStation = all.FirstOrDefault(),
                         ExtraStations = all.Count > 1 ? all.Skip(1).ToList() : null,

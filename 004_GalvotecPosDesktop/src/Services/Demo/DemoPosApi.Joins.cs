@@ -26,17 +26,16 @@ using Galvotec.Pos.Desktop.Services.Api;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
-// The pieces call one job under several names (FindOrder, Need, a(orderId), ...). Each name here
+// The pieces call one job under several names (FindOrder, Need, RawOrder, ...). Each name here
 // forwards to the piece that does the job, named beside it, so every caller runs the same code.
 public sealed partial class DemoPosApi
 {
-    // ---------- orders: GetOrder, EnsureEditable, RaiseOrderChanged in DemoPosApi.10.cs ----------
+    // ---------- orders: GetOrder, EnsureEditable, RaiseOrderChanged in DemoPosApi.LoginAndMenu.cs ----------
     private DemoOrder FindOrder(Guid id) => GetOrder(id);
     private DemoOrder RawOrder(Guid id) => GetOrder(id);
     private DemoOrder Need(Guid id) => GetOrder(id);
     private DemoOrder FindDemoOrder(Guid id) => GetOrder(id);
     private DemoOrder RequireOrder(Guid id) => GetOrder(id);
-    private DemoOrder a(Guid orderId) => GetOrder(orderId);
 
     private void Editable(DemoOrder o) => EnsureEditable(o);
     private void EnsureOpen(DemoOrder o) => EnsureEditable(o);
@@ -58,31 +57,27 @@ public sealed partial class DemoPosApi
     private void AddHistory(DemoOrder o, string reason) => RaiseOrderChanged(o, reason);
     private void AddAudit(DemoOrder o, string reason) => RaiseOrderChanged(o, reason);
     private void Audit(DemoOrder o, string reason) => RaiseOrderChanged(o, reason);
-    private void A(DemoOrder o, string? reason) => RaiseOrderChanged(o, reason);
 
-    // ---------- totals and the order view: Calc and ToDto in DemoPosApi.28.cs ----------
-    private CalcResult b(DemoOrder o) => Calc(o);
+    // ---------- totals and the order view: Calc and ToDto in DemoPosApi.OrderTotals.cs ----------
     private CalcResult ComputeTotals(DemoOrder o) => Calc(o);
     private CalcResult Totals(DemoOrder o) => Calc(o);
     private CalcResult DemoOrderTotals(DemoOrder o) => Calc(o);
     private CalcResult Balance(DemoOrder o) => Calc(o);
-    private OrderDto c(DemoOrder o) => ToDto(o);
     private OrderDto BuildOrderDto(DemoOrder o) => ToDto(o);
     private OrderDto OrderView(DemoOrder o) => ToDto(o);
     private OrderDto Map(DemoOrder o) => ToDto(o);
     private OrderDto Copy(DemoOrder o) => ToDto(o);
     private OrderDto MapDemoTicket(DemoOrder o) => ToDto(o);
 
-    // ---------- menu changes: BumpMenuVersion in DemoPosApi.10.cs ----------
-    private void j() => BumpMenuVersion();
+    // ---------- menu changes: BumpMenuVersion in DemoPosApi.LoginAndMenu.cs ----------
     private void Emit() => BumpMenuVersion();
     private void BumpProducts() => BumpMenuVersion();
     private void OnMenuChanged() => BumpMenuVersion();
     private void Save() => BumpMenuVersion();
     private void Persist() => BumpMenuVersion();
 
-    // ---------- licence: HasModule in DemoPosApi.6.cs, RequireModule in DemoPosApi.16.cs,
-    // RequireDemoOperational in DemoPosApi.15.cs ----------
+    // ---------- licence: HasModule in DemoPosApi.OwnerDrawsAndFiscal.cs, RequireModule in DemoPosApi.LicenseAndDelivery.cs,
+    // RequireDemoOperational in DemoPosApi.Printing.cs ----------
     private bool Has(LicensedModule module) => HasModule(module);
     private void Lic(LicensedModule module = LicensedModule.Delivery) => RequireModule(module);
     private void B(LicensedModule module) => RequireModule(module);
@@ -94,10 +89,10 @@ public sealed partial class DemoPosApi
     private static string BackupFilesSuffix => R(nameof(BackupFilesSuffix));
     private DemoUser SignedIn() => CurrentUser();
     /// <summary>Each user with the role that grants the user's permissions.</summary>
-    private IReadOnlyDictionary<Guid, RoleRow> Users => yrk.Values.ToDictionary(u => u.Id, u => yrl[u.RoleId]);
+    private IReadOnlyDictionary<Guid, RoleRow> Users => _users.Values.ToDictionary(u => u.Id, u => _roles[u.RoleId]);
     private void Mutate() => RequireDemoOperational();
 
-    // ---------- permissions: GetUser in DemoPosApi.10.cs ----------
+    // ---------- permissions: GetUser in DemoPosApi.LoginAndMenu.cs ----------
     private DemoUser? HasPermission(Permission permission) => GetUser(permission);
     private DemoUser? ThrowIfPermissionDenied(Permission permission) => GetUser(permission);
     private DemoUser? RequireApproval(Permission permission, string? approvalPin, bool requiresApproval)
@@ -105,7 +100,7 @@ public sealed partial class DemoPosApi
     private DemoUser RequireKey() => CurrentUser();
     private DemoUser GetCurrentUser() => CurrentUser();
 
-    // ---------- refusals: Err in DemoPosApi.10.cs ----------
+    // ---------- refusals: Err in DemoPosApi.LoginAndMenu.cs ----------
     private static ApiException DemoError(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException Hata(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException ServerError(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
@@ -113,7 +108,7 @@ public sealed partial class DemoPosApi
     private static ApiException CreateError(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
 
     // ---------- stock: GetItem, Wh, ResolveUnit, OnHand, StatusOf, Move, CostUpdate, ItemDto,
-    // DocNo and the rounding in DemoPosApi.18.cs; As in DemoPosApi.19.cs ----------
+    // DocNo and the rounding in DemoPosApi.StockCore.cs; As in DemoPosApi.StockItems.cs ----------
     private DemoStockItem Item(Guid id) => GetItem(id);
     private DemoStockItem RequireItem(Guid id) => GetItem(id);
     private DemoStockItem RequireStockItem(Guid id) => GetItem(id);
@@ -122,7 +117,6 @@ public sealed partial class DemoPosApi
     private (decimal Factor, string Unit) Bir(DemoStockItem item, StockUnit? unit, Guid? conversionId) => ResolveUnit(item, unit, conversionId);
     private (decimal Factor, string Unit) ValidateUnit(DemoStockItem item, StockUnit? unit, Guid? conversionId) => ResolveUnit(item, unit, conversionId);
     private (decimal Factor, string Unit) ResolveBase(DemoStockItem item, StockUnit? unit, Guid? conversionId) => ResolveUnit(item, unit, conversionId);
-    private (decimal Factor, string Unit) A(DemoStockItem item, StockUnit? unit, Guid? conversionId) => ResolveUnit(item, unit, conversionId);
     private decimal OnHandQuantity(Guid itemId, Guid? warehouseId) => OnHand(itemId, warehouseId);
     private decimal AvailableD(Guid itemId, Guid? warehouseId) => OnHand(itemId, warehouseId);
     private static StockLevelStatus LevelStatus(decimal onHand, decimal? threshold) => StatusOf(onHand, threshold);
@@ -137,18 +131,16 @@ public sealed partial class DemoPosApi
     private static decimal Round(decimal q) => RoundQuantity(q);
     private static decimal RoundQty(decimal q) => RoundQuantity(q);
     private static decimal RoundPrecise(decimal q) => RoundQuantity(q);
-    private static decimal Rt(decimal q) => RoundQuantity(q);
     private static decimal PerBase(decimal cost) => RoundCost(cost);
     private static decimal RoundMoney(decimal amount) => Money.Round(amount);
     private static string AtDisplay(decimal value) => FormatAmount(value);
     private static string? NullIfWhiteSpace(string? s) => As(s);
-    private static string? N(string? s) => As(s);
     private static string? Clean(string? s) => As(s);
     private string NextDocumentNumber(StockDocumentType t) => DocNo(t).ToString(System.Globalization.CultureInfo.InvariantCulture);
-    private string? WhName(Guid? warehouseId) => warehouseId is { } id ? ynk.GetValueOrDefault(id)?.Name : null;
+    private string? WhName(Guid? warehouseId) => warehouseId is { } id ? _warehouses.GetValueOrDefault(id)?.Name : null;
 
-    // ---------- stock seed (DemoPosApi.AutoPopulate.cs): the seed helpers of DemoPosApi.49.cs ----------
-    private SeedRefs StockSeedRefs() => new() { kitchen = ynk.Values.FirstOrDefault(w => w.Kind == WarehouseKind.Kitchen) ?? ynk.Values.First() };
+    // ---------- stock seed (DemoPosApi.AutoPopulate.cs): the seed helpers of DemoPosApi.SeedHelpers.cs ----------
+    private SeedRefs StockSeedRefs() => new() { kitchen = _warehouses.Values.FirstOrDefault(w => w.Kind == WarehouseKind.Kitchen) ?? _warehouses.Values.First() };
 
     private SupplierDto AddSupplier(string name, string? phone, string? email, string? contact)
     {
@@ -162,7 +154,7 @@ public sealed partial class DemoPosApi
     {
         var refs = StockSeedRefs();
         var item = DemoItem(name, category, unit, criticalLevel, unitCost, warehouse, dailyStockAllowed: isProducible,
-            code: $"{kind}-{ynj.Count + 1:D4}", kind: kind, conv: conversions ?? [], refs: ref refs);
+            code: $"{kind}-{_stockItems.Count + 1:D4}", kind: kind, conv: conversions ?? [], refs: ref refs);
         item.Notes = note;
         return item;
     }
@@ -192,44 +184,37 @@ public sealed partial class DemoPosApi
     private void ConsumeOrderStock(DemoOrder order, IEnumerable<DemoOrderLine> lines, bool seeding) => ConsumeStock(order, lines, seeding);
 
     // ---------- reads that a piece hands to Run by a name another piece holds under its own ----------
-    private FloorDto Snapshot() => GetFloor();                                          // DemoPosApi.48.cs
-    private IReadOnlyList<TableDto> PassiveTableList() => GetHiddenTables();            // DemoPosApi.48.cs
-    private ExecReportSettingsDto CurrentExecSettings() => GetExecReportSettings();     // DemoPosApi.48.cs
-    private ExecFilterOptionsDto BuildExecFilterOptions() => GetExecFilterOptions();    // DemoPosApi.48.cs
-    private IReadOnlyList<DeliveryCourierDto> ListDeliveryCouriers() => GetDeliveryCouriers(); // DemoPosApi.48.cs
-    private BranchSyncStatusDto ReadBranchSync() => GetBranchSyncStatus();              // DemoPosApi.48.cs
-    private BranchSyncStatusDto SyncBranchNow() => SyncBranch();                        // DemoPosApi.48.cs
-    private PendingMenuPackageDto? ReadPendingMenuPackage() => GetPendingMenuPackage(); // DemoPosApi.48.cs
-    private void DismissPendingMenuPackage() => DiscardPendingMenuPackage();            // DemoPosApi.48.cs
-    private FiscalStatusDto BuildFiscalStatus() => GetFiscalStatus();                   // DemoPosApi.48.cs
-    private FiscalReportDto BuildXReport() => GetFiscalXReport();                       // DemoPosApi.48.cs
-    private LicenseStatusDto Bg() => GetLicenseStatus();                                // DemoPosApi.48.cs
-    private LicenseStatusDto BH() => RefreshLicense();                                  // DemoPosApi.48.cs
-    private DeliveryStatusDto Bh() => GetDeliveryStatus();                              // DemoPosApi.48.cs
-    private BranchSyncStatusDto O() => BuildBranchSyncStatus();                         // DemoPosApi.13.cs
-    private StockChainVerifyDto VerifyStockChain() => DemoStockChainVerify();           // DemoPosApi.49.cs
-    private RecipeCostReportDto BuildRecipeCostReport() => DemoRecipeCosts();           // DemoPosApi.49.cs
-    private MenuBoardPreviewDto CreateDemoPreview() => DemoBoardPreview();              // DemoPosApi.49.cs
-    private StockSetupStateDto BuildStockSetupState() => DemoReadyState();              // DemoPosApi.49.cs
-    private DayCloseStatusDto DemoDayCloseStatus() => DayCloseCheck();                  // DemoPosApi.47.cs
-    private FiscalReconciliationRunDto RunReconciliation() => RunFiscalReconciliation(); // DemoPosApi.50.cs
-    private IReadOnlyList<PromotionTemplateDto> BuildPromotionTemplates() => GetPromotionTemplates(); // DemoPosApi.50.cs
-    private PromotionSettingsDto CurrentPromotionSettings() => GetPromotionSettings();  // DemoPosApi.50.cs
-    private ReservationSettingsDto CurrentReservationSettings() => GetReservationSettings(); // DemoPosApi.50.cs
-    private PurchaseAssistantSettingsDto BQ() => GetPurchaseAssistantSettings();        // DemoPosApi.50.cs
-    private QrMenuStatusDto Bq() => CreateQrMenuStatus();                               // DemoPosApi.39.cs
-    private QrMenuStatusDto BR() => AcceptQrMenu();                                     // DemoPosApi.50.cs
-    private QrMenuSettingsDto Br() => GetQrMenuSettings();                              // DemoPosApi.50.cs
+    private FloorDto Snapshot() => GetFloor();                                          // DemoPosApi.Readers.cs
+    private IReadOnlyList<TableDto> PassiveTableList() => GetHiddenTables();            // DemoPosApi.Readers.cs
+    private ExecReportSettingsDto CurrentExecSettings() => GetExecReportSettings();     // DemoPosApi.Readers.cs
+    private ExecFilterOptionsDto BuildExecFilterOptions() => GetExecFilterOptions();    // DemoPosApi.Readers.cs
+    private IReadOnlyList<DeliveryCourierDto> ListDeliveryCouriers() => GetDeliveryCouriers(); // DemoPosApi.Readers.cs
+    private BranchSyncStatusDto ReadBranchSync() => GetBranchSyncStatus();              // DemoPosApi.Readers.cs
+    private BranchSyncStatusDto SyncBranchNow() => SyncBranch();                        // DemoPosApi.Readers.cs
+    private PendingMenuPackageDto? ReadPendingMenuPackage() => GetPendingMenuPackage(); // DemoPosApi.Readers.cs
+    private void DismissPendingMenuPackage() => DiscardPendingMenuPackage();            // DemoPosApi.Readers.cs
+    private FiscalStatusDto BuildFiscalStatus() => GetFiscalStatus();                   // DemoPosApi.Readers.cs
+    private FiscalReportDto BuildXReport() => GetFiscalXReport();                       // DemoPosApi.Readers.cs
+    private LicenseStatusDto Bg() => GetLicenseStatus();                                // DemoPosApi.Readers.cs
+    private LicenseStatusDto BH() => RefreshLicense();                                  // DemoPosApi.Readers.cs
+    private StockChainVerifyDto VerifyStockChain() => DemoStockChainVerify();           // DemoPosApi.SeedHelpers.cs
+    private RecipeCostReportDto BuildRecipeCostReport() => DemoRecipeCosts();           // DemoPosApi.SeedHelpers.cs
+    private MenuBoardPreviewDto CreateDemoPreview() => DemoBoardPreview();              // DemoPosApi.SeedHelpers.cs
+    private StockSetupStateDto BuildStockSetupState() => DemoReadyState();              // DemoPosApi.SeedHelpers.cs
+    private DayCloseStatusDto DemoDayCloseStatus() => DayCloseCheck();                  // DemoPosApi.StoreAndUpdates.cs
+    private FiscalReconciliationRunDto RunReconciliation() => RunFiscalReconciliation(); // DemoPosApi.Helpers.cs
+    private IReadOnlyList<PromotionTemplateDto> BuildPromotionTemplates() => GetPromotionTemplates(); // DemoPosApi.Helpers.cs
+    private PromotionSettingsDto CurrentPromotionSettings() => GetPromotionSettings();  // DemoPosApi.Helpers.cs
+    private ReservationSettingsDto CurrentReservationSettings() => GetReservationSettings(); // DemoPosApi.Helpers.cs
     private void RequireExecReportsAccess() => RequirePermission(Permission.ViewReports);
 
-    // ---------- day reports: BuildEndOfDayReport in DemoPosApi.2.cs ----------
+    // ---------- day reports: BuildEndOfDayReport in DemoPosApi.EndOfDayReport.cs ----------
     private EndOfDayReportDto DemoDayReport(DateOnly day) => BuildEndOfDayReport(day);
-    private EndOfDayReportDto A(DateOnly day) => BuildEndOfDayReport(day);
     /// <summary>The X report is the running report of the open business day.</summary>
-    private EndOfDayReportDto DemoXReport() => BuildEndOfDayReport(ykq);
-    private string? DemoBankEodWarning(DateOnly day) => BankEodzDemo(day);               // DemoPosApi.4.cs
+    private EndOfDayReportDto DemoXReport() => BuildEndOfDayReport(_today);
+    private string? DemoBankEodWarning(DateOnly day) => BankEodzDemo(day);               // DemoPosApi.UsersAndBlockedCallers.cs
 
-    // ---------- fiscal: DemoPosApi.14.cs, .31.cs, .32.cs, .42.cs ----------
+    // ---------- fiscal: DemoPosApi.Fiscal.cs, .FiscalCancel.cs, .FiscalCancellations.cs, .FiscalJobs.cs ----------
     private (string? Msg, string? Hata) FiscalOutcomeFor(PaymentType type) => SimulateFiscalScenario(type);
     private FiscalCancellationDto RecordFiscalCancellation(DemoOrder order, string reason, DemoUser requestedBy, DemoUser approvedBy,
         bool ownerApproved, bool limitOverridden, FiscalCancelSource source, bool cardRefund, Guid? partPaymentId = null)
@@ -237,52 +222,46 @@ public sealed partial class DemoPosApi
     private static bool MatchesReceiptProof(string text, params string[] candidates) => MatchesAny(text, candidates);
     private Task<OrderFiscalCancelResponse> FiscalCancel(Guid orderId, OrderFiscalCancelRequest request, string? approvalPin)
         => CancelOrderFiscal(orderId, request, approvalPin);
-    private elf FiscalJob(DemoOrder order, FiscalJobKind kind, PaymentDto? payment, string? idemKey) => StartFiscalJob(order, kind, payment, idemKey);
+    private DemoFiscalJob FiscalJob(DemoOrder order, FiscalJobKind kind, PaymentDto? payment, string? idemKey) => StartFiscalJob(order, kind, payment, idemKey);
 
-    // ---------- kitchen tickets: EmitTicket in DemoPosApi.28.cs ----------
-    private void A(DemoOrder o, IEnumerable<DemoOrderLine> lines, KitchenTicketKind kind) => EmitTicket(o, lines, kind);
+    // ---------- kitchen tickets: EmitTicket in DemoPosApi.OrderTotals.cs ----------
     private void SendToKitchen(DemoOrder o, IEnumerable<DemoOrderLine> lines, KitchenTicketKind kind) => EmitTicket(o, lines, kind);
     private void CloseWithRefs(DemoOrder o, IEnumerable<DemoOrderLine> lines, KitchenTicketKind kind) => EmitTicket(o, lines, kind);
     private Task<OrderDto> OpenOrderCoreAsync(OpenOrderRequest r, IdempotencyToken? idem, CancellationToken ct) => OpenOrderCore(r, idem, ct);
 
-    // ---------- tables and QR requests: DemoPosApi.41.cs ----------
-    private DemoOrder? j(Guid tableId) => FindOpenOrderForTable(tableId);
+    // ---------- tables and QR requests: DemoPosApi.QrMenuStats.cs ----------
     private DemoOrder? ActiveOrderOnTable(Guid tableId) => FindOpenOrderForTable(tableId);
-    private QrTableRequestRec J(Guid id) => GetOpenRequest(id);
 
-    // ---------- names and lookups: DemoPosApi.15.cs, .19.cs, .44.cs, .50.cs ----------
+    // ---------- names and lookups: DemoPosApi.Printing.cs, .StockItems.cs, .Reservations.cs, .Helpers.cs ----------
     private static string a(LicensedModule m) => ModuleName(m);
     private static string FormatPhone(string? phone) => MaskPhone(phone);
     private static string FormatujTelefon(string? phone) => MaskeleTelefon(phone);
     private LoginUserDto ToLogin(DemoUser u) => ToLoginUser(u);
-    private SupplierLeadTimeDto A(KeyValuePair<Guid, int> pair) => LeadTimeRow(pair);
-    private Guid? i(string categoryName) => CategoryIdByName(categoryName);
-    private Guid? J(string productName) => ProductIdByName(productName);
     private void ApplyMenuPackage(MenuPackagePayload payload) => ApplyMenuPayload(payload);
 
-    // ---------- promotions: DemoPosApi.34.cs, .35.cs ----------
+    // ---------- promotions: DemoPosApi.ProductBulk.cs, .Promotions.cs ----------
     private TrackedEntry GetPromotionState(Guid orderId) => GetOrAddEntry(orderId);
     private List<PromotionRow> Store() => Environments();
     private PromotionRow GetPromotion(Guid id) => RequiredEnvironment(id);
 
-    // ---------- users, roles, settings and bank end of day (DemoPosApi.4.cs) ----------
-    private static (decimal V, decimal IndirimTutari, decimal Tutar) LineTotals(DemoOrderLine l) => Calc(l);   // DemoPosApi.27.cs
+    // ---------- users, roles, settings and bank end of day (DemoPosApi.UsersAndBlockedCallers.cs) ----------
+    private static (decimal V, decimal IndirimTutari, decimal Tutar) LineTotals(DemoOrderLine l) => Calc(l);   // DemoPosApi.MenuBoardMedia.cs
     private EndOfDayReportDto UserSales(DateOnly day) => BuildEndOfDayReport(day);
-    private IReadOnlyList<UserDto> AllUsers() => yrk.Values.OrderBy(u => u.Name).Select(ToDto).ToList();
-    private IReadOnlyList<RoleDto> RoleListGorun() => yrl.Values.OrderBy(r => r.Name).Select(ToDto).ToList();
+    private IReadOnlyList<UserDto> AllUsers() => _users.Values.OrderBy(u => u.Name).Select(ToDto).ToList();
+    private IReadOnlyList<RoleDto> RoleListGorun() => _roles.Values.OrderBy(r => r.Name).Select(ToDto).ToList();
     private IReadOnlyList<PermissionInfoDto> PermissionListGorun() => Enum.GetValues<Permission>()
         .Select(p => new PermissionInfoDto(p, PermissionNames.Of(p), SessionContext.AlwaysApproval.Contains(p))).ToList();
-    private SettingsDto TutumDakikaide() => yrp;
+    private SettingsDto TutumDakikaide() => _settings;
     private IReadOnlyList<DeviceDto> DeviceListGorun() => Devices().Values.ToList();
 
-    /// <summary>The bank end of day is pending while the last failed one (yih) is kept.</summary>
+    /// <summary>The bank end of day is pending while the last failed one (_failedBankEod) is kept.</summary>
     private BankEodStatusDto BankEodStatusMevut()
-        => new(DemoPavo, yih is not null, yih?.Date, yih?.Message ?? string.Empty, yih?.At);
+        => new(DemoPavo, _failedBankEod is not null, _failedBankEod?.Date, _failedBankEod?.Message ?? string.Empty, _failedBankEod?.At);
 
     private BankEodStatusDto BankEodKyricaDemo()
     {
         BankEodRetries++;
-        if (!FailBankEodRetry) yih = null;
+        if (!FailBankEodRetry) _failedBankEod = null;
         return BankEodStatusMevut();
     }
 
@@ -305,7 +284,7 @@ public sealed partial class DemoPosApi
         public const string Cash_ChangeExceedsTotal = Galvotec.Pos.Core.Common.ErrorCodes.ValidationFailed;
     }
 
-    // ---------- promotions in totals: SepetAra in DemoPosApi.27.cs, GetDiscountAmounts in .36 ----------
+    // ---------- promotions in totals: SepetAra in DemoPosApi.MenuBoardMedia.cs, GetDiscountAmounts in .OrderPromotions.cs ----------
     private (IReadOnlyDictionary<Guid, decimal> Amount, decimal) Search(DemoOrder o) => GetDiscountAmounts(o);
     private (decimal PosAmount, IReadOnlyDictionary<Guid, decimal> ByLine) PromoDiscounts(DemoOrder o)
     {
@@ -319,7 +298,7 @@ public sealed partial class DemoPosApi
         return (net, gross, discount);
     }
 
-    // ---------- print history: the job list of DemoPosApi.15.cs ----------
+    // ---------- print history: the job list of DemoPosApi.Printing.cs ----------
     private void PrintDocument(string printerName, string kind, string description)
     {
         var now = DateTimeOffset.Now;
@@ -328,42 +307,42 @@ public sealed partial class DemoPosApi
     }
 
     private void PrintKitchenTicket(DemoOrder o, IReadOnlyList<DemoOrderLine> lines, bool reprint)
-        => PrintDocument(ymn.Printers.FirstOrDefault()?.Name ?? string.Empty, nameof(KitchenTicketKind),
+        => PrintDocument(_printing.Printers.FirstOrDefault()?.Name ?? string.Empty, nameof(KitchenTicketKind),
             $"#{o.Number} {o.TableName} ({lines.Count})");
 
-    // ---------- floor, printing and writes named by DemoPosApi.10.cs, .11.cs, DepositTransfer.cs ----------
-    private TableDto ToTableDto(DemoTable t) => TableView(t);                           // DemoPosApi.11.cs
-    private void RelayTableChanged(Guid tableId) => RaiseTableChanged(tableId);         // DemoPosApi.10.cs
+    // ---------- floor, printing and writes named by DemoPosApi.LoginAndMenu.cs, .FloorAndCupLabels.cs, DepositTransfer.cs ----------
+    private TableDto ToTableDto(DemoTable t) => TableView(t);                           // DemoPosApi.FloorAndCupLabels.cs
+    private void RelayTableChanged(Guid tableId) => RaiseTableChanged(tableId);         // DemoPosApi.LoginAndMenu.cs
     /// <summary>The running charge of a table's order is the order's totals.</summary>
-    private CalcResult TimeCharge(DemoOrder o) => Calc(o);                              // DemoPosApi.28.cs
+    private CalcResult TimeCharge(DemoOrder o) => Calc(o);                              // DemoPosApi.OrderTotals.cs
     private void Printed(string printerName, string kind, string description) => PrintDocument(printerName, kind, description);
-    /// <summary>The demo keeps the printing settings in memory (ymn), always current: nothing to reload.</summary>
+    /// <summary>The demo keeps the printing settings in memory (_printing), always current: nothing to reload.</summary>
     private void Reload() { }
-    private void RequireWritable() => RequireDemoOperational();                         // DemoPosApi.15.cs
+    private void RequireWritable() => RequireDemoOperational();                         // DemoPosApi.Printing.cs
     private void Write() => RequireDemoOperational();
-    private void InvalidateAggregators() => BumpMenuVersion();                          // DemoPosApi.10.cs
+    private void InvalidateAggregators() => BumpMenuVersion();                          // DemoPosApi.LoginAndMenu.cs
     private DemoUser? Guard(Permission permission) => GetUser(permission);
-    private AreaDto Area(string name, int sort) => AddArea(name, sort);                // DemoPosApi.45.cs
+    private AreaDto Area(string name, int sort) => AddArea(name, sort);                // DemoPosApi.SeedMenu.cs
     /// <summary>An area as the floor shows it: with its active tables.</summary>
     private AreaDto Clone(AreaDto area) => area with
     {
-        Tables = yrj.Values.Where(t => t.AreaId == area.Id && t.IsActive).OrderBy(t => t.SortOrder).Select(TableView).ToList()
+        Tables = _tables.Values.Where(t => t.AreaId == area.Id && t.IsActive).OrderBy(t => t.SortOrder).Select(TableView).ToList()
     };
     private TableDto Clone(DemoTable t) => TableView(t);
-    private bool HasOpenOrder(DemoTable t) => FindOpenOrderForTable(t.Id) is not null; // DemoPosApi.41.cs
-    private static void ValidateExecRange(ExecReportFilter f) => CheckExecFilter(f);   // DemoPosApi.13.cs
+    private bool HasOpenOrder(DemoTable t) => FindOpenOrderForTable(t.Id) is not null; // DemoPosApi.QrMenuStats.cs
+    private static void ValidateExecRange(ExecReportFilter f) => CheckExecFilter(f);   // DemoPosApi.ExecReports.cs
 
-    // ---------- stock documents: ToStockDoc, ToStockDocSummary, NewStockDoc, Receive and Issue in DemoPosApi.21.cs ----------
+    // ---------- stock documents: ToStockDoc, ToStockDocSummary, NewStockDoc, Receive and Issue in DemoPosApi.RecipesAndDocuments.cs ----------
     private StockDocumentDto Document(DemoStockDocument d) => ToStockDoc(d);
     private StockDocumentDto ToDto(DemoStockDocument d) => ToStockDoc(d);
     private StockDocumentSummaryDto ToSummary(DemoStockDocument d) => ToStockDocSummary(d);
-    private StockDocumentLineDto ToStockDocLine(DemoStockDocumentLine l) => DemoDocLine(l);   // DemoPosApi.49.cs
-    private StockMovementDto MapMovement(DemoMov m) => ToDto(m);                              // DemoPosApi.22.cs
+    private StockDocumentLineDto ToStockDocLine(DemoStockDocumentLine l) => DemoDocLine(l);   // DemoPosApi.SeedHelpers.cs
+    private StockMovementDto MapMovement(DemoMov m) => ToDto(m);                              // DemoPosApi.SupplierPayments.cs
     private StockMovementDto ToMovement(DemoMov m) => ToDto(m);
-    private StockItemDto ToDto(DemoStockItem item) => ItemDto(item);                         // DemoPosApi.18.cs
+    private StockItemDto ToDto(DemoStockItem item) => ItemDto(item);                         // DemoPosApi.StockCore.cs
     private StockItemDto ToCard(DemoStockItem item) => ItemDto(item);
     private WarehouseDto Warehouse(Guid id) => Wh(id);
-    private static string? Trim(string? s) => As(s);                                        // DemoPosApi.19.cs
+    private static string? Trim(string? s) => As(s);                                        // DemoPosApi.StockItems.cs
     private void FillCountLines(DemoStockDocument doc, IReadOnlyList<CountLineRequest> lines, IReadOnlyList<Guid> remove)
         => Fill(doc, lines, remove);                                                        // DemoPosApi.Stock.cs
     private DemoMov ApplyD(StockMovementType t, DemoStockItem item, Guid warehouseId, decimal qty, decimal unitCost,
@@ -394,20 +373,20 @@ public sealed partial class DemoPosApi
         return ToStockDoc(d);
     }
     private StockDocumentDto Post(DemoStockDocument d) => Stash(d);
-    private void Gate(LicensedModule module) => RequireModule(module);                      // DemoPosApi.16.cs
+    private void Gate(LicensedModule module) => RequireModule(module);                      // DemoPosApi.LicenseAndDelivery.cs
     private DemoUser? Check(Permission permission, string? approvalPin, bool inventory, bool allowDeviceWithoutUser)
         => RequirePermission(permission, approvalPin, inventory, allowDeviceWithoutUser);
 
-    // ---------- loyalty, images and resale links: DemoPosApi.18.cs, .31.cs, Inventory.cs ----------
-    /// <summary>The loyalty cloud's manager PIN, as the loyalty reversals of DemoPosApi.31.cs check it.</summary>
+    // ---------- loyalty, images and resale links: DemoPosApi.StockCore.cs, .FiscalCancel.cs, Inventory.cs ----------
+    /// <summary>The loyalty cloud's manager PIN, as the loyalty reversals of DemoPosApi.FiscalCancel.cs check it.</summary>
     private static string ManagerPin => baa.gaz.atR();
     /// <summary>The demo's one device is reached through the signed-in session on it.</summary>
     private CurrentUserDto EnsureDevice() => _session.User ?? throw Err(Texts.SesioniKaSkaduar, Texts.DemoKyquniPerseri, HttpStatusCode.Unauthorized);
     private StockItemDto Dto(DemoStockItem item) => ItemDto(item);
-    private RecipeDto Dto(RecipeState recipe) => ToRecipeDto(recipe);                        // DemoPosApi.20.cs
+    private RecipeDto Dto(RecipeState recipe) => ToRecipeDto(recipe);                        // DemoPosApi.WarehousesAndSuppliers.cs
 
-    // ---------- menu board and order info: DemoPosApi.26.cs, .27.cs ----------
-    private void DevKahve() => EnsureMenuBoardSeed();                                       // DemoPosApi.26.cs
+    // ---------- menu board and order info: DemoPosApi.MenuBoardScreens.cs, .MenuBoardMedia.cs ----------
+    private void DevKahve() => EnsureMenuBoardSeed();                                       // DemoPosApi.MenuBoardScreens.cs
     /// <summary>The file a menu board image is kept under: its id and the extension of its type.</summary>
     private static string DemoMenuBoardMediaFileName(string id, string mime) => id + DemoMenuBoardExtension(mime);
     private static string DemoMenuBoardExtension(string mime) => mime switch
@@ -436,37 +415,36 @@ public sealed partial class DemoPosApi
         public static bool Passes(string? mime, long size, int width, int height) => mime is not null && size > 0 && width > 0 && height > 0;
     }
 
-    // ---------- closing, fiscal status and splits: DemoPosApi.6.cs, .14.cs, .19.cs, .28.cs, .29.cs ----------
-    private void ApplyLines(DemoOrder o, IEnumerable<DemoOrderLine> lines, bool seeding) => ConsumeStock(o, lines, seeding); // DemoPosApi.19.cs
+    // ---------- closing, fiscal status and splits: DemoPosApi.OwnerDrawsAndFiscal.cs, .Fiscal.cs, .StockItems.cs, .OrderTotals.cs, .SplitAndClose.cs ----------
+    private void ApplyLines(DemoOrder o, IEnumerable<DemoOrderLine> lines, bool seeding) => ConsumeStock(o, lines, seeding); // DemoPosApi.StockItems.cs
     /// <summary>The demo device prints a closed order's receipt at once.</summary>
     private void IssueReceipt(DemoOrder o)
     {
         o.IsFiscalized = true;
         o.FiscalizedAt = DateTimeOffset.Now;
         o.Printed = true;
-        PrintDocument(ymn.Printers.FirstOrDefault()?.Name ?? string.Empty, "receipt", $"#{o.Number} {o.ReceiptNo}");
+        PrintDocument(_printing.Printers.FirstOrDefault()?.Name ?? string.Empty, "receipt", $"#{o.Number} {o.ReceiptNo}");
     }
-    private FiscalStatusDto ApplyStatusOverrides(FiscalStatusDto s) => Wrap(s);              // DemoPosApi.6.cs
-    private void CloseOrderDemo(DemoOrder o, string? receiptNo) => CloseOrder(o, receiptNo); // DemoPosApi.14.cs
+    private FiscalStatusDto ApplyStatusOverrides(FiscalStatusDto s) => Wrap(s);              // DemoPosApi.OwnerDrawsAndFiscal.cs
+    private void CloseOrderDemo(DemoOrder o, string? receiptNo) => CloseOrder(o, receiptNo); // DemoPosApi.Fiscal.cs
     private DemoUser CurrentWaiter() => CurrentUser();
-    private decimal Amount(DemoOrder o, IEnumerable<LineSelectionDto> selected) => ProRataForLines(o, selected); // DemoPosApi.28.cs
+    private decimal Amount(DemoOrder o, IEnumerable<LineSelectionDto> selected) => ProRataForLines(o, selected); // DemoPosApi.OrderTotals.cs
     private DemoUser? Gate(Permission permission, string? approvalPin, bool requireApproval) => GetUser(permission, approvalPin, requireApproval);
 
-    // ---------- delivery board: DemoPosApi.16.cs, .42.cs ----------
+    // ---------- delivery board: DemoPosApi.LicenseAndDelivery.cs, .FiscalJobs.cs ----------
     private DeliveryOrderDto Advance(Guid id, DeliveryOrderStatus target, Action<DemoDeliveryState, DemoOrder> effect)
-        => TransitionDelivery(id, target, effect);                                         // DemoPosApi.16.cs
+        => TransitionDelivery(id, target, effect);                                         // DemoPosApi.LicenseAndDelivery.cs
     private DemoDeliveryState Meta(Guid id) => FindDelivery(id);
     private DeliveryOrderDto ToDeliveryDto(DemoDeliveryState d) => RefreshDelivery(d);
     private void Audit(DeliveryOrderDto delivery, bool broadcast) => PublishDeliveryEvent(delivery, broadcast);
-    private void LoadCouriers() => SeedCouriers();                                          // DemoPosApi.42.cs
+    private void LoadCouriers() => SeedCouriers();                                          // DemoPosApi.FiscalJobs.cs
 
-    // ---------- branch menu packages and reports: DemoPosApi.13.cs, .21.cs, .24.cs, .25.cs ----------
-    /// <summary>The key id CreateDemoMenuPackageJson (DemoPosApi.25.cs) signs demo packages under.</summary>
+    // ---------- branch menu packages and reports: DemoPosApi.ExecReports.cs, .RecipesAndDocuments.cs, .BranchProfile.cs, .MenuPackages.cs ----------
+    /// <summary>The key id CreateDemoMenuPackageJson (DemoPosApi.MenuPackages.cs) signs demo packages under.</summary>
     private const string DemoMenuKeyId = "demo-2026-05";
-    private static string Sign(byte[] payloadBytes) => SignEnvelopeB64(payloadBytes);        // DemoPosApi.25.cs
+    private static string Sign(byte[] payloadBytes) => SignEnvelopeB64(payloadBytes);        // DemoPosApi.MenuPackages.cs
     /// <summary>The local id of a central menu record; a record seen first gets a new local id.</summary>
-    private Guid MapCentralId(Guid centralId) => yoc.TryGetValue(centralId, out var local) ? local : yoc[centralId] = Guid.NewGuid();
-    private static string? Nz(string? s) => As(s);                                          // DemoPosApi.19.cs
+    private Guid MapCentralId(Guid centralId) => _centralIds.TryGetValue(centralId, out var local) ? local : _centralIds[centralId] = Guid.NewGuid();
     private StockDocumentDto StockDocument(DemoStockDocument d) => ToStockDoc(d);
     private StockDocumentSummaryDto StockSummary(DemoStockDocument d) => ToStockDocSummary(d);
     private static void ValidateRange(DateOnly from, DateOnly to) => CheckExecFilter(new ExecReportFilter { From = from, To = to });
@@ -481,7 +459,7 @@ public sealed partial class DemoPosApi
     private CashSessionDto MapDetail(DemoCashSession s, bool full) => ShapeSession(s, full);
     private bool Reconcile() => SupervisorCaps();
 
-    // ---------- connections page: DemoPosApi.6.cs, .7.cs ----------
+    // ---------- connections page: DemoPosApi.OwnerDrawsAndFiscal.cs, .Connections.cs ----------
     /// <summary>The cloud address the demo's connection cards show; the demo reaches no cloud.</summary>
     private const string DemoCloudUrl = "https://demo.local";
     /// <summary>The e-mail verification code the demo accepts for the recovery kit.</summary>
@@ -491,9 +469,9 @@ public sealed partial class DemoPosApi
         => new(false, reason, 50m, 1000m, CounterTopUpThreshold, true, 15);
     private ConnectionsOverviewDto al() => ConnectionsOverview();                            // DemoPosApi.Missing.cs
 
-    // ---------- reports: DemoPosApi.13.cs, .58.cs ----------
+    // ---------- reports: DemoPosApi.ExecReports.cs, .DemoPromotions.cs ----------
     private async Task<StockCoverReportDto> BuildStockCoverAsync(CancellationToken ct)
-        => (await GetExecutiveStockCoverReportAsync(ct))!;                                   // DemoPosApi.58.cs
+        => (await GetExecutiveStockCoverReportAsync(ct))!;                                   // DemoPosApi.DemoPromotions.cs
     /// <summary>A report window: both ends optional, the start not after the end.</summary>
     private static (DateTime? From, DateTime? To) ToDateTimeRange(DateOnly? from, DateOnly? to)
     {
@@ -502,7 +480,7 @@ public sealed partial class DemoPosApi
         return (from?.ToDateTime(TimeOnly.MinValue), to?.ToDateTime(TimeOnly.MaxValue));
     }
 
-    // ---------- day close, counter top-ups, licence codes, menu board: DemoPosApi.3.cs, .7.cs, .8.cs, .16.cs, .26.cs ----------
+    // ---------- day close, counter top-ups, licence codes, menu board: DemoPosApi.DayClose.cs, .Connections.cs, .CounterTopUps.cs, .LicenseAndDelivery.cs, .MenuBoardScreens.cs ----------
     /// <summary>
     /// Before the Z the sales since the last one are reconciled against the device (Pavo only), as
     /// the server does; a failed run does not stop the close.
@@ -510,7 +488,7 @@ public sealed partial class DemoPosApi
     private void DemoPrepareZReport()
     {
         if (!DemoPavo) return;
-        try { RunFiscalReconciliation(); } catch (ApiException) { }                        // DemoPosApi.50.cs
+        try { RunFiscalReconciliation(); } catch (ApiException) { }                        // DemoPosApi.Helpers.cs
     }
     /// <summary>A Z report needs the fiscal device; FiscalUnreachable makes the demo device answer nothing.</summary>
     private void DemoEnsureFiscalReachable()
@@ -519,13 +497,11 @@ public sealed partial class DemoPosApi
             throw new ApiException(ApiCodes.DayClose_FiscalUnavailable, T.Appf.Demo_FiscalUnavailable, HttpStatusCode.ServiceUnavailable);
     }
     private CashSessionDto CurrentSessionSummary(DemoCashSession s, bool includeCash) => ShapeSession(s, includeCash);
-    private LoyaltyCounterTopUpSettingsDto LoyaltySettings() => CurrentCounterTopUp();       // DemoPosApi.7.cs
+    private LoyaltyCounterTopUpSettingsDto LoyaltySettings() => CurrentCounterTopUp();       // DemoPosApi.Connections.cs
     private static decimal SumByMethod(IEnumerable<LoyaltyCounterTopUpDto> topUps, CounterTopUpMethod method)
         => topUps.Where(t => t.Method == method).Sum(t => t.Amount);
     /// <summary>The symbols of an offline licence code: no 0/1/I/L/O, as RecoveryCode uses.</summary>
     private const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
-    private ModifierGroupDto m(Guid groupId) => GetModifierGroup(groupId);                   // DemoPosApi.48.cs
-    private ModifierGroupDto N(Guid groupId) => GetModifierGroup(groupId);
     private static MenuBoardPlaylistDto DemoMbDeepCopy(MenuBoardPlaylistDto p)
         => p with { Scenes = p.Scenes.Select(s => s with { CategoryIds = [.. s.CategoryIds] }).ToList() };
     private static MenuBoardScheduleDto DemoMbDeepCopy(MenuBoardScheduleDto s)
@@ -533,7 +509,7 @@ public sealed partial class DemoPosApi
 
     // ---------- order lines: DemoPosApi.Orders.cs ----------
     private T WithIdem<T>(IdempotencyToken? idem, string scope, Func<T> commit) => Idem(idem, scope, commit);
-    /// <summary>A line's gross, its discount and what is left to pay (DemoPosApi.27.cs).</summary>
+    /// <summary>A line's gross, its discount and what is left to pay (DemoPosApi.MenuBoardMedia.cs).</summary>
     private static (decimal Subtotal, decimal Discount, decimal Total) LineAmount(DemoOrderLine l) => Calc(l);
 
     // ---------- fiscal cancel check: DemoPosApi.Admin.cs ----------

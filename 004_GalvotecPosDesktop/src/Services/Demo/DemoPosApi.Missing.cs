@@ -35,13 +35,13 @@ public sealed partial class DemoPosApi
                 // An existing area gets the tables appended; without one a new area is opened under
                 // the given name.
                 var areaId = request.AreaId ?? Area(request.AreaName?.Trim() ?? string.Empty,
-                    (yri.Values.Where(x => x.IsActive).Select(x => x.SortOrder).DefaultIfEmpty(-1).Max()) + 1).Id;
-                if (!yri.TryGetValue(areaId, out var area) || !area.IsActive)
+                    (_demoAreas.Values.Where(x => x.IsActive).Select(x => x.SortOrder).DefaultIfEmpty(-1).Max()) + 1).Id;
+                if (!_demoAreas.TryGetValue(areaId, out var area) || !area.IsActive)
                     throw Err(U.Err_NotFound, U.Off_AreaNotFound, HttpStatusCode.NotFound);
-                var sort = yrj.Values.Where(t => t.AreaId == areaId).Select(t => t.SortOrder).DefaultIfEmpty(0).Max();
+                var sort = _tables.Values.Where(t => t.AreaId == areaId).Select(t => t.SortOrder).DefaultIfEmpty(0).Max();
                 for (int i = 0; i < request.TableCount; i++)
                     AddTable(areaId, FloorTemplates.TableName(request.Prefix, request.StartNumber + i), sort + i + 1, request.Capacity);
-                return Clone(yri[areaId]);
+                return Clone(_demoAreas[areaId]);
             });
         }, ct);
 
@@ -60,7 +60,7 @@ public sealed partial class DemoPosApi
         Run(() =>
         {
             // Without a date the latest closed day is printed.
-            var day = yhz.Where(d => businessDate is null || d.Date == businessDate).OrderBy(d => d.Date).LastOrDefault()
+            var day = _businessDays.Where(d => businessDate is null || d.Date == businessDate).OrderBy(d => d.Date).LastOrDefault()
                 ?? throw new ApiException(HttpStatusCode.NotFound, "NotFound", "Gün sonu bulunamadı.", null, null);
             PrintDocument("Z Raporu", "eod", $"Gün sonu {day.Date:dd.MM.yyyy}");
             return day;
@@ -70,8 +70,8 @@ public sealed partial class DemoPosApi
     private const string TokenPrefix = "demo-";
 
     /// <summary>The demo answers as a set-up server on this machine, unless SimulateFreshServer was called.</summary>
-    private ServerInfoDto BuildServerInfo() => new(yqk, DateTimeOffset.Now, ykq, yrp.RestaurantName, false, string.Empty, _reset,
-        BuildLicenseSummary(), yqk, BusinessName: yrp.RestaurantName, QuickPinLogin: QuickPinLogin,
+    private ServerInfoDto BuildServerInfo() => new(_productVersion, DateTimeOffset.Now, _today, _settings.RestaurantName, false, string.Empty, _reset,
+        BuildLicenseSummary(), _productVersion, BusinessName: _settings.RestaurantName, QuickPinLogin: QuickPinLogin,
         EInvoiceConfigured: EInvoiceConfigured, FiscalDeviceIssuesEDocument: FiscalDeviceIssuesEDocument);
 
     /// <summary>A product's recipes belong to a resale item when every line of them uses that item.</summary>
@@ -81,25 +81,25 @@ public sealed partial class DemoPosApi
     /// <summary>A resale product sells one base unit of its stock item; this recipe replaces the product's others.</summary>
     private RecipeState SetLinkedResaleRecipe(Guid productId, DemoStockItem item)
     {
-        foreach (var old in yno.Values.Where(r => r.ProductId == productId).ToList()) yno.Remove(old.Id);
+        foreach (var old in _recipes.Values.Where(r => r.ProductId == productId).ToList()) _recipes.Remove(old.Id);
         var recipe = new RecipeState
         {
             ProductId = productId, Name = item.Name,
             Lines = [new RecipeLineRequest { StockItemId = item.Id, Quantity = 1m }],
         };
-        yno[recipe.Id] = recipe;
+        _recipes[recipe.Id] = recipe;
         return recipe;
     }
 
     /// <summary>Unlinking a resale item drops the product's recipes that use only that item.</summary>
     private void RemoveLink(Guid productId, Guid itemId)
     {
-        foreach (var r in yno.Values.Where(r => r.ProductId == productId && Mine([r], itemId)).ToList()) yno.Remove(r.Id);
+        foreach (var r in _recipes.Values.Where(r => r.ProductId == productId && Mine([r], itemId)).ToList()) _recipes.Remove(r.Id);
     }
 
     /// <summary>The simulated caller-id source runs while caller id is on; its last call is the newest listed.</summary>
     private CallerIdStatusDto DemoCallerIdStatus()
-        => new(yio.Enabled, yio.Source, yio.Enabled, null, yin.Count == 0 ? null : yin.Max(c => c.ReceivedAt));
+        => new(_callerIdSettings.Enabled, _callerIdSettings.Source, _callerIdSettings.Enabled, null, _incomingCalls.Count == 0 ? null : _incomingCalls.Max(c => c.ReceivedAt));
 
     /// <summary>
     /// "Open order" from a call, as the server does it: the caller's customer, or a new one under
@@ -109,9 +109,9 @@ public sealed partial class DemoPosApi
     private IncomingCallOrderDraftDto OpenIncomingCall(Guid callId, IncomingCallOpenOrderRequest r)
     {
         var i = TryIndexOf(callId);
-        var call = yin[i];
+        var call = _incomingCalls[i];
         var created = false;
-        var customer = call.CustomerId is { } cid && yrn.TryGetValue(cid, out var known) && known.IsActive ? known : null;
+        var customer = call.CustomerId is { } cid && _customers.TryGetValue(cid, out var known) && known.IsActive ? known : null;
         if (customer is null)
         {
             if (string.IsNullOrWhiteSpace(r.NewCustomerName))
@@ -136,8 +136,8 @@ public sealed partial class DemoPosApi
         {
             address = customer.Addresses.FirstOrDefault();
         }
-        yrn[customer.Id] = customer;
-        yin[i] = call with { CustomerId = customer.Id, CustomerName = customer.Name };
+        _customers[customer.Id] = customer;
+        _incomingCalls[i] = call with { CustomerId = customer.Id, CustomerName = customer.Name };
         Set(callId, IncomingCallStatus.Answered, IncomingCallStatus.Ringing);
         return new IncomingCallOrderDraftDto(callId, customer.Id, customer.Name, address?.Id, address?.AddressLine ?? string.Empty, created);
     }
@@ -157,7 +157,7 @@ public sealed partial class DemoPosApi
         var loyalty = CurrentLoyaltyConnection();
         var loyaltyState = !loyalty.ModuleEnabled ? ConnectionState.Disabled
             : !loyalty.Enabled ? ConnectionState.Warning : loyalty.Online ? ConnectionState.Connected : ConnectionState.Error;
-        var printers = ymn.Printers.Count;
+        var printers = _printing.Printers.Count;
         return new ConnectionsOverviewDto(
         [
             new ConnectionCardDto("fiscal", "Yazarkasa", fiscalState, fiscal.ConnectionState, fiscal.Description, string.Empty),

@@ -16,7 +16,7 @@ using Galvotec.Pos.Contracts.Loyalty;
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
 // The demo pieces name the same in-memory records under several names (DemoOrder, Order, OrderRec,
-// ell, ...). Each record is written once here or in DemoPosApi.51.cs; a piece reaches it under its
+// OrderState, ...). Each record is written once here or in DemoPosApi.OrderRecords.cs; a piece reaches it under its
 // own name through a using alias at its top, and a member it names differently is a property over
 // the one field.
 public sealed partial class DemoPosApi
@@ -39,7 +39,7 @@ public sealed partial class DemoPosApi
         public int? FiscalSeq;
         public string FiscalSaleKey;
         public int SaleSequence;
-        public bool yzy;
+        public bool FiscalRecoveryRequired;
         public bool WaiterCalled;
         public string BridgeMachineId;
         public string MachineId;
@@ -47,7 +47,6 @@ public sealed partial class DemoPosApi
         public string WaiterCode { get => ServerName; set => ServerName = value; }
         public string DisplayNumber;
 
-        public Guid A { get => Id; set => Id = value; }
         public Guid OrderId => Id;
         public int OrderNumber { get => Number; set => Number = value; }
         public int CheckNo => Number;
@@ -59,51 +58,26 @@ public sealed partial class DemoPosApi
         public string CancellationReason { get => CancelReason; set => CancelReason = value; }
         public DateTimeOffset? SettledAt { get => ClosedAt; set => ClosedAt = value; }
         public bool HasReceipt => FiscalNumber != null;
-        public string E { get => FiscalError; set => FiscalError = value; }
-        public int a { get => GuestCount; set => GuestCount = value; }
         public int Guests { get => GuestCount; set => GuestCount = value; }
-        public bool zac { get => WaiterCalled; set => WaiterCalled = value; }
-        public DateTimeOffset? yzz { get => FiscalPendingSince; set => FiscalPendingSince = value; }
         public DateOnly BizTarih { get => BusinessDate; set => BusinessDate = value; }
         public Guid? LinkedOrderId { get => MergedIntoOrderId; set => MergedIntoOrderId = value; }
         public Guid CreatedByUserId { get => CreatedById; set => CreatedById = value; }
-        public int yzh { get => Number; set => Number = value; }
         public int DailySeq { get => Number; set => Number = value; }
         public int DisplayNo => Number;
         public int OrderNo => Number;
-        public DateOnly yzi { get => BusinessDate; set => BusinessDate = value; }
         public DateOnly Date { get => BusinessDate; set => BusinessDate = value; }
         public DateOnly BusinessDay { get => BusinessDate; set => BusinessDate = value; }
-        public OrderType yzj { get => Type; set => Type = value; }
-        public OrderStatus yzk { get => Status; set => Status = value; }
-        public Guid? yzl { get => TableId; set => TableId = value; }
-        public string yzm { get => TableName; set => TableName = value; }
         public string TableNo => TableName;
-        public string yzo { get => CustomerName; set => CustomerName = value; }
-        public string B { get => DeliveryAddress; set => DeliveryAddress = value; }
-        public string b { get => Source; set => Source = value; }
-        public string C { get => Source; set => Source = value; }
-        public Guid yzp { get => CreatedById; set => CreatedById = value; }
         public Guid StaffId { get => CreatedById; set => CreatedById = value; }
-        public string c { get => CreatedByName; set => CreatedByName = value; }
         public string CreatedByUsername => CreatedByName;
-        public DateTimeOffset yzq { get => CreatedAt; set => CreatedAt = value; }
         public DateTimeOffset OpenedAt => CreatedAt;
         public DateTimeOffset PlacedAtUtc => CreatedAt.ToUniversalTime();
-        public DateTimeOffset yzr { get => UpdatedAt; set => UpdatedAt = value; }
-        public DateTimeOffset? yzs { get => ClosedAt; set => ClosedAt = value; }
-        public List<DemoOrderLine> yzv { get => Lines; set => Lines = value; }
         public List<DemoOrderLine> Items => Lines;
-        public List<PaymentDto> yzw { get => Payments; set => Payments = value; }
-        public DiscountDto yzx { get => Discount; set => Discount = value; }
         public DiscountDto OrderDiscount { get => Discount; set => Discount = value; }
-        public int zad { get => Version; set => Version = value; }
         public int Revision => Version;
-        public string D { get => FiscalNumber; set => FiscalNumber = value; }
         public string ReceiptNo { get => FiscalNumber; set => FiscalNumber = value; }
         public string ReceiptNumber => FiscalNumber;
         public string FiscalReceiptNo { get => FiscalNumber; set => FiscalNumber = value; }
-        public string G { get => FiscalSaleKey; set => FiscalSaleKey = value; }
         public string SaleKey { get => FiscalSaleKey; set => FiscalSaleKey = value; }
         public string FiscalBuyerName { get => BuyerName; set => BuyerName = value; }
         public string FiscalBuyerTaxId { get => BuyerTaxId; set => BuyerTaxId = value; }
@@ -127,7 +101,7 @@ public sealed partial class DemoPosApi
         public bool PaidOut;
         public bool PartPriced;
         public decimal? OpenPrice;
-        public bool yzc;
+        public bool PartPaid;
         public bool FromSetMenu;
         public bool VoidedAfterKitchenTicket;
         public bool ConsumptionReversed;
@@ -141,39 +115,23 @@ public sealed partial class DemoPosApi
         public Guid? ApprovedUserId;
         public Guid? KitchenDestinationId;
 
-        public Guid yyq { get => Id; set => Id = value; }
         public Guid LineId { get => Id; set => Id = value; }
-        public ProductDto yyr { get => Product; set => Product = value; }
-        public PortionDto yys { get => Portion; set => Portion = value; }
-        public decimal a { get => Quantity; set => Quantity = value; }
         public decimal Qty { get => Quantity; set => Quantity = value; }
         public decimal Miktar { get => Quantity; set => Quantity = value; }
         public bool Ikram { get => IsGift; set => IsGift = value; }
-        public decimal yyt { get => UnitPrice; set => UnitPrice = value; }
         public decimal UnitGross { get => UnitPrice; set => UnitPrice = value; }
-        public List<OrderLineModifierDto> yyu { get => Modifiers; set => Modifiers = value; }
-        public LineStatus yyx { get => Status; set => Status = value; }
         public LineStatus LineStatus { get => Status; set => Status = value; }
         public bool IkramMi { get => IsGift; set => IsGift = value; }
         public bool IsComp { get => IsGift; set => IsGift = value; }
         public ProductDto Item { get => Product; set => Product = value; }
         public decimal Price { get => UnitPrice; set => UnitPrice = value; }
-        public bool yyy { get => FromSetMenu; set => FromSetMenu = value; }
-        public string b { get => VoidReason; set => VoidReason = value; }
-        public string C { get => VoidedByName; set => VoidedByName = value; }
-        public DateTimeOffset? yzf { get => VoidedAt; set => VoidedAt = value; }
-        public bool yzg { get => VoidedAfterKitchenTicket; set => VoidedAfterKitchenTicket = value; }
         public string CancelReason { get => VoidReason; set => VoidReason = value; }
         public string CancelledBy { get => VoidedByName; set => VoidedByName = value; }
         public DateTimeOffset? CancelledAt { get => VoidedAt; set => VoidedAt = value; }
         public bool CancelledAfterStart { get => VoidedAfterKitchenTicket; set => VoidedAfterKitchenTicket = value; }
-        public DemoOrderLine A(Guid newId) => CloneWithId(newId);
         public DemoOrderLine Clone(Guid newId) => CloneWithId(newId);
         public DiscountDto IndirimOrani { get => Discount; set => Discount = value; }
-        public string B { get => AddedBy; set => AddedBy = value; }
-        public DateTimeOffset yzd { get => AddedAt; set => AddedAt = value; }
         public DateTimeOffset OrderedAt { get => AddedAt; set => AddedAt = value; }
-        public DateTimeOffset? yze { get => SentAt; set => SentAt = value; }
         public DateTimeOffset? KitchenSentAt { get => SentAt; set => SentAt = value; }
         public decimal LineTotal => Status == LineStatus.Voided || IsVoided ? 0m : UnitPrice * Quantity;
     }
@@ -182,19 +140,11 @@ public sealed partial class DemoPosApi
     {
         public decimal? ExpectedCash;
 
-        public Guid A { get => Id; set => Id = value; }
-        public string a { get => OpenedBy; set => OpenedBy = value; }
-        public string zae { get => RegisterName; set => RegisterName = value; }
-        public CashSessionStatus zag { get => Status; set => Status = value; }
-        public DateOnly zaf { get => BusinessDate; set => BusinessDate = value; }
-        public decimal zah { get => OpeningFloat; set => OpeningFloat = value; }
         public decimal OpeningCash { get => OpeningFloat; set => OpeningFloat = value; }
-        public DateTimeOffset zai { get => OpenedAt; set => OpenedAt = value; }
-        public List<CashMovementDto> zal { get => Movements; set => Movements = value; }
         public decimal? CountedTotal { get => CountedCash; set => CountedCash = value; }
     }
 
-    /// <summary>Demo kullanıcısı; parçalar User, DemoUser, UserPublic ve elh adlarıyla kullanır.</summary>
+    /// <summary>Demo kullanıcısı; parçalar User, DemoUser ve UserPublic adlarıyla kullanır.</summary>
     internal sealed class DemoUser
     {
         public Guid Id;
@@ -208,15 +158,10 @@ public sealed partial class DemoPosApi
         public DateTimeOffset? LastLoginAt;
         public string KitchenStation;
 
-        public Guid A { get => Id; set => Id = value; }
         public Guid UserId => Id;
         public Guid StaffId => Id;
         public Guid KullaniciId => Id;
         public bool MustChangePin { get => PinNeedsChange; set => PinNeedsChange = value; }
-        public bool yyd { get => IsActive; set => IsActive = value; }
-        public string a { get => Pin; set => Pin = value; }
-        public string yyb { get => Name; set => Name = value; }
-        public Guid yyc { get => RoleId; set => RoleId = value; }
         public string Ad { get => Name; set => Name = value; }
         public bool AktifMi { get => IsActive; set => IsActive = value; }
         public Guid RolId { get => RoleId; set => RoleId = value; }
@@ -230,7 +175,7 @@ public sealed partial class DemoPosApi
         public string Code => Name;
     }
 
-    /// <summary>Demo rolü (eli, RoleRow).</summary>
+    /// <summary>Demo rolü (RoleRow).</summary>
     internal sealed class RoleRow
     {
         public Guid Id;
@@ -243,13 +188,6 @@ public sealed partial class DemoPosApi
 
         public HashSet<Permission> ApprovalRequired { get => RestrictedPermissions; set => RestrictedPermissions = value; }
         public decimal? DiscountPercentLimit { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
-        public Guid A { get => Id; set => Id = value; }
-        public string yyg { get => Name; set => Name = value; }
-        public bool yyh { get => IsActive; set => IsActive = value; }
-        public HashSet<Permission> yyi { get => Permissions; set => Permissions = value; }
-        public HashSet<Permission> a { get => RestrictedPermissions; set => RestrictedPermissions = value; }
-        public decimal? yyj { get => DailyCompLimit; set => DailyCompLimit = value; }
-        public decimal? yyk { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
         public string Ad { get => Name; set => Name = value; }
         public bool AktifMi { get => IsActive; set => IsActive = value; }
         public HashSet<Permission> Izinler { get => Permissions; set => Permissions = value; }
@@ -257,7 +195,7 @@ public sealed partial class DemoPosApi
         public decimal? IskontoYuzde { get => MaxDiscountPercent; set => MaxDiscountPercent = value; }
     }
 
-    /// <summary>Demo masası (DemoTable, TableState, elj).</summary>
+    /// <summary>Demo masası (DemoTable, TableState).</summary>
     internal sealed class DemoTable
     {
         public Guid Id;
@@ -273,16 +211,10 @@ public sealed partial class DemoPosApi
 
         public Guid? OrderId => ActiveOrder?.Id;
         public string Adi { get => Name; set => Name = value; }
-        public bool yyo { get => IsActive; set => IsActive = value; }
 
-        public Guid A { get => Id; set => Id = value; }
-        public Guid a { get => AreaId; set => AreaId = value; }
         public Guid ZoneId => AreaId;
-        public string yyl { get => Name; set => Name = value; }
         public string Number => Name;
-        public int yym { get => Capacity; set => Capacity = value; }
         public int Seats { get => Capacity; set => Capacity = value; }
-        public int yyn { get => SortOrder; set => SortOrder = value; }
     }
 
     /// <summary>Demo stok kartı (DemoStockItem, demoStockItem, StockItemState, 49'daki DemoLine).</summary>
@@ -314,10 +246,6 @@ public sealed partial class DemoPosApi
         public decimal Price;
         public bool IsTracked = true;
 
-        public Guid A { get => Id; set => Id = value; }
-        public string ytf { get => Name; set => Name = value; }
-        public StockUnit yth { get => BaseUnit; set => BaseUnit = value; }
-        public decimal ytl { get => AverageCost; set => AverageCost = value; }
         public decimal Cost { get => AverageCost; set => AverageCost = value; }
         public decimal PurchasePrice { get => LastCost; set => LastCost = value; }
         public decimal LastPurchasePrice { get => LastCost; set => LastCost = value; }
@@ -361,22 +289,10 @@ public sealed partial class DemoPosApi
         public DateOnly? BatchExpiryDate;
 
         public int LineNumber { get => LineNo; set => LineNo = value; }
-        public int yue { get => LineNo; set => LineNo = value; }
-        public Guid a { get => StockItemId; set => StockItemId = value; }
-        public decimal yuf { get => Qty; set => Qty = value; }
-        public string yug { get => UnitLabel; set => UnitLabel = value; }
-        public decimal yuh { get => BaseQty; set => BaseQty = value; }
         public decimal QuantityBase { get => BaseQty; set => BaseQty = value; }
-        public decimal? yui { get => UnitPrice; set => UnitPrice = value; }
-        public decimal yuj { get => LineTotal; set => LineTotal = value; }
         public decimal Total { get => LineTotal; set => LineTotal = value; }
         public decimal VatAmount { get => LineTaxTotal; set => LineTaxTotal = value; }
         public decimal? VatRate { get => TaxRatePercent; set => TaxRatePercent = value ?? 0m; }
-        public string B { get => BatchNo; set => BatchNo = value; }
-        public decimal b { get => AverageCost; set => AverageCost = value; }
-        public decimal C { get => UnitCost; set => UnitCost = value; }
-        public decimal? yum { get => SystemQty; set => SystemQty = value; }
-        public decimal? yun { get => CountedQty; set => CountedQty = value; }
         public decimal? BeforeQty { get => SystemQty; set => SystemQty = value; }
         public decimal? AfterQty { get => CountedQty; set => CountedQty = value; }
         public DateOnly? ExpiryDate { get => BatchExpiryDate; set => BatchExpiryDate = value; }
@@ -388,7 +304,7 @@ public sealed partial class DemoPosApi
         public decimal Remaining => BaseQty;
     }
 
-    /// <summary>Stok belgesi (StockDoc, DemoStockDocument, demoStockDocument, DocSlot, DemoStockDoc, ekt).</summary>
+    /// <summary>Stok belgesi (StockDoc, DemoStockDocument, demoStockDocument, DocSlot, DemoStockDoc).</summary>
     internal sealed class DemoStockDocument
     {
         public Guid Id = Guid.NewGuid();
@@ -418,16 +334,6 @@ public sealed partial class DemoPosApi
         public List<DemoStockDocumentLine> Lines = [];
         public string ExternalReference;
 
-        public Guid A { get => Id; set => Id = value; }
-        public Guid a { get => WarehouseId; set => WarehouseId = value; }
-        public StockDocumentType yuo { get => Type; set => Type = value; }
-        public DateOnly yur { get => DocumentDate; set => DocumentDate = value; }
-        public string yut { get => CreatedByName; set => CreatedByName = value; }
-        public Guid? yuu { get => TargetWarehouseId; set => TargetWarehouseId = value; }
-        public string B { get => InvoiceNo; set => InvoiceNo = value; }
-        public string b { get => WaybillNo; set => WaybillNo = value; }
-        public DateOnly? yuy { get => DueDate; set => DueDate = value; }
-        public string C { get => ExternalReference; set => ExternalReference = value; }
         public bool IsTransferOut => Type == StockDocumentType.Transfer && TargetWarehouseId is not null;
         public string DocumentNo { get => Code; set => Code = value; }
         public string Number { get => Code; set => Code = value; }
@@ -436,7 +342,6 @@ public sealed partial class DemoPosApi
         public string SupplierNameSnapshot { get => SupplierName; set => SupplierName = value; }
         /// <summary>The document's number among those of its type.</summary>
         public int No;
-        public DateTimeOffset yus { get => CreatedAt; set => CreatedAt = value; }
         /// <summary>A branch transfer keeps the other branch's code in the waybill field.</summary>
         public string CounterpartyBranchCode => WaybillNo;
         public string CreatedByUserName => CreatedByName;
@@ -446,16 +351,6 @@ public sealed partial class DemoPosApi
         public DateOnly OccurredAt { get => DocumentDate; set => DocumentDate = value; }
         public DateTimeOffset? PostedAtUtc { get => PostedAt?.ToUniversalTime(); set => PostedAt = value; }
         public bool IsPosted => Status == StockDocumentStatus.Posted;
-        public StockDocumentStatus yuq { get => Status; set => Status = value; }
-        public Guid? yuv { get => SupplierId; set => SupplierId = value; }
-        public string yuw { get => SupplierName; set => SupplierName = value; }
-        public DateTimeOffset? yuz { get => ApprovedAt; set => ApprovedAt = value; }
-        public Guid? yva { get => ReversalOfId; set => ReversalOfId = value; }
-        public Guid? yvb { get => ReversedById; set => ReversedById = value; }
-        public List<DemoStockDocumentLine> yvc { get => Lines; set => Lines = value; }
-        public string c { get => Note; set => Note = value; }
-        public string d { get => ReversalReason; set => ReversalReason = value; }
-        public string D { get => ApprovedBy; set => ApprovedBy = value; }
     }
 
     /// <summary>Stok hareketi (DemoMov, demoStockMovement).</summary>
@@ -483,16 +378,6 @@ public sealed partial class DemoPosApi
         public Guid? SourceLineId;
         public Guid? StaffId;
 
-        public Guid a { get => ItemId; set => ItemId = value; }
-        public Guid B { get => WarehouseId; set => WarehouseId = value; }
-        public DateOnly ytw { get => BusinessDate; set => BusinessDate = value; }
-        public StockMovementType yts { get => Type; set => Type = value; }
-        public decimal ytt { get => Qty; set => Qty = value; }
-        public decimal ytu { get => Cost; set => Cost = value; }
-        public Guid? ytx { get => DocumentId; set => DocumentId = value; }
-        public Guid? ytz { get => OrderId; set => OrderId = value; }
-        public Guid? yua { get => SourceLineId; set => SourceLineId = value; }
-        public bool yub { get => IsAdjustment; set => IsAdjustment = value; }
         public decimal BaseQty { get => Qty; set => Qty = value; }
         public DateTimeOffset OccurredAt { get => At; set => At = value; }
         public decimal Quantity { get => Qty; set => Qty = value; }
@@ -506,12 +391,11 @@ public sealed partial class DemoPosApi
         public string DocumentCode { get => DocumentNo; set => DocumentNo = value; }
         public string Reason { get => Note; set => Note = value; }
         public Guid StockItemId => ItemId;
-        public long A { get => Id; set => Id = value; }
         /// <summary>The movement's id on the wire.</summary>
         public readonly Guid Key = Guid.NewGuid();
     }
 
-    /// <summary>Rezervasyon (ReservationState, Reservasyon, elg).</summary>
+    /// <summary>Rezervasyon (ReservationState, Reservasyon).</summary>
     internal sealed class ReservationState
     {
         public Guid Id;
@@ -530,13 +414,11 @@ public sealed partial class DemoPosApi
         public string CreatedBy;
         public Guid? CreatedById;
 
-        public Guid A => Id;
         public Guid? MasaId { get => TableId; set => TableId = value; }
         public string MusteriAdi { get => GuestName; set => GuestName = value; }
         public string Telefon { get => Phone; set => Phone = value; }
         public int KisiSayisi { get => PartySize; set => PartySize = value; }
         public DateTimeOffset Tarih { get => StartsAt; set => StartsAt = value; }
-        public DateTimeOffset yxv { get => StartsAt; set => StartsAt = value; }
         public DateTimeOffset ReservationTime => StartsAt;
         public string ContactName => GuestName;
         public int? KilitPenceresiDakika { get => LockLeadMinutes; set => LockLeadMinutes = value; }
@@ -544,12 +426,9 @@ public sealed partial class DemoPosApi
         public DateOnly? IsletmeGunu { get => BusinessDay; set => BusinessDay = value; }
         public DateTimeOffset? BaslamaVakti { get => SeatedAt; set => SeatedAt = value; }
         public Guid? TemsilciId { get => CreatedById; set => CreatedById = value; }
-        public ReservationStatus yxx { get => Status; set => Status = value; }
-        public Guid? yxs { get => TableId; set => TableId = value; }
-        public int yxu { get => PartySize; set => PartySize = value; }
     }
 
-    /// <summary>Masadan gelen QR isteği (QrTableRequestRec, ele).</summary>
+    /// <summary>Masadan gelen QR isteği (QrTableRequestRec).</summary>
     internal sealed partial class QrTableRequestRec
     {
         public Guid Id;
@@ -570,17 +449,7 @@ public sealed partial class DemoPosApi
         public string PrinterDocumentNo;
         public Guid? OrderId;
 
-        public Guid A { get => Id; set => Id = value; }
-        public string a { get => Note; set => Note = value; }
-        public Guid ywy { get => TableId; set => TableId = value; }
-        public string ywz { get => TableLabel; set => TableLabel = value; }
-        public QrTableRequestKind yxa { get => Kind; set => Kind = value; }
-        public QrTableRequestStatus yxb { get => Status; set => Status = value; }
-        public Guid? yxg { get => OrderId; set => OrderId = value; }
         public DateTimeOffset ReceivedAt => CreatedAt;
-        public DateTimeOffset yxc { get => CreatedAt; set => CreatedAt = value; }
-        public List<QrTableRequestLineDto> yxd { get => Lines; set => Lines = value; }
-        public decimal? yxe { get => Total; set => Total = value; }
         public string Kaynak => Source;
         public DateTimeOffset? UstaKarar { get => DecidedAt; set => DecidedAt = value; }
         public string UstaNotu { get => DecisionNote; set => DecisionNote = value; }
@@ -602,7 +471,7 @@ public sealed partial class DemoPosApi
     /// <summary>Adisyon toplamları.</summary>
     internal sealed record CalcResult(decimal Subtotal, decimal Discount, decimal Total, decimal Paid, decimal Balance, decimal Service);
 
-    /// <summary>Ürün reçetesi (RecipeState, DemoRecipe, Recipe, DemoRecipeEntry, eku).</summary>
+    /// <summary>Ürün reçetesi (RecipeState, DemoRecipe, Recipe, DemoRecipeEntry).</summary>
     internal sealed class RecipeState
     {
         public Guid Id = Guid.NewGuid();
@@ -617,8 +486,6 @@ public sealed partial class DemoPosApi
         public bool IsActive = true;
 
         public decimal? OutputQuantity { get => YieldQuantity; set => YieldQuantity = value; }
-        public Guid a { get => ProductId; set => ProductId = value; }
-        public Guid? yvd { get => PortionId; set => PortionId = value; }
         public Guid? SellPortionId { get => PortionId; set => PortionId = value; }
         public decimal Factor { get => PortionFactor ?? 1m; set => PortionFactor = value; }
         public decimal? ScaleOfBase { get => PortionFactor; set => PortionFactor = value; }
@@ -647,66 +514,59 @@ public sealed partial class DemoPosApi
         public List<SuppressedPromotionDto> Suppressed = [];
     }
 
-    /// <summary>Paket servis kaydı (DemoDeliveryState, ekp, DeliveryRecord): sipariş ve servise dönen görünümü.</summary>
+    /// <summary>Paket servis kaydı (DemoDeliveryState, DeliveryRecord): sipariş ve servise dönen görünümü.</summary>
     internal sealed class DemoDeliveryState
     {
         public DeliveryOrderDto Dto;
 
-        public DeliveryOrderDto A { get => Dto; set => Dto = value; }
         public DeliveryOrderDto Order { get => Dto; set => Dto = value; }
         public DeliveryOrderDto Meta { get => Dto; set => Dto = value; }
     }
 
-    /// <summary>Yazarkasa işi (elf).</summary>
-    internal sealed partial class elf
+    /// <summary>Yazarkasa işi.</summary>
+    internal sealed partial class DemoFiscalJob
     {
-        public Guid a = Guid.NewGuid();
+        public Guid OrderKey = Guid.NewGuid();
         public Guid OrderId;
-        public int yxi;
-        public string yxj;
-        public FiscalJobKind yxk;
-        public FiscalJobStatus yxl = FiscalJobStatus.Queued;
-        public string yxm;
-        public int yxn;
+        public int OrderNo;
+        public string TableName;
+        public FiscalJobKind Kind;
+        public FiscalJobStatus Status = FiscalJobStatus.Queued;
+        public string Phase;
+        public int CardPaymentCount;
         public DateTimeOffset CreatedAt = DateTimeOffset.Now;
-        public DateTimeOffset? yxp;
-        public Guid? yxq;
-        public PaymentType yxr;
-        public string b;
-        public string B;
-        public string c;
-        public string C;
+        public DateTimeOffset? CompletedAt;
+        public Guid? PaymentId;
+        public PaymentType PaymentType;
+        public string ErrorMessage;
+        public string ErrorCode;
+        public string IdempotencyKey;
+        public string ReceiptNo;
     }
 
-    /// <summary>Satın alma taslağı (elc, DemoDraft).</summary>
-    internal sealed partial class elc
+    /// <summary>Satın alma taslağı (DemoPurchaseDraft, DemoDraft).</summary>
+    internal sealed partial class DemoPurchaseDraft
     {
         public Guid Id = Guid.NewGuid();
-        public int ywh;
-        public PurchaseDraftStatus ywi = PurchaseDraftStatus.Open;
-        public DateOnly ywj;
-        public string ywl;
-        public Guid? a;
-        public Guid? ywm;
-        public string ywn;
-        public string B;
-        public DateOnly? ywo;
+        public int Number;
+        public PurchaseDraftStatus Status = PurchaseDraftStatus.Open;
+        public DateOnly BusinessDate;
+        public string CreatedBy;
+        public Guid? WarehouseId;
+        public Guid? SupplierId;
+        public string SupplierName;
+        public string Notes;
+        public DateOnly? DueDate;
         public bool IsActive = true;
         public DateTimeOffset CreatedAt = DateTimeOffset.Now;
         public DateTimeOffset UpdatedAt = DateTimeOffset.Now;
-        public List<PurchaseDraftLineDto> ywt = [];
+        public List<PurchaseDraftLineDto> Lines = [];
 
-        public string Code => ywh.ToString();
-        public Guid? WarehouseId { get => a; set => a = value; }
-        public Guid? SupplierId { get => ywm; set => ywm = value; }
-        public string SupplierName { get => ywn; set => ywn = value; }
-        public string Notes { get => B; set => B = value; }
-        public DateOnly? DueDate { get => ywo; set => ywo = value; }
-        public List<PurchaseDraftLineDto> Lines => ywt;
+        public string Code => Number.ToString();
     }
 
-    /// <summary>Sayaç yüklemesi kaydı (ekn, CounterTopUpEntry).</summary>
-    internal sealed class ekn
+    /// <summary>Sayaç yüklemesi kaydı (CounterTopUpEntry).</summary>
+    internal sealed class CounterTopUpEntry
     {
         public Guid AttemptId;
         public LoyaltyCounterTopUpDto Dto;
@@ -776,7 +636,7 @@ public sealed partial class DemoPosApi
     }
 
     /// <summary>Kampanya önizlemesinin satır sonucu; üyesine bakan yok.</summary>
-    internal sealed class eky
+    internal sealed class PromotionPreviewLineResult
     {
     }
 
@@ -791,6 +651,6 @@ public sealed partial class DemoPosApi
         public string? ApprovedBy { get; } = approvedBy;
     }
 
-    /// <summary>Ortak çekimi satırı (ekm).</summary>
-    internal sealed record ekm(Galvotec.Pos.Contracts.Cash.OwnerDrawRowDto Row);
+    /// <summary>Ortak çekimi satırı.</summary>
+    internal sealed record OwnerDrawRecord(Galvotec.Pos.Contracts.Cash.OwnerDrawRowDto Row);
 }

@@ -21,22 +21,22 @@ using Galvotec.Pos.Desktop.Services.Api;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
-// More of the demo's in-memory records (see DemoPosApi.Models.cs) for pieces .30 to .58, and the
+// More of the demo's in-memory records (see DemoPosApi.Models.cs) for the later pieces, and the
 // members those pieces call on them.
 public sealed partial class DemoPosApi
 {
-    internal sealed partial class elf
+    internal sealed partial class DemoFiscalJob
     {
         public Guid JobId = Guid.NewGuid();
         /// <summary>How long the simulated device takes (AsyncFiscalJobDuration when the job started).</summary>
         public TimeSpan Duration;
 
-        /// <summary>The job as the server reports it: a is the order, yxl the status, B/b the error, C the receipt.</summary>
-        public FiscalJobDto A()
+        /// <summary>The job as the server reports it.</summary>
+        public FiscalJobDto ToDto()
         {
-            var end = yxp ?? DateTimeOffset.Now;
-            return new FiscalJobDto(JobId, a, yxi, yxk, yxl, yxm, yxn, (int)Math.Max(1, Math.Ceiling(Duration.TotalSeconds)),
-                (int)Math.Max(0, (end - CreatedAt).TotalSeconds), CreatedAt, yxp, B, b, C, yxq);
+            var end = CompletedAt ?? DateTimeOffset.Now;
+            return new FiscalJobDto(JobId, OrderKey, OrderNo, Kind, Status, Phase, CardPaymentCount, (int)Math.Max(1, Math.Ceiling(Duration.TotalSeconds)),
+                (int)Math.Max(0, (end - CreatedAt).TotalSeconds), CreatedAt, CompletedAt, ErrorCode, ErrorMessage, ReceiptNo, PaymentId);
         }
     }
 
@@ -44,15 +44,15 @@ public sealed partial class DemoPosApi
     private readonly Dictionary<Guid, (DateOnly Day, string By)> _odrzuceniaPreOrder = new();
 
     /// <summary>Fixed (pinned) products with their sort order; the demo seeds none.</summary>
-    private readonly List<(Guid ProductId, int SortOrder)> yrd = new();
+    private readonly List<(Guid ProductId, int SortOrder)> _fixedProducts = new();
 
     private (ProductDto? Product, int SortOrder) FindFixedProduct((Guid ProductId, int SortOrder) f)
-        => (yrg.GetValueOrDefault(f.ProductId), f.SortOrder);
+        => (_products.GetValueOrDefault(f.ProductId), f.SortOrder);
 
     /// <summary>A seated reservation whose pre-order still waits for transfer, as the pre-order report lists it.</summary>
     private UntransferredPreOrderDto ToUntransferredPreOrder(ReservationState r)
     {
-        var pre = ypl[r.Id];
+        var pre = _preOrders[r.Id];
         return new UntransferredPreOrderDto(r.Id, r.GuestName, TableNameOf(r.TableId), r.StartsAt, r.SeatedAt,
             pre.Lines.Count, pre.EstimatedTotal, pre.Deposit?.Remaining ?? 0m);
     }
@@ -60,23 +60,23 @@ public sealed partial class DemoPosApi
     /// <summary>A dismissed pre-order as the pre-order report lists it.</summary>
     private DismissedPreOrderDto OdrzuconyPreOrder(Guid reservationId, string approvedBy)
     {
-        var r = yqz[reservationId];
-        var pre = ypl[reservationId];
+        var r = _reservations[reservationId];
+        var pre = _preOrders[reservationId];
         return new DismissedPreOrderDto(r.Id, r.GuestName, TableNameOf(r.TableId), r.StartsAt, pre.EstimatedTotal,
             pre.TransferDismissReason ?? string.Empty, approvedBy, pre.TransferDismissedAt ?? DateTimeOffset.Now,
             pre.KitchenTicketSentAt is not null);
     }
 
-    private string TableNameOf(Guid? tableId) => tableId is { } id ? yrj.GetValueOrDefault(id)?.Name ?? string.Empty : string.Empty;
+    private string TableNameOf(Guid? tableId) => tableId is { } id ? _tables.GetValueOrDefault(id)?.Name ?? string.Empty : string.Empty;
 
-    /// <summary>The order a return check reads (DemoPosApi.32.cs).</summary>
-    private struct fij
+    /// <summary>The order a return check reads (DemoPosApi.FiscalCancellations.cs).</summary>
+    private struct ReturnCheckOrder
     {
         public DemoOrder o;
     }
 
     /// <summary>Fiscal return responses by idempotency key, so a retried return gets the same document.</summary>
-    private readonly Dictionary<string, OrderFiscalReturnResponse> ypb = new();
+    private readonly Dictionary<string, OrderFiscalReturnResponse> _fiscalReturnResponses = new();
 
     /// <summary>
     /// A reservation's pre-order from the request: the kitchen gets it the lead minutes before the
@@ -84,10 +84,10 @@ public sealed partial class DemoPosApi
     /// </summary>
     private ReservationPreOrderDto PreOrderFrom(Guid reservationId, ReservationPreOrderRequest req, IReadOnlyList<PreOrderLineDto> lines)
     {
-        var reservation = yqz.GetValueOrDefault(reservationId)
+        var reservation = _reservations.GetValueOrDefault(reservationId)
             ?? throw Err(DisplayTexts.Common_Kayit_Yok, DisplayTexts.Common_Tekrar_Dene, System.Net.HttpStatusCode.NotFound);
-        var old = ypl.GetValueOrDefault(reservationId);
-        var set = req.SetMenuId is { } setId ? ypk.GetValueOrDefault(setId) : null;
+        var old = _preOrders.GetValueOrDefault(reservationId);
+        var set = req.SetMenuId is { } setId ? _setMenus.GetValueOrDefault(setId) : null;
         return new ReservationPreOrderDto(reservationId, set?.Id, set?.Name, set?.PerPersonPrice, req.KitchenLeadMinutes,
             reservation.StartsAt.AddMinutes(-req.KitchenLeadMinutes), old?.KitchenTicketSentAt,
             req.PrintPrepTicket ? DateTimeOffset.Now : old?.PrepTicketPrintedAt, null, null, req.Note, lines,
@@ -103,14 +103,14 @@ public sealed partial class DemoPosApi
         {
             // ResolveUnitPrice refuses an unknown product.
             var unit = ResolveUnitPrice(l.ProductId, l.PortionId) + SumPrices(l.ModifierIds);
-            var product = yrg[l.ProductId];
-            var names = string.Join(", ", yrh.Values.SelectMany(g => g.Modifiers).Where(m => l.ModifierIds.Contains(m.Id)).Select(m => m.Name));
+            var product = _products[l.ProductId];
+            var names = string.Join(", ", _modifierGroups.Values.SelectMany(g => g.Modifiers).Where(m => l.ModifierIds.Contains(m.Id)).Select(m => m.Name));
             return new PreOrderLineDto(Guid.NewGuid(), l.SlotNo, product.Id, product.Name, l.PortionId,
                 l.PortionId is { } pid ? product.Portions.FirstOrDefault(p => p.Id == pid)?.Name : null, l.Quantity,
                 l.ModifierIds, names, l.Note, unit, Math.Round(unit * l.Quantity, 2, MidpointRounding.AwayFromZero), l.FromSetMenu);
         }).OrderBy(l => l.SlotNo ?? int.MaxValue).ToList();
 
-    // ---------- promotions: the glue around the demo engine (runPromotions in DemoPosApi.37.cs) ----------
+    // ---------- promotions: the glue around the demo engine (runPromotions in DemoPosApi.PromotionEngine.cs) ----------
 
     /// <summary>A promotion takes part when it serves the order type and its staff, member and customer conditions hold.</summary>
     private static bool IsEligible(PromotionDefinitionDto d, OrderType type, bool staff, bool member, bool customer)
@@ -145,7 +145,7 @@ public sealed partial class DemoPosApi
     {
         var order = GetOrder(orderId);
         EnsureOrderEditable(order);
-        var coupon = ypo.FirstOrDefault(c => c.Code == code.Trim().ToUpperInvariant());
+        var coupon = _coupons.FirstOrDefault(c => c.Code == code.Trim().ToUpperInvariant());
         var row = coupon is null ? null : Store().FirstOrDefault(x => x.Id == coupon.PromotionId);
         if (coupon is null || !coupon.IsActive || row is null || !row.Definition.IsActive)
             throw ApiError(Constants_Reservation.CouponInvalid, Constants_Reservation.CouponInvalid, System.Net.HttpStatusCode.UnprocessableEntity);
@@ -189,7 +189,7 @@ public sealed partial class DemoPosApi
             var gross = Money.Round(l.Price * l.Qty);
             var promo = result.Lines.FirstOrDefault(x => x.LineId == l.Id);
             var discount = promo?.Amount ?? 0m;
-            return new PreviewLineDto(l.Id, yrg.GetValueOrDefault(l.ProductId!.Value)?.Name ?? string.Empty, l.Qty, l.Price,
+            return new PreviewLineDto(l.Id, _products.GetValueOrDefault(l.ProductId!.Value)?.Name ?? string.Empty, l.Qty, l.Price,
                 gross, discount, gross - discount, promo?.Label ?? string.Empty, promo?.GiftQuantity ?? 0m);
         }).ToList();
         var subtotal = preview.Sum(l => l.Gross);
@@ -198,23 +198,20 @@ public sealed partial class DemoPosApi
             result.Hints, Array.Empty<GiftSuggestionDto>(), receipt);
     }
 
-    // ---------- purchase drafts and suggestions: DemoPosApi.38.cs, .39.cs ----------
+    // ---------- purchase drafts and suggestions: DemoPosApi.PurchaseInsights.cs, .PurchaseDrafts.cs ----------
 
-    internal sealed partial class elc
+    internal sealed partial class DemoPurchaseDraft
     {
         /// <summary>When the draft was sent to and received from the supplier.</summary>
-        public DateTimeOffset? ywr, yws;
-        /// <summary>Cancel reason (C), the slip number and the posted purchase document.</summary>
-        public string C;
+        public DateTimeOffset? SentAt, ReceivedAt;
+        /// <summary>Cancel reason, the slip number and the posted purchase document.</summary>
+        public string CancelReason;
         public string SlipNo = string.Empty;
-        public Guid? yur;
-        public string yus;
+        public Guid? PostedWarehouseId;
+        public string InvoiceNo;
         public Guid? PostedDocumentId;
         public DateTimeOffset? PostedAt;
 
-        public Guid A => Id;
-        public DateTimeOffset ywk { get => CreatedAt; set => CreatedAt = value; }
-        public string b => yus;
     }
 
     /// <summary>No review-days override: the engine takes the item's purchase rhythm.</summary>
@@ -222,8 +219,8 @@ public sealed partial class DemoPosApi
     /// <summary>The consumption window a suggestion is based on, as the analysis screen's default.</summary>
     private readonly int _basisDays = 60;
 
-    /// <summary>Applies a change to a draft and returns it (DemoPosApi.39.cs).</summary>
-    private elc B(Guid id, Action<elc> change)
+    /// <summary>Applies a change to a draft and returns it (DemoPosApi.PurchaseDrafts.cs).</summary>
+    private DemoPurchaseDraft ChangeDraft(Guid id, Action<DemoPurchaseDraft> change)
     {
         var draft = Draft(id);
         change(draft);
@@ -256,34 +253,34 @@ public sealed partial class DemoPosApi
                 var list = g.OrderBy(l => l.EstimatedDepletionDate ?? DateOnly.MaxValue).ThenBy(l => l.Name, StringComparer.CurrentCulture).ToList();
                 var net = Money.Round(list.Sum(l => l.Suggestion?.EstimatedNetTotal ?? 0m));
                 var gross = Money.Round(list.Sum(l => (l.Suggestion?.EstimatedNetTotal ?? 0m) * (1m + (l.LastVatRate ?? 0m) / 100m)));
-                var lead = g.Key.SupplierId is { } sid && ypz.TryGetValue(sid, out var days) ? days : ypv;
+                var lead = g.Key.SupplierId is { } sid && _supplierLeadTimes.TryGetValue(sid, out var days) ? days : _defaultLeadTimeDays;
                 return new PurchaseSupplierGroupDto(g.Key.SupplierId, g.Key.Name, lead, list.Count, net, gross, list);
             })
             .OrderBy(g => g.SupplierId is null).ThenBy(g => g.SupplierName, StringComparer.CurrentCulture).ToList();
-        return new PurchaseSuggestionListDto(DateTimeOffset.Now, ykq, warehouseId, horizonDays, groups.Sum(g => g.ItemCount),
+        return new PurchaseSuggestionListDto(DateTimeOffset.Now, _today, warehouseId, horizonDays, groups.Sum(g => g.ItemCount),
             Money.Round(groups.Sum(g => g.EstimatedNetTotal)), Money.Round(groups.Sum(g => g.EstimatedGrossTotal)), groups);
     }
 
-    // ---------- QR menu: the product card and the simulated statistics (DemoPosApi.40.cs, .41.cs) ----------
+    // ---------- QR menu: the product card and the simulated statistics (DemoPosApi.QrMenu.cs, .QrMenuStats.cs) ----------
 
     internal sealed partial class QrTableRequestRec
     {
         /// <summary>The reason given when the request was rejected.</summary>
-        public string b;
+        public string RejectReason;
     }
 
     /// <summary>A menu product as the QR menu shows it: the menu's price and text with the QR details saved for it.</summary>
     private QrMenuProductDto BuildQrProduct(Guid productId)
     {
-        var p = yrg.GetValueOrDefault(productId)
+        var p = _products.GetValueOrDefault(productId)
             ?? throw Err(U.Err_NotFound, U.Err_NotFound, System.Net.HttpStatusCode.NotFound);
-        var r = yqb.GetValueOrDefault(productId);
-        var hasImage = yqc.ContainsKey(productId);
+        var r = _qrMenuProducts.GetValueOrDefault(productId);
+        var hasImage = _qrMenuImages.ContainsKey(productId);
         return new QrMenuProductDto
         {
             ProductId = p.Id,
             Name = p.Name,
-            CategoryName = yrf.GetValueOrDefault(p.CategoryId)?.Name,
+            CategoryName = _categories.GetValueOrDefault(p.CategoryId)?.Name,
             Price = PriceOf(p),
             Description = p.Description,
             NameEn = r?.NameEn,
@@ -340,14 +337,14 @@ public sealed partial class DemoPosApi
             views == 0 ? 0m : Math.Round(clicks * 100m / views, 1), mine.Sum(r => r.SoldQuantity), mine.Sum(r => r.NetSales));
     }
 
-    // ---------- support, licence store, trial and setup, availability, owner app, updates (DemoPosApi.46.cs, .47.cs) ----------
+    // ---------- support, licence store, trial and setup, availability, owner app, updates (DemoPosApi.SupportAndTrial.cs, .StoreAndUpdates.cs) ----------
 
     /// <summary>Remote support sessions, newest first.</summary>
-    private readonly List<RemoteSupportSessionDto> yrq = new();
+    private readonly List<RemoteSupportSessionDto> _remoteSupportSessions = new();
     /// <summary>How many day-start reopenings changed products.</summary>
-    private int yro;
+    private int _dayStartReopens;
     /// <summary>Owner app links of the restaurant; the demo starts with none.</summary>
-    private readonly List<InsightsLinkedOwnerDto> ysk = new();
+    private readonly List<InsightsLinkedOwnerDto> _ownerLinks = new();
 
     /// <summary>The texts of these answers: plain keys looked up like the other demo texts.</summary>
     private static class SupportTexts
@@ -360,28 +357,28 @@ public sealed partial class DemoPosApi
     }
 
     /// <summary>The till's health as support sees it: the demo runs healthy, nothing sent yet.</summary>
-    private SupportHealthDto BW()
+    private SupportHealthDto GetSupportHealth()
     {
         A(Permission.ManageSettings, null, false);
         return new SupportHealthDto
         {
             Level = HealthLevel.Green,
-            Report = new HealthReportDto { At = DateTimeOffset.Now, ServerVersion = yqk, DesktopVersion = yqk },
+            Report = new HealthReportDto { At = DateTimeOffset.Now, ServerVersion = _productVersion, DesktopVersion = _productVersion },
         };
     }
 
     /// <summary>The support bundle: the health report as a JSON file.</summary>
-    private (byte[], string) Bw()
+    private (byte[], string) GetSupportBundle()
     {
-        var health = BW();
+        var health = GetSupportHealth();
         return (System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(health),
             $"support-{DateTimeOffset.Now:yyyyMMdd-HHmmss}.json");
     }
 
-    private IReadOnlyList<RemoteSupportSessionDto> BX()
+    private IReadOnlyList<RemoteSupportSessionDto> GetRemoteSupportSessions()
     {
         A(Permission.ManageSettings, null, false);
-        return yrq.Select(CopySession).ToList();
+        return _remoteSupportSessions.Select(CopySession).ToList();
     }
 
     /// <summary>Starts a trial phone check: a new challenge that StartTrialAsync must answer with the code.</summary>
@@ -432,25 +429,25 @@ public sealed partial class DemoPosApi
     }
 
     /// <summary>The notification counts: the extra items the demo was given, all actionable.</summary>
-    private NotificationSummaryDto bA()
+    private NotificationSummaryDto GetNotificationSummary()
     {
         NotificationSummaryRequests++;
         if (!NotificationSummaryAvailable)
             throw ApiException.ServerUpdateRequired(baa.gaz.aZj(), HttpStatusCode.NotFound);
-        return new NotificationSummaryDto(yse.ToList(), yse.Sum(x => x.Count), DateTimeOffset.Now);
+        return new NotificationSummaryDto(_notificationSummaryExtra.ToList(), _notificationSummaryExtra.Sum(x => x.Count), DateTimeOffset.Now);
     }
 
     /// <summary>The products' availability, sold-out ones first.</summary>
-    private ProductAvailabilityOverviewDto ba()
+    private ProductAvailabilityOverviewDto GetProductAvailability()
     {
         if (!ProductAvailabilityAvailable)
             throw ApiException.ServerUpdateRequired(baa.gaz.aZj(), HttpStatusCode.NotFound);
-        var items = yrg.Values.Where(p => p.IsActive)
+        var items = _products.Values.Where(p => p.IsActive)
             .OrderByDescending(p => p.SoldOutAt is not null).ThenBy(p => p.Name)
             .Select(p => new ProductAvailabilityItemDto(p.Id, p.Name, p.SoldOutAt is not null, p.SoldOutAt, p.SoldOutBy,
                 p.SoldOutSource, p.AvailabilityChangedAt, Array.Empty<ChannelAvailabilityStatusDto>()))
             .ToList();
-        return new ProductAvailabilityOverviewDto(DateTimeOffset.Now, ykq, AutoReopenAtDayStart, SupportTexts.RelayOnline, items);
+        return new ProductAvailabilityOverviewDto(DateTimeOffset.Now, _today, AutoReopenAtDayStart, SupportTexts.RelayOnline, items);
     }
 
     /// <summary>The owner app link: on with the owner app module; the demo sends nothing, so no day waits.</summary>
@@ -461,52 +458,52 @@ public sealed partial class DemoPosApi
             null, null, Array.Empty<DateOnly>());
     }
 
-    private IReadOnlyList<InsightsLinkedOwnerDto> bb()
+    private IReadOnlyList<InsightsLinkedOwnerDto> GetOwnerLinks()
     {
         A(Permission.ManageSettings, null, false);
-        return ysk.ToList();
+        return _ownerLinks.ToList();
     }
 
-    private UpdateStatusDto bC() => ysl;
+    private UpdateStatusDto GetUpdateStatus() => _updateStatus;
 
     /// <summary>Install now: the request is recorded and the install starts.</summary>
-    private UpdateStatusDto bc()
+    private UpdateStatusDto InstallUpdateNow()
     {
         A(Permission.ManageSettings, null, false);
-        return ysl = ysl with { State = UpdateState.Installing, InstallNowRequested = true, DeferredUntil = null };
+        return _updateStatus = _updateStatus with { State = UpdateState.Installing, InstallNowRequested = true, DeferredUntil = null };
     }
 
     /// <summary>Tonight: the install is deferred to the coming 03:00.</summary>
-    private UpdateStatusDto bD()
+    private UpdateStatusDto ScheduleUpdateTonight()
     {
         A(Permission.ManageSettings, null, false);
         var tonight = new DateTimeOffset(DateTime.Today.AddDays(1).AddHours(3));
-        return ysl = ysl with { State = UpdateState.Deferred, DeferredUntil = tonight, InstallNowRequested = false };
+        return _updateStatus = _updateStatus with { State = UpdateState.Deferred, DeferredUntil = tonight, InstallNowRequested = false };
     }
 
     /// <summary>A check: the demo finds nothing newer than the version it runs.</summary>
-    private UpdateStatusDto bd() => ysl = ysl with { LastCheckAt = DateTimeOffset.Now, LastError = null };
+    private UpdateStatusDto CheckUpdateNow() => _updateStatus = _updateStatus with { LastCheckAt = DateTimeOffset.Now, LastError = null };
 
     private static ProductAvailabilityDto AvailabilityOf(ProductDto p, bool changed)
         => new(p.Id, p.SoldOutAt is not null, p.SoldOutAt, p.SoldOutBy, p.SoldOutSource, p.AvailabilityChangedAt ?? DateTimeOffset.Now, changed);
 
-    // ---------- the sample orders of SeedDemoOrders (DemoPosApi.46.cs) ----------
+    // ---------- the sample orders of SeedDemoOrders (DemoPosApi.SupportAndTrial.cs) ----------
 
     /// <summary>A seeded table by its name.</summary>
-    private DemoTable abrp(string name) => yrj.Values.First(t => t.Name == name);
+    private DemoTable SampleTable(string name) => _tables.Values.First(t => t.Name == name);
 
     /// <summary>
     /// A sample order opened the given minutes ago by the user, on the table (a takeaway order
     /// without one), with the named products sent to the kitchen.
     /// </summary>
-    private DemoOrder abrq(DemoTable? table, DemoUser by, int minutesAgo, int guests, (string Product, decimal Quantity)[] items)
+    private DemoOrder SampleOrder(DemoTable? table, DemoUser by, int minutesAgo, int guests, (string Product, decimal Quantity)[] items)
     {
         var at = DateTimeOffset.Now.AddMinutes(-minutesAgo);
         var order = new DemoOrder
         {
             Id = Guid.NewGuid(),
-            Number = ++ykn,
-            BusinessDate = ykq,
+            Number = ++_lastOrderNumber,
+            BusinessDate = _today,
             Type = table is null ? OrderType.TakeAway : OrderType.DineIn,
             Status = OrderStatus.Open,
             TableId = table?.Id,
@@ -519,7 +516,7 @@ public sealed partial class DemoPosApi
         };
         foreach (var (name, quantity) in items)
         {
-            var product = yrg.Values.First(p => p.Name == name);
+            var product = _products.Values.First(p => p.Name == name);
             order.Lines.Add(new DemoOrderLine
             {
                 Id = Guid.NewGuid(),
@@ -532,28 +529,28 @@ public sealed partial class DemoPosApi
                 AddedBy = by.Name,
             });
         }
-        yrm[order.Id] = order;
+        _orders[order.Id] = order;
         return order;
     }
 
-    // ---------- floor and backup reads (DemoPosApi.48.cs) ----------
+    // ---------- floor and backup reads (DemoPosApi.Readers.cs) ----------
 
     /// <summary>The last backup integrity check; the demo's backups start sound.</summary>
     private BackupIntegrityDto? DemoIntegrity { get; set; } = new(false, null, null, null, Array.Empty<string>(), null);
 
     /// <summary>A table on the floor plan carries the reservation that holds it now.</summary>
-    private TableDto A(TableDto t)
+    private TableDto WithReservation(TableDto t)
     {
         var r = AktywnaRezerwacjaStolika(t.Id);
         return r is null ? t : t with
         {
             Reservation = new TableReservationDto(r.Id, r.GuestName, r.StartsAt, r.PartySize,
-                ReservationTiming.NoShowAfter(r.StartsAt, yra.NoShowGraceMinutes), t.CurrentOrderId is not null,
-                ypl.GetValueOrDefault(r.Id)?.Lines is { Count: > 0 }),
+                ReservationTiming.NoShowAfter(r.StartsAt, _reservationSettings.NoShowGraceMinutes), t.CurrentOrderId is not null,
+                _preOrders.GetValueOrDefault(r.Id)?.Lines is { Count: > 0 }),
         };
     }
 
-    // ---------- counter top-ups, notifications, branches (DemoPosApi.49.cs, .54.cs, .55.cs, .57.cs) ----------
+    // ---------- counter top-ups, notifications, branches (DemoPosApi.SeedHelpers.cs, .CreateCounterTopUp.cs, .ProductsAndStatements.cs, .CatalogMenu.cs) ----------
 
     /// <summary>The lock reason texts the counter top-up compares against.</summary>
     private static class LoyaltyCounterLockReason
@@ -563,15 +560,15 @@ public sealed partial class DemoPosApi
 
     /// <summary>A notification joins the notification summary's items (NotificationSummaryExtra).</summary>
     private void PushNotification(string kind, string title, string detail)
-        => yse.Add(new NotificationCountDto(kind, 1, "info", DateTimeOffset.Now, $"{title} {detail}".Trim()));
+        => _notificationSummaryExtra.Add(new NotificationCountDto(kind, 1, "info", DateTimeOffset.Now, $"{title} {detail}".Trim()));
 
     /// <summary>The branch profile exists from the seed on; a missing one is made as the seed makes it.</summary>
     private void EnsureDefaultBranch()
-        => yoa ??= new BranchProfileDto(DemoData.DemoBranchCode, DemoData.DemoBranchName, DemoData.DemoSourceBranchName, DemoTenantId,
+        => _branchProfile ??= new BranchProfileDto(DemoData.DemoBranchCode, DemoData.DemoBranchName, DemoData.DemoSourceBranchName, DemoTenantId,
             null, 0, null, null, null, null, true);
 
     /// <summary>An order counts as cancelled in the branch report once it has a fiscal cancellation.</summary>
-    private FiscalCancellationDto? CancellationOf(DemoOrder o) => yow.LastOrDefault(c => c.OrderId == o.Id);
+    private FiscalCancellationDto? CancellationOf(DemoOrder o) => _fiscalCancellations.LastOrDefault(c => c.OrderId == o.Id);
 
     /// <summary>An outgoing transfer as the branch report lists it, valued at the lines' cost.</summary>
     private static BranchTransferSummary ToTransferSummary(DemoStockDocument d) => new()

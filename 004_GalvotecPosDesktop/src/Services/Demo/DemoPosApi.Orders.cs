@@ -120,11 +120,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         if (line.Status == LineStatus.Voided) throw Problem(BPt(), BPU(), HttpStatusCode.UnprocessableEntity);
 
         var user = RequireUserSession();
-        var role = yrl[user.RoleId];
+        var role = _roles[user.RoleId];
         var lineAmt = LineAmount(line).Subtotal;
         // Comps are counted across every order, but only those made by this user today, so the
         // daily limit applies per user and per day.
-        var usedToday = yrm.Values.SelectMany(x => x.Lines)
+        var usedToday = _orders.Values.SelectMany(x => x.Lines)
             .Where(x => x.IsComp && x.CompBy == user.Id && x.CompAt?.Date == DateTime.Today)
             .Sum(x => LineAmount(x).Subtotal);
         // Approval is needed only when this comp would push today's total over the role limit. A
@@ -231,7 +231,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         {
             // Only one summary print job is added, and only when a non-void line has a kitchen
             // destination. Lines are not requeued.
-            ymo.Add(new PrintJobDto(Guid.NewGuid(), ++ymq, apZ(), BpD() + o.Number + Bpd(), PrintJobStatus.Printed, 1, DateTimeOffset.Now, DateTimeOffset.Now, DateTimeOffset.Now, null));
+            demoPrintJobs.Add(new PrintJobDto(Guid.NewGuid(), ++demoPrintSequence, apZ(), BpD() + o.Number + Bpd(), PrintJobStatus.Printed, 1, DateTimeOffset.Now, DateTimeOffset.Now, DateTimeOffset.Now, null));
         }
 
         return BuildOrderDto(o);
@@ -246,14 +246,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // as 100 percent.
         var percent = r.Kind == DiscountKind.Percent ? r.Value : baseAmount > 0 ? r.Value / baseAmount * 100m : 100m;
         var user = RequireUserSession();
-        var limit = yrl[user.RoleId].DiscountPercentLimit;
+        var limit = _roles[user.RoleId].DiscountPercentLimit;
         var managerGate = limit is { } lim && percent > lim;
         var authorizer = Require(Permission.ManageSettings, approvalPin, managerGate);
         // The approver's own limit is checked as well, so a manager cannot approve more than their
         // role allows.
         if (managerGate && authorizer is not null)
         {
-            var approverLimit = yrl[authorizer.RoleId].DiscountPercentLimit;
+            var approverLimit = _roles[authorizer.RoleId].DiscountPercentLimit;
             if (approverLimit is { } al && percent > al) throw Problem(atH(), ath(), HttpStatusCode.Forbidden);
         }
     }
@@ -283,7 +283,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         EnsureEditable(o);
         // Moving an order to its own table is refused.
         if (o.TableId == r.TargetTableId) throw Problem(BpF(), Bpf(), HttpStatusCode.UnprocessableEntity);
-        var target = yrj.GetValueOrDefault(r.TargetTableId) ?? throw Problem(aIm(), BlE(), HttpStatusCode.NotFound);
+        var target = _tables.GetValueOrDefault(r.TargetTableId) ?? throw Problem(aIm(), BlE(), HttpStatusCode.NotFound);
         // A table that already holds an active or pending order cannot take another.
         if (TableView(target).Status is TableStatus.Occupied or TableStatus.Occupied)
             throw Problem(BNO(), BpG(), HttpStatusCode.Conflict);

@@ -6,22 +6,18 @@ using Galvotec.Pos.Desktop.Services.Api;
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
 // The request plumbing every piece shares. The pieces call the same helper under several names
-// (Run, RunAsync, Op, M, A, ...): each name here forwards to the one implementation, so all
+// (Run, RunAsync, Op, Get, ...): each name here forwards to the one implementation, so all
 // requests run the same way (offline check, one lock) and all refusals have the same shape.
 public sealed partial class DemoPosApi
 {
-    // ---------- running a request: Run(work, ct) in DemoPosApi.59.cs ----------
+    // ---------- running a request: Run(work, ct) in DemoPosApi.PromotionTemplates.cs ----------
     private Task<T> Run<T>(Func<T> work) => Run(work, default);
     private Task<T> RunAsync<T>(Func<T> work) => Run(work);
     private Task RunAsync(Action work) => Run(work);
     private Task<T> A<T>(Func<T> work) => Run(work);
-    private Task A(Action work) => Run(work);
     private Task<T> Op<T>(Func<T> work) => Run(work);
-    private Task<T> M<T>(Func<T> work) => Run(work);
-    private Task<T> H<T>(Func<T> work) => Run(work);
     private Task<T> Ok<T>(Func<T> work) => Run(work);
     private Task Ok(Action work) => Run(work);
-    private Task<T> Ao<T>(Func<T> work) => Run(work);
     private Task<T> Get<T>(Func<T> work) => Run(work);
     private Task<T> Unit<T>(Func<T> work) => Run(work);
     private Task<T> Prep<T>(Func<T> work) => Run(work);
@@ -30,12 +26,11 @@ public sealed partial class DemoPosApi
     private Task<T> Guarded<T>(Func<T> work) => Run(work);
     private Task<T> InAppAsync<T>(Func<T> work) => Run(work);
     private Task InAppAsync(Action work) => Run(work);
-    private Task<T> G<T>(Func<T> work) => Run(work);
     private Task<T> LockedAsync<T>(Func<T> work) => Run(work);
     private Task<T> WriteAsync<T>(Func<T> work) => Run(work);
     private Task WriteAsync(Action work) => Run(work);
 
-    // ---------- idempotent writes: ApplyIdempotent in DemoPosApi.14.cs ----------
+    // ---------- idempotent writes: ApplyIdempotent in DemoPosApi.Fiscal.cs ----------
     private T Idem<T>(IdempotencyToken? idem, Func<T> commit, [CallerMemberName] string scope = "")
         => ApplyIdempotent(idem, scope, commit);
     private T Idem<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
@@ -43,9 +38,8 @@ public sealed partial class DemoPosApi
         => ApplyIdempotent(idem, scope, commit);
     private T Idempotent<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
     private T IdemGuard<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
-    private T A<T>(IdempotencyToken? idem, string scope, Func<T> commit) => ApplyIdempotent(idem, scope, commit);
 
-    // ---------- refusals: Err(code, detail, status) in DemoPosApi.10.cs ----------
+    // ---------- refusals: Err(code, detail, status) in DemoPosApi.LoginAndMenu.cs ----------
     private static ApiException ApiError(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException Fail(string code, string? detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException Error(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
@@ -56,11 +50,11 @@ public sealed partial class DemoPosApi
     private static ApiException AdminApiFailure(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     private static ApiException Api(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
     /// <summary>A refusal with one message stands as both title and detail, as a validation failure unless a status is given.</summary>
-    private static ApiException F(string code, string? detail = null, HttpStatusCode httpStatus = HttpStatusCode.UnprocessableEntity)
+    private static ApiException Refusal(string code, string? detail = null, HttpStatusCode httpStatus = HttpStatusCode.UnprocessableEntity)
         => Err(code, detail ?? code, httpStatus);
     internal static ApiException A(string code, string detail, HttpStatusCode status) => Err(code, detail, status);
 
-    // ---------- permissions: GetUser(permission, approvalPin, requireApproval) in DemoPosApi.10.cs ----------
+    // ---------- permissions: GetUser(permission, approvalPin, requireApproval) in DemoPosApi.LoginAndMenu.cs ----------
     // A non-null result is the approving user found by the manager PIN.
     private DemoUser? RequirePermission(Permission permission, string? approvalPin = null, bool requiresApproval = false)
         => GetUser(permission, approvalPin, requiresApproval);
@@ -101,10 +95,9 @@ public sealed partial class DemoPosApi
     private DemoUser? A(Permission permission, string? approvalPin = null, bool requiresApproval = false)
         => GetUser(permission, approvalPin, requiresApproval);
 
-    // ---------- the signed-in user: CurrentUser() in DemoPosApi.10.cs ----------
+    // ---------- the signed-in user: CurrentUser() in DemoPosApi.LoginAndMenu.cs ----------
     private DemoUser Me() => CurrentUser();
     private DemoUser Session() => CurrentUser();
-    private DemoUser i() => CurrentUser();
     private DemoUser RequireSession() => CurrentUser();
     private DemoUser RequireUserSession() => CurrentUser();
     private DemoUser RequiredActor() => CurrentUser();

@@ -15,31 +15,31 @@ using Galvotec.Pos.Contracts.Update;
 
 namespace Galvotec.Pos.Desktop.Services.Demo;
 
-// The seed steps the constructor (DemoPosApi.9.cs) runs, each built on the pieces' own seeders:
-// SeedStaffAndFloor and SeedMenu (.45), SeedDemoOrders (.46), SeedDemoPrintOutputs (.15),
-// SeedAccountData (.13), SeedEvents (.5), the promotion catalogue (.34) and the stock seed
+// The seed steps the constructor (DemoPosApi.Constructor.cs) runs, each built on the pieces' own seeders:
+// SeedStaffAndFloor and SeedMenu (.SeedMenu.cs), SeedDemoOrders (.SupportAndTrial.cs), SeedDemoPrintOutputs (.Printing.cs),
+// SeedAccountData (.ExecReports.cs), SeedEvents (.CallsAndWithdrawals.cs), the promotion catalogue (.ProductBulk.cs) and the stock seed
 // (AutoPopulate). Settings start at the contracts' own defaults.
 public sealed partial class DemoPosApi
 {
     private void SeedReference()
     {
-        yrp = new SettingsDto(DemoData.DemoBranchName, I18n.Current.Currency, false, 0m, 6, false, baa.gaz.aoS(), string.Empty,
+        _settings = new SettingsDto(DemoData.DemoBranchName, I18n.Current.Currency, false, 0m, 6, false, baa.gaz.aoS(), string.Empty,
             string.Empty, 0, SessionContext.AlwaysApproval.ToList());
         ymv = WithDemoModules(Status(LicenseStateCode.Valid, false, true));
-        yov = new FiscalCancelPolicyDto();
-        yhr = new BackupSettingsDto(true, "03:00", true, 7, 4, null, false, null, false, 26, null, null, true, null);
-        yio = new CallerIdSettingsDto();
-        yln = new ExecReportSettingsDto(new StaffingRulesDto(6, 40, 1, 1), 50m);
-        yla = new CupLabelSettingsDto();
-        ymn = new PrintingSettingsDto();
-        ymz = new DeliveryAutoAcceptDto();
-        ypq = new PromotionSettingsDto();
-        yqa = new QrMenuSettingsDto();
-        yqi = new QrRequestSettingsDto();
-        yra = new ReservationSettingsDto(60, 15, 120);
-        yoa = new BranchProfileDto(DemoData.DemoBranchCode, DemoData.DemoBranchName, DemoData.DemoSourceBranchName, DemoTenantId,
+        _fiscalCancelPolicy = new FiscalCancelPolicyDto();
+        _backupSettings = new BackupSettingsDto(true, "03:00", true, 7, 4, null, false, null, false, 26, null, null, true, null);
+        _callerIdSettings = new CallerIdSettingsDto();
+        _execReportSettings = new ExecReportSettingsDto(new StaffingRulesDto(6, 40, 1, 1), 50m);
+        _cupLabel = new CupLabelSettingsDto();
+        _printing = new PrintingSettingsDto();
+        _deliverySettings = new DeliveryAutoAcceptDto();
+        _promotionSettings = new PromotionSettingsDto();
+        _qrMenuSettings = new QrMenuSettingsDto();
+        _qrRequestSettings = new QrRequestSettingsDto();
+        _reservationSettings = new ReservationSettingsDto(60, 15, 120);
+        _branchProfile = new BranchProfileDto(DemoData.DemoBranchCode, DemoData.DemoBranchName, DemoData.DemoSourceBranchName, DemoTenantId,
             null, 0, null, null, null, null, true);
-        ysl = new UpdateStatusDto(UpdateState.Idle, yqk, yqk, "stable", null, Array.Empty<string>(), null, null, null,
+        _updateStatus = new UpdateStatusDto(UpdateState.Idle, _productVersion, _productVersion, "stable", null, Array.Empty<string>(), null, null, null,
             null, null, false);
         SeedStaffAndFloor();
     }
@@ -58,8 +58,8 @@ public sealed partial class DemoPosApi
     private void SeedRetentionCampaigns() => Environments();
 
     /// <summary>
-    /// The sample orders of the seeded menu (.46) and the print history (.15). The delivery
-    /// sample of DemoPosApi.16.cs names products of another menu (DemoMenuIndex) and is not run.
+    /// The sample orders of the seeded menu (.SupportAndTrial.cs) and the print history (.Printing.cs). The delivery
+    /// sample of DemoPosApi.LicenseAndDelivery.cs names products of another menu (DemoMenuIndex) and is not run.
     /// </summary>
     private void SeedOrders()
     {
@@ -71,7 +71,7 @@ public sealed partial class DemoPosApi
     private void SeedFloor(bool withOrders)
     {
         if (!withOrders) return;
-        foreach (var t in yrj.Values) RefreshTable(t);
+        foreach (var t in _tables.Values) RefreshTable(t);
     }
 
     private void SeedStock() => AutoPopulate(simulate: true);

@@ -70,17 +70,17 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         // rather than merging with what was there before.
         Reset();
         // Values the request leaves out keep the current settings.
-        yrp = new SettingsDto(r.RestaurantName.Trim(), r.CurrencyCode?.ToUpperInvariant() ?? yrp.CurrencyCode,
-            r.ServiceChargePercent is > 0, r.ServiceChargePercent ?? yrp.DefaultServiceChargePercent,
-            r.BusinessDayStartHour ?? yrp.BusinessDayStartHour, yrp.RequireOpenCashSessionForPayment,
-            r.RegisterName ?? yrp.DefaultRegisterName, yrp.ReceiptHeader, r.ReceiptFooter ?? yrp.ReceiptFooter,
-            yrp.PinMaxAgeDays, yrp.ApprovalRequiredPermissions, yrp.ClosingTime, yrp.StockAdjustNeedsApproval);
-        yoa = yoa with { BranchName = r.BranchName ?? r.RestaurantName.Trim() };
+        _settings = new SettingsDto(r.RestaurantName.Trim(), r.CurrencyCode?.ToUpperInvariant() ?? _settings.CurrencyCode,
+            r.ServiceChargePercent is > 0, r.ServiceChargePercent ?? _settings.DefaultServiceChargePercent,
+            r.BusinessDayStartHour ?? _settings.BusinessDayStartHour, _settings.RequireOpenCashSessionForPayment,
+            r.RegisterName ?? _settings.DefaultRegisterName, _settings.ReceiptHeader, r.ReceiptFooter ?? _settings.ReceiptFooter,
+            _settings.PinMaxAgeDays, _settings.ApprovalRequiredPermissions, _settings.ClosingTime, _settings.StockAdjustNeedsApproval);
+        _branchProfile = _branchProfile with { BranchName = r.BranchName ?? r.RestaurantName.Trim() };
         // A rate already held is not added twice.
         foreach (var rate in r.TaxRatePercents ?? [])
-            if (yre.Values.All(t => t.RatePercent != rate)) AddTax($"%{rate:0.##}", rate);
+            if (_taxRates.Values.All(t => t.RatePercent != rate)) AddTax($"%{rate:0.##}", rate);
         // The owner signs in with the role that holds every setting.
-        var ownerRole = yrl.Values.First(role => role.Permissions.Contains(Permission.ManageSettings));
+        var ownerRole = _roles.Values.First(role => role.Permissions.Contains(Permission.ManageSettings));
         AddEmployee(r.AdminName.Trim(), r.AdminPin, ownerRole.Id);
         if (!string.IsNullOrEmpty(r.BackupPassphrase)) SetDemoBackupPassphrase(r.BackupPassphrase);
         // Clearing the fresh-server flag comes last, so if any step above throws, the demo still
@@ -92,14 +92,14 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     /// <summary>A fresh setup starts without the sample orders, staff, cash and day history.</summary>
     private void Reset()
     {
-        yrm.Clear();
-        yrk.Clear();
-        ykm.Clear();
+        _orders.Clear();
+        _users.Clear();
+        _pinFailures.Clear();
         _tokenUsers.Clear();
-        yhw = null;
-        yhx.Clear();
-        yhy.Clear();
-        yhz.Clear();
+        _activeCashSession = null;
+        _closedSessions.Clear();
+        _leftInDrawerBySession.Clear();
+        _businessDays.Clear();
     }
 
     // ---------- demo'ya özel metodlar ---------- //

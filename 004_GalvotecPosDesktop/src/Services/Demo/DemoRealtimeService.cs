@@ -73,7 +73,7 @@ public sealed class DemoRealtimeService : IRealtimeService, ICallerIdFeed
     // Reservation.
     public event EventHandler<ReservationChangedEvent>? ReservationChanged;
     public event EventHandler<ReservationAlertEvent>? ReservationAlert;
-    // Masa Yonetimi (SOFT-ORDER Faz 2 FE-4: table request lifecycle ayri event'ler).
+    // Masa Yonetimi (table request lifecycle ayri event'ler).
     public event EventHandler<TableRequestEvent>? TableRequestReceived;
     public event EventHandler<TableRequestEvent>? TableRequestChanged;       // appeared/claimed/cancelled
     public event EventHandler<ProductAvailabilityChangedEvent>? ProductAvailabilityChanged;
@@ -124,6 +124,7 @@ public sealed class DemoRealtimeService : IRealtimeService, ICallerIdFeed
     { var x = e; if (State == RealtimeState.Connected) _ui.Post(() => FiscalRecoveryRequired?.Invoke(this, x)); }
     internal void RaisePrinterAlert(PrinterAlertEvent e)
     { var x = e; if (State == RealtimeState.Connected) _ui.Post(() => PrinterAlert?.Invoke(this, x)); }
+    /// <summary>A new delivery order (broadcast) goes to DeliveryOrderReceived; <see cref="RaiseDeliveryChanged"/> sends a change.</summary>
     internal void RaiseDeliveryOrder(DeliveryOrderEvent e)
     { var x = e; if (State == RealtimeState.Connected) _ui.Post(() => DeliveryOrderReceived?.Invoke(this, x)); }
     internal void RaiseDeliveryChanged(DeliveryOrderEvent e)
@@ -201,13 +202,9 @@ public sealed class DemoRealtimeService : IRealtimeService, ICallerIdFeed
     internal void EmitLicenseStatus(LicenseStatusChangedEvent e) => RaiseLicenseStatus(e);
     internal void EmitIncomingCall(IncomingCallDto c) => RaiseIncomingCall(c);
     internal void EmitCallChanged(IncomingCallChangedEvent e) => RaiseIncomingCall(e);
-    /// <summary>A new delivery order (broadcast) goes to DeliveryOrderReceived; <see cref="a"/> sends a change.</summary>
-    internal void A(DeliveryOrderEvent e) => RaiseDeliveryOrder(e);
-    internal void a(DeliveryOrderEvent e) => RaiseDeliveryChanged(e);
-    internal void A(TableRequestEvent e, bool received) => RaiseTableRequest(e, received);
     internal void A(object e) => Publish(e);
 
-    // FE-4 (SOFT-ORDER Faz 2): lifecycle (appeared/claimed/cancelled) ayri event'lere yonlendirilir.
+    // Lifecycle (appeared/claimed/cancelled) ayri event'lere yonlendirilir.
     internal void RaiseTableRequest(TableRequestEvent e, bool received)
     {
         var x = e;
