@@ -115,13 +115,13 @@ internal static class ClientApiRoutes
 
         public static class Timeout
         {
-            public const string pin_ag = "PIN girişi zaman aşımına uğradı.";
-            public const string pin_ag2 = "Boş giriş yanıtı.";
+            public const string PinLoginTimedOut = "PIN girişi zaman aşımına uğradı.";
+            public const string EmptyLoginResponse = "Boş giriş yanıtı.";
         }
 
         public static class Lifecycle
         {
-            public const string pin_f0 = "PIN login failed: {Status} {Code} {Path} trace={TraceId}";
+            public const string PinLoginFailed = "PIN login failed: {Status} {Code} {Path} trace={TraceId}";
         }
     }
 }

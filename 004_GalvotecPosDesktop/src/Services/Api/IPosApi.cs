@@ -57,17 +57,17 @@ public interface IPosApi
     /// </summary>
     Task<CustomerDto> TakeAccountPaymentAsync(Guid customerId, AccountPaymentRequest request, CancellationToken ct = default);
 
-    // --- Backup (a01) ---
+    // --- Backup ---
     Task<IReadOnlyList<BackupEntryDto>> GetBackupsAsync(CancellationToken ct = default);
     Task<BackupEntryDto> CreateBackupAsync(CreateBackupNowRequest request, CancellationToken ct = default);
     Task<BackupSettingsDto> GetBackupSettingsAsync(CancellationToken ct = default);
     Task<BackupSettingsDto> SaveBackupSettingsAsync(UpdateBackupSettingsRequest request, CancellationToken ct = default);
-    /// <summary>File/Name là GUID server trả trong BackupEntryDto — KHÔNG BAO GIỜ là đường dẫn (a10).
+    /// <summary>File/Name là GUID server trả trong BackupEntryDto — KHÔNG BAO GIỜ là đường dẫn.
     /// approvalPin is sent as the x-approval-pin header (server requires ManageBackups + PIN).</summary>
     Task<RestoreBackupResultDto> RestoreBackupAsync(RestoreBackupRequest request, string approvalPin, CancellationToken ct = default);
 
     /// <summary>Download the backup archive as it stays on the server — the file is what the server
-    /// wrote, never re-encoded over the network (spec NEW4). Used by the download control in the cloud
+    /// wrote, never re-encoded over the network. Used by the download control in the cloud
     /// window and by the local list's right-click menu. The save dialog is the caller's job; this
     /// only moves bytes.</summary>
     Task DownloadBackupAsync(string fileName, Stream destination, CancellationToken ct = default);
@@ -75,7 +75,7 @@ public interface IPosApi
     /// <summary>Отправить .ordbk во временное место — затем сервер проверяет хеш и подпись.</summary>
     Task<BackupImportResultDto> ImportBackupAsync(Stream source, string fileName, CancellationToken ct = default);
 
-    // --- Bank EoD sync status (a28) — banking runs on the server; these relay it ---
+    // --- Bank EoD sync status — banking runs on the server; these relay it ---
     Task<BankEodStatusDto> GetBankEodStatusAsync(CancellationToken ct = default);
     /// <summary>
     /// A retry returns the fresh status. Read the outcome from the returned DTO.
@@ -121,7 +121,7 @@ public interface IPosApi
     /// <summary>Create (POST) when id is null, update (PUT) when present — one server guard serves both.</summary>
     Task<IReadOnlyList<OwnerAccountDto>> SaveOwnerAccountAsync(Guid? id, OwnerAccountRequest request, CancellationToken ct = default);
 
-    // --- External connections (NEW17/NEW100) ---
+    // --- External connections ---
     /// <summary>Fiscal + Delivery + Backup readiness in one call. A partial server failure still
     /// returns rows for the areas that answered — one broken connection never blanks the page.</summary>
     Task<ConnectionsOverviewDto> GetConnectionsAsync(CancellationToken ct = default);
@@ -146,7 +146,7 @@ public interface IPosApi
     /// </summary>
     Task<DeliveryConnectionDto> GetDeliveryConnectionAsync(CancellationToken ct = default);
     /// <summary>PIN carries the x-approval-pin header; server verifies ManageConnections before
-    /// mutating the master + per-channel enable flags (NEW100).</summary>
+    /// mutating the master + per-channel enable flags.</summary>
     Task<DeliveryConnectionDto> SaveDeliveryConnectionAsync(UpdateDeliveryConnectionRequest request, string approvalPin, CancellationToken ct = default);
     /// <summary>Per-channel save — Jahez/Getir/YemekSepeti/HungerStation each get
     /// their own endpoint and key/secret shape.</summary>
@@ -181,7 +181,7 @@ public interface IPosApi
     /// <see cref="Galvotec.Pos.Contracts.Connections.RecoveryKitDocumentDto"/> carries it present only here.</summary>
     Task<RecoveryKitDocumentDto> RevealRecoveryKitAsync(RecoveryKitRequest request, string approvalPin, CancellationToken ct = default);
 
-    // --- Loyalty punch-card (NEW216 — /loyalty/counter/topups) ---
+    // --- Loyalty punch-card (/loyalty/counter/topups) ---
     /// <summary>Counter presets + max-entry ceiling for the top-up screen.</summary>
     Task<LoyaltyCounterTopUpSettingsDto> GetLoyaltyCounterTopUpSettingsAsync(CancellationToken ct = default);
     /// <summary>Hesabıma aktar — creates one TopUp awaiting external Citrus confirmation. On transport
@@ -366,7 +366,7 @@ public interface IPosApi
     /// </summary>
     Task<OrderDto> ReopenOrderAsync(Guid orderId, string approvalPin, CancellationToken ct = default);
 
-    /// <summary>NEW179 — resolve an `fiscal-recovery` order per the captured decision. Server re-verifies
+    /// <summary>Resolve an `fiscal-recovery` order per the captured decision. Server re-verifies
     /// scope (<c>ManageClosingApproval</c>) and PIN-bound role. Order returns to <c>Closed</c>.</summary>
     Task<OrderDto> ResolveFiscalRecoveryAsync(Guid orderId, ResolveFiscalRecoveryRequest request, string approvalPin, CancellationToken ct = default);
 
@@ -401,10 +401,10 @@ public interface IPosApi
     Task<IReadOnlyList<PrintPreviewDto>> GetPrintPreviewsAsync(int take = 20, CancellationToken ct = default);
     Task<PrintJobDto> TestPrintAsync(TestPrintRequest request, CancellationToken ct = default);
 
-    /// <summary>NRS-17 y09 (a01) — printer bağlantı listesi: Ağ adaptörlerinin taraması.</summary>
+    /// <summary>Printer bağlantı listesi: Ağ adaptörlerinin taraması.</summary>
     Task<PrinterScanResultDto> ScanPrintersAsync(CancellationToken ct = default);
 
-    /// <summary>NRS-17 y09 (a01) — bir yazıcı sistem incelemesi: geçici test bileti + sonuç özeti +
+    /// <summary>Bir yazıcı sistem incelemesi: geçici test bileti + sonuç özeti +
     /// gönderim süreci sonucu. Üretime sipariş ya da makbuz bağlamıyla girmez.</summary>
     Task<PrinterProbeResultDto> ProbePrinterAsync(PrinterProbeRequest request, CancellationToken ct = default);
 
@@ -470,7 +470,7 @@ public interface IPosApi
     Task<CupLabelSettingsDto> SaveCupLabelSettingsAsync(CupLabelSettingsDto settings, CancellationToken ct = default);
     Task<PrintJobDto> TestCupLabelAsync(CupLabelTestRequest request, CancellationToken ct = default);
     Task<CupLabelRuntimeDto> GetCupLabelRuntimeAsync(CancellationToken ct = default);
-    /// <summary>Cashier-typed label name; "" clears. Orders-gated only (SLIP N26).</summary>
+    /// <summary>Cashier-typed label name; "" clears. Orders-gated only.</summary>
     Task<OrderDto> SetCustomerLabelAsync(Guid orderId, string? name, CancellationToken ct = default);
     /// <summary>Manual reprint; supersedes the line's active schedules. settings.manage + PIN.</summary>
     Task<CupLabelReprintResult> ReprintCupLabelsAsync(Guid orderId, Guid? lineId, string approvalPin, CancellationToken ct = default);
@@ -568,7 +568,7 @@ public interface IPosApi
         int page = 1, int pageSize = 200,
         CancellationToken ct = default);
 
-    /// <summary>Kod sırasıyla sayfalamadan bütün stok kalemi (v2.15, NEW28).</summary>
+    /// <summary>Kod sırasıyla sayfalamadan bütün stok kalemi (v2.15).</summary>
     Task<IReadOnlyList<StockItemDto>> GetAllStockItemsAsync(bool includeInactive = false, CancellationToken ct = default);
     Task<StockItemDto?> GetStockItemAsync(Guid id, CancellationToken ct = default);
     /// <summary>Save an item. <paramref name="id"/> null → create (POST), else update (PUT).</summary>
@@ -586,14 +586,14 @@ public interface IPosApi
     Task<StockItemDto> RemoveStockItemMenuLinkAsync(Guid itemId, CancellationToken ct = default);
 
     /// <summary>Setup wizard "Tuş Takımı ile elle kurulum (Yemek)". Idempotent on a matching ad —
-    /// reaching this surface twice never doubles anything (NEW15).</summary>
+    /// reaching this surface twice never doubles anything.</summary>
     Task<SetupResaleResultDto> SetupResaleAsync(SetupResaleRequest request, CancellationToken ct = default);
-    /// <summary>Setup wizard "Tuş Takımı ile elle kurulum (Restoran)". Idempotent (NEW15).</summary>
+    /// <summary>Setup wizard "Tuş Takımı ile elle kurulum (Restoran)". Idempotent.</summary>
     Task<SetupRecipesResultDto> SetupRecipesAsync(SetupRecipesRequest request, CancellationToken ct = default);
     /// <summary>Manage-gated setup state (v2.19) — drives the Ayarlar kuruluyor card + Depo edit lock.</summary>
     Task<StockSetupStateDto> GetStockSetupStateAsync(CancellationToken ct = default);
     /// <summary>"Kolay menü kurulumu" — a populated demo menu from one fixed template.
-    /// Fill-in-the-gaps and idempotent by exact product name (NEW15) — never duplicates an existing product,
+    /// Fill-in-the-gaps and idempotent by exact product name — never duplicates an existing product,
     /// so it is safe mid-setup. Manage-gated.</summary>
     Task<SetupMenuResultDto> SetupMenuAsync(SetupMenuRequest request, CancellationToken ct = default);
 
@@ -618,7 +618,7 @@ public interface IPosApi
     /// </summary>
     Task DeleteRecipeAsync(Guid id, CancellationToken ct = default);
 
-    // --- Stock — modifier → ingredient mapping (v2.30, NEW185 N28/N29) ---
+    // --- Stock — modifier → ingredient mapping (v2.30) ---
     /// <summary>List modifier→ingredient mappings. <paramref name="modifierId"/> narrows to one modifier's
     /// mappings.</summary>
     Task<IReadOnlyList<ModifierStockEffectDto>> GetModifierEffectsAsync(Guid? modifierId = null, CancellationToken ct = default);
@@ -631,7 +631,7 @@ public interface IPosApi
     Task<StockDocumentDto> CreatePurchaseAsync(PurchaseRequest request, IdempotencyToken? idem = null, CancellationToken ct = default);
     /// <summary>Create an opening document (v2.25, signed qty + — first stock-in when going live). Manage-gated.</summary>
     Task<StockDocumentDto> CreateOpeningAsync(OpeningStockRequest request, IdempotencyToken? idem = null, CancellationToken ct = default);
-    /// <summary>Create a transfer document (signed qty ± pair, v2.4.31, NEW187 atomic pair). Manage-gated.</summary>
+    /// <summary>Create a transfer document (signed qty ± pair, v2.4.31, atomic pair). Manage-gated.</summary>
     Task<StockDocumentDto> CreateTransferAsync(TransferRequest request, IdempotencyToken? idem = null, CancellationToken ct = default);
     /// <summary>Create a waste/fire document (signed qty −).</summary>
     Task<StockDocumentDto> CreateWasteAsync(WasteRequest request, IdempotencyToken? idem = null, CancellationToken ct = default);
@@ -639,17 +639,17 @@ public interface IPosApi
     /// and posts a reverse purchase in the supplier's cari ledger — "Stok tedarikçiden geri alınıyor".
     /// Manage-gated server-side; balance-checked at post.</summary>
     Task<StockDocumentDto> CreateSupplierReturnAsync(SupplierReturnRequest request, IdempotencyToken? idem = null, CancellationToken ct = default);
-    /// <summary>Create a branch-transfer document (v2.25, NEW201). Manage-gated.</summary>
+    /// <summary>Create a branch-transfer document (v2.25). Manage-gated.</summary>
     Task<StockDocumentDto> CreateBranchTransferAsync(BranchTransferRequest request, bool outbound, IdempotencyToken? idem = null, CancellationToken ct = default);
     /// <summary>Paginated stok belgeleri listesi (Stok&amp;Gider → Belgeler, v2.4.32). en yeni önce.</summary>
     Task<PagedResult<StockDocumentSummaryDto>> GetStockDocumentsAsync(StockDocumentQuery query, CancellationToken ct = default);
     Task<StockDocumentDto?> GetStockDocumentAsync(Guid id, CancellationToken ct = default);
-    /// <summary>Reverse a purchase/waste/count-correction document — manager-gated (v2.24 F18): body carries
+    /// <summary>Reverse a purchase/waste/count-correction document — manager-gated (v2.24): body carries
     /// the reason, the <c>x-approval-pin</c> header the PIN. Transfers reverse their whole pair.</summary>
     Task<StockDocumentDto> ReverseStockDocumentAsync(Guid id, ReverseDocumentRequest request, string approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default);
 
     /// <summary>Start (or resume) a Draft count document for a warehouse — the server snapshots the current
-    /// quantity so later sales don't hide the counter's selection (spec #1, v2.4.31). Manage-gated.</summary>
+    /// quantity so later sales don't hide the counter's selection (v2.4.31). Manage-gated.</summary>
     Task<StockDocumentDto> StartCountAsync(StartCountRequest request, CancellationToken ct = default);
     /// <summary>
     /// Null means no count document with that id.
@@ -670,7 +670,7 @@ public interface IPosApi
     // --- Stock — per-item adjust + cost correction (v2.4.31) — gated ---
     /// <summary>Create a correction document for one stok kalemi — manager-gated.</summary>
     Task<StockDocumentDto> AdjustStockItemAsync(Guid id, StockItemAdjustRequest request, string approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default);
-    /// <summary>Correct an item's average cost in place. No quantity effect (N41).</summary>
+    /// <summary>Correct an item's average cost in place. No quantity effect.</summary>
     Task<StockItemDto> CorrectStockItemCostAsync(Guid id, StockItemCostRequest request, CancellationToken ct = default);
 
     // --- Stock — supplier cari + payment (v2.4.31) ---
@@ -684,7 +684,7 @@ public interface IPosApi
     /// <summary>Reverse a posted supplier payment server-side. Manager gate (PIN header).</summary>
     Task<SupplierPaymentDto> ReverseSupplierPaymentAsync(Guid paymentId, string approvalPin, CancellationToken ct = default);
 
-    /// <summary>v2.4.32 (spec #3) — Şu an stoktakiler: the current physical picture, optionally narrowed
+    /// <summary>v2.4.32 — Şu an stoktakiler: the current physical picture, optionally narrowed
     /// to <paramref name="warehouseId"/>.</summary>
     Task<StockLevelsDto> GetStockLevelsAsync(Guid? warehouseId = null, string? search = null, string? group = null, bool onlyCritical = false, CancellationToken ct = default);
 
@@ -695,23 +695,23 @@ public interface IPosApi
     /// <summary>v2.4.31 document-chain register — the per-item movement lines every document writes.</summary>
     Task<PagedResult<StockMovementDto>> GetStockMovementsAsync(StockMovementQuery query, CancellationToken ct = default);
 
-    /// <summary>v2.24 F19 — store_audit chain + shadow ledger verification report.</summary>
+    /// <summary>v2.24 — store_audit chain + shadow ledger verification report.</summary>
     Task<StockChainVerifyDto> VerifyStockChainAsync(CancellationToken ct = default);
-    /// <summary>F22 — count + document-consumption variance summary.</summary>
+    /// <summary>Count + document-consumption variance summary.</summary>
     Task<VarianceReportDto> GetVarianceReportAsync(DateOnly from, DateOnly to, Guid? warehouseId = null, CancellationToken ct = default);
-    /// <summary>F23 — recipe cost reconciliation (recipes + costed ingredients + current cost).</summary>
+    /// <summary>Recipe cost reconciliation (recipes + costed ingredients + current cost).</summary>
     Task<RecipeCostReportDto> GetRecipeCostReportAsync(CancellationToken ct = default);
-    /// <summary>v2.24.2 — F25 reçete kârlılık raporu.</summary>
+    /// <summary>v2.24.2 — reçete kârlılık raporu.</summary>
     Task<ProfitabilityReportDto> GetProfitabilityReportAsync(DateOnly from, DateOnly to, CancellationToken ct = default);
-    /// <summary>F26 — supplier purchases report with return offsets (net).</summary>
+    /// <summary>Supplier purchases report with return offsets (net).</summary>
     Task<SupplierPurchaseReportDto> GetPurchaseReportAsync(DateOnly from, DateOnly to, Guid? supplierId = null, CancellationToken ct = default);
 
-    // --- Şube profili / partner identity (v2.25, NEW201 Dağıtım) ---
+    // --- Şube profili / partner identity (v2.25, Dağıtım) ---
     /// <summary>Main: all partners; branch: its own identity.</summary>
     Task<BranchProfileDto?> GetBranchProfileAsync(CancellationToken ct = default);
     Task<BranchProfileDto> SaveBranchProfileAsync(BranchProfileRequest request, CancellationToken ct = default);
 
-    // --- Menü paketi (v2.25, NEW201 Dağıtım) ---
+    // --- Menü paketi (v2.25, Dağıtım) ---
     Task<MenuPackageImportResultDto> ImportMenuPackageAsync(ImportMenuPackageRequest request, CancellationToken ct = default);
     /// <summary>
     /// By default this returns up to 20 most recent imports.

@@ -28,7 +28,7 @@ public sealed partial class PosApiClient
     // ---------------- first setup, users, devices ----------------
     public async Task SetupAsync(SetupRequest request, CancellationToken ct = default)
     {
-        using var _ = await SendAsync(HttpMethod.Post, PosApi.Routes.Setup, request, auth: false, timeout: f, ct: ct).ConfigureAwait(false);
+        using var _ = await SendAsync(HttpMethod.Post, PosApi.Routes.Setup, request, auth: false, timeout: SetupTimeout, ct: ct).ConfigureAwait(false);
     }
 
     public Task<UserDto?> UnlockUserAsync(Guid userId, CancellationToken ct = default)
@@ -99,7 +99,7 @@ public sealed partial class PosApiClient
         => GetAsync<BankEodStatusDto>(PosApi.Routes.FiscalBankEod, ct);
 
     public Task<BankEodStatusDto> RetryBankEodAsync(CancellationToken ct = default)
-        => PostAsync<BankEodStatusDto>(PosApi.Routes.FiscalBankEod + "/retry", new { }, ct, timeout: E);
+        => PostAsync<BankEodStatusDto>(PosApi.Routes.FiscalBankEod + "/retry", new { }, ct, timeout: FiscalCancelTimeout);
 
     // ---------------- cash withdrawals ----------------
     public Task<CashSessionDto> AddCashWithdrawalAsync(Guid sessionId, CashWithdrawalRequest request, string approvalPin, CancellationToken ct = default)
@@ -144,12 +144,12 @@ public sealed partial class PosApiClient
 
     public Task<CloudPinRecoveryStartedDto> StartCloudPinRecoveryAsync(DeviceCredentials device, CancellationToken ct = default)
         => SendAsync<CloudPinRecoveryStartedDto>(HttpMethod.Post, PinRecoveryBase + "/cloud/start",
-            new PinRecoveryDeviceRequest { DeviceId = device.DeviceId, DeviceSecret = device.DeviceSecret }, auth: false, timeout: f, ct: ct);
+            new PinRecoveryDeviceRequest { DeviceId = device.DeviceId, DeviceSecret = device.DeviceSecret }, auth: false, timeout: SetupTimeout, ct: ct);
 
     public Task<PinRecoveryTicketDto> VerifyCloudPinRecoveryAsync(DeviceCredentials device, Guid requestId, string code, CancellationToken ct = default)
         => SendAsync<PinRecoveryTicketDto>(HttpMethod.Post, PinRecoveryBase + "/cloud/verify",
             new VerifyCloudPinRecoveryRequest { DeviceId = device.DeviceId, DeviceSecret = device.DeviceSecret, RequestId = requestId, Code = code },
-            auth: false, timeout: f, ct: ct);
+            auth: false, timeout: SetupTimeout, ct: ct);
 
     public Task<CloudPinRecoveryStatusDto> GetCloudPinRecoveryStatusAsync(DeviceCredentials device, Guid requestId, CancellationToken ct = default)
         => SendAsync<CloudPinRecoveryStatusDto>(HttpMethod.Post, PinRecoveryBase + "/cloud/status",
@@ -279,7 +279,7 @@ public sealed partial class PosApiClient
         content.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrWhiteSpace(contentType) ? "application/octet-stream" : contentType);
         using var response = await SendCoreAsync(HttpMethod.Post,
             MenuBoardPath + "/media" + Query(("fileName", System.IO.Path.GetFileName(fileName)), ("posterId", posterId)),
-            timeout: d, configure: req => req.Content = content, ct: ct).ConfigureAwait(false);
+            timeout: MediaTimeout, configure: req => req.Content = content, ct: ct).ConfigureAwait(false);
         return await response.Content.ReadFromJsonAsync<MenuBoardMediaDto>(PosJson.Options, ct).ConfigureAwait(false)
                ?? throw new ApiException(response.StatusCode, "empty_response", "Boş medya yanıtı.");
     }

@@ -66,27 +66,27 @@ public sealed partial class PosApiClient
 
     // ---------- Bağlantı Ayarları paneli ----------
     public Task<ConnectionsOverviewDto?> GetConnectionsAsync(CancellationToken ct = default)
-        => TrySendAsync<ConnectionsOverviewDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Root, null, null, true, C, null, ct, null);
+        => TrySendAsync<ConnectionsOverviewDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Root, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     /// <summary>
     /// None of the connection-settings calls are wrapped in WithFeatureAsync, so they are sent
     /// whatever the feature flags are.
     /// </summary>
     public Task<FiscalSettingsDto?> GetFiscalSettingsAsync(CancellationToken ct = default)
-        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Fiscal, null, null, true, C, null, ct, null);
+        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Fiscal, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<FiscalSettingsDto?> GetFiscalSettingsQuickAsync(CancellationToken ct = default)
-        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Fiscal, null, null, true, C, null, ct, null);
+        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Fiscal, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     /// <summary>
     /// A null approvalPin is passed through unchanged. Whether the save is accepted without one is
     /// decided by the server.
     /// </summary>
     public Task<FiscalSettingsDto?> SaveFiscalSettingsAsync(UpdateFiscalSettingsRequest request, string? approvalPin, CancellationToken ct = default)
-        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.Fiscal, request, approvalPin, true, C, null, ct, null);
+        => TrySendAsync<FiscalSettingsDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.Fiscal, request, approvalPin, true, ConnectionSettingsTimeout, null, ct, null);
     /// <summary>
     /// An empty JSON object is sent as the body instead of null. The test and discovery POSTs below
     /// do the same.
     /// </summary>
     public Task<FiscalTestResultDto?> TestFiscalAsync(CancellationToken ct = default)
-        => TrySendAsync<FiscalTestResultDto>(HttpMethod.Post, Contracts.Connections.ConnectionsRoutes.FiscalTest, new { }, null, true, C, null, ct, null);
+        => TrySendAsync<FiscalTestResultDto>(HttpMethod.Post, Contracts.Connections.ConnectionsRoutes.FiscalTest, new { }, null, true, ConnectionSettingsTimeout, null, ct, null);
     /// <summary>
     /// Device discovery gets a fixed 60-second timeout instead of the value the other connection
     /// calls pass. Awaiting here lets the List result come back as an IReadOnlyList.
@@ -101,21 +101,21 @@ public sealed partial class PosApiClient
     public Task<FiscalPortsDto?> GetFiscalPortsAsync(CancellationToken ct = default)
         => TryGetAsync<FiscalPortsDto>(Contracts.Connections.ConnectionsRoutes.FiscalPorts, ct);
     public Task<FiscalPendingSalesDto?> GetFiscalPendingSalesAsync(CancellationToken ct = default)
-        => TrySendAsync<FiscalPendingSalesDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.FiscalPendingSales, null, null, true, C, null, ct, null);
+        => TrySendAsync<FiscalPendingSalesDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.FiscalPendingSales, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<DeliveryConnectionDto?> GetDeliveryConnectionAsync(CancellationToken ct = default)
-        => TrySendAsync<DeliveryConnectionDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Delivery, null, null, true, C, null, ct, null);
+        => TrySendAsync<DeliveryConnectionDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Delivery, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<DeliveryConnectionDto?> SaveDeliveryConnectionAsync(UpdateDeliveryConnectionRequest request, string? approvalPin, CancellationToken ct = default)
-        => TrySendAsync<DeliveryConnectionDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.Delivery, request, approvalPin, true, C, null, ct, null);
+        => TrySendAsync<DeliveryConnectionDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.Delivery, request, approvalPin, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<DeliveryConnectionDto?> SaveDeliveryChannelAsync(global::Galvotec.Pos.Contracts.Delivery.DeliveryChannel channel, SaveDeliveryChannelRequest request, string? approvalPin, CancellationToken ct = default)
-        => TrySendAsync<DeliveryConnectionDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.DeliveryChannel(channel), request, approvalPin, true, C, null, ct, null);
+        => TrySendAsync<DeliveryConnectionDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.DeliveryChannel(channel), request, approvalPin, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<DeliveryTestResultDto?> TestDeliveryConnectionAsync(CancellationToken ct = default)
-        => TrySendAsync<DeliveryTestResultDto>(HttpMethod.Post, Contracts.Connections.ConnectionsRoutes.DeliveryTest, new { }, null, true, C, null, ct, null);
+        => TrySendAsync<DeliveryTestResultDto>(HttpMethod.Post, Contracts.Connections.ConnectionsRoutes.DeliveryTest, new { }, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<LoyaltyConnectionDto?> GetLoyaltyConnectionAsync(CancellationToken ct = default)
-        => TrySendAsync<LoyaltyConnectionDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Loyalty, null, null, true, C, null, ct, null);
+        => TrySendAsync<LoyaltyConnectionDto>(HttpMethod.Get, Contracts.Connections.ConnectionsRoutes.Loyalty, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<LoyaltyConnectionDto?> SaveLoyaltyConnectionAsync(UpdateLoyaltyConnectionRequest request, string? approvalPin, CancellationToken ct = default)
-        => TrySendAsync<LoyaltyConnectionDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.Loyalty, request, approvalPin, true, C, null, ct, null);
+        => TrySendAsync<LoyaltyConnectionDto>(HttpMethod.Put, Contracts.Connections.ConnectionsRoutes.Loyalty, request, approvalPin, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<LoyaltyTestResultDto?> TestLoyaltyConnectionAsync(CancellationToken ct = default)
-        => TrySendAsync<LoyaltyTestResultDto>(HttpMethod.Post, Contracts.Connections.ConnectionsRoutes.LoyaltyTest, new { }, null, true, C, null, ct, null);
+        => TrySendAsync<LoyaltyTestResultDto>(HttpMethod.Post, Contracts.Connections.ConnectionsRoutes.LoyaltyTest, new { }, null, true, ConnectionSettingsTimeout, null, ct, null);
 
     // ---------- Bulut yedeği ----------
     public Task<CloudBackupStatusDto?> GetCloudBackupAsync(CancellationToken ct = default)
@@ -130,19 +130,19 @@ public sealed partial class PosApiClient
     /// Uploading a backup and restoring from the cloud pass c where the neighbouring calls pass C.
     /// </summary>
     public Task<CloudBackupUploadResultDto?> UploadBackupNowAsync(CancellationToken ct = default)
-        => TrySendAsync<CloudBackupUploadResultDto>(HttpMethod.Post, ClientRoutes.BackupUploadNow, new { }, null, true, c, null, ct, null);
+        => TrySendAsync<CloudBackupUploadResultDto>(HttpMethod.Post, ClientRoutes.BackupUploadNow, new { }, null, true, SettingsTimeout, null, ct, null);
     public Task<CloudBackupListDto?> ListCloudBackupsAsync(CancellationToken ct = default)
-        => TrySendAsync<CloudBackupListDto>(HttpMethod.Get, ClientRoutes.BackupList, null, null, true, C, null, ct, null);
+        => TrySendAsync<CloudBackupListDto>(HttpMethod.Get, ClientRoutes.BackupList, null, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<RestoreBackupResultDto?> RestoreFromCloudAsync(RestoreFromCloudRequest request, string? approvalPin, CancellationToken ct = default)
-        => TrySendAsync<RestoreBackupResultDto>(HttpMethod.Post, ClientRoutes.BackupRestoreFromCloud, request, approvalPin, true, c, null, ct, null);
+        => TrySendAsync<RestoreBackupResultDto>(HttpMethod.Post, ClientRoutes.BackupRestoreFromCloud, request, approvalPin, true, SettingsTimeout, null, ct, null);
 
     // ---------- Kurtarma ----------
     public Task<RecoveryEmailStartResultDto?> StartRecoveryEmailAsync(RecoveryEmailStartDto request, CancellationToken ct = default)
-        => TrySendAsync<RecoveryEmailStartResultDto>(HttpMethod.Post, ClientRoutes.BackupRecoveryEmailStart, request, null, true, C, null, ct, null);
+        => TrySendAsync<RecoveryEmailStartResultDto>(HttpMethod.Post, ClientRoutes.BackupRecoveryEmailStart, request, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<RecoveryStatusDto?> VerifyRecoveryEmailAsync(RecoveryEmailVerifyDto request, CancellationToken ct = default)
-        => TrySendAsync<RecoveryStatusDto>(HttpMethod.Post, ClientRoutes.BackupRecoveryEmailVerify, request, null, true, C, null, ct, null);
+        => TrySendAsync<RecoveryStatusDto>(HttpMethod.Post, ClientRoutes.BackupRecoveryEmailVerify, request, null, true, ConnectionSettingsTimeout, null, ct, null);
     public Task<RecoveryKitEmailResultDto?> EmailRecoveryKitAsync(RecoveryKitRequest request, string? approvalPin, CancellationToken ct = default)
-        => TrySendAsync<RecoveryKitEmailResultDto>(HttpMethod.Post, ClientRoutes.BackupRecoveryKitEmail, request, approvalPin, true, C, null, ct, null);
+        => TrySendAsync<RecoveryKitEmailResultDto>(HttpMethod.Post, ClientRoutes.BackupRecoveryKitEmail, request, approvalPin, true, ConnectionSettingsTimeout, null, ct, null);
     /// <summary>
     /// Revealing the kit passes null in the position where the other recovery calls pass C.
     /// </summary>
@@ -158,13 +158,13 @@ public sealed partial class PosApiClient
     /// This call passes H where the connection-settings calls pass C.
     /// </summary>
     public Task<LoyaltyCounterTopUpSettingsDto?> GetLoyaltyCounterTopUpSettingsAsync(CancellationToken ct = default)
-        => TrySendAsync<LoyaltyCounterTopUpSettingsDto>(HttpMethod.Get, LoyaltyCounterTopUpRoutes.Settings, null, null, true, H, null, ct, null);
+        => TrySendAsync<LoyaltyCounterTopUpSettingsDto>(HttpMethod.Get, LoyaltyCounterTopUpRoutes.Settings, null, null, true, LoyaltyTimeout, null, ct, null);
 
     /// <summary>
     /// Creating and voiding a top-up both pass timeout D and forward the approval PIN.
     /// </summary>
     public Task<LoyaltyCounterTopUpDto?> CreateLoyaltyCounterTopUpAsync(LoyaltyCounterTopUpRequest request, string? approvalPin, CancellationToken ct = default)
-        => TryPostAsync<LoyaltyCounterTopUpDto>(LoyaltyCounterTopUpRoutes.Root, request, ct, approvalPin: approvalPin, timeout: D);
+        => TryPostAsync<LoyaltyCounterTopUpDto>(LoyaltyCounterTopUpRoutes.Root, request, ct, approvalPin: approvalPin, timeout: ReportTimeout);
 
     /// <summary>
     /// The date goes into the query through Build, after being formatted by Iso. Awaiting here lets
@@ -178,7 +178,7 @@ public sealed partial class PosApiClient
     /// and the Void suffix.
     /// </summary>
     public Task<LoyaltyCounterTopUpDto?> VoidLoyaltyCounterTopUpAsync(Guid id, LoyaltyCounterTopUpVoidRequest request, string? approvalPin, CancellationToken ct = default)
-        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, LoyaltyCounterTopUpRoutes.Void), request, ct, approvalPin: approvalPin, timeout: D);
+        => TryPostAsync<LoyaltyCounterTopUpDto>(TopUpRoute(id, LoyaltyCounterTopUpRoutes.Void), request, ct, approvalPin: approvalPin, timeout: ReportTimeout);
 
     /// <summary>
     /// Reprint takes no approval PIN and no body, and uses a fixed 30-second timeout.
@@ -198,7 +198,7 @@ public sealed partial class PosApiClient
     /// </summary>
     public Task<LoyaltyCounterTopUpReconciliationDto?> GetLoyaltyCounterTopUpReconciliationAsync(DateOnly? date, CancellationToken ct = default)
         => TrySendAsync<LoyaltyCounterTopUpReconciliationDto>(HttpMethod.Get,
-            LoyaltyCounterTopUpRoutes.Reconciliation + Build(("date", Iso(date))), null, null, true, H, null, ct, null);
+            LoyaltyCounterTopUpRoutes.Reconciliation + Build(("date", Iso(date))), null, null, true, LoyaltyTimeout, null, ct, null);
 
     // ---------- Bardak / müşteri etiketi ----------
     public Task<CupLabelSettingsDto?> GetCupLabelSettingsAsync(CancellationToken ct = default)

@@ -9,27 +9,27 @@ using Microsoft.Extensions.Logging;
 namespace Galvotec.Pos.Desktop.Services.Api;
 
 /// <summary>
-/// Plumbing of <see cref="PosApiClient"/>: the fields the constructor in PosApiClient.3.cs fills,
+/// Plumbing of <see cref="PosApiClient"/>: the fields the constructor in PosApiClient.ReservationsAndSupport.cs fills,
 /// the per-call deadlines, query-string helpers and the typed request helpers (GET/POST/PUT/PATCH,
 /// "try" variants that turn a missing endpoint into null, feature and version guards). Every helper
 /// ends in <see cref="SendCoreAsync(HttpMethod, string, object?, string?, bool, TimeSpan?, Action{HttpRequestMessage}?, CancellationToken, IdempotencyToken?, bool)"/>,
-/// the single HTTP path (PosApiClient.10.cs).
+/// the single HTTP path (PosApiClient.Http.cs).
 /// </summary>
 public sealed partial class PosApiClient
 {
     // ---------------- state (filled by the constructor) ----------------
-    private readonly HttpClient aecf;
-    private readonly ISettingsStore aecg;
-    private readonly ISessionContext aech;
-    private readonly IConnectionMonitor aeci;
-    private readonly ILogger<PosApiClient> aecj;
-    private readonly IClientCompatibility? aeck;
-    private readonly IUpdateProgressSignal? aecl;
-    private readonly ServerFeatures aecm;
+    private readonly HttpClient _http;
+    private readonly ISettingsStore _settings;
+    private readonly ISessionContext _session;
+    private readonly IConnectionMonitor _monitor;
+    private readonly ILogger<PosApiClient> _log;
+    private readonly IClientCompatibility? _compatibility;
+    private readonly IUpdateProgressSignal? _updateSignal;
+    private readonly ServerFeatures _features;
     /// <summary>Backing value of FiscalPreferWaitSeconds (seconds the server may hold a fiscal call).</summary>
-    private static int aece = 25;
+    private static int _fiscalPreferWaitSeconds = 25;
 
-    private ILogger<PosApiClient> _logger => aecj;
+    private ILogger<PosApiClient> _logger => _log;
 
     /// <summary>
     /// Device credentials sent with calls marked attachDevice (payments, print jobs, staff-less
@@ -39,27 +39,27 @@ public sealed partial class PosApiClient
 
     // ---------------- deadlines ----------------
     /// <summary>Default per-request deadline (also the PIN login deadline).</summary>
-    private static readonly TimeSpan G = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(30);
     /// <summary>Binary (image) reads.</summary>
-    private static readonly TimeSpan e = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan BinaryTimeout = TimeSpan.FromSeconds(30);
     /// <summary>Unauthenticated setup / OTP calls.</summary>
-    private static readonly TimeSpan f = TimeSpan.FromSeconds(45);
+    private static readonly TimeSpan SetupTimeout = TimeSpan.FromSeconds(45);
     /// <summary>Trial start (the server talks to the licence service).</summary>
-    private static readonly TimeSpan F = TimeSpan.FromSeconds(120);
+    private static readonly TimeSpan TrialStartTimeout = TimeSpan.FromSeconds(120);
     /// <summary>Customer display media upload / download.</summary>
-    private static readonly TimeSpan d = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan MediaTimeout = TimeSpan.FromMinutes(5);
     /// <summary>Short settings reads.</summary>
-    private static readonly TimeSpan c = TimeSpan.FromSeconds(20);
+    private static readonly TimeSpan SettingsTimeout = TimeSpan.FromSeconds(20);
     /// <summary>Connection settings calls (fiscal device, cloud backup).</summary>
-    private static readonly TimeSpan C = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan ConnectionSettingsTimeout = TimeSpan.FromSeconds(60);
     /// <summary>Loyalty provider calls.</summary>
-    private static readonly TimeSpan H = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan LoyaltyTimeout = TimeSpan.FromSeconds(30);
     /// <summary>Long report reads.</summary>
-    private static readonly TimeSpan D = TimeSpan.FromSeconds(90);
+    private static readonly TimeSpan ReportTimeout = TimeSpan.FromSeconds(90);
     /// <summary>Fiscal cancel / return / reconciliation (the server waits on the device).</summary>
-    private static readonly TimeSpan E = TimeSpan.FromSeconds(150);
+    private static readonly TimeSpan FiscalCancelTimeout = TimeSpan.FromSeconds(150);
     /// <summary>Payments and voids (fiscal device round trip).</summary>
-    private static readonly TimeSpan g = TimeSpan.FromSeconds(120);
+    private static readonly TimeSpan PaymentTimeout = TimeSpan.FromSeconds(120);
 
     /// <summary>Rows asked per account statement page (the server default of 100 is too small for a month).</summary>
     private const int StatementPageSize = 500;
@@ -69,17 +69,17 @@ public sealed partial class PosApiClient
     private const string DateOnlyFormat = "yyyy-MM-dd";
     private const string BoolTrue = "true";
     /// <summary>Value prefix of the fiscal wait preference (RFC 7240 <c>Prefer: wait=N</c>, read by the server's RequestWait).</summary>
-    private const string CtFiscalV1 = "wait=";
+    private const string PreferWaitPrefix = "wait=";
 
     /// <summary>Header names.</summary>
-    private static class Hk
+    private static class HeaderKeys
     {
         /// <summary>The header that carries the fiscal wait preference.</summary>
-        public const string Accept = PosApi.PreferHeader;
+        public const string Prefer = PosApi.PreferHeader;
     }
 
     /// <summary>Query keys.</summary>
-    private static class Qk
+    private static class QueryKeys
     {
         public const string From = "from";
         public const string To = "to";
@@ -104,7 +104,7 @@ public sealed partial class PosApiClient
         public const string StockSetupState = "stock.setup-state";
     }
 
-    // ---- route names used by PosApiClient.6.cs / .9.cs ----
+    // ---- route names used by PosApiClient.DeliveryLoyaltyStock.cs / .SetMenusPreOrders.cs ----
     private const string DeliveryTicketReprintPath = PosApi.Routes.PrintingDeliveryTicketReprintTemplate;
     private const string DeliveryTicketStatusPath = PosApi.Routes.PrintingDeliveryTicketStatusTemplate;
     private const string LicenseStatusPath = PosApi.Routes.LicenseStatus;
@@ -146,30 +146,22 @@ public sealed partial class PosApiClient
     private const string OrderCustomerLabelPath = PosApi.Routes.OrderCustomerLabelTemplate;
 
     // ---------------- URL and query helpers ----------------
-    /// <summary>Absolute request URI for a route.</summary>
-    private Uri A(string path) => Url(path);
-
     /// <summary>Query string from key/value pairs (null values are left out).</summary>
-    private static string A(params (string Key, string? Value)[] pairs) => Query(pairs);
-    private static string Q(params (string Key, string? Value)[] pairs) => Query(pairs);
     private static string Build(params (string Key, string? Value)[] pairs) => Query(pairs);
     private static string AppendQuery(params (string Key, string? Value)[] pairs) => Query(pairs);
     private static string ToQueryString(IEnumerable<(string Key, string? Value)> pairs) => Query(pairs.ToArray());
 
-    private static string S(bool value) => value ? "true" : "false";
-    private static string S(int value) => value.ToString(CultureInfo.InvariantCulture);
-    private static string S(DateOnly value) => value.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
+    private static string QueryValue(bool value) => value ? "true" : "false";
+    private static string QueryValue(int value) => value.ToString(CultureInfo.InvariantCulture);
+    private static string QueryValue(DateOnly value) => value.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
 
     private static string Iso(DateOnly value) => value.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
     private static string? Iso(DateOnly? value) => value is { } v ? Iso(v) : null;
 
     /// <summary>Payments ask the server to wait for the fiscal device as long as FiscalPreferWaitSeconds.</summary>
-    private static void ConfigurePaymentRequest(HttpRequestMessage r) => AcceptFiscalVersion(r);
+    private static void ConfigurePaymentRequest(HttpRequestMessage r) => AddFiscalWaitPreference(r);
 
     // ---------------- typed helpers ----------------
-    /// <summary>GET reading the body as <typeparamref name="T"/>.</summary>
-    private Task<T> a<T>(string path, CancellationToken ct) => GetAsync<T>(path, ct);
-
     private Task<T> GetAsync<T>(string path, CancellationToken ct = default)
         => SendAsync<T>(HttpMethod.Get, path, ct: ct);
 
@@ -191,7 +183,7 @@ public sealed partial class PosApiClient
         }
         catch (ApiException ex) when (ex.IsEndpointMissing)
         {
-            aecj.LogInformation("Endpoint {Key} missing on this server; using fallback", sinceVersion);
+            _log.LogInformation("Endpoint {Key} missing on this server; using fallback", sinceVersion);
             return fallback;
         }
     }
@@ -231,7 +223,7 @@ public sealed partial class PosApiClient
     private Task<HttpResponseMessage> SendRawAsync(HttpMethod method, string path, object? body, string? approvalPin,
         bool requiresSucceeded = true, TimeSpan? timeout = null, Action<HttpRequestMessage>? configure = null,
         CancellationToken ct = default, bool trackOperation = false)
-        => SendCoreAsync(method, path, body, approvalPin, true, timeout ?? e, configure, ct, null);
+        => SendCoreAsync(method, path, body, approvalPin, true, timeout ?? BinaryTimeout, configure, ct, null);
 
     /// <summary>Body bytes of a GET, or an empty array when the server has none (404).</summary>
     private async Task<byte[]> FetchBinaryAsync(string path, CancellationToken ct)
@@ -256,7 +248,7 @@ public sealed partial class PosApiClient
         }
         catch (ApiException ex) when (ex.IsEndpointMissing)
         {
-            aecj.LogDebug("{Method} {Path} not offered by this server", method, path);
+            _log.LogDebug("{Method} {Path} not offered by this server", method, path);
             return default;
         }
     }
@@ -274,7 +266,7 @@ public sealed partial class PosApiClient
     /// <summary>Runs the call only when the server is known (or assumed) to offer <paramref name="feature"/>; otherwise <paramref name="fallback"/>.</summary>
     private async Task<T?> WithFeatureAsync<T>(string feature, Func<Task<T?>> call, T? fallback = default)
     {
-        if (!aecm.Supports(feature))
+        if (!_features.Supports(feature))
             return fallback;
         return await call().ConfigureAwait(false) ?? fallback;
     }
@@ -294,7 +286,7 @@ public sealed partial class PosApiClient
         }
         catch (ApiException ex)
         {
-            aecj.LogInformation("{Rule} failed: {Status} {Code}", ruleCode, (int)ex.Status, ex.Code);
+            _log.LogInformation("{Rule} failed: {Status} {Code}", ruleCode, (int)ex.Status, ex.Code);
             throw;
         }
     }

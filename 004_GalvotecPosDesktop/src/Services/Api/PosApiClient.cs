@@ -43,7 +43,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
                         content.Headers.ContentLength = source.Length - source.Position;
                     req.Content = content;
                 },
-                ct: ct, qosTimeout: d).ConfigureAwait(false);
+                ct: ct, qosTimeout: MediaTimeout).ConfigureAwait(false);
         }
         catch (ApiException ex) when (ex.Status == HttpStatusCode.RequestEntityTooLarge)
         {
@@ -69,7 +69,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         try
         {
             // The media bytes are read fully into memory before the response is disposed.
-            using var response = await SendAsync(HttpMethod.Get, $"{ClientApiRoutes.CustomerDisplayMedia}/{id}", ct: ct, qosTimeout: d).ConfigureAwait(false);
+            using var response = await SendAsync(HttpMethod.Get, $"{ClientApiRoutes.CustomerDisplayMedia}/{id}", ct: ct, qosTimeout: MediaTimeout).ConfigureAwait(false);
             return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
         }
         catch (ApiException ex) when (ex.IsNotFound)
@@ -163,10 +163,10 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// the machine culture.
     /// </summary>
     private static string? FormatDate(DateOnly? d)
-        => d.HasValue ? d.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : null;
+        => d.HasValue ? d.Value.ToString(DateOnlyFormat, System.Globalization.CultureInfo.InvariantCulture) : null;
 
     public Task<Contracts.Customers.CustomerAccountStatementDto> GetAccountStatementAsync(Guid customerId, DateOnly? from, DateOnly? to, CancellationToken ct = default)
-        // Sayfalı uçta (ADR-043) boy parametresi gönderilmezse sunucunun
+        // Sayfalı uçta boy parametresi gönderilmezse sunucunun
         // varsayılanı (100) bir ay için yetersiz kalır.
         => GetAsync<Contracts.Customers.CustomerAccountStatementDto>(
             string.Format(System.Globalization.CultureInfo.InvariantCulture, ClientApiRoutes.CustomerStatementTemplate, customerId)
@@ -268,7 +268,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         return PostAsync<Contracts.Fiscal.OrderFiscalCancelResponse>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.OrderFiscalCancelResponse>(
                 FormatId(ClientApiRoutes.FiscalCancelOrderTemplate, orderId),
-                request, ct, approvalPin: approvalPin, qosTimeout: E,
+                request, ct, approvalPin: approvalPin, qosTimeout: FiscalCancelTimeout,
                 idem: idem ?? IdempotencyToken.New()));
     }
 
@@ -287,7 +287,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         return PostAsync<Contracts.Fiscal.OrderFiscalReturnResponse>(ClientApiRoutes.FiscalReturn, () =>
             PostAsync<Contracts.Fiscal.OrderFiscalReturnResponse>(
                 FormatId(ClientApiRoutes.FiscalReturnOrderTemplate, orderId),
-                request, ct, approvalPin: approvalPin, qosTimeout: E,
+                request, ct, approvalPin: approvalPin, qosTimeout: FiscalCancelTimeout,
                 idem: idem ?? IdempotencyToken.New()));
     }
 
@@ -310,7 +310,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         return PostAsync<Contracts.Fiscal.FiscalDeviceQueryResultDto>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.FiscalDeviceQueryResultDto>(
                 FormatId(ClientApiRoutes.FiscalQueryTemplate, orderId),
-                request, ct, approvalPin: approvalPin, qosTimeout: g));
+                request, ct, approvalPin: approvalPin, qosTimeout: PaymentTimeout));
     }
 
     public Task<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>> GetFiscalCancellationsAsync(
@@ -320,7 +320,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // Query.
         return PostAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(ClientApiRoutes.FiscalCancel, () =>
             GetAsync<IReadOnlyList<Contracts.Fiscal.FiscalCancellationDto>>(
-                PosApi.Routes.FiscalCancellations + Query((ClientApiRoutes.QueryParam.BusinessDate, businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
+                PosApi.Routes.FiscalCancellations + Query((ClientApiRoutes.QueryParam.BusinessDate, businessDate?.ToString(DateOnlyFormat, System.Globalization.CultureInfo.InvariantCulture))),
                 ct));
     }
 
@@ -329,7 +329,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         return PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(
-                ClientApiRoutes.FiscalReconciliationRun, null, ct, qosTimeout: E));
+                ClientApiRoutes.FiscalReconciliationRun, null, ct, qosTimeout: FiscalCancelTimeout));
     }
 
     public Task<Contracts.Fiscal.FiscalReconciliationRunDto> GetLatestFiscalReconciliationAsync(
@@ -339,7 +339,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         return PostAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(ClientApiRoutes.FiscalCancel, () =>
             GetAsync<Contracts.Fiscal.FiscalReconciliationRunDto>(
                 ClientApiRoutes.FiscalReconciliationLatest + Query((ClientApiRoutes.QueryParam.BusinessDate,
-                    businessDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))),
+                    businessDate?.ToString(DateOnlyFormat, System.Globalization.CultureInfo.InvariantCulture))),
                 ct),
             null);
     }
@@ -355,6 +355,6 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         return PostAsync<Contracts.Fiscal.FiscalReconciliationResolveResultDto>(ClientApiRoutes.FiscalCancel, () =>
             PostAsync<Contracts.Fiscal.FiscalReconciliationResolveResultDto>(
                 FormatId(ClientApiRoutes.FiscalReconciliationResolveTemplate, itemId),
-                request, ct, approvalPin: approvalPin, qosTimeout: g));
+                request, ct, approvalPin: approvalPin, qosTimeout: PaymentTimeout));
     }
 }

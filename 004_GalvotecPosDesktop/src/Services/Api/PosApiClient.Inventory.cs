@@ -17,7 +17,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// The flag is always sent, so false is passed explicitly rather than left to a server default.
     /// </summary>
     public async Task<IReadOnlyList<WarehouseDto>> GetWarehousesAsync(bool includeInactive = false, CancellationToken ct = default)
-        => await GetAsync<List<WarehouseDto>>(StockRoutes.Warehouses + Q(("includeInactive", S(includeInactive))), ct).ConfigureAwait(false);
+        => await GetAsync<List<WarehouseDto>>(StockRoutes.Warehouses + Query(("includeInactive", QueryValue(includeInactive))), ct).ConfigureAwait(false);
 
     public Task<WarehouseDto> SaveWarehouseAsync(Guid? id, WarehouseRequest request, CancellationToken ct = default)
         => UpsertAsync<WarehouseDto>(StockRoutes.Warehouses, id, request, ct);
@@ -25,14 +25,14 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public async Task<IReadOnlyList<SupplierDto>> GetSuppliersAsync(string? search = null, bool includeInactive = false, CancellationToken ct = default)
     {
         // Search text is trimmed before sending; a null search stays null.
-        return await GetAsync<List<SupplierDto>>(StockRoutes.Suppliers + Q(("search", search?.Trim()), ("includeInactive", S(includeInactive))), ct).ConfigureAwait(false);
+        return await GetAsync<List<SupplierDto>>(StockRoutes.Suppliers + Query(("search", search?.Trim()), ("includeInactive", QueryValue(includeInactive))), ct).ConfigureAwait(false);
     }
 
     public Task<SupplierDto> SaveSupplierAsync(Guid? id, SupplierRequest request, CancellationToken ct = default)
         => UpsertAsync<SupplierDto>(StockRoutes.Suppliers, id, request, ct);
 
     public async Task<IReadOnlyList<RecipeDto>> GetRecipesAsync(Guid? productId = null, CancellationToken ct = default)
-        => await GetAsync<List<RecipeDto>>(StockRoutes.Recipes + Q(("productId", productId?.ToString())), ct).ConfigureAwait(false);
+        => await GetAsync<List<RecipeDto>>(StockRoutes.Recipes + Query(("productId", productId?.ToString())), ct).ConfigureAwait(false);
 
     public Task<RecipeDto> GetRecipeAsync(Guid id, CancellationToken ct = default)
         => GetAsync<RecipeDto>(StockRoutes.Recipe(id), ct);
@@ -51,7 +51,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => SendAsync(HttpMethod.Delete, StockRoutes.Recipe(id), null, null, true, null, ct);
 
     public async Task<IReadOnlyList<ModifierStockEffectDto>> GetModifierEffectsAsync(Guid? modifierId = null, CancellationToken ct = default)
-        => await GetAsync<List<ModifierStockEffectDto>>(StockRoutes.ModifierEffectsList + Q(("modifierId", modifierId?.ToString())), ct).ConfigureAwait(false);
+        => await GetAsync<List<ModifierStockEffectDto>>(StockRoutes.ModifierEffectsList + Query(("modifierId", modifierId?.ToString())), ct).ConfigureAwait(false);
 
     /// <summary>
     /// Replaces the modifier's effect list with the one in the request and returns the resulting
@@ -91,7 +91,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// one with 500 asks for 200; the page number is sent as given.
     /// </summary>
     public Task<PagedResult<StockDocumentSummaryDto>> GetStockDocumentsAsync(StockDocumentQuery q, CancellationToken ct = default)
-        => GetAsync<PagedResult<StockDocumentSummaryDto>>(StockRoutes.Documents + Q(("type", q.Type?.ToString()), ("status", q.Status?.ToString()), ("from", q.From is { } f ? S(f) : null), ("to", q.To is { } t ? S(t) : null), ("supplierId", q.SupplierId?.ToString()), ("page", S(q.Page)), ("pageSize", S(Math.Clamp(q.PageSize, 1, 200)))), ct);
+        => GetAsync<PagedResult<StockDocumentSummaryDto>>(StockRoutes.Documents + Query(("type", q.Type?.ToString()), ("status", q.Status?.ToString()), ("from", q.From is { } f ? QueryValue(f) : null), ("to", q.To is { } t ? QueryValue(t) : null), ("supplierId", q.SupplierId?.ToString()), ("page", QueryValue(q.Page)), ("pageSize", QueryValue(Math.Clamp(q.PageSize, 1, 200)))), ct);
 
     public Task<StockDocumentDto> GetStockDocumentAsync(Guid id, CancellationToken ct = default)
         => GetAsync<StockDocumentDto>(StockRoutes.Document(id), ct);
@@ -170,13 +170,13 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// Search and group are trimmed; onlyCritical is always sent.
     /// </summary>
     public Task<StockLevelsDto> GetStockLevelsAsync(Guid? warehouseId = null, string? search = null, string? group = null, bool onlyCritical = false, CancellationToken ct = default)
-        => GetAsync<StockLevelsDto>(StockRoutes.Levels + Q(("warehouseId", warehouseId?.ToString()), ("search", search?.Trim()), ("group", group?.Trim()), ("onlyCritical", S(onlyCritical))), ct);
+        => GetAsync<StockLevelsDto>(StockRoutes.Levels + Query(("warehouseId", warehouseId?.ToString()), ("search", search?.Trim()), ("group", group?.Trim()), ("onlyCritical", QueryValue(onlyCritical))), ct);
 
     /// <summary>
     /// Days defaults to 7 and is sent unchecked.
     /// </summary>
     public Task<StockAlertsDto> GetStockAlertsAsync(int days = 7, CancellationToken ct = default)
-        => GetAsync<StockAlertsDto>(StockRoutes.Alerts + Q(("days", S(days))), ct);
+        => GetAsync<StockAlertsDto>(StockRoutes.Alerts + Query(("days", QueryValue(days))), ct);
 
     /// <summary>
     /// Same paging rule as the document list: PageSize is clamped to 1..200 (0 becomes 1, 1000
@@ -184,7 +184,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// call.
     /// </summary>
     public Task<PagedResult<StockMovementDto>> GetStockMovementsAsync(StockMovementQuery q, CancellationToken ct = default)
-        => GetAsync<PagedResult<StockMovementDto>>(StockRoutes.Movements + Q(("itemId", q.ItemId?.ToString()), ("warehouseId", q.WarehouseId?.ToString()), ("type", q.Type?.ToString()), ("from", q.From is { } f ? S(f) : null), ("to", q.To is { } t ? S(t) : null), ("documentId", q.DocumentId?.ToString()), ("orderId", q.OrderId?.ToString()), ("page", S(q.Page)), ("pageSize", S(Math.Clamp(q.PageSize, 1, 200)))), ct);
+        => GetAsync<PagedResult<StockMovementDto>>(StockRoutes.Movements + Query(("itemId", q.ItemId?.ToString()), ("warehouseId", q.WarehouseId?.ToString()), ("type", q.Type?.ToString()), ("from", q.From is { } f ? QueryValue(f) : null), ("to", q.To is { } t ? QueryValue(t) : null), ("documentId", q.DocumentId?.ToString()), ("orderId", q.OrderId?.ToString()), ("page", QueryValue(q.Page)), ("pageSize", QueryValue(Math.Clamp(q.PageSize, 1, 200)))), ct);
 
     /// <summary>
     /// Chain verification is sent with a 60 second timeout because it can take longer than ordinary
@@ -194,7 +194,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => SendJsonAsync<StockChainVerifyDto>(HttpMethod.Get, StockRoutes.ChainVerify, null, timeout: TimeSpan.FromSeconds(60), ct: ct);
 
     public Task<VarianceReportDto> GetVarianceReportAsync(DateOnly from, DateOnly to, Guid? warehouseId = null, CancellationToken ct = default)
-        => GetAsync<VarianceReportDto>(StockRoutes.VarianceReport + Q(("from", S(from)), ("to", S(to)), ("warehouseId", warehouseId?.ToString())), ct);
+        => GetAsync<VarianceReportDto>(StockRoutes.VarianceReport + Query(("from", QueryValue(from)), ("to", QueryValue(to)), ("warehouseId", warehouseId?.ToString())), ct);
 
     public Task<RecipeCostReportDto> GetRecipeCostReportAsync(CancellationToken ct = default)
         => GetAsync<RecipeCostReportDto>(StockRoutes.RecipeCostReport, ct);
@@ -204,10 +204,10 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// default.
     /// </summary>
     public Task<ProfitabilityReportDto> GetProfitabilityReportAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
-        => SendJsonAsync<ProfitabilityReportDto>(HttpMethod.Get, StockRoutes.ProfitabilityReport + Q(("from", S(from)), ("to", S(to))), null, timeout: TimeSpan.FromSeconds(60), ct: ct);
+        => SendJsonAsync<ProfitabilityReportDto>(HttpMethod.Get, StockRoutes.ProfitabilityReport + Query(("from", QueryValue(from)), ("to", QueryValue(to))), null, timeout: TimeSpan.FromSeconds(60), ct: ct);
 
     public Task<SupplierPurchaseReportDto> GetPurchaseReportAsync(DateOnly from, DateOnly to, Guid? supplierId = null, CancellationToken ct = default)
-        => GetAsync<SupplierPurchaseReportDto>(StockRoutes.PurchaseReport + Q(("from", S(from)), ("to", S(to)), ("supplierId", supplierId?.ToString())), ct);
+        => GetAsync<SupplierPurchaseReportDto>(StockRoutes.PurchaseReport + Query(("from", QueryValue(from)), ("to", QueryValue(to)), ("supplierId", supplierId?.ToString())), ct);
 
     public Task<BranchProfileDto> GetBranchProfileAsync(CancellationToken ct = default)
         => GetAsync<BranchProfileDto>(BranchRoutes.Profile, ct);
@@ -219,7 +219,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// Take defaults to 20 and is sent unchecked.
     /// </summary>
     public async Task<IReadOnlyList<MenuPackageImportDto>> GetMenuPackageImportsAsync(int take = 20, CancellationToken ct = default)
-        => await GetAsync<List<MenuPackageImportDto>>(BranchRoutes.MenuPackageImports + Q(("take", S(take))), ct).ConfigureAwait(false);
+        => await GetAsync<List<MenuPackageImportDto>>(BranchRoutes.MenuPackageImports + Query(("take", QueryValue(take))), ct).ConfigureAwait(false);
 
     /// <summary>
     /// Package import allows 120 seconds, the longest timeout in this file.

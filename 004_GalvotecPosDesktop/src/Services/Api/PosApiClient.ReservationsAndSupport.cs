@@ -24,7 +24,7 @@ namespace Galvotec.Pos.Desktop.Services.Api;
 public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 {
     /// <summary>The server's optional-feature capability set ("nothing supported" unless supplied).</summary>
-    public ServerFeatures Features => aecm;
+    public ServerFeatures Features => _features;
 
     public PosApiClient(HttpClient http, ISettingsStore settings, ISessionContext session, IConnectionMonitor monitor, ILogger<PosApiClient> log,
         IClientCompatibility? compatibility = null, IUpdateProgressSignal? updateSignal = null, ServerFeatures? features = null,
@@ -32,30 +32,30 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         DeviceCredentials = deviceCredentials;
         // The update signal and compatibility checker are optional and may stay null.
-        aecl = updateSignal;
+        _updateSignal = updateSignal;
         // A null capability set is replaced by one built from null, which Features describes as
         // "nothing supported", so Features is never null.
-        aecm = features ?? new ServerFeatures(null);
-        aecf = http;
+        _features = features ?? new ServerFeatures(null);
+        _http = http;
         // Per-request deadlines come from linked cancellation tokens, as in the PIN login below,
         // so the shared client's own timeout is switched off; a finite value here would cap every
         // call, including the two-minute support bundle download.
-        aecf.Timeout = Timeout.InfiniteTimeSpan;
-        aecg = settings;
-        aech = session;
-        aeci = monitor;
-        aecj = log;
-        aeck = compatibility;
+        _http.Timeout = Timeout.InfiniteTimeSpan;
+        _settings = settings;
+        _session = session;
+        _monitor = monitor;
+        _log = log;
+        _compatibility = compatibility;
     }
 
     /// <summary>Absolute request URI under the configured server URL.</summary>
     private Uri Url(string path) =>
-        new(new Uri((aecg.Current.ServerUrl ?? throw new InvalidOperationException(ClientApiRoutes.Responses.ErrorBody.server_url_missing)).TrimEnd('/') + ClientApiRoutes.ApiBase), path.TrimStart('/'));
+        new(new Uri((_settings.Current.ServerUrl ?? throw new InvalidOperationException(ClientApiRoutes.Responses.ErrorBody.server_url_missing)).TrimEnd('/') + ClientApiRoutes.ApiBase), path.TrimStart('/'));
 
     /// <summary>Reservations board for a calendar day.</summary>
     public async Task<IReadOnlyList<ReservationDto>> GetReservationsAsync(DateOnly date, CancellationToken ct = default) =>
         await GetAsync<List<ReservationDto>>(
-            PosApi.Routes.Reservations + Q((ClientApiRoutes.QDate, date.ToString(ClientApiRoutes.DateFmt, CultureInfo.InvariantCulture))), ct).ConfigureAwait(false);
+            PosApi.Routes.Reservations + Query((ClientApiRoutes.QDate, date.ToString(ClientApiRoutes.DateFmt, CultureInfo.InvariantCulture))), ct).ConfigureAwait(false);
 
     /// <summary>One reservation with its assigned tables.</summary>
     public Task<ReservationDetailDto> GetReservationAsync(Guid id, CancellationToken ct = default) =>
@@ -85,7 +85,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // depend on the workstation's regional settings. A null excludeId is passed through as a
         // null value.
         string path = PosApi.Routes.ReservationAvailability +
-            Q((ClientApiRoutes.QReservedAt, at.ToString(ClientApiRoutes.TimestampFmt, CultureInfo.InvariantCulture)),
+            Query((ClientApiRoutes.QReservedAt, at.ToString(ClientApiRoutes.TimestampFmt, CultureInfo.InvariantCulture)),
               (ClientApiRoutes.QExcludeReservation, excludeId?.ToString()));
         // The concrete List returned by deserialization is exposed as read-only.
         return await GetAsync<List<ReservationTableOptionDto>>(path, ct).ConfigureAwait(false);
@@ -127,7 +127,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The login deadline is G, measured from this point; it covers only the send and response
         // headers.
-        timeoutCts.CancelAfter(G);
+        timeoutCts.CancelAfter(DefaultTimeout);
         // Built directly rather than through SendCoreAsync, so no session authorization,
         // Idempotency-Key or approval PIN header is attached here; only JSON Accept is set.
         using var message = new HttpRequestMessage(HttpMethod.Post, Url(ClientApiRoutes.Login)) { Content = JsonContent.Create(request, options: PosJson.Options) };
@@ -138,24 +138,24 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             // ResponseHeadersRead returns before the body is buffered, so the body reads below
             // still use the network and are only bounded by the caller's token, not by the G
             // deadline.
-            response = await aecf.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token).ConfigureAwait(false);
+            response = await _http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token).ConfigureAwait(false);
         }
         catch (HttpRequestException e)
         {
             // The transport failure is recorded for connection monitoring before being rethrown
             // unchanged, so callers still see the original HttpRequestException.
-            aeci.ReportApiFailure(e);
+            _monitor.ReportApiFailure(e);
             throw;
         }
         catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
         {
-            aeci.ReportApiFailure(e);
-            throw new TimeoutException(ClientApiRoutes.Responses.Timeout.pin_ag, e);
+            _monitor.ReportApiFailure(e);
+            throw new TimeoutException(ClientApiRoutes.Responses.Timeout.PinLoginTimedOut, e);
         }
 
         // Success is reported as soon as any response arrives, including 4xx/5xx. A wrong PIN or a
         // lockout means the server was reached, so it must not mark the connection as failing.
-        aeci.ReportApiSuccess();
+        _monitor.ReportApiSuccess();
         using (response)
         {
             if (response.IsSuccessStatusCode)
@@ -163,7 +163,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
                 // A success status with a JSON null body is treated as an error rather than
                 // returning null, because callers receive a non-nullable LoginResponse.
                 return await response.Content.ReadFromJsonAsync<LoginResponse>(PosJson.Options, ct).ConfigureAwait(false)
-                    ?? throw new ApiException(response.StatusCode, ClientApiRoutes.Responses.ErrorBody.empty_body, ClientApiRoutes.Responses.Timeout.pin_ag2, null, null);
+                    ?? throw new ApiException(response.StatusCode, ClientApiRoutes.Responses.ErrorBody.empty_body, ClientApiRoutes.Responses.Timeout.EmptyLoginResponse, null, null);
             }
 
             // A non-success body may be empty, non-JSON or of an unsupported media type. Those
@@ -177,7 +177,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             // The PIN attempt details from the problem body ride on the exception; with a null
             // problem the exception carries none, and callers must tolerate that.
             PinAttemptInfo.Attach(apiException, problem);
-            aecj.LogInformation(ClientApiRoutes.Responses.Lifecycle.pin_f0, (int)apiException.Status, apiException.Code, ClientApiRoutes.Login, apiException.TraceId);
+            _log.LogInformation(ClientApiRoutes.Responses.Lifecycle.PinLoginFailed, (int)apiException.Status, apiException.Code, ClientApiRoutes.Login, apiException.TraceId);
             throw apiException;
         }
     }
@@ -249,27 +249,27 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Start the trial (unauthenticated, long timeout).</summary>
     public Task<TrialStartResultDto> StartTrialAsync(TrialStartRequestDto request, CancellationToken ct = default) =>
-        SendAsync<TrialStartResultDto>(HttpMethod.Post, ClientApiRoutes.TrialStart, request, approvalPin: null, auth: false, timeout: F, ct: ct);
+        SendAsync<TrialStartResultDto>(HttpMethod.Post, ClientApiRoutes.TrialStart, request, approvalPin: null, auth: false, timeout: TrialStartTimeout, ct: ct);
 
     /// <summary>Request a trial OTP (unauthenticated).</summary>
     public Task<TrialOtpResultDto> SendTrialOtpAsync(TrialOtpRequestDto request, CancellationToken ct = default) =>
-        SendAsync<TrialOtpResultDto>(HttpMethod.Post, ClientApiRoutes.TrialOtp, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<TrialOtpResultDto>(HttpMethod.Post, ClientApiRoutes.TrialOtp, request, approvalPin: null, auth: false, timeout: SetupTimeout, ct: ct);
 
     /// <summary>Request a trial OTP by email (unauthenticated).</summary>
     public Task<TrialOtpEmailResultDto> SendTrialOtpEmailAsync(TrialOtpEmailRequestDto request, CancellationToken ct = default) =>
-        SendAsync<TrialOtpEmailResultDto>(HttpMethod.Post, ClientApiRoutes.TrialOtpEmail, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<TrialOtpEmailResultDto>(HttpMethod.Post, ClientApiRoutes.TrialOtpEmail, request, approvalPin: null, auth: false, timeout: SetupTimeout, ct: ct);
 
     /// <summary>Activate the setup (unauthenticated); returns the license status.</summary>
     public Task<LicenseStatusDto> SetupActivateAsync(SetupActivateRequest request, CancellationToken ct = default) =>
-        SendAsync<LicenseStatusDto>(HttpMethod.Post, ClientApiRoutes.SetupActivate, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<LicenseStatusDto>(HttpMethod.Post, ClientApiRoutes.SetupActivate, request, approvalPin: null, auth: false, timeout: SetupTimeout, ct: ct);
 
     /// <summary>Request the OTP for a paid license claim (unauthenticated).</summary>
     public Task<SetupClaimOtpResultDto> SendSetupClaimOtpAsync(SetupClaimOtpRequest request, CancellationToken ct = default) =>
-        SendAsync<SetupClaimOtpResultDto>(HttpMethod.Post, ClientApiRoutes.SetupClaimOtp, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<SetupClaimOtpResultDto>(HttpMethod.Post, ClientApiRoutes.SetupClaimOtp, request, approvalPin: null, auth: false, timeout: SetupTimeout, ct: ct);
 
     /// <summary>Verify a paid license claim (unauthenticated); returns the license status.</summary>
     public Task<LicenseStatusDto> VerifySetupClaimAsync(SetupClaimVerifyRequest request, CancellationToken ct = default) =>
-        SendAsync<LicenseStatusDto>(HttpMethod.Post, ClientApiRoutes.SetupClaimVerify, request, approvalPin: null, auth: false, timeout: f, ct: ct);
+        SendAsync<LicenseStatusDto>(HttpMethod.Post, ClientApiRoutes.SetupClaimVerify, request, approvalPin: null, auth: false, timeout: SetupTimeout, ct: ct);
 
 
     /// <summary>License status check (60 s timeout).</summary>
@@ -284,7 +284,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Buy quote for a module.</summary>
     public Task<StoreQuoteDto> GetModuleQuoteAsync(LicensedModule module, CancellationToken ct = default) =>
-        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingQuote + Q((ClientApiRoutes.QModule, module.ToString())), ct);
+        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingQuote + Query((ClientApiRoutes.QModule, module.ToString())), ct);
 
     /// <summary>Renewal quote.</summary>
     public Task<StoreQuoteDto> GetRenewalQuoteAsync(CancellationToken ct = default) =>
@@ -292,7 +292,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Edition upgrade quote.</summary>
     public Task<StoreQuoteDto> GetUpgradeQuoteAsync(string edition, CancellationToken ct = default) =>
-        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingUpgrade + Q((ClientApiRoutes.QEdition, edition.ToString(CultureInfo.InvariantCulture))), ct);
+        GetAsync<StoreQuoteDto>(ClientApiRoutes.LicensingUpgrade + Query((ClientApiRoutes.QEdition, edition.ToString(CultureInfo.InvariantCulture))), ct);
 
 
     /// <summary>Set the sold-out flag of a product (version-gated).</summary>
@@ -301,5 +301,5 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     /// <summary>Store-wide product availability overview, version-gated with a fallback.</summary>
     public Task<ProductAvailabilityOverviewDto> GetProductAvailabilityAsync(CancellationToken ct = default) =>
-        SinceVersionAsync(ClientApiRoutes.LicensingNotificationsSummary, () => aecf.GetFromJsonAsync<ProductAvailabilityOverviewDto>(Url(PosApi.Routes.MenuAvailability), PosJson.Options, ct), null!);
+        SinceVersionAsync(ClientApiRoutes.LicensingNotificationsSummary, () => _http.GetFromJsonAsync<ProductAvailabilityOverviewDto>(Url(PosApi.Routes.MenuAvailability), PosJson.Options, ct), null!);
 }

@@ -108,7 +108,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public Task<DeliveryOrderDto> AdvanceDeliveryOrderAsync(Guid id, DeliveryOrderStatus status,
         CancellationToken ct = default) =>
         SendCoreAsync<DeliveryOrderDto>(ClientRoutes.DeliveryAdvance(id, status), null, ct,
-            timeout: status == DeliveryOrderStatus.OnTheWay ? g : TimeSpan.FromSeconds(30));
+            timeout: status == DeliveryOrderStatus.OnTheWay ? PaymentTimeout : TimeSpan.FromSeconds(30));
 
     public Task<DeliveryOrderDto> AssignCourierAsync(Guid id, AssignCourierRequest request,
         CancellationToken ct = default) =>
@@ -155,7 +155,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     public Task<LoyaltyMemberDto> LookupLoyaltyMemberAsync(LoyaltyMemberLookupRequest request,
         CancellationToken ct = default) =>
-        SendCoreAsync<LoyaltyMemberDto>(LoyaltyMembersLookupPath, request, ct, timeout: H);
+        SendCoreAsync<LoyaltyMemberDto>(LoyaltyMembersLookupPath, request, ct, timeout: LoyaltyTimeout);
 
     /// <summary>
     /// Charging loyalty uses the g timeout; the other loyalty calls use H.
@@ -163,11 +163,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public Task<LoyaltyChargeResponse> ChargeLoyaltyAsync(Guid orderId, LoyaltyChargeRequest request,
         CancellationToken ct = default) =>
         SendCoreAsync<LoyaltyChargeResponse>(ClientRoutes.LoyaltyCharge(orderId), request, ct,
-            timeout: g);
+            timeout: PaymentTimeout);
 
     public Task<LoyaltyTransactionDto> EarnLoyaltyAsync(Guid orderId, LoyaltyEarnRequest request,
         CancellationToken ct = default) =>
-        SendCoreAsync<LoyaltyTransactionDto>(ClientRoutes.LoyaltyEarn(orderId), request, ct, timeout: H);
+        SendCoreAsync<LoyaltyTransactionDto>(ClientRoutes.LoyaltyEarn(orderId), request, ct, timeout: LoyaltyTimeout);
 
     public async Task<IReadOnlyList<LoyaltyTransactionDto>> GetLoyaltyTransactionsAsync(
         Guid orderId, CancellationToken ct = default) =>
@@ -181,7 +181,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public Task<LoyaltyTransactionDto> GetLoyaltyTransactionAsync(
         Guid orderId, Guid transactionId, CancellationToken ct = default) =>
         SendCoreAsync<LoyaltyTransactionDto>(HttpMethod.Get,
-            ClientRoutes.LoyaltyTransaction(orderId, transactionId), null, timeout: H, ct: ct);
+            ClientRoutes.LoyaltyTransaction(orderId, transactionId), null, timeout: LoyaltyTimeout, ct: ct);
 
     /// <summary>
     /// Voiding a loyalty transaction requires an approval PIN.
@@ -190,11 +190,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         LoyaltyVoidRequest request, string approvalPin, CancellationToken ct = default) =>
         SendCoreAsync<LoyaltyTransactionDto>(
             ClientRoutes.LoyaltyTransactionVoid(orderId, transactionId), request, ct, approvalPin,
-            timeout: H);
+            timeout: LoyaltyTimeout);
 
     public Task<LoyaltyRewardDto> RedeemRewardAsync(LoyaltyRedeemRewardRequest request,
         CancellationToken ct = default) =>
-        SendCoreAsync<LoyaltyRewardDto>(LoyaltyRedeemRewardPath, request, ct, timeout: H);
+        SendCoreAsync<LoyaltyRewardDto>(LoyaltyRedeemRewardPath, request, ct, timeout: LoyaltyTimeout);
 
     // ---------- Ürün görseli ----------
 
@@ -235,7 +235,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     private static string FormatDate(DateOnly date) => date.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
 
-    // ── Yönetici raporları — 26.2 ─────────────────────
+    // ── Yönetici raporları ─────────────────────
 
     public Task<TableReportDto> GetExecTablesAsync(ExecReportFilter filter, string sort = "revenue", int page = 1, int pageSize = 50, CancellationToken ct = default)
     {
@@ -263,7 +263,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         GetAsync<CashStatementDto>(
             $"{ExecRoutes.CashStatement}{ExecRoutes.CashStatementUserParam}{userId}{ExecRoutes.CashStatementFromParam}{FormatDate(from)}{ExecRoutes.CashStatementToParam}{FormatDate(to)}", ct);
 
-    // ── Yönetici rapor filtresi (26.2 P1.d) — ayarlar + filtre seçenekleri ──
+    // ── Yönetici rapor filtresi — ayarlar + filtre seçenekleri ──
 
     public Task<ExecReportSettingsDto> GetExecReportSettingsAsync(CancellationToken ct = default) =>
         GetAsync<ExecReportSettingsDto>(ExecRoutes.Settings, ct);

@@ -34,8 +34,8 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // of the workstation's regional settings; both ends are sent as given, with no check that
         // from precedes to.
         string path = ReservationsSummaryPath +
-            PosApiClient.Query(("from", from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
-                               ("to", to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+            PosApiClient.Query(("from", from.ToString(DateOnlyFormat, CultureInfo.InvariantCulture)),
+                               ("to", to.ToString(DateOnlyFormat, CultureInfo.InvariantCulture)));
         return await GetAsync<ReservationSummaryDto>(path, ct).ConfigureAwait(false);
     }
 

@@ -29,7 +29,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             ct: ct).ConfigureAwait(false);
         // The product version is passed along in preference to the plain version, and the plain
         // version is used only when the product version is null.
-        aecm.Observe(info.ProductVersion ?? info.Version);
+        _features.Observe(info.ProductVersion ?? info.Version);
         return info;
     }
 
@@ -360,5 +360,5 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     // Invariant-culture formatting anywhere a localized format string could
     // silently turn this into an unparseable server query parameter.
-    private static string Day(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    private static string Day(DateOnly d) => d.ToString(DateOnlyFormat, CultureInfo.InvariantCulture);
 }

@@ -41,7 +41,7 @@ public sealed partial class PosApiClient
     public Task<PaymentResponse> AddPaymentAsync(Guid orderId, AddPaymentRequest request, string? approvalPin,
         IdempotencyToken? idem = null, CancellationToken ct = default)
         => SendAsync<PaymentResponse>(HttpMethod.Post, ClientRoutes.OrderPayments(orderId), request,
-            approvalPin, attachDevice: true, timeout: g, configure: ConfigurePaymentRequest, ct: ct, idem: idem);
+            approvalPin, attachDevice: true, timeout: PaymentTimeout, configure: ConfigurePaymentRequest, ct: ct, idem: idem);
 
     /// <summary>
     /// Voiding uses the same timeout g and idempotency token as taking a payment, so a retry after
@@ -50,7 +50,7 @@ public sealed partial class PosApiClient
     public Task<OrderDto> VoidPaymentAsync(Guid orderId, Guid paymentId, VoidPaymentRequest request,
         string? approvalPin, IdempotencyToken? idem = null, CancellationToken ct = default)
         => PostAsync<OrderDto>(ClientRoutes.OrderPaymentVoid(orderId, paymentId), request,
-            ct, approvalPin, timeout: g, idem: idem);
+            ct, approvalPin, timeout: PaymentTimeout, idem: idem);
 
     /// <summary>Siparişi iptal et (onay PIN'i ile).</summary>
     public Task<OrderDto> CancelOrderAsync(Guid orderId, CancelOrderRequest request,
@@ -280,7 +280,7 @@ public sealed partial class PosApiClient
     public Task<OrderDto> ResolveFiscalRecoveryAsync(Guid orderId, ResolveFiscalRecoveryRequest request,
         string? approvalPin, CancellationToken ct = default)
         => PostAsync<OrderDto>(ClientRoutes.FiscalRecoveryResolve(orderId), request,
-            ct, approvalPin, g, null);
+            ct, approvalPin, PaymentTimeout, null);
 
     /// <summary>
     /// Resolving an open receipt talks to the fiscal register, so it uses the longer timeout g.
@@ -288,7 +288,7 @@ public sealed partial class PosApiClient
     public Task<OpenReceiptResolutionDto> ResolveOpenReceiptAsync(ResolveOpenReceiptRequest request,
         string? approvalPin, CancellationToken ct = default)
         => PostAsync<OpenReceiptResolutionDto>(baa.gaz.azD(), request, ct, approvalPin,
-            g, null);
+            PaymentTimeout, null);
 
     /// <summary>
     /// The fiscal document is set with PUT, so sending the same request again replaces the earlier
@@ -316,7 +316,7 @@ public sealed partial class PosApiClient
     /// the longer timeout g.
     /// </summary>
     public Task<FiscalReportDto> FiscalXReportAsync(CancellationToken ct = default)
-        => PostAsync<FiscalReportDto>(baa.gaz.azE(), null, ct, null, g, null);
+        => PostAsync<FiscalReportDto>(baa.gaz.azE(), null, ct, null, PaymentTimeout, null);
 
     /// <summary>
     /// take is formatted with the invariant culture so the query number is never localized; its

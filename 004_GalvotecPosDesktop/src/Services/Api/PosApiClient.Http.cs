@@ -22,7 +22,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         try
         {
-            using HttpResponseMessage res = await SendCoreAsync(HttpMethod.Get, path, null, null, true, e, delegate(HttpRequestMessage r)
+            using HttpResponseMessage res = await SendCoreAsync(HttpMethod.Get, path, null, null, true, BinaryTimeout, delegate(HttpRequestMessage r)
             {
                 // This media type is added next to the default Accept value, not in place of it.
                 r.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(baa.gaz.BqT()));
@@ -56,16 +56,15 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         // most 3 non-digit, non-whitespace characters. "0532 123 45 67" has 11 digits and 11
         // characters, so it qualifies. "Ali 5551234" has 7 digits and 10 characters, so it also
         // qualifies, since 10 - 3 = 7. Any other term goes under the name-style parameter.
-        PagedResult<CustomerSummaryDto> pagedResult = await a<PagedResult<CustomerSummaryDto>>(baa.gaz.Vq() + PosApiClient.A(new (string, string)[4]
+        // CustomerSummaryDto carries no blacklist flag, so the server's own search filter is the
+        // only one applied to the result.
+        return await GetAsync<PagedResult<CustomerSummaryDto>>(baa.gaz.Vq() + Query(new (string, string)[4]
         {
             (digits.Length >= 7 && digits.Length >= trimmed.Count((char c) => !char.IsWhiteSpace(c)) - 3) ? new ValueTuple<string, string>(baa.gaz.axx(), trimmed) : new ValueTuple<string, string>(baa.gaz.aZU(), trimmed),
             new ValueTuple<string, string>(baa.gaz.Brb(), baa.gaz.axV()),
             new ValueTuple<string, string>(baa.gaz.BrC(), withBalance ? baa.gaz.axV() : null!),
             new ValueTuple<string, string>(baa.gaz.aZr(), 200.ToString(CultureInfo.InvariantCulture))
         }), ct);
-        // CustomerSummaryDto carries no blacklist flag, so the server's own search filter is the
-        // only one applied to the result.
-        return pagedResult;
     }
 
     /// <summary>
@@ -112,13 +111,13 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // When no per-call timeout is given, G applies.
-        linked.CancelAfter(timeout ?? G);
-        using HttpRequestMessage request = new HttpRequestMessage(method, A(path));
+        linked.CancelAfter(timeout ?? DefaultTimeout);
+        using HttpRequestMessage request = new HttpRequestMessage(method, Url(path));
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(baa.gaz.BRZ()));
         request.Headers.TryAddWithoutValidation(baa.gaz.Brc(), ClientHeaderValue);
         if (auth)
         {
-            string accessToken = aech.AccessToken;
+            string accessToken = _session.AccessToken;
             // With no access token, the request goes out without an Authorization header and the
             // server decides the outcome.
             if (accessToken != null)
@@ -149,34 +148,34 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         {
             // ResponseHeadersRead leaves the body unbuffered, so every caller must dispose the
             // returned response, and the callers here do so with using.
-            resp = await aecf.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(continueOnCapturedContext: false);
+            resp = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (HttpRequestException ex)
         {
-            aecm.Invalidate();
-            aeci.ReportApiFailure(ex);
-            aecj.LogWarning(baa.gaz.Bre(), method, path, ex.HttpRequestError);
+            _features.Invalidate();
+            _monitor.ReportApiFailure(ex);
+            _log.LogWarning(baa.gaz.Bre(), method, path, ex.HttpRequestError);
             throw;
         }
         catch (OperationCanceledException cancelled) when (!ct.IsCancellationRequested)
         {
-            aecm.Invalidate();
-            aeci.ReportApiFailure(cancelled);
-            aecj.LogWarning(baa.gaz.BrF(), method, path);
+            _features.Invalidate();
+            _monitor.ReportApiFailure(cancelled);
+            _log.LogWarning(baa.gaz.BrF(), method, path);
             throw new TimeoutException(baa.gaz.BRz(), cancelled);
         }
 
         // Any HTTP response, including an error status, counts as the server being reachable. Only
         // transport failures and timeouts report a failure.
-        aeci.ReportApiSuccess();
-        if (aeck != null && resp.Headers.TryGetValues(baa.gaz.Brf(), out IEnumerable<string>? values))
+        _monitor.ReportApiSuccess();
+        if (_compatibility != null && resp.Headers.TryGetValues(baa.gaz.Brf(), out IEnumerable<string>? values))
         {
-            aeck.Report(values.FirstOrDefault());
+            _compatibility.Report(values.FirstOrDefault());
         }
 
         if (resp.Headers.TryGetValues(baa.gaz.BrG(), out IEnumerable<string>? sversionColl))
         {
-            aecm.Observe(sversionColl.FirstOrDefault());
+            _features.Observe(sversionColl.FirstOrDefault());
         }
 
         // The idempotency token is marked only on a success status that carries the header with
@@ -184,7 +183,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         if (idem != null && resp.IsSuccessStatusCode && resp.Headers.TryGetValues(baa.gaz.Brg(), out IEnumerable<string>? iv) && iv.Any((string v) => string.Equals(v, baa.gaz.axV(), StringComparison.OrdinalIgnoreCase)))
         {
             idem.MarkReplayed();
-            aecj.LogInformation(baa.gaz.BrH(), method, path);
+            _log.LogInformation(baa.gaz.BrH(), method, path);
         }
 
         // 304 Not Modified is returned to the caller like a success rather than thrown.
@@ -196,19 +195,19 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
             // and the caller maps it to an empty result.
             if (notFoundIsEmpty && apiException.IsNotFound)
             {
-                aecj.LogDebug(baa.gaz.Brh(), method, path);
+                _log.LogDebug(baa.gaz.Brh(), method, path);
             }
             else
             {
-                aecj.LogInformation(baa.gaz.BrI(), (int)apiException.Status, apiException.Code, method, path, apiException.TraceId);
+                _log.LogInformation(baa.gaz.BrI(), (int)apiException.Status, apiException.Code, method, path, apiException.TraceId);
             }
 
             // A maintenance response invalidates the observed server state before the version is
             // reported, and the exception is still thrown afterwards.
             if (apiException.IsUpdateMaintenance)
             {
-                aecm.Invalidate();
-                aecl?.ReportMaintenance(apiException.UpdateVersion);
+                _features.Invalidate();
+                _updateSignal?.ReportMaintenance(apiException.UpdateVersion);
             }
 
             throw apiException;

@@ -194,7 +194,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         var snapshot = await SendAsync<UpdateStatusDto>(HttpMethod.Get, UpdateRoutes.Status, null, null, false, null, null, ct).ConfigureAwait(false);
         // Every status snapshot refreshes the known server version, so later ServerSupportsAsync
         // calls reuse it without an extra request.
-        aecm.Observe(snapshot.ServerVersion);
+        _features.Observe(snapshot.ServerVersion);
         return snapshot;
     }
 
@@ -207,9 +207,9 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     public async Task<UpdateStatusDto> InstallUpdateNowAsync(CancellationToken ct = default)
     {
         var status = await PostAsync<UpdateStatusDto>(UpdateRoutes.InstallNow, null, ct).ConfigureAwait(false);
-        // The arm call is skipped when aecl is null; a status without a pending update passes null
+        // The arm call is skipped when _updateSignal is null; a status without a pending update passes null
         // version and notes rather than failing.
-        aecl?.Arm(status.Pending?.Version, status.Pending?.Notes);
+        _updateSignal?.Arm(status.Pending?.Version, status.Pending?.Notes);
         return status;
     }
 
@@ -229,7 +229,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     {
         // The capability check reads the server version only once; GetUpdateStatusAsync also feeds
         // it through Observe, so a prior status call skips this fetch.
-        if (!aecm.IsKnown)
+        if (!_features.IsKnown)
         {
             // Only network, API, timeout and JSON failures are swallowed and answered with true,
             // so an unreachable or unreadable server never hides a feature; any other exception
@@ -240,7 +240,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         }
         // Reached after a successful info fetch, or when the version was already known; the gate
         // is decided by comparing against minVersion.
-        return aecm.Supports(minVersion);
+        return _features.Supports(minVersion);
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public Task<PromotionReportDto> GetPromotionReportAsync(DateOnly? from, DateOnly? to, CancellationToken ct = default)
         => GetAsync<PromotionReportDto>(ClientRoutes.PromotionsReport + Query(
-            (Qk.From, from.HasValue ? FormatDate(from.Value) : null), (Qk.To, to.HasValue ? FormatDate(to.Value) : null)), ct);
+            (QueryKeys.From, from.HasValue ? FormatDate(from.Value) : null), (QueryKeys.To, to.HasValue ? FormatDate(to.Value) : null)), ct);
 
     /// <summary>
     /// Generating coupons in bulk can take a while on the server, so the timeout is raised to 60
@@ -98,7 +98,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => GetAsync<QrMenuStatusDto>(ClientRoutes.QrMenuStatus, ct);
 
     public Task<QrMenuStatusDto> PublishQrMenuAsync(CancellationToken ct = default)
-        => PostAsync<QrMenuStatusDto>(ClientRoutes.QrMenuPublish, new { }, ct, timeout: e);
+        => PostAsync<QrMenuStatusDto>(ClientRoutes.QrMenuPublish, new { }, ct, timeout: BinaryTimeout);
 
     public Task<QrMenuSettingsDto> GetQrMenuSettingsAsync(CancellationToken ct = default)
         => GetAsync<QrMenuSettingsDto>(ClientRoutes.QrMenuSettings, ct);
@@ -107,10 +107,10 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => PutAsync<QrMenuSettingsDto>(ClientRoutes.QrMenuSettings, request, ct);
 
     public Task<QrMenuSlugCheckDto> CheckQrMenuSlugAsync(string slug, CancellationToken ct = default)
-        => GetAsync<QrMenuSlugCheckDto>(ClientRoutes.QrMenuSlugCheck + Query((Qk.Slug, slug)), ct);
+        => GetAsync<QrMenuSlugCheckDto>(ClientRoutes.QrMenuSlugCheck + Query((QueryKeys.Slug, slug)), ct);
 
     public Task<QrMenuSettingsDto> UploadQrMenuLogoAsync(QrMenuImageUploadRequest request, CancellationToken ct = default)
-        => SendJsonAsync<QrMenuSettingsDto>(HttpMethod.Put, ClientRoutes.QrMenuLogo, request, null, isStaff: true, timeout: e, ct: ct);
+        => SendJsonAsync<QrMenuSettingsDto>(HttpMethod.Put, ClientRoutes.QrMenuLogo, request, null, isStaff: true, timeout: BinaryTimeout, ct: ct);
 
     public Task DeleteQrMenuLogoAsync(CancellationToken ct = default)
         => SendJsonAsync(HttpMethod.Delete, ClientRoutes.QrMenuLogo, null, null, isStaff: true, ct: ct);
@@ -133,7 +133,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
         => PostAsync<QrMenuProductDto>(QrMenuRoutes.ProductSoldOut(productId), new QrMenuSoldOutRequest { SoldOut = soldOut }, ct);
 
     public Task<QrMenuProductDto> UploadQrMenuImageAsync(Guid productId, QrMenuImageUploadRequest request, CancellationToken ct = default)
-        => SendJsonAsync<QrMenuProductDto>(HttpMethod.Put, QrMenuRoutes.ProductImage(productId), request, null, isStaff: true, timeout: e, ct: ct);
+        => SendJsonAsync<QrMenuProductDto>(HttpMethod.Put, QrMenuRoutes.ProductImage(productId), request, null, isStaff: true, timeout: BinaryTimeout, ct: ct);
 
     public Task DeleteQrMenuImageAsync(Guid productId, CancellationToken ct = default)
         => SendJsonAsync(HttpMethod.Delete, QrMenuRoutes.ProductImage(productId), null, null, isStaff: true, ct: ct);
@@ -167,7 +167,7 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
 
     public Task<QrMenuCategoryDto> UploadQrMenuCategoryImageAsync(Guid categoryId, QrMenuCategoryImageRequest request, CancellationToken ct = default)
         => SendJsonAsync<QrMenuCategoryDto>(HttpMethod.Put, QrRequestRoutes.CategoryImage(categoryId), request, null,
-            isStaff: true, timeout: e, ct: ct);
+            isStaff: true, timeout: BinaryTimeout, ct: ct);
 
     public Task DeleteQrMenuCategoryImageAsync(Guid categoryId, CancellationToken ct = default)
         => SendJsonAsync(HttpMethod.Delete, QrRequestRoutes.CategoryImage(categoryId), null, null, isStaff: true, ct: ct);
@@ -182,11 +182,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public Task<QrMenuStatsDto> GetQrMenuStatsAsync(QrMenuStatsQuery query, CancellationToken ct = default)
         => GetAsync<QrMenuStatsDto>(ClientRoutes.QrMenuStats + Query(
-            (Qk.From, query.From.ToString(DateFormat)),
-            (Qk.To, query.To.ToString(DateFormat)),
-            (Qk.CategoryId, query.CategoryId?.ToString()),
-            (Qk.FromHour, query.FromHour?.ToString()),
-            (Qk.ToHour, query.ToHour?.ToString())), ct);
+            (QueryKeys.From, query.From.ToString(DateFormat)),
+            (QueryKeys.To, query.To.ToString(DateFormat)),
+            (QueryKeys.CategoryId, query.CategoryId?.ToString()),
+            (QueryKeys.FromHour, query.FromHour?.ToString()),
+            (QueryKeys.ToHour, query.ToHour?.ToString())), ct);
 
     /// <summary>
     /// The body of the response is discarded. The call is typed as object only to reuse PostAsync.
@@ -200,18 +200,18 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public static int FiscalPreferWaitSeconds
     {
-        get => aece;
-        set => aece = value;
+        get => _fiscalPreferWaitSeconds;
+        set => _fiscalPreferWaitSeconds = value;
     }
 
     /// <summary>
-    /// This builds the Accept header as the fiscal media type followed by the preferred wait in
+    /// This builds the Prefer header as "wait=" followed by the preferred wait in
     /// seconds, formatted with the invariant culture so the digits never depend on the locale.
     /// Negative settings are clamped, so a value of -5 sends 0. TryAddWithoutValidation is used
     /// because the value is a custom string.
     /// </summary>
-    private static void AcceptFiscalVersion(HttpRequestMessage r)
-        => r.Headers.TryAddWithoutValidation(Hk.Accept, CtFiscalV1 + Math.Max(0, FiscalPreferWaitSeconds)
+    private static void AddFiscalWaitPreference(HttpRequestMessage r)
+        => r.Headers.TryAddWithoutValidation(HeaderKeys.Prefer, PreferWaitPrefix + Math.Max(0, FiscalPreferWaitSeconds)
             .ToString(CultureInfo.InvariantCulture));
 
     /// <summary>
@@ -231,11 +231,11 @@ public sealed partial class PosApiClient : IMenuBoardApi, IPosApi
     /// </summary>
     public async Task<CloseOrderOutcome> CloseOrderWithJobAsync(Guid orderId, IdempotencyToken? idem = null, CancellationToken ct = default)
     {
-        // The request goes through AcceptFiscalVersion to negotiate the fiscal response shape. The
+        // The request goes through AddFiscalWaitPreference to ask the server to wait for the fiscal device. The
         // idempotency token is passed through so that a retried close can be matched with the
         // first attempt.
         using var response = await SendAsync(HttpMethod.Post, ClientRoutes.OrderClose(orderId),
-            new { }, null, isStaff: true, timeout: g, configure: AcceptFiscalVersion, ct: ct, idem: idem).ConfigureAwait(false);
+            new { }, null, isStaff: true, timeout: PaymentTimeout, configure: AddFiscalWaitPreference, ct: ct, idem: idem).ConfigureAwait(false);
         // The Accepted branch has to be checked before the order is read. A 202 body is a job, not
         // an order, so reading it as OrderDto would give a wrong or empty order.
         if (response.StatusCode == HttpStatusCode.Accepted)
