@@ -14,7 +14,7 @@ using Galvotec.Pos.Desktop.Services.Realtime;
 namespace Galvotec.Pos.Desktop.ViewModels;
 
 /// <summary>
-/// Operasyon panosu (FEEDBACK2 §2.23): kanal sipariş listesi + seçili siparişin detayı ve her durum
+/// Operasyon panosu: kanal sipariş listesi + seçili siparişin detayı ve her durum
 /// için tek eylem. Canlı akış tüm kanalın ortak düz listesi; filtreler bu listenin/kartların üstünde.
 /// </summary>
 public sealed partial class DeliveryViewModel : PageViewModel
@@ -56,7 +56,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
     /// <summary>Telefon numarası / müşteri arama kutusu.</summary>
     [ObservableProperty] private string _phoneSearch = string.Empty;
 
-    /// <summary>Durum şeridi (FEEDBACK2 §2.27.3): yerel sayaçlar + canlı yap/sun + tüketim.</summary>
+    /// <summary>Durum şeridi: yerel sayaçlar + canlı yap/sun + tüketim.</summary>
     [ObservableProperty] private DeliveryStatusDto? _status;
     [ObservableProperty] private string? _channelProblem;
 
@@ -67,7 +67,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
     [ObservableProperty] private bool _channelsAvailable = true;
 
     /// <summary>Mağaza açık mı — iki ayrı siparişi işleyen ayrı kanalların toplu açık/kapalı
-    /// anahtarı (FEEDBACK2 §2.61.4). null = mağaza ayarları okunamadı.</summary>
+    /// anahtarı. null = mağaza ayarları okunamadı.</summary>
     [ObservableProperty] private bool? _storeOpen;
 
     /// <summary>Açık kanal siparişleri — masa paneli/siparişler gibi ortak servis sınavı.</summary>
@@ -389,7 +389,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Kesin iptal (FEEDBACK2 §2.18.8): yönetici onayıyla.
+    /// Kesin iptal: yönetici onayıyla.
     /// </summary>
     [RelayCommand]
     private async Task CancelOrderAsync(DeliveryOrderItem? o)
@@ -412,7 +412,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
         });
     }
 
-    /// <summary>Sonraki durum eylemi — eylem, ekranda olan siparişe aittir (FEEDBACK2 §2.27.4).</summary>
+    /// <summary>Sonraki durum eylemi — eylem, ekranda olan siparişe aittir.</summary>
     [RelayCommand]
     private async Task AdvanceAsync(DeliveryActionViewModel? action)
     {
@@ -433,7 +433,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
                 return;
             await ChangeAsync(ct => Ctx.Api.AssignCourierAsync(o.Id, courier, ct));
         }
-        // Kanal ödemeyi üzerine almadıysa "Sunuldu" ödemesiz kapatır; tahsilat yolu ödeme ekranıdır (FEEDBACK2 §2.27).
+        // Kanal ödemeyi üzerine almadıysa "Sunuldu" ödemesiz kapatır; tahsilat yolu ödeme ekranıdır.
         if (action.Status == DeliveryOrderStatus.Delivered && o.NeedsPayment)
         {
             await Ctx.Dialogs.ShowMessageAsync(Strings.Delivery_Title,
@@ -446,7 +446,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
 
     private async Task<AssignCourierRequest?> AskCourierAsync()
     {
-        // Tanımlı kurye listesi; açılış şeridindeki yazı alanı yerine gerçek bir seçim (FEEDBACK2 §2.52).
+        // Tanımlı kurye listesi; açılış şeridindeki yazı alanı yerine gerçek bir seçim.
         var list = _couriers.OrderBy(c => c, StringComparer.CurrentCultureIgnoreCase)
             .Append(Strings.Dlv_NewCourier).ToList();
         var picked = await Ctx.Dialogs.PickAsync(Strings.Delivery_CourierTitle, list, c => c);
@@ -571,7 +571,7 @@ public sealed partial class DeliveryViewModel : PageViewModel
     private Task OpenOrderAsync(OrderSummaryDto? o)
         => o is null ? Task.CompletedTask : Ctx.Navigator.ToOrderAsync(new OrderContext { OrderId = o.Id, Type = o.Type });
 
-    /// <summary>FEEDBACK2 §2.41.3: F5 yenile · F3 telefon siparişi · Enter kabul · Esc masalara.</summary>
+    /// <summary>F5 yenile · F3 telefon siparişi · Enter kabul · Esc masalara.</summary>
     public override bool HandleShortcut(System.Windows.Input.Key key, System.Windows.Input.ModifierKeys modifiers)
     {
         // Only unmodified keys are handled; Ctrl or Shift combinations fall through to other

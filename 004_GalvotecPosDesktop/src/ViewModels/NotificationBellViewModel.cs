@@ -8,7 +8,7 @@ using Galvotec.Pos.Desktop.Services;
 namespace Galvotec.Pos.Desktop.ViewModels;
 
 /// <summary>
-/// The title-bar bell's state (2-0.19). A pure aggregate: <c>Collect</c>
+/// The title-bar bell's state. A pure aggregate: <c>Collect</c>
 /// composes the notices from the existing owners (printers, cash
 /// differences, recovery queue), and this VM derives the badge, the list
 /// and the open/hint state from whatever it returns.
@@ -19,8 +19,8 @@ namespace Galvotec.Pos.Desktop.ViewModels;
 ///
 /// <para>Tills count their difference items from zero; everything else
 /// re-derives its count from its owner on refresh, which makes a spent
-/// contact discharge on its own (2-0.19 §5.1). The two read differently
-/// and both are right: a till is allowed exactly one notice (2-0.17 §7.3),
+/// contact discharge on its own. The two read differently
+/// and both are right: a till is allowed exactly one notice,
 /// and it is that merge that lets a closed till's notice be cleared.</para>
 ///
 /// <para><b>Blame rule.</b> A print item's dismiss expresses that the
@@ -64,7 +64,7 @@ public sealed partial class NotificationBellViewModel : ObservableObject
     [ObservableProperty] private bool _showFirstUseHint;
 
     /// <summary>False once this owner can no longer read its printers (the
-    /// customer display reads a terminal-side mirror instead, 2-0.20) — an
+    /// customer display reads a terminal-side mirror instead) — an
     /// absent source reads as nothing pending, never as "all clear".</summary>
     private bool _hintAllowed = true;
 
@@ -85,7 +85,7 @@ public sealed partial class NotificationBellViewModel : ObservableObject
     }
 
     /// <summary>Keys of items the user has dismissed, mapped to the state
-    /// they were dismissed at (2-0.19 §5.2). An entry only suppresses
+    /// they were dismissed at. An entry only suppresses
     /// while that state still holds; anything worse resurfaces. An
     /// information entry stays keyed by kind — its <c>seenKey</c> carries
     /// the notice identity and speaks only for the same notice.</summary>
@@ -116,7 +116,7 @@ public sealed partial class NotificationBellViewModel : ObservableObject
             return false;
         }
         // A fell count takes its place: "5, dismissed" then means five
-        // dismissed jobs, not five jobs of which one is suppressed (2-0.18 §5).
+        // dismissed jobs, not five jobs of which one is suppressed.
         if (item.Count < remembered.count)
             _hidden[item.Kind] = (item.Count, remembered.seenKey);
         return true;
@@ -131,7 +131,7 @@ public sealed partial class NotificationBellViewModel : ObservableObject
         // Pruning runs only while the source can be read. An unreadable source may return an empty
         // list, and pruning against that would wipe every dismissal at once.
         if (_resolvable())
-            // A condition that healed discharges its dismissal (2-0.19 §5.4)
+            // A condition that healed discharges its dismissal
             // — each shape for its own reason: a till's state holds firm
             // across openings and walkaways, so what heals it is its own
             // condition clearing (gone from the list); the rest must not
@@ -178,9 +178,9 @@ public sealed partial class NotificationBellViewModel : ObservableObject
     private void Close() => IsOpen = false;
 
     /// <summary>Volunteering the bell dismisses its first-use notice too
-    /// (2-0.19 §5.3) — a why that trails the thing it explains by a couple
+    /// — a why that trails the thing it explains by a couple
     /// of seconds points at nothing while the answer sits open. The press
-    /// names which answer: as a Show action it lets go (4B.3 §9).</summary>
+    /// names which answer: as a Show action it lets go.</summary>
     partial void OnIsOpenChanged(bool value)
     {
         if (value) AcknowledgeHint();

@@ -4,16 +4,16 @@ using Galvotec.Pos.Contracts.Orders;
 namespace Galvotec.Pos.Desktop.ViewModels;
 
 /// <summary>
-/// 1.1.37 / 2-0.10 §7 — the whole-order percent/amount discount, shared by
+/// The whole-order percent/amount discount, shared by
 /// both order surfaces (the floor and the counter's <c>OrderPage</c>) so
 /// the two entry points can never drift.
 ///
 /// Checkout commands are "on behalf of the customer" — the one actor API 1.1
-/// carries PINs for (2-0.10 §7.5), so a named responder produces a record
+/// carries PINs for, so a named responder produces a record
 /// too.
 ///
 /// A resolved elevation is as suspect in transit as the PIN typed at the
-/// gate (2-0.17 §7.1): past the ruler the record names someone whose PIN
+/// gate: past the ruler the record names someone whose PIN
 /// just crossed all of those hops unobserved — and, worse, the <i>in-app
 /// elevation dialog's own reason box</i> records free text as if a person
 /// authored it, forging someone else's PIN over a truthful reason. So when
@@ -26,7 +26,7 @@ internal static class OrderDiscountFlow
     /// <summary>Would this request's effect exceed the responder's
     /// configured cap? Kind-aware: a percent is its own ruler; an amount is
     /// worked out against the pre-discount gross the moment it was decided.
-    /// No configured cap means no ruler to exceed (2-0.10 §9.5).</summary>
+    /// No configured cap means no ruler to exceed.</summary>
     public static bool ExceedsLimit(decimal? maxPercent, DiscountRequest r, decimal gross)
     {
         // With no configured cap, any request passes here.

@@ -21,9 +21,9 @@ public sealed partial class CategoryTileViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The terminal's "Sık satılanlar" tile (1.1.40 / 3-0.8).
+    /// The terminal's "Sık satılanlar" tile.
     /// Synthetic — no backend can produce it, and the keyboards bank
-    /// keeps treating real categories only (3-0.8 §10.7 carried AS BUILT).
+    /// keeps treating real categories only.
     /// </summary>
     public static CategoryTileViewModel Favorites() => new();
 
@@ -69,16 +69,16 @@ public sealed partial class ProductTileViewModel : ObservableObject
 
     /// <summary>The open-price label for an open-price product, so the tile
     /// prints that where the amount would be. Several portions read "from"
-    /// the cheapest one; a single fixed price is exact (4C.2 §7.1).</summary>
+    /// the cheapest one; a single fixed price is exact.</summary>
     public string PriceText { get; }
     public string? Color { get; }
 
-    /// <summary>Decides the grid width (1.1.33 ADR-5) and whether a click
+    /// <summary>Decides the grid width and whether a click
     /// opens the variant chooser.</summary>
     public bool HasOptions { get; }
 
-    /// <summary>The clerk-assigned code the numeric keyboard types against
-    /// (3-0.16 §3), trimmed; null for a product that carries none.</summary>
+    /// <summary>The clerk-assigned code the numeric keyboard types against,
+    /// trimmed; null for a product that carries none.</summary>
     public string? ShortCode => string.IsNullOrWhiteSpace(Product.ShortCode) ? null : Product.ShortCode.Trim();
 
     public bool IsInOrder => InOrderQuantity > 0;
@@ -93,10 +93,10 @@ public sealed partial class ProductTileViewModel : ObservableObject
     public string Initial => Name.FirstOrDefault(char.IsLetterOrDigit) is var c && c != default
         ? char.ToUpper(c, Money.Turkish).ToString() : "?";
 
-    /// <summary>The desaturate-and-dim overlay (3-0.1 ADR-17), drawn
+    /// <summary>The desaturate-and-dim overlay, drawn
     /// over this tile's photo only while the product is 86. Null for
     /// every tile that is selling or photo-less — the converter renders
-    /// the absence, so no branch runs in the visual tree (ADR-10/16).</summary>
+    /// the absence, so no branch runs in the visual tree.</summary>
     public System.Windows.Media.ImageSource? SoldOutPhoto
     {
         get
@@ -131,14 +131,14 @@ public sealed partial class ProductTileViewModel : ObservableObject
     private System.Windows.Media.ImageSource? _photo;
 
     /// <summary>When true the whole menu switches live: this tile greys,
-    /// and every sibling KeyPage repaints on its own change signal (3-0.1
-    /// ADR-17) — never a dialog for a sold-out press.</summary>
+    /// and every sibling KeyPage repaints on its own change signal
+    /// — never a dialog for a sold-out press.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SoldOutPhoto))]
     private bool _isSoldOut;
 
     /// <summary>Disables the tile under its own request while a toggle is
     /// in flight — a second press cannot queue before the official state
-    /// has come back (3-0.1 §4.5).</summary>
+    /// has come back.</summary>
     [ObservableProperty] private bool _isAvailabilityBusy;
 }

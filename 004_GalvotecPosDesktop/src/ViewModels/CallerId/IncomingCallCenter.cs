@@ -18,7 +18,7 @@ namespace Galvotec.Pos.Desktop.ViewModels.CallerId;
 /// </summary>
 public sealed partial class IncomingCallCenter : ObservableObject
 {
-    /// <summary>Sekme üst sınırı (ADR-009).</summary>
+    /// <summary>Sekme üst sınırı.</summary>
     public const int MaxTabs = 4;
 
     /// <summary>Kart açıldıktan sonra kullanıcı girişinin kilitli kaldığı süre.</summary>
@@ -146,7 +146,7 @@ public sealed partial class IncomingCallCenter : ObservableObject
         _ = TickLoopAsync();
     }
 
-    /// <summary>1 sn'de bir geri sayım — tüm sekmeler (ADR-009).</summary>
+    /// <summary>1 sn'de bir geri sayım — tüm sekmeler.</summary>
     private async Task TickLoopAsync()
     {
         // Only one loop runs at a time; every new call starts one, and extra starts return at

@@ -7,7 +7,7 @@ using Galvotec.Pos.Desktop.Domain;
 namespace Galvotec.Pos.Desktop.ViewModels.Dialogs;
 
 /// <summary>
-/// Kişi numarası seçimi (§3, §29d): 0 ortaktır. Seçenekler düğme olarak gösterilir;
+/// Kişi numarası seçimi: 0 ortaktır. Seçenekler düğme olarak gösterilir;
 /// tek rakam tuşu da doğrudan seçer.
 /// </summary>
 public sealed partial class GuestDialogViewModel : DialogViewModel<int?>

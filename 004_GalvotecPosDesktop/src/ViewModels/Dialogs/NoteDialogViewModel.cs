@@ -7,7 +7,7 @@ using Galvotec.Pos.Desktop.Domain;
 namespace Galvotec.Pos.Desktop.ViewModels.Dialogs;
 
 /// <summary>
-/// Not hazır seçeneği (§3 / §29d). Seçili seçenek metne eklenir ya da çıkarılır;
+/// Not hazır seçeneği. Seçili seçenek metne eklenir ya da çıkarılır;
 /// not el ile de yazılabilir.
 /// </summary>
 public sealed partial class NotePresetOption : ObservableObject

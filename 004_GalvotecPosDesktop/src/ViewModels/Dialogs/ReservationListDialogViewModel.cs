@@ -11,7 +11,7 @@ using Galvotec.Pos.Desktop.Services.Api;
 namespace Galvotec.Pos.Desktop.ViewModels.Dialogs;
 
 /// <summary>
-/// Günlük rezervasyon listesi (§29). Tarih seçimi ve gün gezinme başlık çubuğunda;
+/// Günlük rezervasyon listesi. Tarih seçimi ve gün gezinme başlık çubuğunda;
 /// üstte geldi/gelmedi/ön sipariş özeti; alt kısmında yeni rezervasyon ve satırdan
 /// düzenleme.
 /// </summary>
@@ -160,7 +160,7 @@ public sealed partial class ReservationListDialogViewModel : DialogViewModel<boo
     }
 
     /// <summary>
-    /// Müşteri geldi olarak işaretlenir; ardından varış akışı çalışır ve liste yenilenir (§29).
+    /// Müşteri geldi olarak işaretlenir; ardından varış akışı çalışır ve liste yenilenir.
     /// </summary>
     [RelayCommand]
     private async Task ArriveAsync(ReservationRow? row)

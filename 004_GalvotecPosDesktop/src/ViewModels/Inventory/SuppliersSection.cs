@@ -6,7 +6,7 @@ using Galvotec.Pos.Desktop.Resources;
 
 namespace Galvotec.Pos.Desktop.ViewModels.Inventory;
 
-/// <summary>ED-17: faturalı mal alımı + tip 4A tedarikçi borç/ödeme.</summary>
+/// <summary>Faturalı mal alımı + tip 4A tedarikçi borç/ödeme.</summary>
 public sealed partial class SuppliersSection : StockSection
 {
     [ObservableProperty] private SupplierDto? _selected;
@@ -21,10 +21,10 @@ public sealed partial class SuppliersSection : StockSection
     public SuppliersSection(InventoryContext c) : base(StockSectionKind.Suppliers, Strings.Stk_SecSuppliers, "\uE77B", c)
         => Payment = new SupplierPaymentPanel(c, LoadBalancesAsync);
 
-    /// <summary>ED-18: yapılan ödeme kayıt paneli.</summary>
+    /// <summary>Yapılan ödeme kayıt paneli.</summary>
     public SupplierPaymentPanel Payment { get; }
 
-    /// <summary>ED-18: 4A bakiyesi/ödeme KAYIT panelleri yalnız belge işleme yetkisiyle;
+    /// <summary>4A bakiyesi/ödeme KAYIT panelleri yalnız belge işleme yetkisiyle;
     /// faturalı mal alımı/liste herkese açık kalır.</summary>
     public bool ShowBalances => Access.CanPostDocuments;
 

@@ -14,10 +14,10 @@ namespace Galvotec.Pos.Desktop.ViewModels.Reports;
 /// Executive report menu — one reachable menu for the owner and the
 /// operations manager. Tabs are capability-declared and read DTOs the server
 /// (or an aggregator) produced: no client-side profit, tax, closing, or stock
-/// math, no stock write, no sync (section 13). Print and export build the
+/// math, no stock write, no sync. Print and export build the
 /// shared PDF layout from the screen's own filter, so the printout/file/share,
 /// hand-print, device, and browser-download routes all carry the same
-/// brand (issue #193); nothing outside the layout sets a font.
+/// brand; nothing outside the layout sets a font.
 /// </summary>
 public sealed partial class ExecTabChip : ObservableObject
 {
@@ -120,7 +120,7 @@ public sealed partial class ExecReportsHostViewModel : PageViewModel
     /// <summary>The selected tab.</summary>
     [ObservableProperty] private IExecReportTab? _selected;
 
-    /// <summary>True while the classic report group is shown instead of a chip (#201-02).</summary>
+    /// <summary>True while the classic report group is shown instead of a chip.</summary>
     [ObservableProperty] private bool _showClassic;
 
     /// <summary>A short report: the slow-load notice or a local export failure.</summary>
@@ -241,7 +241,7 @@ public sealed partial class ExecReportsHostViewModel : PageViewModel
     /// Captures the visible filter into the remembered crossing. A capture
     /// that throws keeps the previous remembered state, so the next movement
     /// reloads every tab against a still-truthful crossing rather than a
-    /// half-written one (section 13).</summary>
+    /// half-written one.</summary>
     private bool TryRemember(ExecReportTab? key)
     {
         try

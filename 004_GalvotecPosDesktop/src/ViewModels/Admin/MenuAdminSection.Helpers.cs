@@ -27,12 +27,11 @@ public sealed partial class MenuAdminSection : AdminSection
 
         if (price.HasValue)
         {
-            decimal value = price.GetValueOrDefault();
             prices.Add(new ProductChannelPriceRequest
             {
                 PortionIndex = index,
                 Channel = channel,
-                Price = value
+                Price = price.Value
             });
         }
 
