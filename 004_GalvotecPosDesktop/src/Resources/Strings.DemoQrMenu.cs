@@ -1,6 +1,6 @@
 namespace Galvotec.Pos.Desktop.Resources {
 
-    // Keys DemoPosApi.40.cs reads that no designer piece declared; looked up like the rest.
+    // Keys DemoPosApi.QrMenu.cs reads that no designer piece declared; looked up like the rest.
     public partial class Strings {
 
         public static string QrMenuCategoryNotFound {
