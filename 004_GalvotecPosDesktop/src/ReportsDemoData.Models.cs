@@ -89,7 +89,7 @@ internal sealed partial class ReportsDemoData
     /// <summary>Random source and the weighted product list the order generator draws from.</summary>
     private struct GenerationState
     {
-        public Random rnd;
+        public Random Rng;
         public List<DemoProduct> sellable;
         public double[] weights;
         public double weightSum;
@@ -98,19 +98,19 @@ internal sealed partial class ReportsDemoData
     /// <summary>The day the session loop is on.</summary>
     private struct DayState
     {
-        public DateOnly d;
+        public DateOnly Date;
     }
 
     /// <summary>The session being built for that day.</summary>
     private struct SessionState
     {
-        public DemoCashSession s;
+        public DemoCashSession Session;
     }
 
     /// <summary>Draws a product in proportion to its popularity weight.</summary>
     private static DemoProduct PickProduct(ref GenerationState state)
     {
-        double pick = state.rnd.NextDouble() * state.weightSum;
+        double pick = state.Rng.NextDouble() * state.weightSum;
         for (int i = 0; i < state.sellable.Count; i++)
         {
             pick -= state.weights[i];
@@ -123,23 +123,23 @@ internal sealed partial class ReportsDemoData
     /// <summary>Records a cash in/out on the day's session at <paramref name="hour"/>:00 (float top-ups are marked in the reason).</summary>
     private static void AddMovement(CashMovementType type, decimal amount, string note, int hour, bool isFloat, ref DayState day, ref SessionState holder)
     {
-        var at = new DateTimeOffset(day.d.ToDateTime(new TimeOnly(hour, 0)));
-        holder.s.Movements.Add(new CashMovementRowDto(at, type, amount, isFloat ? $"{note} (fond)" : note, holder.s.UserName, false));
+        var at = new DateTimeOffset(day.Date.ToDateTime(new TimeOnly(hour, 0)));
+        holder.Session.Movements.Add(new CashMovementRowDto(at, type, amount, isFloat ? $"{note} (fond)" : note, holder.Session.UserName, false));
         if (type == CashMovementType.In)
-            holder.s.CashIn += amount;
+            holder.Session.CashIn += amount;
         else
-            holder.s.CashOut += amount;
+            holder.Session.CashOut += amount;
     }
 
     /// <summary>The filter a slice is built for, with the helpers its LINQ steps use.</summary>
     private sealed class SliceScope
     {
         public ReportsDemoData Owner = null!;
-        public ExecReportFilter f = null!;
+        public ExecReportFilter Filter = null!;
 
         /// <summary>The order's lines the category filter keeps, paired with the order.</summary>
         public IEnumerable<(DemoOrder Order, DemoOrderItem Item)> ExpandItems(DemoOrder order)
-            => order.Items.Where(i => Owner.InCategory(i, f.CategoryId)).Select(i => (order, i));
+            => order.Items.Where(i => Owner.InCategory(i, Filter.CategoryId)).Select(i => (order, i));
 
         /// <summary>Totals of one product over the kept lines; net is the prorated line share, rounded once.</summary>
         public DemoProductSales ToProductSales(IGrouping<Guid, (DemoOrder Order, DemoOrderItem Item)> g)

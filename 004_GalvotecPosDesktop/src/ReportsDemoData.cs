@@ -39,7 +39,7 @@ internal sealed partial class ReportsDemoData
     public static ReportsDemoData Create(DateOnly today, int currentHour, string currency, string businessName, IReadOnlyList<DemoProduct> all, IReadOnlyDictionary<Guid, string> categories, IReadOnlyList<(Guid Id, string Name, bool IsServer, bool IsCashier)> users, IReadOnlyDictionary<Guid, string> areas, IReadOnlyList<DemoTable> tables, int seed = 1012)
     {
         GenerationState state = default;
-        state.rnd = new Random(seed);
+        state.Rng = new Random(seed);
         // Falls back to the first user when no one has the role, so users must not be empty.
         List<Guid> servers = users.Where(u => u.IsServer).Select(u => u.Id).DefaultIfEmpty(users[0].Id).ToList();
         List<Guid> cashiers = users.Where(u => u.IsCashier).Select(u => u.Id).DefaultIfEmpty(users[0].Id).ToList();
@@ -67,12 +67,12 @@ internal sealed partial class ReportsDemoData
             // A base of 42 orders scaled by weekday, a linear growth from 0.85 to 1.10 over the
             // period, a yearly sine of plus or minus 12%, and a random 0.9 to 1.1 jitter; a
             // Saturday-factor day at full growth gives about 42 × 1.5 × 1.1 ≈ 69.
-            int orderCount = (int)Math.Round(42.0 * weekdayFactors[weekday] * growth * season * (0.9 + state.rnd.NextDouble() * 0.2));
+            int orderCount = (int)Math.Round(42.0 * weekdayFactors[weekday] * growth * season * (0.9 + state.Rng.NextDouble() * 0.2));
             for (int j = 0; j < orderCount; j++)
             {
                 // Draws an hour in proportion to hourWeights; hours with weight zero are never
                 // chosen, so orders only fall between 08:00 and 23:59.
-                int pick = state.rnd.Next(hourWeightSum);
+                int pick = state.Rng.Next(hourWeightSum);
                 int hour = 0;
                 for (; hour < 24; hour++)
                 {
@@ -89,56 +89,56 @@ internal sealed partial class ReportsDemoData
                 {
                     continue;
                 }
-                DateTime when = day.ToDateTime(new TimeOnly(hour, state.rnd.Next(60)));
-                double kind = state.rnd.NextDouble();
+                DateTime when = day.ToDateTime(new TimeOnly(hour, state.Rng.Next(60)));
+                double kind = state.Rng.NextDouble();
                 DemoOrder order = new DemoOrder
                 {
                     Date = day,
                     ClosedAt = when,
-                    UserId = servers[state.rnd.Next(servers.Count)],
-                    Covers = 1 + state.rnd.Next(4)
+                    UserId = servers[state.Rng.Next(servers.Count)],
+                    Covers = 1 + state.Rng.Next(4)
                 };
                 if (kind < 0.6 && tables.Count > 0)
                 {
                     // Raising the draw to 1.4 skews picks toward the first tables in the list.
-                    DemoTable table = tables[(int)Math.Floor(Math.Pow(state.rnd.NextDouble(), 1.4) * tables.Count)];
+                    DemoTable table = tables[(int)Math.Floor(Math.Pow(state.Rng.NextDouble(), 1.4) * tables.Count)];
                     order.Type = OrderType.DineIn;
                     order.TableId = table.Id;
                     order.AreaId = table.AreaId;
-                    order.OpenedAt = when.AddMinutes(-(25 + state.rnd.Next(70)));
-                    order.CashierId = ((state.rnd.NextDouble() < 0.6) ? cashiers[state.rnd.Next(cashiers.Count)] : order.UserId);
+                    order.OpenedAt = when.AddMinutes(-(25 + state.Rng.Next(70)));
+                    order.CashierId = ((state.Rng.NextDouble() < 0.6) ? cashiers[state.Rng.Next(cashiers.Count)] : order.UserId);
                 }
                 else
                 {
                     order.Type = ((kind < 0.85) ? OrderType.QuickSale : ((kind < 0.93) ? OrderType.Delivery : OrderType.TakeAway));
-                    order.OpenedAt = when.AddMinutes(-(5 + state.rnd.Next(25)));
-                    order.CashierId = cashiers[state.rnd.Next(cashiers.Count)];
+                    order.OpenedAt = when.AddMinutes(-(5 + state.Rng.Next(25)));
+                    order.CashierId = cashiers[state.Rng.Next(cashiers.Count)];
                     order.Covers = 1;
                 }
-                double payment = state.rnd.NextDouble();
+                double payment = state.Rng.NextDouble();
                 // Take-away (pickup) orders are always paid through the channel; the rest split roughly
                 // 55% card, 35% cash, 7% meal card, 3% on account.
                 order.Payment = ((order.Type == OrderType.TakeAway) ? PaymentType.ChannelPayment : ((payment < 0.55) ? PaymentType.CreditCard : ((payment < 0.9) ? PaymentType.Cash : ((payment < 0.97) ? PaymentType.MealCard : PaymentType.OnAccount))));
-                int lineCount = 1 + state.rnd.Next((order.Type == OrderType.DineIn) ? 4 : 3);
+                int lineCount = 1 + state.Rng.Next((order.Type == OrderType.DineIn) ? 4 : 3);
                 for (int l = 0; l < lineCount; l++)
                 {
                     DemoProduct product = PickProduct(ref state);
-                    decimal quantity = ((state.rnd.NextDouble() < 0.75) ? 1m : 2m);
+                    decimal quantity = ((state.Rng.NextDouble() < 0.75) ? 1m : 2m);
                     decimal total = product.Price * quantity;
-                    bool offered = state.rnd.NextDouble() < 0.02;
-                    decimal discount = (offered ? total : ((state.rnd.NextDouble() < 0.03) ? Math.Round(total * 0.1m, 2) : 0m));
+                    bool offered = state.Rng.NextDouble() < 0.02;
+                    decimal discount = (offered ? total : ((state.Rng.NextDouble() < 0.03) ? Math.Round(total * 0.1m, 2) : 0m));
                     order.Items.Add(new DemoOrderItem(product.Id, quantity, total, discount, offered, product.Vat));
                 }
                 // Table orders always count as sent; others are sent half the time.
-                order.SentItems = ((order.Type == OrderType.DineIn || state.rnd.NextDouble() < 0.5) ? order.Items.Count : 0);
+                order.SentItems = ((order.Type == OrderType.DineIn || state.Rng.NextDouble() < 0.5) ? order.Items.Count : 0);
                 order.Subtotal = order.Items.Sum((DemoOrderItem x) => x.Total);
-                if (state.rnd.NextDouble() < 0.04)
+                if (state.Rng.NextDouble() < 0.04)
                 {
-                    order.Discount = Math.Round(order.Subtotal * ((state.rnd.NextDouble() < 0.5) ? 0.05m : 0.1m), 2);
+                    order.Discount = Math.Round(order.Subtotal * ((state.Rng.NextDouble() < 0.5) ? 0.05m : 0.1m), 2);
                 }
                 order.Total = order.Subtotal - order.Discount;
-                order.Cancelled = state.rnd.NextDouble() < 0.015;
-                if (state.rnd.NextDouble() < 0.03)
+                order.Cancelled = state.Rng.NextDouble() < 0.015;
+                if (state.Rng.NextDouble() < 0.03)
                 {
                     order.VoidedLines = 1;
                     order.VoidedAmount = PickProduct(ref state).Price;
@@ -157,18 +157,18 @@ internal sealed partial class ReportsDemoData
             where !o.Cancelled
             group o by o.Date).ToDictionary((IGrouping<DateOnly, DemoOrder> g) => g.Key, (IGrouping<DateOnly, DemoOrder> g) => g.ToList());
         DayState dayState = default;
-        for (dayState.d = today.AddDays(-92); dayState.d <= today; dayState.d = dayState.d.AddDays(1))
+        for (dayState.Date = today.AddDays(-92); dayState.Date <= today; dayState.Date = dayState.Date.AddDays(1))
         {
             // Rotates cashiers by day number so each day keeps the same cashier for any seed.
-            Guid cashierId = sessionCashiers[dayState.d.DayNumber % sessionCashiers.Count];
-            List<DemoOrder> dayOrders = ordersByDay.GetValueOrDefault(dayState.d) ?? new List<DemoOrder>();
+            Guid cashierId = sessionCashiers[dayState.Date.DayNumber % sessionCashiers.Count];
+            List<DemoOrder> dayOrders = ordersByDay.GetValueOrDefault(dayState.Date) ?? new List<DemoOrder>();
             SessionState sessionState = default;
-            sessionState.s = new DemoCashSession
+            sessionState.Session = new DemoCashSession
             {
-                Date = dayState.d,
+                Date = dayState.Date,
                 UserId = cashierId,
                 UserName = userNames[cashierId],
-                OpenedAt = dayState.d.ToDateTime(new TimeOnly(8, 45)),
+                OpenedAt = dayState.Date.ToDateTime(new TimeOnly(8, 45)),
                 OpeningFloat = 500m,
                 CashSales = dayOrders.Where((DemoOrder o) => o.Payment == PaymentType.Cash).Sum((DemoOrder o) => o.Total),
                 CardSales = dayOrders.Where((DemoOrder o) => o.Payment == PaymentType.CreditCard).Sum((DemoOrder o) => o.Total),
@@ -176,34 +176,34 @@ internal sealed partial class ReportsDemoData
             };
             // These draws continue the same generator as the orders, so changing the order
             // generation also changes the sessions.
-            if (state.rnd.NextDouble() < 0.3)
+            if (state.Rng.NextDouble() < 0.3)
             {
                 AddMovement(CashMovementType.In, 100m, "Fonds complémentaire", 10, false, ref dayState, ref sessionState);
             }
-            if (state.rnd.NextDouble() < 0.4)
+            if (state.Rng.NextDouble() < 0.4)
             {
-                AddMovement(CashMovementType.Out, 50 + state.rnd.Next(10) * 25, "SuperDrinks", 15, false, ref dayState, ref sessionState);
+                AddMovement(CashMovementType.Out, 50 + state.Rng.Next(10) * 25, "SuperDrinks", 15, false, ref dayState, ref sessionState);
             }
             // Every ninth day number gets this movement regardless of the seed.
-            if (dayState.d.DayNumber % 9 == 0)
+            if (dayState.Date.DayNumber % 9 == 0)
             {
                 AddMovement(CashMovementType.In, 150m, "Maintenance agencement caisse", 13, true, ref dayState, ref sessionState);
             }
             // Today's session is left open: no count, close time or count lines.
-            if (dayState.d < today)
+            if (dayState.Date < today)
             {
-                double gapDraw = state.rnd.NextDouble();
+                double gapDraw = state.Rng.NextDouble();
                 // 60% of closed days balance exactly, 20% are short by 1–24, 10% over by 5–39 and
                 // 10% short by 55–129.
-                decimal gap = ((gapDraw < 0.6) ? 0m : ((decimal)((gapDraw < 0.8) ? (-state.rnd.Next(1, 25)) : ((gapDraw < 0.9) ? state.rnd.Next(5, 40) : (-state.rnd.Next(55, 130))))));
-                decimal counted = sessionState.s.Expected + gap;
-                sessionState.s.CountedAmount = counted;
-                sessionState.s.ClosedById = cashierId;
-                sessionState.s.ClosedByName = sessionState.s.UserName;
-                sessionState.s.ClosedAt = dayState.d.ToDateTime(new TimeOnly(23, 40));
+                decimal gap = ((gapDraw < 0.6) ? 0m : ((decimal)((gapDraw < 0.8) ? (-state.Rng.Next(1, 25)) : ((gapDraw < 0.9) ? state.Rng.Next(5, 40) : (-state.Rng.Next(55, 130))))));
+                decimal counted = sessionState.Session.Expected + gap;
+                sessionState.Session.CountedAmount = counted;
+                sessionState.Session.ClosedById = cashierId;
+                sessionState.Session.ClosedByName = sessionState.Session.UserName;
+                sessionState.Session.ClosedAt = dayState.Date.ToDateTime(new TimeOnly(23, 40));
                 if (gap < -50m)
                 {
-                    sessionState.s.Note = "Écart non justifié.";
+                    sessionState.Session.Note = "Écart non justifié.";
                 }
                 decimal rest = counted;
                 decimal[] denominations = new decimal[12]
@@ -228,12 +228,12 @@ internal sealed partial class ReportsDemoData
                     int pieces = (int)Math.Floor(rest / denomination);
                     if (pieces > 0)
                     {
-                        sessionState.s.CountLines.Add(new CashCountLineDto(denomination, pieces, Math.Round(denomination * (decimal)pieces, 2)));
+                        sessionState.Session.CountLines.Add(new CashCountLineDto(denomination, pieces, Math.Round(denomination * (decimal)pieces, 2)));
                         rest -= denomination * (decimal)pieces;
                     }
                 }
             }
-            sessions.Add(sessionState.s);
+            sessions.Add(sessionState.Session);
         }
         return new ReportsDemoData
         {
@@ -356,18 +356,18 @@ internal sealed partial class ReportsDemoData
     {
         SliceScope scope = new SliceScope();
         scope.Owner = this;
-        scope.f = filter;
-        List<DemoOrder> list = this.FilteredOrders(scope.f, from, to).ToList();
+        scope.Filter = filter;
+        List<DemoOrder> list = this.FilteredOrders(scope.Filter, from, to).ToList();
         List<(DemoOrder, DemoOrderItem)> items = list.SelectMany(scope.ExpandItems).ToList();
         // Without a category filter the whole order totals are summed; with one, only matching
         // lines count, each at its prorated share, rounded once after summing.
-        decimal salesAmount = ((!scope.f.CategoryId.HasValue) ? list.Sum((DemoOrder v) => v.Total) : Round2(items.Sum(((DemoOrder Order, DemoOrderItem Item) x) => LineShare(x.Order, x.Item))));
+        decimal salesAmount = ((!scope.Filter.CategoryId.HasValue) ? list.Sum((DemoOrder v) => v.Total) : Round2(items.Sum(((DemoOrder Order, DemoOrderItem Item) x) => LineShare(x.Order, x.Item))));
         List<DemoProductSales> products = items.GroupBy(((DemoOrder Order, DemoOrderItem Item) x) => x.Item.ProductId)
             .Select(scope.ToProductSales).ToList();
         return new DemoReportSlice
         {
             Orders = list,
-            CategoryId = scope.f.CategoryId,
+            CategoryId = scope.Filter.CategoryId,
             SalesAmount = salesAmount,
             Products = products
         };

@@ -107,7 +107,7 @@ internal sealed partial class CashReportService
     /// <summary>Random source and the weighted product list of a pick.</summary>
     private struct WeightedPicker
     {
-        public Random rnd;
+        public Random Rng;
         public double[] weights;
         public double weightSum;
         public List<Product> sellable;
@@ -115,18 +115,18 @@ internal sealed partial class CashReportService
 
     private struct DateHolder
     {
-        public DateOnly d;
+        public DateOnly Date;
     }
 
     private struct SessionHolder
     {
-        public Session s;
+        public Session Session;
     }
 
-    /// <summary>Per-minute coverage counts of one day (a difference array from <see cref="t0"/>).</summary>
+    /// <summary>Per-minute coverage counts of one day (a difference array from <see cref="Start"/>).</summary>
     private struct MinuteTally
     {
-        public DateTime t0;
+        public DateTime Start;
         public int[] diff;
     }
 }

@@ -116,7 +116,7 @@ internal sealed partial class CashReportService
         // d lies in [0, weightSum). With weights 1 and 3 and d = 2.5, the first step leaves 1.5
         // and the second leaves −1.5, so index 1 is picked. weights and sellable must have the
         // same length.
-        var d = picker.rnd.NextDouble() * picker.weightSum;
+        var d = picker.Rng.NextDouble() * picker.weightSum;
         for (var i = 0; i < picker.weights.Length; i++)
         {
             d -= picker.weights[i];
@@ -131,16 +131,16 @@ internal sealed partial class CashReportService
     private static void AddMovement(CashMovementType type, decimal amount, string note, int hour, bool isFloat, ref DateHolder day, ref SessionHolder holder)
     {
         // Movements are stamped at quarter past the given hour, which must be 0–23.
-        holder.s.Movements.Add(new CashMovementRowDto(
-            new DateTimeOffset(day.d.ToDateTime(new TimeOnly(hour, 15))), type, amount, note, holder.s.OpenedByName, isFloat));
+        holder.Session.Movements.Add(new CashMovementRowDto(
+            new DateTimeOffset(day.Date.ToDateTime(new TimeOnly(hour, 15))), type, amount, note, holder.Session.OpenedByName, isFloat));
         if (isFloat)
         {
             // Any type other than In counts as an outflow.
-            if (type == CashMovementType.In) holder.s.FloatIn += amount; else holder.s.FloatOut += amount;
+            if (type == CashMovementType.In) holder.Session.FloatIn += amount; else holder.Session.FloatOut += amount;
         }
         else
         {
-            if (type == CashMovementType.In) holder.s.PaidIn += amount; else holder.s.PaidOut += amount;
+            if (type == CashMovementType.In) holder.Session.PaidIn += amount; else holder.Session.PaidOut += amount;
         }
     }
 
@@ -155,8 +155,8 @@ internal sealed partial class CashReportService
     private static void AddInterval(DateTime start, DateTime end, ref MinuteTally tally)
     {
         // Minutes from t0 are clamped to one day (0–1440), and the cast drops any partial minute.
-        var f = (int)Math.Clamp((start - tally.t0).TotalMinutes, 0, 1440);
-        var t = (int)Math.Clamp((end - tally.t0).TotalMinutes, 0, 1440);
+        var f = (int)Math.Clamp((start - tally.Start).TotalMinutes, 0, 1440);
+        var t = (int)Math.Clamp((end - tally.Start).TotalMinutes, 0, 1440);
         // Difference array: +1 at the start minute and −1 at the end minute, so a running sum
         // later gives how many intervals cover each minute. Since t can reach 1440, diff needs at
         // least 1441 entries. Empty or reversed intervals add nothing.

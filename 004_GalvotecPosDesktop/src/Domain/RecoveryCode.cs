@@ -4,8 +4,8 @@ using System.Text;
 namespace Galvotec.Pos.Desktop.Domain;
 
 /// <summary>
-/// Yedek kurtarma kodu üretimi (PM-K8). Sunucu/Setup.RecoveryCode ile aynı biçimde; bu kopya,
-/// kodu "Dosyaya kaydet / Yazdır" anında ÜRETMEK için gerekiyor (kurulum cevabı yok — PM-K10).
+/// Yedek kurtarma kodu üretimi. Sunucu/Setup.RecoveryCode ile aynı biçimde; bu kopya,
+/// kodu "Dosyaya kaydet / Yazdır" anında ÜRETMEK için gerekiyor (kurulum cevabı yok).
 /// </summary>
 public static class RecoveryCode
 {

@@ -114,7 +114,7 @@ public static class SetupTexts
     public const string RecoveryFileName = "Lokmo-kurtarma-kodu.txt";
     public const string RecoveryFileFilter = "Metin dosyası (*.txt)|*.txt";
 
-    /// <summary>Ana ekranda, kodu yazdırılmadan geçildiğinde gösterilen şerit (PM-K11).</summary>
+    /// <summary>Ana ekranda, kodu yazdırılmadan geçildiğinde gösterilen şerit.</summary>
     public const string ReminderBand =
         "Kurtarma kodunuzu kaydetmediniz. Yedeklerinizi başka bilgisayarda açmak için gerekir.";
 
@@ -123,11 +123,11 @@ public static class SetupTexts
     /// <summary>Parola kutusunun altındaki buton (WPF ana uygulamadaki karşılığı aynı metin).</summary>
     public const string GeneratePassphrase = "Güçlü parola üret";
 
-    /// <summary>Kurulum parola kutusu ekrandakiyle doluyken (PM-K15).</summary>
+    /// <summary>Kurulum parola kutusu ekrandakiyle doluyken.</summary>
     public const string PassphraseAutofilled =
         "Mevcut parola bu bilgisayardaki kurtarma kodundan dolduruldu.";
 
-    /// <summary>Deneme aktivasyon kodu; WP-1 metinlerinin uçtan uca taşınmış hali (PM-K20, PM-K21).</summary>
+    /// <summary>Deneme aktivasyon kodu; metinlerin uçtan uca taşınmış hali.</summary>
     public const string TrialSendCode = "Kod gönder";
     public const string TrialCodeLabel = "WhatsApp'a gelen 6 haneli kodu girin";
     public const string TrialCodeHint = "Kodun 6 hanesi girilince kendiliğinden doğrulanır.";
@@ -169,7 +169,7 @@ public static class SetupTexts
 
     public static string ReadyAdminLine(string admin) => $"Yönetici: {admin}";
 
-    /// <summary>Kurtarma kodu dosyasının içeriği (PM-K12).</summary>
+    /// <summary>Kurtarma kodu dosyasının içeriği.</summary>
     public static string RecoveryDocument(string businessName, string code, DateTimeOffset at)
     {
         var lines = new StringBuilder()
@@ -258,7 +258,7 @@ public static class SetupTexts
         return trimmed.EndsWith('.') || trimmed.EndsWith('!') || trimmed.EndsWith('?') ? trimmed : trimmed + ".";
     }
 
-    /// <summary>E-posta/il boş kalmışken verilen 400'ü "lütfen tekrar deneyin" demek kullanıcıyı çok oyalar (B5).</summary>
+    /// <summary>E-posta/il boş kalmışken verilen 400'ü "lütfen tekrar deneyin" demek kullanıcıyı çok oyalar.</summary>
     public static bool IsMissingContactError(Exception ex) =>
         ex is ApiException { Errors: { } errors } && errors.Keys.Any(k =>
             k.Equals("email", StringComparison.OrdinalIgnoreCase)

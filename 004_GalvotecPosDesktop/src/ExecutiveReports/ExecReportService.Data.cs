@@ -15,7 +15,7 @@ internal sealed partial class ExecReportService
     private const int HeatWindowDays = 56;
 
     /// <summary>Culture for upper-casing labels and ordering names.</summary>
-    private static readonly CultureInfo xkz = CultureInfo.GetCultureInfo("tr-TR");
+    private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
     private readonly ReportsDemoData _data;
 
@@ -98,7 +98,7 @@ internal sealed partial class ExecReportService
             for (var day = from; day <= to; day = day.AddDays(1))
             {
                 var cell = d.Orders.Where(o => o.CalendarDay == day).ToList();
-                points.Add(new SeriesPointDto(day, 0, day.ToString("dd.MM", xkz), cell.Sum(o => o.Net), cell.Count));
+                points.Add(new SeriesPointDto(day, 0, day.ToString("dd.MM", Tr), cell.Sum(o => o.Net), cell.Count));
             }
         }
         return take is { } n ? points.Take(n).ToList() : points;

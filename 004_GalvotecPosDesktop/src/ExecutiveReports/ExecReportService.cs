@@ -101,7 +101,7 @@ internal sealed partial class ExecReportService
         var (from, to) = Effective(filter, Today);
         // The range with its defaults filled in is stored back into the filter, so the snapshot
         // records the dates that were actually used and not default values.
-        filter = filter with { From = from, To = to };                // frozen into the snapshot (§6.1)
+        filter = filter with { From = from, To = to };                // frozen into the snapshot
         var granularity = ReportPeriods.Effective(filter.Granularity, from, to);
 
         var current = ScanPeriod(filter, from, to);
@@ -135,7 +135,7 @@ internal sealed partial class ExecReportService
         var catShares = Shares(byProduct.Select(c => c.Net).ToList());
         var categorySplit = byProduct.Select((c, i) => new CategoryShareDto(c.CategoryId, CategoryName(c.CategoryId), c.Quantity, c.Net, catShares[i])).ToList();
 
-        // §8.1: Daily Sales, unaffected by the report's filters — it uses a fixed window and
+        // Daily Sales, unaffected by the report's filters — it uses a fixed window and
         // the whole business, so the same call the Sales page makes always gives the same forecast.
         var dailyByDay = Orders.Where(o => o.CalendarDay >= Today.AddDays(-(HeatWindowDays - 1)) && o.CalendarDay <= Today)
             .GroupBy(o => o.CalendarDay).ToDictionary(g => g.Key, g => g.Sum(o => o.Net));
@@ -170,12 +170,12 @@ internal sealed partial class ExecReportService
         var alerts = ExecAlertComposer.Compose(facts);
 
         var comparisonLabel = filter.Compare == ComparisonMode.None ? null
-            : char.ToUpper(ReportPeriods.ComparisonName(filter.Compare)[0], xkz) + ReportPeriods.ComparisonName(filter.Compare)[1..] + $" ({prevRange.From:d} → {prevRange.To:d})";
+            : char.ToUpper(ReportPeriods.ComparisonName(filter.Compare)[0], Tr) + ReportPeriods.ComparisonName(filter.Compare)[1..] + $" ({prevRange.From:d} → {prevRange.To:d})";
 
         // Shares are computed over all products before sorting and taking the top five. Each share
         // stays a share of the whole, and the index in Select keeps it paired with its product.
         var productShares = Shares(current.Products.Select(p => p.Net).ToList());
-        var productComparer = StringComparer.Create(xkz, ignoreCase: false);
+        var productComparer = StringComparer.Create(Tr, ignoreCase: false);
         var products = current.Products
             .Select((p, i) => (Product: p, Share: productShares[i]))
             .OrderByDescending(x => x.Product.Net).ThenByDescending(x => x.Product.Quantity).ThenBy(x => x.Product.ProductName, productComparer)
@@ -189,7 +189,7 @@ internal sealed partial class ExecReportService
 
     public (decimal ShortageAmount, string? TopUser, int SessionsOverThreshold) CashSummary(decimal threshold)
     {
-        // §4.2: "this month" is the current calendar month, with closed-only sessions and a cashier to
+        // "this month" is the current calendar month, with closed-only sessions and a cashier to
         // attribute the shortage to.
         var monthStart = ReportPeriods.BucketStart(Today, ChartGranularity.Month);
         var closedSessions = Sessions.Where(s => s.Closed && s.OpenDate >= monthStart).ToList();

@@ -15,11 +15,11 @@ public sealed record ClientSettings
     /// </summary>
     public ThemeKind Theme { get; init; }
 
-    // Phase I — minuten zonder toetsenbord- of muisactiviteit vóór de kassa automatisch
+    // Minuten zonder toetsenbord- of muisactiviteit vóór de kassa automatisch
     // via PIN-sluiting wordt vergrendeld. 0 schakelt de auto-lock uit. Default 5 min.
     public int IdleLockMinutes { get; init; } = 5;
 
-    // Phase F7 — Settings-overrides voor PosRenderMode en ScreenDensity.
+    // Settings-overrides voor PosRenderMode en ScreenDensity.
     // RenderModeSetting.Auto / ScreenDensity.Auto laat de runtime zelf detecteren
     // (HasRenderCapability() + InchesDiagonal). Een expliciete waarde (Off /
     // Svg / Pixel, Compact / Standard / Large) overschrijft de auto-detectie.
@@ -30,7 +30,7 @@ public sealed record ClientSettings
     /// </summary>
     public ScreenDensity ScreenDensity { get; init; }
 
-    // Phase F7 — Settings-overrides voor "Look" (Classic/SvgModern) en "Theme" (Light/Dark).
+    // Settings-overrides voor "Look" (Classic/SvgModern) en "Theme" (Light/Dark).
     // null = client laat zich door de server sturen via PreferredLook/PreferredThemeMode
     // van Account/GetMe. Een expliciete waarde overschrijft de server-default voor deze client.
     [JsonConverter(typeof(CamelCaseNullableEnumConverter<AppLook>))]

@@ -52,7 +52,7 @@ public static class ErrorTranslator
 
     private static string FromApi(ApiException api)
     {
-        // Maintenance pauses the till (#205): only the window's end picks the
+        // Maintenance pauses the till: only the window's end picks the
         // client back up, so "try again" is not what the user should be offered.
         if (api.IsServerUpdateRequired)
         {
@@ -78,7 +78,7 @@ public static class ErrorTranslator
                 : $"{licenseMessage}\n{api.Detail}";
         }
 
-        // Loyalty codes make up a family (#444): refusals demand a different prompt
+        // Loyalty codes make up a family: refusals demand a different prompt
         // and a different move, so they are resolved before the generic fallbacks.
         string? loyaltyMessage = LoyaltyMessages.For(api.Code, api.Detail);
         if (loyaltyMessage != null)
@@ -87,7 +87,7 @@ public static class ErrorTranslator
         }
 
         // Validation errors carry instructions the generic fallbacks below
-        // discard: on TER-056, Detail wins and the client showed "an unexpected
+        // discard: Detail won and the client showed "an unexpected
         // error occurred" while the server was shouting a one-custom-plus-five-
         // standard limit. Fiscal codes are not in this family – their Errors
         // describe the fix and their Detail is English wire copy.

@@ -5,10 +5,10 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Galvotec.Pos.Desktop.Services;
 
 /// <summary>
-/// DI registration for the operational exec tabs #184 adds. Its own class
-/// because #180 and this work in parallel and both items put registrations
+/// DI registration for the operational exec tabs. Its own class
+/// because the analytics tabs and these were built in parallel and both put registrations
 /// in <c>App</c> – a second method keeps that collision trivial to resolve.
-/// Combine with #180's <c>AddExecReports</c> before the reports host resolves
+/// Combine with <c>AddExecReports</c> before the reports host resolves
 /// its tab set:
 /// <code>
 /// services.AddExecReports();   // owns the host, the 5 analytics tabs, the file service

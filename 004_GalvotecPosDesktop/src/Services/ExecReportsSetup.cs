@@ -8,8 +8,8 @@ namespace Galvotec.Pos.Desktop.Services;
 /// DI registration call for <c>Galvotec.Pos.Desktop.ViewModels.Reports</c>. Lives
 /// in Desktop (not in the ViewModels project) for the same reason the themes
 /// live in Desktop's <c>Themes/</c> while the pages live elsewhere: the host
-/// project wires everything up, the library project only declares it. #184
-/// appends its three executive tabs here (the <c>Reports.Ops</c> folder) as a
+/// project wires everything up, the library project only declares it. The
+/// three operational tabs (the <c>Reports.Ops</c> folder) are appended here as a
 /// parallel call – one line, nothing else touched.
 /// </summary>
 public static class ExecReportsSetup
@@ -21,18 +21,18 @@ public static class ExecReportsSetup
         // upstream-iPOS behaviour the cashier built – without tying that window to a
         // cashier or drawer: the drawer letter joins a request per call, so Bellek
         // never asked the server the wrong drawer's question, it moved the window the
-        // wrong till went to collect a fiscal report over (#251 §5a).
+        // wrong till went to collect a fiscal report over.
         services.AddSingleton<IExecFilterStore, ExecFilterStore>();
 
         // Singleton with no state: one export per press, the result rides in the
-        // ViewModel, not here. Registered by the same +1 setup line as the host
-        // (#204), so the file write and the toast live in one place instead of
-        // five tabs' views reaching for App.FileSaving/ToastService (#184).
+        // ViewModel, not here. Registered by the same +1 setup line as the host,
+        // so the file write and the toast live in one place instead of
+        // five tabs' views reaching for App.FileSaving/ToastService.
         services.AddSingleton<IReportFileService, ReportFileService>();
 
-        // Transient: #204 builds it fresh on every navigation Act (BeforeAsync) because it
+        // Transient: it is built fresh on every navigation Act (BeforeAsync) because it
         // hosts state-bearing tabs (pickers with items, search text); a singleton host would
-        // leak the last visit's filter state and items (#318).
+        // leak the last visit's filter state and items.
         services.AddTransient<ExecReportsHostViewModel>();
         // Four analytics tabs are listed here; with the three from AddExecOps the host sees seven
         // tabs, in registration order.

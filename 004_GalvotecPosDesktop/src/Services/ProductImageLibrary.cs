@@ -96,18 +96,18 @@ public sealed class ProductImageLibrary : IProductImageLibrary
             string[] folded = image.Folded;
             foreach (string key in folded)
             {
-                int num;
+                int keyScore;
                 if (key == source)
                 {
-                    num = 100;
+                    keyScore = 100;
                 }
                 else if (key == sourceBase)
                 {
-                    num = 80;
+                    keyScore = 80;
                 }
                 else if (key.Length >= 3 && TextFold.ContainsWord(source, key))
                 {
-                    num = 60;
+                    keyScore = 60;
                 }
                 else
                 {
@@ -115,12 +115,12 @@ public sealed class ProductImageLibrary : IProductImageLibrary
                     {
                         continue;
                     }
-                    num = 50;
+                    keyScore = 50;
                 }
                 // On equal scores the longer key wins, since it is the more specific match.
-                if (num > score || (num == score && key.Length > keyLen))
+                if (keyScore > score || (keyScore == score && key.Length > keyLen))
                 {
-                    score = num;
+                    score = keyScore;
                     keyLen = key.Length;
                 }
             }

@@ -135,8 +135,7 @@ public sealed class ProductPhotoCache : IProductPhotoCache
         {
             log.LogDebug(ex, baa.gaz.Bib(), productId);
         }
-        object obj = sync;
-        lock (obj)
+        lock (sync)
         {
             inFlight.Remove(key);
             if (done.Count >= MaxEntries)

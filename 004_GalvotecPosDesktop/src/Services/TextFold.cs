@@ -22,7 +22,7 @@ public static class TextFold
             return string.Empty;
         }
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(text.Length);
-        bool flag = true;
+        bool lastWasSpace = true;
         foreach (char ch in text)
         {
             // Handled before ToLowerInvariant, which would turn 'I' into 'i' instead of 'ı'; 'ı'
@@ -35,12 +35,12 @@ public static class TextFold
             if (char.IsLetterOrDigit(c))
             {
                 stringBuilder.Append(c);
-                flag = false;
+                lastWasSpace = false;
             }
-            else if (!flag)
+            else if (!lastWasSpace)
             {
                 stringBuilder.Append(' ');
-                flag = true;
+                lastWasSpace = true;
             }
         }
         return stringBuilder.ToString().Trim();
@@ -52,12 +52,12 @@ public static class TextFold
         {
             return string.Empty;
         }
-        int num = text.IndexOf('(');
+        int parenIndex = text.IndexOf('(');
         // A parenthesis at index 0 is not stripped, so a name that is only a bracketed part keeps
         // its text.
-        if (num > 0)
+        if (parenIndex > 0)
         {
-            return text.Substring(0, num).Trim();
+            return text.Substring(0, parenIndex).Trim();
         }
         return text.Trim();
     }
@@ -72,18 +72,18 @@ public static class TextFold
         {
             return false;
         }
-        int num = 0;
-        int num2;
-        while ((num = haystack.IndexOf(needle, num, StringComparison.Ordinal)) >= 0)
+        int start = 0;
+        int end;
+        while ((start = haystack.IndexOf(needle, start, StringComparison.Ordinal)) >= 0)
         {
-            num2 = num + needle.Length;
-            if ((num == 0 || haystack[num - 1] == ' ') && (num2 == haystack.Length || haystack[num2] == ' '))
+            end = start + needle.Length;
+            if ((start == 0 || haystack[start - 1] == ' ') && (end == haystack.Length || haystack[end] == ' '))
             {
                 return true;
             }
             // Overlapping matches are skipped; for single-space word text a whole-word hit cannot
             // start inside an earlier occurrence.
-            num = num2;
+            start = end;
         }
         return false;
     }
