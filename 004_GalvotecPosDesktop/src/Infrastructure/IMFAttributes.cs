@@ -48,10 +48,6 @@ internal interface IMFAttributes
 
 	[PreserveSig]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	int GetGUID(in Guid key, out Guid value);
-
-	[PreserveSig]
-	[MethodImpl(MethodImplOptions.PreserveSig)]
 	int GetStringLength(in Guid key, out uint length);
 
 	[PreserveSig]
@@ -105,10 +101,6 @@ internal interface IMFAttributes
 	[PreserveSig]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	int SetDouble(in Guid key, double value);
-
-	[PreserveSig]
-	[MethodImpl(MethodImplOptions.PreserveSig)]
-	int SetGUID(in Guid key, in Guid value);
 
 	/// <summary>
 	/// The string is marshalled as a null-terminated UTF-16 pointer, and only for the duration of
