@@ -252,19 +252,18 @@ public sealed class BranchSyncService : BackgroundService
             // as delivered, gets dropped from the queue and advances the last-sent date like a
             // 2xx.
             var delivered = (int)status is >= 200 and < 300 || alreadyAccepted;
-            // Reports the cloud rejects as invalid are also dropped from the queue so they are not
-            // resent forever; they are logged as a security event instead of advancing the
-            // last-sent date.
+            // Reports the cloud rejects as invalid are also dropped from the queue and advance the
+            // last-sent date so they are not resent forever; they are logged as a security event.
             var reportRejected = failureCode == "bad.branch.report" || failureCode == "bad.branch.package";
             if (delivered || reportRejected)
             {
                 remaining.Remove(day);
+                // The last-sent date only moves forward; delivering an older queued day never
+                // lowers it. A rejected day moves it as well, or the next run queues it again.
+                lastSent = lastSent is { } before && before > day ? before : day;
                 if (delivered)
                 {
                     error = null;
-                    // The last-sent date only moves forward; delivering an older queued day never
-                    // lowers it.
-                    lastSent = lastSent is { } before && before > day ? before : day;
                 }
                 else
                 {

@@ -19,7 +19,7 @@ public sealed partial class IncomingCallService
     public async Task<IncomingCallDto> UnblockAsync(Guid id, CancellationToken ct = default)
     {
         var ctx = await contexts.CreateAsync("", false, ct);
-        ctx.Require(Permission.OrderCreate);
+        ctx.Require(Permission.ManageSettings);
 
         // No-tracking read; the row is only used for its phone, and a missing id throws instead of
         // unblocking nothing.

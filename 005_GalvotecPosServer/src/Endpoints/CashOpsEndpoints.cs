@@ -1,4 +1,5 @@
 using Galvotec.Pos.Contracts.Cash;
+using Galvotec.Pos.Server.Security;
 using Galvotec.Pos.Server.Services;
 using Microsoft.AspNetCore.Mvc;
 
@@ -7,8 +8,9 @@ namespace Galvotec.Pos.Server.Endpoints;
 /// <summary>
 /// Üst yönetim / muhasebe kasa operasyonları — /api/fiscal/cash-ops altında
 /// (mevcut /api/fiscal/cash varsayılanla çakışmasın diye ayrı alt yol).
-/// Hepsi PartialAmountGroup (ResourceUserLimitResolver): limit + altın çizgi +
-/// YÖ (yedek onay) davranışı oradan. Kasa sayımı bilerek YOK (karar).
+/// Yetki route başına <c>.RequirePermission(Permission.X)</c> (PermissionPolicies); listeler,
+/// limit okuma ve para çekme yalnız oturum ister. Limit ve onaycı (PIN) kontrolleri etki
+/// alanında. Kasa sayımı bilerek YOK (karar).
 /// </summary>
 public static class CashOpsEndpoints
 {
@@ -27,17 +29,17 @@ public static class CashOpsEndpoints
         g.MapPost("/owner-draw/{id:guid}", (Guid id, OwnerDrawRequest r,
             CashOpsService s, CancellationToken ct)
             => s.AddOwnerDrawAsync(id, r, ct))
-            .RequireAuthorization("PartialAmountGroup");
+            .RequirePermission(Permission.OwnerCash);
         // Sahip çekişi geri al — talep önceki hesaba tek tıklama; ciro/Z DIŞI.
         g.MapPost("/owner-draw/{movementId:guid}/reverse", (Guid movementId,
             CashOpsService s, CancellationToken ct)
             => s.ReverseOwnerDrawAsync(movementId, ct))
-            .RequireAuthorization("PartialAmountGroup");
+            .RequirePermission(Permission.OwnerCash);
         // All filters are optional; a missing from, to, register or account is passed on as null.
         g.MapGet("/owner-draw/report", (DateOnly? from, DateOnly? to,
             Guid? registerId, Guid? accountId, CashOpsService s, CancellationToken ct)
             => s.OwnerReportAsync(from, to, registerId, accountId, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.OwnerCash);
 
         // Hesap tanımları (CRUD — üst yönetim)
         g.MapGet("/registers", (CashOpsService s, CancellationToken ct)
@@ -46,47 +48,48 @@ public static class CashOpsEndpoints
         // update.
         g.MapPost("/registers", (CashRegisterRequest r, CashOpsService s, CancellationToken ct)
             => s.SaveRegisterAsync(null, r, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.ManageSettings);
         g.MapPut("/registers/{id:guid}", (Guid id, CashRegisterRequest r, CashOpsService s, CancellationToken ct)
             => s.SaveRegisterAsync(id, r, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.ManageSettings);
         g.MapGet("/owner-accounts", (CashOpsService s, CancellationToken ct)
             => s.OwnerAccountsAsync(ct));
         g.MapPost("/owner-accounts", (OwnerAccountRequest r, CashOpsService s, CancellationToken ct)
             => s.SaveOwnerAccountAsync(null, r, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.ManageSettings);
         g.MapPut("/owner-accounts/{id:guid}", (Guid id, OwnerAccountRequest r, CashOpsService s, CancellationToken ct)
             => s.SaveOwnerAccountAsync(id, r, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.ManageSettings);
 
         // Kasa çıkışı — kasiyer kaydeder; kasa düşer.
         g.MapPost("/withdrawals/{id:guid}", (Guid id, CashWithdrawalRequest r,
             CashOpsService s, CancellationToken ct)
             => s.AddWithdrawalAsync(id, r, ct));
 
-        // Açık çekiş talepleri — ödeyen YÖ formu (PermissionGroup)
+        // Açık çekiş talepleri — kasa ekranının izinlerinden biri yeter; kapatmada OpenShift
+        // (kendisinin ya da onaycının) kontrolü etki alanında.
         g.MapGet("/withdrawals/open", (CashOpsService s, CancellationToken ct)
             => s.OpenWithdrawalsAsync(ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequireAnyPermission(Permission.OpenShift, Permission.CloseShift, Permission.ViewReports);
         g.MapPost("/withdrawals/{movementId:guid}/settle", (Guid movementId,
             CashWithdrawalSettleRequest r, CashOpsService s, CancellationToken ct)
             => s.SettleWithdrawalAsync(movementId, r, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequireAnyPermission(Permission.OpenShift, Permission.CloseShift, Permission.ViewReports);
         // State binds to the CashWithdrawalState enum from the query string, so a value that does
         // not match fails binding instead of reaching the service.
         g.MapGet("/withdrawals/report", (
             DateOnly? from, DateOnly? to, string? user, string? category,
             CashWithdrawalState? state, CashOpsService s, CancellationToken ct)
             => s.WithdrawalReportAsync(from, to, user, category, state, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.ViewReports);
+        // Anyone signed in reads the limit (withdrawing and settling check it first); only
+        // ManageSettings changes it.
         g.MapGet("/withdrawals/settings", (CashOpsService s, CancellationToken ct)
-            => s.GetWithdrawalSettingsAsync(ct))
-            .RequireAuthorization("PermissionGroup");
-        // Settings are read and written under the same PermissionGroup policy.
+            => s.GetWithdrawalSettingsAsync(ct));
         g.MapPost("/withdrawals/settings", (CashWithdrawalSettingsRequest r,
             CashOpsService s, CancellationToken ct)
             => s.SaveWithdrawalSettingsAsync(r, ct))
-            .RequireAuthorization("PermissionGroup");
+            .RequirePermission(Permission.ManageSettings);
 
         return routes;
     }

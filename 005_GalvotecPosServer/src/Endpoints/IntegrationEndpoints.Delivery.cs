@@ -162,10 +162,10 @@ public static partial class IntegrationEndpoints
 
         // Kanal menü eşleştirmesi (menü yöneticisi işi).
         licensedGrp.MapGet("/menu-mappings", (Galvotec.Pos.Contracts.Delivery.DeliveryChannel? channel, DeliveryOrderService s, CancellationToken ct)
-                => s.ListMenuMappingsAsync(channel, ct)).RequirePermission(Permission.ManageSettings);
+                => s.ListMenuMappingsAsync(channel, ct)).RequirePermission(Permission.ManageMenu);
         licensedGrp.MapPut("/menu-mappings", (UpsertChannelMenuMappingsRequest r, DeliveryOrderService s, CancellationToken ct)
                 => s.UpsertMenuMappingsAsync(r, ct))
-            .RequirePermission(Permission.ManageSettings)
+            .RequirePermission(Permission.ManageMenu)
             .RequireLicenseCapability(LicenseCapability.Manage);
         // Deleting a mapping returns 204 with no body.
         licensedGrp.MapDelete("/menu-mappings/{id:guid}", async (Guid id, DeliveryOrderService s, CancellationToken ct) =>
@@ -173,7 +173,7 @@ public static partial class IntegrationEndpoints
                 await s.DeleteMappingAsync(id, ct);
                 return Results.NoContent();
             })
-            .RequirePermission(Permission.ManageSettings)
+            .RequirePermission(Permission.ManageMenu)
             .RequireLicenseCapability(LicenseCapability.Manage);
 
         // Menü + fiyat → kanal köprüsü.
@@ -185,7 +185,7 @@ public static partial class IntegrationEndpoints
                 OpContextFactory f,
                 CancellationToken ct) =>
             {
-                (await f.CreateAsync("delivery.menu-sync", false, ct)).Require(Permission.ManageSettings);
+                (await f.CreateAsync("delivery.menu-sync", false, ct)).Require(Permission.ManageMenu);
                 // The relay state is checked before the exclusive section, so an offline relay
                 // fails fast with delivery_relay_offline and never builds a snapshot or takes the
                 // channel sync slot.
@@ -207,7 +207,7 @@ public static partial class IntegrationEndpoints
                     return await relay.SyncMenuAsync(snapshot, c);
                 }, ct);
             })
-            .RequirePermission(Permission.ManageSettings);
+            .RequirePermission(Permission.ManageMenu);
 
         // Şube mağaza durumu → kanal köprüsü. Yerel ayar kaydedilir; köprü çevrimdışıysa istek reddedilir.
         licensedGrp.MapPost("/store-status", async (

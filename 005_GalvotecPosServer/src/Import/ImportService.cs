@@ -142,7 +142,7 @@ public sealed class ImportService
     private async Task<OpContext> Authorize(ImportKind kind, string operation, CancellationToken ct)
     {
         var ctx = await _contexts.CreateAsync(operation, false, ct);
-        ctx.Require(kind == ImportKind.Products ? Permission.ManageMenu : Permission.StockView);
+        ctx.Require(kind == ImportKind.Products ? Permission.ManageMenu : Permission.StockManage);
         return ctx;
     }
 

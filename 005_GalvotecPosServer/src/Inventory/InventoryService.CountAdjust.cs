@@ -18,7 +18,6 @@ public sealed partial class InventoryService
         bool needsApproval = await db.Settings.AsNoTracking().Where(s => s.Id == RestaurantSettings.SingletonId)
             .Select(s => s.StockAdjustNeedsApproval).FirstAsync(ct);
         if (needsApproval) ctx.Require(Permission.StockApproveCount);
-        else if (!ctx.Has(Permission.StockApproveCount) && ctx.Approver?.Permissions.Contains(Permission.StockApproveCount) != true) throw new PermissionDeniedException(Permission.StockApproveCount);
         await EnsureWarehouseAsync(r.WarehouseId, ct);
 
         var item = await db.StockItems.Include(i => i.Conversions).FirstOrDefaultAsync(i => i.Id == id, ct)

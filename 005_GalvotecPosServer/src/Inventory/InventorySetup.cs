@@ -28,7 +28,7 @@ public static class InventorySetup
         services.AddSingleton<StockMovementInterceptor>();
 
         // Son kullanma tarihi yaklaşan stok uyarıları
-        services.AddOptions<StockExpiryAlertOptions>().BindConfiguration("StockExpiryAlerts");
+        services.AddOptions<StockExpiryAlertOptions>().BindConfiguration(StockExpiryAlertOptions.Section);
         // Same pattern: the hosted service is the registered singleton, not a second instance.
         services.AddSingleton<StockExpiryAlertService>();
         services.AddHostedService(sp => sp.GetRequiredService<StockExpiryAlertService>());

@@ -61,8 +61,8 @@ public sealed class PosEventPublisher
     public Task CloudCertificateRejected(CloudCertificateRejectedEvent e) =>
         Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.ManageSettings)).CloudCertificateRejected(e));
     /// <summary>
-    /// Menu package notices go to the MenuManage room, which is not in the hub's targeted
-    /// permission list.
+    /// Menu package notices go to the ManageMenu room, which the hub's targeted permission list
+    /// holds.
     /// </summary>
     public Task BranchMenuPackageAvailable(BranchMenuPackageAvailableEvent e) =>
         Safe(() => _hub.Clients.Group(PosHub.PermissionGroup(Permission.ManageMenu)).BranchMenuPackageAvailable(e));

@@ -64,7 +64,8 @@ public sealed class PosHub : Hub<IPosHubClient>
         Permission.ManageSettings,
         Permission.ApplyDiscount,
         Permission.ManageCustomers,
-        Permission.StockManage
+        Permission.StockManage,
+        Permission.ManageMenu
     };
     private async Task<bool> IsDeskAsync(Guid deviceId)
     {
@@ -77,6 +78,26 @@ public sealed class PosHub : Hub<IPosHubClient>
         var ctx = scope.ServiceProvider.GetRequiredService<PosDbContext>();
         return await ctx.Devices.AsNoTracking()
             .AnyAsync(d => d.Id == deviceId && d.Kind == DeviceKind.Desktop);
+    }
+
+    /// <summary>
+    /// Bağlantı kendi kullanıcı ve cihaz odasına, sahip olduğu hedefli izinlerin odalarına ve
+    /// masa cihazıysa arama odasına girer.
+    /// </summary>
+    public override async Task OnConnectedAsync()
+    {
+        var user = Context.User!;
+        var deviceId = user.GetDeviceId();
+        await Groups.AddToGroupAsync(Context.ConnectionId, UserGroup(user.GetUserId()));
+        await Groups.AddToGroupAsync(Context.ConnectionId, DeviceGroup(deviceId));
+        foreach (var permission in TargetedPermissions)
+        {
+            if (user.HasPermission(permission))
+                await Groups.AddToGroupAsync(Context.ConnectionId, PermissionGroup(permission));
+        }
+        if (await IsDeskAsync(deviceId))
+            await Groups.AddToGroupAsync(Context.ConnectionId, CallerIdGroup);
+        await base.OnConnectedAsync();
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ public sealed partial class CashOpsService
         Guid? id, CashRegisterRequest r, CancellationToken ct)
     {
         var ctx = await users.CreateAsync(Tr.OPS_Text_UpsertRegister, false, ct);
-        ctx.Require(Permission.ManageFloor);
+        ctx.Require(Permission.ManageSettings);
 
         var name = r.Name.Trim();
         if (await Db.CashRegisters.AnyAsync(x => x.Name == name && x.Id != id, ct))

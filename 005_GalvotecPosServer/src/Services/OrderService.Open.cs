@@ -127,7 +127,7 @@ public sealed partial class OrderService
             ? KitchenTickets(order, reservationLines).Concat(KitchenTickets(order, sentToKitchen)).ToList()
             : KitchenTickets(order, sentToKitchen);
 
-        await PublishOrderChangedAsync(order, UsageActions.OrderOpen, context, table, openedForTable, ct);
+        await PublishOrderChangedAsync(order, OrderChangeKinds.Opened, context, table, openedForTable, ct);
 
         // Müşteri bağlı adisyon → son ziyaret tarihi.
         if (customer is not null && type is OrderType.TakeAway or OrderType.Delivery)

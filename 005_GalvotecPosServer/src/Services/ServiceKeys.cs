@@ -42,11 +42,6 @@ internal static class OrderEventTypes
     public const string BillRequested = nameof(BillRequested);
 }
 
-internal static class UsageActions
-{
-    public const string OrderOpen = nameof(OrderOpen);
-}
-
 internal static class CancelReasons
 {
     public const string FullyVoided = nameof(FullyVoided);

@@ -52,7 +52,7 @@ public sealed partial class DeliveryOrderService
     public async Task DeleteMappingAsync(Guid id, CancellationToken ct)
     {
         (await _opContexts.CreateAsync("delivery_mapping_delete", false, ct))
-            .Require(Permission.ManageSettings);
+            .Require(Permission.ManageMenu);
 
         ChannelMenuMapping mapping = await _db.ChannelMenuMappings
             .FirstOrDefaultAsync(m => m.Id == id, ct)

@@ -15,7 +15,7 @@ public sealed partial class DeliveryOrderService
     public async Task<IReadOnlyList<ChannelMenuMappingDto>> UpsertMenuMappingsAsync(
         UpsertChannelMenuMappingsRequest request, CancellationToken ct)
     {
-        (await _opContexts.CreateAsync("delivery.mappings.upsert", false, ct)).Require(Permission.ManageSettings);
+        (await _opContexts.CreateAsync("delivery.mappings.upsert", false, ct)).Require(Permission.ManageMenu);
 
         // Every item is checked before anything is saved, so one missing product or modifier
         // throws and leaves the whole request unsaved.

@@ -1,0 +1,65 @@
+using System.Security.Claims;
+using Galvotec.Pos.Contracts;
+using Galvotec.Pos.Contracts.Delivery;
+using Galvotec.Pos.Contracts.Import;
+using Galvotec.Pos.Core.Common;
+using Galvotec.Pos.Core.Entities;
+using Galvotec.Pos.Data;
+using Galvotec.Pos.Server.CallerId;
+using Galvotec.Pos.Server.Import;
+using Galvotec.Pos.Server.Integration.Delivery;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Galvotec.Tests.Server;
+
+/// <summary>Service permission checks, called through DI scopes as a signed-in user whose role lacks the right.</summary>
+[Collection(nameof(Galvotec.Pos.Data.Security.FieldEncryption))]
+public sealed class PermissionChecksTests(SqliteStartTests.Server server) : IClassFixture<SqliteStartTests.Server>
+{
+    [Fact]
+    public async Task An_order_taker_with_stock_view_can_neither_unblock_callers_nor_import_stock()
+    {
+        using var scope = SignIn(await UserWithRoleAsync(Permission.OrderCreate, Permission.StockView));
+
+        // Unblocking needs the same manage right as blocking.
+        await Assert.ThrowsAsync<PermissionDeniedException>(() =>
+            scope.ServiceProvider.GetRequiredService<IncomingCallService>().UnblockAsync(Guid.NewGuid()));
+        // Importing stock items creates and changes them, so it needs the stock manage right.
+        var file = new ImportFileRequest { FileName = "stock.csv", ContentBase64 = Convert.ToBase64String(ImportService.Template(ImportKind.StockItems)) };
+        await Assert.ThrowsAsync<PermissionDeniedException>(() =>
+            scope.ServiceProvider.GetRequiredService<ImportService>().ApplyAsync(ImportKind.StockItems, file, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task A_menu_manager_saves_channel_menu_mappings()
+    {
+        using var scope = SignIn(await UserWithRoleAsync(Permission.ManageMenu));
+        await scope.ServiceProvider.GetRequiredService<DeliveryOrderService>().UpsertMenuMappingsAsync(new UpsertChannelMenuMappingsRequest(), CancellationToken.None);
+    }
+
+    private async Task<Guid> UserWithRoleAsync(params Permission[] permissions)
+    {
+        await server.HealthAsync(server.CreateClient());
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+        var role = new Role("Permission check " + Guid.NewGuid().ToString("N")[..8], permissions);
+        db.Roles.Add(role);
+        var user = new User("Permission check", "4826", role.Id, DateTimeOffset.UtcNow);
+        db.Users.Add(user);
+        await db.SaveChangesAsync();
+        return user.Id;
+    }
+
+    /// <summary>Set outside an async method, so the ambient HTTP context reaches the test's own calls.</summary>
+    private IServiceScope SignIn(Guid userId)
+    {
+        var scope = server.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+        {
+            RequestServices = scope.ServiceProvider,
+            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(PosClaimTypes.UserId, userId.ToString())], "test")),
+        };
+        return scope;
+    }
+}
