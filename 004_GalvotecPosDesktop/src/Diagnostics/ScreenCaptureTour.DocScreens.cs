@@ -121,7 +121,7 @@ public sealed partial class ScreenCaptureTour
             await WaitAsync(400);
             ClickButton(Strings.Bkp_ChangePassphrase);
             await WaitAsync(400);
-            await CaptureAsync(CaptureNames.AppUpdateDialog);
+            await CaptureAsync(CaptureNames.BackupChangePassphraseDialog);
 
             var couriers = admin.Sections.OfType<CouriersAdminSection>().First();
             admin.SelectedSection = couriers;

@@ -92,7 +92,8 @@ public static class ReservationTexts
         status switch
         {
             ReservationStatus.Arrived => "Geldi",
-            ReservationStatus.NoShow or ReservationStatus.Cancelled => "Gelmedi",
+            ReservationStatus.NoShow => "Gelmedi",
+            ReservationStatus.Cancelled => "İptal",
             _ => phase == ReservationPhase.Locked ? "Rezerve" : "Açık",
         };
 

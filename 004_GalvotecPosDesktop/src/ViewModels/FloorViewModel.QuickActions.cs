@@ -126,9 +126,10 @@ public sealed partial class FloorViewModel
         }
     }
 
-    public bool CanSetupFloor => Ctx.Session.Has(Permission.ManageSettings);
+    public bool CanSetupFloor => Ctx.Session.Has(Permission.ManageFloor);
     /// <summary>
-    /// Menu setup is tied to the OpenApprove permission, not to AdminPanel.
+    /// Each shortcut needs the same permission the admin page asks before it adds the section it
+    /// opens: ManageFloor for the floor, ManageMenu for the menu.
     /// </summary>
     public bool CanSetupMenu => Ctx.Session.Has(Permission.ManageMenu);
 

@@ -28,10 +28,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             var row = Need(orderId);
             // This order is rejected before any stamping or voiding, so nothing on the row changes
             // when the fiscal record is uncertain.
-            if (row.Status == OrderStatus.Open)
+            if (row.FiscalRecoveryRequired)
                 throw Http("Fiscal kayıt belirsiz — iptal edilemez", "FISCAL_INCOMPLETE",
                     HttpStatusCode.UnprocessableEntity);
             DemoFis(row);
+            // This relies on the enum order of LineStatus. Only lines from Sent through Ready
+            // count as consumed and make VoidLine approval mandatory.
+            // It is checked before any payment is voided, so a refusal leaves the payments live.
+            var anyConsumed = row.Lines.Any(l => l.Status is >= LineStatus.SentToKitchen and <= LineStatus.Ready);
+            Require(Permission.OrderVoid, approvalPin, anyConsumed);
             // An order with live payments is cancelled only on an explicit refund request, and
             // only if none of those payments has a fiscal receipt. Those cases are refused here
             // rather than voided.
@@ -55,10 +60,6 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                         IsVoided = true, VoidReason = "iptal-iade: " + r.Reason,
                     };
             }
-            // This relies on the enum order of LineStatus. Only lines from Sent through Ready
-            // count as consumed and make VoidLine approval mandatory.
-            var anyConsumed = row.Lines.Any(l => l.Status is >= LineStatus.SentToKitchen and <= LineStatus.Ready);
-            Require(Permission.OrderVoid, approvalPin, anyConsumed);
             var me = Me();
             foreach (var l in row.Lines.Where(l => l.Status != LineStatus.Voided))
             {

@@ -119,10 +119,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     }
 
     /// <summary>
-    /// Requires both the admin flag and the multiroom permission on the role; the role lookup
-    /// throws if the role id is absent.
+    /// Passes on the admin flag or on the multiroom permission on the role; for a non-admin the
+    /// role lookup throws if the role id is absent.
     /// </summary>
-    private bool AdminOrUserMulti(DemoUser u) => u.IsAdmin && _roles[u.RoleId].Permissions.Contains(Permission.ManageSettings);
+    private bool AdminOrUserMulti(DemoUser u) => u.IsAdmin || _roles[u.RoleId].Permissions.Contains(Permission.ManageSettings);
 
     private LoginUserDto ToLoginUser(DemoUser u) => new(u.Id, u.Name, _roles[u.RoleId].Name);
 

@@ -146,21 +146,21 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 SentAt = status == DeliveryOrderStatus.Received ? null : receivedAt.AddMinutes(1)
             });
         }
-        if (paymentKind == DeliveryPaymentKind.CashOnDelivery)
+        if (paymentKind == DeliveryPaymentKind.Online)
         {
             order.Payments.Add(new PaymentDto(Guid.NewGuid(), PaymentType.ChannelPayment, null, Calc(order).Total, Calc(order).Total, 0m, null, DeliveryTexts.Channel(channel), user.Name, receivedAt, false, null, null, null, null, null, null, null, null, false, false, null, null));
         }
         if (order.Payments.Count > 0)
         {
             // Once any payment is recorded the seeded order is marked Closed on either branch of
-            // the balance check, so offline-paid demo orders always show as closed.
+            // the balance check, so online-paid demo orders always show as closed.
             order.Status = Calc(order).Balance <= 0 ? OrderStatus.Closed : OrderStatus.Closed;
         }
         _orders[order.Id] = order;
         var total = Calc(order).Total;
         // The display code is the last three characters of the external number, or the whole
         // number when it has three characters or fewer, for example "A-3910" gives "910".
-        var delivery = new DeliveryOrderDto(Guid.NewGuid(), order.Id, order.Number, Guid.NewGuid(), channel, externalNo, externalNo.Length <= 3 ? externalNo : externalNo[^3..], status, fulfillment, paymentKind, total, paymentKind == DeliveryPaymentKind.CashOnDelivery ? 0m : total, total, Calc(order).Balance, order.Status, customerName, fulfillment == DeliveryFulfillment.Pickup ? API["scanQrCode"][7..^3] : null, address, note, courier, 20, false, false, false, null, unmapped ? API["id"][8..^2] : null, receivedAt, receivedAt.AddSeconds(5), status == DeliveryOrderStatus.Received ? receivedAt.AddMinutes(5) : null, receivedAt.AddMinutes(45), receivedAt, [], null, null, false, null, null, null);
+        var delivery = new DeliveryOrderDto(Guid.NewGuid(), order.Id, order.Number, Guid.NewGuid(), channel, externalNo, externalNo.Length <= 3 ? externalNo : externalNo[^3..], status, fulfillment, paymentKind, total, paymentKind == DeliveryPaymentKind.Online ? 0m : total, total, Calc(order).Balance, order.Status, customerName, fulfillment == DeliveryFulfillment.Pickup ? API["scanQrCode"][7..^3] : null, address, note, courier, 20, false, false, false, null, unmapped ? API["id"][8..^2] : null, receivedAt, receivedAt.AddSeconds(5), status == DeliveryOrderStatus.Received ? receivedAt.AddMinutes(5) : null, receivedAt.AddMinutes(45), receivedAt, [], null, null, false, null, null, null);
         var entry = new DemoDeliveryState { Dto = delivery };
         _deliveries[delivery.Id] = entry;
         return RefreshDelivery(entry);

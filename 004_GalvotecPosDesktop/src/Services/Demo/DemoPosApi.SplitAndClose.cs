@@ -30,6 +30,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             if (r.TargetOrderId is { } targetOrderId)
             {
                 target = GetOrder(targetOrderId);
+                Editable(target);
             }
             else
             {

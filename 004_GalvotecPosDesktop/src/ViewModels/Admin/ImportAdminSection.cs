@@ -65,7 +65,7 @@ public sealed partial class ImportAdminSection : AdminSection
         var kinds = new List<ImportKindChoice>();
         if (ctx.Session.Has(Permission.ManageMenu))
             kinds.Add(new(ImportKind.Products, Strings.ImportKind_Products));
-        if (ctx.Session.Has(Permission.StockView))
+        if (ctx.Session.Has(Permission.StockManage))
         {
             kinds.Add(new(ImportKind.StockItems, Strings.ImportKind_StockItems));
             kinds.Add(new(ImportKind.Recipes, Strings.ImportKind_Recipes));

@@ -648,8 +648,10 @@ public sealed partial class PrintersAdminSection : AdminSection
             var r = await Ctx.Approvals.RunAsync(Permission.ManageSettings, Strings.Prn_Printers,
                 _ => Ctx.Api.SavePrintingSettingsAsync(settings, ct));
             // The form is reloaded from the server's reply only when the approval completed. A
-            // declined approval leaves the edits on screen.
-            if (r.Completed && r.Value is { } updated)
+            // declined approval is raised as cancellation so Run reports failure, the section is
+            // not marked saved and the edits stay on screen.
+            if (!r.Completed) throw new OperationCanceledException();
+            if (r.Value is { } updated)
                 ApplySettings(updated);
         }))
         {

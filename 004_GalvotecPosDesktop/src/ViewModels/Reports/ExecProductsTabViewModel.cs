@@ -90,8 +90,9 @@ public sealed partial class ExecProductsTabViewModel : ExecTabBase
         // A new filter always starts from the first page, matching the page number sent in the
         // request below.
         Page = 1;
+        var data = await Ctx.Api.GetExecProductsAsync(filter, Sort.Value, 1, PageSize, ct);
         LoadedFilter = filter;
-        Apply(await Ctx.Api.GetExecProductsAsync(filter, Sort.Value, 1, PageSize, ct));
+        Apply(data);
     }
 
     // Sayfa / sıralama ilk sayfaya döner; filtre aynı kalır.

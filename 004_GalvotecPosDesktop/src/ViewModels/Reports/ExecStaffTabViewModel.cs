@@ -36,8 +36,11 @@ public sealed partial class ExecStaffTabViewModel : ExecTabBase
 
     public override async Task LoadAsync(ExecReportFilter filter, CancellationToken ct)
     {
+        // LoadedFilter is set only after the call succeeds, so a failed or cancelled load leaves
+        // the previous filter and data in place.
+        var data = await Ctx.Api.GetExecStaffAsync(filter, ct);
         LoadedFilter = filter;
-        Apply(await Ctx.Api.GetExecStaffAsync(filter, ct));
+        Apply(data);
     }
 
     public void Apply(StaffReportDto d)

@@ -74,8 +74,9 @@ public sealed partial class ExecStockCoverTabViewModel : ExecTabBase
 
     public override async Task LoadAsync(ExecReportFilter filter, CancellationToken ct = default)
     {
+        var data = await Ctx.Api.GetExecStockCoverAsync(filter, ct);
         LoadedFilter = filter;
-        Apply(await Ctx.Api.GetExecStockCoverAsync(filter, ct));
+        Apply(data);
     }
 
     public void Apply(StockCoverReportDto d)

@@ -130,8 +130,9 @@ public sealed partial class ExecCashTabViewModel : ExecTabBase
 
     public override async Task LoadAsync(ExecReportFilter filter, CancellationToken ct)
     {
+        var data = await Ctx.Api.GetExecCashAsync(filter, ct);
         LoadedFilter = filter;
-        Apply(await Ctx.Api.GetExecCashAsync(filter, ct));
+        Apply(data);
         // The statement user list is filled only once, on the first load; later reloads keep the
         // existing entries and the current pick.
         if (StatementUsers.Count == 0) await FillStatementUsersAsync(ct);

@@ -62,8 +62,9 @@ public sealed partial class ExecDensityTabViewModel : ExecTabBase
 
     public override async Task LoadAsync(ExecReportFilter filter, CancellationToken ct)
     {
+        var data = await Ctx.Api.GetExecDensityAsync(filter, ct);
         LoadedFilter = filter;
-        Apply(await Ctx.Api.GetExecDensityAsync(filter, ct));
+        Apply(data);
     }
 
     /// <summary>

@@ -77,8 +77,9 @@ public sealed partial class ExecTablesTabViewModel : ExecTabBase
     public override async Task LoadAsync(ExecReportFilter filter, CancellationToken ct)
     {
         Page = 1;
+        var data = await Ctx.Api.GetExecTablesAsync(filter, Sort.Value, 1, PageSize, ct);
         LoadedFilter = filter;
-        Apply(await Ctx.Api.GetExecTablesAsync(filter, Sort.Value, 1, PageSize, ct));
+        Apply(data);
     }
 
     private async Task ReloadAsync()
