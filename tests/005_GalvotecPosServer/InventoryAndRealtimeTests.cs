@@ -1,15 +1,10 @@
 using System.Security.Claims;
 using Galvotec.Pos.Contracts;
-using Galvotec.Pos.Contracts.Inventory;
-using Galvotec.Pos.Core.Entities;
-using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.Integration.Licensing;
 using Galvotec.Pos.Server.Inventory;
 using Galvotec.Pos.Server.Realtime;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting.Internal;
@@ -17,34 +12,10 @@ using Microsoft.Extensions.Options;
 
 namespace Galvotec.Tests.Server;
 
-/// <summary>Stock adjustment and expiry alert settings, and the hub rooms a connection joins, on a server started as <see cref="SqliteStartTests"/> does.</summary>
+/// <summary>Expiry alert settings, and the hub rooms a connection joins, on a server started as <see cref="SqliteStartTests"/> does.</summary>
 [Collection(nameof(Galvotec.Pos.Data.Security.FieldEncryption))]
 public sealed class InventoryAndRealtimeTests(SqliteStartTests.Server server) : IClassFixture<SqliteStartTests.Server>
 {
-    [Fact]
-    public async Task A_stock_manager_adjusts_an_item_when_the_setting_asks_no_approval()
-    {
-        await server.HealthAsync(server.CreateClient());
-        using var scope = server.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
-        var role = new Role("Depo", [Permission.StockView, Permission.StockManage]);
-        db.Roles.Add(role);
-        var user = new User("Depo Sorumlusu", "4826", role.Id, DateTimeOffset.UtcNow, mustChangePin: false);
-        db.Users.Add(user);
-        await db.SaveChangesAsync();
-        var item = await db.StockItems.AsNoTracking().FirstAsync();
-        var warehouse = await db.Warehouses.AsNoTracking().FirstAsync();
-
-        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
-        {
-            RequestServices = scope.ServiceProvider,
-            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(PosClaimTypes.UserId, user.Id.ToString())], "test")),
-        };
-        var doc = await scope.ServiceProvider.GetRequiredService<InventoryService>().AdjustItemAsync(item.Id,
-            new StockItemAdjustRequest { WarehouseId = warehouse.Id, CountedQuantity = 3m }, CancellationToken.None);
-        Assert.NotEqual(Guid.Empty, doc.Id);
-    }
-
     [Fact]
     public void Expiry_alert_days_are_read_from_the_inventory_section()
     {

@@ -2,13 +2,16 @@ using System.Security.Claims;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Import;
+using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Common;
 using Galvotec.Pos.Core.Entities;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.CallerId;
 using Galvotec.Pos.Server.Import;
 using Galvotec.Pos.Server.Integration.Delivery;
+using Galvotec.Pos.Server.Inventory;
 using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Galvotec.Tests.Server;
@@ -36,6 +39,18 @@ public sealed class PermissionChecksTests(SqliteStartTests.Server server) : ICla
     {
         using var scope = SignIn(await UserWithRoleAsync(Permission.ManageMenu));
         await scope.ServiceProvider.GetRequiredService<DeliveryOrderService>().UpsertMenuMappingsAsync(new UpsertChannelMenuMappingsRequest(), CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task A_stock_manager_adjusts_an_item_when_the_setting_asks_no_approval()
+    {
+        using var scope = SignIn(await UserWithRoleAsync(Permission.StockView, Permission.StockManage));
+        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+        var item = await db.StockItems.AsNoTracking().FirstAsync();
+        var warehouse = await db.Warehouses.AsNoTracking().FirstAsync();
+        var doc = await scope.ServiceProvider.GetRequiredService<InventoryService>().AdjustItemAsync(item.Id,
+            new StockItemAdjustRequest { WarehouseId = warehouse.Id, CountedQuantity = 3m }, CancellationToken.None);
+        Assert.NotEqual(Guid.Empty, doc.Id);
     }
 
     private async Task<Guid> UserWithRoleAsync(params Permission[] permissions)
