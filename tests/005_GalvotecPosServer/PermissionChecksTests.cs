@@ -1,16 +1,13 @@
-using System.Security.Claims;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Delivery;
 using Galvotec.Pos.Contracts.Import;
 using Galvotec.Pos.Contracts.Inventory;
 using Galvotec.Pos.Core.Common;
-using Galvotec.Pos.Core.Entities;
 using Galvotec.Pos.Data;
 using Galvotec.Pos.Server.CallerId;
 using Galvotec.Pos.Server.Import;
 using Galvotec.Pos.Server.Integration.Delivery;
 using Galvotec.Pos.Server.Inventory;
-using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -23,7 +20,7 @@ public sealed class PermissionChecksTests(SqliteStartTests.Server server) : ICla
     [Fact]
     public async Task An_order_taker_with_stock_view_can_neither_unblock_callers_nor_import_stock()
     {
-        using var scope = SignIn(await UserWithRoleAsync(Permission.OrderCreate, Permission.StockView));
+        using var scope = server.SignIn(await server.UserWithRoleAsync(Permission.OrderCreate, Permission.StockView));
 
         // Unblocking needs the same manage right as blocking.
         await Assert.ThrowsAsync<PermissionDeniedException>(() =>
@@ -37,44 +34,19 @@ public sealed class PermissionChecksTests(SqliteStartTests.Server server) : ICla
     [Fact]
     public async Task A_menu_manager_saves_channel_menu_mappings()
     {
-        using var scope = SignIn(await UserWithRoleAsync(Permission.ManageMenu));
+        using var scope = server.SignIn(await server.UserWithRoleAsync(Permission.ManageMenu));
         await scope.ServiceProvider.GetRequiredService<DeliveryOrderService>().UpsertMenuMappingsAsync(new UpsertChannelMenuMappingsRequest(), CancellationToken.None);
     }
 
     [Fact]
     public async Task A_stock_manager_adjusts_an_item_when_the_setting_asks_no_approval()
     {
-        using var scope = SignIn(await UserWithRoleAsync(Permission.StockView, Permission.StockManage));
+        using var scope = server.SignIn(await server.UserWithRoleAsync(Permission.StockView, Permission.StockManage));
         var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
         var item = await db.StockItems.AsNoTracking().FirstAsync();
         var warehouse = await db.Warehouses.AsNoTracking().FirstAsync();
         var doc = await scope.ServiceProvider.GetRequiredService<InventoryService>().AdjustItemAsync(item.Id,
             new StockItemAdjustRequest { WarehouseId = warehouse.Id, CountedQuantity = 3m }, CancellationToken.None);
         Assert.NotEqual(Guid.Empty, doc.Id);
-    }
-
-    private async Task<Guid> UserWithRoleAsync(params Permission[] permissions)
-    {
-        await server.HealthAsync(server.CreateClient());
-        using var scope = server.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
-        var role = new Role("Permission check " + Guid.NewGuid().ToString("N")[..8], permissions);
-        db.Roles.Add(role);
-        var user = new User("Permission check", "4826", role.Id, DateTimeOffset.UtcNow);
-        db.Users.Add(user);
-        await db.SaveChangesAsync();
-        return user.Id;
-    }
-
-    /// <summary>Set outside an async method, so the ambient HTTP context reaches the test's own calls.</summary>
-    private IServiceScope SignIn(Guid userId)
-    {
-        var scope = server.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
-        {
-            RequestServices = scope.ServiceProvider,
-            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(PosClaimTypes.UserId, userId.ToString())], "test")),
-        };
-        return scope;
     }
 }

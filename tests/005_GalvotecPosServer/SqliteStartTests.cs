@@ -1,11 +1,16 @@
 using System.Net;
+using System.Security.Claims;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Galvotec.Pos.Contracts;
 using Galvotec.Pos.Contracts.Auth;
+using Galvotec.Pos.Core.Entities;
+using Galvotec.Pos.Data;
 using Galvotec.Pos.Data.Seed;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Galvotec.Tests.Server;
 
@@ -55,6 +60,33 @@ public sealed class SqliteStartTests(SqliteStartTests.Server server) : IClassFix
             {
                 DeviceId = _device.DeviceId, DeviceSecret = _device.DeviceSecret, UserId = userId, Pin = pin,
             }, PosJson.Options);
+        }
+
+        /// <summary>A user whose role holds just these rights, for calls made through DI scopes.</summary>
+        public async Task<Guid> UserWithRoleAsync(params Permission[] permissions)
+        {
+            await HealthAsync(CreateClient());
+            using var scope = Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+            var role = new Role("Service test " + Guid.NewGuid().ToString("N")[..8], permissions);
+            db.Roles.Add(role);
+            var user = new User("Service test", "4826", role.Id, DateTimeOffset.UtcNow);
+            db.Users.Add(user);
+            await db.SaveChangesAsync();
+            return user.Id;
+        }
+
+        /// <summary>Set outside an async method, so the ambient HTTP context reaches the test's own calls.</summary>
+        public IServiceScope SignIn(Guid userId, Guid? deviceId = null)
+        {
+            var scope = Services.CreateScope();
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+            {
+                RequestServices = scope.ServiceProvider,
+                User = new ClaimsPrincipal(new ClaimsIdentity([
+                    new Claim(PosClaimTypes.UserId, userId.ToString()), new Claim(PosClaimTypes.DeviceId, (deviceId ?? Guid.NewGuid()).ToString())], "test")),
+            };
+            return scope;
         }
 
         protected override void Dispose(bool disposing)

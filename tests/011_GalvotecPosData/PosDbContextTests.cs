@@ -257,6 +257,16 @@ public sealed class PosDbContextTests : IDisposable
     }
 
     [Fact]
+    public void Rolling_back_the_incoming_calls_migration_drops_the_table_its_up_creates_and_skips_missing_ones()
+    {
+        var migration = new Galvotec.Pos.Data.Migrations.GelenArama_IncomingCalls();
+        Assert.Contains("CREATE TABLE GelenAramalar", Assert.IsType<SqlOperation>(Assert.Single(migration.UpOperations)).Sql);
+        var down = Assert.IsType<SqlOperation>(Assert.Single(migration.DownOperations)).Sql;
+        Assert.Contains("DROP TABLE IF EXISTS GelenAramalar;", down);
+        Assert.Contains("DROP TABLE IF EXISTS IncomingCalls;", down);
+    }
+
+    [Fact]
     public void Required_columns_without_default_and_unique_indexes_on_old_columns_are_incompatible()
     {
         var problems = MigrationCompatibility.Incompatibilities(

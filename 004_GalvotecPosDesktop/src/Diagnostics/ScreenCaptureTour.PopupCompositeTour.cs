@@ -420,9 +420,10 @@ public sealed partial class ScreenCaptureTour
             }
             catch (Exception ex)
             {
-                // Any exception ends the rest of the tour. It is only recorded here, so the
-                // captures already written stay in place.
+                // Any exception ends the rest of the tour. It is recorded and rethrown, so the
+                // caller sees the failure; the captures already written stay in place.
                 failures.Add($"[FATAL] {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
+                throw;
             }
         }
         finally

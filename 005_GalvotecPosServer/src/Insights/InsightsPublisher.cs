@@ -728,9 +728,13 @@ public sealed partial class InsightsPublisher : BackgroundService
             }
 
             var (code, cloudMessage) = ParseCloudError(responseText);
-            // Only these statuses pass through; every other cloud error is reported as 502.
+            // Only these statuses pass through (400, 413 and 422 so the uploads can tell a permanent
+            // rejection); every other cloud error is reported as 502.
             var mapped = response.StatusCode switch
             {
+                HttpStatusCode.BadRequest => 400,
+                HttpStatusCode.RequestEntityTooLarge => 413,
+                HttpStatusCode.UnprocessableEntity => 422,
                 HttpStatusCode.NotFound => 404,
                 HttpStatusCode.Forbidden => 403,
                 HttpStatusCode.TooManyRequests => 429,

@@ -99,9 +99,9 @@ public sealed partial class ExecReportService(PosDbContext db, IExecAggregationC
     {
         var (prevFrom, prevTo) = (compareWindow.From, compareWindow.To);
         var access = await ExecCalcHelper.GetAccessAsync(db, ct);
-        // The cache entry holds both periods and the hidden block, and it is keyed only by from
-        // and to.
-        var (cur, prev, hidden) = await execCache.GetOrComputeAsync(from, to, async ct2 =>
+        // The cache entry holds both periods and the hidden block, and it is keyed by from, to and
+        // the comparison window.
+        var (cur, prev, hidden) = await execCache.GetOrComputeAsync(from, to, compareWindow, async ct2 =>
         {
             var curAggs = await LoadSalesAsync(from, to, ct2);
             var curKpi = ExecCalcHelper.Kpis(curAggs, await LoadCashAsync(from, to, ct2));
@@ -175,7 +175,7 @@ public sealed partial class ExecReportService(PosDbContext db, IExecAggregationC
                         && x.Origin != OrderOrigin.ProductionTool && x.Origin != OrderOrigin.Backoffice
                         && x.Total != 0)
             .Where(x => x.BusinessDate >= b && x.BusinessDate <= to)
-            .Select(x => new { x.BusinessDate, x.Total, x.Guests, x.Origin });
+            .Select(x => new { x.BusinessDate, x.Total, x.Guests, x.Origin, x.ServiceChargeAmount });
         var lines = from x in l
                     where x.LineStatus != OrderLineStatus.Void
                           && x.Kind == OrderKind.CustomerOrder
@@ -196,7 +196,7 @@ public sealed partial class ExecReportService(PosDbContext db, IExecAggregationC
             Guests = g.Sum(o => o.Guests),
             Service = g.Where(o => o.Origin != OrderOrigin.ProductionTool
                                    && o.Origin != OrderOrigin.Backoffice)
-                       .Sum(o => o.Total),
+                       .Sum(o => o.ServiceChargeAmount),
         }).FirstOrDefaultAsync(ct);
         // Items count the quantities of non-void lines from the till and the waiter app only,
         // while the order figures use the wider origin filter above.

@@ -82,6 +82,9 @@ public sealed partial class OrderService
             var payment = order.ActivePayments.FirstOrDefault(p => p.Id == paymentId)
                 ?? throw new NotFoundException(nameof(Payment), paymentId);
             order.VoidPayment(paymentId, request.Reason, ctx);
+            // An on-account payment had been charged to the customer, so the charge is reversed.
+            if (payment is { Type: PaymentType.OnAccount, CustomerId: { } cid })
+                (await db.Customers.FirstOrDefaultAsync(c => c.Id == cid, ct))?.ReverseCharge(payment.Amount);
             await ReverseDepositApplicationAsync(order, payment, ctx, ct);
             return null;
         }, ct: ct);

@@ -49,12 +49,12 @@ public sealed partial class OrderService
     /// <summary>
     /// Picks a time-charge line that is not voided; with openOnly, only lines with an open charge
     /// count. A given line id that is not among these throws rather than falling back, and with no
-    /// id the first match in line order is used.
+    /// id the first open charge is used, else the first match in line order.
     /// </summary>
     static OrderLine ResolveTimeChargeLine(Order order, Guid? lineId, bool openOnly)
     {
         var lines = order.Lines.Where(l => l.IsTimeCharge && !l.IsVoided && (!openOnly || l.HasOpenTimeCharge)).ToArray();
-        var line = lineId is { } id ? lines.FirstOrDefault(l => l.Id == id) : lines.FirstOrDefault();
+        var line = lineId is { } id ? lines.FirstOrDefault(l => l.Id == id) : lines.FirstOrDefault(l => l.HasOpenTimeCharge) ?? lines.FirstOrDefault();
         return line ?? throw new DomainException("Time charge is not available on this order");
     }
 }

@@ -217,7 +217,7 @@ public sealed partial class OrderService
 
                 // An open cash shift is required unless the line is still a draft that was never
                 // sent, so voiding unsent drafts works without a shift.
-                await (usage != LineStatus.Added || !ownLine
+                await (usage != LineStatus.Added || ownLine
                     ? cash.RequireOpenShift(ctx, ct)
                     : Task.CompletedTask);
                 order.VoidLine(lineId, request.Reason, ctx);

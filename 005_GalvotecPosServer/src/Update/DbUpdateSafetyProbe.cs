@@ -1,3 +1,4 @@
+using Galvotec.Pos.Contracts.Fiscal;
 using Galvotec.Pos.Core.Delivery;
 using Galvotec.Pos.Core.Orders;
 using Galvotec.Pos.Core.Settings;
@@ -36,11 +37,12 @@ public sealed class DbUpdateSafetyProbe : IUpdateSafetyProbe
         var (open, oldest) = await OperationsProbe.OldestOpenAsync(db, null, ct);
 
         // Fiscal
-        var openFiscal = await db.FiscalJobs.AsNoTracking().CountAsync(j => j.Status == 0, ct);
+        var openFiscal = await db.FiscalJobs.AsNoTracking().CountAsync(j => j.Status == (int)FiscalJobStatus.Running, ct);
         var since = _clock.Now.AddHours(-24);
         var activeDelivery = await db.ChannelOrders.AsNoTracking().CountAsync(
             o => o.ReceivedAt >= since
-                 && o.Status != ChannelOrderStatus.Delivered && o.Status != ChannelOrderStatus.Rejected && o.Status != ChannelOrderStatus.Cancelled, ct);
+                 && o.Status != ChannelOrderStatus.Delivered && o.Status != ChannelOrderStatus.Rejected && o.Status != ChannelOrderStatus.Cancelled
+                 && o.Status != ChannelOrderStatus.UnDelivered, ct);
 
         // Gün
         var s = await _settings.GetAsync(db, ct);

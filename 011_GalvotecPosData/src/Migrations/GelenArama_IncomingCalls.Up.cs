@@ -15,7 +15,7 @@ namespace Galvotec.Pos.Data.Migrations
         }
 
         /// <summary>
-        /// There is no Down override, so rolling back this migration leaves the table in place.
+        /// Down drops the table again when this migration is rolled back.
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {

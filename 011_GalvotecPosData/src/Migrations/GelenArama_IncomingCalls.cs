@@ -14,16 +14,17 @@ namespace Galvotec.Pos.Data.Migrations
     public partial class GelenArama_IncomingCalls : Migration
     {
         /// <summary>
-        /// Rolling back drops both tables outright, so every stored blocked caller and received
-        /// call is lost; nothing copies the rows elsewhere first.
+        /// Rolling back drops both tables and the GelenAramalar table Up creates, each only where it
+        /// exists, so every stored blocked caller and received call is lost; nothing copies the rows
+        /// elsewhere first.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.DropTable(
-                name: "BlockedCallers");
-
-            migrationBuilder.DropTable(
-                name: "IncomingCalls");
+            migrationBuilder.Sql("""
+                DROP TABLE IF EXISTS BlockedCallers;
+                DROP TABLE IF EXISTS IncomingCalls;
+                DROP TABLE IF EXISTS GelenAramalar;
+                """);
         }
     }
 }

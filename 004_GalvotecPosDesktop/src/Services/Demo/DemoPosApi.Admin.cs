@@ -55,10 +55,11 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 // Records are replaced with copies through `with`, so the list slot is overwritten
                 // instead of the payment being mutated.
                 for (var i = 0; i < row.Payments.Count; i++)
-                    if (!row.Payments[i].IsVoided) row.Payments[i] = row.Payments[i] with
+                    if (!row.Payments[i].IsVoided)
                     {
-                        IsVoided = true, VoidReason = "iptal-iade: " + r.Reason,
-                    };
+                        row.Payments[i] = row.Payments[i] with { IsVoided = true, VoidReason = "iptal-iade: " + r.Reason };
+                        UndoOnAccount(row.Payments[i]);
+                    }
             }
             var me = Me();
             foreach (var l in row.Lines.Where(l => l.Status != LineStatus.Voided))

@@ -32,7 +32,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
     {
         for (var i = 0; i < o.Payments.Count; i++)
             if (!o.Payments[i].IsVoided)
+            {
                 o.Payments[i] = o.Payments[i] with { IsVoided = true, VoidReason = "Sipariş iptali" };
+                UndoOnAccount(o.Payments[i]);
+            }
         foreach (var l in o.Lines.Where(l => l.Status != LineStatus.Voided))
         {
             var onlyStarted = l.Status != LineStatus.Served;

@@ -83,6 +83,15 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             manager = Require(Permission.OrderVoid, approvalPin, true);
         }
         else Require(Permission.OrderCreate);
+        if (r.Quantity is <= 0) throw Problem(aTY(), aTy(), HttpStatusCode.BadRequest);
+
+        // Totals are checked on a trial of the void, undone before anything is kept, so that an
+        // order can never owe less than has already been paid and a refusal leaves it as it was.
+        var (status, qty) = (line.Status, line.Quantity);
+        if (r.Quantity is { } vq && vq < qty) line.Quantity = qty - vq; else line.Status = LineStatus.Voided;
+        var after = ComputeTotals(o);
+        (line.Status, line.Quantity) = (status, qty);
+        if (after.Paid > after.Total) throw Problem(BPy(), BPZ(), HttpStatusCode.UnprocessableEntity);
 
         if (r.Quantity is { } q && q < line.Quantity)
         {
@@ -101,11 +110,6 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         line.VoidedAt = DateTimeOffset.Now;
         line.VoidedAfterKitchenTicket = managerGate;
         if (managerGate) EmitTicket(o, [line], KitchenTicketKind.Void);
-
-        // Totals are checked after the void so that an order can never owe less than has already
-        // been paid.
-        var after = ComputeTotals(o);
-        if (after.Paid > after.Total) throw Problem(BPy(), BPZ(), HttpStatusCode.UnprocessableEntity);
 
         AddHistory(o, BPz());
         return BuildOrderDto(o);
@@ -162,10 +166,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
         EnsureEditable(o);
         var subtotal = ComputeTotals(o).Subtotal;
         ApplyDiscount(r, subtotal, approvalPin);
+        var prev = o.OrderDiscount;
         o.OrderDiscount = new DiscountDto(r.Kind, r.Value, r.Reason);
         var t = ComputeTotals(o);
-        // This check comes after the discount is assigned and does not undo it.
-        if (t.Paid > t.Total) throw Problem(BPy(), BpB(), HttpStatusCode.UnprocessableEntity);
+        // The previous discount is put back before throwing, so a refused discount does not leave
+        // the order below the amount paid.
+        if (t.Paid > t.Total) { o.OrderDiscount = prev; throw Problem(BPy(), BpB(), HttpStatusCode.UnprocessableEntity); }
         AddHistory(o, BLb());
         return BuildOrderDto(o);
     });

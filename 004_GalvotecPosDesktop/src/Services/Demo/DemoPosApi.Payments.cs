@@ -99,6 +99,10 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     HttpStatusCode.UnprocessableEntity);
             if (r.Type == PaymentType.MealCard && r.MealCardType is null)
                 throw Api("Galvotec_Pos_Kart_tipi_gerekli", "Kart tipi gerekli.", HttpStatusCode.UnprocessableEntity);
+            if (r.Type == PaymentType.OnAccount && o.Type != OrderType.Delivery)
+                throw Api("Galvotec_Pos_Kredili_satis_paket_gerektirir",
+                    "Kredili satış yalnız Paket (telefon/online) siparişlerde.",
+                    HttpStatusCode.UnprocessableEntity);
             if (r.Type == PaymentType.OnAccount)                // Veresiye
             {
                 var musteri = r.CustomerId is { } mid
@@ -120,10 +124,6 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                 _customers[musteri.Id]
                     = musteri with { AccountBalance = musteri.AccountBalance + r.Amount };
             }
-            if (r.Type == PaymentType.OnAccount && o.Type != OrderType.Delivery)
-                throw Api("Galvotec_Pos_Kredili_satis_paket_gerektirir",
-                    "Kredili satış yalnız Paket (telefon/online) siparişlerde.",
-                    HttpStatusCode.UnprocessableEntity);
             if (r.Document is { } docFromPayment) Document(o, docFromPayment);
             // bagli is the part applied to the order and ustu is the change given back. For
             // example, 250 due paid with 300 cash gives bagli 250 and ustu 50. For non-cash types
@@ -333,6 +333,12 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
             _customers[mid] = m with { AccountBalance = m.AccountBalance - r.Amount };
     }
 
+    private void UndoOnAccount(PaymentDto p)
+    {
+        if (p is { Type: PaymentType.OnAccount, CustomerId: { } mid } && _customers.GetValueOrDefault(mid) is { } m)
+            _customers[mid] = m with { AccountBalance = m.AccountBalance - p.Amount };
+    }
+
     public Task<OrderDto> VoidPaymentAsync(
         Guid orderId, Guid paymentId, VoidPaymentRequest r, string? approvalPin,
         IdempotencyToken? idem = null, CancellationToken ct = default) =>
@@ -356,6 +362,7 @@ public sealed partial class DemoPosApi : IPosApi, IMenuBoardApi
                     "Fişi kesilmiş ödeme iptal edilemez (Yargıtay kuralı). İade akışı kullanılmalı.",
                     HttpStatusCode.Conflict);
             o.Payments[i] = o.Payments[i] with { IsVoided = true, VoidReason = r.Reason };
+            UndoOnAccount(o.Payments[i]);
             // Voiding unlocks every line, not just the ones this payment covered.
             foreach (var l in o.Lines) l.PartPriced = false;
             o.Status = o.Payments.Any(p => !p.IsVoided)

@@ -21,6 +21,7 @@ public sealed partial class CounterTopUpWizardViewModel : DialogViewModel<Loyalt
     private readonly IPosApi _api;
     private readonly IDialogService _dialogs;
     private Guid _attemptId = Guid.NewGuid();
+    private decimal _attemptAmount;
     private string? _localPin;
     private string? _cloudPin;
     private decimal _approvedAmount;
@@ -498,6 +499,14 @@ public sealed partial class CounterTopUpWizardViewModel : DialogViewModel<Loyalt
 
         IsBusy = true;
         Error = null;
+        // The backend answers a known attempt id with the amount first sent under it, so a changed
+        // amount is sent as a new attempt.
+        if (_attemptAmount != Amount)
+        {
+            _attemptId = Guid.NewGuid();
+            _attemptAmount = Amount;
+        }
+
         var request = new LoyaltyCounterTopUpRequest
         {
             QrToken = Token.Trim(),
