@@ -81,7 +81,10 @@ public sealed class OrderServiceTests(SqliteStartTests.Server server) : IClassFi
         }, customer);
         // The void needs a manager's approval, given by PIN on a registered till.
         await server.SignInAsync(server.CreateClient(), DbSeeder.AdminRoleName, DbSeeder.DemoPins.Admin);
-        using var scope = server.SignIn(userId, server.Services.CreateScope().ServiceProvider.GetRequiredService<PosDbContext>().Devices.First().Id);
+        Guid till;
+        using (var devices = server.Services.CreateScope())
+            till = devices.ServiceProvider.GetRequiredService<PosDbContext>().Devices.First().Id;
+        using var scope = server.SignIn(userId, till);
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.Request.Headers[PosApi.ApprovalPinHeader] = DbSeeder.DemoPins.Admin;
 
         await scope.ServiceProvider.GetRequiredService<OrderService>()

@@ -6,9 +6,9 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Galvotec.Tests.Server;
 
-/// <summary>Reports and the update-safety snapshot, read through the started server's services.</summary>
+/// <summary>The update-safety snapshot, read through the started server's services.</summary>
 [Collection(nameof(Galvotec.Pos.Data.Security.FieldEncryption))]
-public sealed class ReportsTests(SqliteStartTests.Server server) : IClassFixture<SqliteStartTests.Server>
+public sealed class UpdateSafetyTests(SqliteStartTests.Server server) : IClassFixture<SqliteStartTests.Server>
 {
     [Fact]
     public async Task A_running_fiscal_job_blocks_an_update_and_an_undelivered_channel_order_does_not()
