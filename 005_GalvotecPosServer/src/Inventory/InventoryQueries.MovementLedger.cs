@@ -46,7 +46,7 @@ public sealed partial class InventoryQueries
         var warehouses = await db.Warehouses.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name, ct);
         var docIds = rows.Where(r => r.DocumentId.HasValue).Select(r => r.DocumentId!.Value).Distinct().ToList();
         var docs = await db.StockDocuments.AsNoTracking().Where(d => docIds.Contains(d.Id))
-            .Select(d => new { d.Id, d.Type, d.No }).ToDictionaryAsync(x => x.Id, x => StockDocument.Prefix(x.Type) + (x.No < 10 ? "-0" : "-") + x.No, ct);
+            .Select(d => new { d.Id, d.Type, d.No }).ToDictionaryAsync(x => x.Id, x => StockDocument.Prefix(x.Type) + "-" + x.No.ToString("000000"), ct);
 
         return new PagedResult<StockMovementDto>(
             rows.Select(r =>
